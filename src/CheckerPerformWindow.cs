@@ -1,0 +1,54 @@
+using Htmlayout;
+using LorreZo.Model;
+using LorreZo.Service;
+using CommonUtil;
+using System.Windows.Forms;
+using LorreZo.Lib;
+using Htmlayout.Emitter;
+using LorreZo.Service.OperateLog;
+using LorreZo.Service.StaPerformance;
+using LorreZo.Model.Statistic;
+
+namespace LorreZo.Control
+{
+    /// <summary>
+    /// Order checker performance. By default it covers a single day, today.
+    /// </summary>
+    [Window(
+        Title = "审单员绩效",
+        View = "statistic/sta_performance/checker_performance.html",
+        Style = Htmlayout.Style.WS_OVERLAPPEDWINDOW | Htmlayout.Style.WS_BORDER | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_MAXIMIZEBOX | Htmlayout.Style.WS_MINIMIZEBOX,
+        Width = 960, Height = 640)]
+    class CheckerPerformWindow : BaseWindow<object>
+    {
+        protected override void OnLoad()
+        {
+            // Both bounds are set to the same session date, so the first search covers today only.
+            string now = Session.Now.ToString("yyyy-MM-dd");
+            Q("#check_from").SetValue(now, true).SetAttr("defval", now, true);
+            Q("#check_end").SetValue(now, true).SetAttr("defval", now, true);
+            Window.SetTimeout(() => {
+                OnClickSearch();
+            }, 10);
+        }
+
+        [Click("#btn_search")]
+        void OnClickSearch()
+        {
+            // The checkbox picks the per-day grouped query over the totals query. The cast assumes
+            // the value is a bool.
+            bool checkByDate = (bool)Q("#chk_by_date").Value;
+            //查询条件
+            var initParma = ToQueryParam();
+            //查询数据
+            using (var protect = DB.Protect(true))
+            {
+                // Both queries receive the same parameters. Only the grouping differs.
+                if (checkByDate)
+                    Q("#checker_perform_list").DbBind("statistic.PerformStatistic.checkerPerformByDate", initParma);
+                else
+                    Q("#checker_perform_list").DbBind("statistic.PerformStatistic.checkerPerform", initParma);
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace LorreZo.Control
+{
+    class IdenticalGoodsParams
+    {
+        /// <summary>
+        /// Warehouse whose orders are searched.
+        /// </summary>
+        public int warehouseId;
+        public SelectIdenticalOrders selectOrders;
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using Ivony.Html;
+using Ivony.Html.Parser;
+using Ivony.Html.Web;
+using Htmlayout;
+using LorreZo;
+using LorreZo.Control.Window;
+using LorreZo.Model;
+using Microsoft.KingdeeOpenApi.SDK.Common;
+using LorreZo.Utils;
+using LorreZo.Service.Models;
+using System.Web;
+using LorreZo.Service;
+using CommonUtil;
+using LorreZo.Service.Api;
+using System.Diagnostics.Contracts;
+using System.Linq.Expressions;
+using fastJSON;
+
+namespace LorreZo.Control
+{
+    /// <summary>
+    /// 退换日统计
+    /// </summary>
+    [Htmlayout.Window(Title = "退换日统计", View = "statistic/sta_advance/sellback_daily.html",
+        Style = Style.DISABLE_MINIMIZE_BOX | Style.DISABLE_MAXIMIZE_BOX | Style.WINDOW_SYSTEM_WINDOW | Style.WINDOW_ENABLE_DEBUG, Width = 960, Height = 640)]
+    class SellBackDailyWindow : BaseWindow<object>
+    {
+        /// <summary>
+        /// Both date fields default to the session's current day, so the first search covers a
+        /// single day; "defval" keeps that value for resetting.
+        /// </summary>
+        protected override void OnLoad()
+        {
+            DateTime now = Session.Now;
+            String firstDay = now.ToString("yyyy-MM-dd");
+            String lastDay = now.ToString("yyyy-MM-dd");
+            this.Q("#start_date").SetValue(firstDay, true).SetAttr("defval", firstDay, true);
+            this.Q("#end_date").SetValue(lastDay, true).SetAttr("defval", lastDay, true);
+            Q("#sellback_daily_list").Xcall("attach", new object[] { "statistic.AdvanceAnalysisStatistic.staSellBackDailyByShop" });
+        }
+
+        [Click("#btn_search")]
+        void OnClickSearch()
+        {
+            Dictionary<String, Object> searchParams = this.ToQueryParam();
+            // The report query gets a 180 second timeout, since the per-shop daily statistics can
+            // be slow over long ranges.
+            using (DB.Protect(true, 180 * 1000))
+            {
+                Q("#sellback_daily_list").DbBind("statistic.AdvanceAnalysisStatistic.staSellBackDailyByShop", new object[] { searchParams });
+            }
+        }
+    }
+}

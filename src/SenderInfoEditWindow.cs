@@ -1,0 +1,49 @@
+using LorreZo.Service;
+using CommonUtil;
+using LorreZo.Model;
+using Htmlayout;
+
+namespace LorreZo.Control
+{
+	/**
+	 * 寄件人信息编辑窗口
+	 */
+	[Window(View = "setting/sender_info/sender_info_detail.html",
+		Title = "编辑寄件人信息",
+		Style = Style.DEFAULT,
+		Width = 950,
+		Height = 500)]
+	class SenderInfoEditWindow : BaseWindow<int>
+	{
+		public SenderInfoEditWindow()
+		{
+
+		}
+
+		protected override void OnLoad()
+		{
+			// An argument of 0 means a new record, so nothing is loaded and the form starts empty.
+			if (this.args > 0)
+			{
+				Q("#sender_info").DbBind("setting.SenderInfo.getSenderInfoById", this.args);
+			}
+		}
+
+		[Click("#btn_save")]
+		private void OnSave()
+		{
+			if (!this.Validate(null, true))
+			{
+				return;
+			}
+
+			// Fields marked not_update or not_insert are left out of the data that is written.
+			var senderInfoData = Q("#sender_info").Inputs("[field]:not([not_update]):not([not_insert])");
+
+			DB.Call("setting.SenderInfo.insertOrUpdate", senderInfoData, this.args);
+
+			// Returning 1 tells the list window to refresh.
+			EndDialog(1);
+		}
+	}
+}

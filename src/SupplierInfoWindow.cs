@@ -1,0 +1,35 @@
+namespace LorreZo.Control 
+{ 
+	using System.Collections.Generic; 
+	using LorreZo.Model;
+	using Htmlayout;
+	
+	class supplierInfoParams{
+		public string nickNo;
+		public bool changeBind;
+	}
+
+	[
+		WindowAttribute(
+			View = "fenxiao/supplier_info.html", Title = "协同商家信息",
+			Style = Style.FIXED_BORDER | Style.ROUND_CORNERS | Style.DIALOG | Style.TITLEBAR,
+			Width = 400, Height = 450
+		)
+	]
+	class SupplierInfoWindow : BaseWindow<supplierInfoParams>
+	{
+		protected override void OnLoad() {	
+			// The details are looked up by the nick number the caller passes in.
+			Row supplierInfo = DB.Row("fenxiao.purchase.FenxiaoPurchase.fxViewGxInfoByNickNo", args.nickNo);
+			Q("#supplier_info").Bind((IDictionary<string, object>)supplierInfo);
+		}
+
+		[Click("#change_bind")]
+		void OnClickChangeBind(){
+			// Rebinding is signalled through the shared args object rather than the dialog result,
+			// which is 1 here.
+			args.changeBind = true;
+			EndDialog(1);
+		}
+	}
+}
