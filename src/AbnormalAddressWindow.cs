@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// Tool window listing suspicious delivery addresses; add, edit and delete all go through the
     /// same list element and refresh it afterwards.
     /// </summary>
-    [Window(Title = "异常地址", View = "setting/strategy/abnormal_address.html", Style = Style.TOOL_WINDOW | Style.SHADOW | Style.TOPMOST, Width = 1024, Height = 768)]
+    [Window(Title = "异常地址", View = "setting/strategy/abnormal_address.html", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768, ExStyle = ExStyle.WS_EX_TOOLWINDOW | ExStyle.WS_EX_TOPMOST)]
     internal class AbnormalAddressWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "操作异常统计", Style = Config.TopWinStyle, View = "statistic/abnormal_log.html", Width = 1024, Height = 768)]
+    [Window(Title = "操作异常统计", Style = Style.WS_OVERLAPPED, View = "statistic/abnormal_log.html", Width = 1024, Height = 768)]
     class AbnormalLogWindow : BaseWindow<dynamic>
     {
         protected override void OnLoad()

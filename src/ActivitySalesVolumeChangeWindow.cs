@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Base;
-using LorreZo.Business;
-using LorreZo.General;
 using LorreZo.Model;
 namespace LorreZo.Control
 {
@@ -10,7 +7,7 @@ namespace LorreZo.Control
     /// Edit dialog for one rule: only ratio and ignore settings can be changed, the identity fields
     /// are disabled.
     /// </summary>
-    [Window(View = "setting/stock/activity_sales_volume_change.html", Title = "修改销量波动平衡策略", Width = 500, Height = 250, Style = WindowStyle.POPUP | WindowStyle.THREESIDE_SIZEABLE | WindowStyle.CAPTION | WindowStyle.HAS_SYSMENU)]
+    [Window(View = "setting/stock/activity_sales_volume_change.html", Title = "修改销量波动平衡策略", Width = 500, Height = 250, Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     internal class ActivitySalesVolumeChangeWindow : BaseWindow<ActivitySalesVolumeChangeParams>
     {
         int recId;

@@ -1,16 +1,13 @@
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using LorreZo.Base;
-using LorreZo.Business;
-using LorreZo.General;
 using LorreZo.Model;
 namespace LorreZo.Control
 {
     /// <summary>
     /// 销量波动平衡策略 新建界面
     /// </summary>
-    [Window(View = "setting/stock/activity_sales_volume_new.html", Title = "新建销量波动平衡策略", Width = 900, Height = 450, Style = WindowStyle.POPUP | WindowStyle.THREESIDE_SIZEABLE | WindowStyle.CAPTION | WindowStyle.HAS_SYSMENU)]
+    [Window(View = "setting/stock/activity_sales_volume_new.html", Title = "新建销量波动平衡策略", Width = 900, Height = 450, Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     internal class ActivitySalesVolumeNewWindow : BaseWindow<object>
     {
         /// <summary>

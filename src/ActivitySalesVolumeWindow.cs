@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Base;
-using LorreZo.Business;
-using LorreZo.General;
 using LorreZo.Model;
 namespace LorreZo.Control
 {
@@ -10,7 +7,7 @@ namespace LorreZo.Control
     /// Main list window for sales-fluctuation balancing rules: a filtered list of global rules on
     /// top, and per-shop, per-brand and per-spec rules in bottom tabs for the selected row.
     /// </summary>
-    [Window(View = "setting/stock/activity_sales_volume_setting.html", Title = "销量波动平衡策略", Width = 900, Height = 600, Style = WindowStyle.RESIZEABLE | WindowStyle.CLOSEABLE | WindowStyle.CANDEFAULTCLOSE | WindowStyle.HAS_SYSMENU | WindowStyle.CAN_MAXIMIZE | WindowStyle.ALPHA_WINDOW)]
+    [Window(View = "setting/stock/activity_sales_volume_setting.html", Title = "销量波动平衡策略", Width = 900, Height = 600, Style = Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     internal class ActivitySalesVolumeWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -4,7 +4,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-	[Window(View = "stock/stock_query/actual_custom_stock_setting.html", Title = "实际库存设置", Width = 300, Height = 220, Style = Style.MODALFRAME | Style.SYSMENU | Style.POPUP | Style.CAPTION)]
+	[Window(View = "stock/stock_query/actual_custom_stock_setting.html", Title = "实际库存设置", Width = 300, Height = 220, Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU)]
 	public class ActualCustomStockSettingWindow : BaseWindow<int>
 	{
 		protected override void OnLoad()

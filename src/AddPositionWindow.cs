@@ -7,7 +7,7 @@ namespace LorreZo.Control
     /// Lists job positions and lets the user add, rename, re-level or delete them. The result value
     /// is not used.
     /// </summary>
-    [Window( View = "setting/employee/add_position.html", Title = "员工编辑-添加职位", Width = 960, Height = 640, Style = WndStyle.SHADOW | WndStyle.TOPMOST )]
+    [Window( View = "setting/employee/add_position.html", Title = "员工编辑-添加职位", Width = 960, Height = 640, Style = Style.WS_OVERLAPPED, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class AddPositionWindow : BaseWindow<bool>
     {
         public AddPositionWindow()

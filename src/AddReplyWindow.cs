@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.ElementExtensions;
-using Htmlayout.WindowExtensions;
 
 using CommonUtil;
 using LorreZo.Model;

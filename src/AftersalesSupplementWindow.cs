@@ -1,10 +1,8 @@
 using System;
-using Htmlayout.Extension;
 using Htmlayout;
 using LorreZo.Model;
 using System.Collections.Generic;
 using System.Data;
-using LorreZo.Control.excel;
 using CommonUtil;
 
 namespace LorreZo.Control

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LorreZo.Control;
-using LorreZo.Control.Query;
 using LorreZo.Model;
 using Htmlayout;
 
@@ -10,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// args is the list of position ids that all get the same aisle number.
     /// </summary>
-    [Window(View = "setting/cargo/aisleno_modify.html", Title = "修改过道编号", Style = Htmlayout.Style.HOSTING | Htmlayout.Style.master | Htmlayout.Style.CLOSE, Width = 380, Height = 250)]
+    [Window(View = "setting/cargo/aisleno_modify.html", Title = "修改过道编号", Style = Style.WS_SYSMENU, Width = 380, Height = 250)]
     class AisleNoModifyWindow : BaseWindow<List<int>>
     {
         public AisleNoModifyWindow() : base() { }

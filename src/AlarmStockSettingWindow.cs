@@ -3,13 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.Data;
-using LorreZo.Pages;
 using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/stock/alarm_stock_setting.html", Title = "警戒库存", Style = Style.SW_HIDDEN | Style.SW_MAIN, Width = 900, Height = 600)]
+    [Window(View = "setting/stock/alarm_stock_setting.html", Title = "警戒库存", Style = Style.WS_OVERLAPPED, Width = 900, Height = 600)]
     class AlarmStockSettingWindow : BaseWindow<object>
     {
         /// <summary>

@@ -3,16 +3,13 @@ namespace LorreZo.Control
 	using System;
 	using CommonUtil;
 	using Htmlayout;
-	using Htmlayout.Controls;
-	using Htmlayout.realtime;
-	using Htmlayout.realtime.Handler;
 	using LorreZo.Model;
 	using LorreZo.Service;
 
 	/// <summary>
 	/// Lists authorized Alipay accounts, opens browser authorization and links an account to shops.
 	/// </summary>
-	[Window(Title="支付宝授权", Width=900, Height=600, View="finance/payment/alipay_account_auth.html", Style=Style.STYLE_RESIZEABLE | Style.STYLE_MAXIMIZEBOX | Style.STYLE_SYSTEM_MENU | Style.STYLE_TITLEBAR)]
+	[Window(Title="支付宝授权", Width=900, Height=600, View="finance/payment/alipay_account_auth.html", Style=Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
 	internal class AlipayAccountAuthWindow : BaseWindow<object>
 	{
 		public AlipayAccountAuthWindow()

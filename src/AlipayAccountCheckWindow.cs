@@ -11,7 +11,7 @@ using JSON = fastJSON.JSON;
 
 namespace LorreZo.Control
 {
-    [Window(View = "finance/payment/alipay_account_check.html", Title = "支付宝对账", Style = Style.WS_SIZEBOX, Width = 540, Height = 320)]
+    [Window(View = "finance/payment/alipay_account_check.html", Title = "支付宝对账", Style = Style.WS_THICKFRAME, Width = 540, Height = 320)]
     public class AlipayAccountCheckWindow : BaseWindow<Object>
     {
         ErrorListWindow errorWin;

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// item assignment, match refresh and on-demand totals.
     /// </summary>
     [Window(View = "finance/payment/alipay_perspective_detail_query.html",
-        Title = "数据透视明细账", Style = Style.WS_VISIBLE | WindowStyles.WS_CAPTION | Style.WS_SYSMENU,
+        Title = "数据透视明细账", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU,
         Width = 540, Height = 320)]
     class AlipayPerspectiveDetailQueryWindow : BaseWindow<object>
     {

@@ -6,7 +6,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "全绩效列表", View = "statistic/sta_performance/all_performance.html", Style = Config.ListWinStyle, Width = 960, Height = 640)]
+    [Window(Title = "全绩效列表", View = "statistic/sta_performance/all_performance.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class AllPerformListWindow : BaseWindow<dynamic>
     {
         protected override void OnLoad()
@@ -230,7 +230,7 @@ namespace LorreZo.Control
         public Boolean groupByDate;
     }
 
-    [Window(View = "statistic/sta_performance/all_performance_import.html", Title = "查询导出", Style = Config.DialogWinStyle, Width = 455, Height = 225)]
+    [Window(View = "statistic/sta_performance/all_performance_import.html", Title = "查询导出", Style = Style.WS_DLGFRAME, Width = 455, Height = 225)]
     class AllPerformanceImportWindow : BaseWindow<AllPerformanceImportParam>
     {
         protected override void OnLoad()

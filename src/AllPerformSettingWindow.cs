@@ -17,7 +17,7 @@ namespace LorreZo.Control
 	/// Settings dialog for the live performance board; OnLoad fills every field from the local
 	/// config store and OnClickSave writes them back under the same keys.
 	/// </summary>
-	[Window(View = "statistic/sta_live_view/all_performance_setting.html", Title = "实时看板设置", Width = 550, Height = 600, Style = Styles.STYLE_MAIN)]
+	[Window(View = "statistic/sta_live_view/all_performance_setting.html", Title = "实时看板设置", Width = 550, Height = 600, Style = Style.WS_OVERLAPPED)]
 	class AllPerformSettingWindow : BaseWindow<AllPerformSettingParams>
 	{
 		public AllPerformSettingWindow() //构造器

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// args is the rule id to edit, or 0 to create a new rule.
     /// </summary>
     [Window(Title = "编辑分配策略", View = "setting/allocation_rule_edit.html",
-     Style = Style.POPUP | Style.TITLEBAR | Style.CONTROLS, Width = 900, Height = 680)]
+     Style = Style.WS_POPUP | Style.WS_CAPTION, Width = 900, Height = 680)]
     public class AllocationRuleEditWindow : BaseWindow<int>
     {
         //上一次选择的规则类型

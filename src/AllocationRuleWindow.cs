@@ -5,7 +5,7 @@ namespace LorreZo.Control
 {
     using Model;
     [Window(Title = "分配策略", View = "setting/allocation_rule.html",
-    Style = Style.POPUP | Style.TITLEBAR | Style.CONTROLS, Width = 900, Height = 680)]
+    Style = Style.WS_POPUP | Style.WS_CAPTION, Width = 900, Height = 680)]
     public class AllocationRuleWindow : BaseWindow<object>
     {
         public AllocationRuleWindow()

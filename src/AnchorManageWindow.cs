@@ -1,10 +1,5 @@
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.Action;
-using Htmlayout.Behavior;
-using Htmlayout.Behavior.Impl;
-using Htmlayout.Event;
-using Htmlayout.UI;
 using LorreZo.Model;
 using System;
 using CommonUtil;
@@ -12,7 +7,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/strategy/anchor/anchor_manage.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "主播管理", Width = 900, Height = 600)]
+    [Window(View = "setting/strategy/anchor/anchor_manage.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "主播管理", Width = 900, Height = 600)]
     class AnchorManageWindow : BaseWindow<object>
     {
         public AnchorManageWindow() { }

@@ -1,9 +1,4 @@
 using Htmlayout;
-using Htmlayout.Action;
-using Htmlayout.Behavior;
-using Htmlayout.Behavior.Impl;
-using Htmlayout.Event;
-using Htmlayout.UI;
 using LorreZo.Model;
 using CommonUtil;
 using LorreZo.Service;

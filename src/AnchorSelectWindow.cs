@@ -11,7 +11,7 @@ using LorreZo.Service;
 namespace LorreZo.Control
 {
     //页面名称：选择主播
-    [Window(View = "setting/strategy/anchor/anchor_select.html", Style = Style.WIN, Title = "选择主播", Width = 900, Height = 600)]
+    [Window(View = "setting/strategy/anchor/anchor_select.html", Style = Style.WS_OVERLAPPED, Title = "选择主播", Width = 900, Height = 600)]
     class AnchorSelectWindow : BaseWindow<AnchorSelectParams>
     {
         /// <summary>

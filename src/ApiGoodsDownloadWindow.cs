@@ -1,15 +1,13 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Controls;
 using System;
 using System.Collections.Generic;
-using LorreZo.Common;
 using LorreZo.Model;
 using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "goods/api_goods/api_goods_download.html", Title = "下载店铺货品", Style = Style.DLG_ALIEN_WINDOW, Width = 1400, Height = 600)]
+    [Window(View = "goods/api_goods/api_goods_download.html", Title = "下载店铺货品", Style = Style.WS_DLGFRAME, Width = 1400, Height = 600)]
     class ApiGoodsDownloadWindow : BaseWindow<object>
     {
         private RowSet shopList;

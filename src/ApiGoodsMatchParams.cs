@@ -1,6 +1,4 @@
 using Htmlayout;
-using Htmlayout.Controls;
-using LorreZo.Common;
 using LorreZo.Model;
 using LorreZo.Service;
 

@@ -10,7 +10,7 @@ using LorreZo.Control;
 ///<summary>货品匹配</summary>
 namespace LorreZo.Control {
 	
-	[Window(View = "goods/api_goods/api_goods_match.html",Title="货品匹配",Width=1024,Height=768,Style=Windows.SYSTEM_WINDOW|Windows.TOPMOST|Windows.TITLEBAR|Windows.RESIZEABLE|Windows.TOOL_WINDOW|Windows.MINIMIZE_BOX|Windows.MAXIMIZE_BOX|Windows.CLOSE_BUTTON|Windows.MAIN_WINDOW)]
+	[Window(View = "goods/api_goods/api_goods_match.html",Title="货品匹配",Width=1024,Height=768,Style=Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, ExStyle = ExStyle.WS_EX_TOPMOST | ExStyle.WS_EX_TOOLWINDOW)]
 	internal class ApiGoodsMatchWindow : BaseWindow<Object> {
         private ErrorListWindow errorWin = null;
         uint nowuid = 0;//记录修改的编码图标uid

@@ -1,17 +1,11 @@
 using System.Collections.Generic;
 
-using Godel.Core.Util;
-using Godel.Core.Timers;
 
-using Godel.Core.HttpUtil;
-using Godel.Core.Reporting;
 
 using fastJSON;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.Shell;
 
-using Htmlayout.Graphics;
 using Htmlayout;
 
 namespace LorreZo.Control

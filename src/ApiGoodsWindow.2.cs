@@ -6,18 +6,12 @@ using Htmlayout;
 using LorreZo.Control;
 using LorreZo.Model;
 using CommonUtil;
-using CommonUtil.Record;
-using CommonUtil.Structure;
-using CommonUtil.Image;
-using LorreZo.Gateway;
-using LorreZo.Gateway.Shop;
-using LorreZo.Global;
 
 
 namespace LorreZo.Control
 {
-    [Window(View = "goods/api_goods/stock_fail_record.html", Style = Style.RESIZABLE | Style.MAIN_WINDOW | Style.TOOL_WINDOW,
-        Title = "库存同步异常", Width = 900, Height = 600)]
+    [Window(View = "goods/api_goods/stock_fail_record.html", Style = Style.WS_THICKFRAME,
+        Title = "库存同步异常", Width = 900, Height = 600, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class StockFailRecordWindow : BaseWindow<object>
     {
         public StockFailRecordWindow() { }
@@ -48,8 +42,8 @@ namespace LorreZo.Control
             OnClickSearch();
         }
     }
-    [Window(View = "goods/api_goods/syn_rules_edit.html", Title = "库存同步策略", Style = Style.RESIZABLE | Style.TOOL_WINDOW,
-        Width = 1024, Height = 600)]
+    [Window(View = "goods/api_goods/syn_rules_edit.html", Title = "库存同步策略", Style = Style.WS_THICKFRAME,
+        Width = 1024, Height = 600, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class SynRuleEditWindow : BaseWindow<List<long>>
     {
         public SynRuleEditWindow() { }

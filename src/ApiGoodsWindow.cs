@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Model;
-using LorreZo.Common;
 using LorreZo.Service;
 using Htmlayout;
 using System.Diagnostics;
@@ -14,7 +13,7 @@ using fastJSON;
 
 namespace LorreZo.Control
 {
-    [Window(View = "goods/api_goods/api_goods.html", Title = "平台货品详细", Width = 1024, Height = 768, Style = (Style.RESIZEABLE | Style.MAIN_WINDOW))]
+    [Window(View = "goods/api_goods/api_goods.html", Title = "平台货品详细", Width = 1024, Height = 768, Style = Style.WS_THICKFRAME)]
     class ApiGoodsWindow : BaseWindow<ApiGoodsspecParams>
     {
         protected int DEFAULT_REFRESH_GOODS_MAX_COUNT = 100;//默认刷新货品判断数量

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using WarehouseInside;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -11,7 +10,7 @@ namespace LorreZo.Control
     /// Export window for platform SKU details; it opens on the last seven days and searches at
     /// once.
     /// </summary>
-    [Window(Title = "导出平台sku明细", View = "statistic/sta_operator/export_api_sku.html", Style = Style.NONE | Style.MAIN, Width = 900, Height = 700)]
+    [Window(Title = "导出平台sku明细", View = "statistic/sta_operator/export_api_sku.html", Style = Style.WS_OVERLAPPED, Width = 900, Height = 700)]
     class ApiSkuWindow : BaseWindow<object> 
     {
         protected override void OnLoad()

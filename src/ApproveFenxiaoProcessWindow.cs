@@ -1,14 +1,13 @@
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.DB;
 
 namespace LorreZo.Control
 {
     [Window(
      View = "fenxiao/provider/account/approve_fenxiao_process.html",
      Title = "邀请分销商",
-     Style = ControlUtils.ALT3_WINDOW_STYLE | Style.UniqueDialog,
+     Style = Style.WS_DLGFRAME,
      Width = 658,
      Height = 330
  )]

@@ -4,7 +4,6 @@ using System.Linq;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.Util;
 
 namespace LorreZo.Control
 {

@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Controls;
 using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
@@ -19,7 +18,7 @@ namespace LorreZo.Control
         public string authCode;
     }
 
-    [Window(Title = "登录授权", View = "setting/auth_account.html", Style = Style.SYSTEM_WINDOW, Width = 480, Height = 370)]
+    [Window(Title = "登录授权", View = "setting/auth_account.html", Style = Style.WS_OVERLAPPED, Width = 480, Height = 370)]
     class AuthAccountWindow : BaseWindow<object>
     {
         private int employeeId;

@@ -9,7 +9,7 @@ namespace LorreZo.Control
 	/// Dialog for one employee's permissions; args is the employee id, and every tab loads and
 	/// saves against it.
 	/// </summary>
-	[Window(View = "setting/auth_employee_select.html", Title = "设置临时账号权限", Width = 900, Height = 600, Style = Style.WINDOW_MAXIMIZED_BOX | Style.WINDOW_RESIZABLE | Style.WINDOW_TOP_MOST)]
+	[Window(View = "setting/auth_employee_select.html", Title = "设置临时账号权限", Width = 900, Height = 600, Style = Style.WS_MAXIMIZE | Style.WS_THICKFRAME, ExStyle = ExStyle.WS_EX_TOPMOST)]
 	class AuthEmployeeWindow : BaseWindow<int>
 	{
 		protected override void OnLoad()

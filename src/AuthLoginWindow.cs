@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Controls;
 using System.CodeDom;
 using System.Collections.Generic;
 using LorreZo.Model;
@@ -8,7 +7,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "登录授权", View = "setting/auth_login.html", Style = Style.SYSTEM_WINDOW, Width = 350, Height = 235)]
+    [Window(Title = "登录授权", View = "setting/auth_login.html", Style = Style.WS_OVERLAPPED, Width = 350, Height = 235)]
     class AuthLoginWindow : BaseWindow<Dictionary<string, object>>
     {
         /// <summary>

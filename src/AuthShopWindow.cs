@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// Authorizes shops, then opens AuthorizeLogisticsWindow and passes its results on through
     /// args.
     /// </summary>
-    [Window(View = "setting/logistics/new_setting_toys/auth_shop.html", Title = "授权店铺", Style = Style.STYLE_APP_WINDOW, Width = 500, Height = 300)]
+    [Window(View = "setting/logistics/new_setting_toys/auth_shop.html", Title = "授权店铺", Style = Style.WS_OVERLAPPED, Width = 500, Height = 300, ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class AuthShopWindow : BaseWindow<IDictionary<string, object>>
     {
         public AuthShopWindow()

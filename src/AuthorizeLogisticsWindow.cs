@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// Result dialog after shop authorization. It runs twice: first with "data_map" from the auth
     /// call, then again with the "errorList" it stored in args on the first run.
     /// </summary>
-    [Window(View = "setting/logistics/new_setting_toys/authorize_logistics.html", Title = "授权结果", Style = Style.STYLE_APP_WINDOW, Width = 800, Height = 700)]
+    [Window(View = "setting/logistics/new_setting_toys/authorize_logistics.html", Title = "授权结果", Style = Style.WS_OVERLAPPED, Width = 800, Height = 700, ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class AuthorizeLogisticsWindow : BaseWindow<IDictionary<string, object>>
     {
         IList errorList;

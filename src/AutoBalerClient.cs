@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using WebSocketSharp;
-using LorreZo.Util;
 
 namespace LorreZo.Control
 {

@@ -7,7 +7,7 @@ namespace LorreZo.Control {
     /// carries the logistics number.
     /// </summary>
     [Window(View = "setting/auto_confirm.html"
-        , Style = WINDOW_FLAGS.WITH_BORDER | WINDOW_FLAGS.POPUP_WINDOW | WINDOW_FLAGS.CENTER_SCREEN | WINDOW_FLAGS.CLOSE_DESTROYS
+        , Style = Style.WS_POPUPWINDOW | Style.WS_BORDER | Style.WS_SYSMENU
         , Title = "自动打印发货设置", Width = 400, Height = 250)]
     class AutoConfirmSettingWindow : BaseWindow<bool> {
         protected override void OnLoad() {

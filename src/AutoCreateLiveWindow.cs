@@ -4,7 +4,6 @@ using System.Web;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.Util;
 using fastJSON;
 
 namespace LorreZo.Control
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 自动创建场次设置窗口
     /// </summary>
-    [Window(View = "setting/strategy/anchor_performance/auto_create_live.html", Style = WS.SYSTEM_WINDOW | WS.CAPTION | WS.TITLEBAR | WS.CLOSE | WS.MINIMIZE, Title = "自动创建场次设置", Width = 600, Height = 350)]
+    [Window(View = "setting/strategy/anchor_performance/auto_create_live.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX, Title = "自动创建场次设置", Width = 600, Height = 350)]
     internal class AutoCreateLiveWindow : BaseWindow<object>
     {
         /// <summary>

@@ -7,7 +7,7 @@ namespace LorreZo.Control {
     /// the fields that carry the logistics number and the weight.
     /// </summary>
     [Window(View = "setting/auto_scale.html"
-        , Style = WINDOW_FLAGS.WITH_BORDER | WINDOW_FLAGS.POPUP_WINDOW | WINDOW_FLAGS.CENTER_SCREEN | WINDOW_FLAGS.CLOSE_DESTROYS
+        , Style = Style.WS_POPUPWINDOW | Style.WS_BORDER | Style.WS_SYSMENU
         , Title = "自动称重机设置", Width = 400, Height = 250)]
     class AutoScaleSettingWindow : BaseWindow<bool> {
         protected override void OnLoad() {

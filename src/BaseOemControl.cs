@@ -5,13 +5,12 @@ namespace LorreZo.Control
     using System.Collections;
     using System.Collections.Generic;
     using LorreZo.Model;
-    using LorreZo.Util;
 
     /// <summary>
     /// Goods linked to one distribution supplier. The window argument is that supplier's
     /// identifier, and every action does nothing when it is empty.
     /// </summary>
-    [Window(View="fenxiao/fenxiao/goods/top_speed_spec.html", Title="分销-供销商商品信息", Style=Style.StyleResizeable | Style.StyleTopmark | Style.StyleMaximize, Width=0x5dc, Height=700)]
+    [Window(View="fenxiao/fenxiao/goods/top_speed_spec.html", Title="分销-供销商商品信息", Style=Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width=0x5dc, Height=700, ExStyle = ExStyle.WS_EX_TOPMOST)]
     public class TopSpeedGoodsWindow : BaseWindow<string>
     {
         protected ErrorListWindow errorWin;

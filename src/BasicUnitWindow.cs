@@ -8,7 +8,7 @@ namespace LorreZo.Control
     [Window(
         Title = "基本计量单位",
         View = "setting/measure_unit/basic_unit.html",
-        Style = Style.FIXED_BORDER,
+        Style = Style.WS_BORDER,
         Width = 900,
         Height = 600
     )]
@@ -124,7 +124,7 @@ namespace LorreZo.Control
     [Window(
         Title = "基本计量单位编辑",
         View = "setting/measure_unit/basicunit_edit.html",
-        Style = Style.FIXED_BORDER,
+        Style = Style.WS_BORDER,
         Width = 600,
         Height = 400
     )]

@@ -6,7 +6,7 @@ namespace LorreZo.Control {
     using CommonUtil;
     using LorreZo.Service;
 
-    [Window(Title = "批量导出物流追踪数据", View = "statistic/sta_send/export_sales_logistics_trace_records.html", Style = (Style.sizeable | Style.resizeable | Style.statusbar | Style.navbar | Style.titlebar), Width = 1124, Height = 700)]
+    [Window(Title = "批量导出物流追踪数据", View = "statistic/sta_send/export_sales_logistics_trace_records.html", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 1124, Height = 700)]
     // 批量导出物流追踪数据
     public class BatchExportSalesLogisticsTraceRecordsWindow : BaseWindow<object> {
 

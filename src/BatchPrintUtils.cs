@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using LorreZo.CommonUtil;
+using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;
 using static LorreZo.Control.BatchPrintUtils;

@@ -17,7 +17,7 @@ namespace LorreZo.Control
     [Htmlayout.Window(
          View = "stock/stock_in/purchase/batch_purchase_stockin.html",
          Title = "批量采购入库",
-         Style = Htmlayout.Style.UTILITY_WINDOW | Htmlayout.Style.UTILITY_ON_TOP,
+         Style = Style.WS_OVERLAPPED,
          Width = 1024, Height = 768
      )]
     class BatchPurchaseStockinWindow : BaseWindow<object>

@@ -11,7 +11,7 @@ namespace LorreZo.Control
 	/// 选择背景图片窗口
 	/// </summary>
 	[Window(View = "setting/print/bg_img_select.html", Title = "选择背景图",
-		Style = Htmlayout.Style.DialogWindow, Width = 800, Height = 600)]
+		Style = Style.WS_DLGFRAME, Width = 800, Height = 600)]
 	class BgImageSelectWindow : BaseWindow<Dictionary<string, string>>
 	{
 		public BgImageSelectWindow() : base() { }

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text;
 using Htmlayout;
 using CommonUtil;
-using LorreZo.Globals;
-using SmartInterface;
 using LorreZo.Model;
 using System.Drawing.Printing;
 

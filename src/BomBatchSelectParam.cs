@@ -1,4 +1,3 @@
-using HtmlLayout.Controls;
 using System.Collections.Generic;
 using LorreZo.Service;
 using Htmlayout;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Model;
 using Htmlayout;
-using Htmlayout.UX;
 using CommonUtil;
-using ZalnozaClient;
 namespace LorreZo.Control
 {
     /// <summary>
@@ -14,7 +12,7 @@ namespace LorreZo.Control
     ///  a.物料和成品的增删改操作相互独立,只保存作用相应列表的数据;
     ///  b.修改后要确保窗口数据的有效性,如无特殊说明,无效数据将不能保存;
     /// </summary>
-    [Window(View = "goods/bom_process/bom_detail_edit.html",Title="物料详细", Style = SW.ChildWindowStyle, Width = 960, Height = 640)]
+    [Window(View = "goods/bom_process/bom_detail_edit.html",Title="物料详细", Style = Style.WS_CHILD, Width = 960, Height = 640)]
     internal class BomDetailEditWindow :BaseWindow< Dictionary<string, object> >
     {
         //是否允许创建相同清单

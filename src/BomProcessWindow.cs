@@ -11,7 +11,7 @@ namespace LorreZo.Control {
     [Window(
         View = @"goods/bom_process/bom_process.html",
         Title = "物料清单",
-        Style = HtmlayoutWindowStyles.WS_CAPTION | HtmlayoutWindowStyles.WS_SYSMENU | HtmlayoutWindowStyles.WS_MINIMIZEBOX | HtmlayoutWindowStyles.WS_MAXIMIZEBOX,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 1024,
         Height = 768)]
     class BomProcessWindow : BaseWindow<object> {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.UX;
 using LorreZo.Model;
-using HtmlayoutUI;
 namespace LorreZo.Control
 {
     [Window(View = "goods/bom_process/bom_select.html",Title="物料单选择", Width = 800, Height = 600)]

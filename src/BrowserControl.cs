@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using LorreZo.Wire;
 using LorreZo.Model;
 
 namespace LorreZo.Control

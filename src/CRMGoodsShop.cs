@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// non-zero id has been picked.
     /// </summary>
     [Window(View="goods/goods_spec/crm_goods_shop.html",
-        Title="选择上传的crm店铺", Style=Style.WS_MINMIZEBOX|Style.WS_MAXIMIZEBOX|Style.WS_POPUP | Style.WS_VISIBLE, Width=400, Height=200)]
+        Title="选择上传的crm店铺", Style=Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_MAXIMIZEBOX, Width=400, Height=200)]
     class CRMGoodsShop:BaseWindow<CRMShop>
     {
         [Click("#btn_save")]

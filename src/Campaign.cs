@@ -2,22 +2,17 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using Godel.Core.Util;
-using Godel.Core.Timers;
 
-using Godel.Core.HttpUtil;
-using Godel.Core.Reporting;
 
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.Shell;
 using fastJSON;
 using Htmlayout;
 
 namespace LorreZo.Control
 {
     // 活动 - 包含货品
-    [Window(View = "sales/trade_check/trade_select_goods.html", Title = "包含货品", Style = Style.STYLE_POPUP_SPEC_GOODS, Width = 1000, Height = 600)]
+    [Window(View = "sales/trade_check/trade_select_goods.html", Title = "包含货品", Style = Style.WS_POPUP, Width = 1000, Height = 600)]
     internal class TradeSelectGoodsNewWindow : BaseWindow<TradeSelectGoodsParams>
     {
         /// <summary>
@@ -354,7 +349,7 @@ namespace LorreZo.Control
     }
 
     // 促销 - 包含货品
-    [Window(View = "sales/trade_check/trade_select_goods_num.html", Title = "包含货品", Style = Style.STYLE_POPUP_SPEC_GOODS, Width = 1000, Height = 600)]
+    [Window(View = "sales/trade_check/trade_select_goods_num.html", Title = "包含货品", Style = Style.WS_POPUP, Width = 1000, Height = 600)]
     internal class TradeSelectGoodsNumWindow : BaseWindow<TradeSelectGoodsParams>
     {
         private int maxCount;

@@ -16,7 +16,7 @@ namespace LorreZo.Control
         public int noticeScene = 1;
     }
 
-    [Window(View = "crm/card_notice/card_error_record.html", Title = "发送失败错误列表", Style = Style.STYLE_DIALOG_DEFAULT, Width = 1024, Height = 600)]
+    [Window(View = "crm/card_notice/card_error_record.html", Title = "发送失败错误列表", Style = Style.WS_DLGFRAME, Width = 1024, Height = 600)]
     class CardErrorRecordWindow : BaseWindow<CardErrorRecordParams>
     {
         protected override void OnLoad()

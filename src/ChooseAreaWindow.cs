@@ -6,7 +6,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/logistics/choose-area.html", Title = "地区选择", Style = Htmlayout.Style.HLWF_UNSIZEABLE | Htmlayout.Style.HLWF_SYSTEM_MENU, Width = 900, Height = 600)]
+    [Window(View = "setting/logistics/choose-area.html", Title = "地区选择", Style = Style.WS_SYSMENU, Width = 900, Height = 600)]
     class ChooseAreaWindow : BaseWindow<ChooseAreaParams>
     {
         protected override void OnLoad()

@@ -15,7 +15,7 @@ namespace LorreZo.Control
         public string pickGroupName = string.Empty;
     }
 
-    [Window(View="setting/choose_pick_group.html", Title="选择拣货分组", Style= PopupStyle.PopupCenter|PopupStyle.TitleBar|PopupStyle.PopupSkinSimpleBorder, Width=400, Height=600)]
+    [Window(View="setting/choose_pick_group.html", Title="选择拣货分组", Style= Style.WS_POPUP | Style.WS_CAPTION, Width=400, Height=600)]
     internal class ChooseStockoutPickGroupWindow: BaseWindow<ChooseStockoutPickGroupParams>
     {
         const string TITLE = "示例ERP旗舰版";

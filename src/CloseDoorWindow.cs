@@ -4,7 +4,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Window(View = "implement/verify.html",
-        Title = "实施-结束实施", Style = Style.None,
+        Title = "实施-结束实施", Style = Style.WS_OVERLAPPED,
         Width = 400, Height = 150)]
     internal class CloseDoorWindow : BaseWindow<object>
     {

@@ -8,7 +8,7 @@ using LorreZo.Model;
 namespace LorreZo.Control {
 
 	[Window(View = "setting/strategy/anchor_performance/commission_strategy_mgr.html",
-			Style = Style.TOOLWINDOW, Title = "佣金策略管理", Width = 900, Height = 600)]
+			Style = Style.WS_OVERLAPPED, Title = "佣金策略管理", Width = 900, Height = 600, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
 	internal class CommissionStrategyWindow : BaseWindow<object> {
 		Element selector;
 

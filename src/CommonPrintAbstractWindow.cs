@@ -2,13 +2,10 @@ using Htmlayout;
 using System;
 using fastJSON;
 using LorreZo.Control;
-using LorreZo.Model.LDB;
 using LorreZo.Service;
 
 using System.Collections;
 using System.Collections.Generic;
-using LorreZo.Service.Entity.JITP;
-using LorreZo.Model.Service.JITP;
 
 namespace LorreZo.Control
 {

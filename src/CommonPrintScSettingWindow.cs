@@ -1,12 +1,10 @@
 using System;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.Share;
-using LorreZo.Shared;
 
 namespace LorreZo.Control
 {
-    [Window(View = "common/print_setting_sc.html", Title = "打印设置", Width = 600, Height = 300, Style = RenderStyle.MAIN)]
+    [Window(View = "common/print_setting_sc.html", Title = "打印设置", Width = 600, Height = 300, Style = Style.WS_OVERLAPPED)]
     class CommonPrintScSettingWindow : BaseWindow<CommonPrintSettingParams>
     {
         CommonUtil.WaveOut audio;

@@ -28,7 +28,7 @@ namespace LorreZo.Control
     /// Print settings dialog; the printer, template and auto-print choices persist in LDB.Cfg under
     /// keys built from the order type.
     /// </summary>
-    [Window(View = "common/print_setting.html", Title = "打印设置", Style = Style.BorderFixedDialog, Width = 600, Height = 300)]
+    [Window(View = "common/print_setting.html", Title = "打印设置", Style = Style.WS_DLGFRAME, Width = 600, Height = 300)]
     class CommonPrintSettingWindow : BaseWindow<CommonPrintSettingParams>
     {
         private string tempKey = string.Empty;
@@ -61,7 +61,7 @@ namespace LorreZo.Control
                 }
             }
 
-            if (win.DoModal("CommonPrintSettingWindow", param) != Flags.ACTION_PERFORMED)
+            if (win.DoModal("CommonPrintSettingWindow", param) != Window.IDOK)
             {
                 return null;
             }
@@ -168,7 +168,7 @@ namespace LorreZo.Control
             args.TemplateId = Q("#template_list").StringValue;
             LDB.Cfg["print_printer_" + args.OrderType] = args.PrinterName;
             LDB.Cfg[tempKey] = args.TemplateId;
-            EndDialog(Flags.ACTION_PERFORMED);
+            EndDialog(Window.IDOK);
         }
         #endregion
     }

@@ -3,11 +3,10 @@ using Htmlayout;
 using LorreZo.Model;
 using LorreZo.Service;
 using CommonUtil;
-using STD.CommonControl;
 
 namespace LorreZo.Control
 {
-    [Window(View = "common/print_setting_per.html", Title = "打印设置", Style = Style.SYS_MENU | Style.MAIN_WINDOW, Width = 600, Height = 300)]
+    [Window(View = "common/print_setting_per.html", Title = "打印设置", Style = Style.WS_SYSMENU, Width = 600, Height = 300)]
 
     internal class CommonPrintSettingJITPerWindow : BaseWindow<CommonPrintSettingParams>
     {

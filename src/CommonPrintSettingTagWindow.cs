@@ -1,13 +1,12 @@
 using System.Linq;
 using LorreZo.Model;
 using Htmlayout;
-using LorreZo.Extend;
 using CommonUtil;
 using LorreZo;
 
 namespace LorreZo.Control {
-    [Htmlayout.Window(View = "common/print_setting_tag.html", Title="打印设置", Style = Style.WS_CAPTION | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_SYSMENU | Style.WS_MODAL, Width = 600, Height = 300)]
-    class CommonPrintSettingTagWindow : LorreZo.BaseWindow<CommonPrintSettingParams> {
+    [Htmlayout.Window(View = "common/print_setting_tag.html", Title="打印设置", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_CLIPCHILDREN, Width = 600, Height = 300)]
+    class CommonPrintSettingTagWindow : BaseWindow<CommonPrintSettingParams> {
 
         protected override void OnLoad() {
             Element origin = Q("table.temp > tr");
@@ -90,7 +89,7 @@ namespace LorreZo.Control {
             RowSet templates = GetNativeTemplates(type);
             popup.Append(new Element("option", "无").SetAttr("value", 0, true), true);
             foreach (Row r in templates) {
-                string name = r["title"];
+                string name = (string)r["title"];
                 var item = new Element("option", name);
                 item.SetAttr("value", r["rec_id"], true);
                 popup.Append(item, true);

@@ -3,11 +3,6 @@ using LorreZo.Model;
 using LorreZo.Service;
 using CommonUtil;
 using System.Windows.Forms;
-using LorreZo.Lib;
-using Htmlayout.Emitter;
-using LorreZo.Service.OperateLog;
-using LorreZo.Service.StaPerformance;
-using LorreZo.Model.Statistic;
 
 namespace LorreZo.Control
 {
@@ -17,7 +12,7 @@ namespace LorreZo.Control
     [Window(
         Title = "发货员绩效",
         View = "statistic/sta_performance/consigner_performance.html",
-        Style = Htmlayout.Style.WS_OVERLAPPEDWINDOW | Htmlayout.Style.WS_BORDER | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_MAXIMIZEBOX | Htmlayout.Style.WS_MINIMIZEBOX,
+        Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 960, Height = 640)]
     class ConsignerPerformWindow : BaseWindow<object>
     {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using LorreZo.Model;
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Core;
 
 namespace LorreZo.Control
 {

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace LorreZo.Control
 {
-	[Window(View = "fenxiao/cooperate_info.html", Title = "推单信息配置", Style = Style.NO_MAXIMIZE | Style.NO_MINIMIZE, Width = 700, Height = 700)]
+	[Window(View = "fenxiao/cooperate_info.html", Title = "推单信息配置", Style = Style.WS_OVERLAPPED, Width = 700, Height = 700)]
 	class CooperateInfoWindow : BaseWindow<int>
 	{
 		[Bind("#detail_info")]

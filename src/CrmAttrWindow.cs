@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Lists the custom customer attributes and opens the editor to add, change or delete them.
     /// </summary>
-    [Window(View = "crm/customer/customer_attr.html", Title = "自定义crm属性", Style=WindowStyles.WS_MAXIMIZEBOX | WindowStyles.WS_MINIMIZEBOX, Width = 700, Height = 620)]
+    [Window(View = "crm/customer/customer_attr.html", Title = "自定义crm属性", Style=Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 700, Height = 620)]
     public class CustomerAttrWindow : BaseWindow<bool>
     {
         protected override void OnLoad()
@@ -80,7 +80,7 @@ namespace LorreZo.Control
         }
     }
 
-    [Window(View = "crm/customer/customer_attr_edit.html", Title = "crm属性编辑", Style = WindowStyles.WS_MAXIMIZEBOX | WindowStyles.WS_MINIMIZEBOX, Width = 550, Height = 500)]
+    [Window(View = "crm/customer/customer_attr_edit.html", Title = "crm属性编辑", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 550, Height = 500)]
     class CustomerAttrEditWindow : BaseWindow<int>
     {
         /// <summary>

@@ -1,8 +1,6 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Control;
 using System.Collections.Generic;
-using LorreZo.Message;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -12,7 +10,7 @@ namespace LorreZo.Control
     /// Shows partner balances. Selecting a row loads that partner's bills into the bottom tabs, one
     /// tab per bill type.
     /// </summary>
-    [Window(View = "finance/current/current_account.html", Title = "往来帐款", Style = Style.POPUPWINDOW | Style.CENTER, Width = 540, Height = 320)]
+    [Window(View = "finance/current/current_account.html", Title = "往来帐款", Style = Style.WS_POPUPWINDOW, Width = 540, Height = 320)]
     class CurrentAccountWindow : BaseWindow<object>
     {
         protected override void OnLoad()

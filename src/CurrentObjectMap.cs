@@ -1,8 +1,6 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Control;
 using System.Collections.Generic;
-using LorreZo.Message;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -22,7 +20,7 @@ namespace LorreZo.Control
         public decimal Prepaid;
     }
 
-    [Window(View = "finance/current/current_object.html", Title = "往来对象", Style = Style.POPUPWINDOW | Style.CENTER, Width = 900, Height = 600)]
+    [Window(View = "finance/current/current_object.html", Title = "往来对象", Style = Style.WS_POPUPWINDOW, Width = 900, Height = 600)]
     class CurrentObjectMapWindow : BaseWindow<CurrentObjectMapParams>
     {
         protected override void OnLoad()

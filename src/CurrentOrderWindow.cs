@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Htmlayout.View;
 using Htmlayout;
 using LorreZo.Control;
 using LorreZo.Model;
@@ -13,7 +12,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 应收应付核销单
     /// </summary>
-    [Window(View = "finance/current/current_order.html", Title = "应收应付", Style = Style.NO_RSZ, Width = 540, Height = 320)]
+    [Window(View = "finance/current/current_order.html", Title = "应收应付", Style = Style.WS_OVERLAPPED, Width = 540, Height = 320)]
     class CurrentOrderWindow : BaseWindow<object>
     {
         /// <summary>

@@ -6,7 +6,7 @@ namespace LorreZo.Control
 {
     [Window(Title = "自定义区间",
         View = "statistic/sta_advance/custom_section_setting.html",
-        Style = WindowStyles.WS_DLGFRAME | WindowStyles.WS_CAPTION | WindowStyles.WS_SYSMENU | WindowStyles.WS_POPUP | WindowStyles.WS_VISIBLE | WindowStyles.WS_OVERLAPPEDWINDOW,
+        Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 500, Height = 400)]
     class CustomSectionSettingWindow : BaseWindow<object>
     {

@@ -5,11 +5,10 @@ using LorreZo;
 using LorreZo.Service;
 using LorreZo.Model;
 using CommonUtil;
-using LorreZo.Logic;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "客户档案", Style = Style.WS_POPUP | Style.WS_CALPTION | Style.WS_SYSMENU | Style.WS_VISIBLE | Style.WS_MINIMIZEBOX | Style.WS_RESIZEABLE | Style.WS_MAXIMIZEBOX,
+    [Window(Title = "客户档案", Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         View = "crm/customer/customer_archives.html", Width = 1200, Height = 600)]
     class CustomerArchiveWindow : BaseWindow<Object>
     {

@@ -8,15 +8,12 @@ using CommonUtil;
 using fastJSON;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.sqlserver;
 using LorreZo.Service;
-using LorreZo.Service.Crypto;
 using Utils = CommonUtil.Utils;
-using AliyunOss;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "客户分布", View = "statistic/sta_sell/customer_distribution.html", Width = 960, Height = 640, Style = Style.CAPTION | Style.MAIN_WINDOW | Style.RESIZE_MAXIMIZE | Style.CONTROLS)]
+    [Window(Title = "客户分布", View = "statistic/sta_sell/customer_distribution.html", Width = 960, Height = 640, Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class CustomerDistributionWindow : BaseWindow<object>
     {
         [Bind("#table_chart")]

@@ -7,7 +7,7 @@ namespace LorreZo.Control
 {
       [Window(Title = "客户订单分析",
        View = "statistic/sta_sell/customer_trade_analysis.html",
-       Style = DefaultStyle,
+       Style = Style.WS_OVERLAPPED,
        Width = 960,
        Height = 640)]
     class CustomerTradeAnalysisWindow : BaseWindow<Object>

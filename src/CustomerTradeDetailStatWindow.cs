@@ -5,7 +5,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Window(Title = "客户商品销售汇总表",
-                                    Style = Htmlayout.Style.Caption | Htmlayout.Style.MaxButton | Htmlayout.Style.CanResize,
+                                    Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
                                     View = "statistic/sta_sell/customer_trade_analysis_detail.html",
                                     Width = 1200, Height = 560)]
     public class CustomerTradeDetailStatWindow : BaseWindow<Dictionary<string, object>>

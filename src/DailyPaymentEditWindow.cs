@@ -2,20 +2,15 @@ using System;
 using System.Media;
 using System.Windows.Forms;
 using Htmlayout;
-using Htmlayout.Audio;
-using Htmlayout.Event;
-using LorreZo.WindowTool;
 using LorreZo.Service;
 using LorreZo.Model;
 using LorreZo.Control;
-using LorreZo.Event;
 using fastJSON;
 using CommonUtil;
-using LorreZo.Extensions;
 
 namespace LorreZo.Control
 {
-	[Window(View = ("finance/profit/daily_payment_edit.html"), Title = "新建记账", Width = 360,Height = 400,Style = Style.HTMLAYOUT_DISABLE_HISTORY | Style.HTMLAYOUT_WINDOW_COORDINATES_WINDOW_SIZE | Style.HTMLAYOUT_SYSINFO | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX)]
+	[Window(View = ("finance/profit/daily_payment_edit.html"), Title = "新建记账", Width = 360,Height = 400,Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX)]
 	class DailyPaymentEditWindow : BaseWindow<int>
 	{
 		protected override void OnLoad ()

@@ -3,21 +3,16 @@ using System.Media;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Htmlayout;
-using Htmlayout.Audio;
-using Htmlayout.Event;
-using LorreZo.WindowTool;
 using LorreZo.Service;
 using LorreZo.Model;
 using LorreZo.Control;
-using LorreZo.Event;
 using fastJSON;
 using CommonUtil;
-using LorreZo.Extensions;
 using System.Collections;
 
 namespace LorreZo.Control
 {
-	[Window(View = ("finance/profit/daily_payment.html"), Title = "日常记账",Width = 540,Height = 320,Style = Style.HTMLAYOUT_DISABLE_HISTORY | Style.HTMLAYOUT_WINDOW_COORDINATES_WINDOW_SIZE | Style.HTMLAYOUT_SYSINFO | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
+	[Window(View = ("finance/profit/daily_payment.html"), Title = "日常记账",Width = 540,Height = 320,Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
 	class DailyPaymentMgrWindow : BaseWindow<object>
 	{
 		ErrorListWindow errorWin;

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 客户选择数据挖掘
     /// </summary>
-    [Window(Title = "数据挖掘", Style = Htmlayout.Style.WS_SYSBOX | Htmlayout.Style.WS_THICK | Htmlayout.Style.WS_MINIMIZEBOX,
+    [Window(Title = "数据挖掘", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX,
         View = "crm/marketing/data_analysis.html", Width = 900, Height = 600)]
     class DataMiningWindow : BaseWindow<int>
     {

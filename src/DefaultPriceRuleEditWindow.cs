@@ -7,7 +7,7 @@ namespace LorreZo.Control
 {
     [Window(View = "fenxiao/provider/goods/default_price_rule_edit.html",
         Title = "通用价格设置",
-        Style = WindowStyles.WS_FIXEDWINDOW | WindowStyles.WS_CHILD,
+        Style = Style.WS_CHILD,
         Width = 872,
         Height = 594)]
     public class DefaultPriceRuleEditWindow : BaseWindow<int>

@@ -7,7 +7,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Recycle bin for deleted departments. Flag 1 lists deleted rows.
     /// </summary>
-    [Window( View = "setting/employee/department_deleted.html", Title = "员工管理--部门回收站", Width = 960, Height = 640, Style = WndStyle.SHADOW | WndStyle.TOPMOST )]
+    [Window( View = "setting/employee/department_deleted.html", Title = "员工管理--部门回收站", Width = 960, Height = 640, Style = Style.WS_OVERLAPPED, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class DepartmentDeletedWindow : BaseWindow<bool>
     {
         public DepartmentDeletedWindow()

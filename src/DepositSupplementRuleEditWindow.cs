@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Service.Core;
 using Htmlayout;
 using CommonUtil;
 

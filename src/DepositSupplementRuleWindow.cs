@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Service.Core;
 using Htmlayout;
 using CommonUtil;
 

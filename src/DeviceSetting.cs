@@ -1,10 +1,8 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Primitive;
 using System;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Utils;
 using LorreZo.Service;
 
 namespace LorreZo.Control

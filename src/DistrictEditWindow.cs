@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Htmlayout.HTMLayout;
 using LorreZo.Control;
-using LorreZo.Control.Query;
 using LorreZo.Model;
 using Htmlayout;
 
@@ -12,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Opened with district_id to edit, or with warehouse_id and warehouse_name to create.
     /// </summary>
-    [Window(View = "setting/cargo/district_edit.html", Title = "编辑片区", Style = Htmlayout.Style.HOSTING | Htmlayout.Style.master | Htmlayout.Style.CLOSE, Width = 380, Height = 250)]
+    [Window(View = "setting/cargo/district_edit.html", Title = "编辑片区", Style = Style.WS_SYSMENU, Width = 380, Height = 250)]
     class DistrictEditWindow : BaseWindow<Dictionary<String, Object>>
     {
         public DistrictEditWindow() : base() { }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Htmlayout.HTMLayout;
 using LorreZo.Control;
-using LorreZo.Control.Query;
 using LorreZo.Model;
 using CommonUtil;
 using Htmlayout;
@@ -13,7 +11,7 @@ namespace LorreZo.Control
     /// Opened either to manage districts (open_flag "manage") or to pick one; args must hold
     /// open_flag, warehouse_id and warehouse_name, and may hold zone_id.
     /// </summary>
-    [Window( View = "setting/cargo/district_manage.html", Title = "管理片区", Style = Htmlayout.Style.HOSTING | Htmlayout.Style.master | Htmlayout.Style.CLOSE, Width = 850, Height = 600)]
+    [Window( View = "setting/cargo/district_manage.html", Title = "管理片区", Style = Style.WS_SYSMENU, Width = 850, Height = 600)]
     class DistrictManageWindow : BaseWindow<Dictionary<String,Object>>
     {
         public DistrictManageWindow() : base() { }

@@ -4,7 +4,7 @@ using Htmlayout;
 using CommonUtil;
 namespace LorreZo.Control {
     [Window(View = "setting/escale.html"
-        , Style = WINDOW_FLAGS.WITH_BORDER | WINDOW_FLAGS.POPUP_WINDOW | WINDOW_FLAGS.CENTER_SCREEN | WINDOW_FLAGS.CLOSE_DESTROYS
+        , Style = Style.WS_POPUPWINDOW | Style.WS_BORDER | Style.WS_SYSMENU
         , Title = "电子秤设置", Width = 400, Height = 250)]
     class EScaleSettingWindow : BaseWindow<bool> {
         protected override void OnLoad() {

@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Edits the sender name and phone for one logistics record, and lets the user pick one of the
     /// "address_list" entries passed in by the caller.
     /// </summary>
-    [Window(View = "setting/logistics/new_setting_toys/edit_ship_address.html", Title = "编辑发件人信息", Style = Style.STYLE_APP_WINDOW, Width = 700, Height = 450)]
+    [Window(View = "setting/logistics/new_setting_toys/edit_ship_address.html", Title = "编辑发件人信息", Style = Style.WS_OVERLAPPED, Width = 700, Height = 450, ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class EditLogisticsAddressWindow : BaseWindow<IDictionary<string, object>>
     {
         int logisticsId;

@@ -482,6 +482,14 @@ namespace LorreZo.Control
             return int.Parse(v) != 0;
         }
 
+        public static T GetData<T>(this Element self, string name, T def = default(T))
+        {
+            var v = self.Attr("data-" + name);
+            if (string.IsNullOrEmpty(v))
+                return def;
+            return (T)Convert.ChangeType(v, typeof(T));
+        }
+
         public static Element SetData(this Element self, string name, object val, bool update = true)
         {
             // val must not be null, because ToString is called on it.

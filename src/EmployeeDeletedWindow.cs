@@ -6,7 +6,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Recycle bin for deleted employees. It uses the same query as the main list with flag 1.
     /// </summary>
-    [Window( View = "setting/employee/employee_deleted.html", Title = "员工管理--员工回收站", Width = 960, Height = 640, Style = WndStyle.SHADOW | WndStyle.TOPMOST )]
+    [Window( View = "setting/employee/employee_deleted.html", Title = "员工管理--员工回收站", Width = 960, Height = 640, Style = Style.WS_OVERLAPPED, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class EmployeeDeletedWindow : BaseWindow<bool>
     {
         public EmployeeDeletedWindow()

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Dialog that sends an SMS code to a chosen mobile number and confirms it. args.type selects
     /// the case: 0 list load, 1 edit-page check, 2 new phone, 3 second authorization.
     /// </summary>
-    [Window( View = "setting/employee/employee_edit_auth.html", Title = "手机验证", Width = 350, Height = 250, Style = WndStyle.SHADOW | WndStyle.TOPMOST )]
+    [Window( View = "setting/employee/employee_edit_auth.html", Title = "手机验证", Width = 350, Height = 250, Style = Style.WS_OVERLAPPED, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class EmployeeEditAuthWindow : BaseWindow<EmployeeEditAuthParams>
     {
         private int timerId;

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// Main staff screen with a department tree on the left and a paged employee table on the
     /// right.
     /// </summary>
-    [Window( Style = WndStyle.ICONIZE | WndStyle.MINIMIZE | WndStyle.MENUBAR | WndStyle.TITLEBAR | WndStyle.SYSMENU | WndStyle.POPUPWINDOW | WndStyle.RESIZEABLE,
+    [Window( Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX,
         View = "setting/employee/employee.html", Title = "员工管理", Width = 800, Height = 600 )]
     class EmployeeManageWindow : BaseWindow<object>
     {

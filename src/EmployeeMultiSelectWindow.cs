@@ -26,7 +26,7 @@ namespace LorreZo.Control
         public string FullName;
     }
 
-    [Window( Style = WndStyle.CHILD | WndStyle.POPUP | WndStyle.TOP_MOST, View = "setting/employee/employee_multi_select.html", Title = "选择员工", Width = 960, Height = 640 )]
+    [Window( Style = Style.WS_POPUP | Style.WS_CHILD, View = "setting/employee/employee_multi_select.html", Title = "选择员工", Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class EmployeeMultiSelectWindow : BaseWindow<EmployeeMultiSelectParams>
     {
         public EmployeeMultiSelectWindow()

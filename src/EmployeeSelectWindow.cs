@@ -16,7 +16,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Single-choice employee picker. A double-click on a row or OK returns the checked row.
     /// </summary>
-    [Window( Style = WndStyle.CHILD | WndStyle.POPUP | WndStyle.TOP_MOST, View = "setting/employee/employee_select.html", Title = "选择员工", Width = 960, Height = 640 )]
+    [Window( Style = Style.WS_POPUP | Style.WS_CHILD, View = "setting/employee/employee_select.html", Title = "选择员工", Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class EmployeeSelectWindow : BaseWindow<EmployeeSelectParams>
     {
         public EmployeeSelectWindow()

@@ -8,7 +8,7 @@ using LorreZo.Service;
 namespace LorreZo.Control
 {
     [Window(View = "setting/employee_sub_account.html",
-        Style = Style.WS_CAPTION | Style.WS_SIZEBOX | Style.WS_SYSMENU | Style.WS_VISIBLE,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME,
         Title = "子账号授权管理", Width = 900, Height = 600)]
     class EmployeeSubAccountWindow : BaseWindow<object>
     {

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Model;
-using LorreZo.Model.P;
 
 namespace LorreZo.Control
 {
@@ -137,7 +136,7 @@ namespace LorreZo.Control
 
         public void Hide()
         {
-            ShowWindow(SHOW_COMMAND.SW_HIDE);
+            ShowWindow(SW_HIDE);
         }
 
         protected override void OnLoad()

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using LorreZo.Model;
 using CommonUtil;
 using Htmlayout;
-using Browser;
 using fastJSON;
 
 namespace LorreZo.Control

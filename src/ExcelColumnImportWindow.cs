@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.Demo;
 using CommonUtil;
 using LorreZo.Service;
 using LorreZo.Model;
@@ -9,7 +8,7 @@ using System.Linq;
 
 namespace LorreZo.Control
 {
-    [WindowAttribute(View = "common/import/import_excel_column.html", Title = "请输入...", Style = WindowStyles.WF_POPUP_WINDOW | WindowStyles.WF_STATE_RESIZABLE | WindowStyles.WF_MODAL | WindowStyles.WF_DISABLED, Width = 900, Height = 500)]
+    [WindowAttribute(View = "common/import/import_excel_column.html", Title = "请输入...", Style = Style.WS_POPUPWINDOW | Style.WS_DISABLED | Style.WS_DLGFRAME | Style.WS_THICKFRAME, Width = 900, Height = 500)]
     public class ExcelColumnImportWindow:BaseWindow<ExcelColumnImportParams>
     {
         protected override void OnLoad()

@@ -24,7 +24,7 @@ namespace LorreZo.Control
         public string tip;
     }
 
-    [Window(View = "common/note.html", Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.STYLE_IME_ENABLED | Style.STYLE_ALPHA | Style.WS_SIZEBOX, ExStyle = ExStyle.WS_EX_TOPMOST, Width = 600, Height = 400, Title = "编辑扩展框", LowMessage = true)]
+    [Window(View = "common/note.html", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, ExStyle = ExStyle.WS_EX_TOPMOST, Width = 600, Height = 400, Title = "编辑扩展框", LowMessage = true)]
     internal class ExpandEditDisplayWindow : BaseWindow<ExpandEditDisplayParams>
     {
         private bool loaded;
@@ -201,7 +201,7 @@ namespace LorreZo.Control
             }
             else
             {
-                msg.SetState(removeState: ElementState.STATE_READONLY);
+                msg.SetState(0, ElementState.STATE_READONLY);
                 Q("body").RemoveAttr("show_mode");
             }
             // Focus is queued so that it is applied after the current processing finishes.

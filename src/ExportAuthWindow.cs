@@ -5,7 +5,6 @@ namespace LorreZo.Control
 	using System.Security.Cryptography;
 	using CommonUtil;
 	using Htmlayout;
-	using Htmlayout.Controls;
 	using LorreZo.Model;
 	using LorreZo.Service;
 
@@ -13,7 +12,7 @@ namespace LorreZo.Control
 	/// Verifies an export either by an SMS code (mode 1) or by a scanned QR code polled from the
 	/// server (mode 0). The result is 1 on success and 2 on cancel.
 	/// </summary>
-	[Window(Title="导出验证", Width=390, Height=260, View="setting/export_auth.html", Style=Style.STYLE_RESIZEABLE | Style.STYLE_MAXIMIZEBOX | Style.STYLE_MINIMIZEBOX | Style.STYLE_SYSTEM_MENU | Style.STYLE_TITLEBAR)]
+	[Window(Title="导出验证", Width=390, Height=260, View="setting/export_auth.html", Style=Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
 	internal class ExportAuthWindow : BaseWindow<Dictionary<string, object>>
 	{
 		private const int STATUS_SUCCESS_SCAN = 1;

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;
 using LorreZo.Service;
-using STD.CommonControl;
 namespace LorreZo.Control
 {
-    [Window(View = "finance/payment/export_his_raw_payment_detail.html", Title = "导出账单明细", Style = Style.SYS_MENU | Style.MAIN_WINDOW, Width = 1124, Height = 600)]
+    [Window(View = "finance/payment/export_his_raw_payment_detail.html", Title = "导出账单明细", Style = Style.WS_SYSMENU, Width = 1124, Height = 600)]
     class ExportHisPaymentDeatilWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

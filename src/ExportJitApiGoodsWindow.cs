@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using LorreZo.Control;
-using LorreZo.Utility;
 using LorreZo.Model;
 
 using Htmlayout;

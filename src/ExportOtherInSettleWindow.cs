@@ -7,7 +7,7 @@ namespace LorreZo.Control
     /// Paged export view of miscellaneous receipt settlement details, filtered by its own flat bar.
     /// </summary>
     [Window(View = "finance/settle/export_other_settle.html",
-        Title = "其他入库结算明细", Style = Style.WS_VISIBLE | WindowStyles.WS_CAPTION | Style.WS_MAXIMIZEBOX | Style.WS_SYSMENU,
+        Title = "其他入库结算明细", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX,
         Width = 1124, Height = 600)]
     class ExportOtherInSettleWindow : BaseWindow<int>
     {

@@ -2,7 +2,6 @@ using CommonUtil;
 using Htmlayout;
 
 using LorreZo.Model;
-using Norderex.wmsdb;
 namespace LorreZo.Control
 {
     /// <summary>

@@ -6,7 +6,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "finance/payment/export_raw_payment_detail.html", Title = "导出账单明细", Width=1124, Height=600, Style=(Style.WS_SIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX))]
+    [Window(View = "finance/payment/export_raw_payment_detail.html", Title = "导出账单明细", Width=1124, Height=600, Style=Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class ExportPaymentDeatilWindow : BaseWindow<Dictionary<String, Object>>
     {
         

@@ -2,12 +2,11 @@ using CommonUtil;
 using Htmlayout;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Model.DB;
 using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_in/pre_stockin/export_pre_stockin.html", Style = (Style.SYSINFO | Style.RESIZE | Style.MAXIMIZE | Style.MINIMIZE), Title = "退货预入库明细", Width = 1024, Height = 640)]
+    [Window(View = "stock/stock_in/pre_stockin/export_pre_stockin.html", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "退货预入库明细", Width = 1024, Height = 640)]
     class ExportPreStockInWindow : BaseWindow<object>
     {
         protected override void OnLoad()

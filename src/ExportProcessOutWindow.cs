@@ -1,7 +1,7 @@
 using Htmlayout;
 
 namespace LorreZo.Control {
-	[Window(View = "goods/bom_process/export_process.html", Title = "生产明细", Style = Style.WS_EX_DLGMODALFRAME | Style.WS_POPUP | Style.WS_CAPTION, Width = 1024, Height = 600)]
+	[Window(View = "goods/bom_process/export_process.html", Title = "生产明细", Style = Style.WS_POPUP | Style.WS_CAPTION, Width = 1024, Height = 600, ExStyle = ExStyle.WS_EX_DLGMODALFRAME)]
 	class ExportProcessOutWindow : BaseWindow<object> {
 		protected override void OnLoad() {
 			// Runs the search once on open so the list is filled with the default filter.

@@ -5,7 +5,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Window(View = "finance/settle/export_purchase_return_detail.html", Title = "采购退货结算明细",
-        Style = WindowStyle.STATIC | WindowStyle.C_SIZEBLE | WindowStyle.C_MINIBOX,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX,
         Width = 1024, Height = 600)]
     class ExportPurchaseReturnSettleWindow : BaseWindow<int>
     {

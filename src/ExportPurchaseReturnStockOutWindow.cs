@@ -2,7 +2,7 @@ using Htmlayout;
 using LorreZo.Model;
 
 namespace LorreZo.Control {
-    [Window(View = "stock/stock_in/export_purchase_return_stockout.html", Title = "出库明细", Style = Style.TOPMOST | Style.RESIZABLE | Style.SIZEBOX, Width = 1024, Height = 600)]
+    [Window(View = "stock/stock_in/export_purchase_return_stockout.html", Title = "出库明细", Style = Style.WS_THICKFRAME, Width = 1024, Height = 600, ExStyle = ExStyle.WS_EX_TOPMOST)]
 	internal class ExportPurchaseReturnStockOutWindow : BaseWindow<object> {
         protected override void OnLoad() {
             OnClickSearch();

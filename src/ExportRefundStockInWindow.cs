@@ -4,7 +4,7 @@ using Htmlayout;
 using CommonUtil;
 
 namespace LorreZo.Control {
-    [Window(Title = "退货入库明细", View = "stock/stock_in/sales_refund/export_refund_stockin.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_THICK_FRAME, Width = 1024, Height = 640)]
+    [Window(Title = "退货入库明细", View = "stock/stock_in/sales_refund/export_refund_stockin.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 640)]
     class ExportRefundStockInWindow : BaseWindow<object> {
         public ExportRefundStockInWindow() : base() {
         }

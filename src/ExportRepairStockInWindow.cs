@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// Line-level view of the repair receipts; it searches on its own and exports whatever the list
     /// shows.
     /// </summary>
-    [Window(Title = "保修入库明细", View = "stock/stock_in/repair/export_repair_stockin.html", Style = Style.DIALOG_FIX, Width = 1024, Height = 640)]
+    [Window(Title = "保修入库明细", View = "stock/stock_in/repair/export_repair_stockin.html", Style = Style.WS_DLGFRAME, Width = 1024, Height = 640)]
     class ExportRepairStockInWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -7,7 +7,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/export_split.html", Title = "切分导出", Style = Style.VISIBLE | Style.DIALOG, Width = 455, Height = 220)]
+    [Window(View = "setting/export_split.html", Title = "切分导出", Style = Style.WS_VISIBLE | Style.WS_DLGFRAME, Width = 455, Height = 220)]
     internal class ExportSplitWindow : BaseWindow<Dictionary<string, object>>
     {
 

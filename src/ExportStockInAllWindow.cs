@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Util;
-using LorreZo.Logic;
 
 namespace LorreZo.Control
 {

@@ -5,7 +5,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// Export window for line details; it opens with the search already run.
     /// </summary>
-    [Window(View = "stock/stock_other/stock_other_in_detail_export.html", Title = "导出其它入库业务明细", Style = Style.WINDOW_RESIZABLE | Style.WINDOW_ENABLE_MAXIMIZE, Width = 1124, Height = 600)]
+    [Window(View = "stock/stock_other/stock_other_in_detail_export.html", Title = "导出其它入库业务明细", Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 1124, Height = 600)]
     class ExportStockOtherInDetailWindow : BaseWindow<int> {
         public ExportStockOtherInDetailWindow() {
 

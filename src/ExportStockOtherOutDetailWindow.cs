@@ -8,7 +8,7 @@ namespace LorreZo.Control
     //导出其他出库业务明细
     [Window(View = "stock/stock_other/stock_other_out_detail_export.html",
         Title = "导出其它出库业务明细",
-        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_MAXIMIZEBOX | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_SIZEBOX,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 1124, Height = 600)]
     class ExportStockOtherOutDetailWindow : BaseWindow<int>
     {

@@ -1,5 +1,4 @@
 using Htmlayout;
-using Htmlayout.Action;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;
@@ -7,7 +6,7 @@ using System.Collections.Generic;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/strategy/export_timing_edit.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "导出策略编辑", Width = 500, Height = 400)]
+    [Window(View = "setting/strategy/export_timing_edit.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "导出策略编辑", Width = 500, Height = 400)]
     internal class ExportTimingSettingEditWindow : BaseWindow<ExportStrategyParams>
     {
         /// <summary>

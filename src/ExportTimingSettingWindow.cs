@@ -1,16 +1,11 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Action;
-using Htmlayout.Behavior;
-using Htmlayout.Behavior.Impl;
-using Htmlayout.Event;
-using Htmlayout.UI;
 using LorreZo.Model;
 using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/strategy/export_timing_query.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "数据导出策略", Width = 800, Height = 500)]
+    [Window(View = "setting/strategy/export_timing_query.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "数据导出策略", Width = 800, Height = 500)]
     internal class ExportTimingSettingWindow : BaseWindow<object>
     {
 

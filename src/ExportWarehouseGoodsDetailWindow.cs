@@ -1,13 +1,12 @@
 using System.Collections.Generic;
 using LorreZo.Model;
 using Htmlayout;
-using Htmlayout.View;
 using LorreZo.Service;
 using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_query/export_warehouse_goods_details.html", Title = "货品库存明细", Style = DEFAULT, Width = 1024, Height = 600)]
+    [Window(View = "stock/stock_query/export_warehouse_goods_details.html", Title = "货品库存明细", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 600)]
     public class ExportWarehouseGoodsDetailWindow : BaseWindow<Dictionary<string, object>>
     {
         private Dictionary<string, string> specCustHeaders;

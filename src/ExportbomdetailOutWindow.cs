@@ -9,7 +9,7 @@ namespace LorreZo.Control
     [Window(
         View = @"goods/bom_process/export_bom_detail.html",
         Title = "导出物料单",
-        Style = HtmlayoutWindowStyles.WS_CAPTION | HtmlayoutWindowStyles.WS_SYSMENU,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU,
         Width = 960,
         Height = 640)]
     class ExportbomdetailOutWindow : BaseWindow<object> {

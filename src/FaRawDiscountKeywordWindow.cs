@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Control.CommonUtil;
 
 namespace LorreZo.Control
 {
     [Window(View = "setting/finance/raw_discount_keyword.html",
         Title = "平台优惠关键词", Width = 650, Height = 560,
-        Style = WindowStyles.WS_CHILD | WindowStyles.WS_VISIBLE | WindowStyles.WS_MAXIMIZEBOX
+        Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_MAXIMIZEBOX
      )]
     class FaRawDiscountKeywordWindow : BaseWindow<object>
     {

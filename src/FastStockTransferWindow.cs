@@ -14,7 +14,7 @@ namespace LorreZo.Control
     /// 快速调拨
     /// </summary>
     /// 
-    [Window(View = "stock/stock_transfer/fast_transfer.html", Title = "快速调拨", Style = Style.NONE_RESIZEABLE | Style.NONE_MINIMIZEABLE | Style.NONE_MAXIMIZEABLE, Width = 1200, Height = 640)]
+    [Window(View = "stock/stock_transfer/fast_transfer.html", Title = "快速调拨", Style = Style.WS_OVERLAPPED, Width = 1200, Height = 640)]
     class FastStockTransferWindow : BaseWindow<int>
     {
         private int transferMode = 5;               //FastStockTransferMode

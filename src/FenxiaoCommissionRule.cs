@@ -15,7 +15,7 @@ namespace LorreZo.Control
     /// Commission rule list with enable, disable and delete in batches, plus a log tab for the
     /// selected rule.
     /// </summary>
-    [Window(View = "fenxiao/provider/commission/commission_rule_mgr.html", Title = "佣金策略", Style = WindowStyles.WS_MAXIMIZEBOX|WindowStyles.WS_MINIMIZEBOX, Width = 900, Height = 600) ]
+    [Window(View = "fenxiao/provider/commission/commission_rule_mgr.html", Title = "佣金策略", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 900, Height = 600) ]
     public class FxCommissionRuleMgrWindow : BaseWindow<int>
     {
 

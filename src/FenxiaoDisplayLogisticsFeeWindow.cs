@@ -5,13 +5,12 @@ namespace LorreZo.Control
 
     using fastJSON;
     using Htmlayout;
-    using Htmlayout.ext;
     using System;
     using System.Collections;
     using System.Collections.Generic;
     using LorreZo.Model;
 
-    [Window(View = "fenxiao/fenxiao/logistics/display_logistics_match_fee_new.html", Title = "物流资费(展价)", Style = (Style.sizeable | Style.resizeable | Style.statusbar | Style.titlebar), Width = 950, Height = 600)]
+    [Window(View = "fenxiao/fenxiao/logistics/display_logistics_match_fee_new.html", Title = "物流资费(展价)", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 950, Height = 600)]
     internal class FenxiaoDisplayLogisticsFeeWindow : BaseWindow<object>
     {
         private Window errorWin;

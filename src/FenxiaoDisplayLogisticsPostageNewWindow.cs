@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout = LorreZo.HTMLayoutHelper;
-using Forms;
 using LorreZo.Model;
 using CommonUtil;
 

@@ -15,7 +15,7 @@ namespace LorreZo.Control
     /// Supplier-side list of distributor shipping records; only opens when role mask bit 1 is set,
     /// and totals are fetched lazily on demand.
     /// </summary>
-    [Window(View = "fenxiao/provider/finance/fx_logistics_mgr.html", Title = "分销物流单管理", Style = WindowStyles.WS_MINIMIZEBOX | WindowStyles.WS_MAXIMIZEBOX, Width = 540, Height = 320)]
+    [Window(View = "fenxiao/provider/finance/fx_logistics_mgr.html", Title = "分销物流单管理", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 540, Height = 320)]
     class FXLogisticsMgrWindow : BaseWindow<Object>
     {
         private Dictionary<string, object> queryParams;
@@ -110,7 +110,7 @@ namespace LorreZo.Control
     /// Maps each distributor carrier code to a local logistics type; requires the distributor
     /// profile to be filled in.
     /// </summary>
-    [Window(View = "fenxiao/fx_logistics_relation.html", Title = "分销物流映射", Style = WindowStyles.WS_MINIMIZEBOX | WindowStyles.WS_MAXIMIZEBOX, Width = 540, Height = 320)]
+    [Window(View = "fenxiao/fx_logistics_relation.html", Title = "分销物流映射", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 540, Height = 320)]
     class FxLogisticsRelationWindow : BaseWindow<Object>
     {
 

@@ -7,11 +7,10 @@ using Htmlayout;
 using LorreZo.Model;
 using LorreZo.Control;
 using LorreZo.Service;
-using LorreZo.Util;
 
 namespace LorreZo.Control {
     [Window(Title="账款充值", View="fenxiao/provider/finance/recharge_edit.html",
-        Width = 400, Height = 480, Style = Style.DIALOG_DEFAULT_STYLE)]
+        Width = 400, Height = 480, Style = Style.WS_DLGFRAME)]
     class ProviderRechargeEditWindow : RechargeEditWindow {
 
         int rechargeID;
@@ -199,7 +198,7 @@ namespace LorreZo.Control {
 
 
     [Window(Title = "充值审核", View = "fenxiao/provider/finance/recharge_checked_order.html",
-        Width = 1024, Height = 768, Style = Style.DIALOG_DEFAULT_STYLE)]
+        Width = 1024, Height = 768, Style = Style.WS_DLGFRAME)]
     public class ProviderRechargeCheckWindow : RechargeBaseOrderWindow {
 
         ErrorListWindow errorWin;
@@ -291,7 +290,7 @@ namespace LorreZo.Control {
 
 
     [Window(Title = "充值管理", View = "fenxiao/provider/finance/recharge_mgr.html",
-        Width = 1024, Height = 768, Style = Style.DIALOG_DEFAULT_STYLE)]
+        Width = 1024, Height = 768, Style = Style.WS_DLGFRAME)]
     public class ProviderRechargeMgrWindow : RechargeBaseOrderWindow {
 
         protected override void OnLoad() {
@@ -320,7 +319,7 @@ namespace LorreZo.Control {
     }
 
     [Window(Title = "账款管理", View = "fenxiao/provider/finance/fenxiao_finance_mgr.html",
-        Width = 1024, Height = 768, Style = Style.DIALOG_DEFAULT_STYLE)]
+        Width = 1024, Height = 768, Style = Style.WS_DLGFRAME)]
     public class ProviderFinanceMgrWindow : BaseWindow<object> {
 
         ErrorListWindow errorWin;
@@ -524,7 +523,7 @@ namespace LorreZo.Control {
     }
 
     [Window(Title = "分销商-账户管理", View = "fenxiao/fenxiao/finance/fenxiao_finance_mgr.html",
-        Width = 1024, Height = 768, Style = Style.DIALOG_DEFAULT_STYLE)]
+        Width = 1024, Height = 768, Style = Style.WS_DLGFRAME)]
     public class FenxiaoFinanceMgrWindow : BaseWindow<object> {
 
         protected override void OnLoad() {
@@ -588,7 +587,7 @@ namespace LorreZo.Control {
     }
 
     [Window(Title = "供销商-流水记录", View = "fenxiao/fenxiao/finance/fenxiao_recharge_checked_order.html",
-    Width = 1200, Height = 700, Style = Style.DIALOG_DEFAULT_STYLE)]
+    Width = 1200, Height = 700, Style = Style.WS_DLGFRAME)]
     class ProviderRechargeCheckedOrder : BaseWindow<CheckedFolwParam> {
 
         protected override void OnLoad() {
@@ -646,7 +645,7 @@ namespace LorreZo.Control {
     }
 
     [Window(Title = "分销商-流水记录", View = "fenxiao/fenxiao/finance/fenxiao_recharge_checked_order.html",
-    Width = 1200, Height = 700, Style = Style.DIALOG_DEFAULT_STYLE)]
+    Width = 1200, Height = 700, Style = Style.WS_DLGFRAME)]
     class FenxiaoRechargeCheckedOrder : BaseWindow<CheckedFolwParam> {
 
         protected override void OnLoad() {
@@ -673,7 +672,7 @@ namespace LorreZo.Control {
     }
 
     [Window(Title = "分销商-充值记录", View = "fenxiao/fenxiao/finance/fenxiao_recharge_order.html",
-        Width = 1234, Height = 700, Style = Style.DIALOG_DEFAULT_STYLE)]
+        Width = 1234, Height = 700, Style = Style.WS_DLGFRAME)]
     public class FenxiaoRechargeOrder : BaseWindow<object> {
 
         protected override void OnLoad() {
@@ -698,7 +697,7 @@ namespace LorreZo.Control {
     /// 分销商-账户管理 统计金额
     /// </summary>
     [Window(Title = "账款统计", View = "fenxiao/provider/finance/fenxiao_finance_statistics_amount.html",
-        Width = 1234, Height = 700, Style = Style.DIALOG_DEFAULT_STYLE)]
+        Width = 1234, Height = 700, Style = Style.WS_DLGFRAME)]
     public class FenxiaoStatisticsAmount : BaseWindow<object> {
 
         // 统计类型：0=分销商+首个充值时间  1=分销商+日期

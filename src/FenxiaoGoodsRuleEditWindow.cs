@@ -3,14 +3,13 @@ using Htmlayout;
 using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Model.DB;
 
 namespace LorreZo.Control
 {
     [Window(
         View = "fenxiao/provider/goods/goods_restrict_rule_edit.html",
         Title = "编辑分销商品限定策略",
-        Style = ControlUtils.ALT1_WINDOW_STYLE | Style.UniqueDialog,//1375731712
+        Style = Style.WS_DLGFRAME,//1375731712
         Width = 950,
         Height = 700
     )]

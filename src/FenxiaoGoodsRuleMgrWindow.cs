@@ -2,14 +2,13 @@ using CommonUtil;
 using Htmlayout;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Model.DB;
 
 namespace LorreZo.Control
 {
     [Window(
         View = "fenxiao/provider/goods/goods_restrict_rule.html",
         Title = "分销商品限定策略",
-        Style = ControlUtils.ALT1_WINDOW_STYLE | Style.UniqueDialog,
+        Style = Style.WS_DLGFRAME,
         Width = 1024,
         Height = 768
     )]

@@ -35,7 +35,7 @@ namespace LorreZo.Control
 
     [Window(View = "fenxiao/fenxiao/logistics/logistics_postage.html",
         Title = "物流资费",
-        Style = WindowStyles.WS_CAPTION | WindowStyles.WS_MINBOX | WindowStyles.WS_MAXBOX | WindowStyles.WS_SYSMENU | WindowStyles.WS_SIZEBOX,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 800,
         Height = 600)]
     class FenxiaoLogisticsFeeEditWindow : BaseWindow<FenxiaoLogisticsFeeEditParams>

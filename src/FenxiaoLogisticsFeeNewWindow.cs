@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Htmlayout;
-using Render;
 using LorreZo.Control;
 using CommonUtil;
 using LorreZo.Model;

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Htmlayout;
-using Htmlayout.Supports;
 
 using LorreZo.Model;
-using LorreZo.CommonUtil;
+using CommonUtil;
 using LorreZo.Service;
 
 namespace LorreZo.Control
@@ -19,7 +18,7 @@ namespace LorreZo.Control
     }
 
     [Window(View = "fenxiao/fenxiao/logistics/copy_fenxiao_logistics_postage.html",
-    Title = "复制物流资费模板", Style = Style.STYLE_MODAL | Style.STYLE_ALERT | Style.STYLE_BORDER_3DFIX,
+    Title = "复制物流资费模板", Style = Style.WS_BORDER | Style.WS_DLGFRAME,
     Width = 400, Height = 200)]
     class CopyFenxiaoLogisticsPostageWindow : BaseWindow<LogisticsCopyParams>
     {
@@ -65,7 +64,7 @@ namespace LorreZo.Control
     }
 
     [Window(View = "fenxiao/fenxiao/logistics/logistics_postage_new.html",
-    Title = "物流资费编辑", Style = Style.STYLE_MODAL | Style.STYLE_ALERT | Style.STYLE_BORDER_3DFIX,
+    Title = "物流资费编辑", Style = Style.WS_BORDER | Style.WS_DLGFRAME,
     Width = 1340, Height = 700)]
     class FenxiaoLogisticsPostageNewWindow : Control.LogisticsPostageNewWindow
     {

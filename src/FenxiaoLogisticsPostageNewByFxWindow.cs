@@ -15,7 +15,7 @@ namespace LorreZo.Control
     [Window(
         View = "fenxiao/fenxiao/logistics/logistics_postage_new_by_fx.html",
         Title = "物流资费编辑",
-        Style = Style.Dialog | Style.StyleTheme,
+        Style = Style.WS_DLGFRAME,
         Width = 1340,
         Height = 650)]
     class FenxiaoLogisticsPostageNewByFxWindow : FenxiaoLogisticsPostageNewWindow

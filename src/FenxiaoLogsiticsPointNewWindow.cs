@@ -12,7 +12,7 @@ namespace LorreZo.Control
     [Window(
         View = "fenxiao/fenxiao/logistics/logistics_point_new.html",
         Title = "设置提点",
-        Style = Style.Dialog | Style.StyleTheme,
+        Style = Style.WS_DLGFRAME,
         Width = 520,
         Height = 290)]
     class FenxiaoLogsiticsPointNewWindow : BaseWindow<LogisticsPointParams>

@@ -1,14 +1,13 @@
 using System.Collections.Generic;
 using Htmlayout;
 using LorreZo;
-using LorreZo.CommonUtil;
+using CommonUtil;
 using LorreZo.Model;
 
 namespace LorreZo.Control
 {
     [Window(View = "fenxiao/fenxiao/finance/recharge_edit.html", Title = "账款充值（线下打款）", Width = 400, Height = 480,
-    Style = Htmlayout.Style.StackingContext | Htmlayout.Style.Caption | Htmlayout.Style.ThickFrame | Htmlayout.Style.CanMinimize |
-        Htmlayout.Style.CloseButton | Htmlayout.Style.BlockMouseExceptWindow | Htmlayout.Style.BlockActivateBackWindow)]
+    Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX)]
     class FenxiaoRechargeEditWindow : RechargeEditWindow
     {
         /// <summary>

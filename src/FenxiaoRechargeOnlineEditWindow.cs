@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using LorreZo;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.CommonUtil;
+using CommonUtil;
 using System;
 
 namespace LorreZo.Control
 {
     [Window(View = "fenxiao/fenxiao/finance/recharge_online_edit.html", Title = "账款充值（在线充值）", Width = 550, Height = 630,
-    Style = Htmlayout.Style.StackingContext | Htmlayout.Style.Caption | Htmlayout.Style.ThickFrame | Htmlayout.Style.CanMinimize |
-        Htmlayout.Style.CloseButton | Htmlayout.Style.BlockMouseExceptWindow | Htmlayout.Style.BlockActivateBackWindow)]
+    Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX)]
     class FenxiaoRechargeOnlineEditWindow : RechargeEditWindow
     {
         //充值金额临时变量

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using CommonUtil;
-using SerializeUtil;
 using LorreZo.Model;
 
 namespace LorreZo.Control

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using Htmlayout;
-using Htmlayout.Core;
 
 using CommonUtil;
 using LorreZo.Model;

@@ -37,7 +37,7 @@ namespace LorreZo.Control
                 return;
             }
             args.ReasonID = reasonID;
-            EndDialog(OK);
+            EndDialog(IDOK);
         }
     }
 }

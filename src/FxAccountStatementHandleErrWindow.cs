@@ -14,7 +14,7 @@ namespace LorreZo.Control
         public bool IsFenxiao;
     }
 
-    [Window(View = "fenxiao/provider/statement/account_statement_operation.html", Title = "对账异常子单处理", Style = Style.WS_DLGFRAME | Style.WS_CENTER, Width = 488, Height = 290)]
+    [Window(View = "fenxiao/provider/statement/account_statement_operation.html", Title = "对账异常子单处理", Style = Style.WS_DLGFRAME, Width = 488, Height = 290)]
     class FxAccountStatementHandleErrWindow : BaseWindow<StatementHandleErr>
     {
         protected override void OnLoad()

@@ -13,7 +13,7 @@ namespace LorreZo.Control
         public bool IsFenxiao;
     }
 
-    [Window(View = "fenxiao/provider/statement/account_statement_operation_log.html", Title = "异常数据处理日志", Style = Style.WS_DLGFRAME | Style.WS_CENTER, Width = 560, Height = 300)]
+    [Window(View = "fenxiao/provider/statement/account_statement_operation_log.html", Title = "异常数据处理日志", Style = Style.WS_DLGFRAME, Width = 560, Height = 300)]
     class FxAccountStatementHandleLogWindow : BaseWindow<StatementHandleLog>
     {
         protected override void OnLoad()

@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Reconciles distribution sales with one supplier over a date range: a daily summary list with
     /// error counts, sub-order details, error handling and statement downloads.
     /// </summary>
-    [Window(View = "fenxiao/provider/statement/fx_account_statement.html", Title = "分销自动对账", Style = Style.WS_DLGFRAME | Style.WS_CENTER, Width = 1024, Height = 768)]
+    [Window(View = "fenxiao/provider/statement/fx_account_statement.html", Title = "分销自动对账", Style = Style.WS_DLGFRAME, Width = 1024, Height = 768)]
     public class FxAccountStatementWindow:BaseWindow<object>
     {
         bool isFenxiao;

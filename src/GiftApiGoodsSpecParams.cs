@@ -6,8 +6,6 @@ using System.Text.RegularExpressions;
 using LorreZo.Model;
 
 using Htmlayout;
-using Htmlayout.Attributes;
-using Htmlayout.API;
 
 namespace LorreZo.Control
 {

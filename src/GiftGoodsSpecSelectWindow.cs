@@ -6,8 +6,6 @@ using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Model.Trade;
-using LorreZo.Model.Finance;
 namespace LorreZo.Control
 {
     internal class GiftGoodsSpecSelectParams

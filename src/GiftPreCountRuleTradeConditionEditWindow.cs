@@ -1,21 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Ivony.Html;
-using Ivony.Html.Parser;
-using Ivony.Html.Web;
 using Htmlayout;
 using LorreZo;
-using LorreZo.Control.Window;
 using LorreZo.Model;
 using Microsoft.KingdeeOpenApi.SDK.Common;
-using LorreZo.Utils;
-using LorreZo.Service.Models;
-using LorreZo.Control.Window.PluginWindow;
 using System.Web;
 using LorreZo.Service;
 using CommonUtil;
-using LorreZo.Service.Api;
 using fastJSON;
 
 namespace LorreZo.Control
@@ -42,7 +34,7 @@ namespace LorreZo.Control
     }
 
     [Htmlayout.Window(View = "setting/strategy/gift_pre/gift_pre_count_rule_trade_condition_edit.html", Title = "筛选订单池配置",
-        Style = Style.WINDOW_SYSTEM_WINDOW | Style.WINDOW_ENABLE_DEBUG | Style.WINDOW_CAN_MAXIMIZE | Style.WINDOW_CENTER_TO_SCREEN, Width = 642, Height = 365)]
+        Style = Style.WS_MAXIMIZEBOX, Width = 642, Height = 365)]
     class GiftPreCountRuleTradeConditionEditWindow : BaseWindow<GiftPreCountRuleTradeConditionEditParams>
     {
         protected override void OnLoad()

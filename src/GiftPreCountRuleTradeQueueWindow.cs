@@ -1,20 +1,12 @@
 using System;
 using System.Windows.Forms;
-using Ivony.Html;
-using Ivony.Html.Parser;
-using Ivony.Html.Web;
 using Htmlayout;
 using LorreZo;
-using LorreZo.Control.Window;
 using LorreZo.Model;
 using Microsoft.KingdeeOpenApi.SDK.Common;
-using LorreZo.Utils;
-using LorreZo.Service.Models;
-using LorreZo.Control.Window.PluginWindow;
 using System.Web;
 using LorreZo.Service;
 using CommonUtil;
-using LorreZo.Service.Api;
 using fastJSON;
 
 namespace LorreZo.Control
@@ -23,7 +15,7 @@ namespace LorreZo.Control
      * 订单池排队订单
     */
     [Htmlayout.Window(View = "setting/strategy/gift_pre/gift_pre_trade_queuing.html", Title = "当前订单池已排队订单",
-        Style = Style.WINDOW_SYSTEM_WINDOW | Style.WINDOW_ENABLE_DEBUG | Style.WINDOW_CAN_MAXIMIZE | Style.WINDOW_CENTER_TO_SCREEN, Width =1200, Height = 768)]
+        Style = Style.WS_MAXIMIZEBOX, Width =1200, Height = 768)]
     class GiftPreCountRuleTradeQueueWindow : BaseWindow<GiftPreCountRuleTradeConditionEditParams>
     {
         protected override void OnLoad()

@@ -1,33 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Ivony.Html;
-using Ivony.Html.Parser;
-using Ivony.Html.Web;
 using Htmlayout;
 using LorreZo;
-using LorreZo.Control.Window;
 using LorreZo.Model;
 using Microsoft.KingdeeOpenApi.SDK.Common;
-using LorreZo.Utils;
-using LorreZo.Service.Models;
 using LorreZo.Control;
 using System.Web;
 using LorreZo.Service;
 using CommonUtil;
-using LorreZo.Service.Api;
 using System.Diagnostics.Contracts;
 using System.Linq.Expressions;
-using LorreZo.Control.Window.PluginWindow;
-using LorreZo.Service.ERP;
 using System.Security.Cryptography;
 using fastJSON;
-using LorreZo.Tmp.Control.Window;
-using LorreZo.Update;
-using NPinyin;
-using CommonUtil.Forms;
-using LorreZo.Control.Window.JX;
-using LorreZo.Core;
 
 namespace LorreZo.Control
 {
@@ -36,7 +21,7 @@ namespace LorreZo.Control
      * 
      */
     [Htmlayout.Window(View = "setting/strategy/gift_pre/gift_pre_count_rule.html", Title = "系统内前N有礼配置",
-        Style = Style.WINDOW_SYSTEM_WINDOW | Style.WINDOW_ENABLE_DEBUG | Style.WINDOW_CAN_MAXIMIZE | Style.WINDOW_CENTER_TO_SCREEN, Width = 1400, Height = 768)]
+        Style = Style.WS_MAXIMIZEBOX, Width = 1400, Height = 768)]
     class GiftPreCountRuleWindow : SimpleConfigWindow
     {
         /// <summary>

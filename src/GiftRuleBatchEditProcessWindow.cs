@@ -9,7 +9,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/strategy/gift_rule_batch_edit.html", Title = "批量修改赠品策略", Width = 1200, Height = 600, Style = Style.BORDER | Style.SYSMENU | Style.MAIN | Style.RESIZEABLE | Style.TOPMOST)]
+    [Window(View = "setting/strategy/gift_rule_batch_edit.html", Title = "批量修改赠品策略", Width = 1200, Height = 600, Style = Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class GiftRuleBatchEditProcessWindow : BaseWindow<GiftRuleBatchProcessParams>
     {
         protected ErrorListWindow errorWin = null;

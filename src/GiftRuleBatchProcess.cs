@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using LorreZo.Model;
 
 using Htmlayout;
-using Htmlayout.Attributes;
-using Htmlayout.API;
 
 namespace LorreZo.Control
 {
@@ -21,7 +19,7 @@ namespace LorreZo.Control
     }
 
     [Window(View = "setting/strategy/gift_rule_batch_process.html", Title = "批量设置赠品策略",
-        Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_EX_CONTROLPARENT,
+        Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN,
         Width = 500, Height = 300)]
     class GiftRuleBatchProcessWindow : BaseWindow<GiftRuleBatchProcessParams>
     {

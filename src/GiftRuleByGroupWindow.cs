@@ -1,12 +1,10 @@
 using Htmlayout;
-using Htmlayout.API;
-using Htmlayout.Attributes;
 using LorreZo.Model;
 
 namespace LorreZo.Control
 {
     [Window(View = "setting/strategy/gift_rule_by_group.html", Title = "相同分组下的赠品策略",
-        Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_EX_CONTROLPARENT,
+        Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN,
          Width = 1200, Height = 600)]
     class GiftRuleByGroupWindow : BaseWindow<int>
     {

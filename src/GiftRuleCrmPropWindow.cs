@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using LorreZo.Model;
 
 using Htmlayout;
-using Htmlayout.Attributes;
-using Htmlayout.API;
 
 using CommonUtil;
 

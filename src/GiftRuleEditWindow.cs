@@ -9,7 +9,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/strategy/gift_rule_edit.html", Title = "赠品策略编辑窗口", Style = BaseStyle.CONTROLS | BaseStyle.DEFAULT_WINDOW_STYLES, Width = 960, Height = 640)]
+    [Window(View = "setting/strategy/gift_rule_edit.html", Title = "赠品策略编辑窗口", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class GiftRuleEditWindow : BaseWindow<GiftRuleEditParams>
     {
         /// <summary>

@@ -3,8 +3,6 @@ using System;
 using LorreZo.Model;
 
 using Htmlayout;
-using Htmlayout.Attributes;
-using Htmlayout.API;
 
 using CommonUtil;
 
@@ -12,7 +10,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [Window(View = "setting/strategy/gift_rule_gift_stock.html", Title = "赠品库存",
-        Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_EX_CONTROLPARENT,
+        Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN,
          Width = 1200, Height = 600)]
     class GiftRuleGiftStockWindow : BaseWindow<int>
     {

@@ -4,13 +4,10 @@ using System.Collections.Generic;
 using LorreZo.Model;
 
 using Htmlayout;
-using Htmlayout.Attributes;
-using Htmlayout.API;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "赠品策略集",View = "setting/strategy/gift_rule_set.html", Style = Style.WS_CHILD | Style.WS_VISIBLE |
-             Style.WS_CLIPCHILDREN | Style.WS_EX_CONTROLPARENT, Width = 400, Height = 300)]
+    [Window(Title = "赠品策略集",View = "setting/strategy/gift_rule_set.html", Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN, Width = 400, Height = 300)]
     class GiftRuleSetWindow : BaseWindow<object>
     {
         protected override void OnLoad()

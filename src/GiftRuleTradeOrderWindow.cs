@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using CommonUtil;
 using LorreZo.Model;
 using Htmlayout;
-using Htmlayout.Attributes;
-using Htmlayout.API;
 
 namespace LorreZo.Control
 {
     [Window(View = "setting/strategy/gift_rule_trade_order.html", Title = "查看已送订单（最近14天赠送）",
-        Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_EX_CONTROLPARENT,
+        Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN,
          Width = 1200, Height = 600)]
     class GiftRuleTradeOrderWindow : BaseWindow<int>
     {

@@ -14,7 +14,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(View = "setting/strategy/gift_rule.html",
         Width = 1024, Height = 768, Title = "赠品策略",
-        Style = WindowStyles.BORDER | WindowStyles.TITLEBAR | WindowStyles.CLOSE | WindowStyles.MAIN | WindowStyles.RESIZEABLE | WindowStyles.CONTROLS)]
+        Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     internal class GiftRuleWindow : BaseWindow<object>
     {
         protected ErrorListWindow errorWin;

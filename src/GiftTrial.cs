@@ -3,18 +3,15 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Htmlayout;
-using Htmlayout.API;
-using Htmlayout.Attributes;
 
 using LorreZo.Model;
-using LorreZo.UI;
 
 using fastJSON;
 
 namespace LorreZo.Control
 {
     [Window(View = "setting/strategy/gift_trial.html", Title = "赠品试算",
-            Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_EX_CONTROLPARENT,
+            Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN,
             Width = 1200, Height = 600)]
     class GiftTrial : BaseWindow<Dictionary<string, Object>>
     {

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using LorreZo.Basic;
-using LorreZo.Facade;
 using LorreZo.Model;
 using Htmlayout;
 using CommonUtil;

@@ -1,7 +1,6 @@
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.Sys;
 using System.Collections.Generic;
 namespace LorreZo.Control {
     /// <summary>

@@ -1,11 +1,10 @@
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.Sys;
 using System.Collections.Generic;
 namespace LorreZo.Control {
     [Window(View = "goods/goods_barcode/goods_barcode.html"
-        , Style = WINDOW_FLAGS.WITH_BORDER | WINDOW_FLAGS.POPUP_WINDOW | WINDOW_FLAGS.CENTER_SCREEN
+        , Style = Style.WS_POPUPWINDOW | Style.WS_BORDER
         , Title = "货品条码", Width = 700, Height = 350)]
     class GoodsBarCodeWindow : BaseWindow<object> {
         protected override void OnLoad() {

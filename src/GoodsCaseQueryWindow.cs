@@ -7,7 +7,7 @@ using CommonUtil;
 
 namespace LorreZo.Control{
     [Window(View = "stock/stock_sales/goods_case_query.html", Title = "上架筐管理"
-        , Style = Window.SYSTEM_WINDOW | Window.MAXIMIZE_BOX | Window.MINIMIZE_BOX | Window.RESIZE_BORDER
+        , Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX
         , Width = 1024, Height = 768)]
     class GoodsCaseQueryWindow : BaseWindow<Object>
     {

@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Inject;
 using LorreZo.Model;
 using System;
 using System.Collections.Generic;
@@ -14,7 +13,7 @@ namespace LorreZo.Control
     /// 商品类目
     /// </summary>
     [Window(View = "goods/goods_category/goods_category.html",
-        Title = "商品类目", Style = STYLE.DLG_FRAME | STYLE.CENTER_WINDOW,
+        Title = "商品类目", Style = Style.WS_DLGFRAME,
         Width = 500, Height = 420)]
     public class GoodsCategoryWindow : BaseWindow<object>
     {
@@ -488,7 +487,7 @@ namespace LorreZo.Control
     /// 类目属性编辑
     /// </summary>
     [Window(View = "goods/goods_category/goods_category_attribute_edit.html",
-        Title = "添加类目属性", Style = STYLE.DLG_FRAME | STYLE.CENTER_WINDOW,
+        Title = "添加类目属性", Style = Style.WS_DLGFRAME,
         Width = 550, Height = 500)]
     class CategoryAttributeEdit : BaseWindow<AttributesParams>
     {
@@ -568,7 +567,7 @@ namespace LorreZo.Control
     /// 平台类目树
     /// </summary>
     [Window(View = "goods/goods_category/api_goods_category.html",
-        Title = "平台类目", Style = STYLE.DLG_FRAME | STYLE.CENTER_WINDOW,
+        Title = "平台类目", Style = Style.WS_DLGFRAME,
         Width = 500, Height = 420)]
     class PlatfromCategoryWindow : BaseWindow<object>
     {

@@ -6,7 +6,7 @@ namespace LorreZo.Control
 {
     [Window(View = "goods/goods_class/goods_class.html",
         Title = "货品分类",
-        Style = Style.WS_MINMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_POPUP | Style.WS_VISIBLE, Width = 900, Height = 600)]
+        Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_MAXIMIZEBOX, Width = 900, Height = 600)]
     class GoodsClassWindow : BaseWindow<object>
     {
         /// <summary>

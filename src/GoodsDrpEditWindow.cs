@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Modal editor for one bundle; an argument of 0 creates a bundle and a value above 0 edits
     /// that bundle id.
     /// </summary>
-    [Window(View = "goods/goods_drp/goods_drp_edit.html", Style = BaseWindow.SysStyle.MODAL, Title = "编辑混色货品", Width = 1024, Height = 768)]
+    [Window(View = "goods/goods_drp/goods_drp_edit.html", Style = Style.WS_DLGFRAME, Title = "编辑混色货品", Width = 1024, Height = 768)]
     class GoodsDrpEditWindow : BaseWindow<int>
     {
         [Bind("#drp_detail_list")]

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// Lists mixed-colour goods bundles, with tabs below the list for the selected bundle's details
     /// and log.
     /// </summary>
-    [Window(View = "goods/goods_drp/goods_drp.html", Style = SysStyle.DIALOG, Title = "混色货品", Width = 900, Height = 600)]
+    [Window(View = "goods/goods_drp/goods_drp.html", Style = Style.WS_DLGFRAME, Title = "混色货品", Width = 900, Height = 600)]
     class GoodsDrpWindow : BaseWindow<object>
     {
         [Bind("#goods_drp_list")]

@@ -1,12 +1,10 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Controls;
 using LorreZo.Model;
-using LorreZo.Common;
 
 namespace LorreZo.Control
 {
-    [Window(View = "goods/api_goods/goods_generate_rule.html", Title = "生成规则", Style = Style.CAPTION, Width = 470, Height = 450)]
+    [Window(View = "goods/api_goods/goods_generate_rule.html", Title = "生成规则", Style = Style.WS_CAPTION, Width = 470, Height = 450)]
     class GoodsGenerateRuleWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using HtmlayoutExtension;
 using LorreZo.Model;
 using LorreZo.Service;
 

@@ -2,7 +2,7 @@ using Htmlayout;
 using LorreZo.Model;
 
 namespace LorreZo.Control {
-	[Window(View = "goods/bom_process/process_select.html", Title = "生产单选择", Style = Style.WS_EX_DLGMODALFRAME | Style.WS_POPUP | Style.WS_CAPTION, Width = 960, Height = 640)]
+	[Window(View = "goods/bom_process/process_select.html", Title = "生产单选择", Style = Style.WS_POPUP | Style.WS_CAPTION, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_DLGMODALFRAME)]
 	class GoodsProcessSelectWindow : BaseWindow<GoodsProcessSelectParams> {
 		protected override void OnLoad() {
 			var dicPropName = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop");

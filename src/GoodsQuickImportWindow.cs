@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// Quick goods import; the three update options are kept in local config between sessions and
     /// sent with each import.
     /// </summary>
-    [Window(View = "goods/goods_stock/goods_quick_import.html", Title = "货品快速导入", Style = STYLE_TOOL_WINDOW, Width = 700, Height = 500)]
+    [Window(View = "goods/goods_stock/goods_quick_import.html", Title = "货品快速导入", Style = Style.WS_OVERLAPPED, Width = 700, Height = 500, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class GoodsQuickImportWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -1,18 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Godel.Core.Util;
-using Godel.Core.Timers;
 
-using Godel.Core.HttpUtil;
-using Godel.Core.Reporting;
 
 using fastJSON;
 using CommonUtil;
-using LorreZo.Shell;
 using LorreZo.Model;
 
-using Htmlayout.Graphics;
 using Htmlayout;
 
 namespace LorreZo.Control

@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using Htmlayout;
 using System.Collections.Concurrent;
 using CommonUtil;
-using Impl.Message;
-using LorreZoAPI;
 
 
 namespace LorreZo.Control

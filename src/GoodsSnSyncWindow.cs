@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Lists goods whose secondary serial numbers are synced back, and adds or removes them.
     /// </summary>
-    [Window(View = "setting/goods_sn_sync_edit.html", Style = (Style.SYSMENU | Style.CAPTION | Style.RESIZEABLE), Width = 1000, Height = 600, Title = "选择回传辅助序列号货品")]
+    [Window(View = "setting/goods_sn_sync_edit.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 1000, Height = 600, Title = "选择回传辅助序列号货品")]
     class GoodsSnSyncWindow : BaseWindow<object>
     {
         public GoodsSnSyncWindow() : base()

@@ -7,7 +7,7 @@ namespace LorreZo.Control
     /// Picks property values to build goods variants; selections are appended to args for the
     /// caller.
     /// </summary>
-    [Window(View = "goods/goods_detail/goods_spec_auto.html", Title = "生成货品规格", Style = Style.Visible | Style.MaximizeBox, Width = 550, Height = 400)]
+    [Window(View = "goods/goods_detail/goods_spec_auto.html", Title = "生成货品规格", Style = Style.WS_VISIBLE | Style.WS_MAXIMIZEBOX, Width = 550, Height = 400)]
     class GoodsSpecAutoWindow : BaseWindow<List<List<object>>>
     {
         protected override void OnLoad()

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using Htmlayout;
 using System.Collections.Concurrent;
 using CommonUtil;
-using Impl.Message;
-using LorreZoAPI;
 
 
 namespace LorreZo.Control
@@ -32,7 +30,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 换货映射设置
     /// </summary>
-    [Window(Style = XUI.OverlappedWindow, View="goods/goods_exchange/goods_spec_exchange_mapping.html",Title = "单品列表", Width = 900, Height = 600)]
+    [Window(Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, View="goods/goods_exchange/goods_spec_exchange_mapping.html",Title = "单品列表", Width = 900, Height = 600)]
     internal class GoodsSpecExchangeMappingWindow : BaseWindow<object>
     {
 

@@ -1,14 +1,12 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Controls;
 using System.Collections.Generic;
-using LorreZo.Common;
 using LorreZo.Model;
 using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "goods/api_goods/goods_spec_match.html", Title = "指定单品", Style = Style.DLG_ALIEN_WINDOW, Width = 1400, Height = 600)]
+    [Window(View = "goods/api_goods/goods_spec_match.html", Title = "指定单品", Style = Style.WS_DLGFRAME, Width = 1400, Height = 600)]
     class GoodsSpecMatchWindow : BaseWindow<ApiGoodsMatchParams>
     {
         protected override void OnLoad()

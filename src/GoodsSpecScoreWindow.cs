@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// Popup that sets reward points for one or more product variants; args holds the variant ids
     /// the same score values are written to.
     /// </summary>
-    [Window(View = @"goods/goods_detail/goods_spec_score.html", Style = Style.POPUP, Title = "积分设置", Width = 640, Height = 300)]
+    [Window(View = @"goods/goods_detail/goods_spec_score.html", Style = Style.WS_POPUP, Title = "积分设置", Width = 640, Height = 300)]
     class GoodsSpecScoreWindow : BaseWindow<List<int>>
     {
 

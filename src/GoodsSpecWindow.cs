@@ -14,7 +14,7 @@ namespace LorreZo.Control
     }
 
     [Window(View = "goods/goods_spec/goods_spec.html",
-        Style = Htmlayout.Style.BORDER | Htmlayout.Style.TITLEBAR | Htmlayout.Style.RESIZE | Htmlayout.Style.CLOSE,
+        Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME,
         Title = "单品列表",
         Width = 900,
         Height = 600)]

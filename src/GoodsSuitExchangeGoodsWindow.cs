@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using LorreZo.Control;
 using LorreZo.Model;
-using LorreZo.Model.Enum;
 using LorreZo.Service;
 
 namespace LorreZo.Control

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.Enum;
 
 namespace LorreZo.Control
 {

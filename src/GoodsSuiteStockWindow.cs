@@ -1,8 +1,5 @@
-using Htmlayout.Extensions;
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Extensions;
-using LorreZo.Util;
 
 namespace LorreZo.Control
 {

@@ -18,7 +18,7 @@ namespace LorreZo.Control
     /// Picks up to ten care-label symbols. The selection is kept as a string with one character per
     /// symbol, and the result is written back into args.washingLabel.
     /// </summary>
-    [Window(View = @"goods/goods_detail/washing_label.html", Style = Style.POPUP, Title = "货品水洗标", Width = 640, Height = 540)]
+    [Window(View = @"goods/goods_detail/washing_label.html", Style = Style.WS_POPUP, Title = "货品水洗标", Width = 640, Height = 540)]
     class GoodsWashingLabelWindow : BaseWindow<GoodsWashingMarkParams>
     {
         /// <summary>

@@ -1,4 +1,3 @@
-using LorreZo.Sys;
 using LorreZo.Service;
 using LorreZo.Model;
 using Htmlayout;

@@ -7,9 +7,8 @@ using System.Collections.Generic;
 namespace LorreZo.Control
 {
     [Window(View = "setting/group_chat_edit.html", Title = "钉钉群聊编辑",
-        Style = Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_MINIMIZEBOX |
-            Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX | Style.WS_EX_TOOLWINDOW | Style.WS_POPUP,
-        Width = 650, Height = 600)]
+        Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
+        Width = 650, Height = 600, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class GroupChatEditWindow : BaseWindow<Dictionary<String,Object>>
     {
         private int chatId;

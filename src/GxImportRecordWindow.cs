@@ -1,19 +1,12 @@
 using System.Linq;
 using Htmlayout;
-using LorreZo.Consts;
 using LorreZo.Control;
-using LorreZo.DLL.UI;
 using LorreZo.Model;
-using LorreZo.Model.DB;
-using LorreZo.Service.UI;
-using LorreZo.Util;
-using LorreZo.View;
-using LorreZo.Model.Taobao;
 using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "fenxiao/provider/refund/refund_record_task.html", Title = "供销售后导入任务", Style = VISIBLE_BASE, Width = 1200, Height = 800)]
+    [Window(View = "fenxiao/provider/refund/refund_record_task.html", Title = "供销售后导入任务", Style = Style.WS_VISIBLE, Width = 1200, Height = 800)]
     class GxImportRecordWindow : BaseWindow<string>
     {
         public GxImportRecordWindow()

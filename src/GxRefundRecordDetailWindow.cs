@@ -2,20 +2,13 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
-using LorreZo.Consts;
-using LorreZo.DLL.UI;
 using LorreZo.Model;
-using LorreZo.Model.DB;
-using LorreZo.Model.Taobao;
 using LorreZo.Service;
-using LorreZo.Service.UI;
-using LorreZo.Util;
-using LorreZo.View;
 using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "fenxiao/provider/refund/refund_record_detail_result.html", Title = "供销售后导入任务明细", Style = VISIBLE_BASE, Width = 1200, Height = 800)]
+    [Window(View = "fenxiao/provider/refund/refund_record_detail_result.html", Title = "供销售后导入任务明细", Style = Style.WS_VISIBLE, Width = 1200, Height = 800)]
     class GxRefundRecordDetailWindow : BaseWindow<RecordDetailParams>
     {
         /// <summary>

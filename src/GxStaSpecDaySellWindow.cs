@@ -1,8 +1,6 @@
 using Htmlayout;
-using Htmlayout.Behaviors;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.Storage;
 using System;
 using System.Collections.Generic;
 using CommonUtil;
@@ -12,7 +10,7 @@ namespace LorreZo.Control{
     /// Distribution sales statistics per item, grouped by one of four modes chosen by the user and
     /// remembered locally.
     /// </summary>
-    [Window(Title = "单品统计", View = "fenxiao/provider/stat/sta_gx_spec_daysell.html", Style = Style.MAIN_WINDOW, Width = 960, Height = 640)]
+    [Window(Title = "单品统计", View = "fenxiao/provider/stat/sta_gx_spec_daysell.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class GxStaSpecDaySellWindow : BaseWindow<object>{
         private int type = 1;
         public GxStaSpecDaySellWindow(){

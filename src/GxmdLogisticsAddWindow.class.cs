@@ -3,7 +3,6 @@ using Htmlayout;
 using LorreZo.Model;
 using CommonUtil;
 using System.Security.Cryptography;
-using LorreZo.BridgePublic;
 
 namespace LorreZo.Control
 {

@@ -7,7 +7,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/gxmd/provider/gxmd_logistics_add.html", Title = "添加物流", Style = WS.WS_VISIBLE | WS.WS_CAPTION, Width = 500, Height = 420)]
+    [Window(View = "setting/gxmd/provider/gxmd_logistics_add.html", Title = "添加物流", Style = Style.WS_VISIBLE | Style.WS_CAPTION, Width = 500, Height = 420)]
     class GxmdLogisticsAddWindow : BaseWindow<GxmdLogisticsAddParams>
     {
         private static readonly int PLATFORM_KUAISHOU = 75; //快手小店

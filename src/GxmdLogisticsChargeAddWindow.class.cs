@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Net.Sockets;
 using System.Collections.Generic;
-using LorreZo.Sys;
 using LorreZo.Model;
 using Htmlayout;
 using CommonUtil;

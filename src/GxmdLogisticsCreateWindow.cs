@@ -25,7 +25,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 共享物流绑定物流
     /// </summary>
-    [Window(View = "setting/gxmd/users/gxmd_logistics_create.html", Title = "绑定系统物流", Style = Style.WINDOW_HAS_TITLE | Style.WINDOW_MAIN | Style.WINDOW_CLOSEABLE, Width = 500, Height = 380)]
+    [Window(View = "setting/gxmd/users/gxmd_logistics_create.html", Title = "绑定系统物流", Style = Style.WS_CAPTION | Style.WS_SYSMENU, Width = 500, Height = 380)]
     class GxmdLogisticsCreateWindow : BaseWindow<GxmdLogisticsCreateParams>
     {
         protected override void OnLoad()

@@ -27,7 +27,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 用户查看物流详情
     /// </summary>
-    [Window(View = "setting/gxmd/users/gxmd_logistics_detail_show.html", Title = "查看共享物流", Style = Style.WINDOW_HAS_TITLE | Style.WINDOW_MAIN | Style.WINDOW_CLOSEABLE, Width = 450, Height = 330)]
+    [Window(View = "setting/gxmd/users/gxmd_logistics_detail_show.html", Title = "查看共享物流", Style = Style.WS_CAPTION | Style.WS_SYSMENU, Width = 450, Height = 330)]
     class GxmdLogisticsUserShowWindow : BaseWindow<GxmdLogisticsShowParams>
     {
         /// <summary>

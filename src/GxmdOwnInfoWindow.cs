@@ -3,7 +3,7 @@ using Htmlayout;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/gxmd/own_info.html", Title = "共享面单-个人资料", Width = 550, Height = 260, Style = Style.WINDOW_MAXIMIZED_BOX | Style.WINDOW_RESIZABLE | Style.WINDOW_TOP_MOST)]
+    [Window(View = "setting/gxmd/own_info.html", Title = "共享面单-个人资料", Width = 550, Height = 260, Style = Style.WS_MAXIMIZE | Style.WS_THICKFRAME, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class GxmdOwnInfoWindow : BaseWindow<object>
     {
         string nickNo = string.Empty;

@@ -3,7 +3,7 @@ using Htmlayout;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/gxmd/provider/gxmd_provider_apply.html", Title = "邀请加入共享面单", Style = Style.WINDOW_HAS_TITLE | Style.WINDOW_MINIMIZE_BOX | Style.WINDOW_MAXIMIZE_BOX,
+    [Window(View = "setting/gxmd/provider/gxmd_provider_apply.html", Title = "邀请加入共享面单", Style = Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 800, Height = 520)]
     class GxmdProviderApplyWindow : BaseWindow<object>
     {

@@ -4,11 +4,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Linq;
-using LorreZo.Sys;
 using LorreZo.Model;
 using Htmlayout;
 using CommonUtil;
-using LorreZo.BridgePublic;
 
 namespace LorreZo.Control
 {

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 查看物流商使用记录
     /// </summary>
-    [Window(View = "setting/gxmd/provider/gxmd_waybill_provider_record.html", Title = "单号使用记录", Style = Style.WINDOW_HAS_TITLE | Style.WINDOW_MINIMIZE_BOX | Style.WINDOW_MAXIMIZE_BOX,
+    [Window(View = "setting/gxmd/provider/gxmd_waybill_provider_record.html", Title = "单号使用记录", Style = Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 1024, Height = 768)]
     class GxmdProviderWaybillGetRecordWindow : BaseWindow<object>
     {

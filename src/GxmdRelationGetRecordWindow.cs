@@ -5,7 +5,7 @@ using Htmlayout;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/gxmd/users/gxmd_waybill_get_recharge.html", Title = "单号充值记录", Style = Style.WINDOW_HAS_TITLE | Style.WINDOW_MINIMIZE_BOX | Style.WINDOW_MAXIMIZE_BOX, Width = 1024, Height = 768)]
+    [Window(View = "setting/gxmd/users/gxmd_waybill_get_recharge.html", Title = "单号充值记录", Style = Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class GxmdRelationGetRecordWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -1,7 +1,7 @@
 using Htmlayout;
 namespace LorreZo.Control
 {
-    [Window(View = "setting/gxmd/users/gxmd_account_mgr.html", Title = "提供方列表", Width = 1024, Height = 768, Style = Style.WINDOW_MIN | Style.WINDOW_MAX | Style.WINDOW_MAXIMIZED)]
+    [Window(View = "setting/gxmd/users/gxmd_account_mgr.html", Title = "提供方列表", Width = 1024, Height = 768, Style = Style.WS_MAXIMIZE | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
     class GxmdRelationWindow: BaseWindow<object>
     {
         protected override void OnLoad()

@@ -1,7 +1,7 @@
 using Htmlayout;
 namespace LorreZo.Control
 {
-    [Window(View = "setting/gxmd/users/gxmd_apply.html", Title = "申请加入共享面单", Width = 800, Height = 520, Style = Style.WINDOW_MIN | Style.WINDOW_MAX | Style.WINDOW_MAXIMIZED)]
+    [Window(View = "setting/gxmd/users/gxmd_apply.html", Title = "申请加入共享面单", Width = 800, Height = 520, Style = Style.WS_MAXIMIZE | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
     class GxmdUserApplyWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 共享面单客户绑定物流窗口
     /// </summary>
-    [Window(View="setting/gxmd/users/gxmd_user_logistics_mgr.html",Title="面单共享快递公司列表",Style=Style.WINDOW_HAS_TITLE|Style.WINDOW_MINIMIZE_BOX|Style.WINDOW_MAXIMIZE_BOX,Width=1024,Height=768)]
+    [Window(View="setting/gxmd/users/gxmd_user_logistics_mgr.html",Title="面单共享快递公司列表",Style=Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,Width=1024,Height=768)]
     class GxmdUserLogisticsWindow:BaseWindow<object>
     {
 

@@ -5,7 +5,7 @@ using Htmlayout;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/gxmd/users/gxmd_waybill_get_record.html", Title = "单号获取记录", Style = Style.WINDOW_HAS_TITLE | Style.WINDOW_MINIMIZE_BOX | Style.WINDOW_MAXIMIZE_BOX,
+    [Window(View = "setting/gxmd/users/gxmd_waybill_get_record.html", Title = "单号获取记录", Style = Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 1024, Height = 768)]
     class GxmdWaybillGetRecordWindow : BaseWindow<object>
     {

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// Demo window that drives a HikvisionVideo instance: login, channel listing, preview, record,
     /// playback and download all act on the channel row checked in #channel_list.
     /// </summary>
-    [Window(View = "setting/video/haik_demo.html", Title = "海康威视视频demo", Style = Style.WS_TOPMOST | Style.WS_SIZEBOX, Width = 800, Height = 400)]
+    [Window(View = "setting/video/haik_demo.html", Title = "海康威视视频demo", Style = Style.WS_THICKFRAME, Width = 800, Height = 400, ExStyle = ExStyle.WS_EX_TOPMOST)]
     public class HaikDemoWindow : BaseWindow<Dictionary<string, object>>
     {
         private HikvisionVideo hikvisionVideo = null;

@@ -1,5 +1,4 @@
 using Htmlayout;
-using Htmlayout.Inject;
 using LorreZo.Service;
 using System.Collections.Generic;
 
@@ -9,7 +8,7 @@ namespace LorreZo.Control
     /// 追责金额统计
     /// </summary>
     [Window(View = "oa/held_responsible/held_responsible_amount_statics.html",
-        Title = "追责金额统计", Style = STYLE.POPUP | STYLE.CENTER_WINDOW,
+        Title = "追责金额统计", Style = Style.WS_POPUP,
         Width = 1060, Height = 670)]
     class HeldResponsibleAmountStaticsWindow : BaseWindow<object>
     {

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 追责状态模板修改/编辑窗口
     /// </summary>
-    [Window(Title = "追责模板", Width = 500, Height = 500, View = "oa/held_responsible/held_responsible_model_edit.html", Style = Style.WS_DIALOG)]
+    [Window(Title = "追责模板", Width = 500, Height = 500, View = "oa/held_responsible/held_responsible_model_edit.html", Style = Style.WS_DLGFRAME)]
     class HeldResponsibleModelEditWindow : BaseWindow<HeldResponsibleModelParams>
     {
         private int type;

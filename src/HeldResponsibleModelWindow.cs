@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 追责状态模板Window
     /// </summary>
-    [Window(Title = "追责模板", Width = 800, Height = 600, View = "oa/held_responsible/held_responsible_model.html", Style = Style.WS_RESIZEABLE | Style.WS_SYSMENU)]
+    [Window(Title = "追责模板", Width = 800, Height = 600, View = "oa/held_responsible/held_responsible_model.html", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     class HeldResponsibleModelWindow : BaseWindow<object>
     {
         /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.PInvoke;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -17,7 +16,7 @@ namespace LorreZo.Control
     [Window(
               View = "oa/held_responsible/held_responsible_new.html",
               Title = "新建追责",
-              Style = WINDOW_STYLE.WS_CAPTION | WINDOW_STYLE.WS_POPUPWINDOW | WINDOW_STYLE.WS_VISIBLE,
+              Style = Style.WS_POPUPWINDOW | Style.WS_VISIBLE | Style.WS_CAPTION,
               Width = 1100,
               Height = 600
            )]

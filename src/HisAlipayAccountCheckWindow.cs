@@ -4,11 +4,10 @@ using System.Linq;
 using Htmlayout;
 using LorreZo.Model;
 using LorreZo.Service;
-using STD.CommonControl;
 
 namespace LorreZo.Control
 {
-    [Window(View = "finance/payment/his_alipay_account_check.html", Title = "历史平台对账", Style = Style.MINI_BUTTON | Style.SYS_MENU | Style.MAIN_WINDOW, Width = 540, Height = 320)]
+    [Window(View = "finance/payment/his_alipay_account_check.html", Title = "历史平台对账", Style = Style.WS_SYSMENU | Style.WS_MINIMIZEBOX, Width = 540, Height = 320)]
     public class HisAlipayAccountCheckWindow : BaseWindow<object>
     {
         ErrorListWindow errorWin;

@@ -7,7 +7,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "finance/cost/his_stock_cost_change.html", Style = WndStyle.WndMgr, Title = "历史成本变化", Width = 900, Height = 600)]
+    [Window(View = "finance/cost/his_stock_cost_change.html", Style = Style.WS_OVERLAPPED, Title = "历史成本变化", Width = 900, Height = 600)]
     class HisStockCostChangeMgrWindow : BaseWindow<object>
     {
         private bool isMulWarehouseCost;//是否开启多仓成本

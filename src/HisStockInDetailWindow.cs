@@ -1,9 +1,6 @@
 using Htmlayout;
-using Htmlayout.Behaviors;
-using Htmlayout.WebSockets;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.Storage;
 using System;
 using System.Collections.Generic;
 using CommonUtil;
@@ -12,7 +9,7 @@ namespace LorreZo.Control{
     /// <summary>
     /// Searches line-level details of archived stock-in orders.
     /// </summary>
-    [Window(Title = "历史入库明细", View = "stock/stock_in/his_stock_in_detail.html", Style = Style.MAIN_WINDOW, Width = 960 ,Height = 640)]
+    [Window(Title = "历史入库明细", View = "stock/stock_in/his_stock_in_detail.html", Style = Style.WS_OVERLAPPED, Width = 960 ,Height = 640)]
     public class HisStockInDetailWindow : LorreZo.Control.BaseWindow<object> {
         private int OPEN_REASON_TYPE_NONE = -100;
         public HisStockInDetailWindow(){

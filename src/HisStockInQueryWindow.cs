@@ -1,24 +1,18 @@
 using Htmlayout;
-using Htmlayout.Behaviors;
-using Htmlayout.WebSockets;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.Storage;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using CommonUtil;
-using BizCodeRule;
 using LorreZo;
-using PdfExport;
-using MubanEngine;
 
 namespace LorreZo.Control{
     /// <summary>
     /// Archived stock-in orders; adds filed-order search, notes and log views, and un-filing to the
     /// editable stock-in base window.
     /// </summary>
-    [Window( View = "stock/stock_in/his_stock_in_query.html", Style = Style.MAIN_WINDOW, Title = "历史入库管理", Width = 700, Height = 350)]
+    [Window( View = "stock/stock_in/his_stock_in_query.html", Style = Style.WS_OVERLAPPED, Title = "历史入库管理", Width = 700, Height = 350)]
     class HisStockInQueryWindow : StockInQueryEditableWindow {
         private int OPEN_REASON_TYPE_NONE = -100;
         public HisStockInQueryWindow() {

@@ -1,9 +1,6 @@
 using Htmlayout;
-using Htmlayout.Behaviors;
-using Htmlayout.WebSockets;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.Storage;
 using System;
 using System.Collections.Generic;
 
@@ -11,7 +8,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// Searches line-level details of archived stock-out orders.
     /// </summary>
-    [Window(Title = "历史出库明细", View = "stock/stock_out/his_stock_out_detail.html", Style = Style.MAIN_WINDOW, Width = 960, Height = 640)]
+    [Window(Title = "历史出库明细", View = "stock/stock_out/his_stock_out_detail.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     public class HisStockOutDetailWindow : LorreZo.Control.BaseWindow<object> {
         private int OPEN_REASON_TYPE_NONE = -100;
         public HisStockOutDetailWindow() {

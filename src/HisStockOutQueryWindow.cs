@@ -1,9 +1,6 @@
 using Htmlayout;
-using Htmlayout.Behaviors;
-using Htmlayout.WebSockets;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.Storage;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,7 +10,7 @@ namespace LorreZo.Control {
     /// Archived stock-out orders on top of the editable stock-out base window, with history queries
     /// and un-filing.
     /// </summary>
-    [Window(Title = "历史出库单", View = "stock/stock_out/his_stock_out_query.html", Style = Style.MAIN_WINDOW, Width = 960, Height = 640)]
+    [Window(Title = "历史出库单", View = "stock/stock_out/his_stock_out_query.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class HisStockOutQueryWindow : StockOutQueryEditableWindow {
         private int OPEN_REASON_TYPE_NONE = -100;
         public HisStockOutQueryWindow() {

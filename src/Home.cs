@@ -361,7 +361,7 @@ namespace LorreZo.Control
 
             var popMsgs = new List<Dictionary<string, object>>();
             // 如果是弱口令会弹框提示修改密码
-            if (Session.GetInitParam<bool>("login_weak_pwd", false))
+            if (Session.GetInitParam("login_weak_pwd", false))
             {
                 popMsgs.Add(new Dictionary<string, object>()
                 {
@@ -370,11 +370,11 @@ namespace LorreZo.Control
                     {"color", "red"},
                 });
             }
-            if (Session.GetInitParam<bool>("cfg_message_notify", false))
+            if (Session.GetInitParam("cfg_message_notify", false))
             {
-                int oaWaitAcceptCount = Session.GetInitParam<int>("oa_wait_accept_count", 0);
-                int oaWaitingCount = Session.GetInitParam<int>("oa_waiting_count", 0);
-                int msgCount = Session.GetInitParam<int>("msg_count", 0);
+                int oaWaitAcceptCount = Session.GetInitParam("oa_wait_accept_count", 0);
+                int oaWaitingCount = Session.GetInitParam("oa_waiting_count", 0);
+                int msgCount = Session.GetInitParam("msg_count", 0);
                 // All three rows are added once any of the counts is positive, so rows with a
                 // count of 0 are shown too.
                 if (oaWaitAcceptCount > 0 || oaWaitingCount > 0 || msgCount > 0)
@@ -410,7 +410,7 @@ namespace LorreZo.Control
                 }, 10);
             }
             // 开启预选单交换功能的店铺才显示配货组界面
-            if (!Session.GetInitParam<bool>("sales_presell_mode", false))
+            if (!Session.GetInitParam("sales_presell_mode", false))
             {
                 // The separator that follows the exchange item is destroyed together with the
                 // queue item, so no stray line is left behind.
@@ -523,7 +523,7 @@ namespace LorreZo.Control
         {
             // Only the main mouse button opens the message manager, and returning false leaves
             // other buttons unhandled.
-            if (evt.ButtonState != MouseButtons.Main)
+            if (evt.ButtonState != (uint)MouseButtons.MAIN_MOUSE_BUTTON)
             {
                 return false;
             }

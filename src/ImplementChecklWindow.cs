@@ -8,7 +8,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [Window(View = "implement/implement_check.html",
-        Title = "验证信息", Style = Style.None,
+        Title = "验证信息", Style = Style.WS_OVERLAPPED,
         Width = 400, Height = 260)]
     internal class ImplementChecklWindow : BaseWindow<bool>
     {

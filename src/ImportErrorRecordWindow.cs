@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Widget;
-using LorreZo.Config;
 using LorreZo.Service;
 using LorreZo.Model;
 
@@ -11,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Lists import errors of one settlement.
     /// </summary>
-    [Window(View = "finance/settle/import_error.html", Title = "导入异常", Style = Style.WS_OVERLAPPED | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_RESIZEABLE, Width = 900, Height = 600)]
+    [Window(View = "finance/settle/import_error.html", Title = "导入异常", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 900, Height = 600)]
     class ImportErrorRecordWindow : BaseWindow<int>
     {
         public ImportErrorRecordWindow()

@@ -64,7 +64,7 @@ namespace LorreZo.Control {
             }
             var prarm = new Dictionary<string, object>();
             prarm.Add("nImportID", el.RecId());
-            this.DoModal<ImportResultWindow>(args: prarm);
+            this.DoModal<ImportResultWindow, Dictionary<string, object>>(null, prarm);
         }
 
         [Click("#btn_import,#btn_resume_import,#btn_commit"), DblClickTR("#record_list")]
@@ -101,7 +101,7 @@ namespace LorreZo.Control {
             }
 
             args["importId"] = recid;
-            this.EndDialog(DIALOG_RESULT.OK);
+            this.EndDialog(IDOK);
         }
 
         [Click("#btn_delete")]
@@ -130,7 +130,7 @@ namespace LorreZo.Control {
             List<string> allTitle = new List<string>();
             if (!args.ContainsKey("options")) {
                 this.Alert("请检查表头信息！\n第一列表头不能为空。", true);
-                this.EndDialog(DIALOG_RESULT.OK2);
+                this.EndDialog(IDCANCEL);
                 return;
             }
             foreach (Dictionary<string, object> o in (object[])args["options"]) {
@@ -209,7 +209,7 @@ namespace LorreZo.Control {
             record["hash"] = Utils.MD5String(string.Join(",", allTitle));
             LDB.Cfg["import_" + args["type"] + "_map"] = JSON.Stringify(record);
 
-            this.EndDialog(DIALOG_RESULT.OK);
+            this.EndDialog(IDOK);
         }
     }
 
@@ -222,11 +222,11 @@ namespace LorreZo.Control {
         [Click("#btn_ok")]
         void OnOK() {
             args["activeSheet"] = this.Q("#sheet_list").Value;
-            this.EndDialog(DIALOG_RESULT.OK);
+            this.EndDialog(IDOK);
         }
     }
 
-    [WindowAttribute(View = "common/import/import_result.html", Title = "导入记录", Style = STYLE.DIALOG | STYLE.TOOL_WINDOW, Width = 960, Height = 640)]
+    [WindowAttribute(View = "common/import/import_result.html", Title = "导入记录", Style = Style.WS_DLGFRAME, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class ImportResultWindow : BaseWindow<Dictionary<string, object>> {
         protected override void OnLoad() {
             this.onClickSearch();

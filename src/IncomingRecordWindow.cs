@@ -7,7 +7,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(View = "finance/incoming/incoming_record.html",
         Title = "收入流水",
-        Style = HTMLayoutWindowStyles.WS_SYSTEM_MENU | HTMLayoutWindowStyles.WS_VISIBLE | HTMLayoutWindowStyles.WS_MAXIMIZE_BOX | HTMLayoutWindowStyles.WS_MINIMIZE_BOX | HTMLayoutWindowStyles.WS_THEME_DARK,
+        Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 540, Height = 320)]
     class IncomingRecordWindow : BaseWindow<object>
     {

@@ -7,9 +7,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/warehouse/inner_wms_logistics.html", Title = "WMS物流", Width = 500, Height = 450, Style = Style.WS_VISIBLE
-     | Style.WS_CAPTION
-     | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_MAXIMIZEBOX)]
+    [Window(View = "setting/warehouse/inner_wms_logistics.html", Title = "WMS物流", Width = 500, Height = 450, Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class InnerWmsLogisticsWindow : BaseWindow<int>
     {
         override protected void OnLoad()

@@ -1,4 +1,3 @@
-using Htmlayout.Extension;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;

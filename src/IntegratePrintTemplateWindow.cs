@@ -10,7 +10,7 @@ using System.Text;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/print/print_template_integrate.html", Title = "集成打印", Width = 800, Height = 600, Style = Htmlayout.Style.FIXED | Htmlayout.Style.DEFAULT)]
+    [Window(View = "setting/print/print_template_integrate.html", Title = "集成打印", Width = 800, Height = 600, Style = Style.WS_OVERLAPPED)]
     class IntegratePrintTemplateWindow : BaseWindow<object>
     {
         private PrintTemplateType templateType;

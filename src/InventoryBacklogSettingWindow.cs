@@ -12,7 +12,7 @@ namespace LorreZo.Control {
     [Window(
         View = "stock/stock_query/inventory_backlog_setting.html",
         Title = "库存积压设置",
-        Style = Style.Modal,
+        Style = Style.WS_DLGFRAME,
         Width = 500,
         Height = 200)]
     public class InventoryBacklogSettingWindow : BaseWindow<int> {

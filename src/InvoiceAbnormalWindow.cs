@@ -4,7 +4,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "发票异常设置", View = "statistic/sta_sell/invoice_abnormal_setting.html", Width = 900, Height = 600, Style = WindowStyles.WS_POPUP | WindowStyles.WS_VISIBLE | WindowStyles.WS_CAPTION | WindowStyles.WS_SYSMENU | WindowStyles.WS_MAXIMIZEBOX)]
+    [Window(Title = "发票异常设置", View = "statistic/sta_sell/invoice_abnormal_setting.html", Width = 900, Height = 600, Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX)]
     class InvoiceAbnormalWindow : BaseWindow<object>
     {
         /// <summary>

@@ -6,8 +6,8 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "finance/invoice/invoice_detail.html", Title = "发票明细", Style = Style.WS_SIZEBOX | Style.WS_TOPMOST | Style.WS_MAXIMIZEBOX,
-    Width = 600, Height = 400)]
+    [Window(View = "finance/invoice/invoice_detail.html", Title = "发票明细", Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
+    Width = 600, Height = 400, ExStyle = ExStyle.WS_EX_TOPMOST)]
     public class InvoiceDetailWindow : BaseWindow<object>
     {
         public InvoiceDetailWindow()

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     using LorreZo.Model;
 
     // 打标策略
-    [Window(View = "setting/invoice_limit_order_labels.html", Title = "按额度设置订单标签策略", Style = (Style.sizeable | Style.resizeable | Style.statusbar |Style.navbar | Style.titlebar), Width = 1000, Height = 650)]
+    [Window(View = "setting/invoice_limit_order_labels.html", Title = "按额度设置订单标签策略", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 1000, Height = 650)]
     internal class InvoiceLimitOrderLabelsWindow : BaseWindow<object>
     {
         protected override void OnLoad()

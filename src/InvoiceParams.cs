@@ -1,5 +1,4 @@
 using Htmlayout;
-using LorreZo.Model.DB;
 using LorreZo.Model;
 
 namespace LorreZo.Control

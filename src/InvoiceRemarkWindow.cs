@@ -1,4 +1,5 @@
 using Htmlayout;
+using System.Windows.Forms;
 using CommonUtil;
 using LorreZo.Model;
 

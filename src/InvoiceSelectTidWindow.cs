@@ -11,7 +11,7 @@ namespace LorreZo.Control
 
     [Htmlayout.Window(Title = "原始单选择",
         View = "finance/invoice/invoice_select_tid.html",
-        Style = Htmlayout.Style.POPUP | Htmlayout.Style.DIALOG_DEFAULT,
+        Style = Style.WS_POPUP | Style.WS_DLGFRAME,
         Width = 860,
         Height = 460)]
     class InvoiceSelectTidWindow : BaseWindow<InvoiceSelectTidParams>

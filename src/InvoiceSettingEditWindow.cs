@@ -3,7 +3,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "finance/invoice/invoice_setting_edit.html", Title = "新建店铺开票设置", Style = Style.STYLE_CAPTION | Style.STYLE_MAXIMIZEBOX, Width = 350, Height = 600)]
+    [Window(View = "finance/invoice/invoice_setting_edit.html", Title = "新建店铺开票设置", Style = Style.WS_CAPTION | Style.WS_MAXIMIZEBOX, Width = 350, Height = 600)]
     public class InvoiceSettingEditWindow : BaseWindow<int>
     {
         protected override void OnLoad()

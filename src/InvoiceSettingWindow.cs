@@ -5,7 +5,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "finance/invoice/invoice_setting.html", Title = "店铺开票设置", Style = Style.STYLE_CAPTION | Style.STYLE_MAXIMIZEBOX, Width = 1024, Height = 648)]
+    [Window(View = "finance/invoice/invoice_setting.html", Title = "店铺开票设置", Style = Style.WS_CAPTION | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 648)]
     public class InvoiceSettingWindow : BaseWindow<Object>
     {
         protected override void OnLoad()

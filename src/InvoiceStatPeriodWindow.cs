@@ -4,7 +4,6 @@ using Htmlayout;
 
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Model.Excel;
 
 namespace LorreZo.Control
 {

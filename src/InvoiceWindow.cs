@@ -6,7 +6,7 @@ using CommonUtil;
 using LorreZo.Model;
 
 namespace LorreZo.Control {
-	[Window(View = "finance/invoice/invoice_edit.html", Title = "新建发票", Style = WINDOW_FLAGS.RESIZABLE, Width = 1024, Height = 768)]
+	[Window(View = "finance/invoice/invoice_edit.html", Title = "新建发票", Style = Style.WS_THICKFRAME, Width = 1024, Height = 768)]
 	class InvoiceWindow : BaseWindow<InvoiceParams> {
 		private int invoiceOrderId;
 		private int tradeId;

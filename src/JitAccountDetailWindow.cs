@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// JIT交易账款明细查询
     /// </summary>
     [Window(View = "sales/jit/account_detail.html", Title = "po交易账款明细", Width = 1024, Height = 768,
-        Style = Htmlayout.Style.WS_SIZEBOX | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_MAXIMIZEBOX)]
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class JitAccountDetailWindow : BaseWindow<object>
     {
         

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// JIT结账单导入
     /// </summary>
     [Window(View = "sales/jit/jit_account_import.html", Title = "账款明细导入", Width = 1024, Height = 768,
-        Style = Htmlayout.Style.WS_SIZEBOX | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_MAXIMIZEBOX)]
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class JitAccountImportWindow : BaseWindow<object>
     {
         

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// Lists online-platform JIT goods so they can be matched to internal specs or suites, given
     /// stock sync rules, synced, and imported or exported.
     /// </summary>
-    [Window(Title = "jit平台货品", Width = 1024, Height = 768, View = "sales/jit/api_goods.html", Style = Style.DARK)]
+    [Window(Title = "jit平台货品", Width = 1024, Height = 768, View = "sales/jit/api_goods.html", Style = Style.WS_OVERLAPPED)]
     class JitApiGoodsWindow : BaseWindow<object>
     {
         private ErrorListWindow errorWin;

@@ -4,7 +4,6 @@ using System.Linq;
 using Htmlayout;
 
 using LorreZo.Control;
-using LorreZo.Utility;
 using LorreZo.Model;
 
 using CommonUtil;

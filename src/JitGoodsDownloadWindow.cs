@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Htmlayout;
 
 using LorreZo.Control;
-using LorreZo.Utility;
 using LorreZo.Model;
 
 using CommonUtil;

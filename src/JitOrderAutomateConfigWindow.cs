@@ -7,7 +7,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/jit/jit_order_automate_config.html", Title = "拣货单自动化配置", Style = Htmlayout.Style.Caption | Htmlayout.Style.CanMove | Htmlayout.Style.MaxButton | Htmlayout.Style.CanResize, Width = 680, Height = 560)]
+    [Window(View = "setting/jit/jit_order_automate_config.html", Title = "拣货单自动化配置", Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 680, Height = 560)]
     class JitOrderAutomateConfigWindow : SimpleConfigWindow
     {
         /// <summary>

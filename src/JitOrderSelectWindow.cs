@@ -5,7 +5,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "sales/jit/jit_pick_select.html", Title = "选择JIT拣货单", Style = Htmlayout.Style.Modal | Htmlayout.Style.TopMost, Width = 960, Height = 640)]
+    [Window(View = "sales/jit/jit_pick_select.html", Title = "选择JIT拣货单", Style = Style.WS_DLGFRAME, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class JitOrderSelectWindow : BaseWindow<Dictionary<string, object>>
     {
         public JitOrderSelectWindow()

@@ -5,7 +5,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-     [Window(View = "sales/jit/jit_invalidgoods.html", Title = "无效货品", Style = Htmlayout.Style.App, Width = 1000, Height = 600)]
+     [Window(View = "sales/jit/jit_invalidgoods.html", Title = "无效货品", Style = Style.WS_OVERLAPPED, Width = 1000, Height = 600)]
     class JitPickInvalidGoodsWindow : BaseWindow<object>
     {
         private ErrorListWindow errorWin = null;

@@ -16,7 +16,7 @@ namespace LorreZo.Control
         public string totalOrderNoStr;
     }
 
-    [Window(View = "sales/jit/sales_jit_order_select.html", Title = "选择拣货单", Style = WindowStyles.WS_MAIN, Width = 960, Height = 640)]
+    [Window(View = "sales/jit/sales_jit_order_select.html", Title = "选择拣货单", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class JitPickOrderSelectWindow : BaseWindow<JitPickOrderSelectParams>
     {       
 

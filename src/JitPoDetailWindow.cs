@@ -5,7 +5,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "PO明细导出", View = "sales/jit/jit_po_detail.html", Style = Htmlayout.Style.ToolWnd, Width = 1600, Height = 1000)]
+    [Window(Title = "PO明细导出", View = "sales/jit/jit_po_detail.html", Style = Style.WS_OVERLAPPED, Width = 1600, Height = 1000, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class JitPoDetailWindow : BaseWindow<bool>
     {
         public JitPoDetailWindow()

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using LorreZo.Common;
 using LorreZo.Model;
 using LorreZo.Service;
 using System.Linq;

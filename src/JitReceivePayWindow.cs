@@ -6,7 +6,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "sales/jit/jit_receive_pay.html", Style = HSW.SW_CAPTION | HSW.SW_TITLEBAR | HSW.SW_SYSMENU | HSW.SW_MODAL, Title = "jit收付款", Width = 400, Height = 320)]
+    [Window(View = "sales/jit/jit_receive_pay.html", Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU, Title = "jit收付款", Width = 400, Height = 320)]
     class JitReceivePayWindow : BaseWindow<Dictionary<string, object>>
     {
         public JitReceivePayWindow() : base() { }

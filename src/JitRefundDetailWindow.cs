@@ -5,7 +5,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "退货明细", View = "sales/jit/jit_refund_detail.html", Style = Style.BORDER_FIXED | Style.TOOL | Style.TOP, Width = 1600, Height = 1000)]
+    [Window(Title = "退货明细", View = "sales/jit/jit_refund_detail.html", Style = Style.WS_OVERLAPPED, Width = 1600, Height = 1000, ExStyle = ExStyle.WS_EX_TOOLWINDOW | ExStyle.WS_EX_TOPMOST)]
     // 仅仅作为退货明细导出
     internal class JitRefundDetailWindow : BaseWindow<bool>
     {

@@ -6,7 +6,7 @@ namespace LorreZo.Control
 {
     [Window(View = "sales/jit/jit_refund_download.html",
     Title = "JIT退换单下载", Width = 600, Height = 300,
-    Style = Style.BORDER_FIXED | Style.TOOL | Style.TOP)]
+    Style = Style.WS_OVERLAPPED, ExStyle = ExStyle.WS_EX_TOOLWINDOW | ExStyle.WS_EX_TOPMOST)]
     /// <summary>
     /// 订单下载的窗体
     /// </summary>

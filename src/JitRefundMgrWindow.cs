@@ -10,7 +10,7 @@ namespace LorreZo.Control
 {
     [Window(View = "sales/jit/jit_refund_mgr.html",
         Title = "唯品会退换管理", Width = 1024, Height = 768,
-        Style = Style.BORDER | Style.GENERAL | Style.RESIZEABLE)]
+        Style = Style.WS_BORDER | Style.WS_THICKFRAME)]
     // JIT退换管理窗体
     internal class JitRefundMgrWindow : BaseWindow<object>
     {

@@ -6,9 +6,9 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Window(View = "sales/jit/jit_refund_select.html",
-        Style = Style.BORDER_FIXED | Style.TOOL,
+        Style = Style.WS_OVERLAPPED,
         Title = "选择JIT退货单",
-        Width = 1100, Height = 640)]
+        Width = 1100, Height = 640, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     // 选择JIT退货单窗体
     internal class JitRefundSelectWindow : BaseWindow<Dictionary<string, object>>
     {

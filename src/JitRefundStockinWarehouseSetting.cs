@@ -7,7 +7,7 @@ namespace LorreZo.Control
 {
     [Window(View = "setting/jit/jit_refund_stockin_warehouse_setting.html",
         Title = "JIT退货仓库设置",
-        Style = Htmlayout.Style.Caption | Htmlayout.Style.CanMove | Htmlayout.Style.MaxButton | Htmlayout.Style.CanResize,
+        Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
         Width = 640, Height = 420)]
     class JitRefundStockinWarehouseSetting : BaseWindow<int>
     {

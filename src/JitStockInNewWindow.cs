@@ -1,5 +1,4 @@
 using CommonUtil;
-using CommonUI;
 using Htmlayout;
 using fastJSON;
 using System;

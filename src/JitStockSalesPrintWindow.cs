@@ -23,7 +23,7 @@ namespace LorreZo.Control
         public int Copies;
     }
 
-    [Window(View = "stock/stock_out/jit_stock_sales_print_plan.html", Title = "jit打印方案", Style = WindowStyles.WS_MODAL, Width = 600, Height = 350)]
+    [Window(View = "stock/stock_out/jit_stock_sales_print_plan.html", Title = "jit打印方案", Style = Style.WS_DLGFRAME, Width = 600, Height = 350)]
     class JitStockSalesPrintWindow : BaseWindow<JitPrintSettingParams>
     {
         string saleTempKey = string.Empty;

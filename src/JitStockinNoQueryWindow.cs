@@ -3,7 +3,7 @@ using Htmlayout;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_out/jit_stockin_no_query.html", Title = "唯品入库单号查询", Style = WindowStyles.WS_MAIN, Width = 1500, Height = 1000)]
+    [Window(View = "stock/stock_out/jit_stockin_no_query.html", Title = "唯品入库单号查询", Style = Style.WS_OVERLAPPED, Width = 1500, Height = 1000)]
     class JitStockinNoQueryWindow : BaseWindow<object>
     {
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using WarehouseInside;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// Print service that sends JIT packing-box jobs to local printers, each set up with two
     /// templates.
     /// </summary>
-    [Window(View = "stock/print_service/jit_pack_box_print.html", Title = "JIT装箱打印", Style = Style.MAIN | Style.CONTROLS | Style.RESIZE | Style.MINIMIZE, Width = 960, Height = 640)]
+    [Window(View = "stock/print_service/jit_pack_box_print.html", Title = "JIT装箱打印", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX, Width = 960, Height = 640)]
     class JitStockoutPackPrintServiceWindow : StockPrintServiceWindow
     {
         /// <summary>

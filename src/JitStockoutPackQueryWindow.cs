@@ -6,7 +6,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_out/jit_stockout_pack_query.html", Title = "装箱单查询", Style = WindowStyles.WS_MAIN, Width = 1500, Height = 1000)]
+    [Window(View = "stock/stock_out/jit_stockout_pack_query.html", Title = "装箱单查询", Style = Style.WS_OVERLAPPED, Width = 1500, Height = 1000)]
     class JitStockoutPackQueryWindow : BaseWindow<object>
     {
         protected override void OnLoad()

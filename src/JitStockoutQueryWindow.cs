@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Lists vendor JIT outbound orders on top of the shared editable stockout query screen,
     /// swapping in the JIT procedures for listing, submitting, checking and refreshing.
     /// </summary>
-    [Window(Title = "JIT出库单管理", Width = 700, Height = 350, View = "stock/stock_out/jit_stockout_query.html", Style = Style.DARK)]
+    [Window(Title = "JIT出库单管理", Width = 700, Height = 350, View = "stock/stock_out/jit_stockout_query.html", Style = Style.WS_OVERLAPPED)]
     class JitStockOutQueryWindow : StockOutQueryEditableWindow
     {
         protected override void OnLoad()

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Htmlayout;
 
 using LorreZo.Control;
-using LorreZo.Utility;
 using LorreZo.Model;
 
 using CommonUtil;
@@ -22,7 +21,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(View = "sales/jit/jit_stock_manual_syn.html",
             Title = "自定义数量库存同步",
-            Style = SW.CHILD | SW.TITLEBAR | SW.RESIZEABLE | SW.CONTROLS,
+            Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_THICKFRAME,
             Width = 1200, Height = 600)]
 
     class JitSynManualEditWindow : BaseWindow<List<long>>

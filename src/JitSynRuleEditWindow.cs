@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Htmlayout;
 
 using LorreZo.Control;
-using LorreZo.Utility;
 using LorreZo.Model;
 
 using CommonUtil;
@@ -20,7 +19,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(View = "sales/jit/syn_rules_edit.html",
             Title = "库存同步策略",
-            Style = SW.CHILD | SW.TITLEBAR | SW.RESIZEABLE | SW.CONTROLS,
+            Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_THICKFRAME,
             Width = 1024, Height = 600)]
 
     class JitSynRuleEditWindow : BaseWindow<List<long>>

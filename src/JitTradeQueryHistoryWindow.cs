@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Platform;
 using Htmlayout;
 using CommonUtil;
-using LorreZoService;
 
 namespace LorreZo.Control
 {

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using LorreZo.Control;
-using LorreZo.Utility;
 using LorreZo.Model;
 
 using Htmlayout;
@@ -21,7 +20,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(View = "sales/jit/jit_trade_query.html",
         Title = "Jit实时订单",
-        Style = SW.MAIN,
+        Style = Style.WS_OVERLAPPED,
         Width = 1024, Height = 768)]
     public class JitTradeQueryWindow : BaseWindow<object>
     {

@@ -4,15 +4,13 @@ using System.Linq;
 using LorreZo.Model;
 using CommonUtil;
 using Htmlayout;
-using LorreZo.SDK;
-using HtmlayoutControl;
 
 namespace LorreZo.Control
 {
     /// <summary>
     /// Ladder_gift_rule 修改
     /// </summary>
-    [Window(View = "setting/strategy/ladder_gift_rule_edit.html", Style = WindowStyles.WS_DEFAULT,
+    [Window(View = "setting/strategy/ladder_gift_rule_edit.html", Style = Style.WS_OVERLAPPED,
         Width = 900, Height = 600)]
     internal class LadderGiftRuleEditWindow : BaseWindow<RuleParams>
     {

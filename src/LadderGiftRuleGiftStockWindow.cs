@@ -7,7 +7,7 @@ namespace LorreZo.Control
 {
     [Window(View = "setting/strategy/gift_rule_gift_stock.html",
         Title = "赠品库存",
-        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SIZEBOX,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME,
         Width = 1200, Height = 600)]
     class LadderGiftRuleGiftStockWindow : BaseWindow<int>
     {

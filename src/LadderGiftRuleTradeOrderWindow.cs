@@ -13,7 +13,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(View = "setting/strategy/gift_rule_trade_order.html", 
         Title = "查看已送订单（最近14天赠送）",
-        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SIZEBOX,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME,
         Width = 1200, Height = 600)]
     class LadderGiftRuleTradeOrderWindow : BaseWindow<int>
     {       

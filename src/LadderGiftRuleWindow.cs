@@ -7,7 +7,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/strategy/ladder_gift_rule.html", Style = Style.FIXED | Style.CAN_MINIMIZE | Style.TITLEBAR, Title = "阶梯满赠", Width = 900, Height = 600)]
+    [Window(View = "setting/strategy/ladder_gift_rule.html", Style = Style.WS_CAPTION | Style.WS_MINIMIZEBOX, Title = "阶梯满赠", Width = 900, Height = 600)]
     class LadderGiftRuleWindow : BaseWindow<object>
     {
         protected override void OnLoad()

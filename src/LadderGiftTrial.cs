@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(View = "setting/strategy/gift_trial.html", 
         Title = "阶梯满赠赠品试算",
-        Style = Style.WS_VISIBLE|Style.WS_CAPTION|Style.WS_SIZEBOX,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME,
         Width = 1200, Height = 600)]
     class LadderGiftTrial : BaseWindow<Dictionary<string, object>>
     {

@@ -13,7 +13,7 @@ namespace LorreZo.Control
     [Window(
         View = "fenxiao/provider/leftOverGoods/fenxiao_left_over_goods_suggest.html",
         Title = "滞销货品转供销尾货功能上新提示",
-        Style = Style.ALERT | Style.CONTROLS,
+        Style = Style.WS_OVERLAPPED,
         Width = 1152,
         Height = 650
         )]

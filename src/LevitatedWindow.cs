@@ -9,7 +9,7 @@ using LorreZo.Service;
 namespace LorreZo.Control
 {
     [Window(View = "common/levitated.html", Title = "悬浮窗", Width = 137, Height = 38,
-        Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN, ExStyle = ExStyle.NOACTIVATE | ExStyle.TOOLWINDOW)]
+        Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN, ExStyle = ExStyle.WS_EX_NOACTIVATE | ExStyle.WS_EX_TOOLWINDOW)]
     class LevitatedWindow : BaseWindow<string>
     {
         public int exportMessageCookieId;

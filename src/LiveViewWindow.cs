@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using XExcel;
 using fastJSON;
 using Microsoft.Win32;
 using Htmlayout;
-using Htmlayout.Graphics;
-using Htmlayout.Events;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;

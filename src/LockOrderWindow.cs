@@ -6,7 +6,7 @@ using static CommonUtil.ExtensionMethods;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_lock/lock_order_mgr.html", Title = "锁定单据", Style = WindowStyles.WS_MINIMIZEBOX | WindowStyles.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_lock/lock_order_mgr.html", Title = "锁定单据", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     public class LockOrderManageWindow : BaseWindow<Object>
     {
 

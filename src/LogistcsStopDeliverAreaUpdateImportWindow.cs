@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using CommonUtil.Logger;
 using LorreZo.Model;
 using LorreZo.Service;
 

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// Lets the user override the carrier per shop. The result is handed back in args.Values, keyed
     /// by shop id, and nothing is saved here.
     /// </summary>
-    [Window(View = "setting/logistics/logistics_by_shop.html", Title = "店铺指定物流", Style = Style.POPUP | Style.TITLEBAR | Style.CONTROLS | Style.RESIZEABLE, Width = 840, Height = 600)]
+    [Window(View = "setting/logistics/logistics_by_shop.html", Title = "店铺指定物流", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 840, Height = 600)]
     internal class LogisticsByShopWindow : BaseWindow<FlowChartJsonOptionParams>
     {
         public LogisticsByShopWindow()

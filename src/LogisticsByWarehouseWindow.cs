@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// Lets the user override the carrier per warehouse. The result is handed back in args.Values,
     /// keyed by warehouse id, and nothing is saved here.
     /// </summary>
-    [Window(View = "setting/logistics/logistics_by_warehouse.html", Title = "仓库指定物流", Style = Style.POPUP | Style.TITLEBAR | Style.CONTROLS | Style.RESIZEABLE, Width = 840, Height = 600)]
+    [Window(View = "setting/logistics/logistics_by_warehouse.html", Title = "仓库指定物流", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 840, Height = 600)]
     internal class LogisticsByWarehouseWindow : BaseWindow<FlowChartJsonOptionParams>
     {
         public LogisticsByWarehouseWindow()

@@ -20,7 +20,7 @@ namespace LorreZo.Control
         public bool isQuote;
     }
 
-    [Window(View = "setting/logistics/logistics_postage.html", Title = "物流资费", Style = Style.STYLE_DIALOG | Style.STYLE_TITLEBAR | Style.STYLE_CLOSE | Style.STYLE_ALPHA_BLEND, Width = 800, Height = 600)]
+    [Window(View = "setting/logistics/logistics_postage.html", Title = "物流资费", Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU, Width = 800, Height = 600)]
     class LogisticsFeeWindow : BaseWindow<LogisticsFeeParams>
     {
         public LogisticsFeeWindow()

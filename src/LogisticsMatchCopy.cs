@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Module;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "物流匹配复制", View = "setting/logistics/logistics_copy.html", Style = (Style.BORDER | Style.TITLEBAR | Style.CENTER_ON_PARENT), Width = 450, Height = 300)]
+    [Window(Title = "物流匹配复制", View = "setting/logistics/logistics_copy.html", Style = Style.WS_CAPTION | Style.WS_BORDER, Width = 450, Height = 300)]
     class LogisticsMatchCopy : BaseWindow<Boolean>
     {
         int curMatchMode;

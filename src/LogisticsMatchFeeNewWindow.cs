@@ -6,7 +6,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/logistics/logistics_match_fee_new.html", Title = "物流资费新版", Style = Style.WS_POPUP | Style.WS_SYSMENU | Style.THEME_FRAME, Width = 950, Height = 600)]
+    [Window(View = "setting/logistics/logistics_match_fee_new.html", Title = "物流资费新版", Style = Style.WS_POPUP | Style.WS_SYSMENU, Width = 950, Height = 600)]
     class LogisticsMatchFeeNewWindow : BaseWindow<object>
     {
         #region 初始化

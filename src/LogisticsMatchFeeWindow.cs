@@ -13,7 +13,7 @@ using fastJSON;
 namespace LorreZo.Control
 {
     [Window(View = "setting/logistics/logistics_match_fee.html", Title = "物流资费", Width = 950, Height = 600,
-        Style = Style.WS_CAPTION | Style.WS_SIZEBOX | Style.WS_SYSMENU | Style.WS_VISIBLE)]
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     class LogisticsMatchFeeWindow : BaseWindow<Object>
     {
         /// <summary>

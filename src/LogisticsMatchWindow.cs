@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Control;
-using LorreZo.Misc;
-using LorreZo.Misc.ExtensionMap;
 using LorreZo.Model;
-using LorreZo.Module;
-using LorreZo.schedular;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/logistics/logistics_match.html", Title = "物流匹配", Style = (Style.CAPTION | Style.DLG_CENTER_WINDOW), Width = 800, Height = 600)]
+    [Window(View = "setting/logistics/logistics_match.html", Title = "物流匹配", Style = Style.WS_CAPTION | Style.WS_DLGFRAME, Width = 800, Height = 600)]
     class LogisticsMatchWindow : BaseWindow<Object>
     {
         int curMatchMode;

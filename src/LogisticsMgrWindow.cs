@@ -1,15 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Widget;
 using LorreZo.Service;
-using LorreZo.Config;
 using LorreZo.Model;
 
 
 namespace LorreZo.Control
 {
-    [Window(View = "finance/settle/logistics_mgr.html", Title = "物流单管理", Style = Style.WS_OVERLAPPED | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_RESIZEABLE, Width = 540, Height = 320)]
+    [Window(View = "finance/settle/logistics_mgr.html", Title = "物流单管理", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 540, Height = 320)]
     class LogisticsMgrWindow : BaseWindow<Object>
     {
         /// <summary>

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Control;
-using LorreZo.HtmlLayout;
 using LorreZo.Model;
 
 namespace LorreZo.Control

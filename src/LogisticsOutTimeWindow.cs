@@ -4,7 +4,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "物流超时设置", View = "statistic/sta_sell/logistics_out_time_setting.html", Width = 950, Height = 600, Style = WindowStyles.WS_POPUP | WindowStyles.WS_VISIBLE | WindowStyles.WS_CAPTION | WindowStyles.WS_SYSMENU | WindowStyles.WS_MAXIMIZEBOX)]
+    [Window(Title = "物流超时设置", View = "statistic/sta_sell/logistics_out_time_setting.html", Width = 950, Height = 600, Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX)]
     class LogisticsOutTimeWindow : BaseWindow<object>
     {
         /// <summary>

@@ -4,7 +4,7 @@ using Htmlayout;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/logistics/logistics_postage_copy.html", Title = "物流资费复制", Style = Style.THEME_FRAME | Style.WS_POPUP | Style.WS_SYSMENU, Width = 450, Height = 300)]
+    [Window(View = "setting/logistics/logistics_postage_copy.html", Title = "物流资费复制", Style = Style.WS_POPUP | Style.WS_SYSMENU, Width = 450, Height = 300)]
     class LogisticsPostageBatchCopyWindow : BaseWindow<LogisticsBatchCopyParams>
     {
         ErrorListWindow errorWin;

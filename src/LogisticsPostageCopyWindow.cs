@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(View = "fenxiao/fenxiao/logistics/logistics_postage_copy.html",
         Title = "物流资费复制",
-        Style = Style.Dialog | Style.StyleTheme,
+        Style = Style.WS_DLGFRAME,
         Width = 450,
         Height = 300)]
     class LogisticsPostageCopyWindow : BaseWindow<object>

@@ -4,7 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using LorreZo;
 using LorreZo.Control;
-using LorreZo.CommonUtil;
+using CommonUtil;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -15,8 +15,7 @@ namespace LorreZo.Control
     /// save, and removed regions travel separately in deleteArea.
     /// </summary>
     [Window(View = "setting/logistics/logistics_postage_new.html", Title = "物流资费编辑", Width = 1340, Height = 700,
-    Style = Htmlayout.Style.StackingContext | Htmlayout.Style.Caption | Htmlayout.Style.ThickFrame | Htmlayout.Style.CanMinimize |
-        Htmlayout.Style.CloseButton | Htmlayout.Style.BlockMouseExceptWindow)]
+    Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX)]
     class LogisticsPostageNewWindow : BaseWindow<LogisticsFeeNewParams>
     {
         private int targetId;

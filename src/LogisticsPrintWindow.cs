@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Picks the print template for one logistics record. When "prev" is true the picker and
     /// buttons are hidden and only the preview image shows.
     /// </summary>
-    [Window(View = "setting/logistics/new_setting_toys/logistics_print.html", Title = "设置打印模板", Style = Style.STYLE_APP_WINDOW, Width = 400, Height = 635)]
+    [Window(View = "setting/logistics/new_setting_toys/logistics_print.html", Title = "设置打印模板", Style = Style.WS_OVERLAPPED, Width = 400, Height = 635, ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class LogisticsPrintWindow : BaseWindow<IDictionary<string, object>>
     {
 

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// List of postage settlements with search, import, recalculation and the same status-driven
     /// batch actions as stock-count settlements.
     /// </summary>
-    [Window(View = "finance/settle/logistics_settle_mgr.html", Title = "邮资结算", Style = Style.POPUP | Style.RESIZE, Width = 540, Height = 320)]
+    [Window(View = "finance/settle/logistics_settle_mgr.html", Title = "邮资结算", Style = Style.WS_POPUP | Style.WS_THICKFRAME, Width = 540, Height = 320)]
     class LogisticsSettleMgrWindow : BaseWindow<object>
     {
         #region Load

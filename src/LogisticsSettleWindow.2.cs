@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Widget;
-using LorreZo.Config;
 using LorreZo.Service;
 using LorreZo.Model;
 
@@ -12,7 +10,7 @@ namespace LorreZo.Control
     /// Postage settlement; args is the settlement id, and 0 means a new settlement not yet created
     /// by an import.
     /// </summary>
-    [Window(View = "finance/settle/logistics.html", Title = "邮资结算", Style = Style.WS_OVERLAPPED | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_RESIZEABLE, Width = 540, Height = 320)]
+    [Window(View = "finance/settle/logistics.html", Title = "邮资结算", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 540, Height = 320)]
     class LogisticsSettleWindow : BaseWindow<int>
     {
         protected override void OnLoad()

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Editor for one postage settlement; args is its id, or 0 until the first save creates it.
     /// </summary>
-    [Window(View = "finance/settle/logistics_settle.html", Title = "邮资结算", Style = Style.POPUP, Width = 540, Height = 320)]
+    [Window(View = "finance/settle/logistics_settle.html", Title = "邮资结算", Style = Style.WS_POPUP, Width = 540, Height = 320)]
     class LogisticsSettleWindow : BaseWindow<int>
     {
         [Bind("#main_tabs")]

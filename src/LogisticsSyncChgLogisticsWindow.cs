@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 
 using Htmlayout;
-using Htmlayout.PInvoke;
 
 using CommonUtil;
 

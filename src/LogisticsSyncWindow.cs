@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Windows;
 
 using Htmlayout;
-using Htmlayout.PInvoke;
 
 using CommonUtil;
 

@@ -7,7 +7,6 @@ using Htmlayout;
 
 namespace LorreZo.Control
 {
-    using FlatBar;
 
     /// <summary>
     /// 物流追踪授权窗口

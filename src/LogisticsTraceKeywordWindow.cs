@@ -4,7 +4,6 @@ using Htmlayout;
 
 namespace LorreZo.Control
 {
-    using FlatBar;
 
     /// <summary>
     /// 关键词窗口

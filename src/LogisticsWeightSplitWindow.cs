@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Platform;
 using CommonUtil;
-using LorreZoService;
 
 namespace LorreZo.Control
 {

@@ -3,17 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using LorreZo.Application;
-using LorreZo.Binding;
-using LorreZo.Extension;
-using LorreZo.Logger;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Service.Hotplug;
-using LorreZo.Service.Printer;
-using LorreZo.Service.Swap;
-using LorreZo.Service.Taobao;
-using LorreZo.Service.Utils;
 
 namespace LorreZo.Control
 {

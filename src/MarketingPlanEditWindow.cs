@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Dialog for creating or editing one plan; args holds planId only when editing, and a closing
     /// result of 1 tells the caller to refresh.
     /// </summary>
-    [Window(Title = "营销方案-编辑", View = "crm/marketing/marketing_Plan_edit.html", Style = Style.DIALOG_WINDOW, Width = 600, Height = 400)]
+    [Window(Title = "营销方案-编辑", View = "crm/marketing/marketing_Plan_edit.html", Style = Style.WS_DLGFRAME, Width = 600, Height = 400)]
     class MarketingPlanEditWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

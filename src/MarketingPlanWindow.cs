@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Window listing marketing plans on top and the customer results of the checked plan below;
     /// every plan action works on the single checked row of #plan_list.
     /// </summary>
-    [Window(Title = "营销管理", View = "crm/marketing/marketing_plan.html", Style = Style.WINDOW, Width = 900, Height = 600)]
+    [Window(Title = "营销管理", View = "crm/marketing/marketing_plan.html", Style = Style.WS_OVERLAPPED, Width = 900, Height = 600)]
     class MarketingPlanWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -1,8 +1,4 @@
 using Htmlayout;
-using Htmlayout.ElementExtensions;
-using Htmlayout.WindowExtensions;
-using Htmlayout.Behaviors;
-using Htmlayout.Behaviors.DbPager;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;

@@ -4,7 +4,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "crm/member/member_edit.html", Title = "会员编辑", Style = Style.TITLEBAR | Style.RESIZE | Style.MAIN_WINDOW, Width = 900, Height = 600)]
+    [Window(View = "crm/member/member_edit.html", Title = "会员编辑", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 900, Height = 600)]
     class MemberEditWindow : BaseWindow<int>
     {
         int memberId;

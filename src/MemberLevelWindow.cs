@@ -6,7 +6,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "crm/member/member_level.html", Title = "会员等级", Style = Style.TITLEBAR | Style.RESIZE | Style.MAIN_WINDOW, Width = 800, Height = 580)]
+    [Window(View = "crm/member/member_level.html", Title = "会员等级", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 800, Height = 580)]
     class MemberLevelWindow : BaseWindow<RefValue<bool>>
     {
         protected override void OnLoad()

@@ -1,7 +1,6 @@
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.Wire;
 
 namespace LorreZo.Control
 {

@@ -8,7 +8,6 @@ using fastJSON;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;
-using Newtonsoft.Json.Linq;
 using WebSocketSharp;
 using System.Numerics;
 

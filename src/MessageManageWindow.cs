@@ -10,15 +10,12 @@ using CommonUtil;
 using fastJSON;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.sqlserver;
 using LorreZo.Service;
-using LorreZo.Service.Crypto;
 using Utils = CommonUtil.Utils;
-using AliyunOss;
 
 namespace LorreZo.Control
 {
-    [Window(View = "oa/message_manage.html", Title = "消息管理", Width = 960, Height = 640, Style = Style.CAPTION | Style.MAIN_WINDOW | Style.RESIZE_MAXIMIZE | Style.CONTROLS)]
+    [Window(View = "oa/message_manage.html", Title = "消息管理", Width = 960, Height = 640, Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class MessageManageWindow : BaseWindow<object>
     {
         int limit;
@@ -177,7 +174,7 @@ namespace LorreZo.Control
         [MouseWheel("#left")]
         void OnMouseWheel1(Element e)
         {
-            if (e.Child(0).GetLocation(ElementAreas.SCROLLABLE_AREA).Y <= 0)
+            if (e.Child(0).GetLocation(ElementAreas.SCROLLABLE_AREA).Top <= 0)
             {
                 Debounce(() =>
                 {
@@ -216,7 +213,7 @@ namespace LorreZo.Control
         }
     }
 
-    [Window(View = "oa/message_manage_pop.html", Title = "消息管理", Width = 600, Height = 400,Style = Style.CHILD_WINDOW | Style.MAIN_WINDOW | Style.BALLOON, NoBorder = true)]
+    [Window(View = "oa/message_manage_pop.html", Title = "消息管理", Width = 600, Height = 400,Style = Style.WS_CHILD, NoBorder = true)]
     class MessageManagePopWindow: MessageManageWindow
     {
         protected override void OnLoad()

@@ -1,20 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LorreZo.Inet;
-using LorreZo.Io;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Util;
-using LorreZo.Protocol.Ac;
-using mshtml;
 using Htmlayout;
-using LorreZo.Protocol;
 using fastJSON;
 
 namespace LorreZo.Control
 {
-    [Window(View = "crm/card_notice/message_card_notice_record.html", Title = "消息卡片通知记录", Width = 960, Height = 640, Style = Style.POPUP | Style.CAPTION | Style.SYSMENU | Style.THICK_FRAME | Style.HIDE_MINIMIZE_BOX)]
+    [Window(View = "crm/card_notice/message_card_notice_record.html", Title = "消息卡片通知记录", Width = 960, Height = 640, Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     class MsgCardNoticeRecordWindow : BaseWindow<object>
     {
         public MsgCardNoticeRecordWindow()

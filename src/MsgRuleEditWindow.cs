@@ -12,7 +12,7 @@ namespace LorreZo.Control
 	/// </summary>
 	[Window(View = "setting/strategy/msg_rule_edit.html",
 		Title = "消息发送策略-编辑",
-		Style = WindowStyle.MODAL_WINDOW | WindowStyle.HAS_SYSMENU | WindowStyle.TITLEBAR | WindowStyle.RESIZEABLE,
+		Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME,
 		Width = 450, Height = 330)]
 	class MsgRuleEditWindow : BaseWindow<int>
 	{

@@ -9,7 +9,7 @@ namespace LorreZo.Control
 	/// </summary>
 	[Window(View = "setting/strategy/msg_strategy_template.html",
 	Title = "消息发送策略",
-	Style = WindowStyle.MODAL_WINDOW | WindowStyle.HAS_SYSMENU | WindowStyle.TITLEBAR | WindowStyle.RESIZEABLE,
+	Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME,
 	Width = 960, Height = 640)]
 	class MsgStrategyTemplateWindow : BaseWindow<object>
 	{

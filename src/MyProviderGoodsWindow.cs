@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Platform;
 using CommonUtil;
 
 namespace LorreZo.Control

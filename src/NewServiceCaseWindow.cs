@@ -9,7 +9,7 @@ using LorreZo.Service;
 namespace LorreZo.Control
 {
 	[Window(View = "oa/servicecase_new.html", Title = "新建事务",
-		Style = Style.WS_OVERLAPPED | Style.WS_CAPTION | Style.WS_VISIBLE | Style.WS_EX_ACCEPTFILES | Style.WS_EX_COMPOSITED,Width = 960, Height = 640)]
+		Style = Style.WS_VISIBLE | Style.WS_CAPTION,Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_ACCEPTFILES)]
 	class NewServiceCaseWindow : BaseWindow<TaskParams>
 	{
 		public NewServiceCaseWindow() { }

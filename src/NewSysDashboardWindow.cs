@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using fastJSON;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.sqlserver;
 using LorreZo.Service;
 using Utils = CommonUtil.Utils;
 using CommonUtil;
@@ -17,7 +16,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [Window(View = "statistic/sta_schedules/new_dashboard.html", Title = "管理看板",
-    Width = 1024, Height = 768, Style = Style.WINDOW_VISIBLE | Style.MAIN_WINDOW | Style.RESIZE_MAXIMIZE | Style.CONTROLS)]
+    Width = 1024, Height = 768, Style = Style.WS_VISIBLE | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class NewSysDashboardWindow : BaseWindow<object>
     {
         protected override void OnLoad()

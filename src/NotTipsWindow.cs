@@ -2,7 +2,6 @@ using Htmlayout;
 using LorreZo.Model;
 using LorreZo.Service;
 using System.Collections.Generic;
-using LorreZo.Service.Def;
 namespace LorreZo.Control
 {
     /// <summary>
@@ -14,7 +13,7 @@ namespace LorreZo.Control
         public int WarehouseId;
     }
     [Window(View = "sales/trade_check/not_tips.html",
-        Title = "提示", Style = Style.WS_DIALOG_STYLE, Width = 700, Height = 390)]
+        Title = "提示", Style = Style.WS_DLGFRAME, Width = 700, Height = 390)]
     class NotTipsWindow : BaseWindow<TradeAddBatchExpireParams>
     {
         #region 窗口初始化

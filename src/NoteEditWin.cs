@@ -1,7 +1,7 @@
 using Htmlayout;
+using System.Windows.Forms;
 using System;
 using LorreZo.Model;
-using LorreZo.Model.P;
 
 namespace LorreZo.Control
 {
@@ -18,7 +18,7 @@ namespace LorreZo.Control
         public int NoteCount;
     }
 
-    [Window(View = "common/note.html", Title = "便签", Style = Htmlayout.Style.WS_POPUPWINDOW | Htmlayout.Style.DS_MODALFRAME, Width = 600, Height = 400)]
+    [Window(View = "common/note.html", Title = "便签", Style = Style.WS_POPUPWINDOW | Style.WS_DLGFRAME, Width = 600, Height = 400)]
     class NoteEditWindow : BaseWindow<NoteEditParams>
     {
         protected override void OnLoad()

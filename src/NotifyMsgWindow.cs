@@ -18,7 +18,7 @@ namespace LorreZo.Control
     }
 
 
-    [Window(View = "help/notify.html", Title = "通知消息", Style = Htmlayout.Style.NoCaption | Htmlayout.Style.MainWindow, Width = 600, Height = 400, NoBorder = true)]
+    [Window(View = "help/notify.html", Title = "通知消息", Style = Style.WS_OVERLAPPED, Width = 600, Height = 400, NoBorder = true)]
     class NotifyMsgWindow : BaseWindow<NotifyMsgParams>
     {
         protected override void OnLoad()

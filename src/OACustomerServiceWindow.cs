@@ -1,13 +1,12 @@
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.DB;
 
 namespace LorreZo.Control
 {
     [Window(
 		View = "help/oa_customer_service.html",
 		Title = "客户服务中心",
-		Style = ControlUtils.ALT1_WINDOW_STYLE | ControlUtils.ALT3_WINDOW_STYLE | Style.UniqueDialog,
+		Style = Style.WS_DLGFRAME,
 		Width = 960,
 		Height = 640
     )]

@@ -1,13 +1,9 @@
 using CommonUtil;
-using CommonUtil.Logger;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.Trade;
 using LorreZo.Service;
 using System;
 using System.Collections.Generic;
-using LorreZo.Model.Trade.Facade;
-using LorreZo.Model.Finance;
 using System.Linq;
 using System.Collections;
 

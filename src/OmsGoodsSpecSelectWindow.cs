@@ -1,10 +1,8 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Control;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using LorreZo.Message;
 using LorreZo.Model;
 using LorreZo.Service;
 

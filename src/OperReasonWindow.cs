@@ -9,7 +9,7 @@ namespace LorreZo.Control
     [Window(
         View = @"setting/oper_reason.html",
         Title = "操作原因",
-        Style = HtmlayoutWindowStyles.WS_CAPTION | HtmlayoutWindowStyles.WS_SYSMENU,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU,
         Width=800,
         Height=580)]
     class OperReasonWindow:BaseWindow<OPER_REASON_TYPE> {

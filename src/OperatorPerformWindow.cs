@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Operator performance window; filtering by date switches to a per-day procedure.
     /// </summary>
-    [Window(View = "statistic/sta_performance/operator_performance.html", Title = "操作员绩效", Style = Style.TOOL_WINDOW | Style.SHADOW | Style.TOPMOST, Width = 960, Height = 640)]
+    [Window(View = "statistic/sta_performance/operator_performance.html", Title = "操作员绩效", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOOLWINDOW | ExStyle.WS_EX_TOPMOST)]
     internal class OperatorPerformWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Scan station that records which operator, in which role, handled an outbound order, and
     /// keeps a running count of registered orders.
     /// </summary>
-    [Window(View = "stock/stock_sales/operator_register.html", Title = "操作员登记", Style = Style.TOOL_WINDOW | Style.SHADOW | Style.TOPMOST, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_sales/operator_register.html", Title = "操作员登记", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768, ExStyle = ExStyle.WS_EX_TOOLWINDOW | ExStyle.WS_EX_TOPMOST)]
     internal class OperatorRegisterWindow : BaseWindow<object>
     {
         private WaveOut audio;

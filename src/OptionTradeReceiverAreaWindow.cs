@@ -8,7 +8,7 @@ using LorreZo.Service;
 namespace LorreZo.Control
 {
     [Window(View = @"setting/strategy/trade_receiver_area.html", Title = "地址选项",
-        Style = Style.SYSTEM_MENU | Style.MINIMIZE_BOX | Style.TITLEBAR,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX,
         Width = 760, Height = 540)]
     class OptionTradeReceiverAreaWindow : BaseWindow<object>
     {

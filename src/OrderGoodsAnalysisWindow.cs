@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using CommonUtil.RPC;
 using LorreZo.Model;
 using LorreZo.Service;
 using fastJSON;
@@ -15,7 +14,7 @@ namespace LorreZo.Control
     /// the field lists, the template row and the totals footer used below.
     /// </summary>
     [Window(Title = "订单货品分析", Width = 960, Height = 640,
-         Style = WndStyles.WS_CHILD | WndStyles.WS_VISIBLE | WndStyles.WS_CLIPCHILDREN,
+         Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN,
         View = "statistic/sta_advance/order_goods.html")]
     class OrderGoodsAnalysisWindow : BaseWindow<object>
     {

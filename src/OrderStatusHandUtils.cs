@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
+using Forms = System.Windows.Forms;
 
 namespace LorreZo.Control
 {
@@ -53,8 +54,8 @@ namespace LorreZo.Control
     }
 
     [Window(View = "common/quick_inputs_set.html", Title = "快捷输入",
-            Style = Style.STYLE_RESIZEABLE | Style.STYLE_TOOL | Style.STYLE_CONTROLS | Style.STYLE_MAXIMIZABLE,
-            Width = 400, Height = 300)]
+            Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
+            Width = 400, Height = 300, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class QuickInputsSetWindow : BaseWindow<Dictionary<string, dynamic>>
     {
         int type = 0;
@@ -89,12 +90,12 @@ namespace LorreZo.Control
             // argument was passed.
             LorreZo.Model.DB.Exec("setting.UserCfgData.insert", new dynamic[] { 4, type, 0, 0, qtinput });
 
-            EndDialog(Forms.DialogResult.OK);
+            EndDialog((int)Forms.DialogResult.OK);
         }
     }
 
     [Window(View = "common/excel_field_select.html", Title = "选择EXCEL列",
-            Style = Style.STYLE_FIXED | Style.STYLE_TOOL | Style.STYLE_CONTROLS, Width = 300, Height = 200)]
+            Style = Style.WS_OVERLAPPED, Width = 300, Height = 200, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class ExcelFieldSelectWindow : BaseWindow<Dictionary<string, dynamic>>
     {
         protected override void OnLoad()
@@ -130,7 +131,7 @@ namespace LorreZo.Control
             }
             args["value"] = selectValue;
             LorreZo.Model.LDB.Cfg["cfg_excel_select_field"] = selectValue;
-            EndDialog(Forms.DialogResult.OK);
+            EndDialog((int)Forms.DialogResult.OK);
         }
     }
 }

@@ -4,7 +4,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "字段解释", View = "statistic/sta_sell/order_warning_help_alert.html", Width = 700, Height = 400, Style = WindowStyles.WS_POPUP | WindowStyles.WS_VISIBLE | WindowStyles.WS_CAPTION | WindowStyles.WS_SYSMENU | WindowStyles.WS_MAXIMIZEBOX)]
+    [Window(Title = "字段解释", View = "statistic/sta_sell/order_warning_help_alert.html", Width = 700, Height = 400, Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX)]
     class OrderWarningHelpAlertWindow : BaseWindow<object>
     {
         protected override void OnLoad()

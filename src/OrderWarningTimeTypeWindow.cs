@@ -4,7 +4,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "时间类型配置", View = "statistic/sta_sell/order_warning_time_type.html", Width = 600, Height = 330, Style = WindowStyles.WS_POPUP | WindowStyles.WS_VISIBLE | WindowStyles.WS_CAPTION | WindowStyles.WS_SYSMENU | WindowStyles.WS_MAXIMIZEBOX)]
+    [Window(Title = "时间类型配置", View = "statistic/sta_sell/order_warning_time_type.html", Width = 600, Height = 330, Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX)]
     class OrderWarningTimeTypeWindow : BaseWindow<object>
     {
         string PRESELL_TIME_TYPE_KEY = "overdue_warning_presell_time_type";

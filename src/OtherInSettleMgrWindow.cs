@@ -13,7 +13,7 @@ namespace LorreZo.Control
     /// cancel, print and export.
     /// </summary>
     [Window(View = "finance/settle/other_in_mgr.html",
-        Title = "其它入库", Style = Style.WS_VISIBLE | WindowStyles.WS_CAPTION | Style.WS_SYSMENU,
+        Title = "其它入库", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU,
         Width = 540, Height = 320)]
     class OtherInSettleMgrWindow : BaseWindow<object>
     {

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// Settlement editor; args is the settle id, 0 for a new settlement.
     /// </summary>
     [Window(View = "finance/settle/other_in.html",
-        Title = "其它入库业务结算", Style = Style.WS_MODAL | Style.WS_VISIBLE | WindowStyles.WS_SIZEBOX | WindowStyles.WS_CAPTION | Style.WS_SYSMENU,
+        Title = "其它入库业务结算", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME,
         Width = 540, Height = 320)]
     class OtherInSettleWindow : BaseWindow<int>
     {

@@ -1,10 +1,8 @@
 using CommonUtil;
-using CommonUtil.FastJSON;
 using Htmlayout;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using LorreZo.Business;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -15,7 +13,7 @@ namespace LorreZo.Control
     /// Manager list for other-outbound settlements; batch actions go through DoBatchExecute and
     /// per-row status gates the context menu.
     /// </summary>
-    [Window(View = "finance/settle/other_out_mgr.html", Title = "其它出库", Style = Style.STYLE_GLASSY | Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX, Width = 540, Height = 320)]
+    [Window(View = "finance/settle/other_out_mgr.html", Title = "其它出库", Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX, Width = 540, Height = 320)]
     class OtherOutSettleMgrWindow : BaseWindow<object> {
 
         private ErrorListWindow errorWin;
@@ -212,7 +210,7 @@ namespace LorreZo.Control
         }
     }
 
-    [Window(View = "finance/settle/export_other_settle.html", Title = "其它出库结算明细", Style = Style.STYLE_GLASSY | Style.WS_VISIBLE | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_SYSMENU | Style.WS_SIZEBOX, Width = 1124, Height = 600)]
+    [Window(View = "finance/settle/export_other_settle.html", Title = "其它出库结算明细", Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1124, Height = 600)]
     class ExportOtherOutSettleWindow : BaseWindow<int>
     {
 
@@ -235,7 +233,7 @@ namespace LorreZo.Control
     /// Edit window for one settlement; args is the settle id, and 0 means a new settlement chosen
     /// from an outbound order.
     /// </summary>
-    [Window(View = "finance/settle/other_out.html", Title = "其它出库业务结算", Style = Style.STYLE_GLASSY | Style.WS_VISIBLE | Style.WS_SYSMENU, Width = 540, Height = 320)]
+    [Window(View = "finance/settle/other_out.html", Title = "其它出库业务结算", Style = Style.WS_VISIBLE | Style.WS_SYSMENU, Width = 540, Height = 320)]
     class OtherOutSettleWindow : BaseWindow<int>
     {
 

@@ -4,7 +4,7 @@ namespace LorreZo.Control
     using LorreZo.Model;
     using LorreZo.Service;
 
-    [Window(View = "setting/outer_code/outer_code_map_mgr.html", Title = "门店管理", Width = 900, Height = 600, Style = Style.FIX_SIZE | Style.CAN_CLOSE)]
+    [Window(View = "setting/outer_code/outer_code_map_mgr.html", Title = "门店管理", Width = 900, Height = 600, Style = Style.WS_SYSMENU)]
     class OuterCodeMapWindow : BaseWindow<int>
     {
         protected override void OnLoad()

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// settlement; 0 creates a new one, chosen through the select button.
     /// </summary>
     [Window(View = "finance/settle/outer_in.html",
-      Title = "外仓结算", Width = 800, Height = 500, Style = WindowStyle.WS_THEME)]
+      Title = "外仓结算", Width = 800, Height = 500, Style = Style.WS_OVERLAPPED)]
     class OuterInSettleWindow : BaseWindow<int>
     {
         private int outerInId;

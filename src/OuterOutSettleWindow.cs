@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// inbound dialog. There is no shipping-fee sharing.
     /// </summary>
     [Window(View = "finance/settle/outer_out.html",
-      Title = "外仓结算", Width = 800, Height = 500, Style = WindowStyle.WS_THEME)]
+      Title = "外仓结算", Width = 800, Height = 500, Style = Style.WS_OVERLAPPED)]
     class OuterOutSettleWindow : BaseWindow<int>
     {
         private int outerOutId;

@@ -1,5 +1,4 @@
 using Htmlayout;
-using Htmlayout.HLGraphics;
 using CommonUtil;
 using LorreZo.Model;
 

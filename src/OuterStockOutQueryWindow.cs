@@ -6,7 +6,7 @@ using CommonUtil;
 using LorreZo.Model;
 
 namespace LorreZo.Control {
-	[Window(Title="出库调整查询", View="stock/stock_outer/stock_outer_out_query.html", Width = 960, Height = 640, Style = Style.SYSINFO_AND_THEFRAME | Style.DIALOG_WINDOW)]
+	[Window(Title="出库调整查询", View="stock/stock_outer/stock_outer_out_query.html", Width = 960, Height = 640, Style = Style.WS_DLGFRAME)]
 	class OuterStockOutQueryWindow : BaseWindow<object> {
 		/// <summary>
 		/// Holds only the most recent error list window; each batch failure replaces the reference,

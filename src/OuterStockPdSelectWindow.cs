@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Picker dialog for an existing count order. The caller passes an OuterStockPdSelectParams,
     /// and on OK the chosen order's fields are written back into that same object.
     /// </summary>
-    [Window(View = "stock/stock_pd/stock_pd_select.html", Title = "选择盘点单", Width = 960, Height = 640, Style = WindowStyle.ThickFrame | WindowStyle.Single | WindowStyle.Center)]
+    [Window(View = "stock/stock_pd/stock_pd_select.html", Title = "选择盘点单", Width = 960, Height = 640, Style = Style.WS_THICKFRAME)]
     class OuterStockPdSelectWindow : BaseWindow<OuterStockPdSelectParams>
     {
         public OuterStockPdSelectWindow() : base() { }

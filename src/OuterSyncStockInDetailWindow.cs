@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using WarehouseInside;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -11,7 +10,7 @@ namespace LorreZo.Control
     /// Search window for outsourced warehouse incoming batch details, by filters or by imported
     /// inbound or source numbers.
     /// </summary>
-    [Window(Title = "委外仓入库批次明细", View = "stock/stock_outer/stock_sync_outer_in_detail.html", Style = Style.NONE | Style.MAIN, Width = 960, Height = 640)]
+    [Window(Title = "委外仓入库批次明细", View = "stock/stock_outer/stock_sync_outer_in_detail.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class OuterSyncStockInDetailWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Htmlayout;
-using Uniq;
 using LorreZo.Model;
 using LorreZo.Service;
 using System.Windows.Forms;

@@ -1,6 +1,4 @@
 using Htmlayout;
-using Zalnoza.Service;
-using Zalnoza.Bean;
 
 namespace LorreZo.Control
 {

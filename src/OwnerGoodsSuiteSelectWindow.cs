@@ -1,9 +1,4 @@
 using Htmlayout;
-using Htmlayout.Action;
-using Htmlayout.Behavior;
-using Htmlayout.Behavior.Impl;
-using Htmlayout.Event;
-using Htmlayout.UI;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;

@@ -6,7 +6,7 @@ using System.Dynamic;
 
 namespace LorreZo.Control
 {  
-    [Window(View = "setting/strategy/package_for_coldchain.html", Title = "冷链包装推荐", Style = Style.WS_VISIBLE | Style.WS_CAPTION| Style.WS_SIZEBOX, Width = 960, Height = 640)]
+    [Window(View = "setting/strategy/package_for_coldchain.html", Title = "冷链包装推荐", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class PackageForColdChainWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -15,7 +15,7 @@ namespace LorreZo.Control
     /// and saved by id, and the chosen package item is kept in specId (positive for a spec, negated
     /// suite id for a suite).
     /// </summary>
-    [Window(View = "setting/strategy/package_for_coldchain_edit.html", Title = "包装策略编辑窗口", Style = Style.STYLE_MAIN_FORM, Width = 1060, Height = 740)]
+    [Window(View = "setting/strategy/package_for_coldchain_edit.html", Title = "包装策略编辑窗口", Style = Style.WS_OVERLAPPED, Width = 1060, Height = 740)]
     class PackageRuleEditNewWindow : BaseWindow<PackageRuleEditParams>
     {
 

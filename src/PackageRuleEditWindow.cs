@@ -7,7 +7,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/strategy/package_rule_edit.html", Width = 460, Height = 270, Style = Style.SYSMENU | Style.MAIN | Style.RESIZEABLE | Style.TOPMOST)]
+    [Window(View = "setting/strategy/package_rule_edit.html", Width = 460, Height = 270, Style = Style.WS_SYSMENU | Style.WS_THICKFRAME, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class PackageRuleEditWindow : BaseWindow<Int32>
     {
         public PackageRuleEditWindow()

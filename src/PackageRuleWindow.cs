@@ -7,7 +7,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "包装策略", View = "setting/strategy/package_rule.html", Width = 960, Height = 640, Style = Style.CONTROLS | Style.TITLEBAR | Style.SYSMENU | Style.MAIN | Style.RESIZEABLE | Style.TOPMOST | Style.HIDE_ON_CLOSE)]
+    [Window(Title = "包装策略", View = "setting/strategy/package_rule.html", Width = 960, Height = 640, Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class PackageRuleWindow : BaseWindow<Object>
     {
         public PackageRuleWindow()

@@ -7,7 +7,7 @@ namespace LorreZo.Control
 	using LorreZo.Service;
 	using CommonUtil;
 
-	[Window(Title = "包装汇总帐", View = "statistic/sta_send/package_send_collect.html", Width = 1024, Height = 768, Style = Style.FIX_SIZE | Style.CAN_CLOSE)]
+	[Window(Title = "包装汇总帐", View = "statistic/sta_send/package_send_collect.html", Width = 1024, Height = 768, Style = Style.WS_SYSMENU)]
 	public class PackageSendCollectWindow : BaseWindow<object>
 	{
 		protected override void OnLoad()

@@ -15,7 +15,7 @@ namespace LorreZo.Control
     [Htmlayout.Window(
        View = "stock/stock_sales/packager_register_new.html",
        Title = "打包员登记(新)",
-       Style = HL.WS_CHILD | HL.WS_VISIBLE | HL.WS_CLIPCHILDREN,
+       Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN,
        Width = 1024, Height = 768)]
     class PackagerRegisterNewWindow : BaseWindow<object>
     {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using Htmlayout;
-using HTMLayout;
 using CommonUtil;
 using LorreZo.Model;
 
@@ -13,7 +12,7 @@ namespace LorreZo.Control
     /// Receipt and payment entry window; args.Type 1 means receipt, any other value is treated as
     /// payment, and args.OrderId above zero opens an existing record for editing.
     /// </summary>
-    [Window(View = "finance/payment/payment_order.html", Title = "收付款开单", Style = HLWindowStyles.WS_CAPTION, Width = 540, Height = 320)]
+    [Window(View = "finance/payment/payment_order.html", Title = "收付款开单", Style = Style.WS_CAPTION, Width = 540, Height = 320)]
     public class PaymentOrderWindow : BaseWindow<PaymentOrderParams>
     {
         //往来帐户记录ID

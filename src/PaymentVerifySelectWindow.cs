@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
-using HTMLayout;
 using LorreZo.Model;
 using CommonUtil;
 
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// Document picker; with ObjectType 0 it filters by one counterparty, otherwise by counterparty
     /// type, and the amount column is hidden.
     /// </summary>
-    [Window(View = "finance/payment/payment_order_verify.html", Title = "核销单据选择", Style = HLWindowStyles.WS_CAPTION | HLWindowStyles.WS_MAXIMIZEBOX | HLWindowStyles.WS_THICKFRAME, Width = 900, Height = 600)]
+    [Window(View = "finance/payment/payment_order_verify.html", Title = "核销单据选择", Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 900, Height = 600)]
     class PaymentVerifySelectWindow : BaseWindow<PaymentVerifyParams>
     {
         protected override void OnLoad()

@@ -1,11 +1,10 @@
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Model.DB;
 
 namespace LorreZo.Control
 {
     [Window(View = "stock/perform_packing_detail.html", Title = "分装明细",
-      Style = WindowStyles.WS_SYSMENU | WindowStyles.WS_MINIMIZEBOX | WindowStyles.WS_CAPTION | WindowStyles.WS_MAXIMIZEBOX | WindowStyles.WS_SIZEBOX,
+      Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
       Width = 1024, Height = 768)]
     public class PerformPackingDetailWindows : BaseWindow<object>
     {

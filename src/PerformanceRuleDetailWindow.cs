@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Htmlayout;
 using CommonUtil;
-using CommonUtil.Collections;
 using LorreZo.Model;
 using LorreZo.Service;
 

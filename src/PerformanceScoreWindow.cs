@@ -7,7 +7,7 @@ namespace LorreZo.Control
 	using LorreZo.Model;
 	using LorreZo.Service;
 
-	[Window(Title = "工种策略积分", Width = 600, Height = 500, View = "setting/performance_score.html", Style = Style.FIX_SIZE)]
+	[Window(Title = "工种策略积分", Width = 600, Height = 500, View = "setting/performance_score.html", Style = Style.WS_OVERLAPPED)]
 	class PerformanceScoreWindow : BaseWindow<object>
 	{
 		[Bind("#context_menu")]

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     [Window(
            View = "setting/personal_logistics.html",
            Title = "我的物流",
-           Style = Style.WS_SIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_SYSMENU | Style.WS_VISIBLE,
+           Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
            Width = 600,
            Height = 400)]
     class PersonalLogisticsWindow : BaseWindow<object>

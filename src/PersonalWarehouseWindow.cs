@@ -5,13 +5,12 @@ namespace LorreZo.Control
     using System.Collections.Generic;
     using LorreZo.Model;
     using LorreZo.Service;
-    using LorreZo.Util;
 
     /// <summary>
     /// Lets a user reorder and pick their own warehouses. Rows start at child index 2, so the first
     /// two children are never moved or saved.
     /// </summary>
-    [Window(Style = ((Style.StyleResizeable | Style.StyleTopmark)), Width=600, Height=400, View="setting/personal_warehouse.html", Title="我的仓库")]
+    [Window(Style = Style.WS_THICKFRAME, Width=600, Height=400, View="setting/personal_warehouse.html", Title="我的仓库", ExStyle = ExStyle.WS_EX_TOPMOST)]
     internal class PersonalWarehouseWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -7,7 +7,7 @@ namespace LorreZo.Control {
     [Window(
         View = @"setting/pick_group_score.html",
         Title = "拣货分组积分策略",
-        Style = HtmlayoutWindowStyles.WS_CAPTION | HtmlayoutWindowStyles.WS_SYSMENU | HtmlayoutWindowStyles.WS_MINIMIZEBOX | HtmlayoutWindowStyles.WS_MAXIMIZEBOX,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 600,
         Height = 500)]
     class PickGroupScoreWindow : BaseWindow<object> {

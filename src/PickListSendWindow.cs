@@ -8,7 +8,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/pick_list_send.html", Title = "分拣波次发货", Style = Style.WINDOW_STYLE_DIALOG, Width = 700, Height = 350)]
+    [Window(View = "stock/stock_sales/pick_list_send.html", Title = "分拣波次发货", Style = Style.WS_DLGFRAME, Width = 700, Height = 350)]
     public class PickListSendWindow : BaseWindow<object>
     {
         [Bind("#control_list")]

@@ -9,14 +9,13 @@ using System.Timers;
 using System.Windows.Forms;
 using Htmlayout;
 
-using LorreZo.Services;
 using LorreZo.Service;
 using LorreZo.Model;
 using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Htmlayout.Window(View = "stock/stock_sales/identical_goods_reprint.html", Title = "重打/物流同步", Style = Style.RESIZEABLE | Style.MAXIMIZED, Width = 800, Height = 600)]
+    [Htmlayout.Window(View = "stock/stock_sales/identical_goods_reprint.html", Title = "重打/物流同步", Style = Style.WS_MAXIMIZE | Style.WS_THICKFRAME, Width = 800, Height = 600)]
     class PickOrderPrintOrLogisticsSyncWindow : BaseWindow<string>
     {
         SalesPrintTemplateCache templates = new SalesPrintTemplateCache();

@@ -13,7 +13,7 @@ namespace LorreZo.Control
     /// <summary>分拣波次拆分（Ctrl+T）</summary>
     [Window(View = "stock/stock_sales/pick_order_split.html",
         Title = "分拣波次拆分",
-        Style = Style.DEFAULT | Style.SYSINFO_ON_TITLE | Style.ALERT,
+        Style = Style.WS_CAPTION,
         Width = 320, Height = 250)]
     class PickOrderSplit : BaseWindow<PickOrderSplitParams>
     {

@@ -8,7 +8,7 @@ namespace LorreZo.Control
 {
     [Window(Title = "拣货员绩效",
            View = "statistic/sta_performance/picker_performance_new.html",
-            Style = DefaultStyle,
+            Style = Style.WS_OVERLAPPED,
             Width = 960,
             Height = 640)]
     class PickerPerformNewWindow : BaseWindow<object>

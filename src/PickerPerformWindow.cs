@@ -4,13 +4,8 @@ using LorreZo.Model;
 using LorreZo.Service;
 using CommonUtil;
 using System.Windows.Forms;
-using LorreZo.Lib;
-using Htmlayout.Emitter;
-using LorreZo.Service.StaPerformance;
 using Debug = System.Diagnostics.Debug;
-using LorreZo.Model.Statistic;
 using System.Collections.Generic;
-using LorreZo.Model.Database;
 
 namespace LorreZo.Control
 {

@@ -4,7 +4,7 @@ using LorreZo.Service;
 namespace LorreZo.Control
 {
     [Window(View = "setting/picture_path.html",
-        Title = "货品图片默认路径设置", Style = Style.None,
+        Title = "货品图片默认路径设置", Style = Style.WS_OVERLAPPED,
         Width = 450, Height = 150)]
     internal class PicturePathWindow : BaseWindow<object>
     {

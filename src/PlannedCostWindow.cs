@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// shows all abnormal specs, hides clearing and the order tabs.
     /// </summary>
     [Window(View = "finance/cost/planned_cost.html", Title = "待录入成本", Width = 540, Height = 320,
-        Style = Style.POPUP_WINDOW)]
+        Style = Style.WS_POPUPWINDOW)]
     class PlannedCostWindow : BaseWindow<object>
     {
         private bool isMulWarehouseCost;

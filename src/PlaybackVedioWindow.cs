@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Empty host window; it is embedded as the video widget that HaikDemoWindow looks up by
     /// wnd_class for preview and playback output.
     /// </summary>
-    [Window(View = "setting/video/haik_playback_vedio.html", Title = "回放视频", Style = Style.WS_TOPMOST | Style.WS_SIZEBOX, Width = 700, Height = 350)]
+    [Window(View = "setting/video/haik_playback_vedio.html", Title = "回放视频", Style = Style.WS_THICKFRAME, Width = 700, Height = 350, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class PlaybackVedioWindow : BaseWindow<int>
     {
         public PlaybackVedioWindow()

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Control;
-using LorreZo.Control.Query;
 using LorreZo.Model;
 using Htmlayout;
 using CommonUtil;
@@ -14,7 +13,7 @@ namespace LorreZo.Control
     /// args is the zone id. Row 1 of #rule is a letter range; rows 2 to 4 are numeric ranges with a
     /// pad width up to 3.
     /// </summary>
-    [Window(Title = "批量生成货位", View = "setting/cargo/position_batch_create.html", Style = Htmlayout.Style.HOSTING | Htmlayout.Style.master | Htmlayout.Style.CLOSE, Width = 430, Height = 300)]
+    [Window(Title = "批量生成货位", View = "setting/cargo/position_batch_create.html", Style = Style.WS_SYSMENU, Width = 430, Height = 300)]
     class PositionBatchCreateWindow : BaseWindow<Int32>
     {
         public PositionBatchCreateWindow() : base() { }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using LorreZo.Control;
-using LorreZo.Control.Query;
 using LorreZo.Model;
 using Htmlayout;
 
@@ -9,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// args is the list of position ids that get one stock relationship.
     /// </summary>
-    [Window(Title = "修改库存关系", View = "setting/cargo/position_batch_modify_release.html", Style = Htmlayout.Style.HOSTING | Htmlayout.Style.master | Htmlayout.Style.CLOSE, Width = 230, Height = 150)]
+    [Window(Title = "修改库存关系", View = "setting/cargo/position_batch_modify_release.html", Style = Style.WS_SYSMENU, Width = 230, Height = 150)]
     class PositionBatchModifyRelationshipWindow : BaseWindow<List<int>>
     {
         public PositionBatchModifyRelationshipWindow() : base() { }

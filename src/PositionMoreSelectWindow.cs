@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 多选货位窗口
     /// </summary>
-	[Window(View = "stock/common/select_position_more.html", Title = "多选货位", Style = Style.POPUP, Width = 800, Height = 600)]
+	[Window(View = "stock/common/select_position_more.html", Title = "多选货位", Style = Style.WS_POPUP, Width = 800, Height = 600)]
 	class PositionMoreSelectWindow : BaseWindow<PositionSelectParams>
 	{
 		protected override void OnLoad()

@@ -13,7 +13,7 @@ namespace LorreZo.Control
     /// for the checked row, and batch actions whose failures are listed in a non-modal error
     /// window.
     /// </summary>
-    [Window(Title = "调优单管理", View = "stock/position_optimize/position_optimize_query.html", Style = Style.WS_SIZEBOX, Width = 960, Height = 640)]
+    [Window(Title = "调优单管理", View = "stock/position_optimize/position_optimize_query.html", Style = Style.WS_THICKFRAME, Width = 960, Height = 640)]
     internal class PositionOptimizeQueryWindow : BaseWindow<object>
     {
         /// <summary>

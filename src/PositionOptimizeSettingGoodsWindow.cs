@@ -2,12 +2,6 @@ using CommonUtil;
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.Core.Raw;
-using Htmlayout.UI.Commodity;
-using Htmlayout.UI.Core.Mask;
-using Htmlayout.UI.Core.Scroll;
-using LorreZo.Control.Organization;
-using LorreZo.Control.System;
 using LorreZo.Model;
 
 namespace LorreZo.Control

@@ -1,16 +1,8 @@
 using Htmlayout;
 using System.Collections.Generic;
 using System;
-using Htmlayout.Core.Win32;
-using LorreZo.Control.Product;
-using Htmlayout.Core.Mozilla;
-using Htmlayout.Core.Raw;
-using Htmlayout.UI.Commodity;
-using Htmlayout.UI.Core;
-using Htmlayout.UI.Core.Scroll;
 using CommonUtil;
 using LorreZo.Model;
-using ZalnozaLib.Model;
 
 namespace LorreZo.Control
 {

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 选择货位窗口
     /// </summary>
-	[Window(View = "stock/common/select_position.html", Title = "选择货位", Style = Style.POPUP, Width = 800, Height = 600)]
+	[Window(View = "stock/common/select_position.html", Title = "选择货位", Style = Style.WS_POPUP, Width = 800, Height = 600)]
 	class PositionSelectWindow : BaseWindow<PositionSelectParams>
 	{       
 		/// <summary>

@@ -1,6 +1,5 @@
 using System.Data;
 using LorreZo.Control;
-using LorreZo.Control.Query;
 using LorreZo.Model;
 using Htmlayout;
 using CommonUtil;
@@ -17,7 +16,7 @@ namespace LorreZo.Control
         public int ZoneId;
     }
 
-    [Window(View = "setting/cargo/position_setting.html", Title = "货位设置", Style = Htmlayout.Style.HOSTING | Htmlayout.Style.master | Htmlayout.Style.CLOSE, Width = 700, Height = 400)]
+    [Window(View = "setting/cargo/position_setting.html", Title = "货位设置", Style = Style.WS_SYSMENU, Width = 700, Height = 400)]
     class PositionSettingWindow : BaseWindow<PositionSettingParams>
     {
         public PositionSettingWindow() : base() { }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using LorreZo.Control;
-using LorreZo.Control.Query;
 using LorreZo.Model;
 using Htmlayout;
 
@@ -11,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Lists every position size; rows may be added and renamed, then saved together.
     /// </summary>
-    [Window(View = "setting/cargo/position_size.html", Title = "货位型号", Style = Htmlayout.Style.HOSTING | Htmlayout.Style.master | Htmlayout.Style.CLOSE, Width = 800, Height = 450)]
+    [Window(View = "setting/cargo/position_size.html", Title = "货位型号", Style = Style.WS_SYSMENU, Width = 800, Height = 450)]
     class PositionSizeWindow : BaseWindow<Boolean>
     {
         public PositionSizeWindow() : base() { }

@@ -21,7 +21,7 @@ namespace LorreZo.Control
     }
 
     [Window(View = "setting/cargo/position_smart_input.html",
-        Title = "批量选择货位", Width = 600, Height = 400, Style = WindowStyle.WS_THEME)]
+        Title = "批量选择货位", Width = 600, Height = 400, Style = Style.WS_OVERLAPPED)]
     public class PositionSmartInputWindow : BaseWindow<PositionSmartInputParams>
     {
         /// <summary>

@@ -7,7 +7,7 @@ namespace LorreZo.Control {
     [Window(
         View = @"setting/position_stockout_order_labels.html",
         Title = "货位出库单标签设置",
-        Style = HtmlayoutWindowStyles.WS_CAPTION | HtmlayoutWindowStyles.WS_SYSMENU,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU,
         Width = 1200,
         Height = 600)]
     class PositionStockoutOrderLabelsWindow : BaseWindow<object> {

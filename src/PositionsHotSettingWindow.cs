@@ -1,14 +1,6 @@
 using Htmlayout;
 using System.Collections.Generic;
-using Htmlayout.Core.Win32;
-using LorreZo.Control.Product;
-using Htmlayout.Core.Mozilla;
-using Htmlayout.Core.Raw;
-using Htmlayout.UI.Commodity;
-using Htmlayout.UI.Core;
-using Htmlayout.UI.Core.Scroll;
 using CommonUtil;
-using ZalnozaLib.Model;
 using LorreZo.Model;
 
 namespace LorreZo.Control

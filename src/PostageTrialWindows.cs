@@ -26,7 +26,7 @@ namespace LorreZo.Control
     }
 
 
-    [Window(View = "setting/logistics/postage_trial.html", Title = "试算邮资", Style = Style.STYLE_DIALOG | Style.STYLE_TITLEBAR | Style.STYLE_CLOSE | Style.STYLE_ALPHA_BLEND, Width = 800, Height = 600)]
+    [Window(View = "setting/logistics/postage_trial.html", Title = "试算邮资", Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU, Width = 800, Height = 600)]
     class PostageTrialWindows : BaseWindow<PostageTrialParams>
     {
         public PostageTrialWindows()

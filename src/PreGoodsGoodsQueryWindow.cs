@@ -3,7 +3,6 @@ using LorreZo.Model;
 using System.Collections.Generic;
 using System.Collections;
 using CommonUtil;
-using LorreZo.Report;
 using System.Linq;
 using LorreZo.Service;
 using System;

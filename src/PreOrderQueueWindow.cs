@@ -7,7 +7,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "预订单", Style = BaseStyle.WINDOW_ERP_MAX_CONNECT, View = "sales/preorder/preorder_queue.html", Width = 1024, Height = 768)]
+    [Window(Title = "预订单", Style = Style.WS_MAXIMIZEBOX, View = "sales/preorder/preorder_queue.html", Width = 1024, Height = 768)]
     internal class PreOrderQueueWindow : PreOrderWindow
     {
         private Window exportWin;
@@ -560,7 +560,7 @@ namespace LorreZo.Control
         public Dictionary<string, object> param;
     }
 
-    [Window(Title = "智能转审核规则", Style = BaseStyle.WINDOW_ERP_STANDARD, View = "sales/preorder/intelligent_transfer_setting.html", Width = 860, Height = 520)]
+    [Window(Title = "智能转审核规则", Style = Style.WS_OVERLAPPED, View = "sales/preorder/intelligent_transfer_setting.html", Width = 860, Height = 520)]
     internal class IntelligentTransferSettingWindow : BaseWindow<IntelligentTransferSettingParam>
     {
         /// <summary>

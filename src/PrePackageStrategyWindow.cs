@@ -5,9 +5,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using com.valleria.comet;
 using WebSocketSharp;
-using Htmlayout.PInvoke;
 
 namespace LorreZo.Control
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using HTMLayout;
 using LorreZo.Model;
 using CommonUtil;
 

@@ -4,11 +4,10 @@ using System.Linq;
 using Htmlayout;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.EventProxy;
 
 namespace LorreZo.Control
 {
-    [Window(View = "purchase/purchase_order/pre_purchase_order.html", Title = "预生成采购单", Width = 900, Height = 550, Style =  Style.BORDER | Style.DIALOG_FIXED | Style.DEL_MINIMIZE)]
+    [Window(View = "purchase/purchase_order/pre_purchase_order.html", Title = "预生成采购单", Width = 900, Height = 550, Style =  Style.WS_BORDER | Style.WS_DLGFRAME)]
     class PrePurchaseOrderWindow : BaseWindow<PrePurchaseOrderParams>
     {
         private int count = 0;

@@ -5,7 +5,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "销退预入库强制关联明细", View = "stock/stock_in/pre_stockin/pre_stockin_force_detail.html", Style = WindowStyles.WS_CHILD_POPUP, Width = 960, Height = 640)]
+    [Window(Title = "销退预入库强制关联明细", View = "stock/stock_in/pre_stockin/pre_stockin_force_detail.html", Style = Style.WS_POPUP, Width = 960, Height = 640)]
     class PreStockinForceDetailWindow : BaseWindow<object>
     {
        

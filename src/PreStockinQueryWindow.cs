@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.ElementExt;
 using System.Collections;
 using System.Collections.Generic;
 using System;
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// Query screen for pre-receipt records; the list, bottom tabs, context menu and printing all
     /// work off the checked rows of #stockin_order_list.
     /// </summary>
-    [Window(View = "stock/stock_in/pre_stockin/pre_stockin_query.html", Title = "退货预入库管理", Style = W_Style.CanResize, Width = 700, Height = 350)]
+    [Window(View = "stock/stock_in/pre_stockin/pre_stockin_query.html", Title = "退货预入库管理", Style = Style.WS_THICKFRAME, Width = 700, Height = 350)]
     class PreStockinQueryWindow : StockInQueryEditableWindow
     {
         /// <summary>

@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.ElementExt;
 using System.Collections.Generic;
 using System;
 using LorreZo.Model;
@@ -29,7 +28,7 @@ namespace LorreZo.Control
         public string RefundLogisticsNo = string.Empty;
     }
 
-    [Window(Title = "预入库单选择", View = "stock/stock_in/pre_stockin/stockin_pre_select.html", Style = W_Style.CenterMsg, Width = 1024, Height = 640)]
+    [Window(Title = "预入库单选择", View = "stock/stock_in/pre_stockin/stockin_pre_select.html", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 640)]
     class PreStockinSelectWindow : BaseWindow<PreStockinSelectParams>
     {
         /// <summary>

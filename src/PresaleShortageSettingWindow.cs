@@ -4,7 +4,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-	[Window(View = "stock/stock_query/presale_shortage_setting.html", Title = "预售欠货设置", Width = 500, Height = 200, Style = Style.MODALFRAME | Style.SYSMENU | Style.POPUP | Style.CAPTION)]
+	[Window(View = "stock/stock_query/presale_shortage_setting.html", Title = "预售欠货设置", Width = 500, Height = 200, Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU)]
 	public class PresaleShortageSettingWindow : BaseWindow<int>
 	{
 		int oldMask;

@@ -6,8 +6,8 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [Window(View = "setting/strategy/presell_time_rule.html", Title = "预售日期提取"
-        , Style = Window.SYSTEM_WINDOW | Window.RESIZE_BORDER | Window.TOOL
-        , Width = 900, Height = 500)]
+        , Style = Style.WS_THICKFRAME
+        , Width = 900, Height = 500, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class PresellTimeRuleWindow : BaseWindow<Object>
     {
         public PresellTimeRuleWindow() { }

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// Read-only preview of the template currently saved on a logistics record. Unlike
     /// LogisticsPrintWindow it offers no picker.
     /// </summary>
-    [Window(View = "setting/logistics/new_setting_toys/prev_logistics_print.html", Title = "预览打印模板", Style = Style.STYLE_APP_WINDOW, Width = 500, Height = 800)]
+    [Window(View = "setting/logistics/new_setting_toys/prev_logistics_print.html", Title = "预览打印模板", Style = Style.WS_OVERLAPPED, Width = 500, Height = 800, ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class PrevLogisticsPrintWindow : BaseWindow<IDictionary<string, object>>
     {
 

@@ -6,7 +6,6 @@ using LorreZo.Model;
 using LorreZo.Service;
 
 using WebSocketSharp;
-using LorreZo.Control.theme;
 using CommonUtil;
 
 namespace LorreZo.Control
@@ -56,7 +55,7 @@ namespace LorreZo.Control
                                 TemplateId = cfg.TemplateId.ToInteger(),
                                 Orders = orderIdList,
                                 GetPrintData = func
-                            }) != Flags.ACTION_PERFORMED)
+                            }) != Window.IDOK)
                         {
                             break;
                         }

@@ -9,7 +9,7 @@ namespace LorreZo.Control
 {
 	[Window(View = "stock/stock_sales/print_log.html",
 		Title = "打印日志",
-		Style = Style.DEFAULT | Style.CLOSED,
+		Style = Style.WS_SYSMENU,
 		Width = 1024, Height = 768)]
 	class PrintLogWindow : BaseWindow<object>
 	{

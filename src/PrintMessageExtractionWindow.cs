@@ -15,7 +15,7 @@ namespace LorreZo.Control
 	/// </summary>
 	[Window(View = "stock/stock_sales/print_message_extraction.html",
 		Title = "云打印报文提取",
-		Style = Style.DEFAULT | Style.CLOSED,
+		Style = Style.WS_SYSMENU,
 		Width = 1024,
 		Height = 768)]
 	public class PrintMessageExtractionWindow : BaseWindow<object>

@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
-using LorreZo.Control.Controls;
-using LorreZo.Control.stock_order.productin;
 using LorreZo.Model;
 using LorreZo.Service;
 using Element = Htmlayout.Element;
@@ -28,7 +26,7 @@ namespace LorreZo.Control
         public Func<PrintTemplate, List<int>, object, List<PrintData>> GetPrintData;
     }
 
-    [Window(View = "common/print_preview.html", Title = "打印预览", Style = Style.BorderFixedDialog, Width = 1000, Height = 700)]
+    [Window(View = "common/print_preview.html", Title = "打印预览", Style = Style.WS_DLGFRAME, Width = 1000, Height = 700)]
     class PrintPreviewWindow : BaseWindow<PrintPreviewParams>
     {
         private PrintTemplate template;
@@ -69,7 +67,7 @@ namespace LorreZo.Control
             catch(Exception e)
             {
                 ShowException(e);
-                EndDialog(Flags.CANCELLED);
+                EndDialog(Window.IDCANCEL);
                 return;
             }
             if (args.PrepareTemplate != null)
@@ -94,7 +92,7 @@ namespace LorreZo.Control
             catch (DbException e)
             {
                 ShowException(e);
-                EndDialog(Flags.CANCELLED);
+                EndDialog(Window.IDCANCEL);
                 return;
             }
             //设置预览区域大小
@@ -219,7 +217,7 @@ namespace LorreZo.Control
         [Click("#btn_print")]
         private void OnPrint()
         {
-            EndDialog(Flags.ACTION_PERFORMED);
+            EndDialog(Window.IDOK);
         }
 
         [Click("#btn_down")]

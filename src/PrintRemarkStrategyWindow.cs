@@ -1,7 +1,6 @@
 using System;
 using Htmlayout;
 using CommonUtil;
-using LorreZo.Model.DB;
 
 
 namespace LorreZo.Control
@@ -10,7 +9,7 @@ namespace LorreZo.Control
 	/// 打印内容策略
 	/// </summary>
 	[Window(View = "setting/print/print_remark_strategy.html", Title = "打印内容策略",
-			Style = Htmlayout.Style.DialogWindow, Width = 600, Height = 400)]
+			Style = Style.WS_DLGFRAME, Width = 600, Height = 400)]
 	class PrintRemarkStrategyWindow : BaseWindow<int>
 	{
 		static string[] csLabels = new string[] { "cs_prefix", "cs_tail" };

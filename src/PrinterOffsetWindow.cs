@@ -8,7 +8,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
 	[Window(View = "setting/print/print_offset.html", Title = "打印机偏移设置",
-		Style = Htmlayout.Style.DialogWindow, Width = 800, Height = 400)]
+		Style = Style.WS_DLGFRAME, Width = 800, Height = 400)]
 	class PrinterOffsetWindow : BaseWindow<int>
 	{
 		private int templateId;

@@ -1,7 +1,6 @@
 using CommonUtil;
 using Htmlayout;
 using System.Collections.Generic;
-using LorreZo.Model.DB;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -9,7 +8,7 @@ namespace LorreZo.Control
     [Window(
     View = "goods/bom_process/process_details_query.html",
     Title = "生产单明细",
-    Style = ControlUtils.ALT1_WINDOW_STYLE | Style.UniqueDialog,
+    Style = Style.WS_DLGFRAME,
     Width = 1024,
     Height = 768
 )]

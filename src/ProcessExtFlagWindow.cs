@@ -1,14 +1,12 @@
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Control.Layer;
-using LorreZo.Control.Layer.Define;
 
 namespace LorreZo.Control
 {
     /// <summary>
     /// Dialog for editing the reminder rules: names, time thresholds and colours.
     /// </summary>
-    [Window(View = "goods/bom_process/process_ext_flag.html", Title = "提醒设置", Style = WS.ALPHA | WS.DRAGFRAME, Width = 670, Height = 200)]
+    [Window(View = "goods/bom_process/process_ext_flag.html", Title = "提醒设置", Style = Style.WS_OVERLAPPED, Width = 670, Height = 200)]
     public class ProcessExtFlagWindow : BaseWindow<int>
     {
         public ProcessExtFlagWindow()

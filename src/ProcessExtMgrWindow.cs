@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using LorreZo.Control.Layer;
-using LorreZo.Control.Layer.Define;
 
 namespace LorreZo.Control
 {
@@ -12,7 +10,7 @@ namespace LorreZo.Control
     /// Main window for outsourced production orders: the order list on top, and tabs below for the
     /// selected order's materials, products, purchase orders, stock-ins and log.
     /// </summary>
-    [Window(View = "goods/bom_process/process_ext_mgr.html", Title = "采购生产单管理", Style = WS.ALPHA, Width = 1024, Height = 768)]
+    [Window(View = "goods/bom_process/process_ext_mgr.html", Title = "采购生产单管理", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class ProcessExtMgrWindow : BaseWindow<object>
     {
         private ErrorListWindow errorWin;

@@ -5,7 +5,6 @@ using LorreZo.Model;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Service;
-using LorreZo.Model.LocalModel;
 
 namespace LorreZo.Control
 {

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using CommonUtil;
 using LorreZo.Model;
 using Htmlayout;
-using Htmlayout.Direct.Dialog;
 
 namespace LorreZo.Control
 {

@@ -14,7 +14,7 @@ namespace LorreZo.Control
 {
     [Window(View = "goods/bom_process/process_new.html",
         Title = "生产开单",
-        Style = WindowStyles.WS_MAIN,
+        Style = Style.WS_OVERLAPPED,
         Width = 1224,
         Height = 768)]
     class ProcessNewWindow : BaseWindow<Dictionary<string, object>>

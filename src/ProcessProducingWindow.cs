@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Window for one assembly process: shows its materials and finished products, scales both by
     /// the batch count, and posts the result with per-row damage counts.
     /// </summary>
-    [Window(View = "goods/bom_process/process_producing.html", Title = "生产", Style = Style.Visible | Style.MaximizeBox, Width = 960, Height = 640)]
+    [Window(View = "goods/bom_process/process_producing.html", Title = "生产", Style = Style.WS_VISIBLE | Style.WS_MAXIMIZEBOX, Width = 960, Height = 640)]
     class ProcessProducingWindow : BaseWindow<int>
     {
         #region Life

@@ -4,12 +4,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Model.DB;
 using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_in/process/process_stockin_query.html", Style = (Style.SYSINFO | Style.ACCEPT_FILES | Style.RESIZE | Style.MAXIMIZE | Style.MINIMIZE), Title = "生产入库管理", Width = 700, Height = 350)]
+    [Window(View = "stock/stock_in/process/process_stockin_query.html", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "生产入库管理", Width = 700, Height = 350, ExStyle = ExStyle.WS_EX_ACCEPTFILES)]
     class ProcessStockInQueryWindow : StockInQueryEditableWindow
     {
         protected override void OnLoad()

@@ -4,18 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using CommonUtil;
 using LorreZo.Service;
-using LorreZo.Control.setting;
-using LorreZo.Control.stock.setting;
-using LorreZo.Control.stock;
-using LorreZo.Control.salesorder;
-using LorreZo.Control.goods;
-using LorreZo.Control.stock_order.productin;
 using LorreZo.Model;
-using LorreZo.Control.stock.stocktransfer;
-using LorreZo.Control.stock.report;
-using LorreZo.Control.stock.inventory;
-using LorreZo.Control.stock_spec;
-using LorreZo.Control.stock.stock_out;
 
 namespace LorreZo.Control
 {
@@ -23,7 +12,7 @@ namespace LorreZo.Control
     /// Production stock-out list window; source order type 2 selects the production variant of the
     /// shared editable stock-out query behaviour.
     /// </summary>
-    [Window(View = "stock/stock_out/process_stockout_query.html", Style = UI.STYLE_DIALOG_NO_MINIMIZE, Title = "生产出库单管理", Width = 700, Height = 350)]
+    [Window(View = "stock/stock_out/process_stockout_query.html", Style = Style.WS_MINIMIZEBOX, Title = "生产出库单管理", Width = 700, Height = 350)]
     class ProcessStockOutQueryWindow : StockOutQueryEditableWindow
     {
         private Dictionary<string, string> specCustHeaders;
@@ -131,7 +120,7 @@ namespace LorreZo.Control
             {
                 StockoutOrderId = stockoutId
             };
-            if (DoModal<StockOutProcessWindow, StockoutOrderParams>(null, param) == Flags.ACTION_PERFORMED)
+            if (DoModal<StockOutProcessWindow, StockoutOrderParams>(null, param) == Window.IDOK)
             {
                 RefreshStockout(stockoutId);
                 Q("#stockout_order_detail_list").DbRefresh();

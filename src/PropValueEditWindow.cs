@@ -2,7 +2,6 @@ using System;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Control;
-using LorreZo.Core;
 using System.Collections.Generic;
 using LorreZo.Model;
 

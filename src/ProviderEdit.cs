@@ -17,7 +17,7 @@ namespace LorreZo.Control
 		public bool IsEdit = true;
 	}
 	
-	[Window(View = "setting/provider/provider_edit.html", Title = "供货商", Style = Style.NO_MAXIMIZE | Style.NO_MINIMIZE, Width = 900, Height = 400)]
+	[Window(View = "setting/provider/provider_edit.html", Title = "供货商", Style = Style.WS_OVERLAPPED, Width = 900, Height = 400)]
 	class ProviderEditWindow : BaseWindow<ProviderEditParams>
 	{
 		public ProviderEditWindow()

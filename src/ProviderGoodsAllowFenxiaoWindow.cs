@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using CommonUtil;
-using LorreZo.Facade;
 using LorreZo.Model;
 using Htmlayout;
 

@@ -2,10 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using CommonUtil;
-using LorreZo.Facade;
 using LorreZo.Model;
 using Htmlayout;
-using FenxiaoGxLib.Common;
 namespace LorreZo.Control
 {
     /// <summary>

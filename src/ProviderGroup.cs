@@ -15,7 +15,7 @@ namespace LorreZo.Control
 		public String refGroupName;
 	}
 
-	[Window(View = "setting/provider/provider_group.html", Title = "组内供应商", Style = Style.NO_MAXIMIZE | Style.NO_MINIMIZE, Width = 600, Height = 300)]
+	[Window(View = "setting/provider/provider_group.html", Title = "组内供应商", Style = Style.WS_OVERLAPPED, Width = 600, Height = 300)]
 	class ProviderGroupWindow : BaseWindow<ProviderGroupParams>
 	{
 		[Bind("#provider_group_list")]

@@ -11,7 +11,7 @@ namespace LorreZo.Control
 	/// Main supplier list window. It hosts the provider grid, the bottom tabs for platform accounts
 	/// and bind logs, and the purchase collaboration entry points.
 	/// </summary>
-	[Window(View = "setting/provider/provider_manage.html", Title = "供货商管理", Style = Style.NO_MAXIMIZE | Style.NO_MINIMIZE | Style.CHILD, Width = 900, Height = 600)]
+	[Window(View = "setting/provider/provider_manage.html", Title = "供货商管理", Style = Style.WS_CHILD, Width = 900, Height = 600)]
 	class ProviderManageWindow : BaseWindow<Object>
 	{
 		/// <summary>

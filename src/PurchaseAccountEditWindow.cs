@@ -3,7 +3,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/provider/purchase_account_edit.html", Title = "采购平台帐号", Style = WindowStyles.WS_INTERNAL_DEFAULT, Width = 450, Height = 300)]
+    [Window(View = "setting/provider/purchase_account_edit.html", Title = "采购平台帐号", Style = Style.WS_OVERLAPPED, Width = 450, Height = 300)]
     class PurchaseAccountEditWindow : BaseWindow<int>
     {
         protected override void OnLoad()

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using LorreZo.Model;
 using Htmlayout;
-using Htmlayout.Ctrl;
 using CommonUtil;
 
 namespace LorreZo.Control {

@@ -7,7 +7,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "purchase/purchase_analyse/purchase_analyse_mgr.html", Title = "采购分析", Style = Style.WS_DEFAULT_ARG, Width = 1024, Height = 768)]
+    [Window(View = "purchase/purchase_analyse/purchase_analyse_mgr.html", Title = "采购分析", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class PurchaseAnalyseMgrWindow : BaseWindow<object>
     {
         public PurchaseAnalyseMgrWindow()

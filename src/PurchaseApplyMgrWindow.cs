@@ -10,7 +10,7 @@ namespace LorreZo.Control
 {
     [Window(
         View = "purchase/purchase_apply/purchase_apply_mgr.html",
-        Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.MAXIMUM_BOX | Style.WS_SIZEBOX | Style.WS_VISIBLE,
+        Style = Style.WS_POPUPWINDOW | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Title = "采购申请单管理",
         Width = 900,
         Height = 600)]

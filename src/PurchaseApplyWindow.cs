@@ -3,11 +3,6 @@
 using System;
 using System.Linq;
 using CommonUtil;
-using HtmlayoutWindow;
-using LorreZo.Control.Base;
-using LorreZo.Control.Utilities;
-using LorreZo.Control.Win.GoodsStock;
-using LorreZo.Control.Win.Session;
 using LorreZo.Model;
 using LorreZo.Service;
 

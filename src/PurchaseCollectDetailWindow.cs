@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Event;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 采购明细账
     /// </summary>
-    [Window(Title ="采购明细账", View ="statistic/sta_purchase/purchase_collect_detail.html", Style = WindowStyles.popup, Width=960,Height=640)]
+    [Window(Title ="采购明细账", View ="statistic/sta_purchase/purchase_collect_detail.html", Style = Style.WS_POPUP, Width=960,Height=640)]
     class PurchaseCollectDetailWindow : BaseWindow<object>
     {
         private Dictionary<String, String> custHeaders;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Event;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -11,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 采购汇总账
     /// </summary>
-    [Window(Title ="采购汇总账", View ="statistic/sta_purchase/purchase_collect.html", Style = WindowStyles.popup, Width=960,Height=640)]
+    [Window(Title ="采购汇总账", View ="statistic/sta_purchase/purchase_collect.html", Style = Style.WS_POPUP, Width=960,Height=640)]
     class PurchaseCollectWindow : BaseWindow<object>
     {
 

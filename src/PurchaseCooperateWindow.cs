@@ -5,7 +5,7 @@ using System;
 
 namespace LorreZo.Control
 {
-	[Window(View = "setting/provider/purchase_cooperate.html", Title = "采购协同", Style = Style.NO_MAXIMIZE | Style.NO_MINIMIZE, Width = 400, Height = 700)]
+	[Window(View = "setting/provider/purchase_cooperate.html", Title = "采购协同", Style = Style.WS_OVERLAPPED, Width = 400, Height = 700)]
 	class PurchaseCooperateWindow : BaseWindow<int>
 	{
 		/// <summary>

@@ -1,16 +1,12 @@
 using fastJSON;
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Components;
 using LorreZo.Model;
-using LorreZo.Util;
 using Action = System.Action;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using LorreZo.lib;
-using LorreZo.Control.Process;
 using Keys = Htmlayout.Keys;
 
 namespace LorreZo.Control
@@ -18,7 +14,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 采购预警
     /// </summary>
-    [Htmlayout.Window(Style=WebStyle.NORMAL,
+    [Htmlayout.Window(Style=Style.WS_OVERLAPPED,
         Title = "每日预警",
         View = "purchase/purchase_auto/purchase_alarm_perday.html",
         Height = 580,

@@ -3,12 +3,10 @@ using System.Linq;
 using Htmlayout;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.EventProxy;
-using LorreZo.JS;
 
 namespace LorreZo.Control
     { 
-    [Window(View = "common/error_list.html", Title = "采购详情列表", Width = 720, Height = 444, Style = Style.BORDER | Style.DIALOG_FIXED | Style.DEL_MINIMIZE)]
+    [Window(View = "common/error_list.html", Title = "采购详情列表", Width = 720, Height = 444, Style = Style.WS_BORDER | Style.WS_DLGFRAME)]
     class PurchaseErrorListNewWindow : BaseWindow<PurchaseErrorListNewParams>
 	{
         /// <summary>

@@ -3,7 +3,6 @@ using Htmlayout;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using LorreZo.Control.CommonWindow;
 using LorreZo.Model;
 
 namespace LorreZo.Control

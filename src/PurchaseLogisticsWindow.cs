@@ -1,10 +1,8 @@
 using System;
+using static CommonUtil.ExtensionMethods;
 using Htmlayout;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.Model.Converter;
-using CommonUtil.ExtensionMethods;
-using HtmlayoutExtensions;
 
 
 namespace LorreZo.Control

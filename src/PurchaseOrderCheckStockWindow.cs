@@ -5,7 +5,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/purchase_order_check_stock.html", Title = "库存校验策略", Style = Htmlayout.Style.Caption | Htmlayout.Style.CanMove | Htmlayout.Style.MaxButton | Htmlayout.Style.CanResize, Width = 900, Height = 650)]
+    [Window(View = "setting/purchase_order_check_stock.html", Title = "库存校验策略", Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 900, Height = 650)]
     class PurchaseOrderCheckStockWindow : BaseWindow<object>
     {
         protected override void OnLoad()

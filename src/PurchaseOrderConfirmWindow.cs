@@ -10,7 +10,7 @@ namespace LorreZo.Control
 {
     // 采购确认
     [Htmlayout.Window(View = "purchase/purchase_order/purchase_order_confirm.html",
-        Style = Config.MainWinStyle, Title = "采购单确认", Width = 900, Height = 600)]
+        Style = Style.WS_OVERLAPPED, Title = "采购单确认", Width = 900, Height = 600)]
     class PurchaseOrderConfirmWindow : BaseWindow<Int32>
     {
         private CommonUtil.WaveOut audio; //播放器

@@ -12,7 +12,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "purchase/purchase_order/purchase_order_mgr.html", Style = WindowsStyle.STYLE, Title = "采购单管理", Width = 900, Height = 600)]
+    [Window(View = "purchase/purchase_order/purchase_order_mgr.html", Style = Style.WS_OVERLAPPED, Title = "采购单管理", Width = 900, Height = 600)]
     internal class PurchaseOrderMgrWindow : BaseWindow<Dictionary<string, object>>
     {
         Dictionary<string, string> purchaseOrderCustHeaders;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;
 using CommonUtil;
-using Htmlayout.Interface;
 
 namespace LorreZo.Control
 {

@@ -6,7 +6,7 @@ namespace LorreZo.Control
 {
     [Window(
         View = "purchase/purchase_provider/platform_goods_choose.html",
-        Style = WindowStyles.WS_CAPTION | WindowStyles.WS_SYSMENU,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU,
         Title = "选择规格",
         Width = 600,
         Height = 400)]

@@ -1,5 +1,4 @@
 using System.Text;
-using Htmlayout.HtmlayoutEvents;
 using Htmlayout;
 
 namespace LorreZo.Control

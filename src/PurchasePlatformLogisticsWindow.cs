@@ -5,7 +5,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/provider/purchase_platform_logistics.html", Title = "采购平台物流映射", Style = WindowStyles.WS_INTERNAL_DEFAULT, Width = 800, Height = 600)]
+    [Window(View = "setting/provider/purchase_platform_logistics.html", Title = "采购平台物流映射", Style = Style.WS_OVERLAPPED, Width = 800, Height = 600)]
     class PurchasePlatformLogisticsWindow : BaseWindow<object>
     {
         protected override void OnLoad()

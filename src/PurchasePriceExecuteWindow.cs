@@ -11,9 +11,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 配置采购价(手动切换)
     /// </summary>
-    [Window(View = "purchase/purchase_provider/purchase_price_execute_setting.html", Style = Htmlayout.Style.WS_SYSBOX
-        | Htmlayout.Style.WS_CAPTION
-        | Htmlayout.Style.WS_THICK,
+    [Window(View = "purchase/purchase_provider/purchase_price_execute_setting.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME,
         Title = "配置采购价执行时间", Width = 1080, Height = 600)]
     class PurchasePriceExecuteWindow : BaseWindow<bool>
     {

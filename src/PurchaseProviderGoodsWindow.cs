@@ -15,7 +15,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(
         View = "purchase/purchase_provider/purchase_provider.html",
-        Style = WindowStyles.WS_SIZEBOX | WindowStyles.WS_SYSMENU,
+        Style = Style.WS_SYSMENU | Style.WS_THICKFRAME,
         Title = "供应商货品",
         Width = 900,
         Height = 600)]

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 采购退货开单
     /// </summary>
-    [Window(View = "purchase/purchase_return/purchase_return_new.html", Title = "采购退货开单", Style = WindowStyles.DefaultStyle, Width = 900, Height = 600)]
+    [Window(View = "purchase/purchase_return/purchase_return_new.html", Title = "采购退货开单", Style = Style.WS_OVERLAPPED, Width = 900, Height = 600)]
     public class PurchaseReturnNewWindow : BaseWindow<PurchaseOrderReturnParam>
     {
         private uint lastChangeUid;  //最后一次值改变的td控件的UID

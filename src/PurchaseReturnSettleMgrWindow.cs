@@ -8,7 +8,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Window(View = "finance/settle/purchase_return_mgr.html", Title = "采购退货结算",
-        Style = WindowStyle.STATIC | WindowStyle.C_SIZEBLE | WindowStyle.NO_MINI,
+        Style = Style.WS_THICKFRAME,
         Width = 540, Height = 320)]
     class PurchaseReturnSettleMgrWindow : BaseWindow<object>
     {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Model;
 using Htmlayout;
-using Htmlayout.TIScript.Engine;
 
 namespace LorreZo.Control
 {

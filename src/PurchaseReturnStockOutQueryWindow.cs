@@ -5,13 +5,12 @@ using System.IO.Compression;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Printing;
 using LorreZo.Service;
 using DB = LorreZo.Model.DB;
 
 namespace LorreZo.Control
 {
-	[Window(View = "stock/stock_out/purchase_return_stockout_query.html", Title = "采购退货出库管理", Style = Style.CENTER | Style.TOPMOST | Style.MINIMIZE_BOX | Style.MAXIMIZE_BOX, Width = 700, Height = 350)]
+	[Window(View = "stock/stock_out/purchase_return_stockout_query.html", Title = "采购退货出库管理", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 700, Height = 350, ExStyle = ExStyle.WS_EX_TOPMOST)]
     internal class PurchaseReturnStockOutQueryWindow : StockOutQueryEditableWindow
     {
         private Dictionary<string, string> custHeaders;//自定义表头

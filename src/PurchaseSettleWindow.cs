@@ -5,14 +5,12 @@ using System.Linq;
 using System.Windows.Forms;
 using Settings = LorreZo.Properties.Settings;
 using CommonUtil;
-using LorreZo.Util;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Model.InterfaceMeta;
 
 namespace LorreZo.Control
 {
-    [Htmlayout.Window(View = "finance/settle/purchase.html", Title = "采购结算", Width = 1000, Height = 618, Style = Htmlayout.Style.NOTIFY | Htmlayout.Style.DIALOG_FRAME)]
+    [Htmlayout.Window(View = "finance/settle/purchase.html", Title = "采购结算", Width = 1000, Height = 618, Style = Htmlayout.Style.WS_DLGFRAME)]
     class PurchaseSettleWindow : BaseWindow<int>
     {
         private int POST_FEE = 1;

@@ -2,7 +2,6 @@ using Htmlayout;
 using System.Collections.Generic;
 using System.Drawing.Text;
 using CommonUtil;
-using LorreZo.Control.Distribution;
 
 namespace LorreZo.Control {
     /// <summary>

@@ -1,5 +1,4 @@
 using Htmlayout;
-using Htmlayout.Event;
 using System;
 using System.Collections.Generic;
 using LorreZo.Model;
@@ -10,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 采购员统计分析
     /// </summary>
-    [Window(Style = WindowStyles.popup, Title = "采购员统计分析", View = "statistic/sta_purchase/purchaser_analysis.html", Width = 960, Height = 640)]
+    [Window(Style = Style.WS_POPUP, Title = "采购员统计分析", View = "statistic/sta_purchase/purchaser_analysis.html", Width = 960, Height = 640)]
     class PurchaserAnalysisWindow : BaseWindow<object>
     {
         public PurchaserAnalysisWindow() : base() { }

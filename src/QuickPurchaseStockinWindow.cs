@@ -3,7 +3,6 @@ using System;
 using LorreZo.Model;
 using LorreZo.Service;
 using CommonUtil;
-using LorreZo.Control.Setting.Params;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

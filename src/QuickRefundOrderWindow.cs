@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.ElementExt;
 using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,7 +12,7 @@ namespace LorreZo.Control
     /// Takes an original or system order number and asks the server to build the trade lists, then
     /// opens the return order window with them for the pre-receipt in args.
     /// </summary>
-    [Window(View = "stock/stock_in/pre_stockin/quick_refund_order_add.html", Title = "快速新建退换单", Style = W_Style.Default, Width = 400, Height = 280)]
+    [Window(View = "stock/stock_in/pre_stockin/quick_refund_order_add.html", Title = "快速新建退换单", Style = Style.WS_OVERLAPPED, Width = 400, Height = 280)]
     class QuickRefundOrderWindow : BaseWindow<RefundParams>
     {
         public QuickRefundOrderWindow()

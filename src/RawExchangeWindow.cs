@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.DB;
 
 namespace LorreZo.Control
 {
@@ -27,9 +26,7 @@ namespace LorreZo.Control
     }
 
     [Window(View = "aftersales/refund/raw_exchange.html", Title = "平台换货单",
-        Style = WindowStyles.WS_SYSMENU | WindowStyles.WS_MINIMIZEBOX | WindowStyles.WS_CAPTION |
-                WindowStyles.WS_MAXIMIZEBOX |
-                WindowStyles.WS_SIZEBOX,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 960,
         Height = 640)]
     class RawExchangeWindow : BaseWindow<RawExchangeParams>

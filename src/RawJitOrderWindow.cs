@@ -6,7 +6,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "sales/jit/raw_jit_order_query.html", Title = "原始拣货单", Style = Htmlayout.Style.App, Width = 1000, Height = 600)]
+    [Window(View = "sales/jit/raw_jit_order_query.html", Title = "原始拣货单", Style = Style.WS_OVERLAPPED, Width = 1000, Height = 600)]
     class RawJitOrderWindow : BaseWindow<object>
     {
         private ErrorListWindow errorWin = null;

@@ -2,9 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Widget;
 using LorreZo.Service;
-using LorreZo.Config;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -13,7 +11,7 @@ namespace LorreZo.Control
     /// Marketplace bills: import, confirm, reject, delete and re-match shop, with failures shown in
     /// one shared error window.
     /// </summary>
-    [Window(View = "finance/payment/raw_payment_mgr.html", Title = "平台账单", Style = Style.WS_OVERLAPPED | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_RESIZEABLE, Width = 540, Height = 320)]
+    [Window(View = "finance/payment/raw_payment_mgr.html", Title = "平台账单", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 540, Height = 320)]
     class RawPaymentMgrWindow : BaseWindow<Object>
     {
         /// <summary>

@@ -10,7 +10,7 @@ namespace LorreZo.Control {
     /// Main window for raw refund requests imported from shop platforms: search, batch lookup by
     /// imported IDs, submit, approve, refuse and mark delivery failures as handled.
     /// </summary>
-    [Window(View = "aftersales/refund/raw_refund.html", Title = "原始退款单", Style = Style.SysMenu | Style.Resizeable | Style.Maximize | Style.Minimize, Width = 960, Height = 640)]
+    [Window(View = "aftersales/refund/raw_refund.html", Title = "原始退款单", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 960, Height = 640)]
     class RawRefundWindow : BaseWindow<object> {
         bool usePageParam=false;
         /// <summary>

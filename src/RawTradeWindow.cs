@@ -10,8 +10,7 @@ namespace LorreZo.Control
     /// 原始单主界面
     /// </summary>
     [Window(View = "sales/raw_trade/raw_trade.html", Title = "原始订单",
-        Style = Htmlayout.Style.WS_SYSBOX | Htmlayout.Style.WS_THICK
-        | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_MAXBOX,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
         Width = 1024, Height = 768)]
     class RawTradeWindow : BaseWindow<object>
     {

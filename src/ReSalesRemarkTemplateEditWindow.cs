@@ -8,14 +8,13 @@ using CommonUtil;
 using fastJSON;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.sqlserver;
 using LorreZo.Service;
 using Utils = CommonUtil.Utils;
 
 namespace LorreZo.Control
 {
     [Window(View = "setting/strategy/re_sales_remark_template_edit.html", Title = "备注回传模板-编辑", Width = 640, Height = 280,
-         Style = Style.CAPTION | Style.MAIN_WINDOW)]
+         Style = Style.WS_CAPTION)]
     public class ReSalesRemarkTemplateEditWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -1,9 +1,9 @@
 using CommonUtil;
 using Htmlayout;
+using System.Windows.Forms;
 using System;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Model.P;
 
 namespace LorreZo.Control
 {

@@ -10,14 +10,13 @@ using CommonUtil;
 using fastJSON;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.sqlserver;
 using LorreZo.Service;
 using Utils = CommonUtil.Utils;
 
 namespace LorreZo.Control
 {
     [Window(View = "finance/redirect_hjy_page.html", Title = "跳转窗口",
-         Width = 540, Height = 320, Style = Style.FIXED_SIZE | Style.MAIN_WINDOW)]
+         Width = 540, Height = 320, Style = Style.WS_OVERLAPPED)]
     class RedirectPageWindow : BaseWindow<string>
     {
         protected override void OnLoad()

@@ -7,7 +7,7 @@ using static CommonUtil.ExtensionMethods;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "退换结算员绩效", View = "statistic/sta_performance/echecker_performance.html", Style = WindowStyles.WS_MAXIMIZEBOX | WindowStyles.WS_MINIMIZEBOX, Width = 960, Height = 640)]
+    [Window(Title = "退换结算员绩效", View = "statistic/sta_performance/echecker_performance.html", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 960, Height = 640)]
     class RefundCheckerPerformWindow : BaseWindow<Object>
     {
 

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Returns analysis window whose grid switches its query procedure by the chosen grouping.
     /// </summary>
-    [Window(Title = "退换统计分析", View = "statistic/sta_advance/refund_goods_analyse.html", Style = Style.SHADOW | Style.TOPMOST | Style.CAPTION, Width = 960, Height = 640)]
+    [Window(Title = "退换统计分析", View = "statistic/sta_advance/refund_goods_analyse.html", Style = Style.WS_CAPTION, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOPMOST)]
     internal class RefundGoodsAnalyseWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -1,5 +1,4 @@
 using CommonUtil;
-using Dolphin;
 using Htmlayout;
 using System;
 using System.Collections.Generic;
@@ -37,7 +36,7 @@ namespace LorreZo.Control
     }
 
     [Window( View = "aftersales/refund/refund_trade_goods.html", Title = "选择退货货品",
-    Style = WindowStyles.RESIZABLE | WindowStyles.MINIMIZE_BOX | WindowStyles.MAXIMIZE_BOX | WindowStyles.TITLE | WindowStyles.CONTROL_MENU,
+    Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
     Width = 1024, Height = 700 )]
     class RefundGoodsWindow : BaseWindow<RefundGoodsParams>
     {
@@ -227,7 +226,7 @@ namespace LorreZo.Control
     }
 
     [Window( View = "aftersales/refund/refund_change_goods.html", Title = "退回明细更换货品",
-    Style = WindowStyles.RESIZABLE | WindowStyles.MINIMIZE_BOX | WindowStyles.MAXIMIZE_BOX | WindowStyles.TITLE | WindowStyles.CONTROL_MENU,
+    Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
     Width = 1024, Height = 700 )]
     class RefundChangeGoodsWindow : BaseWindow<RefundChangeGoodsParams>
     {
@@ -391,7 +390,7 @@ namespace LorreZo.Control
         public string Remark = string.Empty;
     }
 
-    [Window( View = "common/note.html", Title = "退换备注", Style = WindowStyles.RESIZABLE | WindowStyles.MINIMIZE_BOX | WindowStyles.MAXIMIZE_BOX | WindowStyles.TITLE | WindowStyles.CONTROL_MENU, Width = 800, Height = 400 )]
+    [Window( View = "common/note.html", Title = "退换备注", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 800, Height = 400 )]
     class RefundRemarkWindow : BaseWindow<RefundRemarkParams>
     {
         protected override void OnLoad()
@@ -508,7 +507,7 @@ namespace LorreZo.Control
         public string Remark = string.Empty;
     }
 
-    [Window( View = "common/note.html", Title = "退换明细备注", Style = WindowStyles.RESIZABLE | WindowStyles.MINIMIZE_BOX | WindowStyles.MAXIMIZE_BOX | WindowStyles.TITLE | WindowStyles.CONTROL_MENU, Width = 800, Height = 400 )]
+    [Window( View = "common/note.html", Title = "退换明细备注", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 800, Height = 400 )]
     class RefundDetailRemarkWindow : BaseWindow<RefundDetailRemarkParams>
     {
         protected override void OnLoad()
@@ -617,8 +616,8 @@ namespace LorreZo.Control
     }
 
     [Window( View = "aftersales/refund/change_goods_by_num.html", Title = "按数量换货",
-    Style = WindowStyles.WS_OVERLAPPED | WindowStyles.TOOL_WINDOW | WindowStyles.CENTER_PARENT_WINDOW,
-    Width = 400, Height = 200 )]
+    Style = Style.WS_OVERLAPPED,
+    Width = 400, Height = 200, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class RefundChangeGoodsByNumWindow : BaseWindow<RefundChangeGoodsByNumParams>
     {
         protected override void OnLoad()

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 售后管理-历史详情
     /// </summary>
-    [Window(View = "aftersales/refund/refund_history.html", Title = "历史退换单", Style = Style.WS_VISIBLE | Style.DIALOG_FRAME | Style.CAPTION | Style.SYSMENU | Style.MAXIMIZE_BOX | Style.RESIZE, Width = 600, Height = 400)]
+    [Window(View = "aftersales/refund/refund_history.html", Title = "历史退换单", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 600, Height = 400)]
     class RefundHistoryWindow : BaseWindow<object>
     {
         private bool usePageParam;

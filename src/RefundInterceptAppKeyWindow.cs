@@ -1,7 +1,6 @@
 using System;
 using Htmlayout;
 using LorreZo.Model;
-using Htmlayout.Extension;
 
 
 namespace LorreZo.Control

@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Extension;
 using LorreZo.Model;
 using System.Collections.Generic;
 using System.Collections;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Htmlayout.Extension;
 using Htmlayout;
 using LorreZo.Model;
 

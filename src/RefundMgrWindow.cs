@@ -15,7 +15,7 @@ namespace LorreZo.Control
 	/// RefundMgrWindow class
 	/// </summary>
 	/// <gen>true</gen>
-	[Htmlayout.Window(View="aftersales/refund/refund_mgr.html", Title="退换管理", Style= Htmlayout.Style.WS_THEMEFRAME_DEFAULT, Width=600, Height=400)]
+	[Htmlayout.Window(View="aftersales/refund/refund_mgr.html", Title="退换管理", Style= Style.WS_OVERLAPPED, Width=600, Height=400)]
 	internal class RefundMgrWindow : BaseWindow<object>
 	{
 		 private ErrorListWindow errorWin;

@@ -1,10 +1,8 @@
 using System;
-using Htmlayout.Extension;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
 using System.Collections.Generic;
-using LorreZo.Model.message;
 
 namespace LorreZo.Control
 {

@@ -1,8 +1,6 @@
-using Htmlayout.Extension;
 using Htmlayout;
 using LorreZo.Model;
 using System.Collections.Generic;
-using LorreZo.Model.message;
 using CommonUtil;
 using LorreZo;
 

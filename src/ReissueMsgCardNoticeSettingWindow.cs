@@ -8,7 +8,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     //消息卡片通知
-    [Window(View = "setting/strategy/reissue_message_card_notice.html", Title = "消息卡片通知", Style = Style.STYLE_MAIN_FORM, Width = 1200, Height = 300)]
+    [Window(View = "setting/strategy/reissue_message_card_notice.html", Title = "消息卡片通知", Style = Style.WS_OVERLAPPED, Width = 1200, Height = 300)]
     class ReissueMsgCardNoticeSettingWindow : BaseWindow<Object>
     {
         /// <summary>

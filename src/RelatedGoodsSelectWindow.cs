@@ -2,7 +2,6 @@ using Htmlayout;
 using System.Collections.Generic;
 using LorreZo.Model;
 using CommonUtil;
-using JalnoVo;
 
 namespace LorreZo.Control
 {

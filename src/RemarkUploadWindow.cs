@@ -1,26 +1,11 @@
 using Htmlayout;
-using LorreZo.Consts;
-using LorreZo.DLL;
-using LorreZo.DLL.UI;
 using LorreZo.Model;
-using LorreZo.Model.DB;
-using LorreZo.Package;
-using LorreZo.Package.Crypto;
 using LorreZo.Service;
-using LorreZo.Service.UI;
-using LorreZo.Util;
-using LorreZo.Util.Auth;
-using LorreZo.View;
 using CommonUtil;
-using LorreZo.Util.Gzip;
-using LorreZo.Consts.Enums;
-using LorreZo.Package.Print;
-using LorreZo.Protocol.Stream;
-using Protoc;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/strategy/remark_upload_rule.html", Title = "备注和回传策略", Style = SIZEABLE, Width = 800, Height = 600)]
+    [Window(View = "setting/strategy/remark_upload_rule.html", Title = "备注和回传策略", Style = Style.WS_THICKFRAME, Width = 800, Height = 600)]
     class RemarkUploadWindow : SimpleConfigWindow
     {
         public RemarkUploadWindow()

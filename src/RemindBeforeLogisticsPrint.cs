@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Lists logistics records whose waybill balance is low. Changes to the remind options are
     /// saved as soon as they are made.
     /// </summary>
-    [Window(View = "stock/stock_sales/remind_before_printing.html", Title = "电子面单余量过低提醒", Style = Style.STYLE_APP_WINDOW, Width = 650, Height = 700)]
+    [Window(View = "stock/stock_sales/remind_before_printing.html", Title = "电子面单余量过低提醒", Style = Style.WS_OVERLAPPED, Width = 650, Height = 700, ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class RemindBeforeLogisticsPrint : BaseWindow<IDictionary<string, object>>
     {
         List<Object> list;

@@ -10,7 +10,7 @@ namespace LorreZo.Control {
     /// </summary>
     [Window(View = "stock/stock_repair/repair_parts_export.html",
        Title = "保修配件导出",
-       Style = STYLE.POPUP | WINDOW_FLAGS.TITLEBAR | WINDOW_FLAGS.ENABLE_DEBUG,
+       Style = Style.WS_POPUP | Style.WS_CAPTION,
        Width = 1000, Height = 800)]
     internal class RepairExportWindow : BaseWindow<object> {
         public RepairExportWindow() {

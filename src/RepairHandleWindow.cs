@@ -13,7 +13,7 @@ namespace LorreZo.Control {
     /// </summary>
     [Window(View = "stock/stock_repair/repair_handle.html",
         Title = "保修处理过程",
-        Style = STYLE.POPUP | WINDOW_FLAGS.TITLEBAR | WINDOW_FLAGS.ENABLE_DEBUG,
+        Style = Style.WS_POPUP | Style.WS_CAPTION,
         Width = 900,
         Height = 600)]
     internal class RepairHandleWindow : BaseWindow<Dictionary<string, object>> {

@@ -1,21 +1,14 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using LorreZo.Inet;
-using LorreZo.Io;
 using LorreZo.Model;
-using LorreZo.Model.BSC;
 using LorreZo.Service;
-using LorreZo.Util;
-using LorreZo.Protocol.Ac;
-using mshtml;
 using Htmlayout;
-using LorreZo.Protocol;
 using System.Linq;
 
 namespace LorreZo.Control
 {
-	[Window(View = "aftersales/repair/repair_mgr.html", Title = "保修管理", Width = 600, Height = 400, Style = Style.POPUP | Style.CAPTION | Style.SYSMENU | Style.THICK_FRAME | Style.HIDE_MINIMIZE_BOX | Style.MAXIMIZE_BOX)]
+	[Window(View = "aftersales/repair/repair_mgr.html", Title = "保修管理", Width = 600, Height = 400, Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
 	public class RepairManageWindow : BaseWindow<object>
 	{
 		[Bind("#repair_order_list")]

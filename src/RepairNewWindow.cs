@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// Dialog for creating or editing one repair order; args.repairId 0 means create, anything else
     /// loads that order and edits it.
     /// </summary>
-    [Window(View = "aftersales/repair/repair_new.html", Title = "新建保修单", Style = Style.NOT_RESIZEABLE, Width = 1000, Height = 810)]
+    [Window(View = "aftersales/repair/repair_new.html", Title = "新建保修单", Style = Style.WS_OVERLAPPED, Width = 1000, Height = 810)]
     public class RepairNewWindow : BaseWindow<RepairModifyParams>
     {
         private int repairId;

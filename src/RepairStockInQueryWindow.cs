@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Receipt list with a detail/log/note tab strip below it; batch actions act on the checked
     /// rows through the base class.
     /// </summary>
-    [Window(View = "stock/stock_in/repair/repair_stockin_query.html", Title = "保修入库单管理", Style = Style.DEFAULT, Width = 700, Height = 350)]
+    [Window(View = "stock/stock_in/repair/repair_stockin_query.html", Title = "保修入库单管理", Style = Style.WS_OVERLAPPED, Width = 700, Height = 350)]
     class RepairStockInQueryWindow : StockInQueryEditableWindow
     {
         protected override void OnLoad()

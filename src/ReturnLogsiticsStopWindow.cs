@@ -6,7 +6,7 @@ using Htmlayout;
 using CommonUtil;
 
 namespace LorreZo.Control {
-    [Window(Title = "退回件批量入库", View = "stock/stock_in/sales_refund/return_logistics_stop.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_THICK_FRAME, Width = 1024, Height = 640)]
+    [Window(Title = "退回件批量入库", View = "stock/stock_in/sales_refund/return_logistics_stop.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 640)]
     class ReturnLogsiticsStopWindow : BaseWindow<int> {
         private bool usePageParam = false;
         protected ErrorListWindow errorWin = null;

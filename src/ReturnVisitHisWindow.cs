@@ -4,7 +4,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "crm/return_visit/return_visit_his.html", Title = "历史回访", Style = Style.CAPTION | Style.MAIN_WINDOW, Width = 900, Height = 600)]
+    [Window(View = "crm/return_visit/return_visit_his.html", Title = "历史回访", Style = Style.WS_CAPTION, Width = 900, Height = 600)]
     class ReturnVisitHisWindow : BaseWindow<Dictionary<string, object>>
     {
         int customerId;

@@ -6,7 +6,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "crm/return_visit/return_visit_new.html", Title = "新建回访", Style = Style.TITLEBAR | Style.RESIZE | Style.MAIN_WINDOW, Width = 900, Height = 600)]
+    [Window(View = "crm/return_visit/return_visit_new.html", Title = "新建回访", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 900, Height = 600)]
     class ReturnVisitNewWindow : BaseWindow<Dictionary<string, object>> 
     {
         //回访id

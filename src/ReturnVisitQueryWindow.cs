@@ -5,7 +5,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "crm/return_visit/return_visit_query.html", Title = "回访管理", Style = Style.TITLEBAR | Style.RESIZE | Style.MAIN_WINDOW, Width = 900, Height = 600)]
+    [Window(View = "crm/return_visit/return_visit_query.html", Title = "回访管理", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 900, Height = 600)]
     class ReturnVisitQueryWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

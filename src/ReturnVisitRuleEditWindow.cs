@@ -8,7 +8,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// Edit dialog for one return-visit rule; args is the rule id, and 0 means a new rule.
     /// </summary>
-    [Window(View = "setting/strategy/return_visit_rule_edit.html", Title = "回访策略编辑", Style = Common.SYSBOX_WND_STYLE, Width = 960, Height = 640)]
+    [Window(View = "setting/strategy/return_visit_rule_edit.html", Title = "回访策略编辑", Style = Style.WS_SYSMENU, Width = 960, Height = 640)]
     class ReturnVisitRuleEditWindow : BaseWindow<int> {
         protected override void OnLoad() {
             Q("#visit_type").Xcall("bind_select", "setting.OperationReason.queryByClass", OPER_REASON_TYPE.REVISIT);

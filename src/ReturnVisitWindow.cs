@@ -6,7 +6,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "crm/return_visit/return_visit.html", Title = "回访处理", Style = Style.TITLEBAR | Style.RESIZE | Style.MAIN_WINDOW, Width = 900, Height = 600)]
+    [Window(View = "crm/return_visit/return_visit.html", Title = "回访处理", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 900, Height = 600)]
     class ReturnVisitWindow : BaseWindow<Dictionary<string, object>>
     {
         int visitId;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using LorreZo.Model;
-using LorreZo.Util;
 using CommonUtil;
 using Htmlayout;
 

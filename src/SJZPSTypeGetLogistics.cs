@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Fills in delivery staff for self-delivered stockouts, one name and phone per row.
     /// </summary>
-    [Window(View = "stock/stock_sales/sjzps_type_logistics.html", Title = "填写配送", Style = Style.STYLE_APP_WINDOW, Width = 750, Height = 600)]
+    [Window(View = "stock/stock_sales/sjzps_type_logistics.html", Title = "填写配送", Style = Style.WS_OVERLAPPED, Width = 750, Height = 600, ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class SJZPSTypeGetLogistics : BaseWindow<IDictionary<string, object>>
     {
         IList stockoutIds;

@@ -4,9 +4,7 @@ using LorreZo.Model;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using com.valleria.comet;
 using WebSocketSharp;
-using Htmlayout.PInvoke;
 
 namespace LorreZo.Control
 {
@@ -17,7 +15,7 @@ namespace LorreZo.Control
     [Window(View = "stock/stock_sales/sn_list_send.html",
     Title = "序列号发货",
     Width = 700, Height = 350,
-    Style = WindowStyle.WS_CAPTION | WindowStyle.WS_CLIPCHILDREN | WindowStyle.WS_DLGFRAME | WindowStyle.WS_SYSMENU | WindowStyle.WS_POPUP)]
+    Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_CLIPCHILDREN)]
     public class SNSendWindow : BaseWindow<Object>
     {
         /// <summary>

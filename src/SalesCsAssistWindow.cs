@@ -13,7 +13,7 @@ using System.Runtime.InteropServices;
 
 namespace LorreZo.Control
 {
-    [Htmlayout.Window(View="sales/sales_cs_assist.html", Title="客服助手", Style=Htmlayout.Style.CAPTION | Htmlayout.Style.MINIMIZE_BOX | Htmlayout.Style.CLOSE_BOX, Width=1380, Height=600)]
+    [Htmlayout.Window(View="sales/sales_cs_assist.html", Title="客服助手", Style=Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX, Width=1380, Height=600)]
     class SalesCsAssistWindow : TradeEditableWindow
     {   
         [Bind("#trade_list")]

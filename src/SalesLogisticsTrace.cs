@@ -13,7 +13,7 @@ using Htmlayout;
 namespace LorreZo.Control
 {
     //销售物流追踪
-    [Window(Title = "物流追踪界面", Style = WindowStyles.WS_CHILD | WindowStyles.WS_VISIBLE | WindowStyles.WS_CLIPCHILDREN, Width = 1024, Height = 768, View = "statistic/sta_send/sales_logistics_trace.html")]
+    [Window(Title = "物流追踪界面", Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN, Width = 1024, Height = 768, View = "statistic/sta_send/sales_logistics_trace.html")]
     class SalesLogisticsTraceWindow : BaseWindow<object>
     {
         int orderType;//单据来源
@@ -572,7 +572,7 @@ namespace LorreZo.Control
 
 
     //订单指定物流追踪方式列表窗体
-    [Window(Title = "物流指定追踪方式列表", Style = WindowStyles.WS_POPUPWINDOW | WindowStyles.WS_CAPTION | WindowStyles.WS_VISIBLE, Width = 900, Height = 650, View = "statistic/sta_send/sales_logistics_trace_appoint.html")]
+    [Window(Title = "物流指定追踪方式列表", Style = Style.WS_POPUPWINDOW | Style.WS_VISIBLE | Style.WS_CAPTION, Width = 900, Height = 650, View = "statistic/sta_send/sales_logistics_trace_appoint.html")]
     class AppointLogisticsTraceWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.Event;
 using LorreZo.Control;
 using LorreZo.Service;
 
@@ -9,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 业务员绩效详细信息
     /// </summary>
-    [Window(View = "statistic/sta_performance/salesman_performance_detail.html", Title = "业务员绩效详细-全部订单", Width = 960, Height = 640, Style = WindowStyles.popup)]
+    [Window(View = "statistic/sta_performance/salesman_performance_detail.html", Title = "业务员绩效详细-全部订单", Width = 960, Height = 640, Style = Style.WS_POPUP)]
     class SalesManPerformDetailWindow : BaseWindow<Dictionary<string, object>>
     {
         public SalesManPerformDetailWindow() : base()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.Event;
 using LorreZo.Control;
 using LorreZo.Model;
 using LorreZo.Service;
@@ -11,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 业务员绩效
     /// </summary>
-    [Window(Title ="业务员绩效", View ="statistic/sta_performance/salesman_performance.html", Style = WindowStyles.popup, Width=960,Height=640)]
+    [Window(Title ="业务员绩效", View ="statistic/sta_performance/salesman_performance.html", Style = Style.WS_POPUP, Width=960,Height=640)]
     class SalesManPerformWindow : BaseWindow<object>
     {
         private Dictionary<string, object> queryParams;

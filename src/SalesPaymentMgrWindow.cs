@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.PInvoke;
-using LorreZo.Component;
 using LorreZo.Model;
-using LorreZo.Control.Template;
 using System.Collections;
 
 

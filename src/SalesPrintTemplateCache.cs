@@ -22,12 +22,12 @@ namespace LorreZo.Control
         }
 
         /// <summary>
-        /// Returns a built-in PrintTemplate for INTERNAL_TEMPLATE and an ExternalTemplate for every
+        /// Returns a built-in PrintTemplate for LOCAL and an ExternalTemplate for every
         /// other type; GetFieldsMask relies on the result being one of these two.
         /// </summary>
         public object Get(PrintTemplateType templateType, string templateId, string printerName)
         {
-            if (templateType == PrintTemplateType.INTERNAL_TEMPLATE)
+            if (templateType == PrintTemplateType.LOCAL)
             {
                 // The id string is converted to an integer for the built-in cache, and
                 // PrepareTemplate is passed in so a newly loaded template gets its field mask tag.

@@ -3,13 +3,11 @@ namespace LorreZo.Control {
 	using System.Collections.Generic;
 	using CommonUtil;
 	using LorreZo.Model;
-	using LorreZo.Win;
-	using LorreZo.Ast;
 
 	/// <summary>
 	/// Window that lists refund and exchange settlements and starts automatic settlement.
 	/// </summary>
-	[Window(View = "finance/settle/sales_refund_mgr.html", Title = "订单退换结算", Style = WndStyle.FRAME_SIZING | WndStyle.FRAME_FIXED, Width = 540, Height = 320)]
+	[Window(View = "finance/settle/sales_refund_mgr.html", Title = "订单退换结算", Style = Style.WS_THICKFRAME, Width = 540, Height = 320)]
 	class SalesRefundSettleMgrWindow : BaseWindow<object> {
 
 		ErrorListWindow errorWin;

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
-using LorreZo.Control.CommonUtil;
 using LorreZo.Model;
-using LorreZo.Control.GY;
 
 namespace LorreZo.Control
 {

@@ -14,7 +14,7 @@ namespace LorreZo.Control {
     /// Sorting baskets and walls of one warehouse: browse contents, split basket orders, release
     /// walls and print shipping labels per carrier.
     /// </summary>
-    [Window(View = "stock/sc/sc_pick_basket.html", Style = Style.DEFAULT_, Title = "分拣筐管理", Width = 900, Height = 600)]
+    [Window(View = "stock/sc/sc_pick_basket.html", Style = Style.WS_OVERLAPPED, Title = "分拣筐管理", Width = 900, Height = 600)]
     public class ScPickBasketWindow : BaseWindow<object> {
         protected ErrorListWindow errorWin;
         private BatchPrintUtils.BatchPrintContext printContext;

@@ -8,7 +8,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// Summary of goods already sorted on one wall; args is the wall id.
     /// </summary>
-    [Window(View = "stock/sc/sc_pick_summary.html", Title = "已分拣货品汇总", Width = 900, Height = 500, Style = Style.DIALOG_)]
+    [Window(View = "stock/sc/sc_pick_summary.html", Title = "已分拣货品汇总", Width = 900, Height = 500, Style = Style.WS_DLGFRAME)]
     public class ScPickSummaryWindow : BaseWindow<int> {
         public ScPickSummaryWindow() { }
 

@@ -8,7 +8,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// Wall editor: args -1 creates a new wall, any other value is the id of the wall to edit.
     /// </summary>
-    [Window(View = "stock/sc/sc_pick_wall_edit.html", Title = "编辑分拣墙", Width = 900, Height = 500, Style = Style.DIALOG_)]
+    [Window(View = "stock/sc/sc_pick_wall_edit.html", Title = "编辑分拣墙", Width = 900, Height = 500, Style = Style.WS_DLGFRAME)]
     public class ScPickWallEditWindow : BaseWindow<int> {
         public ScPickWallEditWindow() { }
 

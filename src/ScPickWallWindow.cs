@@ -5,7 +5,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// List of stall sorting walls; clicking a wall shows its baskets.
     /// </summary>
-    [Window(View = "stock/sc/sc_pick_wall.html", Style = Style.DEFAULT_, Title ="档口分拣墙管理", Width = 900, Height = 600)]
+    [Window(View = "stock/sc/sc_pick_wall.html", Style = Style.WS_OVERLAPPED, Title ="档口分拣墙管理", Width = 900, Height = 600)]
     public class ScPickWallWindow : BaseWindow<object> {
         public ScPickWallWindow() { }
         protected override void OnLoad(){

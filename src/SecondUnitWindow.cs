@@ -11,7 +11,7 @@ namespace LorreZo.Control
     [Window(
         Title = "辅助计量单位",
         View = "setting/measure_unit/second_unit.html",
-        Style = Style.FIXED_BORDER,
+        Style = Style.WS_BORDER,
         Width = 900,
         Height = 600
     )]
@@ -232,7 +232,7 @@ namespace LorreZo.Control
     [Window(
         Title = "辅助计量单位编辑",
         View = "setting/measure_unit/secondunit_edit.html",
-        Style = Style.FIXED_BORDER | Style.CHILD,
+        Style = Style.WS_CHILD | Style.WS_BORDER,
         Width = 600,
         Height = 400
     )]

@@ -1,17 +1,8 @@
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Consts;
 using LorreZo.Control;
-using LorreZo.DLL.UI;
 using LorreZo.Model;
-using LorreZo.Model.DB;
-using LorreZo.Service.UI;
-using LorreZo.Util;
-using LorreZo.View;
-using LorreZo.View.Elements;
-using LorreZo.Model.Taobao;
 using LorreZo.Service;
-using LorreZo.Consts.Enums;
 
 namespace LorreZo.Control
 {

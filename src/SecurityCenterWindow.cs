@@ -3,23 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Ivony.Html;
-using Ivony.Html.Parser;
-using Ivony.Html.Web;
 using Htmlayout;
 using LorreZo;
-using LorreZo.Control.Window;
 using LorreZo.Model;
 using Microsoft.KingdeeOpenApi.SDK.Common;
-using LorreZo.Utils;
-using LorreZo.Service.Models;
 using System.Web;
 using LorreZo.Service;
 using CommonUtil;
-using LorreZo.Service.Api;
 using System.Diagnostics.Contracts;
 using System.Linq.Expressions;
-using LorreZo.Service.ERP;
 using fastJSON;
 
 namespace LorreZo.Control
@@ -27,7 +19,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 安全中心
     /// </summary>
-    [Htmlayout.Window(Title = "安全中心", View = "setting/safety/security_center.html", Style = Style.WINDOW_SYSTEM_WINDOW | Style.WINDOW_ENABLE_DEBUG | Style.WINDOW_CAN_MAXIMIZE | Style.WINDOW_CAN_MINIMIZE | Style.RESIZEABLE, Width = 350, Height = 235)]
+    [Htmlayout.Window(Title = "安全中心", View = "setting/safety/security_center.html", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 350, Height = 235)]
     class SecurityCenterWindow : BaseWindow<object>
     {
         /// <summary>

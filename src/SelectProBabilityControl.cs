@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
-using LorreZo.Util;
 
 namespace LorreZo.Control
 {

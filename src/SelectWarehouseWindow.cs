@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.View;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -35,7 +34,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 选择单据仓库, 查看库存
     /// </summary>
-    [Window(View = "stock/stock_query/stock_spec_select_warehouse.html", Title = "选择仓库", Style = DEFAULT, Width = 320, Height = 200)]
+    [Window(View = "stock/stock_query/stock_spec_select_warehouse.html", Title = "选择仓库", Style = Style.WS_OVERLAPPED, Width = 320, Height = 200)]
     public class SelectWarehouseWindow : BaseWindow<SelectWarehouseParams>
     {
         public SelectWarehouseWindow() { }
@@ -59,7 +58,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 选择单据多个仓库, 查看库存
     /// </summary>
-    [Window(View = "stock/stock_query/stock_spec_multiselect_warehouse.html", Title = "选择仓库", Style = DEFAULT, Width = 320, Height = 200)]
+    [Window(View = "stock/stock_query/stock_spec_multiselect_warehouse.html", Title = "选择仓库", Style = Style.WS_OVERLAPPED, Width = 320, Height = 200)]
     public class MultiSelectWarehouseWindow : BaseWindow<SelectWarehouseParams>
     {
         public MultiSelectWarehouseWindow(){ }

@@ -1,20 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Ivony.Html;
-using Ivony.Html.Parser;
-using Ivony.Html.Web;
 using Htmlayout;
 using LorreZo;
-using LorreZo.Control.Window;
 using LorreZo.Model;
 using Microsoft.KingdeeOpenApi.SDK.Common;
-using LorreZo.Utils;
-using LorreZo.Service.Models;
 using System.Web;
 using LorreZo.Service;
 using CommonUtil;
-using LorreZo.Service.Api;
 using System.Diagnostics.Contracts;
 using System.Linq.Expressions;
 using fastJSON;
@@ -25,7 +18,7 @@ namespace LorreZo.Control
     /// 退换日统计
     /// </summary>
     [Htmlayout.Window(Title = "退换日统计", View = "statistic/sta_advance/sellback_daily.html",
-        Style = Style.DISABLE_MINIMIZE_BOX | Style.DISABLE_MAXIMIZE_BOX | Style.WINDOW_SYSTEM_WINDOW | Style.WINDOW_ENABLE_DEBUG, Width = 960, Height = 640)]
+        Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 960, Height = 640)]
     class SellBackDailyWindow : BaseWindow<object>
     {
         /// <summary>

@@ -12,7 +12,7 @@ namespace LorreZo.Control
      */
 	[Window(View = "statistic/sta_advance/sellback_order_stockin_detail.html",
         Title = "售后退货入库明细账",
-        Style = Style.DEFAULT,
+        Style = Style.WS_OVERLAPPED,
         Width = 960,
         Height = 640)]
     class SellBackOrderStockinDetailWindow : BaseWindow<object>

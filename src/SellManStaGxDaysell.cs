@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// Per-salesperson sales dialog for the supplier side; like the daily dialog, it stores its
     /// query mode in local config.
     /// </summary>
-    [Window(Title = "sta_gx_sellman_sell", View = "fenxiao/provider/stat/sta_gx_sellman_sell.html", Width = 960, Height = 640, Style = SysStyle.DIALOG)]
+    [Window(Title = "sta_gx_sellman_sell", View = "fenxiao/provider/stat/sta_gx_sellman_sell.html", Width = 960, Height = 640, Style = Style.WS_DLGFRAME)]
     class SellManStaGxDaySell : BaseWindow<object>
     {
         /// <summary>

@@ -14,7 +14,7 @@ namespace LorreZo.Control {
     [Window(
        View = "stock/stock_query/sell_out_setting.html",
        Title = "售罄库存设置",
-       Style = Style.Modal,
+       Style = Style.WS_DLGFRAME,
        Width = 500,
        Height = 350)]
     public class SellOutSettingWindow : BaseWindow<int> {

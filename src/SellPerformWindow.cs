@@ -4,12 +4,7 @@ using LorreZo.Model;
 using LorreZo.Service;
 using CommonUtil;
 using System.Windows.Forms;
-using LorreZo.Lib;
-using LorreZo.Service.StaLiveView;
-using LorreZo.Service.OperateLog;
-using Htmlayout.Emitter;
 using System.Collections.Generic;
-using LorreZo.Model.Statistic;
 
 namespace LorreZo.Control
 {

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Events;
-using Htmlayout.Graphics;
 using LorreZo.Service;
 using LorreZo.Model;
-using XExcel;
 
 namespace LorreZo.Control
 {

@@ -10,7 +10,7 @@ namespace LorreZo.Control
 	 */
 	[Window(View = "setting/sender_info/sender_info_detail.html",
 		Title = "编辑寄件人信息",
-		Style = Style.DEFAULT,
+		Style = Style.WS_OVERLAPPED,
 		Width = 950,
 		Height = 500)]
 	class SenderInfoEditWindow : BaseWindow<int>

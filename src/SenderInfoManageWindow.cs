@@ -9,7 +9,7 @@ namespace LorreZo.Control
 	 * 寄件信息管理
 	 */
 	[Window(View = "setting/sender_info/sender_info_mgr.html",
-		Style = Style.DEFAULT,
+		Style = Style.WS_OVERLAPPED,
 		Title = "寄件信息",
 		Width = 900,
 		Height = 600)]

@@ -11,7 +11,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "oa/servicecase_handle.html", Title = "事务处理", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SIZEBOX | Style.WS_SYSMENU, Width = 960, Height = 640)]
+    [Window(View = "oa/servicecase_handle.html", Title = "事务处理", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class ServiceCaseHandleWindow : BaseWindow<Dictionary<string, Object>>
     {
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Htmlayout.PInvoke;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
@@ -11,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 事物模板设置
     /// </summary>
-    [Htmlayout.Window(View = "oa/servicecase_model_edit.html", Title = "编辑事务模板", Style = Style.S12, Width = 600, Height = 630)]
+    [Htmlayout.Window(View = "oa/servicecase_model_edit.html", Title = "编辑事务模板", Style = Style.WS_OVERLAPPED, Width = 600, Height = 630)]
     class ServiceCaseModelEditWindow : BaseWindow<ServiceCaseModelParams>
     {
         /// <summary>

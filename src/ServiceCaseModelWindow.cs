@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Htmlayout.PInvoke;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
@@ -10,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Lists task templates and opens the edit dialog for new and changed ones.
     /// </summary>
-    [Htmlayout.Window(View = "oa/servicecase_model.html", Title = "事务模板", Style = Style.S12, Width = 800, Height = 600)]
+    [Htmlayout.Window(View = "oa/servicecase_model.html", Title = "事务模板", Style = Style.WS_OVERLAPPED, Width = 800, Height = 600)]
     class ServiceCaseModelWindow : BaseWindow<object>
     {     
         private Dictionary<string, string> TaskHeaders;

@@ -13,7 +13,7 @@ namespace LorreZo.Control
         public string snListStr;
     }
 
-    [Window(View = "stock/stock_in/sales_refund/setting_sn.html", Title = "填写序列号", Style = Style.DIALOG_FIX, Width = 600, Height = 450)]
+    [Window(View = "stock/stock_in/sales_refund/setting_sn.html", Title = "填写序列号", Style = Style.WS_DLGFRAME, Width = 600, Height = 450)]
     class SettingSnWindow : BaseWindow<SettingSnParam>
     {
         protected override void OnLoad()

@@ -7,7 +7,7 @@ using LorreZo;
 
 namespace LorreZo.Control
 {
-	[Window(View = "setting/logistics/new_setting_toys/setting.html", Title = "物流设置", Style = Config.WIN_DIALOG_STYLE, Width = 800, Height = 750)]
+	[Window(View = "setting/logistics/new_setting_toys/setting.html", Title = "物流设置", Style = Style.WS_DLGFRAME, Width = 800, Height = 750)]
 	class SettingWindow : BaseWindow<IDictionary<string, object>>
 	{
 		private string appKey = string.Empty;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.CommonUtil;
+using CommonUtil;
 using LorreZo.Service;
 
 namespace LorreZo.Control
@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 上架员绩效统计
     /// </summary>
-    [Window(View = @"statistic/sta_performance/shelve_performance.html", Title = "上架员绩效", Style = WindowStyles.WS_INTERNAL_STACK, Width = 960, Height = 640)]
+    [Window(View = @"statistic/sta_performance/shelve_performance.html", Title = "上架员绩效", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class ShelvePerformWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -9,7 +9,7 @@ namespace LorreZo.Control
 	/// <summary>
 	/// One auto-review rule per shop with a sub type and a delay in minutes.
 	/// </summary>
-	[Window(View = "setting/simple/shop_check_setting.html", Title = "店铺自动审核", Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_VISIBLE, Width = 800, Height = 560)]
+	[Window(View = "setting/simple/shop_check_setting.html", Title = "店铺自动审核", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 800, Height = 560)]
 	class ShopAutoCheckConfigWindow : BaseWindow<Object> {
 
 		protected override void OnLoad() {

@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.View.Pages;
 using CommonUtil;
 using fastJSON;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/shop/shop_mgr.html", Style = Style.BORDERLESS_ROUNDED | Style.TOOL_WINDOW, Title = "店铺管理",  Width = 900, Height = 600)]
+    [Window(View = "setting/shop/shop_mgr.html", Style = Style.WS_OVERLAPPED, Title = "店铺管理",  Width = 900, Height = 600, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class ShopManageWindow : BaseWindow<object>
     {
         int shopId;
@@ -479,7 +478,7 @@ namespace LorreZo.Control
         public string setting;
     }
 
-    [Window(View = "setting/shop/shop_select.html", Style = Style.BORDERLESS_ROUNDED | Style.TOOL_WINDOW, Title = "店铺选择", Width = 600, Height = 500)]
+    [Window(View = "setting/shop/shop_select.html", Style = Style.WS_OVERLAPPED, Title = "店铺选择", Width = 600, Height = 500, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class ShopSelectWindow : BaseWindow<ShopSelectParams>
     {
 
@@ -525,7 +524,7 @@ namespace LorreZo.Control
         public List<string> shopNameList = new List<string>();
     }
 
-    [Window(View = "setting/shop/shop_multi_select.html", Style = Style.BORDERLESS_ROUNDED | Style.TOOL_WINDOW, Title = "店铺选择", Width = 300, Height = 240)]
+    [Window(View = "setting/shop/shop_multi_select.html", Style = Style.WS_OVERLAPPED, Title = "店铺选择", Width = 300, Height = 240, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class ShopMultiSelectWindow : BaseWindow<ShopMultiSelectParams>
     {
 
@@ -570,7 +569,7 @@ namespace LorreZo.Control
 
     }
 
-    [Window(View = "setting/shop/shop_daifa_info.html", Style = Style.BORDERLESS_ROUNDED | Style.TOOL_WINDOW, Title = "店铺代发信息", Width = 600, Height = 500)]
+    [Window(View = "setting/shop/shop_daifa_info.html", Style = Style.WS_OVERLAPPED, Title = "店铺代发信息", Width = 600, Height = 500, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class DaiFaInfoWindow : BaseWindow<int>
     {
         protected override void OnLoad()

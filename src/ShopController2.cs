@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.PInvoke;
 using System.Linq;
 using LorreZo.Model;
 using fastJSON;

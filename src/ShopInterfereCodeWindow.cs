@@ -7,7 +7,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/strategy/shop_interfere_code.html", Title = "店铺干扰码", Style = Style.USER_AUTH_WINDOW_STYLE, Width = 800, Height = 580)]
+    [Window(View = "setting/strategy/shop_interfere_code.html", Title = "店铺干扰码", Style = Style.WS_OVERLAPPED, Width = 800, Height = 580)]
     class ShopInterfereCodeWindow : BaseWindow<object>
     {
         public ShopInterfereCodeWindow()

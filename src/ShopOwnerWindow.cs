@@ -1,7 +1,6 @@
 using System;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Service.Core;
 using Htmlayout;
 using CommonUtil;
 
@@ -11,7 +10,7 @@ namespace LorreZo.Control
     /// Lists shop to cargo-owner mappings and opens the edit dialog to add or change one.
     /// </summary>
     [Window(View = "setting/shop/shop_owner_map.html", Title = "店铺货主", Width = 1024, Height = 768,
-    Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
+    Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
     public class ShopOwnerMapWindow : BaseWindow<Object>
     {
         public ShopOwnerMapWindow()

@@ -8,7 +8,7 @@ namespace LorreZo.Control
 	/// Signature edit dialog; args is the signature id, zero or less for a new one.
 	/// </summary>
 	[Window(Title = "短信签名模板-编辑",View = "setting/strategy/signature_edit.html",
-		Style = WindowStyle.MODAL_WINDOW | WindowStyle.HAS_SYSMENU | WindowStyle.TITLEBAR | WindowStyle.RESIZEABLE,
+		Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME,
 		Width = 450, Height = 330)]
 	class SignatureEditWindow : BaseWindow<int>
 	{

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using WarehouseInside;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -11,7 +10,7 @@ namespace LorreZo.Control
     /// Window that lists SKU profit; when opened with info arguments it pre-fills the filters from
     /// them before the first search.
     /// </summary>
-    [Window(Title = "SKU分析", View = "statistic/sta_operator/stat_link_spec_profit.html", Style = Style.NONE | Style.MAIN, Width = 900, Height = 700)]
+    [Window(Title = "SKU分析", View = "statistic/sta_operator/stat_link_spec_profit.html", Style = Style.WS_OVERLAPPED, Width = 900, Height = 700)]
     class SkuAnalyzeWindow : BaseWindow<SkuAnalyzeParam> 
     {
         protected override void OnLoad()

@@ -14,7 +14,7 @@ namespace LorreZo.Control
         public bool btnSave;
     }
 
-    [Window(Title = "箱号选择", Style = Style.SYS_MENU | Style.MAIN_WINDOW, View = "stock/stock_in/jit/smart_jit_select_box.html", Width = 860, Height = 460)]
+    [Window(Title = "箱号选择", Style = Style.WS_SYSMENU, View = "stock/stock_in/jit/smart_jit_select_box.html", Width = 860, Height = 460)]
     class SmartJitSelectBox : BaseWindow<SmartJitSelectBoxParams>
     {
         /// <summary>

@@ -13,7 +13,7 @@ namespace LorreZo.Control
         public int refundId;
     }
 
-    [Window(Title = "JIT退货单选择", Style = Style.SYS_MENU | Style.MAIN_WINDOW, View = "stock/stock_in/jit/smart_jit_stockin_select_refund.html", Width = 860, Height = 460)]
+    [Window(Title = "JIT退货单选择", Style = Style.WS_SYSMENU, View = "stock/stock_in/jit/smart_jit_stockin_select_refund.html", Width = 860, Height = 460)]
     class SmartJitStockinSelectRefund : BaseWindow<SmartJitStockinSelectRefundParams>
     {
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Util;
 using Htmlayout;
 using CommonUtil;
 
@@ -17,7 +16,7 @@ namespace LorreZo.Control
         public int selectCustomerId;
     }
 
-    [Window(Title = "客户选择", Style = Style.DIALOG | Style.TITLEBAR | Style.SYSMENU, View = "stock/stock_in/sales_refund/smart_refund_select_customer.html", Width = 860, Height = 460)]
+    [Window(Title = "客户选择", Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU, View = "stock/stock_in/sales_refund/smart_refund_select_customer.html", Width = 860, Height = 460)]
     class SmartRefundSelectCustomerWindow : BaseWindow<SmartRefundSelectCustomerParams>
     {
         [Bind(Key = "#trade_customer_list")]

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Util;
 using Htmlayout;
 using CommonUtil;
 
@@ -18,7 +17,7 @@ namespace LorreZo.Control
         public Dictionary<string, object> refundInfo;
     }
 
-    [Window(Title = "退换单据选择", Style = Style.DIALOG | Style.TITLEBAR | Style.SYSMENU, View = "stock/stock_in/sales_refund/smart_refund_select_order.html", Width = 860, Height = 460)]
+    [Window(Title = "退换单据选择", Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU, View = "stock/stock_in/sales_refund/smart_refund_select_order.html", Width = 860, Height = 460)]
     class SmartRefundSelectOrderWindow : BaseWindow<SmartRefundSelectOrderParams>
     {
         [Bind(Key = "#trade_customer_list")]

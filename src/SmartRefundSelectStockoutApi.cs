@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Util;
 using Htmlayout;
 
 namespace LorreZo.Control
@@ -19,7 +18,7 @@ namespace LorreZo.Control
         public List<int> tradeOrderIdList;
     }
 
-    [Window(Title = "选择退换货品", Style = Style.DIALOG | Style.TITLEBAR | Style.SYSMENU, View = "stock/stock_in/sales_refund/smart_refund_select_api.html", Width = 900, Height = 600)]
+    [Window(Title = "选择退换货品", Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU, View = "stock/stock_in/sales_refund/smart_refund_select_api.html", Width = 900, Height = 600)]
     class SmartRefundSelectGoodsWindow : BaseWindow<SmartRefundSelectGoodsParams>
     {
         protected override void OnLoad()

@@ -8,7 +8,7 @@ namespace LorreZo.Control {
     /// 销退快速入库设置窗口
     /// </summary>
     [Window(View = "stock/stock_in/sales_refund/smart_refund_set.html",
-        Style = Style.FIXED_SIZE | Style.CENTER, Title = "销退快速入库设置",
+        Style = Style.WS_OVERLAPPED, Title = "销退快速入库设置",
         Width = 680, Height = 850)]
     class SmartRefundSetWindow : BaseWindow<bool> {
 

@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Scripter;
 using System;
 using System.Collections;
 using System.Collections.Generic;

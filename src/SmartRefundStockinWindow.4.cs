@@ -6,14 +6,9 @@ using System.Linq;
 using System.Security.Cryptography;
 using CommonUtil;
 using Htmlayout;
-using LorreZo.Helper;
-using LorreZo.Helper.DataInterface;
-using LorreZo.Log;
 using LorreZo.Model;
-using LorreZo.CommonControl.Grid;
 using LorreZo.Control;
 using LorreZo.Service;
-using LorreZo.Task;
 using WebSocketSharp;
 using RowSet = LorreZo.Model.RowSet;
 

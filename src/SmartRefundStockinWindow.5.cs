@@ -4,7 +4,6 @@ using System.Collections;
 using LorreZo.Model;
 using CommonUtil;
 using Htmlayout;
-using LorreZo.ListService;
 using LorreZo.Service;
 
 namespace LorreZo.Control

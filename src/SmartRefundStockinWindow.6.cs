@@ -2,10 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Logic;
-using LorreZo.Model.LDB;
 using LorreZo.Service;
-using LorreZo.View;
 
 namespace LorreZo.Control
 {

@@ -5,7 +5,6 @@ using LorreZo;
 using LorreZo.Control;
 using LorreZo.Model;
 using CommonUtil;
-using LorreZo.Model.LDB;
 using System.Drawing.Imaging;
 using Htmlayout;
 #pragma warning disable 436

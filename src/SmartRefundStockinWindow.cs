@@ -10,7 +10,7 @@ namespace LorreZo.Control
 {
     [Window(
     View = "stock/stock_in/sales_refund/smart_refund_stockin.html",
-    Style = WindowStyles.FORM_DEFAULT,
+    Style = Style.WS_OVERLAPPED,
     Title = "快速退货入库",
     Width = 900,
     Height = 600)]

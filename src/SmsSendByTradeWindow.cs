@@ -15,7 +15,7 @@ namespace LorreZo.Control
         View = "sales/trade_query/sms_send.html",
         Width = 900,
         Height = 600,
-        Style = Style.WS_RECEAPTIVECAPTION|Style.WS_CHILD
+        Style = Style.WS_CHILD | Style.WS_CAPTION
     )]
     class SmsSendByTradeWindow : BaseWindow<List<int>>
     {

@@ -3,11 +3,6 @@ using LorreZo.Model;
 using LorreZo.Service;
 using CommonUtil;
 using System.Windows.Forms;
-using LorreZo.Lib;
-using Htmlayout.Emitter;
-using LorreZo.Service.OperateLog;
-using LorreZo.Service.StaPerformance;
-using LorreZo.Model.Statistic;
 
 namespace LorreZo.Control
 {

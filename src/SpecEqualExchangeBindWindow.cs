@@ -6,7 +6,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control 
 {
-    [Window( View = "goods/goods_exchange/goods_spec_exchange_bind.html", Title = "修改关联关系", Style = (Htmlayout.Style)(uint)(WindowStyle.POPUP | WindowStyle.SYSMENU | WindowStyle.CAPTION | WindowStyle.DLGFRAME), Width = 900, Height = 560 )]
+    [Window( View = "goods/goods_exchange/goods_spec_exchange_bind.html", Title = "修改关联关系", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU, Width = 900, Height = 560 )]
     class SpecEqualExchangeBindEditWindow : BaseWindow<ExchangeSpecEditParams>
     {
         protected override void OnLoad()
@@ -124,7 +124,7 @@ namespace LorreZo.Control
         }
     }
 
-    [Window(View = "goods/goods_exchange/goods_spec_exchange_add_bind.html", Title = "新建关联关系", Style = (Htmlayout.Style)(uint)(WindowStyle.POPUP | WindowStyle.SYSMENU | WindowStyle.CAPTION | WindowStyle.DLGFRAME), Width = 900, Height = 560)]
+    [Window(View = "goods/goods_exchange/goods_spec_exchange_add_bind.html", Title = "新建关联关系", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU, Width = 900, Height = 560)]
     class SpecEqualExchangeBindAddWindow : BaseWindow<ExchangeSpecEditParams>
     {
         protected override void OnLoad()

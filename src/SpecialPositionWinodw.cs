@@ -1,7 +1,6 @@
 using Htmlayout;
 using System.Data;
 using LorreZo.Control;
-using LorreZo.Control.Query;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -9,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// args is the warehouse id; the field is locked so searches stay in that warehouse.
     /// </summary>
-    [Window(View = "setting/cargo/special_position.html", Title = "特殊货位", Style = Htmlayout.Style.HOSTING | Htmlayout.Style.master | Htmlayout.Style.CLOSE, Width = 850, Height = 600)]
+    [Window(View = "setting/cargo/special_position.html", Title = "特殊货位", Style = Style.WS_SYSMENU, Width = 850, Height = 600)]
     class SpecialPositionWinodw : BaseWindow<int>
     {
         public SpecialPositionWinodw() : base() { }
@@ -73,7 +72,7 @@ namespace LorreZo.Control
 
     }
 
-    [Window(View = "setting/cargo/special_position_edit.html", Title = "编辑特殊货位", Style = Htmlayout.Style.HOSTING | Htmlayout.Style.master | Htmlayout.Style.CLOSE, Width = 380, Height = 250)]
+    [Window(View = "setting/cargo/special_position_edit.html", Title = "编辑特殊货位", Style = Style.WS_SYSMENU, Width = 380, Height = 250)]
     class SpecialPositionEditWindow : BaseWindow<SpecialPositionEditParams>
     {
         public SpecialPositionEditWindow() : base() { }

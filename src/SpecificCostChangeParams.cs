@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout = LorreZo.HTMLayoutHelper;
-using Forms;
 using LorreZo.Control;
 using LorreZo.Model;
-using LorreZo.Controls;
-using LorreZo.Controls.Adapters;
 namespace LorreZo.Control
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using LorreZo.Util;
 using LorreZo.Model;
 using LorreZo.Service;
 

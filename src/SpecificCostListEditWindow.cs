@@ -2,9 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Htmlayout = LorreZo.HTMLayoutHelper;
-using Forms;
 using LorreZo.Model;
-using LorreZo.Controls;
 using CommonUtil;
 
 namespace LorreZo.Control

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
 using Htmlayout = LorreZo.HTMLayoutHelper;
-using Forms;
-using LorreZo.Controls;
 using LorreZo.Model;
 
 namespace LorreZo.Control

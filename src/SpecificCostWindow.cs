@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using CommonUtil;
-using Forms;
 using Htmlayout = LorreZo.HTMLayoutHelper;
-using LorreZo.Controls;
 using LorreZo.Model;
-using LorreZo.Controls.Adapters;
-using LorreZo.Model.Extensions;
 
 namespace LorreZo.Control
 {

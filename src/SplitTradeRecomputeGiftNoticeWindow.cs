@@ -3,8 +3,6 @@ using LorreZo.Model;
 using CommonUtil;
 
 using Htmlayout;
-using Htmlayout.Watcher;
-using Htmlayout.Dom;
 
 namespace LorreZo.Control
 {

@@ -12,7 +12,7 @@ namespace LorreZo.Control {
     [Window(
      View = "stock/stock_query/spu_stock_timeout_setting.html",
      Title = "超期订单预警",
-     Style = Style.Modal,
+     Style = Style.WS_DLGFRAME,
      Width = 450,
      Height = 270)]
     public class SpuStockTimoutSettingWindow : BaseWindow<int> {

@@ -1,5 +1,4 @@
 using Htmlayout;
-using Htmlayout.Event;
 using System;
 using System.Collections.Generic;
 using LorreZo.Model;
@@ -10,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 销售统计-促销活动
     /// </summary>
-    [Window(Title = "平台优惠统计", View = "statistic/sta_sell/sta_discount.html", Style = WindowStyles.popup, Width = 900, Height = 700)]
+    [Window(Title = "平台优惠统计", View = "statistic/sta_sell/sta_discount.html", Style = Style.WS_POPUP, Width = 900, Height = 700)]
     class StaDiscountWindow : BaseWindow<Object>
     {
 

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Daily sales dialog for the distributor (fx) side; it mirrors the supplier version but uses
     /// the fx queries and config keys.
     /// </summary>
-    [Window(Title = "销售统计", View = "fenxiao/fenxiao/stat/sta_fx_day_sell.html", Width = 960, Height = 640, Style = SysStyle.DIALOG)]
+    [Window(Title = "销售统计", View = "fenxiao/fenxiao/stat/sta_fx_day_sell.html", Width = 960, Height = 640, Style = Style.WS_DLGFRAME)]
     class StaFxDaySell : BaseWindow<object>
     {
         /// <summary>

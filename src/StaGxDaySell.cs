@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// Dialog listing daily sales for the supplier (gx) side; the query mode chosen by the user is
     /// kept in local config and picks which statistic query fills the list.
     /// </summary>
-    [Window(Title = "sta_fx_day_sell", View = "fenxiao/provider/stat/sta_gx_day_sell.html", Width = 960, Height = 640, Style = SysStyle.DIALOG)]
+    [Window(Title = "sta_fx_day_sell", View = "fenxiao/provider/stat/sta_gx_day_sell.html", Width = 960, Height = 640, Style = Style.WS_DLGFRAME)]
     class StaGxDaySell : BaseWindow<object>
     {
         /// <summary>

@@ -7,7 +7,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "销售统计", View = "statistic/sta_sell/sta_sales_time.html", Style = Style.STYLE_CAPTION, Width = 960, Height = 640)]
+    [Window(Title = "销售统计", View = "statistic/sta_sell/sta_sales_time.html", Style = Style.WS_CAPTION, Width = 960, Height = 640)]
     internal class StaSalesTimeWindow : BaseWindow<Object>
     {
         /// <summary>

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 订单进度统计
     /// </summary>
-    [Window(View = "statistic/sta_schedules/sta_sales_trade_process.html", Style = Style.HW_SHOW_MAXIMIZE | Style.HW_FIX_TASKBAR, Title = "订单进度统计", Width = 1024, Height = 768)]
+    [Window(View = "statistic/sta_schedules/sta_sales_trade_process.html", Style = Style.WS_MAXIMIZE, Title = "订单进度统计", Width = 1024, Height = 768, ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class StaSalesTradeProcessWindow : BaseWindow<object>
     {
         /// <summary>

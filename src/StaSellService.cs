@@ -1,16 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
-using LorreZo.EventProxy;
 using LorreZo.Service;
-using LorreZo.JS;
-using LorreZo.Scan;
 using LorreZo.Model;
 
 namespace LorreZo.Control
 {
     ////销售统计选择统计方式
-    [Window(Title = "选择统计方式", View = "statistic/sta_sell/sta_way.html", Width = 460, Height = 300, Style = (Style.DIALOG_FIXED | Style.NO_TITLE | Style.KEY_SUPPORT))]
+    [Window(Title = "选择统计方式", View = "statistic/sta_sell/sta_way.html", Width = 460, Height = 300, Style = Style.WS_DLGFRAME)]
     class StaWayWindow : BaseWindow<StaWayParams>
     {
         /// <summary>
@@ -125,7 +122,7 @@ namespace LorreZo.Control
     }
 
     ////采购建议--缺货订单明细
-    [Window(Title = "缺货订单明细", View = "statistic/sta_sell/lack_trade_detail.html", Width = 800, Height = 500, Style = (Style.DIALOG_FIXED | Style.NO_TITLE | Style.KEY_SUPPORT))]
+    [Window(Title = "缺货订单明细", View = "statistic/sta_sell/lack_trade_detail.html", Width = 800, Height = 500, Style = Style.WS_DLGFRAME)]
     class LackTradeDetailWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

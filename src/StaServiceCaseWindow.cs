@@ -4,9 +4,6 @@ using LorreZo.Model;
 using LorreZo.Service;
 using CommonUtil;
 using System.Windows.Forms;
-using LorreZo.Lib;
-using LorreZo.Service.StaOA;
-using Htmlayout.Emitter;
 
 namespace LorreZo.Control
 {
@@ -16,7 +13,7 @@ namespace LorreZo.Control
     [Window(
         Title = "事务统计",
         View = "statistic/sta_oa/sta_servicecase.html",
-        Style = Htmlayout.Style.WS_OVERLAPPEDWINDOW | Htmlayout.Style.WS_BORDER | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_MAXIMIZEBOX | Htmlayout.Style.WS_MINIMIZEBOX,
+        Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 900, Height = 700)]
     class StaServiceCaseWindow : BaseWindow<object>
     {

@@ -1,16 +1,9 @@
-using LorreZo.Util;
-using LorreZo.Consts;
 using Htmlayout;
-using LorreZo.Model.DB;
-using LorreZo.Service.UI;
 using LorreZo.Model;
 using LorreZo.Service;
-using Protoc;
-using LorreZo.Service.Misc;
-using LorreZo.Consts.Enums;
 
 namespace LorreZo.Control {
-    [Window(Title="店铺利润报表-新", View="statistic/sta_operator/stat_shop_profit_new.html", Style=CAPTION, Width=900, Height=700)]
+    [Window(Title="店铺利润报表-新", View="statistic/sta_operator/stat_shop_profit_new.html", Style=Style.WS_CAPTION, Width=900, Height=700)]
     public class StaShopProfitNewWindow : BaseWindow<object> {
         
         private string defStart = string.Empty;

@@ -36,7 +36,7 @@ namespace LorreZo.Control
 
     [Window(Title = "店铺利润报表",
         View = "statistic/sta_operator/stat_shop_profit.html",
-        Style = Style.RESIZEABLE | Style.CAPTION | Style.MAIN_WINDOW,
+        Style = Style.WS_CAPTION | Style.WS_THICKFRAME,
         Width = 900, Height = 700)]
     public class StaShopProfitWindow : BaseWindow<StaShopProfitParams>
     {

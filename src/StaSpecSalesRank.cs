@@ -7,7 +7,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "销售排行", View = "statistic/sta_sell/spec_sales_rank.html", Style = Style.SALES_RANK_WIN_STYLE, Width = 960, Height = 640)]
+    [Window(Title = "销售排行", View = "statistic/sta_sell/spec_sales_rank.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     internal class StaSpecSalesRank : BaseWindow<object>
     {
         /// <summary>

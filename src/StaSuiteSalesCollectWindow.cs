@@ -11,7 +11,7 @@ namespace LorreZo.Control
      */
 	[Window(View = "statistic/sta_sell/sell_collect_suite.html",
         Title = "组合装销售统计",
-        Style = Style.DEFAULT,
+        Style = Style.WS_OVERLAPPED,
         Width = 960,
         Height = 640)]
     class StaSuiteSalesCollectWindow : BaseWindow<object>

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Htmlayout;
-using Htmlayout.IO;
 using LorreZo.Model;
-using LorreZo.Control.CommonComponent;
 using CommonUtil;
 
 namespace LorreZo.Control
@@ -15,7 +13,7 @@ namespace LorreZo.Control
     /// (types 1 to 4). It pages the totals, expands goods rows into item rows, and creates
     /// purchases or pre-allocations.
     /// </summary>
-    [Window(Title = "订单缺货汇总-新版", View = "statistic/sta_sell/sta_trade_gather_query.html", Style = Style.STYLE_MODAL | Style.STYLE_TOOL_WINDOW, Width = 960, Height = 640)]
+    [Window(Title = "订单缺货汇总-新版", View = "statistic/sta_sell/sta_trade_gather_query.html", Style = Style.WS_DLGFRAME, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     public class StaTradeGatherQueryWindow : BaseWindow<object>
     {
         /** 类型，1按单品2按货品 */

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Window counting order tasks over a date range, defaulting to today.
     /// </summary>
-    [Htmlayout.Window( View = "statistic/sta_schedules/sta_trade_schedules.html", Style = Style.HW_SHOW_MAXIMIZE | Style.HW_FIX_TASKBAR, Title = "订单事项统计", Width = 1024, Height = 768)]
+    [Htmlayout.Window( View = "statistic/sta_schedules/sta_trade_schedules.html", Style = Style.WS_MAXIMIZE, Title = "订单事项统计", Width = 1024, Height = 768, ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class StaTradeSchedulesWindow : BaseWindow<object>
     {
         public StaTradeSchedulesWindow()

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// Window showing per-item daily sales in virtual warehouses; the grid binds a query that also
     /// receives the custom goods property headers.
     /// </summary>
-    [Htmlayout.Window(Title = "虚拟仓单品销售日统计", Width = 960, Height = 640, Style = Style.HW_SHOW_MAXIMIZE | Style.HW_FIX_TASKBAR, View = "statistic/sta_sell/stat_virtual_spec_daysell.html")]
+    [Htmlayout.Window(Title = "虚拟仓单品销售日统计", Width = 960, Height = 640, Style = Style.WS_MAXIMIZE, View = "statistic/sta_sell/stat_virtual_spec_daysell.html", ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class StaVirtualWarehouseSpecDaySell : BaseWindow<object>
     {
         private Dictionary<string, string> goodsCustHeaders;

@@ -7,7 +7,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control {
 
-	[Window(Title = "主播绩效报表", View = "statistic/stat_anchor/anchor_sales_performance.html", Style = Style.TOOLWINDOW, Width = 960, Height = 640)]
+	[Window(Title = "主播绩效报表", View = "statistic/stat_anchor/anchor_sales_performance.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
 	internal class StatAnchorSalesPerformanceWindow : BaseWindow<object> {
 		// goodsType 1.按场次汇总, 3.按主播汇总, 4.按助播汇总, 5.按场控汇总, 6.按运营汇总
 		int goodsType = 1;
@@ -169,7 +169,7 @@ namespace LorreZo.Control {
 		
 	}
 
-	[Window(Title = "直播订单明细", View = "statistic/stat_anchor/anchor_trade_detail.html", Style = Style.TOOLWINDOW, Width = 960, Height = 640)]
+	[Window(Title = "直播订单明细", View = "statistic/stat_anchor/anchor_trade_detail.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
 	internal class StatAnchorSalesDetailWindow : BaseWindow<object> {
 
 		string[] timeQueryParamKeys = { "live_from",  "live_to",  "ct_from", "ct_to" };

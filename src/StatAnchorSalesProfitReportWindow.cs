@@ -1,8 +1,6 @@
 using System;
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Graph;
-using PluginCore;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -12,7 +10,7 @@ namespace LorreZo.Control
     /// Live-stream profit report. goodsType picks the grouping: 1 by session, 2 by shop, 3 by
     /// streamer. It is kept in local config between openings.
     /// </summary>
-    [Window(Title = "直播利润报表", View = "statistic/stat_anchor/anchor_profit_report.html", Style = Style.WIN_ARGB_MAX, Width = 960, Height = 640)]
+    [Window(Title = "直播利润报表", View = "statistic/stat_anchor/anchor_profit_report.html", Style = Style.WS_MAXIMIZEBOX, Width = 960, Height = 640)]
     class StatAnchorSalesProfitReportWindow : BaseWindow<object>
     {
         private int goodsType = 1;

@@ -7,7 +7,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [Window(Title = "分类退货率", View = "statistic/sta_operator/stat_goods_class_return_rate.html",
-        Style = Style.SW_RESIZEABLE | Style.SW_TITLEBAR | Style.SW_MODAL,
+        Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_THICKFRAME,
         Width = 960, Height = 640)]
     class StatGoodsClassReturnRateWindow : BaseWindow<object>
     {
@@ -33,7 +33,7 @@ namespace LorreZo.Control
     }
 
     [Window(Title = "分类退货率设置", View = "statistic/sta_operator/stat_goods_class_return_rate_setting.html",
-        Style = Style.SW_SIZEBOX | Style.SW_TITLEBAR | Style.SW_MODAL,
+        Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_THICKFRAME,
         Width = 500, Height = 400)]
     class StatGoodsClassReturnRateSettingWindow : BaseWindow<string>
     {

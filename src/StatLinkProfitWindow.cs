@@ -13,7 +13,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(Title = "链接利润报表",
         View = "statistic/sta_operator/stat_link_profit.html",
-        Style = Style.RESIZEABLE | Style.MAIN_WINDOW,
+        Style = Style.WS_THICKFRAME,
         Width = 960, Height = 640)]
     class StatLinkProfitWindow : BaseWindow<object>
     {

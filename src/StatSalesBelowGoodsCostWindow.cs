@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Window listing sales below cost price; both dates default to today.
     /// </summary>
-    [Htmlayout.Window(Title = "低于成本价进财审统计", Width = 960, Height = 640, Style = Style.HW_SHOW_MAXIMIZE | Style.HW_FIX_TASKBAR, View = "statistic/sta_sell/sta_sales_below_cost.html")]
+    [Htmlayout.Window(Title = "低于成本价进财审统计", Width = 960, Height = 640, Style = Style.WS_MAXIMIZE, View = "statistic/sta_sell/sta_sales_below_cost.html", ExStyle = ExStyle.WS_EX_APPWINDOW)]
     class StatSalesBelowGoodsCostWindow : BaseWindow<object>
     {
         public StatSalesBelowGoodsCostWindow()

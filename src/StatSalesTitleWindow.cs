@@ -6,7 +6,7 @@ namespace LorreZo.Control
 {
     [Window(Title = "销售主题(定制)",
         View = "statistic/sta_sell/stat_sales_title.html",
-        Style = DefaultStyle,
+        Style = Style.WS_OVERLAPPED,
             Width = 960,
             Height = 640)]
     class StatSalesTitleWindow : BaseWindow<object>

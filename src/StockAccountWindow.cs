@@ -10,7 +10,7 @@ namespace LorreZo.Control
     [Window(
             View = "statistic/sta_stock/stock_account.html",
             Title = "库存台账",
-            Style = Style.BORDERLESS | Style.BORDER | Style.RESIZE,
+            Style = Style.WS_BORDER | Style.WS_THICKFRAME,
             Width = 900,
             Height = 700
         )]

@@ -12,7 +12,7 @@ namespace LorreZo.Control{
     /// 1 queries StockAccountCollect3 directly, any other value runs a background computation whose
     /// progress arrives as push messages.
     /// </summary>
-    [Window(View = "statistic/sta_stock/stock_account3.html", Title = "库存台账", Width = 900, Height = 700, Style = Style.DEFAULT_ )]
+    [Window(View = "statistic/sta_stock/stock_account3.html", Title = "库存台账", Width = 900, Height = 700, Style = Style.WS_OVERLAPPED )]
     class StockAccountWindow3 : BaseWindow<object>{
         private int statisticType;
         /// <summary>

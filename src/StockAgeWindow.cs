@@ -8,7 +8,7 @@ namespace LorreZo.Control
     [Window(
           Title = "库龄分析表",
           View = "statistic/sta_stock/stock_age.html",
-          Style = Style.BORDERLESS | Style.BORDER | Style.MOVE | Style.CLOSE,
+          Style = Style.WS_BORDER | Style.WS_SYSMENU,
           Width = 960 ,
           Height = 640
       )]

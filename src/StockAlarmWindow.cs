@@ -3,7 +3,6 @@ using Htmlayout;
 using System;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Properties;
 namespace LorreZo.Control
 {
     public class StockAlarmParams

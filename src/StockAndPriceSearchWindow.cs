@@ -1,7 +1,6 @@
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.Enum;
 using LorreZo.Service;
 
 namespace LorreZo.Control

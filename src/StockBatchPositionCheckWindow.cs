@@ -4,14 +4,13 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.DB;
 using System.Collections.Concurrent;
 
 
 namespace LorreZo.Control
 {
     [Window(View = "stock/stock_pd/stock_batch_position_check.html", Title = "批量货位清点", 
-        Style = WindowStyles.WS_SYSMENU | WindowStyles.WS_MINIMIZEBOX | WindowStyles.WS_CAPTION | WindowStyles.WS_MAXIMIZEBOX | WindowStyles.WS_SIZEBOX,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 1024, Height = 768)]
     class StockBatchPositionCheckWindow : BaseWindow<object>
     {

@@ -19,7 +19,7 @@ namespace LorreZo.Control
         public bool usedBatch;
     }
 
-	[Window(View = "stock/stock_batch/stock_batch_query.html", Title = "批次管理", Style = Style.WS_POP_WINDOW | Style.WS_CLOSABLE | Style.WS_CAPTION | Style.WS_TRANSPARENT | Style.WS_MAXIMIZABLE, Width = 1024, Height = 768)]
+	[Window(View = "stock/stock_batch/stock_batch_query.html", Title = "批次管理", Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768, ExStyle = ExStyle.WS_EX_TRANSPARENT)]
 	class StockBatchQueryWindow : BaseWindow<BatchSelectParams>
 	{
 		public StockBatchQueryWindow()

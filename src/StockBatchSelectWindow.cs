@@ -20,7 +20,7 @@ namespace LorreZo.Control
 	}
 
 	[Window(View = "stock/stock_batch/stock_batch_select.html", Title = "选择批次",
-			Style = Style.WS_POP_WINDOW | Style.WS_CAPTION | Style.WS_CLOSABLE | Style.WS_TRANSPARENT, Width = 960, Height = 640)]
+			Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TRANSPARENT)]
 	class StockBatchSelectWindow : BaseWindow<StockBatchSelectParams>
 	{
 		/// <summary>

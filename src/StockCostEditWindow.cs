@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// New means no cost exists yet, so there is no current cost to compare against.
     /// </summary>
     [Window(View = "finance/cost/stock_cost_edit.html", Title = "调整计划成本", Width = 540, Height = 330,
-        Style = Style.POPUP_WINDOW)]
+        Style = Style.WS_POPUPWINDOW)]
     class StockCostEditWindow : BaseWindow<StockCostEditParams>
     {
         protected override void OnLoad()

@@ -1,10 +1,8 @@
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Control;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using LorreZo.Message;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -31,7 +29,7 @@ namespace LorreZo.Control
     /// Only the first item's Type decides the action for the whole list. An empty list shows no
     /// rows and calls no service.
     /// </summary>
-    [Window(View = "finance/cost/stock_cost_list_edit.html", Title = "批量调整成本", Style = Style.POPUPWINDOW | Style.TITLEBAR | Style.CENTER, Width = 1200, Height = 580)]
+    [Window(View = "finance/cost/stock_cost_list_edit.html", Title = "批量调整成本", Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION, Width = 1200, Height = 580)]
     class StockCostListEditWindow : BaseWindow<List<StockCostEditParams>>
     {
         uint lastChangeUid;

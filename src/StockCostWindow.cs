@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// average costs between warehouses.
     /// </summary>
     [Window(View = "finance/cost/stock_cost.html", Title = "存货成本", Width = 540, Height = 320,
-        Style = Style.POPUP_WINDOW)]
+        Style = Style.WS_POPUPWINDOW)]
     class StockCostWindow : BaseWindow<object>
     {
         private bool isMulWarehouseCost;

@@ -7,8 +7,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "finance/settle/defect_change.html", Title = "正残转换结算开单", Style = Style.VISIBLE | Style.THIN_BORDER
-        | Style.MAIN_WINDOW, Width = 540, Height = 320)]
+    [Window(View = "finance/settle/defect_change.html", Title = "正残转换结算开单", Style = Style.WS_VISIBLE | Style.WS_BORDER, Width = 540, Height = 320)]
     internal class StockDefectChangeSettleWindow : BaseWindow<int>
     {
         [Bind("#order_info")]

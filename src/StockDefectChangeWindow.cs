@@ -4,7 +4,6 @@ using System.Linq;
 using LorreZo.Model;
 using CommonUtil;
 using Htmlayout;
-using Htmlayout.Behavior;
 
 namespace LorreZo.Control
 {
@@ -12,7 +11,7 @@ namespace LorreZo.Control
 	/// Form for converting stock between sound and defective status; args is the conversion order
 	/// id to open, or 0 for a new order.
 	/// </summary>
-	[Window(View="stock/stock_defect/stock_defect_change.html", Title="正残转换开单", Width=1200, Height=640, Style= Style.Resizable| Style.Maximize| Style.Main)]
+	[Window(View="stock/stock_defect/stock_defect_change.html", Title="正残转换开单", Width=1200, Height=640, Style= Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
 	class StockDefectChangeWindow : BaseWindow<int>
 	{
 		private int changeId;

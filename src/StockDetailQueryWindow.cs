@@ -11,7 +11,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_query/stock_details_query.html", Title = "库存明细", Style = WindowStyles.WS_NORMAL, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_query/stock_details_query.html", Title = "库存明细", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class StockDetailQueryWindow : BaseWindow<Object>
     {
         private Element stockSpecList;

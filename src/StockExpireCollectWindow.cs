@@ -8,7 +8,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
 
-    [Window(View = "statistic/sta_stock/stock_expire_collect_query.html", Title = "委外仓批次明细", Style = Style.STYLE_CAPTION, Width = 1024, Height = 768)]
+    [Window(View = "statistic/sta_stock/stock_expire_collect_query.html", Title = "委外仓批次明细", Style = Style.WS_CAPTION, Width = 1024, Height = 768)]
     internal class StockExpireCollectWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -1,5 +1,4 @@
 using CommonUtil;
-using Dolphin;
 using Htmlayout;
 using System;
 using System.Collections.Generic;
@@ -16,7 +15,7 @@ namespace LorreZo.Control
     }
 
     [Window( View = "stock/stock_pd/stock_fast_pd.html", Title = "库存快速盘点",
-    Style = WindowStyles.RESIZABLE | WindowStyles.MINIMIZE_BOX | WindowStyles.MAXIMIZE_BOX | WindowStyles.TITLE | WindowStyles.CONTROL_MENU,
+    Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
     Width = 1024, Height = 768 )]
     class StockFastPdWindow : BaseWindow<FastPdParams>
     {

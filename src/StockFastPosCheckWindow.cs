@@ -9,7 +9,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_pd/stock_fast_pos_check.html", Title = "货位清点", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_MINBOX | Style.WS_MAXBOX, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_pd/stock_fast_pos_check.html", Title = "货位清点", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class StockFastPosCheckWindow : BaseWindow<StockFastPosCheck>
     {
         

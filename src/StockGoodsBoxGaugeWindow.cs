@@ -5,7 +5,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control {
 	[Window(View = "stock/move/stock_goods_gauge.html", Title = "箱规", Width = 1024, Height = 768,
-		Style = Style.SYSINFO_AND_THEFRAME | Style.DIALOG_WINDOW)]
+		Style = Style.WS_DLGFRAME)]
 	class StockGoodsBoxGaugeWindow: BaseWindow<object> {
 		
 		public StockGoodsBoxGaugeWindow() { }
@@ -47,9 +47,7 @@ namespace LorreZo.Control {
 		}
 	}
 	[Window(View = "stock/move/stock_goods_gauge_edit.html", Title = "修改箱规数量", Width = 400, Height = 330,
-		Style = Style.DIALOG_WINDOW | Style.THEME_TITLE | Style.SYSINFO | Style.TITLEBAR
-		  | Style.TOOL | Style.ALERT
-		)]
+		Style = Style.WS_CAPTION | Style.WS_DLGFRAME, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
 	class StockGoodsBoxGaugeEditWindow: BaseWindow<StockPackPrintModel> {
 
 		public StockGoodsBoxGaugeEditWindow() { }

@@ -7,7 +7,7 @@ using LorreZo.Model;
 using LorreZo.Service;
 
 namespace LorreZo.Control {
-    [Window(View = "stock/stock_query/stock_goods_query.html", Title = "货品库存统计", Style = Style.DEFAULT, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_query/stock_goods_query.html", Title = "货品库存统计", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class StockGoodsQueryWindow : BaseWindow<object> {
         private int type;
         private Dictionary<string, string> specCustHeaders;

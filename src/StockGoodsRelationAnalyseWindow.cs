@@ -8,7 +8,7 @@ using LorreZo.Model;
 /** 货品关联分析 */
 namespace LorreZo.Control {
 	[Window(Title = "货品关联分析", View = "statistic/sta_advance/stock_goods_relation.html", Width = 960, Height = 640,
-		Style = Style.SYSINFO_AND_THEFRAME | Style.DIALOG_WINDOW)]
+		Style = Style.WS_DLGFRAME)]
 	class StockGoodsRelationAnalyseWindow : BaseWindow<object> {
 		
 		public StockGoodsRelationAnalyseWindow() { }

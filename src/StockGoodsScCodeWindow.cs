@@ -11,7 +11,7 @@ namespace LorreZo.Control
 {
     [Window(Title = "唯一码管理",
         View = "stock/sc/stock_goods_sc_code.html",
-        Style = WindowStyles.WS_POPUP | WindowStyles.WS_VISIBLE | WindowStyles.WS_OVERLAPPEDWINDOW,
+        Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 700, Height = 350)]
     internal class StockGoodsScCodeWindow : BaseWindow<object>
     {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using LorreZo.Model;
 using Htmlayout;
-using LorreZo.WindowsClient;
 
 namespace LorreZo.Control
 {

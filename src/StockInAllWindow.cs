@@ -10,7 +10,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_in/stockin_all.html", Style = Htmlayout.Style.STYLE_MENUPOPUP | Htmlayout.Style.STYLE_THEME_AERO | Htmlayout.Style.STYLE_WINDOW_SINGLETON, Title = "汇总入库管理", Width = 700, Height = 350)]
+    [Window(View = "stock/stock_in/stockin_all.html", Style = Style.WS_POPUP, Title = "汇总入库管理", Width = 700, Height = 350)]
     class StockInAllWindow : StockInQueryEditableWindow
     {
         private bool usePageParam = false;

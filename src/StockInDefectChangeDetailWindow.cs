@@ -1,15 +1,9 @@
 using Htmlayout;
-using Htmlayout.Behaviors;
-using Htmlayout.WebSockets;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.Storage;
 using System.Collections.Generic;
 using CommonUtil;
-using BizCodeRule;
 using LorreZo;
-using PdfExport;
-using MubanEngine;
 using LorreZo.Control;
 
 namespace LorreZo.Control{
@@ -17,7 +11,7 @@ namespace LorreZo.Control{
 /// Window listing stock-in defect-change orders; picking a row loads that order's detail lines into
 /// the bottom tabs.
 /// </summary>
-[Window(Title = "入库明细", View = "stock/stock_in/stock_in_defect_change_detail.html", Style = Style.MAIN_WINDOW, Width = 960 ,Height = 640)]
+[Window(Title = "入库明细", View = "stock/stock_in/stock_in_defect_change_detail.html", Style = Style.WS_OVERLAPPED, Width = 960 ,Height = 640)]
     public class StockInDefectChangeDetailWindow : LorreZo.Control.BaseWindow<object> {
         
         public StockInDefectChangeDetailWindow(){

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Stock-in detail query window; by default it covers the last 32 days up to the end of today.
     /// </summary>
-    [Window(Title = "入库明细", View = "stock/stock_in/stock_in_detail.html", Style = Style.STYLE_APP_DIALOG, Width = 960, Height = 640)]
+    [Window(Title = "入库明细", View = "stock/stock_in/stock_in_detail.html", Style = Style.WS_DLGFRAME, Width = 960, Height = 640)]
     public class StockInDetailWindow : BaseWindow<Object>
     {
         private Dictionary<string, string> specCustHeaders;

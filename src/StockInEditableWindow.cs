@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Control.domain;
 using static CommonUtil.ExtensionMethods;
 
 using Htmlayout;

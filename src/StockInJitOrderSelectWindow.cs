@@ -18,7 +18,7 @@ namespace LorreZo.Control
         public int status;    
     }
 
-    [Window(View = "stock/stock_out/stockout_select.html", Title = "选择出库单", Style = WindowStyles.WS_MAIN, Width = 960, Height = 640)]
+    [Window(View = "stock/stock_out/stockout_select.html", Title = "选择出库单", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class StockOutJitOrderSelectWindow : BaseWindow<StockOutJitOrderSelectParams>
     {
         

@@ -1,4 +1,3 @@
-using HtmlLayout.Controls;
 using System;
 using System.Collections;
 using System.Collections.Generic;

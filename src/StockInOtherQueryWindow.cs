@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 其他入库查询界面
     /// </summary>
-    [Window(View = "stock/stock_in/other/stock_in_other_query.html", Title = "其它入库单管理", Width = 700, Height = 350 , Style = Style.STYLE_TITLEBAR | Style.STYLE_SYSINFO | Style.STYLE_SIZEABLE | Style.STYLE_MAIN | Style.STYLE_HIDE_DEACTIVATE)]
+    [Window(View = "stock/stock_in/other/stock_in_other_query.html", Title = "其它入库单管理", Width = 700, Height = 350 , Style = Style.WS_CAPTION | Style.WS_THICKFRAME)]
     class StockInOtherQueryWindow : StockInQueryEditableWindow
     {
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using CommonUtil;
-using DateTimeUtil;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -11,7 +10,7 @@ namespace LorreZo.Control
     /// Popup window for miscellaneous receipts. It opens in one of three modes: blank, built from a
     /// transfer (args.TransferToStockinFlag), or loading an existing order (args.StockinOrderId).
     /// </summary>
-    [Htmlayout.Window(View = "stock/stock_in/other/stock_in_other.html", Title = "其它入库单", Style = Style.POPUP, Width = 1024, Height = 768)]
+    [Htmlayout.Window(View = "stock/stock_in/other/stock_in_other.html", Title = "其它入库单", Style = Style.WS_POPUP, Width = 1024, Height = 768)]
     internal class StockInOtherWindow : StockInEditableWindow
     {
         ErrorListWindow errorWin;

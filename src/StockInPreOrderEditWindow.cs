@@ -6,7 +6,6 @@ using fastJSON;
 using System.Collections;
 using LorreZo.Model;
 using LorreZo.Service;
-using Htmlayout.Behaviors;
 
 namespace LorreZo.Control
 {
@@ -14,7 +13,7 @@ namespace LorreZo.Control
     ///修改入库预约单
     ///</summary>
     ///<date>2015-08-28 17:50:11</date>
-    [Window(View = "purchase/stock_in_pre/stockin_pre_order_edit.html", Title = "修改入库预约单", Style = WindowStyles.RESIZE_BOX, Width = 1024, Height = 768)]
+    [Window(View = "purchase/stock_in_pre/stockin_pre_order_edit.html", Title = "修改入库预约单", Style = Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     class StockInPreOrderEditWindow : BaseWindow<Dictionary<string, object>>
     {
         protected int preOrderId = 0;

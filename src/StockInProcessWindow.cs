@@ -7,7 +7,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Window(View = "stock/stock_in/process/stock_in_process.html", Title = "生产入库单",
-     Style = WindowStyles.WS_MAXIMIZEBOX | WindowStyles.WS_MINIMIZEBOX | WindowStyles.WS_SIZEBOX | WindowStyles.WS_SYSMENU | WindowStyles.WS_TABSTOP | WindowStyles.WS_THICKFRAME,
+     Style = Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_TABSTOP,
     Width = 1024, Height = 768)]
     class StockInProcessWindow : StockInEditableWindow
     {

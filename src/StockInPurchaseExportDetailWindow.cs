@@ -17,7 +17,7 @@ namespace LorreZo.Control
         public string StockinNo = string.Empty;
     }
 
-    [Window(View = "stock/stock_in/purchase/purchase_stockin_export_detail.html", Title = "采购入库导出明细", Style = Style.WS_SYSMENU | Style.WS_SIZEBOX, Width = 960, Height = 640)]
+    [Window(View = "stock/stock_in/purchase/purchase_stockin_export_detail.html", Title = "采购入库导出明细", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     public class StockInPurchaseExportDetailWindow : BaseWindow<StockInPurchaseExportDetailParams>
     {
         protected override void OnLoad()

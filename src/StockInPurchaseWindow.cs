@@ -5,7 +5,6 @@ using LorreZo.Model;
 using System.Linq;
 using System.Windows.Forms;
 using CommonUtil;
-using VoiceServer;
 
 namespace LorreZo.Control
 {

@@ -7,7 +7,7 @@ namespace LorreZo.Control
     using LorreZo.Model;
     using LorreZo.Service;
 
-    [Window(View = "stock/stock_in/repair/stock_in_repair.html", Title = "保修入库单", Style = Style.WS_SYSMENU | Style.WS_SIZEBOX, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_in/repair/stock_in_repair.html", Title = "保修入库单", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     class StockInRepairWindow : StockInEditableWindow
     {
         protected override void OnLoad()

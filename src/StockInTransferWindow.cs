@@ -1,12 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
-using Htmlayout.Scripting;
 using LorreZo.Model;
 using System.Collections;
 using CommonUtil;
 
-using NativeControl.Datagrid;
 
 namespace LorreZo.Control
 {

@@ -11,7 +11,7 @@ namespace LorreZo.Control
 	/// <summary>
 	/// Read-only view of one goods receipt; args is the receipt id, and 0 means none was given.
 	/// </summary>
-	[Window(View = "stock/stock_in/stock_in.html", Title = "入库单", Style = Style_Child, Width = 1024, Height = 768)]
+	[Window(View = "stock/stock_in/stock_in.html", Title = "入库单", Style = Style.WS_CHILD, Width = 1024, Height = 768)]
 	class StockInWindow : BaseWindow<int>
 	{
         protected override void OnLoad()

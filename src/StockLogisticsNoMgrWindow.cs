@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// 电子面单号管理
     /// </summary>
     [Window(Title = "电子面单号管理", View = "stock/stock_syn_record/stock_logistics_no_mgr.html", Width = 900, Height = 700,
-        Style = Htmlayout.Style.WS_SIZEBOX | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX)]
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class StockLogisticsNoMgrWindow : BaseWindow<object>
     {
         /// <summary>

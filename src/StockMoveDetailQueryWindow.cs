@@ -6,7 +6,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-	[Window(Title = "移位单明细", View = "stock/move/stock_move_detail_query.html", Style = Style.MAIN, Width = 960, Height = 640)]
+	[Window(Title = "移位单明细", View = "stock/move/stock_move_detail_query.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
 	class StockMoveDetailQueryWindow : BaseWindow<object>
 	{
 		protected override void OnLoad()

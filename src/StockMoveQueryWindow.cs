@@ -11,7 +11,7 @@ namespace LorreZo.Control
 	/// <summary>
 	/// 移位单管理窗口
 	/// </summary>
-	[Window(Title = "移位单管理", View = "stock/move/stock_move_query.html", Style = Style.MAIN, Width = 960, Height = 640)]
+	[Window(Title = "移位单管理", View = "stock/move/stock_move_query.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
 	class StockMoveQueryWindow : BaseWindow<object>
 	{
 		private ErrorListWindow errorWin;

@@ -14,7 +14,7 @@ namespace LorreZo.Control
 		public string creatorName;
 	}
 
-	[Window(View = "stock/move/stock_move_select.html", Title = "选择移位单", Style = Style.POPUP, Width = 960, Height = 640)]
+	[Window(View = "stock/move/stock_move_select.html", Title = "选择移位单", Style = Style.WS_POPUP, Width = 960, Height = 640)]
 	class StockMoveSelectWindow : BaseWindow<StockMoveSelectParams>
 	{
 		protected override void OnLoad()

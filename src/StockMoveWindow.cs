@@ -6,7 +6,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/move/stock_move.html", Title = "移位开单", Width = 1200, Height = 640, Style = Style.EnableDpiScaling | Style.ReisizeX | Style.ReisizeY | Style.Titlebar | Style.Mainwindow)]
+    [Window(View = "stock/move/stock_move.html", Title = "移位开单", Width = 1200, Height = 640, Style = Style.WS_CAPTION | Style.WS_THICKFRAME)]
     class StockMoveWindow : BaseWindow<int>
     {
 

@@ -10,7 +10,7 @@ namespace LorreZo.Control {
     /// Query window for inbound stock documents that are not purchases; the list, detail tabs and
     /// menu commands all act on rows of #order_list.
     /// </summary>
-    [Window(Title = "其它入库业务单", View = "stock/stock_other/stock_other_in_query.html", Style = Style.WINDOW_RESIZABLE | Style.WINDOW_ENABLE_MAXIMIZE | Style.WINDOW_MAIN, Width = 960, Height = 640)]
+    [Window(Title = "其它入库业务单", View = "stock/stock_other/stock_other_in_query.html", Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 960, Height = 640)]
     class StockOtherInQueryWindow : BaseWindow<object> {
         private Dictionary<string, string> orderSearchHeader;
         private ErrorListWindow errorWin;

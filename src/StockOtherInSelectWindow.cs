@@ -34,7 +34,7 @@ namespace LorreZo.Control
         public List<StockOtherInInfo> StockOtherInInfoList;
     }
 
-    [Window(View = "stock/stock_other/stock_other_in_select.html", Style = Style.STYLE_SYSINFO | Style.STYLE_MAIN | Style.STYLE_THICK_FRAME | Style.STYLE_TOPMOST, Title = "选择业务单", Width = 960, Height = 640)]
+    [Window(View = "stock/stock_other/stock_other_in_select.html", Style = Style.WS_THICKFRAME, Title = "选择业务单", Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class StockOtherInSelectWindow : BaseWindow<StockOtherInSelectParams>
     {
         protected override void OnLoad()

@@ -10,7 +10,7 @@ namespace LorreZo.Control
 	//其它出库业务单
 	[Window(Title = "其它出库业务单",
 		View = "stock/stock_other/stock_other_out_query.html",
-		Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_MAXIMIZEBOX | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_SIZEBOX,
+		Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
 		Width = 960, Height = 640)]
 	class StockOtherOutQueryWindow : BaseWindow<object>
 	{

@@ -39,7 +39,7 @@ namespace LorreZo.Control
 
 	//其它出库业务单选择
 	[Window(View = "stock/stock_other/stock_other_out_select.html",
-		Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_POPUP | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX | Style.WS_BORDER | Style.WS_SIZEBOX,
+		Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
 		Title = "选择业务单", Width = 960, Height = 640)]
 	class StockOtherOutSelectWindow : BaseWindow<StockOtherOutSelectParams>
 	{

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
-using Lib.Helper;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -10,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 其他上架
     /// </summary>
-    [Window(View = "stock/move/stock_other_shelve.html", Title = "其它上架", Style = Htmlayout.Style.BS_NORMAL, Width = 1024, Height = 768)]
+    [Window(View = "stock/move/stock_other_shelve.html", Title = "其它上架", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class StockOtherShelveWindow : BaseWindow<Dictionary<string, object>>
     {
         int warehouseId;

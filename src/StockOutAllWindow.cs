@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Consolidated stock-out window: one list mixes orders of several source types, and batch
     /// actions split the selection by source type before calling each type's service.
     /// </summary>
-    [Window(View = "stock/stock_out/stockout_all.html", Style=Style.WINDOW, Title = "汇总出库管理", Width = 700, Height = 350)]
+    [Window(View = "stock/stock_out/stockout_all.html", Style=Style.WS_OVERLAPPED, Title = "汇总出库管理", Width = 700, Height = 350)]
     class StockOutAllWindow : StockOutQueryEditableWindow
     {
         /// <summary>
@@ -548,7 +548,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Separate dialog listing stock-out detail lines for export, filtered by its own filter bar.
     /// </summary>
-    [Window(Title = "汇总出库明细", View = "stock/stock_out/export_stockout_all.html", Style = Style.DIALOG_WINDOW, Width = 1024, Height = 640)]
+    [Window(Title = "汇总出库明细", View = "stock/stock_out/export_stockout_all.html", Style = Style.WS_DLGFRAME, Width = 1024, Height = 640)]
     class ExportStockOutAllWindow : BaseWindow<object> {
         protected override void OnLoad()
         {

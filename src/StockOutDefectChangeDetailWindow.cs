@@ -1,22 +1,16 @@
 using Htmlayout;
-using Htmlayout.Behaviors;
-using Htmlayout.WebSockets;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.Storage;
 using System.Collections.Generic;
 using CommonUtil;
-using BizCodeRule;
 using LorreZo;
-using PdfExport;
-using MubanEngine;
 
 namespace LorreZo.Control{
     /// <summary>
     /// Window listing stock-out defect-change orders, with detail lines and their position
     /// execution in the bottom tabs.
     /// </summary>
-    [Window(Title = "出库明细", View = "stock/stock_out/stock_out_defect_change_detail.html", Style = Style.MAIN_WINDOW, Width = 960, Height = 640)]
+    [Window(Title = "出库明细", View = "stock/stock_out/stock_out_defect_change_detail.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     public class StockOutDefectChangeDetailWindow : LorreZo.Control.BaseWindow<object> {
         public StockOutDefectChangeDetailWindow() {
 

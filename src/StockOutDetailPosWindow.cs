@@ -9,7 +9,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// 实际出库明细
     /// </summary>
-    [Window(Title = "实际出库明细", View = "stock/stock_out/stock_out_detail_pos.html", Style = Style.DEFAULT, Width = 960, Height = 640)]
+    [Window(Title = "实际出库明细", View = "stock/stock_out/stock_out_detail_pos.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     public class StockOutDetailPosWindow : BaseWindow<Object> {
         /// <summary>规格自定义属性</summary>
         private Dictionary<string, string> specCustHeaders;

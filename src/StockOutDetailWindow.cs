@@ -11,7 +11,7 @@ namespace LorreZo.Control
 	/// Stock-out detail query window; by default it covers the last seven days and a fixed set of
 	/// source order types.
 	/// </summary>
-	[Window(Title = "出库明细", View = "stock/stock_out/stock_out_detail.html", Style = Style.STYLE_APP_DIALOG, Width = 960, Height = 640)]
+	[Window(Title = "出库明细", View = "stock/stock_out/stock_out_detail.html", Style = Style.WS_DLGFRAME, Width = 960, Height = 640)]
 	public class StockOutDetailWindow : BaseWindow<object>
 	{
 		private Dictionary<string, string> specCustHeaders;

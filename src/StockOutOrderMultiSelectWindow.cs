@@ -2,12 +2,11 @@ using System.IO.Compression;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Printing;
 using LorreZo.Service;
 using DB = LorreZo.Model.DB;
 
 namespace LorreZo.Control {
-    [Window (View = "stock/stock_out/stockout_multi_select.html", Title = "选择出库单", Style = Style.CENTER | Style.TOPMOST | Style.RESIZABLE, Width = 960, Height = 640)]
+    [Window (View = "stock/stock_out/stockout_multi_select.html", Title = "选择出库单", Style = Style.WS_THICKFRAME, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOPMOST)]
     internal class StockOutOrderMultiSelectWindow : BaseWindow<StockOutOrderSelectParams> {
         public StockOutOrderMultiSelectWindow () { }
         protected override void OnLoad () {

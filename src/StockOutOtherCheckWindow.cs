@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// Check screen for non-sales outbound orders. The user scans an order number first, then goods
     /// barcodes. Scanned quantities build up per row until every row matches its required number.
     /// </summary>
-    [Window(View = "stock/stock_out/stock_out_other_check.html", Title = "其它出库验货", Width = 1024, Height = 768, Style = Style.TITLEBAR | Style.SYSMENU | Style.SIZEABLE)]
+    [Window(View = "stock/stock_out/stock_out_other_check.html", Title = "其它出库验货", Width = 1024, Height = 768, Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     class StockOutOtherCheckWindow : BaseWindow<object>
     {
         /// <summary>

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Windows;
 
 using Htmlayout;
-using Htmlayout.Html;
 
 using CommonUtil;
 using LorreZo.Model;
@@ -12,7 +11,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     // 层离开方式取决于该层是什么类型, 不一定有EndDialog(). 所以在OnUnload()里做
-    [Window(View="stock/stock_out/stock_out_other.html", Title = "其它出库开单", Style = Htmlayout.Style.DIALOG | Htmlayout.Style.MODAL | Htmlayout.Style.MINIMIZE_BOX | Htmlayout.Style.MAXIMIZE_BOX | Htmlayout.Style.RESIZE_WINDOW, Width = 1024, Height = 768)]
+    [Window(View="stock/stock_out/stock_out_other.html", Title = "其它出库开单", Style = Style.WS_DLGFRAME | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class StockOutOtherWindow : StockOutEditableWindow
     {
         /// <summary>

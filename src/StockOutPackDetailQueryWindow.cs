@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Platform;
 using CommonUtil;
 
 namespace LorreZo.Control

@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Packing list management: search, import by stockout number, delete, remark, print and export
     /// details.
     /// </summary>
-    [Window(View = "stock/stock_out/stock_out_pack_query.html", Title = "装箱单管理", Style = Style.MAIN | Style.CONTROLS | Style.RESIZE | Style.MINIMIZE, Width = 700, Height = 350)]
+    [Window(View = "stock/stock_out/stock_out_pack_query.html", Title = "装箱单管理", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX, Width = 700, Height = 350)]
     class StockOutPackQueryWindow : BaseWindow<Object>
     {        
         /// <summary>

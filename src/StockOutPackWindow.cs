@@ -10,8 +10,7 @@ using LorreZo.Service;
  */
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_out/stock_out_pack.html", Title = "装箱开单", Style = WindowStyles.RESIZABLE | WindowStyles.MAIN_WINDOW |
-   WindowStyles.BORDERLESS, Width = 700, Height = 350)]
+    [Window(View = "stock/stock_out/stock_out_pack.html", Title = "装箱开单", Style = Style.WS_THICKFRAME, Width = 700, Height = 350)]
     class StockOutPackWindow : BaseWindow<Object>
     {
 

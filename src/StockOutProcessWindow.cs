@@ -4,11 +4,8 @@ using System.Collections.Generic;
 using System.Windows;
 
 using Htmlayout;
-using Htmlayout.Html;
 
 using CommonUtil;
-using LorreZo.Conf;
-using LorreZo.Dlg;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -17,7 +14,7 @@ namespace LorreZo.Control
     /// Dialog for a production outbound order. The order can only be opened from a processing
     /// order, never from goods picked freely.
     /// </summary>
-    [Window(View="stock/stock_out/stock_out_process.html", Title = "生产出库单", Style = Htmlayout.Style.DIALOG | Htmlayout.Style.MODAL | Htmlayout.Style.MINIMIZE_BOX | Htmlayout.Style.MAXIMIZE_BOX | Htmlayout.Style.RESIZE_WINDOW, Width = 1024, Height = 768)]
+    [Window(View="stock/stock_out/stock_out_process.html", Title = "生产出库单", Style = Style.WS_DLGFRAME | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class StockOutProcessWindow : StockOutEditableWindow
     {
         /// <summary>

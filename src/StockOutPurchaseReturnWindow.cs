@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using CommonUtil;
-using CommonUtil.Forms;
-using Dialogs;
 using Htmlayout;
 using LorreZo.Model;
 
@@ -13,7 +11,7 @@ namespace LorreZo.Control
     /// Purchase-return out-order editor: picks a supplier return as the source order and loads its
     /// lines for the return warehouse.
     /// </summary>
-    [Window(View = "stock/stock_out/stock_out_purchase_return.html", Style = Style.SYSINFO, Width = 1024, Height = 768, Title = "采购退货出库开单")]
+    [Window(View = "stock/stock_out/stock_out_purchase_return.html", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768, Title = "采购退货出库开单")]
     class StockOutPurchaseReturnWindow : StockOutEditableWindow
     {
         public StockOutPurchaseReturnWindow()

@@ -3,11 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
-using CommonUtil.Forms;
-using Dialogs;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.RuleDef;
 
 namespace LorreZo.Control
 {
@@ -15,7 +12,7 @@ namespace LorreZo.Control
     /// Transfer out-order editor: picks a stock transfer as the source order, then checks counts
     /// against available and location stock before saving or submitting.
     /// </summary>
-    [Window(View = "stock/stock_out/stock_out_transfer.html", Style = Style.SYSINFO, Width = 1024, Height = 768, Title = "调拨出库单")]
+    [Window(View = "stock/stock_out/stock_out_transfer.html", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768, Title = "调拨出库单")]
     class StockOutTransferWindow : StockOutEditableWindow
     {
         /// <summary>

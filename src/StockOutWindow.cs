@@ -1,6 +1,5 @@
 using System;
 using Htmlayout;
-using TestMethod;
 using LorreZo.Model;
 using CommonUtil;
 

@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// 出库调整开单界面
     /// </summary>
     [Window(View = "stock/stock_outer/stock_outer_out.html",
-            Title = "出库调整开单", Style = WindowStyles.DefaultValue, Width = 1200, Height = 640)]
+            Title = "出库调整开单", Style = Style.WS_OVERLAPPED, Width = 1200, Height = 640)]
     public class StockOuterOutWindow : BaseWindow<int>
     {
         #region ========== 事件处理 ==========

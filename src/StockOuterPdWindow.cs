@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Htmlayout;
-using LorreZo.Common;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// for editing while its status is STATUS_EDITING and read-only otherwise.
     /// </summary>
     [Window(View = "stock/stock_outer/stock_outer_pd.html", Title = "盘点开单", Width = 1200, Height = 640,
-        Style = WindowStyle.SysMenu | WindowStyle.ThickFrame)]
+        Style = Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     public class StockOuterPdWindow : BaseWindow<int>
     {
         private int warehouseId = 0;

@@ -13,7 +13,7 @@ using Htmlayout;
 
 namespace LorreZo.Control
 {
-    [Htmlayout.Window(View = "stock/stock_transfer/outer_transfer.html", Title = "外仓快速调拨", Style = WS.MAIN_WINDOW, Width = 1200, Height = 640)]
+    [Htmlayout.Window(View = "stock/stock_transfer/outer_transfer.html", Title = "外仓快速调拨", Style = Style.WS_OVERLAPPED, Width = 1200, Height = 640)]
     class StockOuterTransferNewWindow : BaseWindow<int>
     {
         private delegate void NumChange(Element el);

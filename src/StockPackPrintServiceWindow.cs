@@ -9,7 +9,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control {
 	[Window(View = "stock/print_service/pack_box_print.html", Title = "箱码打印", Width = 960, Height = 640,
-		Style = Style.SYSINFO_AND_THEFRAME | Style.DIALOG_WINDOW)
+		Style = Style.WS_DLGFRAME)
     ]
 	class StockPackPrintServiceWindow : StockPrintServiceWindow {
 		//打印机对应的模板缓存

@@ -5,7 +5,6 @@ using System.Linq;
 using LorreZo.Model;
 using LorreZo.Service;
 using Htmlayout;
-using LorreZo.Forms;
 using CommonUtil;
 
 namespace LorreZo.Control

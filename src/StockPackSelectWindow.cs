@@ -1,4 +1,3 @@
-using HtmlLayout.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +19,7 @@ namespace LorreZo.Control
     /*
      * 说明：选择箱码对话框
     */
-    [Window(View = "stock/stock_pack/stock_pack_select.html", Title = "选择箱码", Width = 960, Height = 640, Style = Style.WS_POPUP | Style.WS_EX_ABSCANV)]
+    [Window(View = "stock/stock_pack/stock_pack_select.html", Title = "选择箱码", Width = 960, Height = 640, Style = Style.WS_POPUP)]
     class StockPackSelectWindow : BaseWindow<StockPackSelectParams>
     {
         public StockPackSelectWindow()

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Uniq;
 using System.Windows.Forms;
 using Htmlayout;
 using LorreZo.Service;
@@ -7,7 +6,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_pd/stock_pd_abnormal.html", Title = "盘点盈亏统计", Style = PopupStyle, Width = 1060, Height = 670)]
+    [Window(View = "stock/stock_pd/stock_pd_abnormal.html", Title = "盘点盈亏统计", Style = Style.WS_POPUP, Width = 1060, Height = 670)]
     class StockPdAbnormalWindow : PdAbnormalWindow
     {
         protected override void OnLoad()

@@ -5,8 +5,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 盘点执行情况界面
     /// </summary>
-    [Window(View = "stock/stock_pd/stock_pd_execute.html", Title = "盘点盈亏", Style = Htmlayout.Style.SW_POPUP |
-Htmlayout.Style.SW_CONTROLS | Htmlayout.Style.SW_RESIZEABLE | Htmlayout.Style.SW_MAXIMIZABLE | Htmlayout.Style.SW_GLASSY | Htmlayout.Style.SW_ALPHA | Htmlayout.Style.SW_TOOL, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_pd/stock_pd_execute.html", Title = "盘点盈亏", Style = Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class StockPdExecuteWindow : BaseWindow<int>
     {
         /// <summary>

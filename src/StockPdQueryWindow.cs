@@ -6,8 +6,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_pd/stock_pd_query.html", Title = "盘点单查询", Style = Htmlayout.Style.SW_POPUP |
-Htmlayout.Style.SW_CONTROLS | Htmlayout.Style.SW_RESIZEABLE | Htmlayout.Style.SW_MAXIMIZABLE | Htmlayout.Style.SW_GLASSY | Htmlayout.Style.SW_ALPHA, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_pd/stock_pd_query.html", Title = "盘点单查询", Style = Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class StockPdQueryWindow : BaseWindow<object>
     {
         /// <summary>

@@ -26,8 +26,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 选择盘点单
     /// </summary>
-    [Window(View = "stock/stock_pd/stock_pd_select.html", Title = "选择盘点单", Style = Htmlayout.Style.SW_POPUP |
-        Htmlayout.Style.SW_CONTROLS | Htmlayout.Style.SW_RESIZEABLE | Htmlayout.Style.SW_MAXIMIZABLE | Htmlayout.Style.SW_GLASSY | Htmlayout.Style.SW_ALPHA | Htmlayout.Style.SW_TOOL, Width = 960, Height = 640)]
+    [Window(View = "stock/stock_pd/stock_pd_select.html", Title = "选择盘点单", Style = Style.WS_POPUP | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 960, Height = 640, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class StockPdSelectWindow : BaseWindow<StockPdSelectParams>
     {
         protected override void OnLoad()

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// <summary>
     /// List of stock-count settlements with batch submit, check, reject, cancel and print.
     /// </summary>
-    [Window(View = "finance/settle/pd_mgr.html", Title = "盘点结算", Style = Style.POPUP | Style.RESIZE, Width = 540, Height = 320)]
+    [Window(View = "finance/settle/pd_mgr.html", Title = "盘点结算", Style = Style.WS_POPUP | Style.WS_THICKFRAME, Width = 540, Height = 320)]
     class StockPdSettleMgrWindow : BaseWindow<object>
     {
         #region Load

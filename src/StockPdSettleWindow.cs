@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Popup for one stock-count settlement; args is the settlement id to edit, or 0 to start a new
     /// one from a picked count.
     /// </summary>
-    [Window(View = "finance/settle/pd.html", Title = "盘点结算", Style = Style.POPUP, Width = 540, Height = 320)]
+    [Window(View = "finance/settle/pd.html", Title = "盘点结算", Style = Style.WS_POPUP, Width = 540, Height = 320)]
     class StockPdSettleWindow : BaseWindow<int>
     {
         //盘点单ID

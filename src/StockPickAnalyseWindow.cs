@@ -1,10 +1,8 @@
 using CommonUtil;
-using CommonUtil.FastJSON;
 using Htmlayout;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using LorreZo.Business;
 using LorreZo.Model;
 using LorreZo.Service;
 using DB = LorreZo.Model.DB;
@@ -12,7 +10,7 @@ using DB = LorreZo.Model.DB;
 namespace LorreZo.Control
 {
 
-    [Window(Title = "拣货分析", View = "statistic/sta_advance/stock_pick_analyse.html", Style = Style.STYLE_GLASSY | Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_SIZEBOX, Width = 960, Height = 640)]
+    [Window(Title = "拣货分析", View = "statistic/sta_advance/stock_pick_analyse.html", Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 960, Height = 640)]
     class StockPickAnalyseWindow : BaseWindow<Object>
     {
 

@@ -8,7 +8,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_pd/stock_qc_handle.html", Title = "清点处理", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_MINBOX | Style.WS_MAXBOX, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_pd/stock_qc_handle.html", Title = "清点处理", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class StockQcHandleWindow : BaseWindow<Dictionary<string, object>>
     {
         //按商家编码查询相关变量

@@ -10,7 +10,7 @@ namespace LorreZo.Control
 
 	using RowsMap = System.Collections.Generic.Dictionary<string, object>;
 
-	[Window(View = "stock/stock_pd/stock_qc_record.html", Title = "清点记录", Width = 1024, Height = 768, Style = Style.FIX_SIZE | Style.CAN_CLOSE)]
+	[Window(View = "stock/stock_pd/stock_qc_record.html", Title = "清点记录", Width = 1024, Height = 768, Style = Style.WS_SYSMENU)]
 	class StockQcRecordWindow : BaseWindow<RowsMap>
 	{
 		protected override void OnLoad()

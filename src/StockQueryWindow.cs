@@ -1,5 +1,4 @@
 using Htmlayout;
-using Htmlayout.RPC;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,7 +7,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_query/stock_query.html", Title = "库存管理", Style = Style.ThickResizable, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_query/stock_query.html", Title = "库存管理", Style = Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     class StockQueryWindow : BaseWindow<object>
     {
         int warehouseId = 0;

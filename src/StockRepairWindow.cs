@@ -3,7 +3,6 @@ using System.Collections;
 using Htmlayout;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Printer;
 namespace LorreZo.Control
 {
     /// <summary>

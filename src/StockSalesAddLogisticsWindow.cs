@@ -12,7 +12,7 @@ namespace LorreZo.Control
         Title = "物流操作",
         Width = 700,
         Height = 350,
-        Style = Style.MAIN | Style.MAXIMIZE_BOX | Style.MINIMIZE_BOX)
+        Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)
     ]
     class StockSalesAddLogisticsWindow : BaseWindow<object>
     {

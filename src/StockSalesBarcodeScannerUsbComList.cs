@@ -10,7 +10,7 @@ namespace LorreZo.Control
     [Window(
         View = "stock/stock_sales/barcode_scanner_com.html",
         Title = "扫码枪列表串口模式",
-        Style = Style.SW_MAIN_WINDOW,
+        Style = Style.WS_OVERLAPPED,
         Width = 960,
         Height = 640
     )]

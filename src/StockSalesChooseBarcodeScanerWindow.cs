@@ -1,11 +1,11 @@
 using Htmlayout;
 using System;
 using System.Linq;
-using LorreZo.CommonUtil;
+using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/choose_barcode_scaner.html", Title = "添加扫码枪", Style = WindowStyles.WS_INTERNAL_DEFAULT, Width = 600, Height = 400)]
+    [Window(View = "stock/stock_sales/choose_barcode_scaner.html", Title = "添加扫码枪", Style = Style.WS_OVERLAPPED, Width = 600, Height = 400)]
     class StockSalesChooseBarcodeScanerWindow : BaseWindow<Func<string, string, string>>
     {
         string devicePath;

@@ -6,14 +6,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using CommonUtil.Upp;
 using Htmlayout;
 using LorreZo.Model;
 using LorreZo.Service;
 using CommonUtil;
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/stock_sales_confirm.html", Title = "发货确认", Style = (Style)((uint)WindowStyle.WS_POPUP_WINDOW | (uint)WindowStyle.WS_MAIN_WINDOW | (uint)WindowStyle.WS_MAXIMIZE_BOX | (uint)WindowStyle.WS_MINIMIZE_BOX | (uint)WindowStyle.WS_RESIZEABLE | (uint)WindowStyle.WS_SYSMENU_WINDOW), Width = 700, Height = 350)]
+    [Window(View = "stock/stock_sales/stock_sales_confirm.html", Title = "发货确认", Style = Style.WS_POPUPWINDOW | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 700, Height = 350)]
     class StockSalesConfirmWindow : BaseWindow<object>
     {
         private CommonUtil.WaveOut audio;

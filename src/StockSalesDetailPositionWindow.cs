@@ -1,8 +1,5 @@
 using Htmlayout;
-using LorreZo.Common;
 using LorreZo.Model;
-using LorreZo.Model.DB;
-using LorreZo.Model.Entity;
 using CommonUtil;
 
 namespace LorreZo.Control {
@@ -10,7 +7,7 @@ namespace LorreZo.Control {
     /// Window listing shipped sales order lines with their storage-slot allocation; the list is
     /// searchable by the filter bar and exportable.
     /// </summary>
-    [Window(View = "stock/stock_sales/stock_sales_detail_position.html", Title = "销售出库明细分配", Style = Style.CenterOnParentWindow | Style.Block, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_sales/stock_sales_detail_position.html", Title = "销售出库明细分配", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class StockSalesDetailPositionWindow : BaseWindow<object> {
         public StockSalesDetailPositionWindow() {
 

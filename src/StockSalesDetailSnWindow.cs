@@ -2,16 +2,14 @@ using System;
 using System.Data;
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Common;
 using LorreZo.Model;
-using LorreZo.Model.DB;
 using CommonUtil;
 
 namespace LorreZo.Control {
     /**
      * 销售出库单序列号明细
      * */
-    [Window(Title = "出库序列号明细", View = "stock/stock_sales/stock_sales_detail_sn.html", Style = Style.CenterOnParentWindow | Style.Block, Width = 960, Height = 640)]
+    [Window(Title = "出库序列号明细", View = "stock/stock_sales/stock_sales_detail_sn.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class StockSalesDetailSnWindow : BaseWindow<Object> {
 
         Element stockoutDetailSnList;

@@ -5,8 +5,6 @@ using WebSocketSharp.Server;
 using WebSocketSharp;
 using System.Collections;
 using CommonUtil;
-using com.valleria.comet;
-using Htmlayout.PInvoke;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -17,7 +15,7 @@ namespace LorreZo.Control
     [Window(View = "stock/stock_sales/stock_sales_detail_weight.html",
     Title = "明细称重",
     Width = 700, Height = 350,
-    Style = WindowStyle.WS_CAPTION | WindowStyle.WS_CLIPCHILDREN | WindowStyle.WS_DLGFRAME | WindowStyle.WS_SYSMENU | WindowStyle.WS_POPUP)]
+    Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_CLIPCHILDREN)]
     internal class StockSalesDetailWeightWindow : BaseWindow<object>
     {
         private int stockoutId;

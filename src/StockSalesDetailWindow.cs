@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using CommonUtil;
-using CommonUtil.Upp;
 using Htmlayout;
 using LorreZo.Model;
 using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/stock_sales_detail.html", Title = "销售出库明细", Style = (Style)((uint)WindowStyle.WS_POPUP_WINDOW | (uint)WindowStyle.WS_MAIN_WINDOW | (uint)WindowStyle.WS_MAXIMIZE_BOX | (uint)WindowStyle.WS_MINIMIZE_BOX | (uint)WindowStyle.WS_RESIZEABLE | (uint)WindowStyle.WS_SYSMENU_WINDOW), Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_sales/stock_sales_detail.html", Title = "销售出库明细", Style = Style.WS_POPUPWINDOW | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class StockSalesDetailWindow : BaseWindow<object>
     {
         private const uint VK_F5 = 0x74;

@@ -15,7 +15,7 @@ namespace LorreZo.Control
     [Window(
         View = "stock/stock_sales/stock_sales_print_logistics_no.html",
         Title = "填写物流单号",
-        Style = (Style.STYLE_THICK_BORDER | Style.STYLE_MINIMIZE_BOX | Style.STYLE_MAXIMIZE_BOX) | Style.STYLE_RESIZABLE,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 900,
         Height = 600)]
 

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 出库健康度窗口
     /// </summary>
-    [Window(View = "stock/stock_sales/stock_sales_health_report.html", Title = "健康度测试", Style = WindowStyles.WS_INTERNAL_STACK, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_sales/stock_sales_health_report.html", Title = "健康度测试", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class StockSalesHealthWindow : BaseWindow<object>
     {
         protected override void OnLoad()

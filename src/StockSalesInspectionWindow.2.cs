@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.Entities;
-using LorreZo.Model.LDB;
 using LorreZo.Service;
 using fastJSON;
 using System.Collections;

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
 using Htmlayout;
-using Utils.Extension;
 using CommonUtil;
 namespace LorreZo.Control
 {

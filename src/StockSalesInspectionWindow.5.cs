@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
 using Htmlayout;
-using LorreZo.APIModel;
 using LorreZo.Control;
 using LorreZo.Model;
-using LorreZo.Model.Base;
 using LorreZo.Service;
 using System.Threading;
 

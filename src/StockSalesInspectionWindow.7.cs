@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
 using Htmlayout;
-using ManualEx;
-using LorreZo.Control.Page;
 using LorreZo.Model;
 using fastJSON;
 namespace LorreZo.Control

@@ -8,7 +8,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/stock_sales_inspection.html", Title = "出库验货", Style = WindowJoy.CENTER, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_sales/stock_sales_inspection.html", Title = "出库验货", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     partial class StockSalesInspectionWindow : BaseWindow<object>
     {
         private int stockoutId;

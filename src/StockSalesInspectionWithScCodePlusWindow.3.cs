@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using LorreZo.Core;
 using LorreZo.Model;
 using CommonUtil;
 namespace LorreZo.Control

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.View;
 using System.Linq;
 using System.Numerics;
 

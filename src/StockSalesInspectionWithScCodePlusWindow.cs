@@ -7,7 +7,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/stock_sales_inspection_with_sc_code_plus.html", Style = UIStyles.FORM, Width = 1024, Height = 768, Title = "出库验货(唯一码)")]
+    [Window(View = "stock/stock_sales/stock_sales_inspection_with_sc_code_plus.html", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768, Title = "出库验货(唯一码)")]
     internal partial class StockSalesInspectionWithScCodePlusWindow : BaseWindow<object>
     {
         private string universalBarcode = string.Empty;

@@ -12,7 +12,7 @@ namespace LorreZo.Control
     [Window(
         View = "stock/stock_sales/missing_validation.html",
         Title = "漏单数据统计",
-        Style = Style.SW_MAIN_WINDOW,
+        Style = Style.WS_OVERLAPPED,
         Width = 960,
         Height = 640
     )]

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using LorreZo.Model;
 using CommonUtil;
-using LorreZo.Utils;
 using LorreZo.Service;
 using Htmlayout;
 
@@ -14,7 +13,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 以单找单
     /// </summary>
-    [Window(View = "stock/stock_sales/stock_sales_order_find_order.html", Title = "以单找单", Style = WindowStyles.WS_VISIBLE | WindowStyles.WS_CAPTION | WindowStyles.WS_THICK_FRAME | WindowStyles.WS_MINIMIZEBOX
+    [Window(View = "stock/stock_sales/stock_sales_order_find_order.html", Title = "以单找单", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX
         , Width = 700, Height = 350)]
     class StockSalesOrderFindOrderWindow : BaseWindow<Object>
     {

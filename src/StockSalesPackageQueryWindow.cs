@@ -7,10 +7,7 @@ namespace LorreZo.Control
 {
     [Window(View = "stock/stock_sales/stock_sales_package_query.html",
            Title = "包装使用明细",
-           Style = Htmlayout.Style.Caption |
-            Htmlayout.Style.CanResize |
-            Htmlayout.Style.MaxButton |
-            Htmlayout.Style.CanMove,
+           Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
            Width = 1024,
            Height = 768)]
     class StockSalesPackageQueryWindow : BaseWindow<Dictionary<string, object>>

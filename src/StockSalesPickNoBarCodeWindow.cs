@@ -9,7 +9,7 @@ namespace LorreZo.Control{
     /// <summary>
     /// Log of items picked without barcodes; opened either with preset filters or for today.
     /// </summary>
-    [Window(View = "stock/stock_sales/stock_sales_pick_noBarcode.html", Title = "无码拣货记录", Width = 1024, Height = 768, Style = Style.DEFAULT_)]
+    [Window(View = "stock/stock_sales/stock_sales_pick_noBarcode.html", Title = "无码拣货记录", Width = 1024, Height = 768, Style = Style.WS_OVERLAPPED)]
     public class StockSalesPickNoBarCodeWindow : BaseWindow<Dictionary<string, object>>{
         public StockSalesPickNoBarCodeWindow(){}
 

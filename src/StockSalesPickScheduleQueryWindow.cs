@@ -2,12 +2,11 @@ using System;
 using System.Windows.Forms;
 using LorreZo.Model;
 using CommonUtil;
-using LorreZo.Utils;
 using Htmlayout;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/pick_order_schedule.html", Title = "拣货进度", Style = WindowStyles.WS_VISIBLE | WindowStyles.WS_CAPTION | WindowStyles.WS_THICK_FRAME | WindowStyles.WS_MINIMIZEBOX,
+    [Window(View = "stock/stock_sales/pick_order_schedule.html", Title = "拣货进度", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX,
         Width = 1024, Height = 768)]
     class StockSalesPickScheduleQueryWindow : BaseWindow<Object>
     {

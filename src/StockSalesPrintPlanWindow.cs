@@ -6,7 +6,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/stock_sales_print_plan.html", Title = "打印方案", Style = WS.WINDOW_POPUP, Width = 600, Height = 350)]
+    [Window(View = "stock/stock_sales/stock_sales_print_plan.html", Title = "打印方案", Style = Style.WS_POPUP, Width = 600, Height = 350)]
     class StockSalesPrintPlanWindow : BaseWindow<PrintPlanCfg>
     {
         string planName = string.Empty;

@@ -10,7 +10,7 @@ using LorreZo.Service;
 namespace LorreZo.Control
 {
     [Window(View = "stock/print_service/sales_print.html", Title = "销售出库打印",
-        Style = Style.NOTITLE | Style.POPUPWINDOW | Style.SYSTEM_MENU, Width = 960, Height = 640)]
+        Style = Style.WS_POPUPWINDOW | Style.WS_SYSMENU, Width = 960, Height = 640)]
     class StockSalesPrintServiceWindow : StockPrintServiceWindow
     {
         /// <summary>

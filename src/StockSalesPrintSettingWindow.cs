@@ -8,7 +8,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = @"stock/stock_sales/stock_sales_print_setting.html", Title = "打印设置", Width = 600, Height = 300, Style = Style.BORDER | Style.DIALOG_DEFAULT)]
+    [Window(View = @"stock/stock_sales/stock_sales_print_setting.html", Title = "打印设置", Width = 600, Height = 300, Style = Style.WS_BORDER | Style.WS_DLGFRAME)]
     class StockSalesPrintSettingWindow : BaseWindow<StockSalesPrintSettingParams>
     {
         private string tempKey = string.Empty;

@@ -10,7 +10,7 @@ namespace LorreZo.Control
 	/// Batch picking window for single-item pick zones: fetches a batch of orders, prints them,
 	/// plays a success or failure sound and keeps a short list of recent pick lists for reprint.
 	/// </summary>
-	[Window(View = "stock/stock_sales/single_pick_print.html", Title = "热卖订单打印", Style = Style.STYLE_APP_DIALOG, Width = 800, Height = 600)]
+	[Window(View = "stock/stock_sales/single_pick_print.html", Title = "热卖订单打印", Style = Style.WS_DLGFRAME, Width = 800, Height = 600)]
 	class StockSalesPrintSinglePickWindow : BaseWindow<bool>
 	{
 		protected override void OnLoad()

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace LorreZo.Control
 {
-    [Window(View = @"stock/stock_sales/stock_sales_print_status.html", Title = "打印状态设置", Width = 600, Height = 300, Style = Style.BORDER | Style.DIALOG_DEFAULT)]
+    [Window(View = @"stock/stock_sales/stock_sales_print_status.html", Title = "打印状态设置", Width = 600, Height = 300, Style = Style.WS_BORDER | Style.WS_DLGFRAME)]
     class StockSalesPrintStatusWindow : BaseWindow<List<int>>
     {
         protected override void OnLoad()

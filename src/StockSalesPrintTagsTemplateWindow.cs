@@ -5,7 +5,7 @@ using LorreZo.Control;
 using LorreZo.Model;
 
 namespace LorreZo.Control{
-    [Window(View="stock/stock_sales/stock_sales_print_tags_setting.html", Title="吊牌打印模板", Style=Style.DIALOG, Width=600, Height=450)]
+    [Window(View="stock/stock_sales/stock_sales_print_tags_setting.html", Title="吊牌打印模板", Style=Style.WS_DLGFRAME, Width=600, Height=450)]
     class StockSalesPrintTagsTemplateWindow : BaseWindow<object> {
 
 	RowSet nativeTemplates = null;

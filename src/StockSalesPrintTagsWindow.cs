@@ -1,7 +1,5 @@
-using LorreZo.Model.LDB;
 using Htmlayout;
 using CommonUtil;
-using LorreZo.TagsPrintUtils;
 using LorreZo.Model;
 using System.Collections.Generic;
 using System;

@@ -5,13 +5,11 @@ using System.Linq;
 using System.Web;
 using fastJSON;
 using Htmlayout;
-using Media;
 using LorreZo.Model;
 using CommonUtil;
 using System.Media;
 using LorreZo.Service;
 using LorreZo.Control;
-using LorreZo.BaseControl;
 
 namespace LorreZo.Control
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.Extension;
 using CST = CommonUtil.Settings;
 using CIO = CommonUtil.UIO;
 using JSON = CommonUtil.JSON;

@@ -8,7 +8,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/stock_sales_print.html", Title = "单据处理", Style = WindowStyles.WS_CAPTION | WindowStyles.WS_MINIMIZEBOX | WindowStyles.WS_MAXIMIZEBOX | WindowStyles.WS_RESIZABLE, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_sales/stock_sales_print.html", Title = "单据处理", Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     partial class StockSalesPrintWindow : BaseWindow<Dictionary<string, object>>
     {
         private int warehouseId;

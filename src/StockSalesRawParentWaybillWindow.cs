@@ -14,7 +14,7 @@ namespace LorreZo.Control
     [Window(
         View = "stock/stock_sales/stock_sales_raw_parent_waybill.html",
         Title = "获取原始子母单",
-        Style = (Style.STYLE_THICK_BORDER | Style.STYLE_MINIMIZE_BOX | Style.STYLE_MAXIMIZE_BOX) | Style.STYLE_RESIZABLE,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 900,
         Height = 600)]
 

@@ -18,7 +18,7 @@ namespace LorreZo.Control
     [Window(
          View = "stock/stock_sales/stock_sales_rclick_repick.html",
          Title = "前置打单重组波次",
-         Style = (Style.STYLE_THICK_BORDER | Style.STYLE_MINIMIZE_BOX | Style.STYLE_MAXIMIZE_BOX) | Style.STYLE_RESIZABLE,
+         Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
          Width = 400,
          Height = 300)]
 

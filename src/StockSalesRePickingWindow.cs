@@ -13,7 +13,7 @@ namespace LorreZo.Control
     /// Screen that collects outbound orders by scan into a list, then creates one new pick order
     /// from all of them and prints its documents.
     /// </summary>
-    [Htmlayout.Window(View = "stock/stock_sales/stock_sales_repicking.html", Title = "重组波次", Style = Style.S7, Width = 1024, Height = 768)]
+    [Htmlayout.Window(View = "stock/stock_sales/stock_sales_repicking.html", Title = "重组波次", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     public class StockSalesRePickingWindow : BaseWindow<Object>
     {   
         [Bind("#stockout_order_list")]

@@ -9,7 +9,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-[Window(View = "stock/stock_sales/stock_sales_reprint.html", Title = "重打单据", Style = WindowStyles.WS_SYSMENU | WindowStyles.WS_POPUP_WINDOW | WindowStyles.WS_CAPTION | WindowStyles.WS_CLIP_CHILDREN, Width=700, Height=350)]
+[Window(View = "stock/stock_sales/stock_sales_reprint.html", Title = "重打单据", Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_CLIPCHILDREN, Width=700, Height=350)]
 class StockSalesReprintWindow : BaseWindow<object>
 {
   WaveOut audio;

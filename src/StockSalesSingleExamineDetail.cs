@@ -1,5 +1,4 @@
 using LorreZo.Model;
-using LorreZo.Util;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -29,7 +28,7 @@ namespace LorreZo.Control
         public int examine;
     }
 
-    [Window(View = "stock/stock_sales/stock_sales_single_examine_detail.html", Title = "一单一货验货详情", Style = Style.DEFAULT, Width = 1300, Height = 600)]
+    [Window(View = "stock/stock_sales/stock_sales_single_examine_detail.html", Title = "一单一货验货详情", Style = Style.WS_OVERLAPPED, Width = 1300, Height = 600)]
     class StockSalesSingleExamineDetailWindow : BaseWindow<StockSalesSingleExamineDetailParams>
     {
         [Bind(Key = "#trade_list")]

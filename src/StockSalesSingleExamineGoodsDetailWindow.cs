@@ -3,13 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Model;
-using LorreZo.Util;
 using Htmlayout;
 using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/stock_sales_single_examine_goods_detail.html", Title = "一单一货未验货货品详情", Style = Style.DEFAULT, Width = 1300, Height = 600)]
+    [Window(View = "stock/stock_sales/stock_sales_single_examine_goods_detail.html", Title = "一单一货未验货货品详情", Style = Style.WS_OVERLAPPED, Width = 1300, Height = 600)]
     class StockSalesSingleExamineGoodsDetailWindow : BaseWindow<StockSalesSingleExamineDetailParams>
     {
         [Bind(Key = "#trade_list")]

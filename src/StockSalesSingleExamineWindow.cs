@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using LorreZo.Model;
 using LorreZo.Service;
 using Htmlayout;
-using Htmlayout.Behavior;
-using Htmlayout.Diagnostics;
 using CommonUtil;
 using System.Linq;
 

@@ -12,7 +12,7 @@ using fastJSON;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_sales/stock_sales_single_inspection.html", Title = "以货找单", Style = WindowStyles.THEME_DEFAULT, Width = 700, Height = 350)]    
+    [Window(View = "stock/stock_sales/stock_sales_single_inspection.html", Title = "以货找单", Style = Style.WS_OVERLAPPED, Width = 700, Height = 350)]    
     class StockSalesSingleInspectionWindow : BaseWindow<object>
     {
         #region 打印字段

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Htmlayout;
-using Message;
 using LorreZo.Model;
 using CommonUtil;
 using LorreZo.Control;
@@ -43,7 +42,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 订单发货 批量打印窗体
     /// </summary>
-    [Window(Style = XUI.OverlappedWindow, Width = 1300, Height = 600, View = "stock/stock_sales/stock_sales_mutil_pick_list_wait_examine.html", Title = "待验货单据")]
+    [Window(Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1300, Height = 600, View = "stock/stock_sales/stock_sales_mutil_pick_list_wait_examine.html", Title = "待验货单据")]
     internal class StockSalesMultiPickListWaitExamineWindow : BaseWindow<StockSalesMultiPickListWaitExamineParams>
     {
         #region 字段

@@ -5,7 +5,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/move/stock_shelve_export_details.html",Title = "补货单明细", Style = WindowStyles.WS_INTERNAL_DEFAULT, Width = 1024, Height = 600)]
+    [Window(View = "stock/move/stock_shelve_export_details.html",Title = "补货单明细", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 600)]
     public class StockShelveExportDetailWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

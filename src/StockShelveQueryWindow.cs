@@ -6,7 +6,7 @@ using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "补货管理", View = @"stock/move/stock_shelve_query.html", Style = WindowStyles.WS_INTERNAL_STACK, Width = 960, Height = 640)]
+    [Window(Title = "补货管理", View = @"stock/move/stock_shelve_query.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     public class StockShelveQueryWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -8,7 +8,7 @@ using LorreZo.Service;
 namespace LorreZo.Control
 {
     [Window(Title = "序列号出库成本明细", View = "finance/cost/stock_sn_specific.html",
-    Style = Style.POPUP | Style.FALSE_MINIMIZE | Style.TITLEBAR | Style.RESIZEABLE | Style.INITIAL_MAX, Width = 960, Height = 640)]
+    Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 960, Height = 640)]
     class StockSnSpecificWindow : BaseWindow<object>
     {
         Element goodsSellSnList;

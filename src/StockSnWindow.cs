@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Properties;
 using CommonUtil;
 using System.Collections;
 

@@ -4,12 +4,11 @@ namespace LorreZo.Control {
 	using System.Collections.Generic;
 	using LorreZo.Model;
 	using CommonUtil;
-	using LorreZo.Win;
 	/// <summary>
 	/// Window that lists goods with no default storage location in a warehouse and lets staff
 	/// assign locations with min and max capacity.
 	/// </summary>
-	[Window(View = "stock/stock_sales/stock_spec_abnormal.html", Title = "未设置默认货位", Style = WndStyle.FRAME_SIZING, Width = 700, Height = 350)]
+	[Window(View = "stock/stock_sales/stock_spec_abnormal.html", Title = "未设置默认货位", Style = Style.WS_THICKFRAME, Width = 700, Height = 350)]
 	internal class StockSpecAbnormalWindow : BaseWindow<Dictionary<string, object>> {
 		[Bind("#abnormal_goods_list")]
 		Element goodsList;

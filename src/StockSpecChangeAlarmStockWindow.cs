@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.ElementExtensions;
-using Htmlayout.WindowExtensions;
-using Htmlayout.Behaviors;
-using Htmlayout.Behaviors.PageScroller;
-using Htmlayout.Behaviors.DbPager;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;

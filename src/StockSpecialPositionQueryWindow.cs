@@ -6,7 +6,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_query/stock_special.html", Title = "未上架库存", Style = WindowStyles.WS_INTERNAL_BLANK_SINGLETON | WindowStyles.WS_ESCAPE_ENABLED, Width = 800, Height = 600)]
+    [Window(View = "stock/stock_query/stock_special.html", Title = "未上架库存", Style = Style.WS_OVERLAPPED, Width = 800, Height = 600)]
     class StockSpecialPositionQueryWindow : BaseWindow<Int32>
     {
         protected override void OnLoad()

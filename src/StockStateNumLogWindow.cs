@@ -5,8 +5,7 @@ namespace LorreZo.Control
 
     [Window(Title = "状态库存日志", View = "stock/stock_query/stock_state_num_log.html",
         Width = 1200, Height = 600,
-        Style = (Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_RESIZABLE |
-                 Style.WS_BODY_MOVABLE))]
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME)]
     public class StockStateNumLogWindow : BaseWindow<int>
     {
 

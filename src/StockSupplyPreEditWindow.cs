@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.Model.ExcelData;
 
 namespace LorreZo.Control
 {
     [Window(View = "stock/stock_supply/supply_pre_edit.html", Title = "预补开单", 
-        Style = SYS_WINBTN_CLOSE, Width = 1200, Height = 640)]
+        Style = Style.WS_SYSMENU, Width = 1200, Height = 640)]
     class StockSupplyPreEditWindow : BaseWindow<StockSupplyPreEditParams>
     {
         uint lastChangeUid = 0;

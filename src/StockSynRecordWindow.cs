@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// 库存同步记录
     /// </summary>
     [Window(Title = "库存同步记录", View = "sales/stock_syn_record.html", Width = 900, Height = 700,
-        Style = Htmlayout.Style.WS_SIZEBOX | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX)]
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     class StockSynRecordWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -24,7 +24,7 @@ namespace LorreZo.Control
     }
 
     [Window(Title = "各仓库存同步比例", View = "setting/strategy/stock_syn_warehouse_percent.html",
-    Width = 900, Height = 700, Style = Style.WS_POPUP | Style.WS_CALPTION | Style.WS_SYSMENU | Style.WS_VISIBLE | Style.WS_MINIMIZEBOX | Style.WS_RESIZEABLE)]
+    Width = 900, Height = 700, Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX)]
     class StockSynWarehousePercentWindow : BaseWindow<StockSynWarehousePercentParams>
     {
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.Control.Basic;
 
 namespace LorreZo.Control
 {
@@ -20,7 +19,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 库存同步-策略模版
     /// </summary>
-    [Window(View = "goods/api_goods/stock_sync_template_select.html", Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_MAXIMIZEBOX, Title = "库存同步-策略模版", Width = 1024, Height = 600)]
+    [Window(View = "goods/api_goods/stock_sync_template_select.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "库存同步-策略模版", Width = 1024, Height = 600)]
     class StockSyncTemplateSelectWindow : BaseWindow<StockSyncTemplateSelectParam>
     {
         #region 事件处理

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.Control.Sales;
 using System.Collections;
 
 namespace LorreZo.Control
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// Window argument is the template type: 1 normal, 2 regional, 3 JIT, 4 distribution, 5 custom
     /// region; 0 or other values fall through to the default query.
     /// </summary>
-    [Window(View = "goods/api_goods/stock_sync_template.html", Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_MAXIMIZEBOX, Title = "库存同步-策略模版", Width = 1024, Height = 600)]
+    [Window(View = "goods/api_goods/stock_sync_template.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "库存同步-策略模版", Width = 1024, Height = 600)]
     class StockSyncTemplateWindow : BaseWindow<int>
     {
         #region 事件处理

@@ -11,7 +11,7 @@ namespace LorreZo.Control
 		Width = 960,
 		Height = 640,
 		View = "stock/stock_transfer/stock_transfer_query.html",
-		Style = WindowStyles.WS_CHILD|WindowStyles.WS_CLIP_CHILDREN|WindowStyles.WS_CLIP_SIBLINGS|WindowStyles.WS_SYSMENU|WindowStyles.WS_CAPTION|WindowStyles.WS_MINIMIZEBOX|WindowStyles.WS_MAXIMIZEBOX|WindowStyles.WS_THICKFRAME)]
+		Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_CLIPCHILDREN)]
 	class StockTransferQueryWindow : BaseWindow<object>
 	{
 		private bool fieldRight = true;

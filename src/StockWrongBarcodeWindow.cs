@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.CommonUtil;
+using CommonUtil;
 using LorreZo.Service;
 
 namespace LorreZo.Control
 {
-    [Window( View = "stock/stock_sales/stock_wrong_barcode.html",  Title = "问题条码处理", Style = WindowStyles.WS_INTERNAL_STACK, Width = 1024, Height = 768)]
+    [Window( View = "stock/stock_sales/stock_wrong_barcode.html",  Title = "问题条码处理", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class StockWrongBarcodeWindow : BaseWindow<Dictionary<string,object>>
     {
         protected override void OnLoad()

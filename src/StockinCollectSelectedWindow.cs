@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.FlatBar;
 using Htmlayout;
 
 namespace LorreZo.Control
@@ -9,7 +8,7 @@ namespace LorreZo.Control
     [Window(
    Title = "单据汇总",
    View = "statistic/sta_stock/stock_in_collect_selected.html",
-   Style = Style.BORDERLESS | Style.BORDER | Style.RESIZE,
+   Style = Style.WS_BORDER | Style.WS_THICKFRAME,
    Width = 960,
    Height = 640
 )]

@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using LorreZo.Model;
 using LorreZo.Service;
 using CommonUtil;
-using LorreZo.FlatBar;
 using Htmlayout;
 namespace LorreZo.Control
 {
     [Window(
             View = "statistic/sta_stock/stock_in_collect.html",
             Title = "入库汇总账",
-            Style = Style.BORDERLESS | Style.BORDER | Style.RESIZE,
+            Style = Style.WS_BORDER | Style.WS_THICKFRAME,
             Width = 960,
             Height = 640
         )]

@@ -20,7 +20,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 入库单拆分窗口
     /// </summary>
-    [Window(View = "stock/stock_in/stockin_split.html", Title = "入库单拆分", Style = Style.DIALOG_FRAME | Style.CAPTION | Style.SYSMENU | Style.MAXIMIZE_BOX | Style.RESIZE, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_in/stockin_split.html", Title = "入库单拆分", Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
     class StockinSplitWindow : BaseWindow<StockinSplitParams>
     {
         /// <summary>

@@ -22,7 +22,7 @@ namespace LorreZo.Control
         public decimal postFee;
     }
 
-    [Window(View = "stock/stock_in/purchase/purchase_stockin_logistics.html", Title = "选择到货物流", Style = Style.WS_SYSMENU | Style.WS_SIZEBOX, Width = 960, Height = 640)]
+    [Window(View = "stock/stock_in/purchase/purchase_stockin_logistics.html", Title = "选择到货物流", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     public class StockinOrderLogisticsWindow : BaseWindow<StockInLogisticsParams>
     {
         protected override void OnLoad()

@@ -6,7 +6,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_in/pre_stockin/stockin_pre_order_copy.html", Title = "预入库单复制", Style = WindowStyles.WS_SIZEBOX | WindowStyles.WS_SYSMENU | WindowStyles.WS_THICKFRAME, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_in/pre_stockin/stockin_pre_order_copy.html", Title = "预入库单复制", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     class StockinPreOrderCopyWindow : StockInEditableWindow
     {
         Window errorWin;

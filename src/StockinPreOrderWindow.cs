@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Htmlayout;
 using CommonUtil;
-using LogUtil;
-using DateTimeUtil;
 using LorreZo.Model;
 namespace LorreZo.Control
 {
@@ -11,7 +9,7 @@ namespace LorreZo.Control
     /// Child window for creating or editing a pre-receipt order. A customer picked as sender can
     /// have masked contact fields revealed on request.
     /// </summary>
-    [Htmlayout.Window(View = "stock/stock_in/pre_stockin/stockin_pre_order_add.html", Title = "预入库单新建", Style = Style.CHILD, Width = 1024, Height = 768)]
+    [Htmlayout.Window(View = "stock/stock_in/pre_stockin/stockin_pre_order_add.html", Title = "预入库单新建", Style = Style.WS_CHILD, Width = 1024, Height = 768)]
     internal class StockinPreOrderWindow : StockInEditableWindow
     {
         /// <summary>

@@ -4,7 +4,6 @@ using Microsoft.CSharp.RuntimeBinder;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using LorreZo.Control.Sql;
 using LorreZo.Model;
 using LorreZo.Service;
 namespace LorreZo.Control
@@ -13,7 +12,7 @@ namespace LorreZo.Control
     ///入库质检窗口
     ///</summary>
     [Window(View = "stock/stock_in/stockin_quality_inspect.html",
-        Style = WindowStyles.WS_VISIBLE + WindowStyles.WS_CAPTION + WindowStyles.WS_SYSMENU + WindowStyles.WS_SIZEBOX,//允许改变大小，有标题栏，有系统菜单,透明
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME,//允许改变大小，有标题栏，有系统菜单,透明
         Width = 1024, Height = 768, Title = "入库质检")]
     public class StockinQualityInspectWindow : BaseWindow<StockInOrderSelectParams>
     {

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// Stock-in variant of the failed write-back popup; it handles only failure type 6.
     /// </summary>
     [Window(View = "stock/stock_in/sales_refund/stockin_sync_fail_refund.html",
-        Title = "回传失败退换单", Style = Style.POPUP, Width = 900, Height = 600)]
+        Title = "回传失败退换单", Style = Style.WS_POPUP, Width = 900, Height = 600)]
     class StockinSyncFailRefundWindow : BaseWindow<int>
     {
         ErrorListWindow errorWin;

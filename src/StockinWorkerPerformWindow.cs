@@ -1,12 +1,12 @@
 using System;
 using Htmlayout;
 using LorreZo.Service;
-using LorreZo.CommonUtil;
+using CommonUtil;
 using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "入库员绩效", View = @"statistic/sta_performance/stockin_worker_performance.html", Style = WindowStyles.WS_INTERNAL_STACK, Width = 960, Height = 640)]
+    [Window(Title = "入库员绩效", View = @"statistic/sta_performance/stockin_worker_performance.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class StockinWorkerPerformWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -7,7 +7,7 @@ namespace LorreZo.Control
     using CommonUtil;
     using LorreZo.Model;
 
-    [Window(View="setting/pick_group.html", Title="拣货分组", Style= PopupStyle.PopupCenter|PopupStyle.TitleBar|PopupStyle.PopupSkinSimpleBorder, Width=1200, Height=600)]
+    [Window(View="setting/pick_group.html", Title="拣货分组", Style= Style.WS_POPUP | Style.WS_CAPTION, Width=1200, Height=600)]
     internal class StockoutQueuePickGroupWindow: BaseWindow<bool>
     {
         const string TITLE = "示例ERP旗舰版";

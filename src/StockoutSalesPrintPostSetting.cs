@@ -19,7 +19,7 @@ namespace LorreZo.Control
         public string picklist = string.Empty;
     }
 
-    [Window(View = @"stock/stock_sales/stock_sales_post_setting.html", Title = "后置打印设置", Width = 700, Height = 500, Style = Style.BORDER | Style.DIALOG_DEFAULT)]
+    [Window(View = @"stock/stock_sales/stock_sales_post_setting.html", Title = "后置打印设置", Width = 700, Height = 500, Style = Style.WS_BORDER | Style.WS_DLGFRAME)]
     class StockoutSalesPostPrintSettingWindow : BaseWindow<StockoutSalesPostPrintSettingParams>
     {
         /// <summary>

@@ -7,7 +7,7 @@ using static CommonUtil.ExtensionMethods;
 
 namespace LorreZo.Control
 {
-    [Window(Title ="出库员绩效", View = "statistic/sta_performance/stockout_worker_performance.html", Style = WindowStyles.WS_MAXIMIZEBOX | WindowStyles.WS_MINIMIZEBOX, Width = 960, Height = 640)]
+    [Window(Title ="出库员绩效", View = "statistic/sta_performance/stockout_worker_performance.html", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 960, Height = 640)]
     class StockoutWorkerPerformWindow : BaseWindow<Object>
     {
 

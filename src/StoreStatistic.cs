@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.Events;
 using CommonUtil;
 
 namespace LorreZo.Control

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
 using LorreZo.Model;
-using Logic;
-using Logger;
 using Htmlayout;
 
 namespace LorreZo.Control

@@ -8,7 +8,7 @@ using System.Linq;
 namespace LorreZo.Control
 {
     [Window(Title = "递交策略", View = "setting/strategy/strategy_policy.html",
-        Style = Style.SW_RESIZEABLE | Style.SW_TITLEBAR | Style.SW_MODAL | Style.SW_MAIN,
+        Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_THICKFRAME,
         Width = 1024, Height = 768)]
     class StrategyPolicyMgrWindow : BaseWindow<object>
     {

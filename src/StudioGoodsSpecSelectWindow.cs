@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
 using System.Web;
-using LorreZo.Util;
 using LorreZo.Model;
 using fastJSON;
 using CommonUtil;
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 商品显示、选择弹窗
     /// </summary>
-    [Window(View = "setting/strategy/anchor_performance/studio_goods_spec_list.html", Style = WS.SYSTEM_WINDOW | WS.CAPTION | WS.TITLEBAR | WS.CLOSE | WS.MINIMIZE, Title = "直播场次选择商品", Width = 950, Height = 600)]
+    [Window(View = "setting/strategy/anchor_performance/studio_goods_spec_list.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX, Title = "直播场次选择商品", Width = 950, Height = 600)]
     internal class StudioGoodsSpecSelectWindow : BaseWindow<StudioGoodsSpecSelectParam>
     {
         /// <summary>

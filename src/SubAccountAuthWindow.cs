@@ -13,7 +13,7 @@ namespace LorreZo.Control
     ///淘宝子账号授权
     ///</summary>
     ///<date>2016-02-23 15:05:29</date>
-    [Window(View = "setting/shop/sub_account_auth.html", Style = WindowStyles.TITLE_BOX, Title = "淘宝子账号授权", Width = 1000, Height = 560)]
+    [Window(View = "setting/shop/sub_account_auth.html", Style = Style.WS_CAPTION, Title = "淘宝子账号授权", Width = 1000, Height = 560)]
     class SubAccountAuthWindow : BaseWindow<Object>
     {
         protected override void OnLoad()
@@ -112,7 +112,7 @@ namespace LorreZo.Control
     ///关联员工弹出框
     ///</summary>
     ///<date>2016-02-23 16:01:24</date>
-    [Window(View = "setting/shop/relation_employee.html", Style = WindowStyles.TITLE_BOX, Title = "关联员工", Width = 400, Height = 200)]
+    [Window(View = "setting/shop/relation_employee.html", Style = Style.WS_CAPTION, Title = "关联员工", Width = 400, Height = 200)]
     class RelationEmployeeWindow : BaseWindow<RelationEmployeeParam>
     {
         protected override void OnLoad()

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using Htmlayout;
-using Da;
 using LorreZo.Model;
-using LorreZo.Model.Enum;
-using LorreZo.Model.Goods;
 
 namespace LorreZo.Control
 {

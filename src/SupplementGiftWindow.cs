@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Service.Search;
 
 namespace LorreZo.Control
 {
@@ -23,7 +22,7 @@ namespace LorreZo.Control
     /// menu actions calculate, recalculate or create reissue orders and stop or resume gifting for
     /// the selected rows.
     /// </summary>
-    [Window(View = "sales/supplement_gift.html", Title = "赠品补赠", Style = Style.WS_SIZEBOX | Style.WS_TOPMOST, Width = 1024, Height = 768)]
+    [Window(View = "sales/supplement_gift.html", Title = "赠品补赠", Style = Style.WS_THICKFRAME, Width = 1024, Height = 768, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class SupplementGiftWindow : BaseWindow<SupplementGiftParams>
     {
         private bool usePageParam = false;

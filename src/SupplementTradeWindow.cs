@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Service.Core;
 using Htmlayout;
 using CommonUtil;
 
@@ -12,7 +11,7 @@ namespace LorreZo.Control
 	/// Window listing balance-payment (supplement) orders, with bottom tabs for the selected
 	/// order's goods, matched rules, match records and log.
 	/// </summary>
-	[Window(View = "sales/supplement_trade_mgr.html", Title = "补款订单", Width = 1024, Height = 768, Style = Style.WS_SIZEBOX | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
+	[Window(View = "sales/supplement_trade_mgr.html", Title = "补款订单", Width = 1024, Height = 768, Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
 	class SupplementTradeWindow : BaseWindow<Object>
 	{
 		/// <summary>

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Hosted window that lists pre-replenishment tasks. A query is picked from two config flags,
     /// and the user can delete the selected tasks.
     /// </summary>
-    [Window(Title = "预补任务", View = "stock/stock_supply/supply_pre_manage.html", Width = 960, Height = 640, Style = Style.HOSTED_WINDOW)]
+    [Window(Title = "预补任务", View = "stock/stock_supply/supply_pre_manage.html", Width = 960, Height = 640, Style = Style.WS_OVERLAPPED)]
     public class SupplyPreTaskQueryWindow : BaseWindow<object>
     {
         /// <summary>

@@ -1,11 +1,11 @@
 using System;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.CommonUtil;
+using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(Title = "补货员绩效", View = @"statistic/sta_performance/supplyer_performance.html", Style = WindowStyles.WS_INTERNAL_STACK, Width = 960, Height = 640)]
+    [Window(Title = "补货员绩效", View = @"statistic/sta_performance/supplyer_performance.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class SupplyerPerformWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using HtmlayoutExtension;
 using LorreZo.Model;
 using LorreZo.Service;
 

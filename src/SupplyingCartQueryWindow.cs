@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     ///     补货车
     /// </summary>
-    [Htmlayout.Window(View = "stock/stock_sales/pda/supplying_cart_query.html", Title = "补货车管理", Style = Style.S7, Width = 1024, Height = 768)]
+    [Htmlayout.Window(View = "stock/stock_sales/pda/supplying_cart_query.html", Title = "补货车管理", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class SupplyingCartQueryWindow : BaseWindow<Object>
     {
         /// <summary>

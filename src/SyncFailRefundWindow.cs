@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// picks which failure list and which retry call apply.
     /// </summary>
     [Window(View = "aftersales/refund/sync_fail_refund.html",
-        Title = "回传失败退换单", Style = Style.POPUP, Width = 900, Height = 600)]
+        Title = "回传失败退换单", Style = Style.WS_POPUP, Width = 900, Height = 600)]
     class SyncFailRefundWindow : BaseWindow<int>
     {
         ErrorListWindow errorWin;

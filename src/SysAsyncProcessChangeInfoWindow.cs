@@ -7,7 +7,7 @@ namespace LorreZo.Control
     /// Same two-mode dialog as the intelligent-process detail window, but it binds #order_list to
     /// the background-operation procedure.
     /// </summary>
-    [Window(View = "sales/trade_query/sys_async_operate_result_detail.html", Title = "右键批量选择异步处理结果", Style = SW.CHILD | SW.TITLEBAR | SW.CONTROLS | SW.ALERT | SW.RESIZEABLE, Width = 960, Height = 640)]
+    [Window(View = "sales/trade_query/sys_async_operate_result_detail.html", Title = "右键批量选择异步处理结果", Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class SysAsyncProcessChangeInfoWindow : BaseWindow<IntelProcessParams>
     {
         public SysAsyncProcessChangeInfoWindow()

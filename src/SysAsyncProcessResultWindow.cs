@@ -7,7 +7,7 @@ namespace LorreZo.Control
     /// Lists background batch-operation records without a filter and opens their change text or
     /// per-order details.
     /// </summary>
-    [Window(View = "sales/trade_query/sys_async_operate_result.html", Title = "批量处理结果", Style = SW.CHILD | SW.TITLEBAR | SW.CONTROLS | SW.ALERT | SW.RESIZEABLE, Width = 1060, Height = 640)]
+    [Window(View = "sales/trade_query/sys_async_operate_result.html", Title = "批量处理结果", Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 1060, Height = 640)]
     class SysAsyncProcessResultWindow : BaseWindow<string>
     {
         public SysAsyncProcessResultWindow()

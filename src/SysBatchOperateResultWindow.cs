@@ -9,8 +9,7 @@ namespace LorreZo.Control
     /// 批量选择异步处理类
     /// </summary>
     [Window(View = "sales/sys_batch_operate_result.html", Title = "批量处理结果",
-        Style = Htmlayout.Style.WS_SYSBOX | Htmlayout.Style.WS_THICK
-        | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_MAXBOX,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
         Width = 1060, Height = 640)]
     class SysBatchOperateResultWindow : BaseWindow<int>
     {
@@ -59,8 +58,7 @@ namespace LorreZo.Control
     /// 右键批量选择异步处理结果
     /// </summary>
     [Window(View = "sales/sys_batch_operate_detail_result.html", Title = "右键批量选择异步处理结果",
-        Style = Htmlayout.Style.WS_SYSBOX | Htmlayout.Style.WS_THICK
-        | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_MAXBOX,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
         Width = 960, Height = 640)]
     class SysBatchOperateResultDetailWindow : BaseWindow<int>
     {

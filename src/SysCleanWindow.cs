@@ -8,7 +8,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [Window(View = "implement/sys_clean.html",
-        Title = "实施-系统数据处理", Style = Style.None,
+        Title = "实施-系统数据处理", Style = Style.WS_OVERLAPPED,
         Width = 960, Height = 560)]
     internal class SysCleanWindow : BaseWindow<object>
     {
@@ -93,7 +93,7 @@ namespace LorreZo.Control
                 return;
             }
             // Bulk operations run under DB.Protect with a 360000 ms timeout, which is six minutes.
-            using (DB.Protect(true, timeout: 360000))
+            using (DB.Protect(true, 360000))
             {
                 // The checked option's value attribute picks the clear operation; a missing
                 // attribute sends 0.
@@ -331,13 +331,13 @@ namespace LorreZo.Control
             switch (s)
             {
                 case "ref_days":
-                    using (DB.Protect(true, timeout: 360000))
+                    using (DB.Protect(true, 360000))
                     {
                         DB.Call("setting.SysDataChange.refDaysStockNum");
                     }
                     break;
                 case "ref_all":
-                    using (DB.Protect(true, timeout: 360000))
+                    using (DB.Protect(true, 360000))
                     {
                         DB.Call("setting.SysDataChange.refAllStockNum");
                     }
@@ -351,7 +351,7 @@ namespace LorreZo.Control
                         {
                             return;
                         }
-                        using (DB.Protect(true, timeout: 360000))
+                        using (DB.Protect(true, 360000))
                         {
                             DB.Call("setting.SysDataChange.refShopSalesNum",
                                 startDate);
@@ -365,7 +365,7 @@ namespace LorreZo.Control
                         {
                             return;
                         }
-                        using (DB.Protect(true, timeout: 360000))
+                        using (DB.Protect(true, 360000))
                         {
                             DB.Call("setting.SysDataChange.refSalesNum",
                                 startDate);
@@ -373,7 +373,7 @@ namespace LorreZo.Control
                     }
                     break;
                 case "ref_alarm":
-                    using (DB.Protect(true, timeout: 360000))
+                    using (DB.Protect(true, 360000))
                     {
                         DB.Call("setting.SysDataChange.refAlarmStock");
                     }
@@ -463,7 +463,7 @@ namespace LorreZo.Control
                         {
                             return;
                         }
-                        using (DB.Protect(true, timeout: 360000))
+                        using (DB.Protect(true, 360000))
                         {
                             // For example, a start 30 days ago and a count of 1 passes that date
                             // and 1.
@@ -493,7 +493,7 @@ namespace LorreZo.Control
                     // With per-warehouse costing turned on, the range runs from startDate to
                     // today's session date; otherwise only startDate is passed.
                     bool useMultipleWarehouse = DB.Cfg.Get("fa_calculate_cost_by_multiple_warehouse").ToBool();
-                    using (DB.Protect(true, timeout: 360000))
+                    using (DB.Protect(true, 360000))
                     {
                         if (useMultipleWarehouse)
                         {

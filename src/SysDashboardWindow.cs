@@ -1,7 +1,6 @@
 using System;
 using Htmlayout;
 using LorreZo.Model;
-using TestMethod;
 using System.Collections.Generic;
 using CommonUtil;
 

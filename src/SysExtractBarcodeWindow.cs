@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Settings dialog for barcode extraction rules; each row either uses a regular expression
     /// (extract_way 0) or cuts by position and length (any other extract_way).
     /// </summary>
-    [Window(View = "setting/setting_extract_barcode.html", Title = "条/编码截取规则", Width = 865, Height = 500, Style = Style.TITLEBAR | Style.DEFAULT)]
+    [Window(View = "setting/setting_extract_barcode.html", Title = "条/编码截取规则", Width = 865, Height = 500, Style = Style.WS_CAPTION)]
     class SysExtractBarcodeWindow : BaseWindow<string>
     {
         /// <summary>

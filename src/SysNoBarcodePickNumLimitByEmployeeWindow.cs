@@ -12,7 +12,7 @@ namespace LorreZo.Control {
     /// table holds only the header and template rows, and a single everyone-wide limit is saved
     /// instead.
     /// </summary>
-    [Window(View = "setting/setting_no_barcode_pick_num_limit_by_employee.html", Title = "无码次数设置", Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_VISIBLE, Width = 700, Height = 480)]
+    [Window(View = "setting/setting_no_barcode_pick_num_limit_by_employee.html", Title = "无码次数设置", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 700, Height = 480)]
     class SysNoBarcodePickNumLimitByEmployeeWindow : BaseWindow<string> {
 
         // 按照员工ID维护分组

@@ -7,7 +7,7 @@ namespace LorreZo.Control
     /// Numbering rules are edited in place in the list. Save checks and stores only the rows marked
     /// as changed.
     /// </summary>
-    [Window(View = "setting/sys_no_setting.html", Title = "编号设置", Width = 800, Height = 580, Style = Style.WS_POP_WINDOW | Style.WS_CAPTION | Style.WS_CLOSABLE | Style.WS_TRANSPARENT)]
+    [Window(View = "setting/sys_no_setting.html", Title = "编号设置", Width = 800, Height = 580, Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION, ExStyle = ExStyle.WS_EX_TRANSPARENT)]
     class SysNoWindow : BaseWindow<object>
     {
 

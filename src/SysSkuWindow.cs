@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using WarehouseInside;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -11,7 +10,7 @@ namespace LorreZo.Control
     /// Export window for system SKU details; it uses the same seven-day default range and shared
     /// column toggle as the platform export.
     /// </summary>
-    [Window(Title = "导出系统sku明细", View = "statistic/sta_operator/export_sys_sku.html", Style = Style.NONE | Style.MAIN, Width = 900, Height = 700)]
+    [Window(Title = "导出系统sku明细", View = "statistic/sta_operator/export_sys_sku.html", Style = Style.WS_OVERLAPPED, Width = 900, Height = 700)]
     class SysSkuWindow : BaseWindow<object>
     {
         protected override void OnLoad()

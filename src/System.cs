@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
 using CommonUtil;
-using Htmlayout.Behavior;
 using LorreZo.Service;
 using LorreZo.Model;
 using static LorreZo.Service.Session;

@@ -1,13 +1,12 @@
 using Htmlayout;
 using System;
+using static CommonUtil.ExtensionMethods;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing.Printing;
 using LorreZo.Model;
 using fastJSON;
 using LorreZo.Service;
-using CommonUtil.ExtensionMethods;
-using HtmlayoutExtensions;
 
 namespace LorreZo.Control {
     class StockTagsPrintParams {

@@ -3,8 +3,6 @@ using Htmlayout;
 using CommonUtil;
 using WebSocketSharp;
 using LorreZo.Model;
-using com.valleria.comet;
-using Htmlayout.PInvoke;
 
 namespace LorreZo.Control
 {

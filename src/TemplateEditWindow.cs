@@ -9,7 +9,7 @@ namespace LorreZo.Control
 	/// </summary>
 	[Window(View = "setting/strategy/template_edit.html",
 		Title = "编辑短信模板",
-		Style = WindowStyle.MODAL_WINDOW | WindowStyle.HAS_SYSMENU | WindowStyle.TITLEBAR | WindowStyle.RESIZEABLE,
+		Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME,
 		Width = 750, Height = 500)]
 	class TemplateEditWindow : BaseWindow<int>
 	{

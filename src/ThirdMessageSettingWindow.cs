@@ -10,9 +10,8 @@ namespace LorreZo.Control
     /// 钉钉/企业微信通知设置
     /// </summary>
     [Window(View = "setting/third_message_setting.html", Title = "钉钉通知设置",
-        Style = Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_MINIMIZEBOX |
-            Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX | Style.WS_EX_TOOLWINDOW | Style.WS_POPUP,
-        Width = 650, Height = 600)]
+        Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
+        Width = 650, Height = 600, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class ThirdMessageSettingWindow : BaseWindow<Boolean>
     {
         private bool isDD = true;

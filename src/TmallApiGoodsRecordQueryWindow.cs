@@ -1,6 +1,5 @@
 using Htmlayout;
 using LorreZo.Control;
-using LorreZo.Core;
 using LorreZo.Model;
 
 namespace LorreZo.Control

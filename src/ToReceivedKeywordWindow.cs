@@ -5,7 +5,6 @@ using Htmlayout;
 
 namespace LorreZo.Control
 {
-    using FlatBar;
 
     /// <summary>
     /// 代收转签收关键词窗口

@@ -4,7 +4,6 @@ using LorreZo.Model;
 using LorreZo.Service;
 using System;
 using System.Collections.Generic;
-using LorreZo.Service.Def;
 using System.Collections;
 namespace LorreZo.Control
 {
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// args is the list of trade ids whose lines get batches assigned.
     /// </summary>
     [Window(View = "sales/trade_check/trade_add_batch_no.html",
-        Title = "指定批次", Style = Style.WS_DIALOG_STYLE, Width = 1200, Height = 700)]
+        Title = "指定批次", Style = Style.WS_DLGFRAME, Width = 1200, Height = 700)]
     class TradeAddBatchNoWindow : BaseWindow<List<int>>
     {
         private ErrorListWindow errorWin;

@@ -7,7 +7,7 @@ using LorreZo;
 using LorreZo.Model;
 
 namespace LorreZo.Control {
-    [Window(View = "setting/simple/trade_auto_check.html", Title = "订单自动审核", Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_VISIBLE, Width = 430, Height = 450)]
+    [Window(View = "setting/simple/trade_auto_check.html", Title = "订单自动审核", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 430, Height = 450)]
     class TradeAutoCheckConfigWindow : SimpleConfigWindow {
         /// <summary>
         /// 取消时用于修改之前的值的延时时间

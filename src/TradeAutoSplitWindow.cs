@@ -41,7 +41,7 @@ namespace LorreZo.Control
         public bool isGX = false; //是否是分销订单
     }
 
-    [Window(View = "sales/trade_check/trade_auto_split.html", Title = "单品自定义拆分", Style = Style.Dialog | Style.Sizeable | Style.Maximizable, Width = 1100, Height = 500)]
+    [Window(View = "sales/trade_check/trade_auto_split.html", Title = "单品自定义拆分", Style = Style.WS_DLGFRAME | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 1100, Height = 500)]
     internal class TradeAutoSplitWindow : BaseWindow<TradeAutoSplitParams>
     {
         /// <summary>

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Htmlayout;
 using LorreZo.Model;
-using Wonder;
 
 namespace LorreZo.Control
 {

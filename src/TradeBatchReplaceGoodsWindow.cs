@@ -12,7 +12,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = "sales/trade_check/trade_batch_replace.html", Title = "订单批量换货", Style = Style.AllShow, Width = 1024, Height = 768)]
+    [Window(View = "sales/trade_check/trade_batch_replace.html", Title = "订单批量换货", Style = Style.WS_VISIBLE, Width = 1024, Height = 768)]
     internal class TradeBatchReplaceGoodsWindow : BaseWindow<TradeReplaceGoodsParams>
     {
         protected Element oldGoodsList;

@@ -2,9 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Htmlayout;
-using Wonder;
 using System.Windows.Forms;
-using ZalnozaLib;
 using LorreZo.Model;
 using CommonUtil;
 

@@ -1,8 +1,6 @@
 using Htmlayout;
 using CommonUtil;
 using System.Collections.Generic;
-using LorreZo.Globals;
-using SmartInterface;
 using LorreZo.Model;
 using System.Drawing.Printing;
 using System.Security.Cryptography;

@@ -11,7 +11,7 @@ namespace LorreZo.Control
 {
     #region 订单审核窗口
 
-    [Window(View = "sales/trade_check/trade_check.html", Title = "订单审核", Style = WindowStyles.MAIN_WINDOW_STYLE,
+    [Window(View = "sales/trade_check/trade_check.html", Title = "订单审核", Style = Style.WS_OVERLAPPED,
         Width = 1024, Height = 768)]
     class TradeCheckWindow : TradeEditableWindow
     {

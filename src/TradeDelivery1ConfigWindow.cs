@@ -9,7 +9,7 @@ namespace LorreZo.Control
 	/// <summary>
 	/// One row per shop holding a delayed-review time and an unpaid-wait time, each in minutes.
 	/// </summary>
-	[Window(View = "setting/simple/shop_delay_setting.html", Title = "店铺延时时间设置", Style = Style.WS_OVERLAPPEDWINDOW | Style.WS_VISIBLE, Width = 800, Height = 560)]
+	[Window(View = "setting/simple/shop_delay_setting.html", Title = "店铺延时时间设置", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 800, Height = 560)]
 	class TradeDelivery1ConfigWindow : BaseWindow<Object> {
 
 		protected override void OnLoad() {

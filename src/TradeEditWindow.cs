@@ -67,7 +67,7 @@ namespace LorreZo.Control
     }
 
     [Window(View = "common/remark_note.html", Title = "客服备注",
-    Style = Style.WS_BORDER_DEFAULT | Style.WS_CAPTION | Style.WS_POPUP, Width = 900, Height = 450)]//普通订单编辑备注
+    Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_BORDER, Width = 900, Height = 450)]//普通订单编辑备注
     internal class TradeCsRemarkWindow : BaseWindow<TradeRemarkParams>
     {
         /// <summary>
@@ -203,7 +203,7 @@ namespace LorreZo.Control
         {
             // Key code 13 is Enter. AltState must equal ALT_BIT exactly, so Ctrl+Alt+Enter does
             // not save.
-            if (evt.KeyCode == 13 && (evt.AltState == KeyStates.ALT_BIT))
+            if (evt.KeyCode == 13 && (evt.AltState == (uint)KeyboardStates.ALT_KEY_PRESSED))
             {
                 this.OnSave();
                 return true;
@@ -351,7 +351,7 @@ namespace LorreZo.Control
     }
 
     [Window(View = "common/shop_remark_note.html", Title = "指定线下门店",
-    Style = Style.WS_BORDER_DEFAULT | Style.WS_CAPTION | Style.WS_POPUP, Width = 900, Height = 380)]
+    Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_BORDER, Width = 900, Height = 380)]
     internal class TradeShopRemarkWindow : BaseWindow<TradeShopRemarkParams>
     {
         protected override void OnLoad()
@@ -484,7 +484,7 @@ namespace LorreZo.Control
     /// stores its mode under print_process_type.
     /// </summary>
     [Window(View = "common/remark_note.html", Title = "打印备注",
-    Style = Style.WS_BORDER_DEFAULT | Style.WS_CAPTION | Style.WS_POPUP, Width = 900, Height = 380)]//普通订单编辑备注
+    Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_BORDER, Width = 900, Height = 380)]//普通订单编辑备注
     internal class TradePrintRemarkWindow : BaseWindow<TradeRemarkParams>
     {
         string message = string.Empty;
@@ -603,7 +603,7 @@ namespace LorreZo.Control
         [KeyDown("body")]
         bool KeyDownSave(Element e, KeyArguments evt)
         {
-            if (evt.KeyCode == 13 && (evt.AltState == KeyStates.ALT_BIT))
+            if (evt.KeyCode == 13 && (evt.AltState == (uint)KeyboardStates.ALT_KEY_PRESSED))
             {
                 this.OnSave();
                 return true;
@@ -760,7 +760,7 @@ namespace LorreZo.Control
     }
 
     [Window(View = "common/note.html", Title = "货品备注",
-    Style = Style.WS_BORDER_DEFAULT | Style.WS_CAPTION | Style.WS_POPUP, Width = 600, Height = 400)]//货品备注
+    Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_BORDER, Width = 600, Height = 400)]//货品备注
     internal class TradeGoodsRemarkWindow : BaseWindow<GoodsPrintRemarkParams>
     {
         protected override void OnLoad()

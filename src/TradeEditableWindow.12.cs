@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using CommonUtil;
 using LorreZo.Model;
 using Htmlayout;
-using Htmlayout.Dom;
-using Htmlayout.Dom.Form;
-using Htmlayout.Watcher;
 
 namespace LorreZo.Control
 {

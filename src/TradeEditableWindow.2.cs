@@ -4,13 +4,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Htmlayout;
-using Htmlayout.Dom;
 using CommonUtil;
 using LorreZo.Control;
 using LorreZo.Model;
-using LorreZo.Print;
-using BatchWork.Model;
-using ZalnozaWinERP.Control;
 using fastJSON;
 
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
-using Htmlayout.Behaviors;
 using LorreZo.Model;
 using CommonUtil;
 using System.Linq;

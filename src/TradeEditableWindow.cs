@@ -3,10 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
-using ZalnozaHttp;
 using LorreZo.Model;
-using LorreZo.Model.GuiLib;
-using IDManager;
 using Htmlayout;
 
 namespace LorreZo.Control

@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Finance review screen: works only on trades in the WAIT_FIN_CHECK status and binds its list
     /// through the sales.TradeFaCheck queries.
     /// </summary>
-    [Window(View = "sales/trade_check/trade_fa_check.html", Title = "财务审核", Style = WindowStyles.SIZABLE | WindowStyles.TITLEBAR | WindowStyles.MIN_BUTTON | WindowStyles.CAPTION, Width = 1024, Height = 768)]
+    [Window(View = "sales/trade_check/trade_fa_check.html", Title = "财务审核", Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX, Width = 1024, Height = 768)]
     class TradeFaCheckWindow : TradeEditableWindow
     {
         [UpdatePopupUI("#mnu_chg_warehouse_logistics")]

@@ -5,7 +5,7 @@ namespace LorreZo.Control {
     using System.Collections.Generic;
     using LorreZo.Model;
 
-    [Window(View = "statistic/sta_trade_analysis/sta_trade_flow_chart_log.html", Title = "流程图执行日志", Style = (Style.sizeable | Style.resizeable | Style.statusbar | Style.titlebar), Width = 1024, Height = 768)]
+    [Window(View = "statistic/sta_trade_analysis/sta_trade_flow_chart_log.html", Title = "流程图执行日志", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     internal class TradeFlowChartLogWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -4,9 +4,6 @@ namespace LorreZo.Control
 	using System.Runtime.CompilerServices;
 	using CommonUtil;
 	using Htmlayout;
-	using Htmlayout.Controls;
-	using Htmlayout.realtime;
-	using Htmlayout.realtime.Handler;
 	using LorreZo.Model;
 	using LorreZo.Service;
 
@@ -21,7 +18,7 @@ namespace LorreZo.Control
 		public Dictionary<int, List<Dictionary<string, object>>> TradeMap;
 	}
 
-	[Window(Title="取消原订单", View="sales/trade_check/gx_split_confirm.html", Width=600, Height=368, Style=Style.STYLE_RESIZEABLE | Style.STYLE_MAXIMIZEBOX | Style.STYLE_MINIMIZEBOX | Style.STYLE_SYSTEM_MENU | Style.STYLE_TITLEBAR)]
+	[Window(Title="取消原订单", View="sales/trade_check/gx_split_confirm.html", Width=600, Height=368, Style=Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
 	internal class TradeGxConFirmWindow : BaseWindow<OfflineTradeGxSplitParams>
 	{
 		private int tradeId;

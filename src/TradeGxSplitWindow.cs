@@ -7,13 +7,10 @@ namespace LorreZo.Control
 	using System.Runtime.CompilerServices;
 	using CommonUtil;
 	using Htmlayout;
-	using Htmlayout.Controls;
-	using Htmlayout.realtime;
-	using Htmlayout.realtime.Handler;
 	using LorreZo.Model;
 	using LorreZo.Service;
 
-	[Window(Title="供销端订单拆分", View="sales/trade_check/trade_gx_split.html", Width=1024, Height=768, Style=Style.STYLE_RESIZEABLE | Style.STYLE_TITLEBAR)]
+	[Window(Title="供销端订单拆分", View="sales/trade_check/trade_gx_split.html", Width=1024, Height=768, Style=Style.WS_CAPTION | Style.WS_THICKFRAME)]
 	internal class TradeGxSplitWindow : BaseWindow<TradeGxSplitParams>
 	{
 		/// <summary>

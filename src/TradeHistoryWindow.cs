@@ -5,7 +5,6 @@ using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Service.Utils;
 
 namespace LorreZo.Control {
 
@@ -17,7 +16,7 @@ namespace LorreZo.Control {
     [Window(
         View = "sales/trade_history/trade_history.html",
         Title = "历史订单",
-        Style = Style.FIXED,
+        Style = Style.WS_OVERLAPPED,
         Width = 1024,
         Height = 768
     )]

@@ -4,7 +4,6 @@ using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Service.Utils;
 
 namespace LorreZo.Control {
     /// <summary>
@@ -13,7 +12,7 @@ namespace LorreZo.Control {
     [Window(
         View = "sales/trade_history/trade_detail_history_v1.html",
         Title = "标准版历史订单",
-        Style = Style.FIXED,
+        Style = Style.WS_OVERLAPPED,
         Width = 1024,
         Height = 768
     )]

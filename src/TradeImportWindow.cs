@@ -11,7 +11,7 @@ namespace LorreZo.Control
 	/// Import window for sales orders: moves them to pre-order or completed, or deletes them. It
 	/// works on trades with status -4.
 	/// </summary>
-	[Window(View = "sales/trade_import.html", Title = "订单导入", Style = Style.STYLE_APP_MAXIMIZABLE, Width = 1024, Height = 768)]
+	[Window(View = "sales/trade_import.html", Title = "订单导入", Style = Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
 	class TradeImportWindow : TradeEditableWindow
 	{
 		protected override void OnLoad()

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Window for recomputing gift rules on paid orders over a pay-time window limited to the last
     /// seven days plus today.
     /// </summary>
-    [Window(View = "sales/trade_query/trade_intel_process_operate.html", Title = "批量重算赠品", Style = SW.CHILD | SW.TITLEBAR | SW.CONTROLS | SW.ALERT | SW.RESIZEABLE, Width = 960, Height = 640)]
+    [Window(View = "sales/trade_query/trade_intel_process_operate.html", Title = "批量重算赠品", Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class TradeIntelProcessWindow : BaseWindow<string>
     {
         public TradeIntelProcessWindow()

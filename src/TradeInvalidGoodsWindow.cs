@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// a suite, then resubmit affected orders.
     /// </summary>
     [Window(View = "sales/trade_check/trade_invalidgoods.html",
-        Title = "无效货品", Style = Style.WS_DIALOG_STYLE, Width = 900, Height = 600)]
+        Title = "无效货品", Style = Style.WS_DLGFRAME, Width = 900, Height = 600)]
     class TradeInvalidGoodsWindow : BaseWindow<object>
     {
         private ErrorListWindow errorWin;

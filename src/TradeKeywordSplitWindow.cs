@@ -9,7 +9,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Window(View = "sales/trade_check/trade_keyword_split.html",
-		Title = "请输入拆分关键字", Style = Style.WA3, Width = 1100, Height = 500)]
+		Title = "请输入拆分关键字", Style = Style.WS_OVERLAPPED, Width = 1100, Height = 500)]
     class TradeKeywordSplitWindow : BaseWindow<TradeAutoSplitParams>
     {
         /// <summary>

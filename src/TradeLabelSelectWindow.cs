@@ -1,9 +1,6 @@
 using CommonUtil;
 using LorreZo.Model;
 using Htmlayout;
-using Htmlayout.Dom;
-using Htmlayout.Dom.Form;
-using Htmlayout.Watcher;
 
 namespace LorreZo.Control
 {

@@ -4,9 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using LorreZo.Clop;
-using LorreZo.Control.Marketing;
-using LorreZo.Model.DB;
 using LorreZo.Service;
 
 namespace LorreZo.Control
@@ -14,7 +11,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 手工下载窗口
     /// </summary>
-    [Window(View = "sales/trade_new/trade_man_sync.html", Title = "手工下载", Width = 1024, Height = 768, Style = WindowStyles.RESIZEABLE | WindowStyles.BORDER | WindowStyles.TITLEBAR | WindowStyles.MAIN_WINDOW)]
+    [Window(View = "sales/trade_new/trade_man_sync.html", Title = "手工下载", Width = 1024, Height = 768, Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_THICKFRAME)]
     class TradeManSyncWindow : BaseWindow<object>
     {
         public TradeManSyncWindow()

@@ -2,7 +2,6 @@ using CommonUtil;
 using Htmlayout;
 using System;
 using System.Windows.Forms;
-using LorreZo.Model.DB;
 using LorreZo.Service;
 
 namespace LorreZo.Control

@@ -4,16 +4,12 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
 using Htmlayout;
-using LorreZo.Common;
 using LorreZo.Model;
-using LorreZo.Model.LDB;
 using LorreZo.Service;
-using LorreZo.Util;
-using LorreZo.Util.Helper;
 
 namespace LorreZo.Control
 {
-    [Window(View = "sales/trade_new/trade_manual.html", Title = "手工建单", Style = WindowStyles.MODAL_NO_MINI_MAX,
+    [Window(View = "sales/trade_new/trade_manual.html", Title = "手工建单", Style = Style.WS_MAXIMIZEBOX,
         Width = 1024, Height = 768)]
     class TradeManualWindow : BaseWindow<TradeManualParams>
     {

@@ -3,12 +3,11 @@ using LorreZo;
 using LorreZo.Service;
 using LorreZo.Model;
 using CommonUtil;
-using LorreZo.Logic;
 
 namespace LorreZo.Control
 {
     [Window(View = "setting/strategy/trade_merge_rule.html", Title = "订单合并",
-        Style = Style.WS_POPUP | Style.WS_CALPTION | Style.WS_SYSMENU | Style.WS_VISIBLE | Style.WS_MINIMIZEBOX,
+        Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX,
         Width = 800, Height = 650)]
     class TradeMergeRuleWindow : SimpleConfigWindow
     {

@@ -1,6 +1,5 @@
 using Htmlayout;
 using LorreZo.Model;
-using Htmlayout.Event;
 using CommonUtil;
 using LorreZo.Service;
 using System.Collections.Generic;
@@ -22,7 +21,7 @@ namespace LorreZo.Control
     }
 
     [Window(View = "sales/trade_check/trade_merge.html",
-        Title = "订单合并", Style = Style.WS_DIALOG_STYLE, Width = 600, Height = 400)]
+        Title = "订单合并", Style = Style.WS_DLGFRAME, Width = 600, Height = 400)]
     class TradeMergeWindow : BaseWindow<TradeMergeParams>
     {
         public TradeMergeWindow()

@@ -1,10 +1,5 @@
 using LorreZo.Model;
-using LorreZo.Control.Filter;
-using lorrezo.util;
 using Htmlayout;
-using Htmlayout.Dom;
-using Htmlayout.Dom.Form;
-using Htmlayout.Watcher;
 
 
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Model;
-using LorreZo.CommonUtil;
+using CommonUtil;
 using Htmlayout;
 
 namespace LorreZo.Control

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// (3) and receiver-info change (4). Only one tab's list is queried at a time.
     /// </summary>
     [Window(View = "sales/trade_check/trade_pre_sales_sink.html",
-        Title = "预售下沉指令", Style = Style.WS_DIALOG_STYLE, Width = 1450, Height = 600)]
+        Title = "预售下沉指令", Style = Style.WS_DLGFRAME, Width = 1450, Height = 600)]
     class TradePreSalesSinkWindow : BaseWindow<object>
     {
         private ErrorListWindow errorWin;

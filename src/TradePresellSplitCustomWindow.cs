@@ -9,7 +9,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Window(View = "sales/trade_check/trade_presell_split_custom.html",
-		Title = "按发货时间拆分", Style = Style.WA3, Width = 350, Height = 200)]
+		Title = "按发货时间拆分", Style = Style.WS_OVERLAPPED, Width = 350, Height = 200)]
     class TradePresellSplitCustomWindow : BaseWindow<TradeAutoSplitParams>
     {
         protected override void OnLoad()

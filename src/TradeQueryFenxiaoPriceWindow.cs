@@ -15,7 +15,7 @@ namespace LorreZo.Control
         public int TradeId;
     }
 
-    [Window(View = "sales/trade_check/trade_query_fenxiao_price.html", Title = "查看货品分销价", Style = Style.STYLES_MAXIMIZEBOX, Width = 970, Height = 500)]
+    [Window(View = "sales/trade_check/trade_query_fenxiao_price.html", Title = "查看货品分销价", Style = Style.WS_MAXIMIZEBOX, Width = 970, Height = 500)]
     internal class TradeQueryFenxiaoPriceWindow : BaseWindow<TradeQueryFenxiaoPriceParams>
     {
         protected override void OnLoad()

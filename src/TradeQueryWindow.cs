@@ -4,7 +4,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Numerics;
-using LorreZo.Main;
 using LorreZo.Model;
 
 namespace LorreZo.Control

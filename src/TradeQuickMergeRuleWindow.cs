@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Eg.Builtin;
-using Eg.Xfunctions;
 using Htmlayout;
 using System.Collections;
 using CommonUtil;
 using LorreZo.Model;
-using LorreZo.UI;
 
 namespace LorreZo.Control
 {
@@ -324,7 +321,7 @@ namespace LorreZo.Control
 
 
     [Window(View = "sales/trade_check/trade_merge_rule.html",
-            Title = "快速合并规则", Style = Style.WS_POPUP_SYSTEM_STYLE,
+            Title = "快速合并规则", Style = Style.WS_POPUP,
             Width = 1024, Height = 768)]
     
     class TradeQuickMergeRuleWindow : TradeQuickRuleBaseWindow

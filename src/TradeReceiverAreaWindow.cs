@@ -4,7 +4,6 @@ using CommonUtil;
 
 using LorreZo.Model;
 using Htmlayout;
-using Htmlayout.Direct.Dialog;
 
 namespace LorreZo.Control
 {

@@ -36,7 +36,7 @@ namespace LorreZo.Control {
         public bool fuzzy = true;
     }
 
-    [Window(View = "aftersales/refund/refund_select.html", Title = "选择退换单", Style = Style.SysMenu | Style.Resizeable | Style.Maximize | Style.Minimize, Width = 900, Height = 700)]
+    [Window(View = "aftersales/refund/refund_select.html", Title = "选择退换单", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 900, Height = 700)]
     class TradeRefundSelectWindow : BaseWindow<TradeRefundSelectParams> {
 
         int preStockinId;

@@ -11,7 +11,7 @@ namespace LorreZo.Control
 	/// 替换盲盒货品、平台货品 窗口
 	/// </summary>
 	[Window(View = "sales/trade_check/trade_recompute_blind_box_goods.html",
-		Title = "重算盲盒货品", Style = Styles.POPUP1, Width = 950, Height = 548)]
+		Title = "重算盲盒货品", Style = Style.WS_POPUP, Width = 950, Height = 548)]
 	class TradeReplaceBlindBoxGoodsWindow : BaseWindow<TradeReplacBlindBoxGoodsParams>
 	{
 		protected override void OnLoad()

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// 订单换货-多个
     /// </summary>
     [Window(View = "sales/trade_check/trade_replace_more.html",
-        Title = "订单换货", Style = Styles.POPUP1, Width = 1024, Height = 768)]
+        Title = "订单换货", Style = Style.WS_POPUP, Width = 1024, Height = 768)]
     class TradeReplaceGoodsMoreWindow : BaseWindow<TradeReplaceParams>
     {
         protected Element oldGoodsList;

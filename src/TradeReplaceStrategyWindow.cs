@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Htmlayout;
-using Wonder;
 using System.Windows.Forms;
-using ZalnozaLib;
 using LorreZo.Model;
 using CommonUtil;
 

@@ -1,9 +1,7 @@
 using Htmlayout;
 using System;
 using System.Collections.Generic;
-using Wonder;
 using System.Windows.Forms;
-using ZalnozaLib;
 using LorreZo.Model;
 using CommonUtil;
 

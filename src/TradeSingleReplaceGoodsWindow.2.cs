@@ -4,11 +4,10 @@ namespace LorreZo.Control
     using CommonUtil;
     using Htmlayout;
     using LorreZo.Model;
-    using LorreZo.Util;
 
     /** 订单换货。 */
 	[Window(View = "sales/trade_check/trade_replace.html",
-		Title = "订单换货", Style = Styles.POPUP1, Width = 1024, Height = 768)]
+		Title = "订单换货", Style = Style.WS_POPUP, Width = 1024, Height = 768)]
 	partial class TradeSingleReplaceGoodsWindow : BaseWindow<TradeReplaceParams>
 	{
 		/// <summary>

@@ -2,8 +2,6 @@ using LorreZo.Model;
 using CommonUtil;
 
 using Htmlayout;
-using Htmlayout.Dom;
-using Htmlayout.Watcher;
 
 namespace LorreZo.Control
 {

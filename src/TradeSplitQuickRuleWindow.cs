@@ -8,7 +8,7 @@ using fastJSON;
 namespace LorreZo.Control
 {
 	[Window(View = "sales/trade_check/trade_split_rule.html", Title = "快速拆分规则",
-		    Style = WindowStyles.WS_THICKFRAME | WindowStyles.WS_POPUP,
+		    Style = Style.WS_POPUP | Style.WS_THICKFRAME,
 		    Width = 1024, Height = 768)]
 	class TradeSplitQuickRuleWindow : TradeQuickRuleBaseWindow
 	{

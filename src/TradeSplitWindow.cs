@@ -15,7 +15,7 @@ namespace LorreZo.Control
     /// split_num per row, and generating copies the split quantities into the right list, which
     /// ExecSplit then submits.
     /// </summary>
-    [Window(View = "sales/trade_check/trade_split.html", Title = "订单拆分", Style = Style.Dialog | Style.Sizeable, Width = 1024,
+    [Window(View = "sales/trade_check/trade_split.html", Title = "订单拆分", Style = Style.WS_DLGFRAME | Style.WS_THICKFRAME, Width = 1024,
         Height = 768)]
     internal class TradeSplitWindow : BaseWindow<TradeSplitParams>
     {

@@ -9,7 +9,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [Window(View = "sales/trade_check/trade_stock_split_custom.html",
-		Title = "请输入拆分条件", Style = Style.WA3, Width = 290, Height = 200)]
+		Title = "请输入拆分条件", Style = Style.WS_OVERLAPPED, Width = 290, Height = 200)]
     class TradeStockSplitCustomWindow : BaseWindow<TradeAutoSplitParams>
     {
         protected override void OnLoad()

@@ -14,7 +14,7 @@ namespace LorreZo.Control
     /// strategies all live in the view, and per-order errors go back through args.ErrorList.
     /// </summary>
     [Window(View = "sales/trade_check/trade_suite_split.html",
-		Title = "组合装自定义拆分", Style = Style.WA3, Width = 1100, Height = 500)]
+		Title = "组合装自定义拆分", Style = Style.WS_OVERLAPPED, Width = 1100, Height = 500)]
     class TradeSuitSplitWindow : BaseWindow<TradeAutoSplitParams>
     {
         /// <summary>

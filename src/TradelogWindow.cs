@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Order log window: a list of log rows on top, and below it every log of the same order, with
     /// the clicked row highlighted until the first click in the detail list.
     /// </summary>
-    [Window(View = "statistic/sta_trade_analysis/sta_trade_log.html", Title = "订单日志", Style = Style.WS_BORDER_DEFAULT,
+    [Window(View = "statistic/sta_trade_analysis/sta_trade_log.html", Title = "订单日志", Style = Style.WS_BORDER,
     Width = 1024, Height = 768)]
     internal class TradelogWindow : BaseWindow<object>
     {

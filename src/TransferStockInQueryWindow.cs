@@ -5,12 +5,12 @@ using System.Linq;
 using System.Collections.Generic;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.CommonUtil;
+using CommonUtil;
 
 /*调拨入库*/
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_in/transfer/transfer_stockin_query.html", Style = HTMLayoutWindowStyles.WS_MINIMIZE_BOX | HTMLayoutWindowStyles.WS_MAXIMIZE_BOX | HTMLayoutWindowStyles.WS_THEME_DARK, Title = "调拨入库管理", Width = 700, Height = 350)]
+    [Window(View = "stock/stock_in/transfer/transfer_stockin_query.html", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "调拨入库管理", Width = 700, Height = 350)]
     class TransferStockInQueryWindow : StockInQueryEditableWindow
     {
         bool openTransferToStockin;//是否开启开启调拨转入库(true：开启)
@@ -426,7 +426,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 调拨入库
     /// </summary>
-    [Window(View = "stock/stock_in/transfer_stockin_query.html", Style = HTMLayoutWindowStyles.WS_MINIMIZE_BOX | HTMLayoutWindowStyles.WS_MAXIMIZE_BOX | HTMLayoutWindowStyles.WS_THEME_DARK, Title = "调拨入库管理", Width = 700, Height = 350)]
+    [Window(View = "stock/stock_in/transfer_stockin_query.html", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Title = "调拨入库管理", Width = 700, Height = 350)]
     class TransferStockInSelectWindow : BaseWindow<TransferStockInSelectParams>
     {
         protected override void OnLoad()
@@ -448,7 +448,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 选择入库仓库
     /// </summary>
-    [Window(Title = "选择入库仓库", View = "stock/stock_outer/stock_outer_select_warehouse.html", Style = HTMLayoutWindowStyles.WS_SYSTEM_MENU | HTMLayoutWindowStyles.WS_THEME_DARK, Width = 300, Height = 250)]
+    [Window(Title = "选择入库仓库", View = "stock/stock_outer/stock_outer_select_warehouse.html", Style = Style.WS_SYSMENU, Width = 300, Height = 250)]
     class SelWarehouseWindow : BaseWindow<SelectWarehouseParams>
     {
         protected override void OnLoad()

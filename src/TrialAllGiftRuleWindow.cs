@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 
-using LorreZo.Util;
 using LorreZo.Model;
 using LorreZo.Service;
 

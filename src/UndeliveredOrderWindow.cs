@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// 发货计划-- 未发货订单与商品
     /// </summary>
     [Window(View = "statistic/sta_undelivered_order.html", Title = "未发货订单与货品",
-    Style = Style.POPUP | Style.FALSE_MINIMIZE | Style.TITLEBAR | Style.RESIZEABLE | Style.INITIAL_MAX,
+    Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
     Width = 1024, Height = 768)]
     internal class UndeliveredOrderWindow : BaseWindow<object>
     {

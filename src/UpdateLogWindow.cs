@@ -12,7 +12,7 @@ namespace LorreZo.Control
     [Window(
     View = "help/dz_update.html",
     Title = "我要升级",
-    Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.MAXIMUM_BOX | Style.WS_SIZEBOX | Style.WS_CLIPCHILDREN | Style.WS_VISIBLE,
+    Style = Style.WS_POPUPWINDOW | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_CLIPCHILDREN,
     Width = 1000,
     Height = 700)]
     class UpdateLogWindow : BaseWindow<bool>

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     [Window(
     View = "help/upgrade_log.html",
     Title = "升级日志",
-    Style = Style.WS_POPUPWINDOW | Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.MAXIMUM_BOX | Style.WS_SIZEBOX | Style.WS_CLIPCHILDREN | Style.WS_VISIBLE,
+    Style = Style.WS_POPUPWINDOW | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_CLIPCHILDREN,
     Width = 960,
     Height = 640)]
     class UpgradeLogWindow : BaseWindow<object>
@@ -48,7 +48,7 @@ namespace LorreZo.Control
             // Only users with the upgrade right may open the upgrade request window.
             if (ModelUtils.HasRight("other_register_upgrade"))
             {
-                DoModal<UpdateLogWindow, bool>();
+                DoModal<UpdateLogWindow, bool>(null);
             }
             else
             {

@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Settings dialog for custom stock totals; each of five keys stores a bitmask of the checked
     /// stock figures.
     /// </summary>
-    [Window(View = "setting/user_defined_stock_spec.html", Title = "自定义库存", Width = 1100, Height = 720, Style = Style.TITLEBAR | Style.DEFAULT)]
+    [Window(View = "setting/user_defined_stock_spec.html", Title = "自定义库存", Width = 1100, Height = 720, Style = Style.WS_CAPTION)]
     class UserDefinedStockSpecWindow : BaseWindow<object>
     {
 

@@ -1,10 +1,9 @@
+using CommonUtil;
 using System;
 using System.Collections.Generic;
 
 using Htmlayout;
 using LorreZo.Control;
-using LorreZo.CommonUtil;
-using LorreZo.CommonUtil.Attr;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -14,7 +13,7 @@ namespace LorreZo.Control
     /// outstanding documents. Only non-zero row amounts are sent on save.
     /// </summary>
     [Window(View = "finance/current/verify_order.html"
-            , Style = Style.SYSMENU | Style.TITLEBAR | Style.THICK_FRAME | Style.MAIN_WINDOW | Style.NO_MINIMIZE_BOX
+            , Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME
             , Title = "核销账款"
             , Width = 540
             , Height = 320)]

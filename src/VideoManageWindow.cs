@@ -16,7 +16,7 @@ using WebSocketSharp;
 namespace LorreZo.Control
 {
     // 视频管理
-    [Window(View = "stock/video/video_manage.html", Title = "视频管理", Style = Style.WS_DEFAULT_ARG, Width = 900, Height = 600)]
+    [Window(View = "stock/video/video_manage.html", Title = "视频管理", Style = Style.WS_OVERLAPPED, Width = 900, Height = 600)]
     public class VideoManageWindow : BaseWindow<object>
     {
         private ErrorListWindow errorWin;//记录错误信息窗体

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.View;
 
 namespace LorreZo.Control
 {
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// 平台货品库存同步设置
     /// </summary>
     [Window(View = "setting/strategy/virtual_warehouse_stock_allocation.html", Title = "平台货品库存同步",
-        Width = 1400, Height = 600, Style = Style.THEME)]
+        Width = 1400, Height = 600, Style = Style.WS_OVERLAPPED)]
     class VirtualStockAllocationWindow : BaseWindow<VirtualWarehouseOrderObj>
     {
         int sumLockNum = 0;            //锁定数量汇总

@@ -3,7 +3,7 @@ using LorreZo.Model;
 using Htmlayout;
 using CommonUtil;
 namespace LorreZo.Control {
-	[Window(View = "setting/strategy/virtual_warehouse_stock.html", Title = "虚拟仓库存", Style = WindowStyles.WF_NORMAL_WIDGET, Width = 900, Height = 600)]
+	[Window(View = "setting/strategy/virtual_warehouse_stock.html", Title = "虚拟仓库存", Style = Style.WS_OVERLAPPED, Width = 900, Height = 600)]
 	class VirtualStockAvailableWindow : BaseWindow<object> {
 		int identityKey;
 		Dictionary<string, string> sellCountHeaders;

@@ -1,5 +1,4 @@
 using CommonUtil;
-using Htmlayout.Query;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,7 +7,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Htmlayout.Window(View = "setting/strategy/virtual_warehouse_allocation_strategy.html",
-       Title = "虚拟仓库存分配策略", Style = Htmlayout.Style.WS_POPUP | Htmlayout.Style.WS_BORDER | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SIZEBOX| Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX, Width = 1200, Height = 800)]
+       Title = "虚拟仓库存分配策略", Style = Htmlayout.Style.WS_POPUP | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_BORDER | Htmlayout.Style.WS_THICKFRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX, Width = 1200, Height = 800)]
     class VirtualWarehouseAllocationStrategyWindow : LorreZo.Control.BaseWindow<VirtualWarehouseAllocationParams>
     {
         // ===================================================================================================================================================================================================

@@ -16,7 +16,7 @@ namespace LorreZo.Control
     }
 
     [Window(Title = "设置虚拟仓调拨优先级", View = "setting/strategy/virtual_warehouse_relation_common_order.html",
-        Style = Htmlayout.Style.Resize | Htmlayout.Style.Popup, Width = 350, Height = 250)]
+        Style = Style.WS_POPUP | Style.WS_THICKFRAME, Width = 350, Height = 250)]
     class VirtualWarehouseRelationCommonOrder : BaseWindow<virtualWarehouseRelationOrder>
     {
         /// <summary>

@@ -9,8 +9,7 @@ namespace LorreZo.Control
     [Window(
        View = "stock/stock_query/stock_virtual_warehouse_reserve.html",
        Title = "虚拟仓订单",
-       Style = Style.WS_SIZEBOX | Style.WS_MAXIMIZEBOX |
-                                  Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU,
+       Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
        Width = 1024,
        Height = 768
      )]

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// Lists storage-zone allocation strategies and edits the order in which zones are picked from
     /// for the selected strategy.
     /// </summary>
-    [Window(View = "stock/stock_sales/warehouse_alloc_strategy.html", Title = "仓库拣货分组货位分配策略", Style = Style.BLOCK, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_sales/warehouse_alloc_strategy.html", Title = "仓库拣货分组货位分配策略", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class WarehouseAllocStrategyWindow : BaseWindow<object>
     {
         private Element identicalGoodsList;

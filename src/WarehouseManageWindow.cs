@@ -8,7 +8,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "setting/warehouse/warehouse_mgr.html", Style = WS.CHILD | WS.VISIBLE | WS.CLIPCHILDREN, Title = "仓库管理", Width = 900, Height = 600)]
+    [Window(View = "setting/warehouse/warehouse_mgr.html", Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN, Title = "仓库管理", Width = 900, Height = 600)]
     class WarehouseManageWindow : BaseWindow<object>
     {
         public static int lastRecId = 0;

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// Lists pick-group allocation strategies, searching on load and opening the add dialog for
     /// create and edit.
     /// </summary>
-    [Window(View = "stock/stock_sales/warehouse_pick_alloc_strategy.html", Title = "仓库拣货分组货位分配策略", Style = Style.BLOCK, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_sales/warehouse_pick_alloc_strategy.html", Title = "仓库拣货分组货位分配策略", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class WarehousePickAllocStrategyWindow : BaseWindow<object>
     {
         private Element identicalGoodsList;

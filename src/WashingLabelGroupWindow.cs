@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// Manages the care-label groups. New, edited and deleted rows are collected and sent in a
     /// single save call.
     /// </summary>
-    [Window(View = @"setting/washing_label_group_manager.html", Title = "水洗标组", Style = Style.POPUP, Width = 800, Height = 580)]
+    [Window(View = @"setting/washing_label_group_manager.html", Title = "水洗标组", Style = Style.WS_POPUP, Width = 800, Height = 580)]
     class WashingLabelGroupWindow : BaseWindow<object>
     {
         [Bind("#washing_label_group_list")] private Element table;

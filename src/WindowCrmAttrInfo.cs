@@ -24,7 +24,7 @@ namespace LorreZo.Control
     /// Builds one input per custom attribute from templates and writes the result back into
     /// args.jsonStr.
     /// </summary>
-    [Window(View = "crm/customer/customer_attr_info.html", Title = "客户自定义CRM属性", Style = WindowStyles.WS_MAXIMIZEBOX | WindowStyles.WS_MINIMIZEBOX, Width = 550, Height = 500)]
+    [Window(View = "crm/customer/customer_attr_info.html", Title = "客户自定义CRM属性", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 550, Height = 500)]
     class CustomerAttrInfoWindow : BaseWindow<CustomerAttrInfoParams>
     {
         protected override void OnLoad()

@@ -156,7 +156,7 @@ namespace LorreZo.Control
         }
         public static void Maximize(this Window self)
         {
-            self.Queue(() => { self.ShowWindow(SW.MAXIMIZE); });
+            self.Queue(() => { self.ShowWindow(Window.SW_MAXIMIZE); });
         }
 
         #region  进销存请求操作频率限制

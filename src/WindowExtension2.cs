@@ -4,8 +4,6 @@ using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.NetPrint;
-using LorreZo.Gui;
 
 namespace LorreZo.Control {
     internal class StockOutMultiLogisticsInfo {
@@ -17,7 +15,7 @@ namespace LorreZo.Control {
         public bool autoSave;
     }
 
-    [Window(View = "stock/stock_out/stock_out_multi_logistics.html", Title = "非销售出库物流编辑", Style = Style.MAIN_WINDOW, Width = 450, Height = 350)]
+    [Window(View = "stock/stock_out/stock_out_multi_logistics.html", Title = "非销售出库物流编辑", Style = Style.WS_OVERLAPPED, Width = 450, Height = 350)]
     internal class StockOutMultiLogisticsWindow : BaseWindow<StockOutMultiLogisticsInfo> {
         private static int ORDER_TYPE_PURCHASE_RETURN = 14;
 
@@ -129,7 +127,7 @@ namespace LorreZo.Control {
     }
 
     [Window(Title = "平台货品销售统计表", View = "statistic/sta_sell/api_goods_sell.html",
-        Style = Window.Style.MAIN_WINDOW, Width = 960, Height = 640)]
+        Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class StatApiGoodsWindow : BaseWindow<object> {
         protected override void OnLoad() {
             //加载默认查询值
@@ -169,7 +167,7 @@ namespace LorreZo.Control {
 
     }
 
-    [Window(View = "finance/cost/stock_cost_change.html", Style = Window.Style.MAIN_WINDOW, Title = "存货成本变化", Width = 900, Height = 600)]
+    [Window(View = "finance/cost/stock_cost_change.html", Style = Style.WS_OVERLAPPED, Title = "存货成本变化", Width = 900, Height = 600)]
     class StockCostChangeMgrWindow : BaseWindow<object> {
         private bool isMulWarehouseCost; //使用多仓模式计算成本
 
@@ -316,7 +314,7 @@ namespace LorreZo.Control {
         }
     }
 
-    [Window(View = "setting/safety/right_group_select.html", Title = "批量设置权限组", Style = Window.Style.TOOL_WINDOW, Width = 600, Height = 400)]
+    [Window(View = "setting/safety/right_group_select.html", Title = "批量设置权限组", Style = Style.WS_OVERLAPPED, Width = 600, Height = 400, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class RightsGroupSelectWindow : BaseWindow<List<int>> {
         protected override void OnLoad() {
 
@@ -361,7 +359,7 @@ namespace LorreZo.Control {
         }
     }
 
-    [Window(View = "finance/payment/payment_other_order.html", Title = "其他收付款开单", Style = Window.Style.MAIN_WINDOW_CHILD, Width = 360, Height = 400)]
+    [Window(View = "finance/payment/payment_other_order.html", Title = "其他收付款开单", Style = Style.WS_CHILD, Width = 360, Height = 400)]
     public class PaymentOtherOrderWindow : BaseWindow<PaymentOrderParams> {
         private int orderId;
         private int objectId;
@@ -485,7 +483,7 @@ namespace LorreZo.Control {
     #region 采购结算汇总账
 
     [Window(Title = "采购结算汇总账", View = "statistic/sta_purchase/purchase_settle_collect.html",
-         Style = Window.Style.MAIN_WINDOW, Width = 960, Height = 640)]
+         Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class PurchaseSettleCollectWindow : BaseWindow<object> {
         #region attach stat rank sales - 自动绘图相关
         private Element nextSpec; //下一次需绘图的商品

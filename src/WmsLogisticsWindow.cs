@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using LorreZo.Model;
 namespace LorreZo.Control
 {
-    [Htmlayout.Window(View = "setting/warehouse/wms_logistics.html", Title = "WMS物流管理", Width = 500, Height = 450, Style = Htmlayout.Style.WS_VISIBLE | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_SIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX)]
+    [Htmlayout.Window(View = "setting/warehouse/wms_logistics.html", Title = "WMS物流管理", Width = 500, Height = 450, Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX)]
     internal class WmsLogisticsWindow : BaseWindow<int>
     {
         override protected void OnLoad()

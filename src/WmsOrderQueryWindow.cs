@@ -8,7 +8,7 @@ namespace LorreZo.Control
 {
     [Window(Title = "云仓单据查询",
            View = "statistic/sta_wms/wms_order_query.html",
-            Style = DefaultStyle,
+            Style = Style.WS_OVERLAPPED,
             Width = 960,
             Height = 640)]
     class WmsOrderQueryWindow : BaseWindow<object>

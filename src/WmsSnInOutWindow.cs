@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// Browses outsourced serial-number stock movements, filtered by date range or by an imported
     /// list of SN, source or outer numbers.
     /// </summary>
-    [Window(View = "stock/stock_sn/wms_sn_in_out.html", Title = "委外序列号出入库记录", Style = Style.CHILD, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_sn/wms_sn_in_out.html", Title = "委外序列号出入库记录", Style = Style.WS_CHILD, Width = 1024, Height = 768)]
     class WmsSnInOutWindow : BaseWindow<object>
     {
         protected override void OnLoad()

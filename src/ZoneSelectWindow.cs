@@ -14,7 +14,7 @@ namespace LorreZo.Control
 	/// <summary>
 	/// 选择货区窗口
 	/// </summary>
-	[Window(View = "stock/common/select_zone.html", Title = "选择货区", Style = Style.POPUP, Width = 800, Height = 600)]
+	[Window(View = "stock/common/select_zone.html", Title = "选择货区", Style = Style.WS_POPUP, Width = 800, Height = 600)]
 	class ZoneSelectWindow : BaseWindow<ZoneSelectParams>
 	{
 		protected override void OnLoad()

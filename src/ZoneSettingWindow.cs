@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using LorreZo.Control;
-using LorreZo.Control.Query;
 using LorreZo.Model;
 using Htmlayout;
 using CommonUtil;
@@ -12,7 +11,7 @@ namespace LorreZo.Control
     /// <summary>
     /// args holds zoneId to edit, or warehouseId to create; a zoneId of 0 also means create.
     /// </summary>
-    [Window(View = "setting/cargo/zone_setting.html", Title = "货区", Style = Htmlayout.Style.HOSTING | Htmlayout.Style.master | Htmlayout.Style.CLOSE, Width = 1030, Height = 670)]
+    [Window(View = "setting/cargo/zone_setting.html", Title = "货区", Style = Style.WS_SYSMENU, Width = 1030, Height = 670)]
     class ZoneSettingWindow : BaseWindow<Dictionary<String,Object>>
     {
         public ZoneSettingWindow() : base() { }

@@ -1,14 +1,12 @@
+using CommonUtil;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 using Htmlayout;
-using LorreZo.CommonUtil;
-using LorreZo.CommonUtil.Attr;
 using LorreZo.Control;
 using LorreZo.Model;
-using LorreZo.Routines;
 using LorreZo.Service;
 
 namespace LorreZo.Control
@@ -18,7 +16,7 @@ namespace LorreZo.Control
     /// </summary>
     [Window(View = "finance/settle/purchase_mgr.html"
         , Title = "采购结算"
-        , Style = Style.SYSMENU | Style.TITLEBAR | Style.THICK_FRAME | Style.MAIN_WINDOW
+        , Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME
         , Width = 540
         , Height = 320)]
     class PurchaseSettleMgrWindow : BaseWindow<object>
@@ -656,7 +654,7 @@ namespace LorreZo.Control
     [
         Window(View = "finance/settle/export_purchase_settle.html"
         , Title = "采购结算明细"
-        , Style = Style.MAIN_WINDOW | Style.SYSMENU | Style.TITLEBAR | Style.THICK_FRAME | Style.MIN_MAX_BUTTONS
+        , Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX
         , Width = 1124
         , Height = 600)
     ]

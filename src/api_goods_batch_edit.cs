@@ -17,8 +17,8 @@ namespace LorreZo.Control
     }
     [Window(View = "goods/api_goods/api_goods_batch_edit.html",
         Title = "设置同步平台分配比例", 
-        Style = WindowStyles.WS_POPUPWINDOW | WindowStyles.WS_BORDER | WindowStyles.WS_VISIBLE | WindowStyles.WS_TABSTOP | WindowStyles.WS_EX_TOOLWINDOW,
-        Width = 1024, Height = 768)]
+        Style = Style.WS_POPUPWINDOW | Style.WS_VISIBLE | Style.WS_BORDER | Style.WS_TABSTOP,
+        Width = 1024, Height = 768, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class ApiGoodsBatchEditWindow : BaseWindow<ApiGoodsBatchEditParams>
     {
         public ApiGoodsBatchEditWindow()

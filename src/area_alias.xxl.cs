@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// and "level" (1 province, 2 city, 3 district), and the handlers below rely on both.
     /// </summary>
     [Window(View="setting/strategy/area_alias.html", Title="地区别名设置",
-                    Style=Style.STYLE_TITLEBAR | Style.STYLE_CLOSE_BUTTOM,
+                    Style=Style.WS_CAPTION | Style.WS_SYSMENU,
                     Width=500, Height=420)]
     class AreaAliasWindow : BaseWindow<object>
     {

@@ -19,7 +19,7 @@ namespace LorreZo.Control
         public List<AddressItem> SelectedArea = null;
     }
     [Window(Title = "选择地区", View = "common/area_select.html",
-        Style = WindowStyles.WS_POPUPWINDOW | WindowStyles.WS_BORDER | WindowStyles.WS_VISIBLE | WindowStyles.WS_THICK_FRAME | WindowStyles.WS_TABSTOP,
+        Style = Style.WS_POPUPWINDOW | Style.WS_VISIBLE | Style.WS_BORDER | Style.WS_THICKFRAME | Style.WS_TABSTOP,
         Width = 760, Height = 540)]
     internal class AreaSelectWindow : BaseWindow<AreaSelectParams>
     {

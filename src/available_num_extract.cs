@@ -13,7 +13,7 @@ namespace LorreZo.Control
     /// 设置释放优先级仓库
     /// </summary>
     [Window(View = "setting/strategy/available_num_extract_reserve.html",
-        Title = "设置虚拟仓释放优先级",Style = Style.STYLE_DIALOG_FLAT,Width = 1200,Height = 800)]
+        Title = "设置虚拟仓释放优先级",Style = Style.WS_DLGFRAME,Width = 1200,Height = 800)]
     public class AvailableNumExtractReserveWindow : BaseWindow<AvailableNumExtractReserveParams>
     {
         private Element goodsTemp;
@@ -302,7 +302,7 @@ namespace LorreZo.Control
     }
     
     [Window(View = "setting/strategy/virtual_warehouse_lock_strategy.html",
-        Title = "虚拟仓库存锁定策略", Style = Style.STYLE_CHILD, Width = 900, Height = 600)]
+        Title = "虚拟仓库存锁定策略", Style = Style.WS_CHILD, Width = 900, Height = 600)]
     class VirtualWarehouseLockStrategyWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -2,19 +2,14 @@ using System;
 using System.Collections.Generic;
 using LorreZo.Model;
 using System.Windows.Forms;
-using LorreZo.Scanner.Driver;
 using Htmlayout;
-using Htmlayout.Extension;
-using LorreZo.Servants;
-using UmCfg.Data;
 using LorreZo.Service;
-using LorreZo.Printer;
 using LorreZo.Model;
 using LorreZo.Control;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_pd/stock_pd.html", Title = "盘点开单", Width = 1060, Height = 670, Style = UI.Core.SCROLLABLE | UI.Core.TOOL_WINDOW)]
+    [Window(View = "stock/stock_pd/stock_pd.html", Title = "盘点开单", Width = 1060, Height = 670, Style = Style.WS_VSCROLL, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class StockPdWindow : BaseWindow<int>
     {
         bool popup;
@@ -428,7 +423,7 @@ namespace LorreZo.Control
         protected abstract void OnClickSearch();
     }
 
-    [Window(View = "sales/trade_check/trade_quick_check.html", Title = "订单快速审核", Width = 800, Height = 600, Style = UI.Core.SCROLLABLE | UI.Core.TOOL_WINDOW)]
+    [Window(View = "sales/trade_check/trade_quick_check.html", Title = "订单快速审核", Width = 800, Height = 600, Style = Style.WS_VSCROLL, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class TradeFastCheckConfigWindow : BaseWindow<bool>
     {
         protected override void OnLoad()

@@ -17,7 +17,7 @@ namespace LorreZo.Control
     }
 
     [Window(View="setting/strategy/blacklist_edit.html", Title="黑名单详细",
-        Style=Style.STYLE_TITLEBAR | Style.STYLE_MAIN | Style.STYLE_SYSTEM_MENU,
+        Style=Style.WS_CAPTION | Style.WS_SYSMENU,
         Width=400, Height=300)]
 	class BlackListEditWindow : BaseWindow<BlackListEditParams>
     {

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// Lists review blacklist entries and opens the edit dialog for adding or modifying them.
     /// </summary>
     [Window(View="setting/strategy/blacklist_query.html", Title="审单黑名单",
-            Style=Style.STYLE_TITLEBAR | Style.STYLE_CLOSE_BUTTOM, Width=1024, Height=768)]
+            Style=Style.WS_CAPTION | Style.WS_SYSMENU, Width=1024, Height=768)]
 	class BlackListWindow : BaseWindow<object>
 	{
         public BlackListWindow ()

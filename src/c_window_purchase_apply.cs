@@ -8,7 +8,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [Window(View = @"purchase/purchase_apply/purchase_apply_select.html", Title = "采购申请单选择", Style = (Style)FWS.WS_SYSMENU + (int)FWS.WS_CENTER, Width = 960, Height = 640)]
+    [Window(View = @"purchase/purchase_apply/purchase_apply_select.html", Title = "采购申请单选择", Style = Style.WS_SYSMENU, Width = 960, Height = 640)]
     class PurchaseApplySelectWindow : BaseWindow<PurchaseApplyParam>
     {
         public PurchaseApplySelectWindow()
@@ -167,7 +167,7 @@ namespace LorreZo.Control
         public int providerId;
     }
 
-    [Window(View = @"purchase/purchase_apply/purchase_apply_mult_select.html", Title = "采购申请单选择", Style = (Style)FWS.WS_SYSMENU + (int)FWS.WS_CENTER, Width = 960, Height = 640)]
+    [Window(View = @"purchase/purchase_apply/purchase_apply_mult_select.html", Title = "采购申请单选择", Style = Style.WS_SYSMENU, Width = 960, Height = 640)]
     class PurchaseApplySelectMultWindow : BaseWindow<PurchaseApplyMultParam>
     {
         public PurchaseApplySelectMultWindow()
@@ -351,7 +351,7 @@ namespace LorreZo.Control
 
 
 
-    [Window(View = "purchase/purchase_apply/purchase_apply_split_provider.html", Title = "按供应商生成采购单", Style = (Style.FWS_SYSMENU | Style.DS_CENTER | Style.WS_POPUP)
+    [Window(View = "purchase/purchase_apply/purchase_apply_split_provider.html", Title = "按供应商生成采购单", Style = Style.WS_POPUP | Style.WS_SYSMENU
         , Width = 900, Height = 500)]
     class PurchaseApplySplitByProviderWindow : BaseWindow<ApplySpliteParams>
     {
@@ -405,7 +405,7 @@ namespace LorreZo.Control
     }
 
 
-    [Window(View = "purchase/purchase_apply/purchase_apply_detail_export.html", Title = "导出采购申请单明细", Style = (Style)FWS.WS_SYSMENU + (int)FWS.WS_CENTER
+    [Window(View = "purchase/purchase_apply/purchase_apply_detail_export.html", Title = "导出采购申请单明细", Style = Style.WS_SYSMENU
         , Width = 1124, Height = 600)]
     class ExportPurchaseApplyDetailWindow : BaseWindow<int>
     {

@@ -32,7 +32,7 @@ namespace LorreZo.Control {
         public int flag = 0; //品牌调用为1, 分类调用为2
     }
     //目标品牌下的单品统一
-    [Window(View = "setting/stock/brand_alarm.html", Title = "设置品牌下警戒库存", Width = 600, Height = 420, Style = WINDOW_FLAGS.WITH_BORDER | WINDOW_FLAGS.POPUP_WINDOW | WINDOW_FLAGS.CENTER_SCREEN)]
+    [Window(View = "setting/stock/brand_alarm.html", Title = "设置品牌下警戒库存", Width = 600, Height = 420, Style = Style.WS_POPUPWINDOW | Style.WS_BORDER)]
     class AlarmBrandSettingWindow : BaseWindow<AlarmBrandSettingParams> {
         protected override void OnLoad() {
             if(args.flag > 0) {

@@ -1,10 +1,10 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;
 using static CommonUtil.ExtensionMethods;
 using CommonUtil;
-using LorreZo.Common;
 
 namespace LorreZo.Control
 {
@@ -65,7 +65,7 @@ namespace LorreZo.Control
         [Click("#show_privacy_policy")]
         void showPrivacyPolicy()
         {
-            DoModal("PrivacyPolicyContentWindow", true);
+            ((Window)this).DoModal("PrivacyPolicyContentWindow", true);
         }
 
         //保存

@@ -1,5 +1,4 @@
 using Htmlayout;
-using LorreZo.Core;
 using LorreZo.Control;
 using LorreZo.Model;
 

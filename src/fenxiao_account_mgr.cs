@@ -8,7 +8,7 @@ using System;
 
 namespace LorreZo.Control
 {
-    [Window(View = "fenxiao/fenxiao/account/myprovider_account_mgr.html", Title = "我是分销商-供销商管理", Style = Style.STYLE_DEFAULT, Width = 1024, Height = 768)]
+    [Window(View = "fenxiao/fenxiao/account/myprovider_account_mgr.html", Title = "我是分销商-供销商管理", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     public class MyProviderAccountMgrWindow : FenxiaoFinanceMgrWindow
     {
         protected ErrorListWindow errorWin;
@@ -572,7 +572,7 @@ namespace LorreZo.Control
         public string GxNickName;
     }
 
-    [Window(View = "fenxiao/fenxiao/logistics/gx_logistics_postage_fee_view.html", Title = "供销端物流资费模板", Style = Style.STYLE_DEFAULT, Width = 1350, Height = 750)]
+    [Window(View = "fenxiao/fenxiao/logistics/gx_logistics_postage_fee_view.html", Title = "供销端物流资费模板", Style = Style.WS_OVERLAPPED, Width = 1350, Height = 750)]
     public class GxLogisticsPostageFee : BaseWindow<GxLogisticsPostageFeeParams>
     {
         private string gxNickNo = string.Empty;
@@ -721,7 +721,7 @@ namespace LorreZo.Control
         }
     }
 
-    [Window(View = "fenxiao/fenxiao/account/fenxiao_apply_order.html", Title = "申请", Style = Style.STYLE_DEFAULT, Width = 500, Height = 350)]
+    [Window(View = "fenxiao/fenxiao/account/fenxiao_apply_order.html", Title = "申请", Style = Style.WS_OVERLAPPED, Width = 500, Height = 350)]
     public class FenxiaoApplyOrder : BaseWindow<Dictionary<string, object>>
     {
         [Click("#btn_submit")]

@@ -4,7 +4,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
-using LorreZo.Model.DB;
 
 namespace LorreZo.Control
 {
@@ -66,7 +65,7 @@ namespace LorreZo.Control
     [Window(
         View = "fenxiao/provider/account/fenxiao_invite.html",
         Title = "邀请分销商",
-        Style = ControlUtils.ALT3_WINDOW_STYLE | Style.UniqueDialog,
+        Style = Style.WS_DLGFRAME,
         Width = 900,
         Height = 370
     )]

@@ -1,6 +1,7 @@
 using Htmlayout;
 using LorreZo.Model;
 using System.Collections.Generic;
+using CommonUtil;
 using System;
 namespace LorreZo.Control {
     /// <summary>

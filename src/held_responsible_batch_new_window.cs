@@ -5,7 +5,6 @@ using System.Linq;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Model.net;
 using LorreZo.Service;
 
 namespace LorreZo.Control
@@ -22,7 +21,7 @@ namespace LorreZo.Control
     }
 
     //页面名称：批量追责
-    [Window(View = "oa/held_responsible/held_responsible_batch_new.html", Title = "批量追责", Style = Style.WIN,
+    [Window(View = "oa/held_responsible/held_responsible_batch_new.html", Title = "批量追责", Style = Style.WS_OVERLAPPED,
         Width = 800, Height = 500)]
     class HeldResponsibleBatchNewWindow : BaseWindow<HeldResponsibleBatchNewParams>
     {

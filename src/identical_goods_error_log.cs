@@ -7,7 +7,6 @@ using System.Timers;
 using System.Windows.Forms;
 using Htmlayout;
 
-using LorreZo.Services;
 using LorreZo.Service;
 using LorreZo.Model;
 using CommonUtil;

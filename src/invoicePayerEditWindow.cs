@@ -6,7 +6,7 @@ using LorreZo.Model;
 using LorreZo.Control;
 
 namespace LorreZo.Control {
-    [Window(View = "finance/invoice/payer_edit.html", Title = "编辑付款方信息", Style = Style.SIZEABLE | Style.SYSTEM_MENU | Style.DIALOG, Width = 800, Height = 300)]
+    [Window(View = "finance/invoice/payer_edit.html", Title = "编辑付款方信息", Style = Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 800, Height = 300)]
     class InvoicePayerEditWindow : BaseWindow<int> {
 
         [Bind("#payer_info")]

@@ -6,7 +6,7 @@ using LorreZo.Model;
 using LorreZo.Control;
 
 namespace LorreZo.Control {
-    [Window(View = "finance/invoice/invoice_payer_info.html", Title = "填写付款方信息", Style = Style.SIZEABLE|Style.SYSTEM_MENU|Style.DIALOG, Width = 800, Height = 280)]
+    [Window(View = "finance/invoice/invoice_payer_info.html", Title = "填写付款方信息", Style = Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 800, Height = 280)]
     class InvoicePayerInfoWindow : BaseWindow<PayerParams> {
 
         [Click("#btn_select")]

@@ -22,7 +22,7 @@ namespace LorreZo.Control {
         public int      businessType;
     }
 
-	[Window(View = "finance/invoice/payer_mgr.html", Title = "付款方管理", Style = Style.DIALOG_VSCROLLABLE|Style.DIALOG, Width = 900, Height = 600)]
+	[Window(View = "finance/invoice/payer_mgr.html", Title = "付款方管理", Style = Style.WS_DLGFRAME, Width = 900, Height = 600)]
 	class InvoicePayerMgrWindow : BaseWindow<PayerParams> {
 
 		protected override void OnLoad() {

@@ -12,7 +12,7 @@ namespace LorreZo.Control
         public int shopId;
         public int supplierId;
     }
-    [Window(View = "sales/trade_check/daifa_supplier_select.html", Title = "选择供销商", Style = SW.CHILD | SW.TITLEBAR | SW.CONTROLS | SW.ALERT | SW.RESIZEABLE, Width = 300, Height = 200)]
+    [Window(View = "sales/trade_check/daifa_supplier_select.html", Title = "选择供销商", Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 300, Height = 200)]
     class DistributeSelectWindow : BaseWindow<DaiFaDistributeParams>
     {
         public DistributeSelectWindow()

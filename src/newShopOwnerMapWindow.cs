@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// is null for a new one.
     /// </summary>
     [Window(View = "setting/shop/new_shop_owner_map.html", Title = "店铺货主设置",
-        Style = Style.POPUP | Style.CONTROLS, Width = 550, Height = 260)]
+        Style = Style.WS_POPUP, Width = 550, Height = 260)]
     internal class newShopOwnerMapWindow : BaseWindow<ShopOwnerParams>
     {
         private int id;

@@ -1,10 +1,9 @@
 using Htmlayout;
 using CommonUtil;
-using CommonUtil.ExtensionMethods;
+using static CommonUtil.ExtensionMethods;
 using LorreZo.Model;
 using System.Collections.Generic;
 using System.Collections;
-using CommonUtil.ExtensionMethods;
 using fastJSON;
 using System;
 using System.Linq;
@@ -15,7 +14,7 @@ namespace LorreZo.Control
     /// <summary>
     ///  超期订单预警
     /// </summary>
-    [Window(Title = "超期订单预警", View = "statistic/sta_sell/order_warning.html", Width = 960, Height = 640, Style = Htmlayout.Style.HW_BORDERLESS | Htmlayout.Style.HW_TOOL_WINDOW)]
+    [Window(Title = "超期订单预警", View = "statistic/sta_sell/order_warning.html", Width = 960, Height = 640, Style = Style.WS_OVERLAPPED, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     public class OverdueOrderWarning : BaseWindow<object>
     {
         /// <summary>
@@ -1035,7 +1034,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 编辑客户信息
     /// </summary>
-    [Window(Title = "发货超时设置", View = "statistic/sta_sell/customer_info.html", Width = 900, Height = 600, Style = Style.HW_BORDERLESS | Style.HW_TOOL_WINDOW)]
+    [Window(Title = "发货超时设置", View = "statistic/sta_sell/customer_info.html", Width = 900, Height = 600, Style = Style.WS_OVERLAPPED, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class CustomerInfoWindow : BaseWindow<int>
     {
         public CustomerInfoWindow() { }

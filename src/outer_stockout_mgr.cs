@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Collections;
 
 using LorreZo.Model;
-using Norderex.wmsdb;
 
 namespace LorreZo.Control
 {

@@ -3,15 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
 using Htmlayout;
-using LocalBusiness;
-using LorreZo.Control.AdvanceAnalysis;
 using LorreZo.Model;
 
 namespace LorreZo.Control {
     /// <summary>
     /// 拣货区热力图-按墙展开
     /// </summary>
-    [Window(View = "stock/stock_sales/zone_wall_unfold.html", Title = "拣货区热力图-按墙展开", Style = Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_VISIBLE | Style.WH_ROUND, Width = 1200, Height = 700)]
+    [Window(View = "stock/stock_sales/zone_wall_unfold.html", Title = "拣货区热力图-按墙展开", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX, Width = 1200, Height = 700)]
     public class pickWallUnfoldWindow : BaseWindow<pickWallUnfoldParams> {
         /// <summary>
         /// 墙上的位置及数量信息

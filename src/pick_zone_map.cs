@@ -5,10 +5,8 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using Htmlayout;
-using Htmlayout.Graphics;
 using LorreZo.Model;
 using LorreZo.Service;
-using LorreZo.Util;
 using CommonUtil;
 
 namespace LorreZo.Control
@@ -16,7 +14,7 @@ namespace LorreZo.Control
   /// <summary>
   /// 拣货区动态
   /// </summary>
-  [Window(View = "stock/stock_sales/pick_zone_map.html", Title = "拣货区动态", Style = Style.WS_MAXIMIZEBOX + Style.WS_MINIMIZEBOX + Style.WS_RESIZEABLE, Width = 1024, Height = 600)]
+  [Window(View = "stock/stock_sales/pick_zone_map.html", Title = "拣货区动态", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 600)]
   public class PickZoneActivityWindow : PickZoneMapWindow<object>
   {
     int messageCookie;
@@ -404,7 +402,7 @@ namespace LorreZo.Control
   /// <summary>
   /// 分拣波次货品分布窗口
   /// </summary>
-  [Window(View = "stock/stock_sales/pick_order_zone_map.html", Title = "分拣波次货品分布", Style = Style.WS_MAXIMIZEBOX + Style.WS_MINIMIZEBOX + Style.WS_RESIZEABLE, Width = 1024, Height = 600)]
+  [Window(View = "stock/stock_sales/pick_order_zone_map.html", Title = "分拣波次货品分布", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 600)]
   public class PickOrderDistWindow : PickZoneMapWindow<int>
   {
     protected override void OnLoad()
@@ -562,7 +560,7 @@ namespace LorreZo.Control
   /*
    * 单据查看-货位默认打开的是货位分布
    */
-  [Window(View = "stock/stock_sales/pick_zone_map.html", Title = "货位分布", Style = Style.WS_MAXIMIZEBOX + Style.WS_MINIMIZEBOX + Style.WS_RESIZEABLE, Width = 1024, Height = 600)]
+  [Window(View = "stock/stock_sales/pick_zone_map.html", Title = "货位分布", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 600)]
   public class PickPositionMapWindow : PickZoneMapWindow<IDictionary<string, object>>
   {
     protected override void OnLoad()
@@ -637,7 +635,7 @@ namespace LorreZo.Control
   /// <summary>
   /// 生产单结算管理
   /// </summary>
-  [Window(View = "finance/settle/process_mgr.html", Title = "生产结算管理", Style = Style.WS_DEFAULT, Width = 540, Height = 320)]
+  [Window(View = "finance/settle/process_mgr.html", Title = "生产结算管理", Style = Style.WS_OVERLAPPED, Width = 540, Height = 320)]
   class ProcessSettleMgrWindow : BaseWindow<object>
   {
     ErrorListWindow errorWin;
@@ -932,7 +930,7 @@ namespace LorreZo.Control
   /// <summary>
   /// 生产结算明细
   /// </summary>
-  [Window(View = "finance/settle/export_process_settle.html", Title = "生产结算明细", Style = Style.WS_MAXIMIZEBOX + Style.WS_MINIMIZEBOX + Style.WS_RESIZEABLE, Width = 1124, Height = 600)]
+  [Window(View = "finance/settle/export_process_settle.html", Title = "生产结算明细", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1124, Height = 600)]
   class ExportProcessSettleWindow : BaseWindow<int>
   {
     protected override void OnLoad()

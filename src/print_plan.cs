@@ -9,7 +9,7 @@ namespace LorreZo.Control {
     //  打印方案
     //
     //=================================================================================
-    [Window(View = "setting/print/print_plan.html", Title = "打印方案", Style = WS.BORDER | WS.CAPTION | WS.MINIMIZE | WS.MAXIMIZE | WS.RESIZABLE | WS.SYSMENU,
+    [Window(View = "setting/print/print_plan.html", Title = "打印方案", Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
             Width = 800, Height = 600)]
     class PrintPlanWindow : BaseWindow<int> {
         #region 窗体加载
@@ -84,7 +84,7 @@ namespace LorreZo.Control {
     //  打印方案管理
     //
     //=================================================================================
-    [Window(View = "setting/print/print_plan_mgr.html", Title = "打印方案", Style = WS.BORDER | WS.CAPTION | WS.MINIMIZE | WS.MAXIMIZE | WS.SYSMENU,
+    [Window(View = "setting/print/print_plan_mgr.html", Title = "打印方案", Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
             Width = 500, Height = 420)]
     class PrintPlanMgrWindow : BaseWindow<object> {
         #region 窗体加载

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
-using LorreZo.Control.Config;
-using LorreZo.Misc;
 using LorreZo.Model;
 using LorreZo.Service;
 using CommonUtil;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
 
-using LorreZo.Common;
 using LorreZo.Model;
 using CommonUtil;
 

@@ -5,7 +5,6 @@ using LorreZo.Model;
 using Htmlayout;
 using System.Data;
 using CommonUtil;
-using Htmlayout.Ctrl;
 
 namespace LorreZo.Control {
 	[Window(View = "purchase/purchase_auto/purchase_alarm_by_goods.html", Title = "货品采购", Width = 1000, Height = 600)]
@@ -530,7 +529,7 @@ namespace LorreZo.Control {
 	/// Loads and saves smart-purchase conditions for the "custom" or "alarm" type, each kept as
 	/// JSON in its own config key.
 	/// </summary>
-	[Window(Title = "智能采购条件", View = "purchase/purchase_auto/purchase_auto_condition.html", Style = Style.DIALOG_MAIN, Width = 800, Height = 580)]
+	[Window(Title = "智能采购条件", View = "purchase/purchase_auto/purchase_auto_condition.html", Style = Style.WS_DLGFRAME, Width = 800, Height = 580)]
 	class PurchaseAutoConditionWindow : BaseWindow<PurchaseAutoConditionParams> {
 
 		public PurchaseAutoConditionWindow() {

@@ -22,7 +22,7 @@ namespace LorreZo.Control
         public string fromLogisticsNo;              //物流单号
     }
 
-    [Window(View = "aftersales/repair/repair_select.html", Title = "保修单选择", Style = Style.NOT_RESIZEABLE, Width = 1000, Height = 810)]
+    [Window(View = "aftersales/repair/repair_select.html", Title = "保修单选择", Style = Style.WS_OVERLAPPED, Width = 1000, Height = 810)]
     class RepairSelectWindow : BaseWindow<RepairSelectParams>
     {
         public RepairSelectWindow()

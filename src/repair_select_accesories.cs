@@ -13,7 +13,7 @@ namespace LorreZo.Control {
     }
 
     [Window(View = "stock/stock_repair/repair_select_accesories.html",
-        Style = STYLE.POPUP | WINDOW_FLAGS.TITLEBAR | WINDOW_FLAGS.ENABLE_DEBUG,
+        Style = Style.WS_POPUP | Style.WS_CAPTION,
         Width = 800,
         Height = 600)]
     internal class RepairSelectAccessoriesWindow : BaseWindow<RepairSelectAcesParams> {

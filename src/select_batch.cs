@@ -18,7 +18,7 @@ namespace LorreZo.Control
 
     }
 
-    [Window(View = "stock/common/select_batch.html", Title = "选择有效期和批次", Width = 800, Height = 600, Style = RenderStyle.MAIN)]
+    [Window(View = "stock/common/select_batch.html", Title = "选择有效期和批次", Width = 800, Height = 600, Style = Style.WS_OVERLAPPED)]
     class BatchIdSelectWindow : BaseWindow<BatchIdSelectParams>
     {
         public BatchIdSelectWindow()

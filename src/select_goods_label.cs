@@ -1,7 +1,6 @@
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Control;
-using LorreZo.Core;
 using System.Collections.Generic;
 using LorreZo.Model;
 

@@ -8,7 +8,7 @@ namespace LorreZo.Control
 {
     [Window(View = "setting/safety/login_ip_detail.html",
         Title = "登录IP编辑", Width = 440, Height = 240,
-        Style = WindowStyles.WS_SYSMENU | WindowStyles.WS_CAPTION | WindowStyles.WS_POPUP)]
+        Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU)]
     class LoginIpDetailWindow : BaseWindow<LoginIpDetailParams>
     {
         public LoginIpDetailWindow()
@@ -182,7 +182,7 @@ namespace LorreZo.Control
 
     [Window(View = "setting/safety/login_user_detail.html",
         Title = "账号白名单编辑", Width = 490, Height = 300,
-        Style = WindowStyles.WS_SYSMENU | WindowStyles.WS_CAPTION | WindowStyles.WS_POPUP)]
+        Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU)]
     class LoginUserDetailWindow : BaseWindow<Int32>
     {
         public LoginUserDetailWindow()

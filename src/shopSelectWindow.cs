@@ -17,7 +17,7 @@ namespace LorreZo.Control
     /// stored on every row.
     /// </summary>
     [Window(
-        Style      = Style.ALERT | Style.CAPTION | Style.RESIZE_MAXIMIZE,
+        Style      = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
         View       = "setting/duty_select.html",
         Title      = "选择店铺",
         Width      = 960,

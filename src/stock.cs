@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Uniq;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
@@ -19,7 +18,7 @@ namespace LorreZo.Control
         public DateTime? endDay;
     }
 
-    [Window(View = "stock/stock_query/stock_change.html", Title = "库存变化", Style = WindowStyle.RESIZEABLE | WindowStyle.TITLED | WindowStyle.CLOSEABLE, Width = 1200, Height = 600)]
+    [Window(View = "stock/stock_query/stock_change.html", Title = "库存变化", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 1200, Height = 600)]
     public class StockChangeWindow : BaseWindow<StockChangeParams>
     {
         protected override void OnLoad()

@@ -5,7 +5,6 @@ using Htmlayout;
 using LorreZo.Service;
 using LorreZo.Model;
 using CommonUtil;
-using LorreZo.Runtime;
 
 namespace LorreZo.Control
 {

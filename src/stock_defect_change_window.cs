@@ -3,7 +3,6 @@ using Htmlayout;
 using CommonUtil;
 using LorreZo.Service;
 using LorreZo.Model;
-using LorreZo.Runtime;
 
 namespace LorreZo.Control
 {

@@ -2,14 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Uniq;
 using Htmlayout;
 using LorreZo.Model;
 using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [Window(View = "stock/stock_expire_query/stock_expire_query.html", Title = "有效期查询", Style = PopupStyle | WindowStyle.RESIZEABLE, Width = 1024, Height = 768)]
+    [Window(View = "stock/stock_expire_query/stock_expire_query.html", Title = "有效期查询", Style = Style.WS_POPUP | Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     class StockExpireQueryWindow : BaseWindow<Object>
     {
         protected override void OnLoad()
@@ -103,7 +102,7 @@ namespace LorreZo.Control
         
     }
 
-    [Window(View = "stock/stock_expire_query/export_expire_stock_details.html", Title = "有效期库存明细", Style = POPUP_STYLE, Width = 1024, Height = 600)]
+    [Window(View = "stock/stock_expire_query/export_expire_stock_details.html", Title = "有效期库存明细", Style = Style.WS_POPUP, Width = 1024, Height = 600)]
     public class ExportExpireStockDetailWindow : BaseWindow<Dictionary<string, object>>
     {
         protected override void OnLoad()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Uniq;
 using Htmlayout;
 using LorreZo.Model;
 
@@ -23,7 +22,7 @@ namespace LorreZo.Control
         public string ExpireDate = string.Empty;
     }
 
-    [Window(View = "stock/stock_query/stock_move_position.html", Width = 320, Height = 250, Title = "移位调整", Style = WindowStyle.CLOSEABLE | WindowStyle.TITLED)]
+    [Window(View = "stock/stock_query/stock_move_position.html", Width = 320, Height = 250, Title = "移位调整", Style = Style.WS_CAPTION | Style.WS_SYSMENU)]
     class StockMovePosition : BaseWindow<StockMoveParams>
     {
         protected override void OnLoad()

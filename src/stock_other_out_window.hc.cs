@@ -6,7 +6,7 @@ using LorreZo.Model;
 using LorreZo.Service;
 namespace LorreZo.Control
 {
-    [Window(View="stock/stock_other/stock_other_out.html", Title="其它出库业务开单", Style=WindowStyles.DEFAULT_RESIZER,Width=1200,Height=640)]
+    [Window(View="stock/stock_other/stock_other_out.html", Title="其它出库业务开单", Style=Style.WS_THICKFRAME,Width=1200,Height=640)]
     public class StockOtherOutWindow : BaseWindow<Dictionary<string, object>>
     {
         private ErrorListWindow errorWin = null;

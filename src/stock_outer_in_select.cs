@@ -2,8 +2,6 @@ using Htmlayout;
 using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Model;
-using Norderex.wmsdb;
-using Norderex.wmsdb.wms.outer;
 using CommonUtil;
 
 namespace LorreZo.Control

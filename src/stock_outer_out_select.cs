@@ -3,10 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Model;
-using Norderex.wmsdb;
-using Norderex.wmsdb.wms.outer;
 using CommonUtil;
-using Norderex.wmsdb.wms;
 namespace LorreZo.Control
 {
     /// <summary>

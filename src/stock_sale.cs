@@ -4,18 +4,10 @@ using System.Web;
 
 using fastJSON;
 using Htmlayout;
-using Htmlayout.Utils;
-using HtmlayoutExtCustom;
 
 using LorreZo;
 using LorreZo.Model;
-using LorreZo.Model.DB;
-using LorreZo.Model.CommonFunc;
-using LorreZo.Model.CSharp;
-using DruidLib;
-using LorreZo.IO;
 using LorreZo.Control;
-using LogisticsInterfaceN;
 using CommonUtil;
 
 namespace LorreZo.Control
@@ -122,7 +114,7 @@ namespace LorreZo.Control
     }
 
     [Htmlayout.Window(View = "stock/stock_sales/sales_logistics_sync_offline_alert.html", Title = "线下订单物流同步提醒", Width = 650, Height = 300,
-        Style = Htmlayout.Style.AlertFrame | Htmlayout.Style.Closeable | Htmlayout.Style.Center | Htmlayout.Style.Modal)]
+        Style = Style.WS_DLGFRAME | Style.WS_SYSMENU)]
     class SalesLogisticsSyncOfflineTempAlertWindow : BaseWindow<object>
     {
         protected override void OnLoad()

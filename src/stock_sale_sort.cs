@@ -5,12 +5,8 @@ using System.Web;
 
 using fastJSON;
 using Htmlayout;
-using Htmlayout.Utils;
 
 using LorreZo.Model;
-using LorreZo.Model.DB;
-using LorreZo.Model.CommonFunc;
-using LorreZo.Model.CSharp;
 using LorreZo.Control;
 using CommonUtil;
 
@@ -62,7 +58,7 @@ namespace LorreZo.Control
     }
 
     // 销售出库单-未分拣汇总
-    [Htmlayout.Window(View = "stock/stock_sales/stock_sales_unsort.html", Title = "未分拣汇总", Width = 960, Height = 640, Style = Htmlayout.Style.AlertFrame | Htmlayout.Style.Center)]
+    [Htmlayout.Window(View = "stock/stock_sales/stock_sales_unsort.html", Title = "未分拣汇总", Width = 960, Height = 640, Style = Style.WS_OVERLAPPED)]
     class StockSalesUnSortWindow : BaseWindow<StockSalesUnSortParams>
     {
         protected override void OnLoad()
@@ -96,7 +92,7 @@ namespace LorreZo.Control
 
     //销售出库单-标记已分货数量
     [Htmlayout.Window(View = "stock/stock_sales/stock_sales_mark_lack.html", Width = 368, Height = 230, Title = "标记已分货数量",
-          Style = Style.AlertFrame | Style.Modal | Style.Center)]
+          Style = Style.WS_DLGFRAME)]
     class StockSalesMarkLackWindow : BaseWindow<StockSalesMarkLackParams>
     {
         protected override void OnLoad()

@@ -5,9 +5,7 @@ using System.Management;
 using System.Timers;
 using System.Windows.Forms;
 using Htmlayout;
-using Stdole;
 
-using LorreZo.Services;
 using LorreZo.Service;
 using LorreZo.Model;
 using CommonUtil;

@@ -16,7 +16,7 @@ namespace LorreZo.Control {
 
     [Window(View = "setting/strategy/stock_syn_strategy_edit.html",
          Title = "货品同步策略--编辑",
-         Style = Common.SYSBOX_DIALOG_STYLE,
+         Style = Style.WS_SYSMENU,
          Width = 1024,
          Height = 700
     )]

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     [Window(
             View = "statistic/sta_stock/stockin_cost_query.html",
             Title = "入库瞬时成本",
-            Style = Style.BORDERLESS | Style.BORDER | Style.RESIZE,
+            Style = Style.WS_BORDER | Style.WS_THICKFRAME,
             Width = 700,
             Height = 350
         )]
@@ -195,7 +195,7 @@ namespace LorreZo.Control
     [Window(
             View = "statistic/sta_stock/stockin_cost_detail_export.html",
             Title = "导出入库瞬时成本明细",
-            Style = Style.BORDER | Style.MOVE | Style.CLOSE,
+            Style = Style.WS_BORDER | Style.WS_SYSMENU,
             Width = 1124,
             Height = 600
         )]

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using LorreZo.Model.Share;
 using Htmlayout;
 using LorreZo.Model;
-using LorreZo.Shared;
 
 namespace LorreZo.Control
 {

@@ -1,7 +1,6 @@
 using System;
 using Htmlayout;
 using LorreZo.Control;
-using LorreZo.Core;
 using System.Collections.Generic;
 using LorreZo.Model;
 using LorreZo.Service;

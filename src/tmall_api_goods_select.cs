@@ -1,6 +1,5 @@
 using Htmlayout;
 using LorreZo.Control;
-using LorreZo.Core;
 
 namespace LorreZo.Control
 {

@@ -18,7 +18,7 @@ namespace LorreZo.Control
         public Dictionary<string, object> QueryParams;
         public string[] idList;
      }
-    [Window(View = "sales/trade_query/trade_batch_operate.html", Title = "订单批量处理", Style = SW.TOPMOST | SW.ALERT | SW.CHILD | SW.TITLEBAR | SW.CLOSE, Width = 500, Height = 300)]
+    [Window(View = "sales/trade_query/trade_batch_operate.html", Title = "订单批量处理", Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_SYSMENU, Width = 500, Height = 300, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class TradeBatchOperateMainWindow : BaseWindow<TradeBatchOperateMainParams>
     {
 

@@ -12,7 +12,7 @@ namespace LorreZo.Control
         public string Info;
         public int RecordId;
     }
-    [Window(View = "sales/trade_query/trade_intel_change_info_alert.html", Title = "订单智能处理", Style = SW.CHILD | SW.TITLEBAR | SW.CONTROLS | SW.ALERT | SW.RESIZEABLE, Width = 960, Height = 640)]
+    [Window(View = "sales/trade_query/trade_intel_change_info_alert.html", Title = "订单智能处理", Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 960, Height = 640)]
     class TradeIntelProcessChangeIndoWindow : BaseWindow<IntelProcessParams>
     {
         public TradeIntelProcessChangeIndoWindow()

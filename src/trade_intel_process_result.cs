@@ -10,7 +10,7 @@ namespace LorreZo.Control
     class TradeIntelProcessResultParams {
         public string TypeList;
      }
-    [Window(View = "sales/trade_query/trade_intel_process_result.html", Title = "批量处理结果", Style = SW.CHILD | SW.TITLEBAR | SW.CONTROLS | SW.ALERT | SW.RESIZEABLE, Width = 1060, Height = 640)]
+    [Window(View = "sales/trade_query/trade_intel_process_result.html", Title = "批量处理结果", Style = Style.WS_CHILD | Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 1060, Height = 640)]
     class TradeIntelProcessResultWindow : BaseWindow<TradeIntelProcessResultParams>
     {
         public TradeIntelProcessResultWindow()

@@ -19,7 +19,7 @@ namespace LorreZo.Control
 	}
 
 	[Window(View = "sales/trade_check/trade_quick_operate.html",
-		    Title = "审单助手处理结果", Style = WindowStyles.WS_POPUP, Width = 1060, Height = 640)]
+		    Title = "审单助手处理结果", Style = Style.WS_POPUP, Width = 1060, Height = 640)]
     class TradeQuickOperateWindow : BaseWindow<TradeQuickOpearteParams>
     {
 		

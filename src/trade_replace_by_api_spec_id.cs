@@ -15,8 +15,8 @@ namespace LorreZo.Control
     }
     [Window(View = "goods/api_goods/trade_replace_by_api_spec_id.html",
         Title = "按平台货品规格ID换货", 
-        Style = WindowStyles.WS_POPUPWINDOW | WindowStyles.WS_BORDER | WindowStyles.WS_VISIBLE | WindowStyles.WS_TABSTOP | WindowStyles.WS_EX_TOOLWINDOW,
-        Width = 540, Height = 288)]
+        Style = Style.WS_POPUPWINDOW | Style.WS_VISIBLE | Style.WS_BORDER | Style.WS_TABSTOP,
+        Width = 540, Height = 288, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class TradeReplaceByApiSpecIdWindow : BaseWindow<TradeReplaceByApiSpecIdParams>
     {
         [Bind("#replace_goods_list")]

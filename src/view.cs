@@ -10,7 +10,7 @@ namespace LorreZo.Control
     using System.Collections;
 
     // 导出员工权限
-    [Window(Title = "导出员工权限", View = "setting/safety/employee_right_detail.html", Style = Style.DialogStyles, Width = 900, Height = 600)]
+    [Window(Title = "导出员工权限", View = "setting/safety/employee_right_detail.html", Style = Style.WS_DLGFRAME, Width = 900, Height = 600)]
     class EmployeeRightDetailWindow : BaseWindow<object>
     {
         public EmployeeRightDetailWindow()
@@ -24,7 +24,7 @@ namespace LorreZo.Control
         }
     }
     // 登录退出记录
-    [Window(Title = "登录账户", Style = Style.DialogStyles, View = "setting/safety/login_account.html", Width = 900, Height = 600)]
+    [Window(Title = "登录账户", Style = Style.WS_DLGFRAME, View = "setting/safety/login_account.html", Width = 900, Height = 600)]
     class LoginAccountWindow : BaseWindow<int>
     {
         
@@ -609,7 +609,7 @@ namespace LorreZo.Control
     }
 
     // 动态口令
-    [Window(Title = "动态口令", View = "setting/safety/dyncode_secret.html", Style = Htmlayout.Style.ToolWindowStyles, Width = 600, Height = 300)]
+    [Window(Title = "动态口令", View = "setting/safety/dyncode_secret.html", Style = Style.WS_OVERLAPPED, Width = 600, Height = 300, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class LoginSafeSecretWindow : BaseWindow<LoginSafeSecretParams>
     {
         public LoginSafeSecretWindow()
@@ -663,7 +663,7 @@ namespace LorreZo.Control
 
 
     // 微信自动登录绑定
-    [Window(Title = "绑定微信", View = "setting/safety/bind_weixin.html", Style = Htmlayout.Style.ToolWindowStyles, Width = 300, Height = 300)]
+    [Window(Title = "绑定微信", View = "setting/safety/bind_weixin.html", Style = Style.WS_OVERLAPPED, Width = 300, Height = 300, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class WeixinAuthBindWindow : BaseWindow<int>
     {
         public WeixinAuthBindWindow()
@@ -686,7 +686,7 @@ namespace LorreZo.Control
     }
 
     // 安全登录
-    [Window(View = "setting/safety/login_safe.html", Title = "安全登录", Style = Htmlayout.Style.ToolWindowStyles, Width = 800, Height = 600)]
+    [Window(View = "setting/safety/login_safe.html", Title = "安全登录", Style = Style.WS_OVERLAPPED, Width = 800, Height = 600, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class LoginSafeWindow : BaseWindow<object>
     {
         int loginCtrl;

@@ -5,20 +5,15 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Htmlayout;
-using Htmlayout.Audio;
-using Htmlayout.Event;
-using LorreZo.WindowTool;
 using LorreZo.Service;
 using LorreZo.Model;
 using LorreZo.Control;
-using LorreZo.Event;
 using fastJSON;
 using CommonUtil;
-using LorreZo.Extensions;
 
 namespace LorreZo.Control
 {
-	[Window(View = "setting/strategy/virtual_warehouse_lock_strategy_edit.html", Title = "虚拟仓锁定策略编辑", Width = 1200, Height = 800, Style = Style.HTMLAYOUT_WINDOW_COORDINATES_WINDOW_SIZE | Style.HTMLAYOUT_SYSINFO | Style.HTMLAYOUT_RESIZABLE | Style.HTMLAYOUT_MINIMIZE_BOX | Style.HTMLAYOUT_MAXIMIZE_BOX | Style.HTMLAYOUT_CONTROLS | Style.WS_CLIPCHILDREN | Style.WS_TABSTOP | Style.WS_CAPTION| Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
+	[Window(View = "setting/strategy/virtual_warehouse_lock_strategy_edit.html", Title = "虚拟仓锁定策略编辑", Width = 1200, Height = 800, Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_CLIPCHILDREN | Style.WS_TABSTOP)]
 	internal class VirtualWarehouseLockStrategyEditWindow : BaseWindow<int>
 	{
 		private ErrorListWindow errorWin;

@@ -16,7 +16,7 @@ namespace LorreZo.Control
     /// internal warehouses.
     /// </summary>
     [Window(
-        Style      = Style.ALERT | Style.CAPTION | Style.RESIZE_MAXIMIZE,
+        Style      = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
         View       = "setting/duty_select.html",
         Title      = "选择仓库",
         Width      = 960,

@@ -22,6 +22,12 @@ namespace CommonUtil
         {
             list.Add(new Tuple<string, string, string>(key, value1, value2));
         }
+        /// <summary>Each entry is a two- or three-string Tuple, read by its Item fields.</summary>
+        public IEnumerator<dynamic> GetEnumerator()
+        {
+            return list.GetEnumerator();
+        }
+
         IEnumerator IEnumerable.GetEnumerator()
         {
             return ((IEnumerable)list).GetEnumerator();

@@ -54,6 +54,18 @@ namespace Htmlayout
         /// </summary>
         public uint Code = 256;
 
+        /// <summary>
+        /// The event groups that Code can name; Window picks the handler's callback shape by them.
+        /// </summary>
+        public const uint MOUSE_DOWN_EVENT = (uint)EventGroups.HANDLE_MOUSE, KEY_DOWN_EVENT = (uint)EventGroups.HANDLE_KEY,
+            FOCUS_COMING_EVENT = (uint)EventGroups.HANDLE_FOCUS, BEHAVIOR_EVENT = (uint)EventGroups.HANDLE_BEHAVIOR_EVENT;
+
+        /// <summary>
+        /// Other names some screens give the target selector.
+        /// </summary>
+        public string Selector { get { return Target; } set { Target = value; } }
+        public string Key { get { return Target; } set { Target = value; } }
+
         public EventAttribute() { }
 
         public EventAttribute(string target)
@@ -81,49 +93,49 @@ namespace Htmlayout
     [AttributeUsage(AttributeTargets.Method)]
     public class ClickAttribute : EventAttribute
     {
-        public ClickAttribute(string target) : base(target) { Cmd = (uint)BEHAVIOR_EVENTS.BUTTON_CLICK; }
+        public ClickAttribute(string target = null) : base(target) { Cmd = (uint)BehaviorEvents.BUTTON_CLICK; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PressAttribute : EventAttribute
     {
-        public PressAttribute(string target) : base(target) { Cmd = (uint)BEHAVIOR_EVENTS.BUTTON_PRESS; }
+        public PressAttribute(string target) : base(target) { Cmd = (uint)BehaviorEvents.BUTTON_PRESS; }
     }
 
 	[AttributeUsage(AttributeTargets.Method)]
 	public class CommandAttribute : EventAttribute
 	{
-		public CommandAttribute(string target) : base(target) { Cmd = 11; }
+		public CommandAttribute(string target = null) : base(target) { Cmd = 11; }
 	}
 
     [AttributeUsage(AttributeTargets.Method)]
     public class ClickTRAttribute : EventAttribute
     {
-        public ClickTRAttribute(string target) : base(target) { Cmd = 130; }
+        public ClickTRAttribute(string target = null) : base(target) { Cmd = 130; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class DblClickTRAttribute : EventAttribute
     {
-        public DblClickTRAttribute(string target) : base(target) { Cmd = 131; }
+        public DblClickTRAttribute(string target = null) : base(target) { Cmd = 131; }
     }    
 
     [AttributeUsage(AttributeTargets.Method)]
     public class ExpandedAttribute : EventAttribute
     {
-        public ExpandedAttribute(string target) : base(target) { Cmd = 145; }
+        public ExpandedAttribute(string target = null) : base(target) { Cmd = 145; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class SelectChangedAttribute : EventAttribute
     {
-        public SelectChangedAttribute(string target) : base(target) { Cmd = (uint)BEHAVIOR_EVENTS.SELECT_SELECTION_CHANGED; }
+        public SelectChangedAttribute(string target = null) : base(target) { Cmd = (uint)BehaviorEvents.SELECT_SELECTION_CHANGED; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class ButtonStateChangedAttribute : EventAttribute
     {
-        public ButtonStateChangedAttribute(string target) : base(target) { Cmd = (uint)BEHAVIOR_EVENTS.BUTTON_STATE_CHANGED; }
+        public ButtonStateChangedAttribute(string target) : base(target) { Cmd = (uint)BehaviorEvents.BUTTON_STATE_CHANGED; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -135,28 +147,28 @@ namespace Htmlayout
     [AttributeUsage(AttributeTargets.Method)]
     public class EditValueChangedAttribute : EventAttribute
     {
-        public EditValueChangedAttribute(string target) : base(target) { Cmd = (uint)BEHAVIOR_EVENTS.EDIT_VALUE_CHANGED; }
+        public EditValueChangedAttribute(string target = null) : base(target) { Cmd = (uint)BehaviorEvents.EDIT_VALUE_CHANGED; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class UpdatePopupUIAttribute : EventAttribute
     {
-        public UpdatePopupUIAttribute(string target) : base(target) { Cmd = 7; }
+        public UpdatePopupUIAttribute(string target = null) : base(target) { Cmd = 7; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PopupDismissedAttribute : EventAttribute
     {
-        public PopupDismissedAttribute(string target) : base(target) { Cmd = (uint)BEHAVIOR_EVENTS.POPUP_DISMISSED; }
+        public PopupDismissedAttribute(string target) : base(target) { Cmd = (uint)BehaviorEvents.POPUP_DISMISSED; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class GotFocusAttribute : EventAttribute
     {
-        public GotFocusAttribute(string target)
+        public GotFocusAttribute(string target = null)
             : base(target)
         {
-            Code = (uint)EventCode.FOCUS;
+            Code = (uint)EventGroups.HANDLE_FOCUS;
             // The same Cmd values 32768 and 32769 are used by KeyDown and KeyUp, so a handler is
             // told apart only by the Code set on the line above; both fields must be set together.
             Cmd = 32768;
@@ -166,10 +178,10 @@ namespace Htmlayout
     [AttributeUsage(AttributeTargets.Method)]
     public class LostFocusAttribute : EventAttribute
     {
-        public LostFocusAttribute(string target)
+        public LostFocusAttribute(string target = null)
             : base(target)
         {
-            Code = (uint)EventCode.FOCUS;
+            Code = (uint)EventGroups.HANDLE_FOCUS;
             Cmd = 32769;
         }
     }
@@ -180,8 +192,8 @@ namespace Htmlayout
         public MouseDownAttribute(string target)
             : base(target)
         {
-            Code = (uint)EventCode.MOUSE;
-            Cmd = (uint)MouseEvent.MOUSE_DOWN;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.DOWN;
         }
     }
 
@@ -191,8 +203,8 @@ namespace Htmlayout
         public MouseUpAttribute(string target)
             : base(target)
         {
-            Code = (uint)EventCode.MOUSE;
-            Cmd = (uint)MouseEvent.MOUSE_UP;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.UP;
         }
     }
 
@@ -202,19 +214,19 @@ namespace Htmlayout
         public MouseWheelAttribute(string target)
             : base(target)
         {
-            Code = (uint)EventCode.MOUSE;
-            Cmd = (uint)MouseEvent.MOUSE_WHEEL;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.WHEEL;
         }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class MouseClickAttribute : EventAttribute
     {
-        public MouseClickAttribute(string target)
+        public MouseClickAttribute(string target = null)
             : base(target)
         {
-            Code = (uint)EventCode.MOUSE;
-            Cmd = (uint)MouseEvent.MOUSE_CLICK;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.CLICK;
         }
     }
 
@@ -224,8 +236,8 @@ namespace Htmlayout
         public MouseDblClickAttribute(string target)
             : base(target)
         {
-            Code = (uint)EventCode.MOUSE;
-            Cmd = (uint)MouseEvent.MOUSE_DBL_CLICK;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.DCLICK;
         }
     }
 
@@ -235,8 +247,8 @@ namespace Htmlayout
         public MouseMoveAttribute(string target)
             : base(target)
         {
-            Code = (uint)EventCode.MOUSE;
-            Cmd = (uint)MouseEvent.MOUSE_MOVE;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.MOVE;
         }
     }
 
@@ -246,8 +258,8 @@ namespace Htmlayout
         public DropAttribute(string target)
             : base(target)
         {
-            Code = (uint)EventCode.MOUSE;
-            Cmd = (uint)MouseEvent.DROP;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
+            Cmd = (uint)MouseEvents.DROP;
         }
     }
 
@@ -261,7 +273,7 @@ namespace Htmlayout
         public MouseEventAttribute(string target, uint cmd)
             : base(target)
         {
-            Code = (uint)EventCode.MOUSE;
+            Code = (uint)EventGroups.HANDLE_MOUSE;
             Cmd = cmd;
         }
     }
@@ -269,10 +281,10 @@ namespace Htmlayout
     [AttributeUsage(AttributeTargets.Method)]
     public class KeyDownAttribute : EventAttribute
     {
-        public KeyDownAttribute(string target)
+        public KeyDownAttribute(string target = null)
             : base(target)
         {
-            Code = (uint)EventCode.KEY;
+            Code = (uint)EventGroups.HANDLE_KEY;
             // Pairs with Code KEY; under Code FOCUS the same number marks GotFocus, so Cmd alone
             // is not unique.
             Cmd = 32768;
@@ -282,10 +294,10 @@ namespace Htmlayout
     [AttributeUsage(AttributeTargets.Method)]
     public class KeyUpAttribute : EventAttribute
     {
-        public KeyUpAttribute(string target)
+        public KeyUpAttribute(string target = null)
             : base(target)
         {
-            Code = (uint)EventCode.KEY;
+            Code = (uint)EventGroups.HANDLE_KEY;
             Cmd = 32769;
         }
     }
@@ -296,8 +308,8 @@ namespace Htmlayout
         public KeyCharAttribute(string target)
             : base(target)
         {
-            Code = (uint)EventCode.KEY;
-            Cmd = (uint)KeyEvent.KEY_CHAR;
+            Code = (uint)EventGroups.HANDLE_KEY;
+            Cmd = (uint)KeyEvents.CHAR;
         }
     }
 
@@ -314,7 +326,8 @@ namespace Htmlayout
         /// or null selector is kept as given.
         /// </summary>
         public string Selector;
-        public BindAttribute(string selector)
+        public string Key { get { return Selector; } set { Selector = value; } }
+        public BindAttribute(string selector = null)
         {
             this.Selector = selector;
         }
@@ -334,6 +347,10 @@ namespace Htmlayout
 
     public class KeyArguments
     {
+        /// <summary>
+        /// Virtual-key codes that KeyCode carries.
+        /// </summary>
+        public enum KEY : uint { ENTER = 0x0D, ESCAPE = 0x1B, F2 = 0x71 }
         public Element Target;
         public uint KeyCode;
         public uint AltState;

@@ -43,6 +43,15 @@ namespace Htmlayout
         public const int SOH_REPLACE = 3;
         public const int SOH_INSERT_BEFORE = 4;
         public const int SOH_INSERT_AFTER = 5;
+
+        /// <summary>
+        /// State bits under their short names, as screens write them: SetState(0, STATE_DISABLED).
+        /// </summary>
+        public const ElementState STATE_CHECKED = ElementState.STATE_CHECKED, STATE_CURRENT = ElementState.STATE_CURRENT,
+            STATE_DISABLED = ElementState.STATE_DISABLED, STATE_EXPANDED = ElementState.STATE_EXPANDED,
+            STATE_FOCUS = ElementState.STATE_FOCUS, STATE_INCOMPLETE = ElementState.STATE_INCOMPLETE,
+            STATE_READONLY = ElementState.STATE_READONLY;
+
         // No need for this to be public
         HandleRef handle;
 
@@ -277,6 +286,55 @@ namespace Htmlayout
               HandleRef he,
               out uint type);
             
+
+            // The SDK hands a control's value over as a VALUE. Here it travels as UTF-16 JSON text
+            // (string, number, true/false, array or map); text handed out stays the engine's.
+            [DllImport("htmlayout", EntryPoint = "HTMLayoutControlGetValue")]
+            public static extern int HTMLayoutControlGetValue(
+              HandleRef he,
+              out IntPtr json);
+
+            [DllImport("htmlayout", EntryPoint = "HTMLayoutControlSetValue")]
+            public static extern int HTMLayoutControlSetValue(
+              HandleRef he,
+              [MarshalAs(UnmanagedType.LPWStr)] string json,
+              bool update);
+
+            // Called once a match, in document order; returning true stops the search.
+            public delegate bool HTMLayoutElementCallback(IntPtr he, IntPtr param);
+
+            [DllImport("htmlayout", EntryPoint = "HTMLayoutSelectElementsW")]
+            public static extern int HTMLayoutSelectElementsW(
+              HandleRef he,
+              [MarshalAs(UnmanagedType.LPWStr)] string selector,
+              HTMLayoutElementCallback callback,
+              IntPtr param);
+
+            [DllImport("htmlayout", EntryPoint = "HTMLayoutGetElementInnerText16")]
+            public static extern int HTMLayoutGetElementInnerText16(
+              HandleRef he,
+              out IntPtr utf16words);
+
+            [DllImport("htmlayout", EntryPoint = "HTMLayoutGetElementHtml")]
+            public static extern int HTMLayoutGetElementHtml(
+              HandleRef he,
+              out IntPtr utf8bytes,
+              bool outer);
+
+            [DllImport("htmlayout", EntryPoint = "HTMLayoutInsertElement")]
+            public static extern int HTMLayoutInsertElement(
+              HandleRef he,
+              HandleRef hparent,
+              int index);
+
+            [DllImport("htmlayout", EntryPoint = "HTMLayoutDetachElement")]
+            public static extern int HTMLayoutDetachElement(HandleRef he);
+
+            [DllImport("htmlayout", EntryPoint = "HTMLayoutDeleteElement")]
+            public static extern int HTMLayoutDeleteElement(HandleRef he);
+
+            [DllImport("htmlayout", EntryPoint = "HTMLayoutSwapElements")]
+            public static extern int HTMLayoutSwapElements(HandleRef he1, HandleRef he2);
 
             [DllImport("htmlayout", EntryPoint = "HTMLayoutEnqueueMeasure")]
             public static extern int HTMLayoutEnqueueMeasure(
@@ -648,7 +706,7 @@ namespace Htmlayout
         {
             RECT pos;
             // Invalidates the element's border box in its window without erasing the background.
-            HtmlayoutNative.HTMLayoutGetElementLocation(handle, out pos, (int)ElementAreas.HAIL_IDR_BORDERS);
+            HtmlayoutNative.HTMLayoutGetElementLocation(handle, out pos, (int)ElementAreas.BORDER_BOX);
             IntPtr hwnd = IntPtr.Zero;
             HtmlayoutNative.HTMLayoutGetElementHwnd(handle, out hwnd, false);
             HtmlayoutNative.InvalidateRect(hwnd, ref pos, 0);
@@ -709,7 +767,7 @@ namespace Htmlayout
             RECT r;
             // The border box is taken relative to the root, so x and y must be given in root
             // coordinates.
-            HtmlayoutNative.HTMLayoutGetElementLocation(handle, out r, (int)ElementAreas.HAIL_ROOT_RELATIVE | (int)ElementAreas.HAIL_IDR_BORDERS);
+            HtmlayoutNative.HTMLayoutGetElementLocation(handle, out r, (int)ElementAreas.ROOT_RELATIVE | (int)ElementAreas.BORDER_BOX);
             POINT p = new POINT(x, y);
             return HtmlayoutNative.PtInRect(ref r, ref p);
         }
@@ -767,7 +825,7 @@ namespace Htmlayout
             }
         }
 
-        public Element SetHtml(string html, int place)
+        public Element SetHtml(string html, int place = SIH_REPLACE_CONTENT)
         {            
             // The HTML is passed as UTF-8 bytes with an explicit length, not as a terminated
             // string. "é" becomes 2 bytes.

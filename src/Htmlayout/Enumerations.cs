@@ -157,6 +157,7 @@ namespace Htmlayout
     /// </summary>
     public enum ElementState : uint
     {
+        STATE_NONE = 0,             // no state bits, for the unused side of SetState
         STATE_LINK = 0x00000001,    // :link state of A element
         STATE_HOVER = 0x00000002,   // mouse over element
         STATE_ACTIVE = 0x00000004,   // element activation - mouse click on element or it is an anchor and has focus.

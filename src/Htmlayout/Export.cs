@@ -19,6 +19,21 @@ namespace Htmlayout
     }
 
     [StructLayout(LayoutKind.Sequential)]
+    public struct POINT
+    {
+        public int X, Y;
+        public POINT(int x, int y) { X = x; Y = y; }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct RECT
+    {
+        public int Left, Top, Right, Bottom;
+        public int Width { get { return Right - Left; } }
+        public int Height { get { return Bottom - Top; } }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
     public struct METHOD_ID
     {
         /// <summary>
@@ -26,6 +41,20 @@ namespace Htmlayout
         /// SELECTION_PARAMS.
         /// </summary>
         public uint MethodID;
+    }
+
+    /// <summary>
+    /// XCALL request for HTMLayoutCallBehaviorMethod, led by its METHOD_ID as SELECTION_PARAMS is.
+    /// The SDK passes json::value arguments and result; here both travel as UTF-16 JSON text.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct XCALL_PARAMS
+    {
+        public METHOD_ID MethodID;
+        public IntPtr MethodName; // ANSI name of the behavior's script method
+        public uint Argc;
+        public IntPtr Argv;       // JSON array of the Argc arguments
+        public IntPtr Retval;     // set by the engine: JSON of the result, or zero for none
     }
 
     /*Cursor Type*/

@@ -8,7 +8,7 @@ namespace Htmlayout {
 
         public OptionList() { }
 
-        public void Add(object key, object value, object title) {
+        public void Add(object key, object value, object title = null) {
             list.Add(new Tuple<object, object, object>(key, value, title));
         }
 

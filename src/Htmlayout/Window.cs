@@ -239,7 +239,7 @@ namespace Htmlayout {
 		public extern bool Validate(string selector = null,bool skipHidden = true);
 
 		[MethodImpl (MethodImplOptions.InternalCall)]
-		public extern bool ShowWindow(int show);
+		public extern bool ShowWindow(int show = SW_SHOW);
 
 		[MethodImpl (MethodImplOptions.InternalCall)]
 		public extern void SetWindowSize(int w,int h,int l,int t);
@@ -291,7 +291,7 @@ namespace Htmlayout {
 		public extern void UnVideoNotify();
 
 		[MethodImpl (MethodImplOptions.InternalCall)]
-		public static extern Element FromName(string name);
+		public static extern Window FromName(string name);
 		
 		[MethodImpl (MethodImplOptions.InternalCall)]
 		public static extern Element FromHWND(IntPtr hWnd);

@@ -5,7 +5,6 @@ using LorreZo.Control;
 using System.Reflection;
 using CommonUtil;
 using LorreZo.Service;
-using LorreZo.Service.Face;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 using System.Net.Sockets;

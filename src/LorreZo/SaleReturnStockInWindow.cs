@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
 using Htmlayout;
-using HtmlayoutMouseButton;
 using Microsoft.Win32;
 using LorreZo.Service;
 using CommonUtil;
@@ -19,7 +18,7 @@ namespace LorreZo
         /// Stock-in order for returned goods, created from a selected refund order or loaded from
         /// an existing one.
         /// </summary>
-        [Window(View = "stock/stock_in/sales_refund/stock_in_refund.html", Title = "退货入库单", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_VISIBLE | Style.WS_CENTER, Width = 1024, Height = 768)]
+        [Window(View = "stock/stock_in/sales_refund/stock_in_refund.html", Title = "退货入库单", Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU, Width = 1024, Height = 768)]
         class SaleReturnStockInWindow : StockInEditableWindow
         {
             bool manageBatchExpireDate;

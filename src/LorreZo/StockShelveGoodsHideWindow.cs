@@ -1,5 +1,4 @@
 using Htmlayout;
-using HtmlayoutMouseButton;
 using LorreZo.Model;
 
 namespace LorreZo

@@ -1,6 +1,5 @@
 using CommonUtil;
 using Htmlayout;
-using HtmlayoutMouseButton;
 using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Service;

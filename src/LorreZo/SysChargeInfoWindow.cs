@@ -1,5 +1,4 @@
 using Htmlayout;
-using HtmlayoutMouseButton;
 using System.Linq;
 using LorreZo.Model;
 using LorreZo.Service;

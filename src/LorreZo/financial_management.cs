@@ -16,7 +16,7 @@ namespace LorreZo
 		/// Modal dialog for the billing day and repayment delay day of the resellers in args, keyed
 		/// by reseller id with names as values.
 		/// </summary>
-		[Window(View = "fenxiao/provider/finance/fenxiao_payment_days_strategy.html", Title = "账期设置", Style = Style.WS_POPUP_WINDOW | Style.WS_EX_DLGMODALFRAME, Width = 400, Height = 300)]
+		[Window(View = "fenxiao/provider/finance/fenxiao_payment_days_strategy.html", Title = "账期设置", Style = Style.WS_POPUPWINDOW, Width = 400, Height = 300, ExStyle = ExStyle.WS_EX_DLGMODALFRAME)]
 		public class PaymentDaysStrategyWindow : BaseWindow<Dictionary<string, string>>
 		{
 			public PaymentDaysStrategyWindow () : base () {}
@@ -257,7 +257,7 @@ namespace LorreZo
 		/// <summary>
 		/// (供销商）配置
 		/// </summary>
-		[Window(View = "fenxiao/provider/account/fenxiao_config.html", Title = "分销-基本设置", Style = Style.WS_POPUP_WINDOW | Style.WS_EX_DLGMODALFRAME, Width = 800, Height = 790)]
+		[Window(View = "fenxiao/provider/account/fenxiao_config.html", Title = "分销-基本设置", Style = Style.WS_POPUPWINDOW, Width = 800, Height = 790, ExStyle = ExStyle.WS_EX_DLGMODALFRAME)]
 		internal class FenxiaoSettingWindow : SimpleConfigWindow {
 
 			/// <summary>
@@ -408,7 +408,7 @@ namespace LorreZo
 		}//end of FenxiaoSettingWindow 
 
 
-		[Window(View = "fenxiao/fenxiao/account/fenxiao_config.html", Title = "我是分销商-基本设置", Style = Style.WS_POPUP_WINDOW | Style.WS_EX_DLGMODALFRAME, Width = 900, Height = 600)]
+		[Window(View = "fenxiao/fenxiao/account/fenxiao_config.html", Title = "我是分销商-基本设置", Style = Style.WS_POPUPWINDOW, Width = 900, Height = 600, ExStyle = ExStyle.WS_EX_DLGMODALFRAME)]
 		internal class FenxiaoFxSettingWindow : SimpleConfigWindow {
 			public FenxiaoFxSettingWindow () : base () {}
 			protected override void OnLoad () {
@@ -465,7 +465,7 @@ namespace LorreZo
 		/// <summary>
 		/// (分销商）设置店铺信息
 		/// </summary>
-		[Window(View = "fenxiao/fenxiao_base_info_edit.html", Title = "请维护...", Style = Style.WS_POPUP_WINDOW | Style.WS_EX_DLGMODALFRAME, Width = 500, Height = 230)]
+		[Window(View = "fenxiao/fenxiao_base_info_edit.html", Title = "请维护...", Style = Style.WS_POPUPWINDOW, Width = 500, Height = 230, ExStyle = ExStyle.WS_EX_DLGMODALFRAME)]
 		internal class FenxiaoSetBaseInfoWindow : BaseWindow<int> {
 			public FenxiaoSetBaseInfoWindow () : base () {}
 

@@ -7,14 +7,12 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using CommonUtil;
 using Htmlayout;
-using HtmlayoutMouseButton;
 using Microsoft.Win32;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using LorreZo.Service;
 using LorreZo.Model;
 using static HtmlayoutMouseButton.FixCloseButton;
-using LorreZo.OrderManager;
 using System.CodeDom;
 
 namespace LorreZo
@@ -25,7 +23,7 @@ namespace LorreZo
         /// Window for assigning who is notified about each external warehouse; args is the duty
         /// type used for every row and every DutyArrange call.
         /// </summary>
-        [Window(Style = Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_CAPTION | Style.WS_CENTER, View = "setting/duty_select.html", Title = "选择外仓", Width = 960, Height = 640)]
+        [Window(Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU, View = "setting/duty_select.html", Title = "选择外仓", Width = 960, Height = 640)]
         class outWarehouseSelectWindow : BaseWindow<int>
         {
             [Bind("td.temp > widget")]

@@ -6,7 +6,6 @@ using System.Linq;
 using LorreZo.Control;
 using LorreZo.Service;
 using WebSocketSharp;
-using LorreZo.Util;
 using Htmlayout;
 
 namespace LorreZo.Model {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Control;
 using LorreZo.Service;
-using LorreZo.Util;
 
 namespace LorreZo.Model {
     /// <summary>

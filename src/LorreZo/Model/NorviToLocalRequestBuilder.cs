@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using LorreZo.Control;
 using LorreZo.Service;
-using LorreZo.Util;
 
 namespace LorreZo.Model {
     /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using LorreZo.Control.BatchPrintUtils;
+using static LorreZo.Control.BatchPrintUtils;
 using CommonUtil;
 
 namespace LorreZo.Service

@@ -17,7 +17,7 @@ namespace LorreZo.Service
             var key = templateId + "__" + printerName;
             if (templates.ContainsKey(key)) return templates[key];
 
-            var t = PrintTemplate.Load(templateId, printerName, forPdf: false, useNorvitoPrintHelp: Control.PrintSetting.UseNorvitoPrintHelpPrint.GetValue());
+            var t = PrintTemplate.Load(templateId, printerName);
             templates[key] = t;
             // Init runs only on first load, after caching, so a throwing init still leaves it
             // cached.
