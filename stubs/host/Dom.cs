@@ -1,0 +1,469 @@
+// Stand-in for the HTMLayout engine's DOM: the functions that stubs/htmlayout exports land here.
+// Each window's view is parsed by AngleSharp; element handles are small numbers kept in a table,
+// element states are kept as hidden "hl-" attributes (so state selectors such as :checked work),
+// and values and runtime styles are kept beside the DOM. Nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.RegularExpressions;
+using AngleSharp.Dom;
+using AngleSharp.Html.Parser;
+
+namespace Host
+{
+    static class Dom
+    {
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        delegate IntPtr Dispatcher(IntPtr name, IntPtr a0, IntPtr a1, IntPtr a2, IntPtr a3, IntPtr a4, IntPtr a5);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        delegate bool ElementCallback(IntPtr he, IntPtr param);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        delegate int CompareCallback(IntPtr a, IntPtr b, IntPtr param);
+
+        [DllImport("libhtmlayout.so")]
+        static extern void HostSetDispatcher(Dispatcher d);
+
+        static Dispatcher dispatcher;
+        static readonly Dictionary<IntPtr, Func<IntPtr[], long>> byPointer = new Dictionary<IntPtr, Func<IntPtr[], long>>();
+        static readonly Dictionary<string, Func<IntPtr[], long>> functions = new Dictionary<string, Func<IntPtr[], long>>();
+        public static readonly HtmlParser Parser = new HtmlParser();
+        static readonly IDocument scratch = Parser.ParseDocument("<html><body></body></html>");
+
+        static readonly List<IElement> elements = new List<IElement> { null };
+        static readonly Dictionary<IElement, int> ids = new Dictionary<IElement, int>();
+        static readonly Dictionary<IElement, object> values = new Dictionary<IElement, object>();
+        static readonly Dictionary<IElement, Dictionary<string, string>> styles = new Dictionary<IElement, Dictionary<string, string>>();
+
+        // Bit n of an HTMLayout element state is kept as the attribute "hl-" + States[n].
+        static readonly string[] States = { "link", "hover", "active", "focus", "visited", "current", "checked", "disabled",
+            "readonly", "expanded", "collapsed", "incomplete", "animating", "focusable", "anchor", "synthetic",
+            "owns-popup", "tabfocus", "empty-state", "busy", "drag-over", "drop-target", "moving", "copying",
+            "drag-source", "drop-marker", "pressed", "popup", "is-ltr", "is-rtl" };
+        static readonly Regex statePseudo = new Regex(@":(link|hover|active|focus|visited|current|checked|disabled|readonly|expanded|collapsed|busy|pressed|popup|anchor)(?![\w(-])");
+
+        public static void Init()
+        {
+            dispatcher = Dispatch;
+            HostSetDispatcher(dispatcher);
+            Register();
+        }
+
+        static IntPtr Dispatch(IntPtr name, IntPtr a0, IntPtr a1, IntPtr a2, IntPtr a3, IntPtr a4, IntPtr a5)
+        {
+            Func<IntPtr[], long> f;
+            lock (byPointer) {
+                if (!byPointer.TryGetValue(name, out f)) {
+                    var n = Marshal.PtrToStringAnsi(name);
+                    if (!functions.TryGetValue(n, out f)) f = a => { Console.WriteLine("HOST htmlayout " + n + " (not handled)"); return 5; };
+                    byPointer[name] = f;
+                }
+            }
+            return (IntPtr)f(new[] { a0, a1, a2, a3, a4, a5 });
+        }
+
+        // ---- handles, strings and values crossing the boundary ----
+        public static IntPtr H(IElement e)
+        {
+            if (e == null) return IntPtr.Zero;
+            lock (ids) {
+                int id;
+                if (!ids.TryGetValue(e, out id)) { id = elements.Count; elements.Add(e); ids[e] = id; }
+                return (IntPtr)id;
+            }
+        }
+        public static IElement E(IntPtr h)
+        {
+            long i = (long)h;
+            lock (ids) return i > 0 && i < elements.Count ? elements[(int)i] : null;
+        }
+        static readonly IntPtr[] strings = new IntPtr[1024];
+        static int nextString;
+        // Strings handed out stay valid for the next 1024 strings, as an engine's do until the element changes.
+        static IntPtr Keep(IntPtr p)
+        {
+            if (strings[nextString] != IntPtr.Zero) Marshal.FreeHGlobal(strings[nextString]);
+            strings[nextString] = p;
+            nextString = (nextString + 1) % strings.Length;
+            return p;
+        }
+        static IntPtr Uni(string s) { return s == null ? IntPtr.Zero : Keep(Marshal.StringToHGlobalUni(s)); }
+        static IntPtr Utf8(string s)
+        {
+            if (s == null) return IntPtr.Zero;
+            var b = Encoding.UTF8.GetBytes(s + "\0");
+            var p = Marshal.AllocHGlobal(b.Length);
+            Marshal.Copy(b, 0, p, b.Length);
+            return Keep(p);
+        }
+        static string WStr(IntPtr p) { return p == IntPtr.Zero ? null : Marshal.PtrToStringUni(p); }
+        static string AStr(IntPtr p) { return p == IntPtr.Zero ? null : Marshal.PtrToStringAnsi(p); }
+        static void Out(IntPtr p, IntPtr v) { if (p != IntPtr.Zero) Marshal.WriteIntPtr(p, v); }
+        static void Out(IntPtr p, int v) { if (p != IntPtr.Zero) Marshal.WriteInt32(p, v); }
+        static int I(IntPtr v) { return (int)(long)v; }
+        static bool B(IntPtr v) { return ((long)v & 0xffffffff) != 0; }
+
+        static void F(string name, Func<IntPtr[], long> f) { functions[name] = f; }
+        static void F(string name, Func<IElement, IntPtr[], long> f)
+        {
+            functions[name] = a => { var e = E(a[0]); return e == null ? 2 : f(e, a); };
+        }
+
+        static void Register()
+        {
+            F("HTMLayout_UseElement", a => 0);
+            F("HTMLayout_UnuseElement", a => 0);
+            F("HTMLayoutCreateElement", a => {
+                var e = scratch.CreateElement(AStr(a[0]));
+                var text = WStr(a[1]);
+                if (text != null) e.TextContent = text;
+                Out(a[2], H(e));
+                return 0;
+            });
+            F("HTMLayoutGetChildrenCount", (e, a) => { Out(a[1], e.Children.Length); return 0; });
+            F("HTMLayoutGetNthChild", (e, a) => { int n = I(a[1]); Out(a[2], n >= 0 && n < e.Children.Length ? H(e.Children[n]) : IntPtr.Zero); return 0; });
+            F("HTMLayoutGetParentElement", (e, a) => { Out(a[1], H(e.ParentElement)); return 0; });
+            F("HTMLayoutGetElementIndex", (e, a) => { Out(a[1], e.ParentElement == null ? 0 : e.ParentElement.Children.Index(e)); return 0; });
+            F("HTMLayoutGetAttributeCount", (e, a) => { Out(a[1], Attrs(e).Count); return 0; });
+            F("HTMLayoutGetAttributeByName", (e, a) => {
+                var name = AStr(a[1]);
+                Out(a[2], name.StartsWith("hl-") || !e.HasAttribute(name) ? IntPtr.Zero : Uni(e.GetAttribute(name)));
+                return 0;
+            });
+            F("HTMLayoutGetNthAttribute", (e, a) => {
+                var list = Attrs(e); int n = I(a[1]);
+                if (n < 0 || n >= list.Count) return 4;
+                Out(a[2], Utf8(list[n].Name)); Out(a[3], Uni(list[n].Value));
+                return 0;
+            });
+            F("HTMLayoutSetAttributeByName", (e, a) => {
+                var name = AStr(a[1]); var value = WStr(a[2]);
+                if (value == null) e.RemoveAttribute(name); else e.SetAttribute(name, value);
+                return 0;
+            });
+            F("HTMLayoutGetStyleAttribute", (e, a) => { Out(a[2], Uni(Style(e, AStr(a[1])))); return 0; });
+            F("HTMLayoutSetStyleAttribute", (e, a) => {
+                Dictionary<string, string> s;
+                if (!styles.TryGetValue(e, out s)) styles[e] = s = new Dictionary<string, string>();
+                var name = AStr(a[1]); var value = WStr(a[2]);
+                if (value == null) s.Remove(name); else s[name] = value;
+                return 0;
+            });
+            F("HTMLayoutSelectParentW", (e, a) => {
+                var sel = WStr(a[1]); int depth = I(a[2]); var found = IntPtr.Zero;
+                int n = 0;
+                for (var p = e; p != null && (depth <= 0 || n < depth); p = p.ParentElement, n++)
+                    if (Matches(p, sel)) { found = H(p); break; }
+                Out(a[3], found);
+                return 0;
+            });
+            F("HTMLayoutSelectElementsW", (e, a) => Select(e, WStr(a[1]), a[2], a[3]));
+            F("HTMLayoutGetElementHwnd", (e, a) => { var w = Windows.Of(e); Out(a[1], w == null ? IntPtr.Zero : (IntPtr)w.Id); return 0; });
+            F("HTMLayoutGetElementUID", (e, a) => { Out(a[1], I(H(e))); return 0; });
+            F("HTMLayoutGetElementByUID", a => { Out(a[2], E(a[1]) == null ? IntPtr.Zero : a[1]); return 0; });
+            F("HTMLayoutGetElementType", (e, a) => { Out(a[1], Utf8(e.LocalName)); return 0; });
+            F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(e.TextContent)); return 0; });
+            F("HTMLayoutControlGetValue", (e, a) => { Out(a[1], Uni(Json.Write(GetValue(e)))); return 0; });
+            F("HTMLayoutControlSetValue", (e, a) => { SetValue(e, Json.Read(WStr(a[1]))); return 0; });
+            F("HTMLayoutSwapElements", (e, a) => {
+                var other = E(a[1]);
+                if (other == null) return 2;
+                var mark = e.Owner.CreateComment("");
+                e.Parent.ReplaceChild(mark, e);
+                other.Parent.ReplaceChild(e, other);
+                mark.Parent.ReplaceChild(other, mark);
+                return 0;
+            });
+            F("HTMLayoutSetElementInnerText16", (e, a) => {
+                e.TextContent = a[1] == IntPtr.Zero ? "" : Marshal.PtrToStringUni(a[1], I(a[2]));
+                return 0;
+            });
+            F("HTMLayoutGetElementHtml", (e, a) => { Out(a[1], Utf8(Html(e, B(a[2])))); return 0; });
+            F("HTMLayoutSetElementHtml", (e, a) => {
+                var bytes = new byte[I(a[2])];
+                if (bytes.Length > 0) Marshal.Copy(a[1], bytes, 0, bytes.Length);
+                SetHtml(e, Encoding.UTF8.GetString(bytes), I(a[3]));
+                return 0;
+            });
+            F("HTMLayoutGetElementState", (e, a) => { Out(a[1], (int)GetState(e)); return 0; });
+            F("HTMLayoutSetElementState", (e, a) => { SetState(e, (uint)I(a[1]), (uint)I(a[2])); return 0; });
+            F("HTMLayoutIsElementEnabled", (e, a) => { Out(a[1], Enabled(e) ? 1 : 0); return 0; });
+            F("HTMLayoutIsElementVisible", (e, a) => { Out(a[1], Visible(e) ? 1 : 0); return 0; });
+            F("HTMLayoutCloneElement", (e, a) => { Out(a[1], H((IElement)e.Clone(true))); return 0; });
+            F("HTMLayoutInsertElement", (e, a) => {
+                var parent = E(a[1]); int index = I(a[2]);
+                if (parent == null) return 2;
+                var kids = parent.Children;
+                if (index >= 0 && index < kids.Length) parent.InsertBefore(e, kids[index]); else parent.AppendChild(e);
+                return 0;
+            });
+            F("HTMLayoutDetachElement", (e, a) => { e.Remove(); return 0; });
+            F("HTMLayoutDeleteElement", (e, a) => { e.Remove(); return 0; });
+            F("HTMLayoutSendEvent", (e, a) => {
+                bool handled = Windows.Behavior(e, (uint)I(a[1]), E(a[2]) ?? e, (uint)I(a[3]));
+                Out(a[4], handled ? 1 : 0);
+                return 0;
+            });
+            F("HTMLayoutPostEvent", (e, a) => {
+                uint code = (uint)I(a[1]), reason = (uint)I(a[3]); var source = E(a[2]) ?? e;
+                Windows.Later(() => Windows.Behavior(e, code, source, reason));
+                return 0;
+            });
+            F("HTMLayoutSortElements", (e, a) => {
+                var cmp = Marshal.GetDelegateForFunctionPointer(a[3], typeof(CompareCallback));
+                var kids = e.Children.ToList();
+                int first = Math.Max(0, I(a[1])), end = I(a[2]) < 0 ? kids.Count : Math.Min(I(a[2]), kids.Count);
+                if (end - first < 2) return 0;
+                var part = kids.GetRange(first, end - first);
+                var sorted = part.OrderBy(x => x, Comparer<IElement>.Create((x, y) => Number(Invoke(cmp, H(x), H(y), a[4])))).ToList();
+                INode next = end < kids.Count ? kids[end] : null;
+                foreach (var k in sorted) e.InsertBefore(k, next);
+                return 0;
+            });
+            F("HTMLayoutControlGetType", (e, a) => { Out(a[1], CtlType(e)); return 0; });
+            F("HTMLayoutGetRootElement", a => { var w = Windows.ById(I(a[0])); Out(a[1], w == null ? IntPtr.Zero : H(w.Root)); return 0; });
+            F("HTMLayoutGetFocusElement", a => { var w = Windows.ById(I(a[0])); Out(a[1], w == null ? IntPtr.Zero : H(w.Focus)); return 0; });
+            F("HTMLayoutGetElementLocation", (e, a) => { Zero(a[1], 16); return 0; });
+            F("HTMLayoutGetScrollInfo", (e, a) => { Zero(a[1], 8); Zero(a[2], 16); Zero(a[3], 8); return 0; });
+            F("HTMLayoutGetElementIntrinsicWidths", (e, a) => { Out(a[1], 0); Out(a[2], 0); return 0; });
+            F("HTMLayoutGetElementIntrinsicHeight", (e, a) => { Out(a[2], 0); return 0; });
+            F("HTMLayoutTrackPopupAt", (e, a) => { SetState(e, 1u << 27, 0); Out(a[3], IntPtr.Zero); return 0; });
+            F("HTMLayoutShowPopupAt", (e, a) => { SetState(e, 1u << 27, 0); return 0; });
+            F("HTMLayoutHidePopup", (e, a) => { SetState(e, 0, 1u << 27); return 0; });
+            foreach (var n in new[] { "HTMLayoutUpdateElement", "HTMLayoutUpdateElementEx", "HTMLayoutScrollToView", "HTMLayoutMoveElement",
+                "HTMLayoutMoveElementEx", "HTMLayoutEnqueueMeasure", "HTMLayoutSetCapture", "ReleaseCapture", "InvalidateRect" })
+                F(n, a => 0);
+            // Only the XCALL method is called: its arguments and result travel as UTF-16 JSON text.
+            F("HTMLayoutCallBehaviorMethod", (e, a) => {
+                if (Marshal.ReadInt32(a[1]) != 0xFF) return 5;
+                int p = IntPtr.Size;
+                var name = AStr(Marshal.ReadIntPtr(a[1], p));
+                var args = (List<object>)Json.Read(WStr(Marshal.ReadIntPtr(a[1], 3 * p)) ?? "[]");
+                var result = Windows.Xcall(e, name, args.ToArray());
+                var he = result as Htmlayout.Element;
+                Marshal.WriteIntPtr(a[1], 4 * p, result == null ? IntPtr.Zero : Uni(Json.Write(he != null ? new Dictionary<string, object> { { "helement", (long)he.Handle() } } : result)));
+                return 0;
+            });
+            F("GetKeyState", a => 0);
+            // The clipboard holds text only (format 13, UTF-16), shared with Utils.SetClipboardText.
+            foreach (var n in new[] { "OpenClipboard", "CloseClipboard", "EmptyClipboard" }) F(n, a => 1);
+            F("SetClipboardData", a => { Impl.SetClipboard(WStr(a[1])); return I(a[1]); });
+            F("IsClipboardFormatAvailable", a => I(a[0]) == 13 && Impl.Clipboard != null ? 1 : 0);
+            F("GetClipboardData", a => I(a[0]) == 13 ? (long)Uni(Impl.Clipboard) : 0);
+            F("InternetSetOption", a => { Console.WriteLine("HOST wininet.InternetSetOption " + I(a[1])); return 1; });
+            F("PtInRect", a => {
+                int l = Marshal.ReadInt32(a[0]), t = Marshal.ReadInt32(a[0], 4), r = Marshal.ReadInt32(a[0], 8), b = Marshal.ReadInt32(a[0], 12);
+                int x = Marshal.ReadInt32(a[1]), y = Marshal.ReadInt32(a[1], 4);
+                return x >= l && x < r && y >= t && y < b ? 1 : 0;
+            });
+        }
+
+        // A pointer made from a managed delegate gives that delegate back, whatever type is asked for.
+        static object Invoke(Delegate d, params object[] args)
+        {
+            try { return d.DynamicInvoke(args); } catch (System.Reflection.TargetInvocationException e) {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+        static int Number(object o) { return o is bool ? ((bool)o ? 1 : 0) : Convert.ToInt32(o); }
+        static void Zero(IntPtr p, int n) { if (p != IntPtr.Zero) for (int i = 0; i < n; i += 4) Marshal.WriteInt32(p, i, 0); }
+
+        static int Select(IElement e, string selector, IntPtr callback, IntPtr param)
+        {
+            List<IElement> found;
+            try { found = QueryAll(e, selector); } catch (Exception) { return 4; }
+            var cb = Marshal.GetDelegateForFunctionPointer(callback, typeof(ElementCallback));
+            foreach (var f in found)
+                if (Number(Invoke(cb, H(f), param)) != 0) break;
+            return 0;
+        }
+
+        // ---- selectors ----
+        static string Css(string selector) { return statePseudo.Replace(selector, m => "[hl-" + m.Groups[1].Value + "]"); }
+        public static List<IElement> QueryAll(IElement scope, string selector)
+        {
+            return scope.QuerySelectorAll(Css(selector).Replace(":root", ":scope")).ToList();
+        }
+        public static bool Matches(IElement e, string selector)
+        {
+            try { return e.Matches(Css(selector)); } catch (Exception) { return false; }
+        }
+
+        // ---- attributes, html, styles ----
+        static List<IAttr> Attrs(IElement e) { return e.Attributes.Where(x => !x.Name.StartsWith("hl-")).ToList(); }
+        public static string AttrText(IElement e)
+        {
+            return string.Concat(Attrs(e).Select(x => x.Name == "id" ? "#" + x.Value : x.Name == "class" ? "." + x.Value.Trim().Replace(' ', '.') : "[" + x.Name + (x.Value == "" ? "" : "=" + x.Value) + "]"));
+        }
+        static string Html(IElement e, bool outer)
+        {
+            var copy = (IElement)e.Clone(true);
+            foreach (var x in new[] { copy }.Concat(copy.QuerySelectorAll("*")))
+                foreach (var n in x.Attributes.Where(t => t.Name.StartsWith("hl-")).Select(t => t.Name).ToList()) x.RemoveAttribute(n);
+            return outer ? copy.OuterHtml : copy.InnerHtml;
+        }
+        static void SetHtml(IElement e, string html, int where)
+        {
+            switch (where) {
+            case 0: e.InnerHtml = html; break;
+            case 1: e.Insert(AdjacentPosition.AfterBegin, html); break;
+            case 2: e.Insert(AdjacentPosition.BeforeEnd, html); break;
+            case 3: var p = e.ParentElement; e.OuterHtml = html; e = p; break;
+            case 4: e.Insert(AdjacentPosition.BeforeBegin, html); e = e.ParentElement; break;
+            case 5: e.Insert(AdjacentPosition.AfterEnd, html); e = e.ParentElement; break;
+            }
+            if (e != null) Prepare(e);
+        }
+        public static string Style(IElement e, string name)
+        {
+            Dictionary<string, string> s; string v;
+            if (styles.TryGetValue(e, out s) && s.TryGetValue(name, out v)) return v;
+            var inline = e.GetAttribute("style");
+            if (inline == null) return null;
+            foreach (var part in inline.Split(';')) {
+                var kv = part.Split(new[] { ':' }, 2);
+                if (kv.Length == 2 && kv[0].Trim() == name) return kv[1].Trim();
+            }
+            return null;
+        }
+        public static string RuntimeStyles(IElement e)
+        {
+            Dictionary<string, string> s;
+            return styles.TryGetValue(e, out s) && s.Count > 0 ? string.Join(";", s.Select(kv => kv.Key + ":" + kv.Value)) : null;
+        }
+
+        // ---- states ----
+        public static void Prepare(IElement root)
+        {
+            foreach (var e in new[] { root }.Concat(root.QuerySelectorAll("*"))) {
+                if ((e.LocalName == "input" && e.HasAttribute("checked")) || (e.LocalName == "option" && e.HasAttribute("selected"))) e.SetAttribute("hl-checked", "");
+                if (e.HasAttribute("disabled")) e.SetAttribute("hl-disabled", "");
+                if (e.HasAttribute("readonly")) e.SetAttribute("hl-readonly", "");
+            }
+        }
+        public static uint GetState(IElement e)
+        {
+            uint bits = 0;
+            for (int i = 0; i < States.Length; i++) if (e.HasAttribute("hl-" + States[i])) bits |= 1u << i;
+            return bits;
+        }
+        public static void SetState(IElement e, uint set, uint clear)
+        {
+            for (int i = 0; i < States.Length; i++) {
+                if ((clear & (1u << i)) != 0) e.RemoveAttribute("hl-" + States[i]);
+                if ((set & (1u << i)) != 0) e.SetAttribute("hl-" + States[i], "");
+            }
+        }
+        public static string StateNames(IElement e)
+        {
+            return string.Join(",", States.Where(s => e.HasAttribute("hl-" + s)));
+        }
+        public static bool Has(IElement e, string state) { return e.HasAttribute("hl-" + state); }
+        public static void Set(IElement e, string state, bool on)
+        {
+            if (on) e.SetAttribute("hl-" + state, ""); else e.RemoveAttribute("hl-" + state);
+        }
+        public static bool Enabled(IElement e)
+        {
+            for (var p = e; p != null; p = p.ParentElement) if (Has(p, "disabled")) return false;
+            return true;
+        }
+        public static bool Visible(IElement e)
+        {
+            for (var p = e; p != null; p = p.ParentElement)
+                if (Style(p, "display") == "none" || Style(p, "visibility") == "hidden" || p.HasAttribute("hidden")) return false;
+            return true;
+        }
+
+        // ---- values ----
+        static string Type(IElement e) { return (e.GetAttribute("type") ?? "").ToLowerInvariant(); }
+        public static bool IsToggle(IElement e)
+        {
+            var t = Type(e);
+            return (e.LocalName == "input" || e.LocalName == "button" || e.LocalName == "widget") && (t == "checkbox" || t == "radio");
+        }
+        public static bool IsEdit(IElement e) { return e.LocalName == "input" || e.LocalName == "textarea" || (e.LocalName == "widget" && Type(e) != ""); }
+        static int CtlType(IElement e)
+        {
+            var t = Type(e);
+            switch (e.LocalName) {
+            case "input":
+            case "widget":
+                switch (t) {
+                case "checkbox": return 5;
+                case "radio": return 6;
+                case "button": return 4;
+                case "password": return 12;
+                case "number": case "integer": return 3;
+                case "decimal": return 15;
+                case "currency": return 16;
+                case "date": return 23;
+                case "time": return 24;
+                case "hidden": return 32;
+                default: return 2;
+                }
+            case "textarea": return 10;
+            case "select": return e.HasAttribute("multiple") ? 8 : t == "dropdown" ? 9 : 7;
+            case "button": return IsToggle(e) ? (t == "radio" ? 6 : 5) : 4;
+            case "a": return 18;
+            case "menu": return 20;
+            case "form": return 35;
+            }
+            return 0;
+        }
+        static IElement SelectedOption(IElement select)
+        {
+            return select.QuerySelector("option[hl-checked]") ?? select.QuerySelector("option");
+        }
+        public static object GetValue(IElement e)
+        {
+            if (IsToggle(e)) return Has(e, "checked");
+            object v;
+            if (values.TryGetValue(e, out v)) return v;
+            if (e.LocalName == "select") {
+                if (e.HasAttribute("multiple")) return string.Join(",", e.QuerySelectorAll("option[hl-checked]").Select(o => o.GetAttribute("value") ?? o.TextContent));
+                var o1 = SelectedOption(e);
+                return o1 == null ? null : o1.GetAttribute("value") ?? o1.TextContent;
+            }
+            if (e.LocalName == "input" || e.LocalName == "widget") return Typed(e, e.GetAttribute("value") ?? "");
+            return e.TextContent;
+        }
+        static object Typed(IElement e, string s)
+        {
+            switch (Type(e)) {
+            case "number": case "integer":
+                int i; return int.TryParse(s, out i) ? (object)i : null;
+            case "decimal": case "currency": case "numeric":
+                decimal d; return decimal.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out d) ? (object)d : null;
+            }
+            return s;
+        }
+        public static void SetValue(IElement e, object v)
+        {
+            var s = v == null ? "" : v is bool ? ((bool)v ? "1" : "0") : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+            if (IsToggle(e)) {
+                bool on = v is bool ? (bool)v : s == "1" || s.ToLowerInvariant() == "true" || s.ToLowerInvariant() == "yes";
+                if (on && Type(e) == "radio" && e.HasAttribute("name"))
+                    foreach (var r in e.Owner.QuerySelectorAll("[type=radio]").Where(x => x.GetAttribute("name") == e.GetAttribute("name"))) Set(r, "checked", false);
+                Set(e, "checked", on);
+            } else if (e.LocalName == "select") {
+                var wanted = new HashSet<string>(e.HasAttribute("multiple") ? s.Split(',') : new[] { s });
+                foreach (var o in e.QuerySelectorAll("option")) Set(o, "checked", wanted.Contains(o.GetAttribute("value") ?? o.TextContent));
+            } else if (e.LocalName == "textarea") {
+                e.TextContent = s;
+            } else if (e.LocalName == "input" || e.LocalName == "widget") {
+                values[e] = v is string || v == null ? Typed(e, s) : v;
+            } else {
+                e.TextContent = s;
+            }
+        }
+        public static string ValueText(IElement e)
+        {
+            if (!IsEdit(e) && e.LocalName != "select" && !IsToggle(e)) return null;
+            var v = GetValue(e);
+            return v is bool ? ((bool)v ? "true" : "false") : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+        }
+    }
+}

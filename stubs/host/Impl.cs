@@ -1,0 +1,210 @@
+// Stand-in host's side of the internal calls, one method per call, named Class_Method.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using AngleSharp.Dom;
+using Htmlayout;
+using Element = Htmlayout.Element;
+using LorreZo.Model;
+
+namespace Host
+{
+    static class Impl
+    {
+        static HostWindow W(Window self) { return Windows.Of(self) ?? throw new HostError("window not open"); }
+
+        // ---- devices and outside programs ----
+        public static object Device(string name, object[] args, Type ret)
+        {
+            if (!name.EndsWith(".Destroy")) Console.WriteLine("HOST " + name + " " + Json.Write(args));
+            object v;
+            if (!Data.Section("returns").TryGetValue(name, out v) || v == null)
+                return ret.IsValueType && ret != typeof(void) ? Activator.CreateInstance(ret) : null;
+            if (ret == typeof(string)) return Data.Text(v);
+            if (ret == typeof(bool)) return v is bool ? v : Data.Text(v) == "1";
+            if (ret == typeof(Array)) return ((IEnumerable)v).Cast<object>().Select(Data.Text).ToArray();
+            if (ret.IsValueType) return Convert.ChangeType(v, ret);
+            return null;
+        }
+
+        // ---- Window ----
+        static readonly Queue<string> answers = new Queue<string>();
+        public static void Answer(string a) { answers.Enqueue(a.ToLowerInvariant()); }
+        static string NextAnswer() { return answers.Count > 0 ? answers.Dequeue() : "yes"; }
+
+        static void Window_Queue(Window self, Action cb) { Windows.Later(cb); }
+        static void Window_Alert(Window self, string message, bool warning, string title) { Console.WriteLine("ALERT " + message); }
+        static bool Window_Confirm(Window self, string message, string title)
+        {
+            var a = NextAnswer();
+            Console.WriteLine("CONFIRM " + message + " -> " + a);
+            return a == "yes";
+        }
+        static bool Window_ConfirmTwoBtn(Window self, string message, string title, string yes, string no) { return Window_Confirm(self, message, title); }
+        static int Window_ConfirmTriBtn(Window self, string message, string title, string yes, string no, string cancel)
+        {
+            var a = NextAnswer();
+            Console.WriteLine("CONFIRM " + message + " -> " + a);
+            return a == "yes" ? Window.IDYES : a == "no" ? Window.IDNO : Window.IDCANCEL;
+        }
+        static void Window_SetTitle(Window self, string title) { W(self).Title = title; }
+        static int Window_SetTimeout(Action cb, int ms, bool checkProtect) { return Windows.AddTimer(cb, ms, false); }
+        static int Window_SetInterval(Action cb, int ms) { return Windows.AddTimer(cb, ms, true); }
+        static void Window_ClearTimer(int id) { Windows.ClearTimer(id); }
+        static bool Window_EnableRawInput(Window self, Delegate cb, Delegate deviceChange) { Windows.RawInput = cb; return true; }
+        static bool Window_DisableRawInput() { Windows.RawInput = null; return true; }
+        static string Window_GetRawInputDeviceName(IntPtr device) { return "scanner"; }
+        static void Window_EndDialog(Window self, int code) { Windows.Close(W(self), code); }
+        static bool Window_ShowWindow(Window self, int show) { return true; }
+        static void Window_SetWindowSize(Window self, int w, int h, int l, int t) { }
+        static bool Window_Validate(Window self, string selector, bool skipHidden)
+        {
+            var w = W(self);
+            var scope = selector == null ? new List<IElement> { w.Root } : Dom.QueryAll(w.Root, selector);
+            foreach (var e in scope.SelectMany(s => new[] { s }.Concat(s.QuerySelectorAll("[required]"))).Where(e => e.HasAttribute("required"))) {
+                if (skipHidden && !Dom.Visible(e)) continue;
+                if (string.IsNullOrEmpty(Dom.ValueText(e))) { Console.WriteLine("INVALID " + e.LocalName + Dom.AttrText(e)); return false; }
+            }
+            return true;
+        }
+        static int Window_InternalDoModal(IntPtr inst, string className, object initParams, IntPtr parent, string title)
+        {
+            return Windows.RunModal(Windows.OpenWindow(className, initParams, true, null, title));
+        }
+        static Element Window_InternalMakeWindow(IntPtr inst, string className, object initParams, IntPtr parent, string instName, bool active, string title)
+        {
+            return Windows.ElementOf(Windows.OpenWindow(className, initParams, false, instName, title));
+        }
+        static Element Window_FromName(string name) { return Windows.ElementOf(Windows.Named(name)); }
+        static Element Window_FromHWND(IntPtr hwnd) { return Windows.ElementOf(Windows.ById((int)(long)hwnd)); }
+        static void Window_InternalAddMessageEntry(IntPtr inst, uint code, uint cmd, string target, object cb)
+        {
+            var w = Windows.ById((int)(long)inst) ?? throw new HostError("no window for message entry");
+            w.Entries.Add(new Entry { Code = code, Cmd = cmd, Target = target, Callback = (Delegate)cb });
+        }
+        static IntPtr Window_InternalContainer(IntPtr inst) { return IntPtr.Zero; }
+        static IntPtr Window_InternalAxCtrl(IntPtr inst, string selector) { return IntPtr.Zero; }
+
+        // ---- databases ----
+        static void DBWraper_InternalBindParam(IntPtr st, IntPtr uses, object val, string name) { Db.Bind(st, val, name); }
+        static void DBWraper_Exec(DBWraper self, string sql, object[] ps) { Db.Rows(self, null, sql, ps); }
+        static RowSet DBWraper_Rows(DBWraper self, RowSetParams rsp, string sql, object[] ps) { return Db.Rows(self, rsp, sql, ps); }
+        static RowSet DBWraper_BackRows(DBWraper self, RowSetParams rsp, string sql, object[] ps) { return Db.Rows(self, rsp, sql, ps); }
+        static Row DBWraper_Row(DBWraper self, string sql, object[] ps) { return Db.Row(self, sql, ps); }
+        static void DBWraper_ReBackConnect(DBWraper self) { }
+        static void DBWraper_OpenBackConnect(DBWraper self) { }
+        static void DBWraper_TryLockBack(DBWraper self) { }
+        static void DBWraper_LockBack(DBWraper self) { }
+        static void DBWraper_UnLockBack(DBWraper self) { }
+        static void DbProtect_ctor(DbProtect self, bool enableMsgPump, int limitMillSeconds) { }
+        static void DbProtect_Destroy(IntPtr protect) { }
+
+        // Cache: rows of a server call kept by its name; "name:field" picks a field of the row whose first column is the key.
+        static readonly Dictionary<string, RowSet> cached = new Dictionary<string, RowSet>();
+        static readonly Dictionary<string, string> cachedCfg = new Dictionary<string, string>();
+        static string Cache_GetItem(string sql, int key, string def)
+        {
+            int colon = sql.LastIndexOf(':');
+            var name = colon < 0 ? sql : sql.Substring(0, colon);
+            var field = colon < 0 ? null : sql.Substring(colon + 1);
+            RowSet rs;
+            if (!cached.TryGetValue(name, out rs)) cached[name] = rs = DB.Rows(name);
+            foreach (var row in rs) {
+                if (row.Count == 0 || Data.Text(row[0]) != key.ToString()) continue;
+                object v;
+                return field == null ? Data.Text(row[0]) : row.TryGetValue(field, out v) && v != null ? Data.Text(v) : def;
+            }
+            return def;
+        }
+        static string Cache_GetCfg(string name, string def, bool refresh)
+        {
+            string v;
+            if (refresh || !cachedCfg.TryGetValue(name, out v)) cachedCfg[name] = v = DB.Cfg.Get(name);
+            return v ?? def;
+        }
+        static void Cache_RemoveSQL(string sql) { cached.Remove(sql); }
+
+        static readonly Dictionary<string, Func<string, string>> transforms = new Dictionary<string, Func<string, string>>();
+        static void FieldTransform_RegisterDictionaryTransform(string name, int offset, string[] names)
+        {
+            transforms[name] = v => { int i; return int.TryParse(v, out i) && i - offset >= 0 && i - offset < names.Length ? names[i - offset] : v; };
+        }
+        static void FieldTransform_RegisterIdNameTransform(string name, int[] keys, string[] values)
+        {
+            transforms[name] = v => { int i; int at = int.TryParse(v, out i) ? Array.IndexOf(keys, i) : -1; return at >= 0 ? values[at] : v; };
+        }
+
+        static void ElementExtension_InternalBind1(Element self, string rowJson, string recIdKey, string refSQL, string[] attrs)
+        {
+            BindRow(self, (Dictionary<string, object>)Json.Read(rowJson), recIdKey, attrs);
+        }
+        static void ElementExtension_InternalBind2(Element self, string sql, string psJson)
+        {
+            var ps = Json.Read(psJson);
+            var row = ps is IDictionary<string, object> ? DB.Row(sql, ps) : DB.Row(sql, ((IEnumerable)ps).Cast<object>().ToArray());
+            if (row != null) BindRow(self, row.ToDictionary(kv => kv.Key.ToUpperInvariant(), kv => kv.Value), null, null);
+        }
+        // Fills the [field] elements inside e from the row; rec_id and the named attributes go on e itself.
+        static void BindRow(Element self, Dictionary<string, object> row, string recIdKey, string[] attrs)
+        {
+            var e = Dom.E(self.Handle());
+            Func<string, object> get = k => { var kv = row.FirstOrDefault(x => string.Equals(x.Key, k, StringComparison.OrdinalIgnoreCase)); return kv.Value; };
+            foreach (var f in new[] { e }.Concat(e.QuerySelectorAll("[field]")).Where(x => x.HasAttribute("field")))
+                if (row.Keys.Any(k => string.Equals(k, f.GetAttribute("field"), StringComparison.OrdinalIgnoreCase))) Dom.SetValue(f, get(f.GetAttribute("field")));
+            if (recIdKey != null && get(recIdKey) != null) e.SetAttribute("rec_id", Data.Text(get(recIdKey)));
+            if (attrs != null) foreach (var a in attrs) if (get(a) != null) e.SetAttribute(a, Data.Text(get(a)));
+        }
+
+        // ---- session and services ----
+        static Dictionary<string, object> Login { get { return Data.Section("login"); } }
+        static object L(string key, object def) { object v; return Login.TryGetValue(key, out v) && v != null ? v : def; }
+        static int Session_UID() { return Convert.ToInt32(L("uid", 1)); }
+        static string Session_Username() { return Data.Text(L("username", "admin")); }
+        static string Session_SID() { return Data.Text(L("sid", "sid")); }
+        static string Session_HostIP() { return "127.0.0.1"; }
+        static int Session_HostPort() { return Convert.ToInt32(L("port", 0)); }
+        static string Session_GetInitParam(string key) { object v; return Data.Section("params").TryGetValue(key, out v) ? Data.Text(v) : null; }
+        static string Session_Transform(string name, string val) { Func<string, string> f; return transforms.TryGetValue(name, out f) ? f(val) : val; }
+        static string Session_GetAppDir() { return Program.Root + "/"; }
+        static string Session_GetVersion() { return Data.Text(L("version", "0.0.0")); }
+        static long Session_Timestamp() { return Program.Started + Windows.Clock / 1000; }
+        static void SynchronizationContextImpl_AddReleaseQueue(Action cb) { Windows.Later(cb); }
+        static string Lang_Current() { return Data.Text(L("lang", "zh_CN")); }
+        static void LocalLog_Log(string log) { Console.WriteLine("LOG " + log); }
+        static bool Utils_SetClipboardText(string text) { SetClipboard(text); return true; }
+        static string clipboard;
+        public static string Clipboard { get { return clipboard ?? Data.Text(Data.Section("returns").ContainsKey("Clipboard") ? Data.Section("returns")["Clipboard"] : null); } }
+        public static void SetClipboard(string text) { clipboard = text; Console.WriteLine("CLIPBOARD " + text); }
+        static int Utils_PixelsPerInch(bool drop) { return 96; }
+        static void Utils_Debug() { }
+
+        // Push messages go to the callbacks advised for the message's "type".
+        static readonly Dictionary<int, KeyValuePair<int, Action<Dictionary<string, object>>>> pushes = new Dictionary<int, KeyValuePair<int, Action<Dictionary<string, object>>>>();
+        static int nextPush = 1;
+        static int PushMessage_Advise(int type, Action<Dictionary<string, object>> cb)
+        {
+            pushes[nextPush] = new KeyValuePair<int, Action<Dictionary<string, object>>>(type, cb);
+            return nextPush++;
+        }
+        static void PushMessage_Unadvise(int index) { pushes.Remove(index); }
+        public static void Push(Dictionary<string, object> msg)
+        {
+            object t;
+            int type = msg.TryGetValue("type", out t) ? Convert.ToInt32(t) : 0;
+            var targets = pushes.Values.Where(p => p.Key == type).Select(p => p.Value).ToList();
+            if (targets.Count == 0) Console.WriteLine("PUSH nobody advised type " + type);
+            foreach (var cb in targets) cb(new Dictionary<string, object>(msg));
+        }
+        // The scale reports the weight that the data file's "returns" gives for ElectronicScale.Weight.
+        static bool ElectronicScale_Advise(IntPtr hwnd, Action<int> cb)
+        {
+            object w;
+            if (Data.Section("returns").TryGetValue("ElectronicScale.Weight", out w)) Windows.Later(() => cb(Convert.ToInt32(w)));
+            return true;
+        }
+        static void ElectronicScale_Unadvise(IntPtr hwnd, bool forceStop) { }
+        static void Printer_Destroy(Printer self) { }
+        static void PrintDocument_Destroy(PrintDocument self) { }
+    }
+}

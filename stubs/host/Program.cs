@@ -1,0 +1,133 @@
+// Stand-in for the native host program that loads LorreZo.dll (the real one embeds Mono, draws
+// the HTMLayout views and holds the database connections; it is not here). It registers the
+// assembly's internal calls, runs the program's own start sequence, and then reads typed
+// commands from a script or standard input. See README.md ("The stand-in host").
+// Start: mono stubs/host/bin/Host.exe [--data FILE] [--script FILE]
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Htmlayout;
+
+namespace Host
+{
+    static class Program
+    {
+        public static string Root;
+        public static long Started = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        static TextReader input;
+        static Type mainClass;
+
+        public static string Path(string relative) { return System.IO.Path.Combine(Root, relative); }
+
+        static int Main(string[] argv)
+        {
+            Console.OutputEncoding = new UTF8Encoding(false);
+            string data = null, script = null;
+            for (int i = 0; i + 1 < argv.Length; i += 2) {
+                if (argv[i] == "--data") data = argv[i + 1];
+                else if (argv[i] == "--script") script = argv[i + 1];
+            }
+            Root = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(Program).Assembly.Location), "../../.."));
+            // The internal calls must be registered before any method that uses them is compiled.
+            ICalls.Register(typeof(Window).Assembly);
+            Dom.Init();
+            input = script != null ? new StreamReader(script, Encoding.UTF8) : new StreamReader(Console.OpenStandardInput(), Encoding.UTF8);
+            return Start(data);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static int Start(string data)
+        {
+            try {
+                Data.Load(data);
+                Db.OpenLocal();
+                mainClass = typeof(Window).Assembly.GetType("LorreZo.MainClass");
+                RunMain("Init", (IntPtr)Db.Local);
+                Console.WriteLine("LOGIN " + LorreZo.Service.Session.Username());
+                RunMain("Logined", (IntPtr)Db.Remote);
+                Windows.CreateMain();
+                Windows.OpenWindow("MainWindowHook", null, false, null, null, Windows.Main);
+            } catch (Exception e) {
+                Windows.Error(e);
+                return 1;
+            }
+            Windows.RunQueued();
+            Loop(null);
+            Quit();
+            return 0;
+        }
+        static void RunMain(string method, params object[] args)
+        {
+            try { mainClass.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); } catch (TargetInvocationException e) {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+            }
+        }
+
+        public static void Quit()
+        {
+            try { RunMain("Shutdown"); } catch (Exception e) { Windows.Error(e); }
+            Console.WriteLine("QUIT");
+            Console.Out.Flush();
+            Environment.Exit(0);
+        }
+
+        // Reads commands until the input ends, or until the modal window it runs for has ended.
+        public static void Loop(HostWindow modal)
+        {
+            string line;
+            while ((line = input.ReadLine()) != null) {
+                line = line.Trim();
+                if (line == "" || line.StartsWith("#")) continue;
+                Console.WriteLine("> " + line);
+                try { Command(line); } catch (Exception e) { Windows.Error(e); }
+                Windows.RunQueued();
+                if (modal != null && modal.Ended) return;
+            }
+        }
+
+        static void Command(string line)
+        {
+            int sp = line.IndexOf(' ');
+            var verb = sp < 0 ? line : line.Substring(0, sp);
+            var rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+            switch (verb) {
+            case "open":
+                int js = rest.IndexOf(' ');
+                Windows.MainXcall("Open", js < 0 ? new object[] { rest } : new[] { rest.Substring(0, js), Json.Read(rest.Substring(js + 1)) });
+                break;
+            case "set":
+                string selector, value;
+                if (rest.StartsWith("\"") || rest.StartsWith("'")) {
+                    int end = rest.IndexOf(rest[0], 1);
+                    selector = rest.Substring(1, end - 1);
+                    value = rest.Substring(end + 1).Trim();
+                } else {
+                    int v = rest.IndexOf(' ');
+                    selector = v < 0 ? rest : rest.Substring(0, v);
+                    value = v < 0 ? "" : rest.Substring(v + 1);
+                }
+                Windows.Set(selector, value);
+                break;
+            case "click": Windows.Click(rest); break;
+            case "dblclick": Windows.DblClick(rest); break;
+            case "key":
+                int k = rest.LastIndexOf(' ');
+                if (k < 0) throw new HostError("key SELECTOR KEY");
+                Windows.Key(rest.Substring(0, k).Trim(), rest.Substring(k + 1));
+                break;
+            case "check": Windows.Check(rest); break;
+            case "answer": Impl.Answer(rest); break;
+            case "scan": Windows.Scan(rest); break;
+            case "push": Impl.Push((System.Collections.Generic.Dictionary<string, object>)Json.Read(rest)); break;
+            case "wait": Windows.Wait(long.Parse(rest)); break;
+            case "dump": Windows.Dump(rest); break;
+            case "windows": Windows.List(); break;
+            case "close": Windows.UserClose(Windows.Current ?? throw new HostError("no window")); break;
+            case "quit": Quit(); break;
+            default: throw new HostError("unknown command " + verb);
+            }
+        }
+    }
+}

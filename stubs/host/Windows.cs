@@ -1,0 +1,425 @@
+// Stand-in host's windows: opens screen classes by name the way the real host does (view from
+// views/, Window.CreateInstance, SetHandle, OnLoad), keeps the message entries that the windows
+// register, runs modal loops, timers and queued callbacks, and turns typed commands into events.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using AngleSharp.Dom;
+using Htmlayout;
+using Element = Htmlayout.Element;
+
+namespace Host
+{
+    class HostWindow
+    {
+        public int Id;
+        public string Name, Class, Title;
+        public Window Win;
+        public IDocument Doc;
+        public IElement Root { get { return Doc.DocumentElement; } }
+        public IElement Focus;
+        public bool Modal, Ended, Hidden, Tab;
+        public int Result;
+        public HostWindow HookOf;
+        public readonly List<Entry> Entries = new List<Entry>();
+    }
+
+    class Entry
+    {
+        public uint Code, Cmd;
+        public string Target;
+        public Delegate Callback;
+    }
+
+    class HostError : Exception
+    {
+        public HostError(string message) : base(message) { }
+    }
+
+    static class Windows
+    {
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        static readonly MethodInfo checkClass = typeof(Window).GetMethod("CheckWindowClass", Any);
+        static readonly MethodInfo createInstance = typeof(Window).GetMethod("CreateInstance", Any);
+        static readonly MethodInfo setHandle = typeof(Window).GetMethod("SetHandle", Any);
+        static readonly MethodInfo onLoad = typeof(Window).GetMethod("OnLoad", Any);
+        static readonly MethodInfo onUnload = typeof(Window).GetMethod("OnUnload", Any);
+        static readonly MethodInfo onClosing = typeof(Window).GetMethod("OnWindowClosing", Any);
+
+        public static readonly List<HostWindow> Open = new List<HostWindow>();
+        public static HostWindow Main;
+        static int nextId = 1;
+
+        // The (code, cmd) pairs of the events, as the program's own attributes name them.
+        static readonly EventAttribute click = new ClickAttribute(null), stateChanged = new ButtonStateChangedAttribute(null),
+            editChanged = new EditValueChangedAttribute(null), selectChanged = new SelectChangedAttribute(null),
+            mouseDown = new MouseDownAttribute(null), mouseUp = new MouseUpAttribute(null), mouseClick = new MouseClickAttribute(null),
+            mouseDbl = new MouseDblClickAttribute(null), rowClick = new ClickTRAttribute(null), rowDbl = new DblClickTRAttribute(null),
+            menuClick = new CommandAttribute(null), keyDown = new KeyDownAttribute(null), keyUp = new KeyUpAttribute(null),
+            keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null);
+        const uint Sinking = 0x8000, HyperlinkClick = 0x80;
+
+        public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden); } }
+        public static HostWindow ById(int id) { return Open.FirstOrDefault(w => w.Id == id); }
+        public static HostWindow Of(IElement e) { return e == null ? null : Open.FirstOrDefault(w => w.Doc == e.Owner); }
+        public static HostWindow Of(Window win) { return Open.FirstOrDefault(w => w.Win == win); }
+        public static HostWindow Named(string name) { return Open.LastOrDefault(w => w.Name == name); }
+        public static Element ElementOf(HostWindow w) { return w == null ? null : (Element)w.Win ?? new Element(Dom.H(w.Root)); }
+
+        public static void Error(Exception e)
+        {
+            while (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
+            Console.WriteLine("ERROR " + (e is HostError ? e.Message : e.ToString()));
+        }
+        static object Call(MethodInfo m, object target, params object[] args)
+        {
+            try { return m.Invoke(target, args); } catch (TargetInvocationException e) {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+
+        // ---- opening and closing ----
+        public static HostWindow CreateMain()
+        {
+            var w = new HostWindow { Id = nextId++, Name = "MainWindow", Class = "MainWindow" };
+            w.Doc = Dom.Parser.ParseDocument(System.IO.File.ReadAllText(Program.Path("stubs/host/main.html")));
+            Dom.Prepare(w.Root);
+            Open.Add(w);
+            Main = w;
+            Console.WriteLine("OPEN MainWindow");
+            return w;
+        }
+
+        public static HostWindow OpenWindow(string className, object args, bool modal, string instName = null, string title = null, HostWindow hookOf = null, bool tab = false)
+        {
+            var attr = (WindowAttribute)checkClass.Invoke(null, new object[] { className });
+            if (attr == null) throw new HostError("no window class " + className);
+            var path = Program.Path("views/" + attr.View.Replace('\\', '/'));
+            if (!System.IO.File.Exists(path)) throw new HostError("no view " + attr.View + " for " + className);
+            var w = new HostWindow {
+                Id = nextId++, Class = className, Name = instName ?? className, Title = title ?? attr.Title,
+                Modal = modal, HookOf = hookOf, Hidden = hookOf != null, Tab = tab
+            };
+            w.Doc = Dom.Parser.ParseDocument(System.IO.File.ReadAllText(path));
+            Dom.Prepare(w.Root);
+            Open.Add(w);
+            Console.WriteLine("OPEN " + w.Name + (modal ? " modal" : ""));
+            try {
+                w.Win = (Window)Call(createInstance, null, (IntPtr)w.Id, className, args);
+                Call(setHandle, w.Win, Dom.H(w.Root));
+                Call(onLoad, w.Win);
+            } catch (Exception e) {
+                Error(e);
+            }
+            return w;
+        }
+
+        public static int RunModal(HostWindow w)
+        {
+            if (!w.Ended) Program.Loop(w);
+            if (!w.Ended) Close(w, Window.IDCANCEL);
+            return w.Result;
+        }
+
+        public static void Close(HostWindow w, int result)
+        {
+            if (w.Ended) return;
+            w.Ended = true;
+            w.Result = result;
+            try { if (w.Win != null) Call(onUnload, w.Win); } catch (Exception e) { Error(e); }
+            Open.Remove(w);
+            foreach (var hook in Open.Where(x => x.HookOf == w).ToList()) Close(hook, result);
+            if (w.Tab) {
+                var tabDiv = Main.Root.QuerySelectorAll("#main_tabs > .strip > div").FirstOrDefault(d => d.GetAttribute("tabid") == w.Name);
+                if (tabDiv != null) tabDiv.Remove();
+            }
+            Console.WriteLine("CLOSE " + w.Name + (w.Modal ? " " + result : ""));
+        }
+
+        // The user closes a window: it may refuse through OnWindowClosing.
+        public static void UserClose(HostWindow w)
+        {
+            if (w == Main) { Program.Quit(); return; }
+            if (w.Win != null && !(bool)Call(onClosing, w.Win)) { Console.WriteLine("CLOSE refused " + w.Name); return; }
+            Close(w, Window.IDCANCEL);
+        }
+
+        // Script methods of element behaviors: the main window's open and close its screens; the others are printed.
+        public static object Xcall(IElement e, string name, object[] args)
+        {
+            if (Main != null && e == Main.Root) return MainXcall(name, args);
+            Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
+            return null;
+        }
+        public static object MainXcall(string name, object[] args)
+        {
+            string cls = args.Length > 0 ? args[0] as string : null;
+            object a = args.Length > 1 ? args[1] : null;
+            switch (name.ToLowerInvariant()) {
+            case "open":
+                var old = Named(cls);
+                if (old != null) { Open.Remove(old); Open.Add(old); SelectTab(old.Name); return null; }
+                return OpenTab(cls, a);
+            case "reopen":
+                var prev = Named(cls);
+                if (prev != null) Close(prev, Window.IDCANCEL);
+                return OpenTab(cls, a);
+            case "close":
+                var w = Named(cls);
+                if (w != null) Close(w, Window.IDCANCEL);
+                return null;
+            }
+            Console.WriteLine("HOST MainWindow." + name + " " + Json.Write(args));
+            return null;
+        }
+        static object OpenTab(string cls, object args)
+        {
+            var w = OpenWindow(cls, args, false, null, null, null, true);
+            var strip = Main.Root.QuerySelector("#main_tabs > .strip");
+            if (strip != null) {
+                var div = Main.Doc.CreateElement("div");
+                div.SetAttribute("tabid", w.Name);
+                div.TextContent = w.Title ?? w.Name;
+                strip.AppendChild(div);
+                SelectTab(w.Name);
+            }
+            return null;
+        }
+        static void SelectTab(string name)
+        {
+            foreach (var d in Main.Root.QuerySelectorAll("#main_tabs > .strip > div"))
+                if (d.GetAttribute("tabid") == name) d.SetAttribute("selected", ""); else d.RemoveAttribute("selected");
+        }
+
+        // ---- timers and queued callbacks ----
+        class Timer { public int Id, Interval; public long Due; public Action Callback; }
+        static readonly List<Timer> timers = new List<Timer>();
+        static int nextTimer = 1;
+        public static long Clock;
+        static readonly Queue<Action> queued = new Queue<Action>();
+
+        public static int AddTimer(Action cb, int ms, bool repeat)
+        {
+            var t = new Timer { Id = nextTimer++, Interval = repeat ? Math.Max(1, ms) : 0, Due = Clock + Math.Max(0, ms), Callback = cb };
+            timers.Add(t);
+            return t.Id;
+        }
+        public static void ClearTimer(int id) { timers.RemoveAll(t => t.Id == id); }
+        public static void Wait(long ms)
+        {
+            long until = Clock + ms;
+            while (true) {
+                var t = timers.Where(x => x.Due <= until).OrderBy(x => x.Due).ThenBy(x => x.Id).FirstOrDefault();
+                if (t == null) break;
+                Clock = t.Due;
+                if (t.Interval > 0) t.Due += t.Interval; else timers.Remove(t);
+                try { t.Callback(); } catch (Exception e) { Error(e); }
+                RunQueued();
+            }
+            Clock = until;
+        }
+        public static void Later(Action a) { queued.Enqueue(a); }
+        public static void RunQueued()
+        {
+            while (queued.Count > 0) {
+                try { queued.Dequeue()(); } catch (Exception e) { Error(e); }
+            }
+        }
+
+        // ---- events ----
+        static IEnumerable<Entry> EntriesFor(HostWindow w)
+        {
+            return w.Entries.Concat(Open.Where(x => x.HookOf == w).SelectMany(x => x.Entries)).ToList();
+        }
+        // Sinking from the root down to the target, then bubbling back up, as the engine sends events.
+        static bool Fire(IElement target, EventAttribute kind, Func<Entry, IElement, bool> call)
+        {
+            var w = Of(target);
+            if (w == null) return false;
+            var path = new List<IElement>();
+            for (var p = target; p != null; p = p.ParentElement) path.Add(p);
+            var entries = EntriesFor(w).Where(x => x.Code == kind.Code).ToList();
+            uint cmd = kind.Cmd & ~Sinking;
+            for (int pass = 0; pass < 2; pass++) {
+                uint want = pass == 0 ? cmd | Sinking : cmd;
+                var order = pass == 0 ? Enumerable.Reverse(path) : path;
+                foreach (var el in order)
+                    foreach (var en in entries)
+                        if (en.Cmd == want && (string.IsNullOrEmpty(en.Target) || Dom.Matches(el, en.Target)) && call(en, el)) return true;
+            }
+            return false;
+        }
+        static object Invoke(Delegate d, object[] args)
+        {
+            try { return d.DynamicInvoke(args); } catch (TargetInvocationException e) {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+        static bool Behavior(IElement target, IElement source, uint reason, EventAttribute kind)
+        {
+            return Fire(target, kind, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(target), Dom.H(source), reason, null }));
+        }
+        public static bool Behavior(IElement target, uint cmd, IElement source, uint reason)
+        {
+            return Behavior(target, source, reason, new EventAttribute(null, click.Code, cmd));
+        }
+        static bool Mouse(IElement target, EventAttribute kind)
+        {
+            return Fire(target, kind, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(target), 1u, 0u, false, 0, 0, IntPtr.Zero, 0, 0 }));
+        }
+        static bool Key(IElement target, EventAttribute kind, uint code, uint alt)
+        {
+            return Fire(target, kind, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(target), code, alt }));
+        }
+        static void FocusOn(IElement e)
+        {
+            var w = Of(e);
+            if (w == null || w.Focus == e) return;
+            var old = w.Focus;
+            if (old != null) {
+                Dom.Set(old, "focus", false);
+                Fire(old, lostFocus, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(old), true, false }));
+            }
+            w.Focus = e;
+            Dom.Set(e, "focus", true);
+            Fire(e, gotFocus, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(e), true, false }));
+        }
+
+        // ---- what the typed commands do ----
+        public static IElement Find(string selector)
+        {
+            var w = Current ?? throw new HostError("no window");
+            var e = Dom.Matches(w.Root, selector) ? w.Root : Dom.QueryAll(w.Root, selector).FirstOrDefault();
+            if (e == null) throw new HostError("no element " + selector + " in " + w.Name);
+            return e;
+        }
+        static void Usable(IElement e, string selector)
+        {
+            if (!Dom.Enabled(e)) throw new HostError("element is disabled: " + selector);
+        }
+        public static void Click(string selector)
+        {
+            var e = Find(selector);
+            Usable(e, selector);
+            FocusOn(e);
+            Mouse(e, mouseDown);
+            Mouse(e, mouseUp);
+            Mouse(e, mouseClick);
+            if (Dom.IsToggle(e)) {
+                bool radio = (e.GetAttribute("type") ?? "").ToLowerInvariant() == "radio";
+                Dom.SetValue(e, radio || !Dom.Has(e, "checked"));
+                Behavior(e, e, 0, stateChanged);
+            }
+            bool handled = false;
+            var tr = e.Closest("tr");
+            if (tr != null) {
+                // A click in a table row makes it the current row.
+                foreach (var r in tr.ParentElement.Children) Dom.Set(r, "current", r == tr);
+                handled = Behavior(tr, e, 0, rowClick);
+            }
+            if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, e, 0, menuClick);
+            if (!handled && e.LocalName == "a") handled = Behavior(e, HyperlinkClick, e, 0);
+            if (!handled) Behavior(e, e, 0, click);
+        }
+        public static void DblClick(string selector)
+        {
+            var e = Find(selector);
+            Usable(e, selector);
+            FocusOn(e);
+            Mouse(e, mouseDbl);
+            var tr = e.Closest("tr");
+            if (tr != null) Behavior(tr, e, 0, rowDbl);
+        }
+        public static void Set(string selector, string value)
+        {
+            var e = Find(selector);
+            Usable(e, selector);
+            FocusOn(e);
+            Dom.SetValue(e, value);
+            if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
+            else if (e.LocalName == "select") Behavior(e, e, 0, selectChanged);
+            else Behavior(e, e, 0, editChanged);
+        }
+        public static void Check(string selector)
+        {
+            var w = Current ?? throw new HostError("no window");
+            var all = Dom.QueryAll(w.Root, selector);
+            if (all.Count == 0) throw new HostError("no element " + selector + " in " + w.Name);
+            foreach (var e in all) {
+                if (Dom.IsToggle(e)) Dom.SetValue(e, true); else Dom.Set(e, "checked", true);
+                Behavior(e, e, 0, stateChanged);
+            }
+        }
+        static readonly Dictionary<string, uint> keyCodes = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase) {
+            { "Enter", 13 }, { "Return", 13 }, { "Esc", 27 }, { "Escape", 27 }, { "Tab", 9 }, { "Space", 32 }, { "Backspace", 8 },
+            { "Delete", 46 }, { "Del", 46 }, { "Insert", 45 }, { "Home", 36 }, { "End", 35 }, { "PageUp", 33 }, { "PageDown", 34 },
+            { "Left", 37 }, { "Up", 38 }, { "Right", 39 }, { "Down", 40 } };
+        public static void Key(string selector, string key)
+        {
+            var e = Find(selector);
+            FocusOn(e);
+            uint alt = 0;
+            var parts = key.Split('+');
+            foreach (var m in parts.Take(parts.Length - 1)) {
+                var n = m.ToLowerInvariant();
+                alt |= n == "ctrl" || n == "control" ? 1u : n == "shift" ? 2u : n == "alt" ? 4u : 0u;
+            }
+            var k = parts.Last();
+            uint code;
+            if (!keyCodes.TryGetValue(k, out code)) {
+                if (k.Length > 1 && (k[0] == 'F' || k[0] == 'f') && uint.TryParse(k.Substring(1), out code)) code += 111;
+                else if (k.Length == 1) code = char.ToUpperInvariant(k[0]);
+                else throw new HostError("unknown key " + key);
+            }
+            if (!Key(e, keyDown, code, alt) && k.Length == 1 && (alt & 5) == 0) Key(e, keyChar, k[0], alt);
+            Key(e, keyUp, code, alt);
+        }
+        // A scanner types into the raw-input callback when a window asked for one, else into the focused field.
+        public static Delegate RawInput;
+        public static void Scan(string text)
+        {
+            if (RawInput != null) {
+                foreach (var ch in text + "\r") Invoke(RawInput, new object[] { (IntPtr)1, ch });
+                return;
+            }
+            var w = Current ?? throw new HostError("no window");
+            if (w.Focus == null) throw new HostError("no focused field for the scan");
+            Dom.SetValue(w.Focus, text);
+            Behavior(w.Focus, w.Focus, 0, editChanged);
+            Key(w.Focus, keyDown, 13, 0);
+            Key(w.Focus, keyUp, 13, 0);
+        }
+
+        public static void Dump(string selector)
+        {
+            var w = Current ?? throw new HostError("no window");
+            Console.WriteLine("WINDOW " + w.Name + (w.Title != null ? " \"" + w.Title + "\"" : ""));
+            var roots = string.IsNullOrEmpty(selector) ? new List<IElement> { w.Root } : Dom.QueryAll(w.Root, selector);
+            foreach (var r in roots) DumpElement(r, 0);
+        }
+        static void DumpElement(IElement e, int depth)
+        {
+            if (e.LocalName == "head" || e.LocalName == "script" || e.LocalName == "style") return;
+            var own = string.Concat(e.ChildNodes.OfType<IText>().Select(t => t.Data)).Trim();
+            var attrs = Dom.AttrText(e);
+            var value = Dom.ValueText(e);
+            var states = Dom.StateNames(e);
+            var style = Dom.RuntimeStyles(e);
+            // Elements with nothing to show are left out, and their children take their place.
+            bool shown = attrs != "" || own != "" || value != null || states != "" || style != null;
+            if (shown)
+                Console.WriteLine(new string(' ', depth * 2 + 2) + e.LocalName + attrs
+                    + (value != null ? " = " + value : "") + (states != "" ? " {" + states + "}" : "")
+                    + (style != null ? " (" + style + ")" : "") + (own != "" ? " \"" + own + "\"" : ""));
+            foreach (var c in e.Children) DumpElement(c, shown ? depth + 1 : depth);
+        }
+        public static void List()
+        {
+            foreach (var w in Open)
+                Console.WriteLine("WINDOW " + w.Name + (w.Modal ? " modal" : "") + (w.Hidden ? " hidden" : "") + (w == Current ? " current" : ""));
+        }
+    }
+}

@@ -1,0 +1,49 @@
+// Test helper: runs the built stand-in host (stubs/host/bin/Host.exe) under mono with a data file
+// and a command script written to a temporary folder, and returns everything it printed.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+
+static class HostRunner
+{
+    public static string Root
+    {
+        get
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (dir != null && !File.Exists(Path.Combine(dir, "stubs/host/Host.csproj"))) dir = Path.GetDirectoryName(dir);
+            return dir ?? throw new InvalidOperationException("repository root not found");
+        }
+    }
+
+    public static string Run(string dataJson, params string[] script)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var data = Path.Combine(dir, "data.json");
+        var commands = Path.Combine(dir, "script.txt");
+        File.WriteAllText(data, dataJson, new UTF8Encoding(false));
+        File.WriteAllLines(commands, script, new UTF8Encoding(false));
+        var psi = new ProcessStartInfo("mono", $"\"{Path.Combine(Root, "stubs/host/bin/Host.exe")}\" --data \"{data}\" --script \"{commands}\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            StandardOutputEncoding = Encoding.UTF8,
+            StandardErrorEncoding = Encoding.UTF8,
+        };
+        using (var p = Process.Start(psi))
+        {
+            var err = p.StandardError.ReadToEndAsync();
+            var output = p.StandardOutput.ReadToEndAsync();
+            if (!p.WaitForExit(120000))
+            {
+                p.Kill();
+                throw new TimeoutException("host did not finish:\n" + output.Result);
+            }
+            Directory.Delete(dir, true);
+            return output.Result + err.Result;
+        }
+    }
+}
