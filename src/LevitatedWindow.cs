@@ -40,6 +40,17 @@ namespace LorreZo.Control
         [DllImport("user32.dll", CharSet = CharSet.Auto)]
         static extern bool GetWindowRect(IntPtr HWND, out RECT ll);
 
+        enum SWP
+        {
+            SWP_NOSIZE = 0x0001,
+            SWP_NOMOVE = 0x0002,
+        }
+
+        enum HWND
+        {
+            TOPMOST = -1,
+        }
+
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         private struct MONITORINFO
         {

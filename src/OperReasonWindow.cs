@@ -18,7 +18,7 @@ namespace LorreZo.Control
         {
             // With one reason type passed in, every other class option is disabled and that type
             // is selected and loaded. With ALL, the list stays empty until a class is chosen.
-            if (args != OPER_REASON_TYPE.OPER_REASON_TYPE_ALL) {
+            if (args != OPER_REASON_TYPE.NONE) {
                 this.ForEach(element => {
                     var val = (OPER_REASON_TYPE)element.AttrInt("value");
                     if (args != val) {
@@ -47,7 +47,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         private void OnClickNew() {
             // New reasons need a concrete class, since the save uses reasonClass as the key.
-            if (reasonClass == OPER_REASON_TYPE.OPER_REASON_TYPE_ALL) {
+            if (reasonClass == OPER_REASON_TYPE.NONE) {
                 Alert("请选择类别");
                 return;
             }
@@ -61,7 +61,7 @@ namespace LorreZo.Control
         {
             OPER_REASON_TYPE type = (OPER_REASON_TYPE)e.IntegerValue;
             reasonClass = type;
-            if (type != OPER_REASON_TYPE.OPER_REASON_TYPE_ALL)
+            if (type != OPER_REASON_TYPE.NONE)
             {
                 Q("#reason_list").DbBind("setting.OperationReason.queryByClass", (int)type, true);
             }
@@ -176,7 +176,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            if (reasonClass == OPER_REASON_TYPE.OPER_REASON_TYPE_ALL)
+            if (reasonClass == OPER_REASON_TYPE.NONE)
             {
                 Alert("请选择类别");
                 return;
@@ -244,7 +244,7 @@ namespace LorreZo.Control
             }
             // The dialog closes only when it was opened for a single type. In ALL mode it stays
             // open for more edits.
-            if (args != OPER_REASON_TYPE.OPER_REASON_TYPE_ALL) {
+            if (args != OPER_REASON_TYPE.NONE) {
                 EndDialog(1);
             }
         }
