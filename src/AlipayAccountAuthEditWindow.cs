@@ -8,7 +8,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [WindowAttribute(View = "finance/payment/alipay_account_auth_edit.html",
-     Title = "支付宝账号设置", Style = STYLE.CENTER | STYLE.DIALOG_DEFALUT | STYLE.CONTROLS,
+     Title = "支付宝账号设置", Style = Style.WS_DLGFRAME,
      Width = 360, Height = 200
     )]
     class AlipayAccountAuthEditWindow : BaseWindow<int>

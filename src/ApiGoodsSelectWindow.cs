@@ -352,7 +352,7 @@ namespace LorreZo.Control {
     }
 
 
-    [WindowAttribute(View = "goods/goods_merchant_no/goods_merchant_no.html", Title = "商家编码管理", Style = STYLE.DIALOG | STYLE.TOOL_WINDOW, Width = 700, Height = 350)]
+    [WindowAttribute(View = "goods/goods_merchant_no/goods_merchant_no.html", Title = "商家编码管理", Style = Style.WS_DLGFRAME, Width = 700, Height = 350, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class GoodsMerchantNoWindow : BaseWindow<object> {
         protected override void OnLoad() {
             this.OnClickSearch();

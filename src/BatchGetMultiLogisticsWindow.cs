@@ -16,7 +16,7 @@ namespace LorreZo.Control
         public int logisticsID;
     }
 
-    [WindowAttribute(View = "stock/stock_sales/stock_sales_batch_get_multi_logistics.html", Title = "批量获取多物流", Style = Style.HTMLAYWND_FIXED_SIZE | Style.SZ_SYSMENU_POPUP, Width = 400, Height = 350)]
+    [WindowAttribute(View = "stock/stock_sales/stock_sales_batch_get_multi_logistics.html", Title = "批量获取多物流", Style = Style.WS_POPUP, Width = 400, Height = 350)]
     internal class BatchGetMultiLogisticsWindow : BaseWindow<BatchGetMultiLogisticsArgs>
     {
         private int ebillApi;

@@ -9,7 +9,7 @@ namespace LorreZo.Control
 	[
 		WindowAttribute(
 			View = "fenxiao/bind_supplier.html", Title = "绑定协同商家",
-			Style = Style.FIXED_BORDER | Style.ROUND_CORNERS | Style.DIALOG | Style.TITLEBAR,
+			Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_DLGFRAME,
 			Width = 400, Height = 100
 		)
 	]

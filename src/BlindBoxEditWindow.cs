@@ -13,7 +13,7 @@ namespace LorreZo.Control
     #region 盲盒策略编辑窗口 BlindBoxEditWindow
     [WindowAttribute(View = "setting/strategy/blind_box_edit.html",
                      Title = "盲盒策略编辑窗口",
-                     Style = Style.Dialog | Style.Resizable,
+                     Style = Style.WS_DLGFRAME | Style.WS_THICKFRAME,
                      Width = 960,
                      Height = 640)]
     class BlindBoxEditWindow : BaseWindow<BlindBoxEditParams>

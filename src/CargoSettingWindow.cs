@@ -10,7 +10,7 @@ using DataRow = Htmlayout.Element;
 
 namespace LorreZo.Control {
 	//货位设定
-	[WindowAttribute(View = "setting/cargo/cargo.html", Title = "货位设置", Style = WindowStyles.WS_CAPTION | WindowStyles.WS_SYSMENU | WindowStyles.WS_MINIMIZEBOX | WindowStyles.WS_MAXIMIZEBOX | WindowStyles.WS_POPUP | WindowStyles.WS_RESIZABLE | WindowStyles.WS_THICKFRAME | WindowStyles.WS_VISIBLE, Width = 800, Height = 450)]
+	[WindowAttribute(View = "setting/cargo/cargo.html", Title = "货位设置", Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 800, Height = 450)]
 	class CargoSettingWindow : BaseWindow<Object> {
 		private ErrorListWindow errorWin;
 

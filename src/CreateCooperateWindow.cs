@@ -6,7 +6,7 @@ namespace LorreZo.Control
 	[
 		WindowAttribute(
 			View = "fenxiao/create_cooperate.html", Title = "建立协同",
-			Style = Style.FIXED_BORDER | Style.ROUND_CORNERS | Style.DIALOG | Style.TITLEBAR,
+			Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_DLGFRAME,
 			Width = 600, Height = 300
 		)
 	]

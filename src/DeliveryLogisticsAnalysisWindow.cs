@@ -4,7 +4,7 @@ namespace LorreZo.Control
 {
     [WindowAttribute(Title = "发货物流分析",
         View = "statistic/sta_advance/delivery_logistics_analyse.html",
-        Style = WindowStyles.WS_POPUP | WindowStyles.WS_VISIBLE | WindowStyles.WS_OVERLAPPEDWINDOW,
+        Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 960, Height = 640)]
     class DeliveryLogisticsAnalysisWindow : BaseWindow<object>
     {

@@ -9,7 +9,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// Creates or edits an employee; args is the employee id, and 0 or less means a new record.
     /// </summary>
-    [WindowAttribute(View = "setting/employee/employee_edit.html", Title = "员工信息", Style = STYLE.BORDER_EMPTY | STYLE.MAIN_WINDOW | STYLE.CHILD_WINDOW, Width = 960, Height = 600)]
+    [WindowAttribute(View = "setting/employee/employee_edit.html", Title = "员工信息", Style = Style.WS_CHILD | Style.WS_BORDER, Width = 960, Height = 600)]
     class EmployeeEditWindow : BaseWindow<int> {
         bool isAlertMobileInfo;
         List<String> checkMobile = new List<string>();

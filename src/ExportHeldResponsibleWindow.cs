@@ -13,8 +13,7 @@ namespace LorreZo.Control
         Title = "追责管理明细",
         Width = 1124,
         Height = 600,
-        Style = WindowStyles.RESIZEABLE | WindowStyles.WS_CAPTION |
-                WindowStyles.WS_SYSMENU | WindowStyles.THEME_AERO | WindowStyles.MAIN_WINDOW
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME
     )]
 
     class ExportHeldResponsibleWindow : BaseWindow<int>

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// </summary>
     [WindowAttribute(View = "finance/settle/export_outer_settle_detail.html",
         Title = "入库调整结算明细",
-        Style = Htmlayout.Style.WS_OVERLAPPED | Htmlayout.Style.WS_THICK_FRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 1124,
         Height = 600)]
     class ExportOuterInSettleWindow : BaseWindow<int>

@@ -7,7 +7,7 @@ namespace LorreZo.Control
 {
     [WindowAttribute(View = "finance/settle/export_transfer_settle.html",
         Title = "调拨结算明细",
-        Style = WS.SYSINFO | WS.CAPTION | WS.SYSMENU | WS.CENTER,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU,
         Width = 1124, Height = 600)]
     class ExportTransferSettleWindow : BaseWindow<int>
     {

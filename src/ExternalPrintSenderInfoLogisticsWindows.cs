@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// </summary>
     [WindowAttribute(View = "setting/print/print_sender_info_logistics.html",
         Title = "按物流配置寄件人信息",
-        Style = Htmlayout.Style.WS_OVERLAPPED | Htmlayout.Style.WS_THICK_FRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 1024,
         Height = 768)]
     class ExternalPrintSenderInfoLogisticsWindows : BaseWindow<int>

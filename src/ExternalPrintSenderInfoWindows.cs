@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// </summary>
     [WindowAttribute(View = "setting/print/print_sender_info.html",
         Title = "寄件人信息",
-        Style = Htmlayout.Style.WS_OVERLAPPED | Htmlayout.Style.WS_THICK_FRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 400,
         Height = 350)]
     class ExternalPrintSenderInfoWindows : BaseWindow<PrintTemplateType>

@@ -10,7 +10,7 @@ namespace LorreZo.Control
 {
     [WindowAttribute(View = "fenxiao/provider/leftOverGoods/fenxiao_set_left_over_goods.html",
           Title = "尾货设置",
-          Style = Style.SW_TITLEBAR | Style.SW_MODAL,
+          Style = Style.WS_CAPTION | Style.WS_DLGFRAME,
           Width = 650, Height = 450)]
     public class LeftOverGoodsSetWindow : BaseWindow<FxSetLeftOverGoodsParams>
     {
@@ -147,7 +147,7 @@ namespace LorreZo.Control
     }
     [WindowAttribute(View = "fenxiao/provider/leftOverGoods/fenxiao_set_fxinfo_left_over_goods.html",
           Title = "尾货设置",
-          Style = Style.SW_SIZEBOX | Style.SW_TITLEBAR | Style.SW_MODAL,
+          Style = Style.WS_CAPTION | Style.WS_DLGFRAME | Style.WS_THICKFRAME,
           Width = 1200, Height = 950)]
     public class FxInfoAndLeftOverGoodsSetWindow : BaseWindow<FxSetLeftOverGoodsParams>
     {

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// </summary>
     [WindowAttribute(View = "fenxiao/provider/goods/goods_batch_chg_price.html",
         Title = "批量调整价格", 
-        Style = Style.STYLE_DIALOG_FLAT, 
+        Style = Style.WS_DLGFRAME, 
         Width = 872, Height = 594)]
     public class GoodBatchChangePriceWindow : BaseWindow<List<long>>
     {

@@ -5,7 +5,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [WindowAttribute(View = "goods/goods_assign/goods_assign_logistics.html",
-            Style = Style.WS_VISIBLE | Style.WS_OVERLAPPED | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_SYSMENU | Style.WS_CAPTION | Style.WS_THICK_FRAME,
+            Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
             Title = "货品指定物流",
             Width = 900, Height = 600)]
     class GoodsAssignLogisticsWindow : BaseWindow<object>

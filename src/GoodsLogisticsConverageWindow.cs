@@ -5,7 +5,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [WindowAttribute(View = "goods/goods_assign/goods_logistics_converage.html",
-            Style = Style.WS_VISIBLE | Style.WS_OVERLAPPED | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_SYSMENU | Style.WS_CAPTION | Style.WS_THICK_FRAME,
+            Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
             Title = "物流覆盖范围",
             Width = 600, Height = 400)]
     class GoodsLogisticsConverageWindow : BaseWindow<System.Collections.Generic.List<int>>

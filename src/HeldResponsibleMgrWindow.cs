@@ -19,8 +19,7 @@ namespace LorreZo.Control
         Title = "追责管理",
         Width = 1024,
         Height = 768,
-        Style = WindowStyles.RESIZEABLE | WindowStyles.WS_CAPTION |
-                WindowStyles.WS_SYSMENU | WindowStyles.THEME_AERO | WindowStyles.MAIN_WINDOW
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME
     )]
 
     class HeldResponsibleMgrWindow : BaseWindow<Dictionary<string, object>>

@@ -4,7 +4,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [WindowAttribute(View = "purchase/purchase_order/history_purchase_price.html",
-            Style = Style.WS_MODAL| Style.WS_VISIBLE | Style.WS_THICK_FRAME | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX,
+            Style = Style.WS_VISIBLE | Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX,
             Title = "历史采购情况",
             Width = 900, Height = 600)]
     class HistoryPurchasePriceWindow : BaseWindow<int>

@@ -9,8 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Lists archived JIT instant orders and lets selected ones be restored from the archive.
     /// </summary>
-    [WindowAttribute(Title = "历史Jit实时订单", View = "sales/jit/jit_trade_query_history.html", Style = Style.WS_CAPTION | Style.WS_POPUP
-        | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_CLIPCHILDREN | Style.WS_CLIPSIBLINGS | Style.WS_BORDER, Width = 1024, Height = 768)]
+    [WindowAttribute(Title = "历史Jit实时订单", View = "sales/jit/jit_trade_query_history.html", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_CLIPCHILDREN | Style.WS_CLIPSIBLINGS, Width = 1024, Height = 768)]
     public class JitTradeQueryHistoryWindow : BaseWindow<Object>
     {
         public JitTradeQueryHistoryWindow() : 

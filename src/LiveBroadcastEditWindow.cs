@@ -17,7 +17,7 @@ namespace LorreZo.Control
         public bool isCopy = false;
     }
 
-    [WindowAttribute(View = "setting/strategy/anchor_performance/live_broadcast_detail.html", Style = Style.WS_POPUP_WINDOW | Style.WS_VISIBLE, Title = "直播场次设置", Width = 900, Height = 600)]
+    [WindowAttribute(View = "setting/strategy/anchor_performance/live_broadcast_detail.html", Style = Style.WS_POPUPWINDOW | Style.WS_VISIBLE, Title = "直播场次设置", Width = 900, Height = 600)]
     class LiveBroadcastEditWindow : BaseWindow<LiveBroadcastParams>
     {
         Element selector;

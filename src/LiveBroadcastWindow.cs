@@ -6,7 +6,7 @@ using LorreZo;
 using LorreZo.Model;
 namespace LorreZo.Control
 {
-    [WindowAttribute(View = "setting/strategy/anchor_performance/live_broadcast_mgr.html", Style = Style.WS_COMMON_WINDOW, Title = "直播场次管理", Width = 900, Height = 600)]
+    [WindowAttribute(View = "setting/strategy/anchor_performance/live_broadcast_mgr.html", Style = Style.WS_OVERLAPPED, Title = "直播场次管理", Width = 900, Height = 600)]
     class LiveBroadcastWindow : BaseWindow<object>
     {
         Element selector;

@@ -12,7 +12,7 @@ namespace LorreZo.Control
 {
     [WindowAttribute(Title = "打包业绩",
         View = "statistic/sta_live_view/package_performance.html",
-        Style = Style.WS_VISIBLE | Style.THICK_BORDER | Style.WS_POPUP | Style.WS_PARENT,
+        Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_THICKFRAME,
         Width = 960, Height = 640
     )]
     class PackagePerformWindow : BaseWindow<Object>
@@ -75,7 +75,7 @@ namespace LorreZo.Control
 
     [WindowAttribute(Title = "拣货业绩",
         View = "statistic/sta_live_view/pick_performance.html",
-        Style = Style.WS_VISIBLE | Style.THICK_BORDER | Style.WS_POPUP | Style.WS_PARENT,
+        Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_THICKFRAME,
         Width = 960, Height = 640
     )]
     class PickPerformWindow : BaseWindow<Object>
@@ -131,7 +131,7 @@ namespace LorreZo.Control
 
     [WindowAttribute(Title = "验货业绩",
         View = "statistic/sta_live_view/scan_performance.html",
-        Style = Style.WS_VISIBLE | Style.THICK_BORDER | Style.WS_POPUP | Style.WS_PARENT,
+        Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_THICKFRAME,
         Width = 960, Height = 640
     )]
     class ScanPerformWindow : BaseWindow<Object>

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// Popup for picking one carrier; the chosen id, number and name are written back into args and
     /// the dialog ends with 1.
     /// </summary>
-    [WindowAttribute(View = "setting/logistics/logistics_selected.html", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_CLOSEBOX, Title = "物流选择", Width = 900, Height = 600)]
+    [WindowAttribute(View = "setting/logistics/logistics_selected.html", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU, Title = "物流选择", Width = 900, Height = 600)]
     class LogisticsSelectWindow : BaseWindow<LogisticsSelectParams>
     {
         protected override void OnLoad()

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     [WindowAttribute(
         View = "setting/logistics/logistics_stop_deliver_area.html",
         Title = "物流停发区域",
-        Style = Style.Const,
+        Style = Style.WS_OVERLAPPED,
         Width = 900,
         Height = 540
         )]

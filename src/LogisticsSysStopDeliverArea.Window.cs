@@ -10,7 +10,7 @@ namespace LorreZo.Control
     [WindowAttribute(
         View = "setting/logistics/logistics_sys_stop_deliver_area.html",
         Title = "系统推荐的停发区域",
-        Style = WindowStyles.MAIN_WINDOW,
+        Style = Style.WS_OVERLAPPED,
         Width = 760, Height = 540
         )]
     class LogisticsSysStopDeliverAreaWindow : BaseWindow<object>

@@ -11,8 +11,7 @@ namespace LorreZo.Control
     /// Dialog for editing up to ten warehouse split weights; args.str carries them in as a JSON
     /// array and, on save, returns them the same way.
     /// </summary>
-    [WindowAttribute(Title = "设置仓库拆分重量", View = "setting/logistics/logistics_split_weight.html", Style = Style.WS_CAPTION | Style.WS_POPUP
-        | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_CLIPCHILDREN | Style.WS_CLIPSIBLINGS | Style.WS_BORDER, Width = 675, Height = 428)]
+    [WindowAttribute(Title = "设置仓库拆分重量", View = "setting/logistics/logistics_split_weight.html", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_CLIPCHILDREN | Style.WS_CLIPSIBLINGS, Width = 675, Height = 428)]
     class LogisticsWeightSplitWindow : BaseWindow<LogisticsWeightSplitWindowParams>
     {
         private int warehouseCount = 10;

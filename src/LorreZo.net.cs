@@ -12,7 +12,7 @@ namespace LorreZo.Control
 	/// Shipping-income allocation screen. The list shows allocation records, and the bottom tabs
 	/// show detail rows for the selected record's platform and tid.
 	/// </summary>
-	[WindowAttribute(View="finance/payment/trade_post_fee_mgr.html", Title="邮费收入分摊", Style = Style.WS_SIZEBOX|Style.WS_MINMAXBOX|Style.WS_MAXIMIZEBOX|Style.WS_POPUP|Style.WS_SYSMENU|Style.WS_CAPTION, Width=1024, Height=768)]
+	[WindowAttribute(View="finance/payment/trade_post_fee_mgr.html", Title="邮费收入分摊", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width=1024, Height=768)]
 	internal class TradePostFeeMgrWindow : BaseWindow<object>
 	{
 		private ErrorListWindow errorWin = null;
@@ -115,7 +115,7 @@ namespace LorreZo.Control
 		}
 	}
 
-	[WindowAttribute(View="finance/settle/sales_trade_mgr.html", Title="订单结算", Style = Style.WS_SIZEBOX|Style.WS_MINMAXBOX|Style.WS_MAXIMIZEBOX|Style.WS_POPUP|Style.WS_SYSMENU|Style.WS_CAPTION|Style.WS_VISIBLE, Width=540, Height=320)]
+	[WindowAttribute(View="finance/settle/sales_trade_mgr.html", Title="订单结算", Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width=540, Height=320)]
 	internal class SalesTradeSettleMgrWindow : BaseWindow<object>
 	{
 		private ErrorListWindow errorWin = null;
@@ -202,7 +202,7 @@ namespace LorreZo.Control
 		}
 	}
 
-	[WindowAttribute(View="setting/finance/incomingcost_type.html", Style = Style.WS_SIZEBOX|Style.WS_MINMAXBOX|Style.WS_MAXIMIZEBOX|Style.WS_POPUP|Style.WS_SYSMENU|Style.WS_CAPTION|Style.WS_VISIBLE, Title="收入费用类型", Width=800, Height=500)]
+	[WindowAttribute(View="setting/finance/incomingcost_type.html", Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Title="收入费用类型", Width=800, Height=500)]
 	internal class FaIncomingCostTypeWindow : BaseWindow<FaIncomingCostTypeParams>
 	{
 		public FaIncomingCostTypeWindow()
@@ -265,7 +265,7 @@ namespace LorreZo.Control
 		}
 	}
 
-	[WindowAttribute(View="setting/finance/incomingcost_type_edit.html", Style = Style.WS_SIZEBOX|Style.WS_MINMAXBOX|Style.WS_MAXIMIZEBOX|Style.WS_POPUP|Style.WS_SYSMENU|Style.WS_CAPTION|Style.WS_VISIBLE, Title="类型编辑", Width=340, Height=270)]
+	[WindowAttribute(View="setting/finance/incomingcost_type_edit.html", Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Title="类型编辑", Width=340, Height=270)]
 	internal class FaIncomingCostTypeEditWindow : BaseWindow<int>
 	{
 		public FaIncomingCostTypeEditWindow()
@@ -328,7 +328,7 @@ namespace LorreZo.Control
 		}
 	}
 
-	[WindowAttribute(Title="客户地址选择", View="crm/customer/customer_address.html", Width=600, Height=400, Style = Style.WS_POPUP|Style.WS_SIZEBOX|Style.WS_SYSMENU|Style.WS_VISIBLE)]
+	[WindowAttribute(Title="客户地址选择", View="crm/customer/customer_address.html", Width=600, Height=400, Style = Style.WS_POPUP | Style.WS_VISIBLE | Style.WS_SYSMENU | Style.WS_THICKFRAME)]
 	internal class CustomerAddressSelectWindow : BaseWindow<CustomerAddressParams>
 	{
 		public CustomerAddressSelectWindow()
@@ -373,7 +373,7 @@ namespace LorreZo.Control
 	/// Packing check. The user scans an order number or a waybill number, then the other one. The
 	/// second scan must match the counterpart of the first for the check to pass.
 	/// </summary>
-	[WindowAttribute(View="stock/stock_sales/stock_sales_order_consistency_check.html", Title="订单核查", Style = Style.WS_SIZEBOX|Style.WS_MINMAXBOX|Style.WS_MAXIMIZEBOX|Style.WS_POPUP|Style.WS_SYSMENU|Style.WS_CAPTION, Width=700, Height=350)]
+	[WindowAttribute(View="stock/stock_sales/stock_sales_order_consistency_check.html", Title="订单核查", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width=700, Height=350)]
 	internal class StockSalesOrderConsistencyCheckWindow : BaseWindow<object>
 	{
 		private WaveOut audio;
@@ -868,7 +868,7 @@ namespace LorreZo.Control
 		}
 	}
 
-	[WindowAttribute(View="stock/stock_sales/stock_sales_live_report.html", Title="发货监控", Style = Style.WS_SIZEBOX|Style.WS_MINMAXBOX|Style.WS_MAXIMIZEBOX|Style.WS_POPUP|Style.WS_SYSMENU|Style.WS_CAPTION, Width=1024, Height=768)]
+	[WindowAttribute(View="stock/stock_sales/stock_sales_live_report.html", Title="发货监控", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width=1024, Height=768)]
 	internal class StockSalesLiveReportWindow : BaseWindow<object>
 	{
 		private int timeId;

@@ -6,7 +6,7 @@ namespace LorreZo.Control
 {
     [WindowAttribute(View = "finance/payment/match_rule_edit.html",
         Title = "新建规则",
-        Style = WS.SYSINFO | WS.CAPTION | WS.SYSMENU | WS.CENTER,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU,
         Width = 400, Height = 350)]
     class MatchRuleEditWindow : BaseWindow<int>
     {

@@ -21,7 +21,7 @@ namespace LorreZo.Control
     /// </summary>
     [WindowAttribute(
         Title = "短信发送",
-        Style = Style.SYSINFO,
+        Style = Style.WS_OVERLAPPED,
         View = "crm/marketing/msg_send.html",
         Width = 900,
         Height = 600

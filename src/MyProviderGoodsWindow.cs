@@ -12,8 +12,7 @@ namespace LorreZo.Control
     /// Popup window for the supplier goods of one supplier; args carries that supplier's identifier
     /// and is passed to every query and write call below.
     /// </summary>
-    [WindowAttribute(View = "fenxiao/fenxiao/goods/provider_spec.html", Title = "分销-供销商商品信息", Style = Style.WS_CAPTION | Style.WS_POPUP
-        | Style.WS_SYSMENU | Style.WS_SIZEBOX | Style.WS_CLIPCHILDREN | Style.WS_CLIPSIBLINGS | Style.WS_BORDER,
+    [WindowAttribute(View = "fenxiao/fenxiao/goods/provider_spec.html", Title = "分销-供销商商品信息", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_CLIPCHILDREN | Style.WS_CLIPSIBLINGS,
         Width = 1500, Height = 700)]
     public class MyProviderGoodsWindow : BaseWindow<string>
     {

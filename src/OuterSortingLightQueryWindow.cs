@@ -8,7 +8,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     //分拣灯管理
-    [WindowAttribute(View = "stock/stock_sales/pda/sorting_light_query.html", Title = "分拣灯管理", Style = Style.STYLE_RESIZABLE | Style.STYLE_MAIN_WINDOW | Style.STYLE_NO_OUTER_DECORATION, Width = 1024, Height = 768)]
+    [WindowAttribute(View = "stock/stock_sales/pda/sorting_light_query.html", Title = "分拣灯管理", Style = Style.WS_THICKFRAME, Width = 1024, Height = 768)]
     class SortingLightQueryWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -65,7 +65,7 @@ namespace LorreZo.Control
     }
 
     //分拣灯配置窗口
-    [WindowAttribute(View = "stock/stock_sales/pda/sorting_light_edit.html", Title = "分拣灯配置", Style = Style.STYLE_RESIZABLE | Style.STYLE_DIALOG | Style.STYLE_NO_OUTER_DECORATION | Style.STYLE_ALPHA_BLEND, Width = 800, Height = 600)]
+    [WindowAttribute(View = "stock/stock_sales/pda/sorting_light_edit.html", Title = "分拣灯配置", Style = Style.WS_DLGFRAME | Style.WS_THICKFRAME, Width = 800, Height = 600)]
     class SortingLightEditWindow : BaseWindow<KeyValuePair<int, string>>
     {
         /// <summary>

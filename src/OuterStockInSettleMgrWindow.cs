@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// </summary>
     [WindowAttribute(View = "finance/settle/outer_stockin_mgr.html",
       Title = "入库调整结算",
-      Style = Htmlayout.Style.WS_OVERLAPPED | Htmlayout.Style.WS_THICK_FRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX,
+      Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
       Width = 540,
       Height = 320)]
     class OuterStockInSettleMgrWindow : BaseWindow<object>

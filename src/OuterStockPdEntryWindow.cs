@@ -10,7 +10,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     //移动端盘点录入
-    [WindowAttribute(View = "stock/stock_outer/stock_outer_pd_entry.html", Title = "盘点录入", Style = Style.STYLE_RESIZABLE | Style.STYLE_MAIN_WINDOW | Style.STYLE_MAXIMIZE | Style.STYLE_RESIZABLE | Style.STYLE_NO_MAXIMIZE | Style.STYLE_NO_MINIMIZE | Style.STYLE_ALPHA_BLEND,
+    [WindowAttribute(View = "stock/stock_outer/stock_outer_pd_entry.html", Title = "盘点录入", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 1024, Height = 768)]
     public class OuterStockPdEntryWindow : BaseWindow<int>
     {

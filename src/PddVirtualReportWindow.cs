@@ -11,7 +11,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [WindowAttribute(View = "sales/pdd_virtual_report.html",
-     Title = "查看真实手机号", Style = STYLE.CENTER | STYLE.DIALOG_DEFALUT,
+     Title = "查看真实手机号", Style = Style.WS_DLGFRAME,
      Width = 680, Height = 480
     )]
     class PddVirtualReportWindow : BaseWindow<Dictionary<string, object>>
@@ -143,7 +143,7 @@ namespace LorreZo.Control
     }
 
     [WindowAttribute(View = "sales/pdd_virtual_tips.html",
-     Title = "隐私号须知", Style = STYLE.CENTER | STYLE.DIALOG_DEFALUT,
+     Title = "隐私号须知", Style = Style.WS_DLGFRAME,
      Width = 400, Height = 180
     )]
     class PddDecryptTipsWindow : BaseWindow<Dictionary<string, object>>
@@ -179,7 +179,7 @@ namespace LorreZo.Control
     }
 
     [WindowAttribute(View = "sales/pdd_virtual_explain.html",
-    Title = "隐私号须知", Style = STYLE.CENTER | STYLE.DIALOG_DEFALUT,
+    Title = "隐私号须知", Style = Style.WS_DLGFRAME,
     Width = 620, Height = 680
     )]
     class PddDecryptExplainWindow : BaseWindow<Dictionary<string, object>>
@@ -212,7 +212,7 @@ namespace LorreZo.Control
     }
 
     [WindowAttribute(View = "sales/pdd_mobile_number.html",
-    Title = "真实手机号", Style = STYLE.CENTER | STYLE.DIALOG_DEFALUT,
+    Title = "真实手机号", Style = Style.WS_DLGFRAME,
     Width = 360, Height = 160
     )]
     class PddMobileNuberWindow : BaseWindow<string>
@@ -355,7 +355,7 @@ namespace LorreZo.Control
 
 
     [WindowAttribute(View = "sales/fxg_virtual.html",
-    Title = "虚拟号须知", Style = STYLE.CENTER | STYLE.DIALOG_DEFALUT,
+    Title = "虚拟号须知", Style = Style.WS_DLGFRAME,
     Width = 800, Height = 400
     )]
     class FxgDecryptTipsWindow : BaseWindow<Dictionary<string, object>>

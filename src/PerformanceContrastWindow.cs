@@ -8,8 +8,8 @@ namespace LorreZo.Control
     [WindowAttribute(
      View = "setting/strategy/performance/performance_contrast.html",
      Title = "绩效对比",
-     Style = STYLE.CENTER | STYLE.DIALOG_DEFALUT | STYLE.TOOL_WINDOW,
-     Width = 950, Height = 600)]
+     Style = Style.WS_DLGFRAME,
+     Width = 950, Height = 600, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class PerformanceContrastWindow : BaseWindow<int>
     {
         private int timeId;

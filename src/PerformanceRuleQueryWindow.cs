@@ -10,8 +10,8 @@ namespace LorreZo.Control
     [WindowAttribute(
      Title = "绩效策略",
      View = "setting/strategy/performance/performance_rule_query.html",
-     Style = STYLE.CENTER | STYLE.DIALOG_DEFALUT | STYLE.TOOL_WINDOW,
-     Width = 950, Height = 600)]
+     Style = Style.WS_DLGFRAME,
+     Width = 950, Height = 600, ExStyle = ExStyle.WS_EX_TOOLWINDOW)]
     class PerformanceRuleQueryWindow : BaseWindow<object>
     {
         /**

@@ -21,7 +21,7 @@ namespace LorreZo.Control
     /// </summary>
     [WindowAttribute(
         View = "stock/stock_sales/pda/picking_cart_query.html",
-        Style = Style.SYSINFO,
+        Style = Style.WS_OVERLAPPED,
         Title = "拣货车管理",
         Width = 1024,
         Height = 768

@@ -9,7 +9,7 @@ namespace LorreZo.Control
     [WindowAttribute(
         View = "stock/position_optimize/position_optimize.html",
         Title = "调优开单",
-        Style = WindowStyles.Resizeable | WindowStyles.MAIN_WINDOW,
+        Style = Style.WS_THICKFRAME,
         Width = 1200,
         Height = 640
     )]

@@ -3,7 +3,7 @@ namespace LorreZo.Control
     using System.Collections.Generic;
     using LorreZo.Model;
     using Htmlayout;
-    [WindowAttribute(View = "setting/producer/producer_edit.html", Title = "生产商", Style = Style.FIXED_BORDER | Style.ROUND_CORNERS | Style.DIALOG | Style.TITLEBAR, Width = 900, Height = 400)]
+    [WindowAttribute(View = "setting/producer/producer_edit.html", Title = "生产商", Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_DLGFRAME, Width = 900, Height = 400)]
     class ProducerEditWindow : BaseWindow<int>
     {
         protected override void OnLoad()

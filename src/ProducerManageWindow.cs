@@ -3,7 +3,7 @@ namespace LorreZo.Control
     using System.Collections.Generic;
     using LorreZo.Model;
     using Htmlayout;
-    [WindowAttribute(View = "setting/producer/producer_manage.html", Style = (Style.RESIZEABLE | Style.MAXIMIZE_BOX | Style.NO_ICON), Title = "生产商管理", Width = 900, Height = 600)]
+    [WindowAttribute(View = "setting/producer/producer_manage.html", Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Title = "生产商管理", Width = 900, Height = 600)]
     class ProducerManageWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -19,7 +19,7 @@ namespace LorreZo.Control
         public string ProducerIds;
     }
 
-    [WindowAttribute(View = "setting/producer/Producer_select.html", Style = (Style.RESIZEABLE | Style.MAXIMIZE_BOX | Style.NO_ICON), Title = "选择生产商", Width = 900, Height = 600)]
+    [WindowAttribute(View = "setting/producer/Producer_select.html", Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Title = "选择生产商", Width = 900, Height = 600)]
     class ProducerSelectWindow : BaseWindow<ProducerSelectParams>
     {
         protected override void OnLoad()

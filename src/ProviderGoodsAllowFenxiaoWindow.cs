@@ -7,7 +7,7 @@ namespace LorreZo.Control
 {
     [WindowAttribute(View = "fenxiao/provider/goods/provider_goods_allow_fenxiao.html",
     Title = "查看商品对应的分销商品策略限定",
-    Style = Style.STYLE_DIALOG,
+    Style = Style.WS_DLGFRAME,
     Width = 1180, Height = 600)]
     class ProviderGoodsAllowFenxiaoWindow : BaseWindow<List<long>>
     {

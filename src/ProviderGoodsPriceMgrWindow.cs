@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// operateBeforeCheckPriceRule.
     /// </summary>
     [WindowAttribute(View = "fenxiao/provider/goods/provider_goods_price.html",
-    Style = Style.STYLE_DIALOG_FLAT, Title = "供销商品价格", Width = 900, Height = 600)]
+    Style = Style.WS_DLGFRAME, Title = "供销商品价格", Width = 900, Height = 600)]
     public class ProviderGoodsPriceMgrWindow : BaseWindow<object>
     {
         protected ErrorListWindow errorWin;

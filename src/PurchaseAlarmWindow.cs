@@ -9,7 +9,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [WindowAttribute(Title = "智能采购", View = "purchase/purchase_auto/purchase_alarm.html", Style = ElementStyle.Default, Width = 960, Height = 640)]
+    [WindowAttribute(Title = "智能采购", View = "purchase/purchase_auto/purchase_alarm.html", Style = Style.WS_OVERLAPPED, Width = 960, Height = 640)]
     class PurchaseAlarmWindow : BaseWindow<PurchaseAlarmParams>
     {
         /// <summary>

@@ -12,7 +12,7 @@ namespace LorreZo.Control
 {
     #region 采购开单-新界面
 
-    [WindowAttribute(View = "purchase/purchase_order/purchase_order.html", Width = 900, Height = 600, Title = "采购开单", Style = Htmlayout.Style.WS_POPUP_WINDOW | Htmlayout.Style.WS_SIZEBOX | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX)]
+    [WindowAttribute(View = "purchase/purchase_order/purchase_order.html", Width = 900, Height = 600, Title = "采购开单", Style = Style.WS_POPUPWINDOW | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
     public class PurchaseOrderNewWindow : BaseWindow<PurchaseOrderParam>
     {
         #region 属性和方法

@@ -6,7 +6,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [WindowAttribute(Title = "开采购单选择仓库和供应商", View = "purchase/purchase_auto/purchase_alarm_provider.html", Style = ElementStyle.Default, Width = 300, Height = 250)]
+    [WindowAttribute(Title = "开采购单选择仓库和供应商", View = "purchase/purchase_auto/purchase_alarm_provider.html", Style = Style.WS_OVERLAPPED, Width = 300, Height = 250)]
     public class PurchaseOrderSelectProviderWindow : BaseWindow<PurchaseAlarmParams>
     {
         protected override void OnLoad()
@@ -59,7 +59,7 @@ namespace LorreZo.Control
         }
     }
 
-    [WindowAttribute(Title = "开采购单选择仓库和供应商", View = "purchase/purchase_auto/purchase_alarm_provider_new.html", Style = ElementStyle.Default, Width = 300, Height = 250)]
+    [WindowAttribute(Title = "开采购单选择仓库和供应商", View = "purchase/purchase_auto/purchase_alarm_provider_new.html", Style = Style.WS_OVERLAPPED, Width = 300, Height = 250)]
     public class PurchaseOrderSelectProviderNewWindow : BaseWindow<PurchaseAlarmParams>
     {
         protected override void OnLoad()

@@ -52,7 +52,7 @@ namespace LorreZo.Control
     }
 
     [WindowAttribute(View = "purchase/purchase_return/purchase_return_select.html",
-                      Style = Style.WINDOW_FIXED_TO_RIGHT | Style.WINDOW_HAS_CAPTION | Style.WINDOW_HAS_SHADOW | Style.WINDOW_TITLEBAR_RIGHT, 
+                      Style = Style.WS_CAPTION, 
                       Title = "选择采购退货单", Width = 960, Height = 640)]
     class PurchaseReturnSelectWindow : BaseWindow<PurchaseReturnSelectParams>
     {

@@ -7,7 +7,7 @@ using LorreZo.Control;
 
 namespace LorreZo.Control
 {
-    [WindowAttribute(View = "purchase/purchase_rights/purchase_rights_mgr.html", Title = "采购权限管理", Style = ElementStyle.Default, Width = 1024, Height = 768)]
+    [WindowAttribute(View = "purchase/purchase_rights/purchase_rights_mgr.html", Title = "采购权限管理", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     class PurchaseRightsMgrWindow : BaseWindow<object>
     {
         protected override void OnLoad()

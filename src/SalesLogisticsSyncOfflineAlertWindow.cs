@@ -6,7 +6,7 @@ namespace LorreZo.Control
     using Model;
     using CommonUtil;
 
-    [WindowAttribute(View = "stock/stock_sales/sales_logistics_sync_offline_alert.html", Title = "线下订单物流同步提醒", Style = Style.HTMLAYWND_FIXED_SIZE | Style.SZ_SYSMENU_POPUP, Width = 650, Height = 300)]
+    [WindowAttribute(View = "stock/stock_sales/sales_logistics_sync_offline_alert.html", Title = "线下订单物流同步提醒", Style = Style.WS_POPUP, Width = 650, Height = 300)]
     internal class SalesLogisticsSyncOfflineAlertWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -10,7 +10,7 @@ namespace LorreZo.Control
 {
     [WindowAttribute(Title = "发货包裹分析",
          View = "statistic/sta_advance/send_package.html",
-         Style = Style.WS_VISIBLE | Style.THICK_BORDER | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.EX_NEW_WINDOW,
+         Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
          Width = 960, Height = 640
      )]
     class SendPackAnalysisWindow : BaseWindow<Object>
@@ -636,7 +636,7 @@ namespace LorreZo.Control
 
     [Htmlayout.WindowAttribute(Title = "查询方式",
         View = "statistic/sta_sell/sta_search_model.html",
-        Style = Style.WS_VISIBLE | Style.WS_BORDER | Style.WS_CAPTION | Style.WS_SYSMENU | Style.MODAL_WINDOW,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_BORDER | Style.WS_DLGFRAME | Style.WS_SYSMENU,
         Width = 500, Height = 350
      )]
     public class CustomSearchModelWinodow : BaseWindow<int>

@@ -8,7 +8,7 @@ namespace LorreZo.Control
 {
     [WindowAttribute(
             View = "stock/stock_in/sales_refund/smart_refund_select_swap_goods.html",
-            Style = Style.STYLE_MODELFRAME | Style.STYLE_TITLEBAR | Style.STYLE_CLOSEBOX,
+            Style = Style.WS_CAPTION | Style.WS_SYSMENU,
             Title = "选择换出货品", Width = 900, Height = 600
         )]
     class SmartRefundCreateSwapOrderWindow : BaseWindow<SmartRefundCreateSwapOrderParams>

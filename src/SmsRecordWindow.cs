@@ -15,7 +15,7 @@ namespace LorreZo.Control
 {
     [WindowAttribute(
         Title = "短信发送查询",
-        Style = Style.SYSINFO,
+        Style = Style.WS_OVERLAPPED,
         View = "crm/marketing/msg_send_result.html",
         Width = 900,
         Height = 600

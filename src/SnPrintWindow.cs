@@ -6,7 +6,7 @@ namespace LorreZo.Control
     using System.Collections.Generic;
     using LorreZo.Model;
 
-	[WindowAttribute(Title = "序列号打印", View = "stock/stock_sn/sn_print.html", Width = 1024, Height = 768, Style = Style.STYLE_DEFAULT)]
+	[WindowAttribute(Title = "序列号打印", View = "stock/stock_sn/sn_print.html", Width = 1024, Height = 768, Style = Style.WS_OVERLAPPED)]
 	internal class SnPrintWindow : BaseWindow<object>
 	{
 		private WaveOut audio;

@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// the same columns.
     /// </summary>
     [WindowAttribute(View = "finance/cost/specific_cost_detail.html",
-        Style = Style.StyleResizeable | Style.StyleMaximize | Style.StyleMinimize,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Title = "个别计价明细", Width = 900, Height = 600)]
     class SpecificCostDetailMgrWindow : BaseWindow<object>
     {

@@ -10,7 +10,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// 包装员绩效
     /// </summary>
-    [WindowAttribute(Title = "分装员绩效", View = "statistic/sta_performance/packing_staff_performance.html", Style = Style.StyleSeries.SIZEABLE | Style.StyleSeries.CAPTION,
+    [WindowAttribute(Title = "分装员绩效", View = "statistic/sta_performance/packing_staff_performance.html", Style = Style.WS_CAPTION | Style.WS_THICKFRAME,
          Width = 960, Height = 640)]
     class PackingStaffPerformWindow : BaseWindow<object> {
         /// <summary>
@@ -59,7 +59,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// 质检员绩效
     /// </summary>
-    [WindowAttribute(Title = "质检员绩效", View = "statistic/sta_performance/inspector_performance.html", Style = Style.StyleSeries.SIZEABLE | Style.StyleSeries.CAPTION,
+    [WindowAttribute(Title = "质检员绩效", View = "statistic/sta_performance/inspector_performance.html", Style = Style.WS_CAPTION | Style.WS_THICKFRAME,
          Width = 960, Height = 640)]
     public class InspectorPerformWindow : BaseWindow<object> {
         /// <summary>

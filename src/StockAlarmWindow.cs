@@ -11,7 +11,7 @@ namespace LorreZo.Control
         public List<int> specIds = new List<int>();
         public List<int> warehouseIds = new List<int>();
     }
-    [WindowAttribute(Title = "警戒库存管理", Width = 900, Height = 600, View = "stock/stock_query/stock_alarm.html", Style = Htmlayout.Style.RESIZEABLE)]
+    [WindowAttribute(Title = "警戒库存管理", Width = 900, Height = 600, View = "stock/stock_query/stock_alarm.html", Style = Style.WS_THICKFRAME)]
     public class StockAlarmWindow : BaseWindow<object>
     {
         int type = 1;

@@ -7,7 +7,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [WindowAttribute(View = "stock/stock_collect/stock_collect.html", Title = "归集开单", Style = Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_SIZEBOX, Width = 1200, Height = 640)]
+    [WindowAttribute(View = "stock/stock_collect/stock_collect.html", Title = "归集开单", Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1200, Height = 640)]
     class StockCollectWindow : BaseWindow<int>
     {
         private int warehouseId;

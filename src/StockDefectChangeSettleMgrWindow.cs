@@ -6,7 +6,7 @@ using System.Collections;
 
 namespace LorreZo.Control
 {
-    [WindowAttribute(View = "finance/settle/defect_change_mgr.html", Title = "正残转换结算", Style = Style.WS_MINIMIZEBOX | Style.WS_SIZEBOX | Style.WS_SYSMENU, Width = 540, Height = 320)]
+    [WindowAttribute(View = "finance/settle/defect_change_mgr.html", Title = "正残转换结算", Style = Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX, Width = 540, Height = 320)]
     class StockDefectChangeSettleMgrWindow : BaseWindow<object>
     {
         // 错误弹窗

@@ -8,7 +8,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [WindowAttribute(View = "stock/stock_in/purchase/stock_in_purchase.html", Title = "采购入库单", Style = Style.CT_COMMON_WINDOW, Width = 1024, Height = 768)]
+    [WindowAttribute(View = "stock/stock_in/purchase/stock_in_purchase.html", Title = "采购入库单", Style = Style.WS_OVERLAPPED, Width = 1024, Height = 768)]
     internal class StockInPurchaseWindow : StockInEditableWindow
     {
         private bool isCheckNum = false;

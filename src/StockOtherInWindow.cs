@@ -8,7 +8,7 @@ using LorreZo.Model;
 
 namespace LorreZo.Control
 {
-    [WindowAttribute(View = "stock/stock_other/stock_other_in.html", Title = "其它入库业务开单", Style = Htmlayout.Style.WS_POPUP | Htmlayout.Style.WS_CHILD | Htmlayout.Style.WS_VISIBLE | Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_MAXIMIZE_BOX, Width = 1200, Height = 640)]
+    [WindowAttribute(View = "stock/stock_other/stock_other_in.html", Title = "其它入库业务开单", Style = Style.WS_POPUP | Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MAXIMIZEBOX, Width = 1200, Height = 640)]
     public class StockOtherInWindow : BaseWindow<int>
     {
         private ErrorListWindow errorWin = null;

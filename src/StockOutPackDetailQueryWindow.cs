@@ -9,8 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 装箱单明细
     /// </summary>
-    [WindowAttribute(View = "stock/stock_out/stock_out_pack_detail_query.html", Title = "装箱单明细", Style = Style.WS_CAPTION | Style.WS_POPUP
-        | Style.WS_SYSMENU| Style.WS_SIZEBOX | Style.WS_CLIPCHILDREN | Style.WS_CLIPSIBLINGS | Style.WS_BORDER, Width = 700, Height = 350)]
+    [WindowAttribute(View = "stock/stock_out/stock_out_pack_detail_query.html", Title = "装箱单明细", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_BORDER | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_CLIPCHILDREN | Style.WS_CLIPSIBLINGS, Width = 700, Height = 350)]
     class StockOutPackDetailQueryWindow : BaseWindow<Dictionary<string, Object>>
     {
         /// <summary>

@@ -9,7 +9,7 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [WindowAttribute(View = "stock/stock_outer/stock_outer_in.html", Title = "入库调整开单",
-        Width = 1200, Height = 640, Style = Style.WS_THICK)]
+        Width = 1200, Height = 640, Style = Style.WS_THICKFRAME)]
 
     public class StockOuterInWindow : BaseWindow<StockOuterInParam>
     {

@@ -9,7 +9,7 @@ using LorreZo.Control;
 namespace LorreZo.Control
 {
 	[WindowAttribute(View = "stock/stock_pd/stock_pd_entry.html", Title = "盘点录入", 
-		Style = Style.THICK_DIALOG | Style.HAS_MINIMIZE_BOX | Style.HAS_MAXIMIZE_BOX | Style.RESIZEABLE , 
+		Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX , 
 		Width = 1024, Height = 768)]
 	class StockPdEntryWindow : BaseWindow<int>
 	{

@@ -8,7 +8,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 售后 保修单
     /// </summary>
-    [WindowAttribute(View = "stock/stock_repair/stock_repair.html", Style = WndStyles.WS_CHILD | WndStyles.WS_VISIBLE | WndStyles.WS_TABSTOP, Width = 800, Height = 600)]
+    [WindowAttribute(View = "stock/stock_repair/stock_repair.html", Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_TABSTOP, Width = 800, Height = 600)]
     class StockRepairWindow : BaseWindow<Object>
     {
         /// <summary>

@@ -25,7 +25,7 @@ using System.Collections;
         public bool sync2CsRemark;
     }
 
-    [WindowAttribute(View = "stock/stock_sales/stock_sales_multi_logistics.html", Title = "多物流单编辑", Style = Style.HTMLAYWND_FIXED_SIZE | Style.SZ_SYSMENU_POPUP, Width = 400, Height = 350)]
+    [WindowAttribute(View = "stock/stock_sales/stock_sales_multi_logistics.html", Title = "多物流单编辑", Style = Style.WS_POPUP, Width = 400, Height = 350)]
     internal class StockSalesMultiLogisticsWindow : BaseWindow<StockSalesMultiLogisticsInfo>
     {
         private int ebillApi;

@@ -13,7 +13,7 @@ namespace LorreZo.Control
     /// warehouse's checking pool. An item scan checks single-item orders from that pool, then may
     /// print waybills and report the result to an automatic packing machine.
     /// </summary>
-    [WindowAttribute(View = "stock/stock_sales/stock_sales_mutil_pick_list_examine.html", Title = "多波次验货", Style = WindowStyles.SUNKEN | WindowStyles.TITLEBAR | WindowStyles.MINIMIZE_BOX | WindowStyles.MAINWINDOW, Width = 700, Height = 350)]
+    [WindowAttribute(View = "stock/stock_sales/stock_sales_mutil_pick_list_examine.html", Title = "多波次验货", Style = Style.WS_CAPTION | Style.WS_MINIMIZEBOX, Width = 700, Height = 350)]
     class StockSalesMultiPickListExamine : BaseWindow<object>
     {
         private BatchPrintUtils.BatchPrintContext printContext;

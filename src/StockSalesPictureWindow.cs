@@ -11,7 +11,7 @@ namespace LorreZo.Control
 {
     [Htmlayout.WindowAttribute(View = "stock/stock_sales/stock_sales_picture.html",
        Title = "图片验货",
-       Style = Htmlayout.Style.WS_CAPTION | Htmlayout.Style.WS_SYSMENU | Htmlayout.Style.WS_SIZEBOX | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX,
+       Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
        Width = 1024,
        Height = 768)]
     class StockSalesPictureWindow : BaseWindow<object>

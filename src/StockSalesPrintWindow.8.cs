@@ -12,7 +12,7 @@ namespace LorreZo.Control {
 
     using CommonUtil;
 
-    [WindowAttribute(View = "stock/stock_sales/stock_sales_print.html", Title = "单据处理", Style = WindowStyles.WS_MAINWINDOW | WindowStyles.WS_TABS_TIGHT,
+    [WindowAttribute(View = "stock/stock_sales/stock_sales_print.html", Title = "单据处理", Style = Style.WS_OVERLAPPED,
         Width = 1024, Height = 768)]
     internal class StockSalesPrintWindow : BaseWindow<Dictionary<string, object>> {
         private BatchPrintUtils.BatchPrintContext printContext;

@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 查看调拨单明细的窗口
     /// </summary>
-    [WindowAttribute(Title = "调拨单明细", View = "stock/stock_transfer/stock_transfer_except_detail.html", Style = ElementStyle.Default, Width = 1000, Height = 600)]
+    [WindowAttribute(Title = "调拨单明细", View = "stock/stock_transfer/stock_transfer_except_detail.html", Style = Style.WS_OVERLAPPED, Width = 1000, Height = 600)]
     class StockTransferExceptDetailWindow : BaseWindow<int>
     {
         protected override void OnLoad()
@@ -22,7 +22,7 @@ namespace LorreZo.Control
         }
     }
 
-    [WindowAttribute(View = "stock/stock_transfer/stock_transfer_except_statistics.html", Title = "调拨异常统计", Style = ElementStyle.Default, Width = 1060, Height = 670)]
+    [WindowAttribute(View = "stock/stock_transfer/stock_transfer_except_statistics.html", Title = "调拨异常统计", Style = Style.WS_OVERLAPPED, Width = 1060, Height = 670)]
     class StockTransferExceptStatisticsWindow : BaseWindow<object>
     {
         protected override void OnLoad()

@@ -9,7 +9,7 @@ namespace LorreZo.Control
 {
     [WindowAttribute(View = "finance/settle/transfer_mgr.html",
         Title = "调拨结算",
-        Style = WS.SYSINFO | WS.CAPTION | WS.SYSMENU | WS.MINIMIZE | WS.MAXIMIZE | WS.THICK_FRAME | WS.CENTER,
+        Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 540, Height = 320)]
     class StockTransferSettleMgrWindow : BaseWindow<object>
     {

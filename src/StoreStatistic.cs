@@ -7,7 +7,7 @@ namespace LorreZo.Control
 {
     [Htmlayout.WindowAttribute(Title = "货品畅销分析",
         View = "statistic/sta_goods/sta_goods_marketable.html",
-        Style = Style.WS_VISIBLE | Style.THICK_BORDER | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.EX_NEW_WINDOW,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 900, Height = 700
     )]
     class StaGoodsMarketableWindow : BaseWindow<Object>
@@ -47,7 +47,7 @@ namespace LorreZo.Control
 
     [Htmlayout.WindowAttribute(Title = "货品滞销分析",
         View = "statistic/sta_goods/sta_goods_unmarketable.html",
-        Style = Style.WS_VISIBLE | Style.THICK_BORDER | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.EX_NEW_WINDOW,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 900, Height = 700
     )]
     class StaGoodsUnmarketableWindow : BaseWindow<Object>
@@ -79,7 +79,7 @@ namespace LorreZo.Control
 
     [Htmlayout.WindowAttribute(Title = "单品畅销分析",
         View = "statistic/sta_goods/sta_spec_marketable.html",
-        Style = Style.WS_VISIBLE | Style.THICK_BORDER | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.EX_NEW_WINDOW,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 900, Height = 700
     )]
     class StaSpecMarketableWindow : BaseWindow<Object>
@@ -109,7 +109,7 @@ namespace LorreZo.Control
 
     [Htmlayout.WindowAttribute(Title = "单品滞销分析",
         View = "statistic/sta_goods/sta_spec_unmarketable.html",
-        Style = Style.WS_VISIBLE | Style.THICK_BORDER | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX | Style.WS_THICKFRAME | Style.EX_NEW_WINDOW,
+        Style = Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 900, Height = 700
     )]
     class StaSpecUnmarketableWindow : BaseWindow<Object>

@@ -10,7 +10,7 @@ namespace LorreZo.Control {
 	/// <summary>
 	/// 退款备注回传模板编辑
 	/// </summary>
-	[WindowAttribute(View = "setting/strategy/refund_remark_template_edit.html", Title = "备注回传模板-编辑", Style = Style.StyleSeries.SIZEABLE | Style.StyleSeries.CAPTION,Width = 640, Height = 320)]
+	[WindowAttribute(View = "setting/strategy/refund_remark_template_edit.html", Title = "备注回传模板-编辑", Style = Style.WS_CAPTION | Style.WS_THICKFRAME,Width = 640, Height = 320)]
 	public class RefundRemarkTemplateEditWindow : BaseWindow<object>{
 
 		/// <summary>
@@ -72,7 +72,7 @@ namespace LorreZo.Control {
     /// <summary>
 	/// 未退货退款备注回传模板编辑
 	/// </summary>
-    [WindowAttribute(View = "setting/strategy/refund_not_return_remark_template_edit.html", Title = "备注回传模板-编辑", Style = Style.StyleSeries.SIZEABLE | Style.StyleSeries.CAPTION, Width = 640, Height = 320)]
+    [WindowAttribute(View = "setting/strategy/refund_not_return_remark_template_edit.html", Title = "备注回传模板-编辑", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 640, Height = 320)]
     public class RefundNotReturnRemarkTemplateEditWindow : BaseWindow<object>{
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace LorreZo.Control {
     /// 库存日志窗口
     /// </summary>
     [WindowAttribute(View = "stock/stock_query/stock_spec_position_log.html", Title = "货位库存日志",
-        Style = Style.StyleSeries.SIZEABLE | Style.StyleSeries.CAPTION | Style.StyleSeries.RESIZEABLE,
+        Style = Style.WS_CAPTION | Style.WS_THICKFRAME,
          Width = 1200, Height = 600)]
     public class StockPositionQueryLogWindow : BaseWindow<int> {
         /// <summary>
@@ -163,7 +163,7 @@ namespace LorreZo.Control {
 	/// 货位列表窗口
 	/// </summary>
     [WindowAttribute(View = "stock/stock_query/stock_position_query.html", Title = "货位库存管理",
-        Style = Style.StyleSeries.SIZEABLE | Style.StyleSeries.CAPTION ,
+        Style = Style.WS_CAPTION | Style.WS_THICKFRAME ,
         Width = 1024, Height = 768)]
     class StockPositionQueryWindow : BaseWindow<object> {
 
@@ -378,7 +378,7 @@ namespace LorreZo.Control {
     /// <summary>
 	/// 历史销售单
 	/// </summary>
-	[WindowAttribute(View = "stock/stock_sales/stock_sales_query_history.html", Title = "历史销售出库单",Style = Style.StyleSeries.SIZEABLE | Style.StyleSeries.CAPTION | Style.StyleSeries.HAS_MAX_BUTTON, Width = 1024, Height = 768)]
+	[WindowAttribute(View = "stock/stock_sales/stock_sales_query_history.html", Title = "历史销售出库单",Style = Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 768)]
 	class StockSalesQueryHistoryWindow : BaseWindow<object>{
 
 		/// <summary>
@@ -591,7 +591,7 @@ namespace LorreZo.Control {
     /// <summary>
     /// 历史销售出库
     /// </summary>
-    [WindowAttribute(View = "stock/stock_sales/stock_sales_detail_history.html", Title = "历史销售出库明细", Style = Style.StyleSeries.SIZEABLE | Style.StyleSeries.CAPTION,
+    [WindowAttribute(View = "stock/stock_sales/stock_sales_detail_history.html", Title = "历史销售出库明细", Style = Style.WS_CAPTION | Style.WS_THICKFRAME,
         Width = 1024, Height = 768)]
     class StockSalesDetailHistoryWindow : BaseWindow<object> {
 
@@ -632,7 +632,7 @@ namespace LorreZo.Control {
 	/// 待补货品窗口
 	/// </summary>
     [WindowAttribute(Title = "待补货品", View = "stock/move/stock_shelve_need_supply.html",
-        Style = Style.StyleSeries.CHILD | Style.StyleSeries.VISIBLE | Style.StyleSeries.RESIZEABLE | Style.StyleSeries.SIZEABLE | Style.StyleSeries.CAPTION | Style.StyleSeries.HAS_MAX_BUTTON | Style.StyleSeries.BS_GRAY_EDGE,
+        Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX,
         Width = 960, Height = 640)]
     public class StockShelveNeedSupplyWindow : BaseWindow<object> {
         private int warehouseId;

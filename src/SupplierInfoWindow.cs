@@ -12,7 +12,7 @@ namespace LorreZo.Control
 	[
 		WindowAttribute(
 			View = "fenxiao/supplier_info.html", Title = "协同商家信息",
-			Style = Style.FIXED_BORDER | Style.ROUND_CORNERS | Style.DIALOG | Style.TITLEBAR,
+			Style = Style.WS_CAPTION | Style.WS_BORDER | Style.WS_DLGFRAME,
 			Width = 400, Height = 450
 		)
 	]

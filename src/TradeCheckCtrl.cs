@@ -12,7 +12,7 @@ namespace LorreZo.Control
                                     Title = "订单审核规则",
                                     Width = 1024,
                                     Height = 768,
-                                    Style = Style.Dialog)]
+                                    Style = Style.WS_DLGFRAME)]
     class TradeCheckQuickRuleWindow : TradeQuickRuleBaseWindow
     {
         protected override void OnLoad()
@@ -127,7 +127,7 @@ namespace LorreZo.Control
                                     Title = "审单助手处理结果",
                                     Width = 1060,
                                     Height = 640,
-                                    Style = Style.NoResize | Style.Popup)]
+                                    Style = Style.WS_POPUP)]
     class TradeQuickOperateResultWindow : BaseWindow<object>
     {
         protected override void OnLoad()
@@ -182,7 +182,7 @@ namespace LorreZo.Control
                                     Title = "处理结果详情",
                                     Width = 1060,
                                     Height = 640,
-                                    Style = Style.NoResize | Style.Popup)]
+                                    Style = Style.WS_POPUP)]
     class TradeQuickOperateDetailWindow : BaseWindow<int>
     {
         protected override void OnLoad()
@@ -197,7 +197,7 @@ namespace LorreZo.Control
                                     Title = "修改日志",
                                     Width = 1060,
                                     Height = 640,
-                                    Style = Style.NoResize | Style.Popup)]
+                                    Style = Style.WS_POPUP)]
     class TradeQuickOperateLogWindow : BaseWindow<int>
     {
         protected override void OnLoad()

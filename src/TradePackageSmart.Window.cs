@@ -10,7 +10,7 @@ namespace LorreZo.Control
     [WindowAttribute(
         Title = "智能包装推荐",
         View = "sales/trade_package_smart.html",
-        Style = WindowStyles.SINGLE_WINDOW,
+        Style = Style.WS_OVERLAPPED,
         Width = 960,
         Height = 640
     )]

@@ -12,7 +12,7 @@ namespace LorreZo.Control
      * 以交易编号，物流单号，旺旺昵称，主单人等查询条件查询交易
      *******************************************/
     [WindowAttribute(View = "sales/trade_query/trade_query.html", Title = "订单管理",
-        Width = 1024, Height = 768, Style = Style.SIZABLE | Style.PARENT | Style.ALPHA | Style.MAIN)]
+        Width = 1024, Height = 768, Style = Style.WS_THICKFRAME)]
     class TradeQueryWindow : TradeEditableWindow
     {
         bool usePageParam = false;

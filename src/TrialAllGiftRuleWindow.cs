@@ -12,8 +12,8 @@ using CommonUtil;
 namespace LorreZo.Control
 {
     [WindowAttribute(View = "setting/strategy/trial_all_gift_rule.html",
-        Style = Style.StyleResizeable | Style.StyleTopmark | Style.StyleMaximize | Style.StyleMinimize,
-        Title = "全部赠品试算", Width = 1024, Height = 768)]
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
+        Title = "全部赠品试算", Width = 1024, Height = 768, ExStyle = ExStyle.WS_EX_TOPMOST)]
     class TrialAllGiftRuleWindow : BaseWindow<object>
     {
         public TrialAllGiftRuleWindow()

@@ -11,7 +11,7 @@ namespace LorreZo.Control
     /// second dialog.
     /// </summary>
     [WindowAttribute( View = "setting/strategy/virtual_warehouse_stock_auto_transfer.html",
-            Title = "虚拟仓自动调拨", Style = Style.ERP_DIALOG,
+            Title = "虚拟仓自动调拨", Style = Style.WS_DLGFRAME,
             Width = 900, Height = 650 )]
     class VirtualWarehouseStockAutoTransfer : SimpleConfigWindow
     {
@@ -51,7 +51,7 @@ namespace LorreZo.Control
     }
 
     [WindowAttribute( View = "setting/strategy/virtual_warehouse_stock_auto_transfer_setting.html",
-            Title = "设置虚拟仓调拨优先级", Style = Style.ERP_DIALOG,
+            Title = "设置虚拟仓调拨优先级", Style = Style.WS_DLGFRAME,
             Width = 900, Height = 600 )]
     class VirtualWarehouseStockAutoTransferSetting : BaseWindow<object>
     {

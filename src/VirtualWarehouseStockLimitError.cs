@@ -7,7 +7,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [WindowAttribute(View = "setting/strategy/virtual_warehouse_stock_limit_error.html",
-                 Title = "审核提示", Style = Style.ERP_DIALOG,
+                 Title = "审核提示", Style = Style.WS_DLGFRAME,
                  Width = 900, Height = 600 )]
 
     class VirtualWarehouseStockLimitError : BaseWindow<VirtualWarehouseOrderObj>

@@ -4,7 +4,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
     [WindowAttribute( View = "setting/strategy/virtual_warehouse_stock_limit_log.html",
-            Title = "设置商品分配上限日志", Style = Style.ERP_WINDOW,
+            Title = "设置商品分配上限日志", Style = Style.WS_OVERLAPPED,
             Width = 800, Height = 600 )]
     class VirtualWarehouseStockLimitLogWindow : BaseWindow<object>
     {

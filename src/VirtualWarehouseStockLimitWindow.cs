@@ -14,7 +14,7 @@ namespace LorreZo.Control
     /// until save, which sends adds, changes and deletions in one call.
     /// </summary>
     [WindowAttribute( View = "setting/strategy/virtual_warehouse_stock_limit.html",
-            Title = "设置商品分配上限", Style = Style.ERP_WINDOW,
+            Title = "设置商品分配上限", Style = Style.WS_OVERLAPPED,
             Width = 1200, Height = 800 )]
     class VirtualWarehouseStockLimitWindow : BaseWindow<object>
     {

@@ -269,8 +269,7 @@ namespace LorreZo.Control
     }
 
     [WindowAttribute(View = "stock/print_service/barcode_print.html", Title = "PDA条码打印", Width = 960, Height = 640,
-                        Style = Style.WINDOW_HAS_MAXINMIZE_BUTTON | Style.WINDOW_HAS_MINIMIZE_BUTTON | Style.WINDOW_HAS_CAPTION | 
-                        Style.WINDOW_HAS_SIZEBAR | Style.WINDOW_HAS_SHADOW | Style.WINDOW_TITLEBAR_LEFT | Style.WINDOW_FIXED_TO_RIGHT)]
+                        Style = Style.WS_CAPTION | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]
     class StockBarcodePrintServiceWindow : StockPrintServiceWindow
     {
         /// <summary>

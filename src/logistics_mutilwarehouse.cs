@@ -19,7 +19,7 @@ namespace LorreZo.Control
 
     [WindowAttribute(View = "setting/logistics/logistics_mutilwarehouse.html",
                      Title = "选择地址",
-                     Style = Style.WS_POPUP | Style.WS_CLOSEBOX,
+                     Style = Style.WS_POPUP | Style.WS_SYSMENU,
                      Width = 1000,
                      Height = 500)]
     class DWMutilWarehouseWindow : BaseWindow<MutilWarehouseParams>

@@ -28,7 +28,7 @@ namespace LorreZo.Control
 
     [WindowAttribute(View = "setting/logistics/logistics_outlet_address.html",
                      Title = "网点查询",
-                     Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_CLOSEBOX,
+                     Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_SYSMENU,
                      Width = 800,
                      Height = 400)]
     class LogisticsOutletAddressQueryWindow : BaseWindow<LogisticsOutletAddressParams>

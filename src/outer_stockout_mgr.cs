@@ -13,7 +13,7 @@ namespace LorreZo.Control
     /// </summary>
     [WindowAttribute(View = "finance/settle/outer_stockout_mgr.html",
       Title = "出库调整结算",
-      Style = Htmlayout.Style.WS_OVERLAPPED | Htmlayout.Style.WS_THICK_FRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX,
+      Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
       Width = 540,
       Height = 320)]
     class OuterStockOutSettleMgrWindow : BaseWindow<object>
@@ -202,7 +202,7 @@ namespace LorreZo.Control
     /// </summary>
     [WindowAttribute(View = "finance/settle/export_outer_settle_detail.html",
         Title = "出库调整结算明细",
-        Style = Htmlayout.Style.WS_OVERLAPPED | Htmlayout.Style.WS_THICK_FRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 1124,
         Height = 600)]
     class ExportOuterOutSettleWindow : BaseWindow<int>

@@ -27,7 +27,7 @@ namespace LorreZo.Control
 
     [WindowAttribute(View = "setting/print/print_template_setting.html",
         Title = "打印信息设置",
-        Style = Htmlayout.Style.WS_OVERLAPPED | Htmlayout.Style.WS_THICK_FRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Width = 400,
         Height = 350)]
     class ExternalTemplateSettingWindows : BaseWindow<TemplateSettingParams>

@@ -34,7 +34,7 @@ namespace LorreZo.Control
     }
 
     [WindowAttribute(View = "finance/settle/stock_outer_out_select.html",
-        Style = Htmlayout.Style.WS_OVERLAPPED | Htmlayout.Style.WS_THICK_FRAME | Htmlayout.Style.WS_MINIMIZEBOX | Htmlayout.Style.WS_MAXIMIZEBOX,
+        Style = Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX,
         Title = "选择业务单",
         Width = 960,
         Height = 640)]
