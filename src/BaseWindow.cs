@@ -255,7 +255,7 @@ namespace LorreZo.Control
         /// <summary>
         /// The window is found by the class name of W; the w instance is used only to infer W.
         /// </summary>
-        public int DoModal<W, A>(W w, A initParams = default(A), string title = null) where W : BaseWindow<A>
+        public int DoModal<W, A>(W w = default(W), A initParams = default(A), string title = null) where W : BaseWindow<A>
         {
             return base.DoModal(typeof(W).Name, initParams, title);
         }
