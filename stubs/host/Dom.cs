@@ -190,7 +190,7 @@ namespace Host
             F("HTMLayoutSetElementState", (e, a) => { SetState(e, (uint)I(a[1]), (uint)I(a[2])); return 0; });
             F("HTMLayoutIsElementEnabled", (e, a) => { Out(a[1], Enabled(e) ? 1 : 0); return 0; });
             F("HTMLayoutIsElementVisible", (e, a) => { Out(a[1], Visible(e) ? 1 : 0); return 0; });
-            F("HTMLayoutCloneElement", (e, a) => { Out(a[1], H((IElement)e.Clone(true))); return 0; });
+            F("HTMLayoutCloneElement", (e, a) => { Out(a[1], H(Clone(e))); return 0; });
             F("HTMLayoutInsertElement", (e, a) => {
                 var parent = E(a[1]); int index = I(a[2]);
                 if (parent == null) return 2;
@@ -280,6 +280,19 @@ namespace Host
             return 0;
         }
 
+        // A copy keeps the runtime styles of the element and of everything inside it.
+        static IElement Clone(IElement e)
+        {
+            var copy = (IElement)e.Clone(true);
+            var from = new[] { e }.Concat(e.QuerySelectorAll("*")).ToList();
+            var to = new[] { copy }.Concat(copy.QuerySelectorAll("*")).ToList();
+            for (int i = 0; i < from.Count; i++) {
+                Dictionary<string, string> s;
+                if (styles.TryGetValue(from[i], out s)) styles[to[i]] = new Dictionary<string, string>(s);
+            }
+            return copy;
+        }
+
         // ---- selectors ----
         static string Css(string selector) { return statePseudo.Replace(selector, m => "[hl-" + m.Groups[1].Value + "]"); }
         public static List<IElement> QueryAll(IElement scope, string selector)
@@ -337,10 +350,24 @@ namespace Host
         // ---- states ----
         public static void Prepare(IElement root)
         {
+            // The engine keeps table rows straight in the table (":root > tr"): the tbody that the HTML parser adds goes.
+            var added = new[] { root }.Concat(root.QuerySelectorAll("tbody")).Where(b => b.LocalName == "tbody" && b.Attributes.Length == 0 && b.ParentElement != null);
+            foreach (var b in added.ToList()) {
+                foreach (var c in b.ChildNodes.ToList()) b.ParentElement.InsertBefore(c, b);
+                b.Remove();
+            }
             foreach (var e in new[] { root }.Concat(root.QuerySelectorAll("*"))) {
                 if ((e.LocalName == "input" && e.HasAttribute("checked")) || (e.LocalName == "option" && e.HasAttribute("selected"))) e.SetAttribute("hl-checked", "");
                 if (e.HasAttribute("disabled")) e.SetAttribute("hl-disabled", "");
                 if (e.HasAttribute("readonly")) e.SetAttribute("hl-readonly", "");
+                // A printer select lists the host's printers.
+                if (e.LocalName == "select" && e.GetAttribute("type") == "printer" && e.Children.Length == 0)
+                    foreach (var name in Impl.PrinterNames()) {
+                        var o = e.Owner.CreateElement("option");
+                        o.SetAttribute("value", name);
+                        o.TextContent = name;
+                        e.AppendChild(o);
+                    }
             }
         }
         public static uint GetState(IElement e)

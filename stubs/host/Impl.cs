@@ -10,7 +10,7 @@ using LorreZo.Model;
 
 namespace Host
 {
-    static class Impl
+    static partial class Impl
     {
         static HostWindow W(Window self) { return Windows.Of(self) ?? throw new HostError("window not open"); }
 
@@ -204,7 +204,5 @@ namespace Host
             return true;
         }
         static void ElectronicScale_Unadvise(IntPtr hwnd, bool forceStop) { }
-        static void Printer_Destroy(Printer self) { }
-        static void PrintDocument_Destroy(PrintDocument self) { }
     }
 }

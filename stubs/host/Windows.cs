@@ -150,6 +150,7 @@ namespace Host
         public static object Xcall(IElement e, string name, object[] args)
         {
             if (Main != null && e == Main.Root) return MainXcall(name, args);
+            if (Lists.Handles(name)) return Lists.Xcall(e, name, args);
             Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
             return null;
         }
@@ -338,6 +339,11 @@ namespace Host
             var e = Find(selector);
             Usable(e, selector);
             FocusOn(e);
+            // A select that fills itself when opened ([delay_fill] names its call) does so now.
+            if (e.LocalName == "select" && e.HasAttribute("delay_fill") && !e.HasAttribute("loaded")) {
+                Lists.FillSelect(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
+                e.SetAttribute("loaded", "");
+            }
             Dom.SetValue(e, value);
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (e.LocalName == "select") Behavior(e, e, 0, selectChanged);

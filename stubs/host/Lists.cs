@@ -1,0 +1,72 @@
+// Stand-in host's data-bound controls: the script methods that src/ElementExtension.cs calls to
+// fill a list view or a select from a server call ("bind", "page_bind", "bind_select"), and the
+// list view's "row_template" (the element that its row_template attribute selects). The call
+// goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
+// (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
+// per column (GetData) and a cell per [field] of the header, or per column when the header names
+// none. A select gets one option per row: the first column is its value, the second its text.
+// A server error is handed back as {code, error}, the form that the code checks.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AngleSharp.Dom;
+using LorreZo.Model;
+
+namespace Host
+{
+    static class Lists
+    {
+        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template"; }
+
+        public static object Xcall(IElement e, string name, object[] args)
+        {
+            if (name == "row_template") {
+                var t = e.Owner.QuerySelector(e.GetAttribute("row_template") ?? "");
+                return t == null ? null : new Htmlayout.Element(Dom.H(t));
+            }
+            RowSet rows;
+            try {
+                rows = DB.Rows(Data.Text(args[0]), args.Skip(1).ToArray());
+            } catch (DbException ex) {
+                return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
+            }
+            if (name == "bind_select") FillSelect(e, rows); else FillList(e, rows);
+            return null;
+        }
+
+        public static void FillSelect(IElement e, RowSet rows)
+        {
+            foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
+            foreach (var row in rows) {
+                var o = e.Owner.CreateElement("option");
+                o.SetAttribute("value", Data.Text(row[0]));
+                o.TextContent = Data.Text(row.Count > 1 ? row[1] : row[0]);
+                e.AppendChild(o);
+            }
+        }
+
+        static void FillList(IElement e, RowSet rows)
+        {
+            int fixedRows;
+            int.TryParse(e.GetAttribute("fixedrows"), out fixedRows);
+            var kids = e.Children.ToList();
+            var header = kids.Where((k, i) => i < fixedRows || k.ClassList.Contains("header")).ToList();
+            foreach (var k in kids.Except(header)) k.Remove();
+            var fields = header.SelectMany(h => h.QuerySelectorAll("[field]")).Select(c => c.GetAttribute("field")).ToList();
+            foreach (var row in rows) {
+                var tr = e.Owner.CreateElement("tr");
+                object id;
+                if (row.TryGetValue("rec_id", out id) || row.TryGetValue("id", out id)) tr.SetAttribute("rec_id", Data.Text(id));
+                foreach (var kv in row) tr.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                foreach (var f in fields.Count > 0 ? fields : row.Keys.ToList()) {
+                    var td = e.Owner.CreateElement("td");
+                    td.SetAttribute("field", f);
+                    object v;
+                    td.TextContent = row.TryGetValue(f, out v) ? Data.Text(v) ?? "" : "";
+                    tr.AppendChild(td);
+                }
+                e.AppendChild(tr);
+            }
+        }
+    }
+}
