@@ -20,6 +20,8 @@ namespace Host
     {
         public static object Read(string json)
         {
+            // Mono's reader refuses a bare null, which the program sends for SetValue(null).
+            if (json.Trim() == "null") return null;
             return Plain(new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(json));
         }
         // Arrays come back as List<object> and objects as Dictionary<string, object>, as the program's own JSON gives them.

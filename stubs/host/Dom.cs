@@ -176,7 +176,9 @@ namespace Host
                 return 0;
             });
             F("HTMLayoutSetElementInnerText16", (e, a) => {
-                e.TextContent = a[1] == IntPtr.Zero ? "" : Marshal.PtrToStringUni(a[1], I(a[2]));
+                var text = a[1] == IntPtr.Zero ? "" : Marshal.PtrToStringUni(a[1], I(a[2]));
+                // The text of an input is its value.
+                if (IsEdit(e)) SetValue(e, text); else e.TextContent = text;
                 return 0;
             });
             F("HTMLayoutGetElementHtml", (e, a) => { Out(a[1], Utf8(Html(e, B(a[2])))); return 0; });
@@ -252,6 +254,27 @@ namespace Host
             F("IsClipboardFormatAvailable", a => I(a[0]) == 13 && Impl.Clipboard != null ? 1 : 0);
             F("GetClipboardData", a => I(a[0]) == 13 ? (long)Uni(Impl.Clipboard) : 0);
             F("InternetSetOption", a => { Console.WriteLine("HOST wininet.InternetSetOption " + I(a[1])); return 1; });
+            // One screen of 1920x1080 whose work area leaves 40 pixels for the taskbar; a window keeps the place SetWindowPos gives it.
+            F("SetForegroundWindow", a => 1);
+            F("MonitorFromWindow", a => 1);
+            F("GetMonitorInfo", a => {
+                Ints(a[1], 4, 0, 0, 1920, 1080, 0, 0, 1920, 1040, 1);
+                return 1;
+            });
+            F("SetWindowPos", a => {
+                var w = Windows.ById(I(a[0]));
+                if (w == null) return 0;
+                int flags = I(a[5]);
+                if ((flags & 2) == 0) { w.X = I(a[1]); w.Y = I(a[2]); }
+                if ((flags & 1) == 0) { w.Width = I(a[3]); w.Height = I(a[4]); }
+                return 1;
+            });
+            F("GetWindowRect", a => {
+                var w = Windows.ById(I(a[0]));
+                if (w == null) return 0;
+                Ints(a[1], 0, w.X, w.Y, w.X + w.Width, w.Y + w.Height);
+                return 1;
+            });
             F("PtInRect", a => {
                 int l = Marshal.ReadInt32(a[0]), t = Marshal.ReadInt32(a[0], 4), r = Marshal.ReadInt32(a[0], 8), b = Marshal.ReadInt32(a[0], 12);
                 int x = Marshal.ReadInt32(a[1]), y = Marshal.ReadInt32(a[1], 4);
@@ -268,6 +291,7 @@ namespace Host
             }
         }
         static int Number(object o) { return o is bool ? ((bool)o ? 1 : 0) : Convert.ToInt32(o); }
+        static void Ints(IntPtr p, int offset, params int[] v) { for (int i = 0; i < v.Length; i++) Marshal.WriteInt32(p, offset + 4 * i, v[i]); }
         static void Zero(IntPtr p, int n) { if (p != IntPtr.Zero) for (int i = 0; i < n; i += 4) Marshal.WriteInt32(p, i, 0); }
 
         static int Select(IElement e, string selector, IntPtr callback, IntPtr param)
@@ -357,7 +381,7 @@ namespace Host
                 b.Remove();
             }
             foreach (var e in new[] { root }.Concat(root.QuerySelectorAll("*"))) {
-                if ((e.LocalName == "input" && e.HasAttribute("checked")) || (e.LocalName == "option" && e.HasAttribute("selected"))) e.SetAttribute("hl-checked", "");
+                if (((e.LocalName == "input" || IsToggle(e)) && e.HasAttribute("checked")) || (e.LocalName == "option" && e.HasAttribute("selected"))) e.SetAttribute("hl-checked", "");
                 if (e.HasAttribute("disabled")) e.SetAttribute("hl-disabled", "");
                 if (e.HasAttribute("readonly")) e.SetAttribute("hl-readonly", "");
                 // A printer select lists the host's printers.
@@ -368,6 +392,7 @@ namespace Host
                         o.TextContent = name;
                         e.AppendChild(o);
                     }
+                if (IsDropdown(e)) Caption(e);
             }
         }
         public static uint GetState(IElement e)
@@ -411,10 +436,25 @@ namespace Host
             var t = Type(e);
             return (e.LocalName == "input" || e.LocalName == "button" || e.LocalName == "widget") && (t == "checkbox" || t == "radio");
         }
-        public static bool IsEdit(IElement e) { return e.LocalName == "input" || e.LocalName == "textarea" || (e.LocalName == "widget" && Type(e) != ""); }
+        public static bool IsEdit(IElement e) { return e.LocalName == "input" || e.LocalName == "textarea" || (e.LocalName == "widget" && Type(e) != "" && !IsSelect(e)); }
+        // A select: <select>, a widget of type select or select-dropdown, or a widget with multiple choices.
+        public static bool IsSelect(IElement e)
+        {
+            return e.LocalName == "select" || (e.LocalName == "widget" && (Type(e) == "select" || IsDropdown(e) || (Type(e) == "" && e.HasAttribute("multiple"))));
+        }
+        static bool IsDropdown(IElement e) { return e.LocalName == "widget" && Type(e) == "select-dropdown"; }
+        // A dropdown shows the text of its chosen option in its first child, a caption.
+        static void Caption(IElement e)
+        {
+            var c = e.Children.FirstOrDefault(x => x.LocalName == "caption");
+            if (c == null) { c = e.Owner.CreateElement("caption"); e.Prepend(c); }
+            var o = SelectedOption(e);
+            c.TextContent = o == null ? "" : o.TextContent.Trim();
+        }
         static int CtlType(IElement e)
         {
             var t = Type(e);
+            if (IsSelect(e)) return e.HasAttribute("multiple") ? 8 : t == "dropdown" || IsDropdown(e) ? 9 : 7;
             switch (e.LocalName) {
             case "input":
             case "widget":
@@ -432,13 +472,19 @@ namespace Host
                 default: return 2;
                 }
             case "textarea": return 10;
-            case "select": return e.HasAttribute("multiple") ? 8 : t == "dropdown" ? 9 : 7;
             case "button": return IsToggle(e) ? (t == "radio" ? 6 : 5) : 4;
             case "a": return 18;
             case "menu": return 20;
             case "form": return 35;
             }
             return 0;
+        }
+        // A click on an option: in a select of several choices it toggles, otherwise it becomes the only checked option.
+        public static void Choose(IElement select, IElement option)
+        {
+            if (select.HasAttribute("multiple")) Set(option, "checked", !Has(option, "checked"));
+            else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
+            if (IsDropdown(select)) Caption(select);
         }
         static IElement SelectedOption(IElement select)
         {
@@ -449,8 +495,12 @@ namespace Host
             if (IsToggle(e)) return Has(e, "checked");
             object v;
             if (values.TryGetValue(e, out v)) return v;
-            if (e.LocalName == "select") {
-                if (e.HasAttribute("multiple")) return string.Join(",", e.QuerySelectorAll("option[hl-checked]").Select(o => o.GetAttribute("value") ?? o.TextContent));
+            if (IsSelect(e)) {
+                // Several choices give an array of the checked options' values (numbers where they are numbers), or null.
+                if (e.HasAttribute("multiple")) {
+                    var all = e.QuerySelectorAll("option[hl-checked]").Select(o => { var t = o.GetAttribute("value") ?? o.TextContent; int n; return int.TryParse(t, out n) ? (object)n : t; }).ToList();
+                    return all.Count == 0 ? null : all;
+                }
                 var o1 = SelectedOption(e);
                 return o1 == null ? null : o1.GetAttribute("value") ?? o1.TextContent;
             }
@@ -475,9 +525,12 @@ namespace Host
                 if (on && Type(e) == "radio" && e.HasAttribute("name"))
                     foreach (var r in e.Owner.QuerySelectorAll("[type=radio]").Where(x => x.GetAttribute("name") == e.GetAttribute("name"))) Set(r, "checked", false);
                 Set(e, "checked", on);
-            } else if (e.LocalName == "select") {
-                var wanted = new HashSet<string>(e.HasAttribute("multiple") ? s.Split(',') : new[] { s });
+            } else if (IsSelect(e)) {
+                var list = v as System.Collections.IEnumerable;
+                var wanted = new HashSet<string>(list != null && !(v is string) ? list.Cast<object>().Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))
+                    : e.HasAttribute("multiple") ? s.Split(',') : new[] { s });
                 foreach (var o in e.QuerySelectorAll("option")) Set(o, "checked", wanted.Contains(o.GetAttribute("value") ?? o.TextContent));
+                if (IsDropdown(e)) Caption(e);
             } else if (e.LocalName == "textarea") {
                 e.TextContent = s;
             } else if (e.LocalName == "input" || e.LocalName == "widget") {
@@ -488,8 +541,9 @@ namespace Host
         }
         public static string ValueText(IElement e)
         {
-            if (!IsEdit(e) && e.LocalName != "select" && !IsToggle(e)) return null;
+            if (!IsEdit(e) && !IsSelect(e) && !IsToggle(e)) return null;
             var v = GetValue(e);
+            if (v is System.Collections.IList) return string.Join(",", ((System.Collections.IList)v).Cast<object>());
             return v is bool ? ((bool)v ? "true" : "false") : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
         }
     }

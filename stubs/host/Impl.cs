@@ -55,7 +55,8 @@ namespace Host
         static bool Window_EnableRawInput(Window self, Delegate cb, Delegate deviceChange) { Windows.RawInput = cb; return true; }
         static bool Window_DisableRawInput() { Windows.RawInput = null; return true; }
         static string Window_GetRawInputDeviceName(IntPtr device) { return "scanner"; }
-        static void Window_EndDialog(Window self, int code) { Windows.Close(W(self), code); }
+        // A window already closed ignores a second EndDialog.
+        static void Window_EndDialog(Window self, int code) { var w = Windows.Of(self); if (w != null) Windows.Close(w, code); }
         static bool Window_ShowWindow(Window self, int show) { return true; }
         static void Window_SetWindowSize(Window self, int w, int h, int l, int t) { }
         static bool Window_Validate(Window self, string selector, bool skipHidden)
@@ -84,7 +85,13 @@ namespace Host
             w.Entries.Add(new Entry { Code = code, Cmd = cmd, Target = target, Callback = (Delegate)cb });
         }
         static IntPtr Window_InternalContainer(IntPtr inst) { return IntPtr.Zero; }
-        static IntPtr Window_InternalAxCtrl(IntPtr inst, string selector) { return IntPtr.Zero; }
+        // The embedded browser of an <object> in the view, as the COM object the program's DynamicScriptObject takes.
+        static IntPtr Window_InternalAxCtrl(IntPtr inst, string selector)
+        {
+            var w = Windows.ById((int)(long)inst);
+            var e = w == null ? null : Dom.QueryAll(w.Root, selector).FirstOrDefault();
+            return e == null ? IntPtr.Zero : System.Runtime.InteropServices.Marshal.GetIUnknownForObject(new WebBrowser());
+        }
 
         // ---- databases ----
         static void DBWraper_InternalBindParam(IntPtr st, IntPtr uses, object val, string name) { Db.Bind(st, val, name); }
@@ -137,18 +144,17 @@ namespace Host
 
         static void ElementExtension_InternalBind1(Element self, string rowJson, string recIdKey, string refSQL, string[] attrs)
         {
-            BindRow(self, (Dictionary<string, object>)Json.Read(rowJson), recIdKey, attrs);
+            BindRow(Dom.E(self.Handle()), (Dictionary<string, object>)Json.Read(rowJson), recIdKey, attrs);
         }
         static void ElementExtension_InternalBind2(Element self, string sql, string psJson)
         {
             var ps = Json.Read(psJson);
             var row = ps is IDictionary<string, object> ? DB.Row(sql, ps) : DB.Row(sql, ((IEnumerable)ps).Cast<object>().ToArray());
-            if (row != null) BindRow(self, row.ToDictionary(kv => kv.Key.ToUpperInvariant(), kv => kv.Value), null, null);
+            if (row != null) BindRow(Dom.E(self.Handle()), row.ToDictionary(kv => kv.Key.ToUpperInvariant(), kv => kv.Value), null, null);
         }
         // Fills the [field] elements inside e from the row; rec_id and the named attributes go on e itself.
-        static void BindRow(Element self, Dictionary<string, object> row, string recIdKey, string[] attrs)
+        public static void BindRow(IElement e, IDictionary<string, object> row, string recIdKey, string[] attrs)
         {
-            var e = Dom.E(self.Handle());
             Func<string, object> get = k => { var kv = row.FirstOrDefault(x => string.Equals(x.Key, k, StringComparison.OrdinalIgnoreCase)); return kv.Value; };
             foreach (var f in new[] { e }.Concat(e.QuerySelectorAll("[field]")).Where(x => x.HasAttribute("field")))
                 if (row.Keys.Any(k => string.Equals(k, f.GetAttribute("field"), StringComparison.OrdinalIgnoreCase))) Dom.SetValue(f, get(f.GetAttribute("field")));
@@ -204,5 +210,13 @@ namespace Host
             return true;
         }
         static void ElectronicScale_Unadvise(IntPtr hwnd, bool forceStop) { }
+    }
+
+    // The embedded web browser (an ActiveX control in the real host): it loads nothing and prints what it is given.
+    public class WebBrowser
+    {
+        public bool Silent { set { Console.WriteLine("HOST WebBrowser.Silent " + Json.Write(value)); } }
+        public bool RegisterAsDropTarget { set { Console.WriteLine("HOST WebBrowser.RegisterAsDropTarget " + Json.Write(value)); } }
+        public void Navigate(string url) { Console.WriteLine("HOST WebBrowser.Navigate " + url); }
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in host's data-bound controls: the script methods that src/ElementExtension.cs calls to
-// fill a list view or a select from a server call ("bind", "page_bind", "bind_select"), and the
-// list view's "row_template" (the element that its row_template attribute selects). The call
+// fill a list view or a select from a server call ("bind", "page_bind", "bind_select", and "refresh",
+// which repeats the element's last one), and the list view's "row_template" (the element that its
+// row_template attribute selects). Any other element bound is a form: its [field] elements take the
+// first row's values. The call
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
@@ -16,7 +18,8 @@ namespace Host
 {
     static class Lists
     {
-        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template"; }
+        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh"; }
+        static readonly Dictionary<IElement, KeyValuePair<string, object[]>> bound = new Dictionary<IElement, KeyValuePair<string, object[]>>();
 
         public static object Xcall(IElement e, string name, object[] args)
         {
@@ -24,13 +27,19 @@ namespace Host
                 var t = e.Owner.QuerySelector(e.GetAttribute("row_template") ?? "");
                 return t == null ? null : new Htmlayout.Element(Dom.H(t));
             }
+            KeyValuePair<string, object[]> last;
+            if (name != "refresh") bound[e] = new KeyValuePair<string, object[]>(name, args);
+            else if (bound.TryGetValue(e, out last)) { name = last.Key; args = last.Value; }
+            else return null;
             RowSet rows;
             try {
                 rows = DB.Rows(Data.Text(args[0]), args.Skip(1).ToArray());
             } catch (DbException ex) {
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
             }
-            if (name == "bind_select") FillSelect(e, rows); else FillList(e, rows);
+            if (name == "bind_select") FillSelect(e, rows);
+            else if (e.LocalName == "table") FillList(e, rows);
+            else if (rows.Count > 0) Impl.BindRow(e, rows.First(), null, null);
             return null;
         }
 

@@ -20,7 +20,7 @@ namespace Host
         public IElement Root { get { return Doc.DocumentElement; } }
         public IElement Focus;
         public bool Modal, Ended, Hidden, Tab;
-        public int Result;
+        public int Result, X, Y, Width, Height;
         public HostWindow HookOf;
         public readonly List<Entry> Entries = new List<Entry>();
     }
@@ -70,6 +70,9 @@ namespace Host
         public static void Error(Exception e)
         {
             while (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
+            // An AlertException (internal to the program) from OnLoad or a handler is shown as the program's ShowException shows it.
+            var w = Open.LastOrDefault(x => x.Win != null);
+            if (w != null && e.GetType().FullName == "Htmlayout.AlertException") { w.Win.ShowException(e); return; }
             Console.WriteLine("ERROR " + (e is HostError ? e.Message : e.ToString()));
         }
         static object Call(MethodInfo m, object target, params object[] args)
@@ -100,7 +103,7 @@ namespace Host
             if (!System.IO.File.Exists(path)) throw new HostError("no view " + attr.View + " for " + className);
             var w = new HostWindow {
                 Id = nextId++, Class = className, Name = instName ?? className, Title = title ?? attr.Title,
-                Modal = modal, HookOf = hookOf, Hidden = hookOf != null, Tab = tab
+                Modal = modal, HookOf = hookOf, Hidden = hookOf != null, Tab = tab, Width = attr.Width, Height = attr.Height
             };
             w.Doc = Dom.Parser.ParseDocument(System.IO.File.ReadAllText(path));
             Dom.Prepare(w.Root);
@@ -315,8 +318,16 @@ namespace Host
                 Behavior(e, e, 0, stateChanged);
             }
             bool handled = false;
+            // A click on an option of a select or tree chooses it.
+            var option = e.Closest("option");
+            var select = option == null || option.ParentElement == null ? null : option.ParentElement.Closest("select,widget");
+            if (select != null) {
+                Dom.Choose(select, option);
+                Behavior(select, option, 0, selectChanged);
+                handled = true;
+            }
             var tr = e.Closest("tr");
-            if (tr != null) {
+            if (!handled && tr != null) {
                 // A click in a table row makes it the current row.
                 foreach (var r in tr.ParentElement.Children) Dom.Set(r, "current", r == tr);
                 handled = Behavior(tr, e, 0, rowClick);
@@ -340,13 +351,13 @@ namespace Host
             Usable(e, selector);
             FocusOn(e);
             // A select that fills itself when opened ([delay_fill] names its call) does so now.
-            if (e.LocalName == "select" && e.HasAttribute("delay_fill") && !e.HasAttribute("loaded")) {
+            if (Dom.IsSelect(e) && e.HasAttribute("delay_fill") && !e.HasAttribute("loaded")) {
                 Lists.FillSelect(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
                 e.SetAttribute("loaded", "");
             }
             Dom.SetValue(e, value);
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
-            else if (e.LocalName == "select") Behavior(e, e, 0, selectChanged);
+            else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
             else Behavior(e, e, 0, editChanged);
         }
         public static void Check(string selector)
