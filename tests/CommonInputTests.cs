@@ -13,7 +13,7 @@ public class CommonInputTests
         Assert.Contains("CALL setting.CommonNote.insert [0,9,\"请加急\"]", output);
         Assert.Contains("textarea#message = 旧便签", output);
         Assert.Contains("CALL setting.CommonNote.update [4,\"新便签\"]", output);
-        Assert.Equal(2, output.Split(new[] { "CLOSE NoteEditWindow" }, System.StringSplitOptions.None).Length - 1);
+        Assert.Equal(2, HostRunner.Count(output, "CLOSE NoteEditWindow"));
     }
 
     [Fact]
@@ -33,7 +33,7 @@ public class CommonInputTests
         Assert.DoesNotContain("CALL setting.CommonNote", output);
         Assert.Contains("ALERT 请选择原因", output);
         Assert.Contains("span#length (color:red) \"7/5\"", output);
-        Assert.Contains("ALERT 输入长度超过最大长度5\n> set #message abcd\n> key body ALT+ENTER\nCLOSE ExpandEditDisplayWindow", output.Replace("\r", ""));
+        Assert.Contains("ALERT 输入长度超过最大长度5\n> set #message abcd\n> key body ALT+ENTER\nCLOSE ExpandEditDisplayWindow", output);
         Assert.Contains("ALERT 无法追加空字符", output);
         Assert.DoesNotContain("CALL sales.TradeEdit", output);
     }

@@ -21,7 +21,7 @@ public class CommonListTests
             "open CommonPrintSettingWindow {\"OrderType\":\"sales\"}", "dump", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.PrintTemplate.getAvailableByType [\"purchase\"]", output);
-        var dumps = output.Replace("\r", "").Split(new[] { "> dump" }, StringSplitOptions.None);
+        var dumps = output.Split(new[] { "> dump" }, StringSplitOptions.None);
         Assert.Contains("select#printer_list[type=printer] = 标签机", dumps[1]);
         Assert.Contains("select#template_list = 5", dumps[1]);
         Assert.Contains("input[type=checkbox]#print_auto = true", dumps[1]);
@@ -40,7 +40,7 @@ public class CommonListTests
         Assert.Contains("CALL setting.PrintTemplate.getAvailableByType [\"barcode\"]", output);
         Assert.Contains("option[value=5] \"条码B\"", After(output, "dump #template_list"));
         Assert.DoesNotContain("ALERT", output.Substring(0, output.IndexOf("> set #goods_print_list 0", StringComparison.Ordinal)));
-        Assert.Contains("> set #goods_print_list 0\nALERT 无法连接到BarTender！", output.Replace("\r", ""));
+        Assert.Contains("> set #goods_print_list 0\nALERT 无法连接到BarTender！", output);
         Assert.Contains("widget[type=select]#template_list_sc = 3", After(output, "dump #template_list_sc"));
     }
 
@@ -56,8 +56,8 @@ public class CommonListTests
         Assert.Contains("ALERT 请选择要刷新的任务", output);
         Assert.Contains("ALERT 请选择一个配置", output);
         Assert.Contains("ALERT 请选择要执行的任务", output);
-        Assert.Equal(2, output.Split(new[] { "ALERT 请选择要终止的任务" }, StringSplitOptions.None).Length - 1);
-        Assert.Contains("CALL system.Data.saveExportTaskSetting [\"{\\\"download_self\\\":false,\\\"download_custom\\\":true}\"]\nCLOSE ExportTaskSettingWindow 1", output.Replace("\r", ""));
+        Assert.Equal(2, HostRunner.Count(output, "ALERT 请选择要终止的任务"));
+        Assert.Contains("CALL system.Data.saveExportTaskSetting [\"{\\\"download_self\\\":false,\\\"download_custom\\\":true}\"]\nCLOSE ExportTaskSettingWindow 1", output);
         Assert.DoesNotContain("CALL system.Data.stopExportTask", output);
         Assert.DoesNotContain("CALL system.Data.refreshExportTask", output);
         Assert.DoesNotContain("TradeBatchOperateService", output);
@@ -75,7 +75,7 @@ public class CommonListTests
             "open SyncBatchOperateTaskWindow \"0\"", "push {\"type\":38,\"progress\":\"40\"}", "dump", "close", "push {\"type\":38,\"progress\":\"50\"}", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("OPEN LevitatedWindow", output);
-        var dumps = output.Replace("\r", "").Split(new[] { "> dump" }, StringSplitOptions.None);
+        var dumps = output.Split(new[] { "> dump" }, StringSplitOptions.None);
         Assert.Contains("progress#progress[max=100] \"60\"", dumps[1]);
         Assert.Contains("progress#progress[max=100] \"81\"", dumps[2]);
         Assert.Contains("progress#progress[max=100] \"0\"", dumps[3]);

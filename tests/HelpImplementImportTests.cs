@@ -42,10 +42,14 @@ public class HelpImplementImportTests
         Assert.Contains("ALERT 没有权限", output);
         Assert.DoesNotContain("OPEN UpdateLogWindow", output);
 
-        output = HostRunner.Run(@"{""calls"": {""setting.EmployeeRights.hasRight"": [{""json_value"": ""true""}]}}",
+        output = HostRunner.Run(@"{""login"": {""uid"": 7, ""username"": ""张 三"", ""sid"": ""s1""},
+            ""calls"": {""setting.EmployeeRights.hasRight"": [{""json_value"": ""true""}],
+                ""setting.SysUpgradeLog.getUpgradeApplyURLInfo"": [{""json_value"": ""{\""time\"":\""100\"",\""secret\"":\""ab\""}""}]}}",
             "open UpgradeLogWindow", "click #btn_upgrade", "quit");
+        Assert.DoesNotContain("ERROR", output);
         Assert.Contains("OPEN UpdateLogWindow modal", output);
         Assert.Contains("CALL setting.SysUpgradeLog.getUpgradeApplyURLInfo []", output);
+        Assert.Contains("&uid=7&uname=%E5%BC%A0%20%E4%B8%89&time=100&sign=ab&pl=%E6%97%97%E8%88%B0%E7%89%88", output);
     }
 
     // implement: the checked clear option is sent only after the seller is verified.
@@ -70,7 +74,7 @@ public class HelpImplementImportTests
             "set [field=dyn_code] 1", "set [field=sid] s2", "click #btn_check", "set [field=sid] s1", "click #btn_check", "windows", "quit");
         Assert.Contains("ALERT 请输入动态验证码！！！", output);
         Assert.Contains("ALERT 卖家账号错误", output);
-        Assert.Equal(1, output.Split(new[] { "CALL setting.LoginAccount.checkPassWord" }, System.StringSplitOptions.None).Length - 1);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.LoginAccount.checkPassWord"));
         Assert.Contains("ALERT 登录密码不正确!", output);
         Assert.DoesNotContain("system.Core.extraAuth", output);
         Assert.Contains("WINDOW ImplementChecklWindow current", output);
@@ -121,9 +125,11 @@ public class HelpImplementImportTests
     public void ColumnImportRules()
     {
         // A saved group is found in user_data and its tag read from the key's suffix.
-        var output = HostRunner.Run(@"{""login"": {""uid"": 7}, ""local"": {""user_data"": [{""key"": ""fixed4_qc_trade--3--41"", ""data"": ""{}"", ""parent_tag"": ""0"", ""user_id"": 7}]}}",
+        var output = HostRunner.Run(@"{""login"": {""uid"": 7}, ""local"": {""user_data"": [{""key"": ""fixed4_qc_trade--3--41"", ""data"": ""{}"", ""parent_tag"": ""0"", ""user_id"": 7}]},
+            ""calls"": {""setting.UserCfgData.insertMenu2"": {""tag"": 42, ""priority"": 1}}}",
             @"open ExcelColumnImportWindow {""idType"": 4, ""morePopupFlag"": ""trade""}", "set #src_tids amy", "click #save_search_condition2", "quit");
-        Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, "CALL setting.UserCfgData.insertMenu2"));
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.UserCfgData.insertMenu2"));
         Assert.Contains("CALL setting.UserCfgData.insertMenu2 [3,\"fixed4_qc_trade\",0,41,\"{\\\"memo\\\":\\\"客户网名批量查询_", output);
 
         // Empty input and an entry longer than MaxCharCount (after trimming) keep the dialog open.

@@ -1,5 +1,5 @@
 // Test helper: runs the built stand-in host (stubs/host/bin/Host.exe) under mono with a data file
-// and a command script written to a temporary folder, and returns everything it printed.
+// and a command script written to a temporary folder, and returns everything it printed (lines end in \n).
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -43,7 +43,13 @@ static class HostRunner
                 throw new TimeoutException("host did not finish:\n" + output.Result);
             }
             Directory.Delete(dir, true);
-            return output.Result + err.Result;
+            return (output.Result + err.Result).Replace("\r", "");
         }
+    }
+
+    // How many times the text stands in the output.
+    public static int Count(string output, string text)
+    {
+        return output.Split(new[] { text }, StringSplitOptions.None).Length - 1;
     }
 }

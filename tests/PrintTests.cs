@@ -28,8 +28,8 @@ public class PrintTests
             "set #printer_list P2", "set #template_list 7", "click #btn_print", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.stockout.JitOrder.getPrintData [\"[5]\"]", output);
-        Assert.Contains("PRINT P2 jit装箱单 page 1: JIT装箱单 单号: PK001 编码 数量 S1 1 S2 2 S3 3 S4 4\n", output.Replace("\r", ""));
-        Assert.Contains("PRINT P2 jit装箱单 page 2: S5 5 S6 6\n", output.Replace("\r", ""));
+        Assert.Contains("PRINT P2 jit装箱单 page 1: JIT装箱单 单号: PK001 编码 数量 S1 1 S2 2 S3 3 S4 4\n", output);
+        Assert.Contains("PRINT P2 jit装箱单 page 2: S5 5 S6 6\n", output);
         Assert.DoesNotContain("page 3", output);
         Assert.Contains("ALERT 打印完成", output);
     }

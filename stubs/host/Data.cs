@@ -47,34 +47,12 @@ namespace Host
             else if (o is Enum) sb.Append(Convert.ToInt64(o));
             else if (o is IFormattable && o.GetType().IsPrimitive || o is decimal) sb.Append(((IFormattable)o).ToString(null, CultureInfo.InvariantCulture));
             else if (o is DateTime) Quote(sb, ((DateTime)o).ToString("yyyy-MM-dd HH:mm:ss"));
-            else if (o is IEnumerable<KeyValuePair<string, object>>) {
-                sb.Append('{');
-                bool first = true;
-                foreach (var kv in (IEnumerable<KeyValuePair<string, object>>)o) {
-                    if (!first) sb.Append(',');
-                    first = false;
-                    Quote(sb, kv.Key); sb.Append(':'); Write(sb, kv.Value);
-                }
-                sb.Append('}');
-            } else if (o is IDictionary) {
-                sb.Append('{');
-                bool first = true;
-                foreach (DictionaryEntry kv in (IDictionary)o) {
-                    if (!first) sb.Append(',');
-                    first = false;
-                    Quote(sb, Convert.ToString(kv.Key)); sb.Append(':'); Write(sb, kv.Value);
-                }
-                sb.Append('}');
-            } else if (o is IEnumerable) {
-                sb.Append('[');
-                bool first = true;
-                foreach (var x in (IEnumerable)o) {
-                    if (!first) sb.Append(',');
-                    first = false;
-                    Write(sb, x);
-                }
-                sb.Append(']');
-            } else if (o is Delegate) Quote(sb, "<callback>");
+            else if (o is IEnumerable<KeyValuePair<string, object>>)
+                sb.Append('{').Append(string.Join(",", ((IEnumerable<KeyValuePair<string, object>>)o).Select(kv => Write(kv.Key) + ":" + Write(kv.Value)))).Append('}');
+            else if (o is IDictionary)
+                sb.Append('{').Append(string.Join(",", ((IDictionary)o).Keys.Cast<object>().Select(k => Write(Convert.ToString(k)) + ":" + Write(((IDictionary)o)[k])))).Append('}');
+            else if (o is IEnumerable) sb.Append('[').Append(string.Join(",", ((IEnumerable)o).Cast<object>().Select(Write))).Append(']');
+            else if (o is Delegate) Quote(sb, "<callback>");
             else Quote(sb, o.ToString());
         }
         static void Quote(StringBuilder sb, string s)
@@ -102,6 +80,7 @@ namespace Host
             object o;
             return File.TryGetValue(name, out o) && o is Dictionary<string, object> ? (Dictionary<string, object>)o : new Dictionary<string, object>();
         }
+        public static object Value(string section, string key) { object v; return Section(section).TryGetValue(key, out v) ? v : null; }
         public static void Load(string path)
         {
             if (path != null) File = (Dictionary<string, object>)Json.Read(System.IO.File.ReadAllText(path));
@@ -112,19 +91,14 @@ namespace Host
         }
     }
 
-    // One statement being bound: the values that the program's own BindParams hands to InternalBindParam.
-    class Statement
-    {
-        public readonly List<KeyValuePair<string, object>> Params = new List<KeyValuePair<string, object>>();
-    }
-
     static class Db
     {
         public const int Local = 1, Remote = 2;
         static readonly MethodInfo bindParams = typeof(DBWraper).GetMethod("BindParams", BindingFlags.NonPublic | BindingFlags.Static);
         static readonly MethodInfo rowSetAdd = typeof(RowSet).GetMethod("Add", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(int), typeof(object) }, null);
         static readonly FieldInfo connectionField = typeof(DBWraper).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance);
-        static readonly Dictionary<IntPtr, Statement> statements = new Dictionary<IntPtr, Statement>();
+        // The statements being bound: the values that the program's own BindParams hands to InternalBindParam.
+        static readonly Dictionary<IntPtr, List<KeyValuePair<string, object>>> statements = new Dictionary<IntPtr, List<KeyValuePair<string, object>>>();
         static int nextStatement = 1;
         static SqliteConnection local;
 
@@ -148,19 +122,16 @@ namespace Host
 
         public static void Bind(IntPtr st, object val, string name)
         {
-            statements[st].Params.Add(new KeyValuePair<string, object>(name, val));
+            statements[st].Add(new KeyValuePair<string, object>(name, val));
         }
         // Runs the program's own binding of the parameters, which comes back through InternalBindParam.
         static List<KeyValuePair<string, object>> Params(object[] ps)
         {
             var st = (IntPtr)nextStatement++;
-            statements[st] = new Statement();
+            statements[st] = new List<KeyValuePair<string, object>>();
             try {
-                bindParams.Invoke(null, new object[] { st, IntPtr.Zero, ps ?? new object[0] });
-                return statements[st].Params;
-            } catch (TargetInvocationException e) {
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                throw;
+                Windows.Call(bindParams, null, st, IntPtr.Zero, ps ?? new object[0]);
+                return statements[st];
             } finally {
                 statements.Remove(st);
             }

@@ -28,8 +28,8 @@ namespace Host
         static Dispatcher dispatcher;
         static readonly Dictionary<IntPtr, Func<IntPtr[], long>> byPointer = new Dictionary<IntPtr, Func<IntPtr[], long>>();
         static readonly Dictionary<string, Func<IntPtr[], long>> functions = new Dictionary<string, Func<IntPtr[], long>>();
-        public static readonly HtmlParser Parser = new HtmlParser();
-        static readonly IDocument scratch = Parser.ParseDocument("<html><body></body></html>");
+        static readonly HtmlParser parser = new HtmlParser();
+        static readonly IDocument scratch = parser.ParseDocument("<html><body></body></html>");
 
         static readonly List<IElement> elements = new List<IElement> { null };
         static readonly Dictionary<IElement, int> ids = new Dictionary<IElement, int>();
@@ -218,7 +218,7 @@ namespace Host
                 int first = Math.Max(0, I(a[1])), end = I(a[2]) < 0 ? kids.Count : Math.Min(I(a[2]), kids.Count);
                 if (end - first < 2) return 0;
                 var part = kids.GetRange(first, end - first);
-                var sorted = part.OrderBy(x => x, Comparer<IElement>.Create((x, y) => Number(Invoke(cmp, H(x), H(y), a[4])))).ToList();
+                var sorted = part.OrderBy(x => x, Comparer<IElement>.Create((x, y) => Number(Windows.Invoke(cmp, H(x), H(y), a[4])))).ToList();
                 INode next = end < kids.Count ? kids[end] : null;
                 foreach (var k in sorted) e.InsertBefore(k, next);
                 return 0;
@@ -282,14 +282,6 @@ namespace Host
             });
         }
 
-        // A pointer made from a managed delegate gives that delegate back, whatever type is asked for.
-        static object Invoke(Delegate d, params object[] args)
-        {
-            try { return d.DynamicInvoke(args); } catch (System.Reflection.TargetInvocationException e) {
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                throw;
-            }
-        }
         static int Number(object o) { return o is bool ? ((bool)o ? 1 : 0) : Convert.ToInt32(o); }
         static void Ints(IntPtr p, int offset, params int[] v) { for (int i = 0; i < v.Length; i++) Marshal.WriteInt32(p, offset + 4 * i, v[i]); }
         static void Zero(IntPtr p, int n) { if (p != IntPtr.Zero) for (int i = 0; i < n; i += 4) Marshal.WriteInt32(p, i, 0); }
@@ -298,9 +290,10 @@ namespace Host
         {
             List<IElement> found;
             try { found = QueryAll(e, selector); } catch (Exception) { return 4; }
+            // A pointer made from a managed delegate gives that delegate back, whatever type is asked for.
             var cb = Marshal.GetDelegateForFunctionPointer(callback, typeof(ElementCallback));
             foreach (var f in found)
-                if (Number(Invoke(cb, H(f), param)) != 0) break;
+                if (Number(Windows.Invoke(cb, H(f), param)) != 0) break;
             return 0;
         }
 
@@ -308,8 +301,8 @@ namespace Host
         static IElement Clone(IElement e)
         {
             var copy = (IElement)e.Clone(true);
-            var from = new[] { e }.Concat(e.QuerySelectorAll("*")).ToList();
-            var to = new[] { copy }.Concat(copy.QuerySelectorAll("*")).ToList();
+            var from = WithSelf(e, "*");
+            var to = WithSelf(copy, "*");
             for (int i = 0; i < from.Count; i++) {
                 Dictionary<string, string> s;
                 if (styles.TryGetValue(from[i], out s)) styles[to[i]] = new Dictionary<string, string>(s);
@@ -322,6 +315,13 @@ namespace Host
         public static List<IElement> QueryAll(IElement scope, string selector)
         {
             return scope.QuerySelectorAll(Css(selector).Replace(":root", ":scope")).ToList();
+        }
+        // The element itself when it matches, then the elements inside it that match.
+        public static List<IElement> WithSelf(IElement e, string selector)
+        {
+            var all = e.QuerySelectorAll(selector).ToList();
+            if (e.Matches(selector)) all.Insert(0, e);
+            return all;
         }
         public static bool Matches(IElement e, string selector)
         {
@@ -337,7 +337,7 @@ namespace Host
         static string Html(IElement e, bool outer)
         {
             var copy = (IElement)e.Clone(true);
-            foreach (var x in new[] { copy }.Concat(copy.QuerySelectorAll("*")))
+            foreach (var x in WithSelf(copy, "*"))
                 foreach (var n in x.Attributes.Where(t => t.Name.StartsWith("hl-")).Select(t => t.Name).ToList()) x.RemoveAttribute(n);
             return outer ? copy.OuterHtml : copy.InnerHtml;
         }
@@ -372,26 +372,27 @@ namespace Host
         }
 
         // ---- states ----
-        public static void Prepare(IElement root)
+        // A view or print document read from its file and prepared.
+        public static IDocument Load(string path)
+        {
+            var doc = parser.ParseDocument(System.IO.File.ReadAllText(path));
+            Prepare(doc.DocumentElement);
+            return doc;
+        }
+        static void Prepare(IElement root)
         {
             // The engine keeps table rows straight in the table (":root > tr"): the tbody that the HTML parser adds goes.
-            var added = new[] { root }.Concat(root.QuerySelectorAll("tbody")).Where(b => b.LocalName == "tbody" && b.Attributes.Length == 0 && b.ParentElement != null);
-            foreach (var b in added.ToList()) {
+            foreach (var b in WithSelf(root, "tbody").Where(b => b.Attributes.Length == 0 && b.ParentElement != null).ToList()) {
                 foreach (var c in b.ChildNodes.ToList()) b.ParentElement.InsertBefore(c, b);
                 b.Remove();
             }
-            foreach (var e in new[] { root }.Concat(root.QuerySelectorAll("*"))) {
+            foreach (var e in WithSelf(root, "*")) {
                 if (((e.LocalName == "input" || IsToggle(e)) && e.HasAttribute("checked")) || (e.LocalName == "option" && e.HasAttribute("selected"))) e.SetAttribute("hl-checked", "");
                 if (e.HasAttribute("disabled")) e.SetAttribute("hl-disabled", "");
                 if (e.HasAttribute("readonly")) e.SetAttribute("hl-readonly", "");
                 // A printer select lists the host's printers.
                 if (e.LocalName == "select" && e.GetAttribute("type") == "printer" && e.Children.Length == 0)
-                    foreach (var name in Impl.PrinterNames()) {
-                        var o = e.Owner.CreateElement("option");
-                        o.SetAttribute("value", name);
-                        o.TextContent = name;
-                        e.AppendChild(o);
-                    }
+                    foreach (var name in Impl.PrinterNames()) Lists.AddOption(e, name, name);
                 if (IsDropdown(e)) Caption(e);
             }
         }
@@ -430,7 +431,7 @@ namespace Host
         }
 
         // ---- values ----
-        static string Type(IElement e) { return (e.GetAttribute("type") ?? "").ToLowerInvariant(); }
+        public static string Type(IElement e) { return (e.GetAttribute("type") ?? "").ToLowerInvariant(); }
         public static bool IsToggle(IElement e)
         {
             var t = Type(e);

@@ -72,12 +72,12 @@ namespace Host
                 return (IntPtr)1;
             });
         }
+        static readonly Dictionary<Type, string> sigNames = new Dictionary<Type, string> { { typeof(string), "string" }, { typeof(int), "int" }, { typeof(bool), "bool" },
+            { typeof(object), "object" }, { typeof(long), "long" }, { typeof(uint), "uint" }, { typeof(short), "int16" }, { typeof(IntPtr), "intptr" } };
         static string SigName(Type t)
         {
-            var names = new Dictionary<Type, string> { { typeof(string), "string" }, { typeof(int), "int" }, { typeof(bool), "bool" },
-                { typeof(object), "object" }, { typeof(long), "long" }, { typeof(uint), "uint" }, { typeof(short), "int16" }, { typeof(IntPtr), "intptr" } };
             string n;
-            return names.TryGetValue(t, out n) ? n : t.FullName;
+            return sigNames.TryGetValue(t, out n) ? n : t.FullName;
         }
 
         static Raw Bind(MethodBase m)
@@ -93,15 +93,8 @@ namespace Host
                 var args = new List<object>();
                 if (instance) args.Add(Obj(raw[k++]));
                 foreach (var p in ps) args.Add(FromRaw(p.ParameterType, raw[k++]));
-                object result;
-                if (impl != null) {
-                    try { result = impl.Invoke(null, args.ToArray()); } catch (TargetInvocationException e) {
-                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                        throw;
-                    }
-                } else {
-                    result = Impl.Device(m.DeclaringType.Name + "." + m.Name, instance ? args.Skip(1).ToArray() : args.ToArray(), ret);
-                }
+                var result = impl != null ? Windows.Call(impl, null, args.ToArray())
+                    : Impl.Device(m.DeclaringType.Name + "." + m.Name, instance ? args.Skip(1).ToArray() : args.ToArray(), ret);
                 return ToRaw(ret, result);
             };
         }

@@ -18,8 +18,8 @@ namespace Host
         public static object Device(string name, object[] args, Type ret)
         {
             if (!name.EndsWith(".Destroy")) Console.WriteLine("HOST " + name + " " + Json.Write(args));
-            object v;
-            if (!Data.Section("returns").TryGetValue(name, out v) || v == null)
+            var v = Data.Value("returns", name);
+            if (v == null)
                 return ret.IsValueType && ret != typeof(void) ? Activator.CreateInstance(ret) : null;
             if (ret == typeof(string)) return Data.Text(v);
             if (ret == typeof(bool)) return v is bool ? v : Data.Text(v) == "1";
@@ -31,21 +31,20 @@ namespace Host
         // ---- Window ----
         static readonly Queue<string> answers = new Queue<string>();
         public static void Answer(string a) { answers.Enqueue(a.ToLowerInvariant()); }
-        static string NextAnswer() { return answers.Count > 0 ? answers.Dequeue() : "yes"; }
+        static string Ask(string message)
+        {
+            var a = answers.Count > 0 ? answers.Dequeue() : "yes";
+            Console.WriteLine("CONFIRM " + message + " -> " + a);
+            return a;
+        }
 
         static void Window_Queue(Window self, Action cb) { Windows.Later(cb); }
         static void Window_Alert(Window self, string message, bool warning, string title) { Console.WriteLine("ALERT " + message); }
-        static bool Window_Confirm(Window self, string message, string title)
-        {
-            var a = NextAnswer();
-            Console.WriteLine("CONFIRM " + message + " -> " + a);
-            return a == "yes";
-        }
-        static bool Window_ConfirmTwoBtn(Window self, string message, string title, string yes, string no) { return Window_Confirm(self, message, title); }
+        static bool Window_Confirm(Window self, string message, string title) { return Ask(message) == "yes"; }
+        static bool Window_ConfirmTwoBtn(Window self, string message, string title, string yes, string no) { return Ask(message) == "yes"; }
         static int Window_ConfirmTriBtn(Window self, string message, string title, string yes, string no, string cancel)
         {
-            var a = NextAnswer();
-            Console.WriteLine("CONFIRM " + message + " -> " + a);
+            var a = Ask(message);
             return a == "yes" ? Window.IDYES : a == "no" ? Window.IDNO : Window.IDCANCEL;
         }
         static void Window_SetTitle(Window self, string title) { W(self).Title = title; }
@@ -63,7 +62,7 @@ namespace Host
         {
             var w = W(self);
             var scope = selector == null ? new List<IElement> { w.Root } : Dom.QueryAll(w.Root, selector);
-            foreach (var e in scope.SelectMany(s => new[] { s }.Concat(s.QuerySelectorAll("[required]"))).Where(e => e.HasAttribute("required"))) {
+            foreach (var e in scope.SelectMany(s => Dom.WithSelf(s, "[required]"))) {
                 if (skipHidden && !Dom.Visible(e)) continue;
                 if (string.IsNullOrEmpty(Dom.ValueText(e))) { Console.WriteLine("INVALID " + e.LocalName + Dom.AttrText(e)); return false; }
             }
@@ -150,27 +149,26 @@ namespace Host
         {
             var ps = Json.Read(psJson);
             var row = ps is IDictionary<string, object> ? DB.Row(sql, ps) : DB.Row(sql, ((IEnumerable)ps).Cast<object>().ToArray());
-            if (row != null) BindRow(Dom.E(self.Handle()), row.ToDictionary(kv => kv.Key.ToUpperInvariant(), kv => kv.Value), null, null);
+            if (row != null) BindRow(Dom.E(self.Handle()), row, null, null);
         }
         // Fills the [field] elements inside e from the row; rec_id and the named attributes go on e itself.
         public static void BindRow(IElement e, IDictionary<string, object> row, string recIdKey, string[] attrs)
         {
             Func<string, object> get = k => { var kv = row.FirstOrDefault(x => string.Equals(x.Key, k, StringComparison.OrdinalIgnoreCase)); return kv.Value; };
-            foreach (var f in new[] { e }.Concat(e.QuerySelectorAll("[field]")).Where(x => x.HasAttribute("field")))
+            foreach (var f in Dom.WithSelf(e, "[field]"))
                 if (row.Keys.Any(k => string.Equals(k, f.GetAttribute("field"), StringComparison.OrdinalIgnoreCase))) Dom.SetValue(f, get(f.GetAttribute("field")));
             if (recIdKey != null && get(recIdKey) != null) e.SetAttribute("rec_id", Data.Text(get(recIdKey)));
             if (attrs != null) foreach (var a in attrs) if (get(a) != null) e.SetAttribute(a, Data.Text(get(a)));
         }
 
         // ---- session and services ----
-        static Dictionary<string, object> Login { get { return Data.Section("login"); } }
-        static object L(string key, object def) { object v; return Login.TryGetValue(key, out v) && v != null ? v : def; }
+        static object L(string key, object def) { return Data.Value("login", key) ?? def; }
         static int Session_UID() { return Convert.ToInt32(L("uid", 1)); }
         static string Session_Username() { return Data.Text(L("username", "admin")); }
         static string Session_SID() { return Data.Text(L("sid", "sid")); }
         static string Session_HostIP() { return "127.0.0.1"; }
         static int Session_HostPort() { return Convert.ToInt32(L("port", 0)); }
-        static string Session_GetInitParam(string key) { object v; return Data.Section("params").TryGetValue(key, out v) ? Data.Text(v) : null; }
+        static string Session_GetInitParam(string key) { return Data.Text(Data.Value("params", key)); }
         static string Session_Transform(string name, string val) { Func<string, string> f; return transforms.TryGetValue(name, out f) ? f(val) : val; }
         static string Session_GetAppDir() { return Program.Root + "/"; }
         static string Session_GetVersion() { return Data.Text(L("version", "0.0.0")); }
@@ -180,7 +178,7 @@ namespace Host
         static void LocalLog_Log(string log) { Console.WriteLine("LOG " + log); }
         static bool Utils_SetClipboardText(string text) { SetClipboard(text); return true; }
         static string clipboard;
-        public static string Clipboard { get { return clipboard ?? Data.Text(Data.Section("returns").ContainsKey("Clipboard") ? Data.Section("returns")["Clipboard"] : null); } }
+        public static string Clipboard { get { return clipboard ?? Data.Text(Data.Value("returns", "Clipboard")); } }
         public static void SetClipboard(string text) { clipboard = text; Console.WriteLine("CLIPBOARD " + text); }
         static int Utils_PixelsPerInch(bool drop) { return 96; }
         static void Utils_Debug() { }

@@ -8,7 +8,6 @@
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
 // none. A select gets one option per row: the first column is its value, the second its text.
 // A server error is handed back as {code, error}, the form that the code checks.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using AngleSharp.Dom;
@@ -46,12 +45,14 @@ namespace Host
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
-            foreach (var row in rows) {
-                var o = e.Owner.CreateElement("option");
-                o.SetAttribute("value", Data.Text(row[0]));
-                o.TextContent = Data.Text(row.Count > 1 ? row[1] : row[0]);
-                e.AppendChild(o);
-            }
+            foreach (var row in rows) AddOption(e, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+        }
+        public static void AddOption(IElement select, string value, string text)
+        {
+            var o = select.Owner.CreateElement("option");
+            o.SetAttribute("value", value);
+            o.TextContent = text;
+            select.AppendChild(o);
         }
 
         static void FillList(IElement e, RowSet rows)

@@ -90,9 +90,7 @@ namespace Host
         {
             var path = Program.Path("views/" + url.TrimStart('/'));
             if (!System.IO.File.Exists(path)) throw new HostError("no print document " + url);
-            var d = D(self);
-            d.Doc = Dom.Parser.ParseDocument(System.IO.File.ReadAllText(path));
-            Dom.Prepare(d.Doc.DocumentElement);
+            D(self).Doc = Dom.Load(path);
         }
         static Element PrintDocument_DOM(PrintDocument self) { return new Element(Dom.H(D(self).Doc.DocumentElement)); }
         static void PrintDocument_Measure(PrintDocument self) { var d = D(self); d.Pages = Layout(d).Count; }

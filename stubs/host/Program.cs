@@ -60,9 +60,7 @@ namespace Host
         }
         static void RunMain(string method, params object[] args)
         {
-            try { mainClass.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); } catch (TargetInvocationException e) {
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-            }
+            Windows.Call(mainClass.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static), null, args);
         }
 
         public static void Quit()

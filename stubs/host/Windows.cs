@@ -75,9 +75,17 @@ namespace Host
             if (w != null && e.GetType().FullName == "Htmlayout.AlertException") { w.Win.ShowException(e); return; }
             Console.WriteLine("ERROR " + (e is HostError ? e.Message : e.ToString()));
         }
-        static object Call(MethodInfo m, object target, params object[] args)
+        // A method or delegate called through reflection throws its own exception, not a TargetInvocationException.
+        public static object Call(MethodInfo m, object target, params object[] args)
         {
             try { return m.Invoke(target, args); } catch (TargetInvocationException e) {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
+        }
+        public static object Invoke(Delegate d, params object[] args)
+        {
+            try { return d.DynamicInvoke(args); } catch (TargetInvocationException e) {
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                 throw;
             }
@@ -87,8 +95,7 @@ namespace Host
         public static HostWindow CreateMain()
         {
             var w = new HostWindow { Id = nextId++, Name = "MainWindow", Class = "MainWindow" };
-            w.Doc = Dom.Parser.ParseDocument(System.IO.File.ReadAllText(Program.Path("stubs/host/main.html")));
-            Dom.Prepare(w.Root);
+            w.Doc = Dom.Load(Program.Path("stubs/host/main.html"));
             Open.Add(w);
             Main = w;
             Console.WriteLine("OPEN MainWindow");
@@ -105,8 +112,7 @@ namespace Host
                 Id = nextId++, Class = className, Name = instName ?? className, Title = title ?? attr.Title,
                 Modal = modal, HookOf = hookOf, Hidden = hookOf != null, Tab = tab, Width = attr.Width, Height = attr.Height
             };
-            w.Doc = Dom.Parser.ParseDocument(System.IO.File.ReadAllText(path));
-            Dom.Prepare(w.Root);
+            w.Doc = Dom.Load(path);
             Open.Add(w);
             Console.WriteLine("OPEN " + w.Name + (modal ? " modal" : ""));
             try {
@@ -135,7 +141,7 @@ namespace Host
             Open.Remove(w);
             foreach (var hook in Open.Where(x => x.HookOf == w).ToList()) Close(hook, result);
             if (w.Tab) {
-                var tabDiv = Main.Root.QuerySelectorAll("#main_tabs > .strip > div").FirstOrDefault(d => d.GetAttribute("tabid") == w.Name);
+                var tabDiv = Tabs().FirstOrDefault(d => d.GetAttribute("tabid") == w.Name);
                 if (tabDiv != null) tabDiv.Remove();
             }
             Console.WriteLine("CLOSE " + w.Name + (w.Modal ? " " + result : ""));
@@ -191,9 +197,10 @@ namespace Host
             }
             return null;
         }
+        static IEnumerable<IElement> Tabs() { return Main.Root.QuerySelectorAll("#main_tabs > .strip > div"); }
         static void SelectTab(string name)
         {
-            foreach (var d in Main.Root.QuerySelectorAll("#main_tabs > .strip > div"))
+            foreach (var d in Tabs())
                 if (d.GetAttribute("tabid") == name) d.SetAttribute("selected", ""); else d.RemoveAttribute("selected");
         }
 
@@ -255,13 +262,6 @@ namespace Host
             }
             return false;
         }
-        static object Invoke(Delegate d, object[] args)
-        {
-            try { return d.DynamicInvoke(args); } catch (TargetInvocationException e) {
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                throw;
-            }
-        }
         static bool Behavior(IElement target, IElement source, uint reason, EventAttribute kind)
         {
             return Fire(target, kind, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(target), Dom.H(source), reason, null }));
@@ -313,8 +313,7 @@ namespace Host
             Mouse(e, mouseUp);
             Mouse(e, mouseClick);
             if (Dom.IsToggle(e)) {
-                bool radio = (e.GetAttribute("type") ?? "").ToLowerInvariant() == "radio";
-                Dom.SetValue(e, radio || !Dom.Has(e, "checked"));
+                Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"));
                 Behavior(e, e, 0, stateChanged);
             }
             bool handled = false;
