@@ -32,7 +32,7 @@ namespace LorreZo.Control
             // becomes one entry of args.logisticsList, in selection order.
             string[] logisticsArray = elementLogisticsList.StringValue.ToString().Split(new char[] { ','});
             args.logisticsList=new List<string>(logisticsArray);  
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -26,7 +26,7 @@ namespace LorreZo.Control
             {
                 A("#shop_list tr:not(.header)").ForEach((Element e) =>
                 {
-                    string shopId = e.GetData("shop_id");
+                    string shopId = e.GetData("shop_id", string.Empty);
                     if (args.Values.ContainsKey(shopId))
                     {
                         e.Q("button[field=logistics_id]").SetValue(args.Values[shopId].ToInteger());
@@ -42,7 +42,7 @@ namespace LorreZo.Control
             var tabel = Q("#shop_list");
             foreach (Element tr in tabel.Rows())
             {
-                string shopId = tr.GetData("shop_id");
+                string shopId = tr.GetData("shop_id", string.Empty);
                 var defLogisticsId = tr.AttrInt("def", 0);
                 var logisticsId = tr.Q("button[field=logistics_id]").IntegerValue;
                 // Rows still on their default carrier (def attribute, 0 when absent) are skipped,

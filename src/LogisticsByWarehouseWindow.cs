@@ -26,7 +26,7 @@ namespace LorreZo.Control
             {
                 A("#warehouse_list tr:not(.header)").ForEach((Element e) =>
                 {
-                    string warehouseId = e.GetData("warehouse_id");
+                    string warehouseId = e.GetData("warehouse_id", string.Empty);
                     if (args.Values.ContainsKey(warehouseId))
                     {
                         e.Q("button[field=logistics_id]").SetValue(args.Values[warehouseId].ToInteger());
@@ -42,7 +42,7 @@ namespace LorreZo.Control
             var tabel = Q("#warehouse_list");
             foreach (Element tr in tabel.Rows())
             {
-                string warehouseId = tr.GetData("warehouse_id");
+                string warehouseId = tr.GetData("warehouse_id", string.Empty);
                 var defLogisticsId = tr.AttrInt("def", 0);
                 var logisticsId = tr.Q("button[field=logistics_id]").IntegerValue;
                 // Rows still on their default carrier (the def attribute, 0 when absent) are

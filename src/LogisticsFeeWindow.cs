@@ -29,10 +29,10 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            Field("postage_method").SetState(ElementState.STATE_DISABLED, 0);
+            this.Field("postage_method").SetState(ElementState.STATE_DISABLED, 0);
             if (args != null && args.RecId > 0)
             {
-                Field("logistics_id").SetState(ElementState.STATE_DISABLED, 0);
+                this.Field("logistics_id").SetState(ElementState.STATE_DISABLED, 0);
                 var Dict = DB.Call("setting.strategy.LogisticsFee.get", args.RecId) as IDictionary<string, object>;
                 // An empty result leaves the form empty.
                 if (Dict.Count > 0)

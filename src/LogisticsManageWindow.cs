@@ -188,7 +188,7 @@ namespace LorreZo.Control
                 int priority = element.GetData("priority" , 0);
                 // Each entry pairs a record id with its new priority. Clicking save with nothing
                 // changed does nothing.
-                detailParams.Add(new fu<int, int>(id, priority));
+                detailParams.Add(new Tuple<int, int>(id, priority));
             }, "tr[changed]");
 
             if (detailParams.Count == 0)

@@ -731,7 +731,7 @@ namespace LorreZo.Control
                 {
                     Htmlayout.Window.FromName("MainWindow").Xcall("Open", "LogisticsMatchFeeNewWindow");
                 }
-            });
+            }, 1);
         }
         #endregion
 

@@ -639,7 +639,7 @@ namespace LorreZo.Control
             }
             var param = new LogistcsStopDeliverAreaCopyParam { LogisticsId = logisticsId, LogisticsName = logisticsName, IsSys = false };
             var ret = this.DoModal<LogistcsStopDeliverAreaCopyWindow, LogistcsStopDeliverAreaCopyParam>(null, param, null);
-            if (ret == RetCodes.IDOK)
+            if (ret == IDOK)
             {
                 this.Alert("复制成功");
             }
@@ -682,7 +682,7 @@ namespace LorreZo.Control
         {
             var param = new LogistcsStopDeliverAreaUpdateImportParam { LogisticsId = logisticsId };
             var ret = this.DoModal<LogistcsStopDeliverAreaUpdateImportWindow, LogistcsStopDeliverAreaUpdateImportParam>(null, param, null);
-            if (ret == RetCodes.IDOK)
+            if (ret == IDOK)
             {
                 Q("[import_code='logistics_stop_deliver_area_update']").Import(param.logisticsList);
             }
@@ -780,7 +780,7 @@ namespace LorreZo.Control
             {
                 DB.Exec("setting.strategy.LogisticsStopDeliverArea.copy", args.LogisticsId, Ids, args.LogisticsName, logisticsName);
             }
-            EndDialog(RetCodes.IDOK);
+            EndDialog(IDOK);
         }
     }
 

@@ -7,6 +7,11 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
+    public class LogisticsWeightSplitWindowParams
+    {
+        public string str;
+    }
+
     /// <summary>
     /// Dialog for editing up to ten warehouse split weights; args.str carries them in as a JSON
     /// array and, on save, returns them the same way.
@@ -164,7 +169,7 @@ namespace LorreZo.Control
             }
             string str = fastJSON.JSON.ToJSON(weights ?? new List<Dictionary<string, Object>>());
             args.str = str;
-            this.EndDialog((int)LorreZo.Platform.DialogResult.OK);
+            this.EndDialog(IDOK);
         }
 
 
