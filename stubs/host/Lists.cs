@@ -47,6 +47,13 @@ namespace Host
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
             foreach (var row in rows) AddOption(e, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
         }
+        // A select that fills itself when opened ([delay_fill] names its call) does so when it is first set.
+        public static void FillDelayed(IElement e)
+        {
+            if (!Dom.IsSelect(e) || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
+            FillSelect(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
+            e.SetAttribute("loaded", "");
+        }
         public static void AddOption(IElement select, string value, string text)
         {
             var o = select.Owner.CreateElement("option");

@@ -325,6 +325,12 @@ namespace Host
                 Behavior(select, option, 0, selectChanged);
                 handled = true;
             }
+            // A click on a tab strip's item makes it the current tab and expands its panel.
+            var tab = e.Closest(".strip > [panel]");
+            if (tab != null) {
+                foreach (var t in tab.ParentElement.Children) Dom.Set(t, "current", t == tab);
+                handled = Behavior(tab, 145, tab, 0);
+            }
             var tr = e.Closest("tr");
             if (!handled && tr != null) {
                 // A click in a table row makes it the current row.
@@ -349,11 +355,7 @@ namespace Host
             var e = Find(selector);
             Usable(e, selector);
             FocusOn(e);
-            // A select that fills itself when opened ([delay_fill] names its call) does so now.
-            if (Dom.IsSelect(e) && e.HasAttribute("delay_fill") && !e.HasAttribute("loaded")) {
-                Lists.FillSelect(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
-                e.SetAttribute("loaded", "");
-            }
+            Lists.FillDelayed(e);
             Dom.SetValue(e, value);
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
