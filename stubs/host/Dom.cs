@@ -165,7 +165,7 @@ namespace Host
             F("HTMLayoutGetElementType", (e, a) => { Out(a[1], Utf8(e.LocalName)); return 0; });
             F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(e.TextContent)); return 0; });
             F("HTMLayoutControlGetValue", (e, a) => { Out(a[1], Uni(Json.Write(GetValue(e)))); return 0; });
-            F("HTMLayoutControlSetValue", (e, a) => { Lists.FillDelayed(e); SetValue(e, Json.Read(WStr(a[1]))); return 0; });
+            F("HTMLayoutControlSetValue", (e, a) => { SetValue(e, Json.Read(WStr(a[1]))); return 0; });
             F("HTMLayoutSwapElements", (e, a) => {
                 var other = E(a[1]);
                 if (other == null) return 2;
@@ -196,6 +196,15 @@ namespace Host
             F("HTMLayoutInsertElement", (e, a) => {
                 var parent = E(a[1]); int index = I(a[2]);
                 if (parent == null) return 2;
+                // A tree item given sub-items keeps its own text in a text element, its first child, as the engine does.
+                if (parent.LocalName == "option") {
+                    var texts = parent.ChildNodes.Where(n => n.NodeType == NodeType.Text && n.TextContent.Trim() != "").ToList();
+                    if (texts.Count > 0) {
+                        var t = parent.Owner.CreateElement("text");
+                        parent.InsertBefore(t, texts[0]);
+                        foreach (var n in texts) t.AppendChild(n);
+                    }
+                }
                 var kids = parent.Children;
                 if (index >= 0 && index < kids.Length) parent.InsertBefore(e, kids[index]); else parent.AppendChild(e);
                 return 0;
@@ -531,6 +540,7 @@ namespace Host
                     foreach (var r in e.Owner.QuerySelectorAll("[type=radio]").Where(x => x.GetAttribute("name") == e.GetAttribute("name"))) Set(r, "checked", false);
                 Set(e, "checked", on);
             } else if (IsSelect(e)) {
+                Lists.FillDelayed(e);
                 var list = v as System.Collections.IEnumerable;
                 var wanted = new HashSet<string>(list != null && !(v is string) ? list.Cast<object>().Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))
                     : e.HasAttribute("multiple") ? s.Split(',') : new[] { s });

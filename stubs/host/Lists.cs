@@ -47,11 +47,12 @@ namespace Host
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
             foreach (var row in rows) AddOption(e, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
         }
-        // A select that fills itself when opened ([delay_fill] names its call) does so when it is first set.
+        // A select that fills itself when opened ([delay_fill] names its call) does so when it is first set; a list view, when its view loads.
         public static void FillDelayed(IElement e)
         {
-            if (!Dom.IsSelect(e) || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
-            FillSelect(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
+            if (!(Dom.IsSelect(e) || e.LocalName == "table") || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
+            var rows = LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill"));
+            if (e.LocalName == "table") FillList(e, rows); else FillSelect(e, rows);
             e.SetAttribute("loaded", "");
         }
         public static void AddOption(IElement select, string value, string text)
@@ -70,11 +71,21 @@ namespace Host
             var header = kids.Where((k, i) => i < fixedRows || k.ClassList.Contains("header")).ToList();
             foreach (var k in kids.Except(header)) k.Remove();
             var fields = header.SelectMany(h => h.QuerySelectorAll("[field]")).Select(c => c.GetAttribute("field")).ToList();
+            // A list that names its row_template makes each row from it, its [field] elements taking the row's values.
+            var template = e.HasAttribute("row_template") ? e.Owner.QuerySelector(e.GetAttribute("row_template")) : null;
             foreach (var row in rows) {
-                var tr = e.Owner.CreateElement("tr");
+                var tr = template != null ? (IElement)template.Clone(true) : e.Owner.CreateElement("tr");
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.TryGetValue("id", out id)) tr.SetAttribute("rec_id", Data.Text(id));
                 foreach (var kv in row) tr.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                if (template != null) {
+                    foreach (var c in tr.QuerySelectorAll("[field]")) {
+                        object v;
+                        if (row.TryGetValue(c.GetAttribute("field"), out v)) Dom.SetValue(c, v);
+                    }
+                    e.AppendChild(tr);
+                    continue;
+                }
                 foreach (var f in fields.Count > 0 ? fields : row.Keys.ToList()) {
                     var td = e.Owner.CreateElement("td");
                     td.SetAttribute("field", f);

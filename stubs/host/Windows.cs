@@ -116,6 +116,8 @@ namespace Host
             Open.Add(w);
             Console.WriteLine("OPEN " + w.Name + (modal ? " modal" : ""));
             try {
+                // A list view that fills itself ([delay_fill] names its call) does so as the view loads.
+                foreach (var t in w.Doc.QuerySelectorAll("table[delay_fill]")) Lists.FillDelayed(t);
                 w.Win = (Window)Call(createInstance, null, (IntPtr)w.Id, className, args);
                 Call(setHandle, w.Win, Dom.H(w.Root));
                 Call(onLoad, w.Win);
@@ -355,7 +357,6 @@ namespace Host
             var e = Find(selector);
             Usable(e, selector);
             FocusOn(e);
-            Lists.FillDelayed(e);
             Dom.SetValue(e, value);
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
@@ -420,8 +421,9 @@ namespace Host
         }
         static void DumpElement(IElement e, int depth)
         {
-            if (e.LocalName == "head" || e.LocalName == "script" || e.LocalName == "style") return;
-            var own = string.Concat(e.ChildNodes.OfType<IText>().Select(t => t.Data)).Trim();
+            if (e.LocalName == "head" || e.LocalName == "script" || e.LocalName == "style" || (e.LocalName == "text" && e.Attributes.Length == 0)) return;
+            // A tree item's text element shows as the item's own text.
+            var own = string.Concat(e.ChildNodes.Select(n => n is IText ? ((IText)n).Data : n is IElement && ((IElement)n).LocalName == "text" && ((IElement)n).Attributes.Length == 0 ? n.TextContent : "")).Trim();
             var attrs = Dom.AttrText(e);
             var value = Dom.ValueText(e);
             var states = Dom.StateNames(e);
