@@ -140,6 +140,11 @@ namespace Host
             F("HTMLayoutSetAttributeByName", (e, a) => {
                 var name = AStr(a[1]); var value = WStr(a[2]);
                 if (value == null) e.RemoveAttribute(name); else e.SetAttribute(name, value);
+                // A dropdown made by the program gets its caption and the popup that its list opens in, as the engine gives it.
+                if (name == "type" && IsDropdown(e)) {
+                    Caption(e);
+                    if (e.Children.All(x => x.LocalName != "popup")) e.AppendChild(e.Owner.CreateElement("popup"));
+                }
                 return 0;
             });
             F("HTMLayoutGetStyleAttribute", (e, a) => { Out(a[2], Uni(Style(e, AStr(a[1])))); return 0; });
