@@ -521,7 +521,10 @@ namespace Host
                     return all.Count == 0 ? null : all;
                 }
                 var o1 = SelectedOption(e);
-                return o1 == null ? null : o1.GetAttribute("value") ?? o1.TextContent;
+                if (o1 == null) return null;
+                // A value that is a number comes as a number, as with several choices.
+                var t1 = o1.GetAttribute("value") ?? o1.TextContent; int n1;
+                return int.TryParse(t1, out n1) ? (object)n1 : t1;
             }
             if (e.LocalName == "input" || e.LocalName == "widget") return Typed(e, e.GetAttribute("value") ?? "");
             return e.TextContent;
