@@ -11,7 +11,7 @@ namespace LorreZo.Control
         /// Sets key to value in map, creating the map when it is null. When key or value is null
         /// the map comes back unchanged. An existing key is replaced, never duplicated.
         /// </summary>
-        public static IDictionary<string, object> getMap(IDictionary<string, object> map, string key, object value)
+        public static IDictionary<string, object> getMap(IDictionary<string, object> map = null, string key = null, object value = null)
         {
             if (null == map)
             {

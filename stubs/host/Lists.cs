@@ -83,6 +83,9 @@ namespace Host
                         object v;
                         if (row.TryGetValue(c.GetAttribute("field"), out v)) Dom.SetValue(c, v);
                     }
+                    // An empty attribute of the template named after a column takes its value.
+                    foreach (var c in tr.QuerySelectorAll("*"))
+                        foreach (var at in c.Attributes.Where(x => x.Value == "" && row.ContainsKey(x.Name)).ToList()) c.SetAttribute(at.Name, Data.Text(row[at.Name]) ?? "");
                     e.AppendChild(tr);
                     continue;
                 }
