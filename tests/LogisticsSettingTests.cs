@@ -219,4 +219,53 @@ public class LogisticsSettingTests
         Assert.Contains("ALERT 必须设置一个标准仓库", output);
         Assert.Equal(2, HostRunner.Count(output, "CLOSE LogisticsWeightSplitWindow"));
     }
+
+    // new setting: the wizard authorizes the shop's carriers, skips a missing template on confirm and needs a sender and an outlet address.
+    [Fact]
+    public void SetupWizardAuthorizesAndNeedsTheSender()
+    {
+        var output = Run(@"{""calls"": {""setting.LogisticsSetting.hasFivePlatformLogisticsSetting"": [{""json_value"": ""1""}],
+            ""setting.LogisticsSetting.authShop"": [{""shop_id"": 3, ""shop_name"": ""天猫店""}],
+            ""setting.LogisticsSetting.authShopAutoGetLogistics"": [{""json_value"": ""{\""list\"":[{\""shop_id\"":3}],\""error\"":\""\""}""}],
+            ""setting.LogisticsSetting.successTable"": [{""shop_id"": 3, ""shop_name"": ""天猫店"", ""logistics_name"": ""顺丰"", ""logistics_type"": ""5"", ""ebill_api"": 2}],
+            ""setting.LogisticsSetting.inserts"": [{""json_value"": ""\""L001\""""}],
+            ""setting.LogisticsSetting.one"": [{""logistics_id"": 7, ""ebill_api"": 2}],
+            ""setting.LogisticsSetting.getLogisticsInfo"": [{""json_value"": ""{\""platformName\"":\""菜鸟\""}""}],
+            ""setting.LogisticsSetting.listPlatformShopNetSiteAddress"": [{""json_value"": ""[{\""key\"":\""文三路1号\""}]""}],
+            ""setting.LogisticsSetting.updateSender"": [{""json_value"": ""true""}]}}",
+            "open LogisticsNewSettingWindow", "click #auth_shop", "check #success_logistics_list>tr:nth-child(2)", "click #btn_save",
+            "click #next", "click #next", "dump #five_shop_name_span", "click #next", "set #sender_name 张三", "set #sender_phone 13800000000", "click #next",
+            "click #address_info>widget", "click #next", "click #OK");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.LogisticsSetting.inserts [\"[{\\\"logistics_name\\\":\\\"\\\\u987a\\\\u4e30\\\",\\\"logistics_type\\\":\\\"5\\\",\\\"ebill_api\\\":2,\\\"app_key\\\":\\\"{\\\\\\\"shop_id\\\\\\\":3}\\\"}]\"]", output);
+        Assert.Contains("CALL setting.LogisticsSetting.one [\"L001\"]", output);
+        Assert.Contains("CONFIRM 未设置模板，确定跳转下一步? -> yes", output);
+        Assert.Contains("span#five_shop_name_span \"天猫店\"", output);
+        Assert.Contains("CALL setting.LogisticsSetting.listPlatformShopNetSiteAddress [7,3]", output);
+        Assert.Contains("ALERT 请输入正确的发件人姓名", output);
+        Assert.Contains("ALERT 请选择发货人地址", output);
+        Assert.Contains("CALL setting.LogisticsSetting.updateSender [7,\"{\\\"key\\\":\\\"\\\\u6587\\\\u4e09\\\\u8def1\\\\u53f7\\\",\\\"contact\\\":\\\"\\\\u5f20\\\\u4e09\\\",\\\"phone\\\":\\\"13800000000\\\",\\\"telno\\\":\\\"\\\"}\"]", output);
+        Assert.Contains("CLOSE SettingToastView 1\nCALL setting.LogisticsSetting.list2 [\"{}\"]", output);
+    }
+
+    // new setting: the carrier table is searched, refreshed, and a carrier disabled from its row; the disable control needs the right.
+    [Fact]
+    public void SettingTableDisablesACarrierFromItsRow()
+    {
+        const string data = @"{""calls"": {""setting.LogisticsSetting.hasFivePlatformLogisticsSetting"": [{""json_value"": ""2""}],
+            ""setting.LogisticsSetting.list2"": [{""logistics_id"": 7, ""shop_id"": 3, ""shop_name"": ""天猫店"", ""logistics_name"": ""顺丰""}],
+            ""setting.LogisticsSetting.refreshQuantity2"": [{""json_value"": ""\""余量接口超时\""""}],
+            ""setting.EmployeeRights.hasRight"": [{""json_value"": ""true""}]}}";
+        var output = Run(data, "open LogisticsNewSettingWindow", "set [qp=logistics_type_select] 快递", "click #btn_search", "click .f5_count",
+            "dump #new_setting_table_list span[field=ex_die]", "answer no", "click #new_setting_table_list span[field=ex_die]", "click #new_setting_table_list span[field=ex_die]");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.LogisticsSetting.list2 [\"{\\\"logistics_type_select\\\":\\\"\\\\u5feb\\\\u9012\\\"}\"]", output);
+        Assert.Contains("ALERT 余量接口超时", output);
+        Assert.Contains("span[field=ex_die].op[logistics_id=7] \"停用\"", output);
+        Assert.Contains("CONFIRM 是否停用此物流? -> no", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.LogisticsSetting.updateDisable [7,1]"));
+        Assert.Contains("ALERT 停用成功!", output);
+        output = Run(data.Replace("\"true\"", "\"false\""), "open LogisticsNewSettingWindow", "dump #new_setting_table_list span[field=ex_die]");
+        Assert.Contains("span[field=ex_die][logistics_id=7] (visibility:hidden) \"停用\"", output);
+    }
 }
