@@ -268,4 +268,15 @@ public class LogisticsSettingTests
         output = Run(data.Replace("\"true\"", "\"false\""), "open LogisticsNewSettingWindow", "dump #new_setting_table_list span[field=ex_die]");
         Assert.Contains("span[field=ex_die][logistics_id=7] (visibility:hidden) \"停用\"", output);
     }
+
+    // fees: the old screen hands over to the new one unless the new one was switched off, and each switches to the other.
+    [Fact]
+    public void FeeScreensSwitchBetweenVersions()
+    {
+        var output = Run("{}", "open LogisticsMatchFeeWindow", "wait 10", "windows", "click #switch", "wait 10", "windows", "close", "open LogisticsMatchFeeWindow", "wait 10", "windows");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("> wait 10\nCLOSE LogisticsMatchFeeWindow\nOPEN LogisticsMatchFeeNewWindow", output);
+        Assert.Contains("> wait 10\nCLOSE LogisticsMatchFeeNewWindow\n> windows\nWINDOW MainWindow\nWINDOW MainWindowHook hidden\nWINDOW LogisticsMatchFeeWindow current", output);
+        Assert.Equal(1, HostRunner.Count(output, "OPEN LogisticsMatchFeeNewWindow"));
+    }
 }
