@@ -13,13 +13,14 @@ namespace LorreZo.Control
 
         /// <summary>
         /// Maps the one-letter codes callers pass in waveString or extLoad to sound files: s
-        /// success, f fail, n normal.
+        /// success, f fail, n normal, m message.
         /// </summary>
         private static Dictionary<char, string> waveFileMap = new Dictionary<char, string>()
         {
             { 's', "/wav/success.wav" },
             { 'f', "/wav/fail.wav" },
             { 'n', "/wav/normal.wav" },
+            { 'm', "/wav/message.wav" },
         };
 
         //标准音频加载

@@ -40,4 +40,26 @@ public class StartTests
         Assert.Contains("OPEN KnowledgeBaseSearchWindow", output);
         Assert.Contains("SHELL https://www.yuque.com/search?type=content&scope=wdterpqjb&tab=group&p=1&sence=undefined&q=%E9%80%80%E8%B4%A7%20a%26b", output);
     }
+    [Fact]
+    public void PushedMessagesSoundUntilTheMainWindowSwitchIsTurnedOff()
+    {
+        var output = HostRunner.Run(@"{""local"": {""config"": [{""key"": ""msg_play_audio"", ""value"": ""1""}]}}",
+            "push {\"type\":10,\"title\":\"新订单\"}", "click #play_msg_audio", "push {\"type\":10,\"title\":\"新订单2\"}", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("CONFIRM", output);
+        Assert.Equal(1, HostRunner.Count(output, "SOUND m /wav/message.wav"));
+        Assert.Equal(1, HostRunner.Count(output, "SOUND"));
+    }
+
+    [Fact]
+    public void WelcomeScreenNavigatesAndAnOldBrowserIsAlerted()
+    {
+        var output = HostRunner.Run("{}", "open WelcomeWindow", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("ALERT", output);
+        Assert.Contains("HOST WebBrowser.Navigate https://www.vendor.example/erp/version3/welcome_main_v3_new.html", output);
+        output = HostRunner.Run(@"{""ie_version"": ""6.0.2900""}", "open WelcomeWindow", "quit");
+        Assert.Contains("ALERT 浏览器版本过低，请升级IE浏览器版本以获得更好的体验", output);
+        Assert.Contains("HOST WebBrowser.Navigate", output);
+    }
 }

@@ -42,6 +42,7 @@ namespace Host
         {
             try {
                 Data.Load(data);
+                MachineRegistry();
                 Db.OpenLocal();
                 mainClass = typeof(Window).Assembly.GetType("LorreZo.MainClass");
                 RunMain("Init", (IntPtr)Db.Local);
@@ -58,6 +59,19 @@ namespace Host
             Quit();
             return 0;
         }
+        // The Windows machine the real host runs on has Internet Explorer's version in its registry;
+        // here Mono's machine registry lives in a folder of the host's own, made for each run, and
+        // holds the data file's "ie_version" (11.0 when none is given).
+        static string registry;
+        static void MachineRegistry()
+        {
+            registry = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "host-registry-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+            object version;
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Internet Explorer"))
+                key.SetValue("svcVersion", Data.File.TryGetValue("ie_version", out version) ? Data.Text(version) : "11.0");
+        }
+
         static void RunMain(string method, params object[] args)
         {
             Windows.Call(mainClass.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static), null, args);
@@ -68,6 +82,7 @@ namespace Host
             try { RunMain("Shutdown"); } catch (Exception e) { Windows.Error(e); }
             Console.WriteLine("QUIT");
             Console.Out.Flush();
+            if (registry != null && Directory.Exists(registry)) Directory.Delete(registry, true);
             Environment.Exit(0);
         }
 
