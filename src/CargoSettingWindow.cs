@@ -969,6 +969,19 @@ namespace LorreZo.Control {
 				Q("#position_list").DbRefresh();
 			}
 		}
+		//修改过道编号
+		[CommandAttribute("#li_modify_aisle_no")]
+		void OnModifyAisleNo() {
+			List<int> idset = Q("#position_list").SelectedRowsId();
+			if(idset.Count == 0) {
+				Alert("请选择货位");
+				return;
+			}
+
+			if(DoModal<AisleNoModifyWindow, List<int>>(null, idset) == 1) {
+				Q("#position_list").DbRefresh();
+			}
+		}
 		//修改货区编号
 		[CommandAttribute("#li_modify_cargo_no")]
 		void OnModifytCarGotNo() {

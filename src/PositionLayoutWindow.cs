@@ -46,7 +46,7 @@ namespace LorreZo.Control {
         protected HashSet<int> changedPositionSet = new HashSet<int>();
 
         protected override void OnLoad() {
-            Maximize();
+            this.Maximize();
         }
 
         protected override bool OnWindowClosing() {
@@ -54,7 +54,7 @@ namespace LorreZo.Control {
             return changedPositionSet.Count == 0 || Confirm("修改还没保存,确定放弃并退出吗?", "旺店通ERP旗舰版");
         }
 
-        [Event("#container", UiEvents.BEHAVIOR_EVENT_GROUPS.HANDLE_BEHAVIOR_EVENT, HELEMENT_EVENTS.SIZE_CHANGED)]
+        [Event("#container", EventAttribute.BEHAVIOR_EVENT, (uint)BehaviorEvents.SIZE_CHANGED)]
         private void OnContainerSizeChanged() {
             // The zone needs the container size, so it loads on the first size change and only
             // once.
@@ -360,10 +360,10 @@ namespace LorreZo.Control {
         [KeyDown("body")]
         private void OnKeyDown(Element el, KeyArguments evt) {
             switch (evt.KeyCode) {
-                case Keys.VK_ESCAPE:
+                case (uint)KeyArguments.KEY.ESCAPE:
                     OnClickBack();
                     break;
-                case Keys.VK_DELETE:
+                case (uint)KeyArguments.KEY.DELETE:
                     ClearRowField();
                     break;
             }
@@ -432,7 +432,7 @@ namespace LorreZo.Control {
         protected int mouseDownPositionColumn = -1;
         protected int mouseDownPositionLayer;
 
-        [MouseEvent("div[pos]", Native.MouseEvents.MOUSE_ENTER)]
+        [MouseEvent("div[pos]", (uint)MouseEvents.ENTER)]
         private void OnMouseEnterPosition(Element pos) {
             var layerEl1 = pos.Parent;
             var layer1 = layerEl1.Index;
@@ -467,7 +467,7 @@ namespace LorreZo.Control {
                 PositionExits = (no) => { return positionNoMap.ContainsKey(no); },
                 DefaultFirstPosition = curPos
             };
-            int select = DoModal<PositionSmartInputWindow, PositionSmartInputParams>(param: param);
+            int select = DoModal<PositionSmartInputWindow, PositionSmartInputParams>(null, param);
             if (select != 1) {
                 return;
             }
@@ -635,7 +635,7 @@ namespace LorreZo.Control {
             };
 
             pos.SetAttr("selected", String.Empty);
-            int select = DoModal<PositionSmartInputWindow, PositionSmartInputParams>(param: param);
+            int select = DoModal<PositionSmartInputWindow, PositionSmartInputParams>(null, param);
             if (select != 1) {
                 pos.RemoveAttr("selected");
                 return;
@@ -891,7 +891,7 @@ namespace LorreZo.Control {
             currentSubZoneId = subZoneId;
         }
 
-        [MouseEvent("div[spos]", Native.MouseEvents.MOUSE_ENTER)]
+        [MouseEvent("div[spos]", (uint)MouseEvents.ENTER)]
         private void OnMouseEnterSubZoneSidePosition(Element pos) {
             var layerEl1 = pos.Parent;
             var layer1 = layerEl1.Index;

@@ -350,7 +350,7 @@ namespace Htmlayout
         /// <summary>
         /// Virtual-key codes that KeyCode carries.
         /// </summary>
-        public enum KEY : uint { ENTER = 0x0D, ESCAPE = 0x1B, F2 = 0x71 }
+        public enum KEY : uint { ENTER = 0x0D, ESCAPE = 0x1B, DELETE = 0x2E, F2 = 0x71 }
         public Element Target;
         public uint KeyCode;
         public uint AltState;

@@ -29,8 +29,8 @@ namespace Htmlayout
     public struct RECT
     {
         public int Left, Top, Right, Bottom;
-        public int Width { get { return Right - Left; } }
-        public int Height { get { return Bottom - Top; } }
+        public int Width { get { return Right - Left; } set { Right = Left + value; } }
+        public int Height { get { return Bottom - Top; } set { Bottom = Top + value; } }
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -163,7 +163,8 @@ namespace Host
             F("HTMLayoutGetElementUID", (e, a) => { Out(a[1], I(H(e))); return 0; });
             F("HTMLayoutGetElementByUID", a => { Out(a[2], E(a[1]) == null ? IntPtr.Zero : a[1]); return 0; });
             F("HTMLayoutGetElementType", (e, a) => { Out(a[1], Utf8(e.LocalName)); return 0; });
-            F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(e.TextContent)); return 0; });
+            // A select's text is its caption and options, one a line.
+            F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(IsSelect(e) ? string.Join("\r\n", e.Children.Select(c => c.TextContent.Trim())) : e.TextContent)); return 0; });
             F("HTMLayoutControlGetValue", (e, a) => { Out(a[1], Uni(Json.Write(GetValue(e)))); return 0; });
             F("HTMLayoutControlSetValue", (e, a) => { SetValue(e, Json.Read(WStr(a[1]))); return 0; });
             F("HTMLayoutSwapElements", (e, a) => {
@@ -226,7 +227,8 @@ namespace Host
             F("HTMLayoutControlGetType", (e, a) => { Out(a[1], CtlType(e)); return 0; });
             F("HTMLayoutGetRootElement", a => { var w = Windows.ById(I(a[0])); Out(a[1], w == null ? IntPtr.Zero : H(w.Root)); return 0; });
             F("HTMLayoutGetFocusElement", a => { var w = Windows.ById(I(a[0])); Out(a[1], w == null ? IntPtr.Zero : H(w.Focus)); return 0; });
-            F("HTMLayoutGetElementLocation", (e, a) => { Zero(a[1], 16); return 0; });
+            // Nothing is laid out: an element's box is the width and height in px that its style gives, else empty.
+            F("HTMLayoutGetElementLocation", (e, a) => { Zero(a[1], 16); Ints(a[1], 8, Px(Style(e, "width")), Px(Style(e, "height"))); return 0; });
             F("HTMLayoutGetScrollInfo", (e, a) => { Zero(a[1], 8); Zero(a[2], 16); Zero(a[3], 8); return 0; });
             F("HTMLayoutGetElementIntrinsicWidths", (e, a) => { Out(a[1], 0); Out(a[2], 0); return 0; });
             F("HTMLayoutGetElementIntrinsicHeight", (e, a) => { Out(a[2], 0); return 0; });
@@ -282,6 +284,7 @@ namespace Host
             });
         }
 
+        static int Px(string v) { int n; return v != null && int.TryParse(v.Trim().Replace("px", ""), out n) ? n : 0; }
         static int Number(object o) { return o is bool ? ((bool)o ? 1 : 0) : Convert.ToInt32(o); }
         static void Ints(IntPtr p, int offset, params int[] v) { for (int i = 0; i < v.Length; i++) Marshal.WriteInt32(p, offset + 4 * i, v[i]); }
         static void Zero(IntPtr p, int n) { if (p != IntPtr.Zero) for (int i = 0; i < n; i += 4) Marshal.WriteInt32(p, i, 0); }
@@ -527,6 +530,11 @@ namespace Host
                     foreach (var r in e.Owner.QuerySelectorAll("[type=radio]").Where(x => x.GetAttribute("name") == e.GetAttribute("name"))) Set(r, "checked", false);
                 Set(e, "checked", on);
             } else if (IsSelect(e)) {
+                // A select that fills itself when opened ([delay_fill] names its call) fills before a value is set on it.
+                if (e.HasAttribute("delay_fill") && !e.HasAttribute("loaded")) {
+                    Lists.FillSelect(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
+                    e.SetAttribute("loaded", "");
+                }
                 var list = v as System.Collections.IEnumerable;
                 var wanted = new HashSet<string>(list != null && !(v is string) ? list.Cast<object>().Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))
                     : e.HasAttribute("multiple") ? s.Split(',') : new[] { s });

@@ -6,7 +6,8 @@
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
-// none. A select gets one option per row: the first column is its value, the second its text.
+// none (a header cell's transform attribute names the code-to-label table that its column's cells
+// show through). A select gets one option per row: the first column is its value, the second its text.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -62,7 +63,8 @@ namespace Host
             var kids = e.Children.ToList();
             var header = kids.Where((k, i) => i < fixedRows || k.ClassList.Contains("header")).ToList();
             foreach (var k in kids.Except(header)) k.Remove();
-            var fields = header.SelectMany(h => h.QuerySelectorAll("[field]")).Select(c => c.GetAttribute("field")).ToList();
+            var heads = header.SelectMany(h => h.QuerySelectorAll("[field]")).ToList();
+            var fields = heads.Select(c => c.GetAttribute("field")).ToList();
             foreach (var row in rows) {
                 var tr = e.Owner.CreateElement("tr");
                 object id;
@@ -73,6 +75,9 @@ namespace Host
                     td.SetAttribute("field", f);
                     object v;
                     td.TextContent = row.TryGetValue(f, out v) ? Data.Text(v) ?? "" : "";
+                    // A header cell's transform names the program's code-to-label table for its column.
+                    var t = heads.Where(h => h.GetAttribute("field") == f).Select(h => h.GetAttribute("transform")).FirstOrDefault();
+                    if (t != null) td.TextContent = LorreZo.Service.Session.Transform(t, td.TextContent);
                     tr.AppendChild(td);
                 }
                 e.AppendChild(tr);

@@ -58,7 +58,7 @@ namespace Host
             mouseDbl = new MouseDblClickAttribute(null), rowClick = new ClickTRAttribute(null), rowDbl = new DblClickTRAttribute(null),
             menuClick = new CommandAttribute(null), keyDown = new KeyDownAttribute(null), keyUp = new KeyUpAttribute(null),
             keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null);
-        const uint Sinking = 0x8000, HyperlinkClick = 0x80;
+        const uint Sinking = 0x8000, HyperlinkClick = 0x80, Expanded = 0x91, SizeChanged = 0x10D;
 
         public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden); } }
         public static HostWindow ById(int id) { return Open.FirstOrDefault(w => w.Id == id); }
@@ -113,12 +113,16 @@ namespace Host
                 Modal = modal, HookOf = hookOf, Hidden = hookOf != null, Tab = tab, Width = attr.Width, Height = attr.Height
             };
             w.Doc = Dom.Load(path);
+            InitTabs(w);
             Open.Add(w);
             Console.WriteLine("OPEN " + w.Name + (modal ? " modal" : ""));
             try {
                 w.Win = (Window)Call(createInstance, null, (IntPtr)w.Id, className, args);
                 Call(setHandle, w.Win, Dom.H(w.Root));
                 Call(onLoad, w.Win);
+                // The view is laid out once loaded: the elements with a handler for SIZE_CHANGED get it.
+                foreach (var en in w.Entries.Where(x => x.Code == click.Code && x.Cmd == SizeChanged && !string.IsNullOrEmpty(x.Target)).ToList())
+                    foreach (var el in Dom.QueryAll(w.Root, en.Target)) Behavior(el, SizeChanged, el, 0);
             } catch (Exception e) {
                 Error(e);
             }
@@ -160,6 +164,7 @@ namespace Host
         {
             if (Main != null && e == Main.Root) return MainXcall(name, args);
             if (Lists.Handles(name)) return Lists.Xcall(e, name, args);
+            if (name == "select" && IsTabs(e) && args.Length > 0) { SelectPanel(e, Data.Text(args[0])); return null; }
             Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
             return null;
         }
@@ -202,6 +207,28 @@ namespace Host
         {
             foreach (var d in Tabs())
                 if (d.GetAttribute("tabid") == name) d.SetAttribute("selected", ""); else d.RemoveAttribute("selected");
+        }
+
+        // ---- tabs ----
+        // Tabs: an element holding a .strip of [panel] items, each naming a page of the element ([name]). The item
+        // selected is current and its page expanded, and the page sends ELEMENT_EXPANDED. At load the item marked
+        // [selected], else the first, is current.
+        public static bool IsTabs(IElement e) { return Dom.QueryAll(e, ":root > .strip > [panel]").Count > 0; }
+        public static void SelectPanel(IElement tabs, string panel, bool notify = true)
+        {
+            foreach (var item in Dom.QueryAll(tabs, ":root > .strip > [panel]")) Dom.Set(item, "current", item.GetAttribute("panel") == panel);
+            foreach (var page in Dom.QueryAll(tabs, ":root > [name]")) {
+                bool on = page.GetAttribute("name") == panel;
+                Dom.Set(page, "expanded", on);
+                if (on && notify) Later(() => Behavior(page, Expanded, page, 0));
+            }
+        }
+        public static void InitTabs(HostWindow w)
+        {
+            foreach (var tabs in Dom.QueryAll(w.Root, ".strip").Select(s => s.ParentElement).Where(IsTabs).Distinct().ToList()) {
+                var first = Dom.QueryAll(tabs, ":root > .strip > [panel][selected]").FirstOrDefault() ?? Dom.QueryAll(tabs, ":root > .strip > [panel]").First();
+                SelectPanel(tabs, first.GetAttribute("panel"), false);
+            }
         }
 
         // ---- timers and queued callbacks ----
@@ -326,6 +353,12 @@ namespace Host
                 handled = true;
             }
             var tr = e.Closest("tr");
+            // A click on a tab's strip item selects its page.
+            var tab = e.Closest(".strip > [panel]");
+            if (!handled && tab != null && IsTabs(tab.ParentElement.ParentElement)) {
+                SelectPanel(tab.ParentElement.ParentElement, tab.GetAttribute("panel"));
+                handled = true;
+            }
             if (!handled && tr != null) {
                 // A click in a table row makes it the current row.
                 foreach (var r in tr.ParentElement.Children) Dom.Set(r, "current", r == tr);
@@ -349,11 +382,6 @@ namespace Host
             var e = Find(selector);
             Usable(e, selector);
             FocusOn(e);
-            // A select that fills itself when opened ([delay_fill] names its call) does so now.
-            if (Dom.IsSelect(e) && e.HasAttribute("delay_fill") && !e.HasAttribute("loaded")) {
-                Lists.FillSelect(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
-                e.SetAttribute("loaded", "");
-            }
             Dom.SetValue(e, value);
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
