@@ -214,4 +214,86 @@ public class CargoSettingTests
         // In the supply list 1 is ascending (由小到大) and -1 descending (由多到少).
         Assert.Contains(E("CALL setting.Warehouse.updateSupplyAllocPositionStrategySequence [\"[{`warehouse_id`:1,`zone_id`:13,`alloc_position_strategy_name`:`\\\\u5e93\\\\u5b58`,`alloc_position_strategy_type`:`2`,`order_name`:`\\\\u7531\\\\u591a\\\\u5230\\\\u5c11`,`order_type`:-1,`priority`:1},{`warehouse_id`:1,`zone_id`:13,`alloc_position_strategy_name`:`\\\\u8d27\\\\u4f4d\\\\u7f16\\\\u53f7`,`alloc_position_strategy_type`:`1`,`order_name`:`\\\\u7531\\\\u5c0f\\\\u5230\\\\u5927`,`order_type`:1,`priority`:2}]\"]"), output);
     }
+
+    // Zone 13 is 20 x 10; sub-zone S1 has 3 rows (an aisle after the first) of 4 columns and 1 layer; R1-01, R1-02
+    // and R2-01 are placed, the other R<row>-<column> positions and ZC1 are not.
+    const string Layout = @"'setting.WarehousePosition.getZoneDist': {'json_value': '{`width`:20,`length`:10,`positions`:{`R1-01`:201,`R1-02`:202,`R1-03`:203,`R1-04`:204,`R2-01`:211,`R2-02`:212,`R3-01`:221,`R3-02`:222,`ZC1`:299},`sub_zones`:[{`id`:5,`no`:`S1`,`direction`:1,`shelf_dir`:1,`rows`:3,`columns`:4,`layers`:1,`row_space`:1.5,`shelf_length`:1.0,`shelf_width`:1.0,`x`:2,`y`:0,`close_entry`:2,`positions`:[[201,0,0,0],[202,0,1,0],[211,1,0,0]]}]}'}";
+
+    [Fact]
+    public void LayoutFillsAPickedRangeOfARowFromTwoSampleCodesAndSavesTheMovedPositions()
+    {
+        var output = Run(Layout, Zone(13, "click #li_pos_layout", "dump #zone",
+            "dblclick div[row=0]", "click #arow div[pos]:nth-child(3)", "click #arow div[pos]:nth-child(4)",
+            "set #edit_first_position R1-03", "set #edit_second_position R1-04", "click #btn_find", "dump #positions", "click #btn_ok",
+            "dump #arow", "answer no", "close", "click #btn_save", "close", "quit"));
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.WarehousePosition.getZoneDist [13,1]", output);
+        // 996 x 496 px hold the 20 x 10 zone at 49.6 px a unit; S1 starts 2 units in and is 4 units wide, 1+1.5+2 deep.
+        Assert.Contains("div#zone (height:496px;width:992px)", output);
+        Assert.Contains("div[subzone=5][close_right] (left:100px;top:1px;width:196px;height:221px)", output);
+        Assert.Contains("div[row=0][subzone_id=5][title=1][status=part] (left:0px;top:0px;width:198px;height:48px)", output);
+        Assert.Contains("div[row=1][subzone_id=5][title=2][status=part] (left:0px;top:124px;width:198px;height:48px)", output);
+        Assert.Contains("div[row=2][subzone_id=5][title=3][status=empty]", output);
+        Assert.Contains("div#positions\n    div \"R1-03\"\n    div \"R1-04\"\n", output);
+        Assert.Equal(4, HostRunner.Count(output, "div[pos][filled"));
+        Assert.Contains("CONFIRM 修改还没保存,确定放弃并退出吗? -> no\nCLOSE refused PositionLayoutWindow", output);
+        Assert.Contains("CALL setting.WarehousePosition.savePositionLayout [\"[[203,5,0,2,0],[204,5,0,3,0]]\"]", output);
+        Assert.Contains("ALERT 保存成功\n> close\nCLOSE PositionLayoutWindow", output);
+    }
+
+    [Fact]
+    public void SmartInputChecksTheSampleCodesAndStopsAtTheLastOneAndTheSideViewContinuesTwoRows()
+    {
+        var output = Run(Layout, Zone(13, "click #li_pos_layout", "dblclick div[row=0]", "click #arow div[pos]:nth-child(1)", "click #arow div[pos]:nth-child(4)",
+            "dump #edit_first_position", "set #edit_first_position ", "click #btn_find", "set #edit_first_position X9", "click #btn_find",
+            "set #edit_first_position R1-01", "set #edit_second_position ZC1", "click #btn_find",
+            "set #edit_second_position R1-02", "set #edit_last_position R1-03", "click #btn_find", "dump #tip", "click #btn_ok", "dump #arow",
+            "key body Escape", "dblclick div[subzone]", "click #side div[spos]:nth-child(1)", "click #side div[spos]:nth-child(2)", "click #btn_save", "quit"));
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("input[type=text]#edit_first_position = R1-01", output);
+        Assert.Contains("ALERT 请填写第一个货位", output);
+        Assert.Contains("ALERT 货位\"X9\"不存在", output);
+        Assert.Contains("ALERT 货位格式不正确", output);
+        Assert.Contains("div#tip \"货位数: 3\"", output);
+        // Three codes over four slots take columns 1, 3 and 4 (R1-02 moves to column 3) and column 2 is left empty.
+        Assert.Contains("div[pos] (width:50px;height:50px)\n        text \"2\"", output);
+        Assert.Equal(3, HostRunner.Count(output, "div[pos][filled=false]"));
+        Assert.Contains("CONFIRM 将自动填充所选行，请确认! -> yes", output);
+        Assert.Contains("ALERT 完成1个货位填充", output);
+        Assert.Contains("CALL setting.WarehousePosition.savePositionLayout [\"[[201,5,0,0,0],[202,5,0,2,0],[203,5,0,3,0],[221,5,2,0,0]]\"]", output);
+    }
+
+    [Fact]
+    public void PositionsOfTheSelectedZonesArePrintedWithTheChosenTemplate()
+    {
+        var output = HostRunner.Run(D(@"{'printers': ['P1'], 'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'},
+            'setting.WarehousePosition.queryZone': [{'rec_id': 11, 'zone_no': 'A', 'type': 2, 'warehouse_id': 1}, {'rec_id': 13, 'zone_no': 'B', 'type': 3, 'warehouse_id': 1}],
+            'setting.WarehousePosition.getPrintDataCountByZoneId': {'json_value': '2'},
+            'setting.PrintTemplate.getAvailableByType': [{'id': 7, 'title': 'T'}],
+            'setting.PrintTemplate.get': {'json': '{`width`:60,`height`:20,`nodes`:[{`field`:`position_no`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`货位:`,`height`:5}]}', 'is_disabled': 0},
+            'setting.WarehousePosition.getPrintDataByZoneId': {'json_value': '[{`position_no`:`A-01`},{`position_no`:`B-01`}]'}}}"),
+            "open CargoSettingWindow", "click #btn_zone_print", "check #zone_list > tr[rec_id]", "click #btn_zone_print_more",
+            "set #printer_list P1", "set #template_list 7", "click #btn_print", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择货区", output);
+        Assert.Contains("CALL setting.WarehousePosition.getPrintDataCountByZoneId [\"[11,13]\"]", output);
+        Assert.Contains("CALL setting.PrintTemplate.getAvailableByType [\"position\"]", output);
+        Assert.Contains("PRINT P1 货位打印 page 1: 货位: A-01\nPRINT P1 货位打印 page 1: 货位: B-01\nALERT 打印完成", output);
+    }
+
+    [Fact]
+    public void ZoneToolsSearchByImportedCodesExportImportAndOpenTheShelfDesigner()
+    {
+        var output = Run(@"'system.Core.buildUrl': {'json_value': '`http://127.0.0.1/setting/shelf?zone_id=13`'}",
+            Zone(13, "click #btn_search_by_sort_no", "set #src_tids 7", "click #btn_save", "click #btn_export", "close", "close",
+                "click [import_code=position_dist] button", "click #li_design_shelf", "close", "click #li_design_shelf_in_browser", "click #li_calc_distance", "quit"));
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains(E("CALL setting.WarehousePosition.query [\"{`zoneid`:13,`warehouseid`:1,`use_state`:-2,`showtoassign`:false,`position_no`:`sort_no`,`position_no_values`:[`7`]}\"]"), output);
+        Assert.Contains("CALL setting.WarehousePosition.exportPositionDistribution [13]\nOPEN ExportTaskWindow modal", output);
+        Assert.Contains("CONFIRM 确定导入货位分布到货区\"B\"吗? -> yes\nXCALL div[import_code=position_dist] import [[13]]", output);
+        Assert.Contains("CALL system.Core.buildUrl [\"/setting/shelf?zone_id=13\",null,1]", output);
+        Assert.Contains("HOST WebBrowser.Navigate http://127.0.0.1/setting/shelf?zone_id=13", output);
+        Assert.Contains("SHELL http://127.0.0.1/setting/shelf?zone_id=13", output);
+        Assert.Contains("CALL setting.WarehousePosition.buildTopologyDistance [13]\nALERT 刷新成功", output);
+    }
 }
