@@ -186,11 +186,12 @@ public class CargoSettingTests
     public void PositionSizesAreAddedAndSetOnTheSelectedPositions()
     {
         var output = Run(@"'setting.WarehousePosition.allSize': [{'rec_id': 1, 'name': 'S'}]",
-            Zone(11, "click #btn_position_size", "click #btn_save", "click #btn_add", "set \"#position_size_list > tr[changed] widget\" XL", "click #btn_save",
+            Zone(11, "click #btn_position_size", "click #btn_save", "click #btn_add", "click #btn_add", "set \"#position_size_list > tr:nth-child(3) widget\" XL",
+                "set \"#position_size_list > tr:nth-child(4) widget\" XXL", "click #btn_save",
                 "click #mnu_position_size > li[value=2]", "check #position_list > tr[rec_id=101]", "click #mnu_position_size > li[value=2]", "quit"));
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 没有修改,无需保存", output);
-        Assert.Contains("CALL setting.WarehousePosition.saveSize [\"[[0,\\\"XL\\\"]]\"]", output);
+        Assert.Contains("CALL setting.WarehousePosition.saveSize [\"[[0,\\\"XL\\\"],[0,\\\"XXL\\\"]]\"]", output);
         Assert.Contains("ALERT 请选择货位", output);
         Assert.Contains("CALL setting.WarehousePosition.setSize [\"[101]\",2]", output);
     }

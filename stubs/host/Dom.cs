@@ -301,7 +301,7 @@ namespace Host
         }
 
         // A copy keeps the runtime styles of the element and of everything inside it.
-        static IElement Clone(IElement e)
+        public static IElement Clone(IElement e)
         {
             var copy = (IElement)e.Clone(true);
             var from = WithSelf(e, "*");

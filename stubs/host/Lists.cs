@@ -1,7 +1,7 @@
 // Stand-in host's data-bound controls: the script methods that src/ElementExtension.cs calls to
 // fill a list view or a select from a server call ("bind", "page_bind", "bind_select", and "refresh",
-// which repeats the element's last one), and the list view's "row_template" (the element that its
-// row_template attribute selects). Any other element bound is a form: its [field] elements take the
+// which repeats the element's last one), and the list view's "row_template" (a new copy of the element
+// that its row_template attribute selects). Any other element bound is a form: its [field] elements take the
 // first row's values. The call
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
@@ -25,7 +25,7 @@ namespace Host
         {
             if (name == "row_template") {
                 var t = e.Owner.QuerySelector(e.GetAttribute("row_template") ?? "");
-                return t == null ? null : new Htmlayout.Element(Dom.H(t));
+                return t == null ? null : new Htmlayout.Element(Dom.H(Dom.Clone(t)));
             }
             KeyValuePair<string, object[]> last;
             if (name != "refresh") bound[e] = new KeyValuePair<string, object[]>(name, args);
