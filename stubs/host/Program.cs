@@ -100,6 +100,20 @@ namespace Host
             }
         }
 
+        // A typed list is handed on as the list type that the screen's args are (List<int> ...), as its
+        // opener in the program would hand it.
+        static object ListArgs(string cls, object args)
+        {
+            var list = args as System.Collections.Generic.List<object>;
+            var t = list == null ? null : (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
+            for (; t != null && !(t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseWindow`1"); t = t.BaseType) ;
+            var want = t == null ? null : t.GetGenericArguments()[0];
+            if (want == null || !want.IsGenericType || want.GetGenericTypeDefinition() != typeof(System.Collections.Generic.List<>)) return args;
+            var typed = (System.Collections.IList)Activator.CreateInstance(want);
+            foreach (var x in list) typed.Add(Convert.ChangeType(x, want.GetGenericArguments()[0]));
+            return typed;
+        }
+
         static void Command(string line)
         {
             int sp = line.IndexOf(' ');
@@ -108,7 +122,7 @@ namespace Host
             switch (verb) {
             case "open":
                 int js = rest.IndexOf(' ');
-                Windows.MainXcall("Open", js < 0 ? new object[] { rest } : new[] { rest.Substring(0, js), Json.Read(rest.Substring(js + 1)) });
+                Windows.MainXcall("Open", js < 0 ? new object[] { rest } : new[] { rest.Substring(0, js), ListArgs(rest.Substring(0, js), Json.Read(rest.Substring(js + 1))) });
                 break;
             case "set":
                 string selector, value;
