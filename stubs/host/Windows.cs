@@ -58,7 +58,7 @@ namespace Host
             mouseDbl = new MouseDblClickAttribute(null), rowClick = new ClickTRAttribute(null), rowDbl = new DblClickTRAttribute(null),
             menuClick = new CommandAttribute(null), keyDown = new KeyDownAttribute(null), keyUp = new KeyUpAttribute(null),
             keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null);
-        const uint Sinking = 0x8000, HyperlinkClick = 0x80;
+        const uint Sinking = 0x8000, HyperlinkClick = 0x80, Expanded = 0x91, SizeChanged = 0x10D;
 
         public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden); } }
         public static HostWindow ById(int id) { return Open.FirstOrDefault(w => w.Id == id); }
@@ -113,6 +113,7 @@ namespace Host
                 Modal = modal, HookOf = hookOf, Hidden = hookOf != null, Tab = tab, Width = attr.Width, Height = attr.Height
             };
             w.Doc = Dom.Load(path);
+            InitTabs(w);
             Open.Add(w);
             Console.WriteLine("OPEN " + w.Name + (modal ? " modal" : ""));
             try {
@@ -121,6 +122,9 @@ namespace Host
                 w.Win = (Window)Call(createInstance, null, (IntPtr)w.Id, className, args);
                 Call(setHandle, w.Win, Dom.H(w.Root));
                 Call(onLoad, w.Win);
+                // The view is laid out once loaded: the elements with a handler for SIZE_CHANGED get it.
+                foreach (var en in w.Entries.Where(x => x.Code == click.Code && x.Cmd == SizeChanged && !string.IsNullOrEmpty(x.Target)).ToList())
+                    foreach (var el in Dom.QueryAll(w.Root, en.Target)) Behavior(el, SizeChanged, el, 0);
             } catch (Exception e) {
                 Error(e);
             }
@@ -162,6 +166,7 @@ namespace Host
         {
             if (Main != null && e == Main.Root) return MainXcall(name, args);
             if (Lists.Handles(name)) return Lists.Xcall(e, name, args);
+            if (name == "select" && IsTabs(e) && args.Length > 0) { SelectPanel(e, Data.Text(args[0])); return null; }
             Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
             return null;
         }
@@ -205,6 +210,28 @@ namespace Host
         {
             foreach (var d in Tabs())
                 if (d.GetAttribute("tabid") == name) d.SetAttribute("selected", ""); else d.RemoveAttribute("selected");
+        }
+
+        // ---- tabs ----
+        // Tabs: an element holding a .strip of [panel] items, each naming a page of the element ([name]). The item
+        // selected is current and its page expanded, and the page sends ELEMENT_EXPANDED. At load the item marked
+        // [selected], else the first, is current.
+        public static bool IsTabs(IElement e) { return Dom.QueryAll(e, ":root > .strip > [panel]").Count > 0; }
+        public static void SelectPanel(IElement tabs, string panel, bool notify = true)
+        {
+            foreach (var item in Dom.QueryAll(tabs, ":root > .strip > [panel]")) Dom.Set(item, "current", item.GetAttribute("panel") == panel);
+            foreach (var page in Dom.QueryAll(tabs, ":root > [name]")) {
+                bool on = page.GetAttribute("name") == panel;
+                Dom.Set(page, "expanded", on);
+                if (on && notify) Later(() => Behavior(page, Expanded, page, 0));
+            }
+        }
+        public static void InitTabs(HostWindow w)
+        {
+            foreach (var tabs in Dom.QueryAll(w.Root, ".strip").Select(s => s.ParentElement).Where(IsTabs).Distinct().ToList()) {
+                var first = Dom.QueryAll(tabs, ":root > .strip > [panel][selected]").FirstOrDefault() ?? Dom.QueryAll(tabs, ":root > .strip > [panel]").First();
+                SelectPanel(tabs, first.GetAttribute("panel"), false);
+            }
         }
 
         // ---- timers and queued callbacks ----
@@ -328,13 +355,13 @@ namespace Host
                 Behavior(select, option, 0, selectChanged);
                 handled = true;
             }
-            // A click on a tab strip's item makes it the current tab and expands its panel.
-            var tab = e.Closest(".strip > [panel]");
-            if (tab != null) {
-                foreach (var t in tab.ParentElement.Children) Dom.Set(t, "current", t == tab);
-                handled = Behavior(tab, 145, tab, 0);
-            }
             var tr = e.Closest("tr");
+            // A click on a tab's strip item selects its page.
+            var tab = e.Closest(".strip > [panel]");
+            if (!handled && tab != null && IsTabs(tab.ParentElement.ParentElement)) {
+                SelectPanel(tab.ParentElement.ParentElement, tab.GetAttribute("panel"));
+                handled = true;
+            }
             if (!handled && tr != null) {
                 // A click in a table row makes it the current row.
                 foreach (var r in tr.ParentElement.Children) Dom.Set(r, "current", r == tr);
@@ -422,9 +449,9 @@ namespace Host
         }
         static void DumpElement(IElement e, int depth)
         {
-            if (e.LocalName == "head" || e.LocalName == "script" || e.LocalName == "style" || (e.LocalName == "text" && e.Attributes.Length == 0)) return;
-            // A tree item's text element shows as the item's own text.
-            var own = string.Concat(e.ChildNodes.Select(n => n is IText ? ((IText)n).Data : n is IElement && ((IElement)n).LocalName == "text" && ((IElement)n).Attributes.Length == 0 ? n.TextContent : "")).Trim();
+            if (e.LocalName == "head" || e.LocalName == "script" || e.LocalName == "style" || e.HasAttribute("hl-text")) return;
+            // A tree item's text, that the engine keeps in a text element of its own, shows as the item's text.
+            var own = string.Concat(e.ChildNodes.Select(n => n is IText ? ((IText)n).Data : n is IElement && ((IElement)n).HasAttribute("hl-text") ? n.TextContent : "")).Trim();
             var attrs = Dom.AttrText(e);
             var value = Dom.ValueText(e);
             var states = Dom.StateNames(e);
