@@ -2,6 +2,7 @@ using Htmlayout;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CommonUtil;
 
 namespace LorreZo.Control
 {

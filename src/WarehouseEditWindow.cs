@@ -42,7 +42,7 @@ namespace LorreZo.Control
             else
             {
                 Q("#type_kg").SetStyleAttr("display", "none");
-                Field("type").SetState(0, ElementState.STATE_DISABLED);
+                this.Field("type").SetState(0, ElementState.STATE_DISABLED);
             }
 
             custom = DB.Cfg.Get("custom_sync_item_and_import_wms_mapping", false);
@@ -75,14 +75,14 @@ namespace LorreZo.Control
                     Q("#max_daily_load").SetState(ElementState.STATE_DISABLED);
             }
 
-            var whType = Field("type").IntegerValue;
+            var whType = this.Field("type").IntegerValue;
             if (whType == 126)
             {
                 Q("#fenxiao_tip").SetStyleAttr("display", "block");
                 Q("#type").SetStyleAttr("margin-left", "-22px");
             }
 
-            Maximize();
+            this.Maximize();
             handleMoreWarehouseCode();
         }
 
@@ -116,7 +116,7 @@ namespace LorreZo.Control
 
         private void OnDisplay()
         {
-            var t = Field("type").IntegerValue;
+            var t = this.Field("type").IntegerValue;
 
           // Passing null removes the deleted attribute, so both options show only when the custom
           // config is on.
@@ -135,12 +135,12 @@ namespace LorreZo.Control
         [SelectChanged("[field=type]")]
         void OnWarehouseTypeChange()
         {
-            var t = Field("type").IntegerValue;
-            var e = Field("sub_type");
+            var t = this.Field("type").IntegerValue;
+            var e = this.Field("sub_type");
             // Sub-type cannot be changed for types 2 and 125, nor for type 1 once the warehouse
             // exists.
             e.ChangeState(t == 2 || t == 125 || (t == 1 && args > 0), ElementState.STATE_DISABLED);
-            Field("is_smart_pick").ChangeState(t > 1,ElementState.STATE_DISABLED);
+            this.Field("is_smart_pick").ChangeState(t > 1,ElementState.STATE_DISABLED);
             Q("#auto_flow").ChangeState(t != 2 && t != 125, ElementState.STATE_DISABLED);
             // Authorisation is offered only for types above 2, except 4, 6 and 124.
             Q("#btn_authorize").SetStyleAttr("display", (t > 2 && t != 4 && t != 6 && t != 124) ? "block" : "none");
@@ -260,7 +260,7 @@ namespace LorreZo.Control
             {
                 // The dialog may have changed the key in data, so the returned key is written back
                 // even when no authorisation details come back.
-                Field("api_key").SetValue(data["api_key"], true);
+                this.Field("api_key").SetValue(data["api_key"], true);
                 if (data.ContainsKey("authorize_infos"))
                 {
 
@@ -269,8 +269,8 @@ namespace LorreZo.Control
                 else
                 {
                     authorizeInfos = new List<Dictionary<string, object>>();
-                    Field("api_key").SetValue(string.Empty, true);
-                    Field("ext_warehouse_no").SetValue(string.Empty, true);
+                    this.Field("api_key").SetValue(string.Empty, true);
+                    this.Field("ext_warehouse_no").SetValue(string.Empty, true);
 
                 }
 

@@ -409,7 +409,7 @@ namespace LorreZo.Control
             {
                 int recId = element.RecId();
                 int priority = element.GetData("priority", 0);
-                detailParams.Add(new fa<int, int>(recId, priority));
+                detailParams.Add(new { rec_id = recId, priority });
             }, "tr[changed]");
             if (detailParams.Count == 0)
             {
@@ -497,7 +497,7 @@ namespace LorreZo.Control
             {
                 int recId = element.RecId();
                 int priority = element.GetData("priority", 0);
-                detailParams.Add(new fc<int, int>(recId, priority));
+                detailParams.Add(new { recId, priority });
             }, "tr[changed]");
             if (detailParams.Count == 0)
             {
@@ -598,7 +598,7 @@ namespace LorreZo.Control
             {
                 int recId = element.RecId();
                 int priority = element.GetData("priority", 0);
-                detailParams.Add(new fc<int, int>(recId, priority));
+                detailParams.Add(new { recId, priority });
             }, "tr[changed]");
             if (detailParams.Count == 0)
             {
@@ -655,7 +655,7 @@ namespace LorreZo.Control
             this.Q("#warehouse_pick_group_list").ListViewClear();
             this.LoadPickGroupProcess(this.initStockoutProcess);
             
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             this.Q("#warehouse_list").DbPageBind("setting.Warehouse.query", param);
         }
 
