@@ -298,7 +298,7 @@ namespace Host
         }
 
         // A copy keeps the runtime styles of the element and of everything inside it.
-        static IElement Clone(IElement e)
+        public static IElement Clone(IElement e)
         {
             var copy = (IElement)e.Clone(true);
             var from = WithSelf(e, "*");
@@ -390,6 +390,8 @@ namespace Host
                 if (((e.LocalName == "input" || IsToggle(e)) && e.HasAttribute("checked")) || (e.LocalName == "option" && e.HasAttribute("selected"))) e.SetAttribute("hl-checked", "");
                 if (e.HasAttribute("disabled")) e.SetAttribute("hl-disabled", "");
                 if (e.HasAttribute("readonly")) e.SetAttribute("hl-readonly", "");
+                // The selected tab of a tab strip is its current one.
+                if (e.HasAttribute("panel") && e.HasAttribute("selected")) e.SetAttribute("hl-current", "");
                 // A printer select lists the host's printers.
                 if (e.LocalName == "select" && e.GetAttribute("type") == "printer" && e.Children.Length == 0)
                     foreach (var name in Impl.PrinterNames()) Lists.AddOption(e, name, name);
@@ -497,13 +499,15 @@ namespace Host
             object v;
             if (values.TryGetValue(e, out v)) return v;
             if (IsSelect(e)) {
-                // Several choices give an array of the checked options' values (numbers where they are numbers), or null.
+                // Several choices give an array of the checked options' values (numbers where they are numbers), or null;
+                // one choice gives its option's value, a number where it is one.
+                Func<IElement, object> optionValue = o => { var t = o.GetAttribute("value") ?? o.TextContent; int n; return int.TryParse(t, out n) ? (object)n : t; };
                 if (e.HasAttribute("multiple")) {
-                    var all = e.QuerySelectorAll("option[hl-checked]").Select(o => { var t = o.GetAttribute("value") ?? o.TextContent; int n; return int.TryParse(t, out n) ? (object)n : t; }).ToList();
+                    var all = e.QuerySelectorAll("option[hl-checked]").Select(optionValue).ToList();
                     return all.Count == 0 ? null : all;
                 }
                 var o1 = SelectedOption(e);
-                return o1 == null ? null : o1.GetAttribute("value") ?? o1.TextContent;
+                return o1 == null ? null : optionValue(o1);
             }
             if (e.LocalName == "input" || e.LocalName == "widget") return Typed(e, e.GetAttribute("value") ?? "");
             return e.TextContent;

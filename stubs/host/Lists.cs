@@ -2,11 +2,12 @@
 // fill a list view or a select from a server call ("bind", "page_bind", "bind_select", and "refresh",
 // which repeats the element's last one), and the list view's "row_template" (the element that its
 // row_template attribute selects). Any other element bound is a form: its [field] elements take the
-// first row's values. The call
+// first row's values, and it keeps them as data-* attributes. The call
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
-// none. A select gets one option per row: the first column is its value, the second its text.
+// none; with a row_template, a copy of the template whose [field] elements take the row's values.
+// A select gets one option per row: the first column is its value, the second its text.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -38,7 +39,11 @@ namespace Host
             }
             if (name == "bind_select") FillSelect(e, rows);
             else if (e.LocalName == "table") FillList(e, rows);
-            else if (rows.Count > 0) Impl.BindRow(e, rows.First(), null, null);
+            else if (rows.Count > 0) {
+                // A form keeps the row's columns as data-* attributes too (GetData), as a list's rows do.
+                foreach (var kv in rows.First()) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                Impl.BindRow(e, rows.First(), null, null);
+            }
             return null;
         }
 
@@ -63,11 +68,18 @@ namespace Host
             var header = kids.Where((k, i) => i < fixedRows || k.ClassList.Contains("header")).ToList();
             foreach (var k in kids.Except(header)) k.Remove();
             var fields = header.SelectMany(h => h.QuerySelectorAll("[field]")).Select(c => c.GetAttribute("field")).ToList();
+            // A list with a row_template makes each row a copy of the template, its [field] elements filled from the row.
+            var template = e.HasAttribute("row_template") ? e.Owner.QuerySelector(e.GetAttribute("row_template")) : null;
             foreach (var row in rows) {
-                var tr = e.Owner.CreateElement("tr");
+                var tr = template != null ? Dom.Clone(template) : e.Owner.CreateElement("tr");
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.TryGetValue("id", out id)) tr.SetAttribute("rec_id", Data.Text(id));
                 foreach (var kv in row) tr.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                if (template != null) {
+                    Impl.BindRow(tr, row, null, null);
+                    e.AppendChild(tr);
+                    continue;
+                }
                 foreach (var f in fields.Count > 0 ? fields : row.Keys.ToList()) {
                     var td = e.Owner.CreateElement("td");
                     td.SetAttribute("field", f);
