@@ -298,7 +298,7 @@ namespace Host
         }
 
         // A copy keeps the runtime styles of the element and of everything inside it.
-        public static IElement Clone(IElement e)
+        static IElement Clone(IElement e)
         {
             var copy = (IElement)e.Clone(true);
             var from = WithSelf(e, "*");
@@ -390,7 +390,7 @@ namespace Host
                 if (((e.LocalName == "input" || IsToggle(e)) && e.HasAttribute("checked")) || (e.LocalName == "option" && e.HasAttribute("selected"))) e.SetAttribute("hl-checked", "");
                 if (e.HasAttribute("disabled")) e.SetAttribute("hl-disabled", "");
                 if (e.HasAttribute("readonly")) e.SetAttribute("hl-readonly", "");
-                // The selected tab of a tab strip is its current one.
+                // A tab strip's item marked selected is the current tab.
                 if (e.HasAttribute("panel") && e.HasAttribute("selected")) e.SetAttribute("hl-current", "");
                 // A printer select lists the host's printers.
                 if (e.LocalName == "select" && e.GetAttribute("type") == "printer" && e.Children.Length == 0)
@@ -487,6 +487,7 @@ namespace Host
         {
             if (select.HasAttribute("multiple")) Set(option, "checked", !Has(option, "checked"));
             else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
+            values.Remove(select);
             if (IsDropdown(select)) Caption(select);
         }
         static IElement SelectedOption(IElement select)
@@ -535,6 +536,8 @@ namespace Host
                 var wanted = new HashSet<string>(list != null && !(v is string) ? list.Cast<object>().Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))
                     : e.HasAttribute("multiple") ? s.Split(',') : new[] { s });
                 foreach (var o in e.QuerySelectorAll("option")) Set(o, "checked", wanted.Contains(o.GetAttribute("value") ?? o.TextContent));
+                // A value that none of its options has leaves a select of one choice with none chosen.
+                if (!e.HasAttribute("multiple") && e.QuerySelector("option[hl-checked]") == null) values[e] = null; else values.Remove(e);
                 if (IsDropdown(e)) Caption(e);
             } else if (e.LocalName == "textarea") {
                 e.TextContent = s;

@@ -6,8 +6,8 @@
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
-// none; with a row_template, a copy of the template whose [field] elements take the row's values.
-// A select gets one option per row: the first column is its value, the second its text.
+// none, or a copy of the row its row_template attribute names. A select gets one option per row:
+// the first column is its value, the second its text.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -68,10 +68,10 @@ namespace Host
             var header = kids.Where((k, i) => i < fixedRows || k.ClassList.Contains("header")).ToList();
             foreach (var k in kids.Except(header)) k.Remove();
             var fields = header.SelectMany(h => h.QuerySelectorAll("[field]")).Select(c => c.GetAttribute("field")).ToList();
-            // A list with a row_template makes each row a copy of the template, its [field] elements filled from the row.
+            // A list that names a row_template makes each row a copy of it, whose [field] elements take the row's values.
             var template = e.HasAttribute("row_template") ? e.Owner.QuerySelector(e.GetAttribute("row_template")) : null;
             foreach (var row in rows) {
-                var tr = template != null ? Dom.Clone(template) : e.Owner.CreateElement("tr");
+                var tr = template != null ? (IElement)template.Clone(true) : e.Owner.CreateElement("tr");
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.TryGetValue("id", out id)) tr.SetAttribute("rec_id", Data.Text(id));
                 foreach (var kv in row) tr.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");

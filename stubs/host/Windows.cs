@@ -57,8 +57,7 @@ namespace Host
             mouseDown = new MouseDownAttribute(null), mouseUp = new MouseUpAttribute(null), mouseClick = new MouseClickAttribute(null),
             mouseDbl = new MouseDblClickAttribute(null), rowClick = new ClickTRAttribute(null), rowDbl = new DblClickTRAttribute(null),
             menuClick = new CommandAttribute(null), keyDown = new KeyDownAttribute(null), keyUp = new KeyUpAttribute(null),
-            keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null),
-            expanded = new ExpandedAttribute(null);
+            keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null);
         const uint Sinking = 0x8000, HyperlinkClick = 0x80;
 
         public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden); } }
@@ -326,12 +325,11 @@ namespace Host
                 Behavior(select, option, 0, selectChanged);
                 handled = true;
             }
-            // A click on a tab of a tab strip (.strip > [panel]) makes it current and expands its panel.
+            // A click on a tab strip's item makes it the current tab and expands its panel.
             var tab = e.Closest(".strip > [panel]");
-            if (!handled && tab != null) {
+            if (tab != null) {
                 foreach (var t in tab.ParentElement.Children) Dom.Set(t, "current", t == tab);
-                var panel = tab.ParentElement.ParentElement.Children.FirstOrDefault(p => p.GetAttribute("name") == tab.GetAttribute("panel"));
-                handled = Behavior(panel ?? tab, tab, 0, expanded);
+                handled = Behavior(tab, 145, tab, 0);
             }
             var tr = e.Closest("tr");
             if (!handled && tr != null) {
