@@ -80,6 +80,27 @@ public class WarehouseSettingTests
     }
 
     [Fact]
+    public void SupplyDelayMustLieBetweenFiveAndThirtyMinutesAndAnEmptyExpiryDayIsSavedAsZero()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + Warehouses + ", 'setting.Warehouse.getWarehouseFlowConfig': {'json_value': '{`pda_supply_type`:1,"
+            + "`supply_order_size`:20,`is_delay_supply`:1,`pick_lack_delay_supply_time`:3,`is_expiration_goods_auto_transfer`:true,`auto_transfer_distance_expire_date`:30,"
+            + "`auto_transfer_type`:1,`auto_transfer_to_warehouse_id`:2,`is_open_auto_pd_stock_num`:0,`auto_pd_min_num`:1,`auto_pd_num`:2}'}}}"),
+            "open WarehouseManageWindow", "check #warehouse_list > tr[rec_id=2]", "click #warehouse_list > tr[rec_id=2]",
+            "click [panel=warehouse_supply_flow_control]", "click #btn_save_warehouse_supply_flow_control",
+            "set #pick_lack_delay_supply_time 10", "click #btn_save_warehouse_supply_flow_control",
+            "click [panel=warehouse_other_flow_control]", "set #auto_transfer_distance_expire_date 120", "set #auto_transfer_distance_expire_date ",
+            "click #btn_save_warehouse_other_flow_control", "dump #auto_transfer_distance_expire_date", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.Warehouse.getWarehouseFlowConfig [2]", output);
+        Assert.Contains("ALERT 延迟补货时间应大于5分钟并且小于30分钟", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.Warehouse.updateWarehouseSupplyFlowConfig"));
+        Assert.Contains("\\\"is_delay_supply\\\":true,\\\"pick_lack_delay_supply_time\\\":10,\\\"warehouse_id\\\":2}\"]", output);
+        Assert.Contains("ALERT 百分比模式下有效期最大值为100", output);
+        Assert.Contains("CALL setting.Warehouse.updateWarehouseOtherFlowConfig [\"{\\\"is_expiration_goods_auto_transfer\\\":true,\\\"auto_transfer_distance_expire_date\\\":0,", output);
+        Assert.Contains("#auto_transfer_distance_expire_date[field=auto_transfer_distance_expire_date] = 0", output);
+    }
+
+    [Fact]
     public void WarehouseEditorRefusesIncompleteOutsourcedWarehousesAndOverlongQueuesThenInserts()
     {
         var output = HostRunner.Run(J("{'calls': {'setting.Warehouse.getSubType': [{'id': 0, 'name': '普通'}, {'id': 1, 'name': '门店'}],"
