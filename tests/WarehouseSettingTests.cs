@@ -242,7 +242,9 @@ public class WarehouseSettingTests
         Assert.Contains("div#second[style=display:none] (display:block)", off);
         Assert.DoesNotContain("openOuterStockSpecDetail", off);
 
-        var on = HostRunner.Run(J("{'calls': {" + Warehouses + ", 'setting.SysSetting.get': {'value': '1'},"
+        // Every setting reads "0": the paid serial-number switch stays off, and the start and end of the allowed time
+        // window are both "0", which no "HH:mm" time equals, so the check lets any time of day through.
+        var on = HostRunner.Run(J("{'calls': {" + Warehouses + ", 'setting.SysSetting.get': {'value': '0'},"
             + "'setting.SysSetting.getBatch': {'json_value': '{`wms_batch_open`:`1`,`wms_batch_expire_record`:`1`}'},"
             + "'setting.Warehouse.openOuterStockSpecDetailShow': {'json_value': 'true'}}}"),
             "open WarehouseManageWindow", "check #warehouse_list > tr[rec_id=3]", "click #mnu_open_outer_stock_spec_detail",
