@@ -353,11 +353,15 @@ namespace Host
                 handled = true;
             }
             var tr = e.Closest("tr");
-            // A click on a tab's strip item selects its page.
+            // A click on a tab's strip item selects its page; a strip with no pages beside it makes the
+            // item current and sends ELEMENT_EXPANDED from it.
             var tab = e.Closest(".strip > [panel]");
             if (!handled && tab != null && IsTabs(tab.ParentElement.ParentElement)) {
                 SelectPanel(tab.ParentElement.ParentElement, tab.GetAttribute("panel"));
                 handled = true;
+            } else if (!handled && tab != null) {
+                foreach (var t in tab.ParentElement.Children) Dom.Set(t, "current", t == tab);
+                handled = Behavior(tab, Expanded, tab, 0);
             }
             if (!handled && tr != null) {
                 // A click in a table row makes it the current row.
