@@ -174,7 +174,7 @@ namespace LorreZo.Control
             decimal post_fee_rate = (decimal)inputQp.Value;
             // Overwrites queryParams, so a later total uses these raw filters, including any
             // "0000-00-00" dates and no is_delete key.
-            queryParams = ToQueryParam(".flat_bar", "[qp]");
+            queryParams = this.ToQueryParam(".flat_bar", "[qp]");
             queryParams["post_fee_rate"] = post_fee_rate;
             DB.Call("finance.settle.Logistics.recalPostFee", queryParams);
             // The recalculation runs in the background; the list is not refreshed here.

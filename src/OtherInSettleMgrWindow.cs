@@ -39,7 +39,7 @@ namespace LorreZo.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog(DIALOG_RESULT.RESULT_OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 
@@ -53,7 +53,7 @@ namespace LorreZo.Control
         [Click("#btn_new"), Command("#mnu_new")]
         void OnClickNew()
         {
-            if (this.DoModal<OtherInSettleWindow, int>(null, 0) == DIALOG_RESULT.RESULT_OK)
+            if (this.DoModal<OtherInSettleWindow, int>(null, 0) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }
@@ -95,7 +95,7 @@ namespace LorreZo.Control
             }
 
             // Passing the settle id opens the editor on that settlement; 0 would open a new one.
-            if (this.DoModal<OtherInSettleWindow, int>(null, tr.GetData("settle_id", 0)) == DIALOG_RESULT.RESULT_OK)
+            if (this.DoModal<OtherInSettleWindow, int>(null, tr.GetData("settle_id", 0)) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }

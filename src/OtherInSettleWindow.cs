@@ -68,7 +68,7 @@ namespace LorreZo.Control
                 }
             };
 
-            if (this.DoModal<StockOtherInSelectWindow, StockOtherInSelectParams>(null, param) != DIALOG_RESULT.RESULT_OK)
+            if (this.DoModal<StockOtherInSelectWindow, StockOtherInSelectParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -169,7 +169,7 @@ namespace LorreZo.Control
             }
             // submit is 1 to save and submit in one step, 0 to save only.
             DB.Call("finance.settle.OtherIn.save", args, settleOrderFields, detailFields, submit);
-            EndDialog(DIALOG_RESULT.RESULT_OK);
+            EndDialog(IDOK);
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            BindAttach(new Dictionary<string, string> { { "#settle_order_detail_list", "finance.settle.OtherOut.getDetail" },
+            this.BindAttach(new Dictionary<string, string> { { "#settle_order_detail_list", "finance.settle.OtherOut.getDetail" },
                                                         { "#settle_order_log_list", "finance.settle.OtherOut.getLog" }});
             OnSearch();
         }
@@ -38,7 +38,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnSearch()
         {
-            var param = ToQueryParam(".flat_bar");
+            var param = this.ToQueryParam(".flat_bar");
             Q("#settle_order_list").DbPageBind("finance.settle.OtherOut.query", param);
         }
 
@@ -162,7 +162,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            BindTab("#bottom_tabs", OnBindTab, el.GetData("settle_id", 0));
+            this.BindTab("#bottom_tabs", OnBindTab, el.GetData("settle_id", 0));
         }
 
         private void OnBindTab(string name, Element el, int settleOrderId)
@@ -224,7 +224,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            var param = ToQueryParam(".flat_bar");
+            var param = this.ToQueryParam(".flat_bar");
             Q("#settle_detail_list").DbPageBind("finance.settle.OtherOut.queryExport", param);
         }
     }
@@ -261,7 +261,7 @@ namespace LorreZo.Control
                 Init();
                 Q("#btn_reset").SetStyleAttr("display", "none");
             }
-            Maximize();
+            this.Maximize();
         }
 
         /// <summary>

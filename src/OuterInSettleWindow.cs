@@ -34,7 +34,7 @@ namespace LorreZo.Control
             if (!postFeeChecked)
                 Q("#btn_share_type").SetState(ElementState.STATE_DISABLED);
 
-            Maximize();
+            this.Maximize();
         }
 
         [Click("#btn_share_byamount")]

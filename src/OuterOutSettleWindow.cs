@@ -31,7 +31,7 @@ namespace LorreZo.Control
                 Q("#btn_reset").SetStyleAttr("display", "none");
             }
 
-            Maximize();
+            this.Maximize();
         }
 
         [Click("#btn_select")]

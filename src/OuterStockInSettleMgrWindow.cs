@@ -135,7 +135,7 @@ namespace LorreZo.Control
                 {
                     Title = "失败结算单列表",
                     Key = "order_id",
-                    Head = new TupleList<string, string>()
+                    Head = new TupleList()
                     {
                         {"order_no", "结算单号"},
                         {"error", "错误原因" },

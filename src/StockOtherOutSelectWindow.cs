@@ -121,7 +121,7 @@ namespace LorreZo.Control
 
                 this.args.OtherOUtOrderList = orderList;
             }
-			EndDialog((int)RetCode.OK);
+			EndDialog(IDOK);
 		}
 	}
 }

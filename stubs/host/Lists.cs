@@ -39,11 +39,16 @@ namespace Host
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
             }
             if (name == "bind_select") FillSelect(e, rows);
-            else if (e.LocalName == "table") FillList(e, rows);
+            else if (e.LocalName == "table") {
+                FillList(e, rows);
+                // A list's total_count names the element that shows how many rows the bind found.
+                var count = e.HasAttribute("total_count") ? e.Owner.QuerySelector(e.GetAttribute("total_count")) : null;
+                if (count != null) Dom.SetValue(count, rows.Count);
+            }
             else if (rows.Count > 0) {
-                // A form keeps the row's columns as data-* attributes too (GetData), as a list's rows do.
+                // A form keeps the row's columns as data-* attributes too (GetData), and its rec_id, as a list's rows do.
                 foreach (var kv in rows.First()) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
-                Impl.BindRow(e, rows.First(), null, null);
+                Impl.BindRow(e, rows.First(), rows.First().ContainsKey("rec_id") ? "rec_id" : "id", null);
             }
             return null;
         }

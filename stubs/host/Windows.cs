@@ -168,6 +168,9 @@ namespace Host
             if (Lists.Handles(name)) return Lists.Xcall(e, name, args);
             if (name == "select" && IsTabs(e) && args.Length > 0) { SelectPanel(e, Data.Text(args[0])); return null; }
             Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
+            // Its import: the engine imports the picked file itself and gives what the data file's "returns" names ("import":
+            // true, or an error such as {"error": text}).
+            if (name == "import") return Data.Value("returns", "import");
             return null;
         }
         public static object MainXcall(string name, object[] args)

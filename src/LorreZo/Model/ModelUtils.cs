@@ -15,7 +15,7 @@ namespace LorreZo.Model
         private static Dictionary<FIELD_RIGHT, bool> fieldRightCache = new Dictionary<FIELD_RIGHT, bool>();
         private static Dictionary<string, bool> rightCache = new Dictionary<string, bool>();
 
-        public static string ToAmount(object amount)
+        public static string ToAmount(this object amount)
         {
             return Session.Transform("amount", amount);
         }
