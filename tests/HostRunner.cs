@@ -11,7 +11,7 @@ static class HostRunner
     {
         get
         {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            var dir = Path.GetDirectoryName(typeof(HostRunner).Assembly.Location);
             while (dir != null && !File.Exists(Path.Combine(dir, "stubs/host/Host.csproj"))) dir = Path.GetDirectoryName(dir);
             return dir ?? throw new InvalidOperationException("repository root not found");
         }
