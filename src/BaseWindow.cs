@@ -26,6 +26,14 @@ namespace LorreZo.Control
         {
         }
 
+        /// <summary>
+        /// The title of the window's [Window] attribute, for its message boxes.
+        /// </summary>
+        protected string titleCaption
+        {
+            get { return ((WindowAttribute)Attribute.GetCustomAttribute(GetType(), typeof(WindowAttribute)))?.Title; }
+        }
+
         protected override void OnPreLoad()
         {
             base.OnPreLoad();

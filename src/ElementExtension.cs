@@ -825,5 +825,15 @@ namespace LorreZo.Control
             return  !self.Exists(":root > tr:checked");
         }
 
+        public static Element SetDisabled(this Element self, bool disabled = true)
+        {
+            return self.ChangeState(disabled, ElementState.STATE_DISABLED);
+        }
+
+        public static Element SetEnabled(this Element self)
+        {
+            return self.SetDisabled(false);
+        }
+
     }
 }

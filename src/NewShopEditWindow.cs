@@ -39,8 +39,8 @@ namespace LorreZo.Control
                 // this dialog.
                 if (shopInfo.GetData("auth_state", 0) > 0)
                 {
-                    Field("platform_id").SetState(ElementState.STATE_DISABLED, 0);
-                    Field("sub_platform_id").SetState(ElementState.STATE_DISABLED, 0);
+                    this.Field("platform_id").SetState(ElementState.STATE_DISABLED, 0);
+                    this.Field("sub_platform_id").SetState(ElementState.STATE_DISABLED, 0);
                 }
 
                 if (oldPlatformId == 3 && oldSubPlatformId == 3)
@@ -84,7 +84,7 @@ namespace LorreZo.Control
         {
             int subPlatformIdData = shopInfo.GetData("sub_platform_id", 0);
 
-            int platformId = Field("platform_id").IntegerValue;
+            int platformId = this.Field("platform_id").IntegerValue;
             Element subPlatformIdField = shopInfo.Field("sub_platform_id");
             if (platformId > 0)
             {
@@ -107,8 +107,8 @@ namespace LorreZo.Control
         {
             OnPlatformChangeForPartSync();
 
-            int subId = Field("sub_platform_id").IntegerValue;
-            int platformId = Field("platform_id").IntegerValue;
+            int subId = this.Field("sub_platform_id").IntegerValue;
+            int platformId = this.Field("platform_id").IntegerValue;
             DB.Call("setting.Shop.checkSubPlatform", platformId, subId);
             A(".eclp").ForEach(el => el.SetStyleAttr("display", platformId == 3 && subId == 3 ? "block" : "none"));
         }
@@ -116,7 +116,7 @@ namespace LorreZo.Control
         [SelectChanged("[field=is_ag_supported]")]
         void OnAgSettingChange()
         {
-            int isAgSupported = Field("is_ag_supported").IntegerValue;
+            int isAgSupported = this.Field("is_ag_supported").IntegerValue;
             if (isAgSupported == 0)
             {
                 Q("edit[field=ag_delay_hour]").SetState(ElementState.STATE_DISABLED, 0);
@@ -144,8 +144,8 @@ namespace LorreZo.Control
 
         void OnPlatformChangeForPartSync()
         {
-            int platformId = Field("platform_id").IntegerValue;
-            int subId = Field("sub_platform_id").IntegerValue;
+            int platformId = this.Field("platform_id").IntegerValue;
+            int subId = this.Field("sub_platform_id").IntegerValue;
             Element form = Q("#shop_info");
             
             int partSyncData = 0;

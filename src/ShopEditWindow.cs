@@ -38,8 +38,8 @@ namespace LorreZo.Control
                 // no longer be changed here.
                 if (shopInfoElement.GetData("auth_state", 0) > 0 || oldPlatformId == 202)
                 {
-                    Field("platform_id").SetState(ElementState.STATE_DISABLED, 0);
-                    Field("sub_platform_id").SetState(ElementState.STATE_DISABLED, 0);
+                    this.Field("platform_id").SetState(ElementState.STATE_DISABLED, 0);
+                    this.Field("sub_platform_id").SetState(ElementState.STATE_DISABLED, 0);
                 }
 
                 // Platform 3 with sub-platform 3 is the only pair that carries the eclp fields.
@@ -81,7 +81,7 @@ namespace LorreZo.Control
             // This local hides the field of the same name and reads the stored sub-platform, so
             // switching platforms tries to keep the saved sub-platform value.
             int oldSubPlatformId = Q("#shop_info").GetData("sub_platform_id", 0);
-            int platformId = Field("platform_id").IntegerValue;
+            int platformId = this.Field("platform_id").IntegerValue;
             var shopInfo = Q("#shop_info");
             var subPlatformElement = shopInfo.Field("sub_platform_id");
             if (platformId > 0)
@@ -104,7 +104,7 @@ namespace LorreZo.Control
         [SelectChanged("[field=is_ag_supported]")]
         void OnAgSettingChange()
         {
-            int isSupport = Field("is_ag_supported").IntegerValue;
+            int isSupport = this.Field("is_ag_supported").IntegerValue;
             if (isSupport == 0)
             {
                 Q("edit[field=ag_delay_hour]").SetState(ElementState.STATE_DISABLED, 0);
@@ -132,8 +132,8 @@ namespace LorreZo.Control
         [SelectChanged("[field=sub_platform_id]")]
         void OnSubPlatformChange()
         {
-            int subId = Field("sub_platform_id").IntegerValue;
-            int platformId = Field("platform_id").IntegerValue;
+            int subId = this.Field("sub_platform_id").IntegerValue;
+            int platformId = this.Field("platform_id").IntegerValue;
             DB.Call("setting.Shop.checkSubPlatform", new object[] { platformId, subId });
             OnPlatformChangeForPartSync();
             this.A(".eclp").ForEach(el =>
@@ -144,8 +144,8 @@ namespace LorreZo.Control
 
         void OnPlatformChangeForPartSync()
         {
-            int platformId = Field("platform_id").IntegerValue;
-            int subId = Field("sub_platform_id").IntegerValue;
+            int platformId = this.Field("platform_id").IntegerValue;
+            int subId = this.Field("sub_platform_id").IntegerValue;
             var shopInfo = Q("#shop_info");
             int oldPartSync = 0;
             int maxLogisticsPartSync = 0;

@@ -27,7 +27,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var args = ToQueryParam(".flat_bar", "[qp]");
+            var args = this.ToQueryParam(".flat_bar", "[qp]");
             // This list is bound without paging, unlike the other search screens.
             Q("#shop_owner_map_list").DbBind("setting.Shop.queryShopOwnerMap", args);
         }
@@ -76,7 +76,7 @@ namespace LorreZo.Control
             }
 
 
-            if (DoModal<newShopOwnerMapWindow, ShopOwnerParams>(null, para, null) == (int)DialogResult.Ok)
+            if (DoModal<newShopOwnerMapWindow, ShopOwnerParams>(null, para, null) == IDOK)
             {
                 Q("#shop_owner_map_list").DbRefresh();
             }

@@ -629,7 +629,7 @@ namespace LorreZo.Control
             }
             Q("#top_web_open").SetStyleAttr("display", "block");
             Q("#web_div").SetStyleAttr("display", "block");
-            var webCtrl = AxCtrl("#web_ctrl");
+            dynamic webCtrl = AxCtrl("#web_ctrl");
             // Dropping files onto the control is turned off, and script error dialogs are
             // silenced.
             webCtrl.RegisterAsDropTarget = false;

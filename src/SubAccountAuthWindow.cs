@@ -82,7 +82,7 @@ namespace LorreZo.Control
             };
 
             var ret = this.DoModal<RelationEmployeeWindow, RelationEmployeeParam>(null, relParams);
-            if (ret == (int)DialogResult.OK)
+            if (ret == IDOK)
             {
                 // The link is saved only on OK. The dialog itself just fills relParams with the
                 // chosen employee and department.
@@ -145,7 +145,7 @@ namespace LorreZo.Control
             args.employee = Q("[field=relation_employee_id]").StringValue;
             args.department = Q("[field=relation_department_id]").StringValue;
 
-            EndDialog((int)DialogResult.OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -48,7 +48,7 @@ namespace LorreZo.Control
                 Alert("请选择单个店铺");
                 return;
             }
-            var shopData = ToQueryParam("#shop_owner_map", "[qp]");
+            var shopData = this.ToQueryParam("#shop_owner_map", "[qp]");
             // rec_id is taken from args. Without args it stays 0, the int default.
             shopData.Add("rec_id", id);
             DB.Call("setting.Shop.saveShopOwnerMap", new object[] { shopData });

@@ -187,6 +187,11 @@ namespace Htmlayout {
 		[MethodImpl (MethodImplOptions.InternalCall)]
 		public extern void Alert (string message,bool warning = false,string title = "云帆ERP旗舰版");
 
+		public void Alert (string message,string title)
+		{
+			Alert(message,false,title);
+		}
+
 		[MethodImpl (MethodImplOptions.InternalCall)]
 		public extern bool Confirm (string message,string title = "云帆ERP旗舰版");
 
