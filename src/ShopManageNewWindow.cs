@@ -287,6 +287,9 @@ namespace LorreZo.Control
                 case "install_company":
                     this.DoModal<HomeDecorationWindow, int>(null, shop_id);
                     break;                
+                case "distribe_manage":
+                    this.DoModal<NewDaiFaInfoWindow, int>(null, shop_id);
+                    break;
                 case "set_latest_delivery_time"://设置最晚付款时间、最晚发货时间
                     // Only platform_id 1 supports cut-off rules. Other platforms get a notice and
                     // nothing is sent.

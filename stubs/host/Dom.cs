@@ -140,6 +140,7 @@ namespace Host
             F("HTMLayoutSetAttributeByName", (e, a) => {
                 var name = AStr(a[1]); var value = WStr(a[2]);
                 if (value == null) e.RemoveAttribute(name); else e.SetAttribute(name, value);
+                if (name == "type" && IsDropdown(e)) Caption(e);
                 return 0;
             });
             F("HTMLayoutGetStyleAttribute", (e, a) => { Out(a[2], Uni(Style(e, AStr(a[1])))); return 0; });
@@ -444,11 +445,12 @@ namespace Host
             return e.LocalName == "select" || (e.LocalName == "widget" && (Type(e) == "select" || IsDropdown(e) || (Type(e) == "" && e.HasAttribute("multiple"))));
         }
         static bool IsDropdown(IElement e) { return e.LocalName == "widget" && Type(e) == "select-dropdown"; }
-        // A dropdown shows the text of its chosen option in its first child, a caption.
+        // A dropdown shows the text of its chosen option in its first child, a caption, and has a popup for its list.
         static void Caption(IElement e)
         {
             var c = e.Children.FirstOrDefault(x => x.LocalName == "caption");
             if (c == null) { c = e.Owner.CreateElement("caption"); e.Prepend(c); }
+            if (!e.Children.Any(x => x.LocalName == "popup")) e.AppendChild(e.Owner.CreateElement("popup"));
             var o = SelectedOption(e);
             c.TextContent = o == null ? "" : o.TextContent.Trim();
         }

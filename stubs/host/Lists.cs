@@ -6,7 +6,8 @@
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
-// none. A select gets one option per row: the first column is its value, the second its text.
+// none, or a copy of the row its row_template attribute names. A select gets one option per row (in
+// its popup where it has one): the first column is its value, the second its text.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -45,7 +46,10 @@ namespace Host
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
-            foreach (var row in rows) AddOption(e, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+            // A select that keeps its options in a popup (a list inside it, where there is one) gets them there.
+            var popup = e.Children.FirstOrDefault(c => c.LocalName == "popup");
+            var holder = popup == null ? e : popup.Children.FirstOrDefault(c => c.LocalName == "widget") ?? popup;
+            foreach (var row in rows) AddOption(holder, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
         }
         public static void AddOption(IElement select, string value, string text)
         {
@@ -63,11 +67,18 @@ namespace Host
             var header = kids.Where((k, i) => i < fixedRows || k.ClassList.Contains("header")).ToList();
             foreach (var k in kids.Except(header)) k.Remove();
             var fields = header.SelectMany(h => h.QuerySelectorAll("[field]")).Select(c => c.GetAttribute("field")).ToList();
+            // A list that names a row_template makes each row a copy of it, whose [field] elements take the row's values.
+            var template = e.HasAttribute("row_template") ? e.Owner.QuerySelector(e.GetAttribute("row_template")) : null;
             foreach (var row in rows) {
-                var tr = e.Owner.CreateElement("tr");
+                var tr = template != null ? (IElement)template.Clone(true) : e.Owner.CreateElement("tr");
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.TryGetValue("id", out id)) tr.SetAttribute("rec_id", Data.Text(id));
                 foreach (var kv in row) tr.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                if (template != null) {
+                    Impl.BindRow(tr, row, null, null);
+                    e.AppendChild(tr);
+                    continue;
+                }
                 foreach (var f in fields.Count > 0 ? fields : row.Keys.ToList()) {
                     var td = e.Owner.CreateElement("td");
                     td.SetAttribute("field", f);
