@@ -141,6 +141,8 @@ namespace Host
                 var name = AStr(a[1]); var value = WStr(a[2]);
                 if (value == null) e.RemoveAttribute(name); else e.SetAttribute(name, value);
                 if (name == "type" && IsDropdown(e)) Caption(e);
+                // The disabled and readonly attributes set the states they name, as they do in a view.
+                if (name == "disabled" || name == "readonly") Set(e, name, value != null);
                 return 0;
             });
             F("HTMLayoutGetStyleAttribute", (e, a) => { Out(a[2], Uni(Style(e, AStr(a[1])))); return 0; });

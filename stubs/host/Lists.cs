@@ -2,7 +2,7 @@
 // fill a list view or a select from a server call ("bind", "page_bind", "bind_select", and "refresh",
 // which repeats the element's last one), and the list view's "row_template" (the element that its
 // row_template attribute selects). Any other element bound is a form: its [field] elements take the
-// first row's values. The call
+// first row's values, and it keeps them as data-* attributes. The call
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
@@ -39,7 +39,11 @@ namespace Host
             }
             if (name == "bind_select") FillSelect(e, rows);
             else if (e.LocalName == "table") FillList(e, rows);
-            else if (rows.Count > 0) Impl.BindRow(e, rows.First(), null, null);
+            else if (rows.Count > 0) {
+                // A form keeps the row as its data-* attributes too, as a list's rows do.
+                foreach (var kv in rows.First()) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                Impl.BindRow(e, rows.First(), null, null);
+            }
             return null;
         }
 
