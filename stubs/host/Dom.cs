@@ -141,8 +141,8 @@ namespace Host
                 var name = AStr(a[1]); var value = WStr(a[2]);
                 if (value == null) e.RemoveAttribute(name); else e.SetAttribute(name, value);
                 if (name == "type" && IsDropdown(e)) Caption(e);
-                // The disabled and readonly attributes set the states they name, as they do in a view.
-                if (name == "disabled" || name == "readonly") Set(e, name, value != null);
+                // The disabled, readonly and (on a toggle) checked attributes set the states they name, as they do in a view.
+                if (name == "disabled" || name == "readonly" || (name == "checked" && IsToggle(e))) Set(e, name, value != null);
                 return 0;
             });
             F("HTMLayoutGetStyleAttribute", (e, a) => { Out(a[2], Uni(Style(e, AStr(a[1])))); return 0; });
@@ -168,7 +168,7 @@ namespace Host
             F("HTMLayoutGetElementType", (e, a) => { Out(a[1], Utf8(e.LocalName)); return 0; });
             F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(e.TextContent)); return 0; });
             F("HTMLayoutControlGetValue", (e, a) => { Out(a[1], Uni(Json.Write(GetValue(e)))); return 0; });
-            F("HTMLayoutControlSetValue", (e, a) => { SetValue(e, Json.Read(WStr(a[1]))); return 0; });
+            F("HTMLayoutControlSetValue", (e, a) => { Lists.DelayFill(e); SetValue(e, Json.Read(WStr(a[1]))); return 0; });
             F("HTMLayoutSwapElements", (e, a) => {
                 var other = E(a[1]);
                 if (other == null) return 2;
@@ -527,8 +527,10 @@ namespace Host
             var s = v == null ? "" : v is bool ? ((bool)v ? "1" : "0") : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
             if (IsToggle(e)) {
                 bool on = v is bool ? (bool)v : s == "1" || s.ToLowerInvariant() == "true" || s.ToLowerInvariant() == "yes";
-                if (on && Type(e) == "radio" && e.HasAttribute("name"))
-                    foreach (var r in e.Owner.QuerySelectorAll("[type=radio]").Where(x => x.GetAttribute("name") == e.GetAttribute("name"))) Set(r, "checked", false);
+                // Radios are grouped by name, or by their parent when they have none.
+                if (on && Type(e) == "radio")
+                    foreach (var r in e.HasAttribute("name") ? e.Owner.QuerySelectorAll("[type=radio]").Where(x => x.GetAttribute("name") == e.GetAttribute("name"))
+                        : e.ParentElement == null ? Enumerable.Empty<IElement>() : e.ParentElement.Children.Where(x => Type(x) == "radio" && !x.HasAttribute("name"))) Set(r, "checked", false);
                 Set(e, "checked", on);
             } else if (IsSelect(e)) {
                 var list = v as System.Collections.IEnumerable;

@@ -349,11 +349,7 @@ namespace Host
             var e = Find(selector);
             Usable(e, selector);
             FocusOn(e);
-            // A select that fills itself when opened ([delay_fill] names its call) does so now.
-            if (Dom.IsSelect(e) && e.HasAttribute("delay_fill") && !e.HasAttribute("loaded")) {
-                Lists.FillSelect(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
-                e.SetAttribute("loaded", "");
-            }
+            Lists.DelayFill(e);
             Dom.SetValue(e, value);
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
