@@ -440,7 +440,8 @@ namespace Host
             var t = Type(e);
             return (e.LocalName == "input" || e.LocalName == "button" || e.LocalName == "widget") && (t == "checkbox" || t == "radio");
         }
-        public static bool IsEdit(IElement e) { return e.LocalName == "input" || e.LocalName == "textarea" || (e.LocalName == "widget" && Type(e) != "" && !IsSelect(e)); }
+        // An <edit> is the engine's plain text editor; its value is its text.
+        public static bool IsEdit(IElement e) { return e.LocalName == "input" || e.LocalName == "textarea" || e.LocalName == "edit" || (e.LocalName == "widget" && Type(e) != "" && !IsSelect(e)); }
         // A select: <select>, a widget of type select or select-dropdown, or a widget with multiple choices.
         public static bool IsSelect(IElement e)
         {
