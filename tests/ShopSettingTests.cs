@@ -66,7 +66,7 @@ public class ShopSettingTests
     }
 
     [Fact]
-    public void OldShopManagerMovesAndSavesPrioritiesAndSetsTheCutOffTimes()
+    public void OldShopManagerMovesAndSavesPrioritiesSetsTheCutOffTimesAndShowsTheShopsTabs()
     {
         var output = HostRunner.Run(D(@"{'calls': {'setting.Shop.sentLastDateForShop': {'json_value': '\'1\''},
             'setting.Shop.query': [{'rec_id': 5, 'shop_name': '甲店', 'platform_id': 1, 'is_disabled': 0, 'priority': 30},
@@ -74,13 +74,15 @@ public class ShopSettingTests
                 {'rec_id': 7, 'shop_name': '丙店', 'platform_id': 1, 'is_disabled': 1, 'priority': 10}]}}"),
             "open ShopManageWindow", "check #shop_list tr[rec_id=6]", "click #btn_movedown", "click #btn_moveup", "click #btn_moveup", "click #btn_save_priority",
             "check #shop_list tr[rec_id=5]", "click #mnu_set_last_send_date", "set #last_pay_time 18:30:00", "click #btn_save",
-            "set #last_delivery_time 20:00:00", "click #btn_save", "quit");
+            "set #last_delivery_time 20:00:00", "click #btn_save", "click #bottom_tabs .strip > [panel=install_company]", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("> click #btn_movedown\nALERT 已停用的店铺不可移动！", output);
         // The second move up stops under the list's filter row.
         Assert.Contains("CALL setting.Shop.updatePriority [\"[{\\\"id\\\":6,\\\"priority\\\":30},{\\\"id\\\":5,\\\"priority\\\":20}]\"]", output);
         Assert.Contains("ALERT 请填写合理的最晚接单时间/最晚发货时间", output);
         Assert.Contains("CALL setting.Shop.sentLastDateForShop [5,\"18:30\",\"20:00\"]\nALERT 淘宝催发货调用成功", output);
+        // The bottom tab shows what belongs to the checked shop.
+        Assert.Contains("> click #bottom_tabs .strip > [panel=install_company]\nCALL setting.Shop.getInstallerList [5]", output);
     }
 
     const string ShopRow = @"'setting.Shop.subPlatformList': [{'id': 0, 'name': '默认'}, {'id': 3, 'name': '京东自营'}],

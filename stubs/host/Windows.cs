@@ -57,7 +57,8 @@ namespace Host
             mouseDown = new MouseDownAttribute(null), mouseUp = new MouseUpAttribute(null), mouseClick = new MouseClickAttribute(null),
             mouseDbl = new MouseDblClickAttribute(null), rowClick = new ClickTRAttribute(null), rowDbl = new DblClickTRAttribute(null),
             menuClick = new CommandAttribute(null), keyDown = new KeyDownAttribute(null), keyUp = new KeyUpAttribute(null),
-            keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null);
+            keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null),
+            expanded = new ExpandedAttribute(null);
         const uint Sinking = 0x8000, HyperlinkClick = 0x80;
 
         public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden); } }
@@ -332,6 +333,13 @@ namespace Host
                 handled = Behavior(tr, e, 0, rowClick);
             }
             if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, e, 0, menuClick);
+            // A click on a tab of a strip makes it the current one and expands the panel it names.
+            var tab = e.Closest(".strip > [panel]");
+            if (!handled && tab != null) {
+                foreach (var t in tab.ParentElement.Children) Dom.Set(t, "current", t == tab);
+                var panel = tab.ParentElement.ParentElement.Children.FirstOrDefault(p => p.GetAttribute("name") == tab.GetAttribute("panel"));
+                if (panel != null) handled = Behavior(panel, panel, 0, expanded);
+            }
             if (!handled && e.LocalName == "a") handled = Behavior(e, HyperlinkClick, e, 0);
             if (!handled) Behavior(e, e, 0, click);
         }
