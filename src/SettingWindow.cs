@@ -320,7 +320,7 @@ namespace LorreZo.Control
 			if (Q("#content_box").Exists("[qp=volume_weight_ratio][invalid]"))
 			{
 				Alert("请输入有效的抛重比");
-				Q("#content_box qp=volume_weight_ratio").SetState(ElementState.STATE_FOCUS);
+				Q("#content_box [qp=volume_weight_ratio]").SetState(ElementState.STATE_FOCUS);
 				return;
 			}
 			if (Q("[field='transmit_goods']") != null)

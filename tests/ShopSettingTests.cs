@@ -144,6 +144,24 @@ public class ShopSettingTests
     }
 
     [Fact]
+    public void AnUnfinishedNewShopResumesAtItsFirstUnfinishedStep()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {" + Wizard + ", " + Counts + @",
+            'setting.NewShop.getMyPrevUnfinishedShop': {'json_value': '{\'shop_id\':21,\'extra_info_mask\':3}'},
+            'setting.NewShop.get': {'json_value': '{\'shop_id\':21,\'platform_id\':1,\'sub_platform_id\':0,\'shop_name\':\'淘宝店1\',\'shop_no\':\'TB001\',\'extra_info_mask\':3}'},
+            'setting.NewShop.getAuthorizedEmployeesByShopId': {'json_value': '[7]'}}}"),
+            "open ShopManageNewWindow", "click #btn_new", "dump #status_block", "click #set_up", "close", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CONFIRM 您上次添加店铺未完成，继续之前的操作吗？ -> yes\nOPEN ShopProgressNewWindow\nCALL setting.NewShop.get [21]", output);
+        // Steps 0 and 1 are marked done in extra_info_mask 3, so the wizard stands on the confirmation step.
+        Assert.Contains("div#order_buy_step[finished=2]", output);
+        Assert.Contains("div#order_confirm_step[finished=1]", output);
+        Assert.Contains("> click #set_up\nALERT 操作异常", output);
+        Assert.DoesNotContain("CALL setting.Shop.insert", output);
+        Assert.DoesNotContain("CALL setting.NewShop.updateExtraInfoMask", output);
+    }
+
+    [Fact]
     public void NewShopWizardRefusesALongAgDelayAndClosesAfterSavingAnOfflineShop()
     {
         var output = HostRunner.Run(D(@"{'calls': {" + Wizard + "}}"),
