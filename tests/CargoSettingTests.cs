@@ -43,11 +43,11 @@ public class CargoSettingTests
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL setting.WarehousePosition.queryZone [\"{\\\"warehouse_id\\\":\\\"1\\\"}\"]", output);
         Assert.Contains("CONFIRM 请确认货区类型是否正确, 添加后不可修改！！ -> yes", output);
-        Assert.Contains(E("CALL setting.WarehousePosition.insertZone [\"{`warehouse_id`:`1`,`type`:`0`,`zone_no`:`C`,`name`:`C`,`aisle_no_len`:null,`is_disabled`:`0`,`relationship_id`:8}\"]"), output);
+        Assert.Contains(E("CALL setting.WarehousePosition.insertZone [\"{`warehouse_id`:1,`type`:0,`zone_no`:`C`,`name`:`C`,`aisle_no_len`:null,`is_disabled`:0,`relationship_id`:8}\"]"), output);
         Assert.Contains("input[type=radio][name=release]#strategy34[value=2] = true {checked}", output);
         Assert.Contains("input[type=radio][name=bind]#strategy4[value=4] = true {checked}", output);
         Assert.Contains("CONFIRM 停用货区将停用该货区所有正在使用的货位！！ -> yes", output);
-        Assert.Contains(E("CALL setting.WarehousePosition.updateZone [13,\"{`warehouse_id`:`1`,`type`:`3`,`zone_no`:`B`,`name`:`B`,`aisle_no_len`:null,`is_disabled`:`1`,`relationship_id`:6}\"]"), output);
+        Assert.Contains(E("CALL setting.WarehousePosition.updateZone [13,\"{`warehouse_id`:1,`type`:3,`zone_no`:`B`,`name`:`B`,`aisle_no_len`:null,`is_disabled`:1,`relationship_id`:6}\"]"), output);
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.WarehousePosition.deleteZone [11]"));
     }
 
@@ -85,9 +85,9 @@ public class CargoSettingTests
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains(E("CALL setting.WarehousePosition.query [\"{`zoneid`:11,`warehouseid`:1,`use_state`:1,`showtoassign`:false}\"]"), output);
         Assert.Contains("INVALID input[type=text][field=position_no][required]", output);
-        Assert.Contains(E("CALL setting.WarehousePosition.create [\"{`position_no`:`B-01`,`sort_no`:``,`sub_zone_id`:`6`,`row`:null,`column`:null,`layer`:null,`warehouse_id`:1,`zone_id`:11,`position_goods_type`:1}\"]"), output);
+        Assert.Contains(E("CALL setting.WarehousePosition.create [\"{`position_no`:`B-01`,`sort_no`:``,`sub_zone_id`:6,`row`:null,`column`:null,`layer`:null,`warehouse_id`:1,`zone_id`:11,`position_goods_type`:1}\"]"), output);
         Assert.Contains("#one_to_one[value=0] = true {checked}", output);
-        Assert.Contains(E("CALL setting.WarehousePosition.update [\"{`position_no`:`A-01`,`sort_no`:`9`,`sub_zone_id`:`6`,`row`:1,`column`:2,`layer`:3,`position_id`:101,`position_goods_type`:0}\"]"), output);
+        Assert.Contains(E("CALL setting.WarehousePosition.update [\"{`position_no`:`A-01`,`sort_no`:`9`,`sub_zone_id`:6,`row`:1,`column`:2,`layer`:3,`position_id`:101,`position_goods_type`:0}\"]"), output);
         Assert.Contains("CALL setting.WarehousePosition.disable [\"[101,102]\"]", output);
         Assert.Contains("td[field=no][first] \"A-01\"", output);
         Assert.Contains("td[field=error] \"货位有库存\"", output);

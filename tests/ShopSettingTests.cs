@@ -103,10 +103,10 @@ public class ShopSettingTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("widget[type=select-dropdown][field=sub_platform_id] = 3 {disabled}", output);
         Assert.Contains("widget[type=text]#eclp_dept_no = D1", output);
-        Assert.Contains("CALL setting.Shop.update [5,\"{\\\"shop_no\\\":\\\"S5\\\",\\\"shop_name\\\":\\\"\\\\u4eac\\\\u4e1c\\\\u5e97\\\",\\\"platform_id\\\":\\\"3\\\",\\\"sub_platform_id\\\":\\\"3\\\",\\\"logistics_part_sync\\\":\\\"2\\\",\\\"address\\\":\\\"\\\\u676d\\\\u5dde\\\",\\\"is_ag_supported\\\":\\\"1\\\",\\\"ag_delay_hour\\\":\\\"1\\\",\\\"ag_delay_minute\\\":\\\"10\\\",\\\"wms_shop_name\\\":\\\"\\\",\\\"is_disabled\\\":false,\\\"jd_eclp_info\\\":\\\"{\\\\\\\"eclp_dept_no\\\\\\\":\\\\\\\"D2\\\\\\\",\\\\\\\"eclp_shop_id\\\\\\\":9}\\\"}\"]", output);
+        Assert.Contains("CALL setting.Shop.update [5,\"{\\\"shop_no\\\":\\\"S5\\\",\\\"shop_name\\\":\\\"\\\\u4eac\\\\u4e1c\\\\u5e97\\\",\\\"platform_id\\\":3,\\\"sub_platform_id\\\":3,\\\"logistics_part_sync\\\":2,\\\"address\\\":\\\"\\\\u676d\\\\u5dde\\\",\\\"is_ag_supported\\\":1,\\\"ag_delay_hour\\\":\\\"1\\\",\\\"ag_delay_minute\\\":\\\"10\\\",\\\"wms_shop_name\\\":\\\"\\\",\\\"is_disabled\\\":false,\\\"jd_eclp_info\\\":\\\"{\\\\\\\"eclp_dept_no\\\\\\\":\\\\\\\"D2\\\\\\\",\\\\\\\"eclp_shop_id\\\\\\\":9}\\\"}\"]", output);
         Assert.Contains("ALERT 延迟分钟数需要介于0-60之间", output);
         Assert.Contains("CALL setting.Shop.getMaxLogisticsPartSync [3,0]\nALERT 子平台已不支持数量拆单发货,拆单发货恢复到【子单拆单发货】", output);
-        Assert.Contains("CALL setting.NewShop.update [5,\"{\\\"shop_no\\\":\\\"S5\\\",\\\"shop_name\\\":\\\"\\\\u4eac\\\\u4e1c\\\\u5e97\\\",\\\"platform_id\\\":\\\"3\\\",\\\"sub_platform_id\\\":\\\"0\\\",\\\"logistics_part_sync\\\":1,", output);
+        Assert.Contains("CALL setting.NewShop.update [5,\"{\\\"shop_no\\\":\\\"S5\\\",\\\"shop_name\\\":\\\"\\\\u4eac\\\\u4e1c\\\\u5e97\\\",\\\"platform_id\\\":3,\\\"sub_platform_id\\\":0,\\\"logistics_part_sync\\\":1,", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.NewShop.update"));
         Assert.Contains("CLOSE NewShopEditWindow 1\nCALL setting.NewShop.query", output);
     }
@@ -129,7 +129,7 @@ public class ShopSettingTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("div[platform_id=7][sub_platform_id=0] (display:none)", output);
         Assert.Contains("CALL setting.NewShop.getDefaultName [\"淘宝\"]", output);
-        Assert.Contains("CALL setting.Shop.insert [\"{\\\"platform_id\\\":\\\"1\\\",\\\"sub_platform_id\\\":\\\"0\\\",\\\"shop_name\\\":\\\"\\\\u6dd8\\\\u5b9d\\\\u5e971\\\",\\\"shop_no\\\":\\\"TB001\\\",", output);
+        Assert.Contains("CALL setting.Shop.insert [\"{\\\"platform_id\\\":1,\\\"sub_platform_id\\\":0,\\\"shop_name\\\":\\\"\\\\u6dd8\\\\u5b9d\\\\u5e971\\\",\\\"shop_no\\\":\\\"TB001\\\",", output);
         Assert.Contains("CALL setting.EmployeeRights.changeEmpListShopRight [21]\nCALL setting.EmployeeRights.changeEmpListShopRightByIds [21,\"[7]\"]", output);
         Assert.Contains("HOST WebBrowser.Navigate https://fuwu.example/tb", output);
         // A second click on the first step's button would add the shop twice.
@@ -333,10 +333,10 @@ public class ShopSettingTests
         Assert.Contains("widget[type=select-dropdown][field=$TIMED-DELIVERY-value] = SE0100", output);
         // PDD may pass the weight, and a saved key that lacks it must be chosen again.
         Assert.Contains("widget[type=select-dropdown][field=transmit_weight][prohibit=1] = -37", output);
-        Assert.Contains("CALL setting.LogisticsAppKey.check [4,2111,\"{\\\"shop_id\\\":\\\"5\\\",\\\"$TIMED-DELIVERY-value\\\":\\\"SE0100\\\",\\\"transmit_weight\\\":\\\"1\\\"}\"]", output);
+        Assert.Contains("CALL setting.LogisticsAppKey.check [4,2111,\"{\\\"shop_id\\\":5,\\\"$TIMED-DELIVERY-value\\\":\\\"SE0100\\\",\\\"transmit_weight\\\":1}\"]", output);
         // Turning cash on delivery off zeroes the commission.
         Assert.Contains("\\\"is_support_cod\\\":\\\"0\\\",\\\"commission_ratio\\\":\\\"0.0\\\"", output);
-        Assert.Contains("\\\"app_key\\\":\\\"{\\\\\\\"shop_id\\\\\\\":\\\\\\\"5\\\\\\\",\\\\\\\"$TIMED-DELIVERY-value\\\\\\\":\\\\\\\"SE0100\\\\\\\",\\\\\\\"transmit_weight\\\\\\\":\\\\\\\"1\\\\\\\"}\\\",\\\"ebill_api\\\":4,\\\"logistics_type\\\":2111}\"]\nALERT 保存成功！\nCLOSE SettingWindow", output);
+        Assert.Contains("\\\"app_key\\\":\\\"{\\\\\\\"shop_id\\\\\\\":5,\\\\\\\"$TIMED-DELIVERY-value\\\\\\\":\\\\\\\"SE0100\\\\\\\",\\\\\\\"transmit_weight\\\\\\\":1}\\\",\\\"ebill_api\\\":4,\\\"logistics_type\\\":2111}\"]\nALERT 保存成功！\nCLOSE SettingWindow", output);
     }
 
     [Fact]

@@ -1,14 +1,14 @@
 // Stand-in host's data-bound controls: the script methods that src/ElementExtension.cs calls to
 // fill a list view or a select from a server call ("bind", "page_bind", "bind_select", and "refresh",
-// which repeats the element's last one), and the list view's "row_template" (a new copy of the element
-// that its row_template attribute selects). Any other element bound is a form: its [field] elements take the
+// which repeats the element's last one), and the list view's "row_template" (a new copy of the element that its
+// row_template attribute selects). Any other element bound is a form: its [field] elements take the
 // first row's values, and it keeps them as data-* attributes. The call
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
 // none (a header cell's transform attribute names the code-to-label table that its column's cells
-// show through), or a copy of the row its bind_template attribute names. A select gets one option per
-// row (in its popup where it has one): the first column is its value, the second its text.
+// show through), or a copy of the row its row_template attribute names. A select gets one option per row
+// (in its popup where it has one): the first column is its value, the second its text.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -41,7 +41,7 @@ namespace Host
             if (name == "bind_select") FillSelect(e, rows);
             else if (e.LocalName == "table") FillList(e, rows);
             else if (rows.Count > 0) {
-                // A form keeps the row as its data-* attributes too, as a list's rows do.
+                // A form keeps the row's columns as data-* attributes too (GetData), as a list's rows do.
                 foreach (var kv in rows.First()) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
                 Impl.BindRow(e, rows.First(), null, null);
             }
@@ -73,10 +73,12 @@ namespace Host
             foreach (var k in kids.Except(header)) k.Remove();
             var heads = header.SelectMany(h => h.QuerySelectorAll("[field]")).ToList();
             var fields = heads.Select(c => c.GetAttribute("field")).ToList();
-            // A list whose rows carry controls names the row each bound row copies (bind_template); its [field] elements take the row's values.
-            var template = e.HasAttribute("bind_template") ? e.Owner.QuerySelector(e.GetAttribute("bind_template")) : null;
+            // A list that names a row_template makes each row a copy of it, whose [field] elements take the row's values.
+            var template = e.HasAttribute("row_template") ? e.Owner.QuerySelector(e.GetAttribute("row_template")) : null;
             foreach (var row in rows) {
-                var tr = template != null ? Dom.Clone(template) : e.Owner.CreateElement("tr");
+                var tr = template != null ? (IElement)template.Clone(true) : e.Owner.CreateElement("tr");
+                // A row as loaded is unchanged, whatever its template carries for new rows.
+                tr.RemoveAttribute("changed");
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.TryGetValue("id", out id)) tr.SetAttribute("rec_id", Data.Text(id));
                 foreach (var kv in row) tr.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
