@@ -185,11 +185,13 @@ public class ShopSettingTests
                 {'rec_id': 6, 'shop_id': 6, 'shop_name': '乙店', 'platform_id': 1, 'auth_state': 0}],
             'setting.Shop.getSubRelation': {'json_value': '{\'relation_employee_id\':\'8\',\'relation_department_id\':\'\'}'},
             'setting.Employee.allPerson': [{'id': 7, 'name': 'amy'}, {'id': 8, 'name': 'bob'}]}}"),
-            "open ShopManageWindow", "check #shop_list tr[rec_id=5]", "click #btn_guide_auth", "click #btn_manual_auth", "dump", "set #edt_appkey k2", "click #btn_save",
+            "open ShopManageWindow", "check #shop_list tr[rec_id=5]", "click #btn_guide_auth", "answer no", "click #mnu_disable_auth", "click #mnu_disable_auth",
+            "check #shop_list tr[rec_id=5]", "click #btn_manual_auth", "dump", "set #edt_appkey k2", "click #btn_save",
             "open SubAccountAuthWindow", "check #shop_list tr[rec_id=6]", "click #btn_ref", "check #shop_list tr[rec_id=5]", "click #btn_auth",
             "click #btn_ref", "dump [field=relation_employee_id]", "set [field=relation_employee_id] 7", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("SHELL http://erp.vendor.example/auth_forward.php?p=3&sp=7&state=sid-5-3-" + Md5("secsid-5-3-") + "-7-v3", output);
+        Assert.Contains("CONFIRM 确定停用此店铺授权吗？ -> no\n> click #mnu_disable_auth\nCONFIRM 确定停用此店铺授权吗？ -> yes\nCALL setting.Shop.disableAuth [5]", output);
         // The EDI sub-platform of JD names its inputs for a supplier account and keeps the session locked.
         Assert.Contains("widget[type=text]#edt_account[novalue=供货商名称] = jd", output);
         Assert.Contains("widget[type=text]#edt_sessionkey[novalue] = x {readonly}", output);
@@ -299,17 +301,20 @@ public class ShopSettingTests
         var data = @"'setting.LogisticsSetting.getLogisticsInfo': {'platformName': '拼多多', 'logisticsType': '中通', 'templateId': 'T1'},
             'setting.LogisticsSetting.getTemplates': [{'id': '', 'name': '请选择'}, {'id': 'T1', 'name': '一联单'}, {'id': 'T2', 'name': '二联单'}],
             'setting.LogisticsSetting.getTemplate': {'templateUrl': 'u', 'customFields': '', 'customAreaUrl': '', 'perviewUrl': 'https://p.example/t.png'}";
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Logistics.get': {'ebill_api': 18}, " + data + "}}"),
+        var output = HostRunner.Run(D(@"{'calls': {'setting.Logistics.get': {'ebill_api': 18}, " + data + @",
+            'setting.PrintTemplate.printTemplateSettingForTm': {'json_value': '{\'url\':\'https://tpl.example/edit\'}'}}}"),
             "open PrevLogisticsPrintWindow {\"logistics_id\":3}", "dump #show_img", "close",
             "open LogisticsPrintWindow {\"logistics_id\":3}", "dump #template_name", "set \"#template_lines > widget\"", "click #btn_save",
-            "set \"#template_lines > widget\" T2", "click #btn_save", "quit");
+            "click #create_template", "set \"#template_lines > widget\" T2", "click #edit_model_btn", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("img#show_img[src=https://p.example/t.png]", output);
         // ebill_api 18 is Douyin's template type.
         Assert.Contains("CALL setting.LogisticsSetting.getTemplates [5,3]", output);
         Assert.Contains("div#template_name[title=一联单] \"模板名称：一联单\"", output);
         Assert.Contains("ALERT 选择一个可用的的模板", output);
+        Assert.Contains("CALL setting.PrintTemplate.printTemplateSettingForTm [\"{\\\"type\\\":1}\"]\nSHELL https://tpl.example/edit", output);
         Assert.Contains("CALL setting.LogisticsSetting.getTemplate [\"T2\"]", output);
+        Assert.Contains("CALL setting.PrintTemplate.printTemplateSettingForTm [\"{\\\"type\\\":2,\\\"template_id\\\":\\\"T2\\\"}\"]", output);
         Assert.Contains("CALL setting.LogisticsSetting.saveTemplate [\"T2\",3]\nALERT 更新成功\nCLOSE LogisticsPrintWindow", output);
 
         output = HostRunner.Run(D(@"{'calls': {'setting.Logistics.get': {'ebill_api': 0}, " + data + "}}"), "open LogisticsPrintWindow {\"logistics_id\":3}", "quit");
