@@ -10,11 +10,11 @@ namespace LorreZo.Model
         public enum API
         {
             API_NONE = 0,
-            API_JDKY = 1,   //京东快运(整车/零担)
-            API_JD = 2,     //顺丰(下划线字段的品牌选择)
+            API_JDKY = 1,   //京东快运:整车选车型
+            API_JD = 2,     //品牌选择用 product_code_XX 字段
             API_PDD = 4,    //拼多多
             API_DOUYIN = 18,    //抖音
-            API_SF = 27,    //顺丰菜鸟(短横线字段的品牌选择)
+            API_SF = 27,    //品牌选择用 product_code-XX 字段
         }
 
         public enum Type
