@@ -140,7 +140,11 @@ namespace Host
             F("HTMLayoutSetAttributeByName", (e, a) => {
                 var name = AStr(a[1]); var value = WStr(a[2]);
                 if (value == null) e.RemoveAttribute(name); else e.SetAttribute(name, value);
-                if (name == "type" && IsDropdown(e)) Caption(e);
+                // A dropdown made by the program gets its caption and the popup that its list opens in, as the engine gives it.
+                if (name == "type" && IsDropdown(e)) {
+                    Caption(e);
+                    if (e.Children.All(x => x.LocalName != "popup")) e.AppendChild(e.Owner.CreateElement("popup"));
+                }
                 // The disabled, readonly and (on a toggle) checked attributes set the states they name, as they do in a view.
                 if (name == "disabled" || name == "readonly" || (name == "checked" && IsToggle(e))) Set(e, name, value != null);
                 return 0;
@@ -200,6 +204,16 @@ namespace Host
             F("HTMLayoutInsertElement", (e, a) => {
                 var parent = E(a[1]); int index = I(a[2]);
                 if (parent == null) return 2;
+                // A tree item given sub-items keeps its own text in a text element, its first child, as the engine does.
+                if (parent.LocalName == "option") {
+                    var texts = parent.ChildNodes.Where(n => n.NodeType == NodeType.Text && n.TextContent.Trim() != "").ToList();
+                    if (texts.Count > 0) {
+                        var t = parent.Owner.CreateElement("text");
+                        t.SetAttribute("hl-text", "");
+                        parent.InsertBefore(t, texts[0]);
+                        foreach (var n in texts) t.AppendChild(n);
+                    }
+                }
                 var kids = parent.Children;
                 if (index >= 0 && index < kids.Length) parent.InsertBefore(e, kids[index]); else parent.AppendChild(e);
                 return 0;
@@ -452,12 +466,11 @@ namespace Host
             return e.LocalName == "select" || (e.LocalName == "widget" && (Type(e) == "select" || IsDropdown(e) || (Type(e) == "" && e.HasAttribute("multiple"))));
         }
         static bool IsDropdown(IElement e) { return e.LocalName == "widget" && Type(e) == "select-dropdown"; }
-        // A dropdown shows the text of its chosen option in its first child, a caption, and has a popup for its list.
+        // A dropdown shows the text of its chosen option in its first child, a caption.
         static void Caption(IElement e)
         {
             var c = e.Children.FirstOrDefault(x => x.LocalName == "caption");
             if (c == null) { c = e.Owner.CreateElement("caption"); e.Prepend(c); }
-            if (!e.Children.Any(x => x.LocalName == "popup")) e.AppendChild(e.Owner.CreateElement("popup"));
             var o = SelectedOption(e);
             c.TextContent = o == null ? "" : o.TextContent.Trim();
         }
@@ -495,6 +508,8 @@ namespace Host
             if (select.HasAttribute("multiple")) Set(option, "checked", !Has(option, "checked"));
             else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
             values.Remove(select);
+            // A tree's chosen item is also its current one.
+            if (select.GetAttribute("type") == "tree") foreach (var o in select.QuerySelectorAll("option")) Set(o, "current", o == option);
             if (IsDropdown(select)) Caption(select);
         }
         static IElement SelectedOption(IElement select)
@@ -556,7 +571,8 @@ namespace Host
             } else if (e.LocalName == "textarea") {
                 e.TextContent = s;
             } else if (e.LocalName == "input" || e.LocalName == "widget") {
-                values[e] = v is string || v == null ? Typed(e, s) : v;
+                // A text edit holds text whatever it is given, as the engine's edit does.
+                values[e] = v is string || v == null || Type(e) == "text" ? Typed(e, s) : v;
             } else {
                 e.TextContent = s;
             }
