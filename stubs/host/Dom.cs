@@ -145,6 +145,8 @@ namespace Host
                     Caption(e);
                     if (e.Children.All(x => x.LocalName != "popup")) e.AppendChild(e.Owner.CreateElement("popup"));
                 }
+                // The disabled, readonly and (on a toggle) checked attributes set the states they name, as they do in a view.
+                if (name == "disabled" || name == "readonly" || (name == "checked" && IsToggle(e))) Set(e, name, value != null);
                 return 0;
             });
             F("HTMLayoutGetStyleAttribute", (e, a) => { Out(a[2], Uni(Style(e, AStr(a[1])))); return 0; });
@@ -551,8 +553,10 @@ namespace Host
             var s = v == null ? "" : v is bool ? ((bool)v ? "1" : "0") : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
             if (IsToggle(e)) {
                 bool on = v is bool ? (bool)v : s == "1" || s.ToLowerInvariant() == "true" || s.ToLowerInvariant() == "yes";
-                if (on && Type(e) == "radio" && e.HasAttribute("name"))
-                    foreach (var r in e.Owner.QuerySelectorAll("[type=radio]").Where(x => x.GetAttribute("name") == e.GetAttribute("name"))) Set(r, "checked", false);
+                // Radios are grouped by name, or by their parent when they have none.
+                if (on && Type(e) == "radio")
+                    foreach (var r in e.HasAttribute("name") ? e.Owner.QuerySelectorAll("[type=radio]").Where(x => x.GetAttribute("name") == e.GetAttribute("name"))
+                        : e.ParentElement == null ? Enumerable.Empty<IElement>() : e.ParentElement.Children.Where(x => Type(x) == "radio" && !x.HasAttribute("name"))) Set(r, "checked", false);
                 Set(e, "checked", on);
             } else if (IsSelect(e)) {
                 // A select that fills itself when opened ([delay_fill] names its call) fills before a value is set on it.
