@@ -67,7 +67,7 @@ namespace LorreZo.Control
             }
             int bomId = chkBom.RecId();
             //扩展命令绑定数据
-            BindTab("#bottom_tabs",OnBindTab,bomId);
+            this.BindTab("#bottom_tabs",OnBindTab,bomId);
         }
         //单击清单,查看清单扩展信息
 

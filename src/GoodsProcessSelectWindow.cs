@@ -39,7 +39,7 @@ namespace LorreZo.Control {
 				// Items with a nonzero sn_type are serial-numbered and shown in red; header and
 				// deleted rows are skipped.
 				if (e.GetData("sn_type", 0) != 0)
-					e.SetStyleAttr("color", "red", sync: true);
+					e.SetStyleAttr("color", "red", update: true);
 			}, "tr:not(.header):not([deleted])");
 		}
 

@@ -1,3 +1,4 @@
+using CommonUtil;
 using System.Collections.Generic;
 using Htmlayout;
 using LorreZo.Model;

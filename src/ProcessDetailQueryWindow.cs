@@ -40,7 +40,7 @@ namespace LorreZo.Control
         private void OnClickSearch()
         {
             // Only the inputs marked [qp] inside the toolbar become query parameters.
-            Dictionary<string, object> ps = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> ps = this.ToQueryParam(".flat_bar", "[qp]");
 
             Q("#process_detail_list").DbPageBind("process.Process.queryProcessDetails", ps);
         }

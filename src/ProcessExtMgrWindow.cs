@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using CommonUtil;
+using LorreZo.Model;
 using Htmlayout;
 
 namespace LorreZo.Control
@@ -37,7 +38,7 @@ namespace LorreZo.Control
         {            
             // The saved mode is read before the first search so the list opens in the mode last
             // chosen; it defaults to 1.
-            type = Model.LDB.Cfg.Get<int>("process_ext_type", 1);
+            type = Model.LDB.Cfg.Get("process_ext_type", 1);
             changeType();
 
             // Each tab list is attached to its query before any binding happens, so later DbBind
@@ -95,7 +96,7 @@ namespace LorreZo.Control
             // share one index.
             GoodsSpecSelectParams win_param = new GoodsSpecSelectParams() { Multiple = true };
             int result = DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, win_param);
-            if (result == (int)E_DialogResult.OK)
+            if (result == IDOK)
             {
                 List<int> spec_ids = win_param.SpecIds;
                 List<int> actual_spec_ids = new List<int>();
@@ -568,7 +569,7 @@ namespace LorreZo.Control
             Q("#process_ext_list").SelectedRowsId();
 
             int result = DoModal<ProcessExtSplitWindow, List<int>>(null, ids);
-            if (result == (int)E_DialogResult.OK)
+            if (result == IDOK)
             {
                 Q("#process_ext_list").DbRefresh();
             }
@@ -760,7 +761,7 @@ namespace LorreZo.Control
             int rec_id = row.RecId();
 
             int result = DoModal<ProcessExtNewWindow, int>(null, rec_id);
-            if (result == (int)E_DialogResult.OK)
+            if (result == IDOK)
             {
                 Q("#process_ext_list").DbRefresh();
             }

@@ -245,12 +245,12 @@ namespace LorreZo.Control
 
                     if (!isOver)
                     {
-                        tr.AppendTo(Q("#product_list"), true).Bind(tmp, string.Empty, "process.ext.ProcessExt.queryPurchaseOrderAdapter", null)
+                        tr.AppendTo(Q("#product_list"), true).Bind(tmp, string.Empty, "process.ext.ProcessExt.queryPurchaseOrderAdapter", attrs: null)
                            .SetData("spec_id", specId, true).SetAttr("rec_id", 0);
                     }
                     else
                     {
-                        tr.AppendTo(Q("#product_list"), true).Bind(tmp, string.Empty, "process.ext.ProcessExt.queryPurchaseOrderAdapter", null)
+                        tr.AppendTo(Q("#product_list"), true).Bind(tmp, string.Empty, "process.ext.ProcessExt.queryPurchaseOrderAdapter", attrs: null)
                           .SetData("spec_id", specId, true).SetAttr("rec_id", 0)
                           .Field("num").SetValue(item["num"].ToDecimal(), true);
                     }
@@ -958,7 +958,7 @@ namespace LorreZo.Control
                                     { "btn_break", "返回" },
                                     { "process_new_btn_continue", "继续" },
                     },
-                    Click = (self, btn) => unblockErrorHandle(self, btn),
+                    Click = new Action<Window, string>((self, btn) => unblockErrorHandle(self, btn)),
                     Head = new TupleList() {
                                     { "spec_no", "商家编码" },
                                     { "error", "错误原因" }

@@ -1502,9 +1502,9 @@ namespace LorreZo.Control
                 {
                     Title = "列表",
                     Buttons = new TupleList { { "btn_break", "返回" }, { "process_new_btn_continue", "继续" } },
-                    Click = (self, btn) => {
+                    Click = new Action<Window, string>((self, btn) => {
                         unblockErrorHandle(self, btn);
-                    },
+                    }),
                     Head = new TupleList { { "goods_name", "货品名称" }, { "error", "错误原因" } },
                     Rows = errorList
                 };

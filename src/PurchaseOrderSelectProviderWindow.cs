@@ -55,7 +55,7 @@ namespace LorreZo.Control
                 Alert("请选择供应商", false);
                 return;
             }
-            EndDialog(DIALOG_RESULT_OK);
+            EndDialog(IDOK);
         }
     }
 
@@ -118,7 +118,7 @@ namespace LorreZo.Control
                 Alert("请选择供应商", false);
                 return;
             }
-            EndDialog(DIALOG_RESULT_OK);
+            EndDialog(IDOK);
         }
 
         /// <summary>

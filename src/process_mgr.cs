@@ -22,7 +22,7 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            specCustHeaders = LoadCustomPropName(CustomAttrType.SPEC_PROP, "prop");
+            specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop");
             Q("#material_list").Xcall("attach2", "process.Process.getMaterialDetail", specCustHeaders);
             Q("#product_list").Xcall("attach2", "process.Process.getProductDetail", specCustHeaders);
             Q("#process_stockout_list").Xcall("attach2", "wms.stockout.Base.getSimpleByType", specCustHeaders);
@@ -48,7 +48,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var qparam = ToQueryParam(".flat_bar", "[qp]");
+            var qparam = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#process_list").DbPageBind("process.Process.query", qparam);
 
             // A new search drops the old selection, so the note count and note list are reset to
@@ -82,7 +82,7 @@ namespace LorreZo.Control
             // A count of zero shows as blank rather than "0".
             Q("#note_count").SetValue(noteCount > 0 ? noteCount.ToString() : string.Empty);
 
-            BindTab("#bottom_tabs", OnBindTab, processID);
+            this.BindTab("#bottom_tabs", OnBindTab, processID);
         }
 
 
@@ -263,7 +263,7 @@ namespace LorreZo.Control
 
             //延长PUMP等待时间
             using (DB.Protect(
-                pumpDelaySleepMill: DB.Cfg.Get("message_pump_delay_exec_time", 300000)
+                true, DB.Cfg.Get("message_pump_delay_exec_time", 300000)
                 ))
             {
                 // The call returns the orders that failed. An empty list means every selected
@@ -271,7 +271,7 @@ namespace LorreZo.Control
                 // list already shows the new statuses behind it.
                 IList list = (IList)DB.Call(sql, orderIdList);
                 //刷新
-                RebindSelected("#process_list",
+                this.RebindSelected("#process_list",
                     "process.Process.querySome", "process_id", orderIdList,
                     "process.Process.query"
                     );
@@ -333,7 +333,7 @@ namespace LorreZo.Control
 
             //更改列表状态旗帜
             Q("#process_flag").SetValue(newFlag);
-            RebindSelected("#process_list",
+            this.RebindSelected("#process_list",
                "process.Process.querySome", "process_id", orderIdList,
                "process.Process.query", true);
         }
@@ -355,7 +355,7 @@ namespace LorreZo.Control
             // Unlike BatchProcess, the WMS calls run without the extended pump delay.
             IList list = (IList)DB.Call(sql, orderIdList);
             //刷新
-            RebindSelected("#process_list",
+            this.RebindSelected("#process_list",
                 "process.Process.querySome", "process_id", orderIdList,
                 "process.Process.query"
                 );
@@ -689,7 +689,7 @@ namespace LorreZo.Control
                 param_.purchaseOrderNos = refreshNoList;
                 // type 3 is passed to the same queries and dialog used for this order kind.
                 param_.type = 3;
-                if (DoModal<VirtualWarehouseAllocationStrategyWindow, VirtualWarehouseAllocationParams>(null, param_) == 1)
+                if (DoModal(className: "VirtualWarehouseAllocationStrategyWindow", initParams: param_) == 1)
                 {
                     Alert("创建成功");
                     return;
@@ -713,7 +713,7 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            specCustHeaders = LoadCustomPropName(CustomAttrType.SPEC_PROP, "prop");
+            specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop");
             Q("#material_collect_list").Xcall("attach2", "process.Process.getMaterialDetail", specCustHeaders);
             Q("#product_collect_list").Xcall("attach2", "process.Process.getProductDetail", specCustHeaders);
             OnChangeTabs();
@@ -737,7 +737,7 @@ namespace LorreZo.Control
         {
             // The dialog's argument list of order IDs is passed to every tab, so each tab shows
             // collected totals across all of them.
-            BindTab("#bottom_tabs", OnBindTab, args);
+            this.BindTab("#bottom_tabs", OnBindTab, args);
         }
 
         void OnBindTab(string name, Element el, List<int> processID)
@@ -802,7 +802,7 @@ namespace LorreZo.Control
                         warehouseID = param.warehouseID,
                         specInfo = specInfo
                     };
-                    DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, paramNew);
+                    DoModal(className: "PurchaseOrderNewWindow", initParams: paramNew);
             }
         }
 

@@ -25,7 +25,7 @@ namespace LorreZo.Model
             return Session.Transform("goods_count", num);
         }
 
-        public static string ToGoodsTrimNum(object num)
+        public static string ToGoodsTrimNum(this object num)
         {
             return Session.Transform("goods_trim", num);
         }

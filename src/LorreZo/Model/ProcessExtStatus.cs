@@ -17,5 +17,15 @@ namespace LorreZo.Model
         public const int STATUS_WAIT_PROCESS = 35;  //待加工
         public const int STATUS_PROCESS = 40;  //采购中
         public const int STATUS_COMPLETE = 50;  //完成
+
+        // The outsourced process screens name the same states by step: an order waits for its
+        // materials (and to produce) at 30, has them all at 35 and is producing at 40; a material
+        // row waits to arrive while its line is still being purchased.
+        public const int PRESTART = STATUS_EDIT;
+        public const int SUBMITTED = STATUS_WAIT_CHECK;
+        public const int WAIT_PRODUCE = STATUS_WAIT_PURCHASE;
+        public const int ARRIVED = STATUS_WAIT_PROCESS;
+        public const int PRODUCING = STATUS_PROCESS;
+        public const int WAIT_ARRIVE = ProcessExtDetailStatus.STATUS_PURCHASE;
     }
 }
