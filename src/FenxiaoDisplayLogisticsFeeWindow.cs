@@ -279,9 +279,8 @@ namespace LorreZo.Control
                 Alert("请选择物流公司");
                 return;
             }
-            // The status column shows 启用 or 禁用, so this comparison against 未启用 never matches and
-            // disabled rows can still be edited.
-            if (logistics.Field("logistics_enabled").StringValue.Equals("未启用"))
+            // The status column shows 启用 or 禁用; disabled rows can't be edited.
+            if (logistics.Field("logistics_enabled").StringValue.Equals("禁用"))
             {
                 Alert("选择的物流未启用");
                 return;
@@ -294,7 +293,7 @@ namespace LorreZo.Control
             string logistics_code = logistics.Attr("logistics_code").ToString();
             int rule_id = logistics.GetData("rec_id", 0).ToInteger();
             DisplayLogisticsFeeNewParams args = new DisplayLogisticsFeeNewParams() { Level = level, LogisticsCode = logistics_code, ruleId= rule_id };
-           if (DoModal<FenxiaoDisplayLogisticsPostageNewWindow, DisplayLogisticsFeeNewParams>(null, args) == (int)DialogResult.OK)
+           if (DoModal<FenxiaoDisplayLogisticsPostageNewWindow, DisplayLogisticsFeeNewParams>(null, args) == IDOK)
             {
                 LoadLogistics();
             }
@@ -335,7 +334,7 @@ namespace LorreZo.Control
             int level = GetLevel();
             // isNewLogistics tells the dialog to pick a logistics; no code or rule id is passed.
             DisplayLogisticsFeeNewParams args = new DisplayLogisticsFeeNewParams() { Level = level, isNewLogistics = true};
-            if (DoModal<FenxiaoDisplayLogisticsPostageNewWindow, DisplayLogisticsFeeNewParams>(null, args) == (int)DialogResult.OK)
+            if (DoModal<FenxiaoDisplayLogisticsPostageNewWindow, DisplayLogisticsFeeNewParams>(null, args) == IDOK)
             {
                 LoadLogistics();
             }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Htmlayout = LorreZo.HTMLayoutHelper;
+using Htmlayout;
 using LorreZo.Model;
 using CommonUtil;
 

@@ -165,7 +165,7 @@ namespace Host
             F("HTMLayoutGetElementType", (e, a) => { Out(a[1], Utf8(e.LocalName)); return 0; });
             F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(e.TextContent)); return 0; });
             F("HTMLayoutControlGetValue", (e, a) => { Out(a[1], Uni(Json.Write(GetValue(e)))); return 0; });
-            F("HTMLayoutControlSetValue", (e, a) => { SetValue(e, Json.Read(WStr(a[1]))); return 0; });
+            F("HTMLayoutControlSetValue", (e, a) => { Lists.DelayFill(e); SetValue(e, Json.Read(WStr(a[1]))); return 0; });
             F("HTMLayoutSwapElements", (e, a) => {
                 var other = E(a[1]);
                 if (other == null) return 2;
@@ -443,6 +443,8 @@ namespace Host
         {
             return e.LocalName == "select" || (e.LocalName == "widget" && (Type(e) == "select" || IsDropdown(e) || (Type(e) == "" && e.HasAttribute("multiple"))));
         }
+        // Several choices: [multiple], or the program's dropdown of checks (class dd_checks, as MultipleSelectInput makes it).
+        static bool Multiple(IElement e) { return e.HasAttribute("multiple") || e.ClassList.Contains("dd_checks"); }
         static bool IsDropdown(IElement e) { return e.LocalName == "widget" && Type(e) == "select-dropdown"; }
         // A dropdown shows the text of its chosen option in its first child, a caption.
         static void Caption(IElement e)
@@ -455,7 +457,7 @@ namespace Host
         static int CtlType(IElement e)
         {
             var t = Type(e);
-            if (IsSelect(e)) return e.HasAttribute("multiple") ? 8 : t == "dropdown" || IsDropdown(e) ? 9 : 7;
+            if (IsSelect(e)) return Multiple(e) ? 8 : t == "dropdown" || IsDropdown(e) ? 9 : 7;
             switch (e.LocalName) {
             case "input":
             case "widget":
@@ -483,8 +485,8 @@ namespace Host
         // A click on an option: in a select of several choices it toggles, otherwise it becomes the only checked option.
         public static void Choose(IElement select, IElement option)
         {
-            if (select.HasAttribute("multiple")) Set(option, "checked", !Has(option, "checked"));
-            else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
+            if (Multiple(select)) Set(option, "checked", !Has(option, "checked"));
+            else foreach (var o in select.QuerySelectorAll("option")) { Set(o, "checked", o == option); Set(o, "current", o == option); }
             if (IsDropdown(select)) Caption(select);
         }
         static IElement SelectedOption(IElement select)
@@ -498,7 +500,7 @@ namespace Host
             if (values.TryGetValue(e, out v)) return v;
             if (IsSelect(e)) {
                 // Several choices give an array of the checked options' values (numbers where they are numbers), or null.
-                if (e.HasAttribute("multiple")) {
+                if (Multiple(e)) {
                     var all = e.QuerySelectorAll("option[hl-checked]").Select(o => { var t = o.GetAttribute("value") ?? o.TextContent; int n; return int.TryParse(t, out n) ? (object)n : t; }).ToList();
                     return all.Count == 0 ? null : all;
                 }
@@ -529,7 +531,7 @@ namespace Host
             } else if (IsSelect(e)) {
                 var list = v as System.Collections.IEnumerable;
                 var wanted = new HashSet<string>(list != null && !(v is string) ? list.Cast<object>().Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))
-                    : e.HasAttribute("multiple") ? s.Split(',') : new[] { s });
+                    : Multiple(e) ? s.Split(',') : new[] { s });
                 foreach (var o in e.QuerySelectorAll("option")) Set(o, "checked", wanted.Contains(o.GetAttribute("value") ?? o.TextContent));
                 if (IsDropdown(e)) Caption(e);
             } else if (e.LocalName == "textarea") {

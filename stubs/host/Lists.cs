@@ -42,6 +42,13 @@ namespace Host
             return null;
         }
 
+        // A select that fills itself when opened ([delay_fill] names its call) does so before its value is first set.
+        public static void DelayFill(IElement e)
+        {
+            if (!Dom.IsSelect(e) || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
+            FillSelect(e, DB.Rows(e.GetAttribute("delay_fill")));
+            e.SetAttribute("loaded", "");
+        }
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();

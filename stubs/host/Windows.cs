@@ -179,7 +179,7 @@ namespace Host
             case "close":
                 var w = Named(cls);
                 if (w != null) Close(w, Window.IDCANCEL);
-                return null;
+                return w != null;
             }
             Console.WriteLine("HOST MainWindow." + name + " " + Json.Write(args));
             return null;
@@ -350,14 +350,24 @@ namespace Host
             Usable(e, selector);
             FocusOn(e);
             // A select that fills itself when opened ([delay_fill] names its call) does so now.
-            if (Dom.IsSelect(e) && e.HasAttribute("delay_fill") && !e.HasAttribute("loaded")) {
-                Lists.FillSelect(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
-                e.SetAttribute("loaded", "");
-            }
+            Lists.DelayFill(e);
+            if (e.HasAttribute("filter") && !Dom.IsSelect(e) && !Dom.IsToggle(e)) value = Filter(e.GetAttribute("filter"), value);
             Dom.SetValue(e, value);
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
             else Behavior(e, e, 0, editChanged);
+        }
+        // An edit's filter (e.g. "0~9." or "-.0~9.") lets only the characters it names be typed; "a~b" is a range.
+        static string Filter(string filter, string value)
+        {
+            Func<char, bool> allowed = c => {
+                for (int i = 0; i < filter.Length; i++) {
+                    if (i + 2 < filter.Length && filter[i + 1] == '~') { if (c >= filter[i] && c <= filter[i + 2]) return true; i += 2; }
+                    else if (c == filter[i]) return true;
+                }
+                return false;
+            };
+            return new string(value.Where(allowed).ToArray());
         }
         public static void Check(string selector)
         {
