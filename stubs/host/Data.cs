@@ -214,17 +214,19 @@ namespace Host
             var named = ps.Where(p => p.Key != null).ToList();
             if (named.Count > 0) printed.Add(named.ToDictionary(p => p.Key, p => p.Value));
             Console.WriteLine("CALL " + name + " " + Json.Write(printed));
-            var answer = Answer(name);
+            var answer = Answer(name, Json.Write(printed));
             names = new List<string>();
             foreach (var r in answer) foreach (var k in r.Keys) if (!names.Contains(k, StringComparer.OrdinalIgnoreCase)) names.Add(k);
             var cols = names;
             rows = answer.Select(r => cols.Select(c => r.FirstOrDefault(kv => string.Equals(kv.Key, c, StringComparison.OrdinalIgnoreCase)).Value).ToArray()).ToList();
         }
         // A list of rows, one row (an object), or an error: {"error": "text", "code": 1062}.
-        static List<Dictionary<string, object>> Answer(string name)
+        // An answer listed under the call as printed ("name [params]") comes before the one under its name.
+        static List<Dictionary<string, object>> Answer(string name, string ps)
         {
             object o;
-            if (!Data.Section("calls").TryGetValue(name, out o) || o == null) return new List<Dictionary<string, object>>();
+            var calls = Data.Section("calls");
+            if (!calls.TryGetValue(name + " " + ps, out o) && !calls.TryGetValue(name, out o) || o == null) return new List<Dictionary<string, object>>();
             var d = o as Dictionary<string, object>;
             if (d != null && d.ContainsKey("error"))
                 throw new DbException(Data.Text(d["error"]), d.ContainsKey("code") ? Convert.ToInt32(d["code"]) : 0, d.ContainsKey("sub_code") ? Data.Text(d["sub_code"]) : null);

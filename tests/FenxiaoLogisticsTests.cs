@@ -1,0 +1,196 @@
+using Xunit;
+
+// The distributor logistics fee screens (fenxiao/fenxiao/logistics): fee query, postage editors,
+// markups (提点), per-distributor templates and their copies, display fees (展价) and the legacy region view.
+public class FenxiaoLogisticsTests
+{
+    // JSON written with ' for " and ` for an escaped quote inside a string.
+    static string J(string s) { return s.Replace("`", "\\\"").Replace('\'', '"'); }
+
+    const string Supplier = "'local': {'config': [{'key': 'fx_role_mask', 'value': '1'}]}, ";
+    const string Area = "'setting.strategy.LogisticsFee.parseArea': {'json_value': '`北京,天津`'}, ";
+    const string Carriers = "'fenxiao.logistics.FenxiaoLogisticsFee.queryLogistics': ["
+        + "{'logistics_id': 5, 'logistics_name': '顺丰', 'logistics_typename': '快递', 'logistics_enabled': '已启用', 'main_logistics_id': -1},"
+        + "{'logistics_id': 6, 'logistics_name': '中通', 'logistics_typename': '快递', 'logistics_enabled': '未启用', 'main_logistics_id': 0}], "
+        + "'setting.Logistics.salesAll': [{'logistics_id': 5, 'logistics_name': '顺丰'}, {'logistics_id': 6, 'logistics_name': '中通'}], ";
+    const string Bands = "'fenxiao.logistics.FenxiaoLogisticsFee.queryByLogistics': ["
+        + "{'postage_id': 11, 'area': '1,2', 'diff_trunc_mode': 0, 'trunc_mode': 1, 'weight_begin': 0, 'weight_end': 1.5, 'first_weight': 1, 'first_fee': 10.5, 'additional_weight': 1, 'additional_fee': 2},"
+        + "{'postage_id': 11, 'area': '1,2', 'diff_trunc_mode': 0, 'trunc_mode': 1, 'weight_begin': 1.5, 'weight_end': 0, 'first_weight': 1, 'first_fee': 12, 'additional_weight': 1, 'additional_fee': 3}], ";
+
+    static string Run(string calls, params string[] script)
+    {
+        var output = HostRunner.Run(J("{" + Supplier + "'calls': {" + calls.TrimEnd(' ', ',') + "}}"), script);
+        Assert.DoesNotContain("ERROR", output);
+        return output;
+    }
+
+    // query: a carrier's markup, its fees grouped by area and its log; the default row reads the shared -99999 target.
+    [Fact]
+    public void FeeQueryShowsTheMarkupFeesAndLogOfTheChosenCarrier()
+    {
+        var output = Run(Carriers + Bands + Area
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.getFxLogisticsPoint': {'point_type': 2, 'point_scope': 3, 'point_value': 1.5}",
+            "open FenxiaoLogisticsFeeNewWindow", "dump #logistics_list > tr[rec_id=5]", "check #logistics_list > tr[rec_id=5]", "click #logistics_list > tr[rec_id=5]",
+            "dump #point_type", "dump #point_scope", "dump #logistics_fee_list",
+            "check #logistics_list > tr[rec_id=0]", "click #logistics_list > tr[rec_id=0]", "quit");
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryLogistics [0]", output);
+        Assert.Contains("span.main[style=display:none] (display:inline-block) \"主\"", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.getFxLogisticsPoint [0,5]", output);
+        Assert.Contains("span#point_type \"固定金额\"", output);
+        Assert.Contains("span#point_scope \"首重+续重金额\"", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryByLogistics [{\"target_id\":0,\"logistics_id\":5}]", output);
+        Assert.Equal(1, HostRunner.Count(output, "span[field=area] \"北京,天津\""));
+        Assert.Contains("span[field=trunc_mode] \"向上取整\"", output);
+        Assert.Contains("span[field=first_fee] \"10.5\"", output);
+        Assert.Contains("span[field=weight_begin] \"1.5\"", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryLogByLogistics [\"{\\\"type\\\":22,\\\"logistics_id\\\":\\\"0,5\\\"}\"]", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryByLogistics [{\"target_id\":-99999,\"logistics_id\":0}]", output);
+    }
+
+    // editor: weight bands stay contiguous, the last one is open-ended, and only changed areas are sent.
+    [Fact]
+    public void PostageEditorKeepsBandsContiguousAndSavesTheChangedArea()
+    {
+        var output = Run(Carriers + Bands + Area,
+            "open FenxiaoLogisticsFeeNewWindow", "check #logistics_list > tr[rec_id=5]", "click #btn_chg_fee",
+            "click #btn_save",
+            "set \".content-rule:nth-of-type(2) [field=weight_end]\" 5", "click #btn_save",
+            "set \".content-rule:nth-of-type(2) [field=weight_end]\" 0", "set \"#logistics_fee_list [field=weight_end]\" 2",
+            "click #logistics_fee_list #del_row", "click #logistics_fee_list .content-rule:nth-of-type(2) #add_row", "click #btn_save",
+            "click #logistics_fee_list .content-rule:nth-of-type(3) #del_row", "dump #logistics_fee_list", "click #btn_save", "quit");
+        Assert.Contains("OPEN FenxiaoLogisticsPostageNewWindow modal", output);
+        Assert.Contains("ALERT 没有修改资费", output);
+        Assert.Contains("ALERT 最后一条-重量结束范围必须为0!", output);
+        Assert.Contains("ALERT 重量区间为0不可删除", output);
+        Assert.Contains("ALERT 重量结束范围不能为0或空!", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.oldUpdateByLogistics [\"[{\\\"postage\\\":{\\\"target_id\\\":\\\"0\\\",\\\"logistics_id\\\":5,\\\"type\\\":0,\\\"trunc_mode\\\":\\\"1\\\",\\\"path\\\":\\\"1,2\\\",\\\"originArea\\\":\\\"1,2\\\"},"
+            + "\\\"detail\\\":[{\\\"weight_begin\\\":\\\"0\\\",\\\"weight_end\\\":\\\"2\\\",\\\"first_weight\\\":\\\"1\\\",\\\"first_fee\\\":\\\"10.5\\\",\\\"additional_weight\\\":\\\"1\\\",\\\"additional_fee\\\":\\\"2\\\"},"
+            + "{\\\"weight_begin\\\":\\\"2\\\",\\\"weight_end\\\":\\\"0\\\",\\\"first_weight\\\":\\\"1\\\",\\\"first_fee\\\":\\\"12\\\",\\\"additional_weight\\\":\\\"1\\\",\\\"additional_fee\\\":\\\"3\\\"}]}]\",\"n\",0]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.logistics.FenxiaoLogisticsFee.oldUpdateByLogistics"));
+        Assert.Contains("CLOSE FenxiaoLogisticsPostageNewWindow 1", output);
+    }
+
+    // markups: the default row and disabled carriers get none; a discount takes no minus sign; two decimals at most.
+    [Fact]
+    public void MarkupGoesToTheEnabledCarriersWithAValidValue()
+    {
+        var output = Run(Carriers,
+            "open FenxiaoLogisticsFeeNewWindow", "check #logistics_list > tr[rec_id=6]", "click #btn_logistics_point",
+            "check #logistics_list > tr[rec_id=0]", "click #btn_logistics_point",
+            "check #logistics_list > tr[rec_id=5]", "click #btn_logistics_point",
+            "set [field=point_type] 1", "set [field=point_value] -1.5", "dump [field=point_value]",
+            "set [field=point_value] 1.234", "click #btn_save",
+            "set [field=point_type] 2", "set [field=point_value] -1.25", "click #btn_save", "quit");
+        Assert.Contains("ALERT 默认物流不允许设置提点", output);
+        Assert.Contains("ALERT 未启用的物流不允许设置提点", output);
+        Assert.Contains("input[type=text][field=point_value][filter=0~9.] = 1.5", output);
+        Assert.Contains("ALERT 请正确填写提点值(小数点后保留两位)", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.addLogisticsFeePoint [\"{\\\"point_type\\\":\\\"2\\\",\\\"point_scope\\\":\\\"1\\\",\\\"point_value\\\":\\\"-1.25\\\"}\",\"[5]\",0]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.logistics.FenxiaoLogisticsFee.addLogisticsFeePoint"));
+        Assert.Contains("ALERT 提点成功", output);
+    }
+
+    const string ByFx = "'setting.SysSetting.get [`fx_logistics_fee_by_fx`]': {'value': '1'}, "
+        + "'fenxiao.logistics.FenxiaoLogisticsFee.queryLogisticsByFx': [{'model_id': 8, 'model_name': '江浙沪', 'logistics_list_name': '顺丰,中通', 'logistics_typename': '快递', 'logistics_enabled': '已启用', 'logistics_ids': '5,6'}], "
+        + "'fenxiao.logistics.FenxiaoLogisticsFee.getDefaultModelId': {'json_value': '2'}, "
+        + "'setting.Logistics.salesAllOrderByMainLogisticsWithInfoByLogisticsType': [{'logistics_id': 5, 'logistics_name': '顺丰'}, {'logistics_id': 6, 'logistics_name': '中通'}], ";
+
+    // per-distributor templates: a template's fees and log, its editor (name required, deleted areas, forced save), enabling.
+    [Fact]
+    public void DistributorTemplateEditorSavesDeletedAreasAfterConfirmation()
+    {
+        var output = Run(ByFx + Area
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.getLogisticsPostageModel': {'json_value': '{`model_name`: `江浙沪`, `logistics_type`: 1, `logistics_ids`: `5,6`, `erp_id`: ``}'}, "
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.queryByLogistics': [{'postage_id': 11, 'area': '1,2', 'diff_trunc_mode': 1, 'trunc_mode': 2, 'weight_begin': 0, 'weight_end': 0, 'first_weight': 1, 'first_fee': 10.5, 'additional_weight': 1, 'additional_fee': 2}], "
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics': {'json_value': '`模板名称已存在，是否覆盖？`'}",
+            "open FenxiaoLogisticsFeeNewWindow", "dump #logistics_list_by_fx", "check #logistics_list_by_fx > tr[rec_id=8]", "click #logistics_list_by_fx > tr[rec_id=8]",
+            "click #btn_chg_fee", "dump [field=erp_id]", "dump #logistics_by_fx_new", "set [field=model_name] ", "click #btn_save",
+            "set [field=model_name] 江浙沪包邮", "click #delete_area", "click #btn_save",
+            "check #logistics_list_by_fx > tr[rec_id=8]", "click #btn_logistics_start", "quit");
+        Assert.Contains("tr[rec_id=2][logistics_ids=0][is_def=true]", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryByLogistics [{\"target_id\":1,\"logistics_id\":\"5\"}]", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryLogByLogisticsByFx [\"{\\\"type\\\":22,\\\"model_id\\\":8,\\\"target_id\\\":1}\"]", output);
+        Assert.Contains("OPEN FenxiaoLogisticsPostageNewByFxWindow modal", output);
+        Assert.Contains("input[type=text][field=erp_id] = 无", output);
+        Assert.Contains("widget#logistics_by_fx_new[field=logistics_by_fx_new][multiple] = 5,6", output);
+        Assert.Contains("ALERT 请填写模板名称", output);
+        var save = "[\"[{\\\"postage\\\":{\\\"target_id\\\":\\\"1\\\",\\\"logistics_id\\\":5,\\\"type\\\":0},\\\"detail\\\":null}]\","
+            + "\"{\\\"targetId\\\":\\\"1\\\",\\\"logisticsIds\\\":\\\"5,6\\\",\\\"logisticsType\\\":\\\"1\\\",\\\"modelName\\\":\\\"\\\\u6c5f\\\\u6d59\\\\u6caa\\\\u5305\\\\u90ae\\\",\\\"modelId\\\":8,\\\"erpId\\\":\\\"\\\\u65e0\\\"}\",\"1,2\",0,";
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics " + save + "0]\nCONFIRM 模板名称已存在，是否覆盖？ -> yes\nCALL fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics " + save + "1]", output);
+        Assert.Contains("CLOSE FenxiaoLogisticsPostageNewByFxWindow 1", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.copyToFenxiaoLogisticsFee [null,1,\"[8]\"]", output);
+    }
+
+    // copies: a template under a new name (a warning from the server asks first), and whole fee sets onto chosen levels.
+    [Fact]
+    public void CopiesNeedASourceAndATargetAndConfirmTheServersWarning()
+    {
+        var output = Run(ByFx
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.copyLogisticsFeeByFx': {'json_value': '`模板名称已存在，是否继续？`'}, "
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.copyLogisticsFeeByFx [8,`复制模板`,`[6]`,1,1,0]': {'json_value': '``'}, "
+            + "'fenxiao.account.FenxiaoRelation.allFenxiaoList': [{'fenxiao_id': 3, 'nick': '小王'}]",
+            "open FenxiaoLogisticsFeeNewWindow", "check #logistics_list_by_fx > tr[rec_id=8]", "click #copy_logistics_model",
+            "set [field=model_name] 复制模板", "set #logistics_by_fx_new 6", "answer no", "click #btn_ok", "click #btn_ok",
+            "click #btn_logistics_copy", "click #btn_logistics_copy", "dump #copy_cfg_original_list",
+            "click #target_fenxiao_level_list option[value=2]", "click #target_fenxiao_level_list option[value=4]", "click #btn_logistics_copy",
+            "click #btn_logistics_copy", "click widget[name=copy_mode][value=1]", "set #copy_original_mode 1", "click #btn_logistics_copy",
+            "set #fenxiao_list 3", "click #target_fenxiao_level_list option[value=3]", "click #btn_logistics_copy",
+            "click #btn_logistics_copy", "dump widget[name=copy_mode]", "quit");
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.copyLogisticsFeeByFx [8,\"复制模板\",\"[6]\",1,0,0]\nCONFIRM 模板名称已存在，是否继续？ -> no\n", output);
+        Assert.Contains("CONFIRM 模板名称已存在，是否继续？ -> yes\nCALL fenxiao.logistics.FenxiaoLogisticsFee.copyLogisticsFeeByFx [8,\"复制模板\",\"[6]\",1,1,0]\nALERT 复制成功！\nCLOSE CopyFenxiaoLogisticsPostageWindow 1", output);
+        Assert.Equal(2, HostRunner.Count(output, "ALERT 请选择复制对象"));
+        Assert.Contains("option[value=0] {checked} \"全局唯一设置\"", output);
+        Assert.Contains("CONFIRM 此操作将会覆盖掉目标所有资费，是否继续复制? -> yes\nCALL fenxiao.logistics.FenxiaoLogisticsFee.copyLogistics [0,0,\"[2,4]\"]\nALERT 复制成功", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.copyLogistics [1,3,\"[3]\"]", output);
+        Assert.Contains("widget[type=radio][name=copy_mode][value=1] = true {checked}", output);
+    }
+
+    const string Display = "'fenxiao.logistics.FenxiaoDisplayLogisticsFee.queryLogisticsRule': ["
+        + "{'logistics_code': 'global_default', 'logistics_name': '默认', 'enabled_type': 1, 'rule_id': 3},"
+        + "{'logistics_code': 'SF', 'logistics_name': '顺丰快递', 'enabled_type': 0, 'rule_id': 4},"
+        + "{'logistics_code': 'ZTO', 'logistics_name': '中通快递', 'enabled_type': 0, 'rule_id': 0}], "
+        + "'fenxiao.logistics.FenxiaoDisplayLogisticsFee.queryLogisticsPostage': [{'postage_id': 21, 'area': '11000000000000', 'trunc_mode': 3, 'first_weight': 1, 'first_fee': 9.5, 'additional_weight': 1, 'additional_fee': 2}], "
+        + "'setting.strategy.LogisticsFee.parseArea': {'json_value': '`北京`'}, ";
+
+    // display fees (展价): a type's fees by level; enabling needs a fee; failures are listed; disabled types can't be edited.
+    [Fact]
+    public void DisplayFeesAreEnabledOnlyWithAFeeAndFailuresAreListed()
+    {
+        var output = Run(Display
+            + "'fenxiao.logistics.FenxiaoDisplayLogisticsFee.editDisplayLogisticsRuleStatus': {'json_value': '[{`id`: 4, `no`: `SF`, `error`: `资费未完善`}]'}",
+            "open FenxiaoDisplayLogisticsFeeWindow", "dump #logistics_list", "check #logistics_list > tr[logistics_code=SF]", "click #logistics_list > tr[logistics_code=SF]",
+            "dump #logistics_fee_list", "click #btn_chg_fee", "check #logistics_list > tr[logistics_code=ZTO]", "click #btn_logistics_start",
+            "set #fenxiao_level_list 2", "check #logistics_list > tr[logistics_code=SF]", "click #btn_logistics_stop", "dump #error_list", "quit");
+        Assert.Contains("td[field=logistics_enabled] \"禁用\"", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoDisplayLogisticsFee.queryLogisticsPostage [{\"fx_level\":1,\"logistics_code\":\"SF\"}]", output);
+        Assert.Contains("CALL setting.strategy.LogisticsFee.parseArea [\"11\"]", output);
+        Assert.Contains("span[field=trunc_mode] \"四舍五入\"", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoDisplayLogisticsFee.queryLogByLogistics [4]", output);
+        Assert.Contains("ALERT 选择的物流未启用", output);
+        Assert.DoesNotContain("OPEN FenxiaoDisplayLogisticsPostageNewWindow", output);
+        Assert.Contains("ALERT 中通快递未设置资费，请先设置资费在启用", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoDisplayLogisticsFee.queryLogisticsRule [2]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.logistics.FenxiaoDisplayLogisticsFee.editDisplayLogisticsRuleStatus"));
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoDisplayLogisticsFee.editDisplayLogisticsRuleStatus [\"{\\\"4\\\":\\\"SF\\\"}\",0]\nOPEN ErrorListWindow", output);
+        Assert.Contains("资费未完善", output);
+    }
+
+    // display fee editor: an existing type is edited (all four values required, deleted areas sent by postage id); a new one with no area has nothing to save.
+    [Fact]
+    public void DisplayFeeEditorRequiresEveryValueAndSendsDeletedPostages()
+    {
+        var output = Run(Display,
+            "open FenxiaoDisplayLogisticsFeeWindow", "check #logistics_list > tr[logistics_code=global_default]", "click #btn_chg_fee",
+            "dump #logistics", "set [field=first_fee] ", "click #btn_save", "set [field=first_fee] 7.5", "click #btn_save",
+            "check #logistics_list > tr[logistics_code=global_default]", "click #btn_chg_fee", "click #delete_area", "click #btn_save",
+            "click #btn_logistics_add", "click #btn_save", "quit");
+        Assert.Contains("select#logistics[field=logistics_code][delay_fill=fenxiao.logistics.FenxiaoDisplayLogisticsFee.queryLogisticsRule][loaded] = global_default {disabled}", output);
+        Assert.Contains("ALERT 首费不能为空！", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoDisplayLogisticsFee.editDisplayLogisticsRule [3,\"[{\\\"postage\\\":{\\\"fx_level\\\":\\\"1\\\",\\\"logistics_code\\\":\\\"global_default\\\",\\\"trunc_mode\\\":\\\"3\\\",\\\"area\\\":\\\"11\\\",\\\"origin_area\\\":\\\"11\\\",\\\"postage_id\\\":21},"
+            + "\\\"detail\\\":[{\\\"first_weight\\\":\\\"1\\\",\\\"first_fee\\\":\\\"7.5\\\",\\\"additional_weight\\\":\\\"1\\\",\\\"additional_fee\\\":\\\"2\\\"}]}]\",\"n\"]\nALERT 更新成功！", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoDisplayLogisticsFee.editDisplayLogisticsRule [3,\"[{\\\"postage\\\":{\\\"fx_level\\\":\\\"1\\\",\\\"logistics_code\\\":\\\"global_default\\\"},\\\"detail\\\":null}]\",\"21\"]", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoDisplayLogisticsFee.queryLogisticsPostage [{\"fx_level\":1,\"logistics_code\":\"\"}]", output);
+        Assert.Contains("ALERT 没有修改资费", output);
+        Assert.DoesNotContain("addDisplayLogisticsRule", output);
+    }
+}
