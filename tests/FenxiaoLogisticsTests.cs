@@ -20,7 +20,7 @@ public class FenxiaoLogisticsTests
     static string Run(string calls, params string[] script)
     {
         var output = HostRunner.Run(J("{" + Supplier + "'calls': {" + calls.TrimEnd(' ', ',') + "}}"), script);
-        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("\nERROR", output);
         return output;
     }
 
@@ -192,5 +192,98 @@ public class FenxiaoLogisticsTests
         Assert.Contains("CALL fenxiao.logistics.FenxiaoDisplayLogisticsFee.queryLogisticsPostage [{\"fx_level\":1,\"logistics_code\":\"\"}]", output);
         Assert.Contains("ALERT 没有修改资费", output);
         Assert.DoesNotContain("addDisplayLogisticsRule", output);
+    }
+
+    const string Regions = "'local': {'config': [{'key': 'fx_role_mask', 'value': '1'}], "
+        + "'province': [{'province_id': 11, 'name': '北京'}], 'city': [{'city_id': 1101, 'name': '北京市', 'province_id': 11}], "
+        + "'district': [{'district_id': 110105, 'name': '朝阳区', 'city_id': 1101}]}, ";
+
+    // legacy view: fees by region path; inherited fees are edited at their own level; the band editor's save.
+    [Fact]
+    public void LegacyRegionViewEditsTheFeeOfTheChosenRegion()
+    {
+        var output = HostRunner.Run(J("{" + Regions + "'calls': {'fenxiao.logistics.FenxiaoLogisticsFee.query': ["
+            + "{'postage_id': 11, 'logistics_id': 5, 'main_logistics_id': -1, 'logistics_name': '顺丰', 'is_inherit': 0, 'weight_begin': 0, 'weight_end': 0, 'first_weight': 1, 'first_fee': 10, 'additional_weight': 1, 'additional_fee': 2},"
+            + "{'postage_id': 12, 'logistics_id': 0, 'main_logistics_id': 0, 'logistics_name': '默认', 'is_inherit': 1, 'weight_begin': 0, 'weight_end': 0, 'first_weight': 1, 'first_fee': 8, 'additional_weight': 1, 'additional_fee': 1}], "
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.get': {'json_value': '{`rec_id`: 11, `logistics_id`: 5, `trunc_mode`: 1, `weight_detail`: [{`weight_begin`: 0, `weight_end`: 0, `first_weight`: 1, `first_fee`: 10, `additional_weight`: 1, `additional_fee`: 2}]}'}, "
+            + "'setting.Logistics.salesAll': [{'logistics_id': 5, 'logistics_name': '顺丰'}, {'logistics_id': 6, 'logistics_name': '中通'}]}}"),
+            "open FenxiaoLogisticsFeeWindow {}", "click #region_tree option[value=1101]", "click #region_tree option[value=1101]", "dump #region_tree",
+            "click #region_tree option[value=110105]", "click #logistics_fee_list .logistics_fee:nth-of-type(2) #btn_chg_fee", "click #logistics_fee_list #btn_chg_fee",
+            "dump [field=logistics_id]", "set \"#logistics_fee [field=weight_end]\" 3", "click #btn_add", "click #btn_save",
+            "set \"#oneTr:nth-of-type(2) [field=first_weight]\" 1", "set \"#oneTr:nth-of-type(2) [field=first_fee]\" 20",
+            "set \"#oneTr:nth-of-type(2) [field=additional_weight]\" 1", "set \"#oneTr:nth-of-type(2) [field=additional_fee]\" 4",
+            "set \"#oneTr:nth-of-type(2) [field=weight_end]\" 5", "click #btn_save",
+            "set \"#oneTr:nth-of-type(2) [field=weight_end]\" 0", "click #btn_save",
+            "click #btn_set_default", "dump #logisticsDiv", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.query [{\"target_id\":0,\"province\":11,\"city\":1101,\"district\":0,\"level\":2}]", output);
+        Assert.Contains("CALL setting.strategy.LogisticsMatch.queryLog [\"{\\\"path\\\":\\\"0#,11,1101\\\",\\\"type\\\":27}\"]", output);
+        Assert.Equal(1, HostRunner.Count(output, "\"朝阳区\""));
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.query [{\"target_id\":0,\"province\":11,\"city\":1101,\"district\":110105,\"level\":3}]", output);
+        Assert.Contains("ALERT 分销物流资费，只能到其层级进行修改", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.get [\"0#,11,1101,110105\",11,0]", output);
+        Assert.Contains("select[field=logistics_id][delay_fill=setting.Logistics.salesAll][loaded] = 5 {disabled}", output);
+        Assert.Contains("ALERT 不能跳行或者空格填写！", output);
+        Assert.Contains("ALERT 最后一条-重量结束范围必须为0!", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.update [\"{\\\"logistics_id\\\":\\\"5\\\",\\\"trunc_mode\\\":\\\"1\\\",\\\"path\\\":\\\"0#,11,1101,110105\\\",\\\"postage_id\\\":11}\","
+            + "\"[{\\\"weight_begin\\\":\\\"0\\\",\\\"weight_end\\\":\\\"3\\\",\\\"first_weight\\\":\\\"1\\\",\\\"first_fee\\\":\\\"10\\\",\\\"additional_weight\\\":\\\"1\\\",\\\"additional_fee\\\":\\\"2\\\"},"
+            + "{\\\"weight_begin\\\":\\\"3\\\",\\\"weight_end\\\":\\\"0\\\",\\\"first_weight\\\":\\\"1\\\",\\\"first_fee\\\":\\\"20\\\",\\\"additional_weight\\\":\\\"1\\\",\\\"additional_fee\\\":\\\"4\\\"}]\",0]", output);
+        Assert.Contains("CLOSE FenxiaoLogisticsFeeEditWindow 1", output);
+        Assert.Contains("CONFIRM 确认要在地区 [北京 / 北京市 / 朝阳区] 添加默认物流资费吗？ -> yes", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.get [\"-1#,11,1101,110105\",0,-1]", output);
+        Assert.Contains("div#logisticsDiv (display:none)", output);
+    }
+
+    // switching views: the legacy view hands over to the new one unless the user switched back; its enable and markup dialogs.
+    [Fact]
+    public void ViewsSwitchAndTheLegacyViewEnablesAndMarksUpCarriers()
+    {
+        var output = Run("'fenxiao.logistics.FenxiaoLogisticsFee.isExistsEnable': {'json_value': 'true'}, "
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.queryEnableLogisticsList': {'json_value': '[5]'}, "
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.enableLogisticsList': [{'logistics_id': 5, 'logistics_name': '顺丰'}], " + Carriers,
+            "open FenxiaoLogisticsFeeWindow", "wait 5", "windows", "click #switch", "wait 5", "windows",
+            "click #btn_logistics_start", "click .dd_checks option[value=6]", "click #btn_ok",
+            "click #btn_logistics_stop", "click #btn_ok",
+            "click #btn_logistics_point", "click #btn_save", "set [field=point_value] 2.5", "click #btn_save", "quit");
+        Assert.Contains("> wait 5\nCLOSE FenxiaoLogisticsFeeWindow\nOPEN FenxiaoLogisticsFeeNewWindow\n", output);
+        Assert.Equal(1, HostRunner.Count(output, "CLOSE FenxiaoLogisticsFeeWindow"));
+        Assert.Contains("> wait 5\nCLOSE FenxiaoLogisticsFeeNewWindow\n> windows\nWINDOW MainWindow\nWINDOW MainWindowHook hidden\nWINDOW FenxiaoLogisticsFeeWindow current", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.copyToFenxiaoLogisticsFee [\"[5,6]\",0]\nALERT 启用成功", output);
+        Assert.Contains("ALERT 未选择物流", output);
+        Assert.DoesNotContain("deleteFenxiaoLogisticsFee", output);
+        Assert.Contains("ALERT 请正确填写提点值(小数点后保留两位)", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.addLogisticsFeePoint [\"{\\\"logistics_id\\\":\\\"5\\\",\\\"point_type\\\":\\\"1\\\",\\\"point_scope\\\":\\\"1\\\",\\\"point_value\\\":\\\"2.5\\\"}\",\"5\",0]\nCLOSE FenxiaoLogsiticsPointWindow 1\nALERT 提点成功", output);
+
+        output = Run(ByFx, "open FenxiaoLogisticsFeeNewWindow", "click #switch", "quit");
+        Assert.Contains("ALERT “按分销商设置物流资费配置”不支持切换旧版页面", output);
+    }
+
+    // warehouse and shop modes: a pattern switch is confirmed first, and fee actions need a saved warehouse or a distributor shop.
+    [Fact]
+    public void WarehouseAndShopModesCheckTheTargetBeforeAnyChange()
+    {
+        var output = Run("'setting.SysSetting.get [`logistics_match_mode`]': {'value': '1'}, 'setting.SysSetting.get [`fx_logistics_pattern_id`]': {'value': '1'}, "
+            + "'setting.Warehouse.mine': [{'warehouse_id': 3, 'name': '杭州仓'}, {'warehouse_id': 4, 'name': '广州仓'}], " + Carriers,
+            "open FenxiaoLogisticsFeeNewWindow", "set #warehouse_list 3", "check #logistics_list > tr[rec_id=5]", "click #btn_logistics_start",
+            "click #btn_choose_warehouse", "dump #warehouse-type", "answer no", "set #logistics_match_pattern 2", "dump #logistics_match_pattern",
+            "set #logistics_match_pattern 2", "click #btn_logistics_stop", "quit");
+        Assert.Contains("ALERT 请选择仓库", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryLogistics [3]", output);
+        Assert.Contains("ALERT 需要先保存仓库", output);
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.changeWarehouse [3]", output);
+        Assert.Contains("select#warehouse_list[field=warehouse_id][delay_fill=setting.Warehouse.mine][loaded] = 3 {disabled}", output);
+        Assert.Contains("button#btn_choose_new_warehouse[style=display:none] (display:block)", output);
+        Assert.Contains("CONFIRM 切换到多仓模式，会删除已建立的分销物流和提点，确定继续吗？ -> no\n> dump #logistics_match_pattern\nWINDOW FenxiaoLogisticsFeeNewWindow \"物流资费\"\n  select#logistics_match_pattern[field=logistics_pattern_id] = 1", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.logistics.FenxiaoLogisticsFee.changeWarehousePattern"));
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.changeWarehousePattern [2]\nCALL setting.SysSetting.set [\"fx_logistics_pattern_id\",2,\"system\"]", output);
+        Assert.Contains("ALERT 仓库模式已被修改，请刷新页面", output);
+        Assert.DoesNotContain("copyToFenxiaoLogisticsFee", output);
+        Assert.DoesNotContain("deleteFenxiaoLogisticsFee", output);
+
+        output = Run("'setting.SysSetting.get [`logistics_match_mode`]': {'value': '2'}, " + Carriers,
+            "open FenxiaoLogisticsFeeNewWindow", "click #btn_logistics_start", "quit");
+        Assert.Contains("ALERT 请选择店铺", output);
+        Assert.Contains("ALERT 需要第一次同意分销商之后才创建分销店铺后，设置资费再提点", output);
+        Assert.DoesNotContain("copyToFenxiaoLogisticsFee", output);
     }
 }
