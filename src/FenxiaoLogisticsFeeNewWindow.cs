@@ -225,7 +225,7 @@ namespace LorreZo.Control
             listLogistics.Append(baseLogistics);
             baseLogistics.Bind(defaultLogiRow);
             baseLogistics.SetAttr("rec_id", defaultLogiModelId);
-            baseLogistics.SetAttr("logistics_ids", "0");
+            baseLogistics.SetData("logistics_ids", "0");
             baseLogistics.SetAttr("is_def", true);
             foreach (var row in ret)
             {

@@ -106,8 +106,9 @@ public class FenxiaoLogisticsTests
             "open FenxiaoLogisticsFeeNewWindow", "dump #logistics_list_by_fx", "check #logistics_list_by_fx > tr[rec_id=8]", "click #logistics_list_by_fx > tr[rec_id=8]",
             "click #btn_chg_fee", "dump [field=erp_id]", "dump #logistics_by_fx_new", "set [field=model_name] ", "click #btn_save",
             "set [field=model_name] 江浙沪包邮", "click #delete_area", "click #btn_save",
-            "check #logistics_list_by_fx > tr[rec_id=8]", "click #btn_logistics_start", "quit");
-        Assert.Contains("tr[rec_id=2][logistics_ids=0][is_def=true]", output);
+            "check #logistics_list_by_fx > tr[rec_id=8]", "click #btn_logistics_start",
+            "check #logistics_list_by_fx > tr[rec_id=2]", "click #logistics_list_by_fx > tr[rec_id=2]", "quit");
+        Assert.Contains("tr[rec_id=2][data-logistics_ids=0][is_def=true]", output);
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryByLogistics [{\"target_id\":1,\"logistics_id\":\"5\"}]", output);
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryLogByLogisticsByFx [\"{\\\"type\\\":22,\\\"model_id\\\":8,\\\"target_id\\\":1}\"]", output);
         Assert.Contains("OPEN FenxiaoLogisticsPostageNewByFxWindow modal", output);
@@ -119,6 +120,8 @@ public class FenxiaoLogisticsTests
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics " + save + "0]\nCONFIRM 模板名称已存在，是否覆盖？ -> yes\nCALL fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics " + save + "1]", output);
         Assert.Contains("CLOSE FenxiaoLogisticsPostageNewByFxWindow 1", output);
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.copyToFenxiaoLogisticsFee [null,1,\"[8]\"]", output);
+        // The default template's fees are the shared default carrier's (0) under -99999.
+        Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryByLogistics [{\"target_id\":-99999,\"logistics_id\":\"0\"}]", output);
     }
 
     // copies: a template under a new name (a warning from the server asks first), and whole fee sets onto chosen levels.
