@@ -1,12 +1,13 @@
 // Stand-in host's data-bound controls: the script methods that src/ElementExtension.cs calls to
 // fill a list view or a select from a server call ("bind", "page_bind", "bind_select", and "refresh",
-// which repeats the element's last one), and the list view's "row_template" (the element that its
-// row_template attribute selects). Any other element bound is a form: its [field] elements take the
+// which repeats the element's last one), and the list view's "row_template" (a new copy of the element
+// that its row_template attribute selects). Any other element bound is a form: its [field] elements take the
 // first row's values. The call
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
-// none. A select gets one option per row: the first column is its value, the second its text.
+// none (a header cell's transform attribute names the code-to-label table that its column's cells
+// show through). A select gets one option per row: the first column is its value, the second its text.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -24,7 +25,7 @@ namespace Host
         {
             if (name == "row_template") {
                 var t = e.Owner.QuerySelector(e.GetAttribute("row_template") ?? "");
-                return t == null ? null : new Htmlayout.Element(Dom.H(t));
+                return t == null ? null : new Htmlayout.Element(Dom.H(Dom.Clone(t)));
             }
             KeyValuePair<string, object[]> last;
             if (name != "refresh") bound[e] = new KeyValuePair<string, object[]>(name, args);
@@ -42,13 +43,6 @@ namespace Host
             return null;
         }
 
-        // A select that fills itself when opened ([delay_fill] names its call) does so before its value is first set.
-        public static void DelayFill(IElement e)
-        {
-            if (!Dom.IsSelect(e) || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
-            FillSelect(e, DB.Rows(e.GetAttribute("delay_fill")));
-            e.SetAttribute("loaded", "");
-        }
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
@@ -69,7 +63,8 @@ namespace Host
             var kids = e.Children.ToList();
             var header = kids.Where((k, i) => i < fixedRows || k.ClassList.Contains("header")).ToList();
             foreach (var k in kids.Except(header)) k.Remove();
-            var fields = header.SelectMany(h => h.QuerySelectorAll("[field]")).Select(c => c.GetAttribute("field")).ToList();
+            var heads = header.SelectMany(h => h.QuerySelectorAll("[field]")).ToList();
+            var fields = heads.Select(c => c.GetAttribute("field")).ToList();
             foreach (var row in rows) {
                 var tr = e.Owner.CreateElement("tr");
                 object id;
@@ -80,6 +75,9 @@ namespace Host
                     td.SetAttribute("field", f);
                     object v;
                     td.TextContent = row.TryGetValue(f, out v) ? Data.Text(v) ?? "" : "";
+                    // A header cell's transform names the program's code-to-label table for its column.
+                    var t = heads.Where(h => h.GetAttribute("field") == f).Select(h => h.GetAttribute("transform")).FirstOrDefault();
+                    if (t != null) td.TextContent = LorreZo.Service.Session.Transform(t, td.TextContent);
                     tr.AppendChild(td);
                 }
                 e.AppendChild(tr);
