@@ -489,7 +489,9 @@ namespace Host
         public static void Choose(IElement select, IElement option)
         {
             if (Multiple(select)) Set(option, "checked", !Has(option, "checked"));
-            else foreach (var o in select.QuerySelectorAll("option")) { Set(o, "checked", o == option); Set(o, "current", o == option); }
+            else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
+            // A tree's chosen item is also its current one.
+            if (select.GetAttribute("type") == "tree") foreach (var o in select.QuerySelectorAll("option")) Set(o, "current", o == option);
             if (IsDropdown(select)) Caption(select);
         }
         static IElement SelectedOption(IElement select)

@@ -184,7 +184,8 @@ namespace Host
             case "close":
                 var w = Named(cls);
                 if (w != null) Close(w, Window.IDCANCEL);
-                return w != null;
+                // Whether the window was there and is closed now.
+                return w != null && !Open.Contains(w);
             }
             Console.WriteLine("HOST MainWindow." + name + " " + Json.Write(args));
             return null;
