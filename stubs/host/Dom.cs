@@ -448,6 +448,8 @@ namespace Host
         {
             return e.LocalName == "select" || (e.LocalName == "widget" && (Type(e) == "select" || IsDropdown(e) || (Type(e) == "" && e.HasAttribute("multiple"))));
         }
+        // Several choices: [multiple], or the program's dropdown of checks (class dd_checks, as MultipleSelectInput makes it).
+        static bool Multiple(IElement e) { return e.HasAttribute("multiple") || e.ClassList.Contains("dd_checks"); }
         static bool IsDropdown(IElement e) { return e.LocalName == "widget" && Type(e) == "select-dropdown"; }
         // A dropdown shows the text of its chosen option in its first child, a caption.
         static void Caption(IElement e)
@@ -460,7 +462,7 @@ namespace Host
         static int CtlType(IElement e)
         {
             var t = Type(e);
-            if (IsSelect(e)) return e.HasAttribute("multiple") ? 8 : t == "dropdown" || IsDropdown(e) ? 9 : 7;
+            if (IsSelect(e)) return Multiple(e) ? 8 : t == "dropdown" || IsDropdown(e) ? 9 : 7;
             switch (e.LocalName) {
             case "input":
             case "widget":
@@ -488,9 +490,11 @@ namespace Host
         // A click on an option: in a select of several choices it toggles, otherwise it becomes the only checked option.
         public static void Choose(IElement select, IElement option)
         {
-            if (select.HasAttribute("multiple")) Set(option, "checked", !Has(option, "checked"));
+            if (Multiple(select)) Set(option, "checked", !Has(option, "checked"));
             else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
             values.Remove(select);
+            // A tree's chosen item is also its current one.
+            if (select.GetAttribute("type") == "tree") foreach (var o in select.QuerySelectorAll("option")) Set(o, "current", o == option);
             if (IsDropdown(select)) Caption(select);
         }
         static IElement SelectedOption(IElement select)
@@ -506,7 +510,7 @@ namespace Host
                 // Several choices give an array of the checked options' values (numbers where they are numbers), or null;
                 // one choice gives its option's value, a number where it is one.
                 Func<IElement, object> optionValue = o => { var t = o.GetAttribute("value") ?? o.TextContent; int n; return int.TryParse(t, out n) ? (object)n : t; };
-                if (e.HasAttribute("multiple")) {
+                if (Multiple(e)) {
                     var all = e.QuerySelectorAll("option[hl-checked]").Select(optionValue).ToList();
                     return all.Count == 0 ? null : all;
                 }
@@ -542,10 +546,10 @@ namespace Host
                 }
                 var list = v as System.Collections.IEnumerable;
                 var wanted = new HashSet<string>(list != null && !(v is string) ? list.Cast<object>().Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))
-                    : e.HasAttribute("multiple") ? s.Split(',') : new[] { s });
+                    : Multiple(e) ? s.Split(',') : new[] { s });
                 foreach (var o in e.QuerySelectorAll("option")) Set(o, "checked", wanted.Contains(o.GetAttribute("value") ?? o.TextContent));
                 // A value that none of its options has leaves a select of one choice with none chosen.
-                if (!e.HasAttribute("multiple") && e.QuerySelector("option[hl-checked]") == null) values[e] = null; else values.Remove(e);
+                if (!Multiple(e) && e.QuerySelector("option[hl-checked]") == null) values[e] = null; else values.Remove(e);
                 if (IsDropdown(e)) Caption(e);
             } else if (e.LocalName == "textarea") {
                 e.TextContent = s;
