@@ -41,7 +41,7 @@ namespace LorreZo.Control
             {
                 throw new AlertException("未开通供销商模块");
             }
-            BindAttach(new Dictionary<string, string>(){
+            this.BindAttach(new Dictionary<string, string>(){
                 {"#rule_log_list","fenxiao.commission.FenxiaoCommission.getLog" },
             });
             Q("#fenxiao_list").DbBindSelect("fenxiao.account.FenxiaoRelation.allFenxiaoList");
@@ -152,7 +152,7 @@ namespace LorreZo.Control
                 return;
             }
             // The log tab is bound lazily with the clicked rule's id.
-            BindTab("#bottom_tabs", OnBindTab, tr.RecId());
+            this.BindTab("#bottom_tabs", OnBindTab, tr.RecId());
         }
 
 

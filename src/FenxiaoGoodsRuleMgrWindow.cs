@@ -24,7 +24,7 @@ namespace LorreZo.Control
                 throw new AlertException("未开通供销商模块");
             }
             // The log list is bound lazily. OnSelectOrder rebinds it per rule through BindTab.
-            BindAttach(new Dictionary<string, string>
+            this.BindAttach(new Dictionary<string, string>
             {
                 {"#rule_log_list", "fenxiao.goods.InProviderGoods.getRuleLog"}
             });
@@ -51,7 +51,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            var ps = ToQueryParam(".flat_bar", "[qp]");
+            var ps = this.ToQueryParam(".flat_bar", "[qp]");
 
             Q("#rule_list").DbPageBind("fenxiao.goods.InProviderGoods.queryRestrictGoodsRules", ps);
         }
@@ -174,7 +174,7 @@ namespace LorreZo.Control
                 return;
             }
             // 防止重复查询loghost
-            BindTab("#bottom_tabs", OnBindTab, tr.RecId());
+            this.BindTab("#bottom_tabs", OnBindTab, tr.RecId());
         }
 
         private void OnBindTab(string name, Element el, int ruleId)

@@ -73,7 +73,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(goodsRow) != 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, goodsRow) != 1)
             {
                 return;
             }
@@ -152,7 +152,7 @@ namespace LorreZo.Control
                 isFxRelation = true,
                 ShowTip = true
             };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(suiteParams) != 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteParams) != 1)
             {
                 return;
             }
@@ -272,7 +272,7 @@ namespace LorreZo.Control
                 this.Alert("单次调整数量不能超过500条");
                 return;
             }
-            if (this.DoModal<GoodBatchChangePriceWindow, List<long>>(itemIds) == 1)
+            if (this.DoModal<GoodBatchChangePriceWindow, List<long>>(null, itemIds) == 1)
             {
                 refreshGoodsList(itemIds);
             }
@@ -360,7 +360,7 @@ namespace LorreZo.Control
         {
             // A rule id of 0 is passed into the rule editor.
             var ruleId = 0;
-            if (this.DoModal<DefaultPriceRuleEditWindow, int>(ruleId) == 1)
+            if (this.DoModal<DefaultPriceRuleEditWindow, int>(null, ruleId) == 1)
             {
                 goodsPriceList.DbRefresh();
             }
@@ -552,7 +552,7 @@ namespace LorreZo.Control
             //弹出供销-分销商品策略限定窗口,放入供销货品item_id
             var itemId = (selectEle.GetData("item_id", 0)).ToLong();
             var itemIds = new List<long> { itemId };
-            this.DoModal<ProviderGoodsAllowFenxiaoWindow, List<long>>(itemIds);
+            this.DoModal<ProviderGoodsAllowFenxiaoWindow, List<long>>(null, itemIds);
         }
         #endregion
 
@@ -596,7 +596,7 @@ namespace LorreZo.Control
             addfenxiaogoodsParams.TransformFx = false;
             addfenxiaogoodsParams.ItemidList = itemIds;
             addfenxiaogoodsParams.GoodsType = goods_type;
-            int result2 = this.DoModal<LeftOverGoodsSetWindow, FxSetLeftOverGoodsParams>(addfenxiaogoodsParams);
+            int result2 = this.DoModal<LeftOverGoodsSetWindow, FxSetLeftOverGoodsParams>(null, addfenxiaogoodsParams);
             if (result2 == 1)
             {
                 goodsPriceList.DbRefresh();
@@ -688,7 +688,7 @@ namespace LorreZo.Control
                 else
                 {
                     var ruleId = 0;
-                    if (this.DoModal<DefaultPriceRuleEditWindow, int>(ruleId) == 1)
+                    if (this.DoModal<DefaultPriceRuleEditWindow, int>(null, ruleId) == 1)
                     {
                         goodsPriceList.DbRefresh();
                         return true;

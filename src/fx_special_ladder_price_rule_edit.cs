@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using CommonUtil;
 using fastJSON;
+using JSON = fastJSON.JSON;
 using Htmlayout;
 using LorreZo.Model;
 
@@ -96,7 +97,7 @@ namespace LorreZo.Control
                     .Append(goodsObj["tiered_price_list"]).Append("</td>")
                     .Append("</tr>");
             }
-            Q("#goods_list").SetHtml(sb.ToString(), SET_HTML.SET_INNER);
+            Q("#goods_list").SetHtml(sb.ToString(), Element.SIH_REPLACE_CONTENT);
         }
 
         protected override void OnUnload()
@@ -484,7 +485,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "导入失败货品",
-                    Head = new CommonUtil.TupleList<string, string>
+                    Head = new CommonUtil.TupleList
                     {
                         {"item_no","商家编码" },
                         { "error","错误原因"}

@@ -95,7 +95,7 @@ namespace LorreZo.Control
             }
             // The edit dialog receives the checked row's id; the list is refreshed only when the
             // dialog returns 1.
-            if (DoModal<SpecialPriceRuleEditWindow, int>(paras: selectedItem.RecId()) == 1)
+            if (DoModal<SpecialPriceRuleEditWindow, int>(null, selectedItem.RecId()) == 1)
             {
                 ruleList.DbRefresh();
             }

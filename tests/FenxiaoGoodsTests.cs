@@ -1,0 +1,120 @@
+using Xunit;
+
+// Supplier goods, pricing and commission screens, and the distribution statistics.
+public class FenxiaoGoodsTests
+{
+    // The supplier (bit 1) or reseller (bit 2) role, read from the local config.
+    static string Data(string role, string calls)
+    {
+        return @"{""local"": {""config"": [{""key"": ""fx_role_mask"", ""value"": """ + role + @"""}]}, ""calls"": {" + calls + "}}";
+    }
+
+    [Fact]
+    public void RestrictRuleIsCreatedWithTheGoodsPickedInTheSelector()
+    {
+        var output = HostRunner.Run(Data("1", @"""fenxiao.goods.InProviderGoods.querySimpleGoodsItem"": [{""rec_id"": 31, ""item_id"": 31, ""item_no"": ""A31"", ""goods_name"": ""杯子""}, {""rec_id"": 32, ""item_id"": 32, ""item_no"": ""A32"", ""goods_name"": ""碗""}],
+            ""fenxiao.goods.InProviderGoods.createRestrictGoodsRule"": {""json_value"": ""9""}"),
+            "open FenxiaoGoodsRuleMgrWindow", "click #btn_new", "set [field=rule_name] 限定B", "click #btn_add",
+            "check #goods_list > tr[rec_id=31]", "check #goods_list > tr[rec_id=32]", "dblclick #goods_list > tr[rec_id=32]", "click #btn_save",
+            "dump #goods_list", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.querySimpleGoodsItem [\"{\\\"goods_type\\\":1}\",null]", output);
+        Assert.Contains("tr[rec_id=32][changed][data-item_id=32]", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.createRestrictGoodsRule [\"{\\\"rule_name\\\":\\\"\\\\u9650\\\\u5b9aB\\\",\\\"remark\\\":\\\"\\\"}\",\"[]\",\"[31,32]\"]", output);
+        Assert.Contains("CLOSE FenxiaoGoodsRuleEditWindow 1", output);
+    }
+
+    [Fact]
+    public void ApprovedRuleIsNotEditedAndSavedGoodsAreSentAsDeletionsButNeverAll()
+    {
+        var output = HostRunner.Run(Data("1", @"""fenxiao.goods.InProviderGoods.queryRestrictGoodsRules"": [{""rec_id"": 5, ""enabled_type"": 40}, {""rec_id"": 6, ""enabled_type"": 20}],
+            ""fenxiao.goods.InProviderGoods.getRestrictGoodsRule"": {""json_value"": ""{\""rule_id\"":5,\""rule_name\"":\""A\"",\""remark\"":\""\"",\""fenxiao_list\"":[],\""goods_list\"":[{\""item_id\"":31,\""item_no\"":\""A31\"",\""goods_no\"":\""G1\"",\""goods_name\"":\""杯子\"",\""spec_name\"":\""\"",\""spec_code\"":\""\"",\""goods_type\"":1},{\""item_id\"":32,\""item_no\"":\""A32\"",\""goods_no\"":\""G2\"",\""goods_name\"":\""碗\"",\""spec_name\"":\""\"",\""spec_code\"":\""\"",\""goods_type\"":1}]}""}"),
+            "open FenxiaoGoodsRuleMgrWindow", "check #rule_list > tr[rec_id=6]", "click #btn_chg",
+            "check #rule_list > tr[rec_id=5]", "dblclick #rule_list > tr[rec_id=5]", "wait 5",
+            "check #goods_list > tr[rec_id=31]", "click #btn_delete", "click #btn_save",
+            "check #rule_list > tr[rec_id=5]", "dblclick #rule_list > tr[rec_id=5]", "wait 5",
+            "check #goods_list > tr", "click #btn_delete", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 该状态不能编辑", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.updateRestrictGoodsRule [5,\"{\\\"rule_name\\\":\\\"A\\\",\\\"remark\\\":\\\"\\\"}\",\"[]\",\"[]\",\"[31]\"]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.goods.InProviderGoods.updateRestrictGoodsRule"));
+        Assert.Contains("ALERT 货品列表不能为空", output);
+    }
+
+    [Fact]
+    public void CommissionRuleSendsTheLevelMaskAndRefusesBadDatesTargetsAndRates()
+    {
+        var output = HostRunner.Run(Data("1", @"""fenxiao.commission.FenxiaoCommission.queryCommissionRule"": [{""rec_id"": 8, ""status"": 10}],
+            ""fenxiao.commission.FenxiaoCommission.createCommissionRule"": {""json_value"": ""9""},
+            ""fenxiao.commission.FenxiaoCommission.getCommissionRuleById"": {""json_value"": ""{\""rule_name\"":\""A\"",\""rule_priority\"":2,\""fx_level_mask\"":5,\""fenxiao_list\"":\""\"",\""time_type\"":1,\""rule_type\"":2,\""calc_method\"":1,\""calc_value\"":\""3\"",\""start_time\"":\""2026-01-01\"",\""end_time\"":\""2026-12-31\""}""}"),
+            "open FxCommissionRuleMgrWindow", "click #btn_new", "set [field=rule_name] 新佣金",
+            "set [field=start_time] 2026-05-01", "set [field=end_time] 2026-04-01", "click #btn_save",
+            "set [field=end_time] 2026-06-01", "click #btn_save",
+            "check [field=fx_lv2]", "check [field=fx_lv4]", "set [field=calc_method] 2", "set [field=calc_value] 1.5", "click #btn_save",
+            "set [field=calc_value] 0.25", "click #btn_save",
+            "check #rule_list > tr[rec_id=8]", "click #btn_edit", "dump #rule_info", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 策略有效期开始时间不得晚于结束时间", output);
+        Assert.Contains("ALERT 分销商和分销商等级至少指定一个！", output);
+        Assert.Contains("ALERT 固定百分比可填写大于0小于1的正数，小数点后保留两位！", output);
+        Assert.Contains("CALL fenxiao.commission.FenxiaoCommission.createCommissionRule [\"{\\\"rule_name\\\":\\\"\\\\u65b0\\\\u4f63\\\\u91d1\\\",\\\"rule_priority\\\":null,\\\"fx_level_mask\\\":10,", output);
+        Assert.Contains("CONFIRM 是否确认修改正在启用中的策略？ -> yes", output);
+        Assert.Contains("widget[type=checkbox][field=fx_lv3] = true", output);
+        Assert.Contains("widget[type=radio][name=rule_type][value=2] = true", output);
+        Assert.Contains("CALL fenxiao.commission.FenxiaoCommission.updateCommissionRule [8,\"{\\\"rule_name\\\":\\\"A\\\",\\\"rule_priority\\\":2,\\\"fx_level_mask\\\":5,\\\"fenxiao_list\\\":null,\\\"time_type\\\":\\\"1\\\",\\\"rule_type\\\":\\\"2\\\",\\\"calc_method\\\":\\\"1\\\",\\\"calc_value\\\":\\\"3\\\",", output);
+    }
+
+    [Fact]
+    public void DefaultPriceRuleNeedsBothSourcesAndFillsBlankLevelsWithDefaults()
+    {
+        var output = HostRunner.Run(Data("1", @"""fenxiao.goods.InProviderGoods.hasGxGoods"": {""json_value"": ""true""}"),
+            "open DefaultPriceRuleEditWindow", "click #btn_save", "set #base_price_origin 2", "click #btn_save", "set #fixed_price_origin 3", "click #btn_save",
+            "check [field^=is_fixed_price_lv]", "set [field=base_price_dis_lv1] 3", "click #btn_save",
+            "set [field=base_price_dis_lv1] ", "set [field=add_price_lv2] 1.5", "click #btn_save",
+            "open DefaultPriceRuleEditWindow", "click #btn_reset", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择基础价", output);
+        Assert.Contains("ALERT 请选择固定价", output);
+        Assert.Contains("ALERT 1级分销价—基础价或固定价至少选择一个", output);
+        Assert.Contains("ALERT 请正确填写1级分销价—基础价折扣(0~2之间的小数，小数点后保留两位)", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.setDefaultPriceRule [\"{\\\"base_price_origin\\\":\\\"2\\\",\\\"fixed_price_origin\\\":\\\"3\\\",\\\"is_base_price_lv1\\\":false,\\\"base_price_dis_lv1\\\":1,\\\"is_fixed_price_lv1\\\":true,\\\"fixed_price_pct_lv1\\\":1,\\\"add_price_lv1\\\":0,\\\"is_base_price_lv2\\\":false,\\\"base_price_dis_lv2\\\":1,\\\"is_fixed_price_lv2\\\":true,\\\"fixed_price_pct_lv2\\\":1,\\\"add_price_lv2\\\":\\\"1.5\\\",", output);
+        Assert.Contains("ALERT 设置成功！\nCLOSE DefaultPriceRuleEditWindow", output);
+        Assert.Contains("ALERT 当前存在已经关联的供销商品", output);
+        Assert.DoesNotContain("CONFIRM 重置后", output);
+    }
+
+    [Fact]
+    public void RelatedGoodsAreAddedOnceAndLinkedTogether()
+    {
+        var output = HostRunner.Run(Data("1", @"""goods.GoodsSpec.batchQuery"": [{""rec_id"": 11, ""spec_no"": ""S11""}, {""rec_id"": 12, ""spec_no"": ""S12""}],
+            ""goods.GoodsSpec.getAdapter"": [{""spec_id"": 11, ""spec_no"": ""S11"", ""goods_name"": ""杯子""}]"),
+            "open RelatedGoodsSelectWindow", "set [qp=goods_name] 杯", "click #btn_search", "click #btn_save",
+            "check #goods_list > tr[rec_id=11]", "dblclick #goods_list > tr[rec_id=11]", "dblclick #goods_list > tr[rec_id=11]",
+            "dump #spec_select_list", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL goods.GoodsSpec.batchQuery [\"{\\\"goods_name\\\":\\\"\\\\u676f\\\",\\\"is_fenxiao\\\":true}\"]", output);
+        Assert.Contains("ALERT 请选择货品", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL goods.GoodsSpec.getAdapter [\"[11]\"]"));
+        Assert.Equal(1, HostRunner.Count(output, "td[field=spec_no] \"S11\"\n"));
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.relationProviderGoods [\"[11]\"]\nCLOSE RelatedGoodsSelectWindow", output);
+    }
+
+    [Fact]
+    public void StatisticsQueryFollowsTheChosenModeKeptForTheNextOpening()
+    {
+        var output = HostRunner.Run(Data("1", ""),
+            "open StaGxDaySell", "set #start_date 2026-12-01", "click #opt_query_mode > option[mode=2]", "close",
+            "open StaGxDaySell", "dump #btn_query_type", "close",
+            "open GxStaSpecDaySellWindow", "click #opt_query_mode > option[mode=3]",
+            "open SellManStaGxDaySell", "click #opt_query_mode > option[mode=4]",
+            "open StaFxDaySell", "quit");
+        Assert.DoesNotContain("ERROR System", output);
+        Assert.Contains("CALL fenxiao.statistic.FenxiaoSalesStatistic.gxStatSalesDayByDate [\"{\\\"start_date\\\":\\\"2026-12-01\\\"}\"]", output);
+        Assert.Contains("XCALL table#day_sell_list attach [\"fenxiao.statistic.FenxiaoSalesStatistic.gxStatSalesDayByDate\"]", output);
+        Assert.Contains("button#btn_query_type \"按日期汇总\"", output);
+        Assert.Contains("CALL fenxiao.statistic.FenxiaoSalesStatistic.gxStatSpecDaysellQuerySpec [\"{\\\"group_type\\\":3}\",\"[]\"]", output);
+        Assert.Contains("CALL fenxiao.statistic.FenxiaoSalesStatistic.gxStatSellManByDate [\"{}\"]", output);
+        Assert.Contains("ALERT 未开通分销商模块", output);
+        Assert.DoesNotContain("CALL fenxiao.statistic.FenxiaoSalesStatistic.fxStatSalesDay", output);
+    }
+}
