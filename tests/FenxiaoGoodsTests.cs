@@ -42,6 +42,25 @@ public class FenxiaoGoodsTests
     }
 
     [Fact]
+    public void ImportedGoodsJoinTheRuleAndFailedRowsAreListed()
+    {
+        var output = HostRunner.Run(@"{""local"": {""config"": [{""key"": ""fx_role_mask"", ""value"": ""1""}]}, ""returns"": {""importQuery"": 7},
+            ""calls"": {""fenxiao.goods.InProviderGoods.importFxSpecialPriceRuleGoods"": [
+              {""item_id"": 41, ""item_no"": ""B41"", ""spec_name"": """", ""spec_code"": """", ""goods_no"": ""G4"", ""goods_name"": ""盘子"", ""goods_type"": """", ""error_message"": """"},
+              {""item_id"": 42, ""item_no"": ""B42"", ""error_message"": ""货品不存在""}],
+              ""fenxiao.goods.InProviderGoods.createRestrictGoodsRule"": {""json_value"": ""3""}}}",
+            "open FenxiaoGoodsRuleMgrWindow", "click #btn_new", "click [import_code=gift_rule_goods] button", "dump #error_list", "close",
+            "click [import_code=gift_rule_goods] button", "close", "dump #goods_list", "click #btn_save", "set [field=rule_name] 导入", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("INVALID widget[type=text][field=rule_name][required]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.goods.InProviderGoods.createRestrictGoodsRule"));
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.importFxSpecialPriceRuleGoods [7,\"[103]\"]", output);
+        Assert.Contains("td[field=item_no][first] \"B42\"\n    td[field=error] \"货品不存在\"", output);
+        Assert.Equal(1, HostRunner.Count(output, "td[field=item_no] \"B41\""));
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.createRestrictGoodsRule [\"{\\\"rule_name\\\":\\\"\\\\u5bfc\\\\u5165\\\",\\\"remark\\\":\\\"\\\"}\",\"[]\",\"[41]\"]", output);
+    }
+
+    [Fact]
     public void CommissionRuleSendsTheLevelMaskAndRefusesBadDatesTargetsAndRates()
     {
         var output = HostRunner.Run(Data("1", @"""fenxiao.commission.FenxiaoCommission.queryCommissionRule"": [{""rec_id"": 8, ""status"": 10}],

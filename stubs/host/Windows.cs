@@ -161,6 +161,9 @@ namespace Host
             if (Main != null && e == Main.Root) return MainXcall(name, args);
             if (Lists.Handles(name)) return Lists.Xcall(e, name, args);
             Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
+            // An import control's importQuery: the engine reads the file the user picks and gives the import's id,
+            // which the data file's "returns" names ("importQuery"; 0, nothing picked, where it names none).
+            if (name == "importQuery") return Convert.ToInt32(Data.Value("returns", "importQuery") ?? 0);
             return null;
         }
         public static object MainXcall(string name, object[] args)
