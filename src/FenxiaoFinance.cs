@@ -41,13 +41,13 @@ namespace LorreZo.Control {
                 // break the query; a null result just leaves no option checked.
                 var option = Q(string.Format("#fenxiao_list > popup > optgroup > option[data-fenxiao_nick_no='{0}']", nickNo));
                 if (option != null) {
-                    option.State = ElementState.STATE_CHECKED;
+                    option.SetState(ElementState.STATE_CHECKED);
                 }
                 Q("#fenxiao_list").Value = nickNo;
                 // Reseller and type are locked on edit, so a saved top-up always keeps its
                 // reseller and type; only the other fields can change here.
-                Q("#fenxiao_list").State = ElementState.STATE_DISABLED;
-                Q("[field='type']").State = ElementState.STATE_DISABLED;
+                Q("#fenxiao_list").SetState(ElementState.STATE_DISABLED);
+                Q("[field='type']").SetState(ElementState.STATE_DISABLED);
                 // Called by hand because setting the state above raises no SelectChanged event,
                 // and the sections shown must match the stored type.
                 OnChangeSelect();
@@ -71,7 +71,7 @@ namespace LorreZo.Control {
                 var option = Q(string.Format("#fenxiao_list > popup > optgroup > option[data-fenxiao_nick_no='{0}']", nickNo));
                 Q("#fenxiao_list").Value = nickNo;
                 if (option != null) {
-                    option.State = ElementState.STATE_CHECKED;
+                    option.SetState(ElementState.STATE_CHECKED);
                 }
             }
 
@@ -270,7 +270,7 @@ namespace LorreZo.Control {
             var param = new RechargeInfo { recId = order.RecId() };
 
             // Lists reload only when the edit dialog returns 1, that is after a save.
-            if (DoModal<ProviderRechargeEditWindow, RechargeInfo>(param) == 1) {
+            if (DoModal<ProviderRechargeEditWindow, RechargeInfo>(null, param) == 1) {
                 // 刷新当前
                 Q("#flow_order_list").DbRefresh();
                 Q("#flow_order_log_list").DbRefresh();
@@ -281,7 +281,7 @@ namespace LorreZo.Control {
         [Click("#btn_new_recharge")]
         void OnRechargeEdit() {
             var param = new RechargeInfo();
-            DoModal<ProviderRechargeEditWindow, RechargeInfo>(param);
+            DoModal<ProviderRechargeEditWindow, RechargeInfo>(null, param);
             // 关闭后查询一下
             OnClickSearch();
         }
@@ -385,7 +385,7 @@ namespace LorreZo.Control {
 
             // The name filter is replaced by the caption's data value, so the query gets the
             // selected name, not the raw input text.
-            var queryParam = ToQueryParam(".flat_bar");
+            var queryParam = this.ToQueryParam(".flat_bar");
             if (queryParam.ContainsKey("fenxiao_nick_name")) {
                 var selValue = Q("[qp=fenxiao_nick_name] > caption").GetData("fenxiao_nick_name", string.Empty);
                 queryParam["fenxiao_nick_name"] = selValue;
@@ -407,7 +407,7 @@ namespace LorreZo.Control {
             // Type 0 opens the flow window from the supplier side; with no row checked the number
             // and name stay empty and no reseller is preset.
             var param = new CheckedFolwParam { Type = 0, no = nickNo, name = nickName };
-            DoModal<ProviderRechargeCheckedOrder, CheckedFolwParam>(param);
+            DoModal<ProviderRechargeCheckedOrder, CheckedFolwParam>(null, param);
         }
 
         [Click("#btn_down")]
@@ -514,7 +514,7 @@ namespace LorreZo.Control {
                     dic.Add(nickNo, nickName);
                 }
             }
-            DoModal<PaymentDaysStrategyWindow, Dictionary<string, string>>(dic);
+            DoModal<PaymentDaysStrategyWindow, Dictionary<string, string>>(null, dic);
             // Only the log list is refreshed; the reseller list itself keeps its rows.
             this.Q("#credit_term_log_list").DbRefresh();
         }
@@ -532,7 +532,7 @@ namespace LorreZo.Control {
 
         [Click("#btn_search")]
         void OnClickSearch() {
-            var queryParam = ToQueryParam(".flat_bar");
+            var queryParam = this.ToQueryParam(".flat_bar");
             Q("#provider_list").DbPageBind("fenxiao.account.Account.queryFenxiaoList", queryParam);
         }
 
@@ -552,7 +552,7 @@ namespace LorreZo.Control {
                 Type = 1,
                 no = selectRow.GetData("provider_nick_no", string.Empty)
             };
-            DoModal<FenxiaoRechargeCheckedOrder, CheckedFolwParam>(param);
+            DoModal<FenxiaoRechargeCheckedOrder, CheckedFolwParam>(null, param);
         }
 
         // 查看供销商充值记录
@@ -566,7 +566,7 @@ namespace LorreZo.Control {
             }
             var field = selectRow.Field("provider_nick_no");
             // The raw field value is passed as args and sent as provider_nick_no in the search.
-            DoModal<FenxiaoRechargeOrder, object>(field.Value);
+            DoModal<FenxiaoRechargeOrder, object>(null, field.Value);
         }
 
         [Click("#btn_down")]
@@ -609,7 +609,7 @@ namespace LorreZo.Control {
                 // name gives "-number".
                 Q("#fenxiao_list").SetValue(name + "-" + nickNo);
                 if (option != null) {
-                    option.State = ElementState.STATE_CHECKED;
+                    option.SetState(ElementState.STATE_CHECKED);
                 }
             }
 
@@ -625,7 +625,7 @@ namespace LorreZo.Control {
         [Click("#btn_search")]
         void OnClickSearch() {
 
-            var param = ToQueryParam(".flat_bar");
+            var param = this.ToQueryParam(".flat_bar");
             // 分销商账户
             var fenxiaoList = new List<string>();
             ForEach((element) => {
@@ -663,7 +663,7 @@ namespace LorreZo.Control {
         [Click("#btn_search")]
         void OnClickSearch() {
 
-            var param = ToQueryParam(".flat_bar");
+            var param = this.ToQueryParam(".flat_bar");
             param["type"] = args.Type;
             param["provider_nick_no"] = args.no;
             Q("#checked_flow").DbPageBind("fenxiao.finance.AccountRecharge.fxQueryCheckedFlow", param);
@@ -682,7 +682,7 @@ namespace LorreZo.Control {
 
         [Click("#btn_search")]
         void OnSearch() {
-            var param = ToQueryParam(".flat_bar");
+            var param = this.ToQueryParam(".flat_bar");
             // 将供销商编号放在搜索参数里面
             param.Add("provider_nick_no", args);
 
@@ -720,10 +720,10 @@ namespace LorreZo.Control {
 
             // A missing setting gives 0, which still converts and shows as a date rather than
             // failing.
-            var refreshTime = DB.Cfg.Get("fx_refresh_his_statistics_amount_last_time", 0).FromZalnozaTimestamp();
+            var refreshTime = ModelUtils.FromZalnozaTimestamp(DB.Cfg.Get("fx_refresh_his_statistics_amount_last_time", 0));
             Q("#span_time").SetValue(refreshTime.ToString("yyyy-MM-dd HH:mm:ss"));
 
-            var firstTime = DB.Cfg.Get("fx_refresh_his_statistics_amount_first_time", 0).FromZalnozaTimestamp();
+            var firstTime = ModelUtils.FromZalnozaTimestamp(DB.Cfg.Get("fx_refresh_his_statistics_amount_first_time", 0));
             Q("#first_time").SetValue(firstTime.ToString("yyyy-MM-dd HH:mm:ss"));
 
             // The chosen mode is kept in local settings, so the window reopens in the last mode
@@ -758,7 +758,7 @@ namespace LorreZo.Control {
         [Click("#btn_search")]
         void OnSearch() {
 
-            var param = ToQueryParam(".flat_bar");
+            var param = this.ToQueryParam(".flat_bar");
             var query = string.Empty;
 
             // The query names must match the ones attached in changeType, or paging and the list

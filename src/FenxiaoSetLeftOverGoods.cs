@@ -130,7 +130,7 @@ namespace LorreZo.Control
                     Title = "失败列表",
                     Key = "order_id",
                     Span = span,
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                     {
                         {"order_no", "商家编码" },
                         {"error", "错误原因"}
@@ -180,7 +180,7 @@ namespace LorreZo.Control
             {
                 Row row = DB.Row("fenxiao.account.Account.getMerchantInfo");
                 Q("#fx_complay_info").Bind(row);
-                Q("#fx_complay_info").SetState(ElementState.STATE_DISABLED, ElementState.None, true);
+                Q("#fx_complay_info").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                 isSaveComplayInfo = false;
                 Q("#fx_complay_info").SetStyleAttr("display", "none");
                 Q("#base_info").SetStyleAttr("display", "none");
@@ -345,7 +345,7 @@ namespace LorreZo.Control
                 {
                     Title = "失败列表",
                     Key = "order_id",
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                     {
                         {"order_no", "商家编码" },
                         {"error", "错误原因"}

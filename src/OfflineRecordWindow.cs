@@ -393,7 +393,7 @@ namespace LorreZo.Control
             var param = new RechargeInfo();
             param.fxNickNo = fxNickNo;
             var res = DoModal<ProviderRechargeEditWindow, RechargeInfo>(null, param);
-            if (res != DialogResult.OK)
+            if (res != Window.IDOK)
             {
                 return;
             }

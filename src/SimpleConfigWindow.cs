@@ -36,7 +36,7 @@ namespace LorreZo.Control {
         }
 
         protected void LoadValue(Element element, string key, object value) {
-            if (CtrlType.Radio == element.CtrlType()) {
+            if (CtlType.CTL_RADIO == element.CtrlType()) {
                 int intVal = value.ToInteger();
                 // A radio group is selected by matching the option whose value equals the stored
                 // number.
@@ -67,7 +67,7 @@ namespace LorreZo.Control {
 
         protected object GetValueForSave(Element element, string key) {
             object value;
-            if (CtrlType.Radio == element.CtrlType()) {
+            if (CtlType.CTL_RADIO == element.CtrlType()) {
                 // Radio values come from the checked option of the group with the key as its name;
                 // this throws if none is checked.
                 value = element.Q(String.Format("[name={0}]:checked", key)).Attr("value");

@@ -390,6 +390,8 @@ namespace Host
                 if (((e.LocalName == "input" || IsToggle(e)) && e.HasAttribute("checked")) || (e.LocalName == "option" && e.HasAttribute("selected"))) e.SetAttribute("hl-checked", "");
                 if (e.HasAttribute("disabled")) e.SetAttribute("hl-disabled", "");
                 if (e.HasAttribute("readonly")) e.SetAttribute("hl-readonly", "");
+                // A tab strip's selected item is its current tab.
+                if (e.HasAttribute("panel") && e.HasAttribute("selected")) e.SetAttribute("hl-current", "");
                 // A printer select lists the host's printers.
                 if (e.LocalName == "select" && e.GetAttribute("type") == "printer" && e.Children.Length == 0)
                     foreach (var name in Impl.PrinterNames()) Lists.AddOption(e, name, name);
@@ -408,6 +410,9 @@ namespace Host
                 if ((clear & (1u << i)) != 0) e.RemoveAttribute("hl-" + States[i]);
                 if ((set & (1u << i)) != 0) e.SetAttribute("hl-" + States[i], "");
             }
+            // An option checked by the program is chosen in its select, as a click would choose it.
+            var select = e.LocalName == "option" && (set & (1u << 6)) != 0 && e.ParentElement != null ? e.ParentElement.Closest("select,widget") : null;
+            if (select != null && IsSelect(select) && !select.HasAttribute("multiple")) Choose(select, e);
         }
         public static string StateNames(IElement e)
         {
@@ -444,13 +449,15 @@ namespace Host
             return e.LocalName == "select" || (e.LocalName == "widget" && (Type(e) == "select" || IsDropdown(e) || (Type(e) == "" && e.HasAttribute("multiple"))));
         }
         static bool IsDropdown(IElement e) { return e.LocalName == "widget" && Type(e) == "select-dropdown"; }
-        // A dropdown shows the text of its chosen option in its first child, a caption.
+        // A dropdown shows the text of its chosen option in its first child, a caption, which carries the option's data-* attributes.
         static void Caption(IElement e)
         {
             var c = e.Children.FirstOrDefault(x => x.LocalName == "caption");
             if (c == null) { c = e.Owner.CreateElement("caption"); e.Prepend(c); }
             var o = SelectedOption(e);
             c.TextContent = o == null ? "" : o.TextContent.Trim();
+            foreach (var a in c.Attributes.Where(x => x.Name.StartsWith("data-")).Select(x => x.Name).ToList()) c.RemoveAttribute(a);
+            if (o != null) foreach (var a in o.Attributes.Where(x => x.Name.StartsWith("data-"))) c.SetAttribute(a.Name, a.Value);
         }
         static int CtlType(IElement e)
         {

@@ -42,17 +42,24 @@ namespace Host
             return null;
         }
 
+        // The options go into the select's popup (its optgroup where it has one), as the engine's dropdowns hold them,
+        // each with a data-* attribute per column.
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
-            foreach (var row in rows) AddOption(e, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+            var into = e.QuerySelector(":scope > popup > optgroup") ?? e.QuerySelector(":scope > popup") ?? e;
+            foreach (var row in rows) {
+                var o = AddOption(into, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+                foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+            }
         }
-        public static void AddOption(IElement select, string value, string text)
+        public static IElement AddOption(IElement select, string value, string text)
         {
             var o = select.Owner.CreateElement("option");
             o.SetAttribute("value", value);
             o.TextContent = text;
             select.AppendChild(o);
+            return o;
         }
 
         static void FillList(IElement e, RowSet rows)
@@ -63,11 +70,19 @@ namespace Host
             var header = kids.Where((k, i) => i < fixedRows || k.ClassList.Contains("header")).ToList();
             foreach (var k in kids.Except(header)) k.Remove();
             var fields = header.SelectMany(h => h.QuerySelectorAll("[field]")).Select(c => c.GetAttribute("field")).ToList();
+            // A list whose row_template names a row makes each row a copy of it, its [field] elements filled from the row.
+            var template = e.Owner.QuerySelector(e.GetAttribute("row_template") ?? ":not(*)");
+            if (template != null && template.LocalName != "tr") template = null;
             foreach (var row in rows) {
-                var tr = e.Owner.CreateElement("tr");
+                var tr = template != null ? (IElement)template.Clone(true) : e.Owner.CreateElement("tr");
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.TryGetValue("id", out id)) tr.SetAttribute("rec_id", Data.Text(id));
                 foreach (var kv in row) tr.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                if (template != null) {
+                    Impl.BindRow(tr, row, null, null);
+                    e.AppendChild(tr);
+                    continue;
+                }
                 foreach (var f in fields.Count > 0 ? fields : row.Keys.ToList()) {
                     var td = e.Owner.CreateElement("td");
                     td.SetAttribute("field", f);

@@ -314,6 +314,7 @@ namespace Host
             Mouse(e, mouseClick);
             if (Dom.IsToggle(e)) {
                 Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"));
+                e.SetAttribute("changed", "");
                 Behavior(e, e, 0, stateChanged);
             }
             bool handled = false;
@@ -355,6 +356,8 @@ namespace Host
                 e.SetAttribute("loaded", "");
             }
             Dom.SetValue(e, value);
+            // A value the user edits marks its control [changed], as the engine's edit behaviors do.
+            e.SetAttribute("changed", "");
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
             else Behavior(e, e, 0, editChanged);
