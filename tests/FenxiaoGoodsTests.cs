@@ -118,6 +118,88 @@ public class FenxiaoGoodsTests
         Assert.Contains("CALL fenxiao.goods.InProviderGoods.relationProviderGoods [\"[11]\"]\nCLOSE RelatedGoodsSelectWindow", output);
     }
 
+    // A supplier with a price rule set (every setting reads 2) and a mobile, so no base-info dialog opens.
+    const string PriceCalls = @"""setting.SysSetting.get"": {""value"": ""2""}, ""fenxiao.account.Account.getBusinessMerchantMobile"": {""json_value"": ""\""138\""""},
+        ""fenxiao.goods.InProviderGoods.queryMyListingGoodsItem"": [{""rec_id"": 71, ""item_id"": 71, ""item_no"": ""P71"", ""modified"": ""2026-12-01""}, {""rec_id"": 72, ""item_id"": 72, ""item_no"": ""P72"", ""modified"": ""2026-12-02""}]";
+
+    [Fact]
+    public void SupplierGoodsPricesAreSavedCellByCellAndChangedByFormula()
+    {
+        var output = HostRunner.Run(Data("1", PriceCalls + @", ""fenxiao.goods.InProviderGoods.getGoodsPriceByIds"": [{""item_id"": 71, ""item_no"": ""P71"", ""add_price_lv1"": ""2.5""}]"),
+            "open ProviderGoodsPriceMgrWindow", "dump #btn_next_page", "set #goods_price_list>tr[rec_id=71]>td[field=add_price_lv1] 2.5", "click #btn_save",
+            "check #goods_price_list>tr[rec_id]", "click #btn_chg_price", "click #btn_save",
+            "check [field=edit_lv1]", "check [field=is_base_price_lv1]", "set [field=base_price_dis_lv1] 0.9", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.queryMyListingGoodsItem [\"{}\",null]", output);
+        Assert.Contains("button#btn_next_page[data-search_after=72,2026-12-02]", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.batchUpdateGoodsPrice [\"[{\\\"add_price_lv1\\\":\\\"2.5\\\",\\\"item_id\\\":71,\\\"item_no\\\":\\\"P71\\\"}]\"]\nCALL fenxiao.goods.InProviderGoods.getGoodsPriceByIds [\"[71]\"]\nALERT 保存成功", output);
+        Assert.Contains("ALERT 请至少选择一个等级进行设置", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.batchChangePriceByFormula [\"[71,72]\",\"{\\\"edit_lv1\\\":true,\\\"is_base_price_lv1\\\":true,\\\"base_price_dis_lv1\\\":\\\"0.9\\\",\\\"is_fixed_price_lv1\\\":false,\\\"fixed_price_pct_lv1\\\":1,\\\"add_price_lv1\\\":0,\\\"edit_lv2\\\":false,", output);
+        Assert.Contains("CLOSE GoodBatchChangePriceWindow 1\nCALL fenxiao.goods.InProviderGoods.getGoodsPriceByIds [\"[71,72]\"]", output);
+    }
+
+    [Fact]
+    public void PriceActionsWaitForTheDefaultPriceRule()
+    {
+        var output = HostRunner.Run(Data("1", PriceCalls.Replace(@"{""value"": ""2""}", @"{""value"": ""0""}")),
+            "open ProviderGoodsPriceMgrWindow", "check #goods_price_list>tr[rec_id]", "answer no", "click #btn_chg_price",
+            "click #btn_chg_price", "close", "click #btn_del_goods", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CONFIRM 如进行此操作，需要先进行通用价格设置便于后续分销业务正常进行 -> no", output);
+        Assert.Contains("OPEN DefaultPriceRuleEditWindow modal", output);
+        Assert.DoesNotContain("GoodBatchChangePriceWindow", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.gxDelistingProviderGoods [\"[71,72]\"]", output);
+    }
+
+    [Fact]
+    public void SupplierGoodsActionsListTheirFailures()
+    {
+        var output = HostRunner.Run(@"{""local"": {""config"": [{""key"": ""fx_role_mask"", ""value"": ""1""}]}, ""returns"": {""importQuery"": 4}, ""calls"": {" + PriceCalls + @",
+            ""fenxiao.goods.InProviderGoods.batchSetOnshelfStatus"": [{""item_id"": 72, ""goods_name"": """", ""item_no"": ""P72"", ""error"": ""已下架""}],
+            ""fenxiao.goods.InProviderGoods.gxBatchUpdateFxPrice"": [{""spec_no"": ""P71"", ""error_message"": null}, {""spec_no"": ""P79"", ""error_message"": ""货品不存在""}]}}",
+            "open ProviderGoodsPriceMgrWindow", "click #btn_set_onshelf_status_down", "check #goods_price_list>tr[rec_id]", "click #btn_set_onshelf_status_down", "dump #error_list", "close",
+            "click [import_code=batch_update_fxprice] button", "dump #error_list", "close",
+            "check #goods_price_list>tr[rec_id]", "click #btn_cancel_leftover_goods", "check #goods_price_list>tr[rec_id=72]", "click #btn_query_allow_fenxiao", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择要下架的货品", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.batchSetOnshelfStatus [\"[{\\\"item_id\\\":71,\\\"goods_name\\\":\\\"\\\",\\\"item_no\\\":\\\"P71\\\"},{\\\"item_id\\\":72,\\\"goods_name\\\":\\\"\\\",\\\"item_no\\\":\\\"P72\\\"}]\",1]", output);
+        Assert.Contains("WINDOW ErrorListWindow \"下架操作失败\"", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.gxBatchUpdateFxPrice [4,\"[]\"]", output);
+        Assert.Contains("WINDOW ErrorListWindow \"导入失败列表\"", output);
+        Assert.DoesNotContain("ALERT 导入成功", output);
+        Assert.Contains("CALL fenxiao.leftOverGoods.FxLeftOverGoods.cancelLeftOverGoods [\"[71,72]\",0]\nALERT 取消成功", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.queryProviderGoodsAllow [\"[72]\"]", output);
+    }
+
+    [Fact]
+    public void SpecialPriceRuleTakesFormulaPricesAndLadderTiers()
+    {
+        var output = HostRunner.Run(Data("1", PriceCalls + @",
+            ""fenxiao.goods.InProviderGoods.querySpecialPriceRule"": [{""rec_id"": 3, ""rule_name"": ""特价A"", ""enabled_type"": ""已启用""}, {""rec_id"": 4, ""rule_name"": ""特价B"", ""enabled_type"": ""已停用""}],
+            ""fenxiao.goods.InProviderGoods.querySimpleGoodsItem"": [{""rec_id"": 31, ""item_id"": 31, ""item_no"": ""A31"", ""base_price"": 10, ""fixed_price"": 20}],
+            ""fenxiao.goods.InProviderGoods.createSpecialPriceRule"": {""json_value"": ""5""}"),
+            "open SpecialPriceRuleWindow", "click #btn_new", "click #btn_save", "set [field=rule_name] 特价C",
+            "click #btn_add", "check #goods_list>tr[rec_id=31]", "dblclick #goods_list>tr[rec_id=31]", "click #btn_save",
+            "check #goods_list>tr[data-item_id=31]", "click #btn_batch_adjust", "set [field=base_price_dis] 3", "click #btn_save",
+            "check [field=is_base_price]", "set [field=base_price_dis] 0.9", "set [field=add_price] 2", "click #btn_save",
+            "click #goods_list>tr[data-item_id=31] .btn_set_labber_price",
+            "set #ladder_price_list>div>[field=min] 1", "set #ladder_price_list>div>[field=max] 10", "set #ladder_price_list>div>[field=value] 8.5",
+            "click #btn_add", "set #ladder_price_list>div:last-child>[field=min] 5", "set #ladder_price_list>div:last-child>[field=max] 20",
+            "set #ladder_price_list>div:last-child>[field=value] 8", "click #btn_save", "set #ladder_price_list>div:last-child>[field=min] 10", "click #btn_save",
+            "set [field=start_time] 2026-12-31", "set [field=end_time] 2026-12-01", "click #btn_save", "set [field=end_time] 2026-12-31", "click #btn_save",
+            "check #rule_list>tr[rec_id]", "click #btn_enable", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择货品", output);
+        Assert.Contains("ALERT 请正确填写基础价折扣(0~2之间的小数，小数点后保留两位)", output);
+        Assert.Contains("ALERT 每一级阶梯的起始数必须大于上一级的终止数", output);
+        Assert.Contains("ALERT 策略有效期开始时间不得晚于结束时间", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.createSpecialPriceRule [\"{\\\"rule_name\\\":\\\"\\\\u7279\\\\u4ef7C\\\",\\\"start_time\\\":\\\"2026-12-31\\\",\\\"end_time\\\":\\\"2026-12-31\\\"}\",\"[]\",\"[{\\\"item_id\\\":31,\\\"goods_no\\\":\\\"\\\",\\\"special_price\\\":11.000,\\\"tiered_price_list\\\":[{\\\"min\\\":1,\\\"max\\\":10,\\\"value\\\":8.5},{\\\"min\\\":10,\\\"max\\\":20,\\\"value\\\":8.0}]}]\"]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.goods.InProviderGoods.createSpecialPriceRule"));
+        // The rule already enabled is listed as a failure and only the other one is sent.
+        Assert.Contains("CONFIRM 确定启用选中的策略? -> yes\nCALL fenxiao.goods.InProviderGoods.handleSpecialPriceRule [\"[4]\",3]", output);
+        Assert.Contains("OPEN ErrorListWindow", output);
+    }
+
     [Fact]
     public void StatisticsQueryFollowsTheChosenModeKeptForTheNextOpening()
     {

@@ -361,6 +361,12 @@ namespace Host
             Dom.SetValue(e, value);
             // A value the user edits marks its control [changed], as the engine's edit behaviors do.
             e.SetAttribute("changed", "");
+            // An edit in a cell of a list view marks its cell and row [changed] too, as the engine's editable grids do.
+            var cell = e.Closest("td");
+            if (cell != null && cell.ParentElement.LocalName == "tr" && cell.ParentElement.ParentElement.LocalName == "table") {
+                cell.SetAttribute("changed", "");
+                cell.ParentElement.SetAttribute("changed", "");
+            }
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
             else Behavior(e, e, 0, editChanged);
