@@ -9,18 +9,21 @@ public class FenxiaoGoodsTests
         return @"{""local"": {""config"": [{""key"": ""fx_role_mask"", ""value"": """ + role + @"""}]}, ""calls"": {" + calls + "}}";
     }
 
+    // The resellers that the distributor choosers list.
+    const string Resellers = @"""fenxiao.account.FenxiaoRelation.allFenxiaoList"": [{""fenxiao_nick_no"": ""N1"", ""fenxiao_nick_name"": ""小店""}, {""fenxiao_nick_no"": ""N2"", ""fenxiao_nick_name"": ""大店""}]";
+
     [Fact]
     public void RestrictRuleIsCreatedWithTheGoodsPickedInTheSelector()
     {
         var output = HostRunner.Run(Data("1", @"""fenxiao.goods.InProviderGoods.querySimpleGoodsItem"": [{""rec_id"": 31, ""item_id"": 31, ""item_no"": ""A31"", ""goods_name"": ""杯子""}, {""rec_id"": 32, ""item_id"": 32, ""item_no"": ""A32"", ""goods_name"": ""碗""}],
-            ""fenxiao.goods.InProviderGoods.createRestrictGoodsRule"": {""json_value"": ""9""}"),
-            "open FenxiaoGoodsRuleMgrWindow", "click #btn_new", "set [field=rule_name] 限定B", "click #btn_add",
+            ""fenxiao.goods.InProviderGoods.createRestrictGoodsRule"": {""json_value"": ""9""}, " + Resellers),
+            "open FenxiaoGoodsRuleMgrWindow", "click #btn_new", "set [field=rule_name] 限定B", "set #fenxiao_list N2", "click #btn_add",
             "check #goods_list > tr[rec_id=31]", "check #goods_list > tr[rec_id=32]", "dblclick #goods_list > tr[rec_id=32]", "click #btn_save",
             "dump #goods_list", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL fenxiao.goods.InProviderGoods.querySimpleGoodsItem [\"{\\\"goods_type\\\":1}\",null]", output);
         Assert.Contains("tr[rec_id=32][changed][data-item_id=32]", output);
-        Assert.Contains("CALL fenxiao.goods.InProviderGoods.createRestrictGoodsRule [\"{\\\"rule_name\\\":\\\"\\\\u9650\\\\u5b9aB\\\",\\\"remark\\\":\\\"\\\"}\",\"[]\",\"[31,32]\"]", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.createRestrictGoodsRule [\"{\\\"rule_name\\\":\\\"\\\\u9650\\\\u5b9aB\\\",\\\"remark\\\":\\\"\\\"}\",\"[{\\\"nick_no\\\":\\\"N2\\\",\\\"nick_name\\\":\\\"\\\\u5927\\\\u5e97\\\"}]\",\"[31,32]\"]", output);
         Assert.Contains("CLOSE FenxiaoGoodsRuleEditWindow 1", output);
     }
 
@@ -64,19 +67,19 @@ public class FenxiaoGoodsTests
     public void CommissionRuleSendsTheLevelMaskAndRefusesBadDatesTargetsAndRates()
     {
         var output = HostRunner.Run(Data("1", @"""fenxiao.commission.FenxiaoCommission.queryCommissionRule"": [{""rec_id"": 8, ""status"": 10}],
-            ""fenxiao.commission.FenxiaoCommission.createCommissionRule"": {""json_value"": ""9""},
+            ""fenxiao.commission.FenxiaoCommission.createCommissionRule"": {""json_value"": ""9""}, " + Resellers + @",
             ""fenxiao.commission.FenxiaoCommission.getCommissionRuleById"": {""json_value"": ""{\""rule_name\"":\""A\"",\""rule_priority\"":2,\""fx_level_mask\"":5,\""fenxiao_list\"":\""\"",\""time_type\"":1,\""rule_type\"":2,\""calc_method\"":1,\""calc_value\"":\""3\"",\""start_time\"":\""2026-01-01\"",\""end_time\"":\""2026-12-31\""}""}"),
             "open FxCommissionRuleMgrWindow", "click #btn_new", "set [field=rule_name] 新佣金",
             "set [field=start_time] 2026-05-01", "set [field=end_time] 2026-04-01", "click #btn_save",
             "set [field=end_time] 2026-06-01", "click #btn_save",
             "check [field=fx_lv2]", "check [field=fx_lv4]", "set [field=calc_method] 2", "set [field=calc_value] 1.5", "click #btn_save",
-            "set [field=calc_value] 0.25", "click #btn_save",
+            "set [field=calc_value] 0.25", "set #fenxiao_list N2", "click #btn_save",
             "check #rule_list > tr[rec_id=8]", "click #btn_edit", "dump #rule_info", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 策略有效期开始时间不得晚于结束时间", output);
         Assert.Contains("ALERT 分销商和分销商等级至少指定一个！", output);
         Assert.Contains("ALERT 固定百分比可填写大于0小于1的正数，小数点后保留两位！", output);
-        Assert.Contains("CALL fenxiao.commission.FenxiaoCommission.createCommissionRule [\"{\\\"rule_name\\\":\\\"\\\\u65b0\\\\u4f63\\\\u91d1\\\",\\\"rule_priority\\\":null,\\\"fx_level_mask\\\":10,", output);
+        Assert.Contains("CALL fenxiao.commission.FenxiaoCommission.createCommissionRule [\"{\\\"rule_name\\\":\\\"\\\\u65b0\\\\u4f63\\\\u91d1\\\",\\\"rule_priority\\\":null,\\\"fx_level_mask\\\":10,\\\"fenxiao_list\\\":\\\"N2\\\",", output);
         Assert.Contains("CONFIRM 是否确认修改正在启用中的策略？ -> yes", output);
         Assert.Contains("widget[type=checkbox][field=fx_lv3] = true", output);
         Assert.Contains("widget[type=radio][name=rule_type][value=2] = true", output);

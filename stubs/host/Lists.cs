@@ -42,12 +42,12 @@ namespace Host
             return null;
         }
 
-        // The options go into the select's popup (its optgroup where it has one), as the engine's dropdowns hold them,
+        // The options go into the select's popup (its optgroup or inner widget where it has one), as the engine's dropdowns hold them,
         // each with a data-* attribute per column.
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
-            var into = e.QuerySelector(":scope > popup > optgroup") ?? e.QuerySelector(":scope > popup") ?? e;
+            var into = e.QuerySelector(":scope > popup > optgroup") ?? e.QuerySelector(":scope > popup > widget") ?? e.QuerySelector(":scope > popup") ?? e;
             foreach (var row in rows) {
                 var o = AddOption(into, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
                 foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
