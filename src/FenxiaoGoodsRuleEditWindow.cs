@@ -33,7 +33,7 @@ namespace LorreZo.Control
             if (args!=0)
             {
                 var obj = DB.Call("fenxiao.goods.InProviderGoods.getRestrictGoodsRule", args) as IDictionary<string, object>;
-                Q("#rule_info").Bind(obj, "rule_id").SetAttr("rule_id", args);
+                Q("#rule_info").Bind(obj, "rule_id").SetAttr("rec_id", args);
                 var fenxiaoLst = obj["fenxiao_list"];
                 List<string> nameLst = new List<string>();
                 foreach (IDictionary<string, object> o in (IList<object>)fenxiaoLst)

@@ -29,7 +29,7 @@ namespace LorreZo.Control
             {
                 IDictionary<string, object> data = (IDictionary<string, object>)DB.Call("fenxiao.goods.InProviderGoods.getSpecialPriceRule", args);
                 originRuleInfo = data;
-                Q("#rule_info").Bind(data, "rule_id").SetAttr("rule_id", args);
+                Q("#rule_info").Bind(data, "rule_id").SetAttr("rec_id", args);
                 object fenxiaoList = data["fenxiao_list"];
                 List<string> fenxiaoNickNames = new List<string>();
                 foreach (IDictionary<string, object> fenxiaoObj in (IList<object>)fenxiaoList)

@@ -31,7 +31,7 @@ public class FenxiaoGoodsTests
     public void ApprovedRuleIsNotEditedAndSavedGoodsAreSentAsDeletionsButNeverAll()
     {
         var output = HostRunner.Run(Data("1", @"""fenxiao.goods.InProviderGoods.queryRestrictGoodsRules"": [{""rec_id"": 5, ""enabled_type"": 40}, {""rec_id"": 6, ""enabled_type"": 20}],
-            ""fenxiao.goods.InProviderGoods.getRestrictGoodsRule"": {""json_value"": ""{\""rule_id\"":5,\""rule_name\"":\""A\"",\""remark\"":\""\"",\""fenxiao_list\"":[],\""goods_list\"":[{\""item_id\"":31,\""item_no\"":\""A31\"",\""goods_no\"":\""G1\"",\""goods_name\"":\""杯子\"",\""spec_name\"":\""\"",\""spec_code\"":\""\"",\""goods_type\"":1},{\""item_id\"":32,\""item_no\"":\""A32\"",\""goods_no\"":\""G2\"",\""goods_name\"":\""碗\"",\""spec_name\"":\""\"",\""spec_code\"":\""\"",\""goods_type\"":1}]}""}"),
+            ""fenxiao.goods.InProviderGoods.getRestrictGoodsRule"": {""json_value"": ""{\""rule_name\"":\""A\"",\""remark\"":\""\"",\""fenxiao_list\"":[],\""goods_list\"":[{\""item_id\"":31,\""item_no\"":\""A31\"",\""goods_no\"":\""G1\"",\""goods_name\"":\""杯子\"",\""spec_name\"":\""\"",\""spec_code\"":\""\"",\""goods_type\"":1},{\""item_id\"":32,\""item_no\"":\""A32\"",\""goods_no\"":\""G2\"",\""goods_name\"":\""碗\"",\""spec_name\"":\""\"",\""spec_code\"":\""\"",\""goods_type\"":1}]}""}"),
             "open FenxiaoGoodsRuleMgrWindow", "check #rule_list > tr[rec_id=6]", "click #btn_chg",
             "check #rule_list > tr[rec_id=5]", "dblclick #rule_list > tr[rec_id=5]", "wait 5",
             "check #goods_list > tr[rec_id=31]", "click #btn_delete", "click #btn_save",
@@ -201,6 +201,19 @@ public class FenxiaoGoodsTests
         // The rule already enabled is listed as a failure and only the other one is sent.
         Assert.Contains("CONFIRM 确定启用选中的策略? -> yes\nCALL fenxiao.goods.InProviderGoods.handleSpecialPriceRule [\"[4]\",3]", output);
         Assert.Contains("OPEN ErrorListWindow", output);
+    }
+
+    [Fact]
+    public void SpecialPriceRuleEditSendsItsChangedAndDeletedGoods()
+    {
+        const string goods = @"{\""item_id\"":31,\""item_no\"":\""A31\"",\""spec_name\"":\""\"",\""goods_no\"":\""G1\"",\""goods_name\"":\""\"",\""goods_type\"":1,\""market_price\"":1,\""base_price\"":10,\""fixed_price\"":20,\""special_price\"":9,\""ladder_price\"":\""\"",\""tiered_price_list\"":\""[]\""}";
+        var output = HostRunner.Run(Data("1", PriceCalls + @", ""fenxiao.goods.InProviderGoods.querySpecialPriceRule"": [{""rec_id"": 3}],
+            ""fenxiao.goods.InProviderGoods.getSpecialPriceRule"": {""json_value"": ""{\""rule_name\"":\""A\"",\""start_time\"":\""\"",\""end_time\"":\""\"",\""fenxiao_list\"":[],\""goods_list\"":[" + goods + "," + goods.Replace("31", "32").Replace("G1", "G2") + @"]}""}"),
+            "open SpecialPriceRuleWindow", "check #rule_list>tr[rec_id=3]", "click #btn_edit", "wait 5",
+            "set #goods_list>tr[rec_id=31]>td>[field=special_price] 7.5", "check #goods_list>tr[rec_id=32]", "click #btn_delete", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.updateSpecialPriceRule [3,\"{\\\"rule_name\\\":\\\"A\\\",\\\"start_time\\\":\\\"\\\",\\\"end_time\\\":\\\"\\\"}\",", output);
+        Assert.Contains(",\"[{\\\"item_id\\\":32,\\\"goods_no\\\":\\\"G2\\\"}]\",\"[]\",\"[]\",\"[{\\\"item_id\\\":31,\\\"goods_no\\\":\\\"G1\\\",\\\"special_price\\\":\\\"7.5\\\",\\\"origin_special_price\\\":\\\"9\\\",\\\"tiered_price_list\\\":[]}]\",\"[32]\"]", output);
     }
 
     [Fact]
