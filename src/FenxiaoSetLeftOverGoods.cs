@@ -23,7 +23,7 @@ namespace LorreZo.Control
         /// A value from 0 to 1 with 1 to 4 decimals that must contain a non-zero digit. "0.85" and
         /// "1" match, while "0", "0.0000" and "1.5" fail.
         /// </summary>
-        public static string RGX_LIMIT_4_DECIMAL = @"^(?=.*[1-9])([01](\.[0-9]{1,4})?|1(\.[0]{1,4})?)$";
+        public static string RGX_LIMIT_4_DECIMAL = @"^(?=.*[1-9])(0(\.[0-9]{1,4})?|1(\.[0]{1,4})?)$";
         ErrorListWindow errorWin;
         protected override void OnLoad()
         {

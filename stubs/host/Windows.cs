@@ -334,7 +334,8 @@ namespace Host
             }
             if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, e, 0, menuClick);
             if (!handled && e.LocalName == "a") handled = Behavior(e, HyperlinkClick, e, 0);
-            if (!handled) Behavior(e, e, 0, click);
+            // A button in a row gets its own click as well as the row's.
+            if (!handled || (tr != null && e.LocalName == "button")) Behavior(e, e, 0, click);
         }
         public static void DblClick(string selector)
         {
