@@ -163,7 +163,7 @@ namespace Host
             F("HTMLayoutGetElementUID", (e, a) => { Out(a[1], I(H(e))); return 0; });
             F("HTMLayoutGetElementByUID", a => { Out(a[2], E(a[1]) == null ? IntPtr.Zero : a[1]); return 0; });
             F("HTMLayoutGetElementType", (e, a) => { Out(a[1], Utf8(e.LocalName)); return 0; });
-            F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(e.TextContent)); return 0; });
+            F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(IsEdit(e) && e.LocalName != "textarea" ? ValueText(e) : e.TextContent)); return 0; });
             F("HTMLayoutControlGetValue", (e, a) => { Out(a[1], Uni(Json.Write(GetValue(e)))); return 0; });
             F("HTMLayoutControlSetValue", (e, a) => { SetValue(e, Json.Read(WStr(a[1]))); return 0; });
             F("HTMLayoutSwapElements", (e, a) => {
