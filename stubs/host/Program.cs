@@ -42,6 +42,7 @@ namespace Host
         {
             try {
                 Data.Load(data);
+                MachineRegistry();
                 Db.OpenLocal();
                 mainClass = typeof(Window).Assembly.GetType("LorreZo.MainClass");
                 RunMain("Init", (IntPtr)Db.Local);
@@ -58,6 +59,19 @@ namespace Host
             Quit();
             return 0;
         }
+        // The Windows machine the real host runs on has Internet Explorer's version in its registry;
+        // here Mono's machine registry lives in a folder of the host's own, made for each run, and
+        // holds the data file's "ie_version" (11.0 when none is given).
+        static string registry;
+        static void MachineRegistry()
+        {
+            registry = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "host-registry-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+            object version;
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Internet Explorer"))
+                key.SetValue("svcVersion", Data.File.TryGetValue("ie_version", out version) ? Data.Text(version) : "11.0");
+        }
+
         static void RunMain(string method, params object[] args)
         {
             Windows.Call(mainClass.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static), null, args);
@@ -68,6 +82,7 @@ namespace Host
             try { RunMain("Shutdown"); } catch (Exception e) { Windows.Error(e); }
             Console.WriteLine("QUIT");
             Console.Out.Flush();
+            if (registry != null && Directory.Exists(registry)) Directory.Delete(registry, true);
             Environment.Exit(0);
         }
 
@@ -85,6 +100,20 @@ namespace Host
             }
         }
 
+        // A typed list is handed on as the list type that the screen's args are (List<int> ...), as its
+        // opener in the program would hand it.
+        static object ListArgs(string cls, object args)
+        {
+            var list = args as System.Collections.Generic.List<object>;
+            var t = list == null ? null : (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
+            for (; t != null && !(t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseWindow`1"); t = t.BaseType) ;
+            var want = t == null ? null : t.GetGenericArguments()[0];
+            if (want == null || !want.IsGenericType || want.GetGenericTypeDefinition() != typeof(System.Collections.Generic.List<>)) return args;
+            var typed = (System.Collections.IList)Activator.CreateInstance(want);
+            foreach (var x in list) typed.Add(Convert.ChangeType(x, want.GetGenericArguments()[0]));
+            return typed;
+        }
+
         static void Command(string line)
         {
             int sp = line.IndexOf(' ');
@@ -93,7 +122,7 @@ namespace Host
             switch (verb) {
             case "open":
                 int js = rest.IndexOf(' ');
-                Windows.MainXcall("Open", js < 0 ? new object[] { rest } : new[] { rest.Substring(0, js), Json.Read(rest.Substring(js + 1)) });
+                Windows.MainXcall("Open", js < 0 ? new object[] { rest } : new[] { rest.Substring(0, js), ListArgs(rest.Substring(0, js), Json.Read(rest.Substring(js + 1))) });
                 break;
             case "set":
                 string selector, value;
