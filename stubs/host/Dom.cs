@@ -394,8 +394,6 @@ namespace Host
                 if (((e.LocalName == "input" || IsToggle(e)) && e.HasAttribute("checked")) || (e.LocalName == "option" && e.HasAttribute("selected"))) e.SetAttribute("hl-checked", "");
                 if (e.HasAttribute("disabled")) e.SetAttribute("hl-disabled", "");
                 if (e.HasAttribute("readonly")) e.SetAttribute("hl-readonly", "");
-                // A tab strip's selected item is its current tab.
-                if (e.HasAttribute("panel") && e.HasAttribute("selected")) e.SetAttribute("hl-current", "");
                 // A printer select lists the host's printers.
                 if (e.LocalName == "select" && e.GetAttribute("type") == "printer" && e.Children.Length == 0)
                     foreach (var name in Impl.PrinterNames()) Lists.AddOption(e, name, name);
