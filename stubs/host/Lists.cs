@@ -9,7 +9,7 @@
 // none (a header cell's transform attribute names the code-to-label table that its column's cells
 // show through), or a copy of the row its bind_template attribute selects, its [field] elements filled.
 // A select gets one option per row: the first column is its value, the second its text, and a data-*
-// attribute per column; the options go into its popup (the popup's optgroup) where it has one.
+// attribute per column; the options go into its popup (the popup's optgroup or inner widget) where it has one.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
