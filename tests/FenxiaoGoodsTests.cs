@@ -108,9 +108,9 @@ public class FenxiaoGoodsTests
     [Fact]
     public void RelatedGoodsAreAddedOnceAndLinkedTogether()
     {
-        var output = HostRunner.Run(Data("1", @"""goods.GoodsSpec.batchQuery"": [{""rec_id"": 11, ""spec_no"": ""S11""}, {""rec_id"": 12, ""spec_no"": ""S12""}],
+        var output = HostRunner.Run(Data("1", PriceCalls + @", ""goods.GoodsSpec.batchQuery"": [{""rec_id"": 11, ""spec_no"": ""S11""}, {""rec_id"": 12, ""spec_no"": ""S12""}],
             ""goods.GoodsSpec.getAdapter"": [{""spec_id"": 11, ""spec_no"": ""S11"", ""goods_name"": ""杯子""}]"),
-            "open RelatedGoodsSelectWindow", "set [qp=goods_name] 杯", "click #btn_search", "click #btn_save",
+            "open ProviderGoodsPriceMgrWindow", "click #btn_add_goods", "set [qp=goods_name] 杯", "click #btn_search", "click #btn_save",
             "check #goods_list > tr[rec_id=11]", "dblclick #goods_list > tr[rec_id=11]", "dblclick #goods_list > tr[rec_id=11]",
             "dump #spec_select_list", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -118,7 +118,7 @@ public class FenxiaoGoodsTests
         Assert.Contains("ALERT 请选择货品", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL goods.GoodsSpec.getAdapter [\"[11]\"]"));
         Assert.Equal(1, HostRunner.Count(output, "td[field=spec_no] \"S11\"\n"));
-        Assert.Contains("CALL fenxiao.goods.InProviderGoods.relationProviderGoods [\"[11]\"]\nCLOSE RelatedGoodsSelectWindow", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.relationProviderGoods [\"[11]\"]\nCLOSE RelatedGoodsSelectWindow 1\nCALL fenxiao.goods.InProviderGoods.queryMyListingGoodsItem", output);
     }
 
     // A supplier with a price rule set (every setting reads 2) and a mobile, so no base-info dialog opens.
