@@ -163,8 +163,9 @@ namespace Host
             F("HTMLayoutGetElementUID", (e, a) => { Out(a[1], I(H(e))); return 0; });
             F("HTMLayoutGetElementByUID", a => { Out(a[2], E(a[1]) == null ? IntPtr.Zero : a[1]); return 0; });
             F("HTMLayoutGetElementType", (e, a) => { Out(a[1], Utf8(e.LocalName)); return 0; });
-            // A select's text is its caption and options, one a line.
-            F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(IsSelect(e) ? string.Join("\r\n", e.Children.Select(c => c.TextContent.Trim())) : e.TextContent)); return 0; });
+            // A select's text is its caption and options, one a line; an input's text is its value.
+            F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(IsSelect(e) ? string.Join("\r\n", e.Children.Select(c => c.TextContent.Trim()))
+                : IsEdit(e) && e.LocalName != "textarea" ? ValueText(e) : e.TextContent)); return 0; });
             F("HTMLayoutControlGetValue", (e, a) => { Out(a[1], Uni(Json.Write(GetValue(e)))); return 0; });
             F("HTMLayoutControlSetValue", (e, a) => { SetValue(e, Json.Read(WStr(a[1]))); return 0; });
             F("HTMLayoutSwapElements", (e, a) => {
@@ -413,6 +414,9 @@ namespace Host
                 if ((clear & (1u << i)) != 0) e.RemoveAttribute("hl-" + States[i]);
                 if ((set & (1u << i)) != 0) e.SetAttribute("hl-" + States[i], "");
             }
+            // An option checked by the program is chosen in its select, as a click would choose it.
+            var select = e.LocalName == "option" && (set & (1u << 6)) != 0 && e.ParentElement != null ? e.ParentElement.Closest("select,widget") : null;
+            if (select != null && IsSelect(select) && !Multiple(select)) Choose(select, e);
         }
         public static string StateNames(IElement e)
         {
@@ -451,13 +455,15 @@ namespace Host
         // Several choices: [multiple], or the program's dropdown of checks (class dd_checks, as MultipleSelectInput makes it).
         static bool Multiple(IElement e) { return e.HasAttribute("multiple") || e.ClassList.Contains("dd_checks"); }
         static bool IsDropdown(IElement e) { return e.LocalName == "widget" && Type(e) == "select-dropdown"; }
-        // A dropdown shows the text of its chosen option in its first child, a caption.
+        // A dropdown shows the text of its chosen option in its first child, a caption, which carries the option's data-* attributes.
         static void Caption(IElement e)
         {
             var c = e.Children.FirstOrDefault(x => x.LocalName == "caption");
             if (c == null) { c = e.Owner.CreateElement("caption"); e.Prepend(c); }
             var o = SelectedOption(e);
             c.TextContent = o == null ? "" : o.TextContent.Trim();
+            foreach (var a in c.Attributes.Where(x => x.Name.StartsWith("data-")).Select(x => x.Name).ToList()) c.RemoveAttribute(a);
+            if (o != null) foreach (var a in o.Attributes.Where(x => x.Name.StartsWith("data-"))) c.SetAttribute(a.Name, a.Value);
         }
         static int CtlType(IElement e)
         {

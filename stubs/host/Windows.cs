@@ -166,6 +166,9 @@ namespace Host
             if (Lists.Handles(name)) return Lists.Xcall(e, name, args);
             if (name == "select" && IsTabs(e) && args.Length > 0) { SelectPanel(e, Data.Text(args[0])); return null; }
             Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
+            // An import control's importQuery: the engine reads the file the user picks and gives the import's id,
+            // which the data file's "returns" names ("importQuery"; 0, nothing picked, where it names none).
+            if (name == "importQuery") return Convert.ToInt32(Data.Value("returns", "importQuery") ?? 0);
             return null;
         }
         public static object MainXcall(string name, object[] args)
@@ -342,6 +345,7 @@ namespace Host
             Mouse(e, mouseClick);
             if (Dom.IsToggle(e)) {
                 Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"));
+                e.SetAttribute("changed", "");
                 Behavior(e, e, 0, stateChanged);
             }
             bool handled = false;
@@ -371,7 +375,8 @@ namespace Host
             }
             if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, e, 0, menuClick);
             if (!handled && e.LocalName == "a") handled = Behavior(e, HyperlinkClick, e, 0);
-            if (!handled) Behavior(e, e, 0, click);
+            // A button in a row gets its own click as well as the row's.
+            if (!handled || (tr != null && e.LocalName == "button")) Behavior(e, e, 0, click);
         }
         public static void DblClick(string selector)
         {
@@ -389,6 +394,14 @@ namespace Host
             FocusOn(e);
             if (e.HasAttribute("filter") && !Dom.IsSelect(e) && !Dom.IsToggle(e)) value = Filter(e.GetAttribute("filter"), value);
             Dom.SetValue(e, value);
+            // A value the user edits marks its control [changed], as the engine's edit behaviors do.
+            e.SetAttribute("changed", "");
+            // An edit in a cell of a list view marks its cell and row [changed] too, as the engine's editable grids do.
+            var cell = e.Closest("td");
+            if (cell != null && cell.ParentElement.LocalName == "tr" && cell.ParentElement.ParentElement.LocalName == "table") {
+                cell.SetAttribute("changed", "");
+                cell.ParentElement.SetAttribute("changed", "");
+            }
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
             else Behavior(e, e, 0, editChanged);
