@@ -196,7 +196,7 @@ public class FenxiaoGoodsTests
         Assert.Contains("ALERT 请正确填写基础价折扣(0~2之间的小数，小数点后保留两位)", output);
         Assert.Contains("ALERT 每一级阶梯的起始数必须大于上一级的终止数", output);
         Assert.Contains("ALERT 策略有效期开始时间不得晚于结束时间", output);
-        Assert.Contains("CALL fenxiao.goods.InProviderGoods.createSpecialPriceRule [\"{\\\"rule_name\\\":\\\"\\\\u7279\\\\u4ef7C\\\",\\\"start_time\\\":\\\"2026-12-31\\\",\\\"end_time\\\":\\\"2026-12-31\\\"}\",\"[]\",\"[{\\\"item_id\\\":31,\\\"goods_no\\\":\\\"\\\",\\\"special_price\\\":11.000,\\\"tiered_price_list\\\":[{\\\"min\\\":1,\\\"max\\\":10,\\\"value\\\":8.5},{\\\"min\\\":10,\\\"max\\\":20,\\\"value\\\":8.0}]}]\"]", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.createSpecialPriceRule [\"{\\\"rule_name\\\":\\\"\\\\u7279\\\\u4ef7C\\\",\\\"start_time\\\":\\\"2026-12-31\\\",\\\"end_time\\\":\\\"2026-12-31\\\"}\",\"[]\",\"[{\\\"item_id\\\":31,\\\"goods_no\\\":\\\"\\\",\\\"special_price\\\":\\\"11.000\\\",\\\"tiered_price_list\\\":[{\\\"min\\\":1,\\\"max\\\":10,\\\"value\\\":8.5},{\\\"min\\\":10,\\\"max\\\":20,\\\"value\\\":8.0}]}]\"]", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.goods.InProviderGoods.createSpecialPriceRule"));
         // The rule already enabled is listed as a failure and only the other one is sent.
         Assert.Contains("CONFIRM 确定启用选中的策略? -> yes\nCALL fenxiao.goods.InProviderGoods.handleSpecialPriceRule [\"[4]\",3]", output);

@@ -60,6 +60,13 @@ namespace Host
                 foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
             }
         }
+        // A list view that fills itself ([delay_fill] names its call) does so as its view loads.
+        public static void FillDelayed(IElement e)
+        {
+            if (e.LocalName != "table" || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
+            FillList(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
+            e.SetAttribute("loaded", "");
+        }
         public static IElement AddOption(IElement select, string value, string text)
         {
             var o = select.Owner.CreateElement("option");
@@ -89,6 +96,9 @@ namespace Host
                 foreach (var kv in row) tr.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
                 if (template != null) {
                     Impl.BindRow(tr, row, null, null);
+                    // An empty attribute of the template named after a column takes its value.
+                    foreach (var c in tr.QuerySelectorAll("*"))
+                        foreach (var at in c.Attributes.Where(x => x.Value == "" && row.ContainsKey(x.Name)).ToList()) c.SetAttribute(at.Name, Data.Text(row[at.Name]) ?? "");
                     e.AppendChild(tr);
                     continue;
                 }
