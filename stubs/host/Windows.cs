@@ -168,8 +168,10 @@ namespace Host
             if (Lists.Handles(name)) return Lists.Xcall(e, name, args);
             if (name == "select" && IsTabs(e) && args.Length > 0) { SelectPanel(e, Data.Text(args[0])); return null; }
             Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
-            // An import control's importQuery: the engine reads the file the user picks and gives the import's id,
-            // which the data file's "returns" names ("importQuery"; 0, nothing picked, where it names none).
+            // An import control's import: the engine imports the picked file itself and gives what the data file's "returns" names
+            // ("import": true, or an error such as {"error": text}); its importQuery gives the import's id the same way
+            // ("importQuery"; 0, nothing picked, where it names none).
+            if (name == "import") return Data.Value("returns", "import");
             if (name == "importQuery") return Convert.ToInt32(Data.Value("returns", "importQuery") ?? 0);
             return null;
         }
@@ -347,7 +349,7 @@ namespace Host
             Mouse(e, mouseClick);
             if (Dom.IsToggle(e)) {
                 Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"));
-                e.SetAttribute("changed", "");
+                if (e.HasAttribute("key")) e.SetAttribute("changed", "");
                 Behavior(e, e, 0, stateChanged);
             }
             bool handled = false;
@@ -396,8 +398,8 @@ namespace Host
             FocusOn(e);
             if (e.HasAttribute("filter") && !Dom.IsSelect(e) && !Dom.IsToggle(e)) value = Filter(e.GetAttribute("filter"), value);
             Dom.SetValue(e, value);
-            // A value the user edits marks its control [changed], as the engine's edit behaviors do.
-            e.SetAttribute("changed", "");
+            // A setting control ([key]) that the user edits is marked [changed], as the host's setting forms track edits.
+            if (e.HasAttribute("key")) e.SetAttribute("changed", "");
             // An edit in a cell of a list view marks its cell and row [changed] too, as the engine's editable grids do.
             var cell = e.Closest("td");
             if (cell != null && cell.ParentElement.LocalName == "tr" && cell.ParentElement.ParentElement.LocalName == "table") {
