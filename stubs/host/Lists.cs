@@ -7,8 +7,9 @@
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
 // none (a header cell's transform attribute names the code-to-label table that its column's cells
-// show through), or a copy of the row its row_template attribute names. A select gets one option per row
-// (in its popup where it has one): the first column is its value, the second its text.
+// show through), or a copy of the row its row_template attribute names. A select gets one option per row:
+// the first column is its value, the second its text, and a data-* attribute per column; the options go
+// into its popup (the popup's optgroup or inner widget) where it has one.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -53,13 +54,16 @@ namespace Host
             return null;
         }
 
+        // The options go into the select's popup (its optgroup or inner widget where it has one), as the engine's dropdowns hold them,
+        // each with a data-* attribute per column.
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
-            // A select that keeps its options in a popup (a list inside it, where there is one) gets them there.
-            var popup = e.Children.FirstOrDefault(c => c.LocalName == "popup");
-            var holder = popup == null ? e : popup.Children.FirstOrDefault(c => c.LocalName == "widget") ?? popup;
-            foreach (var row in rows) AddOption(holder, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+            var into = e.QuerySelector(":scope > popup > optgroup") ?? e.QuerySelector(":scope > popup > widget") ?? e.QuerySelector(":scope > popup") ?? e;
+            foreach (var row in rows) {
+                var o = AddOption(into, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+                foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+            }
         }
         // A list view that fills itself ([delay_fill] names its call) does so as its view loads.
         public static void FillDelayed(IElement e)
@@ -68,12 +72,13 @@ namespace Host
             FillList(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
             e.SetAttribute("loaded", "");
         }
-        public static void AddOption(IElement select, string value, string text)
+        public static IElement AddOption(IElement select, string value, string text)
         {
             var o = select.Owner.CreateElement("option");
             o.SetAttribute("value", value);
             o.TextContent = text;
             select.AppendChild(o);
+            return o;
         }
 
         static void FillList(IElement e, RowSet rows)
