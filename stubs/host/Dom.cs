@@ -550,9 +550,10 @@ namespace Host
                 int i; return int.TryParse(s, out i) ? (object)i : null;
             case "decimal": case "currency": case "numeric":
                 decimal d; return decimal.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out d) ? (object)d : null;
-            // An empty date or time edit gives the engine's all-zero value.
+            // An empty date, time or datetime edit gives the engine's all-zero value.
             case "date": return s == "" ? "0000-00-00" : s;
             case "time": return s == "" ? "00:00:00" : s;
+            case "datetime": return s == "" ? "0000-00-00 00:00:00" : s;
             }
             return s;
         }
