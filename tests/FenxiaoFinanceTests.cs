@@ -24,10 +24,10 @@ public class FenxiaoFinanceTests
             "set #fenxiao_list FX2", "set [field=amount] 500", "set [field=beneficiary_account] 6222-01", "set [field=remark] 预付", "click #btn_save",
             "check #flow_order_list > tr[rec_id=11]", "dblclick #flow_order_list > tr[rec_id=11]", "dump #payment_div", "set [field=remark] 调整", "click #btn_submit", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("CALL fenxiao.finance.AccountRecharge.create [\"{\\\"type\\\":\\\"1\\\",\\\"amount\\\":500,\\\"payment_type\\\":\\\"8\\\",\\\"beneficiary_account\\\":\\\"6222-01\\\",\\\"remark\\\":\\\"\\\\u9884\\\\u4ed8\\\",\\\"fenxiao_nick_no\\\":\\\"FX2\\\",\\\"fenxiao_nick_name\\\":\\\"\\\\u4e59\\\\u5e97\\\"}\"]", output);
+        Assert.Contains("CALL fenxiao.finance.AccountRecharge.create [\"{\\\"type\\\":1,\\\"amount\\\":500,\\\"payment_type\\\":8,\\\"beneficiary_account\\\":\\\"6222-01\\\",\\\"remark\\\":\\\"\\\\u9884\\\\u4ed8\\\",\\\"fenxiao_nick_no\\\":\\\"FX2\\\",\\\"fenxiao_nick_name\\\":\\\"\\\\u4e59\\\\u5e97\\\"}\"]", output);
         // A credit change (type 4) hides the payment and attachment parts and sends a fixed payment type and a blank account.
         Assert.Contains("div#payment_div (display:none)", output);
-        Assert.Contains("CALL fenxiao.finance.AccountRecharge.update [11,\"{\\\"type\\\":\\\"4\\\",\\\"amount\\\":100,\\\"payment_type\\\":10,\\\"beneficiary_account\\\":\\\" \\\"", output);
+        Assert.Contains("CALL fenxiao.finance.AccountRecharge.update [11,\"{\\\"type\\\":4,\\\"amount\\\":100,\\\"payment_type\\\":10,\\\"beneficiary_account\\\":\\\" \\\"", output);
         Assert.Contains("\\\"version_id\\\":3}\"]\nALERT 保存成功！\nCLOSE ProviderRechargeEditWindow 1", output);
     }
 
@@ -67,7 +67,7 @@ public class FenxiaoFinanceTests
         Assert.Contains("CALL fenxiao.finance.AccountRecharge.creditTermView [\"FX1\"]", output);
         Assert.Contains("div[field=fenxiao_nick_name] \"甲店；\"", output);
         Assert.Contains("caption \"10\"", output);
-        Assert.Contains("CALL fenxiao.finance.AccountRecharge.creditTermCreat [\"[\\\"FX1\\\"]\",\"6\",\"10\"]\nALERT 保存成功\nCLOSE PaymentDaysStrategyWindow 1", output);
+        Assert.Contains("CALL fenxiao.finance.AccountRecharge.creditTermCreat [\"[\\\"FX1\\\"]\",6,10]\nALERT 保存成功\nCLOSE PaymentDaysStrategyWindow 1", output);
     }
 
     // The reseller's suppliers: GX9 pushes orders normally, GX8 is a top-speed supplier.
@@ -90,7 +90,7 @@ public class FenxiaoFinanceTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 极速推单模式无此功能", output);
         Assert.Contains("> click #btn_save\nALERT 收款账号不能为空！", output);
-        Assert.Contains("CALL fenxiao.finance.AccountRecharge.fxApplyCreateRecharge [\"{\\\"type\\\":\\\"8\\\",\\\"amount\\\":300,\\\"payment_type\\\":\\\"8\\\",\\\"beneficiary_account\\\":\\\"6222\\\",\\\"remark\\\":\\\"\\\",\\\"provider_nick_no\\\":\\\"GX9\\\",\\\"provider_nick_name\\\":\\\"\\\\u597d\\\\u7269\\\"}\"]", output);
+        Assert.Contains("CALL fenxiao.finance.AccountRecharge.fxApplyCreateRecharge [\"{\\\"type\\\":8,\\\"amount\\\":300,\\\"payment_type\\\":8,\\\"beneficiary_account\\\":\\\"6222\\\",\\\"remark\\\":\\\"\\\",\\\"provider_nick_no\\\":\\\"GX9\\\",\\\"provider_nick_name\\\":\\\"\\\\u597d\\\\u7269\\\"}\"]", output);
         // Online: the supplier's minimum is checked before any payment is asked for, then the payment is polled.
         Assert.Contains("CALL fenxiao.finance.AccountRecharge.fxOnlineRechargeCheckAccount [\"GX9\"]", output);
         Assert.Contains("ALERT 此处最低充值额度为100元", output);

@@ -341,7 +341,7 @@ namespace Host
             Mouse(e, mouseClick);
             if (Dom.IsToggle(e)) {
                 Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"));
-                e.SetAttribute("changed", "");
+                if (e.HasAttribute("key")) e.SetAttribute("changed", "");
                 Behavior(e, e, 0, stateChanged);
             }
             bool handled = false;
@@ -354,11 +354,15 @@ namespace Host
                 handled = true;
             }
             var tr = e.Closest("tr");
-            // A click on a tab's strip item selects its page.
+            // A click on a tab's strip item selects its page; a strip with no pages beside it makes the
+            // item current and sends ELEMENT_EXPANDED from it.
             var tab = e.Closest(".strip > [panel]");
             if (!handled && tab != null && IsTabs(tab.ParentElement.ParentElement)) {
                 SelectPanel(tab.ParentElement.ParentElement, tab.GetAttribute("panel"));
                 handled = true;
+            } else if (!handled && tab != null) {
+                foreach (var t in tab.ParentElement.Children) Dom.Set(t, "current", t == tab);
+                handled = Behavior(tab, Expanded, tab, 0);
             }
             if (!handled && tr != null) {
                 // A click in a table row makes it the current row.
@@ -385,8 +389,8 @@ namespace Host
             Usable(e, selector);
             FocusOn(e);
             Dom.SetValue(e, value);
-            // A value the user edits marks its control [changed], as the engine's edit behaviors do.
-            e.SetAttribute("changed", "");
+            // A setting control ([key]) that the user edits is marked [changed], as the host's setting forms track edits.
+            if (e.HasAttribute("key")) e.SetAttribute("changed", "");
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
             else Behavior(e, e, 0, editChanged);
