@@ -61,7 +61,7 @@ namespace LorreZo.Control
             // refreshed to include what did get imported.
             object data = base.Q("[import_code='fenxiao_factory_distributor_goods_import']").Import(new object[] { this.nickNo });
             base.ShowException(data);
-            this.goodsList.DbRefresh(new object[0]);
+            this.goodsList.DbRefresh();
         }
 
         [Click("#btn_add_goods")]
@@ -72,7 +72,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            this.goodsList.DbRefresh(new object[0]);
+            this.goodsList.DbRefresh();
         }
 
         [Click("#operate")]
@@ -98,7 +98,7 @@ namespace LorreZo.Control
             // The service takes a list, but this removes only the single item on the clicked row.
             itemIds.Add(r.GetData("item_id", 0L));
             DB.Call("fenxiao.factoryDistributor.FenxiaoDistributorFactoryGoods.delFactoryDistributorGoods", new object[] { this.nickNo, itemIds });
-            this.goodsList.DbRefresh(new object[0]);
+            this.goodsList.DbRefresh();
         }
 
         [Expanded("#bottom_tabs"), ClickTR("#goods_list")]
@@ -110,7 +110,7 @@ namespace LorreZo.Control
                 long itemId = r.GetData("item_id", 0L);
                 // The log tab is bound on demand for the checked item, both when the tab pane
                 // expands and when a row is clicked.
-                base.BindTab("#bottom_tabs", new Action<string, Element, long>(this.OnBindTab), itemId, new object[0]);
+                this.BindTab("#bottom_tabs", new Action<string, Element, long>(this.OnBindTab), itemId, new object[0]);
             }
         }
 
@@ -224,7 +224,7 @@ namespace LorreZo.Control
                 IList<object> rows = (IList<object>) DB.Call("goods.GoodsSpec.getAdapter", new object[] { newIds });
                 foreach (Row row in rows)
                 {
-                    base.Q("#goods_spec_select_temp > tr").Clone().AppendTo(base.Q("#spec_select_list"), true).Bind((IDictionary<string, object>) row, "spec_id", "goods.GoodsSpec.getAdapter", null);
+                    base.Q("#goods_spec_select_temp > tr").Clone().AppendTo(base.Q("#spec_select_list"), true).Bind((IDictionary<string, object>) row, "spec_id", "goods.GoodsSpec.getAdapter", attrs: null);
                 }
             }
             // lastId stays 0 when nothing was selected, and in that case the selection is left as

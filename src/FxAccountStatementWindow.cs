@@ -35,7 +35,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var queryParam = ToQueryParam(".flat_bar");
+            var queryParam = this.ToQueryParam(".flat_bar");
             // The supplier number is taken from the caption's data, not from the #gx_nick_no text
             // box, so typed text only counts once it has matched an option.
             object gxNickNo = Q("#gx_nick_name > caption").GetData("provider_nick_no","");

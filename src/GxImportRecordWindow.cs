@@ -50,7 +50,7 @@ namespace LorreZo.Control
                 case "刷新进度":
                     // Protected call, so the alert and list reload still run when the refresh
                     // query fails.
-                    using (DB.Protect(true))
+                    using (DB.Protect(true, 180000))
                     {
                         DB.Call("fenxiao.refund.GxRefundRecord.queryImportRefundResult", recordId, importNo);
                     }
@@ -61,11 +61,11 @@ namespace LorreZo.Control
                     var win = new RecordDetailParams();
                     win.ImportNo = importNo;
                     win.RecordId = recordId;
-                    this.DoModal(GxRefundRecordDetailWindow.Pump, win);
+                    this.DoModal<GxRefundRecordDetailWindow, RecordDetailParams>(null, win);
                     break;
                 // 整体重新导入
                 case "重新导入":
-                    DB.Call("fenxiao.refund.GxRefundRecord.", recordId, importNo, null, false);
+                    DB.Call("fenxiao.refund.GxRefundRecord.importGxRefundAgain", recordId, importNo, null, false);
                     Alert("重新导入完成");
                     OnClickSearch();
                     break;

@@ -171,7 +171,7 @@ namespace LorreZo.Control
             var text = row.Field("message").GetValue().ToString();
             var win = new ExpandEditDisplayParams()
             { Readonly = true, Text = text };
-            this.DoModal(ExpandEditDisplayWindow.Pump, win);            
+            this.DoModal<ExpandEditDisplayWindow, ExpandEditDisplayParams>(null, win);            
         }
 
         [Click("#btn_next_page2")]

@@ -55,7 +55,7 @@ namespace LorreZo.Control
         {
             if (null != errorWin)
             {
-                errorWin.EndDialog((int)DialogResult.OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 
@@ -67,7 +67,7 @@ namespace LorreZo.Control
         {
             // Query parameters come from every [qp] field in the toolbar; the supplier in args is
             // sent separately.
-            var qp = ToQueryParam(this, ".flat_bar", "[qp]");
+            var qp = this.ToQueryParam(".flat_bar", "[qp]");
 
             goodsList.DbPageBind("fenxiao.goods.InFenxiaoGoods.fxQueryProviderGoodsItem", args, qp, null);
 
@@ -114,7 +114,7 @@ namespace LorreZo.Control
 
             // The copy call runs inside DB.Protect, unlike the update and unbind calls in this
             // window.
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 IList errors = (IList)DB.Call("fenxiao.goods.InFenxiaoGoods.fxCopyProviderGoods", goodsList, args);
                 if (errors.Count > 0)
@@ -125,20 +125,20 @@ namespace LorreZo.Control
                     {
                         Title = "失败原因列表",
                         Key = "order_id",
-                        Head = new TupleList<String, String>()
+                        Head = new TupleList()
                             {
                                 { "order_no", "商家编码" },
                                 { "error", "错误原因" },
                             },
                         Rows = errors,
-                        Buttons = new TupleList<String, String>()
+                        Buttons = new TupleList()
                         {
                             {"btn_force_relate","强制绑定货品"}
                         },
-                        Click = (self, btn) =>
+                        Click = new Action<Window, String>((self, btn) =>
                         {
                             ErrorHandle(self, btn);
-                        }
+                        })
                     });
                 }
                 else
@@ -186,7 +186,7 @@ namespace LorreZo.Control
                         {
                             Title = "失败原因列表",
                             Key = "order_id",
-                            Head = new TupleList<String, String>()
+                            Head = new TupleList()
                             {
                                 { "order_no", "商家编码" },
                                 { "error", "错误原因" },
@@ -231,7 +231,7 @@ namespace LorreZo.Control
             if (el == null)
                 return;
 
-            BindTab("#bottom_tabs", OnBindTab, el.LongRecId());
+            this.BindTab("#bottom_tabs", OnBindTab, el.LongRecId());
         }
 
         /// <summary>
@@ -281,8 +281,8 @@ namespace LorreZo.Control
             {
                 return;
             }
-            UnbindTab("#bottom_tabs");
-            BindTab("#bottom_tabs", this.OnBindTab, selectedTr.LongRecId());
+            this.UnbindTab("#bottom_tabs");
+            this.BindTab("#bottom_tabs", this.OnBindTab, selectedTr.LongRecId());
         }
 
         /// <summary>
@@ -329,7 +329,7 @@ namespace LorreZo.Control
             var param = new OmsGoodsSpecSelectParams() { SpecNo = itemEl.Field("item_no").StringValue };
 
             // Cancelling the picker ends the action without any change.
-            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) != (int)DialogResult.OK)
+            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -401,7 +401,7 @@ namespace LorreZo.Control
                  {
                      Title = "失败原因列表",
                      Key = "order_id",
-                     Head = new TupleList<String, String>()
+                     Head = new TupleList()
                         {
                             { "order_no", "商家编码" },
                             { "error", "错误原因" },
@@ -456,7 +456,7 @@ namespace LorreZo.Control
                 {
                     Title = "失败原因列表",
                     Key = "order_id",
-                    Head = new TupleList<String, String>()
+                    Head = new TupleList()
                         {
                             { "order_no", "商家编码" },
                             { "error", "错误原因" },
@@ -489,9 +489,9 @@ namespace LorreZo.Control
                 MaxCharCount = 39
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == (int)DialogResult.OK)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
-                var qp = ToQueryParam(this, ".flat_bar", "[qp]");
+                var qp = this.ToQueryParam(".flat_bar", "[qp]");
                 // The imported code list is added on top of the normal toolbar filters, so both
                 // apply.
                 qp.Add("item_no_list", param.ColumnData);
@@ -601,7 +601,7 @@ namespace LorreZo.Control
                     errorWin = ErrorListWindow.Show(this, new ErrorListParams()
                     {
                         Title = "货品匹配导入失败列表",
-                        Head = new TupleList<String, String>()
+                        Head = new TupleList()
                         { 
                             {"spec_no","分销系统货品-商家编码"},
                             {"item_no","供销商货品-商家编码"},

@@ -57,7 +57,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "失败列表",
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                 {
                     { "order_no", "分销商名称" },
                     { "error", "失败原因" },

@@ -108,13 +108,13 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var par = ToQueryParam(".flat_bar");
+            var par = this.ToQueryParam(".flat_bar");
             if (args.queryMyWhStockSpec)
             {
                 par["my_warehouse_stockspec"] = true;
             }
             // The 180-second protection allows for slow variant searches.
-            using (DB.Protect(timeoutMS: 180000))
+            using (DB.Protect(true, 180000))
             {
                 Q("#goods_list").DbPageBind2("sales.TradeQuery.querySpec", this.specCustHeaders, par);
             }
@@ -126,11 +126,11 @@ namespace LorreZo.Control
             // The import is capped at 100 codes of up to 39 characters each. The check below
             // rejects longer lists before any query runs.
             var importParam = new ExcelColumnImportParams() { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39, MaxRowCount = 100 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParam) == DialogResult.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParam) == IDOK)
             {
                 // Only when configured are the filter bar conditions combined with the imported
                 // code list. Otherwise the codes alone drive the search.
-                var par = usePageParam ? ToQueryParam(".flat_bar") : new Dictionary<string, object>();
+                var par = usePageParam ? this.ToQueryParam(".flat_bar") : new Dictionary<string, object>();
                 par["no_list"] = importParam.ColumnData;
                 if(importParam.ColumnData.Length > 100)
                 {
@@ -173,7 +173,7 @@ namespace LorreZo.Control
                     Defect = el.GetData<int>("defect") != 0,
                     ImgUrl = el.Field("img_url").StringValue
                 };
-                EndDialog(DialogResult.OK);
+                EndDialog(IDOK);
             }
             else
             {
@@ -345,7 +345,7 @@ namespace LorreZo.Control
             args.Numbers = nums;
             args.Details = datas;
             args.Remarks = remarks;
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
 
     }
