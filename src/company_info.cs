@@ -126,6 +126,20 @@ namespace LorreZo.Control
     }
 
     /// <summary>
+    /// The privacy policy that the merchant profile links to.
+    /// </summary>
+    [Window(
+        View = "fenxiao/privacy_policy_content.html",
+        Title = "隐私政策",
+        Style = Style.WS_SYSMENU | Style.WS_POPUP | Style.WS_CAPTION,
+        Width = 710,
+        Height = 520
+    )]
+    public class PrivacyPolicyContentWindow : BaseWindow<bool>
+    {
+    }
+
+    /// <summary>
     /// Shared distribution state and helpers; roleMask and nickNo are cached in statics and the
     /// local config, and fall back to the server config.
     /// </summary>

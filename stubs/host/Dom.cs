@@ -269,6 +269,12 @@ namespace Host
                 if ((flags & 1) == 0) { w.Width = I(a[3]); w.Height = I(a[4]); }
                 return 1;
             });
+            F("MoveWindow", a => {
+                var w = Windows.ById(I(a[0]));
+                if (w == null) return 0;
+                w.X = I(a[1]); w.Y = I(a[2]); w.Width = I(a[3]); w.Height = I(a[4]);
+                return 1;
+            });
             F("GetWindowRect", a => {
                 var w = Windows.ById(I(a[0]));
                 if (w == null) return 0;

@@ -56,7 +56,8 @@ namespace Host
         static string Window_GetRawInputDeviceName(IntPtr device) { return "scanner"; }
         // A window already closed ignores a second EndDialog.
         static void Window_EndDialog(Window self, int code) { var w = Windows.Of(self); if (w != null) Windows.Close(w, code); }
-        static bool Window_ShowWindow(Window self, int show) { return true; }
+        // SW_HIDE hides a window (a hook stays as it is); any other show makes it visible again.
+        static bool Window_ShowWindow(Window self, int show) { var w = Windows.Of(self); if (w != null && w.HookOf == null) w.Hidden = show == Window.SW_HIDE; return true; }
         static void Window_SetWindowSize(Window self, int w, int h, int l, int t) { }
         static bool Window_Validate(Window self, string selector, bool skipHidden)
         {

@@ -6,7 +6,8 @@
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
-// none. A select gets one option per row: the first column is its value, the second its text.
+// none. A select gets one option per row (in its popup, where it has one): the first column is its value, the second its text,
+// and a data-* per column.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -45,14 +46,20 @@ namespace Host
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
-            foreach (var row in rows) AddOption(e, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+            // A dropdown holds its options in its popup where it has one; each option carries a data-* per column.
+            var box = e.Children.FirstOrDefault(c => c.LocalName == "popup") ?? e;
+            foreach (var row in rows) {
+                var o = AddOption(box, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+                foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+            }
         }
-        public static void AddOption(IElement select, string value, string text)
+        public static IElement AddOption(IElement select, string value, string text)
         {
             var o = select.Owner.CreateElement("option");
             o.SetAttribute("value", value);
             o.TextContent = text;
             select.AppendChild(o);
+            return o;
         }
 
         static void FillList(IElement e, RowSet rows)

@@ -160,6 +160,13 @@ namespace Host
         {
             if (Main != null && e == Main.Root) return MainXcall(name, args);
             if (Lists.Handles(name)) return Lists.Xcall(e, name, args);
+            // An import reads the file the user picks; what it hands back (the handle of the uploaded rows, or an error)
+            // is what the data file's "returns" gives for "Import." + the element's import_code.
+            if (name == "import" || name == "importQuery") {
+                var code = e.GetAttribute("import_code");
+                Console.WriteLine("HOST Import." + code + " " + Json.Write(args));
+                return Data.Value("returns", "Import." + code);
+            }
             Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
             return null;
         }
