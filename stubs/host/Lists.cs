@@ -6,8 +6,7 @@
 // goes to the ERP server stand-in through the program's own DB; a list view keeps its header rows
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
-// none. A select gets one option per row (in its popup, where it has one): the first column is its value, the second its text,
-// and a data-* per column.
+// none. A select gets one option per row: the first column is its value, the second its text.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -43,13 +42,14 @@ namespace Host
             return null;
         }
 
+        // The options go into the select's popup (its optgroup where it has one), as the engine's dropdowns hold them,
+        // each with a data-* attribute per column.
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
-            // A dropdown holds its options in its popup where it has one; each option carries a data-* per column.
-            var box = e.Children.FirstOrDefault(c => c.LocalName == "popup") ?? e;
+            var into = e.QuerySelector(":scope > popup > optgroup") ?? e.QuerySelector(":scope > popup") ?? e;
             foreach (var row in rows) {
-                var o = AddOption(box, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+                var o = AddOption(into, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
                 foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
             }
         }
@@ -70,11 +70,19 @@ namespace Host
             var header = kids.Where((k, i) => i < fixedRows || k.ClassList.Contains("header")).ToList();
             foreach (var k in kids.Except(header)) k.Remove();
             var fields = header.SelectMany(h => h.QuerySelectorAll("[field]")).Select(c => c.GetAttribute("field")).ToList();
+            // A list whose row_template names a row makes each row a copy of it, its [field] elements filled from the row.
+            var template = e.Owner.QuerySelector(e.GetAttribute("row_template") ?? ":not(*)");
+            if (template != null && template.LocalName != "tr") template = null;
             foreach (var row in rows) {
-                var tr = e.Owner.CreateElement("tr");
+                var tr = template != null ? (IElement)template.Clone(true) : e.Owner.CreateElement("tr");
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.TryGetValue("id", out id)) tr.SetAttribute("rec_id", Data.Text(id));
                 foreach (var kv in row) tr.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                if (template != null) {
+                    Impl.BindRow(tr, row, null, null);
+                    e.AppendChild(tr);
+                    continue;
+                }
                 foreach (var f in fields.Count > 0 ? fields : row.Keys.ToList()) {
                     var td = e.Owner.CreateElement("td");
                     td.SetAttribute("field", f);
