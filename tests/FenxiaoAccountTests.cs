@@ -72,7 +72,7 @@ public class FenxiaoAccountTests
         ""fenxiao.goods.InFenxiaoGoods.fxCopyProviderGoods"": [{""order_id"": 102, ""order_no"": ""S1"", ""error"": ""编码已存在""}],
         ""fenxiao.goods.InFenxiaoGoods.fxGetSysSpecByItemId"": [{""json_value"": ""{\""spec_no\"":\""SYS-A1\""}""}],
         ""fenxiao.goods.InFenxiaoGoods.fxImportGoodsMatch"": [{""spec_no"": ""SYS1"", ""item_no"": ""A1"", ""msg"": """"}, {""spec_no"": ""SYS2"", ""item_no"": ""A9"", ""msg"": ""供销商货品不存在""}]},
-        ""returns"": {""Import.fenxiao_goods_match"": 5}}";
+        ""returns"": {""importQuery"": 5}}";
 
     // supplier goods: the checked goods are copied; failures can be force-bound from the failure list.
     [Fact]
@@ -124,13 +124,13 @@ public class FenxiaoAccountTests
     {
         var output = HostRunner.Run(@"{""calls"": {""goods.GoodsSpec.topSpeedBatchQuery"": [{""rec_id"": 501, ""spec_no"": ""P1""}, {""rec_id"": 502, ""spec_no"": ""P2""}],
             ""goods.GoodsSpec.getAdapter"": [{""spec_id"": 501, ""spec_no"": ""P1""}, {""spec_id"": 502, ""spec_no"": ""P2""}]},
-            ""returns"": {""Import.fenxiao_factory_distributor_goods_import"": {""error"": ""第2行商家编码不存在""}}}",
+            ""returns"": {""import"": {""error"": ""第2行商家编码不存在""}}}",
             Script("open TopSpeedGoodsWindow \"GX1\"", "click #show_pic", "dump body", "click [import_code='fenxiao_factory_distributor_goods_import'] button",
                 "click #btn_add_goods", "click #btn_save", "check #goods_list > tr[rec_id]", "click #mnu_select", "dblclick #goods_list > tr[rec_id=501] > td",
                 "dblclick #spec_select_list > tr[rec_id=502] > td", "click #btn_save"));
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("body[nopic]", output);
-        Assert.Contains("HOST Import.fenxiao_factory_distributor_goods_import [[\"GX1\"]]", output);
+        Assert.Contains("XCALL div[import_code=fenxiao_factory_distributor_goods_import] import [[\"GX1\"]]", output);
         Assert.Contains("ALERT 第2行商家编码不存在", output);
         Assert.Contains("CALL goods.GoodsSpec.topSpeedBatchQuery [\"{\\\"is_factory_fenxiao\\\":true,\\\"provider_nick_no\\\":\\\"GX1\\\"}\"]", output);
         Assert.Contains("ALERT 请选择货品", output);

@@ -160,14 +160,13 @@ namespace Host
         {
             if (Main != null && e == Main.Root) return MainXcall(name, args);
             if (Lists.Handles(name)) return Lists.Xcall(e, name, args);
-            // An import reads the file the user picks; what it hands back (the handle of the uploaded rows, or an error)
-            // is what the data file's "returns" gives for "Import." + the element's import_code.
-            if (name == "import" || name == "importQuery") {
-                var code = e.GetAttribute("import_code");
-                Console.WriteLine("HOST Import." + code + " " + Json.Write(args));
-                return Data.Value("returns", "Import." + code);
-            }
             Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
+            // An import control's importQuery: the engine reads the file the user picks and gives the import's id,
+            // which the data file's "returns" names ("importQuery"; 0, nothing picked, where it names none).
+            if (name == "importQuery") return Convert.ToInt32(Data.Value("returns", "importQuery") ?? 0);
+            // Its import: the engine imports the picked file itself and gives what the data file's "returns" names ("import":
+            // true, or an error such as {"error": text}).
+            if (name == "import") return Data.Value("returns", "import");
             return null;
         }
         public static object MainXcall(string name, object[] args)
