@@ -230,4 +230,92 @@ public class FenxiaoAccountTests
         Assert.Contains("CALL fenxiao.account.FenxiaoRelation.updateFenxiaoDetail [\"FX1\",\"{\\\"contact\\\":\\\"\\\\u674e\\\",\\\"telno\\\":\\\"\\\",\\\"provider_remark\\\":\\\"\\\"}\"]", output);
         Assert.Contains("CLOSE FenxiaoDetail", output);
     }
+
+    const string Distributors = @"{""local"": {""config"": [{""key"": ""fx_role_mask"", ""value"": ""1""}]},
+        ""calls"": {""fenxiao.account.Account.getBusinessMerchantMobile"": [{""json_value"": ""\""138\""""}],
+            ""fenxiao.account.FenxiaoRelation.queryFenxiaoList"": [{""rec_id"": 1, ""fenxiao_nick_no"": ""FX1"", ""fenxiao_nick_name"": ""分销甲"", ""auth_status"": 50},
+                {""rec_id"": 2, ""fenxiao_nick_no"": ""FX2"", ""fenxiao_nick_name"": ""分销乙"", ""auth_status"": 70, ""provider_remark"": ""老客户""}],
+            ""fenxiao.account.FenxiaoRelation.gxBatchPassApplication"": [{""json_value"": ""[{\""order_no\"":\""FX2\"",\""error\"":\""状态不符\""}]""}],
+            ""fenxiao.account.FenxiaoRelation.gxSetProviderRemark"": [{""json_value"": ""[]""}],
+            ""fenxiao.account.FenxiaoRelation.setFxEmployee"": [{""json_value"": ""[]""}],
+            ""fenxiao.account.FenxiaoRelation.importOfflineFx"": [{""nick_name"": ""线下甲"", ""msg"": """"}, {""nick_name"": ""线下乙"", ""msg"": ""手机号已存在""}],
+            ""setting.Employee.getAdapter"": [{""id"": 3, ""name"": ""小王""}]},
+        ""returns"": {""importQuery"": 9}}";
+
+    // distributor accounts: the checked applications are agreed at the chosen level; failures are listed; the list reloads.
+    [Fact]
+    public void DistributorApplicationsAreAgreedAtTheChosenLevel()
+    {
+        var output = HostRunner.Run(Distributors, Script("open MyFenxiaoAccountMgrWindow", "set [qp=fenxiao_nick_name] 分销", "click #btn_search",
+            "check #fenxiao_list > tr[rec_id]", "click #btn_agree", "set widget.dd_search 3", "click #btn_ok", "dump #error_list", "close",
+            "check #fenxiao_list > tr[rec_id]", "click #btn_set_sellman", "set [field=employee_id] 3", "click #btn_save"));
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL fenxiao.account.FenxiaoRelation.queryFenxiaoList [\"{\\\"fenxiao_nick_name\\\":\\\"\\\\u5206\\\\u9500\\\"}\"]", output);
+        Assert.Contains("CALL fenxiao.account.FenxiaoRelation.gxBatchPassApplication [\"[{\\\"fenxiao_nick_no\\\":\\\"FX1\\\",\\\"fenxiao_nick_name\\\":\\\"\\\\u5206\\\\u9500\\\\u7532\\\",\\\"auth_status\\\":\\\"50\\\"},{\\\"fenxiao_nick_no\\\":\\\"FX2\\\"", output);
+        Assert.Contains("\\\"auth_status\\\":\\\"70\\\"}]\",3]", output);
+        Assert.Contains("td[field=error] \"状态不符\"", output);
+        Assert.Contains("CALL fenxiao.account.FenxiaoRelation.setFxEmployee [\"[{\\\"fenxiao_nick_no\\\":\\\"FX1\\\"},{\\\"fenxiao_nick_no\\\":\\\"FX2\\\"}]\",\"3\"]", output);
+        Assert.Contains("ALERT 设置业务员成功", output);
+        Assert.Equal(4, HostRunner.Count(output, "CALL fenxiao.account.FenxiaoRelation.queryFenxiaoList"));
+    }
+
+    [Fact]
+    public void DistributorActionsNeedARowAndDetailsAnActiveOne()
+    {
+        var output = HostRunner.Run("{}", "open MyFenxiaoAccountMgrWindow", "quit");
+        Assert.Contains("ALERT 未开通供销商模块", output);
+        Assert.DoesNotContain("queryFenxiaoList", output);
+
+        output = HostRunner.Run(Distributors, Script("open MyFenxiaoAccountMgrWindow", "click #btn_agree", "click #btn_reject", "click #mnu_restore", "click #btn_remark",
+            "click #btn_detail", "check #fenxiao_list > tr[rec_id=2]", "click #btn_remark", "dump textarea", "set textarea  VIP ", "click #btn_ok",
+            "check #fenxiao_list > tr[rec_id=1]", "click #btn_detail"));
+        Assert.Contains("ALERT 请选中要同意的分销商", output);
+        Assert.Contains("ALERT 请选中要拒绝的分销商", output);
+        Assert.Contains("ALERT 请选中要恢复的分销商", output);
+        Assert.Contains("ALERT 请选中要修改备注的记录", output);
+        Assert.Contains("ALERT 请选中行", output);
+        Assert.Contains("ALERT 只能为生效分销商设置详情", output);
+        Assert.DoesNotContain("OPEN FenxiaoDetail", output);
+        Assert.Contains("textarea[def_btn=#btn_ok][maxlength=250] = 老客户", output);
+        Assert.Contains("CALL fenxiao.account.FenxiaoRelation.gxSetProviderRemark [\"[{\\\"fenxiao_nick_no\\\":\\\"FX2\\\"}]\",\"VIP\"]", output);
+    }
+
+    // distributor import: offline distributors come from the picked file; only rows with a message are failures.
+    [Fact]
+    public void OfflineDistributorImportListsTheRowsWithAMessage()
+    {
+        var output = HostRunner.Run(Distributors, Script("open MyFenxiaoAccountMgrWindow", "click [import_code='offline_fenxiao'] button", "dump #error_list"));
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL fenxiao.account.FenxiaoRelation.importOfflineFx [9,\"[]\"]", output);
+        Assert.Contains("OPEN ErrorListWindow", output);
+        Assert.Contains("td[field=msg] \"手机号已存在\"", output);
+        Assert.DoesNotContain("线下甲", output);
+    }
+
+    // refund import records: progress is refreshed, a record re-imported, and its failed refunds retried from the details.
+    [Fact]
+    public void RefundImportRecordRetriesTheFailedRefunds()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""fenxiao.refund.GxRefundRecord.queryRecord"": [{""rec_id"": 8, ""import_no"": ""IMP8""}],
+            ""fenxiao.refund.GxRefundRecord.queryCountInfo"": [{""json_value"": ""{\""success_refund_count\"":3,\""fail_refund_count\"":2}""}],
+            ""fenxiao.refund.GxRefundRecord.queryRecordFailDetail"": [{""rec_id"": 81, ""refund_no"": ""R1"", ""message"": ""退款单不存在"", ""solution"": ""<b>请先同步</b>""},
+                {""rec_id"": 82, ""refund_no"": ""R2"", ""message"": ""重复""}]}}",
+            Script("open GxImportRecordWindow", "click #offline_fx_record_list > tr > td:nth-child(4)", "click #offline_fx_record_list > tr > td:nth-child(6)",
+                "click #offline_fx_record_list > tr > td:nth-child(5)", "dump .strip", "dump #fail_result_list > tr[rec_id=81]",
+                "click #btn_import_again", "check #fail_result_list > tr[rec_id=81]", "click #btn_import_again",
+                "click #fail_result_list > tr[rec_id=82] a", "click #fail_result_list > tr[rec_id=82] .edit_with_btn", "dump #message"));
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL fenxiao.refund.GxRefundRecord.queryImportRefundResult [8,\"IMP8\"]\nALERT 成功刷新进度", output);
+        Assert.Contains("CALL fenxiao.refund.GxRefundRecord.importGxRefundAgain [8,\"IMP8\",null,0]\nALERT 重新导入完成", output);
+        Assert.Equal(3, HostRunner.Count(output, "CALL fenxiao.refund.GxRefundRecord.queryRecord [\"{\\\"ct_from\\\":\\\""));
+        Assert.Contains("OPEN GxRefundRecordDetailWindow modal\nCALL fenxiao.refund.GxRefundRecord.queryCountInfo [8]", output);
+        Assert.Contains("span.fail_count \"2\"", output);
+        Assert.Contains("b \"请先同步\"", output);
+        Assert.Contains("ALERT 请选择记录", output);
+        Assert.Contains("CALL fenxiao.refund.GxRefundRecord.importGxRefundAgain [8,\"IMP8\",\"[81]\",0]", output);
+        Assert.Contains("CALL fenxiao.refund.GxRefundRecord.importGxRefundAgain [8,\"IMP8\",\"[82]\",0]", output);
+        Assert.Equal(2, HostRunner.Count(output, "CONFIRM 确定导入失败结果中所有可重试导入的数据吗？ -> yes"));
+        Assert.Contains("OPEN ExpandEditDisplayWindow modal", output);
+        Assert.Contains("= 重复", output);
+    }
 }
