@@ -27,7 +27,7 @@ public class FenxiaoAccountTests
     {
         var output = HostRunner.Run(Statement, Script(ChooseProvider, "click #btn_search", "dump #account_list",
             "click #account_list > tr[rec_id=12] > td", "check #account_detail_list > tr[rec_id]", "click #operation",
-            "set #statement_reason 已核对", "click #btn_save", "click #batch_download_refund"));
+            "set #statement_reason 已核对", "click #btn_save", "click #batch_download_refund", "click #account_list > tr[rec_id=12] #download_trade_statement"));
         Assert.DoesNotContain("ERROR", output);
         var period = "\"start_time\\\":\\\"" + DateTime.Now.AddDays(-7).ToString("yyyy-MM-dd") + " 00:00:00\\\",\\\"end_time\\\":\\\"" + DateTime.Now.ToString("yyyy-MM-dd") + " 00:00:00\\\",\\\"gx_nick_no\\\":\\\"GX1\\\",\\\"is_fenxiao\\\":true}";
         Assert.Contains("CALL fenxiao.statement.FxStatement.queryStatementList [\"{\\" + period, output);
@@ -37,6 +37,7 @@ public class FenxiaoAccountTests
         Assert.Equal(2, HostRunner.Count(output, "CALL fenxiao.statement.FxStatement.queryStatementList"));
         Assert.Contains("CALL fenxiao.statement.FxStatement.statementBatchDownFile [\"[11,12]\",2,\"{\\\"is_fenxiao\\\":true,\\\"gx_nick_no\\\":\\\"GX1\\\",\\\"start_time\\\":\\\"" + DateTime.Now.AddDays(-7).ToString("yyyy-MM-dd"), output);
         Assert.Contains("SHELL http://fx/s.xlsx", output);
+        Assert.Contains("CALL fenxiao.statement.FxStatement.statementDownFile [12,1,1]", output);
     }
 
     [Fact]

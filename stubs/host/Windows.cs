@@ -334,9 +334,9 @@ namespace Host
             }
             var tr = e.Closest("tr");
             if (!handled && tr != null) {
-                // A click in a table row makes it the current row.
+                // A click in a table row makes it the current row; a link or button in the row takes the click itself.
                 foreach (var r in tr.ParentElement.Children) Dom.Set(r, "current", r == tr);
-                handled = Behavior(tr, e, 0, rowClick);
+                if (e.LocalName != "a" && e.LocalName != "button") handled = Behavior(tr, e, 0, rowClick);
             }
             if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, e, 0, menuClick);
             if (!handled && e.LocalName == "a") handled = Behavior(e, HyperlinkClick, e, 0);
