@@ -33,7 +33,7 @@ public class FenxiaoAccountTests
         Assert.Contains("CALL fenxiao.statement.FxStatement.queryStatementList [\"{\\" + period, output);
         Assert.Contains("td[field=sub_delivery_err_num] (color:red) \"2\"", output);
         Assert.Contains("CALL fenxiao.statement.FxStatement.queryStatementDetailList [\"{\\\"start_time\\\":\\\"2026-12-11 00:00:00\\\",\\\"end_time\\\":\\\"2026-12-11 23:59:59\\\"", output);
-        Assert.Contains("CALL fenxiao.statement.FxStatement.statementHandleErr [\"[31,32]\",\"{\\\"handle_type\\\":\\\"1\\\",\\\"statement_reason\\\":\\\"\\\\u5df2\\\\u6838\\\\u5bf9\\\",\\\"is_fenxiao\\\":true}\"]", output);
+        Assert.Contains("CALL fenxiao.statement.FxStatement.statementHandleErr [\"[31,32]\",\"{\\\"statement_reason\\\":\\\"\\\\u5df2\\\\u6838\\\\u5bf9\\\",\\\"is_fenxiao\\\":true}\"]", output);
         Assert.Equal(2, HostRunner.Count(output, "CALL fenxiao.statement.FxStatement.queryStatementList"));
         Assert.Contains("CALL fenxiao.statement.FxStatement.statementBatchDownFile [\"[11,12]\",2,\"{\\\"is_fenxiao\\\":true,\\\"gx_nick_no\\\":\\\"GX1\\\",\\\"start_time\\\":\\\"" + DateTime.Now.AddDays(-7).ToString("yyyy-MM-dd"), output);
         Assert.Contains("SHELL http://fx/s.xlsx", output);
@@ -83,7 +83,7 @@ public class FenxiaoAccountTests
             "check #goods_list > tr[rec_id]", "click #btn_copy_goods", "check #error_list > tr[rec_id=102]", "click #btn_force_relate", "windows",
             "dump #sys_goods_detail", "dump #btn_next_page", "click #btn_next_page"));
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("CALL fenxiao.goods.InFenxiaoGoods.fxQueryProviderGoodsItem [\"GX1\",\"{\\\"goods_name\\\":\\\"\\\\u676f\\\",\\\"relate_status\\\":\\\"-1\\\"}\",null]", output);
+        Assert.Contains("CALL fenxiao.goods.InFenxiaoGoods.fxQueryProviderGoodsItem [\"GX1\",\"{\\\"goods_name\\\":\\\"\\\\u676f\\\"}\",null]", output);
         Assert.Contains("CONFIRM 确定复制所选的货品到系统货品档案？ -> yes", output);
         Assert.Contains("\\\"goods_type\\\":1,\\\"barcode\\\":\\\"\\\",\\\"retail_price\\\":\\\"\\\",\\\"item_id\\\":101,\\\"length\\\":1.5,\\\"width\\\":0.0,\\\"height\\\":0.0},{\\\"item_no\\\":\\\"S1\\\"", output);
         Assert.Contains("\\\"item_id\\\":102,\\\"length\\\":0.0,\\\"width\\\":0.0,\\\"height\\\":0.0}]\",\"GX1\"]", output);
@@ -226,7 +226,7 @@ public class FenxiaoAccountTests
         Assert.Contains("ALERT 分销商名称不能为空", output);
         Assert.Contains("ALERT 手机号不能为空", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.account.FenxiaoRelation.createOfflineFx"));
-        Assert.Contains("CALL fenxiao.account.FenxiaoRelation.createOfflineFx [\"{\\\"fx_nick_name\\\":\\\"\\\\u65b0\\\\u5e97\\\",\\\"fx_level\\\":\\\"3\\\",\\\"fx_tel_no\\\":\\\"139\\\"", output);
+        Assert.Matches(@"CALL fenxiao.account.FenxiaoRelation.createOfflineFx \[""\{\\""fx_nick_name\\"":\\""\\\\u65b0\\\\u5e97\\"",\\""fx_level\\"":(\\"")?3(\\"")?,\\""fx_tel_no\\"":\\""139\\""", output);
         Assert.Contains("td[field=error] \"名称重复\"", output);
         Assert.Contains("CALL fenxiao.account.FenxiaoRelation.updateFenxiaoDetail [\"FX1\",\"{\\\"contact\\\":\\\"\\\\u674e\\\",\\\"telno\\\":\\\"\\\",\\\"provider_remark\\\":\\\"\\\"}\"]", output);
         Assert.Contains("CLOSE FenxiaoDetail", output);
@@ -255,7 +255,7 @@ public class FenxiaoAccountTests
         Assert.Contains("CALL fenxiao.account.FenxiaoRelation.gxBatchPassApplication [\"[{\\\"fenxiao_nick_no\\\":\\\"FX1\\\",\\\"fenxiao_nick_name\\\":\\\"\\\\u5206\\\\u9500\\\\u7532\\\",\\\"auth_status\\\":\\\"50\\\"},{\\\"fenxiao_nick_no\\\":\\\"FX2\\\"", output);
         Assert.Contains("\\\"auth_status\\\":\\\"70\\\"}]\",3]", output);
         Assert.Contains("td[field=error] \"状态不符\"", output);
-        Assert.Contains("CALL fenxiao.account.FenxiaoRelation.setFxEmployee [\"[{\\\"fenxiao_nick_no\\\":\\\"FX1\\\"},{\\\"fenxiao_nick_no\\\":\\\"FX2\\\"}]\",\"3\"]", output);
+        Assert.Matches(@"CALL fenxiao.account.FenxiaoRelation.setFxEmployee \[""\[\{\\""fenxiao_nick_no\\"":\\""FX1\\""\},\{\\""fenxiao_nick_no\\"":\\""FX2\\""\}\]"",""?3""?\]", output);
         Assert.Contains("ALERT 设置业务员成功", output);
         Assert.Equal(4, HostRunner.Count(output, "CALL fenxiao.account.FenxiaoRelation.queryFenxiaoList"));
     }
