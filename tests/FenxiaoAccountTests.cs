@@ -167,9 +167,11 @@ public class FenxiaoAccountTests
         var output = HostRunner.Run(@"{""calls"": {""fenxiao.account.Account.verifyServiceCode"": [{""json_value"": ""{\""nick_no\"":\""N9\"",\""nick_name\"":\""协同甲\""}""}],
             ""fenxiao.account.Account.isBind"": [{""json_value"": ""true""}], ""fenxiao.account.Account.isBindOther"": [{""json_value"": ""false""}],
             ""fenxiao.account.Account.bindSupplier"": [{""json_value"": ""true""}],
-            ""fenxiao.account.Account.getInviteUrl"": [{""json_value"": ""\""https://fx/i/5\""""}]}}",
+            ""fenxiao.account.Account.getInviteUrl"": [{""json_value"": ""\""https://fx/i/5\""""}],
+            ""fenxiao.purchase.FenxiaoPurchase.fxViewGxInfoByNickNo"": {""nick_no"": ""N9"", ""nick_name"": ""协同乙""}}}",
             Script("open BindSupplierWindow 3", "dump #supplier_info", "set #code C-1", "click #confirm", "dump #supplier_info", "click #confirm_bind",
-                "open CreateCooperateWindow {\"providerName\":\"P1\",\"providerNo\":\"PN1\",\"providerId\":5}", "dump #provider_no", "click #copy"));
+                "open CreateCooperateWindow {\"providerName\":\"P1\",\"providerNo\":\"PN1\",\"providerId\":5}", "dump #provider_no", "click #copy",
+                "open SupplierInfoWindow {\"nickNo\":\"N9\"}", "dump #supplier_info", "click #change_bind"));
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("div#supplier_info (display:none)", output);
         Assert.Contains("CALL fenxiao.account.Account.verifyServiceCode [\"C-1\"]", output);
@@ -180,6 +182,9 @@ public class FenxiaoAccountTests
         Assert.Contains("CALL fenxiao.account.Account.getInviteUrl [\"P1\",5]", output);
         Assert.Contains("input[type=text]#provider_no[readonly] = PN1", output);
         Assert.Contains("CLIPBOARD 我是，邀请您开启线上采购协同，点击下方链接入驻.\n专属邀请链接：https://fx/i/5", output);
+        Assert.Contains("CALL fenxiao.purchase.FenxiaoPurchase.fxViewGxInfoByNickNo [\"N9\"]", output);
+        Assert.Contains("span[field=nick_name] \"协同乙\"", output);
+        Assert.Contains("CLOSE SupplierInfoWindow", output);
     }
 
     [Fact]
@@ -269,7 +274,7 @@ public class FenxiaoAccountTests
 
         output = HostRunner.Run(Distributors, Script("open MyFenxiaoAccountMgrWindow", "click #btn_agree", "click #btn_reject", "click #mnu_restore", "click #btn_remark",
             "click #btn_detail", "check #fenxiao_list > tr[rec_id=2]", "click #btn_remark", "dump textarea", "set textarea  VIP ", "click #btn_ok",
-            "check #fenxiao_list > tr[rec_id=1]", "click #btn_detail"));
+            "check #fenxiao_list > tr[rec_id=1]", "click #btn_detail", "click #btn_invite", "dump"));
         Assert.Contains("ALERT 请选中要同意的分销商", output);
         Assert.Contains("ALERT 请选中要拒绝的分销商", output);
         Assert.Contains("ALERT 请选中要恢复的分销商", output);
@@ -279,6 +284,9 @@ public class FenxiaoAccountTests
         Assert.DoesNotContain("OPEN FenxiaoDetail", output);
         Assert.Contains("textarea[def_btn=#btn_ok][maxlength=250] = 老客户", output);
         Assert.Contains("CALL fenxiao.account.FenxiaoRelation.gxSetProviderRemark [\"[{\\\"fenxiao_nick_no\\\":\\\"FX2\\\"}]\",\"VIP\"]", output);
+        // Inviting with the distribution module off shows the first step of the process.
+        Assert.Contains("OPEN ApproveFenxiaoProcessWindow modal", output);
+        Assert.Contains("div[field=1] (color:red)", output);
     }
 
     // distributor import: offline distributors come from the picked file; only rows with a message are failures.
