@@ -387,7 +387,7 @@ namespace LorreZo.Control
                 // Top-speed suppliers are checked against the displayed status text, not the
                 // numeric auth_status used elsewhere.
                 if (authStatus.Equals("已生效"))
-                    DoModal(className: "TopSpeedGoodsWindow", initParams: nickNo);
+                    DoModal<TopSpeedGoodsWindow, string>(null, nickNo);
                 else 
                 {
                     Alert("供销商和分销商无合作关系", false, "旺店通ERP旗舰版");
@@ -396,7 +396,7 @@ namespace LorreZo.Control
             }
             else
             {
-                DoModal(className: "MyProviderGoodsWindow", initParams: nickNo);
+                DoModal<MyProviderGoodsWindow, string>(null, nickNo);
             }
         }
 

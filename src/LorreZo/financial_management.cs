@@ -335,7 +335,7 @@ namespace LorreZo
 			[MouseClick ("#btn_logistics_fee")]
 			private void OnClickInterfereCode(Element e){
 				LDB.Cfg.Set ("display_fenxiao_logisticsfee_new_switch_old",false);
-				this.DoModal ("FenxiaoLogisticsFeeNewWindow");
+				this.DoModal<FenxiaoLogisticsFeeNewWindow, object> ();
 				// Save is disabled after the fee template dialog closes.
 				Q ("#btn_save").SetState (0, STATE_DISABLED,true);
 			}
