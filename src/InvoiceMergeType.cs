@@ -24,7 +24,7 @@ namespace LorreZo.Control
             // result.
             args.type = Q("#type").GetValue().ToInteger();
 
-            EndDialog((int)DialogResult.OK);
+            EndDialog(IDOK);
         }
 
         [Click("#btn_cancel")]
@@ -32,7 +32,7 @@ namespace LorreZo.Control
         {
             // Cancel ends with No rather than OK, so callers checking for OK leave args.type
             // unchanged.
-            EndDialog((int)DialogResult.No);
+            EndDialog(IDNO);
         }
     }
 }

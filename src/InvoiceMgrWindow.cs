@@ -19,7 +19,7 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            BindAttach(new Dictionary<string, string>
+            this.BindAttach(new Dictionary<string, string>
             {
                 { "#invoice_order_list", "finance.invoice.InvoiceOrder.getDetailAdapter"},
                 { "#invoice_log_list", "finance.invoice.InvoiceOrder.getLog"}
@@ -188,7 +188,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<string, object> cond = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> cond = this.ToQueryParam(".flat_bar", "[qp]");
             // The option with value 0 in the mask filter is looked up directly. When it is
             // checked, the query is also told to include rows that have no mask at all.
             Element zeroInvoiceNo = Q("[qp='invoice_mask'] option[value='0']");
@@ -242,7 +242,7 @@ namespace LorreZo.Control
             int invoiceId = tr.RecId();
             // The tabs are bound lazily through OnBindTab, keyed by tab name, for the selected
             // invoice id.
-            BindTab("#bottom_tabs", OnBindTab, invoiceId);
+            this.BindTab("#bottom_tabs", OnBindTab, invoiceId);
         }
 
         [Expanded("#bottom_tabs")]
@@ -381,7 +381,7 @@ namespace LorreZo.Control
         [Click("#face_recognition")]
         private void OnClickFaceRecognition()
         {
-            DoModal<InvoiceFaceRecognition, object>(null, null);
+            this.DoModal<InvoiceFaceRecognition, object>(null, null);
         }
 
 
@@ -543,7 +543,7 @@ namespace LorreZo.Control
         /// </summary>
         private void RefreshSelectedOrders(List<int> ids)
         {
-            RebindSelected("#invoice_list", "finance.invoice.InvoiceOrder.batchQuery", "invoice_order_id", ids, "finance.invoice.InvoiceOrder.query", true);
+            this.RebindSelected("#invoice_list", "finance.invoice.InvoiceOrder.batchQuery", "invoice_order_id", ids, "finance.invoice.InvoiceOrder.query", true);
         }
 
         /// <summary>
@@ -628,7 +628,7 @@ namespace LorreZo.Control
                                     { "btn_confirm_ignore_refund", "确认开票", "account_invoice_mgr_check"},
                             },
                             Rows = errorList,
-                            Click = (self, btn) => checkErrorHandle(self, btn, errorList)
+                            Click = new Action<Window, string>((self, btn) => checkErrorHandle(self, btn, errorList))
                         });
             }
             else
@@ -1176,7 +1176,7 @@ namespace LorreZo.Control
         {
             // This uses only the fields marked for the pending reissue count, not the full filter
             // bar, and then forces mask 1024.
-            Dictionary<string, object> cond = ToQueryParam(".refresh_wait_flush_red_invoice_num_qp", "[qp]");
+            Dictionary<string, object> cond = this.ToQueryParam(".refresh_wait_flush_red_invoice_num_qp", "[qp]");
             cond["invoice_mask"] = 1024;
             Q("#invoice_list").DbPageBind("finance.invoice.InvoiceOrder.query", cond, null);
             RefreshWaitFlushRedInvoiceNum();

@@ -19,7 +19,7 @@ namespace LorreZo.Control
             // A payeeId of 0 opens the edit window in create mode.
             InvoicePayeeParam param = new InvoicePayeeParam() { payeeId = 0 };
             int ret = DoModal<InvoicePayeeEditWindow, InvoicePayeeParam>(null, param);
-            if (ret == OK)
+            if (ret == IDOK)
             {
                 Q("#payee_list").DbRefresh();
             }
@@ -57,7 +57,7 @@ namespace LorreZo.Control
             }
             InvoicePayeeParam param = new InvoicePayeeParam() { payeeId = selectRow.RecId() };
             int ret = DoModal<InvoicePayeeEditWindow, InvoicePayeeParam>(null, param);
-            if (ret == OK)
+            if (ret == IDOK)
             {
                 Q("#payee_list").DbRefresh();
             }
@@ -77,7 +77,7 @@ namespace LorreZo.Control
             // new payee.
             InvoicePayeeParam param = new InvoicePayeeParam() { payeeId = selectRow.RecId(),copy = true };
             int ret = DoModal<InvoicePayeeEditWindow, InvoicePayeeParam>(null, param);
-            if (ret == OK)
+            if (ret == IDOK)
             {
                 Q("#payee_list").DbRefresh();
             }
@@ -135,7 +135,7 @@ namespace LorreZo.Control
             //提交表单且修改
             DB.Call("finance.invoice.Payee.save", data);
             //关闭窗口
-            EndDialog(OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace LorreZo.Control
             // before binding.
             if (args == null || args.tradeId <= 0)
             {
-                EndDialog((int)Dialog.NO);
+                EndDialog(IDNO);
                 return;
             }
 
@@ -45,7 +45,7 @@ namespace LorreZo.Control
             // after an OK result.
             args.tid = tr.Field("src_tid").StringValue;
             args.platformId = tr.GetData("platform_id", 0);
-            EndDialog((int)Dialog.OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace LorreZo.Control
         void OnClickNew()
         {
             int ret = DoModal<InvoiceServiceProviderEditWindow,int>(null, 0);
-            if (ret == OK)
+            if (ret == IDOK)
             {
                 Q("#provider_list").DbRefresh();
             }
@@ -43,7 +43,7 @@ namespace LorreZo.Control
                 return;
             }
             int ret = DoModal<InvoiceServiceProviderEditWindow, int>(null, selectRow.RecId());
-            if (ret == OK)
+            if (ret == IDOK)
             {
                 Q("#provider_list").DbRefresh();
             }
@@ -121,7 +121,7 @@ namespace LorreZo.Control
             authorizeInfo["session"] = fuzzyStrig;
             authorizeInfo["zalnoza_auth"] = String.Empty;
             args["authorize_info"] = JSON.Stringify(authorizeInfo);
-            EndDialog(OK);
+            EndDialog(IDOK);
 
         }
 
@@ -172,7 +172,7 @@ namespace LorreZo.Control
             // The authorization goes back to the caller as a JSON string in args; nothing is saved
             // here.
             args["authorize_info"] = JSON.Stringify(authorizeInfo);
-            EndDialog(OK);
+            EndDialog(IDOK);
         }        
     }
 
@@ -234,7 +234,7 @@ namespace LorreZo.Control
                 {"authorize_info" , appKey},
                 {"provider_id" , providerId},
             };
-            if (DoModal<InvoiceProviderAuthorizeWindow, Dictionary<string, object>>(null, data) == OK)
+            if (DoModal<InvoiceProviderAuthorizeWindow, Dictionary<string, object>>(null, data) == IDOK)
             {
                 // Only an OK result replaces the held authorization; a cancel keeps the old value.
                 appKey = (string)data["authorize_info"];
@@ -267,7 +267,7 @@ namespace LorreZo.Control
                 Alert(errInfo, false, /*Alert_Caption*/ "示例ERP旗舰版");
             }
             //关闭窗口
-            EndDialog(OK);
+            EndDialog(IDOK);
         }
 
         [SelectChanged("#provider_type")]

@@ -353,7 +353,7 @@ namespace LorreZo.Control {
 			TradeSelectParams param = new TradeSelectParams();
 			param.windowType = 1;
 
-			if (this.DoModal<TradeSelectWindow, TradeSelectParams>(null, param) != Window.ModalResult.OK)
+			if (this.DoModal<TradeSelectWindow, TradeSelectParams>(null, param) != Window.IDOK)
 				return;
 			elInvoiceDetail.ListViewClear();
 			tradeId = param.TradeId;
@@ -399,7 +399,7 @@ namespace LorreZo.Control {
 				}else {
 					var param = new InvoiceSelectTidParams();
 					param.tradeId = tradeId;
-					if (this.DoModal<InvoiceSelectTidWindow, InvoiceSelectTidParams>(null, param) == Window.ModalResult.OK) {
+					if (this.DoModal<InvoiceSelectTidWindow, InvoiceSelectTidParams>(null, param) == Window.IDOK) {
 						mergeInvoiceTid = param.tid;
 						tidPlatformId = param.platformId;
 					}
@@ -524,7 +524,7 @@ namespace LorreZo.Control {
 		protected void OnClickSelectPayer() {
 			PayerParams param = new PayerParams();
 			param.payerId = 0;
-			if (this.DoModal<InvoicePayerMgrWindow, PayerParams>(null, param) == Window.ModalResult.OK) {
+			if (this.DoModal<InvoicePayerMgrWindow, PayerParams>(null, param) == Window.IDOK) {
 				LoadPareeInfo(param.payerId);
 			}
 		}

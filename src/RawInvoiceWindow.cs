@@ -44,7 +44,7 @@ namespace LorreZo.Control
             //保存至数据库
             DB.Call("finance.invoice.InvoiceOrder.queryByRawInvoice", shopId, tidArray.Skip(0).Take(INVOICE_RAW_INVOICE_MAX_COUNT).ToArray());
             // OK is returned once the call finishes, whether or not any invoices matched.
-            EndDialog(OK);
+            EndDialog(IDOK);
         }
     }
 
@@ -82,7 +82,7 @@ namespace LorreZo.Control
                 body.Insert(textField, pos);
                 pos++;
             }
-            ShowWindow(OK);
+            ShowWindow(IDOK);
         }
 
         [Click("#btn_ok")]
@@ -126,7 +126,7 @@ namespace LorreZo.Control
                 if (!string.IsNullOrEmpty(item.PersistKey) && val != null)
                     LDB.Cfg.Set(item.PersistKey, JSON.Stringify(val));
             }
-            EndDialog(OK);
+            EndDialog(IDOK);
             return;
         }
     }
