@@ -72,9 +72,9 @@ namespace LorreZo.Control
                  {201,""},
                  {402,""},
                  {401,""},
-                 {403,"[ { \"name\": \"identity\", \"title\": \"*登录名\" }, { \"name\": \"passward\", \"title\": \"*登录密码\" }, { \"name\": \"key\", \"title\": \"*AppKey\" }, { \"name\": \"key_secret\", \"title\": \"*AppSecret\" }, { \"name\": \"machine_code\", \"title\": \"机器编号\" }, { \"name\": \"salt\", \"title\": \"用户盐值\" }, { \"name\": \"session\", \"title\": \"session\" } ]\"}"},
+                 {403,"[ { \"name\": \"identity\", \"title\": \"*登录名\" }, { \"name\": \"passward\", \"title\": \"*登录密码\" }, { \"name\": \"key\", \"title\": \"*AppKey\" }, { \"name\": \"key_secret\", \"title\": \"*AppSecret\" }, { \"name\": \"machine_code\", \"title\": \"机器编号\" }, { \"name\": \"salt\", \"title\": \"用户盐值\" }, { \"name\": \"session\", \"title\": \"session\" } ]"},
                  {404,"[{\"name\":\"key\",\"title\":\"*AppKey\"},"+"{\"name\":\"key_secret\",\"title\":\"*AppSecret\"}]"},
-                 {405,"[ { \"name\": \"identity\", \"title\": \"*登录名\" }, { \"name\": \"passward\", \"title\": \"*登录密码\" }, { \"name\": \"key\", \"title\": \"*AppKey\" }, { \"name\": \"key_secret\", \"title\": \"*AppSecret\" }, { \"name\": \"machine_code\", \"title\": \"机器编号\" }, { \"name\": \"salt\", \"title\": \"用户盐值\" }, { \"name\": \"session\", \"title\": \"session\" } ]\"}"}};
+                 {405,"[ { \"name\": \"identity\", \"title\": \"*登录名\" }, { \"name\": \"passward\", \"title\": \"*登录密码\" }, { \"name\": \"key\", \"title\": \"*AppKey\" }, { \"name\": \"key_secret\", \"title\": \"*AppSecret\" }, { \"name\": \"machine_code\", \"title\": \"机器编号\" }, { \"name\": \"salt\", \"title\": \"用户盐值\" }, { \"name\": \"session\", \"title\": \"session\" } ]"}};
             // An empty entry (201, 401, 402) means no credential fields are built for that
             // platform.
             string AuthorizeKind = AuthorizeJson[platformType];
@@ -196,7 +196,7 @@ namespace LorreZo.Control
                 // appKey holds the stored authorization JSON and is what gets passed to the
                 // authorize dialog and saved back.
                 appKey = (string)provider["app_key"];
-                Q("#provider_info").Bind(provider, null);
+                Q("#provider_info").Bind(provider, (string)null);
                 //修改,不能修改平台类型
                 this.Field("platform_type").SetState(ElementState.STATE_DISABLED);
                 int platformType = Q("[field='platform_type']").IntegerValue;

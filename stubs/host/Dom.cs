@@ -547,6 +547,10 @@ namespace Host
                 // A value that none of its options has leaves a select of one choice with none chosen.
                 if (!e.HasAttribute("multiple") && e.QuerySelector("option[hl-checked]") == null) values[e] = null; else values.Remove(e);
                 if (IsDropdown(e)) Caption(e);
+            } else if (e.LocalName == "form" && v is IDictionary<string, object>) {
+                // A form given an object takes each value into its element of that name, as the engine's form does.
+                foreach (var kv in (IDictionary<string, object>)v)
+                    foreach (var c in e.QuerySelectorAll("[name]").Where(x => x.GetAttribute("name") == kv.Key)) SetValue(c, kv.Value);
             } else if (e.LocalName == "textarea") {
                 e.TextContent = s;
             } else if (e.LocalName == "input" || e.LocalName == "widget") {

@@ -145,6 +145,7 @@ namespace Host
                 Windows.Key(rest.Substring(0, k).Trim(), rest.Substring(k + 1));
                 break;
             case "check": Windows.Check(rest); break;
+            case "popup": Windows.Popup(rest); break;
             case "answer": Impl.Answer(rest); break;
             case "scan": Windows.Scan(rest); break;
             case "push": Impl.Push((System.Collections.Generic.Dictionary<string, object>)Json.Read(rest)); break;

@@ -401,6 +401,13 @@ namespace Host
                 Behavior(e, e, 0, stateChanged);
             }
         }
+        // A popup menu about to show (the right click that opens it) is sent POPUP_REQUEST, as the engine does.
+        static readonly EventAttribute popupRequest = new UpdatePopupUIAttribute(null);
+        public static void Popup(string selector)
+        {
+            var e = Find(selector);
+            Behavior(e, e, 0, popupRequest);
+        }
         static readonly Dictionary<string, uint> keyCodes = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase) {
             { "Enter", 13 }, { "Return", 13 }, { "Esc", 27 }, { "Escape", 27 }, { "Tab", 9 }, { "Space", 32 }, { "Backspace", 8 },
             { "Delete", 46 }, { "Del", 46 }, { "Insert", 45 }, { "Home", 36 }, { "End", 35 }, { "PageUp", 33 }, { "PageDown", 34 },
