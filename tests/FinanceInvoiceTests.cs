@@ -106,6 +106,29 @@ public class FinanceInvoiceTests
         Assert.DoesNotContain("sendEmailForUpdateAddress", output);
     }
 
+    [Fact]
+    public void ImportedOrderNumbersAreSearchedWithoutTheFilterBar()
+    {
+        var output = Mgr("", "click #btn_search_by_tradenos", "set [field=tids_separator] 3", "set #src_tids JY1,JY2", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CLOSE ExcelColumnImportWindow 1\nCALL finance.invoice.InvoiceOrder.query [\"{\\\"import_no_type\\\":2}\",\"[\\\"JY1\\\",\\\"JY2\\\"]\"]", output);
+    }
+
+    [Fact]
+    public void AFailedInvoiceReturnsToEditOnlyOnceConfirmedAndMarksAreClearedByTheirBit()
+    {
+        var output = Mgr("'finance.invoice.InvoiceOrder.query': [{'rec_id': 5, 'invoice_order_no': 'FP005', 'status': 80, 'invoice_type': 2, 'invoice_kind': 1}],"
+            + " 'finance.invoice.InvoiceOrder.batchQuery': [{'invoice_order_id': 5, 'status': 10}]",
+            "check #invoice_list > tr[rec_id=5]", "answer no", "click #mnu_return_edit", "click #mnu_return_edit",
+            "check #invoice_list > tr[rec_id=5]", "answer no", "click #mnu_clear_change_sign", "click #mnu_clear_change_sign",
+            "check #invoice_list > tr[rec_id=5]", "click #mun_clear_same_amount", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Equal(2, HostRunner.Count(output, "CONFIRM 发票编号FP005可能存在以下情况："));
+        Assert.Equal(1, HostRunner.Count(output, "CALL finance.invoice.InvoiceOrder.batchReturnEdit [\"[5]\"]"));
+        Assert.Equal(1, HostRunner.Count(output, "CALL finance.invoice.InvoiceOrder.batchClearInfoChangeSign [\"[5]\",64]\nALERT 清除完毕"));
+        Assert.Contains("CALL finance.invoice.InvoiceOrder.batchClearInfoChangeSign [\"[5]\",256]", output);
+    }
+
     const string Trade = Rights + ", 'finance.invoice.Payee.query': [{'rec_id': 3, 'payee_name': '甲公司'}],"
         + " 'finance.invoice.Payee.get': [{'json_value': '{`operator_name`:`张三`,`receiver_name`:`李四`,`checker_name`:`王五`}'}],"
         + " 'finance.invoice.InvoiceProvider.query': [{'rec_id': 8, 'provider_name': '百望'}],"
