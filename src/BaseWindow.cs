@@ -26,6 +26,14 @@ namespace LorreZo.Control
         {
         }
 
+        /// <summary>
+        /// The title of the window's [Window] attribute, for its message boxes.
+        /// </summary>
+        protected string titleCaption
+        {
+            get { return ((WindowAttribute)Attribute.GetCustomAttribute(GetType(), typeof(WindowAttribute)))?.Title; }
+        }
+
         protected override void OnPreLoad()
         {
             base.OnPreLoad();
@@ -84,6 +92,14 @@ namespace LorreZo.Control
             onSetDisabled();
             base.OnLoad();
             onSetNoDisabled();
+        }
+
+        /// <summary>
+        /// The window's query-condition element named name ([qp=name]).
+        /// </summary>
+        protected Element QP(string name)
+        {
+            return Q(string.Format("[qp={0}]", name));
         }
 
         protected void baseLoading(int num)
