@@ -152,7 +152,7 @@ public class FinanceInvoiceTests
     {
         var output = Editor("", "dump #payee_info", "set [field=total_discount] 10", "click #btn_share",
             "set \"#invoice_detail > tr:nth-child(2) > td[field=tax_rate]\" 0.06", "click [btn_share_type=1]", "dump #invoice_detail", "dump #amount_info",
-            "set [field=business_type] 2", "click #btn_submit", "set [field=payer_register_no] 91330", "click #btn_submit", "dump #invoice_detail", "quit");
+            "set [field=business_type] 2", "click #btn_submit", "set [field=payer_register_no] 91330", "click #btn_submit", "dump #trade_ext", "dump #invoice_detail", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL finance.invoice.InvoiceOrder.makeInvoiceByTradeAdapter [11,0,0,0,0]", output);
         // The payee's people and the provider's kind come with the trade; Baiwang hides the digital kind.
@@ -170,6 +170,7 @@ public class FinanceInvoiceTests
         Assert.Contains("\\\"tid\\\":\\\"T1\\\",\\\"oid\\\":\\\"O2\\\",\\\"rec_id\\\":\\\"0\\\",\\\"trade_id\\\":\\\"11\\\"", output);
         Assert.Contains("\",1,0]\nALERT 保存并提交成功", output);
         // The editor is cleared for the next invoice.
+        Assert.Contains("plaintext[name=trade_no][field=trade_no]\n", output);
         Assert.EndsWith("td[hf=remark] \"备注\"\n", output.Substring(0, output.LastIndexOf("> quit")));
     }
 
@@ -218,7 +219,7 @@ public class FinanceInvoiceTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("WINDOW InvoiceWindow \"修改发票\"", output);
         Assert.Contains("div#payer_info {disabled}", output);
-        Assert.Contains("span[name=trade_no][field=trade_no] \"JY11\"", output);
+        Assert.Contains("plaintext[name=trade_no][field=trade_no] \"JY11\"", output);
         Assert.Contains("tr[rec_id=70]", output);
         Assert.Contains("td[field=num].readonly {disabled} \"1\"", output);
         Assert.DoesNotContain("available_num", output);

@@ -393,14 +393,22 @@ namespace Host
 
         // ---- states ----
         // A view or print document read from its file and prepared.
+        // The engine's <plaintext> is an edit box that ends at </plaintext>; the HTML parser would take all that follows as its text.
+        static readonly Regex plaintextTag = new Regex(@"<(/?)plaintext\b", RegexOptions.IgnoreCase);
         public static IDocument Load(string path)
         {
-            var doc = parser.ParseDocument(System.IO.File.ReadAllText(path));
+            var doc = parser.ParseDocument(plaintextTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-plaintext"));
             Prepare(doc.DocumentElement);
             return doc;
         }
         static void Prepare(IElement root)
         {
+            foreach (var p in WithSelf(root, "hl-plaintext").ToList()) {
+                var n = p.Owner.CreateElement("plaintext");
+                foreach (var a in p.Attributes) n.SetAttribute(a.Name, a.Value);
+                foreach (var c in p.ChildNodes.ToList()) n.AppendChild(c);
+                p.Replace(n);
+            }
             // The engine keeps table rows straight in the table (":root > tr"): the tbody that the HTML parser adds goes.
             foreach (var b in WithSelf(root, "tbody").Where(b => b.Attributes.Length == 0 && b.ParentElement != null).ToList()) {
                 foreach (var c in b.ChildNodes.ToList()) b.ParentElement.InsertBefore(c, b);
