@@ -25,7 +25,7 @@ public class FinanceInvoiceTests
         var output = Mgr("'finance.invoice.InvoiceOrder.getWaitFlushRedInvoiceCount': [{'json_value': '-1'}]",
             "click [qp=invoice_mask] > option[value='0']", "set [qp=invoice_order_no] FP", "click #btn_search",
             "check #invoice_list > tr[rec_id=5]", "click #invoice_list > tr[rec_id=5]", "dump #mid_bar",
-            "click [panel=invoice_log_list]", "click #btn_search_wait_flush_red_invoice", "dump #wait_flush_red_num", "dump .cmdbar", "quit");
+            "click [panel=invoice_log_list]", "click #btn_search_wait_flush_red_invoice", "dump #wait_flush_red_num", "dump .cmdbar", "click #face_recognition", "click #btn_close", "quit");
         Assert.DoesNotContain("ERROR", output);
         var month = System.DateTime.Now.ToString("yyyy-MM-01 00:00:00");
         Assert.Contains("CALL finance.invoice.InvoiceOrder.query [\"{\\\"start_date\\\":\\\"" + month + "\\\",\\\"end_date\\\":\\\"", output);
@@ -38,6 +38,7 @@ public class FinanceInvoiceTests
         // Raw invoice download is off unless the setting allows it.
         Assert.Contains("button#face_recognition", output);
         Assert.DoesNotContain("button#btn_raw_invoice", output);
+        Assert.Contains("OPEN InvoiceFaceRecognition modal\n> click #btn_close\nCLOSE InvoiceFaceRecognition 2", output);
     }
 
     [Fact]
@@ -46,7 +47,7 @@ public class FinanceInvoiceTests
         var output = Mgr("", "check #invoice_list > tr[rec_id=5]", "popup #invoice_menu", "dump #invoice_menu",
             "close", "open InvoiceMgrWindow", "check #invoice_list > tr[rec_id=6]", "popup #invoice_menu", "dump #invoice_menu", "quit");
         Assert.DoesNotContain("ERROR", output);
-        var draft = output.Substring(output.IndexOf("> dump"));
+        var draft = output.Substring(output.IndexOf("> dump"), output.LastIndexOf("> dump") - output.IndexOf("> dump"));
         // A draft may be submitted, merged, cancelled or given a trade; nothing else that depends on the status.
         Assert.Contains("li#mnu_submit \"提交\"", draft);
         Assert.Contains("li#mnu_merge \"整合开票\"", draft);
