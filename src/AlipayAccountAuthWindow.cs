@@ -21,13 +21,13 @@ namespace LorreZo.Control
 			this.OnClickSearch();
 		}
 
-		[Click(false, "#btn_refresh", null, ElementState.None, ElementState.None)]
+		[Click("#btn_refresh")]
 		private void OnClickSearch()
 		{
 			base.Q("#account_auth_list").DbBind("finance.AlipayAccountCheck.queryAccountAuth", new object[0]);
 		}
 
-		[Click(false, "#btn_auth", null, ElementState.None, ElementState.None)]
+		[Click("#btn_auth")]
 		private void OnClickAuth()
 		{
 			// state is the session id, a dash, then an MD5 of the session id plus a fixed suffix,
@@ -38,8 +38,8 @@ namespace LorreZo.Control
 			CommonUtil.Utils.ShellExec(url, null);
 		}
 
-		[Click(false, "#btn_relation", null, ElementState.None, ElementState.None)]
-		[DblClickTR(false, "#account_auth_list")]
+		[Click("#btn_relation")]
+		[DblClickTR("#account_auth_list")]
 		private void OnModify()
 		{
 			// The permission check comes before the selection check, so users without the right

@@ -44,7 +44,7 @@ namespace LorreZo.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog(DIALOG_RESULT.RESULT_OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 

@@ -38,10 +38,10 @@ namespace LorreZo.Control
             Q("#current_account_list").DbPageBind("finance.CurrentAccount.queryAccount", par);
 
             //根据业务类型改变余额标题和余额取值
-            bool isShowFaCurrentAccountSettleTime = DB.Cfg.Get<bool>("is_show_fa_current_account_settle_time", false);
+            bool isShowFaCurrentAccountSettleTime = DB.Cfg.Get("is_show_fa_current_account_settle_time", false);
             // For providers with settle-time search enabled, the balance header gets a tooltip
             // explaining that the balance is the last one within the range.
-            if (Q("[qp=object_type]").GetValue().ToInteger() == (int)ObjectType.PROVIDER && isShowFaCurrentAccountSettleTime)
+            if (Q("[qp=object_type]").GetValue().ToInteger() == ObjectTypeConst.PROVIDER && isShowFaCurrentAccountSettleTime)
             {
                 Element e_balance = Q("#current_account_list > tr[class='header'] > td[hf='balance']");
                 e_balance.SetAttr("title", "当使用“结算时间”进行搜索时，余额取值为“搜索时间范围内最后一次变更后的余额”", true);
@@ -54,8 +54,8 @@ namespace LorreZo.Control
         void OnObjectTypeChange(Element e)
         {
             int objectType = e.IntegerValue;
-            bool isShowFaCurrentAccountSettleTime = DB.Cfg.Get<bool>("is_show_fa_current_account_settle_time", false);
-            if (objectType == (int)ObjectType.PROVIDER && isShowFaCurrentAccountSettleTime)
+            bool isShowFaCurrentAccountSettleTime = DB.Cfg.Get("is_show_fa_current_account_settle_time", false);
+            if (objectType == ObjectTypeConst.PROVIDER && isShowFaCurrentAccountSettleTime)
             {
                 Q("#settle_time").SetStyleAttr("display", "block", true);
             }

@@ -94,7 +94,7 @@ namespace LorreZo.Control
             int objectType = this.QP("object_type").IntegerValue;
             // Logistics objects are searched by the free-text name filled from the customer picker
             // instead of an id field.
-            if (objectType == (int)CurrentObjectType.LOGISTICS)
+            if (objectType == ObjectTypeConst.LOGISTICS)
             {
                 param.Add("object_name", this.QP("object_src_name").StringValue);
             }
@@ -236,7 +236,7 @@ namespace LorreZo.Control
         {
             // Customer is the only type that disables object_src_no; the other types enable it and
             // show their own selector.
-            if (e.IntegerValue == (int)CurrentObjectType.CUSTOMER)
+            if (e.IntegerValue == ObjectTypeConst.CUSTOMER)
             {
                 this.QP("object_src_no").SetState(STATE_DISABLED, 0);
                 this.QP("object_name").SetState(STATE_DISABLED, 0);
@@ -245,7 +245,7 @@ namespace LorreZo.Control
                 this.QP("object_src_name").Parent.SetStyleAttr("display", "none");
                 this.QP("object_name").Parent.SetStyleAttr("display", "block");
             }
-            else if (e.IntegerValue == (int)CurrentObjectType.SUPPLIER)
+            else if (e.IntegerValue == ObjectTypeConst.PROVIDER)
             {
                 this.QP("object_src_no").SetState(0, STATE_DISABLED);
                 this.QP("employee_id").Parent.SetStyleAttr("display", "none");
@@ -253,7 +253,7 @@ namespace LorreZo.Control
                 this.QP("object_src_name").Parent.SetStyleAttr("display", "none");
                 this.QP("provider_id").Parent.SetStyleAttr("display", "block");
             }
-            else if (e.IntegerValue == (int)CurrentObjectType.LOGISTICS)
+            else if (e.IntegerValue == ObjectTypeConst.LOGISTICS)
             {
                 this.QP("object_src_no").SetState(0, STATE_DISABLED);
                 this.QP("employee_id").Parent.SetStyleAttr("display", "none");
@@ -261,7 +261,7 @@ namespace LorreZo.Control
                 this.QP("provider_id").Parent.SetStyleAttr("display", "none");
                 this.QP("object_src_name").Parent.SetStyleAttr("display", "block");
             }
-            else if (e.IntegerValue == (int)CurrentObjectType.EMPLOYEE)
+            else if (e.IntegerValue == ObjectTypeConst.EMPLOYEE)
             {
                 this.QP("object_src_no").SetState(0, STATE_DISABLED);
                 this.QP("object_src_name").Parent.SetStyleAttr("display", "none");
@@ -323,7 +323,7 @@ namespace LorreZo.Control
         {
             CustomerSelectParams arg = new CustomerSelectParams();
             arg.fuzzy = false;
-            if (DoModal<CustomerSelectWindow>(arg) != DialogResult.OK) return;
+            if (DoModal<CustomerSelectWindow>(arg) != IDOK) return;
             this.QP("object_src_name").SetValue(arg.CustomerNick);
         }
 
@@ -406,7 +406,7 @@ namespace LorreZo.Control
             arg.UnverifyAmount = row.Field("unverify_amount").DecimalValue;
             arg.OrderType = orderType;
             arg.IsSameCurrentType = isSameCurrentType;
-            if (DoModal<VerifyOrderWindow>(arg) != DialogResult.OK) return;
+            if (DoModal<VerifyOrderWindow>(arg) != IDOK) return;
             OnSearch();
         }
 

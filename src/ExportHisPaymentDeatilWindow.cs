@@ -54,7 +54,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var args = ToQueryParam(".flat_bar", "[qp]");
+            var args = this.ToQueryParam(".flat_bar", "[qp]");
             // Zero dates mean the field was cleared, so that bound is dropped from the query.
             if (args["create_begin"].Equals("0000-00-00 00:00:00"))
             {

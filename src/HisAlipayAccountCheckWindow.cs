@@ -15,7 +15,7 @@ namespace LorreZo.Control
         {
             // Ties each bottom tab list to its query, so those lists are loaded when their tab is
             // opened.
-            BindAttach(new Dictionary<string, string>
+            this.BindAttach(new Dictionary<string, string>
             {
                 { "#trade_order_list", "finance.HisAlipayAccountCheck.getTradeOrdersByTid" },
                 { "#refund_order_list", "finance.HisAlipayAccountCheck.getRefundOrdersByTid" },
@@ -57,7 +57,7 @@ namespace LorreZo.Control
         {
             // A cleared date field reads as the zero date; it is dropped from the query so that
             // side of the range is open.
-            var args = ToQueryParam(".flat_bar", "[qp]");
+            var args = this.ToQueryParam(".flat_bar", "[qp]");
             if (args["consign_from"].Equals("0000-00-00 00:00:00"))
             {
                 args.Remove("consign_from");
@@ -105,7 +105,7 @@ private void refreshSelected(List<int> recIds)
 
             // Tab lists are keyed by platform and tid, except the log and notes, which use the
             // row's record id.
-            BindTab("#bottom_tabs", OnBindTab, tr.RecId(), platformId, tid);
+            this.BindTab("#bottom_tabs", OnBindTab, tr.RecId(), platformId, tid);
             
         }
         #region 底部TAB
@@ -137,7 +137,7 @@ private void refreshSelected(List<int> recIds)
         [Click("#btn_export")]
         void OnClickExport()
         {
-            var args = ToQueryParam(".flat_bar", "[qp]");           
+            var args = this.ToQueryParam(".flat_bar", "[qp]");           
             // Passes the current filter to the export window, which requires platform_id,
             // consign_from and consign_to to be present.
             this.DoModal<ExportHisPaymentDeatilWindow, Dictionary<string, object>>(null, args, null);

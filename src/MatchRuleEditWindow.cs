@@ -28,9 +28,9 @@ namespace LorreZo.Control
                 Q("#rule_info").Bind(rule, "rule_id");
                 // Main item, sub-item and rule number are fixed once a rule exists; only the key
                 // fields and keyword stay editable.
-                Q("#item_name").SetState(ES.STATE_DISABLED,0,true);
-                Q("#sub_item_name").SetState(ES.STATE_DISABLED,0,true);
-                this.Field("rule_no").SetState(ES.STATE_DISABLED, 0, true);
+                Q("#item_name").SetState(ElementState.STATE_DISABLED,0,true);
+                Q("#sub_item_name").SetState(ElementState.STATE_DISABLED,0,true);
+                this.Field("rule_no").SetState(ElementState.STATE_DISABLED, 0, true);
                 SetTitle("修改规则");
             }
         }

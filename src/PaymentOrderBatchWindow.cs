@@ -99,7 +99,7 @@ namespace LorreZo.Control
             args.ObjectType = this.args.ObjectType;
             // The selection dialog writes the chosen ids back into args.recIds, so the same object
             // is read after it closes.
-            if (DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(args) != DialogResult.IDOK)
+            if (DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(args) != IDOK)
             {
                 return;
             }
@@ -231,7 +231,7 @@ namespace LorreZo.Control
             }
             DB.Call("finance.Payment.batchSave", data, verifyList, submitType);
             Alert("保存成功");
-            EndDialog(DialogResult.IDOK);
+            EndDialog(IDOK);
         }
     }
 }

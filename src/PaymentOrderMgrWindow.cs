@@ -27,7 +27,7 @@ namespace LorreZo.Control
         {
             // Detail and log lists are attached to their query names, so the same APIs drive both
             // these bindings and OnBindTab.
-            BindAttach(new Dictionary<string, string>(){
+            this.BindAttach(new Dictionary<string, string>(){
                 {"#payment_order_detail_list", "finance.Payment.getDetail"},
                 {"#payment_order_log_list", "finance.Payment.getLog"}
                 });
@@ -118,7 +118,7 @@ namespace LorreZo.Control
             // The field states are reapplied from the current type before the bar is read, so
             // disabled fields match the selected type.
             OnObjectTypeChanged(QP("object_type"));// 查询条件转换
-            var args = ToQueryParam(".flat_bar", "[qp]");
+            var args = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#payment_order_list").DbPageBind("finance.Payment.query", args);
         }
 
@@ -304,7 +304,7 @@ namespace LorreZo.Control
                 return;
 
             // Tabs are bound to the checked row's id; OnBindTab loads only the tab that is named.
-            BindTab("#bottom_tabs", new Action<string, Element, int>(OnBindTab), node.RecId());
+            this.BindTab("#bottom_tabs", new Action<string, Element, int>(OnBindTab), node.RecId());
         }
 
         void OnBindTab(string name, Element el, int paymentOrderId)

@@ -83,7 +83,7 @@ namespace LorreZo.Control
         void OnSelectCurrentObject() 
         {
             CurrentObjectMapParams param = new CurrentObjectMapParams();
-            if (DoModal<CurrentObjectMapWindow,CurrentObjectMapParams>(param) != DLGRES.IDOK)
+            if (DoModal<CurrentObjectMapWindow,CurrentObjectMapParams>(param) != IDOK)
             {
                 return;
             }
@@ -306,7 +306,7 @@ namespace LorreZo.Control
             PaymentVerifyParams param = new PaymentVerifyParams();
             param.Type = args.Type;
             param.currentObject = new CurrentObjectMapParams { CurrentObjectId = objectId ,CurrentObjectName = Q("#payment_order_info").Field("object_name").StringValue};
-            if (DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(param) != DLGRES.IDOK)
+            if (DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(param) != IDOK)
             {
                 return;
             }
@@ -470,7 +470,7 @@ namespace LorreZo.Control
             // An edit closes the dialog; a new entry stays open and is reset for the next record.
             if (args.OrderId != 0)
             {
-                EndDialog(DLGRES.IDOK);
+                EndDialog(IDOK);
             }
             else
             {
@@ -504,7 +504,7 @@ namespace LorreZo.Control
                 }
             }
 
-            if (DoModal<PrePaymentEditWindow, int>(args.Type) != DLGRES.IDOK)
+            if (DoModal<PrePaymentEditWindow, int>(args.Type) != IDOK)
             {
                 return;
             }

@@ -107,7 +107,7 @@ namespace LorreZo.Control
             int count = Q("#verify_select_list").RowCount();
             if (count == 0)
             {
-                EndDialog(DLGRES.IDOK);
+                EndDialog(IDOK);
             }
             List<int> recIds = new List<int>();
             List<decimal> amounts = new List<decimal>();
@@ -120,7 +120,7 @@ namespace LorreZo.Control
             }, "#verify_select_list>tr:not(.header)");
             args.recIds = recIds;
             args.amounts = amounts;
-            EndDialog(DLGRES.IDOK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -39,7 +39,7 @@ namespace LorreZo.Control
         void OnAddObject() 
         {
             CurrentObjectMapParams param = new CurrentObjectMapParams();
-            if (DoModal<CurrentObjectMapWindow, CurrentObjectMapParams>(param) != DLGRES.IDOK)
+            if (DoModal<CurrentObjectMapWindow, CurrentObjectMapParams>(param) != IDOK)
             {
                 return;
             }
@@ -105,7 +105,7 @@ namespace LorreZo.Control
                         ProviderId = providerId
                     };
 
-                    if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(param) != DLGRES.IDOK)
+                    if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(param) != IDOK)
                     {
                         return;
                     }
@@ -138,7 +138,7 @@ namespace LorreZo.Control
                         TradeStatus = new int[] { 30, 35, 55, 95, 96, 101, 110 }
                     };
 
-                    if (DoModal<TradeSelectWindow, TradeSelectParams>(param) != DLGRES.IDOK)
+                    if (DoModal<TradeSelectWindow, TradeSelectParams>(param) != IDOK)
                     {
                         return;
                     }
@@ -220,7 +220,7 @@ namespace LorreZo.Control
             // uses.
             orderId = (int)Model.DB.Call("finance.Payment.save", orderInfo, ids, 0);
             Alert("保存成功");
-            EndDialog(DLGRES.IDOK);
+            EndDialog(IDOK);
         }
     }
 

@@ -96,7 +96,7 @@ namespace LorreZo.Control
         /// </summary>
         private void refreshSelected(List<Int32> recIds)
         {
-            RebindSelected("#payment_order_list", "finance.RawPayment.batchQuery", "rec_id", recIds, "finance.RawPayment.query");
+            this.RebindSelected("#payment_order_list", "finance.RawPayment.batchQuery", "rec_id", recIds, "finance.RawPayment.query");
         }
 
         [Click("#btn_confirm")]

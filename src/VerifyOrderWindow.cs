@@ -136,7 +136,7 @@ namespace LorreZo.Control
                 paymentOrderList.Add(paymentOrder);
             }
             DB.Call("finance.CurrentAccount.save", args.OrderId, paymentOrderList);
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
 
 
@@ -182,7 +182,7 @@ namespace LorreZo.Control
             };
             // The selection dialog fills jumpParams.recIds and the parallel amounts list;
             // amounts[i] belongs to recIds[i].
-            if (this.DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(null, jumpParams) != DialogResult.OK) return;
+            if (this.DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(null, jumpParams) != IDOK) return;
             //批量核销
             List<int> recIds = jumpParams.recIds;
             if (recIds.Count == 0) return;
