@@ -546,7 +546,7 @@ namespace LorreZo.Control
 					Rows = errorList,
 					Key = "order_no",
 					Buttons = tupleLists,
-					Click = (_, btn) => ErrorListHandle(_ , btn),
+					Click = new Action<Window, string>((_, btn) => ErrorListHandle(_ , btn)),
 					DblClick = OnDblClickErrorList
 				});
 				return true;
@@ -909,7 +909,7 @@ namespace LorreZo.Control
 			try
 			{
 				IDictionary<string, object> dictionary = (IDictionary<string, object>)DB.Call("wms.stockout.Sales.getUnconsignOrders", new object[] { integerValue});
-				element.Bind(dictionary, null, null, null);
+				element.Bind(dictionary, null, null, (string[])null);
 			}
 			catch (Exception)
 			{

@@ -123,7 +123,7 @@ namespace LorreZo.Control
                 {
                     Alert("核销单据不可超过可核销金额");
                     verify_list.UnselectAll();
-                    verify_order.SetState(ElementState.STATE_CHECKED, ElementState.NONE).ScrollToView();
+                    verify_order.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE).ScrollToView();
                     return;
                 }
                 Dictionary<string, object> paymentOrder = new Dictionary<string, object>

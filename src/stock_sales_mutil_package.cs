@@ -94,7 +94,7 @@ namespace LorreZo.Control
                 {
                     element
                         .SetAttr("deleted", string.Empty, false)
-                        .SetState(ElementState.None, ElementState.STATE_CHECKED, true)
+                        .SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED, true)
                         .Field("num").SetValue(0m, true)
                         ;
                 }
@@ -177,7 +177,7 @@ namespace LorreZo.Control
                 row
                     .Field("name").SetValue(Q("[field='package_id'] option:checked").GetText())
                     .Field("barcode").SetValue(barcode)
-                    .Field("num").SetValue(new decimal(1).ToGoodsNum())
+                    .Field("num").SetValue(ModelUtils.ToGoodsNum(new decimal(1)))
                     .SetData("target_id", packageId)
 
                     .SetData("rec_id", 0)
@@ -188,7 +188,7 @@ namespace LorreZo.Control
             {
                 // Scanning a barcode that is already listed adds 1 to its count, and clears a
                 // deleted mark, so the row is saved again.
-                temp.Field("num").SetValue((temp.Field("num").DecimalValue + 1).ToGoodsNum());
+                temp.Field("num").SetValue(ModelUtils.ToGoodsNum(temp.Field("num").DecimalValue + 1));
                 temp.SetAttr("changed", "1");
                 temp.RemoveAttr("deleted");
             }
