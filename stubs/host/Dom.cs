@@ -393,6 +393,8 @@ namespace Host
                 if (((e.LocalName == "input" || IsToggle(e)) && e.HasAttribute("checked")) || (e.LocalName == "option" && e.HasAttribute("selected"))) e.SetAttribute("hl-checked", "");
                 if (e.HasAttribute("disabled")) e.SetAttribute("hl-disabled", "");
                 if (e.HasAttribute("readonly")) e.SetAttribute("hl-readonly", "");
+                // A tab strip's item marked selected is the current tab.
+                if (e.HasAttribute("panel") && e.HasAttribute("selected")) e.SetAttribute("hl-current", "");
                 // A printer select lists the host's printers.
                 if (e.LocalName == "select" && e.GetAttribute("type") == "printer" && e.Children.Length == 0)
                     foreach (var name in Impl.PrinterNames()) Lists.AddOption(e, name, name);
@@ -488,6 +490,7 @@ namespace Host
         {
             if (select.HasAttribute("multiple")) Set(option, "checked", !Has(option, "checked"));
             else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
+            values.Remove(select);
             if (IsDropdown(select)) Caption(select);
         }
         static IElement SelectedOption(IElement select)
@@ -500,13 +503,15 @@ namespace Host
             object v;
             if (values.TryGetValue(e, out v)) return v;
             if (IsSelect(e)) {
-                // Several choices give an array of the checked options' values (numbers where they are numbers), or null.
+                // Several choices give an array of the checked options' values (numbers where they are numbers), or null;
+                // one choice gives its option's value, a number where it is one.
+                Func<IElement, object> optionValue = o => { var t = o.GetAttribute("value") ?? o.TextContent; int n; return int.TryParse(t, out n) ? (object)n : t; };
                 if (e.HasAttribute("multiple")) {
-                    var all = e.QuerySelectorAll("option[hl-checked]").Select(o => { var t = o.GetAttribute("value") ?? o.TextContent; int n; return int.TryParse(t, out n) ? (object)n : t; }).ToList();
+                    var all = e.QuerySelectorAll("option[hl-checked]").Select(optionValue).ToList();
                     return all.Count == 0 ? null : all;
                 }
                 var o1 = SelectedOption(e);
-                return o1 == null ? null : o1.GetAttribute("value") ?? o1.TextContent;
+                return o1 == null ? null : optionValue(o1);
             }
             if (e.LocalName == "input" || e.LocalName == "widget") return Typed(e, e.GetAttribute("value") ?? "");
             return e.TextContent;
@@ -539,6 +544,8 @@ namespace Host
                 var wanted = new HashSet<string>(list != null && !(v is string) ? list.Cast<object>().Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))
                     : e.HasAttribute("multiple") ? s.Split(',') : new[] { s });
                 foreach (var o in e.QuerySelectorAll("option")) Set(o, "checked", wanted.Contains(o.GetAttribute("value") ?? o.TextContent));
+                // A value that none of its options has leaves a select of one choice with none chosen.
+                if (!e.HasAttribute("multiple") && e.QuerySelector("option[hl-checked]") == null) values[e] = null; else values.Remove(e);
                 if (IsDropdown(e)) Caption(e);
             } else if (e.LocalName == "textarea") {
                 e.TextContent = s;
