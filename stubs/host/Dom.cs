@@ -140,6 +140,11 @@ namespace Host
             F("HTMLayoutSetAttributeByName", (e, a) => {
                 var name = AStr(a[1]); var value = WStr(a[2]);
                 if (value == null) e.RemoveAttribute(name); else e.SetAttribute(name, value);
+                // A dropdown made by the program gets its caption and the popup that its list opens in, as the engine gives it.
+                if (name == "type" && IsDropdown(e)) {
+                    Caption(e);
+                    if (e.Children.All(x => x.LocalName != "popup")) e.AppendChild(e.Owner.CreateElement("popup"));
+                }
                 return 0;
             });
             F("HTMLayoutGetStyleAttribute", (e, a) => { Out(a[2], Uni(Style(e, AStr(a[1])))); return 0; });
@@ -197,6 +202,16 @@ namespace Host
             F("HTMLayoutInsertElement", (e, a) => {
                 var parent = E(a[1]); int index = I(a[2]);
                 if (parent == null) return 2;
+                // A tree item given sub-items keeps its own text in a text element, its first child, as the engine does.
+                if (parent.LocalName == "option") {
+                    var texts = parent.ChildNodes.Where(n => n.NodeType == NodeType.Text && n.TextContent.Trim() != "").ToList();
+                    if (texts.Count > 0) {
+                        var t = parent.Owner.CreateElement("text");
+                        t.SetAttribute("hl-text", "");
+                        parent.InsertBefore(t, texts[0]);
+                        foreach (var n in texts) t.AppendChild(n);
+                    }
+                }
                 var kids = parent.Children;
                 if (index >= 0 && index < kids.Length) parent.InsertBefore(e, kids[index]); else parent.AppendChild(e);
                 return 0;
@@ -491,6 +506,8 @@ namespace Host
             if (select.HasAttribute("multiple")) Set(option, "checked", !Has(option, "checked"));
             else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
             values.Remove(select);
+            // A tree's chosen item is also its current one.
+            if (select.GetAttribute("type") == "tree") foreach (var o in select.QuerySelectorAll("option")) Set(o, "current", o == option);
             if (IsDropdown(select)) Caption(select);
         }
         static IElement SelectedOption(IElement select)
@@ -550,7 +567,8 @@ namespace Host
             } else if (e.LocalName == "textarea") {
                 e.TextContent = s;
             } else if (e.LocalName == "input" || e.LocalName == "widget") {
-                values[e] = v is string || v == null ? Typed(e, s) : v;
+                // A text edit holds text whatever it is given, as the engine's edit does.
+                values[e] = v is string || v == null || Type(e) == "text" ? Typed(e, s) : v;
             } else {
                 e.TextContent = s;
             }
