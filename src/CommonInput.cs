@@ -273,7 +273,7 @@ namespace LorreZo.Control
                         action = delegate()
                         {
                             val.SetStyleAttr("width", image.width);
-                            this.Q("").SetStyleAttr("display", "none");
+                            this.Q("#btn_ok").SetStyleAttr("display", "none");
                             this.Q(".btn_cancel").SetStyleAttr("display", "none");
                         };
                 }

@@ -164,7 +164,7 @@ namespace LorreZo.Control
             // ensured every selected row shares it.
             args.ObjectType = rows.First().GetData("object_type");
             args.OrderIds = ids;
-            DoModal<PaymentOrderBatchWindow>(args);
+            DoModal<PaymentOrderBatchWindow, PaymentOrderBatchParams>(null, args);
         }
 
         [Click("#btn_rec")]
@@ -190,7 +190,7 @@ namespace LorreZo.Control
             args.Type = 1;
             args.ObjectType = rows.First().GetData("object_type");
             args.OrderIds = ids;
-            DoModal<PaymentOrderBatchWindow>(args);
+            DoModal<PaymentOrderBatchWindow, PaymentOrderBatchParams>(null, args);
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace LorreZo.Control
         {
             // The flag list is refreshed whatever the dialog result, since flags may have been
             // edited.
-            DoModal<FlagWindow, COMMON_FLAG>(COMMON_FLAG.ACCOUNT_CURRENT);
+            DoModal<FlagWindow, COMMON_FLAG>(null, COMMON_FLAG.ACCOUNT_CURRENT);
             //重新刷新标记列表
             Q("#account_current_flag").DbRefresh();
         }
@@ -323,7 +323,7 @@ namespace LorreZo.Control
         {
             CustomerSelectParams arg = new CustomerSelectParams();
             arg.fuzzy = false;
-            if (DoModal<CustomerSelectWindow>(arg) != IDOK) return;
+            if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, arg) != IDOK) return;
             this.QP("object_src_name").SetValue(arg.CustomerNick);
         }
 
@@ -406,7 +406,7 @@ namespace LorreZo.Control
             arg.UnverifyAmount = row.Field("unverify_amount").DecimalValue;
             arg.OrderType = orderType;
             arg.IsSameCurrentType = isSameCurrentType;
-            if (DoModal<VerifyOrderWindow>(arg) != IDOK) return;
+            if (DoModal<VerifyOrderWindow, CurrentOrderParams>(null, arg) != IDOK) return;
             OnSearch();
         }
 

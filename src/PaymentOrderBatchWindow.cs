@@ -99,7 +99,7 @@ namespace LorreZo.Control
             args.ObjectType = this.args.ObjectType;
             // The selection dialog writes the chosen ids back into args.recIds, so the same object
             // is read after it closes.
-            if (DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(args) != IDOK)
+            if (DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(null, args) != IDOK)
             {
                 return;
             }

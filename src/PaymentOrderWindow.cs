@@ -83,7 +83,7 @@ namespace LorreZo.Control
         void OnSelectCurrentObject() 
         {
             CurrentObjectMapParams param = new CurrentObjectMapParams();
-            if (DoModal<CurrentObjectMapWindow,CurrentObjectMapParams>(param) != IDOK)
+            if (DoModal<CurrentObjectMapWindow, CurrentObjectMapParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -306,7 +306,7 @@ namespace LorreZo.Control
             PaymentVerifyParams param = new PaymentVerifyParams();
             param.Type = args.Type;
             param.currentObject = new CurrentObjectMapParams { CurrentObjectId = objectId ,CurrentObjectName = Q("#payment_order_info").Field("object_name").StringValue};
-            if (DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(param) != IDOK)
+            if (DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -504,7 +504,7 @@ namespace LorreZo.Control
                 }
             }
 
-            if (DoModal<PrePaymentEditWindow, int>(args.Type) != IDOK)
+            if (DoModal<PrePaymentEditWindow, int>(null, args.Type) != IDOK)
             {
                 return;
             }

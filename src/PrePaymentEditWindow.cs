@@ -39,7 +39,7 @@ namespace LorreZo.Control
         void OnAddObject() 
         {
             CurrentObjectMapParams param = new CurrentObjectMapParams();
-            if (DoModal<CurrentObjectMapWindow, CurrentObjectMapParams>(param) != IDOK)
+            if (DoModal<CurrentObjectMapWindow, CurrentObjectMapParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -105,7 +105,7 @@ namespace LorreZo.Control
                         ProviderId = providerId
                     };
 
-                    if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(param) != IDOK)
+                    if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, param) != IDOK)
                     {
                         return;
                     }
@@ -138,7 +138,7 @@ namespace LorreZo.Control
                         TradeStatus = new int[] { 30, 35, 55, 95, 96, 101, 110 }
                     };
 
-                    if (DoModal<TradeSelectWindow, TradeSelectParams>(param) != IDOK)
+                    if (DoModal<TradeSelectWindow, TradeSelectParams>(null, param) != IDOK)
                     {
                         return;
                     }

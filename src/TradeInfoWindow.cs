@@ -134,7 +134,7 @@ namespace LorreZo.Control
             if (reportType > 0)
             {
                 var decryController = new DecryptSettingParam() { ReportType = reportType };
-                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryController) == (int)DialogResult.OK)
+                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryController) == IDOK)
                 {
                     decryptType = decryController.DecryptType;
                     expireDate = decryController.ExpireDate;

@@ -59,7 +59,7 @@ namespace LorreZo.Control {
         [Click("#btn_ok")]
         private void OnClickBtnSave() {
             if (GenerateLogisticsMultiNO()) {
-                EndDialog(OK);
+                EndDialog(IDOK);
             }
         }
 
@@ -140,7 +140,7 @@ namespace LorreZo.Control {
             Q("#end_date").SetValue(defEndDate).SetAttr("defval", defEndDate);
 
             //最近一次统计数据的时间
-            DateTime lastTime = DB.Cfg.Get("refresh_stat_operator_analyze_time", 0).FromZalnozaTimestamp();
+            DateTime lastTime = ModelUtils.FromZalnozaTimestamp(DB.Cfg.Get("refresh_stat_operator_analyze_time", 0));
             Q("#span_time").SetValue(lastTime.ToString("yyyy-MM-dd HH:mm:ss"));
 
             // The first search is deferred 10 ms so it runs after loading has finished rather than
@@ -152,7 +152,7 @@ namespace LorreZo.Control {
         private void OnClickSearch() {
             // The database is locked for the query with a timeout of 180 * 1000 = 180000 ms, that
             // is 3 minutes.
-            using (DB.Protect(lockDb: true, transactionTimeOut: 180 * 1000)) {
+            using (DB.Protect(true, 180 * 1000)) {
                 var queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 // A type of 0, or a missing type, groups sales by the default procedure. Any other
                 // value uses the pay-time variant.
@@ -355,7 +355,7 @@ namespace LorreZo.Control {
             // args is the list of ids passed in by the caller. type 0 replaces the employees'
             // groups and type 1 adds to them, as the handlers above state.
             DB.Call("setting.EmployeeRights.batchChangeGroup", args, groupList, type);
-            this.EndDialog(OK);
+            this.EndDialog(IDOK);
         }
     }
 
@@ -410,7 +410,7 @@ namespace LorreZo.Control {
                 ObjectType = type
             };
 
-            if (DoModal(out CurrentObjectMapWindow win, op) != Window.OK) {
+            if (DoModal<CurrentObjectMapWindow, CurrentObjectMapParams>(null, op) != IDOK) {
                 return;
             }
 
@@ -477,7 +477,7 @@ namespace LorreZo.Control {
 
             DB.Call("finance.Payment.saveOtherPaymentOrder", WidgetInput, submitType, objectName);
             Alert("保存成功");
-            EndDialog(OK);
+            EndDialog(IDOK);
         }
     }
     #region 采购结算汇总账
@@ -531,7 +531,7 @@ namespace LorreZo.Control {
 
         [Click("#btn_search")]
         private void OnClickSearch() {
-            using (DB.Protect(lockDb: true, transactionTimeOut: 180 * 1000)) {
+            using (DB.Protect(true, 180 * 1000)) {
                 var queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 chartParams = queryParams;
                 Q("#goods_sell_list").DbPageBind("statistic.PurchaseStatistic.purchaseSettleCollectBySpec", queryParams);
