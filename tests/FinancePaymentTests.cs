@@ -186,4 +186,172 @@ public class FinancePaymentTests
         Assert.Contains("CALL wms.stockout.Sales.getUnconsignOrders [1]", output);
         Assert.Contains("span[field=unconsign_count] \"4\"", output);
     }
+
+    const string PaymentData = @"{""calls"": {
+        ""finance.Payment.query"": [{""rec_id"": 61, ""order_no"": ""SK61"", ""status"": 10, ""type"": 1}, {""rec_id"": 62, ""order_no"": ""SK62"", ""status"": 30, ""type"": 1}],
+        ""finance.Payment.submit"": [{""order_id"": 61, ""order_no"": ""SK61"", ""error"": ""金额为0""}],
+        ""finance.Payment.getMaxRefundAmount"": {""json_value"": ""50""},
+        ""finance.Payment.allPayAccount"": [{""id"": 3, ""name"": ""支付宝""}],
+        ""finance.Payment.save"": {""json_value"": ""77""},
+        ""finance.CurrentAccount.queryObjectMap"": [{""rec_id"": 1, ""object_id"": 21, ""object_no"": ""C1"", ""object_name"": ""客户甲"", ""prepaid"": 0, ""received"": 30}],
+        ""finance.CurrentAccount.getUnverifyCount"": {""json_value"": ""2""},
+        ""finance.CurrentAccount.queryOrderForPaymentAdapter"": [
+            {""rec_id"": 101, ""current_order_id"": 101, ""current_type"": 1, ""src_order_no"": ""XS1"", ""left_amount"": 80, ""src_order_type"": 1, ""src_order_id"": 9},
+            {""rec_id"": 102, ""current_order_id"": 102, ""current_type"": 1, ""src_order_no"": ""XS2"", ""left_amount"": 50, ""src_order_type"": 1, ""src_order_id"": 10}],
+        ""finance.CurrentAccount.queryOrderForPayment"": [{""rec_id"": 201, ""src_order_no"": ""XS9"", ""current_type"": 1, ""left_amount"": 40}],
+        ""finance.CurrentAccount.queryOrderByCurrentOrder"": {""rec_id"": 201, ""current_order_id"": 201, ""src_order_no"": ""XS9"", ""current_type"": 1, ""left_amount"": 40}}}";
+
+    [Fact]
+    public void ReceiptSpreadsItsAmountOverTheObjectsBillsAndNeedsAnObjectAndAnAccount()
+    {
+        var output = HostRunner.Run(PaymentData,
+            "open PaymentOrderMgrWindow", "click #btn_rec", "click #btn_save", "click #btn_verify_select",
+            "click #btn_sel_object", "check #current_object_list > tr[rec_id=1]", "click #btn_select", "dump [field=total_amount]",
+            "set [field=amount] 100", "click #btn_auto_verify", "dump #verify_list", "click #btn_save", "set [field=account_id] 3", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_rec\nOPEN PaymentOrderWindow\n> click #btn_save\nALERT 请选择往来对象\n> click #btn_verify_select\nALERT 请选择往来对象", output);
+        Assert.Contains("CLOSE CurrentObjectMapWindow 1\nCALL finance.CurrentAccount.getUnverifyCount [0,21,3,0]\nCALL finance.CurrentAccount.queryOrderForPaymentAdapter [0,21,3,0]", output);
+        Assert.Contains("span[field=total_amount] \"130.0\"", output);
+        Assert.Contains("td[field=left_amount] \"80\"\n      input[type=decimal][field=amount] = 80.0", output);
+        Assert.Contains("td[field=left_amount] \"50\"\n      input[type=decimal][field=amount] = 20.0", output);
+        Assert.Contains("ALERT 请选择收款帐户", output);
+        Assert.Contains("CALL finance.Payment.save [\"{\\\"use_amount\\\":0.0,\\\"amount\\\":100,\\\"account_id\\\":3,\\\"receipt_id\\\":0,\\\"pay_no\\\":\\\"\\\",\\\"remark\\\":\\\"\\\",\\\"rec_id\\\":0,\\\"type\\\":1,\\\"object_id\\\":21}\",\"[{\\\"src_order_no\\\":\\\"XS1\\\",\\\"amount\\\":80.0,\\\"current_order_id\\\":\\\"101\\\",\\\"src_order_type\\\":1,\\\"src_order_id\\\":9},{\\\"src_order_no\\\":\\\"XS2\\\",\\\"amount\\\":20.0,\\\"current_order_id\\\":\\\"102\\\",\\\"src_order_type\\\":1,\\\"src_order_id\\\":10}]\",0]\nALERT 保存成功", output);
+    }
+
+    [Fact]
+    public void PrepaymentNeedsObjectAmountAccountAndANumberForALinkedOrderAndVerifySelectionAddsBills()
+    {
+        var output = HostRunner.Run(PaymentData,
+            "open PaymentOrderWindow {\"Type\":1}", "click #btn_add_prepayment", "click #btn_save",
+            "click #btn_sel_object", "check #current_object_list > tr[rec_id=1]", "dblclick #current_object_list > tr[rec_id=1]",
+            "click #btn_save", "set #amount 20", "click #btn_save", "set #account_id 3", "set #src_order_type 1", "click #btn_save",
+            "set #src_order_type -1", "click #btn_save",
+            "click #btn_sel_object", "check #current_object_list > tr[rec_id=1]", "click #btn_select",
+            "click #btn_verify_select", "check #payment_list > tr[rec_id=201]", "click #mnu_select", "set #verify_select_list>tr>td>input 25", "click #btn_save",
+            "dump #verify_list>tr[data-current_order_id=201]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN PrePaymentEditWindow modal\n> click #btn_save\nALERT 请选择往来对象", output);
+        Assert.Contains("ALERT 请填写收款金额", output);
+        Assert.Contains("ALERT 请选择收款帐户", output);
+        Assert.Contains("ALERT 关联业务单号不能为空！", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL finance.Payment.save"));
+        Assert.Contains("CALL finance.Payment.save [\"{\\\"amount\\\":\\\"20\\\",\\\"account_id\\\":3,\\\"remark\\\":\\\"\\\\u624b\\\\u52a8\\\\u521b\\\\u5efa\\\\u9884\\\\u6536\\\\u4ed8\\\\u5355:\\\",\\\"receipt_id\\\":4,\\\"pay_no\\\":\\\"\\\",\\\"rec_id\\\":0,\\\"type\\\":1,\\\"object_id\\\":21}\",\"[{\\\"current_order_id\\\":0,\\\"src_order_type\\\":-1,\\\"src_order_no\\\":\\\"\\\",\\\"src_order_id\\\":0,\\\"amount\\\":\\\"20\\\"}]\",0]", output);
+        Assert.Contains("CALL finance.CurrentAccount.queryOrderForPayment [\"{\\\"object_id\\\":21,\\\"current_type\\\":1}\"]", output);
+        Assert.Contains("CLOSE PaymentVerifySelectWindow 1\nCALL finance.CurrentAccount.queryOrderByCurrentOrder [201]", output);
+        Assert.Contains("td[field=src_order_no] \"XS9\"", output);
+        Assert.Contains("input[type=decimal][field=amount] = 25.0", output);
+    }
+
+    [Fact]
+    public void PaymentManagerAsksBeforeSubmittingListsFailuresAndRefundsNoMoreThanTheMaximum()
+    {
+        var output = HostRunner.Run(PaymentData,
+            "open PaymentOrderMgrWindow", "click #btn_submit", "check #payment_order_list > tr[rec_id=61]", "answer no", "click #btn_submit", "click #btn_submit", "close", "close",
+            "open PaymentOrderMgrWindow", "check #payment_order_list > tr[rec_id=62]", "click #mnu_modify",
+            "click #mnu_refund", "set .number>edit 80", "click #btn_ok", "click #mnu_refund", "set .number>edit 30", "click #btn_ok",
+            "check #payment_order_list > tr[rec_id=62]", "click #payment_order_list > tr[rec_id=62]", "click #bottom_tabs .strip > [panel=payment_order_log]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择收付单", output);
+        Assert.Contains("CONFIRM 确定递交所选收付单吗? -> no\n> click #btn_submit\nCONFIRM 确定递交所选收付单吗? -> yes\nCALL finance.Payment.submit [\"[61]\"]\nOPEN ErrorListWindow", output);
+        Assert.Contains("ALERT 收付单状态不是'编辑中'", output);
+        Assert.Contains("ALERT 退款金额必须小于最大退款金额", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL finance.Payment.refund"));
+        Assert.Contains("CALL finance.Payment.refund [\"30\",62]", output);
+        Assert.Contains("CALL finance.Payment.getDetail [62]", output);
+        Assert.Contains("CALL finance.Payment.getLog [62]", output);
+    }
+
+    const string CurrentOrderData = @"{""calls"": {
+        ""finance.CurrentAccount.queryOrder"": [
+            {""rec_id"": 1, ""object_name"": ""客户甲"", ""amount"": 100, ""unverify_amount"": 100, ""current_type"": 1, ""verify_status"": 0, ""src_order_type"": 1, ""object_type"": 3, ""object_id"": 21},
+            {""rec_id"": 2, ""object_name"": ""客户甲"", ""amount"": -20, ""unverify_amount"": -20, ""current_type"": 2, ""verify_status"": 1, ""src_order_type"": 1, ""object_type"": 3, ""object_id"": 21},
+            {""rec_id"": 3, ""object_name"": ""供应商乙"", ""amount"": 60, ""unverify_amount"": 60, ""current_type"": 2, ""verify_status"": 0, ""src_order_type"": 10, ""object_type"": 2, ""object_id"": 22},
+            {""rec_id"": 4, ""object_name"": ""供应商乙"", ""amount"": 40, ""unverify_amount"": 40, ""current_type"": 2, ""verify_status"": 2, ""src_order_type"": 10, ""object_type"": 2, ""object_id"": 22}],
+        ""finance.CurrentAccount.batchQueryForPaymentAdapter"": [
+            {""rec_id"": 1, ""current_order_id"": 1, ""object_id"": 21, ""object_no"": ""C1"", ""src_order_no"": ""XS1"", ""unverify_amount"": 100},
+            {""rec_id"": 2, ""current_order_id"": 2, ""object_id"": 21, ""object_no"": ""C1"", ""src_order_no"": ""XS2"", ""unverify_amount"": -20}],
+        ""finance.CurrentAccount.getUnverifyCount"": {""json_value"": ""2""},
+        ""finance.CurrentAccount.queryOrderForPaymentAdapter"": [{""rec_id"": 7, ""src_order_no"": ""CG7"", ""left_amount"": 30, ""src_order_type"": 10}, {""rec_id"": 8, ""src_order_no"": ""CG8"", ""left_amount"": 20, ""src_order_type"": 10}],
+        ""finance.Payment.allPayAccount"": [{""id"": 3, ""name"": ""支付宝""}]}}";
+
+    [Fact]
+    public void BatchReceiptTakesOnlyBillsOfOneKindAndNoMoreThanTheirTotal()
+    {
+        var output = HostRunner.Run(CurrentOrderData,
+            "open CurrentOrderWindow", "click #btn_pay", "check #current_order_list > tr[rec_id=1]", "check #current_order_list > tr[rec_id=3]", "click #btn_rec", "close",
+            "open CurrentOrderWindow", "check #current_order_list > tr[rec_id=1]", "check #current_order_list > tr[rec_id=2]", "click #btn_pay", "click #btn_rec",
+            "dump [field=total_amount]", "set [field=amount] 150", "click #btn_check", "set [field=amount] 70", "click #btn_check", "set [field=account_id] 3", "click #btn_check", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择单据", output);
+        Assert.Contains("ALERT 业务类型不一致", output);
+        Assert.Contains("ALERT 无可付款单据，【付款】条件提示", output);
+        Assert.Contains("OPEN PaymentOrderBatchWindow modal\nCALL finance.CurrentAccount.batchQueryForPaymentAdapter [\"[1,2]\"]", output);
+        Assert.Contains("span[field=total_amount] \"80.0\"", output);
+        Assert.Contains("ALERT 收款金额大于总金额", output);
+        Assert.Contains("ALERT 请选择收款帐户", output);
+        Assert.Contains("CALL finance.Payment.batchSave [\"{\\\"account_id\\\":3,\\\"receipt_id\\\":0,\\\"rec_id\\\":0,\\\"type\\\":1}\",\"[{\\\"src_order_no\\\":\\\"XS1\\\",\\\"amount\\\":\\\"70.0\\\",\\\"current_order_id\\\":\\\"1\\\",\\\"object_id\\\":\\\"21\\\"}]\",2]\nALERT 保存成功\nCLOSE PaymentOrderBatchWindow 1", output);
+    }
+
+    [Fact]
+    public void VerificationRefusesReceivableAndSettledBillsAndSavesTheCopiedAmounts()
+    {
+        var output = HostRunner.Run(CurrentOrderData,
+            "open CurrentOrderWindow", "click #mnu_verify", "check #current_order_list > tr[rec_id=1]", "click #mnu_verify", "close",
+            "open CurrentOrderWindow", "check #current_order_list > tr[rec_id=4]", "click #mnu_verify", "answer no", "click #mnu_unverify", "click #mnu_unverify", "close",
+            "open CurrentOrderWindow", "check #current_order_list > tr[rec_id=3]", "click #mnu_unverify", "click #mnu_verify",
+            "dump [field=current_type]", "click #btn_copy_amount", "dump [field=balance]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择需核销的账单", output);
+        Assert.Contains("ALERT 应收账单暂不支持核销功能", output);
+        Assert.Contains("ALERT 该账单已核销", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL finance.CurrentAccount.unverify [4]"));
+        Assert.Contains("ALERT 单据不是部分核销/已核销状态", output);
+        Assert.Contains("CALL finance.CurrentAccount.getUnverifyCount [3,22,2,10]\nOPEN VerifyOrderWindow modal", output);
+        Assert.Contains("span[field=current_type] \"应付\"", output);
+        Assert.Contains("span[field=balance] \"10.0\"", output);
+        Assert.Contains("CALL finance.CurrentAccount.save [3,\"[{\\\"rec_id\\\":7,\\\"amount\\\":30.0,\\\"src_order_type\\\":10},{\\\"rec_id\\\":8,\\\"amount\\\":20.0,\\\"src_order_type\\\":10}]\"]\nCLOSE VerifyOrderWindow 1\nCALL finance.CurrentAccount.queryOrder", output);
+    }
+
+    [Fact]
+    public void CurrentObjectsAreAddedFromTheirPickerAndAPresetTypeLocksTheFilter()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""finance.CurrentAccount.queryObjectMap"": [{""rec_id"": 1, ""object_id"": 21, ""object_no"": ""G1"", ""object_name"": ""供应商乙""}],
+            ""setting.Shop.queryByPlatform"": [{""rec_id"": 2, ""shop_name"": ""A店""}]}}",
+            "open CurrentObjectMapWindow", "click #btn_select", "click #btn_add_shop", "check #shop_list > tr[rec_id=2]", "dblclick #shop_list > tr[rec_id=2]",
+            "open PaymentOtherOrderWindow {\"Type\":4}", "set [field=object_type] 2", "click #btn_sel_object", "dump #add_object", "dump [qp=object_type]",
+            "click #btn_select", "check #current_object_list > tr[rec_id=1]", "click #btn_select", "dump [field=object_name]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("ALERT 请选择往来对象\n> click #btn_add_shop", output);
+        Assert.Contains("CLOSE ShopSelectWindow 1\nCALL finance.CurrentAccount.createObject [1,2]\nCALL finance.CurrentAccount.queryObjectMap", output);
+        Assert.Contains("CALL finance.CurrentAccount.queryObjectMap [\"{\\\"object_type\\\":\\\"2\\\"}\"]", output);
+        Assert.Contains("div#add_object (display:none)", output);
+        Assert.Contains("widget[type=select][qp=object_type] = 2 {disabled}", output);
+        Assert.Contains("ALERT 请选择往来对象", output);
+        Assert.Contains("edit[field=object_name] {disabled} (width:8em) \"供应商乙\"", output);
+    }
+
+    [Fact]
+    public void RawPaymentsActOnCheckedBillsImportForAChosenShopAndKeepSettlementAccounts()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""finance.RawPayment.query"": [{""rec_id"": 41, ""order_no"": ""ZD41""}, {""rec_id"": 42, ""order_no"": ""ZD42""}],
+            ""finance.RawPayment.confirm"": [{""order_id"": 42, ""order_no"": ""ZD42"", ""error"": ""已确认""}],
+            ""setting.Shop.queryByPlatform"": [{""rec_id"": 2, ""shop_name"": ""A店""}],
+            ""setting.Shop.getMerchantNo"": [{""rec_id"": 2, ""shop_id"": 2, ""shop_name"": ""京东店""}]}}",
+            "open RawPaymentMgrWindow", "dump #consign_time", "click #btn_delete", "click #btn_refresh_bill_shop",
+            "check #payment_order_list > tr[rec_id=41]", "check #payment_order_list > tr[rec_id=42]", "answer no", "click #btn_revert", "click #btn_confirm", "close",
+            "click [import_code] button", "check #shop_list > tr[rec_id=2]", "dblclick #shop_list > tr[rec_id=2]",
+            "click #btn_consign_pay_time", "check #fa_open_consign_pay_time", "click #btn_ok",
+            "click #btn_jingdong_setting", "click #btn_save", "set #shop_list>tr>td>input JD001", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("div#consign_time (display:none)", output);
+        Assert.Contains("ALERT 请选择要删除的收付单号", output);
+        Assert.Contains("ALERT 请选择单据", output);
+        Assert.DoesNotContain("CALL finance.RawPayment.revert", output);
+        Assert.Contains("CALL finance.RawPayment.confirm [\"[41,42]\"]\nOPEN ErrorListWindow\nCALL finance.RawPayment.batchQuery [\"[41,42]\"]", output);
+        Assert.Contains("XCALL div[import_code=raw_payment_order] import [[2]]", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"fa_open_consign_pay_time\",1,\"system\"]", output);
+        Assert.Contains("INVALID input[type=text][field=merchant_no][required]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.Shop.saveMerchantNo"));
+        Assert.Contains("CALL setting.Shop.saveMerchantNo [\"[{\\\"merchant_no\\\":\\\"JD001\\\",\\\"shop_id\\\":2}]\"]", output);
+    }
 }
