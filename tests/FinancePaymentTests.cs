@@ -29,7 +29,7 @@ public class FinancePaymentTests
             ""finance.AlipayAccountCheck.setCheckSuccess"": [{""order_id"": 7, ""order_no"": ""DZ7"", ""error"": ""金额不符""}]}}",
             "open AlipayAccountCheckWindow", "set [qp=tid] T7", "click #btn_search", "click #btn_set_success", "click #mnu_file",
             "check #account_check_list > tr[rec_id=7]", "click #account_check_list > tr[rec_id=7]", "dump #note_count",
-            "click #btn_set_success", "click #btn_ok", "close",
+            "click #btn_set_success", "set .text>edit 核对无误", "click #btn_ok", "close",
             "click #btn_export", "set [qp=create_begin] 0000-00-00 00:00:00", "click #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
         var month = System.DateTime.Now.ToString("yyyy-MM");
@@ -39,7 +39,7 @@ public class FinancePaymentTests
         Assert.DoesNotContain("batchAlipayAccountCheckFile", output);
         Assert.Contains("CALL finance.AlipayAccountCheck.getTradeOrdersByTid [1,\"T7\"]", output);
         Assert.Contains("span#note_count \"2\"", output);
-        Assert.Contains("CALL finance.AlipayAccountCheck.setCheckSuccess [\"[7]\",\"\"]\nOPEN ErrorListWindow", output);
+        Assert.Contains("CALL finance.AlipayAccountCheck.setCheckSuccess [\"[7]\",\"核对无误\"]\nOPEN ErrorListWindow", output);
         Assert.Contains("CALL finance.AlipayAccountCheck.batchQuery [\"[7]\"]", output);
         // The export dialog takes the check's conditions and leaves out an emptied creation date.
         Assert.Contains("CALL finance.RawPayment.queryExport [\"{\\\"platform_id\\\":\\\"1\\\",\\\"consign_from\\\":\\\"" + month + "-01 00:00:00\\\"", output);
@@ -157,15 +157,18 @@ public class FinancePaymentTests
     [Fact]
     public void OrderCheckMatchesAnOrderWithItsWaybillAndSaysWhatWentWrong()
     {
-        var output = HostRunner.Run(@"{""calls"": {""wms.stockout.Sales.getTrade"": {""json_value"": ""{\""trade_no\"":\""JY1\"",\""logistics_no\"":\""SF1\"",\""logistics_name\"":\""顺丰\"",\""receiver_name\"":\""李四\"",\""receiver_area\"":\""北京\"",\""receiver_address\"":\""某路2号\"",\""stockout_id\"":55}""}}}",
+        var output = HostRunner.Run(@"{""calls"": {""wms.stockout.Sales.getTrade"": {""json_value"": ""{\""trade_no\"":\""JY1\"",\""logistics_no\"":\""SF1\"",\""logistics_name\"":\""顺丰\"",\""receiver_name\"":\""李四\"",\""receiver_area\"":\""北京\"",\""receiver_address\"":\""某路2号\"",\""stockout_id\"":55}""},
+            ""sales.Decrypt.getDecryptReportInfo"": {""json_value"": ""2""}}}",
             "open StockSalesOrderConsistencyCheckWindow", "click #btn_confirm", "dump #txt_error",
-            "set #edt_trade_no JY1", "click #btn_confirm", "dump #edt_sendto", "set #edt_trade_no SF1", "click #btn_confirm", "dump #txt_error",
+            "set #edt_trade_no JY1", "click #btn_confirm", "dump #edt_sendto", "click #edt_sendto", "close", "set #edt_trade_no SF1", "click #btn_confirm", "dump #txt_error",
             "set #edt_trade_no JY1", "click #btn_confirm", "set #edt_trade_no JY1", "click #btn_confirm", "dump #txt_error",
             "set #edt_trade_no SF1", "click #btn_confirm", "set #edt_trade_no SF2", "click #btn_confirm", "dump #txt_error", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("span#txt_error (color:red) \"请扫描订单/物流单(出库单)\"", output);
         Assert.Contains("CALL wms.stockout.Sales.getTrade [\"JY1\",0]", output);
         Assert.Contains("span#edt_sendto[field=receiver_name][fuzzy] \"李***\"", output);
+        // A decrypt setting on the stockout asks how to decrypt first; cancelling shows nothing.
+        Assert.Contains("CALL sales.Decrypt.getDecryptReportInfo [\"stockout\",55]\nOPEN DecryptSettingWindow modal\n> close\nCLOSE DecryptSettingWindow 2\n> set", output);
         Assert.Contains("span#txt_error (color:blue) \"订单JY1 和 物流单SF1匹配成功\"", output);
         Assert.Contains("span#txt_error (color:red) \"两次扫描均为订单号！\"", output);
         Assert.Contains("span#txt_error (color:red) \"订单SF2 和 物流单SF1匹配失败\"", output);
