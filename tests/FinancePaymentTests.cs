@@ -196,6 +196,8 @@ public class FinancePaymentTests
         ""finance.Payment.getMaxRefundAmount"": {""json_value"": ""50""},
         ""finance.Payment.allPayAccount"": [{""id"": 3, ""name"": ""支付宝""}],
         ""finance.Payment.save"": {""json_value"": ""77""},
+        ""finance.Payment.get"": {""rec_id"": 61, ""object_id"": 21, ""object_name"": ""客户甲"", ""amount"": 30, ""account_id"": 3},
+        ""finance.Payment.getDetailAdapter"": [{""rec_id"": 5, ""current_order_id"": 101, ""src_order_no"": ""XS1"", ""left_amount"": 30, ""amount"": 30, ""current_type"": 1}],
         ""finance.CurrentAccount.queryObjectMap"": [{""rec_id"": 1, ""object_id"": 21, ""object_no"": ""C1"", ""object_name"": ""客户甲"", ""prepaid"": 0, ""received"": 30}],
         ""finance.CurrentAccount.getUnverifyCount"": {""json_value"": ""2""},
         ""finance.CurrentAccount.queryOrderForPaymentAdapter"": [
@@ -250,12 +252,16 @@ public class FinancePaymentTests
     {
         var output = HostRunner.Run(PaymentData,
             "open PaymentOrderMgrWindow", "click #btn_submit", "check #payment_order_list > tr[rec_id=61]", "answer no", "click #btn_submit", "click #btn_submit", "close", "close",
-            "open PaymentOrderMgrWindow", "check #payment_order_list > tr[rec_id=62]", "click #mnu_modify",
+            "open PaymentOrderMgrWindow", "check #payment_order_list > tr[rec_id=61]", "click #mnu_modify", "click #btn_save",
+            "check #payment_order_list > tr[rec_id=62]", "click #mnu_modify",
             "click #mnu_refund", "set .number>edit 80", "click #btn_ok", "click #mnu_refund", "set .number>edit 30", "click #btn_ok",
             "check #payment_order_list > tr[rec_id=62]", "click #payment_order_list > tr[rec_id=62]", "click #bottom_tabs .strip > [panel=payment_order_log]", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 请选择收付单", output);
         Assert.Contains("CONFIRM 确定递交所选收付单吗? -> no\n> click #btn_submit\nCONFIRM 确定递交所选收付单吗? -> yes\nCALL finance.Payment.submit [\"[61]\"]\nOPEN ErrorListWindow", output);
+        // An order still being edited opens in the editor, which saves it under its own id and closes.
+        Assert.Contains("CALL finance.Payment.save [\"{\\\"use_amount\\\":null,\\\"amount\\\":30,\\\"account_id\\\":3,\\\"receipt_id\\\":0,\\\"pay_no\\\":\\\"\\\",\\\"remark\\\":\\\"\\\",\\\"rec_id\\\":61,", output);
+        Assert.Contains("CLOSE PaymentOrderWindow 1\nCALL finance.Payment.query", output);
         Assert.Contains("ALERT 收付单状态不是'编辑中'", output);
         Assert.Contains("ALERT 退款金额必须小于最大退款金额", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL finance.Payment.refund"));

@@ -103,7 +103,6 @@ namespace LorreZo.Model
     //应收应付账单的current_type
     public static class CURRENT_VERIFY_TYPE
     {
-        public const int RECEIVABLE = 1;        //应收
         public const int PAYABLE = 2;           //应付
         public const int RECEIVABLE_CREDIT = 3; //预收
         public const int PAYABLE_CREDIT = 4;    //预付
@@ -112,8 +111,6 @@ namespace LorreZo.Model
     //客户类型 customer_type
     public enum CustomerType
     {
-        NORMAL = 0,         //普通用户
-        FENXIAO = 1,        //分销商
         OFF_INFOMATION = 2, //线下批发
     }
 
