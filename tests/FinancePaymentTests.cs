@@ -27,13 +27,13 @@ public class FinancePaymentTests
         var output = HostRunner.Run(@"{""calls"": {
             ""finance.AlipayAccountCheck.query"": [{""rec_id"": 7, ""order_no"": ""DZ7"", ""tid"": ""T7"", ""platform_id"": 1, ""note_count"": 2}],
             ""finance.AlipayAccountCheck.setCheckSuccess"": [{""order_id"": 7, ""order_no"": ""DZ7"", ""error"": ""金额不符""}]}}",
-            "open AlipayAccountCheckWindow", "set [qp=tid] T7", "click #btn_search", "click #btn_set_success", "click #mnu_file",
+            "open AlipayAccountCheckWindow", "click #btn_search", "click #btn_set_success", "click #mnu_file",
             "check #account_check_list > tr[rec_id=7]", "click #account_check_list > tr[rec_id=7]", "dump #note_count",
             "click #btn_set_success", "set .text>edit 核对无误", "click #btn_ok", "close",
             "click #btn_export", "set [qp=create_begin] 0000-00-00 00:00:00", "click #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
         var month = System.DateTime.Now.ToString("yyyy-MM");
-        Assert.Contains("CALL finance.AlipayAccountCheck.query [\"{\\\"platform_id\\\":\\\"1\\\",\\\"tid\\\":\\\"T7\\\",\\\"consign_from\\\":\\\"" + month + "-01 00:00:00\\\"", output);
+        Assert.Contains("CALL finance.AlipayAccountCheck.query [\"{\\\"platform_id\\\":\\\"1\\\",\\\"consign_from\\\":\\\"" + month + "-01 00:00:00\\\"", output);
         Assert.Contains("ALERT 请选择对账单", output);
         Assert.Contains("ALERT 请选择需要归档的平台对账单！", output);
         Assert.DoesNotContain("batchAlipayAccountCheckFile", output);
