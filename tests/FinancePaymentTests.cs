@@ -71,7 +71,7 @@ public class FinancePaymentTests
             ""finance.AlipayMatchRule.getRuleAdapter"": {""rule_id"": 4, ""rule_no"": ""R4"", ""item_id"": 1, ""payment_item_id"": 11, ""key_item_id"": -1, ""key_sub_item_id"": -1, ""keyword"": ""退款""}}}",
             "open MatchRuleEditWindow 0", "click #btn_save", "set [field=rule_no] R9", "click #btn_save",
             "set #item_name 1", "click #btn_save", "answer no", "click #btn_save", "set [field=keyword] 货款", "click #btn_save",
-            "open AlipayMatchRuleWindow", "click #btn_chg_rule", "click #btn_del_rule",
+            "open AlipayMatchRuleWindow", "click #btn_chg_rule", "click #btn_del_rule", "click #btn_del_item", "click #payment_item option", "click #btn_chg_item", "click #btn_del_item",
             "check #rule_list > tr[rec_id=4]", "click #btn_chg_rule", "dump #rule_info", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 规则编号不能为空\n> set [field=rule_no] R9\n> click #btn_save\nALERT 请选择主项目", output);
@@ -80,6 +80,9 @@ public class FinancePaymentTests
         Assert.Contains("CALL finance.AlipayMatchRule.saveRule [\"{\\\"rule_no\\\":\\\"R9\\\",\\\"item_id\\\":1,\\\"payment_item_id\\\":1,\\\"key_item_id\\\":-1,\\\"key_sub_item_id\\\":-1,\\\"keyword\\\":\\\"\\\\u8d27\\\\u6b3e\\\",\\\"rule_id\\\":0}\"]", output);
         Assert.Contains("ALERT 请选择需修改的规则", output);
         Assert.Contains("ALERT 请选择需删除的规则", output);
+        Assert.Contains("ALERT 请选择要删除的项目！", output);
+        Assert.Contains("CONFIRM 确定删除项目 全部 吗？ -> yes\nALERT '全部' 项目不允许删除", output);
+        Assert.DoesNotContain("CALL finance.AlipayMatchRule.deleteItem", output);
         // An existing rule keeps its number and items; only the key and keyword stay open.
         Assert.Contains("input[type=text][field=rule_no] = R4 {disabled}", output);
         Assert.Contains("CALL finance.AlipayMatchRule.saveRule [\"{\\\"rule_no\\\":\\\"R4\\\",\\\"item_id\\\":1,\\\"payment_item_id\\\":11,\\\"key_item_id\\\":-1,\\\"key_sub_item_id\\\":-1,\\\"keyword\\\":\\\"\\\\u9000\\\\u6b3e\\\",\\\"rule_id\\\":4}\"]\nCLOSE MatchRuleEditWindow 1", output);
