@@ -123,7 +123,7 @@ namespace LorreZo.Control
                 {
                     Alert("核销单据不可超过可核销金额");
                     verify_list.UnselectAll();
-                    verify_order.SetState(ElementState.STATE_CHECKED, ElementState.NONE).ScrollToView();
+                    verify_order.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE).ScrollToView();
                     return;
                 }
                 Dictionary<string, object> paymentOrder = new Dictionary<string, object>
@@ -136,7 +136,7 @@ namespace LorreZo.Control
                 paymentOrderList.Add(paymentOrder);
             }
             DB.Call("finance.CurrentAccount.save", args.OrderId, paymentOrderList);
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
 
 
@@ -182,7 +182,7 @@ namespace LorreZo.Control
             };
             // The selection dialog fills jumpParams.recIds and the parallel amounts list;
             // amounts[i] belongs to recIds[i].
-            if (this.DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(null, jumpParams) != DialogResult.OK) return;
+            if (this.DoModal<PaymentVerifySelectWindow, PaymentVerifyParams>(null, jumpParams) != IDOK) return;
             //批量核销
             List<int> recIds = jumpParams.recIds;
             if (recIds.Count == 0) return;
