@@ -61,7 +61,7 @@ namespace LorreZo.Control
         private void OnClickSearch()
         {
 
-            var dic = ToQueryParam(".flat_bar");
+            var dic = this.ToQueryParam(".flat_bar");
             dic["GoodsType"] = args.GoodsType;
             Q("#goods_list").DbPageBind("goods.Goods.query", dic);
         }
@@ -75,12 +75,12 @@ namespace LorreZo.Control
                 ColumnName = "商家编码",
                 MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow>(null, p, null) != 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p, null) != 1)
             {
                 return;
             }
 
-            Dictionary<string, object> param = ToQueryParam(".flat_bar");
+            Dictionary<string, object> param = this.ToQueryParam(".flat_bar");
             if (args.IsFlowChart)
             {
                 // The logistics price template expands per goods, so the code search is limited to
@@ -99,12 +99,12 @@ namespace LorreZo.Control
                 ColumnName = "条码",
                 MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow>(null, p, null) != 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p, null) != 1)
             {
                 return;
             }
 
-            Dictionary<string, object> param = ToQueryParam(".flat_bar");
+            Dictionary<string, object> param = this.ToQueryParam(".flat_bar");
             if (args.IsFlowChart)
             {
                 param["max_column_count"] = 100;

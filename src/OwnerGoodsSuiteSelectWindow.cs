@@ -16,6 +16,8 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
+            warehouseId = args.warehouseId;
+            ownerCodeSelect();
             OnClickSearch();
         }
 

@@ -50,7 +50,7 @@ namespace LorreZo.Control
                         var tr = Q("#goods_spec_temp > tr").Clone().AppendTo(Q("#spec_select_list")).Bind(row, "spec_id", "goods.GoodsSpec.getAdapter");
                         if (args.WithNumber && args.Numbers!= null && args.Numbers.Count > i)
                         {
-                            tr.Field("goods_num").SetValue(args.Numbers[i].ToGoodsNum());
+                            tr.Field("goods_num").SetValue(ModelUtils.ToGoodsNum(args.Numbers[i]));
                         }
                         i++;
                     }
@@ -78,7 +78,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            var cond = ToQueryParam(".flat_bar", "[qp]");
+            var cond = this.ToQueryParam(".flat_bar", "[qp]");
             // goods_id is always sent, even when it is 0, and the query decides how to treat that
             // value.
             cond["goods_id"] = args.GoodsId;
@@ -119,7 +119,7 @@ namespace LorreZo.Control
                 // are gathered and loaded in one batch call below.
                 foreach (var id in Q("#goods_list").SelectedRowsId())
                 {
-                    var tr = Q("#spec_select_list > tr[rec_id={0}]".Fmt(id));
+                    var tr = Q(string.Format("#spec_select_list > tr[rec_id={0}]", id));
                     if (tr == null)
                     {
                         needLoadSpecIds.Add(id);
@@ -149,7 +149,7 @@ namespace LorreZo.Control
                 if (lastTr != 0)
                 {
                     Q("#spec_select_list").UnselectAll();
-                    var tr = Q("#spec_select_list > tr[rec_id={0}]".Fmt(lastTr));
+                    var tr = Q(string.Format("#spec_select_list > tr[rec_id={0}]", lastTr));
                     tr.SetState(ElementState.STATE_CHECKED).ScrollToView();
                 }
             }
@@ -176,7 +176,7 @@ namespace LorreZo.Control
             var param = new ExcelColumnImportParams { Title = "导入货品编码",ColumnName = "货品编码",MaxCharCount = 39 };
             if (this.DoModal<ExcelColumnImportWindow,ExcelColumnImportParams>(null, param) == 1)
             {
-                var cond = ToQueryParam(".flat_bar", "[qp]");
+                var cond = this.ToQueryParam(".flat_bar", "[qp]");
                 cond["no_list_type"] = "goods_no";
                 cond["no_list"] = param.ColumnData;
                 Q("#goods_list").DbPageBind("goods.GoodsSpec.batchQuery", cond);
