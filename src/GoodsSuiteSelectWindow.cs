@@ -72,12 +72,12 @@ namespace LorreZo.Control
             }
             if (args.isFxRelation)
             {
-                Q("").SetStyleAttr("display", "none", true);
+                Q("#btn_save").SetStyleAttr("display", "none", true);
                 Q("#btn_save_relation").SetStyleAttr("display", "block", true);
             }
             else
             {
-                Q("").SetStyleAttr("display", "block", true);
+                Q("#btn_save").SetStyleAttr("display", "block", true);
                 Q("#btn_save_relation").SetStyleAttr("display", "none", true);
             }
             if (!args.ShowTip)

@@ -101,13 +101,27 @@ namespace Host
         }
 
         // A typed list is handed on as the list type that the screen's args are (List<int> ...), as its
-        // opener in the program would hand it.
+        // opener in the program would hand it; so is a list in an object's field of such a type (List<int>, int[]).
         static object ListArgs(string cls, object args)
         {
             var list = args as System.Collections.Generic.List<object>;
-            var t = list == null ? null : (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
+            var dict = args as System.Collections.Generic.Dictionary<string, object>;
+            var t = list == null && dict == null ? null : (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
             for (; t != null && !(t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseWindow`1"); t = t.BaseType) ;
             var want = t == null ? null : t.GetGenericArguments()[0];
+            if (dict != null && want != null) {
+                foreach (var key in new System.Collections.Generic.List<string>(dict.Keys)) {
+                    var f = want.GetField(key);
+                    var items = dict[key] as System.Collections.Generic.List<object>;
+                    if (f == null || items == null || f.FieldType == typeof(System.Collections.Generic.List<object>)) continue;
+                    var of = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.IsGenericType ? f.FieldType.GetGenericArguments()[0] : null;
+                    if (of == null || !(of.IsPrimitive || of == typeof(decimal) || of == typeof(string))) continue;
+                    var vals = Array.CreateInstance(of, items.Count);
+                    for (int i = 0; i < items.Count; i++) vals.SetValue(Convert.ChangeType(items[i], of), i);
+                    dict[key] = f.FieldType.IsArray ? (object)vals : Activator.CreateInstance(f.FieldType, vals);
+                }
+                return dict;
+            }
             if (want == null || !want.IsGenericType || want.GetGenericTypeDefinition() != typeof(System.Collections.Generic.List<>)) return args;
             var typed = (System.Collections.IList)Activator.CreateInstance(want);
             foreach (var x in list) typed.Add(Convert.ChangeType(x, want.GetGenericArguments()[0]));
