@@ -38,7 +38,7 @@ namespace LorreZo.Control
             OnLoadLocationInfo();
             // The custom column headers are loaded before OnClickSearch runs, because every query
             // on this page passes them to DbPageBind2.
-            suiteCustHeaders = ((Element)this).LoadCustomPropName(CustomAttrType.SUITE_PROP, "prop", "#prop");
+            suiteCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SUITE_PROP, "prop", "#prop");
             this.BindAttach(new Dictionary<string, string>(){
                 { "#suite_logistics_list","goods.GoodsAssign.getLogisticsByIdAdapter"},
                 { "#suite_log_list","goods.GoodsLog.get"},
@@ -50,7 +50,7 @@ namespace LorreZo.Control
 
         private void OnLoadLocationInfo()
         {
-            audio = this.LoadStdWave("sfn");
+            audio = ControlUtils.LoadStdWave(this, "sfn");
             onlyRefreshSelectedLine = DB.Cfg.Get("goods_only_refresh_selected_line", false);
             openVoicePrompt = LDB.Cfg.Get("stock_pack_print_open_voice", false);
             // An empty saved value leaves the list at its default. Otherwise the comma-joined ids
@@ -163,7 +163,7 @@ namespace LorreZo.Control
             }
             GoodsSuiteExchangeGoodsParams param = new GoodsSuiteExchangeGoodsParams();
             param.ids = ids;
-            if (DoModal<GoodsSuiteExchangeGoodsWindow, GoodsSuiteExchangeGoodsParams>(null, param) == R.OK)
+            if (DoModal<GoodsSuiteExchangeGoodsWindow, GoodsSuiteExchangeGoodsParams>(null, param) == IDOK)
             {
                 this.RebindSelected("#goods_suite_list", "goods.Suite.batchQuery", "suite_id", ids, "goods.Suite.query", true);
             }
@@ -279,7 +279,7 @@ namespace LorreZo.Control
         {
             Dictionary<string, object> param = new Dictionary<string, object>();
             param["suiteId"] = 0;
-            if (DoModal<GoodsSuiteEditWindow, Dictionary<string, object>>(null, param) == R.OK)
+            if (DoModal<GoodsSuiteEditWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 Q("#goods_suite_list").DbRefresh();
             }
@@ -297,7 +297,7 @@ namespace LorreZo.Control
             int recId = selected.RecId();
             Dictionary<string, object> param = new Dictionary<string, object>();
             param["suiteId"] = recId;
-            if (DoModal<GoodsSuiteEditWindow, Dictionary<string, object>>(null, param) == R.OK)
+            if (DoModal<GoodsSuiteEditWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 Row row = DB.Row("goods.Suite.get", recId);
                 selected.Bind(row, "suite_id", "goods.Suite.query");
@@ -318,7 +318,7 @@ namespace LorreZo.Control
             Dictionary<string, object> param = new Dictionary<string, object>();
             param["suiteId"] = recId;
             param["isCopyNew"] = 1;
-            if (DoModal<GoodsSuiteEditWindow, Dictionary<string, object>>(null, param) == R.OK)
+            if (DoModal<GoodsSuiteEditWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 Q("#goods_suite_list").DbRefresh();
 
@@ -411,7 +411,7 @@ namespace LorreZo.Control
                 matchType = 2,
                 ids = ids
             };
-            if (DoModal<GoodsLabelSelectWindow, GoodsLabelSelectParams>(null, param) == R.OK)
+            if (DoModal<GoodsLabelSelectWindow, GoodsLabelSelectParams>(null, param) == IDOK)
             {
                 this.RebindSelected("#goods_suite_list", "goods.Suite.batchQuery", "suite_id", ids, "goods.Suite.query", true);
             }
@@ -457,7 +457,7 @@ namespace LorreZo.Control
             // Each import search replaces the form query with just that list and the deleted flag,
             // so the other search fields are ignored.
             param.MaxCharCount = 39;
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == R.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 Dictionary<string, object> param2 = new Dictionary<string, object>
                 {
@@ -478,7 +478,7 @@ namespace LorreZo.Control
             param.Title = "导入组合装名称";
             param.ColumnName = "组合装名称";
             param.MaxCharCount = 254;
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == R.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 Dictionary<string, object> param2 = new Dictionary<string, object>
                 {
@@ -499,7 +499,7 @@ namespace LorreZo.Control
             param.Title = "导入单品商家编码";
             param.ColumnName = "单品商家编码";
             param.MaxCharCount = 39;
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == R.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 Dictionary<string, object> param2 = new Dictionary<string, object>
                 {
@@ -754,7 +754,7 @@ namespace LorreZo.Control
 
             if (DoModal<TextInputWindow, InputField[]>(null, new InputField[]{
                 input
-            }) == R.OK)
+            }) == IDOK)
             {
                 Element element = Q("#suite_pic");
                 element.SetValue(input.Value, true);
@@ -958,7 +958,7 @@ namespace LorreZo.Control
                 mode = containMode
             };
 
-            if (DoModal<TradeSelectGoodsWindow, TradeSelectGoodsParams>(null, param) == R.OK)
+            if (DoModal<TradeSelectGoodsWindow, TradeSelectGoodsParams>(null, param) == IDOK)
             {
                 string container = string.Join(",", param.curTargetIds);
                 string containerInput = string.Empty;
@@ -1016,7 +1016,7 @@ namespace LorreZo.Control
         [Click("#tax_code_setting")]
         void OnClickTaxCodeSetting()
         {
-            if (DoModal<TaxGoodsCodeSelectWindow, object>(null, null) == R.OK) 
+            if (DoModal<TaxGoodsCodeSelectWindow, object>(null, (object)null) == IDOK) 
             {
                 Q("#mnu_chg_tax_code").DbRefresh();
             }

@@ -34,7 +34,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var condition = ToQueryParam(".flat_bar", "[qp]");
+            var condition = this.ToQueryParam(".flat_bar", "[qp]");
             this.Q("#goods_taxcode_list").DbPageBind("finance.invoice.TaxGoods.query", condition);
         }
 
@@ -122,7 +122,7 @@ namespace LorreZo.Control
                 //存次数据至数据库
                 DB.Call("finance.invoice.TaxGoods.updateTaxCode", dataList);
                 //关闭窗口
-                EndDialog(OK);
+                EndDialog(IDOK);
             }
             else
             {

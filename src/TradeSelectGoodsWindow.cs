@@ -13,7 +13,7 @@ namespace LorreZo.Control
         int maxCount ;
         protected override void OnLoad()
         {
-            maxCount = DB.Cfg.Get<int>("type_limit_of_spec_included", 1500);
+            maxCount = DB.Cfg.Get("type_limit_of_spec_included", 1500);
 
             if (args.isContain)
             {
