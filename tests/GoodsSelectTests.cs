@@ -188,6 +188,7 @@ public class GoodsSelectTests
             "open GoodsSpecSelectWindow {\"DisableAddPeriod\":true}", "check #goods_list > tr[rec_id=7]", "dblclick #goods_list > tr[rec_id=7]", "close",
             "open StockGoodsSpecSelectWindow {\"Multiple\":true,\"WarehouseIdList\":[2]}", "click #btn_save",
             "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]", "click widget[qp=warehouse_id] > option[value=2]", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 不可选择周期送商品", output);
         Assert.Contains("CALL goods.GoodsSpec.batchQuery [\"{\\\"warehouse_id\\\":\\\"2\\\",", output);
         Assert.Contains("> click #btn_save\nALERT 请选择货品", output);
@@ -220,5 +221,59 @@ public class GoodsSelectTests
         Assert.Contains("> click #btn_save\nALERT 请选择组合装", output);
         Assert.Contains("CALL goods.Suite.batchQuery [\"[8]\"]", output);
         Assert.Contains("CLOSE OwnerGoodsSuiteSelectWindow", output);
+    }
+
+    [Fact]
+    public void SuiteListQueriesTheCheckedSuiteStockPerWarehouseAndDeletesConfirmedSuites()
+    {
+        var output = HostRunner.Run(J("{'calls': {'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装', 'flag_id': 0}],"
+            + "'goods.Suite.getStock': {'suite_virtual_stock_num': 3, 'suite_avaliable_num': 2, 'total_amount': 90, 'suite_cost_price': null, 'suite_stock_num': 3, 'suite_single_cost': 30},"
+            + "'goods.Suite.get': {'suite_no': 'TZ1', 'img_url': 'http://img/1.png', 'retail_price': 100, 'wholesale_price': 0, 'member_price': 0, 'market_price': 0, 'unit': 0, 'aux_unit': 0},"
+            + "'goods.Suite.delete': [{'order_id': 8, 'order_no': '套装', 'error': '已有订单'}],"
+            + "'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}, {'warehouse_id': 2, 'name': '备仓'}]}}"),
+            "open GoodsSuiteWindow", "set [qp=suite_no] TZ", "click #btn_search", "click #btn_del",
+            "check #goods_suite_list > tr[rec_id=8]", "click #goods_suite_list > tr[rec_id=8]", "dump #span_suite_cost", "set #warehouse_list 1,2",
+            "click #bottom_tabs > .strip > [panel=image]", "dump #suite_pic",
+            "click #mnu_suite_stock_query", "set select[qp=warehouse_id] 1", "click #btn_search", "close",
+            "click #btn_chg", "dump [field=suite_no]", "close",
+            "answer no", "click #btn_del", "click #btn_del", "close", "click #btn_batch_modify", "click #btn_save_modify", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL goods.Suite.query [\"{\\\"suite_no\\\":\\\"TZ\\\",\\\"goods_relation\\\":\\\"0\\\",\\\"contain_mode\\\":\\\"0\\\",\\\"deleted\\\":false}\"]", output);
+        Assert.Contains("ALERT 请先选择组合装！", output);
+        Assert.Contains("CALL goods.Suite.getStock [8,\"\"]", output);
+        Assert.Contains("span#span_suite_cost \"无权限\"", output);
+        Assert.Contains("CALL goods.Suite.getDetailStock [\"1,2\",8]\nCALL goods.Suite.getStock [8,\"1,2\"]", output);
+        Assert.Contains("#suite_pic = http://img/1.png", output);
+        Assert.Contains("CALL goods.Suite.batchQueryStockByWarehouseId [\"[8]\",1]", output);
+        Assert.Contains("OPEN GoodsSuiteEditWindow modal", output);
+        Assert.Contains("widget[type=text][field=suite_no][required] = TZ1", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL goods.Suite.delete [\"[8]\"]\nOPEN ErrorListWindow"));
+        Assert.Contains("ALERT 没有修改的数据", output);
+    }
+
+    [Fact]
+    public void SpecExchangeMappingCreatesAndUpdatesRelationsWithPositiveWholeQuantities()
+    {
+        var output = HostRunner.Run(J("{'calls': {'goods.goodsExchange.GoodsSpecExchangeMapping.query': [{'rec_id': 51, 'spec_id': 5, 'goods_id': 1, 'target_spec_id': 6, 'spec_no': 'S5'}],"
+            + "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5'}, {'rec_id': 6, 'spec_no': 'S6'}], 'goods.GoodsSpec.get': {'spec_no': 'S6'},"
+            + "'goods.goodsExchange.GoodsSpecExchangeMapping.getFromSpecAdapter': {'spec_no': 'S5', 'from_spec_num': 1},"
+            + "'goods.goodsExchange.GoodsSpecExchangeMapping.getToSpecAdapterByRecId': {'rec_id': 6, 'spec_no': 'S6', 'to_spec_num': 2}}}"),
+            "open GoodsSpecExchangeMappingWindow", "check #goods_spec_list > tr[rec_id=51]", "click #goods_spec_list > tr[rec_id=51]",
+            "click #bottom_tabs > .strip > [panel=spec_log]", "set #diff_goods_alert 1",
+            "click #btn_add_bind", "click #btn_save", "click #btn_add_source_spec", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]",
+            "click #btn_save", "click #btn_add_target_spec", "check #goods_list > tr[rec_id=6]", "dblclick #goods_list > tr[rec_id=6]",
+            "set \"#spec_target_list > tr [field=num]\" 0", "click #btn_save", "set \"#spec_target_list > tr [field=num]\" 2", "set [qp=remark] 等价", "click #btn_save",
+            "check #goods_spec_list > tr[rec_id=51]", "click #btn_modify_bind", "set \"#spec_source_info edit\" 0", "click #btn_save",
+            "set \"#spec_source_info edit\" 3", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL goods.goodsExchange.GoodsSpecExchangeMapping.getToSpecAdapter [51]", output);
+        Assert.Contains("CALL goods.GoodsLog.get [1,1,5]", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"sys_dorredex_diff_goods_alert\",1,\"system\"]", output);
+        Assert.Contains("ALERT 请选择源单品", output);
+        Assert.Contains("ALERT 请选择目标单品", output);
+        Assert.Contains("ALERT 输入目标单品数量必须大于零并且必须整数", output);
+        Assert.Contains("CALL goods.goodsExchange.GoodsSpecExchangeMapping.createRelation [{\"rec_id\":0,\"source_spec_id\":5,\"target_spec_id\":6,\"source_spec_num\":1,\"target_spec_num\":2,\"remark\":\"等价\"}]\nCLOSE SpecEqualExchangeBindAddWindow 1\nALERT 保存成功", output);
+        Assert.Contains("ALERT 输入源单品数量必须大于零并且必须整数", output);
+        Assert.Contains("CALL goods.goodsExchange.GoodsSpecExchangeMapping.updateRelation [{\"rec_id\":51,\"source_spec_id\":5,\"target_spec_id\":6,\"source_spec_num\":3,\"target_spec_num\":2,\"remark\":\"\"}]\nCLOSE SpecEqualExchangeBindEditWindow 1\nALERT 修改成功", output);
     }
 }

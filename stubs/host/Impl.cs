@@ -149,7 +149,9 @@ namespace Host
         {
             var ps = Json.Read(psJson);
             var row = ps is IDictionary<string, object> ? DB.Row(sql, ps) : DB.Row(sql, ((IEnumerable)ps).Cast<object>().ToArray());
-            if (row != null) BindRow(Dom.E(self.Handle()), row, null, null);
+            var e = Dom.E(self.Handle());
+            // A row bound on its own takes its rec_id too (from rec_id or id), as a list's rows do.
+            if (row != null) BindRow(e, row, e.LocalName != "tr" ? null : row.ContainsKey("rec_id") ? "rec_id" : "id", null);
         }
         // Fills the [field] elements inside e from the row; rec_id and the named attributes go on e itself.
         public static void BindRow(IElement e, IDictionary<string, object> row, string recIdKey, string[] attrs)
