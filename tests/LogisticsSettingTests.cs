@@ -120,7 +120,7 @@ public class LogisticsSettingTests
             "set [field=district] 330106", "click #compute", "set [field=logistics_id] 5", "set [field=weight] 2", "click #compute", "dump #total_coust");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请选择地址", output);
-        Assert.Contains("caption \"顺丰\"", output);
+        Assert.Contains("caption[data-rec_id=5][data-logistics_name=顺丰] \"顺丰\"", output);
         Assert.Contains("span.main_logistics_tip[style=display:none] (display:block) \"主物流\"", output);
         Assert.Contains("ALERT 重量结束范围不能为0或空!", output);
         Assert.Contains("ALERT 最后一条-重量结束范围必须为0!", output);

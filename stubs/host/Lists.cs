@@ -8,7 +8,8 @@
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
 // none (a header cell's transform attribute names the code-to-label table that its column's cells
 // show through), or a copy of the row its row_template attribute names. A select gets one option per row:
-// the first column is its value, the second its text.
+// the first column is its value, the second its text, and a data-* attribute per column; the options go
+// into its popup (the popup's optgroup or inner widget) where it has one.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -41,19 +42,30 @@ namespace Host
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
             }
             if (name == "bind_select") FillSelect(e, rows);
-            else if (e.LocalName == "table") FillList(e, rows);
+            else if (e.LocalName == "table") {
+                FillList(e, rows);
+                // A list's total_count names the element that shows how many rows the bind found.
+                var count = e.HasAttribute("total_count") ? e.Owner.QuerySelector(e.GetAttribute("total_count")) : null;
+                if (count != null) Dom.SetValue(count, rows.Count);
+            }
             else if (rows.Count > 0) {
-                // A form keeps the row's columns as data-* attributes too (GetData), as a list's rows do.
+                // A form keeps the row's columns as data-* attributes too (GetData), and its rec_id, as a list's rows do.
                 foreach (var kv in rows.First()) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
-                Impl.BindRow(e, rows.First(), null, null);
+                Impl.BindRow(e, rows.First(), rows.First().ContainsKey("rec_id") ? "rec_id" : "id", null);
             }
             return null;
         }
 
+        // The options go into the select's popup (its optgroup or inner widget where it has one), as the engine's dropdowns hold them,
+        // each with a data-* attribute per column.
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
-            foreach (var row in rows) AddOption(e, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+            var into = e.QuerySelector(":scope > popup > optgroup") ?? e.QuerySelector(":scope > popup > widget") ?? e.QuerySelector(":scope > popup") ?? e;
+            foreach (var row in rows) {
+                var o = AddOption(into, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+                foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+            }
         }
         // A list view that fills itself ([delay_fill] names its call) does so as its view loads.
         public static void FillDelayed(IElement e)
@@ -62,12 +74,13 @@ namespace Host
             FillList(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
             e.SetAttribute("loaded", "");
         }
-        public static void AddOption(IElement select, string value, string text)
+        public static IElement AddOption(IElement select, string value, string text)
         {
             var o = select.Owner.CreateElement("option");
             o.SetAttribute("value", value);
             o.TextContent = text;
             select.AppendChild(o);
+            return o;
         }
 
         static void FillList(IElement e, RowSet rows)
