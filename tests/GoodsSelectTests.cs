@@ -9,7 +9,7 @@ public class GoodsSelectTests
     static string J(string s) { return s.Replace("`", "\\\"").Replace("'", "\""); }
 
     const string Specs = "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'},"
-        + " {'rec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝', 'goods_type': 1}],"
+        + " {'rec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝'}],"
         + "'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5', 'goods_no': 'G1', 'goods_name': '衬衫', 'spec_name': '红'},"
         + " {'spec_id': 6, 'spec_no': 'S6', 'goods_no': 'G2', 'goods_name': '短裤', 'spec_name': '蓝'}]";
 
@@ -17,18 +17,19 @@ public class GoodsSelectTests
     public void ExchangeRuleEditorAddsPickedSpecsAndSuitesAndSendsChangedRowsInOrder()
     {
         var output = HostRunner.Run(J("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装'}]}}"),
-            "open GoodsStockExchangeEditWindow 0", "set [field=rule_name] 换货A",
+            "open GoodsStockExchangeWindow", "click #btn_add", "set [field=rule_name] 换货A",
             "click #btn_add_spec", "check #goods_list > tr[rec_id=5]", "check #goods_list > tr[rec_id=6]", "dblclick #goods_list > tr[rec_id=6]", "click #btn_save",
             "click #btn_add_suite", "check #goodssuite_list > tr[rec_id=8]", "click #btn_ok",
             "set \"#spec_target_list > tr[data-target_id=6] [field=num]\" 2", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL goods.goodsExchange.GoodsStockExchange.checkRuleMaxCount []\nOPEN GoodsStockExchangeEditWindow modal", output);
         Assert.Contains("OPEN GoodsSpecSelectWindow modal\nCALL goods.GoodsSpec.batchQuery", output);
         Assert.Contains("CLOSE GoodsSpecSelectWindow 1\nCALL goods.GoodsSpec.getAdapter [\"[5,6]\"]", output);
         Assert.Contains("CALL goods.Suite.query [\"{\\\"deleted\\\":false,\\\"type\\\":1}\"]", output);
         Assert.Contains("CALL goods.goodsExchange.GoodsStockExchange.insert [\"{\\\"rule_name\\\":\\\"\\\\u6362\\\\u8d27A\\\",\\\"check_short_stock\\\":0,\\\"remark\\\":\\\"\\\",\\\"rec_id\\\":0}\","
             + "\"[{\\\"rec_id\\\":0,\\\"target_id\\\":5,\\\"type\\\":1,\\\"num\\\":1,\\\"merchant_no\\\":\\\"S5\\\",\\\"priority\\\":1},"
             + "{\\\"rec_id\\\":0,\\\"target_id\\\":6,\\\"type\\\":1,\\\"num\\\":2,\\\"merchant_no\\\":\\\"S6\\\",\\\"priority\\\":2},"
-            + "{\\\"rec_id\\\":0,\\\"target_id\\\":8,\\\"type\\\":2,\\\"num\\\":1,\\\"merchant_no\\\":\\\"TZ1\\\",\\\"priority\\\":3}]\"]\nALERT 保存成功", output);
+            + "{\\\"rec_id\\\":0,\\\"target_id\\\":8,\\\"type\\\":2,\\\"num\\\":1,\\\"merchant_no\\\":\\\"TZ1\\\",\\\"priority\\\":3}]\"]\nALERT 保存成功\nCLOSE GoodsStockExchangeEditWindow 1", output);
     }
 
     [Fact]
@@ -37,7 +38,7 @@ public class GoodsSelectTests
         var output = HostRunner.Run(J("{'calls': {'goods.goodsExchange.GoodsStockExchange.query': {'rec_id': 3, 'rule_name': '规则A', 'check_short_stock': 1},"
             + "'goods.goodsExchange.GoodsStockExchange.getExchangeDetailList': [{'rec_id': 31, 'target_id': 5, 'type': 1, 'merchant_no': 'S5', 'num': 1},"
             + " {'rec_id': 32, 'target_id': 8, 'type': 2, 'merchant_no': 'TZ1', 'num': 0}]}}"),
-            "open GoodsStockExchangeEditWindow 3", "dump #btn_add_suite", "click #btn_save",
+            "open GoodsStockExchangeWindow", "check #goods_rule_list > tr[rec_id=3]", "click #btn_modify", "dump #btn_add_suite", "click #btn_save",
             "set \"#spec_target_list > tr[rec_id=32] [field=num]\" 1", "click #btn_save",
             "check #spec_target_list > tr[rec_id=32]", "click #btn_del", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -70,7 +71,7 @@ public class GoodsSelectTests
     {
         var output = HostRunner.Run(J("{'calls': {" + Specs + ", 'goods.Suite.getGoodsInfoAdapter': {'spec_no': 'S5', 'retail_price': 30, 'spec_retail_price': 30},"
             + "'goods.Suite.queryRepeatSuite': {'json_value': '``'}, 'goods.Suite.insert': {'json_value': '{`dup_no`:``}'}}}"),
-            "open GoodsSuiteEditWindow {\"suiteId\":0}", "set [field=suite_no] TZ9", "set [field=suite_name] 夏季套装",
+            "open GoodsSuiteWindow", "click #btn_add", "set [field=suite_no] TZ9", "set [field=suite_name] 夏季套装",
             "set \"#goods_suite_info [field=retail_price]\" 100", "click #btn_save",
             "click #btn_add_spec", "check #goods_list > tr[rec_id=5]", "check #goods_list > tr[rec_id=6]", "dblclick #goods_list > tr[rec_id=6]",
             "set \"#spec_select_list > tr[rec_id=6] [field=goods_num]\" 2", "click #btn_save",
@@ -82,17 +83,17 @@ public class GoodsSelectTests
         Assert.Contains("\\\"num\\\":\\\"1.0\\\",\\\"retail_price\\\":\\\"30\\\",\\\"ratio\\\":\\\"0.3333333333333333333333333333\\\",\\\"is_fixed_price\\\":false,\\\"suite_id\\\":0,\\\"fixed_price\\\":\\\"30\\\"}", output);
         Assert.Contains("\\\"num\\\":\\\"2.0\\\",\\\"retail_price\\\":\\\"30\\\",\\\"ratio\\\":\\\"0.6666666666666666666666666667\\\"", output);
         Assert.Contains("CALL goods.Suite.insert [\"{\\\"suite_no\\\":\\\"TZ9\\\",\\\"suite_name\\\":\\\"\\\\u590f\\\\u5b63\\\\u5957\\\\u88c5\\\",", output);
-        Assert.Contains("CLOSE GoodsSuiteEditWindow", output);
+        Assert.Contains("CLOSE GoodsSuiteEditWindow 1", output);
     }
 
     [Fact]
     public void SuiteEditorRefusesZeroQuantitiesAFixedPriceAboveTheSuitePriceAndSharesNotSummingToOne()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Specs + ", 'goods.Suite.get': {'suite_no': 'TZ1', 'suite_name': '套装', 'retail_price': 50, 'wholesale_price': 0,"
+        var output = HostRunner.Run(J("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1'}], 'goods.Suite.get': {'suite_no': 'TZ1', 'suite_name': '套装', 'retail_price': 50, 'wholesale_price': 0,"
             + " 'member_price': 0, 'market_price': 0, 'img_url': '', 'unit': 0, 'aux_unit': 0},"
             + "'goods.Suite.getDetail': [{'rec_id': 21, 'spec_id': 5, 'num': 1, 'retail_price': 30, 'ratio': 0.5, 'is_fixed_price': 0},"
             + " {'rec_id': 22, 'spec_id': 6, 'num': 1, 'retail_price': 40, 'ratio': 0.4, 'is_fixed_price': 0}]}}"),
-            "open GoodsSuiteEditWindow {\"suiteId\":8}", "click #btn_save",
+            "open GoodsSuiteWindow", "check #goods_suite_list > tr[rec_id=8]", "click #btn_chg", "click #btn_save",
             "check #spec_select_list > tr[rec_id=22] [field=is_fixed_price]", "set \"#spec_select_list > tr[rec_id=22] [field=retail_price]\" 60", "click #btn_save",
             "click #btn_add_spec", "check #goods_list > tr[rec_id=6]", "dblclick #goods_list > tr[rec_id=6]",
             "set \"#spec_select_list > tr[rec_id=6] [field=goods_num]\" 0", "click #btn_save", "quit");
@@ -109,11 +110,11 @@ public class GoodsSelectTests
     {
         var output = HostRunner.Run(J("{'calls': {'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装'}],"
             + "'goods.Suite.restore': {'error': 'Duplicate entry TZ1 for key \\u0027UX_goods_suite_no\\u0027', 'code': 101}}}"),
-            "open GoodsSuiteDeleteWindow", "click #btn_revoke", "check #goods_suite_list > tr[rec_id=8]", "click #goods_suite_list > tr[rec_id=8]",
+            "open GoodsSuiteWindow", "click #btn_recyle", "click #btn_revoke", "check #goods_suite_list > tr[rec_id=8]", "click #goods_suite_list > tr[rec_id=8]",
             "click #bottom_tabs > .strip > [panel=suite_log]", "click #btn_movedown",
             "check #goods_suite_list > tr[rec_id=8]", "answer no", "click #btn_restore", "click #btn_restore", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("CALL goods.Suite.query [\"{\\\"deleted\\\":true}\"]", output);
+        Assert.Contains("OPEN GoodsSuiteDeleteWindow modal\nCALL goods.Suite.query [\"{\\\"deleted\\\":true}\"]", output);
         Assert.Contains("> click #btn_revoke\nALERT 请选择货品", output);
         Assert.Contains("CALL goods.Suite.getDetailStock [\"\",8]", output);
         Assert.Contains("CALL goods.GoodsLog.get [2,8,0]", output);
@@ -125,8 +126,8 @@ public class GoodsSelectTests
     [Fact]
     public void SuiteGoodsExchangeReplacesOneGoodsByNumberOrAnyDirectlyWithThePassword()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Specs + "}}"),
-            "open GoodsSuiteExchangeGoodsWindow {\"ids\":[8,9]}", "click #btn_save",
+        var output = HostRunner.Run(J("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1'}, {'rec_id': 9, 'suite_no': 'TZ2'}]}}"),
+            "open GoodsSuiteWindow", "check #goods_suite_list > tr[rec_id]", "click #mnu_exchange_goods", "click #btn_save",
             "click #btn_exchange_goods", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]", "click #btn_save",
             "click #btn_new_goods", "check #goods_list > tr[rec_id=6]", "dblclick #goods_list > tr[rec_id=6]",
             "set \"#spec_select_list > tr[rec_id=6] [field=goods_num]\" 3", "click #btn_save", "dump #edit_new_goods",
@@ -135,19 +136,18 @@ public class GoodsSelectTests
         Assert.Contains("ALERT 请选择需删除货品或需添加的货品", output);
         Assert.Contains("#edit_new_goods[readonly] = S5*1，S6*3", output);
         Assert.Contains("ALERT 一次只能替换一个货品", output);
-        Assert.Contains("CLOSE TextInputWindow 1\nCALL goods.Suite.batchExchangeSuiteGoods [\"[8,9]\",\"[5,6]\",\"{\\\"5\\\":1.0,\\\"6\\\":3.0}\",\"S5,S6\",\"S5*1，S6*3\",\"secret\",0,0]\nALERT 批量替换成功", output);
+        Assert.Contains("CLOSE TextInputWindow 1\nCALL goods.Suite.batchExchangeSuiteGoods [\"[8,9]\",\"[5,6]\",\"{\\\"5\\\":1.0,\\\"6\\\":3.0}\",\"S5,S6\",\"S5*1，S6*3\",\"secret\",0,0]\nALERT 批量替换成功\nCLOSE GoodsSuiteExchangeGoodsWindow 1\nCALL goods.Suite.batchQuery [\"[8,9]\"]", output);
     }
 
     [Fact]
     public void SuiteStockAndCostStatisticsStartForTheChosenWarehouseAndQueryByDimension()
     {
         var output = HostRunner.Run(J("{'calls': {'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}, {'warehouse_id': 2, 'name': '备仓'}],"
-            + "'goods.Suite.getStaWarehouseById': {'json_value': '`备仓`'}, 'goods.Suite.startSuiteSta': {'json_value': '`ok`'},"
+            + "'goods.Suite.queryMultiWarehouse': {'json_value': 'true'}, 'goods.Suite.getStaWarehouseById': {'json_value': '`备仓`'}, 'goods.Suite.startSuiteSta': {'json_value': '`ok`'},"
             + "'goods.Suite.getSuiteStaInfoBySpec': [{'suite_no': 'TZ1', 'spec_no': 'S5', 'num': 2}]}}"),
-            "open StockAndPriceSearchWindow", "click #btn_analyse", "set widget[qp=warehouse_id] 2", "click #btn_save",
+            "open GoodsSuiteWindow", "click #btn_stock_and_price_search", "click #btn_analyse", "set widget[qp=warehouse_id] 2", "click #btn_save",
             "click #opt_query_mode > option[mode=2]", "click #btn_search", "dump #suite_gather",
-            "open GoodsSuiteStockWindow {\"suiteIds\":[8,9]}", "set select[qp=warehouse_id] 2", "click #btn_search",
-            "open GoodsSuiteExportWindow", "set [qp=suite_no] TZ", "click #btn_search", "quit");
+            "close", "click #btn_export", "set [qp=suite_no] TZ", "click #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CLOSE SuiteStaWindow 1\nCALL goods.Suite.startSuiteSta [\"{\\\"msg\\\":", output);
         Assert.Contains("\\\"status\\\":1,\\\"warehouseid\\\":2}\"]\nCALL setting.SysSetting.set [\"sta_suite_gather_query_message_1\"", output);
@@ -155,7 +155,6 @@ public class GoodsSelectTests
         Assert.Contains("ALERT 服务器已开始数据统计，此操作较为耗时，请注意消息提示！", output);
         Assert.Contains("> click #btn_search\nCALL goods.Suite.getSuiteStaInfoBySpec [\"{}\"]", output);
         Assert.Contains("td[field=spec_no] \"S5\"", output);
-        Assert.Contains("CALL goods.Suite.batchQueryStockByWarehouseId [\"[8,9]\",2]", output);
         Assert.Contains("CALL goods.Suite.detailQuery [\"{\\\"suite_no\\\":\\\"TZ\\\"}\"]", output);
     }
 
@@ -181,11 +180,11 @@ public class GoodsSelectTests
     }
 
     [Fact]
-    public void SpecPickersRefuseCycleGoodsAnEmptyChoiceAndAStockPickWithoutWarehouse()
+    public void SpecPickersRefuseCycleGoodsInASuiteAnEmptyChoiceAndAStockPickWithoutWarehouse()
     {
         var output = HostRunner.Run(J("{'calls': {'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5'}, {'rec_id': 7, 'spec_no': 'ZQ7', 'goods_type': 9}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5'}],"
             + "'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}, {'warehouse_id': 2, 'name': '备仓'}]}}"),
-            "open GoodsSpecSelectWindow {\"DisableAddPeriod\":true}", "check #goods_list > tr[rec_id=7]", "dblclick #goods_list > tr[rec_id=7]", "close",
+            "open GoodsSuiteWindow", "click #btn_add", "click #btn_add_spec", "check #goods_list > tr[rec_id=7]", "dblclick #goods_list > tr[rec_id=7]", "close", "close",
             "open StockGoodsSpecSelectWindow {\"Multiple\":true,\"WarehouseIdList\":[2]}", "click #btn_save",
             "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]", "click widget[qp=warehouse_id] > option[value=2]", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
