@@ -373,14 +373,14 @@ namespace Host
                 handled = Behavior(tab, Expanded, tab, 0);
             }
             if (!handled && tr != null) {
-                // A click in a table row makes it the current row.
+                // A click in a table row makes it the current row and is the row's click; a link or button in the row
+                // gets its own click as well.
                 foreach (var r in tr.ParentElement.Children) Dom.Set(r, "current", r == tr);
-                handled = Behavior(tr, e, 0, rowClick);
+                handled = Behavior(tr, e, 0, rowClick) && e.LocalName != "a" && e.LocalName != "button";
             }
             if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, e, 0, menuClick);
             if (!handled && e.LocalName == "a") handled = Behavior(e, HyperlinkClick, e, 0);
-            // A button in a row gets its own click as well as the row's.
-            if (!handled || (tr != null && e.LocalName == "button")) Behavior(e, e, 0, click);
+            if (!handled) Behavior(e, e, 0, click);
         }
         public static void DblClick(string selector)
         {
@@ -431,6 +431,13 @@ namespace Host
                 if (Dom.IsToggle(e)) Dom.SetValue(e, true); else Dom.Set(e, "checked", true);
                 Behavior(e, e, 0, stateChanged);
             }
+        }
+        // A popup menu about to show (the right click that opens it) is sent POPUP_REQUEST, as the engine does.
+        static readonly EventAttribute popupRequest = new UpdatePopupUIAttribute(null);
+        public static void Popup(string selector)
+        {
+            var e = Find(selector);
+            Behavior(e, e, 0, popupRequest);
         }
         static readonly Dictionary<string, uint> keyCodes = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase) {
             { "Enter", 13 }, { "Return", 13 }, { "Esc", 27 }, { "Escape", 27 }, { "Tab", 9 }, { "Space", 32 }, { "Backspace", 8 },
