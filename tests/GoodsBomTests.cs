@@ -117,6 +117,20 @@ public class GoodsBomTests
         Assert.DoesNotContain("CALL process.Bom.create", output);
     }
 
+    [Fact]
+    public void BomEditorAddsPickedSpecsCountingRepeatsUpAndHidesCostsWithoutTheCostRight()
+    {
+        var output = HostRunner.Run(J("{'calls': {'setting.EmployeeRights.hasFieldRight': {'json_value': 'false'},"
+            + "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5'}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5'}],"
+            + "'process.Bom.getSpec': {'spec_id': 5, 'spec_no': 'S5', 'goods_name': '木板', 'cost': '2.5'}}}"),
+            "open BomDetailEditWindow {\"type\":0}", "click #btn_add_bom", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]",
+            "set '#spec_select_list>tr [field=goods_num]' 2", "click #btn_save",
+            "click #btn_add_bom", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]", "click #btn_save", "dump #material_list>tr[data-spec_id=5]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL process.Bom.getSpec [5]"));
+        Assert.Contains("edit[field=num][type=decimal] \"3\"\n    td[field=cost] \"无权限\"\n    td[field=all_cost] \"无权限\"", output);
+    }
+
     const string ExtOrders = "'process.ext.ProcessExt.query': [{'rec_id': 5, 'process_ext_no': 'WX01', 'status': 40, 'product_id': 2, 'num': '3'},"
         + " {'rec_id': 6, 'process_ext_no': 'WX02', 'status': 10, 'product_id': 0, 'num': '1'}]";
 
