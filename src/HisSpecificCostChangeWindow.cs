@@ -42,7 +42,7 @@ namespace LorreZo.Control
         [Expanded("#bottom_tabs")]
         void OnBottomTabsSwitch()
         {
-            BindTab("#bottom_tabs", OnBindTab, identityKey, args.specificId);
+            this.BindTab("#bottom_tabs", OnBindTab, identityKey, args.specificId);
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace LorreZo.Control
                     break;
 
             }
-            Dictionary<string, object> condition = ToQueryParam("#stock_change_base_info", "[qp]");
+            Dictionary<string, object> condition = this.ToQueryParam("#stock_change_base_info", "[qp]");
             // The query is always limited to the record this window was opened for.
             condition.Add("specific_id", args.specificId);
             

@@ -21,7 +21,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> condition = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> condition = this.ToQueryParam(".flat_bar", "[qp]");
             // The condition is wrapped in an object array so the whole dictionary is passed as one
             // argument to queryDetail.
             Q("#specific_cost_detail").DbPageBind("finance.HisSpecificCost.queryDetail", new object[]{condition});

@@ -25,7 +25,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnSearch()
         {
-            Dictionary<string, object> condition = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> condition = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#specific_cost_list").DbPageBind("finance.HisSpecificCost.query", condition);
         }
 

@@ -24,7 +24,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         private void OnClickBtnNew()
         {
-            if (DoModal("FaPayReceiptEditWindow") == DialogResult.IDOK)
+            if (DoModal("FaPayReceiptEditWindow") == IDOK)
             {
                 Q("#fa_pay_receipt_list").DbRefresh();
             }
@@ -48,7 +48,7 @@ namespace LorreZo.Control
                 Alert("内置项目无法修改");
                 return;
             }
-            if (DoModal<FaPayReceiptEditWindow, int>(el.RecId()) == DialogResult.IDOK)
+            if (DoModal<FaPayReceiptEditWindow, int>(null, el.RecId()) == IDOK)
             {
                 Q("#fa_pay_receipt_list").DbRefresh();
             }
@@ -92,7 +92,7 @@ namespace LorreZo.Control
             var entry = Q("#fa_pay_receipt_info").Inputs("[field]:not([not_update]):not([not_insert])");
             DB.Call("finance.Payment.createOrUpdatePayReceipt", args, entry);
             Alert("保存成功");
-            EndDialog(DialogResult.IDOK);
+            EndDialog(IDOK);
         }
     }
 
@@ -113,8 +113,8 @@ namespace LorreZo.Control
         private void OnClickNew()
         {
             var data = new AccountParams() { accountId = 0 };
-            var result = DoModal<FaPayAccountEditWindow, AccountParams>(data);
-            if (result == DialogResult.IDOK)
+            var result = DoModal<FaPayAccountEditWindow, AccountParams>(null, data);
+            if (result == IDOK)
             {
                 Q("#fa_pay_account").DbRefresh();
             }
@@ -134,8 +134,8 @@ namespace LorreZo.Control
             {
                 accountId = el.RecId(),
             };
-            var result = DoModal<FaPayAccountEditWindow, AccountParams>(data);
-            if (result == DialogResult.IDOK)
+            var result = DoModal<FaPayAccountEditWindow, AccountParams>(null, data);
+            if (result == IDOK)
             {
                 Q("#fa_pay_account").DbRefresh();
             }
@@ -155,8 +155,8 @@ namespace LorreZo.Control
                 accountId = el.RecId(),
                 rechage = true
             };
-            var result = DoModal<FaPayAccountEditWindow, AccountParams>(data);
-            if (result == DialogResult.IDOK)
+            var result = DoModal<FaPayAccountEditWindow, AccountParams>(null, data);
+            if (result == IDOK)
             {
                 Q("#fa_pay_account").DbRefresh();
             }
@@ -164,8 +164,8 @@ namespace LorreZo.Control
         [Click("#btn_transfer")]
         private void OnClickTransfer()
         {
-            var reuslt = DoModal<FaPayAccountTransferWindow, int>(0);
-            if (reuslt == DialogResult.IDOK)
+            var reuslt = DoModal<FaPayAccountTransferWindow, int>(null, 0);
+            if (reuslt == IDOK)
             {
                 Q("#fa_pay_account").DbRefresh();
             }
@@ -236,7 +236,7 @@ namespace LorreZo.Control
                 DB.Call("finance.Payment.rechargeAccount", args.accountId, amount, remark);
             }
 
-            EndDialog(DialogResult.IDOK);
+            EndDialog(IDOK);
         }
     }
     [Window(View = "finance/payment/pay_account_detail.html", Style = Htmlayout.Style.WS_OVERLAPPED,
@@ -289,7 +289,7 @@ namespace LorreZo.Control
         private void OnSelectCurrentObject()
         {
             var args = new CurrentObjectMapParams();
-            if (DoModal<CurrentObjectMapWindow, CurrentObjectMapParams>(args) != DialogResult.IDOK)
+            if (DoModal<CurrentObjectMapWindow, CurrentObjectMapParams>(null, args) != IDOK)
             {
                 return;
             }
@@ -345,7 +345,7 @@ namespace LorreZo.Control
                 return;
             }
             DB.Call("finance.Payment.transferAccount", data);
-            EndDialog(DialogResult.IDOK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -107,7 +107,7 @@ namespace LorreZo.Control
                 GoodsName = abnormalSpec.Field("goods_name").StringValue
             };
 
-            if (DoModal<StockCostEditWindow, StockCostEditParams>(null, par) != STATUS_OK)
+            if (DoModal<StockCostEditWindow, StockCostEditParams>(null, par) != IDOK)
             {
                 return;
             }
@@ -179,7 +179,7 @@ namespace LorreZo.Control
                 ColumnName = "商家编码",
                 MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, par) == STATUS_OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, par) == IDOK)
             {
                 Dictionary<string, object> param = this.ToQueryParam(".flat_bar", "[qp]");
                 // Spec numbers from Excel are always combined with the filter bar here, unlike the

@@ -48,7 +48,7 @@ namespace LorreZo.Control
 
             // Only a result of 1 from the import dialog goes on to search; any other result leaves
             // the list as it was.
-            if (this.DoModal(ExcelColumnImportWindow.Pump, win) != 1) return;
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, win) != 1) return;
             var qp = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
             this.Q("#bill_list").DbPageBind("finance.other.SecretBill.query", qp, win.ColumnData);
             this.loadTotolCost(qp, win.ColumnData);
@@ -58,7 +58,7 @@ namespace LorreZo.Control
         {
             // Protected call: a failure in the total query is contained here and the list bound
             // above stays in place.
-            using (DB.Protect(true))
+            using (DB.Protect(true, 180000))
             {
                 var totalCost = DB.Call("finance.other.SecretBill.totalCost", queryParams, batchList);
                 Q("#total_cost").SetValue(totalCost);

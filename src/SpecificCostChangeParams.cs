@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Htmlayout = LorreZo.HTMLayoutHelper;
+using Htmlayout;
 using LorreZo.Control;
 using LorreZo.Model;
 namespace LorreZo.Control

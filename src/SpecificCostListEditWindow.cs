@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Htmlayout = LorreZo.HTMLayoutHelper;
+using Htmlayout;
 using LorreZo.Model;
 using CommonUtil;
 

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using CommonUtil;
-using Htmlayout = LorreZo.HTMLayoutHelper;
+using Htmlayout;
 using LorreZo.Model;
 
 namespace LorreZo.Control

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using CommonUtil;
-using Htmlayout = LorreZo.HTMLayoutHelper;
+using Htmlayout;
 using LorreZo.Model;
 
 namespace LorreZo.Control

@@ -106,7 +106,7 @@ namespace LorreZo.Control
                                             this.Field("defect").BoolValue,cost,remark);
             }
             
-            EndDialog(STATUS_OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -114,7 +114,7 @@ namespace LorreZo.Control
                 par.Rows = errList;
                 this.DoModal<ErrorListWindow, ErrorListParams>(null, par);
             }
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
         [Click("#btn_apply_all")]
         void OnClickAppyall()

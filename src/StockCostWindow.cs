@@ -64,7 +64,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 showUnion = true
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, par) == STATUS_OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, par) == IDOK)
             {
                 var param = new Dictionary<string, object>();
                 // When union is chosen, the imported spec numbers are combined with the current
@@ -123,7 +123,7 @@ namespace LorreZo.Control
                 CurrentCost = stock.Field("planned_cost").DecimalValue
             };
 
-            if (DoModal<StockCostEditWindow, StockCostEditParams>(null, par) != STATUS_OK)
+            if (DoModal<StockCostEditWindow, StockCostEditParams>(null, par) != IDOK)
             {
                 return;
             }
@@ -163,7 +163,7 @@ namespace LorreZo.Control
                 par.Add(stockPar);
             }
 
-            if (DoModal<StockCostListEditWindow, List<StockCostEditParams>>(null, par) != STATUS_OK)
+            if (DoModal<StockCostListEditWindow, List<StockCostEditParams>>(null, par) != IDOK)
             {
                 return;
             }
@@ -188,7 +188,7 @@ namespace LorreZo.Control
                 MaxLength = 128,
                 AllowEmpty = true
             };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { field }) != STATUS_OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { field }) != IDOK)
             {
                 return;
             }
@@ -229,7 +229,7 @@ namespace LorreZo.Control
                 par.Add(stockPar);
             }
 
-            if (DoModal<StockCostListEditWindow, List<StockCostEditParams>>(null, par) != STATUS_OK)
+            if (DoModal<StockCostListEditWindow, List<StockCostEditParams>>(null, par) != IDOK)
             {
                 return;
             }
@@ -278,7 +278,7 @@ namespace LorreZo.Control
             }
 
             par.Multiple = true;
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, par) != STATUS_OK)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, par) != IDOK)
             {
                 return;
             }
@@ -309,7 +309,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            if (DoModal<StockCostListEditWindow, List<StockCostEditParams>>(null, stockList) == STATUS_OK)
+            if (DoModal<StockCostListEditWindow, List<StockCostEditParams>>(null, stockList) == IDOK)
             {
                Q("#stock_cost_list").DbRefresh();
             }

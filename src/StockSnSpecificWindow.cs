@@ -43,7 +43,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var parms = ToQueryParam(".flat_bar", "[qp]");
+            var parms = this.ToQueryParam(".flat_bar", "[qp]");
             //可点击的模糊字段
             if (parms["src_order_type"].ToInteger() == 1)
             {
@@ -104,7 +104,7 @@ namespace LorreZo.Control
             };            
             if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, excelColumParam) == 1)
             {
-                var parms = ToQueryParam(".flat_bar", "[qp]");
+                var parms = this.ToQueryParam(".flat_bar", "[qp]");
                 // no_list_type tells the query which column the imported list holds. The other
                 // filters from the bar still apply.
                 parms["no_list_type"] = fileName;

@@ -74,7 +74,7 @@ namespace LorreZo.Control
         }
 
         [Htmlayout.Click("#btn_chg_item")]
-        [Htmlayout.Event(Code = Htmlayout.BEHAVIOR_EVENTS.DEUBLECLICK, Cmd = Htmlayout.EVENT_REASON.MOUSE_CLICK, Target = "#profit_project option")]
+        [Htmlayout.MouseDblClick("#profit_project option")]
         private void OnClickChgItem()
         {
             editContent = string.Empty;
