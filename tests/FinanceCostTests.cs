@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 // Finance costs: stock costs and their editors, planned costs, specific costs, historical costs,
@@ -63,5 +64,78 @@ public class FinanceCostTests
         Assert.Contains("CALL finance.StockCost.queryDetail [\"{\\\"start_date\\\":\\\"2026-12-01\\\",\\\"end_date\\\":\\\"\\\",\\\"cost_id\\\":3,\\\"type\\\":3}\"]", output);
         Assert.Contains("CALL finance.StockCost.transferAvgCost [3,2]\nOPEN ErrorListWindow modal", output);
         Assert.Contains("仓库已有成本", output);
+    }
+
+    [Fact]
+    public void PlannedCostsOpenInTheSavedModeAndEnterANewCostForTheChosenSpec()
+    {
+        var spec = @"[{""rec_id"": 6, ""spec_id"": 9, ""warehouse_id"": 0, ""defect"": 0, ""spec_no"": ""A1"", ""goods_name"": ""衬衫"", ""spec_name"": ""红""}]";
+        var output = HostRunner.Run(@"{""local"": {""config"": [{""key"": ""planned_cost_query_type_config"", ""value"": ""1""}]},
+            ""calls"": {""finance.StockCost.queryAbnormalSpec"": " + spec + @", ""finance.StockCost.queryAllAbnormalSpec"": " + spec + "}}",
+            "open PlannedCostWindow", "dump #btn_query_type", "click #opt_query_mode>option[mode=\"0\"]",
+            "check #abnormal_spec_list>tr[rec_id=\"6\"]", "click #abnormal_spec_list>tr[rec_id=\"6\"]>td", "click #bottom_tabs>.strip>[panel=abnormal_refund_list]",
+            "click #mnu_add_cost", "dump [field=spec_no]", "set [field=cost] 12", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL finance.StockCost.queryAllAbnormalSpec [\"{\\\"warehouse_id\\\":\\\"0\\\"}\"]", output);
+        Assert.Contains("button#btn_query_type \"全部异常货品\"", output);
+        Assert.Contains("CALL finance.StockCost.queryAbnormalSpec [\"{\\\"warehouse_id\\\":\\\"0\\\"}\"]", output);
+        Assert.Contains("CALL finance.StockCost.queryAbnormalTrade [6]", output);
+        Assert.Contains("CALL finance.StockCost.queryAbnormalRefund [6]", output);
+        Assert.Contains("span[field=spec_no] \"A1\"", output);
+        Assert.Contains("CALL finance.StockCost.adjustPlannedPrice [0,9,0,\"12\",1,\"\"]\nCLOSE StockCostEditWindow 1", output);
+    }
+
+    [Fact]
+    public void PlannedCostRecordsAreClearedAtMostFiftyAtATimeAndImportedCodesJoinTheFilters()
+    {
+        var rows = string.Join(",", Enumerable.Range(1, 51).Select(i => "{\"rec_id\": " + i + ", \"spec_no\": \"S" + i + "\"}"));
+        var output = HostRunner.Run("{\"calls\": {\"finance.StockCost.queryAbnormalSpec\": [" + rows + "]}}",
+            "open PlannedCostWindow", "click #mnu_del_goods", "check #abnormal_spec_list>tr[rec_id]", "click #mnu_del_goods",
+            "set [qp=spec_no] S", "click #btn_search_by_spec_no", "set #src_tids S1", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择要清除的记录", output);
+        Assert.Contains("ALERT 一次最多可清除50条", output);
+        Assert.DoesNotContain("delAbnormalSpecById", output);
+        Assert.Contains("CALL finance.StockCost.queryAbnormalSpec [\"{\\\"spec_no\\\":\\\"S\\\",\\\"no_list\\\":[\\\"S1\\\"],\\\"warehouse_id\\\":\\\"0\\\"}\"]", output);
+    }
+
+    const string SpecificRows = @"""finance.SpecificCost.query"": [{""rec_id"": 5, ""spec_id"": 9, ""warehouse_id"": 1, ""defect"": 0, ""spec_no"": ""A1"", ""goods_name"": ""衬衫"", ""spec_name"": ""红"",
+        ""batch_no"": ""B1"", ""expire_date"": ""2027-01-01"", ""stockin_no"": ""RK1"", ""num"": 4, ""cost"": ""10.5"", ""src_order_type"": 1}]";
+
+    [Fact]
+    public void SpecificCostChangeTabsFilterByMovementAndThePriceEditSendsEachRow()
+    {
+        var output = HostRunner.Run("{\"calls\": {" + SpecificRows + @", ""finance.SpecificCost.getSpecificCostById"": {""spec_no"": ""A1"", ""batch_no"": ""B1""}}}",
+            "open SpecificCostWindow", "set [qp=batch_no] B1", "click #btn_search", "check #specific_cost_list>tr[rec_id=\"5\"]",
+            "click #mnu_specific_cost_change", "dump #spec_info", "click #bottom_tabs>.strip>[panel=specific_cost_diff_out_list]", "close",
+            "click #mnu_adjust_price", "set tr>td>edit[field=cost] 11", "set tr>td>edit[field=remark] 调价", "click #btn_save",
+            "check #specific_cost_list>tr[rec_id=\"5\"]", "click #mnu_relation_specific_price", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL finance.SpecificCost.query [\"{\\\"batch_no\\\":\\\"B1\\\"}\"]", output);
+        Assert.Contains("span[field=batch_no] \"B1\"", output);
+        Assert.Contains("CALL finance.SpecificCost.queryDetail [\"{\\\"start_date\\\":\\\"\\\",\\\"end_date\\\":\\\"\\\",\\\"specific_id\\\":5}\"]", output);
+        Assert.Contains("CALL finance.SpecificCost.queryDetail [\"{\\\"start_date\\\":\\\"\\\",\\\"end_date\\\":\\\"\\\",\\\"specific_id\\\":5,\\\"inout\\\":\\\"5\\\"}\"]", output);
+        Assert.Contains("CALL finance.SpecificCost.batchUpdateCost [\"[{\\\"rec_id\\\":\\\"5\\\",\\\"stockin_no\\\":\\\"RK1\\\",\\\"cost\\\":\\\"11\\\",\\\"remark\\\":\\\"\\\\u8c03\\\\u4ef7\\\"}]\"]\nCLOSE SpecificCostListEditWindow 1", output);
+        Assert.Contains("ALERT 该功能仅支持盘亏类型或者剩余数量为负数的单据关联批次成本", output);
+        Assert.DoesNotContain("queryRelationPrice", output);
+    }
+
+    [Fact]
+    public void RelatedBatchCostsAreSentInBatchesOfAtMostFiveThousandWhenSplitting()
+    {
+        var data = "{\"calls\": {" + SpecificRows.Replace("\"num\": 4", "\"num\": -2") + @", ""setting.SysSetting.get"": {""value"": ""SPLIT""},
+            ""finance.SpecificCost.queryRelationPrice"": [{""rec_id"": 7, ""batch_no"": ""B2"", ""num"": 12000}, {""rec_id"": 8, ""batch_no"": ""B3"", ""num"": 3}]}}";
+        var script = new[] { "open SpecificCostWindow", "click #btn_search", "check #specific_cost_list>tr[rec_id=\"5\"]", "click #mnu_relation_specific_price",
+            "click #btn_save", "set tr[rec_id=\"7\"]>td>edit[field=relation_num] 11000", "set tr[rec_id=\"8\"]>td>edit[field=relation_num] 2", "click #btn_save", "quit" };
+        var output = HostRunner.Run(data.Replace("SPLIT", "1"), script);
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL finance.SpecificCost.queryRelationPrice [5]", output);
+        Assert.Contains("ALERT 不存在关联数量大于0的记录", output);
+        Assert.Contains("CALL finance.SpecificCost.saveRelationPrice [5,\"[{\\\"rec_id\\\":\\\"7\\\",\\\"relation_num\\\":5000,\\\"num\\\":12000}]\"]\n"
+            + "CALL finance.SpecificCost.saveRelationPrice [5,\"[{\\\"rec_id\\\":\\\"7\\\",\\\"relation_num\\\":5000,\\\"num\\\":7000}]\"]\n"
+            + "CALL finance.SpecificCost.saveRelationPrice [5,\"[{\\\"rec_id\\\":\\\"7\\\",\\\"relation_num\\\":1000,\\\"num\\\":2000},{\\\"rec_id\\\":\\\"8\\\",\\\"relation_num\\\":2,\\\"num\\\":3}]\"]\n"
+            + "CLOSE SpecificCostRelationPriceWindow 1", output);
+        output = HostRunner.Run(data.Replace("SPLIT", "0"), script);
+        Assert.Contains("CALL finance.SpecificCost.saveRelationPrice [5,\"[{\\\"rec_id\\\":\\\"7\\\",\\\"num\\\":\\\"12000\\\",\\\"relation_num\\\":\\\"11000\\\"},{\\\"rec_id\\\":\\\"8\\\",\\\"num\\\":\\\"3\\\",\\\"relation_num\\\":\\\"2\\\"}]\"]\nCLOSE", output);
     }
 }
