@@ -138,4 +138,58 @@ public class FinanceCostTests
         output = HostRunner.Run(data.Replace("SPLIT", "0"), script);
         Assert.Contains("CALL finance.SpecificCost.saveRelationPrice [5,\"[{\\\"rec_id\\\":\\\"7\\\",\\\"num\\\":\\\"12000\\\",\\\"relation_num\\\":\\\"11000\\\"},{\\\"rec_id\\\":\\\"8\\\",\\\"num\\\":\\\"3\\\",\\\"relation_num\\\":\\\"2\\\"}]\"]\nCLOSE", output);
     }
+
+    [Fact]
+    public void HistoricalCostsQueryChangesByTabDetailsAndMovementsByDocumentType()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""finance.HisSpecificCost.query"": [{""rec_id"": 5, ""spec_id"": 9, ""spec_no"": ""A1""}]}}",
+            "open HisSpecificCostWindow", "set [qp=spec_no] A1", "click #btn_search", "check #specific_cost_list>tr[rec_id=\"5\"]", "click #mnu_specific_cost_change",
+            "click #bottom_tabs>.strip>[panel=specific_in_change_list]", "set [qp=end_date] 2026-12-31", "click #btn_search", "close",
+            "open HisSpecificCostDetailMgrWindow", "set [qp=src_order_no] CG1", "click #btn_search",
+            "open HisStockCostChangeMgrWindow", "click #btn_search", "set #search_type 2", "dump [qp=src_order_type]", "set [qp=src_order_type] 21", "click #btn_search", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL finance.HisSpecificCost.query [\"{\\\"spec_no\\\":\\\"A1\\\"}\"]", output);
+        Assert.Contains("CALL finance.HisSpecificCost.getSpecificCostById [5]", output);
+        Assert.Contains("CALL finance.HisSpecificCost.queryDetail [\"{\\\"start_date\\\":\\\"\\\",\\\"end_date\\\":\\\"2026-12-31\\\",\\\"specific_id\\\":5,\\\"inout\\\":\\\"1\\\"}\"]", output);
+        Assert.Contains("CALL finance.HisSpecificCost.queryDetail [\"{\\\"src_order_no\\\":\\\"CG1\\\"}\"]", output);
+        Assert.Contains("CALL finance.HisStockCost.queryStockCostChangeDetail [\"{\\\"start_date\\\":\\\"2026-", output);
+        Assert.Contains("option[value=21] \"其它出库\"", output);
+        Assert.DoesNotContain("option[value=20]", output);
+        Assert.Contains("CALL finance.HisStockCost.queryStockCostInOutDetail [\"{\\\"src_order_type\\\":\\\"21\\\",\\\"start_date\\\":\\\"2026-", output);
+    }
+
+    [Fact]
+    public void CostAndIncomingRecordsArePostedBySelectionOrByAChosenPeriodAfterConfirming()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""finance.IncomingCost.queryCost"": [{""rec_id"": 11}, {""rec_id"": 12}],
+            ""finance.IncomingCost.queryIncoming"": [{""rec_id"": 21}, {""rec_id"": 22}]}}",
+            "open CostRecordWindow", "click #btn_post_selected", "click #btn_post_all", "check #cost_list>tr[rec_id=\"11\"]",
+            "answer no", "click #mnu_post_selected", "click #btn_post_selected", "set [qp=period_id] 202612", "click #btn_post_all",
+            "open IncomingRecordWindow", "check #incoming_list>tr[rec_id]", "click #mun_post_selected", "set [qp=period_id] 202612", "answer no", "click #btn_post_all", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL finance.IncomingCost.queryCost [\"{\\\"period_id\\\":\\\"0\\\"}\"]", output);
+        Assert.Contains("ALERT 请选择成本记录", output);
+        Assert.Contains("ALERT 请选择要结转的期间", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL finance.IncomingCost.carryCost"));
+        Assert.Contains("CALL finance.IncomingCost.carryCost [\"[11]\"]\nALERT 结转成功", output);
+        Assert.Contains("CONFIRM 确定结转期间202612下所有成本吗? -> yes\nCALL finance.IncomingCost.carryAllCost [202612]", output);
+        Assert.Contains("CALL finance.IncomingCost.carryIncoming [\"[21,22]\"]", output);
+        Assert.Contains("CONFIRM 确定结转期间202612下所有收入吗? -> no", output);
+        Assert.DoesNotContain("carryAllIncoming", output);
+    }
+
+    [Fact]
+    public void ProfitReportShowsThePeriodSummariesAndClosesAPeriodOnlyAfterTwoConfirmations()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""finance.IncomingCost.queryProfit"": [{""rec_id"": 202611}], ""finance.IncomingCost.getCostSummary"": [{""name"": ""采购成本"", ""amount"": ""100""}]}}",
+            "open ProfitRecordWindow", "click #btn_settle", "check #profit_list>tr[rec_id=\"202611\"]", "click #profit_list>tr[rec_id=\"202611\"]>td",
+            "click #bottom_tabs>.strip>[panel=cost_summary_info]", "dump #cost_summary_info", "answer yes", "answer no", "click #btn_settle", "click #btn_settle", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择期间", output);
+        Assert.Contains("CALL finance.IncomingCost.getIncomingSummary [202611]", output);
+        Assert.Contains("td[field=name] \"采购成本\"", output);
+        Assert.Contains("-> no\n> click #btn_settle", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL finance.IncomingCost.carryPeriod [202611]"));
+        Assert.Contains("CONFIRM 注意,结账前,请务必将期间202611单据结算完,否则期间数据将不正确!! -> yes\nCALL finance.IncomingCost.carryPeriod [202611]\nALERT 结算成功", output);
+    }
 }
