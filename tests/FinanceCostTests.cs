@@ -192,4 +192,77 @@ public class FinanceCostTests
         Assert.Equal(1, HostRunner.Count(output, "CALL finance.IncomingCost.carryPeriod [202611]"));
         Assert.Contains("CONFIRM 注意,结账前,请务必将期间202611单据结算完,否则期间数据将不正确!! -> yes\nCALL finance.IncomingCost.carryPeriod [202611]\nALERT 结算成功", output);
     }
+
+    [Fact]
+    public void ProfitProjectsAreAddedUnderATypeRenamedInPlaceAndEditedInTheInfoPanel()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""finance.ProfitProject.insertProfitProject"": {""json_value"": ""9""},
+            ""finance.ProfitProject.getProjectInfoById"": {""name"": ""支出"", ""type"": 2}}}",
+            "open ProfitProjectWindow", "click #profit_project>option[value=\"2\"]", "click #btn_add_item",
+            "set option[edit]>edit 全部", "key option[edit]>edit Enter", "set option[edit]>edit 包材", "key option[edit]>edit Enter",
+            "click option[value=\"9\"]", "click #btn_add_item",
+            "click #profit_project>option[value=\"2\"]", "click #btn_chg_item", "set option[edit]>text ", "key option[edit]>text Enter",
+            "set option[edit]>text 物流支出", "key option[edit]>text Enter",
+            "set edit[field=name] ", "click #btn_save", "set edit[field=name] 物流支出", "set widget[field=type] 1", "answer no", "click #btn_save",
+            "click #profit_project>option[value=\"1\"]", "click #btn_chg_item", "click #btn_match", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 同名项目已经存在！", output);
+        Assert.Contains("CALL finance.ProfitProject.insertProfitProject [2,\"包材\"]", output);
+        Assert.Contains("CALL finance.ProfitProject.getProjectInfoById [9]", output);
+        Assert.Contains("ALERT 只能在项目下创建子项目！", output);
+        Assert.Contains("ALERT 内容不能为空,请重新输入！", output);
+        Assert.Contains("CALL finance.ProfitProject.updateProfitProjectName [2,\"物流支出\"]", output);
+        Assert.Contains("ALERT 项目名称不能为空", output);
+        Assert.Contains("CONFIRM 更改收付类型,会导致之前匹配过的静态数据不准确，确认更改？ -> no", output);
+        Assert.DoesNotContain("CALL finance.ProfitProject.updateProfitProject ", output);
+        Assert.Contains("ALERT 内置项目不可修改", output);
+        Assert.Contains("OPEN ProfitProjectMatchWindow", output);
+    }
+
+    [Fact]
+    public void ProfitMatchRulesQueryByItemFillSubItemsAndShowARulesLog()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""finance.ProfitProject.queryMatch"": [{""rec_id"": 41, ""name"": ""运费"", ""profit_project_id"": 3}],
+            ""finance.AlipayMatchRule.getItemsAdapter"": [{""id"": 3, ""name"": ""物流费""}]}}",
+            "open ProfitProjectMatchWindow", "set #match_parent_item 1", "dump #match_item", "click #btn_search",
+            "check #profit_project_list>tr[rec_id=\"41\"]", "click #profit_project_list>tr[rec_id=\"41\"]>td", "click #btn_save", "set #match_parent_item 0", "dump #match_item", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL finance.ProfitProject.queryMatch [\"{\\\"parent_id\\\":\\\"0\\\",\\\"item_id\\\":\\\"0\\\"}\"]", output);
+        Assert.Contains("CALL finance.AlipayMatchRule.getItemsAdapter [1]", output);
+        Assert.Contains("select#match_item[qp=item_id] = 3\n    option[value=3] \"物流费\"", output);
+        Assert.Contains("CALL finance.ProfitProject.queryMatch [\"{\\\"parent_id\\\":\\\"1\\\",\\\"item_id\\\":\\\"3\\\"}\"]", output);
+        Assert.Contains("CALL finance.ProfitProject.getProjectLogs [41,1]", output);
+        Assert.Contains("ALERT 无任何修改，无需保存", output);
+        Assert.Contains("select#match_item[qp=item_id] = \n", output);
+    }
+
+    [Fact]
+    public void VirtualNumberBillsAndSerialNumberCostsSearchByFiltersOrImportedNumbers()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""finance.other.SecretBill.totalCost"": {""json_value"": ""12.5""},
+            ""setting.CustomAttr.getByType"": [{""attr_key"": 1, ""attr_name"": ""颜色""}]}}",
+            "open SecretBillWindow", "set #start_date 2026-12-01", "click #btn_search", "dump #total_cost", "click #btn_search_by_tid", "set #src_tids T1", "click #btn_save",
+            "open StockSnSpecificWindow", "dump #prop1", "set [qp=src_order_type] 1", "click #btn_search", "dump #goods_sell_list",
+            "set [qp=src_order_type] 2", "click #btn_search", "dump #goods_sell_list", "click #btn_search_by_sns_logistics_no", "set #src_tids L1", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL finance.other.SecretBill.query [\"{\\\"start_date\\\":\\\"2026-12-01\\\"}\",null]\nCALL finance.other.SecretBill.totalCost [\"{\\\"start_date\\\":\\\"2026-12-01\\\"}\",null]", output);
+        Assert.Contains("span#total_cost \"12.5\"", output);
+        Assert.Contains("CALL finance.other.SecretBill.query [\"{}\",\"[\\\"T1\\\"]\"]", output);
+        Assert.Contains("th#prop1 \"颜色\"", output);
+        Assert.Contains("table#goods_sell_list[fuzzy_fields=receiver_mobile,buyer_nick,receiver_name,receiver_address][reveal_fuzzy=wms.stockout.Sales.getUnFuzzyInfo]", output);
+        Assert.Contains("CALL finance.SpecificCost.queryStockoutSNDetail [\"{\\\"src_order_type\\\":\\\"2\\\",\\\"no_list_type\\\":\\\"logistics_no\\\",\\\"no_list\\\":[\\\"L1\\\"]}\"]", output);
+        Assert.Contains("WINDOW StockSnSpecificWindow \"序列号出库成本明细\"\n  table#goods_sell_list\n", output);
+    }
+
+    [Fact]
+    public void RedirectPageOpensTheAddressTheServerGivesOrShowsItsMessage()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""finance.Redirect.login"": {""json_value"": ""{\""status\"":0,\""url\"":\""https://hjy.example/sso?t=1\""}""},
+            ""finance.Redirect.bill"": {""json_value"": ""{\""status\"":3,\""message\"":\""未开通\""}""}}}",
+            "open RedirectPageWindow \"login\"", "open RedirectPageWindow \"bill\"", "open RedirectPageWindow \"other\"", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL finance.Redirect.login []\nSHELL https://hjy.example/sso?t=1\nCLOSE RedirectPageWindow", output);
+        Assert.Contains("CALL finance.Redirect.bill []\nALERT 未开通\nCLOSE RedirectPageWindow", output);
+        Assert.Contains("CALL finance.Redirect.other []\nALERT 登陆异常", output);
+    }
 }

@@ -140,6 +140,13 @@ namespace Host
             F("HTMLayoutSetAttributeByName", (e, a) => {
                 var name = AStr(a[1]); var value = WStr(a[2]);
                 if (value == null) e.RemoveAttribute(name); else e.SetAttribute(name, value);
+                // A tree option set to edit shows the engine's inline editor as its first child, holding its text.
+                if (name == "edit" && value != null && e.LocalName == "option" && e.FirstElementChild == null) {
+                    var editor = e.Owner.CreateElement("edit");
+                    editor.TextContent = e.TextContent;
+                    e.TextContent = "";
+                    e.AppendChild(editor);
+                }
                 return 0;
             });
             F("HTMLayoutGetStyleAttribute", (e, a) => { Out(a[2], Uni(Style(e, AStr(a[1])))); return 0; });
