@@ -122,7 +122,11 @@ namespace Host
                 return 0;
             });
             F("HTMLayoutGetChildrenCount", (e, a) => { Out(a[1], e.Children.Length); return 0; });
-            F("HTMLayoutGetNthChild", (e, a) => { int n = I(a[1]); Out(a[2], n >= 0 && n < e.Children.Length ? H(e.Children[n]) : IntPtr.Zero); return 0; });
+            F("HTMLayoutGetNthChild", (e, a) => {
+                // A tree option in edit mode that holds no element shows the engine's inline editor as its first child.
+                if (e.LocalName == "option" && e.HasAttribute("edit") && e.Children.Length == 0) e.AppendChild(e.Owner.CreateElement("edit"));
+                int n = I(a[1]); Out(a[2], n >= 0 && n < e.Children.Length ? H(e.Children[n]) : IntPtr.Zero); return 0;
+            });
             F("HTMLayoutGetParentElement", (e, a) => { Out(a[1], H(e.ParentElement)); return 0; });
             F("HTMLayoutGetElementIndex", (e, a) => { Out(a[1], e.ParentElement == null ? 0 : e.ParentElement.Children.Index(e)); return 0; });
             F("HTMLayoutGetAttributeCount", (e, a) => { Out(a[1], Attrs(e).Count); return 0; });
@@ -140,13 +144,6 @@ namespace Host
             F("HTMLayoutSetAttributeByName", (e, a) => {
                 var name = AStr(a[1]); var value = WStr(a[2]);
                 if (value == null) e.RemoveAttribute(name); else e.SetAttribute(name, value);
-                // A tree option set to edit shows the engine's inline editor as its first child, holding its text.
-                if (name == "edit" && value != null && e.LocalName == "option" && e.FirstElementChild == null) {
-                    var editor = e.Owner.CreateElement("edit");
-                    editor.TextContent = e.TextContent;
-                    e.TextContent = "";
-                    e.AppendChild(editor);
-                }
                 return 0;
             });
             F("HTMLayoutGetStyleAttribute", (e, a) => { Out(a[2], Uni(Style(e, AStr(a[1])))); return 0; });
