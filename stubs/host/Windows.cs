@@ -117,6 +117,8 @@ namespace Host
             Open.Add(w);
             Console.WriteLine("OPEN " + w.Name + (modal ? " modal" : ""));
             try {
+                // A list view that fills itself ([delay_fill] names its call) does so as the view loads.
+                foreach (var t in w.Doc.QuerySelectorAll("table[delay_fill]")) Lists.FillDelayed(t);
                 w.Win = (Window)Call(createInstance, null, (IntPtr)w.Id, className, args);
                 Call(setHandle, w.Win, Dom.H(w.Root));
                 Call(onLoad, w.Win);
@@ -184,7 +186,8 @@ namespace Host
             case "close":
                 var w = Named(cls);
                 if (w != null) Close(w, Window.IDCANCEL);
-                return null;
+                // Whether the window was there and is closed now.
+                return w != null && !Open.Contains(w);
             }
             Console.WriteLine("HOST MainWindow." + name + " " + Json.Write(args));
             return null;
@@ -450,8 +453,9 @@ namespace Host
         }
         static void DumpElement(IElement e, int depth)
         {
-            if (e.LocalName == "head" || e.LocalName == "script" || e.LocalName == "style") return;
-            var own = string.Concat(e.ChildNodes.OfType<IText>().Select(t => t.Data)).Trim();
+            if (e.LocalName == "head" || e.LocalName == "script" || e.LocalName == "style" || e.HasAttribute("hl-text")) return;
+            // A tree item's text, that the engine keeps in a text element of its own, shows as the item's text.
+            var own = string.Concat(e.ChildNodes.Select(n => n is IText ? ((IText)n).Data : n is IElement && ((IElement)n).HasAttribute("hl-text") ? n.TextContent : "")).Trim();
             var attrs = Dom.AttrText(e);
             var value = Dom.ValueText(e);
             var states = Dom.StateNames(e);
