@@ -67,6 +67,24 @@ public class FinanceCostTests
     }
 
     [Fact]
+    public void StockCostFiltersGetTheirDefaultThresholdsAndImportedCodesJoinTheFiltersOnlyOnUnion()
+    {
+        var output = HostRunner.Run("{}",
+            "open StockCostWindow", "set #compare_type 1", "dump #compare_value", "set #compare_type 2", "set #avg_cost_type 1", "set #planned_cost 5", "set #planned_cost_type 2",
+            "set [qp=spec_no] A", "click #btn_search_by_spec_no", "set #src_tids A1", "click #btn_save",
+            "click #btn_search_by_spec_no", "check #union", "set #src_tids A2", "click #btn_save",
+            "answer no", "click #btn_carry_planned_cost", "click #btn_carry_planned_cost", "click [import_code='stock_avgcost_update']>button", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("#compare_value[qp=compare_value] = 100", output);
+        Assert.Contains("CALL finance.StockCost.query [\"{\\\"warehouse_id\\\":\\\"0\\\"}\",\"spec_no\",\"[\\\"A1\\\"]\"]", output);
+        Assert.Contains("CALL finance.StockCost.query [\"{\\\"spec_no\\\":\\\"A\\\",\\\"avg_cost_type\\\":\\\"1\\\",\\\"avg_cost\\\":\\\"0\\\",\\\"planned_cost_type\\\":\\\"2\\\",\\\"planned_cost\\\":\\\"5\\\","
+            + "\\\"compare_type\\\":\\\"2\\\",\\\"compare_value\\\":\\\"30\\\",\\\"show_warehouse_deleted\\\":\\\"0\\\",\\\"warehouse_id\\\":\\\"0\\\"}\",\"spec_no\",\"[\\\"A2\\\"]\"]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL finance.StockCost.carryPlannedCost []"));
+        Assert.Contains("ALERT 结转完成", output);
+        Assert.Contains("XCALL div[import_code=stock_avgcost_update] import [[true]]", output);
+    }
+
+    [Fact]
     public void PlannedCostsOpenInTheSavedModeAndEnterANewCostForTheChosenSpec()
     {
         var spec = @"[{""rec_id"": 6, ""spec_id"": 9, ""warehouse_id"": 0, ""defect"": 0, ""spec_no"": ""A1"", ""goods_name"": ""衬衫"", ""spec_name"": ""红""}]";
