@@ -25,15 +25,16 @@ public class FinanceCostTests
     }
 
     [Fact]
-    public void StockCostBatchEditAppliesTheLastEditToEveryRowAndSavesAverageCosts()
+    public void StockCostBatchEditAppliesTheLastEditToEveryRowAndSavesAverageCostsAndRemarks()
     {
         var output = HostRunner.Run("{\"calls\": {" + StockRows + "}}",
             "open StockCostWindow", "click #btn_search", "check #stock_cost_list>tr[rec_id]", "click #mnu_modify_avgcost",
-            "set tr>td>edit[field=avg_cost] 8", "click #btn_apply_all", "click #btn_save", "quit");
+            "set tr>td>edit[field=avg_cost] 8", "click #btn_apply_all", "click #btn_save", "click #mnu_modify_remark", "set div.text>edit  新备注 ", "click #btn_ok", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL finance.StockCost.batchUpdateAvgCost [\"[{\\\"warehouse_id\\\":null,\\\"spec_id\\\":\\\"9\\\",\\\"defect\\\":false,\\\"avg_cost\\\":\\\"8\\\",\\\"remark\\\":\\\"\\\"},"
             + "{\\\"warehouse_id\\\":null,\\\"spec_id\\\":\\\"10\\\",\\\"defect\\\":true,\\\"avg_cost\\\":\\\"8\\\",\\\"remark\\\":\\\"\\\"}]\"]", output);
         Assert.Contains("CLOSE StockCostListEditWindow 1\nCALL finance.StockCost.batchQuery [\"[3,4]\"]", output);
+        Assert.Contains("CLOSE TextInputWindow 1\nCALL finance.StockCost.batchUpdateRemark [\"[3,4]\",\"新备注\"]\nCALL finance.StockCost.batchQuery [\"[3,4]\"]", output);
     }
 
     [Fact]
