@@ -59,10 +59,10 @@ public class FinanceCostTests
             "dump #spec_info", "click #bottom_tabs>.strip>[panel=stock_cost_diff_list]", "set [qp=start_date] 2026-12-01", "click #btn_search", "close",
             "click #mnu_transfer_warehouse_list>li", "dump #error_list", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("CALL finance.StockCost.queryDetail [\"{\\\"start_date\\\":\\\"\\\",\\\"end_date\\\":\\\"\\\",\\\"cost_id\\\":3}\"]", output);
+        Assert.Contains("CALL finance.StockCost.queryDetail [\"{\\\"cost_id\\\":3}\"]", output);
         Assert.Contains("span[field=spec_no] \"A1\"", output);
-        Assert.Contains("CALL finance.StockCost.queryDetail [\"{\\\"start_date\\\":\\\"\\\",\\\"end_date\\\":\\\"\\\",\\\"cost_id\\\":3,\\\"type\\\":3}\"]", output);
-        Assert.Contains("CALL finance.StockCost.queryDetail [\"{\\\"start_date\\\":\\\"2026-12-01\\\",\\\"end_date\\\":\\\"\\\",\\\"cost_id\\\":3,\\\"type\\\":3}\"]", output);
+        Assert.Contains("CALL finance.StockCost.queryDetail [\"{\\\"cost_id\\\":3,\\\"type\\\":3}\"]", output);
+        Assert.Contains("CALL finance.StockCost.queryDetail [\"{\\\"start_date\\\":\\\"2026-12-01\\\",\\\"cost_id\\\":3,\\\"type\\\":3}\"]", output);
         Assert.Contains("CALL finance.StockCost.transferAvgCost [3,2]\nOPEN ErrorListWindow modal", output);
         Assert.Contains("仓库已有成本", output);
     }
@@ -132,8 +132,8 @@ public class FinanceCostTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL finance.SpecificCost.query [\"{\\\"batch_no\\\":\\\"B1\\\"}\"]", output);
         Assert.Contains("span[field=batch_no] \"B1\"", output);
-        Assert.Contains("CALL finance.SpecificCost.queryDetail [\"{\\\"start_date\\\":\\\"\\\",\\\"end_date\\\":\\\"\\\",\\\"specific_id\\\":5}\"]", output);
-        Assert.Contains("CALL finance.SpecificCost.queryDetail [\"{\\\"start_date\\\":\\\"\\\",\\\"end_date\\\":\\\"\\\",\\\"specific_id\\\":5,\\\"inout\\\":\\\"5\\\"}\"]", output);
+        Assert.Contains("CALL finance.SpecificCost.queryDetail [\"{\\\"specific_id\\\":5}\"]", output);
+        Assert.Contains("CALL finance.SpecificCost.queryDetail [\"{\\\"specific_id\\\":5,\\\"inout\\\":\\\"5\\\"}\"]", output);
         Assert.Contains("CALL finance.SpecificCost.batchUpdateCost [\"[{\\\"rec_id\\\":\\\"5\\\",\\\"stockin_no\\\":\\\"RK1\\\",\\\"cost\\\":\\\"11\\\",\\\"remark\\\":\\\"\\\\u8c03\\\\u4ef7\\\"}]\"]\nCLOSE SpecificCostListEditWindow 1", output);
         Assert.Contains("ALERT 该功能仅支持盘亏类型或者剩余数量为负数的单据关联批次成本", output);
         Assert.DoesNotContain("queryRelationPrice", output);
@@ -165,16 +165,17 @@ public class FinanceCostTests
             "open HisSpecificCostWindow", "set [qp=spec_no] A1", "click #btn_search", "check #specific_cost_list>tr[rec_id=\"5\"]", "click #mnu_specific_cost_change",
             "click #bottom_tabs>.strip>[panel=specific_in_change_list]", "set [qp=end_date] 2026-12-31", "click #btn_search", "close",
             "open HisSpecificCostDetailMgrWindow", "set [qp=src_order_no] CG1", "click #btn_search",
-            "open HisStockCostChangeMgrWindow", "click #btn_search", "set #search_type 2", "dump [qp=src_order_type]", "set [qp=src_order_type] 21", "click #btn_search", "quit");
+            "open HisStockCostChangeMgrWindow", "click #btn_search", "set #start_date ", "click #btn_search", "set #search_type 2", "dump [qp=src_order_type]", "set [qp=src_order_type] 21", "click #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL finance.HisSpecificCost.query [\"{\\\"spec_no\\\":\\\"A1\\\"}\"]", output);
         Assert.Contains("CALL finance.HisSpecificCost.getSpecificCostById [5]", output);
-        Assert.Contains("CALL finance.HisSpecificCost.queryDetail [\"{\\\"start_date\\\":\\\"\\\",\\\"end_date\\\":\\\"2026-12-31\\\",\\\"specific_id\\\":5,\\\"inout\\\":\\\"1\\\"}\"]", output);
+        Assert.Contains("CALL finance.HisSpecificCost.queryDetail [\"{\\\"end_date\\\":\\\"2026-12-31\\\",\\\"specific_id\\\":5,\\\"inout\\\":\\\"1\\\"}\"]", output);
         Assert.Contains("CALL finance.HisSpecificCost.queryDetail [\"{\\\"src_order_no\\\":\\\"CG1\\\"}\"]", output);
         Assert.Contains("CALL finance.HisStockCost.queryStockCostChangeDetail [\"{\\\"start_date\\\":\\\"2026-", output);
+        Assert.Contains("CALL finance.HisStockCost.queryStockCostChangeDetail [\"{\\\"end_date\\\":\\\"2026-", output);
         Assert.Contains("option[value=21] \"其它出库\"", output);
         Assert.DoesNotContain("option[value=20]", output);
-        Assert.Contains("CALL finance.HisStockCost.queryStockCostInOutDetail [\"{\\\"src_order_type\\\":\\\"21\\\",\\\"start_date\\\":\\\"2026-", output);
+        Assert.Contains("CALL finance.HisStockCost.queryStockCostInOutDetail [\"{\\\"src_order_type\\\":\\\"21\\\",\\\"end_date\\\":\\\"2026-", output);
     }
 
     [Fact]
@@ -248,7 +249,7 @@ public class FinanceCostTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL finance.ProfitProject.queryMatch [\"{\\\"parent_id\\\":\\\"0\\\",\\\"item_id\\\":\\\"0\\\"}\"]", output);
         Assert.Contains("CALL finance.AlipayMatchRule.getItemsAdapter [1]", output);
-        Assert.Contains("select#match_item[qp=item_id] = 3\n    option[value=3] \"物流费\"", output);
+        Assert.Contains("select#match_item[qp=item_id] = 3\n    option[value=3][data-id=3][data-name=物流费] \"物流费\"", output);
         Assert.Contains("CALL finance.ProfitProject.queryMatch [\"{\\\"parent_id\\\":\\\"1\\\",\\\"item_id\\\":\\\"3\\\"}\"]", output);
         Assert.Contains("CALL finance.ProfitProject.getProjectLogs [41,1]", output);
         Assert.Contains("ALERT 无任何修改，无需保存", output);
