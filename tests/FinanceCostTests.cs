@@ -86,6 +86,25 @@ public class FinanceCostTests
     }
 
     [Fact]
+    public void NewCostsAreEnteredForPickedSpecsAtMostAHundredAtATime()
+    {
+        const string picked = @"""goods.GoodsSpec.batchQuery"": [{""rec_id"": 5, ""spec_no"": ""S5""}, {""rec_id"": 6, ""spec_no"": ""S6""}], ""goods.GoodsSpec.getAdapter"": ";
+        var script = new[] { "open StockCostWindow", "click #btn_add", "check #goods_list>tr[rec_id=\"5\"]", "check #goods_list>tr[rec_id=\"6\"]", "dblclick #goods_list>tr[rec_id=\"6\"]",
+            "click #btn_save", "dump [field=defect]", "set tr>td>edit[field=avg_cost] 6", "click #btn_apply_all", "click #btn_save", "quit" };
+        var output = HostRunner.Run("{\"calls\": {" + picked + @"[{""spec_id"": 5, ""spec_no"": ""S5"", ""goods_name"": ""衬衫"", ""spec_name"": ""红""},
+            {""spec_id"": 6, ""spec_no"": ""S6"", ""goods_name"": ""衬衫"", ""spec_name"": ""蓝""}]}}", script);
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CLOSE GoodsSpecSelectWindow 1\nCALL goods.GoodsSpec.getAdapter [\"[5,6]\"]\nOPEN StockCostListEditWindow modal", output);
+        Assert.Contains("WINDOW StockCostListEditWindow \"录入成本\"\n  input[type=checkbox][field=defect] = false\n", output);
+        Assert.Contains("CALL finance.StockCost.batchAdjustPlannedPrice [\"[{\\\"warehouse_id\\\":null,\\\"spec_id\\\":\\\"5\\\",\\\"defect\\\":false,\\\"avg_cost\\\":\\\"6\\\",\\\"remark\\\":\\\"\\\"},"
+            + "{\\\"warehouse_id\\\":null,\\\"spec_id\\\":\\\"6\\\",\\\"defect\\\":false,\\\"avg_cost\\\":\\\"6\\\",\\\"remark\\\":\\\"\\\"}]\",1]\nCLOSE StockCostListEditWindow 1", output);
+        var many = string.Join(",", Enumerable.Range(1, 101).Select(i => "{\"spec_id\": " + i + ", \"spec_no\": \"S" + i + "\", \"goods_name\": \"g\", \"spec_name\": \"s\"}"));
+        output = HostRunner.Run("{\"calls\": {" + picked + "[" + many + "]}}", script);
+        Assert.Contains("ALERT 批量录入货品成本数量太多，单次录入最多100，请分批录入", output);
+        Assert.DoesNotContain("OPEN StockCostListEditWindow", output);
+    }
+
+    [Fact]
     public void PlannedCostsOpenInTheSavedModeAndEnterANewCostForTheChosenSpec()
     {
         var spec = @"[{""rec_id"": 6, ""spec_id"": 9, ""warehouse_id"": 0, ""defect"": 0, ""spec_no"": ""A1"", ""goods_name"": ""衬衫"", ""spec_name"": ""红""}]";
