@@ -36,6 +36,23 @@ public class GoodsBomTests
     }
 
     [Fact]
+    public void ProductionOrdersPrintInTheChosenSortAndGoodsTypeAndLogThePrint()
+    {
+        var template = "{`width`:100,`height`:30,`nodes`:[{`field`:`StaticText`,`desc`:``,`dtype`:``,`t`:``,`value`:`生产单`,`height`:5},"
+            + "{`field`:`process_no`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`单号:`,`height`:5}]}";
+        var output = HostRunner.Run(J("{'printers': ['P1'], 'calls': {" + Orders + ", 'setting.SysSetting.getBatch': {'json_value': '{}'},"
+            + "'setting.PrintTemplate.getAvailableByType': [{'id': 7, 'title': '生产单模板'}], 'setting.PrintTemplate.get': {'json': '" + template + "', 'is_disabled': 0},"
+            + "'process.Process.getPrintData': {'json_value': '[{`process_no`:`SC01`}]'}}}"),
+            "open ProcessMgrWindow", "click #btn_print", "check #process_list>tr[rec_id=5]", "set #print_process_sort_type 1", "set #print_process_goods_type 2",
+            "click #btn_print", "set #template_list 7", "click #btn_print", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择要打印的生产单单", output);
+        Assert.Contains("CALL setting.PrintTemplate.getAvailableByType [\"goods_process\"]", output);
+        Assert.Contains("CALL process.Process.getPrintData [\"[5]\",1,2]", output);
+        Assert.Contains("PRINT P1 生产单 page 1: 生产单 单号: SC01\nCALL process.Process.setPrintLog [\"[5]\"]\nALERT 打印完成", output);
+    }
+
+    [Fact]
     public void ProducingScalesMaterialsAndProductsByTheCountAndRefusesMoreDamagedThanProduced()
     {
         var output = HostRunner.Run(J("{'calls': {" + Orders + ","
