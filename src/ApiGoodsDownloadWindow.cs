@@ -119,7 +119,7 @@ namespace LorreZo.Control
             shopId = e.AttrInt("shop_id");
         }
 
-        [MouseEvent("[search=platform]", MOUSE_EVENTS.MOUSE_DOWN | MOUSE_EVENTS.DRAGGING)]
+        [MouseEvent("[search=platform]", (uint)(MouseEvents.DOWN | MouseEvents.DRAGGING))]
         private void OnClickPlatformSearch(Element e, MouseArguments evt)
         {
             // Only a press on the box's icon starts a search; clicks in the text area are ignored.
@@ -146,7 +146,7 @@ namespace LorreZo.Control
             }
         }
 
-        [MouseEvent("[search=shop]", MOUSE_EVENTS.MOUSE_DOWN | MOUSE_EVENTS.DRAGGING)]
+        [MouseEvent("[search=shop]", (uint)(MouseEvents.DOWN | MouseEvents.DRAGGING))]
         private void OnClickSearch(Element e, MouseArguments evt)
         {
             if (!evt.IsOnIcon) return;
@@ -237,7 +237,7 @@ namespace LorreZo.Control
             // Only the typed item list (the last branch) can be empty here.
             if(info == string.Empty) { Alert("请输入要下载的货品信息"); return; }
             IDictionary<string, object> res;
-            using (DB.Protect(confirm: true, time: time))
+            using (DB.Protect(true, time))
             {
                 res = (IDictionary<string, object>)DB.Call("goods.ApiGoods.downloadGoods", shopId, type, info);
             }

@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using static Htmlayout.BehaviorEvents;
-using static Htmlayout.Element.TYPE_CLASS;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Control;
@@ -74,7 +73,7 @@ namespace LorreZo.Control {
             // Each import is capped at 3000 rows and 39 characters per value.
             ExcelColumnImportParams param = new ExcelColumnImportParams() { Title = "导入平台货品ID", ColumnName = "货品ID", MaxCharCount = 39, MaxRowCount = 3000 };
             int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result == (int)Windows.RESULT.OK) {
+            if (result == IDOK) {
                 var query = this.ToQueryParam();
                 Q("#api_goods_list").DbBind("goods.ApiGoods.queryUnMatchGoods", query, param.ColumnData, null, null, null, null);
             }
@@ -83,7 +82,7 @@ namespace LorreZo.Control {
         private void OnClickSearchByOuterId() {
             ExcelColumnImportParams param = new ExcelColumnImportParams() { Title = "导入平台货品编号", ColumnName = "平台货品编号", MaxCharCount = 39, MaxRowCount = 3000 };
             int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result == (int)Windows.RESULT.OK) {
+            if (result == IDOK) {
                 var query = this.ToQueryParam();
                 Q("#api_goods_list").DbBind("goods.ApiGoods.queryUnMatchGoods", query, null, param.ColumnData, null, null, null);
             }
@@ -92,7 +91,7 @@ namespace LorreZo.Control {
         private void OnClickSearchBySpecOuterId() {
             ExcelColumnImportParams param = new ExcelColumnImportParams() { Title = "导入平台规格编码", ColumnName = "平台规格编码", MaxCharCount = 39, MaxRowCount = 3000 };
             int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result == (int)Windows.RESULT.OK) {
+            if (result == IDOK) {
                 var query = this.ToQueryParam();
                 Q("#api_goods_list").DbBind("goods.ApiGoods.queryUnMatchGoods", query, null, null, param.ColumnData, null, null);
             }
@@ -101,7 +100,7 @@ namespace LorreZo.Control {
         private void OnClickSearchByGoodsName() {
             ExcelColumnImportParams param = new ExcelColumnImportParams() { Title = "导入平台货品名称", ColumnName = "平台货品名称", MaxCharCount = 39, MaxRowCount = 3000 };
             int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result == (int)Windows.RESULT.OK) {
+            if (result == IDOK) {
                 var query = this.ToQueryParam();
                 Q("#api_goods_list").DbBind("goods.ApiGoods.queryUnMatchGoods", query, null, null, null, param.ColumnData, null);
             }
@@ -110,7 +109,7 @@ namespace LorreZo.Control {
         private void OnClickSearchBySpecName() {
             ExcelColumnImportParams param = new ExcelColumnImportParams() { Title = "导入平台规格名称", ColumnName = "平台规格名称", MaxCharCount = 39, MaxRowCount = 3000 };
             int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result == (int)Windows.RESULT.OK) {
+            if (result == IDOK) {
                 var query = this.ToQueryParam();
                 Q("#api_goods_list").DbBind("goods.ApiGoods.queryUnMatchGoods", query, null, null, null, null, param.ColumnData);
             }
@@ -282,7 +281,7 @@ namespace LorreZo.Control {
 			// only updated when the dialog returns OK.
 			ApiGoodsMatchParams param = new ApiGoodsMatchParams(){ apiGoodsId = selected.RecId(), match = true, url = selected.GetData("pic_url", string.Empty)};
             int result = this.DoModal<GoodsSpecMatchWindow, ApiGoodsMatchParams>(null, param);
-            if (result == (int)Windows.RESULT.OK) {
+            if (result == IDOK) {
 				selected.Field("goods_name").SetValue(param.goodsName, true);
 				selected.Field("goods_no").SetValue(param.goodsNo, true);
 				selected.Field("spec_name").SetValue(param.specName, true);
@@ -302,12 +301,12 @@ namespace LorreZo.Control {
 
         #region 平台规格编码，平台货品名称 列编辑弹窗
 
-        [MouseEvent("[field=spec_outer_id]", (uint)(HELEMENT_EVENTS.MOUSE_UP | HELEMENT_EVENTS.HANDLED))]
+        [MouseEvent("[field=spec_outer_id]", (uint)MouseEvents.UP | (uint)PHASE_MASK.HANDLED)]
         private void OnEditSpecOuterId(Element e) {
             buildPopup(e, 0);
         }
 
-        [MouseEvent("[field=goods_name]", (uint)(HELEMENT_EVENTS.MOUSE_UP | HELEMENT_EVENTS.HANDLED))]
+        [MouseEvent("[field=goods_name]", (uint)MouseEvents.UP | (uint)PHASE_MASK.HANDLED)]
         private void OnEditGoodsName(Element e) {
             buildPopup(e, 1);
         }
@@ -445,7 +444,7 @@ namespace LorreZo.Control {
             // cell. Cells are only updated when the user confirms.
             ApiGoodsMatchParams param = new ApiGoodsMatchParams() { match = false, goodsName = goodsName };
             int result = this.DoModal< GoodsSpecMatchWindow, ApiGoodsMatchParams>(null, param);
-            if (result == (int)Windows.RESULT.OK) {
+            if (result == IDOK) {
                 tr.Field("goods_name").SetValue(param.goodsName, true);
                 tr.Field("goods_no").SetValue(param.goodsNo, true);
                 tr.Field("spec_name").SetValue(param.specName, true);

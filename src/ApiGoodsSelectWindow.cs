@@ -103,7 +103,7 @@ namespace LorreZo.Control {
                 MaxCharCount = 39,
                 MaxRowCount = 3000
             };
-            if (this.DoModal<ExcelColumnImportWindow>(args: eciparam) == DIALOG_RESULT.OK) {
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, eciparam) == IDOK) {
                 var qparam = this.ToQueryParam(".flat_bar");
 
                 // This flag tells the query to treat the imported list as merchant codes.
@@ -121,7 +121,7 @@ namespace LorreZo.Control {
                 MaxCharCount = 39,
                 MaxRowCount = 3000
             };
-            if (this.DoModal<ExcelColumnImportWindow>(args: eciparam) == DIALOG_RESULT.OK) {
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, eciparam) == IDOK) {
                 var qparam = this.ToQueryParam(".flat_bar");
                 // Goods ids go in the fifth bind argument and spec ids in the sixth; the position
                 // selects which column the list filters.
@@ -138,7 +138,7 @@ namespace LorreZo.Control {
                 MaxCharCount = 39,
                 MaxRowCount = 3000
             };
-            if (this.DoModal<ExcelColumnImportWindow>(args: eciparam) == DIALOG_RESULT.OK) {
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, eciparam) == IDOK) {
                 var qparam = this.ToQueryParam(".flat_bar");
                 this.apiGoodsList.DbPageBind("goods.ApiGoods.query", qparam, null, null, null, eciparam.ColumnData);
                 this.addTitle();
@@ -195,7 +195,7 @@ namespace LorreZo.Control {
                     SpecId = ele.Field("spec_id").StringValue,
                 };
 
-                this.EndDialog(DIALOG_RESULT.OK);
+                this.EndDialog(IDOK);
                 return;
             }
 
@@ -303,7 +303,7 @@ namespace LorreZo.Control {
 
             args.RecIds = ids;
             args.GoodsInfos = apiInfos;
-            this.EndDialog(DIALOG_RESULT.OK);
+            this.EndDialog(IDOK);
         }
     }
 
@@ -346,7 +346,7 @@ namespace LorreZo.Control {
                 }
             });
             args.BriefInfos = goodsInfos;
-            this.EndDialog(DIALOG_RESULT.OK);
+            this.EndDialog(IDOK);
         }
 
     }

@@ -167,7 +167,7 @@ namespace LorreZo.Control
                 DB.Call("goods.ApiGoods.updateSynRule", args, rule_info);
             }
             Alert("设置成功！");
-            this.EndDialog(DLGRESULT.OK);
+            this.EndDialog(IDOK);
         }
 
         [Click("#btn_add_rule")]
@@ -199,7 +199,7 @@ namespace LorreZo.Control
             Q("[field=stock_syn_rule_no]").SetValue(String.Empty);
 
             TextInput ti = new TextInput() { Title = "请输入名称:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) != DLGRESULT.OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) != IDOK)
                 return;
             try
             {
@@ -387,7 +387,7 @@ namespace LorreZo.Control
             {
                 DB.Call("goods.AreaStockGoods.updateAreaGoodsSync", args.ApiGoodsIds, args.ApiWarehouseIds, rule_info);
             }
-            this.EndDialog(DLGRESULT.OK);
+            this.EndDialog(IDOK);
         }
     }
 
@@ -415,7 +415,7 @@ namespace LorreZo.Control
             if (f != null)
             {
                 f.Init(onSelectGoods);
-                f.ShowWindow(SHOW_WINDOW.SW_SHOW);
+                f.ShowWindow(SW_SHOW);
                 return f;
             }
             return owner.MakeWindow<ExportApiGoodsWindow, churParams>(null, new churParams()
@@ -558,7 +558,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = 3000
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ecip) == DLGRESULT.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ecip) == IDOK)
             {
                 // The anonymous object's goods_id = 1 and sys_goods_no = 1 mark which column the
                 // imported list matches. The other filters on screen are ignored for this search.
@@ -576,7 +576,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = 3000
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ecip) == DLGRESULT.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ecip) == IDOK)
             {
                 Q("#api_goods_list").DbPageBind("goods.ApiGoods.exportQuery", new { goods_type = Q("#goods_type").StringValue, sys_goods_no = 1 }, ecip.ColumnData);
             }
@@ -635,7 +635,7 @@ namespace LorreZo.Control
                     return;
             }
 
-            if (DoModal<SynRuleEditWindow, List<long>>(null, ids) == DLGRESULT.OK)
+            if (DoModal<SynRuleEditWindow, List<long>>(null, ids) == IDOK)
             {
                 Q("#api_goods_list").DbRefresh();
             }

@@ -487,8 +487,8 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSpecSelectParams param = new GoodsSpecSelectParams();
-            DialogResult result = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param);
-            if (result == DialogResult.OK)
+            int result = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param);
+            if (result == IDOK)
             {
                 try
                 {
@@ -519,8 +519,8 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
-            DialogResult result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param);
-            if (result == DialogResult.OK)
+            int result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param);
+            if (result == IDOK)
             {
                 try
                 {
@@ -559,7 +559,7 @@ namespace LorreZo.Control
         void OnInitPopupMenu(Element e)
         {
             var len = apiGoodsList.SelectMultipleCheck();
-            e.ForEach<Element>(el =>
+            e.ForEach(el =>
             {
                 el.ChangeState(len == 0, ElementState.STATE_DISABLED);
             }, "#mnu_syn_stock,#mnu_update_goods");
@@ -965,7 +965,7 @@ namespace LorreZo.Control
                 Value = LDB.Cfg.Get("upload_specno_check_match", false),
                 heighTitle = "123123"
             };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input, check }) != DialogResult.OK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input, check }) != IDOK)
             {
                 return;
             }
@@ -1042,7 +1042,7 @@ namespace LorreZo.Control
         private bool CheckAreaStockGoods()
         {
             bool isContainAreaGoods = false;
-            apiGoodsList.ForEach<Element>(delegate (Element tr)
+            apiGoodsList.ForEach(delegate (Element tr)
             {
                 int mask = tr.GetData("mask", 0);
                 if (isContainAreaGoods)
@@ -1314,7 +1314,7 @@ namespace LorreZo.Control
                     // a space is passed when there is no picture url.
                     if (matchType == 0)
                     {
-                        this.Q("#sys_goods_detail").ForEach<Element>(e => { e.SetValue(string.Empty); }, "[field]");
+                        this.Q("#sys_goods_detail").ForEach(e => { e.SetValue(string.Empty); }, "[field]");
                         ImageService.SetElement(this.Q("[field='pic_url']>picture"), picUrl.Length > 0 ? picUrl : " ");
                     }
                     else
@@ -1423,8 +1423,8 @@ namespace LorreZo.Control
         void OnClickSearchBySpecNo()
         {
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39, MaxRowCount = 3000 };
-            DialogResult result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result != DialogResult.OK)
+            int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
+            if (result != IDOK)
                 return;
             Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             // Spec codes go in the third bind argument, goods ids in the fifth and spec ids in the
@@ -1439,8 +1439,8 @@ namespace LorreZo.Control
         void OnClickSearchByGoodsID()
         {
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入货品ID", ColumnName = "货品ID", MaxCharCount = 39, MaxRowCount = 3000 };
-            DialogResult result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result != DialogResult.OK)
+            int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
+            if (result != IDOK)
                 return;
             Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             apiGoodsList.DbPageBind("goods.ApiGoods.query", queryParam, null, null, param.ColumnData, null);
@@ -1452,8 +1452,8 @@ namespace LorreZo.Control
         void OnClickSearchBySpecID()
         {
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入规格ID", ColumnName = "规格ID", MaxCharCount = 39, MaxRowCount = 3000 };
-            DialogResult result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result != DialogResult.OK)
+            int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
+            if (result != IDOK)
                 return;
             Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             apiGoodsList.DbPageBind("goods.ApiGoods.query", queryParam, null, null, null, param.ColumnData);
@@ -1592,7 +1592,7 @@ namespace LorreZo.Control
         void OnAreaGoodsRefStockTemplate()
         {
             List<long> goodsIds = new List<long>();
-            apiGoodsList.ForEach<Element>(delegate (Element tr)
+            apiGoodsList.ForEach(delegate (Element tr)
             {
                 goodsIds.Add(tr.LongRecId());
             }, ":root > tr:checked:not([hidden])");
@@ -1606,8 +1606,8 @@ namespace LorreZo.Control
                 return;
             }
             StockSyncTemplateSelectParam param = new StockSyncTemplateSelectParam() { type = 5 };
-            DialogResult result = this.DoModal<StockSyncTemplateSelectWindow, StockSyncTemplateSelectParam>(null, param);
-            if (result == DialogResult.OK)
+            int result = this.DoModal<StockSyncTemplateSelectWindow, StockSyncTemplateSelectParam>(null, param);
+            if (result == IDOK)
             {
                 if (param.templateIdList == null || param.templateIdList.Count == 0)
                 {
@@ -1759,8 +1759,8 @@ namespace LorreZo.Control
                 return;
             }
             AreaSyncRuleEditParam param = new AreaSyncRuleEditParam() { AreaRecIds = warehouseRuleids };
-            DialogResult result = this.DoModal<AreaSyncRuleEditWindow, AreaSyncRuleEditParam>(null, param);
-            if (result == DialogResult.OK)
+            int result = this.DoModal<AreaSyncRuleEditWindow, AreaSyncRuleEditParam>(null, param);
+            if (result == IDOK)
             {
                 RefreshGoodsAndRules(goodsTr.LongRecId());
             }
@@ -1773,7 +1773,7 @@ namespace LorreZo.Control
         {
             int shopId = 0;
             List<long> goodsIds = new List<long>();
-            apiGoodsList.ForEach<Element>(delegate (Element tr)
+            apiGoodsList.ForEach(delegate (Element tr)
             {
                 int trShopId = tr.GetData("shop_id", 0);
                 // The first checked row fixes the shop; any other shop aborts with an alert
@@ -1804,9 +1804,9 @@ namespace LorreZo.Control
                 BindSQL = "setting.OuterCodeMap.getWarehouseListByShopId",
                 BindArgs = new object[] { shopId }
             };
-            DialogResult result;
+            int result;
             result = this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input });
-            if (result == DialogResult.OK)
+            if (result == IDOK)
             {
                 // A null value means no warehouse was picked; the ids are copied into a new list.
                 if (input.Value == null)
@@ -1820,7 +1820,7 @@ namespace LorreZo.Control
                     ApiWarehouseIds = new List<int>(input.Value)
                 };
                 result = this.DoModal<AreaSyncRuleEditWindow, AreaSyncRuleEditParam>(null, param);
-                if (result == DialogResult.OK)
+                if (result == IDOK)
                 {
                     RefreshGoodsAndRules(goodsIds);
                 }

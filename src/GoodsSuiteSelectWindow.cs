@@ -60,7 +60,7 @@ namespace LorreZo.Control
                         e.Bind(s, "suite_id", "goods.GoodsSuite.batchQuery");
                         if (args.WithNumber && args.Numbers != null && args.Numbers.Count > count)
                         {
-                            e.Field("goods_num").SetValue(args.Numbers[count].ToGoodsNum(), true);
+                            e.Field("goods_num").SetValue(ModelUtils.ToGoodsNum(args.Numbers[count]), true);
                         }
                         count++;
                     }

@@ -59,7 +59,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<String, Object> q = ToQueryParam(this, ".flat_bar", "[qp]");
+            Dictionary<String, Object> q = this.ToQueryParam(".flat_bar", "[qp]");
 
             // Unlike the list window, type is always sent, including 0.
             q["type"] = this.type;

@@ -71,7 +71,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<String, Object> q = ToQueryParam(this, ".flat_bar", "[qp]");
+            Dictionary<String, Object> q = this.ToQueryParam(".flat_bar", "[qp]");
             // Type is sent only when positive; with 0 the query runs without a type filter.
             if (this.args > 0)
             {
@@ -108,7 +108,7 @@ namespace LorreZo.Control
 
             // 模态显示策略模版编辑窗口
             StockSyncTemplateEditParam param = new StockSyncTemplateEditParam() { Type = this.args };
-            int result = DoModal<StockSyncTemplateEditWindow, StockSyncTemplateEditParam>(param: param);
+            int result = DoModal<StockSyncTemplateEditWindow, StockSyncTemplateEditParam>(null, param);
 
             // 刷新列表
             if (result == 1)
@@ -144,7 +144,7 @@ namespace LorreZo.Control
 
             // 模态显示策略模版编辑窗口
             StockSyncTemplateEditParam param = new StockSyncTemplateEditParam() { RecId = templateId, Type = this.args };
-            int result = DoModal<StockSyncTemplateEditWindow, StockSyncTemplateEditParam>(param: param);
+            int result = DoModal<StockSyncTemplateEditWindow, StockSyncTemplateEditParam>(null, param);
 
             // 刷新列表
             if (result == 1)
@@ -176,7 +176,7 @@ namespace LorreZo.Control
             }
 
             // 模态显示批量修改窗口
-            int result = DoModal<StockSyncTemplateBatchEditWindow, List<int>>(param: templateIdList);
+            int result = DoModal<StockSyncTemplateBatchEditWindow, List<int>>(null, templateIdList);
 
             // 刷新列表
             if (result == 1)
@@ -302,7 +302,7 @@ namespace LorreZo.Control
 
 
             // Anything but 1 from the input dialog means cancelled, so nothing is updated.
-            if (this.DoModal<TextInputWindow, InputField[]>(param: new InputField[] { selectInput, selectInput2 }) != 1) return;
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { selectInput, selectInput2 }) != 1) return;
 
             int coopNo = selectInput.Value;
             int[] provinceId = selectInput2.Value;
@@ -352,7 +352,7 @@ namespace LorreZo.Control
                templateId = -templateId;
            }
            StockSynWarehousePercentParams param = new StockSynWarehousePercentParams() { type = this.args, ruleId = templateId };
-           int result = DoModal<StockSynWarehousePercentWindow, StockSynWarehousePercentParams>(param: param);
+           int result = DoModal<StockSynWarehousePercentWindow, StockSynWarehousePercentParams>(null, param);
         }
         #endregion
     }

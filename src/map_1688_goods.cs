@@ -67,7 +67,7 @@ namespace LorreZo.Control
             if (acctList.Count == 0)
             {
                 Purchase1688ErrorTipsParam param=new Purchase1688ErrorTipsParam();
-                if (DoModal<Purchase1688ErrorTipsWindow, Purchase1688ErrorTipsParam>(null, param) == DialogResult.OK)
+                if (DoModal<Purchase1688ErrorTipsWindow, Purchase1688ErrorTipsParam>(null, param) == IDOK)
                 {
                     accountId = param.accountId;
                 }
@@ -247,7 +247,7 @@ namespace LorreZo.Control
                 param.data = datas;
                 param.accountId = accountId;
                 param.apiProviderInfo = apiProviderInfo;
-                if (DoModal<Purchase1688ErrorTipsWindow, Purchase1688ErrorTipsParam>(null, param) == DialogResult.OK)
+                if (DoModal<Purchase1688ErrorTipsWindow, Purchase1688ErrorTipsParam>(null, param) == IDOK)
                     reset();
             }
             

@@ -50,7 +50,7 @@ namespace LorreZo
                         {
                             specNo = barcode
                         };
-                        if (BaseWindow<bool>.DoModal<GoodsSpecMoreSelectWindow, GoodsSpecSelectMoreParams>(window, null, param) != (int)DialogResult.OK)
+                        if (BaseWindow<bool>.DoModal<GoodsSpecMoreSelectWindow, GoodsSpecSelectMoreParams>(window, null, param) != Window.IDOK)
                             throw new IgnoreException();
                         return new GoodsBriefInfo
                         {
@@ -80,7 +80,7 @@ namespace LorreZo
                     Barcode = barcode,
                     ExcludeSN = excludeSN
                 };
-                if (BaseWindow<bool>.DoModal<GoodsBarcodeSelectWindow, GoodsBarcodeSelectParams>(window, null, param) != (int)DialogResult.OK)
+                if (BaseWindow<bool>.DoModal<GoodsBarcodeSelectWindow, GoodsBarcodeSelectParams>(window, null, param) != Window.IDOK)
                     throw new IgnoreException();
                 return param.BriefInfo;
             }
@@ -146,7 +146,7 @@ namespace LorreZo
                     ExcludeSN = excludeSN,
                     IsPackage =true
                 };
-                if (BaseWindow<bool>.DoModal<GoodsBarcodeSelectWindow, GoodsBarcodeSelectParams>(window, null, param) != (int)DialogResult.OK)
+                if (BaseWindow<bool>.DoModal<GoodsBarcodeSelectWindow, GoodsBarcodeSelectParams>(window, null, param) != Window.IDOK)
                     throw new IgnoreException();
                 return param.BriefInfo;
             }
