@@ -657,10 +657,10 @@ namespace LorreZo.Control
                 if ((mask & 4) != 0)
                 {
                     isContainAreaGoods = true;
-                    return false;
+                    return true;
                 }
                 else
-                    return true;
+                    return false;
             }, ":root > tr:checked:not([hidden])");
 
             return isContainAreaGoods;

@@ -1037,7 +1037,7 @@ namespace LorreZo.Control
 
         /// <summary>
         /// Returns true as soon as a visible checked row has mask bit 4 set, which this window
-        /// treats as area-stock goods; returning false stops the row loop.
+        /// treats as area-stock goods; the callback's true stops the row loop.
         /// </summary>
         private bool CheckAreaStockGoods()
         {
@@ -1052,9 +1052,9 @@ namespace LorreZo.Control
                 if ((mask & 4) != 0)
                 {
                     isContainAreaGoods = true;
-                    return false;
+                    return true;
                 }
-                return true;
+                return false;
             }, ":root > tr:checked:not([hidden])");
             return isContainAreaGoods;
         }

@@ -104,14 +104,44 @@ namespace Host
         // opener in the program would hand it.
         static object ListArgs(string cls, object args)
         {
+            TypedFields(cls, args);
             var list = args as System.Collections.Generic.List<object>;
-            var t = list == null ? null : (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
+            var t = list == null && !(args is IConvertible) ? null : (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
             for (; t != null && !(t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseWindow`1"); t = t.BaseType) ;
             var want = t == null ? null : t.GetGenericArguments()[0];
-            if (want == null || !want.IsGenericType || want.GetGenericTypeDefinition() != typeof(System.Collections.Generic.List<>)) return args;
+            // A number given to a screen whose args are another number type (a long id) is handed in as that type.
+            if (want != null && want.IsPrimitive && args is IConvertible && !(args is string)) return Convert.ChangeType(args, want);
+            if (want == null || list == null || !want.IsGenericType || want.GetGenericTypeDefinition() != typeof(System.Collections.Generic.List<>)) return args;
+            return TypedList(list, want);
+        }
+        static System.Collections.IList TypedList(System.Collections.Generic.List<object> list, Type want)
+        {
             var typed = (System.Collections.IList)Activator.CreateInstance(want);
             foreach (var x in list) typed.Add(Convert.ChangeType(x, want.GetGenericArguments()[0]));
             return typed;
+        }
+        // An args object's list given for a field that is a typed list or array (List<int>, int[]...) is handed in as that type.
+        static void TypedFields(string cls, object args)
+        {
+            var map = args as System.Collections.Generic.Dictionary<string, object>;
+            if (map == null) return;
+            var t = (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
+            for (; t != null && !(t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseWindow`1"); t = t.BaseType) ;
+            if (t == null) return;
+            foreach (var key in new System.Collections.Generic.List<string>(map.Keys)) {
+                var f = t.GetGenericArguments()[0].GetField(key);
+                var list = map[key] as System.Collections.Generic.List<object>;
+                // A number given for a field of another number type (a long id) is handed in as that type.
+                if (f != null && f.FieldType.IsPrimitive && map[key] is IConvertible && map[key].GetType() != f.FieldType) map[key] = Convert.ChangeType(map[key], f.FieldType);
+                if (f == null || list == null) continue;
+                if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>))
+                    map[key] = TypedList(list, f.FieldType);
+                else if (f.FieldType.IsArray) {
+                    var a = Array.CreateInstance(f.FieldType.GetElementType(), list.Count);
+                    for (int i = 0; i < list.Count; i++) a.SetValue(Convert.ChangeType(list[i], f.FieldType.GetElementType()), i);
+                    map[key] = a;
+                }
+            }
         }
 
         static void Command(string line)
