@@ -167,8 +167,6 @@ namespace LorreZo.Control
                 throw new AlertException("您已选择了相同的映射");
             }
 
-            selectedMap.Add(spacNo + ":" + apiSpecName);
-
 
             //比率设置
 
@@ -183,6 +181,8 @@ namespace LorreZo.Control
             {
                 throw new AlertException("数量必须为大于0的整数");
             }
+
+            selectedMap.Add(spacNo + ":" + apiSpecName);
 
             addDict.Add("sys_spec_no", spacNo);
             addDict.Add("api_spec_name", apiSpecName);
