@@ -96,12 +96,13 @@ public class GoodsApiTests
             ""setting.strategy.StockSyncTemplate.get"": {""rec_id"": 4, ""rule_no"": ""R4"", ""rule_name"": ""华东"", ""stock_syn_mask"": 5, ""stock_syn_warehouses"": ""1"", ""stock_syn_percent"": 100, ""api_warehouse_list"": ""3""}}}",
             "open StockSyncTemplateWindow 2", "set [qp=rule_name] 华", "click #btn_search", "click #btn_add_template",
             "set [field=rule_no] R9", "set [field=rule_name] 西北", "set [field=stock_syn_percent] 100", "click #btn_save",
-            "set widget[field=stock_syn_warehouses] 1", "click #btn_save", "set widget[field=api_warehouse_list] 3", "check widget[stock=2]", "click #btn_save",
-            "check #template_list>tr[rec_id=4]", "dblclick #template_list>tr[rec_id=4]", "dump #condition", "click #btn_save",
+            "set widget[field=stock_syn_warehouses] 1", "click #btn_save", "set widget[field=shop_list] 1", "click #btn_save", "set widget[field=api_warehouse_list] 3", "check widget[stock=2]", "click #btn_save",
+            "check #template_list>tr[rec_id=4]", "dblclick #template_list>tr[rec_id=4]", "dump #condition", "set widget[field=shop_list] 1", "click #btn_save",
             "check #template_list>tr[rec_id=7]", "answer no", "click #btn_delete_template", "click #btn_delete_template", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL setting.strategy.StockSyncTemplate.areaQuery [\"{\\\"rule_name\\\":\\\"\\\\u534e\\\",\\\"type\\\":2}\"]", output);
         Assert.Contains("ALERT 仓库不能为空！", output);
+        Assert.Contains("ALERT 店铺不能为空", output);
         Assert.Contains("ALERT 平台仓库不能为空", output);
         Assert.Contains("CALL setting.strategy.StockSyncTemplate.insertOrUpdate [0,\"{\\\"rule_no\\\":\\\"R9\\\",", output);
         Assert.Contains("\\\"api_warehouse_list\\\":[3],\\\"stock_syn_warehouses\\\":[1],\\\"stock_syn_mask\\\":2,", output);

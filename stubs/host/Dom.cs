@@ -170,8 +170,9 @@ namespace Host
             F("HTMLayoutGetElementUID", (e, a) => { Out(a[1], I(H(e))); return 0; });
             F("HTMLayoutGetElementByUID", a => { Out(a[2], E(a[1]) == null ? IntPtr.Zero : a[1]); return 0; });
             F("HTMLayoutGetElementType", (e, a) => { Out(a[1], Utf8(e.LocalName)); return 0; });
-            // A select's text is its caption and options, one a line.
-            F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(IsSelect(e) ? string.Join("\r\n", e.Children.Select(c => c.TextContent.Trim())) : e.TextContent)); return 0; });
+            // A select's text is its caption and options, one a line; an input's text is its value (a checkbox's or radio's is its label).
+            F("HTMLayoutGetElementInnerText16", (e, a) => { Out(a[1], Uni(IsSelect(e) ? string.Join("\r\n", e.Children.Select(c => c.TextContent.Trim()))
+                : IsEdit(e) && !IsToggle(e) && e.LocalName != "textarea" ? ValueText(e) : e.TextContent)); return 0; });
             F("HTMLayoutControlGetValue", (e, a) => { Out(a[1], Uni(Json.Write(GetValue(e)))); return 0; });
             F("HTMLayoutControlSetValue", (e, a) => { SetValue(e, Json.Read(WStr(a[1]))); return 0; });
             F("HTMLayoutSwapElements", (e, a) => {
@@ -393,14 +394,22 @@ namespace Host
 
         // ---- states ----
         // A view or print document read from its file and prepared.
+        // The engine's <plaintext> is an edit box that ends at </plaintext>; the HTML parser would take all that follows as its text.
+        static readonly Regex plaintextTag = new Regex(@"<(/?)plaintext\b", RegexOptions.IgnoreCase);
         public static IDocument Load(string path)
         {
-            var doc = parser.ParseDocument(System.IO.File.ReadAllText(path));
+            var doc = parser.ParseDocument(plaintextTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-plaintext"));
             Prepare(doc.DocumentElement);
             return doc;
         }
         static void Prepare(IElement root)
         {
+            foreach (var p in WithSelf(root, "hl-plaintext").ToList()) {
+                var n = p.Owner.CreateElement("plaintext");
+                foreach (var a in p.Attributes) n.SetAttribute(a.Name, a.Value);
+                foreach (var c in p.ChildNodes.ToList()) n.AppendChild(c);
+                p.Replace(n);
+            }
             // The engine keeps table rows straight in the table (":root > tr"): the tbody that the HTML parser adds goes.
             foreach (var b in WithSelf(root, "tbody").Where(b => b.Attributes.Length == 0 && b.ParentElement != null).ToList()) {
                 foreach (var c in b.ChildNodes.ToList()) b.ParentElement.InsertBefore(c, b);
@@ -430,6 +439,9 @@ namespace Host
                 if ((clear & (1u << i)) != 0) e.RemoveAttribute("hl-" + States[i]);
                 if ((set & (1u << i)) != 0) e.SetAttribute("hl-" + States[i], "");
             }
+            // An option checked by the program is chosen in its select, as a click would choose it (a tree's checks are marks of their own).
+            var select = e.LocalName == "option" && (set & (1u << 6)) != 0 && e.ParentElement != null ? e.ParentElement.Closest("select,widget") : null;
+            if (select != null && IsSelect(select) && !Multiple(select) && select.GetAttribute("type") != "tree") Choose(select, e);
         }
         public static string StateNames(IElement e)
         {
@@ -465,19 +477,23 @@ namespace Host
         {
             return e.LocalName == "select" || (e.LocalName == "widget" && (Type(e) == "select" || IsDropdown(e) || (Type(e) == "" && e.HasAttribute("multiple"))));
         }
+        // Several choices: [multiple], or the program's dropdown of checks (class dd_checks, as MultipleSelectInput makes it).
+        static bool Multiple(IElement e) { return e.HasAttribute("multiple") || e.ClassList.Contains("dd_checks"); }
         static bool IsDropdown(IElement e) { return e.LocalName == "widget" && Type(e) == "select-dropdown"; }
-        // A dropdown shows the text of its chosen option in its first child, a caption.
+        // A dropdown shows the text of its chosen option in its first child, a caption, which carries the option's data-* attributes.
         static void Caption(IElement e)
         {
             var c = e.Children.FirstOrDefault(x => x.LocalName == "caption");
             if (c == null) { c = e.Owner.CreateElement("caption"); e.Prepend(c); }
             var o = SelectedOption(e);
             c.TextContent = o == null ? "" : o.TextContent.Trim();
+            foreach (var a in c.Attributes.Where(x => x.Name.StartsWith("data-")).Select(x => x.Name).ToList()) c.RemoveAttribute(a);
+            if (o != null) foreach (var a in o.Attributes.Where(x => x.Name.StartsWith("data-"))) c.SetAttribute(a.Name, a.Value);
         }
         static int CtlType(IElement e)
         {
             var t = Type(e);
-            if (IsSelect(e)) return e.HasAttribute("multiple") ? 8 : t == "dropdown" || IsDropdown(e) ? 9 : 7;
+            if (IsSelect(e)) return Multiple(e) ? 8 : t == "dropdown" || IsDropdown(e) ? 9 : 7;
             switch (e.LocalName) {
             case "input":
             case "widget":
@@ -505,7 +521,7 @@ namespace Host
         // A click on an option: in a select of several choices it toggles, otherwise it becomes the only checked option.
         public static void Choose(IElement select, IElement option)
         {
-            if (select.HasAttribute("multiple")) Set(option, "checked", !Has(option, "checked"));
+            if (Multiple(select)) Set(option, "checked", !Has(option, "checked"));
             else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
             values.Remove(select);
             // A tree's chosen item is also its current one.
@@ -525,7 +541,7 @@ namespace Host
                 // Several choices give an array of the checked options' values (numbers where they are numbers), or null;
                 // one choice gives its option's value, a number where it is one.
                 Func<IElement, object> optionValue = o => { var t = o.GetAttribute("value") ?? o.TextContent; int n; return int.TryParse(t, out n) ? (object)n : t; };
-                if (e.HasAttribute("multiple")) {
+                if (Multiple(e)) {
                     var all = e.QuerySelectorAll("option[hl-checked]").Select(optionValue).ToList();
                     return all.Count == 0 ? null : all;
                 }
@@ -542,6 +558,9 @@ namespace Host
                 int i; return int.TryParse(s, out i) ? (object)i : null;
             case "decimal": case "currency": case "numeric":
                 decimal d; return decimal.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out d) ? (object)d : null;
+            // An empty date or time edit gives the engine's all-zero value.
+            case "date": return s == "" ? "0000-00-00" : s;
+            case "time": return s == "" ? "00:00:00" : s;
             }
             return s;
         }
@@ -563,11 +582,15 @@ namespace Host
                 }
                 var list = v as System.Collections.IEnumerable;
                 var wanted = new HashSet<string>(list != null && !(v is string) ? list.Cast<object>().Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))
-                    : e.HasAttribute("multiple") ? s.Split(',') : new[] { s });
+                    : Multiple(e) ? s.Split(',') : new[] { s });
                 foreach (var o in e.QuerySelectorAll("option")) Set(o, "checked", wanted.Contains(o.GetAttribute("value") ?? o.TextContent));
                 // A value that none of its options has leaves a select of one choice with none chosen.
-                if (!e.HasAttribute("multiple") && e.QuerySelector("option[hl-checked]") == null) values[e] = null; else values.Remove(e);
+                if (!Multiple(e) && e.QuerySelector("option[hl-checked]") == null) values[e] = null; else values.Remove(e);
                 if (IsDropdown(e)) Caption(e);
+            } else if (e.LocalName == "form" && v is IDictionary<string, object>) {
+                // A form given an object takes each value into its element of that name, as the engine's form does.
+                foreach (var kv in (IDictionary<string, object>)v)
+                    foreach (var c in e.QuerySelectorAll("[name]").Where(x => x.GetAttribute("name") == kv.Key)) SetValue(c, kv.Value);
             } else if (e.LocalName == "textarea") {
                 e.TextContent = s;
             } else if (e.LocalName == "input" || e.LocalName == "widget") {
