@@ -174,15 +174,16 @@ public class GoodsApiTests
     }
 
     [Fact]
-    public void ExportFiltersFollowTheGoodsTypeAndSelectionIsRequired()
+    public void ExportOpensForTheListsShopAndShowsTheChosenGoodsInTheList()
     {
-        var output = HostRunner.Run(@"{""calls"": {""goods.ApiGoods.exportQuery"": [{""rec_id"": 5, ""goods_id"": ""g1""}]}}",
-            "open ExportApiGoodsWindow {\"shopids\":[1,2]}", "click #goods_type>option[value=0]", "dump [qp=class_id]",
-            "click #btn_search", "click #btn_seleted", "quit");
+        var output = HostRunner.Run(@"{""calls"": {" + Shops + @", ""goods.ApiGoods.getStockFailNum"": {""json_value"": ""0""}, ""goods.ApiGoods.exportQuery"": [{""rec_id"": 5, ""goods_id"": ""g1""}]}}",
+            "open ApiGoodsWindow", "set #one_shop 2", "click #btn_export", "click #goods_type>option[value=0]", "dump [qp=class_id]",
+            "click #btn_search", "click #btn_seleted", "check #api_goods_list>tr[rec_id]", "click #btn_seleted", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.Contains("CALL goods.ApiGoods.exportQuery [\"{\\\"shop_id\\\":\\\"1,2\\\",\\\"goods_type\\\":\\\"0,1\\\",\\\"contain_picture\\\":\\\"-1\\\"}\",null]", output);
+        Assert.Contains("CALL goods.ApiGoods.exportQuery [\"{\\\"shop_id\\\":\\\"2\\\",\\\"goods_type\\\":\\\"0,1\\\",\\\"contain_picture\\\":\\\"-1\\\"}\",null]", output);
         Assert.Contains("input[type=text][qp=class_id] =  {disabled}", output);
         Assert.Contains("ALERT 请选择要操作的货品", output);
+        Assert.Contains("CALL goods.ApiGoods.query [\"{}\",null,\"[5]\",null,null]", output);
     }
 
     [Fact]
@@ -247,5 +248,23 @@ public class GoodsApiTests
         Assert.Contains("ALERT 数量必须为大于0的整数", output);
         Assert.Contains("ALERT 您已选择了相同的映射", output);
         Assert.Contains("CALL purchase.ProviderGoods.save1688Goods [\"[{\\\"api_spec_name\\\":\\\"\\\\u5927\\\\u53f7\\\",\\\"ratio\\\":\\\"2/1\\\",\\\"sys_spec_id\\\":\\\"3\\\",\\\"api_spec_id\\\":\\\"k1\\\",\\\"img_url\\\":\\\"u\\\",\\\"price\\\":\\\"2.5\\\",\\\"cargo_number\\\":\\\"c1\\\"}]\",4,\"11\",\"http://x\",\"杯子\"]", output);
+    }
+
+    [Fact]
+    public void AnUnbound1688ProviderIsCreatedFromItsShopDomainWithTheMappedGoods()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""goods.GoodsSpec.querySysSpecFor1688"": [{""rec_id"": 3, ""spec_id"": 3, ""spec_no"": ""A1""}],
+            ""setting.PurchasePlatform.query1688PurchaseAccount"": {""json_value"": ""[7]""},
+            ""purchase.ProviderGoods.save1688GoodsForNotProvider"": {""json_value"": ""{\""provider_name\"":\""杯厂\""}""},
+            ""purchase.ProviderGoods.parse1688Url"": {""json_value"": ""{\""spec_list\"":[{\""spec_id\"":\""k1\"",\""spec_name\"":\""大号\"",\""price\"":2.5,\""cargo_number\"":\""c1\"",\""image_url\"":\""u\""}],\""product_id\"":11,\""member_id\"":\""m\"",\""subject\"":\""杯子\"",\""bind_sys_provider\"":false}""}}}",
+            "open Map1688GoodsWindow {\"sysSpecIdList\":[3]}", "set \"[qp='1688_url']\" http://x", "click #btn_parse_url", "check #sys_spec_list>tr[rec_id=3]",
+            "check #api_spec_list>tr:nth-child(2)", "click #confirm_select", "click #save", "dump #tips_msg", "click #btn_left", "click #btn_ok", "set edit cup.1688.com", "click #btn_ok", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("span#tips_msg \"当前1688供应商未绑定系统供应商\"", output);
+        Assert.Contains("ALERT 请输入有效值", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL purchase.ProviderGoods.save1688GoodsForNotProvider"));
+        Assert.Contains("CALL purchase.ProviderGoods.save1688GoodsForNotProvider [\"[{\\\"api_spec_name\\\":\\\"\\\\u5927\\\\u53f7\\\",\\\"ratio\\\":\\\"1/1\\\",\\\"sys_spec_id\\\":\\\"3\\\",\\\"api_spec_id\\\":\\\"k1\\\"", output);
+        Assert.Contains("\",null,7,\"{\\\"product_id\\\":\\\"11\\\",\\\"product_url\\\":\\\"http://x\\\",", output);
+        Assert.Contains(",\"cup.1688.com\"]\nOPEN MessageWindow modal", output);
     }
 }
