@@ -23,6 +23,27 @@ public class GoodsApiTests
     }
 
     [Fact]
+    public void DetailTabsFollowTheClickedGoodsAndPictureUpdatesAnswerTheirPushMessages()
+    {
+        var output = HostRunner.Run(@"{""calls"": {" + Shops + @", ""goods.ApiGoods.getStockFailNum"": {""json_value"": ""0""},
+            ""goods.ApiGoods.query"": [{""rec_id"": 5, ""match_target_type"": 1, ""match_target_id"": 21, ""pic_url"": ""http://p/5.jpg""}],
+            ""goods.GoodsSpec.get"": {""spec_no"": ""A1"", ""goods_name"": ""衫""}, ""goods.ApiGoods.get"": {""stock_syn_rule_no"": ""R1""}}}",
+            "open ApiGoodsWindow", "check #api_goods_list>tr[rec_id=5]", "click #api_goods_list>tr[rec_id=5]", "dump #sys_goods_detail",
+            "click [panel=syn_rule]", "dump #syn_rule_detail", "click #mnu_update_pic_url",
+            "push {\"type\":36,\"status\":-1}", "push {\"type\":36,\"status\":-2,\"msg\":\"图片太大\"}", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL goods.GoodsSpec.get [21,1]\nHOST ImageService.SetElement [\"<picture id=\\\"img\\\">\",\"http://p/5.jpg\",false]", output);
+        Assert.Contains("span[field=spec_no] \"A1\"", output);
+        Assert.Contains("span[field=is_suite] \"否\"", output);
+        Assert.Contains("CALL goods.ApiGoods.get [5]", output);
+        Assert.Contains("span[field=stock_syn_rule_no] \"R1\"", output);
+        Assert.Contains("CALL goods.ApiGoods.updateGoodsPic [\"[5]\",0]", output);
+        Assert.Contains("CONFIRM 上一次更新正在执行中，是否中止并更新当前选中的平台货品图片 -> yes", output);
+        Assert.Contains("CALL goods.ApiGoods.updateGoodsPic [\"[5]\",1]", output);
+        Assert.Contains("ALERT 图片太大", output);
+    }
+
+    [Fact]
     public void DownloadNeedsAShopAndAWayAndKeepsDateRangesWithinThirtyDays()
     {
         var output = HostRunner.Run(@"{""calls"": {""setting.Shop.platformList"": [{""platform_id"": 0, ""name"": ""线下""}, {""platform_id"": 1, ""name"": ""淘宝""}, {""platform_id"": 3, ""name"": ""京东""}],
@@ -132,6 +153,15 @@ public class GoodsApiTests
         Assert.Contains("CALL setting.strategy.StockSyncTemplate.areaTemplateQuery [\"{\\\"type\\\":5}\"]", output);
         Assert.Contains("ALERT 请选择选中的策略", output);
         Assert.Contains("CLOSE StockSyncTemplateSelectWindow", output);
+    }
+
+    [Fact]
+    public void SteppedStockNoticeOpensTheTemplateListOfEveryType()
+    {
+        var output = HostRunner.Run("{}", "open StartEchelonNoticeWindow \"\"", "click #go", "dump #btn_warehouse_percent", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CLOSE StartEchelonNoticeWindow\nOPEN StockSyncTemplateWindow\nCALL setting.strategy.StockSyncTemplate.query [\"{}\"]", output);
+        Assert.Contains("button#btn_warehouse_percent[style=display:none] \"", output);
     }
 
     [Fact]
