@@ -56,7 +56,8 @@ namespace Host
         static string Window_GetRawInputDeviceName(IntPtr device) { return "scanner"; }
         // A window already closed ignores a second EndDialog.
         static void Window_EndDialog(Window self, int code) { var w = Windows.Of(self); if (w != null) Windows.Close(w, code); }
-        static bool Window_ShowWindow(Window self, int show) { return true; }
+        // SW_HIDE hides a window (a hook stays as it is); any other show makes it visible again.
+        static bool Window_ShowWindow(Window self, int show) { var w = Windows.Of(self); if (w != null && w.HookOf == null) w.Hidden = show == Window.SW_HIDE; return true; }
         static void Window_SetWindowSize(Window self, int w, int h, int l, int t) { }
         static bool Window_Validate(Window self, string selector, bool skipHidden)
         {
@@ -149,7 +150,8 @@ namespace Host
         {
             var ps = Json.Read(psJson);
             var row = ps is IDictionary<string, object> ? DB.Row(sql, ps) : DB.Row(sql, ((IEnumerable)ps).Cast<object>().ToArray());
-            if (row != null) BindRow(Dom.E(self.Handle()), row, null, null);
+            // An element bound by its own call takes its rec_id too (from rec_id or id), as a bound form does.
+            if (row != null) BindRow(Dom.E(self.Handle()), row, row.ContainsKey("rec_id") ? "rec_id" : "id", null);
         }
         // Fills the [field] elements inside e from the row; rec_id and the named attributes go on e itself.
         public static void BindRow(IElement e, IDictionary<string, object> row, string recIdKey, string[] attrs)
