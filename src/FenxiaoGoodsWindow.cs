@@ -137,14 +137,14 @@ namespace LorreZo.Control
             }
 
             // The calculation uses only the first checked goods row.
-            DoModal(className: "StockSyncTryCalcWindow", initParams: eSelected.LongRecId());
+            DoModal<StockSyncTryCalcWindow, long>(null, eSelected.LongRecId());
         }
         [Click("#btn_sync_template")]
         private void OnStockSyncTemplate(Element btn)
         {
             // Mode 4 opens the template window in stock-sync template mode. Afterwards the
             // template list is reloaded to show any changes.
-            DoModal(className: "StockSyncTemplateWindow", initParams: 4); //以库存同步模版页面模式打开
+            DoModal<StockSyncTemplateWindow, int>(null, 4); //以库存同步模版页面模式打开
             Q("[name='stock_template_list']").DbRefresh();
         }
         [Command("#manual_delete")]

@@ -156,12 +156,14 @@ public class GoodsApiTests
     }
 
     [Fact]
-    public void SteppedStockNoticeOpensTheTemplateListOfEveryType()
+    public void TemplateListsOpenFromTheSteppedStockNoticeAndTheFenxiaoGoods()
     {
-        var output = HostRunner.Run("{}", "open StartEchelonNoticeWindow \"\"", "click #go", "dump #btn_warehouse_percent", "quit");
+        var output = HostRunner.Run("{}", "open StartEchelonNoticeWindow \"\"", "click #go", "dump #btn_warehouse_percent",
+            "open FenxiaoGoodsWindow", "click #btn_sync_template", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CLOSE StartEchelonNoticeWindow\nOPEN StockSyncTemplateWindow\nCALL setting.strategy.StockSyncTemplate.query [\"{}\"]", output);
         Assert.Contains("button#btn_warehouse_percent[style=display:none] \"", output);
+        Assert.Contains("OPEN StockSyncTemplateWindow modal\nCALL fenxiao.sync.FenxiaoStockSyncRule.templateQuery [\"{\\\"type\\\":4}\"]", output);
     }
 
     [Fact]
