@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Htmlayout;
+using CommonUtil;
 using LorreZo.Model;
 
 namespace LorreZo.Control

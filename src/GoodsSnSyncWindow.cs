@@ -36,7 +36,7 @@ namespace LorreZo.Control
             };
             // The selector fills SpecIds in the shared sargs object; anything but OK aborts
             // without a change.
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, sargs) != (int)CommandId.IDOK) return;
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, sargs) != IDOK) return;
             var specIds = sargs.SpecIds;
             // Flag 1 adds the specs to the sync list; 0 removes them.
             DB.Call("goods.GoodsSpec.adjustSyncSecondSnGoods",specIds,1);

@@ -46,7 +46,7 @@ namespace LorreZo.Control
 
             // Only an OK result saves; cancelling leaves the stored shop and warehouse scope
             // unchanged.
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { shop, warehouse, remark }, "打标订单范围") == (int)DialogResult.OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { shop, warehouse, remark }, "打标订单范围") == IDOK)
             {
                 DB.Call("setting.strategy.InvoiceLimitRule.saveCondition", shop.Value, warehouse.Value);
                 Alert("保存成功");

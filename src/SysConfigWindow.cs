@@ -1451,7 +1451,7 @@ namespace LorreZo.Control
         [Click("#btn_jit_order_automate_config")]
         private void OnClickJitOrderAutomateConfig(Element e)
         {
-            DoModal<JitOrderAutomateConfigWindow, object>();
+            DoModal(className: "JitOrderAutomateConfigWindow");
             Q("#btn_save").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
         }
 
@@ -1461,7 +1461,7 @@ namespace LorreZo.Control
         [Click("#btn_set_refund_remark_template")]
         private void OnClickRefuneRemarkTemplate()
         {
-            DoModal<RefundRemarkTemplateEditWindow, object>();
+            DoModal(className: "RefundRemarkTemplateEditWindow");
             Q("#btn_save").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
         }
 
@@ -1481,7 +1481,7 @@ namespace LorreZo.Control
         [Click("#purchase_order_check_stock")]
         private void OnClickPurchaseCheckStock()
         {
-            DoModal<PurchaseOrderCheckStockWindow, object>();
+            DoModal(className: "PurchaseOrderCheckStockWindow");
             Q("#btn_save").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
         }
 
@@ -2385,7 +2385,7 @@ namespace LorreZo.Control
                 return;
             }
             string args = e.Attr("args");
-            DoModal<FlowChartWindow, String>(null, args);
+            DoModal(className: "FlowChartWindow", initParams: args);
         }
 
         /// <summary>
@@ -2422,7 +2422,7 @@ namespace LorreZo.Control
         [Click("#btn_auto_set_outer_batch_expire_date")]
         private void OnClickAutoSetOuterBatchExpireDate(Element e)
         {
-            DoModal<AllocationRuleWindow, object>();
+            DoModal(className: "AllocationRuleWindow");
         }
 
         [Click("#btn_setting_extract_barcode")]
@@ -2619,7 +2619,7 @@ namespace LorreZo.Control
         private void OnSettingJitRefundStockinWarehouse()
         {
             int mode = Q("[key='jit_refund_stockin_warehouse_mode']").IntegerValue;
-            DoModal<JitRefundStockinWarehouseSetting, int>(null, mode);
+            DoModal(className: "JitRefundStockinWarehouseSetting", initParams: mode);
         }
     }
 }

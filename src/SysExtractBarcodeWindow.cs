@@ -136,7 +136,7 @@ namespace LorreZo.Control
                 if (deleteList.Count > 0)
                 {
                     deleteList.ForEach((e) => {
-                        e.Destroy(deep: true);
+                        e.Destroy(delete: true);
 
                     });
                 }

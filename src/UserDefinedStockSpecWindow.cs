@@ -150,7 +150,7 @@ namespace LorreZo.Control
         {
             // For input controls the value picks which radio named after the key gets turned on,
             // and unmatched values leave every radio off.
-            if (element.CtrlType() == Element.CtrlTypes.CTRL_INPUT)
+            if (element.CtrlType() == CtlType.CTL_RADIO)
             {
                 var input_value = value.ToInteger();
                 var input_element = this.Q(string.Format("[name={0}][value='{1}']", key, input_value));
@@ -277,7 +277,7 @@ namespace LorreZo.Control
         protected object GetValueForSave(Element element, string key)
         {
             object value;
-            if(element.CtrlType() == Element.CtrlTypes.CTRL_INPUT)
+            if(element.CtrlType() == CtlType.CTL_RADIO)
             {
                 // Saves the value attribute of the checked radio named after the key.
                 value = element.Q(string.Format("[name={0}]:checked", key)).Attr("value");

@@ -6,6 +6,7 @@ namespace LorreZo.Control {
     using System.Linq;
     using Htmlayout;
 
+    using CommonUtil;
     using LorreZo.Model;
 
     [Window(View = "setting/qic_config.html", Title = "QIC质检信息配置", Style = (Style)0x50010000, Width = 900, Height = 650)]
