@@ -349,7 +349,7 @@ namespace Host
             Mouse(e, mouseClick);
             if (Dom.IsToggle(e)) {
                 Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"));
-                if (e.HasAttribute("key")) e.SetAttribute("changed", "");
+                MarkKey(e);
                 Behavior(e, e, 0, stateChanged);
             }
             bool handled = false;
@@ -358,6 +358,7 @@ namespace Host
             var select = option == null || option.ParentElement == null ? null : option.ParentElement.Closest("select,widget");
             if (select != null) {
                 Dom.Choose(select, option);
+                MarkKey(select);
                 Behavior(select, option, 0, selectChanged);
                 handled = true;
             }
@@ -382,6 +383,13 @@ namespace Host
             // A button in a row gets its own click as well as the row's.
             if (!handled || (tr != null && e.LocalName == "button")) Behavior(e, e, 0, click);
         }
+        // A setting control ([key]) that the user edits, or the setting that holds it (a [key] group of
+        // checkboxes), is marked [changed], as the host's setting forms track edits.
+        static void MarkKey(IElement e)
+        {
+            var key = e.Closest("[key]");
+            if (key != null) key.SetAttribute("changed", "");
+        }
         public static void DblClick(string selector)
         {
             var e = Find(selector);
@@ -398,8 +406,7 @@ namespace Host
             FocusOn(e);
             if (e.HasAttribute("filter") && !Dom.IsSelect(e) && !Dom.IsToggle(e)) value = Filter(e.GetAttribute("filter"), value);
             Dom.SetValue(e, value);
-            // A setting control ([key]) that the user edits is marked [changed], as the host's setting forms track edits.
-            if (e.HasAttribute("key")) e.SetAttribute("changed", "");
+            MarkKey(e);
             // An edit in a cell of a list view marks its cell and row [changed] too, as the engine's editable grids do.
             var cell = e.Closest("td");
             if (cell != null && cell.ParentElement.LocalName == "tr" && cell.ParentElement.ParentElement.LocalName == "table") {
