@@ -146,6 +146,7 @@ namespace Host
                 break;
             case "check": Windows.Check(rest); break;
             case "popup": Windows.Popup(rest); break;
+            case "dismiss": Windows.Dismiss(rest); break;
             case "answer": Impl.Answer(rest); break;
             case "scan": Windows.Scan(rest); break;
             case "push": Impl.Push((System.Collections.Generic.Dictionary<string, object>)Json.Read(rest)); break;

@@ -58,7 +58,7 @@ namespace Host
             mouseDbl = new MouseDblClickAttribute(null), rowClick = new ClickTRAttribute(null), rowDbl = new DblClickTRAttribute(null),
             menuClick = new CommandAttribute(null), keyDown = new KeyDownAttribute(null), keyUp = new KeyUpAttribute(null),
             keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null);
-        const uint Sinking = 0x8000, HyperlinkClick = 0x80, Expanded = 0x91, SizeChanged = 0x10D;
+        const uint Sinking = 0x8000, HyperlinkClick = 0x80, Expanded = 0x91, ActivateChild = 0x92, SizeChanged = 0x10D;
 
         public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden); } }
         public static HostWindow ById(int id) { return Open.FirstOrDefault(w => w.Id == id); }
@@ -303,6 +303,9 @@ namespace Host
         }
         public static bool Behavior(IElement target, uint cmd, IElement source, uint reason)
         {
+            // ACTIVATE_CHILD sent from a tab's strip item is handled by its tabs: the item's page becomes current.
+            var tab = cmd == ActivateChild ? target.Closest(".strip > [panel]") : null;
+            if (tab != null && IsTabs(tab.ParentElement.ParentElement)) SelectPanel(tab.ParentElement.ParentElement, tab.GetAttribute("panel"));
             return Behavior(target, source, reason, new EventAttribute(null, click.Code, cmd));
         }
         static bool Mouse(IElement target, EventAttribute kind)
@@ -356,6 +359,8 @@ namespace Host
             // A click on an option of a select or tree chooses it.
             var option = e.Closest("option");
             var select = option == null || option.ParentElement == null ? null : option.ParentElement.Closest("select,widget");
+            // Options kept in a widget inside a select's popup belong to that select.
+            if (select != null && select.ParentElement != null && select.ParentElement.LocalName == "popup") select = select.ParentElement.Closest("select,widget") ?? select;
             if (select != null) {
                 Dom.Choose(select, option);
                 MarkKey(select);
@@ -445,6 +450,13 @@ namespace Host
         {
             var e = Find(selector);
             Behavior(e, e, 0, popupRequest);
+        }
+        // A popup that closes (a dropdown's list after the user's choice) is sent POPUP_DISMISSED, as the engine does.
+        static readonly EventAttribute popupDismissed = new PopupDismissedAttribute(null);
+        public static void Dismiss(string selector)
+        {
+            var e = Find(selector);
+            Behavior(e, e, 0, popupDismissed);
         }
         static readonly Dictionary<string, uint> keyCodes = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase) {
             { "Enter", 13 }, { "Return", 13 }, { "Esc", 27 }, { "Escape", 27 }, { "Tab", 9 }, { "Space", 32 }, { "Backspace", 8 },
