@@ -178,4 +178,169 @@ public class SysSettingTests
         Assert.Contains("CALL setting.DutyArrange.create [\"{\\\"chat_name\\\":\\\"\\\\u4f01\\\\u5fae\\\\u7fa4\\\",\\\"webhook\\\":\\\"\\\",\\\"secret\\\":\\\"\\\",\\\"type\\\":2}\"", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.DutyArrange.create"));
     }
+
+    [Fact]
+    public void NoticeFrequencyRefusesAPopupRateUnderTheSystemRateAndWritesEachKey()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.get [\'sys_notice_frequency\']': {'value': '3'}}}"),
+            "open NoticeFrequencySettingWindow", "dump [key=pop_notice_frequency]", "set [key=pop_notice_frequency] 2", "click #btn_save",
+            "set [key=pop_notice_frequency] 4", "set [key=third_auto_send_message_start_time] 08:30:00", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // A missing frequency falls back to 1.
+        Assert.Contains("widget[type=integer][key=pop_notice_frequency] = 1", output);
+        Assert.Contains("> click #btn_save\nALERT 系统弹窗频率不能大于系统消息频率\n>", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"third_auto_send_message_start_time\",\"08:30:00\",\"system\"]\nCALL setting.SysSetting.set [\"third_auto_send_message_end_time\",\"00:00:00\",\"system\"]\n"
+            + "CALL setting.SysSetting.set [\"sys_notice_frequency\",3,\"system\"]\nCALL setting.SysSetting.set [\"pop_notice_frequency\",4,\"system\"]\n"
+            + "CALL setting.SysSetting.set [\"third_notice_frequency\",1,\"system\"]\nALERT 保存成功\nCLOSE NoticeFrequencySettingWindow", output);
+    }
+
+    [Fact]
+    public void UserDefinedStockFiguresAreBitMasksAndOnlyChangedOnesAreSaved()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.queryByUserDefineStock': [{'key': 'sys_user_define_stock1', 'value': '5'},
+            {'key': 'sys_user_define_stock2', 'value': '0'}, {'key': 'sys_user_define_stock1_name', 'value': '可售'}]}}"),
+            "open UserDefinedStockSpecWindow", "dump [key=sys_user_define_stock1]", "dump [key=sys_user_define_stock1_name]",
+            "click [key=sys_user_define_stock2] widget[stock2=3]", "click [key=sys_user_define_stock1] widget[stock1=1]", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("widget[type=checkbox][stock1=1] = true {checked}", output);
+        Assert.Contains("widget[type=checkbox][stock1=2] = false", output);
+        Assert.Contains("widget[type=checkbox][stock1=3] = true {checked}", output);
+        Assert.Contains("[key=sys_user_define_stock1_name] = 可售", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"sys_user_define_stock1\",4,\"system\"]\nCALL setting.SysSetting.set [\"sys_user_define_stock2\",4,\"system\"]\nCLOSE UserDefinedStockSpecWindow", output);
+    }
+
+    const string Flags = @"'setting.CommonFlag.queryByClass': [{'rec_id': 1, 'flag_name': '内置', 'bg_color': '#ff0000', 'font_color': '#000000', 'is_builtin': 1, 'is_disabled': 0, 'priority': 30},
+        {'rec_id': 2, 'flag_name': '加急', 'bg_color': '#00ff00', 'font_color': '#000000', 'is_builtin': 0, 'is_disabled': 0, 'priority': 20},
+        {'rec_id': 3, 'flag_name': '缓发', 'bg_color': '#0000ff', 'font_color': '#ffffff', 'is_builtin': 0, 'is_disabled': 0, 'priority': 10}]";
+
+    [Fact]
+    public void FlagsAreAddedMovedAndSavedWithTheirPriorities()
+    {
+        var output = HostRunner.Run(D("{'calls': {" + Flags + "}}"),
+            "open FlagWindow 4", "dump #flag_list tr[rec_id=1] [field=flag_name]", "check #flag_list tr[rec_id=3]", "click #btn_moveup", "click #btn_moveup",
+            "click #btn_new", "set \"#flag_list tr:last-child [field=flag_name]\" 一二三四五六七八九十一二三四五六七八九十一二三四五六七八九十一二三", "click #btn_save",
+            "set \"#flag_list tr:last-child [field=flag_name]\" 新标记", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.CommonFlag.queryByClass [4,0]", output);
+        Assert.Contains("widget[type=text][field=flag_name] = 内置 {readonly}", output);
+        // The first move swaps priorities with the row above; the built-in row above that cannot move.
+        Assert.Contains("> click #btn_moveup\n> click #btn_moveup\nALERT 不允许调整内置标记或已停用标记的位置", output);
+        Assert.Contains("ALERT 标记名称不能超过32个字", output);
+        Assert.Contains("CALL setting.CommonFlag.insertOrUpdate [\"{\\\"flag_name\\\":\\\"\\\\u7f13\\\\u53d1\\\",\\\"bg_color\\\":\\\"#0000ff\\\",\\\"font_color\\\":\\\"#ffffff\\\",\\\"font_name\\\":\\\"\\\",\\\"is_underline\\\":false,\\\"is_italic\\\":false,\\\"is_bold\\\":false,\\\"is_disabled\\\":false,\\\"flag_id\\\":3,\\\"priority\\\":20}\"]", output);
+        Assert.Contains("\\\"flag_id\\\":2,\\\"priority\\\":10}", output);
+        Assert.Contains("CALL setting.CommonFlag.insertOrUpdate [\"{\\\"flag_name\\\":\\\"\\\\u65b0\\\\u6807\\\\u8bb0\\\",\\\"bg_color\\\":\\\"#ffffff\\\",\\\"font_color\\\":\\\"#000000\\\",\\\"font_name\\\":\\\"\\\",\\\"is_underline\\\":false,\\\"is_italic\\\":false,\\\"is_bold\\\":false,\\\"is_disabled\\\":false,\\\"flag_class\\\":4}\"]\nCLOSE FlagWindow", output);
+        Assert.Equal(3, HostRunner.Count(output, "CALL setting.CommonFlag.insertOrUpdate"));
+    }
+
+    [Fact]
+    public void FlagsWithAnEmptyNameAreSkippedOnlyWhenConfirmedAndBuiltInOnesDoNotSwap()
+    {
+        var output = HostRunner.Run(D("{'calls': {" + Flags + "}}"),
+            "open FlagWindow 4", "check #flag_list tr[rec_id=1]", "check #flag_list tr[rec_id=2]", "click #btn_swap",
+            "click #btn_new", "answer no", "click #btn_save", "set \"#flag_list tr[rec_id=2] [field=font_name]\" 宋体", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 不允许调整内置标记或已停用标记的位置", output);
+        Assert.Contains("CONFIRM 存在标记名称为空的行，是否忽略该行继续保存？ -> no\n>", output);
+        Assert.Contains("CONFIRM 存在标记名称为空的行，是否忽略该行继续保存？ -> yes\nCALL setting.CommonFlag.insertOrUpdate [\"{\\\"flag_name\\\":\\\"\\\\u52a0\\\\u6025\\\"", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.CommonFlag.insertOrUpdate"));
+    }
+
+    [Fact]
+    public void PickGroupFlagNamesAndPauseTimesAreSaved()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.CustomAttr.getByType': {'json_value': '[{\'attr_key\':1,\'attr_name\':\'A组\'},{\'attr_key\':2,\'attr_name\':\'B组\'}]'}}}"),
+            "open StockoutQueuePickGroupFlagWindow false", "dump [attr_key=1]", "set \"[attr_key=2] edit\" C组", "click #btn_save",
+            "open SetTimeWindow {\"startTime\":\"01:00:00\",\"endTime\":\"02:00:00\"}", "dump #pause_fetch_picklist_end_time", "answer no", "click #btn_save",
+            "set #pause_fetch_picklist_end_time 03:00:00", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.CustomAttr.getByType [25]", output);
+        Assert.Contains("edit \"A组\"", output);
+        Assert.Contains("CALL setting.CustomAttr.update [25,\"[{\\\"key\\\":1,\\\"value\\\":\\\"A\\\\u7ec4\\\"},{\\\"key\\\":2,\\\"value\\\":\\\"C\\\\u7ec4\\\"},{\\\"key\\\":3,\\\"value\\\":\\\"\\\"}]\"]", output);
+        Assert.Contains("widget[type=time]#pause_fetch_picklist_end_time = 02:00:00", output);
+        Assert.Contains("CONFIRM 确认要使用所设置的时间吗？ -> no\n>", output);
+        Assert.Contains("CALL setting.CommonFlag.checkPickGroupPauseFetchPicklistTime [\"01:00:00\",\"03:00:00\"]\nCLOSE SetTimeWindow", output);
+    }
+
+    [Fact]
+    public void QicConfigNeedsItsCarriersAndAnInsureTypeWhereTheCarrierInsures()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'weixin_qic_use_shop\':\'5\',\'weixin_qic_use_delivery_product\':\'11\',\'weixin_qic_express_insure_proportion\':\'0.5\',\'weixin_qic_use_insure_type\':\'0\',\'weixin_qic_use_backup_delivery_product\':\'0\',\'weixin_qic_use_back_up_insure_type\':\'0\'}'},
+            'setting.QicSetting.deliveryProductEnableInsure [11]': {'json_value': 'true'}, 'setting.QicSetting.deliveryProductEnableInsure [12]': {'json_value': 'false'},
+            'setting.QicSetting.queryDeliveryInsureType [11]': [{'id': 0, 'name': '请选择'}, {'id': 2, 'name': '足额保价'}]}}"),
+            "open QicConfigWindow", "click #download_base_info", "click #btn_save", "set [key=weixin_qic_use_insure_type] 2", "click #btn_save",
+            "set [key=weixin_qic_use_backup_delivery_product] 12", "dump #back_up_insure_ratio", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.QicSetting.download [5]\nALERT 下载完成", output);
+        Assert.Contains("ALERT 请指定质检机构发货保价服务类型", output);
+        Assert.Contains("ALERT 请指定质检机构代发物流公司(备用)", output);
+        // A carrier without insurance locks its ratio.
+        Assert.Contains("#back_up_insure_ratio[key=weixin_qic_back_up_express_insure_proportion] =  {disabled}", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"weixin_qic_use_insure_type\",\"2\",\"system\"]\nCALL setting.SysSetting.set [\"weixin_qic_use_backup_delivery_product\",\"12\",\"system\"]", output);
+        Assert.Contains("CLOSE QicConfigWindow", output);
+    }
+
+    [Fact]
+    public void QicBoxRulesNeedABoxAndASpecAndAreDeleted()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.QicSetting.queryBoxRule': [{'rec_id': 6, 'spec_id': 60, 'spec_no': 'A60', 'box_id': 3, 'box_name': '小盒', 'num': 2}]}}"),
+            "open QicBoxRuleWindow", "check #box_rule tr[rec_id=6]", "click #btn_modify", "click #btn_save", "set \"#box_rule tr[rec_id=6] [field=num]\" 4", "click #btn_save",
+            "click #btn_new", "click #btn_save", "set \"#box_rule tr:nth-child(2) [field=box_id]\" 3", "click #btn_save",
+            "check #box_rule tr[rec_id=6]", "click #btn_del", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // Only a changed row is saved; a stored row keeps its box.
+        Assert.Contains("> click #btn_save\n> set", output);
+        Assert.Contains("\\\"spec_id\\\":\\\"60\\\",\\\"box_id\\\":3,\\\"rec_id\\\":6}]\"]\nCALL setting.QicSetting.queryBoxRule []\nALERT 保存成功", output);
+        Assert.Contains("ALERT 请选择包装", output);
+        Assert.Contains("ALERT 请选择单品", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.QicSetting.insertOrUpdateRuleSetting"));
+        Assert.Contains("CALL setting.QicSetting.deleteRule [6]", output);
+    }
+
+    [Fact]
+    public void GoodsSnSyncSearchesAndRemovesTheCheckedGoods()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'goods.GoodsSpec.querySyncSecondSnGoods': [{'rec_id': 21, 'spec_no': 'SN21', 'goods_name': '手机'}, {'rec_id': 22, 'spec_no': 'SN22', 'goods_name': '平板'}]}}"),
+            "open GoodsSnSyncWindow", "set [qp=spec_no] SN2", "click #btn_search", "click #btn_delete", "check #goods_list tr[rec_id=22]", "click #btn_delete", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL goods.GoodsSpec.querySyncSecondSnGoods [\"{\\\"spec_no\\\":\\\"SN2\\\"}\"]", output);
+        Assert.Contains("ALERT 请选择单品", output);
+        Assert.Contains("CONFIRM 确定删除？ -> yes\nCALL goods.GoodsSpec.adjustSyncSecondSnGoods [\"[22]\",0]\nCALL goods.GoodsSpec.querySyncSecondSnGoods [\"{\\\"spec_no\\\":\\\"SN2\\\"}\"]\nALERT 删除成功", output);
+    }
+
+    [Fact]
+    public void InvoiceLimitLabelRulesAreSavedOneAtATimeWithTheirScope()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.InvoiceLimitRule.all': [{'rec_id': 2, 'rule_name': '超额', 'trade_label': 2, 'max_tag_amount': '1000', 'priority': 1, 'is_deleted': 0}],
+            'setting.strategy.InvoiceLimitRule.queryCondition': {'json_value': '{\'shop_list\':\'1,2\',\'warehouse_list\':\'3\'}'},
+            'setting.Shop.all': [{'id': 1, 'name': '甲店'}, {'id': 2, 'name': '乙店'}], 'setting.Warehouse.list': [{'id': 3, 'name': '主仓'}, {'id': 4, 'name': '副仓'}]}}"),
+            "open InvoiceLimitOrderLabelsWindow", "click #btn_save", "click #btn_modify", "click #btn_new", "click #btn_new",
+            "set \"#rule_list tr:last-child [field=max_tag_amount]\" 500", "click #btn_save",
+            "set \"#rule_list tr:last-child [field=rule_name]\" 小额", "set \"#rule_list tr:last-child [field=trade_label]\" 1", "click #btn_save",
+            "click #btn_menu_setting", "dump .dd_checks", "click .dd_checks option[value=4]", "click #btn_ok", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 数据未修改，无需保存", output);
+        Assert.Contains("ALERT 请选择策略", output);
+        Assert.Contains("ALERT 请先保存已添加或已修改的规则", output);
+        Assert.Contains("INVALID widget[type=text][field=rule_name][required]", output);
+        Assert.Contains("CALL setting.strategy.InvoiceLimitRule.save [\"{\\\"rule_name\\\":\\\"\\\\u5c0f\\\\u989d\\\",\\\"trade_label\\\":1,\\\"max_tag_amount\\\":500,\\\"priority\\\":null,\\\"is_deleted\\\":false,\\\"rec_id\\\":0}\"]\nCALL setting.strategy.InvoiceLimitRule.all []\nALERT 保存成功", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.InvoiceLimitRule.save ["));
+        // The stored scope is checked in the dialog; the saved scope is what it closes with.
+        Assert.Contains("widget[type=select-dropdown].dd_checks = 1,2", output);
+        Assert.Contains("CLOSE TextInputWindow 1\nCALL setting.strategy.InvoiceLimitRule.saveCondition [\"[1,2]\",\"[3,4]\"]\nALERT 保存成功", output);
+    }
+
+    [Fact]
+    public void PicturePathRefusesAnEmptyOrUnwritableFolder()
+    {
+        var output = HostRunner.Run(D(@"{'returns': {'ImageService.GetImageDir': '/tmp/pics', 'ImageService.SetImageDir': false}}"),
+            "open PicturePathWindow", "dump #path", "set #path", "click #btn_save", "set #path /ro", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("widget[type=text]#path = /tmp/pics", output);
+        Assert.Contains("> click #btn_save\nALERT 请选择正确的图片路径！", output);
+        Assert.Contains("HOST ImageService.SetImageDir [\"/ro\"]\nALERT 该目录不可写，请选择其它目录", output);
+        Assert.Equal(1, HostRunner.Count(output, "HOST ImageService.SetImageDir"));
+
+        output = HostRunner.Run(D(@"{'returns': {'ImageService.SetImageDir': true}}"), "open PicturePathWindow", "set #path /data/pics", "click #btn_save", "quit");
+        Assert.Contains("HOST ImageService.SetImageDir [\"/data/pics\"]\nCLOSE PicturePathWindow", output);
+    }
 }
