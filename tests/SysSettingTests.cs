@@ -79,6 +79,27 @@ public class SysSettingTests
     }
 
     [Fact]
+    public void SystemConfigEditsTheWmsPushLogisticsRowsAndAsksTheServerBeforeChangingCosting()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {" + Cfg + @", 'setting.Logistics.wmsPushTypeSetting': [{'rec_id': 7, 'ebill_api': 1, 'fill_logistics_id': '5', 'sub_type': ''}],
+            'setting.Logistics.wmsTypeApi': [{'id': 5, 'name': '顺丰'}, {'id': 6, 'name': '中通'}],
+            'setting.SysSetting.get [\'fa_system_running_cost\']': {'value': '1'},
+            'setting.SysSetting.checkSystemRunningCostConfig': {'json_value': '{\'success\':false,\'msg\':\'有未结算单据\'}'}}}"),
+            "open SysConfigWindow", "dump #logistics_list tr[rec_id=7]", "click #delete_logistics_setting", "check #logistics_list tr[rec_id=7]", "click #add_logistics_setting",
+            "set \"#logistics_list tr:last-child [field=ebill_api]\" 2", "set \"#logistics_list tr:last-child [field=sub_type]\" 2", "click #delete_logistics_setting",
+            "click #save_logistics_setting", "set [key=fa_system_running_cost] 2", "dump [key=fa_system_running_cost]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // Stored rows show their logistics and are locked.
+        Assert.Contains("widget[type=select-dropdown][field=logistics_id][multiple] = 5 {disabled}", output);
+        Assert.Contains("ALERT 请选中要处理的值", output);
+        Assert.Contains("CALL setting.Logistics.wmsTypeApi [2]", output);
+        Assert.Contains("CALL setting.Logistics.delelteWmsPushTypeSetting [\"[7]\"]\nCALL setting.Logistics.saveWmsPushTypeSetting [\"[{\\\"ebill_api\\\":2,\\\"logistics_id\\\":\\\"\\\",\\\"sub_type\\\":\\\"2\\\"}]\"]\nCALL setting.Logistics.wmsPushTypeSetting []", output);
+        // A running mode the server refuses goes back to the stored one.
+        Assert.Contains("CALL setting.SysSetting.checkSystemRunningCostConfig [2]\nALERT 有未结算单据", output);
+        Assert.Contains("#fa_system_running_cost[key=fa_system_running_cost][changed] = 1", output);
+    }
+
+    [Fact]
     public void NumberingSavesTheEditedRowAndRefusesBadLengths()
     {
         var output = HostRunner.Run(D(@"{'calls': {'setting.SysNoCfg.all': [{'rec_id': 1, 'name': '订单', 'prefix': 'JY', 'date_form': 1, 'postfix_len': 4},
