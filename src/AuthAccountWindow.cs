@@ -52,7 +52,7 @@ namespace LorreZo.Control
         private void OnGenerate()
         {
             var frontExpireType = Q("#expire_type").IntegerValue;
-            var afterExpireType = Q("##expire_type").IntegerValue;
+            var afterExpireType = Q("#expire_type").IntegerValue;
             // The session id fills the sid field, and accountName is left unset.
             AuthInfo authInfo = fillData(Q("#sid").StringValue, afterExpireType);
             var res = (IDictionary)DB.Call("setting.LoginAccount.generateAccount", authInfo);

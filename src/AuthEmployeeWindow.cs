@@ -328,7 +328,7 @@ namespace LorreZo.Control
 				int recId = element.AttrInt("value", 0);
 				bool check = element.GetState(ElementState.STATE_CHECKED);
 				// inputGroup
-				pars.Add(new Pair<int, int>(recId, (check ? 0 : 1)));
+				pars.Add(new ix<int, int>(recId, (check ? 0 : 1)));
 			}, "#group_list option[changed]");
 			if (pars.Count > 0)
 			{
@@ -349,7 +349,7 @@ namespace LorreZo.Control
 				bool chk = element.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) ? true : false;
 				if (chk == (element.AttrInt("oval", 0) == 1)) return;
 				// Sends the deny flag, 1 - granted, only for nodes that changed since load.
-				pars.Add(new Pair<string, int>(code, 1 - (chk ? 1 : 0)));
+				pars.Add(new ix<string, int>(code, 1 - (chk ? 1 : 0)));
 			});
 			if (pars.Count > 0)
 			{
@@ -392,7 +392,7 @@ namespace LorreZo.Control
 				{
 					int recId = element.AttrInt("value", 0);
 					bool check = element.GetState(ElementState.STATE_CHECKED);
-					pars.Add(new Pair<int, int>(recId, (check ? 0 : 1)));
+					pars.Add(new ix<int, int>(recId, (check ? 0 : 1)));
 				}, "#shop_list option[changed]");
 				DB.Call("setting.EmployeeRights.changeShopRight", employeeId, pars);
 				Q("#shop_list").ForEach(el => el.RemoveAttr("changed"), "option[changed]");
@@ -405,7 +405,7 @@ namespace LorreZo.Control
 				{
 					int recId = element.AttrInt("value", 0);
 					bool check = element.GetState(ElementState.STATE_CHECKED);
-					pars.Add(new Pair<int, int>(recId, (check ? 0 : 1)));
+					pars.Add(new ix<int, int>(recId, (check ? 0 : 1)));
 				}, "#warehouse_list option[changed]");
 				DB.Call("setting.EmployeeRights.changeWarehouseRight", employeeId, pars);
 				Q("#warehouse_list").ForEach(el => el.RemoveAttr("changed"), "option[changed]");
@@ -418,7 +418,7 @@ namespace LorreZo.Control
 				{
 					int recId = element.AttrInt("value", 0);
 					bool check = element.GetState(ElementState.STATE_CHECKED);
-					pars.Add(new Pair<int, int>(recId, (check ? 0 : 1)));
+					pars.Add(new ix<int, int>(recId, (check ? 0 : 1)));
 				}, "#virtual_warehouse_list option[changed]");
 				DB.Call("setting.EmployeeRights.changeVirtualWarehouseRight", employeeId, pars);
 				Q("#virtual_warehouse_list").ForEach(el => el.RemoveAttr("changed"), "option[changed]");

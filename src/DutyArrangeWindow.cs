@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Model;
 using Htmlayout;
-using Html = Htmlayout.Node;
+using Html = Htmlayout.Element;
 using TupleList = CommonUtil.TupleList;
 using CommonUtil;
 
@@ -274,7 +274,7 @@ namespace LorreZo.Control {
         //通知频率设置
         [Click("#btn_frequency")]
         void OnClickFrequency() {
-            int result = DoModal<NoticeFrequencySettingWindow, object>(null, null);
+            int result = this.DoModal<NoticeFrequencySettingWindow, object>(null, null);
             if (result == 1) {
                 return;
             }

@@ -67,7 +67,7 @@ namespace LorreZo.Control
 			}
 			base.Q("#qr_code_tips").SetStyleAttr("display", "inline-block", true);
 			base.Q("#qr_code_success_tips").SetStyleAttr("visibility", "hidden", true);
-			base.Q("#phone caption").SetAttr("readonly", "true", true).SetState(ElementState.STATE_DISABLED, ElementState.None, true);
+			base.Q("#phone caption").SetAttr("readonly", "true", true).SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
 			Row row = DB.Row("setting.Employee.getAdapter", new object[] { Session.UID() });
 			string mobileNo = row["mobile_no"].ToString();
 			// The employee record can hold several numbers separated by commas. Each is shown
@@ -106,7 +106,7 @@ namespace LorreZo.Control
 			}
 		}
 
-		[Click(false, "#btn_send", null, ElementState.None, ElementState.None)]
+		[Click("#btn_send")]
 		private void OnClickSend()
 		{
 			this.verificationCode = string.Empty;
@@ -124,8 +124,8 @@ namespace LorreZo.Control
 			}
 			string phone = base.Q("#phone").StringValue;
 			DB.Call("crm.Sms.sendVerificationCodeByMobile", new object[] { this.phoneList[phone], this.verificationCode });
-			base.Q("#btn_send").SetState(ElementState.STATE_DISABLED, ElementState.None, true);
-			base.Q("#authcode").SetState(ElementState.None, ElementState.STATE_READONLY, true);
+			base.Q("#btn_send").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
+			base.Q("#authcode").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true);
 			// The countdown starts at 299 and ticks once a second. When it reaches zero the button
 			// is re-enabled and the stored code is replaced, so an old code no longer matches.
 			this.waitSeconds = 299;
@@ -138,14 +138,14 @@ namespace LorreZo.Control
 					return;
 				}
 				element.SetText("获取验证码", true);
-				base.Q("#btn_send").SetState(ElementState.None, ElementState.STATE_DISABLED, true);
+				base.Q("#btn_send").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
 				Window.ClearTimer(this.timerId);
 				this.timerId = 0;
 				this.verificationCode = "！@#￥%&";
 			}, 1000);
 		}
 
-		[Click(false, "#btn_confirm", null, ElementState.None, ElementState.None)]
+		[Click("#btn_confirm")]
 		private void OnClickConfirm()
 		{
 			string authCode = base.Q("#authcode").StringValue;
@@ -165,13 +165,13 @@ namespace LorreZo.Control
 			base.EndDialog(1);
 		}
 
-		[Click(false, "#btn_cancel", null, ElementState.None, ElementState.None)]
+		[Click("#btn_cancel")]
 		private void OnClickCancle()
 		{
 			base.EndDialog(2);
 		}
 
-		[EditValueChanged(false, "#authcode", null, null)]
+		[EditValueChanged("#authcode")]
 		private void OnEditCheckTipsChange(Element e)
 		{
 			base.Q("#tips").SetValue(string.Empty, true);
@@ -200,13 +200,13 @@ namespace LorreZo.Control
 			return string.Empty;
 		}
 
-		[MouseClick(false, "#switch_view", null, null)]
+		[MouseClick("#switch_view")]
 		private void OnClickSwitchView(Element e)
 		{
 			this.switchView(true);
 		}
 
-		[Click(false, "#btn_refresh_qr_code,#btn_rescan_code", null, ElementState.None, ElementState.None)]
+		[Click("#btn_refresh_qr_code,#btn_rescan_code")]
 		private void OnClickRefreshQRCode()
 		{
 			// The expire timer id is reset so refreshQrCode does not exit early; the old timeout

@@ -47,7 +47,7 @@ namespace LorreZo.Control
                 return;
             }
             Q("#export_splite").DbPageBind(args["call_name"].ToString(), query, args["call_fields"].ToString());
-            DoModal<ExportTaskWindow, object>(new object());
+            DoModal<ExportTaskWindow, object>(null, new object());
         }
     }
 }

@@ -62,7 +62,7 @@ namespace LorreZo.Control
                 // Rows already stored get a deleted mark and are sent as ids on save; rows never
                 // saved are just destroyed.
                 if (element.RecId() != 0)
-                    _ = element.SetAttr("deleted", string.Empty).SetState(ElementState.STATE_ANY, ElementState.STATE_CHECKED);
+                    _ = element.SetAttr("deleted", string.Empty).SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED);
                 else
                     deletingList.Add(element);
             }, "tr:not(.header):checked");

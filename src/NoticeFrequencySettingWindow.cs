@@ -1,6 +1,6 @@
 using LorreZo.Model;
 using Htmlayout;
-using Html = Htmlayout.Node;
+using Html = Htmlayout.Element;
 using TupleList = CommonUtil.TupleList;
 using CommonUtil;
 

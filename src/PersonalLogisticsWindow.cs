@@ -71,12 +71,12 @@ namespace LorreZo.Control
                 {
                     continue;
                 }
-                logisticsHideList.Add(new FuzzyIndex<int, int>(listEle.Child(i).RecId(), logisticsCount - newIndex));
+                logisticsHideList.Add(new ix<int, int>(listEle.Child(i).RecId(), logisticsCount - newIndex));
 
                 newIndex++;
             }
             DB.Call("setting.Logistics.updateMyLogistics", logisticsHideList);
-            EndDialog(ID_OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -297,7 +297,7 @@ namespace LorreZo.Control
         [Click("#btn_flags")]
         void OnClickFlags()
         {
-            if (DoModal<StockoutQueuePickGroupFlagWindow, bool>(false) != 1)
+            if (DoModal<StockoutQueuePickGroupFlagWindow, bool>(null, false) != 1)
             {
                 return;
             }
@@ -505,7 +505,7 @@ namespace LorreZo.Control
             if (!Confirm("爆款货品分析效率较低,尽量避免高峰期使用,确定继续分析?", TITLE))
                 return;
             IdenticalGoodsAnalyseParams param = new IdenticalGoodsAnalyseParams() { warehouseId = 0 };
-            int ret = DoModal<IdenticalGoodsAnalyseWindow, IdenticalGoodsAnalyseParams>(param);
+            int ret = DoModal<IdenticalGoodsAnalyseWindow, IdenticalGoodsAnalyseParams>(null, param);
             if (ret == 1)
             {
                 int order_type = param.orderType;
@@ -606,7 +606,7 @@ namespace LorreZo.Control
         void OnClickIdenticalSelectCreate()
         {
             GoodsSpecSelectParams param = new GoodsSpecSelectParams() { Multiple = true , WithNumber=true};
-            int ret = DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(param);
+            int ret = DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param);
             if (ret == 1)
             {
                 IDictionary<string, object> summaryRetBag = (IDictionary<string, object>)DB.Call("setting.CommonFlag.getSummaryBySpecId2Num", param.SpecId2Num);
@@ -638,7 +638,7 @@ namespace LorreZo.Control
                 param.startTime = tr.Field("pause_fetch_picklist_start_time").StringValue;
                 param.endTime = tr.Field("pause_fetch_picklist_end_time").StringValue;
             }
-            int ret = DoModal<SetTimeWindow, SetTimeParams>(param);
+            int ret = DoModal<SetTimeWindow, SetTimeParams>(null, param);
             if (ret == 1)
             {
                 DB.Call("setting.CommonFlag.setPickGroupPauseFetchPicklistTime", ids, param.startTime, param.endTime, false);

@@ -71,7 +71,7 @@ namespace LorreZo.Control
             
             FillRows(args, dutyList, tempTr, shopList, "shop_id", "shop_name") ;
             // Rows are updated once here so the later selector queries find the inserted rows.
-            dutyList.Update(copyState: true) ;
+            dutyList.Update(true) ;
 
             HashSet<int> nonExistSysIds = new HashSet<int>() ;
             
@@ -123,7 +123,7 @@ namespace LorreZo.Control
 
                 InitTree(tr.Child(3), ddChatList, ddMemList);
                 InitTree(tr.Child(4), wxChatList, wxMemList);
-                tr.Update(copyState: true);
+                tr.Update(true);
 
             }
 
@@ -150,7 +150,7 @@ namespace LorreZo.Control
 
             }
 
-            dutyList.Update(copyState: true);
+            dutyList.Update(true);
         }
 
 
@@ -236,9 +236,9 @@ namespace LorreZo.Control
                 object name = item[nameKey];
 
                 Element tr = tempTr.Clone();
-                tr.SetAttr("type", args, copyState: true);
-                tr.SetAttr("target", id, copyState: true);
-                tr.Child(0).SetText(name, copyState: true);
+                tr.SetAttr("type", args, true);
+                tr.SetAttr("target", id, true);
+                tr.Child(0).SetText(name, true);
 
                 string shortNameList = string.Empty;
 
@@ -318,7 +318,7 @@ namespace LorreZo.Control
                 parm.initEmployeeIds = new HashSet<int>(Array.ConvertAll<string, int>(pastedShortList.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), int.Parse));
             }
             
-            if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(parm: parm) == WindowRet.RET_ENTER)
+            if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, parm) == IDOK)
             {
                 selectedIds = string.Empty;
                 for (int i = 0; i < parm.EmployeeIds.Count; i++)

@@ -61,7 +61,7 @@ namespace LorreZo.Control
                 sysIdInfo[(int)row["target"]] = (string)row["sys_ids"];
             }
             FillRows(args, dutyList, tempTr, warehouseList, "warehouse_id", "name") ;
-            dutyList.Update(copyState: true) ;
+            dutyList.Update(true) ;
 
             HashSet<int> nonExistSysIds = new HashSet<int>() ;
             
@@ -112,7 +112,7 @@ namespace LorreZo.Control
                 // Cells 3 and 4 are the two apps' trees, in the same order that save reads them.
                 InitTree(tr.Child(3), ddChatList, ddMemList);
                 InitTree(tr.Child(4), wxChatList, wxMemList) ;
-                tr.Update(copyState: true);
+                tr.Update(true);
 
             }
 
@@ -137,7 +137,7 @@ namespace LorreZo.Control
 
             }
 
-            dutyList.Update(copyState: true);
+            dutyList.Update(true);
         }
 
         private void InitTree(Element e, List<string> chatIds, List<string> memIds)
@@ -216,9 +216,9 @@ namespace LorreZo.Control
                 object name = item[nameKey];
 
                 Element tr = tempTr.Clone();
-                tr.SetAttr("type", args, copyState: true);
-                tr.SetAttr("target", id, copyState: true);
-                tr.Child(0).SetText(name, copyState: true);
+                tr.SetAttr("type", args, true);
+                tr.SetAttr("target", id, true);
+                tr.Child(0).SetText(name, true);
 
                 string shortNameList = string.Empty;
 
@@ -288,7 +288,7 @@ namespace LorreZo.Control
                 // Empty entries are dropped so a trailing comma does not break int.Parse.
                 parm.initEmployeeIds = new HashSet<int>(Array.ConvertAll<string, int>(pastedShortList.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), int.Parse));
             }
-            if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(parm: parm) == WindowRet.RET_ENTER)
+            if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, parm) == IDOK)
             {
                 selectedIds = string.Empty;
                 for (int i = 0; i < parm.EmployeeIds.Count; i++)

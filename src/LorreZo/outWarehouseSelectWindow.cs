@@ -12,7 +12,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using LorreZo.Service;
 using LorreZo.Model;
-using static HtmlayoutMouseButton.FixCloseButton;
 using System.CodeDom;
 
 namespace LorreZo
@@ -147,7 +146,7 @@ namespace LorreZo
                             {
                                 Title = "职责分配提示列表",
                                 Key = "employee_id",
-                                Head = new TupleList<string, string>
+                                Head = new TupleList
                                 {
                                     { "shortname", "问题员工" },
                                     { "reason", "提示原因" },
@@ -245,9 +244,9 @@ namespace LorreZo
                     object warehouse_name = row[nameKey];
 
                     Element element2 = tempTr.Clone();
-                    element2.SetAttr("type", args, isObserved: true);
-                    element2.SetAttr("target", warehouse_id, isObserved: true);
-                    element2.Child(0).SetText(warehouse_name, isObserved: true);
+                    element2.SetAttr("type", args, true);
+                    element2.SetAttr("target", warehouse_id, true);
+                    element2.Child(0).SetText(warehouse_name, true);
                     string text = string.Empty;
                     int hash = (int)warehouse_id;
                     if (sysIdInfo.ContainsKey(hash))

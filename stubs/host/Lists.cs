@@ -22,7 +22,7 @@ namespace Host
     {
         // "bind2" and "page_bind2" bind as "bind" and "page_bind" do; their first argument after the call's name is
         // the list's custom column names, which the engine keeps and the server is not sent.
-        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh" || name == "bind2" || name == "page_bind2"; }
+        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh" || name == "bind2" || name == "page_bind2" || name == "bind_list"; }
         static readonly Dictionary<IElement, KeyValuePair<string, object[]>> bound = new Dictionary<IElement, KeyValuePair<string, object[]>>();
 
         public static object Xcall(IElement e, string name, object[] args)
@@ -42,6 +42,13 @@ namespace Host
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
             }
             if (name == "bind_select") FillSelect(e, rows);
+            // A checked list ("bind_list") gets an option per row as a select does, checked where the row's third column is set.
+            else if (name == "bind_list") {
+                FillSelect(e, rows);
+                var options = e.QuerySelectorAll("option").ToList();
+                for (int i = 0; i < rows.Count && i < options.Count; i++)
+                    if (rows[i].Count > 2 && System.Convert.ToBoolean(System.Convert.ToInt32(rows[i][2] ?? 0))) Dom.Set(options[i], "checked", true);
+            }
             else if (e.LocalName == "table") {
                 FillList(e, rows);
                 // A list's total_count names the element that shows how many rows the bind found.
