@@ -92,7 +92,7 @@ namespace LorreZo.Control
             Element listEl = Q("#pick_flag_list");
             //统计所有拣货方式
             Dictionary<int, int> pickTypeCnt = new Dictionary<int, int>();
-            foreach (var tr in (IList<Element>)listEl.Rows())
+            foreach (var tr in listEl.Rows())
             {
                 int type = tr.Field("pick_type").IntegerValue;
 

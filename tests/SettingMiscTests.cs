@@ -129,4 +129,141 @@ public class SettingMiscTests
         Assert.Contains("OPEN warehouseSelectWindow modal\nCALL setting.Warehouse.internal []", output);
         Assert.Contains("ALERT 没有修改(系统消息无需再次保存)", output);
     }
+
+    [Fact]
+    public void ExportAuthorizationByQrCodeOrSmsCode()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'system.Core.generateExportAuthToken': {'json_value': '\'tok1\''},
+            'setting.SysSetting.getBatch': {'json_value': '{\'sys_show_sms_auth\': \'1\', \'sys_export_auth_pull_times_rate\': \'1\'}'},
+            'setting.Employee.getAdapter': {'mobile_no': '13812345678,13900001111'}, 'system.Core.pullLatestStatus': {'json_value': '1'}}}"),
+            "open ExportAuthWindow {\"title\":\"导出订单\"}", "dump #qr_code", "wait 1000", "dump #qr_code_success_tips", "click #switch_view", "click #btn_confirm", "dump #tips",
+            "set #phone 139****1111", "click #btn_send", "set #authcode 000000", "click #btn_confirm", "wait 2000", "dump #btn_send", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("value=file_export://tok1", output);
+        Assert.Contains("CALL system.Core.pullLatestStatus [\"tok1\"]\nCALL system.Core.updateUserLastExportAuthTime []", output);
+        Assert.Contains("div#qr_code_success_tips (visibility:visible)", output);
+        Assert.Contains("span#tips \"请输入验证码！\"", output);
+        // The masked number chosen is sent as the real one, with a six-digit code.
+        Assert.Matches("CALL crm.Sms.sendVerificationCodeByMobile \\[\"13900001111\",\"\\d{6}\"\\]", output);
+        Assert.Contains("ALERT 安全验证失败！", output);
+        Assert.Equal(1, HostRunner.Count(output, "updateUserLastExportAuthTime"));
+        Assert.Contains("button#btn_send {disabled} \"297s之后获取\"", output);
+    }
+
+    [Fact]
+    public void ExportSplitRefusesMoreThan32DaysAndStartsTheExportTask()
+    {
+        var output = HostRunner.Run("{}",
+            "open ExportSplitWindow {\"call_name\":\"statistic.StockoutCollect.splitExportCost\",\"call_fields\":\"a,b\"}", "dump #date_type",
+            "set #start_time 2026-01-01 00:00:00", "set #end_time 2026-02-02 00:00:01", "click #btn_confirm", "set #end_time 2026-02-02 00:00:00", "click #btn_confirm", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("select#date_type[qp=date_type] = 4 {disabled}", output);
+        Assert.Contains("ALERT 切分导出上限为32天", output);
+        Assert.Contains("CALL statistic.StockoutCollect.splitExportCost [\"{\\\"date_type\\\":\\\"4\\\",\\\"start_time\\\":\\\"2026-01-01 00:00:00\\\",\\\"end_time\\\":\\\"2026-02-02 00:00:00\\\"}\",\"a,b\"]\nOPEN ExportTaskWindow modal", output);
+    }
+
+    [Fact]
+    public void PerformanceScoreFormulasAreShownReadableAndSavedPerRole()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.PerformanceScore.queryScore': [{'rec_id': 1, 'roles_name': '打包员', 'score_formula': 'goods_count*2'},
+            {'rec_id': 2, 'roles_name': '配货员', 'score_formula': ''}]}}"),
+            "open PerformanceScoreWindow", "check #performance_score_list > tr[rec_id=2]", "click #context_menu > li", "dump #performance_score_list > tr[rec_id=2]",
+            "dblclick #performance_score_list > tr[rec_id=1]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.PerformanceScore.saveFormula [2,\"goods_count*2\"]", output);
+        Assert.Contains("td[field=score_formula][data-formula=goods_count*2] \"SKU数量*2\"", output);
+        Assert.Contains("OPEN FormulaWindow modal\n> click #btn_save\nCALL setting.PerformanceScore.saveFormula [1,\"goods_count*2\"]", output);
+    }
+
+    [Fact]
+    public void PersonalWarehousesAndLogisticsSaveTheTickedRowsInOrder()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.Warehouse.mine': [{'rec_id': 3, 'name': '主仓'}, {'rec_id': 4, 'name': '二仓'}, {'rec_id': 5, 'name': '三仓'}],
+            'setting.Logistics.salesAll': [{'rec_id': 11, 'logistics_name': '顺丰'}, {'rec_id': 12, 'logistics_name': '圆通'}]}}"),
+            "open PersonalWarehouseWindow", "check #warehouse_list > tr[rec_id=3]", "click #btn_moveup", "click #btn_movedown",
+            "set \"#warehouse_list > tr[rec_id=5] widget\" true", "set \"#warehouse_list > tr[rec_id=3] widget\" true", "click #btn_save",
+            "open PersonalLogisticsWindow", "check #logistics_list > tr[rec_id=12]", "click #btn_moveup", "set \"#logistics_list > tr[rec_id=12] widget\" true", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // The first row stays under the fixed rows; the ticked rows get descending ranks.
+        Assert.Contains("CALL setting.Warehouse.updateMyWarehouse [\"[{\\\"key\\\":3,\\\"value\\\":3},{\\\"key\\\":5,\\\"value\\\":2}]\"]\nCLOSE PersonalWarehouseWindow", output);
+        Assert.Contains("CALL setting.Logistics.updateMyLogistics [\"[{\\\"key\\\":12,\\\"value\\\":2}]\"]\nCLOSE PersonalLogisticsWindow", output);
+    }
+
+    const string PickGroups = @"'setting.CommonFlag.queryPickGroup': [{'rec_id': 1, 'name': 'A组', 'pick_type': 1, 'sort_type': 1, 'print_time': 1, 'stockout_order_count': '20', 'min_order_count': '5', 'sort_priority': 3},
+        {'rec_id': 2, 'name': 'B组', 'pick_type': 2, 'sort_type': 1, 'print_time': 2, 'stockout_order_count': '20', 'min_order_count': '5', 'sort_priority': 2},
+        {'rec_id': -6, 'name': '档口组', 'pick_type': 2, 'sort_type': 1, 'print_time': 2, 'stockout_order_count': '20', 'min_order_count': '5', 'sort_priority': 1}]";
+
+    [Fact]
+    public void PickGroupsAreEditedMovedDisabledAndSaved()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {" + PickGroups + @"}}"),
+            "open StockoutQueuePickGroupWindow", "click #btn_save", "check #pick_flag_list > tr[rec_id=2]", "click #btn_chg",
+            "set \"#pick_flag_list > tr[rec_id=2] [field=pick_type]\" 1", "set \"#pick_flag_list > tr[rec_id=2] [field=print_time]\" 1",
+            "click #btn_moveup", "click #btn_save", "click #mnu_disabled", "click #btn_new", "dump #pick_flag_list > tr[rec_id=-1000]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_save\nALERT 没有修改", output);
+        // Moved above A组, the two rows swap their priorities; B组 is now picked first and printed before picking.
+        Assert.Contains("CALL setting.CommonFlag.savePickGroup [\"[{\\\"name\\\":\\\"B\\\\u7ec4\\\",\\\"pick_type\\\":1,\\\"sort_type\\\":1,\\\"print_time\\\":1,\\\"flags\\\":0,"
+            + "\\\"stockout_order_count\\\":\\\"20\\\",\\\"min_order_count\\\":\\\"5\\\",\\\"max_goods_count\\\":0,", output);
+        Assert.Contains("\\\"rec_id\\\":2,\\\"sort_priority\\\":3,\\\"is_disabled\\\":0},{\\\"name\\\":\\\"A\\\\u7ec4\\\"", output);
+        Assert.Contains("\\\"rec_id\\\":1,\\\"sort_priority\\\":2,\\\"is_disabled\\\":0}]\"]\nALERT 保存成功！", output);
+        Assert.Contains("CALL setting.CommonFlag.disabled [\"[2]\"]", output);
+        // A new group takes the pick type most groups have (边拣边分 here), so its print time is fixed.
+        Assert.Contains("widget[type=select][field=print_time][disabled] = 2 {disabled}", output);
+    }
+
+    [Fact]
+    public void PickGroupRulesAreCheckedBeforeAnythingIsSent()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {" + PickGroups + @"}}"),
+            "open StockoutQueuePickGroupWindow", "click #mnu_disabled", "click #btn_set_pause_fetch_picklist_time",
+            "check #pick_flag_list > tr[rec_id=2]", "click #btn_chg", "set \"#pick_flag_list > tr[rec_id=2] [field=min_order_count]\" 30", "click #btn_save",
+            "set \"#pick_flag_list > tr[rec_id=2] [field=min_order_count]\" 5", "set \"#pick_flag_list > tr[rec_id=2] [field=min_pick_progress]\" 101", "click #btn_save",
+            "quit");
+        output += HostRunner.Run(D(@"{'calls': {" + PickGroups + @"}}"), "open StockoutQueuePickGroupWindow",
+            "check #pick_flag_list > tr[rec_id=-6]", "click #btn_chg", "set \"#pick_flag_list > tr[rec_id=-6] [field=name]\" 档口", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR ", output);
+        Assert.Contains("ALERT 请选择拣货分组", output);
+        Assert.Contains("ALERT 请选择要设置停止领单时间的拣货分组！", output);
+        Assert.Contains("ALERT B组分组，波次最小订单数大于波次大小", output);
+        Assert.Contains("ALERT B组分组，最小拣货进度不能超过100", output);
+        Assert.Contains("ALERT 档口分组,拣货方式只能是先拣后分", output);
+        Assert.DoesNotContain("CALL setting.CommonFlag.savePickGroup", output);
+        Assert.DoesNotContain("CALL setting.CommonFlag.disabled", output);
+    }
+
+    [Fact]
+    public void WarehousePickGroupsAreAddedFromThePicker()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.Warehouse.query': [{'rec_id': 2, 'name': '二仓', 'type': 1, 'is_disabled': 0, 'priority': 20}],
+            'setting.Warehouse.queryPickGroupList': [{'rec_id': 4, 'name': 'A组'}, {'rec_id': 6, 'name': 'B组'}],
+            'setting.CommonFlag.queryPickGroupList': {'json_value': '[{\'rec_id\': 6, \'name\': \'B组\'}]'},
+            'setting.Warehouse.queryWarehousePickGroupList': [{'rec_id': 21, 'pick_group_id': 4, 'name': 'A组'}],
+            'setting.Warehouse.queryPickGroups': [{'rec_id': 8, 'name': 'C组'}]}}"),
+            "open WarehouseManageWindow", "check #warehouse_list > tr[rec_id=2]", "click #warehouse_list > tr[rec_id=2]", "click [panel=pick_group_process_control]",
+            "click #btn_warehouse_pick_group_add", "click #btn_save", "click #pick_groups option[value=6]", "click #btn_save", "dump #warehouse_pick_group_list",
+            "open ChooseStockoutPickGroupWindow {\"WarehouseId\":2,\"recId\":21}", "click #pick_groups option[value=8]", "answer no", "click #btn_save", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN ChooseStockoutPickGroupWindow modal\nCALL setting.Warehouse.queryPickGroupList [2]", output);
+        Assert.Contains("> click #btn_save\nALERT 请选择拣货分组", output);
+        Assert.Contains("CALL setting.CommonFlag.queryPickGroupList [\"[6]\",0]\nCLOSE ChooseStockoutPickGroupWindow 1", output);
+        Assert.Contains("tr[data-rec_id=0=6]\n      td[field=name] \"B组\"", output);
+        // For a group's process the chosen groups are only confirmed and handed back.
+        Assert.Contains("CALL setting.Warehouse.queryPickGroups [21]", output);
+        Assert.Contains("CONFIRM 是否将分组流程应用至选中分组(仓库若未关联选中分组，将自动创建)？ -> no\n> click #btn_save\nCONFIRM", output);
+        Assert.Contains("-> yes\nCLOSE ChooseStockoutPickGroupWindow", output);
+    }
+
+    [Fact]
+    public void SubAccountAuthorizationOpensTheAuthPageForTheChosenShop()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.Shop.querySubAccount': [{'rec_id': 1, 'shop_id': 3, 'shop_name': '甲店', 'sub_platform_id': 2}]}}"),
+            "open EmployeeSubAccountWindow", "click #btn_master_auth", "check #sub_employee_list > tr[rec_id=1]", "answer no", "click #btn_master_auth",
+            "click #btn_master_auth", "click #mnu_auth_win", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 选择的员工子账号列表无效,请重新选择!", output);
+        Assert.Contains("CONFIRM 确认对店铺【甲店】,员工【admin】的淘宝子账号进行授权？ -> no\n> click #btn_master_auth", output);
+        Assert.Contains("HOST WebBrowser.Navigate http://auth.example/sub_auth_forward.php?p=1&sp=2&state=sid-3-1-1-", output);
+        Assert.Contains("SHELL http://auth.example/sub_auth_forward.php?p=1&sp=2&state=sid-3-1-1-", output);
+    }
 }
