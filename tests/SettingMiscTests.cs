@@ -266,4 +266,24 @@ public class SettingMiscTests
         Assert.Contains("HOST WebBrowser.Navigate http://auth.example/sub_auth_forward.php?p=1&sp=2&state=sid-3-1-1-", output);
         Assert.Contains("SHELL http://auth.example/sub_auth_forward.php?p=1&sp=2&state=sid-3-1-1-", output);
     }
+
+    [Fact]
+    public void TiedSellComposesOfTheHotGoodsGroupAreAddedFromPickedSpecsAndDeleted()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.CommonFlag.queryPickGroup': [{'rec_id': -5, 'name': '爆款组', 'pick_type': 1, 'print_time': 1}],
+            'setting.CommonFlag.queryIdenticalTiedSellCompose': [{'rec_id': 7, 'goods_name_summary': '杯子', 'spec_name_summary': '红', 'spec_no_summary': 'C1'}],
+            'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}],
+            'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5', 'goods_no': 'G1', 'goods_name': '衬衫', 'spec_name': '红'}],
+            'setting.CommonFlag.getSummaryBySpecId2Num': {'json_value': '{\'goods_name_summary\': \'衬衫\', \'spec_name_summary\': \'红\', \'spec_no_summary\': \'S5\', \'specId2Num\': \'5:2\'}'}}}"),
+            "open StockoutQueuePickGroupWindow", "dump #bottom_tabs", "click #pick_flag_list > tr[rec_id=-5]", "click #btn_identical_select_save",
+            "click #btn_identical_select_create", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]", "set \"#spec_select_list [field=goods_num]\" 2", "click #btn_save",
+            "dump #identical_list > tr[rec_id=-2]", "click #btn_identical_select_save", "check #identical_list > tr[rec_id=7]", "click #btn_identical_select_delete", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("div#bottom_tabs[style=display:none]\n", output);
+        Assert.Contains("CALL setting.CommonFlag.queryIdenticalTiedSellCompose []\n> click #btn_identical_select_save\nCALL setting.SysSetting.get [\"bk_tied_sell_auto\"]\nALERT 没有修改", output);
+        Assert.Contains("CLOSE GoodsSpecSelectWindow 1\nCALL setting.CommonFlag.getSummaryBySpecId2Num [\"5:2\"]", output);
+        Assert.Contains("td[field=goods_name_summary] \"衬衫\"", output);
+        Assert.Contains("CALL setting.CommonFlag.addIdenticalTiedSellCompose [\"[\\\"5:2\\\"]\",0]", output);
+        Assert.Contains("CALL setting.CommonFlag.deleteIdenticalTiedSellCompose [\"[7]\"]\nALERT 删除成功", output);
+    }
 }

@@ -316,9 +316,9 @@ namespace LorreZo
                 };
                 if (!string.IsNullOrEmpty(sysIds))
                 {
-                    // Pre-selects the currently stored employees; a trailing comma in sysIds makes
-                    // int.Parse throw.
-                    employeeMultiSelectParams.initEmployeeIds = new HashSet<int>(Array.ConvertAll(sysIds.Split(','), int.Parse));
+                    // Pre-selects the currently stored employees; empty entries (the trailing comma
+                    // of stored lists) are dropped.
+                    employeeMultiSelectParams.initEmployeeIds = new HashSet<int>(Array.ConvertAll(sysIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), int.Parse));
                 }
                 if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, employeeMultiSelectParams) == 1)
                 {
