@@ -1,14 +1,13 @@
 namespace LorreZo.Model
 {
     /// <summary>
-    /// Warehouse zone types that the pick-zone choosers ask for. The zone_type table numbers the
-    /// pick zone (拣货区) 2; the pick-and-return zone and the sort wall are named by no file, so they
-    /// take the first numbers after that table's.
+    /// Warehouse zone types that the pick-zone choosers ask for; the other pick-zone choosers
+    /// (pick zone map, batch re-pick) ask the same call for these three types as 2, 3 and 6.
     /// </summary>
     public enum WarehouseZoneType
     {
         PICK = 2,               //拣货区
-        PICK_AND_RETURN = 7,    //拣货退货区
-        SORT_WALL = 8,          //分拣墙
+        PICK_AND_RETURN = 3,
+        SORT_WALL = 6,
     }
 }
