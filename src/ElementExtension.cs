@@ -814,6 +814,15 @@ namespace LorreZo.Control
             return self.Q(string.Format("[qp={0}]", name));
         }
 
+        /// <summary>
+        /// The element that selector finds under this one (":root" is this element), such as the
+        /// confirm box of a password edit, for its value.
+        /// </summary>
+        public static Element GetValueOf(this Element self, string selector)
+        {
+            return self.Q(":root " + selector);
+        }
+
 
         public static Element UnselectAll(this Element self)
         {

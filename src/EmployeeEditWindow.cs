@@ -44,7 +44,7 @@ namespace LorreZo.Control {
 
         [Click("#btn_add_position")]
         void OnClickAddPosition() {
-            this.DoModal<AddPositionWindow>(args: false);
+            this.DoModal<AddPositionWindow, bool>(null, false);
             this.Q("widget[field='position_id']").DbRefresh();
         }
 
@@ -72,7 +72,7 @@ namespace LorreZo.Control {
                 DB.Exec("setting.EmployeeRights.checkEmpWarehouseRights", args);
             }
             this.Alert("保存成功！");
-            this.EndDialog(DIALOG_RESULT.OK);
+            this.EndDialog(IDOK);
         }
 
         [LostFocus("[field=mobile_no]")]
@@ -95,7 +95,7 @@ namespace LorreZo.Control {
                 };
                 // The current number is verified only once per window; later changes skip straight
                 // to the new one.
-                if (isAlertMobileInfo || this.DoModal<EmployeeEditAuthWindow>(args: prarm) == DIALOG_RESULT.OK) {
+                if (isAlertMobileInfo || this.DoModal<EmployeeEditAuthWindow, EmployeeEditAuthParams>(null, prarm) == IDOK) {
                     if (prarm.checkMobile != string.Empty) {
                         this.checkMobile.Add(prarm.checkMobile);//验证过的手机号
                     }
@@ -111,7 +111,7 @@ namespace LorreZo.Control {
                         type = 2,
                         mobiles = newMobile
                     };
-                    if (this.DoModal<EmployeeEditAuthWindow>(args: newAuth) != DIALOG_RESULT.OK) {
+                    if (this.DoModal<EmployeeEditAuthWindow, EmployeeEditAuthParams>(null, newAuth) != IDOK) {
                         this.Alert("新手机号验证未通过，重置为修改前手机号");
                         this.Q("[field=mobile_no]").SetValue(oldMobile);
                     }

@@ -53,7 +53,7 @@ namespace LorreZo.Control
             {
                 return false;
             }
-            if ( evt.KeyCode == KEYS.DOM_VK_F2 )
+            if ( evt.KeyCode == ( uint )KeyArguments.KEY.F2 )
             {
                 OnClickModifyDepartment();
             }
@@ -61,7 +61,7 @@ namespace LorreZo.Control
         }
 
         [Click( "#btn_em_edit_department" )]
-        [Event( Code = 1, Cmd = ( int )( Events.HANDLE_DOUBLE_CLICK | Events.BEHAVIOR_EVENT ), Target = "#department_tree option" )]
+        [Event( Code = 1, Cmd = ( uint )MouseEvents.DCLICK | ( uint )PHASE_MASK.HANDLED, Target = "#department_tree option" )]
         private void OnClickModifyDepartment()
         {
             editContent = string.Empty;
@@ -97,13 +97,13 @@ namespace LorreZo.Control
         private bool OnKeyDown( Element e, KeyArguments evt )
         {
             // Enter commits through the same path as losing focus.
-            if ( ( evt.KeyCode == KEYS.DOM_VK_RETURN ) )
+            if ( ( evt.KeyCode == ( uint )KeyArguments.KEY.ENTER ) )
             {
                 OnLostEditFocus( e );
                 return true;
             }
 
-            if ( evt.KeyCode == KEYS.DOM_VK_ESCAPE )
+            if ( evt.KeyCode == ( uint )KeyArguments.KEY.ESCAPE )
             {
                 if ( !string.IsNullOrEmpty( editContent ) )
                 {

@@ -110,7 +110,7 @@ namespace LorreZo.Control
             var ss = e.SelectParent("div[name]").Q("widget[type=select]");
             if (ss == null)
                 return;
-            ss.ForEach(el => el.SetState(ElementState.STATE_CHECKED, false), "option");
+            ss.ForEach(el => el.SetState(ElementState.STATE_CHECKED, 0, false), "option");
 
             ss.ForEach(el => el.SetAttr("changed", 1), "option");
             ss.Update(true);
@@ -126,7 +126,7 @@ namespace LorreZo.Control
             {
                 if (item.AttrInt("data-disabled",0) == 0)
                 {
-                    item.SetState(ElementState.STATE_CHECKED, false);
+                    item.SetState(ElementState.STATE_CHECKED, 0, false);
                     item.SetAttr("changed", 1);
                 }
                 else
@@ -194,7 +194,7 @@ namespace LorreZo.Control
             Q("#btn_save").SetState(ElementState.STATE_DISABLED, 0, true);
             Q("#bottom_tab").ForEach(el => el.RemoveAttr("changed", true), "[changed]");
 
-            authMap = DB.Call<IDictionary<string, object>>("setting.Employee.getAutoAuthByEmpId", employeeId);
+            authMap = (IDictionary<string, object>)DB.Call("setting.Employee.getAutoAuthByEmpId", employeeId);
             Q("#shop_auto_auth").ChangeState((bool)authMap.GetValue<string, object>("shop_auto_auth", false), ElementState.STATE_CHECKED, true);
             Q("#warehouse_auto_auth").ChangeState((bool)authMap.GetValue<string, object>("warehouse_auto_auth", false), ElementState.STATE_CHECKED, true);
 
@@ -305,7 +305,7 @@ namespace LorreZo.Control
                                 continue;
                             if (!row["is_denied"].ToBool())
                             {
-                                op.SetState(ElementState.STATE_CHECKED, false);
+                                op.SetState(ElementState.STATE_CHECKED, 0, false);
                             }
                             if (!row["is_group"].ToBool())
                             {
@@ -345,7 +345,7 @@ namespace LorreZo.Control
                             continue;
                         if (!row["is_denied"].ToBool())
                         {
-                            op.SetState(ElementState.STATE_CHECKED, false);
+                            op.SetState(ElementState.STATE_CHECKED, 0, false);
                         }
                         if (!row["is_group"].ToBool())
                         {
@@ -435,7 +435,7 @@ namespace LorreZo.Control
                             }, "#other_rights option");
                         Q("#other_rights").Update(true);
 
-                        var decode_count = DB.Call<int>("setting.EmployeeRights.getUserDecodeLimit", employeeId);
+                        var decode_count = (int)DB.Call("setting.EmployeeRights.getUserDecodeLimit", employeeId);
                         if (decode_count < 0 || decode_count == 300)
                         {
                             Q("#decode_limit_div").RemoveAttr("priv", true);
@@ -490,7 +490,7 @@ namespace LorreZo.Control
                         }, "#other_rights option");
                         Q("#other_rights").Update(true);
 
-                        var decode_count = DB.Call<int>("setting.EmployeeRights.getUserDecodeLimit", employeeId);
+                        var decode_count = (int)DB.Call("setting.EmployeeRights.getUserDecodeLimit", employeeId);
                         if (decode_count < 0 || decode_count == 300)
                         {
                             Q("#decode_limit_div").RemoveAttr("priv", true);
@@ -734,7 +734,7 @@ namespace LorreZo.Control
             {
                 var groupId = element.AttrInt("value", 0);
                 bool flag = element.GetState(ElementState.STATE_CHECKED);
-                pars.Add(new V<int, int>(groupId, flag ? 0 : 1));
+                pars.Add(new ix<int, int>(groupId, flag ? 0 : 1));
             }, "#group_list option[changed]");
             if (pars.Count > 0)
             {
@@ -796,13 +796,13 @@ namespace LorreZo.Control
 
                     if (code.Equals("pda_stock_query_sub") && 1 - nVal == 1)
                     {
-                        pars.Add(new V<string, int>("pda_stock_query_fast_pd", 1));
+                        pars.Add(new ix<string, int>("pda_stock_query_fast_pd", 1));
                     }
                     if (code.Equals("pda_stock_query_fast_pd") && 1 - nVal == 0)
                     {
-                        pars.Add(new V<string, int>("pda_stock_query_sub", 0));
+                        pars.Add(new ix<string, int>("pda_stock_query_sub", 0));
                     }
-                    pars.Add(new V<string, int>(code, 1 - nVal));
+                    pars.Add(new ix<string, int>(code, 1 - nVal));
                 });
             }
 
@@ -865,7 +865,7 @@ namespace LorreZo.Control
                 {
                     var val = element.AttrInt("value", 0);
                     bool flag = element.GetState(ElementState.STATE_CHECKED);
-                    pars.Add(new V<int, int>(val, flag ? 0 : 1));
+                    pars.Add(new ix<int, int>(val, flag ? 0 : 1));
                 }, "#shop_list option[changed]");
                 DB.Call("setting.EmployeeRights.changeShopRight", employeeId, pars);
                 Q("#shop_list").ForEach(el => el.RemoveAttr("changed", true), "option[changed]");
@@ -879,7 +879,7 @@ namespace LorreZo.Control
                 {
                     var val = element.AttrInt("value", 0);
                     bool flag = element.GetState(ElementState.STATE_CHECKED);
-                    pars.Add(new V<int, int>(val, flag ? 0 : 1));
+                    pars.Add(new ix<int, int>(val, flag ? 0 : 1));
                 }, "#warehouse_list option[changed]");
                 DB.Call("setting.EmployeeRights.changeWarehouseRight", employeeId, pars);
                 Q("#warehouse_list").ForEach(el => el.RemoveAttr("changed", true), "option[changed]");
@@ -893,7 +893,7 @@ namespace LorreZo.Control
                 {
                     var val = element.AttrInt("value", 0);
                     bool flag = element.GetState(ElementState.STATE_CHECKED);
-                    pars.Add(new V<int, int>(val, flag ? 0 : 1));
+                    pars.Add(new ix<int, int>(val, flag ? 0 : 1));
                 }, "#virtual_warehouse_list option[changed]");
                 DB.Call("setting.EmployeeRights.changeVirtualWarehouseRight", employeeId, pars);
                 Q("#virtual_warehouse_list").ForEach(el => el.RemoveAttr("changed", true), "option[changed]");
@@ -916,7 +916,7 @@ namespace LorreZo.Control
                     int oVal = element.AttrInt("oval", 0);
                     if (nVal == oVal)
                         return;
-                    pars.Add(new V<string, int>(code, 1 - nVal));
+                    pars.Add(new ix<string, int>(code, 1 - nVal));
                 });
 
                 if (pars.Count > 0)
@@ -996,7 +996,7 @@ namespace LorreZo.Control
             {
                 if (element.GetState(ElementState.STATE_COLLAPSED))
                 {
-                    element.SetState(ElementState.STATE_EXPANDED, false);
+                    element.SetState(ElementState.STATE_EXPANDED, 0, false);
                 }
             }, sub + " option");
             Q(sub).Update(true);
@@ -1015,7 +1015,7 @@ namespace LorreZo.Control
             {
                 if (element.GetState(ElementState.STATE_EXPANDED))
                 {
-                    element.SetState(ElementState.STATE_COLLAPSED, false);
+                    element.SetState(ElementState.STATE_COLLAPSED, 0, false);
                 }
             }, sub + " option");
             Q(sub).Update(true);

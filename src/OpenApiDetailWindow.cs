@@ -4,7 +4,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
 	//接口编辑窗口
-	[BaseControl.Window(View = "setting/safety/openapi_detail.html", Title = "接口设置", Style = Style.POPUP | Style.WINDOW_RESIZES, Width = 500, Height = 400)]
+	[Window(View = "setting/safety/openapi_detail.html", Title = "接口设置", Style = Style.WS_POPUP | Style.WS_THICKFRAME, Width = 500, Height = 400)]
 	class OpenApiDetailWindow : BaseWindow<int>
 	{
 		/// <summary>
@@ -23,7 +23,7 @@ namespace LorreZo.Control
 				Alert("无效的参数传递", false, Global.Title);
 				// An id that no longer resolves closes the dialog with a failure result, so the
 				// caller skips its refresh.
-				EndDialog(Result.EXCUTE_FAIL);
+				EndDialog(IDABORT);
 				return;
 			}
 			Q("#app_info").Bind(row);
@@ -52,7 +52,7 @@ namespace LorreZo.Control
 				var secret = (string)DB.Call("setting.OpenApi.create", info);
 				MessageWindow.Show(this, "接口密钥(secret),请保存:\n" + secret);
 			}
-			EndDialog(Result.OK);
+			EndDialog(IDOK);
 		}
 	}
 

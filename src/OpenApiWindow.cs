@@ -5,7 +5,7 @@ using LorreZo.Model;
 namespace LorreZo.Control
 {
 	//开放接口窗口
-	[BaseControl.Window(View = "setting/safety/openapi.html", Title = "开放接口", Style = Style.POPUP | Style.WINDOW_RESIZES, Width = 800, Height = 600)]
+	[Window(View = "setting/safety/openapi.html", Title = "开放接口", Style = Style.WS_POPUP | Style.WS_THICKFRAME, Width = 800, Height = 600)]
 	class OpenApiWindow : BaseWindow<object>
 	{
 
@@ -23,7 +23,7 @@ namespace LorreZo.Control
 		{
 			// Passing 0 opens the detail window in create mode; the list is reloaded only when the
 			// dialog reports OK.
-			if (DoModal<OpenApiDetailWindow, int>(null, 0) == Result.OK)
+			if (DoModal<OpenApiDetailWindow, int>(null, 0) == IDOK)
 			{
 				Q("#api_list").DbRefresh();
 			}
@@ -42,7 +42,7 @@ namespace LorreZo.Control
 			}
 			// A checked row without a rec_id attribute sends 0, which the detail window treats as
 			// a new key rather than an edit.
-			if (DoModal<OpenApiDetailWindow, int>(null, row.AttrInt("rec_id", 0)) == Result.OK)
+			if (DoModal<OpenApiDetailWindow, int>(null, row.AttrInt("rec_id", 0)) == IDOK)
 			{
 				Q("#api_list").DbRefresh();
 			}

@@ -629,7 +629,7 @@ namespace LorreZo.Control
             }
             if (pars.Count > 0)
             {
-                using (DB.Protect(true))
+                using (DB.Protect(true, 180000))
                 {
                     DB.Call("setting.EmployeeRightGroup.changeRight", rightGroup, pars);
                 }
@@ -656,7 +656,7 @@ namespace LorreZo.Control
                     pars.Add(new Tuple<int, int>(value, element.GetState(ElementState.STATE_CHECKED) ? 0 : 1));
                 }, "#shop_list option");
 
-                using (DB.Protect(true))
+                using (DB.Protect(true, 180000))
                 {
                     DB.Exec("setting.EmployeeRightGroup.changeShop", rightGroup, pars);
                 }
@@ -673,7 +673,7 @@ namespace LorreZo.Control
                     int value = element.AttrInt("value");
                     pars.Add(new Tuple<int, int>(value, element.GetState(ElementState.STATE_CHECKED) ? 0 : 1));
                 }, "#warehouse_list option");
-                using (DB.Protect(true))
+                using (DB.Protect(true, 180000))
                 {
                     DB.Exec("setting.EmployeeRightGroup.changeWarehouse", rightGroup, pars);
                 }
@@ -708,7 +708,7 @@ namespace LorreZo.Control
 
                 if (flag)
                 {
-                    using (DB.Protect(true))
+                    using (DB.Protect(true, 180000))
                     {
                         DB.Call("setting.EmployeeRightGroup.changeAutoAuth", rightGroup, state);
                     }
@@ -722,7 +722,7 @@ namespace LorreZo.Control
                     int value = element.AttrInt("value");
                     pars.Add(new Tuple<int, int>(value, element.GetState(ElementState.STATE_CHECKED) ? 0 : 1));
                 }, "#virtual_warehouse_list option");
-                using (DB.Protect(true))
+                using (DB.Protect(true, 180000))
                 {
                     DB.Exec("setting.EmployeeRightGroup.changeVirtualWarehouse", rightGroup, pars);
                 }
@@ -748,7 +748,7 @@ namespace LorreZo.Control
 
                 if (pars.Count > 0)
                 {
-                    using (DB.Protect(true))
+                    using (DB.Protect(true, 180000))
                     {
                         DB.Call("setting.EmployeeRightGroup.changeFenxiao", rightGroup, pars);
                     }
@@ -788,7 +788,7 @@ namespace LorreZo.Control
 
                 }, "#other_rights option");
 
-                using (DB.Protect(true))
+                using (DB.Protect(true, 180000))
                 {
                     // An empty name with a mask updates only the rights. Renaming passes -1 as the
                     // mask instead.
@@ -804,7 +804,7 @@ namespace LorreZo.Control
             if (Q("#decode_limit[changed]") != null)
             {
                 Object value = Q("#decode_limit").GetValue();
-                using (DB.Protect(true))
+                using (DB.Protect(true, 180000))
                 {
                     DB.Call("setting.EmployeeRightGroup.changeDecodeLimit", rightGroup, value);
                 }

@@ -12,7 +12,6 @@ namespace LorreZo.Control
     class LoginIpDetailWindow : BaseWindow<LoginIpDetailParams>
     {
         public LoginIpDetailWindow()
-            : base(null)
         {
         }
 
@@ -186,7 +185,6 @@ namespace LorreZo.Control
     class LoginUserDetailWindow : BaseWindow<Int32>
     {
         public LoginUserDetailWindow()
-            : base(null)
         {
         }
 

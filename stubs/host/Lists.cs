@@ -34,6 +34,8 @@ namespace Host
             KeyValuePair<string, object[]> last;
             if (name != "refresh") bound[e] = new KeyValuePair<string, object[]>(name, args);
             else if (bound.TryGetValue(e, out last)) { name = last.Key; args = last.Value; }
+            // A list view that fills itself ([delay_fill]) and was never bound refills from its own call.
+            else if (e.LocalName == "table" && e.HasAttribute("delay_fill")) { name = "bind"; args = new object[] { e.GetAttribute("delay_fill") }; }
             else return null;
             RowSet rows;
             try {

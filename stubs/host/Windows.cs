@@ -58,7 +58,7 @@ namespace Host
             mouseDbl = new MouseDblClickAttribute(null), rowClick = new ClickTRAttribute(null), rowDbl = new DblClickTRAttribute(null),
             menuClick = new CommandAttribute(null), keyDown = new KeyDownAttribute(null), keyUp = new KeyUpAttribute(null),
             keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null);
-        const uint Sinking = 0x8000, HyperlinkClick = 0x80, Expanded = 0x91, SizeChanged = 0x10D;
+        const uint Sinking = 0x8000, Handled = 0x10000, HyperlinkClick = 0x80, Expanded = 0x91, SizeChanged = 0x10D;
 
         public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden); } }
         public static HostWindow ById(int id) { return Open.FirstOrDefault(w => w.Id == id); }
@@ -388,6 +388,10 @@ namespace Host
             Usable(e, selector);
             FocusOn(e);
             Mouse(e, mouseDbl);
+            // An option's select handles the double click (it expands the item), so handlers see it marked HANDLED too.
+            var option = e.Closest("option");
+            if (option != null && option.ParentElement != null && option.ParentElement.Closest("select,widget") != null)
+                Mouse(e, new EventAttribute(null, mouseDbl.Code, mouseDbl.Cmd | Handled));
             var tr = e.Closest("tr");
             if (tr != null) Behavior(tr, e, 0, rowDbl);
         }
