@@ -37,6 +37,16 @@ public partial class EmployeeSettingTests
         Assert.Contains("CALL setting.EmployeeRights.quoteUserRight [\"[3]\",\"E4\"]\nCALL setting.Employee.batchQuery [\"[3]\"]", output);
         // Today's decode count is reset only after the mobile check.
         Assert.Contains("CALL system.Core.extraAuthByMobile [\"4321\",0]\nCLOSE EmployeeEditAuthWindow 1\nCALL setting.EmployeeRights.resetDecodeLimit [3]\nALERT 重置成功！", output);
+
+        // Saving sends only the switches that differ from those loaded, then stays disabled until rights are loaded again.
+        output = HostRunner.Run(D(@"{'calls': {" + Employees + @", 'setting.SysSetting.get [\'gift_rule_shop_role_control\']': {'json_value': 'true'}}}"),
+            "open EmployeeRightWindow", "click #btn_save", "check #employee_list tr[rec_id=3]", "set #shop_auto_auth 1", "set #gift_rule_shop_role_control 0",
+            "set #warehouse_auto_auth 0", "click #btn_save", "dump #btn_save", "quit");
+        Assert.Contains("> click #btn_save\nALERT 请选择员工", output);
+        Assert.Contains("CALL setting.Employee.changeAutoAuth [3,1]\nCALL setting.SysSetting.set [\"gift_rule_shop_role_control\",0,\"system\"]\nALERT 保存成功！", output);
+        Assert.DoesNotContain("changeWarehouseAutoAuth", output);
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("button#btn_save {focus,disabled}", output);
     }
 
     [Fact]
