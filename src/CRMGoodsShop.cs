@@ -31,7 +31,7 @@ namespace LorreZo.Control
             }
 
             args.shopId = shopId;
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
     }
 }

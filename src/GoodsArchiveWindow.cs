@@ -334,7 +334,7 @@ namespace LorreZo.Control {
             // A menu item carries the flag in its value attribute, while the select supplies its
             // current value.
             object val = e.TagName == "li" ? e.AttrInt("value", 0) : e.Value;
-            IList<int> ids = this.Q("#goods_list").SelectedRowsId(false);
+            List<int> ids = this.Q("#goods_list").SelectedRowsId(false);
             if (ids.Count == 0) {
                 this.Alert("请选择货品", false, "旺店通ERP旗舰版");
                 return;
@@ -413,7 +413,7 @@ namespace LorreZo.Control {
                 // errorWin is kept so OnUnload can close this modeless list when the window goes
                 // away. A second failure overwrites the reference, and only the latest window is
                 // closed then.
-                this.errorWin = ErrorListWindow.Show(this, new ErrorListParams { Title = "货品删除失败原因", Key = "goods_id", Head = { { "goods_no", "货品编码" }, { "error", "失败原因" } }, Rows = errors, RowTemplate = "#goods_error_temp" });
+                this.errorWin = ErrorListWindow.Show(this, new ErrorListParams { Title = "货品删除失败原因", Key = "goods_id", Head = new TupleList { { "goods_no", "货品编码" }, { "error", "失败原因" } }, Rows = errors, RowTemplate = "#goods_error_temp" });
             }
         }
 
@@ -439,7 +439,7 @@ namespace LorreZo.Control {
 
         [Click("#btn_show_spec_suite_exchange")]
         private void OnClickGoodsSpecSuiteExchange() {
-            if (DoModal<GoodsSpecSuiteExchangeWindow, Object>(null, new Object()) == 1) {
+            if (DoModal(className: "GoodsSpecSuiteExchangeWindow", initParams: new Object()) == 1) {
                 return;
             }
         }
@@ -675,7 +675,7 @@ namespace LorreZo.Control {
 
         [Click("#tax_code_setting")]
         private void OnClickTaxCodeSetting() {
-            if (DoModal<TaxGoodsCodeSelectWindow, object>(null, null) == 1)
+            if (DoModal<TaxGoodsCodeSelectWindow, object>(null, (object)null) == 1)
                 this.Q("#mnu_chg_tax_code").DbRefresh();
         }
 
@@ -689,7 +689,7 @@ namespace LorreZo.Control {
 
             var errors = (IList)DB.Call("goods.Goods.autoParseSpecNo", ids);
             if (errors.Count > 0) {
-                var param = new GoodsErrorListParam { Title = "解析失败原因列表", Key = "order_id", Head = { { "order_no", "商家编码/供应商" }, { "error", "错误原因" } }, Rows = errors };
+                var param = new GoodsErrorListParam { Title = "解析失败原因列表", Key = "order_id", Head = new TupleList { { "order_no", "商家编码/供应商" }, { "error", "错误原因" } }, Rows = errors };
                 DoModal<GoodsErrorListWindow, GoodsErrorListParam>(null, param);
                 return;
             }
@@ -772,7 +772,7 @@ namespace LorreZo.Control {
                 // A non-empty result lists the goods that failed. The list is refreshed either
                 // way, because the others may have been updated.
                 if(rows.Count != 0){
-                    this.errorWin = ErrorListWindow.Show(this,new ErrorListParams{Title = "批量修改主供应商错误",Head = { {"order_no","名称" },{ "error","错误信息" }}, Rows = rows});
+                    this.errorWin = ErrorListWindow.Show(this,new ErrorListParams{Title = "批量修改主供应商错误",Head = new TupleList { {"order_no","名称" },{ "error","错误信息" }}, Rows = rows});
                 }
                 Q("#goods_list").DbRefresh();
             }

@@ -111,7 +111,7 @@ namespace LorreZo.Control
                 return false;
 
 
-            if (evt.KeyCode == (uint)Keys.F2)
+            if (evt.KeyCode == (uint)KeyArguments.KEY.F2)
             {
 
                 OnModify();
@@ -125,14 +125,14 @@ namespace LorreZo.Control
         [KeyDown("#goods_class option[edit]")]
         private bool OnKeyDown(Element e, KeyArguments evt)
         {
-            if (evt.KeyCode == (uint)Keys.ENTER)
+            if (evt.KeyCode == (uint)KeyArguments.KEY.ENTER)
             {    
                 // Enter commits through the same path as losing focus.
                 OnLostEditFocus(e);
 
                 return true;
             }
-            else if (evt.KeyCode == (uint)Keys.ESC)
+            else if (evt.KeyCode == (uint)KeyArguments.KEY.ESCAPE)
             {
                 if (!String.IsNullOrEmpty(editContent))
                 {

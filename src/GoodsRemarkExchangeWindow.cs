@@ -74,7 +74,7 @@ namespace LorreZo.Control
 
 
             GoodsSpecSelectParams p = new GoodsSpecSelectParams() { Multiple = true };
-            if (DoModal<GoodsSpecSelectWindow>(p) == 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) == 1)
             {
 
                 IList<object> rowList = (IList<object>)DB.Call("goods.GoodsSpec.getAdapter", p.SpecIds);
@@ -205,10 +205,10 @@ namespace LorreZo.Control
                     Head = new CommonUtil.TupleList() { { "order_no", "商家编码" }, { "error", "错误原因"} },
                     Rows = rows,
                     Buttons = new CommonUtil.TupleList(){{ "btn_force", "强制保存" }},
-                    Click = (self, btn) =>
+                    Click = new Action<Window, string>((self, btn) =>
                     {
                         ForceDefaultHandle(self, btn, insertOrUpdateList);
-                    }
+                    })
                 });
                 OnClickSearch();
             }
@@ -278,7 +278,7 @@ namespace LorreZo.Control
             var qp = this.ToQueryParam(".flat_bar");
             // Imported codes are capped at 39 characters each.
             ExcelColumnImportParams p = new ExcelColumnImportParams() { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
-            if (DoModal<ExcelColumnImportWindow>(p) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
             {
                 // The imported merchant codes go in as an extra query argument next to the filter
                 // bar values.

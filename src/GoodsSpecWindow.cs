@@ -159,7 +159,7 @@ namespace LorreZo.Control
                 MaxRowCount = 3000
             };
             var rst = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, dp);
-            if (rst == (int)ExcelColumnImportWindowResult.OK_CLOSE)
+            if (rst == IDOK)
             {
                 var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParam["deleted"] = false;
@@ -184,7 +184,7 @@ namespace LorreZo.Control
                 MaxRowCount = 3000
             };
             var rst = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, dp);
-            if (rst == (int)ExcelColumnImportWindowResult.OK_CLOSE)
+            if (rst == IDOK)
             {
                 var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParam["deleted"] = false;
@@ -208,7 +208,7 @@ namespace LorreZo.Control
                 MaxRowCount = 3000
             };
             int rst = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, dp);
-            if (rst == (int)ExcelColumnImportWindowResult.OK_CLOSE)
+            if (rst == IDOK)
             {
                 Dictionary<String, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParam["deleted"] = false;
@@ -220,13 +220,13 @@ namespace LorreZo.Control
 
         /// <summary>
         /// Opens the window of deleted variants. The list is reloaded only when that window returns
-        /// OK_CLOSE, checked through the ChangeBarcodeWindowResult enum.
+        /// IDOK.
         /// </summary>
         [Click("#btn_deleted")]
         private void OnClickDeleted()
         {
             int rst = DoModal<GoodsSpecDeletedWindow, bool>(null, false);
-            if (rst == (int)ChangeBarcodeWindowResult.OK_CLOSE)
+            if (rst == IDOK)
             {
                 Q("#spec_list").DbRefresh();
             }
@@ -502,7 +502,7 @@ namespace LorreZo.Control
             dp.ids = ids;
             dp.goodsType = goodsType;
             var result = this.DoModal<GoodsSpecWmsProcessSetWindow, GoodsSpecWmsProcessSetParams>(null, dp);
-            if (result != (int)GoodsSpecWmsProcessSetWindowResult.OK_DONE)
+            if (result != IDOK)
             {
                 return;
             }
@@ -678,7 +678,7 @@ namespace LorreZo.Control
                 ids = ids
             };
             var rst = DoModal<GoodsLabelSelectWindow, GoodsLabelSelectParams>(null, dp);
-            if (rst == (int)GoodsLabelSelectWindowResult.OK_CLOSE)
+            if (rst == IDOK)
             {
                 RefreshSelectedOrders(ids);
             }
@@ -712,7 +712,7 @@ namespace LorreZo.Control
 
             var dp = new ProviderSelectParams();
             var rst = DoModal<ProviderSelectWindow, ProviderSelectParams>(null, dp);
-            if (rst == (int)ProviderSelectWindowResult.OK_CLOSE)
+            if (rst == IDOK)
             {
                 List<int> specIds = new List<int>();
                 els.ForEach(e =>
@@ -760,7 +760,7 @@ namespace LorreZo.Control
                 providerIds = providerIds
             };
             var rst = DoModal<ProviderTypeSelectWindow, ProviderTypeSelectParams>(null, dp);
-            if (rst == (int)ProviderTypeSelectResult.OK_CONFIRM)
+            if (rst == IDOK)
             {
                 this.Q("#spec_list").DbRefresh();
             }
@@ -875,7 +875,7 @@ namespace LorreZo.Control
             StringBuilder rate = new StringBuilder();
             rate.Append(String.Empty);
             var ret = DoModal<PurchasePlatformGoodsRatioWindow, StringBuilder>(null, rate);
-            if (ret != (int)PurchasePlatformGoodsRatioWindowResult.OK_CLOSE)
+            if (ret != IDOK)
             {
                 return;
             }
@@ -953,10 +953,9 @@ namespace LorreZo.Control
             {
                 
             };
-            // The shop window fills dp.shopId. Its result is checked against the OK_CLOSE value of
-            // PurchasePlatformGoodsRatioWindowResult.
+            // The shop window fills dp.shopId. Its result is checked against IDOK.
             var ret = DoModal<CRMGoodsShop, CRMShop>(null, dp);
-            if (ret != (int)PurchasePlatformGoodsRatioWindowResult.OK_CLOSE)
+            if (ret != IDOK)
             {
                 return;
             }

@@ -301,13 +301,13 @@ namespace LorreZo.Control
                 // Unchanged rows are counted and validated but not sent.
                 if(!list.Child(i).AttrExists("changed")) continue;
 
-                var spec = new bnb<int,int,int,int, string, int>(
-                        list.Child(i).RecId(),
-                        list.Child(i).GetData("target_id", 0).ToInteger(),
-                        list.Child(i).GetData("type", 0).ToInteger(),
-                        list.Child(i).Field("num").IntegerValue,
-                        list.Child(i).Field("merchant_no").StringValue,
-                        targetNum);
+                var spec = new {
+                        rec_id = list.Child(i).RecId(),
+                        target_id = list.Child(i).GetData("target_id", 0).ToInteger(),
+                        type = list.Child(i).GetData("type", 0).ToInteger(),
+                        num = list.Child(i).Field("num").IntegerValue,
+                        merchant_no = list.Child(i).Field("merchant_no").StringValue,
+                        priority = targetNum};
                 
                 specList.Add((object)spec);
                 

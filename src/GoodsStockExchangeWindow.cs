@@ -25,7 +25,7 @@ namespace LorreZo.Control
         {
             // Each selector is tied to the query it is bound with, so the grids and tabs below
             // stay attached to their data source.
-            BindAttach(new Dictionary<string, string>() {{ "#goods_rule_list", "goods.goodsExchange.GoodsStockExchange.query" },
+            this.BindAttach(new Dictionary<string, string>() {{ "#goods_rule_list", "goods.goodsExchange.GoodsStockExchange.query" },
                                                         { "#goods_detail_list", "goods.goodsExchange.GoodsStockExchange.getExchangeDetailList" },
                                                          { "#goods_log_list", "goods.goodsExchange.GoodsStockExchange.getGoodsLog" },
             });
@@ -49,7 +49,7 @@ namespace LorreZo.Control
             var el = Q("#goods_rule_list > tr:checked");
             if(el == null) return;
             // Tabs are bound with the checked rule's id; OnBindTab receives it as recId.
-            BindTab("#bottom_tabs", OnBindTab, el.RecId());
+            this.BindTab("#bottom_tabs", OnBindTab, el.RecId());
         }
 
         void OnBindTab(string name, Element el, int recId)
@@ -131,7 +131,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<string, object> qp = ToQueryParam(".flat_bar");
+            Dictionary<string, object> qp = this.ToQueryParam(".flat_bar");
             // Paged bind; the filter bar inputs become the single query parameter.
             Q("#goods_rule_list").DbPageBind("goods.goodsExchange.GoodsStockExchange.query", new object[]{qp});
         }
@@ -140,7 +140,7 @@ namespace LorreZo.Control
         [MouseClick("#btn_search_by_spec_no")]
         private void OnClickSearchBySpecNo()
         {
-            var qp = ToQueryParam(".flat_bar");
+            var qp = this.ToQueryParam(".flat_bar");
             // Codes longer than 39 characters are refused by the import dialog.
             var p = new ExcelColumnImportParams
             {

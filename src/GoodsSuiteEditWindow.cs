@@ -232,7 +232,7 @@ namespace LorreZo.Control
                     else
                     {
                         Element num = tr.Field("num");
-                        num.SetValue((num.DecimalValue + numbers[i]).ToGoodsNum());
+                        num.SetValue(ModelUtils.ToGoodsNum(num.DecimalValue + numbers[i]));
                     }
                 }
                 // Adding rows changes the weighting, so all shares are recalculated and every row
@@ -800,7 +800,7 @@ namespace LorreZo.Control
                         //今日不再提醒
                         var isRemindAfterClose = new CheckInput() { Title = "今日不再提醒", Value = false };
 
-                        if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remarkInput, isRemindAfterClose }) == OK)
+                        if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remarkInput, isRemindAfterClose }) == IDOK)
                         {
                             //选中，今日不再提醒
                             if (isRemindAfterClose.Value)
@@ -858,7 +858,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            EndDialog(OK);
+            EndDialog(IDOK);
         }
         #region"获取单品总重量"
         /// <summary>
@@ -918,19 +918,19 @@ namespace LorreZo.Control
             }, "#spec_select_list>tr:not(.header):not([deleted])");
             if (!this.Field("retail_price").AttrExists("no_right"))
             {
-                this.Field("retail_price").SetValue(totalRetailPrice.ToAmount()).SetAttr("changed", "1");
+                this.Field("retail_price").SetValue(ModelUtils.ToAmount(totalRetailPrice)).SetAttr("changed", "1");
             }
             if (!this.Field("wholesale_price").AttrExists("no_right"))
             {
-                this.Field("wholesale_price").SetValue(totalWholesalePrice.ToAmount()).SetAttr("changed", "1");
+                this.Field("wholesale_price").SetValue(ModelUtils.ToAmount(totalWholesalePrice)).SetAttr("changed", "1");
             }
             if (!this.Field("member_price").AttrExists("no_right"))
             {
-                this.Field("member_price").SetValue(totalMemberPrice.ToAmount()).SetAttr("changed", "1");
+                this.Field("member_price").SetValue(ModelUtils.ToAmount(totalMemberPrice)).SetAttr("changed", "1");
             }
             if (!this.Field("market_price").AttrExists("no_right"))
             {
-                this.Field("market_price").SetValue(totalMarketPrice.ToAmount()).SetAttr("changed", "1");
+                this.Field("market_price").SetValue(ModelUtils.ToAmount(totalMarketPrice)).SetAttr("changed", "1");
             }
         }
         #endregion
@@ -943,7 +943,7 @@ namespace LorreZo.Control
         void OnAddImage()
         {
             var imgUrl = new TextInput() { Title = "请输入图片URL：" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { imgUrl }) == OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { imgUrl }) == IDOK)
             {
                 imageUrl = imgUrl.Value;
             }
@@ -993,8 +993,8 @@ namespace LorreZo.Control
                 goodsAmount += element.Field("num").DecimalValue * element.Field("retail_price").DecimalValue;
                 goodsCount += element.Field("num").DecimalValue;
             }, "#spec_select_list > tr:not([deleted]):not(.header)");
-            Q("#goods_all_count").SetValue(goodsCount.ToGoodsNum(), true);
-            Q("#goods_all_amount").SetValue(goodsAmount.ToAmount(), true);
+            Q("#goods_all_count").SetValue(ModelUtils.ToGoodsNum(goodsCount), true);
+            Q("#goods_all_amount").SetValue(ModelUtils.ToAmount(goodsAmount), true);
         }
         bool OnCheckDecimal()
         {

@@ -50,13 +50,13 @@ namespace LorreZo.Control
             // "3/2".
             if (numerator == denominator)
             {
-                EndDialog((int)ACTION.OK);
+                EndDialog(IDOK);
                 return;
             }
             args.Append(numerator);
             args.Append('/');
             args.Append(denominator);
-            EndDialog((int)ACTION.OK);
+            EndDialog(IDOK);
         }
      }
 }

@@ -42,7 +42,7 @@ namespace LorreZo.Control
                         // rows.
                         if (args.WithNumber && args.Numbers != null && args.Numbers.Count > num_idx)
                         {
-                            el.Field("goods_num").SetValue(args.Numbers[num_idx].ToGoodsNum());
+                            el.Field("goods_num").SetValue(ModelUtils.ToGoodsNum(args.Numbers[num_idx]));
                         }
                         num_idx++;
                     }

@@ -67,7 +67,7 @@ namespace LorreZo.Control
             if (acctList.Count == 0)
             {
                 Purchase1688ErrorTipsParam param=new Purchase1688ErrorTipsParam();
-                if (DoModal<Purchase1688ErrorTipsWindow, Purchase1688ErrorTipsParam>(null, param) == DialogResult.OK)
+                if (DoModal<Purchase1688ErrorTipsWindow, Purchase1688ErrorTipsParam>(null, param) == IDOK)
                 {
                     accountId = param.accountId;
                 }
@@ -167,8 +167,6 @@ namespace LorreZo.Control
                 throw new AlertException("您已选择了相同的映射");
             }
 
-            selectedMap.Add(spacNo + ":" + apiSpecName);
-
 
             //比率设置
 
@@ -183,6 +181,8 @@ namespace LorreZo.Control
             {
                 throw new AlertException("数量必须为大于0的整数");
             }
+
+            selectedMap.Add(spacNo + ":" + apiSpecName);
 
             addDict.Add("sys_spec_no", spacNo);
             addDict.Add("api_spec_name", apiSpecName);
@@ -247,7 +247,7 @@ namespace LorreZo.Control
                 param.data = datas;
                 param.accountId = accountId;
                 param.apiProviderInfo = apiProviderInfo;
-                if (DoModal<Purchase1688ErrorTipsWindow, Purchase1688ErrorTipsParam>(null, param) == DialogResult.OK)
+                if (DoModal<Purchase1688ErrorTipsWindow, Purchase1688ErrorTipsParam>(null, param) == IDOK)
                     reset();
             }
             

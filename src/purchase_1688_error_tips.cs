@@ -87,7 +87,7 @@ namespace LorreZo.Control
             // OK is returned whatever the account dialog did. The caller then reads accountId,
             // which this window never sets.
             DoModal<PurchaseAccountWindow, PurchaseAccountParams>();
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
 
         /// <summary>
@@ -104,10 +104,10 @@ namespace LorreZo.Control
             };
 
             // The shop host is required; cancelling it cancels this dialog as well.
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { providerHost }) != DialogResult.OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { providerHost }) != IDOK)
             {
 
-                EndDialog(DialogResult.Cancel);
+                EndDialog(IDCANCEL);
                 return;
             }
 
@@ -117,7 +117,7 @@ namespace LorreZo.Control
                 //返回供应商编号和名称
                 IDictionary result = (IDictionary)DB.Call("purchase.ProviderGoods.save1688GoodsForNotProvider", args.data, null, args.accountId, args.apiProviderInfo, providerHost.Value);
                 MessageWindow.Show(this, "创建供应商成功\r供应商名称：" + result["provider_name"].ToString(), "创建供应商成功");
-                EndDialog(DialogResult.OK);
+                EndDialog(IDOK);
             }
             catch (Exception e)
             {
@@ -131,7 +131,7 @@ namespace LorreZo.Control
         private void OnClickCancel()
         {
 
-            EndDialog(DialogResult.Cancel);
+            EndDialog(IDCANCEL);
         }
 
         /// <summary>
@@ -145,23 +145,23 @@ namespace LorreZo.Control
 
             };
 
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { providerHost }) != DialogResult.OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { providerHost }) != IDOK)
             {
 
-                EndDialog(DialogResult.Cancel);
+                EndDialog(IDCANCEL);
                 return;
             }
 
             // The variant mappings are saved against the existing provider chosen here.
             ProviderSelectParams selectParams = new ProviderSelectParams();
 
-            if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, selectParams) == DialogResult.OK)
+            if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, selectParams) == IDOK)
             {
 
                 try
                 {
                     DB.Call("purchase.ProviderGoods.save1688GoodsForNotProvider", args.data, selectParams.ProviderId, args.accountId, args.apiProviderInfo, providerHost.Value);
-                    EndDialog(DialogResult.OK);
+                    EndDialog(IDOK);
                 }
                 catch (Exception e)
                 {
@@ -172,7 +172,7 @@ namespace LorreZo.Control
 
             // This is reached after a successful save too, after EndDialog(OK) has already been
             // called.
-            EndDialog(DialogResult.Cancel);
+            EndDialog(IDCANCEL);
         }
 
     }

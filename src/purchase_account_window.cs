@@ -62,7 +62,7 @@ namespace LorreZo.Control
 		[Click("#btn_add")]
 		void OnAdd()
 		{
-			if (DoModal<PurchaseAccountEditWindow, int>() == EndResult.EDLG_OK)
+			if (DoModal<PurchaseAccountEditWindow, int>(null) == IDOK)
 			{
 				Q("#account_list").DbRefresh();
 			}
@@ -78,7 +78,7 @@ namespace LorreZo.Control
 				return;
 			}
 			int account_id = account.RecId();
-			if (DoModal<PurchaseAccountEditWindow, int>(arg: account_id) == EndResult.EDLG_OK)
+			if (DoModal<PurchaseAccountEditWindow, int>(null, account_id) == IDOK)
 			{
 				Q("#account_list").DbRefresh();
 			}
@@ -150,7 +150,7 @@ namespace LorreZo.Control
 		public static Int32 Select(Window parentWin)
 		{
 			PurchaseAccountParams param = new PurchaseAccountParams();
-			if (parentWin.DoModal(typeof(PurchaseAccountWindow).Name, param) == EndResult.EDLG_OK)
+			if (parentWin.DoModal(typeof(PurchaseAccountWindow).Name, param) == IDOK)
 			{
 				return param.AccountId;
 			}

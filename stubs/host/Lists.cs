@@ -20,7 +20,9 @@ namespace Host
 {
     static class Lists
     {
-        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh"; }
+        // "bind2" and "page_bind2" bind as "bind" and "page_bind" do; their first argument after the call's name is
+        // the list's custom column names, which the engine keeps and the server is not sent.
+        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh" || name == "bind2" || name == "page_bind2"; }
         static readonly Dictionary<IElement, KeyValuePair<string, object[]>> bound = new Dictionary<IElement, KeyValuePair<string, object[]>>();
 
         public static object Xcall(IElement e, string name, object[] args)
@@ -35,7 +37,7 @@ namespace Host
             else return null;
             RowSet rows;
             try {
-                rows = DB.Rows(Data.Text(args[0]), args.Skip(1).ToArray());
+                rows = DB.Rows(Data.Text(args[0]), args.Skip(name.EndsWith("bind2") ? 2 : 1).ToArray());
             } catch (DbException ex) {
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
             }
