@@ -311,7 +311,7 @@ namespace LorreZo.Control
         /// <summary>
         /// 上移排序
         /// </summary>
-        [Click("##btn_move_up")]
+        [Click("#btn_move_up")]
         private void OnMoveUp()
         {
             Element selOption = Q("#goods_class option:checked");
@@ -336,7 +336,7 @@ namespace LorreZo.Control
         /// <summary>
         /// 下移排序
         /// </summary>
-        [Click("##btn_move_down")]
+        [Click("#btn_move_down")]
         private void OnMoveDown()
         {
             Element selOption = Q("#goods_class option:checked");

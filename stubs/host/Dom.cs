@@ -215,6 +215,13 @@ namespace Host
                         foreach (var n in texts) t.AppendChild(n);
                     }
                 }
+                // So does an item put under another, even one with no text yet (the program edits it there).
+                if (parent.LocalName == "option" && e.LocalName == "option" && (e.FirstElementChild == null || e.FirstElementChild.LocalName != "text")) {
+                    var t = e.Owner.CreateElement("text");
+                    t.SetAttribute("hl-text", "");
+                    foreach (var n in e.ChildNodes.Where(n => n.NodeType == NodeType.Text).ToList()) t.AppendChild(n);
+                    e.Prepend(t);
+                }
                 var kids = parent.Children;
                 if (index >= 0 && index < kids.Length) parent.InsertBefore(e, kids[index]); else parent.AppendChild(e);
                 return 0;

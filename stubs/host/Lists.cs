@@ -22,7 +22,7 @@ namespace Host
     {
         // "bind2" and "page_bind2" bind as "bind" and "page_bind" do; their first argument after the call's name is
         // the list's custom column names, which the engine keeps and the server is not sent.
-        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh" || name == "bind2" || name == "page_bind2"; }
+        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh" || name == "bind2" || name == "page_bind2" || name == "bind_tree"; }
         static readonly Dictionary<IElement, KeyValuePair<string, object[]>> bound = new Dictionary<IElement, KeyValuePair<string, object[]>>();
 
         public static object Xcall(IElement e, string name, object[] args)
@@ -42,6 +42,7 @@ namespace Host
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
             }
             if (name == "bind_select") FillSelect(e, rows);
+            else if (name == "bind_tree") FillTree(e, rows);
             else if (e.LocalName == "table") {
                 FillList(e, rows);
                 // A list's total_count names the element that shows how many rows the bind found.
@@ -65,6 +66,22 @@ namespace Host
             foreach (var row in rows) {
                 var o = AddOption(into, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
                 foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+            }
+        }
+        // A tree gets one option a row (value = first column, its text in a text element from the second, a data-* per column),
+        // under the option whose value is the row's parent_id, else at the tree's root.
+        static void FillTree(IElement e, RowSet rows)
+        {
+            foreach (var row in rows) {
+                var o = e.Owner.CreateElement("option");
+                o.SetAttribute("value", Data.Text(row[0]));
+                var text = e.Owner.CreateElement("text");
+                text.TextContent = Data.Text(row.Count > 1 ? row[1] : row[0]);
+                o.AppendChild(text);
+                foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                object parent;
+                var under = row.TryGetValue("parent_id", out parent) ? e.QuerySelectorAll("option").FirstOrDefault(x => x.GetAttribute("value") == Data.Text(parent)) : null;
+                (under ?? e).AppendChild(o);
             }
         }
         // A list view that fills itself ([delay_fill] names its call) does so as its view loads.
