@@ -332,4 +332,30 @@ public class GoodsArchiveTests
         Assert.Contains("\\\"goods_id\\\":5}", output);
         Assert.Contains("ALERT 提报成功", output);
     }
+
+    [Fact]
+    public void SpecLabelsShowTheSingleSpecsLabelAndAreSentForEveryCheckedSpec()
+    {
+        var output = HostRunner.Run(Data(@"""goods.GoodsSpec.query"": [{""id"": 51, ""spec_id"": 51, ""spec_no"": ""S51""}, {""id"": 52, ""spec_id"": 52, ""spec_no"": ""S52""}],
+            ""goods.GoodsSpec.get"": {""json_value"": ""{\""goods_label\"":2}""}, ""setting.GoodsLabel.getSelect"": [{""id"": 1, ""name"": ""新品""}, {""id"": 2, ""name"": ""爆款""}]"),
+            "open GoodsSpecWindow", "check #spec_list>tr[rec_id=51]", "click #mnu_chg_label", "dump #goods_label", "close",
+            "check #spec_list>tr[rec_id=52]", "click #mnu_chg_label", "set #update_mode 1", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL goods.GoodsSpec.get [51]"));
+        Assert.Contains("option[value=2][data-id=2][data-name=爆款] {checked}", output);
+        Assert.Contains("CALL goods.Goods.updateGoodsLabel [\"[51,52]\",1,null,1]", output);
+        Assert.Contains("CALL goods.GoodsSpec.batchQueryRefresh [\"[51,52]\"]", output);
+    }
+
+    [Fact]
+    public void ABarcodeOfSeveralSpecsIsResolvedByTheSpecPickedInTheBarcodeDialog()
+    {
+        var output = HostRunner.Run(Data(@"""goods.Barcode.scan"": [{""target_id"": 51, ""is_suite"": 0}, {""target_id"": 52, ""is_suite"": 0}],
+            ""goods.Barcode.get"": [{""id"": 1, ""target_id"": 51, ""is_suite"": 0, ""target_num"": 1, ""sn_type"": 0, ""spec_no"": ""S51""}, {""id"": 2, ""target_id"": 52, ""is_suite"": 1, ""target_num"": 2, ""sn_type"": 0, ""spec_no"": ""S52""}]"),
+            "open GoodsWeighingWindow", "set #edt_barcode B1", "click #btn_input_barcode", "check #goods_barcode_list>tr[rec_id=2]", "dblclick #goods_barcode_list>tr[rec_id=2]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL goods.Barcode.get [\"B1\"]", output);
+        Assert.Contains("CLOSE GoodsBarcodeSelectWindow 1", output);
+        Assert.Contains("CALL goods.Goods.getByTarget [2,52]", output);
+    }
 }
