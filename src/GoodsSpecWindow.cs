@@ -73,7 +73,7 @@ namespace LorreZo.Control
         /// Closes the error list still open from the last batch operation, so it does not outlive
         /// this window.
         /// </summary>
-        private void UnLoad()
+        protected override void OnUnload()
         {
             if (errorWin != null) 
             {
