@@ -133,7 +133,7 @@ public class GoodsArchiveTests
     public void GoodsClassGroupIsInsertedUnderTheRootWithTheNameTyped()
     {
         var output = HostRunner.Run(Data(@"""goods.GoodsClass.insert"": {""json_value"": ""12""}"),
-            "open GoodsClassWindow", "click #btn_modify", "click #btn_new_group", "set #goods_class>option>option[edit]>text 厨具",
+            "open GoodsClassWindow", "click #btn_modify", "click #btn_new_group", "set #goods_class>option>option[edit]>edit 厨具",
             "key #goods_class>option>option[edit] Enter", "click #btn_new_group", "dump #goods_class", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请选择要修改的分组或分类！", output);
