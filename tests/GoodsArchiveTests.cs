@@ -358,4 +358,18 @@ public class GoodsArchiveTests
         Assert.Contains("CLOSE GoodsBarcodeSelectWindow 1", output);
         Assert.Contains("CALL goods.Goods.getByTarget [2,52]", output);
     }
+
+    [Fact]
+    public void ASpecIsUploadedToCrmOnlyWithAShopChosen()
+    {
+        var output = HostRunner.Run(Data(@"""setting.SysSetting.get [\""sys_open_crm_add_gift\""]"": {""value"": ""1""}, ""goods.GoodsSpec.query"": [{""id"": 51, ""spec_id"": 51, ""spec_no"": ""S51""}],
+            ""setting.Shop.getSelect"": [{""shop_id"": 2, ""shop_name"": ""CRM店""}]"),
+            "open GoodsSpecWindow", "dump #btn_upload_crm_goods", "check #spec_list>tr[rec_id=51]", "click #btn_upload_crm_goods", "click #btn_save",
+            "set [field=shop_id] 2", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("(display:block) \"上传CRM\"", output);
+        Assert.Contains("ALERT 请选择要上传的店铺", output);
+        Assert.Contains("CLOSE CRMGoodsShop 1", output);
+        Assert.Contains("CALL goods.GoodsSpec.crmGoodsInfoUpload [2,\"[51]\"]", output);
+    }
 }
