@@ -58,7 +58,7 @@ namespace Host
             mouseDbl = new MouseDblClickAttribute(null), rowClick = new ClickTRAttribute(null), rowDbl = new DblClickTRAttribute(null),
             menuClick = new CommandAttribute(null), keyDown = new KeyDownAttribute(null), keyUp = new KeyUpAttribute(null),
             keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null);
-        const uint Sinking = 0x8000, HyperlinkClick = 0x80, Expanded = 0x91, SizeChanged = 0x10D;
+        const uint Sinking = 0x8000, HyperlinkClick = 0x80, Expanded = 0x91, ActivateChild = 0x92, SizeChanged = 0x10D;
 
         public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden); } }
         public static HostWindow ById(int id) { return Open.FirstOrDefault(w => w.Id == id); }
@@ -303,6 +303,9 @@ namespace Host
         }
         public static bool Behavior(IElement target, uint cmd, IElement source, uint reason)
         {
+            // ACTIVATE_CHILD sent from a tab's strip item is handled by its tabs: the item's page becomes current.
+            var tab = cmd == ActivateChild ? target.Closest(".strip > [panel]") : null;
+            if (tab != null && IsTabs(tab.ParentElement.ParentElement)) SelectPanel(tab.ParentElement.ParentElement, tab.GetAttribute("panel"));
             return Behavior(target, source, reason, new EventAttribute(null, click.Code, cmd));
         }
         static bool Mouse(IElement target, EventAttribute kind)
@@ -349,15 +352,18 @@ namespace Host
             Mouse(e, mouseClick);
             if (Dom.IsToggle(e)) {
                 Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"));
-                if (e.HasAttribute("key")) e.SetAttribute("changed", "");
+                MarkKey(e);
                 Behavior(e, e, 0, stateChanged);
             }
             bool handled = false;
             // A click on an option of a select or tree chooses it.
             var option = e.Closest("option");
             var select = option == null || option.ParentElement == null ? null : option.ParentElement.Closest("select,widget");
+            // Options kept in a widget inside a select's popup belong to that select.
+            if (select != null && select.ParentElement != null && select.ParentElement.LocalName == "popup") select = select.ParentElement.Closest("select,widget") ?? select;
             if (select != null) {
                 Dom.Choose(select, option);
+                MarkKey(select);
                 Behavior(select, option, 0, selectChanged);
                 handled = true;
             }
@@ -382,6 +388,13 @@ namespace Host
             if (!handled && e.LocalName == "a") handled = Behavior(e, HyperlinkClick, e, 0);
             if (!handled) Behavior(e, e, 0, click);
         }
+        // A setting control ([key]) that the user edits, or the setting that holds it (a [key] group of
+        // checkboxes), is marked [changed], as the host's setting forms track edits.
+        static void MarkKey(IElement e)
+        {
+            var key = e.Closest("[key]");
+            if (key != null) key.SetAttribute("changed", "");
+        }
         public static void DblClick(string selector)
         {
             var e = Find(selector);
@@ -398,8 +411,7 @@ namespace Host
             FocusOn(e);
             if (e.HasAttribute("filter") && !Dom.IsSelect(e) && !Dom.IsToggle(e)) value = Filter(e.GetAttribute("filter"), value);
             Dom.SetValue(e, value);
-            // A setting control ([key]) that the user edits is marked [changed], as the host's setting forms track edits.
-            if (e.HasAttribute("key")) e.SetAttribute("changed", "");
+            MarkKey(e);
             // An edit in a cell of a list view marks its cell and row [changed] too, as the engine's editable grids do.
             var cell = e.Closest("td");
             if (cell != null && cell.ParentElement.LocalName == "tr" && cell.ParentElement.ParentElement.LocalName == "table") {
@@ -438,6 +450,13 @@ namespace Host
         {
             var e = Find(selector);
             Behavior(e, e, 0, popupRequest);
+        }
+        // A popup that closes (a dropdown's list after the user's choice) is sent POPUP_DISMISSED, as the engine does.
+        static readonly EventAttribute popupDismissed = new PopupDismissedAttribute(null);
+        public static void Dismiss(string selector)
+        {
+            var e = Find(selector);
+            Behavior(e, e, 0, popupDismissed);
         }
         static readonly Dictionary<string, uint> keyCodes = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase) {
             { "Enter", 13 }, { "Return", 13 }, { "Esc", 27 }, { "Escape", 27 }, { "Tab", 9 }, { "Space", 32 }, { "Backspace", 8 },
