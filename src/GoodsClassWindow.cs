@@ -111,7 +111,7 @@ namespace LorreZo.Control
                 return false;
 
 
-            if (evt.KeyCode == (uint)Keys.F2)
+            if (evt.KeyCode == (uint)KeyArguments.KEY.F2)
             {
 
                 OnModify();
@@ -125,14 +125,14 @@ namespace LorreZo.Control
         [KeyDown("#goods_class option[edit]")]
         private bool OnKeyDown(Element e, KeyArguments evt)
         {
-            if (evt.KeyCode == (uint)Keys.ENTER)
+            if (evt.KeyCode == (uint)KeyArguments.KEY.ENTER)
             {    
                 // Enter commits through the same path as losing focus.
                 OnLostEditFocus(e);
 
                 return true;
             }
-            else if (evt.KeyCode == (uint)Keys.ESC)
+            else if (evt.KeyCode == (uint)KeyArguments.KEY.ESCAPE)
             {
                 if (!String.IsNullOrEmpty(editContent))
                 {
@@ -311,7 +311,7 @@ namespace LorreZo.Control
         /// <summary>
         /// 上移排序
         /// </summary>
-        [Click("##btn_move_up")]
+        [Click("#btn_move_up")]
         private void OnMoveUp()
         {
             Element selOption = Q("#goods_class option:checked");
@@ -336,7 +336,7 @@ namespace LorreZo.Control
         /// <summary>
         /// 下移排序
         /// </summary>
-        [Click("##btn_move_down")]
+        [Click("#btn_move_down")]
         private void OnMoveDown()
         {
             Element selOption = Q("#goods_class option:checked");
