@@ -62,7 +62,7 @@ namespace LorreZo.Control
 
             int unitId = tr.RecId();
 
-            if (DoModal<BasicUnitEditWindow, int>(unitId) == 1)
+            if (DoModal<BasicUnitEditWindow, int>(null, unitId) == 1)
             {
                 // Only the edited row is rebound. The count is recomputed because the edit may
                 // have enabled or disabled the unit.

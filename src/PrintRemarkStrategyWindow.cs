@@ -1,6 +1,8 @@
 using System;
 using Htmlayout;
 using CommonUtil;
+using LorreZo.Model;
+using static LorreZo.Model.DB;
 
 
 namespace LorreZo.Control

@@ -794,7 +794,7 @@ namespace LorreZo.Control
         [MouseDown("#panel .sprite,#content")]
         void OnClickSprite(Element e, MouseArguments evt)
         {
-            if (evt.ButtonState != (uint)MouseButtons.LEFT)
+            if (evt.ButtonState != (uint)MouseButtons.MAIN_MOUSE_BUTTON)
             {
                 return;
             }
@@ -3735,7 +3735,7 @@ namespace LorreZo.Control
                     Alert("加载模板失败");
                     return;
                 }
-                PrintTemplate.SimplePrint(tmpl, "测试模板");
+                PrintTemplate.SimplePrint(tmpl, "测试模板", (IDictionary<string, object>)null);
             }
         }
     }

@@ -61,7 +61,7 @@ namespace LorreZo.Control
 
             int unitId = tr_checked.RecId();
 
-            if (DoModal<SecondUnitEditWindow, int>(unitId) == 1)
+            if (DoModal<SecondUnitEditWindow, int>(null, unitId) == 1)
             {
                 // After editing, only the affected row is rebound, which keeps the current
                 // selection and scroll position. The count is recomputed because the enabled state

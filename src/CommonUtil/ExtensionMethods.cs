@@ -41,6 +41,12 @@ namespace CommonUtil
             return (int)ToLong(o, def);
         }
 
+        /// <summary>The last n characters of s (all of s when it is shorter).</summary>
+        public static string Right(this string s, int n)
+        {
+            return s.Length <= n ? s : s.Substring(s.Length - n);
+        }
+
         public static bool ToBool(this object o)
         {
             if (o is bool b) return b;

@@ -1,0 +1,18 @@
+namespace Htmlayout
+{
+    /// <summary>Style attribute names that screens set on elements.</summary>
+    public static class Attributes
+    {
+        public static class Style
+        {
+            public const string DISPLAY = "display";
+            public const string COLOR = "color";
+        }
+    }
+
+    /// <summary>Element selectors that screens look up inside an element.</summary>
+    public static class Elements
+    {
+        public const string EDIT = "input";
+    }
+}
