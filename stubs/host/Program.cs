@@ -111,6 +111,12 @@ namespace Host
             var want = t == null ? null : t.GetGenericArguments()[0];
             // A number given to a screen whose args are another number type (a long id) is handed in as that type.
             if (want != null && want.IsPrimitive && args is IConvertible && !(args is string)) return Convert.ChangeType(args, want);
+            // A JSON object given to a screen whose args are a dictionary of strings is handed in as one.
+            if (dict != null && want == typeof(System.Collections.Generic.Dictionary<string, string>)) {
+                var strings = new System.Collections.Generic.Dictionary<string, string>();
+                foreach (var kv in dict) strings[kv.Key] = kv.Value == null ? null : kv.Value.ToString();
+                return strings;
+            }
             if (dict != null && want != null) {
                 foreach (var key in new System.Collections.Generic.List<string>(dict.Keys)) {
                     var f = want.GetField(key);
