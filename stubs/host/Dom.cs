@@ -182,6 +182,7 @@ namespace Host
             F("HTMLayoutSwapElements", (e, a) => {
                 var other = E(a[1]);
                 if (other == null) return 2;
+                if (other == e) return 0;
                 var mark = e.Owner.CreateComment("");
                 e.Parent.ReplaceChild(mark, e);
                 other.Parent.ReplaceChild(e, other);
@@ -190,8 +191,8 @@ namespace Host
             });
             F("HTMLayoutSetElementInnerText16", (e, a) => {
                 var text = a[1] == IntPtr.Zero ? "" : Marshal.PtrToStringUni(a[1], I(a[2]));
-                // The text of an input is its value.
-                if (IsEdit(e)) SetValue(e, text); else e.TextContent = text;
+                // The text of an input is its value; a toggle's text is its label.
+                if (IsEdit(e) && !IsToggle(e)) SetValue(e, text); else e.TextContent = text;
                 return 0;
             });
             F("HTMLayoutGetElementHtml", (e, a) => { Out(a[1], Utf8(Html(e, B(a[2])))); return 0; });
