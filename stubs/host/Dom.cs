@@ -158,7 +158,8 @@ namespace Host
                 Dictionary<string, string> s;
                 if (!styles.TryGetValue(e, out s)) styles[e] = s = new Dictionary<string, string>();
                 var name = AStr(a[1]); var value = WStr(a[2]);
-                if (value == null) s.Remove(name); else s[name] = value;
+                // No name clears every style the program set, as the engine does.
+                if (name == null) s.Clear(); else if (value == null) s.Remove(name); else s[name] = value;
                 return 0;
             });
             F("HTMLayoutSelectParentW", (e, a) => {
@@ -486,11 +487,12 @@ namespace Host
         // A select: <select>, a widget of type select or select-dropdown, or a widget with multiple choices.
         public static bool IsSelect(IElement e)
         {
-            return e.LocalName == "select" || (e.LocalName == "widget" && (Type(e) == "select" || IsDropdown(e) || (Type(e) == "" && e.HasAttribute("multiple"))));
+            return e.LocalName == "select" || IsDropdown(e) || (e.LocalName == "widget" && (Type(e) == "select" || (Type(e) == "" && e.HasAttribute("multiple"))));
         }
         // Several choices: [multiple], or the program's dropdown of checks (class dd_checks, as MultipleSelectInput makes it).
         static bool Multiple(IElement e) { return e.HasAttribute("multiple") || e.ClassList.Contains("dd_checks"); }
-        static bool IsDropdown(IElement e) { return e.LocalName == "widget" && Type(e) == "select-dropdown"; }
+        // A property grid's cell that the program gives type=dropdown is one too, as the view's cell behaviors make it.
+        static bool IsDropdown(IElement e) { return (e.LocalName == "widget" && Type(e) == "select-dropdown") || (e.LocalName == "td" && Type(e) == "dropdown"); }
         // A dropdown shows the text of its chosen option in its first child, a caption, which carries the option's data-* attributes.
         static void Caption(IElement e)
         {
