@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using CommonUtil;
 using Htmlayout;
+using CommonUtil;
 using LorreZo.Model;
 
 namespace LorreZo.Control
