@@ -45,7 +45,7 @@ namespace LorreZo.Control
                 ChangeApiGoodsType();
                 OnChangeDropDown(Q("#sel_shop"));
                 OnChangeDropDown(Q("#sel_warehouse"));
-                Q("[field=rule_no]").SetState(ElementState.STATE_READONLY, ElementState.NONE);
+                Q("[field=rule_no]").SetState(ElementState.STATE_READONLY, ElementState.STATE_NONE);
             }
 			else
 			{

@@ -28,7 +28,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnSearch()
         {
-            var parms = ToQueryParam(".flat_bar", "[qp]");
+            var parms = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#allocation_rule_list").DbBind("setting.AllocationRuleQuery.allocationRuleQuery", parms);
         }
 

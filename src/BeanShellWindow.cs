@@ -28,7 +28,7 @@ namespace LorreZo.Control
             messageCookie = PushMessage.Advise(30, DebugMessageHandle);
             //代码编辑器
             outputElement = Q("#output");
-            var code = AxCtrl("#code");
+            dynamic code = AxCtrl("#code");
             code.RegisterAsDropTarget = false;
             code.Silent = true;
             //查询
@@ -141,7 +141,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            var code = AxCtrl("#code");
+            dynamic code = AxCtrl("#code");
             dynamic doc = code.Document.parentWindow;
             //内容未变,不必保存
             if(!doc.changed)
@@ -194,7 +194,7 @@ namespace LorreZo.Control
             var row = (IDictionary<string, object>)DB.Call("setting.BeanShell.get", recId);
 
             //从列表加载代码
-            var code = AxCtrl("#code");
+            dynamic code = AxCtrl("#code");
             dynamic doc = code.Document.parentWindow;
             doc.setCode((string)row["content"]);
 

@@ -1569,7 +1569,7 @@ namespace LorreZo.Control
 			uint toUID = line.ToConnector;
 			uint toItemId = connectorDict[toUID].Item;
 
-			Element curDoc = Hwnd(true);
+			IntPtr curDoc = Hwnd(true);
 			return Element.ElementByUID(curDoc, toItemId);
 		}
 

@@ -84,7 +84,7 @@ namespace LorreZo.Control
                 Alert("添加成功");
             }
             // Ending with OK tells the list window to refresh.
-            this.EndDialog((int)Htmlayout.ACTION.OK);
+            this.EndDialog(Window.IDOK);
         }
     }
 }

@@ -55,7 +55,7 @@ namespace LorreZo.Control
             // The list is refreshed only when the dialog ends with OK; a cancelled dialog leaves
             // it as it was.
             int ret = DoModal<FlowChartDelayEditWindow, FlowChartDelayParam>(null, param);
-            if (ret != (int)Htmlayout.ACTION.OK)
+            if (ret != Window.IDOK)
             {
                 return;
             }
@@ -85,7 +85,7 @@ namespace LorreZo.Control
             param.EditRecId = Ids[0];
             param.StrategyId = args.StrategyId;
             int ret = DoModal<FlowChartDelayEditWindow, FlowChartDelayParam>(null, param);
-            if (ret == (int)Htmlayout.ACTION.OK)
+            if (ret == Window.IDOK)
             {
                 Q("#auto_flow_delay_list").DbRefresh();
             }

@@ -30,7 +30,7 @@ namespace LorreZo.Control
                 {
                     return null;
                 }
-                old.ShowWindow(SHOW.SW_SHOW);
+                old.ShowWindow(SW_SHOW);
                 return old;
             }
             return owner.MakeWindow<FlowChartSearchWindow, FlowChartSearchParams>(null, new FlowChartSearchParams { searchWindowName = searchWindowName, onFlowChartSearch = flowChartSearch });

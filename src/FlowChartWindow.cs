@@ -247,7 +247,7 @@ namespace LorreZo.Control
             var checkedSprite = Q("#list .sprite:checked");
             if (checkedSprite != null)
             {
-                checkedSprite.SetState(ElementState.STATE_NORMAL, ElementState.STATE_CHECKED);
+                checkedSprite.SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED);
             }
             elementOptions[item] = new Dictionary<string, IDictionary<string, object>>();
             // selectInteger is true here, so single-choice dropdowns of a new step are committed
@@ -378,7 +378,7 @@ namespace LorreZo.Control
             }
             else
             {
-                DoModal(uiName, config);
+                ((Window)this).DoModal(uiName, config);
             }
 
             //如果策略发生了变化，刷新配置改动后，应该刷新显示的属性列表
@@ -1298,7 +1298,7 @@ namespace LorreZo.Control
         /// 0x10000 is combined with MOUSE_DOWN in the event mask. Only clicks on the cell's icon
         /// open the editor.
         /// </summary>
-        [MouseEvent("#prop_list td[expand]", (uint)MOUSE_EVENTS.MOUSE_DOWN | 0x10000u)]
+        [MouseEvent("#prop_list td[expand]", (uint)MouseEvents.DOWN | 0x10000u)]
         void OnClickExpand(Element td, MouseArguments evt)
         {
             if (!evt.IsOnIcon)
@@ -1340,7 +1340,7 @@ namespace LorreZo.Control
             }
             else
             {
-                remarkPopWindow = this.MakeWindow<ExpandEditDisplayWindow, ExpandEditDisplayParams>(parameter: expdParam);
+                remarkPopWindow = this.MakeWindow<ExpandEditDisplayWindow, ExpandEditDisplayParams>(null, expdParam);
             }
         }
 
@@ -1393,7 +1393,7 @@ namespace LorreZo.Control
                 }
                 AreaSelectParams expd_param = new AreaSelectParams() { Title = "选择收件人地区", SelectedArea = selectedArea };
 
-                int res = this.DoModal<AreaSelectWindow, AreaSelectParams>(parameter: expd_param);
+                int res = this.DoModal<AreaSelectWindow, AreaSelectParams>(initParams: expd_param);
                 if (res == 1)
                 {
                     var selected_citys = new List<int>();
@@ -1424,7 +1424,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsSpecSelectParams specParams = new GoodsSpecSelectParams() { Multiple = true, SpecIds = selectSpecIds, AllowEmpty = true, IsFlowChart = true };
-                int res = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(parameter: specParams);
+                int res = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(initParams: specParams);
                 if (res == 1)
                 {
                     option["compare"] = string.Empty;
@@ -1451,7 +1451,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsSpecSelectParams specParams = new GoodsSpecSelectParams() { Multiple = true, WithNumber = true, SpecIds = specIds, Numbers = numbers };
-                int res = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(parameter: specParams);
+                int res = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(initParams: specParams);
                 if (res == 1)
                 {
                     List<object> strSave = new List<object>();
@@ -1487,7 +1487,7 @@ namespace LorreZo.Control
                 }
                 if (string.IsNullOrEmpty(source))
                 {
-                    int res = this.DoModal<FlowChartJsonOptionWindow, FlowChartJsonOptionParams>(parameter: optionParams);
+                    int res = this.DoModal<FlowChartJsonOptionWindow, FlowChartJsonOptionParams>(initParams: optionParams);
                     if (res == 1)
                     {
                         // The JSON value is written only to elementOptions. The cell keeps its
@@ -1499,7 +1499,7 @@ namespace LorreZo.Control
                 }
                 else if(source.Equals("LogisticsByWarehouseWindow"))
                 {
-                    int res = this.DoModal<LogisticsByWarehouseWindow, FlowChartJsonOptionParams>(parameter: optionParams);
+                    int res = this.DoModal<LogisticsByWarehouseWindow, FlowChartJsonOptionParams>(initParams: optionParams);
                     if (res == 1)
                     {
                         option["value"] = JSON.Stringify(optionParams.Values);
@@ -1509,7 +1509,7 @@ namespace LorreZo.Control
                 }
                 else if (source.Equals("LogisticsByShopWindow"))
                 {
-                    int res = this.DoModal<LogisticsByShopWindow, FlowChartJsonOptionParams>(parameter: optionParams);
+                    int res = this.DoModal<LogisticsByShopWindow, FlowChartJsonOptionParams>(initParams: optionParams);
                     if (res == 1)
                     {
                         option["value"] = JSON.Stringify(optionParams.Values);
@@ -1530,7 +1530,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsSuiteSelectParams expdParam = new GoodsSuiteSelectParams() { Multiple = true, ShowSelectedSuite = true, SelectedSuiteIdList = selectSpecIds, type = 1 };
-                int res = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(parameter: expdParam);
+                int res = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: expdParam);
                 if (res == 1)
                 {
                     List<int> suiteIds = new List<int>();
@@ -1558,7 +1558,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsSuiteSelectParams suiteParams = new GoodsSuiteSelectParams() { Multiple = true, ShowSelectedSuite = true, SelectedSuiteIdList = selectSpecIds, type = 1 };
-                int res = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(parameter: suiteParams);
+                int res = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: suiteParams);
                 if (res == 1)
                 {
                     List<int> suiteIds = new List<int>();
@@ -1588,7 +1588,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsSuiteSelectParams suiteParams = new GoodsSuiteSelectParams() { Multiple = true, ShowSelectedSuite = true, SelectedSuiteIdList = selectSpecIds, type = 1, WithNumber = true, Numbers = numbers };
-                int res = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(parameter: suiteParams);
+                int res = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: suiteParams);
                 if (res == 1)
                 {
                     List<object> strSave = new List<object>();
@@ -1617,7 +1617,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsGoodsSelectParams goodsParams = new GoodsGoodsSelectParams() { Multiple = true, GoodsIds = selectGoodsIds, AllowEmpty = true, IsFlowChart = true };
-                int res = this.DoModal<GoodsGoodsSelectWindow, GoodsGoodsSelectParams>(parameter: goodsParams);
+                int res = this.DoModal<GoodsGoodsSelectWindow, GoodsGoodsSelectParams>(initParams: goodsParams);
                 if (res == 1)
                 {
                     option["compare"] = string.Empty;
@@ -1631,7 +1631,7 @@ namespace LorreZo.Control
             {
                 // This value is passed to and from the window as an opaque string.
                 GoodsRankParams data = new GoodsRankParams { countStr = value };
-                int res = this.DoModal<GoodsRankWindow, GoodsRankParams>(parameter: data);
+                int res = this.DoModal<GoodsRankWindow, GoodsRankParams>(initParams: data);
                 if (res == 1)
                 {
                     option["compare"] = string.Empty;
@@ -1643,7 +1643,7 @@ namespace LorreZo.Control
             else if (type.Equals("warehouse_postage"))
             {
                 GoodsWarehousePostageParams data = new GoodsWarehousePostageParams { str = value };
-                int res = this.DoModal<GoodsWarehousePostageWindow, GoodsWarehousePostageParams>(parameter: data);
+                int res = this.DoModal<GoodsWarehousePostageWindow, GoodsWarehousePostageParams>(initParams: data);
                 if (res == 1)
                 {
                     option["compare"] = string.Empty;
@@ -1657,7 +1657,7 @@ namespace LorreZo.Control
             else if (type.Equals("warehouse_split_weight"))
             {
                 LogisticsWeightSplitWindowParams param = new LogisticsWeightSplitWindowParams() { str = value };
-                int res = this.DoModal<LogisticsWeightSplitWindow, LogisticsWeightSplitWindowParams>(parameter: param);
+                int res = this.DoModal<LogisticsWeightSplitWindow, LogisticsWeightSplitWindowParams>(initParams: param);
                 if (res == 1)
                 {
                     option["compare"] = string.Empty;
@@ -1873,9 +1873,9 @@ namespace LorreZo.Control
                 Value = FlowChartElement.GetData("describe", string.Empty),
                 Wide = true,
             };
-            if (this.DoModal<AbstractInputWindow, InputField[]>(parameter: new InputField[] { input }) != 1)
+            if (this.DoModal<AbstractInputWindow, InputField[]>(initParams: new InputField[] { input }) != 1)
             {
-                FlowChartElement.SetState(ElementState.STATE_NORMAL, ElementState.STATE_CHECKED);
+                FlowChartElement.SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED);
                 return;
             }
             string newDescribe = input.Value.Trim();
@@ -1893,7 +1893,7 @@ namespace LorreZo.Control
                 FlowChartElement.Q("text").SetText(heighTitle + ": " + newDescribe);
             }
             Alert("修改成功");
-            FlowChartElement.SetState(ElementState.STATE_NORMAL, ElementState.STATE_CHECKED);
+            FlowChartElement.SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED);
         }
         [Command("#mnu_return_description")]
         private void itemReturnDescription()
@@ -1909,7 +1909,7 @@ namespace LorreZo.Control
             elementToRefresh = FlowChartElement;
             RefreshDisplayName();
             Alert("恢复成功");
-            FlowChartElement.SetState(ElementState.STATE_NORMAL, ElementState.STATE_CHECKED);
+            FlowChartElement.SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED);
         }
         /**
          * 保存操作
@@ -1937,7 +1937,7 @@ namespace LorreZo.Control
                     Trim = true,
                     MaxLength = 100
                 };
-                if (this.DoModal<TextInputWindow, InputField[]>(parameter: new InputField[] { input }) != 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { input }) != 1)
                 {
                     return;
                 }
@@ -1950,7 +1950,7 @@ namespace LorreZo.Control
 
                 //SHOW:更新界面（方案下拉框的内容等），加载服务器端的数据
                 status = 0;
-                Q("#btn_enable").SetState(ElementState.STATE_NORMAL, ElementState.STATE_DISABLED);  //未启用状态（标记为0）
+                Q("#btn_enable").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);  //未启用状态（标记为0）
 
                 //默认选中第一个
                 var el = Q("#version_list");
@@ -1997,7 +1997,7 @@ namespace LorreZo.Control
 
 
             status = 1;
-            Q("#btn_enable").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NORMAL);
+            Q("#btn_enable").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
             Q("#version_list").DbRefresh();
             Alert("启用成功");
 
@@ -2016,7 +2016,7 @@ namespace LorreZo.Control
             // The version list's integer value is passed as the strategy id to the scheduling
             // window.
             flowChartmgrParam.StrategyId = Q("#version_list").IntegerValue;
-            this.DoModal<FlowChartDelayMgrWindow, FlowChartDelayMgrParam>(parameter: flowChartmgrParam);
+            this.DoModal<FlowChartDelayMgrWindow, FlowChartDelayMgrParam>(initParams: flowChartmgrParam);
         }
 
 

@@ -18,7 +18,7 @@ namespace LorreZo.Control
 			// hidden.
 			if (args > 0)  // 编辑
 			{
-				Field("batch_no").SetState(ElementState.STATE_READONLY, 0);
+				this.Field("batch_no").SetState(ElementState.STATE_READONLY, 0);
 				Q("#insert_num").SetStyleAttr("display", "none");
 				Q("#insert_num_instruction").SetStyleAttr("display", "none");
 				Q("#batch_info").DbBind("wms.GoodsBatch.getBatch", args);
@@ -53,7 +53,7 @@ namespace LorreZo.Control
 				else  //新建
 				{
 					// A blank count defaults to inserting one batch.
-					if (Field("num").StringValue.Trim() == string.Empty)
+					if (this.Field("num").StringValue.Trim() == string.Empty)
                     {
                         info["num"] = 1;
                     }

@@ -31,6 +31,8 @@ namespace Htmlayout
         public int Left, Top, Right, Bottom;
         public int Width { get { return Right - Left; } set { Right = Left + value; } }
         public int Height { get { return Bottom - Top; } set { Bottom = Top + value; } }
+        // As PtInRect: the right and bottom edges are outside.
+        public bool Contains(POINT p) { return p.X >= Left && p.X < Right && p.Y >= Top && p.Y < Bottom; }
     }
 
     [StructLayout(LayoutKind.Sequential)]
