@@ -41,7 +41,12 @@ namespace Host
             } catch (DbException ex) {
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
             }
-            if (name == "bind_select") FillSelect(e, rows);
+            if (name == "bind_select") {
+                FillSelect(e, rows);
+                // A bound select of one choice has its first option chosen (:checked), as the engine's has.
+                var first = e.LocalName == "select" && !e.HasAttribute("multiple") && e.QuerySelector("option[hl-checked]") == null ? e.QuerySelector("option") : null;
+                if (first != null) Dom.Choose(e, first);
+            }
             else if (e.LocalName == "table") {
                 FillList(e, rows);
                 // A list's total_count names the element that shows how many rows the bind found.
