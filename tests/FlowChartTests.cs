@@ -30,15 +30,43 @@ public class FlowChartTests
     }
 
     [Fact]
+    public void FlowChartOpensFromTheReChooseWarehouseStrategyAndItsSearchLooksUpLogisticsByName()
+    {
+        var output = HostRunner.Run(J(Chart.Replace("{'calls': {", @"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.Logistics.salesAllNew': [{'logistics_id': 9, 'logistics_name': '顺丰'}],
+            'setting.strategy.Strategy.getDictItem': {'json_value': '{\'description\': \'店铺\', \'config_ui\': \'\', \'decision\': 1, \'options\': []}'},")),
+            "open LoopChooseWarehouseWindow", "click #to_logistics_strategy", "wait 50", "click #btn_search", "dump", "set #search_type 4", "set #search_edit 顺丰",
+            "click #btn_search", "close", "close", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN FlowChartWindow modal\nCALL setting.strategy.Strategy.getVersionList [\"logistics\"]", output);
+        Assert.Contains("WINDOW FlowChartSearchWindow \"流程图搜索\"", output);
+        Assert.Contains("CALL setting.Logistics.salesAllNew []\nCALL setting.strategy.Strategy.getDictItem [\"com.x.ShopFilter\"]", output);
+        Assert.Contains("CLOSE FlowChartSearchWindow", output);
+    }
+
+    [Fact]
+    public void StepOptionDialogBuildsARowPerTemplateOptionWithTheSavedValueOrTheDefault()
+    {
+        var output = HostRunner.Run("{}", "open FlowChartJsonOptionWindow {\"Title\":\"物流设置\",\"Template\":[{\"id\":\"options\",\"value\":["
+            + "{\"key\":\"weight\",\"title\":\"重量\",\"format\":\"text\",\"dropdown\":0,\"default\":\"1\"},{\"key\":\"num\",\"title\":\"件数\",\"format\":\"text\",\"dropdown\":0,\"default\":\"2\"}]}],"
+            + "\"Values\":{\"weight\":\"3\"}}", "dump", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("WINDOW FlowChartJsonOptionWindow \"物流设置\"\n  table#option_list\n    tr[key=weight][def=1]\n      td \"重量\"\n      td[type=text] \"3\"\n    tr[key=num][def=2]\n      td \"件数\"\n      td[type=text] \"2\"", output);
+        Assert.Contains("CLOSE FlowChartJsonOptionWindow", output);
+    }
+
+    [Fact]
     public void DelayedEnableNeedsOneRowToEditAndEveryFieldToAdd()
     {
         var output = HostRunner.Run(J(@"{'calls': {'setting.strategy.Strategy.getDelayStrategy': [{'rec_id': 4, 'delay_strategy_no': 'D4'}, {'rec_id': 5, 'delay_strategy_no': 'D5'}],
-            'setting.strategy.Strategy.getVersionList': [{'id': 12, 'name': '版本12'}, {'id': 13, 'name': '版本13'}]}}"),
-            "open FlowChartDelayMgrWindow {\"Type\":\"logistics\",\"StrategyId\":13}", "click #btn_edit", "check #auto_flow_delay_list > tr[rec_id]",
-            "click #btn_edit", "click #btn_delete", "click #btn_new", "set #date ", "click #btn_save", "set #date 2026-12-20 08:00:00", "set #strategy_no D6", "click #btn_save", "quit");
+            'setting.strategy.Strategy.getVersionList': [{'id': 12, 'name': '版本12'}, {'id': 13, 'name': '版本13'}],
+            'setting.strategy.Strategy.getDelayStrageInfo': {'json_value': '{\'strategy_id\': 12, \'active_date\': \'2026-12-19 00:00:00\', \'delay_strategy_no\': \'D4\'}'}}}"),
+            "open FlowChartDelayMgrWindow {\"Type\":\"logistics\",\"StrategyId\":13}", "click #btn_edit", "check #auto_flow_delay_list > tr[rec_id=4]",
+            "click #btn_edit", "set #strategy_no D44", "click #btn_save", "check #auto_flow_delay_list > tr[rec_id]", "click #btn_edit", "click #btn_delete", "click #btn_new", "set #date ", "click #btn_save", "set #date 2026-12-20 08:00:00", "set #strategy_no D6", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.strategy.Strategy.getDelayStrategy [\"{\\\"strategy_code\\\":\\\"logistics\\\"}\"]", output);
         Assert.Contains("ALERT 请选择订单", output);
+        Assert.Contains("CALL setting.strategy.Strategy.getDelayStrageInfo [4]", output);
+        Assert.Contains("CALL setting.strategy.Strategy.updateDelayStrage [4,12,\"2026-12-19 00:00:00\",\"D44\"]", output);
         Assert.Contains("ALERT 修改条数大于1", output);
         Assert.Contains("INVALID input[type=text]#date[required]", output);
         Assert.Contains("CALL setting.strategy.Strategy.addDelayStrage [13,\"2026-12-20 08:00:00\",\"logistics\",\"D6\"]", output);
@@ -136,5 +164,20 @@ public class FlowChartTests
         Assert.Contains("pre \"hello\"", output);
         Assert.Equal(3, HostRunner.Count(output, "ALERT 请选择脚本"));
         Assert.DoesNotContain("CALL setting.BeanShell.interrupt", output);
+    }
+
+    [Fact]
+    public void BeanShellRunSavesTheEditedCodeFirstAndAsksForTheOneTimeCode()
+    {
+        var output = HostRunner.Run(J(@"{'calls': {'setting.BeanShell.all': [{'rec_id': 8, 'name': '脚本8', 'type': 0}],
+            'setting.BeanShell.get': {'json_value': '{\'content\': \'print(1)\'}'},
+            'setting.BeanShell.updateContent': {'error': 'need code', 'code': 1, 'sub_code': 'system.auth.must-dyncode'}}}"),
+            "open BeanShellWindow", "check #script_list > tr[rec_id=8]", "dblclick #script_list > tr[rec_id=8]", "click #btn_save",
+            "set #code print(2)", "click #btn_run", "set edit 123456", "click #btn_ok", "close", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.BeanShell.get [8]\n> click #btn_save\n> set #code", output);
+        Assert.Equal(2, HostRunner.Count(output, "CALL setting.BeanShell.updateContent [8,\"print(2)\"]"));
+        Assert.Contains("CALL system.Core.extraAuth [\"123456\"]", output);
+        Assert.Contains("CALL setting.BeanShell.run [8]", output);
     }
 }

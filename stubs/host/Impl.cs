@@ -90,7 +90,7 @@ namespace Host
         {
             var w = Windows.ById((int)(long)inst);
             var e = w == null ? null : Dom.QueryAll(w.Root, selector).FirstOrDefault();
-            return e == null ? IntPtr.Zero : System.Runtime.InteropServices.Marshal.GetIUnknownForObject(new WebBrowser());
+            return e == null ? IntPtr.Zero : System.Runtime.InteropServices.Marshal.GetIUnknownForObject(WebBrowser.Of(e));
         }
 
         // ---- databases ----
@@ -218,5 +218,20 @@ namespace Host
         public bool Silent { set { Console.WriteLine("HOST WebBrowser.Silent " + Json.Write(value)); } }
         public bool RegisterAsDropTarget { set { Console.WriteLine("HOST WebBrowser.RegisterAsDropTarget " + Json.Write(value)); } }
         public void Navigate(string url) { Console.WriteLine("HOST WebBrowser.Navigate " + url); }
+        // One browser per element, so what its page holds stays between the program's calls.
+        static readonly Dictionary<IElement, WebBrowser> open = new Dictionary<IElement, WebBrowser>();
+        public static WebBrowser Of(IElement e) { WebBrowser b; if (!open.TryGetValue(e, out b)) open[e] = b = new WebBrowser(); return b; }
+        public static WebBrowser Opened(IElement e) { WebBrowser b; return open.TryGetValue(e, out b) ? b : null; }
+        public BrowserDocument Document { get; } = new BrowserDocument();
+    }
+    public class BrowserDocument { public EditorPage parentWindow { get; } = new EditorPage(); }
+    // The script of a code editor page (getCode/setCode and its changed flag); `set` on the browser's element types the code.
+    public class EditorPage
+    {
+        string code = "";
+        public bool changed { get; set; }
+        public string getCode() { return code; }
+        public void setCode(string text) { code = text ?? ""; changed = false; }
+        public void Type(string text) { code = text; changed = true; }
     }
 }

@@ -397,6 +397,8 @@ namespace Host
             Usable(e, selector);
             FocusOn(e);
             if (e.HasAttribute("filter") && !Dom.IsSelect(e) && !Dom.IsToggle(e)) value = Filter(e.GetAttribute("filter"), value);
+            // An embedded browser's page (a code editor) takes the typed text.
+            if (WebBrowser.Opened(e) != null) { WebBrowser.Opened(e).Document.parentWindow.Type(value); return; }
             Dom.SetValue(e, value);
             // A setting control ([key]) that the user edits is marked [changed], as the host's setting forms track edits.
             if (e.HasAttribute("key")) e.SetAttribute("changed", "");
