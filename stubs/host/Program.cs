@@ -106,13 +106,17 @@ namespace Host
         {
             var list = args as System.Collections.Generic.List<object>;
             var dict = args as System.Collections.Generic.Dictionary<string, object>;
-            var t = list == null && dict == null ? null : (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
+            var t = list == null && dict == null && !(args is IConvertible) ? null : (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
             for (; t != null && !(t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseWindow`1"); t = t.BaseType) ;
             var want = t == null ? null : t.GetGenericArguments()[0];
+            // A number given to a screen whose args are another number type (a long id) is handed in as that type.
+            if (want != null && want.IsPrimitive && args is IConvertible && !(args is string)) return Convert.ChangeType(args, want);
             if (dict != null && want != null) {
                 foreach (var key in new System.Collections.Generic.List<string>(dict.Keys)) {
                     var f = want.GetField(key);
                     var items = dict[key] as System.Collections.Generic.List<object>;
+                    // So is a number given for a field of another number type.
+                    if (f != null && f.FieldType.IsPrimitive && dict[key] is IConvertible && dict[key].GetType() != f.FieldType) dict[key] = Convert.ChangeType(dict[key], f.FieldType);
                     if (f == null || items == null || f.FieldType == typeof(System.Collections.Generic.List<object>)) continue;
                     var of = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.IsGenericType ? f.FieldType.GetGenericArguments()[0] : null;
                     if (of == null || !(of.IsPrimitive || of == typeof(decimal) || of == typeof(string))) continue;
