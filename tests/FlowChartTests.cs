@@ -7,23 +7,27 @@ public class FlowChartTests
     static string J(string s) { return s.Replace('\'', '"'); }
 
     const string Chart = @"{'calls': {'setting.strategy.Strategy.getVersionList': [{'id': 12, 'name': '版本12', 'status': 0}],
+        'setting.strategy.Strategy.getDictItem': {'json_value': '{\'description\': \'店铺\', \'config_ui\': \'\', \'decision\': 1, \'options\': [{\'id\': \'5\', \'name\': \'重量\', \'type\': \'INTEGER\', \'compares\': [\'>\'], \'require\': 1}]}'},
         'setting.strategy.Strategy.getDictList': [{'group_name': '物流', 'class_name': 'com.x.ShopFilter', 'item_name': '店铺', 'is_decision': 1, 'has_config_ui': 0, 'description': ''}],
         'setting.strategy.Strategy.get': [
           {'item_id': 1, 'strategy_id': 12, 'position': '[350,30,100,40]', 'item_name': '开始', 'has_config_ui': 0, 'is_decision': 0, 'class_name': '', 'describe': null, 'options': '{}', 'success_to': 3, 'fail_to': null},
-          {'item_id': 3, 'strategy_id': 12, 'position': '[300,150,120,40]', 'item_name': '店铺', 'has_config_ui': 0, 'is_decision': 1, 'class_name': 'com.x.ShopFilter', 'describe': '', 'options': '{\'5\':{\'compare\':\'=\',\'value\':\'2\'}}', 'success_to': 2, 'fail_to': 0},
+          {'item_id': 3, 'strategy_id': 12, 'position': '[300,150,120,40]', 'item_name': '店铺', 'has_config_ui': 0, 'is_decision': 1, 'class_name': 'com.x.ShopFilter', 'describe': '', 'options': '{\'5\':{\'compare\':\'>\',\'value\':\'2\',\'value2\':\'\'}}', 'success_to': 2, 'fail_to': 0},
           {'item_id': 2, 'strategy_id': 12, 'position': '[350,500,100,40]', 'item_name': '结束', 'has_config_ui': 0, 'is_decision': 0, 'class_name': '', 'describe': null, 'options': '{}', 'success_to': null, 'fail_to': null}]}}";
 
     [Fact]
     public void FlowChartLoadsTheVersionAndSavesItAsANewVersionThenEnablesIt()
     {
         var output = HostRunner.Run(J(Chart),
-            "open FlowChartWindow \"logistics\"", "wait 50", "dump #panel", "click #btn_save", "set edit 新流程", "click #btn_ok",
+            "open FlowChartWindow \"logistics\"", "wait 50", "dump #panel", "click .item[clz=ShopFilter]", "dump #prop_list",
+            "set \"#prop_list tr[option_id='5'] td:nth-child(4)\" 7", "click #btn_save", "set edit 新流程", "click #btn_ok",
             "wait 50", "answer no", "click #btn_enable", "click #btn_enable", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.strategy.Strategy.get [\"logistics\",0]", output);
         Assert.Contains("div.item[decision=false][clz=ShopFilter][data-item_id=3][data-strategy_id=12][data-describe] (left:300px;top:150px;width:120px;height:40px", output);
         // Ids are renumbered from 3 in the order the steps were loaded; the start step links to the decision.
-        Assert.Contains("CALL setting.strategy.Strategy.update [\"logistics\",\"新流程\",\"[{\\\"id\\\":1,\\\"class_name\\\":\\\"\\\",\\\"position\\\":[350,30,100,40],\\\"options\\\":{},\\\"links\\\":[4]},{\\\"id\\\":4,\\\"class_name\\\":\\\"com.x.ShopFilter\\\",\\\"position\\\":[300,150,120,40]", output);
+        Assert.Contains("CALL setting.strategy.Strategy.update [\"logistics\",\"新流程\",\"[{\\\"id\\\":1,\\\"class_name\\\":\\\"\\\",\\\"position\\\":[350,30,100,40],\\\"options\\\":{},\\\"links\\\":[4]},{\\\"id\\\":4,\\\"class_name\\\":\\\"com.x.ShopFilter\\\",\\\"position\\\":[300,150,120,40],\\\"options\\\":{\\\"5\\\":{\\\"compare\\\":\\\"\\\",\\\"value\\\":\\\"7\\\",\\\"value2\\\":\\\"\\\"}}", output);
+        // A required option's check box is checked and can't be unchecked.
+        Assert.Contains("tr[option_id=5]\n      td[type=bool] = true {checked,disabled}\n      td \"重量\"\n      td[type=number] \"2\"", output);
         Assert.Contains("ALERT 保存成功! 如需立即生效,请点击启用", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.Strategy.enable [\"logistics\",0]"));
         Assert.Contains("ALERT 启用成功", output);
@@ -32,8 +36,7 @@ public class FlowChartTests
     [Fact]
     public void FlowChartOpensFromTheReChooseWarehouseStrategyAndItsSearchLooksUpLogisticsByName()
     {
-        var output = HostRunner.Run(J(Chart.Replace("{'calls': {", @"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.Logistics.salesAllNew': [{'logistics_id': 9, 'logistics_name': '顺丰'}],
-            'setting.strategy.Strategy.getDictItem': {'json_value': '{\'description\': \'店铺\', \'config_ui\': \'\', \'decision\': 1, \'options\': []}'},")),
+        var output = HostRunner.Run(J(Chart.Replace("{'calls': {", @"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.Logistics.salesAllNew': [{'logistics_id': 9, 'logistics_name': '顺丰'}],")),
             "open LoopChooseWarehouseWindow", "click #to_logistics_strategy", "wait 50", "click #btn_search", "dump", "set #search_type 4", "set #search_edit 顺丰",
             "click #btn_search", "close", "close", "quit");
         Assert.DoesNotContain("ERROR", output);

@@ -479,7 +479,8 @@ namespace Host
         public static bool IsToggle(IElement e)
         {
             var t = Type(e);
-            return (e.LocalName == "input" || e.LocalName == "button" || e.LocalName == "widget") && (t == "checkbox" || t == "radio");
+            // A grid's bool cell (td type=bool) is the engine's check box too.
+            return (e.LocalName == "input" || e.LocalName == "button" || e.LocalName == "widget") && (t == "checkbox" || t == "radio") || (e.LocalName == "td" && t == "bool");
         }
         public static bool IsEdit(IElement e) { return e.LocalName == "input" || e.LocalName == "textarea" || (e.LocalName == "widget" && Type(e) != "" && !IsSelect(e)); }
         // A select: <select>, a widget of type select or select-dropdown, or a widget with multiple choices.
