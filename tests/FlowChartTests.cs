@@ -117,25 +117,28 @@ public class FlowChartTests
     {
         var output = HostRunner.Run(J(@"{'calls': {'setting.Warehouse.getWarehouseList': [{'id': 1, 'name': '仓1'}, {'id': 2, 'name': '仓2'}],
             'setting.SysSettingCheckStock.queryAdapter': [{'rec_id': 5, 'warehouse_id': 1, 'warehouse_name': '仓1', 'is_selected': 1}, {'rec_id': 0, 'warehouse_id': 3, 'warehouse_name': '仓3', 'is_selected': 0}]}}"),
-            "open PurchaseOrderCheckStockWindow", "click #btn_save", "open PurchaseOrderCheckStockWindow", "check #bind_warehouse_list > tr[rec_id=5]", "click #batch_cancle_select", "click #btn_save", "quit");
+            "open PurchaseOrderCheckStockWindow", "click #btn_save", "open PurchaseOrderCheckStockWindow", "check #bind_warehouse_list > tr[rec_id=5]", "click #batch_cancle_select",
+            "set \"#bind_warehouse_list > tr[rec_id=0] input\" true", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.SysSettingCheckStock.queryAdapter [2]", output);
         Assert.Equal(2, HostRunner.Count(output, "CLOSE PurchaseOrderCheckStockWindow"));
-        Assert.Contains("CALL setting.SysSettingCheckStock.update [2,\"[{\\\"item1\\\":0,\\\"item2\\\":1}]\"]", output);
+        Assert.Contains("CALL setting.SysSettingCheckStock.update [2,\"[{\\\"item1\\\":0,\\\"item2\\\":1},{\\\"item1\\\":1,\\\"item2\\\":3}]\"]", output);
     }
 
     [Fact]
-    public void SmartConsignShowsTheShopSettingWithTheFlagAndRefusesARowWithoutShop()
+    public void SmartConsignShopSettingRefusesARowWithoutShopOrWithAShopTwiceAndSavesTheNewRow()
     {
         var output = HostRunner.Run(J(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'smart_match_consign_allow_more_goods\':\'1\'}'},
-            'setting.Shop.getSmartMatchConsignSetting': [{'rec_id': 2, 'shop_name': '店B', 'max_goods_num': 3}]}}"),
+            'setting.Shop.getSmartMatchConsignSetting': [{'rec_id': 2, 'shop_name': '店B', 'max_goods_num': 3}], 'setting.Shop.getShopList': [{'id': 1, 'name': '店A'}, {'id': 2, 'name': '店B'}]}}"),
             "open SmartMatchConsignRuleWindow", "dump #more_goods_shop_setting", "click #smart_match_consign_allow_more_goods_shop_setting",
-            "click #btn_new", "click #btn_save", "close", "click #more_goods_setting", "dump #more_goods_shop_setting", "click #btn_save", "quit");
+            "click #btn_new", "click #btn_save", "set \"#shop_setting > tr:not([rec_id]):not(.header) widget\" 2", "set \"#shop_setting > tr:not([rec_id]):not(.header) input\" 4",
+            "click #btn_save", "set \"#shop_setting > tr:not([rec_id]):not(.header) widget\" 1", "click #btn_save", "close", "click #more_goods_setting", "dump #more_goods_shop_setting", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("div#more_goods_shop_setting\n", output);
         Assert.Contains("CALL setting.Shop.getSmartMatchConsignSetting []", output);
         Assert.Contains("ALERT 请选择店铺", output);
-        Assert.DoesNotContain("insertOrUpdateSmartMatchConsignShopSetting", output);
+        Assert.Contains("ALERT 店B  店铺存在重复规则", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.Shop.insertOrUpdateSmartMatchConsignShopSetting [\"[{\\\"shop_id\\\":1,\\\"max_goods_num\\\":\\\"4\\\"}]\"]"));
         Assert.Contains("div#more_goods_shop_setting[not_show]", output);
         Assert.Contains("CALL setting.SysSetting.set [\"smart_match_consign_allow_more_goods\",\"0\",\"system\"]", output);
     }
