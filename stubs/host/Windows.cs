@@ -414,6 +414,8 @@ namespace Host
             Usable(e, selector);
             FocusOn(e);
             if (e.HasAttribute("filter") && !Dom.IsSelect(e) && !Dom.IsToggle(e)) value = Filter(e.GetAttribute("filter"), value);
+            // An embedded browser's page (a code editor) takes the typed text.
+            if (WebBrowser.Opened(e) != null) { WebBrowser.Opened(e).Document.parentWindow.Type(value); return; }
             Dom.SetValue(e, value);
             MarkKey(e);
             // An edit in a cell of a list view marks its cell and row [changed] too, as the engine's editable grids do.
