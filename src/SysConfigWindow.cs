@@ -1481,7 +1481,7 @@ namespace LorreZo.Control
         [Click("#purchase_order_check_stock")]
         private void OnClickPurchaseCheckStock()
         {
-            DoModal(className: "PurchaseOrderCheckStockWindow");
+            DoModal<PurchaseOrderCheckStockWindow, object>();
             Q("#btn_save").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
         }
 
@@ -2385,7 +2385,7 @@ namespace LorreZo.Control
                 return;
             }
             string args = e.Attr("args");
-            DoModal(className: "FlowChartWindow", initParams: args);
+            DoModal<FlowChartWindow, String>(null, args);
         }
 
         /// <summary>
@@ -2422,7 +2422,7 @@ namespace LorreZo.Control
         [Click("#btn_auto_set_outer_batch_expire_date")]
         private void OnClickAutoSetOuterBatchExpireDate(Element e)
         {
-            DoModal(className: "AllocationRuleWindow");
+            DoModal<AllocationRuleWindow, object>();
         }
 
         [Click("#btn_setting_extract_barcode")]
