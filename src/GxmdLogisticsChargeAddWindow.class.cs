@@ -94,7 +94,7 @@ namespace LorreZo.Control
             DB.Call("setting.gxmd.GxmdRelation.providerAddCharge",args.Id, addNum, memo);
 
             Alert("充值成功!");
-            EndDialog((int)DialogResult.OK);
+            EndDialog(IDOK);
         }
     }
 }

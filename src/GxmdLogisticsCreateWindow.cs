@@ -142,7 +142,7 @@ namespace LorreZo.Control
             // throw before this point.
             Alert("添加成功!");
             // 上层窗口执行刷新
-            EndDialog(RetOK);
+            EndDialog(IDOK);
         }
 
         [SelectChanged("#edit_logistics_name")]

@@ -44,7 +44,7 @@ namespace LorreZo.Control
             string memo = e.Parent.Field("provider_memo").StringValue;
             int recId = e.Parent.GetData("rec_id", 0).ToInteger();
             var tb = new TextInput { Title = "输入我方备注:", AllowEmpty = false, MaxLength = 1024, Wide = true, Value = memo };
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { tb }) != (int)DialogResult.OK)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { tb }) != IDOK)
             {
                 return;
             }
@@ -130,7 +130,7 @@ namespace LorreZo.Control
             };
             // The add dialog sets updateStatus to report whether it changed an existing link or
             // added one, which picks the message.
-            if (DoModal<GxmdLogisticsAddWindow, GxmdLogisticsAddParams>(null, args) == (int)DialogResult.OK)
+            if (DoModal<GxmdLogisticsAddWindow, GxmdLogisticsAddParams>(null, args) == IDOK)
             {
                 Q("#gxmd_account_logistics_list").DbRefresh();
                 Q("#gxmd_account_log_list").DbRefresh();
@@ -315,7 +315,7 @@ namespace LorreZo.Control
                 {"logistics_id",0 },
                 {"auth_json", (string)ret["authParams"] }
             };
-            if (DoModal<LogisticAuthorizeWindow, Dictionary<string, object>>(null, args) != (int)DialogResult.OK)
+            if (DoModal<LogisticAuthorizeWindow, Dictionary<string, object>>(null, args) != IDOK)
             {
                 return;
             }
@@ -368,7 +368,7 @@ namespace LorreZo.Control
             {
                 var tb_jd_vendor_id = new TextInput { Title = "商家ID", Value = string.Empty,heighTitle = "京东物流授权" };
                 var tb_jd_vendor_name = new TextInput { Title = "客户名称", Value = string.Empty };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { tb_jd_vendor_id, tb_jd_vendor_name }) != (int)DialogResult.OK)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { tb_jd_vendor_id, tb_jd_vendor_name }) != IDOK)
                 {
                     Alert("请填写京东物流授权！");
                     return;
@@ -432,7 +432,7 @@ namespace LorreZo.Control
                 AddrMap = addrMap,
                 branchCode = branchcode
             };
-            if (DoModal<GxmdLogisticsChargeAddWindow, GxmdLogisticsChargeAddParams>(null, args) == (int)DialogResult.OK)
+            if (DoModal<GxmdLogisticsChargeAddWindow, GxmdLogisticsChargeAddParams>(null, args) == IDOK)
             {
                 Q("#gxmd_account_logistics_list").DbRefresh();
             }
@@ -446,7 +446,7 @@ namespace LorreZo.Control
             int el = e.Parent.GetData("rec_id", 0).ToInteger();
             string memo = e.Parent.Field("memo").Value.ToString();
             var tb = new TextInput { Title = "输入使用方备注:", AllowEmpty = false, MaxLength = 1024, Wide = true, Value = memo };
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { tb }) != (int)DialogResult.OK)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { tb }) != IDOK)
             {
                 return;
             }

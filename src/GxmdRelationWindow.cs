@@ -1,4 +1,6 @@
 using Htmlayout;
+using CommonUtil;
+using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Window(View = "setting/gxmd/users/gxmd_account_mgr.html", Title = "提供方列表", Width = 1024, Height = 768, Style = Style.WS_MAXIMIZE | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]

@@ -1,4 +1,5 @@
 using Htmlayout;
+using LorreZo.Model;
 namespace LorreZo.Control
 {
     [Window(View = "setting/gxmd/users/gxmd_apply.html", Title = "申请加入共享面单", Width = 800, Height = 520, Style = Style.WS_MAXIMIZE | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX)]

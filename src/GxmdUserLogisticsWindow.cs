@@ -100,7 +100,7 @@ namespace LorreZo.Control
             };
             // Only the system-logistics tab is refreshed on success, since the merchant row itself
             // is unchanged.
-            if (DoModal<GxmdLogisticsCreateWindow, GxmdLogisticsCreateParams>(null, _params) == RetOK)
+            if (DoModal<GxmdLogisticsCreateWindow, GxmdLogisticsCreateParams>(null, _params) == IDOK)
             {
                 Q("#gxmd_logistics_system_list").DbRefresh();
             }
@@ -139,7 +139,7 @@ namespace LorreZo.Control
                 AddrMap = addrMap
             };
             // The detail window is read-only, so its result is ignored.
-            if (DoModal<GxmdLogisticsUserShowWindow, GxmdLogisticsShowParams>(null, _params) == RetOK)
+            if (DoModal<GxmdLogisticsUserShowWindow, GxmdLogisticsShowParams>(null, _params) == IDOK)
             {
             }
         }

@@ -55,7 +55,7 @@ namespace LorreZo.Control
 		private void OnClickAdd()
 		{
 			ProviderSelectParams param = new ProviderSelectParams();
-			if(DoModal<ProviderSelectWindow, ProviderSelectParams>(null, param) == ButtonAction.Ok)
+			if(DoModal<ProviderSelectWindow, ProviderSelectParams>(null, param) == IDOK)
 			{
 				// The chosen provider is added under the group name this window was opened with.
 				DB.Call("setting.PurchaseProvider.addProviderToGroup", param.ProviderId, args.refGroupName);

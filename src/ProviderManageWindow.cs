@@ -97,7 +97,7 @@ namespace LorreZo.Control
 			ProviderEditParams param = new ProviderEditParams();
 			param.ProviderId = 0;
 
-			if(DoModal<ProviderEditWindow, ProviderEditParams>(null, param) == ButtonAction.Ok)
+			if(DoModal<ProviderEditWindow, ProviderEditParams>(null, param) == IDOK)
 			{
 				Q("#provider_list").DbRefresh();
 				settingColor();
@@ -180,7 +180,7 @@ namespace LorreZo.Control
 				param.providerName = e.Parent.GetData("provider_name", "");
 				param.providerNo = e.Parent.GetData("provider_no", "");
 				param.providerId = e.Parent.GetData("provider_id", 0);
-				if(DoModal<CreateCooperateWindow, ProviderParams>(null, param) == ButtonAction.Ok)
+				if(DoModal<CreateCooperateWindow, ProviderParams>(null, param) == IDOK)
 					return ;
 			}
 		}
@@ -198,7 +198,7 @@ namespace LorreZo.Control
 			// With no checked row, providerId falls back to 0 and is still passed to the bind
 			// dialog.
 			int providerId = Q("#provider_list > tr:not(.header):checked").GetData("provider_id", 0);
-			if(DoModal<BindSupplierWindow, int>(null, providerId) == ButtonAction.Ok)
+			if(DoModal<BindSupplierWindow, int>(null, providerId) == IDOK)
 			{
 				Q("#provider_list").DbRefresh();
 				return;
@@ -223,7 +223,7 @@ namespace LorreZo.Control
 			// the same provider.
 			if(DoModal<SupplierInfoWindow, supplierInfoParams>(null, param) == 1 && param.changeBind)
 			{
-				if(DoModal<BindSupplierWindow, int>(null, providerId) == ButtonAction.Ok)
+				if(DoModal<BindSupplierWindow, int>(null, providerId) == IDOK)
 				{
 					Q("#provider_list").DbRefresh();
 					return;
@@ -260,7 +260,7 @@ namespace LorreZo.Control
 				return;
 			}
 
-			if(DoModal<CooperateInfoWindow, int>(null, 0) == ButtonAction.Ok)
+			if(DoModal<CooperateInfoWindow, int>(null, 0) == IDOK)
 			{
 				return;
 			}
@@ -287,7 +287,7 @@ namespace LorreZo.Control
 			int providerId = row.RecId();
 			ProviderEditParams param = new ProviderEditParams();
 			param.ProviderId = providerId;
-			if(DoModal<ProviderEditWindow, ProviderEditParams>(null, param) == ButtonAction.Ok)
+			if(DoModal<ProviderEditWindow, ProviderEditParams>(null, param) == IDOK)
 			{
 				// Only the edited row is rebound, not the whole page. rec_id is set again so that
 				// RecId() on this row stays valid.
@@ -430,7 +430,7 @@ namespace LorreZo.Control
 			}
 
 			int providerId = providerRow.RecId();
-			BindTab("#bottom_tabs", OnBindTab, providerId);
+			this.BindTab("#bottom_tabs", OnBindTab, providerId);
 		}
 
 		/// <summary>
@@ -475,7 +475,7 @@ namespace LorreZo.Control
 			int provider_id = providerRow.RecId();
 
 			TextInput domain = new TextInput(){ Title = "请输入供应商的店铺域名(xxx.1688.com):", };
-			if(DoModal<TextInputWindow, InputField[]>(null, new InputField[]{domain}) != ButtonAction.Ok)
+			if(DoModal<TextInputWindow, InputField[]>(null, new InputField[]{domain}) != IDOK)
 			{
 				return;
 			}
@@ -615,7 +615,7 @@ namespace LorreZo.Control
 											int provider_id = element.RecId();
 											int priority = element.GetData("priority", 0);
 
-											detailParams.Add(new lq<int, int>(provider_id, priority));
+											detailParams.Add(new ix<int, int>(provider_id, priority));
 										}, "tr[changed]");
 			// When nothing was reordered, nothing is saved and no message is shown.
 			if(detailParams.Count == 0)
