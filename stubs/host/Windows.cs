@@ -372,9 +372,9 @@ namespace Host
                 foreach (var t in tab.ParentElement.Children) Dom.Set(t, "current", t == tab);
                 handled = Behavior(tab, Expanded, tab, 0);
             }
-            if (!handled && tr != null) {
+            if (!handled && tr != null && tr.ParentElement != null) {
                 // A click in a table row makes it the current row and is the row's click; a link or button in the row
-                // gets its own click as well.
+                // gets its own click as well. A row that its own handlers have already taken out (a refreshed list) gets no row click.
                 foreach (var r in tr.ParentElement.Children) Dom.Set(r, "current", r == tr);
                 handled = Behavior(tr, e, 0, rowClick) && e.LocalName != "a" && e.LocalName != "button";
             }
