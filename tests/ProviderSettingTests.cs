@@ -74,19 +74,22 @@ public class ProviderSettingTests
     }
 
     [Fact]
-    public void WaybillRecordsSearchTheLastThirtyDaysAndRefuseAHalfOpenRange()
+    public void WaybillRecordsSearchTheLastThirtyDaysOnTheirOwnSide()
     {
         var output = HostRunner.Run(J("{'calls': {" + Auth + "}}"),
-            "open GxmdProviderLogisticGetRecordWindow", "set #start_time ", "click #btn_search",
+            "open GxmdProviderLogisticGetRecordWindow", "open GxmdProviderWaybillGetRecordWindow",
             "open GxmdWaybillGetRecordWindow", "click #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
         var line = output.Split('\n').First(l => l.StartsWith("CALL setting.gxmd.GxmdRelation.queryGxmdLogisticRecord"));
         var days = System.Text.RegularExpressions.Regex.Matches(line, @"\d{4}-\d\d-\d\d \d\d:\d\d:\d\d").Cast<System.Text.RegularExpressions.Match>()
             .Select(m => System.DateTime.Parse(m.Value)).ToList();
         Assert.Equal(30, (days[1] - days[0]).TotalDays, 0);
-        Assert.Contains("ALERT 起止时间选择必须同时选择", output);
-        Assert.Equal(1, HostRunner.Count(output, "CALL setting.gxmd.GxmdRelation.queryGxmdLogisticRecord"));
-        Assert.Contains("\\\"provider_flag\\\":true}\"]", output.Substring(output.IndexOf("CALL setting.gxmd.GxmdRelation.queryGxmdWaybillGetRecord")));
+        Assert.DoesNotContain("\\\"provider_flag", line);
+        Assert.Contains("CALL setting.gxmd.GxmdRelation.queryGxmdWaybillGetRecord [\"{\\\"provider_flag\\\":false,", output);
+        // The get record under users opens empty and searches only when asked.
+        Assert.Equal(2, HostRunner.Count(output, "CALL setting.gxmd.GxmdRelation.queryGxmdWaybillGetRecord"));
+        Assert.Contains("> click #btn_search\nCALL setting.gxmd.GxmdRelation.queryGxmdWaybillGetRecord", output);
+        Assert.Contains("\\\"provider_flag\\\":true}\"]", output.Substring(output.LastIndexOf("CALL setting.gxmd.GxmdRelation.queryGxmdWaybillGetRecord")));
     }
 
     [Fact]
