@@ -166,7 +166,7 @@ public class ProviderSettingTests
             + "'setting.PurchaseProvider.get': {'rec_id': 2, 'provider_no': 'S2', 'provider_name': '二号', 'provider_group': '华东', 'remark': ''},"
             + "'setting.PurchaseProvider.queryGroupProviders': [{'rec_id': 7, 'provider_no': 'S7'}],"
             + "'setting.PurchaseProvider.queryDisabled': [{'rec_id': 8, 'provider_no': 'S8', 'provider_name': '八号'}], 'setting.PurchaseProvider.restore': {'json_value': '[]'}}}"),
-            "open ProviderManageWindow", "dump #provider_list > tr[rec_id=1] > td[field=down_time]",
+            "open ProviderManageWindow", "dump #provider_list > tr[rec_id=1] > td[field=down_time]", "click #btn_purchase_cooperate",
             "check #provider_list > tr[rec_id=2]", "click #btn_moveup", "click #btn_save",
             "check #provider_list > tr[rec_id=3]", "click #btn_modify", "click #btn_moveup", "click #btn_restore",
             "check #provider_list > tr[rec_id=2]", "click #btn_modify", "set [field=provider_name] 二号厂",
@@ -176,6 +176,7 @@ public class ProviderSettingTests
             "answer no", "click #btn_save", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("td[field=down_time][color] \"2000-01-01\"", output);
+        Assert.Contains("ALERT 协同功能未开启", output);
         Assert.Contains("CALL setting.PurchaseProvider.updatePriority [\"[{\\\"key\\\":2,\\\"value\\\":10},{\\\"key\\\":1,\\\"value\\\":20}]\"]\nALERT 保存成功", output);
         Assert.Contains("ALERT 已删除供应商不能修改！", output);
         Assert.Contains("ALERT 已停用的供应商不可移动！", output);
@@ -199,17 +200,21 @@ public class ProviderSettingTests
     }
 
     [Fact]
-    public void PurchaseAccountsAreAuthorizedAndPlatformLogisticsMapped()
+    public void PurchaseAccountsLogisticsAndCooperationOpenFromTheProviderList()
     {
         var output = HostRunner.Run(J("{'login': {'uid': 7, 'sid': 's1'}, 'calls': {'setting.PurchasePlatform.accountList': [{'rec_id': 5, 'platform_id': 1, 'name': '采购号'}],"
             + "'setting.PurchasePlatform.getAccountSecret': {'json_value': '`k9`'}, 'setting.PurchasePlatform.logisticsList': [{'rec_id': 11, 'platform_logistics_name': '中通'}],"
             + "'setting.Logistics.salesList': [{'id': 0, 'name': '无'}, {'id': 4, 'name': '中通快递'}],"
-            + "'setting.SysSetting.get [`fx_nick_name`]': {'value': '小店'}, 'fenxiao.account.Account.getInviteUrlNull': {'json_value': '`https://fx.example/i/1`'}}}"),
-            "open PurchaseAccountWindow", "click #btn_auth", "check #account_list > tr[rec_id=5]", "click #btn_select", "set [field=name] 新名", "click #btn_save",
-            "click #btn_add", "set [field=name] 二号", "click #btn_save", "check #account_list > tr[rec_id=5]", "answer no", "click #btn_auth", "click #btn_auth",
-            "open PurchasePlatformLogisticsWindow", "set tr[rec_id=11]>td>select 4", "answer no", "close", "click #btn_save",
-            "open PurchaseCooperateWindow 3", "dump .text_wrapper", "click #copy_url", "quit");
+            + "'setting.SysSetting.get [`fx_nick_name`]': {'value': '小店'}, 'setting.SysSetting.get [`fx_nick_no`]': {'value': 'FX1'},"
+            + "'setting.SysSetting.get [`is_open_purchase_coorperation`]': {'value': '1'}, 'setting.SysSetting.get [`sys_open_fenxiao_module`]': {'value': '1'},"
+            + "'fenxiao.account.Account.getInviteUrlNull': {'json_value': '`https://fx.example/i/1`'}}}"),
+            "open ProviderManageWindow", "click #btn_platform_account", "click #btn_auth", "check #account_list > tr[rec_id=5]", "click #btn_select",
+            "set [field=name] 新名", "click #btn_save", "click #btn_add", "set [field=name] 二号", "click #btn_save",
+            "check #account_list > tr[rec_id=5]", "answer no", "click #btn_auth", "click #btn_auth", "close",
+            "click #btn_platform_logistics", "set tr[rec_id=11]>td>select 4", "answer no", "close", "click #btn_save",
+            "click #btn_purchase_cooperate", "dump .text_wrapper", "click #copy_url", "quit");
         Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN PurchaseAccountWindow modal", output);
         Assert.Contains("ALERT 请先选择帐号！", output);
         Assert.Contains("CALL setting.PurchasePlatform.getAccount [5]", output);
         Assert.Contains("CALL setting.PurchasePlatform.updateAccount [5,\"新名\"]", output);
@@ -218,6 +223,7 @@ public class ProviderSettingTests
         Assert.Contains("SHELL https://erp.example/purchase_auth_forward.php?p=1&state=s1-7-1-5-", output);
         Assert.Contains("CONFIRM 有未保存的修改项，是否继续退出? -> no\nCLOSE refused PurchasePlatformLogisticsWindow", output);
         Assert.Contains("CALL setting.PurchasePlatform.updatelogistics [\"[{\\\"system_logistics_id\\\":4,\\\"rec_id\\\":\\\"11\\\"}]\"]", output);
+        Assert.Contains("OPEN PurchaseCooperateWindow modal\nCALL fenxiao.account.Account.checkRole []", output);
         Assert.Contains("p#invite2 \"专属邀请链接：https://fx.example/i/1\"", output);
         Assert.Contains("CLIPBOARD https://fx.example/i/1", output);
     }
