@@ -32,7 +32,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> qp = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> qp = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#settle_detail_list").DbPageBind("finance.settle.Transfer.queryExport", qp);
         }
     }

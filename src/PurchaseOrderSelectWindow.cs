@@ -258,7 +258,7 @@ namespace LorreZo.Control
                 args.PurchaseOrderList = orderList;
             }
             args.FollowerName = Q("#purchase_order_list > tr:checked").Field("follower_name").StringValue;
-            EndDialog(Htmlayout.DIALOG_RESULT.RES_OK);
+            EndDialog(IDOK);
         }
     }
     #pragma warning restore 0169

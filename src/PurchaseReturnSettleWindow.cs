@@ -26,6 +26,9 @@ namespace LorreZo.Control
         /* 含税单价与业务单据的差额率 */
         int diffRate = 0;
 
+        Element Field(Element e, string name) { return e.Field(name); }
+        Dictionary<string, object> Fields(Element e, bool searchAttr, params string[] fields) { return e.Fields(searchAttr, fields); }
+
         protected override void OnLoad()
         {
             var cfg = DB.Cfg.GetBatch("fa_settle_price_check", "fa_settle_price_check_diff",

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using System.Windows.Forms;
-using Settings = LorreZo.Properties.Settings;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;
@@ -116,7 +115,7 @@ namespace LorreZo.Control
                 OrderType = PurchaseOrderType.SELECTED_ORDER_TYPE
             };
 
-            if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, param) != DialogResult.OK)
+            if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -163,7 +162,7 @@ namespace LorreZo.Control
                 {
                     var selectInput = new SelectInput { Title = "结算仓库", Hori = true, BindSQL = "setting.Warehouse.getWarehouseList", BindArgs = new object[] { warehouseObj } };
                     var ret = DoModal<TextInputWindow, InputField[]>(null, new InputField[] { selectInput });
-                    if (ret == DialogResult.OK)
+                    if (ret == IDOK)
                     {
                         warehouseId = selectInput.Value;
                     }
@@ -219,7 +218,7 @@ namespace LorreZo.Control
                 ProviderId = providerId
             };
 
-            if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, param) != DialogResult.OK)
+            if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -1597,7 +1596,7 @@ namespace LorreZo.Control
             }
 
             DB.Call("finance.settle.Purchase.save", args, settle, settleDetails, receipt, saveType);
-            this.EndDialog(DialogResult.OK);
+            this.EndDialog(IDOK);
         }
 
         /// <summary>
@@ -1761,7 +1760,7 @@ namespace LorreZo.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog(DialogResult.Cancel);
+                errorWin.EndDialog(IDCANCEL);
             }
         }
 

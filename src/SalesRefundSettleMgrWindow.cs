@@ -13,7 +13,7 @@ namespace LorreZo.Control {
 		ErrorListWindow errorWin;
 
 		protected override void OnLoad() {
-			BindAttach(new Dictionary<string, string>() {
+			this.BindAttach(new Dictionary<string, string>() {
 				//退款单明细
 				["#settle_order_detail_list"] = "finance.settle.Refund.getDetail",
 			});

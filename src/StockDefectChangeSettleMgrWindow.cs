@@ -37,7 +37,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnSearch()
         {
-            var qp = ToQueryParam(".flat_bar", "[qp]");
+            var qp = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#settle_order_list").DbPageBind("finance.settle.DefectChange.query", qp);
         }
 

@@ -42,7 +42,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var queryParam = ToQueryParam(".flat_bar", "[qp]");
+            var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             // The caller's statuses replace whatever the filter holds, joined as a comma list,
             // e.g. {1,3} becomes "1,3".
             if (args.Status != null)

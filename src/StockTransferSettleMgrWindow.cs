@@ -1,4 +1,6 @@
 using Htmlayout;
+using CommonUtil;
+using ES = Htmlayout.ElementState;
 using System;
 using System.Collections.Generic;
 using System.Collections;
@@ -15,7 +17,7 @@ namespace LorreZo.Control
     {
         protected override void OnLoad()
         {
-            BindAttach(new Dictionary<string, string>(){
+            this.BindAttach(new Dictionary<string, string>(){
                 {"#settle_order_detail_list", "finance.settle.Transfer.getDetail"},
                 {"#settle_order_log_list", "finance.settle.Transfer.getLog"}
             });
@@ -77,7 +79,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnSearch()
         {
-            Dictionary<string, object> qp = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> qp = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#settle_order_list").DbPageBind("finance.settle.Transfer.query", qp);
         }
 
@@ -236,7 +238,7 @@ namespace LorreZo.Control
 
             // The from-warehouse is passed because the detail query takes it along with the order
             // id.
-            BindTab("#bottom_tabs", OnBindTab, row.RecId(), row.GetData("from_warehouse_id", 0));
+            this.BindTab("#bottom_tabs", OnBindTab, row.RecId(), row.GetData("from_warehouse_id", 0));
         }
 
         /// <summary>

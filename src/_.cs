@@ -59,7 +59,7 @@ namespace LorreZo.Control
 
         protected override void OnUnload() 
         {
-            if (errorWin != null) errorWin.EndDialog(DialogResult.OK);
+            if (errorWin != null) errorWin.EndDialog(IDOK);
         }
 
         #region 查看 查询
@@ -86,7 +86,7 @@ namespace LorreZo.Control
         [Click("#btn_new"), Command("#mnu_new")]
         private void OnClickNew()
         {
-            if (DoModal<PurchaseSettleWindow, int>(null, 0) == DialogResult.OK)
+            if (DoModal<PurchaseSettleWindow, int>(null, 0) == IDOK)
                 Q("#settle_order_list").DbRefresh();
         }
         #endregion
@@ -100,7 +100,7 @@ namespace LorreZo.Control
             ExcelColumnImportParams p = new ExcelColumnImportParams();
             p.Title = "导入入库单号";
             p.ColumnName = columnName;
-            if(DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == DialogResult.OK)
+            if(DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 // At most 100 numbers are accepted per search, and each cell may hold at most 40
                 // characters. A longer cell usually means the pasted text was split with the wrong
@@ -180,7 +180,7 @@ namespace LorreZo.Control
                 return;
             }
             TextInput inputParam = new TextInput() { Title = "请输入追加备注:", Password = false, Trim = true, MaxLength = 255 };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[]{inputParam}) != DialogResult.OK) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[]{inputParam}) != IDOK) return;
             string remark = inputParam.Value;
             // An empty remark (after trimming) sends nothing.
             if(!string.Empty.Equals(remark))
@@ -207,7 +207,7 @@ namespace LorreZo.Control
                 Alert("结算单状态不是'编辑中'");
                 return;
             }
-            if (this.DoModal<PurchaseSettleWindow, int>(null, tr.RecId()) == DialogResult.OK)
+            if (this.DoModal<PurchaseSettleWindow, int>(null, tr.RecId()) == IDOK)
             {
                 // After editing, only that row is re-queried instead of the whole page.
                 List<int> ids = new List<int> { tr.RecId() };
@@ -419,7 +419,7 @@ namespace LorreZo.Control
         [Click("#btn_flag")]
         private void OnClickFlag()
         {
-            if (this.DoModal<FlagWindow, COMMON_FLAG>(null, COMMON_FLAG.PURCHASE_SETTLE) == DialogResult.OK)
+            if (this.DoModal<FlagWindow, COMMON_FLAG>(null, COMMON_FLAG.PURCHASE_SETTLE) == IDOK)
             {
                 Q("#purchase_settle_flag").DbRefresh();
                 Q("#mnu_chg_flag").Xcall("refresh", CommonFlag.REFRESH_ALL);
@@ -469,7 +469,7 @@ namespace LorreZo.Control
                 SetAttr("edit", string.Empty).
                 SetAttr("changed", string.Empty).
                 AppendTo(Q("#settle_invoice_list")).
-                ForEach(e => e.SetState(ElementState.NONE, ElementState.STATE_DISABLED), "td > widget");
+                ForEach(e => e.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED), "td > widget");
         }
         #endregion
 
@@ -484,7 +484,7 @@ namespace LorreZo.Control
                 return;
             }
             tr.SetAttr("edit", string.Empty).
-                ForEach(e => e.SetState(ElementState.NONE, ElementState.STATE_DISABLED), "td > widget,td > edit");
+                ForEach(e => e.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED), "td > widget,td > edit");
             tr.SetAttr("changed", string.Empty);
         }
         #endregion
@@ -586,7 +586,7 @@ namespace LorreZo.Control
                 // deletion. Unsaved rows are removed right away.
                 if (element.RecId() > 0)
                 {
-                    element.SetAttr("deleted", string.Empty).SetState(ElementState.NONE, ElementState.STATE_CHECKED);
+                    element.SetAttr("deleted", string.Empty).SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED);
                 }
                 else
                 {
@@ -633,7 +633,7 @@ namespace LorreZo.Control
                 BindArgs = new object[] { selectId },
                 Value = defaultedList
             };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != DialogResult.OK) return;
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK) return;
             int[] stockinList = input.Value;
             if (!Confirm("确认选中的入库单号?")) return;
             // A null selection is rejected. Note that this check runs after the confirmation.

@@ -143,6 +143,7 @@ namespace LorreZo.Model
         PURCHASE_RETURN_PROP = 23,  //采购退货单
         PURCHASE_RETURN_GOODS_PROP = 24,//采购退货单商品
         STOCK_GOODS_SN = 26,//序列号
+        CAT_PICK_GROUP = 25,//拣货分组标记
 
         /// <summary>
         /// Only negative member, for user-defined entries; validity checks must not assume a

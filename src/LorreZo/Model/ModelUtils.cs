@@ -15,17 +15,17 @@ namespace LorreZo.Model
         private static Dictionary<FIELD_RIGHT, bool> fieldRightCache = new Dictionary<FIELD_RIGHT, bool>();
         private static Dictionary<string, bool> rightCache = new Dictionary<string, bool>();
 
-        public static string ToAmount(object amount)
+        public static string ToAmount(this object amount)
         {
             return Session.Transform("amount", amount);
         }
 
-        public static string ToGoodsNum(object num)
+        public static string ToGoodsNum(this object num)
         {
             return Session.Transform("goods_count", num);
         }
 
-        public static string ToGoodsTrimNum(object num)
+        public static string ToGoodsTrimNum(this object num)
         {
             return Session.Transform("goods_trim", num);
         }
