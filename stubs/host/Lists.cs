@@ -7,8 +7,8 @@
 // (fixedrows, .header) and gets one row per result row: rec_id from rec_id or id, a data-* attribute
 // per column (GetData) and a cell per [field] of the header, or per column when the header names
 // none (a header cell's transform attribute names the code-to-label table that its column's cells
-// show through), or a copy of the row its row_template attribute names. A select gets one option per row:
-// the first column is its value, the second its text.
+// show through), or a copy of the row its row_template attribute names. A select gets one option per row
+// (in its popup where it has one): the first column is its value, the second its text.
 // A server error is handed back as {code, error}, the form that the code checks.
 using System.Collections.Generic;
 using System.Linq;
@@ -51,7 +51,10 @@ namespace Host
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
-            foreach (var row in rows) AddOption(e, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+            // A select that keeps its options in a popup (a list inside it, where there is one) gets them there.
+            var popup = e.Children.FirstOrDefault(c => c.LocalName == "popup");
+            var holder = popup == null ? e : popup.Children.FirstOrDefault(c => c.LocalName == "widget") ?? popup;
+            foreach (var row in rows) AddOption(holder, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
         }
         // A list view that fills itself ([delay_fill] names its call) does so as its view loads.
         public static void FillDelayed(IElement e)
