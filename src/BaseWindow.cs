@@ -94,6 +94,14 @@ namespace LorreZo.Control
             onSetNoDisabled();
         }
 
+        /// <summary>
+        /// The window's query-condition element named name ([qp=name]).
+        /// </summary>
+        protected Element QP(string name)
+        {
+            return Q(string.Format("[qp={0}]", name));
+        }
+
         protected void baseLoading(int num)
         {
             // Zero always shows the overlay; other counts show it only when they reach bwo, e.g.

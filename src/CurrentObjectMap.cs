@@ -60,13 +60,13 @@ namespace LorreZo.Control
         void OnAddShop()
         {
             ShopSelectParams shopParam = new ShopSelectParams();
-            if (DoModal<ShopSelectWindow, ShopSelectParams>(null, shopParam) != DialogResult.OK)
+            if (DoModal<ShopSelectWindow, ShopSelectParams>(null, shopParam) != IDOK)
             {
                 return;
             }
             // The object is created for the chosen shop, and the list is then refreshed so it
             // appears. The other add handlers follow the same pattern.
-            DB.Call("finance.CurrentAccount.createObject", (int)ObjectType.SHOP, shopParam.ShopId);
+            DB.Call("finance.CurrentAccount.createObject", ObjectTypeConst.SHOP, shopParam.ShopId);
             Q("#current_object_list").DbRefresh();
         }
 
@@ -74,11 +74,11 @@ namespace LorreZo.Control
         void OnAddProvider()
         {
             ProviderSelectParams provParam = new ProviderSelectParams();
-            if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, provParam) != DialogResult.OK)
+            if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, provParam) != IDOK)
             {
                 return;
             }
-            DB.Call("finance.CurrentAccount.createObject", (int)ObjectType.PROVIDER, provParam.ProviderId);
+            DB.Call("finance.CurrentAccount.createObject", ObjectTypeConst.PROVIDER, provParam.ProviderId);
             Q("#current_object_list").DbRefresh();
         }
 
@@ -86,11 +86,11 @@ namespace LorreZo.Control
         void OnAddLogistics()
         {
             LogisticsSelectParams logParam = new LogisticsSelectParams();
-            if (DoModal<LogisticsSelectWindow, LogisticsSelectParams>(null, logParam) != DialogResult.OK)
+            if (DoModal<LogisticsSelectWindow, LogisticsSelectParams>(null, logParam) != IDOK)
             {
                 return;
             }
-            DB.Call("finance.CurrentAccount.createObject", (int)ObjectType.LOGISTICS, logParam.LogisticsId);
+            DB.Call("finance.CurrentAccount.createObject", ObjectTypeConst.LOGISTICS, logParam.LogisticsId);
             Q("#current_object_list").DbRefresh();
         }
 
@@ -98,11 +98,11 @@ namespace LorreZo.Control
         void OnAddCustomer()
         {
             CustomerSelectParams customerParams = new CustomerSelectParams();
-            if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, customerParams) != DialogResult.OK)
+            if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, customerParams) != IDOK)
             {
                 return;
             }
-            DB.Call("finance.CurrentAccount.createObject", (int)ObjectType.CUSTOMER, customerParams.CustomerId);
+            DB.Call("finance.CurrentAccount.createObject", ObjectTypeConst.CUSTOMER, customerParams.CustomerId);
             Q("#current_object_list").DbRefresh();
         }
 
@@ -110,11 +110,11 @@ namespace LorreZo.Control
         void OnAddEmployee()
         {
             EmployeeSelectParams empParam = new EmployeeSelectParams();
-            if (DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, empParam) != DialogResult.OK)
+            if (DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, empParam) != IDOK)
             {
                 return;
             }
-            DB.Call("finance.CurrentAccount.createObject", (int)ObjectType.EMPLOYEE, empParam.EmployeeId);
+            DB.Call("finance.CurrentAccount.createObject", ObjectTypeConst.EMPLOYEE, empParam.EmployeeId);
             Q("#current_object_list").DbRefresh();
         }
 
@@ -122,11 +122,11 @@ namespace LorreZo.Control
         void OnAddProducer()
         {
             ProducerSelectParams produParams = new ProducerSelectParams();
-            if (DoModal<ProducerSelectWindow, ProducerSelectParams>(null, produParams) != DialogResult.OK)
+            if (DoModal<ProducerSelectWindow, ProducerSelectParams>(null, produParams) != IDOK)
             {
                 return;
             }
-            DB.Call("finance.CurrentAccount.createObject", (int)ObjectType.PRODUCER, produParams.ProducerId);
+            DB.Call("finance.CurrentAccount.createObject", ObjectTypeConst.PRODUCER, produParams.ProducerId);
             Q("#current_object_list").DbRefresh();
         }
 
@@ -155,7 +155,7 @@ namespace LorreZo.Control
             // The type is taken from the filter rather than the row, which relies on the filter
             // matching the listed objects.
             this.args.ObjectType = QP("object_type").GetValue().ToInteger();
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -247,7 +247,7 @@ namespace LorreZo.Control
 					args.CustomerNick = el.Field("nickname").StringValue;
 				}
 				args.CustomerNo = el.Field("customer_no").StringValue;
-				EndDialog(DialogResult.OK);
+				EndDialog(IDOK);
 			}
 			else
 			{
@@ -288,7 +288,7 @@ namespace LorreZo.Control
 				args.CustomerId = nickNameEl.RecId();
 				args.CustomerNick = nickNameEl.Field("nickname").StringValue;
 				args.AddressID = addressEl.RecId();
-				EndDialog(DialogResult.OK);
+				EndDialog(IDOK);
 			}
 		}
 		#endregion
@@ -317,7 +317,7 @@ namespace LorreZo.Control
 				}
 				args.CustomerIDs = customerIDs;
 				args.CustomerNicks = nickNames;
-				EndDialog(DialogResult.OK);
+				EndDialog(IDOK);
 			}
 			else
 			{
@@ -329,7 +329,7 @@ namespace LorreZo.Control
 				}
 				args.CustomerId = el.RecId();
 				args.CustomerNick = el.Field("nickname").StringValue;
-				EndDialog(DialogResult.OK);
+				EndDialog(IDOK);
 			}
 		}
 		#endregion

@@ -51,7 +51,7 @@ namespace LorreZo.Control
                 // again.
                 Q("body").SetAttr("selected");
             }
-            Maximize();
+            this.Maximize();
         }
         #endregion
 
@@ -230,7 +230,7 @@ namespace LorreZo.Control
         [Expanded("#main_tabs")]
         void OnTabExpend()
         {
-            this.BindTab("#main_tabs", OnBindTab);
+            this.BindTab("#main_tabs", OnBindTab, null);
         }
 
         void OnBindTab(string name, Element el)

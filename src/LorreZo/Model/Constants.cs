@@ -97,6 +97,7 @@ namespace LorreZo.Model
         public const int CUSTOMER = 3;//客户，销售单，销售退货单
         public const int LOGISTICS = 4;//物流
         public const int EMPLOYEE = 5;//员工
+        public const int PRODUCER = 6;//加工商
     }
 
     public static class FinanceCost
