@@ -1,12 +1,12 @@
 namespace LorreZo.Model
 {
     /// <summary>
-    /// Settlement order states as the purchase settlement list checks them: waiting for audit is
-    /// the editing state (10), audited the submitted one (20), as the other settlement lists have them.
+    /// Settlement order states under the names the purchase settlement list uses: waiting for audit is
+    /// the editing state, audited the submitted one.
     /// </summary>
     public static class ORDER_STATUS
     {
-        public const int WAIT_AUDIT = 10;
-        public const int AUDITED = 20;
+        public const int WAIT_AUDIT = (int)SettleOrderStatus.SETTLE_ORDER_STATUS_EDIT;
+        public const int AUDITED = (int)SettleOrderStatus.SETTLE_ORDER_STATUS_SUBMITED;
     }
 }
