@@ -311,7 +311,7 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            var list = DB.Call("setting.CustomAttr.getByType", (int)CustomAttrType.CAT_PICK_GROUP) as List<object>;
+            var list = DB.Call("setting.CustomAttr.getByType", (int)CustomAttrType.PICK_GROUP) as List<object>;
             foreach (IDictionary<string, object> v in list)
             {
                 int attr_key = (int)v["attr_key"];
@@ -333,7 +333,7 @@ namespace LorreZo.Control
                 // value pairs.
                 args.Add(new ix<int, string>(node.AttrInt("attr_key"), value));
             }
-            DB.Call("setting.CustomAttr.update", (int)CustomAttrType.CAT_PICK_GROUP, args);
+            DB.Call("setting.CustomAttr.update", (int)CustomAttrType.PICK_GROUP, args);
             EndDialog(1);
         }
     }

@@ -100,6 +100,30 @@ namespace LorreZo.Model
         public const int PRODUCER = 6;//加工商
     }
 
+    //应收应付账单的current_type
+    public static class CURRENT_VERIFY_TYPE
+    {
+        public const int RECEIVABLE = 1;        //应收
+        public const int PAYABLE = 2;           //应付
+        public const int RECEIVABLE_CREDIT = 3; //预收
+        public const int PAYABLE_CREDIT = 4;    //预付
+    }
+
+    //客户类型 customer_type
+    public enum CustomerType
+    {
+        NORMAL = 0,         //普通用户
+        FENXIAO = 1,        //分销商
+        OFF_INFOMATION = 2, //线下批发
+    }
+
+    //客户档案精准搜索 crm_archive_accurate_search
+    public enum CrmArchiveAccurateSearch
+    {
+        on = 1,
+        off = 2,
+    }
+
     public static class FinanceCost
     {
         public const int CURRENT_TYPE_ALL = 0;         //本期全部发生
@@ -143,8 +167,8 @@ namespace LorreZo.Model
         PRE_STOCKIN_PROP = 22,      //收货通知单
         PURCHASE_RETURN_PROP = 23,  //采购退货单
         PURCHASE_RETURN_GOODS_PROP = 24,//采购退货单商品
+        PICK_GROUP = 25,//分组标记
         STOCK_GOODS_SN = 26,//序列号
-        CAT_PICK_GROUP = 25,//拣货分组标记
 
         /// <summary>
         /// Only negative member, for user-defined entries; validity checks must not assume a

@@ -1,17 +1,18 @@
 namespace LorreZo.Model
 {
     /// <summary>
-    /// A key and its value, as the custom attribute settings send them.
+    /// A key and its value, sent to the server as one pair; the custom attribute updates send a
+    /// list of them.
     /// </summary>
     public class ix<K, V>
     {
-        public K key;
-        public V value;
+        public K Key;
+        public V Value;
 
         public ix(K key, V value)
         {
-            this.key = key;
-            this.value = value;
+            Key = key;
+            Value = value;
         }
     }
 }
