@@ -57,6 +57,36 @@ public class FinanceSettle2Tests
         Assert.DoesNotContain("changeFlag", output);
     }
 
+    [Fact]
+    public void PurchaseSettlementsAreSearchedByImportedStockInNumbersInTheChosenWarehouse()
+    {
+        var output = HostRunner.Run(J("{'calls': {'setting.SysSetting.get': {'value': '1'}, " + PurchaseList + "}}"),
+            "open PurchaseSettleMgrWindow", "set [qp=warehouse_id] 1", "click #btn_search_by_stockin_no_list",
+            "set [field=tids_separator] 3", "set #src_tids RK01,RK02", "click #btn_save",
+            "click #btn_search_by_stockin_no_list", "set #src_tids RK0123456789012345678901234567890123456789", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL finance.settle.Purchase.query [\"{}\"]", output);
+        Assert.Contains("CALL finance.settle.Purchase.query [\"{\\\"warehouse_id\\\":\\\"1\\\",\\\"purchase_stockin_no_list\\\":[\\\"RK01\\\",\\\"RK02\\\"]}\"]", output);
+        Assert.Contains("ALERT 入库单号过长，请检查分隔符是否正确。", output);
+        Assert.Equal(2, HostRunner.Count(output, "CALL finance.settle.Purchase.query"));
+    }
+
+    [Fact]
+    public void PurchaseSettlementsPrintInTheChosenOrderAndLogThePrint()
+    {
+        var output = HostRunner.Run(J("{'printers': ['P1'], 'calls': {" + PurchaseList + ", 'setting.SysSetting.getBatch': {'json_value': '{}'},"
+            + "'setting.PrintTemplate.getAvailableByType': [{'id': 7, 'title': '结算单模板'}],"
+            + "'setting.PrintTemplate.get': {'json': '{`width`:100,`height`:30,`nodes`:[{`field`:`settle_no`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`单号:`,`height`:5}]}', 'is_disabled': 0},"
+            + "'finance.settle.Purchase.getPrintData': {'json_value': '[{`settle_no`:`JS001`}]'}}}"),
+            "open PurchaseSettleMgrWindow", "click #btn_print", "check #settle_order_list > tr[rec_id=5]", "set #print_purchase_settle_type 1",
+            "click #btn_print_more", "set #printer_list P1", "set #template_list 7", "click #btn_print", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择要打印的采购结算单", output);
+        Assert.Contains("CALL setting.PrintTemplate.getAvailableByType [\"purchase_settle\"]", output);
+        Assert.Contains("CALL finance.settle.Purchase.getPrintData [\"[5]\",1]", output);
+        Assert.Contains("PRINT P1 采购结算单 page 1: 单号: JS001\nCALL finance.settle.Purchase.setPrintLog [\"[5]\"]", output);
+    }
+
     const string PurchaseEdit = "'finance.settle.Purchase.query': [{'rec_id': 5, 'settle_no': 'JS001', 'tax_goods_amount': 0, 'status': 10}],"
         + "'setting.SysSetting.getBatch': {'json_value': '{`purchase_order_price_calculate_type`:1}'},"
         + "'finance.settle.Purchase.get': {'json_value': '{`is_share_post_fee`:1,`is_share_other`:0}'},"
