@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using CommonUtil;
 using fastJSON;
+using JSON = fastJSON.JSON;
 using Htmlayout;
 using LorreZo.Model;
 
@@ -28,7 +29,7 @@ namespace LorreZo.Control
             {
                 IDictionary<string, object> data = (IDictionary<string, object>)DB.Call("fenxiao.goods.InProviderGoods.getSpecialPriceRule", args);
                 originRuleInfo = data;
-                Q("#rule_info").Bind(data, "rule_id").SetAttr("rule_id", args);
+                Q("#rule_info").Bind(data, "rule_id").SetAttr("rec_id", args);
                 object fenxiaoList = data["fenxiao_list"];
                 List<string> fenxiaoNickNames = new List<string>();
                 foreach (IDictionary<string, object> fenxiaoObj in (IList<object>)fenxiaoList)
@@ -96,7 +97,7 @@ namespace LorreZo.Control
                     .Append(goodsObj["tiered_price_list"]).Append("</td>")
                     .Append("</tr>");
             }
-            Q("#goods_list").SetHtml(sb.ToString(), SET_HTML.SET_INNER);
+            Q("#goods_list").SetHtml(sb.ToString(), Element.SIH_REPLACE_CONTENT);
         }
 
         protected override void OnUnload()
@@ -484,7 +485,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "导入失败货品",
-                    Head = new CommonUtil.TupleList<string, string>
+                    Head = new CommonUtil.TupleList
                     {
                         {"item_no","商家编码" },
                         { "error","错误原因"}

@@ -168,9 +168,11 @@ namespace Host
             if (Lists.Handles(name)) return Lists.Xcall(e, name, args);
             if (name == "select" && IsTabs(e) && args.Length > 0) { SelectPanel(e, Data.Text(args[0])); return null; }
             Console.WriteLine("XCALL " + e.LocalName + Dom.AttrText(e) + " " + name + " " + Json.Write(args));
-            // Its import: the engine imports the picked file itself and gives what the data file's "returns" names ("import":
-            // true, or an error such as {"error": text}).
+            // An import control's import: the engine imports the picked file itself and gives what the data file's "returns" names
+            // ("import": true, or an error such as {"error": text}); its importQuery gives the import's id the same way
+            // ("importQuery"; 0, nothing picked, where it names none).
             if (name == "import") return Data.Value("returns", "import");
+            if (name == "importQuery") return Convert.ToInt32(Data.Value("returns", "importQuery") ?? 0);
             return null;
         }
         public static object MainXcall(string name, object[] args)
@@ -347,6 +349,7 @@ namespace Host
             Mouse(e, mouseClick);
             if (Dom.IsToggle(e)) {
                 Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"));
+                if (e.HasAttribute("key")) e.SetAttribute("changed", "");
                 Behavior(e, e, 0, stateChanged);
             }
             bool handled = false;
@@ -376,7 +379,8 @@ namespace Host
             }
             if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, e, 0, menuClick);
             if (!handled && e.LocalName == "a") handled = Behavior(e, HyperlinkClick, e, 0);
-            if (!handled) Behavior(e, e, 0, click);
+            // A button in a row gets its own click as well as the row's.
+            if (!handled || (tr != null && e.LocalName == "button")) Behavior(e, e, 0, click);
         }
         public static void DblClick(string selector)
         {
@@ -392,10 +396,31 @@ namespace Host
             var e = Find(selector);
             Usable(e, selector);
             FocusOn(e);
+            if (e.HasAttribute("filter") && !Dom.IsSelect(e) && !Dom.IsToggle(e)) value = Filter(e.GetAttribute("filter"), value);
             Dom.SetValue(e, value);
+            // A setting control ([key]) that the user edits is marked [changed], as the host's setting forms track edits.
+            if (e.HasAttribute("key")) e.SetAttribute("changed", "");
+            // An edit in a cell of a list view marks its cell and row [changed] too, as the engine's editable grids do.
+            var cell = e.Closest("td");
+            if (cell != null && cell.ParentElement.LocalName == "tr" && cell.ParentElement.ParentElement.LocalName == "table") {
+                cell.SetAttribute("changed", "");
+                cell.ParentElement.SetAttribute("changed", "");
+            }
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
             else Behavior(e, e, 0, editChanged);
+        }
+        // An edit's filter (e.g. "0~9." or "-.0~9.") lets only the characters it names be typed; "a~b" is a range.
+        static string Filter(string filter, string value)
+        {
+            Func<char, bool> allowed = c => {
+                for (int i = 0; i < filter.Length; i++) {
+                    if (i + 2 < filter.Length && filter[i + 1] == '~') { if (c >= filter[i] && c <= filter[i + 2]) return true; i += 2; }
+                    else if (c == filter[i]) return true;
+                }
+                return false;
+            };
+            return new string(value.Where(allowed).ToArray());
         }
         public static void Check(string selector)
         {
