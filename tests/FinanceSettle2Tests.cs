@@ -72,6 +72,23 @@ public class FinanceSettle2Tests
     }
 
     [Fact]
+    public void StockInNumbersOfOneSettlementStartFromItsOwnAndAnEmptyChoiceIsRefused()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + PurchaseList + ", 'finance.settle.Purchase.getDefaultStockinNoList': {'json_value': '[71]'},"
+            + "'finance.settle.Purchase.getStockinNoList': [{'id': 71, 'stockin_no': 'RK71'}, {'id': 72, 'stockin_no': 'RK72'}]}}"),
+            "open PurchaseSettleMgrWindow", "check #settle_order_list > tr[rec_id=5]", "click #mnu_modify_stockin",
+            "click .dd_checks option[value=72]", "click #btn_ok",
+            "check #settle_order_list > tr[rec_id=5]", "click #mnu_modify_stockin", "click .dd_checks option[value=71]", "click #btn_ok",
+            "check #settle_order_list > tr:not(.header)", "click #mnu_modify_stockin", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL finance.settle.Purchase.getStockinNoList [5]", output);
+        Assert.Contains("CONFIRM 确认选中的入库单号? -> yes\nCALL finance.settle.Purchase.modifyStockinNos [5,\"[71,72]\"]", output);
+        Assert.Contains("CONFIRM 确认选中的入库单号? -> yes\nALERT 选择的入库单号为空", output);
+        Assert.Equal(1, HostRunner.Count(output, "modifyStockinNos"));
+        Assert.Contains("ALERT 请选择一条采购结算记录", output);
+    }
+
+    [Fact]
     public void PurchaseSettlementsPrintInTheChosenOrderAndLogThePrint()
     {
         var output = HostRunner.Run(J("{'printers': ['P1'], 'calls': {" + PurchaseList + ", 'setting.SysSetting.getBatch': {'json_value': '{}'},"
