@@ -23,7 +23,7 @@ namespace LorreZo.Control
         void OnClickNew()
         {
             int ret = DoModal<InvoiceServiceProviderEditWindow,int>(null, 0);
-            if (ret == OK)
+            if (ret == IDOK)
             {
                 Q("#provider_list").DbRefresh();
             }
@@ -43,7 +43,7 @@ namespace LorreZo.Control
                 return;
             }
             int ret = DoModal<InvoiceServiceProviderEditWindow, int>(null, selectRow.RecId());
-            if (ret == OK)
+            if (ret == IDOK)
             {
                 Q("#provider_list").DbRefresh();
             }
@@ -72,9 +72,9 @@ namespace LorreZo.Control
                  {201,""},
                  {402,""},
                  {401,""},
-                 {403,"[ { \"name\": \"identity\", \"title\": \"*登录名\" }, { \"name\": \"passward\", \"title\": \"*登录密码\" }, { \"name\": \"key\", \"title\": \"*AppKey\" }, { \"name\": \"key_secret\", \"title\": \"*AppSecret\" }, { \"name\": \"machine_code\", \"title\": \"机器编号\" }, { \"name\": \"salt\", \"title\": \"用户盐值\" }, { \"name\": \"session\", \"title\": \"session\" } ]\"}"},
+                 {403,"[ { \"name\": \"identity\", \"title\": \"*登录名\" }, { \"name\": \"passward\", \"title\": \"*登录密码\" }, { \"name\": \"key\", \"title\": \"*AppKey\" }, { \"name\": \"key_secret\", \"title\": \"*AppSecret\" }, { \"name\": \"machine_code\", \"title\": \"机器编号\" }, { \"name\": \"salt\", \"title\": \"用户盐值\" }, { \"name\": \"session\", \"title\": \"session\" } ]"},
                  {404,"[{\"name\":\"key\",\"title\":\"*AppKey\"},"+"{\"name\":\"key_secret\",\"title\":\"*AppSecret\"}]"},
-                 {405,"[ { \"name\": \"identity\", \"title\": \"*登录名\" }, { \"name\": \"passward\", \"title\": \"*登录密码\" }, { \"name\": \"key\", \"title\": \"*AppKey\" }, { \"name\": \"key_secret\", \"title\": \"*AppSecret\" }, { \"name\": \"machine_code\", \"title\": \"机器编号\" }, { \"name\": \"salt\", \"title\": \"用户盐值\" }, { \"name\": \"session\", \"title\": \"session\" } ]\"}"}};
+                 {405,"[ { \"name\": \"identity\", \"title\": \"*登录名\" }, { \"name\": \"passward\", \"title\": \"*登录密码\" }, { \"name\": \"key\", \"title\": \"*AppKey\" }, { \"name\": \"key_secret\", \"title\": \"*AppSecret\" }, { \"name\": \"machine_code\", \"title\": \"机器编号\" }, { \"name\": \"salt\", \"title\": \"用户盐值\" }, { \"name\": \"session\", \"title\": \"session\" } ]"}};
             // An empty entry (201, 401, 402) means no credential fields are built for that
             // platform.
             string AuthorizeKind = AuthorizeJson[platformType];
@@ -121,7 +121,7 @@ namespace LorreZo.Control
             authorizeInfo["session"] = fuzzyStrig;
             authorizeInfo["zalnoza_auth"] = String.Empty;
             args["authorize_info"] = JSON.Stringify(authorizeInfo);
-            EndDialog(OK);
+            EndDialog(IDOK);
 
         }
 
@@ -172,7 +172,7 @@ namespace LorreZo.Control
             // The authorization goes back to the caller as a JSON string in args; nothing is saved
             // here.
             args["authorize_info"] = JSON.Stringify(authorizeInfo);
-            EndDialog(OK);
+            EndDialog(IDOK);
         }        
     }
 
@@ -196,7 +196,7 @@ namespace LorreZo.Control
                 // appKey holds the stored authorization JSON and is what gets passed to the
                 // authorize dialog and saved back.
                 appKey = (string)provider["app_key"];
-                Q("#provider_info").Bind(provider, null);
+                Q("#provider_info").Bind(provider, (string)null);
                 //修改,不能修改平台类型
                 this.Field("platform_type").SetState(ElementState.STATE_DISABLED);
                 int platformType = Q("[field='platform_type']").IntegerValue;
@@ -234,7 +234,7 @@ namespace LorreZo.Control
                 {"authorize_info" , appKey},
                 {"provider_id" , providerId},
             };
-            if (DoModal<InvoiceProviderAuthorizeWindow, Dictionary<string, object>>(null, data) == OK)
+            if (DoModal<InvoiceProviderAuthorizeWindow, Dictionary<string, object>>(null, data) == IDOK)
             {
                 // Only an OK result replaces the held authorization; a cancel keeps the old value.
                 appKey = (string)data["authorize_info"];
@@ -267,7 +267,7 @@ namespace LorreZo.Control
                 Alert(errInfo, false, /*Alert_Caption*/ "示例ERP旗舰版");
             }
             //关闭窗口
-            EndDialog(OK);
+            EndDialog(IDOK);
         }
 
         [SelectChanged("#provider_type")]

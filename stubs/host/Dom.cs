@@ -394,14 +394,22 @@ namespace Host
 
         // ---- states ----
         // A view or print document read from its file and prepared.
+        // The engine's <plaintext> is an edit box that ends at </plaintext>; the HTML parser would take all that follows as its text.
+        static readonly Regex plaintextTag = new Regex(@"<(/?)plaintext\b", RegexOptions.IgnoreCase);
         public static IDocument Load(string path)
         {
-            var doc = parser.ParseDocument(System.IO.File.ReadAllText(path));
+            var doc = parser.ParseDocument(plaintextTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-plaintext"));
             Prepare(doc.DocumentElement);
             return doc;
         }
         static void Prepare(IElement root)
         {
+            foreach (var p in WithSelf(root, "hl-plaintext").ToList()) {
+                var n = p.Owner.CreateElement("plaintext");
+                foreach (var a in p.Attributes) n.SetAttribute(a.Name, a.Value);
+                foreach (var c in p.ChildNodes.ToList()) n.AppendChild(c);
+                p.Replace(n);
+            }
             // The engine keeps table rows straight in the table (":root > tr"): the tbody that the HTML parser adds goes.
             foreach (var b in WithSelf(root, "tbody").Where(b => b.Attributes.Length == 0 && b.ParentElement != null).ToList()) {
                 foreach (var c in b.ChildNodes.ToList()) b.ParentElement.InsertBefore(c, b);
@@ -579,6 +587,10 @@ namespace Host
                 // A value that none of its options has leaves a select of one choice with none chosen.
                 if (!Multiple(e) && e.QuerySelector("option[hl-checked]") == null) values[e] = null; else values.Remove(e);
                 if (IsDropdown(e)) Caption(e);
+            } else if (e.LocalName == "form" && v is IDictionary<string, object>) {
+                // A form given an object takes each value into its element of that name, as the engine's form does.
+                foreach (var kv in (IDictionary<string, object>)v)
+                    foreach (var c in e.QuerySelectorAll("[name]").Where(x => x.GetAttribute("name") == kv.Key)) SetValue(c, kv.Value);
             } else if (e.LocalName == "textarea") {
                 e.TextContent = s;
             } else if (e.LocalName == "input" || e.LocalName == "widget") {
