@@ -1,6 +1,6 @@
 using Xunit;
 
-// Settlements (finance/settle), second half: purchase, purchase-return, sales refund, defect change, stock
+// Settlements (finance/settle), second half: purchase, purchase-return, process, sales refund, defect change, stock
 // count and transfer settlements: their lists, editors and detail exports.
 public class FinanceSettle2Tests
 {
@@ -199,6 +199,34 @@ public class FinanceSettle2Tests
         Assert.Contains("CALL finance.settle.Purchase.queryExport [\"{\\\"settle_no\\\":\\\"JS9\\\"}\"]", output);
         Assert.Contains("select#warehouse_list_from[qp=from_warehouse_id] =  (display:none)", output);
         Assert.Contains("CALL finance.settle.Transfer.queryExport [\"{\\\"settle_no\\\":\\\"DB01\\\"}\"]", output);
+    }
+
+    [Fact]
+    public void ProcessSettlementSharesCostsByQuantityAndNeedsTheOtherFeeShared()
+    {
+        var output = HostRunner.Run(J("{'calls': {'process.Process.querySelect': [{'rec_id': 50, 'process_no': 'SC50', 'warehouse_id': 1, 'producer_id': 4}],"
+            + "'finance.settle.Process.getProcessBySettle': [{'process_no': 'SC50', 'producer_id': 4, 'producer_name': '工厂', 'material_amount': 100, 'process_fee': 20, 'other_fee': 0}],"
+            + "'finance.settle.Process.getDetailBySettle': [{'rec_id': 1, 'spec_id': 31, 'defect': 0, 'spec_no': 'A1', 'settle_num': 10, 'cost_price': 8},"
+            + " {'rec_id': 2, 'spec_id': 32, 'defect': 0, 'spec_no': 'B1', 'settle_num': 5, 'cost_price': 6}],"
+            + "'finance.settle.Process.get': [{'rec_id': 9, 'process_id': 50, 'producer_id': 4, 'material_amount': 100, 'process_fee': 20, 'other_fee': 6, 'is_share_other_fee': 1}],"
+            + "'finance.settle.Process.getDetailAdapter': [{'rec_id': 1, 'spec_id': 31, 'defect': 0, 'settle_num': 10}, {'rec_id': 2, 'spec_id': 32, 'defect': 0, 'settle_num': 5}]}}"),
+            "open ProcessSettleWindow 0", "click #btn_save", "click #btn_select", "check #process_list > tr[rec_id=50]", "click #btn_ok", "click #btn_check",
+            "open ProcessSettleWindow 9", "click #btn_save", "click #btn_process_share_bynum", "click #btn_save", "click #btn_other_share", "click #btn_submit", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_save\nALERT 请选择生产单", output);
+        Assert.Contains("CALL process.Process.querySelect [\"{\\\"inout_type\\\":0}\"]", output);
+        // 120 of material and process fee over 10 and 5 pieces: the ratio is cut to 4 places, the rest goes to the last row.
+        Assert.Contains("CALL finance.settle.Process.save [0,\"{\\\"material_amount\\\":100,\\\"process_fee\\\":20,\\\"other_fee\\\":0,\\\"remark\\\":\\\"\\\",\\\"process_id\\\":\\\"50\\\","
+            + "\\\"producer_id\\\":\\\"4\\\",\\\"is_share_other_fee\\\":false}\",\"[{\\\"settle_num\\\":\\\"10\\\",\\\"proportion\\\":\\\"0.6666\\\",\\\"cost\\\":\\\"7.9992\\\","
+            + "\\\"cost_total\\\":\\\"79.9920\\\",", output);
+        Assert.Contains("\\\"proportion\\\":\\\"0.3334\\\",\\\"cost\\\":\\\"8.0016\\\",\\\"cost_total\\\":\\\"40.0080\\\",", output);
+        Assert.Contains("CALL finance.settle.Process.getDetailAdapter [9]", output);
+        Assert.Contains("> click #btn_save\nALERT 分配比例之和误差不超过0.01", output);
+        Assert.Contains("> click #btn_save\nALERT 分摊其他费用之和与其他费用不等！", output);
+        Assert.Contains("CONFIRM 确定按成本金额分摊么 -> yes", output);
+        Assert.Contains("\\\"share_other_fee\\\":\\\"3.9996\\\"", output);
+        Assert.Contains("\\\"share_other_fee\\\":\\\"2.0004\\\"", output);
+        Assert.Equal(2, HostRunner.Count(output, "CALL finance.settle.Process.save"));
     }
 
     [Fact]
