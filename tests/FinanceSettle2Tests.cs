@@ -273,21 +273,27 @@ public class FinanceSettle2Tests
         var output = HostRunner.Run(J("{'calls': {'finance.settle.Pd.query': [{'rec_id': 7, 'settle_no': 'PJ01', 'pd_no': 'PD01', 'yk_amount': -30, 'status': 10}],"
             + "'finance.settle.Pd.get': [{'rec_id': 7, 'pd_order_id': 40, 'pd_no': 'PD01', 'yk_amount': -30, 'compensate_amount': 0, 'lose_amount': 30, 'remark': ''}],"
             + "'finance.settle.Pd.getDetail': [{'rec_id': 1, 'spec_id': 31, 'defect': 0, 'spec_no': 'A1', 'yk_num': -3}],"
-            + "'finance.settle.Pd.getCompensateList': [{'rec_id': 3, 'object_id': 9, 'object_no': 'W9', 'object_name': '张三'}]}}"),
+            + "'finance.settle.Pd.getCompensateList': [{'rec_id': 3, 'object_id': 9, 'object_no': 'W9', 'object_name': '张三'}],"
+            + "'finance.CurrentAccount.queryObjectMap': [{'rec_id': 12, 'object_id': 12, 'object_no': 'G12', 'object_name': '乙'}, {'rec_id': 9, 'object_id': 9, 'object_no': 'W9', 'object_name': '张三'}]}}"),
             "open StockPdSettleMgrWindow", "check #settle_order_list > tr[rec_id=7]", "dblclick #settle_order_list > tr[rec_id=7]",
             "click #btn_save", "set \"#cost_adjust_list > tr[rec_id=1] [field=cost_price]\" 12", "click #btn_save",
-            "set \"#compensate_list > tr[rec_id=3] [field=amount]\" 5", "dump #pd_order_info", "click #btn_yk_expense", "click [panel=pd_collect]", "click #btn_save", "quit");
+            "set \"#compensate_list > tr[rec_id=3] [field=amount]\" 5", "click #btn_add_compensate", "check #current_object_list > tr[rec_id=9]", "click #btn_select",
+            "click #btn_add_compensate", "check #current_object_list > tr[rec_id=12]", "click #btn_select", "set \"#compensate_list > tr[data-object_id=12] [field=amount]\" 2",
+            "dump #pd_order_info", "dump #compensate_list", "click #btn_yk_expense", "click [panel=pd_collect]", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL finance.settle.Pd.getDetail [7]", output);
         Assert.Contains("> click #btn_save\nALERT 未知成本价", output);
         Assert.Contains("> click #btn_save\nALERT 赔付金额必须大于0", output);
-        // -3 at 12 is -36 of loss; 5 of it is compensated.
+        // -3 at 12 is -36 of loss; 5 + 2 of it is compensated. A partner picked twice stands once.
         Assert.Contains("widget[type=decimal][field=yk_amount][dyn_calc][readonly] = -36", output);
-        Assert.Contains("widget[type=decimal][field=lose_amount][readonly] = 31", output);
+        Assert.Contains("widget[type=decimal][field=lose_amount][readonly] = 29", output);
+        Assert.Equal(2, HostRunner.Count(output, "CLOSE CurrentObjectMapWindow 1"));
+        Assert.Contains("[data-object_id=9][data-object_no=W9][data-object_name=张三][changed] {checked}", output);
+        Assert.Equal(1, HostRunner.Count(output, "td[field=object_no] \"W9\""));
         Assert.Contains("CALL finance.settle.Pd.getCollect [40]", output);
-        Assert.Contains("CALL finance.settle.Pd.save [7,\"{\\\"yk_amount\\\":-36,\\\"compensate_amount\\\":5,\\\"remark\\\":\\\"\\\",\\\"pd_order_id\\\":40}\","
+        Assert.Contains("CALL finance.settle.Pd.save [7,\"{\\\"yk_amount\\\":-36,\\\"compensate_amount\\\":7,\\\"remark\\\":\\\"\\\",\\\"pd_order_id\\\":40}\","
             + "\"[{\\\"yk_num\\\":\\\"-3\\\",\\\"cost_price\\\":12,\\\"total_cost\\\":\\\"-36\\\",\\\"is_expense\\\":true,\\\"remark\\\":\\\"\\\",\\\"spec_id\\\":\\\"31\\\",\\\"defect\\\":\\\"0\\\"}]\","
-            + "\"[{\\\"amount\\\":\\\"5\\\",\\\"remark\\\":\\\"\\\",\\\"object_id\\\":\\\"9\\\"}]\",0]\nCLOSE StockPdSettleWindow 1", output);
+            + "\"[{\\\"amount\\\":\\\"5\\\",\\\"remark\\\":\\\"\\\",\\\"object_id\\\":\\\"9\\\"},{\\\"amount\\\":\\\"2\\\",\\\"remark\\\":\\\"\\\",\\\"object_id\\\":\\\"12\\\"}]\",0]\nCLOSE StockPdSettleWindow 1", output);
     }
 
     [Fact]
