@@ -89,6 +89,20 @@ public class FinanceSettle2Tests
     }
 
     [Fact]
+    public void PurchaseSettlementFlagsAreEditedAndChangedFromTheMenuOrTheDropdownWhenConfirmed()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + PurchaseList + "}}"),
+            "open PurchaseSettleMgrWindow", "click #btn_flag", "click #btn_save", "check #settle_order_list > tr[rec_id=5]", "click #mnu_chg_flag>li[value=1]",
+            "check #settle_order_list > tr[rec_id=6]", "answer no", "set #purchase_settle_flag 1", "set #purchase_settle_flag 0", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN FlagWindow modal\nCALL setting.CommonFlag.queryByClass [38,0]", output);
+        Assert.Contains("CALL finance.settle.Purchase.changeFlag [\"[5]\",1]", output);
+        Assert.Contains("CONFIRM 确认修改采购结算单标记吗？ -> no", output);
+        Assert.Contains("CALL finance.settle.Purchase.changeFlag [\"[6]\",0]", output);
+        Assert.Equal(2, HostRunner.Count(output, "changeFlag"));
+    }
+
+    [Fact]
     public void PurchaseSettlementsPrintInTheChosenOrderAndLogThePrint()
     {
         var output = HostRunner.Run(J("{'printers': ['P1'], 'calls': {" + PurchaseList + ", 'setting.SysSetting.getBatch': {'json_value': '{}'},"
