@@ -20,7 +20,7 @@ namespace LorreZo.Model
             return Session.Transform("amount", amount);
         }
 
-        public static string ToGoodsNum(object num)
+        public static string ToGoodsNum(this object num)
         {
             return Session.Transform("goods_count", num);
         }
