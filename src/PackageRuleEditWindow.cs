@@ -86,7 +86,7 @@ namespace LorreZo.Control
             DB.Call("setting.strategy.Package.insertOrUpdate", args, dic);
 
             Alert("保存成功！");
-            EndDialog((int)Dialog.STATUS_OK);
+            EndDialog(IDOK);
         }
 
         //包装类型改变时修改界面显示

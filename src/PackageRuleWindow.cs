@@ -39,7 +39,7 @@ namespace LorreZo.Control
         void OnClickAdd()
         {
             // Id 0 opens the edit window in create mode, and the list is only refreshed on OK.
-            if (this.DoModal<PackageRuleEditWindow, int>(null, 0) == (int)Dialog.STATUS_OK)
+            if (this.DoModal<PackageRuleEditWindow, int>(null, 0) == IDOK)
             {
                 Q("#package_rule_list").DbRefresh();
             }
@@ -57,7 +57,7 @@ namespace LorreZo.Control
             // The checked row's record id is passed to the edit window, which then loads that
             // rule.
             Int32 id = curEl.RecId();
-            if (this.DoModal<PackageRuleEditWindow, int>(null, id) == (int)Dialog.STATUS_OK)
+            if (this.DoModal<PackageRuleEditWindow, int>(null, id) == IDOK)
             {
                 Q("#package_rule_list").DbRefresh();
             }

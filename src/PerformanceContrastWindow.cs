@@ -40,7 +40,7 @@ namespace LorreZo.Control
             else
             {
 
-                Dictionary<string, object> queryParams = ToQueryParam(this, ".flat_bar", "[qp]");
+                Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParams["employee_type"] = args;
 
                 Row performanceContrastRow = DB.Row("setting.strategy.PerformanceStrategy.getPerformanceContrast", queryParams);
@@ -106,7 +106,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            Dictionary<string, object> queryParams = ToQueryParam(this, ".flat_bar", "[qp]");
+            Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
             queryParams["employee_type"] = args;
 
             DB.Call("setting.strategy.PerformanceStrategy.calPerformanceContrastScore", queryParams);

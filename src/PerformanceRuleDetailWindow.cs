@@ -230,39 +230,39 @@ namespace LorreZo.Control
             {
                 Q("#rule_detail_list").DbBind("setting.strategy.PerformanceStrategy.getTradeScoreFormulaSupplyRuleList"
                     , recId);
-                Q("#rule_detail_list").Attr("row_template", "#supply_order_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#supply_order_rule_detail_list_template > tr");
             }
             else if (scoreType == SCORE_TYPE_ORDER)
             {
                 Q("#rule_detail_list").DbBind("setting.strategy.PerformanceStrategy.getTradeScoreFormulaRuleList"
                     , recId);
-                Q("#rule_detail_list").Attr("row_template", "#order_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#order_rule_detail_list_template > tr");
             }
             else if (scoreType == SCORE_TYPE_PICKLIST)
             {
                 Q("#rule_detail_list").DbBind("setting.strategy.PerformanceStrategy.getPickListScoreFormulaRuleList"
                     , recId);
-                Q("#rule_detail_list").Attr("row_template", "#picklist_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#picklist_rule_detail_list_template > tr");
             }
             else if (scoreType == SCORE_TYPE_LADDER && ladderType == LADDER_TYPE_ALLDAY)
             {
                 Q("#rule_detail_list").DbBind("setting.strategy.PerformanceStrategy.getTradeLadderRuleList"
                     , recId);
-                Q("#rule_detail_list").Attr("row_template", "#trade_ladder_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#trade_ladder_rule_detail_list_template > tr");
                 rightStyleType = LADDER_TYPE_RIGHT_STYLE;
             }
             else if (scoreType == SCORE_TYPE_LADDER && ladderType == LADDER_TYPE_PICKLIST && isGoodsLadder == true)
             {
                 Q("#rule_detail_list").DbBind("setting.strategy.PerformanceStrategy.getPickListGoodsLadderRuleList"
                     , recId);
-                Q("#rule_detail_list").Attr("row_template", "#picklist_goods_ladder_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#picklist_goods_ladder_rule_detail_list_template > tr");
                 rightStyleType = LADDER_TYPE_RIGHT_STYLE;
             }
             else if (scoreType == SCORE_TYPE_LADDER && ladderType == LADDER_TYPE_PICKLIST)
             {
                 Q("#rule_detail_list").DbBind("setting.strategy.PerformanceStrategy.getPickListLadderRuleList"
                     , recId);
-                Q("#rule_detail_list").Attr("row_template", "#picklist_ladder_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#picklist_ladder_rule_detail_list_template > tr");
                 rightStyleType = LADDER_TYPE_RIGHT_STYLE;
             }
 
@@ -316,40 +316,40 @@ namespace LorreZo.Control
             if (scoreType == SCORE_TYPE_ORDER && isSupply == true)
             {
                 Q("#rule_detail_list").Xcall("attach", "setting.strategy.PerformanceStrategy.getTradeScoreFormulaSupplyRuleList");
-                Q("#rule_detail_list").Attr("row_template", "#supply_order_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#supply_order_rule_detail_list_template > tr");
             }
             else if (scoreType == SCORE_TYPE_ORDER)
             {
                 Q("#rule_detail_list").Xcall("attach", "setting.strategy.PerformanceStrategy.getTradeScoreFormulaRuleList");
-                Q("#rule_detail_list").Attr("row_template", "#order_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#order_rule_detail_list_template > tr");
             }
             else if (scoreType == SCORE_TYPE_PICKLIST)
             {
                 Q("#rule_detail_list").Xcall("attach", "setting.strategy.PerformanceStrategy.getPickListScoreFormulaRuleList");
-                Q("#rule_detail_list").Attr("row_template", "#picklist_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#picklist_rule_detail_list_template > tr");
             }
             else if (scoreType == SCORE_TYPE_LADDER && ladderType == LADDER_TYPE_ALLDAY)
             {
                 Q("#rule_detail_list").Xcall("attach", "setting.strategy.PerformanceStrategy.getTradeLadderRuleList");
-                Q("#rule_detail_list").Attr("row_template", "#trade_ladder_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#trade_ladder_rule_detail_list_template > tr");
                 rightStyleType = LADDER_TYPE_RIGHT_STYLE;
             }
             else if (scoreType == SCORE_TYPE_LADDER && ladderType == LADDER_TYPE_PICKLIST && isGoodsLadder == true)
             {
                 Q("#rule_detail_list").Xcall("attach", "setting.strategy.PerformanceStrategy.getPickListGoodsLadderRuleList");
-                Q("#rule_detail_list").Attr("row_template", "#picklist_goods_ladder_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#picklist_goods_ladder_rule_detail_list_template > tr");
                 rightStyleType = LADDER_TYPE_RIGHT_STYLE;
             }
             else if (scoreType == SCORE_TYPE_LADDER && ladderType == LADDER_TYPE_PICKLIST)
             {
                 Q("#rule_detail_list").Xcall("attach", "setting.strategy.PerformanceStrategy.getPickListLadderRuleList");
-                Q("#rule_detail_list").Attr("row_template", "#picklist_ladder_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#picklist_ladder_rule_detail_list_template > tr");
                 rightStyleType = LADDER_TYPE_RIGHT_STYLE;
             }
             else
             {
                 Q("#rule_detail_list").Xcall("attach", "setting.strategy.PerformanceStrategy.getTradeScoreFormulaRuleList");
-                Q("#rule_detail_list").Attr("row_template", "#order_rule_detail_list_template > tr");
+                Q("#rule_detail_list").SetAttr("row_template", "#order_rule_detail_list_template > tr");
             }
 
             // Unhides every cell of the data rows that were loaded.

@@ -38,14 +38,14 @@ namespace LorreZo.Control
         {
 
             // Query values come from the [qp] fields in the .flat_bar toolbar.
-            Dictionary<string, object> queryParams = ToQueryParam(this, ".flat_bar", "[qp]");
+            Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#rule_list").DbPageBind("setting.strategy.PerformanceStrategy.query", queryParams);
         }
 
         [Click("#btn_new")]
         void OnNewRule()
         {
-            if(DoModal<PerformanceRuleDetailWindow>(null, new PerformanceRuleDetailParams()) == DLGRET.OK)
+            if(DoModal<PerformanceRuleDetailWindow, PerformanceRuleDetailParams>(null, new PerformanceRuleDetailParams()) == IDOK)
             {
                 Q("#rule_list").DbRefresh();
             }
@@ -76,7 +76,7 @@ namespace LorreZo.Control
                 status = selectRow.GetData("is_disabled", 0).ToBool()
             };
             // The list is refreshed whatever the dialog returns.
-            DoModal<PerformanceRuleDetailWindow>(null, editParams);
+            DoModal<PerformanceRuleDetailWindow, PerformanceRuleDetailParams>(null, editParams);
             Q("#rule_list").DbRefresh();
         }
 
@@ -97,13 +97,13 @@ namespace LorreZo.Control
             int status = firstRow.GetData("is_disabled", 0).ToInteger();
             bool isExistsManyStatus = false;
 
-            ForEach("#rule_list>tr:checked", (Element tr) =>
+            ForEach((Element tr) =>
             {
                 if (tr.GetData("is_disabled", 0).ToInteger() != status)
                 {
                     isExistsManyStatus = true;
                 }
-            });
+            }, "#rule_list>tr:checked");
 
             // A mixed selection is refused, since a single call switches all the given rules.
             if (isExistsManyStatus)
@@ -120,7 +120,7 @@ namespace LorreZo.Control
         [Click("#btn_recal_score")]
         void OnClickRecalScore()
         {
-            DoModal<PerformanceRuleRecalScoreWindow>(null, 0);
+            DoModal<PerformanceRuleRecalScoreWindow, int>(null, 0);
         }
 
         /*
@@ -129,7 +129,7 @@ namespace LorreZo.Control
         [Click("#btn_setting_goods_score")]
         void OnClickSettingGoodsScore()
         {
-            DoModal<SettingGoodsScoreWindow>(null, 0);
+            DoModal<SettingGoodsScoreWindow, int>(null, 0);
         }
 
         /*

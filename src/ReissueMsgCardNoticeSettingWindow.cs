@@ -45,8 +45,8 @@ namespace LorreZo.Control
                     break;
             }            
 
-            Q("[field='" + sceneName + "notice_status']").SetValue(notice_open, fireEvent: true);
-            Q("[field='" + sceneName + "send_message']").SetValue(send_message, fireEvent: true);
+            Q("[field='" + sceneName + "notice_status']").SetValue(notice_open, true);
+            Q("[field='" + sceneName + "send_message']").SetValue(send_message, true);
             // Keeps the displayed text of the current selection so it can be saved beside the ids.
             Q("[field='" + sceneName + "send_message']").SetAttr("old_value",Q("[field='" + sceneName + "send_message']").Child(0).GetText());
 
@@ -57,7 +57,7 @@ namespace LorreZo.Control
                 int shop_id = (int)row["shop_id"];
                 shop_ids.Add(shop_id);
             }
-            Q("[qp=" + sceneName + "shop_id]").SetValue(shop_ids, fireEvent: true);
+            Q("[qp=" + sceneName + "shop_id]").SetValue(shop_ids, true);
         }
         
         [SelectChanged("[field=notice_status]")]
@@ -87,11 +87,11 @@ namespace LorreZo.Control
             int typeVal = Q("#" + sceneName + "notice_status").IntegerValue;
             if (typeVal == 0)
             {
-                Q("[qp=" + sceneName + "shop_id]").SetValue(-1, fireEvent: true);
+                Q("[qp=" + sceneName + "shop_id]").SetValue(-1, true);
             }
             else 
             {
-                Q("[qp=" + sceneName + "shop_id]").SetValue(getShopByTaobao(), fireEvent: true);
+                Q("[qp=" + sceneName + "shop_id]").SetValue(getShopByTaobao(), true);
             }            
         }
 
@@ -120,7 +120,7 @@ namespace LorreZo.Control
                 return;
             }
             Alert("保存成功！");
-            EndDialog(Dialog.OK);
+            EndDialog(IDOK);
         }
 
         private bool saveNotice(int noticeScene,string sceneName)

@@ -70,14 +70,14 @@ namespace LorreZo.Control
             string keyword = this.Q("#keyword").StringValue.Trim();
             if (keyword == string.Empty)
             {
-                this.Alert("请输入关键词", false, Utility.MESSAGE_TITLE);
+                this.Alert("请输入关键词", false, Global.Title);
                 return;
             }
 
             Element selectedRadio = this.Q("widget[type=radio]:checked");
             if (selectedRadio == null)
             {
-                this.Alert("请选择处理方式", false, Utility.MESSAGE_TITLE);
+                this.Alert("请选择处理方式", false, Global.Title);
                 return;
             }
 
@@ -103,7 +103,7 @@ namespace LorreZo.Control
             // Any exception from the call skips the success alert and the dialog stays open.
             DB.Call("setting.strategy.RemarkExtract.insertOrUpdate", recId, record);
 
-            this.Alert("保存成功！", false, Utility.MESSAGE_TITLE);
+            this.Alert("保存成功！", false, Global.Title);
             // Returning 1 tells the caller to refresh its list; closing the window any other way
             // does not.
             this.EndDialog(1);
@@ -282,14 +282,14 @@ namespace LorreZo.Control
             // allowed and turns the pair off.
             if ((begin != string.Empty && end == string.Empty) || (begin == string.Empty && end != string.Empty))
             {
-                this.Alert("请输入完整前后缀", false, Utility.MESSAGE_TITLE);
+                this.Alert("请输入完整前后缀", false, Global.Title);
                 return;
             }
 
             DB.Cfg["salesman_macro_begin"] = begin;
             DB.Cfg["salesman_macro_end"] = end;
 
-            this.Alert("保存成功！", false, Utility.MESSAGE_TITLE);
+            this.Alert("保存成功！", false, Global.Title);
         }
         #endregion
 
@@ -349,7 +349,7 @@ namespace LorreZo.Control
 
             if (selectedTR == null)
             {
-                this.Alert("请选择备注策略", false, Utility.MESSAGE_TITLE);
+                this.Alert("请选择备注策略", false, Global.Title);
                 return;
             }
 
@@ -391,11 +391,11 @@ namespace LorreZo.Control
 
             if (selectedTR == null)
             {
-                this.Alert("请选择备注策略", false, Utility.MESSAGE_TITLE);
+                this.Alert("请选择备注策略", false, Global.Title);
                 return;
             }
 
-            if (!this.Confirm("确定删除该备注策略吗？", Utility.MESSAGE_TITLE))
+            if (!this.Confirm("确定删除该备注策略吗？", Global.Title))
             {
                 return;
             }
@@ -479,7 +479,7 @@ namespace LorreZo.Control
 
             if (extract_sign == string.Empty)
             {
-                this.Alert("未设置货品分隔符", false, Utility.MESSAGE_TITLE);
+                this.Alert("未设置货品分隔符", false, Global.Title);
                 return;
             }
 
@@ -502,7 +502,7 @@ namespace LorreZo.Control
             // sign and separator.
             if(old_mode!=mode)
             {
-                var confirmRes = this.Confirm("修改换货模式，换货符需要重新维护，请确定？", Utility.MESSAGE_TITLE);
+                var confirmRes = this.Confirm("修改换货模式，换货符需要重新维护，请确定？", Global.Title);
                 if (!confirmRes)
                 {
                     return;
@@ -516,7 +516,7 @@ namespace LorreZo.Control
             DB.Cfg.Set("swapout_quantity_limit", goods_quantity_limit);
             DB.Call("setting.SysSetting.set", "goods_extract_sign", goods_extract_sign, "system");
 
-            this.Alert("保存成功", false, Utility.MESSAGE_TITLE);
+            this.Alert("保存成功", false, Global.Title);
 
             // The current label becomes the old label for the next save in this window session.
             this.Q("#goods_extract_sign").SetAttr("old_value", extract_sign_label, true);
@@ -550,13 +550,13 @@ namespace LorreZo.Control
             // At least one method is needed: a marker (affix not 0) or a non-zero cut length.
             if (affix == 0 && sub_number == 0)
             {
-                this.Alert("'开始/结束符'和'截取位数'需设置一个", false, Utility.MESSAGE_TITLE);
+                this.Alert("'开始/结束符'和'截取位数'需设置一个", false, Global.Title);
                 return;
             }
 
             if (extract_scope == string.Empty)
             {
-                this.Alert("请设置提取范围", false, Utility.MESSAGE_TITLE);
+                this.Alert("请设置提取范围", false, Global.Title);
                 return;
             }
 
@@ -569,7 +569,7 @@ namespace LorreZo.Control
             DB.Cfg.Set("simple_remark_exchange_affix", affix);
             DB.Cfg.Set("simple_remark_exchange_sub_number", sub_number);
             DB.Call("setting.SysSetting.set", "simple_remark_exchange_extract_scope", saved_extract_scope, "system");
-            this.Alert("保存成功", false, Utility.MESSAGE_TITLE);
+            this.Alert("保存成功", false, Global.Title);
             this.Q("#extract_scope").SetAttr("old_value", extract_scope_label, true);
         }
         #endregion
@@ -625,7 +625,7 @@ namespace LorreZo.Control
             int interval = this.Q("#customized_remark_exchange_interval").IntegerValue;
             DB.Cfg.Set("customized_remark_exchange_repeat", repeat);
             DB.Cfg.Set("customized_remark_exchange_interval", interval);
-            this.Alert("保存成功", false, Utility.MESSAGE_TITLE);
+            this.Alert("保存成功", false, Global.Title);
         }
         #endregion
     }

@@ -16,7 +16,7 @@ namespace LorreZo.Control
         [Click("#btn_sales_reissue_auto_upload_remark_template")]
         void OnClickReSalesRemarkTemplate()
         {
-            this.DoModal(ReSalesRemarkTemplateEditWindow.Pump, null);
+            this.DoModal<ReSalesRemarkTemplateEditWindow, object>();
             // After a template dialog closes, the save button is disabled again; the template edit
             // is not a pending change of this window.
             Q("#btn_save").SetState(0, STATE_DISABLED);
@@ -26,7 +26,7 @@ namespace LorreZo.Control
         [Click("#btn_set_refund_remark_template")]
         void OnClickRefuneRemarkTemplate()
         {
-            this.DoModal(RefundRemarkTemplateEditWindow.Pump, null);
+            this.DoModal(className: "RefundRemarkTemplateEditWindow");
             // Same as above: the window's own save must not be armed by the template dialog.
             Q("#btn_save").SetState(0, STATE_DISABLED);
         }
@@ -35,7 +35,7 @@ namespace LorreZo.Control
         [Click("#btn_set_refund_not_return_remark_template")]
         void OnClickRefundNotReturnRemarkTemplate()
         {
-            this.DoModal(RefundNotReturnRemarkTemplateEditWindow.Pump, null);
+            this.DoModal(className: "RefundNotReturnRemarkTemplateEditWindow");
             // Same as above for the refund-without-return template.
             Q("#btn_save").SetState(0, STATE_DISABLED);
         }

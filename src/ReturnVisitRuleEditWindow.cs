@@ -69,7 +69,7 @@ namespace LorreZo.Control {
             // query, so the list starts empty.
             OnBindGoods(args);
 
-            Maximize();
+            this.Maximize();
         }
 
         private void OnBindGoods(int ruleId) {
@@ -141,7 +141,7 @@ namespace LorreZo.Control {
         void OnNewGoodsSpec(Element e) {
 
             GoodsSpecSelectParams args = new GoodsSpecSelectParams() { Multiple = true };
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, args) == BaseWindow.RESULT_OK) {
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, args) == IDOK) {
                 for (int i = 0; i < args.SpecIds.Count; i++) {
                     AddGoods(args.SpecIds[i]);
                 }
@@ -151,7 +151,7 @@ namespace LorreZo.Control {
         [MouseClick("#btn_add_suite")]
         void OnNewGoodsSuite(Element e) {
             GoodsSuiteSelectParams args = new GoodsSuiteSelectParams() { };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, args) == BaseWindow.RESULT_OK) {
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, args) == IDOK) {
                 AddGoods(args.SuiteInfo.SuiteId, true);
             }
         }

@@ -48,7 +48,7 @@ namespace LorreZo.Control
             var tr = this.Q("#rule_list > tr:checked");
             if (tr == null)
             {
-                this.Alert("请先选择要编辑的回访策略", false, Utility.MESSAGE_TITLE);
+                this.Alert("请先选择要编辑的回访策略", false, Global.Title);
                 return;
             }
 
@@ -69,11 +69,11 @@ namespace LorreZo.Control
             var tr = this.Q("#rule_list > tr:checked");
             if (tr == null)
             {
-                this.Alert("请先选择要删除的回访策略", false, Utility.MESSAGE_TITLE);
+                this.Alert("请先选择要删除的回访策略", false, Global.Title);
                 return;
             }
 
-            if (!this.Confirm("确定删除所选回访策略吗？", Utility.MESSAGE_TITLE))
+            if (!this.Confirm("确定删除所选回访策略吗？", Global.Title))
             {
                 return;
             }
@@ -84,7 +84,7 @@ namespace LorreZo.Control
                 DB.Exec("setting.strategy.ReturnVisitRule.delete", recId);
                 // The row leaves the list only after a successful delete; a database error is
                 // shown and the row stays.
-                tr.Destroy(removeSelf: true);
+                tr.Destroy();
             }
             catch (DbException ex)
             {
@@ -99,7 +99,7 @@ namespace LorreZo.Control
         void OnEnableStrategyChanged(Element e)
         {
             var enable = e.BoolValue;
-            if (!this.Confirm("确定" + (enable ? "开启" : "关闭") + "回访策略吗？", Utility.MESSAGE_TITLE))
+            if (!this.Confirm("确定" + (enable ? "开启" : "关闭") + "回访策略吗？", Global.Title))
             {
                 // On cancel the toggle goes back to its earlier state, which may fire this handler
                 // again.

@@ -25,7 +25,7 @@ namespace LorreZo.Control
         void OnClickSearch()
         {
 
-            Dictionary<string, object> queryParams = ToQueryParam(this, ".flat_bar", "[qp]");
+            Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#goods_score_list").DbPageBind("setting.strategy.PerformanceStrategy.queryGoodsScoreList", queryParams);
         }
 
@@ -44,7 +44,7 @@ namespace LorreZo.Control
                 return;
             }
             // Refreshes only when the scoring dialog returns OK.
-            if(DoModal<GoodsSpecScoreWindow>(null, selectRowIds) == DLGRET.OK)
+            if(DoModal<GoodsSpecScoreWindow, List<int>>(null, selectRowIds) == IDOK)
             {
                 goodsList.DbRefresh();
             }
