@@ -132,4 +132,123 @@ public class StrategyTests3
         Assert.Contains("CALL setting.SysSetting.set [\"sales_reissue_auto_upload_remark\",\"1\",\"system\"]", output);
         Assert.DoesNotContain("CALL setting.SysSetting.set [\"refund_stockin_upload_remark\"", output);
     }
+
+    [Fact]
+    public void MessageCardNoticeLoadsEachSceneAndSavesWithTheRequiredItemsInFront()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""setting.SysSetting.get [\""reissue_message_card_notice_open\""]"": {""value"": ""1""},
+            ""setting.SysSetting.get [\""reissue_message_card_notice_content\""]"": {""value"": ""1,2,3,4,6""},
+            ""setting.strategy.MsgCardNotice.getNoticeShop [1]"": [{""shop_id"": 3}],
+            ""setting.strategy.MsgCardNotice.getShopByPlatformId"": [{""shop_id"": 3}, {""shop_id"": 4}],
+            ""setting.Shop.mine"": [{""id"": 3, ""name"": ""天猫店""}, {""id"": 4, ""name"": ""淘宝店""}, {""id"": 7, ""name"": ""京东店""}]}}",
+            "open ReissueMsgCardNoticeSettingWindow", "dump [qp=shop_id]", "set #address_notice_status 1", "set #delay_notice_status 1", "set [qp=delay_shop_id] ",
+            "click #btn_save", "set [qp=delay_shop_id] 7", "set [field=delay_send_message] 3", "set #address_notice_status 0", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("[qp=shop_id][delay_fill=setting.Shop.mine][loaded] = 3\n", output);
+        Assert.Contains("CALL setting.strategy.MsgCardNotice.saveNoticeShop [\"[3,4]\",2]", output);
+        Assert.Contains("ALERT 请选择延迟发货场景的店铺", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"reissue_message_card_notice_content\",\"1,2,3,4,6;订单编号;订单编号\",\"system\"]", output);
+        Assert.Contains("CALL setting.strategy.MsgCardNotice.saveNoticeShop [null,2]", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"delay_message_card_notice_content\",\"1,2,3;订单编号;物流单号\",\"system\"]", output);
+        Assert.Contains("CALL setting.strategy.MsgCardNotice.saveNoticeShop [\"[7]\",3]\nALERT 保存成功！", output);
+    }
+
+    const string RemarkData = @"{""calls"": {""setting.strategy.RemarkExtract.all [1]"": [{""rec_id"": 6, ""keyword"": ""加急"", ""type"": 1}],
+        ""setting.strategy.RemarkExtract.get"": {""json_value"": ""{\""keyword\"": \""加急\"", \""type\"": 1, \""target\"": 4, \""is_disabled\"": 1}""},
+        ""setting.CommonFlag.queryByClass"": [{""id"": 4, ""name"": ""加急""}, {""id"": 5, ""name"": ""发票""}],
+        ""setting.SysSetting.get [\""remark_exchange_mode\""]"": {""value"": ""1""}, ""setting.SysSetting.get [\""remark_exchange_affix\""]"": {""value"": ""2""}}}";
+
+    [Fact]
+    public void RemarkExtractRuleIsEditedWithItsFlagAndNewRulesNeedAKeywordAndAWay()
+    {
+        var output = HostRunner.Run(RemarkData,
+            "open RemarkExtractWindow", "dump #prefix", "check #cs_remarkrule_list>tr[rec_id=6]", "click #btn_cs_modify", "dump #flag_list",
+            "set #keyword 特急", "set #flag_list 5", "click #btn_save",
+            "click #btn_c_new", "click #btn_save", "set #keyword 发票", "click #btn_save", "click widget[value=3]", "click #btn_save",
+            "click #btn_c_delete", "answer no", "click #btn_cs_delete", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("#prefix[readonly] = ##", output);
+        Assert.Contains("WINDOW RemarkExtractEditWindow \"客服备注提取\"", output);
+        Assert.Contains("option[value=4][data-id=4][data-name=加急] {checked}", output);
+        Assert.Contains("CALL setting.strategy.RemarkExtract.insertOrUpdate [6,\"{\\\"remark_class\\\":1,\\\"keyword\\\":\\\"\\\\u7279\\\\u6025\\\",\\\"type\\\":1,\\\"target\\\":5,\\\"is_disabled\\\":true}\"]", output);
+        Assert.Contains("ALERT 请输入关键词", output);
+        Assert.Contains("ALERT 请选择处理方式", output);
+        Assert.Contains("CALL setting.strategy.RemarkExtract.insertOrUpdate [0,\"{\\\"remark_class\\\":2,\\\"keyword\\\":\\\"\\\\u53d1\\\\u7968\\\",\\\"type\\\":3,\\\"target\\\":0,\\\"is_disabled\\\":false}\"]", output);
+        Assert.Contains("CALL setting.strategy.RemarkExtract.all [2]", output);
+        Assert.Contains("ALERT 请选择备注策略", output);
+        Assert.DoesNotContain("CALL setting.strategy.RemarkExtract.delete", output);
+    }
+
+    [Fact]
+    public void RemarkExchangeSettingsCheckTheirSeparatorsAndAskBeforeAModeChange()
+    {
+        var output = HostRunner.Run(RemarkData,
+            "open RemarkExtractWindow", "click #btn_exchange_save", "set #goods_extract_sign 1", "set #remark_exchange_mode 0", "answer no", "click #btn_exchange_save",
+            "click #btn_simple_exchange_save", "set #sub_number 4", "click #btn_simple_exchange_save", "set #extract_scope 2", "click #btn_simple_exchange_save",
+            "set #salesman_begin [", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 未设置货品分隔符", output);
+        Assert.Contains("CONFIRM 修改换货模式，换货符需要重新维护，请确定？ -> no", output);
+        Assert.DoesNotContain("CALL setting.SysSetting.set [\"goods_extract_sign\"", output);
+        Assert.DoesNotContain("CALL setting.SysSetting.set [\"remark_exchange_mode\"", output);
+        Assert.Contains("ALERT '开始/结束符'和'截取位数'需设置一个", output);
+        Assert.Contains("ALERT 请设置提取范围", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"simple_remark_exchange_sub_number\",4,\"system\"]", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"simple_remark_exchange_extract_scope\",\"2;客服备注;客户备注\",\"system\"]", output);
+        Assert.Contains("ALERT 请输入完整前后缀", output);
+        Assert.DoesNotContain("CALL setting.SysSetting.set [\"salesman_macro_begin\"", output);
+    }
+
+    const string PerformanceData = @"{""calls"": {""setting.strategy.PerformanceStrategy.query"": [{""rec_id"": 1, ""rule_name"": ""拣货积分"", ""is_disabled"": 0}, {""rec_id"": 2, ""rule_name"": ""打包积分"", ""is_disabled"": 1}, {""rec_id"": 3, ""rule_name"": ""验货"", ""is_disabled"": 0}],
+        ""setting.strategy.PerformanceStrategy.queryGoodsScoreList"": [{""rec_id"": 8, ""spec_no"": ""A1"", ""score"": 2}],
+        ""setting.strategy.PerformanceStrategy.getPerformanceContrast"": {""total_score"": 100},
+        ""setting.strategy.PerformanceStrategy.queryPickerPerformanceContrast"": [{""rec_id"": 1, ""employee_name"": ""张三"", ""score"": 10}]}}";
+
+    [Fact]
+    public void PerformanceRulesSwitchTogetherOnlyWhenTheyShareAStatusAndShowTheirLogs()
+    {
+        var output = HostRunner.Run(PerformanceData,
+            "open PerformanceRuleQueryWindow", "click #btn_open_stop", "check #rule_list>tr[rec_id=1]", "click #rule_list>tr[rec_id=1]", "check #rule_list>tr[rec_id=3]",
+            "click #btn_open_stop", "check #rule_list>tr[rec_id=2]", "check #rule_list>tr[rec_id=1]",
+            "click #btn_open_stop", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择要启用/停用的策略", output);
+        Assert.Contains("CALL setting.strategy.PerformanceStrategy.queryRuleLogs [1]", output);
+        Assert.Contains("ALERT 同时存在停用和启用的策略，请确认", output);
+        Assert.Contains("CALL setting.strategy.PerformanceStrategy.disableEndbaleRule [\"[1,3]\"]", output);
+        Assert.Contains("ALERT 启用/停用成功", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.PerformanceStrategy.disableEndbaleRule"));
+    }
+
+    [Fact]
+    public void ScoreRecalculationChecksItsDatesAndFixedRunsSpanAtMost31Days()
+    {
+        var output = HostRunner.Run(PerformanceData,
+            "open PerformanceRuleQueryWindow", "click #btn_recal_score", "set [field=start_time] 2026-12-01", "set [field=end_time] 2026-11-01", "click #btn_real_time_recal_score",
+            "set [field=start_time] 2026-10-01", "set [field=end_time] 2026-12-01", "click #btn_fixed_time_recal_score",
+            "set [field=start_time] 2026-11-20", "click [field=employee_type] option[value=2]", "click #btn_fixed_time_recal_score",
+            "click #btn_recal_score", "click #btn_real_time_recal_score", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 开始时间必须大于结束时间", output);
+        Assert.Contains("ALERT 定时计算最多31天", output);
+        Assert.Contains("CALL setting.strategy.PerformanceStrategy.setFixedTimeRecalScore [\"2026-11-20\",\"2026-12-01\",\"2\"]\nALERT 重算时间设置成功", output);
+        Assert.Contains("CALL setting.strategy.PerformanceStrategy.realTimeRecalScore [\"" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\",\"" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\",\"1,2,3,4\"]", output);
+        Assert.Equal(2, HostRunner.Count(output, "CLOSE PerformanceRuleRecalScoreWindow 1"));
+    }
+
+    [Fact]
+    public void GoodsScoresAndPerformanceContrastQueryWithTheirFilters()
+    {
+        var output = HostRunner.Run(PerformanceData,
+            "open PerformanceRuleQueryWindow", "click #btn_setting_goods_score", "set [qp=spec_no] A1", "click #btn_search", "key #goods_score_list F5", "close",
+            "open PerformanceContrastWindow 1", "dump #perform_list2", "set [qp=start_time] 2026-12-01", "answer no", "click #btn_search", "click #btn_search", "dump #btn_search", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("XCALL table#goods_score_list[multiple] attach [\"setting.strategy.PerformanceStrategy.queryGoodsScoreList\"]", output);
+        Assert.Contains("CALL setting.strategy.PerformanceStrategy.queryGoodsScoreList [\"{\\\"spec_no\\\":\\\"A1\\\"}\"]", output);
+        Assert.Contains("CALL setting.strategy.PerformanceStrategy.queryPickerPerformanceContrast [\"{\\\"employee_type\\\":1}\"]", output);
+        Assert.Contains("table#perform_list2 (display:none)", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.PerformanceStrategy.calPerformanceContrastScore"));
+        Assert.Contains("CALL setting.strategy.PerformanceStrategy.calPerformanceContrastScore [\"{\\\"start_time\\\":\\\"2026-12-01\\\",\\\"employee_type\\\":1}\"]", output);
+        Assert.Contains("button#btn_search {focus,disabled} \"计算中...\"", output);
+    }
 }
