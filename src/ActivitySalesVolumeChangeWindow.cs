@@ -58,7 +58,7 @@ namespace LorreZo.Control
             {
                 DB.Row("setting.ActivitySales.update", param);
                 Alert("保存成功！");
-                EndDialog((int)WindowModalResult.MODAL_RESULT_OK);
+                EndDialog(Window.IDOK);
             }
             catch (DbException ex)
             {

@@ -268,7 +268,7 @@ namespace LorreZo.Control
             GoodsSpecSelectParams goodsSpec = new GoodsSpecSelectParams();
             // Lets the user pick several specs at once.
             goodsSpec.Multiple = true;
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, goodsSpec) == Window.WindowModalResult.MODAL_RESULT_OK)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, goodsSpec) == Window.IDOK)
             {
                 Element volumeList = Q("#sales_volume_radio_list");
                 Element specList = Q("#sales_volume_radio_spec_temp > tr");

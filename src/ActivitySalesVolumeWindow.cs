@@ -14,7 +14,7 @@ namespace LorreZo.Control
         {
             // Ties each bottom-tab list to its query so paging and refresh in that list re-run the
             // same query.
-            BindAttach(new Dictionary<string, string>()
+            this.BindAttach(new Dictionary<string, string>()
             {
                 {"#salse_activity_shop_list",    "setting.ActivitySales.queryShop"},
                 {"#salse_activity_brand_list",   "setting.ActivitySales.queryBrand"},
@@ -44,7 +44,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         void OnClickNew()
         {
-            if (DoModal("ActivitySalesVolumeNewWindow") == Window.WindowModalResult.MODAL_RESULT_OK)
+            if (DoModal("ActivitySalesVolumeNewWindow") == Window.IDOK)
             {
                 Q("#salse_activity_list").Xcall("refresh");
             }
@@ -152,7 +152,7 @@ namespace LorreZo.Control
             param.shopName = current.Field("shop_name") == null ? "全部" : current.Field("shop_name").StringValue;
 
             if (DoModal<ActivitySalesVolumeChangeWindow, ActivitySalesVolumeChangeParams>(null, param)
-                == Window.WindowModalResult.MODAL_RESULT_OK)
+                == Window.IDOK)
             {
                 Q("#salse_activity_list").DbRefresh();
             }
@@ -294,7 +294,7 @@ namespace LorreZo.Control
             }
 
             if (DoModal<ActivitySalesVolumeChangeWindow, ActivitySalesVolumeChangeParams>(null, param)
-                == Window.WindowModalResult.MODAL_RESULT_OK)
+                == Window.IDOK)
             {
                 currentShow.DbRefresh();
                 return;

@@ -53,7 +53,7 @@ namespace LorreZo.Control
                     //1操作为查看其他内容时，点击切换的内容不为当前店铺且更改为修改过才弹出提示
                     if (!"step1".Equals(id) && step1Changed)
                     {
-                        if (Confirm("未保存当前内容跳转下一步，当前页面的改动内容不生效，是否确认跳转", Def.AppName))
+                        if (Confirm("未保存当前内容跳转下一步，当前页面的改动内容不生效，是否确认跳转", CommonUtils.DefaultCaption))
                         {
                             step1Changed = false;
                             step1OnLoad(salesSummaryType);
@@ -68,7 +68,7 @@ namespace LorreZo.Control
                 case "step2":
                     if (!"step2".Equals(id) && Q(".step2").Q("[key][changed]") != null)  //若销售展示设置发生了变化(新增了changed属性)
                     {
-                        if (Confirm("未保存当前内容跳转其余页面，当前页面的改动内容不生效，是否确认跳转", Def.AppName))
+                        if (Confirm("未保存当前内容跳转其余页面，当前页面的改动内容不生效，是否确认跳转", CommonUtils.DefaultCaption))
                         {
                             // The changed marks are removed only when moving to another step
                             // inside this window; steps 4 to 6 open other windows and leave this
@@ -93,7 +93,7 @@ namespace LorreZo.Control
                     var hasAttr = Q("#brand_alarm_list>tr:not(.header):checked") != null || Q("#class_alarm_list>tr:not(.header):checked") != null;
                     if (hasAttr &&  !"step3".Equals(id) && Q("#" + panel + "_alarm_list>tr:not(.header):checked") != null)  //若设置品牌/分类警戒库存发生了变化(新增了changed属性)
                     {
-                        if (Confirm("未保存当前页面，改动内容不生效，是否确认跳转", Def.AppName))
+                        if (Confirm("未保存当前页面，改动内容不生效，是否确认跳转", CommonUtils.DefaultCaption))
                         {
                             if ("step1" == id || "step2" == id || "step3" == id)
                             {
@@ -396,7 +396,7 @@ namespace LorreZo.Control
             {
                 // Switching tabs with rows checked asks for confirmation; if the user declines,
                 // the next branch selects the old tab again.
-                if (Q("#" + panel + "_alarm_list>tr:not(.header):checked") != null && Confirm("未保存当前页面，改动内容不生效，是否确认跳转", Def.AppName))
+                if (Q("#" + panel + "_alarm_list>tr:not(.header):checked") != null && Confirm("未保存当前页面，改动内容不生效，是否确认跳转", CommonUtils.DefaultCaption))
                 {
                     string p = "分类";
                     if (a == "brand")

@@ -34,7 +34,7 @@ namespace LorreZo.Control
                 Alert("请设置退货类型！",false,CommonUtils.DefaultCaption);
                 return;
             }
-            Dictionary<string, object> param = this.ToQueryParam("[qp]");            
+            Dictionary<string, object> param = ElementExtension.ToQueryParam(this, "[qp]");            
             // rec_id 0 means insert, and any other value updates that record.
             param.Add("rec_id", args);
             // coop_no is taken from the dropdown's visible caption text, not from its value.

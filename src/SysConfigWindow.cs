@@ -1451,7 +1451,7 @@ namespace LorreZo.Control
         [Click("#btn_jit_order_automate_config")]
         private void OnClickJitOrderAutomateConfig(Element e)
         {
-            DoModal(className: "JitOrderAutomateConfigWindow");
+            DoModal<JitOrderAutomateConfigWindow, object>();
             Q("#btn_save").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
         }
 
@@ -2619,7 +2619,7 @@ namespace LorreZo.Control
         private void OnSettingJitRefundStockinWarehouse()
         {
             int mode = Q("[key='jit_refund_stockin_warehouse_mode']").IntegerValue;
-            DoModal(className: "JitRefundStockinWarehouseSetting", initParams: mode);
+            DoModal<JitRefundStockinWarehouseSetting, int>(null, mode);
         }
     }
 }

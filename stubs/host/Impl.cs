@@ -23,7 +23,8 @@ namespace Host
                 return ret.IsValueType && ret != typeof(void) ? Activator.CreateInstance(ret) : null;
             if (ret == typeof(string)) return Data.Text(v);
             if (ret == typeof(bool)) return v is bool ? v : Data.Text(v) == "1";
-            if (ret == typeof(Array)) return ((IEnumerable)v).Cast<object>().Select(Data.Text).ToArray();
+            // A list of objects (such as a device list of {"id", "name"}) comes back as its dictionaries.
+            if (ret == typeof(Array)) return ((IEnumerable)v).Cast<object>().Select(x => x is IDictionary ? x : Data.Text(x)).ToArray();
             if (ret.IsValueType) return Convert.ChangeType(v, ret);
             return null;
         }
