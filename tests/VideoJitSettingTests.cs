@@ -140,11 +140,13 @@ public class VideoJitSettingTests
     {
         var output = HostRunner.Run(D(@"{'calls': {'setting.ActivitySales.query': [{'rec_id': 3, 'event_date': '2026-11-11', 'shop_name': 'S1', 'salse_ratio': '1.5'}],
             'setting.ActivitySales.queryBrand': [{'rec_id': 8, 'event_date': '2026-11-11', 'shop_name': 'S1', 'brand_name': 'B1', 'salse_ratio': '2'}]}}"),
-            "open ActivitySalesVolumeWindow", "set #radio_type_value 3", "click #btn_search",
+            "open AlarmStockSettingWindow", "click #step5", "set #radio_type_value 3", "click #btn_search",
             "check #salse_activity_list>tr[rec_id=3]", "click #salse_activity_list>tr[rec_id=3]", "click #bottom_tabs [panel=salse_activity_brand]",
             "check #salse_activity_brand_list>tr[rec_id=8]", "click #btn_edit", "dump #biaoti", "set [field=salse_ratio] ", "click #btn_save",
             "set [field=salse_ratio] 2.5", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
+        // The alarm settings' fifth step opens the activity rules.
+        Assert.Contains("> click #step5\nOPEN ActivitySalesVolumeWindow", output);
         Assert.Contains("CALL setting.ActivitySales.query [\"{\\\"target_type\\\":\\\"3\\\"}\"]", output);
         Assert.Contains("CALL setting.ActivitySales.queryShop [\"2026-11-11\"]", output);
         Assert.Contains("CALL setting.ActivitySales.queryBrand [\"2026-11-11\"]", output);
