@@ -22,7 +22,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         void OnClickNew()
         {
-            if (this.DoModal<AnchorEditWindow, int>(0) == 1)
+            if (this.DoModal<AnchorEditWindow, int>(null, 0) == 1)
             {
                 Q("#detail").DbRefresh();
             }
@@ -52,7 +52,7 @@ namespace LorreZo.Control
                 return;
             }
             var anchorId = row.RecId();
-            if (this.DoModal<AnchorEditWindow, int>(anchorId) == 1)
+            if (this.DoModal<AnchorEditWindow, int>(null, anchorId) == 1)
             {
                 Q("#detail").DbRefresh();
             }

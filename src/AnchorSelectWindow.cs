@@ -83,7 +83,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnSearch()
         {
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#anchor_list").DbBind("setting.strategy.anchor.Anchor.query", param);
         }
         #endregion
@@ -95,7 +95,7 @@ namespace LorreZo.Control
             // An id of 0 with an empty name means "all anchors" to the caller.
             args.AnchorId = 0;
             args.AnchorName = string.Empty;
-            EndDialog(Dialog.OK);
+            EndDialog(IDOK);
         }
         /// <summary>
         /// A double click on a row acts the same as OK. In multiple mode this only copies rows into
@@ -121,7 +121,7 @@ namespace LorreZo.Control
             // save step.
             args.AnchorId = tr.RecId();
             args.AnchorName = tr.Field("anchor_name").StringValue;
-            EndDialog(Dialog.OK);
+            EndDialog(IDOK);
         }
         #endregion
 
@@ -212,7 +212,7 @@ namespace LorreZo.Control
             // Several names become the literal "多选", one name is passed as it is, and none gives
             // an empty string. For example, names A and B give "多选" with AnchorIds "12,15".
             args.AnchorName = anchorNames.Count>1?"多选": anchorNames.Count==1? anchorNames[0]:string.Empty;
-            EndDialog(Dialog.OK);
+            EndDialog(IDOK);
         }
         #endregion
     }

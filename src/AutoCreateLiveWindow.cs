@@ -102,7 +102,7 @@ namespace LorreZo.Control
         protected object GetValueForSave(Element element, string key)
         {
             object value;
-            if (element.CtrlType() == UiType.CheckBox)
+            if (element.CtrlType() == CtlType.CTL_CHECKBOX)
             {
                 // The stored value is the value attribute of the checked input in the named group.
                 value = element.Q(string.Format("[name={0}]:checked", key)).Attr("value");
@@ -136,7 +136,7 @@ namespace LorreZo.Control
         /// <param name="element"></param>
         protected void LoadValue(Element element, string key, object value)
         {
-            if (element.CtrlType() == UiType.CheckBox)
+            if (element.CtrlType() == CtlType.CTL_CHECKBOX)
             {
                 var intVal = value.ToInteger();
                 // Picks the checkbox whose value equals the stored number, for example 1 for

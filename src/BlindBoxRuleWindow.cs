@@ -19,7 +19,7 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            BindAttach(new Dictionary<string, string>{
+            this.BindAttach(new Dictionary<string, string>{
                 ["#blind_box_log_list"] = "setting.strategy.BlindBoxRule.getLog",
             });
 			
@@ -37,7 +37,7 @@ namespace LorreZo.Control
 
             // The log tab is bound lazily with the selected rule id, both on row click and when
             // the bottom tabs are expanded.
-            BindTab("#bottom_tabs", OnBindTab, sel.RecId());
+            this.BindTab("#bottom_tabs", OnBindTab, sel.RecId());
         }
 
         void OnBindTab(string name, Element el, int ruleId)
@@ -60,7 +60,7 @@ namespace LorreZo.Control
                 Status = status,
             };
 
-            if (DoModal<BlindBoxEditWindow, BlindBoxEditParams>(param: param) == IDOK) {
+            if (DoModal<BlindBoxEditWindow, BlindBoxEditParams>(null, param) == IDOK) {
                 Q("#rule_list").DbRefresh();
             }
         }
@@ -79,7 +79,7 @@ namespace LorreZo.Control
                     Status = status
                 };
 
-                if (DoModal<BlindBoxEditWindow, BlindBoxEditParams>(param: param) == IDOK) {
+                if (DoModal<BlindBoxEditWindow, BlindBoxEditParams>(null, param) == IDOK) {
                     // After an edit only that row is reloaded, which keeps the list's paging and
                     // selection.
                     RefreshBlindBoxRule(ruleId);

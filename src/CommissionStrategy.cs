@@ -17,7 +17,7 @@ namespace LorreZo.Control {
 			OnClickSearch();
 		}
 		protected override void OnUnload() {
-			this.EndDialog(OK);
+			this.EndDialog(IDOK);
 		}
 
 		[Click("#btn_search")]
@@ -30,7 +30,7 @@ namespace LorreZo.Control {
 		/// </summary>
 		[Click("#btn_add")]
 		private void OnClickAdd() {
-			if (this.DoModal<StrategyEditWindow, int>(null, 0) == OK) {
+			if (this.DoModal<StrategyEditWindow, int>(null, 0) == IDOK) {
 				selector.DbRefresh();
 			}
 		}
@@ -48,7 +48,7 @@ namespace LorreZo.Control {
 				Alert("佣金策略不是待启用状态");
 				return;
 			}
-			if (this.DoModal<StrategyEditWindow, int>(null, selectedRow.RecId()) == OK) {
+			if (this.DoModal<StrategyEditWindow, int>(null, selectedRow.RecId()) == IDOK) {
 				selector.DbRefresh();
 			}
 		}
@@ -125,7 +125,7 @@ namespace LorreZo.Control {
 		}
 
 		protected override void OnUnload() {
-			this.EndDialog(OK);
+			this.EndDialog(IDOK);
 		}
 
 		[Click("#btn_save")]
@@ -219,7 +219,7 @@ namespace LorreZo.Control {
 			try {
 				DB.Call("setting.strategy.CommissionStrategy.insertOrUpdate", param);
 				Alert("保存成功");
-				EndDialog(OK);
+				EndDialog(IDOK);
 			} catch (DbException e) {
 				ShowException(e,"策略名称已经存在！");
 			}
@@ -243,7 +243,7 @@ namespace LorreZo.Control {
 			Element piteTr = Q("#pit_fee");//含手续费
 			Element rule = Q("#rule");//分佣规则
 			Element ladder = Q("#ladder_bill");//阶梯佣金
-			Element goodscfg = Q("");//适用指定商品
+			Element goodscfg = Q("#goodscfg");//适用指定商品
 			Element rule_ratio = Q("#rule_ratio");//分佣比例
 			switch (e.IntegerValue) {
 				case 1:
@@ -392,7 +392,7 @@ namespace LorreZo.Control {
 				SpecIds = param,
 				display = true,
 			};
-			if (this.DoModal<StudioGoodsSpecSelectWindow, StudioGoodsSpecSelectParam>(null, specParam) == OK) {
+			if (this.DoModal<StudioGoodsSpecSelectWindow, StudioGoodsSpecSelectParam>(null, specParam) == IDOK) {
 				goodscfgMap.Remove(k);
 				specParam.SpecNos.ForEach((o) =>{
 					if (String.Join(",", goodscfgMap.Values).IndexOf(o) >= 0) {

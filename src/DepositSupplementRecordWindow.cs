@@ -44,7 +44,7 @@ namespace LorreZo.Control
 			if (tr == null)
 				return;
 
-			BindTab("#bottom_tabs", new Action<String, Element, Int32>(OnBindTab), tr.RecId());
+			this.BindTab("#bottom_tabs", new Action<String, Element, Int32>(OnBindTab), tr.RecId());
 		}
 
 		[Expanded("#bottom_tabs")]

@@ -79,7 +79,7 @@ namespace LorreZo.Control
 				shopIds = shopId.ToString()
 			};
 
-			if (DoModal<ApiGoodsSelectWindow, ApiGoodsSelectParams>(null, args, null) != (int)DialogResult.Ok)
+			if (DoModal<ApiGoodsSelectWindow, ApiGoodsSelectParams>(null, args, null) != IDOK)
 				return;
 
 			Element container;
@@ -147,7 +147,7 @@ namespace LorreZo.Control
 
 			Alert("保存成功", titleCaption);
 
-			EndDialog((int)DialogResult.Ok);
+			EndDialog(IDOK);
 		}
 
 		private Boolean CheckValid()

@@ -21,7 +21,7 @@ namespace LorreZo.Control
 
 		protected override void OnLoad()
 		{
-			BindAttach(new Dictionary<String, String> {
+			this.BindAttach(new Dictionary<String, String> {
 				{ "#log_list", "sales.DepositSupplement.queryRuleLog" },
 			});
 			OnClickSearch();
@@ -30,7 +30,7 @@ namespace LorreZo.Control
 		[Click("#btn_search")]
 		void OnClickSearch()
 		{
-			var args = ToQueryParam(".flat_bar", "[qp]");
+			var args = this.ToQueryParam(".flat_bar", "[qp]");
 			Q("#rule_list").DbPageBind("sales.DepositSupplement.queryRule", args);
 		}
 
@@ -45,7 +45,7 @@ namespace LorreZo.Control
 
 			// The deposit and balance goods ids come from row attributes and default to 0 when
 			// absent, which blanks the detail panel.
-			BindTab("#bottom_tabs", new Action<String, Element, Int32, Int64, Int64>(OnBindTab), tr.RecId(),
+			this.BindTab("#bottom_tabs", new Action<String, Element, Int32, Int64, Int64>(OnBindTab), tr.RecId(),
 				tr.AttrLong("data-deposit_rec_id", 0L), tr.AttrLong("data-supplement_rec_id", 0L));
 		}
 
@@ -123,7 +123,7 @@ namespace LorreZo.Control
 		[Click("#btn_add")]
 		void OnAddActivity()
 		{
-			if (DoModal<DepositSupplementRuleEditWindow, int>(null, 0, null) == (int)DialogResult.Ok)
+			if (DoModal<DepositSupplementRuleEditWindow, int>(null, 0, null) == IDOK)
 				Q("#rule_list").DbRefresh();
 		}
 
@@ -134,7 +134,7 @@ namespace LorreZo.Control
 			if (tr == null)
 				return;
 
-			if (DoModal<DepositSupplementRuleEditWindow, int>(null, tr.RecId(), null) == (int)DialogResult.Ok)
+			if (DoModal<DepositSupplementRuleEditWindow, int>(null, tr.RecId(), null) == IDOK)
 				Q("#rule_list").DbRefresh();
 		}
 

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Htmlayout;
 using LorreZo;
 using LorreZo.Model;
-using Microsoft.KingdeeOpenApi.SDK.Common;
 using System.Web;
 using LorreZo.Service;
 using CommonUtil;
@@ -51,7 +50,7 @@ namespace LorreZo.Control
             inputs.Add("rec_id", this.args);
             DB.Call("setting.strategy.PreGift.insertOrUpdateTimeRound", inputs);
             this.Alert("保存成功", false, "云枢ERP旗舰版");
-            this.EndDialog((int)Result.OK);
+            this.EndDialog(IDOK);
         }
     }
 }

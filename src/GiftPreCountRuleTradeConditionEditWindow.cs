@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Htmlayout;
 using LorreZo;
 using LorreZo.Model;
-using Microsoft.KingdeeOpenApi.SDK.Common;
 using System.Web;
 using LorreZo.Service;
 using CommonUtil;
@@ -106,7 +105,7 @@ namespace LorreZo.Control
 
                 throw ex;
             }
-            this.EndDialog((int)Result.OK);
+            this.EndDialog(IDOK);
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using Htmlayout;
 using LorreZo;
 using LorreZo.Model;
-using Microsoft.KingdeeOpenApi.SDK.Common;
 using System.Web;
 using LorreZo.Service;
 using CommonUtil;
@@ -89,7 +88,7 @@ namespace LorreZo.Control
             {
                 DB.Call("setting.strategy.PreGift.confirmQueueTradeCondition", args.TimeId, args.RecId);
                 this.Alert("手动确认成功", false, "云枢ERP旗舰版");
-                this.EndDialog((int)Result.OK);
+                this.EndDialog(IDOK);
             }
             catch (Exception ex)
             {

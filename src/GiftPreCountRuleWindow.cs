@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Htmlayout;
 using LorreZo;
 using LorreZo.Model;
-using Microsoft.KingdeeOpenApi.SDK.Common;
 using LorreZo.Control;
 using System.Web;
 using LorreZo.Service;
@@ -131,8 +130,8 @@ namespace LorreZo.Control
         [Click("#btn_add_time_round")]
         void OnClickAddTimeRound()
         {
-            int ret = DoModal<GiftPreCountRuleSessionCountEditWindow>();
-            if (ret == (int)Result.OK)
+            int ret = DoModal<GiftPreCountRuleSessionCountEditWindow, int>(null, 0);
+            if (ret == IDOK)
             {
                 Q("#session_list").DbRefresh();
             }
@@ -157,8 +156,8 @@ namespace LorreZo.Control
                 return;
             }
             int timeId = selectElement.RecId();
-            int ret = DoModal<GiftPreCountRuleSessionCountEditWindow>(timeId);
-            if (ret == (int)Result.OK)
+            int ret = DoModal<GiftPreCountRuleSessionCountEditWindow, int>(null, timeId);
+            if (ret == IDOK)
             {
                 Q("#session_list").DbRefresh();
             }
@@ -205,8 +204,8 @@ namespace LorreZo.Control
             editParams.RecId = 0;
             // The session's time_type is passed on so the pool editor can preset the same type.
             editParams.TimeType = selectElement.GetData("time_type",0).ToInteger();
-            int ret = DoModal<GiftPreCountRuleTradeConditionEditWindow>(editParams);
-            if (ret == (int)Result.OK)
+            int ret = DoModal<GiftPreCountRuleTradeConditionEditWindow, GiftPreCountRuleTradeConditionEditParams>(null, editParams);
+            if (ret == IDOK)
             {
                 Q("#condition_list").DbRefresh();
             }
@@ -241,8 +240,8 @@ namespace LorreZo.Control
             GiftPreCountRuleTradeConditionEditParams editParams = new GiftPreCountRuleTradeConditionEditParams();
             editParams.RecId = selecttimeTr.RecId();
             editParams.TimeId = timeId;
-            int ret = DoModal<GiftPreCountRuleTradeConditionEditWindow>(editParams);
-            if (ret == (int)Result.OK)
+            int ret = DoModal<GiftPreCountRuleTradeConditionEditWindow, GiftPreCountRuleTradeConditionEditParams>(null, editParams);
+            if (ret == IDOK)
             {
                 Q("#condition_list").DbRefresh();
                 Q("#session_list").DbRefresh();
@@ -296,8 +295,8 @@ namespace LorreZo.Control
             editParams.TimeId = Selectcondition.GetData("time_id", 0).ToInteger();
             editParams.ManualCheck = Selectcondition.GetData("manual_check", 0).ToInteger();
             editParams.MaxTradeCount = Selectcondition.Field("max_trade_count").IntegerValue;
-            int ret = DoModal<GiftPreCountRuleTradeQueueWindow>(editParams);
-            if (ret == (int)Result.OK)
+            int ret = DoModal<GiftPreCountRuleTradeQueueWindow, GiftPreCountRuleTradeConditionEditParams>(null, editParams);
+            if (ret == IDOK)
             {
                 Q("#condition_list").DbRefresh();
             }

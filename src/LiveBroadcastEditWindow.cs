@@ -168,7 +168,7 @@ namespace LorreZo.Control
         [Click("#btn_save")]
         void OnBtnSave()
         {
-            var paras = ToQueryParam("#live_broadcast_info", "[qp]");
+            var paras = this.ToQueryParam("#live_broadcast_info", "[qp]");
             // The ids of the rows remaining in the goods table, joined by commas, become the
             // stored goods list.
             List<int> recIds = tableSelector.AllRowsId(); //唯一键的列表

@@ -52,8 +52,8 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> paras = ToQueryParam(".flat_bar", "[qp]");
-            DbPageBind(selector, "setting.strategy.LiveBroadcast.query", paras);
+            Dictionary<string, object> paras = this.ToQueryParam(".flat_bar", "[qp]");
+            selector.DbPageBind("setting.strategy.LiveBroadcast.query", paras);
         }
         #endregion
 

@@ -28,7 +28,7 @@ namespace LorreZo.Control
             if (args.orderId == 0 || args.orderType == 0)
             {
                 Alert("单据类型错误！");
-                EndDialog(OK);
+                EndDialog(IDOK);
                 return;
             }
 
@@ -68,7 +68,7 @@ namespace LorreZo.Control
                 // If the check itself fails, the dialog closes instead of opening in a state where
                 // editing might be allowed.
                 Alert(ex.Message);
-                EndDialog(OK);
+                EndDialog(IDOK);
                 return;
             }
             
@@ -96,7 +96,7 @@ namespace LorreZo.Control
             {
                 Multiple = true
             };
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, spec) == OK)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, spec) == IDOK)
             {
                 addSpecList(spec.SpecIds);
             }
@@ -270,13 +270,13 @@ namespace LorreZo.Control
             DB.Call("setting.strategy.VirtualWarehouse.reserveExtractSave", addData1,editData3,delData,args.orderId,args.orderType);
 
             #endregion
-            EndDialog(OK);
+            EndDialog(IDOK);
         }
         
         [Click("#btn_cancel")]
         private void OnClickCancel()
         {
-            EndDialog(OK);
+            EndDialog(IDOK);
         }
         
         [Click("#btn_cancel_relation")]
@@ -313,7 +313,7 @@ namespace LorreZo.Control
         [Click("#btn_add")]
         void OnAddRule()
         {
-            if (DoModal<VirtualWarehouseLockStrategyEditWindow,int>(null,0) == OK)
+            if (DoModal<VirtualWarehouseLockStrategyEditWindow,int>(null,0) == IDOK)
             {
                 Q("#rule_list").DbRefresh();
             }
@@ -331,7 +331,7 @@ namespace LorreZo.Control
             }
             // The edit window gets the rec id of the first selected row; 0 is passed for a new
             // strategy in the add handler above.
-            if (DoModal<VirtualWarehouseLockStrategyEditWindow,int>(null,Q("#rule_list").SelectedRow().RecId()) == OK)
+            if (DoModal<VirtualWarehouseLockStrategyEditWindow,int>(null,Q("#rule_list").SelectedRow().RecId()) == IDOK)
             {
                 Q("#rule_list").DbRefresh();
             }
@@ -366,7 +366,7 @@ namespace LorreZo.Control
                 ColumnName = columnName,
                 MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == IDOK)
             {
                 var qp = this.ToQueryParam(".flat_bar", "[qp]");
                 if (elemId == "btn_search_by_spec_no")
@@ -450,7 +450,7 @@ namespace LorreZo.Control
                 return;
             // Runs on row click and on tab expand, so the detail tab follows the current row; with
             // nothing selected the tab keeps its old content.
-            BindTab("#bottom_tabs", OnBindTab, selRow.RecId());
+            this.BindTab("#bottom_tabs", OnBindTab, selRow.RecId());
         }
 
         void OnBindTab(string name, Element el, int recId)
