@@ -90,4 +90,76 @@ public class StrategyTests1
         Assert.Contains("\\\"ladder_start2\\\":\\\"100\\\",\\\"ladder_end2\\\":\\\"200\\\",\\\"ladder_ratio2\\\":6.0,\\\"ladder_start5\\\":\\\"200\\\"", output);
         Assert.Equal(2, HostRunner.Count(output, "CALL setting.strategy.CommissionStrategy.insertOrUpdate"));
     }
+
+    [Fact]
+    public void LiveBroadcastGoodsArePickedAsSpecsSuitePartsOrPlatformGoods()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.LiveBroadcast.checkAnchorNum': {'json_value': '200'}, 'setting.Shop.mine': [{'id': 1, 'name': '店1'}, {'id': 2, 'name': '店2'}],
+            'setting.SysSetting.get [\'auto_create_not_live_broadcast_shop\']': {'value': '2'},
+            'setting.strategy.LiveBroadcast.queryGoodsSpec': [{'id': 11, 'spec_id': 11, 'spec_no': 'A1'}],
+            'setting.strategy.LiveBroadcast.queryGoodsSuite': [{'id': 30, 'suite_id': 30, 'suite_no': 'S1'}],
+            'goods.Suite.getSuiteSimpleDetailAdapter': [{'spec_id': 11, 'spec_no': 'A1'}, {'spec_id': 13, 'spec_no': 'A3'}],
+            'setting.strategy.LiveBroadcast.queryGoodsSpecById [\'11\']': {'id': 11}, 'setting.strategy.LiveBroadcast.queryGoodsSpecById [\'13\']': {'id': 13},
+            'goods.ApiGoods.query': [{'rec_id': 70, 'goods_id': 'g70'}], 'setting.strategy.LiveBroadcast.queryApiGoodsSpecById': {'rec_id': 70}}}"),
+            "open LiveBroadcastWindow", "dump .flat_bar", "click #btn_auto_create_window", "set [key=auto_create_not_live_broadcast_shop] 1", "click #btn_save",
+            "click #btn_add", "set #is_specify_goods 1", "click #btn_add_goods_spec", "check #goods_spec_list > tr[rec_id=11]", "dblclick #goods_spec_list > tr[rec_id=11]", "click #btn_save",
+            "click #btn_add_goods_suite", "check #goods_spec_list > tr[rec_id=30]", "dblclick #goods_spec_list > tr[rec_id=30]", "click #btn_save",
+            "click #btn_add_api_goods_spec", "set #shop_id>[qp=shop_id] 1", "click [name=select_goods_type][value=\"1\"]", "click #btn_add_api_goods_spec",
+            "check #api_goods_spec_list > tr[rec_id=70]", "dblclick #api_goods_spec_list > tr[rec_id=70]", "click #btn_save", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // More than 100 anchors: the anchor is typed instead of chosen.
+        Assert.Contains("#select_anchor[qp=anchor_id][delay_fill=setting.strategy.anchor.Anchor.querySelect] =  (display:none)", output);
+        // The shop setting keeps the old and new shop names beside the value.
+        Assert.Contains("CALL setting.SysSetting.set [\"auto_create_not_live_broadcast_shop\",\"1;店2;店1\",\"system\"]", output);
+        // A suite brings its parts; a part already chosen is not added twice.
+        Assert.Contains("CALL goods.Suite.getSuiteSimpleDetailAdapter [30]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.LiveBroadcast.queryGoodsSpecById [\"11\"]"));
+        Assert.Contains("ALERT 请先选择一个直播店铺", output);
+        Assert.Contains("CALL goods.ApiGoods.query [\"{\\\"shop_id\\\":\\\"1\\\"}\",null,null,null,null]", output);
+        Assert.Contains("\\\"specify_goods_collection\\\":\\\"11,13\\\",\\\"studio_id\\\":0,\\\"select_goods_type\\\":1}\"]", output);
+    }
+
+    [Fact]
+    public void AbnormalAddressesAndBlacklistEntriesAreAddedEditedAndDeleted()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.AbnormalAddress.query': [{'id': 4, 'abnormal_addr': '某路1号', 'remark': 'r'}],
+            'setting.strategy.BlackList.query': [{'id': 6, 'type': 2, 'data': '138', 'group_name': 'g', 'remark': 'x'}],
+            'setting.strategy.BlackList.delete': {'error': 'in use', 'code': 1451}}}"),
+            "open AbnormalAddressWindow", "click #btn_new_blacklist", "click #btn_ok", "set div.text>edit 新地址", "click #btn_ok",
+            "check #abnormal_address_list > tr[rec_id=4]", "dblclick #abnormal_address_list > tr[rec_id=4]", "click #btn_ok", "click #btn_del",
+            "check #abnormal_address_list > tr[rec_id=4]", "click #btn_del", "close",
+            "open BlackListWindow", "click #btn_new_blacklist", "click #btn_save", "set [field=type] 3", "set [field=data] 某地", "click #btn_save",
+            "check #blacklist_query > tr[rec_id=6]", "click #mnu_modify", "click #btn_save", "check #blacklist_query > tr[rec_id=6]", "click #btn_del", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // The address is required; the remark is not.
+        Assert.Contains("ALERT 请输入有效值", output);
+        Assert.Contains("CALL setting.strategy.AbnormalAddress.insertOrUpdate [0,\"新地址\",\"\"]", output);
+        Assert.Contains("CALL setting.strategy.AbnormalAddress.insertOrUpdate [4,\"某路1号\",\"r\"]", output);
+        Assert.Contains("ALERT 请先选中要删除的异常地址数据!", output);
+        Assert.Contains("CALL setting.strategy.AbnormalAddress.delete [\"[4]\"]", output);
+        Assert.Contains("INVALID input[type=text][field=data][required]", output);
+        Assert.Contains("CALL setting.strategy.BlackList.insertOrUpdate [0,3,\"某地\",\"\",\"\"]", output);
+        Assert.Contains("CALL setting.strategy.BlackList.insertOrUpdate [6,2,\"138\",\"x\",\"g\"]", output);
+        // A refused delete leaves the list as it was.
+        Assert.Contains("CALL setting.strategy.BlackList.delete [\"[6]\"]\nALERT 删除失败\n> quit", output);
+    }
+
+    [Fact]
+    public void AreaAliasesAreSavedPerLevelOrInheritedFromAbove()
+    {
+        var output = HostRunner.Run(D(@"{'local': {'province': [{'province_id': 33, 'name': '浙江'}], 'city': [{'city_id': 3301, 'name': '杭州', 'province_id': 33}],
+            'district': [{'district_id': 330106, 'name': '西湖区', 'city_id': 3301}]}, 'calls': {'setting.Logistics.salesList': [{'id': 2, 'name': '顺丰'}],
+            'setting.strategy.LogisticsAreaAlias.query': {'json_value': '{\'alias_name\': \'杭州市\', \'level\': 2}'}}}"),
+            "open AreaAliasWindow", "click #btn_save", "click #region_tree option[value=3301]", "click #btn_save", "set #logistics 2",
+            "click #region_tree option[value=330106]", "dump #inputs", "click #inherit", "set #edt_alias 西湖", "click #btn_save",
+            "answer no", "click #inherit", "click #inherit", "click #area_alias_export", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择地区", output);
+        Assert.Contains("ALERT 请选择物流公司", output);
+        // A district opens with its city's alias, inherited and locked.
+        Assert.Contains("CALL setting.strategy.LogisticsAreaAlias.query [2,33,3301,330106]\n> dump #inputs\nWINDOW AreaAliasWindow \"地区别名设置\"\n  div#inputs {disabled}\n    input[type=text]#edt_alias = 杭州市", output);
+        Assert.Contains("CALL setting.strategy.LogisticsAreaAlias.insert [\"{\\\"logistics_id\\\":2,\\\"level\\\":3,\\\"alias_name\\\":\\\"\\\\u897f\\\\u6e56\\\",\\\"province_id\\\":33,\\\"city_id\\\":3301,\\\"district_id\\\":330106}\"]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.LogisticsAreaAlias.delete [2,33,3301,330106]"));
+        Assert.Contains("HOST Window.ExportBySQL [\"setting.strategy.LogisticsAreaAlias.aliasExport\"", output);
+    }
 }
