@@ -162,4 +162,86 @@ public class StrategyTests1
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.LogisticsAreaAlias.delete [2,33,3301,330106]"));
         Assert.Contains("HOST Window.ExportBySQL [\"setting.strategy.LogisticsAreaAlias.aliasExport\"", output);
     }
+
+    [Fact]
+    public void BlindBoxRulesSaveTheirGoodsListsAndChangeStatus()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.BlindBoxRule.query': [{'id': 7, 'rule_no': 'B1', 'status': 1}, {'id': 8, 'rule_no': 'B2', 'status': 0}],
+            'setting.strategy.BlindBoxRule.get': {'id': 7, 'rule_no': 'B1', 'status': 0},
+            'setting.strategy.BlindBoxRule.getAdapter': [{'id': 7, 'rule_no': 'B1', 'rule_name': '盲盒1', 'shop_list': '1', 'rule_type': 1}],
+            'setting.strategy.BlindBoxRule.getBlindBoxGoods': {'json_value': '[[{\'rec_id\': 91, \'spec_id\': 21, \'is_suite\': \'否\', \'num\': 2, \'choose_type\': 1, \'group_id\': 1, \'max_send_count\': 5, \'priority\': 1}],
+                [{\'rec_id\': 92, \'spec_id\': 22, \'is_suite\': \'是\', \'num\': 1, \'choose_type\': 0, \'group_id\': 2, \'max_send_count\': 1, \'priority\': 1}]]'},
+            'setting.Shop.mine': [{'shop_id': 1, 'shop_name': '店1'}], 'setting.Shop.hasRightList': [{'shop_id': 1}]}}"),
+            "open BlindBoxRuleWindow", "click #btn_mdy", "check #rule_list > tr[rec_id=8]", "popup #blind_box_rule_menu", "dump #blind_box_rule_menu",
+            "answer no", "click #mnu_stop", "click #btn_disable", "check #rule_list > tr[rec_id=8]",
+            "check #rule_list > tr[rec_id=7]", "click #rule_list > tr[rec_id=7]", "click #btn_mdy",
+            "set #goods_gourp_list>.goods_list_div>table>tr>td>[field=num] 0", "click #btn_save",
+            "set #goods_gourp_list>.goods_list_div>table>tr>td>[field=num] 3", "click #btn_save",
+            "click #btn_add", "click #btn_save", "set [field=rule_no] B9", "set [field=rule_name] 新盒", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请先选择要编辑的盲盒规则", output);
+        Assert.Contains("CALL setting.strategy.BlindBoxRule.getLog [7]", output);
+        Assert.Contains("ALERT 盲盒列表不能存在数量为0的货品", output);
+        // Only the changed row is sent, in its list's group and choice type; the rule stays in editing (1).
+        Assert.Contains("CALL setting.strategy.BlindBoxRule.update [7,\"{\\\"rule_no\\\":\\\"B1\\\",\\\"rule_name\\\":\\\"\\\\u76f2\\\\u76d21\\\",\\\"shop_list\\\":\\\"1\\\",\\\"rule_type\\\":1,\\\"blind_box_goods\\\":\\\"\\\",\\\"remark\\\":\\\"\\\",\\\"status\\\":1,\\\"crm_prop_json\\\":\\\"\\\"}\",\"[]\",\"[{\\\"num\\\":3,\\\"is_suite\\\":\\\"0\\\",\\\"priority\\\":1,\\\"rec_id\\\":\\\"91\\\",\\\"spec_id\\\":21,\\\"group_id\\\":1,\\\"choose_type\\\":1,\\\"max_send_count\\\":5,\\\"cur_send_count\\\":0,\\\"deleted\\\":0}]\"]", output);
+        Assert.Contains("CLOSE BlindBoxEditWindow 1\nCALL setting.strategy.BlindBoxRule.get [7]", output);
+        // An enabled rule can be stopped or sent back to editing, not enabled again.
+        Assert.Contains("    li#mnu_use {disabled} \"启用\"\n    li#mnu_stop \"停用\"\n    li#mnu_edit \"返回编辑中\"", output);
+        Assert.Contains("CONFIRM 确定要停用策略吗? -> no\n> click #btn_disable\nCONFIRM 确定要停用策略吗? -> yes\nCALL setting.strategy.BlindBoxRule.disable [\"[8]\"]", output);
+        Assert.Contains("INVALID input[type=text][field=rule_no][required]", output);
+        Assert.Contains("ALERT 请选择盲盒中货品", output);
+    }
+
+    [Fact]
+    public void GoodsChangePrioritiesNeedAPriorityAndTwoDifferentSpecs()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'sales.TradeEdit.getChangeGoodsPriority': [{'id': 3, 'out_spec_no': 'S5', 'in_spec_no': 'S6', 'priority': 1}],
+            'sales.TradeEdit.getChangeGoodsPriorityStrategy': {'json_value': '{\'out_spec_no\': \'S5\', \'out_spec_id\': 5, \'in_spec_no\': \'S6\', \'in_spec_id\': 6, \'priority\': 1, \'is_disabled\': 0}'},
+            'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5'}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5'}]}}"),
+            "open ChangeGoodsByPrioritySelectWindow", "click #btn_new", "click #btn_out_spec_new", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]",
+            "click #btn_in_spec_new", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]", "click #btn_save",
+            "set [field=priority] 2", "click #btn_save", "close", "check #goods_list > tr[rec_id=3]", "click #btn_new", "set [field=priority] 4", "click #btn_save",
+            "click #mnu_delete_sel", "check #goods_list > tr[rec_id=3]", "click #mnu_delete_sel", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请填写优先级", output);
+        Assert.Contains("ALERT 商家编码不能相同!", output);
+        Assert.Contains("CALL sales.TradeEdit.getChangeGoodsPriorityStrategy [3]", output);
+        Assert.Contains("CALL sales.TradeEdit.insertOrUpdateChangeGoodsByPriority [\"{\\\"out_spec\\\":5,\\\"in_spec\\\":6,\\\"priority\\\":4,\\\"is_disabled\\\":false}\"]", output);
+        Assert.Contains("ALERT 请选择策略!", output);
+        Assert.Contains("CALL sales.TradeEdit.deleteChangeGoodsByPriority [\"[3]\"]", output);
+    }
+
+    [Fact]
+    public void DepositSupplementRulesCheckTheirGoodsTimesAndAmounts()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'sales.DepositSupplement.queryRule': [{'id': 2, 'rule_no': 'D1', 'status': 0, 'deposit_rec_id': 41, 'supplement_rec_id': 0}],
+            'goods.ApiGoods.get': {'pic_url': '', 'match_target_type': 2, 'match_target_id': 5}, 'sales.DepositSupplement.getRule': {'id': 2, 'status': 1},
+            'setting.Shop.mine': [{'id': 1, 'name': '店1'}], 'goods.ApiGoods.query': [{'rec_id': 41, 'goods_name': '衬衫'}],
+            'goods.ApiGoods.getAdapter': [{'rec_id': 41, 'goods_name': '衬衫', 'goods_id': '900', 'spec_id': '901'}],
+            'sales.DepositSupplement.queryRecord': [{'id': 6, 'rule_no': 'D1'}]}}"),
+            "open DepositSupplementRuleWindow", "check #rule_list > tr[rec_id=2]", "click #rule_list > tr[rec_id=2]", "click [panel=supplement_goods_list]",
+            "popup #rule_menu", "answer no", "click #mnu_enable",
+            "click #btn_add", "click #btn_add_deposit", "set #shop_id 1", "set [field=rule_no] D9", "set [field=rule_name] 定金", "click #btn_save",
+            "set [field=deposit_start_time] 2026-12-01 10:00:00", "click #btn_save",
+            "click #btn_add_deposit", "click #btn_search", "check #api_goods_list > tr[rec_id=41]", "dblclick #api_goods_list > tr[rec_id=41]",
+            "set [field=amount_down] 50", "set [field=amount_up] 10", "click #btn_save", "set [field=amount_up] 100", "click #btn_save",
+            "set [field=supplement_start_time] 2026-11-01 10:00:00", "click #btn_add_supplement", "click #btn_search", "check #api_goods_list > tr[rec_id=41]",
+            "dblclick #api_goods_list > tr[rec_id=41]", "click #btn_save", "set [field=supplement_start_time] 2026-12-02 10:00:00", "click #btn_save", "close",
+            "open DepositSupplementRecordWindow", "click #btn_search", "check #record_list > tr[rec_id=6]", "click #record_list > tr[rec_id=6]", "click [panel=supplement_list]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // The deposit goods' system match shows as a suite; a rule without supplement goods clears that tab.
+        Assert.Contains("CALL goods.ApiGoods.get [41]\nCALL goods.Suite.apiMatchGet [5,1]", output);
+        Assert.Contains("HOST ImageService.SetElement [\"<img id=\\\"supplement_img\\\">\",\" \",false]", output);
+        Assert.Contains("CONFIRM 启用策略后,是否立即执行刷新补款订单匹配情况? -> no\nCALL sales.DepositSupplement.enableRule [2,0]\nALERT 启用成功\nCALL sales.DepositSupplement.getRule [2]", output);
+        Assert.Contains("ALERT 请给策略指定店铺", output);
+        Assert.Contains("ALERT 请选择定金付款开始时间", output);
+        Assert.Contains("ALERT 请添加定金款货品", output);
+        Assert.Contains("ALERT 补款金款下限不能高于补款金额上限", output);
+        // Supplement amounts call for supplement goods and a start no earlier than the deposit's.
+        Assert.Contains("ALERT 请添加补款货品", output);
+        Assert.Contains("ALERT 补款付款开始时间不能早于定金付款开始时间", output);
+        Assert.Contains("CALL sales.DepositSupplement.createRule [\"{\\\"rule_no\\\":\\\"D9\\\",\\\"rule_name\\\":\\\"\\\\u5b9a\\\\u91d1\\\",\\\"shop_id\\\":1,\\\"deposit_start_time\\\":\\\"2026-12-01 10:00:00\\\",\\\"supplement_start_time\\\":\\\"2026-12-02 10:00:00\\\",\\\"amount_down\\\":\\\"50\\\",\\\"amount_up\\\":\\\"100\\\",\\\"deposit_goods_id\\\":\\\"900\\\",\\\"deposit_spec_id\\\":\\\"901\\\",\\\"supplement_goods_id\\\":\\\"900\\\",\\\"supplement_spec_id\\\":\\\"901\\\"}\"]", output);
+        Assert.Contains("CALL sales.DepositSupplement.queryDepositTradeList [6]", output);
+        Assert.Contains("CALL sales.DepositSupplement.querySupplementTradeList [6]", output);
+    }
 }

@@ -31,6 +31,7 @@ namespace CommonUtil
             if (o is long l) return l;
             if (o is int i) return i;
             if (o is bool b) return b ? 1 : 0;
+            if (o is Enum en) return Convert.ToInt64(en);
             var s = Text(o);
             if (long.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v)) return v;
             return s == null || !decimal.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? def : (long)d;

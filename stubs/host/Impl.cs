@@ -65,7 +65,8 @@ namespace Host
             var scope = selector == null ? new List<IElement> { w.Root } : Dom.QueryAll(w.Root, selector);
             foreach (var e in scope.SelectMany(s => Dom.WithSelf(s, "[required]"))) {
                 if (skipHidden && !Dom.Visible(e)) continue;
-                if (string.IsNullOrEmpty(Dom.ValueText(e))) { Console.WriteLine("INVALID " + e.LocalName + Dom.AttrText(e)); return false; }
+                // An <edit> holds its text as its value.
+                if (string.IsNullOrEmpty(e.LocalName == "edit" ? e.TextContent : Dom.ValueText(e))) { Console.WriteLine("INVALID " + e.LocalName + Dom.AttrText(e)); return false; }
             }
             return true;
         }
