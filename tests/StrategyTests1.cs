@@ -244,4 +244,27 @@ public class StrategyTests1
         Assert.Contains("CALL sales.DepositSupplement.queryDepositTradeList [6]", output);
         Assert.Contains("CALL sales.DepositSupplement.querySupplementTradeList [6]", output);
     }
+
+    [Fact]
+    public void ExportTimingStrategiesFollowTheirPageAndCycleAndOnlyTheCreatorEdits()
+    {
+        var output = HostRunner.Run(D(@"{'login': {'uid': 7}, 'calls': {'setting.strategy.ExportTiming.query': [{'id': 4, 'statistic_page': 3}, {'id': 5, 'statistic_page': 1}],
+            'setting.strategy.ExportTiming.getDetail [4]': {'strategy_name': '月库存', 'operator_id': 7, 'statistic_page': 3, 'statistic_dimension': 2, 'export_cycle': 2, 'export_time': 15, 'email': 'a@b.c', 'shop_ids': null, 'warehouse_ids': '1'},
+            'setting.strategy.ExportTiming.getDetail [5]': {'strategy_name': '订单', 'operator_id': 8, 'statistic_page': 1, 'export_cycle': 1, 'export_time': 3, 'email': 'a@b.c', 'shop_ids': '1', 'warehouse_ids': null},
+            'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'setting.strategy.VirtualWarehouse.mineAll': [{'id': 9, 'name': '虚拟仓'}]}}"),
+            "open ExportTimingSettingWindow", "click #btn_chg", "click #btn_new", "set [field=strategy_name] 新策略", "set [field=statistic_page] 6",
+            "set [field=export_cycle] 0", "click #btn_save", "set [field=email] x@y.z", "click #btn_save",
+            "check #export_strategy_list > tr[rec_id=4]", "click #btn_chg", "dump [field=statistic_dimension]", "click #btn_save",
+            "check #export_strategy_list > tr[rec_id=5]", "click #btn_chg", "click #btn_save", "close", "click #btn_del", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择一行", output);
+        // A virtual-warehouse page lists virtual warehouses; a daily export has no export time.
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.mineAll []", output);
+        Assert.Contains("INVALID input[type=text][field=email][required]", output);
+        Assert.Contains("CALL setting.strategy.ExportTiming.create [null,null,\"{\\\"strategy_name\\\":\\\"\\\\u65b0\\\\u7b56\\\\u7565\\\",\\\"statistic_page\\\":6,\\\"statistic_dimension\\\":null,\\\"statistic_type\\\":null,\\\"export_cycle\\\":0,\\\"export_time\\\":0,\\\"email\\\":\\\"x@y.z\\\"}\"]", output);
+        Assert.Contains("option[value=2] {checked} \"按照货品分类统计\"", output);
+        Assert.Contains("CALL setting.strategy.ExportTiming.updateInfo [null,\"[1]\",\"{\\\"strategy_name\\\":\\\"\\\\u6708\\\\u5e93\\\\u5b58\\\",\\\"statistic_page\\\":3,\\\"statistic_dimension\\\":2,\\\"statistic_type\\\":null,\\\"export_cycle\\\":2,\\\"export_time\\\":15,\\\"email\\\":\\\"a@b.c\\\",\\\"rec_id\\\":4}\"]", output);
+        Assert.Contains("ALERT 当前账号非此策略的创建者,不能修改", output);
+        Assert.Contains("CALL setting.strategy.ExportTiming.deleteInfo [5]\nALERT 删除成功", output);
+    }
 }
