@@ -267,4 +267,44 @@ public class StrategyTests1
         Assert.Contains("ALERT 当前账号非此策略的创建者,不能修改", output);
         Assert.Contains("CALL setting.strategy.ExportTiming.deleteInfo [5]\nALERT 删除成功", output);
     }
+
+    [Fact]
+    public void PreCountGiftRulesCheckSessionsTradePoolsAndQueues()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'pre_gift_max_one_trade_condition_count\': \'100\'}'},
+            'setting.strategy.PreGift.queryTimeRound': [{'id': 3, 'status': 1, 'time_type': 1, 'manual_release': 1}, {'id': 4, 'status': 3, 'manual_release': 0}],
+            'setting.strategy.PreGift.queryTimeSubConditions': [{'id': 30, 'time_id': 3, 'status': 1, 'max_trade_count': 50, 'manual_check': 1}],
+            'setting.Shop.mine': [{'id': 1, 'name': '店1'}], 'setting.SysSetting.get [\'pre_gift_max_one_trade_condition_count\']': {'value': '100'},
+            'setting.strategy.PreGift.queryQueueTradeByCondition': [{'id': 70, 'trade_no': 'T70'}],
+            'setting.strategy.PreGift.existsQueueTradeByTimeId': {'json_value': 'false'}, 'setting.strategy.PreGift.manualExecuteTimeRound': {'json_value': 'null'}}}"),
+            "open GiftPreCountRuleWindow", "answer no", "click #btn_enable", "click #btn_enable", "dump #rule_status",
+            "check #session_list > tr[rec_id=4]", "click #btn_modify_time_round", "click #mnu_after_execute_release", "check #session_list > tr[rec_id=4]",
+            "click #btn_add_time_round", "click #btn_save", "set [field=execute_time] 2020-01-01 10:00:00", "click #btn_save",
+            "set [field=execute_time] 2030-01-01 10:00:00", "click #btn_save",
+            "check #session_list > tr[rec_id=3]", "click #session_list > tr[rec_id=3]", "click #btn_add_trade_condition", "click #btn_save",
+            "set [field=shop_list] 1", "set #max_trade_count 500", "click #btn_save", "set #max_trade_count 50", "click #btn_save",
+            "set [field=start_time] 2030-01-01 10:00:00", "set [field=end_time] 2030-01-02 11:00:00", "click #btn_save",
+            "set [field=end_time] 2030-01-01 20:00:00", "click #btn_save",
+            "check #condition_list > tr[rec_id=30]", "click #mnu_query_trade_queue", "answer no", "click #btn_confirm", "click #btn_confirm",
+            "click #mnu_pre_execute_time_round", "set [key=pre_gift_max_one_trade_condition_count] 200", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CONFIRM 启用会删除上一次排队产生的订单池，是否继续？ -> no\n> click #btn_enable\nCONFIRM 启用会删除上一次排队产生的订单池，是否继续？ -> yes\nCONFIRM 启用后不可再添加活动场，是否继续？ -> yes\nCALL setting.strategy.PreGift.enable []", output);
+        Assert.Contains("option[value=1] {checked} \"启用\"", output);
+        // An executed session is locked; only a session set to manual release is released by hand.
+        Assert.Contains("ALERT 执行之后不能修改活动", output);
+        Assert.Contains("ALERT 活动场未选择手动解冻订单，无需手动释放", output);
+        Assert.Contains("ALERT 请录入执行时间！", output);
+        Assert.Contains("ALERT 执行时间需要比现在大！", output);
+        Assert.Contains("CALL setting.strategy.PreGift.insertOrUpdateTimeRound [\"{\\\"execute_time\\\":\\\"2030-01-01 10:00:00\\\",\\\"manual_release\\\":false,\\\"remark\\\":\\\"\\\",\\\"rec_id\\\":0}\"]", output);
+        Assert.Contains("ALERT 请选择店铺！", output);
+        Assert.Contains("ALERT 执行前N策略排队订单数量需大于0/不能大于！100", output);
+        Assert.Contains("ALERT 请录入开始时间/结束时间", output);
+        Assert.Contains("ALERT 开始和结束时间不能超过24小时", output);
+        // The pool takes the session's time type.
+        Assert.Contains("CALL setting.strategy.PreGift.insertOrUpdateTradeCondition [\"{\\\"time_type\\\":1,\\\"shop_list\\\":[1],\\\"start_time\\\":\\\"2030-01-01 10:00:00\\\",\\\"end_time\\\":\\\"2030-01-01 20:00:00\\\",\\\"max_trade_count\\\":50,\\\"manual_check\\\":false,\\\"rec_id\\\":0,\\\"time_id\\\":3}\"]", output);
+        Assert.Contains("CONFIRM 订单池当前排队订单数量小于执行策略订单数量，是否还要继续手动确认 -> no", output);
+        Assert.Contains("CALL setting.strategy.PreGift.confirmQueueTradeCondition [3,30]\nALERT 手动确认成功", output);
+        Assert.Contains("CONFIRM 该活动场没有排队订单，是否继续执行（执行后所有筛选池不可继续排队） -> yes\nCALL setting.strategy.PreGift.manualExecuteTimeRound [3]", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"pre_gift_max_one_trade_condition_count\",\"200\",\"system\"]", output);
+    }
 }
