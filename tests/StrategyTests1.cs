@@ -307,4 +307,21 @@ public class StrategyTests1
         Assert.Contains("CONFIRM 该活动场没有排队订单，是否继续执行（执行后所有筛选池不可继续排队） -> yes\nCALL setting.strategy.PreGift.manualExecuteTimeRound [3]", output);
         Assert.Contains("CALL setting.SysSetting.set [\"pre_gift_max_one_trade_condition_count\",\"200\",\"system\"]", output);
     }
+
+    [Fact]
+    public void AnchorPickerKeepsEachChosenAnchorOnce()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.anchor.Anchor.query': [{'id': 3, 'anchor_name': '小美', 'role': '主播'}, {'id': 5, 'anchor_name': '小丽', 'role': '助播'}],
+            'setting.strategy.anchor.Anchor.getBatchAnchor': {'json_value': '[{\'anchor_id\': 5, \'anchor_name\': \'小丽\', \'role\': 2, \'platform_anchor_id\': \'p5\', \'platform_name\': \'淘宝\'}]'}}}"),
+            "open AnchorSelectWindow {\"Multiple\": true, \"Value\": \"5\"}", "check #anchor_list > tr[rec_id=3]", "check #anchor_list > tr[rec_id=5]",
+            "click #btn_ok", "dump #anchor_select_list", "click #btn_delete", "dump #anchor_select_list", "close",
+            "open AnchorSelectWindow {}", "dump .hide_multi", "click #btn_ok", "check #anchor_list > tr[rec_id=3]", "click #btn_ok", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // The preset ids come back with their role named; picking an anchor already chosen selects it instead of adding it again.
+        Assert.Contains("CALL setting.strategy.anchor.Anchor.getBatchAnchor [\"[\\\"5\\\"]\"]", output);
+        Assert.Contains("    tr[rec_id=5] {checked}\n      td[field=anchor_name] \"小丽\"\n      td[field=role] \"助播\"\n      td[field=platform_anchor_id] \"p5\"\n      td[field=platform_name] \"淘宝\"\n    tr[rec_id=3]\n", output);
+        Assert.Contains("> click #btn_delete\n> dump #anchor_select_list\nWINDOW AnchorSelectWindow \"选择主播\"\n  table#anchor_select_list\n    tr.header\n      th \"姓名\"\n      th \"角色\"\n      th \"平台ID\"\n      th \"平台\"\n    tr[rec_id=3]\n", output);
+        Assert.Contains("div.hide_multi (display:none)", output);
+        Assert.Contains("> click #btn_ok\nALERT 请选择主播\n> check #anchor_list > tr[rec_id=3]\n> click #btn_ok\nCLOSE AnchorSelectWindow", output);
+    }
 }
