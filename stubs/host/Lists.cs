@@ -22,7 +22,7 @@ namespace Host
     {
         // "bind2" and "page_bind2" bind as "bind" and "page_bind" do; their first argument after the call's name is
         // the list's custom column names, which the engine keeps and the server is not sent.
-        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh" || name == "bind2" || name == "page_bind2" || name == "bind_list"; }
+        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh" || name == "bind2" || name == "page_bind2" || name == "bind_list" || name == "bind_tree"; }
         static readonly Dictionary<IElement, KeyValuePair<string, object[]>> bound = new Dictionary<IElement, KeyValuePair<string, object[]>>();
 
         public static object Xcall(IElement e, string name, object[] args)
@@ -34,6 +34,8 @@ namespace Host
             KeyValuePair<string, object[]> last;
             if (name != "refresh") bound[e] = new KeyValuePair<string, object[]>(name, args);
             else if (bound.TryGetValue(e, out last)) { name = last.Key; args = last.Value; }
+            // A list view that fills itself ([delay_fill]) and was never bound refills from its own call.
+            else if (e.LocalName == "table" && e.HasAttribute("delay_fill")) { name = "bind"; args = new object[] { e.GetAttribute("delay_fill") }; }
             else return null;
             RowSet rows;
             try {
@@ -41,7 +43,12 @@ namespace Host
             } catch (DbException ex) {
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
             }
-            if (name == "bind_select") FillSelect(e, rows);
+            if (name == "bind_select") {
+                FillSelect(e, rows);
+                // A bound select of one choice has its first option chosen (:checked), as the engine's has.
+                var first = e.LocalName == "select" && !e.HasAttribute("multiple") && e.QuerySelector("option[hl-checked]") == null ? e.QuerySelector("option") : null;
+                if (first != null) Dom.Choose(e, first);
+            }
             // A checked list ("bind_list") gets an option per row as a select does, checked where the row's third column is set.
             else if (name == "bind_list") {
                 FillSelect(e, rows);
@@ -49,6 +56,7 @@ namespace Host
                 for (int i = 0; i < rows.Count && i < options.Count; i++)
                     if (rows[i].Count > 2 && System.Convert.ToBoolean(System.Convert.ToInt32(rows[i][2] ?? 0))) Dom.Set(options[i], "checked", true);
             }
+            else if (name == "bind_tree") FillTree(e, rows);
             else if (e.LocalName == "table") {
                 FillList(e, rows);
                 // A list's total_count names the element that shows how many rows the bind found.
@@ -72,6 +80,22 @@ namespace Host
             foreach (var row in rows) {
                 var o = AddOption(into, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
                 foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+            }
+        }
+        // A tree gets one option a row (value = first column, its text in a text element from the second, a data-* per column),
+        // under the option whose value is the row's parent_id, else at the tree's root.
+        static void FillTree(IElement e, RowSet rows)
+        {
+            foreach (var row in rows) {
+                var o = e.Owner.CreateElement("option");
+                o.SetAttribute("value", Data.Text(row[0]));
+                var text = e.Owner.CreateElement("text");
+                text.TextContent = Data.Text(row.Count > 1 ? row[1] : row[0]);
+                o.AppendChild(text);
+                foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                object parent;
+                var under = row.TryGetValue("parent_id", out parent) ? e.QuerySelectorAll("option").FirstOrDefault(x => x.GetAttribute("value") == Data.Text(parent)) : null;
+                (under ?? e).AppendChild(o);
             }
         }
         // A list view that fills itself ([delay_fill] names its call) does so as its view loads.

@@ -58,7 +58,7 @@ namespace Host
             mouseDbl = new MouseDblClickAttribute(null), rowClick = new ClickTRAttribute(null), rowDbl = new DblClickTRAttribute(null),
             menuClick = new CommandAttribute(null), keyDown = new KeyDownAttribute(null), keyUp = new KeyUpAttribute(null),
             keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null);
-        const uint Sinking = 0x8000, HyperlinkClick = 0x80, Expanded = 0x91, ActivateChild = 0x92, SizeChanged = 0x10D;
+        const uint Sinking = 0x8000, Handled = 0x10000, HyperlinkClick = 0x80, Expanded = 0x91, ActivateChild = 0x92, SizeChanged = 0x10D;
 
         public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden); } }
         public static HostWindow ById(int id) { return Open.FirstOrDefault(w => w.Id == id); }
@@ -378,9 +378,9 @@ namespace Host
                 foreach (var t in tab.ParentElement.Children) Dom.Set(t, "current", t == tab);
                 handled = Behavior(tab, Expanded, tab, 0);
             }
-            if (!handled && tr != null) {
+            if (!handled && tr != null && tr.ParentElement != null) {
                 // A click in a table row makes it the current row and is the row's click; a link or button in the row
-                // gets its own click as well.
+                // gets its own click as well. A row that its own handlers have already taken out (a refreshed list) gets no row click.
                 foreach (var r in tr.ParentElement.Children) Dom.Set(r, "current", r == tr);
                 handled = Behavior(tr, e, 0, rowClick) && e.LocalName != "a" && e.LocalName != "button";
             }
@@ -401,6 +401,10 @@ namespace Host
             Usable(e, selector);
             FocusOn(e);
             Mouse(e, mouseDbl);
+            // An option's select handles the double click (it expands the item), so handlers see it marked HANDLED too.
+            var option = e.Closest("option");
+            if (option != null && option.ParentElement != null && option.ParentElement.Closest("select,widget") != null)
+                Mouse(e, new EventAttribute(null, mouseDbl.Code, mouseDbl.Cmd | Handled));
             var tr = e.Closest("tr");
             if (tr != null) Behavior(tr, e, 0, rowDbl);
         }
@@ -410,6 +414,8 @@ namespace Host
             Usable(e, selector);
             FocusOn(e);
             if (e.HasAttribute("filter") && !Dom.IsSelect(e) && !Dom.IsToggle(e)) value = Filter(e.GetAttribute("filter"), value);
+            // An embedded browser's page (a code editor) takes the typed text.
+            if (WebBrowser.Opened(e) != null) { WebBrowser.Opened(e).Document.parentWindow.Type(value); return; }
             Dom.SetValue(e, value);
             MarkKey(e);
             // An edit in a cell of a list view marks its cell and row [changed] too, as the engine's editable grids do.
