@@ -251,4 +251,23 @@ public class StrategyTests3
         Assert.Contains("CALL setting.strategy.PerformanceStrategy.calPerformanceContrastScore [\"{\\\"start_time\\\":\\\"2026-12-01\\\",\\\"employee_type\\\":1}\"]", output);
         Assert.Contains("button#btn_search {focus,disabled} \"计算中...\"", output);
     }
+
+    [Fact]
+    public void PerformanceRuleDetailSavesTheRuleAndKeepsItsDefaultDetail()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""setting.strategy.PerformanceStrategy.query"": [{""rec_id"": 1, ""rule_name"": ""拣货积分"", ""employee_type"": 1, ""order_type"": 1, ""score_type"": 1, ""is_disabled"": 0}],
+            ""setting.strategy.PerformanceStrategy.get"": {""rec_id"": 1, ""rule_name"": ""拣货积分"", ""order_type"": 1, ""score_type"": 1, ""start_time"": ""2026-12-01""},
+            ""setting.strategy.PerformanceStrategy.getTradeScoreFormulaRuleList"": [{""rec_id"": 7, ""trade_options_display"": ""全部"", ""score_formula_display"": ""订单数*1""}]}}",
+            "open PerformanceRuleQueryWindow", "click #btn_edit", "check #rule_list>tr[rec_id=1]", "click #btn_edit", "dump #rule_detail_list>tr[rec_id=7]",
+            "check #rule_detail_list>tr[rec_id=7]", "click #btn_deleted_detail", "set #non_ladder_rule_info>[field=rule_name] 新拣货", "click #btn_save",
+            "click #btn_new_deail", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择要修改的策略!", output);
+        Assert.Contains("CALL setting.strategy.PerformanceStrategy.getTradeScoreFormulaRuleList [1]", output);
+        Assert.Contains("td[field=trade_options_display] \"兜底策略明细不允许操作\"", output);
+        Assert.Contains("ALERT 不允许删除默认策略明细", output);
+        Assert.Contains("CALL setting.strategy.PerformanceStrategy.modify [1,\"{\\\"rule_name\\\":\\\"\\\\u65b0\\\\u62e3\\\\u8d27\\\",\\\"order_type\\\":1,\\\"employee_type\\\":1,\\\"score_type\\\":1,\\\"start_time\\\":\\\"2026-12-01\\\",\\\"is_disabled\\\":false,\\\"rec_id\\\":1}\",\"[]\",", output);
+        Assert.Contains("ALERT 只能允许一条策略明细，不包含任何条件", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.PerformanceStrategy.modify"));
+    }
 }
