@@ -146,7 +146,7 @@ namespace LorreZo.Control
                     Q("#btn_save").SetState(ElementState.STATE_DISABLED,0);
                 }
             }
-            Maximize();
+            this.Maximize();
         }
 
         //编辑时添加数据

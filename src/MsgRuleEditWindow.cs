@@ -180,7 +180,7 @@ namespace LorreZo.Control
 			}
 			
 			var option = new GoodsSpecSelectParams { Multiple = true, WithNumber = false, AllowEmpty = true, SpecIds = specIds };
-			if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, option) == (int)DoDialogRes.RESULT_CONFIRM)
+			if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, option) == IDOK)
 			{
 				// The select dialog writes the chosen ids back into the same option object it was
 				// given.
@@ -196,7 +196,7 @@ namespace LorreZo.Control
 			}
 		}
 
-		[Event(Target = "#contain_spec_txt", Code = Event.MOUSE_CLICK, Cmd = Event.MOUSE_UP | Event.ELEMENT_ICON_CLICK)]
+		[Event(Target = "#contain_spec_txt", Code = (uint)EventGroups.HANDLE_MOUSE, Cmd = (uint)MouseEvents.UP)]
 		private void OnMouseClearGoodsInfo(Element e, MouseArguments evt)
 		{
 			// Only a click on the field's icon clears the chosen variants; a click elsewhere does

@@ -54,7 +54,7 @@ namespace LorreZo.Control
             int ruleId = trRow.RecId();
             int specId = trRow.GetData("spec_id", 0).ToInteger();
             // A row without a status is treated as being edited.
-            int status = trRow.GetData("status", (int)PackageRuleStatus.PACKAGE_RULE_SAVED).ToInteger();
+            int status = trRow.GetData("status", (int)PACKAGE_RULR_STATUS.STATUS_EDIT).ToInteger();
             var par = new PackageRuleEditParams { RuleId=ruleId,SpecId=specId,Status=status};
             if (DoModal<PackageRuleEditNewWindow, PackageRuleEditParams>(null, par) == 1)
             {
@@ -105,15 +105,15 @@ namespace LorreZo.Control
             switch (status)
             {
                 //编辑中的规则，停用和编辑是灰色
-                case (int)PackageRuleStatus.PACKAGE_RULE_SAVED:
+                case (int)PACKAGE_RULR_STATUS.STATUS_EDIT:
                     e.ForEach(el => { el.SetState(0, ElementState.STATE_DISABLED, true); }, "#mnu_stop,#mnu_edit");
                     break;
                 //使用中的规则，启用是灰色
-                case (int)PackageRuleStatus.PACKAGE_RULE_USING:
+                case (int)PACKAGE_RULR_STATUS.STATUS_USE:
                     e.ForEach(el => { el.SetState(0, ElementState.STATE_DISABLED, true); }, "#mnu_use");
                     break;
                 // 停用中的规则，启用和编辑是灰色
-                case (int)PackageRuleStatus.PACKAGE_RULE_STOPPED:
+                case (int)PACKAGE_RULR_STATUS.STATUS_STOP:
                     e.ForEach(el => { el.SetState(0, ElementState.STATE_DISABLED, true); }, "#mnu_use,#mnu_edit");
                     break;
                 default:
@@ -295,6 +295,6 @@ namespace LorreZo.Control
         public int RuleId = 0;
         public int SpecId = 0;
         public int SuiteId= 0;
-        public int Status = (int)PackageRuleStatus.PACKAGE_RULE_SAVED;
+        public int Status = (int)PACKAGE_RULR_STATUS.STATUS_EDIT;
     }
 }

@@ -56,11 +56,11 @@ namespace LorreZo.Control
                     }
                     // A null attribute value clears "deleted" and shows the condition block; an
                     // empty string marks it deleted.
-                    Q($"#condition div[type={type}]").SetAttr("deleted", (flag & 1) != 0 ? null : string.Empty, fireEvent: true);
+                    Q($"#condition div[type={type}]").SetAttr("deleted", (flag & 1) != 0 ? null : string.Empty, update: true);
                     flag >>= 1;
                     type++;
                 }
-                Q("#sel_rule").SetValue(list, fireEvent: true);
+                Q("#sel_rule").SetValue(list, update: true);
             }
             else
             {
@@ -70,7 +70,7 @@ namespace LorreZo.Control
                 {
                     ForEach(e =>
                     {
-                        e.SetStyleAttr("display", "none", fireEvent: true);
+                        e.SetStyleAttr("display", "none", update: true);
                     }, ".cmdbar");
                 }
                 specId = args.SpecId;
@@ -219,7 +219,7 @@ namespace LorreZo.Control
                     ruleId = (int)DB.Call("setting.strategy.ColdChainPackage.insert", ruleInfoPars, ruleConditionInfoPars, goodsParams);
                     // After an insert the new id is stored on the form. args.RuleId stays 0,
                     // though.
-                    ruleInfoEle.SetAttr("rec_id", ruleId, fireEvent: true);
+                    ruleInfoEle.SetAttr("rec_id", ruleId, update: true);
                 }else
                 {
                     DB.Call("setting.strategy.ColdChainPackage.update",ruleId, ruleInfoPars, ruleConditionInfoPars, goodsParams);
@@ -236,7 +236,7 @@ namespace LorreZo.Control
                 });
                 return;
             }
-            EndDialog(Dialog.OK);
+            EndDialog(IDOK);
         }
 
         /// <summary>
@@ -269,12 +269,12 @@ namespace LorreZo.Control
             // into its widget and fires change events.
             Row DbRuleRow = DB.Row("setting.strategy.ColdChainPackage.getAdapter", ruleId);
             ruleInfoEle.Bind(DbRuleRow);
-            ruleInfoEle.SetData("rule_no", DbRuleRow["rule_no"], fireEvent: true);
+            ruleInfoEle.SetData("rule_no", DbRuleRow["rule_no"], update: true);
             // A rule number cannot be changed once the rule exists.
-            Q("[field=rule_no]").SetState(ElementState.STATE_READONLY, ElementState.NONE, fireEvent: true);
-            ruleInfoEle.SetData("rule_name", DbRuleRow["rule_name"], fireEvent: true);
-            ruleInfoEle.SetData("remark", DbRuleRow["remark"], fireEvent: true);
-            ruleInfoEle.SetData("rule_priority", DbRuleRow["rule_priority"], fireEvent: true);
+            Q("[field=rule_no]").SetState(ElementState.STATE_READONLY, ElementState.STATE_NONE, updateView: true);
+            ruleInfoEle.SetData("rule_name", DbRuleRow["rule_name"], update: true);
+            ruleInfoEle.SetData("remark", DbRuleRow["remark"], update: true);
+            ruleInfoEle.SetData("rule_priority", DbRuleRow["rule_priority"], update: true);
             // Decodes the stored mask the same way the new-rule path does: bit n-1 means condition
             // type n is selected.
             int rule_type = DbRuleRow["rule_type"].ToInteger();
@@ -286,20 +286,20 @@ namespace LorreZo.Control
                 {
                     list.Add(type);
                 }
-                Q($"#condition div[type={type}]").SetAttr("deleted", (rule_type & 1) != 0 ? null : string.Empty, fireEvent: true);
+                Q($"#condition div[type={type}]").SetAttr("deleted", (rule_type & 1) != 0 ? null : string.Empty, update: true);
                 rule_type >>= 1;
                 type++;
             }
-            Q("#sel_rule").SetValue(list, fireEvent: true);
-            ruleInfoEle.SetData("warehouse_list", DbRuleRow["warehouse_list"], fireEvent: true);
-            ruleInfoEle.SetData("warehouse_list_name", DbRuleRow["warehouse_list_name"], fireEvent: true);
-            ruleInfoEle.SetData("shop_list", DbRuleRow["shop_list"], fireEvent: true);
-            ruleInfoEle.SetData("shop_list_name", DbRuleRow["shop_list_name"], fireEvent: true);
-            ruleInfoEle.SetData("logistics_list", DbRuleRow["logistics_list"], fireEvent: true);
-            ruleInfoEle.SetData("logistics_list_name", DbRuleRow["logistics_list_name"], fireEvent: true);
-            ruleInfoEle.SetData("receiver_district_list", DbRuleRow["receiver_district_list"], fireEvent: true);
-            ruleInfoEle.SetData("goods_relation", DbRuleRow["goods_relation"], fireEvent: true);
-            ruleInfoEle.SetData("within_gift_virtual_goods", DbRuleRow["goods_relation"], fireEvent: true);
+            Q("#sel_rule").SetValue(list, update: true);
+            ruleInfoEle.SetData("warehouse_list", DbRuleRow["warehouse_list"], update: true);
+            ruleInfoEle.SetData("warehouse_list_name", DbRuleRow["warehouse_list_name"], update: true);
+            ruleInfoEle.SetData("shop_list", DbRuleRow["shop_list"], update: true);
+            ruleInfoEle.SetData("shop_list_name", DbRuleRow["shop_list_name"], update: true);
+            ruleInfoEle.SetData("logistics_list", DbRuleRow["logistics_list"], update: true);
+            ruleInfoEle.SetData("logistics_list_name", DbRuleRow["logistics_list_name"], update: true);
+            ruleInfoEle.SetData("receiver_district_list", DbRuleRow["receiver_district_list"], update: true);
+            ruleInfoEle.SetData("goods_relation", DbRuleRow["goods_relation"], update: true);
+            ruleInfoEle.SetData("within_gift_virtual_goods", DbRuleRow["goods_relation"], update: true);
             // Shows the package item using the specId taken from the arguments; the sign decides
             // spec or suite.
             Q("#rule_package_goods").Bind("setting.strategy.ColdChainPackage.getSpecOrSuite", specId);
@@ -318,7 +318,7 @@ namespace LorreZo.Control
             string shopName = e.Text;
             shopName = shopName.Substring(0, shopName.IndexOf("\r\n"));
             Element packageShopName = e.Next().Next();
-            packageShopName.SetValue(shopName, fireEvent: true);
+            packageShopName.SetValue(shopName, update: true);
         }
         #endregion
 
@@ -402,7 +402,7 @@ namespace LorreZo.Control
             {
                 GoodsType = 3
             };
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, pars) == Dialog.OK
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, pars) == IDOK
                 && pars.SpecInfo != null)
             {
                 specId = pars.SpecInfo.SpecId;
@@ -425,7 +425,7 @@ namespace LorreZo.Control
             {
                 GoodsType = 3
             };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, pars) == Dialog.OK
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, pars) == IDOK
                 && pars.SuiteInfo != null)
             {
                 // Suite ids are stored negated so a single int can tell a suite from a spec.
@@ -457,7 +457,7 @@ namespace LorreZo.Control
                 Multiple = true,
                 ExcludeGoodsTypes = excludeGoodsTypes
             };
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, pars) == Dialog.OK)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, pars) == IDOK)
             {
                 for (int i = 0; i < pars.SpecIds.Count; i++)
                 {
@@ -481,7 +481,7 @@ namespace LorreZo.Control
                 Multiple = true,
                 ExcludeGoodsTypes = excludeGoodsTypes
             };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, pars) == Dialog.OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, pars) == IDOK)
             {
                 for (int i = 0; i < pars.SuiteInfoList.Count; i++)
                 {
@@ -550,14 +550,14 @@ namespace LorreZo.Control
             {
                 if (el.RecId() != 0)
                 {
-                    el.SetAttr("deleted", string.Empty, true).SetAttr("changed", string.Empty).SetState(ElementState.NONE, ElementState.STATE_CHECKED, true);
+                    el.SetAttr("deleted", string.Empty, true).SetAttr("changed", string.Empty).SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED, true);
                 }
                 else
                 {
                     deletingList.Add(el);
                 }
             }, "tr:not(.header):checked");
-            deletingList.ForEach(el => el.Destroy(fireEvent: true));
+            deletingList.ForEach(el => el.Destroy(update: true));
 
         }
 
@@ -644,7 +644,7 @@ namespace LorreZo.Control
         void OnReceiverDistrict()
         {
             
-            if (DoModal("OptionTradeReceiverAreaWindow") == Dialog.OK) 
+            if (DoModal("OptionTradeReceiverAreaWindow") == IDOK) 
             {
                 Q("#sel_receiver_district").DbRefresh();
             }

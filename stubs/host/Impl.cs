@@ -144,7 +144,11 @@ namespace Host
 
         static void ElementExtension_InternalBind1(Element self, string rowJson, string recIdKey, string refSQL, string[] attrs)
         {
-            BindRow(Dom.E(self.Handle()), (Dictionary<string, object>)Json.Read(rowJson), recIdKey, attrs);
+            var row = (Dictionary<string, object>)Json.Read(rowJson);
+            var e = Dom.E(self.Handle());
+            BindRow(e, row, recIdKey, attrs);
+            // A row bound as a row of a list's call (refSQL) keeps each column as data-*, as the list's own rows do.
+            if (refSQL != null) foreach (var kv in row) e.SetAttribute("data-" + kv.Key.ToLowerInvariant(), Data.Text(kv.Value) ?? "");
         }
         static void ElementExtension_InternalBind2(Element self, string sql, string psJson)
         {
