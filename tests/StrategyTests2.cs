@@ -41,4 +41,75 @@ public class StrategyTests2
         Assert.Contains("{\\\"recid\\\":0,\\\"ladderlevel\\\":2,\\\"goodstype\\\":\\\"GIFT\\\",\\\"specid\\\":31,\\\"issuite\\\":0,\\\"giftnum\\\":2.0}]\",\"[]\",\"[]\",2,1]", output);
         Assert.Contains("CLOSE LadderGiftRuleEditWindow", output);
     }
+
+    [Fact]
+    public void GiftRuleSetsSaveNewNamesAndRefuseNothingChanged()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.GiftRule.getRuleSetList': [{'rec_id': 1, 'set_name': '日常'}]}}"),
+            "open GiftRuleSetWindow", "click #btn_save", "click #btn_new", "click #btn_new", "set #gift_rule_set_list>tr[edit]>td 大促",
+            "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 无修改", output);
+        // The second new row, left blank, is skipped.
+        Assert.Contains("CALL setting.strategy.GiftRule.saveRuleSet [\"[{\\\"item1\\\":0,\\\"item2\\\":\\\"\\\\u5927\\\\u4fc3\\\"}]\"]\nALERT 保存成功", output);
+    }
+
+    [Fact]
+    public void GiftRuleDialogsShowSentOrdersGiftsFirstStockByTheSavedWarehouseAndTrials()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.GiftRule.querySendGiftTradeOrder': [{'rec_id': 70, 'trade_no': 'T70'}],
+            'sales.TradeQuery.queryOrdersAdapter': [{'rec_id': 1, 'goods_no': 'A', 'gift_type': 0}, {'rec_id': 2, 'goods_no': 'GIFT', 'gift_type': 1}],
+            'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}, {'id': 3, 'name': '北仓'}]},
+            'local': {'config': [{'key': 'gift_stock_warehouse_id', 'value': '[3]'}]}}"),
+            "open GiftRuleTradeOrderWindow 5", "click #trade_list > tr[rec_id=70]", "dump #goods_list", "close",
+            "open LadderGiftRuleGiftStockWindow 5", "click #btn_search", "close",
+            "open LadderGiftTrial {\"trade_id\": 70, \"rule_id\": 5}",
+            "open GiftTrial {\"gift_result\": [{\"goods_no\": \"G1\", \"goods_name\": \"杯\", \"spec_no\": \"S\", \"spec_name\": \"红\", \"num\": 2, \"is_suite\": true, \"rule_no\": \"R\", \"rule_name\": \"满送\"}]}", "dump #gift_list",
+            "open GiftTrialFailMessage {\"fail_message\": {\"店铺\": \"店铺不符\"}}", "dump #fail_message_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.GiftRule.querySendGiftTradeOrder [\"{\\\"rule_id\\\":5}\"]", output);
+        Assert.True(output.IndexOf("[data-goods_no=GIFT]") < output.IndexOf("[data-goods_no=A]"));
+        Assert.Contains("CALL setting.strategy.LadderGiftRule.queryGiftStock [5,3]", output);
+        // A trial that finds no gift says so and closes.
+        Assert.Contains("CALL setting.strategy.LadderGiftRule.trialGift [70,5]\nALERT 没有赠品\nCLOSE LadderGiftTrial", output);
+        Assert.Contains("td[field=is_suite] \"是\"", output);
+        Assert.Contains("td[field=fail_message] \"店铺不符\"", output);
+    }
+
+    [Fact]
+    public void ApiGoodsPriceConditionsRefuseEmptyIdsAndPricesOutOfRange()
+    {
+        var output = HostRunner.Run("{}",
+            "open giftApiGoodsSpecRuleEdit {\"ExecuteType\": 1}", "click #btn_save", "set #api_goodsspec_price_list>div>[field=api_goods_id] 10086",
+            "click #btn_save", "set #api_goodsspec_price_list>div>[field=value] 123456789", "click #btn_save",
+            "set #api_goodsspec_price_list>div>[field=value] 12.5", "click #btn_add", "click #api_goodsspec_price_list>div:last-child>.delete",
+            "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 平台货品ID不能为空", output);
+        Assert.Contains("ALERT 价格不能为空", output);
+        Assert.Contains("ALERT 价格必须在0~99999999范围内", output);
+        Assert.Contains("CLOSE giftApiGoodsSpecRuleEdit", output);
+    }
+
+    [Fact]
+    public void MessageRuleEditorSendsTheChosenGoodsExceptForInvoiceRules()
+    {
+        var data = D(@"{'calls': {'setting.Shop.mine': [{'id': 1, 'name': '天猫店'}, {'id': 2, 'name': '京东店'}],
+            'setting.strategy.SmsRule.getTemplateByType': [{'id': 7, 'title': '发货通知'}], 'setting.strategy.SmsRule.getTemplateByShopId': [{'id': 8, 'title': '京东发货'}],
+            'setting.strategy.SmsRule.getSignatureByShopId': [{'id': 3, 'name': '小店'}],
+            'setting.strategy.SmsRule.get': {'shop_id': 2, 'event_type': 4, 'template_id': 7, 'sign_id': 3, 'contain_specs': 'A,B', 'contain_spec_ids': '11,12', 'end_time': '3'},
+            'setting.strategy.SmsRule.update': {'error': 'Duplicate entry', 'code': 1062}}}");
+        var output = HostRunner.Run(data, "open MsgRuleEditWindow 0", "set widget[field=shop_id] 2", "click widget[field=template_id] option[value=8]",
+            "click widget[field=event_type] option[value=10]", "dump #only_send_one", "click #btn_save",
+            "open MsgRuleEditWindow 9", "dump #contain_spec", "click #btn_save", "click widget[field=event_type] option[value=11]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.SmsRule.getTemplateByShopId [2]", output);
+        Assert.Contains("#only_send_one[field=only_send_one] = false (display:block)", output);
+        Assert.Contains("CALL setting.strategy.SmsRule.insert [\"{\\\"shop_id\\\":2,\\\"event_type\\\":10,\\\"template_id\\\":8,\\\"sign_id\\\":3,", output);
+        Assert.Contains("span#contain_spec_txt[value=11,12] \"2种\"", output);
+        Assert.Contains("CALL setting.strategy.SmsRule.update [9,\"{\\\"shop_id\\\":2,\\\"event_type\\\":4,\\\"template_id\\\":7,\\\"sign_id\\\":3,\\\"end_time\\\":\\\"3\\\",", output);
+        Assert.Contains("\\\"contain_specs\\\":\\\"11,12\\\"}\"]", output);
+        Assert.Contains("\\\"event_type\\\":11,", output);
+        Assert.Contains("\\\"contain_specs\\\":\\\"\\\"}\"]", output);
+    }
 }
