@@ -112,4 +112,24 @@ public class StrategyTests2
         Assert.Contains("\\\"event_type\\\":11,", output);
         Assert.Contains("\\\"contain_specs\\\":\\\"\\\"}\"]", output);
     }
+
+    [Fact]
+    public void ColdChainPackageRulesCheckPriorityAndScopeThenSaveTheImportedGoods()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.ColdChainPackage.query': [{'rec_id': 4, 'rule_name': '冷链', 'status': 1}],
+            'setting.strategy.ColdChainPackage.getSpecOrSuite': [{'spec_id': 31, 'spec_no': 'G31', 'deleted': '正常'}],
+            'setting.strategy.ColdChainPackage.queryImport': [{'type': 1, 'target_id': 31}], 'setting.strategy.ColdChainPackage.insert': {'json_value': '12'}},
+            'returns': {'importQuery': 4}}"),
+            "open PackageForColdChainWindow", "click #btn_add", "set #rule_base_info>[field=rule_no] P9", "set #rule_base_info>[field=rule_name] 冷链包装",
+            "set #rule_base_info>[field=rule_priority] 200", "click #btn_save", "set #rule_base_info>[field=rule_priority] 5", "click #btn_save",
+            "click #condition div[type=5] div[import_code] > button", "click #condition div[type=5] div[import_code] > button", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 优先级范围0-127", output);
+        Assert.Contains("ALERT 策略作用订单属性值不允许全部为空！", output);
+        // The same goods imported twice count twice; all five condition types start chosen (bits 1-5).
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.ColdChainPackage.getSpecOrSuite"));
+        Assert.Contains("CALL setting.strategy.ColdChainPackage.insert [\"{\\\"rule_no\\\":\\\"P9\\\",", output);
+        Assert.Contains("\\\"rule_priority\\\":\\\"5\\\",\\\"remark\\\":\\\"\\\",\\\"spec_id\\\":0}\",\"{\\\"rule_type\\\":31,", output);
+        Assert.Contains("[{\\\"rec_id\\\":31,\\\"is_suite\\\":0,\\\"goods_nums\\\":2,\\\"goods_condition\\\":0,\\\"deleted\\\":0}]\"]\nALERT 保存成功！\nCLOSE PackageRuleEditNewWindow 1\nCALL setting.strategy.ColdChainPackage.query", output);
+    }
 }
