@@ -26,7 +26,7 @@ namespace LorreZo.Control
 		[Click("#btn_new_rule")]
 		private void OnNewRule()
 		{
-			if (this.DoModal<MsgRuleEditWindow, int>()==(int)DoDialogRes.RESULT_CONFIRM)
+			if (this.DoModal<MsgRuleEditWindow, int>()==IDOK)
 				Q("#rule_list").DbRefresh();
 		}
 
@@ -38,7 +38,7 @@ namespace LorreZo.Control
 			int recId = tr.RecId();
 			// Only the edited row is re-bound from the database, and rec_id is written back
 			// because the re-bind replaces the row's attributes.
-			if (this.DoModal<MsgRuleEditWindow, int>(null, recId) == (int)DoDialogRes.RESULT_CONFIRM)
+			if (this.DoModal<MsgRuleEditWindow, int>(null, recId) == IDOK)
 				tr.Bind("setting.strategy.SmsRule.get", recId).SetAttr("rec_id",recId);
 		}
 
@@ -68,7 +68,7 @@ namespace LorreZo.Control
 		[Click("#btn_new_template")]
 		private void OnNewTemplate()
 		{
-			if (this.DoModal<TemplateEditWindow, int>() == (int)DoDialogRes.RESULT_CONFIRM)
+			if (this.DoModal<TemplateEditWindow, int>() == IDOK)
 				Q("#template_list").DbRefresh();
 		}
 
@@ -78,7 +78,7 @@ namespace LorreZo.Control
 			Element tr = Q("#template_list >tr:checked");
 			if (tr == null) { Alert("请选择要修改的行！"); return; }
 			int recId = tr.RecId();
-			if (this.DoModal<TemplateEditWindow, int>(null, recId) == (int)DoDialogRes.RESULT_CONFIRM)
+			if (this.DoModal<TemplateEditWindow, int>(null, recId) == IDOK)
 				tr.Bind("setting.strategy.SmsRule.getTemplate", recId).SetAttr("rec_id",recId);
 		}
 
@@ -121,7 +121,7 @@ namespace LorreZo.Control
 		[Click("#btn_new_signature")]
 		private void OnNewSignature()
 		{
-			if (this.DoModal<SignatureEditWindow, int>() == (int)DoDialogRes.RESULT_CONFIRM)
+			if (this.DoModal<SignatureEditWindow, int>() == IDOK)
 				Q("#signature_list").DbRefresh();
 		}
 
@@ -131,7 +131,7 @@ namespace LorreZo.Control
 			Element tr = Q("#signature_list >tr:checked");
 			if (tr == null) { Alert("请选择要修改的行！"); return; }
 			int recId = tr.RecId();
-			if (this.DoModal<SignatureEditWindow, int>(null, recId) == (int)DoDialogRes.RESULT_CONFIRM)
+			if (this.DoModal<SignatureEditWindow, int>(null, recId) == IDOK)
 				Q("#signature_list").DbRefresh();
 		}
 

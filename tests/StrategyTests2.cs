@@ -132,4 +132,21 @@ public class StrategyTests2
         Assert.Contains("\\\"rule_priority\\\":\\\"5\\\",\\\"remark\\\":\\\"\\\",\\\"spec_id\\\":0}\",\"{\\\"rule_type\\\":31,", output);
         Assert.Contains("[{\\\"rec_id\\\":31,\\\"is_suite\\\":0,\\\"goods_nums\\\":2,\\\"goods_condition\\\":0,\\\"deleted\\\":0}]\"]\nALERT 保存成功！\nCLOSE PackageRuleEditNewWindow 1\nCALL setting.strategy.ColdChainPackage.query", output);
     }
+
+    [Fact]
+    public void MessageStrategiesDeleteTheCheckedRuleApplyOneSignatureAndSwitchOn()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.SmsRule.all': [{'rec_id': 9, 'shop_name': '天猫店'}],
+            'setting.strategy.SmsRule.getSignatureList': [{'rec_id': 1, 'name': 'A'}, {'rec_id': 2, 'name': 'B'}]}}"),
+            "open MsgStrategyTemplateWindow", "click #btn_delete_rule", "check #rule_list > tr[rec_id=9]", "click #btn_delete_rule",
+            "check #signature_list > tr[rec_id=1]", "check #signature_list > tr[rec_id=2]", "click #btn_apply_signature",
+            "click #enable_message_strategy", "click #btn_new_rule", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择要删除的行！", output);
+        Assert.Contains("CALL setting.strategy.SmsRule.delete [9]", output);
+        Assert.Contains("ALERT 选择单个短信签名！", output);
+        Assert.DoesNotContain("CALL setting.strategy.SmsRule.applySingature", output);
+        Assert.Contains("CONFIRM 确定开启短信策略吗？ -> yes\nCALL setting.SysSetting.set [\"sms_strategy_enable\",1,\"system\"]", output);
+        Assert.Contains("OPEN MsgRuleEditWindow modal", output);
+    }
 }
