@@ -40,7 +40,7 @@ namespace LorreZo.Control {
         private void OnNewRule() {
             ShopMultiSelectParams param = new ShopMultiSelectParams();
             Element newElement = ruleList;
-            if (DoModal<ShopMultiSelectWindow, ShopMultiSelectParams>(null, param) == DialogResult.OK) {
+            if (DoModal<ShopMultiSelectWindow, ShopMultiSelectParams>(null, param) == IDOK) {
                 // Each shop may have only one rule. The first duplicate stops the loop, so shops
                 // before it are still added and shops after it are skipped.
                 if (param.shopIdList.Count > 0) {

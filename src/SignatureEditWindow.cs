@@ -98,7 +98,7 @@ namespace LorreZo.Control
 					DB.Call("setting.strategy.SmsRule.insertSingature", value);
 				}
 				Alert("保存成功！");
-				EndDialog((int)DoDialogRes.RESULT_CONFIRM);
+				EndDialog(IDOK);
 			}
 			catch (DbException ex)
 			{

@@ -1634,9 +1634,9 @@ namespace LorreZo.Control
             Element s = list.Q("tr:checked");
             if (s != null && s != row)
             {
-                s.SetState(0, ElementState.STATE_CHECKED | ElementState.STATE_TR_CURRENT, true);
+                s.SetState(0, ElementState.STATE_CHECKED | ElementState.STATE_CURRENT, true);
             }
-            row.SetState(ElementState.STATE_CHECKED | ElementState.STATE_TR_CURRENT, 0, true);
+            row.SetState(ElementState.STATE_CHECKED | ElementState.STATE_CURRENT, 0, true);
         }
 
         #endregion

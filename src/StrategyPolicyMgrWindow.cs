@@ -116,7 +116,7 @@ namespace LorreZo.Control
             var el = Q("#rule_set > tr:not([hidden])[rec_id=" + setId + "]");
             if (el != null)
             {
-                el.SetState(ElementState.STATE_CHECKED, ElementState.None, true)
+                el.SetState(ElementState.STATE_CHECKED, 0, true)
                     .ScrollToView();
             }
         }

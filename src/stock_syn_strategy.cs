@@ -43,7 +43,7 @@ namespace LorreZo.Control {
         [Click("#btn_add")]
         void OnAddRule() {
             StockSynStrategyEditParams args = new StockSynStrategyEditParams() { TYPE = this.args};
-            if(DoModal<StockSynStrategyEditWindow, StockSynStrategyEditParams>(null, args) == BaseWindow.RESULT_OK) {
+            if(DoModal<StockSynStrategyEditWindow, StockSynStrategyEditParams>(null, args) == IDOK) {
                 Q("#rule_list").DbRefresh();
                 // Changes take effect only after the "apply all" action runs. The reminder uses
                 // that button's own caption.
@@ -66,7 +66,7 @@ namespace LorreZo.Control {
             int recId = row.RecId();
 
             StockSynStrategyEditParams args = new StockSynStrategyEditParams() { TYPE = this.args, RECID = recId };
-            if (DoModal<StockSynStrategyEditWindow, StockSynStrategyEditParams>(null, args) == BaseWindow.RESULT_OK) {
+            if (DoModal<StockSynStrategyEditWindow, StockSynStrategyEditParams>(null, args) == IDOK) {
                 Q("#rule_list").DbRefresh();
                 var syText = getSyncText();
                 if (string.IsNullOrEmpty(syText)) {
@@ -131,7 +131,7 @@ namespace LorreZo.Control {
             }
             int ruleId = row.RecId();
             StockSynWarehousePercentParams args = new StockSynWarehousePercentParams() { type = this.args ,ruleId = ruleId};
-            if (DoModal<StockSynWarehousePercentWindow, StockSynWarehousePercentParams>(null, args) == BaseWindow.RESULT_OK) {
+            if (DoModal<StockSynWarehousePercentWindow, StockSynWarehousePercentParams>(null, args) == IDOK) {
 
             }
         }
@@ -185,7 +185,7 @@ namespace LorreZo.Control {
         void OnSearch() {
             // The query parameters come from the [qp] inputs in the filter bar, plus the mode
             // type.
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             param.Add("type", args);
             switch (args) {
                 case 1:

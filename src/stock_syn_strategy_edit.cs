@@ -202,12 +202,10 @@ namespace LorreZo.Control {
             } else {
                 DB.Call("setting.strategy.StockSyncRule.insert", inputs);
             }
-            this.EndDialog(BaseWindow.RESULT_OK);
+            this.EndDialog(IDOK);
         }
 
-        [EventAttribute(Code = BEHAVIOR_EVENTS.ELEMENT_CLICK,
-          Target = "#goods_label option:not([label])",
-          Cmd = MOUSE_BUTTON.MOUSE_CLICK)]
+        [MouseClick("#goods_label option:not([label])")]
         void OnGoodsLabelChange(Element e) {
             int i=0;
             // Every change re-disables the first option's label and the other options' text.

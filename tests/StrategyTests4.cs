@@ -1,0 +1,57 @@
+using Xunit;
+
+// setting/strategy, fourth part: shop interfere codes, stock sync strategies and their warehouse percentages.
+public class StrategyTests4
+{
+    static string D(string json) { return json.Replace('\'', '"'); }
+
+    [Fact]
+    public void ShopInterfereCodesShowTheStoredCodesAndSaveOnlyTheFilledOnes()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.Shop.all': [{'shop_id': 3, 'shop_name': '淘宝店'}, {'shop_id': 5, 'shop_name': '京东店'}],
+            'setting.SysSetting.get [\'shop_interfere_code\']': {'value': '{\'5\': \'JD\'}'}}}"),
+            "open ShopInterfereCodeWindow", "dump #shop_interfere_list>tr[shop_id=5]>td>edit",
+            "set #shop_interfere_list>tr[shop_id=3]>td>edit 12A", "set #shop_interfere_list>tr[shop_id=5]>td>edit", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("edit[type=text] \"JD\"", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"shop_interfere_code\",\"{\\\"3\\\":\\\"12A\\\"}\",\"system\"]", output);
+        Assert.Contains("ALERT 保存成功", output);
+    }
+
+    [Fact]
+    public void StockSyncStrategyRefusesMissingShopWarehouseAndBadStockRangeThenInsertsWithItsFlags()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.EmployeeRights.hasRight': {'json_value': 'true'},
+            'setting.strategy.StockSyncRule.query': [{'rec_id': 11, 'rule_no': 'R1'}],
+            'setting.Shop.getShopList': [{'id': 3, 'name': '淘宝店'}], 'setting.Warehouse.getWarehouseList': [{'id': 1, 'name': '主仓'}]}}"),
+            "open StockSynStrategyWindow 1", "click #btn_add", "set [field=rule_no] R9", "click #btn_save", "set #sel_shop 3", "click #btn_save",
+            "set #sel_warehouse 1", "set [field=min_stock] 5", "set [field=max_stock] 5", "click #btn_save",
+            "set [field=max_stock] 0", "click [stock=1]", "click [stock=20]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 店铺不能为空！", output);
+        Assert.Contains("ALERT 仓库不能为空！", output);
+        Assert.Contains("ALERT 最小库存值不能大于或等于最大库存", output);
+        // Stock 1 checked gives bit 0; stock 20 unchecked adds bit 19 (0x80000).
+        Assert.Contains("CALL setting.strategy.StockSyncRule.insert [\"{\\\"rule_no\\\":\\\"R9\\\",\\\"rule_name\\\":\\\"\\\",\\\"stock_flag\\\":524289,\\\"shop_list\\\":[3]", output);
+        Assert.Equal(2, HostRunner.Count(output, "CALL setting.strategy.StockSyncRule.query [\"{\\\"type\\\":1}\"]"));
+        Assert.Contains("ALERT 添加后的策略一定要点击[应用到平台货品]功能才可生效", output);
+    }
+
+    [Fact]
+    public void StockSyncRuleLoadsItsFlagsAndWarehousePercentsRefuseOutOfRange()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.EmployeeRights.hasRight': {'json_value': 'true'},
+            'setting.strategy.StockSyncRule.query': [{'rec_id': 11, 'rule_no': 'R1'}],
+            'setting.strategy.StockSyncRule.get': {'rule_no': 'R1', 'stock_flag': 524292},
+            'setting.strategy.VirtualWarehouse.getStockSyncPercentWarehouse': [{'warehouse_id': 1, 'warehouse_name': '主仓', 'percent': 100}],
+            'setting.strategy.VirtualWarehouse.getStockSyncPercentVirtualWarehouse': [{'virtual_warehouse_id': 2, 'virtual_warehouse_name': '虚仓', 'percent': 250}]}}"),
+            "open StockSynStrategyWindow 1", "check #rule_list>tr[rec_id=11]", "click #btn_modify", "dump #condition", "close",
+            "click #btn_warehouse_percent", "click #btn_save", "set #virtual_warehouse_list>tr>td[field=percent] 150", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.StockSyncRule.get [11]", output);
+        Assert.Contains("widget[type=checkbox][stock=3] = true {checked}", output);
+        Assert.Contains("widget[type=checkbox][stock=20] = false", output);
+        Assert.Equal(1, HostRunner.Count(output, "ALERT 比例需大于0小于200"));
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.saveStockSyncPercent [1,11,\"[{\\\"targetid\\\":1,\\\"value\\\":100}]\",\"[{\\\"targetid\\\":2,\\\"value\\\":150}]\"]", output);
+    }
+}
