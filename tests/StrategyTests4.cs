@@ -54,4 +54,36 @@ public class StrategyTests4
         Assert.Equal(1, HostRunner.Count(output, "ALERT 比例需大于0小于200"));
         Assert.Contains("CALL setting.strategy.VirtualWarehouse.saveStockSyncPercent [1,11,\"[{\\\"targetid\\\":1,\\\"value\\\":100}]\",\"[{\\\"targetid\\\":2,\\\"value\\\":150}]\"]", output);
     }
+
+    [Fact]
+    public void MergeAndSplitRulesCapTheirCountsAndAskBeforeEarliestTradeWithLatestPay()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'sales_merge_max_count\': \'50\', \'order_check_warn_has_unmerge_range\': \'1\', \'order_check_warn_unpay_min\': \'60\'}'}}}"),
+            "open TradeMergeRuleWindow", "dump #unpay_min", "set [key=sales_merge_max_count] 300", "set [key=order_check_warn_unpay_min] 5000",
+            "set [key=sales_merge_trade_time_source] 2", "set [key=sales_merge_pay_time_source] 0", "answer no", "click #btn_save", "click #btn_save",
+            "open TradeSplitRuleWindow", "set [key=sales_split_goods_max_num_offline] 500", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("div#unpay_min (display:none)", output);
+        Assert.Contains("ALERT 标记未付款的同名未合并的时间最多为4320分钟(3天)", output);
+        Assert.Equal(2, HostRunner.Count(output, "CONFIRM 确认合并订单的下单时间取最早,付款时间取最晚?"));
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.SysSetting.set [\"sales_merge_max_count\",\"200\",\"system\"]"));
+        Assert.Contains("CALL setting.SysSetting.set [\"order_check_warn_unpay_min\",\"60\",\"system\"]", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"sales_split_goods_max_num_offline\",\"400\",\"system\"]", output);
+    }
+
+    [Fact]
+    public void SmsSignatureNeedsAPurposeForAShopAndTemplatesAppendPlaceholders()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.SmsRule.getSignature': {'shop_id': 3, 'title': 'T', 'signature_purpose': 'P', 'content': 'c'},
+            'setting.Shop.getShopList': [{'id': 3, 'name': '店A'}, {'id': -1, 'name': '通用'}]}}"),
+            "open SignatureEditWindow 4", "set [field=signature_purpose]", "click #btn_save", "set [field=shop_id] -1", "dump #signature_purpose_div",
+            "click #options>btn", "click #btn_save",
+            "open TemplateEditWindow", "set [field=apply_shop] 1", "dump #template_use_scence_div", "set [field=title] T1", "click #options>btn", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 签名用途不能为空", output);
+        Assert.Contains("div#signature_purpose_div (display:none)", output);
+        Assert.Contains("CALL setting.strategy.SmsRule.updateSingature [4,\"{\\\"shop_id\\\":-1,\\\"title\\\":\\\"T\\\",\\\"signature_purpose\\\":\\\"\\\",\\\"signature_source\\\":\\\"\\\",\\\"content\\\":\\\"c{.\\\\u5e97\\\\u94fa\\\\u540d\\\\u79f0.}\\\"}\"]", output);
+        Assert.Contains("div#template_use_scence_div (display:block)", output);
+        Assert.Contains("CALL setting.strategy.SmsRule.insertTemplate [\"{\\\"title\\\":\\\"T1\\\",\\\"type\\\":0,\\\"display_name\\\":\\\"\\\",\\\"apply_shop\\\":1,", output);
+    }
 }
