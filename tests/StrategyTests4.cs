@@ -86,4 +86,30 @@ public class StrategyTests4
         Assert.Contains("div#template_use_scence_div (display:block)", output);
         Assert.Contains("CALL setting.strategy.SmsRule.insertTemplate [\"{\\\"title\\\":\\\"T1\\\",\\\"type\\\":0,\\\"display_name\\\":\\\"\\\",\\\"apply_shop\\\":1,", output);
     }
+
+    [Fact]
+    public void ShopPaidRulesRefuseAReversedRangeThenApplyTheSelectedRuleToAllShops()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.ShopPaidRule.query': [{'rec_id': 7, 'shop_id': 3, 'shop_name': '店A', 'comparator': 5, 'amount1': '10', 'amount2': '20'},
+            {'rec_id': 8, 'shop_id': 4, 'shop_name': '店B', 'comparator': 0, 'amount1': '5', 'amount2': ''}]}}"),
+            "open ShopPaidRuleWindow", "set #shop_paid_rule_list>tr[rec_id=7]>td>[field=amount2] 5", "click #btn_save",
+            "set #shop_paid_rule_list>tr[rec_id=7]>td>[field=amount2] 30", "click #btn_apply_selected", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 店铺[店A]金额设置有误", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.ShopPaidRule.save"));
+        Assert.Contains("CALL setting.strategy.ShopPaidRule.save [\"[]\",\"[{\\\"rec_id\\\":7,\\\"shop_id\\\":3,\\\"comparator\\\":5,\\\"amount1\\\":10.0,\\\"amount2\\\":30.0},{\\\"rec_id\\\":8,\\\"shop_id\\\":4,\\\"comparator\\\":5,\\\"amount1\\\":10.0,\\\"amount2\\\":30.0}]\",\"[]\"]", output);
+    }
+
+    [Fact]
+    public void StrategyRuleSetsRefuseAnEmptyNameAndSaveOnlyChangedRows()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.StrategyPolicy.getRuleSetList': [{'rec_id': 2, 'set_name': 'S1', 'type': 0}]}}"),
+            "open StrategyPolicyRuleSetWindow", "click #btn_new", "click #btn_save", "set #rule_set_list>tr[rec_id=2]>td>[field=set_name]", "click #btn_save",
+            "set #rule_set_list>tr[rec_id=2]>td>[field=set_name] S2", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 无修改", output);
+        Assert.Contains("ALERT 策略名不能为空", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.StrategyPolicy.saveRuleSet"));
+        Assert.Contains("CALL setting.strategy.StrategyPolicy.saveRuleSet [\"[{\\\"id\\\":2,\\\"name\\\":\\\"S2\\\",\\\"type\\\":0}]\"]", output);
+    }
 }
