@@ -112,4 +112,44 @@ public class StrategyTests4
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.StrategyPolicy.saveRuleSet"));
         Assert.Contains("CALL setting.strategy.StrategyPolicy.saveRuleSet [\"[{\\\"id\\\":2,\\\"name\\\":\\\"S2\\\",\\\"type\\\":0}]\"]", output);
     }
+
+    [Fact]
+    public void VirtualWarehouseSpecsAreDeletedBySelectionAndAddedWithAWarehouse()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.VirtualWarehouse.warehouseSpecQuery': [{'rec_id': 4, 'spec_no': 'S1'}],
+            'setting.strategy.VirtualWarehouse.virtualWarehouseSpecDelete': {'json_value': '1'}, 'goods.GoodsSpec.batchQuery': [{'rec_id': 9, 'spec_no': 'G9'}],
+            'goods.GoodsSpec.getAdapter': [{'spec_id': 9, 'spec_no': 'G9'}], 'setting.strategy.VirtualWarehouse.getVirtualWarehouseList': [{'id': 2, 'name': '虚仓'}]}}"),
+            "open VirtualWarehouseSpecWindow", "click #btn_del_spec", "check #spec_list>tr[rec_id=4]", "click #btn_del_spec",
+            "click #btn_add_spec", "click #btn_save", "check #goods_list>tr[rec_id=9]", "dblclick #goods_list>tr[rec_id=9]", "click #btn_save",
+            "set #virtual_warehouse_id 2", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择要删除的货品", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.virtualWarehouseSpecDelete [\"[4]\"]\nALERT 删除成功，已删除1条记录", output);
+        Assert.Contains("ALERT 请选择货品", output);
+        Assert.Contains("ALERT 请选择仓库", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.virtualWarehouseSpecAdd [2,\"[9]\"]\nCLOSE VirtualWarehouseSpecSelectWindow 1\nALERT 添加成功", output);
+    }
+
+    [Fact]
+    public void VirtualWarehouseCostShowsTheCostLogOfTheChosenGoods()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.VirtualWarehouse.queryGoodsCost': [{'rec_id': 5, 'spec_no': 'C5'}]}}"),
+            "open VirtualWarehouseSpecCostWindow", "check #all_goods_list>tr[rec_id=5]", "click #all_goods_list>tr[rec_id=5]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.orderLog [5,4]", output);
+    }
+
+    [Fact]
+    public void ReceiverAreasShowTheSavedProvincesFromTheLocalAreaTables()
+    {
+        var output = HostRunner.Run(D(@"{'local': {'province': [{'province_id': 1, 'name': '浙江'}, {'province_id': 2, 'name': '江苏'}],
+            'city': [{'city_id': 11, 'name': '杭州', 'province_id': 1}]},
+            'calls': {'setting.strategy.TradeReceiverAreaHandle.getLevel': [{'province_id': 1, 'city_id': 0, 'level': 1}]}}"),
+            "open TradeReceiverAreaWindow", "dump #area_tree", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.TradeReceiverAreaHandle.getLevel [1]", output);
+        Assert.Contains("option[value=1][level=1][p] {checked,collapsed} \"浙江\"\n        option[value=11][level=2] {checked,collapsed} \"杭州\"", output);
+        Assert.Contains("option[value=2][level=1] {collapsed} \"江苏\"", output);
+        Assert.Contains("ALERT 保存成功", output);
+    }
 }
