@@ -152,4 +152,21 @@ public class StrategyTests4
         Assert.Contains("option[value=2][level=1] {collapsed} \"江苏\"", output);
         Assert.Contains("ALERT 保存成功", output);
     }
+
+    [Fact]
+    public void ShopSkuPaidRulesCheckShopTimesAndDetailsBeforeSaving()
+    {
+        const string row = "set #shop_sku_paid_rule_list>tr:not([rec_id])>td>";
+        var output = HostRunner.Run(D(@"{'calls': {'setting.Shop.getShopList': [{'id': 1, 'name': '店A'}]}}"),
+            "open ShopSkuPaidRuleWindow", "click #btn_add", "click #btn_save", row + "[field=shop_list] 1", "click #btn_save",
+            row + "[field=start_time] 2026-05-01 00:00:00", row + "[field=end_time] 2026-04-01 00:00:00", "click #btn_save",
+            row + "[field=end_time] 2026-06-01 00:00:00", "click #btn_save", "click #btn_add", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择店铺", output);
+        Assert.Contains("ALERT 请填写开始时间", output);
+        Assert.Contains("ALERT 开始时间不能晚于结束时间", output);
+        Assert.Contains("ALERT 策略明细不能为空", output);
+        Assert.Contains("ALERT 请先保存修改", output);
+        Assert.DoesNotContain("CALL setting.strategy.ShopSkuPaidRule.save", output);
+    }
 }
