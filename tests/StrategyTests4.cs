@@ -169,4 +169,17 @@ public class StrategyTests4
         Assert.Contains("ALERT 请先保存修改", output);
         Assert.DoesNotContain("CALL setting.strategy.ShopSkuPaidRule.save", output);
     }
+
+    [Fact]
+    public void VirtualGoodsSpecPickerSearchesTheVirtualWarehousesStockByModeAndRefusesAnEmptyPick()
+    {
+        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.VirtualWarehouse.getWarehouseColumnList': [{'warehouse_id': 1, 'name': '主仓'}]}}"),
+            "open VirtualGoodsSpecSelectWindow {\"Multiple\": true, \"WithNumber\": true, \"virtualWarehouseId\": 2}", "click #btn_save",
+            "set #select_mode 2", "click #btn_search", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.getWarehouseColumnList [2]", output);
+        Assert.Contains("CALL sales.TradeQuery.querySpecByWarehouseIds [\"{\\\"warehouse_ids\\\":[1],\\\"warehouse_id\\\":0}\"]", output);
+        Assert.Contains("ALERT 请选择货品", output);
+        Assert.Contains("CALL wms.StockSpec.query [\"{\\\"defect\\\":false,\\\"warehouse_id\\\":1}\"]", output);
+    }
 }
