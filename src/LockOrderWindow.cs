@@ -14,7 +14,7 @@ namespace LorreZo.Control
         {
             // The detail and log grids are attached to their queries, so they follow the selected
             // lock order.
-            BindAttach(new Dictionary<string, string>
+            this.BindAttach(new Dictionary<string, string>
             {
                 {"#lock_order_detail_list","wms.StockLockOrder.getOrderDetail" },
                 {"#lock_order_log","wms.StockLockOrder.getPoLog"}

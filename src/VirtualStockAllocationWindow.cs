@@ -561,7 +561,7 @@ namespace LorreZo.Control
                 DB.Call("setting.strategy.VirtualWarehouse.deleteApiLockOrderDetail", args.specId, args.virWarehouseId);
             }
 
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
 
         }
 
@@ -924,7 +924,7 @@ namespace LorreZo.Control
             parameters.specId = goodsRow0.GetData("sys_spec_id", 0);
             parameters.button = false;
 
-            if (this.DoModal<VirtualStockAllocationWindow, VirtualWarehouseOrderObj>(null, parameters) == DialogResult.OK)
+            if (this.DoModal<VirtualStockAllocationWindow, VirtualWarehouseOrderObj>(null, parameters) == IDOK)
             {
                 OnLoadAllSku(args.e);
             }

@@ -15,8 +15,8 @@ namespace LorreZo.Control {
 			// The custom count columns and the spec property names are merged into one header map,
 			// which OnClickSearch passes to every stock query. It must be filled before the first
 			// search runs.
-			sellCountHeaders = this.LoadCustomCountName(".sell_count", true, true);				
-			var props = this.LoadCustomPropName(CustomAttrType.SPEC_PROP, "prop", "#prop");
+			sellCountHeaders = ControlUtils.LoadCustomCountName(this, ".sell_count", true, true);				
+			var props = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", "#prop");
 			sellCountHeaders.Append(props);
 			OnClickSearch();
 			// The allocation message stays visible unless the setting is present and equals 0. A
@@ -145,7 +145,7 @@ namespace LorreZo.Control {
 			virtualWarehouseOrderObj.orderId = -1;
 			virtualWarehouseOrderObj.virWarehouseName = row.Field("vir_warehouse_name").StringValue;
 			virtualWarehouseOrderObj.isUpdateStockMethod = true;
-			if(DoModal<VirtualWarehouseOrderEditWindow, VirtualWarehouseOrderObj>(null, virtualWarehouseOrderObj) == 1) {
+			if(DoModal(className: "VirtualWarehouseOrderEditWindow", initParams: virtualWarehouseOrderObj) == 1) {
 				Q("#all_goods_list").DbRefresh();				
 			}
 		}
@@ -329,7 +329,7 @@ namespace LorreZo.Control {
 
 		[Click("#btn_lock_strategy")]
 		void OnClickStockLimit() {
-			if(DoModal<VirtualWarehouseLockStrategyWindow, object>(null, new object()) == 1) {
+			if(DoModal(className: "VirtualWarehouseLockStrategyWindow", initParams: new object()) == 1) {
 			}
 		}
 	}

@@ -171,7 +171,7 @@ namespace LorreZo.Control
             GoodsSpecSelectParams p = new GoodsSpecSelectParams();
             p.Multiple = true;           
             //显示商品选择窗口
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) == LorreZo.Control.BaseWindow.IDOK)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) == IDOK)
             {
                 //add添加数据
                 addSpecList(p.SpecIds);

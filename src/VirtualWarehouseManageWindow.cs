@@ -224,7 +224,7 @@ namespace LorreZo.Control
             }
             // The shop list goes in the first argument and the distributor list stays null, so
             // only the shop side is updated.
-            using (DB.Protect(true))
+            using (DB.Protect(true, 180000))
             {
                 DB.Call("setting.strategy.VirtualWarehouse.updateVirtualWarehouseShop", listIntvalue, null, id);
             }
@@ -276,7 +276,7 @@ namespace LorreZo.Control
                     return;
                 }
             }
-            using (DB.Protect(true))
+            using (DB.Protect(true, 180000))
             {
                 // The mirror of modifyShop: the shop argument is null and only the distributor
                 // list is sent.

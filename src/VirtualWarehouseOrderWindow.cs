@@ -8,7 +8,7 @@ using CommonUtil;
 
 namespace LorreZo.Control
 {
-    [HTMLayout.Window(View = "setting/strategy/virtual_warehouse_order.html", Title = "虚拟仓单据", Style = Style.RESIZE_BOX | Style.MAXIMIZE_BOX | Style.MINIMIZE_BOX, Width = 1024, Height = 768)]
+    [HTMLayout.Window(View = "setting/strategy/virtual_warehouse_order.html", Title = "虚拟仓单据", Style = Style.WS_THICKFRAME | Style.WS_MAXIMIZEBOX | Style.WS_MINIMIZEBOX, Width = 1024, Height = 768)]
     class VirtualWarehouseOrderWindow : BaseWindow<Object>
     {
         private ErrorListWindow errorWin;
@@ -197,7 +197,7 @@ namespace LorreZo.Control
             // orderId 0 tells the edit window to create a new order; a non-zero id edits that
             // order.
             obj.orderId = 0;
-            int ret = DoModal<VirtualWarehouseOrderEditWindow, VirtualWarehouseOrderObj>(null, obj);
+            int ret = DoModal(className: "VirtualWarehouseOrderEditWindow", initParams: obj);
             if (ret == 1)
             {
                 Q("#warehouse_order_list").DbRefresh();
@@ -384,7 +384,7 @@ namespace LorreZo.Control
             int orderId = row.RecId();
             VirtualWarehouseOrderObj obj = new VirtualWarehouseOrderObj();
             obj.orderId = orderId;
-            int ret = DoModal<VirtualWarehouseOrderEditWindow, VirtualWarehouseOrderObj>(null, obj);
+            int ret = DoModal(className: "VirtualWarehouseOrderEditWindow", initParams: obj);
             if (ret == 1)
             {
                 //更新右侧列表
@@ -472,7 +472,7 @@ namespace LorreZo.Control
         }
     }
     //单据明细
-    [HTMLayout.Window(Title = "虚拟仓单据明细导出", View = "setting/strategy/virtual_warehouse_order_export.html", Style = Style.SIZE_BOX | Style.CAPTION | Style.SYSMENU, Width = 1600, Height =  1000)]
+    [HTMLayout.Window(Title = "虚拟仓单据明细导出", View = "setting/strategy/virtual_warehouse_order_export.html", Style = Style.WS_THICKFRAME | Style.WS_CAPTION | Style.WS_SYSMENU, Width = 1600, Height =  1000)]
     class VirtualWarehouseOrderDetailWindow : BaseWindow<bool>
     {
         public VirtualWarehouseOrderDetailWindow()

@@ -84,7 +84,7 @@ namespace LorreZo.Control
 				//需要传主仓id
 				WarehouseId = LDB.Cfg.Get("virtual_order_create_select_mode", 0) == 2 ? mainWarehouseId : 0
 			};
-			if (DoModal<VirtualGoodsSpecSelectWindow> (p) != DialogResult.OK)
+			if (DoModal(className: "VirtualGoodsSpecSelectWindow", initParams: p) != IDOK)
 				return;
 			List<int> SpecIds = p.SpecIds;
 			List<decimal> Numbers = p.Numbers;
@@ -307,7 +307,7 @@ namespace LorreZo.Control
 					BindArgs = new object[] { mainWarehouseIdList }
 
 				};
-				if (DoModal<WarehouseTextInputWindow> (new InputField[] { selectField }) != DialogResult.OK) {
+				if (DoModal<WarehouseTextInputWindow, InputField[]>(null, new InputField[] { selectField }) != IDOK) {
 					return false;
 				}
 				mainWarehouseId = selectField.Value;
@@ -437,7 +437,7 @@ namespace LorreZo.Control
 				return;
 			}
 			GoodsSuiteSelectParams p = new GoodsSuiteSelectParams ();
-			if (DoModal<GoodsSuiteSelectWindow> (p) == DialogResult.OK) {
+			if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p) == IDOK) {
 				List<GoodsSuiteBriefInfo> suiteInfoList = new List<GoodsSuiteBriefInfo> ();
 				List<decimal> numberList = new List<decimal> ();
 				suiteInfoList.Add (p.SuiteInfo);
