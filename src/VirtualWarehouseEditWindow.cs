@@ -73,7 +73,7 @@ namespace LorreZo.Control
             }
         }
 
-        [SelectChanged("##is_disabled")]
+        [SelectChanged("#is_disabled")]
         private void OnDisabledSelectChanged()
         {
             // Must-lock can be edited only while the warehouse is disabled; while it is enabled,
