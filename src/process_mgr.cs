@@ -689,7 +689,7 @@ namespace LorreZo.Control
                 param_.purchaseOrderNos = refreshNoList;
                 // type 3 is passed to the same queries and dialog used for this order kind.
                 param_.type = 3;
-                if (DoModal(className: "VirtualWarehouseAllocationStrategyWindow", initParams: param_) == 1)
+                if (DoModal<VirtualWarehouseAllocationStrategyWindow, VirtualWarehouseAllocationParams>(null, param_) == 1)
                 {
                     Alert("创建成功");
                     return;

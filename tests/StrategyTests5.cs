@@ -1,0 +1,87 @@
+using Xunit;
+
+// Virtual warehouse strategies (setting/strategy, st-5): the virtual warehouse manager and editor, the stock
+// allocation rules and their editor, ...
+public class StrategyTests5
+{
+    // Data files in single-quoted JSON; ` stands for a quote inside a JSON string (json_value answers).
+    static string J(string s) { return s.Replace("`", "\\\"").Replace("'", "\""); }
+
+    const string Virtuals = "'setting.strategy.VirtualWarehouse.warehouseQuery': [{'rec_id': 1, 'name': 'V1', 'warehouse_type': 0, 'priority': 10, 'is_disabled': 0},"
+        + " {'rec_id': 2, 'name': 'V2', 'warehouse_type': 1, 'priority': 20, 'is_disabled': 0}, {'rec_id': 3, 'name': 'V3', 'warehouse_type': 2, 'priority': 30, 'is_disabled': 1}]";
+
+    [Fact]
+    public void ManagerReordersWarehousesAndTheEditorSavesTheChangedWarehouse()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + Virtuals + ","
+            + "'setting.strategy.VirtualWarehouse.getWarehouseDetail': {'rec_id': 1, 'name': 'V1', 'warehouse_type': 0, 'is_disabled': 0, 'is_must_lock': 0, 'virtual_stock_sync': 0},"
+            + "'setting.strategy.VirtualWarehouse.getRelationWarehouseList': [{'rec_id': 5, 'sys_warehouse_id': 7, 'warehouse_name': '主仓', 'is_start_up': 1, 'is_release_stock': 0}]}}"),
+            "open VirtualWarehouseManageWindow", "check #warehouse_list > tr[rec_id=1]", "click #warehouse_list > tr[rec_id=1]",
+            "click #btn_movedown", "click #btn_save_priority",
+            "check #warehouse_list > tr[rec_id=1]", "click #btn_chg", "set [field=name] V1b", "answer no", "click #btn_save",
+            "answer yes", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.warehouseShopList [1]", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.updatePriority [\"[{\\\"rec_id\\\":2,\\\"priority\\\":10},{\\\"rec_id\\\":1,\\\"priority\\\":20}]\"]\nALERT 保存成功", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.getRelationWarehouseList [1]", output);
+        Assert.Contains("-> no\nALERT 请选择店铺", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.updateVirtualWarehouse [\"{\\\"name\\\":\\\"V1b\\\",\\\"warehouse_type\\\":0,", output);
+        Assert.Contains("\\\"warehouse_id\\\":1,\\\"setting_mask\\\":0}\",\"[]\"]\nCLOSE VirtualWarehouseEditWindow 1", output);
+    }
+
+    [Fact]
+    public void ManagerRefusesMovingDisabledWarehousesAndShopEditsOfOtherTypes()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + Virtuals + "}}"),
+            "open VirtualWarehouseManageWindow", "click #btn_chg", "check #warehouse_list > tr[rec_id=2]", "click #btn_movedown",
+            "click #modify_shop", "check #warehouse_list > tr[rec_id=1]", "click #modify_fx", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 选择的仓库无效,请重新选择!", output);
+        Assert.Contains("ALERT 已停用的虚拟仓不可移动！", output);
+        Assert.Contains("ALERT 该虚拟仓类型为分销类型，只能修改分销商", output);
+        Assert.Contains("ALERT 该虚拟仓类型为普通类型，只能修改店铺", output);
+        Assert.DoesNotContain("updatePriority", output);
+    }
+
+    [Fact]
+    public void NewWarehouseNeedsARealWarehouseAndADistributorWarehouseNeedsDistributors()
+    {
+        var output = HostRunner.Run("{}", "open VirtualWarehouseManageWindow", "click #btn_add", "set [field=name] V9",
+            "click #btn_save", "set #warehouse_type 1", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 虚拟仓最少对应一个实体仓", output);
+        Assert.Contains("ALERT 请选择分销商", output);
+        Assert.DoesNotContain("createVirtualWarehouse", output);
+    }
+
+    const string Allocation = "'setting.strategy.VirtualWarehouse.stockQueryAllocation': [{'rec_id': 4, 'rule_no': 'R4', 'rule_name': '规则4', 'mode': 0, 'is_disabled': 0}],"
+        + "'setting.strategy.VirtualWarehouse.getVirtualWarehouseTransfer': {'json_value': '{`1`:`V1`,`2`:`V2`}'},"
+        + "'setting.strategy.VirtualWarehouse.getBrandTransfer': {'json_value': '{`3`:`B3`}'},"
+        + "'setting.strategy.VirtualWarehouse.checkNoOrNameExist': {'json_value': 'false'},"
+        + "'setting.strategy.VirtualWarehouse.allocationCreate': {'json_value': '9'},"
+        + "'setting.strategy.VirtualWarehouse.getGoodsList': [{'spec_id': 11, 'spec_no': 'SP11', 'goods_name': 'G', 'spec_name': '红'}],"
+        + "'setting.strategy.VirtualWarehouse.getPurchaseSpecNum': [{'spec_id': 11, 'num': 10}],"
+        + "'goods.GoodsSpec.batchQuery': [{'rec_id': 11, 'spec_no': 'SP11', 'goods_name': 'G', 'spec_name': '红'}],"
+        + "'goods.GoodsSpec.getAdapter': [{'spec_id': 11, 'spec_no': 'SP11', 'goods_no': 'G1', 'goods_name': 'G', 'spec_name': '红'}]";
+
+    [Fact]
+    public void AllocationRuleIsCreatedWithItsPickedGoodsWithinTheirTotal()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + Virtuals + "," + Allocation + "}}"),
+            "open VirtualWarehouseAllocationWindow", "check #rule_list > tr[rec_id=4]", "click #rule_list > tr[rec_id=4]", "click #btn_disabled",
+            "click #btn_add", "click #btn_save", "set [field=rule_no] R5", "set [field=rule_name] 规则5", "click #btn_save",
+            "click #btn_add_spec", "check #goods_list > tr[rec_id=11]", "dblclick #goods_list > tr[rec_id=11]", "click #btn_save",
+            "set \"#goods_list > tr[data-spec_id=11] [field=num]\" 12", "set \"#goods_list > tr[data-spec_id=11] [field=warehouse_id]\" 2",
+            "set \"#goods_list > tr[data-spec_id=11] [field=priority]\" 1", "click #btn_save",
+            "set \"#goods_list > tr[data-spec_id=11] [field=num]\" 6", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.findAllocationRuleLog [4]", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.updateAllocationIsDisabled [1,\"[4]\"]", output);
+        Assert.Contains("ALERT 请输入规则编号", output);
+        Assert.Contains("ALERT 所有货品的【锁定数量】或【锁定比例】都为空,不允许保存", output);
+        Assert.Contains("ALERT 相同货品锁定数量和不能大于总数量", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.allocationCreate [\"{\\\"rule_no\\\":\\\"R5\\\",\\\"rule_name\\\":\\\"\\\\u89c4\\\\u52195\\\",\\\"mode\\\":0,\\\"range\\\":0,\\\"is_disabled\\\":0}\","
+            + "\"[{\\\"purchase_num\\\":\\\"10\\\",\\\"warehouse_id\\\":2,\\\"num\\\":\\\"6\\\",\\\"ratio\\\":\\\"\\\",\\\"priority\\\":\\\"1\\\",\\\"spec_id\\\":\\\"11\\\",\\\"rec_id\\\":0}]\",null,-1]\n"
+            + "CLOSE VirtualWarehouseAllocationStrategyWindow 1\nCALL setting.strategy.VirtualWarehouse.stockQueryAllocation", output);
+    }
+}
