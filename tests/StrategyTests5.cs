@@ -84,4 +84,49 @@ public class StrategyTests5
             + "\"[{\\\"purchase_num\\\":\\\"10\\\",\\\"warehouse_id\\\":2,\\\"num\\\":\\\"6\\\",\\\"ratio\\\":\\\"\\\",\\\"priority\\\":\\\"1\\\",\\\"spec_id\\\":\\\"11\\\",\\\"rec_id\\\":0}]\",null,-1]\n"
             + "CLOSE VirtualWarehouseAllocationStrategyWindow 1\nCALL setting.strategy.VirtualWarehouse.stockQueryAllocation", output);
     }
+
+    const string Orders = "'setting.strategy.VirtualWarehouse.virtualWarehouseOrderQueryStatus': [{'rec_id': 21, 'order_no': 'VO21', 'order_status': 20,"
+        + " 'pre_check_time': '2020-01-01 00:00:00', 'checked_time': ''}, {'rec_id': 22, 'order_no': 'VO22', 'order_status': 10}],"
+        + "'setting.strategy.VirtualWarehouse.findDiffNum': [{'order_no': 'VO21', 'spec_no': 'SP1', 'num': 5, 'diff_num': 2}],"
+        + "'setting.strategy.VirtualWarehouse.checkReleaseNumFormOrderId': {'json_value': 'false'},"
+        + "'setting.strategy.VirtualWarehouse.batchCheckOrderStockLimit': [{'order_no': 'VO21', 'spec_no': 'SP1', 'goods_name': 'G', 'virtual_warehouse_name': 'V1', 'limit_num': 3, 'out_num': 5}],"
+        + "'setting.strategy.VirtualWarehouse.deliveryOrder': [{'order_id': 22, 'order_no': 'VO22', 'error': '无明细'}]";
+
+    [Fact]
+    public void OrderCheckGoesThroughTheDifferenceAndLimitDialogsAndSubmitShowsFailures()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + Orders + "}}"),
+            "open VirtualWarehouseOrderWindow", "dump #warehouse_order_list > tr[rec_id=21] [field=pre_check_time]",
+            "check #warehouse_order_list > tr[rec_id=21]", "click #btn_check", "click #btn_reset",
+            "click #btn_check", "answer no", "click #btn_save",
+            "click #btn_check", "click #btn_save", "click #btn_cancel_limit",
+            "click #btn_check", "click #btn_save", "click #btn_to_limit",
+            "check #warehouse_order_list > tr[rec_id=22]", "click #btn_delivery", "dump", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.virtualWarehouseOrderQueryStatus [\"{\\\"status\\\":\\\"3\\\"}\"]", output);
+        Assert.Contains("td[field=pre_check_time] (background-color:red)", output);
+        Assert.Contains("CLOSE VirtualWarehouseTransferOrderDiff 1\n>", output);
+        Assert.Contains("是否确认要释放? -> no\n>", output);
+        Assert.Contains("CLOSE VirtualWarehouseStockLimitError 1\n>", output);
+        Assert.Contains("CLOSE VirtualWarehouseStockLimitError 1\nCALL setting.strategy.VirtualWarehouse.batchCheckOrder [\"[21]\",1]", output);
+        Assert.Equal(output.IndexOf("batchCheckOrder ["), output.LastIndexOf("batchCheckOrder ["));
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.deliveryOrder [\"[22]\"]\nOPEN ErrorListWindow", output);
+        Assert.Contains("无明细", output);
+    }
+
+    [Fact]
+    public void AutoTransferKeepsItsShareWithinAHundredAndNeedsUniquePriorities()
+    {
+        var output = HostRunner.Run(J("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`virtual_warehouse_stock_auto_transfer_percent`:`50`}'},"
+            + "'setting.strategy.VirtualWarehouse.queryVirtualWarehouseTransferSetting': [{'warehouse_id': 1, 'name': 'V1', 'can_transfer_in': 1, 'transfer_in_priority': 1,"
+            + " 'can_transfer_out': 0, 'transfer_out_priority': 0}, {'warehouse_id': 2, 'name': 'V2', 'can_transfer_in': 0, 'transfer_in_priority': 0, 'can_transfer_out': 0, 'transfer_out_priority': 0}]}}"),
+            "open VirtualWarehouseOrderWindow", "click #btn_auto_transfer", "set [key=virtual_warehouse_stock_auto_transfer_percent] 120", "click #btn_save",
+            "click #btn_sys_setting", "click #virtual_warehouse_list > tr[data-warehouse_id=2] [field=can_transfer_in]", "click #btn_save",
+            "set \"#virtual_warehouse_list > tr[data-warehouse_id=2] [field=transfer_in_priority]\" 1", "click #btn_save",
+            "set \"#virtual_warehouse_list > tr[data-warehouse_id=2] [field=transfer_in_priority]\" 2", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 调出上限为虚拟仓中可用数的比例不能大于100", output);
+        Assert.NotEqual(output.IndexOf("ALERT 启用的优先级大于0且不能重复！"), output.LastIndexOf("ALERT 启用的优先级大于0且不能重复！"));
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.updateTransferSetting [\"[{\\\"warehouseid\\\":2,\\\"transferinpriority\\\":2,\\\"transferoutpriority\\\":0,\\\"settingmask\\\":1}]\"]\nCLOSE VirtualWarehouseStockAutoTransferSetting 1", output);
+    }
 }
