@@ -129,4 +129,47 @@ public class StrategyTests5
         Assert.NotEqual(output.IndexOf("ALERT 启用的优先级大于0且不能重复！"), output.LastIndexOf("ALERT 启用的优先级大于0且不能重复！"));
         Assert.Contains("CALL setting.strategy.VirtualWarehouse.updateTransferSetting [\"[{\\\"warehouseid\\\":2,\\\"transferinpriority\\\":2,\\\"transferoutpriority\\\":0,\\\"settingmask\\\":1}]\"]\nCLOSE VirtualWarehouseStockAutoTransferSetting 1", output);
     }
+
+    const string Stock = "'setting.strategy.VirtualWarehouse.stockQuery': [{'rec_id': 31, 'vir_waerhouse_id': 1, 'vir_warehouse_name': 'V1', 'warehouse_id': 7, 'spec_id': 11, 'spec_no': 'SP11'},"
+        + " {'rec_id': 32, 'vir_waerhouse_id': 2, 'vir_warehouse_name': 'V2', 'warehouse_id': 7, 'spec_id': 12, 'spec_no': 'SP12'}],"
+        + "'setting.SysSetting.getBatch': {'json_value': '{}'},"
+        + "'goods.GoodsSpec.get': {'json_value': '{`spec_no`:`SP11`,`goods_no`:`G1`,`spec_code`:``,`goods_name`:`G`,`spec_name`:`红`}'},"
+        + "'setting.Warehouse.virtualWarehouseCorrEntity': [{'id': 7, 'name': '主仓'}],"
+        + "'setting.strategy.VirtualWarehouse.warehouseQuery': [{'rec_id': 1, 'name': 'V1'}, {'rec_id': 2, 'name': 'V2'}]";
+
+    [Fact]
+    public void StockShowsItsChangesByTabAndSavesTheAlarmStockOfTheRow()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + Stock + "}}"),
+            "open VirtualStockAvailableWindow", "check #all_goods_list > tr[rec_id=31]", "click #all_goods_list > tr[rec_id=31]",
+            "click #virtual_stock_change", "dump #spec_info", "click #bottom_tabs .strip > [panel=stock_out_change_list]", "close",
+            "click #virtual_stock_alert", "click #btn_save", "set [field=num] -1", "click #btn_save", "set [field=num] 5", "click #btn_save", "check #all_goods_list > tr[rec_id=31]",
+            "click #virtual_stock_alert", "set [field=num] 3", "check [field=other]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.changeHistoryQuery [\"{\\\"warehouse_id\\\":\\\"7\\\",\\\"virtual_warehouse_id\\\":1,\\\"spec_id\\\":11}\"]", output);
+        Assert.Contains("span[field=spec_no] \"SP11\"", output);
+        Assert.Contains("select#warehouse_list[field=warehouse_id][qp=warehouse_id] = 7", output);
+        Assert.Contains("\\\"src_order_type\\\":\\\"-1\\\",\\\"spec_id\\\":11,\\\"type\\\":2}\"]", output);
+        Assert.Contains("ALERT 请填写警戒库存", output);
+        Assert.Contains("ALERT 警戒库存应大于等于0", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.alarmStockChange [1,7,11,5]\nCLOSE VirtualStockAlertWindow 1", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.alarmStockChange [1,null,null,3]", output);
+    }
+
+    [Fact]
+    public void StockRowsOfTwoWarehousesAreRefusedTogetherAndDeleteShowsItsFailures()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + Stock + ", 'setting.SysSetting.get [`virtual_warehouse_allocation_calc`]': {'value': '0'},"
+            + "'setting.strategy.VirtualWarehouse.virtualStockDelete': [{'order_no': 'V1', 'order_name': 'SP11', 'error': '有未发货订单'}]}}"),
+            "open VirtualStockAvailableWindow", "dump #message", "click #virtual_stock_repair", "check #all_goods_list > tr[rec_id=31]", "check #all_goods_list > tr[rec_id=32]",
+            "click #virtual_stock_change", "click #virtual_stock_repair", "answer no", "click #virtual_stock_delete", "click #virtual_stock_delete", "dump", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("div#message", output);
+        Assert.Contains("ALERT 请选择货品！", output);
+        Assert.Contains("ALERT 请选择同一虚拟仓库存", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.virtualStockRepair [\"[31,32]\"]\nALERT 执行完毕!", output);
+        Assert.Contains("-> no\n>", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.virtualStockDelete [\"[31,32]\"]\nOPEN ErrorListWindow", output);
+        Assert.Contains("有未发货订单", output);
+    }
 }
