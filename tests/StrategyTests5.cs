@@ -172,4 +172,23 @@ public class StrategyTests5
         Assert.Contains("CALL setting.strategy.VirtualWarehouse.virtualStockDelete [\"[31,32]\"]\nOPEN ErrorListWindow", output);
         Assert.Contains("有未发货订单", output);
     }
+
+    [Fact]
+    public void AllocationRuleTakesTheGoodsOfThePickedOrdersOfOneKindOnly()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + Virtuals + "," + Allocation + ","
+            + "'purchase.PurchaseOrder.allocationPurchaseQuery': [{'rec_id': 41, 'purchase_no': 'PO41'}, {'rec_id': 42, 'purchase_no': 'PO42'}],"
+            + "'setting.strategy.VirtualWarehouse.queryPurchaseInAllocation': [{'order_id': 42, 'order_no': 'PO42', 'error': '已被其它策略使用'}],"
+            + "'setting.strategy.VirtualWarehouse.getPurchaseDifferentSpec': {'json_value': '[11]'}}}"),
+            "open VirtualWarehouseAllocationWindow", "click #btn_add", "click #btn_select_order",
+            "check #order_list > tr[rec_id=41]", "check #order_list > tr[rec_id=42]", "dblclick #order_list > tr[rec_id=42]", "close",
+            "click #btn_ok", "dump #src_order_no", "dump #goods_list > tr[data-spec_id=11] [field=purchase_num]", "click #btn_select_other_order", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL purchase.PurchaseOrder.allocationPurchaseQuery [\"{\\\"warehouse_type\\\":0,\\\"stockin_status\\\":\\\"0,1,5\\\",\\\"status\\\":\\\"40\\\"}\"]", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.queryPurchaseInAllocation [\"[41,42]\",null,0,\"[]\"]\nOPEN ErrorListWindow", output);
+        Assert.Contains("CLOSE VirtualWarehouseAllocationRelationOrderWindow 1\nCALL setting.strategy.VirtualWarehouse.getPurchaseDifferentSpec [null,\"[41]\",0]", output);
+        Assert.Contains("#src_order_no[field=purchase_id][readonly] = PO41", output);
+        Assert.Contains("td[field=purchase_num] \"10\"", output);
+        Assert.Contains("ALERT 采购单，其它入库单，调拨单，生产单只能绑定一种", output);
+    }
 }
