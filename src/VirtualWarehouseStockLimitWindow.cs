@@ -158,7 +158,7 @@ namespace LorreZo.Control
             }
         }
 
-        [EditValueChanged( "#goods_list > tr:not(.header):not(..lv_filter) > td[field = num]" ) ]
+        [EditValueChanged( "#goods_list > tr:not(.header):not(.lv_filter) > td[field = num]" ) ]
         void OnValueChanged( Element e )
         {
             // Only rows with this attribute are sent as changes on save.

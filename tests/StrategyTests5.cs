@@ -191,4 +191,45 @@ public class StrategyTests5
         Assert.Contains("td[field=purchase_num] \"10\"", output);
         Assert.Contains("ALERT 采购单，其它入库单，调拨单，生产单只能绑定一种", output);
     }
+
+    [Fact]
+    public void StockLimitsAreSavedAsAddedChangedAndDeletedRowsWithTheirVersion()
+    {
+        var output = HostRunner.Run(J("{'calls': {'setting.strategy.VirtualWarehouse.getStockLimitList': [{'rec_id': 51, 'spec_id': 11, 'virtual_warehouse_id': 1, 'spec_no': 'SP11', 'virtual_warehouse_name': 'V1', 'num': 5},"
+            + " {'rec_id': 52, 'spec_id': 12, 'virtual_warehouse_id': 1, 'spec_no': 'SP12', 'virtual_warehouse_name': 'V1', 'num': 6}],"
+            + "'setting.strategy.VirtualWarehouse.getVirtualWarehouseRelation': {'json_value': '{`1`:`V1`,`2`:`V2`}'},"
+            + "'setting.SysSetting.get [`virtual_warehouse_stock_limit_version_id`]': {'json_value': '`v3`'},"
+            + "'setting.SysSetting.get [`virtual_warehouse_stock_limit_begin_time`]': {'json_value': '`2026-12-01 00:00:00`'},"
+            + "'setting.SysSetting.get [`virtual_warehouse_stock_limit_end_time`]': {'json_value': '`2026-12-31 00:00:00`'},"
+            + "'setting.strategy.VirtualWarehouse.mineAllAvailable': [{'id': 1, 'name': 'V1'}, {'id': 2, 'name': 'V2'}],"
+            + "'goods.GoodsSpec.batchQuery': [{'rec_id': 13, 'spec_no': 'SP13'}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 13, 'spec_no': 'SP13'}],"
+            + "'setting.strategy.VirtualWarehouse.getStockLimitByGoods': [{'spec_id': 13, 'spec_no': 'SP13'}]}}"),
+            "open VirtualWarehouseOrderWindow", "click #btn_stock_limit", "set \"#goods_list > tr[rec_id=51] td[field=num]\" 8",
+            "click #btn_add_spec", "click .dd_search option[value=2]", "click #btn_ok",
+            "check #goods_list > tr[rec_id=13]", "dblclick #goods_list > tr[rec_id=13]", "click #btn_save",
+            "click #mnu_delete", "check #goods_list > tr[rec_id=52]", "click #mnu_delete", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.getStockLimitByGoods [\"[13]\",2]", output);
+        Assert.Contains("ALERT 请选择要删除的记录", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.saveVirtualWarehouseStockLimit [\"[{\\\"recid\\\":0,\\\"specid\\\":13,\\\"virtualwarehouseid\\\":2,\\\"num\\\":0,\\\"specno\\\":\\\"SP13\\\",\\\"name\\\":\\\"V2\\\"}]\","
+            + "\"[{\\\"recid\\\":51,\\\"specid\\\":11,\\\"virtualwarehouseid\\\":1,\\\"num\\\":8,\\\"specno\\\":\\\"SP11\\\",\\\"name\\\":\\\"V1\\\"}]\",\"[52]\",\"{\\\"version_id\\\":\\\"v3\\\",", output);
+        Assert.Contains("CLOSE VirtualWarehouseStockLimitWindow 1", output);
+    }
+
+    [Fact]
+    public void QueriesSendTheirFiltersAndTheCommonOrderIsLinkedToTheChosenWarehouse()
+    {
+        var output = HostRunner.Run(J("{'calls': {'goods.Suite.getStaWarehouseById': {'json_value': '`主仓`'},"
+            + "'setting.strategy.VirtualWarehouse.sysWarehouseRelationVirtualWarehouse': [{'id': 2, 'name': 'V2'}]}}"),
+            "open VirtualWarehouseAllocationLockWindow", "set #ct_from", "click #btn_search",
+            "open VirtualWarehouseStockAccountWindow", "set #start_day 2026-11-01", "set [qp=spec_no] SP1", "click #btn_search",
+            "open VirtualWarehouseStockLimitLogWindow",
+            "open VirtualWarehouseRelationCommonOrder {\"sysWarehouseId\": 7, \"orderIdList\": [3, 4]}", "dump #append_text", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Matches("CALL setting.strategy.VirtualWarehouse.stockQueryAllocationLock \\[\"{\\\\\"ct_to\\\\\":\\\\\"\\d{4}-\\d\\d-\\d\\d 23:59:59\\\\\"", output);
+        Assert.Matches("CALL setting.strategy.VirtualWarehouse.queryForecastSalesNum \\[\"{\\\\\"start_day\\\\\":\\\\\"2026-11-01\\\\\",\\\\\"spec_no\\\\\":\\\\\"SP1\\\\\"}\"\\]", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.queryLimitLogs []", output);
+        Assert.Contains("span#append_text \"主仓\"", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.setVirtualWarehouseRelationOrder [\"[3,4]\",2]", output);
+    }
 }
