@@ -232,4 +232,23 @@ public class StrategyTests5
         Assert.Contains("span#append_text \"主仓\"", output);
         Assert.Contains("CALL setting.strategy.VirtualWarehouse.setVirtualWarehouseRelationOrder [\"[3,4]\",2]", output);
     }
+
+    [Fact]
+    public void PlatformStockSyncKeepsLocksWithinTheWarehouseStockAndSavesTheRows()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + Stock + ", 'setting.SysSetting.get [`sys_api_virtual_stock_lock`]': {'value': '1'},"
+            + "'setting.strategy.VirtualWarehouse.stockQuery': [{'rec_id': 31, 'vir_waerhouse_id': 1, 'vir_warehouse_name': 'V1', 'spec_id': 11, 'now_lock_num': 100, 'purchase_num': 0, 'factory_num': 0}],"
+            + "'setting.strategy.VirtualWarehouse.queryApiLockOrderDetail': [{'rec_id': 61, 'shop_name': 'S1', 'goods_id': 'g1', 'spec_id': 's1', 'is_open': 1, 'lock_type': 0, 'lock_num': 30,"
+            + " 'purchase_num': 0, 'factory_num': 0, 'transfer_num': 0, 'assigned_num': 5, 'closed': '否', 'data_type': 0}]}}"),
+            "open VirtualStockAvailableWindow", "check #all_goods_list > tr[rec_id=31]", "dblclick #all_goods_list > tr[rec_id=31]",
+            "set \"#goods_list > tr[rec_id=61] td[field=lock_num]\" 120", "dump #goods_list > tr[rec_id=61] [field=can_use_num]", "click #btn_save",
+            "set \"#goods_list > tr[rec_id=61] td[field=lock_num]\" 40", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.queryApiLockOrderDetail [11,1,null]", output);
+        Assert.Contains("td[field=can_use_num].readonly \"115\"", output);
+        Assert.Contains("ALERT 锁定库存+转移数量超过可锁数量", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.changeApiLockOrderDetail [\"[{\\\"recid\\\":61,\\\"shopid\\\":0,\\\"apigoodsid\\\":\\\"g1\\\",\\\"apispecid\\\":\\\"s1\\\",\\\"virtualwarehouseid\\\":1,"
+            + "\\\"specid\\\":11,\\\"isopen\\\":1,\\\"locktype\\\":0,\\\"datatype\\\":0,\\\"locknum\\\":40.0,", output);
+        Assert.Contains("CLOSE VirtualStockAllocationWindow 1", output);
+    }
 }

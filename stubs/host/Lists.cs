@@ -120,7 +120,8 @@ namespace Host
             int.TryParse(e.GetAttribute("fixedrows"), out fixedRows);
             var kids = e.Children.ToList();
             var header = kids.Where((k, i) => i < fixedRows || k.ClassList.Contains("header")).ToList();
-            foreach (var k in kids.Except(header)) k.Remove();
+            // A table's tfoot (its totals row) stays where it is; the bound rows replace the others.
+            foreach (var k in kids.Except(header).Where(k => k.LocalName != "tfoot")) k.Remove();
             var heads = header.SelectMany(h => h.QuerySelectorAll("[field]")).ToList();
             var fields = heads.Select(c => c.GetAttribute("field")).ToList();
             // A list that names a row_template makes each row a copy of it, whose [field] elements take the row's values.
