@@ -23,7 +23,8 @@ namespace Host
                 return ret.IsValueType && ret != typeof(void) ? Activator.CreateInstance(ret) : null;
             if (ret == typeof(string)) return Data.Text(v);
             if (ret == typeof(bool)) return v is bool ? v : Data.Text(v) == "1";
-            if (ret == typeof(Array)) return ((IEnumerable)v).Cast<object>().Select(Data.Text).ToArray();
+            // A list of objects (such as a device list of {"id", "name"}) comes back as its dictionaries.
+            if (ret == typeof(Array)) return ((IEnumerable)v).Cast<object>().Select(x => x is IDictionary ? x : Data.Text(x)).ToArray();
             if (ret.IsValueType) return Convert.ChangeType(v, ret);
             return null;
         }
@@ -65,7 +66,8 @@ namespace Host
             var scope = selector == null ? new List<IElement> { w.Root } : Dom.QueryAll(w.Root, selector);
             foreach (var e in scope.SelectMany(s => Dom.WithSelf(s, "[required]"))) {
                 if (skipHidden && !Dom.Visible(e)) continue;
-                if (string.IsNullOrEmpty(Dom.ValueText(e))) { Console.WriteLine("INVALID " + e.LocalName + Dom.AttrText(e)); return false; }
+                // An <edit> holds its text as its value.
+                if (string.IsNullOrEmpty(e.LocalName == "edit" ? e.TextContent : Dom.ValueText(e))) { Console.WriteLine("INVALID " + e.LocalName + Dom.AttrText(e)); return false; }
             }
             return true;
         }
