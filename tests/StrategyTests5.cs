@@ -1,7 +1,8 @@
 using Xunit;
 
 // Virtual warehouse strategies (setting/strategy, st-5): the virtual warehouse manager and editor, the stock
-// allocation rules and their editor, ...
+// allocation rules with their editor and order picker, virtual warehouse orders with their check dialogs and auto
+// transfer, stock with its change, alarm and platform sync dialogs, stock limits, lock strategies and the queries.
 public class StrategyTests5
 {
     // Data files in single-quoted JSON; ` stands for a quote inside a JSON string (json_value answers).
@@ -250,5 +251,23 @@ public class StrategyTests5
         Assert.Contains("CALL setting.strategy.VirtualWarehouse.changeApiLockOrderDetail [\"[{\\\"recid\\\":61,\\\"shopid\\\":0,\\\"apigoodsid\\\":\\\"g1\\\",\\\"apispecid\\\":\\\"s1\\\",\\\"virtualwarehouseid\\\":1,"
             + "\\\"specid\\\":11,\\\"isopen\\\":1,\\\"locktype\\\":0,\\\"datatype\\\":0,\\\"locknum\\\":40.0,", output);
         Assert.Contains("CLOSE VirtualStockAllocationWindow 1", output);
+    }
+
+    [Fact]
+    public void LockStrategyNeedsANameAndAWarehouseAndSavesItsGoodsForSubmit()
+    {
+        var output = HostRunner.Run(J("{'calls': {" + Virtuals + ", 'setting.strategy.VirtualWarehouse.getMainWarehouseId': {'json_value': '[7]'},"
+            + "'setting.strategy.VirtualWarehouse.getLockStrategy': [{'rule_name': 'L5', 'virtual_warehouse_id': 2, 'start_time': '2026-12-20 00:00:00', 'end_time': '2026-12-30 00:00:00',"
+            + " 'remark': '', 'stop_free': 1, 'rule_status': 2}],"
+            + "'setting.strategy.VirtualWarehouse.getLockStrategyDetail': [{'rec_id': 71, 'spec_id': 11, 'spec_no': 'SP11', 'num': 4, 'warehouse_id': 7}]}}"),
+            "open VirtualWarehouseLockStrategyEditWindow 0", "click #btn_save", "set #rule_name L1", "click #btn_save",
+            "set #virtual_warehouse_id 2", "set #start_time 2026-12-20 00:00:00", "set #end_time 2026-12-30 00:00:00", "click #btn_save",
+            "open VirtualWarehouseLockStrategyEditWindow 5", "dump #end_time", "click #btn_save_submit", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("INVALID input[type=text]#rule_name", output);
+        Assert.Contains("ALERT 请指定仓库", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.lockStrategyInsertAndUpdate [0,2,\"L1\",\"[]\",\"[]\",\"2026-12-20 00:00:00\",\"2026-12-30 00:00:00\",\"\",0,0]", output);
+        Assert.Contains("#end_time[field=end_time] = 2026-12-30 00:00:00 {disabled}", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.lockStrategyInsertAndUpdate [5,2,\"L5\",\"[{\\\"specid\\\":11,\\\"locknum\\\":4,\\\"warehouseid\\\":7}]\",\"[]\",", output);
     }
 }
