@@ -84,7 +84,7 @@ namespace LorreZo.Control
 				//需要传主仓id
 				WarehouseId = LDB.Cfg.Get("virtual_order_create_select_mode", 0) == 2 ? mainWarehouseId : 0
 			};
-			if (DoModal(className: "VirtualGoodsSpecSelectWindow", initParams: p) != IDOK)
+			if (DoModal<VirtualGoodsSpecSelectWindow, VirtualGoodsSpecSelectParams>(null, p) != IDOK)
 				return;
 			List<int> SpecIds = p.SpecIds;
 			List<decimal> Numbers = p.Numbers;
