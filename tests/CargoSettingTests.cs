@@ -5,7 +5,6 @@ using Xunit;
 public class CargoSettingTests
 {
     // Data files are written with ' for " and, inside a json_value, ` for \"; expected calls use ` for \".
-    static string D(string s) { return s.Replace("`", "\\\"").Replace('\'', '"'); }
     static string E(string s) { return s.Replace("`", "\\\""); }
 
     const string Base = @"'setting.Warehouse.mine': [{'id': 1, 'name': '一号仓'}, {'id': 2, 'name': '二号仓'}],
@@ -20,7 +19,7 @@ public class CargoSettingTests
         all[0] = "open CargoSettingWindow";
         all[1] = "set [qp=warehouse_id] 1";
         script.CopyTo(all, 2);
-        return HostRunner.Run(D("{'calls': {" + Base + (calls == "" ? "" : ", " + calls) + "}}"), all);
+        return HostRunner.Run(HostRunner.Json("{'calls': {" + Base + (calls == "" ? "" : ", " + calls) + "}}"), all);
     }
     static string[] Zone(int id, params string[] then)
     {
@@ -267,7 +266,7 @@ public class CargoSettingTests
     [Fact]
     public void PositionsOfTheSelectedZonesArePrintedWithTheChosenTemplate()
     {
-        var output = HostRunner.Run(D(@"{'printers': ['P1'], 'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'printers': ['P1'], 'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'},
             'setting.WarehousePosition.queryZone': [{'rec_id': 11, 'zone_no': 'A', 'type': 2, 'warehouse_id': 1}, {'rec_id': 13, 'zone_no': 'B', 'type': 3, 'warehouse_id': 1}],
             'setting.WarehousePosition.getPrintDataCountByZoneId': {'json_value': '2'},
             'setting.PrintTemplate.getAvailableByType': [{'id': 7, 'title': 'T'}],

@@ -5,14 +5,13 @@ using Xunit;
 public partial class EmployeeSettingTests
 {
     // Data files are written with ' for " to keep them readable.
-    static string D(string json) { return json.Replace('\'', '"'); }
 
     const string Query = "'setting.Employee.query': [{'rec_id': 3, 'employee_no': 'E3', 'shortname': 'amy', 'fullname': 'Amy', 'mobile_no': '139'}, {'rec_id': 4, 'employee_no': 'E4', 'shortname': 'bob', 'fullname': 'Bob'}]";
 
     [Fact]
     public void EmployeesAreAddedWithTheirRolesEditedAndDeleted()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Query + @", 'setting.Employee.allPosition': [{'rec_id': 1, 'title': '经理'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Query + @", 'setting.Employee.allPosition': [{'rec_id': 1, 'title': '经理'}],
             'setting.Employee.getAdapter': {'rec_id': 3, 'employee_no': 'E3', 'shortname': 'amy', 'position_id': 1, 'roles_mask': '2', 'is_system_user': 0, 'is_disabled': 0, 'mobile_no': '139'},
             'setting.Employee.checkEmployeeIsDuty': {'json_value': 'false'}}}"),
             "open EmployeeManageWindow", "set [qp=shortname] am", "click #btn_search",
@@ -35,7 +34,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void ADisabledEmployeeWithDutiesIsSavedOnlyWhenTheDutiesMayGo()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Employee.getAdapter': {'rec_id': 3, 'employee_no': 'E3', 'shortname': 'amy', 'is_system_user': 0, 'is_disabled': 0},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Employee.getAdapter': {'rec_id': 3, 'employee_no': 'E3', 'shortname': 'amy', 'is_system_user': 0, 'is_disabled': 0},
             'setting.Employee.checkEmployeeIsDuty': {'json_value': 'true'}}}"),
             "open EmployeeEditWindow 3", "set [field=is_disabled] 1", "answer no", "click #btn_save", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -44,7 +43,7 @@ public partial class EmployeeSettingTests
         Assert.Contains("-> yes\nCALL setting.Employee.clearEmployeeDuty [3]\nCALL setting.Employee.insertOrUpdate [3,", output);
 
         // A system user's form is locked except for its disabled switch.
-        output = HostRunner.Run(D(@"{'calls': {'setting.Employee.getAdapter': {'rec_id': 1, 'employee_no': 'sys', 'is_system_user': 1, 'is_disabled': 0}}}"),
+        output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Employee.getAdapter': {'rec_id': 1, 'employee_no': 'sys', 'is_system_user': 1, 'is_disabled': 0}}}"),
             "open EmployeeEditWindow 1", "dump #employee", "quit");
         Assert.Contains("  div {disabled}", output);
         Assert.Contains("input[type=checkbox][field=is_disabled] = false", output);
@@ -53,7 +52,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void DepartmentsAreAddedRenamedDeletedAndRestored()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Query + @", 'setting.Employee.insertOrUpdateDepartment': {'json_value': '12'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Query + @", 'setting.Employee.insertOrUpdateDepartment': {'json_value': '12'},
             'setting.Employee.queryDepartment': [{'rec_id': 20, 'title': '旧部门'}]}}"),
             "open EmployeeManageWindow", "click #btn_em_del_department",
             "click #btn_em_add_department", "set option[edit]>edit 全部", "key option[edit]>edit Enter",
@@ -80,7 +79,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void DeletedEmployeesAreRestoredWithTheirRightsChecked()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Query + @"}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Query + @"}}"),
             "open EmployeeManageWindow", "click #btn_deleted", "check #employee_table_detail tr[rec_id=3]", "check #employee_table_detail tr[rec_id=4]",
             "answer no", "click #btn_restore", "click #btn_restore", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -93,7 +92,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void PositionsAreAddedEditedAndDeletedFromTheEmployeeForm()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Employee.allPosition': [{'rec_id': 1, 'title': '经理', 'level': 2}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Employee.allPosition': [{'rec_id': 1, 'title': '经理', 'level': 2}],
             'setting.Employee.getPosition': {'title': '总监', 'level': 1}}}"),
             "open EmployeeEditWindow 0", "click #btn_add_position", "click #btn_modify",
             "click #btn_new_position", "set edit:not([filter]) 主管", "set edit[filter] 3a", "click #btn_ok",
@@ -113,7 +112,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void ChangingOnesOwnMobileNeedsTheOldThenTheNewNumberVerified()
     {
-        var output = HostRunner.Run(D(@"{'login': {'uid': 3, 'username': 'amy'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'login': {'uid': 3, 'username': 'amy'},
             'calls': {'setting.Employee.getAdapter': {'rec_id': 3, 'employee_no': 'E3', 'shortname': 'amy', 'mobile_no': '139', 'is_check_mobile': 1, 'is_system_user': 0, 'is_disabled': 0}}}"),
             "open EmployeeEditWindow 3", "set [field=mobile_no] 137", "set [field=fullname] Amy", "dump #phone", "click #btn_confirm",
             "click #btn_send", "wait 2000", "dump #btn_send", "set #authcode 1234", "click #btn_confirm",
@@ -130,7 +129,7 @@ public partial class EmployeeSettingTests
         Assert.Equal(2, HostRunner.Count(output, "OPEN EmployeeEditAuthWindow"));
 
         // Another employee's new number is only confirmed; refused, the old one comes back.
-        output = HostRunner.Run(D(@"{'login': {'uid': 7, 'username': 'boss'},
+        output = HostRunner.Run(HostRunner.Json(@"{'login': {'uid': 7, 'username': 'boss'},
             'calls': {'setting.Employee.getAdapter': {'rec_id': 3, 'mobile_no': '139', 'is_check_mobile': 1, 'is_system_user': 0, 'is_disabled': 0}}}"),
             "open EmployeeEditWindow 3", "set [field=mobile_no] 137", "answer no", "set [field=fullname] Amy", "dump [field=mobile_no]", "quit");
         Assert.Contains("CONFIRM 修改之后，该用户下次登录时需要重新验证 -> no", output);
@@ -141,7 +140,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void TheEmployeePickersReturnTheChosenEmployees()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Query + @"}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Query + @"}}"),
             "open CurrentObjectMapWindow {}", "click #btn_add_employee", "click #btn_ok", "check #employee_table_detail tr[rec_id=4]",
             "dblclick #employee_table_detail tr[rec_id=4]", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -150,7 +149,7 @@ public partial class EmployeeSettingTests
         Assert.Contains(",4]", output);
 
         // Several employees: picked rows go to the chosen list once each; a disabled one is refused.
-        output = HostRunner.Run(D(@"{'calls': {" + Query + @", 'setting.Employee.getEmployeeInfoByIdList': [{'rec_id': 3, 'employee_no': 'E3', 'shortname': 'amy'}],
+        output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Query + @", 'setting.Employee.getEmployeeInfoByIdList': [{'rec_id': 3, 'employee_no': 'E3', 'shortname': 'amy'}],
             'setting.Employee.checkEmployeeIsDisabled [\'[3,4]\']': {'json_value': 'true'}, 'setting.Employee.checkEmployeeIsDisabled': {'json_value': 'false'}}}"),
             "open EmployeeMultiSelectWindow {\"Multiple\":true,\"initEmployeeIds\":[3]}", "check #employee_table_detail tr[rec_id=4]", "click #btn_ok", "click #btn_ok",
             "dump #employee_select_list", "click #btn_save", "click #btn_delete", "click #btn_save", "quit");

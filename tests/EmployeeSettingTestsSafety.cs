@@ -8,7 +8,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void EmployeeRightsShowTheirTabsAndSetAccountsGroupsAndQuotedRights()
     {
-        var output = HostRunner.Run(D(@"{'login': {'uid': 1, 'username': 'admin'}, 'calls': {" + Employees + @",
+        var output = HostRunner.Run(HostRunner.Json(@"{'login': {'uid': 1, 'username': 'admin'}, 'calls': {" + Employees + @",
             'setting.Employee.getAutoAuthByEmpId': {'json_value': '{\'shop_auto_auth\': true, \'warehouse_auto_auth\': false}'},
             'setting.LoginAccount.getByUser': [{'rec_id': 8, 'account': 'amy'}], 'setting.EmployeeRightGroup.all': [{'rec_id': 5, 'title': '仓管组'}, {'rec_id': 6, 'title': '财务组'}],
             'setting.Employee.getAdapter': {'rec_id': 1, 'mobile_no': '139'}, 'setting.EmployeeRights.getRights': [{'right_code': 'stock_query', 'is_denied': 0, 'is_group': 1}],
@@ -39,7 +39,7 @@ public partial class EmployeeSettingTests
         Assert.Contains("CALL system.Core.extraAuthByMobile [\"4321\",0]\nCLOSE EmployeeEditAuthWindow 1\nCALL setting.EmployeeRights.resetDecodeLimit [3]\nALERT 重置成功！", output);
 
         // Saving sends only the switches that differ from those loaded, then stays disabled until rights are loaded again.
-        output = HostRunner.Run(D(@"{'calls': {" + Employees + @", 'setting.SysSetting.get [\'gift_rule_shop_role_control\']': {'json_value': 'true'}}}"),
+        output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Employees + @", 'setting.SysSetting.get [\'gift_rule_shop_role_control\']': {'json_value': 'true'}}}"),
             "open EmployeeRightWindow", "click #btn_save", "check #employee_list tr[rec_id=3]", "set #shop_auto_auth 1", "set #gift_rule_shop_role_control 0",
             "set #warehouse_auto_auth 0", "click #btn_save", "dump #btn_save", "quit");
         Assert.Contains("> click #btn_save\nALERT 请选择员工", output);
@@ -52,7 +52,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void RightGroupsAreAddedFilledAndSaved()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Employees + @", 'setting.EmployeeRightGroup.insert [\'仓管组\']': {'json_value': '7'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Employees + @", 'setting.EmployeeRightGroup.insert [\'仓管组\']': {'json_value': '7'},
             'setting.EmployeeRightGroup.insert [\'财务组\']': {'json_value': '8'},
             'setting.EmployeeRightGroup.getAutoAuthByGroupId': {'json_value': '{\'shop_auto_auth\': false, \'warehouse_auto_auth\': true}'},
             'setting.EmployeeRightGroup.getEmployeeList': [{'rec_id': 3, 'employee_no': 'E3', 'fullname': 'Amy'}],
@@ -90,7 +90,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void OpenApiKeysAreCreatedEditedResetAndDeleted()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.OpenApi.all': [{'rec_id': 5, 'key': 'k5', 'name': 'n5'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.OpenApi.all': [{'rec_id': 5, 'key': 'k5', 'name': 'n5'}],
             'setting.OpenApi.get': {'rec_id': 5, 'key': 'k5', 'name': 'n5', 'is_disabled': 0, 'remark': ''}, 'setting.OpenApi.get [9]': [],
             'setting.OpenApi.create': {'json_value': '\'S-NEW\''}, 'setting.OpenApi.resetSecret': {'json_value': '\'S-RESET\''}}}"),
             "open OpenApiWindow", "click #btn_modify_api", "click #btn_new_api", "click #btn_save", "set [field=key] k6", "set [field=name] 对接", "click #btn_save",
@@ -119,7 +119,7 @@ public partial class EmployeeSettingTests
             + "\\'#risk1\\': {\\'risk_type\\': 1, \\'operate_type\\': 1, \\'name\\': \\'未开启安全登录\\', \\'setting_key\\': \\'login_enable_ip_control\\'}, "
             + "\\'#risk2\\': {\\'risk_type\\': 2, \\'operate_type\\': 0, \\'name\\': \\'允许弱密码\\', \\'setting_key\\': \\'login_weak_pwd\\'}, "
             + "\\'#risk3\\': {\\'risk_type\\': 3, \\'operate_type\\': 2, \\'name\\': \\'异常登录\\', \\'setting_key\\': \\'\\'}}";
-        var output = HostRunner.Run(D(@"{'calls': {'system.Core.buildUrl': {'json_value': '\'http://erp.local/security/center/show\''},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'system.Core.buildUrl': {'json_value': '\'http://erp.local/security/center/show\''},
             'setting.LoginSafe.systemRiskBriefInfo': {'json_value': '" + risks + @"'}}}"),
             "open SecurityCenterWindow", "click .risk_project_button", "dump #risk_project", "dump #high_risk_count", "answer no", "click #risk1_button", "click #risk2_button",
             "click #risk3_button", "open DataTrendWindow", "open DataTrackWindow", "quit");
@@ -142,7 +142,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void LoginSafetyKeepsIpAndAccountWhitelistsAndRefusesBadAddresses()
     {
-        var output = HostRunner.Run(D(@"{'login': {'uid': 3, 'username': 'amy'}, 'calls': {'setting.SysSetting.get [\'login_enable_ip_control\']': {'value': '0'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'login': {'uid': 3, 'username': 'amy'}, 'calls': {'setting.SysSetting.get [\'login_enable_ip_control\']': {'value': '0'},
             'system.Core.getMyIP': {'json_value': '\'10.0.0.2\''}, 'setting.LoginSafe.allIpWhitelist': [{'rec_id': 1, 'ip': '10.0.0.1', 'is_disabled': 0}],
             'setting.LoginSafe.getIpWhitelist': {'ip_min': '10.0.0.1', 'ip_max': '10.0.0.9', 'is_disabled': 1, 'remark': '办公室'},
             'setting.LoginSafe.allUserWhitelist': [{'rec_id': 3, 'employee_id': 3, 'shortname': 'amy'}],
@@ -179,7 +179,7 @@ public partial class EmployeeSettingTests
     [Fact]
     public void LoginAccountsArePasswordedDisabledAndMadeInBatches()
     {
-        var output = HostRunner.Run(D(@"{'login': {'uid': 3, 'username': 'amy'}, 'calls': {" + Employees + @",
+        var output = HostRunner.Run(HostRunner.Json(@"{'login': {'uid': 3, 'username': 'amy'}, 'calls': {" + Employees + @",
             'setting.LoginAccount.all': [{'rec_id': 1, 'account': 'admin', 'employee_id': 1}, {'rec_id': 8, 'account': 'bob', 'employee_id': 4}],
             'setting.LoginAccount.getByRecIdAdapter': {'rec_id': 8, 'account': 'bob2', 'employee_id': 4},
             'setting.Employee.allPerson': [{'id': 3, 'name': 'amy'}, {'id': 4, 'name': 'bob'}],

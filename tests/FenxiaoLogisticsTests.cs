@@ -5,7 +5,6 @@ using Xunit;
 public class FenxiaoLogisticsTests
 {
     // JSON written with ' for " and ` for an escaped quote inside a string.
-    static string J(string s) { return s.Replace("`", "\\\"").Replace('\'', '"'); }
 
     const string Supplier = "'local': {'config': [{'key': 'fx_role_mask', 'value': '1'}]}, ";
     const string Area = "'setting.strategy.LogisticsFee.parseArea': {'json_value': '`北京,天津`'}, ";
@@ -19,7 +18,7 @@ public class FenxiaoLogisticsTests
 
     static string Run(string calls, params string[] script)
     {
-        var output = HostRunner.Run(J("{" + Supplier + "'calls': {" + calls.TrimEnd(' ', ',') + "}}"), script);
+        var output = HostRunner.Run(HostRunner.Json("{" + Supplier + "'calls': {" + calls.TrimEnd(' ', ',') + "}}"), script);
         Assert.DoesNotContain("\nERROR", output);
         return output;
     }
@@ -205,7 +204,7 @@ public class FenxiaoLogisticsTests
     [Fact]
     public void LegacyRegionViewEditsTheFeeOfTheChosenRegion()
     {
-        var output = HostRunner.Run(J("{" + Regions + "'calls': {'fenxiao.logistics.FenxiaoLogisticsFee.query': ["
+        var output = HostRunner.Run(HostRunner.Json("{" + Regions + "'calls': {'fenxiao.logistics.FenxiaoLogisticsFee.query': ["
             + "{'postage_id': 11, 'logistics_id': 5, 'main_logistics_id': -1, 'logistics_name': '顺丰', 'is_inherit': 0, 'weight_begin': 0, 'weight_end': 0, 'first_weight': 1, 'first_fee': 10, 'additional_weight': 1, 'additional_fee': 2},"
             + "{'postage_id': 12, 'logistics_id': 0, 'main_logistics_id': 0, 'logistics_name': '默认', 'is_inherit': 1, 'weight_begin': 0, 'weight_end': 0, 'first_weight': 1, 'first_fee': 8, 'additional_weight': 1, 'additional_fee': 1}], "
             + "'fenxiao.logistics.FenxiaoLogisticsFee.get': {'json_value': '{`rec_id`: 11, `logistics_id`: 5, `trunc_mode`: 1, `weight_detail`: [{`weight_begin`: 0, `weight_end`: 0, `first_weight`: 1, `first_fee`: 10, `additional_weight`: 1, `additional_fee`: 2}]}'}, "

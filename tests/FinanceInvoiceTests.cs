@@ -7,7 +7,6 @@ using Xunit;
 public class FinanceInvoiceTests
 {
     // Data files are written with ' for " and, inside a json_value, ` for \".
-    static string D(string s) { return s.Replace("`", "\\\"").Replace('\'', '"'); }
 
     const string Rights = "'setting.EmployeeRights.hasRight': [{'json_value': 'true'}]";
     const string MgrBase = Rights + ", 'finance.invoice.InvoiceOrder.getWaitFlushRedInvoiceCount': [{'json_value': '3'}],"
@@ -16,7 +15,7 @@ public class FinanceInvoiceTests
 
     static string Mgr(string calls, params string[] script)
     {
-        return HostRunner.Run(D("{'calls': {" + MgrBase + (calls == "" ? "" : ", " + calls) + "}}"), new[] { "open InvoiceMgrWindow" }.Concat(script).ToArray());
+        return HostRunner.Run(HostRunner.Json("{'calls': {" + MgrBase + (calls == "" ? "" : ", " + calls) + "}}"), new[] { "open InvoiceMgrWindow" }.Concat(script).ToArray());
     }
 
     [Fact]
@@ -60,7 +59,7 @@ public class FinanceInvoiceTests
         Assert.Contains("li#mnu_flush_red {disabled}", red);
         Assert.Contains("li#mnu_re_upload {disabled}", red);
 
-        var norights = HostRunner.Run(D("{'calls': {" + MgrBase.Replace("'true'", "'false'") + "}}"),
+        var norights = HostRunner.Run(HostRunner.Json("{'calls': {" + MgrBase.Replace("'true'", "'false'") + "}}"),
             "open InvoiceMgrWindow", "check #invoice_list > tr[rec_id=5]", "popup #invoice_menu", "dump #mnu_send_email", "dblclick #invoice_list > tr[rec_id=5]", "quit");
         Assert.Equal(2, HostRunner.Count(norights, "ALERT 没有增值税普票电子发票权限"));
         Assert.Contains("li#mnu_send_email {disabled}", norights);
@@ -144,7 +143,7 @@ public class FinanceInvoiceTests
 
     static string Editor(string calls, params string[] script)
     {
-        return HostRunner.Run(D("{'calls': {" + Trade + (calls == "" ? "" : ", " + calls) + "}}"),
+        return HostRunner.Run(HostRunner.Json("{'calls': {" + Trade + (calls == "" ? "" : ", " + calls) + "}}"),
             new[] { "open InvoiceWindow {\"TradeId\": 11}" }.Concat(script).ToArray());
     }
 
@@ -194,7 +193,7 @@ public class FinanceInvoiceTests
     [Fact]
     public void EditorPicksTheSourceOrderOfAMergedTradeAndAPayerFromTheList()
     {
-        var output = HostRunner.Run(D("{'calls': {" + Rights + ", 'finance.invoice.InvoiceOrder.getTradeDimension': [{'json_value': '1'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Rights + ", 'finance.invoice.InvoiceOrder.getTradeDimension': [{'json_value': '1'}],"
             + " 'finance.invoice.InvoiceOrder.getTradeTidList': [{'rec_id': 1, 'src_tid': 'T1', 'platform_id': 1}, {'rec_id': 2, 'src_tid': 'T2', 'platform_id': 3}],"
             + " 'finance.invoice.InvoiceOrder.makeInvoiceByTid': [{'json_value': '{`shop_id`:2,`dimension`:1,`invoice_id`:5,`detail_list`:[]}'}],"
             + " 'finance.invoice.Payer.query': [{'rec_id': 9, 'payer_name': '丙公司'}],"
@@ -213,7 +212,7 @@ public class FinanceInvoiceTests
     [Fact]
     public void AnIssuedInvoiceOpensReadOnlyWithItsDetails()
     {
-        var output = HostRunner.Run(D("{'calls': {" + Rights + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Rights + ","
             + " 'finance.invoice.InvoiceOrder.getInvoiceForAdapter': [{'json_value': '{`trade_id`:11,`shop_id`:2,`invoice_mask`:0,`dimension`:0,`status`:60,`payer_name`:`丁`,`trade_no`:`JY11`,`invoice_type`:3,`invoice_kind`:2}'}],"
             + " 'finance.invoice.InvoiceOrder.getInvoiceOrderDetail': [{'rec_id': 70, 'trade_id': 11, 'platform_id': 0, 'share_amount': 0, 'tid': 'T1', 'item_name': '杯子', 'num': 1, 'tax_rate': '0.13', 'platform_discount': 0, 'invoice_mask': 0, 'spec_id': 4, 'post_amount': 0}]}}"),
             "open InvoiceWindow {\"InvoiceId\": 5, \"platformType\": 402}", "dump", "quit");
@@ -246,7 +245,7 @@ public class FinanceInvoiceTests
     [Fact]
     public void PayeesAreCreatedCopiedAsNewEditedAndDeleted()
     {
-        var output = HostRunner.Run(D("{'calls': {'finance.invoice.Payee.query': [{'rec_id': 3, 'payee_name': '甲公司'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.invoice.Payee.query': [{'rec_id': 3, 'payee_name': '甲公司'}],"
             + " 'finance.invoice.Payee.get': {'rec_id': 3, 'payee_name': '甲公司', 'register_no': '9133', 'operator_name': '张三'}}}"),
             "open InvoicePayeeMgrWindow", "click #btn_new", "click #btn_save", "set [field=payee_name] 乙", "set [field=register_no] 9144",
             "set [field=operator_name] 赵", "click #btn_save", "click #btn_copy", "check #payee_list > tr[rec_id=3]", "click #mnu_copy", "click #btn_save",
@@ -265,7 +264,7 @@ public class FinanceInvoiceTests
     public void PayersAreKeptInTheirListAndFilledIntoTheInvoicesPayerForm()
     {
         const string List = "'finance.invoice.Payer.query': [{'rec_id': 9, 'payer_name': '丙公司'}, {'rec_id': 10, 'payer_name': '丁'}]";
-        var output = HostRunner.Run(D("{'calls': {" + List + ", 'finance.invoice.Payer.get': {'rec_id': 9, 'business_type': 2, 'payer_name': '丙公司'}}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + List + ", 'finance.invoice.Payer.get': {'rec_id': 9, 'business_type': 2, 'payer_name': '丙公司'}}}"),
             "open InvoicePayerMgrWindow", "dump #btn_select", "click #btn_new", "click #btn_save", "set [field=payer_name] 戊", "click #btn_save",
             "check #payer_list > tr[rec_id=9]", "dblclick #payer_list > tr[rec_id=9]", "click #btn_save", "check #payer_list > tr[rec_id]", "answer no", "click #btn_delete", "click #btn_delete", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -279,7 +278,7 @@ public class FinanceInvoiceTests
         Assert.Equal(1, HostRunner.Count(output, "CALL finance.invoice.Payer.delete [\"[9,10]\"]"));
 
         // The payer form of an order: filled from a payer picked in the list, confirmed once its name is given.
-        var info = HostRunner.Run(D("{'calls': {" + List + ", 'finance.invoice.Payer.get': [{'json_value': '{`business_type`:2,`payer_name`:`丙公司`,`payer_register_no`:`9150`,`payer_email`:`c@d.e`}'}]}}"),
+        var info = HostRunner.Run(HostRunner.Json("{'calls': {" + List + ", 'finance.invoice.Payer.get': [{'json_value': '{`business_type`:2,`payer_name`:`丙公司`,`payer_register_no`:`9150`,`payer_email`:`c@d.e`}'}]}}"),
             "open InvoicePayerInfoWindow {\"payerId\": 0}", "click #btn_confirm", "click #btn_select", "click #btn_select",
             "check #payer_list > tr[rec_id=9]", "dblclick #payer_list > tr[rec_id=9]", "dump #payer_info", "click #btn_confirm", "quit");
         Assert.DoesNotContain("ERROR", info);
@@ -293,7 +292,7 @@ public class FinanceInvoiceTests
     [Fact]
     public void ProvidersAreEditedWithTheirPlatformsRulesAndAuthorization()
     {
-        var output = HostRunner.Run(D("{'calls': {'finance.invoice.InvoiceProvider.query': [{'rec_id': 8, 'provider_name': '诺诺', 'platform_type': 405}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.invoice.InvoiceProvider.query': [{'rec_id': 8, 'provider_name': '诺诺', 'platform_type': 405}],"
             + " 'finance.invoice.InvoiceProvider.get': {'rec_id': 8, 'provider_name': '诺诺', 'platform_type': 405, 'invoice_kind': 2, 'is_disabled': 0,"
             + " 'app_key': '{`key`:`k1`,`key_secret`:`s1`,`session`:`*****`}'},"
             + " 'finance.invoice.InvoiceProvider.getAppKeyJsonFromPlatform': [{'json_value': '`{}`'}],"
@@ -319,7 +318,7 @@ public class FinanceInvoiceTests
     [Fact]
     public void ShopInvoiceSettingsAreCreatedEditedAndDeleted()
     {
-        var output = HostRunner.Run(D("{'calls': {'finance.invoice.InvoiceSetting.query': [{'rec_id': 4, 'shop_name': '天猫店'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.invoice.InvoiceSetting.query': [{'rec_id': 4, 'shop_name': '天猫店'}],"
             + " 'finance.invoice.InvoiceSetting.get': [{'rec_id': 4, 'shop_id': 2, 'goods_ratio': '1', 'freight_ratio': '0.5'}],"
             + " 'setting.Shop.mine': [{'rec_id': 2, 'name': '天猫店'}], 'setting.SysSetting.get': {'value': '1'}}}"),
             "open InvoiceSettingWindow", "click #btn_modify", "click #btn_delete", "click #btn_new", "set [field=shop_id] 2", "set [field=goods_ratio] 0.9", "click #btn_save",
@@ -339,7 +338,7 @@ public class FinanceInvoiceTests
     public void RawInvoicesAreAskedForByTheFirstHundredOrderNumbers()
     {
         var tids = string.Join(";", Enumerable.Range(1, 101).Select(i => "T" + i));
-        var output = HostRunner.Run(D("{'calls': {" + MgrBase + ", 'setting.SysSetting.get': {'value': '1'}, 'setting.Shop.mine': [{'rec_id': 2, 'name': '天猫店'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + MgrBase + ", 'setting.SysSetting.get': {'value': '1'}, 'setting.Shop.mine': [{'rec_id': 2, 'name': '天猫店'}]}}"),
             "open InvoiceMgrWindow", "click #btn_raw_invoice", "click #btn_save", "set #shop_id 2", "set [field=tids_separator] 4",
             "set #src_tids " + tids, "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -352,7 +351,7 @@ public class FinanceInvoiceTests
     [Fact]
     public void TaxCodesAreChosenGivenACustomRateAndSaved()
     {
-        var output = HostRunner.Run(D("{'calls': {'finance.invoice.TaxGoods.getTaxCodeDetailList': [{'rec_id': 1, 'tax_goods_code_id': 30, 'is_master': 1, 'tax_code': '101', 'name': '茶', 'tax_general_rate': '13'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.invoice.TaxGoods.getTaxCodeDetailList': [{'rec_id': 1, 'tax_goods_code_id': 30, 'is_master': 1, 'tax_code': '101', 'name': '茶', 'tax_general_rate': '13'}],"
             + " 'finance.invoice.TaxGoods.query': [{'rec_id': 30, 'tax_code': '101', 'name': '茶', 'tax_general_rate': '13'}, {'rec_id': 31, 'tax_code': '102', 'name': '酒', 'tax_general_rate': '13'}]}}"),
             "open TaxGoodsCodeSelectWindow", "set [qp=tax_code] 10", "click #btn_search", "check #goods_taxcode_list > tr[rec_id=30]", "check #goods_taxcode_list > tr[rec_id=31]", "click #mnu_select",
             "check #tax_code_selected_list > tr[rec_id=1]", "click #btn_cutomize", "click #btn_cutomize",
@@ -372,7 +371,7 @@ public class FinanceInvoiceTests
     public void AutoMadeInvoicesRunByTypeAndListBatchFailures()
     {
         var rows = string.Join(", ", Enumerable.Range(1, 101).Select(i => "{'rec_id': " + i + ", 'type': 1, 'status': 0, 'trade_id': 11}"));
-        var output = HostRunner.Run(D("{'calls': {" + Trade + ", 'finance.invoice.InvoiceOrder.queryAutoMake': [{'rec_id': 6, 'type': 0, 'status': 0, 'trade_id': 11},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Trade + ", 'finance.invoice.InvoiceOrder.queryAutoMake': [{'rec_id': 6, 'type': 0, 'status': 0, 'trade_id': 11},"
             + " {'rec_id': 7, 'type': 2, 'status': 0}, {'rec_id': 8, 'type': 1, 'status': 20}, {'rec_id': 9, 'type': 1, 'status': 0}],"
             + " 'finance.invoice.InvoiceOrder.batchExecuteAutoMake': [{'order_id': 6, 'order_no': 'JY6', 'error': '无开票方'}]}}"),
             "open InvoiceAutoMakeMgr", "check [field=delete]", "click #btn_search",
@@ -390,7 +389,7 @@ public class FinanceInvoiceTests
         Assert.Contains("CALL finance.invoice.InvoiceOrder.batchExecuteAutoMake [\"[6,7,8,9]\"]", output);
         Assert.Contains("td[field=error] \"无开票方\"", output);
 
-        var many = HostRunner.Run(D("{'calls': {'finance.invoice.InvoiceOrder.queryAutoMake': [" + rows + "]}}"),
+        var many = HostRunner.Run(HostRunner.Json("{'calls': {'finance.invoice.InvoiceOrder.queryAutoMake': [" + rows + "]}}"),
             "open InvoiceAutoMakeMgr", "check #invoice_auto_list > tr[rec_id]", "click #mnu_batch_make", "quit");
         Assert.Contains("ALERT 一次处理开票的个数不得多于100", many);
         Assert.DoesNotContain("batchExecuteAutoMake", many);

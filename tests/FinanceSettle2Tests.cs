@@ -5,7 +5,6 @@ using Xunit;
 public class FinanceSettle2Tests
 {
     // Data files in single-quoted JSON; ` stands for a quote inside a JSON string (json_value answers).
-    static string J(string s) { return s.Replace("`", "\\\"").Replace("'", "\""); }
 
     const string PurchaseList = "'finance.settle.Purchase.query': [{'rec_id': 5, 'settle_no': 'JS001', 'tax_goods_amount': 0, 'status': 10, 'flag_id': 1},"
         + " {'rec_id': 6, 'settle_no': 'JS002', 'tax_goods_amount': 12.5, 'status': 20, 'flag_id': 0}]";
@@ -13,7 +12,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void PurchaseSettleListQueriesOneWarehouseAndSubmitsWithTheFailuresListed()
     {
-        var output = HostRunner.Run(J("{'calls': {" + PurchaseList + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + PurchaseList + ","
             + "'finance.settle.Purchase.submit': [{'order_id': 5, 'order_no': 'JS001', 'error': '状态错误'}]}}"),
             "open PurchaseSettleMgrWindow", "dump .flat_bar", "check #settle_order_list > tr[rec_id=5]", "click #settle_order_list > tr[rec_id=5]",
             "dump #purchase_settle_flag", "click #btn_submit", "close", "click #mnu_merge",
@@ -35,7 +34,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void PurchaseSettleInvoicesAreSavedWithDeletionsAndAnEmptyNumberIsRefused()
     {
-        var output = HostRunner.Run(J("{'calls': {" + PurchaseList + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + PurchaseList + ","
             + "'finance.settle.Purchase.getPuchaseInvoice': [{'rec_id': 21, 'invoice_no': 'FP-OLD', 'invoice_amount': 10, 'invoice_time': '2026-01-02 00:00:00'},"
             + " {'rec_id': 22, 'invoice_no': 'FP-2', 'invoice_amount': 3, 'invoice_time': '0000-00-00 00:00:00'}]}}"),
             "open PurchaseSettleMgrWindow", "check #settle_order_list > tr[rec_id=6]", "dblclick #settle_order_list > tr[rec_id=6]",
@@ -60,7 +59,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void PurchaseSettlementsAreSearchedByImportedStockInNumbersInTheChosenWarehouse()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.SysSetting.get': {'value': '1'}, " + PurchaseList + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get': {'value': '1'}, " + PurchaseList + "}}"),
             "open PurchaseSettleMgrWindow", "set [qp=warehouse_id] 1", "click #btn_search_by_stockin_no_list",
             "set [field=tids_separator] 3", "set #src_tids RK01,RK02", "click #btn_save",
             "click #btn_search_by_stockin_no_list", "set #src_tids RK0123456789012345678901234567890123456789", "click #btn_save", "quit");
@@ -74,7 +73,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void StockInNumbersOfOneSettlementStartFromItsOwnAndAnEmptyChoiceIsRefused()
     {
-        var output = HostRunner.Run(J("{'calls': {" + PurchaseList + ", 'finance.settle.Purchase.getDefaultStockinNoList': {'json_value': '[71]'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + PurchaseList + ", 'finance.settle.Purchase.getDefaultStockinNoList': {'json_value': '[71]'},"
             + "'finance.settle.Purchase.getStockinNoList': [{'id': 71, 'stockin_no': 'RK71'}, {'id': 72, 'stockin_no': 'RK72'}]}}"),
             "open PurchaseSettleMgrWindow", "check #settle_order_list > tr[rec_id=5]", "click #mnu_modify_stockin",
             "click .dd_checks option[value=72]", "click #btn_ok",
@@ -91,7 +90,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void PurchaseSettlementFlagsAreEditedAndChangedFromTheMenuOrTheDropdownWhenConfirmed()
     {
-        var output = HostRunner.Run(J("{'calls': {" + PurchaseList + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + PurchaseList + "}}"),
             "open PurchaseSettleMgrWindow", "click #btn_flag", "click #btn_save", "check #settle_order_list > tr[rec_id=5]", "click #mnu_chg_flag>li[value=1]",
             "check #settle_order_list > tr[rec_id=6]", "answer no", "set #purchase_settle_flag 1", "set #purchase_settle_flag 0", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -105,7 +104,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void PurchaseSettlementsPrintInTheChosenOrderAndLogThePrint()
     {
-        var output = HostRunner.Run(J("{'printers': ['P1'], 'calls': {" + PurchaseList + ", 'setting.SysSetting.getBatch': {'json_value': '{}'},"
+        var output = HostRunner.Run(HostRunner.Json("{'printers': ['P1'], 'calls': {" + PurchaseList + ", 'setting.SysSetting.getBatch': {'json_value': '{}'},"
             + "'setting.PrintTemplate.getAvailableByType': [{'id': 7, 'title': '结算单模板'}],"
             + "'setting.PrintTemplate.get': {'json': '{`width`:100,`height`:30,`nodes`:[{`field`:`settle_no`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`单号:`,`height`:5}]}', 'is_disabled': 0},"
             + "'finance.settle.Purchase.getPrintData': {'json_value': '[{`settle_no`:`JS001`}]'}}}"),
@@ -131,7 +130,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void PurchaseSettleEditorRecalculatesSharesThePostFeeAndSaves()
     {
-        var output = HostRunner.Run(J("{'calls': {" + PurchaseEdit + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + PurchaseEdit + "}}"),
             "open PurchaseSettleMgrWindow", "check #settle_order_list > tr[rec_id=5]", "dblclick #settle_order_list > tr[rec_id=5]",
             "set \"#goods_list > tr[rec_id=1] [field=price]\" 6", "dump [field=tax_amount]", "set [field=post_fee] 19", "click #btn_share",
             "set [field=invoice_type] 1", "click #btn_save", "quit");
@@ -153,7 +152,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void PurchaseSettleSaveRefusesMissingInvoiceTypeOverSettlingAndOverpaying()
     {
-        var output = HostRunner.Run(J("{'calls': {" + PurchaseEdit + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + PurchaseEdit + "}}"),
             "open PurchaseSettleMgrWindow", "check #settle_order_list > tr[rec_id=5]", "dblclick #settle_order_list > tr[rec_id=5]",
             "set \"#goods_list > tr[rec_id=1] [field=price]\" 6", "click #btn_save", "set [field=invoice_type] 1",
             "set \"#goods_list > tr[rec_id=2] [field=settle_num]\" 5", "click #btn_save", "set \"#goods_list > tr[rec_id=2] [field=settle_num]\" 4",
@@ -170,7 +169,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void PurchaseReturnSettleEditorChecksQuantitiesAndPriceDeviationBeforeSaving()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.PurchaseReturn.query': [{'rec_id': 30, 'settle_no': 'TH01', 'goods_amount': 0, 'status': 10}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.PurchaseReturn.query': [{'rec_id': 30, 'settle_no': 'TH01', 'goods_amount': 0, 'status': 10}],"
             + "'setting.SysSetting.getBatch': {'json_value': '{`fa_settle_price_check`:1,`fa_settle_price_check_diff`:10,`fa_settle_price_check_window`:`1,2`,`purchase_order_price_calculate_type`:1}'},"
             + "'finance.settle.PurchaseReturn.get': [{'rec_id': 30, 'provider_id': 3, 'provider_name': '甲', 'logistics_id': 3, 'post_fee': 2, 'remark': 'r'}],"
             + "'finance.settle.PurchaseReturn.getDetailAdapter': [{'rec_id': 1, 'return_id': 70, 'spec_id': 31, 'defect': 0, 'spec_no': 'A1', 'expect_num': 5, 'expect_num2': 5,"
@@ -194,7 +193,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void PurchaseReturnSettleListBatchesAndExportsDetailsOfEachSettlement()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.PurchaseReturn.query': [{'rec_id': 30, 'settle_no': 'TH01', 'goods_amount': 8, 'status': 20}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.PurchaseReturn.query': [{'rec_id': 30, 'settle_no': 'TH01', 'goods_amount': 8, 'status': 20}],"
             + "'finance.settle.PurchaseReturn.revert': []}}"),
             "open PurchaseReturnSettleMgrWindow", "click #mnu_revert", "check #settle_order_list > tr[rec_id=30]", "click #settle_order_list > tr[rec_id=30]",
             "click [panel=settle_order_log]", "dblclick #settle_order_list > tr[rec_id=30]", "click #mnu_revert",
@@ -218,7 +217,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void ProcessSettlementSharesCostsByQuantityAndNeedsTheOtherFeeShared()
     {
-        var output = HostRunner.Run(J("{'calls': {'process.Process.querySelect': [{'rec_id': 50, 'process_no': 'SC50', 'warehouse_id': 1, 'producer_id': 4}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'process.Process.querySelect': [{'rec_id': 50, 'process_no': 'SC50', 'warehouse_id': 1, 'producer_id': 4}],"
             + "'finance.settle.Process.getProcessBySettle': [{'process_no': 'SC50', 'producer_id': 4, 'producer_name': '工厂', 'material_amount': 100, 'process_fee': 20, 'other_fee': 0}],"
             + "'finance.settle.Process.getDetailBySettle': [{'rec_id': 1, 'spec_id': 31, 'defect': 0, 'spec_no': 'A1', 'settle_num': 10, 'cost_price': 8},"
             + " {'rec_id': 2, 'spec_id': 32, 'defect': 0, 'spec_no': 'B1', 'settle_num': 5, 'cost_price': 6}],"
@@ -246,7 +245,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void SalesRefundSettlementsAreQueriedAndAutoSettledOnlyWhenConfirmed()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.Refund.query': [{'rec_id': 11, 'refund_no': 'TK01', 'amount': 9.5, 'status': 10}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.Refund.query': [{'rec_id': 11, 'refund_no': 'TK01', 'amount': 9.5, 'status': 10}]}}"),
             "open SalesRefundSettleMgrWindow", "set [qp=refund_no] TK01", "set [qp=status] 10", "click #btn_search",
             "check #settle_order_list > tr[rec_id=11]", "click #settle_order_list > tr[rec_id=11]",
             "answer no", "click #btn_auto_settle", "click #btn_auto_settle", "quit");
@@ -259,7 +258,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void DefectChangeSettlementLoadsTheChangeTotalsTheCostAndSaves()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.DefectChange.query': [{'rec_id': 15, 'settle_no': 'ZC01', 'status': 10}, {'rec_id': 16, 'settle_no': 'ZC02', 'status': 20}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.DefectChange.query': [{'rec_id': 15, 'settle_no': 'ZC01', 'status': 10}, {'rec_id': 16, 'settle_no': 'ZC02', 'status': 20}],"
             + "'finance.settle.DefectChange.get': {'json_value': '{`change_id`:44,`defect_change_no`:`DC44`,`warehouse_id`:2,`type`:1,`type_string`:`残转正`,`other_amount`:3,`remark`:`r`}'},"
             + "'finance.settle.DefectChange.getDetailByEdit': [{'rec_id': 1, 'spec_id': 31, 'defect': 1, 'spec_no': 'A1', 'settle_num': 10, 'avg_cost': 2.5, 'total_price': 25},"
             + " {'rec_id': 2, 'spec_id': 32, 'defect': 1, 'spec_no': 'B1', 'settle_num': 4, 'avg_cost': 5, 'total_price': 20}],"
@@ -284,7 +283,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void StockCountSettlementNeedsCostPricesAndPositiveCompensations()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.Pd.query': [{'rec_id': 7, 'settle_no': 'PJ01', 'pd_no': 'PD01', 'yk_amount': -30, 'status': 10}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.Pd.query': [{'rec_id': 7, 'settle_no': 'PJ01', 'pd_no': 'PD01', 'yk_amount': -30, 'status': 10}],"
             + "'finance.settle.Pd.get': [{'rec_id': 7, 'pd_order_id': 40, 'pd_no': 'PD01', 'yk_amount': -30, 'compensate_amount': 0, 'lose_amount': 30, 'remark': ''}],"
             + "'finance.settle.Pd.getDetail': [{'rec_id': 1, 'spec_id': 31, 'defect': 0, 'spec_no': 'A1', 'yk_num': -3}],"
             + "'finance.settle.Pd.getCompensateList': [{'rec_id': 3, 'object_id': 9, 'object_no': 'W9', 'object_name': '张三'}],"
@@ -313,7 +312,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void TransferSettlementNeedsPricesAboveZeroAndSharesThePostCost()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.Transfer.query': [{'rec_id': 25, 'settle_no': 'DB01', 'total_cost': 0, 'status': 10, 'from_warehouse_id': 1}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.Transfer.query': [{'rec_id': 25, 'settle_no': 'DB01', 'total_cost': 0, 'status': 10, 'from_warehouse_id': 1}],"
             + "'finance.settle.Transfer.get': [{'rec_id': 25, 'transfer_order_id': 60, 'from_warehouse_id': 1, 'to_warehouse_id': 2, 'transfer_no': 'TR60', 'post_cost': 12, 'other_fee': 0, 'remark': ''}],"
             + "'finance.settle.Transfer.getDetail': [{'rec_id': 1, 'spec_id': 31, 'defect': 0, 'spec_no': 'A1', 'num': 3, 'out_num': 3, 'in_num': 3},"
             + " {'rec_id': 2, 'spec_id': 32, 'defect': 0, 'spec_no': 'B1', 'num': 1, 'out_num': 1, 'in_num': 1}]}}"),

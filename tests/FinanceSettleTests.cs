@@ -6,12 +6,11 @@ using Xunit;
 public class FinanceSettleTests
 {
     // Data files in single-quoted JSON; ` stands for a quote inside a JSON string (json_value answers).
-    static string J(string s) { return s.Replace("`", "\\\"").Replace("'", "\""); }
 
     [Fact]
     public void PostageSettlementListChecksAfterThePreCheckWarningAndListsTheFailures()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.Logistics.query': [{'id': 3, 'settle_id': 3, 'settle_no': 'YZ01', 'status': 10},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.Logistics.query': [{'id': 3, 'settle_id': 3, 'settle_no': 'YZ01', 'status': 10},"
             + " {'id': 4, 'settle_id': 4, 'settle_no': 'YZ02', 'status': 20}],"
             + "'finance.settle.Logistics.checkBefore': {'json_value': '`有未匹配的物流单`'},"
             + "'finance.settle.Logistics.check': [{'order_id': 4, 'order_no': 'YZ02', 'error': '已审核'}]},"
@@ -34,7 +33,7 @@ public class FinanceSettleTests
     [Fact]
     public void PostageSettlementIsCreatedByTheFeeImportAndItsBillsAreFlaggedByTheDifferenceLimits()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.SysSetting.get': {'value': '1'}, 'finance.ImportError.getImportErrorNum': {'json_value': '2'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get': {'value': '1'}, 'finance.ImportError.getImportErrorNum': {'json_value': '2'},"
             + "'finance.settle.Logistics.get': {'id': 3, 'settle_no': 'YZ01', 'logistics_type': 1, 'import_postage': '12.5', 'real_postage': '0'},"
             + "'finance.settle.Logistics.getDetail': [{'id': 8, 'logistics_no': 'SF1', 'weight_diff': '0.2', 'postage_diff': '-3'},"
             + " {'id': 9, 'logistics_no': 'SF2', 'weight_diff': '-0.8', 'postage_diff': '1'}]},"
@@ -63,7 +62,7 @@ public class FinanceSettleTests
     [Fact]
     public void LogisticsBillsAreSearchedByDayTotalledAndRecalculatedWithTheDiscount()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.Logistics.queryLogistics': [{'id': 1, 'logistics_no': 'SF1'}, {'id': 2, 'logistics_no': 'SF2'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.Logistics.queryLogistics': [{'id': 1, 'logistics_no': 'SF1'}, {'id': 2, 'logistics_no': 'SF2'}],"
             + "'finance.settle.Logistics.queryTotalLogistics': {'json_value': '{`total_import_postage`:11,`total_postage`:12,`total_postage_diff`:1,"
             + "`total_import_weight`:2,`total_weight`:2.5,`total_weight_diff`:0.5}'}}}"),
             "open LogisticsMgrWindow", "set #created_start_date 2026-12-01", "click #btn_search", "click #total_click", "dump #total_info",
@@ -83,7 +82,7 @@ public class FinanceSettleTests
     [Fact]
     public void OtherInSettlementAsksAboutZeroTotalsAndItsEditorPricesSharesAndSavesTheLines()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.OtherIn.query': [{'id': 3, 'settle_id': 3, 'settle_no': 'QR01', 'status': 10, 'total_cost': '0'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.OtherIn.query': [{'id': 3, 'settle_id': 3, 'settle_no': 'QR01', 'status': 10, 'total_cost': '0'},"
             + " {'id': 4, 'settle_id': 4, 'settle_no': 'QR02', 'status': 10, 'total_cost': '8'}],"
             + "'finance.settle.OtherIn.get': {'id': 3, 'other_id': 77, 'other_in_no': 'QT01', 'logistics_id': 2, 'post_fee': '9', 'is_share_post_fee': 0},"
             + "'finance.settle.OtherIn.getDetailByEdit': [{'id': 1, 'spec_id': 11, 'defect': 0, 'settle_num': '2'}, {'id': 2, 'spec_id': 12, 'defect': 0, 'settle_num': '1'}],"
@@ -110,7 +109,7 @@ public class FinanceSettleTests
     [Fact]
     public void OtherOutSettlementPrintsWithItsLogAndRefusesAZeroPriceWithoutCost()
     {
-        var output = HostRunner.Run(J("{'printers': ['P1'], 'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'},"
+        var output = HostRunner.Run(HostRunner.Json("{'printers': ['P1'], 'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'},"
             + "'setting.PrintTemplate.getAvailableByType': [{'id': 7, 'title': '结算单模板'}],"
             + "'setting.PrintTemplate.get': {'json': '{`width`:100,`height`:30,`nodes`:[{`field`:`settle_no`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`单号:`,`height`:5}]}', 'is_disabled': 0},"
             + "'finance.settle.OtherOut.getPrintData': {'json_value': '[{`settle_no`:`QC01`}]'},"
@@ -138,7 +137,7 @@ public class FinanceSettleTests
     [Fact]
     public void OuterInSettlementIsMadeFromThePickedOrderWithThePostageSharedByAmount()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.OuterIn.query': [{'id': 6, 'settle_id': 6, 'settle_no': 'RT01', 'status': 20, 'total_cost': '0'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.OuterIn.query': [{'id': 6, 'settle_id': 6, 'settle_no': 'RT01', 'status': 20, 'total_cost': '0'}],"
             + "'wms.outer.OuterIn.query': [{'id': 5, 'outer_in_no': 'WR01', 'warehouse_id': 2, 'logistics_id': 3, 'logistics_no': 'SF9', 'remark': 'R1'}],"
             + "'finance.settle.OuterIn.getDetailBySettle': [{'id': 1, 'spec_id': 11, 'defect': 0, 'settle_num': '2', 'stockin_price': '3'},"
             + " {'id': 2, 'spec_id': 12, 'defect': 0, 'settle_num': '1', 'stockin_price': '4'}]}}"),
@@ -166,7 +165,7 @@ public class FinanceSettleTests
     [Fact]
     public void OuterOutSettlementRefusesEmptyAndZeroPricesOfLinesWithoutCost()
     {
-        var output = HostRunner.Run(J("{'calls': {'finance.settle.OuterOut.query': [{'id': 6, 'settle_id': 6, 'settle_no': 'CT01', 'status': 10}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.OuterOut.query': [{'id': 6, 'settle_id': 6, 'settle_no': 'CT01', 'status': 10}],"
             + "'wms.outer.OuterOut.query': [{'id': 5, 'outer_out_no': 'WC01', 'warehouse_id': 2, 'logistics_id': 0, 'logistics_no': '', 'remark': ''}],"
             + "'finance.settle.OuterOut.getDetailBySettle': [{'id': 1, 'spec_id': 11, 'defect': 0, 'settle_num': '2', 'avg_cost': ''},"
             + " {'id': 2, 'spec_id': 12, 'defect': 0, 'settle_num': '1', 'avg_cost': '3.5'}]}}"),

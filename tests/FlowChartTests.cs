@@ -4,7 +4,6 @@ using Xunit;
 // smart consign matching, the purchase-order stock check and the re-choose-warehouse setting.
 public class FlowChartTests
 {
-    static string J(string s) { return s.Replace('\'', '"'); }
 
     const string Chart = @"{'calls': {'setting.strategy.Strategy.getVersionList': [{'id': 12, 'name': '版本12', 'status': 0}],
         'setting.strategy.Strategy.getDictItem': {'json_value': '{\'description\': \'店铺\', \'config_ui\': \'\', \'decision\': 1, \'options\': [{\'id\': \'5\', \'name\': \'重量\', \'type\': \'INTEGER\', \'compares\': [\'>\'], \'require\': 1}]}'},
@@ -17,7 +16,7 @@ public class FlowChartTests
     [Fact]
     public void FlowChartLoadsTheVersionAndSavesItAsANewVersionThenEnablesIt()
     {
-        var output = HostRunner.Run(J(Chart),
+        var output = HostRunner.Run(HostRunner.Json(Chart),
             "open FlowChartWindow \"logistics\"", "wait 50", "dump #panel", "click .item[clz=ShopFilter]", "dump #prop_list",
             "set \"#prop_list tr[option_id='5'] td:nth-child(4)\" 7", "click #btn_save", "set edit 新流程", "click #btn_ok",
             "wait 50", "answer no", "click #btn_enable", "click #btn_enable", "quit");
@@ -36,7 +35,7 @@ public class FlowChartTests
     [Fact]
     public void FlowChartOpensFromTheReChooseWarehouseStrategyAndItsSearchLooksUpLogisticsByName()
     {
-        var output = HostRunner.Run(J(Chart.Replace("{'calls': {", @"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.Logistics.salesAllNew': [{'logistics_id': 9, 'logistics_name': '顺丰'}],")),
+        var output = HostRunner.Run(HostRunner.Json(Chart.Replace("{'calls': {", @"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.Logistics.salesAllNew': [{'logistics_id': 9, 'logistics_name': '顺丰'}],")),
             "open LoopChooseWarehouseWindow", "click #to_logistics_strategy", "wait 50", "click #btn_search", "dump", "set #search_type 4", "set #search_edit 顺丰",
             "click #btn_search", "close", "close", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -60,7 +59,7 @@ public class FlowChartTests
     [Fact]
     public void DelayedEnableNeedsOneRowToEditAndEveryFieldToAdd()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.strategy.Strategy.getDelayStrategy': [{'rec_id': 4, 'delay_strategy_no': 'D4'}, {'rec_id': 5, 'delay_strategy_no': 'D5'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.Strategy.getDelayStrategy': [{'rec_id': 4, 'delay_strategy_no': 'D4'}, {'rec_id': 5, 'delay_strategy_no': 'D5'}],
             'setting.strategy.Strategy.getVersionList': [{'id': 12, 'name': '版本12'}, {'id': 13, 'name': '版本13'}],
             'setting.strategy.Strategy.getDelayStrageInfo': {'json_value': '{\'strategy_id\': 12, \'active_date\': \'2026-12-19 00:00:00\', \'delay_strategy_no\': \'D4\'}'}}}"),
             "open FlowChartDelayMgrWindow {\"Type\":\"logistics\",\"StrategyId\":13}", "click #btn_edit", "check #auto_flow_delay_list > tr[rec_id=4]",
@@ -84,7 +83,7 @@ public class FlowChartTests
     [Fact]
     public void AllocationRuleEditSendsTheConditionsAsABitMaskAndTheShopsCommaJoined()
     {
-        var output = HostRunner.Run(J(Rules),
+        var output = HostRunner.Run(HostRunner.Json(Rules),
             "open AllocationRuleWindow", "check #allocation_rule_list > tr[rec_id=3]", "click #btn_chg", "dump #condition",
             "set [field=rule_priority] 9", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -99,7 +98,7 @@ public class FlowChartTests
     [Fact]
     public void AllocationRuleIsRefusedWithoutNumberPriorityConditionOrGoods()
     {
-        var output = HostRunner.Run(J(Rules),
+        var output = HostRunner.Run(HostRunner.Json(Rules),
             "open AllocationRuleWindow", "click #btn_delete", "click #btn_new", "click #btn_save", "set [field=rule_no] R2", "set [field=rule_name] 新规则",
             "set [field=rule_priority] 128", "click #btn_save", "set [field=rule_priority] 1", "click #btn_save",
             "click #sel_rule option[value=4]", "click #btn_save", "quit");
@@ -115,7 +114,7 @@ public class FlowChartTests
     [Fact]
     public void StockCheckSendsTheUnboundAndNewlyBoundWarehousesOfTheCheckedOne()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.Warehouse.getWarehouseList': [{'id': 1, 'name': '仓1'}, {'id': 2, 'name': '仓2'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.getWarehouseList': [{'id': 1, 'name': '仓1'}, {'id': 2, 'name': '仓2'}],
             'setting.SysSettingCheckStock.queryAdapter': [{'rec_id': 5, 'warehouse_id': 1, 'warehouse_name': '仓1', 'is_selected': 1}, {'rec_id': 0, 'warehouse_id': 3, 'warehouse_name': '仓3', 'is_selected': 0}]}}"),
             "open PurchaseOrderCheckStockWindow", "click #btn_save", "open PurchaseOrderCheckStockWindow", "check #bind_warehouse_list > tr[rec_id=5]", "click #batch_cancle_select",
             "set \"#bind_warehouse_list > tr[rec_id=0] input\" true", "click #btn_save", "quit");
@@ -128,7 +127,7 @@ public class FlowChartTests
     [Fact]
     public void SmartConsignShopSettingRefusesARowWithoutShopOrWithAShopTwiceAndSavesTheNewRow()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'smart_match_consign_allow_more_goods\':\'1\'}'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'smart_match_consign_allow_more_goods\':\'1\'}'},
             'setting.Shop.getSmartMatchConsignSetting': [{'rec_id': 2, 'shop_name': '店B', 'max_goods_num': 3}], 'setting.Shop.getShopList': [{'id': 1, 'name': '店A'}, {'id': 2, 'name': '店B'}]}}"),
             "open SmartMatchConsignRuleWindow", "dump #more_goods_shop_setting", "click #smart_match_consign_allow_more_goods_shop_setting",
             "click #btn_new", "click #btn_save", "set \"#shop_setting > tr:not([rec_id]):not(.header) widget\" 2", "set \"#shop_setting > tr:not([rec_id]):not(.header) input\" 4",
@@ -146,7 +145,7 @@ public class FlowChartTests
     [Fact]
     public void LoopChooseWarehouseNeedsOneToFiveReasonsAndALabel()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'loop_choose_warehouse_trade_label\':\'-1\'}'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'loop_choose_warehouse_trade_label\':\'-1\'}'},
             'setting.OperationReason.queryByClassAdapter': [{'id':1,'title':'a'},{'id':2,'title':'b'},{'id':3,'title':'c'},{'id':4,'title':'d'},{'id':5,'title':'e'},{'id':6,'title':'f'}],
             'setting.TradeLabel.getTradeLabelList': [{'id':-1,'name':'无'},{'id':3,'name':'加急'}]}}"),
             "open LoopChooseWarehouseWindow", "click #btn_save", "set [key=loop_choose_warehouse_revert_reason] 1,2,3,4,5,6", "click #btn_save",
@@ -162,7 +161,7 @@ public class FlowChartTests
     [Fact]
     public void BeanShellListsScriptsShowsPushedOutputAndNeedsAScript()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.BeanShell.all': [{'rec_id': 8, 'name': '脚本8', 'type': 0}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.BeanShell.all': [{'rec_id': 8, 'name': '脚本8', 'type': 0}]}}"),
             "open BeanShellWindow", "set [qp=name] 脚本", "click #btn_search", "push {\"type\":30,\"msg\":\"hello\"}", "dump #output",
             "click #btn_save", "click #btn_stop", "click #btn_delete", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -175,7 +174,7 @@ public class FlowChartTests
     [Fact]
     public void BeanShellRunSavesTheEditedCodeFirstAndAsksForTheOneTimeCode()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.BeanShell.all': [{'rec_id': 8, 'name': '脚本8', 'type': 0}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.BeanShell.all': [{'rec_id': 8, 'name': '脚本8', 'type': 0}],
             'setting.BeanShell.get': {'json_value': '{\'content\': \'print(1)\'}'},
             'setting.BeanShell.updateContent': {'error': 'need code', 'code': 1, 'sub_code': 'system.auth.must-dyncode'}}}"),
             "open BeanShellWindow", "check #script_list > tr[rec_id=8]", "dblclick #script_list > tr[rec_id=8]", "click #btn_save",

@@ -6,7 +6,6 @@ using Xunit;
 public class GoodsBomTests
 {
     // Data files in single-quoted JSON; ` stands for a quote inside a JSON string (json_value answers).
-    static string J(string s) { return s.Replace("`", "\\\"").Replace("'", "\""); }
 
     const string Orders = "'process.Process.query': [{'process_id': 5, 'rec_id': 5, 'process_no': 'SC01', 'status': 30, 'note_count': 2},"
         + " {'process_id': 6, 'rec_id': 6, 'process_no': 'SC02', 'status': 45}]";
@@ -20,7 +19,7 @@ public class GoodsBomTests
     [Fact]
     public void ProductionOrdersAreCheckedWithTheirFailuresListedAndSpecFiltersWaitForAGoodsType()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Orders + ", 'process.Process.check': [{'order_id': 5, 'order_no': 'SC01', 'error': '库存不足'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Orders + ", 'process.Process.check': [{'order_id': 5, 'order_no': 'SC01', 'error': '库存不足'}]}}"),
             "open ProcessMgrWindow", "dump [qp=spec_no]", "click #btn_check", "check #process_list>tr[rec_id=5]", "click #process_list>tr[rec_id=5]",
             "click #btn_producing", "click #btn_check", "dump #error_list", "close",
             "set [qp=is_product] 1", "set [qp=spec_no] M7", "click #btn_search", "quit");
@@ -40,7 +39,7 @@ public class GoodsBomTests
     {
         var template = "{`width`:100,`height`:30,`nodes`:[{`field`:`StaticText`,`desc`:``,`dtype`:``,`t`:``,`value`:`生产单`,`height`:5},"
             + "{`field`:`process_no`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`单号:`,`height`:5}]}";
-        var output = HostRunner.Run(J("{'printers': ['P1'], 'calls': {" + Orders + ", 'setting.SysSetting.getBatch': {'json_value': '{}'},"
+        var output = HostRunner.Run(HostRunner.Json("{'printers': ['P1'], 'calls': {" + Orders + ", 'setting.SysSetting.getBatch': {'json_value': '{}'},"
             + "'setting.PrintTemplate.getAvailableByType': [{'id': 7, 'title': '生产单模板'}], 'setting.PrintTemplate.get': {'json': '" + template + "', 'is_disabled': 0},"
             + "'process.Process.getPrintData': {'json_value': '[{`process_no`:`SC01`}]'}}}"),
             "open ProcessMgrWindow", "click #btn_print", "check #process_list>tr[rec_id=5]", "set #print_process_sort_type 1", "set #print_process_goods_type 2",
@@ -55,7 +54,7 @@ public class GoodsBomTests
     [Fact]
     public void ProducingScalesMaterialsAndProductsByTheCountAndRefusesMoreDamagedThanProduced()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Orders + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Orders + ","
             + "'process.Process.querySome': [{'process_id': 6, 'rec_id': 6, 'process_no': 'SC02', 'status': 45}],"
             + "'process.Process.getMaterialDetail': [{'rec_id': 11, 'spec_id': 7, 'spec_no': 'M7', 'temp_num': '2', 'num': '0', 'stock_num': '100'}],"
             + "'process.Process.getProductDetail': [{'rec_id': 12, 'spec_id': 8, 'spec_no': 'P8', 'temp_num': '1', 'num': '0', 'stock_num': '3'}]}}"),
@@ -74,7 +73,7 @@ public class GoodsBomTests
     [Fact]
     public void ProductionOrderFromABillOfMaterialsIsMultipliedByTheProcessCountAndNeedsAProducer()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Orders + ", " + Bom + ", 'process.Process.create': {'json_value': '41'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Orders + ", " + Bom + ", 'process.Process.create': {'json_value': '41'},"
             + "'process.Process.querySome': [{'process_id': 41, 'rec_id': 41, 'status': 20, 'process_type': 1, 'process_count': '3', 'in_warehouse_id': 0, 'out_warehouse_id': 0}]}}"),
             "open ProcessMgrWindow", "click #btn_new", "click #btn_add_process", "check #bom_list>tr[rec_id=3]", "dblclick #bom_list>tr[rec_id=3]",
             "set #process_count 3", "dump #material_list td[field=total_num]", "dump #edt_total", "click #btn_save", "set #sel_creator 3", "click #btn_save", "quit");
@@ -92,7 +91,7 @@ public class GoodsBomTests
     [Fact]
     public void BatchBomSelectionTotalsMaterialsByCountAndCreatesOrdersInMultiMode()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Bom + ", 'process.Process.batchCreateByBom': {'json_value': '2'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Bom + ", 'process.Process.batchCreateByBom': {'json_value': '2'},"
             + "'process.Bom.getAdapter': [{'bom_id': 3, 'bom_no': 'B3', 'bom_name': '桌', 'fee': '12.5', 'process_count': 1, 'total_fee': '12.5'}]}}"),
             "open ProcessNewWindow", "click #btn_batch_add_process", "click #btn_save", "check #bom_list>tr[rec_id=3]",
             "dblclick #bom_list>tr[rec_id=3]", "dblclick #bom_list>tr[rec_id=3]", "set '#bom_selected_list>tr[rec_id=3] edit' 3",
@@ -116,7 +115,7 @@ public class GoodsBomTests
     public void BomEditorRefusesAnUnnamedOrEmptyBillMergesImportedMaterialsAndBlocksADuplicate()
     {
         const string R = ", 'goods_name': '木', 'goods_no': 'G', 'spec_name': '', 'retail_price': '0', 'remark': '', 'barcode': '', 'sn_type': 0, 'spec_code': ''";
-        var output = HostRunner.Run(J("{'returns': {'importQuery': 9}, 'calls': {'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'},"
+        var output = HostRunner.Run(HostRunner.Json("{'returns': {'importQuery': 9}, 'calls': {'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'},"
             + "'setting.SysSetting.get': {'value': '0'}, 'process.Bom.querySameBom': {'json_value': '`B9`'},"
             + "'process.Bom.queryImport': [{'spec_id': 7, 'spec_no': 'M7', 'num': '2', 'cost': '3', 'is_product': 0" + R + "},"
             + " {'spec_id': 8, 'spec_no': 'P8', 'num': '1', 'cost': '20', 'is_product': 1" + R + "}]}}"),
@@ -137,7 +136,7 @@ public class GoodsBomTests
     [Fact]
     public void BomEditorAddsPickedSpecsCountingRepeatsUpAndHidesCostsWithoutTheCostRight()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.EmployeeRights.hasFieldRight': {'json_value': 'false'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.EmployeeRights.hasFieldRight': {'json_value': 'false'},"
             + "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5'}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5'}],"
             + "'process.Bom.getSpec': {'spec_id': 5, 'spec_no': 'S5', 'goods_name': '木板', 'cost': '2.5'}}}"),
             "open BomDetailEditWindow {\"type\":0}", "click #btn_add_bom", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]",
@@ -154,7 +153,7 @@ public class GoodsBomTests
     [Fact]
     public void OutsourcedOrdersTotalMaterialRowsArriveAndCollectOnlyFromPurchaseToProducing()
     {
-        var output = HostRunner.Run(J("{'calls': {" + ExtOrders + ", 'process.ext.ProcessExt.updateArriveDateAndStatus': {'json_value': '1'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + ExtOrders + ", 'process.ext.ProcessExt.updateArriveDateAndStatus': {'json_value': '1'},"
             + "'process.ext.ProcessExt.getMaterialInfo': [{'rec_id': 51, 'spec_id': 7, 'spec_no': 'M7', 'status': 10, 'provider_id': 6, 'rate': '1', 'num': '4', 'price': '2', 'amount': '8'},"
             + " {'rec_id': 52, 'spec_id': 9, 'spec_no': 'M9', 'status': 20, 'provider_id': 6, 'rate': '1', 'num': '1', 'price': '2', 'amount': '2'}],"
             + "'process.ext.ProcessExt.queryByClass': [{'rec_id': 1, 'flag_id': 1, 'remind_name': '超时', 'remind_time': '2', 'time_type': 1},"
@@ -185,7 +184,7 @@ public class GoodsBomTests
     [Fact]
     public void OutsourcedOrderEditorRecalculatesAmountsTakesAProductProcessAndNeedsAProducer()
     {
-        var output = HostRunner.Run(J("{'calls': {" + ExtOrders + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + ExtOrders + ","
             + "'process.ext.ProcessExt.queryPurchaseSome': {'rec_id': 6, 'purchase_no': 'CG01', 'producer_id': 0, 'remark': '急', 'status': 10},"
             + "'process.ext.ProcessExt.getProcessInfo': [{'rec_id': 61, 'spec_id': 8, 'spec_no': 'P8', 'num': '2', 'price': '10', 'discount': '1', 'dis_price': '10', 'amount': '20',"
             + " 'tax_rate': '0', 'tax_price': '10', 'tax_amount': '20', 'single_process_price': '5', 'all_process_price': '10', 'product_name': '', 'priority': '1'}],"
@@ -213,7 +212,7 @@ public class GoodsBomTests
     [Fact]
     public void OutsourcedOrderSplitChecksItsQuantitiesAndDateThenSplitsWithItsStepTimes()
     {
-        var output = HostRunner.Run(J("{'calls': {" + ExtOrders + ", 'setting.SysSetting.get': {'value': '1'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + ExtOrders + ", 'setting.SysSetting.get': {'value': '1'},"
             + "'setting.SysNoCfg.getSysNO': {'json_value': '`CG99`'}, 'process.ext.ProcessExtSplit.getSplitNo': {'json_value': '`WX01-1`'},"
             + "'process.ext.ProcessExtSplit.querySplit': [{'rec_id': 5, 'process_ext_no': 'WX01', 'purchase_no': 'CG01', 'old_num': '10', 'product_id': 2,"
             + " 'pstatus': 30, 'purchase_num': '10', 'stockin_num': '0'}],"
@@ -240,7 +239,7 @@ public class GoodsBomTests
     [Fact]
     public void ProductProcessStepsAreAddedRemovedAndTotalledBeforeTheProcessIsUpdated()
     {
-        var output = HostRunner.Run(J("{'calls': {'process.ext.ProductExt.queryProductProcess': [{'rec_id': 2, 'product_name': '组装桌子'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'process.ext.ProductExt.queryProductProcess': [{'rec_id': 2, 'product_name': '组装桌子'}],"
             + "'process.ext.ProductExt.getProcedureAdapter': {'rec_id': 2, 'product_name': '组装桌子', 'class_id': 1, 'use_time': '3', 'procedure_count': 2, 'remark': ''},"
             + "'process.ext.ProductExt.getProcessDetail': [{'rec_id': 21, 'procedure_name': '切割', 'estimate_time': '1', 'priority': 1},"
             + " {'rec_id': 22, 'procedure_name': '组装', 'estimate_time': '2', 'priority': 2}]}}"),
@@ -262,7 +261,7 @@ public class GoodsBomTests
     [Fact]
     public void ProcessPickerFiltersByWarehouseAndDirectionAndHandsBackTheChosenOrder()
     {
-        var output = HostRunner.Run(J("{'calls': {'process.Process.querySelect': [{'rec_id': 5, 'process_no': 'SC01', 'goods_type': 1, 'warehouse_id': 1}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'process.Process.querySelect': [{'rec_id': 5, 'process_no': 'SC01', 'goods_type': 1, 'warehouse_id': 1}],"
             + "'process.Process.getDetail': [{'rec_id': 1, 'spec_no': 'M7', 'sn_type': 1}, {'rec_id': 2, 'spec_no': 'M8', 'sn_type': 0}],"
             + "'process.Process.queryProcessDetails': [{'rec_id': 1, 'process_no': 'SC01', 'spec_no': 'M7'}]}}"),
             "open GoodsProcessSelectWindow {\"warehouseId\":1,\"inOutType\":0}", "check #process_list>tr[rec_id=5]", "click #process_list>tr[rec_id=5]",
@@ -279,7 +278,7 @@ public class GoodsBomTests
     [Fact]
     public void ProductionExportsListTheOrdersAndCollectMaterialsForPurchase()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Orders + ", 'process.Process.queryExport': [{'rec_id': 1, 'process_no': 'SC01'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Orders + ", 'process.Process.queryExport': [{'rec_id': 1, 'process_no': 'SC01'}],"
             + "'process.Process.getMaterialDetailCollect': [{'rec_id': 7, 'spec_id': 7, 'spec_no': 'M7', 'plan_num': '6', 'provider_id': 0}]}}"),
             "open ProcessMgrWindow", "click #btn_export", "set [qp=process_no] SC01", "click #btn_search", "click #btn_export", "close",
             "check #process_list>tr[rec_id=5]", "check #process_list>tr[rec_id=6]", "click #mnu_material_product_collect",

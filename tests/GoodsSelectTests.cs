@@ -6,7 +6,6 @@ using Xunit;
 public class GoodsSelectTests
 {
     // Data files in single-quoted JSON; ` stands for a quote inside a JSON string (json_value answers).
-    static string J(string s) { return s.Replace("`", "\\\"").Replace("'", "\""); }
 
     const string Specs = "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'},"
         + " {'rec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝'}],"
@@ -16,7 +15,7 @@ public class GoodsSelectTests
     [Fact]
     public void ExchangeRuleEditorAddsPickedSpecsAndSuitesAndSendsChangedRowsInOrder()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装'}]}}"),
             "open GoodsStockExchangeWindow", "click #btn_add", "set [field=rule_name] 换货A",
             "click #btn_add_spec", "check #goods_list > tr[rec_id=5]", "check #goods_list > tr[rec_id=6]", "dblclick #goods_list > tr[rec_id=6]", "click #btn_save",
             "click #btn_add_suite", "check #goodssuite_list > tr[rec_id=8]", "click #btn_ok",
@@ -35,7 +34,7 @@ public class GoodsSelectTests
     [Fact]
     public void ExchangeRulesAreRefusedBeforeSavingWhenTooFewZeroOrASuiteInShortageMode()
     {
-        var output = HostRunner.Run(J("{'calls': {'goods.goodsExchange.GoodsStockExchange.query': {'rec_id': 3, 'rule_name': '规则A', 'check_short_stock': 1},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.goodsExchange.GoodsStockExchange.query': {'rec_id': 3, 'rule_name': '规则A', 'check_short_stock': 1},"
             + "'goods.goodsExchange.GoodsStockExchange.getExchangeDetailList': [{'rec_id': 31, 'target_id': 5, 'type': 1, 'merchant_no': 'S5', 'num': 1},"
             + " {'rec_id': 32, 'target_id': 8, 'type': 2, 'merchant_no': 'TZ1', 'num': 0}]}}"),
             "open GoodsStockExchangeWindow", "check #goods_rule_list > tr[rec_id=3]", "click #btn_modify", "dump #btn_add_suite", "click #btn_save",
@@ -52,7 +51,7 @@ public class GoodsSelectTests
     [Fact]
     public void ExchangeRuleListShowsTheCheckedRuleInTabsAndDeletesConfirmedRules()
     {
-        var output = HostRunner.Run(J("{'calls': {'goods.goodsExchange.GoodsStockExchange.query': [{'rec_id': 3, 'rule_name': '规则A'}, {'rec_id': 4, 'rule_name': '规则B'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.goodsExchange.GoodsStockExchange.query': [{'rec_id': 3, 'rule_name': '规则A'}, {'rec_id': 4, 'rule_name': '规则B'}]}}"),
             "open GoodsStockExchangeWindow", "set [qp=rule_name] 规则", "click #btn_search", "click #btn_del",
             "check #goods_rule_list > tr[rec_id=4]", "click #goods_rule_list > tr[rec_id=4]", "click #bottom_tabs > .strip > [panel=goods_log]",
             "answer no", "click #btn_del", "click #btn_del", "dump #goods_rule_list", "quit");
@@ -69,7 +68,7 @@ public class GoodsSelectTests
     [Fact]
     public void SuiteEditorSharesTheRatioByPriceAndInsertsTheNewSuiteWithItsDetails()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Specs + ", 'goods.Suite.getGoodsInfoAdapter': {'spec_no': 'S5', 'retail_price': 30, 'spec_retail_price': 30},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Specs + ", 'goods.Suite.getGoodsInfoAdapter': {'spec_no': 'S5', 'retail_price': 30, 'spec_retail_price': 30},"
             + "'goods.Suite.queryRepeatSuite': {'json_value': '``'}, 'goods.Suite.insert': {'json_value': '{`dup_no`:``}'}}}"),
             "open GoodsSuiteWindow", "click #btn_add", "set [field=suite_no] TZ9", "set [field=suite_name] 夏季套装",
             "set \"#goods_suite_info [field=retail_price]\" 100", "click #btn_save",
@@ -89,7 +88,7 @@ public class GoodsSelectTests
     [Fact]
     public void SuiteEditorRefusesZeroQuantitiesAFixedPriceAboveTheSuitePriceAndSharesNotSummingToOne()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1'}], 'goods.Suite.get': {'suite_no': 'TZ1', 'suite_name': '套装', 'retail_price': 50, 'wholesale_price': 0,"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1'}], 'goods.Suite.get': {'suite_no': 'TZ1', 'suite_name': '套装', 'retail_price': 50, 'wholesale_price': 0,"
             + " 'member_price': 0, 'market_price': 0, 'img_url': '', 'unit': 0, 'aux_unit': 0},"
             + "'goods.Suite.getDetail': [{'rec_id': 21, 'spec_id': 5, 'num': 1, 'retail_price': 30, 'ratio': 0.5, 'is_fixed_price': 0},"
             + " {'rec_id': 22, 'spec_id': 6, 'num': 1, 'retail_price': 40, 'ratio': 0.4, 'is_fixed_price': 0}]}}"),
@@ -108,7 +107,7 @@ public class GoodsSelectTests
     [Fact]
     public void SuiteRecycleBinShowsTabsClearsClassAndMapsARestoreClashToItsMessage()
     {
-        var output = HostRunner.Run(J("{'calls': {'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装'}],"
             + "'goods.Suite.restore': {'error': 'Duplicate entry TZ1 for key \\u0027UX_goods_suite_no\\u0027', 'code': 101}}}"),
             "open GoodsSuiteWindow", "click #btn_recyle", "click #btn_revoke", "check #goods_suite_list > tr[rec_id=8]", "click #goods_suite_list > tr[rec_id=8]",
             "click #bottom_tabs > .strip > [panel=suite_log]", "click #btn_movedown",
@@ -126,7 +125,7 @@ public class GoodsSelectTests
     [Fact]
     public void SuiteGoodsExchangeReplacesOneGoodsByNumberOrAnyDirectlyWithThePassword()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1'}, {'rec_id': 9, 'suite_no': 'TZ2'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1'}, {'rec_id': 9, 'suite_no': 'TZ2'}]}}"),
             "open GoodsSuiteWindow", "check #goods_suite_list > tr[rec_id]", "click #mnu_exchange_goods", "click #btn_save",
             "click #btn_exchange_goods", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]", "click #btn_save",
             "click #btn_new_goods", "check #goods_list > tr[rec_id=6]", "dblclick #goods_list > tr[rec_id=6]",
@@ -142,7 +141,7 @@ public class GoodsSelectTests
     [Fact]
     public void SuiteStockAndCostStatisticsStartForTheChosenWarehouseAndQueryByDimension()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}, {'warehouse_id': 2, 'name': '备仓'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}, {'warehouse_id': 2, 'name': '备仓'}],"
             + "'goods.Suite.queryMultiWarehouse': {'json_value': 'true'}, 'goods.Suite.getStaWarehouseById': {'json_value': '`备仓`'}, 'goods.Suite.startSuiteSta': {'json_value': '`ok`'},"
             + "'goods.Suite.getSuiteStaInfoBySpec': [{'suite_no': 'TZ1', 'spec_no': 'S5', 'num': 2}]}}"),
             "open GoodsSuiteWindow", "click #btn_stock_and_price_search", "click #btn_analyse", "set widget[qp=warehouse_id] 2", "click #btn_save",
@@ -161,7 +160,7 @@ public class GoodsSelectTests
     [Fact]
     public void PlatformGoodsPickerAddsCheckedGoodsOnceAndRefusesAnEmptyChoice()
     {
-        var output = HostRunner.Run(J("{'calls': {'goods.ApiGoods.query': [{'rec_id': 41, 'shop_name': '天猫店', 'goods_name': '衬衫', 'mask': 9}, {'rec_id': 42, 'shop_name': '天猫店', 'goods_name': '短裤', 'mask': 1}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.ApiGoods.query': [{'rec_id': 41, 'shop_name': '天猫店', 'goods_name': '衬衫', 'mask': 9}, {'rec_id': 42, 'shop_name': '天猫店', 'goods_name': '短裤', 'mask': 1}],"
             + "'goods.ApiGoods.getAdapter': [{'rec_id': 41, 'shop_name': '天猫店', 'goods_name': '衬衫', 'goods_id': '900', 'spec_id': '901'}]}}"),
             "open ApiGoodsSelectWindow {\"Multiple\":true}", "click #btn_save", "set [qp=goods_name] 衬", "click #btn_search",
             "check #api_goods_list > tr[rec_id=41]", "dblclick #api_goods_list > tr[rec_id=41]", "dblclick #api_goods_list > tr[rec_id=41]",
@@ -182,7 +181,7 @@ public class GoodsSelectTests
     [Fact]
     public void SpecPickersRefuseCycleGoodsInASuiteAnEmptyChoiceAndAStockPickWithoutWarehouse()
     {
-        var output = HostRunner.Run(J("{'calls': {'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5'}, {'rec_id': 7, 'spec_no': 'ZQ7', 'goods_type': 9}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5'}, {'rec_id': 7, 'spec_no': 'ZQ7', 'goods_type': 9}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5'}],"
             + "'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}, {'warehouse_id': 2, 'name': '备仓'}]}}"),
             "open GoodsSuiteWindow", "click #btn_add", "click #btn_add_spec", "check #goods_list > tr[rec_id=7]", "dblclick #goods_list > tr[rec_id=7]", "close", "close",
             "open StockGoodsSpecSelectWindow {\"Multiple\":true,\"WarehouseIdList\":[2]}", "click #btn_save",
@@ -197,7 +196,7 @@ public class GoodsSelectTests
     [Fact]
     public void QuantityRanksAndBackupWarehousesAreCheckedBeforeTheyAreHandedBack()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}, {'warehouse_id': 2, 'name': '备仓'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}, {'warehouse_id': 2, 'name': '备仓'}],"
             + "'setting.OuterCodeMap.getOwnerCode': [['OW1']], 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1'}], 'goods.Suite.batchQuery': [{'suite_id': 8, 'suite_no': 'TZ1'}]}}"),
             "open GoodsRankWindow {\"countStr\":\"(10-5);(4-1)\"}", "dump #begin1", "set #begin1 5", "click #btn_save",
             "set #begin1 4", "set #begin3 3", "set #end3 2", "click #btn_save", "set #begin3 ", "set #end3 ", "set #end2 2", "click #btn_save",
@@ -225,7 +224,7 @@ public class GoodsSelectTests
     [Fact]
     public void SuiteListQueriesTheCheckedSuiteStockPerWarehouseAndDeletesConfirmedSuites()
     {
-        var output = HostRunner.Run(J("{'calls': {'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装', 'flag_id': 0}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装', 'flag_id': 0}],"
             + "'goods.Suite.getStock': {'suite_virtual_stock_num': 3, 'suite_avaliable_num': 2, 'total_amount': 90, 'suite_cost_price': null, 'suite_stock_num': 3, 'suite_single_cost': 30},"
             + "'goods.Suite.get': {'suite_no': 'TZ1', 'img_url': 'http://img/1.png', 'retail_price': 100, 'wholesale_price': 0, 'member_price': 0, 'market_price': 0, 'unit': 0, 'aux_unit': 0},"
             + "'goods.Suite.delete': [{'order_id': 8, 'order_no': '套装', 'error': '已有订单'}],"
@@ -253,7 +252,7 @@ public class GoodsSelectTests
     [Fact]
     public void SpecExchangeMappingCreatesAndUpdatesRelationsWithPositiveWholeQuantities()
     {
-        var output = HostRunner.Run(J("{'calls': {'goods.goodsExchange.GoodsSpecExchangeMapping.query': [{'rec_id': 51, 'spec_id': 5, 'goods_id': 1, 'target_spec_id': 6, 'spec_no': 'S5'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.goodsExchange.GoodsSpecExchangeMapping.query': [{'rec_id': 51, 'spec_id': 5, 'goods_id': 1, 'target_spec_id': 6, 'spec_no': 'S5'}],"
             + "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5'}, {'rec_id': 6, 'spec_no': 'S6'}], 'goods.GoodsSpec.get': {'spec_no': 'S6'},"
             + "'goods.goodsExchange.GoodsSpecExchangeMapping.getFromSpecAdapter': {'spec_no': 'S5', 'from_spec_num': 1},"
             + "'goods.goodsExchange.GoodsSpecExchangeMapping.getToSpecAdapterByRecId': {'rec_id': 6, 'spec_no': 'S6', 'to_spec_num': 2}}}"),

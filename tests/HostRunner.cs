@@ -47,6 +47,12 @@ static class HostRunner
         }
     }
 
+    // A data file or an expected line written with ' for " (and ` for a \" inside a JSON string).
+    public static string Json(string s)
+    {
+        return s.Replace("`", "\\\"").Replace('\'', '"');
+    }
+
     // How many times the text stands in the output.
     public static int Count(string output, string text)
     {

@@ -6,12 +6,11 @@ using Xunit;
 // basic and second measure units and the platform discount keywords.
 public class PrintSettingTests
 {
-    static string J(string s) { return s.Replace('\'', '"'); }
 
     [Fact]
     public void BasicUnitsAreEditedByTheCheckedRowAndNewOnesStopAtTheEnabledLimit()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.MeasureUnit.all': [{'rec_id': 1, 'name': '个', 'remark': '', 'is_disabled': 0}, {'rec_id': 2, 'name': '箱', 'remark': '', 'is_disabled': 1}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.MeasureUnit.all': [{'rec_id': 1, 'name': '个', 'remark': '', 'is_disabled': 0}, {'rec_id': 2, 'name': '箱', 'remark': '', 'is_disabled': 1}],
             'setting.MeasureUnit.get': {'rec_id': 1, 'name': '个', 'remark': 'r', 'is_disabled': 0},
             'setting.SysSetting.get [\'cfg_basic_unit_num_limit\']': {'value': '1'}}}"),
             "open BasicUnitWindow", "dump #cur_count", "click #btn_add", "click #btn_modify",
@@ -28,7 +27,7 @@ public class PrintSettingTests
     [Fact]
     public void SecondUnitsSaveSwappedPrioritiesAndAFractionalRatioIsRefused()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.MeasureUnit.all': [{'rec_id': 1, 'name': '个'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.MeasureUnit.all': [{'rec_id': 1, 'name': '个'}],
             'setting.MeasureUnit.auxAll': [{'rec_id': 3, 'name': '盒', 'base_ratio': 6, 'priority': 1, 'is_disabled': 0}, {'rec_id': 4, 'name': '件', 'base_ratio': 12, 'priority': 2, 'is_disabled': 0}]}}"),
             "open SecondUnitWindow", "check #second_unit>tr[rec_id=4]", "click #btn_moveup", "click #btn_save_priority",
             "click #btn_add", "set #name 包", "click #btn_save", "set #base_unit_id 1", "set #base_ratio 2.5", "click #btn_save",
@@ -44,7 +43,7 @@ public class PrintSettingTests
     [Fact]
     public void DiscountKeywordsRefuseAnEmptyKeywordAndARepeatedPlatformThenSaveAndDelete()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'finance.invoice.PlatformDiscountKeyword.all': [{'rec_id': 5, 'platform_id': 1, 'platform_name': '淘宝', 'keyword': '店铺券,满减'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.invoice.PlatformDiscountKeyword.all': [{'rec_id': 5, 'platform_id': 1, 'platform_name': '淘宝', 'keyword': '店铺券,满减'}]}}"),
             "open FaRawDiscountKeywordWindow", "click #btn_new", "click #btn_save",
             "set #raw_discount_keyword>tr:nth-child(2)>td>input 红包", "set #raw_discount_keyword>tr:nth-child(2)>td>select 1", "click #btn_save",
             "set #raw_discount_keyword>tr:nth-child(2)>td>select 3", "click #btn_save",
@@ -60,7 +59,7 @@ public class PrintSettingTests
     [Fact]
     public void PrinterOffsetLoadsTheSavedOffsetAndZeroOffsetsDeleteIt()
     {
-        var output = HostRunner.Run(J(@"{'printers': ['P1', 'P2'], 'local': {'config': [{'key': 'print_temp_offset_7_P1', 'value': '{\'left\':\'2\',\'top\':\'-1\'}'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'printers': ['P1', 'P2'], 'local': {'config': [{'key': 'print_temp_offset_7_P1', 'value': '{\'left\':\'2\',\'top\':\'-1\'}'}]}}"),
             "open PrinterOffsetWindow 7", "dump #printer_list", "set #printer_list>div>input[field=top_offset] 0",
             "set #printer_list>div>input[field=left_offset] 0", "click #btn_save", "open PrinterOffsetWindow 7", "dump #printer_list", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -72,7 +71,7 @@ public class PrintSettingTests
     [Fact]
     public void PrintRemarkStrategyLoadsPrefixAndTailAndSavesBothKeys()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'cs_remark_print_strategy\':\'[;]\',\'buyer_message_print_strategy\':\'\'}'}}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'cs_remark_print_strategy\':\'[;]\',\'buyer_message_print_strategy\':\'\'}'}}}"),
             "open PrintRemarkStrategyWindow", "dump", "check [field=buyer_message_print_strategy]", "set [field=bm_prefix] <", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("input[type=checkbox][field=cs_remark_print_strategy] = true {checked}\n    input[type=text][field=cs_prefix] = [\n    input[type=text][field=cs_tail] = ]", output);
@@ -100,7 +99,7 @@ public class PrintSettingTests
     [Fact]
     public void PrintPlanReloadsItsQueuesAndANamelessOrDeclinedEmptyPlanIsNotSaved()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.PrintPlan.all': [{'rec_id': 3, 'plan_name': '默认', 'remark': ''}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.PrintPlan.all': [{'rec_id': 3, 'plan_name': '默认', 'remark': ''}],
             'setting.PrintPlan.get': {'plan_name': '默认', 'remark': 'r', 'queues': '[[1],[3,2]]'}}}"),
             "open PrintPlanMgrWindow", "click #btn_chg", "check #print_plan_list>tr[rec_id=3]", "click #btn_chg", "dump #queues",
             "set #plan_name 方案A", "click #btn_save", "click #btn_add", "click #btn_save", "set #plan_name 空", "answer no", "click #btn_save",
@@ -118,7 +117,7 @@ public class PrintSettingTests
     [Fact]
     public void SenderInfoSavesTheGlobalChoicesAndTheEditedLogisticsRows()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.Logistics.getGlobalIspPrintSenderInfo': {'json_value': '\'1,2,3\''},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Logistics.getGlobalIspPrintSenderInfo': {'json_value': '\'1,2,3\''},
             'setting.SysSetting.get [\'print_info_use_print\']': {'value': '1'},
             'setting.Logistics.queryLogisticsOnSenderInfo': [{'rec_id': 1, 'logistics_id': 11, 'logistics_name': '顺丰', 'sender': 2, 'mobile': 2, 'address': 3}, {'rec_id': 2, 'logistics_id': 12, 'logistics_name': '圆通', 'sender': 1, 'mobile': 1, 'address': 1}]}}"),
             "open ExternalPrintSenderInfoWindows", "click #btn_sender_info_by_logistics", "click #btn_chg", "check #logistics_list>tr[rec_id=2]",
@@ -140,7 +139,7 @@ public class PrintSettingTests
     [Fact]
     public void IntegratedPrintSavesTheCustomAreaInItsOrderAndReportsTemplatesThatFailToDelete()
     {
-        var output = HostRunner.Run(J(IntegrateData),
+        var output = HostRunner.Run(HostRunner.Json(IntegrateData),
             "open IntegratePrintTemplateWindow", "click #btn_edit", "check #template_list>tr[rec_id=21]", "click #template_list>tr[rec_id=21]",
             "click ul>li>widget[field=num]", "set #custom_area>input[field=field_separator] -", "click #save", "dump [field=simple_goods_details]",
             "click #btn_edit", "check #template_list>tr[rec_id=22]", "click #btn_edit", "click #btn_delete", "quit");
@@ -157,7 +156,7 @@ public class PrintSettingTests
     [Fact]
     public void TemplateSettingDialogShowsTheSavedFieldsFirstAndSavesTheTemplatesSettings()
     {
-        var output = HostRunner.Run(J(IntegrateData),
+        var output = HostRunner.Run(HostRunner.Json(IntegrateData),
             "open IntegratePrintTemplateWindow", "check #template_list>tr[rec_id=21]", "click #btn_template_setting", "dump [field=simple_goods_details]",
             "set #panel>input[field=goods_separator] |", "click #btn_save", "check #template_list>tr[rec_id=22]", "click #btn_delete", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -169,7 +168,7 @@ public class PrintSettingTests
     [Fact]
     public void TemplateDesignerSavesTheChosenPaperSizeAndTestPrintsTheSavedTemplate()
     {
-        var output = HostRunner.Run(J(@"{'printers': ['P1'], 'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'printers': ['P1'], 'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'},
             'setting.PrintTemplate.getByType': [{'rec_id': 7, 'title': '顺丰面单'}],
             'setting.PrintTemplate.getGroupList': [{'group_no': '1', 'title': '订单'}],
             'setting.PrintTemplate.getFieldList': [{'group_no': '1', 'field': 'receiver_name', 'title': '收件人', 'dtype': 'string', 'transform': '', 'desc': '', 'is_nv': 1, 'is_abs_only': 0, 'cols': 0}],
@@ -192,7 +191,7 @@ public class PrintSettingTests
     [Fact]
     public void CustomPropNamesLoadForTheirTypeAndAColumnIsClearedByItsKey()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.CustomAttr.getByType [2]': [{'attr_key': 1, 'attr_name': '产地'}, {'attr_key': 2, 'attr_name': '季节'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.CustomAttr.getByType [2]': [{'attr_key': 1, 'attr_name': '产地'}, {'attr_key': 2, 'attr_name': '季节'}],
             'setting.CustomAttr.getByType [4]': [{'attr_key': 1, 'attr_name': '爱好'}]}}"),
             "open CustomPropNameWindow 2", "dump #div_prop>div[type=2]>div[attr_key=2]", "click #btn_save", "click #div_prop>div[type=2]>div[attr_key=2]>button", "close",
             "open CustomPropNameWindow", "set #prop_tree 4", "dump #div_prop>div[type=4]>div[attr_key=1]", "quit");
@@ -206,7 +205,7 @@ public class PrintSettingTests
     [Fact]
     public void CustomPropValuesSaveChangedRowsRefuseEmptyStoredValuesAndDisableChecked()
     {
-        var output = HostRunner.Run(J(@"{'calls': {'setting.CustomAttr.getByType [1]': [{'attr_key': 1, 'attr_name': '颜色'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.CustomAttr.getByType [1]': [{'attr_key': 1, 'attr_name': '颜色'}],
             'setting.CustomAttr.getValues': [{'rec_id': 8, 'attr_value': '红', 'is_disabled': 0, 'priority': 1}, {'rec_id': 9, 'attr_value': '蓝', 'is_disabled': 0, 'priority': 2}],
             'setting.SysSetting.get [\'cfg_custom_prop_num_limit\']': {'value': '2'}}}"),
             "open CustomPropValueWindow", "click #btn_add", "set #prop_tree 101", "dump #prop_tree>option[value=101]", "click #btn_add",

@@ -7,14 +7,13 @@ using Xunit;
 public class ProviderSettingTests
 {
     // Data files in single-quoted JSON; ` stands for a quote inside a JSON string (json_value answers).
-    static string J(string s) { return s.Replace("`", "\\\"").Replace("'", "\""); }
 
     const string Auth = "'setting.SysSetting.get [`sys_gxmd_auth`]': {'value': 'N1'}";
 
     [Fact]
     public void ProviderAddsSharedLogisticsToTheCheckedUserAndTopsUpItsWaybills()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Auth + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Auth + ","
             + "'setting.gxmd.GxmdRelation.queryGxmdUserList': [{'rec_id': 4, 'user_merchant_no': 'U9', 'user_nick_name': '小王', 'cooperate_State': '待审核'}],"
             + "'setting.gxmd.GxmdRelation.getUserMerchantLogisticsQuery': [{'rec_id': 21, 'auth_id': 'shareshop-12', 'shop_name': '店12', 'logistics_code': 'SF', 'waybill_source': 2, 'logistics_type': 2, 'branch_code': 'B1', 'status': 0}],"
             + "'setting.Shop.mine': [{'id': 12, 'name': '店12'}], 'setting.Shop.get': {'platform_id': 1},"
@@ -51,7 +50,7 @@ public class ProviderSettingTests
     [Fact]
     public void UserAppliesWithACodeAndBindsASharedLogisticsToASystemOne()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Auth + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Auth + ","
             + "'setting.gxmd.GxmdRelation.getMerchantLogisticsQuery': [{'rec_id': 31, 'shop_name': '店12', 'waybill_source': 2, 'logistics_name': '顺丰', 'logistics_code': 'SF',"
             + " 'branch_name': '杭州网点', 'province': '浙江省', 'city': '杭州市', 'district': '西湖区', 'detail': '文三路1号'}],"
             + "'setting.gxmd.GxmdRelation.getSelectLogistics': [{'id': 0, 'name': '请选择'}, {'id': 8, 'name': '顺丰速运'}],"
@@ -76,7 +75,7 @@ public class ProviderSettingTests
     [Fact]
     public void WaybillRecordsSearchTheLastThirtyDaysOnTheirOwnSide()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Auth + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Auth + "}}"),
             "open GxmdProviderLogisticGetRecordWindow", "open GxmdProviderWaybillGetRecordWindow",
             "open GxmdWaybillGetRecordWindow", "click #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -95,7 +94,7 @@ public class ProviderSettingTests
     [Fact]
     public void OwnInfoIsSavedOnceAndTheApplyCodeRenewsOnlyWhenConfirmed()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.gxmd.GxmdRelation.saveCompanyInfo': {'json_value': '`N77`'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.gxmd.GxmdRelation.saveCompanyInfo': {'json_value': '`N77`'},"
             + "'setting.gxmd.GxmdRelation.searchProviderApplyCode': {'json_value': '`A1`'}, 'setting.gxmd.GxmdRelation.getProviderApplyCode': {'json_value': '`A2`'}}}"),
             "open GxmdOwnInfoWindow", "set [field=company_name] 甲公司", "set [field=nick_name] 甲", "click #btn_save",
             "open GxmdProviderApplyWindow", "answer no", "click #btn_apply", "dump #apply_code", "click #btn_apply", "dump #apply_code", "quit");
@@ -105,7 +104,7 @@ public class ProviderSettingTests
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.gxmd.GxmdRelation.getProviderApplyCode"));
         Assert.Contains("[field=gxmd_apply_code][readonly] = A2", output);
 
-        output = HostRunner.Run(J("{'calls': {" + Auth + ", 'setting.gxmd.GxmdRelation.getCompanyInfo': {'company_name': '甲公司', 'nick_name': '甲'}}}"),
+        output = HostRunner.Run(HostRunner.Json("{'calls': {" + Auth + ", 'setting.gxmd.GxmdRelation.getCompanyInfo': {'company_name': '甲公司', 'nick_name': '甲'}}}"),
             "open GxmdOwnInfoWindow", "dump", "quit");
         Assert.Contains("div#panel {disabled}\n    input[type=text][field=company_name] = 甲公司", output);
         Assert.Contains("button#btn_save {disabled}", output);
@@ -114,7 +113,7 @@ public class ProviderSettingTests
     [Fact]
     public void OuterCodeMapsAreSavedWithTheirShopAndRelatedToChosenPlatformGoods()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.OuterCodeMap.query': [{'rec_id': 5, 'outer_code': 'M01', 'shop_id': 12, 'shop_name': '店12'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.OuterCodeMap.query': [{'rec_id': 5, 'outer_code': 'M01', 'shop_id': 12, 'shop_name': '店12'}],"
             + "'setting.OuterCodeMap.setMatchWarehouseByShop': {'json_value': 'false'}, 'setting.Shop.mine': [{'id': 12, 'name': '店12'}],"
             + "'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '二仓'}],"
             + "'setting.OuterCodeMap.queryApiGoods': [{'rec_id': 1, 'goods_id': 'G1', 'goods_no': 'A1'}, {'rec_id': 2, 'goods_id': 'G2', 'goods_no': 'A2'}]}}"),
@@ -140,7 +139,7 @@ public class ProviderSettingTests
     [Fact]
     public void ProducersAreCreatedEditedDeletedAndPicked()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.Producer.query': [{'rec_id': 3, 'producer_no': 'P3', 'producer_name': '甲厂'}, {'rec_id': 4, 'producer_no': 'P4', 'producer_name': '乙厂'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Producer.query': [{'rec_id': 3, 'producer_no': 'P3', 'producer_name': '甲厂'}, {'rec_id': 4, 'producer_no': 'P4', 'producer_name': '乙厂'}],"
             + "'setting.Producer.queryOne': {'rec_id': 3, 'producer_no': 'P3', 'producer_name': '甲厂'},"
             + "'setting.Producer.getBatch': {'json_value': '[{`producer_id`:4,`producer_no`:`P4`,`producer_name`:`乙厂`,`contact`:`李`}]'}}}"),
             "open ProducerManageWindow", "click #btn_new", "click #btn_save", "set [field=producer_name] 丙厂", "click #btn_save",
@@ -161,7 +160,7 @@ public class ProviderSettingTests
     [Fact]
     public void ProvidersAreReorderedRestoredAndEditedWithTheirGroup()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.PurchaseProvider.query': [{'rec_id': 1, 'provider_no': 'S1', 'priority': 10, 'is_disabled': 0, 'deleted': 0, 'down_time': '2000-01-01'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.PurchaseProvider.query': [{'rec_id': 1, 'provider_no': 'S1', 'priority': 10, 'is_disabled': 0, 'deleted': 0, 'down_time': '2000-01-01'},"
             + " {'rec_id': 2, 'provider_no': 'S2', 'priority': 20, 'is_disabled': 0, 'deleted': 0}, {'rec_id': 3, 'provider_no': 'S3', 'priority': 30, 'is_disabled': 1, 'deleted': 1}],"
             + "'setting.PurchaseProvider.get': {'rec_id': 2, 'provider_no': 'S2', 'provider_name': '二号', 'provider_group': '华东', 'remark': ''},"
             + "'setting.PurchaseProvider.queryGroupProviders': [{'rec_id': 7, 'provider_no': 'S7'}],"
@@ -202,7 +201,7 @@ public class ProviderSettingTests
     [Fact]
     public void PurchaseAccountsLogisticsAndCooperationOpenFromTheProviderList()
     {
-        var output = HostRunner.Run(J("{'login': {'uid': 7, 'sid': 's1'}, 'calls': {'setting.PurchasePlatform.accountList': [{'rec_id': 5, 'platform_id': 1, 'name': '采购号'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'login': {'uid': 7, 'sid': 's1'}, 'calls': {'setting.PurchasePlatform.accountList': [{'rec_id': 5, 'platform_id': 1, 'name': '采购号'}],"
             + "'setting.PurchasePlatform.getAccountSecret': {'json_value': '`k9`'}, 'setting.PurchasePlatform.logisticsList': [{'rec_id': 11, 'platform_logistics_name': '中通'}],"
             + "'setting.Logistics.salesList': [{'id': 0, 'name': '无'}, {'id': 4, 'name': '中通快递'}],"
             + "'setting.SysSetting.get [`fx_nick_name`]': {'value': '小店'}, 'setting.SysSetting.get [`fx_nick_no`]': {'value': 'FX1'},"
@@ -231,7 +230,7 @@ public class ProviderSettingTests
     [Fact]
     public void SenderInfoIsEditedWhileEnabledAndItsRequiredFieldsChecked()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.SenderInfo.query': [{'rec_id': 1, 'sender_name': '老王', 'is_disabled': 1}, {'rec_id': 2, 'sender_name': '老李', 'is_disabled': 0}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SenderInfo.query': [{'rec_id': 1, 'sender_name': '老王', 'is_disabled': 1}, {'rec_id': 2, 'sender_name': '老李', 'is_disabled': 0}]}}"),
             "open SenderInfoManageWindow", "click #btn_disabled", "check #sender_info_list > tr[rec_id=1]", "click #btn_chg", "click #btn_undisabled",
             "click #btn_new", "click #btn_save", "set [field=sender_name] 小张", "set [field=sender_mobile] 13800000000", "set [field=sender_address] 文三路", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -246,7 +245,7 @@ public class ProviderSettingTests
     [Fact]
     public void AutoCheckSettingsKeepDelaysWithinThreeDaysAndOneRulePerShop()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`sales_auto_check_delay_minute`:`30`,`sales_auto_check_preorder_delay_minute`:`60`}'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`sales_auto_check_delay_minute`:`30`,`sales_auto_check_preorder_delay_minute`:`60`}'},"
             + "'setting.Shop.getShopAutoCheckSetting': [{'rec_id': 3, 'shop_id': 12, 'shop_name': '店12', 'sub_type': 0, 'delay_time': 10}],"
             + "'setting.Shop.mine': [{'id': 12, 'name': '店12'}, {'id': 13, 'name': '店13'}]}}"),
             "open TradeAutoCheckConfigWindow", "set [key=sales_auto_check_delay_minute] 5000", "dump [key=sales_auto_check_delay_minute]",
@@ -271,7 +270,7 @@ public class ProviderSettingTests
     [Fact]
     public void ShopDelaysNeedOneTimeAboveZeroAndTheFinanceCheckSettingIsSaved()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.Shop.getShopDelaySetting': [{'rec_id': 12, 'shop_name': '店12', 'delay_check_time': 5, 'wait_unpay_time': 0}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Shop.getShopDelaySetting': [{'rec_id': 12, 'shop_name': '店12', 'delay_check_time': 5, 'wait_unpay_time': 0}],"
             + "'setting.Shop.mine': [{'id': 12, 'name': '店12'}, {'id': 13, 'name': '店13'}], 'setting.SysSetting.getBatch': {'json_value': '{`trade_fa_check`:`0`}'}}}"),
             "open TradeDelivery1ConfigWindow", "click #btn_new", "set tr[changed]>td>select[field=shop_id] 12", "set tr[changed]>td>widget[field=delay_check_time] 3",
             "click #btn_save", "set tr[changed]>td>select[field=shop_id] 13", "set tr[changed]>td>widget[field=delay_check_time] 0", "click #btn_save",

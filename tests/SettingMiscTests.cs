@@ -6,12 +6,11 @@ using Xunit;
 public class SettingMiscTests
 {
     // Data files are written with ' for " to keep them readable.
-    static string D(string json) { return json.Replace('\'', '"'); }
 
     [Fact]
     public void LoginAuthorizationChecksThePasswordThenGeneratesACodeAndOpensTheEmployeeRights()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.LoginAccount.checkPassword [\'bad\']': {'json_value': 'false'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.LoginAccount.checkPassword [\'bad\']': {'json_value': 'false'},
             'setting.LoginAccount.checkPassword [\'ok\']': {'json_value': 'true'}, 'setting.LoginAccount.getInnerEmplyoeeId': {'json_value': '12'},
             'setting.LoginAccount.generateAccount': {'json_value': '{\'auth_code\': \'AC99\'}'}, 'setting.Employee.getAutoAuthByEmpId': {'json_value': '{}'},
             'setting.LoginAccount.beforeGenerate': {'json_value': 'null'}}}"),
@@ -31,7 +30,7 @@ public class SettingMiscTests
     [Fact]
     public void EmployeeRightsShowOwnedGroupsAndFieldRightsByMaskAndResetToTheGroup()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Employee.getAutoAuthByEmpId': {'json_value': '{}'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Employee.getAutoAuthByEmpId': {'json_value': '{}'},
             'setting.EmployeeRights.getOwnedGroupsAdapter': [{'id': 3, 'name': '仓管组', 'checked': 1}, {'id': 4, 'name': '客服组', 'checked': 0}],
             'setting.EmployeeRights.getRights': [{'right_code': 'setting_shop', 'is_denied': 0, 'is_group': 0}, {'right_code': 'stock_query', 'is_denied': 1, 'is_group': 1}],
             'setting.EmployeeRights.getFieldRight': {'field_rights': 1, 'group_field_rights': 4, 'field_mask': 3}}}"),
@@ -95,7 +94,7 @@ public class SettingMiscTests
     [Fact]
     public void DutyArrangementNamesTheReceiversReportsUnknownOnesAndSavesChangedRows()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Duty + @", 'setting.DutyArrange.getSysIdsByType': [{'type': 1, 'sys_ids': '5,6,'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Duty + @", 'setting.DutyArrange.getSysIdsByType': [{'type': 1, 'sys_ids': '5,6,'}],
             'setting.Employee.getShortNameById': {'json_value': '[{\'employee_id\': 9, \'shortname\': \'老张\', \'reason\': \'员工已删除\'}]'}}}"),
             "open DutyArrangeWindow", "dump #error_list", "close", "dump tr[type=1]", "dump tr[type=2]", "click #btn_save",
             "set \"tr[type=3] > td:nth-child(3) > widget\" true", "click #btn_save", "quit");
@@ -113,7 +112,7 @@ public class SettingMiscTests
     [Fact]
     public void DutyPickersListShopsAndWarehousesWithTheirReceivers()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Duty + @", 'setting.DutyArrange.getSysIdsByTarget': [{'target': 2, 'sys_ids': '6,'}, {'target': 7, 'sys_ids': '5'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Duty + @", 'setting.DutyArrange.getSysIdsByTarget': [{'target': 2, 'sys_ids': '6,'}, {'target': 7, 'sys_ids': '5'}],
             'setting.Shop.mine': {'json_value': '[{\'shop_id\': 1, \'shop_name\': \'甲店\'}, {\'shop_id\': 2, \'shop_name\': \'乙店\'}]'},
             'setting.Warehouse.internal': {'json_value': '[{\'warehouse_id\': 3, \'name\': \'主仓\'}]'},
             'setting.Warehouse.outWarehouses': {'json_value': '[{\'warehouse_id\': 7, \'name\': \'外仓\'}]'}}}"),
@@ -133,7 +132,7 @@ public class SettingMiscTests
     [Fact]
     public void ExportAuthorizationByQrCodeOrSmsCode()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'system.Core.generateExportAuthToken': {'json_value': '\'tok1\''},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'system.Core.generateExportAuthToken': {'json_value': '\'tok1\''},
             'setting.SysSetting.getBatch': {'json_value': '{\'sys_show_sms_auth\': \'1\', \'sys_export_auth_pull_times_rate\': \'1\'}'},
             'setting.Employee.getAdapter': {'mobile_no': '13812345678,13900001111'}, 'system.Core.pullLatestStatus': {'json_value': '1'}}}"),
             "open ExportAuthWindow {\"title\":\"导出订单\"}", "dump #qr_code", "wait 1000", "dump #qr_code_success_tips", "click #switch_view", "click #btn_confirm", "dump #tips",
@@ -165,7 +164,7 @@ public class SettingMiscTests
     [Fact]
     public void PerformanceScoreFormulasAreShownReadableAndSavedPerRole()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.PerformanceScore.queryScore': [{'rec_id': 1, 'roles_name': '打包员', 'score_formula': 'goods_count*2'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.PerformanceScore.queryScore': [{'rec_id': 1, 'roles_name': '打包员', 'score_formula': 'goods_count*2'},
             {'rec_id': 2, 'roles_name': '配货员', 'score_formula': ''}]}}"),
             "open PerformanceScoreWindow", "check #performance_score_list > tr[rec_id=2]", "click #context_menu > li", "dump #performance_score_list > tr[rec_id=2]",
             "dblclick #performance_score_list > tr[rec_id=1]", "click #btn_save", "quit");
@@ -178,7 +177,7 @@ public class SettingMiscTests
     [Fact]
     public void PersonalWarehousesAndLogisticsSaveTheTickedRowsInOrder()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Warehouse.mine': [{'rec_id': 3, 'name': '主仓'}, {'rec_id': 4, 'name': '二仓'}, {'rec_id': 5, 'name': '三仓'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'rec_id': 3, 'name': '主仓'}, {'rec_id': 4, 'name': '二仓'}, {'rec_id': 5, 'name': '三仓'}],
             'setting.Logistics.salesAll': [{'rec_id': 11, 'logistics_name': '顺丰'}, {'rec_id': 12, 'logistics_name': '圆通'}]}}"),
             "open PersonalWarehouseWindow", "check #warehouse_list > tr[rec_id=3]", "click #btn_moveup", "click #btn_movedown",
             "set \"#warehouse_list > tr[rec_id=5] widget\" true", "set \"#warehouse_list > tr[rec_id=3] widget\" true", "click #btn_save",
@@ -196,7 +195,7 @@ public class SettingMiscTests
     [Fact]
     public void PickGroupsAreEditedMovedDisabledAndSaved()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + PickGroups + @"}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + PickGroups + @"}}"),
             "open StockoutQueuePickGroupWindow", "click #btn_save", "check #pick_flag_list > tr[rec_id=2]", "click #btn_chg",
             "set \"#pick_flag_list > tr[rec_id=2] [field=pick_type]\" 1", "set \"#pick_flag_list > tr[rec_id=2] [field=print_time]\" 1",
             "click #btn_moveup", "click #btn_save", "click #mnu_disabled", "click #btn_new", "dump #pick_flag_list > tr[rec_id=-1000]", "quit");
@@ -215,12 +214,12 @@ public class SettingMiscTests
     [Fact]
     public void PickGroupRulesAreCheckedBeforeAnythingIsSent()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + PickGroups + @"}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + PickGroups + @"}}"),
             "open StockoutQueuePickGroupWindow", "click #mnu_disabled", "click #btn_set_pause_fetch_picklist_time",
             "check #pick_flag_list > tr[rec_id=2]", "click #btn_chg", "set \"#pick_flag_list > tr[rec_id=2] [field=min_order_count]\" 30", "click #btn_save",
             "set \"#pick_flag_list > tr[rec_id=2] [field=min_order_count]\" 5", "set \"#pick_flag_list > tr[rec_id=2] [field=min_pick_progress]\" 101", "click #btn_save",
             "quit");
-        output += HostRunner.Run(D(@"{'calls': {" + PickGroups + @"}}"), "open StockoutQueuePickGroupWindow",
+        output += HostRunner.Run(HostRunner.Json(@"{'calls': {" + PickGroups + @"}}"), "open StockoutQueuePickGroupWindow",
             "check #pick_flag_list > tr[rec_id=-6]", "click #btn_chg", "set \"#pick_flag_list > tr[rec_id=-6] [field=name]\" 档口", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR ", output);
         Assert.Contains("ALERT 请选择拣货分组", output);
@@ -235,7 +234,7 @@ public class SettingMiscTests
     [Fact]
     public void WarehousePickGroupsAreAddedFromThePicker()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Warehouse.query': [{'rec_id': 2, 'name': '二仓', 'type': 1, 'is_disabled': 0, 'priority': 20}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.query': [{'rec_id': 2, 'name': '二仓', 'type': 1, 'is_disabled': 0, 'priority': 20}],
             'setting.Warehouse.queryPickGroupList': [{'rec_id': 4, 'name': 'A组'}, {'rec_id': 6, 'name': 'B组'}],
             'setting.CommonFlag.queryPickGroupList': {'json_value': '[{\'rec_id\': 6, \'name\': \'B组\'}]'},
             'setting.Warehouse.queryWarehousePickGroupList': [{'rec_id': 21, 'pick_group_id': 4, 'name': 'A组'}],
@@ -257,7 +256,7 @@ public class SettingMiscTests
     [Fact]
     public void SubAccountAuthorizationOpensTheAuthPageForTheChosenShop()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Shop.querySubAccount': [{'rec_id': 1, 'shop_id': 3, 'shop_name': '甲店', 'sub_platform_id': 2}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.querySubAccount': [{'rec_id': 1, 'shop_id': 3, 'shop_name': '甲店', 'sub_platform_id': 2}]}}"),
             "open EmployeeSubAccountWindow", "click #btn_master_auth", "check #sub_employee_list > tr[rec_id=1]", "answer no", "click #btn_master_auth",
             "click #btn_master_auth", "click #mnu_auth_win", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -270,7 +269,7 @@ public class SettingMiscTests
     [Fact]
     public void TiedSellComposesOfTheHotGoodsGroupAreAddedFromPickedSpecsAndDeleted()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.CommonFlag.queryPickGroup': [{'rec_id': -5, 'name': '爆款组', 'pick_type': 1, 'print_time': 1}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.CommonFlag.queryPickGroup': [{'rec_id': -5, 'name': '爆款组', 'pick_type': 1, 'print_time': 1}],
             'setting.CommonFlag.queryIdenticalTiedSellCompose': [{'rec_id': 7, 'goods_name_summary': '杯子', 'spec_name_summary': '红', 'spec_no_summary': 'C1'}],
             'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}],
             'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5', 'goods_no': 'G1', 'goods_name': '衬衫', 'spec_name': '红'}],

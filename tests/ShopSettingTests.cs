@@ -8,7 +8,6 @@ using Xunit;
 public class ShopSettingTests
 {
     // Data files are written with ' for " to keep them readable.
-    static string D(string json) { return json.Replace('\'', '"'); }
 
     static string Md5(string text)
     {
@@ -22,7 +21,7 @@ public class ShopSettingTests
     [Fact]
     public void ShopManagerFiltersByTabReordersAndSwitchesShops()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Counts + @", 'setting.SysSetting.get': {'value': '9'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Counts + @", 'setting.SysSetting.get': {'value': '9'},
             'setting.NewShop.query': [{'rec_id': 5, 'shop_name': '甲店', 'is_disabled': 0, 'priority': 30, 'auth_state': 1},
                 {'rec_id': 6, 'shop_name': '乙店', 'is_disabled': 0, 'priority': 20, 'auth_state': 1},
                 {'rec_id': 7, 'shop_name': '丙店', 'is_disabled': 0, 'priority': 10, 'auth_state': 1},
@@ -44,7 +43,7 @@ public class ShopSettingTests
     [Fact]
     public void ShopManagerLimitsRightsAndAuthorisationAreCheckedBeforeAnythingIsSent()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Counts + @", 'setting.SysSetting.get': {'value': '3'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Counts + @", 'setting.SysSetting.get': {'value': '3'},
             'setting.NewShop.query': [{'rec_id': 5, 'shop_name': '甲店', 'is_disabled': 0, 'auth_state': 0}]}}"),
             "open ShopManageNewWindow", "click #shop_list tr[rec_id=5] #btn_disabled", "click #shop_list tr[rec_id=5] #btn_disabled",
             "click #btn_new", "click #shop_list tr[rec_id=5] #logistics_company", "click #shop_list tr[rec_id=5] #set_latest_delivery_time", "quit");
@@ -57,7 +56,7 @@ public class ShopSettingTests
         Assert.Contains("ALERT 仅支持淘宝平台，请选择淘宝店铺", output);
         Assert.DoesNotContain("OPEN LogisticsCompanyWindow", output);
 
-        output = HostRunner.Run(D(@"{'calls': {'setting.EmployeeRights.hasRight': {'json_value': 'false'}, 'setting.NewShop.getEnableShopsNum': {'json_value': '0'},
+        output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.EmployeeRights.hasRight': {'json_value': 'false'}, 'setting.NewShop.getEnableShopsNum': {'json_value': '0'},
             'setting.NewShop.getWaitExpireShopsNum': {'json_value': '0'}, 'setting.NewShop.getInvalidShopsNum': {'json_value': '0'},
             'setting.NewShop.query': [{'rec_id': 5, 'shop_name': '甲店'}]}}"),
             "open ShopManageNewWindow", "click #shop_list tr[rec_id=5] #shop_edit", "click #btn_new", "quit");
@@ -68,7 +67,7 @@ public class ShopSettingTests
     [Fact]
     public void OldShopManagerMovesAndSavesPrioritiesSetsTheCutOffTimesAndShowsTheShopsTabs()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Shop.sentLastDateForShop': {'json_value': '\'1\''},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.sentLastDateForShop': {'json_value': '\'1\''},
             'setting.Shop.query': [{'rec_id': 5, 'shop_name': '甲店', 'platform_id': 1, 'is_disabled': 0, 'priority': 30},
                 {'rec_id': 6, 'shop_name': '乙店', 'platform_id': 1, 'is_disabled': 0, 'priority': 20},
                 {'rec_id': 7, 'shop_name': '丙店', 'platform_id': 1, 'is_disabled': 1, 'priority': 10}]}}"),
@@ -95,7 +94,7 @@ public class ShopSettingTests
         var shop = @"{'shop_id': 5, 'shop_no': 'S5', 'shop_name': '京东店', 'platform_id': 3, 'sub_platform_id': 3, 'auth_state': 1,
             'logistics_part_sync': 2, 'max_logistics_part_sync': 2, 'jd_eclp_info': '{\'eclp_dept_no\':\'D1\',\'eclp_shop_id\':9}',
             'is_ag_supported': 1, 'ag_delay_hour': 1, 'ag_delay_minute': 10, 'address': '杭州'}";
-        var output = HostRunner.Run(D(@"{'calls': {" + ShopRow + ", " + Counts + ", 'setting.Shop.get': " + shop + ", 'setting.NewShop.get': " + shop.Replace("'auth_state': 1", "'auth_state': 0") + @",
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + ShopRow + ", " + Counts + ", 'setting.Shop.get': " + shop + ", 'setting.NewShop.get': " + shop.Replace("'auth_state': 1", "'auth_state': 0") + @",
             'setting.NewShop.query': [{'rec_id': 5, 'shop_name': '京东店'}]}}"),
             "open ShopEditWindow 5", "dump #shop_info", "set #eclp_dept_no D2", "click #btn_save",
             "open ShopManageNewWindow", "click #shop_list tr[rec_id=5] #shop_edit", "set edit[field=ag_delay_minute] 61", "click #btn_save",
@@ -120,7 +119,7 @@ public class ShopSettingTests
     [Fact]
     public void NewShopWizardSavesTheShopThenWalksTheOrderingStepsToAuthorisation()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Wizard + ", " + Counts + "}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Wizard + ", " + Counts + "}}"),
             "open ShopManageNewWindow", "click #btn_new", "set #platform_name 淘", "dump .shop_platform", "click div[platform_id=1]",
             "set [field=is_ag_supported] 1", "set #right_auth 7", "click #set_up", "click #set_up",
             "click #submit_check", "set #order_no  TB-9 ", "click #submit_check", "wait 360000",
@@ -146,7 +145,7 @@ public class ShopSettingTests
     [Fact]
     public void AnUnfinishedNewShopResumesAtItsFirstUnfinishedStep()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Wizard + ", " + Counts + @",
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Wizard + ", " + Counts + @",
             'setting.NewShop.getMyPrevUnfinishedShop': {'json_value': '{\'shop_id\':21,\'extra_info_mask\':3}'},
             'setting.NewShop.get': {'json_value': '{\'shop_id\':21,\'platform_id\':1,\'sub_platform_id\':0,\'shop_name\':\'淘宝店1\',\'shop_no\':\'TB001\',\'extra_info_mask\':3}'},
             'setting.NewShop.getAuthorizedEmployeesByShopId': {'json_value': '[7]'}}}"),
@@ -164,7 +163,7 @@ public class ShopSettingTests
     [Fact]
     public void NewShopWizardRefusesALongAgDelayAndClosesAfterSavingAnOfflineShop()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Wizard + "}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Wizard + "}}"),
             "open ShopsPlatformSelectWindow", "click #create_offline_shop", "set [field=is_ag_supported] 1", "set edit[field=ag_delay_minute] 61",
             "set #offline_right_auth 8", "click #offline_shop_bottom #set_up", "set edit[field=ag_delay_minute] 0", "click #offline_shop_bottom #set_up", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -176,7 +175,7 @@ public class ShopSettingTests
     [Fact]
     public void ShopAuthorisationByHandByBrowserAndForTaobaoSubAccounts()
     {
-        var output = HostRunner.Run(D(@"{'calls': {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {
             'setting.Shop.query': [{'rec_id': 5, 'shop_name': '京东店', 'platform_id': 3, 'sub_platform_id': 7}],
             'setting.Shop.get': {'shop_name': '京东店', 'account_nick': 'jd', 'platform_id': 3, 'sub_platform_id': 7},
             'setting.Shop.getAuth': {'json_value': '\'{\\\'key\\\':\\\'k1\\\',\\\'secret\\\':\\\'s1\\\',\\\'session\\\':\\\'x\\\'}\''},
@@ -205,7 +204,7 @@ public class ShopSettingTests
     [Fact]
     public void ShopOwnerMappingNeedsExactlyOneShopAndEditsTheChosenMapping()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Shop.mine': [{'shop_id': 5, 'shop_name': '甲店'}, {'shop_id': 6, 'shop_name': '乙店'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.mine': [{'shop_id': 5, 'shop_name': '甲店'}, {'shop_id': 6, 'shop_name': '乙店'}],
             'setting.Shop.queryShopOwnerMap': [{'rec_id': 2, 'shop_name': '甲店', 'owner_no': 'OW1'}],
             'setting.Shop.getShopOwnerMap': {'shop_id': '5', 'owner_no': 'OW1'}}}"),
             "open ShopOwnerMapWindow", "click #btn_modify", "set [qp=shop_id] 5,6", "click #btn_search",
@@ -225,7 +224,7 @@ public class ShopSettingTests
     [Fact]
     public void ShopLogisticsCompaniesHomeDecorationAndDaifaInfoOfOneShop()
     {
-        var output = HostRunner.Run(D(@"{'calls': {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {
             'setting.Shop.getLogisticsList': [{'rec_id': 1, 'logistics_code': 'ZTO', 'logistics_type': '3'}, {'rec_id': 2, 'logistics_code': 'YTO', 'logistics_type': '0'},
                 {'rec_id': 3, 'logistics_code': 'STO', 'logistics_type': '4,5'}],
             'setting.Shop.getInstallerList': [{'rec_id': 4, 'installer_name': '安装A'}],
@@ -248,7 +247,7 @@ public class ShopSettingTests
     [Fact]
     public void ShopSelectDialogsBindTheShopsAndRefuseAnEmptyChoice()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Shop.mine': [{'shop_id': 5, 'shop_name': '甲店'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.mine': [{'shop_id': 5, 'shop_name': '甲店'}],
             'setting.Shop.queryByPlatformList': [{'rec_id': 5, 'shop_name': '甲店'}, {'rec_id': 6, 'shop_name': '乙店'}]}}"),
             "open ShopSelectWindow {\"settingLoad\":true,\"setting\":\"1#3#\"}", "check #shop_list tr[rec_id=6]", "dblclick #shop_list tr[rec_id=6]",
             "open ShopMultiSelectWindow {}", "click #btn_save", "set [qp=shop_id] 5", "click #btn_save", "quit");
@@ -262,7 +261,7 @@ public class ShopSettingTests
     [Fact]
     public void ShopAuthorisationForLogisticsSavesOnlyTheChosenLogistics()
     {
-        var output = HostRunner.Run(D(@"{'calls': {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {
             'setting.LogisticsSetting.authShopAutoGetLogistics': {'json_value': '{\'list\':[{\'shop_id\':5}],\'error\':\'乙店授权失败\'}'},
             'setting.LogisticsSetting.errorTable': [{'shop_name': '乙店', 'logistics_name': '圆通', 'reason': '已存在'}],
             'setting.LogisticsSetting.successTable': [{'rec_id': 1, 'shop_id': 5, 'shop_name': '甲店', 'logistics_name': '中通', 'logistics_type': '3', 'ebill_api': 4},
@@ -283,7 +282,7 @@ public class ShopSettingTests
     public void SenderAddressNeedsNameAndPhoneAndWritesOnlyAChange()
     {
         var open = "open EditLogisticsAddressWindow {\"logistics_id\":3,\"address_list\":[{\"key\":\"浙江省 杭州市 西湖区  文一路1号\"},{\"key\":\"浙江省 杭州市 滨江区  网商路2号\"}]}";
-        var output = HostRunner.Run(D(@"{'calls': {'setting.LogisticsSetting.updateSender': {'json_value': 'true'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.LogisticsSetting.updateSender': {'json_value': 'true'},
             'setting.LogisticsSetting.get': {'json_value': '{\'contact\':\'张三\',\'mobile\':\'13800000000\',\'province\':\'浙江省\',\'city\':\'杭州市\',\'district\':\'西湖区\',\'town\':\'\',\'address\':\'文一路1号\'}'}}}"),
             open, "click #btn_save", open, "set [qp=sender_phone] ", "click #btn_save", "set [qp=sender_phone] 13900000000",
             "click #address_info_redio > widget:nth-child(2)", "click #btn_save", "open EditLogisticsAddressWindow {\"logistics_id\":3}", "quit");
@@ -301,7 +300,7 @@ public class ShopSettingTests
         var data = @"'setting.LogisticsSetting.getLogisticsInfo': {'platformName': '拼多多', 'logisticsType': '中通', 'templateId': 'T1'},
             'setting.LogisticsSetting.getTemplates': [{'id': '', 'name': '请选择'}, {'id': 'T1', 'name': '一联单'}, {'id': 'T2', 'name': '二联单'}],
             'setting.LogisticsSetting.getTemplate': {'templateUrl': 'u', 'customFields': '', 'customAreaUrl': '', 'perviewUrl': 'https://p.example/t.png'}";
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Logistics.get': {'ebill_api': 18}, " + data + @",
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Logistics.get': {'ebill_api': 18}, " + data + @",
             'setting.PrintTemplate.printTemplateSettingForTm': {'json_value': '{\'url\':\'https://tpl.example/edit\'}'}}}"),
             "open PrevLogisticsPrintWindow {\"logistics_id\":3}", "dump #show_img", "close",
             "open LogisticsPrintWindow {\"logistics_id\":3}", "dump #template_name", "set \"#template_lines > widget\"", "click #btn_save",
@@ -317,7 +316,7 @@ public class ShopSettingTests
         Assert.Contains("CALL setting.PrintTemplate.printTemplateSettingForTm [\"{\\\"type\\\":2,\\\"template_id\\\":\\\"T2\\\"}\"]", output);
         Assert.Contains("CALL setting.LogisticsSetting.saveTemplate [\"T2\",3]\nALERT 更新成功\nCLOSE LogisticsPrintWindow", output);
 
-        output = HostRunner.Run(D(@"{'calls': {'setting.Logistics.get': {'ebill_api': 0}, " + data + "}}"), "open LogisticsPrintWindow {\"logistics_id\":3}", "quit");
+        output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Logistics.get': {'ebill_api': 0}, " + data + "}}"), "open LogisticsPrintWindow {\"logistics_id\":3}", "quit");
         Assert.Contains("ALERT 只可以选择陶京拼抖快五个平台的物流！", output);
         Assert.DoesNotContain("CALL setting.LogisticsSetting.getTemplates", output);
     }
@@ -330,7 +329,7 @@ public class ShopSettingTests
     [Fact]
     public void LogisticsSettingBuildsTheAuthorisationFieldsAndSavesThemAsTheAppKey()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Setting + "}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Setting + "}}"),
             "open SettingWindow {\"logistics_id\":3}", "dump #logistics_app_key", "set [field=transmit_weight] 1", "click #is_support_cod", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.Logistics.getAuthParamTemplate [4,2111]\nCALL setting.Shop.queryByPlatform [4]", output);
@@ -347,7 +346,7 @@ public class ShopSettingTests
     [Fact]
     public void LogisticsSettingRefusesABigCommissionAnUnchosenServiceAndAnUnreleasedPddService()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Setting + "}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Setting + "}}"),
             "open SettingWindow {\"logistics_id\":3}", "set [qp=commission_ratio] 1.5", "click #btn_save", "set [qp=commission_ratio] 0.1", "click #btn_save",
             "set [field=transmit_weight] 0", "set \"[field='$TIMED-DELIVERY-value']\" SE010101", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);

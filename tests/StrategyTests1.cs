@@ -6,12 +6,11 @@ using Xunit;
 public class StrategyTests1
 {
     // Data files are written with ' for " to keep them readable.
-    static string D(string json) { return json.Replace('\'', '"'); }
 
     [Fact]
     public void AnchorsAreCreatedEditedGivenAStrategyAndDeleted()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.anchor.Anchor.query': [{'id': 3, 'anchor_id': 3, 'anchor_name': '小美', 'role': 0, 'strategy_id': 5}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.anchor.Anchor.query': [{'id': 3, 'anchor_id': 3, 'anchor_name': '小美', 'role': 0, 'strategy_id': 5}],
             'setting.strategy.CommissionStrategy.querySelect': [{'id': 5, 'name': '策略A'}, {'id': 6, 'name': '策略B'}],
             'setting.strategy.anchor.Anchor.queryOne': {'anchor_id': 3, 'anchor_name': '小美', 'role': 2, 'platform_id': 69, 'month_salary': 5000}}}"),
             "open AnchorManageWindow", "click #btn_disable", "click #btn_new", "set [field=anchor_name] ", "click #btn_save",
@@ -34,7 +33,7 @@ public class StrategyTests1
     [Fact]
     public void LiveBroadcastsAreEditedConfirmedDeletedAndTheirRowsSaved()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.LiveBroadcast.checkAnchorNum': {'json_value': '5'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.LiveBroadcast.checkAnchorNum': {'json_value': '5'},
             'setting.strategy.LiveBroadcast.query': [{'id': 8, 'studio_name': '晚场', 'status': 0, 'strategy_id': 5, 'estimate_refund_ratio': 20}, {'id': 9, 'studio_name': '早场', 'status': 1, 'strategy_id': 5}],
             'setting.strategy.CommissionStrategy.querySelect': [{'id': 5, 'name': '策略A'}, {'id': 6, 'name': '策略B'}],
             'setting.strategy.anchor.Anchor.querySelect': [{'id': 3, 'name': '小美'}], 'setting.strategy.anchor.Anchor.queryOne': {'anchor_id': 3, 'strategy_id': 6},
@@ -70,7 +69,7 @@ public class StrategyTests1
     [Fact]
     public void CommissionStrategiesCheckTheirRatiosAndLadders()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.CommissionStrategy.query': [{'id': 5, 'strategy_name': '策略A', 'status': 2}, {'id': 6, 'strategy_name': '策略B', 'status': 1}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.CommissionStrategy.query': [{'id': 5, 'strategy_name': '策略A', 'status': 2}, {'id': 6, 'strategy_name': '策略B', 'status': 1}],
             'setting.strategy.CommissionStrategy.getDetail': {'json_value': '{\'strategy_name\': \'策略A\', \'type\': 3, \'rule\': 1, \'ladder_start1\': 0, \'ladder_end1\': 100, \'ladder_ratio1\': 5, \'ladder_start5\': 100, \'goodscfg_spec1\': \'A1,A2/11,12\', \'goodscfg_ratio1\': 3}'}}}"),
             "open CommissionStrategyWindow", "check #commission_strategy_list > tr[rec_id=6]", "click #btn_chg", "click #btn_disable",
             "check #commission_strategy_list > tr[rec_id=5]", "click #btn_chg", "click #btn_save",
@@ -94,7 +93,7 @@ public class StrategyTests1
     [Fact]
     public void LiveBroadcastGoodsArePickedAsSpecsSuitePartsOrPlatformGoods()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.LiveBroadcast.checkAnchorNum': {'json_value': '200'}, 'setting.Shop.mine': [{'id': 1, 'name': '店1'}, {'id': 2, 'name': '店2'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.LiveBroadcast.checkAnchorNum': {'json_value': '200'}, 'setting.Shop.mine': [{'id': 1, 'name': '店1'}, {'id': 2, 'name': '店2'}],
             'setting.SysSetting.get [\'auto_create_not_live_broadcast_shop\']': {'value': '2'},
             'setting.strategy.LiveBroadcast.queryGoodsSpec': [{'id': 11, 'spec_id': 11, 'spec_no': 'A1'}],
             'setting.strategy.LiveBroadcast.queryGoodsSuite': [{'id': 30, 'suite_id': 30, 'suite_no': 'S1'}],
@@ -122,7 +121,7 @@ public class StrategyTests1
     [Fact]
     public void AbnormalAddressesAndBlacklistEntriesAreAddedEditedAndDeleted()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.AbnormalAddress.query': [{'id': 4, 'abnormal_addr': '某路1号', 'remark': 'r'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.AbnormalAddress.query': [{'id': 4, 'abnormal_addr': '某路1号', 'remark': 'r'}],
             'setting.strategy.BlackList.query': [{'id': 6, 'type': 2, 'data': '138', 'group_name': 'g', 'remark': 'x'}],
             'setting.strategy.BlackList.delete': {'error': 'in use', 'code': 1451}}}"),
             "open AbnormalAddressWindow", "click #btn_new_blacklist", "click #btn_ok", "set div.text>edit 新地址", "click #btn_ok",
@@ -147,7 +146,7 @@ public class StrategyTests1
     [Fact]
     public void AreaAliasesAreSavedPerLevelOrInheritedFromAbove()
     {
-        var output = HostRunner.Run(D(@"{'local': {'province': [{'province_id': 33, 'name': '浙江'}], 'city': [{'city_id': 3301, 'name': '杭州', 'province_id': 33}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'local': {'province': [{'province_id': 33, 'name': '浙江'}], 'city': [{'city_id': 3301, 'name': '杭州', 'province_id': 33}],
             'district': [{'district_id': 330106, 'name': '西湖区', 'city_id': 3301}]}, 'calls': {'setting.Logistics.salesList': [{'id': 2, 'name': '顺丰'}],
             'setting.strategy.LogisticsAreaAlias.query': {'json_value': '{\'alias_name\': \'杭州市\', \'level\': 2}'}}}"),
             "open AreaAliasWindow", "click #btn_save", "click #region_tree option[value=3301]", "click #btn_save", "set #logistics 2",
@@ -166,7 +165,7 @@ public class StrategyTests1
     [Fact]
     public void BlindBoxRulesSaveTheirGoodsListsAndChangeStatus()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.BlindBoxRule.query': [{'id': 7, 'rule_no': 'B1', 'status': 1}, {'id': 8, 'rule_no': 'B2', 'status': 0}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.BlindBoxRule.query': [{'id': 7, 'rule_no': 'B1', 'status': 1}, {'id': 8, 'rule_no': 'B2', 'status': 0}],
             'setting.strategy.BlindBoxRule.get': {'id': 7, 'rule_no': 'B1', 'status': 0},
             'setting.strategy.BlindBoxRule.getAdapter': [{'id': 7, 'rule_no': 'B1', 'rule_name': '盲盒1', 'shop_list': '1', 'rule_type': 1}],
             'setting.strategy.BlindBoxRule.getBlindBoxGoods': {'json_value': '[[{\'rec_id\': 91, \'spec_id\': 21, \'is_suite\': \'否\', \'num\': 2, \'choose_type\': 1, \'group_id\': 1, \'max_send_count\': 5, \'priority\': 1}],
@@ -195,7 +194,7 @@ public class StrategyTests1
     [Fact]
     public void GoodsChangePrioritiesNeedAPriorityAndTwoDifferentSpecs()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'sales.TradeEdit.getChangeGoodsPriority': [{'id': 3, 'out_spec_no': 'S5', 'in_spec_no': 'S6', 'priority': 1}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.TradeEdit.getChangeGoodsPriority': [{'id': 3, 'out_spec_no': 'S5', 'in_spec_no': 'S6', 'priority': 1}],
             'sales.TradeEdit.getChangeGoodsPriorityStrategy': {'json_value': '{\'out_spec_no\': \'S5\', \'out_spec_id\': 5, \'in_spec_no\': \'S6\', \'in_spec_id\': 6, \'priority\': 1, \'is_disabled\': 0}'},
             'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5'}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5'}]}}"),
             "open ChangeGoodsByPrioritySelectWindow", "click #btn_new", "click #btn_out_spec_new", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]",
@@ -214,7 +213,7 @@ public class StrategyTests1
     [Fact]
     public void DepositSupplementRulesCheckTheirGoodsTimesAndAmounts()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'sales.DepositSupplement.queryRule': [{'id': 2, 'rule_no': 'D1', 'status': 0, 'deposit_rec_id': 41, 'supplement_rec_id': 0}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.DepositSupplement.queryRule': [{'id': 2, 'rule_no': 'D1', 'status': 0, 'deposit_rec_id': 41, 'supplement_rec_id': 0}],
             'goods.ApiGoods.get': {'pic_url': '', 'match_target_type': 2, 'match_target_id': 5}, 'sales.DepositSupplement.getRule': {'id': 2, 'status': 1},
             'setting.Shop.mine': [{'id': 1, 'name': '店1'}], 'goods.ApiGoods.query': [{'rec_id': 41, 'goods_name': '衬衫'}],
             'goods.ApiGoods.getAdapter': [{'rec_id': 41, 'goods_name': '衬衫', 'goods_id': '900', 'spec_id': '901'}],
@@ -248,7 +247,7 @@ public class StrategyTests1
     [Fact]
     public void ExportTimingStrategiesFollowTheirPageAndCycleAndOnlyTheCreatorEdits()
     {
-        var output = HostRunner.Run(D(@"{'login': {'uid': 7}, 'calls': {'setting.strategy.ExportTiming.query': [{'id': 4, 'statistic_page': 3}, {'id': 5, 'statistic_page': 1}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'login': {'uid': 7}, 'calls': {'setting.strategy.ExportTiming.query': [{'id': 4, 'statistic_page': 3}, {'id': 5, 'statistic_page': 1}],
             'setting.strategy.ExportTiming.getDetail [4]': {'strategy_name': '月库存', 'operator_id': 7, 'statistic_page': 3, 'statistic_dimension': 2, 'export_cycle': 2, 'export_time': 15, 'email': 'a@b.c', 'shop_ids': null, 'warehouse_ids': '1'},
             'setting.strategy.ExportTiming.getDetail [5]': {'strategy_name': '订单', 'operator_id': 8, 'statistic_page': 1, 'export_cycle': 1, 'export_time': 3, 'email': 'a@b.c', 'shop_ids': '1', 'warehouse_ids': null},
             'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'setting.strategy.VirtualWarehouse.mineAll': [{'id': 9, 'name': '虚拟仓'}]}}"),
@@ -271,7 +270,7 @@ public class StrategyTests1
     [Fact]
     public void PreCountGiftRulesCheckSessionsTradePoolsAndQueues()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'pre_gift_max_one_trade_condition_count\': \'100\'}'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'pre_gift_max_one_trade_condition_count\': \'100\'}'},
             'setting.strategy.PreGift.queryTimeRound': [{'id': 3, 'status': 1, 'time_type': 1, 'manual_release': 1}, {'id': 4, 'status': 3, 'manual_release': 0}],
             'setting.strategy.PreGift.queryTimeSubConditions': [{'id': 30, 'time_id': 3, 'status': 1, 'max_trade_count': 50, 'manual_check': 1}],
             'setting.Shop.mine': [{'id': 1, 'name': '店1'}], 'setting.SysSetting.get [\'pre_gift_max_one_trade_condition_count\']': {'value': '100'},
@@ -311,7 +310,7 @@ public class StrategyTests1
     [Fact]
     public void AnchorPickerKeepsEachChosenAnchorOnce()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.anchor.Anchor.query': [{'id': 3, 'anchor_name': '小美', 'role': '主播'}, {'id': 5, 'anchor_name': '小丽', 'role': '助播'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.anchor.Anchor.query': [{'id': 3, 'anchor_name': '小美', 'role': '主播'}, {'id': 5, 'anchor_name': '小丽', 'role': '助播'}],
             'setting.strategy.anchor.Anchor.getBatchAnchor': {'json_value': '[{\'anchor_id\': 5, \'anchor_name\': \'小丽\', \'role\': 2, \'platform_anchor_id\': \'p5\', \'platform_name\': \'淘宝\'}]'}}}"),
             "open AnchorSelectWindow {\"Multiple\": true, \"Value\": \"5\"}", "check #anchor_list > tr[rec_id=3]", "check #anchor_list > tr[rec_id=5]",
             "click #btn_ok", "dump #anchor_select_list", "click #btn_delete", "dump #anchor_select_list", "close",

@@ -5,12 +5,11 @@ using Xunit;
 public class StrategyTests2
 {
     // Data files are written with ' for " to keep them readable.
-    static string D(string json) { return json.Replace('\'', '"'); }
 
     [Fact]
     public void LadderGiftRulesListEnableAndShowWhatFailed()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.LadderGiftRule.query': [{'rec_id': 5, 'rule_name': '满百送', 'status': 1},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.LadderGiftRule.query': [{'rec_id': 5, 'rule_name': '满百送', 'status': 1},
             {'rec_id': 6, 'rule_name': '满三件', 'status': 0}],
             'setting.strategy.LadderGiftRule.enable': [{'order_id': 6, 'order_no': 'LG2', 'error': '已在使用'}]}}"),
             "open LadderGiftRuleWindow", "click #mnu_use", "check #rule_list > tr[rec_id=6]", "click #mnu_use", "quit");
@@ -23,7 +22,7 @@ public class StrategyTests2
     [Fact]
     public void LadderGiftRuleEditorSavesRisingTiersWithTheirGifts()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.LadderGiftRule.getGoodsById': [{'spec_id': 31, 'is_suite': 0, 'spec_no': 'G31'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.LadderGiftRule.getGoodsById': [{'spec_id': 31, 'is_suite': 0, 'spec_no': 'G31'}],
             'setting.strategy.LadderGiftRule.queryImport': [{'type': 1, 'target_id': 31, 'num': 2}, {'type': 1, 'order_no': 'B9', 'error': '无此货品'}],
             'setting.strategy.LadderGiftRule.checkEdit': {'json_value': 'null'}, 'setting.strategy.LadderGiftRule.insertOrUpdateRule': {'json_value': '9'}},
             'returns': {'importQuery': 4}}"),
@@ -45,7 +44,7 @@ public class StrategyTests2
     [Fact]
     public void GiftRuleSetsSaveNewNamesAndRefuseNothingChanged()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.GiftRule.getRuleSetList': [{'rec_id': 1, 'set_name': '日常'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.GiftRule.getRuleSetList': [{'rec_id': 1, 'set_name': '日常'}]}}"),
             "open GiftRuleSetWindow", "click #btn_save", "click #btn_new", "click #btn_new", "set #gift_rule_set_list>tr[edit]>td 大促",
             "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -57,7 +56,7 @@ public class StrategyTests2
     [Fact]
     public void GiftRuleDialogsShowSentOrdersGiftsFirstStockByTheSavedWarehouseAndTrials()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.GiftRule.querySendGiftTradeOrder': [{'rec_id': 70, 'trade_no': 'T70'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.GiftRule.querySendGiftTradeOrder': [{'rec_id': 70, 'trade_no': 'T70'}],
             'sales.TradeQuery.queryOrdersAdapter': [{'rec_id': 1, 'goods_no': 'A', 'gift_type': 0}, {'rec_id': 2, 'goods_no': 'GIFT', 'gift_type': 1}],
             'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}, {'id': 3, 'name': '北仓'}]},
             'local': {'config': [{'key': 'gift_stock_warehouse_id', 'value': '[3]'}]}}"),
@@ -94,7 +93,7 @@ public class StrategyTests2
     [Fact]
     public void MessageRuleEditorSendsTheChosenGoodsExceptForInvoiceRules()
     {
-        var data = D(@"{'calls': {'setting.Shop.mine': [{'id': 1, 'name': '天猫店'}, {'id': 2, 'name': '京东店'}],
+        var data = HostRunner.Json(@"{'calls': {'setting.Shop.mine': [{'id': 1, 'name': '天猫店'}, {'id': 2, 'name': '京东店'}],
             'setting.strategy.SmsRule.getTemplateByType': [{'id': 7, 'title': '发货通知'}], 'setting.strategy.SmsRule.getTemplateByShopId': [{'id': 8, 'title': '京东发货'}],
             'setting.strategy.SmsRule.getSignatureByShopId': [{'id': 3, 'name': '小店'}],
             'setting.strategy.SmsRule.get': {'shop_id': 2, 'event_type': 4, 'template_id': 7, 'sign_id': 3, 'contain_specs': 'A,B', 'contain_spec_ids': '11,12', 'end_time': '3'},
@@ -116,7 +115,7 @@ public class StrategyTests2
     [Fact]
     public void ColdChainPackageRulesCheckPriorityAndScopeThenSaveTheImportedGoods()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.ColdChainPackage.query': [{'rec_id': 4, 'rule_name': '冷链', 'status': 1}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.ColdChainPackage.query': [{'rec_id': 4, 'rule_name': '冷链', 'status': 1}],
             'setting.strategy.ColdChainPackage.getSpecOrSuite': [{'spec_id': 31, 'spec_no': 'G31', 'deleted': '正常'}],
             'setting.strategy.ColdChainPackage.queryImport': [{'type': 1, 'target_id': 31}], 'setting.strategy.ColdChainPackage.insert': {'json_value': '12'}},
             'returns': {'importQuery': 4}}"),
@@ -136,7 +135,7 @@ public class StrategyTests2
     [Fact]
     public void MessageStrategiesDeleteTheCheckedRuleApplyOneSignatureAndSwitchOn()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.SmsRule.all': [{'rec_id': 9, 'shop_name': '天猫店'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.SmsRule.all': [{'rec_id': 9, 'shop_name': '天猫店'}],
             'setting.strategy.SmsRule.getSignatureList': [{'rec_id': 1, 'name': 'A'}, {'rec_id': 2, 'name': 'B'}]}}"),
             "open MsgStrategyTemplateWindow", "click #btn_delete_rule", "check #rule_list > tr[rec_id=9]", "click #btn_delete_rule",
             "check #signature_list > tr[rec_id=1]", "check #signature_list > tr[rec_id=2]", "click #btn_apply_signature",

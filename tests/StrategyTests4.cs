@@ -3,12 +3,11 @@ using Xunit;
 // setting/strategy, fourth part: shop interfere codes, stock sync strategies and their warehouse percentages.
 public class StrategyTests4
 {
-    static string D(string json) { return json.Replace('\'', '"'); }
 
     [Fact]
     public void ShopInterfereCodesShowTheStoredCodesAndSaveOnlyTheFilledOnes()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Shop.all': [{'shop_id': 3, 'shop_name': '淘宝店'}, {'shop_id': 5, 'shop_name': '京东店'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.all': [{'shop_id': 3, 'shop_name': '淘宝店'}, {'shop_id': 5, 'shop_name': '京东店'}],
             'setting.SysSetting.get [\'shop_interfere_code\']': {'value': '{\'5\': \'JD\'}'}}}"),
             "open ShopInterfereCodeWindow", "dump #shop_interfere_list>tr[shop_id=5]>td>edit",
             "set #shop_interfere_list>tr[shop_id=3]>td>edit 12A", "set #shop_interfere_list>tr[shop_id=5]>td>edit", "click #btn_save", "quit");
@@ -21,7 +20,7 @@ public class StrategyTests4
     [Fact]
     public void StockSyncStrategyRefusesMissingShopWarehouseAndBadStockRangeThenInsertsWithItsFlags()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.EmployeeRights.hasRight': {'json_value': 'true'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.EmployeeRights.hasRight': {'json_value': 'true'},
             'setting.strategy.StockSyncRule.query': [{'rec_id': 11, 'rule_no': 'R1'}],
             'setting.Shop.getShopList': [{'id': 3, 'name': '淘宝店'}], 'setting.Warehouse.getWarehouseList': [{'id': 1, 'name': '主仓'}]}}"),
             "open StockSynStrategyWindow 1", "click #btn_add", "set [field=rule_no] R9", "click #btn_save", "set #sel_shop 3", "click #btn_save",
@@ -40,7 +39,7 @@ public class StrategyTests4
     [Fact]
     public void StockSyncRuleLoadsItsFlagsAndWarehousePercentsRefuseOutOfRange()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.EmployeeRights.hasRight': {'json_value': 'true'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.EmployeeRights.hasRight': {'json_value': 'true'},
             'setting.strategy.StockSyncRule.query': [{'rec_id': 11, 'rule_no': 'R1'}],
             'setting.strategy.StockSyncRule.get': {'rule_no': 'R1', 'stock_flag': 524292},
             'setting.strategy.VirtualWarehouse.getStockSyncPercentWarehouse': [{'warehouse_id': 1, 'warehouse_name': '主仓', 'percent': 100}],
@@ -58,7 +57,7 @@ public class StrategyTests4
     [Fact]
     public void MergeAndSplitRulesCapTheirCountsAndAskBeforeEarliestTradeWithLatestPay()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'sales_merge_max_count\': \'50\', \'order_check_warn_has_unmerge_range\': \'1\', \'order_check_warn_unpay_min\': \'60\'}'}}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'sales_merge_max_count\': \'50\', \'order_check_warn_has_unmerge_range\': \'1\', \'order_check_warn_unpay_min\': \'60\'}'}}}"),
             "open TradeMergeRuleWindow", "dump #unpay_min", "set [key=sales_merge_max_count] 300", "set [key=order_check_warn_unpay_min] 5000",
             "set [key=sales_merge_trade_time_source] 2", "set [key=sales_merge_pay_time_source] 0", "answer no", "click #btn_save", "click #btn_save",
             "open TradeSplitRuleWindow", "set [key=sales_split_goods_max_num_offline] 500", "click #btn_save", "quit");
@@ -74,7 +73,7 @@ public class StrategyTests4
     [Fact]
     public void SmsSignatureNeedsAPurposeForAShopAndTemplatesAppendPlaceholders()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.SmsRule.getSignature': {'shop_id': 3, 'title': 'T', 'signature_purpose': 'P', 'content': 'c'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.SmsRule.getSignature': {'shop_id': 3, 'title': 'T', 'signature_purpose': 'P', 'content': 'c'},
             'setting.Shop.getShopList': [{'id': 3, 'name': '店A'}, {'id': -1, 'name': '通用'}]}}"),
             "open SignatureEditWindow 4", "set [field=signature_purpose]", "click #btn_save", "set [field=shop_id] -1", "dump #signature_purpose_div",
             "click #options>btn", "click #btn_save",
@@ -90,7 +89,7 @@ public class StrategyTests4
     [Fact]
     public void ShopPaidRulesRefuseAReversedRangeThenApplyTheSelectedRuleToAllShops()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.ShopPaidRule.query': [{'rec_id': 7, 'shop_id': 3, 'shop_name': '店A', 'comparator': 5, 'amount1': '10', 'amount2': '20'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.ShopPaidRule.query': [{'rec_id': 7, 'shop_id': 3, 'shop_name': '店A', 'comparator': 5, 'amount1': '10', 'amount2': '20'},
             {'rec_id': 8, 'shop_id': 4, 'shop_name': '店B', 'comparator': 0, 'amount1': '5', 'amount2': ''}]}}"),
             "open ShopPaidRuleWindow", "set #shop_paid_rule_list>tr[rec_id=7]>td>[field=amount2] 5", "click #btn_save",
             "set #shop_paid_rule_list>tr[rec_id=7]>td>[field=amount2] 30", "click #btn_apply_selected", "click #btn_save", "quit");
@@ -103,7 +102,7 @@ public class StrategyTests4
     [Fact]
     public void StrategyRuleSetsRefuseAnEmptyNameAndSaveOnlyChangedRows()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.StrategyPolicy.getRuleSetList': [{'rec_id': 2, 'set_name': 'S1', 'type': 0}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.StrategyPolicy.getRuleSetList': [{'rec_id': 2, 'set_name': 'S1', 'type': 0}]}}"),
             "open StrategyPolicyRuleSetWindow", "click #btn_new", "click #btn_save", "set #rule_set_list>tr[rec_id=2]>td>[field=set_name]", "click #btn_save",
             "set #rule_set_list>tr[rec_id=2]>td>[field=set_name] S2", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
@@ -116,7 +115,7 @@ public class StrategyTests4
     [Fact]
     public void VirtualWarehouseSpecsAreDeletedBySelectionAndAddedWithAWarehouse()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.VirtualWarehouse.warehouseSpecQuery': [{'rec_id': 4, 'spec_no': 'S1'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.VirtualWarehouse.warehouseSpecQuery': [{'rec_id': 4, 'spec_no': 'S1'}],
             'setting.strategy.VirtualWarehouse.virtualWarehouseSpecDelete': {'json_value': '1'}, 'goods.GoodsSpec.batchQuery': [{'rec_id': 9, 'spec_no': 'G9'}],
             'goods.GoodsSpec.getAdapter': [{'spec_id': 9, 'spec_no': 'G9'}], 'setting.strategy.VirtualWarehouse.getVirtualWarehouseList': [{'id': 2, 'name': '虚仓'}]}}"),
             "open VirtualWarehouseSpecWindow", "click #btn_del_spec", "check #spec_list>tr[rec_id=4]", "click #btn_del_spec",
@@ -133,7 +132,7 @@ public class StrategyTests4
     [Fact]
     public void VirtualWarehouseCostShowsTheCostLogOfTheChosenGoods()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.VirtualWarehouse.queryGoodsCost': [{'rec_id': 5, 'spec_no': 'C5'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.VirtualWarehouse.queryGoodsCost': [{'rec_id': 5, 'spec_no': 'C5'}]}}"),
             "open VirtualWarehouseSpecCostWindow", "check #all_goods_list>tr[rec_id=5]", "click #all_goods_list>tr[rec_id=5]", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.strategy.VirtualWarehouse.orderLog [5,4]", output);
@@ -142,7 +141,7 @@ public class StrategyTests4
     [Fact]
     public void ReceiverAreasShowTheSavedProvincesFromTheLocalAreaTables()
     {
-        var output = HostRunner.Run(D(@"{'local': {'province': [{'province_id': 1, 'name': '浙江'}, {'province_id': 2, 'name': '江苏'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'local': {'province': [{'province_id': 1, 'name': '浙江'}, {'province_id': 2, 'name': '江苏'}],
             'city': [{'city_id': 11, 'name': '杭州', 'province_id': 1}]},
             'calls': {'setting.strategy.TradeReceiverAreaHandle.getLevel': [{'province_id': 1, 'city_id': 0, 'level': 1}]}}"),
             "open TradeReceiverAreaWindow", "dump #area_tree", "click #btn_save", "quit");
@@ -157,7 +156,7 @@ public class StrategyTests4
     public void ShopSkuPaidRulesCheckShopTimesAndDetailsBeforeSaving()
     {
         const string row = "set #shop_sku_paid_rule_list>tr:not([rec_id])>td>";
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Shop.getShopList': [{'id': 1, 'name': '店A'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.getShopList': [{'id': 1, 'name': '店A'}]}}"),
             "open ShopSkuPaidRuleWindow", "click #btn_add", "click #btn_save", row + "[field=shop_list] 1", "click #btn_save",
             row + "[field=start_time] 2026-05-01 00:00:00", row + "[field=end_time] 2026-04-01 00:00:00", "click #btn_save",
             row + "[field=end_time] 2026-06-01 00:00:00", "click #btn_save", "click #btn_add", "quit");
@@ -173,7 +172,7 @@ public class StrategyTests4
     [Fact]
     public void VirtualGoodsSpecPickerSearchesTheVirtualWarehousesStockByModeAndRefusesAnEmptyPick()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.VirtualWarehouse.getWarehouseColumnList': [{'warehouse_id': 1, 'name': '主仓'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.VirtualWarehouse.getWarehouseColumnList': [{'warehouse_id': 1, 'name': '主仓'}]}}"),
             "open VirtualGoodsSpecSelectWindow {\"Multiple\": true, \"WithNumber\": true, \"virtualWarehouseId\": 2}", "click #btn_save",
             "set #select_mode 2", "click #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);

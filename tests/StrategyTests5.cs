@@ -6,7 +6,6 @@ using Xunit;
 public class StrategyTests5
 {
     // Data files in single-quoted JSON; ` stands for a quote inside a JSON string (json_value answers).
-    static string J(string s) { return s.Replace("`", "\\\"").Replace("'", "\""); }
 
     const string Virtuals = "'setting.strategy.VirtualWarehouse.warehouseQuery': [{'rec_id': 1, 'name': 'V1', 'warehouse_type': 0, 'priority': 10, 'is_disabled': 0},"
         + " {'rec_id': 2, 'name': 'V2', 'warehouse_type': 1, 'priority': 20, 'is_disabled': 0}, {'rec_id': 3, 'name': 'V3', 'warehouse_type': 2, 'priority': 30, 'is_disabled': 1}]";
@@ -14,7 +13,7 @@ public class StrategyTests5
     [Fact]
     public void ManagerReordersWarehousesAndTheEditorSavesTheChangedWarehouse()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Virtuals + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Virtuals + ","
             + "'setting.strategy.VirtualWarehouse.getWarehouseDetail': {'rec_id': 1, 'name': 'V1', 'warehouse_type': 0, 'is_disabled': 0, 'is_must_lock': 0, 'virtual_stock_sync': 0},"
             + "'setting.strategy.VirtualWarehouse.getRelationWarehouseList': [{'rec_id': 5, 'sys_warehouse_id': 7, 'warehouse_name': '主仓', 'is_start_up': 1, 'is_release_stock': 0}]}}"),
             "open VirtualWarehouseManageWindow", "check #warehouse_list > tr[rec_id=1]", "click #warehouse_list > tr[rec_id=1]",
@@ -33,7 +32,7 @@ public class StrategyTests5
     [Fact]
     public void ManagerRefusesMovingDisabledWarehousesAndShopEditsOfOtherTypes()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Virtuals + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Virtuals + "}}"),
             "open VirtualWarehouseManageWindow", "click #btn_chg", "check #warehouse_list > tr[rec_id=2]", "click #btn_movedown",
             "click #modify_shop", "check #warehouse_list > tr[rec_id=1]", "click #modify_fx", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -68,7 +67,7 @@ public class StrategyTests5
     [Fact]
     public void AllocationRuleIsCreatedWithItsPickedGoodsWithinTheirTotal()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Virtuals + "," + Allocation + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Virtuals + "," + Allocation + "}}"),
             "open VirtualWarehouseAllocationWindow", "check #rule_list > tr[rec_id=4]", "click #rule_list > tr[rec_id=4]", "click #btn_disabled",
             "click #btn_add", "click #btn_save", "set [field=rule_no] R5", "set [field=rule_name] 规则5", "click #btn_save",
             "click #btn_add_spec", "check #goods_list > tr[rec_id=11]", "dblclick #goods_list > tr[rec_id=11]", "click #btn_save",
@@ -96,7 +95,7 @@ public class StrategyTests5
     [Fact]
     public void OrderCheckGoesThroughTheDifferenceAndLimitDialogsAndSubmitShowsFailures()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Orders + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Orders + "}}"),
             "open VirtualWarehouseOrderWindow", "dump #warehouse_order_list > tr[rec_id=21] [field=pre_check_time]",
             "check #warehouse_order_list > tr[rec_id=21]", "click #btn_check", "click #btn_reset",
             "click #btn_check", "answer no", "click #btn_save",
@@ -118,7 +117,7 @@ public class StrategyTests5
     [Fact]
     public void AutoTransferKeepsItsShareWithinAHundredAndNeedsUniquePriorities()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`virtual_warehouse_stock_auto_transfer_percent`:`50`}'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`virtual_warehouse_stock_auto_transfer_percent`:`50`}'},"
             + "'setting.strategy.VirtualWarehouse.queryVirtualWarehouseTransferSetting': [{'warehouse_id': 1, 'name': 'V1', 'can_transfer_in': 1, 'transfer_in_priority': 1,"
             + " 'can_transfer_out': 0, 'transfer_out_priority': 0}, {'warehouse_id': 2, 'name': 'V2', 'can_transfer_in': 0, 'transfer_in_priority': 0, 'can_transfer_out': 0, 'transfer_out_priority': 0}]}}"),
             "open VirtualWarehouseOrderWindow", "click #btn_auto_transfer", "set [key=virtual_warehouse_stock_auto_transfer_percent] 120", "click #btn_save",
@@ -141,7 +140,7 @@ public class StrategyTests5
     [Fact]
     public void StockShowsItsChangesByTabAndSavesTheAlarmStockOfTheRow()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Stock + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Stock + "}}"),
             "open VirtualStockAvailableWindow", "check #all_goods_list > tr[rec_id=31]", "click #all_goods_list > tr[rec_id=31]",
             "click #virtual_stock_change", "dump #spec_info", "click #bottom_tabs .strip > [panel=stock_out_change_list]", "close",
             "click #virtual_stock_alert", "click #btn_save", "set [field=num] -1", "click #btn_save", "set [field=num] 5", "click #btn_save", "check #all_goods_list > tr[rec_id=31]",
@@ -160,7 +159,7 @@ public class StrategyTests5
     [Fact]
     public void StockRowsOfTwoWarehousesAreRefusedTogetherAndDeleteShowsItsFailures()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Stock + ", 'setting.SysSetting.get [`virtual_warehouse_allocation_calc`]': {'value': '0'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Stock + ", 'setting.SysSetting.get [`virtual_warehouse_allocation_calc`]': {'value': '0'},"
             + "'setting.strategy.VirtualWarehouse.virtualStockDelete': [{'order_no': 'V1', 'order_name': 'SP11', 'error': '有未发货订单'}]}}"),
             "open VirtualStockAvailableWindow", "dump #message", "click #virtual_stock_repair", "check #all_goods_list > tr[rec_id=31]", "check #all_goods_list > tr[rec_id=32]",
             "click #virtual_stock_change", "click #virtual_stock_repair", "answer no", "click #virtual_stock_delete", "click #virtual_stock_delete", "dump", "quit");
@@ -177,7 +176,7 @@ public class StrategyTests5
     [Fact]
     public void AllocationRuleTakesTheGoodsOfThePickedOrdersOfOneKindOnly()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Virtuals + "," + Allocation + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Virtuals + "," + Allocation + ","
             + "'purchase.PurchaseOrder.allocationPurchaseQuery': [{'rec_id': 41, 'purchase_no': 'PO41'}, {'rec_id': 42, 'purchase_no': 'PO42'}],"
             + "'setting.strategy.VirtualWarehouse.queryPurchaseInAllocation': [{'order_id': 42, 'order_no': 'PO42', 'error': '已被其它策略使用'}],"
             + "'setting.strategy.VirtualWarehouse.getPurchaseDifferentSpec': {'json_value': '[11]'}}}"),
@@ -196,7 +195,7 @@ public class StrategyTests5
     [Fact]
     public void StockLimitsAreSavedAsAddedChangedAndDeletedRowsWithTheirVersion()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.strategy.VirtualWarehouse.getStockLimitList': [{'rec_id': 51, 'spec_id': 11, 'virtual_warehouse_id': 1, 'spec_no': 'SP11', 'virtual_warehouse_name': 'V1', 'num': 5},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.strategy.VirtualWarehouse.getStockLimitList': [{'rec_id': 51, 'spec_id': 11, 'virtual_warehouse_id': 1, 'spec_no': 'SP11', 'virtual_warehouse_name': 'V1', 'num': 5},"
             + " {'rec_id': 52, 'spec_id': 12, 'virtual_warehouse_id': 1, 'spec_no': 'SP12', 'virtual_warehouse_name': 'V1', 'num': 6}],"
             + "'setting.strategy.VirtualWarehouse.getVirtualWarehouseRelation': {'json_value': '{`1`:`V1`,`2`:`V2`}'},"
             + "'setting.SysSetting.get [`virtual_warehouse_stock_limit_version_id`]': {'json_value': '`v3`'},"
@@ -220,7 +219,7 @@ public class StrategyTests5
     [Fact]
     public void QueriesSendTheirFiltersAndTheCommonOrderIsLinkedToTheChosenWarehouse()
     {
-        var output = HostRunner.Run(J("{'calls': {'goods.Suite.getStaWarehouseById': {'json_value': '`主仓`'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.Suite.getStaWarehouseById': {'json_value': '`主仓`'},"
             + "'setting.strategy.VirtualWarehouse.sysWarehouseRelationVirtualWarehouse': [{'id': 2, 'name': 'V2'}]}}"),
             "open VirtualWarehouseAllocationLockWindow", "set #ct_from", "click #btn_search",
             "open VirtualWarehouseStockAccountWindow", "set #start_day 2026-11-01", "set [qp=spec_no] SP1", "click #btn_search",
@@ -237,7 +236,7 @@ public class StrategyTests5
     [Fact]
     public void PlatformStockSyncKeepsLocksWithinTheWarehouseStockAndSavesTheRows()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Stock + ", 'setting.SysSetting.get [`sys_api_virtual_stock_lock`]': {'value': '1'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Stock + ", 'setting.SysSetting.get [`sys_api_virtual_stock_lock`]': {'value': '1'},"
             + "'setting.strategy.VirtualWarehouse.stockQuery': [{'rec_id': 31, 'vir_waerhouse_id': 1, 'vir_warehouse_name': 'V1', 'spec_id': 11, 'now_lock_num': 100, 'purchase_num': 0, 'factory_num': 0}],"
             + "'setting.strategy.VirtualWarehouse.queryApiLockOrderDetail': [{'rec_id': 61, 'shop_name': 'S1', 'goods_id': 'g1', 'spec_id': 's1', 'is_open': 1, 'lock_type': 0, 'lock_num': 30,"
             + " 'purchase_num': 0, 'factory_num': 0, 'transfer_num': 0, 'assigned_num': 5, 'closed': '否', 'data_type': 0}]}}"),
@@ -256,7 +255,7 @@ public class StrategyTests5
     [Fact]
     public void LockStrategyNeedsANameAndAWarehouseAndSavesItsGoodsForSubmit()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Virtuals + ", 'setting.strategy.VirtualWarehouse.getMainWarehouseId': {'json_value': '[7]'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Virtuals + ", 'setting.strategy.VirtualWarehouse.getMainWarehouseId': {'json_value': '[7]'},"
             + "'setting.strategy.VirtualWarehouse.getLockStrategy': [{'rule_name': 'L5', 'virtual_warehouse_id': 2, 'start_time': '2026-12-20 00:00:00', 'end_time': '2026-12-30 00:00:00',"
             + " 'remark': '', 'stop_free': 1, 'rule_status': 2}],"
             + "'setting.strategy.VirtualWarehouse.getLockStrategyDetail': [{'rec_id': 71, 'spec_id': 11, 'spec_no': 'SP11', 'num': 4, 'warehouse_id': 7}]}}"),

@@ -4,14 +4,13 @@ using Xunit;
 public class SysSettingTests
 {
     // Data files are written with ' for " to keep them readable.
-    static string D(string json) { return json.Replace('\'', '"'); }
 
     const string Cfg = "'setting.SysSetting.getBatch': {'json_value': '{\\'sc_provider_symbol\\':\\'@\\',\\'sc_spec_split_symbol\\':\\'1\\'}'}";
 
     [Fact]
     public void SystemConfigLoadsItsSettingsAndSavesOnlyTheChangedOnes()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Cfg + @", 'setting.SysSetting.queryByClass': [{'key': 'sys_available_stock', 'value': '5'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Cfg + @", 'setting.SysSetting.queryByClass': [{'key': 'sys_available_stock', 'value': '5'},
             {'key': 'order_file_interval', 'value': '120'}, {'key': 'sales_stock_supply_goods_by_zone', 'value': '1'}]}}"),
             "open SysConfigWindow", "dump #condition", "dump [key=stockout_order_allocation_position_mode]", "dump #sc_spec_split_symbol_label",
             "click #condition widget[stock=2]", "set [key=order_file_interval] 60", "click #btn_save",
@@ -33,7 +32,7 @@ public class SysSettingTests
     [Fact]
     public void SystemConfigRefusesConflictingSettings()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Cfg + @", 'setting.SysSetting.queryByClass': [{'key': 'logistics_auto_sync_shoplist_1', 'value': '1,2'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Cfg + @", 'setting.SysSetting.queryByClass': [{'key': 'logistics_auto_sync_shoplist_1', 'value': '1,2'}]}}"),
             "open SysConfigWindow",
             "set [key=stock_sales_pack_consign_unblock_code] A1", "set [key=stockout_package_start_barcode_instruction] A1", "click #btn_save",
             "set [key=stockout_package_start_barcode_instruction] B1",
@@ -62,7 +61,7 @@ public class SysSettingTests
     [Fact]
     public void SystemConfigOpensThePurchasePanelAndItsSettingDialogs()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'weixin_qic_use_insure_type\':\'0\',\'weixin_qic_use_back_up_insure_type\':\'0\'}'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'weixin_qic_use_insure_type\':\'0\',\'weixin_qic_use_back_up_insure_type\':\'0\'}'},
             'setting.EmployeeRights.hasRight': {'json_value': 'false'}}}"),
             "open SysConfigWindow \"purchase\"", "wait 10", "dump .strip",
             "click #btn_goto_blacklist", "click #flowchart",
@@ -81,7 +80,7 @@ public class SysSettingTests
     [Fact]
     public void SystemConfigEditsTheWmsPushLogisticsRowsAndAsksTheServerBeforeChangingCosting()
     {
-        var output = HostRunner.Run(D(@"{'calls': {" + Cfg + @", 'setting.Logistics.wmsPushTypeSetting': [{'rec_id': 7, 'ebill_api': 1, 'fill_logistics_id': '5', 'sub_type': ''}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Cfg + @", 'setting.Logistics.wmsPushTypeSetting': [{'rec_id': 7, 'ebill_api': 1, 'fill_logistics_id': '5', 'sub_type': ''}],
             'setting.Logistics.wmsTypeApi': [{'id': 5, 'name': '顺丰'}, {'id': 6, 'name': '中通'}],
             'setting.SysSetting.get [\'fa_system_running_cost\']': {'value': '1'},
             'setting.SysSetting.checkSystemRunningCostConfig': {'json_value': '{\'success\':false,\'msg\':\'有未结算单据\'}'}}}"),
@@ -102,7 +101,7 @@ public class SysSettingTests
     [Fact]
     public void NumberingSavesTheEditedRowAndRefusesBadLengths()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysNoCfg.all': [{'rec_id': 1, 'name': '订单', 'prefix': 'JY', 'date_form': 1, 'postfix_len': 4},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysNoCfg.all': [{'rec_id': 1, 'name': '订单', 'prefix': 'JY', 'date_form': 1, 'postfix_len': 4},
             {'rec_id': 2, 'name': '采购单', 'prefix': 'CG', 'date_form': 2, 'postfix_len': 5}]}}"),
             "open SysNoWindow", "click #btn_save", "check #sys_no_list tr[rec_id=2]", "click #btn_chg",
             "set \"#sys_no_list tr[rec_id=2] [field=prefix]\" CGX", "set \"#sys_no_list tr[rec_id=2] [field=date_form]\" 0",
@@ -121,7 +120,7 @@ public class SysSettingTests
     [Fact]
     public void BarcodeExtractionRulesAreTestedSavedAndDeleted()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getSysExtractBarcode [1]': [{'rec_id': 4, 'extract_way': 0, 'regular_expression': '^69', 'regular_expression_group': 1, 'priority': 1}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getSysExtractBarcode [1]': [{'rec_id': 4, 'extract_way': 0, 'regular_expression': '^69', 'regular_expression_group': 1, 'priority': 1}],
             'goods.Barcode.extractBarcodeTest': {'json_value': '\'12345\''}}}"),
             "open SysExtractBarcodeWindow \"\"", "dump #extract_barcode_list tr[rec_id=4] [field=barcode_length]", "click #btn_new_extract_barcode",
             "set \"#extract_barcode_list tr:nth-child(3) [field=extract_way]\" 1", "set \"#extract_barcode_list tr:nth-child(3) [field=barcode_length]\" 13",
@@ -144,7 +143,7 @@ public class SysSettingTests
     [Fact]
     public void NoBarcodePickLimitsSaveTheWholeLimitAndRefuseBadGroups()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getSysNoBarcodePickNumLimitByEmployee': [{'group_id': 0, 'employees': '全部', 'num_limit_everyday': 3}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getSysNoBarcodePickNumLimitByEmployee': [{'group_id': 0, 'employees': '全部', 'num_limit_everyday': 3}]}}"),
             "open SysNoBarcodePickNumLimitByEmployeeWindow \"\"", "check #employee_pick_num_limit_list tr:nth-child(2)", "click #btn_chg",
             "set \"#employee_pick_num_limit_list tr:nth-child(2) [field=num_limit_everyday]\" -1", "click #btn_save",
             "set \"#employee_pick_num_limit_list tr:nth-child(2) [field=num_limit_everyday]\" 5", "click #btn_save", "quit");
@@ -153,7 +152,7 @@ public class SysSettingTests
         Assert.Contains("CALL setting.SysSetting.set [\"pda_no_barcode_pick_everyday_num\",5,\"system\"]\nALERT 保存成功！", output);
 
         // A new group turns the whole limit into the "others" group; a new group needs its employees.
-        output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getSysNoBarcodePickNumLimitByEmployee': [{'group_id': 0, 'employees': '全部', 'num_limit_everyday': 3}]}}"),
+        output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getSysNoBarcodePickNumLimitByEmployee': [{'group_id': 0, 'employees': '全部', 'num_limit_everyday': 3}]}}"),
             "open SysNoBarcodePickNumLimitByEmployeeWindow \"\"", "click #btn_new", "dump #employee_pick_num_limit_list", "click #btn_save", "quit");
         Assert.Contains("tr[edit][can_update=1][group_id=-1][changed=true]", output);
         Assert.Contains("[field=employees][readonly] = 其它", output);
@@ -169,7 +168,7 @@ public class SysSettingTests
     [Fact]
     public void GroupChatsAreEditedWithTheirMembers()
     {
-        var output = HostRunner.Run(D("{'calls': {" + Chats + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Chats + "}}"),
             "open ThirdMessageSettingWindow true", "click #btn_modify", "check #group_chat_list tr[rec_id=3]", "click #btn_modify",
             "check #group_chat_member_list tr[rec_id=8]", "click #btn_delete", "click #btn_save",
             "click #btn_new", "set \"#group_chat_member_list tr:last-child [field=name]\" bob", "click #btn_save", "check #group_chat_list tr[rec_id=3]", "click #btn_delete", "quit");
@@ -186,7 +185,7 @@ public class SysSettingTests
     [Fact]
     public void GroupChatsNeedAWebhookSecretOnlyForDingTalkAndANameAndPhoneForEachMember()
     {
-        var output = HostRunner.Run(D("{'calls': {" + Chats + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Chats + "}}"),
             "open ThirdMessageSettingWindow true", "click #btn_new", "set [field=chat_name] 新群", "click #btn_new", "click #btn_save",
             "set \"#group_chat_member_list tr:last-child [field=mobile]\" 1", "set [field=secret] S", "click #btn_save", "close", "close",
             "open ThirdMessageSettingWindow false", "click #btn_new", "dump #secret", "set [field=chat_name] 企微群", "click #btn_new",
@@ -203,7 +202,7 @@ public class SysSettingTests
     [Fact]
     public void NoticeFrequencyRefusesAPopupRateUnderTheSystemRateAndWritesEachKey()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.get [\'sys_notice_frequency\']': {'value': '3'}}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.get [\'sys_notice_frequency\']': {'value': '3'}}}"),
             "open NoticeFrequencySettingWindow", "dump [key=pop_notice_frequency]", "set [key=pop_notice_frequency] 2", "click #btn_save",
             "set [key=pop_notice_frequency] 4", "set [key=third_auto_send_message_start_time] 08:30:00", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
@@ -218,7 +217,7 @@ public class SysSettingTests
     [Fact]
     public void UserDefinedStockFiguresAreBitMasksAndOnlyChangedOnesAreSaved()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.queryByUserDefineStock': [{'key': 'sys_user_define_stock1', 'value': '5'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.queryByUserDefineStock': [{'key': 'sys_user_define_stock1', 'value': '5'},
             {'key': 'sys_user_define_stock2', 'value': '0'}, {'key': 'sys_user_define_stock1_name', 'value': '可售'}]}}"),
             "open UserDefinedStockSpecWindow", "dump [key=sys_user_define_stock1]", "dump [key=sys_user_define_stock1_name]",
             "click [key=sys_user_define_stock2] widget[stock2=3]", "click [key=sys_user_define_stock1] widget[stock1=1]", "click #btn_save", "quit");
@@ -237,7 +236,7 @@ public class SysSettingTests
     [Fact]
     public void FlagsAreAddedMovedAndSavedWithTheirPriorities()
     {
-        var output = HostRunner.Run(D("{'calls': {" + Flags + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Flags + "}}"),
             "open FlagWindow 4", "dump #flag_list tr[rec_id=1] [field=flag_name]", "check #flag_list tr[rec_id=3]", "click #btn_moveup", "click #btn_moveup",
             "click #btn_new", "set \"#flag_list tr:last-child [field=flag_name]\" 一二三四五六七八九十一二三四五六七八九十一二三四五六七八九十一二三", "click #btn_save",
             "set \"#flag_list tr:last-child [field=flag_name]\" 新标记", "click #btn_save", "quit");
@@ -256,7 +255,7 @@ public class SysSettingTests
     [Fact]
     public void FlagsWithAnEmptyNameAreSkippedOnlyWhenConfirmedAndBuiltInOnesDoNotSwap()
     {
-        var output = HostRunner.Run(D("{'calls': {" + Flags + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Flags + "}}"),
             "open FlagWindow 4", "check #flag_list tr[rec_id=1]", "check #flag_list tr[rec_id=2]", "click #btn_swap",
             "click #btn_new", "answer no", "click #btn_save", "set \"#flag_list tr[rec_id=2] [field=font_name]\" 宋体", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
@@ -269,7 +268,7 @@ public class SysSettingTests
     [Fact]
     public void PickGroupFlagNamesAndPauseTimesAreSaved()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.CustomAttr.getByType': {'json_value': '[{\'attr_key\':1,\'attr_name\':\'A组\'},{\'attr_key\':2,\'attr_name\':\'B组\'}]'}}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.CustomAttr.getByType': {'json_value': '[{\'attr_key\':1,\'attr_name\':\'A组\'},{\'attr_key\':2,\'attr_name\':\'B组\'}]'}}}"),
             "open StockoutQueuePickGroupFlagWindow false", "dump [attr_key=1]", "set \"[attr_key=2] edit\" C组", "click #btn_save",
             "open SetTimeWindow {\"startTime\":\"01:00:00\",\"endTime\":\"02:00:00\"}", "dump #pause_fetch_picklist_end_time", "answer no", "click #btn_save",
             "set #pause_fetch_picklist_end_time 03:00:00", "click #btn_save", "quit");
@@ -285,7 +284,7 @@ public class SysSettingTests
     [Fact]
     public void QicConfigNeedsItsCarriersAndAnInsureTypeWhereTheCarrierInsures()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'weixin_qic_use_shop\':\'5\',\'weixin_qic_use_delivery_product\':\'11\',\'weixin_qic_express_insure_proportion\':\'0.5\',\'weixin_qic_use_insure_type\':\'0\',\'weixin_qic_use_backup_delivery_product\':\'0\',\'weixin_qic_use_back_up_insure_type\':\'0\'}'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'weixin_qic_use_shop\':\'5\',\'weixin_qic_use_delivery_product\':\'11\',\'weixin_qic_express_insure_proportion\':\'0.5\',\'weixin_qic_use_insure_type\':\'0\',\'weixin_qic_use_backup_delivery_product\':\'0\',\'weixin_qic_use_back_up_insure_type\':\'0\'}'},
             'setting.QicSetting.deliveryProductEnableInsure [11]': {'json_value': 'true'}, 'setting.QicSetting.deliveryProductEnableInsure [12]': {'json_value': 'false'},
             'setting.QicSetting.queryDeliveryInsureType [11]': [{'id': 0, 'name': '请选择'}, {'id': 2, 'name': '足额保价'}]}}"),
             "open QicConfigWindow", "click #download_base_info", "click #btn_save", "set [key=weixin_qic_use_insure_type] 2", "click #btn_save",
@@ -303,7 +302,7 @@ public class SysSettingTests
     [Fact]
     public void QicBoxRulesNeedABoxAndASpecAndAreDeleted()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.QicSetting.queryBoxRule': [{'rec_id': 6, 'spec_id': 60, 'spec_no': 'A60', 'box_id': 3, 'box_name': '小盒', 'num': 2}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.QicSetting.queryBoxRule': [{'rec_id': 6, 'spec_id': 60, 'spec_no': 'A60', 'box_id': 3, 'box_name': '小盒', 'num': 2}]}}"),
             "open QicBoxRuleWindow", "check #box_rule tr[rec_id=6]", "click #btn_modify", "click #btn_save", "set \"#box_rule tr[rec_id=6] [field=num]\" 4", "click #btn_save",
             "click #btn_new", "click #btn_save", "set \"#box_rule tr:nth-child(2) [field=box_id]\" 3", "click #btn_save",
             "check #box_rule tr[rec_id=6]", "click #btn_del", "quit");
@@ -320,7 +319,7 @@ public class SysSettingTests
     [Fact]
     public void GoodsSnSyncSearchesAndRemovesTheCheckedGoods()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'goods.GoodsSpec.querySyncSecondSnGoods': [{'rec_id': 21, 'spec_no': 'SN21', 'goods_name': '手机'}, {'rec_id': 22, 'spec_no': 'SN22', 'goods_name': '平板'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'goods.GoodsSpec.querySyncSecondSnGoods': [{'rec_id': 21, 'spec_no': 'SN21', 'goods_name': '手机'}, {'rec_id': 22, 'spec_no': 'SN22', 'goods_name': '平板'}]}}"),
             "open GoodsSnSyncWindow", "set [qp=spec_no] SN2", "click #btn_search", "click #btn_delete", "check #goods_list tr[rec_id=22]", "click #btn_delete", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL goods.GoodsSpec.querySyncSecondSnGoods [\"{\\\"spec_no\\\":\\\"SN2\\\"}\"]", output);
@@ -331,7 +330,7 @@ public class SysSettingTests
     [Fact]
     public void InvoiceLimitLabelRulesAreSavedOneAtATimeWithTheirScope()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.strategy.InvoiceLimitRule.all': [{'rec_id': 2, 'rule_name': '超额', 'trade_label': 2, 'max_tag_amount': '1000', 'priority': 1, 'is_deleted': 0}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.InvoiceLimitRule.all': [{'rec_id': 2, 'rule_name': '超额', 'trade_label': 2, 'max_tag_amount': '1000', 'priority': 1, 'is_deleted': 0}],
             'setting.strategy.InvoiceLimitRule.queryCondition': {'json_value': '{\'shop_list\':\'1,2\',\'warehouse_list\':\'3\'}'},
             'setting.Shop.all': [{'id': 1, 'name': '甲店'}, {'id': 2, 'name': '乙店'}], 'setting.Warehouse.list': [{'id': 3, 'name': '主仓'}, {'id': 4, 'name': '副仓'}]}}"),
             "open InvoiceLimitOrderLabelsWindow", "click #btn_save", "click #btn_modify", "click #btn_new", "click #btn_new",
@@ -353,7 +352,7 @@ public class SysSettingTests
     [Fact]
     public void PicturePathRefusesAnEmptyOrUnwritableFolder()
     {
-        var output = HostRunner.Run(D(@"{'returns': {'ImageService.GetImageDir': '/tmp/pics', 'ImageService.SetImageDir': false}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'returns': {'ImageService.GetImageDir': '/tmp/pics', 'ImageService.SetImageDir': false}}"),
             "open PicturePathWindow", "dump #path", "set #path", "click #btn_save", "set #path /ro", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("widget[type=text]#path = /tmp/pics", output);
@@ -361,7 +360,7 @@ public class SysSettingTests
         Assert.Contains("HOST ImageService.SetImageDir [\"/ro\"]\nALERT 该目录不可写，请选择其它目录", output);
         Assert.Equal(1, HostRunner.Count(output, "HOST ImageService.SetImageDir"));
 
-        output = HostRunner.Run(D(@"{'returns': {'ImageService.SetImageDir': true}}"), "open PicturePathWindow", "set #path /data/pics", "click #btn_save", "quit");
+        output = HostRunner.Run(HostRunner.Json(@"{'returns': {'ImageService.SetImageDir': true}}"), "open PicturePathWindow", "set #path /data/pics", "click #btn_save", "quit");
         Assert.Contains("HOST ImageService.SetImageDir [\"/data/pics\"]\nCLOSE PicturePathWindow", output);
     }
 }

@@ -4,12 +4,11 @@ using Xunit;
 public class VideoJitSettingTests
 {
     // Data files are written with ' for " to keep them readable.
-    static string D(string json) { return json.Replace('\'', '"'); }
 
     [Fact]
     public void VideoSettingsPickTheCameraAndSaveWithoutUpload()
     {
-        var output = HostRunner.Run(D(@"{'local': {'config': [{'key': 'video_device_id', 'value': '2'}, {'key': 'video_resolution', 'value': '1'}]},
+        var output = HostRunner.Run(HostRunner.Json(@"{'local': {'config': [{'key': 'video_device_id', 'value': '2'}, {'key': 'video_resolution', 'value': '1'}]},
             'returns': {'FtpService.GetCurPath': '/tmp/video', 'VideoService.GetVideoDeviceList': [{'id': 1, 'name': 'Cam A'}, {'id': 2, 'name': 'Cam B'}],
               'VideoService.GetVideoResolutionList': [{'id': 0, 'name': '640x480'}, {'id': 1, 'name': '1280x720'}], 'VideoService.SetVideoResolution': true}}"),
             "open VideoConfigWindow", "dump #video_tmp_path", "answer no", "click #btn_save", "open VideoConfigWindow", "set #video_encode_preset 1", "click #btn_save", "quit");
@@ -25,7 +24,7 @@ public class VideoJitSettingTests
     [Fact]
     public void HikvisionPlanListsChannelsOfTheStoredServerAndReportsARefusedPreview()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.get [\'sys_video_plan\']': {'value': '1'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.get [\'sys_video_plan\']': {'value': '1'},
             'setting.Video.queryVideoServer': [{'id': 3, 'name': 'NVR'}]}, 'local': {'config': [{'key': 'video_server_id', 'value': '3'}]},
             'returns': {'FtpService.GetCurPath': '/tmp/video'}}"),
             "open VideoConfigWindow", "dump #channel", "click #btn_preview", "dump #video_msg", "click #btn_save", "quit");
@@ -39,7 +38,7 @@ public class VideoJitSettingTests
     [Fact]
     public void VideoServersAreAddedAndChanged()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Video.queryVideoServer': [{'rec_id': 2, 'name': 'S2', 'host': '127.0.0.1', 'port': 21, 'user': 'u'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Video.queryVideoServer': [{'rec_id': 2, 'name': 'S2', 'host': '127.0.0.1', 'port': 21, 'user': 'u'}],
             'setting.Video.queryVideoServerOne': {'name': 'S2', 'host': '127.0.0.1', 'port': 21, 'user': 'u', 'password': 'p'},
             'setting.Video.create': {'json_value': '5'}}}"),
             "open VideoServerManageWindow", "click #btn_chg", "check #video_server_list>tr[rec_id=2]", "click #btn_chg", "set [field=port] 2121", "click #btn_save",
@@ -55,7 +54,7 @@ public class VideoJitSettingTests
     [Fact]
     public void SubtitlesSaveTheirSwitchesAndHideTheStockoutNumberForRefunds()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.Video.queryHikVideoSubtitle': [{'rec_id': 4, 'order_type': 2, 'subtitle': 'stockout_no', 'show_position': 1, 'is_disabled': 0}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Video.queryHikVideoSubtitle': [{'rec_id': 4, 'order_type': 2, 'subtitle': 'stockout_no', 'show_position': 1, 'is_disabled': 0}]}}"),
             "open VideoSubtitleSettingWindow", "set #show_subtitle_list>tr[rec_id=4]>td>[field=order_type] 1", "dump #show_subtitle_list>tr[rec_id=4]>td>[field=subtitle]",
             "click #btn_save", "click #open_other_subtitle_show", "click #btn_save",
             "check #show_subtitle_list>tr[rec_id=4]", "click #btn_delete", "quit");
@@ -87,7 +86,7 @@ public class VideoJitSettingTests
     [Fact]
     public void JitOrderAutomationOpensFromTheSystemConfigurationAndChecksItsTimes()
     {
-        var output = HostRunner.Run(D("{'calls': {" + JitCfg + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + JitCfg + "}}"),
             "open SysConfigWindow", "click #btn_jit_order_automate_config", "dump [field=eat_value]",
             "set [field=eat_mode] 2", "set [field=eat_value] 10:00", "click #btn_save", "set [field=eat_value] 16:00",
             "check [field=cst_set1]", "set [field=cst_f1] 08:00", "set [field=cst_t1] 12:00", "check [field=cst_set2]", "set [field=cst_f2] 11:00", "set [field=cst_t2] 14:00",
@@ -104,7 +103,7 @@ public class VideoJitSettingTests
     [Fact]
     public void JitRefundWarehouseSavesTheGlobalWarehouseWithOldAndNewNames()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.SysSetting.get [\'jit_refund_stockin_warehouse\']': {'value': '2'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.SysSetting.get [\'jit_refund_stockin_warehouse\']': {'value': '2'},
             'setting.Warehouse.mine': [{'id': 1, 'name': '北仓'}, {'id': 2, 'name': '南仓'}]}}"),
             "open SysConfigWindow", "click #jit_refund_stockin_warehouse_setting", "click [key=jit_refund_stockin_warehouse] option[value=1]", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
@@ -115,7 +114,7 @@ public class VideoJitSettingTests
     [Fact]
     public void JitRefundWarehouseStrategiesAreEditedAddedAndDeleted()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'sales.jit.JitPo.queryRefundStockinWarehouseConfig': [{'rec_id': 5, 'coop_no': 'C9', 'refund_type_list': '1'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitPo.queryRefundStockinWarehouseConfig': [{'rec_id': 5, 'coop_no': 'C9', 'refund_type_list': '1'}],
             'sales.jit.JitPo.queryCoopNo': [{'id': 9, 'coop_no': 'C9'}], 'setting.Warehouse.mine': [{'id': 1, 'name': '北仓'}],
             'sales.jit.JitPo.getRefundStockinWarehouseConfig': {'rec_id': 5, 'coop_id': 9, 'refund_type_list': '1', 'warehouse_id': 1, 'remark': 'old'}}}"),
             "open JitRefundStockinWarehouseSetting 1", "click #btn_modify", "check #jit_refund_stockin_warehouse_config>tr[rec_id=5]", "click #btn_modify",
@@ -138,7 +137,7 @@ public class VideoJitSettingTests
     [Fact]
     public void ActivitySalesVolumeListsByDateAndChangesABrandRule()
     {
-        var output = HostRunner.Run(D(@"{'calls': {'setting.ActivitySales.query': [{'rec_id': 3, 'event_date': '2026-11-11', 'shop_name': 'S1', 'salse_ratio': '1.5'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.ActivitySales.query': [{'rec_id': 3, 'event_date': '2026-11-11', 'shop_name': 'S1', 'salse_ratio': '1.5'}],
             'setting.ActivitySales.queryBrand': [{'rec_id': 8, 'event_date': '2026-11-11', 'shop_name': 'S1', 'brand_name': 'B1', 'salse_ratio': '2'}]}}"),
             "open AlarmStockSettingWindow", "click #step5", "set #radio_type_value 3", "click #btn_search",
             "check #salse_activity_list>tr[rec_id=3]", "click #salse_activity_list>tr[rec_id=3]", "click #bottom_tabs [panel=salse_activity_brand]",
@@ -181,7 +180,7 @@ public class VideoJitSettingTests
     [Fact]
     public void AlarmStockGlobalSettingsAreCheckedSavedAndApplied()
     {
-        var output = HostRunner.Run(D(Alarm),
+        var output = HostRunner.Run(HostRunner.Json(Alarm),
             "open AlarmStockSettingWindow", "dump #char_Z", "click #btn_save", "set #all_alarm_stock_days_upper 7", "click #btn_save",
             "set #all_alarm_stock_days_upper 14", "set #all_alarm_stock_num30_weight 25", "click #btn_save",
             "set #all_alarm_stock_max_days 28", "set #all_alarm_stock_num30_weight 20", "click #btn_save", "set #all_alarm_stock_max_days 2", "click #btn_save",

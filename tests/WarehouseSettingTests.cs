@@ -6,7 +6,6 @@ using Xunit;
 public class WarehouseSettingTests
 {
     // Data files in single-quoted JSON; ` stands for a quote inside a JSON string (json_value answers).
-    static string J(string s) { return s.Replace("`", "\\\"").Replace("'", "\""); }
 
     const string Warehouses = "'setting.Warehouse.query': [{'rec_id': 1, 'name': '主仓', 'type': 1, 'is_disabled': 0, 'priority': 10},"
         + " {'rec_id': 2, 'name': '二仓', 'type': 1, 'is_disabled': 0, 'priority': 20}, {'rec_id': 3, 'name': '奇门仓', 'type': 3, 'is_disabled': 1, 'priority': 30}]";
@@ -14,7 +13,7 @@ public class WarehouseSettingTests
     [Fact]
     public void WarehouseListSavesTheOutboundProcessOfTheCheckedWarehouseAndCopiesItToOthers()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Warehouses + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ","
             + "'setting.Warehouse.getWarehouseBaseConfig': {'json_value': '{`stockout_examine_goods`:1,`stockout_examine_auto_consign`:0,`stockout_examine_logistics_sync`:0,"
             + "`stockout_weight_goods`:1,`stockout_weight_auto_consign`:0,`stockout_weight_logistics_sync`:0,`stockout_examine_before_weight`:1,`stockout_pick_before_sort`:0,"
             + "`stockout_alarm_weight_exceed_range`:true,`stockout_print_logistics_before_consign`:false,`stockout_weight_forbid`:false,`stockout_weight_forbid_type`:0,"
@@ -40,7 +39,7 @@ public class WarehouseSettingTests
     [Fact]
     public void ListOrderSkipsDisabledWarehousesAndOutsourcedOnesKeepNoProcess()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Warehouses + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + "}}"),
             "open WarehouseManageWindow", "check #warehouse_list > tr[rec_id=1]", "click #btn_movedown", "click #btn_save",
             "check #warehouse_list > tr[rec_id=2]", "click #btn_movedown", "click #btn_down_warehouse", "close",
             "open WarehouseManageWindow", "check #warehouse_list > tr[rec_id=3]", "click #warehouse_list > tr[rec_id=3]",
@@ -57,7 +56,7 @@ public class WarehouseSettingTests
     [Fact]
     public void PickGroupProcessAndZoneOrderAreSavedForTheWarehouse()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Warehouses + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ","
             + "'setting.Warehouse.queryWarehousePickGroupList': [{'rec_id': 21, 'pick_group_id': 4, 'name': 'A组', 'stockout_examine_goods': 1}],"
             + "'setting.Warehouse.getOutZoneSequence': [{'rec_id': 41, 'zone_id': 1, 'zone_name': '拣货区', 'priority': 1},"
             + " {'rec_id': 42, 'zone_id': 2, 'zone_name': '备货区', 'priority': 2}, {'rec_id': 43, 'zone_id': -4, 'zone_name': '盘亏暂存', 'priority': 3}]}}"),
@@ -82,7 +81,7 @@ public class WarehouseSettingTests
     [Fact]
     public void SupplyDelayMustLieBetweenFiveAndThirtyMinutesAndAnEmptyExpiryDayIsSavedAsZero()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Warehouses + ", 'setting.Warehouse.getWarehouseFlowConfig': {'json_value': '{`pda_supply_type`:1,"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'setting.Warehouse.getWarehouseFlowConfig': {'json_value': '{`pda_supply_type`:1,"
             + "`supply_order_size`:20,`is_delay_supply`:1,`pick_lack_delay_supply_time`:3,`is_expiration_goods_auto_transfer`:true,`auto_transfer_distance_expire_date`:30,"
             + "`auto_transfer_type`:1,`auto_transfer_to_warehouse_id`:2,`is_open_auto_pd_stock_num`:0,`auto_pd_min_num`:1,`auto_pd_num`:2}'}}}"),
             "open WarehouseManageWindow", "check #warehouse_list > tr[rec_id=2]", "click #warehouse_list > tr[rec_id=2]",
@@ -103,7 +102,7 @@ public class WarehouseSettingTests
     [Fact]
     public void WarehouseEditorRefusesIncompleteOutsourcedWarehousesAndOverlongQueuesThenInserts()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.Warehouse.getSubType': [{'id': 0, 'name': '普通'}, {'id': 1, 'name': '门店'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.getSubType': [{'id': 0, 'name': '普通'}, {'id': 1, 'name': '门店'}],"
             + "'setting.Warehouse.insert': {'json_value': '12'},"
             + "'setting.Warehouse.getDetail': [{'warehouse_no': 'WH3', 'name': '奇门仓', 'type': 3, 'sub_type': 1, 'contact': '王', 'mobile': '138', 'province': '浙江省',"
             + " 'city': '杭州市', 'district': '西湖区', 'address': '文一路1号', 'max_queue_hours': 5, 'max_queue_hours1': 0, 'max_queue_hours2': 0}]}}"),
@@ -126,7 +125,7 @@ public class WarehouseSettingTests
     [Fact]
     public void HotItemLockRulesAreSavedWithTheDeletedOnesAndABadRangeIsRefused()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.Warehouse.queryWarehouseBKLockRule': {'json_value': '[{`rec_id`:5,`default_type`:0,`min_goods_type_count`:1,"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.queryWarehouseBKLockRule': {'json_value': '[{`rec_id`:5,`default_type`:0,`min_goods_type_count`:1,"
             + "`max_goods_type_count`:3,`lock_num`:10},{`rec_id`:6,`default_type`:1,`lock_num`:20}]'}}}"),
             "open WarehouseEditWindow 0", "click #bk_lock_num_setting", "close",
             "open BKLockNumSettingWindow {\"warehouse_id\":1}", "dump tr[rec_id=6]", "click #btn_new_region",
@@ -149,7 +148,7 @@ public class WarehouseSettingTests
     {
         // The parameter template is a JSON string inside the json_value answer, so its quotes are escaped once more.
         const string header = "'`[{\\\\`name\\\\`:\\\\`owner_code\\\\`,\\\\`title\\\\`:\\\\`货主编码\\\\`},{\\\\`name\\\\`:\\\\`customer_id\\\\`,\\\\`title\\\\`:\\\\`客户ID\\\\`}]`'";
-        var output = HostRunner.Run(J("{'calls': {'setting.Warehouse.getSubType': [{'id': 0, 'name': '普通'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.getSubType': [{'id': 0, 'name': '普通'}],"
             + "'setting.Warehouse.getDetail': [{'warehouse_no': 'WH3', 'name': '奇门仓', 'type': 3, 'contact': '王', 'mobile': '138', 'province': '浙江省', 'city': '杭州市',"
             + " 'district': '西湖区', 'address': '文一路1号', 'ext_warehouse_no': 'EXT1', 'api_key': ''}],"
             + "'setting.Warehouse.getAuthApiKeyList': {'json_value': '[{`rec_id`:31,`platform_id`:1,`is_default`:0,`api_key`:`{\\\\`ext_warehouse_no\\\\`:\\\\`EXT1\\\\`,\\\\`owner_code\\\\`:\\\\`OC1\\\\`,\\\\`customer_id\\\\`:\\\\`C1\\\\`}`}]'},"
@@ -174,7 +173,7 @@ public class WarehouseSettingTests
     [Fact]
     public void MappingListEditsTheSelectedMapping()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.Warehouse.queryWarehouseMapping': [{'rec_id': 4, 'warehouse_id': 1, 'virtual_warehouse_id': 9,"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.queryWarehouseMapping': [{'rec_id': 4, 'warehouse_id': 1, 'virtual_warehouse_id': 9,"
             + " 'warehouse_mapping_code': 'WMS01', 'is_disabled': 0, 'warehouse_name': '主仓'}]}}"),
             "open VirtualWarehouseMappingWindow 0", "set [qp=warehouse_mapping_code] WMS", "click #btn_search", "click #btn_edit",
             "check #warehouse_mapping_list > tr[rec_id=4]", "click #btn_edit", "set #warehouse_mapping_code WMS02", "click #btn_save", "quit");
@@ -188,7 +187,7 @@ public class WarehouseSettingTests
     [Fact]
     public void WmsLogisticsOfInnerAndOuterWarehousesRefuseUnchosenAndRepeatedCarriers()
     {
-        var output = HostRunner.Run(J("{'calls': {" + Warehouses + ","
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ","
             + "'setting.Warehouse.getWarehouseBindLogisticsList': [{'rec_id': 1, 'logistics_id': 11, 'logistics_type': 2, 'ebill_api': 1}],"
             + "'setting.Logistics.getLogisticsByType': [{'logistics_id': 11, 'logistics_name': '顺丰'}, {'logistics_id': 12, 'logistics_name': '圆通'}],"
             + "'setting.Logistics.get': [{'logistics_id': 12, 'logistics_type': 1, 'ebill_api': 2}],"
@@ -219,7 +218,7 @@ public class WarehouseSettingTests
     [Fact]
     public void DownloadAsksForTheShopsOfTheWarehouseTypesPlatformAndAutoFlowPicksAWarehouse()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.Shop.queryByPlatform': [{'shop_id': 7, 'shop_name': '店铺'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Shop.queryByPlatform': [{'shop_id': 7, 'shop_name': '店铺'}],"
             + "'setting.Warehouse.listExclude': [{'rec_id': 3, 'name': '三仓'}]}}"),
             "open WarehouseDownloadWindow 0", "set #warehouse_type_list 6", "dump #seller_no_div", "click #btn_download",
             "open AutoWmsChooseWarehouseWindow {\"WarehouseId\":0}", "click #btn_save", "quit");
@@ -235,7 +234,7 @@ public class WarehouseSettingTests
     [Fact]
     public void OuterStockDetailOpensOnlyWithBatchesOnAndSendsBothAnswersAsOneFlag()
     {
-        var off = HostRunner.Run(J("{'calls': {" + Warehouses + ", 'setting.SysSetting.getBatch': {'json_value': '{`wms_batch_open`:`0`}'}}}"),
+        var off = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'setting.SysSetting.getBatch': {'json_value': '{`wms_batch_open`:`0`}'}}}"),
             "open WarehouseManageWindow", "check #warehouse_list > tr[rec_id=3]", "click #mnu_open_outer_stock_spec_detail", "dump #second", "quit");
         Assert.DoesNotContain("ERROR", off);
         Assert.Contains("OPEN WmsStockDetailConfigDescWindow modal", off);
@@ -244,7 +243,7 @@ public class WarehouseSettingTests
 
         // Every setting reads "0": the paid serial-number switch stays off, and the start and end of the allowed time
         // window are both "0", which no "HH:mm" time equals, so the check lets any time of day through.
-        var on = HostRunner.Run(J("{'calls': {" + Warehouses + ", 'setting.SysSetting.get': {'value': '0'},"
+        var on = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'setting.SysSetting.get': {'value': '0'},"
             + "'setting.SysSetting.getBatch': {'json_value': '{`wms_batch_open`:`1`,`wms_batch_expire_record`:`1`}'},"
             + "'setting.Warehouse.openOuterStockSpecDetailShow': {'json_value': 'true'}}}"),
             "open WarehouseManageWindow", "check #warehouse_list > tr[rec_id=3]", "click #mnu_open_outer_stock_spec_detail",
@@ -257,7 +256,7 @@ public class WarehouseSettingTests
     [Fact]
     public void LogisticsEditorChecksCommissionAndVolumeRatioBeforeInserting()
     {
-        var output = HostRunner.Run(J("{'calls': {'setting.Logistics.getLogisticsEbllInfo': {'json_value': '{`auth_params`:`[1]`,`edit_mask`:0,`is_preset_no`:true}'}}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Logistics.getLogisticsEbllInfo': {'json_value': '{`auth_params`:`[1]`,`edit_mask`:0,`is_preset_no`:true}'}}}"),
             "open LogisticsEditWindow {\"LogisticsId\":0,\"ServiceType\":1}", "set [field=logistics_name] 顺丰", "set [field=logistics_type] 89",
             "click #btn_logistics_authorize", "click [field=is_support_cod]", "set [field=commission_ratio] 1.5", "click #btn_save",
             "set [field=commission_ratio] 0.05", "click [field=volume_weight_ratio_switch]", "click #btn_save",
