@@ -100,42 +100,42 @@ namespace Host
             }
         }
 
-        // A typed list is handed on as the list type that the screen's args are (List<int> ...), as its
-        // opener in the program would hand it; so is a list in an object's field of such a type (List<int>, int[]).
-        static object ListArgs(string cls, object args)
+        // What is typed after `open CLASS` is handed on as the type that the screen's args are, as its
+        // opener in the program would hand it; an object for a params class is handed on field by field.
+        static object OpenArgs(string cls, object args)
         {
-            var list = args as System.Collections.Generic.List<object>;
-            var dict = args as System.Collections.Generic.Dictionary<string, object>;
-            var t = list == null && dict == null && !(args is IConvertible) ? null : (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
+            var t = args == null ? null : (Type)typeof(Window).GetMethod("FindWindowClass", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { cls });
             for (; t != null && !(t.IsGenericType && t.GetGenericTypeDefinition().Name == "BaseWindow`1"); t = t.BaseType) ;
-            var want = t == null ? null : t.GetGenericArguments()[0];
-            // A number given to a screen whose args are another number type (a long id) is handed in as that type.
-            if (want != null && want.IsPrimitive && args is IConvertible && !(args is string)) return Convert.ChangeType(args, want);
-            // A JSON object given to a screen whose args are a dictionary of strings is handed in as one.
+            if (t == null) return args;
+            var want = t.GetGenericArguments()[0];
+            var dict = args as System.Collections.Generic.Dictionary<string, object>;
+            if (dict == null || want == typeof(System.Collections.Generic.Dictionary<string, string>)) return Typed(args, want);
+            foreach (var key in new System.Collections.Generic.List<string>(dict.Keys)) {
+                var f = want.GetField(key);
+                if (f != null) dict[key] = Typed(dict[key], f.FieldType);
+            }
+            return dict;
+        }
+        // A number as another number type (a long id), a list as a typed collection or array (List<int>,
+        // HashSet<int>, int[]),
+        // an object as a dictionary of strings.
+        static object Typed(object value, Type want)
+        {
+            var dict = value as System.Collections.Generic.Dictionary<string, object>;
             if (dict != null && want == typeof(System.Collections.Generic.Dictionary<string, string>)) {
                 var strings = new System.Collections.Generic.Dictionary<string, string>();
                 foreach (var kv in dict) strings[kv.Key] = kv.Value == null ? null : kv.Value.ToString();
                 return strings;
             }
-            if (dict != null && want != null) {
-                foreach (var key in new System.Collections.Generic.List<string>(dict.Keys)) {
-                    var f = want.GetField(key);
-                    var items = dict[key] as System.Collections.Generic.List<object>;
-                    // So is a number given for a field of another number type.
-                    if (f != null && f.FieldType.IsPrimitive && dict[key] is IConvertible && dict[key].GetType() != f.FieldType) dict[key] = Convert.ChangeType(dict[key], f.FieldType);
-                    if (f == null || items == null || f.FieldType == typeof(System.Collections.Generic.List<object>)) continue;
-                    var of = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType.IsGenericType ? f.FieldType.GetGenericArguments()[0] : null;
-                    if (of == null || !(of.IsPrimitive || of == typeof(decimal) || of == typeof(string))) continue;
-                    var vals = Array.CreateInstance(of, items.Count);
-                    for (int i = 0; i < items.Count; i++) vals.SetValue(Convert.ChangeType(items[i], of), i);
-                    dict[key] = f.FieldType.IsArray ? (object)vals : Activator.CreateInstance(f.FieldType, vals);
-                }
-                return dict;
+            var items = value as System.Collections.Generic.List<object>;
+            var of = want.IsArray ? want.GetElementType() : want.IsGenericType && want.GetGenericArguments().Length == 1 ? want.GetGenericArguments()[0] : null;
+            if (items != null && of != null && (of.IsPrimitive || of == typeof(decimal) || of == typeof(string))) {
+                var vals = Array.CreateInstance(of, items.Count);
+                for (int i = 0; i < items.Count; i++) vals.SetValue(Convert.ChangeType(items[i], of), i);
+                return want.IsArray ? (object)vals : Activator.CreateInstance(want, vals);
             }
-            if (want == null || !want.IsGenericType || want.GetGenericTypeDefinition() != typeof(System.Collections.Generic.List<>)) return args;
-            var typed = (System.Collections.IList)Activator.CreateInstance(want);
-            foreach (var x in list) typed.Add(Convert.ChangeType(x, want.GetGenericArguments()[0]));
-            return typed;
+            if (want.IsPrimitive && value is IConvertible && !(value is string) && value.GetType() != want) return Convert.ChangeType(value, want);
+            return value;
         }
 
         static void Command(string line)
@@ -146,7 +146,7 @@ namespace Host
             switch (verb) {
             case "open":
                 int js = rest.IndexOf(' ');
-                Windows.MainXcall("Open", js < 0 ? new object[] { rest } : new[] { rest.Substring(0, js), ListArgs(rest.Substring(0, js), Json.Read(rest.Substring(js + 1))) });
+                Windows.MainXcall("Open", js < 0 ? new object[] { rest } : new[] { rest.Substring(0, js), OpenArgs(rest.Substring(0, js), Json.Read(rest.Substring(js + 1))) });
                 break;
             case "set":
                 string selector, value;
