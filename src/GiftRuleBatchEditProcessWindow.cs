@@ -339,7 +339,7 @@ namespace LorreZo.Control
             var el = Q("#goods_list" + type);
 
             OmsGoodsSpecSelectParams param = new OmsGoodsSpecSelectParams() { Multiple = true, queryMyWhStockSpec = true };
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == (int)Dialog.STATUS_OK)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.SpecIds.Count; i++)
                 {
@@ -358,7 +358,7 @@ namespace LorreZo.Control
             int type = par.AttrInt("type");
             var el = Q("#goods_list" + type);
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams() { Multiple = true };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == (int)Dialog.STATUS_OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
                 {
@@ -497,7 +497,7 @@ namespace LorreZo.Control
             int type = par.AttrInt("type");
             var el = Q("#gift_list" + type);
             OmsGoodsSpecSelectParams param = new OmsGoodsSpecSelectParams() { Multiple = true, WithNumber = true, queryMyWhStockSpec = true };
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == (int)Dialog.STATUS_OK)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.SpecIds.Count; i++)
                 {
@@ -516,7 +516,7 @@ namespace LorreZo.Control
             int type = par.AttrInt("type");
             var el = Q("#gift_list" + type);
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams() { Multiple = true };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == (int)Dialog.STATUS_OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
                 {

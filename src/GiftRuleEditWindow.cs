@@ -883,7 +883,7 @@ namespace LorreZo.Control
             Element list = Q(string.Format("#goods_list{0}", type));
 
             OmsGoodsSpecSelectParams param = new OmsGoodsSpecSelectParams { Multiple = true, queryMyWhStockSpec = true };
-            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == (int)E.OK)
+            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.SpecIds.Count; i++)
                 {
@@ -901,7 +901,7 @@ namespace LorreZo.Control
             Element list = Q(string.Format("#goods_list{0}", type));
 
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams { Multiple = true };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == (int)E.OK)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
                 {
@@ -1045,7 +1045,7 @@ namespace LorreZo.Control
             Element list = Q(string.Format("#gift_list{0}", type));
 
             OmsGoodsSpecSelectParams param = new OmsGoodsSpecSelectParams { Multiple = true, WithNumber = true, queryMyWhStockSpec = true };
-            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == (int)E.OK)
+            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.SpecIds.Count; i++)
                 {
@@ -1063,7 +1063,7 @@ namespace LorreZo.Control
             Element list = Q(string.Format("#gift_list{0}", type));
 
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams { Multiple = true };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == (int)E.OK)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
                 {
@@ -1257,7 +1257,7 @@ namespace LorreZo.Control
         {
             // The current list is passed to the picker, and on OK the returned list replaces it.
             AreaSelectParams param = new AreaSelectParams { Title = "客户地区选择", SelectedArea = this.buyerArea };
-            if (this.DoModal<AreaSelectWindow, AreaSelectParams>(null, param) == (int)E.OK)
+            if (this.DoModal<AreaSelectWindow, AreaSelectParams>(null, param) == IDOK)
             {
                 buyerArea = param.SelectedArea;
                 StringBuilder sbDetail = new StringBuilder();
@@ -1415,7 +1415,7 @@ namespace LorreZo.Control
             }
             int group = Q("[field=rule_group]").IntegerValue;
             // The group window's result is not used.
-            if (this.DoModal<GiftRuleByGroupWindow, int>(null, group) != (int)E.OK)
+            if (this.DoModal<GiftRuleByGroupWindow, int>(null, group) != IDOK)
             {
                 return;
             }
@@ -1426,7 +1426,7 @@ namespace LorreZo.Control
         {
             CustomerAttrInfoParams param = new CustomerAttrInfoParams { jsonStr = this.crmPropJson };
 
-            if (this.DoModal<GiftRuleCrmPropWindow, CustomerAttrInfoParams>(null, param) == (int)E.OK)
+            if (this.DoModal<GiftRuleCrmPropWindow, CustomerAttrInfoParams>(null, param) == IDOK)
             {
                 this.crmPropJson = param.jsonStr;
             }
@@ -1464,7 +1464,7 @@ namespace LorreZo.Control
             int executeType = Q("[field='api_goods_id_price_exe_type']").GetValue().ToInteger();
             // The current list is handed to the editor, and on OK the returned list is taken over.
             GiftApiGoodsSpecParams param = new GiftApiGoodsSpecParams { ExecuteType = executeType, ApiGoodsSpecPriceRuleList = this.apiGoodsSpecPriceRuleList };
-            if (this.DoModal<giftApiGoodsSpecRuleEdit, GiftApiGoodsSpecParams>(null, param) == (int)E.OK)
+            if (this.DoModal<giftApiGoodsSpecRuleEdit, GiftApiGoodsSpecParams>(null, param) == IDOK)
             {
                 this.apiGoodsSpecPriceRuleList = param.ApiGoodsSpecPriceRuleList;
                 string apiGoodsSpecPriceRuleStr = string.Empty;

@@ -182,7 +182,7 @@ namespace LorreZo.Control
 
             foreach (var recId in recIdList)
             {
-                q.Q(":root > tr[rec_id={0}]".Fmt(recId)).Destroy(silent: true);
+                q.Q(":root > tr[rec_id={0}]".Fmt(recId)).Destroy(update: false);
             }
             q.Update();
         }
@@ -424,7 +424,7 @@ namespace LorreZo.Control
         [Click("#btn_rule_set")]
         private void OnEditRuleSet()
         {
-            DoModal<GiftRuleSetWindow, object>(null, null);
+            this.DoModal<GiftRuleSetWindow, object>(null, null);
             // The rule set list is refreshed after the dialog whatever it returns, since sets may
             // have been changed in it.
             Q("#rule_set").DbRefresh();

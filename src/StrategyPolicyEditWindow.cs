@@ -715,7 +715,7 @@ namespace LorreZo.Control
                 Title = "选择收件人地区",
                 SelectedArea = addressList
             };
-            if (this.DoModal<AreaSelectWindow>(param) == 1)
+            if (this.DoModal<AreaSelectWindow, AreaSelectParams>(null, param) == 1)
             {
                 List<int> areaIdList = new List<int>();
                 foreach (AddressItem addressItem in param.SelectedArea)
@@ -754,7 +754,7 @@ namespace LorreZo.Control
                 AllowEmpty = true,
                 IsFlowChart = true
             };
-            if (this.DoModal<GoodsSpecSelectWindow>(param) == 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1)
             {
                 // An empty selection is saved as an empty string, and OnSave treats that as a
                 // missing condition.
@@ -799,7 +799,7 @@ namespace LorreZo.Control
                 SpecIds = specIdList,
                 Numbers = specNumList
             };
-            if (this.DoModal<GoodsSpecSelectWindow>(param) == 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1)
             {
                 List<object> ol = new List<object>();
                 for (int i = 0; i < param.SpecIds.Count; i++)
@@ -847,7 +847,7 @@ namespace LorreZo.Control
                 SelectedSuiteIdList = idsList,
                 type = 1
             };
-            if (this.DoModal<GoodsSuiteSelectWindow>(param) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1)
             {
                 List<int> sIds = new List<int>();
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
@@ -892,7 +892,7 @@ namespace LorreZo.Control
                 SelectedSuiteIdList = idsList,
                 type = 1
             };
-            if (this.DoModal<GoodsSuiteSelectWindow>(param) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1)
             {
                 List<int> sIds = new List<int>();
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
@@ -943,7 +943,7 @@ namespace LorreZo.Control
                 WithNumber = true,
                 Numbers = specNumList
             };
-            if (this.DoModal<GoodsSuiteSelectWindow>(param) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1)
             {
                 List<object> ol = new List<object>();
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
@@ -1354,7 +1354,7 @@ namespace LorreZo.Control
                     probabilitys = nowPossibilityList
                 };
 
-                if (this.DoModal<SelectProBabilityWindow>(param) == 1)
+                if (this.DoModal<SelectProBabilityWindow, SelectProBabilityParam>(null, param) == 1)
                 {
                     List<object> ol = new List<object>();
                     for (int i = 0; i < param.ids.Count; i++)
@@ -1397,7 +1397,7 @@ namespace LorreZo.Control
                     maxCount = maxAppointCount,
                     ids = nowList
                 };
-                if (this.DoModal<SelectSortWindow>(param) == 1)
+                if (this.DoModal<SelectSortWindow, SelectSortParam>(null, param) == 1)
                 {
                     Q("#appoint_warehouse_list").SetAttr("select_value", string.Join(",", param.ids));
                     Q("#appoint_warehouse_list").SetAttr("select_type", select_type);
@@ -1429,7 +1429,7 @@ namespace LorreZo.Control
                 maxCount = maxAppointCount,
                 ids = nowList
             };
-            if (this.DoModal<SelectSortWindow>(param) == 1)
+            if (this.DoModal<SelectSortWindow, SelectSortParam>(null, param) == 1)
             {
                 Q("#appoint_logistics_list").SetAttr("select_value", string.Join(",", param.ids));
             }
@@ -1474,7 +1474,7 @@ namespace LorreZo.Control
             {
                 Multiple = true
             };
-            if (this.DoModal<GoodsSpecSelectWindow>(param) == 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1)
             {
                 List<int> specIdList = param.SpecIds;
 
@@ -1491,7 +1491,7 @@ namespace LorreZo.Control
         [Click("#add_change_priority_rule")]
         void AddChangePriorityRule()
         {
-            if (this.DoModal<ChangeGoodsByPrioritySelectWindow>(new object()) == 1)
+            if (this.DoModal<ChangeGoodsByPrioritySelectWindow, object>(null, new object()) == 1)
             {
 
             }
@@ -1506,7 +1506,7 @@ namespace LorreZo.Control
             TradeReplaceGoodsParams param = new TradeReplaceGoodsParams();
             param.justCollect = true;
 
-            if (this.DoModal<TradeBatchReplaceGoodsWindow>(param) == 1)
+            if (this.DoModal<TradeBatchReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param) == 1)
             {
                 Q("#old_goods_list").ListViewClear();
                 Q("#new_goods_list").ListViewClear();

@@ -286,10 +286,10 @@ namespace LorreZo.Control
             switch (e.Attr("id"))
             {
                 case "btn_delete":
-                    newGoodsList.A(":root>tr:checked").ForEach(o => o.Destroy(removeFromTree: true));
+                    newGoodsList.A(":root>tr:checked").ForEach(o => o.Destroy(delete: true));
                     break;
                 case "btn_del_old":
-                    oldGoodsList.A(":root>tr:checked").ForEach(o => o.Destroy(removeFromTree: true));
+                    oldGoodsList.A(":root>tr:checked").ForEach(o => o.Destroy(delete: true));
                     break;
             }
             ComputeSharePrice();
@@ -298,7 +298,7 @@ namespace LorreZo.Control
         [DblClickTR("#new_goods_list")]
         protected void OnDblClickSpecList(Element e)
         {
-            newGoodsList.A(":root > tr:checked").ForEach(o => o.Destroy(removeFromTree: true));
+            newGoodsList.A(":root > tr:checked").ForEach(o => o.Destroy(delete: true));
             ComputeSharePrice();
         }
 

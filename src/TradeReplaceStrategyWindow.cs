@@ -9,7 +9,7 @@ namespace LorreZo.Control
     /// <summary>
     /// Lets staff pick a saved swap rule and hands its old and new goods back through args.
     /// </summary>
-    [Htmlayout.Window(View = "sales/trade_check/trade_replace_strategy.html", Title = "引用订单换货策略", Style = Style.WS_POPUP + Style.WS_CAPTION + Style.WS_MINIMIZEBOX, Width = 1024, Height = 600)]
+    [Htmlayout.Window(View = "sales/trade_check/trade_replace_strategy.html", Title = "引用订单换货策略", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_MINIMIZEBOX, Width = 1024, Height = 600)]
     class TradeReplaceStrategyWindow : BaseWindow<TradeRepalceStrategyParams>
     {   
 
@@ -65,7 +65,7 @@ namespace LorreZo.Control
         /// Clicking an option deletes that rule only when the click lands on its icon; other clicks
         /// just select it.
         /// </summary>
-        [Htmlayout.MouseEvent("#sel_strategy optgroup option", Event.MOUSE_CLICK)]
+        [Htmlayout.MouseEvent("#sel_strategy optgroup option", (uint)MouseEvents.CLICK)]
         void OnDelStrategy(Element e, MouseArguments evt)
         {
             // 只响应鼠标点在图标上的单击事件

@@ -329,7 +329,7 @@ namespace LorreZo.Control {
 
 		[Click("#btn_lock_strategy")]
 		void OnClickStockLimit() {
-			if(DoModal(className: "VirtualWarehouseLockStrategyWindow", initParams: new object()) == 1) {
+			if(DoModal<VirtualWarehouseLockStrategyWindow, object>(null, new object()) == 1) {
 			}
 		}
 	}

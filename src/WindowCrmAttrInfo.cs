@@ -7,7 +7,6 @@ using LorreZo.Model;
 using LorreZo.Service;
 using LorreZo.Control;
 using CommonUtil;
-using static LorreZo.Model.DirectProcWrapper;
 using static CommonUtil.ExtensionMethods;
 
 namespace LorreZo.Control

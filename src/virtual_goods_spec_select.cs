@@ -129,7 +129,7 @@ namespace LorreZo.Control {
         [MouseClick("#btn_search_by_spec_no")]
         private void OnClickSearchBySpecNo() {
             ExcelColumnImportParams importParam = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39, MaxRowCount = 100 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParam) == DIALOG_RESULT.OK) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParam) == IDOK) {
                 Dictionary<string, object> param = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
                 param["no_list"] = importParam.ColumnData;
                 // The length is checked only after no_list is set, but more than 100 codes still
@@ -167,7 +167,7 @@ namespace LorreZo.Control {
                     Defect = (goods.GetData("defect", 0) == 0 ? false : true),
                     ImgUrl = goods.Field("img_url").StringValue
                 };
-                EndDialog(DIALOG_RESULT.OK);
+                EndDialog(IDOK);
                 return;
             }
             Element temp = this.Q("#goods_spec_temp > tr");
@@ -270,7 +270,7 @@ namespace LorreZo.Control {
             args.Details = details;
             args.Remarks = remarks;
 
-            EndDialog(DIALOG_RESULT.OK);
+            EndDialog(IDOK);
 
         }
     }

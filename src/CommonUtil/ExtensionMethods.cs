@@ -48,6 +48,12 @@ namespace CommonUtil
             return s.Length <= n ? s : s.Substring(s.Length - n);
         }
 
+        /// <summary>string.Format with s as the format.</summary>
+        public static string Fmt(this string s, params object[] args)
+        {
+            return string.Format(s, args);
+        }
+
         public static bool ToBool(this object o)
         {
             if (o is bool b) return b;
@@ -61,7 +67,7 @@ namespace CommonUtil
         /// Rounds to precision digits (a negative precision keeps every digit); keepZero keeps the
         /// trailing zeros of that precision, otherwise they are dropped with a bare point.
         /// </summary>
-        public static string ToString(this decimal d, int precision, bool keepZero)
+        public static string ToString(this decimal d, int precision, bool keepZero = false)
         {
             if (precision >= 0) d = Math.Round(d, precision, MidpointRounding.AwayFromZero);
             var s = keepZero && precision >= 0 ? d.ToString("F" + precision, CultureInfo.InvariantCulture) : d.ToString(CultureInfo.InvariantCulture);

@@ -172,6 +172,16 @@ namespace LorreZo.Model
         /// positive value.
         /// </summary>
         USER_DEFINE_STOCK = -1,  //自定义
+
+        /// <summary>
+        /// Kinds of a CRM attribute (prop_type of crm.Customer.queryCrmAttr), as the gift rule CRM
+        /// condition dialog compares them; the customer attribute dialog shows 0 as an edit, 2 as
+        /// a multiple choice and 3 as a date.
+        /// </summary>
+        NUMBER = 0,
+        STRING = 1,
+        OPTION = 2,
+        TIME = 3,
     }
 
     public static class OuterInOrderStatus
