@@ -103,6 +103,19 @@ public class StrategyGiftTests
     }
 
     [Fact]
+    public void TheCustomerAttributeDialogShowsSavedValuesAndDefaults()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'crm.Customer.queryCrmAttr': [{'prop_name': 'Note', 'prop_type': 0, 'default_prop_value': '无', 'prop_values': ''},
+            {'prop_name': 'VIP', 'prop_type': 1, 'default_prop_value': '银', 'prop_values': '金,银'}, {'prop_name': 'Tags', 'prop_type': 2, 'default_prop_value': '', 'prop_values': 'a,b,c'}]}}"),
+            "open CustomerAttrInfoWindow {\"jsonStr\": \"{\\\"vip\\\":\\\"金\\\",\\\"tags\\\":\\\"a,c\\\"}\"}", "dump #content", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("edit \"无\"", output);
+        Assert.Contains("caption[value=0] \"金\"", output);
+        Assert.Contains("widget[type=select-dropdown][multiple] = 0,2", output);
+        Assert.Contains("CLOSE CustomerAttrInfoWindow", output);
+    }
+
+    [Fact]
     public void AllGiftRulesAreTriedOnTheLastTradeAndARuleOpened()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Shops + @", 'setting.strategy.GiftRule.getRuleSetList': [{'id': 2, 'name': '默认组'}],
