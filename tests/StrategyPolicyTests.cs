@@ -83,4 +83,21 @@ public class StrategyPolicyTests
         Assert.Contains("ALERT 指定物流时，物流列表不能为空", output);
         Assert.DoesNotContain("StrategyPolicy.create", output);
     }
+
+    [Fact]
+    public void BatchReplaceTakesAReplaceStrategyAndVirtualGoodsForTheTrades()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.TradeEdit.allBatchReplaceStrategy': [{'id': 9, 'strategy_name': '换杯', 'sub_type': 1}],
+            'sales.TradeEdit.getTradeReplaceStrategy [9,1]': [{'spec_id': 31, 'num': 2, 'is_suite': 0}], 'sales.TradeEdit.getTradeReplaceStrategy [9,2]': [{'spec_id': 32, 'num': 1, 'is_suite': 0}],
+            'goods.GoodsSpec.get [31]': {'spec_id': 31, 'spec_no': 'A1', 'goods_name': '杯子', 'spec_name': '红', 'retail_price': 10},
+            'goods.GoodsSpec.get [32]': {'spec_id': 32, 'spec_no': 'A2', 'goods_name': '杯子', 'spec_name': '蓝', 'retail_price': 10},
+            'setting.strategy.VirtualWarehouse.specStockQuery': [{'spec_id': 32, 'spec_no': 'A2', 'goods_name': '杯子', 'spec_name': '蓝', 'defect': 0}]}}"),
+            "open TradeBatchReplaceGoodsWindow {\"TradeIds\": [100]}", "click #btn_import_strategy", "set #sel_strategy 9", "click #btn_add_strategy",
+            "click #btn_add_virtual_spec", "check #goods_list > tr[data-spec_id=32]", "dblclick #goods_list > tr[data-spec_id=32]", "click #btn_save", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN TradeReplaceStrategyWindow modal", output);
+        Assert.Contains("OPEN VirtualGoodsSelectWindow modal", output);
+        // The virtual goods picked are added onto the strategy's replacement of the same spec.
+        Assert.Contains("CALL sales.TradeEdit.batchReplaceGoods [\"[100]\",\"[{\\\"spec_id\\\":31,\\\"num\\\":2.0}]\",\"[{\\\"spec_id\\\":32,\\\"num\\\":2.0,\\\"is_suite\\\":0}]\",1]", output);
+    }
 }
