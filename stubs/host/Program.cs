@@ -109,7 +109,7 @@ namespace Host
             if (t == null) return args;
             var want = t.GetGenericArguments()[0];
             var dict = args as System.Collections.Generic.Dictionary<string, object>;
-            if (dict == null || want == typeof(System.Collections.Generic.Dictionary<string, string>)) return Typed(args, want);
+            if (dict == null || IsDictionary(want)) return Typed(args, want);
             foreach (var key in new System.Collections.Generic.List<string>(dict.Keys)) {
                 var f = want.GetField(key);
                 if (f != null) dict[key] = Typed(dict[key], f.FieldType);
@@ -118,14 +118,16 @@ namespace Host
         }
         // A number as another number type (a long id), a list as a typed collection or array (List<int>,
         // HashSet<int>, int[]),
-        // an object as a dictionary of strings.
+        // an object as a dictionary of its key and value types (strings, or numbered names such as Dictionary<int, string>).
+        static bool IsDictionary(Type t) { return t.IsGenericType && t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.Dictionary<,>); }
         static object Typed(object value, Type want)
         {
             var dict = value as System.Collections.Generic.Dictionary<string, object>;
-            if (dict != null && want == typeof(System.Collections.Generic.Dictionary<string, string>)) {
-                var strings = new System.Collections.Generic.Dictionary<string, string>();
-                foreach (var kv in dict) strings[kv.Key] = kv.Value == null ? null : kv.Value.ToString();
-                return strings;
+            if (dict != null && IsDictionary(want) && want != dict.GetType()) {
+                var kt = want.GetGenericArguments()[0]; var vt = want.GetGenericArguments()[1];
+                var typed = (System.Collections.IDictionary)Activator.CreateInstance(want);
+                foreach (var kv in dict) typed[Convert.ChangeType(kv.Key, kt)] = kv.Value == null ? null : vt == typeof(string) ? kv.Value.ToString() : Convert.ChangeType(kv.Value, vt);
+                return typed;
             }
             var items = value as System.Collections.Generic.List<object>;
             var of = want.IsArray ? want.GetElementType() : want.IsGenericType && want.GetGenericArguments().Length == 1 ? want.GetGenericArguments()[0] : null;
