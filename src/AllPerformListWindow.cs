@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
 using LorreZo.Service;

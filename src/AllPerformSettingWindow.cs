@@ -27,7 +27,7 @@ namespace LorreZo.Control
 		protected override void OnLoad()
 		{
 			//数据种类
-			Q("#data_type").SetValue(Model.LDB.Cfg.Get<string>("all_performance_data_type", string.Empty));
+			Q("#data_type").SetValue(Model.LDB.Cfg.Get("all_performance_data_type", string.Empty));
 
 			//统计仓库
 			Q("#warehouse_list").SetValue(Model.LDB.Cfg.Get("all_performance_warehouse_list", 0));
@@ -159,7 +159,7 @@ namespace LorreZo.Control
 				Multiple = true,
 				initEmployeeIds = initEmployeelist
 			};
-			if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, param) != (int)WindowResult.OK) {
+			if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, param) != IDOK) {
 				return;
 			}
 			// Ids and short names go through HashSets before joining, which drops duplicates. Both
@@ -271,7 +271,7 @@ namespace LorreZo.Control
 			var selectedMonitorId = Q("#monitor").IntegerValue;
 			var selectedMonitorName = Q("#monitor").Q(string.Format("option[value='{0}']", selectedMonitorId)).Text;
 			Model.LDB.Cfg.Set("all_performance_select_monitor", selectedMonitorName);
-			EndDialog((int)WindowResult.OK);
+			EndDialog(IDOK);
 		}
 
 	}

@@ -30,7 +30,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> queryP = ToQueryParam();
+            Dictionary<string, object> queryP = this.ToQueryParam();
             // A three-minute DB.Protect wraps the paged bind, as with the other SKU statistics.
             using(LorreZo.Model.DB.Protect(true, 180000)){
                 Q("#api_profit_list").DbPageBind("statistic.OperatorAnalyze.queryApiSku", queryP);

@@ -34,9 +34,9 @@ namespace LorreZo.Control
             // the value is a bool.
             bool checkByDate = (bool)Q("#chk_by_date").Value;
             //查询条件
-            var initParma = ToQueryParam();
+            var initParma = this.ToQueryParam();
             //查询数据
-            using (var protect = DB.Protect(true))
+            using (var protect = DB.Protect(true, 180000))
             {
                 // Both queries receive the same parameters. Only the grouping differs.
                 if (checkByDate)

@@ -18,7 +18,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<string, Object> condition = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, Object> condition = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#reward_punish_list").DbPageBind("statistic.SalaryStrategy.queryEmployeeRewardPunish", condition);
         }
 

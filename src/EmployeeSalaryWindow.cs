@@ -16,7 +16,7 @@ namespace LorreZo.Control
             // Only the salary list is attached here. The first search waits for the user to press
             // search.
             Q("#employee_salary_list").Xcall("attach", "statistic.SalaryStrategy.queryEmployeeTotalSalary");
-            BindAttach(new Dictionary<string, string>{
+            this.BindAttach(new Dictionary<string, string>{
                  {"#employee_pick_detail_list", "statistic.PerformStatistic.pickPerformDetailList"},
                  {"#employee_examiner_detail_list", "statistic.PerformStatistic.examinerPerformDetailList"},
                  {"#employee_packager_detail_list", "statistic.PerformStatistic.packagerPerformDetailList"}
@@ -26,7 +26,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<string, Object> condition = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, Object> condition = this.ToQueryParam(".flat_bar", "[qp]");
             // This list is bound without paging, unlike the detail tabs.
             Q("#employee_salary_list").DbBind("statistic.SalaryStrategy.queryEmployeeTotalSalary", condition);
         }
@@ -42,7 +42,7 @@ namespace LorreZo.Control
 
             int employeeId = tr.RecId();
 
-            BindTab("#bottom_tabs", OnBindTab, employeeId,tr);
+            this.BindTab("#bottom_tabs", OnBindTab, employeeId,tr);
 
         }
 
@@ -58,7 +58,7 @@ namespace LorreZo.Control
         {
             // Each tab reuses the filters from the search bar and narrows them to the selected
             // employee.
-            Dictionary<string, Object> condition = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, Object> condition = this.ToQueryParam(".flat_bar", "[qp]");
             condition["employee_id"] = employeeId;
             switch (name)
             {

@@ -45,9 +45,9 @@ namespace LorreZo.Control
         {
             bool chkByDate = (bool)Q("#chk_by_date").Value;
             //查询条件
-            var initParma = ToQueryParam();
+            var initParma = this.ToQueryParam();
             //查询数据
-            using (var protect = DB.Protect(true))
+            using (var protect = DB.Protect(true, 180000))
             {
                 // There are four queries: totals or per day, each with or without a shop filter.
                 if (!chkByDate)
@@ -91,7 +91,7 @@ namespace LorreZo.Control
         [SelectChanged("#sel_warehouse")]
         void OnWarehouseChanged()
         {
-            IDictionary<string, object> qry_params = ToQueryParam();
+            IDictionary<string, object> qry_params = this.ToQueryParam();
             // Saves whatever the query parameters hold for warehouse_id, converted to text.
             string warehouse_ids = qry_params.GetValue("warehouse_id", string.Empty).ToString();
             LDB.Cfg.Set("examiner_performance_warehouse_ids", warehouse_ids);

@@ -35,9 +35,9 @@ namespace LorreZo.Control
             // The checkbox chooses the per-day query.
             bool fcheckByDate = (bool)Q("#chk_by_date").Value;
             //查询条件
-            var initParma = ToQueryParam();
+            var initParma = this.ToQueryParam();
             //查询数据
-            using (var protect = DB.Protect(true))
+            using (var protect = DB.Protect(true, 180000))
             {
                 if (fcheckByDate)
                     Q("#fchecker_perform_list").DbBind("statistic.PerformStatistic.fcheckPerfomByDate", initParma);

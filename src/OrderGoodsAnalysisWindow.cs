@@ -451,7 +451,7 @@ namespace LorreZo.Control
         /// </summary>
         /// <param name="e"></param>
         /// <param name="evt"></param>
-        [Event(Code = MouseEvent.MOUSE_UP, Cmd = MouseCommand.MOUSE_CLICK, Target = "#spec_txt")]
+        [MouseClick("#spec_txt")]
         private void OnMouseClearGoodsInfo(Element e, MouseArguments evt)
         {
             // Only a click on the clear icon resets the filter, not a click in the text.
@@ -464,7 +464,7 @@ namespace LorreZo.Control
         /// </summary>
         /// <param name="e"></param>
         /// <param name="evt"></param>
-        [Event(Code = MouseEvent.MOUSE_UP, Cmd = MouseCommand.MOUSE_CLICK, Target = "#not_spec_txt")]
+        [MouseClick("#not_spec_txt")]
         private void OnMouseClearUnGoodsInfo(Element e, MouseArguments evt)
         {
             if (!evt.IsOnIcon) return;

@@ -39,9 +39,9 @@ namespace LorreZo.Control
         {
             bool packageByDate = (bool)Q("#chk_by_date").Value;
             //查询条件
-            var initParma = ToQueryParam();
+            var initParma = this.ToQueryParam();
             //查询数据
-            using (var protect = DB.Protect(true))
+            using (var protect = DB.Protect(true, 180000))
             {
                 // Picks one of four queries by the date grouping and by whether a shop filter is
                 // present.
@@ -101,7 +101,7 @@ namespace LorreZo.Control
         [SelectChanged("#sel_warehouse")]
         void OnWarehouseChanged()
         {
-            IDictionary<string, object> qry_params = ToQueryParam();
+            IDictionary<string, object> qry_params = this.ToQueryParam();
             string warehouse_ids = qry_params.GetValue("warehouse_id", string.Empty).ToString();
             LDB.Cfg.Set("packager_performance_warehouse_ids", warehouse_ids);
         }

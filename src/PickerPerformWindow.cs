@@ -82,7 +82,7 @@ namespace LorreZo.Control
             int orderType = Q("#order_type").IntegerValue; //统计类型：出库单、拣货单、综合绩效
 
             //查询条件
-            var initParma = ToQueryParam();
+            var initParma = this.ToQueryParam();
             //查询数据
             using (var protect = DB.Protect(true, 300000))
             {
@@ -247,7 +247,7 @@ namespace LorreZo.Control
         [SelectChanged("#sel_warehouse")]
         void OnWarehouseChanged()
         {
-            IDictionary<string, object> qry_params = ToQueryParam();
+            IDictionary<string, object> qry_params = this.ToQueryParam();
             string warehouse_ids = qry_params.GetValue("warehouse_id", string.Empty).ToString();
             LDB.Cfg.Set("picker_performance_warehouse_ids", warehouse_ids);
         }

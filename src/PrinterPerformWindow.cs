@@ -38,9 +38,9 @@ namespace LorreZo.Control
             // BoolValue is read here rather than casting Value.
             bool consignByDate = Q("#group_by_date").BoolValue;
             //查询条件
-            var initParma = ToQueryParam();
+            var initParma = this.ToQueryParam();
             //查询数据
-            using (var protect = DB.Protect(true))
+            using (var protect = DB.Protect(true, 180000))
             {
                 // Unchecked means totals. Checked means one row per consign date.
                 if (!consignByDate)
@@ -54,7 +54,7 @@ namespace LorreZo.Control
         void OnWarehouseChanged()
         {
             // Saves the warehouse selection only.
-            IDictionary<string, object> qry_params = ToQueryParam();
+            IDictionary<string, object> qry_params = this.ToQueryParam();
             string warehouse_ids = qry_params.GetValue("warehouse_id", string.Empty).ToString();
             LDB.Cfg.Set("printer_performance_warehouse_ids", warehouse_ids);
         }

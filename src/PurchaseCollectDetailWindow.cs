@@ -26,9 +26,9 @@ namespace LorreZo.Control
             // Custom property names for purchase goods, specs and purchase orders are merged into
             // one header map, each set under its own prefix, so the list can show these extra
             // columns.
-            custHeaders = LoadCustomPropName(CustomAttrType.PURCHASE_GOODS_PROP, "prop");
-            custHeaders.Append(LoadCustomPropName(CustomAttrType.SPEC_PROP, "gsprop"));
-            custHeaders.Append(LoadCustomPropName(CustomAttrType.PURCHASE_ORDER, "poprop"));
+            custHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.PURCHASE_GOODS_PROP, "prop");
+            custHeaders.Append(ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "gsprop"));
+            custHeaders.Append(ControlUtils.LoadCustomPropName(this, CustomAttrType.PURCHASE_ORDER, "poprop"));
             // The same header map must go to both the attach and the bind calls so the columns and
             // the data agree.
             Q("#goods_sell_list").Xcall("attach2", "statistic.PurchaseStatistic.purchaseCollectDetail", custHeaders);
@@ -39,7 +39,7 @@ namespace LorreZo.Control
         {
             using (DB.Protect(true, 180000))
             {
-                Dictionary<String, object> queryParams = ToQueryParam(".flat_bar", "[qp]");
+                Dictionary<String, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 Q("#goods_sell_list").DbPageBind2("statistic.PurchaseStatistic.purchaseCollectDetail", custHeaders, queryParams);
             }
         }

@@ -32,7 +32,7 @@ namespace LorreZo.Control
                 // The condition bar's visibility is refreshed first, because a drill-down or the
                 // return button may have changed the type without a selection event.
                 OnProviderChange();
-                Dictionary<String, object> queryParams = ToQueryParam(".flat_bar", "[qp]");
+                Dictionary<String, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 // The type selector sets the level of detail: 0 summarises by supplier, 1 by
                 // goods, and any other value by spec.
                 int viewModel = queryParams["type"].ToInteger();

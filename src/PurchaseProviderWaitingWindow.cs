@@ -17,7 +17,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 var qp_param = this.ToQueryParam(".flat_bar", "[qp]");
                 int type = qp_param["type"].ToInteger();
@@ -40,7 +40,7 @@ namespace LorreZo.Control
         void OnClickCollect()
         {
             var qp_param = this.ToQueryParam(".cmdbar","[qp]");
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
                 DB.Call("statistic.PurchaseStatistic.refreshProviderWaitingData", qp_param);
             OnClickSearch();
             Alert("更新完成");

@@ -33,7 +33,7 @@ namespace LorreZo.Control
             // The long protect timeout allows for slow statistics queries.
             using (DB.Protect(true, 180000))
             {
-                Dictionary<string, object> queryParams = ToQueryParam(".flat_bar", "[qp]");
+                Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 Q("#purchaser_list").DbBind("statistic.PurchaseStatistic.queryPurchaserAnalysis", queryParams);
             }
         }

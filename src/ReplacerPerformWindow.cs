@@ -40,11 +40,11 @@ namespace LorreZo.Control
         {
             bool replceByDate = Q("#group_by_date").BoolValue;
             //查询条件
-            var initParma = ToQueryParam();
+            var initParma = this.ToQueryParam();
             // Add throws if ToQueryParam already produced a "mode" key.
             initParma.Add("mode", mode);
             //查询数据
-            using (var protect = DB.Protect(true))
+            using (var protect = DB.Protect(true, 180000))
             {
                 if (!replceByDate)
                     Q("#replacer_perform_list").DbBind("statistic.PerformStatistic.queryReplacerPerform", initParma);

@@ -22,7 +22,7 @@ namespace LorreZo.Control
 
             // The bottom tab lists are only attached here. They are filled once a strategy row is
             // selected.
-            BindAttach(new Dictionary<string, string>{
+            this.BindAttach(new Dictionary<string, string>{
                  {"#employee_salary_strategy_list", "statistic.SalaryStrategy.queryApplyEmployee"},
                  {"#salary_strategy_log_list", "statistic.SalaryStrategy.queryStrategyLog"}
             });
@@ -31,7 +31,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<string, Object> condition = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, Object> condition = this.ToQueryParam(".flat_bar", "[qp]");
 
             Q("#salary_strategy_list").DbPageBind("statistic.SalaryStrategy.query", condition);
         }
@@ -49,7 +49,7 @@ namespace LorreZo.Control
             int strategyId = tr.RecId();
 
             // Only the currently expanded tab is bound, using the selected strategy id.
-            BindTab("#bottom_tabs", OnBindTab, strategyId, tr);
+            this.BindTab("#bottom_tabs", OnBindTab, strategyId, tr);
 
         }
 

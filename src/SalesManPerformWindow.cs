@@ -40,7 +40,7 @@ namespace LorreZo.Control
             // Read before the query parameters are collected; it picks which statement fills the
             // list, totals per salesperson or one row per salesperson per day.
             Boolean dates = Q("[qp=sales_by_date]").BoolValue;
-            queryParams = ToQueryParam(".flat_bar", "[qp]");
+            queryParams = this.ToQueryParam(".flat_bar", "[qp]");
             // The long protect timeout allows for slow statistics queries over a wide date range.
             using (DB.Protect(true, 180000))
             {

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Htmlayout;
 using LorreZo;
 using LorreZo.Model;
-using Microsoft.KingdeeOpenApi.SDK.Common;
 using System.Web;
 using LorreZo.Service;
 using CommonUtil;

@@ -33,7 +33,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> queryP = ToQueryParam();
+            Dictionary<string, object> queryP = this.ToQueryParam();
             // The query runs inside DB.Protect with 180000 ms (three minutes) because this
             // statistic can be slow.
             using(LorreZo.Model.DB.Protect(true, 180000)){

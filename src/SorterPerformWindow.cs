@@ -33,9 +33,9 @@ namespace LorreZo.Control
             // The checkbox chooses the per-day query.
             bool sortByDate = (bool)Q("#chk_by_date").Value;
             //查询条件
-            var initParma = ToQueryParam();
+            var initParma = this.ToQueryParam();
             //查询数据
-            using (var protect = DB.Protect(true))
+            using (var protect = DB.Protect(true, 180000))
             {
                 if (sortByDate)
                     Q("#sorter_perform_list").DbBind("statistic.PerformStatistic.sorterPerformByDate", initParma);

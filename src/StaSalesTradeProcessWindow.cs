@@ -83,7 +83,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_search")]
         private void OnClickSearch()
         {
-            var queryParam = ToQueryParam(".flat_bar", "[qp]");
+            var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             using (DB.Protect(true, 3 * 60000))
             {
                 switch (mode)

@@ -37,9 +37,9 @@ namespace LorreZo.Control
         void OnClickSearch()
         {
             //查询条件
-            var initParma = ToQueryParam();
+            var initParma = this.ToQueryParam();
             //查询数据
-            using (var protect = DB.Protect(true))
+            using (var protect = DB.Protect(true, 180000))
             {
                 // DB.Protect wraps the bind for the length of the query.
                 Q("#task_list").DbBind("statistic.ServiceCaseStatistic.query", initParma);

@@ -13,7 +13,7 @@ namespace LorreZo.Control
     {
         protected override void OnLoad()
         {
-            DateTime refTime = ModelUtils.FromZalnozaTimestamp(DB.Cfg.Get("refresh_stat_goods_class_return_rate_time"));
+            DateTime refTime = ModelUtils.FromZalnozaTimestamp(DB.Cfg.Get("refresh_stat_goods_class_return_rate_time", 0));
             Q("#span_time").SetValue(refTime.ToString("yyyy-MM-dd HH:mm:ss"));
             // The first search runs after OnLoad returns instead of inside it.
             Window.SetTimeout(()=> OnClickSearch(), 10, false);
@@ -79,7 +79,7 @@ namespace LorreZo.Control
         {
             // Delete marks the time field as changed so that clearing it is saved. Returning false
             // lets the key through for normal handling.
-            if (evt.KeyCode == KeyCodes.VK_DELETE)
+            if (evt.KeyCode == (uint)KeyCode.VK_DELETE)
             {
                 e.SetAttr("changed");
             }

@@ -84,7 +84,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39
             };
 
-            if (this.DoModal<ExcelColumnImportWindow>(cip) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, cip) == 1)
             {
                 Dictionary<string, object> qp = this.ToQueryParam(".flat_bar", "[qp]");
                 // Unlike the bill searches, the imported IDs are added on top of the search bar
@@ -142,7 +142,7 @@ namespace LorreZo.Control
                 FromDate = from_date,
                 EndDate = end_date
             };
-            this.DoModal<StaShopProfitWindow>(cas);
+            this.DoModal<StaShopProfitWindow, StaShopProfitParams>(null, cas);
         }
 
         [Command("#sku_analyze")]
@@ -186,7 +186,7 @@ namespace LorreZo.Control
                 FromDate = from_date,
                 EndDate = end_date
             };
-            this.DoModal<SkuAnalyzeWindow>(cas);
+            this.DoModal<SkuAnalyzeWindow, SkuAnalyzeParam>(null, cas);
         }
 
         // 打开平台商品页面
@@ -270,7 +270,7 @@ namespace LorreZo.Control
         [Click("#btn_export_api_sku")]
         void OnClickExportApiSku()
         {
-            this.DoModal<ApiSkuWindow>(new object());
+            this.DoModal<ApiSkuWindow, object>(null, new object());
         }
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace LorreZo.Control
         [Click("#btn_export_sys_sku")]
         void OnClickExportSysSku()
         {
-            this.DoModal<SysSkuWindow>(new object());
+            this.DoModal<SysSkuWindow, object>(null, new object());
         }
 
         #endregion

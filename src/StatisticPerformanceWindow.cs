@@ -40,7 +40,7 @@ namespace LorreZo.Control {
         [Click("#btn_search")]
         private void OnClickSearch() {
             var isByDate = Q("#packing_staff_by_date").BoolValue;
-            var queryParam = ToQueryParam(".flat_bar", "[qp]");
+            var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
 
             // 使用数据保护，以便于查询大量数据后不会导致系统冻结的情况
             using (DB.Protect(true, 180000)) {
@@ -88,7 +88,7 @@ namespace LorreZo.Control {
             // The checkbox value is cast straight to bool, which throws if the control returns
             // anything else.
             var isByDate = (bool)Q("#chk_by_date").Value;
-            var queryParam = ToQueryParam(".flat_bar", "[qp]");
+            var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
 
             //使用数据保护，以便于查询大量数据后不会导致系统冻结的情况
             using (DB.Protect(true, 180000)) {

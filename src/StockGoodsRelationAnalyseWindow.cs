@@ -51,7 +51,7 @@ namespace LorreZo.Control {
 
 		[Click("#btn_search")]
 		void OnClickSearch() {
-			Dictionary<string, object> queryParams = Q().ToQueryParam(".flat_bar", "[qp]");
+			Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
 			int[] warehouseIdList = (int[])Q("#warehouse_id").Value;
 			// A warehouse must be selected, although only the .flat_bar parameters are sent.
 			if (warehouseIdList == null) {
@@ -61,7 +61,7 @@ namespace LorreZo.Control {
 
 			// The query can be slow, so the timeout is raised to 180000 ms (three minutes) for
 			// this call only.
-			using (DB.Protect(overwriteTimer:180000)) {
+			using (DB.Protect(true, 180000)) {
 				Q("#relation_list").DbPageBind("statistic.AdvanceAnalysisStatistic.goodsRelationAnalysis", queryParams);
 			}
 		}

@@ -17,7 +17,7 @@ namespace LorreZo.Control
 			DateTime now = DateTime.Now;
 			DateTime t = now.AddDays(-14.0);
 			dictionary.Add("start_date", t.ToString("yyyy-MM-dd"));
-			this.AxCtrl("#web1").Navigate(ControlUtils.GetInternalUrl("/stat/dashboard/show", dictionary, true));
+			((dynamic)this.AxCtrl("#web1")).Navigate(ControlUtils.GetInternalUrl("/stat/dashboard/show", dictionary, true));
 		}
 
 		/// <summary>

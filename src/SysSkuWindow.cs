@@ -30,7 +30,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> queryP = ToQueryParam();
+            Dictionary<string, object> queryP = this.ToQueryParam();
             // The query is protected for 180000 ms because this export can take longer than usual.
             using (LorreZo.Model.DB.Protect(true, 180000))
             {

@@ -507,6 +507,8 @@ namespace Htmlayout
 
         // returns child by its index
         public Element this[int index] { get { return Child(index); } }
+        // returns the first element the selector finds, as Q does
+        public Element this[string selector] { get { return Q(selector); } }
 
         // returns IEnumerable interface for children
         public IEnumerable<Element> Children { get {
