@@ -59,6 +59,21 @@ public class StaBPerformanceTests
     }
 
     [Fact]
+    public void OldPickerPerformanceChoosesItsQueryByOrderTypeStatisticGroupAndDate()
+    {
+        var output = HostRunner.Run("{}",
+            "open PickerPerformWindow", "wait 20", "set [qp=pick_group] A", "set #stat_type 2", "click #btn_search", "set #order_type 2",
+            "check #chk_by_date", "click #btn_search", "set #order_type 3", "dump #picker_perform_list>tr.header", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL statistic.PerformStatistic.pickerPerform [\"{\\\"order_type\\\":\\\"1\\\",\\\"stat_type\\\":\\\"0\\\",\\\"type\\\":\\\"0\\\"}\"]", output);
+        Assert.Contains("CALL statistic.PerformStatistic.pickerPerformByDateAndPickGroup [\"{\\\"order_type\\\":\\\"1\\\",\\\"stat_type\\\":\\\"2\\\",\\\"type\\\":\\\"0\\\",\\\"pick_group\\\":\\\"A\\\"}\"]", output);
+        Assert.Contains("CALL statistic.PerformStatistic.pickerPerformByPickOrderAndPickGroup [\"{\\\"order_type\\\":\\\"2\\\",\\\"stat_type\\\":\\\"2\\\",\\\"pick_by_date\\\":\\\"0\\\"", output);
+        Assert.Contains("CALL statistic.PerformStatistic.pickerPerformByPickOrderByDateAndPickGroup [\"{\\\"order_type\\\":\\\"2\\\",\\\"stat_type\\\":\\\"2\\\",\\\"pick_by_date\\\":\\\"1\\\"", output);
+        Assert.Contains("CALL statistic.PerformStatistic.pickerPerformSummaryByDate [\"{\\\"order_type\\\":\\\"3\\\"", output);
+        Assert.Contains("td[hf=strategy_total_score][field=strategy_total_score][title=策略汇总积分=单据积分+波次积分+阶梯积分] (width:100px)", output);
+    }
+
+    [Fact]
     public void SalesmanDetailTakesTheChosenRowsSalesmanAndDay()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'statistic.SalesmanPerformStatisic.salesmanPerformByDate': [
