@@ -147,12 +147,12 @@ namespace LorreZo.Control
             if(Q("#table_chart").BoolValue)
             {
                 Q("body").SetAttr("no_table", string.Empty, true);//表格不显示
-                Q("#web_ctrl").SetStyleAttr("display", "block", true);//图表显示
+                Q("#chart_body").SetStyleAttr("display", "block", true);//图表显示
             }
             else
             {
                 Q("body").RemoveAttr("no_table", true);//表格显示
-                Q("#web_ctrl").SetStyleAttr("display", "none", true);//图表不显示
+                Q("#chart_body").SetStyleAttr("display", "none", true);//图表不显示
             }
         }
 

@@ -14,17 +14,17 @@ public class StaBAdvanceTests
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Sections + @", 'system.Core.buildUrl': {'json_value': '`http://erp.local/chart`'},
             'statistic.DeliveryLogisticsAnalysis.getResultByWeight': [{'logistics_name': '顺丰', 'package_num': 3}]}}"),
             "open DeliveryLogisticsAnalysisWindow", "set [qp=start_date] 2026-12-01", "click #btn_search", "dump #logistics_list",
-            "click #table_chart", "dump #web_ctrl", "click #opt_query_mode>option[mode=2]", "click #table_chart", "dump #web_ctrl", "quit");
+            "click #table_chart", "dump #chart_body", "click #opt_query_mode>option[mode=2]", "click #table_chart", "dump #chart_body", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("XCALL table#logistics_list attach2 [\"statistic.DeliveryLogisticsAnalysis.getResultByWeight\",{\"package_num1\":\"0--1kg包裹数量\",\"package_num2\":\">=1kg包裹数量\","
             + "\"postage_cost1\":\"0--1kg邮费成本\",\"postage_cost2\":\">=1kg邮费成本\",\"postage_cost_percent1\":\"0--1kg邮费成本占比\",\"postage_cost_percent2\":\">=1kg邮费成本占比\"}]", output);
         Assert.Contains("CALL statistic.DeliveryLogisticsAnalysis.getResultByWeight [\"{\\\"start_date\\\":\\\"2026-12-01\\\"}\"]", output);
         Assert.Contains("td[field=logistics_name] \"顺丰\"", output);
         Assert.Contains("CALL system.Core.buildUrl [\"/delivery/logistic/analyse/show_delivery_chart\",\"{\\\"start_date\\\":\\\"2026-12-01\\\"}\",1]\nHOST WebBrowser.Navigate http://erp.local/chart", output);
-        Assert.Contains("object#web_ctrl[type=browser][style=display:none] (display:block)", output);
+        Assert.Contains("div#chart_body[style=display:none] (display:block)", output);
         Assert.Contains("CALL system.Core.buildUrl [\"/delivery/logistic/analyse/show_logistic_warehouse_delivery_chart\"", output);
         Assert.Contains("CALL statistic.DeliveryLogisticsAnalysis.getResultByLogisticAndWarehouse [\"{\\\"start_date\\\":\\\"2026-12-01\\\"}\"]", output);
-        Assert.Contains("object#web_ctrl[type=browser][style=display:none] (display:none)", output);
+        Assert.Contains("div#chart_body[style=display:none] (display:none)", output);
     }
 
     [Fact]
