@@ -15,7 +15,8 @@ public class StaBOperatorTests
             "open StatLinkProfitWindow", "click #link_info", "wait 20", "check #profit_list>tr[rec_id=\"1\"]", "click #profit_list>tr[rec_id=\"1\"]",
             "click #link_info", "dump #profit_list", "close", "click #sku_analyze", "close",
             "click #btn_refresh", "set #refresh_start_date 2026-12-01", "set #refresh_end_date 2026-12-02", "click #btn_refresh",
-            "click #btn_export_api_sku", "set [qp=goods_id] G1", "click #btn_search", "quit");
+            "click #btn_export_api_sku", "set [qp=goods_id] G1", "click #btn_search", "close",
+            "open StaShopProfitNewWindow", "set [qp=shop_id] 5", "click #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("> click #link_info\nALERT 请选择要操作的数据", output);
         Assert.Contains("CALL statistic.OperatorAnalyze.queryLinkProfits [\"{\\\"type\\\":\\\"1\\\",\\\"is_collect\\\":\\\"1\\\"}\"]", output);
@@ -29,6 +30,8 @@ public class StaBOperatorTests
         Assert.Contains("CALL statistic.OperatorAnalyze.manualFixOperaStatistic [\"2026-12-01\",\"2026-12-02\"]\nALERT 刷新任务已提交，请稍后查看", output);
         Assert.Contains("OPEN ApiSkuWindow modal\nCALL statistic.OperatorAnalyze.queryApiSku [\"{}\"]", output);
         Assert.Contains("CALL statistic.OperatorAnalyze.queryApiSku [\"{\\\"goods_id\\\":\\\"G1\\\"}\"]", output);
+        Assert.Contains("CALL statistic.OperatorAnalyze.shopStat [\"{}\"]", output);
+        Assert.Contains("CALL statistic.OperatorAnalyze.shopStat [\"{\\\"shop_id\\\":\\\"5\\\"}\"]", output);
     }
 
     [Fact]
