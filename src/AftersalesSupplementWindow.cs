@@ -108,7 +108,7 @@ namespace LorreZo.Control
                     }
                 }
             }
-            DoModal<TradeManualWindow, TradeManualParams>(null, args);
+            DoModal(className: "TradeManualWindow", initParams: args);
         }
     }
 }

@@ -85,7 +85,7 @@ namespace LorreZo.Control
                 ColumnName = "物流单号",
                 MaxRowCount = 500
             };
-            int? ret = DoModal<ExcelColumnImportWindow>(null, param);
+            int? ret = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
 
             if (ret == 1)
             {
@@ -98,7 +98,7 @@ namespace LorreZo.Control
 
         private Dictionary<string, object> getQueryParams()
         {
-            Dictionary<string, object> dictionary = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> dictionary = this.ToQueryParam(".flat_bar", "[qp]");
             // refund_id is added to every search only when a positive RefundId was passed in.
             if (refundId > 0)
             {

@@ -56,7 +56,7 @@ namespace LorreZo.Control
                 Q("#mnu_set_handled").SetStyleAttr("display", "none");
             }
             //获取配置参数 batch_search_use_page_param 参数传递过去
-            usePageParam = Cfg.Get("batch_search_use_page_param", false);
+            usePageParam = DB.Cfg.Get("batch_search_use_page_param", false);
             // Runs the form search only when searchFromWeb did not already bind rows from
             // selectData.
             if (!searchFromWeb()) OnClickSearch();

@@ -28,8 +28,8 @@ namespace LorreZo.Control {
             // the imported ID list.
             usePageParam = DB.Cfg.Get("batch_search_use_page_param",false);
 
-            bool isShow = DB.Cfg.Get<bool>("refund_rel_trade_send_status",false);
-            bool show_api_refund_type = DB.Cfg.Get<bool>("show_api_refund_type", false);
+            bool isShow = DB.Cfg.Get("refund_rel_trade_send_status",false);
+            bool show_api_refund_type = DB.Cfg.Get("show_api_refund_type", false);
 
             if (isShow) {
                 Q("#refund_rel_trade_send_status").RemoveAttr("hidden");
@@ -478,7 +478,7 @@ namespace LorreZo.Control {
             Row refund = DB.Row("aftersales.refund.RawRefund.get", refundId);
             Element tr = Q(string.Format("#refund_list > tr[rec_id={0}]", refundId));
             tr.Bind(refund, "refund_id", "aftersales.refund.RawRefund.query");
-            tr.SetState(0, ElementState.Current | ElementState.Checked);
+            tr.SetState(0, ElementState.STATE_CURRENT | ElementState.STATE_CHECKED);
         }
 
         /// <summary>

@@ -186,7 +186,7 @@ namespace LorreZo.Control
             args.CustomerId = customerId;
             args.OneTradeId = oneTradeId;
             args.TradeOrderIdList = tradeOrder;
-            EndDialog( DialogResult.OK );
+            EndDialog( Window.IDOK );
         }
 
         [Click("#btn_delete")]
@@ -267,7 +267,7 @@ namespace LorreZo.Control
                 args.specInfo.Add("spec_name", e.Field("spec_name").GetValue());
                 args.specInfo.Add("short_name", e.Field("short_name").GetValue());
                 args.specInfo.Add("remark", e.Field("remark").GetValue());
-                EndDialog( DialogResult.OK );
+                EndDialog( Window.IDOK );
             }
             else
             {
@@ -311,7 +311,7 @@ namespace LorreZo.Control
 
                 args.Details = details;
 
-                EndDialog( DialogResult.OK );
+                EndDialog( Window.IDOK );
             }
         }
 
@@ -412,14 +412,14 @@ namespace LorreZo.Control
         {
             var remark = Q("#message").StringValue;
             args.Remark = remark;
-            EndDialog(DialogResult.OK);
+            EndDialog(Window.IDOK);
         }
 
         [KeyDown( "body" )]
         bool KeyDownSave( Element e, KeyArguments evt )
         {
             // Alt+Enter saves just like the save button; returning true marks the key as handled.
-            if ( evt.KeyCode == Event.VK_ENTER && evt.AltState == Event.ALT_MASK )
+            if ( evt.KeyCode == (uint)KeyArguments.KEY.ENTER && evt.AltState == (uint)KeyboardStates.ALT_KEY_PRESSED )
             { OnSave(); return true; }
             return false;
         }
@@ -427,7 +427,7 @@ namespace LorreZo.Control
         [Click("#btn_more_note")]
         void OnClickMore()
         {
-            if (this.DoModal<OperReasonWindow, OPER_REASON_TYPE>(null, OPER_REASON_TYPE.REFUND_NEW_REMARK) != DialogResult.OK)
+            if (this.DoModal<OperReasonWindow, OPER_REASON_TYPE>(null, OPER_REASON_TYPE.REFUND_NEW_REMARK) != Window.IDOK)
                 return;
 
             // The reason list may have been edited in the other window, so it is reloaded and the
@@ -527,13 +527,13 @@ namespace LorreZo.Control
         {
             var remark = Q("#message").StringValue;
             args.Remark = remark;
-            EndDialog(DialogResult.OK);
+            EndDialog(Window.IDOK);
         }
 
         [KeyDown( "body" )]
         bool KeyDownSave( Element e, KeyArguments evt )
         {
-            if ( evt.KeyCode == Event.VK_ENTER && evt.AltState == Event.ALT_MASK )
+            if ( evt.KeyCode == (uint)KeyArguments.KEY.ENTER && evt.AltState == (uint)KeyboardStates.ALT_KEY_PRESSED )
             { OnSave(); return true; }
             return false;
         }
@@ -543,7 +543,7 @@ namespace LorreZo.Control
         {
             // Same flow as the order remark window, but this one uses the detail-remark reason
             // type.
-            if (this.DoModal<OperReasonWindow, OPER_REASON_TYPE>(null, OPER_REASON_TYPE.REFUND_DETAIL_REMARK) != DialogResult.OK)
+            if (this.DoModal<OperReasonWindow, OPER_REASON_TYPE>(null, OPER_REASON_TYPE.REFUND_DETAIL_REMARK) != Window.IDOK)
                 return;
 
             Q("#note").DbRefresh();
@@ -651,7 +651,7 @@ namespace LorreZo.Control
             }
 
             args.changeNum = changeNum;
-            EndDialog(DialogResult.OK);
+            EndDialog(Window.IDOK);
         }
     }
 }

@@ -2,7 +2,6 @@ using CommonUtil;
 using Htmlayout;
 using System.Collections.Generic;
 using LorreZo.Model;
-using static Htmlayout.HTMLayout<System.Object>;
 
 namespace LorreZo.Control
 {

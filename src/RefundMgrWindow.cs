@@ -34,7 +34,7 @@ namespace LorreZo.Control
 		/// </summary>
 		protected override void OnLoad()
 		{
-			BindAttach(new Dictionary<string, string>() {
+			this.BindAttach(new Dictionary<string, string>() {
 			    {"#refund_list", "aftersales.refund.Refund.query"},
 			    {"#swapout_list", "aftersales.refund.Refund.querySwapGoodsAdapter"},
 			    {"#raw_refund_detail", "aftersales.refund.Refund.getRawRefundAdapter"},
@@ -166,13 +166,13 @@ namespace LorreZo.Control
 			// The refund's return warehouse, shop and number prefill the responsibility form.
 			// modelID 0 means no template.
 			pars.orderID = tr.RecId();
-			pars.orderType = (int)ORDER_TYPE.REFUND;
+			pars.orderType = (int)OrderTypeConst.SALES_RETURN;
 			pars.orderNO = tr.Field("refund_no").StringValue;
 			pars.modelID = modelID;
 			pars.WarehouseId = tr.GetData("return_warehouse_id", 0);
 			pars.shopId = tr.GetData("shop_id", 0);
 			pars.shopName = tr.GetData("shop_name", string.Empty);
-			this.DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, pars);
+			this.DoModal(className: "HeldResponsibleNewWindow", initParams: pars);
 		}
 
 		/// <summary>
@@ -201,12 +201,12 @@ namespace LorreZo.Control
 						Alert("事务状态不正确！");
 						return;
 					}
-					var param = new OaTaskAppendHandleParams
+					var param = new Dictionary<string, object>
 					{
-						TaskId = sel_tr.RecId(),
-						ResponsibleId = sel_tr.GetData("responsible_id", 0)
+						{ "TaskId", sel_tr.RecId() },
+						{ "ResponsibleId", sel_tr.GetData("responsible_id", 0) }
 					};
-					this.DoModal<OaTaskAppendHandleWindow, OaTaskAppendHandleParams>(null, param);
+					this.DoModal(className: "OaTaskAppendHandleWindow", initParams: param);
 					break;
 				case 3:
 					var del_tr = Q("#task_list > tr:checked");
@@ -265,7 +265,7 @@ namespace LorreZo.Control
 					var sel_task_tr = Q("#task_list > tr:checked");
 
 					var pars = new TaskParams();
-					pars.orderType = (int)ORDER_TYPE.REFUND;
+					pars.orderType = (int)OrderTypeConst.SALES_RETURN;
 					pars.orderID = sel_refund_tr.RecId();
 					pars.orderNO = sel_refund_tr.Field("refund_no").StringValue;
 					pars.shopID = sel_task_tr.GetData("shop_id", 0);
@@ -273,7 +273,7 @@ namespace LorreZo.Control
 					pars.objectId = sel_task_tr.GetData("object_id", 0);
 					pars.objectName = sel_task_tr.Field("object_name").StringValue;
 					pars.objectType = sel_task_tr.GetData("object_type", 0);
-					this.DoModal<NewServiceCaseWindow, TaskParams>(null, pars);
+					this.DoModal(className: "NewServiceCaseWindow", initParams: pars);
 					break;
 				default:
 					break;
@@ -431,7 +431,7 @@ namespace LorreZo.Control
 			Q("#note_count").SetValue(note_count > 0 ? note_count.ToString() : string.Empty, true);
 
 			// Only the active bottom tab is bound, through OnBindTab, with the selected refund id.
-			BindTab("#bottom_tabs", OnBindTab, tr.RecId());
+			this.BindTab("#bottom_tabs", OnBindTab, tr.RecId());
 		}
 
 		/// <summary>
@@ -484,11 +484,11 @@ namespace LorreZo.Control
 					el.Q("#refund_log").DbBind("aftersales.refund.Refund.getLog", refundId);
 					break;
 				case "task_list":
-					el.Q("#task_list").DbBind("oa.Task.getSalesReturn", (int)ORDER_TYPE.REFUND, refundId);
+					el.Q("#task_list").DbBind("oa.Task.getSalesReturn", (int)OrderTypeConst.SALES_RETURN, refundId);
 					break;
 				case "note_list":
 					el.Q("#note_list").DbBind(
-						"setting.CommonNote.queryByOrder", (int)ORDER_TYPE.REFUND, refundId);
+						"setting.CommonNote.queryByOrder", (int)OrderTypeConst.SALES_RETURN, refundId);
 					break;
 				case "fx_detail":
 					el.Q("#fx_detail_list").DbBind(
@@ -515,7 +515,7 @@ namespace LorreZo.Control
 		[Htmlayout.Click("#btn_search")]
 		private void OnClickSearch()
 		{
-			Dictionary<string, object> q = ToQueryParam(".flat_bar", "[qp]");
+			Dictionary<string, object> q = this.ToQueryParam(".flat_bar", "[qp]");
             string crfrom = "cr_from";
             string crto = "cr_to";
             // An all-zero date means the date picker was left empty. The key is removed so the
@@ -552,7 +552,7 @@ namespace LorreZo.Control
 			{
 				// With batch_search_use_page_param on, the imported numbers are combined with the
 				// current filter bar. Otherwise they are the only criterion.
-				var q = usePageParam ? ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
+				var q = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
 				q.Add("search_by", "logistics");
 				Q("#refund_list").DbPageBind("aftersales.refund.Refund.query", q, param.ColumnData);
 			}
@@ -573,7 +573,7 @@ namespace LorreZo.Control
 			};
 			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
 			{
-				var q = usePageParam ? ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
+				var q = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
 				q.Add("search_by", "tid");
 				Q("#refund_list").DbPageBind("aftersales.refund.Refund.query", q, param.ColumnData);
 				// 10, 11 and 12 select the number kind checked by checkBatchFindNo for each import
@@ -597,7 +597,7 @@ namespace LorreZo.Control
 			};
 			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
 			{
-				var q = usePageParam ? ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
+				var q = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
 				q.Add("search_by", "tradenos");
 				Q("#refund_list").DbPageBind("aftersales.refund.Refund.query", q, param.ColumnData);
 				NotExistsTip(11, param.ColumnData, e.Attr("id"));
@@ -619,7 +619,7 @@ namespace LorreZo.Control
 			};
 			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
 			{
-				var q = usePageParam ? ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
+				var q = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
 				q.Add("search_by", "refundnos");
 				Q("#refund_list").DbPageBind("aftersales.refund.Refund.query", q, param.ColumnData);
 				NotExistsTip(12, param.ColumnData, e.Attr("id"));
@@ -641,7 +641,7 @@ namespace LorreZo.Control
 			};
 			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
 			{
-				var q = usePageParam ? ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
+				var q = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
 				q.Add("search_by", "rawrefundnos");
 				Q("#refund_list").DbPageBind("aftersales.refund.Refund.query", q, param.ColumnData);
 			}
@@ -1382,8 +1382,8 @@ namespace LorreZo.Control
 				int tmpType = tr.GetData("type", 0);
 				// Only no-return refunds, returns and no-reason refunds may be merged, and all of
 				// them must share one type.
-				if (tmpType != (int)REFUND_TYPE.AGREE_REFUND_NO_RETURN && tmpType != (int)REFUND_TYPE.AGREE_RETURN
-					&& tmpType != (int)REFUND_TYPE.AGREE_NO_REASON)
+				if (tmpType != (int)RefundType.REFUND_TYPE_REFUND_NOT_RETURN && tmpType != (int)RefundType.REFUND_TYPE_RETURN_GOODS
+					&& tmpType != (int)RefundType.REFUND_TYPE_REFUND)
 				{
 					Alert("退货单" + tr.Field("refund_no").StringValue + "单据非退货单或售前退款单或退款不退货单,禁止合并");
 					return;
@@ -1939,7 +1939,7 @@ namespace LorreZo.Control
 			int id = tr.RecId();
 			var param = new NoteEditParams
 			{
-				Type = (int)COMMON_NOTE_TYPE.SALES_REFUND,
+				Type = (int)OrderTypeConst.SALES_RETURN,
 				OrderId = id
 			};
 
@@ -2000,7 +2000,7 @@ namespace LorreZo.Control
 
 			// Insured refunds disable their menu items first. The lines below set the state again
 			// for several of the same items.
-			this.OnInitInsuredPopupMenu(e, type == (int)REFUND_TYPE.INSURED);
+			this.OnInitInsuredPopupMenu(e, type == (int)RefundType.REFUND_TYPE_INSURED);
 
 			int fromType = sel_tr.GetData("from_type", 0);
 			// ChangeState with true disables the item. Each expression is the condition for
@@ -2011,12 +2011,12 @@ namespace LorreZo.Control
 			e.Q("#mnu_stop_wait").ChangeState(status != (int)REFUND_STATUS.WAIT_FOR_STOCKIN && status != (int)REFUND_STATUS.WAIT_FOR_NOT_STOCKIN && status != (int)REFUND_STATUS.NOT_APPROVED_NOT_STOCKIN, Htmlayout.ElementState.STATE_DISABLED, true);
 			// Pausing a split needs a return refund that is waiting for stock-in (either status)
 			// and has a stock-in status of waiting for processing.
-			e.Q("#mnu_stop_wait_split").ChangeState(type != (int)REFUND_TYPE.AGREE_RETURN || (status != (int)REFUND_STATUS.WAIT_FOR_STOCKIN && status != (int)REFUND_STATUS.WAIT_FOR_NOT_STOCKIN) || stockin_status != (int)REFUND_STOCKIN_STATUS.WAIT_FOR_PROCESS, Htmlayout.ElementState.STATE_DISABLED, true);
-			e.Q("#mnu_attach_pre_stockin").ChangeState(type != (int)REFUND_TYPE.AGREE_RETURN && type != (int)REFUND_TYPE.AGREE_CHANGE_GOODS, Htmlayout.ElementState.STATE_DISABLED, true);
+			e.Q("#mnu_stop_wait_split").ChangeState(type != (int)RefundType.REFUND_TYPE_RETURN_GOODS || (status != (int)REFUND_STATUS.WAIT_FOR_STOCKIN && status != (int)REFUND_STATUS.WAIT_FOR_NOT_STOCKIN) || stockin_status != (int)RefundStockinStatus.STOCKIN_STATUS_WAIT, Htmlayout.ElementState.STATE_DISABLED, true);
+			e.Q("#mnu_attach_pre_stockin").ChangeState(type != (int)RefundType.REFUND_TYPE_RETURN_GOODS && type != (int)RefundType.REFUND_TYPE_SWAP_GOODS, Htmlayout.ElementState.STATE_DISABLED, true);
 			// 修改退回仓库按钮可用条件：1.质量退货单已检入 2.非退款不退货单和售前退款单 3.非待审核
-			e.Q("#chg_warehouse").ChangeState((status == (int)REFUND_STATUS.WAIT_FOR_STOCKIN && stockin_status > 1 && status != (int)REFUND_STATUS.CHECK) || type == (int)REFUND_TYPE.AGREE_REFUND_NO_RETURN || type == (int)REFUND_TYPE.AGREE_NO_REASON, Htmlayout.ElementState.STATE_DISABLED, true);
+			e.Q("#chg_warehouse").ChangeState((status == (int)REFUND_STATUS.WAIT_FOR_STOCKIN && stockin_status > 1 && status != (int)REFUND_STATUS.CHECK) || type == (int)RefundType.REFUND_TYPE_REFUND_NOT_RETURN || type == (int)RefundType.REFUND_TYPE_REFUND, Htmlayout.ElementState.STATE_DISABLED, true);
 			// 修改退回仓库按钮可用条件：1.待审核、已审核状态下 2.退款不退货单 3.非分销退换单
-			e.Q("#chg_type_warehouse").ChangeState(status != (int)REFUND_STATUS.CHECK && status != (int)REFUND_STATUS.WAIT_FOR_STOCKIN || type != (int)REFUND_TYPE.AGREE_REFUND_NO_RETURN || fromType == (int)NEW_TRADE_SOURCE.FENXIAO, Htmlayout.ElementState.STATE_DISABLED, true);
+			e.Q("#chg_type_warehouse").ChangeState(status != (int)REFUND_STATUS.CHECK && status != (int)REFUND_STATUS.WAIT_FOR_STOCKIN || type != (int)RefundType.REFUND_TYPE_REFUND_NOT_RETURN || fromType == (int)NEW_TRADE_SOURCE.FENXIAO, Htmlayout.ElementState.STATE_DISABLED, true);
 		}
 
 		private void OnInitInsuredPopupMenu(Htmlayout.Element e, bool isInsuredRefund)
@@ -2063,7 +2063,7 @@ namespace LorreZo.Control
 				// Only stall-sourced exchange rows count as swaps. The first such row fixes
 				// swapShopId, and each later one must match it.
 				if (!containApiSwap && ElementExtension.GetData(tr, "from_type", 0) == (int)NEW_TRADE_SOURCE.STALL
-					&& ElementExtension.GetData(tr, "type", 0) == (int)REFUND_TYPE.AGREE_CHANGE_GOODS)
+					&& ElementExtension.GetData(tr, "type", 0) == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
 				{
 					containApiSwap = true;
 					if (swapShopId == 0)
@@ -2090,7 +2090,7 @@ namespace LorreZo.Control
 					}
 				}
 
-				if (!isInsuredOrder && ElementExtension.GetData(tr, "type", 0) == (int)REFUND_TYPE.INSURED)
+				if (!isInsuredOrder && ElementExtension.GetData(tr, "type", 0) == (int)RefundType.REFUND_TYPE_INSURED)
 				{
 					isInsuredOrder = true;
 				}
@@ -2189,7 +2189,7 @@ namespace LorreZo.Control
 			{
 				Element sel_tr = Q("#refund_list > tr:checked");
 				int type = sel_tr.GetData("type", 0); //退换单类型
-				if (type == (int)REFUND_TYPE.INSURED)
+				if (type == (int)RefundType.REFUND_TYPE_INSURED)
                 {
 					Alert("保价退款单不允许操作");
 					return;
@@ -2197,7 +2197,7 @@ namespace LorreZo.Control
 				// The warehouse type is stored as a string, so it is compared with the enum values
 				// converted to text. A missing value defaults to a text that matches neither.
 				string warehouseType = sel_tr.GetData("warehouse_type", "无"); //仓库类型
-				if (type != (int)REFUND_TYPE.AGREE_NO_REASON && !warehouseType.Equals(((int)WAREHOUSE_TYPE.QUALITY).ToString()) && !warehouseType.Equals(((int)WAREHOUSE_TYPE.DEFECT).ToString()))
+				if (type != (int)RefundType.REFUND_TYPE_REFUND && !warehouseType.Equals(((int)WAREHOUSE_TYPE.QUALITY).ToString()) && !warehouseType.Equals(((int)WAREHOUSE_TYPE.DEFECT).ToString()))
 				{
 					var pars = new RefundParams
 					{
@@ -2337,7 +2337,7 @@ namespace LorreZo.Control
 		private bool IsInsured(Element tr)
 		{
 			int type = tr.GetData("type", 0);
-			if (type == (int)REFUND_TYPE.INSURED)
+			if (type == (int)RefundType.REFUND_TYPE_INSURED)
             {
 				return true;
             }
@@ -2380,7 +2380,7 @@ namespace LorreZo.Control
 				return;
 			}
 			var pars = new TaskParams();
-			pars.orderType = (int)ORDER_TYPE.REFUND;
+			pars.orderType = (int)OrderTypeConst.SALES_RETURN;
 			pars.orderID = refund_sel_tr.RecId();
 			pars.orderNO = refund_sel_tr.Field("refund_no").StringValue;
 			pars.shopID = refund_sel_tr.GetData("shop_id", 0);
@@ -2389,7 +2389,7 @@ namespace LorreZo.Control
 			pars.objectId = refund_sel_tr.GetData("customer_id", 0);
 			pars.objectName = (string)DB.Call("aftersales.refund.Refund.getUnFuzzyInfo", refund_sel_tr.RecId(), "buyer_nick", 0, 0, string.Empty);
 			pars.objectType = (int)TASK_OBJECT_TYPE.CUSTOMER;
-			if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, pars) != 1)
+			if (this.DoModal(className: "NewServiceCaseWindow", initParams: pars) != 1)
 			{
 				return;
 			}
@@ -3057,7 +3057,7 @@ namespace LorreZo.Control
 				Status = status,
 			};
 
-			if (this.DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, param) == 1)
+			if (this.DoModal(className: "GiftRuleEditWindow", initParams: param) == 1)
 			{
 			}
 		}

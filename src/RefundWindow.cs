@@ -47,7 +47,7 @@ namespace LorreZo.Control
         bool platformExchange;
         bool swapGoodsChange;
         int returnWarehouseId;
-        int refundType = (int)RefundType.REFUND_RETURN;
+        int refundType = (int)RefundType.REFUND_TYPE_RETURN_GOODS;
         ErrorListWindow errorWin;
         protected override void OnLoad()
         {
@@ -98,7 +98,7 @@ namespace LorreZo.Control
                 }
 
                 List<int> tradeOrderIdList = (List<int>)DB.Call("aftersales.refund.Refund.getTradeOrderIdList", args.PlatformId, args.SrcOid);
-                LoadRefundByTradeOrderList(args.TradeId, tradeOrderIdList, args.Type != (int)RefundType.REFUND_EXCHANGE/*isGuarantee*/, false, 0);
+                LoadRefundByTradeOrderList(args.TradeId, tradeOrderIdList, args.Type != (int)RefundType.REFUND_TYPE_SWAP_GOODS/*isGuarantee*/, false, 0);
             }
             else if (args.TradeId > 0)
             {
@@ -108,7 +108,7 @@ namespace LorreZo.Control
                     ChangeRefundType(args.Type, false/*refreshAmount*/);
                 }
 
-                LoadRefundByTradeOrderList(args.TradeId, null, args.Type != (int)RefundType.REFUND_EXCHANGE/*isGuarantee*/, false, 0, true/*excludeRefundSuccessOrder*/);
+                LoadRefundByTradeOrderList(args.TradeId, null, args.Type != (int)RefundType.REFUND_TYPE_SWAP_GOODS/*isGuarantee*/, false, 0, true/*excludeRefundSuccessOrder*/);
             }
             else if (args.TradeIdList.Count > 0)
             {
@@ -120,7 +120,7 @@ namespace LorreZo.Control
                 }
                 Q("[field=return_warehouse_id]").SetValue(args.PreWarehouseID);
                 int tid = args.TradeIdList.First(); /* 取一个订单 判断订单类型  */
-                LoadRefundByTradeOrderList(tid, args.TradeOrderIdList, args.Type != (int)RefundType.REFUND_EXCHANGE/*isGuarantee*/, false, args.PreStockinID);
+                LoadRefundByTradeOrderList(tid, args.TradeOrderIdList, args.Type != (int)RefundType.REFUND_TYPE_SWAP_GOODS/*isGuarantee*/, false, args.PreStockinID);
             }
             else if (args.PreStockinID > 0)
             {
@@ -134,7 +134,7 @@ namespace LorreZo.Control
 
             int type = Q("#type_list").IntegerValue;
             refundType = args.Type;
-            if (type == (int)RefundType.REFUND_RETURN || type == (int)RefundType.REFUND_NO_RETURN)
+            if (type == (int)RefundType.REFUND_TYPE_RETURN_GOODS || type == (int)RefundType.REFUND_TYPE_REFUND_NOT_RETURN)
             {
                 Q("#btn_share_main_refund_amount").SetStyleAttr("display","block");
             }
@@ -151,7 +151,7 @@ namespace LorreZo.Control
 
             if (tradeFile)
             {
-                EndDialog(DialogResults.IDNO);
+                EndDialog(Window.IDNO);
             }
             else
             {
@@ -221,8 +221,8 @@ namespace LorreZo.Control
 
             refundInfo.Bind(refund, string.Empty, "aftersales.refund.Refund.get");
             swapInfo.Bind(refund, string.Empty, "aftersales.refund.Refund.get")
-                    .SetData("platform_id", 0, silence: true)
-                    .SetData("tid", string.Empty, silence: true);
+                    .SetData("platform_id", 0, update: false)
+                    .SetData("tid", string.Empty, update: false);
             swapInfo.Field("receiver_mobile").SetAttr("filter", "+*0~9");
             swapInfo.Field("receiver_telno").SetAttr("filter", "+*0~9");
             logisticsInfo.Bind(refund, string.Empty, "aftersales.refund.Refund.get");
@@ -261,12 +261,12 @@ namespace LorreZo.Control
             }
 
             /* 售前退货 不允许再修改退货类型 */
-            if (refundType == (int)RefundType.REFUND_ONLY)
+            if (refundType == (int)RefundType.REFUND_TYPE_REFUND)
             {
                 Q("[field=type]").SetState(ElementState.STATE_DISABLED);
             }
 
-            if (refundType == (int)RefundType.REFUND_EXCHANGE)
+            if (refundType == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 Q("body").RemoveAttr("no_swap");
                 Q("body").RemoveAttr("no_back");
@@ -296,7 +296,7 @@ namespace LorreZo.Control
                 Q("#swap_warehouse_list").SetValue(newExchgInfo["warehouse_id"]);
                 Q("#swap_shop_list").SetValue(newExchgInfo["shop_id"]);
 
-                if (status != (int)REFUND_ORDER_STATUS.UN_CHECK)
+                if (status != (int)RefundStatus.STATUS_WAIT_CHECK)
                 {
                     Q("#swap_print_remark").SetState(ElementState.STATE_DISABLED);
                     Q("#swap_cs_remark").SetState(ElementState.STATE_DISABLED);
@@ -316,7 +316,7 @@ namespace LorreZo.Control
             {
                 // 售后 退货 允许添加流水
                 Q("body").SetAttr("no_swap", string.Empty);
-                if (refundType == (int)RefundType.REFUND_RETURN)
+                if (refundType == (int)RefundType.REFUND_TYPE_RETURN_GOODS)
                 {
                     Q("body").RemoveAttr("no_back");
                 }
@@ -354,14 +354,14 @@ namespace LorreZo.Control
                 }
             }
 
-            if (status != (int)REFUND_ORDER_STATUS.UN_CHECK && status != (int)REFUND_ORDER_STATUS.CHECKED && status != (int)REFUND_ORDER_STATUS.CLOSE)
+            if (status != (int)RefundStatus.STATUS_WAIT_CHECK && status != (int)RefundStatus.STATUS_AGREE && status != (int)RefundStatus.STATUS_CANCEL)
             {
                 ForEach(e => e.SetState(ElementState.STATE_DISABLED), "#refund_info,#swap_info,#logistics_info");
                 ForEach(e => e.SetState(ElementState.STATE_DISABLED), "#return_list,#swapout_list,#detail_list,#swap_shop_list,#swap_warehouse_list");
                 ForEach(e => e.SetStyleAttr("display", "none"), "#btn_del_refund,#btn_add_spec,#btn_add_suite,#btn_del,#btn_copy_goods,#btn_add_detail,#btn_del_detail");
                 Q(".cmdbar").SetStyleAttr("display", "none");
             }
-            else if (status != (int)REFUND_ORDER_STATUS.UN_CHECK)
+            else if (status != (int)RefundStatus.STATUS_WAIT_CHECK)
             {
                 Q("#btn_check").SetStyleAttr("display", "none");
             }
@@ -410,7 +410,7 @@ namespace LorreZo.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog(DialogResults.IDOK);
+                errorWin.EndDialog(Window.IDOK);
                 errorWin = null;
             }
         }
@@ -437,7 +437,7 @@ namespace LorreZo.Control
             }
         }
 
-        [Event(Code = EventCodes.BEHAVIOR_ELEMENT_MOUSE_CLICK, Cmd = MouseCommmands.MOUSE_DOWN,
+        [Event(Code = EventAttribute.MOUSE_DOWN_EVENT, Cmd = (uint)MouseEvents.DOWN,
             Target = "[field=receiver_mobile],[field=receiver_telno],[field=buyer_nick],[field=receiver_address],[field=receiver_name]")]
         void OnShowUnFuzzyInfo(Element e, MouseArguments evt)
         {
@@ -486,7 +486,7 @@ namespace LorreZo.Control
                             {
                                 DecryptSettingParam param = new DecryptSettingParam();
                                 param.ReportType = reportType;
-                                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param, null) == DialogResults.IDOK)
+                                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param, null) == Window.IDOK)
                                 {
                                     decryptType = param.DecryptType;
                                     expireDate = param.ExpireDate;
@@ -502,7 +502,7 @@ namespace LorreZo.Control
                             {
                                 DecryptSettingParam param = new DecryptSettingParam();
                                 param.ReportType = reportType;
-                                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param, null) == DialogResults.IDOK)
+                                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param, null) == Window.IDOK)
                                 {
                                     decryptType = param.DecryptType;
                                     expireDate = param.ExpireDate;
@@ -632,7 +632,7 @@ namespace LorreZo.Control
         }
 
         /** 订单备注 */
-        [MouseEvent("#remark_title", MouseCommmands.MOUSE_DOWN | MouseCommmands.MOUSE_DOUBLE)]
+        [MouseEvent("#remark_title", (uint)(MouseEvents.DOWN | MouseEvents.DCLICK))]
         void OnModifyRemark(Element e, MouseArguments evt)
         {
             if (!evt.IsOnIcon)
@@ -650,7 +650,7 @@ namespace LorreZo.Control
             {
                 RefundRemarkParams param = new RefundRemarkParams();
                 param.Remark = Q("#remark_title").StringValue;
-                if (this.DoModal<RefundRemarkWindow, RefundRemarkParams>(null, param, null) == DialogResults.IDOK)
+                if (this.DoModal<RefundRemarkWindow, RefundRemarkParams>(null, param, null) == Window.IDOK)
                 {
                     Q("#remark_title").SetValue(param.Remark);
                 }
@@ -658,7 +658,7 @@ namespace LorreZo.Control
         }
 
         /** 货品备注 */
-        [MouseEvent("#remark_detail_title", MouseCommmands.MOUSE_DOWN | MouseCommmands.MOUSE_DOUBLE)]
+        [MouseEvent("#remark_detail_title", (uint)(MouseEvents.DOWN | MouseEvents.DCLICK))]
         void OnModifyDetailRemark(Element e, MouseArguments evt)
         {
             if (!evt.IsOnIcon)
@@ -676,7 +676,7 @@ namespace LorreZo.Control
             {
                 RefundDetailRemarkParams param = new RefundDetailRemarkParams();
                 param.Remark = Q("#remark_detail_title").StringValue;
-                if (this.DoModal<RefundDetailRemarkWindow, RefundDetailRemarkParams>(null, param, null) == DialogResults.IDOK)
+                if (this.DoModal<RefundDetailRemarkWindow, RefundDetailRemarkParams>(null, param, null) == Window.IDOK)
                 {
                     Q("#remark_detail_title").SetValue(param.Remark);
                 }
@@ -698,7 +698,7 @@ namespace LorreZo.Control
             int type = Q("#type_list").IntegerValue;
 
             //供销订单不可改为换货类型
-            if (isFx && type == (int)RefundType.REFUND_EXCHANGE)
+            if (isFx && type == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 Alert("供销+订单不可创建换货类型退换单");
                 Q("#type_list").SetValue(refundType);
@@ -706,7 +706,7 @@ namespace LorreZo.Control
             }
 
             refundType = type;
-            if (type == (int)RefundType.REFUND_RETURN || type == (int)RefundType.REFUND_NO_RETURN)
+            if (type == (int)RefundType.REFUND_TYPE_RETURN_GOODS || type == (int)RefundType.REFUND_TYPE_REFUND_NOT_RETURN)
             {
                 Q("#btn_share_main_refund_amount").SetStyleAttr("display","block");
             }
@@ -716,7 +716,7 @@ namespace LorreZo.Control
             }
 
             plainFrom = phoneFrom;
-            if (type == (int)RefundType.REFUND_EXCHANGE)
+            if (type == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 foreach (Element tr in returnList.Rows())
                 {
@@ -728,8 +728,8 @@ namespace LorreZo.Control
                 {
                     Row trade = DB.Row("sales.TradeQuery.get", tradeId);
                     swapInfo.Bind(trade)
-                            .SetData("platform_id", 0, silence: true)
-                            .SetData("tid", string.Empty, silence: true);
+                            .SetData("platform_id", 0, update: false)
+                            .SetData("tid", string.Empty, update: false);
                     swapInfo.Field("cs_remark").SetValue(string.Empty);
                     decodePlatformId = trade["shop_platform_id"].ToInteger();
 
@@ -739,7 +739,7 @@ namespace LorreZo.Control
                     plainFrom = "trade";
                 }
 
-                if (tradeIdList.Count > 1 && type == (int)RefundType.REFUND_EXCHANGE)
+                if (tradeIdList.Count > 1 && type == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
                 {
                     //换出订单创建前的校验
                     object ret = DB.Call("aftersales.refund.Refund.refundInfoCheck", tradeIdList, null);
@@ -762,7 +762,7 @@ namespace LorreZo.Control
         /// <param name="refreshAmount"></param>
         void ChangeRefundType(int type, bool refreshAmount)
         {
-            if (type == (int)RefundType.REFUND_EXCHANGE)
+            if (type == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 Q("body").RemoveAttr("no_swap");
                 Q("body").RemoveAttr("no_back");
@@ -773,7 +773,7 @@ namespace LorreZo.Control
                 bottom_tabs.Xcall("select", "return_goods");
 
                 Q("body").SetAttr("no_swap", string.Empty);
-                if (type == (int)RefundType.REFUND_RETURN)
+                if (type == (int)RefundType.REFUND_TYPE_RETURN_GOODS)
                 {
                     Q("body").RemoveAttr("no_back");
                 }
@@ -833,7 +833,7 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        tr.Destroy(redrawNow: true); /* 由于退款金额不断的变化 导致清零的退款流水需要删除 而不是修改 */
+                        tr.Destroy(update: true); /* 由于退款金额不断的变化 导致清零的退款流水需要删除 而不是修改 */
                     }
                 }
             }
@@ -858,7 +858,7 @@ namespace LorreZo.Control
                         }
                         else
                         {
-                            tr.Destroy(redrawNow: true); /* 由于退款金额不断的变化 导致清零的退款流水需要删除 而不是修改 */
+                            tr.Destroy(update: true); /* 由于退款金额不断的变化 导致清零的退款流水需要删除 而不是修改 */
                         }
                         break;
                     }
@@ -899,7 +899,7 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        tr.Destroy(redrawNow: true); /* 由于退款金额不断的变化 导致清零的退款流水需要删除 而不是修改 */
+                        tr.Destroy(update: true); /* 由于退款金额不断的变化 导致清零的退款流水需要删除 而不是修改 */
                     }
                 }
             }
@@ -924,7 +924,7 @@ namespace LorreZo.Control
                         }
                         else
                         {
-                            tr.Destroy(redrawNow: true); /* 由于退款金额不断的变化 导致清零的退款流水需要删除 而不是修改 */
+                            tr.Destroy(update: true); /* 由于退款金额不断的变化 导致清零的退款流水需要删除 而不是修改 */
                         }
                         break;
                     }
@@ -960,7 +960,7 @@ namespace LorreZo.Control
                     Element tr = detailList.Child(i);
                     if (tr.Field("refund_type").IntegerValue == (int)(REFUND_ITEM_TYPE.FX_ORDER_PIECEWORK_REBATE))
                     {
-                        tr.Destroy(redrawNow: true);
+                        tr.Destroy(update: true);
                         break;
                     }
                 }
@@ -1019,12 +1019,12 @@ namespace LorreZo.Control
 
             if (amount == new decimal(0))
             {
-                Q("").SetValue(string.Empty);
+                Q("#txt_msg").SetValue(string.Empty);
             }
             else
             {
                 string tip = "换出货品实际总售价为:  " + ModelUtils.ToAmount(amount);
-                Q("").SetValue(tip);
+                Q("#txt_msg").SetValue(tip);
             }
 
             bool bFeeItemExist = false;
@@ -1041,7 +1041,7 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        tr.Destroy(redrawNow: true); /* 由于退款金额不断的变化 导致清零的退款流水需要删除 而不是修改 */
+                        tr.Destroy(update: true); /* 由于退款金额不断的变化 导致清零的退款流水需要删除 而不是修改 */
                     }
                     break;
                 }
@@ -1199,7 +1199,7 @@ namespace LorreZo.Control
                         return;/*自动生成的不能删除*/
                     }
                 }
-                e.Destroy(redrawNow: true);
+                e.Destroy(update: true);
             });
 
             RefreshByAmountDetail(true);
@@ -1292,7 +1292,7 @@ namespace LorreZo.Control
             param.WarehouseId = warehouseId;
             param.WithNumber = true;
             param.LockWarehouse = true;
-            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param, null) == DialogResults.IDOK)
+            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param, null) == Window.IDOK)
             {
                 Element m = Q("#swapout_list_temp > tr");
                 for (int i = 0; i < param.SpecIds.Count; ++i)
@@ -1336,7 +1336,7 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param, null) == DialogResults.IDOK)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param, null) == Window.IDOK)
             {
                 Element exist = swapoutList.Q(string.Format(":root > tr[data-target_id={0}][data-target_type=2]", param.SuiteInfo.SuiteId));
                 if (exist == null)
@@ -1401,7 +1401,7 @@ namespace LorreZo.Control
 
             returnList.A(":root > tr:checked").ForEach(e =>
             {
-                e.Destroy(redrawNow: true);
+                e.Destroy(update: true);
             });
 
             RefreshByRefundGoods(true);
@@ -1554,9 +1554,9 @@ namespace LorreZo.Control
             param.CustomerId = customerId;
             param.isGift = bGift;
             param.TradeIdList = tradeIdList;
-            if (this.DoModal<RefundGoodsWindow, RefundGoodsParams>(null, param, null) == DialogResults.IDOK)
+            if (this.DoModal<RefundGoodsWindow, RefundGoodsParams>(null, param, null) == Window.IDOK)
             {
-                LoadRefundByTradeGiftOrderList(param.OneTradeId, param.TradeOrderIdList, type != (int)RefundType.REFUND_EXCHANGE /* isGuarantee*/);
+                LoadRefundByTradeGiftOrderList(param.OneTradeId, param.TradeOrderIdList, type != (int)RefundType.REFUND_TYPE_SWAP_GOODS /* isGuarantee*/);
                 customerId = param.CustomerId;
             }
         }
@@ -1697,12 +1697,12 @@ namespace LorreZo.Control
         void OnClickChangeGoods()
         {
             int type = refundInfo.Field("type").IntegerValue;
-            if (type == (int)RefundType.REFUND_ONLY)
+            if (type == (int)RefundType.REFUND_TYPE_REFUND)
             {
                 Alert("售前退款不允许更换货品");
                 return;
             }
-            else if (status != 0 && status != (int)REFUND_ORDER_STATUS.UN_CHECK && status != (int)REFUND_ORDER_STATUS.CHECKED)
+            else if (status != 0 && status != (int)RefundStatus.STATUS_WAIT_CHECK && status != (int)RefundStatus.STATUS_AGREE)
             {
                 Alert("退换单不是待审核和已审核状态不允许更换货品");
                 return;
@@ -1722,7 +1722,7 @@ namespace LorreZo.Control
             }
             RefundChangeGoodsParams param = new RefundChangeGoodsParams();
             param.warehouseId = Q("[field=return_warehouse_id]").IntegerValue;
-            if (this.DoModal<RefundChangeGoodsWindow, RefundChangeGoodsParams>(null, param, null) == DialogResults.IDOK)
+            if (this.DoModal<RefundChangeGoodsWindow, RefundChangeGoodsParams>(null, param, null) == Window.IDOK)
             {
                 Dictionary<string, object> specInfo = param.specInfo;
                 if (specInfo != null)
@@ -1744,12 +1744,12 @@ namespace LorreZo.Control
         void OnClickChangeGoodsByNum()
         {
             int type = refundInfo.Field("type").IntegerValue;
-            if (type == (int)RefundType.REFUND_ONLY)
+            if (type == (int)RefundType.REFUND_TYPE_REFUND)
             {
                 Alert("售前退款不允许更换货品");
                 return;
             }
-            else if (status != 0 && status != (int)REFUND_ORDER_STATUS.UN_CHECK && status != (int)REFUND_ORDER_STATUS.CHECKED)
+            else if (status != 0 && status != (int)RefundStatus.STATUS_WAIT_CHECK && status != (int)RefundStatus.STATUS_AGREE)
             {
                 Alert("退换单不是待审核和已审核状态不允许更换货品");
                 return;
@@ -1774,14 +1774,14 @@ namespace LorreZo.Control
 
             RefundChangeGoodsByNumParams numParam = new RefundChangeGoodsByNumParams();
             numParam.changeNum = refundNum;
-            if (this.DoModal<RefundChangeGoodsByNumWindow, RefundChangeGoodsByNumParams>(null, numParam, null) == DialogResults.IDOK)
+            if (this.DoModal<RefundChangeGoodsByNumWindow, RefundChangeGoodsByNumParams>(null, numParam, null) == Window.IDOK)
             {
                 RefundChangeGoodsParams param = new RefundChangeGoodsParams();
                 param.warehouseId = Q("[field=return_warehouse_id]").IntegerValue;
                 param.Multiple = true;
                 param.WithNumber = true;
                 param.changeNum = numParam.changeNum;
-                if (this.DoModal<RefundChangeGoodsWindow, RefundChangeGoodsParams>(null, param, null) == DialogResults.IDOK)
+                if (this.DoModal<RefundChangeGoodsWindow, RefundChangeGoodsParams>(null, param, null) == Window.IDOK)
                 {
 
                     bool firstChangeRefundAmount = true;
@@ -1849,7 +1849,7 @@ namespace LorreZo.Control
                     }
                     if (likeDelete)
                     {
-                        selRow.Destroy(redrawNow: true);
+                        selRow.Destroy(update: true);
                     }
                     RefreshByRefundGoods(true);
                 }
@@ -1940,7 +1940,7 @@ namespace LorreZo.Control
         {
             swapoutList.ListViewClear();
             detailList.ListViewClear();
-            Q("").Clear();
+            Q("#txt_msg").Clear();
 
             this.tradeId = tradeId;
             // 订单信息
@@ -1958,9 +1958,9 @@ namespace LorreZo.Control
             if (isFx)
             {
                 int tyList = Q("#type_list").IntegerValue;
-                if (tyList == (int)RefundType.REFUND_EXCHANGE)
+                if (tyList == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
                 {
-                    Q("#type_list").SetValue((byte)RefundType.REFUND_RETURN);
+                    Q("#type_list").SetValue((byte)RefundType.REFUND_TYPE_RETURN_GOODS);
                     OnRefundTypeChange();
                 }
             }
@@ -1984,8 +1984,8 @@ namespace LorreZo.Control
             }
             refundInfo.Field("buyer_nick").SetValue(trade["buyer_nick"]);/*退货买家昵称 从原订单导出*/
             swapInfo.Bind(trade)
-                .SetData("platform_id", 0, silence: true)
-                .SetData("tid", string.Empty, silence: true);
+                .SetData("platform_id", 0, update: false)
+                .SetData("tid", string.Empty, update: false);
             swapInfo.Field("receiver_mobile").SetAttr("filter", "+*0~9");
             swapInfo.Field("receiver_telno").SetAttr("filter", "+*0~9");
             swapInfo.Field("cs_remark").SetValue(string.Empty);
@@ -2030,7 +2030,7 @@ namespace LorreZo.Control
             RefreshByRefundGoods(true);
             phoneFrom = "trade";
             this.plainFrom = "trade";
-            if (swapTips && tradeIdList.Count > 1 && type == (int)RefundType.REFUND_EXCHANGE)
+            if (swapTips && tradeIdList.Count > 1 && type == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 //换出订单创建前的校验
                 object ret = DB.Call("aftersales.refund.Refund.refundInfoCheck", tradeIdList, null);
@@ -2056,9 +2056,9 @@ namespace LorreZo.Control
 
             RefundGoodsParams param = new RefundGoodsParams();
             param.CustomerId = customerId;
-            if (this.DoModal<RefundGoodsWindow, RefundGoodsParams>(null, param, null) == DialogResults.IDOK)
+            if (this.DoModal<RefundGoodsWindow, RefundGoodsParams>(null, param, null) == Window.IDOK)
             {
-                LoadRefundByTradeOrderList(param.OneTradeId, param.TradeOrderIdList, type != (int)RefundType.REFUND_EXCHANGE /* isGuarantee*/, true/*swapTips*/);
+                LoadRefundByTradeOrderList(param.OneTradeId, param.TradeOrderIdList, type != (int)RefundType.REFUND_TYPE_SWAP_GOODS /* isGuarantee*/, true/*swapTips*/);
                 customerId = param.CustomerId;
             }
         }
@@ -2101,7 +2101,7 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        tr.Destroy(redrawNow: true);
+                        tr.Destroy(update: true);
                     }
                     break;
                 }
@@ -2168,7 +2168,7 @@ namespace LorreZo.Control
 
             swapoutList.A(":root > tr:checked").ForEach(e =>
             {
-                e.Destroy(redrawNow: true);
+                e.Destroy(update: true);
             });
 
             RefreshBySwapGoods(true);
@@ -2180,7 +2180,7 @@ namespace LorreZo.Control
         {
             CustomerAddressParams Param = new CustomerAddressParams();
             Param.CustomerId = customerId;
-            if (this.DoModal<CustomerAddressSelectWindow, CustomerAddressParams>(null, Param, null) == DialogResults.IDOK)
+            if (this.DoModal<CustomerAddressSelectWindow, CustomerAddressParams>(null, Param, null) == Window.IDOK)
             {
                 swapInfo.Field("receiver_name").SetValue(Param.Name);
                 swapInfo.RemoveAttr("filter").Field("receiver_mobile").SetValue(Param.Mobile).SetAttr("filter", "+*0~9");
@@ -2203,7 +2203,7 @@ namespace LorreZo.Control
         {
             /* 仅仅退货换货类型 */
             int type = refundInfo.Field("type").IntegerValue;
-            if (type != (int)RefundType.REFUND_EXCHANGE)
+            if (type != (int)RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 return;
             }
@@ -2335,7 +2335,7 @@ namespace LorreZo.Control
             extendData["no_duplicate_return_logistics_no"] = Q("#no_duplicate_return_logistics_no").BoolValue;
 
             int refType = (int)refund["type"];
-            bool isChange = refType == (int)RefundType.REFUND_EXCHANGE;
+            bool isChange = refType == (int)RefundType.REFUND_TYPE_SWAP_GOODS;
 
             IList tradeIds = new ArrayList();
             List<Dictionary<string, object>> returnGoodsList = new List<Dictionary<string, object>>();
@@ -2521,7 +2521,7 @@ namespace LorreZo.Control
 
                 refund["refund_id"] = refundId;
                 refund["version_id"] = this.versionId;
-                if (status == (int)REFUND_ORDER_STATUS.CHECKED && swapGoodsChange && isChange && !Confirm("退换单已审核，是否继续保存?"))
+                if (status == (int)RefundStatus.STATUS_AGREE && swapGoodsChange && isChange && !Confirm("退换单已审核，是否继续保存?"))
                 {
                     return false;
                 }
@@ -2576,7 +2576,7 @@ namespace LorreZo.Control
                 Alert("结算成功");
             }
 
-            if (refType == (int)RefundType.REFUND_EXCHANGE && updateMode == UPDATE_MODE_CHECK)
+            if (refType == (int)RefundType.REFUND_TYPE_SWAP_GOODS && updateMode == UPDATE_MODE_CHECK)
             {
                 string ret = ((string)DB.Call("aftersales.refund.Refund.autoUploadRefundRemark", refundId, tradeIds));
                 if (ret != null && ret != string.Empty)
@@ -2587,7 +2587,7 @@ namespace LorreZo.Control
 
             if (args != null && (args.RefundId > 0 || args.TradeId > 0 || args.PreStockinID > 0))
             {
-                this.EndDialog(DialogResults.IDOK);
+                this.EndDialog(Window.IDOK);
             }
             else
             {

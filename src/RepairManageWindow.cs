@@ -35,7 +35,7 @@ namespace LorreZo.Control
 		private void OnClickNewRepair()
 		{
 			RepairModifyParams arg = new RepairModifyParams();
-			if (DoModal<RepairNewWindow, RepairModifyParams >(null, arg) == (int)DialogResult.OK)
+			if (DoModal<RepairNewWindow, RepairModifyParams >(null, arg) == Window.IDOK)
 			{
 				repairOrderList.DbRefresh();
 			}
@@ -54,7 +54,7 @@ namespace LorreZo.Control
 		[Click("#btn_search")]
 		private void OnClickSearch()
 		{
-			var queryParam = ToQueryParam(".flat_bar", "[qp]");
+			var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
 			repairOrderList.DbPageBind("aftersales.repair.TradeRepairQ.query", queryParam);
 			Q("#note_count").SetValue(string.Empty);
 		}
@@ -79,7 +79,7 @@ namespace LorreZo.Control
 
             // Imported numbers are capped at 500 rows of up to 39 characters each.
             var arg = new ExcelColumnImportParams { Title = "导入" + column, ColumnName = column, MaxCharCount = 39, MaxRowCount = 500 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == (int)DialogResult.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == Window.IDOK)
             {
                 var queryParam = new Dictionary<string, object>();
                 // The search then uses only the import type and the imported numbers; the filter
@@ -144,7 +144,7 @@ namespace LorreZo.Control
 					}
 				case "note_list":
 					{
-						Q("#note_list").DbBind("setting.CommonNote.queryByOrder", (int)ORDER_TYPE.REPAIR_ORDER, repairID);
+						Q("#note_list").DbBind("setting.CommonNote.queryByOrder", (int)OrderTypeConst.SALES_REPAIR, repairID);
 						break;
 					}
 			}
@@ -175,7 +175,7 @@ namespace LorreZo.Control
                 NoteRecId = tr.RecId(),
                 Message = tr.Field("message").Text
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, noteparam) == (int)DialogResult.OK)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, noteparam) == Window.IDOK)
             {
 
                 Q("#note_list").DbRefresh();
@@ -193,8 +193,8 @@ namespace LorreZo.Control
                 return;
             }
             int repairId = orderTr.RecId();
-            var arg = new NoteEditParams { Type = (int)ORDER_TYPE.REPAIR_ORDER, OrderId = repairId };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, arg) == (int)DialogResult.OK)
+            var arg = new NoteEditParams { Type = (int)OrderTypeConst.SALES_REPAIR, OrderId = repairId };
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, arg) == Window.IDOK)
             {
                 // The new note count is written back to the order row so it matches the server
                 // without a full reload.
@@ -227,7 +227,7 @@ namespace LorreZo.Control
 			}
 			int repairId = repairTr.RecId();
             RepairModifyParams arg = new RepairModifyParams { repairId = repairId, status = repairTr.GetData<int>("repair_status", 0)};
-            if (DoModal<RepairNewWindow, RepairModifyParams>(null, arg) == (int)DialogResult.OK)
+            if (DoModal<RepairNewWindow, RepairModifyParams>(null, arg) == Window.IDOK)
             {
                 // After editing, only this one row is re-queried instead of reloading the page.
                 RefreshSelectedRepairOrders(repairId);
@@ -256,13 +256,13 @@ namespace LorreZo.Control
 			int repairStatus = repairOrder.GetData<int>("repair_status", 0);
 			switch (repairStatus)
 			{
-				case (int)REPAIR_STATUS.CANCELLED:
+				case (int)RepairStatus.STATUS_CANCEL:
 					ForEach(el => el.SetState((uint)0, ElementState.STATE_DISABLED), "#mnu_restore");
 					break;
-				case (int)REPAIR_STATUS.CHECKED:
+				case (int)RepairStatus.STATUS_WAIT_CHECK:
 					ForEach(el => el.SetState((uint)0, ElementState.STATE_DISABLED), "#mnu_check, #mnu_cancel");
 					break;
-				case (int)REPAIR_STATUS.SENDED:                    
+				case (int)RepairStatus.STATUS_WAIT_STOCKIN:                    
 					ForEach(el => el.SetState((uint)0, ElementState.STATE_DISABLED), "#mnu_revert");
 					break;
 				default:
@@ -270,7 +270,7 @@ namespace LorreZo.Control
 			}
 			bool isFreezed = repairOrder.GetData<int>("freeze_reason", (int)Model.FREEZE_REASON.NONE) != (int)Model.FREEZE_REASON.NONE;
 			// Cancelled orders get neither freeze nor unfreeze enabled.
-			if (repairStatus == (int)REPAIR_STATUS.CANCELLED)//被取消的不能冻结/解冻
+			if (repairStatus == (int)RepairStatus.STATUS_CANCEL)//被取消的不能冻结/解冻
 			{
 			}
 			else if (isFreezed)
@@ -303,7 +303,7 @@ namespace LorreZo.Control
 		private void OnClickRevert()
 		{
             var arg = new ReasonSelectParams { Title = "驳回原因", Type = OPER_REASON_TYPE.REPAIR_REVERT };
-            if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, arg) != (int)DialogResult.OK)
+            if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, arg) != Window.IDOK)
             {
                 return;
             }
@@ -332,7 +332,7 @@ namespace LorreZo.Control
             if (doFreeze)
             {
                 var arg = new ReasonSelectParams { Title = "冻结原因", Type = OPER_REASON_TYPE.REPAIR_FREEZE };
-                if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, arg) != (int)DialogResult.OK)
+                if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, arg) != Window.IDOK)
                 {
                     return;
                 }
@@ -386,7 +386,7 @@ namespace LorreZo.Control
 		private void OnClickCancel()
 		{
             var arg = new ReasonSelectParams { Title = "取消原因", Type = OPER_REASON_TYPE.REPAIR_CANCEL };
-            if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, arg) != (int)DialogResult.OK)
+            if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, arg) != Window.IDOK)
             {
                 return;
             }
@@ -543,7 +543,7 @@ namespace LorreZo.Control
             IList validateErrors = null;
             if (dbprotect)
             {
-                using (DB.Protect(true))
+                using (DB.Protect(true, 180000))
                 {
                     try
                     {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
 
