@@ -44,7 +44,7 @@ namespace LorreZo.Control
         {
             int mainId = e.IntegerValue;
             Dictionary<string, object> mainRefund = args.RefundList[mainId];
-            Q("#merge_info").Bind(mainRefund, null);
+            Q("#merge_info").Bind(mainRefund, (string)null);
             if (args.LockMainRefund) {
                 Q("#main_refund").SetState(ElementState.STATE_DISABLED);
             }
