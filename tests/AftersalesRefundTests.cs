@@ -195,4 +195,18 @@ public class AftersalesRefundTests
         Assert.Contains("CALL crm.Customer.get [3]", output);
         Assert.Contains("CLOSE TradeRefundSelectWindow", output);
     }
+
+    [Fact]
+    public void InterceptKeysAreSavedAndAnExchangeByNumberStaysWithinTheReturnedCount()
+    {
+        var output = Run("", "open InsaleRefundInterceptAppKeyWindow", "set #waybill_intercept_for_refund_app_key k1", "click #btn_save",
+            "open RefundChangeGoodsByNumWindow {\"changeNum\": 2}", "click #btn_save", "set [field=change_num] 3", "click #btn_save",
+            "set [field=change_num] 2", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.SysSetting.setNoSaveLog [\"waybill_intercept_for_refund_app_key\",\"k1\",\"system\"]", output);
+        Assert.Contains("CALL setting.SysSetting.setNoSaveLog [\"waybill_intercept_for_refund_app_secret\",\"\",\"system\"]", output);
+        Assert.Contains("ALERT 换出数量不允许为空", output);
+        Assert.Contains("ALERT 不能超过退货数量", output);
+        Assert.Contains("CLOSE RefundChangeGoodsByNumWindow", output);
+    }
 }
