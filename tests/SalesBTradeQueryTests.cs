@@ -49,6 +49,14 @@ public class SalesBTradeQueryTests
     }
 
     [Fact]
+    public void StockoutBlockReasonIsChosen()
+    {
+        var output = HostRunner.Run("{}", "open StockoutBlockReasonWindow 0", "set #block_id 2", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_save\nCLOSE StockoutBlockReasonWindow", output);
+    }
+
+    [Fact]
     public void AsyncResultsShowAnOperationsTextAndItsOrdersByHandleStatus()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.SysAsyncOperate.query': [{'rec_id': 7, 'operate_type': '批量审核', 'change_info': '审核10单'}, {'rec_id': 8, 'operate_type': '批量驳回', 'change_info': ''}],

@@ -137,6 +137,9 @@ namespace Host
                 return want.IsArray ? (object)vals : Activator.CreateInstance(want, vals);
             }
             if (want.IsPrimitive && value is IConvertible && !(value is string) && value.GetType() != want) return Convert.ChangeType(value, want);
+            // A number for a holder of one number (RefValue<int>) is handed in that holder, made with its constructor.
+            var one = want.IsPrimitive || !(value is IConvertible) || value is string ? null : System.Linq.Enumerable.FirstOrDefault(want.GetConstructors(), c => c.GetParameters().Length == 1 && c.GetParameters()[0].ParameterType.IsPrimitive);
+            if (one != null) return one.Invoke(new[] { Convert.ChangeType(value, one.GetParameters()[0].ParameterType) });
             return value;
         }
 
