@@ -32,7 +32,7 @@ namespace LorreZo.Control
                 ErrorListWindow.Show(this, new ErrorListParams()
                 {
                     Title = "回复失败原因",
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                     {
                         {"no","原始子单编号" },
                         {"error","错误原因" }

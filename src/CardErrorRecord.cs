@@ -29,7 +29,7 @@ namespace LorreZo.Control
             catch (Exception ex)
             {
                 ShowException(ex);
-                EndDialog(Dialog.FAILED);
+                EndDialog(IDABORT);
             }
         }
 
@@ -63,7 +63,7 @@ namespace LorreZo.Control
             {
                 Alert("发送成功");
             }           
-            EndDialog(Dialog.OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -24,7 +24,7 @@ namespace LorreZo.Control
         protected override void OnLoad()
         {
             // 客户行为与沟通记录绑定
-            BindAttach(new Dictionary<string, string> {
+            this.BindAttach(new Dictionary<string, string> {
                 {"#address_info","crm.Customer.getAddress"},
                 {"#contact_info","crm.Customer.getTelno"},
                 {"#log","crm.Customer.getLog"},
@@ -33,9 +33,9 @@ namespace LorreZo.Control
                 {"#log_servicecase","oa.Task.query"}
             });
             // 客户扩展属性
-            this.LoadCustomPropName(CustomAttrType.CRM_CUSTOMER_PROP, string.Empty, "#prop");
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.CRM_CUSTOMER_PROP, string.Empty, "#prop");
             // Must be loaded before the list is attached, because the headers go into attach2.
-            customerCustHeaders = this.LoadCustomPropName(CustomAttrType.CRM_CUSTOMER_PROP, "prop");
+            customerCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.CRM_CUSTOMER_PROP, "prop");
 
             // 初始化表头、绑定客户列表
             Q("#customer_list").Xcall("attach2", "crm.Customer.query", customerCustHeaders);
@@ -62,11 +62,11 @@ namespace LorreZo.Control
                 }
             }
             // 精确搜索配置 及元素设置
-            crm_archive_accurate_search = DB.Cfg.Get<int>("crm_archive_accurate_search", 2);
+            crm_archive_accurate_search = DB.Cfg.Get("crm_archive_accurate_search", 2);
             setElementByConfig(crm_archive_accurate_search);
 
             // 订单详情查询范围  保留天数、近30天
-            daysLimit = DB.Cfg.Get<int>("crm_archive_log_order_details", -2);
+            daysLimit = DB.Cfg.Get("crm_archive_log_order_details", -2);
         }
 
         public void setElementByConfig(int judge)
@@ -94,7 +94,7 @@ namespace LorreZo.Control
         //加载设置项值
         protected void LoadValue(Element element, string key, object value)
         {
-            if (element.CtrlType() == CtrlType.RADIO) //单选框设置
+            if (element.CtrlType() == CtlType.CTL_RADIO) //单选框设置
             {
                 int ival = value.ToInteger();
                 Element re;
@@ -133,8 +133,8 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_new")]
         void OnNew()
         {
-            int ret = DoModal<CustomerEditWindow, Dictionary<string, object>>(null, new Dictionary<string, object>());
-            if (ret == (int)DialogResult.IDOK)
+            int ret = DoModal(className: "CustomerEditWindow", initParams: new Dictionary<string, object>());
+            if (ret == IDOK)
             {
                 Q("#customer_list").DbRefresh();
             }
@@ -159,8 +159,8 @@ namespace LorreZo.Control
             int id = trElem.RecId();
             Dictionary<string, object> param = new Dictionary<string, object>();
             param.Add("customerId", id);
-            int ret = DoModal<CustomerEditWindow, Dictionary<string, object>>(null, param);
-            if (ret == (int)DialogResult.IDOK)
+            int ret = DoModal(className: "CustomerEditWindow", initParams: param);
+            if (ret == IDOK)
             {
                 var customerRow = DB.Row("crm.Customer.get", id);   // 刷新单条属性行
                 // Rebinds only the edited row instead of refreshing the whole list, keeping the
@@ -174,7 +174,7 @@ namespace LorreZo.Control
         void OnEditClass()
         {
             int ret = DoModal<CustomerClassListWindow, bool>(null, false);
-            if (ret == (int)DialogResult.IDOK)
+            if (ret == IDOK)
             {
             }
         }
@@ -183,7 +183,7 @@ namespace LorreZo.Control
         void OnEditClassStrategy()
         {
             int ret = DoModal<CustomerClassStrategyListWindow, bool>(null, false);
-            if (ret == (int)DialogResult.IDOK)
+            if (ret == IDOK)
             {
             }
         }
@@ -192,7 +192,7 @@ namespace LorreZo.Control
         void OnEditCrmProp()
         {
             int ret = DoModal<CustomerAttrWindow, bool>(null, false);
-            if (ret == (int)DialogResult.IDOK)
+            if (ret == IDOK)
             {
             }
         }
@@ -222,7 +222,7 @@ namespace LorreZo.Control
 
             int customerId = tr.RecId();
             // 加载客户对应信息 (#bottom_tabs)
-            BindTab("#bottom_tabs", OnBindTab, customerId);
+            this.BindTab("#bottom_tabs", OnBindTab, customerId);
 
         }
 
@@ -320,7 +320,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_search")]
         void OnSearch()
         {
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             // 命中扩展属性检验
             if (param.ContainsKey("prop1") || param.ContainsKey("prop2") || param.ContainsKey("prop3") || param.ContainsKey("prop4") || param.ContainsKey("prop5") || param.ContainsKey("prop6"))
             {
@@ -391,7 +391,7 @@ namespace LorreZo.Control
                 MaxCharCount = MaxCharCount
             };
             int ret = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, columnParams);
-            if (ret == (int)DialogResult.IDOK)
+            if (ret == IDOK)
             {
                 // import_no_type tells the query which column the imported values fill: 1 mobile,
                 // 2 nickname, 3 customer number.
@@ -406,14 +406,14 @@ namespace LorreZo.Control
             int isDisabled = elRow.GetData("is_disabled", 0);
             // Both menu items are disabled first, and then only the one matching the row's state
             // is enabled. Any other state leaves both disabled.
-            this.ForEach(e => { e.SetState(ElementState.STATE_DISABLED, ElementState.None); }, "#mnu_disable,#mnu_recovery");
+            this.ForEach(e => { e.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE); }, "#mnu_disable,#mnu_recovery");
             switch (isDisabled)
             {
                 case 0:
-                    Q("#mnu_disable").SetState(ElementState.None, ElementState.STATE_DISABLED);
+                    Q("#mnu_disable").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
                     break;
                 case 1:
-                    Q("#mnu_recovery").SetState(ElementState.None, ElementState.STATE_DISABLED);
+                    Q("#mnu_recovery").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
                     break;
             }
         }
@@ -445,8 +445,8 @@ namespace LorreZo.Control
             param.objectType = 3;
             param.objectName = (string)DB.Call("crm.Customer.getUnFuzzyInfo", elRow.RecId(), "nickname", 0, 0, string.Empty);
             param.objectId = id;
-            var ret = DoModal<NewServiceCaseWindow, TaskParams>(null, param);
-            if (ret != (int)DialogResult.IDOK) return;
+            var ret = DoModal(className: "NewServiceCaseWindow", initParams: param);
+            if (ret != IDOK) return;
         }
 
         [Htmlayout.Command("#mnu_relate_wangwang")]
@@ -521,7 +521,7 @@ namespace LorreZo.Control
             Dictionary<string, object> param = new Dictionary<string, object>();
             param["ids"] = CustomerIds;
             int ret = DoModal<ReturnVisitNewWindow, Dictionary<string, object>>(null, param);
-            if (ret != (int)DialogResult.IDOK) return;
+            if (ret != IDOK) return;
         }
 
         [Htmlayout.Command("#mnu_add_class >div> li")]

@@ -127,7 +127,7 @@ namespace LorreZo.Control
 			// Option 0 means no carrier is assigned to the tag.
 			logisticsCell.Options.Add(new KeyValuePair<int, string>(0, "不指定物流"));
 
-			if (DoModal<TextInputWindow,InputField[]>(null, new InputField[] { nameCell, logisticsCell })==DialogResult.OK)
+			if (DoModal<TextInputWindow,InputField[]>(null, new InputField[] { nameCell, logisticsCell })==IDOK)
 			{
 				try
 				{
@@ -367,7 +367,7 @@ namespace LorreZo.Control
 		[MouseClick("#btn_strategy_setting")]
 		private void OnClickSettingStrategyType()
 		{
-			DoModal<CustomerStrategyTypeSettingWindow, object>(null, null);
+			DoModal<CustomerStrategyTypeSettingWindow, object>(null, initParams: null);
 		}
 		#endregion
 	}
@@ -394,7 +394,7 @@ namespace LorreZo.Control
 		{
 			var type = Q("[field=type]").IntegerValue;
 			DB.Cfg.Set("crm_class_strategy_type", type);
-			EndDialog(DialogResult.OK);
+			EndDialog(IDOK);
 		}
 	}
 	#endregion

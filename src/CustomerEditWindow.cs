@@ -236,7 +236,7 @@ namespace LorreZo.Control
 			}
 
 			Alert("保存成功！");
-			EndDialog(DialogResult.OK);
+			EndDialog(IDOK);
 		}
 		#region 自定属性
 		/// <summary>
@@ -260,7 +260,7 @@ namespace LorreZo.Control
 			};
 
 			// The attribute JSON is stored back only on OK; cancelling keeps the previous value.
-			if (DoModal<CustomerAttrInfoWindow, CustomerAttrInfoParams>(null, p) == DialogResult.OK)
+			if (DoModal<CustomerAttrInfoWindow, CustomerAttrInfoParams>(null, p) == IDOK)
 			{
 				//保存状态
 				Q("#customer_info").SetData("json_data", p.jsonStr);

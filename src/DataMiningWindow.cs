@@ -62,7 +62,7 @@ namespace LorreZo.Control
             {
                 DB.Call("crm.marketingcenter.MarketingManage.addAllCustomer", planId, queryParams);
             }
-            EndDialog(DLG.OK);
+            EndDialog(IDOK);
         }
         #endregion
 
@@ -83,7 +83,7 @@ namespace LorreZo.Control
             // Adds only the checked customers. The window closes with OK, and the caller is left
             // to refresh its view.
             DB.Exec("crm.marketingcenter.MarketingManage.addCustomer", planId, customerIds);
-            EndDialog(DLG.OK);
+            EndDialog(IDOK);
         }
         #endregion
     }

@@ -38,7 +38,7 @@ namespace LorreZo.Control
         {
             // Query values are gathered from the filter bar, with quick parameters taken from
             // elements marked qp.
-            Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", quickParamSelector: "[qp]");
+            Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", qpselector: "[qp]");
             Q("#responsible_list").DbBind("oa.HeldResponsible.amountStatics", queryParams);
         }
     }

@@ -35,7 +35,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", quickParamSelector: "[qp]");
+            Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", qpselector: "[qp]");
             // Goods totals are bound page by page, unlike the amount view, which binds in one
             // pass.
             Q("#goods_list").DbPageBind("oa.HeldResponsible.goodsStatics", queryParams);

@@ -113,7 +113,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = row_limit,
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(textParam) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, textParam) == 1)
             {
                 // With paging parameters off, an empty filter set is passed so the imported
                 // numbers are not narrowed by the date range.
@@ -217,7 +217,7 @@ namespace LorreZo.Control
             HeldResponsibleParams pars = new HeldResponsibleParams();
             pars.tradeType = this.orderType;
 
-            if (DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(pars) == 1)
+            if (DoModal(className: "HeldResponsibleNewWindow", initParams: pars) == 1)
             {
                 this.Q("#responsible_list").DbRefresh();
             }
@@ -228,7 +228,7 @@ namespace LorreZo.Control
             HeldResponsibleBatchNewParams pars = new HeldResponsibleBatchNewParams();
             pars.orderType = this.orderType;
 
-            if (DoModal<HeldResponsibleBatchNewWindow, HeldResponsibleBatchNewParams>(pars) == 1)
+            if (DoModal<HeldResponsibleBatchNewWindow, HeldResponsibleBatchNewParams>(null, pars) == 1)
             {
                 this.Q("#responsible_list").DbRefresh();
             }
@@ -268,7 +268,7 @@ namespace LorreZo.Control
             pars.tradeType = this.orderType;
             pars.imageUrls = imageUrls;
 
-            if (DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(pars) == 1)
+            if (DoModal(className: "HeldResponsibleNewWindow", initParams: pars) == 1)
             {
                 this.RefreshSelectedOrders(refreshIds);
             }
@@ -351,7 +351,7 @@ namespace LorreZo.Control
         [Click("#btn_export")]
         private void OnClickExport()
         {
-            DoModal<ExportHeldResponsibleWindow, int>(orderType);
+            DoModal<ExportHeldResponsibleWindow, int>(null, orderType);
         }
         [Command("#mnu_red"), Click("#btn_red")]
         private void OnRedRecord(Element element)
@@ -407,7 +407,7 @@ namespace LorreZo.Control
                 Title = "请填写备注",
                 MaxLength = 512
             };
-            if (DoModal<HeighTextInputWindow, InputField[]>(new InputField[] { param }) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { param }) == 1)
             {
                 var err = (IList<object>)DB.Call("oa.HeldResponsible.appendRemark", rowsSelected, param.Value);
                 if (err != null && 0 < err.Count)
@@ -536,7 +536,7 @@ namespace LorreZo.Control
                 Wide = true,
                 MaxLength = 500
             };
-            if (DoModal<HeighTextInputWindow, InputField[]>(new InputField[] { param }) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { param }) == 1)
             {
                 string value = param.Value;
                 List<int> refreshIds = rowsSelected.Select(r => r.RecId()).Distinct().ToList();
@@ -558,7 +558,7 @@ namespace LorreZo.Control
         [Click("#btn_flag")]
         private void OnClickFlag()
         {
-            this.DoModal<FlagWindow, COMMON_FLAG>(COMMON_FLAG.HELD_RESPONSIBLE);
+            this.DoModal<FlagWindow, COMMON_FLAG>(null, COMMON_FLAG.HELD_RESPONSIBLE);
             this.Q("#responsible_flag").DbRefresh();
             // The flag dropdown and flag menu are reloaded because flags may have been edited in
             // the dialog.
@@ -567,7 +567,7 @@ namespace LorreZo.Control
         [Click("#btn_create_model")]
         private void OnClickCreateModel()
         {
-            this.DoModal<HeldResponsibleModelWindow, object>(new object());
+            this.DoModal<HeldResponsibleModelWindow, object>(null, new object());
         }
         private void RefreshSelectedOrders(List<int> ids, bool force = true)
         {
@@ -593,7 +593,7 @@ namespace LorreZo.Control
             {
                 Title = "请输入图片URL："
             };
-            if (DoModal<TextInputWindow, InputField[]>(new InputField[] { param }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }) != 1)
             {
                 return;
             }

@@ -202,7 +202,7 @@ namespace LorreZo.Control
         [Click("#btn_responsible_type")]
         void OnClickFlag()
         {
-            if (DoModal<OperReasonWindow, OPER_REASON_TYPE>(null, OPER_REASON_TYPE.HELD_RESPONSIBLE) != DLG_OK)
+            if (DoModal<OperReasonWindow, OPER_REASON_TYPE>(null, OPER_REASON_TYPE.HELD_RESPONSIBLE) != IDOK)
             {
                 return;
             }
@@ -272,7 +272,7 @@ namespace LorreZo.Control
             }
             Alert("保存成功");
             
-            EndDialog(DLG_OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace LorreZo.Control
         {
             // Only inputs inside the flat bar that carry the qp attribute become query parameters,
             // so a new filter input needs that attribute.
-            Dictionary<string, object> query = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> query = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#model_list").DbPageBind("oa.HeldResponsibleModel.query", query);
         }
 
@@ -54,10 +54,10 @@ namespace LorreZo.Control
         void OnClickNew()
         {
             HeldResponsibleModelParams modelParams = new HeldResponsibleModelParams();
-            // The dialog returns DLG_OK only after a successful save, so the list is refreshed
+            // The dialog returns IDOK only after a successful save, so the list is refreshed
             // only when something was written.
             int result = DoModal<HeldResponsibleModelEditWindow, HeldResponsibleModelParams>(null, modelParams);
-            if (result == DLG_OK)
+            if (result == IDOK)
             {
                 Q("#model_list").DbRefresh();
             }
@@ -84,7 +84,7 @@ namespace LorreZo.Control
             modelParams.modelId = model.RecId();
 
             int result = DoModal<HeldResponsibleModelEditWindow, HeldResponsibleModelParams>(null, modelParams);
-            if (result == DLG_OK)
+            if (result == IDOK)
             {
                 Q("#model_list").DbRefresh();
             }

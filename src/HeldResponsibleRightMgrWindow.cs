@@ -86,7 +86,7 @@ namespace LorreZo.Control
 			el.SelectParent("[name]").Q(".btn_sel_all").SetState(0, ElementState.STATE_DISABLED);
 			el.SelectParent("[name]").Q(".btn_rsel").SetState(0, ElementState.STATE_DISABLED);
 			foreach (var right in rights) {
-				int rightId = right["right_id"];
+				int rightId = right["right_id"].ToInteger();
 				var liRight = el.Q(string.Format("option[value={0}]", rightId));
 				// A right whose id has no matching option in the list is skipped rather than
 				// treated as an error.

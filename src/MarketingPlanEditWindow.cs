@@ -19,7 +19,7 @@ namespace LorreZo.Control
             Q("#msg_template").Xcall("bind_select", "setting.strategy.SmsRule.getTemplateByType", 1);
 
             var args = this.args;
-            if (args.HasProperty("planId"))
+            if (args.ContainsKey("planId"))
             {
                 Q("#content").Bind("crm.marketingcenter.MarketingManage.planGet", args["planId"], false);
             }

@@ -118,7 +118,7 @@ namespace LorreZo.Control
             }
             if (scoreRatio != 0)
             {
-                Q("#cost_amount").SetValue((score.ToDecimal() / scoreRatio.ToDecimal()).ToString(4));
+                Q("#cost_amount").SetValue((score.ToDecimal() / scoreRatio.ToDecimal()).ToString(4, false));
             }
         }
 

@@ -17,7 +17,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#level_list").DbBind("crm.Member.levelQuery", param);
         }
 
@@ -26,14 +26,14 @@ namespace LorreZo.Control
         void OnClickNew()
         {
             var tr = Q("#level_list_temp > tr").Clone();
-            Q("#level_list").Append(tr.SetAttr(Attr.CHANGED).SetAttr(Attr.EDIT), true).SetAttr(Attr.CHANGED, true);
+            Q("#level_list").Append(tr.SetAttr(Attributes.CHANGED).SetAttr(Attributes.EDIT), true).SetAttr(Attributes.CHANGED, true);
         }
                
         //修改
         [DblClickTR("#level_list")]
         void OnDbProviderGoods()
         {
-            Q("#level_list > tr:checked").SetAttr(Attr.EDIT);
+            Q("#level_list > tr:checked").SetAttr(Attributes.EDIT);
         }
 
         //保存
@@ -71,7 +71,7 @@ namespace LorreZo.Control
                 {
                     DB.Call("crm.Member.updateLevel", item);
                 }
-                element.RemoveAttr(Attr.CHANGED).RemoveAttr(Attr.EDIT);
+                element.RemoveAttr(Attributes.CHANGED).RemoveAttr(Attributes.EDIT);
             }, "#level_list > tr[changed]");
 
             if (success)

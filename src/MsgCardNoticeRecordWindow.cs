@@ -29,7 +29,7 @@ namespace LorreZo.Control
         private void OnClickSearch()
         {
 
-            using (DB.Protect(true))
+            using (DB.Protect(true, 180000))
             {
                 var queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 var recordList = Q("#message_card_record_list");
@@ -95,7 +95,7 @@ namespace LorreZo.Control
                 noticeScene = noticeScene
             };
             var result = this.DoModal<CardErrorRecordWindow, CardErrorRecordParams>(null,tempalte);
-            if (result == (int)DialogResult.OK)
+            if (result == IDOK)
             {
                 var recordList = Q("#message_card_record_list");
                 recordList.DbRefresh();

@@ -249,7 +249,7 @@ namespace LorreZo.Control
 			Alert("图片上传成功");
 		}
 
-		[MouseEvent("#image_area > div", MouseEvents.MOUSE_UP | MouseEvents.SINKING)]
+		[MouseEvent("#image_area > div", (uint)MouseEvents.UP | (uint)PHASE_MASK.SINKING)]
 		void clickDelIcon(Element e, MouseArguments evt)
 		{
 			// Only releases that fall inside the element's foreground image, used as the delete

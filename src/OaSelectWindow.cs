@@ -45,7 +45,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> qp = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> qp = this.ToQueryParam(".flat_bar", "[qp]");
             // Only order type 1 queries the sales task list; every other value falls back to the
             // generic task query.
             if (orderType == 1)
@@ -70,7 +70,7 @@ namespace LorreZo.Control
             }
 
             // The picked row is copied into the caller's args object; the caller reads it after
-            // ID_OK.
+            // IDOK.
             args.orderID = selected.RecId();
             args.orderNo = selected.Field("task_no").StringValue;
             args.orderAmount = selected.Field("order_amount").DecimalValue;
@@ -81,7 +81,7 @@ namespace LorreZo.Control
             args.WarehouseId = selected.GetData("warehouse_id", 0);
             args.ShopId = selected.GetData("shop_id", 0);
             args.ShopName = selected.Field("shop_name").StringValue;
-            EndDialog(ID_OK);
+            EndDialog(IDOK);
         }
 
         [SelectChanged("#order_type")]

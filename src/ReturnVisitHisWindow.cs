@@ -20,7 +20,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#visit_his").DbPageBind("crm_return_visit_his_query", param, customerId);
         }
     }

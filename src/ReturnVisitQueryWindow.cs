@@ -28,7 +28,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#visit_list").DbPageBind("crm.ReturnVisit.query", param);
             Q("#note_count").SetValue(string.Empty);
             Q("#note_list").Xcall("attach", "setting.CommonNote.queryByOrder");
@@ -59,7 +59,7 @@ namespace LorreZo.Control
             int recId = item.RecId();
             int flagId = item.GetData("flag_id", 0);
             Q("#visit_flag").SetValue(flagId);
-            BindTab("#bottom_tabs", OnBindTab, recId,customerId);
+            this.BindTab("#bottom_tabs", OnBindTab, recId,customerId);
         }
 
         void OnBindTab(string name, Element el, int visitId, int customerId)
@@ -123,7 +123,7 @@ namespace LorreZo.Control
             }
             var flagVal = (e.TagName == "li") ? e.AttrInt("value", 0) as object : e.Value;
             DB.Exec("crm.ReturnVisit.chgFlag", ids, flagVal);
-            RebindSelected("#visit_list", "crm.ReturnVisit.refreshSelect", "visit_id", ids, "crm.ReturnVisit.query", true);
+            this.RebindSelected("#visit_list", "crm.ReturnVisit.refreshSelect", "visit_id", ids, "crm.ReturnVisit.query", true);
             Q("#visit_flag").SetValue(flagVal);
         }
 
@@ -227,7 +227,7 @@ namespace LorreZo.Control
             }
             var handler = (e.TagName == "li") ? e.AttrInt("value", 0) as object : e.Value;
             DB.Exec("crm.ReturnVisit.assign", ids, handler);
-            RebindSelected("#visit_list", "crm.ReturnVisit.refreshSelect", "visit_id", ids, "crm.ReturnVisit.query", true);
+            this.RebindSelected("#visit_list", "crm.ReturnVisit.refreshSelect", "visit_id", ids, "crm.ReturnVisit.query", true);
         }
     }
 }

@@ -36,7 +36,7 @@ namespace LorreZo.Control
         [Expanded("#bottom_tabs")]
         void OnBottomTabsSwitch()
         {
-            BindTab("#bottom_tabs", OnBindTab, visitId, customerId);
+            this.BindTab("#bottom_tabs", OnBindTab, visitId, customerId);
         }
 
         void OnBindTab(string name, Element el, int visitId, int customerId)

@@ -33,7 +33,7 @@ namespace LorreZo.Control
                 modelID = args.modelId;
                 Row modelInfo = DB.Row("oa.TaskModel.getModelByID", modelID);
                 Q("#servicecase_model_info").Bind(modelInfo);
-                Q("[field='model_type']").SetState(ElementState.STATE_DISABLED, StateFlag.SET, true);
+                Q("[field='model_type']").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
             }
             // Runs after the bind so the placeholder buttons follow the loaded type.
             OnModelTypeChange();
@@ -82,7 +82,7 @@ namespace LorreZo.Control
                 {
                     foreach (string i in data)
                     {
-                        Q("#is_display"+i).SetState(ElementState.STATE_CHECKED, StateFlag.SET, true);
+                        Q("#is_display"+i).SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                     }
                 }
 

@@ -226,7 +226,7 @@ namespace LorreZo.Control
                 {
                     AllowSelectAll = true
                 };
-                if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, p) != Dialog.OK)
+                if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, p) != IDOK)
                     return;
 
                 Q("edit[field='object_name']").SetValue(p.ProviderName).SetAttr("object_id", p.ProviderId);
@@ -238,7 +238,7 @@ namespace LorreZo.Control
                 {
                     fuzzy = false
                 };
-                if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, c) != Dialog.OK)
+                if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, c) != IDOK)
                     return;
 
                 Q("edit[field='object_name']").SetValue(c.CustomerNick).SetAttr("object_id", c.CustomerId);
@@ -247,7 +247,7 @@ namespace LorreZo.Control
             else if (type == 4)
             {
                 var l = new LogisticsSelectParams();
-                if (DoModal<LogisticsSelectWindow, LogisticsSelectParams>(null, l) != Dialog.OK)
+                if (DoModal<LogisticsSelectWindow, LogisticsSelectParams>(null, l) != IDOK)
                     return;
 
                 // Chosen logistics companies and employees are typed into the free-text box, so
@@ -259,7 +259,7 @@ namespace LorreZo.Control
             else if (type == 5)
             {
                 var e2 = new EmployeeSelectParams();
-                if (DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, e2) != Dialog.OK)
+                if (DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, e2) != IDOK)
                     return;
 
                 doDutyEditShow();
@@ -277,7 +277,7 @@ namespace LorreZo.Control
         [Click("#btn_responsible_type")]
         void OnClickFlag()
         {
-            if (DoModal<OperReasonWindow, OPER_REASON_TYPE>(null, OPER_REASON_TYPE.HELD_RESPONSIBLE) != IModalWindow.OK)
+            if (DoModal<OperReasonWindow, OPER_REASON_TYPE>(null, OPER_REASON_TYPE.HELD_RESPONSIBLE) != IDOK)
                 return;
 
             Q("#responsible_type").DbRefresh();
@@ -292,7 +292,7 @@ namespace LorreZo.Control
             if (orderType == 1)
             {
                 TradeSelectParams p = new TradeSelectParams { Multiple = true };
-                if (DoModal<TradeSelectWindow, TradeSelectParams>(null, p) != IModalWindow.OK)
+                if (DoModal<TradeSelectWindow, TradeSelectParams>(null, p) != IDOK)
                     return;
 
                 List<TradeOrderInfo> selectList = p.tradeOrderList;
@@ -323,7 +323,7 @@ namespace LorreZo.Control
             else if (orderType == 10)
             {
                 PurchaseOrderSelectParams p = new PurchaseOrderSelectParams { Multiple = true };
-                if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, p) != IModalWindow.OK)
+                if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, p) != IDOK)
                     return;
 
                 List<PurchaseOrderInfo> selectList = p.PurchaseOrderList;
@@ -465,7 +465,7 @@ namespace LorreZo.Control
                 args.errorRows = errorRows;
             }
 
-            this.EndDialog(IModalWindow.OK);
+            this.EndDialog(IDOK);
         }
 
         string getObjectName()

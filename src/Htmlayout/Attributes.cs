@@ -1,6 +1,6 @@
 namespace Htmlayout
 {
-    /// <summary>Style attribute names that screens set on elements.</summary>
+    /// <summary>Style and element attribute names that screens set on elements.</summary>
     public static class Attributes
     {
         public static class Style
@@ -8,6 +8,9 @@ namespace Htmlayout
             public const string DISPLAY = "display";
             public const string COLOR = "color";
         }
+
+        public const string CHANGED = "changed";
+        public const string EDIT = "edit";
     }
 
     /// <summary>Element selectors that screens look up inside an element.</summary>
