@@ -40,9 +40,9 @@ namespace LorreZo.Control
             } 
             var visitRow = DB.Row("setting.UserCfgData.getByCode", 1) as Row;
             string[] qts = ((string)visitRow["data"]).Split(',');
-            Q("").SetValue(qts[0]);
-            Q("").SetValue(qts[1]);
-            Q("").SetValue(qts[2]);
+            Q("#btn_qt1").SetValue(qts[0]);
+            Q("#btn_qt2").SetValue(qts[1]);
+            Q("#btn_qt3").SetValue(qts[2]);
         }
 
         [SelectChanged("#date_type")]
