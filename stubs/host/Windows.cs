@@ -384,9 +384,20 @@ namespace Host
                 foreach (var r in tr.ParentElement.Children) Dom.Set(r, "current", r == tr);
                 handled = Behavior(tr, e, 0, rowClick) && e.LocalName != "a" && e.LocalName != "button";
             }
-            if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, e, 0, menuClick);
+            if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, MenuOwner(e) ?? e, 0, menuClick);
             if (!handled && e.LocalName == "a") handled = Behavior(e, HyperlinkClick, e, 0);
             if (!handled) Behavior(e, e, 0, click);
+        }
+        // A menu item's click comes from the element that its menu pops up for, as the engine sends it: the one
+        // whose style names the menu in `context-menu: selector(#id)`.
+        static IElement MenuOwner(IElement li)
+        {
+            for (var m = li.ParentElement; m != null; m = m.ParentElement)
+                if (m.Id != null && (m.LocalName == "menu" || m.LocalName == "ul" || m.LocalName == "popup")) {
+                    var owner = li.Owner.QuerySelectorAll("[style]").FirstOrDefault(o => o.GetAttribute("style").Replace(" ", "").Contains("context-menu:selector(#" + m.Id + ")"));
+                    if (owner != null) return owner;
+                }
+            return null;
         }
         // A setting control ([key]) that the user edits, or the setting that holds it (a [key] group of
         // checkboxes), is marked [changed], as the host's setting forms track edits.
