@@ -14,7 +14,7 @@ namespace LorreZo.Control
         protected override void OnLoad()
         {
             Q("#visit_type").Xcall("bind_select", "setting.OperationReason.queryByClass", 7);
-            Q("#flag_id").Xcall("bind_select", ".setting.CommonFlag.queryByClass", 22, true);
+            Q("#flag_id").Xcall("bind_select", "setting.CommonFlag.queryByClass", 22, true);
             if (args.ContainsKey("visitId"))
             {
                 visitId = (int)args["visitId"];
