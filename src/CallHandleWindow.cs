@@ -105,18 +105,18 @@ namespace LorreZo.Control
                 Q("#trade_count").SetValue(row["trade_count"],true);
                 customerId = Q("#trade_info").GetData("customer_id", 0);
                 tradeId = Q("#trade_info").GetData("trade_id", 0);
-                BindTab("#bottom_tabs", OnBindTab, telno, customerId);
+                this.BindTab("#bottom_tabs", OnBindTab, telno, customerId);
                 Q("#btn_new_customer").SetStyleAttr("display", "none",true);
             } else {
                 row = DB.Row("crm_customer_telno_find",telno);
                 Q("#trade_count").SetValue(0,true);
                 if (row != null) {
                     customerId = (int)row["customer_id"];
-                    BindTab("#bottom_tabs", OnBindTab, telno, customerId);
+                    this.BindTab("#bottom_tabs", OnBindTab, telno, customerId);
                     Q("#btn_new_customer").SetStyleAttr("display", "none",true);
                 } else {
                     Q("#btn_new_customer").SetStyleAttr("display", "block",true);
-                    BindTab("#bottom_tabs", OnBindTab, telno, 0);
+                    this.BindTab("#bottom_tabs", OnBindTab, telno, 0);
                     customerId = 0;
                     tradeId = 0;
                 }
@@ -139,7 +139,7 @@ namespace LorreZo.Control
         {
             if (callings.Count == 0) {
                 ClearInfo();
-                UnbindTab("#bottom_tabs");
+                this.UnbindTab("#bottom_tabs");
                 Q("#call_status").SetValue("空闲中",true);
                 Q("#call_status").SetStyleAttr("color", "blue",true);
                 Q("#trade_count").SetValue("0",true);
@@ -247,7 +247,7 @@ namespace LorreZo.Control
         void OnBottomTabsSwitch()
         {
             var telno = Q("#edt_tel").Value;
-            BindTab("#bottom_tabs", OnBindTab, telno, this.customerId);
+            this.BindTab("#bottom_tabs", OnBindTab, telno, this.customerId);
         }
         #endregion
 
@@ -407,7 +407,7 @@ namespace LorreZo.Control
             paramss.objectName = el.Field("buyer_nick").StringValue;
             paramss.objectType = 3;
             paramss.warehouseID = el.GetData("warehouse_id", 0);
-            DoModal<NewServiceCaseWindow, TaskParams>(null, paramss);
+            DoModal(className: "NewServiceCaseWindow", initParams: paramss);
         }
 
         /// <summary>
@@ -435,7 +435,7 @@ namespace LorreZo.Control
             var refundParam = new RefundParams {
                 TradeId = tradeId
             };
-            DoModal<RefundWindow, RefundParams>(null, refundParam);
+            DoModal(className: "RefundWindow", initParams: refundParam);
         }
 
         /// <summary>
@@ -453,7 +453,7 @@ namespace LorreZo.Control
                 CustomerId = customerId,
                 CustomerTelno = telno
             };
-            DoModal<TradeManualWindow, TradeManualParams>(null, tradeparam);
+            DoModal(className: "TradeManualWindow", initParams: tradeparam);
         }
 
         /// <summary>
@@ -475,7 +475,7 @@ namespace LorreZo.Control
             }
             var param = new Dictionary<string, object>();
             param.Add("mobile", telno);
-            var ret = DoModal<CustomerEditWindow, Dictionary<string, object>>(null, param);
+            var ret = DoModal(className: "CustomerEditWindow", initParams: param);
             if (ret !=1) {
                 return;
             }
@@ -483,7 +483,7 @@ namespace LorreZo.Control
 			var row = DB.Row("crm_customer_telno_find",telno);
             if (row!=null) {
                 customerId = (int)row["customer_id"];
-                BindTab("#bottom_tabs",OnBindTab,telno,customerId);
+                this.BindTab("#bottom_tabs",OnBindTab,telno,customerId);
                 Q("#btn_new_customer").SetStyleAttr("display", "none",true); 
             }
         }

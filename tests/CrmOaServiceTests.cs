@@ -1,7 +1,7 @@
 using Xunit;
 
 // CRM service (crm/return_visit, crm/call_center, crm/card_notice, crm/evaluate): return visits (query, new, handle,
-// history), the call center listener setting and call query, message card notice records with their failed-send
+// history), the call center listener setting, incoming call handling and call query, message card notice records with their failed-send
 // list, and the medium/negative evaluations with their reply dialog.
 public class CrmOaServiceTests
 {
@@ -80,6 +80,29 @@ public class CrmOaServiceTests
         Assert.Contains("CALL crm.callcenter.CallQuery.updateProp [\"{\\\"prop1\\\":\\\"a\\\",\\\"prop2\\\":\\\"\\\",\\\"remark\\\":\\\"\\\\u56de\\\\u7535\\\"}\",3]\nALERT 保存成功", output);
         Assert.Contains("CALL crm.Customer.update [5,\"{\\\"name\\\":\\\"\\\\u827e\\\",\\\"mobile\\\":\\\"138\\\",\\\"prop1\\\":\\\"\\\"}\"]", output);
         Assert.Contains("CALL setting.CommonNote.queryByOrder [10,3]", output);
+    }
+
+    [Fact]
+    public void IncomingCallShowsTheCallersOrderAndIsRecorded()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'crm.callcenter.CallHandle.salesTradeInfoGetByTel': {'trade_id': 81, 'trade_no': 'T81', 'buyer_nick': 'amy', 'shop_id': 1, 'customer_id': 5, 'trade_count': 3},"
+            + "'crm.Customer.get': {'rec_id': 5, 'name': '艾米', 'mobile': '13800000000', 'prop1': ''},"
+            + "'crm.callcenter.CallQuery.query': [{'rec_id': 3, 'call_no': 'C3', 'tel_no': '13800000000', 'trade_id': 81, 'prop1': ''}],"
+            + "'setting.CommonNote.queryByOrder': [{'rec_id': 1, 'message': '已回电'}], 'sales.TradeQuery.get': {'trade_type': 7}}}"),
+            "open CallHandleWindow {\"telno\": \"+8613800000000\"}", "dump #trade_info", "click [panel=his_call]", "check #his_call>tr[rec_id=3]",
+            "click #his_call>tr[rec_id=3]", "click #btn_new_sellback", "click #btn_new_customer", "set #pt_handleinfo 已处理", "click #btn_save",
+            "set #edt_tel 123", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL crm.callcenter.CallHandle.salesTradeInfoGetByTel [\"13800000000\"]", output);
+        Assert.Contains("span[field=trade_no] \"T81\"", output);
+        Assert.Contains("CALL crm.callcenter.CallQuery.query [\"{\\\"mobile\\\":\\\"13800000000\\\"}\"]", output);
+        Assert.Contains("CALL setting.CommonNote.queryByOrder [10,3]", output);
+        Assert.Contains("ALERT 现款销售单据请使用现款退货功能", output);
+        Assert.Contains("ALERT 客户已存在", output);
+        Assert.Contains("CALL crm.callcenter.CallHandle.insertCallList [{\"reason_id\":null,\"handle_info\":\"已处理\",\"customer_id\":5,\"trade_id\":81,\"trade_no\":\"T81\",", output);
+        Assert.Contains("ALERT 新建成功", output);
+        Assert.Contains("ALERT 无效的电话号码", output);
+        Assert.Equal(1, HostRunner.Count(output, "insertCallList"));
     }
 
     const string Notices = "{'calls': {'crm.cardnotice.MsgCardNoticeRecord.query': [{'rec_id': 1, 'trade_no': 'T1', 'shop_id': 'S1', 'send_status': '失败', 'is_disabled': 0},"
