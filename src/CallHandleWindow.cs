@@ -475,7 +475,7 @@ namespace LorreZo.Control
             }
             var param = new Dictionary<string, object>();
             param.Add("mobile", telno);
-            var ret = DoModal(className: "CustomerEditWindow", initParams: param);
+            var ret = DoModal<CustomerEditWindow, Dictionary<string, object>>(null, param);
             if (ret !=1) {
                 return;
             }

@@ -133,7 +133,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_new")]
         void OnNew()
         {
-            int ret = DoModal(className: "CustomerEditWindow", initParams: new Dictionary<string, object>());
+            int ret = DoModal<CustomerEditWindow, Dictionary<string, object>>(null, new Dictionary<string, object>());
             if (ret == IDOK)
             {
                 Q("#customer_list").DbRefresh();
@@ -159,7 +159,7 @@ namespace LorreZo.Control
             int id = trElem.RecId();
             Dictionary<string, object> param = new Dictionary<string, object>();
             param.Add("customerId", id);
-            int ret = DoModal(className: "CustomerEditWindow", initParams: param);
+            int ret = DoModal<CustomerEditWindow, Dictionary<string, object>>(null, param);
             if (ret == IDOK)
             {
                 var customerRow = DB.Row("crm.Customer.get", id);   // 刷新单条属性行

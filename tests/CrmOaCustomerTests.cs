@@ -1,7 +1,7 @@
 using Xunit;
 
 // CRM customers (crm/customer): custom CRM attributes and their editor, the customer archive (search, disable,
-// SMS to the chosen customers), customer classes and the class strategies with their node setting.
+// SMS to the chosen customers) with its customer editor, customer classes and the class strategies with their node setting.
 public class CrmOaCustomerTests
 {
     const string Attr = "'crm.Customer.queryCrmAttr': [{'rec_id': 4, 'prop_key': 1, 'prop_name': '生日', 'prop_type': 0, 'is_disabled': 0}],"
@@ -88,6 +88,23 @@ public class CrmOaCustomerTests
         Assert.Contains("CALL crm.Sms.getMobileByCustomerId [\"[5]\"]", output);
         Assert.Contains("ALERT 短信内容不能为空！", output);
         Assert.Contains("CALL crm.Sms.smsForCustomers [\"[5]\",\"你好\"]\nALERT 短信发送成功！\nCLOSE MsgSendWindow", output);
+    }
+
+    [Fact]
+    public void CustomersAreCreatedAndEditedWithMaskedDetailsKept()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Archive.Replace("}}", ", 'setting.SysNoCfg.getSysNO': [{'json_value': '`C9`'}],"
+            + "'crm.Customer.get': {'rec_id': 5, 'customer_no': 'C5', 'type': 2, 'nickname': 'amy', 'name': '艾米', 'mobile': '138****0000', 'telno': '', 'address': '杭州',"
+            + " 'salesman_id': 0, 'class_id': '', 'price_type': 1, 'prop1': '', 'json_data': '{}'}}}")),
+            "open CustomerArchiveWindow", "click #btn_new", "set #nickname bob", "set #mobile 139a0000", "set #customer_type 2", "click #btn_save",
+            "click #btn_search", "check #customer_list>tr[rec_id=5]", "click #btn_modify", "dump #mobile", "set #name 艾米2", "click #btn_save",
+            "check #customer_list>tr[rec_id=5]", "click #btn_modify", "click #btn_prop", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL crm.Customer.insert [\"{\\\"customer_no\\\":\\\"C9\\\",\\\"type\\\":2,\\\"salesman_id\\\":null,\\\"nickname\\\":\\\"bob\\\",\\\"name\\\":\\\"\\\",\\\"mobile\\\":\\\"1390000\\\",", output);
+        Assert.Contains("\\\"price_type\\\":0,\\\"prop1\\\":\\\"\\\"}\",\"[0]\"]\nALERT 保存成功！\nCLOSE CustomerEditWindow 1", output);
+        Assert.Contains("input[type=text]#mobile[field=mobile][filter=*0~9][fuzzy=true] = 138****0000 {readonly}", output);
+        Assert.Contains("CALL crm.Customer.update [5,\"[0]\",\"{\\\"customer_no\\\":\\\"C5\\\",\\\"type\\\":2,\\\"salesman_id\\\":null,\\\"nickname\\\":\\\"amy\\\",\\\"name\\\":\\\"\\\\u827e\\\\u7c732\\\",\\\"mobile\\\":\\\"138****0000\\\",", output);
+        Assert.Contains("OPEN CustomerAttrInfoWindow modal", output);
     }
 
     [Fact]
