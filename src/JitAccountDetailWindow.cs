@@ -25,7 +25,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> param = this.ToQueryParam(".flat_bar", rules: "[qp]");
+            Dictionary<string, object> param = this.ToQueryParam(".flat_bar", "[qp]");
 
             Q("#account_detail_list").DbPageBind("fa_jit_check_query", param);
 
@@ -72,7 +72,7 @@ namespace LorreZo.Control
             // Type 3 opens the receive-payment dialog for a receipt; refunds use type 4.
             param.Add("type",3);
             param.Add("rec_id", id);
-            DoModal<JitReceivePayWindow, Dictionary<string, object>>(argument: param);
+            DoModal<JitReceivePayWindow, Dictionary<string, object>>(null, param);
 
 
             // Whatever the dialog result, the row is reread and rebound so its amounts are
@@ -99,7 +99,7 @@ namespace LorreZo.Control
             // Type 4 records a refund for the same PO row.
             param.Add("type", 4);
             param.Add("rec_id", id);
-            DoModal<JitReceivePayWindow, Dictionary<string, object>>(argument: param);
+            DoModal<JitReceivePayWindow, Dictionary<string, object>>(null, param);
 
 
             Row r = DB.Row("fa_jit_check_get",id);

@@ -21,7 +21,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> param = this.ToQueryParam(".flat_bar", rules: "[qp]");
+            Dictionary<string, object> param = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#accounts_list").DbPageBind("jit_accounts_query", param);
         }
 

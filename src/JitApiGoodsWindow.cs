@@ -27,7 +27,7 @@ namespace LorreZo.Control
         protected override void OnUnload()
         {
             if (errorWin != null)
-            { errorWin.EndDialog((int)DialogResult.OK); }
+            { errorWin.EndDialog(IDOK); }
         }
 
         protected override void OnLoad()
@@ -141,7 +141,7 @@ namespace LorreZo.Control
                 return;
             }
             var param = new GoodsSpecSelectParams();
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == (int)DialogResult.OK)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 // Every selected item is bound to the one chosen spec.
                 DB.Call("sales.jit.JitPo.manualGoodsMatch", values, param.SpecInfo.SpecId, GOODS_SPEC);
@@ -161,7 +161,7 @@ namespace LorreZo.Control
                 return;
             }
             var param = new GoodsSuiteSelectParams();
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == (int)DialogResult.OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 DB.Call("sales.jit.JitPo.manualGoodsMatch", values, param.SuiteInfo.SuiteId, GOODS_SUIT);
                 Alert("关联成功！");
@@ -218,7 +218,7 @@ namespace LorreZo.Control
                     return;
                 }
             }
-            if (DoModal<JitSynManualEditWindow, List<long>>(null, goodsIds) == (int)DialogResult.OK)
+            if (DoModal<JitSynManualEditWindow, List<long>>(null, goodsIds) == IDOK)
             {
                 return;
             }
@@ -282,7 +282,7 @@ namespace LorreZo.Control
                 DB.Call("goods.ApiGoods.updateSynRule", args, synRuleInfo);
             }
             Alert("设置成功！");
-            EndDialog((int)DialogResult.OK);
+            EndDialog(IDOK);
         }
 
         [Command("#mnu_ref_stock_template li")]
@@ -312,7 +312,7 @@ namespace LorreZo.Control
                 Alert("请选择需要修改的记录");
                 return;
             }
-            if (DoModal<JitSynRuleEditWindow, List<long>>(null, ids) == (int)DialogResult.OK)
+            if (DoModal<JitSynRuleEditWindow, List<long>>(null, ids) == IDOK)
             {
                 RefreshSelected(ids);
                 return;
@@ -471,7 +471,7 @@ namespace LorreZo.Control
             // The imported merchant codes are passed with the filter values; search_by_spec_no
             // tells the query to use them.
             var param = new ExcelColumnImportParams() { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == (int)DialogResult.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 var qps = this.ToQueryParam(".flat_bar", "[qp]");
                 qps.Add("search_by_spec_no", 1);

@@ -35,7 +35,7 @@ namespace LorreZo.Control
             // Closing the window after a save still reports OK, so the caller refreshes.
             if (isSaved)
             {
-                EndDialog(ZalnozaConst.OK);
+                EndDialog(IDOK);
             }
             return true;
         }
@@ -114,7 +114,7 @@ namespace LorreZo.Control
             DB.Call("sales.jit.JitPo.saveOrderDeliveryInfo", teData);
             isSaved = true;
             Alert("保存成功！");
-            EndDialog(ZalnozaConst.OK);
+            EndDialog(IDOK);
         }
     }
 }

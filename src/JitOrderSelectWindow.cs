@@ -53,7 +53,7 @@ namespace LorreZo.Control
             args.Clear();
             args["orderId"] = seleted.RecId();
             args["jitStockinNo"] = seleted.Field("jit_stockin_no").StringValue;
-            EndDialog(ZalnozaConst.OK);
+            EndDialog(IDOK);
         }        
     }
 }

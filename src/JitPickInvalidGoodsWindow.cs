@@ -30,7 +30,7 @@ namespace LorreZo.Control
             // Closes any error list opened from this window so it does not outlive it.
             if (errorWin != null)
             {
-                errorWin.EndDialog(ZalnozaConst.OK);
+                errorWin.EndDialog(IDOK);
             }
         }  
 
@@ -64,7 +64,7 @@ namespace LorreZo.Control
             }
             var specParams = new GoodsSpecSelectParams();
             // The match call runs only when the picker returns OK, so cancelling links nothing.
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, specParams) == ZalnozaConst.OK)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, specParams) == IDOK)
             {
                 DB.Call("sales.jit.JitPo.manualGoodsMatch", ids, specParams.SpecInfo.SpecId, GOODS_SPEC);
                 Alert("关联成功");
@@ -85,7 +85,7 @@ namespace LorreZo.Control
                 return;
             }
             var suiteParams = new GoodsSuiteSelectParams();
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteParams) == ZalnozaConst.OK)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteParams) == IDOK)
             {
                 DB.Call("sales.jit.JitPo.manualGoodsMatch", ids, suiteParams.SuiteInfo.SuiteId, GOODS_SUIT);
                 Alert("关联成功");

@@ -37,7 +37,7 @@ namespace LorreZo.Control
         {
             // The error list is a separate window, so it has to be closed along with this view or
             // it would stay open.
-            if (null != errorWin) errorWin.EndDialog(DialogCloseReason.WINDOW_CLOSED);
+            if (null != errorWin) errorWin.EndDialog(IDCANCEL);
         }
 
 
@@ -116,7 +116,7 @@ namespace LorreZo.Control
 
             // DB.Protect wraps the batch call so its failure is handled there instead of escaping
             // the click handler.
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 DB.Call("sales.jit.HisJitPo.batchJitOrderUnFile", rids);
             }
@@ -128,7 +128,7 @@ namespace LorreZo.Control
         [Click("#btn_raw_order_query")]
         private void OnClickRawOrderQuery()
         {
-            DoModal<RawJitOrderHistoryWindow, object>(null, null);
+            DoModal<RawJitOrderHistoryWindow, object>();
             // The modal may have changed archive state, so the pick list is refreshed once it
             // closes.
             Q("#pick_list").DbRefresh();

@@ -42,7 +42,7 @@ namespace LorreZo.Control
             // window.
             if (errorWin != null)
             {
-                errorWin.EndDialog(Result.OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 
@@ -221,7 +221,7 @@ namespace LorreZo.Control
         {
             // After the modal closes, the badge and list are reloaded because goods may have been
             // fixed there.
-            this.DoModal<JitPickInvalidGoodsWindow>();
+            this.DoModal<JitPickInvalidGoodsWindow, object>();
             this.RefreshInvalidGoodsNum();
             this.Q("#pick_list").DbRefresh();
         }
@@ -264,7 +264,7 @@ namespace LorreZo.Control
                 return;
             }
             TextInput _po_no = new TextInput() { Title = "请输入PO编号" };
-            if (this.DoModal<TextInputWindow>(textInputs: new InputField[] { _po_no }) != Result.OK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { _po_no }) != IDOK)
             {
                 return;
             }
@@ -310,7 +310,7 @@ namespace LorreZo.Control
                     new KeyValuePair<int, string>(3,"预调拨单"),
                 }
             };
-            if (this.DoModal<HeighTextInputWindow>(textInputs: new InputField[] { _warehouse, _order_type }) != Result.OK)
+            if (this.DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { _warehouse, _order_type }) != IDOK)
             {
                 return;
             }
@@ -407,7 +407,7 @@ namespace LorreZo.Control
             {
                 isQuick = false;
             }
-            PrintHelper.Print(this, "JIT拣货单", "sales_jit", recIdList, printDataFunc, isQuick, printCount: printCount);
+            PrintHelper.Print(this, "JIT拣货单", "sales_jit", recIdList, printDataFunc, isQuick, copies: printCount);
         }
 
         [Click("#btn_print_bar")]
@@ -518,7 +518,7 @@ namespace LorreZo.Control
             // The server validates the split before the split window opens. A rejection there
             // stops the flow before the window appears.
             DB.Call("sales.jit.JitPo.checkSplit", orderId);
-            if (this.DoModal<PickSplitWindow,int>(null, orderId) == Result.OK)
+            if (this.DoModal<PickSplitWindow,int>(null, orderId) == IDOK)
             {
                 pickList.DbRefresh();
             }
@@ -688,7 +688,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            if (this.DoModal<JitDeliveryEditWindow,int>(param: row.RecId()) == Result.OK)
+            if (this.DoModal<JitDeliveryEditWindow,int>(null, row.RecId()) == IDOK)
             {
                 RefreshOrderTrById(row.RecId());
             }
@@ -759,7 +759,7 @@ namespace LorreZo.Control
             param.Add("receive_warehouse_id", (row.GetData("receive_warehouse_id", 0)).ToInteger());
             // The current order is excluded so it cannot be linked to itself.
             param.Add("exclude_rec_id", row.RecId());
-            if (this.DoModal<JitOrderSelectWindow,Dictionary<string,object>>(param: param) == Result.OK)
+            if (this.DoModal<JitOrderSelectWindow,Dictionary<string,object>>(null, param) == IDOK)
             {
                 // The select window reports its choice by writing "orderId" and "jitStockinNo"
                 // into this same dictionary.
@@ -1031,7 +1031,7 @@ namespace LorreZo.Control
         private void OnOrderForceCheck()
         {
             TextInput _force_pwd = new TextInput() { Title = "请输入强制审核的密码:", Password = true };
-            if (this.DoModal<TextInputWindow>(textInputs: new InputField[] { _force_pwd }) != Result.OK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { _force_pwd }) != IDOK)
             {
                 return;
             }
@@ -1123,7 +1123,7 @@ namespace LorreZo.Control
                 return;
             }
             TextInput _order_tid = new TextInput() { Title = "请输入平台拣货单号" };
-            if (this.DoModal<TextInputWindow>(textInputs: new InputField[] { _order_tid }) != Result.OK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { _order_tid }) != IDOK)
             {
                 return;
             }
@@ -1157,14 +1157,14 @@ namespace LorreZo.Control
             // The stockout window is reopened through the main window first, then fetched by name
             // and filled with this order's id.
             Window.FromName("MainWindow").Xcall("ReOpen", "StockOutJitWindow");
-            StockOutJitWindow window = (StockOutJitWindow)Window.MakeWindow(IntPtr.Zero, "StockOutJitWindow", null, null, false);
+            dynamic window = Window.MakeWindow(IntPtr.Zero, "StockOutJitWindow", null, null, false);
             window.FillStockInfoWithJitOrderId(row.RecId());
         }
 
         [Click("#btn_raw_order_query")]
         private void OnClickRawOrderQuery()
         {
-            this.DoModal<RawJitOrderWindow>();
+            this.DoModal<RawJitOrderWindow, object>();
             this.pickList.DbRefresh();
         }
 
@@ -1253,7 +1253,7 @@ namespace LorreZo.Control
         [Click("#btn_detail_export")]
         private void OnClickExportDetail()
         {
-            this.DoModal<JitPoDetailWindow,bool>(param: false);
+            this.DoModal<JitPoDetailWindow,bool>(null, false);
         }
         [MouseClick("#btn_search_by_jit_stockin_no")]
         private void OnClickBatchSearch(Element e)
@@ -1275,7 +1275,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = 1000
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(param: param) == Result.OK)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 Dictionary<string, object> cond=new Dictionary<string,object>();
                 cond.Add("import_no_type", importNoType);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Xsl;
 using Htmlayout;
 using LorreZo.Model;
+using CommonUtil;
 
 namespace LorreZo.Control
 {
@@ -34,7 +35,7 @@ namespace LorreZo.Control
             Q("[field='pay_receipt']").DbRefresh();
         }
 
-        [Event(1, CMD.HYPERLINK_CLICK, "#title")]
+        [Event("#title", 1, (uint)BehaviorEvents.HYPERLINK_CLICK)]
         void OnModifyPrintRemark(Element e, MouseArguments evt)
         {
             // Only a click on the field's icon opens the remark editor; other clicks on the title

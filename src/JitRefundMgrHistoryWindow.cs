@@ -43,20 +43,20 @@ namespace LorreZo.Control
             if (num == 0)
             {
                 // With nothing selected no call is made.
-                Alert("请选择jit退换单", false, APP.DefaultTitle);
+                Alert("请选择jit退换单", false, CommonUtils.DefaultCaption);
                 return;
             }
-            if (!Confirm("确定反归档？", APP.DefaultTitle))
+            if (!Confirm("确定反归档？", CommonUtils.DefaultCaption))
                 return;
 
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 DB.Call("sales.jit.HisJitPo.batchJitRefundUnFile", idArr);
             }
 
             // Success is reported only after the protected call returns; the list is refreshed
             // afterwards so unarchived rows leave the view.
-            Alert("反归档成功！", false, APP.DefaultTitle);
+            Alert("反归档成功！", false, CommonUtils.DefaultCaption);
 
             Q("#refund_list").DbRefresh();
         }

@@ -65,7 +65,7 @@ namespace LorreZo.Control
                     if (clickRow != null)
                     {
                         Element clone = bindRow.Clone();
-                        clone.AppendTo(Q("#goods_list")).Bind(clickRow, string.Empty, "sales.jit.JitApiGoods.getStockManualInfoAdapter", null);
+                        clone.AppendTo(Q("#goods_list")).Bind(clickRow, string.Empty, "sales.jit.JitApiGoods.getStockManualInfoAdapter", attrs: null);
                     }
                 }
             }
@@ -94,7 +94,7 @@ namespace LorreZo.Control
                 if (targetRow == null)
                 {
                     Element clone = bindRow.Clone();
-                    clone.AppendTo(Q("#goods_list")).Bind(row, string.Empty, "sales.jit.JitApiGoods.getStockManualInfoAdapter", null);
+                    clone.AppendTo(Q("#goods_list")).Bind(row, string.Empty, "sales.jit.JitApiGoods.getStockManualInfoAdapter", attrs: null);
                 }
                 else
                     targetRow.Field("manual_num").SetValue(row["manual_num"]);
@@ -105,7 +105,7 @@ namespace LorreZo.Control
 
             if (errors.Count > 0)
             {
-                Utility.ErrorListWindow.Show(this, new ErrorListParams
+                ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "货品导入失败原因",
                     Head = new TupleList { { "error_message", "失败原因" } },
@@ -308,7 +308,7 @@ namespace LorreZo.Control
                     // sent. A null result would throw on Count.
                     if (listFailReasons.Count != 0)
                     {
-                        Utility.ErrorListWindow.Show(this, new ErrorListParams
+                        ErrorListWindow.Show(this, new ErrorListParams
                         {
                             Title = "同步失败列表",
                             Head = new TupleList { { "no", "平台编码" }, { "error", "错误原因" } },

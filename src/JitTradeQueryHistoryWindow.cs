@@ -32,7 +32,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<string,Object> qp = ToQueryParam(this, ".flat_bar", "[qp]");
+            Dictionary<string,Object> qp = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#jit_trade_list").DbPageBind("sales.jit.HisJitPo.queryHisJitTrade", qp);
         }
 

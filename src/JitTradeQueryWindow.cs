@@ -115,7 +115,7 @@ namespace LorreZo.Control
             {
                 // The error window is kept so OnUnload can close it; a later failure replaces the
                 // stored reference.
-                errorWin = Utility.ErrorListWindow.Show(this, new ErrorListParams
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "归档失败列表",
                     Key = "order_id",

@@ -22,7 +22,7 @@ namespace LorreZo.Control
         void OnEditCheckNumChange(Element e)
         {
             // Edits are blocked until the current form passes validation with its save check.
-            if (!Validate(checkHasSave: true)) return;
+            if (!Validate(true)) return;
 
             string oldVal = e.Attr("oldval");
             decimal newVal = e.DecimalValue;
@@ -65,7 +65,7 @@ namespace LorreZo.Control
             // of stale.
             Q("#new_goods_list").ListViewClear();
 
-            if (!Validate(checkHasSave: true)) return;
+            if (!Validate(true)) return;
 
             decimal leftNum = 0;
             decimal totalSplitNum = 0;
@@ -181,7 +181,7 @@ namespace LorreZo.Control
         {
             bool execSplitSuccess = ExecSplit();
             if (!execSplitSuccess) return;
-            EndDialog(ZalnozaConst.OK);
+            EndDialog(IDOK);
         }
 
         [Click("#btn_continue_split")]

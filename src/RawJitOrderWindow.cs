@@ -27,7 +27,7 @@ namespace LorreZo.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog(ZalnozaConst.OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 

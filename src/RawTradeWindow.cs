@@ -70,7 +70,7 @@ namespace LorreZo.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog(DLG.OK);
+                errorWin.EndDialog(IDOK);
             }
         }
         #endregion
@@ -185,7 +185,7 @@ namespace LorreZo.Control
             // At most 3000 order numbers of up to 39 characters each can be imported.
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入原始单号", ColumnName = "原始单号", MaxCharCount = 39, MaxRowCount = 3000 };
             var ret = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (ret != DLG.OK)
+            if (ret != IDOK)
             {
                 return;
             }

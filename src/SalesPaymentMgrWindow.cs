@@ -25,7 +25,7 @@ namespace LorreZo.Control
             // Closes an error list left open by a batch action so it does not outlive this window.
             if (errorWin != null)
             {
-                errorWin.EndDialog(OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 
@@ -78,7 +78,7 @@ namespace LorreZo.Control
             }
 
             var param = new SalesPaymentParams{ PaymentId = tr.RecId()};
-            if (this.DoModal<SalesPaymentEditWindow, SalesPaymentParams>(null, param) == OK)
+            if (this.DoModal<SalesPaymentEditWindow, SalesPaymentParams>(null, param) == IDOK)
                 this.RefreshPayment(param.PaymentId);
         }
 
@@ -211,7 +211,7 @@ namespace LorreZo.Control
                     return;
 
                 var param = new SalesPaymentParams{ PaymentId = ids[0], PayType = payType};
-                if (this.DoModal<SalesPaymentEditWindow, SalesPaymentParams>(null, param) == OK)
+                if (this.DoModal<SalesPaymentEditWindow, SalesPaymentParams>(null, param) == IDOK)
                     this.RefreshSelectedPayment(ids);
                 return;
             }
@@ -299,7 +299,7 @@ namespace LorreZo.Control
                 return;
             }
             var field = new TextInput { Title = "请输入追加备注:" };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { field }) != OK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { field }) != IDOK)
                 return;
             // A remark that is only whitespace is dropped without a message.
             var remark = field.Value.Trim();
@@ -344,7 +344,7 @@ namespace LorreZo.Control
                 ColumnName = (importNoTypeInDB == 1) ? "业务单号" : "收付单号",
                 MaxCharCount = 39
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == OK)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 var qp = this.ToQueryParam(".flat_bar", "[qp]");
                 qp.Add("import_no_type", importNoTypeInDB);
@@ -450,7 +450,7 @@ namespace LorreZo.Control
                 if (row == null)
                 {
                     Alert("订单不存在，请刷新后重新选择", false, "示例ERP旗舰版");
-                    EndDialog(OK);
+                    EndDialog(IDOK);
                     return;
                 }
                 this.Field("sales_order_no").SetValue(row["trade_no"]);
@@ -512,14 +512,14 @@ namespace LorreZo.Control
                         }
 
                         DB.Call("sales.Payment.pay", args.PaymentId, args.PayType, payAmount, versionId, accountId, payAccount, accountBank, accountName);
-                        EndDialog(OK);
+                        EndDialog(IDOK);
                         return;
                     }
                     row["payment_id"] = args.PaymentId;
                     // version_id is the value read at load, so it goes back with the change.
                     row["version_id"] = versionId;
                     DB.Call("sales.Payment.update", row, pay);
-                    EndDialog(OK);
+                    EndDialog(IDOK);
                     return;
                 }
 
@@ -531,7 +531,7 @@ namespace LorreZo.Control
                     row["status"] = pay ? 40 : mustCheck ? 20 : 30;
                     row["sales_order_id"] = args.TradeId;
                     DB.Call("sales.Payment.create", row);
-                    EndDialog(OK);
+                    EndDialog(IDOK);
                     return;
                 }
             }
@@ -540,7 +540,7 @@ namespace LorreZo.Control
             // pending review.
             row["status"] = 20;
             DB.Call("sales.Payment.create", row);
-            EndDialog(OK);
+            EndDialog(IDOK);
         }
     }
 
@@ -561,7 +561,7 @@ namespace LorreZo.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog(OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 
@@ -654,7 +654,7 @@ namespace LorreZo.Control
             }
             else
             {
-                EndDialog(OK);
+                EndDialog(IDOK);
             }
             return;
         }

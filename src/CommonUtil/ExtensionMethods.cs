@@ -73,6 +73,13 @@ namespace CommonUtil
             return key != null && dict != null && dict.TryGetValue(key, out var value) ? value : def;
         }
 
+        /// <summary>Copies other's entries into dict (other's value wins on a shared key) and returns dict.</summary>
+        public static IDictionary<TKey, TValue> Merge<TKey, TValue>(this IDictionary<TKey, TValue> dict, IDictionary<TKey, TValue> other)
+        {
+            if (other != null) foreach (var kv in other) dict[kv.Key] = kv.Value;
+            return dict;
+        }
+
         public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
         {
             foreach (var item in items) action(item);

@@ -14,5 +14,7 @@ namespace Htmlayout
     public static class Elements
     {
         public const string EDIT = "input";
+        public const string ATTACH = "attach";
+        public const string IMPORT = "import";
     }
 }
