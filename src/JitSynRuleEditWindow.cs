@@ -116,7 +116,7 @@ namespace LorreZo.Control
                 decimal stockSynMax = Q("[field=stock_syn_max]").DecimalValue;
                 // The check runs only when a maximum is set. A max of 0 means no maximum, so min 5
                 // with max 0 passes, while min 5 with max 5 is rejected.
-                if (stockSynMin.CompareTo(stockSynMax) > -1 && !stockSynMax.Equals(0))
+                if (stockSynMin.CompareTo(stockSynMax) > -1 && !stockSynMax.Equals(0m))
                 {
                     Alert("最大库存不能小于或等于最小库存");
                     return;

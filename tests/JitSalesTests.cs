@@ -99,4 +99,82 @@ public class JitSalesTests
         Assert.Contains("CALL sales.jit.JitApiGoods.saveCooperation [\"{\\\"cooperation_no\\\":\\\"C9\\\",\\\"brand_no\\\":\\\"B2\\\",\\\"warehouse_id\\\":1,\\\"stock_syn_rule_id\\\":7,\\\"rec_id\\\":9,", output);
         Assert.Contains("CALL sales.jit.JitApiGoods.updateCooperationSynRule [9,7]\nALERT 引用同步策略完成", output);
     }
+
+    [Fact]
+    public void AccountReceiptsAreCheckedLocallyThenByTheServerAndTheRowIsReread()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'fa_jit_check_query': [{'rec_id': 11, 'po_no': 'PO11', 'amount': 100}],
+            'fa_jit_check_get': {'rec_id': 11, 'po_no': 'PO11', 'amount': 100, 'received': 60}, 'fa_jit_check_receive_return_amount': {'sys_code': 1, 'sys_message': '余额不足'}}}"),
+            "open JitAccountDetailWindow", "click #mnu_li_receive", "check #account_detail_list>tr[rec_id=11]", "click #account_detail_list>tr[rec_id=11]",
+            "click #mnu_li_receive", "dump #type", "click #btn_save", "set #amount 60", "click #btn_save", "set #account_id 2", "click #btn_save", "close",
+            "dump #account_detail_list>tr", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择需要收款的PO单", output);
+        Assert.Contains("CALL jit_get_po_goods_list_by_po_no [\"PO11\"]", output);
+        // A receipt opens the dialog as type 3.
+        Assert.Contains("option[value=3] {checked} \"收款\"", output);
+        Assert.Contains("ALERT 输入金额不是有效数字", output);
+        Assert.Contains("ALERT 请选择结算账户", output);
+        Assert.Contains("CALL fa_jit_check_receive_return_amount [11,{\"type\":\"3\",\"amount\":\"60\",\"account_id\":\"2\",\"pay_receipt\":\"5\",\"obj_id\":0,\"obj_name\":\"\"}]\nALERT 余额不足", output);
+        Assert.Contains("CLOSE JitReceivePayWindow 2\nCALL fa_jit_check_get [11]", output);
+        Assert.Contains("td[field=received] \"60\"", output);
+    }
+
+    [Fact]
+    public void AccountImportReportsItsResultAndOnlyOpenStatementsAreSettledOrDeleted()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'jit_accounts_query': [{'rec_id': 1, 'account_no': 'A1', 'status': 20}, {'rec_id': 2, 'account_no': 'A2', 'status': 10}],
+            'jit_accounts_get_by_id': {'rec_id': 2, 'account_no': 'A2', 'status': 20}}, 'returns': {'import': {'error': '第2行金额错误'}}}"),
+            "open JitAccountImportWindow", "click [import_code=jit_accounts_detail]>button", "click #btn_check", "check #accounts_list>tr[rec_id=2]",
+            "click #accounts_list>tr[rec_id=2]", "answer no", "click #btn_delete", "click #btn_check", "click #btn_delete", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("XCALL div[import_code=jit_accounts_detail] import [0]\nALERT 第2行金额错误", output);
+        Assert.Contains("ALERT 请选择结账单", output);
+        Assert.Contains("CALL jit_accounts_detail_get [2]", output);
+        Assert.Contains("CONFIRM 确定删除记录？ -> no\n> click #btn_check\nCALL jit_accounts_check [2]\nCALL jit_accounts_get_by_id [2]\n> click #btn_delete\nALERT 单据状态不正确", output);
+    }
+
+    [Fact]
+    public void PlatformGoodsShowTheMatchedGoodsAndSyncOnlyMatchedOnesByHand()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitApiGoods.query': [{'rec_id': 31, 'goods_no': 'G1', 'spec_no': 'S1', 'match_status': 30, 'spec_id': 55, 'match_type': 1},
+              {'rec_id': 32, 'goods_no': 'G2', 'spec_no': 'S2', 'match_status': 10, 'spec_id': 0, 'match_type': 0}],
+            'goods.GoodsSpec.get': {'spec_no': 'S1', 'goods_name': 'Shirt'}, 'sales.jit.JitApiGoods.autoMatch': [{'json_value': '1'}],
+            'sales.jit.JitApiGoods.exportQuery': [{'rec_id': 42, 'goods_no': 'G42'}]}}"),
+            "open JitApiGoodsWindow", "check #api_goods_list>tr[rec_id=31]", "click #api_goods_list>tr[rec_id=31]", "dump #sys_goods_detail",
+            "click #bottom_tabs>.strip>[panel=syn_stock_detail]", "click #mnu_syn_stock", "check #api_goods_list>tr[rec_id=32]", "click #btn_sync_manual",
+            "click #mnu_auto_match", "click #btn_export", "click #btn_seleted", "check #api_goods_list>tr[rec_id=42]", "click #btn_seleted", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // A single-spec match shows the spec, not a suite.
+        Assert.Contains("CALL goods.GoodsSpec.get [55]", output);
+        Assert.Contains("span[field=is_suite] \"否\"", output);
+        Assert.Contains("CALL wms.StockSpec.queryStockBySpecId [\"{\\\"spec_id\\\":55}\"]", output);
+        Assert.Contains("CALL sales.jit.JitApiGoods.stockSync [\"[31]\"]\nALERT 操作已提交,请查看同步日志\nCALL sales.jit.JitApiGoods.batchQuery [\"[31]\"]", output);
+        Assert.Contains("ALERT 存在未匹配的系统货品", output);
+        Assert.Contains("CALL sales.jit.JitApiGoods.autoMatch [\"[31,32]\"]\nALERT 自动完成“1”个货品匹配", output);
+        // The export window shows its choice in the goods list.
+        Assert.Contains("OPEN ExportJitApiGoodsWindow\nCALL sales.jit.JitApiGoods.exportQuery [\"{\\\"goods_type\\\":\\\"0\\\"}\",null]", output);
+        Assert.Contains("ALERT 请选择要操作的货品", output);
+        Assert.Contains("CALL sales.jit.JitApiGoods.query [\"{}\",null,\"[42]\"]", output);
+    }
+
+    [Fact]
+    public void SyncRulesCheckWarehousesAndLimitsAndSaveTheStockMaskOrRestoreTheDefault()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitApiGoods.get': {'goods_no': 'G1', 'stock_syn_rule_id': 0, 'stock_syn_warehouses': null,
+            'stock_syn_min': 0, 'stock_syn_max': 0, 'stock_syn_mask': 524293, 'stock_syn_rule_no': 'R3'}}}"),
+            "open JitSynRuleEditWindow [31]", "dump #condition", "click #btn_save", "set [field=stock_syn_warehouses] 1", "set [field=stock_syn_min] 5",
+            "set [field=stock_syn_max] 5", "click #btn_save", "set [field=stock_syn_max] 0", "check #condition>div>widget[stock=2]", "click #btn_save",
+            "open JitSynRuleEditWindow [31,32]", "click widget[name=bUserRule][value=1]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // Mask 524293: boxes 1 and 3 ticked; the inverted bit of box 20 leaves it unticked.
+        Assert.Contains("widget[type=checkbox][stock=1] = true {checked}", output);
+        Assert.Contains("widget[type=checkbox][stock=3] = true {checked}", output);
+        Assert.Contains("widget[type=checkbox][stock=20] = false", output);
+        Assert.Contains("ALERT 请选择仓库", output);
+        Assert.Contains("ALERT 最大库存不能小于或等于最小库存", output);
+        // A maximum of 0 is no maximum.
+        Assert.Contains("CALL sales.jit.JitApiGoods.updateSynRule [\"[31]\",\"{\\\"stock_syn_warehouses\\\":\\\"1\\\",\\\"stock_syn_min\\\":\\\"5\\\",\\\"stock_syn_max\\\":\\\"0\\\",\\\"stock_syn_mask\\\":524295}\"]\nALERT 设置成功！", output);
+        Assert.Contains("CALL sales.jit.JitApiGoods.restoreSynRule [\"[31,32]\"]", output);
+    }
 }
