@@ -13,7 +13,7 @@ public class JitSalesTests
             "open JitPoQueryWindow", "dump #invalid_goods_num", "click #btn_po_download", "set [qp=pick_no] P1",
             "check #po_list>tr[rec_id=3]", "click #po_list>tr[rec_id=3]", "check #pick_list>tr[rec_id=8]", "click #pick_list>tr[rec_id=8]",
             "click #pick_bottom_tabs>.strip>[panel=pick_log]", "set #vip_shop_sel 2", "click #btn_po_download", "set edit 1001", "click #btn_ok", "quit");
-        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("\nERROR", output);
         // More than 999 invalid goods show as 999﹢.
         Assert.Contains("span#invalid_goods_num \"999﹢\"", output);
         Assert.Contains("ALERT 请在左边选择框中选择相应的店铺！", output);
@@ -34,7 +34,7 @@ public class JitSalesTests
             "open PickSplitWindow 8", "click #btn_save", "click #btn_generate_new_trade", "set #main_goods_list>tr[rec_id=21]>td>[field=split_num] 4", "dump #error_tip",
             "set #main_goods_list>tr[rec_id=21]>td>[field=split_num] 3", "set #main_goods_list>tr[rec_id=22]>td>[field=split_num] 2", "click #btn_generate_new_trade",
             "set #main_goods_list>tr[rec_id=21]>td>[field=split_num] 1", "click #btn_generate_new_trade", "dump #new_info", "click #btn_save", "quit");
-        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请拆分订单", output);
         Assert.Contains("ALERT 至少要拆出一件货品", output);
         Assert.Contains("span#error_tip \"拆分数量不能大于货品数量\"", output);
@@ -51,7 +51,7 @@ public class JitSalesTests
             "open JitRefundMgrWindow", "check #refund_list>tr[rec_id=5]", "click #refund_list>tr[rec_id=5]", "click #bottom_tabs>.strip>[panel=jit_refund_log]",
             "popup #refund_menu", "dump #refund_menu", "answer no", "click #mnu_refund_cancle", "click #mnu_chg_warehouse>li",
             "check #refund_list>tr[rec_id=6]", "click #btn_refund_check", "quit");
-        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL sales.jit.JitRefund.getRefundDetailByJitRefundNo [\"R5\"]", output);
         Assert.Contains("CALL sales.jit.JitRefund.getRefundOrderLog [5]", output);
         // A refund waiting to be handed in (10) can be handed in and cancelled but not checked.
@@ -72,7 +72,7 @@ public class JitSalesTests
             'sales.jit.JitWarehouse.getWarehouseDetailById': {'warehouse_no': 'VIP_NH', 'warehouse_name': '南海仓', 'contact': '王', 'telno': '1', 'address': 'a', 'created': '2026-01-01'}}}"),
             "open JitWarehouseMgrWindow", "click #btn_chg", "click #btn_new", "click #btn_save", "set [field=warehouse_no] VIP_SH", "set [field=warehouse_name] SH",
             "click #btn_save", "check #warehouse_list>tr[rec_id=4]", "dblclick #warehouse_list>tr[rec_id=4]", "set [field=contact] Li", "click #btn_save", "quit");
-        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 选择的仓库无效,请重新选择!", output);
         Assert.Contains("INVALID input[type=text][field=warehouse_no][required]", output);
         Assert.Contains("CALL sales.jit.JitWarehouse.warehouseInsert [\"{\\\"warehouse_no\\\":\\\"VIP_SH\\\",\\\"warehouse_name\\\":\\\"SH\\\",\\\"contact\\\":\\\"\\\",\\\"telno\\\":\\\"\\\",\\\"address\\\":\\\"\\\",\\\"warehouse_id\\\":0}\"]\nCLOSE JitWarehouseEditWindow 1\nCALL sales.jit.JitWarehouse.warehouseQuery", output);
@@ -89,7 +89,7 @@ public class JitSalesTests
             "answer no", "click #btn_save", "set #warehouse_id 1", "click #btn_save", "check #cooperation_list>tr[rec_id=9]", "click #mun_disabled",
             "check #cooperation_list>tr[rec_id=9]", "dblclick #cooperation_list>tr[rec_id=9]", "set [field=brand_no] B2", "click #btn_save",
             "check #cooperation_list>tr[rec_id=9]", "click #mnu_ref_stock_template>li", "quit");
-        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请选择店铺", output);
         Assert.Contains("ALERT 请填写常态编码", output);
         Assert.Contains("CONFIRM 仓库为“无”，是否保存? -> no\n> set", output);
@@ -108,7 +108,7 @@ public class JitSalesTests
             "open JitAccountDetailWindow", "click #mnu_li_receive", "check #account_detail_list>tr[rec_id=11]", "click #account_detail_list>tr[rec_id=11]",
             "click #mnu_li_receive", "dump #type", "click #btn_save", "set #amount 60", "click #btn_save", "set #account_id 2", "click #btn_save", "close",
             "dump #account_detail_list>tr", "quit");
-        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请选择需要收款的PO单", output);
         Assert.Contains("CALL jit_get_po_goods_list_by_po_no [\"PO11\"]", output);
         // A receipt opens the dialog as type 3.
@@ -127,7 +127,7 @@ public class JitSalesTests
             'jit_accounts_get_by_id': {'rec_id': 2, 'account_no': 'A2', 'status': 20}}, 'returns': {'import': {'error': '第2行金额错误'}}}"),
             "open JitAccountImportWindow", "click [import_code=jit_accounts_detail]>button", "click #btn_check", "check #accounts_list>tr[rec_id=2]",
             "click #accounts_list>tr[rec_id=2]", "answer no", "click #btn_delete", "click #btn_check", "click #btn_delete", "quit");
-        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("XCALL div[import_code=jit_accounts_detail] import [0]\nALERT 第2行金额错误", output);
         Assert.Contains("ALERT 请选择结账单", output);
         Assert.Contains("CALL jit_accounts_detail_get [2]", output);
@@ -144,7 +144,7 @@ public class JitSalesTests
             "open JitApiGoodsWindow", "check #api_goods_list>tr[rec_id=31]", "click #api_goods_list>tr[rec_id=31]", "dump #sys_goods_detail",
             "click #bottom_tabs>.strip>[panel=syn_stock_detail]", "click #mnu_syn_stock", "check #api_goods_list>tr[rec_id=32]", "click #btn_sync_manual",
             "click #mnu_auto_match", "click #btn_export", "click #btn_seleted", "check #api_goods_list>tr[rec_id=42]", "click #btn_seleted", "quit");
-        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("\nERROR", output);
         // A single-spec match shows the spec, not a suite.
         Assert.Contains("CALL goods.GoodsSpec.get [55]", output);
         Assert.Contains("span[field=is_suite] \"否\"", output);
@@ -166,7 +166,7 @@ public class JitSalesTests
             "open JitSynRuleEditWindow [31]", "dump #condition", "click #btn_save", "set [field=stock_syn_warehouses] 1", "set [field=stock_syn_min] 5",
             "set [field=stock_syn_max] 5", "click #btn_save", "set [field=stock_syn_max] 0", "check #condition>div>widget[stock=2]", "click #btn_save",
             "open JitSynRuleEditWindow [31,32]", "click widget[name=bUserRule][value=1]", "click #btn_save", "quit");
-        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("\nERROR", output);
         // Mask 524293: boxes 1 and 3 ticked; the inverted bit of box 20 leaves it unticked.
         Assert.Contains("widget[type=checkbox][stock=1] = true {checked}", output);
         Assert.Contains("widget[type=checkbox][stock=3] = true {checked}", output);

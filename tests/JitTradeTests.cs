@@ -1,0 +1,91 @@
+using Xunit;
+
+// Sales history, period delivery, raw trades and payments (sales/trade_history, sales/trade_period,
+// sales/raw_trade, sales/payment): history orders with their details and unarchiving, the standard
+// and enterprise history lists, period-delivery plan times and receivers, raw trades, and sales
+// payment orders.
+public class JitTradeTests
+{
+    [Fact]
+    public void HistoryOrdersSearchTheArchiveWindowShowTheOrderAndReportFailedUnarchives()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.HisTradeQuery.hisQuery': [{'rec_id': 71, 'trade_no': 'JY71', 'buyer_nick': 'a***', 'receiver_name': 'Zhang',
+              'receiver_area': 'ZJ HZ', 'receiver_address': 'W*Rd', 'buyer_message': 'fast', 'cs_remark': '', 'print_remark': '', 'logistics_id': 3, 'note_count': 2}],
+            'sales.HisTradeQuery.getHisTradePlain': [{'json_value': '{`pdd_decode`:0,`pwd`:`alice`}'}],
+            'sales.HisTradeQuery.batchUnFile': [{'order_id': 71, 'order_no': 'JY71', 'error': 'exists'}]}}"),
+            "open TradeHistoryWindow", "wait 200", "check #trade_list>tr[rec_id=71]", "click #trade_list>tr[rec_id=71]", "dump #mid_bar",
+            "click .show_plain[plainType=0]", "dump #mid_bar>edit[field=buyer_nick]", "click #mnu_unfile", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // The default range is the archive interval (at least 90 days) plus 31 days back from today.
+        var from = System.DateTime.Now.AddDays(-121).ToString("yyyy-MM-dd");
+        Assert.Contains("CALL sales.HisTradeQuery.hisQuery [\"{\\\"pt_from\\\":\\\"" + from + "\\\",\\\"pt_to\\\":\\\"" + System.DateTime.Now.ToString("yyyy-MM-dd") + "\\\"}\"]", output);
+        Assert.Contains("CALL sales.HisTradeQuery.getHisTradeOrders [71]", output);
+        // Masked values mark their fields; the address is shown with its area.
+        Assert.Contains("edit[field=buyer_nick][fuzzy] \"a***\"", output);
+        Assert.Contains("button.show_plain[plaintype=0][fuzzy]", output);
+        Assert.Contains("edit[field=receiver_address][data-tmp_area=ZJ HZ] \"ZJ HZ W*Rd\"", output);
+        Assert.Contains("select#trade_logistics = 3", output);
+        Assert.Contains("span#note_count \"2\"", output);
+        Assert.Contains("CALL sales.HisTradeQuery.getHisTradePlain [71,\"buyer_nick\",0,0,null]", output);
+        Assert.Contains("edit[field=buyer_nick] \"alice\"", output);
+        Assert.Contains("CONFIRM 确定反归档所选中的记录？ -> yes\nCALL sales.HisTradeQuery.batchUnFile [\"[71]\"]", output);
+        Assert.Contains("OPEN ErrorListWindow", output);
+    }
+
+    [Fact]
+    public void HistoryDetailListsSearchOnlyOnRequestWhenBigDataLoadingIsOff()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.get [`sys_not_show_bigdata_onload`]': {'value': '1'},
+            'sales.TradeQuery.hisDetailQueryV2': [{'rec_id': 5, 'trade_no': 'T5'}]}}"),
+            "open TradeDetailHistoryWindow", "set [qp=spec_no] S1", "click #btn_search", "open TradeHistoryWindowV1", "set [qp=trade_no] T1", "click #btn_search",
+            "open TradeHistoryWindowV2", "click #btn_search", "check #trade_list>tr[rec_id=5]", "click #trade_list>tr[rec_id=5]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("XCALL table#trade_list attach [\"sales.HisTradeQuery.hisDetailQuery\"]\n> set", output);
+        Assert.Contains("CALL sales.HisTradeQuery.hisDetailQuery [\"{\\\"spec_no\\\":\\\"S1\\\"}\"]", output);
+        Assert.Contains("XCALL table#trade_list attach [\"sales.TradeQuery.hisDetailQueryV1\"]\n> set", output);
+        Assert.Contains("CALL sales.TradeQuery.hisDetailQueryV1 [\"{\\\"trade_no\\\":\\\"T1\\\"}\"]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL sales.TradeQuery.hisDetailQueryV2"));
+        Assert.Contains("CALL sales.TradeQuery.getHisTradeOrdersV2 [5]", output);
+    }
+
+    const string PeriodTrades = @"'sales.TradePeriodDelivery.querySameGroupTradeByTask': [
+        {'rec_id': 1, 'trade_no': 'T1', 'goods_group': 'A', 'delay_to_time': '2026-12-01 10:00:00', 'to_delay_to_time': '2026-12-01 10:00:00', 'interval_days': 0},
+        {'rec_id': 2, 'trade_no': 'T2', 'goods_group': 'A,B', 'delay_to_time': '2026-12-08 10:00:00', 'to_delay_to_time': '2026-12-08 10:00:00', 'interval_days': 7},
+        {'rec_id': 3, 'trade_no': 'T3', 'goods_group': 'A', 'delay_to_time': '2026-12-15 10:00:00', 'to_delay_to_time': '2026-12-15 10:00:00', 'interval_days': 7}]";
+
+    [Fact]
+    public void PeriodPlanTimesMoveByTheDelayAndByEachRowsIntervalFromTheRowBefore()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.TradePeriodDelivery.queryWaitRefreshTimeTask': [{'rec_id': 4, 'task_no': 'K4'}], " + PeriodTrades + "}}"),
+            "open TradePeriodRefreshTimeWindow", "click #btn_refresh", "check #task_list>tr[rec_id=4]", "click #task_list>tr[rec_id=4]", "click #btn_refresh",
+            "dump #trade_list>tr[rec_id=2]", "set #delay_days 2", "click #btn_delay", "set #trade_list>tr[rec_id=3]>td>[field=interval_days] 10",
+            "dump #trade_list>tr[rec_id=1]", "answer no", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择要刷新的信息", output);
+        Assert.Contains("CALL sales.TradePeriodDelivery.getTaskDetail [4]", output);
+        Assert.Contains("OPEN TradeModifyDeliverTimeWindow modal\nCALL sales.TradePeriodDelivery.querySameGroupTradeByTask [4]", output);
+        // A row of several goods groups is red; the first row's interval can't be edited.
+        Assert.Contains("[data-interval_days=7] (color:red)", output);
+        Assert.Contains("input[type=text][field=interval_days][filter=-0~9] = 0 {disabled}", output);
+        Assert.Contains("CONFIRM 是否释放订单的占用库存? -> no\nCALL sales.TradePeriodDelivery.chgPeriodDeliverTime [4,\"[{\\\"trade_id\\\":1,\\\"trade_no\\\":\\\"T1\\\",\\\"delay_to_time\\\":\\\"2026-12-03 10:00:00\\\"},"
+            + "{\\\"trade_id\\\":2,\\\"trade_no\\\":\\\"T2\\\",\\\"delay_to_time\\\":\\\"2026-12-10 10:00:00\\\"},{\\\"trade_id\\\":3,\\\"trade_no\\\":\\\"T3\\\",\\\"delay_to_time\\\":\\\"2026-12-20 10:00:00\\\"}]\",0,0]\nCLOSE TradeModifyDeliverTimeWindow 1\nCALL sales.TradePeriodDelivery.queryWaitRefreshTimeTask", output);
+    }
+
+    [Fact]
+    public void PeriodReceiversNeedAChangeAndAPhoneAndCopyAnEditToOtherRows()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.TradePeriodDelivery.queryForChangeReceiver': [
+            {'rec_id': 1, 'trade_no': 'T1', 'src_tids': 'P1', 'receiver_name': 'Z', 'receiver_mobile': '138', 'receiver_telno': '', 'province': 'ZJ', 'city': 'HZ', 'district': 'XH', 'receiver_address': 'A1'},
+            {'rec_id': 2, 'trade_no': 'T2', 'src_tids': 'P2', 'receiver_name': 'Z', 'receiver_mobile': '138', 'receiver_telno': '', 'province': 'ZJ', 'city': 'HZ', 'district': 'XH', 'receiver_address': 'A1'}]}}"),
+            "open TradeModifyPeriodReceiverWindow {\"TradeIds\":[2]}", "dump #trade_list>tr[rec_id=2]", "click #btn_save", "set #trade_list>tr[rec_id=1]>td>[field=receiver_mobile] ",
+            "click #btn_save", "set #trade_list>tr[rec_id=1]>td>[field=receiver_address] A8", "click #btn_apply_all",
+            "set #trade_list>tr[rec_id=1]>td>[field=receiver_mobile] 139", "click #btn_apply_same_tid", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("(color:blue)", output);
+        Assert.Contains("ALERT 未修改收件信息，无需保存", output);
+        Assert.Contains("ALERT 单据T1收件人手机号和固话至少要有一个！", output);
+        // The address goes to every row, the mobile only to rows of the same raw trade.
+        Assert.Contains("CALL sales.TradePeriodDelivery.batchChangeReceiverInfo [\"[{\\\"trade_no\\\":\\\"T1\\\",\\\"receiver_name\\\":\\\"Z\\\",\\\"receiver_mobile\\\":\\\"139\\\",\\\"receiver_telno\\\":\\\"\\\",\\\"province\\\":\\\"ZJ\\\",\\\"city\\\":\\\"HZ\\\",\\\"district\\\":\\\"XH\\\",\\\"receiver_address\\\":\\\"A8\\\",\\\"trade_id\\\":1},"
+            + "{\\\"trade_no\\\":\\\"T2\\\",\\\"receiver_name\\\":\\\"Z\\\",\\\"receiver_mobile\\\":\\\"138\\\",\\\"receiver_telno\\\":\\\"\\\",\\\"province\\\":\\\"ZJ\\\",\\\"city\\\":\\\"HZ\\\",\\\"district\\\":\\\"XH\\\",\\\"receiver_address\\\":\\\"A8\\\",\\\"trade_id\\\":2}]\"]", output);
+    }
+}
