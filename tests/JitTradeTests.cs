@@ -88,4 +88,62 @@ public class JitTradeTests
         Assert.Contains("CALL sales.TradePeriodDelivery.batchChangeReceiverInfo [\"[{\\\"trade_no\\\":\\\"T1\\\",\\\"receiver_name\\\":\\\"Z\\\",\\\"receiver_mobile\\\":\\\"139\\\",\\\"receiver_telno\\\":\\\"\\\",\\\"province\\\":\\\"ZJ\\\",\\\"city\\\":\\\"HZ\\\",\\\"district\\\":\\\"XH\\\",\\\"receiver_address\\\":\\\"A8\\\",\\\"trade_id\\\":1},"
             + "{\\\"trade_no\\\":\\\"T2\\\",\\\"receiver_name\\\":\\\"Z\\\",\\\"receiver_mobile\\\":\\\"138\\\",\\\"receiver_telno\\\":\\\"\\\",\\\"province\\\":\\\"ZJ\\\",\\\"city\\\":\\\"HZ\\\",\\\"district\\\":\\\"XH\\\",\\\"receiver_address\\\":\\\"A8\\\",\\\"trade_id\\\":2}]\"]", output);
     }
+
+    [Fact]
+    public void RawTradesDeliverTheCheckedOnesAndBatchDeliverOnlyWithAPayTime()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.EmployeeRights.hasRight': [{'json_value': 'false'}],
+            'setting.SysSetting.getBatch': [{'json_value': '{`batch_search_use_page_param`:`1`,`consign_raw_trade_delivery_warehouse_id`:`3`}'}],
+            'sales.RawTrade.query': [{'rec_id': 81, 'tid': 'TB81', 'platform_id': 1, 'buyer_message': 'hi', 'remark': 'r1'}],
+            'sales.RawTrade.deliverSome': [{'order_no': 'TB81', 'error': 'no goods'}], 'sales.RawTrade.getTradeCount': [{'json_value': '12'}],
+            'sales.SysBatchOperate.query': [{'rec_id': 1, 'operate_type': 'deliver', 'status': 2}]}}"),
+            "open RawTradeWindow", "dump #mnu_deliver_consign", "click #btn_deliver", "check #trade_list>tr[rec_id=81]", "click #trade_list>tr[rec_id=81]",
+            "dump #cs_remark", "click #btn_deliver", "close", "click #btn_batch_deliver_consign", "set [qp=pay_time_from] 2026-12-01", "answer no",
+            "click #btn_batch_deliver_consign", "click #btn_batch_operate_process", "click #record_list>tr>#operate2", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // Without the submit right the consign delivery is hidden.
+        Assert.Contains("li#mnu_deliver_consign (display:none)", output);
+        Assert.Contains("CALL sales.RawTrade.query [\"{\\\"process_status\\\":\\\"0\\\",\\\"bad_reason\\\":\\\"-1\\\"}\",null]", output);
+        Assert.Contains("ALERT 请选择订单", output);
+        Assert.Contains("CALL sales.RawTrade.subOrderAdapter [1,\"TB81\"]", output);
+        Assert.Contains("span#cs_remark \"r1\"", output);
+        Assert.Contains("CALL sales.RawTrade.deliverSome [\"[81]\"]\nOPEN ErrorListWindow", output);
+        Assert.Contains("ALERT 请指定支付时间条件", output);
+        Assert.Contains("CALL sales.RawTrade.getTradeCount [\"{\\\"process_status\\\":\\\"70\\\",\\\"bad_reason\\\":\\\"-1\\\",\\\"pay_time_from\\\":\\\"2026-12-01\\\",\\\"trade_status\\\":\\\"50,60,70\\\"}\"]\nCONFIRM 此次操作预计涉及12单,确认执行? -> no", output);
+        Assert.DoesNotContain("batchDeliverConsign", output);
+        Assert.Contains("OPEN SysBatchOperateResultWindow modal\nCALL sales.SysBatchOperate.query [1]", output);
+        Assert.Contains("OPEN SysBatchOperateResultDetailWindow modal\nCALL sales.SysBatchOperate.detailQuery [1,-1]", output);
+    }
+
+    [Fact]
+    public void PaymentsAreSettledWithinTheAmountStillToVerifyAndNeedASellerAccount()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.Payment.query': [{'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'version_id': 3, 'flag_id': 2}],
+            'sales.Payment.get': {'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'verify_amount': 40, 'version_id': 3,
+              'account_id': 0, 'pay_account': 'buyer@x', 'account_bank': '', 'account_name': 'B', 'buyer_nick': 'b1', 'remark': ''}}}"),
+            "open SalesPaymentMgrWindow", "check #payment_list>tr[rec_id=91]", "click #payment_list>tr[rec_id=91]", "dump #slaes_payment_flag", "click #btn_refund",
+            "click #btn_receive", "dump #verify_info", "click #btn_pay", "set #account_id 6", "set [field=pay_amount] 70", "click #btn_pay",
+            "set [field=pay_amount] 50", "click #btn_pay", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL sales.Payment.log [91]", output);
+        Assert.Contains("option[value=2] {checked} \"红色\"", output);
+        // A receipt can't be refunded.
+        Assert.Contains("ALERT 此收付单是收款单", output);
+        Assert.Contains("span[field=wait_verify] \"60.0\"", output);
+        Assert.Contains("ALERT 卖家账户为默认时，无法进行保存或者结算，请选择卖家账户", output);
+        Assert.Contains("ALERT 核销金额不可超过待核销金额", output);
+        Assert.Contains("CALL sales.Payment.pay [91,1,\"50\",3,6,\"buyer@x\",\"\",\"B\"]\nCLOSE SalesPaymentEditWindow 1\nCALL sales.Payment.batchQuery [\"[91]\"]", output);
+    }
+
+    [Fact]
+    public void BatchPaymentsSendOnlyRowsWithAnAmountAndListTheFailures()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.Payment.batchQuery': [{'rec_id': 91, 'payment_no': 'SK91', 'account_id': 6, 'pay_amount': 0, 'version_id': 3},
+              {'rec_id': 92, 'payment_no': 'SK92', 'account_id': 6, 'pay_amount': 0, 'version_id': 4}],
+            'sales.Payment.batchPay': [{'order_id': 92, 'order_no': 'SK92', 'error': 'no balance'}]}}"),
+            "open SalesPaymentSelectWindow [91,92]", "click #btn_confirm", "set #payment_list>tr[rec_id=92]>td>[field=pay_amount] 30", "click #btn_confirm", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请填写核销金额(核销金额不能全部为0)", output);
+        Assert.Contains("CALL sales.Payment.batchPay [\"[{\\\"account_id\\\":6,\\\"payment_id\\\":92,\\\"version_id\\\":4,\\\"verify_amount\\\":30.0,\\\"pay_account\\\":\\\"\\\",\\\"account_name\\\":\\\"\\\",\\\"account_bank\\\":\\\"\\\"}]\",1]\nOPEN ErrorListWindow", output);
+    }
 }
