@@ -177,4 +177,124 @@ public class JitSalesTests
         Assert.Contains("CALL sales.jit.JitApiGoods.updateSynRule [\"[31]\",\"{\\\"stock_syn_warehouses\\\":\\\"1\\\",\\\"stock_syn_min\\\":\\\"5\\\",\\\"stock_syn_max\\\":\\\"0\\\",\\\"stock_syn_mask\\\":524295}\"]\nALERT 设置成功！", output);
         Assert.Contains("CALL sales.jit.JitApiGoods.restoreSynRule [\"[31,32]\"]", output);
     }
+
+    [Fact]
+    public void InvalidGoodsAreMatchedToASpecAndOnlyWaitingRawPicksAreDelivered()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitPo.getInvalidGoodsCount': [{'json_value': '2'}],
+            'sales.jit.JitPo.queryInvalidGoods': [{'rec_id': 3, 'spec_no': 'X3', 'match_status': 1}], 'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5'}],
+            'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5'}], 'sales.jit.JitPo.deliveryJitPickOrder': [],
+            'sales.jit.JitPo.queryRawJitOrderList': [{'rec_id': 7, 'tid': 'RT7', 'status': 20}, {'rec_id': 8, 'tid': 'RT8', 'status': 10}]}}"),
+            "open JitPoQueryWindow", "click #btn_invalid_goods", "check #invalidgoods_list>tr[rec_id=3]", "click #invalidgoods_list>tr[rec_id=3]",
+            "click #btn_match_spec", "check #goods_list>tr[rec_id=5]", "dblclick #goods_list>tr[rec_id=5]", "close", "click #btn_raw_order_query",
+            "check #raw_order_list>tr[rec_id=7]", "click #mnu_deliver", "close", "open RawJitOrderWindow", "check #raw_order_list>tr[rec_id=8]",
+            "click #raw_order_list>tr[rec_id=8]", "click #mnu_deliver", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL sales.jit.JitPo.getRawPicksByInvalidGoods [\"X3\"]", output);
+        Assert.Contains("CLOSE GoodsSpecSelectWindow 1\nCALL sales.jit.JitPo.manualGoodsMatch [\"[3]\",5,1]\nALERT 关联成功", output);
+        // Closing the invalid goods rereads the badge.
+        Assert.Contains("CLOSE JitPickInvalidGoodsWindow 2\nCALL sales.jit.JitPo.getInvalidGoodsCount []", output);
+        // Raw picks open on the waiting ones (10); a delivered one can't be delivered again.
+        Assert.Contains("CALL sales.jit.JitPo.queryRawJitOrderList [\"{\\\"status\\\":\\\"10\\\"}\"]", output);
+        Assert.Contains("ALERT 原始拣货单必须为待递交状态", output);
+        Assert.Contains("CALL sales.jit.JitPo.getRawJitOrderDetailList [\"RT8\"]", output);
+        Assert.Contains("CALL sales.jit.JitPo.deliveryJitPickOrder [\"[8]\"]\nALERT 递交成功！", output);
+    }
+
+    [Fact]
+    public void PickDeliveryInfoNeedsWaybillAndDatesAndPicksAreRelatedToAnotherPick()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitPo.getInvalidGoodsCount': [{'json_value': '0'}],
+            'sales.jit.JitPo.queryOrderList [`{\\`shop_id\\`:0}`]': [{'rec_id': 8, 'status': 20, 'warehouse_id': 3, 'warehouse_type': 1, 'receive_warehouse_id': 4, 'src_tids': '', 'jit_stockin_no': '', 'po_no_list': 'PO3'}],
+            'sales.jit.JitPo.queryOrderList': [{'rec_id': 9, 'pick_no': 'JP9', 'jit_stockin_no': ''}],
+            'sales.jit.JitPo.getSalesJitOrderById': {'pick_no': 'JP8', 'status': 20, 'logistics_id': 5, 'logistics_no': '', 'esti_consign_time': '2026-12-15'},
+            'sales.jit.JitPo.isGetLogisticsFromVip': [{'json_value': 'false'}]}}"),
+            "open JitPoQueryWindow", "click #pick_show>.flat_bar>#btn_search", "check #pick_list>tr[rec_id=8]", "click #mnu_delivery_new", "click #btn_save",
+            "set [field=logistics_no] SF1", "set [field=esti_arrive_time] 2026-12-18", "click #btn_save", "check #pick_list>tr[rec_id=8]", "click #mnu_order_relation",
+            "click #btn_ok", "check #jit_pick_list>tr[rec_id=9]", "click #jit_pick_list>tr[rec_id=9]", "click #btn_ok", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("OPEN JitDeliveryEditWindow modal\nCALL sales.jit.JitPo.getSalesJitOrderById [8]\nCALL sales.jit.JitPo.isGetLogisticsFromVip [5]", output);
+        Assert.Contains("ALERT 请填写运单号；预计到货时间不能为空；", output);
+        Assert.Contains("CALL sales.jit.JitPo.saveOrderDeliveryInfo [\"{\\\"logistics_id\\\":5,\\\"logistics_no\\\":\\\"SF1\\\",\\\"logistics_mobile\\\":\\\"\\\",\\\"esti_consign_time\\\":\\\"2026-12-15\\\",\\\"esti_arrive_time\\\":\\\"2026-12-18\\\",\\\"logistics_mode\\\":1,\\\"stockout_remark\\\":\\\"\\\",\\\"rec_id\\\":8}\"]\nALERT 保存成功！\nCLOSE JitDeliveryEditWindow 1", output);
+        // A checked pick of a JITX warehouse (type 1) is related among checked and later picks of its warehouse.
+        Assert.Contains("CALL sales.jit.JitPo.queryOrderList [\"{\\\"status\\\":\\\"20,30\\\",\\\"warehouse_id\\\":3,\\\"relation_main_id\\\":0,\\\"receive_warehouse_id\\\":4,\\\"exclude_rec_id\\\":8}\"]", output);
+        Assert.Contains("ALERT 请选择拣货单", output);
+        Assert.Contains("CALL sales.jit.JitPo.getOrderDetailList [9]", output);
+        Assert.Contains("CLOSE JitOrderSelectWindow 1\nCALL sales.jit.JitPo.relationOrderNo [8,9]\nALERT 关联成功!", output);
+    }
+
+    [Fact]
+    public void RealTimeOrdersAreArchivedAndArchivedPicksOrdersAndRefundsAreBroughtBack()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitPo.queryJitTrade': [{'rec_id': 61, 'cooperation_no': 'C1', 'spec_no': 'S1'}],
+            'sales.jit.HisJitPo.batchJitInstantOrderFile': [{'order_id': 61, 'order_no': 'C1 -- S1', 'error': 'open'}],
+            'sales.jit.HisJitPo.queryHisOrderList': [{'rec_id': 8, 'pick_no': 'JP8', 'src_tids': 'T8'}], 'sales.jit.HisJitPo.queryHisRawJitOrderList': [{'rec_id': 2, 'tid': 'RT2'}],
+            'sales.jit.HisJitPo.queryHisJitTrade': [{'rec_id': 62, 'cooperation_no': 'C2'}], 'sales.jit.HisJitPo.queryRefundList': [{'rec_id': 5, 'jit_refund_no': 'R5'}]}}"),
+            "open JitTradeQueryWindow", "click #mnu_file", "check #jit_trade_list>tr[rec_id=61]", "click #jit_trade_list>tr[rec_id=61]", "click #mnu_file",
+            "open JitPoQueryHistoryWindow", "click #btn_search", "check #pick_list>tr[rec_id=8]", "click #pick_list>tr[rec_id=8]",
+            "click #pick_bottom_tabs>.strip>[panel=raw_pick]", "click #mnu_unfile", "click #btn_raw_order_query", "set [qp=status] 20",
+            "check #raw_order_list>tr[rec_id=2]", "click #raw_order_list>tr[rec_id=2]", "close",
+            "open JitTradeQueryHistoryWindow", "check #jit_trade_list>tr[rec_id=62]", "answer no", "click #mnu_file",
+            "open JitRefundMgrHistoryWindow", "click #mnu_unfile", "check #refund_list>tr[rec_id=5]", "click #refund_list>tr[rec_id=5]", "click #mnu_unfile", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择jit实时订单", output);
+        // Real-time orders show what they reserve as order type 60.
+        Assert.Contains("CALL wms.StockSpec.queryReserveByOrderId [61,60]", output);
+        Assert.Contains("CONFIRM 确定归档？ -> yes\nCALL sales.jit.HisJitPo.batchJitInstantOrderFile [\"[61]\"]\nOPEN ErrorListWindow", output);
+        Assert.Contains("CALL sales.jit.HisJitPo.getHisRawOrderList [\"T8\"]", output);
+        Assert.Contains("CALL sales.jit.HisJitPo.batchJitOrderUnFile [\"[8]\"]\nCALL sales.jit.HisJitPo.queryHisOrderList", output);
+        Assert.Contains("CALL sales.jit.HisJitPo.queryHisRawJitOrderList [\"{\\\"status\\\":\\\"20\\\"}\"]", output);
+        Assert.Contains("CALL sales.jit.HisJitPo.getHisRawJitOrderDetailList [\"RT2\"]", output);
+        Assert.Contains("CONFIRM 确定反归档？ -> no\n> open JitRefundMgrHistoryWindow", output);
+        Assert.Contains("ALERT 请选择jit退换单", output);
+        Assert.Contains("CALL sales.jit.HisJitPo.getRefundDetailByJitRefundNo [\"R5\"]", output);
+        Assert.Contains("CALL sales.jit.HisJitPo.batchJitRefundUnFile [\"[5]\"]\nALERT 反归档成功！", output);
+    }
+
+    [Fact]
+    public void ManualStockSyncListsEachGoodsOnceAndRefusesRowsWithoutANumber()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitApiGoods.getStockManualInfoAdapter [31]': {'rec_id': 31, 'spec_no': 'S1', 'manual_num': ''},
+            'sales.jit.JitApiGoods.getStockManualInfoAdapter [32]': {'rec_id': 32, 'spec_no': 'S2', 'manual_num': '5'},
+            'sales.jit.JitApiGoods.getStockApiGoods': [{'json_value': '{`31`:`7`,`32`:`9`}'}], 'sales.jit.JitApiGoods.updateManualStock': []}}"),
+            "open JitSynManualEditWindow [31,32,31]", "click #btn_get_api_stock", "dump #goods_list>tr[data-rec_id=32]", "click #btn_update",
+            "set #goods_list>tr[data-rec_id=31]>td>[field=manual_num] 3", "click #btn_update_inc", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL sales.jit.JitApiGoods.getStockManualInfoAdapter [31]"));
+        Assert.Contains("td[field=jit_leaving_num].readonly \"9\"", output);
+        Assert.Contains("ALERT 存在同步数量为空的行!", output);
+        Assert.Contains("CALL sales.jit.JitApiGoods.updateManualStock [\"{\\\"31\\\":3.0,\\\"32\\\":5.0}\",1]", output);
+    }
+
+    [Fact]
+    public void GoodsAndJitxWarehousesDownloadForTheChosenCooperationsShop()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitApiGoods.getCooperation': [{'rec_id': 9, 'cooperation_no': 'C9', 'shop_id': 2}],
+            'setting.Shop.getShopById': [{'id': 2, 'name': 'VIP'}]}}"),
+            "open JitApiGoodsWindow", "click #btn_download", "set #cooperation_id 9", "set [qp=begin_time] 2026-12-01 00:00:00", "click #btn_save",
+            "open JitCooperationDetailWindow", "click #btn_down_warehouse", "dump #div_begin_time", "set #cooperation_id 9", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.Shop.getShopById [2]", output);
+        Assert.Contains("CALL sales.jit.JitApiGoods.downloadApiGoods [\"{\\\"shop_id\\\":\\\"2\\\",\\\"begin_time\\\":\\\"2026-12-01 00:00:00\\\",", output);
+        Assert.Contains(",9]\nALERT 下载成功\nCLOSE JitGoodsDownloadWindow 1", output);
+        // The warehouse download has no time range.
+        Assert.Contains("div#div_begin_time (display:none)", output);
+        Assert.Contains("CALL sales.jit.JitApiGoods.downloadJitxWarehouse [", output);
+        Assert.Contains("CLOSE JitxWarehouseDownloadWindow 1\nALERT 下载仓库成功", output);
+    }
+
+    [Fact]
+    public void RefundDownloadNeedsAWarehouseAShopAndAStartBeforeAnEnd()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitRefund.queryRefundList': [{'rec_id': 5, 'jit_refund_no': 'R5'}]}}"),
+            "open JitRefundMgrWindow", "click #btn_download", "click #btn_download", "set [qp=warehouse_id] 1", "click #btn_download", "set [qp=shop_id] 2",
+            "set [qp=time_to] 2026-12-10 00:00:00", "click #btn_download", "set [qp=time_from] 2026-12-01 00:00:00", "set [field=refund_no] R9", "click #btn_download",
+            "click #btn_detail_export", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请输入仓库！", output);
+        Assert.Contains("ALERT 请选择店铺！", output);
+        Assert.Contains("ALERT 填写结束时间后，起始时间为必填!", output);
+        Assert.Contains("CLOSE JitRefundDownloadWindow 1\nCALL sales.jit.JitRefund.downloadRefundByJitNo [\"{\\\"shop_id\\\":2,\\\"warehouse_id\\\":1,\\\"jit_refund_no\\\":\\\"R9\\\",\\\"begin_time\\\":\\\"2026-12-01 00:00:00\\\",\\\"out_time_start\\\":\\\"2026-12-10 00:00:00\\\"}\"]\nALERT 下载成功", output);
+        Assert.Contains("OPEN JitRefundDetailWindow modal\nCALL sales.jit.JitRefund.queryDetail [\"{}\"]", output);
+    }
 }
