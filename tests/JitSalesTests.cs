@@ -297,4 +297,24 @@ public class JitSalesTests
         Assert.Contains("CLOSE JitRefundDownloadWindow 1\nCALL sales.jit.JitRefund.downloadRefundByJitNo [\"{\\\"shop_id\\\":2,\\\"warehouse_id\\\":1,\\\"jit_refund_no\\\":\\\"R9\\\",\\\"begin_time\\\":\\\"2026-12-01 00:00:00\\\",\\\"out_time_start\\\":\\\"2026-12-10 00:00:00\\\"}\"]\nALERT 下载成功", output);
         Assert.Contains("OPEN JitRefundDetailWindow modal\nCALL sales.jit.JitRefund.queryDetail [\"{}\"]", output);
     }
+
+    [Fact]
+    public void RefundAndPickPickersKeepTheCallersFiltersAndTakeTheRelationsMainPick()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitRefund.queryRefundList': [{'rec_id': 5, 'jit_refund_no': 'R5', 'status': 30}],
+            'sales.jit.JitPo.queryOrderList': [{'rec_id': 8, 'order_no': 'JP8', 'warehouse_id': 3, 'warehouse_name': 'W3', 'stockout_remark': 'r'}],
+            'wms.stockout.JitOrder.returnRelationMainOrder': [{'json_value': '{`rec_id`:7,`order_no`:`JP7`,`warehouse_id`:3,`warehouse_name`:`W3`,`stockout_remark`:`m`}'}],
+            'wms.stockout.JitOrder.returnRelationOrderStr': [{'json_value': '`JP7,JP8`'}]}}"),
+            "open JitRefundSelectWindow {\"status\":\"30\"}", "set [qp=jit_refund_no] R", "click #btn_search", "click #btn_ok", "check #refund_list>tr[rec_id=5]",
+            "click #refund_list>tr[rec_id=5]", "dblclick #refund_list>tr[rec_id=5]", "open JitPickOrderSelectWindow {}", "click #btn_ok",
+            "check #stockout_order_list>tr[rec_id=8]", "click #btn_ok", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // The caller's filter wins over the bar's.
+        Assert.Contains("CALL sales.jit.JitRefund.queryRefundList [\"{\\\"jit_refund_no\\\":\\\"R\\\",\\\"status\\\":\\\"30\\\"}\"]", output);
+        Assert.Contains("ALERT 请选择JIT退货单", output);
+        Assert.Contains("CALL sales.jit.JitRefund.getRefundDetailByJitRefundNo [\"R5\"]\n> dblclick #refund_list>tr[rec_id=5]\nCLOSE JitRefundSelectWindow", output);
+        Assert.Contains("CALL sales.jit.JitPo.queryOrderList [\"{\\\"status\\\":\\\"20,30\\\"}\"]", output);
+        Assert.Contains("ALERT 请选择拣货单", output);
+        Assert.Contains("CALL wms.stockout.JitOrder.returnRelationMainOrder [8]\nCALL wms.stockout.JitOrder.returnRelationOrderStr [7]\nCLOSE JitPickOrderSelectWindow", output);
+    }
 }
