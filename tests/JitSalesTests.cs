@@ -28,19 +28,24 @@ public class JitSalesTests
     [Fact]
     public void PickSplitMovesTheSplitNumbersToANewPickAndRefusesOverSplits()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitPo.getPick': {'order_no': 'JP8', 'goods_num': 5},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitPo.getInvalidGoodsCount': [{'json_value': '0'}],
+            'sales.jit.JitPo.queryOrderList': [{'rec_id': 8, 'status': 10, 'src_tids': '', 'goods_count': 5}, {'rec_id': 9, 'status': 10, 'src_tids': '', 'goods_count': 1}],
+            'sales.jit.JitPo.getPick': {'order_no': 'JP8', 'goods_num': 5},
             'sales.jit.JitPo.queryOrdersSplitAdapter': [{'rec_id': 21, 'spec_no': 'A1', 'num': 3, 'split_num': 0, 'left_num': 3, 'suite_id': 0},
               {'rec_id': 22, 'spec_no': 'B2', 'num': 2, 'split_num': 0, 'left_num': 2, 'suite_id': 4}]}}"),
-            "open PickSplitWindow 8", "click #btn_save", "click #btn_generate_new_trade", "set #main_goods_list>tr[rec_id=21]>td>[field=split_num] 4", "dump #error_tip",
+            "open JitPoQueryWindow", "click #pick_show>.flat_bar>#btn_search", "check #pick_list>tr[rec_id=9]", "click #mnu_split", "check #pick_list>tr[rec_id=8]", "click #mnu_split",
+            "click #btn_save", "click #btn_generate_new_trade", "set #main_goods_list>tr[rec_id=21]>td>[field=split_num] 4", "dump #error_tip",
             "set #main_goods_list>tr[rec_id=21]>td>[field=split_num] 3", "set #main_goods_list>tr[rec_id=22]>td>[field=split_num] 2", "click #btn_generate_new_trade",
             "set #main_goods_list>tr[rec_id=21]>td>[field=split_num] 1", "click #btn_generate_new_trade", "dump #new_info", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 订单中的货品数量小于2,不可拆分", output);
+        Assert.Contains("CALL sales.jit.JitPo.checkSplit [8]\nOPEN PickSplitWindow modal\nCALL sales.jit.JitPo.getPick [8]", output);
         Assert.Contains("ALERT 请拆分订单", output);
         Assert.Contains("ALERT 至少要拆出一件货品", output);
         Assert.Contains("span#error_tip \"拆分数量不能大于货品数量\"", output);
         Assert.Contains("ALERT 原订单至少要保留一件货品", output);
         Assert.Contains("span[field=goods_num] \"3\"", output);
-        Assert.Contains("CALL sales.jit.JitPo.manualSplit [8,\"[{\\\"rec_id\\\":21,\\\"num\\\":1.0,\\\"suite_id\\\":0},{\\\"rec_id\\\":22,\\\"num\\\":2.0,\\\"suite_id\\\":4}]\"]\nALERT 拆分成功\nCLOSE PickSplitWindow", output);
+        Assert.Contains("CALL sales.jit.JitPo.manualSplit [8,\"[{\\\"rec_id\\\":21,\\\"num\\\":1.0,\\\"suite_id\\\":0},{\\\"rec_id\\\":22,\\\"num\\\":2.0,\\\"suite_id\\\":4}]\"]\nALERT 拆分成功\nCLOSE PickSplitWindow 1\nCALL sales.jit.JitPo.queryOrderList", output);
     }
 
     [Fact]
