@@ -68,4 +68,68 @@ public class SalesBTradeQueryTests
         Assert.Contains("CALL sales.SysAsyncOperate.get [8,\"\"]\n> set #handle_status 2\nCALL sales.SysAsyncOperate.get [8,2]", output);
         Assert.Equal(2, HostRunner.Count(output, "CALL sales.SysAsyncOperate.query []"));
     }
+
+    [Fact]
+    public void OrderDetailsQueryBySuiteTypeCountOnRequestAndOpenOnlyPlatformGoods()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.TradeQuery.detailQuery': [{'rec_id': 3, 'trade_no': 'JY1', 'platform_id': 0}, {'rec_id': 4, 'trade_no': 'JY2', 'platform_id': 1}],
+            'sales.TradeQuery.detailTotalNumQuery': [{'json_value': '42'}], 'sales.TradeQuery.queryApiGoodsByDetailId': [{'json_value': '{`shop_id`: 2, `goods_id`: `G9`, `spec_id`: `S9`}'}]}}"),
+            "open TradeDetailWindow", "wait 200", "check #trade_list > tr[rec_id=4]", "click #mnu_open_api_goods_page", "check #trade_list > tr[rec_id=3]", "click #mnu_open_api_goods_page",
+            "click [qp=trade_label] option[value=-1]", "click [qp=trade_label] option[value=2]", "click #btn_search",
+            "check [qp=by_suite_type_statistics]", "click #btn_search", "click #detail_total_click", "dump #detail_total_info", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeQuery.detailQuery [\"{\\\"shop_id\\\":\\\"0\\\",\\\"pt_from\\\":\\\"0000-00-00 00:00:00\\\",\\\"pt_to\\\":\\\"0000-00-00 00:00:00\\\",\\\"by_suite_type_statistics\\\":\\\"0\\\"}\"]", output);
+        Assert.Contains("> click #mnu_open_api_goods_page\nALERT 请选择线上平台货品", output);
+        Assert.Contains("CALL sales.TradeQuery.queryApiGoodsByDetailId [4]\nCALL setting.Shop.getBrief [2]", output);
+        Assert.Contains("\\\"trade_label\\\":\\\"2\\\",\\\"by_suite_type_statistics\\\":\\\"0\\\",\\\"contain_no_trade_label\\\":true}\"]", output);
+        Assert.Contains("CALL sales.TradeQuery.detailQueryBySuiteType [\"{\\\"shop_id\\\":\\\"0\\\",\\\"pt_from\\\":\\\"0000-00-00 00:00:00\\\",\\\"pt_to\\\":\\\"0000-00-00 00:00:00\\\",\\\"trade_label\\\":\\\"2\\\",\\\"contain_no_trade_label\\\":true}\"]", output);
+        Assert.Contains("CALL sales.TradeQuery.detailTotalNumQuery", output);
+        Assert.Contains("span#detail_total_num \"42\"", output);
+    }
+
+    const string Intel = @"{'calls': {'setting.Shop.list': [{'id': 1, 'name': '店A'}], 'setting.Flag.list': [{'id': 6, 'name': '加急'}], 'setting.strategy.GiftRule.getRuleSetList': [{'id': 8, 'name': '集8'}],
+        'sales.TradeQuery.queryOrdersSplitAdapter': [{'rec_id': 61, 'spec_no': 'A1', 'num': 2}, {'rec_id': 62, 'spec_no': 'B1', 'num': 1}], 'setting.OperationReason.queryByClass': [{'id': 4, 'name': '缺货'}]}}";
+
+    [Fact]
+    public void GiftRecomputeNeedsShopLabelFlagAndARecentPayTime()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Intel), "open TradeIntelProcessWindow", "click #btn_search", "set [qp=shop_id] 1",
+            "click #btn_search", "click [qp=trade_label] option[value=3]", "click #btn_search", "set [qp=flag_id] 6",
+            "set [qp=pt_from] 2020-01-01 00:00:00", "click #sales_check_btn_recompute_gift", "set [qp=pt_from] ", "click #btn_search",
+            "set [qp=pt_from] " + System.DateTime.Today.ToString("yyyy-MM-dd") + " 00:00:00", "click #btn_search",
+            "click #sales_check_btn_recompute_gift", "click #btn_ok", "click #sales_check_btn_recompute_gift_topn", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_search\nALERT 请选择店铺", output);
+        Assert.Contains("> click #btn_search\nALERT 请选择订单标签", output);
+        Assert.Contains("> click #btn_search\nALERT 请选择订单标记", output);
+        Assert.Contains("ALERT 仅能查询近七天的异常记录，开始时间不能早于", output);
+        Assert.Contains("> click #btn_search\nALERT 请选择支付时间", output);
+        Assert.Contains("CALL sales.TradeQuery.query [\"30\",\"{\\\"shop_id\\\":\\\"1\\\",\\\"trade_label\\\":\\\"3\\\",\\\"flag_id\\\":\\\"6\\\"", output);
+        Assert.Contains("CLOSE TextInputWindow 1\nCALL sales.TradeEdit.asyncRemoveGift [1,0,1,0,\"30\",\"{\\\"shop_id\\\":\\\"1\\\",\\\"trade_label\\\":\\\"3\\\",\\\"flag_id\\\":\\\"6\\\"", output);
+        Assert.Contains("CALL setting.SysSetting.get [\"gift_topn_rule_set\"]\nCALL sales.TradeEdit.asyncRemoveGift [3,16,3,0,\"30\"", output);
+    }
+
+    [Fact]
+    public void SplitRevertRefusesNoneAndTooManyAndSendsTheNumbers()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Intel), "open TradeSplitRevertWindow 9", "click #btn_save",
+            "set \"#goods_list > tr[rec_id=61] [field=split_num]\" 3", "click #btn_save",
+            "set \"#goods_list > tr[rec_id=61] [field=split_num]\" 1", "set \"#goods_list > tr[rec_id=62] [field=split_num]\" 1", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeQuery.queryOrdersSplitAdapter [9]\n> click #btn_save\nALERT 请填写拆分数量", output);
+        Assert.Contains("ALERT 拆分超量", output);
+        Assert.Contains("CALL sales.TradeEdit.splitRevertPart [9,\"[{\\\"rec_id\\\":61,\\\"num\\\":1},{\\\"rec_id\\\":62,\\\"num\\\":1}]\"]", output);
+    }
+
+    [Fact]
+    public void BatchRevertOfStockOutsNeedsAReasonAndReleasesStockOnlyToPreOrders()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Intel),
+            "open TradeBatchOperateMainWindow {\"TradeCount\":3,\"Type\":\"btn_batch_revert_stockout\",\"QueryParams\":{\"shop_id\":1},\"idList\":[\"7\",\"8\"]}",
+            "click #btn_operate", "set #sel_item 4", "set #revert_to_type 30", "dump #release_stock", "click #release_stock", "click #btn_operate", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CONFIRM 确定要批量操作当前订单？ -> yes\nALERT 请选择原因", output);
+        Assert.Contains("#release_stock[style=display:none] = false (display:block)", output);
+        Assert.Contains("CALL sales.TradeEdit.batchOperateTrade [\"{\\\"reason_id\\\":4,\\\"revert_to_type\\\":30,\\\"is_release_reserve\\\":true,\\\"type\\\":19}\",\"{\\\"shop_id\\\":1}\",3,1,null,\"[\\\"7\\\",\\\"8\\\"]\"]\nALERT 开始批量操作订单", output);
+    }
 }
