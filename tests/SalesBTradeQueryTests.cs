@@ -132,4 +132,23 @@ public class SalesBTradeQueryTests
         Assert.Contains("#release_stock[style=display:none] = false (display:block)", output);
         Assert.Contains("CALL sales.TradeEdit.batchOperateTrade [\"{\\\"reason_id\\\":4,\\\"revert_to_type\\\":30,\\\"is_release_reserve\\\":true,\\\"type\\\":19}\",\"{\\\"shop_id\\\":1}\",3,1,null,\"[\\\"7\\\",\\\"8\\\"]\"]\nALERT 开始批量操作订单", output);
     }
+
+    [Fact]
+    public void OrderPickerRefusesNoneAndSeveralAndShowsAnOrdersInfoByTab()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'},
+            'sales.TradeQuery.query': [{'rec_id': 5, 'trade_no': 'JY5', 'shop_id': 1, 'warehouse_id': 2}, {'rec_id': 6, 'trade_no': 'JY6', 'shop_id': 1, 'warehouse_id': 2}],
+            'sales.TradeQuery.get': {'trade_id': 5, 'trade_no': 'JY5', 'buyer_nick': 'a**', 'receiver_name': '张', 'receiver_mobile': '138', 'receiver_address': 'x', 'receiver_telno': '', 'warehouse_id': 2}}}"),
+            "open TradeSelectWindow {\"Status\":30}", "click #btn_ok", "check #trade_list > tr[rec_id=5]",
+            "click #trade_info", "dump [field=buyer_nick]", "click #bottom_tabs .strip > [panel=trade_log]", "close", "click #btn_ok",
+            "open TradeSelectWindow {\"Status\":30}", "check #trade_list > tr[rec_id=5]", "check #trade_list > tr[rec_id=6]", "click #btn_ok", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeQuery.query [\"30\",\"{\\\"shop_id\\\":\\\"0\\\",\\\"warehouse_id\\\":\\\"0\\\",\\\"trade_status\\\":\\\"30\\\",\\\"invoice_id\\\":\\\"-1\\\"}\"]", output);
+        Assert.Contains("> click #btn_ok\nALERT 请选择订单", output);
+        Assert.Contains("ALERT 不支持多选单据！", output);
+        Assert.Contains("CALL sales.TradeQuery.get [5]\nCALL sales.TradeQuery.getTradeOrders [5]", output);
+        Assert.Contains("#buyer_nick[field=buyer_nick][readonly][fuzzy=true] = a**", output);
+        Assert.Contains("CALL sales.TradeQuery.getLog [5]", output);
+        Assert.Contains("CALL setting.SysSetting.get [\"oa_task_sales_trade_amount\"]\nCLOSE TradeSelectWindow", output);
+    }
 }
