@@ -4,6 +4,7 @@ namespace LorreZo.Control {
     using Htmlayout;
     using LorreZo.Model;
     using CommonUtil;
+    using JSON = fastJSON.JSON;
     using LorreZo.Service;
 
     [Window(Title = "批量导出物流追踪数据", View = "statistic/sta_send/export_sales_logistics_trace_records.html", Style = Style.WS_CAPTION | Style.WS_THICKFRAME, Width = 1124, Height = 700)]
@@ -50,7 +51,7 @@ namespace LorreZo.Control {
             // The filter bar is read before the dialog, so the current filters are combined with
             // the imported numbers.
             Dictionary<string, object> param = this.ToQueryParam(".flat_bar", "[qp]");
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, excelParam) == (int)DialogResult.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, excelParam) == IDOK)
             {
                 // The tracking numbers go as one JSON array string; at most 1000 rows of up to 39
                 // characters are accepted by the import dialog.

@@ -68,7 +68,7 @@ namespace LorreZo.Control
                 chosenElement = Q("#goods_sell_list > tr:not(.header)");
                 if (chosenElement!=null)
                 {
-                    chosenElement.SetState(ElementState.STATE_CHECKED, ElementState.None, true);
+                    chosenElement.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                 }
             }
             

@@ -85,7 +85,7 @@ namespace LorreZo.Control
         [Click("#btn_add")]
         void ClickAddBtn()
         {
-            var data = ToQueryParam(".cmdbar", "[qp]");
+            var data = this.ToQueryParam(".cmdbar", "[qp]");
             DB.Call("statistic.OverdueOrderWarning.addLogisticsSetting", data, linkId, pageType);
             Alert("添加成功");
             Q("#shop_list").DbBind("statistic.OverdueOrderWarning.queryLogisticsSetting", linkId, pageType);

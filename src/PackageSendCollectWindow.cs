@@ -103,7 +103,7 @@ namespace LorreZo.Control
 
 			param.Add("warehouse_idcheck", warehouseId);
 
-			DoModal<PackagerCollectDetailWindow, Dictionary<string, object>>(param);
+			DoModal<PackagerCollectDetailWindow, Dictionary<string, object>>(null, param);
 		}
 	}
 }

@@ -8,6 +8,7 @@ using System.Drawing;
 using fastJSON;
 using LorreZo.Service;
 using CommonUtil;
+using JSON = fastJSON.JSON;
 using Htmlayout;
 
 namespace LorreZo.Control
@@ -330,7 +331,7 @@ namespace LorreZo.Control
                     Buttons = new CommonUtil.TupleList{
                         {"Intercept_set_info","设置中通物流拦截信息"},
                 },
-                    Click = (self, btn) => InterceptHandle(self, btn),
+                    Click = new Action<Window, string>((self, btn) => InterceptHandle(self, btn)),
                     Head = new CommonUtil.TupleList { { "order_no", "物流单号" }, { "error", "拦截结果" } },
                     Rows = rs,
                     RowTemplate = "#error_list_temp"
@@ -342,7 +343,7 @@ namespace LorreZo.Control
         private void InterceptHandle(Window self, string btnId)
         {
             // Only opens the settings dialog. Its result is not used to retry the interception.
-            if (DoModal<InsaleRefundInterceptAppKeyWindow, object>(null, new object()) != 1) { return; };
+            if (DoModal(className: "InsaleRefundInterceptAppKeyWindow", initParams: new object()) != 1) { return; };
         }
         //物流追踪----物流发件人后四位获取轨迹
         [Command("#mnu_get_logistics_trace_by_sender")]

@@ -40,7 +40,7 @@ namespace LorreZo.Control
             // query over the chosen range can be slow.
             using (DB.Protect(true, 180000))
             {
-                Dictionary<String, object> queryParams = ToQueryParam(".flat_bar", "[qp]");
+                Dictionary<String, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 Q("#discount_list").DbPageBind("statistic.StatSalesStatistic.statDiscount", queryParams);
             }
         }

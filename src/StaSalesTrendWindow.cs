@@ -17,10 +17,10 @@ namespace LorreZo.Control
         {
             // The custom spec and count column names are added to the fixed headers for every
             // query bind.
-            specCustHeaders = this.LoadCustomPropName(CustomAttrType.SPEC_PROP, string.Empty, ".spec_prop", string.Empty, true);
-            specCustHeaders.Append(this.LoadCustomCountName(".sell_count", false, true));
+            specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, string.Empty, ".spec_prop", string.Empty, true);
+            specCustHeaders.Append(ControlUtils.LoadCustomCountName(this, ".sell_count", false, true));
             //加载完，上次设置上次退出时的状态
-            var cfgRow = LDB.Cfg.Get<bool>("purchaseday_goodspic_show", false);
+            var cfgRow = LDB.Cfg.Get("purchaseday_goodspic_show", false);
 
             // The stored flag defaults to false, so product pictures are hidden until the user
             // turns them on.
@@ -49,7 +49,7 @@ namespace LorreZo.Control
             param.Add("spec_id", tr_spec_id);
 
             //重新加载网页
-            AxCtrl("#web1").Navigate(ControlUtils.GetInternalUrl("/stat/change/day30", param, true));
+            ((dynamic)AxCtrl("#web1")).Navigate(ControlUtils.GetInternalUrl("/stat/change/day30", param, true));
         }
 
         [HTML.DblClickTR("#sta_sales_trend_list > tr:not(.header)")]
@@ -73,7 +73,7 @@ namespace LorreZo.Control
             param.Add("spec_id", tr_spec_id);
 
             //重新加载网页
-            AxCtrl("#web1").Navigate(ControlUtils.GetInternalUrl("/stat/change/day30", param, true));
+            ((dynamic)AxCtrl("#web1")).Navigate(ControlUtils.GetInternalUrl("/stat/change/day30", param, true));
         }
 
         protected override void OnUnload()
@@ -328,7 +328,7 @@ namespace LorreZo.Control
                     specInfo = specInfo
                 };
 
-                var result = this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, orderParams);
+                var result = this.DoModal(className: "PurchaseOrderNewWindow", initParams: orderParams);
             }
         }
 
@@ -395,7 +395,7 @@ namespace LorreZo.Control
                     specInfo = specInfo
                 };
 
-                var result = this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, orderParams);
+                var result = this.DoModal(className: "PurchaseOrderNewWindow", initParams: orderParams);
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
+using CommonUtil;
 using LorreZo.Service;
 using LorreZo.Model;
 

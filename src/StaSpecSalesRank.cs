@@ -95,12 +95,12 @@ namespace LorreZo.Control
                 // The hidden temp_goods_label field holds the "no label" choice, so the option's
                 // checked state and the caption text are rebuilt from it before the query is read.
                 if (Q("[qp='temp_goods_label']").GetValue().ToInteger() == 1) {
-                    Q("[qp='goods_label'] option[value='0']").SetState(ElementState.STATE_CHECKED, ElementState.None, true);
+                    Q("[qp='goods_label'] option[value='0']").SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                     if (goodsLabelLen == 0) {
                         goodsLabelElement.SetText("无", true);
                     }
                 } else {
-                    Q("[qp='goods_label'] option[value='0']").SetState(ElementState.None, ElementState.STATE_CHECKED, true);
+                    Q("[qp='goods_label'] option[value='0']").SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED, true);
                     if (goodsLabelLen > 0) {
                         // Removes the "无," prefix so the caption no longer lists the "no label"
                         // choice once that option is cleared.
@@ -173,7 +173,7 @@ namespace LorreZo.Control
                 selTR = Q("#spec_sales_rank_list > tr:not(.header)");
                 if (selTR != null)
                 {
-                    selTR.SetState(ElementState.STATE_CHECKED, ElementState.None, true);
+                    selTR.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                 }
             }
             addCharts(selTR);

@@ -295,7 +295,7 @@ namespace LorreZo.Control
             }
             int providerId = firstRow.GetData("provider_id", 0);
             int warehouseId = firstRow.GetData("warehouse_id", 0);
-            RowSet purchaseErrorData = new RowSet();
+            RowSet purchaseErrorData = new RowSet(0, new string[0]);
             switch (type)
             {
                 case 1:
@@ -685,7 +685,7 @@ namespace LorreZo.Control
                 // Pre-allocation is offered only in types 1 and 2.
                 return;
             }
-            DoModal<PrePurchaseOrderWindow, PrePurchaseOrderParams>(null, prePurchaseParams);
+            DoModal(className: "PrePurchaseOrderWindow", initParams: prePurchaseParams);
         }
 
         [MouseClick("#opt_all_pre_purchase")]
@@ -736,7 +736,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            DoModal<PrePurchaseOrderWindow, PrePurchaseOrderParams>(null, prePurchaseParams);
+            DoModal(className: "PrePurchaseOrderWindow", initParams: prePurchaseParams);
         }
 
         [Command("#mun_open_page")]

@@ -19,7 +19,7 @@ namespace LorreZo.Control {
 			end += " 23:59:59";
 			Q("#anchor_start_date").SetValue(start).SetAttr("defval", start);
 			Q("#anchor_end_date").SetValue(end).SetAttr("defval", end);
-			DateTime refreshTime = ModelUtils.FromZalnozaTimestamp(DB.Cfg.Get("refresh_statsales_per_anchor_date"));
+			DateTime refreshTime = ModelUtils.FromZalnozaTimestamp(DB.Cfg.Get("refresh_statsales_per_anchor_date", 0));
 			Q("#span_time").SetValue(refreshTime.ToString("yyyy-MM-dd HH:mm:ss"));
 			goodsType = LDB.Cfg.Get("statSales_anchor_performance_query_type_config",1);
 			Q("#btn_query_type").SetText(Q(String.Format("#opt_query_mode>option[mode={0}]", goodsType)).GetText());
@@ -136,7 +136,7 @@ namespace LorreZo.Control {
 
 		[Click("#btn_search")]
 		private void OnClickSearch() {
-            var queryParams = ToQueryParam(".flat_bar","[qp]");
+            var queryParams = this.ToQueryParam(".flat_bar","[qp]");
             queryParams["type"] = goodsType;
             
             using (DB.Protect(true, 300000)) {

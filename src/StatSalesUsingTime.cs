@@ -4,7 +4,7 @@ using Htmlayout;
 using CommonUtil;
 using Row = LorreZo.Model.Row;
 using DB = LorreZo.Model.DB;
-using Cfg = LorreZo.Model.LDB.Cfg;
+using static LorreZo.Model.LDB;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -56,7 +56,7 @@ namespace LorreZo.Control
             Dictionary<String, object> param = this.ToQueryParam(".flat_bar", "[qp]");
             type = param["type"].ToInteger();
             ChooseTable();
-            using(DB.Protect())
+            using(DB.Protect(true, 180000))
             {
                 if (Q("#table_chart").BoolValue)
                 {

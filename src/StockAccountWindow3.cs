@@ -317,14 +317,14 @@ namespace LorreZo.Control{
             }
             if(currRow == null) {return;}
 
-            var wp = new StockChangeParams() {
+            var wp = new {
                 SpecId = currRow.GetData("spec_id", 0),
                 Defect = currRow.GetData("defect", false),
                 WarehouseId = currRow.GetData("warehouse_id", 0),
                 startDay = Q("#start_day").DateValue.Value,
                 endDay = Q("#end_day").DateValue.Value
             };
-            DoModal<StockChangeWindow, StockChangeParams>(null, wp);
+            DoModal(className: "StockChangeWindow", initParams: wp);
         }
 
         /// <summary>

@@ -46,7 +46,7 @@ namespace LorreZo.Control
 
             Q("#btn_query_type").SetText(Q(string.Format("#opt_query_mode>option[mode={0}]", type)).GetText());
             // Deferred so the first search runs after the window has finished loading.
-            Window.SetTimeout(() => OnClickSearch());
+            Window.SetTimeout(() => OnClickSearch(), 10);
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace LorreZo.Control
                 MaxRowCount = 3000,
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(modelParam) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, modelParam) == 1)
             {
                     Dictionary<string, object> QP = this.ToQueryParam(".flat_bar", "[qp]");
                     QP.Add("group_type", type);

@@ -771,7 +771,7 @@ namespace LorreZo.Control
             Dictionary<string, object> param = new Dictionary<string, object>();
             param["type"] = 2; //订单类型
             param["tradeIds"] = tradeIds;
-            this.DoModal<MsgSendWindow, Dictionary<string, object>>(null, param);
+            this.DoModal(className: "MsgSendWindow", initParams: param);
         }
 
         /// <summary>

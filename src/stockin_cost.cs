@@ -42,13 +42,13 @@ namespace LorreZo.Control
                 OnClickStockOrderType(Q("#src_order_type"));
                 OnClickSearch();
                 Q("[qp='stockin_no']").SetState(ElementState.STATE_FOCUS, 0, true);
-            });          
+            }, 10);          
         }
 
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 var QP = this.ToQueryParam(".flat_bar", "[qp]");
                 // Reason filtering is allowed only with other stock-in (20); otherwise the search
@@ -155,7 +155,7 @@ namespace LorreZo.Control
                 OrderId = stockinId
             };
 
-            if (DoModal<NoteEditWindow, NoteEditParams>(param) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
             {
                 // Updates the row's note count in place so it matches without a full reload.
                 Q(string.Format("#stockin_order_list > tr[rec_id={0}]", stockinId)).SetData("note_count", param.NoteCount, true);
@@ -179,7 +179,7 @@ namespace LorreZo.Control
                 NoteRecId = rec.RecId(),
                 Message = rec.Field("message").Text,
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(param) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -188,7 +188,7 @@ namespace LorreZo.Control
         [Click("#btn_export")]
         void OnClickExport()
         {
-            DoModal<ExportStockinCostDetailWindow, int>(0);
+            DoModal<ExportStockinCostDetailWindow, int>(null, 0);
         }
     }
 

@@ -16,3 +16,13 @@ namespace Htmlayout
         public const string EDIT = "input";
     }
 }
+
+namespace Htmlayout
+{
+    /// <summary>Parts of a statistics view that a table/chart switch shows or hides.</summary>
+    public static class C
+    {
+        /// <summary>The panel that holds the chart page.</summary>
+        public const string Body = "#chart_body";
+    }
+}

@@ -1,4 +1,5 @@
 using Htmlayout;
+using CommonUtil;
 using System.Linq;
 using LorreZo.Model;
 using LorreZo.Service;
@@ -40,7 +41,7 @@ namespace LorreZo {
             [Click("#btn_search")]
             void OnClickSearch()
             {
-                var param = ToQueryParam(".flat_bar", "[qp]");
+                var param = this.ToQueryParam(".flat_bar", "[qp]");
                 Q("#charge_list").DbPageBind("system.Service.chargeRecord", param);
                 // Shows the empty-list prompt when no data row exists, and hides it otherwise.
                 closeAndShowPromptText();

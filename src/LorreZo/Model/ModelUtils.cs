@@ -8,6 +8,7 @@ namespace LorreZo.Model
     {
         public static string ZeroAmount;
         public static string ZeroNum;
+        public const string DateFormat = "yyyy-MM-dd";
 
         /// <summary>
         /// Rights are cached for the process; pass useCache false to read again from the database.
