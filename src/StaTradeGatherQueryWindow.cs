@@ -82,7 +82,7 @@ namespace LorreZo.Control
 
                     break;
                 case 4:
-                    Q("#tradegoods_gather").SetAttr("row_template", "#trade_grather_by_goods_shop > tr", true);
+                    Q("#tradegoods_gather").SetAttr("row_template", "#trade_gather_by_goods_shop > tr", true);
                     Q("#tradegoods_gather").Append(byGoodsShop, true);
                     Q("#tradegoods_gather").Xcall("attach", "statistic.StaTradeGatherLack.getTradeGatherInfoByGoodsShop");
 
@@ -90,7 +90,7 @@ namespace LorreZo.Control
                 default:
                     Q("#tradegoods_gather").SetAttr("row_template", "#trade_gather_by_spec > tr", true);
                     Q("#tradegoods_gather").Append(bySpec, true);
-                    Q("#tradegoods_gather").Xcall("attach", "statistic.statistic.StaTradeGatherLack.getTradeGatherInfoBySpec");
+                    Q("#tradegoods_gather").Xcall("attach", "statistic.StaTradeGatherLack.getTradeGatherInfoBySpec");
 
                     break;
             }
