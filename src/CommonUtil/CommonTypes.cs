@@ -35,12 +35,14 @@ namespace CommonUtil
         OVERTIME = 3,
     }
 
-    /// <summary>The marks an overdue order can be given, in the order the mark dialog lists them.</summary>
+    /// <summary>
+    /// The marks an overdue order can be given: bits that the mark dialog adds up (0 clears them).
+    /// </summary>
     public enum COMMON_WARNING_FLAG_TYPE
     {
         NONE = 0,
         SMS = 1,
         CONTACT_LOGISTICS = 2,
-        CALL_PHONE = 3,
+        CALL_PHONE = 4,
     }
 }
