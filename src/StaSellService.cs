@@ -18,13 +18,13 @@ namespace LorreZo.Control
         protected override void OnLoad()
         {
             var now = Session.Now;
-            var startTime = now.ToString("yyyy-MM-dd HH-mm:ss");
+            var startTime = now.ToString("yyyy-MM-dd HH:mm:ss");
 
             Q("#start_date").SetValue(startTime).SetAttr("defval", startTime);
             Q("#order_start_date").SetValue(startTime).SetAttr("defval", startTime);
             Q("#pay_start_date").SetValue(startTime).SetAttr("defval", startTime);
 
-            var endTime = now.ToString("yyyy-MM-dd HH-mm:ss");
+            var endTime = now.ToString("yyyy-MM-dd HH:mm:ss");
             Q("#end_date").SetValue(endTime).SetAttr("defval", endTime);
             Q("#order_end_date").SetValue(endTime).SetAttr("defval", endTime);
             Q("#pay_end_date").SetValue(endTime).SetAttr("defval", endTime);
