@@ -61,7 +61,8 @@ public class StaASellTests
             + " 'statistic.OverdueOrderWarning.queryAbnormalDashboard': {'json_value': '{`fhyj_num`:2,`fhyc_num`:5,`lsyj_num`:1}'},"
             + " 'statistic.OverdueOrderWarning.queryConsignAbnormal': [{'rec_id': 11, 'trade_id': 101, 'trade_no': 'T101', 'trade_status': '待客审'}]}}"),
             "open OverdueOrderWarning", "dump #fhyc_num", "click #fahuoyichang", "check #abnormal_list>tr[rec_id=11]", "click #mnu_to_fincheck", "click #remove",
-            "click #btn_logistics_abnormal", "set #logistics_type 7", "click #btn_search", "click #abnormal_refresh_btn", "quit");
+            "click #btn_logistics_abnormal", "set #logistics_type 7", "click #btn_search", "click #abnormal_refresh_btn", "click #help", "close",
+            "open CustomerInfoWindow 42", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("input#fhyc_num[readonly] = 5", output);
         Assert.Contains(Q("CALL statistic.OverdueOrderWarning.queryConsignAbnormal [\"{'consign_type':'2','change_hour':'0','rule_type':'2'}\"]"), output);
@@ -69,5 +70,7 @@ public class StaASellTests
         Assert.Contains("CONFIRM 是否确认移除？移除后数据将不可见 -> yes\nCALL statistic.OverdueOrderWarning.removeConsignInfo [\"[11]\"]", output);
         Assert.Contains(Q("CALL statistic.OverdueOrderWarning.queryLogisticsAbnormal [\"{'consign_type':'2','logistics_type':'7','change_hour':'0','rule_type':2,'transition_type':2}\"]"), output);
         Assert.Contains("CALL statistic.OverdueOrderWarning.refreshLogisticsAbnormal []", output);
+        Assert.Contains("OPEN OrderWarningHelpAlertWindow modal", output);
+        Assert.Contains("CALL crm.CustomerEntry.get [42]", output);
     }
 }
