@@ -343,7 +343,7 @@ namespace LorreZo.Control
         private void InterceptHandle(Window self, string btnId)
         {
             // Only opens the settings dialog. Its result is not used to retry the interception.
-            if (DoModal(className: "InsaleRefundInterceptAppKeyWindow", initParams: new object()) != 1) { return; };
+            if (DoModal<InsaleRefundInterceptAppKeyWindow, object>(null, new object()) != 1) { return; };
         }
         //物流追踪----物流发件人后四位获取轨迹
         [Command("#mnu_get_logistics_trace_by_sender")]

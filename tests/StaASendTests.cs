@@ -30,6 +30,19 @@ public class StaASendTests
     }
 
     [Fact]
+    public void InterceptionSendsTheReturnWayChosenAndOpensTheCarrierKeySetting()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'statistic.GoodsSendStatistic.querySalesLogisticsTrace': [{'rec_id': 71, 'logistics_no': 'ZT1'}],"
+            + " 'statistic.GoodsSendStatistic.manualInterceptLogisticsByTraceIds': [{'id': 71, 'order_no': 'ZT1', 'error': '已通知'}]}}"),
+            "open SalesLogisticsTraceWindow", "wait 20", "check #sales_logistics_trace_list>tr[rec_id=71]", "answer no", "click #mnu_logistics_intercept",
+            "click #mnu_logistics_intercept", "set .dd_search 1", "click #btn_ok", "click #Intercept_set_info", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("是否确定拦截？ -> no\n> click", output);
+        Assert.Contains("CALL statistic.GoodsSendStatistic.manualInterceptLogisticsByTraceIds [\"[71]\",1]\nOPEN ErrorListWindow", output);
+        Assert.Contains("OPEN InsaleRefundInterceptAppKeyWindow modal", output);
+    }
+
+    [Fact]
     public void TrackingMethodsAreAppointedBySalesShopOrCarrierAndEditedOnReturns()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Logistics.salesList': [{'id': 5, 'name': '中通'}], 'setting.Logistics.allList': [{'id': 5, 'name': '中通'}, {'id': 6, 'name': '顺丰'}],"
