@@ -151,4 +151,41 @@ public class SalesBTradeQueryTests
         Assert.Contains("CALL sales.TradeQuery.getLog [5]", output);
         Assert.Contains("CALL setting.SysSetting.get [\"oa_task_sales_trade_amount\"]\nCLOSE TradeSelectWindow", output);
     }
+
+    [Fact]
+    public void SupplierShippingLogShowsTheStepsAndUrgesWithACountdownWarning()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'fenxiao.sales.SalesTrade.queryGxTradeLog': [{'json_value': '{`trade_no`: `JY7`, `consign_time_countdown`: 30000, `trade_status`: [40],
+            `log_list`: [{`content`: `下单`, `created`: `2026-12-01 10:00:00`}, {`content`: `催发货`, `created`: `2026-12-02 10:00:00`}]}'}]}}"),
+            "open GxTradeLogWindow {\"TradeId\":5,\"ConsignTimeCountdown\":\"8小时20分\"}", "dump .status", "click #rush", "dump #rush", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("div[step=40] \"已下单\"\n      span.color (background-color:green)\n    div[step=60] \"已审核\"\n      span.color (background-color:blue)\n    div[step=80] \"已发货\"\n      span.color (background-color:gray)", output);
+        Assert.Contains("CONFIRM 当前发货倒计时还有“8小时20分”，确定对供销商催发货吗？ -> yes\nCALL fenxiao.sales.SalesTrade.urgeGxTrade [5]\nALERT 已发送催发货通知给您的供销商", output);
+        Assert.Contains("button#rush {focus,checked,disabled} \"已催供应商发货\"", output);
+    }
+
+    [Fact]
+    public void SupplierChargeAdjustmentSendsTheNewAmountAgainstTheOld()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.GxChargeAdjust.fxGetTradeByRawNo': {'trade_no': 'JY7', 'fenxiao_nick_name': '分销A', 'trade_all_amount': '100', 'trade_post_amount': '10', 'trade_adjust_amount': '0', 'trade_status': 55}}}"),
+            "open GxPriceAdjustWindow 5", "click #btn_adjust_trade", "click #btn_save", "set #trade_actual_amount 120.123456", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_save\nALERT 请填写订单实际金额", output);
+        Assert.Contains("CALL sales.GxChargeAdjust.gxAdjustCharge [\"{\\\"remark\\\":\\\"\\\",\\\"adjust_type\\\":2,\\\"trade_id\\\":5,\\\"trade_actual_adjust_amount\\\":120.1235,\\\"single_trade_adjust_amount\\\":20.1235,"
+            + "\\\"old_trade_all_amount\\\":100.0,\\\"trade_actual_amount\\\":120.1235,\\\"post_actual_amount\\\":10.0,\\\"single_post_adjust_amount\\\":0.0,\\\"old_trade_post_amount\\\":10.0}\"]", output);
+    }
+
+    [Fact]
+    public void LogisticsTrackShowsKnownTracesElseThePageOrTheListByNumber()
+    {
+        var data = "{\"calls\": {\"statistic.GoodsSendStatistic.getLogisticsNoInClue [\\\"SF1\\\",3]\": [{\"json_value\": \"\\\"{\\\\\\\"ln\\\\\\\": \\\\\\\"SF1\\\\\\\", \\\\\\\"trace_id\\\\\\\": 9}\\\"\"}],"
+            + " \"statistic.GoodsSendStatistic.getLogisticsNoInClue\": [{\"json_value\": \"\\\"{}\\\"\"}], \"setting.Logistics.getLogisticsTypeById\": [{\"json_value\": \"2\"}]}}";
+        var output = HostRunner.Run(data, "open LogisticsTrackfastWindow {\"logisticsNo\":\"SF1\",\"logisticsId\":3}", "close",
+            "open LogisticsTrackfastWindow {\"logisticsNo\":\"SF2\",\"logisticsId\":3,\"phone\":\"138\"}", "close",
+            "open LogisticsTrackfastWindow {\"type\":1,\"logisticsNo\":\"SF2\",\"logisticsId\":3}", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL statistic.GoodsSendStatistic.getLogisticsDetail [9]", output);
+        Assert.Contains("CALL setting.Logistics.getLogisticsTypeById [3,\"SF2\"]\nHOST WebBrowser.Navigate https://api.logistics-help.example/client_help/v2-new/express/express_one_hundred.php?logistics_type=2&logistics_no=SF2&sid=sid&phone=138", output);
+        Assert.Contains("CALL statistic.GoodsSendStatistic.getLogisticsDetailByLogisticsNo [\"SF2\",3]", output);
+    }
 }
