@@ -188,4 +188,16 @@ public class SalesBTradeQueryTests
         Assert.Contains("CALL setting.Logistics.getLogisticsTypeById [3,\"SF2\"]\nHOST WebBrowser.Navigate https://api.logistics-help.example/client_help/v2-new/express/express_one_hundred.php?logistics_type=2&logistics_no=SF2&sid=sid&phone=138", output);
         Assert.Contains("CALL statistic.GoodsSendStatistic.getLogisticsDetailByLogisticsNo [\"SF2\",3]", output);
     }
+
+    [Fact]
+    public void IntelProcessResultsOfTheCallersTypesOpenTheirDetails()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.SalesTradeIntelProcess.query': [{'rec_id': 7, 'operate_type': '重算赠品', 'change_info': '重算3单'}]}}"),
+            "open TradeIntelProcessResultWindow {\"TypeList\":\"1,2\"}", "click #record_list > tr[rec_id=7] > #operate1", "dump #message", "close",
+            "click #record_list > tr[rec_id=7] > #operate2", "set #handle_status 1", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.SalesTradeIntelProcess.query [\"{\\\"operate_type\\\":\\\"1,2\\\"}\"]", output);
+        Assert.Contains("plaintext#message[readonly] {readonly} \"重算3单\"", output);
+        Assert.Contains("CALL sales.SalesTradeIntelProcess.get [7,\"\"]\n> set #handle_status 1\nCALL sales.SalesTradeIntelProcess.get [7,1]", output);
+    }
 }
