@@ -43,7 +43,7 @@ namespace LorreZo.Control
             // owner.
             if (errorWin != null)
             {
-                errorWin.EndDialog(ID_OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 
@@ -56,7 +56,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> queryParam = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#purchase_apply_list").DbPageBind("purchase.PurchaseApply.query", queryParam);
         }
 
@@ -72,7 +72,7 @@ namespace LorreZo.Control
             int warehouseID = ele.GetData("warehouse_id", 0);
             // The bottom tabs receive the apply id and warehouse id of the checked row on every
             // selection or tab switch.
-            BindTab("#bottom_tabs", new Action<string, Element, int, int>(OnBindTab), purchase_id, warehouseID);
+            this.BindTab("#bottom_tabs", new Action<string, Element, int, int>(OnBindTab), purchase_id, warehouseID);
         }
 
         [Command("#mnu_purchase_apply_edit,#mnu_purchase_apply_confirm")]
@@ -92,7 +92,7 @@ namespace LorreZo.Control
             {
                 ApplyId = purchaseApplyID
             };
-            if (DoModal<PurchaseApplyWindow, PurchaseApplyParams>(null, purchaseApplyParam) == ID_OK)
+            if (DoModal<PurchaseApplyWindow, PurchaseApplyParams>(null, purchaseApplyParam) == IDOK)
             {
                 RefreshSelectedOrders();
             }
@@ -143,7 +143,7 @@ namespace LorreZo.Control
                 virtualWarehouseRelationOrder param = new virtualWarehouseRelationOrder();
                 param.sysWarehouseId = sysWarehouseID;
                 param.orderIdList = orderIDArr;
-                if (DoModal<VirtualWarehouseRelationCommonOrder, virtualWarehouseRelationOrder>(null, param) == ID_OK)
+                if (DoModal<VirtualWarehouseRelationCommonOrder, virtualWarehouseRelationOrder>(null, param) == IDOK)
                 {
                     RefreshSelectedOrders();
                 }
@@ -173,7 +173,7 @@ namespace LorreZo.Control
             tp.orderNO = ele.Field("purchase_apply_no").StringValue;
             tp.warehouseID = ele.GetData("warehouse_id", 0);
             tp.objectType = 5;
-            if (DoModal<NewServiceCaseWindow, TaskParams>(null, tp) != ID_OK)
+            if (DoModal(className: "NewServiceCaseWindow", initParams: tp) != IDOK)
             {
                 return;
             }
@@ -192,7 +192,7 @@ namespace LorreZo.Control
             {
                 Title = "请输入追加备注:"
             };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inp }) != ID_OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inp }) != IDOK)
             {
                 return;
             }
@@ -247,7 +247,7 @@ namespace LorreZo.Control
             param.recId = ele.RecId();
             param.warehouseId = ele.GetData("warehouse_id", 0);
             param.remark = ele.Field("remark").StringValue;
-            if (DoModal<PurchaseApplySplitByProviderWindow, ApplySpliteParams>(null, param) == ID_OK)
+            if (DoModal<PurchaseApplySplitByProviderWindow, ApplySpliteParams>(null, param) == IDOK)
             {
                 Q("#purchase_apply_list").DbRefresh();
             }
@@ -278,7 +278,7 @@ namespace LorreZo.Control
             // Left at its default, isMasterProvider selects the master-provider split; false lets
             // the user pick suppliers.
             param.isMasterProvider = false;
-            if (DoModal<PurchaseApplySplitByProviderWindow, ApplySpliteParams>(null, param) == ID_OK)
+            if (DoModal<PurchaseApplySplitByProviderWindow, ApplySpliteParams>(null, param) == IDOK)
             {
                 Q("#purchase_apply_list").DbRefresh();
             }

@@ -7,7 +7,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Keys = Htmlayout.Keys;
+using Keys = System.Windows.Forms.Keys;
 
 namespace LorreZo.Control
 {
@@ -343,7 +343,7 @@ namespace LorreZo.Control
                     specInfo = specInfo
                 };
 
-                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, params2);
+                this.DoModal(className: "PurchaseOrderNewWindow", initParams: params2);
             }
         }
 
@@ -420,7 +420,7 @@ namespace LorreZo.Control
                     specInfo = specInfo
                 };
 
-                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, params2);
+                this.DoModal(className: "PurchaseOrderNewWindow", initParams: params2);
             }
         }
         /// <summary>
@@ -1167,7 +1167,7 @@ namespace LorreZo.Control
         private bool OnTradeCheckKey(Element e, KeyArguments evt)
         {
             // Only Ctrl+Left goes back. Returning true marks the key as handled.
-            if (evt.KeyCode == (uint)Keys.Left && (evt.AltState & (uint)AltKey.CTRL) != 0)
+            if (evt.KeyCode == (uint)Keys.Left && (evt.AltState & (uint)KeyboardStates.CONTROL_KEY_PRESSED) != 0)
             {
                 return onBack();
             }
@@ -1887,7 +1887,7 @@ namespace LorreZo.Control
 				onlySpec = false,
                 isFromAlarmPerdayInto = true
 			};
-			if (this.DoModal<TradeSelectGoodsNewWindow, TradeSelectGoodsParams>(null, param) == 1)
+			if (this.DoModal(className: "TradeSelectGoodsNewWindow", initParams: param) == 1)
 			{
 				// The chosen IDs are stored back comma-joined. The visible text shows only a count
 				// such as "3种", and is empty when nothing is chosen.

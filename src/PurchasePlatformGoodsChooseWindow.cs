@@ -46,7 +46,7 @@ namespace LorreZo.Control
             // the caller reads after this dialog returns OK.
             var specId = tr.GetData("spec_id", String.Empty);
             args["select_spec_id"] = specId;
-            this.EndDialog((int)DialogResult.IdOk);
+            this.EndDialog(IDOK);
         }
     }
 }

@@ -45,7 +45,7 @@ namespace LorreZo.Control
             // The picker fills param.ProviderSpecInfoList only when it closes with OK, so any
             // other result leaves the list untouched.
             var ret = DoModal<SpecSelectByProviderWindow, SpecSelectByProviderParams>(null, param);
-            if (ret != DLG.OK) { return; }
+            if (ret != IDOK) { return; }
             var plist = Q("#purchase_provider_execute_list");
             var temp = Q("#purchase_provider_execute_temp > tr");
             var provider_spec = param.ProviderSpecInfoList;
@@ -99,7 +99,7 @@ namespace LorreZo.Control
             // filters and uses only the imported codes.
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
             var ret = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (ret != DLG.OK)
+            if (ret != IDOK)
             {
                 return;
             }

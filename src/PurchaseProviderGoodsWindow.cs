@@ -48,8 +48,8 @@ namespace LorreZo.Control
                 {"#platform_goodslist","purchase.ProviderGoods.queryPlatformGoodsList"},
                 {"#log_list" , "purchase.ProviderGoods.queryLog"}
             });
-            this.LoadCustomPropName(CustomAttrType.SPEC_PROP,string.Empty,".spec_prop", string.Empty);
-            this.sellCountHeaders = this.LoadCustomCountName(".sell_count");
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP,string.Empty,".spec_prop", string.Empty);
+            this.sellCountHeaders = ControlUtils.LoadCustomCountName(this, ".sell_count");
             // Reads the purchasemodify_goodspic_show setting, while the picture toggle below
             // writes tradecheck_goodspic_show, so the toggle does not change what this check reads
             // on the next load.
@@ -84,7 +84,7 @@ namespace LorreZo.Control
             // closes.
             if (this.errorWin != null)
             {
-                this.errorWin.EndDialog((int)DialogResult.IdOk);
+                this.errorWin.EndDialog(IDOK);
             }
         }
 
@@ -112,7 +112,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39
             };
             int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, columnImportParams);
-            if (result == (int)DialogResult.IdOk)
+            if (result == IDOK)
             {
                 var filterMap = new Dictionary<string, object> {
                     { "is_disabled",false },
@@ -159,7 +159,7 @@ namespace LorreZo.Control
         {
             var providerSelectParams = new ProviderSelectParams();
             int result = this.DoModal<ProviderSelectWindow, ProviderSelectParams>(null, providerSelectParams);
-            if (result != (int)DialogResult.IdOk)
+            if (result != IDOK)
             {
                 return;
             }
@@ -183,7 +183,7 @@ namespace LorreZo.Control
                 Multiple = true,
             };
             int ret = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, win);
-            if ((int)DialogResult.IdOk == ret)
+            if (IDOK == ret)
             {
                 Element tbody = this.Q("#purchase_providerlist");
                 Element template = this.Q("#purchase_provider_temp_new > tr");
@@ -206,7 +206,7 @@ namespace LorreZo.Control
                         var specId = resultRow["spec_id"];
 
                         // rec_id is set to 0 so that saving treats the row as an insert.
-                        clone.Bind(resultRow, "spec_id", "wms.StockSpec.getBySpecForPurprovider", null)
+                        clone.Bind(resultRow, "spec_id", "wms.StockSpec.getBySpecForPurprovider", attrs: null)
                              .SetAttr("rec_id", 0)
                              .SetAttr("spec_id", specId);
                         // The default for "main supplier" comes from the purchasemodify_set_master
@@ -553,7 +553,7 @@ namespace LorreZo.Control
             int providerId = 0;
             ProviderSelectParams win = new ProviderSelectParams();
             int ret = this.DoModal<ProviderSelectWindow, ProviderSelectParams>(null, win);
-            if ((int)DialogResult.IdOk != ret)
+            if (IDOK != ret)
             {
                 return;
             }
@@ -669,7 +669,7 @@ namespace LorreZo.Control
             }
             var inputGoodsNoParams = new TextInput { Title = "请输入平台货品链接:" };
             int result1 = this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputGoodsNoParams });
-            if (result1 != (int)DialogResult.IdOk)
+            if (result1 != IDOK)
             {
                 return;
             }
@@ -699,7 +699,7 @@ namespace LorreZo.Control
             else
             {
                 int result2 = this.DoModal<PurchasePlatformGoodsChooseWindow, IDictionary<string, object>>(null, data);
-                if (result2 != (int)DialogResult.IdOk)
+                if (result2 != IDOK)
                 {
                     return;
                 }
@@ -752,7 +752,7 @@ namespace LorreZo.Control
             };
             // Platform 1 is the only option offered.
             int result1 = this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { apiParams });
-            if (result1 != (int)DialogResult.IdOk)
+            if (result1 != IDOK)
             {
                 return;
             }
@@ -791,7 +791,7 @@ namespace LorreZo.Control
             }
             var ratios = new StringBuilder();
             ratios.Append(tr.Field("ratio").StringValue);
-            if (this.DoModal<PurchasePlatformGoodsRatioWindow, StringBuilder>(null, ratios) != (int)DialogResult.IdOk)
+            if (this.DoModal<PurchasePlatformGoodsRatioWindow, StringBuilder>(null, ratios) != IDOK)
             {
                 return;
             }

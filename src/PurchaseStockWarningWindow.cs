@@ -150,7 +150,7 @@ namespace LorreZo.Control
 				bool flag2 = num == 1;
 				if (flag2)
 				{
-					this.Q("[qp='goods_label'] option[value='0']").SetState(ElementState.STATE_CHECKED, ElementState.None, true);
+					this.Q("[qp='goods_label'] option[value='0']").SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
 					if (length == 0)
 					{
 						caption.SetText("无", true);
@@ -158,7 +158,7 @@ namespace LorreZo.Control
 				}
 				else
 				{
-					this.Q("[qp='goods_label'] option[value='0']").SetState(ElementState.None, ElementState.STATE_CHECKED, true);
+					this.Q("[qp='goods_label'] option[value='0']").SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED, true);
 					if (length > 0)
 					{
 						// Strips the leading "无," from a caption such as "无,A" once the none
@@ -316,7 +316,7 @@ namespace LorreZo.Control
 										this.showlist = ErrorListWindow.Show(this, new ErrorListParams
 										{
 											Title = "批量生成采购退货单明细——结果展示",
-											Head = new TupleList<string, string>
+											Head = new TupleList
 											{
 												{
 													"return_no",
@@ -471,7 +471,7 @@ namespace LorreZo.Control
 									});
 									element.RemoveAttr("changed", true).RemoveAttr("edit", true).ForEach(delegate (Element o)
 									{
-										o.SetState(ElementState.STATE_DISABLED, ElementState.None, true);
+										o.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
 									}, "td > widget,td button");
 									changed = true;
 								}
@@ -480,7 +480,7 @@ namespace LorreZo.Control
 						catch (Exception ex)
 						{
 							this.Q("#purchase_auto_spec_list").UnselectAll();
-							element.SetState(ElementState.STATE_CHECKED, ElementState.None, true).ScrollToView(false, false);
+							element.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true).ScrollToView(false, false);
 							changed = false;
 							throw ex;
 						}
@@ -503,8 +503,8 @@ namespace LorreZo.Control
 			bool flag = this.mode != 1;
 			if (flag)
 			{
-				e.Q("#mnu_create_return").SetState(ElementState.None, ElementState.STATE_DISABLED, true);
-				e.Q("#mnu_update_stock_spec_alarm").SetState(ElementState.None, ElementState.STATE_DISABLED, true);
+				e.Q("#mnu_create_return").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
+				e.Q("#mnu_update_stock_spec_alarm").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
 			}
 		}
 
@@ -590,7 +590,7 @@ namespace LorreZo.Control
 					providerID = num,
 					specInfo = dictionary
 				};
-				this.DoModal<PurchaseReturnNewWindow, PurchaseOrderReturnParam>(null, parm, null);
+				this.DoModal(className: "PurchaseReturnNewWindow", initParams: parm);
 			}
 		}
 

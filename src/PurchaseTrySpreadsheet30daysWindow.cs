@@ -27,7 +27,7 @@ namespace LorreZo.Control {
         [KeyDown("body")]
         private bool OnKeyDownDoctor(Htmlayout.Element e, KeyArguments evt) {
             switch (evt.KeyCode) {
-                case VK.ESCAPE:
+                case (uint)KeyArguments.KEY.ESCAPE:
                     EndDialog(2);
                     break;
             }

@@ -122,7 +122,7 @@ namespace LorreZo.Control {
             ExcelColumnImportParams param = new ExcelColumnImportParams() {
                 Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == DialogResult.OK) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 Dictionary<string, object> cond = this.ToQueryParam(".flat_bar", "[qp]");
                 cond["no_list_type"] = "spec_no";
                 cond["no_list"] = param.ColumnData;
@@ -135,7 +135,7 @@ namespace LorreZo.Control {
             ExcelColumnImportParams param = new ExcelColumnImportParams() {
                 Title = "导入条码", ColumnName = "条码", MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == DialogResult.OK) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 Dictionary<string, object> cond = this.ToQueryParam(".flat_bar", "[qp]");
                 cond["no_list_type"] = "barcode";
                 cond["no_list"] = param.ColumnData;

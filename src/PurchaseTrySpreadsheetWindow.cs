@@ -31,7 +31,7 @@ namespace LorreZo.Control
 			if (args.mode != 1 && args.mode != 5)
 			{
 				Alert( "请在单品汇总、仓库+单品汇总下使用！", false, AlertTitle );
-				EndDialog( DIALOG_CANCEL );
+				EndDialog( IDCANCEL );
 				return;
 			}
 
@@ -54,7 +54,7 @@ namespace LorreZo.Control
 			foreach (Dictionary<string, object> row in args.rows)
 			{
 				Element new_purchase = purchase_temp.Clone().AppendTo( this.purchaseList, true );
-				new_purchase.Bind( row, null, "purchase.PurchaseAlarm.queryPurchaseTrySpreadsheetSpec", null );
+				new_purchase.Bind( row, null, "purchase.PurchaseAlarm.queryPurchaseTrySpreadsheetSpec", attrs: null );
 				new_purchase.SetData( "spec_id", row.GetValue( "spec_id", 0 ) );
 				new_purchase.SetData( "provider_id", row.GetValue( "provider_id", 0 ) );
 				new_purchase.SetData( "unit_ratio", row.GetValue( "unit_ratio", "" ).ToDecimal() );
@@ -76,7 +76,7 @@ namespace LorreZo.Control
 		{
 			if (this.showlist != null)
 			{
-				this.showlist.EndDialog( DIALOG_OK );
+				this.showlist.EndDialog( IDOK );
 				this.showlist = null;
 			}
 		}
@@ -200,7 +200,7 @@ namespace LorreZo.Control
 			p.WarehouseIds = args.warehouseIdStr;
 			p.mode = args.mode;
 			int ret = DoModal<PurchaseTrySpreadsheetSelectWindow, PurchaseTrySpreadsheetSelectParams>( null, p );
-			if (ret != DIALOG_OK)
+			if (ret != IDOK)
 			{
 				return;
 			}
@@ -235,7 +235,7 @@ namespace LorreZo.Control
 				decimal num = p.Numbers[ i ];
 				IDictionary<string, object> row = resSpecList[ spec_id ];
 				Element new_purchase = purchase_temp.Clone().AppendTo( this.purchaseList, true );
-				new_purchase.Bind( row, null, "purchase.PurchaseAlarm.queryPurchaseTrySpreadsheetSpec", null );
+				new_purchase.Bind( row, null, "purchase.PurchaseAlarm.queryPurchaseTrySpreadsheetSpec", attrs: null );
 
 				new_purchase.SetData( "spec_id", row.GetValue( "spec_id", 0 ) );
 				new_purchase.SetData( "provider_id", row.GetValue( "provider_id", 0 ) );
@@ -313,7 +313,7 @@ namespace LorreZo.Control
 			int providerId = purchaseList.Q( "tr:checked" ).GetData( "provider_id", 0 );
 			PurchaseAlarmParams warehouseInfo = new PurchaseAlarmParams { providerID = providerId, warehouseID = warehouseId, warehouseIDs = string.Join( ",", warehouseIdStr ) };
 			int i = DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>( null, warehouseInfo );
-			if (i == DIALOG_OK)
+			if (i == IDOK)
 			{
 				// Quantities are summed per spec_id as absolute values, so rows for the same item
 				// in several warehouses merge into one line. Example: 5 and -3 give 8.
@@ -333,7 +333,7 @@ namespace LorreZo.Control
 				}, "tr:checked:not(.header):not(.lv_filter)" );
 
 				PurchaseOrderParam purchaseOrderParam = new PurchaseOrderParam() { providerID = warehouseInfo.providerID, warehouseID = warehouseInfo.warehouseID, specInfo = specInfo };
-				DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>( null, purchaseOrderParam );
+				DoModal( className: "PurchaseOrderNewWindow", initParams: purchaseOrderParam );
 			}
 		}
 
@@ -377,7 +377,7 @@ namespace LorreZo.Control
 			int providerId = purchaseList.Q( "tr:not(.header):not(.lv_filter)" ).GetData( "provider_id", 0 );
 			PurchaseAlarmParams warehouseInfo = new PurchaseAlarmParams { providerID = providerId, warehouseID = warehouseId, warehouseIDs = string.Join( ",", warehouseIdStr ) };
 			int i = DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>( null, warehouseInfo );
-			if (i == DIALOG_OK)
+			if (i == IDOK)
 			{
 				Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
 				purchaseList.ForEach( delegate (Element element)
@@ -394,7 +394,7 @@ namespace LorreZo.Control
 				}, "tr:not(.header):not(.lv_filter)" );
 
 				PurchaseOrderParam purchaseOrderParam = new PurchaseOrderParam() { providerID = warehouseInfo.providerID, warehouseID = warehouseInfo.warehouseID, specInfo = specInfo };
-				DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>( null, purchaseOrderParam );
+				DoModal( className: "PurchaseOrderNewWindow", initParams: purchaseOrderParam );
 			}
 		}
 
@@ -426,7 +426,7 @@ namespace LorreZo.Control
 			int providerId = purchaseList.Q( "tr:not(.header):not(.lv_filter)" ).GetData( "provider_id", 0 );
 			PurchaseAlarmParams warehouseInfo = new PurchaseAlarmParams { providerID = providerId, warehouseID = warehouseId, warehouseIDs = string.Join( ",", warehouseIdStr ) };
 			int i = DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>( null, warehouseInfo );
-			if (i != DIALOG_OK)
+			if (i != IDOK)
 				return;
 
 			Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
@@ -533,7 +533,7 @@ namespace LorreZo.Control
 			int providerId = purchaseList.Q( "tr:not(.header):not(.lv_filter)" ).GetData( "provider_id", 0 );
 			PurchaseAlarmParams warehouseInfo = new PurchaseAlarmParams { providerID = providerId, warehouseID = warehouseId, warehouseIDs = string.Join( ",", warehouseIdStr ) };
 			int i = DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>( null, warehouseInfo );
-			if (i != DIALOG_OK)
+			if (i != IDOK)
 				return;
 
 			Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();

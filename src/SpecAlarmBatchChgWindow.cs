@@ -21,7 +21,7 @@ namespace LorreZo.Control
             if (args.recIds.Count <= 0)
             {
                 this.Alert("请选择待修改的记录");
-                this.EndDialog((int)DialogResult.Cancel);
+                this.EndDialog(IDCANCEL);
                 return;
             }
 
@@ -30,7 +30,7 @@ namespace LorreZo.Control
             if (args.recIds[0] <= 0)
             {
                 this.Alert("未找到该单品的警戒库存设置信息，请在警戒库存管理界面进行修改");
-                this.EndDialog((int)DialogResult.Cancel);
+                this.EndDialog(IDCANCEL);
                 return;
             }
             // Both radio groups and the numeric fields below read from this bound row, so this
@@ -206,7 +206,7 @@ namespace LorreZo.Control
             // refresh.
             DB.Call("wms.StockSpec.batchUpdateAlarmStock", inputValueMap);
             this.Alert("刷新完成");
-            this.EndDialog((int)DialogResult.Ok);
+            this.EndDialog(IDOK);
         }
         /// <summary>
         /// Same checks as save, plus warehouse_ids and spec_ids. The alert says the refresh has
@@ -289,7 +289,7 @@ namespace LorreZo.Control
 
             DB.Call("wms.StockSpec.batchUpdateAlarmStockAndRefresh", inputValueMap);
             this.Alert("已经开始刷新，请等待完成提示");
-            this.EndDialog((int)DialogResult.Ok);
+            this.EndDialog(IDOK);
         }
     }
 }

@@ -151,7 +151,7 @@ namespace LorreZo.Control
             // and each code capped at 39 characters.
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
             var ret = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (ret != DLG.OK)
+            if (ret != IDOK)
             {
                 return;
             }
@@ -190,7 +190,7 @@ namespace LorreZo.Control
             // The result is written to the shared args object before closing with OK, which is
             // what the caller reads after DoModal returns.
             args.ProviderSpecInfoList = provider_spec_info_list;
-            EndDialog(DLG.OK);
+            EndDialog(IDOK);
         }
         #endregion
         #endregion
