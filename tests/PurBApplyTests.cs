@@ -14,14 +14,15 @@ public class PurBApplyTests
             + "'purchase.PurchaseApply.queryGoodsDetailSplitByProvider': [{'rec_id': 71, 'provider_id': 6, 'spec_id': 11, 'spec_no': 'A1', 'num': '5', 'remark': ''}, {'rec_id': 72, 'provider_id': 0, 'spec_id': 12, 'spec_no': 'A2', 'num': '1', 'remark': ''}],"
             + "'purchase.PurchaseApply.queryOne': [{'rec_id': 8, 'status': 10, 'warehouse_id': 3, 'remark': 'r8', 'version_id': 4}],"
             + "'purchase.PurchaseApply.getDetailToUpdate': [{'rec_id': 80, 'spec_id': 11, 'spec_no': 'A1', 'num': '2', 'real_num': '2', 'recommand_num': '2'}],"
-            + "'purchase.PurchaseApply.update': {'json_value': '5'}}}"),
+            + "'purchase.PurchaseApply.update': {'json_value': '5'}, 'purchase.PurchaseApply.relationVirtualWarehouse': {'json_value': '3'},"
+            + "'goods.Suite.getStaWarehouseById': {'json_value': '`主仓`'}, 'setting.strategy.VirtualWarehouse.sysWarehouseRelationVirtualWarehouse': [{'id': 21, 'name': '虚拟仓A'}]}}"),
             "open PurchaseApplyMgrWindow", "check #purchase_apply_list>tr[rec_id=7]", "click #purchase_apply_list>tr[rec_id=7]",
             "check #purchase_apply_list>tr[rec_id=8]", "click #btn_submit", "close",
             "check #purchase_apply_list>tr[rec_id=8]", "click #mnu_purchase_apply_split_by_provider",
             "check #purchase_apply_list>tr[rec_id=7]", "popup #purchase_apply_menu", "dump #purchase_apply_menu", "click #mnu_purchase_apply_split_by_provider",
             "check #purchase_detail_list>tr[rec_id=72]", "click #btn_delete", "click #btn_save",
             "check #purchase_apply_list>tr[rec_id=8]", "dblclick #purchase_apply_list>tr[rec_id=8]", "click #btn_save",
-            "click #btn_export", "quit");
+            "click #btn_export", "close", "check #purchase_apply_list>tr[rec_id=7]", "click #btn_relation_virtual_warehouse", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL purchase.PurchaseApply.getDetail [7,0]", output);
         Assert.Contains("CONFIRM 确定提交选中的申请单？ -> yes\nCALL purchase.PurchaseApply.submit [\"[7,8]\"]", output);
@@ -35,6 +36,8 @@ public class PurBApplyTests
         Assert.Contains("OPEN PurchaseApplyWindow modal\nCALL setting.SysSetting.get [\"purchase_apply_recommand_num\"]\nCALL purchase.PurchaseApply.queryOne [8]", output);
         Assert.Contains("CALL purchase.PurchaseApply.update [\"{\\\"warehouse_id\\\":\\\"3\\\",", output);
         Assert.Contains("\\\"remark\\\":\\\"r8\\\",\\\"version_id\\\":\\\"4\\\",\\\"virtual_warehouse_id\\\":0,\\\"rec_id\\\":8}\",\"[]\",\"[]\",0]\nALERT 保存成功！\nCLOSE PurchaseApplyWindow 1", output);
+        Assert.Contains("CALL purchase.PurchaseApply.relationVirtualWarehouse [\"[7]\"]\nOPEN VirtualWarehouseRelationCommonOrder modal", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.setVirtualWarehouseRelationOrder [\"[7]\",21]\nCLOSE VirtualWarehouseRelationCommonOrder 1", output);
         Assert.Contains("OPEN ExportPurchaseApplyDetailWindow modal\nCALL purchase.PurchaseApply.queryDetailExport [\"{\\\"warehouse_id\\\":\\\"0\\\"}\"]", output);
     }
 
