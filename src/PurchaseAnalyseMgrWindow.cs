@@ -37,7 +37,7 @@ namespace LorreZo.Control
         {
             var show = e.BoolValue;
 
-            LDB.Cfg["tradecheck_goodspic_show"] = show;
+            LDB.Cfg["purchasemodify_goodspic_show"] = show;
 
             if (!show)
             {

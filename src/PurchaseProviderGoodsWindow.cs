@@ -50,9 +50,6 @@ namespace LorreZo.Control
             });
             ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP,string.Empty,".spec_prop", string.Empty);
             this.sellCountHeaders = ControlUtils.LoadCustomCountName(this, ".sell_count");
-            // Reads the purchasemodify_goodspic_show setting, while the picture toggle below
-            // writes tradecheck_goodspic_show, so the toggle does not change what this check reads
-            // on the next load.
             bool showPic = LDB.Cfg.Get("purchasemodify_goodspic_show", false);
             if (!showPic)
             {
@@ -441,7 +438,7 @@ namespace LorreZo.Control
         {
             var flag = e.BoolValue;
             // The chosen state is stored in the config, so it persists.
-            LDB.Cfg["tradecheck_goodspic_show"] = flag;
+            LDB.Cfg["purchasemodify_goodspic_show"] = flag;
             if (!flag)
             {
                 this.Q("body").SetAttr("nopic", true);

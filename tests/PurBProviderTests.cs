@@ -55,7 +55,7 @@ public class PurBProviderTests
     }
 
     [Fact]
-    public void PurchaseAnalysisSearchesDrawsChartsAndSavesItsDayCountUpTo999()
+    public void PurchaseAnalysisSearchesDrawsChartsSavesItsDayCountUpTo999AndKeepsThePictureToggle()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get [`purchase_analyse_day_value`]': {'value': '30'},"
             + "'purchase.PurchaseAnalyse.query': [{'rec_id': 1, 'spec_id': 11, 'provider_id': 6, 'spec_no': 'A1'}],"
@@ -63,7 +63,8 @@ public class PurBProviderTests
             "open PurchaseAnalyseMgrWindow", "dump #Statistics_time", "set [qp=spec_name] 杯", "click #btn_search",
             "check #purchase_analyselist>tr[rec_id=1]", "dblclick #purchase_analyselist>tr[rec_id=1]", "dump #div_charts",
             "click #btn_setting", "set #purchase_analyse_day_value 1000", "click #btn_save", "set #purchase_analyse_day_value 45",
-            "set #purchase_analyse_price_value 100", "click #btn_save", "dump #Statistics_time", "quit");
+            "set #purchase_analyse_price_value 100", "click #btn_save", "dump #Statistics_time",
+            "dump", "click #show_pic", "close", "open PurchaseAnalyseMgrWindow", "dump", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL purchase.PurchaseAnalyse.query [\"{\\\"provider_id\\\":\\\"0\\\",\\\"spec_name\\\":\\\"\\\\u8868\\\\u5934\\\\u52a0\\\\u8f7d\\\"}\"]", output);
         Assert.Contains("#Statistics_time[readonly] = 30", output);
@@ -73,5 +74,8 @@ public class PurBProviderTests
         Assert.Contains("> click #btn_save\nALERT 设置最大值不能超过999\n>", output);
         Assert.Contains("CALL setting.SysSetting.set [\"purchase_analyse_price_value\",\"100\",\"system\"]\nCALL setting.SysSetting.set [\"purchase_analyse_day_value\",\"45\",\"system\"]\nALERT 保存成功\nCLOSE PurchaseAnalyseSettingWindow 1", output);
         Assert.Contains("#Statistics_time[readonly] = 45", output);
+        // The picture toggle is kept for the next time the list opens.
+        Assert.Equal(1, HostRunner.Count(output, "  body[nopic=true] \"统计天数\""));
+        Assert.Equal(1, HostRunner.Count(output, "  body \"统计天数\""));
     }
 }
