@@ -52,7 +52,7 @@ namespace LorreZo.Control
 			args.WarehouseId = rec.GetData("warehouse_id", 0);
 			args.WarehouseName = rec.Field("warehouse_name").StringValue;
 
-			this.EndDialog(Consts.MR_OK);
+			this.EndDialog(IDOK);
 		}
 	}
 }
