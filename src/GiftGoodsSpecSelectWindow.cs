@@ -85,7 +85,7 @@ namespace LorreZo.Control
         void OnClickSearchBySpecNo()
         {
             var paramForImp = new ExcelColumnImportParams() { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39, MaxRowCount = 100 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, paramForImp) == DialogResult.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, paramForImp) == IDOK)
             {
                 Dictionary<string, object> queryParams = new Dictionary<string, object>()
                 {
@@ -127,7 +127,7 @@ namespace LorreZo.Control
                 {
                     // Row values come from the database for this spec, priced according to whether
                     // the lines are gifts.
-                    var row = DB.Row("sales.TradeEdit.getSpecForSales", specId, args.isGift, (int)GoodsType.SINGLE, 0);
+                    var row = DB.Row("sales.TradeEdit.getSpecForSales", specId, args.isGift, (int)GoodsType.SPEC, 0);
                     lastTr = temp.Clone();
 
                     selectRows.Append(lastTr);
@@ -229,7 +229,7 @@ namespace LorreZo.Control
                 specInfo.Add("amount", amountArr[i]);
                 specInfo.Add("new_target_id", specIds[i]);
                 specInfo.Add("is_gift", args.isGift);
-                specInfo.Add("new_target_type", (int)GoodsType.SINGLE);
+                specInfo.Add("new_target_type", (int)GoodsType.SPEC);
                 specInfoList.Add(specInfo);
             }
             // The first attempt is never forced; forcing only happens from the failure list.
@@ -252,12 +252,12 @@ namespace LorreZo.Control
                     Head = new TupleList() { { "order_no", "订单编号" }, { "error", "错误原因" } },
                     Rows = failList,
                     Buttons = new TupleList() { { "btn_force_insert", "强制添加", "" } },
-                    Click = (self, btn) => ErrorListHandle(self, btn, specInfoList),
+                    Click = new Action<Window, string>((self, btn) => ErrorListHandle(self, btn, specInfoList)),
                 });
             }
             else
             {
-                EndDialog(DialogResult.OK);
+                EndDialog(IDOK);
             }
         }
         /// <summary>

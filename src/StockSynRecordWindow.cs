@@ -35,7 +35,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> param = this.ToQueryParam(".flat_bar", rules: "[qp]");
+            Dictionary<string, object> param = this.ToQueryParam(".flat_bar", qpselector: "[qp]");
             Q("#goods_list").DbPageBind("sales.StockSync.query", param);
         }
     }

@@ -30,7 +30,7 @@ namespace LorreZo.Control
 			// the first search runs.
 			ControlUtils.LoadCustomPropName(this, CustomAttrType.SALES_TRADE_TYPE_PROP, string.Empty, "#trade_type_prop", string.Empty, true);
 
-			BindAttach(new Dictionary<String, String> {
+			this.BindAttach(new Dictionary<String, String> {
 				{ "#goods_list", "sales.TradeQuery.queryOrdersAdapter" },
 				{ "#rule_list", "sales.DepositSupplement.queryTradeRule" },
 				{ "#match_list", "sales.DepositSupplement.queryTradeRecord" },
@@ -50,7 +50,7 @@ namespace LorreZo.Control
 		[Click("#btn_search")]
 		void OnClickSearch()
 		{
-			var args = ToQueryParam(".flat_bar", "[qp]");
+			var args = this.ToQueryParam(".flat_bar", "[qp]");
 			Q("#supplement_list").DbPageBind("sales.DepositSupplement.query", args);
 		}
 
@@ -150,7 +150,7 @@ namespace LorreZo.Control
 				Value = -1,
 			};
 
-			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { text, flags }, null) != (int)DialogResult.Ok)
+			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { text, flags }, null) != IDOK)
 				return;
 
 			var remark = text.Value;
@@ -185,7 +185,7 @@ namespace LorreZo.Control
 				return;
 
 			var tradeId = tr.GetData("trade_id", 0);
-			BindTab("#bottom_tabs", new Action<String, Element, Int32>(OnBindTab), tradeId);
+			this.BindTab("#bottom_tabs", new Action<String, Element, Int32>(OnBindTab), tradeId);
 		}
 
 		[Expanded("#bottom_tabs")]
@@ -266,7 +266,7 @@ namespace LorreZo.Control
 			};
 			// The list is refreshed only when the dialog returns Ok and the split window also
 			// reports success.
-			if (DoModal<TradeSplitWindow, TradeSplitParams>(null, args, null) == (int)DialogResult.Ok && args.splitOk)
+			if (DoModal(className: "TradeSplitWindow", initParams: args) == IDOK && args.splitOk)
 				Q("#supplement_list").DbRefresh();
 		}
 
@@ -326,7 +326,7 @@ namespace LorreZo.Control
 				isAllGoods = (checkGoodsCount == goodsCount)
 			};
 
-			if (DoModal<TradeQuickSplitWindow, TradeQuickSplitParams>(null, args, null) == (int)DialogResult.Ok)
+			if (DoModal(className: "TradeQuickSplitWindow", initParams: args) == IDOK)
 			{
 				Q("#supplement_list").DbRefresh();
 			}

@@ -47,7 +47,7 @@ namespace LorreZo.Control
                 Alert("请选择记录");
                 return;
             }
-            if (DoModal<SysBatchOperateResultDetailWindow, int>(null, tr.RecId()) != DLG.OK)
+            if (DoModal<SysBatchOperateResultDetailWindow, int>(null, tr.RecId()) != IDOK)
             {
                 return;
             }

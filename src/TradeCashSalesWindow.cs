@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
+using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;
 
@@ -138,7 +139,7 @@ namespace LorreZo.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog((int)Htmlayout.DIALOG_RESULT.IDOK);
+                errorWin.EndDialog(IDOK);
                 errorWin = null;
             }
         }
@@ -331,7 +332,7 @@ namespace LorreZo.Control
             Func<PrintTemplate, List<int>, dynamic, IList> getPrintData
                 = (template, orderIds1, ext) => { return (IList)DB.Call("sales.TradeQuery.getPrintData", orderIds1); };
 
-            var ok = PrintHelper.Print(this, "小票", "cashsales", orderIds, getPrintData);
+            var ok = PrintHelper.Print(this, "小票", "cashsales", orderIds, getPrintData, false);
 
             // A print log is written only when the print helper reports success.
             if (ok)
@@ -352,7 +353,7 @@ namespace LorreZo.Control
             Q("#receiver_telno").RemoveAttr("filter");
             CustomerSelectParams param = new CustomerSelectParams();
 
-            if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, param) == (int)Htmlayout.DIALOG_RESULT.IDOK)
+            if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, param) == IDOK)
             {
                 customerId = param.CustomerId;
                 //编辑框都绑定
@@ -419,7 +420,7 @@ namespace LorreZo.Control
         {
             PreTradeParams param = new PreTradeParams();
             param.PreTradeType = 0;
-            if (DoModal<PreTradeWaitListWindow, PreTradeParams>(null, param) != (int)Htmlayout.DIALOG_RESULT.IDOK)
+            if (DoModal(className: "PreTradeWaitListWindow", initParams: param) != IDOK)
             {
                 return;
             }
@@ -876,7 +877,7 @@ namespace LorreZo.Control
             param.WarehouseId = warehouseId;
             param.WithNumber = true;
 
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) != (int)Htmlayout.DIALOG_RESULT.IDOK)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -1102,7 +1103,7 @@ namespace LorreZo.Control
         void OnClickAddSuite()
         {
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != (int)Htmlayout.DIALOG_RESULT.IDOK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -1121,7 +1122,7 @@ namespace LorreZo.Control
         void OnClickAddGiftSuite()
         {
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != (int)Htmlayout.DIALOG_RESULT.IDOK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -2111,7 +2112,7 @@ namespace LorreZo.Control
                 // is asked for.
                 if (lastPrice == -1.0m || isRefreshLastPrice)
                 {
-                    var lp = DB.Call("sales.TradeManual.getLastPrice", customerId, this.Field("shop_id").IntegerValue, tr.GetData("is_suite", false) ? GoodsType.Suite : GoodsType.Spec, tr.GetData("target_id", 0));
+                    var lp = DB.Call("sales.TradeManual.getLastPrice", customerId, this.Field("shop_id").IntegerValue, tr.GetData("is_suite", false) ? GoodsType.SUITE : GoodsType.SPEC, tr.GetData("target_id", 0));
                     // With no purchase history, the retail price is used.
                     lastPrice = lp == null ? tr.GetData("retail_price", 0.0m) : lp.ToDecimal(0);
                     tr.SetData("last_price", lastPrice);

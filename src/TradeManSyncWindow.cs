@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
+using LorreZo.Model;
 using LorreZo.Service;
 
 namespace LorreZo.Control
@@ -21,7 +22,7 @@ namespace LorreZo.Control
         protected override void OnLoad()
         {
             // The hint is shown only when automatic download is turned off.
-            bool isAutoSyncTrade = Cfg.Get("rawtrade_auto_download", false);
+            bool isAutoSyncTrade = DB.Cfg.Get("rawtrade_auto_download", false);
             if (!isAutoSyncTrade)
             {
                 Q("#tip").SetStyleAttr("display", "block");

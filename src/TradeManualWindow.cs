@@ -61,8 +61,8 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            this.LoadCustomPropName(CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop");
-            this.LoadCustomPropName(CustomAttrType.SPEC_PROP, "prop", "#spec_prop_price");
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop");
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", "#spec_prop_price");
             //建单连带带出订单主题信息
             isRelatePreTrade = DB.Cfg.Get("trade_manual_sales_relate_pre_trade", false);
 
@@ -158,7 +158,7 @@ namespace LorreZo.Control
                 
                 trade["pay_time"] = Session.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 this.srcType = args.Type;
-                if (this.srcType == (int)DialogResult.ReissueOrder)
+                if (this.srcType == (int)TradeFromType.ReissueOrder)
                 {
                     this.Q(".btn_save_handle[preorder=2]").RemoveAttr("view");
                     // A reissue starts with nothing paid and no postage, so its totals begin from
@@ -172,7 +172,7 @@ namespace LorreZo.Control
                         trade["tid"] = tid;
                     }                    
                 }
-                else if (this.srcType == (int)DialogResult.CopyOrder)
+                else if (this.srcType == (int)TradeFromType.CopyOrder)
                 {
                     trade["tid"] = args.Tid;
                     
@@ -188,8 +188,8 @@ namespace LorreZo.Control
                 int accountId = tradeInfoElement.Field("account_id").IntegerValue;
                 trade["account_id"] = accountId;
                 //复制带出订单
-                if (((this.srcType == (int)DialogResult.ReissueOrder && (notLoadRemark & 1) != 0)
-                    || (this.srcType == (int)DialogResult.CopyOrder && (notLoadRemark & 2) != 0))
+                if (((this.srcType == (int)TradeFromType.ReissueOrder && (notLoadRemark & 1) != 0)
+                    || (this.srcType == (int)TradeFromType.CopyOrder && (notLoadRemark & 2) != 0))
                     && shopPlatformId != FxUtils.platformId)
                 {
                     trade["buyer_message"] = string.Empty;
@@ -248,7 +248,7 @@ namespace LorreZo.Control
                 // Copy and reissue list the warehouses allowed for the source order's shop. The
                 // order's own warehouse is added even when it is no longer allowed, so the
                 // original value can still be selected.
-                if (this.srcType == (int)DialogResult.CopyOrder || this.srcType == (int)DialogResult.ReissueOrder)
+                if (this.srcType == (int)TradeFromType.CopyOrder || this.srcType == (int)TradeFromType.ReissueOrder)
                 {
                     RowSet ShopWarehouse = DB.Rows("setting.strategy.ShopWarehouse.get", trade["shop_id"]);
                     if (ShopWarehouse != null && ShopWarehouse.Count > 0)
@@ -320,7 +320,7 @@ namespace LorreZo.Control
                     // num2 is the quantity in the selected unit, num / unit_ratio. For example, 24
                     // pieces at a ratio of 12 gives 2. A zero unit_ratio would throw here.
                     element.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / unitRatio));
-                    if (srcType == (int)DialogResult.ReissueOrder)
+                    if (srcType == (int)TradeFromType.ReissueOrder)
                     {
                         element.Field("discount_ratio").SetValue(0);
                         this.RefreshRow(element, "discount_ratio");
@@ -330,7 +330,7 @@ namespace LorreZo.Control
 
                 // Spreads the copied order's header discount over its rows, so the copied totals
                 // match the source.
-                if (this.srcType == (int)DialogResult.CopyOrder)
+                if (this.srcType == (int)TradeFromType.CopyOrder)
                 {
                     this.OnCopyTradeShareDiscount();
                 }
@@ -368,8 +368,8 @@ namespace LorreZo.Control
             // type.
             if (this.Q("[field=invoice_type]").GetValue().ToInteger() != (int)TradeInvoiceType.INVOICE_TYPE_NONE)
             {
-                this.tradeInfoElement.Field("invoice_title").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY);
-                this.tradeInfoElement.Field("invoice_content").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY);
+                this.tradeInfoElement.Field("invoice_title").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY);
+                this.tradeInfoElement.Field("invoice_content").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY);
             }
             this.Maximize();
         }
@@ -378,7 +378,7 @@ namespace LorreZo.Control
         {
             if (this.errorWin != null)
             {
-                this.errorWin.EndDialog((int)DialogResult.LinkFinishEvent);
+                this.errorWin.EndDialog(IDOK);
                 this.errorWin = null;
             }
         }
@@ -552,9 +552,9 @@ namespace LorreZo.Control
             bindData.Add("receiver_zip", string.Empty);
             this.oaidMd5 = string.Empty;
             this.shopPlatformId = 0;
-            Q("#receiver_mobile").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).SetValue(
+            Q("#receiver_mobile").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).SetValue(
                 string.Empty).RemoveAttr("fuzzy");
-            Q("#receiver_telno").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).SetValue(
+            Q("#receiver_telno").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).SetValue(
                 string.Empty).RemoveAttr("fuzzy");
             this.Q("#customer_info").Bind(bindData);
             this.customerId = 0;
@@ -624,7 +624,7 @@ namespace LorreZo.Control
         private void OnSelectCustomer()
         {
             CustomerSelectParams p = new CustomerSelectParams();
-            if (this.DoModal<CustomerSelectWindow>(null, p) == (int)DialogResult.LinkFinishEvent)
+            if (this.DoModal<CustomerSelectWindow, CustomerSelectParams>(null, p) == IDOK)
             {
                 this.customerId = p.CustomerId;
                 IDictionary<string, object> customerInfo;
@@ -641,7 +641,7 @@ namespace LorreZo.Control
                 }
                 // Corporate customers bring their own price type, which is applied before
                 // FillCustomerInfo reprices the rows.
-                if (customerInfo["type"].ToInteger() == (int)CustomerType.CORPORATE)
+                if (customerInfo["type"].ToInteger() == (int)CustomerType.OFF_INFOMATION)
                 {
                     this.Q("#price_type").SetValue(customerInfo["price_type"]);
                 }
@@ -697,7 +697,7 @@ namespace LorreZo.Control
             this.Q("#receiver_telno").SetAttr("filter", "*0~9-+");
             //建单页面保存客户绑定的价格类型
             if (this.Q("#price_type").IntegerValue == (int)TradePriceType.USER_BIND
-                || customerInfo["type"].ToInteger() == (int)CustomerType.CORPORATE)
+                || customerInfo["type"].ToInteger() == (int)CustomerType.OFF_INFOMATION)
             {
                 OnPriceTypeChange();
             }
@@ -828,7 +828,7 @@ namespace LorreZo.Control
                     {                        
                         DecryptSettingParam decryptSettingP = new DecryptSettingParam();
                         decryptSettingP.ReportType =  pwdType;
-                        if (this.DoModal<DecryptSettingWindow>(null, decryptSettingP) != (int)DialogResult.LinkFinishEvent)
+                        if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryptSettingP) != IDOK)
                         {
                             return false;
                         }
@@ -843,11 +843,11 @@ namespace LorreZo.Control
                     catch (Exception ex)
                     {
                         //报错文字开放时再启用脱敏
-                        this.Q("edit[field=buyer_nick]").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
-                        this.Q("edit[field=receiver_name]").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
-                        this.Q("edit[field=receiver_address]").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
-                        this.Q("#receiver_mobile").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
-                        this.Q("#receiver_telno").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
+                        this.Q("edit[field=buyer_nick]").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
+                        this.Q("edit[field=receiver_name]").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
+                        this.Q("edit[field=receiver_address]").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
+                        this.Q("#receiver_mobile").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
+                        this.Q("#receiver_telno").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
 
                         this.A(".show_plain").ForEach(o =>
                         {
@@ -892,11 +892,11 @@ namespace LorreZo.Control
                 default:
                     return false;
             }
-            this.Q("edit[field=buyer_nick]").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).SetValue(fieldPlain["buyer_nick"]).RemoveAttr("changed").RemoveAttr("fuzzy");
-            this.Q("edit[field=receiver_name]").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).SetValue(fieldPlain["receiver_name"]).RemoveAttr("changed").RemoveAttr("fuzzy");
-            this.Q("edit[field=receiver_address]").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).SetValue(fieldPlain["receiver_address"]).RemoveAttr("changed").RemoveAttr("fuzzy");
-            this.Q("#receiver_mobile").RemoveAttr("filter").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).SetValue(fieldPlain["receiver_mobile"]).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "*0~9-[]");
-            this.Q("#receiver_telno").RemoveAttr("filter").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).SetValue(fieldPlain["receiver_telno"]).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "*0~9-+");
+            this.Q("edit[field=buyer_nick]").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).SetValue(fieldPlain["buyer_nick"]).RemoveAttr("changed").RemoveAttr("fuzzy");
+            this.Q("edit[field=receiver_name]").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).SetValue(fieldPlain["receiver_name"]).RemoveAttr("changed").RemoveAttr("fuzzy");
+            this.Q("edit[field=receiver_address]").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).SetValue(fieldPlain["receiver_address"]).RemoveAttr("changed").RemoveAttr("fuzzy");
+            this.Q("#receiver_mobile").RemoveAttr("filter").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).SetValue(fieldPlain["receiver_mobile"]).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "*0~9-[]");
+            this.Q("#receiver_telno").RemoveAttr("filter").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).SetValue(fieldPlain["receiver_telno"]).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "*0~9-+");
             this.A(".show_plain").ForEach(o =>
             {
                 o.RemoveAttr("fuzzy");
@@ -936,14 +936,14 @@ namespace LorreZo.Control
                 {
 
                     PddViewCheckWindow virtualNumber = new PddViewCheckWindow();
-                    virtualNumber.setPddVirtualFields(e, 0, args.TradeId, "receiver_mobile");
+                    virtualNumber.setPddVirtualFields(e, 0, args.TradeId, "receiver_mobile", true);
                     return false;
                 }
             }
             // The nickname is only unlocked for editing. No decrypt call is made.
             if ("buyer_nick".Equals(field))
             {
-                e.SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).RemoveAttr("changed").RemoveAttr("fuzzy");
+                e.SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).RemoveAttr("changed").RemoveAttr("fuzzy");
                 return false;
             }
             //统一调用查看订单不解密的方法（需要脱敏弹窗）
@@ -954,7 +954,7 @@ namespace LorreZo.Control
             {
                 DecryptSettingParam decryptSettingP = new DecryptSettingParam();
                 decryptSettingP.ReportType = pwdType;
-                if (this.DoModal<DecryptSettingWindow>(null, decryptSettingP) != (int)DialogResult.LinkFinishEvent)
+                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryptSettingP) != IDOK)
                 {
                     return false;
                 }
@@ -975,7 +975,7 @@ namespace LorreZo.Control
             {
                 value = CommonUtil.Utils.CallPddGetPlain(tradePlain["shop_id"].ToString(), tradePlain["tid"].ToString(), tradePlain["pwd"].ToString(), tradePlain["field"].ToString(), tradePlain["account"].ToString(), "0");
             }
-            e.SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).SetValue(value).RemoveAttr("changed").RemoveAttr("fuzzy");
+            e.SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).SetValue(value).RemoveAttr("changed").RemoveAttr("fuzzy");
             return false;
         }
         #endregion
@@ -1061,7 +1061,7 @@ namespace LorreZo.Control
             op.WarehouseId = warehouse_id;
             op.WithNumber = true;
             op.IsShowDiscount = !isGift;
-            if (this.DoModal<OmsGoodsSpecSelectWindow>(null, op) != (int)DialogResult.LinkFinishEvent)
+            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, op) != IDOK)
             {
                 return;
             }
@@ -1083,7 +1083,7 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSuiteSelectParams op = new GoodsSuiteSelectParams();
-            if (this.DoModal<GoodsSuiteSelectWindow>(null, op) != (int)DialogResult.LinkFinishEvent)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, op) != IDOK)
             {
                 return;
             }
@@ -1105,7 +1105,7 @@ namespace LorreZo.Control
             op.ShowSelectedSuite = true;
             op.ShowSuiteDetail = true;
             op.WithNumber = true;
-            if (this.DoModal<GoodsSuiteSelectWindow>(null, op) != (int)DialogResult.LinkFinishEvent)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, op) != IDOK)
             {
                 return;
             }
@@ -1131,7 +1131,7 @@ namespace LorreZo.Control
             op.ShowSelectedSuite = true;
             op.ShowSuiteDetail = true;
             op.WithNumber = true;
-            if (this.DoModal<GoodsSuiteSelectWindow>(null, op) != (int)DialogResult.LinkFinishEvent)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, op) != IDOK)
             {
                 return;
             }
@@ -2051,7 +2051,7 @@ namespace LorreZo.Control
             }
             trade["customer_id"] = customerId;
             trade["trade_status"] = preOrder == 1 ?
-                (int)TradeStatus.TRADE_PREORDER_PENDING : (int)TradeStatus.TRADE_NOT_AUDIT;
+                SalesTradeStatus.STATUS_PREORDER_HANDLING : SalesTradeStatus.STATUS_WAIT_CHECK;
             LDB.Cfg.Set("sales_manual_trade_type", trade["trade_type"].ToInteger());
             trade["source_trade_id"] = args != null ? args.TradeId : 0;
             // receiver_area is rebuilt from the visible captions only when the screen was opened
@@ -2193,7 +2193,7 @@ namespace LorreZo.Control
                 trade["trade_from"] = this.srcType;
                 string reissueErrMsg = string.Empty;
                 IList tradeCheckRets = null;
-                if (this.srcType == (int)DialogResult.CreateOrder)
+                if (this.srcType == (int)TradeFromType.CreateOrder)
                 {
                     if (preOrder == 1)
                     {
@@ -2214,13 +2214,13 @@ namespace LorreZo.Control
                     {
                         return;
                     }
-                    if (args.Type == (int)DialogResult.ReissueOrder)
+                    if (args.Type == (int)TradeFromType.ReissueOrder)
                     {
                         // Only reissues push remark and flag back to the source order. A failure
                         // there is reported alongside success, not as a failed save.
                         reissueErrMsg = (string)DB.Call("sales.TradeQuery.autoUploadRemark", this.lastTradeId, this.args.TradeId);
                     }
-                    if (args.Type == (int)DialogResult.ReissueOrder && preOrder == 2)
+                    if (args.Type == (int)TradeFromType.ReissueOrder && preOrder == 2)
                     {
                         List<int> tradeIds = new List<int>();
                         tradeIds.Add(this.lastTradeId);
@@ -2235,7 +2235,7 @@ namespace LorreZo.Control
                 // reach the saved source order.
                 this.customerInfoFrom = string.Empty;
                 this.customerInfoFromId = 0;
-                this.Q("#btn_print_bill").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_DISABLED);
+                this.Q("#btn_print_bill").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
                 //打印
                 if (Q("#auto_print").BoolValue)
                 {
@@ -2274,7 +2274,7 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        this.EndDialog((int)DialogResult.LinkFinishEvent);
+                        this.EndDialog(IDOK);
                     }
                 }
             }
@@ -2333,21 +2333,21 @@ namespace LorreZo.Control
 
             this.tradeInfoElement.Field("invoice_type").SetValue(0);
             this.tradeInfoElement.Field("flag_id").SetValue(0);
-            this.tradeInfoElement.Field("receiver_mobile").SetState(ElementState.STATE_DEFAULT,
+            this.tradeInfoElement.Field("receiver_mobile").SetState(ElementState.STATE_NONE,
                 ElementState.STATE_READONLY).SetValue(string.Empty).RemoveAttr("fuzzy");
-            this.tradeInfoElement.Field("receiver_telno").SetState(ElementState.STATE_DEFAULT,
+            this.tradeInfoElement.Field("receiver_telno").SetState(ElementState.STATE_NONE,
                 ElementState.STATE_READONLY).SetValue(string.Empty).RemoveAttr("fuzzy");
-            this.tradeInfoElement.Field("receiver_name").SetState(ElementState.STATE_DEFAULT,
+            this.tradeInfoElement.Field("receiver_name").SetState(ElementState.STATE_NONE,
                ElementState.STATE_READONLY).SetValue(string.Empty).RemoveAttr("fuzzy");
-            this.tradeInfoElement.Field("receiver_address").SetState(ElementState.STATE_DEFAULT,
+            this.tradeInfoElement.Field("receiver_address").SetState(ElementState.STATE_NONE,
             ElementState.STATE_READONLY).SetValue(string.Empty).RemoveAttr("fuzzy");
-            this.tradeInfoElement.Field("buyer_nick").SetState(ElementState.STATE_DEFAULT,
+            this.tradeInfoElement.Field("buyer_nick").SetState(ElementState.STATE_NONE,
             ElementState.STATE_READONLY).SetValue(string.Empty).RemoveAttr("fuzzy");
             EnableWarningByCustomerState(0);
-            this.tradeInfoElement.Field("tid").SetState(ElementState.STATE_DEFAULT,
+            this.tradeInfoElement.Field("tid").SetState(ElementState.STATE_NONE,
                           ElementState.STATE_DISABLED);
             this.oaidMd5 = string.Empty;
-            this.Q("#btn_map_customer").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_DISABLED);
+            this.Q("#btn_map_customer").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             this.Q("#salesman_id").SetValue(Session.UID());
 
             this.Q("#goods_count").SetValue(0);
@@ -2359,7 +2359,7 @@ namespace LorreZo.Control
             }
             else
             {
-                this.Q("#delivery_term").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_DISABLED);
+                this.Q("#delivery_term").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             }
             String now = Session.Now.ToString("yyyy-MM-dd HH:mm:ss");
             this.tradeInfoElement.Field("trade_time").SetValue(now);
@@ -2390,7 +2390,7 @@ namespace LorreZo.Control
         {
             PreTradeParams p = new PreTradeParams();
             p.PreTradeType = (int)PreTradeType.PRETRADEORDERING;
-            if (this.DoModal<PreTradeWaitListWindow>(null, p) != (int)DialogResult.LinkFinishEvent)
+            if (this.DoModal(className: "PreTradeWaitListWindow", initParams: p) != IDOK)
             {
                 return;
             }
@@ -2426,7 +2426,7 @@ namespace LorreZo.Control
             {
                 this.A("#customer_info [field]").ForEach(o =>
                 {
-                    o.SetValue(string.Empty).SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
+                    o.SetValue(string.Empty).SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY).RemoveAttr("fuzzy");
                 });
                 this.customerInfoFrom = string.Empty;
                 this.customerId = 0;
@@ -2466,21 +2466,21 @@ namespace LorreZo.Control
         {
             if (enable)
             {
-                this.tradeInfoElement.SetState(ElementState.STATE_DEFAULT, ElementState.STATE_DISABLED);
-                this.Q("#customer_info").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_DISABLED);
-                this.Q("#charge_info").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_DISABLED);
-                this.Q("#div_buttons").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_DISABLED);
-                this.goodsList.SetState(ElementState.STATE_DEFAULT, ElementState.STATE_DISABLED);
-                this.Q("#btn_print_bill").SetState(ElementState.STATE_DISABLED, ElementState.STATE_DEFAULT);
+                this.tradeInfoElement.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                this.Q("#customer_info").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                this.Q("#charge_info").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                this.Q("#div_buttons").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                this.goodsList.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                this.Q("#btn_print_bill").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
                 this.Q("body").SetAttr("show_mode", "save");
             }
             else
             {
-                this.tradeInfoElement.SetState(ElementState.STATE_DISABLED, ElementState.STATE_DEFAULT);
-                this.Q("#customer_info").SetState(ElementState.STATE_DISABLED, ElementState.STATE_DEFAULT);
-                this.Q("#charge_info").SetState(ElementState.STATE_DISABLED, ElementState.STATE_DEFAULT);
-                this.Q("#div_buttons").SetState(ElementState.STATE_DISABLED, ElementState.STATE_DEFAULT);
-                this.goodsList.SetState(ElementState.STATE_DISABLED, ElementState.STATE_DEFAULT);
+                this.tradeInfoElement.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
+                this.Q("#customer_info").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
+                this.Q("#charge_info").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
+                this.Q("#div_buttons").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
+                this.goodsList.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
                 this.Q("body").SetAttr("show_mode", "new");
             }
         } 
@@ -2550,8 +2550,8 @@ namespace LorreZo.Control
             }
             else
             {
-                tradeInfoElement.Field("invoice_title").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY);
-                tradeInfoElement.Field("invoice_content").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY);
+                tradeInfoElement.Field("invoice_title").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY);
+                tradeInfoElement.Field("invoice_content").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY);
             }
         }
 
@@ -2776,8 +2776,8 @@ namespace LorreZo.Control
             // then unlocked as plain text.
             if (addr["mobile"] != null && addr["mobile"].ToString() != string.Empty)
             {
-                this.Q("[field='receiver_mobile']").SetValue(addr["mobile"]).RemoveAttr("fuzzy").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY);
-                this.Q("[field='receiver_telno']").SetValue(addr["telno"]).RemoveAttr("fuzzy").SetState(ElementState.STATE_DEFAULT, ElementState.STATE_READONLY);
+                this.Q("[field='receiver_mobile']").SetValue(addr["mobile"]).RemoveAttr("fuzzy").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY);
+                this.Q("[field='receiver_telno']").SetValue(addr["telno"]).RemoveAttr("fuzzy").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY);
             }
             this.Q("[field='receiver_zip']").SetValue(addr["zip"]);
             this.oaidMd5 = string.Empty;
@@ -2814,7 +2814,7 @@ namespace LorreZo.Control
                 if (this.customerId > 0)
                 {
                     IDictionary<string, object> customerInfo = (IDictionary<string, object>)DB.Call("crm.Customer.get", this.customerId);
-                    if (customerInfo["type"].ToInteger() == (int)CustomerType.CORPORATE)
+                    if (customerInfo["type"].ToInteger() == (int)CustomerType.OFF_INFOMATION)
                     {
                         this.Q("#price_type").SetValue(customerInfo["price_type"]);
                     }
@@ -2865,7 +2865,7 @@ namespace LorreZo.Control
         private int ProcessCreate(string sql, IDictionary<string, object> trade, IList orderDetailList, string phoneFrom, int phoneFromId, string tip)
         {
             IList tcms = null;
-            if (this.srcType == (int)DialogResult.CreateOrder)
+            if (this.srcType == (int)TradeFromType.CreateOrder)
             {
                 // Only new orders pass the chosen pre-order id. Copy and reissue calls take one
                 // argument fewer.
@@ -2914,7 +2914,7 @@ namespace LorreZo.Control
                 TradeIds = null,
                 Remark = this.Q("#cs_remark_title").StringValue
             };
-            if (this.DoModal<TradeCsRemarkWindow>(null, param) == (int)DialogResult.LinkFinishEvent)
+            if (this.DoModal<TradeCsRemarkWindow, TradeRemarkParams>(null, param) == IDOK)
             {
                 this.Q("#cs_remark_title").SetValue(param.Remark);
             }
@@ -2933,7 +2933,7 @@ namespace LorreZo.Control
                 TradeIds = null,
                 Remark = this.Q("#print_remark_title").StringValue
             };
-            if (this.DoModal<TradePrintRemarkWindow>(null, param) == (int)DialogResult.LinkFinishEvent)
+            if (this.DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, param) == IDOK)
             {
                 this.Q("#print_remark_title").SetValue(param.Remark);
             }
@@ -3023,7 +3023,7 @@ namespace LorreZo.Control
                 OtherBatch = false,
                 SpecNo = specNoR
             };
-            if (this.DoModal<StockBatchSelectWindow>(null, param) == (int)DialogResult.LinkFinishEvent)
+            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == IDOK)
             {
                 td.Q("[field='batch_no']").SetValue(param.BatchNO);
                 selectedRow.SetData("batch_id", param.BatchId);

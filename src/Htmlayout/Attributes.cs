@@ -14,5 +14,6 @@ namespace Htmlayout
     public static class Elements
     {
         public const string EDIT = "input";
+        public const string ATTACH = "attach";
     }
 }

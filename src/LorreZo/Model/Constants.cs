@@ -15,6 +15,8 @@ namespace LorreZo.Model
         public const int DELIVERY_TERM_DAP = 1; //送货到门
         public const int DELIVERY_TERM_COD = 2; //货到付款
         public const int DELIVERY_TERM_FUTURE = 4; //次日达、预计送达等
+        public const int DERLIVERY_TERM_PAID = 1; //款到发货
+        public const int DELIVERY_TERM_PRECOLLECTED = 4; //挂账
     }
 
 

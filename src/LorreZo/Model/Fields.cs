@@ -13,5 +13,6 @@ namespace LorreZo.Model
         public const string IS_DISABLED = "is_disabled";
         public const string PRIORITY = "priority";
         public const string CHANGED = "changed";
+        public const string DEFVAL = "defval";
     }
 }
