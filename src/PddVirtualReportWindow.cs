@@ -290,7 +290,7 @@ namespace LorreZo.Control
             }
             //调取拼多多查看后台
             //pdd-decode 的值用来判断是不是拼多多
-            int reportType = (int)DB.Call("sales.Decrypt.getDecryptReportInfo", sourceTypeValue, orderId);
+            int reportType = DB.Call("sales.Decrypt.getDecryptReportInfo", sourceTypeValue, orderId).ToInteger();
             int decryptType = 0;
             int expireDate = 0;
 

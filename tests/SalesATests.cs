@@ -88,12 +88,13 @@ public class SalesATests
             "click #decrypt_explain", "dump #get_phone_number", "click #report_decrypt", "click #choose2", "click #jump_pdd", "click #decrypt_info",
             "dump #mobile", "click #copy", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("span#get_phone_number[style=display:none] (display:inline)", output);
+        // A virtual number holding # can be given its phone number.
+        Assert.Contains("div#get_phone_number (display:inline)", output);
         Assert.Contains("SHELL https://fuwu.pinduoduo.com/redirect/columbine/isv/decrypt/report?type=1", output);
         // The chosen use (2) goes to the decrypt call.
         Assert.Contains("CALL sales.TradeQuery.getPddOneEncryptData [50,\"receiver_mobile\",\"trade\"]\nHOST Utils.CallPddGetPlain [\"3\",\"P1\",\"~enc~\",\"receiver_mobile\",\"acc\",\"2\"]", output);
         Assert.Contains("OPEN PddMobileNuberWindow modal", output);
-        Assert.Contains("#mobile[readonly] = 13812345678", output);
+        Assert.Contains("div#mobile \"13812345678\"", output);
         Assert.Contains("CLIPBOARD 13812345678", output);
     }
 }
