@@ -89,7 +89,7 @@ public class SalesATradeNewTests
         Assert.Contains("ALERT 不支持通过网名下载原始单据", output);
     }
 
-    const string ManualData = @"{'calls': {'setting.Shop.mine': [{'id': 3, 'name': '门店A'}], 'setting.strategy.ShopWarehouse.get': [{'id': 9, 'name': '主仓'}],
+    const string ManualData = @"{'calls': {'setting.Shop.mine': [{'id': 3, 'name': '门店A'}], 'setting.strategy.ShopWarehouse.get': [{'warehouse_id': 9, 'name': '主仓'}],
         'setting.FinancialAccount.mine': [{'id': 4, 'name': '现金'}], 'system.Data.getRequestId': {'json_value': '`req1`'},
         'setting.SysSetting.getBatch': {'json_value': '{}'}, 'sales.TradeQuery.getSpecPrice': {'price': 20},
         'sales.TradeQuery.querySpec': [{'rec_id': 11, 'spec_id': 11, 'spec_no': 'A1', 'goods_name': 'Cup'}],
@@ -139,5 +139,29 @@ public class SalesATradeNewTests
         // A preorder is made through its own call and waits as a pending preorder (25).
         Assert.Contains("CALL sales.TradeManual.createPreorder [", output);
         Assert.Contains("\\\"trade_status\\\":25,", output);
+    }
+
+    [Fact]
+    public void AReissueCopiesItsSourceTradeFreeOfChargeAndWritesBackTheRemark()
+    {
+        var output = HostRunner.Run(HostRunner.Json(ManualData.Replace("'sales.TradeManual.create'", @"'sales.TradeQuery.get': {'trade_id': 5, 'oaid_md5': '',
+            'shop_platform_id': 0, 'shop_id': 3, 'customer_id': 21, 'warehouse_id': 9, 'tid': 'T1234567', 'buyer_nick': 'amy', 'is_disabled': 0, 'receiver_province': 1,
+            'receiver_city': 2, 'receiver_district': 3, 'receiver_address': 'Road1', 'receiver_name': 'Zhang', 'cs_remark': 'r', 'print_remark': '', 'buyer_message': '', 'direct_paid': 20, 'delivery_term': 1,
+            'trade_type': 1, 'invoice_type': 0},
+          'sales.TradeManual.getTradeOrders': [{'rec_id': 1, 'target_id': 11, 'is_suite': 0, 'gift_type': 0, 'spec_no': 'A1', 'goods_name': 'Cup', 'price': 20, 'num': 2,
+            'discount_ratio': 1, 'share_price': 20, 'share_amount': 40, 'unit_ratio': 1}],
+          'sales.TradeManual.copyOrReissueCreate': [{'order_id': 90}], 'sales.TradeQuery.autoUploadRemark': {'json_value': '``'}, 'sales.TradeManual.create'")),
+            "open TradeManualWindow {\"TradeId\": 5, \"Type\": 6, \"Tid\": \"T7654321\"}", "click .btn_save_handle[preorder=0]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeQuery.get [5]", output);
+        Assert.Contains("CALL sales.TradeManual.getTradeOrders [5,9]", output);
+        // The reissue keeps the source's receiver and customer, takes the new outer number and is sent as a reissue (6) of trade 5.
+        Assert.Contains("CALL sales.TradeManual.copyOrReissueCreate [\"{\\\"shop_id\\\":3,\\\"warehouse_id\\\":9,", output);
+        Assert.Contains("\\\"tid\\\":\\\"T7654321\\\",", output);
+        Assert.Contains("\\\"buyer_nick\\\":\\\"amy\\\",\\\"receiver_name\\\":\\\"Zhang\\\",", output);
+        Assert.Contains("\\\"goods_amount\\\":40,\\\"post_amount\\\":0,\\\"discount\\\":40,\\\"receivable\\\":0.0,\\\"direct_paid\\\":0,", output);
+        Assert.Contains("\\\"customer_id\\\":21,\\\"trade_status\\\":30,\\\"source_trade_id\\\":5,", output);
+        Assert.Contains("\\\"trade_from\\\":6,", output);
+        Assert.Contains("CALL sales.TradeQuery.autoUploadRemark [90,5]\nALERT 新建成功\nCLOSE TradeManualWindow", output);
     }
 }
