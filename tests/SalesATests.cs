@@ -1,8 +1,9 @@
 using Xunit;
 
 // Sales (sales-a): the logistics sync list (物流同步) with its change-logistics (修改物流) and
-// home-installer (修改家装服务商) dialogs, the gift goods picker (单品选择) and showing a marketplace
-// order's real mobile number (查看真实手机号).
+// home-installer (修改家装服务商) dialogs, the gift goods picker (单品选择), showing a marketplace
+// order's real mobile number (查看真实手机号), supplement gifts (赠品补赠) and balance-payment
+// trades (补款订单).
 public class SalesATests
 {
     const string SyncData = @"{'calls': {'sales.LogisticsSync.query': [{'rec_id': 5, 'trade_id': 50, 'shop_id': 3, 'trade_no': 'T5', 'logistics_no': 'L5', 'sync_status': 2}],
@@ -96,5 +97,35 @@ public class SalesATests
         Assert.Contains("OPEN PddMobileNuberWindow modal", output);
         Assert.Contains("div#mobile \"13812345678\"", output);
         Assert.Contains("CLIPBOARD 13812345678", output);
+    }
+
+    [Fact]
+    public void SupplementGiftsAreCalculatedWithTheChosenRuleSetAndReissued()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.SupplementGift.query': [{'rec_id': 31, 'buyer_nick': 'amy'}],
+            'setting.strategy.GiftRule.getRuleSetList': [{'id': 7, 'name': '双十一补赠'}, {'id': 8, 'name': '会员补赠'}]}}"),
+            "open SupplementGiftWindow", "click #btn_calc_gift", "click #btn_search", "check #customer_list > tr[rec_id=31]", "click #btn_calc_gift",
+            "click widget.dd_search option[value=8]", "click #btn_ok", "answer no", "click #btn_generate_trade", "click #btn_generate_trade", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择记录", output);
+        Assert.Contains("OPEN GiftTextInputWindow modal\nCALL setting.strategy.GiftRule.getRuleSetList []", output);
+        // A first calculation (false) with rule set 8.
+        Assert.Contains("CLOSE GiftTextInputWindow 1\nCALL sales.SupplementGift.giftReissue [\"[31]\",1,1,8,0]\nALERT 开始计算补赠赠品！", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL sales.SupplementGift.reissueGiftTradeCreate [\"[31]\"]"));
+    }
+
+    [Fact]
+    public void BalancePaymentTradesWriteBackRemarkAndFlagAndRefuseSplitsTheyCannotTake()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.DepositSupplement.query': [{'rec_id': 42, 'trade_id': 42, 'goods_count': 3, 'is_sealed': 1},
+            {'rec_id': 41, 'trade_id': 41, 'goods_count': 1, 'is_sealed': 0}],
+            'sales.TradeQuery.uploadRemark': [{'order_id': 42, 'order_no': 'T42', 'error': '平台拒绝'}]}}"),
+            "open SupplementTradeWindow", "click #supplement_list > tr[rec_id=41]", "check #supplement_list > tr[rec_id=41]", "click #btn_split",
+            "check #supplement_list > tr[rec_id=42]", "click #btn_split", "click #mnu_upload_remark", "click widget option[value=2]", "click #btn_ok", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeQuery.queryOrdersAdapter [41]", output);
+        Assert.Contains("ALERT 订单中的货品数量小于2,不可拆分", output);
+        Assert.Contains("ALERT 订单已标记为不可拆分订单", output);
+        Assert.Contains("CLOSE TextInputWindow 1\nCALL sales.TradeQuery.uploadRemark [\"[42,41]\",2,\"\"]\nOPEN ErrorListWindow\nCALL sales.DepositSupplement.query", output);
     }
 }
