@@ -2,8 +2,8 @@ using Xunit;
 
 // Sales (sales-a): the logistics sync list (物流同步) with its change-logistics (修改物流) and
 // home-installer (修改家装服务商) dialogs, the gift goods picker (单品选择), showing a marketplace
-// order's real mobile number (查看真实手机号), supplement gifts (赠品补赠) and balance-payment
-// trades (补款订单).
+// order's real mobile number (查看真实手机号), supplement gifts (赠品补赠), balance-payment
+// trades (补款订单) and smart packaging (智能包装推荐).
 public class SalesATests
 {
     const string SyncData = @"{'calls': {'sales.LogisticsSync.query': [{'rec_id': 5, 'trade_id': 50, 'shop_id': 3, 'trade_no': 'T5', 'logistics_no': 'L5', 'sync_status': 2}],
@@ -127,5 +127,21 @@ public class SalesATests
         Assert.Contains("ALERT 订单中的货品数量小于2,不可拆分", output);
         Assert.Contains("ALERT 订单已标记为不可拆分订单", output);
         Assert.Contains("CLOSE TextInputWindow 1\nCALL sales.TradeQuery.uploadRemark [\"[42,41]\",2,\"\"]\nOPEN ErrorListWindow\nCALL sales.DepositSupplement.query", output);
+    }
+
+    [Fact]
+    public void SmartPackagingTakesTheMarkedPackageAndAppliesItToAllTrades()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.TradePackageSmart.query': [{'rec_id': 51, 'warehouse_id': 9, 'stockout_md5': 'm5', 'package_id': 0},
+            {'rec_id': 52, 'warehouse_id': 9, 'stockout_md5': 'm6', 'package_id': 0}],
+            'sales.TradePackageSmart.details': [{'rec_id': 1, 'package_id': 0, 'package_name': '无'}, {'rec_id': 2, 'package_id': 6, 'package_name': '小箱'}],
+            'setting.Package.mine': [{'id': 6, 'name': '小箱'}]}}"),
+            "open TradePackageSmartWindow", "check #trade_package_smart_list > tr[rec_id=51]", "click #trade_package_smart_list > tr[rec_id=51]",
+            "click #trade_package_smart_detail > tr[rec_id=1] widget", "click #trade_package_smart_detail > tr[rec_id=2] widget", "click #btn_apply_all",
+            "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradePackageSmart.details [9,\"m5\"]", output);
+        Assert.Contains("ALERT 不能设为包装", output);
+        Assert.Contains("CALL sales.TradePackageSmart.batchUpdatePackages [\"[{\\\"rec_id\\\":51,\\\"package_id\\\":6},{\\\"rec_id\\\":52,\\\"package_id\\\":6}]\"]\nALERT 保存成功！", output);
     }
 }
