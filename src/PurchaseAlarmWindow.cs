@@ -28,9 +28,9 @@ namespace LorreZo.Control
             if (string.IsNullOrEmpty(handleType))
             {
                 Alert("页面访问类型错误", false);
-                // Closing with DIALOG_RESULT_OK lets the caller go on as if the dialog succeeded,
+                // Closing with IDOK lets the caller go on as if the dialog succeeded,
                 // though args.specInfo has not been set here.
-                EndDialog(DIALOG_RESULT_OK);
+                EndDialog(IDOK);
                 return;
             }
 
@@ -101,7 +101,7 @@ namespace LorreZo.Control
             // select-provider dialog.
             args.providerID = Q("[qp=provider_id]").IntegerValue;
             int res = this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, args);
-            if (res == DIALOG_RESULT_OK)
+            if (res == IDOK)
             {
                 Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
                 ForEach((element) =>
@@ -122,7 +122,7 @@ namespace LorreZo.Control
                 // specInfo maps spec rec id to suggested quantity, e.g. {12: 5.0, 40: 2.5}, and is
                 // read by the caller after EndDialog.
                 args.specInfo = specInfo;
-                EndDialog(DIALOG_RESULT_OK);
+                EndDialog(IDOK);
             }
         }
 

@@ -77,7 +77,7 @@ namespace LorreZo.Control
                         expectedTime = tmpExpectedTime;
                         expectFlag = true;
                     }
-                }, "#purchase_apply_select_list >tr:not(.header)");
+                }, "#purchase_apply_detail_select_list >tr:not(.header)");
             if (!expectFlag)
             {
                 args.expectedTime = null;

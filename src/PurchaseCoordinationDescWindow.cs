@@ -25,7 +25,7 @@ namespace LorreZo.Control
         /// </summary>
         protected override void OnUnload()
         {
-            EndDialog(Htmlayout.DIALOG_RESULT.RES_OK);
+            EndDialog(IDOK);
         }
         [Htmlayout.MouseClick("#yuque")]
         void CallYuque()

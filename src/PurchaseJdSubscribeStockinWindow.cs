@@ -70,7 +70,7 @@ namespace LorreZo.Control
             Alert(t["message"].ToString());
             if (t["isSuccess"].ToBool())
             {
-                EndDialog(Htmlayout.DIALOG_RESULT.RES_OK);
+                EndDialog(IDOK);
             }
         }
     }

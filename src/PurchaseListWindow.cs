@@ -76,7 +76,7 @@ namespace LorreZo.Control
             // Closes the result list opened by a purchase run so it does not outlive this window.
             if (showlist != null)
             {
-                showlist.EndDialog(DialogResult.OK);
+                showlist.EndDialog(IDOK);
             }
         }
 

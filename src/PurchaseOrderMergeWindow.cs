@@ -47,7 +47,7 @@ namespace LorreZo.Control
             int realPurchaseID = this.QP("purchase_id").IntegerValue;
             Model.DB.Call("purchase.PurchaseOrder.mergeOrder", realPurchaseID, args.purchaseIDs);
             args.purchaseID = realPurchaseID;
-            EndDialog(Htmlayout.DIALOG_RESULT.RES_OK);
+            EndDialog(IDOK);
         }
     }
 }

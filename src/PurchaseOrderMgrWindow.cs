@@ -27,10 +27,10 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            purchaseOrderCustHeaders = this.LoadCustomPropName(CustomAttrType.PURCHASE_ORDER, "prop", "#prop", string.Empty, true);
-            purchaseSpecCustHeaders = this.LoadCustomPropName(CustomAttrType.SPEC_PROP, "gs_prop", "#gs_prop", string.Empty, true);
-            countCustHeaders = this.LoadCustomCountName(string.Empty, true, true);
-            purchaseSpecCustHeaders.LoadCustomPropName(this, CustomAttrType.PURCHASE_GOODS_PROP, "prop", "#spec_prop", string.Empty, true);
+            purchaseOrderCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.PURCHASE_ORDER, "prop", "#prop", string.Empty, true);
+            purchaseSpecCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "gs_prop", "#gs_prop", string.Empty, true);
+            countCustHeaders = ControlUtils.LoadCustomCountName(this, string.Empty, true, true);
+            ControlUtils.LoadCustomPropName(purchaseSpecCustHeaders, this, CustomAttrType.PURCHASE_GOODS_PROP, "prop", "#spec_prop", string.Empty, true);
 
             IDictionary<string, object> cfgs = DB.Cfg.GetBatch("purchase_return_stockin_to_old_purchase",
                                                             "batch_push_to_1688_purchase_platform", "purchase_subscribe_stockin_of_jd",
@@ -173,7 +173,7 @@ namespace LorreZo.Control
         private void OnClickSkuArriveDate()
         {
             var inputField = new DateTimeInput { Title = "预计到货日期:", CheckValid = false };
-            if (DoModal<TextInputWindow, InputField[]>(null, inputField) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != 1) return;
             var SkuArriveDate = inputField.Value;
             var recIds = Q("#purchase_order_detail_list").SelectedRowsId(false);
             if (recIds.Count == 0)
@@ -191,7 +191,7 @@ namespace LorreZo.Control
         private void OnClickSkuArriveDateMouseDown(Element e)
         {
             var inputField = new DateTimeInput { Title = "预计到货日期:", CheckValid = false };
-            if (DoModal<TextInputWindow, InputField[]>(null, inputField) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != 1) return;
             var SkuArriveDate = inputField.Value;
 
             var recId = e.Parent.RecId();
@@ -364,7 +364,7 @@ namespace LorreZo.Control
             {
                 warehouseInput.Value = warehouseIdLast;
             }
-            if (DoModal<TextInputWindow, InputField[]>(null, warehouseInput) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { warehouseInput }) != 1) return;
             int warehouseId = warehouseInput.Value;
             LDB.Cfg.Set("purchase_import_create_warehouse", warehouseId);
             object result = Q("[import_code=purchase_demand_order]").Import("purchase.imp.PurchaseOrderDemandImport", warehouseId);
@@ -389,7 +389,7 @@ namespace LorreZo.Control
             {
                 warehouseInput.Value = warehouseIdLast;
             }
-            if (DoModal<TextInputWindow, InputField[]>(null, warehouseInput) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { warehouseInput }) != 1) return;
             int warehouseId = warehouseInput.Value;
             LDB.Cfg.Set("purchase_import_create_warehouse", warehouseId);
             object result = Q("[import_code=purchase_drp_demand_order]").Import("purchase.imp.PurchaseOrderDrpDemandImport", warehouseId);
@@ -785,7 +785,7 @@ namespace LorreZo.Control
                 objectName = string.Empty,
                 specIds = specIds
             };
-            this.DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, param);
+            this.DoModal(className: "HeldResponsibleNewWindow", initParams: param);
         }
 
         [Command("#mnu_spec_split,#mnu_spec_split_cancel")]
@@ -841,7 +841,7 @@ namespace LorreZo.Control
                 return;
             }
             var inputField = new TextInput { Title = "请输入备注内容:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, inputField) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != 1)
                 return;
 
             var remark = inputField.Value.Trim();
@@ -957,9 +957,9 @@ namespace LorreZo.Control
 
                     // The field and data_type attributes are stripped from the inserted editor, so
                     // the cell's original field is the only match until the save restores it.
-                    e.Field("logistics_type").Insert(logisticsType).RemoveAttr("field").RemoveAttr("data_type");
-                    e.Field("expect_delivery_time").Insert(deliveryTime).RemoveAttr("field").RemoveAttr("data_type");
-                    e.Field("expect_arrive_time").Insert(arriveTime).RemoveAttr("field").RemoveAttr("data_type");
+                    e.Field("logistics_type").Insert(logisticsType, 0).RemoveAttr("field").RemoveAttr("data_type");
+                    e.Field("expect_delivery_time").Insert(deliveryTime, 0).RemoveAttr("field").RemoveAttr("data_type");
+                    e.Field("expect_arrive_time").Insert(arriveTime, 0).RemoveAttr("field").RemoveAttr("data_type");
 
                     e.Q("[field=logistics_type]").SetValue(currentLogisticsType);
                     e.Q("[field=expect_delivery_time]").SetValue(currentDeliveryTimeStr);
@@ -1252,7 +1252,7 @@ namespace LorreZo.Control
                 return;
             }
             var param = new TextInput { Title = "请输入采购单强制审核密码", Password = true };
-            if (DoModal<TextInputWindow, InputField[]>(null, param) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }) == 1)
             {
                 string pwd = param.Value;
                 MakePurchaseOrderCheck(ids, "采购单强制审核失败原因", 1, pwd);
@@ -1277,7 +1277,7 @@ namespace LorreZo.Control
                         Key = "order_id",
                         Head = new TupleList { { "order_no", "采购单编号" }, { "error", "错误原因" } },
                         Buttons = new TupleList { { "mnu_force_check", "强制审核", "purchase_query_force_check" }, { "mnu_check", "重新审核", "purchase_query_btn_check" } },
-                        Click = (self, btn) => ErrorListHandle(self, btn),
+                        Click = new Action<Window, string>((self, btn) => ErrorListHandle(self, btn)),
                         Rows = fails
                     });
             }
@@ -1323,7 +1323,7 @@ namespace LorreZo.Control
                         return;
                     }
                     var param = new TextInput { Title = "请输入采购单强制审核密码", Password = true };
-                    if (DoModal<TextInputWindow, InputField[]>(null, param) == 1)
+                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }) == 1)
                     {
                         string pwd2 = param.Value;
                         MakePurchaseOrderCheck(ids2, "采购单强制审核失败原因", 1, pwd2);
@@ -1367,7 +1367,7 @@ namespace LorreZo.Control
             { "purchaseId", purchaseId },
         }
             };
-            if (DoModal<Order1688CorrelationTextInputWindow, InputField[]>(null, purchaseAccountInput, platformCode, purchaseIdInput) != 1) return;
+            if (DoModal<Order1688CorrelationTextInputWindow, InputField[]>(null, new InputField[] { purchaseAccountInput, platformCode, purchaseIdInput }) != 1) return;
 
 
             List<int> ids = new List<int>();
@@ -1446,7 +1446,7 @@ namespace LorreZo.Control
                         Rows = errorOrderList,
                         RowTemplate = "#purchase_order_check_stock_temp",
                         Buttons = new TupleList { { "btn_continue", "继续" }, { "btn_", "取消" } },
-                        Click = (self, btn) => checkStockAfterHandle(self, btn),
+                        Click = new Action<Window, string>((self, btn) => checkStockAfterHandle(self, btn)),
                         Warn = "详情请查看库存明细"
                     });
                 }
@@ -1583,7 +1583,7 @@ namespace LorreZo.Control
                 return;
             }
             var inputField = new TextInput { Title = "请输入追加备注:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, inputField) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != 1) return;
             var remark = inputField.Value.Trim();
             if (string.IsNullOrEmpty(remark))
             {
@@ -1614,7 +1614,7 @@ namespace LorreZo.Control
             }
             string expecTime = string.Empty;
             var inputField = new DateTimeInput { Title = "请输入预到货时间:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, inputField) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != 1) return;
             expecTime = inputField.Value.ToString();
             // Both values are compared as strings, so the check only holds while the input's text
             // sorts like this year-first format.
@@ -1838,7 +1838,7 @@ namespace LorreZo.Control
                 isShowDialog = false;
             }
 
-            if (PrintHelper.Print(this, "采购单", "purchase", ids, acquire, isShowDialog, printAction, nthCopy: 1))
+            if (PrintHelper.Print(this, "采购单", "purchase", ids, acquire, isShowDialog, printAction, copies: 1))
             {
                 DB.Call("purchase.PurchaseOrder.setPrintLog", ids);
             }
@@ -2001,7 +2001,7 @@ namespace LorreZo.Control
             param.objectName = tr.Field("provider_name").StringValue;
             param.objectType = 2;
 
-            if (DoModal<NewServiceCaseWindow, TaskParams>(null, param) != 1) return;
+            if (DoModal(className: "NewServiceCaseWindow", initParams: param) != 1) return;
         }
 
         [Command("#mnu_show_servicecase")]
@@ -2025,7 +2025,7 @@ namespace LorreZo.Control
             param.orderID = d["order_id"].ToInteger();
             param.orderType = 10;
             param.isNewServiceCase = false;
-            this.DoModal<NewServiceCaseWindow, TaskParams>(null, param);
+            this.DoModal(className: "NewServiceCaseWindow", initParams: param);
         }
 
         [Click("#btn_add_logistics")]
@@ -2069,7 +2069,7 @@ namespace LorreZo.Control
             string expectArriveTimeStr = tr.Field("expect_arrive_time").StringValue;
 
             var logisticsNoInput2 = new DateTimeInput { Title = "预计到货时间:", Value = expectArriveTimeStr, CheckValid = false };
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, logisticsNoInput, logisticsCoIdInput, postFeePayTypeInput, postFeeInput, logisticsNoInput2) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNoInput, logisticsCoIdInput, postFeePayTypeInput, postFeeInput, logisticsNoInput2 }) == 1)
             {
                 var param = new Dictionary<string, object>();
                 param.Add("logistics_no", logisticsNoInput.Value);
@@ -2128,7 +2128,7 @@ namespace LorreZo.Control
                 CheckValid = false
             };
 
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, logisticsNoInput, logisticsCoIdInput, postFeePayTypeInput, postFeeInput, logisticsNoInput2) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNoInput, logisticsCoIdInput, postFeePayTypeInput, postFeeInput, logisticsNoInput2 }) == 1)
             {
                 var param = new Dictionary<string, object>();
                 param.Add("logistics_no", logisticsNoInput.Value);
@@ -2250,7 +2250,7 @@ namespace LorreZo.Control
             var path = createShareHtml(files);
             if (!string.IsNullOrEmpty(path))
             {
-                path.ShellExec();
+                Utils.ShellExec(path);
             }
         }
 
@@ -2372,7 +2372,7 @@ namespace LorreZo.Control
                 List<int> oneId = new List<int> { id };
                 // The first argument is the output file path rather than a title, and a true
                 // result only means the job was accepted; the file may appear later.
-                if (PrintHelper.Print(this, savePath, printType, oneId, acquire, isShowDialog, printAction, nthCopy: 1, isServer: false))
+                if (PrintHelper.Print(this, savePath, printType, oneId, acquire, isShowDialog, printAction, copies: 1))
                 {
                     files.Add(savePath);
                 }
@@ -2918,7 +2918,7 @@ namespace LorreZo.Control
             Element tr = e.SelectParent("tr", 0);
 
             var productUrl = tr.GetData("product_url", string.Empty).ToString();
-            productUrl.ShellExec();
+            Utils.ShellExec(productUrl);
         }
     }
 }

@@ -177,7 +177,7 @@ namespace LorreZo.Control
                 Q("#purchase_order_detail").Xcall("attach2", "purchase.PurchaseOrder.queryOrderAllDetail", this.specCustHeaders);
                 Q("#sel_creator").SetValue(Session.UID());
                 Q("#purchase_order").SetAttr("data-status", 20);
-                Q("#sel_ware").SetValue(LDB.Cfg.Get<int>("purchase_order_warehouse_id", 0));
+                Q("#sel_ware").SetValue(LDB.Cfg.Get("purchase_order_warehouse_id", 0));
                 SetWarehouseAddr(Q("#sel_ware").IntegerValue);
                 if (selectAllWarehouse)
                 {
@@ -185,7 +185,7 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    Q("#sel_warehouse_list").SetValue(LDB.Cfg.Get<int>("purchase_order_warehouse_id", 0));
+                    Q("#sel_warehouse_list").SetValue(LDB.Cfg.Get("purchase_order_warehouse_id", 0));
                 }
                 OnSelectWarehouseListChange(Q("#sel_warehouse_list"));
             }
@@ -489,7 +489,7 @@ namespace LorreZo.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog(DialogResult.CANCEL);
+                errorWin.EndDialog(IDCANCEL);
             }
         }
 
@@ -586,7 +586,7 @@ namespace LorreZo.Control
             {
                 if (e.Attr("key") == "add_spec_bind_supplier")
                 {
-                    string addspecBindsupplier = LDB.Cfg.Get<string>(e.Attr("key"));
+                    string addspecBindsupplier = LDB.Cfg.Get(e.Attr("key"));
 
                     // The supplier-binding option defaults to the element's checked state the
                     // first time, while no local value is stored yet.
@@ -594,16 +594,16 @@ namespace LorreZo.Control
                     {
                         LDB.Cfg[e.Attr("key")] = true;
                     }
-                    openSpecBindSupplier = LDB.Cfg.Get<bool>(e.Attr("key"));
+                    openSpecBindSupplier = LDB.Cfg.Get(e.Attr("key"), false);
                 }
 
-                e.SetValue(LDB.Cfg.Get<bool>(e.Attr("key")));
+                e.SetValue(LDB.Cfg.Get(e.Attr("key"), false));
             }
 
-            openVoicePrompt = LDB.Cfg.Get<bool>("stockout_open_voice_prompt");
+            openVoicePrompt = LDB.Cfg.Get("stockout_open_voice_prompt", false);
 
             //查看商品页面是否显示图标
-            bool showPic = LDB.Cfg.Get<bool>("purchasemodify_goodspic_show");
+            bool showPic = LDB.Cfg.Get("purchasemodify_goodspic_show", false);
             if (!showPic)
             {
                 this.Q("body").SetAttr("nopic", "true");
@@ -698,7 +698,7 @@ namespace LorreZo.Control
 
             param.handleType = "btn_purchase";
 
-            if (DoModal<PurchaseAutoConditionWindow, PurchaseAutoConditionParams>(null, param) == DialogResult.OK)
+            if (DoModal<PurchaseAutoConditionWindow, PurchaseAutoConditionParams>(null, param) == IDOK)
             {
                 Dictionary<int, decimal> specInfo = param.specInfo;
                 warehouseId = param.warehouseID;
@@ -800,14 +800,14 @@ namespace LorreZo.Control
                 ProviderId = openSpecBindSupplier ? this.providerID : 0,
                 WarehouseId = openSpecBindSupplier ? warehouseId : 0,
             };
-            if (DoModal<ProviderSpecSelectWindow, ProviderSpecSelectParams>(null, wParams) == DialogResult.OK)
+            if (DoModal<ProviderSpecSelectWindow, ProviderSpecSelectParams>(null, wParams) == IDOK)
             {
                 AddSpecsToSpecList(warehouseId, providerID, wParams.SpecIds, wParams.Numbers, null, false);
 
                 CalcGoodsTotal(CalType.TYPE_NONE);
 
                 //弹出确定供应商货品对话框
-                bool createManually = DB.Cfg.Get<bool>("purchase_provider_goods_must_create_manual", false);
+                bool createManually = DB.Cfg.Get("purchase_provider_goods_must_create_manual", false);
                 if (!createManually)
                 {
                     IList noProviderGoods = DB.Call("purchase.ProviderGoods.noExistProviderGoods",
@@ -891,7 +891,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            bool notAllowChangeProvider = DB.Cfg.Get<bool>("purchase_rights_using", false); 
+            bool notAllowChangeProvider = DB.Cfg.Get("purchase_rights_using", false); 
 
             //选择单品
             ProviderDrpSelectParams wParams = new ProviderDrpSelectParams()
@@ -901,7 +901,7 @@ namespace LorreZo.Control
                 WarehouseId = warehouseId,
                 notAllowChangeProvider = notAllowChangeProvider
             };
-            if (DoModal<ProviderDrpSelectWindow, ProviderDrpSelectParams>(null, wParams) == DialogResult.OK)
+            if (DoModal<ProviderDrpSelectWindow, ProviderDrpSelectParams>(null, wParams) == IDOK)
             {
                 AddDrpsToSpecList(warehouseId, providerID, wParams.DrpIds, wParams.Numbers, null);
                 CalcGoodsTotal(CalType.TYPE_NONE);
@@ -1082,7 +1082,7 @@ namespace LorreZo.Control
 
             //单选组合装
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == DialogResult.OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 List<GoodsSuiteBriefInfo> sliSuiteList = new List<GoodsSuiteBriefInfo>();
                 List<decimal> sliSuiteNumList = new List<decimal>();
@@ -1117,7 +1117,7 @@ namespace LorreZo.Control
                 ShowSelectedSuite = true,
                 WithNumber = true
             };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != DialogResult.OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -1655,7 +1655,7 @@ namespace LorreZo.Control
                     // When returned goods go back to the original order, the actual received
                     // quantity is the floor for the new quantity; otherwise the recorded
                     // stockin_num is.
-                    bool isToOldPurchase = DB.Cfg.Get<bool>("purchase_return_stockin_to_old_purchase");
+                    bool isToOldPurchase = DB.Cfg.Get("purchase_return_stockin_to_old_purchase", false);
                     decimal stockinNum = element.GetData("stockin_num", 0.00m);
                     string stockinNumStr = "已入库量";
 
@@ -1780,10 +1780,10 @@ namespace LorreZo.Control
                             Rows = errorInfos,
                             RowTemplate = "#purchase_order_check_stock_temp",
                             Buttons = new TupleList { { "btn_continue", "继续" }, { "btn_", "取消" } },
-                            Click = (self, btn) =>
+                            Click = new Action<Window, string>((self, btn) =>
                             {
                                 checkStockAfterHandle(self, btn, isSubmit);
-                            },
+                            }),
                             Warn = "详情请查看库存明细",
                         });
                         // The save stops here while the dialog is open. Choosing Continue sets
@@ -1872,7 +1872,7 @@ namespace LorreZo.Control
 
         private void checkStockAfterHandle(Window self, string btnId, bool isSubmit)
         {
-            self.EndDialog(DialogResult.NO);
+            self.EndDialog(IDNO);
             if (btnId.Equals("btn_continue"))
             {
                 // The flag has to be set before OnClickSubmit is called, or OrderSave would run
@@ -2287,7 +2287,7 @@ namespace LorreZo.Control
             // open, and is cleared only when "clear after save" is checked.
             if (args != null)
             {
-                EndDialog(DialogResult.OK);
+                EndDialog(IDOK);
             }
             else
             {
@@ -2335,7 +2335,7 @@ namespace LorreZo.Control
             #region 提交后处理
             if (args != null)
             {
-                EndDialog(DialogResult.OK);
+                EndDialog(IDOK);
             }
             else
             {
@@ -2717,7 +2717,7 @@ namespace LorreZo.Control
                 warehouseID = warehouseId,
                 providerId = providerID
             };
-            if (DoModal<PurchaseApplySelectWindow, PurchaseApplyParam>(null, param) == DialogResult.OK)
+            if (DoModal<PurchaseApplySelectWindow, PurchaseApplyParam>(null, param) == IDOK)
             {
                 if (param.purchaseApplyID != 0)
                 {
@@ -2791,7 +2791,7 @@ namespace LorreZo.Control
                 warehouseID = warehouseId,
                 providerId = providerID
             };
-            if (DoModal<PurchaseApplySelectMultWindow, PurchaseApplyMultParam>(null, param) == DialogResult.OK)
+            if (DoModal<PurchaseApplySelectMultWindow, PurchaseApplyMultParam>(null, param) == IDOK)
             {
                 if (param.purchaseApplyIDs.Count != 0)
                 {
@@ -2875,7 +2875,7 @@ namespace LorreZo.Control
                 warehouseID = warehouseId,
                 provider_id = providerID
             };
-            if (DoModal<PurchaseApplyDetailSelectWindow, PurchaseApplyDetailSelectParam>(null, param) == DialogResult.OK)
+            if (DoModal<PurchaseApplyDetailSelectWindow, PurchaseApplyDetailSelectParam>(null, param) == IDOK)
             {
                 if (param.purchaseApplyIDMapDetailNum.Count != 0)
                 {
@@ -4163,7 +4163,7 @@ namespace LorreZo.Control
                 SpecNo = specNo,
                 Defect = isDefect
             };
-            if (DoModal<StockBatchSelectWindow,StockBatchSelectParams>(null, param) == DialogResult.OK)
+            if (DoModal<StockBatchSelectWindow,StockBatchSelectParams>(null, param) == IDOK)
             {
                 e1.Q("[field='batch_no']").SetValue(param.BatchNO);
                 e2.SetData("batch_id", param.BatchId);

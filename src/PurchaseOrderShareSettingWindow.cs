@@ -34,7 +34,7 @@ namespace LorreZo.Control
             //保存用户配置模板
             DB.Call("setting.UserCfgData.insertSimpleUserCfg", 5, templateId);
 
-            EndDialog(Htmlayout.DIALOG_RESULT.RES_OK);
+            EndDialog(IDOK);
         }
 
 

@@ -61,7 +61,7 @@ namespace LorreZo.Control
             catch (Exception ex)
             {
                 ShowException(ex);
-                EndDialog(Htmlayout.DIALOG_RESULT.RES_CANCEL);
+                EndDialog(IDCANCEL);
                 return;
             }
             // addDivIndex counts orders from 1. The first PrintData fills the #template frame; the
@@ -78,7 +78,7 @@ namespace LorreZo.Control
                 catch (LorreZo.Model.DbException e)
                 {
                     ShowException(e);
-                    EndDialog(Htmlayout.DIALOG_RESULT.RES_CANCEL);
+                    EndDialog(IDCANCEL);
                     return;
                 }
 
@@ -109,7 +109,7 @@ namespace LorreZo.Control
             FsFile.Close();
             GC.Collect();
             //通知外部下载完成
-            EndDialog(Htmlayout.DIALOG_RESULT.RES_OK);
+            EndDialog(IDOK);
            
         }
 

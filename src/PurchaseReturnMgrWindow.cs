@@ -41,7 +41,7 @@ namespace LorreZo.Control
 
             // Only one of the two warehouse blocks survives, depending on whether multi-warehouse
             // allocation is enabled in config.
-            bool mulWar = ToBool(DB.Cfg.Get("purchase_return_alloc_multiple_warehouses", false));
+            bool mulWar = ExtensionMethods.ToBool(DB.Cfg.Get("purchase_return_alloc_multiple_warehouses", false));
             if (mulWar)//开启多仓库
             {
                 Q("#is_not_mul_war").Destroy();
@@ -724,7 +724,7 @@ namespace LorreZo.Control
             args.objectId = tr.GetData<int>("provider_id", 0);
             args.objectName = tr.Field("provider_name").StringValue;
             args.objectType = (int)CTTargetType.Provider;
-            DoModal<NewServiceCaseWindow, TaskParams>(null, args);
+            DoModal(className: "NewServiceCaseWindow", initParams: args);
         }
 
         /// <summary>
@@ -754,7 +754,7 @@ namespace LorreZo.Control
             args.orderID = r["order_id"].ToInteger();
             args.orderType = (int)CommonNoteType.PURCHASE_RETURN;
             args.isNewServiceCase = false;
-            DoModal<NewServiceCaseWindow, TaskParams>(null, args);
+            DoModal(className: "NewServiceCaseWindow", initParams: args);
         }
 
         /// <summary>

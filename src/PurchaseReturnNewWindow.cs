@@ -78,7 +78,7 @@ namespace LorreZo.Control
             allowSameGoods = cfgs.GetValue("stockout_same_goods", false).ToBool();
             purchaseOrderStrongControll = cfgs.GetValue("purchase_order_new_strong_controll", false).ToBool();
             purchaseScanBarcodeVoice = cfgs.GetValue("purchase_scan_barcode_voice", false).ToBool();
-            audio = this.LoadStdWave("sfn");
+            audio = ControlUtils.LoadStdWave(this, "sfn");
 
             string executePriceOpt = cfgs.GetValue("purchase_order_new_execute_price_opt", "").ToString();
 
@@ -260,7 +260,7 @@ namespace LorreZo.Control
         {
             List<Row> errorList = new List<Row>();
 
-            Row error = new Row(new string[] { "goods_name", "error" }, goodsName, "出库量大于可出库量");
+            Row error = new Row(new string[] { "goods_name", "error" }, new object[] { goodsName, "出库量大于可出库量" });
 
             //错误提示
             for (int i = 0; i < noShowList.Count; i++)
@@ -304,9 +304,9 @@ namespace LorreZo.Control
                 };
                 param.Head = new TupleList { { "goods_name", "货品名称" }, { "error", "错误原因" } };
                 param.Rows = errorList;
-                int result = DoModal<ErrorListWindow>(param);
+                int result = DoModal<ErrorListWindow, ErrorListParams>(null, param);
 
-                if (result == RESULT_BREAK)
+                if (result == IDCANCEL)
                 {
                     return false;
                 }
@@ -329,10 +329,10 @@ namespace LorreZo.Control
         {
             if (btnId.Equals("purchase_return_new_btn_continue"))
             {
-                self.EndDialog(RESULT_OK);
+                self.EndDialog(IDOK);
                 return;
             }
-            self.EndDialog(RESULT_BREAK);
+            self.EndDialog(IDCANCEL);
             return;
         }
 
@@ -395,7 +395,7 @@ namespace LorreZo.Control
         [Click("#btn_flag")]
         void OnClickFlag()
         {
-            DoModal<FlagWindow, COMMON_FLAG>(COMMON_FLAG.PURCHASE_RETURN);
+            DoModal<FlagWindow, COMMON_FLAG>(null, COMMON_FLAG.PURCHASE_RETURN);
             this.Q("#return_flag").DbRefresh();
         }
 
@@ -426,7 +426,7 @@ namespace LorreZo.Control
 
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
 
-            if (this.DoModal<GoodsSuiteSelectWindow>(param) == RESULT_OK)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 List<GoodsSuiteBriefInfo> suiteInfoList = new List<GoodsSuiteBriefInfo>();
                 List<decimal> numberList = new List<decimal>();
@@ -460,7 +460,7 @@ namespace LorreZo.Control
             param.Multiple = true;
             param.ShowSelectedSuite = true;
             param.WithNumber = true;
-            if (this.DoModal<GoodsSuiteSelectWindow>(param) != RESULT_OK)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -534,7 +534,7 @@ namespace LorreZo.Control
             param.getDefect = true;
             param.ProviderId = providerID;
             param.WarehouseId = warehouseId;
-            if (this.DoModal<ProviderSpecSelectWindow>(param) == RESULT_OK)
+            if (this.DoModal<ProviderSpecSelectWindow, ProviderSpecSelectParams>(null, param) == IDOK)
             {
                 List<Dictionary<string, Object>> argList = new List<Dictionary<string, Object>>();
                 List<int> commonSpecs = param.SpecIds;
@@ -571,7 +571,7 @@ namespace LorreZo.Control
             param.Multiple = true;
             param.ProviderId = providerID;
             param.WarehouseId = warehouseId;
-            if (this.DoModal<ProviderDrpSelectWindow>(param) == RESULT_OK)
+            if (this.DoModal<ProviderDrpSelectWindow, ProviderDrpSelectParams>(null, param) == IDOK)
             {
                 List<Dictionary<string, Object>> argList = new List<Dictionary<string, Object>>();
                 List<int> drpIds = param.DrpIds;
@@ -648,7 +648,7 @@ namespace LorreZo.Control
                     StockinStatus = new int[] { 1, 2, 3, 4, 5 },
                 };
 
-            if (this.DoModal<PurchaseOrderSelectWindow>(param) != RESULT_OK)
+            if (this.DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -1134,12 +1134,12 @@ namespace LorreZo.Control
             }
 
             LoadPurchaseReturnOrder(returnId);
-            AvailableNumExtractReserveParams param = new AvailableNumExtractReserveParams()
+            var param = new Dictionary<string, object>()
             {
-                orderId = returnId,
-                orderType = 14   //采退虚拟仓库单
+                { "orderId", returnId },
+                { "orderType", 14 }   //采退虚拟仓库单
             };
-            DoModal<AvailableNumExtractReserveWindow>(param);
+            DoModal(className: "AvailableNumExtractReserveWindow", initParams: param);
         }
 
 
@@ -1571,7 +1571,7 @@ namespace LorreZo.Control
 
                 if (availableNum < num)
                 {
-                    Row error = new Row(new string[] { "goods_name", "error" }, element.Q("td[field='goods_name']").StringValue, "出库量大于可出库量");
+                    Row error = new Row(new string[] { "goods_name", "error" }, new object[] { element.Q("td[field='goods_name']").StringValue, "出库量大于可出库量" });
                     errorList.Add(error);
                 }
                 if (notAllowZero)
@@ -1606,8 +1606,8 @@ namespace LorreZo.Control
                 };
                 param.Head = new TupleList { { "goods_name", "货品名称" }, { "error", "错误原因" } };
                 param.Rows = errorList;
-                int result = DoModal<ErrorListWindow>(param);
-                if (result != RESULT_OK)
+                int result = DoModal<ErrorListWindow, ErrorListParams>(null, param);
+                if (result != IDOK)
                 {
                     return false;
                 }
@@ -1676,7 +1676,7 @@ namespace LorreZo.Control
                 specInfo = specInfo,
                 isFromReturn = true
             };
-            DoModal<LorreZo.Control.PurchaseOrderNewWindow>(param);
+            DoModal<LorreZo.Control.PurchaseOrderNewWindow, PurchaseOrderParam>(null, param);
         }
 
         /// <summary>
@@ -1882,7 +1882,7 @@ namespace LorreZo.Control
 
             if (args != null)
             {
-                this.EndDialog(RESULT_OK);
+                this.EndDialog(IDOK);
             }
             else
             {
@@ -1931,7 +1931,7 @@ namespace LorreZo.Control
 
             if (args != null)
             {
-                this.EndDialog(RESULT_OK);
+                this.EndDialog(IDOK);
             }
             else
             {
@@ -1973,7 +1973,7 @@ namespace LorreZo.Control
             ReturnAndOrderSave(true);
             if (args != null)
             {
-                this.EndDialog(RESULT_OK);
+                this.EndDialog(IDOK);
             }
             else
             {
@@ -2646,7 +2646,7 @@ namespace LorreZo.Control
                 SpecNo = specNo,
                 Defect = defect
             };
-            if (this.DoModal<StockBatchSelectWindow>(param) == RESULT_OK)
+            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == IDOK)
             {
 
                 btnParent.Q("[field='batch_no']").SetValue(param.BatchNO);

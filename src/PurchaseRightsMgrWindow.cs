@@ -62,7 +62,7 @@ namespace LorreZo.Control
                 isUnion = isUnion
             };
             int res = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, impParams);                 //循环导入类
-            if (res == Window.DIALOG_RESULT_OK)
+            if (res == Window.IDOK)
             {
                 Dictionary<string, object> queryParam = new Dictionary<string, object>();
                 // Without combined import only the imported employee numbers filter the list; the
@@ -404,7 +404,7 @@ namespace LorreZo.Control
             //把被引用员工的权限引用到选中的员工 
             DB.Call("purchase.PurchaseRights.referBrandRight", checkMsg.employeeIDs, checkMsg.referencedEmployeeId);
             // RebindSelected runs before the full DbRefresh below, so both refresh the same rows.
-            RebindSelected("#employee_list", "purchase.PurchaseRights.queryList", "employee_id", checkMsg.employeeIDs);
+            this.RebindSelected("#employee_list", "purchase.PurchaseRights.queryList", "employee_id", checkMsg.employeeIDs);
 
             Element employee = Q("#employee_list");
             //引用完成后刷新员工列表
@@ -429,7 +429,7 @@ namespace LorreZo.Control
                 return;
             }
             DB.Call("purchase.PurchaseRights.referProviderRight", checkMsg.employeeIDs, checkMsg.referencedEmployeeId);
-            RebindSelected("#employee_list", "purchase.PurchaseRights.queryList", "employee_id", checkMsg.employeeIDs);
+            this.RebindSelected("#employee_list", "purchase.PurchaseRights.queryList", "employee_id", checkMsg.employeeIDs);
 
             Element employee = Q("#employee_list");
             //引用完成后刷新员工列表

@@ -105,7 +105,7 @@ namespace LorreZo.Control
             {
                 var selParams = new PurchaseOrderSelectParams() { WarehouseType = 1, Status = new int[] { (int)PurchaseStatus.STATUS_CHECK }, StockinStatus = new int[] { (int)StockInStatus.STATUS_UNDONE, (int)StockInStatus.STATUS_PART_DONE, (int)StockInStatus.STATUS_EXPRESS_PART_NEED_IN }, OrderType = PurchaseOrderType.SELECTED_ORDER_TYPE };
                 var dret = this.DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, selParams);
-                if (dret != (int)DialogResult.OK)
+                if (dret != IDOK)
                 {
                     return;
                 }
@@ -134,7 +134,7 @@ namespace LorreZo.Control
             {
                 var selParams = new StockTransferSelectParams() { Status = new int[] { (int)TransferStatus.STATUS_CHECK, (int)TransferStatus.STATUS_TRANSFER_IN_DELIVERED, (int)TransferStatus.STATUS_TRANSFER_IN_FORBIDDEN, (int)TransferStatus.STATUS_DONE }, QueryFrom = 2, RightWareType = (int)WarehouseType.WH_TYPE_STOCK, RightAllWareType = (int)WarehouseType.WH_TYPE_RETURN};
                 var dret = this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, selParams);
-                if (dret != (int)DialogResult.OK)
+                if (dret != IDOK)
                 {
                     return;
                 }
@@ -150,7 +150,7 @@ namespace LorreZo.Control
             {
                 var selParams = new StockOtherInSelectParams() { Status = new int[] { (int)StockOtherInStatus.STATUS_CHECKED, (int)StockOtherInStatus.STATUS_DONE }, Mask = true };
                 var dret = this.DoModal<StockOtherInSelectWindow, StockOtherInSelectParams>(null, selParams);
-                if (dret != (int)DialogResult.OK)
+                if (dret != IDOK)
                 {
                     return;
                 }
@@ -166,7 +166,7 @@ namespace LorreZo.Control
                 var selParams = new GoodsProcessSelectParams() { status = new int[] { (int)GoodsProcessStatus.STATUS_CHECK, (int)GoodsProcessStatus.STATUS_START, (int)GoodsProcessStatus.STATUS_VERIFYING, (int)GoodsProcessStatus.STATUS_DONE }, inOutType = (int)GoodsInOutType.GOODS_IN_TYPE};
 
                 var dret = this.DoModal<GoodsProcessSelectWindow, GoodsProcessSelectParams>(null, selParams);
-                if (dret != (int)DialogResult.OK)
+                if (dret != IDOK)
                 {
                     return;
                 }
@@ -205,7 +205,7 @@ namespace LorreZo.Control
 
             var param = new GoodsSpecSelectParams() { Multiple = true, WithNumber = true };
             var dret = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param);
-            if (dret != (int)DialogResult.OK)
+            if (dret != IDOK)
             {
                 return;
             }
@@ -256,7 +256,7 @@ namespace LorreZo.Control
 
             var selParams = new GoodsSuiteSelectParams();
             int dret = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, selParams);
-            if (dret != (int)DialogResult.OK) return;
+            if (dret != IDOK) return;
 
             var suiteInfoList = new List<GoodsSuiteBriefInfo>();
             var numberList = new List<decimal>();
@@ -289,7 +289,7 @@ namespace LorreZo.Control
 
             var selParams = new GoodsSuiteSelectParams() { Multiple = true, ShowSelectedSuite = true, WithNumber = true };
             var dret = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, selParams);
-            if (dret != (int)DialogResult.OK) return;
+            if (dret != IDOK) return;
 
             var suiteInfoList = selParams.SuiteInfoList;
             var numberList = selParams.Numbers;
@@ -509,7 +509,7 @@ namespace LorreZo.Control
 
             StockBatchSelectParams param = new StockBatchSelectParams { WarehouseId = warehouseId, OtherBatch = false, SpecNo = specNo };
             int res = this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param);
-            if (res == (int)DialogResult.OK)
+            if (res == IDOK)
             {
                 parent.Q("[field='batch_no']").SetValue(param.BatchNO);
                 owner.SetData("batch_id", param.BatchId).SetAttr("changed", "1");
@@ -544,7 +544,7 @@ namespace LorreZo.Control
             if (this.OrderSave(false)) //直接页面上填写条码保存的时候添加false
             {
                 Alert("保存成功！");
-                EndDialog((int)DialogResult.OK);
+                EndDialog(IDOK);
             }
             else
             {

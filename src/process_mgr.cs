@@ -802,7 +802,7 @@ namespace LorreZo.Control
                         warehouseID = param.warehouseID,
                         specInfo = specInfo
                     };
-                    DoModal(className: "PurchaseOrderNewWindow", initParams: paramNew);
+                    DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, paramNew);
             }
         }
 

@@ -300,7 +300,7 @@ namespace LorreZo.Control {
 				}, "#purchase_list > tr:not(.header):checked");
 
 				PurchaseOrderParam param = new PurchaseOrderParam() { providerID = paraPurchaseAlarm.providerID, warehouseID = paraPurchaseAlarm.warehouseID, specInfo = specInfo };
-				DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, param);
+				DoModal(className: "PurchaseOrderNewWindow", initParams: param);
 			}
 		}
 
@@ -329,7 +329,7 @@ namespace LorreZo.Control {
 				}
 			}, "#purchase_list > tr:not(.header)");
 			PurchaseOrderParam param = new PurchaseOrderParam() { providerID = providerID, warehouseID = wareId, specInfo = specInfo };
-			DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, param);
+			DoModal(className: "PurchaseOrderNewWindow", initParams: param);
 		}
 
 		[MouseClick(Selector = "#opt_add_select_spec")]
@@ -504,10 +504,12 @@ namespace LorreZo.Control {
 				}
 				if (args.specIDs == null) {
 					Alert("请选择要修改备注的单品");
+					return;
 				}
 				string remark = Q("[field=pg_remark]").StringValue;
 				if (string.IsNullOrEmpty(remark)) {
 					Alert("备注信息为空");
+					return;
 				}
 				DB.Call("purchase.ProviderGoods.updateRemarks", args.providerID, args.providerName, args.specIDs, remark);
 				Alert("修改成功！");

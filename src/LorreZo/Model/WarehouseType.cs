@@ -12,5 +12,8 @@ namespace LorreZo.Model
         public const int TYPE_DYYC = 6;//别名 抖音云仓
         public const int TYPE_DAIFA = 125;//别名 代发
         public const int TYPE_KG = 124;//别名 KG代发
+        // The transfer picker's warehouse limits for a stock-in: 1 only the warehouses I receive in
+        public const int WH_TYPE_STOCK = 1;
+        public const int WH_TYPE_RETURN = 1;
     }
 }
