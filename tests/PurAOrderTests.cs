@@ -96,4 +96,25 @@ public class PurAOrderTests
         Assert.Contains("ALERT 商城账号不能为空", output);
         Assert.Contains("CALL purchase.PurchaseOrder.subscribeStockIn [\"{\\\"po_type\\\":\\\"big\\\",\\\"book_date\\\":\\\"2026-12-20 10:00:00\\\",\\\"supplier_code\\\":\\\"JP1\\\",\\\"user_pin\\\":\\\"pin9\\\",\\\"purchase_id\\\":7,\\\"wms_code\\\":\\\"W7\\\"}\"]\nALERT 预约成功\nCLOSE PurchaseJdSubscribeStockinWindow\n", output);
     }
+
+    [Fact]
+    public void MixedColourPickerAddsTheSpecsOfTheChosenMixAndHistoryShowsTheRowsPrices()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Editor
+            + "'goods.GoodsDrp.query': [{'rec_id': 61, 'drp_no': 'M61', 'drp_name': '混色一', 'drp_num': '2'}], 'goods.GoodsDrp.getAdapter': [{'drp_id': 61, 'drp_no': 'M61', 'drp_num': '2'}],"
+            + "'goods.GoodsDrp.getSpecIdsInfoAdapter': {'json_value': '[11]'}, 'goods.GoodsDrp.getSpecNumsInfoAdapter': {'json_value': '[6.0]'},"
+            + "'purchase.PurchaseOrder.queryHistoryPurchasePrice': [{'purchase_no': 'CG1', 'price': '9.5'}]}}"),
+            "open PurchaseOrderNewWindow", "set [qp=provider_id] 3", "set #sel_warehouse_list 2", "click #btn_add_drp", "click #btn_drp_save",
+            "check #drps_list > tr[rec_id=61]", "click #mnu_drp_select", "click #mnu_drp_select", "dump #drp_select_list > tr > td[field=drp_num]", "click #btn_drp_save",
+            "dump #purchase_order_detail > tr > td[field=num]", "click #history_purchase_price", "dump #purchase_price_list > tr > td[field=price]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL goods.GoodsDrp.query [\"{}\"]", output);
+        Assert.Contains("> click #btn_drp_save\nALERT 请选择混色商品", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL goods.GoodsDrp.getAdapter"));
+        Assert.Contains("td[field=drp_num] \"4.0\"", output);
+        Assert.Contains("CALL goods.GoodsDrp.getSpecIdsInfoAdapter [\"[61]\",\"[4.0]\"]\nCALL goods.GoodsDrp.getSpecNumsInfoAdapter [\"[61]\",\"[4.0]\"]\nCALL purchase.PurchaseOrder.querySpecInfoAdapter [2,3,11]", output);
+        Assert.Contains("td[field=num][filter=0~9.] \"6.0\"", output);
+        Assert.Contains("OPEN HistoryPurchasePriceWindow modal\nCALL purchase.PurchaseOrder.queryHistoryPurchasePrice [11]", output);
+        Assert.Contains("td[field=price] \"9.5\"", output);
+    }
 }

@@ -62,4 +62,21 @@ public class PurAReturnTests
         Assert.Contains("span#goods_count \"5\"", output);
         Assert.Contains("ALERT 请选择相同供应商的采购退货单!", output);
     }
+
+    [Fact]
+    public void PickerKeepsTheCallersStatusAndProviderAndNeedsAPickedReturn()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Base
+            + "'purchase.PurchaseReturn.query': [{'rec_id': 21, 'return_no': 'TH21', 'provider_id': 3, 'provider_name': 'P3', 'follower_name': 'amy'}],"
+            + "'purchase.PurchaseReturn.getDetailByReturnID': [{'spec_no': 'S7', 'num': '2'}]}}"),
+            "open PurchaseReturnSelectWindow {\"Status\": [40, 60], \"ProviderId\": 3, \"WarehouseType\": 1}", "dump [qp=provider_id]", "click #btn_ok",
+            "check #purchase_return_list > tr[rec_id=21]", "click #purchase_return_list > tr[rec_id=21]", "click #btn_ok", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.Warehouse.mineInternal []", output);
+        Assert.Contains("CALL purchase.PurchaseReturn.query [\"{\\\"provider_id\\\":\\\"3\\\",\\\"status\\\":\\\"40,60\\\",\\\"warehouse_type\\\":1}\"]", output);
+        Assert.Contains("[qp=provider_id][delay_fill=setting.PurchaseProvider.listByRight][loaded] = 3 {disabled}", output);
+        Assert.Contains("> click #btn_ok\nALERT 请选择采购退货单", output);
+        Assert.Contains("CALL purchase.PurchaseReturn.getDetailByReturnID [21]", output);
+        Assert.Contains("> click #btn_ok\nCLOSE PurchaseReturnSelectWindow", output);
+    }
 }
