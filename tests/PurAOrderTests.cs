@@ -24,8 +24,10 @@ public class PurAOrderTests
             + "'purchase.PurchaseOrder.queryOrderAllDetail': [{'rec_id': 901, 'spec_id': 11, 'spec_no': 'S11', 'goods_name': 'G11', 'num': '4', 'base_unit_name': '无'}]}}"),
             "open PurchaseOrderNewWindow", "click #btn_add_spec", "set [qp=provider_id] 3", "click #btn_add_spec",
             "set #sel_warehouse_list 2", "click #btn_add_spec", "check #goods_list > tr[rec_id=11]", "click #mnu_select", "click #btn_save",
-            "set \"#purchase_order_detail > tr > td[field=num]\" 4", "dump #goods_count", "dump #edt_total", "click #btn_save", "quit");
-        Assert.DoesNotContain("ERROR", output);
+            "set \"#purchase_order_detail > tr > td[field=num]\" 0", "click #btn_save", "set \"#purchase_order_detail > tr > td[field=num]\" 4", "dump #goods_count", "dump #edt_total", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("LOG [ERROR] [采购量应大于0]\nALERT 采购量应大于0", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL purchase.PurchaseOrder.create"));
         Assert.Contains("> click #btn_add_spec\nALERT 请选择预计入库仓库", output);
         Assert.Contains("CALL setting.Warehouse.getDetail [2]", output);
         Assert.Contains("CALL purchase.PurchaseOrder.querySpecInfoAdapter [2,3,11]", output);
@@ -116,5 +118,30 @@ public class PurAOrderTests
         Assert.Contains("td[field=num][filter=0~9.] \"6.0\"", output);
         Assert.Contains("OPEN HistoryPurchasePriceWindow modal\nCALL purchase.PurchaseOrder.queryHistoryPurchasePrice [11]", output);
         Assert.Contains("td[field=price] \"9.5\"", output);
+    }
+
+    [Fact]
+    public void ManagerOpensGoodsSummaryDeliveryInfoAndActualStockInOfTheChosenOrder()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Base
+            + "'purchase.PurchaseOrder.query': [{'rec_id': 6, 'purchase_no': 'CG6', 'status': 40, 'push_status': 30}, {'rec_id': 5, 'purchase_no': 'CG5', 'status': 40, 'push_status': 5}],"
+            + "'purchase.PurchaseOrder.queryOrderDetailForTab': [{'rec_id': 71, 'spec_id': 11, 'warehouse_id': 2, 'purchase_id': 6, 'spec_no': 'S11', 'actual_stockin_num': '3'}],"
+            + "'purchase.PurchaseOrder.getPurchaseGoodsSummary': [{'spec_no': 'S11', 'num': '8'}],"
+            + "'purchase.PurchaseOrder.queryDeliveryInfo': {'json_value': '[{`logistics_no`: `SF1`, `purchase_order_delivery_detail_list`: [{`spec_no`: `S11`, `num`: 2}]}]'},"
+            + "'wms.StockSpec.stockChangeHistoryQuery': [{'order_no': 'RK1', 'num': '3'}]}}"),
+            "open PurchaseOrderMgrWindow", "click #btn_purchase_goods_summary", "check #purchase_order_list > tr[rec_id=5]", "click #mnu_query_delivery_info",
+            "click #btn_purchase_goods_summary", "dump #purchase_goods_list > tr > td[field=num]", "close",
+            "check #purchase_order_list > tr[rec_id=6]", "click #purchase_order_list > tr[rec_id=6]", "click #mnu_query_delivery_info", "dump #context", "close",
+            "check #purchase_order_detail_list > tr[rec_id=71]", "dblclick #purchase_order_detail_list > tr[rec_id=71] > td[field=actual_stockin_num]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_purchase_goods_summary\nALERT 请选择要进行汇总的采购单", output);
+        Assert.Contains("ALERT 采购单未推送供销平台", output);
+        Assert.Contains("CALL purchase.PurchaseOrder.getPurchaseGoodsSummary [\"[5]\"]", output);
+        Assert.Contains("td[field=num] \"8\"", output);
+        Assert.Contains("CALL purchase.PurchaseOrder.queryOrderDetailForTab [6]", output);
+        Assert.Contains("OPEN QueryPurchaseDeliveryWindow modal\nCALL purchase.PurchaseOrder.queryDeliveryInfo [6]", output);
+        Assert.Contains("span[field=logistics_no] \"SF1\"", output);
+        Assert.Contains("td[field=spec_no] \"S11\"", output);
+        Assert.Contains("OPEN PurchaseActualStockChangeWindow modal\nCALL wms.StockSpec.stockChangeHistoryQuery [\"{\\\"spec_id\\\":11,\\\"warehouse_id\\\":2,\\\"purchase_id\\\":6}\"]", output);
     }
 }
