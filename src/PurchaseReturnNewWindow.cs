@@ -1134,12 +1134,12 @@ namespace LorreZo.Control
             }
 
             LoadPurchaseReturnOrder(returnId);
-            var param = new Dictionary<string, object>()
+            AvailableNumExtractReserveParams param = new AvailableNumExtractReserveParams()
             {
-                { "orderId", returnId },
-                { "orderType", 14 }   //采退虚拟仓库单
+                orderId = returnId,
+                orderType = 14   //采退虚拟仓库单
             };
-            DoModal(className: "AvailableNumExtractReserveWindow", initParams: param);
+            DoModal<AvailableNumExtractReserveWindow, AvailableNumExtractReserveParams>(null, param);
         }
 
 
