@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 // Purchase returns (purchase/purchase_return): the return editor with its spec picker, the return
@@ -78,5 +79,22 @@ public class PurAReturnTests
         Assert.Contains("> click #btn_ok\nALERT 请选择采购退货单", output);
         Assert.Contains("CALL purchase.PurchaseReturn.getDetailByReturnID [21]", output);
         Assert.Contains("> click #btn_ok\nCLOSE PurchaseReturnSelectWindow", output);
+    }
+
+    [Fact]
+    public void ReturnMenuOffersWhatEachStateAllows()
+    {
+        // Rows checked from the last up: the newest checked row is the first checked one, the row the menu reads.
+        var states = new[] { "20, 'stockout_status': 0", "30, 'stockout_status': 0", "40, 'stockout_status': 0", "10, 'stockout_status': 0", "60, 'stockout_status': 1" };
+        var rows = string.Join(", ", Enumerable.Range(0, 5).Select(i => "{'rec_id': " + (21 + i) + ", 'status': " + states[i] + "}"));
+        var script = new System.Collections.Generic.List<string> { "open PurchaseReturnMgrWindow" };
+        for (int i = 4; i >= 0; i--) script.AddRange(new[] { "check #purchase_return_list > tr[rec_id=" + (21 + i) + "]", "popup #purchase_return_menu", "dump #purchase_return_menu" });
+        script.Add("quit");
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Base + "'purchase.PurchaseReturn.query': [" + rows + "]}}"), script.ToArray());
+        Assert.DoesNotContain("ERROR", output);
+        var ids = new[] { "mnu_submit", "mnu_check", "mnu_uncheck", "mnu_edit", "mnu_cancel", "mnu_resume", "mnu_stopwait", "mnu_reserve_stock", "mnu_append_remark" };
+        var menus = output.Split(new[] { "> dump #purchase_return_menu" }, System.StringSplitOptions.None).Skip(1)
+            .Select(m => string.Join(",", ids.Where(id => m.Contains("li#" + id + " \"")))).ToArray();
+        Assert.Equal(new[] { "mnu_stopwait,mnu_append_remark", "mnu_resume", "mnu_uncheck,mnu_reserve_stock,mnu_append_remark", "mnu_check,mnu_edit", "mnu_submit,mnu_cancel" }, menus);
     }
 }
