@@ -4,6 +4,7 @@ using System.Linq;
 using Htmlayout;
 using LorreZo.Service;
 using LorreZo.Model;
+using CommonUtil;
 
 namespace LorreZo.Control
 {
@@ -180,7 +181,7 @@ namespace LorreZo.Control
                 return;
             }
             
-            RowSet rowset = new RowSet();
+            RowSet rowset = new RowSet(0, new string[0]);
             int warehouseIdStr = 0;
             List<object> specInfoList = new List<object>();
 

@@ -328,7 +328,7 @@ namespace LorreZo.Control
                     specInfo = specInfo
                 };
 
-                var result = this.DoModal(className: "PurchaseOrderNewWindow", initParams: orderParams);
+                var result = this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, orderParams);
             }
         }
 
@@ -395,7 +395,7 @@ namespace LorreZo.Control
                     specInfo = specInfo
                 };
 
-                var result = this.DoModal(className: "PurchaseOrderNewWindow", initParams: orderParams);
+                var result = this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, orderParams);
             }
         }
 

@@ -685,7 +685,7 @@ namespace LorreZo.Control
                 // Pre-allocation is offered only in types 1 and 2.
                 return;
             }
-            DoModal(className: "PrePurchaseOrderWindow", initParams: prePurchaseParams);
+            DoModal<PrePurchaseOrderWindow, PrePurchaseOrderParams>(null, prePurchaseParams);
         }
 
         [MouseClick("#opt_all_pre_purchase")]
@@ -736,7 +736,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            DoModal(className: "PrePurchaseOrderWindow", initParams: prePurchaseParams);
+            DoModal<PrePurchaseOrderWindow, PrePurchaseOrderParams>(null, prePurchaseParams);
         }
 
         [Command("#mun_open_page")]

@@ -144,4 +144,27 @@ public class PurAOrderTests
         Assert.Contains("td[field=spec_no] \"S11\"", output);
         Assert.Contains("OPEN PurchaseActualStockChangeWindow modal\nCALL wms.StockSpec.stockChangeHistoryQuery [\"{\\\"spec_id\\\":11,\\\"warehouse_id\\\":2,\\\"purchase_id\\\":6}\"]", output);
     }
+
+    [Fact]
+    public void PrePurchaseTakesTheGatheredLackAsTheFinalQuantityAndAddsPickedSpecs()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Base
+            + "'statistic.StaTradeGatherLack.getTradeGatherInfoBySpec': [{'rec_id': 11, 'spec_id': 11, 'spec_no': 'S11', 'warehouse_name': 'W2', 'lack_count': '7', 'provider_name': 'P3'}],"
+            + "'goods.GoodsSpec.batchQuery': [{'rec_id': 11, 'spec_no': 'S11'}, {'rec_id': 12, 'spec_no': 'S12'}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 11}, {'spec_id': 12}],"
+            + "'goods.GoodsSpec.queryDetailAdatper': [{'spec_id': 11, 'spec_no': 'S11'}, {'spec_id': 12, 'spec_no': 'S12', 'goods_id': 4, 'provider_id': 3}]}}"),
+            "open StaTradeGatherQueryWindow", "click #btn_search", "check #tradegoods_gather > tr[rec_id=11]", "click #opt_select_pre_purchase",
+            "click #btn_add_spec", "check #goods_list > tr[rec_id=11]", "check #goods_list > tr[rec_id=12]", "dblclick #goods_list > tr[rec_id=12]", "click #btn_save",
+            "dump #pre_purchase_order", "dump #total_count", "answer no", "click #btn_purchase",
+            "check #pre_purchase_order > tr[data-spec_id=11]", "check #pre_purchase_order > tr[data-spec_id=12]", "click #btn_del_goods", "click #btn_purchase", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN PrePurchaseOrderWindow modal", output);
+        Assert.Contains("CALL goods.GoodsSpec.queryDetailAdatper [\"[11,12]\"]", output);
+        Assert.Contains("input[type=text]#final_purchase_num[filter=0~9.] = 8.0\n", output);
+        Assert.Contains("tr[new][data-spec_id=12][data-goods_id=4][data-provider_id=3][data-warehouse_id=0]", output);
+        Assert.Contains("td[field=lack_count] \"-\"", output);
+        Assert.Contains("span#total_count \"2\"", output);
+        Assert.Contains("CONFIRM 请确认供应商、最终采购量是否正确 -> no", output);
+        Assert.Contains("> click #btn_purchase\nALERT 请添加需要采购的单品", output);
+        Assert.DoesNotContain("createPurchaseOnSelectBySpec", output);
+    }
 }
