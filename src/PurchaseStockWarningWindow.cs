@@ -590,7 +590,7 @@ namespace LorreZo.Control
 					providerID = num,
 					specInfo = dictionary
 				};
-				this.DoModal(className: "PurchaseReturnNewWindow", initParams: parm);
+				this.DoModal<PurchaseReturnNewWindow, PurchaseOrderReturnParam>(null, parm, null);
 			}
 		}
 
