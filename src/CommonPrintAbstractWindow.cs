@@ -3,6 +3,7 @@ using System;
 using fastJSON;
 using LorreZo.Control;
 using LorreZo.Service;
+using LorreZo.Model;
 
 using System.Collections;
 using System.Collections.Generic;

@@ -13,14 +13,14 @@ namespace LorreZo.Control
         {
             // The custom property column and its names are only shown when the pre-stock-in custom
             // attribute setting is on; otherwise the block keeps its markup default.
-            if (Cfg.Get("custom_attr_pre_stockin_open", false))
+            if (DB.Cfg.Get("custom_attr_pre_stockin_open", false))
             {
                 Q("#pre_stocin_prop").SetStyleAttr("display", "block");
                 ControlUtils.LoadCustomPropName(this, CustomAttrType.PRE_STOCKIN_PROP, "prop", "#prop");
             }
             // With the big-data setting on, the list is only attached to its query so nothing is
             // fetched until the user searches; otherwise the first page loads at once.
-            if (Cfg.Get("sys_not_show_bigdata_onload", false))
+            if (DB.Cfg.Get("sys_not_show_bigdata_onload", false))
             {
                 Q("#stockin_order_detail_list").Xcall("attach", "wms.stockin.PreStockin.queryDetail");
             }
@@ -40,7 +40,7 @@ namespace LorreZo.Control
         void OnClickSearch()
         {
             // Filters come from every [qp] element inside the .flat_bar toolbar.
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#stockin_order_detail_list").DbPageBind("wms.stockin.PreStockin.queryDetail", param);
         }
 
@@ -54,8 +54,8 @@ namespace LorreZo.Control
                 MaxRowCount = 3000,
             };
             // Anything but OK, including closing the dialog, leaves the current list untouched.
-            int ret = DoModal<ExcelColumnImportWindow>(ps);
-            if (ret != DialogResult.OK)
+            int ret = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ps);
+            if (ret != IDOK)
             {
                 return;
             }

@@ -22,7 +22,7 @@ namespace LorreZo.Control{
             Q("#stockin_order_list").Xcall("attach", "wms.stockin.HisStockin.query");
             // Focus is set after a 10 ms delay so the order-number field gets it once the view has
             // finished loading.
-            this.SetTimeout(() => {
+            SetTimeout(() => {
                 Q("[qp='stockin_no']").SetState(ElementState.STATE_FOCUS, 0, true);
             }, 10);
             this.BindAttach(new Dictionary<string, string>() {

@@ -119,7 +119,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> dictionary = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> dictionary = this.ToQueryParam(".flat_bar", "[qp]");
             // The keywords are applied only when the logistics field exists in the form and
             // keywords were configured.
             if (dictionary.ContainsKey("logistics_no") && keyWordList != null)
@@ -149,7 +149,7 @@ namespace LorreZo.Control
                 ColumnName = "物流单号",
                 MaxRowCount = 3000
             };
-            int? ret = DoModal<ExcelColumnImportWindow>(null, param);
+            int? ret = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
 
             if (ret == 1)
             {
@@ -184,7 +184,7 @@ namespace LorreZo.Control
             Q("#note_count").SetValue(noteCount > 0 ? noteCount.ToString() : "");
             // Only the active bottom tab is bound, which is why switching tabs calls this method
             // again.
-            BindTab("#bottom_tabs", OnBindTab, stockinId, refundId);
+            this.BindTab("#bottom_tabs", OnBindTab, stockinId, refundId);
         }
 
         /// <summary>
@@ -247,7 +247,7 @@ namespace LorreZo.Control
             {
                 StockinOrderId = stockinId
             };
-            int? ret = DoModal<StockinPreOrderWindow>(null, param);
+            int? ret = DoModal(className: "StockinPreOrderWindow", initParams: param);
             if (ret == 1)
             {
                 // Only the edited row and the detail list are rebound, not the whole page, so
@@ -265,7 +265,7 @@ namespace LorreZo.Control
             {
                 StockinOrderId = stockinId
             };
-            DoModal<StockinPreOrderCopyWindow>(null, param);
+            DoModal(className: "StockinPreOrderCopyWindow", initParams: param);
             // The list is refreshed whatever the copy dialog returns.
             this.Q("#stockin_order_list").DbRefresh();
         }
@@ -329,7 +329,7 @@ namespace LorreZo.Control
             }
             TextInput inputControl = new TextInput { Title = "请输入追加备注:" };
 
-            int? ret = DoModal<TextInputWindow>(null, new InputField[] { inputControl });
+            int? ret = DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputControl });
             if (ret != 1)
             {
                 return;
@@ -439,7 +439,7 @@ namespace LorreZo.Control
                 versionId = versionId
             };
 
-            int? ret = DoModal<StockinSplitWindow>(null, param);
+            int? ret = DoModal<StockinSplitWindow, StockinSplitParams>(null, param);
             if (ret == 1) Q("#stockin_order_list").DbRefresh();
         }
 
@@ -548,7 +548,7 @@ namespace LorreZo.Control
                 PreStockinID = preStockInId,
                 PreWarehouseID = warehouseId
             };
-            int? ret = DoModal<RefundWindow>(null, param);
+            int? ret = DoModal<RefundWindow, RefundParams>(null, param);
             if (ret != 1) return;
 
             //刷新
@@ -586,7 +586,7 @@ namespace LorreZo.Control
                 PreStockinID = preStockInId,
                 PreWarehouseID = warehouseId
             };
-            int? ret = DoModal<QuickRefundOrderWindow>(null, param);
+            int? ret = DoModal<QuickRefundOrderWindow, RefundParams>(null, param);
             if (ret != 1) return;
 
             //刷新
@@ -598,7 +598,7 @@ namespace LorreZo.Control
         {
             StockinOrderParams param = new StockinOrderParams();
 
-            int? ret = DoModal<StockinPreOrderWindow>(null, param);
+            int? ret = DoModal(className: "StockinPreOrderWindow", initParams: param);
             if (ret != 1) return;
 
             Q("#stockin_order_list").DbRefresh();
@@ -726,7 +726,7 @@ namespace LorreZo.Control
             int PreStockinId = ele.RecId();
             paramer.PreStockinId = PreStockinId;
             paramer.LogisticsNo = ele.Field("logistics_no").StringValue;
-            int? ret = DoModal<TradeRefundSelectWindow>(null, paramer);
+            int? ret = DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, paramer);
             if (ret != 1) return;
 
             int refundid = paramer.RefundId;

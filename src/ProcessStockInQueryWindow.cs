@@ -27,7 +27,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#stockin_order_list").DbPageBind("wms.stockin.Process.query", param);
             // Clear the note badge since the old selection no longer applies after a new search.
             Q("#note_count").SetValue(string.Empty);
@@ -94,8 +94,8 @@ namespace LorreZo.Control
             {
                 StockinOrderId = id,
             };
-            int ret = DoModal<StockInProcessWindow>(ps);
-            if (ret == DialogResult.OK)
+            int ret = DoModal(className: "StockInProcessWindow", initParams: ps);
+            if (ret == IDOK)
             {
                 RefreshStockinOrder(id);
             }
@@ -123,7 +123,7 @@ namespace LorreZo.Control
                 Title = "请输入追加备注:",
             };
             int ret = DoModal<TextInputWindow, InputField[]>(null, new InputField[] { title });
-            if (ret != DialogResult.OK)
+            if (ret != IDOK)
             {
                 return;
             }
@@ -201,13 +201,13 @@ namespace LorreZo.Control
                 // ChangeState(true) disables an item, so each condition lists the statuses where
                 // it must stay off; e.g. split, no-inspection and inspect are enabled only at
                 // status 37.
-                e.ForEach((o) => { o.ChangeState(status != 37); }, "#mnu_stockin_split_inspect,#mnu_stockin_not_inspect,#mnu_stockin_inspect");
+                e.ForEach((o) => { o.ChangeState(status != 37, ElementState.STATE_DISABLED); }, "#mnu_stockin_split_inspect,#mnu_stockin_not_inspect,#mnu_stockin_inspect");
                 // Confirming an inspection is enabled only at status 40.
-                e.Q("#mnu_stockin_inspect_check").ChangeState(status != 40);
+                e.Q("#mnu_stockin_inspect_check").ChangeState(status != 40, ElementState.STATE_DISABLED);
                 // Reverting an inspection is enabled only at status 37 or 40.
-                e.Q("#mnu_stockin_ref_inspect").ChangeState(!((status == 37) || (status == 40)));
+                e.Q("#mnu_stockin_ref_inspect").ChangeState(!((status == 37) || (status == 40)), ElementState.STATE_DISABLED);
                 // Correction is enabled only at status 80.
-                e.Q("#mnu_stockin_correct").ChangeState(status != 80);
+                e.Q("#mnu_stockin_correct").ChangeState(status != 80, ElementState.STATE_DISABLED);
 
                 switch (status)
                 {

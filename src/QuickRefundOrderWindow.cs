@@ -65,7 +65,7 @@ namespace LorreZo.Control
                 TradeIdList = tradeIdList,
                 TradeOrderIdList = tradeOrderIdList
             };
-            int? ret = DoModal<RefundWindow>(null, param);
+            int? ret = DoModal<RefundWindow, RefundParams>(null, param);
             if (ret != 1) return;
 
             // The dialog closes with 1 only when the return order window itself returned 1.

@@ -24,7 +24,7 @@ namespace LorreZo.Control
             // until the view has finished building.
             SetTimeout(() =>
             {
-                Q("[qp='stockin_no']").SetState(ElementState.STATE_FOCUS, true);
+                Q("[qp='stockin_no']").ChangeState(true, ElementState.STATE_FOCUS);
             }, 10);
             // Each tab list is paired with the query it reloads from when re-attached.
             this.BindAttach(new Dictionary<string, string>
@@ -106,7 +106,7 @@ namespace LorreZo.Control
 
             // Only a result of 1 from the editor refreshes the row in place; any other result
             // leaves the list unchanged.
-            if (DoModal<StockInRepairWindow, StockinOrderParams>(null, p) == 1)
+            if (DoModal(className: "StockInRepairWindow", initParams: p) == 1)
             {
                 RefreshStockinOrder(stockinOrderId);
             }
@@ -147,7 +147,7 @@ namespace LorreZo.Control
                 return;
             e.ForEach((o) =>
             {
-                o.SetState(ElementState.STATE_DISABLED, true);
+                o.ChangeState(true, ElementState.STATE_DISABLED);
             }, "#mnu_stockin_submit,#mnu_stockin_check,#mnu_stockin_edit,#mnu_stockin_cancel");
             var status = Q("#stockin_order_list>tr:checked").GetData("status", 0).ToInteger();
             switch (status)
@@ -155,20 +155,20 @@ namespace LorreZo.Control
                 case 20:
                     e.ForEach((o) =>
                     {
-                        o.SetState(ElementState.STATE_DISABLED, false);
+                        o.ChangeState(false, ElementState.STATE_DISABLED);
                     }, "#mnu_stockin_cancel,#mnu_stockin_submit");
                     break;
 
                 case 30:
                     e.ForEach((o) =>
                     {
-                        o.SetState(ElementState.STATE_DISABLED, false);
+                        o.ChangeState(false, ElementState.STATE_DISABLED);
                     }, "#mnu_stockin_check,#mnu_stockin_edit,#mnu_stockin_cancel");
                     break;
 
                 case 32:
                 case 33:
-                    e.Q("#mnu_stockin_edit").SetState(ElementState.STATE_DISABLED, false);
+                    e.Q("#mnu_stockin_edit").ChangeState(false, ElementState.STATE_DISABLED);
                     break;
 
                 case 80:
@@ -268,7 +268,7 @@ namespace LorreZo.Control
             p.objectId = stockinOrderRow.GetData<int>("logistics_id");
             p.objectName = Session.Transform("logistics_name", stockinOrderRow.GetData<int>("logistics_id"));
             p.objectType = 6;
-            DoModal<NewServiceCaseWindow, TaskParams>(null, p);
+            DoModal(className: "NewServiceCaseWindow", initParams: p);
         }
 
         [Click("#btn_export")]

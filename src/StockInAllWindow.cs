@@ -37,7 +37,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             // -2 is a filter choice with no status of its own. It is sent to the server as the
             // list "20,30".
             if (param.ContainsKey("status") && param["status"].ToInteger() == -2)
@@ -87,7 +87,7 @@ namespace LorreZo.Control
 
                 // When the batch_search_use_page_param setting is on, the pasted numbers are
                 // combined with the filter bar. When it is off, they are the only condition.
-                var param = usePageParam ? ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
+                var param = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
 
                 param.Add("no_list", importParams.ColumnData);
 
@@ -141,7 +141,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal<StockInTransferWindow, StockinOrderParams>(null, transferParam, null) == 1)
+                    if (DoModal(className: "StockInTransferWindow", initParams: transferParam) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -155,7 +155,7 @@ namespace LorreZo.Control
 					{
 						StockinOrderId = stockinId
 					};
-                    if (DoModal<StockInProcessWindow, StockinOrderParams>(null, materialParam, null) == 1)
+                    if (DoModal(className: "StockInProcessWindow", initParams: materialParam) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -166,7 +166,7 @@ namespace LorreZo.Control
 					{
 						StockinOrderId = stockinId
 					};
-                    if (DoModal<StockInProcessWindow, StockinOrderParams>(null, productParam, null) == 1)
+                    if (DoModal(className: "StockInProcessWindow", initParams: productParam) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -189,7 +189,7 @@ namespace LorreZo.Control
                         StockinOrderId = stockinId,
                         IsReadonly = isReadOnly
                     };
-                    if (DoModal<StockInPurchaseWindow, StockinOrderParams>(null, pruchaseParam, null) == 1)
+                    if (DoModal(className: "StockInPurchaseWindow", initParams: pruchaseParam) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -200,7 +200,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal<SaleReturnStockInWindow, StockinOrderParams>(null, saleRetParam, null) == 1)
+                    if (DoModal(className: "SaleReturnStockInWindow", initParams: saleRetParam) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -211,7 +211,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal<StockInJitRefundWindow, StockinOrderParams>(null, jitRefundParam, null) == 1)
+                    if (DoModal(className: "StockInJitRefundWindow", initParams: jitRefundParam) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -222,7 +222,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal<StockInOtherWindow, StockinOrderParams>(null, otherParam, null) == 1)
+                    if (DoModal(className: "StockInOtherWindow", initParams: otherParam) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -233,7 +233,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal<StockinPreOrderWindow, StockinOrderParams>(null, preParam, null) == 1)
+                    if (DoModal(className: "StockinPreOrderWindow", initParams: preParam) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -243,11 +243,11 @@ namespace LorreZo.Control
                     // This kind opens by its soi_id rather than the stockin id, but the refresh
                     // after it still uses the stockin id.
                     int takeStockId = selectedTr.GetData("soi_id", 0).ToInteger();
-                    StockOuterInParam stockOuterInParam = new StockOuterInParam
+                    var stockOuterInParam = new
                     {
                         orderId = takeStockId
                     };
-                    if (DoModal<StockOuterInWindow, StockOuterInParam>(null, stockOuterInParam, null) == 1)
+                    if (DoModal(className: "StockOuterInWindow", initParams: stockOuterInParam) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -508,12 +508,12 @@ namespace LorreZo.Control
                             { "btn_is_force", "强制审核" }
                     },
                     Rows = rows,
-                    Click = (self, btn) =>
+                    Click = new Action<Window, string>((self, btn) =>
                     {
                         // 专供类  
                         AllErrorListCheckHandle(self, btn, stockinMap, title, canForce, refresh, isCheckInspect);
 
-                    }
+                    })
                 });
             }
             else
@@ -1191,7 +1191,7 @@ namespace LorreZo.Control
          /// </summary>
          public override void RefreshSelectedStockinOrder(List<int> ids, bool force = true)
         {
-            RebindSelected("#stockin_order_list", "wms.stockin.Base.queryAllSome", "stockin_id", ids, "wms.stockin.Base.getStockinAllDetail", force);
+            this.RebindSelected("#stockin_order_list", "wms.stockin.Base.queryAllSome", "stockin_id", ids, "wms.stockin.Base.getStockinAllDetail", force);
         }
 
         private void RefreshStockinOrder(int stockinId)

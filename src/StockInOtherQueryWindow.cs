@@ -146,7 +146,7 @@ namespace LorreZo.Control
                 IsReadonly = isReadonly,
             };
             // Only the edited order is refreshed, and only when the dialog closes with OK.
-            if (DoModal<StockInOtherWindow, StockinOrderParams>(null, args) == CLOSE_OK)
+            if (DoModal(className: "StockInOtherWindow", initParams: args) == IDOK)
             {
                 List<int> ids = new List<int>();
                 ids.Add(orderId);
@@ -189,7 +189,7 @@ namespace LorreZo.Control
             }
 
             TextInput remarkValue = new TextInput { Title = "请输入追加备注:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remarkValue }) != CLOSE_OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remarkValue }) != IDOK)
             {
                 return;
             }
@@ -232,7 +232,7 @@ namespace LorreZo.Control
         {
             // Uses the same batch check call as OnCheck, with isInspect set to mark inspection as
             // completed.
-            BatchProcessCheck("wms.stockin.Other.batchCheck", "确认入库单质检完成嘛?", "其他入库单确认质检失败列表", true, true, isInspect: true);
+            BatchProcessCheck("wms.stockin.Other.batchCheck", "确认入库单质检完成嘛?", "其他入库单确认质检失败列表", true, true, isCheckInspect: true);
         }
 
         /// <summary>
@@ -298,11 +298,11 @@ namespace LorreZo.Control
             e.Q("#mnu_stockin_inspect_check").ChangeState(status != OrderStatus.INSPECTING, ElementState.STATE_DISABLED);
             // Returning to waiting-for-check is allowed from either INSPECTED or INSPECTING.
             e.Q("#mnu_stockin_ref_inspect").ChangeState(status != OrderStatus.INSPECTED && status != OrderStatus.INSPECTING, ElementState.STATE_DISABLED);
-            e.Q("#mnu_cancel").ChangeState(status != OrderStatus.CONFIRMED);
-            e.Q("#mnu_submit").ChangeState(status != OrderStatus.CONFIRMED);
-            e.Q("#mnu_edit").ChangeState(status != OrderStatus.WAIT_CHECK);
-            e.Q("#mnu_check").ChangeState(status != OrderStatus.WAIT_CHECK);
-            e.Q("#mnu_stockin_correct").ChangeState(status != OrderStatus.CHECKED);
+            e.Q("#mnu_cancel").ChangeState(status != OrderStatus.CONFIRMED, ElementState.STATE_DISABLED);
+            e.Q("#mnu_submit").ChangeState(status != OrderStatus.CONFIRMED, ElementState.STATE_DISABLED);
+            e.Q("#mnu_edit").ChangeState(status != OrderStatus.WAIT_CHECK, ElementState.STATE_DISABLED);
+            e.Q("#mnu_check").ChangeState(status != OrderStatus.WAIT_CHECK, ElementState.STATE_DISABLED);
+            e.Q("#mnu_stockin_correct").ChangeState(status != OrderStatus.CHECKED, ElementState.STATE_DISABLED);
         }
 
         /// <summary>
@@ -364,7 +364,7 @@ namespace LorreZo.Control
                 Multiple = true,
                 Mask = true,
             };
-            if (DoModal<StockOtherInSelectWindow, StockOtherInSelectParams>(null, query) != CLOSE_OK)
+            if (DoModal<StockOtherInSelectWindow, StockOtherInSelectParams>(null, query) != IDOK)
             {
                 return;
             }

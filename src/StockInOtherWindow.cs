@@ -81,7 +81,7 @@ namespace LorreZo.Control
                         changedAuxUnit(element);
                     }
                     OnUpdateGoodsCount();
-                    Maximize();
+                    this.Maximize();
                 }
                 else
                 {
@@ -97,7 +97,7 @@ namespace LorreZo.Control
                     CalcWeight(null);
                     InitActualWeight(stockinId, args.IsReadonly);
 
-                    Maximize();
+                    this.Maximize();
                 }
             }
             else

@@ -40,7 +40,7 @@ namespace LorreZo.Control
                 if( args.IsReadonly == true )
                     this["body"].SetState(READONLY);
                 this["#btn_reset"].SetStyleAttr("display", "none");
-                Maximize();
+                this.Maximize();
             }
             // Read after loading, so an existing order's warehouse is used.
             warehouseId = this["#warehouse_list"].IntegerValue;

@@ -30,7 +30,7 @@ namespace LorreZo.Control
             LoadStockinOrder(args);
 
             // 最大化窗口
-            Maximize();
+            this.Maximize();
         }
 
         protected void LoadStockinOrder(int stockinId)

@@ -3,7 +3,6 @@ using Htmlayout;
 using System.Collections.Generic;
 using System;
 using LorreZo.Model;
-using static Htmlayout.HTMLayout<System.Object>;
 
 namespace LorreZo.Control
 {

@@ -52,7 +52,7 @@ namespace LorreZo.Control
             refZone(warehouseId);
             this["#goods_list"].Xcall("attach", "wms.stockin.PreStockin.getStockInSpecAdapter");
             
-            Maximize();
+            this.Maximize();
             //预入库单新单是否显示扩展属性
             if(DB.Cfg.Get("custom_attr_pre_stockin_open", false))
             {
@@ -131,7 +131,7 @@ namespace LorreZo.Control
         }
 
 
-        [Event(Code = BEHAVIOR_EVENTS.BUTTON_CLICK, Cmd = CMD_MOUSE.LEFT_CLICK, Target = "[field=sender_mobile],[field=buyer_nick],[field=sender_name]")]
+        [Event(Code = EventAttribute.MOUSE_DOWN_EVENT, Cmd = (uint)MouseEvents.CLICK, Target = "[field=sender_mobile],[field=buyer_nick],[field=sender_name]")]
         private void OnShowUnFuzzyInfo(Element e, MouseArguments evt)
         {
             // Only a click on the field's icon reveals the value; a click in the text does

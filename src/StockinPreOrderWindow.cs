@@ -54,7 +54,7 @@ namespace LorreZo.Control
             refZone(warehouseId);
 
             Q("#goods_list").Xcall("attach", "wms.stockin.PreStockin.getStockInSpecAdapter");
-            Maximize();
+            this.Maximize();
             if (DB.Cfg.Get("custom_attr_pre_stockin_open", false))
             {
                 Q("#pre_stockin_prop1").SetStyleAttr("display", "block");

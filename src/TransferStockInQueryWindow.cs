@@ -199,7 +199,7 @@ namespace LorreZo.Control
                 return;
             }
             var remark = new TextInput() { Title = "请输入追加备注:" };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark }) == DIALOG_RESULT.OK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark }) == IDOK)
             {
                 // A blank or whitespace-only remark is dropped without calling the server.
                 var val = remark.Value.Trim();
@@ -238,7 +238,7 @@ namespace LorreZo.Control
                 StockinOrderId = orderId,
             };
 
-            if (this.DoModal<StockInTransferWindow, StockinOrderParams>(null, p) == DIALOG_RESULT.OK)
+            if (this.DoModal(className: "StockInTransferWindow", initParams: p) == IDOK)
             {
                 var rows = Q("#stockin_order_list").SelectedRowsId();
                 RefreshSelectedStockinOrder(rows);
@@ -295,7 +295,7 @@ namespace LorreZo.Control
             }
             var warehouse = new SelectWarehouseParams { isOuter = false };
             //选择调入仓库
-            if (this.DoModal<SelWarehouseWindow, SelectWarehouseParams>(null, warehouse) != DIALOG_RESULT.OK)
+            if (this.DoModal<SelWarehouseWindow, SelectWarehouseParams>(null, warehouse) != IDOK)
             {
                 return;//取消
             }
@@ -310,7 +310,7 @@ namespace LorreZo.Control
                 StockinNo = first.Field("stockin_no").StringValue,
                 TransferToStockinFlag = true
             };
-            if (this.DoModal<StockInOtherWindow, StockinOrderParams>(null, data) == DIALOG_RESULT.OK)
+            if (this.DoModal(className: "StockInOtherWindow", initParams: data) == IDOK)
             {
                 var transferId = first.AttrInt("data-transfer_id", 0);
                 // The log is written only after the other-receipt window returns OK; the outer
@@ -341,10 +341,12 @@ namespace LorreZo.Control
             var transferId = rows.First().AttrInt("data-transfer_id", 0);
             DB.Call("wms.StockLog.addTransferOuterLog", transferId, "尝试转外仓调整入库");
 
-            var p = new StockOuterInParam();
-            p.orderId = rows.First().AttrInt("data-stockin_id", 0);
-            p.isOpen = true;//是否开启自动审核
-            this.DoModal<StockOuterInWindow, StockOuterInParam>(null, p);
+            var p = new
+            {
+                orderId = rows.First().AttrInt("data-stockin_id", 0),
+                isOpen = true//是否开启自动审核
+            };
+            this.DoModal(className: "StockOuterInWindow", initParams: p);
         }
 
         [UpdatePopupUI("#stock_ctx_menu")]
@@ -411,7 +413,7 @@ namespace LorreZo.Control
             param.objectName = item.Field("logistics_name").StringValue;
             // objectType 4 goes with the logistics id and name taken from the row.
             param.objectType = 4;
-            this.DoModal<NewServiceCaseWindow, TaskParams>(null, param);
+            this.DoModal(className: "NewServiceCaseWindow", initParams: param);
         }
     }
 
@@ -461,7 +463,7 @@ namespace LorreZo.Control
         {
             // A value of 0 is saved when no warehouse is picked; the caller still receives OK.
             args.WarehouseId = Q("#warehouse_list").IntegerValue;
-            EndDialog(DIALOG_RESULT.OK);
+            EndDialog(IDOK);
         }
     }
 }

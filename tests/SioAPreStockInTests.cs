@@ -1,0 +1,62 @@
+using Xunit;
+
+// Pre-stock-ins (stock/stock_in/pre_stockin): the pre-stock-in list (search, turning into other
+// stock-ins), its split dialog, the quick refund from a pre-stock-in, the forced detail query and the export.
+public class SioAPreStockInTests
+{
+    const string Data = @"{'calls': {
+        'wms.stockin.PreStockin.query': [{'rec_id': 91, 'stockin_id': 91, 'stockin_no': 'YR91', 'goods_count': 3, 'version_id': 4, 'status': 80, 'warehouse_id': 2},
+            {'rec_id': 92, 'stockin_id': 92, 'stockin_no': 'YR92', 'goods_count': 1, 'status': 30}],
+        'wms.stockin.PreStockin.transferToStockInOtherOrder [`[91]`,0]': [{'order_id': 91, 'order_no': 'YR91', 'error': '有退货人', 'error_code': 501}],
+        'wms.stockin.PreStockin.queryOrdersSplit': [{'rec_id': 101, 'spec_no': 'A1', 'num': 3, 'remark': 'r'}],
+        'wms.stockin.PreStockin.quickCreateStockInOrder': {'json_value': '{`tradeIdList`: [5], `tradeOrderIdList`: [6]}'},
+        'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'},
+        'sales.TradeQuery.get': {'trade_id': 5, 'trade_no': 'JY5', 'customer_id': 3, 'platform_id': 0, 'shop_platform_id': 1, 'buyer_nick': 'amy', 'pay_account': 'p', 'receiver_name': 'r',
+            'receiver_mobile': '1', 'receiver_telno': '', 'receiver_address': 'a', 'receiver_area': 'x', 'logistics_id': 0, 'src_tids': 'T1', 'shop_name': 's', 'shop_id': 1, 'warehouse_id': 2}}}";
+
+    [Fact]
+    public void ListSearchesByLogisticsAndTurnsIntoOtherStockInAfterTheReturnerConfirm()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open PreStockinQueryWindow", "set [qp=logistics_no] SF1", "click #btn_search",
+            "check #stockin_order_list>tr[rec_id=91]", "click #mnu_stockin_to_other_in", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockin.PreStockin.query [\"{\\\"logistics_no\\\":\\\"SF1\\\"}\"]", output);
+        Assert.Contains("CALL wms.stockin.PreStockin.transferToStockInOtherOrder [\"[91]\",0]\nCONFIRM 单据存在退货人姓名、网名、手机号，确定要转为其它入库？ -> yes", output);
+        Assert.Contains("CALL wms.stockin.PreStockin.transferToStockInOtherOrder [\"[91]\",1]", output);
+    }
+
+    [Fact]
+    public void SplitRefusesASingleGoodsOrderAndTooManyAndSendsTheSplitRows()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open PreStockinQueryWindow", "check #stockin_order_list>tr[rec_id=92]", "click #mnu_stockin_split",
+            "check #stockin_order_list>tr[rec_id=91]", "click #mnu_stockin_split", "click #btn_save", "set tr[rec_id=101]>td>[field=split_num] 4", "dump #error_tip",
+            "set tr[rec_id=101]>td>[field=split_num] 2", "click #btn_generate_new_stockin", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 入库单的货品数量小于2,不可拆分", output);
+        Assert.Contains("CALL wms.stockin.PreStockin.queryOrdersSplit [91]", output);
+        Assert.Contains("ALERT 请拆分订单", output);
+        Assert.Contains("div#error_tip \"拆分数量不能大于货品数量\"", output);
+        Assert.Contains("CALL wms.stockin.PreStockin.Split [91,4,\"[{", output);
+        Assert.Contains("\\\"num\\\":2.0,\\\"remark\\\":\\\"r\\\"}]\"]\nCLOSE StockinSplitWindow 1", output);
+    }
+
+    [Fact]
+    public void QuickRefundNeedsANumberAndOpensTheRefundOfTheCreatedTrade()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open PreStockinQueryWindow", "check #stockin_order_list>tr[rec_id=91]", "click #mnu_quick_new_refund",
+            "click #btn_save", "set [field=tid] T1", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请至少填写一个原始单号/系统单号", output);
+        Assert.Contains("CALL wms.stockin.PreStockin.quickCreateStockInOrder [91,\"T1\",\"\"]\nOPEN RefundWindow modal", output);
+        Assert.Contains("CALL sales.TradeQuery.get [5]", output);
+    }
+
+    [Fact]
+    public void ForcedDetailsAndExportSearchTheirLists()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open PreStockinForceDetailWindow", "open ExportPreStockInWindow", "set [qp=logistics_no] SF2", "click #btn_search", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockin.PreStockin.getStockinDetail [\"{}\",null,null]", output);
+        Assert.Contains("CALL wms.stockin.PreStockin.queryDetail [\"{\\\"logistics_no\\\":\\\"SF2\\\"}\"]", output);
+    }
+}
