@@ -247,7 +247,7 @@ namespace LorreZo.Control
             {
                 StockinOrderId = stockinId
             };
-            int? ret = DoModal(className: "StockinPreOrderWindow", initParams: param);
+            int? ret = DoModal<StockinPreOrderWindow, StockinOrderParams>(null, param);
             if (ret == 1)
             {
                 // Only the edited row and the detail list are rebound, not the whole page, so
@@ -265,7 +265,7 @@ namespace LorreZo.Control
             {
                 StockinOrderId = stockinId
             };
-            DoModal(className: "StockinPreOrderCopyWindow", initParams: param);
+            DoModal<StockinPreOrderCopyWindow, StockinOrderParams>(null, param);
             // The list is refreshed whatever the copy dialog returns.
             this.Q("#stockin_order_list").DbRefresh();
         }
@@ -598,7 +598,7 @@ namespace LorreZo.Control
         {
             StockinOrderParams param = new StockinOrderParams();
 
-            int? ret = DoModal(className: "StockinPreOrderWindow", initParams: param);
+            int? ret = DoModal<StockinPreOrderWindow, StockinOrderParams>(null, param);
             if (ret != 1) return;
 
             Q("#stockin_order_list").DbRefresh();

@@ -94,7 +94,7 @@ namespace LorreZo.Control
             {
                 StockinOrderId = id,
             };
-            int ret = DoModal(className: "StockInProcessWindow", initParams: ps);
+            int ret = DoModal<StockInProcessWindow, StockinOrderParams>(null, ps);
             if (ret == IDOK)
             {
                 RefreshStockinOrder(id);

@@ -106,7 +106,7 @@ namespace LorreZo.Control
 
             // Only a result of 1 from the editor refreshes the row in place; any other result
             // leaves the list unchanged.
-            if (DoModal(className: "StockInRepairWindow", initParams: p) == 1)
+            if (DoModal<StockInRepairWindow, StockinOrderParams>(null, p) == 1)
             {
                 RefreshStockinOrder(stockinOrderId);
             }

@@ -155,7 +155,7 @@ namespace LorreZo.Control
 					{
 						StockinOrderId = stockinId
 					};
-                    if (DoModal(className: "StockInProcessWindow", initParams: materialParam) == 1)
+                    if (DoModal<StockInProcessWindow, StockinOrderParams>(null, materialParam, null) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -166,7 +166,7 @@ namespace LorreZo.Control
 					{
 						StockinOrderId = stockinId
 					};
-                    if (DoModal(className: "StockInProcessWindow", initParams: productParam) == 1)
+                    if (DoModal<StockInProcessWindow, StockinOrderParams>(null, productParam, null) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -222,7 +222,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal(className: "StockInOtherWindow", initParams: otherParam) == 1)
+                    if (DoModal<StockInOtherWindow, StockinOrderParams>(null, otherParam, null) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -233,7 +233,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal(className: "StockinPreOrderWindow", initParams: preParam) == 1)
+                    if (DoModal<StockinPreOrderWindow, StockinOrderParams>(null, preParam, null) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();

@@ -146,7 +146,7 @@ namespace LorreZo.Control
                 IsReadonly = isReadonly,
             };
             // Only the edited order is refreshed, and only when the dialog closes with OK.
-            if (DoModal(className: "StockInOtherWindow", initParams: args) == IDOK)
+            if (DoModal<StockInOtherWindow, StockinOrderParams>(null, args) == IDOK)
             {
                 List<int> ids = new List<int>();
                 ids.Add(orderId);

@@ -216,7 +216,7 @@ namespace LorreZo.Control
                 if (element.Field("expect_num").Value.ToDecimal() <= 0)
                 {
                     element.SetAttr("deleted", string.Empty, false)
-                       .ClearState(ElementState.STATE_CHECKED);
+                       .SetState(0, ElementState.STATE_CHECKED);
                 }
             }
             // Every row is flagged as changed after binding, so all lines from the source order
@@ -285,7 +285,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "货品导入失败原因",
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                         {
                             {"spec_no","商家编码"},
                             {"error_message","失败原因"}
@@ -394,8 +394,8 @@ namespace LorreZo.Control
         protected override void srcReset()
         {
             Q("#warehouse_list").SetValue(warehouseId);
-            Q("#warehouse_list").ClearState(ElementState.STATE_DISABLED);
-            Q("#stockin_reason").SetValue(0).ClearState(ElementState.STATE_DISABLED);
+            Q("#warehouse_list").SetState(0, ElementState.STATE_DISABLED);
+            Q("#stockin_reason").SetValue(0).SetState(0, ElementState.STATE_DISABLED);
             Q(".edit_not_show").SetStyleAttr("display", "none");
         }
 

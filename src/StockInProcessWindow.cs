@@ -23,7 +23,7 @@ namespace LorreZo.Control
             }
             if (null != this["#show_pic"])
             {
-                this["#show_pic"].ChangeState(goodspic, CHECKED, true);
+                this["#show_pic"].ChangeState(goodspic, ElementState.STATE_CHECKED, true);
             }
             this["#stockin_sn_list"].Xcall("attach", "wms.stockin.Base.getSNDetail");
             srcOrderType = 5;
@@ -38,7 +38,7 @@ namespace LorreZo.Control
             {
                 LoadStockinOrder(args.StockinOrderId);
                 if( args.IsReadonly == true )
-                    this["body"].SetState(READONLY);
+                    this["body"].SetState(ElementState.STATE_READONLY);
                 this["#btn_reset"].SetStyleAttr("display", "none");
                 this.Maximize();
             }
@@ -60,27 +60,27 @@ namespace LorreZo.Control
             orderStatus = (Int32)info["status"];
             srcOrderId = (Int32)info["src_order_id"];
             // Source order and warehouse are fixed once an order exists.
-            ForEach(o => o.SetState(DISABLED), "#btn_select_order,#warehouse_list");
+            ForEach(o => o.SetState(ElementState.STATE_DISABLED), "#btn_select_order,#warehouse_list");
             this["#goods_list"].DbBind("wms.stockin.Process.getDetailAdapter", stockinId);
             
             // 审核状态下，不能编辑单据数据
             if (orderStatus >= 30 || orderStatus == 10)
             {
-                this["#stockin_order_info"].SetState(DISABLED);
+                this["#stockin_order_info"].SetState(ElementState.STATE_DISABLED);
                 this["body .cmdbar"].SetStyleAttr("display", "none");
 
-                this["#edt_barcode"].SetState(DISABLED);
+                this["#edt_barcode"].SetState(ElementState.STATE_DISABLED);
 
-                ForEach(o => o.SetState(DISABLED), "#goods_list widget,#goods_list input,#goods_list button");
+                ForEach(o => o.SetState(ElementState.STATE_DISABLED), "#goods_list widget,#goods_list input,#goods_list button");
 
                 // table的列不要编辑
-                ForEach(o => o.SetState(READONLY), "#goods_list >tr[edit]>td");
+                ForEach(o => o.SetState(ElementState.STATE_READONLY), "#goods_list >tr[edit]>td");
 
-                ForEach(o => o.SetState(READONLY), "#goods_list >tr [field=position_id]");
+                ForEach(o => o.SetState(ElementState.STATE_READONLY), "#goods_list >tr [field=position_id]");
 
-                this["#btn_sn_delete"].SetState(DISABLED);
-                this["#serial_number"].SetState(DISABLED);
-                this["#stock_pack"].SetState(DISABLED);
+                this["#btn_sn_delete"].SetState(ElementState.STATE_DISABLED);
+                this["#serial_number"].SetState(ElementState.STATE_DISABLED);
+                this["#stock_pack"].SetState(ElementState.STATE_DISABLED);
             }
             //编辑状态
             if (orderStatus == 20)
@@ -138,7 +138,7 @@ namespace LorreZo.Control
             }
 
             // The warehouse comes from the plan and is disabled so it cannot be changed.
-            stockinOrderInfo.Field("warehouse_id").SetValue(warehouseId).SetState(0, DISABLED);
+            stockinOrderInfo.Field("warehouse_id").SetValue(warehouseId).SetState(0, ElementState.STATE_DISABLED);
             // 明细行都要添加需要更新标志
             ForEach(o => { o.SetAttr("changed", "1"); }, "#goods_list>tr:not(.header)");
             OnUpdateGoodsCount();
@@ -168,7 +168,7 @@ namespace LorreZo.Control
         
         protected override void srcReset()
         {
-            stockinOrderInfo.Field("warehouse_id").SetValue(warehouseId).SetState(0, DISABLED);
+            stockinOrderInfo.Field("warehouse_id").SetValue(warehouseId).SetState(0, ElementState.STATE_DISABLED);
         }
 
         protected override IDictionary<string, Object> insertSnDetail(int stockinDetailId, string serialNumber)

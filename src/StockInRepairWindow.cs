@@ -14,7 +14,7 @@ namespace LorreZo.Control
         {
             // The base load runs first, and the repair-specific setup below runs after it.
             base.OnLoad();
-            srcOrderType = (int)StockInSearchWindow.OrderType.REPAIR;
+            srcOrderType = OrderTypeConst.SALES_REPAIR;
             stockinOrderInfo = Q("#stockin_order_info");
             // When the goods picture option is off, the nopic attribute on body hides the
             // pictures.
@@ -92,7 +92,7 @@ namespace LorreZo.Control
             Q("#warehouse_list").SetState(ElementState.STATE_DISABLED);
             Q("#goods_list").DbBind("wms.stockin.RepairQ.listDetail", stockinId);
             //已提交和已取消状态不可编辑
-            if (orderStatus >= (int)LorreZo.Service.StockInOutFormat.STOCKIN_SUBMITTED || orderStatus == (int)StockInOutFormat.STOCKIN_CANCELED)
+            if (orderStatus >= StockinOrderStatus.STATUS_WAIT_CHECK || orderStatus == StockinOrderStatus.STATUS_CANCEL)
             {
                 Q("#stockin_order_info").SetState(ElementState.STATE_DISABLED);
                 Q("body .cmdbar").SetStyleAttr("display", "none");
@@ -204,7 +204,7 @@ namespace LorreZo.Control
             {
                 repairStatus = new int[] { 30, 35 }
             };
-            if (DoModal<RepairSelectWindow, RepairSelectParams>(param) != (int)ResultKind.Ok)
+            if (DoModal<RepairSelectWindow, RepairSelectParams>(null, param) != IDOK)
             {
                 return;
             }

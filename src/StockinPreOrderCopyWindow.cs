@@ -27,7 +27,7 @@ namespace LorreZo.Control
             }
             if (null != this["#show_pic"])
             {
-                this["#show_pic"].ChangeState(goodspic, CHECKED, true);
+                this["#show_pic"].ChangeState(goodspic, ElementState.STATE_CHECKED, true);
             }
             // Only a positive order id loads a source order; otherwise the window opens with an
             // empty header and list.
@@ -94,19 +94,19 @@ namespace LorreZo.Control
             string senderMobile = eleSendPhone.StringValue;
             if (senderMobile.Contains("*"))
             {   // 模糊了
-                eleSendPhone.SetAttr("fuzzy", true).SetState(READONLY);
+                eleSendPhone.SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY);
             }
             Element eleSendName = infoEle.Field("sender_name");
             string senderName = eleSendName.StringValue;
             if (senderName.Contains("*"))
             {   // 模糊了
-                eleSendName.SetAttr("fuzzy", true).SetState(READONLY);
+                eleSendName.SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY);
             }
             Element eleNick = infoEle.Field("buyer_nick");
             string senderNick = eleNick.StringValue;
             if (senderNick.Contains("*"))
             {   // 模糊了
-                eleNick.SetAttr("fuzzy", true).SetState(READONLY);
+                eleNick.SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY);
             }
         }
 
@@ -161,7 +161,7 @@ namespace LorreZo.Control
             }
             // Clearing "changed" after revealing keeps the plain value from being treated as a
             // user edit.
-            e.SetState(0, READONLY).SetValue(val).RemoveAttr("changed").RemoveAttr("fuzzy");
+            e.SetState(0, ElementState.STATE_READONLY).SetValue(val).RemoveAttr("changed").RemoveAttr("fuzzy");
         }
 
         [Click("#show_pic")]

@@ -178,7 +178,7 @@ namespace LorreZo.Control
             }
             // The value is removed from the change set, so revealing it alone does not count as an
             // edit to save.
-            e.ClearState(ElementState.STATE_READONLY).SetValue(dst).RemoveAttr("changed").RemoveAttr("fuzzy");
+            e.SetState(0, ElementState.STATE_READONLY).SetValue(dst).RemoveAttr("changed").RemoveAttr("fuzzy");
         }
 
         [Htmlayout.Click("#show_pic")]
@@ -212,7 +212,7 @@ namespace LorreZo.Control
             Q("#stockin_order_info").Field("flag_id").SetValue(0);
             Q("#stockin_order_info").Field("prop1").SetValue(string.Empty);
             Q("#stockin_order_info").Field("prop2").SetValue(string.Empty);
-            Q("#warehouse_list").ClearState(ElementState.STATE_DISABLED);
+            Q("#warehouse_list").SetState(0, ElementState.STATE_DISABLED);
             Q("#goods_count").SetValue(ModelUtils.ToGoodsNum(0));
             refZone(0);
             phoneFrom = string.Empty;

@@ -310,7 +310,7 @@ namespace LorreZo.Control
                 StockinNo = first.Field("stockin_no").StringValue,
                 TransferToStockinFlag = true
             };
-            if (this.DoModal(className: "StockInOtherWindow", initParams: data) == IDOK)
+            if (this.DoModal<StockInOtherWindow, StockinOrderParams>(null, data) == IDOK)
             {
                 var transferId = first.AttrInt("data-transfer_id", 0);
                 // The log is written only after the other-receipt window returns OK; the outer

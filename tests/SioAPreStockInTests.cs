@@ -1,7 +1,8 @@
 using Xunit;
 
 // Pre-stock-ins (stock/stock_in/pre_stockin): the pre-stock-in list (search, turning into other
-// stock-ins), its split dialog, the quick refund from a pre-stock-in, the forced detail query and the export.
+// stock-ins), its split dialog, the quick refund from a pre-stock-in, the forced detail query and the export,
+// and the new and copied pre-stock-in editors.
 public class SioAPreStockInTests
 {
     const string Data = @"{'calls': {
@@ -58,5 +59,24 @@ public class SioAPreStockInTests
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL wms.stockin.PreStockin.getStockinDetail [\"{}\",null,null]", output);
         Assert.Contains("CALL wms.stockin.PreStockin.queryDetail [\"{\\\"logistics_no\\\":\\\"SF2\\\"}\"]", output);
+    }
+
+    [Fact]
+    public void NewPreStockInNeedsAWarehouseAndGoodsAndACopyIsCreatedFromTheShownOrder()
+    {
+        var data = @"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
+            'wms.stockin.PreStockin.query': [{'rec_id': 91, 'stockin_id': 91, 'stockin_no': 'YR91', 'status': 20, 'warehouse_id': 2}],
+            'wms.stockin.PreStockin.get': {'rec_id': 91, 'stockin_no': 'YR91', 'version_id': 4, 'status': 20, 'warehouse_id': 2, 'buyer_nick': 'amy', 'goods_count': 1},
+            'wms.stockin.PreStockin.getDetail': [{'rec_id': 911, 'spec_id': 7, 'spec_no': 'A1', 'num': 1, 'base_unit_name': '个', 'unit_ratio': 1}],
+            'wms.stockin.PreStockin.copyCreate': {'json_value': '95'}}}";
+        var output = HostRunner.Run(HostRunner.Json(data), "open PreStockinQueryWindow", "click #btn_new", "click #btn_save", "set #warehouse_list 2", "click #btn_save",
+            "close", "check #stockin_order_list>tr[rec_id=91]", "click #mnu_stockin_copy", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("OPEN StockinPreOrderWindow modal", output);
+        Assert.Contains("ALERT 请选择入库仓库", output);
+        Assert.Contains("ALERT 请选择要入库的单品", output);
+        Assert.Contains("OPEN StockinPreOrderCopyWindow modal", output);
+        Assert.Contains("CALL wms.stockin.PreStockin.copyCreate [\"{\\\"warehouse_id\\\":2,\\\"buyer_nick\\\":\\\"amy\\\",", output);
+        Assert.Contains("\\\"phone_from\\\":\\\"pre_stockin_order\\\",\\\"phone_from_id\\\":91}\",\"[{", output);
     }
 }

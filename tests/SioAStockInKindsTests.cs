@@ -2,7 +2,8 @@ using Xunit;
 
 // Stock-in lists by kind: other stock-ins (stock/stock_in/other), process stock-ins (.../process),
 // repair stock-ins and their export (.../repair) and transfer stock-ins (.../transfer): search, menu
-// states by status, batch check with the forced retry, inspection steps, and the routes to other editors.
+// states by status, batch check with the forced retry, inspection steps, the routes to other editors,
+// and the other, process and repair stock-in editors (load, required warehouse and goods, save).
 public class SioAStockInKindsTests
 {
     const string Data = @"{'calls': {
@@ -72,5 +73,49 @@ public class SioAStockInKindsTests
             "open TransferStockInQueryWindow", "check #stockin_order_list>tr[rec_id=41]", "click #open_other_stock_in", "click #btn_save", "quit");
         Assert.Contains("CALL setting.Warehouse.mineInternal []", allowed);
         Assert.Contains("CLOSE SelWarehouseWindow 1", allowed);
+    }
+
+    const string Editors = @"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
+        'wms.stockin.Other.get': {'rec_id': 15, 'stockin_no': 'QT15', 'src_order_id': 0, 'version_id': 3, 'status': 20, 'warehouse_id': 2, 'mask': 0, 'goods_count': 2, 'remark': 'old'},
+        'wms.stockin.Other.getOrderDetailAdapter': [{'rec_id': 151, 'spec_id': 7, 'spec_no': 'A1', 'expect_num': 0, 'num': 2, 'sn_type': 0, 'base_unit_name': '个', 'unit_ratio': 1, 'weight': 0.5}],
+        'wms.stockin.Process.query': [{'rec_id': 22, 'stockin_no': 'SC22', 'status': 20}],
+        'wms.stockin.Process.get': {'rec_id': 22, 'stockin_no': 'SC22', 'src_order_id': 8, 'status': 20, 'warehouse_id': 2},
+        'wms.stockin.Process.getDetailAdapter': [{'rec_id': 221, 'spec_id': 7, 'spec_no': 'A1', 'expect_num': 5, 'num': 5, 'sn_type': 0, 'base_unit_name': '个', 'unit_ratio': 1}],
+        'wms.stockin.RepairQ.query': [{'rec_id': 31, 'stockin_no': 'BX31', 'status': 20}],
+        'wms.stockin.RepairQ.get': {'rec_id': 31, 'stockin_no': 'BX31', 'src_order_id': 9, 'status': 20, 'warehouse_id': 2, 'goods_count': 1},
+        'aftersales.repair.TradeRepairQ.get': {'repairer_id': 0, 'repair_no': 'WX9'},
+        'wms.stockin.RepairQ.listDetail': [{'rec_id': 311, 'spec_id': 7, 'spec_no': 'A1', 'expect_num': 1, 'num': 1, 'sn_type': 0, 'base_unit_name': '个', 'unit_ratio': 1}],
+        'wms.stockin.Repair.save': {'json_value': '31'}, 'wms.stockin.RepairQ.queryOne': {'rec_id': 31, 'stockin_no': 'BX31', 'status': 20}}}";
+
+    [Fact]
+    public void OtherStockInEditorNeedsAWarehouseAndGoodsAndSavesALoadedOrderWithItsVersion()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Editors), "open StockInOtherWindow", "click #btn_save", "set #warehouse_list 2", "click #btn_save", "close",
+            "open StockInOtherWindow {\"StockinOrderId\": 15}", "set tr[rec_id=151]>td>[field=num] 3", "dump #estimated_weight", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择入库仓库", output);
+        Assert.Contains("ALERT 请选择要入库的单品", output);
+        Assert.Contains("span#estimated_weight \"1.5\"", output);
+        Assert.Contains("CALL wms.stockin.Other.update [\"{\\\"warehouse_id\\\":2,\\\"reason_id\\\":0,", output);
+        Assert.Contains("\\\"src_order_type\\\":20,\\\"version_id\\\":3,\\\"stockin_id\\\":15,", output);
+        Assert.Contains("\\\"rec_id\\\":151}]\",\"[]\",0]\nALERT 保存成功\nCLOSE StockInOtherWindow", output);
+    }
+
+    [Fact]
+    public void ProcessAndRepairStockInEditorsOpenFromTheirListsAndSave()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Editors), "open ProcessStockInQueryWindow", "check #stockin_order_list>tr[rec_id=22]",
+            "dblclick #stockin_order_list>tr[rec_id=22]", "click #btn_save", "open RepairStockInQueryWindow", "check #stockin_order_list>tr[rec_id=31]",
+            "dblclick #stockin_order_list>tr[rec_id=31]", "set tr[rec_id=311]>td>[field=remark] 好", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("OPEN StockInProcessWindow modal", output);
+        Assert.Contains("CALL wms.stockin.Process.update [\"{\\\"warehouse_id\\\":2,", output);
+        Assert.Contains("\\\"src_order_id\\\":8,\\\"src_order_type\\\":5,", output);
+        Assert.Contains("\\\"stockin_id\\\":22}\",\"[]\",\"[]\",0,\"[]\"]", output);
+        Assert.Contains("CLOSE StockInProcessWindow", output);
+        Assert.Contains("CALL aftersales.repair.TradeRepairQ.get [9]", output);
+        Assert.Contains("CALL wms.stockin.Repair.save [\"{\\\"repair_id\\\":9,\\\"repairer_id\\\":0,\\\"stockin_id\\\":31,\\\"warehouse_id\\\":2,", output);
+        Assert.Contains("\\\"remark\\\":\\\"\\\\u597d\\\"", output);
+        Assert.Contains("CLOSE StockInRepairWindow", output);
     }
 }
