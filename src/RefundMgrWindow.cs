@@ -201,12 +201,12 @@ namespace LorreZo.Control
 						Alert("事务状态不正确！");
 						return;
 					}
-					var param = new Dictionary<string, object>
+					var param = new OaTaskAppendHandleParams
 					{
-						{ "TaskId", sel_tr.RecId() },
-						{ "ResponsibleId", sel_tr.GetData("responsible_id", 0) }
+						TaskId = sel_tr.RecId(),
+						ResponsibleId = sel_tr.GetData("responsible_id", 0)
 					};
-					this.DoModal(className: "OaTaskAppendHandleWindow", initParams: param);
+					this.DoModal<OaTaskAppendHandleWindow, OaTaskAppendHandleParams>(null, param);
 					break;
 				case 3:
 					var del_tr = Q("#task_list > tr:checked");
