@@ -75,7 +75,7 @@ public class SioAStockInKindsTests
         Assert.Contains("CLOSE SelWarehouseWindow 1", allowed);
     }
 
-    const string Editors = @"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
+    const string Editors = @"{'local': {'config': [{'key': 'stockin_other_show_sn', 'value': '1'}]}, 'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
         'wms.stockin.Other.get': {'rec_id': 15, 'stockin_no': 'QT15', 'src_order_id': 0, 'version_id': 3, 'status': 20, 'warehouse_id': 2, 'mask': 0, 'goods_count': 2, 'remark': 'old'},
         'wms.stockin.Other.getOrderDetailAdapter': [{'rec_id': 151, 'spec_id': 7, 'spec_no': 'A1', 'expect_num': 0, 'num': 2, 'sn_type': 0, 'base_unit_name': '个', 'unit_ratio': 1, 'weight': 0.5}],
         'wms.stockin.Process.query': [{'rec_id': 22, 'stockin_no': 'SC22', 'status': 20}],
@@ -88,11 +88,12 @@ public class SioAStockInKindsTests
         'wms.stockin.Repair.save': {'json_value': '31'}, 'wms.stockin.RepairQ.queryOne': {'rec_id': 31, 'stockin_no': 'BX31', 'status': 20}}}";
 
     [Fact]
-    public void OtherStockInEditorNeedsAWarehouseAndGoodsAndSavesALoadedOrderWithItsVersion()
+    public void OtherStockInEditorShowsSerialsAsSetNeedsAWarehouseAndGoodsAndSavesALoadedOrder()
     {
-        var output = HostRunner.Run(HostRunner.Json(Editors), "open StockInOtherWindow", "click #btn_save", "set #warehouse_list 2", "click #btn_save", "close",
+        var output = HostRunner.Run(HostRunner.Json(Editors), "open StockInOtherWindow", "dump #div_sn", "click #btn_save", "set #warehouse_list 2", "click #btn_save", "close",
             "open StockInOtherWindow {\"StockinOrderId\": 15}", "set tr[rec_id=151]>td>[field=num] 3", "dump #estimated_weight", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("(display:block) \"序列号：\"", output);
         Assert.Contains("ALERT 请选择入库仓库", output);
         Assert.Contains("ALERT 请选择要入库的单品", output);
         Assert.Contains("span#estimated_weight \"1.5\"", output);

@@ -104,11 +104,12 @@ public class SioAStockInTests
     public void DetailQueriesAndExportsSearchTheirLists()
     {
         var output = HostRunner.Run(HostRunner.Json(Data), "open StockInDetailWindow", "set #reason_id 1", "dump #src_order_type", "set #src_order_type 1",
-            "click #btn_search", "open StockInDefectChangeDetailWindow", "open ExportStockInAllWindow", "open ExportPurchaseReturnStockOutWindow", "click #btn_export", "quit");
+            "click #btn_search", "open StockInDefectChangeDetailWindow", "open HisStockInDetailWindow", "set #reason_id 1", "click #btn_search", "open ExportStockInAllWindow", "open ExportPurchaseReturnStockOutWindow", "click #btn_export", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("option[value=20] {checked}", output);
         Assert.Contains("CALL wms.stockin.Base.getStockinDetail [\"{\\\"src_order_type\\\":\\\"1\\\",\\\"reason_id\\\":\\\"-100\\\"}\"]", output);
         Assert.Contains("CALL wms.stockin.Base.queryStockinDefectChange [\"{}\"]", output);
+        Assert.Contains("CALL wms.stockin.HisStockin.queryHisStockInDetails [\"{\\\"src_order_type\\\":\\\"20\\\",\\\"reason_id\\\":\\\"1\\\"}\"]", output);
         Assert.Contains("CALL wms.stockin.Base.getStockinAllDetailExport [\"{}\"]", output);
         Assert.Contains("HOST Window.ExportListView [\"#stockout_list\",true]", output);
     }
