@@ -90,7 +90,7 @@ namespace LorreZo.Control {
                 {
                     orderId = rec_id
                 };
-                if (DoModal<StockOuterInWindow, StockOuterInParam>(null, param) == (int)DIALOG_RET.OK)
+                if (DoModal<StockOuterInWindow, StockOuterInParam>(null, param) == IDOK)
                 {
                     RefreshOuterIn(el.RecId());
                     Q("#outer_in_detail_list").DbRefresh();
@@ -260,7 +260,7 @@ namespace LorreZo.Control {
                 Type = (int)WMS_RELATE_TYPE.OUTSTOCK_ORDER, 
                 OrderId = orderId
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == (int)DIALOG_RET.OK) {
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK) {
                 // Writes the new count onto the row's cached data, so reselecting the row shows it
                 // without refetching the order.
                 Q(string.Format("#order_list > tr[rec_id={0}]", orderId)).SetData("note_count", param.NoteCount);
@@ -283,7 +283,7 @@ namespace LorreZo.Control {
             };
             // This edits an existing note by NoteRecId, so the row's cached note count is left
             // unchanged.
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == (int)DIALOG_RET.OK) {
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK) {
                 Q("#note_list").DbRefresh();
             }
         }

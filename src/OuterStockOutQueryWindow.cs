@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Htmlayout;
 using CommonUtil;
 using LorreZo.Model;
+using LorreZo.Service;
 
 namespace LorreZo.Control {
 	[Window(Title="出库调整查询", View="stock/stock_outer/stock_outer_out_query.html", Width = 960, Height = 640, Style = Style.WS_DLGFRAME)]
@@ -23,7 +24,7 @@ namespace LorreZo.Control {
 		/// their queries when a row is selected.
 		/// </summary>
 		protected override void OnLoad() {
-			Q().BindAttach(new Dictionary<string, string>() {
+			this.BindAttach(new Dictionary<string, string>() {
 				{"#outer_out_detail_list", "wms.outer.OuterOut.getDetail"},
 				{"#order_log_list", "wms.outer.OuterOut.getLog"},
                 {"#note_list", "setting.CommonNote.queryByOrder"}
@@ -48,7 +49,7 @@ namespace LorreZo.Control {
 		[Click("#btn_search")]
 		void OnClickSearch() {
 			// Only inputs inside .flat_bar carrying a qp attribute become query parameters.
-			Dictionary<string, object> queryParams = Q().ToQueryParam(".flat_bar", "[qp]");
+			Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
 			Q("#order_list").DbPageBind("wms.outer.OuterOut.query", queryParams);
             // A new search drops the row selection, so the note count and note list are reset to
             // avoid showing the previous order's notes.
@@ -71,7 +72,7 @@ namespace LorreZo.Control {
             Q("#note_count").SetValue(noteCount > 0 ? noteCount.ToString() : string.Empty);
 			int outerOutId = currentTr.RecId();
 			// Rebinds the currently expanded bottom tab for the selected order.
-			Q().BindTab("#bottom_tabs", OnBindTab, outerOutId);
+			this.BindTab("#bottom_tabs", OnBindTab, outerOutId);
 		}
 		[DblClickTR("#order_list"), Click("#btn_edit")]
 		void OnDblClickOrderList() {

@@ -25,7 +25,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<String, Object> queryP = ToQueryParam();
+            Dictionary<String, Object> queryP = this.ToQueryParam();
             // DB.Protect allows up to 180000 ms for this detail query.
             using (LorreZo.Model.DB.Protect(true, 180000))
             {
@@ -41,7 +41,7 @@ namespace LorreZo.Control
 			p.ColumnName = "入库单号";
 			if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
 			{
-                Dictionary<String, Object> queryP = ToQueryParam();
+                Dictionary<String, Object> queryP = this.ToQueryParam();
                 // The list type tag tells the query which column the imported numbers match.
                 queryP["outerno_list_type"] = "outer_no";
                 // Imported numbers are added on top of the current page filters rather than
@@ -59,7 +59,7 @@ namespace LorreZo.Control
             p.ColumnName = "源单号";
             if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
             {
-                Dictionary<String, Object> queryP = ToQueryParam();
+                Dictionary<String, Object> queryP = this.ToQueryParam();
                 // Source-number imports use their own keys, so they do not overwrite an
                 // outer-number list.
                 queryP["srcno_list_type"] = "src_no";

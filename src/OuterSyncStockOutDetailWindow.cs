@@ -25,7 +25,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<String, Object> queryP = ToQueryParam();
+            Dictionary<String, Object> queryP = this.ToQueryParam();
             // The paged query runs under a three-minute DB.Protect.
             using (LorreZo.Model.DB.Protect(true, 180000))
             {
@@ -41,7 +41,7 @@ namespace LorreZo.Control
             p.ColumnName = "出库单号";
             if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
             {
-                Dictionary<String, Object> queryP = ToQueryParam();
+                Dictionary<String, Object> queryP = this.ToQueryParam();
                 // The type tag marks the imported list as outer numbers for the query.
                 queryP["outerno_list_type"] = "outer_no";
                 queryP["outerno_list"] = p.ColumnData;
@@ -57,7 +57,7 @@ namespace LorreZo.Control
             p.ColumnName = "源单号";
             if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
             {
-                Dictionary<String, Object> queryP = ToQueryParam();
+                Dictionary<String, Object> queryP = this.ToQueryParam();
                 // Source numbers go under separate keys from outer numbers.
                 queryP["srcno_list_type"] = "src_no";
                 queryP["srcno_list"] = p.ColumnData;

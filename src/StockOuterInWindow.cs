@@ -44,7 +44,7 @@ namespace LorreZo.Control
                 serialLimitEnd = cfg.GetValue("stock_enter_serial_limit_end", 0).ToInteger();
             }
 
-            audio = this.LoadStdWave("sf");
+            audio = ControlUtils.LoadStdWave(this, "sf");
             Q("#outer_stockin_sn_list").Xcall("attach", "wms.outer.OuterIn.getSNDetail");
             if (LDB.Cfg.Get("outer_stockin_show_sn", false))
             {
@@ -98,7 +98,7 @@ namespace LorreZo.Control
                 {
                     isReloadGoodsList();
 
-                    RowSet gqls = Q("#goods_list").Rows();
+                    var gqls = Q("#goods_list").Rows();
                     foreach (Element eachTr in gqls)
                     {
                         string auxiliaryUnitName = eachTr.Field("base_unit_name").StringValue;
@@ -178,14 +178,14 @@ namespace LorreZo.Control
 
             if (stockInType > 0) 
             {
-                Q("#btn_select_order").SetState(STATE_BITS.NONE, ElementState.STATE_DISABLED);
+                Q("#btn_select_order").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
                 Q("#btn_import_goods").SetState(ElementState.STATE_DISABLED);
                 ForEach(el => el.SetState(ElementState.STATE_DISABLED), "#btn_add_goods,#btn_add_suite,#btn_add_suite_single,#btn_add_suite_multiple");
             }else
             {
                 Q("#btn_select_order").SetState(ElementState.STATE_DISABLED);
-                Q("#btn_import_goods").SetState(STATE_BITS.NONE,ElementState.STATE_DISABLED);
-                ForEach(el => el.SetState(STATE_BITS.NONE, ElementState.STATE_DISABLED), "#btn_add_goods,#edt_barcode,#btn_add_suite,#btn_add_suite_single,#btn_add_suite_multiple");
+                Q("#btn_import_goods").SetState(ElementState.STATE_NONE,ElementState.STATE_DISABLED);
+                ForEach(el => el.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED), "#btn_add_goods,#edt_barcode,#btn_add_suite,#btn_add_suite_single,#btn_add_suite_multiple");
             }
             srcOrderType = stockInType;
         }
@@ -335,7 +335,7 @@ namespace LorreZo.Control
                 Q("#goods_list").DbBind("wms.stockin.Refund.getDetailBySalsRefundAdapter", warehouseId, srcOrderId);
 
                 //设置辅助单位为数量的货品的辅助单位为不可更改，单位比为1
-                RowSet rows = Q("#goods_list").Rows();
+                var rows = Q("#goods_list").Rows();
                 foreach (Element item in rows)
                 {
                     changedAuxUnit(item);
@@ -346,7 +346,7 @@ namespace LorreZo.Control
 
             //重新计算货品数量
             CalcGoodsTotal();
-            RowSet rows1 = Q("#goods_list").Rows();
+            var rows1 = Q("#goods_list").Rows();
             foreach (Element item in rows1)
             {
                 changedAuxUnit(item);
@@ -707,7 +707,7 @@ namespace LorreZo.Control
             goodsListView.ForEach(element =>
             {
                 if (element.RecId() != 0)
-                    element.SetAttr("deleted", String.Empty).SetState(STATE_BITS.NONE, ElementState.STATE_CHECKED, true);
+                    element.SetAttr("deleted", String.Empty).SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED, true);
                 else
                     element.SetAttr("delayDeleted", 1);
             }, "tr:not(.header):checked");
@@ -818,9 +818,9 @@ namespace LorreZo.Control
         protected void OnReset()
         {
             stockInId = 0;
-            ForEach(e => e.SetState(STATE_BITS.NONE, ElementState.STATE_DISABLED), "div.tool >div:not(.tool),btn:not(#btn_reset)");
+            ForEach(e => e.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED), "div.tool >div:not(.tool),btn:not(#btn_reset)");
             Q("#warehouse_list").SetValue(LDB.Cfg.Get("stock_outer_in_warehouse_id", 0));
-            Q("#warehouse_list").SetState(STATE_BITS.NONE, ElementState.STATE_DISABLED);
+            Q("#warehouse_list").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             Q("#outer_in_reason").SetValue(0);
             Q("#logistics_list").SetValue(0);
             Q("table:not(.temp)").ListViewClear();
@@ -900,7 +900,7 @@ namespace LorreZo.Control
                 return;
             try
             {
-                RowSet rows = Q("[import_code=outer_in]").importQuery("wms.outer.OuterIn.importGoods", warehouseId, stockInId);
+                var rows = Q("[import_code=outer_in]").importQuery("wms.outer.OuterIn.importGoods", warehouseId, stockInId);
                 if (rows == null)
                     return;
 
@@ -1099,7 +1099,7 @@ namespace LorreZo.Control
             goodsListView.ForEach(e => e.SetAttr("changed", "1", true), ":root > tr:not(.header)");
 
             //设置辅助单位为数量的货品的辅助单位为不可更改，单位比为1
-            RowSet rows1 = Q("#goods_list").Rows();
+            var rows1 = Q("#goods_list").Rows();
             foreach (Element item in rows1)
             {
                 changedAuxUnit(item);

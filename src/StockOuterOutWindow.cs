@@ -101,7 +101,7 @@ namespace LorreZo.Control
                 {
                     el.SetState(ElementState.STATE_DISABLED, 0);
                 }, "#btn_add_goods");
-                Maximize();
+                this.Maximize();
                 CalcGoodsTotal();
             }
 
@@ -1309,9 +1309,9 @@ namespace LorreZo.Control
 
         protected void ShowSnList()
         {
-            if (Q("").BoolValue)
+            if (Q("#chk_show_sn").BoolValue)
             {
-                Q("").SetValue(false);
+                Q("#chk_show_sn").SetValue(false);
                 Q("#div_sn").SetStyleAttr("display", "block");
             }
         }

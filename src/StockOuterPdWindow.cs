@@ -77,7 +77,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            var qp = ToQueryParam(".flat_bar");
+            var qp = this.ToQueryParam(".flat_bar");
             qp["warehouse_id"] = warehouseId;
             Q("#stock_goods_list").DbPageBind("wms.StockSpec.query", qp);
             Q("#btn_add").SetAttr("not_show", string.Empty);
