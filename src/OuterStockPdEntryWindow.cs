@@ -33,9 +33,9 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            openVoicePrompt = LorreZo.Model.LDB.Cfg.Get<bool>("outer_stockpd_open_voice_prompt", false);
-            checkGoodsInOrder = LorreZo.Model.DB.Cfg.Get<bool>("stock_pd_check_goodsinorder", false);
-            audio = this.LoadStdWave();
+            openVoicePrompt = LorreZo.Model.LDB.Cfg.Get("outer_stockpd_open_voice_prompt", false);
+            checkGoodsInOrder = LorreZo.Model.DB.Cfg.Get("stock_pd_check_goodsinorder", false);
+            audio = ControlUtils.LoadStdWave(this, "sfn");
             // A non-zero args means the window was opened with a count order id, so it runs as a
             // popup and loads that order straight away. With zero the user picks one through the
             // select button.
@@ -128,7 +128,7 @@ namespace LorreZo.Control
 
             // The dialog writes the chosen order id back into pdFilterParam.PdID, so the id is
             // read only after DIALOG_OK.
-            if (this.DoModal<OuterStockPdSelectWindow, OuterStockPdSelectParams>(null, pdFilterParam) != Window.DIALOG_OK) return;
+            if (this.DoModal<OuterStockPdSelectWindow, OuterStockPdSelectParams>(null, pdFilterParam) != IDOK) return;
 
             int pdId = pdFilterParam.PdID;
             LoadPdOrder(pdId);
@@ -401,7 +401,7 @@ namespace LorreZo.Control
             if (confirm)
             {
                 DB.Call("wms.outer.OuterPd.calcExecute", args);
-                if (this.DoModal<OuterStockPdExecuteWindow, int>(null, args) != Window.DIALOG_OK)
+                if (this.DoModal<StockPdExecuteWindow, int>(null, args) != IDOK)
                 {
                     Alert("已生成盈亏");
                     return false;
@@ -425,7 +425,7 @@ namespace LorreZo.Control
             Alert(confirm ? "盘点完成" : "保存盘点");
             if (this.popup)
             {
-                this.EndDialog(DIALOG_OK);
+                this.EndDialog(IDOK);
             }
         }
 
@@ -614,7 +614,7 @@ namespace LorreZo.Control
                 Defect = defect
             };
             var result = this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param);
-            if (result == Window.DIALOG_OK)
+            if (result == IDOK)
             {
                 parent.Q("[field='batch_no']").SetValue(param.BatchNO);
                 // Expiry is only overwritten when the chosen batch has one, so an existing date is

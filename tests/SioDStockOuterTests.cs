@@ -2,7 +2,8 @@ using Xunit;
 
 // Outer-warehouse orders (stock/stock_outer): the stock-in and stock-out adjustment lists with their status
 // actions, flags and notes; the stock-in adjustment editor (new, and from a transfer with its warehouse picker);
-// the stock-out adjustment editor; the outer count order editor; the synced batch details.
+// the stock-out adjustment editor; the outer count order editor; the count entry with its order picker and
+// gain/loss execution; the synced batch details.
 public class SioDStockOuterTests
 {
     const string InRows = "'wms.outer.OuterIn.query': [{'rec_id': 11, 'outer_in_no': 'WI11', 'status': 20, 'flag_id': 0, 'note_count': 2},"
@@ -114,6 +115,41 @@ public class SioDStockOuterTests
         Assert.Contains("CALL wms.outer.OuterSyncStock.queryStockinDetail [\"{\\\"spec_no\\\":\\\"A1\\\"}\"]", output);
         Assert.Contains("CALL wms.outer.OuterSyncStock.queryStockinDetail [\"{\\\"spec_no\\\":\\\"A1\\\",\\\"srcno_list_type\\\":\\\"src_no\\\",\\\"srcno_list\\\":[\\\"S1\\\",\\\"S2\\\"]}\"]", output);
         Assert.Contains("CALL wms.outer.OuterSyncStock.queryStockoutDetail [\"{\\\"outerno_list_type\\\":\\\"outer_no\\\",\\\"outerno_list\\\":[\\\"O1\\\"]}\"]", output);
+    }
+
+    const string Entry = "{'calls': {'wms.StockPd.query': [{'rec_id': 3, 'pd_no': 'PD3', 'warehouse_id': 4, 'warehouse_name': '外仓A', 'creator_name': 'amy'}],"
+        + " 'wms.outer.OuterPd.get': {'rec_id': 3, 'pd_no': 'PD3', 'warehouse_id': 4, 'status': 30, 'remark': ''},"
+        + " 'wms.outer.OuterPd.getEntryDetail': [{'rec_id': 31, 'spec_id': 9, 'spec_no': 'A1', 'new_num': '', 'base_unit_id': 0, 'unit_ratio': 1, 'defect': 0, 'batch_id': 0},"
+        + " {'rec_id': 32, 'spec_id': 10, 'spec_no': 'A2', 'new_num': '', 'base_unit_id': 0, 'unit_ratio': 1, 'defect': 0, 'batch_id': 0}],"
+        + " 'wms.StockPd.getExecuteDetail': [{'rec_id': 31, 'spec_no': 'A1', 'yk_num': -2}]}}";
+
+    [Fact]
+    public void CountEntryIsSavedForThePickedOrderAndItsGainAndLossApplied()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Entry),
+            "open OuterStockPdEntryWindow", "click #btn_pd_select", "check #stock_pd_list>tr[rec_id=3]", "click #btn_ok",
+            "set #stock_pd_detail_list1>tr[rec_id=31]>td>input[field=new_num] 8", "click #btn_set_zero", "click #btn_confirm", "click #btn_apply", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN OuterStockPdSelectWindow modal\nCALL wms.StockPd.query [\"{\\\"status\\\":30}\"]", output);
+        Assert.Contains("CALL wms.outer.OuterPd.entrySave [3,\"\",\"[{\\\"new_num\\\":\\\"8\\\",", output);
+        Assert.Contains("\\\"rec_id\\\":32,\\\"spec_id\\\":10,\\\"batch_id\\\":0}]\",\"[]\"]\nCALL wms.outer.OuterPd.calcExecute [3]\nOPEN StockPdExecuteWindow modal", output);
+        Assert.Contains("CALL wms.StockPd.apply [3]\nCLOSE StockPdExecuteWindow 1\nALERT 盘点完成", output);
+    }
+
+    [Fact]
+    public void CountEntryNeedsAnOrderWaitingForCountAndEveryRowEntered()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Entry),
+            "open OuterStockPdEntryWindow", "click #btn_save", "click #btn_barcode", "click #btn_pd_select", "check #stock_pd_list>tr[rec_id=3]", "click #btn_ok",
+            "set #stock_pd_detail_list1>tr[rec_id=31]>td>input[field=new_num] 8", "click #btn_save", "quit");
+        var refused = HostRunner.Run(HostRunner.Json(Entry.Replace("'status': 30", "'status': 40")),
+            "open OuterStockPdEntryWindow", "click #btn_pd_select", "check #stock_pd_list>tr[rec_id=3]", "click #btn_ok", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output + refused);
+        Assert.Contains("ALERT 请先选择盘点单\n> click #btn_barcode\nALERT 没有选择盘点单,不允许添加货品", output);
+        Assert.Contains("ALERT 存在未录入的货品", output);
+        Assert.Contains("ALERT 该盘点单的状态不是待盘点", refused);
+        Assert.Contains("> click #btn_save\nALERT 请先选择盘点单", refused);
+        Assert.DoesNotContain("entrySave", output + refused);
     }
 
     [Fact]
