@@ -3,7 +3,6 @@ using Htmlayout;
 using System.Collections;
 using System.Collections.Generic;
 using LorreZo.Model;
-using static Htmlayout.HTMLayout<System.Object>;
 
 namespace LorreZo.Control
 {
@@ -156,7 +155,7 @@ namespace LorreZo.Control
                 Q("#mnu_manual_set_supply_level").SetStyleAttr("display", "block");
                 Q("#total_num_type").SetStyleAttr("display", "block");
                 // Supply zones of the given warehouse, passed as ZONE_SUPPLY.
-                Q("[qp=zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", this.args.warehouseId, (int)BASE_TYPE.ZONE_SUPPLY);
+                Q("[qp=zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", this.args.warehouseId, (int)WarehouseZoneType.SUPPLY);
             }
             else if (args.type == LackStockGatherParams.TYPE_IDENTICAL_LACK_STOCKOUT_GATHER || args.type == LackStockGatherParams.TYPE_IDENTICAL_STOCKOUT_GATHER)
             {
@@ -164,7 +163,7 @@ namespace LorreZo.Control
                 Q("#flat_bar2").SetStyleAttr("display", "block");
                 // The identical types pass the negated ZONE_PICK value and also fill the warehouse
                 // filter.
-                Q("[qp=zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", this.args.warehouseId, -(int)BASE_TYPE.ZONE_PICK);
+                Q("[qp=zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", this.args.warehouseId, -(int)WarehouseZoneType.PICK);
             }
             else
             {
@@ -228,7 +227,7 @@ namespace LorreZo.Control
                 }, "#tradegoods_gather > tr:checked");
 
                 var purchase = new PurchaseOrderParam() { providerID = purchaseParam.providerID, warehouseID = purchaseParam.warehouseID, specInfo = specInfo };
-                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, purchase);
+                this.DoModal(className: "PurchaseOrderNewWindow", initParams: purchase);
 
             }
         }
@@ -281,7 +280,7 @@ namespace LorreZo.Control
                 var quickPurchase = new QuickPurchaseStockinParam() { ProviderId = purchaseParam.providerID, WarehouseId = purchaseParam.warehouseID, SpecIds = specIds, NumArr = numArr };
 
                 var param = new StockinOrderParams() { QuickPurchase = quickPurchase };
-                this.DoModal<QuickPurchaseStockinWindow, StockinOrderParams>(null, param);
+                this.DoModal(className: "QuickPurchaseStockinWindow", initParams: param);
             }
         }
 
@@ -469,7 +468,7 @@ namespace LorreZo.Control
 
             int zoneId = 0;
             // The zone list depends on the chosen warehouse, so the warehouse is asked for first.
-            var zoneField = new SelectInput() { Title = "选择货区:", BindSQL = "setting.WarehousePosition.getZoneList", BindArgs = new object[] { warehouseID, (int)BASE_TYPE.ZONE_SUPPLY }, Value = 0 };
+            var zoneField = new SelectInput() { Title = "选择货区:", BindSQL = "setting.WarehousePosition.getZoneList", BindArgs = new object[] { warehouseID, (int)WarehouseZoneType.SUPPLY }, Value = 0 };
             if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { zoneField }) != 1)
             {
                 return;
@@ -493,7 +492,7 @@ namespace LorreZo.Control
 
 
             var param = new StockSupplyPreEditParams() { warehouseId = warehouseID, toZoneId = zoneId, specNum = specNum };
-            this.DoModal<StockSupplyPreEditWindow, StockSupplyPreEditParams>(null, param);
+            this.DoModal(className: "StockSupplyPreEditWindow", initParams: param);
         }
 
 

@@ -69,7 +69,7 @@ namespace LorreZo.Control
 			// saving.
 			args.PreTradeStatus = 20;
 			var result = this.DoModal<PreTradeEditWindow, PreTradeParams>(null, args);
-			if (result == Consts.MR_OK)
+			if (result == IDOK)
 			{
 				Q("#pre_trade_list").DbRefresh();
 			}
@@ -124,7 +124,7 @@ namespace LorreZo.Control
 			// opens the order read-only in effect.
 			args.PreTradeStatus = rec.GetData("pre_trade_status", 0);
 			var result = this.DoModal<PreTradeEditWindow, PreTradeParams>(null, args);
-			if (result == Consts.MR_OK)
+			if (result == IDOK)
 			{
 				Q("#pre_trade_list").DbRefresh();
 			}

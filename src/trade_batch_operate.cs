@@ -87,7 +87,7 @@ namespace LorreZo.Control
         void OnClickAdd()
         {
             // After a reason is added the dropdown is rebound so the new entry can be chosen.
-            DoModal<OperReasonWindow, OPER_REASON_TYPE>(OPER_REASON_TYPE.SALES_REVERT);
+            DoModal<OperReasonWindow, OPER_REASON_TYPE>(null, OPER_REASON_TYPE.SALES_REVERT);
             
             //重新绑定原因下拉列表
             Q("#sel_item").DbRefresh();
@@ -132,7 +132,7 @@ namespace LorreZo.Control
             if (count >= 10000)
             {
                 TextInput pwdText = new TextInput { Title = "请输入筛选批量处理密码:", Password = true };
-                if (DoModal<TextInputWindow, InputField[]>(new InputField[] { pwdText }) != 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwdText }) != 1)
                 {
                     return;
                 }
@@ -153,7 +153,7 @@ namespace LorreZo.Control
                 Alert("开始批量操作订单");
             }else{
                 //同步批量修改进度推送
-                SyncBatchOperateTaskWindow.Show(this, homeInit:"0", homeStatus:"处理中...");
+                SyncBatchOperateTaskWindow.Show(this, "0", "处理中...");
                 try
                 {
                     // The wait limit comes from configuration, with a default of 300000.

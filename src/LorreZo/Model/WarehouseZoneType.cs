@@ -9,5 +9,6 @@ namespace LorreZo.Model
         PICK = 2,               //拣货区
         PICK_AND_RETURN = 3,
         SORT_WALL = 6,
+        SUPPLY = 3,             //备货区 (the zone_type label table's 3)
     }
 }
