@@ -108,14 +108,14 @@ namespace LorreZo.Control
                 Element elem2 = this.Q("#goods_template > tr").Clone().AppendTo(el, true);
                 // New rows are cloned from the hidden template, and each row's data-is_suite marks
                 // which source table bound it.
-                elem2.Bind(spec, "spec_id", "goods.GoodsSpec.queryBySpecId", null).SetAttr("data-is_suite", 0, true);
+                elem2.Bind(spec, "spec_id", "goods.GoodsSpec.queryBySpecId", (string[])null).SetAttr("data-is_suite", 0, true);
                 elem2.Q("[field=num]").SetValue(nums, true);
             }
             else
             {
                 Row row2 = DB.Row("goods.Suite.queryBySuiteId", new object[] { specId });
                 Element elem3 = this.Q("#goods_template > tr").Clone().AppendTo(el, true);
-                elem3.Bind(row2, "spec_id", "goods.Suite.queryBySuiteId", null).SetAttr("data-is_suite", 1, true);
+                elem3.Bind(row2, "spec_id", "goods.Suite.queryBySuiteId", (string[])null).SetAttr("data-is_suite", 1, true);
                 elem3.Q("[field=num]").SetValue(nums, true);
             }
         }

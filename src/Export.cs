@@ -130,6 +130,8 @@ namespace LorreZo.Control
         STOCKOUTORDER = 1,
         HISTRADE = 2,
         HISSTOCKOUTORDER = 3,
+        ASSEMBLY_PRODUCT = 9,
+        SPLIT_ASSEMBLY_PRODUCT = 21,
     }
 
     internal enum COMMON_FLAG : int

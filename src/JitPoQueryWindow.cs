@@ -1157,7 +1157,7 @@ namespace LorreZo.Control
             // The stockout window is reopened through the main window first, then fetched by name
             // and filled with this order's id.
             Window.FromName("MainWindow").Xcall("ReOpen", "StockOutJitWindow");
-            dynamic window = Window.MakeWindow(IntPtr.Zero, "StockOutJitWindow", null, null, false);
+            StockOutJitWindow window = (StockOutJitWindow)Window.MakeWindow(IntPtr.Zero, "StockOutJitWindow", null, null, false);
             window.FillStockInfoWithJitOrderId(row.RecId());
         }
 

@@ -154,7 +154,7 @@ namespace LorreZo.Control
                 StockOutJitOrderSelectParams args = new StockOutJitOrderSelectParams();
                 args.srcOrderType = ORDER_TYPE_JIT_SALES;
                 args.status = sendStatus;
-                if (this.DoModal<StockOutJitOrderSelectWindow, StockOutJitOrderSelectParams>(null, args) != (int)DialogResult.OK)
+                if (this.DoModal<StockOutJitOrderSelectWindow, StockOutJitOrderSelectParams>(null, args) != IDOK)
                 {
                     return;
                 }
@@ -184,7 +184,7 @@ namespace LorreZo.Control
 
                 JitPickOrderSelectParams args = new JitPickOrderSelectParams();
                 args.status = sendStatus;
-                if (this.DoModal<JitPickOrderSelectWindow, JitPickOrderSelectParams>(null, args) != (int)DialogResult.OK)
+                if (this.DoModal<JitPickOrderSelectWindow, JitPickOrderSelectParams>(null, args) != IDOK)
                 {
                     return;
                 }
@@ -536,7 +536,7 @@ namespace LorreZo.Control
             }
             if (errorWin != null)
             {
-                errorWin.EndDialog((int)DialogResult.OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 
@@ -705,7 +705,7 @@ namespace LorreZo.Control
                 else
                 {
                     //查询装箱明细的所有数据
-                    List<Element> pickList = Q("#stock_pack_detail_list").Rows();
+                    List<Element> pickList = Q("#stock_pack_detail_list").Rows().ToList();
                     // Gives each line's quantity back to its picked line, matched by source detail
                     // id and then by spec id. The shown lines must belong to the box being
                     // deleted.
@@ -734,7 +734,7 @@ namespace LorreZo.Control
             else
             {
                 //查询装箱明细的所有数据
-                List<Element> pickList = Q("#stock_pack_detail_list").Rows();
+                List<Element> pickList = Q("#stock_pack_detail_list").Rows().ToList();
                 foreach (Element el in pickList)
                 {
                     int src_order_detail_id = el.GetData("src_order_detail_id", 0);
@@ -1597,7 +1597,7 @@ namespace LorreZo.Control
                 Defect = defect
             };
 
-            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, args) == (int)DialogResult.OK)
+            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, args) == IDOK)
             {
                 tr.SetData("batch_id", args.BatchId);
                 tr.Field("batch_no").SetValue(args.BatchNO);

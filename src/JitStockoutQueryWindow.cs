@@ -208,7 +208,7 @@ namespace LorreZo.Control
             var param = new StockoutOrderParams() { StockoutOrderId = recId };
             // The row is only refreshed when the dialog returns OK, so cancelling leaves the list
             // unchanged.
-            if (DoModal<StockOutJitWindow, StockoutOrderParams>(null, param) == (int)DialogResult.OK)
+            if (DoModal<StockOutJitWindow, StockoutOrderParams>(null, param) == IDOK)
             {
                 RefreshStockout(recId);
             }

@@ -32,7 +32,7 @@ namespace LorreZo.Control
             // focus.
             SetTimeout(() => {
                 this.Q("[qp='stockout_no']").SetState(ElementState.STATE_FOCUS);
-            });
+            }, 10);
         }
 
         protected override void OnUnload()
@@ -141,7 +141,7 @@ namespace LorreZo.Control
                 ColumnName = columnName,
                 MaxRowCount = maxRowCount
             };
-            if (DoModal<ExcelColumnImportWindow>(param) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
             {
                 foreach (var item in param.ColumnData)
                 {

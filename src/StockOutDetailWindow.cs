@@ -86,7 +86,7 @@ namespace LorreZo.Control
 		{
 			Dictionary<String, Object> all = this.ToQueryParam(".flat_bar");
 			// The search runs inside DB.Protect(true), unlike the stock-in search.
-			using (DB.Protect(true))
+			using (DB.Protect(true, 180000))
 			{
 				this.Q("#stock_out_collect_list").DbPageBind2("wms.stockout.Base.getStockoutDetail", this.specCustHeaders, all);
 			}

@@ -79,7 +79,7 @@ namespace LorreZo.Control
             this.isExamAlert = cfgValues.GetValue("stockout_examine_alert", false).ToBool();
             LoadLocalConfiguration();
             Q("#goods_list").Xcall("attach", "wms.stockout.Base.getStockOutDetailForExamine");
-            audio = this.LoadStdWave();
+            audio = ControlUtils.LoadStdWave(this, "sfn");
             // Focus is set after a short delay, presumably once the view has finished loading.
             SetTimeout(() => Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS), 10);
         }
@@ -722,11 +722,11 @@ namespace LorreZo.Control
                 case (int)OrderCategory.STOCKOUT_TRANSFER:
                     Func<PrintTemplate, List<int>, object, System.Collections.IList> getTransferPrintData = (template, orderIds, ext) =>
                     {
-                        int fieldMask = template.GetStockoutFieldMask();
+                        int fieldMask = SalesPrintTemplateCache.GetStockoutFieldMask(template);
                         return (System.Collections.IList)DB.Call("wms.stockout.Transfer.getPrintData", orderIds, sortType, fieldMask);
                     };
                     // A print log is added only when Print reports success.
-                    if (this.Print("调拨出库单", "transfer_stockout", stockoutIdList, getTransferPrintData, slient))
+                    if (PrintHelper.Print(this, "调拨出库单", "transfer_stockout", stockoutIdList, getTransferPrintData, slient))
                     {
                         DB.Call("wms.StockLog.addPrintLog", stockoutIdList, "打印调拨出库单", (int)LogCategory.STOCKOUT);
                     }
@@ -734,10 +734,10 @@ namespace LorreZo.Control
                 case (int)OrderCategory.STOCKOUT_PROCESS:
                     Func<PrintTemplate, List<int>, object, System.Collections.IList> getProcessPrintData = (template, orderIds, ext) =>
                     {
-                        int fieldMask = template.GetStockoutFieldMask();
+                        int fieldMask = SalesPrintTemplateCache.GetStockoutFieldMask(template);
                         return (System.Collections.IList)DB.Call("wms.stockout.Process.getPrintData", orderIds, sortType, fieldMask);
                     };
-                    if (this.Print("生产出库单", "stockout", stockoutIdList, getProcessPrintData, slient))
+                    if (PrintHelper.Print(this, "生产出库单", "stockout", stockoutIdList, getProcessPrintData, slient))
                     {
                         DB.Call("wms.StockLog.addPrintLog", stockoutIdList, "打印生产出库单", (int)LogCategory.STOCKOUT);
                     }
@@ -745,10 +745,10 @@ namespace LorreZo.Control
                 case (int)OrderCategory.STOCKOUT_PURCHASE_REFUND:
                     Func<PrintTemplate, List<int>, object, System.Collections.IList> getPurchaseReturnPrintData = (template, orderIds, ext) =>
                     {
-                        int fieldMask = template.GetStockoutFieldMask();
+                        int fieldMask = SalesPrintTemplateCache.GetStockoutFieldMask(template);
                         return (System.Collections.IList)DB.Call("wms.stockout.PurchaseReturn.getPrintData", orderIds, sortType, fieldMask);
                     };
-                    if (this.Print("采购退货出库单", "purchase_return_stockout", stockoutIdList, getPurchaseReturnPrintData, slient))
+                    if (PrintHelper.Print(this, "采购退货出库单", "purchase_return_stockout", stockoutIdList, getPurchaseReturnPrintData, slient))
                     {
                         DB.Call("wms.StockLog.addPrintLog", stockoutIdList, "打印采购退货出库单", (int)LogCategory.STOCKOUT);
                     }
@@ -756,10 +756,10 @@ namespace LorreZo.Control
                 case (int)OrderCategory.STOCKOUT_OTHER:
                     Func<PrintTemplate, List<int>, object, System.Collections.IList> getOtherPrintData = (template, orderIds, ext) =>
                     {
-                        int fieldMask = template.GetStockoutFieldMask();
+                        int fieldMask = SalesPrintTemplateCache.GetStockoutFieldMask(template);
                         return (System.Collections.IList)DB.Call("wms.stockout.Base.getPrintData", orderIds, sortType, fieldMask);
                     };
-                    if (this.Print("其它出库单", "stockout", stockoutIdList, getOtherPrintData, slient))
+                    if (PrintHelper.Print(this, "其它出库单", "stockout", stockoutIdList, getOtherPrintData, slient))
                     {
                         DB.Call("wms.StockLog.addPrintLog", stockoutIdList, "打印其他出库单", (int)LogCategory.STOCKOUT);
                     }

@@ -33,7 +33,7 @@ namespace LorreZo.Control
 
             // Each tab list is tied to the same service that OnBindTabImpl binds it with. Keep
             // both places in step when a service name changes.
-            BindAttach(new Dictionary<string, string>{
+            this.BindAttach(new Dictionary<string, string>{
                     {"#stockout_order_detail_list", "wms.stockout.Base.getOrderDetailAdapter"},
                     {"#stockout_order_detail_position_list", "wms.stockout.Base.orderDetailExecuteAdapter"},
                     {"#stockout_order_log_list","wms.StockLog.getInOutLog"},
@@ -136,14 +136,14 @@ namespace LorreZo.Control
             {
                 // Only the position password is asked for here. The plain force password is never
                 // shown in this mode.
-                if (this.DoModal<TextInputWindow, InputField[]>(fields: new InputField[] { forcePositionPwd }) == 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { forcePositionPwd }) == 1)
                 {
                     return forcePositionPwd.Value;
                 }
             }
             else
             {
-                if (this.DoModal<TextInputWindow, InputField[]>(fields: new InputField[] { pwd }) == 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd }) == 1)
                 {
                     return pwd.Value;
                 }
@@ -172,14 +172,14 @@ namespace LorreZo.Control
             // which password reaches the server depends on showPositionInput.
             if(showPositionInput)
             {
-               if(this.DoModal<TextInputWindow, InputField[]>(fields: new InputField[] { forcePositionPwd }) != 1)
+               if(this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { forcePositionPwd }) != 1)
                 {
                     return;
                 }
             }
             else
             {
-                if(this.DoModal<TextInputWindow, InputField[]>(fields: new InputField[] { pwd })!=1)
+                if(this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd })!=1)
                 {
                     return;
                 }

@@ -64,7 +64,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            var qp = ToQueryParam(this, ".flat_bar", "[qp]");
+            var qp = WindowExtension.ToQueryParam(this, ".flat_bar", "[qp]");
             // The all-zero date string is what an empty date field yields, so it is dropped rather
             // than sent as a filter.
             if (qp["modified_from"].Equals("0000-00-00 00:00:00"))
@@ -93,7 +93,7 @@ namespace LorreZo.Control
                 MaxRowCount = 1000,
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == (int)DialogResult.OK)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 foreach (String stockoutNo in param.ColumnData)
                 {
@@ -107,7 +107,7 @@ namespace LorreZo.Control
                 }
 
                 // Without the config flag, only the imported number list is used as the filter.
-                var qp = usePageParam ? ToQueryParam(this, ".flat_bar", "[qp]") : new Dictionary<string, Object>();
+                var qp = usePageParam ? WindowExtension.ToQueryParam(this, ".flat_bar", "[qp]") : new Dictionary<string, Object>();
                 qp.Add("no_list", param.ColumnData);
 
                 Q("#stockout_pack_order_detail").DbPageBind("wms.stockout.Pack.queryDetail", qp);

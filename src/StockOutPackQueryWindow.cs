@@ -61,7 +61,7 @@ namespace LorreZo.Control
         /// </summary>
         [Click("#btn_search")]
         void OnClickSearch(){
-            Dictionary<String,Object> queryP = ToQueryParam();
+            Dictionary<String,Object> queryP = this.ToQueryParam();
             Q("#stockout_pack_list").DbPageBind("wms.stockout.Pack.query",queryP);
         }
 
@@ -89,7 +89,7 @@ namespace LorreZo.Control
                 }
 
                 // A fresh dictionary is used so the same "no_list" key cannot be added twice.
-                var parms = usePageParam ? ToQueryParam() : new Dictionary<String, Object>();
+                var parms = usePageParam ? this.ToQueryParam() : new Dictionary<String, Object>();
                 parms.Add("no_list", p.ColumnData);
                 Q("#stockout_pack_list").DbPageBind("wms.stockout.Pack.query", parms);
             }
@@ -102,7 +102,7 @@ namespace LorreZo.Control
         [Click("#btn_export")]
         void ExportWarehouseGoodsDetail()
         {
-            Dictionary<String, Object> queryP = ToQueryParam();
+            Dictionary<String, Object> queryP = this.ToQueryParam();
             if (DoModal<StockOutPackDetailQueryWindow, Dictionary<String, Object>>(null, queryP) == 1) { return; }
         }
 
@@ -117,7 +117,7 @@ namespace LorreZo.Control
 
             // The selected row's record id keys the detail tab binding.
             Int32 recId = row.RecId();
-            BindTab("#bottom_tabs", OnBindTab, recId);
+            this.BindTab("#bottom_tabs", OnBindTab, recId);
         }
 
         [Expanded("#bottom_tabs")]

@@ -51,7 +51,7 @@ namespace LorreZo.Control
             // Settings are read once on load; the switches below keep the fields in step
             // afterwards.
             enableAudio = LDB.Cfg.Get("stockout_pack_audio", false);
-            audio = this.LoadStdWave("sfn");
+            audio = ControlUtils.LoadStdWave(this, "sfn");
             stockPackList.Xcall("attach", "wms.stockout.Pack.getStockOutPackList");
             stockOutOrderDetailList.Xcall("attach", "wms.stockout.Pack.queryDiff");
             autoAddLogistic = LDB.Cfg.Get("stockout_pack_add_pack_auto", false);
@@ -96,14 +96,14 @@ namespace LorreZo.Control
             }
 
             //消除提示信息
-            Q("#txt_tradeerror").SetValue(string.Empty, fireOnChangeEvent: true);
+            Q("#txt_tradeerror").SetValue(string.Empty, update: true);
             //文本框重置
-            textOrder.SetValue(string.Empty, fireOnChangeEvent: true);
+            textOrder.SetValue(string.Empty, update: true);
 
             ////清除出库单信息，发送方
             stockOutInfoElement.ForEach((Element e) =>
             {
-                e.SetValue(string.Empty, fireOnChangeEvent: true);
+                e.SetValue(string.Empty, update: true);
             }, "[field]");
 
             try
@@ -212,7 +212,7 @@ namespace LorreZo.Control
         }
         void OnAddStockPack(bool autoSave)
         {
-            Q("#txt_tradeerror").SetValue(string.Empty, fireOnChangeEvent: true);
+            Q("#txt_tradeerror").SetValue(string.Empty, update: true);
             int logisticsId = 0;
 
             Element selListRow = Q("#stock_pack_list > tr:checked");
@@ -311,7 +311,7 @@ namespace LorreZo.Control
         [ClickTR("#stock_pack_list > tr:not(.header)")]
         void OnClickPackListTr(Element e)
         {
-            Q("#txt_tradeerror").SetValue(string.Empty, fireOnChangeEvent: true);
+            Q("#txt_tradeerror").SetValue(string.Empty, update: true);
 
             Element selListRow = Q("#stock_pack_list > tr:checked");
             if (selListRow == null)
@@ -532,7 +532,7 @@ namespace LorreZo.Control
         {
             Row packInfo = DB.Row("wms.stockout.Pack.get", currentRecId);
             Element stockPackElement = Q($"#stock_pack_list > tr[rec_id={currentRecId}]");
-            stockPackElement.Bind(packInfo, "rec_id", "wms.stockout.Pack.getStockOutPackList", null);
+            stockPackElement.Bind(packInfo, "rec_id", "wms.stockout.Pack.getStockOutPackList", (string[])null);
             stockPackDetailList.DbRefresh();
         }
 
@@ -543,7 +543,7 @@ namespace LorreZo.Control
         [DblClickTR("#stockout_order_detail_list")]
         void OnDClickTr()
         {
-            Q("#txt_tradeerror").SetValue(string.Empty, fireOnChangeEvent: true);
+            Q("#txt_tradeerror").SetValue(string.Empty, update: true);
             // A nonzero not_allow_delete attribute on the order list blocks adding goods by
             // double-click.
             int orderUpdated = stockOutOrderDetailList.AttrInt("not_allow_delete", 0);
@@ -740,7 +740,7 @@ namespace LorreZo.Control
         [Click("#btn_barcode")]
         void OnClickBarcode()
         {
-            Q("#txt_tradeerror").SetValue(string.Empty, fireOnChangeEvent: true);
+            Q("#txt_tradeerror").SetValue(string.Empty, update: true);
             Element selListRow = Q("#stock_pack_list > tr:checked");
             if (selListRow == null)
             {
@@ -748,7 +748,7 @@ namespace LorreZo.Control
                 return;
             }
             string barCode = Q("#edt_barcode").StringValue.Trim();
-            Q("#edt_barcode").SetValue(string.Empty, fireOnChangeEvent: true);
+            Q("#edt_barcode").SetValue(string.Empty, update: true);
             if (barCode == string.Empty)
             {
                 return;
@@ -1075,11 +1075,11 @@ namespace LorreZo.Control
             }
 
             PrintHelper.Print(this,
-            name: "装箱单",
-            type: "stockout_pack",
-            ids: Ids,
-            fetchData: fetchData,
-            allToPrint: allToPrint);
+            jobName: "装箱单",
+            orderType: "stockout_pack",
+            orderIdList: Ids,
+            printDataGetter: fetchData,
+            slient: allToPrint);
         }
         #endregion
 

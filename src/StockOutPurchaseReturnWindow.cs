@@ -22,7 +22,7 @@ namespace LorreZo.Control
         {
             // The custom goods property names must be loaded before rows bind, since the property
             // cells fill from them on focus.
-            this.LoadCustomPropName(CustomAttrType.PURCHASE_RETURN_GOODS_PROP);
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.PURCHASE_RETURN_GOODS_PROP);
 
             Q("#stockout_sn_list").Xcall("attach", "wms.stockout.Base.getSnDetail");
             // Source order type 14 is what the base-class checks see for this screen.
@@ -164,7 +164,7 @@ namespace LorreZo.Control
             p.Status = new int[] { (int)OrderStatus.PURCHASE_RETURN_GOOD };
             p.StockOutStatus = new int[] { (int)OrderStatus.PURCHASE_RETURN_STOCKOUT_NO, (int)OrderStatus.PURCHASE_RETURN_STOCKOUT_PART };
             p.WarehouseType = (int)WarehouseType.ALL;
-            if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, p) != (int)DialogResult.OK) return;
+            if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, p) != IDOK) return;
             //选择后载入单据
             if (purchaseOrderStrongControll && !allowSameGoods)
             {

@@ -33,7 +33,7 @@ namespace LorreZo.Control
             // Set before base.OnLoad so the base load already uses the transfer source order type.
             srcOrderType = 2;
             base.OnLoad();
-            BindAttach(new Dictionary<string, string>{
+            this.BindAttach(new Dictionary<string, string>{
                     {"#stockout_order_detail_list", "wms.stockout.Base.getOrderDetailAdapter"},
                     {"#stockout_order_detail_position_list", "wms.stockout.Base.orderDetailExecuteAdapter"},
                     {"#transfer_order_info_list", "wms.stocktransfer.Manage.getDetail"},
@@ -189,7 +189,7 @@ namespace LorreZo.Control
                 // value from an earlier prompt is never sent.
                 if (showPositionInput)
                 {
-                    if(this.DoModal<TextInputWindow, InputField[]>(fields: new InputField[] { positionPwd }) != 1)
+                    if(this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { positionPwd }) != 1)
                     {
                         forceCheckPwd =string.Empty;
                         forcePositionPwd = string.Empty;
@@ -202,7 +202,7 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    if (this.DoModal<TextInputWindow, InputField[]>(fields: new InputField[] { pwd }) != 1)
+                    if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd }) != 1)
                     {
                         forceCheckPwd = string.Empty;
                         forcePositionPwd = string.Empty;
@@ -281,14 +281,14 @@ namespace LorreZo.Control
             };
             if (showPositionInput)
             {
-                if (this.DoModal<TextInputWindow, InputField[]>(fields: new InputField[] { forcePositionPwd }) != 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { forcePositionPwd }) != 1)
                 {
                     return;
                 }
             }
             else
             {
-                if (this.DoModal<TextInputWindow, InputField[]>(fields: new InputField[] { pwd }) != 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd }) != 1)
                 {
                     return;
                 }

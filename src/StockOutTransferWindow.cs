@@ -231,7 +231,7 @@ namespace LorreZo.Control
             p.QueryFrom = 1;
             p.RightWareType = 0;
             p.RightAllWareType = 1;
-            if (this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, p) != (int)DialogResult.OK) return;
+            if (this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, p) != IDOK) return;
             //选择后载入单据
 
             Element order_info = Q("#stockout_order_info");
@@ -382,13 +382,13 @@ namespace LorreZo.Control
             {
                 ErrorListParams p = new ErrorListParams();
                 p.Title = "列表";
-                p.Buttons = new TupleList<string, string> { { "stock_out_edit_btn_continue", "继续" }, { "btn_break", "返回" } };
-                p.Click = (self, btn) => unblockErrorHandle(self, btn);
-                p.Head = new TupleList<string, string> { { "spec_no", "商家编码" }, { "goods_name", "货品名称" }, { "error", "错误原因" } };
+                p.Buttons = new TupleList { { "stock_out_edit_btn_continue", "继续" }, { "btn_break", "返回" } };
+                p.Click = new Action<Window, string>((self, btn) => unblockErrorHandle(self, btn));
+                p.Head = new TupleList { { "spec_no", "商家编码" }, { "goods_name", "货品名称" }, { "error", "错误原因" } };
                 p.Rows = errorList;
                 int v = this.DoModal<ErrorListWindow, ErrorListParams>(null, p);
                 // OK from the error list means continue; any other result stops the save.
-                if (v == (int)DialogResult.OK)
+                if (v == IDOK)
                 {
                     return true;
                 }

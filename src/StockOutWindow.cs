@@ -58,7 +58,7 @@ namespace LorreZo.Control
 				this.EndDialog(1);
 				return;
 			}
-			element.Bind(row, null, null, null);
+			element.Bind(row, null, null, (string[])null);
 			object value = row["goods_count"];
 			this.Q("#goods_count").SetValue(value, true);
 			if (stockoutType == 0)

@@ -105,7 +105,7 @@ namespace LorreZo
         protected void OnLoadAuxUnit(Element e)
         {
             //辅助单位里要能查看到对应的货品主单位
-            int baseUnitId = e.SelectParent("tr").Data("base_unit_id", 0);
+            int baseUnitId = e.SelectParent("tr").GetData("base_unit_id", 0);
             e.FillDelay(baseUnitId);
         }
 

@@ -55,7 +55,7 @@ namespace LorreZo
             }
             //弹窗判定数据加载完成后搜索的结果焦点是想停留在单号框内的
             Window.SetTimeout(new Action(() => {
-                Q("[qp='stockout_no']").SetState(ElementState.STATE_FOCUS, ElementState.EMPTY, true);
+                Q("[qp='stockout_no']").SetState(ElementState.STATE_FOCUS, ElementState.STATE_EMPTY, true);
             }), 10, false);
             OnClickSearch();
         }
@@ -73,7 +73,7 @@ namespace LorreZo
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog((int)DIALOG_RESULT.OK);
+                errorWin.EndDialog(IDOK);
                 errorWin = null;
             }
         }
@@ -121,7 +121,7 @@ namespace LorreZo
             {
                 TextInput input = new TextInput() { Title = "请输入强制签出密码:", Password = true };
                 var r = DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { input });
-                if (r == (int)DIALOG_RESULT.OK)
+                if (r == IDOK)
                 {
                     return input.Value;
                 }
@@ -187,7 +187,7 @@ namespace LorreZo
             if (freeze)
             {
                 ReasonSelectParams p = new ReasonSelectParams() { Title = "冻结原因", Type = OPER_REASON_TYPE.STOCKOUT_FREEZE };
-                if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, p) != (int)DIALOG_RESULT.OK)
+                if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, p) != IDOK)
                 {
                     return;
                 }
@@ -317,7 +317,7 @@ namespace LorreZo
 
             int stockoutId = tr.RecId();
             NoteEditParams p = new NoteEditParams() { Type = (int)ORDER_TYPE.STOCK_OUT, OrderId = stockoutId };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, p) == (int)DIALOG_RESULT.OK)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, p) == IDOK)
             {
                 // The row's cached note count is updated so reselecting it shows the new number
                 // without a reload.
@@ -343,7 +343,7 @@ namespace LorreZo
                 NoteRecId = tr.RecId(),
                 Message = tr.Field("message").Text
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, p) == (int)DIALOG_RESULT.OK)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, p) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -365,8 +365,8 @@ namespace LorreZo
             p.warehouseID = tr.GetData("warehouse_id", 0);
             p.objectId = tr.GetData("logistics_id", 0);
             p.objectName = tr.Field("logistics_name").StringValue;
-            p.objectType = (int)TaskParams.TASK_OBJECT_TYPE.WARE_LOGISTICS;
-            DoModal<NewServiceCaseWindow, TaskParams>(null, p);
+            p.objectType = (int)TASK_OBJECT_TYPE.WARE_LOGISTICS;
+            DoModal(className: "NewServiceCaseWindow", initParams: p);
         }
         
         [Command("#mnu_stockout_file")]
@@ -389,7 +389,7 @@ namespace LorreZo
         private void OnClickAddRemark(Element e)
         {
             TextInput input = new TextInput() { Title = "请输入追加备注:"};
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != (int)DIALOG_RESULT.OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK)
                 return;
             // Trimmed before checking, so whitespace-only input counts as empty; the 255 limit
             // applies to the trimmed text.
@@ -420,7 +420,7 @@ namespace LorreZo
         /// Adapts a one-argument handler to the two-argument form; the extra argument is ignored,
         /// and no force button is offered.
         /// </summary>
-        protected void BatchProcess(Func<List<int>, IList> handler, string tip, string errorTitle, bool showTip)
+        protected void BatchProcess(Func<List<int>, IList> handler, string tip, string errorTitle, bool showTip = true)
         {
             // The same adapted delegate is handed to the error list, so a retry from there runs
             // the same call.
@@ -445,7 +445,7 @@ namespace LorreZo
         }
 
         protected void BatchProcessWithForce<T>(Func<List<int>, T, IList> handler, Func<Window,T> argSuppiler, string tip, string errorTitle, bool showTip, 
-            string forceButtonTitle, string forceRightCode)
+            string forceButtonTitle, string forceRightCode = null)
         {
             BatchProcessImpl(handler, tip, showTip, "#stockout_order_list", (errorList, ids) =>
             {
@@ -582,7 +582,7 @@ namespace LorreZo
                         },
                 Buttons = buttons,
                 Rows = errorList,
-                Click = this.ForceDefaultHandle,
+                Click = new Action<Func<List<int>, T, IList>, Func<Window, T>, List<int>, string, Window, string>(this.ForceDefaultHandle),
                 Params = new object[] { handler, argSuppiler, ids, errorTitle }
             });
         }
@@ -622,7 +622,7 @@ namespace LorreZo
                         },
                     Buttons = buttons,
                     Rows = errorList,
-                    Click = this.ForceDefaultHandle,
+                    Click = new Action<Func<List<int>, T, IList>, Func<Window, T>, List<int>, string, Window, string>(this.ForceDefaultHandle),
                     Params = new object[] { handler, argSuppiler, ids, errorTitle }
                 });
             }
@@ -637,7 +637,7 @@ namespace LorreZo
                 Alert("请选择出库单！");
                 return;
             }
-            DoModal<StockoutCollectSelectedWindow, List<int>>(null, selectStockOutIds);
+            DoModal(className: "StockoutCollectSelectedWindow", initParams: selectStockOutIds);
         }
 
         /// <summary>
@@ -688,7 +688,7 @@ namespace LorreZo
             else
             {
                 // Only a retry that fully succeeds closes the error dialog.
-                self.EndDialog((int)DIALOG_RESULT.OK);
+                self.EndDialog(IDOK);
             }
         }
 

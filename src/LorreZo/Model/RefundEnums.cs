@@ -68,6 +68,7 @@ namespace LorreZo.Model
     public enum TASK_OBJECT_TYPE
     {
         CUSTOMER = 1,
+        WARE_LOGISTICS = 2,
     }
 
     /// <summary>An order's freeze reason; none is 0.</summary>

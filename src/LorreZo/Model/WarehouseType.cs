@@ -7,6 +7,7 @@ namespace LorreZo.Model
     {
         public const int TYPE_INNER = 1; // 别名 内置wms
         public const int TYPE_AUTO_FLOW = 2;
+        public const int ALL = 3;
         public const int TYPE_QIMEN = 3; // 别名 奇门wms
         public const int TYPE_JD = 4;//别名 京东派单
         public const int TYPE_DYYC = 6;//别名 抖音云仓
