@@ -1,0 +1,80 @@
+using Xunit;
+
+// Stock out (stock/stock_out), more lists: the process stock-out list with the editor it opens (a stock
+// shortfall listed before the save), the JIT stock-out list, the archived stock-outs (search, tabs,
+// unarchive), and the stock-out detail lists (details, actual details, defect changes).
+public class SioCStockOutListTests
+{
+    [Fact]
+    public void ProcessStockOutEditorListsAShortfallAndSavesWhenTheUserGoesOn()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Process.query': [{'rec_id': 11, 'stockout_no': 'SC11', 'status': 48, 'src_order_id': 70}],
+            'wms.stockout.Process.queryOne': {'stockout_id': 11, 'stockout_no': 'SC11', 'status': 48, 'warehouse_id': 1, 'src_order_id': 70, 'goods_count': 2, 'remark': 'p'},
+            'wms.stockout.Base.getDetail': [{'rec_id': 111, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 2, 'num2': 2, 'unit_ratio': 1, 'avaliable_num': 1, 'defect': 0, 'base_unit_name': '个'}],
+            'wms.stockout.Process.refreshOne': {'stockout_id': 11, 'rec_id': 11, 'stockout_no': 'SC11', 'status': 50}}}"),
+            "open ProcessStockOutQueryWindow", "check #stockout_order_list>tr[rec_id=11]", "click #stockout_order_list>tr[rec_id=11]",
+            "click #bottom_tabs>.strip>[panel=goods_process_detail]", "dblclick #stockout_order_list>tr[rec_id=11]", "click #btn_save", "dump #error_list",
+            "click #btn_break", "click #btn_save", "click #stock_out_edit_btn_continue", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // The material tab is keyed by the source process order.
+        Assert.Contains("CALL process.Process.getMaterialDetail [70]", output);
+        Assert.Contains("OPEN StockOutProcessWindow modal", output);
+        Assert.Contains("CALL wms.stockout.Process.queryOne [11]", output);
+        Assert.Contains("td[field=error] \"出库量大于可出库量\"", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockout.Process.update"));
+        Assert.Contains("CLOSE ErrorListWindow 1\nCALL wms.stockout.Process.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"post_cost\\\":\\\"\\\",\\\"remark\\\":\\\"p\\\",\\\"src_order_id\\\":70,\\\"src_order_type\\\":5,\\\"stockout_id\\\":11,\\\"version_id\\\":0,\\\"flag_id\\\":0}\",\"[]\",\"[]\",0]\nALERT 保存成功\nCLOSE StockOutProcessWindow 1", output);
+        Assert.Contains("CALL wms.stockout.Process.refreshOne [11]", output);
+    }
+
+    [Fact]
+    public void JitStockOutListChecksTheChosenOrdersAndListsTheFailures()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.JitOrder.queryJitStockoutOrder': [{'rec_id': 12, 'stockout_no': 'JT12', 'status': 50}],
+            'wms.stockout.JitOrder.batchCheck': [{'order_id': 12, 'order_no': 'JT12', 'order_name': 'A1', 'error': '未拣货'}],
+            'wms.stockout.JitOrder.batchQuery': [{'stockout_id': 12, 'rec_id': 12, 'stockout_no': 'JT12', 'status': 50}]}}"),
+            "open JitStockOutQueryWindow", "click #btn_check", "check #stockout_order_list>tr[rec_id=12]", "click #stockout_order_list>tr[rec_id=12]",
+            "click #bottom_tabs>.strip>[panel=note_list]", "click #btn_check", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择出库单!", output);
+        Assert.Contains("CALL wms.stockout.JitOrder.getOrderDetailAdapter [12]", output);
+        Assert.Contains("CALL setting.CommonNote.queryByOrder [31,12]", output);
+        Assert.Contains("CONFIRM 确定审核出库单吗? -> yes\nCALL wms.stockout.JitOrder.batchCheck [\"[12]\",0]", output);
+        Assert.Contains("OPEN ErrorListWindow", output);
+    }
+
+    [Fact]
+    public void ArchivedStockOutsAreSearchedShownAndUnarchived()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.HisStockout.query': [{'rec_id': 13, 'stockout_no': 'H13', 'src_order_type': 21, 'note_count': 1}],
+            'wms.stockout.HisStockout.batchUnFileStockOut': []}}"),
+            "open HisStockOutQueryWindow", "set #reason_id 1", "dump #src_order_type", "set [qp=stockout_no] H13", "click #btn_search",
+            "check #stockout_order_list>tr[rec_id=13]", "click #stockout_order_list>tr[rec_id=13]", "click #bottom_tabs>.strip>[panel=stockout_order_log]",
+            "click #bottom_tabs>.strip>[panel=note_list]", "click #mnu_stockout_unfile", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // A reason of an other stock-out sets the type to other stock-out.
+        Assert.Contains("option[value=21] {checked} \"其它出库\"", output);
+        Assert.Contains("CALL wms.stockout.HisStockout.query [\"{\\\"stockout_no\\\":\\\"H13\\\",\\\"src_order_type\\\":\\\"21\\\",\\\"reason_id\\\":\\\"1\\\"}\"]", output);
+        Assert.Contains("CALL wms.stockout.HisStockout.getOrderDetailById [13]", output);
+        Assert.Contains("CALL wms.StockLog.getHisInOutLog [31,13]", output);
+        Assert.Contains("CALL setting.CommonNote.queryHisByOrder [31,13]", output);
+        // One row is unarchived without asking.
+        Assert.DoesNotContain("CONFIRM", output);
+        Assert.Contains("CALL wms.stockout.HisStockout.batchUnFileStockOut [\"[13]\"]", output);
+    }
+
+    [Fact]
+    public void StockOutDetailListsSearchByTimeTypeAndReason()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{}"),
+            "open StockOutDetailWindow", "set #src_order_type 2", "set #reason_id 1", "click #btn_search",
+            "open StockOutDetailPosWindow", "set #reason_id 2", "click #btn_search",
+            "open StockOutDefectChangeDetailWindow", "set [qp=stockout_no] D1", "click #btn_search", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockout.Base.getStockoutDetail", output);
+        // Choosing a reason makes the search an other stock-out one.
+        Assert.Contains("\\\"src_order_type\\\":\\\"21\\\",\\\"reason_id\\\":\\\"1\\\"", output);
+        Assert.Contains("CALL wms.stockout.Base.getStockoutDetailPos", output);
+        Assert.Contains("\\\"src_order_type\\\":\\\"21\\\",\\\"reason_id\\\":\\\"2\\\"", output);
+        Assert.Contains("CALL wms.stockout.Base.queryStockoutDefectChange [\"{\\\"stockout_no\\\":\\\"D1\\\"}\"]", output);
+    }
+}
