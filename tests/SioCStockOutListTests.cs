@@ -2,7 +2,8 @@ using Xunit;
 
 // Stock out (stock/stock_out), more lists: the process stock-out list with the editor it opens (a stock
 // shortfall listed before the save), the JIT stock-out list, the archived stock-outs (search, tabs,
-// unarchive), and the stock-out detail lists (details, actual details, defect changes).
+// unarchive), the stock-out detail lists (details, actual details, defect changes), the pack list with
+// its detail export, and JIT packing with its stock-out picker and the JIT stock-in number list.
 public class SioCStockOutListTests
 {
     [Fact]
@@ -76,5 +77,50 @@ public class SioCStockOutListTests
         Assert.Contains("CALL wms.stockout.Base.getStockoutDetailPos", output);
         Assert.Contains("\\\"src_order_type\\\":\\\"21\\\",\\\"reason_id\\\":\\\"2\\\"", output);
         Assert.Contains("CALL wms.stockout.Base.queryStockoutDefectChange [\"{\\\"stockout_no\\\":\\\"D1\\\"}\"]", output);
+    }
+
+    [Fact]
+    public void PackListClearsBoxesListsTheRefusedOnesAndExportsItsDetails()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Pack.query': [{'rec_id': 40, 'order_no': 'ZX40'}, {'rec_id': 41, 'order_no': 'ZX41'}],
+            'wms.stockout.Pack.deletePackDetail': [{'order_id': 41, 'order_no': 'ZX41', 'error': '已出库'}]}}"),
+            "open StockOutPackQueryWindow", "click #btn_delete", "set [qp=stockout_no] CK20", "click #btn_search", "check #stockout_pack_list>tr[rec_id=40]",
+            "click #stockout_pack_list>tr[rec_id=40]", "check #stockout_pack_list>tr[rec_id=41]", "click #btn_delete", "dump #error_list", "close",
+            "click #btn_export", "dump [qp=stockout_no]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择要删除的装箱单", output);
+        Assert.Contains("CALL wms.stockout.Pack.queryPackDetail [40]", output);
+        Assert.Contains("CONFIRM 确定清空装箱单? -> yes\nCALL wms.stockout.Pack.deletePackDetail [\"[40,41]\"]\nOPEN ErrorListWindow", output);
+        Assert.Contains("td[field=error] \"已出库\"", output);
+        // The detail export starts from the list's own filters.
+        Assert.Contains("OPEN StockOutPackDetailQueryWindow modal", output);
+        Assert.Contains("CALL wms.stockout.Pack.queryDetail [\"{\\\"warehouse_id\\\":\\\"0\\\",\\\"src_order_type\\\":\\\"-1\\\",\\\"logistics_id\\\":\\\"0\\\",\\\"stockout_no\\\":\\\"CK20\\\",\\\"status\\\":\\\"-1\\\",\\\"modified_from", output);
+        Assert.Contains("input[type=text][qp=stockout_no] = CK20", output);
+    }
+
+    [Fact]
+    public void JitPackingPicksAJitStockOutAddsABoxWithItsLogisticsAndRefusesSavingAnEmptyBox()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Base.query': [{'rec_id': 21, 'stockout_no': 'JC21', 'warehouse_id': 1, 'src_order_id': 8, 'src_order_no': 'JP8', 'remark': 'r'}],
+            'wms.stockout.JitOrder.queryDiffByJitOrder': [{'rec_id': 71, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 2, 'pack_num': 0, 'diff_num': 2, 'src_order_detail_id': 81}],
+            'sales.jit.JitPo.getSalesJitOrderCount': [{'json_value': '1'}],
+            'wms.stockout.JitOrder.getStockLogisticsInfo': [{'json_value': '{`logistics_id`: 3, `logistics_name`: `SF`, `logistics_no`: `L1`}'}],
+            'wms.stockout.JitOrder.queryStockinNo': [{'rec_id': 1, 'jit_stockin_no': 'RK1'}]}}"),
+            "open JitStockoutPackWindow", "click #btn_add_pack", "click #btn_select_order", "dump [qp=src_order_type]", "check #stockout_order_list>tr[rec_id=21]", "click #btn_ok",
+            "dump #stockout_order_info", "click #btn_add_pack", "dump #stock_pack_list", "click #btn_save",
+            "click #btn_query_jit_stockin_no", "check #jit_stockin_no_list>tr[rec_id=1]", "click #jit_stockin_no_list>tr[rec_id=1]", "click #bottom_tabs>.strip>[panel=jit_stockin_no_pack]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择要装箱的单据", output);
+        // The picker is locked to JIT sales stock-outs.
+        Assert.Contains("OPEN StockOutJitOrderSelectWindow modal", output);
+        Assert.Contains("CLOSE StockOutJitOrderSelectWindow 1\nCALL wms.stockout.JitOrder.queryDiffByJitOrder [8]\nCALL wms.stockout.JitOrder.queryPackByJitOrder [8]", output);
+        Assert.Contains("span[field=stockout_order] \"JC21\"", output);
+        Assert.Contains("CALL wms.stockout.JitOrder.getStockLogisticsInfo [8]", output);
+        Assert.Contains("td[field=logistics_name] \"SF\"", output);
+        Assert.Contains("ALERT 请先完成空箱！", output);
+        Assert.DoesNotContain("wms.stockout.JitOrder.savePack", output);
+        Assert.Contains("OPEN JitStockinNoQueryWindow modal\nCALL wms.stockout.JitOrder.queryStockinNo [\"{}\"]", output);
+        Assert.Contains("CALL wms.stockout.JitOrder.queryStockinNoDetail [\"RK1\"]", output);
+        Assert.Contains("CALL wms.stockout.JitOrder.queryStockinNoPackList [\"RK1\"]", output);
     }
 }

@@ -46,14 +46,23 @@ public class SioCStockOutTests
     }
 
     [Fact]
-    public void ANewOtherStockOutNeedsAWarehouseAndGoodsBeforeItIsSaved()
+    public void ANewOtherStockOutNeedsAWarehouseAndGoodsAndIsCreatedWithThePickedSpecs()
     {
-        var output = HostRunner.Run(HostRunner.Json("{}"), "open StockOutOtherWindow", "click #btn_save", "set #warehouse_list 1", "click #btn_submit", "quit");
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.StockSpec.query': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'goods_no': 'G1', 'goods_name': 'G', 'spec_name': 'S', 'defect': 0}],
+            'wms.stockout.Base.getStockSpecInfoAdapterHasReserveNum': {'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'avaliable_num': 5, 'stock_num': 5, 'unit_ratio': 1, 'base_unit_name': '个', 'defect': 0, 'sn_type': 0},
+            'wms.stockout.Other.create': [{'json_value': '15'}]}}"),
+            "open StockOutOtherWindow", "click #btn_save", "click #btn_add_spec", "set #warehouse_list 1", "click #btn_submit",
+            "click #btn_add_spec", "check #goods_list>tr[rec_id=9]", "dblclick #goods_list>tr[rec_id=9]", "set #spec_select_list>tr>td>[field=goods_num] 2",
+            "click #btn_save", "dump #goods_count", "click #btn_submit", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.Contains("ALERT 请选择出库仓库", output);
+        Assert.Equal(2, HostRunner.Count(output, "ALERT 请选择出库仓库"));
         Assert.Contains("CALL setting.WarehousePosition.getZoneList [1]", output);
         Assert.Contains("ALERT 请选择要出库的单品", output);
-        Assert.DoesNotContain("wms.stockout.Other.create", output);
+        Assert.Contains("OPEN StockSpecSelectWindow modal\nCALL wms.StockSpec.query", output);
+        Assert.Contains("CLOSE StockSpecSelectWindow 1\nCALL wms.stockout.Base.getStockSpecInfoAdapterHasReserveNum [1,9,0,0,21]", output);
+        Assert.Contains("span#goods_count \"2\"", output);
+        Assert.Equal(1, HostRunner.Count(output, "wms.stockout.Other.create"));
+        Assert.Contains("CALL wms.stockout.Other.create [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"reason_id\\\":0,\\\"post_fee\\\":\\\"\\\",\\\"remark\\\":\\\"\\\",\\\"src_order_id\\\":0,\\\"src_order_type\\\":21,\\\"stockout_id\\\":0,\\\"version_id\\\":0,\\\"flag_id\\\":0,\\\"mask\\\":1}\",\"[{\\\"defect\\\":\\\"0\\\",\\\"unit_id\\\":0,\\\"expect_num\\\":\\\"\\\",\\\"num\\\":\\\"2\\\",\\\"num2\\\":\\\"2\\\",\\\"unit_ratio\\\":\\\"1\\\",\\\"actual_weight\\\":\\\"0\\\",\\\"remark\\\":\\\"\\\",\\\"spec_id\\\":\\\"9\\\",\\\"sn_type\\\":\\\"0\\\",\\\"rec_id\\\":0}]\",1,null]\nALERT 提交成功", output);
     }
 
     [Fact]
