@@ -3,7 +3,9 @@ using Xunit;
 // Stock out (stock/stock_out), more lists: the process stock-out list with the editor it opens (a stock
 // shortfall listed before the save), the JIT stock-out list, the archived stock-outs (search, tabs,
 // unarchive), the stock-out detail lists (details, actual details, defect changes), the pack list with
-// its detail export, and JIT packing with its stock-out picker and the JIT stock-in number list.
+// its detail export, JIT packing with its stock-out picker and the JIT stock-in number list, the transfer
+// stock-out editor (its source order and stock checks), and the stock-out viewer, pickers and JIT print
+// plan that open by class name.
 public class SioCStockOutListTests
 {
     [Fact]
@@ -122,5 +124,52 @@ public class SioCStockOutListTests
         Assert.Contains("OPEN JitStockinNoQueryWindow modal\nCALL wms.stockout.JitOrder.queryStockinNo [\"{}\"]", output);
         Assert.Contains("CALL wms.stockout.JitOrder.queryStockinNoDetail [\"RK1\"]", output);
         Assert.Contains("CALL wms.stockout.JitOrder.queryStockinNoPackList [\"RK1\"]", output);
+    }
+
+    [Fact]
+    public void TransferStockOutNeedsItsTransferAndListsStockAndPositionShortfallsBeforeSaving()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.get [`move_order_strong_reserve_open`]': {'value': '2'},
+            'wms.stockout.Transfer.query': [{'rec_id': 8, 'stockout_no': 'DC8', 'status': 48, 'src_order_id': 30}],
+            'wms.stockout.Transfer.get': {'stockout_id': 8, 'stockout_no': 'DC8', 'status': 48, 'warehouse_id': 1, 'src_order_id': 30, 'mode': 1, 'goods_count': 9},
+            'wms.stockout.Base.getDetail': [{'rec_id': 81, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 5, 'num2': 5, 'unit_ratio': 1, 'avaliable_num': 3, 'position_available_num': 5, 'defect': 0, 'base_unit_name': '个'},
+              {'rec_id': 82, 'spec_id': 10, 'spec_no': 'B2', 'goods_name': 'H', 'num': 4, 'num2': 4, 'unit_ratio': 1, 'avaliable_num': 10, 'position_available_num': 2, 'defect': 0, 'base_unit_name': '个'}]}}"),
+            "open StockOutTransferWindow", "click #btn_submit", "open StockOutTransferQueryWindow", "check #stockout_order_list>tr[rec_id=8]",
+            "dblclick #stockout_order_list>tr[rec_id=8]", "click #btn_save", "dump #error_list", "click #btn_break", "click #btn_save", "click #stock_out_edit_btn_continue", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择业务单据", output);
+        Assert.Contains("CALL wms.stockout.Transfer.get [8]\nCALL wms.stockout.Base.getDetail [8]\nCALL wms.stockout.Transfer.getDetailByTransferAdapter [30]", output);
+        Assert.Contains("td[field=error] \"出库量大于可出库量\"", output);
+        // With position reserving on for transfers, a position transfer checks the position stock too.
+        Assert.Contains("td[field=error] \"调拨量大于货位库存可用量\"", output);
+        Assert.Contains("CLOSE ErrorListWindow 7", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockout.Transfer.update"));
+        Assert.Contains("CLOSE ErrorListWindow 1\nCALL wms.stockout.Transfer.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"post_fee\\\":\\\"\\\",\\\"remark\\\":\\\"\\\",\\\"src_order_id\\\":30,\\\"src_order_type\\\":2,\\\"stockout_id\\\":8", output);
+        Assert.Contains("ALERT 保存成功\nCLOSE StockOutTransferWindow 1", output);
+    }
+
+    [Fact]
+    public void StockOutViewerPickersAndJitPrintPlanOpenByName()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'printers': ['P1'], 'calls': {'wms.stockout.Base.get': {'stockout_id': 5, 'stockout_no': 'CK5', 'warehouse_name': 'W', 'goods_count': 2},
+            'wms.stockout.Base.getDetail': [{'rec_id': 51, 'spec_no': 'A1', 'goods_name': 'G', 'num': 2}],
+            'wms.stockout.Base.querySnSend': [{'rec_id': 5, 'stockout_no': 'CK5'}, {'rec_id': 6, 'stockout_no': 'CK6'}],
+            'wms.stockout.Base.query2': [{'rec_id': 5, 'stockout_no': 'CK5', 'src_order_type': 21, 'warehouse_id': 1}]}}"),
+            "open StockOutWindow {\"stockoutId\": 0}", "open StockOutWindow {\"stockoutId\": 5, \"orderType\": 14, \"stockoutType\": 0}", "dump #stockout_order_info",
+            "check #goods_list>tr[rec_id=51]", "click #goods_list>tr[rec_id=51]",
+            "open StockOutOrderMultiSelectWindow {}", "click #btn_ok", "check #stockout_order_list>tr[rec_id=5]", "check #stockout_order_list>tr[rec_id=6]", "click #btn_ok",
+            "open StockOutOrderMultiSelectWindow2 {\"WarehouseId\": 1}", "check #stockout_order_list>tr[rec_id=5]", "click #btn_ok",
+            "open JitStockSalesPrintWindow {\"OrderTypeList\": [\"sales_jit\", \"stockout_jit\"]}", "set #printer_list P1", "click #btn_print", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockout.Base.get [5]\nCALL wms.stockout.Base.getDetail [5]", output);
+        Assert.Contains("span[field=stockout_no] \"CK5\"", output);
+        Assert.Contains("CALL wms.stockout.Base.getSnDetail [51,\"\"]", output);
+        Assert.Contains("ALERT 找不到出库单", output);
+        Assert.Contains("CALL wms.stockout.Base.querySnSend [\"{}\"]", output);
+        Assert.Contains("ALERT 请选择出库单\n> check", output);
+        Assert.Contains("CLOSE StockOutOrderMultiSelectWindow", output);
+        Assert.Contains("CALL wms.stockout.Base.query2 [\"{\\\"warehouse_id\\\":\\\"1\\\"}\"]", output);
+        Assert.Contains("CLOSE StockOutOrderMultiSelectWindow2", output);
+        Assert.Contains("CLOSE JitStockSalesPrintWindow", output);
     }
 }
