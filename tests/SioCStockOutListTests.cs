@@ -4,7 +4,7 @@ using Xunit;
 // shortfall listed before the save), the JIT stock-out list, the archived stock-outs (search, tabs,
 // unarchive), the stock-out detail lists (details, actual details, defect changes), the pack list with
 // its detail export, JIT packing with its stock-out picker and the JIT stock-in number list, the transfer
-// stock-out editor (its source order and stock checks), and the stock-out viewer, pickers and JIT print
+// stock-out editor (its source order and stock checks), the purchase-return stock-out editor, and the stock-out viewer, pickers and JIT print
 // plan that open by class name.
 public class SioCStockOutListTests
 {
@@ -171,5 +171,19 @@ public class SioCStockOutListTests
         Assert.Contains("CALL wms.stockout.Base.query2 [\"{\\\"warehouse_id\\\":\\\"1\\\"}\"]", output);
         Assert.Contains("CLOSE StockOutOrderMultiSelectWindow2", output);
         Assert.Contains("CLOSE JitStockSalesPrintWindow", output);
+    }
+
+    [Fact]
+    public void PurchaseReturnStockOutEditorLoadsItsReturnAndSubmits()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.PurchaseReturn.query': [{'rec_id': 9, 'stockout_no': 'TH9', 'status': 48, 'src_order_id': 40}],
+            'wms.stockout.PurchaseReturn.get': {'stockout_id': 9, 'rec_id': 9, 'stockout_no': 'TH9', 'status': 48, 'warehouse_id': 1, 'src_order_id': 40, 'goods_count': 3, 'provider_name': 'P'},
+            'wms.stockout.Base.getDetail': [{'rec_id': 91, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 1, 'num2': 1, 'unit_ratio': 1, 'avaliable_num': 5, 'defect': 0, 'base_unit_name': '个'}]}}"),
+            "open PurchaseReturnStockOutQueryWindow", "check #stockout_order_list>tr[rec_id=9]", "dblclick #stockout_order_list>tr[rec_id=9]",
+            "dump [field=provider_name]", "set [field=weigh_post_cost] 12", "click #btn_submit", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockout.PurchaseReturn.get [9]\nCALL wms.stockout.Base.getDetail [9]\nCALL wms.stockout.PurchaseReturn.getDetailByPurReturnAdapter [1,40]", output);
+        Assert.Contains("span[field=provider_name][not_update][not_insert] \"P\"", output);
+        Assert.Contains("CALL wms.stockout.PurchaseReturn.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"weigh_post_cost\\\":\\\"12\\\",\\\"remark\\\":\\\"\\\",\\\"src_order_id\\\":40,\\\"src_order_type\\\":14,\\\"stockout_id\\\":9,\\\"version_id\\\":0,\\\"flag_id\\\":0}\",\"[]\",\"[]\",1]\nALERT 提交成功\nCLOSE StockOutPurchaseReturnWindow 1\nCALL wms.stockout.PurchaseReturn.get [9]", output);
     }
 }
