@@ -319,7 +319,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = 1000
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ceController) == (int)DialogResult.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ceController) == Window.IDOK)
             {
                 Dictionary<string, object> args = new Dictionary<string, object>();
                 args.Add("import_no_type", importType);

@@ -91,7 +91,7 @@ namespace LorreZo.Control
             CustomerSelectParams args = new CustomerSelectParams();
             var rs = this.DoModal<CustomerSelectWindow, CustomerSelectParams>(null, args);
 
-            if (rs == Consts.MR_OK)
+            if (rs == IDOK)
             {
                 this.customerId = args.CustomerId;
                 IDictionary<string, object> customer = null;
@@ -159,7 +159,7 @@ namespace LorreZo.Control
 			}
 		}
 
-		[Event(Code = (uint)EVENT_CODE.DISPATCH_ON_ICON_CLICK, Cmd = (uint)HANDLE_MOUSE.MOUSE_UP | (uint)PHASE_MASK.SINKING, Target = "#mobile,#telno,#buyer_nick,#receiver_address")]
+		[MouseEvent("#mobile,#telno,#buyer_nick,#receiver_address", (uint)MouseEvents.UP | (uint)PHASE_MASK.SINKING)]
 		void OnShowPhone(Element e, MouseArguments evt)
 		{
 			// Only a click on the field's icon reveals the value; clicks elsewhere in the input
@@ -285,7 +285,7 @@ namespace LorreZo.Control
             }
 
             this.Alert("保存成功！");
-			this.EndDialog(Consts.MR_OK);
+			this.EndDialog(IDOK);
 		}
 
         [Click("#btn_add_spec")]
@@ -315,7 +315,7 @@ namespace LorreZo.Control
             }
 
             int rs = this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, args);
-            if (rs != Consts.MR_OK) { return; }
+            if (rs != IDOK) { return; }
 
             // SpecIds and Numbers are parallel lists from the picker; index i of each describes
             // the same item.
@@ -375,7 +375,7 @@ namespace LorreZo.Control
             GoodsSuiteSelectParams args = new GoodsSuiteSelectParams();
             int rs = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, args);
 
-            if (rs != Consts.MR_OK) { return; }
+            if (rs != IDOK) { return; }
             this.AddGoodsSuiteToList(args.SuiteInfo.SuiteId, false);
             CalcGoodsTotal();
         }
@@ -386,7 +386,7 @@ namespace LorreZo.Control
             GoodsSuiteSelectParams args = new GoodsSuiteSelectParams();
             int rs = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, args);
 
-            if (rs != Consts.MR_OK) { return; }
+            if (rs != IDOK) { return; }
             this.AddGoodsSuiteToList(args.SuiteInfo.SuiteId, true);
             CalcGoodsTotal();
         }
