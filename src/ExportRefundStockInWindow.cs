@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 using Htmlayout;
 using CommonUtil;
+using LorreZo.Model;
 
 namespace LorreZo.Control {
     [Window(Title = "退货入库明细", View = "stock/stock_in/sales_refund/export_refund_stockin.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 640)]
@@ -12,7 +13,7 @@ namespace LorreZo.Control {
         protected override void OnLoad() {
             // Same large-data setting as the main window: either attach the query API or search
             // right away.
-            if (DB.Cfg.Get("sys_not_show_bigdata_onload")) {
+            if (DB.Cfg.Get("sys_not_show_bigdata_onload", false)) {
                 Q("#stockin_order_detail_list").Xcall("attach", "wms.stockin.Refund.queryDetailExport");
             }
             else {

@@ -339,7 +339,7 @@ namespace LorreZo.Control
 				tmpTr = this.Q("#stock_refund_goods_detail_temp > tr");
 			}
 			Element element = tmpTr.Clone().AppendTo(this.Q("#stock_refund_goods_detail"), true);
-			ElementExtension.Bind(element, row, string.Empty, "wms.stockin.JitRefund.dummyGoodsSpec", null);
+			ElementExtension.Bind(element, row, string.Empty, "wms.stockin.JitRefund.dummyGoodsSpec", (string[])null);
 			ElementExtension.SetData(element, "spec_id", num, true);
 			ElementExtension.SetData(element, "rec_id", value, true);
 			decimal decimalValue = ElementExtension.Field(element, "num").DecimalValue;

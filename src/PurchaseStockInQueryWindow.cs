@@ -44,7 +44,7 @@ namespace LorreZo.Control
                 }, 10);
         }
 
-        [MouseEvent("#image_area > div", (uint)(MouseEvents.MOUSE_UP | MouseEvents.SINKING))]
+        [MouseEvent("#image_area > div", (uint)MouseEvents.UP | (uint)PHASE_MASK.SINKING)]
         private void clickDelIcon(Element e, MouseArguments evt)
         {
             // Only a click on the foreground image of the picture box, the delete icon, removes

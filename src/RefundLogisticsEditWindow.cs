@@ -35,7 +35,7 @@ namespace LorreZo.Control {
         string[] keyWordList;
         protected override void OnLoad() {
             //加载音频
-            audio = this.LoadStdWave("sf");
+            audio = ControlUtils.LoadStdWave(this, "sf");
             //设置checked选线
             this.isAudio = LDB.Cfg.Get("refund_logistics_edit_is_audio", false);
             this.isRefundAudio = LDB.Cfg.Get("has_refund_by_logisitcs_audio", false);

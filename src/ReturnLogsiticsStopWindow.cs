@@ -4,6 +4,7 @@ using System.Collections;
 
 using Htmlayout;
 using CommonUtil;
+using LorreZo.Model;
 
 namespace LorreZo.Control {
     [Window(Title = "退回件批量入库", View = "stock/stock_in/sales_refund/return_logistics_stop.html", Style = Style.WS_CAPTION | Style.WS_SYSMENU | Style.WS_THICKFRAME | Style.WS_MINIMIZEBOX | Style.WS_MAXIMIZEBOX, Width = 1024, Height = 640)]
@@ -52,7 +53,7 @@ namespace LorreZo.Control {
             Q("#stockout_order_list").DbPageBind("wms.stockout.Sales.returnLogisticsStopQuery", QueryParams, null);
             // Read on each search, this setting decides whether an imported list of logistics
             // numbers keeps the form's other filters.
-            usePageParam = DB.Cfg.Get("batch_search_use_page_param");
+            usePageParam = DB.Cfg.Get("batch_search_use_page_param", false);
             OnClickStockOrderList();
         }
 

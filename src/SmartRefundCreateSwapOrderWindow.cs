@@ -105,7 +105,7 @@ namespace LorreZo.Control
         {
             var arg = new CustomerAddressParams();
             arg.CustomerId = this.customerId;
-            if (DoModal<CustomerAddressSelectWindow, CustomerAddressParams>(null, arg) == CBaseConstants.WND_RET_OK)
+            if (DoModal<CustomerAddressSelectWindow, CustomerAddressParams>(null, arg) == IDOK)
             {
                 Q("#swap_receiver").SetValue(arg.Name);
                 Q("#swap_mobile").SetValue(arg.Mobile);
@@ -123,7 +123,7 @@ namespace LorreZo.Control
         }
 
         // 点击隐私设置中icon显示解密信息
-        [EventAttribute(Code = EVENT_GROUPS.HANDLE_MOUSE, Cmd = MOUSE_EVENTS.MOUSE_UP | MOUSE_EVENTS.SINKING, Target = "[field=receiver_mobile],[field=receiver_telno],[field=receiver_name],[field=receiver_address]")]
+        [EventAttribute(Code = (uint)EventGroups.HANDLE_MOUSE, Cmd = (uint)MouseEvents.UP | (uint)PHASE_MASK.SINKING, Target = "[field=receiver_mobile],[field=receiver_telno],[field=receiver_name],[field=receiver_address]")]
         void OnShowUnFuzzyInfo(Element e, MouseArguments evt)
         {
             if (!evt.IsOnIcon)
@@ -153,7 +153,7 @@ namespace LorreZo.Control
                             // 显示 还原方式选择界面
                             DecryptSettingParam arg = new DecryptSettingParam();
                             arg.DecryptType = logId;
-                            if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, arg) == CBaseConstants.WND_RET_OK)
+                            if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, arg) == IDOK)
                             {
                                 decryptType = arg.DecryptType;
                                 decryptExpireDate = arg.ExpireDate;
@@ -258,7 +258,7 @@ namespace LorreZo.Control
                 WithNumber = true,
             };
 
-            if (DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, arg) == CBaseConstants.WND_RET_OK)
+            if (DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, arg) == IDOK)
             {
                 Element temp_goods = Q("#swapout_list_temp > tr");
 
@@ -301,7 +301,7 @@ namespace LorreZo.Control
         void OnClickAddSuite()
         {
             GoodsSuiteSelectParams arg = new GoodsSuiteSelectParams();
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, arg) == CBaseConstants.WND_RET_OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, arg) == IDOK)
             {
                 Element table = Q("#swapout_list");
 
@@ -569,7 +569,7 @@ namespace LorreZo.Control
             }
             args.phoneFrom = phoneFrom;
             args.phoneFromId = phoneFromId;
-            EndDialog(CBaseConstants.WND_RET_OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace LorreZo.Control
         [KeyDown(Selector = "#trade_customer_list>tr")]
         void OnKeyDown(Element e, KeyArguments evt)
         {
-            if (evt.KeyCode == (uint)VirtualKey.VK_RETURN)
+            if (evt.KeyCode == (uint)KeyArguments.KEY.ENTER)
             {
                 OnClickSelect();
             }

@@ -28,7 +28,7 @@ namespace LorreZo.Control
         private void OnClickSearch()
         {
             // Only inputs marked [qp] in the filter bar become query conditions.
-            Dictionary<string, object> condition = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> condition = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#stock_in_jit_refund_detail").DbPageBind("wms.stockin.JitRefund.queryDetails", condition);
         }
     }

@@ -50,7 +50,7 @@ namespace LorreZo.Control
             DateTimeInput expectArriveTime = new DateTimeInput { Title = "预计到货时间:", Value = newTime, CheckValid = false };
 
             // The field order in this array is the order of the rows shown in the input dialog.
-            if (DoModal<HeighTextInputWindow, InputField[]>(new InputField[] { logisticsNo, logistics, postFeePayType, postFee, expectArriveTime }) == (int)ResultKind.Ok)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNo, logistics, postFeePayType, postFee, expectArriveTime }) == IDOK)
             {
                 Dictionary<string, object> obj = new Dictionary<string, object>();
                 obj.Add("logistics_no", logisticsNo.Value);
@@ -84,7 +84,7 @@ namespace LorreZo.Control
             TextInput postFee = new TextInput { Title = "邮费:", NoValue = "0", Value = logisticsOrder.Field("post_fee").StringValue, Filter = "0~9.", AllowEmpty = true };
             DateTimeInput expectArriveTime = new DateTimeInput { Title = "预计到货时间:", Value = logisticsOrder.GetData("esti_arrive_time", (string)null), CheckValid = false };
 
-            if (DoModal<HeighTextInputWindow, InputField[]>(new InputField[] { logisticsNo, logistics, postFeePayType, postFee, expectArriveTime }) == (int)ResultKind.Ok)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNo, logistics, postFeePayType, postFee, expectArriveTime }) == IDOK)
             {
                 Dictionary<string, object> obj = new Dictionary<string, object>();
                 obj.Add("logistics_no", logisticsNo.Value);
@@ -136,7 +136,7 @@ namespace LorreZo.Control
             args.logisticsId = (short)logisticsOrder.GetData("logistics_id",0);
             args.logisticsNo = logisticsOrder.Field("logistics_no").StringValue;
             args.postFee = logisticsOrder.Field("post_fee").DecimalValue;
-            EndDialog((int)ResultKind.Ok);
+            EndDialog(IDOK);
         }
     }
 }

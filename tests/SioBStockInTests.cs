@@ -1,0 +1,108 @@
+using Xunit;
+
+// Stock-in (stock/stock_in): purchase stock-in (batch stock-in from several purchase orders), JIT
+// stock-in (by refund number and box) and sales refund stock-in (return logistics registration and
+// its list, the quick refund stock-in settings).
+public class SioBStockInTests
+{
+    [Fact]
+    public void BatchPurchaseStockInSplitsTheNumberOverTheChosenOrdersInTheirOrder()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': [{'json_value': '{`stockin_date_type`: 0}'}],
+            'purchase.PurchaseOrder.getPurchaseOrderEstimateCount': {'json_value': '2'},
+            'purchase.PurchaseOrder.query': [{'rec_id': 11, 'purchase_no': 'CG11', 'version_id': 4}, {'rec_id': 12, 'purchase_no': 'CG12', 'version_id': 6}],
+            'purchase.PurchaseOrder.queryGroupDetailByPurchaseIDsWithBatchExpire': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'num': 5, 'in_num': 0}],
+            'purchase.PurchaseOrder.queryBatchPurchaseAdapter': [{'rec_id': 11, 'purchase_no': 'CG11'}, {'rec_id': 12, 'purchase_no': 'CG12'}],
+            'purchase.PurchaseOrder.queryDetailByPurchaseIDs': [{'purchase_id': 11, 'spec_id': 9, 'num': 3, 'remark': ''}, {'purchase_id': 12, 'spec_id': 9, 'num': 2, 'remark': ''}]}}"),
+            "open BatchPurchaseStockinWindow", "click #btn_select_order", "set [qp=provider_id] 3", "click #btn_select_order", "set #warehouse_list 1",
+            "click #btn_select_order", "check #purchase_order_list>tr[rec_id=11]", "check #purchase_order_list>tr[rec_id=12]", "click #btn_ok", "click #btn_save",
+            "set #order_detail_list>tr:nth-child(2)>td>[field=in_num] 4", "set [field=logistics_no] SF9", "set #logistics_list 5", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择供货商", output);
+        Assert.Contains("ALERT 请选择入库仓库", output);
+        Assert.Contains("\"provider_id\\\":\\\"3\\\",\\\"warehouse_id\\\":1", output);
+        Assert.Contains("ALERT 请先填写货品入库数量", output);
+        // 4 received: the first order takes its 3, the next the 1 left; each keeps its version.
+        Assert.Contains("CALL wms.stockin.Purchase.batchCreatePurchase [1,\"[{\\\"num\\\":\\\"3\\\",\\\"in_num\\\":\\\"3\\\",\\\"version_id\\\":4,\\\"spec_id\\\":9,\\\"purchase_id\\\":11,", output);
+        Assert.Contains("{\\\"num\\\":\\\"2\\\",\\\"in_num\\\":\\\"1\\\",\\\"version_id\\\":6,\\\"spec_id\\\":9,\\\"purchase_id\\\":12,", output);
+        Assert.Contains("\"[11,12]\",\"\",5,\"SF9\",0]\nALERT 保存成功", output);
+    }
+
+    const string JitData = @"{'calls': {'wms.stockin.JitRefund.findRefundBoxListByRefundNo': [{'json_value': '[{`box_no`: `B1`}, {`box_no`: `B2`}]'}],
+        'wms.stockin.JitRefund.getWarehouseIdByRefundNo': {'rec_id': 7, 'warehouse_id': 3},
+        'wms.stockin.JitRefund.getDetailByJitRefundIdAndBoxNo': [{'rec_id': 51, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'Cup', 'barcode': '690', 'expect_num': 2, 'num': 0, 'base_unit_name': '无'}],
+        'wms.stockin.JitRefund.getPackAndPackedNum': [{'json_value': '{`pack_num`: 2, `packed_num`: 0}'}],
+        'wms.stockin.JitRefund.create': [{'json_value': '88'}]}}";
+
+    [Fact]
+    public void JitStockInByBoxCreatesTheBoxStockInChecksItAndGoesToTheNextBox()
+    {
+        var output = HostRunner.Run(HostRunner.Json(JitData),
+            "open SmartJitStockInWindow", "set #search_value R1", "click #btn_search", "set #search_value B1", "click #btn_search",
+            "set #goods_list>tr:nth-child(2)>td>[field=num] 2", "click #btn_check_in", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockin.JitRefund.findRefundBoxListByRefundNo [\"R1\"]\nCALL wms.stockin.JitRefund.getWarehouseIdByRefundNo [\"R1\"]", output);
+        Assert.Contains("CALL wms.stockin.JitRefund.getDetailByJitRefundIdAndBoxNo [7,\"B1\"]", output);
+        Assert.Contains("CALL wms.stockin.JitRefund.create [\"{\\\"src_order_id\\\":7,\\\"src_order_no\\\":\\\"R1\\\",\\\"warehouse_id\\\":\\\"3\\\",\\\"box_no\\\":\\\"B1\\\"}\",\"[{\\\"rec_id\\\":\\\"51\\\",\\\"spec_id\\\":\\\"9\\\",\\\"expect_num\\\":\\\"2\\\",\\\"num\\\":\\\"2\\\",", output);
+        Assert.Contains("CALL wms.stockin.JitRefund.submitAndCheck [\"[88]\",0,0,0]\nCONFIRM 校验并入库成功, 是否进入下一箱? -> yes\nCALL wms.stockin.JitRefund.getDetailByJitRefundIdAndBoxNo [7,\"B2\"]", output);
+    }
+
+    [Fact]
+    public void JitStockInRefusesAnOverCountAndAnEmptyBoxBeforeSending()
+    {
+        var output = HostRunner.Run(HostRunner.Json(JitData),
+            "open SmartJitStockInWindow", "click #btn_check_in", "dump #jit_refund_no_tip>div", "set #search_value R1", "click #btn_search", "set #search_value B1", "click #btn_search",
+            "set #goods_list>tr:nth-child(2)>td>[field=num] 3", "click #btn_check_in", "dump #jit_refund_no_tip>div",
+            "set #goods_list>tr:nth-child(2)>td>[field=num] 0", "click #btn_check", "dump #jit_refund_no_tip>div", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("div \"请扫描退货单\"", output);
+        Assert.Contains("div \"商品 Cup(A1) 超过预期数量\"", output);
+        // Nothing scanned: the check asks about the unscanned goods, then refuses an empty box.
+        Assert.Contains("CONFIRM 商品 Cup(A1)存在未扫描完货品", output);
+        Assert.Contains("div \"请先扫描货品\"", output);
+        Assert.DoesNotContain("JitRefund.create", output);
+    }
+
+    [Fact]
+    public void ReturnLogisticsRegistrationSendsEachNumberWithItsCompanyFlagAndRemark()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockin.RefundLogistics.saveLogistics': [{'order_no': 'SF2', 'error': 'dup'}]}}"),
+            "open RefundLogisticsEditWindow", "set #logistics_no SF1", "click #btn_add", "set #logistics_id 1", "click #btn_add", "set #logistics_no SF1", "click #btn_add",
+            "set #logistics_no SF1", "click #btn_add", "set #logistics_id 2", "set #logistics_no SF2", "click #btn_add",
+            "set #refund_logistics_list>tr:nth-child(2)>td>[field=remark] box", "set #refund_logistics_list>tr:nth-child(3)>td>[field=stockin_flag] 1",
+            "dump #logistics_count", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择物流公司", output);
+        Assert.Contains("ALERT SF1此物流单号已录入", output);
+        Assert.Contains("span#logistics_count \"2\"", output);
+        Assert.Contains("CALL wms.stockin.RefundLogistics.saveLogistics [\"[{\\\"logistics_no\\\":\\\"SF1\\\",\\\"stockin_flag\\\":0,\\\"remark\\\":\\\"box\\\",\\\"logistics_id\\\":\\\"1\\\"},"
+            + "{\\\"logistics_no\\\":\\\"SF2\\\",\\\"stockin_flag\\\":1,\\\"remark\\\":\\\"\\\",\\\"logistics_id\\\":\\\"2\\\"}]\"]\nOPEN ErrorListWindow", output);
+    }
+
+    [Fact]
+    public void ReturnLogisticsListQueriesStockedInAsBothStatesAndDisablesOnlyUnusedNumbers()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockin.RefundLogistics.query': [{'rec_id': 4, 'logistics_no': 'SF4', 'refund_no': 'TK4', 'is_disabled': 0},
+            {'rec_id': 5, 'logistics_no': 'SF5', 'refund_no': '', 'is_disabled': 0}], 'wms.stockin.RefundLogistics.queryPackageNum': [{'json_value': '2'}],
+            'wms.stockin.RefundLogistics.get': {'rec_id': 5, 'logistics_no': 'SF5', 'is_disabled': 1}}}"),
+            "open RefundLogisticsWindow", "set [qp=logistics_no] SF", "set [qp=stockin_status] -2", "click #btn_search", "dump #total_package",
+            "check #refund_logistics_list>tr[rec_id=5]", "click #mnu_disable", "check #refund_logistics_list>tr[rec_id=4]", "click #mnu_disable", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockin.RefundLogistics.query [\"{\\\"logistics_no\\\":\\\"SF\\\",\\\"stockin_status\\\":\\\"20,30\\\"}\"]", output);
+        Assert.Contains("span#total_package \"2\"", output);
+        Assert.Contains("CALL wms.stockin.RefundLogistics.updateDisableDisable [1,5]\nCALL wms.stockin.RefundLogistics.get [5]", output);
+        Assert.Contains("> click #mnu_disable\nALERT 存在正在使用的物流单", output);
+    }
+
+    [Fact]
+    public void QuickRefundSettingsRefuseTheSameShortcutTwiceAndKeepWhatIsSaved()
+    {
+        var output = HostRunner.Run("{}",
+            "open SmartRefundSetWindow", "set #refund_shortcut F2", "set #print_shortcut F2", "click #btn_save", "set #print_shortcut F3",
+            "click #btn_save", "open SmartRefundSetWindow", "dump #print_shortcut", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 存在相同的快捷键，请重新设置", output);
+        Assert.Contains("CLOSE SmartRefundSetWindow", output);
+        Assert.Contains("#print_shortcut[filter=0~9a~zA~Z+] = Alt+F3", output);
+    }
+}
