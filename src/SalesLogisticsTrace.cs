@@ -8,6 +8,7 @@ using System.Drawing;
 using fastJSON;
 using LorreZo.Service;
 using CommonUtil;
+using JSON = fastJSON.JSON;
 using Htmlayout;
 
 namespace LorreZo.Control
@@ -330,7 +331,7 @@ namespace LorreZo.Control
                     Buttons = new CommonUtil.TupleList{
                         {"Intercept_set_info","设置中通物流拦截信息"},
                 },
-                    Click = (self, btn) => InterceptHandle(self, btn),
+                    Click = new Action<Window, string>((self, btn) => InterceptHandle(self, btn)),
                     Head = new CommonUtil.TupleList { { "order_no", "物流单号" }, { "error", "拦截结果" } },
                     Rows = rs,
                     RowTemplate = "#error_list_temp"
