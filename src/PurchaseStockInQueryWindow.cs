@@ -86,7 +86,7 @@ namespace LorreZo.Control
             }
 
             TextInput ti = new TextInput() { Title = "请输入图片URL：" };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) != (int)CommonRetCode.RET_OK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) != IDOK)
             {
                 return;
             }
@@ -395,7 +395,7 @@ namespace LorreZo.Control
             };
 
             // Only a confirmed close refreshes the row, and only that one row is reloaded.
-            if (this.DoModal<StockInPurchaseWindow, StockinOrderParams>(null, @params) == (int)CommonRetCode.RET_OK)
+            if (this.DoModal(className: "StockInPurchaseWindow", initParams: @params) == IDOK)
             {
                 RefreshStockinOrder(stockinId);
             }
@@ -544,7 +544,7 @@ namespace LorreZo.Control
             }
 
             TextInput ti = new TextInput() { Title = "请输入追加备注:" };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) != (int)CommonRetCode.RET_OK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) != IDOK)
             {
                 return;
             }

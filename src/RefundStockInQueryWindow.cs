@@ -25,7 +25,7 @@ namespace LorreZo.Control {
         protected override void OnLoad() {
             // With this setting on, the list is only attached to its query API and waits for the
             // user to search. This avoids loading every receipt when the window opens.
-            if (DB.Cfg.Get("sys_not_show_bigdata_onload")) {
+            if (DB.Cfg.Get("sys_not_show_bigdata_onload", false)) {
                 Q("#stockin_order_list").Xcall("attach", "wms.stockin.Refund.query");
             }
             else {
@@ -197,7 +197,7 @@ namespace LorreZo.Control {
             var e = Q("#stockin_order_list>tr:checked");
             var id = e.RecId();
             StockinOrderParams param = new StockinOrderParams(){ StockinOrderId = id };
-            if (DoModal<SaleReturnStockInWindow, StockinOrderParams>(null, param) == 1) {
+            if (DoModal(className: "SaleReturnStockInWindow", initParams: param) == 1) {
                 RefreshStockinOrder(id);
             }
         }
@@ -290,7 +290,7 @@ namespace LorreZo.Control {
             if (btn.Test("#btn_print_more")) {
                 defalutLayout = false;
             }
-            var printSuccess = this.Print("销退入库单", "sales_refund_stockin", ids, printDataFunc, defalutLayout);
+            var printSuccess = PrintHelper.Print(this, "销退入库单", "sales_refund_stockin", ids, printDataFunc, defalutLayout);
             if (printSuccess) {
                 DB.Call("wms.StockLog.addPrintLog", ids, "打印销退入库单", 30);
             }

@@ -38,7 +38,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> param = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> param = this.ToQueryParam(".flat_bar", "[qp]");
             // A status filter of -2 means "both 20 and 30"; it is rewritten to the comma list
             // "20,30" before the query is sent.
             if (param.ContainsKey("status") && param["status"].ToInteger() == -2)
@@ -68,7 +68,7 @@ namespace LorreZo.Control
             Q("#note_count").SetValue(count > 0 ? count.ToString() : string.Empty, true);
 
             int stockinId = el.RecId();
-            BindTab("#bottom_tabs", this.OnBindTab, stockinId);
+            this.BindTab("#bottom_tabs", this.OnBindTab, stockinId);
         }
 
         [Expanded("#bottom_tabs")]
@@ -108,7 +108,7 @@ namespace LorreZo.Control
             StockinOrderParams editInfo = new StockinOrderParams { StockinOrderId = checkedStockinId };
 
             // Only a dialog result of 1 refreshes the row; cancelling leaves the list untouched.
-            if (DoModal<StockInJitRefundWindow, StockinOrderParams>(null, editInfo, null)==1)
+            if (DoModal(className: "StockInJitRefundWindow", initParams: editInfo)==1)
             {
                 List<int> ids = new List<int>();
                 ids.Add(checkedStockinId);
@@ -145,7 +145,7 @@ namespace LorreZo.Control
             }
 
             TextInput remarkField = new TextInput { Title = "请输入追加备注:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remarkField }, null) != (int)DialogResult.IDOK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remarkField }, null) != IDOK)
             {
                 return;
             }

@@ -86,7 +86,7 @@ namespace LorreZo.Control
         /// Non-forced approval: the third argument false asks the procedure not to force. When
         /// isCheckInspect is true, a fourth argument true is also passed.
         /// </summary>
-        protected void BatchProcessCheck(string sql, string tip, string title, bool canForce, bool refresh = true, bool isCheckInspect = false)
+        protected void BatchProcessCheck(string sql, string tip, string title, bool canForce = true, bool refresh = true, bool isCheckInspect = false)
         {
             var id = Q("#stockin_order_list").SelectedRowsId(false);
             int stockinId = id.Count;
@@ -102,7 +102,7 @@ namespace LorreZo.Control
             IList rows = null;
             // The call runs inside DB.Protect(true), which wraps only this non-forced call; the
             // forced retry below calls the procedure without it.
-            using (DB.Protect(true))
+            using (DB.Protect(true, 180000))
             {
                 if (isCheckInspect)
                 {
@@ -149,7 +149,7 @@ namespace LorreZo.Control
                 {
                     {"btn_is_force", "强制审核"},
                 },
-                    Click = (self, btn) => ErrorListCheckHandle(self, btn, sql, title, canForce, refresh, isCheckInspect),
+                    Click = new Action<Window, string>((self, btn) => ErrorListCheckHandle(self, btn, sql, title, canForce, refresh, isCheckInspect)),
                     Rows = rows
                 });
             }
@@ -219,7 +219,7 @@ namespace LorreZo.Control
                             {"stockin_id", orders[0]["stockout_id"]},
                             {"warehouse_id", orders[0]["warehouse_id"]},
                         };
-            if (DoModal<StockinOrderCorrectionWindow, Dictionary<string, object>>(null, data) == WINDOW_RESULT.OK)
+            if (DoModal<StockinOrderCorrectionWindow, Dictionary<string, object>>(null, data) == IDOK)
             {
                 Alert("入库纠错成功");
             }
@@ -249,10 +249,10 @@ namespace LorreZo.Control
             int stockinId = orders.RecId();
             var data = new NoteEditParams
             {
-                Type = (int)ORDER_TYPE.STOCKIN,
+                Type = OrderTypeConst.WMS_STOCKIN,
                 OrderId = stockinId
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, data) == WINDOW_RESULT.OK)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, data) == IDOK)
             {
                 // Updates the note count on the order row, the detail field and the note list in
                 // place, without reloading the order list.
@@ -281,7 +281,7 @@ namespace LorreZo.Control
                 NoteRecId = note.RecId(),
                 Message = note.Field("message").Text
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, data) == WINDOW_RESULT.OK)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, data) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -355,7 +355,7 @@ namespace LorreZo.Control
             }
 
             TaskParams args = new TaskParams();
-            args.orderType = (int)ORDER_TYPE.STOCKIN;
+            args.orderType = OrderTypeConst.WMS_STOCKIN;
             args.orderID = orders.RecId();
             args.orderNO = orders.Field("stockin_no").StringValue;
             args.warehouseID = orders.GetData("warehouse_id", 0);
@@ -363,8 +363,8 @@ namespace LorreZo.Control
             // The logistics name is read only when a logistics id exists; otherwise the object
             // name is left empty.
             args.objectName = args.objectId == 0 ? string.Empty : orders.Field("logistics_name").StringValue;
-            args.objectType = (int)TB_SERVICE_CASE_OBJ_TYPE.EXPRESS;
-            DoModal<NewServiceCaseWindow, TaskParams>(null, args);
+            args.objectType = ObjectTypeConst.LOGISTICS;
+            DoModal(className: "NewServiceCaseWindow", initParams: args);
         }
 
         /*===================================================================================================
@@ -387,7 +387,7 @@ namespace LorreZo.Control
                 stockIns.Add(orders[i].RecId());
             }
 
-            DoModal<StockinCollectSelectedWindow, List<int>>(null, stockIns);
+            DoModal(className: "StockinCollectSelectedWindow", initParams: stockIns);
         }
 
         /*===================================================================================================
@@ -408,7 +408,7 @@ namespace LorreZo.Control
             args.stockInNo = element.Field("stockin_no").StringValue;
             args.WarehouseId = element.GetData("warehouse_id", 0);
             var result = DoModal<StockinQualityInspectWindow, StockInOrderSelectParams>(null, args);
-            if (result == WINDOW_RESULT.OK)
+            if (result == IDOK)
             {
                 var ids = new List<int>();
                 ids.Add(args.stockInId);
@@ -499,7 +499,7 @@ namespace LorreZo.Control
             ExcelColumnImportParams args = new ExcelColumnImportParams();
             args.Title = "导入" + columnName;
             args.ColumnName = columnName;
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == WINDOW_RESULT.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == IDOK)
             {
                 // The import is capped at 100 values and each value at 40 characters. A longer
                 // value usually means the wrong separator was used and several numbers were

@@ -52,7 +52,7 @@ namespace LorreZo.Control
                 Alert("没有要纠错的入库单明细");
                 return;
             }
-            IList<object> errorList = DB.Call("wms.stockin.Base.checkStockinCorrection", stockinId, paramList);
+            IList<object> errorList = (IList<object>)DB.Call("wms.stockin.Base.checkStockinCorrection", stockinId, paramList);
             // When errors come back, they are listed and this window stays open; the dialog closes
             // only when there are none.
             if (errorList != null && errorList.Count > 0)
@@ -70,7 +70,7 @@ namespace LorreZo.Control
             }
             else
             {
-                EndDialog((int)WindowReturns.OK);
+                EndDialog((int)IDOK);
             }
 
         }
@@ -186,7 +186,7 @@ namespace LorreZo.Control
                 SpecNo = specNo
             };
             int ret = this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, args);
-            if (ret == (int)WindowReturns.OK)
+            if (ret == (int)IDOK)
             {
                 // 选择批次
                 parentDiv.Q("[field='batch_no']").SetValue(args.BatchNO);
@@ -201,7 +201,7 @@ namespace LorreZo.Control
         [Click("#btn_cancel")]
         private void OnClickCancel()
         {
-            EndDialog((int)WindowReturns.OK);
+            EndDialog((int)IDOK);
         }
 
     }

@@ -28,6 +28,21 @@ public class SioBStockInTests
         Assert.Contains("\"[11,12]\",\"\",5,\"SF9\",0]\nALERT 保存成功", output);
     }
 
+    [Fact]
+    public void PurchaseStockInListQueriesEditingAndWaitingTogetherAndOffersOnlyTheRowStatesActions()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockin.Purchase.query': [{'rec_id': 21, 'stockin_no': 'RK21', 'status': 20}, {'rec_id': 22, 'stockin_no': 'RK22', 'status': 80}]}}"),
+            "open PurchaseStockInQueryWindow", "set [qp=status] -2", "set [qp=purchase_no] CG1", "click #btn_search", "check #stockin_order_list>tr[rec_id=21]",
+            "click #stockin_order_list>tr[rec_id=21]", "popup #stock_ctx_menu", "dump #stock_ctx_menu", "click #mnu_stockin_submit", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockin.Purchase.query [\"{\\\"purchase_no\\\":\\\"CG1\\\",\\\"warehouse_id\\\":\\\"0\\\",\\\"status\\\":\\\"20,30\\\"}\"]", output);
+        Assert.Contains("CALL wms.stockin.Base.getDetail [21]", output);
+        Assert.Contains("li#mnu_stockin_submit \"递交\"", output);
+        Assert.Contains("li#mnu_stockin_check {disabled}", output);
+        Assert.Contains("li#mnu_stockin_correct {disabled}", output);
+        Assert.Contains("CALL wms.stockin.Purchase.submit [\"[21]\"]", output);
+    }
+
     const string JitData = @"{'calls': {'wms.stockin.JitRefund.findRefundBoxListByRefundNo': [{'json_value': '[{`box_no`: `B1`}, {`box_no`: `B2`}]'}],
         'wms.stockin.JitRefund.getWarehouseIdByRefundNo': {'rec_id': 7, 'warehouse_id': 3},
         'wms.stockin.JitRefund.getDetailByJitRefundIdAndBoxNo': [{'rec_id': 51, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'Cup', 'barcode': '690', 'expect_num': 2, 'num': 0, 'base_unit_name': '无'}],
