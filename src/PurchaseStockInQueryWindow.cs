@@ -395,7 +395,7 @@ namespace LorreZo.Control
             };
 
             // Only a confirmed close refreshes the row, and only that one row is reloaded.
-            if (this.DoModal(className: "StockInPurchaseWindow", initParams: @params) == IDOK)
+            if (this.DoModal<StockInPurchaseWindow, StockinOrderParams>(null, @params) == IDOK)
             {
                 RefreshStockinOrder(stockinId);
             }

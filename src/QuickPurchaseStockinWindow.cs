@@ -515,7 +515,7 @@ namespace LorreZo.Control
             }
 
             var reqParams = new GoodsSuiteSelectParams();
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(reqParams) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, reqParams) == 1)
             {
                 var suiteInfoList = new List<GoodsSuiteBriefInfo>();
                 var numberList = new List<decimal>();
@@ -824,7 +824,7 @@ namespace LorreZo.Control
             reqParams.ShowSelectedSuite = true;
             reqParams.WithNumber = true;
 
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(reqParams) != 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, reqParams) != 1)
             {
                 return;
             }
@@ -889,7 +889,7 @@ namespace LorreZo.Control
             reqParams.ProviderId = providerID;
             reqParams.originTarget = 1;
             reqParams.WarehouseId = warehouseId;
-            if (this.DoModal<ProviderSpecSelectWindow, ProviderSpecSelectParams>(reqParams) == 1)
+            if (this.DoModal<ProviderSpecSelectWindow, ProviderSpecSelectParams>(null, reqParams) == 1)
             {
                 var specIds = reqParams.SpecIds;
                 var numberList = reqParams.Numbers;
@@ -1020,7 +1020,7 @@ namespace LorreZo.Control
                 Alert("选择单品异常");
                 return;
             }
-            this.DoModal<HistoryPurchasePriceWindow, int>(specId);
+            this.DoModal<HistoryPurchasePriceWindow, int>(null, specId);
         }
 
         // 删除商品
@@ -2453,7 +2453,7 @@ namespace LorreZo.Control
         {
             pars = new CommonPrintSettingParams();
             pars.OrderType = type;
-            this.DoModal<CommonPrintSettingTagWindow, CommonPrintSettingParams>(pars);
+            this.DoModal<CommonPrintSettingTagWindow, CommonPrintSettingParams>(null, pars);
             // Setting keys are the base name plus the type ("barcode" or "tag"). The values the
             // dialog saved are read back into the fields for that type.
             goodsPrintType = LDB.Cfg.Get("stock_barcode_print_type" + type).ToInteger();

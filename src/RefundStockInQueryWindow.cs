@@ -197,7 +197,7 @@ namespace LorreZo.Control {
             var e = Q("#stockin_order_list>tr:checked");
             var id = e.RecId();
             StockinOrderParams param = new StockinOrderParams(){ StockinOrderId = id };
-            if (DoModal(className: "SaleReturnStockInWindow", initParams: param) == 1) {
+            if (DoModal<SaleReturnStockInWindow, StockinOrderParams>(null, param) == 1) {
                 RefreshStockinOrder(id);
             }
         }

@@ -18,7 +18,7 @@ namespace LorreZo.Control
         {
             base.OnLoad();
             /// 设置来源单据类型
-            this.srcOrderType = (int)OrderType.JitRefundOrder;
+            this.srcOrderType = (int)Enums.EStockInOrderSrcType.JitRefund;
 
             // 控制是否有图片
             bool picshow = LorreZo.Model.LDB.Cfg.Get("stockin_jitrefund_goodspic_show", false);
@@ -67,7 +67,7 @@ namespace LorreZo.Control
             Q("#goods_list").DbBind("wms.stockin.JitRefund.getOrderDetailAdapter", this.stockinId);
             // Only confirmed receipts can still be edited, so they get the position list and
             // recalculated carton unit quantities.
-            if (this.orderStatus == (int)OrderStatus.Confirmed)
+            if (this.orderStatus == (int)OrderStatus.CONFIRMED)
             {
                 
                 this.refZone(this.warehouseId);
@@ -79,7 +79,7 @@ namespace LorreZo.Control
                 }
             }
             //  如果已审核则修改窗口为只读不再允许操作 
-            if (this.orderStatus >= (int)OrderStatus.Finished || this.orderStatus == (int)OrderStatus.Confirming_Obsoleted)
+            if (this.orderStatus >= (int)OrderStatus.WAIT_CHECK || this.orderStatus == (int)StockinOrderStatus.STATUS_CANCEL)
             {
                 Q("body .cmdbar").SetStyleAttr("display", "none");
                 
@@ -111,7 +111,7 @@ namespace LorreZo.Control
             {
                 {"status","30,40"}
             };
-            if (this.DoModal<JitRefundSelectWindow, Dictionary<string, object>>(null, param) != (int)WindowReturns.OK)
+            if (this.DoModal<JitRefundSelectWindow, Dictionary<string, object>>(null, param) != IDOK)
             {
                 return;
             }
@@ -328,7 +328,7 @@ namespace LorreZo.Control
         /// <returns></returns>
         protected override IDictionary<string, object> insertSnDetail(int stockinDetailId, string serialNumber)
         {
-            return DB.Call("wms.stockin.Other.insertSNDetail", stockinDetailId, serialNumber);
+            return (IDictionary<string, object>)DB.Call("wms.stockin.Other.insertSNDetail", stockinDetailId, serialNumber);
         }
 
         /// <summary>
@@ -338,7 +338,7 @@ namespace LorreZo.Control
         {
             if (this.errorWin != null)
             {
-                this.errorWin.EndDialog((int)WindowReturns.OK);
+                this.errorWin.EndDialog(IDOK);
             }
         }
 
@@ -359,7 +359,7 @@ namespace LorreZo.Control
             string barcode = Q("#edt_barcode").StringValue.Trim();
             Q("#edt_barcode").SetValue(string.Empty);
             ///暂时修改了堂食JIT退货单切换扫描模式
-            if (this.srcOrderType == (int)OrderType.JitRefundOrder && !string.IsNullOrEmpty(jitRevertBarcode))
+            if (this.srcOrderType == (int)Enums.EStockInOrderSrcType.JitRefund && !string.IsNullOrEmpty(jitRevertBarcode))
             {
                 if (barcode == jitRevertBarcode)
                 {
@@ -502,7 +502,7 @@ namespace LorreZo.Control
         protected void DeleteGoods(Element element)
         {
             // 如果已经审核则不允许删除操作 并销毁Element元素
-            if (args != null && this.orderStatus > (int)OrderStatus.Confirmed)
+            if (args != null && this.orderStatus > (int)OrderStatus.CONFIRMED)
             {
                 return;
             }
@@ -672,7 +672,7 @@ namespace LorreZo.Control
                 // For a revived row the count restarts from the scanned quantity, not from its old
                 // value. YesJIT serial rows never change num here. For example, an active row of 3
                 // scanned with a quantity of 2 becomes 5, while a revived row becomes 2.
-                if (existsDeleteFlag || sn_flag == (int)SNType.YesJIT)
+                if (existsDeleteFlag || sn_flag == (int)GoodsSnType.STRONG)
                 {
                     newValue += 0;
                 }
@@ -681,7 +681,7 @@ namespace LorreZo.Control
                     newValue += num.DecimalValue;
                 }
 
-                if (sn_flag == (int)SNType.YesJIT)
+                if (sn_flag == (int)GoodsSnType.STRONG)
                 {
                     newValue += 0;
                 }

@@ -113,7 +113,7 @@ namespace LorreZo.Control
         {
             this.stockinId = id;
             IDictionary<string, object> stockinOrder = (IDictionary<string, object>)DB.Call("wms.stockin.Purchase.get", stockinId);
-            stockinOrderInfo.Bind(stockinOrder, string.Empty, "wms.stockin.Purchase.get", null);
+            stockinOrderInfo.Bind(stockinOrder, string.Empty, "wms.stockin.Purchase.get", (string[])null);
 
             purchaseLogisticsId = (int)stockinOrder["purchase_logistics_id"];
             orderStatus = (int)stockinOrder["status"];
@@ -134,7 +134,7 @@ namespace LorreZo.Control
             {
                 refZone(warehouseId);
 
-                stockinOrderInfo.Field("warehouse_id").SetState(ElementState.NONE, ElementState.STATE_DISABLED);
+                stockinOrderInfo.Field("warehouse_id").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
 
                 RowSet warehouselist = DB.Rows("purchase.PurchaseOrder.queryWarehouseList", this.srcOrderId);
                 List<int> warehouseList = new List<int>();
@@ -175,7 +175,7 @@ namespace LorreZo.Control
                 ForEach(o => o.SetState(ElementState.STATE_READONLY), "#goods_list >tr[edit]>td");
                 ForEach(o => o.SetState(ElementState.STATE_DISABLED), "#goods_list >tr .btn_sel_pos");
                 Q("#btn_sn_delete").SetState(ElementState.STATE_DISABLED);
-                Q("").SetState(ElementState.STATE_DISABLED);
+                Q("#btn_serial").SetState(ElementState.STATE_DISABLED);
                 Q("#serial_number").SetState(ElementState.STATE_DISABLED);
                 Q("#btn_multi_sn").SetState(ElementState.STATE_DISABLED);
             }
@@ -196,7 +196,7 @@ namespace LorreZo.Control
             bool result = Q("[import_code=stockin_goods]").DirectImport("wms.stockin.Base.importStockinGoods", stockinId);
             if (!result) return;
             IDictionary<string, object> stockinOrder = (IDictionary<string, object>)DB.Call("wms.stockin.Purchase.get", stockinId);
-            stockinOrderInfo.Bind(stockinOrder, string.Empty, "wms.stockin.Purchase.get", null);
+            stockinOrderInfo.Bind(stockinOrder, string.Empty, "wms.stockin.Purchase.get", (string[])null);
             Q("#goods_list").DbBind("wms.stockin.Purchase.getDetail", stockinId);
             OnUpdateGoodsCount();
             ForEach(o => checkStockinNum(o, false, true), "#goods_list>tr:not([deleted]):not(.header):not(.lv_filter)");
@@ -332,7 +332,7 @@ namespace LorreZo.Control
         protected override void srcReset()
         {
             purchaseLogisticsId = 0;
-            Q("#stockin_order_info").Field("warehouse_id").SetState(ElementState.NONE, ElementState.STATE_DISABLED);
+            Q("#stockin_order_info").Field("warehouse_id").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             Q("#warehouse_list").SetValue(0);
             ForEach(o =>
             {

@@ -43,6 +43,24 @@ public class SioBStockInTests
         Assert.Contains("CALL wms.stockin.Purchase.submit [\"[21]\"]", output);
     }
 
+    [Fact]
+    public void PurchaseStockInEditorSavesTheOrderWithItsVersionAndLocksACheckedOne()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
+            'wms.stockin.Purchase.get': {'json_value': '{`rec_id`: 21, `purchase_logistics_id`: 0, `status`: 20, `src_order_id`: 11, `version_id`: 5, `warehouse_id`: 2, `goods_count`: 3, `post_fee`: 0}'},
+            'wms.stockin.Purchase.get [22]': {'json_value': '{`rec_id`: 22, `purchase_logistics_id`: 0, `status`: 30, `src_order_id`: 11, `version_id`: 2, `warehouse_id`: 2, `goods_count`: 3, `post_fee`: 0}'},
+            'purchase.PurchaseOrder.queryWarehouseList': [{'warehouse_id': 2}],
+            'wms.stockin.Purchase.getDetail': [{'rec_id': 211, 'spec_id': 7, 'spec_no': 'A1', 'expect_num': 5, 'num': 3, 'sn_type': 0, 'unit_ratio': 1, 'weight': 0.5}, {'rec_id': 0, 'spec_no': 'sum', 'num': 3}]}}"),
+            "open StockInPurchaseWindow {\"StockinOrderId\": 21}", "set tr[rec_id=211]>td>[field=num] 4", "click #btn_save", "open StockInPurchaseWindow {\"StockinOrderId\": 22}", "dump #btn_serial", "dump #edt_barcode", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("\\\"src_order_id\\\":11,\\\"src_order_type\\\":10,\\\"version_id\\\":5,\\\"stockin_id\\\":21,", output);
+        Assert.Contains("\\\"spec_id\\\":\\\"7\\\",\\\"sn_type\\\":\\\"0\\\",\\\"batch_id\\\":\\\"0\\\",\\\"rec_id\\\":211}]", output);
+        Assert.Contains("ALERT 保存成功\nCLOSE StockInPurchaseWindow", output);
+        // A checked order opens read-only: barcode and serial entry are disabled.
+        Assert.Contains("button#btn_serial {disabled}", output);
+        Assert.Contains("input[type=text]#edt_barcode =  {disabled}", output);
+    }
+
     const string JitData = @"{'calls': {'wms.stockin.JitRefund.findRefundBoxListByRefundNo': [{'json_value': '[{`box_no`: `B1`}, {`box_no`: `B2`}]'}],
         'wms.stockin.JitRefund.getWarehouseIdByRefundNo': {'rec_id': 7, 'warehouse_id': 3},
         'wms.stockin.JitRefund.getDetailByJitRefundIdAndBoxNo': [{'rec_id': 51, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'Cup', 'barcode': '690', 'expect_num': 2, 'num': 0, 'base_unit_name': '无'}],

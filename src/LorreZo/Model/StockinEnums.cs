@@ -29,4 +29,42 @@ namespace LorreZo.Model
     {
         Days = 0,
     }
+
+    /// <summary>
+    /// How a stock-in editor saves (the createMode its OrderCreate gets): 1 saves and submits.
+    /// </summary>
+    public static class OrderOperator
+    {
+        public const int CREATE_BY_SUBMIT = 1;
+    }
+
+    /// <summary>
+    /// The stock-in editors' names: the dialog result, the source order types (pointing at
+    /// OrderTypeConst), the date setting's modes (1 works the production date out from the expiry,
+    /// 2 the validity days from both), the strong serial type and the weight-managed process mask
+    /// (1024, as the stock-out editor compares it).
+    /// </summary>
+    public static class Enums
+    {
+        public enum EDialogResult { Confirm = Htmlayout.Window.IDOK }
+        public enum EStockInOrderSrcType
+        {
+            Transfer = OrderTypeConst.WMS_TRANSFER,
+            Purchase = OrderTypeConst.PURCHASE,
+            JitRefund = OrderTypeConst.SALES_JIT_RETURN,
+            OtherIn = OrderTypeConst.OTHER_IN,
+            StockOut = OrderTypeConst.WMS_STOCKOUT,
+        }
+        public enum ExpireProductionDateType { Production = DateType.Expired, Expire = 2 }
+        public enum GoodsSnType { Strong = global::LorreZo.Model.GoodsSnType.STRONG }
+        public enum StockInOutProcessWmsMask { OPEN_WEIGHT_MANAGE = 1024 }
+    }
+
+    /// <summary>
+    /// A pack barcode's state as the stock-in editor filters the pack picker (packno_status 0, not in stock).
+    /// </summary>
+    public enum StockGoodsPackStatus
+    {
+        Generated = 0,
+    }
 }
