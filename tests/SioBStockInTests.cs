@@ -128,6 +128,33 @@ public class SioBStockInTests
     }
 
     [Fact]
+    public void ReturnedParcelsNeedASelectionAndGoToTheChosenWarehouseAtItsPositions()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Sales.returnLogisticsStopQuery': [{'rec_id': 61, 'stockout_no': 'CK61'}, {'rec_id': 62, 'stockout_no': 'CK62'}],
+            'wms.stockout.Sales.batchReturnLogisticsStop': [{'no': 'SF62', 'error': 'bad'}]}}"),
+            "open ReturnLogsiticsStopWindow", "click #btn_save", "set #return_warehouse 1", "dump #position_type", "check #stockout_order_list>tr[rec_id=61]",
+            "check #stockout_order_list>tr[rec_id=62]", "click #btn_print", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择需要退回的订单", output);
+        // Another warehouse than the sender's takes the parcels at its default positions only.
+        Assert.Contains("select#position_type = 0 {disabled}", output);
+        Assert.Contains("> click #btn_print\nALERT 请选择需要打印的出库单", output);
+        Assert.Contains("CALL wms.stockout.Sales.batchReturnLogisticsStop [\"[61,62]\",0,1]\nOPEN ErrorListWindow", output);
+    }
+
+    [Fact]
+    public void AdjustedStockInNumbersRefuseZeroAndSendOnlyTheChangedRows()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockin.Base.getDetailWithAdjustedNum': [{'rec_id': 71, 'spec_no': 'A1', 'num': 5, 'adjusted_num': 5},
+            {'rec_id': 72, 'spec_no': 'B2', 'num': 2, 'adjusted_num': 2}]}}"),
+            "open StockInDetailListEditWindow 30", "set tr[rec_id=71]>td[field=adjusted_num] 0", "click #btn_save", "set tr[rec_id=71]>td[field=adjusted_num] 4", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockin.Base.getDetailWithAdjustedNum [30]", output);
+        Assert.Contains("ALERT 调整后数量不能为0！", output);
+        Assert.Contains("CALL wms.stockin.Base.updateStockinDetailAdjustedNum [\"[{\\\"spec_no\\\":\\\"A1\\\",\\\"rec_id\\\":\\\"71\\\",\\\"old_adjusted_num\\\":5.0,\\\"adjusted_num\\\":4.0}]\"]\nCLOSE", output);
+    }
+
+    [Fact]
     public void QuickRefundSettingsRefuseTheSameShortcutTwiceAndKeepWhatIsSaved()
     {
         var output = HostRunner.Run("{}",
