@@ -387,7 +387,7 @@ namespace LorreZo.Control
                 stockIns.Add(orders[i].RecId());
             }
 
-            DoModal(className: "StockinCollectSelectedWindow", initParams: stockIns);
+            DoModal<StockinCollectSelectedWindow, List<int>>(null, stockIns);
         }
 
         /*===================================================================================================
