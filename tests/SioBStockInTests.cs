@@ -97,6 +97,20 @@ public class SioBStockInTests
     }
 
     [Fact]
+    public void JitRefundStockInEditorUpdatesTheOrderAsAJitReturnWithItsBoxes()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
+            'wms.stockin.JitRefund.get': {'rec_id': 42, 'status': 20, 'src_order_id': 9, 'version_id': 1, 'warehouse_id': 2, 'goods_count': 1},
+            'wms.stockin.JitRefund.getOrderDetailAdapter': [{'rec_id': 421, 'spec_id': 7, 'spec_no': 'A1', 'num': 1, 'expect_num': 2, 'sn_type': 0, 'unit_ratio': 1, 'weight': 0.5}]}}"),
+            "open StockInJitRefundWindow {\"StockinOrderId\": 42}", "set tr[rec_id=421]>td>[field=num] 2", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockin.JitRefund.update [\"{\\\"warehouse_id\\\":2,", output);
+        Assert.Contains("\\\"src_order_id\\\":9,\\\"src_order_type\\\":13,\\\"version_id\\\":1,\\\"stockin_id\\\":42}", output);
+        Assert.Contains("\\\"box_no\\\":\\\"\\\",", output);
+        Assert.Contains("\\\"rec_id\\\":421}]\",\"[]\",0,0]\nALERT 保存成功", output);
+    }
+
+    [Fact]
     public void ReturnLogisticsRegistrationSendsEachNumberWithItsCompanyFlagAndRemark()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockin.RefundLogistics.saveLogistics': [{'order_no': 'SF2', 'error': 'dup'}]}}"),
