@@ -169,6 +169,18 @@ public class SioBStockInTests
     }
 
     [Fact]
+    public void RefundStockInListShowsTheRowsDetailAndRefundAndOpensTheFailedSyncs()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockin.Refund.query': [{'rec_id': 41, 'stockin_no': 'TH41', 'status': 20, 'src_order_id': 9}]}}"),
+            "open RefundStockInQueryWindow", "check #stockin_order_list>tr[rec_id=41]", "click #stockin_order_list>tr[rec_id=41]",
+            "click #bottom_tabs>.strip>[panel=refund_order_info]", "click #btn_sync_fail", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockin.Base.getDetail [41]", output);
+        Assert.Contains("CALL aftersales.refund.Refund.get [9]", output);
+        Assert.Contains("OPEN StockinSyncFailRefundWindow modal\nCALL aftersales.refund.RawRefund.queryFxStockinFail [\"\"]", output);
+    }
+
+    [Fact]
     public void QuickRefundSettingsRefuseTheSameShortcutTwiceAndKeepWhatIsSaved()
     {
         var output = HostRunner.Run("{}",
