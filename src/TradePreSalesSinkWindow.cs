@@ -46,7 +46,7 @@ namespace LorreZo.Control
             // The error list is opened non-modally, so it must be closed here or it outlives this
             // window.
             if (this.errorWin != null)
-                this.errorWin.EndDialog(MsgBoxResult.MB_OK);
+                this.errorWin.EndDialog(IDOK);
         }
 
         #region 页别切换
@@ -195,7 +195,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = maxCount
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == MsgBoxResult.MB_OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // ToQueryParam returns a new dictionary each call, so Add cannot clash with a key
                 // from an earlier search unless the filter bar itself has import_no_type.
@@ -256,7 +256,7 @@ namespace LorreZo.Control
                 {
                     Title = "重新推送失败原因",
                     Key = "order_id",
-                    Head = new TupleList<string, string>	//显示失败的货品信息
+                    Head = new TupleList	//显示失败的货品信息
 					{
                         {"order_no", "信息" },
                         {"error", "错误原因" },

@@ -224,7 +224,7 @@ namespace LorreZo.Control
                 WithNumber = true,
                 LockWarehouse = false
             };
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(args: args) == 1)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(initParams: args) == 1)
             {
                 var selSpecIds = args.SpecIds;
                 var selNums = args.Numbers;
@@ -244,7 +244,7 @@ namespace LorreZo.Control
         protected void OnAddSuite(Element e)
         {
             GoodsSuiteSelectParams args = new GoodsSuiteSelectParams() { Multiple = true };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(args: args) == 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: args) == 1)
             {
                 var suiteInfoList = args.SuiteInfoList;
                 switch (e.Attr("id"))
@@ -417,7 +417,7 @@ namespace LorreZo.Control
         private void ImportReplaceStrategy()
         {
             TradeRepalceStrategyParams tradeRepalceStrategyParams = new TradeRepalceStrategyParams();
-            if (DoModal<TradeReplaceStrategyWindow, TradeRepalceStrategyParams>(args: tradeRepalceStrategyParams) == 1)
+            if (DoModal<TradeReplaceStrategyWindow, TradeRepalceStrategyParams>(initParams: tradeRepalceStrategyParams) == 1)
             {
                 foreach (GoodsBriefInfo goodsInfo in tradeRepalceStrategyParams.fromGoodsList)
                 {

@@ -24,7 +24,7 @@ namespace LorreZo.Control
 		void OnClickAddBlindBoxGoods()
 		{
 			GoodsSpecSelectParams selParam = new GoodsSpecSelectParams();
-			if (DoModal<GoodsSpecSelectWindow>(selParam) == Htmlayout.DLGSTATE.DIALOG_OK)
+			if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, selParam) == IDOK)
 			{
 				int specId = selParam.SpecInfo.SpecId;
 				string strBlindBox = "【货品名称：" + selParam.SpecInfo.GoodsName + "】" +
@@ -90,7 +90,7 @@ namespace LorreZo.Control
 			// Per-order failures go back to the caller through the params instead of being shown
 			// here.
 			args.Errorlist = errorList;
-			EndDialog(Htmlayout.DLGSTATE.DIALOG_OK);
+			EndDialog(IDOK);
 		}
 
 		#endregion
@@ -103,7 +103,7 @@ namespace LorreZo.Control
 		{
 			// The picker only offers listings from the shops of the chosen box product.
 			ApiGoodsSelectParams apiGoodsParam = new ApiGoodsSelectParams { Multiple = true, shopIds = Q("#blind_shop_id_list").GetValue().ToString() };
-			if (this.DoModal<ApiGoodsSelectWindow>(apiGoodsParam) == DLGSTATE.DIALOG_OK)
+			if (this.DoModal<ApiGoodsSelectWindow, ApiGoodsSelectParams>(null, apiGoodsParam) == IDOK)
 			{
 				var goodsInfos = apiGoodsParam.GoodsInfos;
 				foreach (var item in goodsInfos)

@@ -103,7 +103,7 @@ namespace LorreZo.Control
 		[Htmlayout.Click("#btn_search_spec")]
 		void OnClickSearchSpec()
 		{
-			var qp = ToQueryParam("#spec > .flat_bar");
+			var qp = this.ToQueryParam("#spec > .flat_bar");
 			// Product search may be slow, so the wait limit is three minutes.
 			using (DB.Protect(true, (int)(3 * Model.Constants.MILLIS_PER_MINUTE)))
 			{
@@ -114,7 +114,7 @@ namespace LorreZo.Control
 		[Click("#btn_search_suite")]
 		void OnClickSearchSuite()
 		{
-			var qp = ToQueryParam("#suite > .flat_bar");
+			var qp = this.ToQueryParam("#suite > .flat_bar");
 			qp["deleted"] = false;//不查询删除的组合装
 			Q("#goodssuite_list").DbPageBind("goods.Suite.query", qp);
 		}
@@ -149,7 +149,7 @@ namespace LorreZo.Control
 				MaxCharCount = 39,
 				MaxRowCount = 100,
 			};
-			if (DoModal<ExcelColumnImportWindow>(param) == Htmlayout.DLGSTATE.DIALOG_OK)
+			if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
 			{
 				var qp = new Dictionary<string, object>
 				{
@@ -180,12 +180,12 @@ namespace LorreZo.Control
 				MaxCharCount = 39,
 				MaxRowCount = 100,
 			};
-			if (DoModal<ExcelColumnImportWindow>(param) == Htmlayout.DLGSTATE.DIALOG_OK)
+			if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
 			{
 				bool bUsePageParam = DB.Cfg.Get("batch_search_use_page_param", false);
 				// With the config on, the batch search also keeps the filters on the page.
 				// Otherwise only the codes are sent.
-				var qp = bUsePageParam ? ToQueryParam(".flat_bar") : new Dictionary<string, object> { };
+				var qp = bUsePageParam ? this.ToQueryParam(".flat_bar") : new Dictionary<string, object> { };
 				qp["no_list"] = param.ColumnData;
 				if (param.ColumnData.Length > 100)
 				{

@@ -47,7 +47,7 @@ namespace LorreZo.Control
 			{
 				object spec_split_type = info["split_by_spec_type"];
 				Q(string.Format("widget[name=split_by_spec_type][value={0}]", spec_split_type)).SetValue(true, true);
-				IList<object>specInfo = (IList<object>)JSON.Parse(info["split_by_spec_spec_list"].ToString());
+				IList<object>specInfo = (IList<object>)fastJSON.JSON.Parse(info["split_by_spec_spec_list"].ToString());
 				foreach(IDictionary<string, object> spec in specInfo)
 				{
 					int specId = spec["spec_id"].ToInteger();
@@ -71,7 +71,7 @@ namespace LorreZo.Control
 			{
 				object suite_split_type = info["split_by_suite_type"];
 				Q(string.Format("widget[name=split_by_suite_type][value={0}]", suite_split_type)).SetValue(true, true);
-				IList<object>suiteInfo = (IList<object>)JSON.Parse(info["split_by_suite_suite_list"].ToString());
+				IList<object>suiteInfo = (IList<object>)fastJSON.JSON.Parse(info["split_by_suite_suite_list"].ToString());
 				foreach(IDictionary<string, object> suite in suiteInfo)
 				{
 					int suiteId = suite["suite_id"].ToInteger();

@@ -35,7 +35,7 @@ namespace LorreZo.Control
             ForEach(element => { totalWeight += element.Field("total_weight").DecimalValue; }, "#main_goods_list > tr:not(.header)");
             Q("#old_info [field='weight']").SetValue(ModelUtils.ToAmount(totalWeight));
             Q("#old_info [field='left_weight']").SetValue(ModelUtils.ToAmount(totalWeight));
-            Maximize();
+            this.Maximize();
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace LorreZo.Control
         [Click("#add_flag")]
         private void OnClickAddflag()
         {
-            DoModal<FlagWindow>(null, COMMON_FLAG.SALES_TRADE); //订单旗帜
+            DoModal<FlagWindow, COMMON_FLAG>(null, COMMON_FLAG.SALES_TRADE); //订单旗帜
             Q("#trade_flag").DbRefresh();
         }
 
@@ -310,7 +310,7 @@ namespace LorreZo.Control
             bool isOk = ExecSplit(true);
             if (!isOk)
                 return;
-            EndDialog(ID_OK);
+            EndDialog(IDOK);
         }
 
         /// <summary>

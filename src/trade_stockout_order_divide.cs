@@ -15,7 +15,7 @@ namespace LorreZo.Control
 
 
     //拆分数量窗口
-    [BaseControl.Window(View = "sales/trade_check/trade_order_divide.html", Title = "拆分数量", Style = Style.POPUP | Style.WINDOW_RESIZES | Style.RESIZEABLE, Width = 300, Height = 200)]
+    [Window(View = "sales/trade_check/trade_order_divide.html", Title = "拆分数量", Style = Style.WS_POPUP | Style.WS_THICKFRAME, Width = 300, Height = 200)]
     class TradeOrderDivideWindow : BaseWindow<TradeOrderDivideParams>
     {
         protected override void OnLoad()
@@ -42,7 +42,7 @@ namespace LorreZo.Control
             {
                 DB.Rows("sales_trade_order_divide",args.OrderId,num);
                 // The dialog stays open after either alert so the quantity can be corrected.
-                EndDialog(Result.OK);
+                EndDialog(IDOK);
             }
         }
 

@@ -1,5 +1,10 @@
 namespace LorreZo.Model
 {
+    public static class Constants
+    {
+        public const int MILLIS_PER_MINUTE = 60000; //一分钟的毫秒数
+    }
+
     public static class CreateMode
     {
         public const int CREATE_MODE_EDITING = 0; //编辑中
