@@ -445,7 +445,7 @@ namespace LorreZo.Control
         {
             // Elements without a control type are treated as radio groups: the widget whose name
             // is the key and whose value matches the integer setting is checked.
-            if (element.CtrlType() == CtrlType.NONE)
+            if (element.CtrlType() == CtlType.CTL_NO)
             {
                 int i = value.ToInteger();
                 Element v = Q(string.Format("[name={0}][value='{1}']", key, i));

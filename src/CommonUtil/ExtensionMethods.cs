@@ -95,5 +95,17 @@ namespace CommonUtil
             foreach (var kv in other) dict[kv.Key] = kv.Value;
             return dict;
         }
+
+        /// <summary>A copy of a row or map answered by the server (empty when it is none).</summary>
+        public static Dictionary<string, object> ToDictionary(this object o)
+        {
+            return o is IDictionary<string, object> d ? new Dictionary<string, object>(d) : new Dictionary<string, object>();
+        }
+
+        /// <summary>The value under key as an int (def when it is missing or does not parse).</summary>
+        public static int Integer(this IDictionary<string, object> dict, string key, int def = 0)
+        {
+            return dict.GetValue(key).ToInteger(def);
+        }
     }
 }
