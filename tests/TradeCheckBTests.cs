@@ -233,4 +233,21 @@ public class TradeCheckBTests
         Assert.Contains("CALL setting.Shop.getShopSupplierList [4]", output);
         Assert.Contains("ALERT 请选择要推送的供销商\n> set #supplier_list 8\n> click #btn_save\nCLOSE DistributeSelectWindow", output);
     }
+
+    [Fact]
+    public void ContainedGoodsPickerListsTheGivenSpecsAddsPickedOnesAndDropsChecked()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5', 'goods_name': 'G5'}],"
+            + "'goods.GoodsSpec.batchQuery': [{'rec_id': 6, 'spec_no': 'S6'}], 'goods.GoodsSpec.getAdapter [`[6]`]': [{'spec_id': 6, 'spec_no': 'S6', 'goods_name': 'G6'}]}}"),
+            "open TradeSelectGoodsWindow {\"curTargetIds\": [5], \"showOnly\": false}", "click #btn_delete", "click #btn_add",
+            "check #goods_list > tr[rec_id=6]", "dblclick #goods_list > tr[rec_id=6]", "click #btn_save",
+            "check #goods_info > tr[data-rec_id=5]", "click #btn_delete", "dump #goods_info", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL goods.GoodsSpec.getAdapter [\"[5]\"]\n> click #btn_delete\nALERT 请选择要删除的记录", output);
+        Assert.Contains("CLOSE GoodsSpecSelectWindow 1\nCALL goods.GoodsSpec.getAdapter [\"[6]\"]", output);
+        Assert.Contains("table#goods_info[multiple]\n    tr.header", output);
+        Assert.Contains("tr[data-rec_id=6]\n      td[field=spec_no] \"S6\"", output);
+        Assert.DoesNotContain("\n    tr[data-rec_id=5]", output);
+        Assert.Contains("CLOSE TradeSelectGoodsWindow", output);
+    }
 }
