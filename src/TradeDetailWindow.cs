@@ -488,7 +488,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = 20000
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ceController) == (int)DialogResult.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ceController) == Window.IDOK)
             {
                 // Only when batch_search_use_page_param is on do the filter bar conditions narrow
                 // the imported numbers.
@@ -517,7 +517,7 @@ namespace LorreZo.Control
                 {
                     ImportSelectLackParams isController = new ImportSelectLackParams();
                     isController.msg = checkResult;
-                    if (DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, isController) == (int)DialogResult.OK)
+                    if (DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, isController) == Window.IDOK)
                     {
                         Element realBtn = Q(String.Format("[id={0}]", btnId));
                         if (realBtn != null)
