@@ -266,7 +266,7 @@ namespace LorreZo.Control
 			};
 			// The list is refreshed only when the dialog returns Ok and the split window also
 			// reports success.
-			if (DoModal(className: "TradeSplitWindow", initParams: args) == IDOK && args.splitOk)
+			if (DoModal<TradeSplitWindow, TradeSplitParams>(null, args, null) == IDOK && args.splitOk)
 				Q("#supplement_list").DbRefresh();
 		}
 
@@ -326,7 +326,7 @@ namespace LorreZo.Control
 				isAllGoods = (checkGoodsCount == goodsCount)
 			};
 
-			if (DoModal(className: "TradeQuickSplitWindow", initParams: args) == IDOK)
+			if (DoModal<TradeQuickSplitWindow, TradeQuickSplitParams>(null, args, null) == IDOK)
 			{
 				Q("#supplement_list").DbRefresh();
 			}

@@ -16,8 +16,9 @@ public class TradeCheckBTests
     [Fact]
     public void SplitMovesTheChosenQuantitiesToANewTrade()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + SplitTrade + ", 'sales.TradeEdit.checkNeedNoticePlatform': {'json_value': '`false`'}}}"),
-            "open TradeSplitWindow {\"TradeId\": 9, \"tradeStatus\": 30}", "click #btn_save",
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + SplitTrade + ", 'sales.TradeEdit.checkNeedNoticePlatform': {'json_value': '`false`'},"
+            + "'sales.DepositSupplement.query': [{'rec_id': 1, 'trade_id': 9, 'goods_count': 5, 'is_sealed': 0}]}}"),
+            "open SupplementTradeWindow", "check #supplement_list > tr[rec_id=1]", "click #btn_split", "click #btn_save",
             "set tr[rec_id=11]>td>[field=split_num] 1", "set tr[rec_id=12]>td>[field=split_num] 0", "dump #new_info",
             "click #btn_generate_new_trade", "dump #new_goods_list", "set #split_reason 缺货", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -25,7 +26,8 @@ public class TradeCheckBTests
         Assert.Contains("span[field=goods_num] \"1\"\n    span[field=weight] \"1.0\"\n    span[field=volume] \"2\"", output);
         Assert.Contains("td[field=num] \"1\"\n      td[field=share_price] \"10\"\n      td[field=discount] \"0\"\n      td[field=share_amount] \"10\"", output);
         Assert.Contains("CALL sales.TradeEdit.checkNeedNoticePlatform [9,\"[{\\\"rec_id\\\":11,\\\"num\\\":1.0,\\\"remark\\\":\\\"\\\"}]\"]\n"
-            + "CALL sales.TradeEdit.split [9,3,30,\"[{\\\"rec_id\\\":11,\\\"num\\\":1.0,\\\"remark\\\":\\\"\\\"}]\",\"缺货\"]\nALERT 拆分成功\nCLOSE TradeSplitWindow", output);
+            + "CALL sales.TradeEdit.split [9,3,0,\"[{\\\"rec_id\\\":11,\\\"num\\\":1.0,\\\"remark\\\":\\\"\\\"}]\",\"缺货\"]\nALERT 拆分成功\nCLOSE TradeSplitWindow 1\n"
+            + "CALL sales.DepositSupplement.query", output);
     }
 
     [Fact]
