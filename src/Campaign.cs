@@ -23,7 +23,7 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            maxCount = DB.Cfg.Get<int>("type_limit_of_spec_included", 1500);
+            maxCount = DB.Cfg.Get("type_limit_of_spec_included", 1500);
 
             // The same dialog serves both include and exclude lists; only the title changes, the
             // saved data has the same shape either way.
@@ -100,7 +100,7 @@ namespace LorreZo.Control
         {
             GoodsSpecSelectParams p = new GoodsSpecSelectParams();
             p.Multiple = true;
-            if (DoModal<GoodsSpecSelectWindow>(null, p, null) != 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) != 1)
             {
                 return;
             }
@@ -141,7 +141,7 @@ namespace LorreZo.Control
         {
             GoodsSuiteSelectParams p = new GoodsSuiteSelectParams();
             p.Multiple = true;
-            if (DoModal<GoodsSuiteSelectWindow>(null, p, null) != 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p) != 1)
             {
                 return;
             }
@@ -220,7 +220,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = maxCount
             };
-            if (DoModal<ExcelColumnImportWindow>(null, p, null) != 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) != 1)
             {
                 return;
             }
@@ -358,7 +358,7 @@ namespace LorreZo.Control
         {
             // This promotion variant reads its own limit key with a default of 100 and records a
             // quantity and condition per spec.
-            maxCount = DB.Cfg.Get<int>("type_and_num_limit_of_spec_included", 100);
+            maxCount = DB.Cfg.Get("type_and_num_limit_of_spec_included", 100);
             if (args.isContain)
             {
                 SetTitle("包含货品");
@@ -385,7 +385,7 @@ namespace LorreZo.Control
             args.mode = 1;
             GoodsSpecSelectParams p = new GoodsSpecSelectParams();
             p.Multiple = true;
-            if (DoModal<GoodsSpecSelectWindow>(null, p, null) != 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) != 1)
             {
                 return;
             }

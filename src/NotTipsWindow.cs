@@ -41,7 +41,7 @@ namespace LorreZo.Control
             bool isAlertAgain = this.Q("#is_alert_again").BoolValue;
             // Saved to the local config, not the server config.
             LorreZo.Model.LDB.Cfg.Set("is_alert_batch_tips", isAlertAgain);
-            this.EndDialog(MsgBoxResult.MB_OK);
+            this.EndDialog(IDOK);
         }
         #endregion
     }

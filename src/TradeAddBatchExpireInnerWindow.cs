@@ -60,7 +60,7 @@ namespace LorreZo.Control
             Element row = Q("#spec_list > tr:checked:not([hidden])");
             if (row == null)
             {
-                Alert("选择货品无效，请重新选择!", autoClose: false);
+                Alert("选择货品无效，请重新选择!", false);
                 return;
             }
         }
@@ -70,13 +70,13 @@ namespace LorreZo.Control
             Element batchTr = Q("#batch_list > tr:checked:not([hidden])");
             if (batchTr == null)
             {
-                Alert("选择批次有效期无效，请重新选择!", autoClose: false);
+                Alert("选择批次有效期无效，请重新选择!", false);
                 return;
             }
             Element row = Q("#spec_list > tr:checked:not([hidden])");
             if (row == null)
             {
-                Alert("选择货品无效，请重新选择!", autoClose: false);
+                Alert("选择货品无效，请重新选择!", false);
                 return;
             }
             // This check always holds here, because a null row has already returned above.
@@ -130,7 +130,7 @@ namespace LorreZo.Control
             Element row = Q("#spec_list > tr:checked:not([hidden])");
             if (row == null)
             {
-                Alert("选择货品无效，请重新选择!", autoClose: false);
+                Alert("选择货品无效，请重新选择!", false);
                 return;
             }
             var batchNo = row.Field("batch_no").StringValue;
@@ -160,7 +160,7 @@ namespace LorreZo.Control
             Element row = Q("#spec_list > tr:checked:not([hidden])");
             if (row == null)
             {
-                Alert("选择货品无效，请重新选择!", autoClose: false);
+                Alert("选择货品无效，请重新选择!", false);
                 return;
             }
             int specId = row.GetData("spec_id", 0);
@@ -191,7 +191,7 @@ namespace LorreZo.Control
                 Alert("没有设置批次有效期的货品");
                 return;
             }
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 IList failInfos = null;
                 switch (type)

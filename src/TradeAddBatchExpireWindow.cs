@@ -85,7 +85,7 @@ namespace LorreZo.Control
             Element row = Q("#spec_list > tr:checked:not([hidden])");
             if (row == null)
             {
-                Alert("选择货品无效，请重新选择!", autoClose: false);
+                Alert("选择货品无效，请重新选择!", false);
                 return;
             }
             // A single click only previews the orders that hold this spec, batch and expiry date;
@@ -109,13 +109,13 @@ namespace LorreZo.Control
             Element batchTr = Q("#batch_list > tr:checked:not([hidden])");
             if (batchTr == null)
             {
-                Alert("选择批次有效期无效，请重新选择!", autoClose: false);
+                Alert("选择批次有效期无效，请重新选择!", false);
                 return;
             }
             Element row = Q("#spec_list > tr:checked:not([hidden])");
             if (row == null)
             {
-                Alert("选择货品无效，请重新选择!", autoClose: false);
+                Alert("选择货品无效，请重新选择!", false);
                 return;
             }
             // This check always holds here, because a null row has already returned above.
@@ -140,7 +140,7 @@ namespace LorreZo.Control
             Element row = Q("#spec_list > tr:checked:not([hidden])");
             if (row == null)
             {
-                Alert("选择货品无效，请重新选择!", autoClose: false);
+                Alert("选择货品无效，请重新选择!", false);
                 return;
             }
             var batchNo = row.Field("batch_no").StringValue;
@@ -165,7 +165,7 @@ namespace LorreZo.Control
             Element row = Q("#spec_list > tr:checked:not([hidden])");
             if (row == null)
             {
-                Alert("选择货品无效，请重新选择!", autoClose: false);
+                Alert("选择货品无效，请重新选择!", false);
                 return;
             }
             int specId = row.GetData("spec_id", 0);
@@ -191,7 +191,7 @@ namespace LorreZo.Control
                 Alert("没有设置批次有效期的货品");
                 return;
             }
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 IList failInfos = null;
                 switch (type)

@@ -25,7 +25,7 @@ namespace LorreZo.Control
         protected override void OnUnload()
         {
             if (this.errorWin != null)
-                this.errorWin.EndDialog(MsgBoxResult.MB_OK);
+                this.errorWin.EndDialog(IDOK);
         }
         protected override void OnLoad()
         {
@@ -172,7 +172,7 @@ namespace LorreZo.Control
             {
                 // Errors raised inside are caught below and shown as an alert; the dialog stays
                 // open.
-                using (DB.Protect(true))
+                using (DB.Protect(true, 180000))
                 {
                     IList errList = (IList)DB.Call("sales.TradeCheck.setBatchNo", specParams, this.args);
                     // Any failed order keeps the dialog open so the listed orders can be
@@ -183,7 +183,7 @@ namespace LorreZo.Control
                         {
                             Title = "设置批次失败原因",
                             Key = "order_id",
-                            Head = new TupleList<string, string>	//显示失败的货品信息
+                            Head = new TupleList	//显示失败的货品信息
 						    {
                                 {"order_no", "订单编号" },
                                 {"error", "错误原因" },
@@ -193,7 +193,7 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        this.EndDialog(MsgBoxResult.MB_OK);
+                        this.EndDialog(IDOK);
                     }
                 }
             }

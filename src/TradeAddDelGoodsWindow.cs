@@ -105,10 +105,10 @@ namespace LorreZo.Control
         {
             // num is excluded from this read, yet OnSave reads specInfo["num"] later, so num must
             // be supplied by the fields call anyway.
-            var specInfo = Q("#goods_info").Fields(excludes: new string[] { "num", "remark", "share_amount" });
+            var specInfo = Q("#goods_info").Fields(false, new string[] { "num", "remark", "share_amount" });
             specInfo["new_target_id"] = args.targetId;
             specInfo["is_gift"] = args.isGift;
-            specInfo["new_target_type"] = (args.isSuite ? (int)TargetType.TT_SUITE : (int)TargetType.TT_SPEC);
+            specInfo["new_target_type"] = (args.isSuite ? (int)GoodsType.SUITE : (int)GoodsType.SPEC);
             // The server expects the amount key, so the share amount is copied under that name and
             // the old key is removed.
             specInfo["amount"] = specInfo["share_amount"];

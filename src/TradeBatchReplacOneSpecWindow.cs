@@ -61,7 +61,7 @@ namespace LorreZo.Control
                 LockWarehouse = true
             };
 
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == DialogResult.OK)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == IDOK)
             {
                 int specId = param.SpecInfo.SpecId;
                 AddTradeGoods(specId);
@@ -82,7 +82,7 @@ namespace LorreZo.Control
             if (goodsInfo == null)
             {
                 Alert("没有找到相应的货品");
-                edtConfirm.SetState(STATE.FOCUS).SetValue(String.Empty);
+                edtConfirm.SetState(ElementState.STATE_FOCUS).SetValue(String.Empty);
                 return;
             }
             // Combo packs are rejected; this dialog swaps to a single product only.
@@ -92,7 +92,7 @@ namespace LorreZo.Control
                 return;
             }
             AddTradeGoods(goodsInfo.TargetId);
-            edtConfirm.SetState(STATE.FOCUS).SetValue(String.Empty);
+            edtConfirm.SetState(ElementState.STATE_FOCUS).SetValue(String.Empty);
         }
         #endregion
 
@@ -102,14 +102,14 @@ namespace LorreZo.Control
             if (!Confirm("删除所选货品?"))
                 return;
 
-            newGoodsList.A(":root>tr:checked").ForEach<Element>(o => o.Destroy());
+            newGoodsList.A(":root>tr:checked").ForEach(o => o.Destroy());
         }
 
         [Htmlayout.DblClickTR("#new_goods_list")]
         protected void OnDblClickSpecList(Element e)
         {
             // Double-clicking a row removes it without a confirmation prompt.
-            newGoodsList.A(":root > tr:checked").ForEach<Element>(o => o.Destroy());
+            newGoodsList.A(":root > tr:checked").ForEach(o => o.Destroy());
         }
 
         protected virtual void SelectRow(Element list, Element row)

@@ -12,7 +12,7 @@ namespace LorreZo.Control
     /// Batch dialog that swaps combo packs on every order in args.TradeIds; old packs go in the
     /// left list, replacement packs in the right.
     /// </summary>
-    [Htmlayout.Window(View = "sales/trade_check/trade_batch_replace_suite.html", Title = "订单组合装换组合装", Style = Style.WS_POPUP + Style.WS_CAPTION + Style.WS_MINIMIZEBOX, Width = 1024, Height = 768)]
+    [Htmlayout.Window(View = "sales/trade_check/trade_batch_replace_suite.html", Title = "订单组合装换组合装", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_MINIMIZEBOX, Width = 1024, Height = 768)]
     class TradeBatchReplaceSuiteWindow : BaseWindow<TradeReplaceGoodsParams>
     {
         protected Element oldGoodsList;
@@ -42,7 +42,7 @@ namespace LorreZo.Control
         {
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams() { Multiple = true };
 
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == DialogResult.OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 List<GoodsSuiteBriefInfo> suiteInfoList = param.SuiteInfoList;
 
@@ -80,7 +80,7 @@ namespace LorreZo.Control
                 // Rows are keyed by rec_id, which Bind sets from suite_id below, so this lookup
                 // finds rows added earlier.
                 element.Field("num").SetValue(ModelUtils.ToGoodsNum(element.Field("num").DecimalValue + num));
-                element.SetState(STATE.CHECKED);
+                element.SetState(ElementState.STATE_CHECKED);
                 return;
             }
 
@@ -112,7 +112,7 @@ namespace LorreZo.Control
             if (element != null)
             {
                 element.Field("num").SetValue(ModelUtils.ToGoodsNum(element.Field("num").DecimalValue + num));
-                element.SetState(STATE.CHECKED);
+                element.SetState(ElementState.STATE_CHECKED);
                 return;
             }
 
@@ -175,10 +175,10 @@ namespace LorreZo.Control
             {
                 case "btn_delete":
                     // Deletes every checked row, not just the focused one.
-                    newGoodsList.A(":root>tr:checked").ForEach<Element>(o => o.Destroy());
+                    newGoodsList.A(":root>tr:checked").ForEach(o => o.Destroy());
                     break;
                 case "btn_del_old":
-                    oldGoodsList.A(":root>tr:checked").ForEach<Element>(o => o.Destroy());
+                    oldGoodsList.A(":root>tr:checked").ForEach(o => o.Destroy());
                     break;
             }
         }
@@ -193,11 +193,11 @@ namespace LorreZo.Control
             if (goodsInfo == null)
             {
                 Alert("没有找到相应的货品");
-                edtConfirm.SetState(STATE.FOCUS).SetValue(String.Empty);
+                edtConfirm.SetState(ElementState.STATE_FOCUS).SetValue(String.Empty);
                 return;
             }
             AddTradeSuite(goodsInfo.TargetId, 1);
-            edtConfirm.SetState(STATE.FOCUS).SetValue(String.Empty);
+            edtConfirm.SetState(ElementState.STATE_FOCUS).SetValue(String.Empty);
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace LorreZo.Control
 			this.tradeMap = base.args.TradeMap;
 		}
 
-		[Click(false, "#btn_operate", null, ElementState.None, ElementState.None)]
+		[Click("#btn_operate")]
 		private void OnClickOperate()
 		{
 			// The "don't remind again" choice is stored locally before the call, so it is kept
@@ -48,7 +48,7 @@ namespace LorreZo.Control
 			base.EndDialog(1);
 		}
 
-		[Click(false, "#btn_import", null, ElementState.None, ElementState.None)]
+		[Click("#btn_import")]
 		private void OnClickExportFee()
 		{
 			// Exports the source order so it can be kept before cancellation; the dialog stays

@@ -45,7 +45,7 @@ namespace LorreZo.Control
 			base.Q("#edt_oritradeno_main").SetValue(row["tid"].ToString(), true);
 			base.Q("#main_goods_list").DbBind("fenxiao.sales.RawTrade.queryRawOrdersSplitAdapter", new object[] { base.args.TradeId });
 			this.tradeMap = new Dictionary<int, List<Dictionary<string, object>>>();
-			base.Maximize();
+			this.Maximize();
 			this.reloadOldInfo();
 		}
 
@@ -98,7 +98,7 @@ namespace LorreZo.Control
 			base.Q("#old_info [field='left_weight']").SetValue(this.totalWeight.ToAmount(), true);
 		}
 
-		[Click(false, "#btn_generate_new_trade", null, ElementState.None, ElementState.None)]
+		[Click("#btn_generate_new_trade")]
 		private void OnClickGenerateNewTrade()
 		{
 			// Checked first, so no list clearing or validation happens once the cap is reached.
@@ -178,7 +178,7 @@ namespace LorreZo.Control
 				// discounts.
 				values["share_amount"] = (values["share_price"].ToDecimal(new decimal(0)) * splitNum).ToAmount();
 				Element newRow = base.Q(".new_goods_list > tr").Clone().AppendTo(base.Q("#new_goods_list"), true);
-				newRow.Bind(values, "rec_id", null, null);
+				newRow.Bind(values, "rec_id", null, (string[])null);
 				// raw_order_no and sales_order_id are carried as element data because ExecSplit
 				// reads them from there to build tradeMap entries.
 				newRow.SetData("raw_order_no", row.GetData("raw_order_no", string.Empty), true);
@@ -190,7 +190,7 @@ namespace LorreZo.Control
 			base.Q("#old_info [field='left_weight']").SetValue(leftWeight.ToAmount(), true);
 		}
 
-		[Click(false, "#add_flag", null, ElementState.None, ElementState.None)]
+		[Click("#add_flag")]
 		private void OnClickAddflag()
 		{
 			base.DoModal<FlagWindow, COMMON_FLAG>(null, COMMON_FLAG.SALES_TRADE, null);
@@ -201,7 +201,7 @@ namespace LorreZo.Control
 		/// The oldval comparison avoids recalculating when the edit event fires without a real
 		/// value change.
 		/// </summary>
-		[EditValueChanged(false, "[field='split_num']", null, null)]
+		[EditValueChanged("[field='split_num']")]
 		private void OnEditCheckNumChange(Element e)
 		{
 			string oldValue = e.Attr("oldval");
@@ -212,7 +212,7 @@ namespace LorreZo.Control
 			}
 			e.SetAttr("oldval", decimalValue, true);
 			this.RefreshRowColor(e.SelectParent("tr", 0));
-			e.SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+			e.SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
 		}
 
 		/// <summary>
@@ -226,7 +226,7 @@ namespace LorreZo.Control
 			if (goodsNum < splitNum)
 			{
 				base.Q("#error_tip").SetValue("拆分数量不能大于货品数量", true);
-				tr.SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+				tr.SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
 				tr.SetStyleAttr("color", "red", true);
 				return;
 			}
@@ -307,7 +307,7 @@ namespace LorreZo.Control
 			return true;
 		}
 
-		[Click(false, "#btn_save", null, ElementState.None, ElementState.None)]
+		[Click("#btn_save")]
 		private void OnClickSave()
 		{
 			// A pending preview is committed first, so saving without pressing continue still
@@ -365,7 +365,7 @@ namespace LorreZo.Control
 			base.EndDialog(1);
 		}
 
-		[Click(false, "#btn_continue_split", null, ElementState.None, ElementState.None)]
+		[Click("#btn_continue_split")]
 		private void OnClickContinueSplit()
 		{
 			if (!this.ExecSplit(1))

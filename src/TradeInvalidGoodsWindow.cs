@@ -43,7 +43,7 @@ namespace LorreZo.Control
         protected override void OnUnload()
         {
             if (errorWin != null)
-                errorWin.EndDialog(MsgBoxResult.MB_OK);
+                errorWin.EndDialog(IDOK);
         }
 
         #region 搜索
@@ -77,7 +77,7 @@ namespace LorreZo.Control
             }
             var args = new GoodsSpecSelectParams();
             var winResult = DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, args); //弹出window
-            if (winResult == MsgBoxResult.MB_OK)
+            if (winResult == IDOK)
             {
                 if (!this.Confirm("本次关联操作为永久绑定货品关系，确定执行？"))
                     return;
@@ -104,7 +104,7 @@ namespace LorreZo.Control
             var args = new GoodsSuiteSelectParams();
 
             var winResult = DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, args);
-            if (winResult == MsgBoxResult.MB_OK)
+            if (winResult == IDOK)
             {
                 if (!this.Confirm("本次关联操作为永久绑定货品关系，确定执行？"))
                     return;
@@ -138,7 +138,7 @@ namespace LorreZo.Control
             // A single space is passed when there is no picture URL rather than an empty string.
             ImageService.SetElement(Q("picture"), url.Length > 0 ? url : " ");
         }
-        [MouseEvent("#virtual_goods_match")]
+        [MouseEvent("#virtual_goods_match", (uint)MouseEvents.ENTER)]
         private void GodFocusVirtualMatchShop(Element e)
         {
             // The shop list is fetched once on the first mouse event and cached in the tooltip.
@@ -169,7 +169,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = 3000
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == MsgBoxResult.MB_OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 var queryParams = this.usePageParam ? this.ToQueryParam(".flat_bar") : new Dictionary<string, object>();
                 Q("#invalidgoods_list").DbPageBind("sales.RawTrade.queryInvalidGoods", queryParams, param.ColumnData);

@@ -70,7 +70,7 @@ namespace LorreZo.Control
         {
             this.args.MainTradeId = Q("#main_trade").IntegerValue;
             DB.Call("sales.TradeEdit.merge", 0, this.args.MainTradeId, this.args.TradeList.Keys);
-            this.EndDialog(MsgBoxResult.MB_OK);
+            this.EndDialog(IDOK);
         }
 
         [Event(Code = 1, Cmd = 0x8003,
@@ -101,7 +101,7 @@ namespace LorreZo.Control
             if (reportTypeSet > 0) //弹窗校验密码窗口
             {
                 var password = new DecryptSettingParam() { ReportType = reportTypeSet };
-                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, password) == Htmlayout.MsgBoxResult.MB_OK)
+                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, password) == IDOK)
                 {
                     decryptType = (int)password.DecryptType;
                     expireDate = password.ExpireDate;

@@ -1,0 +1,134 @@
+using Xunit;
+
+// The order-check (审核) dialogs of sales/trade_check, first half: the goods an order must contain
+// (包含货品, the campaign and promotion pickers), the batch-expiry tip (提示), the estimated postage
+// calculation (预估邮资计算方式), the postage trial (邮费试算) and the batch-expiry assignment (指定批次有效期).
+public class TcATradeCheckTests
+{
+    const string Specs = "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}, {'rec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝'}],"
+        + "'goods.GoodsSpec.getAdapter [`[5]`]': [{'spec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}],"
+        + "'goods.GoodsSpec.getAdapter': [{'spec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}, {'spec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝'}]";
+    const string Pick = "click #btn_add|check #goods_list > tr[rec_id=5]|check #goods_list > tr[rec_id=6]|dblclick #goods_list > tr[rec_id=6]|click #btn_save";
+
+    static string[] Script(params string[] lines) => string.Join("|", lines).Split('|');
+
+    [Fact]
+    public void ContainedGoodsKeepTheListedSpecsAddNewOnesOnceAndDropTheChecked()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Specs + "}}"), Script("open TradeSelectGoodsNewWindow {'curSpecIds': [5], 'showOnly': false}".Replace('\'', '"'),
+            "click #btn_delete", Pick, "dump #goods_info", "check #goods_info > tr[data-rec_id=5]", "click #btn_delete", "dump #goods_info", "click #btn_save", "quit"));
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.SysSetting.get [\"type_limit_of_spec_included\"]\nCALL goods.GoodsSpec.getAdapter [\"[5]\"]", output);
+        Assert.Contains("ALERT 请选择要删除的记录", output);
+        Assert.Contains("CLOSE GoodsSpecSelectWindow 1\nCALL goods.GoodsSpec.getAdapter [\"[5,6]\"]", output);
+        // S5 was listed already: the pick adds only S6 (both dumps show each row once); the delete drops S5.
+        Assert.Equal(2, HostRunner.Count(output, "tr[data-rec_id=6][data-is_suite=0]\n      td[field=spec_no] \"S6\""));
+        Assert.Equal(1, HostRunner.Count(output, "td[field=spec_no] \"S5\""));
+        Assert.Contains("td[field=is_suite] \"否\"", output);
+        Assert.Contains("CLOSE TradeSelectGoodsNewWindow", output);
+    }
+
+    [Fact]
+    public void PromotionGoodsCountASpecPickedTwice()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Specs + "}}"),
+            Script("open TradeSelectGoodsNumWindow {\"isContain\": false}", Pick, Pick, "dump #goods_info", "quit"));
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.SysSetting.get [\"type_and_num_limit_of_spec_included\"]", output);
+        Assert.DoesNotContain("getAdapterNum", output);
+        Assert.Contains("WINDOW TradeSelectGoodsNumWindow \"不包含货品\"", output);
+        // Each spec picked a second time counts 2 instead of a second row.
+        Assert.Equal(2, HostRunner.Count(output, "[field=num] = 2"));
+    }
+
+    [Fact]
+    public void TheBatchExpiryTipClosesWithItsChoice()
+    {
+        var output = HostRunner.Run("{}", "open NotTipsWindow {}", "check #is_alert_again", "click #btn_operate", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CLOSE NotTipsWindow", output);
+    }
+
+    [Fact]
+    public void PostageCalculationListsTheMethodsOfTheGivenTrades()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'sales.TradeCheck.postageCalcMethod': [{'rec_id': 1, 'trade_no': 'T1', 'logistics_name': '顺丰', 'calc_method': '首重+续重', 'postage': 12}]}}"),
+            "open PostageCalcMethodWindow [7, 8]", "dump #postage_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeCheck.postageCalcMethod [\"[7,8]\"]", output);
+        Assert.Contains("td[field=calc_method] \"首重+续重\"", output);
+    }
+
+    const string Trial = "{'calls': {'sales.TradeCheck.postageTrial': [{'rec_id': 3, 'logistics_name': '顺丰', 'postage': 12, 'is_disabled': 0}, {'rec_id': 4, 'logistics_name': '圆通', 'postage': 6, 'is_disabled': 1}],"
+        + "'sales.TradeCheck.postagePercent': [{'rec_id': 4, 'logistics_name': '圆通', 'percent': '60%', 'is_disabled': 1}, {'rec_id': 5, 'logistics_name': '中通', 'percent': '40%'}]}}";
+
+    [Fact]
+    public void PostageTrialChoosesTheFirstLogisticsAndSearchesWithTheBar()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Trial), "open PostageTrialWindow {\"trade_id\": 9}", "dump #postage_list > tr[rec_id=3]",
+            "set #start_date 2026-01-01", "click #btn_search", "dblclick #postage_list > tr[rec_id=3]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeCheck.postagePercent [\"{\\\"trade_id\\\":9}\"]", output);
+        Assert.Contains("tr[rec_id=3][data-rec_id=3][data-logistics_name=顺丰][data-postage=12][data-is_disabled=0] {checked}", output);
+        // The bar's dates reach the percent list only; the postage list takes the args alone.
+        Assert.Contains("CALL sales.TradeCheck.postagePercent [\"{\\\"start_date\\\":\\\"2026-01-01\\\",\\\"trade_id\\\":9}\"]", output);
+        Assert.Equal(2, HostRunner.Count(output, "CALL sales.TradeCheck.postageTrial [\"{\\\"trade_id\\\":9}\"]"));
+        Assert.Contains("CLOSE PostageTrialWindow", output);
+    }
+
+    [Fact]
+    public void PostageTrialRefusesLogisticsThatDoNotReachOrAreDisabled()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Trial), "open PostageTrialWindow {\"trade_id\": 9}",
+            "check #percent_list > tr[rec_id=5]", "dblclick #percent_list > tr[rec_id=5]", "quit");
+        Assert.Contains("ALERT 物流不到此地址，请选择其他物流", output);
+        var disabled = HostRunner.Run(HostRunner.Json(Trial), "open PostageTrialWindow {\"trade_id\": 9}",
+            "check #percent_list > tr[rec_id=4]", "dblclick #percent_list > tr[rec_id=4]", "quit");
+        Assert.DoesNotContain("ERROR", disabled);
+        Assert.Contains("ALERT 物流已停用，请选择其他物流", disabled);
+        Assert.DoesNotContain("CLOSE PostageTrialWindow", disabled);
+    }
+
+    const string Expire = "{'calls': {'sales.TradeCheck.queryTotalSpecBatchExpire': [{'rec_id': 11, 'spec_id': 5, 'spec_no': 'S5', 'goods_name': '奶粉', 'num': 3, 'batch_no': '', 'expire_date': ''}],"
+        + "'sales.TradeCheck.queryTradeSpecBatchExpire': [{'rec_id': 21, 'spec_id': 5, 'trade_id': 2, 'trade_no': 'T2', 'spec_no': 'S5', 'num': 1, 'batch_no': 'B1', 'expire_date': '2026-12-01'}],"
+        + "'sales.TradeCheck.queryBatchExpireStock': [{'rec_id': 71, 'batch_id': 71, 'batch_no': 'B71', 'expire_date': '2027-01-01', 'stock_num': 9}],"
+        + "'sales.TradeCheck.queryBatchExpireInnerStock': [{'rec_id': 72, 'batch_id': 72, 'batch_no': 'B72', 'expire_date': '2027-02-01'}]}}";
+
+    [Fact]
+    public void BatchExpiryIsAssignedToTheSummedSpecAndSavedForTheTrades()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Expire), "open TradeAddBatchExpireWindow {\"TradeIdList\": [1, 2], \"WarehouseId\": 4}",
+            "check #spec_list > tr[rec_id=11]", "click #spec_list > tr[rec_id=11]", "check #batch_list > tr[rec_id=71]", "click #batch_list > tr[rec_id=71]",
+            "dblclick #batch_list > tr[rec_id=71]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeCheck.queryTotalSpecBatchExpire [\"[1,2]\"]", output);
+        Assert.Contains("CALL sales.TradeCheck.queryBatchExpireStock [4,5]", output);
+        Assert.Contains("CALL sales.TradeCheck.queryBatchExpireOrder [4,5,71,\"2027-01-01\"]", output);
+        Assert.Contains("CALL sales.TradeCheck.setBatchExpireDate [\"[{\\\"batch_no\\\":\\\"B71\\\",\\\"expire_date\\\":\\\"2027-01-01\\\",\\\"spec_id\\\":5,\\\"batch_id\\\":71,\\\"trade_id\\\":0,\\\"rec_id\\\":11}]\",\"[1,2]\"]\nCLOSE TradeAddBatchExpireWindow", output);
+    }
+
+    [Fact]
+    public void BatchExpiryRefusesAnUnchangedSaveAndPerTradeRowsClearTheirBatch()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Expire), "open TradeAddBatchExpireWindow {\"TradeIdList\": [2], \"WarehouseId\": 4}",
+            "click #btn_save", "click #btn_delete", "set #type 1", "check #spec_list > tr[rec_id=21]", "click #btn_delete", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 没有设置批次有效期的货品", output);
+        Assert.Contains("ALERT 选择货品无效，请重新选择!", output);
+        Assert.Contains("CONFIRM 修改统计方式将清空之前选择的批次有效期 -> yes\nCALL sales.TradeCheck.queryTradeSpecBatchExpire [\"[2]\"]", output);
+        Assert.Contains("CONFIRM 删除批次有效期？ -> yes", output);
+        Assert.Contains("CALL sales.TradeCheck.setTradeBatchExpireDate [\"[{\\\"batch_no\\\":\\\"\\\",\\\"expire_date\\\":\\\"\\\",\\\"spec_id\\\":5,\\\"batch_id\\\":0,\\\"trade_id\\\":2,\\\"rec_id\\\":21}]\"]", output);
+    }
+
+    [Fact]
+    public void InnerBatchExpirySearchesTheCheckedSpecWithTheBarAndSavesInner()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Expire), "open TradeAddBatchExpireInnerWindow {\"TradeIdList\": [1], \"WarehouseId\": 4}",
+            "click #btn_search", "check #spec_list > tr[rec_id=11]", "set \".flat_bar [qp=batch_no]\" B7", "click #btn_search",
+            "check #batch_list > tr[rec_id=72]", "dblclick #batch_list > tr[rec_id=72]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 选择货品无效，请重新选择!", output);
+        Assert.Contains("CALL sales.TradeCheck.queryBatchExpireInnerStock [\"{\\\"batch_no\\\":\\\"B7\\\",\\\"warehouse_id\\\":4,\\\"spec_id\\\":5}\"]", output);
+        Assert.Contains("CALL sales.TradeCheck.setBatchExpireDateInner [\"[{\\\"batch_no\\\":\\\"B72\\\",\\\"expire_date\\\":\\\"2027-02-01\\\",\\\"spec_id\\\":5,\\\"batch_id\\\":72,\\\"trade_id\\\":0,\\\"rec_id\\\":11}]\",\"[1]\"]", output);
+    }
+}
