@@ -418,11 +418,12 @@ namespace Host
             if (WebBrowser.Opened(e) != null) { WebBrowser.Opened(e).Document.parentWindow.Type(value); return; }
             Dom.SetValue(e, value);
             MarkKey(e);
-            // An edit in a cell of a list view marks its cell and row [changed] too, as the engine's editable grids do.
+            // An edit in a cell of a list view marks its cell, row and list [changed] too, as the engine's editable grids do.
             var cell = e.Closest("td");
             if (cell != null && cell.ParentElement.LocalName == "tr" && cell.ParentElement.ParentElement.LocalName == "table") {
                 cell.SetAttribute("changed", "");
                 cell.ParentElement.SetAttribute("changed", "");
+                cell.ParentElement.ParentElement.SetAttribute("changed", "");
             }
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
