@@ -133,12 +133,12 @@ namespace LorreZo.Control
             if ("true".Equals(args["decrypt_success_close"]))
             {
                 args["plain_text"] = plainText;
-                EndDialog(DLGRET.OK);
+                EndDialog(IDOK);
             }
             // Reached even after the EndDialog above, so the number dialog still opens in that
             // case.
             int v = DoModal<PddMobileNuberWindow, string>(null, plainText);
-            EndDialog(DLGRET.OK);
+            EndDialog(IDOK);
         }
     }
 
@@ -162,8 +162,8 @@ namespace LorreZo.Control
 
             // An OK from the explanation dialog is passed on so the caller knows decryption
             // succeeded; any other result closes with the default return.
-            if (DoModal<PddDecryptExplainWindow>(null, args) == DLGRET.OK) {
-                EndDialog(DLGRET.OK);
+            if (DoModal<PddDecryptExplainWindow, Dictionary<string, object>>(null, args) == IDOK) {
+                EndDialog(IDOK);
             }
             EndDialog();
         }
@@ -202,9 +202,9 @@ namespace LorreZo.Control
         {
             // An OK from the report dialog is passed up so each window in the chain closes with
             // OK.
-            if (DoModal<PddVirtualReportWindow>(null, args) == DLGRET.OK)
+            if (DoModal<PddVirtualReportWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
-                EndDialog(DLGRET.OK);
+                EndDialog(IDOK);
             }
             EndDialog();
         }
@@ -261,7 +261,7 @@ namespace LorreZo.Control
                 decryptParam["virtual_number"] = virtualNumber;
                 decryptParam["decrypt_success_close"] = "true";
 
-                if (DoModal<PddDecryptTipsWindow>(null, decryptParam) == DLGRET.OK)
+                if (DoModal<PddDecryptTipsWindow, Dictionary<string, object>>(null, decryptParam) == IDOK)
                 {
                     // On success the real number replaces the virtual one and both markers are
                     // removed, so the next click takes the normal path.
@@ -290,7 +290,7 @@ namespace LorreZo.Control
             }
             //调取拼多多查看后台
             //pdd-decode 的值用来判断是不是拼多多
-            int reportType = DB.Call<int>("sales.Decrypt.getDecryptReportInfo", sourceTypeValue, orderId);
+            int reportType = DB.Call("sales.Decrypt.getDecryptReportInfo", sourceTypeValue, orderId).ToInteger();
             int decryptType = 0;
             int expireDate = 0;
 
@@ -301,7 +301,7 @@ namespace LorreZo.Control
                 DecryptSettingParam decryptParam = new DecryptSettingParam();
                 decryptParam.ReportType = reportType;
  
-                if (DoModal<DecryptSettingWindow>(null, decryptParam) == DLGRET.OK)
+                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryptParam) == IDOK)
                 {
                     decryptType = decryptParam.DecryptType;
                     expireDate = decryptParam.ExpireDate;
@@ -338,7 +338,7 @@ namespace LorreZo.Control
             decryptParam2["virtual_number"] = plainText;
             decryptParam2["decrypt_success_close"] = "true";
 
-            if (DoModal<PddDecryptTipsWindow>(null, decryptParam2) == DLGRET.OK)
+            if (DoModal<PddDecryptTipsWindow, Dictionary<string, object>>(null, decryptParam2) == IDOK)
             {
                 e.SetValue(decryptParam2["plain_text"]).RemoveAttr("fuzzy");
                 return false;
@@ -373,9 +373,9 @@ namespace LorreZo.Control
         void OnClick()
         {
 
-            if (DoModal<PddDecryptExplainWindow>(null, args) == DLGRET.OK)
+            if (DoModal<PddDecryptExplainWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
-                EndDialog(DLGRET.OK);
+                EndDialog(IDOK);
             }
             EndDialog();
         }

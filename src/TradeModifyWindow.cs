@@ -45,7 +45,7 @@ namespace LorreZo.Control
             }
             if (args.GoodsModify)//换货特殊权限，可以添加删除审核订单货品
             {
-                this.Q("").RemoveAttr("view");
+                this.Q("#goods_menu").RemoveAttr("view");
                 this.A("#goods_menu>li").ForEach(e => e.RemoveAttr("view"));
                 this.Q("#goods_type").RemoveAttr("view");
                 this.Q("#edit_scanno").RemoveAttr("view");
@@ -53,7 +53,7 @@ namespace LorreZo.Control
             }
             else
             {
-                this.Q("").RemoveAttr("view");
+                this.Q("#goods_menu").RemoveAttr("view");
                 this.Q("#add_goods").SetAttr("view", string.Empty);//审核时可添加货品
                 this.Q("#import_trade_goods").SetAttr("view", string.Empty);//除换货外都可以导入
                 this.Q("#btn_refund").SetAttr("view", string.Empty);//除换货外都可以退款
@@ -120,12 +120,12 @@ namespace LorreZo.Control
         {
             if (remarkPopWindow != null)
             {
-                remarkPopWindow.EndDialog(ID_CANCEL);
+                remarkPopWindow.EndDialog(IDCANCEL);
             }
 
             if (errorWin != null)
             {
-                errorWin.EndDialog(ID_OK);
+                errorWin.EndDialog(IDOK);
                 errorWin = null;
             }
         }
@@ -177,15 +177,15 @@ namespace LorreZo.Control
                     this.Q("#add_goods").SetStyleAttr("display", "none");
                 }
                 //可修改店铺类型
-                this.Q("#sel_shop").SetState(ElementState.NO_STATES, ElementState.STATE_DISABLED);
-                this.Q("#sel_delivery_term").SetState(ElementState.NO_STATES, ElementState.STATE_DISABLED);
+                this.Q("#sel_shop").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                this.Q("#sel_delivery_term").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
                 this.Q("#btn_share_favourable").SetStyleAttr("display", "block");
                 baseinfo.Field("discount").RemoveAttr("readonly");
                 baseinfo.Field("receivable").RemoveAttr("readonly");
                 baseinfo.Field("post_amount").RemoveAttr("readonly");
                 //设置订单类型可修改
-                this.Q("#sel_trade_type").SetState(ElementState.NO_STATES, ElementState.STATE_DISABLED);
-                this.Q("widget[field='trade_type'] > popup > option:checked").SetState(ElementState.NO_STATES, ElementState.STATE_DISABLED);
+                this.Q("#sel_trade_type").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                this.Q("widget[field='trade_type'] > popup > option:checked").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             }
             else//在线订单
             {
@@ -194,8 +194,8 @@ namespace LorreZo.Control
                 this.Q("#btn_share_favourable").SetStyleAttr("display", "none");
                 this.Q("#add_goods").SetStyleAttr("display", "none");
                 //不可修改店铺类型
-                this.Q("#sel_shop").SetState(ElementState.STATE_DISABLED, ElementState.NO_STATES);
-                this.Q("#sel_delivery_term").SetState(ElementState.STATE_DISABLED, ElementState.NO_STATES);
+                this.Q("#sel_shop").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
+                this.Q("#sel_delivery_term").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
 
                 //线上订单只能扫码添加赠品
                 this.Q("#goods_type option[value=1]").SetStyleAttr("display", "none");
@@ -207,30 +207,30 @@ namespace LorreZo.Control
             oldReceiverMobile = receiverMobile;
             if (receiverMobile.Contains("*"))
             {
-                baseinfo.Field("receiver_mobile").SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY, ElementState.NO_STATES, true);
+                baseinfo.Field("receiver_mobile").SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY, ElementState.STATE_NONE, true);
             }
             string receiverTelno = baseinfo.Field("receiver_telno").StringValue;
             oldReceiverTelno = receiverTelno;
             if (receiverTelno.Contains("*"))
             {
-                baseinfo.Field("receiver_telno").SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY, ElementState.NO_STATES, true);
+                baseinfo.Field("receiver_telno").SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY, ElementState.STATE_NONE, true);
             }
             string receiverName = baseinfo.Field("receiver_name").StringValue;
             oldReceiverName = receiverName;
             if (receiverName.Contains("*"))
             {
-                baseinfo.Field("receiver_name").SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY, ElementState.NO_STATES, true);
+                baseinfo.Field("receiver_name").SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY, ElementState.STATE_NONE, true);
             }
             string buyer_nick = baseinfo.Field("buyer_nick").StringValue;//平台订单昵称有可能脱密
             if (buyer_nick.Contains("*"))
             {
-                baseinfo.Field("buyer_nick").SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY, ElementState.NO_STATES, true);
+                baseinfo.Field("buyer_nick").SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY, ElementState.STATE_NONE, true);
             }
             string receiverAddress = baseinfo.Field("receiver_address").StringValue;
             oldReceiverAddress = receiverAddress;
             if (receiverAddress.Contains("*"))
             {
-                baseinfo.Field("receiver_address").SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY, ElementState.NO_STATES, true);
+                baseinfo.Field("receiver_address").SetAttr("fuzzy", true).SetState(ElementState.STATE_READONLY, ElementState.STATE_NONE, true);
                 this.Q("#show_addr").SetAttr("fuzzy", true);
             }
             var orderlist = this.Q("#order_list");
@@ -240,17 +240,17 @@ namespace LorreZo.Control
             {
                 if (tr.GetData("edit", 0) == 1)
                 {
-                    tr.Field("discount_ratio").SetValue(0).SetState(ElementState.STATE_DISABLED, ElementState.NO_STATES, true);
+                    tr.Field("discount_ratio").SetValue(0).SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                 }
 
                 if (platformId != 0)
                 {
                     //在线订单无法修改折扣
-                    tr.Field("discount_ratio").SetState(ElementState.STATE_DISABLED, ElementState.NO_STATES, true);
+                    tr.Field("discount_ratio").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                 }
                 if (tr.GetData("spec_count", 0) < 2 || FxUtils.isFx(platformId))
                 {
-                    tr.Field("spec_id").SetState(ElementState.STATE_DISABLED, ElementState.NO_STATES);//无其余可选规格，锁定规格编号
+                    tr.Field("spec_id").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);//无其余可选规格，锁定规格编号
                 }
                 if (tr.GetData("platform_id", 0) != 0)
                 {
@@ -321,13 +321,13 @@ namespace LorreZo.Control
                 //pdd_decode 0:本地解密 1：调接口解密
                 plainVal = Utils.CallPddGetPlain(infoMap["shop_id"].ToString(), infoMap["tid"].ToString(), infoMap["pwd"].ToString(), infoMap["field"].ToString(), infoMap["account"].ToString(), "0");
             }
-            this.Q("#receiver_address").SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).
+            this.Q("#receiver_address").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).
                SetValue(plainVal, true).RemoveAttr("changed").RemoveAttr("fuzzy");
 
             e.RemoveAttr("fuzzy");
         }
 
-        [Event(Code = (uint)EVENT_GROUPS.HANDLE_MOUSE, Cmd = (uint)MOUSE_EVENTS.MOUSE_UP | (uint)MOUSE_EVENTS.SINKING,
+        [Event(Code = (uint)EventGroups.HANDLE_MOUSE, Cmd = (uint)MouseEvents.UP | (uint)PHASE_MASK.SINKING,
             Target = "#telno,#receiver_name,#buyer_nick")]
         private bool OnShowPlainInfo(Element e, MouseArguments evt)
         {
@@ -359,13 +359,13 @@ namespace LorreZo.Control
             switch (field)
             {
                 case "receiver_mobile":
-                    e.RemoveAttr("filter").SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).SetValue(plainVal, true).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "0~9*");
+                    e.RemoveAttr("filter").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).SetValue(plainVal, true).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "0~9*");
                     break;
                 case "receiver_telno":
-                    e.RemoveAttr("filter").SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).SetValue(plainVal, true).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "-0~9*");
+                    e.RemoveAttr("filter").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).SetValue(plainVal, true).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "-0~9*");
                     break;
                 case "receiver_name":
-                    e.SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).SetValue(plainVal, true).RemoveAttr("changed").RemoveAttr("fuzzy");
+                    e.SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).SetValue(plainVal, true).RemoveAttr("changed").RemoveAttr("fuzzy");
                     break;
                 case "buyer_nick":
                     e.SetValue(plainVal, true).RemoveAttr("fuzzy");
@@ -375,7 +375,7 @@ namespace LorreZo.Control
             return false;
         }
 
-        [Event(Code = (uint)EVENT_GROUPS.HANDLE_MOUSE, Cmd = (uint)MOUSE_EVENTS.MOUSE_UP | (uint)MOUSE_EVENTS.SINKING, Target = "#mobile")]
+        [Event(Code = (uint)EventGroups.HANDLE_MOUSE, Cmd = (uint)MouseEvents.UP | (uint)PHASE_MASK.SINKING, Target = "#mobile")]
         private bool OnShowPhone(Element e, MouseArguments evt)
         {
             if (!evt.IsOnIcon)
@@ -392,7 +392,7 @@ namespace LorreZo.Control
             }
 
             PddViewCheckWindow pddWindow = new PddViewCheckWindow();
-            pddWindow.setPddVirtualFields(e, 0, args.TradeId, "receiver_mobile");
+            pddWindow.setPddVirtualFields(e, 0, args.TradeId, "receiver_mobile", true);
             return false;
         }
 
@@ -404,7 +404,7 @@ namespace LorreZo.Control
             {
                 DecryptSettingParam p = new DecryptSettingParam();
                 p.ReportType = reportType;
-                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, p) == ID_OK)
+                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, p) == IDOK)
                 {
                     decryptType = p.DecryptType;
                     expireDate = p.ExpireDate;
@@ -420,10 +420,10 @@ namespace LorreZo.Control
                 var result = DB.Call("sales.TradeQuery.getAllPlainInfo", args.TradeId, string.Empty, decryptType, expireDate, fxgEventId) as IDictionary<string, object>;
                 Element baseinfo = this.Q("#trade_baseinfo");
                 baseinfo.Field("buyer_nick").SetValue(result["buyer_nick"].ToString(), true).RemoveAttr("fuzzy");
-                baseinfo.Field("receiver_mobile").RemoveAttr("filter").SetValue(result["receiver_mobile"].ToString(), true).SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "0~9*");
-                baseinfo.Field("receiver_telno").RemoveAttr("filter").SetValue(result["receiver_telno"].ToString(), true).SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "-0~9*");
-                baseinfo.Field("receiver_name").SetValue(result["receiver_name"].ToString(), true).SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
-                baseinfo.Field("receiver_address").SetValue(result["receiver_address"].ToString(), true).SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
+                baseinfo.Field("receiver_mobile").RemoveAttr("filter").SetValue(result["receiver_mobile"].ToString(), true).SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "0~9*");
+                baseinfo.Field("receiver_telno").RemoveAttr("filter").SetValue(result["receiver_telno"].ToString(), true).SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy").SetAttr("filter", "-0~9*");
+                baseinfo.Field("receiver_name").SetValue(result["receiver_name"].ToString(), true).SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
+                baseinfo.Field("receiver_address").SetValue(result["receiver_address"].ToString(), true).SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
                 this.Q("#phone_tips").SetStyleAttr("display", "block");
                 this.Q("#mobile").SetStyleAttr("width", "52%");
             }
@@ -431,10 +431,10 @@ namespace LorreZo.Control
             {
                 Element baseinfo = this.Q("#trade_baseinfo");
                 baseinfo.Field("buyer_nick").RemoveAttr("fuzzy");
-                baseinfo.Field("receiver_mobile").SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
-                baseinfo.Field("receiver_telno").SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
-                baseinfo.Field("receiver_name").SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
-                baseinfo.Field("receiver_address").SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
+                baseinfo.Field("receiver_mobile").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
+                baseinfo.Field("receiver_telno").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
+                baseinfo.Field("receiver_name").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
+                baseinfo.Field("receiver_address").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true).RemoveAttr("changed").RemoveAttr("fuzzy");
                 Alert(ex.Message);
             }
         }
@@ -466,13 +466,13 @@ namespace LorreZo.Control
             int invoiceType = this.Q("[field=invoice_type]").IntegerValue;
             if (invoiceType == 0)//不开发票
             {
-                this.Q("[field=invoice_title]").SetState(ElementState.STATE_READONLY, ElementState.NO_STATES);
-                this.Q("[field=invoice_content]").SetState(ElementState.STATE_READONLY, ElementState.NO_STATES);
+                this.Q("[field=invoice_title]").SetState(ElementState.STATE_READONLY, ElementState.STATE_NONE);
+                this.Q("[field=invoice_content]").SetState(ElementState.STATE_READONLY, ElementState.STATE_NONE);
             }
             else//开发票
             {
-                this.Q("[field=invoice_title]").SetState(ElementState.NO_STATES, ElementState.STATE_READONLY);
-                this.Q("[field=invoice_content]").SetState(ElementState.NO_STATES, ElementState.STATE_READONLY);
+                this.Q("[field=invoice_title]").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY);
+                this.Q("[field=invoice_content]").SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY);
             }
         }
         private void OnDistrictChanged()
@@ -507,7 +507,7 @@ namespace LorreZo.Control
 
             InsaleRefundParams p = new InsaleRefundParams();
             p.orderList = orderList;
-            if (this.DoModal<InsaleRefundWindow, InsaleRefundParams>(null, p) == ID_OK)
+            if (this.DoModal<InsaleRefundWindow, InsaleRefundParams>(null, p) == IDOK)
             {
                 LoadTrade(args.TradeId);
             }
@@ -535,7 +535,7 @@ namespace LorreZo.Control
             InsaleRefundParams p = new InsaleRefundParams();
             p.orderList = orders;
             p.Restore = true;
-            if (this.DoModal<InsaleRefundWindow, InsaleRefundParams>(null, p) == ID_OK)
+            if (this.DoModal<InsaleRefundWindow, InsaleRefundParams>(null, p) == IDOK)
             {
                 LoadTrade(args.TradeId);
             }
@@ -599,7 +599,7 @@ namespace LorreZo.Control
                 BuyerMessage = tradeInfo.Field("buyer_message").StringValue,
                 VersionId = tradeInfo.GetData("version_id", 0)
             };
-            if (this.DoModal<TradeSingleReplaceGoodsWindow, TradeReplaceGoodsParams>(null, p) == ID_OK)
+            if (this.DoModal<TradeSingleReplaceGoodsWindow, TradeReplaceGoodsParams>(null, p) == IDOK)
             {
                 LoadTrade(args.TradeId);
             }
@@ -658,7 +658,7 @@ namespace LorreZo.Control
                 OrderIds = orders,
                 HeaderType = 2
             };
-            if (this.DoModal<TradeSingleReplaceGoodsWindow, TradeReplaceGoodsParams>(null, p) == ID_OK)
+            if (this.DoModal<TradeSingleReplaceGoodsWindow, TradeReplaceGoodsParams>(null, p) == IDOK)
             {
                 LoadTrade(args.TradeId);
             }
@@ -702,7 +702,7 @@ namespace LorreZo.Control
                 VersionId = tradeInfo.GetData("version_id", 0),
                 OrderIds = o_ids
             };
-            if (this.DoModal<TradeReplaceGoodsMoreWindow, TradeReplaceParams>(null, p) == ID_OK)
+            if (this.DoModal<TradeReplaceGoodsMoreWindow, TradeReplaceParams>(null, p) == IDOK)
             {
                 LoadTrade(args.TradeId);
             }
@@ -778,7 +778,7 @@ namespace LorreZo.Control
                 OrderIds = orders,
                 TradeId = args.TradeId
             };
-            if (this.DoModal<TradeReplaceSuiteChgSuiteWindow, TradeReplaceParams>(null, p) == ID_OK)
+            if (this.DoModal<TradeReplaceSuiteChgSuiteWindow, TradeReplaceParams>(null, p) == IDOK)
             {
                 LoadTrade(args.TradeId);
             }
@@ -802,7 +802,7 @@ namespace LorreZo.Control
             p.WithNumber = true;
             p.LockWarehouse = true;
 
-            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, p) == ID_OK)
+            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, p) == IDOK)
             {
                 for (int i = 0; i < p.SpecIds.Count; i++)
                 {
@@ -817,7 +817,7 @@ namespace LorreZo.Control
         {
             GoodsSuiteSelectParams p = new GoodsSuiteSelectParams();
             p.Multiple = true;
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p) == ID_OK)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p) == IDOK)
             {
                 for (int i = 0; i < p.SuiteInfoList.Count; i++)
                 {
@@ -841,7 +841,7 @@ namespace LorreZo.Control
             p.WarehouseId = oldWareId;
             p.WithNumber = true;
             p.LockWarehouse = true;
-            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, p) == ID_OK)
+            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, p) == IDOK)
             {
                 for (int i = 0; i < p.SpecIds.Count; i++)
                 {
@@ -856,7 +856,7 @@ namespace LorreZo.Control
         {
             GoodsSuiteSelectParams p = new GoodsSuiteSelectParams();
             p.Multiple = false;
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p) == ID_OK)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p) == IDOK)
             {
                 AddTradeGoods(p.SuiteInfo.SuiteId, 1, true, false, 0, null, null);
                 CalcTradeTotal();//统计金额
@@ -991,7 +991,7 @@ namespace LorreZo.Control
         [MouseDown("#order_list td[edit]")]
         void OnBlanceValue(Element e, MouseArguments evt)
         {
-            if (evt.ButtonState != (int)ButtonState.PROP_MOUSE_BUTTON)
+            if (evt.ButtonState != (int)MouseButtons.PROP_MOUSE_BUTTON)
             {
                 return;
             }
@@ -1330,7 +1330,7 @@ namespace LorreZo.Control
                 decimal totalWeight = weight / num_old * num_new;
                 existTr.Field("weight").SetValue(ModelUtils.ToAmount(totalWeight.ToString()));
 
-                existTr.SetState(ElementState.STATE_CHECKED, ElementState.NO_STATES);
+                existTr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE);
                 orderlist.SetAttr("changed", string.Empty);
                 return;
             }
@@ -1399,7 +1399,7 @@ namespace LorreZo.Control
             if (goods == null)
             {
                 Alert("该类型的此编码不存在");
-                this.Q("#edit_scanno").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, ElementState.NO_STATES);
+                this.Q("#edit_scanno").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
                 return;
             }
 
@@ -1408,7 +1408,7 @@ namespace LorreZo.Control
 
             AddTradeGoods(goodsId, 1, isSuite, goodsType == 3 || goodsType == 4, 0, null, null);
             CalcTradeTotal();
-            this.Q("#edit_scanno").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, ElementState.NO_STATES);
+            this.Q("#edit_scanno").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
         }
 
         [Command("#mnu_lackgoods_case")]
@@ -1439,7 +1439,7 @@ namespace LorreZo.Control
                 + orderlist.Field("num").Value  + "价格:"
                 + orderlist.Field("share_price").Value + " 总价："
                 + orderlist.Field("share_amount").Value;
-            if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, p) != ID_OK)
+            if (this.DoModal(className: "NewServiceCaseWindow", initParams: p) != IDOK)
             {
                 return;
             }
@@ -1617,7 +1617,7 @@ namespace LorreZo.Control
                 DB.Call("sales.TradeEdit.update", args.TradeId, version_id, modifyInfo, goodsList, isAddCheck);
                 if (button != null)
                 {
-                    EndDialog(ID_OK);
+                    EndDialog(IDOK);
                 }
                 else
                 {
@@ -1661,11 +1661,11 @@ namespace LorreZo.Control
         {
             if (el.GetLocation(ElementAreas.VIEW_RELATIVE).Right - evt.X < 28)
             {
-                evt.CursorType = (int)CURSOR_TYPE.CURSOR_HAND;
+                evt.CursorType = (int)CursorType.HAND;
             }
             else
             {
-                evt.CursorType = (int)CURSOR_TYPE.CURSOR_IBEAM;
+                evt.CursorType = (int)CursorType.IBEAM;
             }
             return true;
         }
@@ -1799,10 +1799,10 @@ namespace LorreZo.Control
             if (parsed_info["mobile"] != null && parsed_info["mobile"].ToString() != string.Empty)
             {
                 this.Q("[field='receiver_mobile']").SetValue(parsed_info["mobile"]).RemoveAttr("fuzzy")
-                    .SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true)
+                    .SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true)
                     .SetAttr("changed", true);
                 this.Q("[field='receiver_telno']").SetValue(parsed_info["telno"]).RemoveAttr("fuzzy")
-                    .SetState(ElementState.NO_STATES, ElementState.STATE_READONLY, true)
+                    .SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true)
                     .SetAttr("changed", true);
             }
             this.Q("[field='receiver_zip']").SetValue(parsed_info["zip"]);

@@ -121,7 +121,7 @@ namespace LorreZo.Control
         void OnAddSpec(Element e)
         {
             OmsGoodsSpecSelectParams selParam = new OmsGoodsSpecSelectParams { Multiple = true, WarehouseId = 0, WithNumber = true, LockWarehouse = false};            
-            if (DoModal<OmsGoodsSpecSelectWindow>(selParam) == Htmlayout.DLGSTATE.DIALOG_OK)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, selParam) == IDOK)
             {
                 var specIds = selParam.SpecIds;
                 var numbers = selParam.Numbers;
@@ -312,7 +312,7 @@ namespace LorreZo.Control
         protected void OnAddSuite(Element e)
         {
             GoodsSuiteSelectParams selParam = new GoodsSuiteSelectParams { Multiple = true };
-            if (DoModal<GoodsSuiteSelectWindow>(selParam) == Htmlayout.DLGSTATE.DIALOG_OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, selParam) == IDOK)
             {
                 var suiteList = selParam.SuiteInfoList;
                 for (int i = 0; i < suiteList.Count; i++)
@@ -441,7 +441,7 @@ namespace LorreZo.Control
 
             DB.Call("sales.TradeEdit.replaceMoreGoods", this.args.TradeId, this.args.VersionId, this.args.OrderIds, toGoodsList);
             Alert("保存成功");
-            EndDialog(Htmlayout.DLGSTATE.DIALOG_OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace LorreZo.Control
         public int VersionId;
     }
 
-    [Htmlayout.Window(View = "sales/trade_check/trade_replace_suite_chg_suite.html", Title = "订单组合装换组合装", Style = Style.WS_POPUP + Style.WS_CAPTION + Style.WS_MINIMIZEBOX, Width = 1024, Height = 768)]
+    [Htmlayout.Window(View = "sales/trade_check/trade_replace_suite_chg_suite.html", Title = "订单组合装换组合装", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_MINIMIZEBOX, Width = 1024, Height = 768)]
     class TradeReplaceSuiteChgSuiteWindow : BaseWindow<TradeReplaceParams>
     {
         protected override void OnLoad()
@@ -26,7 +26,7 @@ namespace LorreZo.Control
             // The old side is filled from the chosen order lines and is not edited in this dialog.
             Q("#old_goods_list").DbBind("sales.TradeEdit.getOrderDetails", args.OrderIds);
 
-            Q("#edt_confirm").SetState(STATE.FOCUS);
+            Q("#edt_confirm").SetState(ElementState.STATE_FOCUS);
         }
         [Htmlayout.Click("[import_code=import_goods1] button")]
         void OnImportData(Element btn)
@@ -54,7 +54,7 @@ namespace LorreZo.Control
             if (goodsInfo == null)
             {
                 Alert("没有找到相应的货品");
-                Q("#edt_confirm").SetState(STATE.FOCUS);
+                Q("#edt_confirm").SetState(ElementState.STATE_FOCUS);
                 return;
             }
             if (goodsInfo.IsSuite)
@@ -65,7 +65,7 @@ namespace LorreZo.Control
             {
                 Alert("添加的货品必须是组合装！"); 
             }
-            Q("#edt_confirm").SetState(STATE.FOCUS);
+            Q("#edt_confirm").SetState(ElementState.STATE_FOCUS);
         }
 
         [Htmlayout.Click("#btn_add_suite")]
@@ -73,7 +73,7 @@ namespace LorreZo.Control
         {
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
 
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == DialogResult.OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 AddTradeSuite(param.SuiteInfo.SuiteId, 1);
                
@@ -92,7 +92,7 @@ namespace LorreZo.Control
                 decimal suiteNum = tr.Field("num2").DecimalValue;
                 decimal selectNum = selNum.ToDecimal(0);
                 tr.Field("num2").SetValue((suiteNum + selectNum).ToGoodsTrimNum());
-                tr.SetState(STATE.CHECKED);
+                tr.SetState(ElementState.STATE_CHECKED);
                 return;
             }
             Element e = Q(".new_goods > tr").Clone().AppendTo(Q("#new_goods_list"));

@@ -77,7 +77,7 @@ namespace LorreZo.Control
         {
             // Only a plain D key opens the spec picker; with any modifier held, the key passes on
             // to other handlers.
-            if (evt.KeyCode != (uint)KeyCodes.VK_D || evt.AltState != 0)
+            if (evt.KeyCode != (uint)KeyCode.VK_D || evt.AltState != 0)
                 return false;
 
             var tr = oldGoodsList.Q("tr:current");
@@ -148,13 +148,13 @@ namespace LorreZo.Control
         [Htmlayout.KeyDown("#spec_list")]
         bool OnSelectSpecKeyDown(Element el, Htmlayout.KeyArguments evt)
         {
-            if (evt.KeyCode == (uint)KeyCodes.VK_D && evt.AltState == 0)
+            if (evt.KeyCode == (uint)KeyCode.VK_D && evt.AltState == 0)
             {
                 specListContainer.SetStyleAttr("display", "none");
                 oldGoodsList.SetState(ElementState.STATE_FOCUS, ElementState.STATE_DISABLED);
                 return true;
             }
-            else if (evt.KeyCode == (uint)KeyCodes.VK_RETURN && evt.AltState == 0)
+            else if (evt.KeyCode == (uint)KeyCode.VK_RETURN && evt.AltState == 0)
             {
                 ConfirmSpec();
                 return true;
@@ -185,12 +185,12 @@ namespace LorreZo.Control
                 return false;
 
             // AltState 4 is taken here as Ctrl, giving Ctrl+Enter as the save shortcut.
-            if (evt.KeyCode == (uint)KeyCodes.VK_RETURN && evt.AltState == 4)
+            if (evt.KeyCode == (uint)KeyCode.VK_RETURN && evt.AltState == 4)
             {//Ctrl + Enter保存
                 OnSave();
                 return true;
             }
-            else if (evt.KeyCode == (uint)KeyCodes.VK_ESCAPE && evt.AltState == 0)
+            else if (evt.KeyCode == (uint)KeyCode.VK_ESCAPE && evt.AltState == 0)
             {//按ESC键统一关闭窗口
                 // Esc closes the spec picker first and only ends the dialog, with result 2, when
                 // no picker is open.
@@ -200,7 +200,7 @@ namespace LorreZo.Control
                 }
                 return true;
             }
-            else if (evt.KeyCode == (uint)KeyCodes.VK_D && evt.AltState == 0 && HideSpecList())
+            else if (evt.KeyCode == (uint)KeyCode.VK_D && evt.AltState == 0 && HideSpecList())
             {
                 return true;
             }

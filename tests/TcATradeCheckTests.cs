@@ -131,4 +131,28 @@ public class TcATradeCheckTests
         Assert.Contains("CALL sales.TradeCheck.queryBatchExpireInnerStock [\"{\\\"batch_no\\\":\\\"B7\\\",\\\"warehouse_id\\\":4,\\\"spec_id\\\":5}\"]", output);
         Assert.Contains("CALL sales.TradeCheck.setBatchExpireDateInner [\"[{\\\"batch_no\\\":\\\"B72\\\",\\\"expire_date\\\":\\\"2027-02-01\\\",\\\"spec_id\\\":5,\\\"batch_id\\\":72,\\\"trade_id\\\":0,\\\"rec_id\\\":11}]\",\"[1]\"]", output);
     }
+
+    const string Trade = "{'calls': {'setting.EmployeeRights.hasRight': {'json_value': 'true'}, 'setting.Logistics.salesList': [{'id': 5, 'name': '顺丰'}],"
+        + "'setting.Shop.mine': [{'id': 2, 'name': '天猫店'}], 'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'goods.GoodsSpec.getSpecsOfGoods': [{'id': 5, 'name': '红'}, {'id': 6, 'name': '蓝'}],"
+        + "'sales.TradeQuery.get': {'trade_id': 9, 'trade_no': 'JY9', 'trade_type': 1, 'logistics_no': '', 'platform_id': 0, 'version_id': 3, 'warehouse_id': 1, 'shop_id': 2, 'logistics_id': 5, 'delivery_term': 1,"
+        + " 'customer_id': 8, 'receiver_name': '张三', 'receiver_mobile': '13800000000', 'receiver_telno': '', 'receiver_address': '西湖区1号', 'province': '浙江', 'city': '杭州', 'district': '西湖',"
+        + " 'buyer_nick': 'zs', 'cs_remark': '老客户', 'shop_platform_id': 0, 'shop_sub_platform_id': 0, 'oaid_md5': '', 'discount': 0, 'post_amount': 8, 'receivable': 108, 'goods_amount': 100, 'invoice_type': 0},"
+        + "'sales.TradeQuery.queryOrdersModifyAdapter': [{'rec_id': 31, 'spec_id': 5, 'goods_id': 2, 'spec_no': 'S5', 'goods_name': '衬衫', 'num': 2, 'price': 50, 'order_price': 50, 'share_price': 50,"
+        + " 'share_amount': 100, 'discount': 0, 'discount_ratio': 1, 'edit': 1, 'spec_count': 2, 'platform_id': 0, 'tax_rate': 0, 'is_suite': 0}]}}";
+
+    [Fact]
+    public void AnOfflineTradeIsEditedWithItsGoodsAndTotalsAndSaved()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Trade), "open TradeModifyWindow {\"TradeId\": 9, \"TradeType\": 2}",
+            "set \"#order_list > tr[rec_id=31] > td[field=num]\" 3", "dump #trade_baseinfo [field=receivable]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeQuery.get [9]", output);
+        Assert.Contains("CALL sales.TradeQuery.queryOrdersModifyAdapter [9]", output);
+        // Three at 50 make 150 of goods, with the postage of 8.
+        Assert.Contains("input[type=decimal]#receivable[field=receivable] = 158", output);
+        Assert.Contains("CALL sales.TradeQuery.checkIsCpsTradeWhenModify [\"[9]\"]\nCALL sales.TradeEdit.update [9,3,\"{\\\"trade_no\\\":\\\"JY9\\\",\\\"shop_id\\\":2,", output);
+        Assert.Contains("\\\"goods_amount\\\":150,", output);
+        Assert.Contains("\"[{\\\"rec_id\\\":31,\\\"to_spec_id\\\":5,\\\"new_target_type\\\":1,\\\"new_target_id\\\":5,\\\"num\\\":3.0,\\\"amount\\\":150.0,", output);
+        Assert.Contains("CLOSE TradeModifyWindow", output);
+    }
 }

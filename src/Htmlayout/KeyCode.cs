@@ -3,8 +3,11 @@ namespace Htmlayout
     /// <summary>Windows virtual key codes that key handlers compare a key event's KeyCode with.</summary>
     public enum KeyCode : uint
     {
+        VK_RETURN = 0x0D,
+        VK_ESCAPE = 0x1B,
         VK_DELETE = 0x2E,
         VK_C = 0x43,
+        VK_D = 0x44,
         VK_K = 0x4B,
         VK_S = 0x53,
     }
