@@ -1,6 +1,6 @@
 namespace Htmlayout
 {
-    /// <summary>Style attribute names that screens set on elements.</summary>
+    /// <summary>Style and element attribute names that screens set on elements.</summary>
     public static class Attributes
     {
         public static class Style
@@ -8,11 +8,16 @@ namespace Htmlayout
             public const string DISPLAY = "display";
             public const string COLOR = "color";
         }
+
+        public const string CHANGED = "changed";
+        public const string EDIT = "edit";
     }
 
     /// <summary>Element selectors that screens look up inside an element.</summary>
     public static class Elements
     {
         public const string EDIT = "input";
+        public const string ATTACH = "attach";
+        public const string IMPORT = "import";
     }
 }
