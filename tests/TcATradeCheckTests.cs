@@ -2,7 +2,9 @@ using Xunit;
 
 // The order-check (审核) dialogs of sales/trade_check, first half: the goods an order must contain
 // (包含货品, the campaign and promotion pickers), the batch-expiry tip (提示), the estimated postage
-// calculation (预估邮资计算方式), the postage trial (邮费试算) and the batch-expiry assignment (指定批次有效期).
+// calculation (预估邮资计算方式), the postage trial (邮费试算), the batch-expiry assignment (指定批次有效期),
+// the batch numbers (指定批次), adding goods to orders (添加货品), order labels (编辑订单标签) and the
+// order editor (修改订单); the split and batch-change option dialogs' refusals.
 public class TcATradeCheckTests
 {
     const string Specs = "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}, {'rec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝'}],"
@@ -154,5 +156,61 @@ public class TcATradeCheckTests
         Assert.Contains("\\\"goods_amount\\\":150,", output);
         Assert.Contains("\"[{\\\"rec_id\\\":31,\\\"to_spec_id\\\":5,\\\"new_target_type\\\":1,\\\"new_target_id\\\":5,\\\"num\\\":3.0,\\\"amount\\\":150.0,", output);
         Assert.Contains("CLOSE TradeModifyWindow", output);
+    }
+
+    const string Batches = "{'calls': {'sales.TradeCheck.queryTotalSpec': [{'rec_id': 1, 'spec_id': 5, 'spec_no': 'S5', 'goods_name': '奶粉', 'num': 3, 'batch_no': ''}],"
+        + "'sales.TradeCheck.queryStockByWms': [{'rec_id': 8, 'item_code': 'S5', 'batch_code': 'P8', 'stock_num': 20}],"
+        + "'sales.TradeCheck.setBatchNo': [{'order_id': 3, 'order_no': 'JY3', 'error': '库存不足'}],"
+        + "'sales.TradeEdit.getSpecForSales': {'spec_id': 5, 'spec_no': 'S5', 'goods_name': '奶粉', 'price': 20, 'order_price': 20, 'num': 1},"
+        + "'sales.TradeEdit.batchInsertTradeOrder': [{'order_id': 4, 'order_no': 'JY4', 'error': '已审核'}],"
+        + "'setting.CustomAttr.getTradeLabel': [{'id': 1, 'name': '加急'}, {'id': 2, 'name': 'VIP'}]}}";
+
+    [Fact]
+    public void BatchNumbersComeFromTheWarehouseBatchOfTheSameCodeAndFailuresAreListed()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Batches), "open TradeAddBatchNoWindow [3, 4]", "click #btn_save",
+            "check #spec_list > tr[rec_id=1]", "click #spec_list > tr[rec_id=1]", "dump #batch_list > tr[rec_id=8]", "dblclick #batch_list > tr[rec_id=8]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeCheck.queryTotalSpec [\"[3,4]\"]\nCALL sales.TradeCheck.queryStockByWms [\"[3,4]\"]", output);
+        Assert.Contains("ALERT 没有设置批次的货品", output);
+        // Clicking the spec checks the warehouse batch of its code.
+        Assert.Contains("tr[rec_id=8][data-rec_id=8][data-item_code=S5][data-batch_code=P8][data-stock_num=20] {checked}", output);
+        Assert.Contains("CALL sales.TradeCheck.setBatchNo [\"[{\\\"batch_no\\\":\\\"P8\\\",\\\"spec_id\\\":5}]\",\"[3,4]\"]\nOPEN ErrorListWindow", output);
+        Assert.DoesNotContain("CLOSE TradeAddBatchNoWindow", output);
+    }
+
+    [Fact]
+    public void GoodsAddedToOrdersNeedANumberAndFailedOrdersCanBeForced()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Batches), "open TradeAddOrDelGoodsWindow {\"targetId\": 5, \"tradeIds\": [3, 4], \"isGift\": true}",
+            "set \"#goods_info [field=num]\" 0", "click #btn_save", "set \"#goods_info [field=num]\" 2", "set \"#goods_info [field=order_price]\" 15", "click #btn_save",
+            "check #error_list > tr[rec_id=4]", "click #btn_force_insert", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeEdit.getSpecForSales [5,1,1,0]", output);
+        Assert.Contains("ALERT 商品数量必须大于0", output);
+        // Two at the order price of 15 share 30.
+        Assert.Contains("CALL sales.TradeEdit.batchInsertTradeOrder [\"[3,4]\",\"[{\\\"num\\\":\\\"2\\\",\\\"remark\\\":\\\"\\\",\\\"new_target_id\\\":5,\\\"is_gift\\\":true,\\\"new_target_type\\\":1,\\\"amount\\\":\\\"30\\\"}]\",0]", output);
+        Assert.Contains("CONFIRM 确定强制添加货品/赠品吗？ -> yes\nCALL sales.TradeEdit.batchInsertTradeOrder [\"[4]\",", output);
+        Assert.Contains("\"amount\\\":\\\"30\\\"}]\",1]", output);
+    }
+
+    [Fact]
+    public void OrderLabelsAreAddedOrRemovedOnlyWhenChosen()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Batches), "open TradeEditLabelCustomWindow {\"TradeIds\": [3, 4]}", "click #btn_save",
+            "set #labels 2", "click #labels option[value=1]", "set #is_delete 1", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 未选中任何标签", output);
+        Assert.Contains("CALL sales.TradeEdit.batchEditTradeLabel [\"[3,4]\",\"[1,2]\",1]\nCLOSE TradeEditLabelCustomWindow", output);
+    }
+
+    [Fact]
+    public void SplitAndBatchChangeOptionsRefuseAnEmptyChoice()
+    {
+        var output = HostRunner.Run("{}", "open TradeLabelSplitWindow {}", "click #btn_save", "open TradeBatchOperateWindow {}", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择要拆分的标签", output);
+        Assert.Contains("ALERT 请选择修改项", output);
+        Assert.DoesNotContain("CLOSE", output);
     }
 }
