@@ -4,7 +4,7 @@ using Xunit;
 // (包含货品, the campaign and promotion pickers), the batch-expiry tip (提示), the estimated postage
 // calculation (预估邮资计算方式), the postage trial (邮费试算), the batch-expiry assignment (指定批次有效期),
 // the batch numbers (指定批次), adding goods to orders (添加货品), order labels (编辑订单标签) and the
-// order editor (修改订单); the split and batch-change option dialogs' refusals.
+// order editor (修改订单), invalid goods (无效货品); the split and batch-change option dialogs' refusals.
 public class TcATradeCheckTests
 {
     const string Specs = "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}, {'rec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝'}],"
@@ -212,5 +212,23 @@ public class TcATradeCheckTests
         Assert.Contains("ALERT 请选择要拆分的标签", output);
         Assert.Contains("ALERT 请选择修改项", output);
         Assert.DoesNotContain("CLOSE", output);
+    }
+
+    [Fact]
+    public void InvalidGoodsAreSearchedShownWithTheirTradesAndMatchedToASpec()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'sales.RawTrade.queryInvalidGoods': [{'rec_id': 41, 'goods_id': 'g41', 'spec_id': 's41', 'goods_no': 'X1', 'goods_name': '外套', 'pic_url': ''}],"
+            + "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}]}}"),
+            "open TradeInvalidGoodsWindow", "set \".flat_bar [qp=goods_name]\" 外", "click #btn_search", "click #mnu_match_spec",
+            "check #invalidgoods_list > tr[rec_id=41]", "click #invalidgoods_list > tr[rec_id=41]", "click #mnu_match_spec", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]",
+            "dump #invalidgoods_list > tr[rec_id=41]", "click #btn_submit", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.RawTrade.queryInvalidGoods [\"{\\\"goods_name\\\":\\\"\\\\u5916\\\"}\",null]", output);
+        Assert.Contains("ALERT 请选择要关联的无效货品！", output);
+        Assert.Contains("CALL sales.RawTrade.getRawTradeByInvalidGoods [\"g41\",\"s41\"]", output);
+        Assert.Contains("CONFIRM 本次关联操作为永久绑定货品关系，确定执行？ -> yes\nCALL goods.ApiGoods.manualMatch [1,5,\"[41]\"]", output);
+        // The matched row is hidden rather than reloaded.
+        Assert.Contains("[data-pic_url][hidden] {current,checked}", output);
+        Assert.Contains("CALL sales.RawTrade.deliverAll []\nALERT 递交任务已提交,请稍后查看", output);
     }
 }
