@@ -4,7 +4,7 @@ using Xunit;
 // (包含货品, the campaign and promotion pickers), the batch-expiry tip (提示), the estimated postage
 // calculation (预估邮资计算方式), the postage trial (邮费试算), the batch-expiry assignment (指定批次有效期),
 // the batch numbers (指定批次), adding goods to orders (添加货品), order labels (编辑订单标签) and the
-// order editor (修改订单), invalid goods (无效货品); the split and batch-change option dialogs' refusals.
+// order editor (修改订单), invalid goods (无效货品), the batch swap to one spec (订单批量换一种); the split and batch-change option dialogs' refusals.
 public class TcATradeCheckTests
 {
     const string Specs = "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}, {'rec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝'}],"
@@ -230,5 +230,21 @@ public class TcATradeCheckTests
         // The matched row is hidden rather than reloaded.
         Assert.Contains("[data-pic_url][hidden] {current,checked}", output);
         Assert.Contains("CALL sales.RawTrade.deliverAll []\nALERT 递交任务已提交,请稍后查看", output);
+    }
+
+    [Fact]
+    public void TradesAreSwappedToOneScannedSpecButNeverToASuiteOrTwoSpecs()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.GoodsSpec.get': {'spec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'},"
+            + "'goods.Barcode.scan [`B5`]': [{'target_id': 5, 'type': 1, 'target_num': 1, 'sn_type': 0}], 'goods.Barcode.scan [`TZ`]': [{'target_id': 8, 'type': 2, 'target_num': 1, 'sn_type': 0}]}}"),
+            "open TradeBatchReplacOneSpecWindow {\"TradeIds\": [3, 4], \"WarehouseId\": 1, \"BatchReplceAllGoodsToOneSpec\": true}", "click #btn_save",
+            "set #edt_confirm TZ", "click #btn_confirm", "set #edt_confirm B5", "click #btn_confirm", "set #edt_confirm B5", "click #btn_confirm", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 更换货品不能为空", output);
+        Assert.Contains("CALL goods.Barcode.scan [\"TZ\"]\nALERT 不支持换组合装", output);
+        Assert.Contains("CALL goods.GoodsSpec.get [5]", output);
+        Assert.Contains("ALERT 只能选一个货品", output);
+        // The whole-order swap takes its own call.
+        Assert.Contains("CALL sales.TradeEdit.batchReplaceAllGoodsToOneSpec [\"[3,4]\",5]\nCLOSE TradeBatchReplacOneSpecWindow", output);
     }
 }
