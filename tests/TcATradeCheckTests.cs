@@ -4,7 +4,7 @@ using Xunit;
 // (包含货品, the campaign and promotion pickers), the batch-expiry tip (提示), the estimated postage
 // calculation (预估邮资计算方式), the postage trial (邮费试算), the batch-expiry assignment (指定批次有效期),
 // the batch numbers (指定批次), adding goods to orders (添加货品), order labels (编辑订单标签) and the
-// order editor (修改订单), invalid goods (无效货品), the batch swap to one spec (订单批量换一种); the split and batch-change option dialogs' refusals.
+// order editor (修改订单), invalid goods (无效货品), the batch swap to one spec (订单批量换一种) and of suites (订单组合装换组合装); the split and batch-change option dialogs' refusals.
 public class TcATradeCheckTests
 {
     const string Specs = "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}, {'rec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝'}],"
@@ -246,5 +246,24 @@ public class TcATradeCheckTests
         Assert.Contains("ALERT 只能选一个货品", output);
         // The whole-order swap takes its own call.
         Assert.Contains("CALL sales.TradeEdit.batchReplaceAllGoodsToOneSpec [\"[3,4]\",5]\nCLOSE TradeBatchReplacOneSpecWindow", output);
+    }
+
+    [Fact]
+    public void SuitesAreSwappedOnlyAtEqualRetailValueWhenTheSettingAsks()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ8', 'suite_name': '套装甲'}],"
+            + "'goods.Suite.get [8]': {'suite_no': 'TZ8', 'suite_name': '套装甲', 'retail_price': 30}, 'goods.Suite.get [9]': {'suite_no': 'TZ9', 'suite_name': '套装乙', 'retail_price': 20},"
+            + "'goods.Barcode.scan': [{'target_id': 9, 'type': 2, 'target_num': 1, 'sn_type': 0}], 'setting.SysSetting.get [`replace_goods_equal_price`]': {'value': '1'}}}"),
+            "open TradeBatchReplaceSuiteWindow {\"TradeIds\": [3, 4]}", "click #btn_save", "click #btn_add_suite_old", "check #goodssuite_list > tr[rec_id=8]", "click #btn_ok", "click #btn_save",
+            "set #edt_confirm TZ9", "click #btn_confirm", "set #edt_confirm TZ9", "click #btn_confirm", "click #btn_save",
+            "set \"#old_goods_list > tr[rec_id=8] [field=num]\" 4", "set \"#new_goods_list > tr[rec_id=9] [field=num]\" 6", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 原货品不能为空", output);
+        Assert.Contains("CLOSE GoodsSuiteSelectWindow 1\nCALL goods.Suite.get [8]", output);
+        Assert.Contains("ALERT 更换货品不能为空", output);
+        // The suite scanned twice counts 2 (40 against the old 30).
+        Assert.Equal(1, HostRunner.Count(output, "CALL goods.Suite.get [9]"));
+        Assert.Contains("ALERT 系统开启了等价换货，换出总价：30   和换入货品总价：40   的总零售价不相等，不能进行换货。", output);
+        Assert.Contains("CALL sales.TradeEdit.batchReplaceSuite [\"[3,4]\",\"[{\\\"suite_id\\\":8,\\\"num\\\":4.0}]\",\"[{\\\"suite_id\\\":9,\\\"num\\\":6.0}]\",0]\nCLOSE TradeBatchReplaceSuiteWindow", output);
     }
 }
