@@ -4,7 +4,7 @@ using Xunit;
 // (包含货品, the campaign and promotion pickers), the batch-expiry tip (提示), the estimated postage
 // calculation (预估邮资计算方式), the postage trial (邮费试算), the batch-expiry assignment (指定批次有效期),
 // the batch numbers (指定批次), adding goods to orders (添加货品), order labels (编辑订单标签) and the
-// order editor (修改订单), invalid goods (无效货品), the batch swap to one spec (订单批量换一种) and of suites (订单组合装换组合装); the split and batch-change option dialogs' refusals.
+// order editor (修改订单), invalid goods (无效货品), the batch swap to one spec (订单批量换一种) and of suites (订单组合装换组合装), the supplier-side split (供销端订单拆分) with its cancel confirmation; the split and batch-change option dialogs' refusals.
 public class TcATradeCheckTests
 {
     const string Specs = "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}, {'rec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝'}],"
@@ -265,5 +265,43 @@ public class TcATradeCheckTests
         Assert.Equal(1, HostRunner.Count(output, "CALL goods.Suite.get [9]"));
         Assert.Contains("ALERT 系统开启了等价换货，换出总价：30   和换入货品总价：40   的总零售价不相等，不能进行换货。", output);
         Assert.Contains("CALL sales.TradeEdit.batchReplaceSuite [\"[3,4]\",\"[{\\\"suite_id\\\":8,\\\"num\\\":4.0}]\",\"[{\\\"suite_id\\\":9,\\\"num\\\":6.0}]\",0]\nCLOSE TradeBatchReplaceSuiteWindow", output);
+    }
+
+    const string GxTrade = "{'calls': {'sales.RawTrade.getByTradeId': {'tid': 'GX100'}, 'fenxiao.sales.TradeGxEdit.gxTradeExitGift': {'json_value': 'false'},"
+        + "'fenxiao.sales.RawTrade.queryRawOrdersSplitAdapter': [{'rec_id': 1, 'raw_order_no': 'R1', 'sales_order_id': 11, 'spec_no': 'S1', 'num': 4, 'left_num': 4, 'price': 10, 'share_price': 9, 'discount': 4, 'share_discount': 0, 'weight': 0.5},"
+        + " {'rec_id': 2, 'raw_order_no': 'R2', 'sales_order_id': 12, 'spec_no': 'S2', 'num': 2, 'left_num': 2, 'price': 5, 'share_price': 5, 'discount': 0, 'share_discount': 0, 'weight': 1}]}}";
+
+    [Fact]
+    public void ASupplierTradeIsSplitByTheNumbersTypedKeepingGoodsInTheOriginal()
+    {
+        var output = HostRunner.Run(HostRunner.Json(GxTrade), "open TradeGxSplitWindow {\"TradeId\": 3, \"VersionId\": 2, \"tradeStatus\": 30}", "dump #old_info", "click #btn_save",
+            "click #btn_generate_new_trade", "set \"#main_goods_list > tr[rec_id=1] [field=split_num]\" 5", "click #btn_generate_new_trade",
+            "set \"#main_goods_list > tr[rec_id=1] [field=split_num]\" 4", "set \"#main_goods_list > tr[rec_id=2] [field=split_num]\" 2", "click #btn_generate_new_trade",
+            "set \"#main_goods_list > tr[rec_id=2] [field=split_num]\" 0", "click #btn_generate_new_trade", "dump #new_goods_list", "set #split_reason 3", "click #btn_save", "quit");
+        // The refused split number is an alert the program logs; no command fails.
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("span[field=goods_amount] \"50\"\n    span[field=discount] \"4\"\n    span[field=share_amount] \"46\"", output);
+        Assert.Contains("ALERT 没有拆分货品", output);
+        Assert.Contains("ALERT 至少要拆出一件货品", output);
+        Assert.Contains("ALERT 拆分数量不能大于货品数量", output);
+        Assert.Contains("ALERT 原订单至少要保留一件货品", output);
+        // Four of four cups go, with their whole discount and a share of 4 x 9.
+        Assert.Contains("td[field=num] \"4\"\n      td[field=discount] \"4\"\n      td[field=share_amount] \"36\"", output);
+        Assert.Contains("CALL fenxiao.sales.TradeGxEdit.split [3,2,30,\"{\\\"0\\\":[{\\\"raw_order_no\\\":\\\"R1\\\",\\\"sales_order_id\\\":11,\\\"num\\\":4.0}]}\",\"3\"]\nCLOSE TradeGxSplitWindow", output);
+    }
+
+    [Fact]
+    public void AnOfflineSupplierSplitIsConfirmedAsACancelAndImport()
+    {
+        var output = HostRunner.Run(HostRunner.Json(GxTrade), "open TradeGxSplitWindow {\"TradeId\": 3, \"isOfflineFx\": true}",
+            "set \"#main_goods_list > tr[rec_id=2] [field=split_num]\" 1", "click #btn_generate_new_trade", "click #btn_continue_split", "dump #main_goods_list > tr[rec_id=2]",
+            "click #btn_save", "check #is_alert_again", "click #btn_operate", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 拆分成功", output);
+        // The plate left behind counts 1, with half its amount.
+        Assert.Contains("td[field=num] \"1\"\n    td[field=left_num] \"1\"", output);
+        Assert.Contains("td[field=share_amount] \"5.0\"", output);
+        Assert.Contains("OPEN TradeGxConFirmWindow modal", output);
+        Assert.Contains("CALL fenxiao.sales.TradeGxEdit.offlineSplit [3,\"{\\\"0\\\":[{\\\"raw_order_no\\\":\\\"R2\\\",\\\"sales_order_id\\\":12,\\\"num\\\":1.0}]}\"]\nALERT 已经取消订单，并生成新的拆分导入任务\nCLOSE TradeGxConFirmWindow 1\nCLOSE TradeGxSplitWindow", output);
     }
 }
