@@ -118,15 +118,16 @@ namespace Host
         }
         // A number as another number type (a long id), a list as a typed collection or array (List<int>,
         // HashSet<int>, int[]),
-        // an object as a dictionary of its key and value types (strings, or numbered names such as Dictionary<int, string>).
-        static bool IsDictionary(Type t) { return t.IsGenericType && t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.Dictionary<,>); }
+        // an object as a dictionary of its key and value types (strings, or numbered names such as Dictionary<int, string>,
+        // or numbered rows such as IDictionary<int, Dictionary<string, object>>).
+        static bool IsDictionary(Type t) { return t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.Dictionary<,>) || t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.IDictionary<,>)); }
         static object Typed(object value, Type want)
         {
             var dict = value as System.Collections.Generic.Dictionary<string, object>;
             if (dict != null && IsDictionary(want) && want != dict.GetType()) {
                 var kt = want.GetGenericArguments()[0]; var vt = want.GetGenericArguments()[1];
-                var typed = (System.Collections.IDictionary)Activator.CreateInstance(want);
-                foreach (var kv in dict) typed[Convert.ChangeType(kv.Key, kt)] = kv.Value == null ? null : vt == typeof(string) ? kv.Value.ToString() : Convert.ChangeType(kv.Value, vt);
+                var typed = (System.Collections.IDictionary)Activator.CreateInstance(typeof(System.Collections.Generic.Dictionary<,>).MakeGenericType(kt, vt));
+                foreach (var kv in dict) typed[Convert.ChangeType(kv.Key, kt)] = kv.Value == null ? null : vt == typeof(string) ? kv.Value.ToString() : IsDictionary(vt) || vt == typeof(object) ? Typed(kv.Value, vt) : Convert.ChangeType(kv.Value, vt);
                 return typed;
             }
             var items = value as System.Collections.Generic.List<object>;
