@@ -4,7 +4,7 @@ using Xunit;
 // (包含货品, the campaign and promotion pickers), the batch-expiry tip (提示), the estimated postage
 // calculation (预估邮资计算方式), the postage trial (邮费试算), the batch-expiry assignment (指定批次有效期),
 // the batch numbers (指定批次), adding goods to orders (添加货品), order labels (编辑订单标签) and the
-// order editor (修改订单), invalid goods (无效货品), the batch swap to one spec (订单批量换一种) and of suites (订单组合装换组合装), the supplier-side split (供销端订单拆分) with its cancel confirmation; the split and batch-change option dialogs' refusals.
+// order editor (修改订单), invalid goods (无效货品), the batch swap to one spec (订单批量换一种) and of suites (订单组合装换组合装), the supplier-side split (供销端订单拆分) with its cancel confirmation, merging trades (订单合并); the split and batch-change option dialogs' refusals.
 public class TcATradeCheckTests
 {
     const string Specs = "'goods.GoodsSpec.batchQuery': [{'rec_id': 5, 'spec_no': 'S5', 'goods_name': '衬衫', 'spec_name': '红'}, {'rec_id': 6, 'spec_no': 'S6', 'goods_name': '短裤', 'spec_name': '蓝'}],"
@@ -303,5 +303,18 @@ public class TcATradeCheckTests
         Assert.Contains("td[field=share_amount] \"5.0\"", output);
         Assert.Contains("OPEN TradeGxConFirmWindow modal", output);
         Assert.Contains("CALL fenxiao.sales.TradeGxEdit.offlineSplit [3,\"{\\\"0\\\":[{\\\"raw_order_no\\\":\\\"R2\\\",\\\"sales_order_id\\\":12,\\\"num\\\":1.0}]}\"]\nALERT 已经取消订单，并生成新的拆分导入任务\nCLOSE TradeGxConFirmWindow 1\nCLOSE TradeGxSplitWindow", output);
+    }
+
+    [Fact]
+    public void TradesAreMergedIntoTheChosenMainTradeUnlessItIsLocked()
+    {
+        const string Trades = "\"TradeList\": {\"3\": {\"trade_no\": \"JY3\", \"receiver_name\": \"张*\"}, \"4\": {\"trade_no\": \"JY4\", \"receiver_name\": \"李*\"}}";
+        var output = HostRunner.Run("{}", "open TradeMergeWindow {" + Trades + "}", "dump #merge_info [field=receiver_name]", "click #main_trade option[value=4]",
+            "dump #merge_info [field=receiver_name]", "click #btn_ok", "open TradeMergeWindow {" + Trades + ", \"LockMainTrade\": true}", "dump #main_trade", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("widget[type=text][field=receiver_name][fuzzy] = 张*", output);
+        Assert.Contains("widget[type=text][field=receiver_name][fuzzy] = 李*", output);
+        Assert.Contains("CALL sales.TradeEdit.merge [0,4,\"[3,4]\"]\nCLOSE TradeMergeWindow", output);
+        Assert.Contains("widget[type=select]#main_trade = 3 {disabled}", output);
     }
 }
