@@ -1887,7 +1887,7 @@ namespace LorreZo.Control
 				onlySpec = false,
                 isFromAlarmPerdayInto = true
 			};
-			if (this.DoModal(className: "TradeSelectGoodsNewWindow", initParams: param) == 1)
+			if (this.DoModal<TradeSelectGoodsNewWindow, TradeSelectGoodsParams>(null, param) == 1)
 			{
 				// The chosen IDs are stored back comma-joined. The visible text shows only a count
 				// such as "3种", and is empty when nothing is chosen.

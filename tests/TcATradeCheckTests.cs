@@ -15,19 +15,25 @@ public class TcATradeCheckTests
     static string[] Script(params string[] lines) => string.Join("|", lines).Split('|');
 
     [Fact]
-    public void ContainedGoodsKeepTheListedSpecsAddNewOnesOnceAndDropTheChecked()
+    public void ContainedGoodsPickedFromTheDailyWarningKeepEachSpecOnceAndDropTheChecked()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Specs + "}}"), Script("open TradeSelectGoodsNewWindow {'curSpecIds': [5], 'showOnly': false}".Replace('\'', '"'),
-            "click #btn_delete", Pick, "dump #goods_info", "check #goods_info > tr[data-rec_id=5]", "click #btn_delete", "dump #goods_info", "click #btn_save", "quit"));
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, " + Specs + "}}"), Script("open PurchaseDayWarningWindow",
+            "set #contain_spec 5", "click #btn_contain_spec_new", "dump #to_suite", "click #btn_delete", Pick, "dump #goods_info",
+            "check #goods_info > tr[data-rec_id=5]", "click #btn_delete", "click #btn_save", "dump #spec_txt_new", "dump #contain_spec", "quit"));
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("CALL setting.SysSetting.get [\"type_limit_of_spec_included\"]\nCALL goods.GoodsSpec.getAdapter [\"[5]\"]", output);
+        Assert.Contains("OPEN TradeSelectGoodsNewWindow modal\nCALL setting.SysSetting.get [\"type_limit_of_spec_included\"]\nCALL goods.GoodsSpec.getAdapter [\"[5]\"]", output);
+        // Opened from the daily warning, the suite conversions are hidden.
+        Assert.Contains("span#to_suite (display:none)", output);
         Assert.Contains("ALERT 请选择要删除的记录", output);
         Assert.Contains("CLOSE GoodsSpecSelectWindow 1\nCALL goods.GoodsSpec.getAdapter [\"[5,6]\"]", output);
-        // S5 was listed already: the pick adds only S6 (both dumps show each row once); the delete drops S5.
-        Assert.Equal(2, HostRunner.Count(output, "tr[data-rec_id=6][data-is_suite=0]\n      td[field=spec_no] \"S6\""));
+        // S5 was listed already: the pick adds only S6, and each row stands once.
         Assert.Equal(1, HostRunner.Count(output, "td[field=spec_no] \"S5\""));
+        Assert.Equal(1, HostRunner.Count(output, "td[field=spec_no] \"S6\""));
         Assert.Contains("td[field=is_suite] \"否\"", output);
-        Assert.Contains("CLOSE TradeSelectGoodsNewWindow", output);
+        // The checked S5 is dropped; the warning keeps S6 alone.
+        Assert.Contains("CLOSE TradeSelectGoodsNewWindow 1", output);
+        Assert.Contains("#spec_txt_new[readonly] = 1种", output);
+        Assert.Contains("#contain_spec[qp=contain_spec][value] = 6", output);
     }
 
     [Fact]
