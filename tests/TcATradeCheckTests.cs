@@ -323,4 +323,27 @@ public class TcATradeCheckTests
         Assert.Contains("CALL sales.TradeEdit.merge [0,4,\"[3,4]\"]\nCLOSE TradeMergeWindow", output);
         Assert.Contains("widget[type=select]#main_trade = 3 {disabled}", output);
     }
+
+    [Fact]
+    public void TheOrderEditorKeepsOneGoodsLineSendsDeletedOnesAsNoneAndWantsLogisticsForCashOnDelivery()
+    {
+        var data = HostRunner.Json(Trade).Replace("\"setting.Logistics.salesList\": [", "\"setting.Logistics.salesList\": [{\"id\": 0, \"name\": \"无\"}, ")
+            .Replace("\"spec_count\": 2, \"platform_id\": 0, \"tax_rate\": 0, \"is_suite\": 0}]", "\"spec_count\": 2, \"platform_id\": 0, \"tax_rate\": 0, \"is_suite\": 0},"
+            + " {\"rec_id\": 32, \"spec_id\": 6, \"goods_id\": 3, \"spec_no\": \"S6\", \"num\": 1, \"price\": 30, \"share_price\": 30, \"share_amount\": 30, \"edit\": 1, \"spec_count\": 1, \"platform_id\": 0}]");
+        var output = HostRunner.Run(data, "open TradeModifyWindow {\"TradeId\": 9, \"TradeType\": 2}", "click #btn_spec_del",
+            "check #order_list > tr[rec_id=31]", "check #order_list > tr[rec_id=32]", "click #btn_spec_del", "close", "open TradeModifyWindow {\"TradeId\": 9, \"TradeType\": 2}",
+            "check #order_list > tr[rec_id=32]", "click #btn_spec_del", "dump #trade_baseinfo [field=receivable]", "set #sel_delivery_term 2", "set #sel_logi 0", "click #btn_save",
+            "set #sel_logi 5", "click #btn_check", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请先选择单品!", output);
+        Assert.Contains("ALERT 订单至少要包含一件有效货品", output);
+        Assert.Contains("CONFIRM 确定删除所选单品吗？ -> yes", output);
+        // Without the deleted shorts: 100 of goods and 8 of postage.
+        Assert.Contains("input[type=decimal]#receivable[field=receivable] = 108", output);
+        Assert.Contains("ALERT 请选择物流公司", output);
+        Assert.Contains("\\\"delivery_term\\\":2,", output);
+        Assert.Contains("{\\\"rec_id\\\":32,\\\"to_spec_id\\\":6,\\\"new_target_type\\\":1,\\\"new_target_id\\\":6,\\\"num\\\":0.0,", output);
+        // Saving from the check button asks the server to check the trade as well.
+        Assert.Contains("}]\",1]\nCLOSE TradeModifyWindow", output);
+    }
 }
