@@ -108,7 +108,7 @@ namespace LorreZo.Control
                     }
                 }
             }
-            DoModal(className: "TradeManualWindow", initParams: args);
+            DoModal<TradeManualWindow, TradeManualParams>(null, args);
         }
     }
 }

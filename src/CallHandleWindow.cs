@@ -453,7 +453,7 @@ namespace LorreZo.Control
                 CustomerId = customerId,
                 CustomerTelno = telno
             };
-            DoModal(className: "TradeManualWindow", initParams: tradeparam);
+            DoModal<TradeManualWindow, TradeManualParams>(null, tradeparam);
         }
 
         /// <summary>
