@@ -227,7 +227,7 @@ namespace LorreZo.Control
                 }, "#tradegoods_gather > tr:checked");
 
                 var purchase = new PurchaseOrderParam() { providerID = purchaseParam.providerID, warehouseID = purchaseParam.warehouseID, specInfo = specInfo };
-                this.DoModal(className: "PurchaseOrderNewWindow", initParams: purchase);
+                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, purchase);
 
             }
         }

@@ -333,7 +333,7 @@ namespace LorreZo.Control
 				}, "tr:checked:not(.header):not(.lv_filter)" );
 
 				PurchaseOrderParam purchaseOrderParam = new PurchaseOrderParam() { providerID = warehouseInfo.providerID, warehouseID = warehouseInfo.warehouseID, specInfo = specInfo };
-				DoModal( className: "PurchaseOrderNewWindow", initParams: purchaseOrderParam );
+				DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>( null, purchaseOrderParam );
 			}
 		}
 
@@ -394,7 +394,7 @@ namespace LorreZo.Control
 				}, "tr:not(.header):not(.lv_filter)" );
 
 				PurchaseOrderParam purchaseOrderParam = new PurchaseOrderParam() { providerID = warehouseInfo.providerID, warehouseID = warehouseInfo.warehouseID, specInfo = specInfo };
-				DoModal( className: "PurchaseOrderNewWindow", initParams: purchaseOrderParam );
+				DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>( null, purchaseOrderParam );
 			}
 		}
 
