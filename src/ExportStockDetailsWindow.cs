@@ -10,7 +10,7 @@ namespace LorreZo.Control
     /// <summary>
     /// 导出货品库存明细
     /// </summary>
-    [BaseControl.Window(View = "stock/stock_query/export_stock_details.html", Title = "货品库存明细", Width = 1024, Height = 600, Style = Style.POPUP | Style.WINDOW_RESIZES)]
+    [Window(View = "stock/stock_query/export_stock_details.html", Title = "货品库存明细", Width = 1024, Height = 600, Style = Style.WS_POPUP | Style.WS_THICKFRAME)]
     class ExportStockDetailsWindow : BaseWindow<bool>
     {
         protected override void OnLoad()

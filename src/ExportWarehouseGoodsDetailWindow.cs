@@ -57,7 +57,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
             };
             // Cancelling the import leaves the list as it was.
-            if (DoModal<ExcelColumnImportWindow>(param) == DialogResult.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 var queryParam = this.ToQueryParam();
                 // The imported codes are added on top of the form's current filters rather than

@@ -51,7 +51,7 @@ namespace LorreZo.Control
             // The single chosen id is written back to args only on save; closing otherwise leaves
             // WarehouseId unchanged.
             args.WarehouseId = Q("#warehouse_list").IntegerValue;
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
     }
 
@@ -83,7 +83,7 @@ namespace LorreZo.Control
             }
             // Copies the ids into a new list, replacing whatever WarehouseIdList held.
             args.WarehouseIdList = new List<int>(warehouseIdList);
-            EndDialog(DialogResult.OK);
+            EndDialog(IDOK);
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using Cfg = LorreZo.Model.DB.Cfg;
+using static LorreZo.Model.DB;
 
 namespace LorreZo.Control {
 
@@ -57,7 +57,7 @@ namespace LorreZo.Control {
             CfgUserProps();
         }
         void LoadUserProps() {
-            this.LoadCustomPropName(CustomAttrType.SPEC_PROP, "prop", "#prop");
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", "#prop");
             ForEach(e => e.FillDelay(CustomAttrType.SPEC_PROP, e.AttrInt("src")), "#user_prop [delay_fill]");
             var data = Cfg.Get("stock_sell_out_refund_user_props", "{}");
             // The stored default "{}" means nothing was saved yet, so binding is skipped and the

@@ -160,7 +160,7 @@ namespace LorreZo.Control
                 {
                     Element newTrInner = template.Clone();
                     parent.Append(newTrInner);
-                    newTrInner.Bind(row, string.Empty, "wms.GoodsSN.getGenerateSNPrintAdapter", null);
+                    newTrInner.Bind(row, string.Empty, "wms.GoodsSN.getGenerateSNPrintAdapter", (string[])null);
                 }
             }
 
@@ -222,7 +222,7 @@ namespace LorreZo.Control
 					continue;
 				Element newTrInner = template.Clone ();
 				parent.Append (newTrInner);
-				Element newTr = newTrInner.Bind (row, "rec_id", "wms.GoodsSN.getSNPrintAdapter", null)
+				Element newTr = newTrInner.Bind (row, "rec_id", "wms.GoodsSN.getSNPrintAdapter", (string[])null)
 					.SetAttr ("type", 1).SetAttr ("rec_id", rec_id);
 				newTr
 					.Field ("print_count").SetValue (num);

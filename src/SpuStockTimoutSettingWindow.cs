@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using Cfg = LorreZo.Model.DB.Cfg;
+using static LorreZo.Model.DB;
 
 namespace LorreZo.Control {
     /// <summary>

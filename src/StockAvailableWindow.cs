@@ -7,7 +7,7 @@ namespace LorreZo.Control
 
     /** 可用库存窗口 */
     [Window(View = "stock/stock_query/stock_available.html", Title = "可用库存",
-            Width = 1024, Height = 768, HasMinimizeBox = true)]
+            Width = 1024, Height = 768, Style = Style.WS_MINIMIZEBOX)]
     internal class StockAvailableWindow : BaseWindow<object>
     {
         override protected void OnLoad()
@@ -87,7 +87,7 @@ namespace LorreZo.Control
                 return;
             }
             // Guards the refresh call; the list is reloaded only after it returns.
-            using (DB.Protect(true))
+            using (DB.Protect(true, 180000))
             {
                 DB.Call("wms.StockSpec.refreshAvailable", specIds);
             }

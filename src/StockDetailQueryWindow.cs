@@ -889,7 +889,7 @@ namespace LorreZo.Control
                 providerID = providerId,
                 warehouseID = warehouseId
             };
-            this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, purchaseOrderParam);
+            this.DoModal(className: "PurchaseOrderNewWindow", initParams: purchaseOrderParam);
         }
 
         /// <summary>
@@ -922,7 +922,7 @@ namespace LorreZo.Control
                 providerID = providerId,
                 warehouseID = warehouseId
             };
-            this.DoModal<PurchaseReturnNewWindow, PurchaseOrderReturnParam>(null, purchaseOrderReturnParam);
+            this.DoModal(className: "PurchaseReturnNewWindow", initParams: purchaseOrderReturnParam);
 
         }
 
@@ -975,7 +975,7 @@ namespace LorreZo.Control
                 return;
             }
             Object specNo = element.Field("spec_no").StringValue;
-            this.DoModal<StockSalesDetailWindow, Object>(null, specNo);
+            this.DoModal(className: "StockSalesDetailWindow", initParams: specNo);
         }
 
         /// <summary>
@@ -1079,7 +1079,7 @@ namespace LorreZo.Control
             }
             Int64 recId = wmsStockElement.LongRecId();
             // The alarm list is reloaded only when the edit dialog returns OK.
-            if (this.DoModal<SpecChgAlarmStockWindow, Int64>(null, recId) == (int)WindowRetCode.IDOK)
+            if (this.DoModal<SpecChgAlarmStockWindow, Int64>(null, recId) == IDOK)
             {
                 Q("#alarm_stock_spec_list").DbRefresh();
             }
@@ -1219,7 +1219,7 @@ namespace LorreZo.Control
                 Value = remark,
                 Wide = true
             };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == (int)WindowRetCode.IDOK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == IDOK)
             {
                 // A single row is updated by warehouse, spec and defect state. Several rows are
                 // updated by their row ids, which already belong to the one searched warehouse.
@@ -1273,7 +1273,7 @@ namespace LorreZo.Control
             if (warehouseRows.Count > 1)
             {
                 SelectWarehouseParams param = new SelectWarehouseParams() { SpecId = specId, Defect = defect };
-                if (this.DoModal<SelectWarehouseWindow, SelectWarehouseParams>(null, param) == (int)WindowRetCode.IDOK)
+                if (this.DoModal<SelectWarehouseWindow, SelectWarehouseParams>(null, param) == IDOK)
                 {
                     result = param.WarehouseId;
                 }
@@ -1305,7 +1305,7 @@ namespace LorreZo.Control
             if (warehouseRows.Count > 1)
             {
                 SelectWarehouseParams param = new SelectWarehouseParams() { SpecId = specId, Defect = defect };
-                if (this.DoModal<MultiSelectWarehouseWindow, SelectWarehouseParams>(null, param) == (int)WindowRetCode.IDOK)
+                if (this.DoModal<MultiSelectWarehouseWindow, SelectWarehouseParams>(null, param) == IDOK)
                 {
                     result.AddRange(param.WarehouseIdList);
                 }
@@ -1364,7 +1364,7 @@ namespace LorreZo.Control
             Dictionary<String, Object> queryParam = new Dictionary<string, object>();
             queryParam = this.ToQueryParam(".flat_bar", "[qp]");
 
-            if (this.DoModal<ExportWarehouseGoodsDetailWindow, Dictionary<String, Object>>(null, queryParam) == (int)WindowRetCode.IDOK)
+            if (this.DoModal<ExportWarehouseGoodsDetailWindow, Dictionary<String, Object>>(null, queryParam) == IDOK)
             {
                 return;
             }
@@ -1395,7 +1395,7 @@ namespace LorreZo.Control
         {
             String purchaseNo = e.Text;
             Dictionary<String, Object> param = new Dictionary<string, object> { { "purchase_no", purchaseNo } };
-            PurchaseOrderMgrWindow.Show(param);
+            Window.FromName("MainWindow").Xcall("ReOpen", "PurchaseOrderMgrWindow", param);
         }
 
         /// <summary>

@@ -232,17 +232,17 @@ namespace LorreZo.Control {
         private void OnClickStockGoodsWarningConfig(Element e) {
             switch (e.Attr("id")) {
                 case "ysqh_config"://预售缺货
-                    if(DoModal<PresaleShortageSettingWindow, int>(default(PresaleShortageSettingWindow), default(int)) == StdWindow.StdResult.YES) {
+                    if(DoModal<PresaleShortageSettingWindow, int>(default(PresaleShortageSettingWindow), default(int)) == IDOK) {
                         return;
                     }
                     break;
                 case "kcjy_config"://库存积压
-                    if (DoModal<InventoryBacklogSettingWindow, int>(default(InventoryBacklogSettingWindow), default(int)) == StdWindow.StdResult.YES) {
+                    if (DoModal<InventoryBacklogSettingWindow, int>(default(InventoryBacklogSettingWindow), default(int)) == IDOK) {
                         return;
                     }
                     break;
                 case "sq_config"://实际超卖
-                    if (DoModal<SellOutSettingWindow, int>(default(SellOutSettingWindow), default(int)) == StdWindow.StdResult.YES) {
+                    if (DoModal<SellOutSettingWindow, int>(default(SellOutSettingWindow), default(int)) == IDOK) {
                         ThreadPool.QueueUserWorkItem(s1 => {
                             InitStockWarning(false);
                         });
@@ -250,12 +250,12 @@ namespace LorreZo.Control {
                     }
                     break;
                 case "thl_config"://退货率
-                    if (DoModal<StatGoodsClassReturnRateSettingWindow, string>(default(StatGoodsClassReturnRateSettingWindow), string.Empty) == StdWindow.StdResult.YES) {
+                    if (DoModal<StatGoodsClassReturnRateSettingWindow, string>(default(StatGoodsClassReturnRateSettingWindow), string.Empty) == IDOK) {
                         return;
                     }
                     break;
                 case "cqdd_config"://超期滞销
-                    if (DoModal<SpuStockTimoutSettingWindow, int>(default(SpuStockTimoutSettingWindow), default(int)) == StdWindow.StdResult.YES) {
+                    if (DoModal<SpuStockTimoutSettingWindow, int>(default(SpuStockTimoutSettingWindow), default(int)) == IDOK) {
                         return;
                     }
                     break;
@@ -298,7 +298,7 @@ namespace LorreZo.Control {
         [MouseClick("#sku_export")]
         private void ExportSku() {
             Dictionary<string, object> queryParam = Q(".flat_bar").ToQueryParam("[qp]");
-            if (DoModal<StockGoodsSkuExportWindow, Dictionary<string, object>>(default(StockGoodsSkuExportWindow), queryParam) == StdWindow.StdResult.YES) {
+            if (DoModal<StockGoodsSkuExportWindow, Dictionary<string, object>>(default(StockGoodsSkuExportWindow), queryParam) == IDOK) {
                 return;
             }
         }
@@ -306,7 +306,7 @@ namespace LorreZo.Control {
         [MouseClick("#spu_export")]
         private void ExportSpu() {
             Dictionary<string, object> queryParam = Q(".flat_bar").ToQueryParam("[qp]");
-            if (DoModal<StockGoodsSpuExportWindow, Dictionary<string, object>>(default(StockGoodsSpuExportWindow), queryParam) == StdWindow.StdResult.YES) {
+            if (DoModal<StockGoodsSpuExportWindow, Dictionary<string, object>>(default(StockGoodsSpuExportWindow), queryParam) == IDOK) {
                 return;
             }
         }
@@ -321,7 +321,7 @@ namespace LorreZo.Control {
                 MaxCharCount = 39,
                 MaxRowCount = 3000,
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(default(ExcelColumnImportWindow), param) == StdWindow.StdResult.YES) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(default(ExcelColumnImportWindow), param) == IDOK) {
                 //按商家编码查询
                 Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParam.Add("spec_nos", param.ColumnData);
@@ -346,7 +346,7 @@ namespace LorreZo.Control {
                 MaxCharCount = 39,
                 MaxRowCount = 3000,
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(default(ExcelColumnImportWindow), param) == StdWindow.StdResult.YES) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(default(ExcelColumnImportWindow), param) == IDOK) {
                 //按货品编号查询
                 Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParam.Add("goods_nos", param.ColumnData);

@@ -172,7 +172,7 @@ namespace LorreZo.Control
             };
 
             //打印参数
-            var pars = CommonPrintSettingWindow.Get(this, "goods_sc_code", slient, hideRepeatPrint: true);
+            var pars = CommonPrintSettingWindow.Get(this, "goods_sc_code", slient, isScCodePrint: true);
             if (pars == null) { return; } //取消
 
             if (this.ScCodePrint(this, "唯一码", scCodeIds, getPrintData, pars))
@@ -189,7 +189,7 @@ namespace LorreZo.Control
         public bool ScCodePrint(Window owner, string jobName
             , List<int> orderIdList, Func<PrintTemplate, List<int>, object, IList> printDataGetter, PrintOrderCfg pars)
         {
-            if (pars.TemplateType != PrintTemplate.Type.Order)
+            if (pars.TemplateType != PrintTemplateType.LOCAL)
                 throw new AlertException("该文档不支持" + BatchPrintUtils.GetNameFromType(pars.TemplateType) + "打印");
 
             Func<PrintTemplate, List<int>, object, List<PrintData>> getPrintData = (template, orderIds, ext) =>

@@ -37,7 +37,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> param = this.ToQueryParam(".flat_bar", rules: "[qp]");
+            Dictionary<string, object> param = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#logistics_no_list").DbPageBind("wms.EbillSync.query", param);
         }
 
@@ -55,7 +55,7 @@ namespace LorreZo.Control
             }
             // The call returns the rows that failed; an empty list means every selected number
             // succeeded.
-            IList failedList = (IList)Call("wms.EbillSync.recoverBill", ids);
+            IList failedList = (IList)DB.Call("wms.EbillSync.recoverBill", ids);
             if (failedList.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams()
@@ -99,7 +99,7 @@ namespace LorreZo.Control
                 Title = "导入物流单号",
                 ColumnName = "物流单号",
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(argument: param) == (int)ExcelOperateResult.SUCCEEDED)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 foreach (string one in param.ColumnData)
                 {
@@ -114,7 +114,7 @@ namespace LorreZo.Control
 
                 // The imported numbers go to the query together with their type, instead of the
                 // filter bar values.
-                Q("#logistics_no_list").DbPageBind("wms.EbillSync.query", new Dictionary<string, object>() { { Keys.IMPORT_NO_TYPE, typeIndex } }, param.ColumnData);
+                Q("#logistics_no_list").DbPageBind("wms.EbillSync.query", new Dictionary<string, object>() { { Fields.IMPORT_NO_TYPE, typeIndex } }, param.ColumnData);
             }
         }
 
@@ -133,7 +133,7 @@ namespace LorreZo.Control
 
             // Like recycling, voiding returns only the failed rows, and they are listed together
             // with their reasons.
-            IList failedList = (IList)Call("wms.EbillSync.invalidBill", ids);
+            IList failedList = (IList)DB.Call("wms.EbillSync.invalidBill", ids);
             if (failedList.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams()

@@ -1,3 +1,4 @@
+using CommonUtil;
 using Htmlayout;
 using System;
 using System.Collections;
@@ -317,7 +318,7 @@ namespace LorreZo.Control
             }
             var param = this.ToQueryParam(".flat_bar", "[qp]");
             // A second, separate copy of the same conditions is stored for the later totals query.
-            totalParams = ToQueryParam(".flat_bar", "[qp]");
+            totalParams = this.ToQueryParam(".flat_bar", "[qp]");
             stockSpecList.DbPageBind2("wms.StockSpec.query", userDefineHeaders, param);
             // The zone menus are rebuilt on every search, because warehouseId may have changed.
             GetZoneMenu();
@@ -430,9 +431,9 @@ namespace LorreZo.Control
             int specId = el.GetData("spec_id", 0);
             bool defect = el.GetData("defect", false);
 
-            var param = new FastPdParams() { WarehouseId = warehouseId, SpecId = specId, Defect = defect };
+            var param = new Dictionary<string, object> { { "WarehouseId", warehouseId }, { "SpecId", specId }, { "Defect", defect } };
             // Only the stocktaken row is refreshed, and only when the dialog confirms.
-            if (DoModal<StockFastPdWindow, FastPdParams>(null, param) == ModalResult.OK)
+            if (DoModal(className: "StockFastPdWindow", initParams: param) == ModalResult.OK)
             {
                 var id = el.LongRecId();
                 RefreshSelectedRows(new List<long> { id });
@@ -507,7 +508,7 @@ namespace LorreZo.Control
                 // VirtualWarehouseOrderEditWindow.
                 args.orderId = -2;
 
-                if (DoModal<VirtualWarehouseOrderEditWindow, VirtualWarehouseOrderObj>(null, args) != ModalResult.OK)
+                if (DoModal(className: "VirtualWarehouseOrderEditWindow", initParams: args) != ModalResult.OK)
                     return;
 
                 if (Confirm("是否去虚拟仓单据界面进行审核操作?"))
@@ -580,7 +581,7 @@ namespace LorreZo.Control
                 // A move order is created first, so StockMoveWindow can work on it; if that window
                 // is not confirmed, the order is deleted so no unprocessed order is left.
                 int mvOrderId = (int)DB.Call("wms.MoveOrder.batchMoveCreate", warehouseId, ids, positionParam.PositionId, false);
-                if (DoModal<StockMoveWindow, int>(null, mvOrderId) != ModalResult.OK)
+                if (DoModal(className: "StockMoveWindow", initParams: mvOrderId) != ModalResult.OK)
                 {
                     DB.Call("wms.MoveOrder.batchMoveDelete", mvOrderId);//删除未处理数据
                 }

@@ -1,4 +1,5 @@
 using System;
+using CommonUtil;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Htmlayout;

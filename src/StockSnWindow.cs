@@ -82,7 +82,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            var filter = ToQueryParam(".flat_bar");
+            var filter = this.ToQueryParam(".flat_bar");
             
             Q("#stock_goods_sn_list").DbPageBind("wms.GoodsSN.query", filter);
         }
@@ -101,7 +101,7 @@ namespace LorreZo.Control
             // is.
             if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == 1)
             {
-                var filter = ToQueryParam(".flat_bar");
+                var filter = this.ToQueryParam(".flat_bar");
                 // no_list_type tells the query that no_list holds serial numbers; the other filter
                 // bar fields still apply on top of it.
                 filter["no_list_type"] = "sn_no";
@@ -129,7 +129,7 @@ namespace LorreZo.Control
             int specId = selected.GetData("spec_id", 0);
             int defect = selected.GetData("defect", 0);
             // The defect flag is passed as a bool: any value above 0 counts as defective stock.
-            BindTab("#bottom_tabs", OnBindTab, recId, warehouseId, specId, defect > 0);
+            this.BindTab("#bottom_tabs", OnBindTab, recId, warehouseId, specId, defect > 0);
         }
 
         /// <summary>

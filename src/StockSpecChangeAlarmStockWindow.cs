@@ -100,7 +100,7 @@ namespace LorreZo.Control
             // If no field is marked changed, the dialog closes as Ok without validating or saving.
             if (!this.Exists("[field][changed]"))
             {
-                this.EndDialog((int)DialogResult.Ok);
+                this.EndDialog(IDOK);
                 return;
             }
 
@@ -178,7 +178,7 @@ namespace LorreZo.Control
             inputValueMap["num30_weight"] = num30Weight;
 
             DB.Call("wms.StockSpec.updateAlarmStock", inputValueMap);
-            this.EndDialog((int)DialogResult.Ok);
+            this.EndDialog(IDOK);
         }
         /// <summary>
         /// Refresh does not run Validate or the day and weight checks. It fetches the computed
@@ -386,7 +386,7 @@ namespace LorreZo.Control
             catch (Exception err)
             {
                 this.Alert(err.Message);
-                this.EndDialog((int)DialogResult.Reset);
+                this.EndDialog(IDABORT);
             }
         }
         protected override void OnUnload()

@@ -4,7 +4,7 @@ namespace LorreZo.Control
     using LorreZo.Model;
 
     [Window(Title = "状态库存", View = "stock/stock_query/stock_state_num_query.html",
-         Width = 1024, Height = 768, HasMinimizeBox = true)]
+         Width = 1024, Height = 768, Style = Style.WS_MINIMIZEBOX)]
     internal class StockStateNumQueryWindow : BaseWindow<object>
     {
         // 状态库存操作日志追溯开关

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CommonUtil;
 using System.Windows.Forms;
 using Htmlayout;
 using LorreZo.Model;
@@ -39,7 +40,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            var filter = ToQueryParam(".flat_bar");
+            var filter = this.ToQueryParam(".flat_bar");
 
             Q("#stockin_detail_sn_list").DbPageBind("wms.GoodsSN.queryStockinDetailSn", filter);
         }
@@ -59,7 +60,7 @@ namespace LorreZo.Control
             };
             if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == 1)
             {
-                var filter = ToQueryParam(".flat_bar");
+                var filter = this.ToQueryParam(".flat_bar");
                 // The imported serial list narrows the normal filter; it does not replace it.
                 // Cancelling the import leaves the list unchanged.
                 filter["no_list_type"] = "sn_no";

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CommonUtil;
 using System.Windows.Forms;
 using Htmlayout;
 using LorreZo.Model;
@@ -40,7 +41,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            var filter = ToQueryParam(".flat_bar");
+            var filter = this.ToQueryParam(".flat_bar");
 
             Q("#stockout_nosale_detail_sn_list").DbPageBind("wms.GoodsSN.queryStockoutNoSaleDetailSn", filter);
         }
@@ -60,7 +61,7 @@ namespace LorreZo.Control
             };
             if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == 1)
             {
-                var filter = ToQueryParam(".flat_bar");
+                var filter = this.ToQueryParam(".flat_bar");
                 // no_list_type sn_no marks no_list as serial codes, each at most 39 characters as
                 // set in the import dialog.
                 filter["no_list_type"] = "sn_no";

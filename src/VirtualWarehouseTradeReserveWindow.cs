@@ -27,11 +27,11 @@ namespace LorreZo.Control
             // 10th gives the 3rd 00:00:00 to the 10th 23:59:59.
             string start = now.AddDays(-7).ToString("yyyy-MM-dd");
             start += " 00:00:00";
-            Q("#vir_from").SetValue(start).SetAttr(start, string.Empty);
+            Q("#vir_from").SetValue(start).SetAttr("defval", start);
 
             string end = now.ToString("yyyy-MM-dd");
             end += " 23:59:59";
-            Q("#vir_to").SetValue(end).SetAttr(end, string.Empty);
+            Q("#vir_to").SetValue(end).SetAttr("defval", end);
 
             OnClickSearch();
         }

@@ -77,7 +77,7 @@ namespace LorreZo.Control
                     {
                         Alert(title + "过长，请检查分隔符是否正确。", 
                             false, 
-                            DESKTOP); 
+                            Global.Title); 
                         return; 
                     }
                 }

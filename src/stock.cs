@@ -42,7 +42,7 @@ namespace LorreZo.Control
             Q("#warehouse_list").SetValue(args.WarehouseId);
             // The stock-out detail choice is kept in local config, so it persists between
             // openings.
-            int index = LDB.Cfg.Get<int>("stockout_detail_select", 0);
+            int index = LDB.Cfg.Get("stockout_detail_select", 0);
             Q("#stockout_detail_select").SetValue(index);
             OnBottomTabsSwitch();
         }
@@ -82,7 +82,7 @@ namespace LorreZo.Control
         {
             // Only the expanded tab is bound; switching tabs without a new search can reuse a
             // binding made with the same key.
-            BindTab("#bottom_tabs", OnBindTab, identityKey, new object[] { args.SpecId });
+            this.BindTab("#bottom_tabs", OnBindTab, identityKey, new object[] { args.SpecId });
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace LorreZo.Control
                 default:
                     return;
             }
-            Dictionary<string, object> param = ToQueryParam("#stock_change_base_info", "[qp]");
+            Dictionary<string, object> param = this.ToQueryParam("#stock_change_base_info", "[qp]");
             param.Add("spec_id", specId);
             param.Add("defect", args.Defect);
             param.Add("type", move_type);
@@ -141,7 +141,7 @@ namespace LorreZo.Control
             int type = e.SelectedRow().GetData("type", 0);
             if (type == 1)
             {
-                DoModal<StockInWindow, int>(null, stockIoId);
+                DoModal(className: "StockInWindow", initParams: stockIoId);
             }
             else if (type == 2)
             {
@@ -150,7 +150,7 @@ namespace LorreZo.Control
                 int stockoutType = Q("#stockout_detail_select").GetValue().ToInteger();
                 int orderType = e.SelectedRow().GetData("src_order_type", 0);
                 StockOutWindowParam param = new StockOutWindowParam() { stockoutId = stockIoId, stockoutType = stockoutType, orderType = orderType };
-                DoModal<StockOutWindow, StockOutWindowParam>(null, param);
+                DoModal(className: "StockOutWindow", initParams: param);
             }
         }
 
@@ -158,7 +158,7 @@ namespace LorreZo.Control
         private void OnDbClickMoveOrderDetailList(Element e)
         {
             Int32 move_rec_id = e.SelectedRow().GetData("rec_id", 0);
-            DoModal<StockMoveWindow, int>(null, move_rec_id);
+            DoModal(className: "StockMoveWindow", initParams: move_rec_id);
         }
     }
 
@@ -227,7 +227,7 @@ namespace LorreZo.Control
                     {
                         PurchaseOrderParam purParam = new PurchaseOrderParam();
                         purParam.purchaseID = rec_id;
-                        this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, purParam);
+                        this.DoModal(className: "PurchaseOrderNewWindow", initParams: purParam);
                     }break;
                 // Type 2 opens the order read-only; OnLoad only sets specId and warehouseIds for
                 // type 1.
@@ -236,7 +236,7 @@ namespace LorreZo.Control
                         TradeModifyParams tradeParam = new TradeModifyParams();
                         tradeParam.TradeId = rec_id;
                         tradeParam.IsReadonly = true;
-                        this.DoModal<TradeModifyWindow, TradeModifyParams>(null, tradeParam);
+                        this.DoModal(className: "TradeModifyWindow", initParams: tradeParam);
                     }break;
                
                 default:

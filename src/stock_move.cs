@@ -1,3 +1,4 @@
+using CommonUtil;
 using System;
 using System.Collections.Generic;
 
@@ -150,7 +151,7 @@ namespace LorreZo.Control
             if (errorList.Count > 0)
             {
                 TupleList buttons = new TupleList { { "btn_force_revert", "强制占用" } };
-                errorWin = ErrorListWindow.Show(this, new ErrorListParams() { Title = "移位单强制占用失败列表", Key = "order_id", Head = new TupleList { { "position_no", "货位" }, { "spec_no", "商家编码" } }, Rows = errorList, Buttons = buttons, Click = (self, btn) =>
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams() { Title = "移位单强制占用失败列表", Key = "order_id", Head = new TupleList { { "position_no", "货位" }, { "spec_no", "商家编码" } }, Rows = errorList, Buttons = buttons, Click = new Action<Window, string>((self, btn) =>
                 {
                     string password = GetForceRevertPwd();
                     // doRevert is set by GetForceRevertPwd and stays false if the password dialog
@@ -163,7 +164,7 @@ namespace LorreZo.Control
                         LDB.Cfg["target_zone_id" + args.WarehouseId] = Q("#zone_list").IntegerValue;
                         EndDialog(1);
                     }
-                } });
+                }) });
             }
             else
             {

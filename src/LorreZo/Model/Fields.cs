@@ -13,5 +13,7 @@ namespace LorreZo.Model
         public const string IS_DISABLED = "is_disabled";
         public const string PRIORITY = "priority";
         public const string CHANGED = "changed";
+        public const string ORDER_NO = "order_no";
+        public const string IMPORT_NO_TYPE = "import_no_type";
     }
 }
