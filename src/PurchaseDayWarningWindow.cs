@@ -343,7 +343,7 @@ namespace LorreZo.Control
                     specInfo = specInfo
                 };
 
-                this.DoModal(className: "PurchaseOrderNewWindow", initParams: params2);
+                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, params2);
             }
         }
 
@@ -420,7 +420,7 @@ namespace LorreZo.Control
                     specInfo = specInfo
                 };
 
-                this.DoModal(className: "PurchaseOrderNewWindow", initParams: params2);
+                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, params2);
             }
         }
         /// <summary>
