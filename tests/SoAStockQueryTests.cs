@@ -58,4 +58,38 @@ public class SoAStockQueryTests
         Assert.Contains("> click #mnu_li_logistics_recyle\nALERT 请选择要回收的单号", output);
         Assert.Contains("CALL wms.EbillSync.recoverBill [\"[1,2]\"]\nOPEN ErrorListWindow", output);
     }
+
+    [Fact]
+    public void BatchMovePicksAPositionAndCreatesTheMoveOrder()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 3, 'name': '主仓'}],"
+            + "'wms.StockSpec.query': [{'rec_id': 71, 'spec_id': 11}, {'rec_id': 72, 'spec_id': 12}],"
+            + "'setting.WarehousePosition.getZoneList': [{'zone_id': 9, 'name': 'A区'}], 'setting.WarehousePosition.queryBySpec': [{'rec_id': 41, 'position_no': 'A-01'}],"
+            + "'setting.WarehousePosition.getZone': {'json_value': '{`type`:2}'}, 'wms.MoveOrder.batchMoveCreate': {'json_value': '66'}}}"),
+            "open StockQueryWindow", "check #stock_spec_list>tr[rec_id=71]", "click #mnu_stock_batch_move", "set #warehouse_list 3",
+            "check #stock_spec_list>tr[rec_id=71]", "check #stock_spec_list>tr[rec_id=72]", "click #mnu_stock_batch_move",
+            "check #position_list>tr[rec_id=41]", "dblclick #position_list>tr[rec_id=41]", "quit");
+        Assert.Contains("> click #mnu_stock_batch_move\nALERT 请选择仓库", output);
+        Assert.Contains("OPEN PositionSelectWindow modal\nCALL setting.WarehousePosition.getZoneList [3,-1]", output);
+        Assert.Contains("CALL setting.WarehousePosition.queryBySpec [\"{\\\"zone_id\\\":\\\"9\\\",\\\"have_stock\\\":\\\"0\\\",\\\"warehouse_id\\\":3,", output);
+        Assert.Contains("CALL setting.WarehousePosition.getZone [9]\nCLOSE PositionSelectWindow 1\nCALL wms.MoveOrder.batchMoveCreate [3,\"[71,72]\",41,0]", output);
+        // The move order editor is not in the build yet: it is opened by class name.
+        Assert.Contains("ERROR no window class StockMoveWindow", output);
+        Assert.DoesNotContain("ERROR System", output);
+    }
+
+    [Fact]
+    public void BacklogSettingWritesOnlyChangedThresholdsBeforeARefresh()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`stock_inventory_backlog_sales_avg_days`:`7`,"
+            + "`stock_inventory_backlog_sales_use_days`:`30`,`stock_inventory_backlog_refund_avg_days`:`7`,`stock_inventory_backlog_refund_use_days`:`30`,"
+            + "`stock_inventory_backlog_refund_threshold`:`10`,`stock_inventory_backlog_leave_day`:`90`}'}}}"),
+            "open StockGoodsQueryWindow", "click #kcjy_config", "set [key=stock_inventory_backlog_sales_use_days] 45", "dump #span_sales_days",
+            "answer no", "click #btn_refresh", "set [key=stock_inventory_backlog_leave_day] 90", "click #btn_refresh", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("#span_sales_days = 45", output);
+        Assert.Contains("CONFIRM 有配置修改未保存，保存后刷新？ -> no\n> set", output);
+        Assert.Contains("CONFIRM 有配置修改未保存，保存后刷新？ -> yes\nCALL setting.SysSetting.set [\"stock_inventory_backlog_sales_use_days\",45,\"system\"]\n"
+            + "CALL statistic.OperatorAnalyze.refInventoryBacklogAndSellOutNumLock []", output);
+    }
 }
