@@ -92,4 +92,17 @@ public class SoAStockQueryTests
         Assert.Contains("CONFIRM 有配置修改未保存，保存后刷新？ -> yes\nCALL setting.SysSetting.set [\"stock_inventory_backlog_sales_use_days\",45,\"system\"]\n"
             + "CALL statistic.OperatorAnalyze.refInventoryBacklogAndSellOutNumLock []", output);
     }
+
+    [Fact]
+    public void DetailQueryRefusesAReversedCustomRangeAndADeleteWithoutWarehouse()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}}}"),
+            "open StockDetailQueryWindow", "set #stock_num_type 6", "set #low_num 10", "set #low_num_to 5", "click #btn_search",
+            "set #low_num_to 20", "click #btn_search", "click #btn_del", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_search\nALERT 库存数量非法输入\n", output);
+        Assert.Contains("CALL wms.StockSpec.detailQuery [\"{\\\"stock_num_type\\\":\\\"6\\\",", output);
+        Assert.Contains("\\\"low_num\\\":\\\"10\\\",\\\"low_num_to\\\":\\\"20\\\"}\"]", output);
+        Assert.Contains("> click #btn_del\nALERT 仓库不能为空，请选择！", output);
+    }
 }
