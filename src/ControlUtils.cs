@@ -23,6 +23,12 @@ namespace LorreZo.Control
             { 'm', "/wav/message.wav" },
         };
 
+        /// <summary>The standard caption of the program's message boxes.</summary>
+        public static string StdCaption()
+        {
+            return LorreZo.Model.CommonUtils.DefaultCaption;
+        }
+
         //标准音频加载
         public static CommonUtil.WaveOut LoadStdWave(Htmlayout.Window win, string waveString, bool number = false)
         {

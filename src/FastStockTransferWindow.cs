@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Htmlayout;
+using CommonUtil;
 using STATE = Htmlayout.ElementState;
 
 using LorreZo.Model;
@@ -1610,7 +1611,7 @@ namespace LorreZo.Control
                         { "btn_break", "返回" },
                         { "btn_continue", "继续" }
                     },
-                    Click = (self, btn) => handleErrorList(self, btn),
+                    Click = new Action<Window, string>((self, btn) => handleErrorList(self, btn)),
                     Head = new CommonUtil.TupleList(){
                         {"goods_name", "货品名称"},
                         {"error", "错误原因"}
@@ -1879,7 +1880,7 @@ namespace LorreZo.Control
                         { "btn_break", "返回" },
                         { "btn_delete", "删除" }
                     },
-                    Click = (self, btn) => unblockErrorHandle(self, btn),
+                    Click = new Action<Window, string>((self, btn) => unblockErrorHandle(self, btn)),
                     Head = new CommonUtil.TupleList(){
                         {"seq_no", "错误编码"},
                         {"spec_no", "商家编码"},
@@ -2363,7 +2364,7 @@ namespace LorreZo.Control
                         { "fast_stock_transfer_btn_back", "返回" },
                         { "fast_stock_transfer_btn_continue", "继续" }
                     },
-                    Click = (self, btn) => inputStockoutPwd(self, btn),
+                    Click = new Action<Window, string>((self, btn) => inputStockoutPwd(self, btn)),
                     Head = new CommonUtil.TupleList(){
                         {"order_no", "调拨单编号"},
                         {"error", "错误原因"}

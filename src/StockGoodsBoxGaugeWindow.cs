@@ -42,7 +42,7 @@ namespace LorreZo.Control {
 		/** 搜索 */
 		[Click("#btn_search")]
 		void OnSearch() {
-			Dictionary<string, object> queryParams = Q().ToQueryParam(".flat_bar", "[qp]");
+			Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
 			Q("#gauge_list").DbPageBind("wms.GoodsPack.queryGauge", queryParams);
 		}
 	}

@@ -219,7 +219,7 @@ namespace LorreZo.Control
                     },
 					Rows = failList,
 					Buttons = btnList,
-					Click = (self, btn) =>
+					Click = new Action<Window, string>((self, btn) =>
 					{
 						// Cancelling the password prompt sets doRevert to false, so the retry is
 						// skipped and the list stays open.
@@ -232,7 +232,7 @@ namespace LorreZo.Control
 							Alert("保存成功");
 							errorWin.EndDialog(1);
 						}
-					}
+					})
 				});
 			}
 

@@ -85,7 +85,7 @@ namespace LorreZo.Control
                 OnWarehouseChange(Q("#warehouse_list"));   //默认选中第一个仓库.查询仓位的时候需要仓库参数
             }
 
-            audio = this.LoadStdWave("sf");
+            audio = ControlUtils.LoadStdWave(this, "sf");
         }
 
         protected override void OnUnload()
@@ -148,7 +148,7 @@ namespace LorreZo.Control
             ps.Multiple = true;
             ps.WarehouseId = this.warehouseId;
             ps.WithNumber = true;
-            if (DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, ps) != (int)DialogResult.OK)
+            if (DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, ps) != (int)IDOK)
             {
                 return;
             }
@@ -379,7 +379,7 @@ namespace LorreZo.Control
 
             ps.WarehouseId = warehouseId;
             ps.SpecId = specId;
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, ps) != (int)DialogResult.OK)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, ps) != (int)IDOK)
             {
                 return;
             }
@@ -529,7 +529,7 @@ namespace LorreZo.Control
             ps.OtherBatch = false;
             ps.SpecNo = specNo;
             ps.Defect = defect;
-            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, ps) != (int)DialogResult.OK)
+            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, ps) != (int)IDOK)
             {
                 return;
             }
@@ -851,7 +851,7 @@ namespace LorreZo.Control
             }
             if (this.args != 0)
             {
-                EndDialog((int)DialogResult.OK);
+                EndDialog((int)IDOK);
             }
             else
             {
@@ -875,7 +875,7 @@ namespace LorreZo.Control
             }
             if (this.args != 0)
             {
-                EndDialog((int)DialogResult.OK);
+                EndDialog((int)IDOK);
             }
             else
             {
@@ -984,7 +984,7 @@ namespace LorreZo.Control
                             Rows = errorList,
                             Buttons = buttons,
 
-                            Click = (self, btn) =>
+                            Click = new Action<Window, string>((self, btn) =>
                             {
 
                                 // The password prompt sets doRevert, so the flag must be read only
@@ -1007,19 +1007,19 @@ namespace LorreZo.Control
                                     moveorderId = ret["moveOrderId"].ToInteger();
 
 
-                                    errorWin.EndDialog((int)DialogResult.OK);
+                                    errorWin.EndDialog((int)IDOK);
                                     // OnClickReset sets moveorderId back to 0 after the forced
                                     // retry, so the next save creates a new order.
                                     OnClickReset();
                                     if (this.args != 0)
                                     {
-                                        EndDialog((int)DialogResult.OK);
+                                        EndDialog((int)IDOK);
                                     }
                                 }
 
 
 
-                            }
+                            })
 
 
 
@@ -1063,7 +1063,7 @@ namespace LorreZo.Control
                             Rows = errorList,
                             Buttons = buttons,
 
-                            Click = (self, btn) =>
+                            Click = new Action<Window, string>((self, btn) =>
                             {
 
                                 var forceRevertPwd = GetForceRevertPwd();
@@ -1077,17 +1077,17 @@ namespace LorreZo.Control
 
 
 
-                                    errorWin.EndDialog((int)DialogResult.OK);
+                                    errorWin.EndDialog((int)IDOK);
                                     OnClickReset();
                                     if (this.args != 0)
                                     {
-                                        EndDialog((int)DialogResult.OK);
+                                        EndDialog((int)IDOK);
                                     }
                                 }
 
 
 
-                            }
+                            })
 
 
 
@@ -1118,7 +1118,7 @@ namespace LorreZo.Control
                 Title = ("请输入强制占用密码:"),
                 Password = true
             };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) == (int)DialogResult.OK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) == (int)IDOK)
             {
                 doRevert = true;
                 return ti.Value;
@@ -1229,7 +1229,7 @@ namespace LorreZo.Control
             ps.WarehouseId = warehouseId;
             ps.ZoneId = zoneId;
 
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, ps) != (int)DialogResult.OK)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, ps) != (int)IDOK)
             {
                 return;
             }

@@ -106,7 +106,7 @@ namespace LorreZo.Control
 
             // The imported codes are passed as an extra argument next to the current filters. Each
             // code is limited to 39 characters.
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == Htmlayout.Window.DR_OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == Htmlayout.Window.IDOK)
             {
                 var arg = new Dictionary<string, object>();
                 arg.Add("warehouse_id", warehouseId);
@@ -324,7 +324,7 @@ namespace LorreZo.Control
                 SpecId = element.GetData("spec_id", 0)
             };
 
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, arg) == Htmlayout.Window.DR_OK)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, arg) == Htmlayout.Window.IDOK)
             {
                 element.SetData("position_id", arg.PositionId, true);
                 element.Field("position_no").SetValue(arg.PositionNO, true);
@@ -342,7 +342,7 @@ namespace LorreZo.Control
                 LockZoneId = true
             };
 
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, arg) == Htmlayout.Window.DR_OK)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, arg) == Htmlayout.Window.IDOK)
             {
                 // Every checked row receives the same single position chosen in the dialog.
                 ForEach(element =>
@@ -411,7 +411,7 @@ namespace LorreZo.Control
             // order is kept only if that window returns DR_OK; any other result deletes it again.
             int moveOrderId = (int)DB.Call("wms.StockShelve.makeShelveOrderForOther", warehouseId, specialPositionId, goodsList);
             Q("#goods_list").DbRefresh();
-            if (DoModal<StockMoveWindow, int>(null, moveOrderId) != Htmlayout.Window.DR_OK)
+            if (DoModal<StockMoveWindow, int>(null, moveOrderId) != Htmlayout.Window.IDOK)
             {
                 DB.Call("wms.MoveOrder.batchMoveDelete", moveOrderId);
             }

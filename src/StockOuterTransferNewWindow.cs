@@ -8,6 +8,8 @@ using System.Linq;
 using LorreZo.Model;
 using CommonUtil;
 using Htmlayout;
+using WX = Htmlayout.Window;
+using WH = Htmlayout.ElementState;
 
 #endregion
 
@@ -27,6 +29,7 @@ namespace LorreZo.Control
         bool position = true;
 
         ErrorListWindow errorWin;
+        string DLG_TITLE { get { return titleCaption; } }
 
         protected uint lastChangeUid = 0;
         protected bool allowInSameGoods; // 系统参数允许相同货品行存在

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Htmlayout;
+using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Htmlayout;
+using CommonUtil;
 using LorreZo.Model;
 
 namespace LorreZo.Control
@@ -69,14 +70,14 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<string, object> cond = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> cond = this.ToQueryParam(".flat_bar", "[qp]");
             if (!args.isShowDefect)
             {
                 // When the defect checkbox is hidden, defective stock is filtered out of every
                 // search, whatever the bar holds.
                 cond["defect"] = false;
             }
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 Q("#goods_list").DbPageBind("wms.StockSpec.query", cond);
             }

@@ -492,9 +492,9 @@ namespace LorreZo.Control
 						{ "fast_stock_transfer_btn_back", "返回" },
 						{ "fast_stock_transfer_btn_continue", "继续" }
 					},
-					Click = (self, btn) => {
+					Click = new Action<Window, string>((self, btn) => {
 						inputStockoutPwd(self, btn);
-					},
+					}),
 					Head = new TupleList {
 						{ "order_no", "调拨单编号" },
 						{ "error", "错误原因" }
@@ -776,7 +776,7 @@ namespace LorreZo.Control
 			p.objectId = i.GetData("logistics_id", 0);
 			p.objectName = i.Field("logistics_name").StringValue;
 			p.objectType = 4;
-			if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, p) != 1) {
+			if (this.DoModal(className: "NewServiceCaseWindow", initParams: p) != 1) {
 				return;
 			}
 		}

@@ -71,16 +71,16 @@ namespace LorreZo.Control
                 var basicData = DB.Row("wms.stocktransfer.Edit.getTransfer", this.transferId);
                 Q("#basic_info").Bind(basicData, "transfer_id", "wms.stocktransfer.Edit.getTransfer");
                 Q("#select_goods_list").DbBind("wms.stocktransfer.Edit.getTransferDetail", this.transferId);
-                Q("#sel_transfer_mode").SetState(ElementState.STATE_DISABLED, ElementState.NONE, true);
-                Q("#from_warehouse_id").SetState(ElementState.STATE_DISABLED, ElementState.NONE, true);
-                Q("#to_warehouse_id").SetState(ElementState.STATE_DISABLED, ElementState.NONE, true);
+                Q("#sel_transfer_mode").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
+                Q("#from_warehouse_id").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
+                Q("#to_warehouse_id").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                 // Status 20 is the only one that can still be edited. Any other status opens the
                 // order read-only with its inputs disabled.
                 var isEditable = basicData["status"].ToInteger(); //等于20是编辑模式，否则是查看模式
                 if (isEditable != 20)
                 {
                     this.SetTitle("查看调拨单");
-                    ForEach(e => e.SetState(ElementState.STATE_DISABLED, ElementState.NONE, true), "#basic_info,#btn_save,#btn_submit,#btn_reset,#select_goods_list > *, #edt_barcode");
+                    ForEach(e => e.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true), "#basic_info,#btn_save,#btn_submit,#btn_reset,#select_goods_list > *, #edt_barcode");
                     ForEach(e => e.SetStyleAttr("display", "none", true), ".edit_show");
                     ForEach(e => e.SetStyleAttr("display", "block", true), ".edit_not_show,.div_not_show");
                 }
@@ -93,7 +93,7 @@ namespace LorreZo.Control
                         var unitName = e.Field("unit_name").StringValue;
                         if (unitName.Equals("无"))
                         {
-                            e.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.NONE, true);
+                            e.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                             e.Field("unit_ratio").SetValue("1.00", true);
                         }
                     }
@@ -149,7 +149,7 @@ namespace LorreZo.Control
             // cost-price right.
             if (DB.Cfg.Get("stock_transfer_diff_price", 0) == 0 || !this.fieldRight)
             {
-                Q("#select_goods_list").Rows().ForEach(tr => tr.Field("in_price").SetState(ElementState.STATE_DISABLED, ElementState.NONE, true));
+                Q("#select_goods_list").Rows().ForEach(tr => tr.Field("in_price").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true));
             }
             this.fieldRightJudge();
         }
@@ -158,7 +158,7 @@ namespace LorreZo.Control
             //当错误列表存在的时候，将错误列表关闭
             if (this.errorWin != null)
             {                
-                this.errorWin.EndDialog((int)DialogResult.OK);
+                this.errorWin.EndDialog((int)IDOK);
             }
         }
         #region 下拉事件处理
@@ -382,7 +382,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39
             };
             var result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg0);
-            if ((int)DialogResult.OK == result)
+            if ((int)IDOK == result)
             {
                 var search_param = this.ToQueryParam(".flat_bar", "[qp]");
                 search_param.Add("no_list", arg0.ColumnData);
@@ -681,7 +681,7 @@ namespace LorreZo.Control
                     var unitName = newTr.Field("unit_name").StringValue;
                     if (unitName.Equals("无"))
                     {
-                        newTr.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.NONE, true);
+                        newTr.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                         newTr.Field("unit_ratio").SetValue("1.00", true);
                     }
                     lastTr = newTr;
@@ -690,7 +690,7 @@ namespace LorreZo.Control
             if (lastTr != null)
             {
                 Q("#select_goods_list").UnselectAll();
-                lastTr.SetState(ElementState.STATE_CHECKED, ElementState.NONE, true).ScrollToView(false);
+                lastTr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true).ScrollToView(false);
             }
             // "part" adds 1 per checked row that has stock, matching the quantity 1 added for each
             // row above.
@@ -709,7 +709,7 @@ namespace LorreZo.Control
                 SpecId = specId
             };
             var result = this.DoModal<PositionSelectWindow, PositionSelectParams>(null, arg0);
-            if ((int)DialogResult.OK == result)
+            if ((int)IDOK == result)
             {
                 tr.SetData("to_position_id", arg0.PositionId, true);
                 tr.Field("to_position_no").SetValue(arg0.PositionNO, true/*fire event*/);
@@ -736,21 +736,21 @@ namespace LorreZo.Control
             if (tranMode != (int)TRANSFER_MODE.TRANSFER_BY_SPEC)
             {
                 this.Alert("条码扫描只支持单品调拨");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.NONE, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 return;
             }
             var fromWarehouseId = Q("#from_warehouse_id").IntegerValue;
             if (0 == fromWarehouseId)
             {
                 this.Alert("请选择源仓库");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.NONE, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 return;
             }
             var toWarehouseId = Q("#to_warehouse_id").IntegerValue;
             if (0 == toWarehouseId)
             {
                 this.Alert("请选择目标仓库");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.NONE, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 return;
             }
             var barcode = Q("#edt_barcode").StringValue.Trim();
@@ -760,14 +760,14 @@ namespace LorreZo.Control
                     this.audio.Play("f");
                 return;
             }
-            Q("#edt_barcode").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.NONE, true);
+            Q("#edt_barcode").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
             var briefInfo = GoodsFacade.GetGoodsBriefInfoByBarcode(this, barcode, false, false, 0, false);
             if (null == briefInfo)
             {
                 if (this.audio != null)
                     this.audio.Play("f");
                 this.Alert("没找到该条码对应的货品");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.NONE, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 return;
             }
             if (briefInfo.IsSuite)
@@ -775,7 +775,7 @@ namespace LorreZo.Control
                 if (this.audio != null)
                     this.audio.Play("f");
                 this.Alert("暂不支持组合装");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.NONE, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 return;
             }
             var row = DB.Row("wms.stocktransfer.Edit.getSpecForNewOrderAdapter", fromWarehouseId, briefInfo.TargetId);
@@ -784,7 +784,7 @@ namespace LorreZo.Control
                 if (this.audio != null)
                     this.audio.Play("f");
                 this.Alert("选择货品不属于该仓库");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.NONE, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 return;
             }
             var stock_num = row["stock_num"].ToDecimal(0);
@@ -796,7 +796,7 @@ namespace LorreZo.Control
                 if (this.audio != null)
                     this.audio.Play("f");
                 this.Alert("库存为空，无法调拨");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.NONE, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 return;
             }
             var specId = row["spec_id"].ToInteger();
@@ -825,7 +825,7 @@ namespace LorreZo.Control
                 var unitName = newTr.Field("unit_name").StringValue;
                 if (unitName.Equals("无"))
                 {
-                    newTr.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.NONE, true);
+                    newTr.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                     newTr.Field("unit_ratio").SetValue("1.00", true);
                 }
                 tr = newTr;
@@ -848,7 +848,7 @@ namespace LorreZo.Control
             if (tr != null)
             {
                 Q("#select_goods_list").UnselectAll();
-                tr.SetState(ElementState.STATE_CHECKED, ElementState.NONE, true).ScrollToView(false);
+                tr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true).ScrollToView(false);
             }
             if (this.audio != null)
                 this.audio.Play("s");
@@ -917,7 +917,7 @@ namespace LorreZo.Control
                         "stock_transfer_btn_continue","继续"
                     }
                 };
-                errorListArg.Click = (self, btn) => this.handleErrorList(self, btn);
+                errorListArg.Click = new Action<Window, string>((self, btn) => this.handleErrorList(self, btn));
                 errorListArg.Head = new TupleList
                 {
                     {
@@ -929,7 +929,7 @@ namespace LorreZo.Control
                 };
                 errorListArg.Rows = errorList;
                 var errorResult = this.DoModal<ErrorListWindow, ErrorListParams>(null, errorListArg);
-                if (errorResult == (int)DialogResult.OK)
+                if (errorResult == (int)IDOK)
                 {
                     return true;
                 }
@@ -942,7 +942,7 @@ namespace LorreZo.Control
             if (btnId.Equals("stock_transfer_btn_continue"))
             {
                 noShowList.Add(new Dictionary<string, object>() { { "spec_id", specId }, { "defect", defect } });
-                self.EndDialog((int)DialogResult.OK);
+                self.EndDialog((int)IDOK);
             }
             else
             {
@@ -1191,7 +1191,7 @@ namespace LorreZo.Control
                         "stock_transfer_btn_delete","删除"
                     }
                 };
-                errorListArg.Click = (self, btn) => this.unblockErrorHandle(self, btn);
+                errorListArg.Click = new Action<Window, string>((self, btn) => this.unblockErrorHandle(self, btn));
                 errorListArg.Head = new TupleList
                 {
                     {
@@ -1214,7 +1214,7 @@ namespace LorreZo.Control
                 this.errorGoodsMap.Clear();
                 this.UpdateTransferCount("#select_goods_list > tr:not(.header)", "all");
                 this.CheckStockAvalableByImport();
-                if (errorResult != (int)DialogResult.OK)
+                if (errorResult != (int)IDOK)
                 {
                     return false;
                 }
@@ -1267,7 +1267,7 @@ namespace LorreZo.Control
         {
             if (btnId.Equals("stock_transfer_btn_continue"))
             {
-                self.EndDialog((int)DialogResult.OK);
+                self.EndDialog((int)IDOK);
             }
             else if (btnId.Equals("stock_transfer_btn_delete"))
             {
@@ -1292,10 +1292,10 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_reset")]
         void OnReset()
         {
-            ForEach(e => e.SetState(ElementState.NONE, ElementState.STATE_DISABLED, true), "body>div:not(#basic_info)");
-            ForEach(e => e.SetState(ElementState.NONE, ElementState.STATE_DISABLED, true), "#basic_info > div:not(.tool)");
-            ForEach(e => e.SetState(ElementState.NONE, ElementState.STATE_DISABLED, true), @"div.tool >div:not(.tool),btn:not(#btn_reset)");
-            ForEach(e => e.SetState(ElementState.NONE, ElementState.STATE_DISABLED, true), "#sel_transfer_mode,#from_warehouse_id,#to_warehouse_id");
+            ForEach(e => e.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true), "body>div:not(#basic_info)");
+            ForEach(e => e.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true), "#basic_info > div:not(.tool)");
+            ForEach(e => e.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true), @"div.tool >div:not(.tool),btn:not(#btn_reset)");
+            ForEach(e => e.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true), "#sel_transfer_mode,#from_warehouse_id,#to_warehouse_id");
             Q("#select_goods_list").ListViewClear();
             Q("#transfer_flag").SetValue(0, true);
             this.transferId = 0;//重置调拨单id
@@ -1550,7 +1550,7 @@ namespace LorreZo.Control
                     newRow.Field("expire_date").SetValue(expireDate, true);
                 }
             }
-            this.ForEach(e => e.SetState((ElementState.STATE_DISABLED), (ElementState.NONE), true), "#sel_transfer_mode,#from_warehouse_id,#to_warehouse_id");
+            this.ForEach(e => e.SetState((ElementState.STATE_DISABLED), (ElementState.STATE_NONE), true), "#sel_transfer_mode,#from_warehouse_id,#to_warehouse_id");
             UpdateTransferCount("#select_goods_list > tr:not(.header)", "all");
             CheckStockAvalableByImport();
         }
@@ -1640,7 +1640,7 @@ namespace LorreZo.Control
             //将会刷新货品列表
             this.transferId = dataSet.CurrentRow.GetValue("rec_id", 0).ToInteger();
             Q("#select_goods_list").DbBind("wms.stocktransfer.Edit.getTransferDetail", this.transferId);
-            this.ForEach(e => e.SetState((ElementState.STATE_DISABLED), (ElementState.NONE), true), "#sel_transfer_mode,#from_warehouse_id,#to_warehouse_id");
+            this.ForEach(e => e.SetState((ElementState.STATE_DISABLED), (ElementState.STATE_NONE), true), "#sel_transfer_mode,#from_warehouse_id,#to_warehouse_id");
             CalculateImportNum("#select_goods_list tr:not(.header)", OldSpecMapList);
             UpdateTransferCount("#select_goods_list > tr:not(.header)", "all");
             CheckStockAvalableByImport();//检查库存，更新样式
@@ -1693,7 +1693,7 @@ namespace LorreZo.Control
             // When the window was opened on an existing order, it closes after a save.
             if (this.args != 0)
             {
-                EndDialog((int)DialogResult.OK);
+                EndDialog((int)IDOK);
             }
         }
         /**
@@ -1713,7 +1713,7 @@ namespace LorreZo.Control
             this.OnReset();
             if (this.args != 0)
             {
-                EndDialog((int)DialogResult.OK);
+                EndDialog((int)IDOK);
             }
         }
         #endregion
@@ -1725,7 +1725,7 @@ namespace LorreZo.Control
         {
             Q("#basic_info").DbBind("wms.stocktransfer.Edit.getTransfer", transferId);
             Q("#select_goods_list").DbBind("wms.stocktransfer.Edit.getTransferDetail", transferId);
-            this.ForEach(e => e.SetState((ElementState.STATE_DISABLED), (ElementState.NONE), true), "#sel_transfer_mode,#from_warehouse_id,#to_warehouse_id");
+            this.ForEach(e => e.SetState((ElementState.STATE_DISABLED), (ElementState.STATE_NONE), true), "#sel_transfer_mode,#from_warehouse_id,#to_warehouse_id");
             this.fieldRightJudge();
         }
         private void UpdateTransferCount(string selector, string type)
@@ -1841,7 +1841,7 @@ namespace LorreZo.Control
                 WarehouseId = fromWarehouseId
             };
             var result = this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, arg0);
-            if ((int)DialogResult.OK != result)
+            if ((int)IDOK != result)
             {
                 return;
             }
@@ -2014,7 +2014,7 @@ namespace LorreZo.Control
             if (newTr != null)
             {
                 Q("#select_goods_list").UnselectAll();
-                newTr.SetState(ElementState.STATE_CHECKED, ElementState.NONE, true).ScrollToView(false);
+                newTr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true).ScrollToView(false);
             }
             UpdateTransferCount("#select_goods_list > tr:not(.header)", "all");
         }
@@ -2044,7 +2044,7 @@ namespace LorreZo.Control
             }
             var arg0 = new GoodsSuiteSelectParams();
             var result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, arg0);
-            if ((int)DialogResult.OK == result)
+            if ((int)IDOK == result)
             {
                 var suiteInfoList = new List<GoodsSuiteBriefInfo>();
                 var numberList = new List<decimal>();
@@ -2085,7 +2085,7 @@ namespace LorreZo.Control
                 WithNumber = true,
             };
             var result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, arg0);
-            if ((int)DialogResult.OK != result)
+            if ((int)IDOK != result)
             {
                 return;
             }
@@ -2228,7 +2228,7 @@ namespace LorreZo.Control
                 {
                     { "btn_break", "返回"}
                 };
-                errorListArg.Click = (self, btn) => unblockErrorHandle(self, btn);
+                errorListArg.Click = new Action<Window, string>((self, btn) => unblockErrorHandle(self, btn));
                 errorListArg.Head = new TupleList
                 {
                     {"goods_info", "货品信息"},

@@ -82,7 +82,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var args = ToQueryParam(".flat_bar", "[qp]");
+            var args = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#stockin_order_list").DbPageBind("wms.stockin.Base.query", args);
         }
 

@@ -102,5 +102,11 @@ namespace CommonUtil
             foreach (var kv in other) dict[kv.Key] = kv.Value;
             return dict;
         }
+
+        /// <summary>The value rounded to the given number of decimals.</summary>
+        public static decimal Round(this decimal d, int decimals)
+        {
+            return Math.Round(d, decimals);
+        }
     }
 }

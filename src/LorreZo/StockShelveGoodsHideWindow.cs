@@ -41,7 +41,7 @@ namespace LorreZo
             [Click("#btn_search")]
             void OnClickSearch()
             {
-                var param = ToQueryParam(".flat_bar", "[qp]");
+                var param = this.ToQueryParam(".flat_bar", "[qp]");
                 if (supplyGoodsByZone)
                 {
                     Q("#goods_list").DbPageBind("wms.StockShelve.hideGoodsQueryByZone", param);
