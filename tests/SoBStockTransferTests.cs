@@ -1,0 +1,82 @@
+using Xunit;
+
+// Stock transfers (stock/stock_transfer): the transfer editor, the fast and the outer-warehouse transfer
+// editors, the transfer list with its check and editor routing by mode, and the transfer exception statistics.
+public class SoBStockTransferTests
+{
+    const string Calls = "'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'},"
+        + "'setting.Warehouse.getSimple': {'rec_id': 1, 'type': 1, 'contact': 'Li', 'mobile': '138', 'address': 'A1', 'province': 'P', 'city': 'C', 'district': 'D'},"
+        + "'setting.Warehouse.getWarehouseById': {'json_value': '{`rec_id`:2,`type`:1}'},"
+        + "'wms.stocktransfer.Edit.queryBySpec': [{'rec_id': 1, 'spec_id': 11, 'spec_no': 'S11', 'goods_name': '杯子', 'stock_num': 5, 'avaliable_num': 5,"
+        + " 'available_send_num': 5, 'position_available_num': 5, 'unit_ratio': 1, 'defect': 0, 'batch_id': 0, 'unit_name': '无'}]";
+
+    static string[] AddAndSave(string window) => new[] { "open " + window, "set #from_warehouse_id 1", "set #to_warehouse_id 2",
+        "check #stock_goods_list>tr[rec_id=1]", "click #btn_add", "click #btn_save" };
+
+    [Fact]
+    public void TransferOrdersAreCreatedInEachEditorWithTheirPlans()
+    {
+        var data = HostRunner.Json("{'calls': {" + Calls + ", 'wms.stocktransfer.Edit.create': {'json_value': '77'},"
+            + " 'wms.outer.OuterTransfer.create': {'json_value': '79'}}}");
+        var script = new System.Collections.Generic.List<string>(AddAndSave("StockTransferWindow"));
+        script.AddRange(AddAndSave("FastStockTransferWindow"));
+        script.AddRange(AddAndSave("StockOuterTransferNewWindow"));
+        script.Add("quit");
+        var output = HostRunner.Run(data, script.ToArray());
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stocktransfer.Edit.create [\"{\\\"mode\\\":0,\\\"from_warehouse_id\\\":1,\\\"to_warehouse_id\\\":2,\\\"contact\\\":\\\"Li\\\",\\\"telno\\\":\\\"138\\\"", output);
+        Assert.Contains("CALL wms.stocktransfer.Edit.create [\"{\\\"mode\\\":5,\\\"from_warehouse_id\\\":1,\\\"to_warehouse_id\\\":2", output);
+        Assert.Contains("CALL wms.outer.OuterTransfer.create [\"{\\\"from_warehouse_id\\\":1,\\\"to_warehouse_id\\\":2,\\\"remark\\\":\\\"\\\",\\\"flag_id\\\":0,\\\"mode\\\":4}", output);
+        Assert.Equal(3, HostRunner.Count(output, "\\\"spec_id\\\":\\\"11\\\""));
+        Assert.Equal(3, HostRunner.Count(output, "ALERT 保存成功"));
+    }
+
+    [Fact]
+    public void TheEditorRefusesMissingOrEqualWarehousesAndNumbersOverTheAvailableStock()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Calls + "}}"),
+            "open StockTransferWindow", "click #btn_save", "set #from_warehouse_id 1", "click #btn_save", "set #to_warehouse_id 1", "click #btn_save",
+            "set #to_warehouse_id 2", "check #stock_goods_list>tr[rec_id=1]", "click #btn_add", "set #select_goods_list>tr>td>edit[field=num] 9",
+            "click #btn_save", "dump #error_list", "click #stock_transfer_btn_break", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_save\nALERT 请选择调出仓库\n", output);
+        Assert.Contains("> click #btn_save\nALERT 请选择调入仓库\n", output);
+        Assert.Contains("> click #btn_save\nALERT 源仓库和目标仓库不能是同一个\n", output);
+        Assert.Contains("OPEN ErrorListWindow modal", output);
+        Assert.Contains("td[field=error] \"调拨量大于可用库存量\"", output);
+        Assert.DoesNotContain("CALL wms.stocktransfer.Edit.create", output);
+    }
+
+    [Fact]
+    public void TheTransferListChecksSelectedOrdersAndOpensTheEditorOfTheirMode()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Calls + ", 'wms.stocktransfer.Manage.query': ["
+            + "{'rec_id': 5, 'transfer_no': 'DB5', 'mode': 1, 'status': 30}, {'rec_id': 6, 'transfer_no': 'DB6', 'mode': 3, 'status': 20}, {'rec_id': 7, 'transfer_no': 'DB7', 'mode': 12, 'status': 20}],"
+            + " 'wms.stocktransfer.Edit.getTransfer': {'rec_id': 6, 'mode': 5, 'status': 20, 'from_warehouse_id': 1, 'to_warehouse_id': 2}}}"),
+            "open StockTransferQueryWindow", "click #btn_check", "check #order_list>tr[rec_id=7]", "dblclick #order_list>tr[rec_id=7]", "close",
+            "check #order_list>tr[rec_id=6]", "dblclick #order_list>tr[rec_id=6]", "close", "check #order_list>tr[rec_id=5]", "dblclick #order_list>tr[rec_id=5]", "close",
+            "click #order_list>tr[rec_id=5]", "click #btn_check", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_check\nALERT 请选择调拨单\n", output);
+        Assert.Contains("CALL wms.stocktransfer.Manage.getDetail [5]", output);
+        Assert.Contains("CONFIRM 确定审核调拨单？ -> yes\nCALL wms.stocktransfer.Manage.batchCheck [\"[5,6,7]\"]", output);
+        Assert.Contains("OPEN StockOuterTransferNewWindow modal", output);
+        Assert.Contains("OPEN FastStockTransferWindow modal", output);
+        Assert.Contains("OPEN StockTransferWindow modal", output);
+        Assert.True(output.IndexOf("OPEN StockOuterTransferNewWindow") < output.IndexOf("OPEN FastStockTransferWindow")
+            && output.IndexOf("OPEN FastStockTransferWindow") < output.IndexOf("OPEN StockTransferWindow"));
+    }
+
+    [Fact]
+    public void TransferExceptionsAreCountedAndDetailedByOrder()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.stocktransfer.Manage.statisticsExcept': [{'rec_id': 1, 'transfer_id': 8, 'transfer_no': 'DB8', 'except_num': 2}],"
+            + " 'wms.stocktransfer.Manage.getTransferInfo': {'transfer_no': 'DB8', 'from_warehouse_name': '仓库1'}}}"),
+            "open StockTransferExceptStatisticsWindow", "set [qp=transfer_no] DB8", "click #btn_search", "check #transfer_count_list>tr[rec_id=1]",
+            "dblclick #transfer_count_list>tr[rec_id=1]", "dump #transfer_info", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stocktransfer.Manage.statisticsExcept [\"{\\\"transfer_no\\\":\\\"DB8\\\"}\"]", output);
+        Assert.Contains("OPEN StockTransferExceptDetailWindow modal\nCALL wms.stocktransfer.Manage.getTransferInfo [8]\nCALL wms.stocktransfer.Manage.getDetail [8]", output);
+        Assert.Contains("span[field=transfer_no] \"DB8\"", output);
+    }
+}
