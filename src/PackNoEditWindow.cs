@@ -55,9 +55,9 @@ namespace LorreZo.Control
             // caller and are locked.
             if (args.type == 1)//如果是从添加箱码进入的
             {
-                Q("#warehouse_list").SetState(ElementState.STATE_DISABLED, ElementState.Default);
-                Q("#status").SetValue(0, true).SetState(ElementState.STATE_DISABLED, ElementState.Default);
-                Q("#btn_spec_no").SetState(ElementState.STATE_DISABLED, ElementState.Default);
+                Q("#warehouse_list").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
+                Q("#status").SetValue(0, true).SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
+                Q("#btn_spec_no").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
                 Q("#spec_no").SetValue(args.specNO, true);
                 Q("#tmp_src_spec_id").SetValue(args.specId, true);
                 specId = args.specId;
@@ -81,7 +81,7 @@ namespace LorreZo.Control
             {
                 Multiple = false, WithNumber = true
             };
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param, null) == (int)DialogResult.IDOK)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param, null) == IDOK)
             {
                 GoodsSpecBriefInfo spec_info = param.SpecInfo;
                 Q("#spec_no").SetValue(spec_info.SpecNO, true);
@@ -119,7 +119,7 @@ namespace LorreZo.Control
                 warehouseId = Q("#warehouse_list").Value.ToInteger();            
                 // Positions are listed only for stocked (status 2) barcodes in the currently
                 // chosen warehouse.
-                Q("#position_list").Xcall("bind_select", "setting.WarehousePosition.query", new bfp<int>(warehouseId));
+                Q("#position_list").Xcall("bind_select", "setting.WarehousePosition.query", warehouseId);
                 Q("#position_div").SetStyleAttr("display", "block", true);       
             }
             else
@@ -228,7 +228,7 @@ namespace LorreZo.Control
                 SpecNo = specNO
             }; 
 
-            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param, null) == (int)DialogResult.IDOK)
+            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param, null) == IDOK)
             {              
                 Element element_of_batchno = Q("[field=batch_no]");
                 element_of_batchno.SetValue(param.BatchNO, true);

@@ -39,7 +39,7 @@ namespace LorreZo.Control
             args.batchID = self.GetData("batch_id", 0);
             args.batchNO = self.Field("batch_no").StringValue;
             args.productionDate = self.Attr("data-production_date");
-            EndDialog((int)WINDOW_RESULT.OK);
+            EndDialog(IDOK);
         }
     }
 }

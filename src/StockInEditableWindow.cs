@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using LorreZo.Model;
 using static CommonUtil.ExtensionMethods;
 
@@ -58,6 +59,10 @@ namespace LorreZo.Control
         protected Element stockinOrderInfo;
 
         protected bool flag = false;
+        /// <summary>
+        /// The caption of the editor's message boxes: its window title.
+        /// </summary>
+        protected string name { get { return titleCaption; } }
 
         protected bool purchaseCheckGoods = false;
         protected bool jitRefundCheckGoods = false;
@@ -169,18 +174,18 @@ namespace LorreZo.Control
 
         protected void ShowSnList()
         {
-            if(Q("").BoolValue)
+            if(Q("#chk_show_sn").BoolValue)
             {
-                Q("").SetValue(false, true);
+                Q("#chk_show_sn").SetValue(false, true);
                 Q("#div_sn").SetStyleAttr("display", "block", true);
             }
         }
 
         protected void ShowSnPackList()
         {
-            if (Q("").BoolValue)
+            if (Q("#chk_show_sn").BoolValue)
             {
-                Q("").SetValue(false, true);
+                Q("#chk_show_sn").SetValue(false, true);
                 Q("#bottom_tabs").SetStyleAttr("height", "40%", true);
                 Q("#div_sn").SetStyleAttr("display", "block", true);
                 Q("#div_pack").SetStyleAttr("display", "block", true);
@@ -406,7 +411,7 @@ namespace LorreZo.Control
 
         protected void ShowSnPackChange()
         {
-            if (Q("").BoolValue)
+            if (Q("#chk_show_sn").BoolValue)
             {
                 Q("#div_sn").SetStyleAttr("display", "none", true);
                 Q("#div_pack").SetStyleAttr("display", "none", true);
@@ -1077,7 +1082,7 @@ namespace LorreZo.Control
                 refreshTransferStockinDetailActualWeight();
                 return;
             }
-            List<Element> elList = Q("#goods_list").Rows();
+            List<Element> elList = Q("#goods_list").Rows().ToList();
             foreach (Element e in elList)
             {
                 if (e.AttrExists("deleted"))
@@ -1116,7 +1121,7 @@ namespace LorreZo.Control
 
         private void refreshTransferStockinDetailActualWeight()
         {
-            List<Element> elList = Q("#goods_list").Rows();
+            List<Element> elList = Q("#goods_list").Rows().ToList();
             foreach (Element e in elList)
             {
                 if (e.AttrExists("deleted"))
@@ -1274,7 +1279,7 @@ namespace LorreZo.Control
         protected void OnCopyNum()
         {
             ForEach(delegate (Element o) { o.SetAttr("changed", 1); }, "#goods_list>tr:not(.header):not(.lv_filter)");
-            List<Element> trEleList = Q("#goods_list").Rows();
+            List<Element> trEleList = Q("#goods_list").Rows().ToList();
             foreach (Element trEle in trEleList)
             {
                 if (trEle.AttrExists("deleted"))
@@ -1297,7 +1302,7 @@ namespace LorreZo.Control
         protected void OnCopyDeliveredNum()
         {
             ForEach(delegate (Element o) { o.SetAttr("changed", 1); }, "#goods_list>tr:not(.header):not(.lv_filter)");
-            List<Element> trEleList = Q("#goods_list").Rows();
+            List<Element> trEleList = Q("#goods_list").Rows().ToList();
             foreach (Element trEle in trEleList)
             {
                 if (trEle.AttrExists("deleted"))
@@ -2286,7 +2291,7 @@ namespace LorreZo.Control
             decimal totalNum2 = 0;
             int rowCount = 0;
             Element goodsList = Q("#goods_list");
-            List<Element> trList = goodsList.Rows();
+            List<Element> trList = goodsList.Rows().ToList();
             foreach (Element tr in trList)
             {
                 rowCount++;

@@ -41,7 +41,7 @@ namespace LorreZo.Control
             }
 
             Q("#stockin_sn_list").Xcall("attach", "wms.stockin.Base.getSNDetail");
-            if (LDB.Cfg.Get<bool>("stockin_transfer_show_sn", false))
+            if (LDB.Cfg.Get("stockin_transfer_show_sn", false))
             {
                 ShowSnPackList();
             }

@@ -36,11 +36,11 @@ namespace LorreZo.Control
             {
                 if (args.Status != -1)
                 {
-                    Q("[qp='status']").SetValue(args.Status, true).SetState(ElementState.STATE_DISABLED, ElementState.Default);
+                    Q("[qp='status']").SetValue(args.Status, true).SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
                 }
                 if (args.WarehouseId != 0)
                 {
-                    Q("[qp='warehouse_id']").SetValue(args.WarehouseId, true).SetState(ElementState.STATE_DISABLED, ElementState.Default);
+                    Q("[qp='warehouse_id']").SetValue(args.WarehouseId, true).SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
                 }
                 if (!string.IsNullOrEmpty(args.SpecNo))
                 {
@@ -88,7 +88,7 @@ namespace LorreZo.Control
             args.packNo = el.Field("pack_no").Value.ToString();
             // A row without num returns 0.
             args.num = el.GetData("num", 0.0M); 
-            this.EndDialog((int)DialogResult.IDOK);
+            this.EndDialog(IDOK);
         }
     }
 }

@@ -1,7 +1,8 @@
 using Xunit;
 
 // Stock transfers (stock/stock_transfer): the transfer editor, the fast and the outer-warehouse transfer
-// editors, the transfer list with its check and editor routing by mode, and the transfer exception statistics.
+// editors, the transfer list with its check and editor routing by mode, the transfer exception statistics; and the
+// transfer stock-in (stock/stock_in/transfer) taken from a transfer order.
 public class SoBStockTransferTests
 {
     const string Calls = "'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'},"
@@ -78,5 +79,23 @@ public class SoBStockTransferTests
         Assert.Contains("CALL wms.stocktransfer.Manage.statisticsExcept [\"{\\\"transfer_no\\\":\\\"DB8\\\"}\"]", output);
         Assert.Contains("OPEN StockTransferExceptDetailWindow modal\nCALL wms.stocktransfer.Manage.getTransferInfo [8]\nCALL wms.stocktransfer.Manage.getDetail [8]", output);
         Assert.Contains("span[field=transfer_no] \"DB8\"", output);
+    }
+
+    [Fact]
+    public void TransferStockInsAreTakenFromAPickedTransferOrder()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},"
+            + " 'wms.stocktransfer.Manage.query': [{'rec_id': 5, 'transfer_no': 'DB5', 'to_warehouse_id': 2, 'from_warehouse_id': 1, 'version_id': 3, 'remark': 'r', 'mode': 1}],"
+            + " 'wms.stockin.Transfer.getDetailByTransferAdapter': [{'rec_id': 0, 'spec_id': 11, 'spec_no': 'S11', 'expect_num': 2, 'num': 2, 'sn_type': 0, 'unit_ratio': 1, 'position_id': 0}],"
+            + " 'wms.stockin.Transfer.createForPcOrPda': {'json_value': '41'}}}"),
+            "open StockInTransferWindow", "click #btn_submit", "click #btn_select_order", "click #btn_ok", "check #order_list>tr[rec_id=5]", "click #btn_ok",
+            "click #btn_submit", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_submit\nALERT 请选择业务单", output);
+        Assert.Contains("CALL wms.stocktransfer.Manage.query [\"{\\\"status\\\":\\\"50,60,66,70\\\",\\\"query_from\\\":2,\\\"right_ware_type\\\":1,\\\"right_all_ware_type\\\":2}\"]", output);
+        Assert.Contains("CLOSE StockTransferSelectWindow 1\nCALL wms.stockin.Transfer.getDetailByTransferAdapter [5]", output);
+        Assert.Contains("CALL wms.stockin.Transfer.createForPcOrPda [\"{\\\"warehouse_id\\\":2,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"flag_id\\\":0,\\\"remark\\\":\\\"r\\\",\\\"src_order_id\\\":5,\\\"src_order_type\\\":2", output);
+        Assert.Contains("\\\"num\\\":\\\"2\\\"", output);
+        Assert.Contains("ALERT 提交成功", output);
     }
 }
