@@ -141,7 +141,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal(className: "StockInTransferWindow", initParams: transferParam) == 1)
+                    if (DoModal<StockInTransferWindow, StockinOrderParams>(null, transferParam, null) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();

@@ -238,7 +238,7 @@ namespace LorreZo.Control
                 StockinOrderId = orderId,
             };
 
-            if (this.DoModal(className: "StockInTransferWindow", initParams: p) == IDOK)
+            if (this.DoModal<StockInTransferWindow, StockinOrderParams>(null, p) == IDOK)
             {
                 var rows = Q("#stockin_order_list").SelectedRowsId();
                 RefreshSelectedStockinOrder(rows);

@@ -87,9 +87,10 @@ public class SoBStockTransferTests
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},"
             + " 'wms.stocktransfer.Manage.query': [{'rec_id': 5, 'transfer_no': 'DB5', 'to_warehouse_id': 2, 'from_warehouse_id': 1, 'version_id': 3, 'remark': 'r', 'mode': 1}],"
             + " 'wms.stockin.Transfer.getDetailByTransferAdapter': [{'rec_id': 0, 'spec_id': 11, 'spec_no': 'S11', 'expect_num': 2, 'num': 2, 'sn_type': 0, 'unit_ratio': 1, 'position_id': 0}],"
-            + " 'wms.stockin.Transfer.createForPcOrPda': {'json_value': '41'}}}"),
+            + " 'wms.stockin.Transfer.createForPcOrPda': {'json_value': '41'}, 'wms.stockin.Transfer.query': [{'rec_id': 41, 'stockin_id': 41, 'status': 20}],"
+            + " 'wms.stockin.Transfer.get': {'rec_id': 41, 'status': 20, 'src_order_id': 5, 'version_id': 1, 'warehouse_id': 2, 'disabled': 0, 'mode': 1}}}"),
             "open StockInTransferWindow", "click #btn_submit", "click #btn_select_order", "click #btn_ok", "check #order_list>tr[rec_id=5]", "click #btn_ok",
-            "click #btn_submit", "quit");
+            "click #btn_submit", "open TransferStockInQueryWindow", "check #stockin_order_list>tr[rec_id=41]", "dblclick #stockin_order_list>tr[rec_id=41]", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("> click #btn_submit\nALERT 请选择业务单", output);
         Assert.Contains("CALL wms.stocktransfer.Manage.query [\"{\\\"status\\\":\\\"50,60,66,70\\\",\\\"query_from\\\":2,\\\"right_ware_type\\\":1,\\\"right_all_ware_type\\\":2}\"]", output);
@@ -97,5 +98,7 @@ public class SoBStockTransferTests
         Assert.Contains("CALL wms.stockin.Transfer.createForPcOrPda [\"{\\\"warehouse_id\\\":2,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"flag_id\\\":0,\\\"remark\\\":\\\"r\\\",\\\"src_order_id\\\":5,\\\"src_order_type\\\":2", output);
         Assert.Contains("\\\"num\\\":\\\"2\\\"", output);
         Assert.Contains("ALERT 提交成功", output);
+        Assert.Contains("OPEN StockInTransferWindow modal", output);
+        Assert.Contains("CALL wms.stockin.Transfer.get [41]\nCALL wms.stockin.Transfer.getDetail [41]", output);
     }
 }
