@@ -189,7 +189,7 @@ namespace LorreZo.Control
             }
             if (rec == null)
                 return;
-            var r = new
+            var r = new StockChangeParams
             {
                 SpecId = rec.GetData("spec_id",0),
                 Defect = rec.GetData("defect", false),
@@ -197,7 +197,7 @@ namespace LorreZo.Control
                 startDay = Q("#start_day").DateValue.Value,
                 endDay = Q("#end_day").DateValue.Value
             };
-            DoModal(className: "StockChangeWindow", initParams: r);
+            DoModal<StockChangeWindow, StockChangeParams>(null, r);
         }
     }
 

@@ -317,14 +317,14 @@ namespace LorreZo.Control{
             }
             if(currRow == null) {return;}
 
-            var wp = new {
+            var wp = new StockChangeParams() {
                 SpecId = currRow.GetData("spec_id", 0),
                 Defect = currRow.GetData("defect", false),
                 WarehouseId = currRow.GetData("warehouse_id", 0),
                 startDay = Q("#start_day").DateValue.Value,
                 endDay = Q("#end_day").DateValue.Value
             };
-            DoModal(className: "StockChangeWindow", initParams: wp);
+            DoModal<StockChangeWindow, StockChangeParams>(null, wp);
         }
 
         /// <summary>

@@ -889,7 +889,7 @@ namespace LorreZo.Control
                 providerID = providerId,
                 warehouseID = warehouseId
             };
-            this.DoModal(className: "PurchaseOrderNewWindow", initParams: purchaseOrderParam);
+            this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, purchaseOrderParam);
         }
 
         /// <summary>
@@ -922,7 +922,7 @@ namespace LorreZo.Control
                 providerID = providerId,
                 warehouseID = warehouseId
             };
-            this.DoModal(className: "PurchaseReturnNewWindow", initParams: purchaseOrderReturnParam);
+            this.DoModal<PurchaseReturnNewWindow, PurchaseOrderReturnParam>(null, purchaseOrderReturnParam);
 
         }
 

@@ -581,7 +581,7 @@ namespace LorreZo.Control
                 // A move order is created first, so StockMoveWindow can work on it; if that window
                 // is not confirmed, the order is deleted so no unprocessed order is left.
                 int mvOrderId = (int)DB.Call("wms.MoveOrder.batchMoveCreate", warehouseId, ids, positionParam.PositionId, false);
-                if (DoModal(className: "StockMoveWindow", initParams: mvOrderId) != ModalResult.OK)
+                if (DoModal<StockMoveWindow, int>(null, mvOrderId) != ModalResult.OK)
                 {
                     DB.Call("wms.MoveOrder.batchMoveDelete", mvOrderId);//删除未处理数据
                 }

@@ -141,7 +141,7 @@ namespace LorreZo.Control
             int type = e.SelectedRow().GetData("type", 0);
             if (type == 1)
             {
-                DoModal(className: "StockInWindow", initParams: stockIoId);
+                DoModal<StockInWindow, int>(null, stockIoId);
             }
             else if (type == 2)
             {
@@ -150,7 +150,7 @@ namespace LorreZo.Control
                 int stockoutType = Q("#stockout_detail_select").GetValue().ToInteger();
                 int orderType = e.SelectedRow().GetData("src_order_type", 0);
                 StockOutWindowParam param = new StockOutWindowParam() { stockoutId = stockIoId, stockoutType = stockoutType, orderType = orderType };
-                DoModal(className: "StockOutWindow", initParams: param);
+                DoModal<StockOutWindow, StockOutWindowParam>(null, param);
             }
         }
 
@@ -158,7 +158,7 @@ namespace LorreZo.Control
         private void OnDbClickMoveOrderDetailList(Element e)
         {
             Int32 move_rec_id = e.SelectedRow().GetData("rec_id", 0);
-            DoModal(className: "StockMoveWindow", initParams: move_rec_id);
+            DoModal<StockMoveWindow, int>(null, move_rec_id);
         }
     }
 
@@ -227,7 +227,7 @@ namespace LorreZo.Control
                     {
                         PurchaseOrderParam purParam = new PurchaseOrderParam();
                         purParam.purchaseID = rec_id;
-                        this.DoModal(className: "PurchaseOrderNewWindow", initParams: purParam);
+                        this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, purParam);
                     }break;
                 // Type 2 opens the order read-only; OnLoad only sets specId and warehouseIds for
                 // type 1.
@@ -236,7 +236,7 @@ namespace LorreZo.Control
                         TradeModifyParams tradeParam = new TradeModifyParams();
                         tradeParam.TradeId = rec_id;
                         tradeParam.IsReadonly = true;
-                        this.DoModal(className: "TradeModifyWindow", initParams: tradeParam);
+                        this.DoModal<TradeModifyWindow, TradeModifyParams>(null, tradeParam);
                     }break;
                
                 default:
