@@ -290,7 +290,7 @@ namespace LorreZo.Control {
                 ReasonSelectParams repairReasonParam = new ReasonSelectParams { Title = "保修结束语", Type = OPER_REASON_TYPE.REPAIR_COMPLETE };
                 // Replacing with a new item needs a closing reason, and cancelling that choice
                 // aborts the whole save.
-                if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, repairReasonParam) != DIALOG_RESULT.OK) {
+                if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, repairReasonParam) != IDOK) {
                     return;
                 }
                 param["repair_conclution"] = repairReasonParam.ReasonID;
@@ -312,12 +312,12 @@ namespace LorreZo.Control {
             else {
                 Alert("保修处理成功");
             }
-            EndDialog(DIALOG_RESULT.OK);
+            EndDialog(IDOK);
         }
 
         [Click("#btn_cancle")]
         private void OnCancle() {
-            EndDialog(DIALOG_RESULT.CANCEL);
+            EndDialog(IDCANCEL);
         }
 
         [Expanded("#bottom_tabs")]

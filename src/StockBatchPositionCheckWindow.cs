@@ -37,11 +37,11 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            type = Cfg.Get("pd_qc_date_type", 0);
-            expireProductionDateType = Cfg.Get("expire_production_date_type", 0);
-            audio = this.LoadStdWave("sf");
-            isOpenCheckBatchAndExpire = Cfg.Get("stock_pd_check_batch_expire", 0);
-            checkBatchAndExpireType = Cfg.Get("stock_pd_check_batch_expire_type", -1);
+            type = DB.Cfg.Get("pd_qc_date_type", 0);
+            expireProductionDateType = DB.Cfg.Get("expire_production_date_type", 0);
+            audio = ControlUtils.LoadStdWave(this, "sf");
+            isOpenCheckBatchAndExpire = DB.Cfg.Get("stock_pd_check_batch_expire", 0);
+            checkBatchAndExpireType = DB.Cfg.Get("stock_pd_check_batch_expire_type", -1);
             // Run once at load so zones and the zone id match the warehouse picked by default.
             OnWarehouseChange(Q("[qp=warehouse_id]"));
 
@@ -224,7 +224,7 @@ namespace LorreZo.Control
                     if (existRow == null)
                     {
                         newTr = goodsTrTemplate.Clone();
-                        newTr.AppendTo(tbody).Bind(row, bindPrefix: string.Empty, dbCall: "wms.StockSpec.getDetailBySpecAdapter");
+                        newTr.AppendTo(tbody).Bind(row, recIdKey: string.Empty, refSQL: "wms.StockSpec.getDetailBySpecAdapter");
                     }
                 }
             }
@@ -236,7 +236,7 @@ namespace LorreZo.Control
             if (elementToSelect != null)
             {
                 tbody.UnselectAll();
-                elementToSelect.SetState(ElementState.STATE_CHECKED, ElementState.FromCheckbox(false)).ScrollToView();
+                elementToSelect.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE).ScrollToView();
             }
             CalcGoodsTotal();
             RefreshProductionDateDisabled();
@@ -252,7 +252,7 @@ namespace LorreZo.Control
                 ForEach(element =>
                 {
                     element.Field("production_date").SetState(ElementState.STATE_DISABLED,
-                        ElementState.FromCheckbox(false));
+                        ElementState.STATE_NONE);
                 }, "#goods_list > tr:not([deleted]):not(.header)");
             }
         }
@@ -262,7 +262,7 @@ namespace LorreZo.Control
             if (tr == null) return;
             Element tbody = tr.SelectParent("table");
             tbody.UnselectAll();
-            tr.SetState(ElementState.STATE_CHECKED, ElementState.FromCheckbox(false)).ScrollToView();
+            tr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE).ScrollToView();
         }
 
 
@@ -382,7 +382,7 @@ namespace LorreZo.Control
 
             if (type == 0)
             {
-                newtr.Field("production_date").SetState(ElementState.STATE_DISABLED, ElementState.FromCheckbox(false));
+                newtr.Field("production_date").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
             }
         }
         #endregion
@@ -416,19 +416,19 @@ namespace LorreZo.Control
                 if (string.IsNullOrEmpty(newNum))
                 {
                     Alert("请填写数量");
-                    tr.SetState(ElementState.STATE_CHECKED, ElementState.FromCheckbox(false)).ScrollToView();
+                    tr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE).ScrollToView();
                     return;
                 }
                 if (specId == 0)
                 {
                     Alert("请指定货品");
-                    tr.SetState(ElementState.STATE_CHECKED, ElementState.FromCheckbox(false)).ScrollToView();
+                    tr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE).ScrollToView();
                     return;
                 }
                 if (thisPositionId == 0)
                 {
                     Alert("请指定货位");
-                    tr.SetState(ElementState.STATE_CHECKED, ElementState.FromCheckbox(false)).ScrollToView();
+                    tr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE).ScrollToView();
                     return;
                 }
 
@@ -441,7 +441,7 @@ namespace LorreZo.Control
                         if (!data.ContainsKey("batch_id") || data["batch_id"].ToInteger() == 0)
                         {
                             Alert("批次不能为空");
-                            tr.SetState(ElementState.STATE_CHECKED, ElementState.FromCheckbox(false)).ScrollToView();
+                            tr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE).ScrollToView();
                             return;
                         }
                     }
@@ -452,7 +452,7 @@ namespace LorreZo.Control
                         if (!data.ContainsKey("expire_date") || data["expire_date"].ToString() == "0000-00-00")
                         {
                             Alert("有效期不能为空");
-                            tr.SetState(ElementState.STATE_CHECKED, ElementState.FromCheckbox(false)).ScrollToView();
+                            tr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE).ScrollToView();
                             return;
                         }
                     }
@@ -463,7 +463,7 @@ namespace LorreZo.Control
                             || !data.ContainsKey("expire_date") || data["expire_date"].ToString() == "0000-00-00")
                         {
                             Alert("批次、有效期不能为空");
-                            tr.SetState(ElementState.STATE_CHECKED, ElementState.FromCheckbox(false)).ScrollToView();
+                            tr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE).ScrollToView();
                             return;
                         }
                     }
@@ -514,14 +514,14 @@ namespace LorreZo.Control
             if (binfo == null)
             {
                 Alert("没找到该条码对应的货品");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.FromCheckbox(false));
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
                 if (Q("#use_alert_voice").BoolValue && audio != null) audio.Play("f");
                 return;
             }
             if (binfo.IsSuite)
             {
                 Alert("暂不支持组合装");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.FromCheckbox(false));
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
                 if (Q("#use_alert_voice").BoolValue && audio != null) audio.Play("f");
                 return;
             }
@@ -540,13 +540,13 @@ namespace LorreZo.Control
                 if (rows.Count == 0)
                 {
                     Alert("该货品在页面中存在多条，请选中要添加数量的行");
-                    Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.FromCheckbox(false));
+                    Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
                     return;
                 }
                 else if (rows.Count > 1)
                 {
                     Alert("请不要同时选中多行货品");
-                    Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.FromCheckbox(false));
+                    Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
                     return;
                 }
                 currTr = rows[0];

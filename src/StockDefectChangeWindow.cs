@@ -287,7 +287,7 @@ namespace LorreZo.Control
 			{
 				ForEach(delegate(Element e)
 				{
-					e.SetData("to_position_id", el.SelectParent().GetData("to_position_id",0), true);
+					e.SetData("to_position_id", el.SelectParent("tr").GetData("to_position_id",0), true);
 				}, selector);
 			}
 			// Copying num or num2 through SetValue does not recompute the paired quantity, so the
@@ -307,7 +307,7 @@ namespace LorreZo.Control
 				ForEach(delegate(Element element)
 				{
 					proc(element);
-					Element tr = element.SelectParent();
+					Element tr = element.SelectParent("tr");
 					CheckStockAvalable(tr);
 				}, selector);
 			}
@@ -319,7 +319,7 @@ namespace LorreZo.Control
 		void OnNumChange(Element num)
 		{
 			//商品数量变化后,重新计算数量2,转换数量
-			Element tr = num.SelectParent();
+			Element tr = num.SelectParent("tr");
 			CheckStockAvalable(tr);
 			tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(tr.Field("num").Value.ToDecimal() / tr.Field("unit_ratio").Value.ToDecimal()), true);
 
@@ -331,7 +331,7 @@ namespace LorreZo.Control
 		void OnNum2Change(Element num2)
 		{
 			//商品数量2变化后,重新计算数量,转换数量
-			Element tr = num2.SelectParent();
+			Element tr = num2.SelectParent("tr");
 			tr.Field("num").SetValue(ModelUtils.ToGoodsNum(tr.Field("num2").Value.ToDecimal() * tr.Field("unit_ratio").Value.ToDecimal()), true);
 			CheckStockAvalable(tr);
 
@@ -658,7 +658,7 @@ namespace LorreZo.Control
 		[Click(".btn_sel_pos")]
 		protected void OnClickPositionSelect(Element e)
 		{
-			Element newTr = e.SelectParent();
+			Element newTr = e.SelectParent("tr");
 			PositionSelectParams param = new PositionSelectParams() { WarehouseId = warehouseId };
 			if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == 1)
 			{
@@ -672,7 +672,7 @@ namespace LorreZo.Control
 		[Htmlayout.UpdatePopupUI("#select_goods_list [delay_fill]")]
 		void OnLoadAuxUnit(Element e)
 		{
-			Element tr = e.SelectParent();
+			Element tr = e.SelectParent("tr");
 			int baseUnitId = tr.GetData("base_unit_id", 0);
 			e.FillDelay(baseUnitId);
 		}
@@ -1053,10 +1053,10 @@ namespace LorreZo.Control
 				{
 					Title = "列表",
 					Buttons = new TupleList() { { "stock_defect_change_btn_break", "返回" } },
-					Click = (self, btn) =>
+					Click = new Action<Window, string>((self, btn) =>
 					{
 						self.EndDialog(7);
-					},
+					}),
 					Head = new TupleList() { { "goods_name", "货品名称" }, { "error", "错误原因" } },
 					Rows = errList
 				});
@@ -1424,7 +1424,7 @@ namespace LorreZo.Control
 		[SelectChanged("[field=unit_id]")]
 		void OnUnitSelectChanged(Element e)
 		{
-			Element tr = e.SelectParent();
+			Element tr = e.SelectParent("tr");
 			int unitId = e.IntegerValue;
 			tr.SetData("unit_id", unitId);
 			Element unitRatio = tr.Field("unit_ratio");

@@ -67,7 +67,7 @@ namespace LorreZo.Control
                 ShowException(e);
                 // When loading fails the dialog closes with No, so the caller never works with a
                 // half-filled count.
-                EndDialog(( int ) DialogResult.No);
+                EndDialog(IDNO);
             }
         }
 
@@ -111,7 +111,7 @@ namespace LorreZo.Control
             if ( row == null )
                 return;
             var args = new PositionSelectParams() { WarehouseId = this.args.WarehouseId };
-            if ( this.DoModal<PositionSelectWindow, PositionSelectParams>( null, args ) == DialogResult.OK )
+            if ( this.DoModal<PositionSelectWindow, PositionSelectParams>( null, args ) == IDOK )
             {
                 row.SetData( "position_id", args.PositionId );
                 row.Field( "position_no" ).SetValue( args.PositionNO );
@@ -126,7 +126,7 @@ namespace LorreZo.Control
                 return;
             var spec_no = Q("#spec_no").GetValue().ToString();
             var args = new StockBatchSelectParams() { WarehouseId = this.args.WarehouseId, OtherBatch = false, SpecNo = spec_no , Defect = this.args.Defect};
-            if ( this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>( null, args ) == DialogResult.OK )
+            if ( this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>( null, args ) == IDOK )
             {
                 row.SetData( "batch_id", args.BatchId );
                 row.Field( "batch_no" ).SetValue( args.BatchNO );
@@ -180,7 +180,7 @@ namespace LorreZo.Control
             };
             DB.Call( "wms.StockPd.fastPd", param, details );
             Alert( "盘点完成" );
-            EndDialog( DialogResult.OK );
+            EndDialog( IDOK );
         }
 
         [SelectChanged("[field='production_date']")]

@@ -100,7 +100,7 @@ namespace LorreZo.Control
                 return;
 
             GoodsSpecSelectParams param = new GoodsSpecSelectParams();
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) != ID_OK)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) != IDOK)
                 return;
 
             Element tr = e.SelectParent("tr"); //被编辑那行数据
@@ -138,7 +138,7 @@ namespace LorreZo.Control
                 SpecNo = spec_no,
                 Defect=defect,
             };
-            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == ID_OK)
+            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == IDOK)
             {
                 tr.SetData("batch_id", param.BatchId);
                 tr.Field("batch_no").SetValue(param.BatchNO);
@@ -251,7 +251,7 @@ namespace LorreZo.Control
                 var new_tr = Q("#goods_list_temp > tr").Clone();
                 // The new row is bound with the same attach name the list uses on load, so its
                 // fields line up with the existing rows.
-                new_tr.AppendTo(Q("#goods_list"), true).Bind(row, AttachF: "wms.StockSpec.getDetailByPositionAdapter").SetAttr("data-spec_id", scan_spec_id);
+                new_tr.AppendTo(Q("#goods_list"), true).Bind(row, refSQL: "wms.StockSpec.getDetailByPositionAdapter").SetAttr("data-spec_id", scan_spec_id);
 
                 // A row added by scanning starts with a book stock of zero and a counted quantity
                 // equal to the scanned quantity.
@@ -422,7 +422,7 @@ namespace LorreZo.Control
             // user confirmed.
             DB.Call("wms.StockPd.makeQcMoveOrder", spec_info, rows, true, false);
             Alert("清点完成");
-            EndDialog(ID_OK);
+            EndDialog(IDOK);
         }
     }
 }

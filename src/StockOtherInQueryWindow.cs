@@ -116,7 +116,7 @@ namespace LorreZo.Control {
             param.Title = "导入" + columnName;
             param.ColumnName = columnName;
             param.MaxCharCount = maxCharCount;
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == DialogResult.OK) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 // An imported search sends only the import type and the imported numbers, and
                 // ignores every field in the search bar.
                 OnClickSearchImpl(new Dictionary<string, object>() { { "import_no_type", searchType } }, param.ColumnData);
@@ -168,7 +168,7 @@ namespace LorreZo.Control {
 
             // The row is refreshed only when the editor returns OK. The flag list is reloaded
             // either way, since the editor may have changed flags.
-            if (DoModal<StockOtherInWindow, int>(null, rec_id) == DialogResult.OK) {
+            if (DoModal<StockOtherInWindow, int>(null, rec_id) == IDOK) {
                 RefreshStockinOther(orderElement.RecId());
                 this.Q("#other_in_detail_list").DbRefresh();
             }
@@ -413,7 +413,7 @@ namespace LorreZo.Control {
                 Type = 20,
                 OrderId = orderId
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, noteParam) == DialogResult.OK) {
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, noteParam) == IDOK) {
                 // The count returned by the editor is written into the row data, so reselecting
                 // the row shows it without a reload.
                 this.Q(string.Format("#order_list > tr[rec_id={0}]", orderId)).SetData("note_count", noteParam.NoteCount, true);
@@ -434,7 +434,7 @@ namespace LorreZo.Control {
                 NoteRecId = _note.RecId(),
                 Message = _note.Field("message").Text
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == DialogResult.OK) {
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK) {
                 Q("#note_list").DbRefresh();
             }
         }
@@ -481,7 +481,7 @@ namespace LorreZo.Control {
                 return "1";
             }
             var param = new TextInput { Title = "请输入强制签出密码:", Password = true };
-            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { param }) == DialogResult.OK) {
+            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { param }) == IDOK) {
                 return param.Value;
             }
             // A cancelled password dialog throws, which stops the calling operation rather than
@@ -534,7 +534,7 @@ namespace LorreZo.Control {
             }
             var remark = new TextInput { Title = "请输入追加备注:" };
 
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark }) != DialogResult.OK) {
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark }) != IDOK) {
                 return;
             }
             // The remark is trimmed, must not be empty, and may be at most 255 characters.
@@ -621,7 +621,7 @@ namespace LorreZo.Control {
                 param1.purchaseNos = stockInNos;
                 param1.purchaseOrderNos = refreshNoList;
                 param1.type = 1;
-                if (DoModal<VirtualWarehouseAllocationStrategyWindow, VirtualWarehouseAllocationParams>(null, param1) == DialogResult.OK) {
+                if (DoModal<VirtualWarehouseAllocationStrategyWindow, VirtualWarehouseAllocationParams>(null, param1) == IDOK) {
                     Alert("创建成功");
                     return;
                 }

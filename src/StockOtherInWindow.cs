@@ -23,7 +23,7 @@ namespace LorreZo.Control
         protected override void OnLoad()
         {
             ControlUtils.LoadCustomPropName(this, CustomAttrType.STOCK_OTHER_IN_ORDER, string.Empty, "#prop", string.Empty);
-            audio = ControlUtils.LoadStdWave(this);
+            audio = ControlUtils.LoadStdWave(this, "sf");
 
             Q("#goods_list").Xcall("attach", "wms.stockother.InQuery.getDetailAdapter");
 
@@ -43,7 +43,7 @@ namespace LorreZo.Control
             if (args > 0)
             {
                 ForEach(it => it.SetStyleAttr("display", "block", true)
-                    .SetState(ElementState.STATE_DISABLED, ElementState.None, true), ".edit_not_show");
+                    .SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true), ".edit_not_show");
                 Q("#btn_reset").SetStyleAttr("display", "none", true);
                 Q("#stock_other_in_info").DbBind("wms.stockother.InQuery.get", args);
                 Q("#goods_list").DbBind("wms.stockother.InQuery.getDetailAdapter", args);
@@ -55,7 +55,7 @@ namespace LorreZo.Control
                 if (stockInStatus > 1)   //不是草稿状态的单据
                 {
                     Q(".div_not_show").SetStyleAttr("display", "none", true);
-                    ForEach(it => it.SetState(ElementState.STATE_DISABLED, ElementState.None, true), "edit,widget,tr,btn");
+                    ForEach(it => it.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true), "edit,widget,tr,btn");
                 }
                 if (stockInStatus == 1)  //草稿状态的单据
                 {
@@ -66,7 +66,7 @@ namespace LorreZo.Control
                         string unitName = el.Field("base_unit_name").StringValue;
                         if (unitName == "无")
                         {
-                            el.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.None, true);
+                            el.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                             el.Field("unit_ratio").SetValue("1.00");
                         }
                     }
@@ -117,7 +117,7 @@ namespace LorreZo.Control
                     Element elOption = Q(String.Format("#sel_prop6 popup[type=select] option[value='{0}']", value));
                     if (elOption != null)
                     {
-                        elOption.SetState(ElementState.STATE_CHECKED, ElementState.None, true);
+                        elOption.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                     }
                 }
             }
@@ -282,13 +282,13 @@ namespace LorreZo.Control
                 {
                     Row row = DB.Row("wms.stockother.InQuery.getSpecForNewOrderAdapter", warehouseId, specIds[i]);
                     Element newTr = eleGoodsTemp.Clone();
-                    newTr.AppendTo(eleGoodsList).Bind(row, string.Empty, "wms.stockother.InQuery.getSpecForNewOrderAdapter", null).SetAttr("changed", "1").SetAttr("new", "1");
+                    newTr.AppendTo(eleGoodsList).Bind(row, string.Empty, "wms.stockother.InQuery.getSpecForNewOrderAdapter", (string[])null).SetAttr("changed", "1").SetAttr("new", "1");
                     string baseUnitName = newTr.Field("base_unit_name").StringValue;
                     // Goods whose base unit name is "无" get no auxiliary unit choice and a ratio
                     // of 1, so the auxiliary quantity equals the base quantity.
                     if (baseUnitName == "无")
                     {
-                        newTr.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.None, true);
+                        newTr.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                         newTr.Field("unit_ratio").SetValue("1.00");
                     }
                     newTr.Field("num").SetValue(ModelUtils.ToGoodsNum(numArr[i]));
@@ -318,7 +318,7 @@ namespace LorreZo.Control
             if (ele != null)
             {
                 eleGoodsList.UnselectAll();
-                ele.SetState(ElementState.STATE_CHECKED, ElementState.None, true).ScrollToView(false, false);
+                ele.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true).ScrollToView(false, false);
                 totalGoodsCount();
             }
         }
@@ -329,7 +329,7 @@ namespace LorreZo.Control
             if (warehouseId == 0)
             {
                 Alert("请选择入库仓库");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 return;
             }
 
@@ -354,7 +354,7 @@ namespace LorreZo.Control
             if (briefInfo == null)
             {
                 Alert("没找到该条码对应的货品");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 if (Q("#use_alert_voice").BoolValue)
                 {
                     if (audio != null)
@@ -367,7 +367,7 @@ namespace LorreZo.Control
             if (briefInfo.IsSuite)
             {
                 Alert("暂不支持组合装");
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 if (Q("#use_alert_voice").BoolValue)
                 {
                     if (audio != null)
@@ -395,7 +395,7 @@ namespace LorreZo.Control
                 if (eles.Count == 0)
                 {
                     Alert("该货品在页面中存在多条，请选中要添加数量的行");
-                    Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                    Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                     if (audio != null)
                     {
                         audio.Play("f");
@@ -405,7 +405,7 @@ namespace LorreZo.Control
                 else if (eles.Count > 1)
                 {
                     Alert("请不要同时选中多行货品");
-                    Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                    Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                     if (audio != null)
                     {
                         audio.Play("f");
@@ -442,7 +442,7 @@ namespace LorreZo.Control
                 // unit choice is locked.
                 if (0 == baseUnitId)
                 {
-                    newTr.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.None, true);
+                    newTr.Field("unit_id").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                     newTr.Field("unit_ratio").SetValue("1.00");
                 }
 
@@ -638,7 +638,7 @@ namespace LorreZo.Control
             Element table = tr.SelectParent("table");
             // Only one row stays checked, so later scans and apply-to-selected act on it.
             table.UnselectAll();
-            tr.SetState(ElementState.STATE_CHECKED, ElementState.None, true).ScrollToView(false, false);
+            tr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true).ScrollToView(false, false);
         }
 
         /**
@@ -674,7 +674,7 @@ namespace LorreZo.Control
                 // removed.
                 if (element.RecId() != 0)
                 {
-                    element.SetAttr("deleted", string.Empty, false).SetState(ElementState.None, ElementState.STATE_CHECKED, true);
+                    element.SetAttr("deleted", string.Empty, false).SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED, true);
                 }
                 else
                 {
@@ -881,13 +881,13 @@ namespace LorreZo.Control
         {
             // Clearing the id makes the next save create a new order.
             stockInId = 0;
-            ForEach(e => e.SetState(ElementState.None, ElementState.STATE_DISABLED), "div.tool >div:not(.tool),btn:not(#btn_reset)");
+            ForEach(e => e.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED), "div.tool >div:not(.tool),btn:not(#btn_reset)");
             ForEach(e => e.SetValue(string.Empty), "#stock_other_in_info widget");
             ForEach(e => e.SetValue(string.Empty), "#stock_other_out_info edit");
             // The warehouse list goes back to the default stored in local config and is enabled
             // again.
             Q("#warehouse_list").SetValue(LDB.Cfg.Get("stock_other_in_warehouse_id", 0));
-            Q("#warehouse_list").SetState(ElementState.None, ElementState.STATE_DISABLED, true);
+            Q("#warehouse_list").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
             Q("table:not(.temp)").ListViewClear();
             Q("#logistics_no").SetValue(string.Empty);
             Q("[field=remark]").SetValue(string.Empty);
@@ -916,7 +916,7 @@ namespace LorreZo.Control
             Q("#stock_other_in_info").DbBind("wms.stockother.InQuery.get", this.stockInId);
             Q("#goods_list").DbBind("wms.stockother.InQuery.getDetailAdapter", this.stockInId);
             // Once an order exists its warehouse cannot be changed.
-            Q("#warehouse_list").SetState(ElementState.STATE_DISABLED, ElementState.None, true);
+            Q("#warehouse_list").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
             totalGoodsCount();
         }
 

@@ -17,7 +17,7 @@ namespace LorreZo.Control
         {
             // Advise binds the scale to this window so readings arrive through WeightChanged. A
             // failure is only shown in red, with no alert, so the window still opens.
-            if (!ElectronicScale.Advise(Hwnd(), WeightChanged))
+            if (!ElectronicScale.Advise(Hwnd(), (Action<decimal>)WeightChanged))
             {
                 Q("#txt_stockouterror").SetValue("电子称链接失败").SetStyleAttr("color", "red");
             }
@@ -65,7 +65,7 @@ namespace LorreZo.Control
             // settings take effect.
             if (DoModal<EScaleSettingWindow, bool>() == 1)
             {
-                if (!ElectronicScale.Advise(Hwnd(), WeightChanged))
+                if (!ElectronicScale.Advise(Hwnd(), (Action<decimal>)WeightChanged))
                 {
                     Q("#txt_stockouterror").SetValue("电子称链接失败").SetStyleAttr("color", "red");
                 }

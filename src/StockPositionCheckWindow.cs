@@ -61,7 +61,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnSearch()
         {
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#position_list").DbPageBind("wms.StockPd.queryQcAdapter", param);
         }
 

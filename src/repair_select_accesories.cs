@@ -31,7 +31,7 @@ namespace LorreZo.Control {
             if (errorWin != null)
             {
                 // Closes the error window if it is still open, so it does not outlive this dialog.
-                errorWin.EndDialog(DIALOG_RESULT.OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 
@@ -110,7 +110,7 @@ namespace LorreZo.Control {
             // rst is only set when every row passes, so a failed save leaves the caller's args
             // unchanged.
             args.rst = chargeDtos;
-            EndDialog(DIALOG_RESULT.OK);
+            EndDialog(IDOK);
         }
 
         [Click("#btn_clear")]

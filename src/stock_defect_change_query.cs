@@ -34,7 +34,7 @@ namespace LorreZo.Control
         {
             if (null != errorWin)
             {
-                errorWin.EndDialog(DialogCloseReason.WINDOW_CLOSED);
+                errorWin.EndDialog(IDOK);
             }
         }
 
