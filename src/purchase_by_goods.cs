@@ -300,7 +300,7 @@ namespace LorreZo.Control {
 				}, "#purchase_list > tr:not(.header):checked");
 
 				PurchaseOrderParam param = new PurchaseOrderParam() { providerID = paraPurchaseAlarm.providerID, warehouseID = paraPurchaseAlarm.warehouseID, specInfo = specInfo };
-				DoModal(className: "PurchaseOrderNewWindow", initParams: param);
+				DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, param);
 			}
 		}
 
@@ -329,7 +329,7 @@ namespace LorreZo.Control {
 				}
 			}, "#purchase_list > tr:not(.header)");
 			PurchaseOrderParam param = new PurchaseOrderParam() { providerID = providerID, warehouseID = wareId, specInfo = specInfo };
-			DoModal(className: "PurchaseOrderNewWindow", initParams: param);
+			DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, param);
 		}
 
 		[MouseClick(Selector = "#opt_add_select_spec")]
