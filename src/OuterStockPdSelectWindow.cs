@@ -28,7 +28,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var qp = ToQueryParam(".flat_bar");
+            var qp = this.ToQueryParam(".flat_bar");
             // The status is forced again here because ToQueryParam reads whatever the filter bar
             // holds. This step also runs when the search button is clicked.
             if (args.Status != 0) // 0-全部

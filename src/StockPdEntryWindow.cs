@@ -105,26 +105,26 @@ namespace LorreZo.Control
 				int base_unit_id = tr.GetData("base_unit_id", 0);
 				if (base_unit_id == 0)
 				{
-					tr.Field("aux_unit_id").SetState(ElementState.STATE_DISABLED, true);
+					tr.Field("aux_unit_id").SetState(ElementState.STATE_DISABLED, 0, true);
 				}
 				// Production date can only be edited when pd_qc_date_type is 1 and the count mode
 				// is not 0.
 				if (type == 0 || mode == 0)
 				{
-					tr.Field("production_date").SetState(ElementState.STATE_DISABLED, true);
+					tr.Field("production_date").SetState(ElementState.STATE_DISABLED, 0, true);
 				}
 				if (defectMode != 0)
 				{
-					tr.Field("defect").SetState(ElementState.STATE_DISABLED, true);
+					tr.Field("defect").SetState(ElementState.STATE_DISABLED, 0, true);
 				}
 				int sn_type = tr.GetData("sn_type", 0);
 				Q("#stock_pd_sn_list").ListViewClear();
 				//盘点方式为快捷盘点的时候做的特殊处理
 				if (mode == 0)
 				{
-					tr.Q("#position_no").SetState(ElementState.STATE_DISABLED, true);
-					tr.Field("expire_date").SetState(ElementState.STATE_DISABLED, true);
-					tr.Q("#batch_no").SetState(ElementState.STATE_DISABLED, true);
+					tr.Q("#position_no").SetState(ElementState.STATE_DISABLED, 0, true);
+					tr.Field("expire_date").SetState(ElementState.STATE_DISABLED, 0, true);
+					tr.Q("#batch_no").SetState(ElementState.STATE_DISABLED, 0, true);
 				}
 				totalCount += tr.Field("new_num").DecimalValue;
 				this.RefreshRowColor(tr);
@@ -291,7 +291,7 @@ namespace LorreZo.Control
 			{
 				Status = new int[] { 30, 31 }
 			};
-			if (this.DoModal<StockPdSelectWindow,StockPdSelectParams>( p: p ) != 1) return;
+			if (this.DoModal<StockPdSelectWindow,StockPdSelectParams>( initParams: p ) != 1) return;
 			int pdId = p.PdID;
 			this.LoadPdOrder(pdId);
 		}
@@ -306,7 +306,7 @@ namespace LorreZo.Control
 			int specID = tr.GetData("spec_id", 0);
 
 			PositionSelectParams p = new PositionSelectParams { WarehouseId = warehouseId, SpecId = specID, isDisplayNoZone = false };
-			if (this.DoModal<PositionSelectWindow, PositionSelectParams>( p: p ) != 1) return;
+			if (this.DoModal<PositionSelectWindow, PositionSelectParams>( initParams: p ) != 1) return;
 
 			tr.SetData("position_id", p.PositionId);
 			tr.Field("position_no").SetValue(p.PositionNO);
@@ -327,7 +327,7 @@ namespace LorreZo.Control
             bool defect = tr.Field("defect").BoolValue;
             
             var p = new StockBatchSelectParams {WarehouseId = warehouseId, SpecId = specId, OtherBatch = false, SpecNo = specNo, Defect = defect};
-			if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>( p: p ) != 1) return;
+			if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>( initParams: p ) != 1) return;
             tr.SetData("batch_id", p.BatchId);
             tr.Field("batch_no").SetValue(p.BatchNO);
             if (p.PositionId != 0 && p.PositionNo != null)
@@ -847,7 +847,7 @@ namespace LorreZo.Control
 			if ( confirm )
 			{
 				DB.Call( "wms.StockPd.calcExecute", args );
-				if ( this.DoModal<StockPdExecuteWindow, int>( p: args ) != 1 )
+				if ( this.DoModal<StockPdExecuteWindow, int>( initParams: args ) != 1 )
 				{
 					Alert("已生成盈亏", false, "旺店通ERP旗舰版");
 					return false;

@@ -1,4 +1,5 @@
 using Htmlayout;
+using LorreZo.Model;
 
 namespace LorreZo.Control
 {

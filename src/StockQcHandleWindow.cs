@@ -57,7 +57,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnSearch()
         {
-            var param = ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             // The special position is read as an integer and overrides whatever the query bar
             // gathered for that key.
             param["special_position_id"] = Q("[qp=special_position_id]").IntegerValue;
@@ -164,7 +164,7 @@ namespace LorreZo.Control
             // LockZoneId is set on the position picker before it opens; cancelling leaves the
             // stock unchanged.
             var param = new PositionSelectParams { WarehouseId = warehouseId, LockZoneId = true };
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) != ID_OK)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) != IDOK)
                 return;
 
             DB.Call("wms.StockPd.neutralizeQcDiffByPosition", warehouseId, rec_ids, param.PositionId, ignoreBatchExpire);
@@ -197,7 +197,7 @@ namespace LorreZo.Control
             }
 
             var input = new SelectInput { Title = "移位到此货区:", Hori = true, BindSQL = "setting.WarehousePosition.getZoneList", BindArgs = new object[] { warehouseId } };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != ID_OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK)
                 return;
             int zone_id = input.Value;
 
@@ -234,7 +234,7 @@ namespace LorreZo.Control
             // A zone is asked for here as well and sent with the records to the default-position
             // call.
             var input = new SelectInput { Title = "移位到此货区:", Hori = true, BindSQL = "setting.WarehousePosition.getZoneList", BindArgs = new object[] { warehouseId } };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != ID_OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK)
                 return;
             int zone_id = input.Value;
 
@@ -260,7 +260,7 @@ namespace LorreZo.Control
                 ColumnName = "商家编码",
                 MaxCharCount = 40,
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == ID_OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 Dictionary<string, object> batc_param = new Dictionary<string, object>();
                 // This query replaces the usual query bar parameters with the warehouse and the
