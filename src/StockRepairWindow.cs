@@ -30,7 +30,7 @@ namespace LorreZo.Control
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog(DialogResult.Ok);
+                errorWin.EndDialog(IDOK);
             }
         }
         /// <summary>
@@ -94,7 +94,7 @@ namespace LorreZo.Control
                 MaxRowCount = 500
             };
 
-            if (this.DoModal<ExcelColumnImportWindow>(dto) != 1) return;
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, dto) != 1) return;
             Dictionary<string, Object> queryParam = new Dictionary<string, object>();
             queryParam.Add("import_no_type", queryType);
             // This search sends only import_no_type plus the imported column. The .flat_bar
@@ -149,7 +149,7 @@ namespace LorreZo.Control
         [Click("#btn_flag")]
         void OnClickFlag()
         {
-            this.DoModal<FlagWindow>(COMMON_FLAG.REPAIR);
+            this.DoModal<FlagWindow, COMMON_FLAG>(null, COMMON_FLAG.REPAIR);
             Q("#repair_flag").DbRefresh();
             // Refreshes the flag menu after flags were edited, so it lists the same choices as the
             // dropdown.
@@ -231,7 +231,7 @@ namespace LorreZo.Control
 
             dto.objectType = 3;//工单对象：买家Customer
 
-            if (DoModal<NewServiceCaseWindow>(dto) != DialogResult.Ok) return;
+            if (DoModal(className: "NewServiceCaseWindow", initParams: dto) != IDOK) return;
         }
         /// <summary>
         /// 绑定选项卡
@@ -326,7 +326,7 @@ namespace LorreZo.Control
             int repairId = tr.RecId();
             StockinOrderParams dto = new StockinOrderParams();
             dto.TransferId = repairId;
-            if (this.DoModal<StockInRepairWindow>(dto) == DialogResult.Ok)
+            if (this.DoModal<StockInRepairWindow, StockinOrderParams>(null, dto) == IDOK)
                 RefreshRepairOrder(repairId);
 
         }
@@ -372,7 +372,7 @@ namespace LorreZo.Control
             };
 
 
-            if (this.DoModal<RepairHandleWindow>(dto) == DialogResult.Ok)
+            if (this.DoModal<RepairHandleWindow, Dictionary<string, object>>(null, dto) == IDOK)
             {
                 // Unbinds the tabs so the handle and parts data reload the next time a tab opens.
                 this.UnbindTab("#bottom_tabs");
@@ -469,7 +469,7 @@ namespace LorreZo.Control
                 return;
             }
             RepairSelectAcesParams dto = new RepairSelectAcesParams { repairId = repairId };
-            if (this.DoModal<RepairSelectAccessoriesWindow>(dto) == DialogResult.Ok)
+            if (this.DoModal<RepairSelectAccessoriesWindow, RepairSelectAcesParams>(null, dto) == IDOK)
             {
                 if (!this.Confirm("确定对选择的配件收费吗？"))
                 {
@@ -608,7 +608,7 @@ namespace LorreZo.Control
                 Title = "保修结束语",
                 Type = OPER_REASON_TYPE.REPAIR_COMPLETE,
             };
-            if (this.DoModal<ReasonSelectWindow>(dto) != DialogResult.Ok)
+            if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, dto) != IDOK)
             {
                 return;
             }
@@ -648,7 +648,7 @@ namespace LorreZo.Control
                 Title = "保修结束语",
                 Type = OPER_REASON_TYPE.REPAIR_COMPLETE,
             };
-            if (this.DoModal<ReasonSelectWindow>(dto) != DialogResult.Ok)
+            if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, dto) != IDOK)
             {
                 return;
             }
@@ -695,7 +695,7 @@ namespace LorreZo.Control
             if (tr != null)
             {
                 if (tr.GetData("trade_id", 0) != 0)
-                    this.DoModal<TradeInfoWindow>(tr.GetData("trade_id", 0));
+                    this.DoModal<TradeInfoWindow, int>(null, tr.GetData("trade_id", 0));
                 else
                     Alert("没有关联的订单！");
             }
@@ -722,7 +722,7 @@ namespace LorreZo.Control
             }
             int repairId = tr.RecId();
             ReasonSelectParams dto = new ReasonSelectParams { Title = "驳回原因", Type = OPER_REASON_TYPE.REPAIR_REVERT };
-            if (this.DoModal<ReasonSelectWindow>(dto) != DialogResult.Ok)
+            if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, dto) != IDOK)
             {
                 return;
             }
@@ -807,7 +807,7 @@ namespace LorreZo.Control
                 // Opens the same window as handle processing but adds status 1, unlike the
                 // dictionary that carries only repairId.
                 dto["status"] = 1;
-                this.DoModal<RepairHandleWindow>(dto);
+                this.DoModal<RepairHandleWindow, Dictionary<string, object>>(null, dto);
             }
         }
         [Command("#mnu_out_trade_detail")]
@@ -822,7 +822,7 @@ namespace LorreZo.Control
             }
             if (tr != null)
             {
-                this.DoModal<TradeInfoWindow>(outTradeId);
+                this.DoModal<TradeInfoWindow, int>(null, outTradeId);
             }
         }
         [Click("#btn_add_note")]
@@ -840,7 +840,7 @@ namespace LorreZo.Control
                 Type = 7,
                 OrderId = repairId,
             };
-            if (DoModal<NoteEditWindow>(dto) == DialogResult.Ok)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, dto) == IDOK)
             {
                 // Writes the new note count into the row's data so a later row click shows it
                 // without a reload.
@@ -864,7 +864,7 @@ namespace LorreZo.Control
                 NoteRecId = tr.RecId(),
                 Message = tr.Field("message").Text,
             };
-            if (DoModal<NoteEditWindow>(dto) == DialogResult.Ok)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, dto) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -873,7 +873,7 @@ namespace LorreZo.Control
         [Click("#btn_export")]
         void OnExport()
         {
-            this.DoModal<RepairExportWindow>();
+            this.DoModal<RepairExportWindow, object>();
         }
     }
 }
