@@ -431,9 +431,9 @@ namespace LorreZo.Control
             int specId = el.GetData("spec_id", 0);
             bool defect = el.GetData("defect", false);
 
-            var param = new Dictionary<string, object> { { "WarehouseId", warehouseId }, { "SpecId", specId }, { "Defect", defect } };
+            var param = new FastPdParams() { WarehouseId = warehouseId, SpecId = specId, Defect = defect };
             // Only the stocktaken row is refreshed, and only when the dialog confirms.
-            if (DoModal(className: "StockFastPdWindow", initParams: param) == ModalResult.OK)
+            if (DoModal<StockFastPdWindow, FastPdParams>(null, param) == ModalResult.OK)
             {
                 var id = el.LongRecId();
                 RefreshSelectedRows(new List<long> { id });
