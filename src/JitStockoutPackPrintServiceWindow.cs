@@ -143,7 +143,7 @@ namespace LorreZo.Control
             //开始注册打印机
             DB.Call("system.Service.registerPrinters", warehouseId, currentServiceType, serviceName, printerNameList);
             //锁定设置界面
-            table.SetState(ElementState.STATE_DISABLED, ElementState.NONE);
+            table.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
             Q("#btn_start_stop").SetText("停止");
 
             //记录打印机列表
@@ -155,7 +155,7 @@ namespace LorreZo.Control
 
         protected override void ServiceStoped()
         {
-            Q("#printer_list").SetState(ElementState.NONE, ElementState.STATE_DISABLED);
+            Q("#printer_list").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
         }
 
         protected override Boolean Print(Object data, Int32 copies, Dictionary<String, Object> task)

@@ -43,7 +43,7 @@ namespace LorreZo.Control
                 Q("#optimize_goods_list").DbBind("wms.PositionOptimize.getDetailAdapter", optimizeOrderId,warehouseId);
 
                 zoneId = (int)ret["zone_id"];
-                Q("[qp=zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (int)SetGoodsPositionType.PICKING_AREA);
+                Q("[qp=zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (int)WarehouseZoneType.PICK);
 
                 Q("[field=optimize_no]").SetValue(ret["optimize_no"], true);
                 Q("[field=creator_name]").SetValue(ret["creator_name"], true);
@@ -83,7 +83,7 @@ namespace LorreZo.Control
                 if (Q("#warehouse_list").IntegerValue > 0)
                 {
                     warehouseId = Q("#warehouse_list").IntegerValue;
-                    Q("[qp=zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (int)SetGoodsPositionType.PICKING_AREA);
+                    Q("[qp=zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (int)WarehouseZoneType.PICK);
                 }
                 if (Q("#zone_id").IntegerValue > 0)
                 {
@@ -120,7 +120,7 @@ namespace LorreZo.Control
 
             // The zone list depends on the warehouse, so it is reloaded and the stored zone reset
             // to 0 until a new one is picked.
-            Q("[qp=zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (int)SetGoodsPositionType.PICKING_AREA);
+            Q("[qp=zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (int)WarehouseZoneType.PICK);
             zoneId = 0;
         }
 

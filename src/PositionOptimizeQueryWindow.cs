@@ -34,7 +34,7 @@ namespace LorreZo.Control
         {
             // The detail and log lists are registered through BindAttach, while the main list only
             // gets an attach call, so only the main list loads before a search.
-            BindAttach(new Dictionary<string, string>() {
+            this.BindAttach(new Dictionary<string, string>() {
                 {"#optimize_order_detail_list", "wms.PositionOptimize.getDetail"},
                 {"#optimize_order_log_list", "wms.PositionOptimize.getLog" }
             });
@@ -53,7 +53,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            var queryParam = ToQueryParam(".flat_bar");
+            var queryParam = this.ToQueryParam(".flat_bar");
             Q("#optimize_order_list").DbPageBind("wms.PositionOptimize.query", queryParam);
         }
 
@@ -65,7 +65,7 @@ namespace LorreZo.Control
             if (tr == null) return;
             int orderId = tr.RecId();
 
-            BindTab("#bottom_tabs", OnBindTab, orderId);
+            this.BindTab("#bottom_tabs", new Action<string, Element, int>(OnBindTab), orderId);
         }
 
         [DblClickTR("#optimize_order_list")]
@@ -359,7 +359,7 @@ namespace LorreZo.Control
         {
             // Re-queries only the given rec_ids through batchQuery, and falls back to the full
             // query when force requires it.
-            RebindSelected("#optimize_order_list", "wms.PositionOptimize.batchQuery", "rec_id", ids, "wms.PositionOptimize.query", force);
+            this.RebindSelected("#optimize_order_list", "wms.PositionOptimize.batchQuery", "rec_id", ids, "wms.PositionOptimize.query", force);
         }
     }
 }

@@ -43,18 +43,18 @@ namespace LorreZo.Control
             {
                 // Defaults when a setting is absent: indicator 1 (sales), range 7, boundaries 70
                 // and 90.
-                Q($"[key={indicatorKey}]").SetValue(cfgData.GetValue(indicatorKey, "1").ToString(), isSignalEvent: true);
-                Q($"[key={indicatorRangeKey}]").SetValue(cfgData.GetValue(indicatorRangeKey, "7").ToString(), isSignalEvent: true);
-                Q($"[key={classifySmallBoundaryKey}]").SetValue(cfgData.GetValue(classifySmallBoundaryKey, "70").ToString(), isSignalEvent: true);
-                Q($"[key={classifyLargeBoundaryKey}]").SetValue(cfgData.GetValue(classifyLargeBoundaryKey, "90").ToString(), isSignalEvent: true);
+                Q($"[key={indicatorKey}]").SetValue(cfgData.GetValue(indicatorKey, "1").ToString(), true);
+                Q($"[key={indicatorRangeKey}]").SetValue(cfgData.GetValue(indicatorRangeKey, "7").ToString(), true);
+                Q($"[key={classifySmallBoundaryKey}]").SetValue(cfgData.GetValue(classifySmallBoundaryKey, "70").ToString(), true);
+                Q($"[key={classifyLargeBoundaryKey}]").SetValue(cfgData.GetValue(classifyLargeBoundaryKey, "90").ToString(), true);
 
                 // The boundaries are read back from the inputs after being set, so the chart uses
                 // whatever the inputs actually hold.
                 int smallBoundary = Q($"[key={classifySmallBoundaryKey}]").GetValue().ToInteger();
                 int largeBoundary = Q($"[key={classifyLargeBoundaryKey}]").GetValue().ToInteger();
                 setStyleAttr(smallBoundary, largeBoundary);
-                Q("#hot_classify_chart_scale_b").SetValue(smallBoundary, isSignalEvent: true);
-                Q("#hot_classify_chart_scale_c").SetValue(largeBoundary, isSignalEvent: true);
+                Q("#hot_classify_chart_scale_b").SetValue(smallBoundary, true);
+                Q("#hot_classify_chart_scale_c").SetValue(largeBoundary, true);
 
                 // Indicator value 2 switches the list to the order-count query; any other value
                 // keeps the sales query.
@@ -121,11 +121,11 @@ namespace LorreZo.Control
             // Keeps small <= large; for example small 95 with large 90 sets small to 90, leaving B
             // zero-width.
             if (classifySmallBoundary > classifyLargeBoundary) {
-                el.SetValue(classifyLargeBoundary, isSignalEvent: true);
+                el.SetValue(classifyLargeBoundary, true);
                 classifySmallBoundary = classifyLargeBoundary;
             }
             setStyleAttr(classifySmallBoundary, classifyLargeBoundary);
-            Q("#hot_classify_chart_scale_b").SetValue(classifySmallBoundary, isSignalEvent: true);
+            Q("#hot_classify_chart_scale_b").SetValue(classifySmallBoundary, true);
         }
 
         /// <summary>
@@ -142,11 +142,11 @@ namespace LorreZo.Control
             // when it falls below it.
             int classifyLargeBoundary = el.GetText().ToInteger();
             if (classifySmallBoundary > classifyLargeBoundary) {
-                el.SetValue(classifySmallBoundary, isSignalEvent: true);
+                el.SetValue(classifySmallBoundary, true);
                 classifyLargeBoundary = classifySmallBoundary;
             }
             setStyleAttr(classifySmallBoundary, classifyLargeBoundary);
-            Q("#hot_classify_chart_scale_c").SetValue(classifyLargeBoundary, isSignalEvent: true);
+            Q("#hot_classify_chart_scale_c").SetValue(classifyLargeBoundary, true);
         }
 
         /// <summary>
@@ -185,14 +185,14 @@ namespace LorreZo.Control
                 // Clamps the upper end to 100 percent.
                 if (boundaryValue.ToInteger() > 100)
                 {
-                    el.SetValue(100, isSignalEvent: true);
+                    el.SetValue(100, true);
                 }
             }
             // Non-numeric or empty text presumably converts to 0 here as well, so it is raised to
             // the minimum of 1.
             if (boundaryValue.ToInteger() == 0)
             {
-                el.SetValue(1, isSignalEvent: true);
+                el.SetValue(1, true);
             }
         }
 

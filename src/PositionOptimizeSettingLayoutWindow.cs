@@ -45,9 +45,9 @@ namespace LorreZo.Control
             Object data = DB.Call("wms.PositionOptimize.goodsABCNumQuery", new object[] { args.warehouseId });
             if (data != null) {
                 var dckvp = (IDictionary<string, object>)data;
-                Q("#a_hot_goods_num").SetValue(dckvp.GetValue("a_hot_goods_num", 0), isSignalEvent: true);
-                Q("#b_hot_goods_num").SetValue(dckvp.GetValue("b_hot_goods_num", 0), isSignalEvent: true);
-                Q("#c_hot_goods_num").SetValue(dckvp.GetValue("c_hot_goods_num", 0), isSignalEvent: true);
+                Q("#a_hot_goods_num").SetValue(dckvp.GetValue("a_hot_goods_num", 0), true);
+                Q("#b_hot_goods_num").SetValue(dckvp.GetValue("b_hot_goods_num", 0), true);
+                Q("#c_hot_goods_num").SetValue(dckvp.GetValue("c_hot_goods_num", 0), true);
             }
         }
 
@@ -91,9 +91,9 @@ namespace LorreZo.Control
             Object data = DB.Call("setting.WarehousePosition.positionHotNumQuery", new object[] { args.warehouseId});
             if (data != null) {
                 var dckvp = (IDictionary<string, object>)data;
-                Q("[key='a_hot_positions_num']").SetValue(dckvp.GetValue("a_hot_positions_num", 0), isSignalEvent: true);
-                Q("[key='b_hot_positions_num']").SetValue(dckvp.GetValue("b_hot_positions_num", 0), isSignalEvent: true);
-                Q("[key='c_hot_positions_num']").SetValue(dckvp.GetValue("c_hot_positions_num", 0), isSignalEvent: true);
+                Q("[key='a_hot_positions_num']").SetValue(dckvp.GetValue("a_hot_positions_num", 0), true);
+                Q("[key='b_hot_positions_num']").SetValue(dckvp.GetValue("b_hot_positions_num", 0), true);
+                Q("[key='c_hot_positions_num']").SetValue(dckvp.GetValue("c_hot_positions_num", 0), true);
             }
 
         }

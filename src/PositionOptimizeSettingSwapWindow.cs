@@ -36,8 +36,8 @@ namespace LorreZo.Control
             if (cfgData != null)
             {
                 // Missing settings show as empty inputs.
-                Q($"[key={excludeInstockDaysKey}]").SetValue(cfgData.GetValue(excludeInstockDaysKey, string.Empty).ToString(), isSignalEvent: true);
-                Q($"[key={detailLimitKey}]").SetValue(cfgData.GetValue(detailLimitKey, string.Empty).ToString(), isSignalEvent: true);
+                Q($"[key={excludeInstockDaysKey}]").SetValue(cfgData.GetValue(excludeInstockDaysKey, string.Empty).ToString(), true);
+                Q($"[key={detailLimitKey}]").SetValue(cfgData.GetValue(detailLimitKey, string.Empty).ToString(), true);
             }
 
             //排除商品、排除货位
@@ -48,8 +48,8 @@ namespace LorreZo.Control
             if (data != null)
             {
                 var dckvp = (IDictionary<string, object>)data;
-                Q($"[key={excludeGoodsKey}]").SetValue(dckvp.GetValue(excludeGoodsKey, string.Empty).ToString(), isSignalEvent: true);
-                Q($"[key={excludePositionsKey}]").SetValue(dckvp.GetValue(excludePositionsKey, string.Empty).ToString(), isSignalEvent: true);
+                Q($"[key={excludeGoodsKey}]").SetValue(dckvp.GetValue(excludeGoodsKey, string.Empty).ToString(), true);
+                Q($"[key={excludePositionsKey}]").SetValue(dckvp.GetValue(excludePositionsKey, string.Empty).ToString(), true);
             }
         }
 

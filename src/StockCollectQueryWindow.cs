@@ -16,6 +16,7 @@ namespace LorreZo.Control
 	class StockCollectQueryWindow : BaseWindow<Object>
 	{
 	    //归集单状态
+	    const string TITLE = "示例ERP旗舰版";
 	    private const int CANCEL = 10;//已取消
 	    private const int EDITING = 20;//"编辑中"
 	    private const int WAIT_COLLECT = 30;//"待归集"

@@ -133,7 +133,7 @@ namespace LorreZo.Control
         {
             Q("#goods_list").ListViewClear();
 
-            var qp = ToQueryParam(".flat_bar", "[qp]");
+            var qp = this.ToQueryParam(".flat_bar", "[qp]");
             qp.Add("warehouse_id", warehouseId);
             int districtId = Q("#supply_district_id").IntegerValue;
             // A district of -1 sends no district filter at all.
@@ -184,7 +184,7 @@ namespace LorreZo.Control
                 // choice is remembered only when it is on.
                 if (args.isUnion)
                 {
-                    qp = ToQueryParam(".flat_bar", "[qp]");
+                    qp = this.ToQueryParam(".flat_bar", "[qp]");
                     if (Q("#zone_id").Value != null)
                     {
                         qp.Add("zone_id", Q("#zone_id").IntegerValue);
@@ -284,7 +284,7 @@ namespace LorreZo.Control
 
                 // Marked rows are destroyed after the ForEach, not during it, and the row numbers
                 // are then renumbered.
-                Q("#goods_list").A(":root > tr[deleted]").ForEach((o) => o.Destroy(recursive: false));
+                Q("#goods_list").A(":root > tr[deleted]").ForEach((o) => o.Destroy(false));
 
                 Q("#goods_list").Update().Xcall("fix_seq");
             }
@@ -411,7 +411,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            table.A(":root > tr:checked").ForEach(e => e.Destroy(recursive: false));
+            table.A(":root > tr:checked").ForEach(e => e.Destroy(false));
             table.Update().Xcall("fix_seq");
         }
 
@@ -521,10 +521,10 @@ namespace LorreZo.Control
                 {
                     Title = "列表",
                     Buttons = new TupleList { { "stock_collect_btn_break", "返回" } },
-                    Click = (self, btn) =>
+                    Click = new Action<Window, string>((self, btn) =>
                     {
                         self.EndDialog(7);
-                    },
+                    }),
                     Head = new TupleList { { "goods_name", "货品名称" }, { "error", "错误原因" } },
                     Rows = errList
                 });
@@ -652,7 +652,7 @@ namespace LorreZo.Control
 
             // This cleanup runs even when the dialog is cancelled. It then only renumbers the
             // rows.
-            Q("#goods_list").A(":root > tr[deleted]").ForEach((o) => o.Destroy(recursive: false));
+            Q("#goods_list").A(":root > tr[deleted]").ForEach((o) => o.Destroy(false));
             Q("#goods_list").Update().Xcall("fix_seq");
         }
     }

@@ -83,7 +83,7 @@ namespace LorreZo.Control
             };
             
             //都弹出批量导入页面
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg, null) == (int)DialogResult.IDOK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg, null) == IDOK)
             {
                // Passes a null filter with the imported column data, so the bar's conditions are
                // ignored for this search.
@@ -104,7 +104,7 @@ namespace LorreZo.Control
                 warehouseId = warehouseId
             };
 
-            if (DoModal<PackNoEditWindow, PackNoEditParams>(null, editInfo, null) == (int)DialogResult.IDOK)
+            if (DoModal<PackNoEditWindow, PackNoEditParams>(null, editInfo, null) == IDOK)
             {
                 Alert("添加成功！");
                 
@@ -128,7 +128,7 @@ namespace LorreZo.Control
             }
             int res = (int)Q("[import_code='stock_pack_barcode']").Import(warehouseId);
 
-            if (res == (int)DialogResult.IDOK)
+            if (res == IDOK)
             {
                 Alert("导入完成");
             }
@@ -212,7 +212,7 @@ namespace LorreZo.Control
         private int getWarehouseId()
         {
             SelectInput warehouseInput = new SelectInput { Title = "选择仓库:", BindSQL = "setting.Warehouse.list", Value = 0 };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { warehouseInput }, null) == (int)DialogResult.IDOK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { warehouseInput }, null) == IDOK)
             {
                 // The select prompt starts at 0, so choosing nothing still returns 0.
                 int warehouseId = (int)warehouseInput.Value;

@@ -83,7 +83,7 @@ namespace LorreZo.Control
 				WithNumber = true
 			};
 			if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param, null) ==
-				ModalRetValue.Confirm)
+				IDOK)
 			{
 				LoadGoodsSpecInfosBySpecId(param.SpecIds, param.Numbers, 0, string.Empty, string.Empty);
 			}
@@ -437,7 +437,7 @@ namespace LorreZo.Control
 			// again, so rows with no default in the new zone are left blank instead of keeping the
 			// old zone's values.
 			List<Dictionary<string, object>> warehouseSpecList = new List<Dictionary<string, object>>();
-			IList<Element> rows = goodsList.Rows();
+			IList<Element> rows = goodsList.Rows().ToList();
 			foreach (Element r in rows)
 			{
 				Dictionary<string, object> specParam = r.Fields(true, "spec_id");
@@ -647,7 +647,7 @@ namespace LorreZo.Control
 				Multiple = true
 			};
 			if (DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, param, null) !=
-				ModalRetValue.Confirm)
+				IDOK)
 			{
 				return;
 			}
@@ -716,7 +716,7 @@ namespace LorreZo.Control
 				Multiple = true
 			};
 			if (DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, param, null) !=
-				ModalRetValue.Confirm)
+				IDOK)
 			{
 				return;
 			}
@@ -754,7 +754,7 @@ namespace LorreZo.Control
 				WarehouseId = warehouseId,
 				Multiple = true
 			};
-			if (DoModal<PurchaseOrderSelectWindow,PurchaseOrderSelectParams>(null, param, null) != ModalRetValue.Confirm)
+			if (DoModal<PurchaseOrderSelectWindow,PurchaseOrderSelectParams>(null, param, null) != IDOK)
 			{
 				return;
 			}
@@ -846,7 +846,7 @@ namespace LorreZo.Control
 			{
 				WarehouseId = warehouseId
 			};
-			if (DoModal< PositionSelectWindow, PositionSelectParams>(null, param, null) == ModalRetValue.Confirm)
+			if (DoModal< PositionSelectWindow, PositionSelectParams>(null, param, null) == IDOK)
 			{
 				tr.SetData("position_id", param.PositionId, true);
 				tr.Field("position_no").SetValue(param.PositionNO, true);
@@ -905,7 +905,7 @@ namespace LorreZo.Control
 			{
 				WarehouseId = warehouseId
 			};
-			if (DoModal< PositionSelectWindow, PositionSelectParams>(null, arg, null) == ModalRetValue.Confirm)
+			if (DoModal< PositionSelectWindow, PositionSelectParams>(null, arg, null) == IDOK)
 			{
 				rows.ForEach(o => {
 					o.SetData("position_id", arg.PositionId, true);

@@ -58,12 +58,12 @@ namespace LorreZo.Control
                 //设置仓库
                 Q("#warehouse_id").SetValue(warehouseId, true);
                 //设置去向库区
-                Q("[qp=to_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (Int32)ZoneType.StockSupplyPre);
+                Q("[qp=to_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (Int32)WarehouseZoneType.PICK);
                 Q("#to_zone_id").SetValue(toZoneId, true);
                 //去向货位
                 Q("[qp=to_district_id]").DbBindSelect("setting.WarehouseDistrict.getDistrictList", warehouseId, toZoneId, (Int32)DistrictType.Stocking);
                 //设置取货库区
-                Q("[qp=from_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (Int32)ZoneType.Packing);
+                Q("[qp=from_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (Int32)WarehouseZoneType.SUPPLY);
 
                 foreach (var item in args.specNum)
                 {
@@ -82,7 +82,7 @@ namespace LorreZo.Control
                 Q("#warehouse_id").SetValue(warehouseId, true);
 
                 //去向库区
-                Q("[qp=to_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (Int32)ZoneType.StockSupplyPre);
+                Q("[qp=to_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (Int32)WarehouseZoneType.PICK);
                 Int32 toZoneId = LDB.Cfg.Get("stock_supply_pre_edit_to_zone_id", 0);
                 Q("#to_zone_id").SetValue(toZoneId, true);
 
@@ -92,7 +92,7 @@ namespace LorreZo.Control
                 Q("#to_district_id").SetValue(districtId, true);
 
                 //取货库区
-                Q("[qp=from_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (Int32)ZoneType.Packing);
+                Q("[qp=from_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, (Int32)WarehouseZoneType.SUPPLY);
                 Int32 fromZoneId = LDB.Cfg.Get("stock_supply_pre_edit_from_zone_id", 0);
                 Q("#from_zone_id").SetValue(fromZoneId, true);
                 Q("[qp=supply_district_id]").DbBindSelect("setting.WarehouseDistrict.getDistrictList", warehouseId, fromZoneId, (Int32)DistrictType.Stocking);
@@ -104,26 +104,26 @@ namespace LorreZo.Control
             if (preSupplyGoodsNumFormula != 2)
                 Q("#is_show_sales_demand").SetStyleAttr("display", "none");
         }
-        [SelectChanged(selector = "[qp=warehouse_id]")]
+        [SelectChanged("[qp=warehouse_id]")]
         void OnWarehouseChange()
         {
             Int32 warehouse_id = Q("[qp='warehouse_id']").IntegerValue;
-            Q("[qp=to_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouse_id, (Int32)ZoneType.StockSupplyPre);
-            Q("[qp=from_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouse_id, (Int32)ZoneType.Packing);
+            Q("[qp=to_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouse_id, (Int32)WarehouseZoneType.PICK);
+            Q("[qp=from_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", warehouse_id, (Int32)WarehouseZoneType.SUPPLY);
             // A new warehouse reloads both zone lists and then both district lists so no district
             // from the previous warehouse stays selectable.
             OnToZoneChange();
             OnFromZoneChange();
         }
 
-        [SelectChanged(selector = "[qp=to_zone_id]")]
+        [SelectChanged("[qp=to_zone_id]")]
         void OnToZoneChange()
         {
             Int32 warehouse_id = Q("[qp='warehouse_id']").IntegerValue;
             Int32 to_zone_id = Q("[qp='to_zone_id']").IntegerValue;
             Q("[qp=to_district_id]").DbBindSelect("setting.WarehouseDistrict.getDistrictList", warehouse_id, to_zone_id, (Int32)DistrictType.Stocking);
         }
-        [SelectChanged(selector = "[qp=from_zone_id]")]
+        [SelectChanged("[qp=from_zone_id]")]
         void OnFromZoneChange()
         {
             Int32 warehouse_id = Q("[qp='warehouse_id']").IntegerValue;
@@ -132,7 +132,7 @@ namespace LorreZo.Control
             // The source district is reset to 0 whenever the source zone changes.
             Q("[qp=supply_district_id]").SetValue(0);
         }
-        [Click(selector = "#btn_search")]
+        [Click("#btn_search")]
         void OnSearch()
         {
             var param = this.ToQueryParam(".flat_bar", "[qp]");
@@ -168,20 +168,20 @@ namespace LorreZo.Control
             }
         }
 
-        [LostFocus(selector = "#select_goods_list > tr[field]")]
+        [LostFocus("#select_goods_list > tr[field]")]
         void OnLostFocus(Element el)
         {
             // Records the cell for the apply buttons, which read its current value later.
             lastChangeUid = el.UID;
         }
 
-        [Click(selector = "#btn_apply_all")]
+        [Click("#btn_apply_all")]
         void OnApplyToAll()
         {
             String selector = "#select_goods_list>tr:not(.header)";
             OnApply(selector);
         }
-        [MouseClick(selector = "#btn_apply_selected")]
+        [MouseClick("#btn_apply_selected")]
         void OnApplySelected()
         {
             String selector = "#select_goods_list>tr:checked:not(.header)";
@@ -225,7 +225,7 @@ namespace LorreZo.Control
 
         delegate void NumChange(Element el);
 
-        [EditValueChanged(selector = "[field=num]")]
+        [EditValueChanged("[field=num]")]
         void OnNumChange(Element e)
         {
             var parent = e.SelectParent("tr");
@@ -235,7 +235,7 @@ namespace LorreZo.Control
             UpdateGoodsCount();
         }
 
-        [EditValueChanged(selector = "[field=aux_unit_num]")]
+        [EditValueChanged("[field=aux_unit_num]")]
         void OnNum2Change(Element e)
         {
             var parent = e.SelectParent("tr");
@@ -245,8 +245,8 @@ namespace LorreZo.Control
             UpdateGoodsCount();
         }
 
-        [DblClickTR(selector = "#supply_pre_goods_list")]
-        [Command(selector = "#mnu_add")]
+        [DblClickTR("#supply_pre_goods_list")]
+        [Command("#mnu_add")]
         void OnClickAdd()
         {
             // Adding needs at least one checked source row and an operator.
@@ -352,7 +352,7 @@ namespace LorreZo.Control
             }
             UpdateGoodsCount();
         }
-        [Click(selector = "#btn_add_goods")]
+        [Click("#btn_add_goods")]
         void OnClickAddSpec()
         {
             var param = this.ToQueryParam(".flat_bar", "[qp]");
@@ -536,7 +536,7 @@ namespace LorreZo.Control
                 lastTr.SetState(ElementState.STATE_CHECKED, 0, true).ScrollToView();
             }
         }
-        [MouseClick(selector = "#opt_copy_stock")]
+        [MouseClick("#opt_copy_stock")]
         void OnClickCopyStock()
         {
             var selectedRows = Q("#select_goods_list").SelectedRows();
@@ -552,7 +552,7 @@ namespace LorreZo.Control
             });
             UpdateGoodsCount();
         }
-        [Click(selector = "#opt_copy_preserve_stock")]
+        [Click("#opt_copy_preserve_stock")]
         void OnClickCopyPreserveStock()
         {
             var selectedRows = Q("#select_goods_list").SelectedRows();
@@ -568,8 +568,8 @@ namespace LorreZo.Control
             });
             UpdateGoodsCount();
         }
-        [Click(selector = "#btn_delete")]
-        [DblClickTR(selector = "#select_goods_list")]
+        [Click("#btn_delete")]
+        [DblClickTR("#select_goods_list")]
         void OnClickDelete()
         {
             // Only checked rows are destroyed, after which the sequence numbers are renumbered.
@@ -577,7 +577,7 @@ namespace LorreZo.Control
             Q("#select_goods_list").Update().Xcall("fix_seq");
             UpdateGoodsCount();
         }
-        [Click(selector = "#btn_clear")]
+        [Click("#btn_clear")]
         void OnClickClear()
         {
             if (Confirm("确定要清空货品列表吗？"))
@@ -586,7 +586,7 @@ namespace LorreZo.Control
                 UpdateGoodsCount();
             }
         }
-        [Click(selector = "#btn_save")]
+        [Click("#btn_save")]
         void OnClickSave()
         {
             var param = this.ToQueryParam(".flat_bar", "[qp]");
@@ -659,7 +659,7 @@ namespace LorreZo.Control
             if (args != null)
                 EndDialog(1);
         }
-        [Click(selector = "#btn_supply_pre_move")]
+        [Click("#btn_supply_pre_move")]
         void OnClickSupplyPreMove()
         {
             var param = this.ToQueryParam(".flat_bar", "[qp]");
@@ -757,7 +757,7 @@ namespace LorreZo.Control
             Q("#goods_count").SetValue(total);
         }
 
-        [MouseClick(selector = "[data-int_type]")]
+        [MouseClick("[data-int_type]")]
         void OnClickNum2Int(Element e)
         {
             var type = e.GetData("int_type", 0);

@@ -74,7 +74,7 @@ namespace LorreZo.Control
                     }, "#goods_list>tr:not(.header)");
                 }
 
-                Maximize();
+                ShowWindow(SW_MAXIMIZE);
             }
         }
 

@@ -60,7 +60,7 @@ namespace LorreZo.Control {
                 // any other error escapes the handler.
                 DB.Cfg["smart_stockin_remark_upload_content"] = Q("[field='content']").Value;
                 Alert("保存成功", false, "示例仓储管理系统");
-                EndDialog(Dialog.OK);
+                EndDialog(IDOK);
             }
             catch (DbException ex) {
                 ShowException(ex, "保存失败");
@@ -119,7 +119,7 @@ namespace LorreZo.Control {
                 // any other error escapes the handler.
                 DB.Cfg["refund_not_return_remark_upload_content"] = Q("[field='content']").Value;
                 Alert("保存成功", false, "示例仓储管理系统");
-                EndDialog(Dialog.OK);
+                EndDialog(IDOK);
             }
             catch (DbException ex) {
                 ShowException(ex, "保存失败");
@@ -277,7 +277,7 @@ namespace LorreZo.Control {
                 Alert("录入数字不是有效数字", false, "示例仓储管理系统");
                 return;
             }
-            var queryParam = ToQueryParam(".flat_bar", "[qp]");
+            var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             // Unknown mode values fall back to the position query, the same as mode 0.
             switch (this.type) {
                 case 0:
@@ -307,8 +307,8 @@ namespace LorreZo.Control {
             };
             var result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
             Dictionary<string, object> queryParams = new Dictionary<string, object>();
-            if (result == Dialog.OK) {
-                queryParams = ToQueryParam(".flat_bar", "[qp]");
+            if (result == IDOK) {
+                queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 // spec_no is dropped from the filters because the imported code list takes its
                 // place; leaving both would narrow the result twice.
                 queryParams.Remove("spec_no");
@@ -348,7 +348,7 @@ namespace LorreZo.Control {
             };
             //获取目标货位
             var dialogResult = this.DoModal<PositionSelectWindow, PositionSelectParams>(null, positionParams);
-            if (dialogResult != Dialog.OK) return;
+            if (dialogResult != IDOK) return;
 
             // A target position id of zero or less after OK creates no move order, but the list is
             // still refreshed below.
@@ -362,7 +362,7 @@ namespace LorreZo.Control {
 
                 // Any result other than OK deletes the move order just created, so a cancelled
                 // batch move leaves no order behind.
-                if (drModal != Dialog.OK) {
+                if (drModal != IDOK) {
                     DB.Call("wms.MoveOrder.batchMoveDelete", orderId);
                 }
 
@@ -422,7 +422,7 @@ namespace LorreZo.Control {
 		[Click("#btn_search")]
 		private void OnClickSearch(){
 			
-            Dictionary<string, object> queryParam = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             //使用数据保护，以便于查询大量数据后不会导致系统冻结的情况
             using (DB.Protect(true, 300000)) {
                 Q("#stock_sales_list").DbPageBind("wms.stockout.HisStockout.hisquery", queryParam, null);
@@ -454,7 +454,7 @@ namespace LorreZo.Control {
                 MaxCharCount = 39
             };
             var result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result == Dialog.OK) {
+            if (result == IDOK) {
                 if (type == 0) {
                     // An import search ignores the filter bar; it uses only the import type (1 for
                     // original numbers, 2 for logistics numbers), status "0" and the imported
@@ -575,7 +575,7 @@ namespace LorreZo.Control {
                     ReportType = reporType
                 };
                 var drModal = this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryptParam);
-                if (drModal == Dialog.OK) {
+                if (drModal == IDOK) {
                     //获取配置数据
                     decryptType = decryptParam.DecryptType;
                     expireDate = decryptParam.ExpireDate;
@@ -620,7 +620,7 @@ namespace LorreZo.Control {
         /// </summary>
         [Click("#btn_search")]
         private void OnClickSearch() {
-            Dictionary<string, object> queryParam = ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             //使用数据保护，以便于查询大量数据后不会导致系统冻结的情况
             using (DB.Protect(true, 300000)) {
                 Q("#stock_sales_list").DbPageBind("wms.stockout.HisStockout.hisDetailQuery", queryParam);
@@ -722,7 +722,7 @@ namespace LorreZo.Control {
         /// </summary>
         [Click("#btn_search")]
         private void OnSearch() {
-            var queryParam = ToQueryParam(".flat_bar", "[qp]");
+            var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             if (supplyGoodsByZone) {
                 Q("#need_supply_query_list").DbPageBind("wms.StockShelve.needSupplyGoodsByZone", queryParam);
             }
@@ -744,8 +744,8 @@ namespace LorreZo.Control {
                 MaxCharCount = 39
             };
             var result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result == Dialog.OK) {
-                var queryParam = ToQueryParam(".flat_bar", "[qp]");
+            if (result == IDOK) {
+                var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
                 // Marks the imported list as spec numbers for the query.
                 queryParam["no_list_type"] = "spec_no";
                 if (supplyGoodsByZone) {

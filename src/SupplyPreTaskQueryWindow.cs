@@ -37,7 +37,7 @@ namespace LorreZo.Control
             // Target zones are loaded with category 2, while source zones use the picking-location
             // category. The two dropdowns can therefore offer different zones.
             Q("[qp=to_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", wid, 2);
-            Q("[qp=from_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", wid, (int)ShelveZoneCategory.PICKING_LOCATION);
+            Q("[qp=from_zone_id]").DbBindSelect("setting.WarehousePosition.getZoneList", wid, (int)WarehouseZoneType.SUPPLY);
             // Rebinding the source zones can change its value, so the dependent area list is
             // rebuilt too.
             OnFromZoneIdChange();
@@ -48,7 +48,7 @@ namespace LorreZo.Control
         {
             int wid = Q("[qp='warehouse_id']").IntegerValue;
             int fromZoneId = Q("[qp='from_zone_id']").IntegerValue;
-            Q("[qp=supply_district_id]").DbBindSelect("setting.WarehouseDistrict.getDistrictList", wid, fromZoneId, (int)DistrictCategory.DEFAULT);
+            Q("[qp=supply_district_id]").DbBindSelect("setting.WarehouseDistrict.getDistrictList", wid, fromZoneId, (int)DistrictType.Stocking);
             // Resets the area to 0 after every rebind, so an area from the previous zone is never
             // kept.
             Q("[qp=supply_district_id]").SetValue(0, true);

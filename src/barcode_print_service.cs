@@ -39,7 +39,7 @@ namespace LorreZo.Control
         {
             try
             {
-                audio = ControlUtils.LoadStdWave(this);
+                audio = ControlUtils.LoadStdWave(this, "sf");
             }
             catch(Exception ex)
             {
