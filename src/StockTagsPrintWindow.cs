@@ -74,7 +74,7 @@ namespace LorreZo.Control
                     }, "#goods_list>tr:not(.header)");
                 }
 
-                ShowWindow(SW_MAXIMIZE);
+                this.Maximize();
             }
         }
 
