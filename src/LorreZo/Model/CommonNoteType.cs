@@ -6,6 +6,7 @@ namespace LorreZo.Model
     public enum CommonNoteType
     {
         PURCHASE_RETURN = 14,
+        OUTER_OUT = 24,
     }
 
     /// <summary>
