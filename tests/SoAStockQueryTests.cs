@@ -73,9 +73,9 @@ public class SoAStockQueryTests
         Assert.Contains("OPEN PositionSelectWindow modal\nCALL setting.WarehousePosition.getZoneList [3,-1]", output);
         Assert.Contains("CALL setting.WarehousePosition.queryBySpec [\"{\\\"zone_id\\\":\\\"9\\\",\\\"have_stock\\\":\\\"0\\\",\\\"warehouse_id\\\":3,", output);
         Assert.Contains("CALL setting.WarehousePosition.getZone [9]\nCLOSE PositionSelectWindow 1\nCALL wms.MoveOrder.batchMoveCreate [3,\"[71,72]\",41,0]", output);
-        // The move order editor is not in the build yet: it is opened by class name.
-        Assert.Contains("ERROR no window class StockMoveWindow", output);
-        Assert.DoesNotContain("ERROR System", output);
+        Assert.Contains("OPEN StockMoveWindow modal", output);
+        Assert.Contains("CALL wms.MoveOrder.get [66]", output);
+        Assert.DoesNotContain("ERROR", output);
     }
 
     [Fact]
