@@ -76,7 +76,7 @@ using System.Collections;
                 if (!string.IsNullOrEmpty(allowAppendWaybill))
                 {
                     Alert(allowAppendWaybill);
-                    EndDialog((int)Window.ModalResult.RR_CANCEL);
+                    EndDialog((int)ModalResult.RR_CANCEL);
                     return;
                 }
             }
@@ -189,7 +189,7 @@ using System.Collections;
             }
             else if (GenerateLogisticsMultiNO())
             {
-                EndDialog((int)Window.ModalResult.RR_OK);
+                EndDialog((int)ModalResult.RR_OK);
             }
 
         }
