@@ -745,7 +745,7 @@ namespace LorreZo.Control
 
             RowSet rows;
             // Runs consign in a guard that keeps the UI message loop pumping.
-            using (DB.Protect(messageLoop: true, messagePumpDelayExecTime: messagePumpDelayExecTime))
+            using (DB.Protect(true, messagePumpDelayExecTime))
             {
                 rows = DB.Rows("wms.stockout.Sales.consign", this.stockoutIdList, string.Empty);
             }
@@ -766,7 +766,7 @@ namespace LorreZo.Control
                 {
                     Title = "发货失败列表",
                     Key = "order_id",
-                    Head = new TupleList<String, String>() { { "order_name", "波次序号" }, { "order_no", "物流单" }, { "error", "错误原因" } },
+                    Head = new TupleList() { { "order_name", "波次序号" }, { "order_no", "物流单" }, { "error", "错误原因" } },
                     Rows = table,
                     Params = new Object[] { this }
                 });
