@@ -26,7 +26,7 @@ namespace LorreZo.Control
         protected override void OnLoad()
         {
             //如果需要修改状态值，在这里修改值
-            this.tradeStatusToHandle = (int)TradeStatus.TRADE_UN_CHECK;
+            this.tradeStatusToHandle = SalesTradeStatus.STATUS_WAIT_CHECK;
 
             //这里加载数据库有这个数据
             this.morePopupFlag = "trade_check";
@@ -1335,7 +1335,7 @@ namespace LorreZo.Control
             Element trEle = Q(string.Format("#trade_list > tr[rec_id={0}]", tradeId));
             // A trade that has left the unchecked state is hidden, not removed. That is why the
             // selectors elsewhere add :not([hidden]) when they look for the current row.
-            if ((int)row["trade_status"] != (int)TradeStatus.TRADE_UN_CHECK)
+            if ((int)row["trade_status"] != SalesTradeStatus.STATUS_WAIT_CHECK)
             {
                 trEle.SetAttr(Styles.HIDDEN, string.Empty);
             }

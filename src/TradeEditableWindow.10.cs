@@ -62,7 +62,7 @@ namespace LorreZo.Control
                         SplitStockLack(selectIds, false);
                     }
 
-                    Q<Element>("#trade_list").DbRefresh();
+                    Q("#trade_list").DbRefresh();
                     return;
                 } else if (btnId.Equals("check_batch_merge")) {
                     var selectIds = self.Q("#error_list").SelectedRowsId(false).Distinct().ToList<int>();
@@ -80,7 +80,7 @@ namespace LorreZo.Control
                         });
                     } else {
                         self.EndDialog(1);
-                        Q<Element>("#trade_list").DbRefresh();
+                        Q("#trade_list").DbRefresh();
                     }
                     return;
                 } else if (btnId.Equals("stall_mask_split_check")) {
@@ -102,7 +102,7 @@ namespace LorreZo.Control
                         });
                     } else {
                         self.EndDialog(1);
-                        Q<Element>("#trade_list").DbRefresh();
+                        Q("#trade_list").DbRefresh();
                     }
                     return;
                 }
@@ -137,7 +137,7 @@ namespace LorreZo.Control
                     else
                     {
                         self.EndDialog(1);
-                        Q<Element>("#trade_list").DbRefresh();
+                        Q("#trade_list").DbRefresh();
                     }
                     return;
                 }
@@ -149,7 +149,7 @@ namespace LorreZo.Control
                     if (selectIds.Count() == 0) {
                         throw new AlertException("请选中订单");
                     }
-                    Q<Element>("#trade_list").DbPageBind("sales.TradeCheck.batchQuery", selectIds);
+                    Q("#trade_list").DbPageBind("sales.TradeCheck.batchQuery", selectIds);
                     return;
                 } else if (btnId.Equals("revert_unmerge_order")) {
                     var selectIds = self.Q("#error_list").SelectedRowsId(false).Distinct().ToList<int>();
@@ -275,7 +275,7 @@ namespace LorreZo.Control
                 if (ids.Count <= DEFAULT_REFRESH_TRADE_MAX_COUNT) {
                     RefreshSelectedTrades("#trade_list", ids);
                 } else {
-                    Q<Element>("#trade_list").DbRefresh();
+                    Q("#trade_list").DbRefresh();
                 }
             }
 
@@ -302,7 +302,7 @@ namespace LorreZo.Control
 
             var okNum = selectTradeIds.Count - failedIds.Count;
             if (okNum > DEFAULT_REFRESH_TRADE_MAX_COUNT) {
-                Q<Element>("#trade_list").DbRefresh();
+                Q("#trade_list").DbRefresh();
             } else {
                 foreach (var tid in selectTradeIds) {
                     if (failedIds.Contains(tid)) {
@@ -513,8 +513,8 @@ namespace LorreZo.Control
                 return;
             }
             isOnLoading = true;
-            Q<Element>("body").SetState(ElementState.STATE_DISABLED);
-            Element loading = Q<Element>("#loading");
+            Q("body").SetState(ElementState.STATE_DISABLED);
+            Element loading = Q("#loading");
             if (loading == null) {
                 return;
             }
@@ -525,8 +525,8 @@ namespace LorreZo.Control
             if (!isOnLoading) {
                 return;
             }
-            Q<Element>("body").ChangeState(false, ElementState.STATE_DISABLED);
-            Element loading = Q<Element>("#loading");
+            Q("body").ChangeState(false, ElementState.STATE_DISABLED);
+            Element loading = Q("#loading");
             if (loading == null) {
                 return;
             }

@@ -4,7 +4,6 @@ using System.Linq;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
-using static CommonUtil.CommonFunctions;
 
 
 namespace LorreZo.Control
@@ -129,7 +128,7 @@ namespace LorreZo.Control
             // When no trade is bound, the trade id is 0.
             int trade_id = Q("[name=trade_detail]").GetData("trade_id", 0);
 
-            new PddViewCheckWindow().setPddVirtualFields(e, 0, trade_id, e.Attr("field"));
+            new PddViewCheckWindow().setPddVirtualFields(e, 0, trade_id, e.Attr("field"), false);
         }
         
         /// <summary>
@@ -230,7 +229,7 @@ namespace LorreZo.Control
             p.shopId = tr.GetData("shop_id", 0);
             p.shopName = tr.GetData("shop_name", string.Empty);
             p.OrderAmount = tr.Field("goods_amount").DecimalValue;
-            DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(param: p);
+            DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, p);
         }
 
         [Command("#mnu_copy_sales")]
@@ -261,7 +260,7 @@ namespace LorreZo.Control
                 }
             }
 
-            Dictionary<string, object> fields = tr.Fields(fields: "src_tids");
+            Dictionary<string, object> fields = tr.Fields(true, "src_tids");
             // Copying uses only the first source tid. For example, "a,b" becomes "a". A list
             // without a comma is used whole, and an empty value stays empty.
             string tids = fields.GetValue<string, object>("src_tids", string.Empty).ToString();
@@ -274,7 +273,7 @@ namespace LorreZo.Control
             int tradeId = tr.RecId();
             // Type 4 opens the manual-trade window in copy mode. The reissue command uses type 6.
             TradeManualParams param = new TradeManualParams() { TradeId = tradeId, Type = 4, PlatformId = platformId, Tid = tids };
-            DoModal<TradeManualWindow, TradeManualParams>(param: param);
+            DoModal<TradeManualWindow, TradeManualParams>(null, param);
         }
 
         [Command("#mnu_reissue_sales")]
@@ -298,7 +297,7 @@ namespace LorreZo.Control
             }
 
             int tradeId = tr.RecId();
-            Dictionary<string, object> fields = tr.Fields(fields: "src_tids");
+            Dictionary<string, object> fields = tr.Fields(true, "src_tids");
             string tids = fields.GetValue<string, object>("src_tids", string.Empty).ToString();
             string[] tArray = tids.Split(',');
             // For platform 69, all source tids go to the server, which returns one that has not
@@ -332,7 +331,7 @@ namespace LorreZo.Control
                     return;
                 }
             }
-            DoModal<TradeManualWindow, TradeManualParams>(param: param);
+            DoModal<TradeManualWindow, TradeManualParams>(null, param);
         }
 
         [Command("#mnu_batch_reissue_sales")]
@@ -347,7 +346,7 @@ namespace LorreZo.Control
             ReissueTradeParams param = new ReissueTradeParams() { TradeIds = ids };
             // Failures are listed and the list is refreshed only when the window returns 1. Any
             // other result leaves the list as it is.
-            if (DoModal<BatchReissueTradeWindow, ReissueTradeParams>(param: param) == 1)
+            if (DoModal<BatchReissueTradeWindow, ReissueTradeParams>(null, param) == 1)
             {
                 if (param.Errorlist != null && param.Errorlist.Count > 0)
                 {
@@ -524,14 +523,14 @@ namespace LorreZo.Control
             if (hasChg && hasChgLogistics)
             {
                 TradeBatchOperateParams param = new TradeBatchOperateParams();
-                if (DoModal<TradeBatchOperateWindow, TradeBatchOperateParams>(param: param) != 1)
+                if (DoModal<TradeBatchOperateWindow, TradeBatchOperateParams>(null, param) != 1)
                     return;
                 // Each server call gets the trade ids plus a force flag. "强制修改" is the label for
                 // retrying with force.
                 BatchProcessWithForce<bool>((List<int> tradeIds, bool force) =>
                 {
                     return this.batchOperate(tradeIds, param, force);
-                }, BoolArgument, "确定对订单进行批量操作吗？", "订单批量操作失败原因", true, "强制修改");
+                }, BoolArgument, "确定对订单进行批量操作吗？", "订单批量操作失败原因", true, "强制修改", null, false, this.isNeedRefreshSetting);
             }
             else
             {
@@ -543,7 +542,7 @@ namespace LorreZo.Control
         void OnQueryWaitRefreshTimeTask()
         {
             // The task count is refreshed after the window closes, whatever it returned.
-            DoModal<TradePeriodRefreshTimeWindow, int>(param: tradeStatusToHandle);
+            DoModal<TradePeriodRefreshTimeWindow, int>(null, tradeStatusToHandle);
             RefreshDelayToTimeTaskNum();
         }
 
@@ -588,7 +587,7 @@ namespace LorreZo.Control
                 return;
             }
             
-            if (DoModal<TradeQueryFenxiaoPriceWindow, TradeQueryFenxiaoPriceParams>(param: param) == 1)
+            if (DoModal<TradeQueryFenxiaoPriceWindow, TradeQueryFenxiaoPriceParams>(null, param) == 1)
             {
                 return;
             }
@@ -617,7 +616,7 @@ namespace LorreZo.Control
                 return;
             }
             // The template window gets the trade id, and a result of 1 is reported as success.
-            int ret = DoModal<TradeQueryFenxiaoLogisticsTemplateWindow, int>(param: tr.RecId());
+            int ret = DoModal(className: "TradeQueryFenxiaoLogisticsTemplateWindow", initParams: tr.RecId());
             if (ret == 1)
             {
                 Alert("设置成功");
@@ -645,7 +644,7 @@ namespace LorreZo.Control
                     BatchForcePwd = forcePwd
                 };
                 // The error list and the list refresh are shown only when the window returns 1.
-                if (DoModal<TradePresellSplitCustomWindow, TradeAutoSplitParams>(param: param) == 1)
+                if (DoModal<TradePresellSplitCustomWindow, TradeAutoSplitParams>(null, param) == 1)
                 {
                     if (param.ErrorList != null && param.ErrorList.Count > 0)
                     {
@@ -685,7 +684,7 @@ namespace LorreZo.Control
                 {
                     TradeIds = ids
                 };
-                if (DoModal<TradeEditLabelCustomWindow, TradeEditParams>(param: param) == 1)
+                if (DoModal<TradeEditLabelCustomWindow, TradeEditParams>(null, param) == 1)
                 {
                     if (param.ErrorList != null && param.ErrorList.Count > 0)
                     {

@@ -32,7 +32,7 @@ namespace LorreZo.Control
                 {
                     Title = "赠品补赠失败",
                     Key = "order_id",
-                    Head = new TupleList<string, string> 
+                    Head = new TupleList 
                     {
                         { "order_no", "单据编号" },
                         { "error", "失败原因" }
@@ -64,7 +64,7 @@ namespace LorreZo.Control
                 {
                     Title = "赠品补赠失败",
                     Key = "order_id",
-                    Head = new TupleList<string, string> 
+                    Head = new TupleList 
                     {
                         { "order_no", "单据编号" },
                         { "error", "失败原因" }

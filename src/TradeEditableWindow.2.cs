@@ -38,7 +38,7 @@ namespace LorreZo.Control
 				mode = notContainMode,
 				isContain = false
 			};
-            if( DoModal<TradeSelectGoodsWindow,TradeSelectGoodsParams>( null, goodsSelectparam ) == ModalConfirm )
+            if( DoModal<TradeSelectGoodsWindow,TradeSelectGoodsParams>( null, goodsSelectparam ) == IDOK )
 			{
 				// On confirm the dialog's lists replace the stored ids. The text shows the count
 				// with the suffix 种, for example three ids show "3种", and it is cleared when
@@ -91,7 +91,7 @@ namespace LorreZo.Control
 				showOnly = false,
 				onlySpec = false
 			};
-            if( DoModal<TradeSelectGoodsNewWindow,TradeSelectGoodsParams>( null, goodsSelectparam ) == ModalConfirm )
+            if( DoModal<TradeSelectGoodsNewWindow,TradeSelectGoodsParams>( null, goodsSelectparam ) == IDOK )
 			{
 				var specIds = String.Join( ",", goodsSelectparam.curSpecIds );
 				var suiteIds = String.Join( ",", goodsSelectparam.curSuiteIds );
@@ -161,7 +161,7 @@ namespace LorreZo.Control
 				mode = notContainMode,
 				isContain = false
 			};
-			if( DoModal<TradeSelectGoodsNewWindow,TradeSelectGoodsParams>( null, goodsSelectparam ) == ModalConfirm )
+			if( DoModal<TradeSelectGoodsNewWindow,TradeSelectGoodsParams>( null, goodsSelectparam ) == IDOK )
 			{
 				var specIds = String.Join( ",", goodsSelectparam.curSpecIds );
 				var suiteIds = String.Join( ",", goodsSelectparam.curSuiteIds );
@@ -220,7 +220,7 @@ namespace LorreZo.Control
 				showOnly = false,
 				mode = mode
 			};
-            if( DoModal<TradeSelectGoodsNumWindow,TradeSelectGoodsParams>( null, goodsSelectparam ) == ModalConfirm )
+            if( DoModal<TradeSelectGoodsNumWindow,TradeSelectGoodsParams>( null, goodsSelectparam ) == IDOK )
 			{
 				// Rebuilds the same targetId-num-condition list the parser above reads, so the two
 				// formats must stay in step. A leading comma appears only before the second and
@@ -274,7 +274,7 @@ namespace LorreZo.Control
 		void OnClickSelectArea()
 		{
 			var areaParam = new AreaSelectNewParams(){ Title="省市区选择", SelectedArea=receiverArea, allArea=allArea };
-			if( DoModal<AreaSelectNewWindow, AreaSelectNewParams>(null, areaParam) == ModalConfirm )
+			if( DoModal<AreaSelectNewWindow, AreaSelectNewParams>(null, areaParam) == IDOK )
 			{
 				receiverArea = areaParam.SelectedArea;
 				allArea = areaParam.allArea;
@@ -378,7 +378,7 @@ namespace LorreZo.Control
 				MaxRowCount = rowLimit
 			};
 
-			if( DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>( null, columns ) == ModalConfirm )
+			if( DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>( null, columns ) == IDOK )
 			{
 				//刷新条件页面
 				var queryWnd = this.Q("widget[wnd_class=SearchConditionWindow]");
@@ -414,7 +414,7 @@ namespace LorreZo.Control
                 	// Confirming the missing-number dialog re-runs the whole import for the same
                 	// button, which opens the import dialog again. Each confirm nests one more
                 	// call on the stack.
-                	if( DoModal<ImportSelectLackWindow, ImportSelectLackParams>( null, param ) == ModalConfirm )
+                	if( DoModal<ImportSelectLackWindow, ImportSelectLackParams>( null, param ) == IDOK )
 					{
                 		var importContent = this.Q( string.Format("[id={0}]", btnName) );
                 		if( importContent != null )
@@ -436,7 +436,7 @@ namespace LorreZo.Control
 			BatchProcess( ( tradeIds ) =>
 			{
 				return ((IList)SplitApi( (List<int>)tradeIds ));
-			}, "确认将订单按原始单全部拆开?" );
+			}, "确认将订单按原始单全部拆开?", "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}		
 
@@ -444,14 +444,14 @@ namespace LorreZo.Control
 		void OnClickSplitDeep(  )
 		{
 			var dict = new Dictionary<string, object>();
-			if( DoModal<TradeTripleSelectWindow,Dictionary<string, object>>(null, dict) != ModalConfirm )
+			if( DoModal<TradeTripleSelectWindow,Dictionary<string, object>>(null, dict) != IDOK )
 				return;
 			bool tripleSplitGift = dict["tripleSplitGift"].ToBool();
 
 			BatchProcess( ( tradeIds ) =>
 			{
 				return SplitDeep( (List<int>)tradeIds , tripleSplitGift);
-			} );
+			}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}		
 
@@ -487,7 +487,7 @@ namespace LorreZo.Control
 		{
 			tradeSplitNeedExtractParams param = new tradeSplitNeedExtractParams();
 			param.type = type;
-			if(DoModal<TradeSplitNeedExtractWindow, tradeSplitNeedExtractParams>(null, param) != ModalConfirm)
+			if(DoModal<TradeSplitNeedExtractWindow, tradeSplitNeedExtractParams>(null, param) != IDOK)
 			{
 				return -1;
 			}	
@@ -509,7 +509,7 @@ namespace LorreZo.Control
 	        BatchProcess( ( tradeIds ) =>
 	        {
 	            return SplitStockLack( (List<int>)tradeIds, true, extradeValue );
-	        });
+	        }, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 	        this.Q( "#trade_list" ).DbRefresh();
 	    }
 
@@ -520,7 +520,7 @@ namespace LorreZo.Control
 			{
 				Title = "输入拆分重量上限[KG]:"
 			}; 
-			if( DoModal<TextInputWindow, InputField[]>( null, new InputField[]{ weight } ) != ModalConfirm )
+			if( DoModal<TextInputWindow, InputField[]>( null, new InputField[]{ weight } ) != IDOK )
 				return;
 
 			// BatchForce supplies the force password before the batch runs, and the same password
@@ -529,7 +529,7 @@ namespace LorreZo.Control
 				BatchProcess( ( tradeIds ) =>
 				{
 					return SplitStockWeight( (List<int>)tradeIds, weight.Value , forcePwd );
-				} );
+				}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			});
 			this.Q( "#trade_list" ).DbRefresh();
 		}
@@ -538,12 +538,12 @@ namespace LorreZo.Control
 		void OnClickSplitNum()
 		{
 			var param = new TradeSplitNumParam();
-            if( DoModal<TradeSplitNumWindow,TradeSplitNumParam>( null, param ) == ModalConfirm )
+            if( DoModal<TradeSplitNumWindow,TradeSplitNumParam>( null, param ) == IDOK )
             {
 				this.BatchForce((forcePwd)=>{
 				BatchProcess((tradeIds)=>{
 						return SplitNum( (List<int>)tradeIds, param.goodsType, param.mode, param.num ,forcePwd);
-					});
+					}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 				});
 				this.Q("#trade_list").DbRefresh();
 			}
@@ -556,12 +556,12 @@ namespace LorreZo.Control
 			// The same dialog as plain splitting by number; changePrint makes it collect settings
 			// for ChangePrintSplitNum instead.
 			param.changePrint = true;
-            if( DoModal<TradeSplitNumWindow,TradeSplitNumParam>( null, param ) == ModalConfirm )
+            if( DoModal<TradeSplitNumWindow,TradeSplitNumParam>( null, param ) == IDOK )
             {
 				this.BatchForce((forcePwd)=>{
 				BatchProcess((tradeIds)=>{
 						return ChangePrintSplitNum( (List<int>)tradeIds, param.goodsType, param.mode, param.num ,forcePwd);
-					});
+					}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 				});
 				this.Q("#trade_list").DbRefresh();
 			}
@@ -571,7 +571,7 @@ namespace LorreZo.Control
 		void OnClickSplitStockVolume()
 		{
 			var param = new TradeSplitVolumeParams(); 
-			if(DoModal<TradeSplitVolumeWindow, TradeSplitVolumeParams>(null, param) != ModalConfirm)
+			if(DoModal<TradeSplitVolumeWindow, TradeSplitVolumeParams>(null, param) != IDOK)
 			{
 				return;
 			}	
@@ -583,7 +583,7 @@ namespace LorreZo.Control
 				BatchProcess( ( tradeIds ) =>
 				{
 					return SplitStockVolume( (List<int>)tradeIds, maxVolume, minVolune , forcePwd );
-				} );
+				}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			});
 			this.Q( "#trade_list" ).DbRefresh();
 		}
@@ -607,7 +607,7 @@ namespace LorreZo.Control
 					TradeIds = ids,
 					BatchForcePwd = forcePwd
 				};
-				if( DoModal<TradeKeywordSplitWindow,TradeAutoSplitParams>( null, param ) == ModalConfirm )
+				if( DoModal<TradeKeywordSplitWindow,TradeAutoSplitParams>( null, param ) == IDOK )
 				{
 					// If any order fails, the error list is shown in place of a refresh.
 					// Double-clicking a row there goes to OnDblClickErrorList, keyed by order_id.
@@ -617,7 +617,7 @@ namespace LorreZo.Control
 						{
 							Title = "拆分失败原因",
 							Key = "order_id",
-							Head = new TupleList<string,string>(){ { "order_no", "订单编号" }, { "error", "错误原因" } },
+							Head = new TupleList(){ { "order_no", "订单编号" }, { "error", "错误原因" } },
 							DblClick = OnDblClickErrorList,
 							Rows = param.ErrorList
 						} );
@@ -643,7 +643,7 @@ namespace LorreZo.Control
             BatchProcess( ( tradeIds ) =>
             {
                 return SplitAllGoods( (List<int>)tradeIds, type );
-            },"确定按"+typeName+"全部拆分?" );
+            }, "确定按"+typeName+"全部拆分?", "拆分失败原因", false, false, this.isNeedRefreshSetting);
             this.Q( "#trade_list" ).DbRefresh();
         }		
 		
@@ -653,7 +653,7 @@ namespace LorreZo.Control
 			BatchProcess( ( tradeIds ) =>
 			{
 				return SplitByLargeType( (List<int>)tradeIds, true );
-			}, "确定按单品大件属性拆分?" );
+			}, "确定按单品大件属性拆分?", "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}
 		
@@ -663,7 +663,7 @@ namespace LorreZo.Control
 			BatchProcess( ( tradeIds ) =>
 			{
 				return SplitByLargeType( (List<int>)tradeIds, false );
-			}, "确定按组合装大件属性拆分?" );
+			}, "确定按组合装大件属性拆分?", "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}
 
@@ -687,7 +687,7 @@ namespace LorreZo.Control
 				Value = string.Empty,
 				Color = "red"
 			};
-			if( BaseWindow<Dictionary<string, object>>.DoModal<TextInputWindow,InputField[]>( this, null, new InputField[]{ NotAllowUnCapacityAlone, remarkInput, remarkInput2 } ) != ModalConfirm ) 
+			if( BaseWindow<Dictionary<string, object>>.DoModal<TextInputWindow,InputField[]>( this, null, new InputField[]{ NotAllowUnCapacityAlone, remarkInput, remarkInput2 } ) != IDOK ) 
 				return;
 			// The checkbox value is read only after the dialog is confirmed; cancelling returns
 			// before any split.
@@ -705,7 +705,7 @@ namespace LorreZo.Control
             BatchProcess((tradeIds) =>
             {
                 return SplitByPackageCapacity((List<int>)tradeIds, isMaxMultipleSplit, notAllowUnCapacityAlone);
-            }, null);
+            }, null, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}
 
@@ -715,7 +715,7 @@ namespace LorreZo.Control
 			// Only on the pre-order tab is the user asked about turning the split orders into
 			// pre-orders. On that tab the batch runs without a further confirmation, since the
 			// prompt has already been shown.
-			bool isPreTradeStatus = tradeStatusToHandle == (int)TradeStatus.PROCEEDINGTAB_ORDER_TO_PRE_ORDER;
+			bool isPreTradeStatus = tradeStatusToHandle == SalesTradeStatus.STATUS_PREV_PREORDER;
 			bool toPreorder = isPreTradeStatus;
 
 			//提示转预订单
@@ -729,7 +729,7 @@ namespace LorreZo.Control
 			BatchProcess( ( tradeIds ) =>
 			{
 				return SplitByGoodsPeriod( (List<int>)tradeIds, toPreorder );
-			}, confirm );
+			}, confirm, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 
 		}
@@ -745,12 +745,12 @@ namespace LorreZo.Control
 				return;
 			}
 			var splitParams = new TradeAddressGoodsCoverageSplitParams();
-			if( DoModal<TradeAddressGoodsCoverageSplitWindow,TradeAddressGoodsCoverageSplitParams>( null, splitParams ) == ModalConfirm )
+			if( DoModal<TradeAddressGoodsCoverageSplitWindow,TradeAddressGoodsCoverageSplitParams>( null, splitParams ) == IDOK )
 			{
 				BatchProcess( ( tradeIds ) =>
 				{
 					return SplitByAddressGoodsCoverage( (List<int>)tradeIds,splitParams.goodsPriority,splitParams.nearestWarehouse,splitParams.shopWarehouse,splitParams.defaultWarehouseId );
-				} );
+				}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 				this.Q( "#trade_list" ).DbRefresh();
 			}
 		}
@@ -766,12 +766,12 @@ namespace LorreZo.Control
 				return;
 			}
 			var splitParams = new TradeLabelSplitParams();
-			if( DoModal<TradeLabelSplitWindow,TradeLabelSplitParams>( null, splitParams ) == ModalConfirm )
+			if( DoModal<TradeLabelSplitWindow,TradeLabelSplitParams>( null, splitParams ) == IDOK )
 			{
 				BatchProcess( ( tradeIds ) =>
 				{
 					return SplitByGoodsLabel( (List<int>)tradeIds,splitParams.labelMask ,splitParams.reasonId, splitParams.splitAlone);
-				} );
+				}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 				this.Q( "#trade_list" ).DbRefresh();
 			}
 		}
@@ -782,7 +782,7 @@ namespace LorreZo.Control
 			BatchProcess( ( tradeIds ) =>
 			{
 				return SplitApplyRefundGoods( (List<int>)tradeIds);
-			},"确定按申请退款拆分?" );
+			}, "确定按申请退款拆分?", "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}
 		#endregion

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using LorreZo.Model;
+using CommonUtil;
 
 namespace LorreZo.Control
 {
@@ -168,7 +169,7 @@ namespace LorreZo.Control
             BatchProcess((List<int> tradeIds) =>
             {
                 return Checkin(tradeIds);
-            },string.Empty, "订单签入失败原因", isNeedIndexRefresh: isNeedRefreshSetting);
+            },string.Empty, "订单签入失败原因", false, false, isNeedRefreshSetting);
         }
 
         /**
@@ -226,7 +227,7 @@ namespace LorreZo.Control
                 DateTime currentTime = DateTime.Now;
                 // Fractional days are allowed. For example, 1.5 adds 36 hours, so 10:00 today
                 // becomes 22:00 tomorrow.
-                delayToTime = currentTime.AddDays(input.Value.ToFloat()).ToString("yyyy-MM-dd HH:mm:ss:ffff");
+                delayToTime = currentTime.AddDays((double)input.Value).ToString("yyyy-MM-dd HH:mm:ss:ffff");
             }
 
             // The user chooses whether stock held by these orders is released. The answer is sent
@@ -243,7 +244,7 @@ namespace LorreZo.Control
                 // The lambda ignores its argument and always sends the ids captured when the menu
                 // was opened.
                 return setDelayToTime(ids, tradeStatusToHandle, delayToTime, releaseStock);
-            }, null, "设置预计发货时间失败原因", autoUpdate: autoUpdate, isNeedIndexRefresh: isNeedRefreshSetting);
+            }, null, "设置预计发货时间失败原因", false, autoUpdate, isNeedRefreshSetting);
         }
         /**
          * 订单-取消延迟发货时间
@@ -271,7 +272,7 @@ namespace LorreZo.Control
             BatchProcessSuccess((List<int> tradeIds) =>
             {
                 return setDelayToTime(ids, tradeStatusToHandle, delayToTime, releaseStock);
-            }, null, "设置预计发货时间失败原因", isNeedIndexRefresh: isNeedRefreshSetting);
+            }, null, "设置预计发货时间失败原因", false, false, isNeedRefreshSetting);
         }
 
         protected IList setDelayToTime(List<int> tradeIds, int tradeStatus, string delayToTime, bool releaseStock)
@@ -519,7 +520,7 @@ namespace LorreZo.Control
             BatchProcess((List<int> tradeIds) =>
             {
                 return AgreeRefund(tradeIds);
-            }, "确定同意已申请的退款吗?", "同意退款失败列表", true, isNeedIndexRefresh: isNeedRefreshSetting);
+            }, "确定同意已申请的退款吗?", "同意退款失败列表", true, false, isNeedRefreshSetting);
         }
 
 
@@ -532,7 +533,7 @@ namespace LorreZo.Control
             BatchProcess((List<int> tradeIds) =>
             {
                 return RejectRefund(tradeIds);
-            }, "确定拒绝已申请的退款吗?", "拒绝退款失败列表", true, isNeedIndexRefresh: isNeedRefreshSetting);
+            }, "确定拒绝已申请的退款吗?", "拒绝退款失败列表", true, false, isNeedRefreshSetting);
         }
 
         /// <summary>
@@ -698,12 +699,12 @@ namespace LorreZo.Control
                                 { "no", "订单编号" },
                                 { "error", "错误原因" }
                     },
-                    Click = (self, btn) =>
+                    Click = new Action<Htmlayout.Window, string>((self, btn) =>
                     {
                         // The button handler gets the original rows, password and reason, so a
                         // forced retry reuses the same cancel reason.
                         unCancelErrorHandle(self, btn, trs, forcePwd, reasonId);
-                    },
+                    }),
                     Rows = result
                 });
                 return;

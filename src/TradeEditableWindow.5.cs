@@ -64,7 +64,7 @@ namespace LorreZo.Control
                 ShowSuiteDetail = multiple,
                 WithRemark = multiple,
             };
-            if (DoModal<GoodsSuiteSelectWindow>(goodsSuiteInfo) != 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteInfo) != 1)
             {
                 return;
             }
@@ -109,7 +109,7 @@ namespace LorreZo.Control
             };
             // The add/delete window does the change itself. Lists are refreshed only when it
             // returns 1.
-            if (DoModal<TradeAddOrDelGoodsWindow>(param) != 1)
+            if (DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param) != 1)
                 return;
             RefreshSelectedTrades("#trade_list", tradeIds);
             //刷新订单货品
@@ -162,7 +162,7 @@ namespace LorreZo.Control
                 WithNumber = multiple,
                 WithRemark = multiple,
             };
-            if (DoModal<OmsGoodsSpecSelectWindow>(goodsSpecInfo) != 1)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, goodsSpecInfo) != 1)
             {
                 return;
             }
@@ -197,7 +197,7 @@ namespace LorreZo.Control
                 isGift = isGift, 
                 isSuite = false
             };
-            if (DoModal<TradeAddOrDelGoodsWindow>(param) != 1) return;
+            if (DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param) != 1) return;
             RefreshSelectedTrades("#trade_list", tradeIds);
 
             //刷新订单货品
@@ -241,12 +241,12 @@ namespace LorreZo.Control
 	                        , { "error", "错误原因" }},
                     Rows = errList,
                     Buttons = buttons,
-                    Click = (self, btn) =>
+                    Click = new Action<Htmlayout.Window, string>((self, btn) =>
                     {
                         // The lambda captures specInfoList, so a forced retry adds exactly the
                         // same goods and quantities as the first try.
                         ErrorListHandle(self, btn, specInfoList);
-                    }
+                    })
                 });
             }
             else
@@ -321,7 +321,7 @@ namespace LorreZo.Control
                 IDS = tradeIds,
                 isGift = isGift
             };
-            if (DoModal<GiftGoodsSpecSelectWindow>(goodsSpecInfo) != 1)
+            if (DoModal<GiftGoodsSpecSelectWindow, GiftGoodsSpecSelectParams>(null, goodsSpecInfo) != 1)
             {
                 return;
             }
@@ -398,7 +398,7 @@ namespace LorreZo.Control
             if (isSuite)
             {
                 GoodsSuiteSelectParams sparam = new GoodsSuiteSelectParams();
-                if (DoModal<GoodsSuiteSelectWindow>(sparam) != 1) return;
+                if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, sparam) != 1) return;
 
                 targetId = sparam.SuiteInfo.SuiteId;
                 // A zero id means no pick was made. The delete dialog is never opened in that
@@ -408,7 +408,7 @@ namespace LorreZo.Control
             else
             {
                 GoodsSpecSelectParams sparam = new GoodsSpecSelectParams();
-                if (DoModal<GoodsSpecSelectWindow>(sparam) != 1) return;
+                if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, sparam) != 1) return;
 
                 targetId = sparam.SpecInfo.SpecId;
                 if (targetId == 0) return;
@@ -423,7 +423,7 @@ namespace LorreZo.Control
                 isGift = isGift,
                 isDel = true
             };
-            if (DoModal<TradeAddOrDelGoodsWindow>(param) != 1) return;
+            if (DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param) != 1) return;
 
             RefreshSelectedTrades("#trade_list", tradeIds);
 
@@ -481,7 +481,7 @@ namespace LorreZo.Control
                 WarehouseId = warehouseId
             };
 
-            if (DoModal<TradeBatchReplaceGoodsWindow>(param) == 1)
+            if (DoModal<TradeBatchReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param) == 1)
             {
                 // The dialog fills ErrorList. Selected orders are refreshed even when some of them
                 // failed.
@@ -549,7 +549,7 @@ namespace LorreZo.Control
                 WarehouseId = warehouseId
             };
 
-            if (DoModal<TradeBatchReplaceSuiteWindow>(param) == 1)
+            if (DoModal<TradeBatchReplaceSuiteWindow, TradeReplaceGoodsParams>(null, param) == 1)
             {
                 IList ret = param.ErrorList;
                 if (ret != null && ret.Count > 0)
@@ -594,7 +594,7 @@ namespace LorreZo.Control
                 WarehouseId = warehouseId
             };
 
-            if (DoModal<TradeBatchReplacOneSpecWindow>(param) == 1)
+            if (DoModal<TradeBatchReplacOneSpecWindow, TradeReplaceGoodsParams>(null, param) == 1)
             {
                 IList ret = param.ErrorList;
                 if (ret != null && ret.Count > 0)
@@ -639,7 +639,7 @@ namespace LorreZo.Control
                 BatchReplceAllGoodsToOneSpec = true
             };
 
-            if (DoModal<TradeBatchReplacOneSpecWindow>(param) == 1)
+            if (DoModal<TradeBatchReplacOneSpecWindow, TradeReplaceGoodsParams>(null, param) == 1)
             {
                 IList ret = param.ErrorList;
                 if (ret != null && ret.Count > 0)
@@ -693,7 +693,7 @@ namespace LorreZo.Control
                 {
                    return ReplaceGoodsByCsRemark(tradeIds);
                 },
-                "确定将订单按备注批量换货吗", "备注换货失败原因", isNeedRefreshSetting: isNeedRefreshSetting);
+                "确定将订单按备注批量换货吗", "备注换货失败原因", false, false, isNeedRefreshSetting);
 
             // 刷新订单货品框
             Q("#goods_list").DbRefresh();
@@ -735,7 +735,7 @@ namespace LorreZo.Control
             {
                 return SimpleReplaceGoodsByCsRemark(tradeIds);
             },
-            "确定将订单按备注批量换货吗", "简易备注换货失败原因", isNeedRefreshSetting: isNeedRefreshSetting);
+            "确定将订单按备注批量换货吗", "简易备注换货失败原因", false, false, isNeedRefreshSetting);
 
             // 刷新订单货品框
             Q("#goods_list").DbRefresh();
@@ -769,7 +769,7 @@ namespace LorreZo.Control
                     {
                         return ReplaceGoodsByStock(TradeIds, type);
                     },
-                   "确定将订单按库存换货吗", "库存换货失败原因", isNeedRefreshSetting: isNeedRefreshSetting);
+                   "确定将订单按库存换货吗", "库存换货失败原因", false, false, isNeedRefreshSetting);
             }
             // 刷新订单货品框
             Q("#goods_list").DbRefresh();
@@ -794,8 +794,7 @@ namespace LorreZo.Control
             }
             this.BatchProcessSuccess(
                 (tradeIds) => { return ReplaceGoodsByRemarkExt(tradeIds); },
-                "确定将订单定制加工提取吗", "定制加工提取失败原因",
-                isNeedRefreshSetting: isNeedRefreshSetting);
+                "确定将订单定制加工提取吗", "定制加工提取失败原因", false, false, isNeedRefreshSetting);
 
             // 刷新订单货品框
             Q("#goods_list").DbRefresh();
@@ -854,7 +853,7 @@ namespace LorreZo.Control
                                                                  giftOption,
                                                                  onlyRemoveCurrentSet,
                                                                  hint}: new InputField[]{ giftOption };
-            if (DoModal<TextInputWindow>(fields) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, fields) != 1) return;
             // The choices are copied to fields because the batch callback runs later, once per
             // batch, inside BatchForce.
             this.remGiftType = giftOption.Value;
@@ -869,7 +868,7 @@ namespace LorreZo.Control
                     {
                         // The by-raw-trade menu id sends 1 and the other id sends 0. The id was
                         // read before the dialogs so the lambda can use it.
-                        return RemoveGift(tradeIds, remGiftType, remType, remRuleSetId, remForcePwd, buttonName.Equals("sales_check_mnu_recompute_gift_by_raw_trade") ? 1 : 0, remOnlyRemoveCurrentSet);
+                        return RemoveGift(tradeIds, remGiftType, remType, remRuleSetId, remForcePwd, buttonName.Equals("sales_check_mnu_recompute_gift_by_raw_trade") ? 1 : 0, remOnlyRemoveCurrentSet, false);
                     },
                     null, "删除赠品失败原因", false, false, isNeedRefreshSetting, "split_trade_force_recompute");
             });
@@ -894,7 +893,7 @@ namespace LorreZo.Control
                     {
                         return RemoveGiftTopN(tradeIds, forcePwd);
                     },
-                    null, "重算前N赠品失败原因", isNeedRefreshSetting: isNeedRefreshSetting);
+                    null, "重算前N赠品失败原因", false, false, isNeedRefreshSetting);
             });
         }
 
@@ -917,14 +916,14 @@ namespace LorreZo.Control
                 {
                     return RemoveLadderGift(tradeIds, forcePwd);
                 },
-                null, "重算阶梯满赠赠品失败原因", isNeedRefreshSetting: isNeedRefreshSetting);
+                null, "重算阶梯满赠赠品失败原因", false, false, isNeedRefreshSetting);
             });
         }
 
         [Command("#goods_mnu_replace")]
         void OnMnuReplaceGoods()
         {
-            SwapGoods();
+            SwapGoods(false);
         }
         [Command("#goods_mnu_replace_fast")]
         void OnMnuReplaceGoodsFast()

@@ -234,13 +234,13 @@ namespace LorreZo.Control
                 string _oid = tr.Field("src_oid").StringValue;
                 if (_platformId == platformId && _oid == oid)
                 {
-                    tr.SetState(ElementState.STATE_CHECKED, ElementState.NONE, true);
+                    tr.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                     last = tr;
                 }
             }
             // last stays null when no row matches, so callers must pass a pair taken from an
             // existing row.
-            last.SetState(ElementState.STATE_CURRENT, ElementState.NONE, true);
+            last.SetState(ElementState.STATE_CURRENT, ElementState.STATE_NONE, true);
         }
 
 
@@ -306,15 +306,15 @@ namespace LorreZo.Control
             // them all.
             switch (tradeStatusToHandle)
             {
-                case TradeStatus.TS_PROCESS:
+                case SalesTradeStatus.STATUS_WAIT_CHECK:
                     if (!ModelUtils.HasRight("sales_check_modify", true))
                     {
                         return false;
                     }
                     break;
-                case TradeStatus.TS_WAIT_CHECK:
-                case TradeStatus.TS_WAIT_GOODS:
-                case TradeStatus.TS_WAIT_PACK:
+                case SalesTradeStatus.STATUS_PREORDER_HANDLING:
+                case SalesTradeStatus.STATUS_PREORDER_EXCHANGE:
+                case SalesTradeStatus.STATUS_PREORDER_QUEUE:
                     if (!ModelUtils.HasRight("sales_preorder_modify", true))
                     {
                         return false;
@@ -328,43 +328,43 @@ namespace LorreZo.Control
             // released.
             switch (evt.KeyCode)
             {
-                case KeyCodes.Alphabet_D:
+                case (uint)KeyCode.VK_D:
                     if (evt.AltState == 0)
                     {
                         this.FastSwapGoods(list, true, false);
                         return true;
                     }
                     break;
-                case KeyCodes.Alphabet_F:
+                case (uint)KeyCode.VK_F:
                     if (evt.AltState == 0)
                     {
                         this.FastSwapGoods(list, false, false);
                         return true;
                     }
                     break;
-                case KeyCodes.Alphabet_E:
+                case (uint)KeyCode.VK_E:
                     if (evt.AltState == 0)
                     {
-                        if (tradeStatusToHandle != TradeStatus.TS_PROCESS)
+                        if (tradeStatusToHandle != SalesTradeStatus.STATUS_WAIT_CHECK)
                             return false;
                         this.FastSwapGoods(list, true, true);
                         return true;
                     }
                     break;
-                case KeyCodes.Alphabet_R:
+                case (uint)KeyCode.VK_R:
                     if (evt.AltState == 0)
                     {
-                        if (tradeStatusToHandle != TradeStatus.TS_PROCESS)
+                        if (tradeStatusToHandle != SalesTradeStatus.STATUS_WAIT_CHECK)
                             return false;
                         this.FastSwapGoods(list, false, true);
                         return true;
                     }
                     break;
-                case KeyCodes.Alphabet_C:
+                case (uint)KeyCode.VK_C:
                     // Alt+C moves to the next trade row, or, when the trade list is at its end, to
                     // the next history row, then checks the first goods row so the hotkeys keep
                     // working.
-                    if (evt.AltState == KeyFlags.ALT_DOWN)
+                    if (evt.AltState == (uint)KeyboardStates.ALT_KEY_PRESSED)
                     {
                         Element curRow = Q("#trade_list > tr:checked:not([hidden])");
                         if (curRow != null)
@@ -372,11 +372,11 @@ namespace LorreZo.Control
                             Element next = curRow.Next();
                             if (next != null)
                             {
-                                next.SetState(ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, ElementState.NONE, true);
+                                next.SetState(ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                                 // The old row's current and checked states are cleared after the
                                 // new row is set, so only one trade stays checked for the
                                 // ":checked" lookups.
-                                curRow.SetState(ElementState.NONE, ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, true);
+                                curRow.SetState(ElementState.STATE_NONE, ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, true);
                                 next.ScrollToView();
                                 OnClickTradeList(next);
                                 // Row lookup is done after OnClickTradeList, which reloads the
@@ -384,7 +384,7 @@ namespace LorreZo.Control
                                 curRow = list.Q("tr:not(.header)");
                                 if (curRow != null)
                                 {
-                                    curRow.SetState(ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, ElementState.NONE, true);
+                                    curRow.SetState(ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                                 }
                             }
                             else
@@ -410,7 +410,7 @@ namespace LorreZo.Control
                                         curRow = Q("#goods_list").Q("tr:not(.header)");
                                         if (curRow != null)
                                         {
-                                            curRow.SetState(ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, ElementState.NONE, true);
+                                            curRow.SetState(ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                                         }
                                     }
                                 }

@@ -365,7 +365,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_invalid_goods")]
         void OnQueryInvalidGoods()
         {
-            DoModal<TradeInvalidGoodsWindow, object>(null, null);
+            DoModal<TradeInvalidGoodsWindow, object>();
             RefreshInvalidGoodsNum();
         }
 

@@ -29,7 +29,7 @@ namespace LorreZo.Control
 
             var param = getAsyncOperateParams(e.Attr("id"));
             var pInput = new DecimalInput() { Title = "输入拆分重量上限[KG]:" };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pInput }) == (int)MsgBoxButtons.BtnOk)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pInput }) == IDOK)
             {
                 param["weight"] = pInput.Value;
                 // The entered weight is stored into param before it is validated, but the early
@@ -113,7 +113,7 @@ namespace LorreZo.Control
             // The volume bounds come only from the dialog; cancelling it returns before the gift
             // check, so no server call is made.
             var pParams = new TradeSplitVolumeParams();
-            if (this.DoModal<TradeSplitVolumeWindow, TradeSplitVolumeParams>(null, pParams) != (int)MsgBoxButtons.BtnOk)
+            if (this.DoModal<TradeSplitVolumeWindow, TradeSplitVolumeParams>(null, pParams) != IDOK)
             {
                 return;
             }
@@ -164,7 +164,7 @@ namespace LorreZo.Control
             // and isGX, so no split call is made from this method; cancelling the dialog skips the
             // start message.
             var pParams = new TradeAutoSplitParams { TradeIds = tradeIds , isGX = true};
-            if (this.DoModal<TradeAutoSplitWindow, TradeAutoSplitParams>(null, pParams) != (int)MsgBoxButtons.BtnOk)
+            if (this.DoModal<TradeAutoSplitWindow, TradeAutoSplitParams>(null, pParams) != IDOK)
             {
                 return;
             }
@@ -181,12 +181,12 @@ namespace LorreZo.Control
             if (evt.Target.AttrExists("unmerge"))
             {
                 BatchProcessUnmerge(tradeIds => this.ClearBadAndRevert(tradeIds),
-                  "确定清除订单的异常、驳回标记吗？", "订单清除异常、驳回标记失败原因", isNeedRefreshSetting: this.isNeedRefreshSetting);
+                  "确定清除订单的异常、驳回标记吗？", "订单清除异常、驳回标记失败原因", false, false, this.isNeedRefreshSetting);
             }
             else
             {
                 BatchProcess(tradeIds => this.ClearBadAndRevert(tradeIds),
-                "确定清除订单的异常、驳回标记吗？", "订单清除异常、驳回标记失败原因", isNeedRefreshSetting: this.isNeedRefreshSetting);
+                "确定清除订单的异常、驳回标记吗？", "订单清除异常、驳回标记失败原因", false, false, this.isNeedRefreshSetting);
             }
             
         }
@@ -195,21 +195,21 @@ namespace LorreZo.Control
         [MouseClick("#mnu_refresh_area_alias")]
         void OnCommandRefreshArea(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshArea(tradeIds), "确定刷新区县别名吗？", "订单区县别名 刷新失败原因", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshArea(tradeIds), "确定刷新区县别名吗？", "订单区县别名 刷新失败原因", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_refresh_logistics")]
         [MouseClick("#mnu_refresh_logistics,#btn_refresh_logistics")]
         void OnCommandRefreshLogistics(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshLogistics(tradeIds), "确定刷新物流公司吗？", "订单物流公司 刷新失败原因", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshLogistics(tradeIds), "确定刷新物流公司吗？", "订单物流公司 刷新失败原因", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_refresh_warehouse")]
         [MouseClick("#mnu_refresh_warehouse,#btn_refresh_warehouse")]
         void OnCommandRefreshWarehouse(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshWarehouse(tradeIds), "确定刷新仓库吗？", "刷新订单仓库失败", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshWarehouse(tradeIds), "确定刷新仓库吗？", "刷新订单仓库失败", false, false, this.isNeedRefreshSetting);
 
         }
 
@@ -217,28 +217,28 @@ namespace LorreZo.Control
         [MouseClick("#mnu_refresh_package")]
         void OnCommandRefreshPackage(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshPackage(tradeIds), "确定刷新包装吗？", "刷新订单包装失败", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshPackage(tradeIds), "确定刷新包装吗？", "刷新订单包装失败", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_refresh_labels")]
         [MouseClick("#mnu_refresh_labels")]
         void OnCommandRefreshLabels(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshLabels(tradeIds), "确定刷新订单标签吗？", "刷新订单标签失败", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshLabels(tradeIds), "确定刷新订单标签吗？", "刷新订单标签失败", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_refresh_fenxiao_warehouse")]
         [MouseClick("#mnu_refresh_fenxiao_warehouse")]
         void OnCommandRefreshFenxiaoWarehouse(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshFenxiaoWarehouse(tradeIds), "确定刷新订单分销仓库吗？", "刷新订单分销仓库失败", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshFenxiaoWarehouse(tradeIds), "确定刷新订单分销仓库吗？", "刷新订单分销仓库失败", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_refresh_trade_suite_info")]
         [MouseClick("#mnu_refresh_trade_suite_info")]
         void OnCommandRefreshTradeSuiteInfo(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshTradeSuiteInfo(tradeIds), "确定刷新订单组合装以及明细吗？", "刷新订单组合装以及明细失败", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshTradeSuiteInfo(tradeIds), "确定刷新订单组合装以及明细吗？", "刷新订单组合装以及明细失败", false, false, this.isNeedRefreshSetting);
             // The goods list is reloaded right after the batch call because suite and goods data
             // shown there may have changed.
             this.Q("#goods_list").DbRefresh();
@@ -248,7 +248,7 @@ namespace LorreZo.Control
         [MouseClick("#mnu_refresh_goods_name")]
         void OnCommandRefreshGoodsName(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshGoodsInfo(tradeIds), "确定刷新货品名称吗？", "货品名称 刷新失败原因", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshGoodsInfo(tradeIds), "确定刷新货品名称吗？", "货品名称 刷新失败原因", false, false, this.isNeedRefreshSetting);
             this.Q("#goods_list").DbRefresh();
         }
 
@@ -256,7 +256,7 @@ namespace LorreZo.Control
         [MouseClick("#mnu_refresh_receiver_area")]
         void OnCommandRefreshReceiverArea(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshReceiverArea(tradeIds), "确定刷新三级地址吗？", "三级地址 刷新失败原因", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshReceiverArea(tradeIds), "确定刷新三级地址吗？", "三级地址 刷新失败原因", false, false, this.isNeedRefreshSetting);
         }
 
 
@@ -266,21 +266,21 @@ namespace LorreZo.Control
         {
             // Empty confirmation and error-title strings are passed; with PrepareTrades, an empty
             // message means no confirmation is asked.
-            BatchProcess(tradeIds => this.RefreshUnmerge(tradeIds), "", "", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshUnmerge(tradeIds), "", "", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_refresh_addr")]
         [MouseClick("#mnu_refresh_addr")]
         void OnCommandRefreshAddr(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshAddr(tradeIds), "", "更收件人失败错误列表", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshAddr(tradeIds), "", "更收件人失败错误列表", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_refresh_addr_by_rawtrade")]
         [MouseClick("#mnu_refresh_addr_by_rawtrade")]
         void OnCommandRefreshAddrByRawTrade(Element e)
         {
-            BatchProcess(tradeIds => this.RefreshAddrByRawTrade(tradeIds), "", "更新收件人失败错误列表", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.RefreshAddrByRawTrade(tradeIds), "", "更新收件人失败错误列表", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_refresh_addr_by_nick")]
@@ -297,7 +297,7 @@ namespace LorreZo.Control
 
             var tradeId = checkedTrade.RecId();
             var pInput = new TextInput() { Title = "请输入原始单号(同网名)" };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pInput }) != (int)MsgBoxButtons.BtnOk)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pInput }) != IDOK)
             {
                 return;
             }
@@ -376,13 +376,13 @@ namespace LorreZo.Control
             // The two numbers passed to Invoice choose the action and invoice kind: 2 with 1, 2 or
             // 3 marks orders as needing an invoice of a given kind, and 1 with 0 issues the
             // invoice.
-            BatchProcess(tradeIds => this.Invoice(tradeIds, 2, 1), "确定选中订单都需要开发票吗？", "设置发票类型失败原因", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.Invoice(tradeIds, 2, 1), "确定选中订单都需要开发票吗？", "设置发票类型失败原因", false, false, this.isNeedRefreshSetting);
         }
         [Htmlayout.Click("#btn_make_invoice")]
         [Command("#mnu_make_invoice")]
         void OnCommandMakeInvoice(Element e)
         {
-            BatchProcess(tradeIds => this.Invoice(tradeIds, 1, 0), "确定选中订单都开发票吗？", "订单开具发票操作结果", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.Invoice(tradeIds, 1, 0), "确定选中订单都开发票吗？", "订单开具发票操作结果", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_red_invoice")]
@@ -390,14 +390,14 @@ namespace LorreZo.Control
         {
             // RedInvoice uses 1 to issue a red invoice and 2 to mark orders as not needing an
             // invoice.
-            this.BatchProcess(tradeIds => this.RedInvoice(tradeIds, 1), "确定选中订单都开红字发票吗？", "订单开具红字发票操作结果",isNeedRefreshSetting: this.isNeedRefreshSetting);
+            this.BatchProcess(tradeIds => this.RedInvoice(tradeIds, 1), "确定选中订单都开红字发票吗？", "订单开具红字发票操作结果", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_need_make_vat_invoice")]
         [MouseClick("#mnu_need_make_vat_invoice")]
         void OnCommandNeedMakeVatInvoice(Element e)
         {
-            BatchProcess(tradeIds => this.Invoice(tradeIds, 2, 2), "确定选中订单都需要开发票吗？", "设置发票类型失败原因", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.Invoice(tradeIds, 2, 2), "确定选中订单都需要开发票吗？", "设置发票类型失败原因", false, false, this.isNeedRefreshSetting);
         }
 
 
@@ -405,36 +405,34 @@ namespace LorreZo.Control
         [MouseClick("#mnu_need_make_vat_invoice_specia")]
         void OnCommandNeedMakeVatInvoiceSpecia(Element e)
         {
-            BatchProcess(tradeIds => this.Invoice(tradeIds, 2, 3), "确定选中订单都需要开发票吗？", "设置发票类型失败原因", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.Invoice(tradeIds, 2, 3), "确定选中订单都需要开发票吗？", "设置发票类型失败原因", false, false, this.isNeedRefreshSetting);
         }
 
         [Htmlayout.Command("#mnu_need_red_make_invoice")]
         [Htmlayout.MouseClick("#mnu_need_red_make_invoice")]
         void OnCommandNeedRedMakeInvoice(Htmlayout.Element e)
         {
-            this.BatchProcess(tradeIds => this.RedInvoice(tradeIds, 2), "确定选中订单都设置为不需要开具发票吗？", "设置订单不需要开具发票操作结果", isNeedRefreshSetting: this.isNeedRefreshSetting);
+            this.BatchProcess(tradeIds => this.RedInvoice(tradeIds, 2), "确定选中订单都设置为不需要开具发票吗？", "设置订单不需要开具发票操作结果", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_reserve_stock")]
         [MouseClick("#mnu_reserve_stock")]
         void OnCommandReserveStock(Element e)
         {
-            // The stock operations turn on enableSimultaneousExec, which the other batch actions
-            // leave at its default.
-            BatchProcess(tradeIds => this.ReserveStock(tradeIds), "确定优先占用库存吗？", "占用库存失败原因", enableSimultaneousExec: true, isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.ReserveStock(tradeIds), "确定优先占用库存吗？", "占用库存失败原因", false, false, this.isNeedRefreshSetting);
         }
 
         [Command("#mnu_cancel_prior_reserve")]
         [MouseClick("#mnu_cancel_prior_reserve")]
         void OnCommandCancalPriorReserve(Element e)
         {
-            BatchProcess(tradeIds => this.CancalPriorReserve(tradeIds), "取消优先占用库存吗？", "占用库存失败原因", enableSimultaneousExec: true, isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.CancalPriorReserve(tradeIds), "取消优先占用库存吗？", "占用库存失败原因", false, false, this.isNeedRefreshSetting);
         }
         [Command("#mnu_release_stock")]
         [MouseClick("#mnu_release_stock")]
         void OnCommandReleaseReserveStock(Element e)
         {
-            BatchProcess(tradeIds => this.ReleaseReserveStock(tradeIds), "确定释放库存吗？", "释放库存占用失败原因", enableSimultaneousExec: true, isNeedRefreshSetting: this.isNeedRefreshSetting);
+            BatchProcess(tradeIds => this.ReleaseReserveStock(tradeIds), "确定释放库存吗？", "释放库存占用失败原因", false, false, this.isNeedRefreshSetting);
         }
 
 
@@ -448,10 +446,11 @@ namespace LorreZo.Control
                 GetForceInvoicePwd,
                 "确定选中订单都开电子发票吗",
                 "开票失败原因",
-                isOpenToolTip:true,
-                forcePwdBtnName: "强制开票",
-                optionName: "sales_mgr_query_batch_invoice_force",
-                promptMsg: "创建成功，请在发票管理中查看"
+                true,
+                "强制开票",
+                "sales_mgr_query_batch_invoice_force",
+                false,
+                "创建成功，请在发票管理中查看"
                 );
         }
 
@@ -468,7 +467,7 @@ namespace LorreZo.Control
             // The payer dialog runs before the batch helper, so cancelling it stops the operation
             // before any confirmation or server call.
             var payerInfo = new PayerParams();
-            if (this.DoModal<InvoicePayerInfoWindow, PayerParams>(null, payerInfo) != (int)MsgBoxButtons.BtnOk)
+            if (this.DoModal<InvoicePayerInfoWindow, PayerParams>(null, payerInfo) != IDOK)
             {
                 return;
             }
@@ -477,10 +476,11 @@ namespace LorreZo.Control
                 GetForceInvoicePwd,
                 "确定选中订单都开电子发票吗",
                 "开票失败原因",
-                isOpenToolTip: true,
-                forcePwdBtnName: "强制开票",
-                optionName: "sales_mgr_query_batch_invoice_force",
-                promptMsg: "创建成功，请在发票管理中查看"
+                true,
+                "强制开票",
+                "sales_mgr_query_batch_invoice_force",
+                false,
+                "创建成功，请在发票管理中查看"
                 );
 
         }
@@ -520,7 +520,7 @@ namespace LorreZo.Control
                 Value = -1
             };
 
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pInput, pSelect }) == (int)MsgBoxButtons.BtnOk)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pInput, pSelect }) == IDOK)
             {
                 var remark = pInput.Value;
                 var flagColor = pSelect.Value;
@@ -612,7 +612,7 @@ namespace LorreZo.Control
                 TradeType = tradeType,
                 gitfRightType = giftRightType
             };
-            if (this.DoModal<TradeModifyWindow, TradeModifyParams>(null, pInput) == (int)MsgBoxButtons.BtnOk)
+            if (this.DoModal<TradeModifyWindow, TradeModifyParams>(null, pInput) == IDOK)
             {
                 this.RefreshTrade(tradeId);
                 this.Q("#goods_list").DbRefresh();
@@ -704,7 +704,7 @@ namespace LorreZo.Control
 
             //不管是审核还是取消审核都需要二次强制审核密码
             var pInput = new TextInput() { Title = "请输入强制审核密码:", Password = true };
-            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pInput }) == (int)MsgBoxButtons.BtnOk)
+            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pInput }) == IDOK)
             {
                 return pInput.Value;
             }

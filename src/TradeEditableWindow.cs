@@ -831,7 +831,7 @@ namespace LorreZo.Control
         protected abstract Element RefreshTradeInfo(Element tr = null);
         protected abstract void OnBindTabImpl(string name, Element el, int tradeId, int warehouseId);
 
-        [Htmlayout.Event(Code = (uint)Htmlayout.EventType.MOUSE_BUTTON_DOWN, Cmd = (uint)Htmlayout.EventMouseButton.CLICK, Target = "#spec_txt")]
+        [MouseClick("#spec_txt")]
         void OnMouseClearGoodsInfo(Element e, MouseArguments evt)
         {
             // The fields are cleared only when the click lands on the field's icon, so a click in
@@ -845,7 +845,7 @@ namespace LorreZo.Control
             this.Q("[qp=goods_relation]").SetValue(0, true);
         }
 
-        [Htmlayout.Event(Code = (uint)Htmlayout.EventType.MOUSE_BUTTON_DOWN, Cmd = (uint)Htmlayout.EventMouseButton.CLICK, Target = "#spec_txt_new")]
+        [MouseClick("#spec_txt_new")]
         void OnMouseClearGoodsInfoNew(Element e, MouseArguments evt)
         {
             if (!evt.IsOnIcon) return;
@@ -858,7 +858,7 @@ namespace LorreZo.Control
             this.Q("[qp=goods_relation]").SetValue(0, true);
         }
 
-        [Htmlayout.Event(Code = (uint)Htmlayout.EventType.MOUSE_BUTTON_DOWN, Cmd = (uint)Htmlayout.EventMouseButton.CLICK, Target = "#not_spec_txt")]
+        [MouseClick("#not_spec_txt")]
         void OnMouseClearUnGoodsInfo(Element e, MouseArguments evt)
         {
             if (!evt.IsOnIcon) return;
@@ -866,7 +866,7 @@ namespace LorreZo.Control
             this.Q("#not_contain_spec").SetValue(string.Empty, true);
         }
 
-        [Htmlayout.Event(Code = (uint)Htmlayout.EventType.MOUSE_BUTTON_DOWN, Cmd = (uint)Htmlayout.EventMouseButton.CLICK, Target = "#not_spec_txt_new")]
+        [MouseClick("#not_spec_txt_new")]
         void OnMouseClearUnGoodsInfoNew(Element e, MouseArguments evt)
         {
             if (!evt.IsOnIcon) return;
@@ -878,7 +878,7 @@ namespace LorreZo.Control
 
 
 
-        [Htmlayout.Event(Code = (uint)Htmlayout.EventType.MOUSE_BUTTON_DOWN, Cmd = (uint)Htmlayout.EventMouseButton.CLICK, Target = "#spec_txt_num")]
+        [MouseClick("#spec_txt_num")]
         void OnMouseClearGoodsNumInfo(Element e, MouseArguments evt)
         {
             if (!evt.IsOnIcon) return;

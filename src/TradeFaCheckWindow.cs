@@ -30,7 +30,7 @@ namespace LorreZo.Control
         {
             // Set before any binding so the base class filters and processes only trades waiting
             // for the finance check.
-            tradeStatusToHandle = TradeStatus.WAIT_FIN_CHECK;
+            tradeStatusToHandle = SalesTradeStatus.STATUS_WAIT_FINCHECK;
             ((Element)this).LoadCustomPropName(CustomAttrType.SALES_TRADE_TYPE_PROP, string.Empty, "#trade_type_prop");
             // The trade type column in every data row shares the same custom property names as the
             // filter drop-down, so both load from SALES_TRADE_TYPE_PROP.

@@ -583,7 +583,7 @@ namespace LorreZo.Control
                 Alert("请选择要打印小票的订单");
                 return;
             }
-            Func<PrintTemplate, List<int>, Object, IList> getData = (template, orderIds, ext) =>
+            Func<LorreZo.Service.PrintTemplate, List<int>, Object, IList> getData = (template, orderIds, ext) =>
             {
                 return (IList)DB.Call("sales.TradeQuery.getPrintData", orderIds);    
             };
@@ -914,7 +914,7 @@ namespace LorreZo.Control
             BatchProcess((tradeIds) =>
             {
                 return TradeFile(tradeIds);
-            }, "确定归档所选中的记录？", "归档失败订单列表");
+            }, "确定归档所选中的记录？", "归档失败订单列表", false, false, true);
             Q("#trade_list").DbRefresh();
         }
 
@@ -925,7 +925,7 @@ namespace LorreZo.Control
 
         protected override void RefreshSelectedTrades(string tradeListSelector, List<int> tradeIds)
         {
-            RebindSelected(tradeListSelector, "sales.TradeQuery.batchQuery", "trade_id", tradeIds, "sales.TradeQuery.query", true);
+            this.RebindSelected(tradeListSelector, "sales.TradeQuery.batchQuery", "trade_id", tradeIds, "sales.TradeQuery.query", true);
         }
 
         protected override void RefreshTrade(int tradeId)
@@ -1357,7 +1357,7 @@ namespace LorreZo.Control
                 BatchProcess(tradeIds =>
                 {
                     return AutoWmsChgWarehouseConsign(tradeIds, param.WarehouseId);
-                }, "确定修改订单的仓库吗？", "订单仓库修改失败原因", needReload: false);
+                }, "确定修改订单的仓库吗？", "订单仓库修改失败原因", false, false, false);
                 // Shown after the batch call returns, whatever its per-order result.
                 Alert("修改成功");
             }

@@ -5,7 +5,11 @@ namespace Htmlayout
     {
         VK_DELETE = 0x2E,
         VK_C = 0x43,
+        VK_D = 0x44,
+        VK_E = 0x45,
+        VK_F = 0x46,
         VK_K = 0x4B,
+        VK_R = 0x52,
         VK_S = 0x53,
     }
 }

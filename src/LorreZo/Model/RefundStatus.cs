@@ -13,5 +13,8 @@ namespace LorreZo.Model
         public const byte STATUS_SETTLED = 80;         // 已结算
         public const byte STATUS_WAIT_POST = 85;         // 待结算
         public const byte STATUS_COMPLETE = 90;         // 已完成
+        // A trade goods row's refund_status: up to partly refunded it can still be changed.
+        public const byte RS_REFUNDED_PART = 2;         // 部分退款
+        public const byte RS_REFUNDED = 3;         // 已退款
     }
 }
