@@ -45,7 +45,7 @@ namespace LorreZo.Control
                         return cancelActivate(tradeIds);
                     },
                     "确定取消激活并转回待处理?",
-                    "取消激活失败");
+                    "取消激活失败", false, true, true);
         }
 
         [Click("#btn_auto_allocate")]

@@ -71,7 +71,7 @@ namespace LorreZo.Control
                 string.Empty,
                 "预订单审核失败",
                 false,
-                "强制审核");
+                "强制审核", null, true);
         }
 
         [MouseClick("#btn_activate_to_time"), Command("#mnu_activate_to_time")]
@@ -97,7 +97,7 @@ namespace LorreZo.Control
                 string.Empty,
                 "预订单审核失败",
                 false,
-                "强制审核");
+                "强制审核", null, true);
         }
 
         [Click("#btn_activate_delay_days"), Command("#mnu_activate_delay_days")]
@@ -119,7 +119,7 @@ namespace LorreZo.Control
                 string.Empty,
                 "预订单审核失败",
                 false,
-                "强制审核");
+                "强制审核", null, true);
         }
 
         [UpdatePopupUI("#mnu_chg_warehouse_logistics")]

@@ -20,7 +20,7 @@ namespace LorreZo.Control
             goodsCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.GOODS_PROP, "prop", "#prop");
 
             Q(".show_pic").RemoveAttr("pretrade");
-            Q("").RemoveAttr("pretrade");
+            Q("[pretrade]").RemoveAttr("pretrade");
 
             Q("#btn_query_type").SetText(Q(string.Format("#opt_query_mode>option[mode={0}]", type)).GetText());
 

@@ -65,7 +65,7 @@ namespace LorreZo.Control
             {
                 // 是否第一次打开预订单链接执行显示菜单栏更新提示弹窗
                 bool isFirstOpenChangedMenuBar = LDB.Cfg.Get("trade_preorder_queue_first_open_changed_menu_bar", true);
-                if (isFirstOpenChangedMenuBar && DoModal<MenubarUpdateNoticeWindow, string>(null, string.Empty) == BaseStyle.DLG_OK_RETURN)
+                if (isFirstOpenChangedMenuBar && DoModal<MenubarUpdateNoticeWindow, string>(null, string.Empty) == IDOK)
                 {
                     LDB.Cfg["trade_preorder_queue_first_open_changed_menu_bar"] = false;
                 }
@@ -107,7 +107,7 @@ namespace LorreZo.Control
             {
                 return this.cancelQueue(tradeIds);
             }
-            , "确定驳回到处理?", "驳回处理失败");
+            , "确定驳回到处理?", "驳回处理失败", false, true, true);
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace LorreZo.Control
             {
                 return this.TurntoRetryLogisticsQueue(tradeIds);
             }
-            , "确定将订单转入自动重选物流队列吗?", "自动转入重选物流队列失败原因");
+            , "确定将订单转入自动重选物流队列吗?", "自动转入重选物流队列失败原因", true, true, true);
         }
 
         /// <summary>
@@ -277,7 +277,7 @@ namespace LorreZo.Control
                 param = getTradeQueryParams(),
             };
 
-            if (this.DoModal<IntelligentTransferSettingWindow, IntelligentTransferSettingParam>(null, param) == BaseStyle.DLG_OK_RETURN)
+            if (this.DoModal<IntelligentTransferSettingWindow, IntelligentTransferSettingParam>(null, param) == IDOK)
             {
                 Q("#trade_list").DbRefresh();
             }
@@ -373,7 +373,7 @@ namespace LorreZo.Control
             {
                 OmsGoodsSpecSelectParams param = new OmsGoodsSpecSelectParams { WarehouseId = 0, isBatchOperate = true, CountNum = tradeCount };
                 // 先选择赠品
-                if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) != BaseStyle.DLG_OK_RETURN)
+                if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) != IDOK)
                     return;
 
                 int targetId = param.SpecInfo.SpecId;
@@ -397,7 +397,7 @@ namespace LorreZo.Control
             {
                 GoodsSuiteSelectParams param = new GoodsSuiteSelectParams { isBatchOperate = true, CountNum = tradeCount };
                 // 先选择赠品
-                if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != BaseStyle.DLG_OK_RETURN)
+                if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != IDOK)
                     return;
 
                 int targetId = param.SuiteInfo.SuiteId;
@@ -445,7 +445,7 @@ namespace LorreZo.Control
                 Count = tradeCount,
                 queryParams = queryParams
             };
-            if (this.DoModal<TradeBatchReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param) == BaseStyle.DLG_OK_RETURN)
+            if (this.DoModal<TradeBatchReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param) == IDOK)
             {
                 IList errorList = param.ErrorList;
                 // The failure list opens only when some orders failed. Double-clicking a row goes
@@ -696,7 +696,7 @@ namespace LorreZo.Control
                     DB.Call("sales.TradePreorder.allocateQueuingStock", false);
                     this.localConfigSet(areaType, ignoreTime, 0, 1, false);
                     Alert("自动分配库存任务已提交,请稍后查看");
-                    EndDialog(BaseStyle.DLG_OK_RETURN);
+                    EndDialog(IDOK);
                     return;
                 }
                 else
@@ -709,7 +709,7 @@ namespace LorreZo.Control
                     DB.Call("sales.TradePreorder.allocateQueuingStock", true);
                     this.localConfigSet(areaType, ignoreTime, 0, 1, false);
                     Alert("自动分配库存任务已提交,请稍后查看");
-                    EndDialog(BaseStyle.DLG_OK_RETURN);
+                    EndDialog(IDOK);
                     return;
                 }
             }
@@ -749,7 +749,7 @@ namespace LorreZo.Control
                     // changes on the list.
                     DB.Call("sales.TradePreorder.queryToChecks", 27, args.param, null, splitVal, ignoreTime != 0, notImproveExtractMode);
                     Alert("智能转审核任务已提交，请稍后查看");
-                    EndDialog(BaseStyle.DLG_OK_RETURN);
+                    EndDialog(IDOK);
                 }
                 else
                 {
@@ -782,17 +782,17 @@ namespace LorreZo.Control
                                 Key = "order_id",
                                 Head = new TupleList { { "order_no", "订单编号" }, { "error", "错误原因" } },
                                 Buttons = new TupleList { { "btn_check_force", "强制转审核" }, { "btn_split_goods", "按货品拆分转审核" }, { "btn_split_num", "按数量拆分转审核" } },
-                                Click = (self, btn) =>
+                                Click = new Action<Window, string>((self, btn) =>
                                 {
                                     this.ErrorListHandle(self, btn, ignoreTime != 0);
-                                },
+                                }),
                                 Rows = failResult
                             });
                         }
                         else
                         {
                             Alert("转审核成功");
-                            EndDialog(BaseStyle.DLG_OK_RETURN);
+                            EndDialog(IDOK);
                             return;
                         }
                     }
@@ -800,7 +800,7 @@ namespace LorreZo.Control
                     {
                         DB.Call("sales.TradePreorder.asyncMoveToCheck", 27, args.tradeIds, string.Empty, splitVal, ignoreTime != 0, notImproveExtractMode);
                         Alert("转审核任务已提交，请稍后查看");
-                        EndDialog(BaseStyle.DLG_OK_RETURN);
+                        EndDialog(IDOK);
                     }
                     return;
                 }
@@ -848,7 +848,7 @@ namespace LorreZo.Control
                 };
                 // A cancelled password prompt aborts the call. An empty password is still sent as
                 // it was typed.
-                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == BaseStyle.DLG_OK_RETURN)
+                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == IDOK)
                 {
                     passwd = input.Value;
                 }
@@ -860,7 +860,7 @@ namespace LorreZo.Control
                 // sent minus the rows returned. For example, 10 sent and 3 returned gives 7.
                 IList rows = DB.Call("sales.TradePreorder.moveToCheck", 27, ids, passwd, 0, ignore) as IList;
                 Alert("成功" + (ids.Count - rows.Count) + "单");
-                EndDialog(BaseStyle.DLG_OK_RETURN);
+                EndDialog(IDOK);
                 this.HideErrorList();
             }
             else if (btnId == "btn_split_goods" || btnId == "btn_split_num")
@@ -887,7 +887,7 @@ namespace LorreZo.Control
                 Alert("成功" + (ids.Count - rows.Count) + "单");
                 // The dialog ends first and then the error list is hidden. OnUnload also closes
                 // the error list.
-                EndDialog(BaseStyle.DLG_OK_RETURN);
+                EndDialog(IDOK);
                 this.HideErrorList();
             }
         }

@@ -19,8 +19,8 @@ namespace LorreZo.Control
 			base.OnLoad();
 			this.notCheck = true;
 			this.bTradeEdit = true;
-			autoFillStartTime = DB.Cfg.Get<bool>("preorder_auto_fill_start_time", false);
-			autoFillStartTimeDay = DB.Cfg.Get<int>("preorder_auto_fill_start_time_day", 3);
+			autoFillStartTime = DB.Cfg.Get("preorder_auto_fill_start_time", false);
+			autoFillStartTimeDay = DB.Cfg.Get("preorder_auto_fill_start_time_day", 3);
 			this.BindAttach(new Dictionary<string, string>
 			{
 				{
@@ -223,12 +223,12 @@ namespace LorreZo.Control
 		protected IList moveToCheck(List<int> tradeIds, string forcePwd, int splitType, bool extract)
 		{
 			this.onLoading(tradeIds.Count);
-			bool ignoreQueryTime = DB.Cfg.Get<bool>("sales_presell_auto_reserve_ignore_query_time", false);
+			bool ignoreQueryTime = DB.Cfg.Get("sales_presell_auto_reserve_ignore_query_time", false);
 			IList result;
 			// The protect scope keeps the UI pumping messages for up to
 			// message_pump_delay_exec_time (default 300000, so five minutes) while a large batch
 			// runs.
-			using (DB.Protect(true, DB.Cfg.Get<int>("message_pump_delay_exec_time", 300000)))
+			using (DB.Protect(true, DB.Cfg.Get("message_pump_delay_exec_time", 300000)))
 			{
 				try
 				{
@@ -285,7 +285,7 @@ namespace LorreZo.Control
 				tradeId
 			});
 			Element e = this.Q(string.Format("#trade_list > tr[rec_id={0}]", tradeId));
-			e.Bind(row, "trade_id", "sales.TradePreorder.query", null);
+			e.Bind(row, "trade_id", "sales.TradePreorder.query", (string[])null);
 			this.RefreshTradeInfo(null);
 		}
 		protected override void BindTradeQuery(Dictionary<string, object> qps, string[] tidOrLogisticsList)
@@ -500,7 +500,7 @@ namespace LorreZo.Control
 							return;
 						}
 						Dictionary<string, object> inputs = element.Inputs("[field]:not([not_update]):not([not_insert])");
-						el.Bind(inputs, null, null, null);
+						el.Bind(inputs, null, null, (string[])null);
 						el.SetData("trade_id", tradeId, true);
 						this.UpdatePhoneFuzzy();
 					}
@@ -538,12 +538,12 @@ namespace LorreZo.Control
 			this.tradeStatusToHandle = 25;
 			base.OnLoad();
 			InitRemarkMask();
-			int num = DB.Cfg.Get<int>("sys_open_fenxiao_module", 0);
+			int num = DB.Cfg.Get("sys_open_fenxiao_module", 0);
 			if (num == 0)
 			{
 				this.Q("#fenxiao_raw_no").SetStyleAttr("display", "none", true);
 			}
-			bool flag = DB.Cfg.Get<bool>("sales_presell_mode", false);
+			bool flag = DB.Cfg.Get("sales_presell_mode", false);
 			if (flag)
 			{
 				this.Q("#btn_unsell_to_check").SetStyleAttr("display", "none", true);
@@ -689,7 +689,7 @@ namespace LorreZo.Control
 		{
 			this.onLoading(tradeIds.Count);
 			IList result;
-			using (DB.Protect(true, DB.Cfg.Get<int>("message_pump_delay_exec_time", 300000)))
+			using (DB.Protect(true, DB.Cfg.Get("message_pump_delay_exec_time", 300000)))
 			{
 				try
 				{

@@ -229,7 +229,7 @@ namespace LorreZo.Control
             p.shopId = tr.GetData("shop_id", 0);
             p.shopName = tr.GetData("shop_name", string.Empty);
             p.OrderAmount = tr.Field("goods_amount").DecimalValue;
-            DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, p);
+            DoModal(className: "HeldResponsibleNewWindow", initParams: p);
         }
 
         [Command("#mnu_copy_sales")]

@@ -380,7 +380,7 @@ namespace LorreZo.Control
             arg.objectName = (string)DB.Call("sales.TradeQuery.getUnFuzzyInfoExtra", td.RecId(), "buyer_nick", 0, 0, string.Empty);
             arg.objectType = (int)LorreZo.KefuTask.TASK_TYPE.TASK_OBJECT_TYPE_SHOP;
             arg.warehouseID = td.GetData("warehouse_id", 0);
-            DoModal<NewServiceCaseWindow, TaskParams>(null, arg); // 客服事项
+            DoModal(className: "NewServiceCaseWindow", initParams: arg); // 客服事项
         }
 
         /**
@@ -408,7 +408,7 @@ namespace LorreZo.Control
             arg.orderID = taskInfo["order_id"].ToInteger();
             arg.orderType = 1;
             arg.isNewServiceCase = false;
-            DoModal<NewServiceCaseWindow, TaskParams>(null, arg); // 客服事项
+            DoModal(className: "NewServiceCaseWindow", initParams: arg); // 客服事项
         }
 
         /**

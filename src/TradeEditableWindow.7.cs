@@ -99,7 +99,7 @@ namespace LorreZo.Control
 
             taskParams.textarea = text;
 
-            if (DoModal<NewServiceCaseWindow, TaskParams>(null, taskParams) != 1)
+            if (DoModal(className: "NewServiceCaseWindow", initParams: taskParams) != 1)
             {
                 return;
             }

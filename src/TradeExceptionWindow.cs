@@ -97,7 +97,7 @@ namespace LorreZo.Control
                 string.Empty,
                 "转审核失败",
                 false,
-                "强制转审核");
+                "强制转审核", null, true);
         }
 
         protected IList ExceptionToCheck(List<int> tradeIds, string forcePwd)
@@ -118,7 +118,7 @@ namespace LorreZo.Control
                 },
                 string.Empty,
                 "转预订单失败",
-                false);
+                false, true, true);
         }
 
         protected IList ExceptionToPreSell(List<int> tradeIds)

@@ -31,11 +31,11 @@ namespace LorreZo.Control
             // Set before any binding so the base class filters and processes only trades waiting
             // for the finance check.
             tradeStatusToHandle = SalesTradeStatus.STATUS_WAIT_FINCHECK;
-            ((Element)this).LoadCustomPropName(CustomAttrType.SALES_TRADE_TYPE_PROP, string.Empty, "#trade_type_prop");
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SALES_TRADE_TYPE_PROP, string.Empty, "#trade_type_prop");
             // The trade type column in every data row shares the same custom property names as the
             // filter drop-down, so both load from SALES_TRADE_TYPE_PROP.
             var targetElement = Q("#trade_list > tr:not(.header) > [hf=trade_type]");
-            targetElement.LoadCustomPropName(CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop");
+            ControlUtils.LoadCustomPropName(targetElement, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop");
             this.BindAttach(new Dictionary<string, string>
                                     {
                                         {"#goods_list", "sales.TradeQuery.queryOrdersAdapter"},
@@ -123,7 +123,7 @@ namespace LorreZo.Control
             // Closes any open error dialog so it does not outlive this window.
             if (errorWin != null)
             {
-                errorWin.EndDialog((int)DialogResult.OK);
+                errorWin.EndDialog(IDOK);
             }
         }
 
@@ -245,7 +245,7 @@ namespace LorreZo.Control
         [Command("#mnu_revert")]
         void OnCommandRevert(Element e)
         {
-            this.BatchProcessWithForce<int>(faRevertTradeList, GetRevertReason, "确定将选中订单驳回审核吗?", "订单审核失败");
+            this.BatchProcessWithForce<int>(faRevertTradeList, GetRevertReason, "确定将选中订单驳回审核吗?", "订单审核失败", true, (string)null, null, true);
         }
         [Click("#btn_receive")]
         [Command("#mnu_receive")]
@@ -284,14 +284,14 @@ namespace LorreZo.Control
                     PaymentId = (int)paymentIds[0],
                     PayType = (int)ReceivePayType.RECEIVE
                 };
-                if (DoModal<SalesPaymentEditWindow, SalesPaymentParams>(null, paymentParam) == (int)DialogResult.OK)
+                if (DoModal<SalesPaymentEditWindow, SalesPaymentParams>(null, paymentParam) == IDOK)
                 {
                     RefreshTrade(tradeId);
                 }
             }
             else
             {
-                if (DoModal<SalesPaymentSelectWindow, IList>(null, paymentIds) == (int)DialogResult.OK)
+                if (DoModal<SalesPaymentSelectWindow, IList>(null, paymentIds) == IDOK)
                 {
                     RefreshTrade(tradeId);
                 }
@@ -318,7 +318,7 @@ namespace LorreZo.Control
                 ButtonTitle = "重新审核",
                 RightCode = "sales_fincheck_check"
             });
-            BatchProcessWithForce<string>(faCheckTradeList, GetForceFaCheckPwd, string.Empty, "订单审核失败", false, detailListLeft, detailListRight);
+            BatchProcessWithForce<string>(faCheckTradeList, GetForceFaCheckPwd, string.Empty, "订单审核失败", false, detailListLeft, detailListRight, true);
         }
 
         [Click("#btn_force_check")]
@@ -328,12 +328,12 @@ namespace LorreZo.Control
             // The password is sent along with the check call. Cancelling the prompt aborts before
             // any trade is touched.
             TextInput oldPasswordInput = new TextInput { Title = "请输入强制审核的密码:", Password = true };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { oldPasswordInput }) != (int)DialogResult.OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { oldPasswordInput }) != IDOK)
             {
                 return;
             }
             var forceCheckPwd = oldPasswordInput.Value;
-            BatchProcess(tradeIds => faCheckTradeList(tradeIds, forceCheckPwd), string.Empty, "订单审核失败", false);
+            BatchProcess(tradeIds => faCheckTradeList(tradeIds, forceCheckPwd), string.Empty, "订单审核失败", false, true, true);
         }
 
         IList faRevertTradeList(List<int> tradeIds, int reasonId)
@@ -346,7 +346,7 @@ namespace LorreZo.Control
         }
         protected override void RefreshSelectedTrades(string tradeList, List<int> tradeIds)
         {
-            RebindSelected(tradeList, "sales.TradeQuery.batchQuery", "trade_id", tradeIds, "sales.TradeFaCheck.query");
+            this.RebindSelected(tradeList, "sales.TradeQuery.batchQuery", "trade_id", tradeIds, "sales.TradeFaCheck.query");
             RefreshTradeInfo();
         }
 
@@ -408,7 +408,7 @@ namespace LorreZo.Control
         [KeyDown("#trade_list")]
         bool OnTradeCheckKey(Element e, KeyArguments evt)
         {
-            if (evt.KeyCode == Keys.F5)
+            if (evt.KeyCode == (uint)KeyCode.VK_F5)
             {
                 Q("#trade_list").DbRefresh();
                 RefreshTradeInfo();
@@ -470,7 +470,7 @@ namespace LorreZo.Control
             BatchProcess(tradeIds =>
             {
                 return TurntoRetryLogisticsQueue(tradeIds);
-            }, "确定将订单转入自动重选物流队列吗?", "自动转入重选物流队列失败原因", true);
+            }, "确定将订单转入自动重选物流队列吗?", "自动转入重选物流队列失败原因", true, true, true);
         }
     }
 }

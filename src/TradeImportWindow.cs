@@ -190,7 +190,7 @@ namespace LorreZo.Control
 			this.BatchProcess((List<int> tradeIds) =>
 			{
 				return this.batchDelete(tradeIds);
-			}, "确定要删除所选择订单吗?", "订单删除失败列表");
+			}, "确定要删除所选择订单吗?", "订单删除失败列表", false, true, true);
 		}
 
 		private IList batchDelete(List<int> tradeIds)

@@ -1120,7 +1120,7 @@ namespace LorreZo.Control
 
             param.goodsAmount = tradePar.Field("goods_amount").DecimalValue;
 
-            DoModal<NewServiceCaseWindow, TaskParams>(null, param);
+            DoModal(className: "NewServiceCaseWindow", initParams: param);
 
         }
 
