@@ -280,7 +280,7 @@ namespace LorreZo.Control
                 var quickPurchase = new QuickPurchaseStockinParam() { ProviderId = purchaseParam.providerID, WarehouseId = purchaseParam.warehouseID, SpecIds = specIds, NumArr = numArr };
 
                 var param = new StockinOrderParams() { QuickPurchase = quickPurchase };
-                this.DoModal(className: "QuickPurchaseStockinWindow", initParams: param);
+                this.DoModal<QuickPurchaseStockinWindow, StockinOrderParams>(null, param);
             }
         }
 

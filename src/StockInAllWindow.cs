@@ -243,11 +243,11 @@ namespace LorreZo.Control
                     // This kind opens by its soi_id rather than the stockin id, but the refresh
                     // after it still uses the stockin id.
                     int takeStockId = selectedTr.GetData("soi_id", 0).ToInteger();
-                    var stockOuterInParam = new
+                    StockOuterInParam stockOuterInParam = new StockOuterInParam
                     {
                         orderId = takeStockId
                     };
-                    if (DoModal(className: "StockOuterInWindow", initParams: stockOuterInParam) == 1)
+                    if (DoModal<StockOuterInWindow, StockOuterInParam>(null, stockOuterInParam, null) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();

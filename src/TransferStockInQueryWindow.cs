@@ -341,12 +341,10 @@ namespace LorreZo.Control
             var transferId = rows.First().AttrInt("data-transfer_id", 0);
             DB.Call("wms.StockLog.addTransferOuterLog", transferId, "尝试转外仓调整入库");
 
-            var p = new
-            {
-                orderId = rows.First().AttrInt("data-stockin_id", 0),
-                isOpen = true//是否开启自动审核
-            };
-            this.DoModal(className: "StockOuterInWindow", initParams: p);
+            var p = new StockOuterInParam();
+            p.orderId = rows.First().AttrInt("data-stockin_id", 0);
+            p.isOpen = true;//是否开启自动审核
+            this.DoModal<StockOuterInWindow, StockOuterInParam>(null, p);
         }
 
         [UpdatePopupUI("#stock_ctx_menu")]
