@@ -73,7 +73,7 @@ namespace LorreZo.Control
         protected override void OnUnload()
         {
             if (errorWin != null)
-                errorWin.EndDialog(ID_OK);
+                errorWin.EndDialog(IDOK);
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace LorreZo.Control
         private void OnClickAddSpec()
         {
             var para = new GoodsSpecSelectParams {Multiple = true, WithNumber = true};
-            if (DoModal<GoodsSpecSelectWindow>(null, para) == ID_OK)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, para) == IDOK)
                 for (int i = 0; i < para.SpecIds.Count; i++)
                 {
                     // SpecIds and Numbers are read as parallel lists of the same length.
@@ -98,7 +98,7 @@ namespace LorreZo.Control
         private void OnClickAddSuite()
         {
             var para = new GoodsSuiteSelectParams {Multiple = false};
-            if (DoModal<GoodsSuiteSelectWindow>(null, para) == ID_OK)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, para) == IDOK)
             {
                 var rs = DB.Rows("goods.Suite.getDetail", para.SuiteInfo.SuiteId);
                 foreach (Row row in rs)
@@ -174,7 +174,7 @@ namespace LorreZo.Control
         [Click("#add_flag")]
         private void OnClickAddflag()
         {
-            DoModal<FlagWindow>(null, COMMON_FLAG.SALES_TRADE); //订单旗帜
+            DoModal<FlagWindow, COMMON_FLAG>(null, COMMON_FLAG.SALES_TRADE); //订单旗帜
             Q("#trade_flag").DbRefresh();
         }
 
@@ -228,7 +228,7 @@ namespace LorreZo.Control
                     args.ErrorList = callback;
                 }
             }
-            EndDialog(ID_OK);
+            EndDialog(IDOK);
         }
 
         /// <summary>
@@ -284,7 +284,7 @@ namespace LorreZo.Control
 
             // 准备数据
             var edtStrategyName = new TextInput {Title = "拆分策略名称", AllowEmpty = false, MaxLength = 40};
-            if (DoModal<TextInputWindow>(null, new InputField[] {edtStrategyName}) != ID_OK) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] {edtStrategyName}) != IDOK) return;
             var para = new Dictionary<String, Object>();
             para.Add("strategy_name", edtStrategyName.Value); //拆分策略名称
             // The settings are saved as JSON next to the goods list, and OnSelectChangeStrategy
@@ -348,7 +348,7 @@ namespace LorreZo.Control
         /// <summary>
         ///     设置删除拆分策略按钮的单击事件
         /// </summary>
-        [MouseEvent("#strategy_list popup option", MouseEvents.BUTTON_DOWN)]
+        [MouseEvent("#strategy_list popup option", (uint)MouseEvents.DOWN)]
         private void OnDelStrategy(Element e, MouseArguments evt)
         {
             // Only a press on an option's icon deletes. A plain click falls through to normal

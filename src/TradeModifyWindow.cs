@@ -16,6 +16,15 @@ namespace LorreZo.Control
     )]
     class TradeModifyWindow : BaseWindow<TradeModifyParams>
     {
+        /// <summary>The list a trade is modified from (args.TradeType), which picks the rights it needs.</summary>
+        public enum TradeType
+        {
+            PREORDER = 1,
+            CHECK = 2,
+            EXCEPTION = 3,
+            LOGISTICS_RETRY_QUEUE = 4,
+        }
+
         private ExpandEditDisplayWindow remarkPopWindow;
 
         //可刷新且不影响数据

@@ -127,7 +127,7 @@ namespace LorreZo.Control
             {
                 decimal num = el.Field("num").DecimalValue;
                 el.Field("num").SetValue(ModelUtils.ToGoodsNum(num + selNum), true);
-                el.SetState(ElementState.STATE_CHECKED, event_param: true);
+                el.SetState(ElementState.STATE_CHECKED, updateView: true);
                 return;
             }
             // New rows are cloned from the hidden template table, then filled from the bundle

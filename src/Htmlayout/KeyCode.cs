@@ -13,5 +13,6 @@ namespace Htmlayout
         VK_K = 0x4B,
         VK_R = 0x52,
         VK_S = 0x53,
+        VK_F5 = 0x74,
     }
 }

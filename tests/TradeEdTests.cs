@@ -1,0 +1,54 @@
+using Xunit;
+
+// The trade editor base (TradeEditableWindow) and its lists: the trade query (sales/trade_query) with its
+// batch archive, the exception trades moved on to pre-orders, and the pre-order queue sent back to handling
+// with its smart transfer settings, and finance check (sales/trade_check 财务审核); batch actions refuse before any call when no trade is chosen.
+public class TradeEdTests
+{
+    const string Data = "{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`batch_search_use_page_param`:`0`}'},"
+        + "'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'}, 'sales.TradePeriodDelivery.getRefreshTimeTaskCount': {'json_value': '0'},"
+        + "'sales.TradeQuery.query': [{'rec_id': 11, 'trade_id': 11, 'trade_no': 'JY11', 'buyer_nick': 'amy', 'trade_status': 30}],"
+        + "'sales.TradePreorder.query': [{'rec_id': 31, 'trade_id': 31, 'trade_no': 'JY31', 'trade_status': 27}],"
+        + "'sales.TradeFaCheck.query': [{'rec_id': 41, 'trade_id': 41, 'trade_no': 'JY41', 'trade_status': 35}]}}";
+
+    [Fact]
+    public void TradeQuerySearchesAndArchivesTheChosenTrades()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open TradeQueryWindow", "set [qp=buyer_nick] amy", "click #btn_search",
+            "check #trade_list>tr[rec_id=11]", "click #mnu_file", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeQuery.query [\"0\",\"{\\\"buyer_nick\\\":\\\"amy\\\"}\",null]", output);
+        Assert.Contains("CALL sales.HisTradeQuery.batchFile [\"[11]\"]\nCALL sales.TradeQuery.batchQuery [\"[11]\"]", output);
+    }
+
+    [Fact]
+    public void ExceptionTradesMoveToPreOrdersAndBatchesRefuseWithoutTrades()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open TradeExceptionWindow", "click #btn_to_preorder",
+            "check #trade_list>tr[rec_id=11]", "click #btn_to_preorder", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeQuery.query [\"23\",\"{}\",null]", output);
+        Assert.Contains("> click #btn_to_preorder\nALERT 请选择订单\n>", output);
+        Assert.Contains("CALL sales.TradeEdit.exceptionToHandingPreorder [23,\"[11]\"]", output);
+    }
+
+    [Fact]
+    public void PreOrderQueueGoesBackToHandlingAndOpensTheSmartTransferSettings()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open PreOrderQueueWindow", "check #trade_list>tr[rec_id=31]",
+            "click #mnu_to_handing", "click #btn_intelligent_transfer", "click #confirm", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradePreorder.query [27,\"{}\",null]", output);
+        Assert.Contains("CALL sales.TradePreorder.cancelQueue [\"[31]\"]", output);
+        Assert.Contains("CALL sales.TradePreorder.allocateQueuingStock [0]\nALERT 自动分配库存任务已提交,请稍后查看\nCLOSE IntelligentTransferSettingWindow 1", output);
+    }
+
+    [Fact]
+    public void FinanceCheckChecksTheChosenTrades()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open TradeFaCheckWindow", "check #trade_list>tr[rec_id=41]", "click #mnu_check", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeFaCheck.query [\"{}\",null]", output);
+        Assert.Contains("CALL sales.TradeFaCheck.check [\"[41]\",null]", output);
+    }
+}
