@@ -2,7 +2,7 @@ using Xunit;
 
 // The trade editor base (TradeEditableWindow) and its lists: the trade query (sales/trade_query) with its
 // batch archive, the exception trades moved on to pre-orders, and the pre-order queue sent back to handling
-// with its smart transfer settings, and finance check (sales/trade_check 财务审核); batch actions refuse before any call when no trade is chosen.
+// with its smart transfer settings and lack gather (待分配缺货汇总), and finance check (sales/trade_check 财务审核); batch actions refuse before any call when no trade is chosen.
 public class TradeEdTests
 {
     const string Data = "{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`batch_search_use_page_param`:`0`}'},"
@@ -50,5 +50,13 @@ public class TradeEdTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL sales.TradeFaCheck.query [\"{}\",null]", output);
         Assert.Contains("CALL sales.TradeFaCheck.check [\"[41]\",null]", output);
+    }
+
+    [Fact]
+    public void PreOrderGatherSumsLackingGoodsByTheChosenMode()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open PreOrderGatherWindow {}", "click #opt_query_mode>option[mode=4]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.PreTrade.queryGatherForGoods [\"{\\\"zone_id\\\":\\\"0\\\",\\\"warehouse_id\\\":\\\"0\\\",\\\"type\\\":4}\",null]", output);
     }
 }
