@@ -99,7 +99,7 @@ namespace LorreZo.Control
 
             taskParams.textarea = text;
 
-            if (DoModal<NewServiceCaseWindow, TaskParams>(null, taskParams) != 1)
+            if (DoModal(className: "NewServiceCaseWindow", initParams: taskParams) != 1)
             {
                 return;
             }
@@ -365,7 +365,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_invalid_goods")]
         void OnQueryInvalidGoods()
         {
-            DoModal<TradeInvalidGoodsWindow, object>(null, null);
+            DoModal<TradeInvalidGoodsWindow, object>();
             RefreshInvalidGoodsNum();
         }
 
