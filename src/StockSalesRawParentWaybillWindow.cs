@@ -71,7 +71,7 @@ namespace LorreZo.Control
                 order_ids.Add(dict);
             }
 
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 // With no rows checked, the loop adds nothing and this stops before the DB call.
                 if (order_ids.Count < 1)

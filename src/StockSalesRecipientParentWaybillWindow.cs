@@ -89,7 +89,7 @@ namespace LorreZo.Control
 
             // This is set before the call, so the flag is already true even if the call fails.
             args.printBtn = true;
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 // rowNumber is the count of visible rows sent, which is not the group count. Three
                 // rows for one recipient send one group and a count of 3.
