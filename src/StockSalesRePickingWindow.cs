@@ -44,7 +44,7 @@ namespace LorreZo.Control
             // 打印上下文
             printContext = BatchPrintUtils.BatchPrintContext.getRef("stock_sales_repick_print");
             // 焦点
-            edtScanNo.SetState(ElementState.STATE_FOCUS, StateFlag.SET, true);
+            edtScanNo.SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
             // 声音
             audio = ControlUtils.LoadStdWave(this, "sfn", false);
             //强制重用单号提示
@@ -68,7 +68,7 @@ namespace LorreZo.Control
             var param = new StockoutSalesPostPrintSettingParams();
             param.picklist = "stock_sales_repick_print";
             param.sendbill = "stock_sales_repick_print";
-            DoModal<StockoutSalesPostPrintSettingWindow, StockoutSalesPostPrintSettingParams>(param: param);
+            DoModal<StockoutSalesPostPrintSettingWindow, StockoutSalesPostPrintSettingParams>(initParams: param);
             printContext.Clear();
         }
 
@@ -122,7 +122,7 @@ namespace LorreZo.Control
                 Rows = errorList,
                 Key = "order_no",
                 Buttons = btns,
-                Click = ((self, btn) =>
+                Click = new Action<Window, string>((self, btn) =>
                 {
                     ErrorListHandle(self, btn);
                 }),
@@ -176,14 +176,14 @@ namespace LorreZo.Control
             if (scan_no == String.Empty)
             {
                 Alert("物流单号或出库单号不能为空！");
-                Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS, StateFlag.SET, true);
+                Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 return;
             }
 
             // The box is cleared and refocused before the lookup so the next scan can start even
             // when the lookup alerts.
             edtScanNo.SetValue(String.Empty, true);
-            edtScanNo.SetState(ElementState.STATE_FOCUS, StateFlag.SET, true);
+            edtScanNo.SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
 
             // With the reuse setting on, any row returned by the check stops the scan, and the
             // error window lets the user choose an order to rescan.

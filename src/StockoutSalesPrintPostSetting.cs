@@ -313,7 +313,7 @@ namespace LorreZo.Control
             // together.
             templateArgs.templateKey = args.picklist + args.sendbill;
 
-            if (DoModal<PrintSettingTemplate, PrintSettingTemplateParams>(args: templateArgs) != 1)
+            if (DoModal<PrintSettingTemplate, PrintSettingTemplateParams>(initParams: templateArgs) != 1)
             {
                 return;
             }
@@ -384,7 +384,7 @@ namespace LorreZo.Control
             TextInput input = new TextInput();
             input.Title = "设置模板名称";
             input.Trim = true;
-            if (DoModal<TextInputWindow, InputField[]>(args: new InputField[] { input }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { input }) != 1)
             {
                 return;
             }
@@ -442,7 +442,7 @@ namespace LorreZo.Control
             }
             else if (orderMask == 2)
             {
-                var temp = printContext.GetLogisticsTemplatePrinter(owner, logisticsId);
+                var temp = printContext.GetLogisticsTemplatePrinter(owner, logisticsId, true);
                 // Null from the carrier lookup is passed back as null.
                 if (temp == null) return null;
                 printerName = temp.PrinterName;
@@ -486,7 +486,7 @@ namespace LorreZo.Control
                 Alert("请选择行");
                 return;
             }
-            args.options = tr.GetData("options");
+            args.options = tr.GetData("options", (string)null);
             EndDialog(1);
         }
 
