@@ -653,7 +653,7 @@ namespace LorreZo.Control
                 {
                     Title = "发货失败列表",
                     Key = "order_id",
-                    Head = new TupleList<string, string> { { "order_name", "波次序号" }, { "order_no", "物流单" }, { "error", "错误原因" } },
+                    Head = new TupleList { { "order_name", "波次序号" }, { "order_no", "物流单" }, { "error", "错误原因" } },
                     Rows = rowList
                 };
                 errorListParams.Params = new Object[] { this };
