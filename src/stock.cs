@@ -42,7 +42,7 @@ namespace LorreZo.Control
             Q("#warehouse_list").SetValue(args.WarehouseId);
             // The stock-out detail choice is kept in local config, so it persists between
             // openings.
-            int index = LDB.Cfg.Get<int>("stockout_detail_select", 0);
+            int index = LDB.Cfg.Get("stockout_detail_select", 0);
             Q("#stockout_detail_select").SetValue(index);
             OnBottomTabsSwitch();
         }
@@ -82,7 +82,7 @@ namespace LorreZo.Control
         {
             // Only the expanded tab is bound; switching tabs without a new search can reuse a
             // binding made with the same key.
-            BindTab("#bottom_tabs", OnBindTab, identityKey, new object[] { args.SpecId });
+            this.BindTab("#bottom_tabs", OnBindTab, identityKey, new object[] { args.SpecId });
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace LorreZo.Control
                 default:
                     return;
             }
-            Dictionary<string, object> param = ToQueryParam("#stock_change_base_info", "[qp]");
+            Dictionary<string, object> param = this.ToQueryParam("#stock_change_base_info", "[qp]");
             param.Add("spec_id", specId);
             param.Add("defect", args.Defect);
             param.Add("type", move_type);
