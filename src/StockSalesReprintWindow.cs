@@ -116,7 +116,7 @@ class StockSalesReprintWindow : BaseWindow<object>
     if(reportType>0)
     {
       DecryptSettingParam p = new DecryptSettingParam() { ReportType = reportType };
-      if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, p) == (int)Modal.OK)
+      if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, p) == IDOK)
       {
         decryptType = p.DecryptType;
         expireDate = p.ExpireDate;
@@ -537,7 +537,7 @@ class StockSalesReprintWindow : BaseWindow<object>
     {
             case "preview":
       {
-        if (setting.TemplateType != PrintSetting.TEMPLATE_LOCAL)
+        if (setting.TemplateType != PrintTemplateType.LOCAL)
         {
           throw new AlertException("第三方打印暂不支持预览");
         }
@@ -548,7 +548,7 @@ class StockSalesReprintWindow : BaseWindow<object>
           More = true,
           PrepareTemplate = templates.PrepareTemplate,
           GetPrintData = getPrintData
-        }) != (int)Modal.OK)
+        }) != IDOK)
         {
           break;
         }
