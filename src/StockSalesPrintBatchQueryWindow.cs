@@ -36,7 +36,7 @@ namespace LorreZo.Control
 
             // Read after the first search, so the initial load never depends on this setting; it
             // only affects imported-number searches.
-            usePageParam = DB.Cfg.Get<bool>("batch_search_use_page_param", false);
+            usePageParam = DB.Cfg.Get("batch_search_use_page_param", false);
         }
 
         protected override void OnUnload()
@@ -67,7 +67,7 @@ namespace LorreZo.Control
             // are converted to int for the collection window.
             var al_outCollectIds = (List<Object>)DB.Call("wms.stockout.Sales.queryStockoutIdByPrint", rows);
             var ls_outCollectIds = al_outCollectIds.Select(m => m.ToInteger()).ToList<int>();
-            DoModal<StockoutCollectSelectedWindow, List<int>>(null, ls_outCollectIds);
+            DoModal(className: "StockoutCollectSelectedWindow", initParams: ls_outCollectIds);
         }
 
         [ClickTR("#print_batch_list")]
@@ -133,7 +133,7 @@ namespace LorreZo.Control
                 ColumnName = cn,
                 MaxRowCount = maxRow
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != (int)WindowResult.OK)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != IDOK)
             {
                 return;
             }

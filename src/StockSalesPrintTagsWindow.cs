@@ -29,7 +29,7 @@ namespace LorreZo.Control
             // hold stock-out ids.
             Q("#goods_list").Xcall("attach2", "wms.stockout.Sales.queryTagsPrintDetail", goodsCustHeaders, args, SELECT_BY_STOCKOUT_ID);
             Q("#goods_list").DbBind2("wms.stockout.Sales.queryTagsPrintDetail", goodsCustHeaders, args, SELECT_BY_STOCKOUT_ID);
-            Q("#print_num").Field("num").SetValue(Cfg.Get("tags_print_num", 1), true);
+            Q("#print_num").Field("num").SetValue(LDB.Cfg.Get("tags_print_num", 1), true);
             LoadLocalConfiguration();
         }
 
@@ -75,7 +75,7 @@ namespace LorreZo.Control
 
         private void PrintTags(Element goodsList)
         {
-            String selectedPrinter = Cfg.Get("cfg_print_tags_printer", string.Empty);
+            String selectedPrinter = LDB.Cfg.Get("cfg_print_tags_printer", string.Empty);
             if (selectedPrinter == string.Empty)
             {
                 Alert("请选择吊牌打印机！");
@@ -97,8 +97,8 @@ namespace LorreZo.Control
 
             // Print type is read per shop, so the single-shop check above must run first; 0 means
             // BarTender, 1 a local template, anything else an external tool.
-            var printType = (Cfg.Get("print_type_" + shopId)).ToInteger();
-            int selectedPrintTemplate = (Cfg.Get("print_temp_tags_" + printType + "_" + shopId)).ToInteger();
+            var printType = (LDB.Cfg.Get("print_type_" + shopId)).ToInteger();
+            int selectedPrintTemplate = (LDB.Cfg.Get("print_temp_tags_" + printType + "_" + shopId)).ToInteger();
 
             if (selectedPrintTemplate == 0)
             {
@@ -189,7 +189,7 @@ namespace LorreZo.Control
                     // A zero input stops the whole print; a negative one only skips rows through
                     // the check below.
                     if (count == 0) { Alert("请输入大于0的打印数量"); return; }
-                    Cfg.Set("tags_print_num", count);
+                    LDB.Cfg.Set("tags_print_num", count);
                 }
                 // Rows whose quantity is below 1 are skipped and print nothing.
                 if (count < 1) continue;
@@ -242,7 +242,7 @@ namespace LorreZo.Control
             // The switch state is kept in config so the next window opening starts with the same
             // mode.
             inputPrintNum = e.BoolValue;
-            Cfg["input_print_num"] = inputPrintNum;
+            LDB.Cfg["input_print_num"] = inputPrintNum;
             LoadLocalConfiguration();
         }
 
