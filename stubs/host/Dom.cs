@@ -433,8 +433,8 @@ namespace Host
                 if (e.HasAttribute("readonly")) e.SetAttribute("hl-readonly", "");
                 // A tab strip's item marked selected is the current tab.
                 if (e.HasAttribute("panel") && e.HasAttribute("selected")) e.SetAttribute("hl-current", "");
-                // A printer select lists the host's printers.
-                if (e.LocalName == "select" && e.GetAttribute("type") == "printer" && e.Children.Length == 0)
+                // A printer select (or printer widget) lists the host's printers.
+                if ((e.LocalName == "select" || e.LocalName == "widget") && e.GetAttribute("type") == "printer" && e.Children.Length == 0)
                     foreach (var name in Impl.PrinterNames()) Lists.AddOption(e, name, name);
                 if (IsDropdown(e)) Caption(e);
             }
@@ -488,7 +488,7 @@ namespace Host
         // A select: <select>, a widget of type select or select-dropdown, or a widget with multiple choices.
         public static bool IsSelect(IElement e)
         {
-            return e.LocalName == "select" || IsDropdown(e) || (e.LocalName == "widget" && (Type(e) == "select" || (Type(e) == "" && e.HasAttribute("multiple"))));
+            return e.LocalName == "select" || IsDropdown(e) || (e.LocalName == "widget" && (Type(e) == "select" || Type(e) == "printer" || (Type(e) == "" && e.HasAttribute("multiple"))));
         }
         // Several choices: [multiple], or the program's dropdown of checks (class dd_checks, as MultipleSelectInput makes it).
         static bool Multiple(IElement e) { return e.HasAttribute("multiple") || e.ClassList.Contains("dd_checks"); }

@@ -22,7 +22,7 @@ namespace Host
     {
         // "bind2" and "page_bind2" bind as "bind" and "page_bind" do; their first argument after the call's name is
         // the list's custom column names, which the engine keeps and the server is not sent.
-        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh" || name == "bind2" || name == "page_bind2" || name == "bind_list" || name == "bind_tree"; }
+        public static bool Handles(string name) { return name == "bind" || name == "page_bind" || name == "bind_select" || name == "row_template" || name == "refresh" || name == "bind2" || name == "page_bind2" || name == "bind_list" || name == "bind_tree" || name == "load"; }
         static readonly Dictionary<IElement, KeyValuePair<string, object[]>> bound = new Dictionary<IElement, KeyValuePair<string, object[]>>();
 
         public static object Xcall(IElement e, string name, object[] args)
@@ -30,6 +30,13 @@ namespace Host
             if (name == "row_template") {
                 var t = e.Owner.QuerySelector(e.GetAttribute("row_template") ?? "");
                 return t == null ? null : new Htmlayout.Element(Dom.H(Dom.Clone(t)));
+            }
+            // A select's "load" fills it from its own call ([delay_fill]) as a bound select, its first option chosen.
+            bool load = name == "load";
+            if (load) {
+                if (!e.HasAttribute("delay_fill")) return null;
+                name = "bind_select"; args = new object[] { e.GetAttribute("delay_fill") };
+                e.SetAttribute("loaded", "");
             }
             KeyValuePair<string, object[]> last;
             if (name != "refresh") bound[e] = new KeyValuePair<string, object[]>(name, args);
@@ -46,7 +53,7 @@ namespace Host
             if (name == "bind_select") {
                 FillSelect(e, rows);
                 // A bound select of one choice has its first option chosen (:checked), as the engine's has.
-                var first = e.LocalName == "select" && !e.HasAttribute("multiple") && e.QuerySelector("option[hl-checked]") == null ? e.QuerySelector("option") : null;
+                var first = (e.LocalName == "select" || load) && !e.HasAttribute("multiple") && e.QuerySelector("option[hl-checked]") == null ? e.QuerySelector("option") : null;
                 if (first != null) Dom.Choose(e, first);
             }
             // A checked list ("bind_list") gets an option per row as a select does, checked where the row's third column is set.
