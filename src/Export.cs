@@ -39,6 +39,7 @@ namespace LorreZo.Control
         AKC = 19,
         NORVITO_FIX_SEQUENCE = 20,
         NORVITO_PICKLIST_SEQUENCE = 21,
+        Undefined = LOCAL,
     }
 
     public struct pickWallUnfoldDetail
