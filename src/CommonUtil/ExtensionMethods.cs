@@ -114,5 +114,11 @@ namespace CommonUtil
         {
             return dict.GetValue(key).ToInteger(def);
         }
+
+        /// <summary>The value rounded to the given number of decimals.</summary>
+        public static decimal Round(this decimal d, int decimals)
+        {
+            return Math.Round(d, decimals);
+        }
     }
 }

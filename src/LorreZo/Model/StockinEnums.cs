@@ -21,6 +21,8 @@ namespace LorreZo.Model
         public const int STOCK_TRANSFER_INITED = 40;
         public const int STOCK_TRANSFER_TO_INPUT = 46;
         public const int STOCK_TRANSFER_INPUTED = 50;
+        /// <summary>A move order still open for editing (the one state the move list lets be checked).</summary>
+        public const int ACTIVE = 10;
     }
 
     /// <summary>
