@@ -1,6 +1,7 @@
 using Htmlayout;
 using LorreZo.Model;
 using CommonUtil;
+using static LorreZo.Model.DB;
 
 namespace LorreZo.Control {
     /// <summary>
@@ -16,7 +17,7 @@ namespace LorreZo.Control {
             ControlUtils.LoadCustomPropName(this, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop", string.Empty, true);
             // When the setting is on, the list is only attached to the query and stays empty until
             // Search is clicked, so a large result is not loaded on open.
-            if (Cfg.Get("sys_not_show_bigdata_onload")) {
+            if (Cfg.Get("sys_not_show_bigdata_onload", false)) {
                 this.Q("#stock_sales_list").Xcall("attach", "wms.stockout.Sales.detailPosQuery");
             }
             else {
@@ -26,7 +27,7 @@ namespace LorreZo.Control {
 
         [Click("#btn_search")]
         void OnClickSearch() {
-            var qp = ToQueryParam(".flat_bar", "[qp]");
+            var qp = this.ToQueryParam(".flat_bar", "[qp]");
             // The query runs under DB.Protect with a 5 * 60 * 1000 ms limit, which is five
             // minutes, because detail allocation searches can be slow.
             using (DB.Protect(true, 5 * 60 * 1000)) {

@@ -44,7 +44,7 @@ namespace LorreZo.Control {
                 ColumnName = "序列号编码",
                 MaxCharCount = 39
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == Window.RET_OK) {
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == Window.IDOK) {
                 var qp = getQueryParam();
                 // This tells the query that no_list holds serial numbers.
                 qp["no_list_type"] = "sn_no";
@@ -54,7 +54,7 @@ namespace LorreZo.Control {
         }
 
         Dictionary<string, object> getQueryParam() {
-            var qp = ToQueryParam(".flat_bar", "[qp]");;
+            var qp = this.ToQueryParam(".flat_bar", "[qp]");;
             return qp;
         }
     }
