@@ -18,7 +18,7 @@ namespace LorreZo.Control
     {
         protected override void OnLoad()
         {
-            Maximize();
+            this.Maximize();
             LoadConfig();
             // Opened from the missing-validation flow, the list is read-only: delete, save and row
             // edits are disabled.

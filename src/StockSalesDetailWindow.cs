@@ -157,7 +157,7 @@ namespace LorreZo.Control
                 MaxRowCount = maxRowCount
             };
             int orderByCreateTime = Q("[qp='order_by_create_time']").IntegerValue;
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(param) == DialogResult.OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == Window.IDOK)
             {
                 var queryParam = new Dictionary<string, object>
                 {
@@ -176,7 +176,7 @@ namespace LorreZo.Control
                 {
                     var queryParam2 = new ImportSelectLackParams();
                     queryParam2.msg = msg;
-                    if (DoModal<ImportSelectLackWindow, ImportSelectLackParams>(queryParam2) == DialogResult.OK)
+                    if (DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, queryParam2) == Window.IDOK)
                     {
                         var orginbutt = this.Q(string.Format("[id={0}]", id));
                         if (orginbutt != null)
