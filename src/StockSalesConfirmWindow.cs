@@ -66,7 +66,7 @@ namespace LorreZo.Control
         [Click("#btn_auto_confirm_setting")]
         private void OnClickAutoConfirmSetting()
         {
-            if (DoModal<AutoConfirmSettingWindow, bool>() == DialogResult.OK)
+            if (DoModal<AutoConfirmSettingWindow, bool>() == Window.IDOK)
             {
                 webPort = LDB.Cfg.Get("auto_confirm_web_post", 10002);
                 webLogisticsNoName = LDB.Cfg.Get("auto_confirm_web_logistics_no", "logisticsno");
@@ -514,7 +514,7 @@ namespace LorreZo.Control
             OnClickPrint();
         }
 
-        [MouseEvent("[field=receiver_name],[field=receiver_address]", (uint)(MOUSE_EVENTS.MOUSE_UP | MOUSE_EVENTS.SINKING))]
+        [MouseEvent("[field=receiver_name],[field=receiver_address]", (uint)MouseEvents.UP | (uint)PHASE_MASK.SINKING)]
         private void OnShowFuzzyInfo(Element e, MouseArguments evt)
         {
             var reportType = (int)DB.Call("sales.Decrypt.getDecryptReportInfo", "stockout", stockoutId);
@@ -526,7 +526,7 @@ namespace LorreZo.Control
                 {
                     ReportType = reportType
                 };
-                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(p) == DialogResult.OK)
+                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, p) == Window.IDOK)
                 {
                     decryptType = p.DecryptType;
                     date = p.ExpireDate;
@@ -615,7 +615,7 @@ namespace LorreZo.Control
         [Click("#btn_setting")]
         private void OnClickSetting()
         {
-            DoModal<StockoutSalesPostPrintSettingWindow, StockoutSalesPostPrintSettingParams>(new StockoutSalesPostPrintSettingParams());
+            DoModal<StockoutSalesPostPrintSettingWindow, StockoutSalesPostPrintSettingParams>(null, new StockoutSalesPostPrintSettingParams());
         }
 
         private void ShowMsg(string msg, bool error)
