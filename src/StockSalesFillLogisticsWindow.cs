@@ -180,7 +180,7 @@ namespace LorreZo.Control
 
                 int count = toRow - fromRow;
                 List<object> rows;
-                using (DB.Protect())
+                using (DB.Protect(true, 180000))
                 {
                     // count numbers are generated from fromNo under the chosen rule. Rows are then
                     // filled from them in order.
@@ -236,7 +236,7 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    using (DB.Protect())
+                    using (DB.Protect(true, 180000))
                     {
                         DB.Call("wms.stockout.Sales.updateStockOrderToEbill", stockoutIdList, args.logisticsId);
                     }
@@ -249,7 +249,7 @@ namespace LorreZo.Control
 
             Dictionary<int, List<int>> stockoutId2Warehouse = args.warehouse2StockoutId;
 
-            using (DB.Protect())
+            using (DB.Protect(true, 180000))
             {
                 // Allocation is called once per warehouse, using only the rows tagged with that
                 // warehouse id.
@@ -372,13 +372,13 @@ namespace LorreZo.Control
                     Rows = error_list,
 
                     Buttons = new TupleList { { "btn_force_save", "强制保存" } },
-                    Click = (self, btn) =>
+                    Click = new Action<Window, string>((self, btn) =>
                     {
                         if (SaveLogisticsNO(true))
                         {
                             self.EndDialog(1);
                         }
-                    }
+                    })
                 });
                 return false;
             }
