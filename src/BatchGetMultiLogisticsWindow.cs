@@ -28,7 +28,7 @@ namespace LorreZo.Control
             if (!string.IsNullOrEmpty(allowAppendWaybill))
             {
                 Alert(allowAppendWaybill);
-                EndDialog((int)Window.ModalResult.RR_CANCEL);
+                EndDialog(Window.IDCANCEL);
                 return;
             }
 

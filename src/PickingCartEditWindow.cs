@@ -110,7 +110,7 @@ namespace LorreZo.Control
                 return;
             }
             DB.Call("wms.stockout.PickingCart.insertOrUpdate", param);
-            EndDialog((int)UIStatus.OK);
+            EndDialog(Window.IDOK);
         }
     }
 }

@@ -1,7 +1,8 @@
 using Xunit;
 
 // Sales stock-out (ss-a): splitting a pick wave (分拣波次拆分), the basket batching dialog (分筐成批),
-// the offline logistics sync results (执行结果) and the low waybill balance reminder (电子面单余量过低提醒).
+// the offline logistics sync results (执行结果), the low waybill balance reminder (电子面单余量过低提醒),
+// picking carts (编辑拣货车), batch multi-logistics numbers (批量获取多物流) and self-delivery staff (填写配送).
 public class SsATests
 {
     [Fact]
@@ -37,5 +38,45 @@ public class SsATests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("td[field=trade_no] \"T1\"\n    td[field=tid] \"P1\"\n    td[field=logistics_no] \"L1\"\n    td[field=stockout_no] \"S1\"\n    td[field=message] \"ok\"", output);
         Assert.Contains("CALL setting.Logistics.updateNextCheckTime [\"[]\",4,0]\n> click #remind_check\nCALL setting.Logistics.updateNextCheckTime [\"[]\",4,1]", output);
+    }
+
+    const string LogisticsData = @"{'calls': {'setting.Logistics.checkAllowAppendWaybill': [{'json_value': '``'}],
+        'setting.Logistics.salesAll': [{'id': 5, 'name': '顺丰', 'ebill_api': 0, 'logistics_type': 1}, {'id': 6, 'name': '韵达', 'ebill_api': 1, 'logistics_type': 103}],
+        'wms.stockout.Sales.fetchForFillSJZPSLogistics': [{'rec_id': 1, 'trade_no': 'T1'}, {'rec_id': 2, 'trade_no': 'T2'}]}}";
+
+    [Fact]
+    public void PickingCartNeedsAPickGroupExceptSowingCartsWhichGetTheirOwn()
+    {
+        var output = HostRunner.Run("{}", "open PickingCartEditWindow {\"WarehouseId\": 2, \"CartId\": 0}", "set [field=cart_no] C9",
+            "click #btn_save", "set #cart_type 20", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请选择拣货分组", output);
+        Assert.Contains("CALL wms.stockout.PickingCart.insertOrUpdate [\"{\\\"cart_no\\\":\\\"C9\\\",\\\"cart_type\\\":20,\\\"pick_groups\\\":[-6],", output);
+        Assert.Contains("\\\"cart_id\\\":0,\\\"warehouse_id\\\":2}\"]\nCLOSE PickingCartEditWindow", output);
+    }
+
+    [Fact]
+    public void BatchMultiLogisticsLimitsTheCountAndLocksTheNumberForElectronicWaybills()
+    {
+        var output = HostRunner.Run(HostRunner.Json(LogisticsData), "open BatchGetMultiLogisticsWindow {\"stockoutIdList\": [4, 5], \"logisticsID\": 5}",
+            "set #count 30", "click #btn_ok", "set #count 3", "set #logistics_no SF100", "click #btn_ok",
+            "open BatchGetMultiLogisticsWindow {\"stockoutIdList\": [4, 5], \"logisticsID\": 6}", "dump #logistics_no", "dump #count_div", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 一次生成不得超过10单", output);
+        Assert.Contains("CALL wms.stockout.Sales.batchAddLogisticsOrder [\"[4,5]\",5,\"0\",\"SF100\",3,-1,0,\"\",1,0]", output);
+        Assert.Contains("#logistics_no =  {disabled}", output);
+        Assert.Contains("div#count_div (display:none)", output);
+    }
+
+    [Fact]
+    public void SelfDeliveryStaffAreCopiedFromTheCheckedRowAndCheckedBeforeSaving()
+    {
+        var output = HostRunner.Run(HostRunner.Json(LogisticsData), "open SJZPSTypeGetLogistics {\"stockoutIds\": [1, 2], \"logistics_id\": 5}",
+            "check #trade_list > tr[rec_id=1]", "click #btn_fill", "set tr[rec_id=1]>td>[field=sender_name] amy", "set tr[rec_id=1]>td>[field=sender_phone] 138",
+            "click #btn_fill", "set tr[rec_id=2]>td>[field=sender_name] amy,b", "click #btn_save", "set tr[rec_id=2]>td>[field=sender_name] bob", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请输入配送员姓名和电话!", output);
+        Assert.Contains("ALERT 配送员姓名最多长度10个字符,且不能包含,半角逗号", output);
+        Assert.Contains("CALL wms.stockout.Sales.fillSJZPSLogistics [\"[1,2]\",5,\"[\\\"amy\\\",\\\"bob\\\"]\",\"[\\\"138\\\",\\\"138\\\"]\",0]", output);
     }
 }
