@@ -2,7 +2,8 @@ using Xunit;
 
 // Sales stock-out (ss-a): splitting a pick wave (分拣波次拆分), the basket batching dialog (分筐成批),
 // the offline logistics sync results (执行结果), the low waybill balance reminder (电子面单余量过低提醒),
-// picking carts (编辑拣货车), batch multi-logistics numbers (批量获取多物流) and self-delivery staff (填写配送).
+// picking carts (拣货车管理, 编辑拣货车), batch multi-logistics numbers (批量获取多物流), self-delivery staff (填写配送),
+// scanning logistics numbers (扫描物流单) and serial-number delivery (序列号发货).
 public class SsATests
 {
     [Fact]
@@ -78,5 +79,48 @@ public class SsATests
         Assert.Contains("ALERT 请输入配送员姓名和电话!", output);
         Assert.Contains("ALERT 配送员姓名最多长度10个字符,且不能包含,半角逗号", output);
         Assert.Contains("CALL wms.stockout.Sales.fillSJZPSLogistics [\"[1,2]\",5,\"[\\\"amy\\\",\\\"bob\\\"]\",\"[\\\"138\\\",\\\"138\\\"]\",0]", output);
+    }
+
+    const string CartData = @"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'wms.stockout.PickingCart.query': [{'rec_id': 3, 'cart_no': 'C3', 'cart_type': 0, 'status': 0}, {'rec_id': 4, 'cart_no': 'C4', 'cart_type': 0, 'status': 1}], 'wms.stockout.PickingCart.get': {'rec_id': 3, 'cart_no': 'C3', 'cart_type': 0, 'pick_groups': '1', 'remark': 'r'}, 'wms.stockout.PickingCart.updateInterval': [], 'wms.ScanLogistics.getSalesTrade': [{'trade_id': 7, 'trade_no': 'T7', 'logistics_name': '顺丰', 'logistics_no': 'SF7', 'trade_status': 1, 'freeze_reason': 0, 'refund_status': 0}], 'wms.ScanLogistics.getSpecList': [{'spec_id': 9, 'spec_no': 'S9', 'goods_name': '杯', 'num': 2}], 'wms.stockout.Base.importSnListSendInfo': [{'stockout_id': 5, 'trade_no': 'T5', 'stockout_no': 'SO5', 'spec_id': 9, 'spec_no': 'S9', 'stockout_order_detail_id': 51, 'sn': '', 'src_tids': '', 'warehouse_name': '', 'logistics_name': '', 'logistics_no': '', 'logistics_print_status_name': '', 'goods_no': '', 'goods_name': '', 'spec_code': '', 'spec_name': '', 'api_goods_name': '', 'api_spec_name': '', 'sn_type_name': '', 'error_info': ''}, {'stockout_id': 6, 'trade_no': 'T6', 'spec_no': 'S8', 'sn': 'X', 'import_error_info': '序列号不存在'}]}, 'returns': {'importQuery': 3}}";
+
+    [Fact]
+    public void PickingCartsAreCreatedInTheChosenWarehouseAndOnlyIdleOnesEdited()
+    {
+        var output = HostRunner.Run(HostRunner.Json(CartData), "open PickingCartQueryWindow", "click #btn_new", "set #sel_warehouse 2", "click #btn_new",
+            "set #cart_type 20", "click #btn_save", "check #cart_list > tr[rec_id=4]", "click #btn_modify", "check #cart_list > tr[rec_id=3]",
+            "click #interval > li[value=5]", "click #btn_modify", "click #btn_save", "check #cart_list > tr[rec_id=3]", "click #btn_release", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 请指定仓库", output);
+        Assert.Contains("\\\"cart_id\\\":0,\\\"warehouse_id\\\":2}\"]\nCLOSE PickingCartEditWindow 1", output);
+        Assert.Contains("ALERT 非空闲状态不可修改", output);
+        Assert.Contains("OPEN PickingCartEditWindow modal\nCALL wms.stockout.PickingCart.get [3]", output);
+        Assert.Contains("\\\"remark\\\":\\\"r\\\",\\\"cart_id\\\":3,", output);
+        Assert.Contains("CALL wms.stockout.PickingCart.updateInterval [\"[3,4]\",5]\nCALL wms.stockout.PickingCart.batchQuery [\"[3,4]\"]", output);
+        Assert.Contains("CALL wms.stockout.SalesPick.releasePickCart [\"C3\"]", output);
+    }
+
+    [Fact]
+    public void ScannedLogisticsNumbersAddTheirTradeOnceAndSumTheGoods()
+    {
+        var output = HostRunner.Run(HostRunner.Json(CartData), "open ScanLogisticsWindow", "click #btn_input_logisticsno", "set #logistics_no SF7",
+            "click #btn_input_logisticsno", "set #logistics_no SF7", "click #btn_input_logisticsno", "dump #logistics_order_count", "dump #goods_info", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 物流单号或订单编号不能为空！", output);
+        Assert.Contains("CALL wms.ScanLogistics.getSalesTrade [\"SF7\"]\nCALL wms.ScanLogistics.getSpecList [7]", output);
+        Assert.Contains("ALERT 订单T7已在列表中！", output);
+        Assert.Contains("span#logistics_order_count \"1\"", output);
+        Assert.Contains("td[field=num] \"2\"", output);
+    }
+
+    [Fact]
+    public void SerialNumberDeliverySendsTheImportedRowsAndListsTheRefusedOnes()
+    {
+        var output = HostRunner.Run(HostRunner.Json(CartData), "open SNSendWindow", "click [import_code=sn_list_send] button", "dump #error_list",
+            "close", "set #order_list>tr>td>[field=sn] SN1", "click #btn_send", "dump #order_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockout.Base.importSnListSendInfo [3,", output);
+        Assert.Contains("td[field=import_error_info] \"序列号不存在\"", output);
+        Assert.Contains("CALL wms.stockout.Sales.usedSNAndConsign [\"[{\\\"stockout_id\\\":5,\\\"spec_id\\\":9,\\\"stockout_order_detail_id\\\":51,\\\"sn\\\":\\\"SN1\\\",\\\"index\\\":0}]\"]\nALERT 发货成功！", output);
+        Assert.DoesNotContain("td[field=trade_no] \"T5\"", output.Substring(output.IndexOf("ALERT 发货成功")));
     }
 }
