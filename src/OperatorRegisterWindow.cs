@@ -99,7 +99,7 @@ namespace LorreZo.Control
                 { string.Empty, "选择出库单" }
             };
             this.errorWin = ErrorListWindow.Show(owner, new ErrorListParams { 
-                Title = "出库单信息列表", Head = new TupleList { { "order_no", "出库单单号" }, { "error", "备注信息" }, { "name", "状态" } }, Rows = errorList, Key = "order_no", Buttons = buttons, Click = (self, btn) => this.ErrorListHandle(self, btn), DblClick = (self, tr) => this.OnDblClickErrorList(self, tr)
+                Title = "出库单信息列表", Head = new TupleList { { "order_no", "出库单单号" }, { "error", "备注信息" }, { "name", "状态" } }, Rows = errorList, Key = "order_no", Buttons = buttons, Click = (Window self, string btn) => this.ErrorListHandle(self, btn), DblClick = (Window self, Element tr) => this.OnDblClickErrorList(self, tr)
              });
             return true;
         }

@@ -198,7 +198,7 @@ namespace LorreZo.Control
         private static PrintTemplateType GetPrintType(ExternalTemplate externalTemplate)
         {
             PrintTemplateType printType = externalTemplate.TemplateType;
-            if (PrintSetting.UseNorvitoPrintHelpPrint.GetValue() && PrintSetting.AllowUseNorviToPrinterType.ContainsKey(printType))
+            if (PrintSetting.UseNorvitoPrintHelpPrint.GetValue(false) && PrintSetting.AllowUseNorviToPrinterType.ContainsKey(printType))
             {
                 printType = PrintTemplateType.NORVITO;
             }

@@ -3,7 +3,7 @@ using Xunit;
 // Sales stock-out (ss-a): splitting a pick wave (分拣波次拆分), the basket batching dialog (分筐成批),
 // the offline logistics sync results (执行结果), the low waybill balance reminder (电子面单余量过低提醒),
 // picking carts (拣货车管理, 编辑拣货车), batch multi-logistics numbers (批量获取多物流), self-delivery staff (填写配送),
-// scanning logistics numbers (扫描物流单) and serial-number delivery (序列号发货).
+// scanning logistics numbers (扫描物流单), serial-number delivery (序列号发货) and operator registration (操作员登记).
 public class SsATests
 {
     [Fact]
@@ -122,5 +122,20 @@ public class SsATests
         Assert.Contains("td[field=import_error_info] \"序列号不存在\"", output);
         Assert.Contains("CALL wms.stockout.Sales.usedSNAndConsign [\"[{\\\"stockout_id\\\":5,\\\"spec_id\\\":9,\\\"stockout_order_detail_id\\\":51,\\\"sn\\\":\\\"SN1\\\",\\\"index\\\":0}]\"]\nALERT 发货成功！", output);
         Assert.DoesNotContain("td[field=trade_no] \"T5\"", output.Substring(output.IndexOf("ALERT 发货成功")));
+    }
+
+    [Fact]
+    public void OperatorRegistrationNeedsAKnownOperatorAnOrderAndAFunction()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Employee.getByNo [`E1`]': {'json_value': '{`employee_id`:4,`shortname`:`amy`}'}, 'wms.stockout.Sales.registerOperator': {'json_value': '3'}}}"),
+            "open OperatorRegisterWindow", "set #operator_no E9", "click #btn_operator_check", "dump #txt_error", "set #operator_no E1", "click #btn_operator_check",
+            "click #btn_confirm", "dump #txt_error", "set #order_no SO1", "click #btn_confirm", "dump #txt_error", "set #operator_function 1", "click #btn_confirm", "dump", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("div#txt_error (color:red) \"该操作员在系统中不存在！\"", output);
+        Assert.Contains("div#txt_error (color:red) \"请扫描单据编号\"", output);
+        Assert.Contains("div#txt_error (color:red) \"请选择操作员职能\"", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockout.Sales.registerOperator"));
+        Assert.Contains("CALL wms.stockout.Sales.registerOperator [\"SO1\",4,1,0,0]", output);
+        Assert.Contains("span#operatorNumber \"3\"", output);
     }
 }
