@@ -75,7 +75,7 @@ namespace LorreZo.Control
             {
                 WarehouseId = warehouseId
             };
-            if (DoModal<PickingCartEditWindow, PickingCartEditParams>(null, param) == (int)UIStatus.OK)
+            if (DoModal<PickingCartEditWindow, PickingCartEditParams>(null, param) == Window.IDOK)
             {
                 Q("#cart_list").DbRefresh();
             }
@@ -100,7 +100,7 @@ namespace LorreZo.Control
             }
             int id = ele.RecId();
             var param = new PickingCartEditParams(){CartId = id};
-            if(DoModal<PickingCartEditWindow, PickingCartEditParams>(null, param) == (int)UIStatus.OK)
+            if(DoModal<PickingCartEditWindow, PickingCartEditParams>(null, param) == Window.IDOK)
             {
                 // After a save the row is rebound by id. The whole list is refreshed below whether
                 // or not the dialog returned OK.
