@@ -407,7 +407,7 @@ namespace LorreZo.Control
             paramss.objectName = el.Field("buyer_nick").StringValue;
             paramss.objectType = 3;
             paramss.warehouseID = el.GetData("warehouse_id", 0);
-            DoModal(className: "NewServiceCaseWindow", initParams: paramss);
+            DoModal<NewServiceCaseWindow, TaskParams>(null, paramss);
         }
 
         /// <summary>

@@ -445,7 +445,7 @@ namespace LorreZo.Control
             param.objectType = 3;
             param.objectName = (string)DB.Call("crm.Customer.getUnFuzzyInfo", elRow.RecId(), "nickname", 0, 0, string.Empty);
             param.objectId = id;
-            var ret = DoModal(className: "NewServiceCaseWindow", initParams: param);
+            var ret = DoModal<NewServiceCaseWindow, TaskParams>(null, param);
             if (ret != IDOK) return;
         }
 

@@ -217,7 +217,7 @@ namespace LorreZo.Control
             HeldResponsibleParams pars = new HeldResponsibleParams();
             pars.tradeType = this.orderType;
 
-            if (DoModal(className: "HeldResponsibleNewWindow", initParams: pars) == 1)
+            if (DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, pars) == 1)
             {
                 this.Q("#responsible_list").DbRefresh();
             }
@@ -268,7 +268,7 @@ namespace LorreZo.Control
             pars.tradeType = this.orderType;
             pars.imageUrls = imageUrls;
 
-            if (DoModal(className: "HeldResponsibleNewWindow", initParams: pars) == 1)
+            if (DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, pars) == 1)
             {
                 this.RefreshSelectedOrders(refreshIds);
             }

@@ -1023,8 +1023,8 @@ namespace LorreZo.Control
                 return;
             }
 
-            FieldMap fields = Q("#responsible_info").Fields(ignoreNoReset: true,
-                                                            names: new string[] { 
+            FieldMap fields = Q("#responsible_info").Fields(false,
+                                                            new string[] { 
                                                                     "responsible_no",
                                                                     "loss_amount",
                                                                     "deduct_amount",

@@ -229,7 +229,7 @@ namespace LorreZo.Control
 		void MonitorImageCopy(Element e, KeyArguments evt)
 		{
 
-			if (evt.KeyCode != KeyCode.KC_V) return;
+			if (evt.KeyCode != (uint)KeyCode.VK_V) return;
 
 
 			string fn = ImageService.ImagePaste(Hwnd());
@@ -317,7 +317,7 @@ namespace LorreZo.Control
 				Q("edit[field='object_name']")
 					.SetValue(tp.Nickname);
 				Q("[field='object_type']")
-					.SetValue(CustomerType.CUSTOMER);
+					.SetValue(ObjectTypeConst.CUSTOMER);
 			}
 			else if (current_order_type == 2)
 			{
@@ -335,7 +335,7 @@ namespace LorreZo.Control
 				Q("edit[field='object_name']")
 					.SetValue(tp.LogisticsName);
 				Q("[field='object_type']")
-					.SetValue(CustomerType.LOGISTICS);
+					.SetValue(ObjectTypeConst.LOGISTICS);
 			}
 			else if (current_order_type == 4)
 			{
@@ -355,7 +355,7 @@ namespace LorreZo.Control
 				Q("edit[field='object_name']")
 					.SetValue(tp.creatorName);
 				Q("[field='object_type']")
-					.SetValue(CustomerType.EMPLOYEE);
+					.SetValue(ObjectTypeConst.EMPLOYEE);
 			}
 			else if (current_order_type == 10)
 			{
@@ -375,7 +375,7 @@ namespace LorreZo.Control
 				Q("edit[field='object_name']")
 					.SetValue(tp.SinglePurchaseOrder.ProviderName);
 				Q("[field='object_type']")
-					.SetValue(CustomerType.PROVIDER);
+					.SetValue(ObjectTypeConst.PROVIDER);
 			}
 			else if (current_order_type == 14)
 			{
@@ -398,7 +398,7 @@ namespace LorreZo.Control
 				Q("edit[field='object_name']")
 					.SetValue(tp.SinglePurchaseReturn.ProviderName);
 				Q("[field='object_type']")
-					.SetValue(CustomerType.PROVIDER);
+					.SetValue(ObjectTypeConst.PROVIDER);
 			}
 			else if (current_order_type == 16)
 			{
@@ -411,7 +411,7 @@ namespace LorreZo.Control
 
 				order_no.SetValue(tp.purchaseApplyNo).SetAttr("order_id", tp.purchaseApplyID);
 				Q("#warehouse").SetValue(tp.warehouseID);
-				Q("[field='object_type']").SetValue(CustomerType.EMPLOYEE);
+				Q("[field='object_type']").SetValue(ObjectTypeConst.EMPLOYEE);
 			}
 			else if (current_order_type == 30)
 			{
@@ -426,7 +426,7 @@ namespace LorreZo.Control
 				Q("#warehouse").SetValue(tp.WarehouseId);
 				Q("#object_id").SetValue(tp.logisticsId);
 				Q("edit[field='object_name']").SetValue(tp.logisticsName);
-				Q("[field='object_type']").SetValue(CustomerType.LOGISTICS);
+				Q("[field='object_type']").SetValue(ObjectTypeConst.LOGISTICS);
 			}
 			else if (current_order_type == 31)
 			{
@@ -441,7 +441,7 @@ namespace LorreZo.Control
 				Q("#warehouse").SetValue(tp.WarehouseId);
 				Q("#object_id").SetValue(tp.logisticsId);
 				Q("edit[field='object_name']").SetValue(tp.logisticsName);
-				Q("[field='object_type']").SetValue(CustomerType.LOGISTICS);
+				Q("[field='object_type']").SetValue(ObjectTypeConst.LOGISTICS);
 			}
 			else if (current_order_type == 12)//退款单
 			{
@@ -459,7 +459,7 @@ namespace LorreZo.Control
 				Q("#object_id").SetValue(tp.CustomerId);
 				Q("#object_no").SetValue(tp.CustomerNo);
 				Q("edit[field='object_name']").SetValue(tp.CustomerName);
-				Q("[field='object_type']").SetValue(CustomerType.CUSTOMER);
+				Q("[field='object_type']").SetValue(ObjectTypeConst.CUSTOMER);
 			}
 
 
@@ -534,7 +534,7 @@ namespace LorreZo.Control
 		{
 			//根据类型判断弹窗种类
 			int object_type = Q("widget[field='object_type']").IntegerValue;
-			if (object_type == CustomerType.PROVIDER)
+			if (object_type == ObjectTypeConst.PROVIDER)
 			{
 				var tp = new ProviderSelectParams { AllowSelectAll = false };
 				if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, tp) != 1)
@@ -545,7 +545,7 @@ namespace LorreZo.Control
 				Q("#object_no").SetValue(tp.ProviderNO);
 
 			}
-			else if (object_type == CustomerType.CUSTOMER)
+			else if (object_type == ObjectTypeConst.CUSTOMER)
 			{
 				var tp = new CustomerSelectParams { fuzzy = false };
 				if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, tp) != 1)
@@ -556,7 +556,7 @@ namespace LorreZo.Control
 				Q("#object_no").SetValue(tp.CustomerNo);
 
 			}
-			else if (object_type == CustomerType.LOGISTICS)
+			else if (object_type == ObjectTypeConst.LOGISTICS)
 			{
 				var tp = new LogisticsSelectParams();
 				if (DoModal<LogisticsSelectWindow, LogisticsSelectParams>(null, tp) != 1)
@@ -566,7 +566,7 @@ namespace LorreZo.Control
 				Q("#object_id").SetValue(tp.LogisticsId);
 				Q("#object_no").SetValue(tp.LogisticsNo);
 			}
-			else if (object_type == CustomerType.EMPLOYEE)
+			else if (object_type == ObjectTypeConst.EMPLOYEE)
 			{
 				var tp = new EmployeeSelectParams();
 				if (DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, tp) != 1)
@@ -725,7 +725,7 @@ namespace LorreZo.Control
 			}
 			// Only fields not marked not_update or not_insert are sent; the fields set below are
 			// added by hand.
-			var content = Inputs("[field]:not([not_update]):not([not_insert])");
+			var content = Q("body").Inputs("[field]:not([not_update]):not([not_insert])");
 			if (((string)content["title"]).Length > 50)
 			{
 				Alert("事务标题不能超过50个字！");
@@ -921,22 +921,22 @@ namespace LorreZo.Control
 			int object_id = Q("#object_id").IntegerValue;
 			string object_no = string.Empty;
 			// Types other than the four listed return an empty number.
-			if (object_type == CustomerType.PROVIDER)
+			if (object_type == ObjectTypeConst.PROVIDER)
 			{
 				Row row = DB.Row("setting.PurchaseProvider.get", object_id);
 				object_no = row["provider_no"].ToString();
 			}
-			else if (object_type == CustomerType.CUSTOMER)
+			else if (object_type == ObjectTypeConst.CUSTOMER)
 			{
 				Row row = DB.Row("crm.Customer.get", object_id);
 				object_no = row["customer_no"].ToString();
 			}
-			else if (object_type == CustomerType.LOGISTICS)
+			else if (object_type == ObjectTypeConst.LOGISTICS)
 			{
 				Row row = DB.Row("setting.Logistics.get", object_id);
 				object_no = row["logistics_no"].ToString();
 			}
-			else if (object_type == CustomerType.EMPLOYEE)
+			else if (object_type == ObjectTypeConst.EMPLOYEE)
 			{
 				Row row = DB.Row("setting.Employee.getDetail", object_id);
 				object_no = row["employee_no"].ToString();

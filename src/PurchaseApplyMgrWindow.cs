@@ -173,7 +173,7 @@ namespace LorreZo.Control
             tp.orderNO = ele.Field("purchase_apply_no").StringValue;
             tp.warehouseID = ele.GetData("warehouse_id", 0);
             tp.objectType = 5;
-            if (DoModal(className: "NewServiceCaseWindow", initParams: tp) != IDOK)
+            if (DoModal<NewServiceCaseWindow, TaskParams>(null, tp) != IDOK)
             {
                 return;
             }

@@ -785,7 +785,7 @@ namespace LorreZo.Control
                 objectName = string.Empty,
                 specIds = specIds
             };
-            this.DoModal(className: "HeldResponsibleNewWindow", initParams: param);
+            this.DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, param);
         }
 
         [Command("#mnu_spec_split,#mnu_spec_split_cancel")]
@@ -2001,7 +2001,7 @@ namespace LorreZo.Control
             param.objectName = tr.Field("provider_name").StringValue;
             param.objectType = 2;
 
-            if (DoModal(className: "NewServiceCaseWindow", initParams: param) != 1) return;
+            if (DoModal<NewServiceCaseWindow, TaskParams>(null, param) != 1) return;
         }
 
         [Command("#mnu_show_servicecase")]
@@ -2025,7 +2025,7 @@ namespace LorreZo.Control
             param.orderID = d["order_id"].ToInteger();
             param.orderType = 10;
             param.isNewServiceCase = false;
-            this.DoModal(className: "NewServiceCaseWindow", initParams: param);
+            this.DoModal<NewServiceCaseWindow, TaskParams>(null, param);
         }
 
         [Click("#btn_add_logistics")]

@@ -724,7 +724,7 @@ namespace LorreZo.Control
             args.objectId = tr.GetData<int>("provider_id", 0);
             args.objectName = tr.Field("provider_name").StringValue;
             args.objectType = (int)CTTargetType.Provider;
-            DoModal(className: "NewServiceCaseWindow", initParams: args);
+            DoModal<NewServiceCaseWindow, TaskParams>(null, args);
         }
 
         /// <summary>
@@ -754,7 +754,7 @@ namespace LorreZo.Control
             args.orderID = r["order_id"].ToInteger();
             args.orderType = (int)CommonNoteType.PURCHASE_RETURN;
             args.isNewServiceCase = false;
-            DoModal(className: "NewServiceCaseWindow", initParams: args);
+            DoModal<NewServiceCaseWindow, TaskParams>(null, args);
         }
 
         /// <summary>

@@ -172,7 +172,7 @@ namespace LorreZo.Control
 			pars.WarehouseId = tr.GetData("return_warehouse_id", 0);
 			pars.shopId = tr.GetData("shop_id", 0);
 			pars.shopName = tr.GetData("shop_name", string.Empty);
-			this.DoModal(className: "HeldResponsibleNewWindow", initParams: pars);
+			this.DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, pars);
 		}
 
 		/// <summary>
@@ -273,7 +273,7 @@ namespace LorreZo.Control
 					pars.objectId = sel_task_tr.GetData("object_id", 0);
 					pars.objectName = sel_task_tr.Field("object_name").StringValue;
 					pars.objectType = sel_task_tr.GetData("object_type", 0);
-					this.DoModal(className: "NewServiceCaseWindow", initParams: pars);
+					this.DoModal<NewServiceCaseWindow, TaskParams>(null, pars);
 					break;
 				default:
 					break;
@@ -2389,7 +2389,7 @@ namespace LorreZo.Control
 			pars.objectId = refund_sel_tr.GetData("customer_id", 0);
 			pars.objectName = (string)DB.Call("aftersales.refund.Refund.getUnFuzzyInfo", refund_sel_tr.RecId(), "buyer_nick", 0, 0, string.Empty);
 			pars.objectType = (int)TASK_OBJECT_TYPE.CUSTOMER;
-			if (this.DoModal(className: "NewServiceCaseWindow", initParams: pars) != 1)
+			if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, pars) != 1)
 			{
 				return;
 			}

@@ -268,7 +268,7 @@ namespace LorreZo.Control
             p.objectId = stockinOrderRow.GetData<int>("logistics_id");
             p.objectName = Session.Transform("logistics_name", stockinOrderRow.GetData<int>("logistics_id"));
             p.objectType = 6;
-            DoModal(className: "NewServiceCaseWindow", initParams: p);
+            DoModal<NewServiceCaseWindow, TaskParams>(null, p);
         }
 
         [Click("#btn_export")]

@@ -243,7 +243,7 @@ namespace LorreZo.Control
             newTask.recId = taskTr.RecId();
             newTask.imageUrls = taskTr.GetData("image_urls", String.Empty);
 
-            if (this.DoModal(className: "NewServiceCaseWindow", initParams: newTask) != 1) {
+            if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, newTask) != 1) {
                 return;
             }
             Q("#task_list").DbRefresh();
@@ -272,7 +272,7 @@ namespace LorreZo.Control
             // A case created in sales mode starts with object type 3; otherwise it starts with 0.
             newTask.objectType = this.orderType == 1 ? 3 : 0;
 
-            if (this.DoModal(className: "NewServiceCaseWindow", initParams: newTask) != 1) {
+            if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, newTask) != 1) {
                 return;
             }
             Q("#task_list").DbRefresh();
@@ -481,7 +481,7 @@ namespace LorreZo.Control
                         objectType = taskModify.GetData("object_type", 0),
                         warehouseID = taskModify.GetData("warehouse_id", 0)
                     };
-                    if(this.DoModal(className: "NewServiceCaseWindow", initParams: modifyArg) != 1)
+                    if(this.DoModal<NewServiceCaseWindow, TaskParams>(null, modifyArg) != 1)
                     {
                         return;
                     }
@@ -573,7 +573,7 @@ namespace LorreZo.Control
             arg.objectType = task.GetData("object_type", 0);
             arg.objectName = task.Field("object_name").StringValue;
             arg.WarehouseId = task.GetData("warehouse_id", 0);
-            this.DoModal(className: "HeldResponsibleNewWindow", initParams: arg);
+            this.DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, arg);
         }
 
         [Command("#mnu_held_responsible_model > li")]
@@ -595,7 +595,7 @@ namespace LorreZo.Control
             // This overload also passes the chosen template id from the menu item's value.
             arg.modelID = e.Attr("value").ToInteger();
             arg.WarehouseId = task.GetData("warehouse_id", 0);
-            this.DoModal(className: "HeldResponsibleNewWindow", initParams: arg);
+            this.DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, arg);
         }
 
         #endregion

@@ -364,7 +364,7 @@ namespace LorreZo.Control
             // name is left empty.
             args.objectName = args.objectId == 0 ? string.Empty : orders.Field("logistics_name").StringValue;
             args.objectType = ObjectTypeConst.LOGISTICS;
-            DoModal(className: "NewServiceCaseWindow", initParams: args);
+            DoModal<NewServiceCaseWindow, TaskParams>(null, args);
         }
 
         /*===================================================================================================

@@ -231,7 +231,7 @@ namespace LorreZo.Control
 
             dto.objectType = 3;//工单对象：买家Customer
 
-            if (DoModal(className: "NewServiceCaseWindow", initParams: dto) != IDOK) return;
+            if (DoModal<NewServiceCaseWindow, TaskParams>(null, dto) != IDOK) return;
         }
         /// <summary>
         /// 绑定选项卡

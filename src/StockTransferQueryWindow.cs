@@ -776,7 +776,7 @@ namespace LorreZo.Control
 			p.objectId = i.GetData("logistics_id", 0);
 			p.objectName = i.Field("logistics_name").StringValue;
 			p.objectType = 4;
-			if (this.DoModal(className: "NewServiceCaseWindow", initParams: p) != 1) {
+			if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, p) != 1) {
 				return;
 			}
 		}

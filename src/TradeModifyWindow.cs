@@ -1439,7 +1439,7 @@ namespace LorreZo.Control
                 + orderlist.Field("num").Value  + "价格:"
                 + orderlist.Field("share_price").Value + " 总价："
                 + orderlist.Field("share_amount").Value;
-            if (this.DoModal(className: "NewServiceCaseWindow", initParams: p) != IDOK)
+            if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, p) != IDOK)
             {
                 return;
             }

@@ -411,7 +411,7 @@ namespace LorreZo.Control
             param.objectName = item.Field("logistics_name").StringValue;
             // objectType 4 goes with the logistics id and name taken from the row.
             param.objectType = 4;
-            this.DoModal(className: "NewServiceCaseWindow", initParams: param);
+            this.DoModal<NewServiceCaseWindow, TaskParams>(null, param);
         }
     }
 

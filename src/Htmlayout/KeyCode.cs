@@ -10,5 +10,6 @@ namespace Htmlayout
         VK_D = 0x44,
         VK_K = 0x4B,
         VK_S = 0x53,
+        VK_V = 0x56,
     }
 }

@@ -366,7 +366,7 @@ namespace LorreZo
             p.objectId = tr.GetData("logistics_id", 0);
             p.objectName = tr.Field("logistics_name").StringValue;
             p.objectType = (int)TASK_OBJECT_TYPE.WARE_LOGISTICS;
-            DoModal(className: "NewServiceCaseWindow", initParams: p);
+            DoModal<NewServiceCaseWindow, TaskParams>(null, p);
         }
         
         [Command("#mnu_stockout_file")]

@@ -1,0 +1,39 @@
+using Xunit;
+
+// OA new dialogs opened from other screens: the new service case (oa/servicecase_new, from the service case
+// handling) and the new held-responsible order (oa/held_responsible/held_responsible_new, from its manager).
+public class SvcTests
+{
+    const string Data = "{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`batch_search_use_page_param`:`0`}'},"
+        + "'setting.Employee.query': [{'rec_id': 2, 'fullname': '小王', 'shortname': '小王'}],"
+        + "'setting.Employee.checkEmployeeIsDisabled': {'json_value': 'false'}, 'oa.Task.create': [], 'oa.HeldResponsible.insert': [],"
+        + "'setting.SysNoCfg.getSysNO': {'json_value': '`HR9`'}}}";
+
+    [Fact]
+    public void ServiceCaseNeedsAnOwnerAndIsCreatedFromTheHandling()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data),
+            "open ServiceCaseHandleWindow", "click #btn_new", "set #edt_title 客户投诉", "set [field=body] 物流太慢", "click #btn_save",
+            "click #btn_responsible_id", "check #employee_table_detail>tr[rec_id=2]", "click #btn_ok", "click #btn_save", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN NewServiceCaseWindow modal", output);
+        Assert.Contains("ALERT 请选择责任人！\n> click #btn_responsible_id", output);
+        Assert.Contains("CALL oa.Task.create [\"{\\\"order_type\\\":0,", output);
+        Assert.Contains("\\\"responsible_id\\\":2,", output);
+        Assert.Contains("\\\"title\\\":\\\"\\\\u5ba2\\\\u6237\\\\u6295\\\\u8bc9\\\",\\\"body\\\":\\\"\\\\u7269\\\\u6d41\\\\u592a\\\\u6162\\\"", output);
+        Assert.Contains("\"[\\\"2\\\"]\",null,\"{\\\"dd_chat_ids\\\":\\\"\\\",\\\"dd_mem_ids\\\":\\\"\\\",\\\"wx_chat_ids\\\":\\\"\\\",\\\"wx_mem_ids\\\":\\\"\\\"}\"]\nALERT 保存成功！\nCLOSE NewServiceCaseWindow 1", output);
+    }
+
+    [Fact]
+    public void HeldResponsibleOrderIsNumberedAndInsertedFromTheManager()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data),
+            "open HeldResponsibleMgrWindow", "click #btn_new", "set [field=loss_amount] 12", "set [field=info] 发错货", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN HeldResponsibleNewWindow modal", output);
+        Assert.Contains("CALL setting.SysNoCfg.getSysNO [\"held_responsible\"]", output);
+        Assert.Contains("CALL oa.HeldResponsible.insert [\"{\\\"responsible_no\\\":\\\"HR9\\\"", output);
+        Assert.Contains("\\\"loss_amount\\\":\\\"12\\\"", output);
+        Assert.Contains("CLOSE HeldResponsibleNewWindow 1", output);
+    }
+}
