@@ -975,7 +975,7 @@ namespace LorreZo.Control
                 return;
             }
             Object specNo = element.Field("spec_no").StringValue;
-            this.DoModal(className: "StockSalesDetailWindow", initParams: specNo);
+            this.DoModal<StockSalesDetailWindow, Object>(null, specNo);
         }
 
         /// <summary>
