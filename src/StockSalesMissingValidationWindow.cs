@@ -25,7 +25,7 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            Maximize();
+            this.Maximize();
             this.OnClickRefreshList();
             printContext = BatchPrintUtils.BatchPrintContext.getRef("identical_goods_print");
         }
@@ -190,5 +190,13 @@ namespace LorreZo.Control
 
             }, 1, false);
         }
+    }
+
+    /// <summary>
+    /// 出库单的查找来源: 漏单数据按物流单号删除时送出
+    /// </summary>
+    enum StockOutOriginEnum
+    {
+        LogisticsNO = 1
     }
 }

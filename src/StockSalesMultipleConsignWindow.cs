@@ -380,7 +380,7 @@ namespace LorreZo.Control
             }
             catch (DbException e)
             {
-                string code = e.SubCode;
+                string subCode = e.SubCode;
                 string msg = e.Message;
                 Element table1 = item.Tr;
                 table1.Field("message").SetText(msg);
@@ -388,7 +388,7 @@ namespace LorreZo.Control
                     tts.Speak($"操作员:{item.OperatorName},扫码枪:{item.ScanerName},{msg},请检查");
                 // A database error whose sub-code contains "unblock" is shown and spoken but does
                 // not lock the scanner.
-                if ((string.IsNullOrEmpty(code) || code.IndexOf("unblock") < 0))
+                if ((string.IsNullOrEmpty(subCode) || subCode.IndexOf("unblock") < 0))
                 {
                     item.ErrorOrderNo = barcode;
                     table1.SetAttr("error", string.Empty);
