@@ -300,7 +300,7 @@ namespace LorreZo.Control
 			{
 				DecryptSettingParam decryptSettingParam = new DecryptSettingParam();
 				decryptSettingParam.ReportType = reportType;
-				if (DoModal<DecryptSettingWindow, DecryptSettingParam>(arg: decryptSettingParam) != EndResult.EDLG_OK)
+				if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryptSettingParam) != IDOK)
 				{
 					return;
 				}

@@ -1,7 +1,7 @@
 using Xunit;
 
 // Sales stock-out (ss-g): the missed-scan statistics (漏单数据统计) and multi-operator packing and consigning
-// (多人打包发货).
+// (多人打包发货) and changing the logistics after consigning (发货后物流变更).
 public class SsGTests
 {
     [Fact]
@@ -29,5 +29,21 @@ public class SsGTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.Employee.getByRole [\"packager;consigner\"]", output);
         Assert.Contains("ALERT 请设置出错解除码\nALERT 请设置多人打包发货条码指令\n", output);
+    }
+
+    [Fact]
+    public void ChangeLogisticsRefusesTooManyNumbersAndSendsTheEditedReceiver()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Logistics.salesAll': [{'logistics_id': 2, 'logistics_name': 'SF', 'ebill_api': 0}], "
+            + "'setting.Logistics.checkIsSupportParentWaybill': {'json_value': 'false'}}}"),
+            "open StockSalesChangeLogisticsWindow {\"stockoutID\": 4, \"logisticsID\": 2, \"isChangeLogistics\": true, \"tradeInfo\": "
+            + "{\"trade_id\": 8, \"receiver_name\": \"Ann\", \"receiver_mobile\": \"13800000000\", \"receiver_address\": \"Road 1\"}}",
+            "set #count 11", "click #btn_ok", "set #count 1", "click #is_modify_info", "set #receiver_name Bob", "set #logistics_no L9", "click #btn_ok", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 一次生成不得超过10单", output);
+        Assert.Equal(1, HostRunner.Count(output, "exchangeLogisticsOrder"));
+        Assert.Contains("CALL wms.stockout.Sales.exchangeLogisticsOrder [4,2,1,\"{\\\"receiver_name\\\":\\\"Bob\\\",\\\"receiver_mobile\\\":\\\"13800000000\\\"", output);
+        Assert.Contains("\"0\",\"L9\",1,0,", output);
+        Assert.Contains("CLOSE StockSalesChangeLogisticsWindow", output);
     }
 }
