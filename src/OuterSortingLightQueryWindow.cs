@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Htmlayout;
 using CommonUtil;
+using LorreZo.Model;
 
 namespace LorreZo.Control
 {
@@ -44,7 +45,7 @@ namespace LorreZo.Control
             var remark = new TextInput { Title = "备注", Value = lightEl.Field("remark").StringValue };
             // The dialog edits remark.Value in place, so the new text is read from it after
             // DIALOG_OK.
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark }) != DIALOG_OK) return;
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark }) != IDOK) return;
 
             DB.Call("wms.stockout.SortingLight.update", lightEl.RecId(), remark.Value);
             Q("#light_list").DbRefresh();
@@ -86,7 +87,7 @@ namespace LorreZo.Control
             var ledIndexs = (string)config["leds"];
             // leds is a comma-separated list of grid indexes; empty or null means no LEDs are
             // assigned. More than 500 entries would make Array.Copy throw.
-            var ledIndexArray0 = string.IsNullOrEmpty(ledIndexs) ? new int[0] : Array.ConvertAll(ledIndexs.Split(','), CommonUtil.ExtensionMethods.ToInteger);
+            var ledIndexArray0 = string.IsNullOrEmpty(ledIndexs) ? new int[0] : Array.ConvertAll<string, int>(ledIndexs.Split(','), s => CommonUtil.ExtensionMethods.ToInteger(s));
             ledCount = ledIndexArray0.Count();
             Array.Copy(ledIndexArray0, this.ledIndexArray, ledCount);
 

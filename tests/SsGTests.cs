@@ -1,7 +1,7 @@
 using Xunit;
 
 // Sales stock-out (ss-g): the missed-scan statistics (漏单数据统计) and multi-operator packing and consigning
-// (多人打包发货) and changing the logistics after consigning (发货后物流变更).
+// (多人打包发货), the sorting lights (分拣灯管理, 分拣灯配置) and changing the logistics after consigning (发货后物流变更).
 public class SsGTests
 {
     [Fact]
@@ -45,5 +45,18 @@ public class SsGTests
         Assert.Contains("CALL wms.stockout.Sales.exchangeLogisticsOrder [4,2,1,\"{\\\"receiver_name\\\":\\\"Bob\\\",\\\"receiver_mobile\\\":\\\"13800000000\\\"", output);
         Assert.Contains("\"0\",\"L9\",1,0,", output);
         Assert.Contains("CLOSE StockSalesChangeLogisticsWindow", output);
+    }
+
+    [Fact]
+    public void SortingLightsNeedAChosenLightAndSaveTheLoadedLedLayout()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.stockout.SortingLight.all': [{'rec_id': 3, 'light_no': 'A1'}], "
+            + "'wms.stockout.SortingLight.getConfig': {'json_value': '{`leds`: `5,7`, `sdir`: false, `width`: 10}'}}}"),
+            "open SortingLightQueryWindow", "click #btn_admin", "check #light_list > tr[data-rec_id=3]", "click #btn_led_index", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_admin\nALERT 请选择分拣灯\n", output);
+        Assert.Contains("CALL wms.stockout.SortingLight.getConfig [3]\nCALL wms.stockout.SortingLight.offa [\"A1\"]\n"
+            + "CALL wms.stockout.SortingLight.mturn [\"A1\",\"5 #ffffff A:7 #ffffff A:\",1]", output);
+        Assert.Contains("CALL wms.stockout.SortingLight.setConfig [3,\"{\\\"leds\\\":\\\"5,7\\\",\\\"sdir\\\":false,\\\"width\\\":10}\"]", output);
     }
 }
