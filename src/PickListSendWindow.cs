@@ -108,22 +108,22 @@ namespace LorreZo.Control
                 // view has finished loading.
                 Window.SetTimeout(delegate
                 {
-                    Q("#edt_packagerno").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                    Q("#edt_packagerno").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 }, 10, false);
             }
             operateTable = LDB.Cfg.Get("pick_list_notable", false);
             autoSend = LDB.Cfg.Get("pick_list_auto_send", false);
             autoReadEscale = LDB.Cfg.Get("pick_list_auto_read_escale", true);
             // With auto-read on, the weight field is read-only and only the scale fills it in.
-            Field("weight").ChangeState(autoReadEscale, ElementState.STATE_READONLY);
+            this.Field("weight").ChangeState(autoReadEscale, ElementState.STATE_READONLY);
             isPackageBarcode = DB.Cfg.Get("stockout_weight_package_barcode", false);
             if (isPackageBarcode)
             {
-                Q("#edt_barcode").SetState(ElementState.None, ElementState.STATE_DISABLED, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
             }
             // The scale is only hooked up when auto-read is on; a failed connection is reported
             // but does not stop the window.
-            if (autoReadEscale && !ElectronicScale.Advise(Hwnd(), WeightChanged))
+            if (autoReadEscale && !ElectronicScale.Advise(Hwnd(), (Action<decimal>)WeightChanged))
             {
                 ShowMsg("电子称链接失败", false);
             }
@@ -153,7 +153,7 @@ namespace LorreZo.Control
             else
             {
                 ShowMsg("工号:" + packagerNo + " 不为打包员或者不存在", false);
-                Q("#edt_packagerno").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                Q("#edt_packagerno").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 Q("#packager_list").SetValue(0, true);
                 return;
             }
@@ -169,11 +169,11 @@ namespace LorreZo.Control
                 // Null, not an empty string, is sent to the consign call when there is no
                 // workbench.
                 operateTableName = null;
-                Q("#edt_operate_table").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                Q("#edt_operate_table").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 ShowMsg("操作台号为空，请重新扫描/输入", false);
                 return;
             }
-            Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+            Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
             ShowMsg(string.Empty, true);
         }
         [Click("[lp_key]")]
@@ -308,7 +308,7 @@ namespace LorreZo.Control
             }
             Row row = DB.Row("wms.stockout.Sales.getPickListIfoByPickNo", scanNoValue, controlListSel, isIdenticalGoods);
 
-            picklistInfo.Bind(row, null, null, null);
+            picklistInfo.Bind(row, (string)null, null, (string[])null);
 
             int picklistId = row["rec_id"].ToInteger();
             // A record id of 0 or less means nothing was found; the info panel has already been
@@ -337,7 +337,7 @@ namespace LorreZo.Control
             // auto-send confirms straight away.
             if (isPackageBarcode)
             {
-                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
             }
             else if (autoSend)
             {
@@ -434,13 +434,13 @@ namespace LorreZo.Control
             {
                 case "pick_list_auto_read_escale":
                     autoReadEscale = e.BoolValue;
-                    Field("weight").ChangeState(autoReadEscale, ElementState.STATE_READONLY);
+                    this.Field("weight").ChangeState(autoReadEscale, ElementState.STATE_READONLY);
                     break;
                 case "pick_list_nopackager":
                     registerPackager = e.BoolValue;
                     if (registerPackager)
                     {
-                        Q("#edt_packagerno").SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                        Q("#edt_packagerno").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                     }
                     break;
                 case "pick_list_notable":
@@ -465,7 +465,7 @@ namespace LorreZo.Control
         {
             if (DoModal<EScaleSettingWindow, bool>() == 1)
             {
-                if (!ElectronicScale.Advise(Hwnd(), WeightChanged))
+                if (!ElectronicScale.Advise(Hwnd(), (Action<decimal>)WeightChanged))
                 {
                     ShowMsg("电子称链接失败", false);
                 }
@@ -524,7 +524,7 @@ namespace LorreZo.Control
             {
                 string weightStr = weight.ToString();
                 // The weight is spoken with its trailing zeros trimmed.
-                weightStr = weightStr.TrimZero();
+                weightStr = Utils.TrimZero(weightStr);
                 if (audio != null)
                 {
                     audio.Play(weightStr);
@@ -599,7 +599,7 @@ namespace LorreZo.Control
                 if (barcode == string.Empty)
                 {
                     Alert("请扫描包装条码");
-                    Q("#edt_barcode").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                    Q("#edt_barcode").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                     return;
                 }
                 // The barcode gives the package; a target id of 0 leaves the package selection on
@@ -608,7 +608,7 @@ namespace LorreZo.Control
                 if (brief == null)
                 {
                     Alert("无效包装!");
-                    Q("#edt_barcode").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.None, true);
+                    Q("#edt_barcode").SetValue(string.Empty, true).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                     return;
                 }
                 packageId = brief.TargetId;

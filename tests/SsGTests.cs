@@ -1,7 +1,7 @@
 using Xunit;
 
 // Sales stock-out (ss-g): the missed-scan statistics (漏单数据统计) and multi-operator packing and consigning
-// (多人打包发货), the sorting lights (分拣灯管理, 分拣灯配置) and changing the logistics after consigning (发货后物流变更).
+// (多人打包发货), the sorting lights (分拣灯管理, 分拣灯配置), pick wave consigning (分拣波次发货) and changing the logistics after consigning (发货后物流变更).
 public class SsGTests
 {
     [Fact]
@@ -58,5 +58,17 @@ public class SsGTests
         Assert.Contains("CALL wms.stockout.SortingLight.getConfig [3]\nCALL wms.stockout.SortingLight.offa [\"A1\"]\n"
             + "CALL wms.stockout.SortingLight.mturn [\"A1\",\"5 #ffffff A:7 #ffffff A:\",1]", output);
         Assert.Contains("CALL wms.stockout.SortingLight.setConfig [3,\"{\\\"leds\\\":\\\"5,7\\\",\\\"sdir\\\":false,\\\"width\\\":10}\"]", output);
+    }
+
+    [Fact]
+    public void PickWaveConsignNeedsAScanAndSendsTheWavesStockoutsWithTheWeight()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.stockout.Sales.getPickListIfoByPickNo': {'rec_id': 9, 'status': 40, 'pick_no': 'PK1'}, "
+            + "'wms.stockout.Sales.fetchStockoutNoByPickId': [{'rec_id': 21, 'stockout_no': 'S21'}, {'rec_id': 22, 'stockout_no': 'S22'}]}}"),
+            "open PickListSendWindow", "click #scan_no", "set #edt_scan_no PK1", "click #scan_no", "set [field=weight] 1.5", "click #btn_confirm", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #scan_no\nALERT 请扫描分拣波次！\n", output);
+        Assert.Contains("CALL wms.stockout.Sales.getPickListIfoByPickNo [\"PK1\",0,0]\nCALL wms.stockout.Sales.fetchStockoutNoByPickId [9]", output);
+        Assert.Contains("CALL wms.stockout.Sales.pickListConsign [\"[21,22]\",\"1.5\",-1,0,null,0]", output);
     }
 }
