@@ -269,6 +269,11 @@ namespace LorreZo.Control
         }
 
         /// <summary>
+        /// The caption of message boxes shown over the desktop.
+        /// </summary>
+        protected const string DESKTOP = CommonUtils.DefaultCaption;
+
+        /// <summary>
         /// The window is found by the class name of W; the w instance is used only to infer W.
         /// </summary>
         public int DoModal<W, A>(W w = default(W), A initParams = default(A), string title = null) where W : BaseWindow<A>
