@@ -204,7 +204,7 @@ namespace LorreZo.Control
             RejectedCheckParams rp = new RejectedCheckParams();
             rp.Type = OPER_REASON_TYPE.SALES_REVERT;
             rp.AllowZero = true;
-            if (DoModal<RejectedCheckWindow>(rp) != 1)
+            if (DoModal<RejectedCheckWindow, RejectedCheckParams>(null, rp) != 1)
                 return;
 
             MakeStockoutOrderRevert(selectedRowsId, rp.ReasonID, null, rp.RevertToType, rp.IsReleaseReserve);
@@ -239,7 +239,7 @@ namespace LorreZo.Control
                 Head = new CommonUtil.TupleList() { { "order_no", "出库单" }, { "error", "错误原因" } },
                 Rows = errorList,
                 Buttons = buttons,
-                Click = (self, btn) =>
+                Click = new Action<Window, string>((self, btn) =>
                 {
                     //选择使用强制驳回
                     List<int> ids = self.Q("#error_list").SelectedRowsId(true);
@@ -254,7 +254,7 @@ namespace LorreZo.Control
                     if(doRevert){
                         MakeStockoutOrderRevert(ids, reasonId, pwd, revertToType, isReleaseReserve);
                     }
-                }
+                })
             });
         }
 
@@ -274,7 +274,7 @@ namespace LorreZo.Control
             }
 
             TextInput passwordInput = new TextInput(){ Title = "请输入强制驳回密码:", Password=true};
-            if (this.DoModal<TextInputWindow>(new InputField[] { passwordInput }) == 1)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { passwordInput }) == 1)
             {
                 this.doRevert = true;
                 return passwordInput.Value;

@@ -132,7 +132,7 @@ namespace LorreZo.Control
             // returns 1 either way.
             if ((bool)Q("#offline_alert").Value)
             {
-                Cfg.SetNoSaveLog("logistics_sync_offline_alert_xiaoshou", "no_alert");
+                DB.Cfg.SetNoSaveLog("logistics_sync_offline_alert_xiaoshou", "no_alert");
             }
 
             EndDialog(1);

@@ -145,7 +145,7 @@ namespace LorreZo.Control
 							}
 						}
 					}
-				}
+				}, 10
 			);
 		}
 
