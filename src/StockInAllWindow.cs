@@ -141,7 +141,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal(className: "StockInTransferWindow", initParams: transferParam) == 1)
+                    if (DoModal<StockInTransferWindow, StockinOrderParams>(null, transferParam, null) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -189,7 +189,7 @@ namespace LorreZo.Control
                         StockinOrderId = stockinId,
                         IsReadonly = isReadOnly
                     };
-                    if (DoModal(className: "StockInPurchaseWindow", initParams: pruchaseParam) == 1)
+                    if (DoModal<StockInPurchaseWindow, StockinOrderParams>(null, pruchaseParam, null) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -200,7 +200,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal(className: "SaleReturnStockInWindow", initParams: saleRetParam) == 1)
+                    if (DoModal<SaleReturnStockInWindow, StockinOrderParams>(null, saleRetParam, null) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -211,7 +211,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal(className: "StockInJitRefundWindow", initParams: jitRefundParam) == 1)
+                    if (DoModal<StockInJitRefundWindow, StockinOrderParams>(null, jitRefundParam, null) == 1)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();

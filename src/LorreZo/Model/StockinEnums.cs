@@ -11,6 +11,18 @@ namespace LorreZo.Model
         public const int INSPECTED = 37;
         public const int INSPECTING = 40;
         public const int CHECKED = StockinOrderStatus.STATUS_COMPLETE;
+        // The stock-out editors' states: a stock-out order to output (48) and output (50); purchase returns
+        // checked (40) and not or partly stocked out (0, 1); transfers at 40, 46 and 50, as the outer stock-out picks them.
+        public const int STOCKOUT_TO_OUTPUT = StockoutOrderStatus.STATUS_WAIT_CONFIRM;
+        public const int STOCKOUT_OUTPUTED = StockoutOrderStatus.STATUS_WAIT_CHECK;
+        public const int PURCHASE_RETURN_GOOD = PurchaseReturnOrderStatus.STATUS_CHECKED;
+        public const int PURCHASE_RETURN_STOCKOUT_NO = PurchaseReturnOrderStockoutStatus.STOCKIN_STATUS_NONE;
+        public const int PURCHASE_RETURN_STOCKOUT_PART = PurchaseReturnOrderStockoutStatus.STOCKIN_STATUS_PART;
+        public const int STOCK_TRANSFER_INITED = 40;
+        public const int STOCK_TRANSFER_TO_INPUT = 46;
+        public const int STOCK_TRANSFER_INPUTED = 50;
+        /// <summary>A move order still open for editing (the one state the move list lets be checked).</summary>
+        public const int ACTIVE = 10;
     }
 
     /// <summary>
