@@ -442,7 +442,7 @@ namespace LorreZo.Control {
             // screen's own config flag are on.
             if (PrintSetting.UseNorvitoPrintHelpPrint.GetValue(false) && norvitoPrintPickList) {
                 //使用回测快递云打印
-                BatchPrintUtils.NorviToPickListPrint(pickOrderDataList, template, pickOrderIdList[0], printerName);
+                BatchPrintUtils.NorviToPickListPrint(pickOrderDataList, template, pickOrderIdList[0], printerName, 0);
             } else {
                 template.StartJob("分拣波次-" + Session.Now.ToString("yyyy-MM-dd HH:mm:ss"), delegate () {
                     foreach (PrintData data in pickOrderDataList) {

@@ -6,6 +6,7 @@ namespace Htmlayout
         VK_RETURN = 0x0D,
         VK_ESCAPE = 0x1B,
         VK_DELETE = 0x2E,
+        VK_A = 0x41,
         VK_C = 0x43,
         VK_D = 0x44,
         VK_K = 0x4B,
