@@ -282,6 +282,14 @@ namespace Host
             F("InternetSetOption", a => { Console.WriteLine("HOST wininet.InternetSetOption " + I(a[1])); return 1; });
             // One screen of 1920x1080 whose work area leaves 40 pixels for the taskbar; a window keeps the place SetWindowPos gives it.
             F("SetForegroundWindow", a => 1);
+            // The foreground window is the host's current one; every window runs on the host's one thread of its own process.
+            F("GetForegroundWindow", a => { var w = Windows.Current; return w == null ? 0 : w.Id; });
+            F("GetWindowThreadProcessId", a => {
+                if (Windows.ById(I(a[0])) == null) return 0;
+                if (a[1] != IntPtr.Zero) Ints(a[1], 0, System.Diagnostics.Process.GetCurrentProcess().Id);
+                return System.Threading.Thread.CurrentThread.ManagedThreadId;
+            });
+            F("AttachThreadInput", a => 1);
             F("MonitorFromWindow", a => 1);
             F("GetMonitorInfo", a => {
                 Ints(a[1], 4, 0, 0, 1920, 1080, 0, 0, 1920, 1040, 1);
