@@ -151,7 +151,7 @@ namespace LorreZo.Control
         {
             SetClipboardViewer(null);
             if (errorWin != null)
-                errorWin.EndDialog(ERPResult.OK);
+                errorWin.EndDialog(IDOK);
             if (!openWithFrame)
             {
                 showMainWindow();
@@ -392,7 +392,7 @@ namespace LorreZo.Control
             }
 
             var reasonParams = new ReasonSelectParams{Type = OPER_REASON_TYPE.SALES_REVERT, Title = "驳回原因"};
-            if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, reasonParams) != ERPResult.OK)
+            if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, reasonParams) != IDOK)
             {
                 return;
             }
@@ -435,7 +435,7 @@ namespace LorreZo.Control
                 return;
             }
             var reasonParams = new ReasonSelectParams { Type = OPER_REASON_TYPE.SALES_REVERT, Title = "拦截出库单" };
-            if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, reasonParams) != ERPResult.OK)
+            if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, reasonParams) != IDOK)
             {
                 return;
             }
@@ -476,7 +476,7 @@ namespace LorreZo.Control
             if (e.Attr("id").Equals("btn_force_check"))
             {
                 TextInput pwdInput = new TextInput { Title = "请输入强制审核的密码:", Password = true };
-                if (DoModal<TextInputWindow, InputField[]>(null, new[] {pwdInput}) != ERPResult.OK)
+                if (DoModal<TextInputWindow, InputField[]>(null, new[] {pwdInput}) != IDOK)
                 {
                     return;
                 }
@@ -601,7 +601,7 @@ namespace LorreZo.Control
                     }
 
                     var reasonParams = new ReasonSelectParams { Title = "取消原因", Type = OPER_REASON_TYPE.OA_TASK_CANCEL };
-                    if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, reasonParams) != ERPResult.OK)
+                    if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, reasonParams) != IDOK)
                     {
                         return;
                     }
@@ -725,7 +725,7 @@ namespace LorreZo.Control
             {
                 RefundId = refundId
             };
-            if (DoModal<RefundWindow, RefundParams>(null, qps) == ERPResult.OK)
+            if (DoModal<RefundWindow, RefundParams>(null, qps) == IDOK)
             {
                 refundList.DbRefresh();
             }
@@ -898,7 +898,7 @@ namespace LorreZo.Control
                 }
             }
             // An empty list is saved as an empty string, which OnLoad reads as no history.
-            String historyListStr = mHistoryList.Count > 0 ? mHistoryList.Stringify() : string.Empty;
+            String historyListStr = mHistoryList.Count > 0 ? CommonUtil.JSON.Stringify(mHistoryList) : string.Empty;
             LDB.Cfg.Set("assist_history", historyListStr);
             e.SelectParent("tr", 0).Destroy();
         }
@@ -982,7 +982,7 @@ namespace LorreZo.Control
                 mHistoryList = addHistoryByDeleteFirst(mHistoryList, assistHistory);
                 try
                 {
-                    String historyListStr = mHistoryList.Count > 0 ? mHistoryList.Stringify() : string.Empty;
+                    String historyListStr = mHistoryList.Count > 0 ? CommonUtil.JSON.Stringify(mHistoryList) : string.Empty;
                     LDB.Cfg.Set("assist_history", historyListStr);
                     refreshHistoryList(mHistoryList);
                 }
@@ -1571,7 +1571,7 @@ namespace LorreZo.Control
             this.BatchForce<Dictionary<string, object>>(delegate(String forcePwd)
             {
                 var qps = new TradeRemarkParams { Status = tradeStatusToHandle, TradeIds = tradeIds, BatchForcePwd = forcePwd, isSuperAdd = true };
-                if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, qps) == ERPResult.OK)
+                if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, qps) == IDOK)
                 {
                     if (qps.Errorlist != null && qps.Errorlist.Count > 0)
                     {
@@ -1606,7 +1606,7 @@ namespace LorreZo.Control
             this.BatchForce<Dictionary<string, object>>(delegate(String forcePwd)
             {
                 var qps = new TradeRemarkParams { Status = tradeStatusToHandle, TradeIds = tradeIds, BatchForcePwd = forcePwd, isSuperAdd = true };
-                if (DoModal<TradeCsRemarkWindow, TradeRemarkParams>(null, qps) == ERPResult.OK)
+                if (DoModal<TradeCsRemarkWindow, TradeRemarkParams>(null, qps) == IDOK)
                 {
                     if (qps.Errorlist != null && qps.Errorlist.Count > 0)
                     {
@@ -1646,7 +1646,7 @@ namespace LorreZo.Control
                 (LogisticsTrackfastWindow)Window.FromName("LogisticsTrackfastWindow");
                 if (logisticsTrackActWin != null)
                 {
-                    logisticsTrackActWin.EndDialog(ERPResult.OK);
+                    logisticsTrackActWin.EndDialog(IDOK);
                 }
                 return;
             }

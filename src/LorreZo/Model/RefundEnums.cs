@@ -10,6 +10,9 @@ namespace LorreZo.Model
         WAIT_FOR_STOCKIN = RefundStatus.STATUS_AGREE,
         WAIT_FOR_NOT_STOCKIN = 31,
         NOT_APPROVED_NOT_STOCKIN = 32,
+        // A trade goods row's refund_status, as the cs assistant compares it: up to partly refunded it can still be changed.
+        NO_REFUND = 0,
+        SELLER_CONSENT_REFUND = RefundStatus.RS_REFUNDED_PART,
     }
 
     /// <summary>The kind of a refund amount line (refund_type); goods is 1, as the cash refund screen checks.</summary>
@@ -69,6 +72,7 @@ namespace LorreZo.Model
     {
         CUSTOMER = 1,
         WARE_LOGISTICS = 2,
+        BUYER_ID = 3,
     }
 
     /// <summary>An order's freeze reason; none is 0.</summary>

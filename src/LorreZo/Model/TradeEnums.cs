@@ -68,4 +68,67 @@ namespace LorreZo.Model
     {
         public const int Disabled = 1;
     }
+
+    /// <summary>Trade states as the cs assistant compares them, pointed at the sales trade states.</summary>
+    public enum TRADE_STATUS
+    {
+        OFFLINE_REFUND = SalesTradeStatus.STATUS_OFFLINE_REFUND,
+        PAID_FORBID_CHECK = SalesTradeStatus.STATUS_PREV_PREORDER,
+        READY_TO_PICK_GOODS = SalesTradeStatus.STATUS_PREV_CHECK,
+        OUTSOURCE_PRE_HANDLE = SalesTradeStatus.STATUS_PREV_OUTER_WMS,
+        ASSIGNED_SKU_FINISH = SalesTradeStatus.STATUS_PREORDER_EXCHANGE,
+        READY_FOR_START = SalesTradeStatus.STATUS_PREORDER_HANDLING,
+        WAIT_LIST_ASSIGN_SKU = SalesTradeStatus.STATUS_PREORDER_QUEUE,
+        READY_FOR_CHECK = SalesTradeStatus.STATUS_WAIT_CHECK,
+        WAIT_SELLER_COMPLETE = SalesTradeStatus.STATUS_CONSIGNED,
+    }
+
+    /// <summary>Trade types the cs assistant treats apart.</summary>
+    public enum TRADE_TYPE
+    {
+        CASH = SalesTradeType.TYPE_CASH,
+    }
+
+    /// <summary>The order a task belongs to (orderType).</summary>
+    public enum TASK_ORDER_TYPE
+    {
+        TRADE = 1,
+        OA_TASK = 2,
+    }
+
+    /// <summary>Order kinds of notes (setting.CommonNote.queryByOrder): a sales order is 1, as the stock sales query sends.</summary>
+    public enum OrderProcess
+    {
+        SALE_ORDER = 1,
+    }
+
+    /// <summary>Which tasks of a trade oa.Task.getBySales lists.</summary>
+    public enum OrdersProcessType
+    {
+        ALL = 0,
+    }
+
+    /// <summary>Where a manual operation comes from.</summary>
+    public enum OPER_MENUAL_TYPE
+    {
+        FROM_SALES_CS_ASSIST_TODO_QIANNIU = 1,
+    }
+
+    /// <summary>Refund order types.</summary>
+    public enum REFUND_ORDER_TYPE
+    {
+        SALES_RETURN = 2,
+    }
+
+    /// <summary>A logistics company's trace type; a missing one counts as phone trace (3), as the stock sales query reads it.</summary>
+    public enum LOGISTICS_TRACE_TYPE
+    {
+        PHONE_TRACE = 3,
+    }
+
+    /// <summary>The logistics tracker's mode; any trace type but phone trace switches it to 1.</summary>
+    public enum LOGISTICS_FAST_MODE
+    {
+        ARRIVE = 1,
+    }
 }
