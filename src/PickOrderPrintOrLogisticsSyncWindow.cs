@@ -40,7 +40,7 @@ namespace LorreZo.Control
             notPrintExcepOrderMask = DB.Cfg.Get("stockout_sort_not_print_excep", 0);
             printContext = BatchPrintUtils.BatchPrintContext.getRef("identical_goods_print");
 
-            audio = this.LoadStdWave();
+            audio = ControlUtils.LoadStdWave(this, "sf");
             FillData();
             this.Maximize();
         }
@@ -252,7 +252,7 @@ namespace LorreZo.Control
             IList res = (IList)DB.Call("wms.stockout.Sales.getPickOrderPrintData", warehouseId, pickOrderIdList, fields);
             return res.Cast<dynamic>().Select(p =>
             {
-                return PrintTemplate.DictionaryToPrintData(p, "details", "details");
+                return (PrintData)PrintTemplate.DictionaryToPrintData(p, "details", "details");
             }).ToList();
         }
 

@@ -1,7 +1,7 @@
 using Xunit;
 
 // Sales stock-out (ss-g): the missed-scan statistics (漏单数据统计) and multi-operator packing and consigning
-// (多人打包发货), the sorting lights (分拣灯管理, 分拣灯配置), pick wave consigning (分拣波次发货) and changing the logistics after consigning (发货后物流变更).
+// (多人打包发货), the sorting lights (分拣灯管理, 分拣灯配置), pick wave consigning (分拣波次发货), pick order reprint and logistics pre-sync (重打/物流同步) and changing the logistics after consigning (发货后物流变更).
 public class SsGTests
 {
     [Fact]
@@ -70,5 +70,18 @@ public class SsGTests
         Assert.Contains("> click #scan_no\nALERT 请扫描分拣波次！\n", output);
         Assert.Contains("CALL wms.stockout.Sales.getPickListIfoByPickNo [\"PK1\",0,0]\nCALL wms.stockout.Sales.fetchStockoutNoByPickId [9]", output);
         Assert.Contains("CALL wms.stockout.Sales.pickListConsign [\"[21,22]\",\"1.5\",-1,0,null,0]", output);
+    }
+
+    [Fact]
+    public void PickOrderLogisticsSyncGreysUnacceptedOrdersAndSyncsTheCheckedOnes()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.stockout.Sales.fetchByPicklistNo': [{'rec_id': 21, 'status': 79}, {'rec_id': 22, 'status': 48}]}}"),
+            "open PickOrderPrintOrLogisticsSyncWindow \"PK1\"", "click #btn_logistics_sync_pick_order", "check #trade_list > tr[data-rec_id=21]",
+            "click #btn_logistics_sync_pick_order", "dump #trade_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_logistics_sync_pick_order\nALERT 请选择订单\n", output);
+        Assert.Contains("CALL wms.stockout.Sales.logisticsSync [\"[21]\"]\nALERT 预同步物流成功", output);
+        Assert.Contains("[data-status=48] (background:gray)", output);
+        Assert.DoesNotContain("[data-status=79] {checked} (background", output);
     }
 }

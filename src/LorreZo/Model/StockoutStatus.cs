@@ -5,5 +5,7 @@ namespace LorreZo.Model
     {
         STOCKOUT_STATUS_CREATED = StockoutOrderStatus.STATUS_WAIT_CONFIRM,
         STOCKOUT_STATUS_PICKED = StockoutOrderStatus.STATUS_WAIT_CHECK,
+        WMS_ACCEPTED = 53,   // WMS已接单
+        TRACKING_UPLOADED = StockoutOrderStatus.STATUS_COMPLETE,
     }
 }
