@@ -34,7 +34,7 @@ namespace LorreZo.Control
 
             // All four settings are fetched in one batch. The auto-fill values must be set before
             // base.OnLoad, which may use them.
-            var cffcs = DB.Cfg.GetBatch(new string[] { "tradecheck_auto_fill_start_time", "tradecheck_auto_fill_start_time_day", ConfigKeys.SYS_OPEN_FENXIAO_MODULE, ConfigKeys.SYS_SPLIT_REMARK_TO_SUBORDER });
+            var cffcs = DB.Cfg.GetBatch(new string[] { "tradecheck_auto_fill_start_time", "tradecheck_auto_fill_start_time_day", "sys_open_fenxiao_module", "sys_split_remark_to_suborder" });
             //设置自动填充开始时间选项
             this.autoFillStartTime = cffcs.GetValue("tradecheck_auto_fill_start_time", false).ToBool();
             // Default is 3 when the setting is absent.
@@ -46,7 +46,7 @@ namespace LorreZo.Control
 
             loadPanelTab();
 
-            int sofm = cffcs.GetValue(ConfigKeys.SYS_OPEN_FENXIAO_MODULE, 0).ToInteger();
+            int sofm = cffcs.GetValue("sys_open_fenxiao_module", 0).ToInteger();
             // A value of 0 means the distribution module is off, so its raw-number column is
             // hidden.
             if (sofm == 0)
@@ -54,11 +54,11 @@ namespace LorreZo.Control
                 Q("#fenxiao_raw_no").SetStyleAttr("display", "none", true);
             }
             //客服备注解析至子订单备注通用控制项
-            bool openSplitRemarkToSuborder = cffcs.GetValue(ConfigKeys.SYS_SPLIT_REMARK_TO_SUBORDER, false).ToBool();
+            bool openSplitRemarkToSuborder = cffcs.GetValue("sys_split_remark_to_suborder", false).ToBool();
             if (!openSplitRemarkToSuborder)
             {
-                Q("#btn_split_remark_to_suborder").SetStyleAttr(Styles.DISPLAY, Styles.NONE, false);
-                Q("#mun_split_remark_to_suborder").SetStyleAttr(Styles.DISPLAY, Styles.NONE, false);
+                Q("#btn_split_remark_to_suborder").SetStyleAttr("display", "none", false);
+                Q("#mun_split_remark_to_suborder").SetStyleAttr("display", "none", false);
             }
             changeCheckAssistImage();
             this.Q("#trade_logistics").SetValue(0, true);
@@ -155,7 +155,7 @@ namespace LorreZo.Control
                 // The menu-bar notice is shown until the user confirms it once. After that the
                 // local flag stays false.
                 bool notice = LDB.Cfg.Get("trade_check_first_open_changed_menu_bar", true);
-                if (notice && DoModal<MenubarUpdateNoticeWindow, string>(null, string.Empty) == DialogResult.Yes)
+                if (notice && DoModal<MenubarUpdateNoticeWindow, string>(null, string.Empty) == IDOK)
                 {
                     LDB.Cfg["trade_check_first_open_changed_menu_bar"] = false;
                 };
@@ -170,11 +170,11 @@ namespace LorreZo.Control
         {
             if (exportWin != null)
             {
-                exportWin.EndDialog(DialogResult.Yes);
+                exportWin.EndDialog(IDOK);
             }
             if (gatherWin != null)
             {
-                gatherWin.EndDialog(DialogResult.Yes);
+                gatherWin.EndDialog(IDOK);
             }
         }
 
@@ -185,7 +185,7 @@ namespace LorreZo.Control
         {
             ExcelColumnImportParams codeImport = new ExcelColumnImportParams() { Title = "导入原始单号", ColumnName = "原始单号", MaxCharCount = 39, MaxRowCount = 100 };
 
-            if (DialogResult.Yes == DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, codeImport))
+            if (IDOK == DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, codeImport))
             {
                 DB.Call("sales.TradeEdit.waitToConsign", codeImport.ColumnData);
             }
@@ -230,7 +230,7 @@ namespace LorreZo.Control
                 remarkArr.Add(element.GetData("remark", string.Empty));
             }, "#goods_list>tr:checked:not(.header)");
             PurchaseApplyParams pap = new PurchaseApplyParams { SpecIds = specIds, Numbers = numArr, ApplicantId = Session.UID(), WarehouseId = warehouseId, Remarks = remarkArr };
-            if (DialogResult.Yes == DoModal<PurchaseApplyWindow, PurchaseApplyParams>(null, pap))
+            if (IDOK == DoModal<PurchaseApplyWindow, PurchaseApplyParams>(null, pap))
             {
                 return;
             }
@@ -467,7 +467,7 @@ namespace LorreZo.Control
         private bool KeyDownTradeList(Element e, KeyArguments evt)
         {
             // 客服备注 Alt+R
-            if (evt.KeyCode == (uint)Keys.VK_R && evt.AltState == (uint)KeyAltState.CONTROL_DOWN)
+            if (evt.KeyCode == (uint)KeyCode.VK_R && evt.AltState == (uint)KeyboardStates.CONTROL_KEY_PRESSED)
             {
                 this.ModifyCsRemark();
                 return true;
@@ -484,14 +484,14 @@ namespace LorreZo.Control
                 (tradeIds, forcePwd) =>
                 {
                     return this.checkTradeList(tradeIds, forcePwd);
-                }, GetForceCheckPwd, string.Empty, "订单审核失败");
+                }, GetForceCheckPwd, string.Empty, "订单审核失败", true, (string)null, null, true);
         }
 
         //连续审核
         [Htmlayout.KeyDown("#trade_list")]
         private bool OnTradeCheckKey(Element e, KeyArguments evt)
         {
-            if (evt.KeyCode == (uint)Keys.VK_F5)
+            if (evt.KeyCode == (uint)KeyCode.VK_F5)
             {
                 Q("#trade_list").DbRefresh();
                 RefreshTradeInfo();
@@ -499,7 +499,7 @@ namespace LorreZo.Control
             }
             // Ctrl+D runs check-and-advance. Here AltState is tested as a bit mask, while the
             // Ctrl+R handler above compares it for equality.
-            if (evt.KeyCode == (uint)Keys.VK_D && (evt.AltState & (uint)KeyAltState.CONTROL_DOWN) != 0)
+            if (evt.KeyCode == (uint)KeyCode.VK_D && (evt.AltState & (uint)KeyboardStates.CONTROL_KEY_PRESSED) != 0)
             {
                 var ids = Q("#trade_list").SelectedRowsId();
                 if (ids.Count == 0)
@@ -536,7 +536,7 @@ namespace LorreZo.Control
         {
             TextInput ti = new TextInput() { Title = "请输入强制审核的密码:", Password = true };
 
-            if (DialogResult.Yes != DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }))
+            if (IDOK != DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }))
             {
                 return;
             }
@@ -547,7 +547,7 @@ namespace LorreZo.Control
                 (tradeIds) =>
                 {
                     return this.checkTradeList(tradeIds, forceCheckPwd);
-                }, string.Empty, "订单审核失败");
+                }, string.Empty, "订单审核失败", true, true, true);
         }
 
         //快速审核按钮
@@ -574,7 +574,7 @@ namespace LorreZo.Control
                 tradeIds = new List<int>();
             }
 
-            if (DialogResult.Yes == DoModal<TradeFastCheckConfigWindow, bool>(null, false))
+            if (IDOK == DoModal<TradeFastCheckConfigWindow, bool>(null, false))
             {
 
                 Dictionary<string, object> param = new Dictionary<string, object>();
@@ -601,7 +601,7 @@ namespace LorreZo.Control
 
                 IList errorList = null;
                 this.onLoading(tradeIds.Count);
-                using (DB.Protect(true, DB.Cfg.Get(ConfigKeys.MESSAGE_PUMP_DELAY_EXEC_TIME, 300000)))
+                using (DB.Protect(true, DB.Cfg.Get("message_pump_delay_exec_time", 300000)))
                 {
                     try
                     {
@@ -633,7 +633,7 @@ namespace LorreZo.Control
                 (tradeIds, forcePwd) =>
                 {
                     return this.checkAutoWmsTradeList(tradeIds, forcePwd);
-                }, GetForceCheckPwd, "确定审核所选订单吗？", "自流转订单审核失败原因", true);
+                }, GetForceCheckPwd, "确定审核所选订单吗？", "自流转订单审核失败原因", true, (string)null, null, true);
         }
         #endregion
 
@@ -674,7 +674,7 @@ namespace LorreZo.Control
                         {"error", "失败原因"} 
                     },
                     Buttons = Buttons,
-                    Click = (self, btn) => this.SplitCsRemarkHandle(self, btn, ids),
+                    Click = new Action<Window, string>((self, btn) => this.SplitCsRemarkHandle(self, btn, ids)),
                     DblClick = OnDblClickErrorList,
                     Rows = errors
                 });
@@ -689,7 +689,7 @@ namespace LorreZo.Control
                 (tradeIds, forcePwd) =>
                 {
                     return this.checkTradeList(ids, forcePwd);
-                }, GetForceCheckPwd, string.Empty, "订单审核失败");
+                }, GetForceCheckPwd, string.Empty, "订单审核失败", true, (string)null, null, true);
             }
             //客服备注解析至子订单备注成功后刷新商品列表
             Q("#goods_list").DbRefresh();
@@ -710,7 +710,7 @@ namespace LorreZo.Control
                 (tradeIds, forcePwd) =>
                 {
                     return this.checkTradeList(ids, forcePwd);
-                }, GetForceCheckPwd, string.Empty, "订单审核失败");
+                }, GetForceCheckPwd, string.Empty, "订单审核失败", true, (string)null, null, true);
             }
         }
         #endregion
@@ -740,7 +740,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_intel_process")]
         private void OnClickIntelProcess()
         {
-            if (DialogResult.Yes != DoModal<TradeIntelProcessWindow, string>(null, string.Empty))
+            if (IDOK != DoModal<TradeIntelProcessWindow, string>(null, string.Empty))
             {
                 return;
             }
@@ -751,7 +751,7 @@ namespace LorreZo.Control
         private void OnClickIntelProcessResult()
         {
             TradeIntelProcessResultParams param = new TradeIntelProcessResultParams();
-            if (DialogResult.Yes != DoModal<TradeIntelProcessResultWindow, TradeIntelProcessResultParams>(null, param))
+            if (IDOK != DoModal<TradeIntelProcessResultWindow, TradeIntelProcessResultParams>(null, param))
             {
                 return;
             }
@@ -762,7 +762,7 @@ namespace LorreZo.Control
         private void OnClickBatchOperate_process()
         {
             TradeIntelProcessResultParams param = new TradeIntelProcessResultParams();
-            if (DialogResult.Yes != DoModal<TradeIntelProcessResultWindow, TradeIntelProcessResultParams>(null, param))
+            if (IDOK != DoModal<TradeIntelProcessResultWindow, TradeIntelProcessResultParams>(null, param))
             {
                 return;
             }
@@ -773,7 +773,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_async_batch_operate_record")]
         private void OnClickSysAsyncOperateProcess()
         {
-            if (DialogResult.Yes != DoModal<SysAsyncProcessResultWindow, string>(null, string.Empty))
+            if (IDOK != DoModal<SysAsyncProcessResultWindow, string>(null, string.Empty))
             {
                 return;
             }
@@ -876,7 +876,7 @@ namespace LorreZo.Control
             param.TradeCount = tradeCoutn;
             param.QueryParams = call;
             param.IsAsync = isAsync;
-            if (DialogResult.Yes != DoModal<TradeBatchOperateMainWindow, TradeBatchOperateMainParams>(null, param))
+            if (IDOK != DoModal<TradeBatchOperateMainWindow, TradeBatchOperateMainParams>(null, param))
             {
                 return;
             }
@@ -901,7 +901,7 @@ namespace LorreZo.Control
             if (id == "btn_batch_operate_add_spec_gift")
             {
                 OmsGoodsSpecSelectParams param = new OmsGoodsSpecSelectParams() { WarehouseId = 0, isBatchOperate = true, CountNum = tradeCount }; //不指定仓库
-                if (DialogResult.Yes != DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param))
+                if (IDOK != DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param))
                 {
                     return;
                 }
@@ -921,7 +921,7 @@ namespace LorreZo.Control
                     isAsync = isAsync
                 };
 
-                if (DialogResult.Yes != DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param2))
+                if (IDOK != DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param2))
                 {
                     return;
                 }
@@ -929,7 +929,7 @@ namespace LorreZo.Control
             else
             {
                 GoodsSuiteSelectParams param = new GoodsSuiteSelectParams() { isBatchOperate = true, CountNum = tradeCount };
-                if (DialogResult.Yes != DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param))
+                if (IDOK != DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param))
                 {
                     return;
                 }
@@ -948,7 +948,7 @@ namespace LorreZo.Control
                     countNum = tradeCount,
                     isAsync = isAsync
                 };
-                if (DialogResult.Yes != DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param2))
+                if (IDOK != DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param2))
                 {
                     return;
                 }
@@ -979,7 +979,7 @@ namespace LorreZo.Control
                 queryParams = call
             };
 
-            if (DialogResult.Yes == DoModal<TradeBatchReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param))
+            if (IDOK == DoModal<TradeBatchReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param))
             {
                 IList errorList = param.ErrorList;
                 if (errorList != null && errorList.Count > 0)
@@ -1023,7 +1023,7 @@ namespace LorreZo.Control
                 QueryParams = call
             };
 
-            if (DialogResult.Yes == DoModal<TradeCsRemarkWindow, TradeRemarkParams>(null, param))
+            if (IDOK == DoModal<TradeCsRemarkWindow, TradeRemarkParams>(null, param))
             {
                 return;
             }
@@ -1053,7 +1053,7 @@ namespace LorreZo.Control
                 QueryParams = call
             };
 
-            if (DialogResult.Yes == DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, param))
+            if (IDOK == DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, param))
             {
                 return;
             }
@@ -1109,7 +1109,7 @@ namespace LorreZo.Control
                 return;
             }
             DateTimeInput dti = new DateTimeInput() { Title = "请输入定时激活时间:" };
-            if (DialogResult.Yes != DoModal<TextInputWindow, InputField[]>(null, new InputField[] { dti }))
+            if (IDOK != DoModal<TextInputWindow, InputField[]>(null, new InputField[] { dti }))
             {
                 return;
             }
@@ -1125,7 +1125,7 @@ namespace LorreZo.Control
         private void OnTradeGoodsSum()
         {
             //以这种方式打开的窗口不要保存窗体句柄
-            if (DoModal("TradeGatherWindow") == DialogResult.Yes)
+            if (DoModal("TradeGatherWindow") == IDOK)
             {
                 Q("#trade_list").DbRefresh();
             }
@@ -1160,11 +1160,11 @@ namespace LorreZo.Control
             IList errorList = this.checkTradeList(tradeIds, string.Empty);
             Action<IList, List<int>> processErrorList = (errors, ids) =>
             {
-                this.DefaultBatchErrorHander<string>(errorList, "订单审核失败", tradeIds: ids,
-                    check: (trades, forcePwd) =>
+                this.DefaultBatchErrorHander<string>(errorList, "订单审核失败", null, null, ids,
+                    (trades, forcePwd) =>
                     {
                         return this.checkTradeList(trades, forcePwd);
-                    }, getPwd: GetForceCheckPwd);
+                    }, GetForceCheckPwd, true, false);
             };
 
             if (errorList != null && errorList.Count > 0)
@@ -1337,7 +1337,7 @@ namespace LorreZo.Control
             // selectors elsewhere add :not([hidden]) when they look for the current row.
             if ((int)row["trade_status"] != SalesTradeStatus.STATUS_WAIT_CHECK)
             {
-                trEle.SetAttr(Styles.HIDDEN, string.Empty);
+                trEle.SetAttr("hidden", string.Empty);
             }
             else
             {
@@ -1518,7 +1518,7 @@ namespace LorreZo.Control
         {
             IList errorList = null;
             this.onLoading(tradeIds.Count);
-            using (DB.Protect(true, DB.Cfg.Get(ConfigKeys.MESSAGE_PUMP_DELAY_EXEC_TIME, 300000)))
+            using (DB.Protect(true, DB.Cfg.Get("message_pump_delay_exec_time", 300000)))
             {
                 try
                 {

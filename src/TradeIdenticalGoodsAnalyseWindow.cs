@@ -56,7 +56,7 @@ namespace LorreZo.Control
 				w.ShowWindow();
 				return w;
 			}
-			return owner.MakeWindow<TradeIdenticalGoodsAnalyseWindow, TradeIdenticalGoodsParams>(new TradeIdenticalGoodsParams { warehouseId = warehouseId, selectTrades = selectTrades });
+			return owner.MakeWindow<TradeIdenticalGoodsAnalyseWindow, TradeIdenticalGoodsParams>(null, new TradeIdenticalGoodsParams { warehouseId = warehouseId, selectTrades = selectTrades });
 		}
 
 		public void Init(SelectTrades selectTrades)
