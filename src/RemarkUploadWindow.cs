@@ -26,7 +26,7 @@ namespace LorreZo.Control
         [Click("#btn_set_refund_remark_template")]
         void OnClickRefuneRemarkTemplate()
         {
-            this.DoModal(className: "RefundRemarkTemplateEditWindow");
+            this.DoModal<RefundRemarkTemplateEditWindow, object>();
             // Same as above: the window's own save must not be armed by the template dialog.
             Q("#btn_save").SetState(0, STATE_DISABLED);
         }
@@ -35,7 +35,7 @@ namespace LorreZo.Control
         [Click("#btn_set_refund_not_return_remark_template")]
         void OnClickRefundNotReturnRemarkTemplate()
         {
-            this.DoModal(className: "RefundNotReturnRemarkTemplateEditWindow");
+            this.DoModal<RefundNotReturnRemarkTemplateEditWindow, object>();
             // Same as above for the refund-without-return template.
             Q("#btn_save").SetState(0, STATE_DISABLED);
         }

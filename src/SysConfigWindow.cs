@@ -1461,7 +1461,7 @@ namespace LorreZo.Control
         [Click("#btn_set_refund_remark_template")]
         private void OnClickRefuneRemarkTemplate()
         {
-            DoModal(className: "RefundRemarkTemplateEditWindow");
+            DoModal<RefundRemarkTemplateEditWindow, object>();
             Q("#btn_save").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
         }
 
