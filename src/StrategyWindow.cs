@@ -506,7 +506,7 @@ namespace LorreZo.Control {
                 case "sales_trade":
                     //绑定销售详情与快递单编辑
                     Dictionary<string, object> param = tr.Inputs("[field]:not([not_update]):not([not_insert])");
-                    el.Bind(param, null);
+                    el.Bind(param, recIdKey: null);
                     //把stockout_id绑到快递单上，用于快递单获取电话号码
                     el.SetData("stockout_id", stockoutId, true);
                     // Must run after the Bind above, because it reads the values that were just

@@ -17,4 +17,54 @@ public class SoRestTests
         Assert.Contains("CALL setting.SysSetting.set [\"refund_not_return_remark_upload_content\",\"{.订单编号.}\",\"system\"]", output);
         Assert.Contains("CLOSE RefundNotReturnRemarkTemplateEditWindow 1", output);
     }
+
+    [Fact]
+    public void PositionStockBatchMoveRefusesNoRowsOrNoWarehouseThenDeletesACancelledMoveOrder()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get [\\'sys_stock_spec_position_log\\']': {'value': '1'}, 'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}],"
+            + "'wms.StockSpec.queryPosition': [{'rec_id': 5, 'position_no': 'A-1'}, {'rec_id': 6, 'position_no': 'A-2'}], 'setting.WarehousePosition.queryBySpec': [{'rec_id': 31, 'position_no': 'B-9'}],"
+            + "'setting.WarehousePosition.getZoneTypeByPosition': {'json_value': '1'}, 'wms.MoveOrder.batchMoveCreate': {'json_value': '88'}}}"),
+            "open StockPositionQueryWindow", "click #mnu_stock_batch_move", "check #stock_spec_list > tr[rec_id=5]", "click #mnu_stock_batch_move",
+            "set #warehouse_list 2", "check #stock_spec_list > tr[rec_id=5]", "check #stock_spec_list > tr[rec_id=6]", "click #mnu_stock_batch_move",
+            "check #position_list > tr[rec_id=31]", "dblclick #position_list > tr[rec_id=31]", "close",
+            "check #stock_spec_list > tr[rec_id=6]", "dblclick #stock_spec_list > tr[rec_id=6]", "close", "click #opt_query_mode > option[mode=1]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #mnu_stock_batch_move\nALERT 请选择要批量移位的货品", output);
+        Assert.Contains("> click #mnu_stock_batch_move\nALERT 请选择仓库", output);
+        Assert.Contains("CALL wms.MoveOrder.batchMoveCreate [2,\"[5,6]\",31,1]\nOPEN StockMoveWindow modal", output);
+        Assert.Contains("CLOSE StockMoveWindow 2\nCALL wms.MoveOrder.batchMoveDelete [88]", output);
+        Assert.Contains("OPEN StockPositionQueryLogWindow modal\nCALL wms.StockSpec.getPositionLogAdapter [6]", output);
+        Assert.Contains("CALL wms.StockSpec.queryDetail [\"{\\\"warehouse_id\\\":\\\"2\\\"}\"]", output);
+    }
+
+    [Fact]
+    public void HistoryStockoutsShowTheRowsReceiverMarkedWhenMaskedAndItsDetailsAndNotes()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.stockout.HisStockout.hisquery': [{'rec_id': 7, 'stockout_no': 'CK7', 'src_order_id': 70,"
+            + "'receiver_name': '张*', 'receiver_mobile': '138****0000', 'receiver_telno': '', 'buyer_nick': 'nick', 'receiver_address': '路1号'}]}}"),
+            "open StockSalesQueryHistoryWindow", "set [qp=stockout_no] CK7", "click #btn_search", "check #stock_sales_list > tr[rec_id=7]",
+            "click #stock_sales_list > tr[rec_id=7]", "dump #sales_trade_detail", "click [panel=stock_sales_detail]", "click [panel=note_list]",
+            "open StockSalesDetailHistoryWindow", "set [qp=stockout_no] CK7", "click #btn_search", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockout.HisStockout.hisquery [\"{\\\"stockout_no\\\":\\\"CK7\\\"}\",null]", output);
+        Assert.Contains("#receiver_mobile[fuzzy] = 138****0000", output);
+        Assert.Contains("#buyer_nick = nick", output);
+        Assert.Contains("CALL wms.stockout.HisStockout.getHisDetail [7]", output);
+        Assert.Contains("CALL setting.CommonNote.queryByOrder [1,70]", output);
+        Assert.Contains("CALL wms.stockout.HisStockout.hisDetailQuery [\"{\\\"stockout_no\\\":\\\"CK7\\\"}\"]", output);
+    }
+
+    [Fact]
+    public void NeedSupplyByZoneQueriesTheWarehouseAndHidesTheCheckedGoods()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get [\\'sales_stock_supply_goods_by_zone\\']': {'value': '1'},"
+            + "'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'wms.StockShelve.needSupplyGoodsByZone': [{'rec_id': 4, 'spec_id': 40, 'spec_no': 'S4'}]}}"),
+            "open StockShelveNeedSupplyWindow", "set [qp=warehouse_id] 2", "check #need_supply_query_list > tr[rec_id=4]",
+            "click #need_supply_query_list > tr[rec_id=4]", "click [panel=effect_stockout_detail]", "click #mnu_mark_neednt", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.WarehousePosition.getZoneList [2,2]\nCALL wms.StockShelve.needSupplyGoodsByZone [\"{\\\"warehouse_id\\\":\\\"2\\\"}\"]", output);
+        Assert.Contains("CALL wms.StockSpec.getPositionStockAdapter [4]", output);
+        Assert.Contains("CALL wms.StockSpec.getEffectStockoutOrder [2,0,40,0]", output);
+        Assert.Contains("CALL wms.StockShelve.hideGoods [2,0,\"[40]\",1]", output);
+    }
 }
