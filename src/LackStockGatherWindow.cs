@@ -492,7 +492,7 @@ namespace LorreZo.Control
 
 
             var param = new StockSupplyPreEditParams() { warehouseId = warehouseID, toZoneId = zoneId, specNum = specNum };
-            this.DoModal(className: "StockSupplyPreEditWindow", initParams: param);
+            this.DoModal<StockSupplyPreEditWindow, StockSupplyPreEditParams>(null, param);
         }
 
 

@@ -231,7 +231,7 @@ namespace LorreZo.Control
             var parent = e.SelectParent("tr");
             // The auxiliary amount is num divided by unit_ratio to four decimals; a ratio of 0
             // gives a float infinity instead of an exception.
-            parent.Field("aux_unit_num").SetValue((parent.Field("num").Value.ToInteger() / parent.Field("unit_ratio").Value.ToFloat()).ToString("0.0000"), true);
+            parent.Field("aux_unit_num").SetValue((parent.Field("num").Value.ToInteger() / (float)parent.Field("unit_ratio").Value.ToDecimal(0)).ToString("0.0000"), true);
             UpdateGoodsCount();
         }
 
@@ -299,7 +299,7 @@ namespace LorreZo.Control
                         tr.Bind(dic, String.Empty, "wms.StockShelve.supplyPreGoodsQueryForBatchId");
                         // A new row keeps the num bound from the source row, and the auxiliary
                         // amount is num divided by unit_ratio, e.g. 30 / 12 shows 2.5000.
-                        tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / tr.Field("unit_ratio").Value.ToFloat()).ToString("0.0000"), true);
+                        tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / (float)tr.Field("unit_ratio").Value.ToDecimal(0)).ToString("0.0000"), true);
                         lastTr = tr;
                     }
                 },
@@ -337,7 +337,7 @@ namespace LorreZo.Control
                           var tr = Q("#select_goods_list_template > tr").Clone().AppendTo(Q("#select_goods_list"), true);
                           var dic = bak_data as Dictionary<String, Object>;
                           tr.Bind(dic, String.Empty, "wms.StockShelve.supplyPreGoodsQuery");
-                          tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / tr.Field("unit_ratio").Value.ToFloat()).ToString("0.0000"), true);
+                          tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / (float)tr.Field("unit_ratio").Value.ToDecimal(0)).ToString("0.0000"), true);
                           lastTr = tr;
                       }
                   },
@@ -456,7 +456,7 @@ namespace LorreZo.Control
                             tr.AppendTo(tb, true).Bind(spec, String.Empty, "wms.StockShelve.getSpecForNewTaskAdapter");
                         }
                         tr.Field("num").SetValue(ModelUtils.ToGoodsNum(numbers[i]), true);
-                        tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / tr.Field("unit_ratio").Value.ToFloat()).ToString("0.0000"), true);
+                        tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / (float)tr.Field("unit_ratio").Value.ToDecimal(0)).ToString("0.0000"), true);
                         lastTr = tr;
                     }
                     else
@@ -514,7 +514,7 @@ namespace LorreZo.Control
                 // The caller's quantity goes into pre_num, and aux_unit_num is derived from it
                 // rather than from num.
                 tr.Field("pre_num").SetValue(num, true);
-                tr.Field("aux_unit_num").SetValue((tr.Field("pre_num").Value.ToInteger() / tr.Field("unit_ratio").Value.ToFloat()).ToString("0.0000"), true);
+                tr.Field("aux_unit_num").SetValue((tr.Field("pre_num").Value.ToInteger() / (float)tr.Field("unit_ratio").Value.ToDecimal(0)).ToString("0.0000"), true);
                 lastTr = tr;
             }
             else
@@ -548,7 +548,7 @@ namespace LorreZo.Control
             selectedRows.ForEach(tr =>
             {
                 tr.Field("num").SetValue(tr.Field("stock_num").Value, true);
-                tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / tr.Field("unit_ratio").Value.ToFloat()).ToString("0.0000"), true);
+                tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / (float)tr.Field("unit_ratio").Value.ToDecimal(0)).ToString("0.0000"), true);
             });
             UpdateGoodsCount();
         }
@@ -564,7 +564,7 @@ namespace LorreZo.Control
             selectedRows.ForEach(tr =>
             {
                 tr.Field("num").SetValue(tr.Field("preserve_stock_num").Value, true);
-                tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / tr.Field("unit_ratio").Value.ToFloat()).ToString("0.0000"), true);
+                tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / (float)tr.Field("unit_ratio").Value.ToDecimal(0)).ToString("0.0000"), true);
             });
             UpdateGoodsCount();
         }

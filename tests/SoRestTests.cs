@@ -67,4 +67,22 @@ public class SoRestTests
         Assert.Contains("CALL wms.StockSpec.getEffectStockoutOrder [2,0,40,0]", output);
         Assert.Contains("CALL wms.StockShelve.hideGoods [2,0,\"[40]\",1]", output);
     }
+
+    [Fact]
+    public void SupplyPreEditAddsCheckedGoodsAndSavesOnlyWhenAnOverReserveIsConfirmed()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'setting.WarehousePosition.getZoneList': [{'zone_id': 3, 'name': '拣货区'}],"
+            + "'setting.Employee.allPerson': [{'id': 9, 'name': 'amy'}], 'wms.StockShelve.markSupplyPreMoveOrder': {'json_value': '77'},"
+            + "'wms.StockShelve.supplyPreGoodsQuery': [{'rec_id': 1, 'spec_id': 11, 'spec_no': 'S1', 'stock_num': 20, 'preserve_stock_num': 5, 'unit_ratio': 4, 'num': 8}]}}"),
+            "open StockSupplyPreEditWindow", "click #btn_search", "set #warehouse_id 2", "click #btn_search", "check #supply_pre_goods_list > tr[rec_id=1]",
+            "click #mnu_add", "set #operator_id 9", "click #mnu_add", "dump #select_goods_list [field=aux_unit_num]", "answer no", "click #btn_save",
+            "click #btn_supply_pre_move", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_search\nALERT 请选择仓库", output);
+        Assert.Contains("CALL wms.StockShelve.supplyPreGoodsQuery [\"{\\\"warehouse_id\\\":\\\"2\\\",\\\"to_zone_id\\\":\\\"3\\\"", output);
+        Assert.Contains("> click #mnu_add\nALERT 请选择补货员", output);
+        Assert.Contains("edit[field=aux_unit_num] \"2.0000\"", output);
+        Assert.Contains("CONFIRM 有货品预补量超过备货库存，确认保存？ -> no\n> click #btn_supply_pre_move\nALERT 货品开单量不能超过备货库存", output);
+        Assert.Contains("CALL wms.StockShelve.supplyPreGoodsSave [\"[{\\\"pre_num\\\":\\\"\\\",\\\"spec_id\\\":\\\"11\\\",\\\"num\\\":8.0,\\\"warehouse_id\\\":2,\\\"to_zone_id\\\":3,\\\"operator_id\\\":9,\\\"batch_id\\\":0}]\"]", output);
+    }
 }
