@@ -85,4 +85,21 @@ public class SoRestTests
         Assert.Contains("CONFIRM 有货品预补量超过备货库存，确认保存？ -> no\n> click #btn_supply_pre_move\nALERT 货品开单量不能超过备货库存", output);
         Assert.Contains("CALL wms.StockShelve.supplyPreGoodsSave [\"[{\\\"pre_num\\\":\\\"\\\",\\\"spec_id\\\":\\\"11\\\",\\\"num\\\":8.0,\\\"warehouse_id\\\":2,\\\"to_zone_id\\\":3,\\\"operator_id\\\":9,\\\"batch_id\\\":0}]\"]", output);
     }
+
+    [Fact]
+    public void BarcodePrintAddsAScannedSpecOnceAndCountsItAgainThenRefusesPrintingWithoutAPrinter()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'goods.Barcode.scan': [{'target_id': 11, 'is_suite': 0, 'target_num': 1, 'sn_type': 0}],"
+            + "'wms.StockBarcode.querySome': [{'rec_id': 11, 'spec_id': 11, 'spec_no': 'S1', 'barcode': '690', 'goods_name': '杯子'}]},"
+            + "'local': {'config': [{'key': 'stock_barcode_warehouse_id', 'value': '2'}]}}"),
+            "open StockBarCodePrintWindow", "click #btn_barcode", "set #edt_barcode 690", "click #btn_barcode", "set #edt_barcode 690", "click #btn_barcode",
+            "dump #goods_list edit", "dump #total_num", "click #btn_print", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 无法连接到BarTender！", output);
+        Assert.Contains("> click #btn_barcode\n> set #edt_barcode 690", output);
+        Assert.Contains("CALL goods.Barcode.scan [\"690\"]\nCALL wms.StockBarcode.querySome [\"[11]\",2]", output);
+        Assert.Contains("edit[field=print_count] \"2\"", output);
+        Assert.Contains("span#total_num \"2\"", output);
+        Assert.Contains("ALERT 请选择打印机！", output);
+    }
 }
