@@ -42,7 +42,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var queryParam = ToQueryParam(".flat_bar", "[qp]");
+            var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             Q("#order_list").DbPageBind("wms.StockPd.query", queryParam);
             // A new search can change the selection, so the note count of the previous order is
             // cleared.
@@ -71,7 +71,7 @@ namespace LorreZo.Control
             Q("#note_count").SetValue(noteCount > 0 ? noteCount.ToString() : string.Empty);
 
             int id = el.RecId();
-            BindTab("#bottom_tabs", OnBindTab, id);
+            this.BindTab("#bottom_tabs", OnBindTab, id);
 
             // The refresh button depends on the current tab and on the selected order's status, so
             // it is updated after every selection.
@@ -360,7 +360,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            InputField inputAdd = new TextInput { Title = "请输入追加备注:" };
+            TextInput inputAdd = new TextInput { Title = "请输入追加备注:" };
 
             if (!(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputAdd }) == 1)) return;
             // Input that is empty or only whitespace adds nothing.
