@@ -59,7 +59,7 @@ namespace LorreZo.Control
 			// The error list is not modal, so it has to be ended here or it would stay open after
 			// this window closes.
 			if (this.errorWin != null)
-				this.errorWin.EndDialog((int)RetCode.OK);
+				this.errorWin.EndDialog(IDOK);
 		}
 
 		void HideErrorList()
@@ -115,7 +115,7 @@ namespace LorreZo.Control
 			// The search runs only when the import dialog returns OK; the imported values come
 			// back through p.ColumnData, and the import type is the only query parameter, so the
 			// filter bar is ignored.
-			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == (int)RetCode.OK)
+			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
 			{
 				this.OnClickSearchImpl(new Dictionary<string, object> {
 					{ "import_no_type",  no_type }
@@ -168,7 +168,7 @@ namespace LorreZo.Control
 			// "popup_type" carries the order id so the edit window opens on that order;
 			// OnClickWaitOpen uses "reopen_type" for the reopen path instead.
 			var p = new Dictionary<string, object> { { "popup_type", orderId } };
-			if (this.DoModal<StockOtherOutWindow, Dictionary<string, object>>(null, p) == (int)RetCode.OK)
+			if (this.DoModal<StockOtherOutWindow, Dictionary<string, object>>(null, p) == IDOK)
 			{
 				this.RefreshStockoutOther(orderElem.RecId());
 				this.Q("#other_out_detail_list").DbRefresh();
@@ -204,11 +204,11 @@ namespace LorreZo.Control
 				var status = Q("#order_list>tr:checked").GetData("status", 0);
 				// Cancel and submit apply only to UNCHECK orders, return-to-edit and approve only
 				// to CHECKED, and reopen only to STOPWAIT; every other item stays enabled.
-				e.Q("#mnu_cancel").ChangeState(status != (int)StockOtherOutStatus.UNCHECK, ElementState.STATE_DISABLED);
-				e.Q("#mnu_submit").ChangeState(status != (int)StockOtherOutStatus.UNCHECK, ElementState.STATE_DISABLED);
-				e.Q("#mnu_edit").ChangeState(status != (int)StockOtherOutStatus.CHECKED, ElementState.STATE_DISABLED);
-				e.Q("#mnu_check").ChangeState(status != (int)StockOtherOutStatus.CHECKED, ElementState.STATE_DISABLED);
-				e.Q("#mnu_stop_wait_open").ChangeState(status != (int)StockOtherOutStatus.STOPWAIT, ElementState.STATE_DISABLED);
+				e.Q("#mnu_cancel").ChangeState(status != (int)OtherOutStatus.UNCHECK, ElementState.STATE_DISABLED);
+				e.Q("#mnu_submit").ChangeState(status != (int)OtherOutStatus.UNCHECK, ElementState.STATE_DISABLED);
+				e.Q("#mnu_edit").ChangeState(status != (int)OtherOutStatus.CHECKED, ElementState.STATE_DISABLED);
+				e.Q("#mnu_check").ChangeState(status != (int)OtherOutStatus.CHECKED, ElementState.STATE_DISABLED);
+				e.Q("#mnu_stop_wait_open").ChangeState(status != (int)OtherOutStatus.STOPWAIT, ElementState.STATE_DISABLED);
 			}
 		}
 		
@@ -238,7 +238,7 @@ namespace LorreZo.Control
 					// type OnAddNote uses when it saves a note.
 					Q("#note_list").DbBind(
 						"setting.CommonNote.queryByOrder",
-						(int)CommonNote.CommonNoteType.SOO,
+						(int)CommonNoteType.SOO,
 						orderId);
 					break;
 			}
@@ -484,9 +484,9 @@ namespace LorreZo.Control
 			int orderId = orderElem.RecId();
 
 			NoteEditParams p = new NoteEditParams();
-			p.Type = (int)CommonNote.CommonNoteType.SOO;
+			p.Type = (int)CommonNoteType.SOO;
 			p.OrderId = orderId;
-			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, p) == (int)RetCode.OK)
+			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, p) == IDOK)
 			{
 				// Writes the new note count to the row's data, so the count badge is right the
 				// next time this row is selected without a requery.
@@ -513,7 +513,7 @@ namespace LorreZo.Control
 			// because this edits an existing note.
 			p.NoteRecId = trElem.RecId();
 			p.Message = trElem.Field("message").Text;
-			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, p) == (int)RetCode.OK)
+			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, p) == IDOK)
 			{
 				Q("#note_list").DbRefresh();
 			}
@@ -575,7 +575,7 @@ namespace LorreZo.Control
 				return "1";
 
 			TextInput textInput = new TextInput { Title = "请输入强制签出密码:", Password = true };
-			if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { textInput }) == (int)RetCode.OK)
+			if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { textInput }) == IDOK)
 				return textInput.Value;
 
 			// Cancelling the password prompt throws, so the caller's operation is cut short.
@@ -745,7 +745,7 @@ namespace LorreZo.Control
 
 				var orderId = curOrderElem.RecId();
 				var p = new Dictionary<string, object> { { "reopen_type", orderId } };
-				if (this.DoModal<StockOtherOutWindow, Dictionary<string, object>>(null, p) == (int)RetCode.OK)
+				if (this.DoModal<StockOtherOutWindow, Dictionary<string, object>>(null, p) == IDOK)
 				{
 					this.RefreshStockoutOther(curOrderElem.RecId());
 				}
@@ -769,7 +769,7 @@ namespace LorreZo.Control
 			}
 
 			TextInput add_remark_txt_input = new TextInput { Title = "请输入追加备注:" };
-			if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { add_remark_txt_input }) != (int)RetCode.OK)
+			if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { add_remark_txt_input }) != IDOK)
 				return;
 			// The remark is trimmed first, so blank input is rejected and the 255-character limit
 			// counts only the trimmed text.

@@ -22,8 +22,8 @@ namespace LorreZo.Control
         private bool ignoreCheckStockoutNum=false;//不检查库存
         protected override void OnLoad()
         {
-            Self.LoadCustomPropName(CustomAttrType.STOCK_OTHER_OUT_ORDER, string.Empty, "#prop",string.Empty, true);
-            audio = Self.LoadStdWave("sf",false);
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.STOCK_OTHER_OUT_ORDER, string.Empty, "#prop",string.Empty, true);
+            audio = ControlUtils.LoadStdWave(this, "sf",false);
             // Position input, and the check of position stock on save, are enabled only when this
             // config value contains "21", the code used for this order type.
             string orderReserve = DB.Cfg.Get("move_order_strong_reserve_open", string.Empty).ToString();
@@ -31,15 +31,15 @@ namespace LorreZo.Control
             {
                 showPositionInput = true;
             }
-            Self.Q("#goods_list").Xcall("attach", "wms.stockother.Out.getDetailAdapter");
+            this.Q("#goods_list").Xcall("attach", "wms.stockother.Out.getDetailAdapter");
             bool showPic = LDB.Cfg.Get("stockotherout_goodspic_show", false);
             if (!showPic)
             {
-                Self.Q("body").SetAttr("nopic", "true");
+                this.Q("body").SetAttr("nopic", "true");
             }
-            if (Self.Q("#show_pic") != null)
+            if (this.Q("#show_pic") != null)
             {
-                Self.Q("#show_pic").ChangeState(showPic, ElementState.STATE_CHECKED);
+                this.Q("#show_pic").ChangeState(showPic, ElementState.STATE_CHECKED);
             }
             Q(".div_not_show").SetStyleAttr("display","block");
             ignoreCheckStockoutNum = LDB.Cfg.Get("ignore_check_stockout_num",false);
@@ -207,21 +207,21 @@ namespace LorreZo.Control
             {
                 ErrorListParams parms = new ErrorListParams();
                 parms.Title = "列表";
-                parms.Buttons = new CommonUtil.TupleList<string, string>{
+                parms.Buttons = new CommonUtil.TupleList{
                     {"btn_break","返回"},
                     {"stock_other_out_btn_continue","继续"}
                 };
-                parms.Click = (self, btn) =>
+                parms.Click = new Action<Window, string>((self, btn) =>
                 {
                     unblockErrorHandle(self, btn);
-                };
-                parms.Head = new TupleList<string, string>{  { "goods_name", "货品名称" },
+                });
+                parms.Head = new TupleList{  { "goods_name", "货品名称" },
                                                        { "error", "错误原因" }};
 
                 parms.Rows = errorList;
                 // Status 1 comes only from the "继续" button; "返回" gives 7, and closing the dialog
                 // gives other values, all of which cancel the scan.
-                int status = this.DoModal<ErrorListWindow, ErrorListParams>(param: parms);
+                int status = this.DoModal<ErrorListWindow, ErrorListParams>(null, parms);
                 if (status != 1)
                 {
                     return false;
@@ -309,12 +309,12 @@ namespace LorreZo.Control
                 getWarehouseInfo = new Row(new string[0], new object[0]);
             }
 
-            Self.Q("[field='receiver_name']").SetValue(getWarehouseInfo.GetValue("contact", string.Empty));
-            Self.Q("[field='receiver_mobile']").SetValue(getWarehouseInfo.GetValue("mobile", string.Empty));
-            Self.Q("[field='receiver_province']").SetValue(getWarehouseInfo.GetValue("province", "无"));
-            Self.Q("[field='receiver_city']").SetValue(getWarehouseInfo.GetValue("city", "无"));
-            Self.Q("[field='receiver_district']").SetValue(getWarehouseInfo.GetValue("district", "无"));
-            Self.Q("[field='receiver_address']").SetValue(getWarehouseInfo.GetValue("address", string.Empty));
+            this.Q("[field='receiver_name']").SetValue(getWarehouseInfo.GetValue("contact", string.Empty));
+            this.Q("[field='receiver_mobile']").SetValue(getWarehouseInfo.GetValue("mobile", string.Empty));
+            this.Q("[field='receiver_province']").SetValue(getWarehouseInfo.GetValue("province", "无"));
+            this.Q("[field='receiver_city']").SetValue(getWarehouseInfo.GetValue("city", "无"));
+            this.Q("[field='receiver_district']").SetValue(getWarehouseInfo.GetValue("district", "无"));
+            this.Q("[field='receiver_address']").SetValue(getWarehouseInfo.GetValue("address", string.Empty));
 
         }
         /// <summary>
@@ -324,7 +324,7 @@ namespace LorreZo.Control
         {
 
             List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
-            Self.ForEach(element =>
+            this.ForEach(element =>
             {
                 Dictionary<string, object> dic = new Dictionary<string, object>();
                 dic.Add("spec_id", element.GetData("spec_id", 0));
@@ -341,7 +341,7 @@ namespace LorreZo.Control
             // goods missing from the result show 0 and are marked red by CheckStockAvalable.
             RowSet purchGetNum = DB.Rows("wms.StockSpec.purchaseGetNumAdapter", rows, warehouseId);
 
-            Self.ForEach(element =>
+            this.ForEach(element =>
             {
                 element.Field("stock_num").SetValue(0);
                 element.Field("available_send_num").SetValue(0);
@@ -360,7 +360,7 @@ namespace LorreZo.Control
             {
                 int specId = row["spec_id"].ToInteger();
                 int defect = row["defect"].ToInteger();
-                Self.ForEach(element =>
+                this.ForEach(element =>
                 {
                     element.Field("stock_num").SetValue(LorreZo.Model.ModelUtils.ToGoodsNum(row["stock_num"]));
                     element.Field("available_send_num").SetValue(LorreZo.Model.ModelUtils.ToGoodsNum(row["avaliable_send_num"]));
@@ -381,11 +381,11 @@ namespace LorreZo.Control
         {
             if (e.BoolValue)
             {
-                Self.Q("body").RemoveAttr("nopic");
+                this.Q("body").RemoveAttr("nopic");
             }
             else
             {
-                Self.Q("body").SetAttr("nopic", string.Empty);
+                this.Q("body").SetAttr("nopic", string.Empty);
             }
 
             LDB.Cfg["stockotherout_goodspic_show"] = e.BoolValue;
@@ -404,7 +404,7 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSuiteSelectParams p = new GoodsSuiteSelectParams();
-            int rev = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(param: p);
+            int rev = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p);
             if (rev == IDOK)
             {
                 //打开选择组合装页面 返回所选组合装信息suiteId
@@ -435,7 +435,7 @@ namespace LorreZo.Control
             parms.ShowSelectedSuite = true;
             parms.WithNumber = true;
 
-            int rev = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(param: parms);
+            int rev = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, parms);
             if (rev != IDOK)
             {
                 return;
@@ -529,7 +529,7 @@ namespace LorreZo.Control
             param.WarehouseId = warehouseId;
             param.WithNumber = true;
 
-            int rev = this.DoModal<StockSpecSelectWindow, StockSpecSelectParams>(param: param);
+            int rev = this.DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, param);
             if (rev != IDOK)
             {
                 return;
@@ -639,18 +639,18 @@ namespace LorreZo.Control
 
                 ErrorListParams errorListParms = new ErrorListParams();
                 errorListParms.Title = "错误列表";
-                errorListParms.Buttons = new CommonUtil.TupleList<string, string>{
+                errorListParms.Buttons = new CommonUtil.TupleList{
                     {"btn_break","返回"}
                     };
-                errorListParms.Click = (self, btn) =>
+                errorListParms.Click = new Action<Window, string>((self, btn) =>
                 {
                     unblockErrorHandle(self, btn);
-                };
-                errorListParms.Head = new TupleList<string, string>{  { "goods_info", "货品信息" },
+                });
+                errorListParms.Head = new TupleList{  { "goods_info", "货品信息" },
                                                        { "error_info", "错误原因" }};
 
                 errorListParms.Rows = errorList;
-                int rev = this.DoModal<ErrorListWindow, ErrorListParams>(param: errorListParms);
+                int rev = this.DoModal<ErrorListWindow, ErrorListParams>(null, errorListParms);
             }
         }
 
@@ -840,7 +840,7 @@ namespace LorreZo.Control
             parms.WarehouseId = warehouseId;
             parms.SpecId = specId;
 
-            int rev = this.DoModal<PositionSelectWindow, PositionSelectParams>(param: parms);
+            int rev = this.DoModal<PositionSelectWindow, PositionSelectParams>(null, parms);
             if (rev == IDOK)
             {
                 // The same button serves both position and other cells. The position id and
@@ -894,7 +894,7 @@ namespace LorreZo.Control
                 SpecNo = specNo,
                 Defect = defect
             };
-            int rev = this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(param: parms);
+            int rev = this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, parms);
             if (rev == IDOK)
             {
                 tp.Q("[field='batch_no']").SetValue(parms.BatchNO);
@@ -1303,22 +1303,22 @@ namespace LorreZo.Control
                 ErrorListParams parms = new ErrorListParams()
                 {
                     Title = "列表",
-                    Buttons = new CommonUtil.TupleList<string, string>{
+                    Buttons = new CommonUtil.TupleList{
                     {"stock_other_out_btn_continue","继续"},
                     {"btn_break","返回"}
                     },
-                    Click = (self, btn) =>
+                    Click = new Action<Window, string>((self, btn) =>
                     {
                         unblockErrorHandle(self, btn);
-                    },
-                    Head = new TupleList<string, string>{  { "goods_name", "货品名称" },
+                    }),
+                    Head = new TupleList{  { "goods_name", "货品名称" },
                                                        { "error", "错误原因" }},
                     Rows = errorList
                 };
                 // The dialog returns 1 only from the "继续" button (see unblockErrorHandle), so only
                 // that button lets the save go ahead despite the shortages. Any other result
                 // aborts before anything is written.
-                int rev = this.DoModal<ErrorListWindow, ErrorListParams>(param: parms);
+                int rev = this.DoModal<ErrorListWindow, ErrorListParams>(null, parms);
                 if (rev != IDOK)
                 {
                     return false;
@@ -1386,7 +1386,7 @@ namespace LorreZo.Control
         [Click("#btn_add_reason_type")]
         private void OnClickAddReasonType()
         {
-            this.DoModal<OperReasonWindow, OPER_REASON_TYPE>(param: OPER_REASON_TYPE.OTHER_STOCKOUT);
+            this.DoModal<OperReasonWindow, OPER_REASON_TYPE>(null, OPER_REASON_TYPE.OTHER_STOCKOUT);
             Q("#stockout_reason").DbRefresh();
         }
 
@@ -1396,7 +1396,7 @@ namespace LorreZo.Control
         [Click("#btn_flag")]
         private void OnClickFlag()
         {
-            this.DoModal<FlagWindow, COMMON_FLAG>(param: COMMON_FLAG.STOCK_OTHER_OUT);
+            this.DoModal<FlagWindow, COMMON_FLAG>(null, COMMON_FLAG.STOCK_OTHER_OUT);
             Q("#stock_other_flag").DbRefresh();
         }
 
@@ -1468,7 +1468,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams()
                 {
                     Title = "货品导入失败原因",
-                    Head = new TupleList<string, string>{  { "spec_no", "商家编码" },
+                    Head = new TupleList{  { "spec_no", "商家编码" },
                                                        { "error_message", "失败原因" }},
                     Rows = errorRows
                 });

@@ -7,6 +7,7 @@ namespace LorreZo.Model
     {
         PURCHASE_RETURN = 14,
         OUTER_OUT = 24,
+        SOO = OrderTypeConst.OTHER_OUT,
     }
 
     /// <summary>

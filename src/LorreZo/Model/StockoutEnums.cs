@@ -87,9 +87,13 @@ namespace LorreZo.Model
         STOCK_OUT = 31,
     }
 
-    /// <summary>Other-out orders a stock-out can be made from: to stock out (50) and partly stocked out (60).</summary>
+    /// <summary>Other-out orders a stock-out can be made from: to stock out (50) and partly stocked out (60);
+    /// before that an order is unchecked (20), checked (30) or stopped waiting (40).</summary>
     public enum OtherOutStatus
     {
+        UNCHECK = 20,
+        CHECKED = 30,
+        STOPWAIT = 40,
         OTHER_OUT_STATUS_CREATED = 50,
         OTHER_OUT_STATUS_CONFIRMED = 60,
     }
