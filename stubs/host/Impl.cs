@@ -159,8 +159,9 @@ namespace Host
             // An element bound by its own call takes its rec_id too (from rec_id or id), and keeps the row's columns
             // as data-* attributes (GetData), as a bound form does.
             if (row == null) return;
-            foreach (var kv in row) Dom.E(self.Handle()).SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
-            BindRow(Dom.E(self.Handle()), row, row.ContainsKey("rec_id") ? "rec_id" : "id", null);
+            var e = Dom.E(self.Handle());
+            foreach (var kv in row) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+            BindRow(e, row, row.ContainsKey("rec_id") ? "rec_id" : "id", null);
         }
         // Fills the [field] elements inside e from the row; rec_id and the named attributes go on e itself.
         public static void BindRow(IElement e, IDictionary<string, object> row, string recIdKey, string[] attrs)
