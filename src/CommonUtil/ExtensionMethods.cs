@@ -82,8 +82,7 @@ namespace CommonUtil
         /// <summary>Copies other's entries into dict (other's value wins on a shared key) and returns dict.</summary>
         public static IDictionary<TKey, TValue> Merge<TKey, TValue>(this IDictionary<TKey, TValue> dict, IDictionary<TKey, TValue> other)
         {
-            if (other != null) foreach (var kv in other) dict[kv.Key] = kv.Value;
-            return dict;
+            return other == null ? dict : dict.Append(other);
         }
 
         public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
