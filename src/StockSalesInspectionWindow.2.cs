@@ -6,6 +6,7 @@ using LorreZo.Service;
 using fastJSON;
 using System.Collections;
 using WebSocketSharp;
+using static LorreZo.Model.LDB;
 namespace LorreZo.Control
 {
     partial class StockSalesInspectionWindow : BaseWindow<object>
@@ -18,9 +19,9 @@ namespace LorreZo.Control
         }
         private void ShowSnList()
         {
-            if (!Q("").BoolValue)
+            if (!Q("#chk_show_sn").BoolValue)
                 return;
-            Q("").SetValue(false, true);
+            Q("#chk_show_sn").SetValue(false, true);
             Q("#stockout_sn_list").SetStyleAttr("display", "block", true);
         }
         private void LoadLocalConfiguration()
@@ -597,7 +598,7 @@ namespace LorreZo.Control
                     Q("#weigh").SetStyleAttr("display", "block", true);
                     if (autoReadEscale)
                     {
-                        if (!ElectronicScale.Advise(Hwnd(true), WeightChanged))
+                        if (!ElectronicScale.Advise(Hwnd(true), (Action<decimal>)WeightChanged))
                         {
                             ShowErrorMsg("电子称链接失败", false, 0);
                         }
@@ -632,7 +633,7 @@ namespace LorreZo.Control
                 this.Field("weight").ChangeState(autoReadEscale, ElementState.STATE_READONLY, true);
                 if (autoReadEscale)
                 {
-                    if (!ElectronicScale.Advise(Hwnd(true), WeightChanged))
+                    if (!ElectronicScale.Advise(Hwnd(true), (Action<decimal>)WeightChanged))
                     {
                         ShowErrorMsg("电子称链接失败", false, 0);
                     }
@@ -730,7 +731,7 @@ namespace LorreZo.Control
         {
             if (DoModal<EScaleSettingWindow, bool>() == 1)
             {
-                if (!ElectronicScale.Advise(Hwnd(true), WeightChanged))
+                if (!ElectronicScale.Advise(Hwnd(true), (Action<decimal>)WeightChanged))
                 {
                     ShowErrorMsg("电子称链接失败", false, 0);
                 }

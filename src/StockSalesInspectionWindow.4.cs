@@ -89,7 +89,7 @@ namespace LorreZo.Control
         /// is_not_need_examine are skipped. When autoSubmit is true and every row matches, the
         /// result of SubmitExamine is returned in place of true.
         /// </summary>
-        bool CheckIfExamineComplete(bool autoSubmit)
+        bool CheckIfExamineComplete(bool autoSubmit = true)
         {
             bool bCheck = true;
             Element goodsList = Q("#goods_list");
@@ -871,7 +871,7 @@ namespace LorreZo.Control
             {
                 weight = -1;
             }
-            using (DB.Protect(true))
+            using (DB.Protect(true, 180000))
             {
                 // The mode is chosen in this order: fast gives 1, universal gives 2, no-check
                 // gives 3, and anything else gives 0. A non-empty result means the batch call

@@ -230,7 +230,7 @@ namespace LorreZo.Control
                 Head = new TupleList { { "order_no", "出库单信息" }, { "error", "错误原因" } },
                 Rows = rows,
                 Buttons = new TupleList { { "btn_all_examine", "全部验货" }, { "btn_choose_examine", "选中验货" } },
-                Click = (self, btn) => ExamineErrorListCallback(self, btn, detailList, tmpPickerId, isUniversal)
+                Click = new Action<Window, string>((self, btn) => ExamineErrorListCallback(self, btn, detailList, tmpPickerId, isUniversal))
             });
         }
 

@@ -157,7 +157,7 @@ namespace LorreZo.Control
         /// <summary>
         /// 搜索单据、验货成功和失败的状态提示显示
         /// </summary>
-        private void ShowErrorMsg(string msg, bool isSucceed, int type,
+        private void ShowErrorMsg(string msg, bool isSucceed = false, int type = 0,
             bool isAlert = true, bool isRegPickError = false, bool playTTS = false, string ttsMsg = "")
         {
             Element errorTip = Q("#error_tip");
@@ -391,7 +391,7 @@ namespace LorreZo.Control
                     // The barcode chosen in the multi-package dialog is pushed into the barcode
                     // field and submitted as if it had been scanned. If the dialog is cancelled,
                     // focus simply moves to that field.
-                    if (DoModal<StockSalesMutilPackageWindow, StockSalesMutilPackageParams>(null, param) == (int)DialogResult.OK)
+                    if (DoModal<StockSalesMutilPackageWindow, StockSalesMutilPackageParams>(null, param) == IDOK)
                     {
                         Q("#edt_barcode").SetValue(param.Barcode);
                         OnClickInputBarcode();

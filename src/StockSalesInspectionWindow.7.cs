@@ -89,7 +89,7 @@ namespace LorreZo.Control
             if (red)
             {
                 var allOrderExamined = true;
-                this.ForEach<Element>(tr =>
+                this.ForEach(tr =>
                 {
                     var hasExamined = CommonUtil.ExtensionMethods.ToBool(tr.Attr("has_examined"));
                     if (allOrderExamined && !hasExamined)
@@ -299,7 +299,7 @@ namespace LorreZo.Control
             // After the rows are refreshed, the matching row's picklist_seq gives the basket
             // number to announce, for example seq 4 is spoken as "4筐". No match means nothing is
             // spoken.
-            ForEach<Element>(tr =>
+            ForEach(tr =>
             {
                 int id = CommonUtil.ExtensionMethods.ToInteger(tr.Attr("stockout_id"));
                 if (id == stockoutId)
@@ -347,7 +347,7 @@ namespace LorreZo.Control
             }
             int stockoutIndex = 0;
             Q("#stockout_list").UnselectAll();
-            this.ForEach<Element>(tr =>
+            this.ForEach(tr =>
             {
                 for (int i = 0; i < tr.ChildrenCount; i++)
                 {
@@ -359,7 +359,7 @@ namespace LorreZo.Control
                 }
             },"#stockout_list>tr:not(.header)");
             //索引为index的出库单商品
-            this.ForEach<Element>(tr =>
+            this.ForEach(tr =>
             {
                 // The server list is read by position, which assumes it comes back in the same
                 // order as the on-screen rows and has at least as many entries; if fewer, this

@@ -58,6 +58,23 @@ namespace LorreZo.Control
         private const int SCAN_TYPE_DISUSE = 4;
         private const int NO_AUTO_PRINT_TAG = 64;
         private const int SCAN_TYPE_PIC = 5;
+        // The control list's steps under the names the submit and pick-error code uses; the
+        // package frame is no step of this list.
+        private static class TAG
+        {
+            public const int TakePickingOrder = CONTROL_LIST_PICKER;
+            public const int ExaminePickList = CONTROL_LIST_TRADE_NO;
+            public const int RegPickOrder = CONTROL_LIST_GOODS;
+            public const int ExaminePickListList = CONTROL_LIST_PICKORDERNO_OR_CARTNO;
+            public const int ScanPackageFrame = 6;
+        }
+        // The scan types a submitted row carries when it was not changed by hand.
+        private enum ScanType
+        {
+            Universal = SCAN_TYPE_SCAN,
+            UniversalNotUniCode = SCAN_TYPE_FAST,
+            IgnoreCheck = SCAN_TYPE_DISUSE,
+        }
 
         private string universalBarcode = string.Empty;        //万能条码
         private string pickerRemoteNo = string.Empty;            //获取拣货员工号控件输入信息
@@ -356,7 +373,7 @@ namespace LorreZo.Control
             // still opens.
             if (IdenticalExamine && autoReadEscale)  //连接电子秤
             {
-                if (!Service.ElectronicScale.Advise(Hwnd(), WeightChanged))
+                if (!Service.ElectronicScale.Advise(Hwnd(), (Action<decimal>)WeightChanged))
                 {
                     ShowErrorMsg("电子称链接失败", false, 0, true, false, false, string.Empty);
                 }
@@ -402,7 +419,7 @@ namespace LorreZo.Control
             if (!result)
             {
                 // 配置视频
-                if (this.DoModal<VideoConfigWindow, bool>() != DialogResult.Submit)
+                if (this.DoModal<VideoConfigWindow, bool>() != IDOK)
                 {
                     Q("#vedio_msg").SetText("请配置视频,否则将不录制视频");
                     return result;
@@ -502,7 +519,7 @@ namespace LorreZo.Control
         {
             if (!VideoService.VideoGetIsWorking())
             {
-                if (this.DoModal<VideoConfigWindow, bool>() != DialogResult.Submit)
+                if (this.DoModal<VideoConfigWindow, bool>() != IDOK)
                 {
                     Alert("点击视频配置界面的【确定】按钮才会开始录制！");
                     return false;
@@ -570,16 +587,16 @@ namespace LorreZo.Control
                     ErrorListWindow.Show(this, new ErrorListParams
                     {
                         Title = "序列号导入失败原因列表",
-                        Head = new TupleList<string, string>{
+                        Head = new TupleList{
                         { "spec_no", "商家编码"},
                         { "sn", "序列号"},
                         { "error_message", "错误原因"},
                     },
-                        Buttons = new TupleList<string, string>{
+                        Buttons = new TupleList{
                         {"btn_is_force","强制提交"},
                      },
                         Rows = errorList,
-                        Click = (self, btn1) => ErrorListCheckHandle(self, btn1, snToSpecId),
+                        Click = new Action<Window, string>((self, btn1) => ErrorListCheckHandle(self, btn1, snToSpecId)),
                     });
             }
 
@@ -747,7 +764,7 @@ namespace LorreZo.Control
         {
             // Escape always shrinks the video and the key counts as handled. Other keys pass
             // through.
-            if (evt.KeyCode == KEY_CODE.KEY_ESCAPE)
+            if (evt.KeyCode == (uint)KeyCode.VK_ESCAPE)
             {
                 setVideoMix();
                 return true;
@@ -841,7 +858,7 @@ namespace LorreZo.Control
             if (reportType > 0)
             {
                 DecryptSettingParam param = new DecryptSettingParam() { ReportType = reportType };
-                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == DialogResult.Submit)
+                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == IDOK)
                 {
                     type = param.DecryptType;
                     expireDate = param.ExpireDate;
