@@ -457,9 +457,6 @@ namespace LorreZo.Control
                         List<string> snList = snMap[spec_id];
                         item["sn_list"] = snList;
                     }
-                    // Each item is added to the list twice, here and above, so every row shows up
-                    // twice in the request.
-                    detailList.Add(item);
                 }, "#goods_list>tr:not(.header)");
                 DB.Exec("wms.stockout.Sales.registerPickError", stockoutIdList, detailList);
                 errorStockoutIdList.Add(stockoutId);
@@ -660,9 +657,6 @@ namespace LorreZo.Control
                     List<string> snList = snMap[spec_id];
                     item["sn_list"] = snList;
                 }
-                
-                // As in RegisterPickError, each item is added twice.
-                detailList.Add(item);
             }, "#goods_list>tr:not(.header)");
             DB.Call("wms.stockout.Sales.examineRegisterPickLack", stockoutId, detailList);
             errorStockoutIdList.Add(stockoutId);
