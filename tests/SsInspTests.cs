@@ -58,6 +58,25 @@ public class SsInspTests
         Assert.Contains(",0,0,null,-1,1,\"1.25\",0]", output);
     }
 
+    // Wave mode: the scanned wave lists its orders, a goods scan finds the order to examine in it, and the examined
+    // order is marked while the wave stays open at the goods step.
+    [Fact]
+    public void InWaveModeAGoodsScanFindsTheOrderAndMarksItExamined()
+    {
+        var order = Trade(0).Replace("getTradeAndDetailForExamine", "findTradeAndDetaiInPickOrderByGoods")
+            .Replace("`trade_id`: 9,", "`trade_id`: 9, `logistics_print_status`: 1, `color_stockout_order`: [{`stockout_id`: 21, `color`: ``}, {`stockout_id`: 22, `color`: ``}],");
+        var output = Run("{'local': {'config': [{'key': 'stockout_examine_by_picklist', 'value': '1'}]}, 'calls': {" + Server + order
+            + ", 'wms.stockout.Sales.getStockoutListByPickOrderOrCart': [{'pick_order_id': 4, 'stockout_id': 21, 'stockout_no': 'CK21', 'picklist_seq': 1, 'color': ''}, "
+            + "{'pick_order_id': 4, 'stockout_id': 22, 'stockout_no': 'CK22', 'picklist_seq': 2, 'color': ''}]}}",
+            "open StockSalesInspectionWindow", "set #edt_scan_no PK1", "click #btn_input_scan_no", "set #edt_scan_no 690", "click #btn_input_scan_no",
+            "set #edt_scan_no 690", "click #btn_input_scan_no", "set #edt_scan_no 691", "click #btn_input_scan_no", "dump #stockout_list", "dump #control_list", "quit");
+        Assert.Contains("CALL wms.stockout.Sales.findTradeAndDetaiInPickOrderByGoods [4,\"690\",0,\"[]\"]", output);
+        Assert.Contains("CALL wms.stockout.Sales.batchExamine [\"[21]\"", output);
+        Assert.Contains("tr[stockout_id=21][stockout_no=CK21][picklist_seq=1][has_examined=true] (background-color:green)", output);
+        Assert.Contains("tr[stockout_id=22][stockout_no=CK22][picklist_seq=2][has_examined=false]", output);
+        Assert.Contains("select#control_list = 3", output);
+    }
+
     // refusals: an empty scan and goods before an order send nothing; an order already examined is not loaded for scanning.
     [Fact]
     public void EmptyScansGoodsBeforeAnOrderAndExaminedOrdersAreRefused()
