@@ -373,8 +373,8 @@ namespace LorreZo.Control
         /// Clicking the icon of a masked field shows the real value, after a decrypt-setting dialog
         /// when the server requires one. Cancelling that dialog leaves the field masked.
         /// </summary>
-        [Event(Code = (uint)EventReason.CONTROL_ICON_CLICK,
-        Cmd = (uint)EventCommand.BUTTON_PRESS,
+        [Event(Code = (uint)EventGroups.HANDLE_MOUSE,
+        Cmd = (uint)MouseEvents.DOWN,
         Target = "widget[field='receiver_mobile'],widget[field='receiver_name'],widget[field='buyer_nick'],widget[field='receiver_address']")]
         private void OnShowPhone(Element e, MouseArguments evt)
         {

@@ -33,7 +33,7 @@ namespace LorreZo.Control
 
             // Manual entry of the number is allowed only when the rule is shown and set to
             // OPEN_ALLOW_ENTER. In every other case the input is disabled.
-            if(!showStockActualWeightManageRules || stockActualWeightManageRules != (int)Constants.StockActualWeightManageRule.OPEN_ALLOW_ENTER)
+            if(!showStockActualWeightManageRules || stockActualWeightManageRules != (int)StockActualWeightManageRuleModes.OPEN_ALLOW_ENTER)
             {
                 Q("#edt_scan_no").SetState(ElementState.STATE_DISABLED, 0, true);
             }

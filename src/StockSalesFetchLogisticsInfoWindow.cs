@@ -90,7 +90,7 @@ namespace LorreZo.Control
 			p.Title = "导入" + title;
 			p.ColumnName = title;
 			p.MaxRowCount = row;
-			if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(arg: p) == EndResult.EDLG_OK)
+			if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(initParams: p) == IDOK)
 			{
 				foreach (string row_data in p.ColumnData)
 				{
@@ -146,7 +146,7 @@ namespace LorreZo.Control
 			StockSalesBatchChangeLogisticsIdParams changeLogisticsIdParams = new StockSalesBatchChangeLogisticsIdParams();
 			changeLogisticsIdParams.stockoutIDList = stockoutIDList;
 			changeLogisticsIdParams.count = stockoutIDList.Count;
-			if (DoModal<StockSalesBatchChangeLogisticsWindow, StockSalesBatchChangeLogisticsIdParams>(arg: changeLogisticsIdParams) == EndResult.EDLG_OK)
+			if (DoModal<StockSalesBatchChangeLogisticsWindow, StockSalesBatchChangeLogisticsIdParams>(initParams: changeLogisticsIdParams) == IDOK)
 			{
 				Q("#order_list").DbRefresh();
 				Alert("变更成功");
@@ -171,7 +171,7 @@ namespace LorreZo.Control
 			Window.SetTimeout(() =>
 			{
 				PrintOrders();
-			});
+			}, 0);
 		}
 
 		/// <summary>

@@ -94,7 +94,7 @@ namespace LorreZo.Control
         {
             Q("#fixed_pack").SetValue(LDB.Cfg.Get("weight_fixed_pack", false));
 
-            reuseLogisticsNo = DB.Cfg.Get<bool>("stockout_reuse_logistics_no", false);
+            reuseLogisticsNo = DB.Cfg.Get("stockout_reuse_logistics_no", false);
             showPackage = Q("#weight_register_package").BoolValue;
             if (showPackage)
             {
@@ -238,7 +238,7 @@ namespace LorreZo.Control
                 }
             }
 
-            if (!ElectronicScale.Advise(Hwnd(), this.WeightChanged))
+            if (!ElectronicScale.Advise(Hwnd(), (Action<decimal>)this.WeightChanged))
             {
                 Q("#txt_tradeerror").SetValue("电子称链接失败").SetStyleAttr("color", "red");
             }
@@ -1411,7 +1411,7 @@ namespace LorreZo.Control
         {
             if (this.DoModal<EScaleSettingWindow, bool>(null) == 1)
             {
-                if (!ElectronicScale.Advise(Hwnd(), this.WeightChanged))
+                if (!ElectronicScale.Advise(Hwnd(), (Action<decimal>)this.WeightChanged))
                 {
                     Q("#txt_tradeerror").SetValue("电子称链接失败").SetStyleAttr("color", "red");
                 }

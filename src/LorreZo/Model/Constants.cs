@@ -3,6 +3,22 @@ namespace LorreZo.Model
     public static class Constants
     {
         public const int MILLIS_PER_MINUTE = 60000; //一分钟的毫秒数
+        public const int YES = AppConst.TRUE;
+        /// <summary>The inputs a new record is saved with, and the changed rows that are not deleted.</summary>
+        public const string SELECTOR_INPUTS_ALL_INSERT = "[field]:not([not_update]):not([not_insert])";
+        public const string SELECTOR_CHANGED_NOT_DELETED = "tr[changed]:not([deleted])";
+
+        /// <summary>The pre-package zone type (-8, as the pre-package goods list asks the zone list for it).</summary>
+        public enum FPZoneType
+        {
+            PreInboundZoneType = -8,
+        }
+
+        /// <summary>The serial-number type whose lines are weighed by serial number, not by entered weight.</summary>
+        public enum SystemGoodsSNType
+        {
+            SN_TYPE_BACT = GoodsSnType.STRONG,
+        }
     }
 
     public static class CreateMode

@@ -18,10 +18,11 @@ namespace LorreZo.Model
         WMS_DISTRIBUT = StockoutOrderStatus.STATUS_WAIT_ALLOCATE,
     }
 
-    /// <summary>The actual-weight rule modes (setting stock_actual_weight_manage_rules) that lock a row's actual weight.</summary>
+    /// <summary>The actual-weight rule modes (setting stock_actual_weight_manage_rules); weighing and filling without weighing lock a row's actual weight, OPEN_ALLOW_ENTER lets it be entered.</summary>
     public enum StockActualWeightManageRuleModes
     {
         WEIGH_WEIGHT = 0,
+        OPEN_ALLOW_ENTER = 1,
         NOT_WEIGH_ALL_FILL_WEIGHT = 2,
     }
 
