@@ -121,14 +121,14 @@ public class SsWeighTests
             + "'wms.stockout.Sales.getLogisticsOrderBasicInfoList': [{'rec_id': 5, 'stockout_no': 'SO5', 'logistics_id': 3}, {'rec_id': 6, 'stockout_no': 'SO6', 'logistics_id': 3}], "
             + "'wms.stockout.Sales.checkExchangeLogisticsOrder': [{'order_id': 6, 'order_no': 'SO6', 'error': '已签收'}]}}"),
             "open StockSalesAddLogisticsWindow", "click #btn_batch_change_logistics", "click #btn_search", "set #warehouse_list 1", "click #btn_search",
-            "set #shop_list 2", "click #btn_search", "click #btn_change_logistics", "check #order_list>tr[rec_id=5]", "check #order_list>tr[rec_id=6]",
+            "set #shop_list 2", "click #btn_search", "click #btn_change_logistics", "click #btn_print", "check #order_list>tr[rec_id=5]", "check #order_list>tr[rec_id=6]",
             "click #btn_change_logistics", "dump", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("OPEN StockSalesFetchLogisticsInfoWindow modal", output);
         Assert.Contains("ALERT 请选择仓库\n", output);
         Assert.Contains("ALERT 请选择店铺\n", output);
         Assert.Contains("CALL wms.stockout.Sales.getLogisticsOrderBasicInfoList [\"{\\\"warehouse_id\\\":\\\"1\\\",\\\"shop_id\\\":\\\"2\\\"}\"]", output);
-        Assert.Contains("ALERT 请选择出库单\n", output);
+        Assert.Contains("ALERT 请选择出库单\n> click #btn_print\nALERT 请选择要打印的单据\n", output);
         Assert.Contains("CALL wms.stockout.Sales.checkExchangeLogisticsOrder [\"[5,6]\"]\nOPEN ErrorListWindow", output);
         Assert.Contains("\"已签收\"", output);
         Assert.DoesNotContain("StockSalesBatchChangeLogisticsWindow", output);
