@@ -76,12 +76,14 @@ public class SsWeighTests
         + "'goods.Barcode.scan': [{'target_id': 12, 'is_suite': 0, 'target_num': 1, 'sn_type': 0}]";
 
     [Fact]
-    public void AddLogisticsPacksTheScannedGoodsIntoTheBoxSavesItAndExaminesTheOrder()
+    public void AddLogisticsPacksTheScannedGoodsIntoTheBoxExaminesTheOrderAndAppendsALabel()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Order + ", 'wms.stockout.Sales.isHasRefund': {'json_value': 'false'}}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Order + ", 'wms.stockout.Sales.isHasRefund': {'json_value': 'false'}, "
+            + "'setting.Logistics.salesAll': [{'logistics_id': 3, 'logistics_name': 'SF', 'ebill_api': 0}], 'setting.Logistics.checkAllowAppendWaybill': {'json_value': '``'}, "
+            + "'setting.Logistics.checkIsSupportParentWaybill': {'json_value': 'false'}}}"),
             "open StockSalesAddLogisticsWindow", "set #edt_trade_no L100", "click #btn_confirm", "set #edt_barcode B1", "click #btn_barcode",
             "set #edt_barcode B1", "click #btn_barcode", "set #edt_barcode B1", "click #btn_barcode", "dump #txt_tradeerror", "dump #last_count",
-            "click #btn_save", "click #btn_examine", "dump #txt_tradeerror", "quit");
+            "click #btn_save", "click #btn_examine", "dump #txt_tradeerror", "click #btn_add_logistics", "set #logistics_no L200", "click #btn_ok", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.stockout.Sales.getTrade [\"L100\",8]\nCALL wms.stockout.Sales.getLogisticsOrderList [5]\nCALL wms.stockout.Pack.queryDiff [5]\n"
             + "CALL wms.stockout.Pack.queryPackDetail [31]", output);
@@ -91,6 +93,9 @@ public class SsWeighTests
             + "\\\"expire_date\\\":\\\"\\\",\\\"remark\\\":\\\"\\\"}]\",\"[]\"]", output);
         Assert.Contains("CALL wms.stockout.Sales.batchExamine [\"[5]\",\"[{\\\"spec_id\\\":12,\\\"num\\\":2,\\\"scan_type\\\":1,\\\"stockout_id\\\":5}]\",0,0,\"\",-1,0,\"-1\",0]", output);
         Assert.Contains("\"验货成功！\"", output);
+        Assert.Contains("OPEN StockSalesMultiLogisticsWindow modal", output);
+        Assert.Contains("CALL wms.stockout.Sales.addLogisticsOrder [5,3,\"0\",\"L200\",1,", output);
+        Assert.Contains("CLOSE StockSalesMultiLogisticsWindow 1\nCALL wms.stockout.Sales.getLogisticsOrderList [5]", output);
     }
 
     [Fact]
