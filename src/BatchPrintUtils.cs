@@ -15,6 +15,11 @@ namespace LorreZo.Control
         private static object sequenceLockPrint = new object();
         private static object lockPrint = new object();
         public static object lockProtect = new object();
+
+        /// <summary>
+        /// The printed bits that markPrinted takes: 0x2 the waybill, 0x1 the delivery note.
+        /// </summary>
+        public enum PRINT_TYPE { PRINT_SEAL = 0x1, PRINT_LOGISTIC = 0x2 }
         private static volatile int printNum = 0;
 
         /// <summary>

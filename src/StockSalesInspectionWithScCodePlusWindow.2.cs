@@ -2,6 +2,7 @@ namespace LorreZo.Control {
     using System;
     using System.Collections;
     using System.Collections.Generic;
+    using CommonUtil;
     using fastJSON;
     using LorreZo.Model;
     using LorreZo.Service;
@@ -207,7 +208,7 @@ namespace LorreZo.Control {
                     if (this.autoReadEscale) {
                         // The scale is bound only when auto-read is on. The result is shown as a
                         // message and the toggle goes ahead either way.
-                        if (!ElectronicScale.Advise(this.Hwnd(),WeightChanged)) {
+                        if (!ElectronicScale.Advise(this.Hwnd(),(Action<decimal>)WeightChanged)) {
                             ShowErrorMsg("电子称链接失败");
                         } else {
                             ShowErrorMsg("电子称链接成功", true);
@@ -224,7 +225,7 @@ namespace LorreZo.Control {
                 // the scale reading.
                 this.Field("weight").ChangeState(autoReadEscale, ElementState.STATE_READONLY);
                 if (autoReadEscale) {
-                    if (!ElectronicScale.Advise(this.Hwnd(), WeightChanged)) {
+                    if (!ElectronicScale.Advise(this.Hwnd(), (Action<decimal>)WeightChanged)) {
                         ShowErrorMsg("电子称链接失败");
                     }else {
                         ShowErrorMsg("电子称链接成功", true);
@@ -309,8 +310,8 @@ namespace LorreZo.Control {
 
         [Click("#btn_escale_setting")]
         private void OnClickEscaleSetting() {
-            if (this.DoModal<EScaleSettingWindow, bool>(null, false) == DialogResult.OK) {
-                if(!ElectronicScale.Advise(this.Hwnd(), WeightChanged)) {
+            if (this.DoModal<EScaleSettingWindow, bool>(null, false) == IDOK) {
+                if(!ElectronicScale.Advise(this.Hwnd(), (Action<decimal>)WeightChanged)) {
                     ShowErrorMsg("电子称链接失败");
                 } else {
                     ShowErrorMsg("电子称链接成功", true);
@@ -356,7 +357,7 @@ namespace LorreZo.Control {
                         Rows = errorList,
                         Key = "order_no",
                         Buttons = buttons,
-                        Click = (self, btn) => ErrorListHandle(self, btn),
+                        Click = (Window self, string btn) => ErrorListHandle(self, btn),
                         DblClick = OnDblClickErrorList
                     }
                     );
@@ -543,7 +544,7 @@ namespace LorreZo.Control {
             
         }
 
-        [Event(Code = RASP.MOUSE_EVENT, Cmd = RaspMouse.MOUSE_ENTER, Target = "#customer_nickname,#edt_sendto,#edt_adrr")]
+        [Event(Code = 1, Cmd = 0x8003, Target = "#customer_nickname,#edt_sendto,#edt_adrr")]
         private void OnShowPhone(Element e, MouseArguments evt) {
             // Once a check has finished and stockoutId is 0, hovering shows the previous stockout.
             int _stockoutId = this.stockoutId;
@@ -558,7 +559,7 @@ namespace LorreZo.Control {
             // nothing.
             if(type > 0) {
                 DecryptSettingParam param = new DecryptSettingParam() { ReportType = type };
-                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == DialogResult.OK) {
+                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == IDOK) {
                     decryptType = param.DecryptType;
                     decryptTime = param.ExpireDate;
                     }
@@ -639,7 +640,7 @@ namespace LorreZo.Control {
 
         [Click("#btn_voice_setting")]
         private void OnClickVoiceSetting() {
-            if (this.DoModal<CheckVoiceSettingWindow, bool>(null, false) == DialogResult.OK) {
+            if (this.DoModal<CheckVoiceSettingWindow, bool>(null, false) == IDOK) {
                 voiceSpeakRate = LDB.Cfg.Get("check_voice_rate", 0);
                 try {
                     if (tts == null) {

@@ -25,11 +25,11 @@ namespace LorreZo.Control
                 Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS);
                 return;
             }
-            if (!CheckIfExamineComplete())
+            if (!CheckIfExamineComplete(false))
             {
                 var detailList = new List<Dictionary<string, object>>();
                 int specNum = 0, checkNum = 0;
-                ForEach<Element>(element =>
+                ForEach(element =>
                 {
                     // A serial-managed row aborts the whole hang by throwing before any server
                     // call, so a partly built detailList is simply discarded.
@@ -144,7 +144,7 @@ namespace LorreZo.Control
                 Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS);
                 return;
             }
-            if (CheckIfExamineComplete())
+            if (CheckIfExamineComplete(false))
             {
                 ShowErrorMsg("货品已核验完成，请确认提交");
                 return;
@@ -160,7 +160,7 @@ namespace LorreZo.Control
             }
             var detailList = new List<Dictionary<string, object>>();
             int specNum = 0, checkNum = 0;
-            ForEach<Element>
+            ForEach
                 (element =>
                 {
                     if (element.GetData("sn_type", 0) != 0)
@@ -527,17 +527,17 @@ namespace LorreZo.Control
             {
                 Title = "验货失败列表",
                 Key = "order_id",
-                Head = new TupleList<string, string>
-                    (
-                    "order_no", "出库单信息",
-                    "error", "错误原因"
-                    ),
+                Head = new TupleList
+                    {
+                    { "order_no", "出库单信息" },
+                    { "error", "错误原因" }
+                    },
                 Rows = rows,
-                Buttons = new TupleList<string, string>
-                    (
-                    "btn_all_examine", "全部验货",
-                    "btn_choose_examine", "选中验货"
-                    ),
+                Buttons = new TupleList
+                    {
+                    { "btn_all_examine", "全部验货" },
+                    { "btn_choose_examine", "选中验货" }
+                    },
                 Click = (Window self, string btn) => { ExamineErrorListCallback(self, btn, detailList, tmpPickerId, isUniversal); },
             });
         }

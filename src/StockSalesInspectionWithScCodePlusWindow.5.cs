@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using System.Windows.Automation;
 using System.Media;
 using System.Linq;
 using System.Xml.Serialization;
@@ -13,6 +12,7 @@ using System.Security;
 using Microsoft.CSharp;
 using Microsoft.CSharp.RuntimeBinder;
 using Htmlayout;
+using CommonUtil;
 
 namespace LorreZo.Control
 {
@@ -145,7 +145,7 @@ namespace LorreZo.Control
 		// 显示错误消息
 		// isSucceed是否成功
 		// isRegPickError 是否登记拣货出错 #spec_no_tip
-		private void ShowErrorMsg(string msg, bool isSucceed, int type, bool isAlert = true, bool isRegPickError = false,
+		private void ShowErrorMsg(string msg, bool isSucceed = false, int type = 0, bool isAlert = true, bool isRegPickError = false,
 		                          bool playTTS = false, string ttsMsg = "")
 		{
 			var e = Q("#error_tip");

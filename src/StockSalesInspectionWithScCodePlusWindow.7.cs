@@ -30,7 +30,7 @@ namespace LorreZo.Control
             var stockoutOrderList = (IList)DB.Call("wms.stockout.Sales.getStockoutListByPickOrderOrCart", string.Empty, lastPickOrderId, errorStockoutIdList);
             if (stockoutOrderList.Count <= 0)
             {
-                ShowErrorMsg("波次中无可用出库单", autoHide: false, controlType: 5, is_continue: true);
+                ShowErrorMsg("波次中无可用出库单", false, 5, true);
                 return;
             }
             int i = 0;
@@ -124,7 +124,7 @@ namespace LorreZo.Control
             // switched to step 5 whenever every row is examined.
             if (isAllExamined && checkIsAllExamine)
             {
-                ShowErrorMsg("波次中无可用出库单", autoHide: false, controlType: 5, is_continue: true, errMsgTemplate: "波次中无可用出库单");
+                ShowErrorMsg("波次中无可用出库单", false, 5, true, false, false, "波次中无可用出库单");
             }
             if (isAllExamined)
             {
@@ -428,7 +428,7 @@ namespace LorreZo.Control
             // after the form has been filled.
             if ((consign_status & 1) > 0)
             {
-                ShowErrorMsg("出库单已验货", autoHide: false, controlType: controlType, is_continue: true);
+                ShowErrorMsg("出库单已验货", false, controlType, true);
                 return false;
             }
             string text = string.Join(" ", speakInfo.ToArray());
@@ -503,7 +503,7 @@ namespace LorreZo.Control
                 GoodsBriefInfo info = GoodsFacade.GetPackageBriefInfoByBarcode(this, barcode, true);
                 if (info == null)
                 {
-                    ShowErrorMsg("无效包装", autoHide: false, controlType: 0, is_continue: true);
+                    ShowErrorMsg("无效包装", false, 0, true);
                     Q("#edt_barcode").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS);
                     return;
                 }

@@ -208,7 +208,7 @@ namespace LorreZo.Control
             }
             if (IdenticalExamine && autoReadEscale)
             {
-                if (!ElectronicScale.Advise(Hwnd(), a => WeightChanged(a)))
+                if (!ElectronicScale.Advise(Hwnd(), (Action<decimal>)WeightChanged))
                 {
                     ShowErrorMsg("电子称链接失败", false);
                 }
@@ -296,7 +296,7 @@ namespace LorreZo.Control
         [KeyDown("html")]
         private bool OnKeyDown(Element el, KeyArguments evt)
         {
-            if (evt.KeyCode == (uint)Keys.VK_ESCAPE)
+            if (evt.KeyCode == (uint)KeyCode.VK_ESCAPE)
             {
                 setVideoMix();
                 return true;
