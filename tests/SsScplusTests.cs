@@ -41,7 +41,7 @@ public class SsScplusTests
     public void AnOrderIsLoadedItsCodesScannedAndTheCheckSubmitted()
     {
         var output = HostRunner.Run(Data(Trade.Replace("SN", "0").Replace("NUM", "1")),
-            Scan("T100", "dump #goods_list", "SC0000000001", "SC0000000002", "B6", "dump #error_tip"));
+            Scan("T100", "dump #goods_list", "SC0000000001", "SC0000000002", "B6", "dump #error_tip", "dump #txt_tradecount"));
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.stockout.Sales.getTradeAndDetailForExamine [\"T100\",0,0,0]", output);
         Assert.Contains("td[field=spec_no] \"S5\"", output);
@@ -49,6 +49,7 @@ public class SsScplusTests
         Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockout.Base.scanGoods"));
         Assert.Contains("CALL wms.stockout.Base.scanGoods [31,\"B6\"]\n" + Submitted, output);
         Assert.Contains("div#error_tip (color:blue) \"验货完成\"", output);
+        Assert.Contains("span#txt_tradecount \"1\"", output);
     }
 
     [Fact]
@@ -76,6 +77,7 @@ public class SsScplusTests
         var output = HostRunner.Run(Data(Trade.Replace("`is_sc_code`:false", "`is_sc_code`:true").Replace("SN", "0").Replace("NUM", "1"), "",
             "{'key': 'stockout_inspection_use_sc_code', 'value': '1'}"),
             Scan("dump #control_list", "SC0000000001", "dump #wall_list", "click #stockout_inspection_use_sc_code", "SC0000000002", "B6"));
+        Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("select#control_list = 3", output);
         Assert.Contains("CALL wms.stockout.Sales.getTradeForScCodeExamine [\"SC0000000001\"]", output);
         Assert.DoesNotContain("CALL wms.stockout.Sales.getTradeAndDetailForExamine", output);
@@ -83,6 +85,20 @@ public class SsScplusTests
         Assert.Contains("ALERT 当前验货未完成，无法修改", output);
         // The code that found the order counts as scanned.
         Assert.Contains(Submitted, output);
+    }
+
+    [Fact]
+    public void AUniqueCodeOrderIsNotMarkedShortAndIsHeldWithItsFullyCheckedRowsOnly()
+    {
+        var output = HostRunner.Run(Data(Trade.Replace("`is_sc_code`:false", "`is_sc_code`:true").Replace("SN", "0").Replace("NUM", "1"), "",
+            "{'key': 'stockout_inspection_use_sc_code', 'value': '1'}"),
+            Scan("SC0000000001", "click #btn_pick_lack", "SC0000000002", "click #btn_hang", "dump #goods_list"));
+        // The refusal is logged as the program shows an AlertException; no command fails.
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 唯一码验货，无法标记缺货", output);
+        Assert.DoesNotContain("CALL wms.stockout.Sales.examineRegisterPickLack", output);
+        Assert.Contains("CALL wms.stockout.Sales.examineHang [31,\"[{\\\"spec_id\\\":5,\\\"scan_type\\\":0,\\\"check_num\\\":2}]\"]", output);
+        Assert.DoesNotContain("td[field=spec_no]", output.Substring(output.IndexOf("> dump #goods_list")));
     }
 
     [Fact]
