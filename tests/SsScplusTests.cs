@@ -88,6 +88,25 @@ public class SsScplusTests
     }
 
     [Fact]
+    public void InUniqueCodeModeAGoodsBarcodeFindsItsWallAndTheWallItsOrder()
+    {
+        var output = HostRunner.Run(Data(Trade.Replace("`is_sc_code`:false", "`is_sc_code`:true").Replace("SN", "0").Replace("NUM", "1"),
+            ", 'wms.stockout.Base.scan': {'json_value': '{`multiple`:false,`is_suite`:false,`target_id`:5,`target_num`:1,`sn_type`:0,`sn_id`:0,`sn_no`:``,`defect`:0,`extracted_barcode`:``}'},"
+            + "'wms.stockout.Sales.getWallListByGoods': [{'id': 7, 'name': 'W7'}, {'id': 8, 'name': 'W8'}], 'goods.Goods.getByTarget': {'barcode': 'B5', 'spec_no': 'S5'},"
+            + "'wms.stockout.Sales.findScCodeTradeByWallAndSpecId': {'json_value': '{`orders`:[{`stockout_id`:31,`stockout_no`:`CK31`}],`details`:[{`stockout_id`:31,`stockout2num`:{`5`:2,`6`:1}}]}'}",
+            "{'key': 'stockout_inspection_use_sc_code', 'value': '1'}"),
+            Scan("B5", "dump #error_tip", "W9", "W7", "dump #goods_list", "SC0000000002", "B6"));
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockout.Base.scan [0,\"B5\",0]\nCALL wms.stockout.Sales.getWallListByGoods [5]", output);
+        Assert.Contains("div#error_tip (color:red) \"请选择/扫描分拣墙\"", output);
+        Assert.Contains("ALERT 该分拣墙上没有该货品，请换一个墙!", output);
+        Assert.Contains("CALL wms.stockout.Sales.findScCodeTradeByWallAndSpecId [7,5]\nCALL wms.stockout.Sales.getTradeAndDetailForExamine [\"CK31\",0,0,0]", output);
+        // The goods scanned before the order was found counts on the order's row.
+        Assert.Contains("[status=examining]\n", output);
+        Assert.Contains(Submitted, output);
+    }
+
+    [Fact]
     public void AUniqueCodeOrderIsNotMarkedShortAndIsHeldWithItsFullyCheckedRowsOnly()
     {
         var output = HostRunner.Run(Data(Trade.Replace("`is_sc_code`:false", "`is_sc_code`:true").Replace("SN", "0").Replace("NUM", "1"), "",
