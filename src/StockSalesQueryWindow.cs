@@ -719,7 +719,7 @@ namespace LorreZo.Control
             Param.MaxRowCount = maxRow;
             // Only an OK from the import dialog runs the search. Param.ColumnData carries the
             // imported numbers and goes as the third bind argument.
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, Param) == DIALOG_RESULT.ID_OK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, Param) == IDOK)
             {
                 Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar");
                 // With batch_search_use_page_param off, the bar filters are thrown away and only
@@ -741,7 +741,7 @@ namespace LorreZo.Control
                     // Confirming the missing-number dialog re-runs this handler for the same
                     // button. That opens the import dialog again, so each round needs a new OK to
                     // go on.
-                    if (DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, Params) == DIALOG_RESULT.ID_OK)
+                    if (DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, Params) == IDOK)
                     {
                         var btn = Q(string.Format("[id={0}]", id));
                         if (btn != null)
@@ -977,7 +977,7 @@ namespace LorreZo.Control
             if (forceAction)
             {
                 var t = new TextInput() { Title = "强制签出密码", Password = true };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { t }) == DIALOG_RESULT.ID_OK)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { t }) == IDOK)
                 {
                     forcePwd = t.Value;
                 }
@@ -1033,7 +1033,7 @@ namespace LorreZo.Control
             var orderNoEle = el.Field("src_order_no");
             var tid = orderNoEle.StringValue;
             var t = new TextInput() { Title = "物流单号", Value = string.Empty };
-            if (DoModal<Heigh2TextInputWindow, InputField[]>(null, new InputField[] { t }) == DIALOG_RESULT.ID_OK)
+            if (DoModal<Heigh2TextInputWindow, InputField[]>(null, new InputField[] { t }) == IDOK)
             {
                 string logisticsNo = t.Value;
                 // The pattern allows only letters and digits, 3 to 50 characters. An empty number
@@ -1114,7 +1114,7 @@ namespace LorreZo.Control
             // value, including empty, shows it on every click.
             if (showSalesAlert == string.Empty || !showSalesAlert.Equals("no_alert"))
             {
-                if (DoModal<SalesLogisticsSyncOfflineTempAlertWindow, object>(null, new object()) != DIALOG_RESULT.ID_OK)
+                if (DoModal<SalesLogisticsSyncOfflineTempAlertWindow, object>(null, new object()) != IDOK)
                 {
                     return;
                 }
@@ -1124,7 +1124,7 @@ namespace LorreZo.Control
             if (rows.Count > 0)
             {
                 // 展示错误弹窗
-                if (DoModal<SalesLogisticsSyncOfflineWindow, IList<object>>(null, rows) == DIALOG_RESULT.ID_OK)
+                if (DoModal<SalesLogisticsSyncOfflineWindow, IList<object>>(null, rows) == IDOK)
                 {
                     return;
                 }
@@ -1197,7 +1197,7 @@ namespace LorreZo.Control
                 ReasonSelectParams Param = new ReasonSelectParams();
                 Param.Title = "冻结原因";
                 Param.Type = OPER_REASON_TYPE.STOCKOUT_FREEZE;
-                if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, Param) != DIALOG_RESULT.ID_OK)
+                if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, Param) != IDOK)
                 {
                     return;
                 }
@@ -1299,7 +1299,7 @@ namespace LorreZo.Control
                 Type = OPER_REASON_TYPE.SALES_REVERT,
                 AllowZero = true,
             };
-            if (DoModal<RejectedCheckWindow, RejectedCheckParams>(null, reasonParam) != DIALOG_RESULT.ID_OK)
+            if (DoModal<RejectedCheckWindow, RejectedCheckParams>(null, reasonParam) != IDOK)
             {
                 return;
             }
@@ -1381,7 +1381,7 @@ namespace LorreZo.Control
                     },
                     Rows = rows,
                     Buttons = buttons,
-                    Click = (self, btn) =>
+                    Click = (Window self, string btn) =>
                     {
                         // The force action acts on the rows checked in the error list, not on the
                         // main list selection.
@@ -1456,7 +1456,7 @@ namespace LorreZo.Control
 
             // 如果已设置，则需要输出密码
             var t = new TextInput() { Title = "请输入强制驳回密码:", Password = true };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { t }) == DIALOG_RESULT.ID_OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { t }) == IDOK)
             {
                 doRevert = true;
                 return t.Value;
@@ -1693,7 +1693,7 @@ namespace LorreZo.Control
                     decimalPlus[indexI] = t;
                     indexI++;
                 }
-                if (DoModal<HeighTextInputWindow, InputField[]>(null, decimalPlus) == DIALOG_RESULT.ID_OK)
+                if (DoModal<HeighTextInputWindow, InputField[]>(null, decimalPlus) == IDOK)
                 {
                     IDictionary<string, decimal> weightPlus = new Dictionary<string, decimal>();
                     foreach (var package in weightMap)
@@ -1727,7 +1727,7 @@ namespace LorreZo.Control
                     }
                 }
                 DecimalInput t = new DecimalInput() { Title = "重量(kg):", Value = 0 };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { t }) == DIALOG_RESULT.ID_OK)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { t }) == IDOK)
                 {
                     var weight = t.Value;
                     if (weight.ToInteger() < 0 || weight.ToInteger() > 100000)
@@ -1785,7 +1785,7 @@ namespace LorreZo.Control
             // Only one order is allowed. The dialog starts at 0.1, and the entered value is sent
             // as it stands, without a range check.
             DecimalInput cost = new DecimalInput() { Title = "称重预估邮资:", Value = 0.1M };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { cost }) != DIALOG_RESULT.ID_OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { cost }) != IDOK)
             {
                 return;
             }
@@ -1894,7 +1894,7 @@ namespace LorreZo.Control
                     {
                         {"btn_force_revert", "强制驳回", "stock_salesout_orders_force_revert"},
                     },
-                    Click = (self, btnId) =>
+                    Click = (Window self, string btnId) =>
                     {
                         ErrorListHandle(self, btnId, reasonId, logisticsStatus, sendBillStatus);
                     },
@@ -1990,7 +1990,7 @@ namespace LorreZo.Control
             BatchLackPicParams Params = new BatchLackPicParams();
             Params.warehouseId = warehouseId;
             Params.needBatchLackPickedCount = lackStockoutOrders.Count;
-            if (DoModal<BatchLackPickWindow, BatchLackPicParams>(null, Params) != DIALOG_RESULT.ID_OK)
+            if (DoModal<BatchLackPickWindow, BatchLackPicParams>(null, Params) != IDOK)
             {
                 return;
             }
@@ -2045,7 +2045,7 @@ namespace LorreZo.Control
                         { "order_no", "出库单编号" },
                         { "error", "错误原因" }
                     },
-                    Click = (self, btn) => { unblockErrorHandle(self, btn); },
+                    Click = (Window self, string btn) => { unblockErrorHandle(self, btn); },
                     Rows = rows,
                 });
             }
@@ -2151,7 +2151,7 @@ namespace LorreZo.Control
                         {"btn_force_confirm", "强制出库"},
                     },
 
-                Click = (self, btn) => { ErrorListConfirmHandle(self, btn, cb); },
+                Click = (Window self, string btn) => { ErrorListConfirmHandle(self, btn, cb); },
                 Rows = rows,
             });
             // Even on failure the selected rows are refreshed, because some orders in the batch
@@ -2174,7 +2174,7 @@ namespace LorreZo.Control
                         TextInput t = new TextInput() { Title = "请输入强制发货的密码：", Password = true };
                         // The password dialog belongs to the error window (self), so it appears
                         // above the error list and not above this screen.
-                        if (DoModal<TextInputWindow, InputField[]>(self, null, new InputField[] { t }) != DIALOG_RESULT.ID_OK)
+                        if (DoModal<TextInputWindow, InputField[]>(self, null, new InputField[] { t }) != IDOK)
                             return;
                         var pwd = t.Value;
                         IList rows;
@@ -2230,7 +2230,7 @@ namespace LorreZo.Control
             NoteEditParams Param = new NoteEditParams();
             Param.Type = 1;
             Param.OrderId = orderId;
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, Param) == DIALOG_RESULT.ID_OK)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, Param) == IDOK)
             {
                 // Every list row with the same source order gets the new count, because several
                 // stockout rows can share one order.
@@ -2254,7 +2254,7 @@ namespace LorreZo.Control
             Param.NoteRecId = tlb.RecId();
             Param.Message = tlb.Field("message").Text;
             Param.Type = tlb.GetData("type", 0);
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, Param) == DIALOG_RESULT.ID_OK)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, Param) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -2341,7 +2341,7 @@ namespace LorreZo.Control
                 if (evt.KeyCode == (uint)KeyCode.VK_ESCAPE)
                 {
                     //关闭界面
-                    frame.EndDialog((int)DIALOG_RESULT.ID_OK);
+                    frame.EndDialog((int)IDOK);
                 }
 
                 if (evt.KeyCode != (uint)KeyCode.VK_UP && evt.KeyCode != (uint)KeyCode.VK_DOWN)
@@ -2367,12 +2367,12 @@ namespace LorreZo.Control
                 if (logisticsNo == string.Empty)
                 {
                     Alert("物流单号为空或对应出库单未出库", false, "旺店通ERP旗舰版");
-                    frame.EndDialog((int)DIALOG_RESULT.ID_OK);
+                    frame.EndDialog((int)IDOK);
                     return;
                 }
 
                 frame.Init(Param);
-                frame.ShowWindow((int)DIALOG_RESULT.ID_OK);
+                frame.ShowWindow((int)IDOK);
             }
         }
 
@@ -2393,7 +2393,7 @@ namespace LorreZo.Control
                 var frame = (LogisticsTrackfastWindow)LogisticsTrackfastWindow.FromName("LogisticsTrackfastWindow");
                 if (frame != null)
                 {
-                    frame.EndDialog((int)DIALOG_RESULT.ID_OK);
+                    frame.EndDialog((int)IDOK);
                 }
                 return;
             }

@@ -503,7 +503,7 @@ namespace LorreZo.Control
                 Rows = errorList,
                 Key = "order_no",
                 Buttons = buttons,
-                Click = (self, btn) => ErrorListHandle(self, btn),
+                Click = (Window self, string btn) => ErrorListHandle(self, btn),
                 DblClick = OnDblClickErrorList
             });
             return true;

@@ -5,6 +5,8 @@ namespace Htmlayout
     {
         VK_RETURN = 0x0D,
         VK_ESCAPE = 0x1B,
+        VK_UP = 0x26,
+        VK_DOWN = 0x28,
         VK_DELETE = 0x2E,
         VK_A = 0x41,
         VK_C = 0x43,
