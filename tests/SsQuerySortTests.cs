@@ -83,6 +83,40 @@ public class SsQuerySortTests
         Assert.Contains("\"总货品:0/1\"", output);
     }
 
+    // dynamic mode: prints one by one; a scan opens a basket for the order nearest to completion, and a
+    // basket emptied by a finished order is given to the next one, each saved as it finishes.
+    [Fact]
+    public void InDynamicModeABasketGoesToTheNearestOrderAndIsReused()
+    {
+        var output = Run("", 0, "", "open StockSalesSortWindow", "click #dynamic_sort", "dump #print_type", "set #edt_picklist_no BC7", "click #btn_confirm",
+            "set #edt_picklist_no B501", "click #btn_confirm", "set #edt_picklist_no B501", "click #btn_confirm", "set #edt_picklist_no B501", "click #btn_confirm",
+            "dump #panel > div:nth-child(1)", "quit");
+        Assert.Contains("#print_type[lp_key=stockout_sales_sort_print_type] = 1", output);
+        Assert.Contains("{\\\"pick_id\\\":7,\\\"stockout_id\\\":22,\\\"spec_id\\\":501,\\\"num\\\":1.0,\\\"sort_sequence\\\":1,\\\"sort_mode\\\":true}]\"]\nCALL wms.stockout.Sales.batchQuery [\"[22]\"]", output);
+        Assert.Contains("{\\\"pick_id\\\":7,\\\"stockout_id\\\":21,\\\"spec_id\\\":501,\\\"num\\\":2.0,\\\"sort_sequence\\\":1,\\\"sort_mode\\\":true}", output);
+        Assert.Contains("CALL wms.stockout.Sales.confirmSort [7,\"[22,21]\",\"[]\"]", output);
+        Assert.Contains("div[data-stockout_id=21][min=3][status=2]", output);
+    }
+
+    // print settings: a saved configuration is applied to the carriers' rows, and what is saved is
+    // shown again the next time.
+    [Fact]
+    public void PrintSettingsApplyASavedConfigurationAndKeepIt()
+    {
+        var data = "{'calls': {'setting.Logistics.salesList': [{'logistics_id': 5, 'logistics_name': '顺丰'}], 'setting.PrintTemplate.getByType': [{'rec_id': 3, 'title': '发货单A'}, {'rec_id': 4, 'title': '发货单B'}],"
+            + " 'setting.PrintTemplate.getByLogistics': [{'rec_id': 8, 'title': '顺丰模板', 'logistics_ids': '5'}, {'rec_id': 9, 'title': '中通模板', 'logistics_ids': '6'}],"
+            + " 'setting.PrintTemplate.getPrintSettingTemplates': [{'rec_id': 1, 'options': '{`logistics_list`: {`5`: {`print_type`: 0, `template`: 8, `printers`: `P2`}}, `sendbill_template`: 4}'}]}, 'printers': ['P1', 'P2']}";
+        var output = HostRunner.Run(HostRunner.Json(data), "open StockSalesSortWindow", "click #btn_printer_setting", "click #choose_template", "check #templates > tr[rec_id=1]",
+            "click #confirm", "click #btn_save", "click #btn_printer_setting", "dump", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.PrintTemplate.getPrintSettingTemplates [\"sales_sort\"]", output);
+        Assert.Contains("ALERT 应用成功", output);
+        Assert.Contains("CLOSE StockoutSalesPostPrintSettingWindow 1", output);
+        Assert.Contains("option[value=4][data-rec_id=4][data-title=发货单B] {checked}", output);
+        Assert.Contains("td.logistics \"顺丰\"", output);
+        Assert.Contains("option[value=8] {checked} \"顺丰模板\"\n        widget[type=printer].printers = P2", output);
+    }
+
     // reused numbers: a wave whose numbers are in use lists them first, and an order picked from the list
     // is scanned; progress saved in dynamic mode is refused in fixed mode.
     [Fact]
