@@ -61,14 +61,15 @@ public class SsQuerySortTests
         Assert.Contains("-> yes\nCALL wms.stockout.Sales.confirmSort [7,\"[]\",\"[21,22]\"]", output);
     }
 
-    // blocked and resumed: a blocked order's basket gets no goods, saved progress is counted in, and
-    // the wave completes with the unblocked order alone.
+    // blocked and resumed: a blocked order's basket gets no goods, goods of no order are refused, saved
+    // progress is counted in, and the wave completes with the unblocked order alone.
     [Fact]
     public void ABlockedOrderGetsNoGoodsAndSavedProgressIsCountedIn()
     {
-        var output = Run("{`stockout_id`: 21, `spec_id`: 501, `num`: 1, `total_num`: 2, `sort_sequence`: 0}", 3, "",
-            Script("dump #panel", ScanGoods));
+        var output = Run("{`stockout_id`: 21, `spec_id`: 501, `num`: 1, `total_num`: 2, `sort_sequence`: 0}", 3,
+            ", 'goods.Barcode.scan [`B999`]': [{'target_id': 999, 'type': 1, 'sn_type': 0}]", Script("dump #panel", "set #edt_picklist_no B999\nclick #btn_confirm", ScanGoods));
         Assert.Contains("\"总货品:1/2\"", output);
+        Assert.Contains("ALERT 分拣波次中无此货品或属于拦截订单货品", output);
         Assert.Contains("div[data-stockout_id=22][status=3]", output);
         Assert.Contains("CONFIRM 未完成分货单据数量：0\n已拣货品数量：3\n已分货品数量：2\n请确认是否结束分货？ -> yes\nCALL wms.stockout.Sales.confirmSort [7,\"[21]\",\"[]\"]", output);
     }
