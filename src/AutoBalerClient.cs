@@ -91,7 +91,7 @@ namespace LorreZo.Control
         {
             if (client != null)
             {
-                client.Dispose();
+                ((IDisposable)client).Dispose();
                 client = null;
             }
 

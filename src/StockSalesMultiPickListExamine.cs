@@ -78,7 +78,7 @@ namespace LorreZo.Control
         {
             reuseLogisticsNo = DB.Cfg.Get("stockout_reuse_logistics_no", false);
             //音频文件设置
-            this.audio = ControlUtils.LoadStdLoopWave(this, 'm');
+            this.audio = ControlUtils.LoadStdLoopWave(this, 'm', "/wav/normal.wav", 20, "sf", false);
 
             this.printContext = BatchPrintUtils.BatchPrintContext.getRef("mutil_pick_list_examine_examine");
 
@@ -242,7 +242,7 @@ namespace LorreZo.Control
                 Rows = errorList,
                 Key = "order_no",
                 Buttons = buttons,
-                Click = (self, btn) => this.ErrorListHandle(self, btn),
+                Click = new Action<Window, string>((self, btn) => this.ErrorListHandle(self, btn)),
                 DblClick = (this.OnDblClickErrorList)
             });
             return true;
@@ -261,7 +261,7 @@ namespace LorreZo.Control
 
         private void ErrorListHandle(Window self, string btnId)
         {
-            Element selectedRow = self.Q<Element>("#error_list").SelectedRow();
+            Element selectedRow = self.Q("#error_list").SelectedRow();
             if (selectedRow == null) return;
             string orderNo = selectedRow.Field("order_no").Text;
             this.editScanNo.SetValue(orderNo);
@@ -292,7 +292,7 @@ namespace LorreZo.Control
                 // When logistics numbers are reused, a non-empty list of stockout orders from this
                 // check stops the merge. The user can pick an order from that list to scan it
                 // again.
-                IList errorList = DB.Call<IList>("wms.stockout.Sales.checkPrintStockoutList", scanNo);
+                IList errorList = (IList)DB.Call("wms.stockout.Sales.checkPrintStockoutList", scanNo);
                 if (this.ShowErrorList(this, errorList))
                 {
                     return;
@@ -339,7 +339,7 @@ namespace LorreZo.Control
                 this.ShowMsg("已勾选登记打包员，打包员不能为空");
                 return;
             }
-            int logisticsId = this.Q<Element>("#logistics_list").IntegerValue;
+            int logisticsId = this.Q("#logistics_list").IntegerValue;
             // The scan box stays disabled while a scan is processed. The failure path and both
             // print branches enable it again and refocus it. In the print branch this happens in
             // the deferred callback's finally block, so scanning resumes only after printing ends.
@@ -924,7 +924,7 @@ namespace LorreZo.Control
             // 12 is looked up as "12", and an unknown id sends an empty code.
             if (packWebLogisticsIdToCode == null)
             {
-                packWebLogisticsIdToCode = DB.Call<IDictionary<string, object>>("setting.Logistics.getLogisticsIdAndCode");
+                packWebLogisticsIdToCode = (IDictionary<string, object>)DB.Call("setting.Logistics.getLogisticsIdAndCode");
             }
             Dictionary<string, object> wholeMsg = new Dictionary<string, object>();
             Dictionary<string, object> data = new Dictionary<string, object>();

@@ -157,7 +157,7 @@ namespace LorreZo.Control
             }
             else
             {
-                LDB.Cfg.Set("stock_picsize", picSize);
+                LDB.Cfg.Set("stockout_picsize", picSize);
             }
 
             string numberSizeStr = LDB.Cfg.Get("stockout_numbersize");
@@ -474,7 +474,7 @@ namespace LorreZo.Control
             string examiner = (string)tradeAndDetails["examiner"];
             if (!examiner.Equals(string.Empty))
             {
-                if (!Confirm("订单之前被验货员 " + examiner + " 挂起过，是否继续验货？", PROGRAM_NAME))
+                if (!Confirm("订单之前被验货员 " + examiner + " 挂起过，是否继续验货？", DESKTOP))
                 {
                     return false;
                 }
@@ -1292,7 +1292,7 @@ namespace LorreZo.Control
                 Alert("请选择订单", false);
                 return false;
             }
-            if (!autoPickErr && !Confirm(msg + "确定该订单拣货出错吗？", PROGRAM_NAME))
+            if (!autoPickErr && !Confirm(msg + "确定该订单拣货出错吗？", DESKTOP))
             {
                 return false;
             }

@@ -170,11 +170,11 @@ namespace LorreZo.Control
             }
             if (autoPrintTags)
             {
-                Q("#tags").Style("display", "block");
+                Q("#tags").SetStyleAttr("display", "block");
             }
             else
             {
-                Q("#tags").Style("display", "none");
+                Q("#tags").SetStyleAttr("display", "none");
             }
 
             if (enableSingleExamBarcode)
@@ -187,31 +187,31 @@ namespace LorreZo.Control
                 // since the two modes cannot be used together.
                 if (!string.IsNullOrEmpty(batchBarcode))
                 {
-                    Q("#barcode_list_container").Style("display", "block");
+                    Q("#barcode_list_container").SetStyleAttr("display", "block");
                     ShowMsg("由于开启了‘批量扫描条码’的配置，包装配置不可使用！", false);
                     scanPackagerAfterExamin = false;
                     Q("#stockout_single_examine_scan_package_after_examine").SetValue(scanPackagerAfterExamin);
                     LDB.Cfg.Set("stockout_single_examine_scan_package_after_examine", scanPackagerAfterExamin);
-                    Q("#package").Style("display", "none");
-                    Q("#edt_barcode").Clear().State(0, STATE_READONLY);
+                    Q("#package").SetStyleAttr("display", "none");
+                    Q("#edt_barcode").Clear().SetState(0, STATE_READONLY);
                     lastPackageId = INVALID_PACKAGE_ID;
                 }
             }
 
             if (BKTiedSellScanBK)
             {
-                controlList.Q("option[value='{0}']", CONTROL_LIST_BK).Style("display", "block");
+                controlList.Q("option[value='{0}']", CONTROL_LIST_BK).SetStyleAttr("display", "block");
                 Q("body").RemoveAttr("scan_baokuan");
             }
             else
             {
-                controlList.Q("option[value='{0}']", CONTROL_LIST_BK).Style("display", "none");
-                Q("body").Attr("scan_baokuan", string.Empty);
+                controlList.Q("option[value='{0}']", CONTROL_LIST_BK).SetStyleAttr("display", "none");
+                Q("body").SetAttr("scan_baokuan", string.Empty);
             }
 
             tradeList.Xcall("attach", "wms.stockout.Sales.examineSingleGoodsOrderInfoWithPic");
-            Q("#continue_size").Style("display", continuePrint ? "block" : "none");
-            Q("#packager").Style("display", registerPackager ? "block" : "none");
+            Q("#continue_size").SetStyleAttr("display", continuePrint ? "block" : "none");
+            Q("#packager").SetStyleAttr("display", registerPackager ? "block" : "none");
 
             // 自动打包机通讯配置
             packWebPort = LDB.Cfg.Get("auto_pack_web_post", 9999);
@@ -249,42 +249,42 @@ namespace LorreZo.Control
 
             if (isDisplayPack)
             {
-                Q("#display_pack").Style("display", "block");
+                Q("#display_pack").SetStyleAttr("display", "block");
             }
             else
             {
-                Q("#display_pack").Style("display", "none");
+                Q("#display_pack").SetStyleAttr("display", "none");
             }
 
             if (scanPackagerAfterExamin)
             {
-                Q("#package").Style("display", "block");
-                Q("#display_pack").Style("display", "none");
-                Q("#stockout_single_examine_display_recommend_package").State(STATE_DISABLED, 0).SetValue(false);
+                Q("#package").SetStyleAttr("display", "block");
+                Q("#display_pack").SetStyleAttr("display", "none");
+                Q("#stockout_single_examine_display_recommend_package").SetState(STATE_DISABLED, 0).SetValue(false);
             }
             else
             {
-                Q("#package").Style("display", "none");
+                Q("#package").SetStyleAttr("display", "none");
             }
 
             if (isCheckCustomerLabel)
             {
-                Q("#check_customer_label").Style("display", "block");
+                Q("#check_customer_label").SetStyleAttr("display", "block");
             }
             else
             {
-                Q("#check_customer_label").Style("display", "none");
+                Q("#check_customer_label").SetStyleAttr("display", "none");
             }
 
             if (continuePrint)
             {
                 if (scanPackagerAfterExamin)
                 {
-                    Q("#batch_size").SetValue(1).State(STATE_READONLY);
+                    Q("#batch_size").SetValue(1).SetState(STATE_READONLY);
                 }
                 else
                 {
-                    Q("#batch_size").SetValue(100).State(0, STATE_READONLY);
+                    Q("#batch_size").SetValue(100).SetState(0, STATE_READONLY);
                 }
             }
 
@@ -292,7 +292,7 @@ namespace LorreZo.Control
             isRecordVideoRight = ModelUtils.HasRight("stock_salesout_check_single_examine_video_record", true);
             if (!isRecordVideo || !isRecordVideoRight)
             {
-                Q("#video_show").Style("display", "none");
+                Q("#video_show").SetStyleAttr("display", "none");
             }
             else
             {
@@ -342,7 +342,7 @@ namespace LorreZo.Control
                 // Status 40 or 45 shows the wave as done (green).
                 if (status == 40 || status == 45)
                 {
-                    tr.Style("background", "green");
+                    tr.SetStyleAttr("background", "green");
                 }
 
                 tr.Field("order_no").SetValue(pickNo);
@@ -519,11 +519,11 @@ namespace LorreZo.Control
                 // marks orders already consigned.
                 if (status < 54 || status == 110 || blockReason != 0)
                 {
-                    trade.Style("background", "gray");
+                    trade.SetStyleAttr("background", "gray");
                 }
                 else if (consignStatus == 1)
                 {
-                    trade.Style("background", "green");
+                    trade.SetStyleAttr("background", "green");
                 }
             }, "tr:not(.header)");
 
@@ -554,14 +554,14 @@ namespace LorreZo.Control
                 case "stockout_sales_single_continue":
                     {
                         continuePrint = e.BoolValue;
-                        Q("#continue_size").Style("display", continuePrint ? "block" : "none");
+                        Q("#continue_size").SetStyleAttr("display", continuePrint ? "block" : "none");
                         if (scanPackagerAfterExamin)
                         {
-                            Q("#batch_size").SetValue(1).State(STATE_READONLY);
+                            Q("#batch_size").SetValue(1).SetState(STATE_READONLY);
                         }
                         else
                         {
-                            Q("#batch_size").SetValue(100).State(0, STATE_READONLY);
+                            Q("#batch_size").SetValue(100).SetState(0, STATE_READONLY);
                         }
                         break;
                     }
@@ -570,11 +570,11 @@ namespace LorreZo.Control
                         autoPrintTags = e.BoolValue;
                         if (autoPrintTags)
                         {
-                            Q("#tags").Style("display", "block");
+                            Q("#tags").SetStyleAttr("display", "block");
                         }
                         else
                         {
-                            Q("#tags").Style("display", "none");
+                            Q("#tags").SetStyleAttr("display", "none");
                         }
                         break;
                     }
@@ -586,7 +586,7 @@ namespace LorreZo.Control
                             Q("#packager_list").Value = -1;
                             packagerId = -1;
                         }
-                        Q("#packager").Style("display", registerPackager ? "block" : "none");
+                        Q("#packager").SetStyleAttr("display", registerPackager ? "block" : "none");
                         break;
                     }
                 case "stockout_single_examine_immediate_consign":
@@ -633,13 +633,13 @@ namespace LorreZo.Control
 
                         if (BKTiedSellScanBK)
                         {
-                            controlList.Q("option[value='{0}']", CONTROL_LIST_BK).Style("display", "block");
+                            controlList.Q("option[value='{0}']", CONTROL_LIST_BK).SetStyleAttr("display", "block");
                             Q("body").RemoveAttr("scan_baokuan");
                         }
                         else
                         {
-                            controlList.Q("option[value='{0}']", CONTROL_LIST_BK).Style("display", "none");
-                            Q("body").Attr("scan_baokuan", string.Empty);
+                            controlList.Q("option[value='{0}']", CONTROL_LIST_BK).SetStyleAttr("display", "none");
+                            Q("body").SetAttr("scan_baokuan", string.Empty);
                         }
                         break;
                     }
@@ -693,27 +693,27 @@ namespace LorreZo.Control
                         {
                             if (continuePrint)
                             {
-                                Q("#batch_size").SetValue(1).State(STATE_READONLY);
+                                Q("#batch_size").SetValue(1).SetState(STATE_READONLY);
                             }
                         }
                         else
                         {
-                            Q("#batch_size").SetValue(100).State(0, STATE_READONLY);
+                            Q("#batch_size").SetValue(100).SetState(0, STATE_READONLY);
                         }
                         scanPackagerAfterExamin = e.BoolValue;
                         LDB.Cfg.Set("stockout_single_examine_scan_package_after_examine", scanPackagerAfterExamin);
                         if (scanPackagerAfterExamin)
                         {
-                            Q("#package").Style("display", "block");
-                            Q("#edt_barcode").State(STATE_FOCUS);
-                            Q("#display_pack").Style("display", "none");
-                            Q("#stockout_single_examine_display_recommend_package").State(STATE_DISABLED, 0).SetValue(false);
+                            Q("#package").SetStyleAttr("display", "block");
+                            Q("#edt_barcode").SetState(STATE_FOCUS);
+                            Q("#display_pack").SetStyleAttr("display", "none");
+                            Q("#stockout_single_examine_display_recommend_package").SetState(STATE_DISABLED, 0).SetValue(false);
                         }
                         else
                         {
-                            Q("#package").Style("display", "none");
-                            Q("#edt_barcode").Clear().State(0, STATE_READONLY);
-                            Q("#stockout_single_examine_display_recommend_package").State(0, STATE_DISABLED).SetValue(false);
+                            Q("#package").SetStyleAttr("display", "none");
+                            Q("#edt_barcode").Clear().SetState(0, STATE_READONLY);
+                            Q("#stockout_single_examine_display_recommend_package").SetState(0, STATE_DISABLED).SetValue(false);
                             lastPackageId = INVALID_PACKAGE_ID;
                             Q("[field='package_id']").SetValue(lastPackageId);
                             Q("#recommend_package").SetValue(string.Empty);
@@ -735,11 +735,11 @@ namespace LorreZo.Control
                         isDisplayPack = e.BoolValue;
                         if (isDisplayPack)
                         {
-                            Q("#display_pack").Style("display", "block");
+                            Q("#display_pack").SetStyleAttr("display", "block");
                         }
                         else
                         {
-                            Q("#display_pack").Style("display", "none");
+                            Q("#display_pack").SetStyleAttr("display", "none");
                         }
                         Q("#recommend_package").SetValue(string.Empty);
                         break;
@@ -747,7 +747,7 @@ namespace LorreZo.Control
                 case "stockout_single_examine_check_customer_label":
                     {
                         isCheckCustomerLabel = e.BoolValue;
-                        Q("#check_customer_label").Style("display", isCheckCustomerLabel ? "block" : "none");
+                        Q("#check_customer_label").SetStyleAttr("display", isCheckCustomerLabel ? "block" : "none");
                         if (!isCheckCustomerLabel)
                         {
                             Q("#customer_label_div").SetValue(string.Empty);
@@ -803,13 +803,13 @@ namespace LorreZo.Control
                 if (scanNo == toPickNoBarcode)
                 {
                     controlList.SetValue(0, true);
-                    editScanNo.SetValue(string.Empty, true).State(STATE_FOCUS);
+                    editScanNo.SetValue(string.Empty, true).SetState(STATE_FOCUS);
                     return;
                 }
                 else if (scanNo == toGoodsBarcode)
                 {
                     controlList.SetValue(1, true);
-                    editScanNo.SetValue(string.Empty, true).State(STATE_FOCUS);
+                    editScanNo.SetValue(string.Empty, true).SetState(STATE_FOCUS);
                     return;
                 }
                 else if (scanNo == batchBarcode)
@@ -857,7 +857,7 @@ namespace LorreZo.Control
                 var barcodeNo = barcode.Field("barcode_no").StringValue;
                 // Each row is marked before it is submitted. On the first failure only the marked
                 // rows, including the failed one, are removed, and the rest stay queued.
-                barcode.Attr("bDeleted", 1, true);
+                barcode.SetAttr("bDeleted", 1, true);
                 if (!ScanGoodsNo(barcodeNo))
                 {
                     Q("#barcode_list").A(":root > tr[bDeleted]").ForEach((e) => { e.Destroy(); }); // 删除已经确认成功的条码
@@ -868,11 +868,11 @@ namespace LorreZo.Control
             if (!checkHasPickOrder(string.Empty, false))
             {
                 controlList.SetValue(0, true);
-                editScanNo.SetValue(string.Empty, true).State(STATE_FOCUS);
+                editScanNo.SetValue(string.Empty, true).SetState(STATE_FOCUS);
                 return;
             }
             controlList.SetValue(2, true);
-            editScanNo.SetValue(string.Empty, true).State(STATE_FOCUS);
+            editScanNo.SetValue(string.Empty, true).SetState(STATE_FOCUS);
         }
 
         /// <summary>
@@ -903,7 +903,7 @@ namespace LorreZo.Control
             Q("#barcode_list").Insert(newTr, 1);
 
             newTr.Field("barcode_no").SetValue(scanNo);
-            editScanNo.SetValue(string.Empty, true).State(STATE_FOCUS);
+            editScanNo.SetValue(string.Empty, true).SetState(STATE_FOCUS);
         }
 
 
@@ -1055,18 +1055,18 @@ namespace LorreZo.Control
                         bkTr.Field("scan_num").SetValue(0);
                         bkTr.SetData("spec_id", item["spec_id"]);
                     }
-                    Q("#bk_goods_list_container").Style("display", "block");
-                    Q("#bk_goods_list_switch_right").Style("display", "block");
-                    Q("#bk_allowance_div").Style("display", "block");
+                    Q("#bk_goods_list_container").SetStyleAttr("display", "block");
+                    Q("#bk_goods_list_switch_right").SetStyleAttr("display", "block");
+                    Q("#bk_allowance_div").SetStyleAttr("display", "block");
                     Q("#pick_order_type").SetText("波次类型：爆款搭售");
                     Q("#bk_allowance_num").SetText(totalOrderNum - examinedNum);
                     bkTiedSellId = row["bk_tied_sell_id"].ToInteger();
                 }
                 else
                 {
-                    Q("#bk_goods_list_container").Style("display", "none");
-                    Q("#bk_goods_list_switch_right").Style("display", "none");
-                    Q("#bk_allowance_div").Style("display", "none");
+                    Q("#bk_goods_list_container").SetStyleAttr("display", "none");
+                    Q("#bk_goods_list_switch_right").SetStyleAttr("display", "none");
+                    Q("#bk_allowance_div").SetStyleAttr("display", "none");
                     Q("#pick_order_type").SetText("波次类型：一单一货");
                     bkTiedSellId = 0;
                 }
@@ -1081,7 +1081,7 @@ namespace LorreZo.Control
                 // wave already fully examined returns to wave scanning.
                 if (totalOrderNum != examinedNum)
                 {
-                    controlList.State(STATE_DISABLED, 0);
+                    controlList.SetState(STATE_DISABLED, 0);
                     // 如果波次是爆款搭售波次且开启了扫描爆款的配置，则默认切换成扫描爆款
                     if (isBKTiedSell && BKTiedSellScanBK)
                     {
@@ -1103,11 +1103,11 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    controlList.State(0, STATE_DISABLED);
+                    controlList.SetState(0, STATE_DISABLED);
                     controlList.SetValue(CONTROL_LIST_PICKNO, true);
                     ShowMsg("无需验货单据,请继续扫描分拣波次/拣货车", true);
                 }
-                editScanNo.SetValue(string.Empty, true).State(STATE_FOCUS);
+                editScanNo.SetValue(string.Empty, true).SetState(STATE_FOCUS);
 
                 // Reloads started by double-clicking the history do not play the success sound.
                 if (enableAudio && audio != null && !reload)
@@ -1118,7 +1118,7 @@ namespace LorreZo.Control
             catch (DbException ex)
             {
                 ShowMsg(ex.ToString(), false);
-                editScanNo.SetValue(string.Empty, true).State(STATE_FOCUS);
+                editScanNo.SetValue(string.Empty, true).SetState(STATE_FOCUS);
                 if (enableAudio && audio != null)
                 {
                     audio.Play("f");
@@ -1240,7 +1240,7 @@ namespace LorreZo.Control
 
             // The scan box stays disabled until this scan is done. Every early return below
             // re-enables it, and the print path does it inside the delayed callback.
-            editScanNo.State(STATE_DISABLED, 0); // disable scan control
+            editScanNo.SetState(STATE_DISABLED, 0); // disable scan control
 
             if (packLoopAudio && useAutoBaler && audio != null)
             {
@@ -1302,7 +1302,7 @@ namespace LorreZo.Control
                 // 如果因为条码已经验货，就会导致这步失败，提示一下即可
                 returnFalse(scanNo, ex.ToString());
                 ShowMsg(ex.ToString(), false);
-                editScanNo.SetValue(string.Empty, true).State(0, STATE_DISABLED).State(STATE_FOCUS);
+                editScanNo.SetValue(string.Empty, true).SetState(0, STATE_DISABLED).SetState(STATE_FOCUS);
                 if (enableAudio && audio != null)
                 {
                     audio.Play("f");
@@ -1315,7 +1315,7 @@ namespace LorreZo.Control
             {
                 returnFalse(scanNo, "无效货品，请检查货品条码");
                 ShowMsg("无效货品，请检查货品条码", false);
-                editScanNo.SetValue(string.Empty, true).State(0, STATE_DISABLED).State(STATE_FOCUS);
+                editScanNo.SetValue(string.Empty, true).SetState(0, STATE_DISABLED).SetState(STATE_FOCUS);
                 if (enableAudio && audio != null)
                 {
                     audio.Play("f");
@@ -1465,7 +1465,7 @@ namespace LorreZo.Control
                 // 如果因为条码已经验货，就会导致这步失败，提示一下即可
                 returnFalse(scanNo, ex.ToString());
                 ShowMsg(ex.ToString(), false);
-                editScanNo.SetValue(string.Empty, true).State(0, STATE_DISABLED).State(STATE_FOCUS);
+                editScanNo.SetValue(string.Empty, true).SetState(0, STATE_DISABLED).SetState(STATE_FOCUS);
                 if (enableAudio && audio != null)
                 {
                     audio.Play("f");
@@ -1507,7 +1507,7 @@ namespace LorreZo.Control
                 }
                 else
                 {
-					editScanNo.State(0, STATE_DISABLED).State(STATE_FOCUS);
+					editScanNo.SetState(0, STATE_DISABLED).SetState(STATE_FOCUS);
 					if(packLoopAudio && useAutoBaler && audio != null)
 						audio.Pause();
                 }
@@ -1548,7 +1548,7 @@ namespace LorreZo.Control
                         }
                         finally
                         {
-                            editScanNo.State(0, STATE_DISABLED).State(STATE_FOCUS); // enable scan control
+                            editScanNo.SetState(0, STATE_DISABLED).SetState(STATE_FOCUS); // enable scan control
                             if (packLoopAudio && useAutoBaler)
                                 audio.Pause(); // pause loop play music
                         }
@@ -1558,7 +1558,7 @@ namespace LorreZo.Control
             }
             else
             {
-                editScanNo.State(0, STATE_DISABLED);// enable scan control
+                editScanNo.SetState(0, STATE_DISABLED);// enable scan control
                 if (packLoopAudio && useAutoBaler && audio != null)
                     audio.Pause(); // pause loop play music
                 if (isDisplayPack)
@@ -1566,7 +1566,7 @@ namespace LorreZo.Control
                     examineAndRegisterPackage();
                     return true;
                 }
-                Q("#edt_barcode").State(STATE_FOCUS);
+                Q("#edt_barcode").SetState(STATE_FOCUS);
                 // Returns false when a package scan is still needed, so batch commit stops at this
                 // barcode and waits for the package.
                 return false;
@@ -1580,8 +1580,8 @@ namespace LorreZo.Control
 
             if (!BKTiedSellScanBK)
             {
-                controlList.Q("option[value='{0}']",CONTROL_LIST_BK).Style("display", "none");
-                Q("body").Attr("scan_baokuan", string.Empty);
+                controlList.Q("option[value='{0}']",CONTROL_LIST_BK).SetStyleAttr("display", "none");
+                Q("body").SetAttr("scan_baokuan", string.Empty);
                 return false;
             }
 
@@ -1647,11 +1647,11 @@ namespace LorreZo.Control
                 bkTr.Field("scan_num").SetValue(goodsScanNum);
                 if (goodsNum == goodsScanNum)
                 {
-                    bkTr.Style("background-color", "green");
+                    bkTr.SetStyleAttr("background-color", "green");
                 }
                 else
                 {
-                    bkTr.Style("background-color", "blue");
+                    bkTr.SetStyleAttr("background-color", "blue");
                 }
 
                 if (enableAudio && audio != null)
@@ -1663,7 +1663,7 @@ namespace LorreZo.Control
             {
                 returnFalse(scanNo, ex.ToString());
                 ShowMsg(ex.ToString(), false);
-                editScanNo.SetValue(string.Empty, true).State(0, STATE_DISABLED).State(STATE_FOCUS);
+                editScanNo.SetValue(string.Empty, true).SetState(0, STATE_DISABLED).SetState(STATE_FOCUS);
                 if (enableAudio && audio != null)
                 {
                     audio.Play("f");
@@ -1749,7 +1749,7 @@ namespace LorreZo.Control
             StockoutSalesPostPrintSettingParams param = new StockoutSalesPostPrintSettingParams();
             param.sendbill = "single_examine";
             param.logisticsId = Q("#logistics_list").IntegerValue;
-            DoModal<StockoutSalesPostPrintSettingWindow, StockoutSalesPostPrintSettingParams>(param);
+            DoModal<StockoutSalesPostPrintSettingWindow, StockoutSalesPostPrintSettingParams>(null, param);
             printContext.Clear();
         }
 
@@ -1855,7 +1855,7 @@ namespace LorreZo.Control
                 {
                     if (e.Field("order_no").StringValue.Equals(pickOrderNo))
                     {
-                        e.Style("background", "green");
+                        e.SetStyleAttr("background", "green");
                     }
                 }, ":root > tr:not(.header)");
             }
@@ -1901,9 +1901,9 @@ namespace LorreZo.Control
             pickOrderId = 0;
             totalOrderNum = 0;
             examOrderNum = 0;
-            controlList.State(0, STATE_DISABLED);
+            controlList.SetState(0, STATE_DISABLED);
             controlList.SetValue(CONTROL_LIST_PICKNO);
-            editScanNo.Clear().State(STATE_FOCUS);
+            editScanNo.Clear().SetState(STATE_FOCUS);
             Q("#logistics_list").SetValue(0);
             pickNo = string.Empty;
             hasFinishedScanBK = false;
@@ -1941,7 +1941,7 @@ namespace LorreZo.Control
             };
             if (type == 3)
             {
-                DoModal<StockSalesSingleExamineGoodsDetailWindow, StockSalesSingleExamineDetailParams>(param);
+                DoModal<StockSalesSingleExamineGoodsDetailWindow, StockSalesSingleExamineDetailParams>(null, param);
                 // The detail dialog reports reverted orders in param.revert. They leave the wave
                 // entirely, so the total shrinks and the examined count is derived from what
                 // remains. Example: total 50, 20 not examined, 2 reverted gives total 48, not
@@ -1965,7 +1965,7 @@ namespace LorreZo.Control
             }
             else if (type == 4)
             {
-                DoModal<StockSalesSingleExamineDetailWindow, StockSalesSingleExamineDetailParams>(param);
+                DoModal<StockSalesSingleExamineDetailWindow, StockSalesSingleExamineDetailParams>(null, param);
             }
         }
 
@@ -2037,7 +2037,7 @@ namespace LorreZo.Control
 
                     string msg = BatchPrintUtils.PrintOrders(this, printContext, rePrint, 1, 
 						new BatchPrintUtils.SomeStockoutAdapter(tmpStockoutIds, logisticsId, tradeList),
-                        postPrintFunction: false, recordStockStatus: true, taskTitle: taskTitle);
+                        ignoreSendbill: false, showUi: true, taskTitle: taskTitle);
                     if (msg != null)
                     {
 						ShowMsg(msg, false);
@@ -2251,11 +2251,11 @@ namespace LorreZo.Control
         {
             if (success)
             {
-                Q("#txt_error").SetValue(msg).Style("color", "blue");
+                Q("#txt_error").SetValue(msg).SetStyleAttr("color", "blue");
             }
             else
             {
-                Q("#txt_error").SetValue(msg).Style("color", "red");
+                Q("#txt_error").SetValue(msg).SetStyleAttr("color", "red");
             }
         }
 
@@ -2351,8 +2351,8 @@ namespace LorreZo.Control
         void OnDbClickBKAllowance()
         {
             Q("#bk_allowance_num").RemoveAttr("readonly");
-            Q("#bk_allowance_num").Style("background-color", "#FFFFFF");
-            Q("#bk_allowance_num").State(STATE_FOCUS);
+            Q("#bk_allowance_num").SetStyleAttr("background-color", "#FFFFFF");
+            Q("#bk_allowance_num").SetState(STATE_FOCUS);
         }
         //爆款余量弹开编辑框事件
         [MouseDown("#center_div")]
@@ -2375,8 +2375,8 @@ namespace LorreZo.Control
                 Alert("爆款余量不能大于未验货单据数量", false, MSG_TITLE);
                 return false;
             }
-            Q("#bk_allowance_num").Attr("readonly", true);
-            Q("#bk_allowance_num").Style("background-color", "#EEEEEE");
+            Q("#bk_allowance_num").SetAttr("readonly", true);
+            Q("#bk_allowance_num").SetStyleAttr("background-color", "#EEEEEE");
             return true;
         }
         #endregion
@@ -2392,7 +2392,7 @@ namespace LorreZo.Control
                 if (scanStr.Length == 0)
                 {
                     Alert("请扫描包装条码", false, MSG_TITLE);
-                    Q("#edt_barcode").SetValue(String.Empty, true).State(STATE_FOCUS);
+                    Q("#edt_barcode").SetValue(String.Empty, true).SetState(STATE_FOCUS);
                     if (enableAudio && audio != null)
                     {
                         audio.Play("f");
@@ -2403,7 +2403,7 @@ namespace LorreZo.Control
                     if (packageInfo == null)//第二次扫描可能是包装条码(此时扫描时已经验货完成)，也可能只是其他货品扫描(此时不再使用最后一次包装条码)
                     {
                         ShowMsg("无效包装", false);
-                        Q("#edt_barcode").SetValue(String.Empty, true).State(STATE_FOCUS);
+                        Q("#edt_barcode").SetValue(String.Empty, true).SetState(STATE_FOCUS);
                         if (enableAudio && audio != null)
                         {
                             audio.Play("f");
@@ -2429,7 +2429,7 @@ namespace LorreZo.Control
                             // only remembered, not used. The same barcode must be scanned again to
                             // confirm it.
                             lastPackageId = packageInfo.TargetId; //第一次使用了扩展包装，需要进行二次确认
-                            Q("#edt_barcode").SetValue(String.Empty, true).State(STATE_FOCUS);
+                            Q("#edt_barcode").SetValue(String.Empty, true).SetState(STATE_FOCUS);
                             ShowMsg("当前选择包装为非指定包装，请重复扫描该包装以确认使用该包装", false);
                             if (enableAudio && audio != null)
                             {
@@ -2444,7 +2444,7 @@ namespace LorreZo.Control
                     lastPackageId = orderPackageId;
                     Q("[field='package_id']").SetValue(orderPackageId);
                     Q("#edt_barcode").SetValue(String.Empty, true);
-                    Q("#edt_scan_no").SetValue(String.Empty, true).State(STATE_FOCUS);
+                    Q("#edt_scan_no").SetValue(String.Empty, true).SetState(STATE_FOCUS);
                     examineAndRegisterPackage();
             }
         }
@@ -2577,7 +2577,7 @@ namespace LorreZo.Control
             }
             else
             {
-                editScanNo.State(0, STATE_DISABLED).State(STATE_FOCUS);
+                editScanNo.SetState(0, STATE_DISABLED).SetState(STATE_FOCUS);
                 if (packLoopAudio && useAutoBaler && audio != null)
                     audio.Pause();
             }
@@ -2625,7 +2625,7 @@ namespace LorreZo.Control
                     }
                     finally
                     {
-                        editScanNo.State(0, STATE_DISABLED).State(STATE_FOCUS); // enable scan control
+                        editScanNo.SetState(0, STATE_DISABLED).SetState(STATE_FOCUS); // enable scan control
                         if (packLoopAudio && useAutoBaler)
                             audio.Pause(); // pause loop play music
                     }
@@ -2678,7 +2678,7 @@ namespace LorreZo.Control
             {
                 videoHelper.SetVideoMix("1%", string.Empty, string.Empty, "75px");
             }
-            Q("#edt_scan_no").State(STATE_FOCUS);
+            Q("#edt_scan_no").SetState(STATE_FOCUS);
         }
 
         [MouseClick("#max_video")]
