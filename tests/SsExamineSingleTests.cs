@@ -67,4 +67,23 @@ public class SsExamineSingleTests
         Assert.Contains("CONFIRM 未完成验货单据数量：1\n已拣货品数量：2\n已验货品数量：1\n请确认是否结束验货？ -> no", output);
         Assert.DoesNotContain("completeSingleGoodsExamine", output);
     }
+
+    [Fact]
+    public void AHotItemWaveScansItsHotItemsFirstAndEachExamineUsesUpItsAllowance()
+    {
+        var data = Data.Replace("`is_bk_tied_sell`:false", "`is_bk_tied_sell`:true,`bk_tied_sell_id`:3,`bk_tied_sell_goods_list`:[{`spec_id`:66,`spec_no`:`BK66`,`goods_name`:``,`goods_no`:``,`num`:1}]")
+            .Replace("'calls': {", "'local': {'config': [{'key': 'stockout_single_examine_baokuan_tied_sell_scan_baokuan', 'value': '1'}]}, 'calls': {"
+            + "'wms.stockout.Base.scan': {'json_value': '{`multiple`:false,`is_suite`:false,`target_id`:66,`target_num`:1,`sn_type`:0,`sn_id`:0,`sn_no`:``,`defect`:0,`extracted_barcode`:`BK`}'},");
+        var output = HostRunner.Run(HostRunner.Json(data), "open StockSalesSingleExamineWindow", "set #warehouse_list 2", "set #edt_scan_no FJ1",
+            "click #btn_input_scan_no", "dump #bk_allowance_num", "dump #txt_error", "set #edt_scan_no BK", "click #btn_input_scan_no",
+            "dump #bk_goods_list", "dump #scan_type", "set #edt_scan_no B77", "click #btn_input_scan_no", "dump #bk_allowance_num", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("#bk_allowance_num[readonly] = 1", output);
+        Assert.Contains("\"请扫描爆款\"", output);
+        Assert.Contains("CALL wms.stockout.Base.scan [2,\"BK\",0]", output);
+        Assert.Matches("td\\[field=num\\] \"1\"\n *td\\[field=scan_num\\] \"1\"", output);
+        Assert.Contains("option[value=1] {checked}", output);
+        Assert.Contains("CALL wms.stockout.Sales.examineSingleGoodsInPickOrder [9,\"{\\\"spec_id\\\":77,\\\"barcode\\\":\\\"B77\\\"}\",0,1,0,-1,null,3]", output);
+        Assert.Contains("#bk_allowance_num[readonly=true] = 0", output);
+    }
 }
