@@ -16,10 +16,12 @@ public class SsExamineSingleTests
         'wms.stockout.Sales.getSingleGoodsExamineDetail': [{'rec_id': 42, 'trade_no': 'T42', 'logistics_id': 3}],
         'wms.stockout.Sales.completeSingleGoodsExamine': {'json_value': '`FJ1`'}, 'wms.stockout.Sales.existsUnprintOrder': {'json_value': 'false'}}}";
 
-    static string Run(params string[] script)
+    static string Run(params string[] script) { return RunWith(Data, script); }
+
+    static string RunWith(string data, params string[] script)
     {
         var wave = new[] { "open StockSalesSingleExamineWindow", "set #warehouse_list 2", "set #edt_scan_no FJ1", "click #btn_input_scan_no" };
-        return HostRunner.Run(HostRunner.Json(Data), System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(wave, script)));
+        return HostRunner.Run(HostRunner.Json(data), System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(wave, script)));
     }
 
     [Fact]
@@ -74,8 +76,7 @@ public class SsExamineSingleTests
         var data = Data.Replace("`is_bk_tied_sell`:false", "`is_bk_tied_sell`:true,`bk_tied_sell_id`:3,`bk_tied_sell_goods_list`:[{`spec_id`:66,`spec_no`:`BK66`,`goods_name`:``,`goods_no`:``,`num`:1}]")
             .Replace("'calls': {", "'local': {'config': [{'key': 'stockout_single_examine_baokuan_tied_sell_scan_baokuan', 'value': '1'}]}, 'calls': {"
             + "'wms.stockout.Base.scan': {'json_value': '{`multiple`:false,`is_suite`:false,`target_id`:66,`target_num`:1,`sn_type`:0,`sn_id`:0,`sn_no`:``,`defect`:0,`extracted_barcode`:`BK`}'},");
-        var output = HostRunner.Run(HostRunner.Json(data), "open StockSalesSingleExamineWindow", "set #warehouse_list 2", "set #edt_scan_no FJ1",
-            "click #btn_input_scan_no", "dump #bk_allowance_num", "dump #txt_error", "set #edt_scan_no BK", "click #btn_input_scan_no",
+        var output = RunWith(data, "dump #bk_allowance_num", "dump #txt_error", "set #edt_scan_no BK", "click #btn_input_scan_no",
             "dump #bk_goods_list", "dump #scan_type", "set #edt_scan_no B77", "click #btn_input_scan_no", "dump #bk_allowance_num", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("#bk_allowance_num[readonly] = 1", output);
@@ -85,5 +86,20 @@ public class SsExamineSingleTests
         Assert.Contains("option[value=1] {checked}", output);
         Assert.Contains("CALL wms.stockout.Sales.examineSingleGoodsInPickOrder [9,\"{\\\"spec_id\\\":77,\\\"barcode\\\":\\\"B77\\\"}\",0,1,0,-1,null,3]", output);
         Assert.Contains("#bk_allowance_num[readonly=true] = 0", output);
+    }
+
+    [Fact]
+    public void TheExaminedDetailRevertsChosenOrdersAndForcesThoseThatFailed()
+    {
+        var data = Data.Replace("'calls': {", "'calls': {'setting.OperationReason.queryByClass': [{'id': 6, 'title': '缺货'}], 'setting.SysSetting.isSet': {'json_value': 'false'},"
+            + "'wms.stockout.Sales.revertToCheck': {'json_value': '[{`order_id`:42,`order_no`:`CK42`,`error`:`已发货`}]'},");
+        var output = RunWith(data, "click .div_data[value=4]", "click #btn_revert", "check #trade_list > tr[rec_id=42]", "click #btn_revert", "set #sel_item 6",
+            "click #btn_save", "check #error_list > tr[rec_id=42]", "click #btn_force_revert", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockout.Sales.getSingleGoodsExamineDetail [9,4,0]", output);
+        Assert.Contains("ALERT 请选择要驳回的单据", output);
+        Assert.Contains("CALL wms.stockout.Sales.revertToCheck [\"[42]\",6,null,30,0]", output);
+        Assert.Contains("OPEN ErrorListWindow", output);
+        Assert.Contains("CALL wms.stockout.Sales.revertToCheck [\"[42]\",6,\"1\",30,0]", output);
     }
 }
