@@ -102,4 +102,20 @@ public class SsExamineSingleTests
         Assert.Contains("OPEN ErrorListWindow", output);
         Assert.Contains("CALL wms.stockout.Sales.revertToCheck [\"[42]\",6,\"1\",30,0]", output);
     }
+
+    [Fact]
+    public void QueuedBarcodesStayWithinTheUnexaminedOrdersAndTheBatchBarcodeExaminesThem()
+    {
+        var data = Data.Replace("'setting.SysSetting.getBatch': {'json_value': '{}'}", "'setting.SysSetting.get [`stockout_open_single_examine`]': {'value': '1'},"
+            + "'setting.SysSetting.getBatch': {'json_value': '{`stockout_single_batch_barcode`:`COMMIT`}'}");
+        var output = RunWith(data, "set #edt_scan_no B77", "click #btn_input_scan_no", "set #edt_scan_no B78", "click #btn_input_scan_no",
+            "dump #txt_error", "dump #barcode_list", "set #edt_scan_no COMMIT", "click #btn_input_scan_no", "dump #barcode_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("\"条码数量超过未验货数量！\"", output);
+        Assert.Contains("td[field=barcode_no] \"B77\"", output);
+        Assert.DoesNotContain("td[field=barcode_no] \"B78\"", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockout.Sales.examineSingleGoodsInPickOrder [9,\"{\\\"spec_id\\\":77,\\\"barcode\\\":\\\"B77\\\"}\""));
+        Assert.DoesNotContain("barcode\\\":\\\"B78", output);
+        Assert.Contains("table#barcode_list[fixedrows=1]\n    tr.header\n      th[field=barcode_no] \"待验条码\"\n> quit", output);
+    }
 }
