@@ -15,6 +15,7 @@ public class SsExamineBalerTests
             {'key': 'stockout_sales_single_examine_first_send', 'value': '1'}, {'key': 'stockout_sales_single_execute_print', 'value': '1'}]},
             'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.EmployeeRights.hasRight': {'json_value': 'true'},
             'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'setting.Logistics.getLogisticsIdAndCode': {'json_value': '{`3`:`SF`}'},
+            'setting.Logistics.getLogistics': {'json_value': '{`logistics_name`:`顺丰`}'},
             'wms.stockout.Sales.fetchSingleGoodsPickOrderForExamine': {'json_value': '{`logistics_id`:0,`total_num`:3,`pick_id`:9,`examined_num`:0,`picked_num`:0,`is_bk_tied_sell`:false,`pick_no`:`FJ1`,`car_no`:null}'},
             'wms.stockout.Base.scanGoodsInPickOrder': [{'is_suite': 0, 'target_id': 77, 'sn_type': 0, 'sn_id': 0, 'sn_no': '', 'target_num': 1, 'defect': 0}],
             'wms.stockout.Base.scanGoodsInPickOrder [9,`B99`]': [],
@@ -55,8 +56,8 @@ public class SsExamineBalerTests
             }
             baler = service.StandardOutput.ReadToEnd();
         }
-        // The print that follows asks the core print-settings dialog, whose view is not here yet (it is logged).
-        Assert.DoesNotContain("\nERROR", off + output);
+        Assert.DoesNotContain("ERROR", off + output);
+        Assert.Contains("OPEN StockSalesPrintSettingWindow modal", output);
         Assert.Contains("BALER {\"code\":\"1\",\"msg\":\"无效货品，请检查货品条码\",\"data\":{\"logistics_no\":\"\",\"barcode\":\"B99\",\"logistic_type\":\"\",\"trade_no\":\"\"}}", baler);
         Assert.Contains("BALER {\"code\":\"0\",\"msg\":\"成功\",\"data\":{\"logistics_no\":\"SF41\",\"barcode\":\"B77\",\"logistic_type\":\"SF\",\"trade_no\":\"T41\"}}", baler);
     }
