@@ -20,10 +20,10 @@ public class SsCFindOrderTests
     [Fact]
     public void ScannedOrderLoadsItsGoodsAndScansFillThemToPrint()
     {
-        var output = Run(PutBack + Order, "open StockSalesOrderFindOrderWindow", "set #warehouse_list 3",
+        var output = Run(PutBack + Order + ", 'setting.Logistics.getLogistics': {'json_value': '{`logistics_name`: `顺丰`}'}", "open StockSalesOrderFindOrderWindow", "set #warehouse_list 3",
             "set #edt_scan_no LG001", "click #btn_input_scan_no", "dump #pick_list", "dump #sales_trade_base_info",
             "set #edt_scan_no 690", "click #btn_input_scan_no", "dump #goods_list",
-            "set #edt_scan_no 690", "click #btn_input_scan_no", "dump #goods_list", "quit");
+            "set #edt_scan_no 690", "click #btn_input_scan_no", "close", "dump #goods_list", "quit");
         Assert.Contains("CALL wms.stockout.SalesPick.getTradeAndDetailByFindOrder [3,0,\"LG001\"]", output);
         Assert.Contains("td[field=order_no] \"PK01\"", output);
         Assert.Contains("span[field=stockout_no] \"CK21\"", output);
@@ -31,7 +31,7 @@ public class SsCFindOrderTests
         Assert.Contains("edit[field=check_num] {disabled} \"1\"", output);
         Assert.Contains("[status=pass][pass=1][is_checked] {disabled}", output);
         Assert.Contains("edit[field=check_num] {disabled} \"2\"", output);
-        Assert.Contains("CALL setting.SysSetting.get [\"stock_print_allow_multi_copies\"]", output);
+        Assert.Contains("CALL setting.SysSetting.get [\"stock_print_allow_multi_copies\"]\nOPEN StockSalesPrintSettingWindow modal", output);
     }
 
     // refusals: scanning needs the put-back setting; an empty scan is refused before anything is sent.
