@@ -156,13 +156,18 @@ public class SsScplusTests
     [Fact]
     public void TheLockNeedsGoodsAndAPickingGroupAndShowsOnlyTheAddButtonOfItsKind()
     {
-        var output = HostRunner.Run(HostRunner.Json(Lock), "open IdenticalGoodsLockWindow {\"WarehouseId\": 2, \"IsSuite\": false}", "dump #btn_add_goods_suite",
-            "click #btn_save", "close", "open IdenticalGoodsLockWindow {\"WarehouseId\": 2, \"IsSuite\": true}", "dump #btn_add_spec",
-            "click #btn_add_goods_suite", "check #goodssuite_list > tr[rec_id=8]", "click #btn_ok", "click #btn_save", "quit");
+        var output = HostRunner.Run(HostRunner.Json(Lock.Replace("]}}", "], 'sales.TradeQuery.querySpec': [{'rec_id': 5, 'spec_id': 5, 'spec_no': 'S5', 'goods_no': 'G5', 'goods_name': '杯子', 'defect': 0}]}}")),
+            "open IdenticalGoodsLockWindow {\"WarehouseId\": 2, \"IsSuite\": true}", "dump #btn_add_spec", "close",
+            "open IdenticalGoodsLockWindow {\"WarehouseId\": 2, \"IsSuite\": false}", "dump #btn_add_goods_suite", "click #btn_save",
+            "click #btn_add_spec", "check #goods_list > tr[rec_id=5]", "dblclick #goods_list > tr[rec_id=5]", "click #btn_save", "dump #spec_select_list", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("button#btn_add_goods_suite (display:none)", output);
         Assert.Contains("button#btn_add_spec (display:none)", output);
+        Assert.Contains("button#btn_add_goods_suite (display:none)", output);
         Assert.Contains("ALERT 请选择货品", output);
+        // A single spec picked in the spec picker is listed with its picker columns.
+        Assert.Contains("CLOSE OmsGoodsSpecSelectWindow 1", output);
+        Assert.Contains("td[field=goods_no] \"G5\"", output);
         Assert.Contains("ALERT 请选择拣货分组", output);
+        Assert.DoesNotContain("CLOSE IdenticalGoodsLockWindow\n> quit", output);
     }
 }
