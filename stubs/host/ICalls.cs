@@ -88,6 +88,9 @@ namespace Host
             var impl = typeof(Impl).GetMethod(key, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
             var ret = m is MethodInfo ? ((MethodInfo)m).ReturnType : typeof(void);
             return (a0, a1, a2, a3, a4, a5, a6, a7) => {
+                // Finalizers that run while the process exits (objects the program never disposed)
+                // find the host gone: their calls do nothing.
+                if (Environment.HasShutdownStarted) return IntPtr.Zero;
                 var raw = new[] { a0, a1, a2, a3, a4, a5, a6, a7 };
                 int k = 0;
                 var args = new List<object>();
