@@ -55,6 +55,18 @@ namespace LorreZo.Control
     }
 
     /// <summary>
+    /// The steps of a print plan's queues, as order masks: a chunk whose queue holds both the send
+    /// bill and the logistics bill prints them together, in one pass.
+    /// </summary>
+    public static class PrintPlanPorcess
+    {
+        public const int SEND_PRINT = PrintConstants.ORDER_MASK_SENDBILL;
+        public const int LOGISTICS_PRINT = PrintConstants.ORDER_MASK_LOGISTICS;
+        public const int GOODS_PRINT = PrintConstants.ORDER_MASK_PICKLIST;
+        public const int BOTH_PASS = SEND_PRINT | LOGISTICS_PRINT;
+    }
+
+    /// <summary>
     /// Settings handed to the stock/sales print dialog; Copies defaults to 1 and the string fields
     /// default to empty.
     /// </summary>

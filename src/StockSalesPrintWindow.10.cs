@@ -11,17 +11,8 @@ using System.Linq;
 namespace LorreZo.Control
 {
     // 打印窗口
-    [Window(View = "stock/stock_sales/stock_sales_print.html", Title = "单据处理", Style = Style.WS_CHILD | Style.WS_VISIBLE | Style.WS_CLIPCHILDREN, Width = 1024, Height = 768)]
-    internal class StockSalesPrintWindow : BaseWindow<Dictionary<string, object>>
+    internal partial class StockSalesPrintWindow : BaseWindow<Dictionary<string, object>>
     {
-        private int warehouseId = 0;
-        private bool isFreePrint;
-        private int stockoutZoneId = 0;
-        private Dictionary<string, PrintContext> printersMap;
-        private SalesPrintTemplateCache templates;
-        private List<string> imgUrls;
-
-        private string curPrintBatchNo;
 
         /// <summary>
         /// 执行单个打印机的打印任务
@@ -142,7 +133,7 @@ namespace LorreZo.Control
                 // Shipping-note rows go into printDataList first and courier rows after, so the
                 // first half is notes and the second half labels. classifyFunc relies on this
                 // order.
-                sendTypePrintDataList = GetBillPrintData(task.orders, sendTemplate, pendingTask.seq, (int)OrderType.sendBill, false
+                sendTypePrintDataList = GetBillPrintData(task.orders, sendTemplate, pendingTask.seq, (int)PrintConstants.ORDER_MASK_SENDBILL, false
                     , true);
                 printDataList.AddRange(sendTypePrintDataList);
             }
@@ -219,7 +210,7 @@ namespace LorreZo.Control
                         //填充逻辑数据
                         PrintNode logisticsNode = new PrintNode();
                         logisticsNode.printList = new List<PrintData>();
-                        logisticsNode.orderMask = (int)OrderType.logisticsBill;
+                        logisticsNode.orderMask = (int)PrintConstants.ORDER_MASK_LOGISTICS;
                         logisticsNode.printList.Add(dataList[start]);
                         logisticsNode.logisticsPrintType = par.templateType;
                         if (par.templateType == PrintTemplateType.LOCAL)
@@ -235,7 +226,7 @@ namespace LorreZo.Control
                         //填充配货数据
                         PrintNode sendNode = new PrintNode();
                         sendNode.printList = new List<PrintData>();
-                        sendNode.orderMask = (int)OrderType.sendBill;
+                        sendNode.orderMask = (int)PrintConstants.ORDER_MASK_SENDBILL;
                         sendNode.printList.Add(dataList[i]);
                         sendNode.erpTemplate = sendTemplate;
                         nodeList.Add(sendNode);
@@ -253,7 +244,7 @@ namespace LorreZo.Control
                 , ctx.printerName, isFreePrint ? 2 : 0);
             // The loop steps through single-bit flags from sendBill up to picklist, so each type
             // set in the mask gets its own markPrinted call.
-            for (int i = (int)OrderType.sendBill; i <= (int)OrderType.picklist; i <<= 1)
+            for (int i = (int)PrintConstants.ORDER_MASK_SENDBILL; i <= (int)PrintConstants.ORDER_MASK_PICKLIST; i <<= 1)
             {
                 if ((i & task.orderMask) != 0)
                 {
@@ -336,9 +327,9 @@ namespace LorreZo.Control
             // 目前只支持这几种分批队列
             switch (task.orderMask)
             {
-                case OrderType.sendBill: // 发货单
-                case OrderType.logisticsBill: // 物流单
-                case OrderType.picklist: // 拣货单
+                case PrintConstants.ORDER_MASK_SENDBILL: // 发货单
+                case PrintConstants.ORDER_MASK_LOGISTICS: // 物流单
+                case PrintConstants.ORDER_MASK_PICKLIST: // 拣货单
                     break;
                 default:
                     return PullMixedTask(ctx, preview);
@@ -387,7 +378,7 @@ namespace LorreZo.Control
             var template = templates.Get(task.pars.templateType, task.pars.templateId, ctx.printerName);
 
             List<PrintData> cacheData;
-            if (task.orderMask == OrderType.picklist)
+            if (task.orderMask == PrintConstants.ORDER_MASK_PICKLIST)
             {
                 PrintData cd = GetPicklistData(orders, template, false);
                 cacheData = new List<PrintData> { cd };
@@ -439,11 +430,11 @@ namespace LorreZo.Control
         {
             switch (orderType)
             {
-                case OrderType.sendBill:
+                case PrintConstants.ORDER_MASK_SENDBILL:
                     return pars.sendbillTemplateId.ToString();
-                case OrderType.logisticsBill:
+                case PrintConstants.ORDER_MASK_LOGISTICS:
                     return pars.logisticsTemplateId;
-                case OrderType.picklist:
+                case PrintConstants.ORDER_MASK_PICKLIST:
                     return pars.picklistTemplateId.ToString();
             }
             return "0";
@@ -472,14 +463,14 @@ namespace LorreZo.Control
             for (int i = printQueue.Count - 1; i >= 0; i--)
             {
                 string templateId = GetTemplateIdByType(task.pars, printQueue[i]);
-                if (printQueue[i] == (int)OrderType.picklist)
+                if (printQueue[i] == (int)PrintConstants.ORDER_MASK_PICKLIST)
                 {
                     // Pick-list tasks carry no copies value and always use a local template.
                     PrintData cacheData = GetPicklistData(orders, templateId, ctx.printerName, false);
 
                     ctx.pending.Insert(0, new PendingData()
                     {
-                        orderMask = (int)OrderType.picklist,
+                        orderMask = (int)PrintConstants.ORDER_MASK_PICKLIST,
                         orders = orders,
                         cacheData = new List<PrintData> { cacheData },
                         templateType = PrintTemplateType.LOCAL,
@@ -491,7 +482,7 @@ namespace LorreZo.Control
                     queueLen++;
                     continue;
                 }
-                var templateType = printQueue[i] == (int)OrderType.logisticsBill ? task.pars.templateType : PrintTemplateType.LOCAL;
+                var templateType = printQueue[i] == (int)PrintConstants.ORDER_MASK_LOGISTICS ? task.pars.templateType : PrintTemplateType.LOCAL;
                 var template = templates.Get(templateType, templateId, ctx.printerName);
                 int fieldsMask = SalesPrintTemplateCache.GetFieldsMask(template);
                 List<PrintData> rowList;
@@ -670,7 +661,7 @@ namespace LorreZo.Control
             if (tipForCancel) return;
 
 
-            PrintOrderCfg orderCfg = StockSalesPrintSettingWindow.Get(this, (int)OrderType.logisticsBill, logisticsId, true, true, false);
+            PrintOrderCfg orderCfg = StockSalesPrintSettingWindow.Get(this, (int)PrintConstants.ORDER_MASK_LOGISTICS, logisticsId, true, true, false);
 
             if (orderCfg == null) return;
 
@@ -696,7 +687,7 @@ namespace LorreZo.Control
                             More = true,
                             PrepareTemplate = templates.PrepareTemplate,
                             GetPrintData = getPrintDatas
-                        }, null) == (int)PrintEvents.PRINT_EVENTS_PRINT)
+                        }, null) == Window.IDOK)
                     {
                         goto case "print";
                     }
@@ -797,7 +788,7 @@ namespace LorreZo.Control
                 , new PrePurchaseOrderParams()
                 {
                     warehouseIds = new List<int> { warehouseId },
-                    srcType = (int)PurchaseSrcType.SALES_TRADE,
+                    srcType = (int)EditSalesPurchasePreCreateSrc.STOCKOUT_LIST,
                     type = 2,
                     stockoutIds = orderIds
                 }

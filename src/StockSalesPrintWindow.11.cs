@@ -75,12 +75,12 @@ namespace LorreZo.Control
                                 {"sub_parent_btn_break", "返回"},
                                 {"sub_parent_btn_continue", "继续"}
                             },
-                            Click = (self, btn) =>
+                            Click = new Action<Window, string>((self, btn) =>
                             {
                                 // The error window's button choice becomes its dialog result, and
                                 // only the continue button yields 1.
                                 subParentGetHandleErrorList(self, btn);
-                            },
+                            }),
                             Head = new TupleList
                             {
                                 {"stockout_no", "出库单"},
@@ -261,7 +261,7 @@ namespace LorreZo.Control
                 // Option 0 ("do not write back") becomes -1 and colour options 1 to 6 become 0 to
                 // 5, so the server receives -1 when no flag should be written.
                 int flagValue = flag.Value - 1;
-                onLoading();
+                onLoading(0);
                 // The connection is guarded with a timeout of 180000, since a batch upload to
                 // stores can be slow.
                 using (DB.Protect(true, 180000))

@@ -454,7 +454,7 @@ namespace LorreZo.Control
             data.Title = "导入" + labelName;
             data.ColumnName = labelName;
             data.MaxRowCount = count;
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, data, null) == (int)Styles.ModalResult.SS_OK)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, data, null) == Window.IDOK)
             {
                 // Any value over 40 characters rejects the whole import. This usually means the
                 // pasted list was not split on the expected separator.
@@ -490,7 +490,7 @@ namespace LorreZo.Control
                 {
                     ImportSelectLackParams param = new ImportSelectLackParams();
                     param.msg = lackNo;
-                    if (this.DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, param, null) == (int)Styles.ModalResult.SS_OK)
+                    if (this.DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, param, null) == Window.IDOK)
                     {
                         Element current = Q(string.Format("[id={0}]", id));
                         if (current != null)
@@ -591,7 +591,7 @@ namespace LorreZo.Control
                 onlySpec = false,
                 mode = mode
             };
-            if (this.DoModal<TradeSelectGoodsWindow, TradeSelectGoodsParams>(null, param, null) == (int)Styles.ModalResult.SS_OK)
+            if (this.DoModal<TradeSelectGoodsWindow, TradeSelectGoodsParams>(null, param, null) == Window.IDOK)
             {
                 string specStrT = string.Join(",", param.curTargetIds);
                 string count = string.Empty;
@@ -656,7 +656,7 @@ namespace LorreZo.Control
                 onlySpec = false,
                 mode = mode
             };
-            if (this.DoModal<TradeSelectGoodsWindow, TradeSelectGoodsParams>(null, param, null) == (int)Styles.ModalResult.SS_OK)
+            if (this.DoModal<TradeSelectGoodsWindow, TradeSelectGoodsParams>(null, param, null) == Window.IDOK)
             {
                 string specStrT = string.Join(",", param.curTargetIds);
                 string count = string.Empty;
@@ -722,7 +722,7 @@ namespace LorreZo.Control
                 onlySpec = false
             };
 
-            if (this.DoModal<TradeSelectGoodsNewWindow, TradeSelectGoodsParams>(null, param, null) == (int)Styles.ModalResult.SS_OK)
+            if (this.DoModal<TradeSelectGoodsNewWindow, TradeSelectGoodsParams>(null, param, null) == Window.IDOK)
             {
                 string specStrT = string.Join(",", param.curSpecIds);
                 string suiteStrT = string.Join(",", param.curSuiteIds);
@@ -804,7 +804,7 @@ namespace LorreZo.Control
                 mode = mode,
                 isContain = false
             };
-            if (this.DoModal<TradeSelectGoodsNewWindow, TradeSelectGoodsParams>(null, param, null) == (int)Styles.ModalResult.SS_OK)
+            if (this.DoModal<TradeSelectGoodsNewWindow, TradeSelectGoodsParams>(null, param, null) == Window.IDOK)
             {
                 string specStrT = string.Join(",", param.curSpecIds);
                 string suiteStrT = string.Join(",", param.curSuiteIds);
@@ -1009,7 +1009,7 @@ namespace LorreZo.Control
                 };
                 // Freezing needs a reason. Cancelling the reason dialog aborts with nothing
                 // changed.
-                if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, param1, null) != (int)Styles.ModalResult.SS_OK)
+                if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, param1, null) != Window.IDOK)
                 {
                     return;
                 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections;
 using Htmlayout;
 using LorreZo.Model;
+using CommonUtil;
 
 namespace LorreZo.Control
 {
@@ -34,7 +35,7 @@ namespace LorreZo.Control
             tradeList.DbRefresh();
             if (result.Count > 0)
             {
-                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="转待处理失败列表", Key="order_id", Head = { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="转待处理失败列表", Key="order_id", Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
             }
         }
 
@@ -100,7 +101,7 @@ namespace LorreZo.Control
             tradeList.DbRefresh();
             if (result.Count > 0)
             {
-                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="人工设置货区失败列表", Key="order_id", Head = { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="人工设置货区失败列表", Key="order_id", Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
             }
         }
 
@@ -126,7 +127,7 @@ namespace LorreZo.Control
             tradeList.DbRefresh();
             if (result.Count > 0)
             {
-                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="系统选择货区失败列表", Key="order_id", Head = { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="系统选择货区失败列表", Key="order_id", Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
             }
         }
 
@@ -141,10 +142,10 @@ namespace LorreZo.Control
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams(){
                     Title=error,
-                    Buttons = { {"btn_force_unblock", "强制取消拦截"} },
+                    Buttons = new TupleList { {"btn_force_unblock", "强制取消拦截"} },
                     Key="order_id",
-                    Head = { {"order_no", "出库单编号"}, {"error", "错误原因"}},
-                    Click = (self, btn) => unblockErrorHandle(self, btn),
+                    Head = new TupleList { {"order_no", "出库单编号"}, {"error", "错误原因"}},
+                    Click = new Action<Window, string>((self, btn) => unblockErrorHandle(self, btn)),
                    Rows = Rows
                 });
             }
@@ -160,9 +161,9 @@ namespace LorreZo.Control
             switch (btnId)
             {
                 case "btn_force_unblock":
-                    // ifselect: true takes only the rows the user ticked inside the error list,
+                    // Only the rows the user ticked inside the error list are taken,
                     // not the main order list.
-                    var ids = self.Q("#error_list").SelectedRowsId(ifselect: true);
+                    var ids = self.Q("#error_list").SelectedRowsId();
                     if (ids.Count == 0)
                     {
                         self.Alert("请选择订单");
@@ -211,7 +212,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams(){
                     Title=isForceCheckout && !string.IsNullOrEmpty(pwdstr) ? "强制签出错误列表" : "签出失败原因",
                     Key="order_id",
-                    Head = { {"order_no", "出库单号"}, {"error", "错误原因"}},
+                    Head = new TupleList { {"order_no", "出库单号"}, {"error", "错误原因"}},
                    Rows = Rows
                 });
             }
@@ -339,9 +340,9 @@ namespace LorreZo.Control
             {
                 Title="销售出库单批量称重",
                 Key="order_id",
-                Head={ {"order_no", "出库单信息"}, {"error", "错误原因"}},
-                Buttons = { {"btn_force_weighing", "强制称重"} },
-                Click = (self, btn) => ErrorListConfirmHandle(self, btn, weight, packageId),
+                Head = new TupleList { {"order_no", "出库单信息"}, {"error", "错误原因"}},
+                Buttons = new TupleList { {"btn_force_weighing", "强制称重"} },
+                Click = new Action<Window, string>((self, btn) => ErrorListConfirmHandle(self, btn, weight, packageId)),
                 Rows = rows
             });
             // Rows are refreshed even when some failed, because the others were weighed.
@@ -353,7 +354,7 @@ namespace LorreZo.Control
             switch (btnId)
             {
                 case "btn_force_weighing":
-                    var ids = self.Q("#error_list").SelectedRowsId(ifselect: true);
+                    var ids = self.Q("#error_list").SelectedRowsId();
                     if (ids.Count == 0)
                     {
                         self.Alert("选择订单");
@@ -605,7 +606,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams(){
                     Title="直接出库失败列表",
                     Key = "order_id",
-                    Head = { {"order_name", "波次序号"}, {"order_no", "物流单"}, {"error", "错误信息"}},
+                    Head = new TupleList { {"order_name", "波次序号"}, {"order_no", "物流单"}, {"error", "错误信息"}},
                     Rows = errorRows,
                     RowTemplate = "#consign_error_temp",
                     Buttons = btns,
@@ -619,7 +620,7 @@ namespace LorreZo.Control
             switch (btnId)
             {
                 case "btn_force_check":
-                    var ids = self.Q("#error_list").SelectedRowsId(ifselect: true);
+                    var ids = self.Q("#error_list").SelectedRowsId();
                     if (ids.Count == 0)
                     {
                         self.Alert("选择订单");
@@ -658,7 +659,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams(){
                     Title="预同步物流失败原因",
                     Key="order_id",
-                    Head = { {"order_no", "出库单"}, {"error", "错误原因"}},
+                    Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}},
                    Rows = result
                 });
             }
@@ -734,7 +735,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams(){
                     Title="重新同步物流失败原因",
                     Key="order_id",
-                    Head = { {"order_no", "出库单"}, {"error", "错误原因"}},
+                    Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}},
                    Rows = result
                 });
             }
@@ -790,7 +791,7 @@ namespace LorreZo.Control
                 {
                     Title = "回收单号错误信息",
                     Key = "order_id",
-                    Head = { { "order_no", "出库单" }, { "error", "错误原因" } },
+                    Head = new TupleList { { "order_no", "出库单" }, { "error", "错误原因" } },
                     Rows = Rows
                 });
                 // When some orders fail, the method returns before the list is refreshed, so even
@@ -860,11 +861,11 @@ namespace LorreZo.Control
                     {
                         Title = "出库单驳回失败列表",
                         Key = "order_id",
-                        Head = { { "order_no", "出库单" }, { "error", "错误原因" } },
+                        Head = new TupleList { { "order_no", "出库单" }, { "error", "错误原因" } },
                         Rows = errorRows,
                         Buttons = btns,
-                        Click = (self, btn) => {
-                            var ids = self.Q("#error_list").SelectedRowsId(ifselect: true);
+                        Click = new Action<Window, string>((self, btn) => {
+                            var ids = self.Q("#error_list").SelectedRowsId();
                             if (ids.Count == 0)
                             {
                                 self.Alert("选择要驳回的订单");
@@ -881,7 +882,7 @@ namespace LorreZo.Control
                                 // change.
                                 MakeStockoutOrderRevert(ids, reasonId, pwd, revertToType, isReleaseReserve);
                             }
-                        }
+                        })
                     });
                 }
             }
@@ -933,7 +934,7 @@ namespace LorreZo.Control
             tradeList.DbRefresh();
             if (result.Count > 0)
             {
-                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="转移失败列表", Key="order_id", Head = { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="转移失败列表", Key="order_id", Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
             }
         }
     }

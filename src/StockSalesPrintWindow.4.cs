@@ -40,7 +40,7 @@ namespace LorreZo.Control
                 {
                     Title = "撤销排队失败列表",
                     Key = "order_id",
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                     {
                         { "order_no", "出库单" },
                         { "error", "错误原因" },
@@ -79,7 +79,7 @@ namespace LorreZo.Control
                 {
                     Title = "解除爆款锁定列表",
                     Key = "order_id",
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                     {
                         { "order_no", "出库单" },
                         { "error", "错误原因" },
@@ -96,7 +96,7 @@ namespace LorreZo.Control
             // The priority choice is asked for before the selection is checked, so cancelling this
             // dialog never shows the empty-selection alert.
             CheckInput priorityCheck = new CheckInput() { Title = "优先发货" };
-            if (DoModal<TextInputWindow, InputField[]>(this, null, new InputField[] { priorityCheck }) != (int)DialogResult.Ok)
+            if (DoModal<TextInputWindow, InputField[]>(this, null, new InputField[] { priorityCheck }) != Window.IDOK)
                 return;
 
             // Turning the box off sends false, so the same action also clears priority shipping.
@@ -120,7 +120,7 @@ namespace LorreZo.Control
                 {
                     Title = "设置优先发货失败列表",
                     Key = "order_id",
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                     {
                         { "order_no", "出库单" },
                         { "error", "错误原因" },
@@ -233,7 +233,7 @@ namespace LorreZo.Control
                 {
                     Title = "修改标记失败列表",
                     Key = "order_id",
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                     {
                         { "order_no", "出库单编号" },
                         { "error", "错误原因" },
@@ -312,7 +312,7 @@ namespace LorreZo.Control
                 if (printStatus.Equals("已打印") || printStatus.Equals("打印中"))
                 {
                     string tradeNo = row.Field("src_order_no").StringValue;
-                    r = new Row(head, tradeNo, logisticsName, printStatus);
+                    r = new Row(head, new object[] { tradeNo, logisticsName, printStatus });
                 }
 
                 if (r != null)
@@ -324,7 +324,7 @@ namespace LorreZo.Control
                 int res = DoModal<ErrorListWindow, ErrorListParams>(null, new ErrorListParams
                 {
                     Title = "已打印订单列表",
-                    Buttons = new TupleList<string, string>
+                    Buttons = new TupleList
                     {
                         { "change_logistics_btn_break", "返回" },
                         { "change_logistics_btn_continue", "继续修改" }
@@ -333,7 +333,7 @@ namespace LorreZo.Control
                     {
                         handleErrorList(self, btn);
                     },
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                     {
                         { "order_no", "订单编号" },
                         { "logistics_name", "物流公司" },
@@ -343,7 +343,7 @@ namespace LorreZo.Control
                 });
                 // Only the continue button ends the dialog with Ok, through handleErrorList; any
                 // other way out cancels the change.
-                if (res != (int)DialogResult.Ok)
+                if (res != Window.IDOK)
                     return false;
             }
             return true;
@@ -353,11 +353,11 @@ namespace LorreZo.Control
         {
             if (btnId.Equals("change_logistics_btn_continue"))
             {
-                self.EndDialog((int)DialogResult.Ok);
+                self.EndDialog(Window.IDOK);
             }
             else
             {
-                self.EndDialog((int)DialogResult.Cancel);
+                self.EndDialog(Window.IDCANCEL);
             }
         }
 
@@ -383,7 +383,7 @@ namespace LorreZo.Control
                     errorWin = ErrorListWindow.Show(this, new ErrorListParams
                     {
                         Title = "修改寄件人失败列表",
-                        Head = new TupleList<string, string>
+                        Head = new TupleList
                         {
                             { "order_no", "出库单" },
                             { "error", "错误原因" },
@@ -456,7 +456,7 @@ namespace LorreZo.Control
                     int res = DoModal<ErrorListWindow, ErrorListParams>(null, new ErrorListParams
                     {
                         Title = "子母单更换物流回收的物流单号列表",
-                        Buttons = new TupleList<string, string>
+                        Buttons = new TupleList
                         {
                             { "stock_transfer_btn_break", "返回" },
                             { "stock_transfer_btn_continue", "继续" }
@@ -465,7 +465,7 @@ namespace LorreZo.Control
                         {
                             subParentHandleErrorList(self, btn);
                         },
-                        Head = new TupleList<string, string>
+                        Head = new TupleList
                         {
                             { "stockout_no", "出库单" },
                             { "logistics_no", "物流单号" },
@@ -473,7 +473,7 @@ namespace LorreZo.Control
                         Rows = recycleList
                     });
                     // 1 is the value that continue returns here, through subParentHandleErrorList
-                    // and DialogResult.Ok.
+                    // and IDOK.
                     if (res != 1)
                     {
                         return;
@@ -493,12 +493,12 @@ namespace LorreZo.Control
                     {
                         Title = "修改物流失败列表",
                         Key = "order_id",
-                        Head = new TupleList<string, string>
+                        Head = new TupleList
                         {
                             { "order_no", "出库单" },
                             { "error", "错误原因" },
                         },
-                        Buttons = new TupleList<string, string>
+                        Buttons = new TupleList
                         {
                             { "mnu_force_change", "强制修改", "stock_salesout_order_operation_add_logistics" }
                         },
@@ -521,11 +521,11 @@ namespace LorreZo.Control
         {
             if (btnId.Equals("stock_transfer_btn_continue"))
             {
-                self.EndDialog((int)DialogResult.Ok);
+                self.EndDialog(Window.IDOK);
             }
             else
             {
-                self.EndDialog((int)DialogResult.Cancel);
+                self.EndDialog(Window.IDCANCEL);
             }
         }
 
@@ -568,7 +568,7 @@ namespace LorreZo.Control
                     {
                         Title = "刷新物流失败列表",
                         Key = "order_id",
-                        Head = new TupleList<string, string>
+                        Head = new TupleList
                         {
                             { "order_no", "出库单" },
                             { "error", "错误原因" },
@@ -616,8 +616,8 @@ namespace LorreZo.Control
         [Click("#my_logistics_setting")]
         void OnClickMyLogisticsSetting()
         {
-            int res = DoModal<PersonalLogisticsWindow, object>(null, null);
-            if (res == (int)DialogResult.Ok)
+            int res = this.DoModal<PersonalLogisticsWindow, object>(null, null);
+            if (res == Window.IDOK)
                 Q("#mnu_chg_personal_logistics").DbRefresh();
         }
 
@@ -662,7 +662,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "登记失败原因列表",
-                    Head = new TupleList<string, string>
+                    Head = new TupleList
                     {
                         { "order_no", "物流单号" },
                         { "error", "错误原因" },
@@ -746,7 +746,7 @@ namespace LorreZo.Control
                         {
                             Title = error,
                             Key = "order_id",
-                            Head = new TupleList<string, string>
+                            Head = new TupleList
                             {
                                 { "order_no", "出库单号" },
                                 { "error", "错误原因" },
@@ -835,7 +835,7 @@ namespace LorreZo.Control
                 {
                     ReportType = reportType,
                 };
-                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == (int)DialogResult.Ok)
+                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == Window.IDOK)
                 {
                     decryptType = param.DecryptType;
                     expireDate = param.ExpireDate;

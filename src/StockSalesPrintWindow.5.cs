@@ -257,7 +257,7 @@ namespace LorreZo.Control
                 inputs = new InputField[] { inputPicker, zoneSel };
             }
             // Any result other than 1 is a cancel and creates nothing.
-            int ret = DoModal<HeighTextInputWindow>(null, inputs);
+            int ret = DoModal<HeighTextInputWindow, InputField[]>(null, inputs);
             if (ret == 1)
             {
                 if (multi)
@@ -306,7 +306,7 @@ namespace LorreZo.Control
             }
             // Refreshes all three lists afterwards, because the dialog may change sorting, trades
             // and batches.
-            DoModal<StockoutPickListSmurfsWindow>(null, warehouseId);
+            DoModal<StockoutPickListSmurfsWindow, int>(null, warehouseId);
             Q("#sorting_list").DbRefresh();
             Q("#trade_list").DbRefresh();
             Q("#batch_list").DbRefresh();
@@ -324,7 +324,7 @@ namespace LorreZo.Control
                 Alert("请指定仓库");
                 return;
             }
-            DoModal<CollectHotSpecOrderWindow>(null, warehouseId);
+            DoModal<CollectHotSpecOrderWindow, int>(null, warehouseId);
         }
 
         [DblClickTR("#batch_list")]
@@ -345,7 +345,7 @@ namespace LorreZo.Control
             }
             // Only rows of selected trades are refreshed, and only when the dialog confirms with
             // 1.
-            if (DoModal<StockSalesPrintStatusWindow>(null, ids) == 1)
+            if (DoModal<StockSalesPrintStatusWindow, List<int>>(null, ids) == 1)
             {
                 RefreshSelectedTrades(ids);
             }
@@ -476,7 +476,7 @@ namespace LorreZo.Control
                 Type = 1,
                 OrderId = orderId
             };
-            if (DoModal<NoteEditWindow>(null, parameter) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, parameter) == 1)
             {
                 // Updates note_count on every trade row of the same source order and on the detail
                 // field, so the counts match without a full reload.
@@ -505,7 +505,7 @@ namespace LorreZo.Control
                 NoteRecId = li.RecId(),
                 Message = li.Field("message").Text
             };
-            if (DoModal<NoteEditWindow>(null, parameter) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, parameter) == 1)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -537,7 +537,7 @@ namespace LorreZo.Control
                 stockoutID = logisticsId,
                 freeMode = true,
             };
-            if (DoModal<StockSalesMultiLogisticsWindow>(null, args) == 1)
+            if (DoModal<StockSalesMultiLogisticsWindow, StockSalesMultiLogisticsInfo>(null, args) == 1)
             {
                 int logisticCount = (int)DB.Call("sales.TradeQuery.getLogisticsNum", logistics.GetData("src_order_id", 0));
                 // The count is shown only when there is more than one waybill. A count of 1 shows
@@ -590,7 +590,7 @@ namespace LorreZo.Control
             };
 
             // The lists are refreshed after the dialog even if it was cancelled.
-            if (DoModal<BatchGetMultiLogisticsWindow>(null, args) == 1)
+            if (DoModal<BatchGetMultiLogisticsWindow, BatchGetMultiLogisticsArgs>(null, args) == 1)
             {
                 if (args.errorList != null && args.errorList.Count > 0)
                 {
@@ -639,7 +639,7 @@ namespace LorreZo.Control
                 stockoutID = logisticsId,
                 freeMode = true,
             };
-            if (DoModal<StockSalesMultiLogisticsWindow>(null, args) == 1)
+            if (DoModal<StockSalesMultiLogisticsWindow, StockSalesMultiLogisticsInfo>(null, args) == 1)
             {
                 // Unlike the add button, this one refreshes only the count and the waybill list,
                 // not the trade row.
@@ -711,7 +711,7 @@ namespace LorreZo.Control
                 Options = new List<KeyValuePair<int, string>> { new KeyValuePair<int, string>(0, "无") },
                 Value = oldPackageID
             };
-            if (DoModal<HeighTextInputWindow>(null, new InputField[] { packageInput }) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { packageInput }) == 1)
             {
                 // Picking the same package is a no-op. Choosing 0 clears the package and needs
                 // confirmation.
@@ -788,7 +788,7 @@ namespace LorreZo.Control
                 Options = sonOrder,
                 Value = 0
             };
-            if (DoModal<HeighTextInputWindow>(null, new InputField[] { numInput, sonSel }) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { numInput, sonSel }) == 1)
             {
                 decimal num = numInput.Value;
                 // A quantity of 0 or no target (key 0) stops the move. The number is then looked
@@ -834,7 +834,7 @@ namespace LorreZo.Control
                     // If the password dialog is cancelled, checkout is still called with an empty
                     // password.
                     string password = String.Empty;
-                    if (DoModal<TextInputWindow>(null, new InputField[] { input }) == 1)
+                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == 1)
                     {
                         password = input.Value;
                     }
@@ -930,7 +930,7 @@ namespace LorreZo.Control
                 },
                 Rows = errorList,
                 Buttons = buttons,
-                Click = this.ErrorListHandle,
+                Click = new Action<Action<SelectOrders, bool, Window>, object[], Window, string>(this.ErrorListHandle),
                 Params = new object[] { cb, pars },
                 DblClick = this.OnDblClickErrorList
             });

@@ -420,7 +420,7 @@ namespace LorreZo.Control
                         errorWin = ErrorListWindow.Show(this, new ErrorListParams()
                         {
                             Title = "失败列表",
-                            Head = new TupleList<string, string> { { "no", "出库单" }, { "error", "错误原因" } },
+                            Head = new TupleList { { "no", "出库单" }, { "error", "错误原因" } },
                             Rows = selectedOrders.Errorlist,
                             RowTemplate = "#no_temp"
                         });
@@ -548,7 +548,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams()
                 {
                     Title = "问题出库单列表",
-                    Head = new TupleList<string, string> { { "stockout_no", "出库单号" }, { "error_msg", "错误原因" } },
+                    Head = new TupleList { { "stockout_no", "出库单号" }, { "error_msg", "错误原因" } },
                     Rows = errorList
                 });
             }
@@ -593,7 +593,7 @@ namespace LorreZo.Control
                     {
                         Title = "问题订单列表",
                         Key = "order_id",
-                        Head = new TupleList<string, string> { { "order_no", "订单编号" }, { "error", "错误原因" } },
+                        Head = new TupleList { { "order_no", "订单编号" }, { "error", "错误原因" } },
                         Rows = errData,
                     });
                     return null;
@@ -839,7 +839,7 @@ namespace LorreZo.Control
                     return BatchPrintUtils.GetPicklistData(warehouseId, orders, template);
                 });
 
-                PrintOrderCfg picklistQueue = StockoutSalesPostPrintSettingWindow.GetPrintOrderCfg("stockout_print", this, printContext, 0, (int)PrintTemplateType.PICK);
+                PrintOrderCfg picklistQueue = StockoutSalesPostPrintSettingWindow.GetPrintOrderCfg("stockout_print", this, printContext, 0, PrintConstants.ORDER_MASK_PICKLIST);
 
                 if (picklistQueue == null)
                 {

@@ -12,23 +12,7 @@ namespace LorreZo.Control {
 
     using CommonUtil;
 
-    [WindowAttribute(View = "stock/stock_sales/stock_sales_print.html", Title = "单据处理", Style = Style.WS_OVERLAPPED,
-        Width = 1024, Height = 768)]
-    internal class StockSalesPrintWindow : BaseWindow<Dictionary<string, object>> {
-        private BatchPrintUtils.BatchPrintContext printContext;
-        private Element tradeList;
-
-        private bool isFreePrint;
-        private bool isRefresh;
-        private bool isRefreshPrintTip;
-        private int stockoutZoneId;
-
-        private List<int> warehouseList;
-        private SalesPrintTemplateCache templates;
-        private int pickListCount;
-        private int pickListSize;
-        private int pickListMinOrder;
-        private bool refreshAfterPrintLogisticsSendbills;
+    internal partial class StockSalesPrintWindow : BaseWindow<Dictionary<string, object>> {
 
         public void PrintOrdersMix(Dictionary<int, Dictionary<int, List<int>>> warehouse2logistics2StockoutMap, HashSet<int> logisticsIdSet, int printMask, int printMode, List<int> selectedStockoutIdList, List<int> sequenceStockoutList = null) {
             // printMask is compared by XOR against a whole value, so only exactly 1 selects
@@ -125,7 +109,7 @@ namespace LorreZo.Control {
                                 RefreshSelectedTradesForPrint(allStockoutIds);//同批打印只刷新已执行的
                             }
                         }
-                    });
+                    }, 10);
                 }
             } else {
                 // With several couriers the label template is checked through stored configuration

@@ -3,8 +3,7 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using Htmlayout;
-using CST = CommonUtil.Settings;
-using CIO = CommonUtil.UIO;
+using CommonUtil;
 using JSON = CommonUtil.JSON;
 using DB = LorreZo.Model.DB;
 using Row = LorreZo.Model.Row;
@@ -393,7 +392,7 @@ namespace LorreZo.Control
         {
             // A true result means errors were shown and the caller stops; reprintFunction lets
             // that window start the print again.
-            if (ShowErrorList(owner, errorList, reprintFunction, selectOrders, true))
+            if (ShowErrorList(owner, errorList, reprintFunction, new object[] { selectOrders, true }))
                 return null;
 
             // 重新获取打印批次信息

@@ -96,7 +96,7 @@ namespace LorreZo.Control
                 Q("#mnu_sync_logistic_again").SetStyleAttr("display", "none");
             }
 
-            if (PrintSetting.OpenSfPrintPdf.GetValue() == false)
+            if (PrintSetting.OpenSfPrintPdf.GetValue(false) == false)
             {
                 Q("#mnu_pdf_print_logistics").SetStyleAttr("display", "none");
             }
@@ -111,7 +111,7 @@ namespace LorreZo.Control
             this.allowSameLogisticsType = configs.GetValue("stock_print_allow_same_logistics_type", false).ToBool();
             this.usePageParam = configs.GetValue("batch_search_use_page_param", false).ToBool();
             Q("#cfg_print_free_mix").Value = this.isFreePrint;
-            LDB.Cfg["cfg_print_optimize"] = PrintSetting.OpenAsynchronousPrint.GetValue();
+            LDB.Cfg["cfg_print_optimize"] = PrintSetting.OpenAsynchronousPrint.GetValue(false);
             externalPrintSize = configs.GetValue("external_print_size", 0).ToInteger();
             positionAllocationMode = configs.GetValue("stockout_order_allocation_position_mode", 0).ToInteger();
             //待打印
@@ -374,9 +374,9 @@ namespace LorreZo.Control
 
             var stockoutZone = Q("#stockout_zone");
             List<int> zoneTypes = new List<int>() {
-                (int)WarehousePositionZoneType.ZONE_PICK,
-                (int)WarehousePositionZoneType.ZONE_NORMAL,
-                (int)WarehousePositionZoneType.ZONE_BULK
+                (int)WarehouseZoneType.PICK,
+                (int)WarehouseZoneType.PICK_AND_RETURN,
+                (int)WarehouseZoneType.SORT_WALL
             };
             // 在线模式
             stockoutZone.DbBindList("setting.WarehousePosition.getZoneListByTypes", this.warehouseId, zoneTypes);
@@ -423,9 +423,9 @@ namespace LorreZo.Control
             pickListZonePopup.SetHtml("<option value=\"0\">无</option>", 0);
 
             List<int> zoneTypes = new List<int>() {
-                (int)WarehousePositionZoneType.ZONE_PICK,
-                (int)WarehousePositionZoneType.ZONE_NORMAL,
-                (int)WarehousePositionZoneType.ZONE_BULK
+                (int)WarehouseZoneType.PICK,
+                (int)WarehouseZoneType.PICK_AND_RETURN,
+                (int)WarehouseZoneType.SORT_WALL
             };
             RowSet rs = DB.Rows("setting.WarehousePosition.getZoneListByTypes", this.warehouseId, zoneTypes);
             foreach (Row areaContent in rs) {
@@ -511,7 +511,7 @@ namespace LorreZo.Control
             // trade currently shown there.
             int stockoutId = Q("[name=trade_detail]").GetData("stockout_id", 0);
             PddViewCheckWindow pddViewCheckWindow = new PddViewCheckWindow();
-            pddViewCheckWindow.setPddVirtualFields(e, 1, stockoutId, e.Attr("field"));
+            pddViewCheckWindow.setPddVirtualFields(e, 1, stockoutId, e.Attr("field"), false);
         }
 
         [MouseEvent("#print_title", 0x10004u)]

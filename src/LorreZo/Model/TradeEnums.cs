@@ -81,6 +81,7 @@ namespace LorreZo.Model
         WAIT_LIST_ASSIGN_SKU = SalesTradeStatus.STATUS_PREORDER_QUEUE,
         READY_FOR_CHECK = SalesTradeStatus.STATUS_WAIT_CHECK,
         WAIT_SELLER_COMPLETE = SalesTradeStatus.STATUS_CONSIGNED,
+        CONSIGNED = SalesTradeStatus.STATUS_CONSIGNED,
     }
 
     /// <summary>Trade types the cs assistant treats apart.</summary>
