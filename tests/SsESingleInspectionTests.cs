@@ -6,17 +6,17 @@ public class SsESingleInspectionTests
 {
     const string Data = @"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'setting.EmployeeRights.hasRight': {'json_value': 'true'},
         'goods.Barcode.get [\""B1\""]': [{'target_id': 77}], 'goods.Barcode.get [\""B2\""]': [{'target_id': 77}, {'target_id': 78}],
-        'wms.stockout.Sales.queryPrintRecord': [{'order_no': 'FJ0'}],
+        'wms.stockout.Sales.queryPrintRecord': [{'order_no': 'FJ0'}], 'setting.Logistics.getLogistics': {'json_value': '{`logistics_name`: `圆通`}'},
         'wms.stockout.SalesPick.fetchOrdersByGoods': [{'rec_id': 41, 'stockout_id': 41, 'trade_no': 'T41', 'order_no': 'CK41', 'picklist_no': 'FJ1', 'block_reason': 0}]}}";
 
     [Fact]
     public void AScannedBarcodeFetchesItsOrdersAndRecordsTheWave()
     {
         var output = HostRunner.Run(HostRunner.Json(Data), "open StockSalesSingleInspectionWindow", "set #warehouse_list 2",
-            "set #edt_scan_code B1", "click #btn_scan_code", "dump #trade_list", "dump #pick_list", "quit");
-        // The print that follows asks the core print-settings dialog, whose view is not here yet
-        // (it is logged); no command fails.
+            "set #edt_scan_code B1", "click #btn_scan_code", "close", "dump #trade_list", "dump #pick_list", "quit");
+        // The print that follows asks the print-settings dialog, closed here; no command fails.
         Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("OPEN StockSalesPrintSettingWindow modal", output);
         Assert.Contains("CALL wms.stockout.Sales.queryPrintRecord [4]", output);
         Assert.Contains("CALL wms.stockout.SalesPick.getPositionListBySpecId [2,77]", output);
         Assert.Contains("CALL wms.stockout.SalesPick.fetchOrdersByGoods [2,\"[\\\"B1\\\"]\",-2,0,1,0,0,0]", output);
