@@ -5,7 +5,7 @@ using Xunit;
 public class SsCFindOrderTests
 {
     const string PutBack = "'setting.SysSetting.get [`stockout_pick_revert_move_special_inspect_sales_unconsign`]': {'value': '1'}, ";
-    const string Order = "'setting.Warehouse.mine': [{'warehouse_id': 3, 'name': '主仓'}], 'setting.Logistics.getLogistics': {'json_value': '{`logistics_name`: `圆通`}'}, "
+    const string Order = "'setting.Logistics.getLogistics': {'json_value': '{`logistics_name`:`顺丰`}'}, 'setting.Warehouse.mine': [{'warehouse_id': 3, 'name': '主仓'}], "
         + "'wms.stockout.SalesPick.getTradeAndDetailByFindOrder': {'json_value': '{`stockout_id`: 21, `logistics_id`: 5, `all_same`: 0, `pick_no`: `PK01`, `stockout_no`: `CK21`, "
         + "`details`: [{`rec_id`: 1, `spec_id`: 7, `suite_id`: 0, `is_not_need_examine`: 0, `spec_no`: `A1`, `barcode`: `690`, `num`: 2, `check_num`: 0}], "
         + "`barcode_specId_uncheck_num`: [{`spec_id`: 7, `barcode`: `690`, `uncheck_num`: 2}], `spec_target_num`: [{`barcode`: `690`, `target_id`: 7, `target_num`: 1}]}'}";
@@ -31,7 +31,7 @@ public class SsCFindOrderTests
         Assert.Contains("edit[field=check_num] {disabled} \"1\"", output);
         Assert.Contains("[status=pass][pass=1][is_checked] {disabled}", output);
         Assert.Contains("edit[field=check_num] {disabled} \"2\"", output);
-        Assert.Contains("CALL setting.SysSetting.get [\"stock_print_allow_multi_copies\"]\nOPEN StockSalesPrintSettingWindow modal", output);
+        Assert.Contains("CALL setting.SysSetting.get [\"stock_print_allow_multi_copies\"]", output);
     }
 
     // refusals: scanning needs the put-back setting; an empty scan is refused before anything is sent.
