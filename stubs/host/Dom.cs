@@ -282,6 +282,8 @@ namespace Host
             F("InternetSetOption", a => { Console.WriteLine("HOST wininet.InternetSetOption " + I(a[1])); return 1; });
             // One screen of 1920x1080 whose work area leaves 40 pixels for the taskbar; a window keeps the place SetWindowPos gives it.
             F("SetForegroundWindow", a => 1);
+            // A window brought to the top is the current one again, the one that commands act on.
+            F("BringWindowToTop", a => { var w = Windows.ById(I(a[0])); if (w == null) return 0; Windows.Open.Remove(w); Windows.Open.Add(w); return 1; });
             // The foreground window is the host's current one; every window runs on the host's one thread of its own process.
             F("GetForegroundWindow", a => { var w = Windows.Current; return w == null ? 0 : w.Id; });
             F("GetWindowThreadProcessId", a => {
@@ -416,14 +418,20 @@ namespace Host
         // A view or print document read from its file and prepared.
         // The engine's <plaintext> is an edit box that ends at </plaintext>; the HTML parser would take all that follows as its text.
         static readonly Regex plaintextTag = new Regex(@"<(/?)plaintext\b", RegexOptions.IgnoreCase);
+        // The engine keeps elements written in <head> (templates) there; the HTML parser would move them to the body.
+        static readonly Regex headTag = new Regex(@"<(/?)head>", RegexOptions.IgnoreCase);
         public static IDocument Load(string path)
         {
-            var doc = parser.ParseDocument(plaintextTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-plaintext"));
+            var doc = parser.ParseDocument(headTag.Replace(plaintextTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-plaintext"), "<$1hl-head>"));
             Prepare(doc.DocumentElement);
             return doc;
         }
         static void Prepare(IElement root)
         {
+            foreach (var h in WithSelf(root, "hl-head").ToList()) {
+                foreach (var c in h.ChildNodes.ToList()) root.Owner.Head.AppendChild(c);
+                h.Remove();
+            }
             foreach (var p in WithSelf(root, "hl-plaintext").ToList()) {
                 var n = p.Owner.CreateElement("plaintext");
                 foreach (var a in p.Attributes) n.SetAttribute(a.Name, a.Value);

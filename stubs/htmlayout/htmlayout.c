@@ -35,7 +35,7 @@ F(HTMLayoutSelectElementsW) F(HTMLayoutGetElementInnerText16) F(HTMLayoutGetElem
 F(HTMLayoutInsertElement) F(HTMLayoutDetachElement) F(HTMLayoutDeleteElement) F(HTMLayoutSwapElements)
 F(ReleaseCapture) F(InvalidateRect) F(PtInRect) F(GetKeyState) F(InternetSetOption)
 F(OpenClipboard) F(CloseClipboard) F(EmptyClipboard) F(SetClipboardData) F(IsClipboardFormatAvailable) F(GetClipboardData)
-F(SetForegroundWindow) F(GetForegroundWindow) F(GetWindowThreadProcessId) F(AttachThreadInput) F(MonitorFromWindow) F(GetMonitorInfo) F(GetWindowRect) F(MoveWindow)
+F(SetForegroundWindow) F(BringWindowToTop) F(GetForegroundWindow) F(GetWindowThreadProcessId) F(AttachThreadInput) F(MonitorFromWindow) F(GetMonitorInfo) F(GetWindowRect) F(MoveWindow)
 
 /* SetWindowPos has seven arguments: the z-order one (hWndInsertAfter) is left out. */
 A SetWindowPos(A hwnd, A after, A x, A y, A cx, A cy, A flags)
