@@ -241,7 +241,7 @@ namespace LorreZo.Control
         [KeyDown("html")]
         bool OnKeyDown(Element el, KeyArguments evt)
         {
-            if (evt.KeyCode == Keys.VK_ESCAPE)
+            if (evt.KeyCode == (uint)KeyCode.VK_ESCAPE)
             {
                 changeVideo();
                 return true;
@@ -590,8 +590,8 @@ namespace LorreZo.Control
                     Rows = errorList,
                     Key = "order_no",
                     Buttons = buttons,
-                    Click = (self, btn) => { ErrorListHandle(self, btn); },
-                    DblClick = (self, tr) => OnDblClickErrorList(self, tr),
+                    Click = (Htmlayout.Window self, string btn) => { ErrorListHandle(self, btn); },
+                    DblClick = (Htmlayout.Window self, Element tr) => OnDblClickErrorList(self, tr),
                 });
             return true;
         }

@@ -75,7 +75,7 @@ namespace LorreZo.Control
 		protected virtual void statisticSalesPack()
 		{
 		}
-		[Event("#container", EventFlags.DOCUMENT_CONTAINER_MASK)]
+		[Event("#container", EventAttribute.BEHAVIOR_EVENT, (uint)BehaviorEvents.SIZE_CHANGED)]
 		void OnContainerSizeChanged()
 		{
 			// The first draw waits for the container's size event, because the map is sized from

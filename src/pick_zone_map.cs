@@ -407,9 +407,9 @@ namespace LorreZo.Control
   {
     protected override void OnLoad()
     {
-      Field("warehouse_id").SetState(ElementState.STATE_DISABLED, 0, true);
-      Field("zone_id").SetState(ElementState.STATE_DISABLED, 0, true);
-      Maximize();
+      this.Field("warehouse_id").SetState(ElementState.STATE_DISABLED, 0, true);
+      this.Field("zone_id").SetState(ElementState.STATE_DISABLED, 0, true);
+      this.Maximize();
       Window.SetTimeout(() =>
         {
           try
@@ -433,8 +433,8 @@ namespace LorreZo.Control
       // refers to this map.
       if (zoneId != pickZoneId)
       {
-        var warehouseEl = Field("warehouse_id");
-        var zoneIdEl = Field("zone_id");
+        var warehouseEl = this.Field("warehouse_id");
+        var zoneIdEl = this.Field("zone_id");
         warehouseEl.SetValue(warehouseId);
         // The zone select lists only zones of types 2, 3 and 6, the same set used by
         // PickPositionMapWindow.
@@ -565,10 +565,10 @@ namespace LorreZo.Control
   {
     protected override void OnLoad()
     {
-      Field("warehouse_id").SetState(ElementState.STATE_DISABLED, 0, true);
-      Field("zone_id").SetState(ElementState.STATE_DISABLED, 0, true);
+      this.Field("warehouse_id").SetState(ElementState.STATE_DISABLED, 0, true);
+      this.Field("zone_id").SetState(ElementState.STATE_DISABLED, 0, true);
       LoadPickOrder(args);
-      Maximize();
+      this.Maximize();
     }
 
     /*
@@ -580,8 +580,8 @@ namespace LorreZo.Control
       var pickZoneId = (int)mapInfo["zone_id"];
       if (zoneId != pickZoneId)
       {
-        var warehouseEl = Field("warehouse_id");
-        var zoneIdEl = Field("zone_id");
+        var warehouseEl = this.Field("warehouse_id");
+        var zoneIdEl = this.Field("zone_id");
         warehouseEl.SetValue(warehouseId);
         var types = new List<int> { 2, 3, 6 };
 
@@ -590,6 +590,7 @@ namespace LorreZo.Control
         zoneId = pickZoneId;
         this.warehouseId = warehouseId;
         LoadDist(1);
+        loaded = true;
       }
 
       // Highlights left by a previous call are removed before the new list is lit, so only the
@@ -648,7 +649,7 @@ namespace LorreZo.Control
     {
       if (errorWin != null)
       {
-        errorWin.EndDialog((int)MsgBoxResult.IDOK);
+        errorWin.EndDialog(IDOK);
       }
     }
 
@@ -671,7 +672,7 @@ namespace LorreZo.Control
     void OnClickNew()
     {
       var id = 0;
-      if (this.DoModal<ProcessSettleWindow, int>(null, id) == (int)MsgBoxResult.IDOK)
+      if (this.DoModal<ProcessSettleWindow, int>(null, id) == IDOK)
       {
         Q("#settle_order_list").DbRefresh();
       }
@@ -711,7 +712,7 @@ namespace LorreZo.Control
         return;
       }
       var id = selectedRow.RecId();
-      if (this.DoModal<ProcessSettleWindow,int>(null,id) == (int)MsgBoxResult.IDOK)
+      if (this.DoModal<ProcessSettleWindow,int>(null,id) == IDOK)
       {
         Q("#settle_order_list").DbRefresh();
       }
@@ -797,7 +798,7 @@ namespace LorreZo.Control
         {
           Title = "失败结算单列表",
           Key = "order_id",
-          Head = new TupleList<string, string> { { "order_no", "结算单号" }, { "error", "错误原因" } },
+          Head = new TupleList { { "order_no", "结算单号" }, { "error", "错误原因" } },
           Rows = failOrderList
         });
       }
@@ -846,7 +847,7 @@ namespace LorreZo.Control
         {
           Title = "失败结算单列表",
           Key = "order_id",
-          Head = new TupleList<string, string> { { "order_no", "结算单号" }, { "error", "错误原因" } },
+          Head = new TupleList { { "order_no", "结算单号" }, { "error", "错误原因" } },
           Rows = failOrderList
         });
       }
@@ -865,7 +866,7 @@ namespace LorreZo.Control
       {
         return;
       }
-      BindTab("#bottom_tabs", OnBindTab, selectRow.RecId());
+      this.BindTab("#bottom_tabs", OnBindTab, selectRow.RecId());
     }
     /// <summary>
     /// 绑定明细数据

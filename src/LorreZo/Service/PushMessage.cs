@@ -14,5 +14,14 @@ namespace LorreZo.Service
         public static extern int Advise(int type, Action<Dictionary<string, object>> cb);
         [MethodImpl(MethodImplOptions.InternalCall)]
         public static extern void Unadvise(int index);
+
+        /// <summary>
+        /// Push message types that callers name here; the pick zone activity map's type is
+        /// numbered after the known ones (10 to 40).
+        /// </summary>
+        public static class KeyType
+        {
+            public const int PickActivity = 41;
+        }
     }
 }
