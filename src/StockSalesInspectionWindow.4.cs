@@ -89,7 +89,7 @@ namespace LorreZo.Control
         /// is_not_need_examine are skipped. When autoSubmit is true and every row matches, the
         /// result of SubmitExamine is returned in place of true.
         /// </summary>
-        bool CheckIfExamineComplete(bool autoSubmit)
+        bool CheckIfExamineComplete(bool autoSubmit = true)
         {
             bool bCheck = true;
             Element goodsList = Q("#goods_list");
@@ -457,9 +457,6 @@ namespace LorreZo.Control
                         List<string> snList = snMap[spec_id];
                         item["sn_list"] = snList;
                     }
-                    // Each item is added to the list twice, here and above, so every row shows up
-                    // twice in the request.
-                    detailList.Add(item);
                 }, "#goods_list>tr:not(.header)");
                 DB.Exec("wms.stockout.Sales.registerPickError", stockoutIdList, detailList);
                 errorStockoutIdList.Add(stockoutId);
@@ -660,9 +657,6 @@ namespace LorreZo.Control
                     List<string> snList = snMap[spec_id];
                     item["sn_list"] = snList;
                 }
-                
-                // As in RegisterPickError, each item is added twice.
-                detailList.Add(item);
             }, "#goods_list>tr:not(.header)");
             DB.Call("wms.stockout.Sales.examineRegisterPickLack", stockoutId, detailList);
             errorStockoutIdList.Add(stockoutId);
@@ -871,7 +865,7 @@ namespace LorreZo.Control
             {
                 weight = -1;
             }
-            using (DB.Protect(true))
+            using (DB.Protect(true, 180000))
             {
                 // The mode is chosen in this order: fast gives 1, universal gives 2, no-check
                 // gives 3, and anything else gives 0. A non-empty result means the batch call
