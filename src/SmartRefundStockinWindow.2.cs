@@ -11,60 +11,8 @@ namespace LorreZo.Control
     /// tracking number, phone, nickname, order id or serial number, fills the buyer and goods
     /// panels, then moves the cursor to barcode scanning.
     /// </summary>
-    [WindowAttribute(View = "stock/stock_in/sales_refund/smart_refund_stockin.html", Width = 900, Height = 600, Title = "快速退货入库", Style = Style.WS_POPUP | Style.WS_CAPTION | Style.WS_THICKFRAME | Style.WS_VISIBLE)]
-    internal class SmartRefundStockinWindow : BaseWindow<object>
+    internal partial class SmartRefundStockinWindow : BaseWindow<object>
     {
-        /// <summary>
-        /// Trade of the return now shown. Set to 0 before each new lookup. Used as the key when
-        /// masked contact fields are revealed.
-        /// </summary>
-        private int tradeId = 0;
-        private int warehouseId = 0;
-        private int stockinWarehouseId = 0;
-        private int stockinZoneId = 0;
-        private int caseId = 0;
-        private bool copyLogisticsNo = false;
-        private bool copyLogisticsName = false;
-        private bool needCaseNo = false;
-        private bool useConsignWarehouse = false;
-        private bool skipbarcode = false;
-        private bool fillStockinNum = false;
-        private int currentSearchType = -1;
-        private string currentSearchValue = null;
-        private int currentCustomerId = 0;
-        private int selectCustomerId = 0;
-        /// <summary>
-        /// Trade ids and order ids picked in the goods selection dialog. Null means no selection
-        /// was made, and that null is what gets passed to the phone and nickname queries.
-        /// </summary>
-        private List<int> tradeIds = null;
-        private List<int> tradeOrderIds = null;
-        private string[] keyWordList = null;
-
-        [Bind("#search_value")]
-        private Element searchValueElement;
-        [Bind("#stock_refund_goods_detail")]
-        private Element goodsDetailList;
-        private int checkRefundType;
-        private bool isFx = false;
-        private bool retainRefundInfo = false;
-        private bool openVideoRecord = false;
-        /// <summary>
-        /// Serial-code rows already recorded for the trades now shown. A non-empty result locks the
-        /// goods rows, and it is checked before the expected quantities are copied.
-        /// </summary>
-        IList allRows;//展示的列表的所有物理行
-        private bool forceStockinNumCiteExpectNum;
-
-        private bool fillRefundRemark = false;
-        private bool errAttention = false;
-        private bool logisticsNoEnlarge = false;
-        /// <summary>
-        /// Trade ids used to look up serial-code rows. The tracking-number path adds to this list;
-        /// the other paths replace it with a new list.
-        /// </summary>
-        private List<int> tradeIdScs;
-
         [Click("#btn_search")]
         void OnClickSearch()
         {
@@ -223,7 +171,7 @@ namespace LorreZo.Control
                         // Several returns share this tracking number, so staff pick one. If the
                         // dialog is cancelled the form stays cleared and the steps below still run
                         // with refundInfo null.
-                        if (DoModal<SmartRefundSelectOrderWindow, SmartRefundSelectOrderParams>(null, param) == EventResult.OK)
+                        if (DoModal<SmartRefundSelectOrderWindow, SmartRefundSelectOrderParams>(null, param) == IDOK)
                         {
                             retainRefundInfo = false;
                             refundInfo = param.refundInfo;
@@ -413,7 +361,7 @@ namespace LorreZo.Control
                     SmartRefundSelectCustomerParams param = new SmartRefundSelectCustomerParams() { refundInfoList = customerList };
                     // If the dialog is cancelled, selectCustomerId stays 0 and the return is still
                     // queried with that value.
-                    if (DoModal<SmartRefundSelectCustomerWindow, SmartRefundSelectCustomerParams>(null, param) == EventResult.OK)
+                    if (DoModal<SmartRefundSelectCustomerWindow, SmartRefundSelectCustomerParams>(null, param) == IDOK)
                     {
                         selectCustomerId = param.selectCustomerId;
                     }
@@ -435,7 +383,7 @@ namespace LorreZo.Control
                     tradeIds = null;
                     tradeOrderIds = null;
                     SmartRefundSelectGoodsParams param = new SmartRefundSelectGoodsParams() { searchValue = searchValue, selectType = searchType, selectCustomerId = selectCustomerId };
-                    if (DoModal<SmartRefundSelectGoodsWindow, SmartRefundSelectGoodsParams>(null, param) == EventResult.OK)
+                    if (DoModal<SmartRefundSelectGoodsWindow, SmartRefundSelectGoodsParams>(null, param) == IDOK)
                     {
                         tradeIds = param.tradeList;
                         tradeOrderIds = param.tradeOrderIdList;
@@ -632,7 +580,7 @@ namespace LorreZo.Control
             if (reportType > 0)
             {
                 DecryptSettingParam data = new DecryptSettingParam() { ReportType = reportType };
-                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, data) == EventResult.OK)
+                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, data) == IDOK)
                 {
                     decryptType = data.DecryptType;
                     decryptExpire = data.ExpireDate;

@@ -263,7 +263,7 @@ namespace LorreZo.Control {
             }
         }
 
-        private void AddGoodsList(IList<Object> rows, bool merge, bool scroll) {
+        private void AddGoodsList(IList<Object> rows, bool merge = false, bool scroll = false) {
             var rowTemplate = Q("#stock_refund_goods_detail_temp > tr");
             foreach(IDictionary<string, object> row in rows) {
                 AddGoods(row, merge, rowTemplate, true, scroll);

@@ -311,7 +311,7 @@ namespace LorreZo.Control
             return true;
         }
 
-        private Element AddGoods(IDictionary<string, object> row, bool merge, Element tempTr, bool print, bool scroll, bool add)
+        private Element AddGoods(IDictionary<string, object> row, bool merge, Element tempTr, bool print, bool scroll, bool add = false)
         {
             var specId = (int)row["spec_id"];
             // When the spec was merged into an existing row, null is returned and no row is
@@ -337,7 +337,7 @@ namespace LorreZo.Control
             }
             // Off-shelf goods are always stocked in as defective, whatever the default defect
             // setting is.
-            if ((goodsLabel & (long)Model.Com.GoodsLabel.LABEL_OFF_SHELVES) != 0)
+            if ((goodsLabel & (long)Model.GoodsLabel.LABEL_OFF_SHELVES) != 0)
             {
                 offShelves = "已下架";
                 defect = 1;

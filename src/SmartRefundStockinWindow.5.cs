@@ -17,7 +17,7 @@ namespace LorreZo.Control
         /// the save and leaves the form unchanged; only a successful create clears the form and
         /// resets the search state.
         /// </summary>
-        private void SaveOrder(bool isSwap, bool preStock)
+        private void SaveOrder(bool isSwap = false, bool preStock = false)
         {
             if (isFx && isSwap)
             {

@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Htmlayout;
 using LorreZo.Service;
+using static LorreZo.Model.LDB;
 
 namespace LorreZo.Control
 {
@@ -32,7 +34,7 @@ namespace LorreZo.Control
                 headerList.Add(text);
             }
             //得到数据
-            Element[] rows = goodsDetailList.Rows();
+            var rows = goodsDetailList.Rows();
             foreach (Element row in rows)
             {
                 int stockInNum = row.Field("stockin_num").IntegerValue;
@@ -59,6 +61,103 @@ namespace LorreZo.Control
             }
 
 
+            return true;
+        }
+
+        /// <summary>边扫边打：扫描加入货品后打印该行的一张条码（入库数量为0的行不打印）</summary>
+        private void PrintOnce(Element tr)
+        {
+            if (printType != PRINT_TYPE_IMMEDIATE || tr.Field("stockin_num").IntegerValue < 1)
+            {
+                return;
+            }
+            if (goodsPrintType == 0)
+            {
+                dynamic columnDataObj = GetComFormat(goodsDetailList);
+                Element table = goodsDetailList.Child(0);
+                if (columnDataObj != null)
+                {
+                    PrintRow(tr, columnDataObj, Enumerable.Range(0, table.ChildrenCount).Select(i => table.Child(i).Text).ToList(), 1, true, false);
+                }
+            }
+            else if (this.selectedPrinter == string.Empty)
+            {
+                this.ShowErrMsg("请选择打印机！", false, true);
+            }
+            else if (this.selectedPrintTemplate == 0)
+            {
+                this.ShowErrMsg("请选择打印模板！", false, true);
+            }
+            else
+            {
+                PrintTemplate pt = PrintTemplate.Load(this.selectedPrintTemplate, this.selectedPrinter, false, false);
+                OnLocalPrintRow(tr, pt, 1, true, false, true);
+            }
+        }
+
+        /// <summary>打开BarTender中所选的模板并设好打印机；不能打印时提示并返回null</summary>
+        private dynamic GetComFormat(Element goodsList)
+        {
+            if (this.selectedPrinter == string.Empty)
+            {
+                this.ShowErrMsg("请选择打印机！", false, true);
+                return null;
+            }
+            if (this.selectedPrintTemplate == 0)
+            {
+                this.ShowErrMsg("请选择打印模板！", false, true);
+                return null;
+            }
+            if (goodsList.ChildrenCount == 1)
+            {
+                this.ShowErrMsg("没有需要打印的数据，请添加！", false, true);
+                return null;
+            }
+            dynamic bartender = CommonUtil.DynamicScriptObject.GetObject("BarTender.Application");
+            if (bartender == null)
+            {
+                this.ShowErrMsg("无法连接到BarTender！", false, true);
+                return null;
+            }
+            try
+            {
+                dynamic comFormat = bartender.Formats.GetFormat(this.selectedPrintTemplate);
+                comFormat.PrintSetup.Printer = this.selectedPrinter;
+                comFormat.UseDatabase = false;
+                return comFormat;
+            }
+            catch (Exception)
+            {
+                this.ShowErrMsg("BarTender调用失败！", false, true);
+                return null;
+            }
+        }
+
+        /// <summary>用表头列名填好BarTender模板并打印一行；copies为0时打印入库数量张，未允许时跳过已下架货品</summary>
+        private bool PrintRow(Element tr, dynamic comFormat, List<string> headerFields, int copies, bool isAdd, bool printOffShelves)
+        {
+            if (!printOffShelves && (tr.GetData("goods_label", (long)0) & 0x8000) == 0x8000)
+            {
+                return true;
+            }
+            if (copies == 0)
+            {
+                copies = tr.Field("stockin_num").IntegerValue;
+            }
+            for (int i = 0; i < tr.ChildrenCount && i < headerFields.Count; i++)
+            {
+                ControlUtils.AddPrintInfo(comFormat, headerFields[i], tr.Child(i).Text);
+            }
+            try
+            {
+                comFormat.IdenticalCopiesOfLabel = copies;
+                comFormat.PrintOut(0, 0);
+            }
+            catch (Exception)
+            {
+                this.ShowErrMsg("BarTender调用失败！", false, true);
+                return false;
+            }
             return true;
         }
 
@@ -171,7 +270,7 @@ namespace LorreZo.Control
                 // The template is loaded once for the whole batch. Rows are then filtered the same
                 // way as in OnBarTenderPrint before they are printed.
                 PrintTemplate pt = PrintTemplate.Load(this.selectedPrintTemplate, this.selectedPrinter, false, false);
-                Element[] rows = goodsDetailList.Rows();
+                var rows = goodsDetailList.Rows();
                 foreach (Element row in rows)
                 {
                     int stockInNum = row.Field("stockin_num").IntegerValue;
@@ -418,7 +517,7 @@ namespace LorreZo.Control
         /// <param name="messge">消息内容</param>
         /// <param name="status">true表示成功，false表示失败</param>
         /// <param name="alertStatus">是否弹出提示框</param>
-        private void ShowErrMsg(string messge, bool status, bool alertStatus = true)
+        private void ShowErrMsg(string messge, bool status = false, bool alertStatus = true)
         {
             bool success = true;
             Q("#attention_message").SetValue(messge);

@@ -360,7 +360,7 @@ namespace LorreZo.Control
                 if (paramMap.GetValue("custom_attr_pre_stockin_open", 0).ToBool())
                 {
                     this.Q("#pre_stockin_prop").SetStyleAttr("display", "block");
-                    this.LoadCustomPropName(CustomAttrType.PRE_STOCKIN_PROP, prefix: "#pre_stockin_prop", hasDefault: true);
+                    ControlUtils.LoadCustomPropName(this, CustomAttrType.PRE_STOCKIN_PROP, selector: "#pre_stockin_prop", useCache: true);
                     this.fillProp1ByShop = LDB.Cfg.Get("fill_prop1_by_shop", false);
                     this.fillProp2ByTid = LDB.Cfg.Get("fill_prop2_by_tid", false);
                 }
@@ -381,8 +381,8 @@ namespace LorreZo.Control
             this.goodsDetailList.Xcall("attach", "wms.stockin.SmartRefund.dummyGoodsSpec");
             this.stockinDetailSnList.Xcall("attach", "wms.stockin.SmartRefund.querySnByTradeOrderIdList");
             this.swapGoodsInfoList.Xcall("attach", "wms.stockin.SmartRefund.querySmartSwapGoodsInfo");
-            this.LoadCustomPropName(CustomAttrType.GOODS_PROP, "goods_prop", prefix: "#prop_goods", hasDefault: true);
-            this.LoadCustomPropName(CustomAttrType.SPEC_PROP, "prop", prefix: "#prop", hasDefault: true);
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.GOODS_PROP, "goods_prop", selector: "#prop_goods", useCache: true);
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", selector: "#prop", useCache: true);
 
             ForEach((e) =>
             {
@@ -396,7 +396,7 @@ namespace LorreZo.Control
                 this.CheckFocus();
             }, 1000);
 
-            this.audio = this.LoadStdWave("sf", false);
+            this.audio = ControlUtils.LoadStdWave(this, "sf", false);
 
             string keyWords = LorreZo.Model.DB.Cfg.Get("smart_stockin_filter_logistics_keywords");
             if (!String.IsNullOrEmpty(keyWords))
@@ -611,7 +611,7 @@ namespace LorreZo.Control
                 return false;
             }
             //显示到预览区域
-            VideoService.PreviewVideo(dv: Q("#dv"), width: 150, height: 100);
+            VideoService.PreviewVideo(Q("#dv"), 150, 100);
 
             //开始录制
             string savePath = LDB.Cfg.Get("video_tmp_path", string.Empty);

@@ -68,6 +68,8 @@ namespace LorreZo.Model
         /// Bit 16 (65536) of a label bit mask; test with a mask, since other bits may be set.
         /// </summary>
         LABEL_STALL = 1 << 16,         //是否档口款
+        /// <summary>Bit 15 (0x8000): the goods are off the shelves (the refund stock-in tests goods_label with it).</summary>
+        LABEL_OFF_SHELVES = 0x8000,
     }
 
     public enum GoodsType

@@ -64,5 +64,24 @@ namespace LorreZo.Model
             long ticks = long.Parse(timestamp.ToString() + "0000000");
             return origin.Add(new TimeSpan(ticks));
         }
+
+        /// <summary>
+        /// The warehouse types whose refunds are stocked in by strong serial number without the
+        /// usual check: the auto-flow WMS warehouse and the drop-ship (代发) warehouse.
+        /// </summary>
+        public enum WarehouseType
+        {
+            WMS = Model.WarehouseType.TYPE_AUTO_FLOW,
+            Suning = Model.WarehouseType.TYPE_DAIFA,
+        }
+
+        /// <summary>
+        /// Bits of an order line's wms_process_mask. Bit 10 (a weighed serial) is the one the refund
+        /// stock-in compares serial rows with; the mixed total-weight bit is numbered after it.
+        /// </summary>
+        public enum WmsProcessMask
+        {
+            TRADE_ORDER_MIXED_RECORD_TOTAL_WEIGHT = 1 << 11,
+        }
     }
 }
