@@ -62,7 +62,7 @@ public class SioRefundStockinTests
     }
 
     [Fact]
-    public void ASearchNeedsAWarehouseAndASaveNeedsALogisticsNoAGoodsNumberAndForASwapTheSystemOrder()
+    public void ASearchNeedsAWarehouseAndASaveNeedsALogisticsNoUnlessTheSettingsDropItAGoodsNumberAndForASwapTheSystemOrder()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '退货仓'}],
             'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.EmployeeRights.hasRight': {'json_value': 'false'},
@@ -71,7 +71,8 @@ public class SioRefundStockinTests
             'goods.GoodsSpec.get': {'json_value': '{`spec_id`: 6, `spec_no`: `B2`, `goods_label`: 0, `remark`: ``}'}, 'wms.stockin.SmartRefund.getStockNumList': {'json_value': '{}'},
             'wms.stockin.SmartRefund.checkCreate': {'json_value': 'null'}}}"),
             "open SmartRefundStockinWindow", "set #search_value SF9", "click #btn_search", "set #warehouse_list 2", "set #search_value SF9", "click #btn_search",
-            "dump #search_type", "dump #logistics_no", "set #logistics_no", "click #btn_save_refund_goods", "set #logistics_no SF9", "click #btn_save_refund_goods",
+            "dump #search_type", "dump #logistics_no", "set #logistics_no", "click #btn_save_refund_goods",
+            "click #btn_setting", "set #logistics_no_is_mask 0", "click #btn_save", "click #btn_save_refund_goods",
             "set #search_type 4", "set #search_value 690002", "click #btn_search", "click #btn_save_swap_goods", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请先选择入库仓！\n> set #warehouse_list 2", output);
@@ -80,7 +81,8 @@ public class SioRefundStockinTests
         Assert.Contains("option[value=2] {checked} \"手机号码\"", output);
         Assert.Contains("#logistics_no[field=return_logistics_no][def_btn=#btn_save_refund_goods] = SF9", output);
         Assert.Contains("ALERT 物流单号必须填写，否则后期无法查找退回包裹！", output);
-        Assert.Contains("ALERT 没有需要保存的货品信息，入库数量为0的将被自动删除。", output);
+        // Once the settings no longer ask for a logistics no, the save goes on to the goods.
+        Assert.Contains("CLOSE SmartRefundSetWindow 1\n> click #btn_save_refund_goods\nCALL wms.stockin.Base.batchNoCheckAndCreate [\"[]\"]\nALERT 没有需要保存的货品信息，入库数量为0的将被自动删除。", output);
         Assert.Contains("CALL goods.GoodsSpec.get [6]", output);
         Assert.Contains("ALERT 未找到对应的系统订单，不能创建换货单。", output);
         Assert.DoesNotContain("SmartRefund.create", output);
