@@ -42,18 +42,21 @@ public class SioRefundStockinTests
     }
 
     [Fact]
-    public void OnlyAShippedSerialNumberIsCountedAndOnlyOnceAndItGoesWithTheSave()
+    public void OnlyAShippedSerialNumberIsCountedOnlyOnceUntilTakenOffAndItGoesWithTheSave()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Refund + @",
             'wms.stockin.SmartRefund.querySnByTradeOrderIdList': [{'rec_id': 91, 'sn': 'SN1', 'spec_id': 5, 'trade_order_id': 41, 'status': '已出库', 'check_status': '否', 'sn_type': '强序列号', 'trade_no': 'JY1', 'weight': 0},
                 {'rec_id': 92, 'sn': 'SN2', 'spec_id': 5, 'trade_order_id': 41, 'status': '已入库', 'check_status': '否', 'sn_type': '强序列号', 'trade_no': 'JY1', 'weight': 0}]}, " + Local + "}"),
             "open SmartRefundStockinWindow", "set #search_value SF123", "click #btn_search", "dump #stock_refund_goods_detail>tr:nth-child(2)>[field=stockin_num]",
             "set #search_value SN1", "click #btn_search", "set #search_value SN1", "click #btn_search", "set #search_value SN2", "click #btn_search",
-            "dump #stockin_detail_sn_list>tr[rec_id=91]>[field=check_status]", "answer no", "click #btn_save_refund_goods", "answer yes", "click #btn_save_refund_goods", "quit");
+            "check #stockin_detail_sn_list>tr[rec_id=91]", "click #delete_check_status", "dump #stock_refund_goods_detail>tr:nth-child(2)>[field=stockin_num]",
+            "set #search_value SN1", "click #btn_search", "dump #stockin_detail_sn_list>tr[rec_id=91]>[field=check_status]", "answer no", "click #btn_save_refund_goods", "answer yes", "click #btn_save_refund_goods", "quit");
         Assert.DoesNotContain("\nERROR", output);
         // A goods line with strong serial numbers is counted by scanning only.
         Assert.Contains("td[field=stockin_num][filter=0~9.] {disabled}", output);
-        Assert.Contains("ALERT SN码:SN1 已扫描", output);
+        Assert.Equal(1, HostRunner.Count(output, "ALERT SN码:SN1 已扫描"));
+        // A scanned serial taken off the list takes its unit off the goods line, and can be scanned again.
+        Assert.Contains("> dump #stock_refund_goods_detail>tr:nth-child(2)>[field=stockin_num]\nWINDOW SmartRefundStockinWindow \"快速退货入库\"\n  td[field=stockin_num][filter=0~9.] {disabled} \"0\"", output);
         Assert.Contains("ALERT SN码:SN2 不是已出库状态", output);
         Assert.Contains("td[field=check_status] \"是\"", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockin.SmartRefund.create"));
