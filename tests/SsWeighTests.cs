@@ -149,20 +149,21 @@ public class SsWeighTests
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Strategy + ", "
             + "'setting.WarehousePosition.queryBySpecNoContainStockInfo': [{'rec_id': 41, 'position_no': 'A-01'}], "
-            + "'wms.StockSpec.query': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'Cup', 'defect': 0}]}}"),
-            "open PrePackageAddStrategyWindow 0", "set #warehouse_id 1", "set #strategy_no P1", "set #strategy_name Pre", "set #zone_id 7", "set #group_id 4",
+            + "'wms.StockSpec.query': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'Cup', 'defect': 0}], 'setting.EmployeeRights.hasRight': {'json_value': 'true'}}}"),
+            "open PreGoodsGoodsQueryWindow", "click #btn_new", "set #warehouse_id 1", "set #strategy_no P1", "set #strategy_name Pre", "set #zone_id 7", "set #group_id 4",
             "click #btn_new_position", "check #position_list>tr[rec_id=41]", "click #add_position_list",
             "click #btn_new_goods", "check #goods_list>tr[rec_id=9]", "dblclick #goods_list>tr[rec_id=9]", "set #spec_select_list>tr>td>[field=goods_num] 2", "click #btn_save",
             "click #btn_new_goods", "check #goods_list>tr[rec_id=9]", "dblclick #goods_list>tr[rec_id=9]", "set #spec_select_list>tr>td>[field=goods_num] 3", "click #btn_save",
             "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_new\nOPEN PrePackageAddStrategyWindow modal", output);
         Assert.Contains("CALL setting.WarehousePosition.getZoneList [1,-8]", output);
         Assert.Contains("OPEN PositionMoreSelectWindow modal\nCALL setting.WarehousePosition.getZoneList [1,-6]", output);
         Assert.Contains("CALL setting.WarehousePosition.queryPositionByIds [\"[41]\"]", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockin.Base.getStockSpecInfoAdapter [1,9]"));
         Assert.Contains("CALL wms.PrePackage.savePrePackageStrategy [\"{\\\"strategy_no\\\":\\\"P1\\\",\\\"strategy_name\\\":\\\"Pre\\\",\\\"warehouse_id\\\":1,"
             + "\\\"zone_id\\\":7,\\\"group_id\\\":[4],\\\"remark\\\":\\\"\\\"}\",\"[4]\",\"[{\\\"num\\\":\\\"5\\\",\\\"spec_id\\\":\\\"9\\\",\\\"rec_id\\\":0}]\",\"[41]\"]\n"
-            + "CLOSE PrePackageAddStrategyWindow", output);
+            + "CLOSE PrePackageAddStrategyWindow 1\nALERT 新建成功", output);
     }
 
     [Fact]
@@ -179,12 +180,16 @@ public class SsWeighTests
         Assert.DoesNotContain("savePrePackageStrategy", output);
         output = HostRunner.Run(HostRunner.Json("{'calls': {" + Strategy + ", 'wms.PrePackage.getPrePackageInfo': {'json_value': '{`strategy_no`: `P1`, `strategy_name`: `Pre`, "
             + "`warehouse_id`: 1, `zone_id`: 7, `group_id`: `4,6`, `remark`: `r`, `pre_package_position_info`: [{`position_id`: 41}], `pre_package_spec_info`: [{`spec_id`: 9, `num`: 2}]}'}, "
-            + "'wms.PrePackage.getSupplySpec': [{'rec_id': 1, 'spec_id': 9, 'position_id': 41, 'spec_no': 'A1'}, {'rec_id': 2, 'spec_id': 10, 'position_id': 42}]}}"),
-            "open PrePackageAddStrategyWindow 5", "click #btn_save", "open PrePackageAnalyseWindow", "set #warehouse_id 1", "click #btn_search",
+            + "'wms.PrePackage.getSupplySpec': [{'rec_id': 1, 'spec_id': 9, 'position_id': 41, 'spec_no': 'A1'}, {'rec_id': 2, 'spec_id': 10, 'position_id': 42}], "
+            + "'setting.EmployeeRights.hasRight': {'json_value': 'true'}, 'wms.PrePackage.queryPrePackage': [{'rec_id': 5, 'strategy_no': 'P1'}]}}"),
+            "open PreGoodsGoodsQueryWindow", "check #identical_goods_list>tr[rec_id=5]", "click #btn_modify", "click #btn_save", "click #btn_analyse", "set #warehouse_id 1", "click #btn_search",
             "check #identical_goods_list>tr[rec_id=1]", "set #identical_goods_list>tr[rec_id=1]>td>[field=supply_num] 3", "click #btn_new", "quit");
         Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_modify\nOPEN PrePackageAddStrategyWindow modal\nCALL wms.PrePackage.getPrePackageInfo [5]", output);
         Assert.Contains("CALL wms.PrePackage.updatePrePackageStrategy [5,\"{\\\"strategy_no\\\":\\\"P1\\\",\\\"strategy_name\\\":\\\"Pre\\\",\\\"warehouse_id\\\":1,"
             + "\\\"zone_id\\\":7,\\\"group_id\\\":[4,6],\\\"remark\\\":\\\"r\\\"}\",\"[4,6]\",\"[{\\\"num\\\":\\\"2\\\",\\\"spec_id\\\":\\\"9\\\",\\\"rec_id\\\":0}]\",\"[41]\"]", output);
+        Assert.Contains("CLOSE PrePackageAddStrategyWindow 1\nALERT 保存成功", output);
+        Assert.Contains("> click #btn_analyse\nOPEN PrePackageAnalyseWindow modal", output);
         Assert.Contains("CALL wms.PrePackage.getSupplySpec [\"{\\\"warehouse_id\\\":\\\"1\\\",\\\"zone_id\\\":\\\"7\\\"}\"]", output);
         Assert.Contains("OPEN StockSupplyPreEditWindow modal", output);
         Assert.Contains("\"spec_id\":9,\"defect\":0,\"num\":\"3\",\"to_position_id\":41}]", output);
