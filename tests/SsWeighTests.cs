@@ -76,12 +76,14 @@ public class SsWeighTests
         + "'goods.Barcode.scan': [{'target_id': 12, 'is_suite': 0, 'target_num': 1, 'sn_type': 0}]";
 
     [Fact]
-    public void AddLogisticsPacksTheScannedGoodsIntoTheBoxSavesItAndExaminesTheOrder()
+    public void AddLogisticsPacksTheScannedGoodsIntoTheBoxExaminesTheOrderAndAppendsALabel()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Order + ", 'wms.stockout.Sales.isHasRefund': {'json_value': 'false'}}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Order + ", 'wms.stockout.Sales.isHasRefund': {'json_value': 'false'}, "
+            + "'setting.Logistics.salesAll': [{'logistics_id': 3, 'logistics_name': 'SF', 'ebill_api': 0}], 'setting.Logistics.checkAllowAppendWaybill': {'json_value': '``'}, "
+            + "'setting.Logistics.checkIsSupportParentWaybill': {'json_value': 'false'}}}"),
             "open StockSalesAddLogisticsWindow", "set #edt_trade_no L100", "click #btn_confirm", "set #edt_barcode B1", "click #btn_barcode",
             "set #edt_barcode B1", "click #btn_barcode", "set #edt_barcode B1", "click #btn_barcode", "dump #txt_tradeerror", "dump #last_count",
-            "click #btn_save", "click #btn_examine", "dump #txt_tradeerror", "quit");
+            "click #btn_save", "click #btn_examine", "dump #txt_tradeerror", "click #btn_add_logistics", "set #logistics_no L200", "click #btn_ok", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.stockout.Sales.getTrade [\"L100\",8]\nCALL wms.stockout.Sales.getLogisticsOrderList [5]\nCALL wms.stockout.Pack.queryDiff [5]\n"
             + "CALL wms.stockout.Pack.queryPackDetail [31]", output);
@@ -91,6 +93,9 @@ public class SsWeighTests
             + "\\\"expire_date\\\":\\\"\\\",\\\"remark\\\":\\\"\\\"}]\",\"[]\"]", output);
         Assert.Contains("CALL wms.stockout.Sales.batchExamine [\"[5]\",\"[{\\\"spec_id\\\":12,\\\"num\\\":2,\\\"scan_type\\\":1,\\\"stockout_id\\\":5}]\",0,0,\"\",-1,0,\"-1\",0]", output);
         Assert.Contains("\"验货成功！\"", output);
+        Assert.Contains("OPEN StockSalesMultiLogisticsWindow modal", output);
+        Assert.Contains("CALL wms.stockout.Sales.addLogisticsOrder [5,3,\"0\",\"L200\",1,", output);
+        Assert.Contains("CLOSE StockSalesMultiLogisticsWindow 1\nCALL wms.stockout.Sales.getLogisticsOrderList [5]", output);
     }
 
     [Fact]
@@ -121,14 +126,14 @@ public class SsWeighTests
             + "'wms.stockout.Sales.getLogisticsOrderBasicInfoList': [{'rec_id': 5, 'stockout_no': 'SO5', 'logistics_id': 3}, {'rec_id': 6, 'stockout_no': 'SO6', 'logistics_id': 3}], "
             + "'wms.stockout.Sales.checkExchangeLogisticsOrder': [{'order_id': 6, 'order_no': 'SO6', 'error': '已签收'}]}}"),
             "open StockSalesAddLogisticsWindow", "click #btn_batch_change_logistics", "click #btn_search", "set #warehouse_list 1", "click #btn_search",
-            "set #shop_list 2", "click #btn_search", "click #btn_change_logistics", "check #order_list>tr[rec_id=5]", "check #order_list>tr[rec_id=6]",
+            "set #shop_list 2", "click #btn_search", "click #btn_change_logistics", "click #btn_print", "check #order_list>tr[rec_id=5]", "check #order_list>tr[rec_id=6]",
             "click #btn_change_logistics", "dump", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("OPEN StockSalesFetchLogisticsInfoWindow modal", output);
         Assert.Contains("ALERT 请选择仓库\n", output);
         Assert.Contains("ALERT 请选择店铺\n", output);
         Assert.Contains("CALL wms.stockout.Sales.getLogisticsOrderBasicInfoList [\"{\\\"warehouse_id\\\":\\\"1\\\",\\\"shop_id\\\":\\\"2\\\"}\"]", output);
-        Assert.Contains("ALERT 请选择出库单\n", output);
+        Assert.Contains("ALERT 请选择出库单\n> click #btn_print\nALERT 请选择要打印的单据\n", output);
         Assert.Contains("CALL wms.stockout.Sales.checkExchangeLogisticsOrder [\"[5,6]\"]\nOPEN ErrorListWindow", output);
         Assert.Contains("\"已签收\"", output);
         Assert.DoesNotContain("StockSalesBatchChangeLogisticsWindow", output);
@@ -144,20 +149,21 @@ public class SsWeighTests
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Strategy + ", "
             + "'setting.WarehousePosition.queryBySpecNoContainStockInfo': [{'rec_id': 41, 'position_no': 'A-01'}], "
-            + "'wms.StockSpec.query': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'Cup', 'defect': 0}]}}"),
-            "open PrePackageAddStrategyWindow 0", "set #warehouse_id 1", "set #strategy_no P1", "set #strategy_name Pre", "set #zone_id 7", "set #group_id 4",
+            + "'wms.StockSpec.query': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'Cup', 'defect': 0}], 'setting.EmployeeRights.hasRight': {'json_value': 'true'}}}"),
+            "open PreGoodsGoodsQueryWindow", "click #btn_new", "set #warehouse_id 1", "set #strategy_no P1", "set #strategy_name Pre", "set #zone_id 7", "set #group_id 4",
             "click #btn_new_position", "check #position_list>tr[rec_id=41]", "click #add_position_list",
             "click #btn_new_goods", "check #goods_list>tr[rec_id=9]", "dblclick #goods_list>tr[rec_id=9]", "set #spec_select_list>tr>td>[field=goods_num] 2", "click #btn_save",
             "click #btn_new_goods", "check #goods_list>tr[rec_id=9]", "dblclick #goods_list>tr[rec_id=9]", "set #spec_select_list>tr>td>[field=goods_num] 3", "click #btn_save",
             "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_new\nOPEN PrePackageAddStrategyWindow modal", output);
         Assert.Contains("CALL setting.WarehousePosition.getZoneList [1,-8]", output);
         Assert.Contains("OPEN PositionMoreSelectWindow modal\nCALL setting.WarehousePosition.getZoneList [1,-6]", output);
         Assert.Contains("CALL setting.WarehousePosition.queryPositionByIds [\"[41]\"]", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockin.Base.getStockSpecInfoAdapter [1,9]"));
         Assert.Contains("CALL wms.PrePackage.savePrePackageStrategy [\"{\\\"strategy_no\\\":\\\"P1\\\",\\\"strategy_name\\\":\\\"Pre\\\",\\\"warehouse_id\\\":1,"
             + "\\\"zone_id\\\":7,\\\"group_id\\\":[4],\\\"remark\\\":\\\"\\\"}\",\"[4]\",\"[{\\\"num\\\":\\\"5\\\",\\\"spec_id\\\":\\\"9\\\",\\\"rec_id\\\":0}]\",\"[41]\"]\n"
-            + "CLOSE PrePackageAddStrategyWindow", output);
+            + "CLOSE PrePackageAddStrategyWindow 1\nALERT 新建成功", output);
     }
 
     [Fact]
@@ -174,12 +180,16 @@ public class SsWeighTests
         Assert.DoesNotContain("savePrePackageStrategy", output);
         output = HostRunner.Run(HostRunner.Json("{'calls': {" + Strategy + ", 'wms.PrePackage.getPrePackageInfo': {'json_value': '{`strategy_no`: `P1`, `strategy_name`: `Pre`, "
             + "`warehouse_id`: 1, `zone_id`: 7, `group_id`: `4,6`, `remark`: `r`, `pre_package_position_info`: [{`position_id`: 41}], `pre_package_spec_info`: [{`spec_id`: 9, `num`: 2}]}'}, "
-            + "'wms.PrePackage.getSupplySpec': [{'rec_id': 1, 'spec_id': 9, 'position_id': 41, 'spec_no': 'A1'}, {'rec_id': 2, 'spec_id': 10, 'position_id': 42}]}}"),
-            "open PrePackageAddStrategyWindow 5", "click #btn_save", "open PrePackageAnalyseWindow", "set #warehouse_id 1", "click #btn_search",
+            + "'wms.PrePackage.getSupplySpec': [{'rec_id': 1, 'spec_id': 9, 'position_id': 41, 'spec_no': 'A1'}, {'rec_id': 2, 'spec_id': 10, 'position_id': 42}], "
+            + "'setting.EmployeeRights.hasRight': {'json_value': 'true'}, 'wms.PrePackage.queryPrePackage': [{'rec_id': 5, 'strategy_no': 'P1'}]}}"),
+            "open PreGoodsGoodsQueryWindow", "check #identical_goods_list>tr[rec_id=5]", "click #btn_modify", "click #btn_save", "click #btn_analyse", "set #warehouse_id 1", "click #btn_search",
             "check #identical_goods_list>tr[rec_id=1]", "set #identical_goods_list>tr[rec_id=1]>td>[field=supply_num] 3", "click #btn_new", "quit");
         Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_modify\nOPEN PrePackageAddStrategyWindow modal\nCALL wms.PrePackage.getPrePackageInfo [5]", output);
         Assert.Contains("CALL wms.PrePackage.updatePrePackageStrategy [5,\"{\\\"strategy_no\\\":\\\"P1\\\",\\\"strategy_name\\\":\\\"Pre\\\",\\\"warehouse_id\\\":1,"
             + "\\\"zone_id\\\":7,\\\"group_id\\\":[4,6],\\\"remark\\\":\\\"r\\\"}\",\"[4,6]\",\"[{\\\"num\\\":\\\"2\\\",\\\"spec_id\\\":\\\"9\\\",\\\"rec_id\\\":0}]\",\"[41]\"]", output);
+        Assert.Contains("CLOSE PrePackageAddStrategyWindow 1\nALERT 保存成功", output);
+        Assert.Contains("> click #btn_analyse\nOPEN PrePackageAnalyseWindow modal", output);
         Assert.Contains("CALL wms.PrePackage.getSupplySpec [\"{\\\"warehouse_id\\\":\\\"1\\\",\\\"zone_id\\\":\\\"7\\\"}\"]", output);
         Assert.Contains("OPEN StockSupplyPreEditWindow modal", output);
         Assert.Contains("\"spec_id\":9,\"defect\":0,\"num\":\"3\",\"to_position_id\":41}]", output);
