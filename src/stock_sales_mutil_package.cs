@@ -174,10 +174,10 @@ namespace LorreZo.Control
                     .Clone()
                     .AppendTo(Q("#package_mutil_list"));
 
+                row.Field("name").SetValue(Q("[field='package_id'] option:checked").GetText());
+                row.Field("barcode").SetValue(barcode);
+                row.Field("num").SetValue(ModelUtils.ToGoodsNum(new decimal(1)));
                 row
-                    .Field("name").SetValue(Q("[field='package_id'] option:checked").GetText())
-                    .Field("barcode").SetValue(barcode)
-                    .Field("num").SetValue(ModelUtils.ToGoodsNum(new decimal(1)))
                     .SetData("target_id", packageId)
 
                     .SetData("rec_id", 0)
