@@ -52,7 +52,13 @@ namespace Host
         static int Window_SetTimeout(Action cb, int ms, bool checkProtect) { return Windows.AddTimer(cb, ms, false); }
         static int Window_SetInterval(Action cb, int ms) { return Windows.AddTimer(cb, ms, true); }
         static void Window_ClearTimer(int id) { Windows.ClearTimer(id); }
-        static bool Window_EnableRawInput(Window self, Delegate cb, Delegate deviceChange) { Windows.RawInput = cb; return true; }
+        // The host's one scanner (handle 1) is reported as attached to a window that asks for device changes, as Windows reports attached devices.
+        static bool Window_EnableRawInput(Window self, Delegate cb, Delegate deviceChange)
+        {
+            Windows.RawInput = cb;
+            if (deviceChange != null) Windows.Later(() => Windows.Invoke(deviceChange, (IntPtr)1, Window_GetRawInputDeviceName((IntPtr)1)));
+            return true;
+        }
         static bool Window_DisableRawInput() { Windows.RawInput = null; return true; }
         static string Window_GetRawInputDeviceName(IntPtr device) { return "scanner"; }
         // A window already closed ignores a second EndDialog.
