@@ -4,8 +4,9 @@ using Xunit;
 // several packages of an order (登记多包装), the print log (打印日志) and the cloud print message (云打印报文提取),
 // hot goods collected into a wave (热品集单), the hot goods analysis (爆款货品分析), the thermogram export
 // (拣货区热力图导出), the put-away cases (上架筐管理), the packers' ranking setting (排行榜设置), the goods of the
-// chosen stock-outs and the batch re-pick (选中出库单货品汇总, 批量补拣), the unsorted goods of a wave (未分拣汇总)
-// and the offline logistics sync with its reminder (线下订单物流同步提醒).
+// chosen stock-outs and the batch re-pick (选中出库单货品汇总, 批量补拣), the unsorted goods of a wave (未分拣汇总),
+// the offline logistics sync with its reminder (线下订单物流同步提醒) and multi-operator packing and consigning by
+// scanner (多人打包发货).
 public class SsAuditTests
 {
     static string Run(string data, params string[] script)
@@ -190,5 +191,22 @@ public class SsAuditTests
             + "CALL sales.LogisticsSync.logisticsSyncForOffline [\"[11,12]\"]\nOPEN SalesLogisticsSyncOfflineWindow modal", output);
         Assert.Equal(1, HostRunner.Count(output, "logisticsSyncForOffline"));
         Assert.Contains("td[field=message] \"单号重复\"", output);
+    }
+
+    [Fact]
+    public void EachScannerPacksForItsOperatorStopsAfterAFailureUntilUnblockedAndIsRebound()
+    {
+        var output = Run(@"{'local': {'config': [{'key': 'stock_sales_multiple_consign_scaners', 'value': '[{`device`: `scanner`, `scaner`: `枪1`, `operator`: 3}]'}]},
+            'calls': {'setting.SysSetting.get [`stock_sales_pack_consign_unblock_code`]': {'value': 'OK9'}, 'setting.SysSetting.get [`stockout_package_start_barcode_instruction`]': {'value': 'BIND'},
+            'setting.Employee.getByRole': [{'employee_no': 'E1', 'employee_id': '3'}, {'employee_no': 'E2', 'employee_id': '4'}], 'setting.Employee.allPerson': [{'id': 3, 'name': 'amy'}, {'id': 4, 'name': 'bob'}],
+            'wms.stockout.Sales.packAndConsign [`SF2`,3,0]': {'error': '订单已发货', 'code': 1}}}",
+            "open StockSalesMultipleConsignWindow", "scan SF1", "scan SF2", "scan SF3", "scan OK9", "scan BIND", "scan E2", "scan SF4", "dump #barcode_scaner_list", "quit");
+        Assert.Contains("CALL wms.stockout.Sales.packAndConsign [\"SF1\",3,0]", output);
+        Assert.Contains("CALL wms.stockout.Sales.packAndConsign [\"SF2\",3,0]\nHOST TTS.SpeakImpl [\"0\",\"操作员:amy,扫码枪:枪1,订单已发货,请检查\"]", output);
+        Assert.Contains("> scan SF3\nHOST TTS.SpeakImpl [\"0\",\"枪1,上次出错\"]\n> scan OK9\n>", output);
+        Assert.Contains("HOST TTS.SpeakImpl [\"0\",\"扫码枪枪1已绑定操作员bob\"]\n> scan SF4\nCALL wms.stockout.Sales.packAndConsign [\"SF4\",4,0]", output);
+        Assert.Equal(3, HostRunner.Count(output, "packAndConsign"));
+        Assert.Contains("tr[device=scanner][online]", output);
+        Assert.Contains("td[field=count] \"2\"\n      td[field=message] \"单号:SF4, 成功\"", output);
     }
 }
