@@ -6,7 +6,7 @@ using Xunit;
 // (拣货区热力图导出), the put-away cases (上架筐管理), the packers' ranking setting (排行榜设置), the goods of the
 // chosen stock-outs and the batch re-pick (选中出库单货品汇总, 批量补拣), the unsorted goods of a wave (未分拣汇总),
 // the offline logistics sync with its reminder (线下订单物流同步提醒) and multi-operator packing and consigning by
-// scanner (多人打包发货).
+// scanner (多人打包发货) with its add-scanner dialog (添加扫码枪).
 public class SsAuditTests
 {
     static string Run(string data, params string[] script)
@@ -200,7 +200,9 @@ public class SsAuditTests
             'calls': {'setting.SysSetting.get [`stock_sales_pack_consign_unblock_code`]': {'value': 'OK9'}, 'setting.SysSetting.get [`stockout_package_start_barcode_instruction`]': {'value': 'BIND'},
             'setting.Employee.getByRole': [{'employee_no': 'E1', 'employee_id': '3'}, {'employee_no': 'E2', 'employee_id': '4'}], 'setting.Employee.allPerson': [{'id': 3, 'name': 'amy'}, {'id': 4, 'name': 'bob'}],
             'wms.stockout.Sales.packAndConsign [`SF2`,3,0]': {'error': '订单已发货', 'code': 1}}}",
-            "open StockSalesMultipleConsignWindow", "scan SF1", "scan SF2", "scan SF3", "scan OK9", "scan BIND", "scan E2", "scan SF4", "dump #barcode_scaner_list", "quit");
+            "open StockSalesMultipleConsignWindow", "click #btn_add", "scan X1", "close", "scan SF1", "scan SF2", "scan SF3", "scan OK9", "scan BIND", "scan E2", "scan SF4", "dump #barcode_scaner_list", "quit");
+        // The one scanner there is already listed, so the add dialog refuses it.
+        Assert.Contains("OPEN StockSalesChooseBarcodeScanerWindow modal\n> scan X1\nALERT 该扫码枪设备已添加", output);
         Assert.Contains("CALL wms.stockout.Sales.packAndConsign [\"SF1\",3,0]", output);
         Assert.Contains("CALL wms.stockout.Sales.packAndConsign [\"SF2\",3,0]\nHOST TTS.SpeakImpl [\"0\",\"操作员:amy,扫码枪:枪1,订单已发货,请检查\"]", output);
         Assert.Contains("> scan SF3\nHOST TTS.SpeakImpl [\"0\",\"枪1,上次出错\"]\n> scan OK9\n>", output);
