@@ -17,18 +17,21 @@ public class SsAuditTests
     }
 
     [Fact]
-    public void APickerRegistersTheScannedOrderAndTheCountAddsUp()
+    public void APickerRegistersTheScannedOrderAtTheWorkStationAndTheCountAddsUp()
     {
         var output = Run(@"{'calls': {'setting.Employee.getByNo': {'json_value': 'null'},
             'setting.Employee.getByNo [`K9`]': {'json_value': '{`employee_id`:9,`roles_mask`:32,`employee_no`:`K9`,`shortname`:`kim`}'},
             'wms.stockout.Sales.registerPicker': {'json_value': '{`registerCount`:2,`error`:[]}'}}}",
             "open PickerRegisterWindow", "click #btn_picker_check", "dump #txt_error", "set #picker_no X1", "click #btn_picker_check", "dump #txt_error",
-            "set #picker_no K9", "click #btn_picker_check", "click #btn_confirm", "dump #txt_error", "set #order_no LP1", "click #btn_order_check", "dump", "quit");
+            "set #picker_no K9", "click #btn_picker_check", "click #btn_confirm", "dump #txt_error", "click #picker_register_operate_table", "set #order_no LP1",
+            "click #btn_order_check", "dump #txt_error", "set #edt_operate_table T1", "click #btn_operate_table", "click #btn_order_check", "dump", "quit");
         Assert.Contains("\"拣货员工号为空，请重试！\"", output);
         Assert.Contains("\"该员工不是拣货员 或者 该拣货员在系统中不存在！\"", output);
         Assert.Contains("\"请扫描单据编号\"", output);
+        // With the work-station option on, registering waits for a station.
+        Assert.Contains("\"请扫描操作台号\"", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockout.Sales.registerPicker"));
-        Assert.Contains("CALL wms.stockout.Sales.registerPicker [\"LP1\",9,null,0,0]", output);
+        Assert.Contains("CALL wms.stockout.Sales.registerPicker [\"LP1\",9,\"T1\",0,0]", output);
         Assert.Contains("span#picker_name \"kim\"", output);
         Assert.Contains("span#operatorNumber \"2\"", output);
         Assert.Contains("(color:blue) \"登记成功！\"", output);
