@@ -17,8 +17,8 @@ namespace LorreZo.Control
     {
         public string Title;
         public string Span;
-        public TupleList Buttons;
-        public TupleList Head;
+        public TupleList Buttons = new TupleList();
+        public TupleList Head = new TupleList();
 
         /// <summary>
         /// 定义 items[2] = "test"的行属性

@@ -413,7 +413,7 @@ namespace LorreZo.Control {
                 // errorWin is kept so OnUnload can close this modeless list when the window goes
                 // away. A second failure overwrites the reference, and only the latest window is
                 // closed then.
-                this.errorWin = ErrorListWindow.Show(this, new ErrorListParams { Title = "货品删除失败原因", Key = "goods_id", Head = new TupleList { { "goods_no", "货品编码" }, { "error", "失败原因" } }, Rows = errors, RowTemplate = "#goods_error_temp" });
+                this.errorWin = ErrorListWindow.Show(this, new ErrorListParams { Title = "货品删除失败原因", Key = "goods_id", Head = { { "goods_no", "货品编码" }, { "error", "失败原因" } }, Rows = errors, RowTemplate = "#goods_error_temp" });
             }
         }
 
@@ -689,7 +689,7 @@ namespace LorreZo.Control {
 
             var errors = (IList)DB.Call("goods.Goods.autoParseSpecNo", ids);
             if (errors.Count > 0) {
-                var param = new GoodsErrorListParam { Title = "解析失败原因列表", Key = "order_id", Head = new TupleList { { "order_no", "商家编码/供应商" }, { "error", "错误原因" } }, Rows = errors };
+                var param = new GoodsErrorListParam { Title = "解析失败原因列表", Key = "order_id", Head = { { "order_no", "商家编码/供应商" }, { "error", "错误原因" } }, Rows = errors };
                 DoModal<GoodsErrorListWindow, GoodsErrorListParam>(null, param);
                 return;
             }
@@ -772,7 +772,7 @@ namespace LorreZo.Control {
                 // A non-empty result lists the goods that failed. The list is refreshed either
                 // way, because the others may have been updated.
                 if(rows.Count != 0){
-                    this.errorWin = ErrorListWindow.Show(this,new ErrorListParams{Title = "批量修改主供应商错误",Head = new TupleList { {"order_no","名称" },{ "error","错误信息" }}, Rows = rows});
+                    this.errorWin = ErrorListWindow.Show(this,new ErrorListParams{Title = "批量修改主供应商错误",Head = { {"order_no","名称" },{ "error","错误信息" }}, Rows = rows});
                 }
                 Q("#goods_list").DbRefresh();
             }

@@ -35,7 +35,7 @@ namespace LorreZo.Control
         /// <summary>
         ///  表头信息: Item1 db中的名字, Item2 表格中的名字
         /// </summary>
-        public TupleList Head;
+        public TupleList Head = new TupleList();
         /// <summary>
         ///  row唯一列
         /// </summary>

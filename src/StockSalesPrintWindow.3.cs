@@ -35,7 +35,7 @@ namespace LorreZo.Control
             tradeList.DbRefresh();
             if (result.Count > 0)
             {
-                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="转待处理失败列表", Key="order_id", Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="转待处理失败列表", Key="order_id", Head = { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
             }
         }
 
@@ -101,7 +101,7 @@ namespace LorreZo.Control
             tradeList.DbRefresh();
             if (result.Count > 0)
             {
-                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="人工设置货区失败列表", Key="order_id", Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="人工设置货区失败列表", Key="order_id", Head = { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
             }
         }
 
@@ -127,7 +127,7 @@ namespace LorreZo.Control
             tradeList.DbRefresh();
             if (result.Count > 0)
             {
-                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="系统选择货区失败列表", Key="order_id", Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="系统选择货区失败列表", Key="order_id", Head = { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
             }
         }
 
@@ -142,9 +142,9 @@ namespace LorreZo.Control
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams(){
                     Title=error,
-                    Buttons = new TupleList { {"btn_force_unblock", "强制取消拦截"} },
+                    Buttons = { {"btn_force_unblock", "强制取消拦截"} },
                     Key="order_id",
-                    Head = new TupleList { {"order_no", "出库单编号"}, {"error", "错误原因"}},
+                    Head = { {"order_no", "出库单编号"}, {"error", "错误原因"}},
                     Click = new Action<Window, string>((self, btn) => unblockErrorHandle(self, btn)),
                    Rows = Rows
                 });
@@ -212,7 +212,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams(){
                     Title=isForceCheckout && !string.IsNullOrEmpty(pwdstr) ? "强制签出错误列表" : "签出失败原因",
                     Key="order_id",
-                    Head = new TupleList { {"order_no", "出库单号"}, {"error", "错误原因"}},
+                    Head = { {"order_no", "出库单号"}, {"error", "错误原因"}},
                    Rows = Rows
                 });
             }
@@ -340,8 +340,8 @@ namespace LorreZo.Control
             {
                 Title="销售出库单批量称重",
                 Key="order_id",
-                Head = new TupleList { {"order_no", "出库单信息"}, {"error", "错误原因"}},
-                Buttons = new TupleList { {"btn_force_weighing", "强制称重"} },
+                Head={ {"order_no", "出库单信息"}, {"error", "错误原因"}},
+                Buttons = { {"btn_force_weighing", "强制称重"} },
                 Click = new Action<Window, string>((self, btn) => ErrorListConfirmHandle(self, btn, weight, packageId)),
                 Rows = rows
             });
@@ -606,7 +606,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams(){
                     Title="直接出库失败列表",
                     Key = "order_id",
-                    Head = new TupleList { {"order_name", "波次序号"}, {"order_no", "物流单"}, {"error", "错误信息"}},
+                    Head = { {"order_name", "波次序号"}, {"order_no", "物流单"}, {"error", "错误信息"}},
                     Rows = errorRows,
                     RowTemplate = "#consign_error_temp",
                     Buttons = btns,
@@ -659,7 +659,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams(){
                     Title="预同步物流失败原因",
                     Key="order_id",
-                    Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}},
+                    Head = { {"order_no", "出库单"}, {"error", "错误原因"}},
                    Rows = result
                 });
             }
@@ -735,7 +735,7 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams(){
                     Title="重新同步物流失败原因",
                     Key="order_id",
-                    Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}},
+                    Head = { {"order_no", "出库单"}, {"error", "错误原因"}},
                    Rows = result
                 });
             }
@@ -791,7 +791,7 @@ namespace LorreZo.Control
                 {
                     Title = "回收单号错误信息",
                     Key = "order_id",
-                    Head = new TupleList { { "order_no", "出库单" }, { "error", "错误原因" } },
+                    Head = { { "order_no", "出库单" }, { "error", "错误原因" } },
                     Rows = Rows
                 });
                 // When some orders fail, the method returns before the list is refreshed, so even
@@ -861,7 +861,7 @@ namespace LorreZo.Control
                     {
                         Title = "出库单驳回失败列表",
                         Key = "order_id",
-                        Head = new TupleList { { "order_no", "出库单" }, { "error", "错误原因" } },
+                        Head = { { "order_no", "出库单" }, { "error", "错误原因" } },
                         Rows = errorRows,
                         Buttons = btns,
                         Click = new Action<Window, string>((self, btn) => {
@@ -934,7 +934,7 @@ namespace LorreZo.Control
             tradeList.DbRefresh();
             if (result.Count > 0)
             {
-                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="转移失败列表", Key="order_id", Head = new TupleList { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams(){Title="转移失败列表", Key="order_id", Head = { {"order_no", "出库单"}, {"error", "错误原因"}}, Rows = result});
             }
         }
     }
