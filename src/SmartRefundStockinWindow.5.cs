@@ -508,7 +508,7 @@ namespace LorreZo.Control
 		[KeyDown("html")]
 		bool OnKeyDown(Element el, KeyArguments evt)
 		{
-			if (evt.KeyCode == (uint)Keys.KEYCODE_ESCAPE)
+			if (evt.KeyCode == (uint)KeyCode.VK_ESCAPE)
 			{
 				setVideoMix();
 				return true;

@@ -10,7 +10,6 @@ namespace LorreZo.Service
         public const uint LEFT = 0x25;
         public const uint RIGHT = 0x27;
         public const uint DEL = 0x2E;
-        public const uint KEYCODE_ESCAPE = 0x1B;
         public const uint PLUS = '+';
         public const uint MINUS = '-';
         public const uint MUL = '*';
