@@ -4,8 +4,6 @@ using LorreZo.Model;
 using Htmlayout;
 using static CommonUtil.ExtensionMethods;
 using static LorreZo.Model.ModelUtils;
-using static LorreZo.Model.DbUtils;
-using static Htmlayout.HtmlayoutApi;
 
 namespace LorreZo.Control {
     [Window(

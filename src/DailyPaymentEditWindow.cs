@@ -72,7 +72,7 @@ namespace LorreZo.Control
 				DB.Call ("finance.DailyPayment.savePayment", pay, false);
 				Alert ("保存成功");
 			}
-			EndDialog (DialogResult.OK);
+			EndDialog ((int)DialogResult.OK);
 
 		}
 

@@ -35,7 +35,7 @@ namespace LorreZo.Control
 		protected override void OnUnload() 
 		{
 			if (errorWin != null)
-				errorWin.EndDialog (DialogResult.OK);
+				errorWin.EndDialog ((int)DialogResult.OK);
 		}
 		[Click("#btn_search")]
 		void OnSearch ()
@@ -60,7 +60,7 @@ namespace LorreZo.Control
 		[Click("#btn_new")]
 		void OnCreateDailyPayment ()
 		{
-			if(DoModal<DailyPaymentEditWindow>(0) == DialogResult.OK)
+			if(DoModal<DailyPaymentEditWindow, int>(null, 0) == (int)DialogResult.OK)
 				Q ("#daily_payment_list").DbRefresh ();
 		}
 		/// <summary>
@@ -75,7 +75,7 @@ namespace LorreZo.Control
 				Alert ("请选择要修改的账单");
 				return;
 			}
-			if (DoModal<DailyPaymentEditWindow> (selected.RecId ()) == DialogResult.OK)
+			if (DoModal<DailyPaymentEditWindow, int> (null, selected.RecId ()) == (int)DialogResult.OK)
 				Q ("#daily_payment_list").DbRefresh (); 
 		}
 		/// <summary>

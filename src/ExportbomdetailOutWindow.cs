@@ -2,7 +2,6 @@ using System.Windows;
 using Htmlayout;
 using LorreZo.Model;
 using static CommonUtil.ExtensionMethods;
-using static LorreZo.Model.DbUtils;
 
 namespace LorreZo.Control
 {

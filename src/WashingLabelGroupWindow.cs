@@ -114,7 +114,7 @@ namespace LorreZo.Control
                 editWashingLabelGroup = true, washingLabel = oldWashingLabel
             };
 
-            if (DoModal<GoodsWashingLabelWindow, GoodsWashingMarkParams>(args: parameters) == 1)
+            if (DoModal<GoodsWashingLabelWindow, GoodsWashingMarkParams>(initParams: parameters) == 1)
             {
                 int recId = tiem.RecId();
                 string newWashingLabel = parameters.washingLabel;
