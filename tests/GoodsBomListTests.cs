@@ -33,11 +33,14 @@ public class GoodsBomListTests
     }
 
     [Fact]
-    public void BomDetailsExportFromTheirSearch()
+    public void BomDetailsExportFromTheirSearchAndAFailedImportLeavesTheListAsItIs()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Boms + "}}"),
-            "open BomProcessWindow", "click #btn_export", "set [qp=bom_no] B3", "click #btn_search", "click #btn_export", "quit");
-        Assert.DoesNotContain("ERROR", output);
+        var output = HostRunner.Run(HostRunner.Json("{'returns': {'import': {'error': '第2行物料不存在'}}, 'calls': {" + Boms + "}}"),
+            "open BomProcessWindow", "click [import_code=goods_bom_process_import] button",
+            "click #btn_export", "set [qp=bom_no] B3", "click #btn_search", "click #btn_export", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 第2行物料不存在", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL process.Bom.query"));
         Assert.Contains("OPEN ExportbomdetailOutWindow modal\nCALL process.Bom.exportQuery [\"{}\"]", output);
         Assert.Contains("CALL process.Bom.exportQuery [\"{\\\"bom_no\\\":\\\"B3\\\"}\"]\n> click #btn_export\nHOST Window.ExportListView [\"#bom_list\",false]", output);
     }
