@@ -33,4 +33,16 @@ public class SettingWashingLabelTests
         Assert.DoesNotContain("CONFIRM", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.WashingLabel.edit"));
     }
+
+    [Fact]
+    public void TheGoodsEditorTakesAGroupsSymbolsAndAnAddedSymbolUnlinksTheGroup()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.Category.getGoodsAttr': {'json_value': '{`cat_id`:0}'}, " + Groups.Substring(11)),
+            "open GoodsEditWindow {\"isNew\": true}", "set [field=goods_no] N1", "set [field=goods_name] 新", "click #btn_washing_label",
+            "set #washing_label_group_list 3", "click #washing_panel li:nth-child(3) span", "click #btn_ok", "dump [field=washing_label]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN GoodsWashingLabelWindow modal", output);
+        Assert.Contains("widget[type=text][field=washing_label][readonly] = AB# {readonly}", output);
+        Assert.Contains("\\\"washing_label\\\":\\\"AB#\\\",\\\"remark\\\":\\\"\\\",\\\"washing_label_group_id\\\":0}", output);
+    }
 }
