@@ -158,7 +158,8 @@ public class GoodsArchiveTests
     [Fact]
     public void BrandRightNeedsAnEmployeeAndIsSentWithTheChosenNames()
     {
-        var output = HostRunner.Run(Data(@"""goods.BrandRight.query"": [{""id"": 4, ""employee_name"": ""张三"", ""brand_name"": ""品牌A""}]"),
+        var output = HostRunner.Run(Data(@"""goods.BrandRight.query"": [{""id"": 4, ""employee_name"": ""张三"", ""brand_name"": ""品牌A""}],
+            ""setting.Employee.allPerson"": [{""id"": 3, ""name"": ""张三""}], ""goods.Brand.getSelect"": [{""id"": 2, ""name"": ""品牌A""}]"),
             "open GoodsBrandRightsMgrWindow", "click #btn_new", "click #btn_save", "set [field=employee_id] 3", "set [field=brand_id] 2", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请选择员工", output);
