@@ -58,9 +58,9 @@ public class StaAAnalysisTests
     [Fact]
     public void AnchorPerformanceFollowsItsGroupingAndRefreshesCommissions()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.strategy.anchor.Anchor.getAnchorCount': {'json_value': '20000'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.strategy.anchor.Anchor.getAnchorCount': {'json_value': '20000'}, 'setting.strategy.anchor.Anchor.querySelect': [{'id': 7, 'name': 'A7'}],"
             + " 'setting.strategy.LiveBroadcast.checkAnchorNum': {'json_value': '5'}}}"),
-            "open StatAnchorSalesPerformanceWindow", "dump #anchor_dropdown", "set [qp=anchor_name] A1", "click #opt_query_mode>option[mode=4]", "dump #shop_list",
+            "open StatAnchorSalesPerformanceWindow", "dump #anchor_dropdown", "set [qp=anchor_name] A1", "set [qp=anchor_id] 7", "click #opt_query_mode>option[mode=4]", "dump #shop_list",
             "set #refresh_date 7", "click #btn_cal_commission", "click #btn_live_mgr", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("span#anchor_dropdown[deleted]", output);
@@ -73,7 +73,7 @@ public class StaAAnalysisTests
     [Fact]
     public void AnchorProfitReportQueriesByShopAndLiveDetailsNeedATimeRange()
     {
-        var output = HostRunner.Run("{}", "open StatAnchorSalesProfitReportWindow", "dump #anchor_selector", "click #opt_query_mode>option[mode=2]",
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.strategy.anchor.Anchor.querySelect': [{'id': 7, 'name': 'A7'}]}}"), "open StatAnchorSalesProfitReportWindow", "dump #anchor_selector", "set [qp=anchor_id] 7", "click #opt_query_mode>option[mode=2]",
             "open StatAnchorSalesDetailWindow", "click #btn_search", "set #live_from", "set #live_to", "click #btn_search", "click .clear_search", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("span#anchor_selector[deleted]", output);

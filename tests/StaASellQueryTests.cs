@@ -13,10 +13,10 @@ public class StaASellQueryTests
     [Fact]
     public void CustomerDistributionNeedsADateAndChartsTheShopChosen()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Url + "}}"), "open CustomerDistributionWindow", "dump [qp=shop_id]", "click #btn_search",
-            "set [qp=consign_time] 2024-03-01", "set [qp=shop_id] 4", "click #btn_search", "click #table_chart", "quit");
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Url + ", 'setting.Shop.mine': [{'id': 3, 'name': 'S3'}, {'id': 4, 'name': 'S4'}]}}"), "open CustomerDistributionWindow", "click #btn_search",
+            "set [qp=shop_id] 4", "click #btn_search", "set [qp=consign_time] 2024-03-01", "click #btn_search", "click #table_chart", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.Contains("option[value=3] {checked}", output);
+        Assert.Contains("ALERT 请选择店铺", output);
         Assert.Contains("ALERT 请选择日期", output);
         Assert.Contains(Q("CALL statistic.StatSalesStatistic.statProvinceDaySellQueryByShop [\"{'shop_id':'4','consign_time':'2024-03-01'}\"]"), output);
         Assert.Contains(Q("CALL system.Core.buildUrl [\"/stat/customerDistribution/show\",\"{'shop_id':'4','consign_time':'2024-03-01'}\",1]\nHOST WebBrowser.Navigate http://127.0.0.1/stat"), output);
@@ -67,7 +67,7 @@ public class StaASellQueryTests
     [Fact]
     public void SalesByTimeNeedsAShopAndChartsTheGoodsChecked()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Url + ", 'statistic.StatSalesStatistic.statSalesTimeByGoods': [{'rec_id': 31, 'goods_id': 7}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Url + ", 'setting.Shop.mine': [{'id': 3, 'name': 'S3'}, {'id': 4, 'name': 'S4'}], 'statistic.StatSalesStatistic.statSalesTimeByGoods': [{'rec_id': 31, 'goods_id': 7}]}}"),
             "open StaSalesTimeWindow", "click #btn_search", "set [qp=shop_id] 3", "click #opt_query_mode>option[mode=2]", "set [qp=columns2_type] 2", "click #table_chart", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 请选择店铺", output);
@@ -78,11 +78,11 @@ public class StaASellQueryTests
     [Fact]
     public void SalesTrendColoursItsChangesAndBulkPurchasesTheCheckedSpecsOfAMainProvider()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`stock_sellcount_use_custom_day`:0}'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`stock_sellcount_use_custom_day`:0}'}, 'setting.Warehouse.mine': [{'id': 1, 'name': 'W1'}, {'id': 2, 'name': 'W2'}],"
             + " 'statistic.StaSalesTrend.query': [{'rec_id': 31, 'provider_id': 9, 'day_mom': '1.5', 'yesterday_mom': '-2', 'day7_mom': '0', 'day14_mom': '3', 'day30_mom': '-1', 'min_purchase_num': '12'},"
             + " {'rec_id': 32, 'provider_id': 0, 'day_mom': '1', 'yesterday_mom': '1', 'day7_mom': '1', 'day14_mom': '1', 'day30_mom': '1', 'min_purchase_num': '4'}],"
             + " 'purchase.PurchaseAlarm.insertPurchase': [{'purchase_no': 'CG01', 'provider_name': 'P9', 'provider_no': 'P9', 'goods_type_count': 1, 'goods_count': 12, 'goods_fee': 120}]}}"),
-            "open StaSalesTrendWindow", "click #btn_bulk_purchase", "click #warehouse_id option[value='2']", "click #btn_search", "dump #sta_sales_trend_list>tr[rec_id=31]",
+            "open StaSalesTrendWindow", "click #btn_bulk_purchase", "set #warehouse_id 2", "click #btn_search", "dump #sta_sales_trend_list>tr[rec_id=31]",
             "click #btn_bulk_purchase", "check #sta_sales_trend_list>tr[rec_id=32]", "click #btn_bulk_purchase", "check #sta_sales_trend_list>tr[rec_id=31]",
             "click #btn_bulk_purchase", "dump #error_list", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -133,11 +133,11 @@ public class StaASellQueryTests
     [Fact]
     public void LackGatherSearchesStartsTheAnalysisAndListsLackTradesAndPurchaseResults()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'statistic.StaTradeGatherLack.getMessage': {'json_value': '`付款时间 2024-03-01`'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Shop.mine': [{'id': 3, 'name': 'S3'}, {'id': 4, 'name': 'S4'}], 'statistic.StaTradeGatherLack.getMessage': {'json_value': '`付款时间 2024-03-01`'},"
             + " 'statistic.StaTradeGatherLack.startStaTradeGatherLack': {'json_value': '`ok`'},"
             + " 'statistic.StaTradeGatherLack.createPurchaseOnSearch': [{'detail': '{`spec_no`:`SP1`,`msg`:`已生成`}'}]}}"),
             "open StaTradeGatherQueryWindow", "dump #title", "set [qp=spec_no] SP1", "click #btn_search", "click #btn_analyse", "set #sta_time_type 2",
-            "click [qp=shop_id] option[value='3']", "set #start_date 2024-03-01 00:00:00", "click #btn_save", "dump #title",
+            "set [qp=shop_id] 3", "set #start_date 2024-03-01 00:00:00", "click #btn_save", "dump #title",
             "click #btn_show_lack_trade", "close", "click #opt_all_purchase", "dump #error_list", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("span#title[title=付款时间 2024-03-01]", output);

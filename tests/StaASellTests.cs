@@ -9,7 +9,7 @@ public class StaASellTests
     [Fact]
     public void ConsignTimeoutSettingsAddDeleteAndSaveForTheTradeTypeChosen()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'statistic.OverdueOrderWarning.queryConsignSetting': [{'rec_id': 5, 'shop_id': 3, 'shop_name': 'S3', 'warning_time': 24, 'abnormal_time': 48}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Shop.mine': [{'id': 3, 'name': 'S3'}, {'id': 4, 'name': 'S4'}], 'statistic.OverdueOrderWarning.queryConsignSetting': [{'rec_id': 5, 'shop_id': 3, 'shop_name': 'S3', 'warning_time': 24, 'abnormal_time': 48}]}}"),
             "open ConsignOutTimeWindow", "set [qp=trade_type] 1", "set [qp=shop_id] 4", "set [qp=warning_time] 12", "set [qp=abnormal_time] 36", "click #btn_add",
             "click #btn_del", "check #shop_list>tr[rec_id=5]", "click #btn_del", "click #is_remind_logistics_abnormal",
             "click #btn_time", "set [field=presell_trade] 2", "click #btn_save", "click #btn_save", "quit");
@@ -26,7 +26,7 @@ public class StaASellTests
     [Fact]
     public void InvoiceAbnormalSettingsUseTheirOwnLink()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'statistic.OverdueOrderWarning.queryLogisticsSetting': [{'rec_id': 5, 'shop_id': 3, 'warning_time': 24, 'over_time': 48}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Shop.mine': [{'id': 3, 'name': 'S3'}, {'id': 4, 'name': 'S4'}], 'statistic.OverdueOrderWarning.queryLogisticsSetting': [{'rec_id': 5, 'shop_id': 3, 'warning_time': 24, 'over_time': 48}]}}"),
             "open InvoiceAbnormalWindow", "set [qp=shop_id] 4", "set [qp=warning_time] 12", "set [qp=over_time] 36", "click #btn_add",
             "check #shop_list>tr[rec_id=5]", "click #btn_del", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);

@@ -44,7 +44,7 @@ public class StaAStockTests
     [Fact]
     public void StockAgeKeepsTheWarehousesChosen()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'local': {'config': [{'key': 'stock_age_warehouse', 'value': '2'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': 'W1'}, {'id': 2, 'name': 'W2'}]}, 'local': {'config': [{'key': 'stock_age_warehouse', 'value': '2'}]}}"),
             "open StockAgeWindow", "click #warehouse_list option[value='1']", "click #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains(Q("CALL statistic.StockoutCollect.queryStockAge [\"{'warehouse_id':'1,2'}\"]"), output);
@@ -53,7 +53,7 @@ public class StaAStockTests
     [Fact]
     public void BatchExpiryQueriesTheFiltersOrImportedCodesAndOpensTheStockDetails()
     {
-        var output = HostRunner.Run("{}", "open StockExpireCollectWindow", "wait 10", "set #stat_from 2024-03-01", "click #warehouse_list option[value='2']",
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': 'W1'}, {'id': 2, 'name': 'W2'}]}}"), "open StockExpireCollectWindow", "wait 10", "set #stat_from 2024-03-01", "set #warehouse_list 2",
             "click #btn_search", "click #btn_export", "close", "click #btn_search_by_spec_no", "set #src_tids SP9", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.StockSpec.queryWmsExpire [\"{}\"]", output);
