@@ -32,7 +32,8 @@ public class SysSettingTests
     [Fact]
     public void SystemConfigRefusesConflictingSettings()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Cfg + @", 'setting.SysSetting.queryByClass': [{'key': 'logistics_auto_sync_shoplist_1', 'value': '1,2'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Cfg + @", 'setting.SysSetting.queryByClass': [{'key': 'logistics_auto_sync_shoplist_1', 'value': '1,2'}],
+            'setting.Shop.mine': [{'shop_id': 1, 'shop_name': '甲店'}, {'shop_id': 2, 'shop_name': '乙店'}, {'shop_id': 3, 'shop_name': '丙店'}]}}"),
             "open SysConfigWindow",
             "set [key=stock_sales_pack_consign_unblock_code] A1", "set [key=stockout_package_start_barcode_instruction] A1", "click #btn_save",
             "set [key=stockout_package_start_barcode_instruction] B1",
@@ -42,8 +43,7 @@ public class SysSettingTests
             "set [key=stock_sellcount_60day] 60", "set [key=stock_sellcount_90day] 90", "click #btn_save",
             "set [key=stock_sellcount_14day] 14",
             // A shop already in another sync list is taken out of the new choice; save waits while the list is open.
-            "popup [key=logistics_auto_sync_shoplist_2]", "click [key=logistics_auto_sync_shoplist_2] option[value=2]",
-            "click [key=logistics_auto_sync_shoplist_2] option[value=3]", "click #btn_save",
+            "popup [key=logistics_auto_sync_shoplist_2]", "set [key=logistics_auto_sync_shoplist_2] 2,3", "click #btn_save",
             "dismiss [key=logistics_auto_sync_shoplist_2]", "dump [key=logistics_auto_sync_shoplist_2]", "quit");
         Assert.DoesNotContain("\nERROR", output);
         // These two stop the save before anything is written.
@@ -55,7 +55,7 @@ public class SysSettingTests
         Assert.DoesNotContain("CLOSE SysConfigWindow", output);
         Assert.Contains("> click #btn_save\n> dismiss", output);
         Assert.Contains("ALERT 店铺： 乙店 已经设置在同步时间为 08:00 的特殊处理店铺列表中，请取消后再添加！", output);
-        Assert.Contains("[key=logistics_auto_sync_shoplist_2][multiple][changed] = 3", output);
+        Assert.Contains("[key=logistics_auto_sync_shoplist_2][multiple][delay_fill=setting.Shop.mine][loaded][changed] = 3", output);
     }
 
     [Fact]
@@ -286,7 +286,7 @@ public class SysSettingTests
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{\'weixin_qic_use_shop\':\'5\',\'weixin_qic_use_delivery_product\':\'11\',\'weixin_qic_express_insure_proportion\':\'0.5\',\'weixin_qic_use_insure_type\':\'0\',\'weixin_qic_use_backup_delivery_product\':\'0\',\'weixin_qic_use_back_up_insure_type\':\'0\'}'},
             'setting.QicSetting.deliveryProductEnableInsure [11]': {'json_value': 'true'}, 'setting.QicSetting.deliveryProductEnableInsure [12]': {'json_value': 'false'},
-            'setting.QicSetting.queryDeliveryInsureType [11]': [{'id': 0, 'name': '请选择'}, {'id': 2, 'name': '足额保价'}]}}"),
+            'setting.QicSetting.queryDeliveryInsureType [11]': [{'id': 0, 'name': '请选择'}, {'id': 2, 'name': '足额保价'}], 'setting.Shop.mine': [{'shop_id': 5, 'shop_name': '质检店'}]}}"),
             "open QicConfigWindow", "click #download_base_info", "click #btn_save", "set [key=weixin_qic_use_insure_type] 2", "click #btn_save",
             "set [key=weixin_qic_use_backup_delivery_product] 12", "dump #back_up_insure_ratio", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
