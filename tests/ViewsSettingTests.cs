@@ -25,4 +25,19 @@ public class ViewsSettingTests
         Assert.Contains("CALL setting.EmployeeRightGroup.changeShop [8,\"[{`Item1`:3,`Item2`:1},{`Item1`:4,`Item2`:0}]\"]\nALERT 保存成功！".Replace("`", "\\\""), output);
         Assert.Contains("CALL setting.EmployeeRightGroup.changeWarehouse [8,\"[{`Item1`:2,`Item2`:0},{`Item1`:5,`Item2`:0}]\"]\nALERT 保存成功！".Replace("`", "\\\""), output);
     }
+
+    [Fact]
+    public void ACarrierRowAddsItsSenderAddressFromTheShopsNetSiteAddresses()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.LogisticsSetting.hasFivePlatformLogisticsSetting': [{'json_value': '2'}],
+            'setting.LogisticsSetting.list2': [{'logistics_id': 7, 'shop_id': 3, 'shop_name': '天猫店', 'logistics_name': '顺丰'}],
+            'setting.LogisticsSetting.listPlatformShopNetSiteAddress [7,3]': {'json_value': '[{\'key\': \'浙江 杭州 西湖 转塘 一路1号\'}]'},
+            'setting.LogisticsSetting.get [7]': {'json_value': '{\'contact\': \'张三\', \'mobile\': \'\'}'}, 'setting.LogisticsSetting.updateSender': {'json_value': 'true'}}}"),
+            "open LogisticsNewSettingWindow", "click #new_setting_table_list span[field=add_address]",
+            "set [qp=sender_name] 李四", "set [qp=sender_phone] 13900000000", "click #address_info_redio > widget", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.LogisticsSetting.listPlatformShopNetSiteAddress [7,3]\nOPEN EditLogisticsAddressWindow modal", output);
+        Assert.Contains("CALL setting.LogisticsSetting.updateSender [7,", output);
+        Assert.Contains("ALERT 修改成功\nCLOSE EditLogisticsAddressWindow 1\nCALL setting.LogisticsSetting.list2", output);
+    }
 }
