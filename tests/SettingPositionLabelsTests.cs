@@ -35,4 +35,14 @@ public class SettingPositionLabelsTests
         Assert.Contains("CONFIRM 设置有修改,如果要放弃保存请点击“是” -> no\n> dump", output);
         Assert.Contains("option[value=4][data-id=4][data-name=备货区] {checked}", output);
     }
+
+    [Fact]
+    public void TheLabelNamesOpenOnTheStockoutLabelsWithTheirStoredNames()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data.Replace("'false'", "'true'")),
+            "open PositionStockoutOrderLabelsWindow", "click #open_custom_prop_name_window", "dump #div_prop>div[type=\"15\"]>div>div[attr_key=\"2\"]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN CustomPropNameWindow modal\nCALL setting.CustomAttr.getStockoutLabel", output);
+        Assert.Contains("input[type=text]#prop2 = 加急", output);
+    }
 }
