@@ -18,7 +18,7 @@ public class FinanceSettle2Tests
             "dump #purchase_settle_flag", "click #btn_submit", "close", "click #mnu_merge",
             "check #settle_order_list > tr[rec_id=6]", "answer no", "click #btn_check", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("select#warehouse_list[qp=warehouse_id] =  (display:none)", output);
+        Assert.Contains("select#warehouse_list[qp=warehouse_id][delay_fill=setting.Warehouse.mine] =  (display:none)", output);
         Assert.Contains("button#btn_search_by_stockin_no_list (display:none)", output);
         Assert.Contains("CALL finance.settle.Purchase.query [\"{\\\"warehouse_id\\\":\\\"0\\\"}\"]", output);
         Assert.Contains("CALL finance.settle.Purchase.getDetail [5]", output);
@@ -59,7 +59,7 @@ public class FinanceSettle2Tests
     [Fact]
     public void PurchaseSettlementsAreSearchedByImportedStockInNumbersInTheChosenWarehouse()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get': {'value': '1'}, " + PurchaseList + "}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get': {'value': '1'}, 'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}], " + PurchaseList + "}}"),
             "open PurchaseSettleMgrWindow", "set [qp=warehouse_id] 1", "click #btn_search_by_stockin_no_list",
             "set [field=tids_separator] 3", "set #src_tids RK01,RK02", "click #btn_save",
             "click #btn_search_by_stockin_no_list", "set #src_tids RK0123456789012345678901234567890123456789", "click #btn_save", "quit");
@@ -171,6 +171,7 @@ public class FinanceSettle2Tests
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.PurchaseReturn.query': [{'rec_id': 30, 'settle_no': 'TH01', 'goods_amount': 0, 'status': 10}],"
             + "'setting.SysSetting.getBatch': {'json_value': '{`fa_settle_price_check`:1,`fa_settle_price_check_diff`:10,`fa_settle_price_check_window`:`1,2`,`purchase_order_price_calculate_type`:1}'},"
+            + "'setting.Logistics.purchaseList': [{'logistics_id': 3, 'logistics_name': '顺丰'}],"
             + "'finance.settle.PurchaseReturn.get': [{'rec_id': 30, 'provider_id': 3, 'provider_name': '甲', 'logistics_id': 3, 'post_fee': 2, 'remark': 'r'}],"
             + "'finance.settle.PurchaseReturn.getDetailAdapter': [{'rec_id': 1, 'return_id': 70, 'spec_id': 31, 'defect': 0, 'spec_no': 'A1', 'expect_num': 5, 'expect_num2': 5,"
             + " 'unit_ratio': 1, 'tax_rate': 0.1, 'tax_price': 11}]}}"),
@@ -210,7 +211,7 @@ public class FinanceSettle2Tests
         Assert.Contains("CALL finance.settle.PurchaseReturn.queryExport [\"{\\\"provider_name\\\":\\\"\\\\u7532\\\"}\"]", output);
         Assert.Contains("HOST Window.ExportListView [\"#purchase_return_list\",true]", output);
         Assert.Contains("CALL finance.settle.Purchase.queryExport [\"{\\\"settle_no\\\":\\\"JS9\\\"}\"]", output);
-        Assert.Contains("select#warehouse_list_from[qp=from_warehouse_id] =  (display:none)", output);
+        Assert.Contains("select#warehouse_list_from[qp=from_warehouse_id][delay_fill=setting.Warehouse.mine] =  (display:none)", output);
         Assert.Contains("CALL finance.settle.Transfer.queryExport [\"{\\\"settle_no\\\":\\\"DB01\\\"}\"]", output);
     }
 
@@ -259,6 +260,7 @@ public class FinanceSettle2Tests
     public void DefectChangeSettlementLoadsTheChangeTotalsTheCostAndSaves()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.DefectChange.query': [{'rec_id': 15, 'settle_no': 'ZC01', 'status': 10}, {'rec_id': 16, 'settle_no': 'ZC02', 'status': 20}],"
+            + "'setting.Warehouse.mine': [{'warehouse_id': 2, 'name': '二仓'}],"
             + "'finance.settle.DefectChange.get': {'json_value': '{`change_id`:44,`defect_change_no`:`DC44`,`warehouse_id`:2,`type`:1,`type_string`:`残转正`,`other_amount`:3,`remark`:`r`}'},"
             + "'finance.settle.DefectChange.getDetailByEdit': [{'rec_id': 1, 'spec_id': 31, 'defect': 1, 'spec_no': 'A1', 'settle_num': 10, 'avg_cost': 2.5, 'total_price': 25},"
             + " {'rec_id': 2, 'spec_id': 32, 'defect': 1, 'spec_no': 'B1', 'settle_num': 4, 'avg_cost': 5, 'total_price': 20}],"

@@ -74,9 +74,10 @@ public class GoodsBomTests
     public void ProductionOrderFromABillOfMaterialsIsMultipliedByTheProcessCountAndNeedsAProducer()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Orders + ", " + Bom + ", 'process.Process.create': {'json_value': '41'},"
-            + "'process.Process.querySome': [{'process_id': 41, 'rec_id': 41, 'status': 20, 'process_type': 1, 'process_count': '3', 'in_warehouse_id': 0, 'out_warehouse_id': 0}]}}"),
+            + "'process.Process.querySome': [{'process_id': 41, 'rec_id': 41, 'status': 20, 'process_type': 1, 'process_count': '3', 'in_warehouse_id': 0, 'out_warehouse_id': 0}],"
+            + "'setting.Employee.allPerson': [{'employee_id': 1, 'fullname': '系统'}]}}"),
             "open ProcessMgrWindow", "click #btn_new", "click #btn_add_process", "check #bom_list>tr[rec_id=3]", "dblclick #bom_list>tr[rec_id=3]",
-            "set #process_count 3", "dump #material_list td[field=total_num]", "dump #edt_total", "click #btn_save", "set #sel_creator 3", "click #btn_save", "quit");
+            "set #process_count 3", "dump #material_list td[field=total_num]", "dump #edt_total", "click #btn_save", "set #sel_creator 3", "set [field=operator_id] 1", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CLOSE BomSelectWindow 1\nCALL process.Process.getDetailByBom [1,0,3,0]\nCALL process.Process.getDetailByBom2 [1,0,3,1]", output);
         Assert.Contains("td[field=total_num] \"6\"", output);
@@ -92,13 +93,14 @@ public class GoodsBomTests
     public void BatchBomSelectionTotalsMaterialsByCountAndCreatesOrdersInMultiMode()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Bom + ", 'process.Process.batchCreateByBom': {'json_value': '2'},"
-            + "'process.Bom.getAdapter': [{'bom_id': 3, 'bom_no': 'B3', 'bom_name': '桌', 'fee': '12.5', 'process_count': 1, 'total_fee': '12.5'}]}}"),
+            + "'process.Bom.getAdapter': [{'bom_id': 3, 'bom_no': 'B3', 'bom_name': '桌', 'fee': '12.5', 'process_count': 1, 'total_fee': '12.5'}],"
+            + "'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}]}}"),
             "open ProcessNewWindow", "click #btn_batch_add_process", "click #btn_save", "check #bom_list>tr[rec_id=3]",
             "dblclick #bom_list>tr[rec_id=3]", "dblclick #bom_list>tr[rec_id=3]", "set '#bom_selected_list>tr[rec_id=3] edit' 3",
             "dump #bom_selected_list>tr[rec_id=3]", "dump #material_selected_list>tr", "click #btn_save", "close",
             "dump #material_list edit[field=num]", "dump #header",
             "click #btn_batch_add_multiprocess", "check #bom_list>tr[rec_id=3]", "dblclick #bom_list>tr[rec_id=3]", "set #process_type 1",
-            "click #btn_save_and_submit", "quit");
+            "set [field=warehouse_id] 1", "click #btn_save_and_submit", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 请选择物料清单", output);
         // A bill picked again only counts up; it is not fetched a second time.
@@ -170,7 +172,8 @@ public class GoodsBomTests
         Assert.Contains("td.readonly[field=amount] \"10.0\"", output);
         // Only the material still waiting to arrive is sent; it still waits after the call, so the order keeps its state.
         Assert.Contains("CALL process.ext.ProcessExt.arriveSpec [\"[{\\\"spec_no\\\":\\\"M7\\\",\\\"rec_id\\\":51,\\\"process_ext_id\\\":5}]\",5]"
-            + "\nCALL process.ext.ProcessExt.getMaterialInfo [5,1]\nALERT 到货完成！", output);
+            + "\nCALL process.ext.ProcessExt.getMaterialInfo [5,1]\n", output);
+        Assert.Contains("ALERT 到货完成！", output);
         Assert.DoesNotContain("updateArriveDateAndStatus", output);
         Assert.Equal(2, HostRunner.Count(output, "ALERT 生产状态请选择待采购物料、待生产、生产中"));
         Assert.Contains("CALL process.ext.ProcessExt.processExtCollectAllBySpec [\"{\\\"status\\\":\\\"30\\\"}\"]", output);

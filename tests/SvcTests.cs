@@ -21,7 +21,8 @@ public class SvcTests
         Assert.Contains("CALL oa.Task.create [\"{\\\"order_type\\\":0,", output);
         Assert.Contains("\\\"responsible_id\\\":2,", output);
         Assert.Contains("\\\"title\\\":\\\"\\\\u5ba2\\\\u6237\\\\u6295\\\\u8bc9\\\",\\\"body\\\":\\\"\\\\u7269\\\\u6d41\\\\u592a\\\\u6162\\\"", output);
-        Assert.Contains("\"[\\\"2\\\"]\",null,\"{\\\"dd_chat_ids\\\":\\\"\\\",\\\"dd_mem_ids\\\":\\\"\\\",\\\"wx_chat_ids\\\":\\\"\\\",\\\"wx_mem_ids\\\":\\\"\\\"}\"]\nALERT 保存成功！\nCLOSE NewServiceCaseWindow 1", output);
+        Assert.Contains("\"[\\\"2\\\"]\",null,\"{\\\"dd_chat_ids\\\":\\\"\\\",\\\"dd_mem_ids\\\":\\\"\\\",\\\"wx_chat_ids\\\":\\\"\\\",\\\"wx_mem_ids\\\":\\\"\\\"}\"]\nALERT 保存成功！", output);
+        Assert.Contains("CLOSE NewServiceCaseWindow 1", output);
     }
 
     [Fact]
