@@ -159,7 +159,8 @@ public class AftersalesRefundTests
     public void CashRefundNeedsAReturnWarehouseAndSendsTheGoodsAndRefundLines()
     {
         var output = Run(@"'sales.TradeQuery.get': {'buyer_nick': 'amy', 'pay_account': 'p'},
-            'aftersales.refund.Refund.getSalesOrderById': [{'rec_id': 91, 'tid': 'T9', 'trade_no': 'JY9', 'expire_num': 2, 'price': 5, 'trade_order_id': 92, 'trade_id': 9, 'is_guarantee': 0, 'spec_id': 5, 'goods_no': 'G9', 'num': 2}]",
+            'aftersales.refund.Refund.getSalesOrderById': [{'rec_id': 91, 'tid': 'T9', 'trade_no': 'JY9', 'expire_num': 2, 'price': 5, 'trade_order_id': 92, 'trade_id': 9, 'is_guarantee': 0, 'spec_id': 5, 'goods_no': 'G9', 'num': 2}],
+            'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}]",
             "open SalesTradeCashRefundWindow {\"TradeId\": 9}", "click #btn_save", "set [field=return_warehouse_id] 1", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请选择退货入库仓库", output);

@@ -118,7 +118,7 @@ public class JitTradeTests
     [Fact]
     public void PaymentsAreSettledWithinTheAmountStillToVerifyAndNeedASellerAccount()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.Payment.query': [{'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'version_id': 3, 'flag_id': 2}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.Payment.allPayAccount': [{'id': 6, 'name': '支付宝'}], 'sales.Payment.query': [{'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'version_id': 3, 'flag_id': 2}],
             'sales.Payment.get': {'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'verify_amount': 40, 'version_id': 3,
               'account_id': 0, 'pay_account': 'buyer@x', 'account_bank': '', 'account_name': 'B', 'buyer_nick': 'b1', 'remark': ''}}}"),
             "open SalesPaymentMgrWindow", "check #payment_list>tr[rec_id=91]", "click #payment_list>tr[rec_id=91]", "dump #slaes_payment_flag", "click #btn_refund",
@@ -138,7 +138,7 @@ public class JitTradeTests
     [Fact]
     public void BatchPaymentsSendOnlyRowsWithAnAmountAndListTheFailures()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.Payment.batchQuery': [{'rec_id': 91, 'payment_no': 'SK91', 'account_id': 6, 'pay_amount': 0, 'version_id': 3},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.Payment.allPayAccount': [{'id': 6, 'name': '支付宝'}], 'sales.Payment.batchQuery': [{'rec_id': 91, 'payment_no': 'SK91', 'account_id': 6, 'pay_amount': 0, 'version_id': 3},
               {'rec_id': 92, 'payment_no': 'SK92', 'account_id': 6, 'pay_amount': 0, 'version_id': 4}],
             'sales.Payment.batchPay': [{'order_id': 92, 'order_no': 'SK92', 'error': 'no balance'}]}}"),
             "open SalesPaymentSelectWindow [91,92]", "click #btn_confirm", "set #payment_list>tr[rec_id=92]>td>[field=pay_amount] 30", "click #btn_confirm", "quit");

@@ -5,7 +5,7 @@ using Xunit;
 public class TcwTradeCheckTests
 {
     const string Data = "{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'},"
-        + "'sales.TradeCheck.query': [{'rec_id': 21, 'trade_id': 21, 'trade_no': 'JY21', 'buyer_nick': 'bob', 'trade_status': 30}]}}";
+        + "'setting.Warehouse.mine': [{'id': 2, 'name': 'W2'}], 'sales.TradeCheck.query': [{'rec_id': 21, 'trade_id': 21, 'trade_no': 'JY21', 'buyer_nick': 'bob', 'trade_status': 30}]}}";
 
     [Fact]
     public void TradeCheckChecksTheChosenTradesAndCollectsTheirGoods()

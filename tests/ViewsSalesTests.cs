@@ -35,4 +35,14 @@ public class ViewsSalesTests
         Assert.Contains("CALL sales.TradeCheck.check [\"[11,12]\",null]\nOPEN ErrorListWindow", output);
         Assert.Contains("tr[rec_id=12]\n      td[field=order_no][first] \"JY12\"\n      td[field=error] \"库存不足\"", output);
     }
+
+    [Fact]
+    public void TheCheckListsOrdersOfAWarehouseChosenFromTheUsersOwn()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Settings + "'setting.Warehouse.mine': [{'id': 6, 'name': '退货仓'}, {'id': 7, 'name': '二仓'}]}}"),
+            "open TradeCheckWindow", "set [qp=warehouse_id] 6", "click #btn_search", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.Warehouse.mine []", output);
+        Assert.Contains("CALL sales.TradeCheck.query [\"{\\\"warehouse_id\\\":\\\"6\\\"}\",null]", output);
+    }
 }
