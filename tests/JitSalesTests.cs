@@ -8,7 +8,7 @@ public class JitSalesTests
     [Fact]
     public void PoQueryListsPosAndTheirPickOrdersAndAsksForAShopBeforeDownloading()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitPo.getInvalidGoodsCount': [{'json_value': '1500'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.mine': [{'id': 2, 'name': '唯品会店'}], 'sales.jit.JitPo.getInvalidGoodsCount': [{'json_value': '1500'}],
             'sales.jit.JitPo.queryPoList': [{'rec_id': 3, 'po_no': 'PO3', 'shop_id': 2}], 'sales.jit.JitPo.queryOrderList': [{'rec_id': 8, 'status': 10, 'src_tids': 'T1'}]}}"),
             "open JitPoQueryWindow", "dump #invalid_goods_num", "click #btn_po_download", "set [qp=pick_no] P1",
             "check #po_list>tr[rec_id=3]", "click #po_list>tr[rec_id=3]", "check #pick_list>tr[rec_id=8]", "click #pick_list>tr[rec_id=8]",
@@ -88,7 +88,7 @@ public class JitSalesTests
     [Fact]
     public void CooperationsNeedAShopAndACodeAndAskBeforeSavingWithoutAWarehouse()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitApiGoods.getCooperation': [{'rec_id': 9, 'cooperation_no': 'C9', 'brand_no': 'B1', 'rule_name': 'R'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.mine': [{'id': 2, 'name': '唯品会店'}], 'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'sales.jit.JitApiGoods.getCooperation': [{'rec_id': 9, 'cooperation_no': 'C9', 'brand_no': 'B1', 'rule_name': 'R'}],
             'sales.jit.JitApiGoods.getCooperationById': {'cooperation_no': 'C9', 'brand_no': 'B1', 'warehouse_id': 1, 'stock_syn_rule_id': 7}}}"),
             "open JitCooperationDetailWindow", "click #btn_save", "set #shop_id 2", "click #btn_save", "set #cooperation_no C10", "set [qp=syn_rule_id] 7",
             "answer no", "click #btn_save", "set #warehouse_id 1", "click #btn_save", "check #cooperation_list>tr[rec_id=9]", "click #mun_disabled",
@@ -108,7 +108,7 @@ public class JitSalesTests
     [Fact]
     public void AccountReceiptsAreCheckedLocallyThenByTheServerAndTheRowIsReread()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'fa_jit_check_query': [{'rec_id': 11, 'po_no': 'PO11', 'amount': 100}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.Payment.allPayAccount': [{'id': 2, 'name': '银行账户'}], 'fa_jit_check_query': [{'rec_id': 11, 'po_no': 'PO11', 'amount': 100}],
             'fa_jit_check_get': {'rec_id': 11, 'po_no': 'PO11', 'amount': 100, 'received': 60}, 'fa_jit_check_receive_return_amount': {'sys_code': 1, 'sys_message': '余额不足'}}}"),
             "open JitAccountDetailWindow", "click #mnu_li_receive", "check #account_detail_list>tr[rec_id=11]", "click #account_detail_list>tr[rec_id=11]",
             "click #mnu_li_receive", "dump #type", "click #btn_save", "set #amount 60", "click #btn_save", "set #account_id 2", "click #btn_save", "close",
@@ -166,7 +166,7 @@ public class JitSalesTests
     [Fact]
     public void SyncRulesCheckWarehousesAndLimitsAndSaveTheStockMaskOrRestoreTheDefault()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitApiGoods.get': {'goods_no': 'G1', 'stock_syn_rule_id': 0, 'stock_syn_warehouses': null,
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'sales.jit.JitApiGoods.get': {'goods_no': 'G1', 'stock_syn_rule_id': 0, 'stock_syn_warehouses': null,
             'stock_syn_min': 0, 'stock_syn_max': 0, 'stock_syn_mask': 524293, 'stock_syn_rule_no': 'R3'}}}"),
             "open JitSynRuleEditWindow [31]", "dump #condition", "click #btn_save", "set [field=stock_syn_warehouses] 1", "set [field=stock_syn_min] 5",
             "set [field=stock_syn_max] 5", "click #btn_save", "set [field=stock_syn_max] 0", "check #condition>div>widget[stock=2]", "click #btn_save",
@@ -291,7 +291,7 @@ public class JitSalesTests
     [Fact]
     public void RefundDownloadNeedsAWarehouseAShopAndAStartBeforeAnEnd()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitRefund.queryRefundList': [{'rec_id': 5, 'jit_refund_no': 'R5'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.mine': [{'id': 2, 'name': '唯品会店'}], 'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'sales.jit.JitRefund.queryRefundList': [{'rec_id': 5, 'jit_refund_no': 'R5'}]}}"),
             "open JitRefundMgrWindow", "click #btn_download", "click #btn_download", "set [qp=warehouse_id] 1", "click #btn_download", "set [qp=shop_id] 2",
             "set [qp=time_to] 2026-12-10 00:00:00", "click #btn_download", "set [qp=time_from] 2026-12-01 00:00:00", "set [field=refund_no] R9", "click #btn_download",
             "click #btn_detail_export", "quit");
