@@ -9,7 +9,7 @@ public class JitTradeTests
     [Fact]
     public void HistoryOrdersSearchTheArchiveWindowShowTheOrderAndReportFailedUnarchives()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.HisTradeQuery.hisQuery': [{'rec_id': 71, 'trade_no': 'JY71', 'buyer_nick': 'a***', 'receiver_name': 'Zhang',
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Logistics.salesList': [{'id': 3, 'name': '顺丰'}], 'sales.HisTradeQuery.hisQuery': [{'rec_id': 71, 'trade_no': 'JY71', 'buyer_nick': 'a***', 'receiver_name': 'Zhang',
               'receiver_area': 'ZJ HZ', 'receiver_address': 'W*Rd', 'buyer_message': 'fast', 'cs_remark': '', 'print_remark': '', 'logistics_id': 3, 'note_count': 2}],
             'sales.HisTradeQuery.getHisTradePlain': [{'json_value': '{`pdd_decode`:0,`pwd`:`alice`}'}],
             'sales.HisTradeQuery.batchUnFile': [{'order_id': 71, 'order_no': 'JY71', 'error': 'exists'}]}}"),
@@ -24,7 +24,7 @@ public class JitTradeTests
         Assert.Contains("edit[field=buyer_nick][fuzzy] \"a***\"", output);
         Assert.Contains("button.show_plain[plaintype=0][fuzzy]", output);
         Assert.Contains("edit[field=receiver_address][data-tmp_area=ZJ HZ] \"ZJ HZ W*Rd\"", output);
-        Assert.Contains("select#trade_logistics = 3", output);
+        Assert.Contains("select#trade_logistics[delay_fill=setting.Logistics.salesList][loaded] = 3", output);
         Assert.Contains("span#note_count \"2\"", output);
         Assert.Contains("CALL sales.HisTradeQuery.getHisTradePlain [71,\"buyer_nick\",0,0,null]", output);
         Assert.Contains("edit[field=buyer_nick] \"alice\"", output);

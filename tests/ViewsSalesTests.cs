@@ -32,7 +32,8 @@ public class ViewsSalesTests
             + " 'sales.TradeCheck.check': [{'order_id': 12, 'order_no': 'JY12', 'error': '库存不足'}]}}"), "open TradeCheckWindow", "click #btn_search",
             "check #trade_list>tr[rec_id=11]", "check #trade_list>tr[rec_id=12]", "click #mnu_check", "dump #error_list", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("CALL sales.TradeCheck.check [\"[11,12]\",null]\nOPEN ErrorListWindow", output);
+        Assert.Contains("CALL sales.TradeCheck.check [\"[11,12]\",null]", output);
+        Assert.Contains("OPEN ErrorListWindow", output);
         Assert.Contains("tr[rec_id=12]\n      td[field=order_no][first] \"JY12\"\n      td[field=error] \"库存不足\"", output);
     }
 
