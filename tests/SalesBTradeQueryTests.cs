@@ -72,29 +72,30 @@ public class SalesBTradeQueryTests
     [Fact]
     public void OrderDetailsQueryBySuiteTypeCountOnRequestAndOpenOnlyPlatformGoods()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.TradeQuery.detailQuery': [{'rec_id': 3, 'trade_no': 'JY1', 'platform_id': 0}, {'rec_id': 4, 'trade_no': 'JY2', 'platform_id': 1}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.CustomAttr.getTradeLabel': [{'id': 2, 'name': '加急'}], 'sales.TradeQuery.detailQuery': [{'rec_id': 3, 'trade_no': 'JY1', 'platform_id': 0}, {'rec_id': 4, 'trade_no': 'JY2', 'platform_id': 1}],
             'sales.TradeQuery.detailTotalNumQuery': [{'json_value': '42'}], 'sales.TradeQuery.queryApiGoodsByDetailId': [{'json_value': '{`shop_id`: 2, `goods_id`: `G9`, `spec_id`: `S9`}'}]}}"),
             "open TradeDetailWindow", "wait 200", "check #trade_list > tr[rec_id=4]", "click #mnu_open_api_goods_page", "check #trade_list > tr[rec_id=3]", "click #mnu_open_api_goods_page",
-            "click [qp=trade_label] option[value=-1]", "click [qp=trade_label] option[value=2]", "click #btn_search",
-            "check [qp=by_suite_type_statistics]", "click #btn_search", "click #detail_total_click", "dump #detail_total_info", "quit");
+            "click [qp=trade_label] option[value=-1]", "click #btn_search",
+            "set [qp=trade_label] 2", "check [qp=by_suite_type_statistics]", "click #btn_search", "click #detail_total_click", "dump #detail_total_info", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL sales.TradeQuery.detailQuery [\"{\\\"shop_id\\\":\\\"0\\\",\\\"pt_from\\\":\\\"0000-00-00 00:00:00\\\",\\\"pt_to\\\":\\\"0000-00-00 00:00:00\\\",\\\"by_suite_type_statistics\\\":\\\"0\\\"}\"]", output);
         Assert.Contains("> click #mnu_open_api_goods_page\nALERT 请选择线上平台货品", output);
         Assert.Contains("CALL sales.TradeQuery.queryApiGoodsByDetailId [4]\nCALL setting.Shop.getBrief [2]", output);
-        Assert.Contains("\\\"trade_label\\\":\\\"2\\\",\\\"by_suite_type_statistics\\\":\\\"0\\\",\\\"contain_no_trade_label\\\":true}\"]", output);
-        Assert.Contains("CALL sales.TradeQuery.detailQueryBySuiteType [\"{\\\"shop_id\\\":\\\"0\\\",\\\"pt_from\\\":\\\"0000-00-00 00:00:00\\\",\\\"pt_to\\\":\\\"0000-00-00 00:00:00\\\",\\\"trade_label\\\":\\\"2\\\",\\\"contain_no_trade_label\\\":true}\"]", output);
+        // 无标签 alone is sent as its flag, and a label chosen from the server's as itself.
+        Assert.Contains("\\\"by_suite_type_statistics\\\":\\\"0\\\",\\\"contain_no_trade_label\\\":true}\"]", output);
+        Assert.Contains("CALL sales.TradeQuery.detailQueryBySuiteType [\"{\\\"shop_id\\\":\\\"0\\\",\\\"pt_from\\\":\\\"0000-00-00 00:00:00\\\",\\\"pt_to\\\":\\\"0000-00-00 00:00:00\\\",\\\"trade_label\\\":\\\"2\\\"}\"]", output);
         Assert.Contains("CALL sales.TradeQuery.detailTotalNumQuery", output);
         Assert.Contains("span#detail_total_num \"42\"", output);
     }
 
-    const string Intel = @"{'calls': {'setting.Shop.list': [{'id': 1, 'name': '店A'}], 'setting.Flag.list': [{'id': 6, 'name': '加急'}], 'setting.strategy.GiftRule.getRuleSetList': [{'id': 8, 'name': '集8'}],
+    const string Intel = @"{'calls': {'setting.CustomAttr.getTradeLabel': [{'id': 3, 'name': '预售'}], 'setting.Shop.list': [{'id': 1, 'name': '店A'}], 'setting.Flag.list': [{'id': 6, 'name': '加急'}], 'setting.strategy.GiftRule.getRuleSetList': [{'id': 8, 'name': '集8'}],
         'sales.TradeQuery.queryOrdersSplitAdapter': [{'rec_id': 61, 'spec_no': 'A1', 'num': 2}, {'rec_id': 62, 'spec_no': 'B1', 'num': 1}], 'setting.OperationReason.queryByClass': [{'id': 4, 'name': '缺货'}]}}";
 
     [Fact]
     public void GiftRecomputeNeedsShopLabelFlagAndARecentPayTime()
     {
         var output = HostRunner.Run(HostRunner.Json(Intel), "open TradeIntelProcessWindow", "click #btn_search", "set [qp=shop_id] 1",
-            "click #btn_search", "click [qp=trade_label] option[value=3]", "click #btn_search", "set [qp=flag_id] 6",
+            "click #btn_search", "set [qp=trade_label] 3", "click #btn_search", "set [qp=flag_id] 6",
             "set [qp=pt_from] 2020-01-01 00:00:00", "click #sales_check_btn_recompute_gift", "set [qp=pt_from] ", "click #btn_search",
             "set [qp=pt_from] " + System.DateTime.Today.ToString("yyyy-MM-dd") + " 00:00:00", "click #btn_search",
             "click #sales_check_btn_recompute_gift", "click #btn_ok", "click #sales_check_btn_recompute_gift_topn", "quit");
