@@ -273,7 +273,7 @@ public class TcATradeCheckTests
         Assert.Contains("CALL sales.TradeEdit.batchReplaceSuite [\"[3,4]\",\"[{\\\"suite_id\\\":8,\\\"num\\\":4.0}]\",\"[{\\\"suite_id\\\":9,\\\"num\\\":6.0}]\",0]\nCLOSE TradeBatchReplaceSuiteWindow", output);
     }
 
-    const string GxTrade = "{'calls': {'sales.RawTrade.getByTradeId': {'tid': 'GX100'}, 'fenxiao.sales.TradeGxEdit.gxTradeExitGift': {'json_value': 'false'},"
+    const string GxTrade = "{'calls': {'setting.OperReason.getSplitReason': [{'id': 3, 'name': '缺货'}], 'sales.RawTrade.getByTradeId': {'tid': 'GX100'}, 'fenxiao.sales.TradeGxEdit.gxTradeExitGift': {'json_value': 'false'},"
         + "'fenxiao.sales.RawTrade.queryRawOrdersSplitAdapter': [{'rec_id': 1, 'raw_order_no': 'R1', 'sales_order_id': 11, 'spec_no': 'S1', 'num': 4, 'left_num': 4, 'price': 10, 'share_price': 9, 'discount': 4, 'share_discount': 0, 'weight': 0.5},"
         + " {'rec_id': 2, 'raw_order_no': 'R2', 'sales_order_id': 12, 'spec_no': 'S2', 'num': 2, 'left_num': 2, 'price': 5, 'share_price': 5, 'discount': 0, 'share_discount': 0, 'weight': 1}]}}";
 
