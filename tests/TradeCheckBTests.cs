@@ -128,12 +128,12 @@ public class TradeCheckBTests
     public void FastReplaceSearchesSpecsOrSuitesAndAddsTheChosenSpec()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Replace + ", 'setting.Warehouse.mine': [{'id': 3, 'name': '主仓'}],"
-            + "'sales.TradeQuery.querySpec': [{'rec_id': 1, 'spec_id': 7, 'spec_no': 'C'}]}}"),
+            + "'goods.GoodsClass.getSelect': [{'id': 5, 'name': '杯'}], 'goods.Brand.getSelect': [{'id': 8, 'name': '品8'}], 'sales.TradeQuery.querySpec': [{'rec_id': 1, 'spec_id': 7, 'spec_no': 'C'}]}}"),
             "open TradeSingleReplaceGoodsFastWindow {\"TradeIds\": [9], \"OrderIds\": [31], \"VersionId\": 2, \"WarehouseId\": 3}",
-            "set [qp=spec_no] C", "click #btn_search", "check #goods_list>tr[rec_id=1]", "dblclick #goods_list>tr[rec_id=1]",
+            "set [qp=spec_no] C", "set [qp=class_id] 5", "set [qp=brand_id] 8", "click #btn_search", "check #goods_list>tr[rec_id=1]", "dblclick #goods_list>tr[rec_id=1]",
             "set #select_change_type 1", "dump #suite", "click #btn_search", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("CALL sales.TradeQuery.querySpec [\"{\\\"spec_no\\\":\\\"C\\\",\\\"class_id\\\":\\\"-1\\\",\\\"brand_id\\\":\\\"-1\\\"}\"]", output);
+        Assert.Contains("CALL sales.TradeQuery.querySpec [\"{\\\"spec_no\\\":\\\"C\\\",\\\"class_id\\\":\\\"5\\\",\\\"brand_id\\\":\\\"8\\\"}\"]", output);
         Assert.Contains("div#suite[style=display:none] (display:block)", output);
         Assert.Contains("CALL goods.Suite.query [\"{\\\"deleted\\\":false}\"]", output);
         Assert.Contains("CALL sales.TradeEdit.singleReplaceGoods [9,2,0,\"[{\\\"rec_id\\\":31}]\",\"[{\\\"spec_id\\\":7,\\\"num\\\":1.0,\\\"is_suite\\\":0}]\"]", output);
