@@ -9,7 +9,7 @@ public class JitTradeTests
     [Fact]
     public void HistoryOrdersSearchTheArchiveWindowShowTheOrderAndReportFailedUnarchives()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.HisTradeQuery.hisQuery': [{'rec_id': 71, 'trade_no': 'JY71', 'buyer_nick': 'a***', 'receiver_name': 'Zhang',
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Logistics.salesList': [{'id': 3, 'name': '顺丰'}], 'sales.HisTradeQuery.hisQuery': [{'rec_id': 71, 'trade_no': 'JY71', 'buyer_nick': 'a***', 'receiver_name': 'Zhang',
               'receiver_area': 'ZJ HZ', 'receiver_address': 'W*Rd', 'buyer_message': 'fast', 'cs_remark': '', 'print_remark': '', 'logistics_id': 3, 'note_count': 2}],
             'sales.HisTradeQuery.getHisTradePlain': [{'json_value': '{`pdd_decode`:0,`pwd`:`alice`}'}],
             'sales.HisTradeQuery.batchUnFile': [{'order_id': 71, 'order_no': 'JY71', 'error': 'exists'}]}}"),
@@ -24,7 +24,7 @@ public class JitTradeTests
         Assert.Contains("edit[field=buyer_nick][fuzzy] \"a***\"", output);
         Assert.Contains("button.show_plain[plaintype=0][fuzzy]", output);
         Assert.Contains("edit[field=receiver_address][data-tmp_area=ZJ HZ] \"ZJ HZ W*Rd\"", output);
-        Assert.Contains("select#trade_logistics = 3", output);
+        Assert.Contains("select#trade_logistics[delay_fill=setting.Logistics.salesList][loaded] = 3", output);
         Assert.Contains("span#note_count \"2\"", output);
         Assert.Contains("CALL sales.HisTradeQuery.getHisTradePlain [71,\"buyer_nick\",0,0,null]", output);
         Assert.Contains("edit[field=buyer_nick] \"alice\"", output);
@@ -118,7 +118,7 @@ public class JitTradeTests
     [Fact]
     public void PaymentsAreSettledWithinTheAmountStillToVerifyAndNeedASellerAccount()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.Payment.query': [{'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'version_id': 3, 'flag_id': 2}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.Payment.allPayAccount': [{'id': 6, 'name': '支付宝'}], 'sales.Payment.query': [{'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'version_id': 3, 'flag_id': 2}],
             'sales.Payment.get': {'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'verify_amount': 40, 'version_id': 3,
               'account_id': 0, 'pay_account': 'buyer@x', 'account_bank': '', 'account_name': 'B', 'buyer_nick': 'b1', 'remark': ''}}}"),
             "open SalesPaymentMgrWindow", "check #payment_list>tr[rec_id=91]", "click #payment_list>tr[rec_id=91]", "dump #slaes_payment_flag", "click #btn_refund",
@@ -138,7 +138,7 @@ public class JitTradeTests
     [Fact]
     public void BatchPaymentsSendOnlyRowsWithAnAmountAndListTheFailures()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.Payment.batchQuery': [{'rec_id': 91, 'payment_no': 'SK91', 'account_id': 6, 'pay_amount': 0, 'version_id': 3},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.Payment.allPayAccount': [{'id': 6, 'name': '支付宝'}], 'sales.Payment.batchQuery': [{'rec_id': 91, 'payment_no': 'SK91', 'account_id': 6, 'pay_amount': 0, 'version_id': 3},
               {'rec_id': 92, 'payment_no': 'SK92', 'account_id': 6, 'pay_amount': 0, 'version_id': 4}],
             'sales.Payment.batchPay': [{'order_id': 92, 'order_no': 'SK92', 'error': 'no balance'}]}}"),
             "open SalesPaymentSelectWindow [91,92]", "click #btn_confirm", "set #payment_list>tr[rec_id=92]>td>[field=pay_amount] 30", "click #btn_confirm", "quit");
