@@ -85,7 +85,7 @@ namespace LorreZo.Control {
                     el.Q("#goods_list").DbBind("aftersales.refund.Refund.getOrderAdapterNoPage", refundId);
                     break;
                 case "apigoods_list":
-                    el.Q("#apigoods_list").DbBind("aftersales.refund.Refund.getRawTradeAdapter", refundId);
+                    el.Q("#apitrade_detail").DbBind("aftersales.refund.Refund.getRawTradeAdapter", refundId);
                     break;
                 case "trade_list":
                     el.Q("#trade_list").DbBind("aftersales.refund.Refund.getSalesTradeAdapter", refundId);

@@ -189,10 +189,11 @@ public class AftersalesRefundTests
         var output = Run(@"'aftersales.refund.Refund.query': [{'rec_id': 11, 'refund_no': 'TK11', 'customer_id': 3, 'shop_name': 'S'}],
             'crm.Customer.get': {'customer_no': 'KH3', 'nickname': 'amy'}",
             "open TradeRefundSelectWindow {\"Status\": [20, 30], \"Type\": [2], \"PreStockinId\": 5}", "click #btn_search", "click #btn_ok",
-            "check #refund_list>tr[rec_id=11]", "click #btn_ok", "quit");
+            "check #refund_list>tr[rec_id=11]", "click #bottom_tabs>.strip>[panel=apigoods_list]", "click #btn_ok", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL aftersales.refund.Refund.query [\"{\\\"is_contain_pre_stockin_goods\\\":\\\"1\\\",\\\"status\\\":\\\"20,30\\\",\\\"type\\\":\\\"2\\\",\\\"pre_stockin_id\\\":5}\"]", output);
         Assert.Contains("ALERT 请选择退款单", output);
+        Assert.Contains("CALL aftersales.refund.Refund.getRawTradeAdapter [11]", output);
         Assert.Contains("CALL crm.Customer.get [3]", output);
         Assert.Contains("CLOSE TradeRefundSelectWindow", output);
     }
