@@ -5,7 +5,7 @@ using Xunit;
 // gauges and the goods hidden from replenishment.
 public class SoBStockMoveTests
 {
-    const string Scan = "'goods.Barcode.scan': [{'target_id': 11, 'is_suite': 0, 'type': 1, 'sn_type': 0}],"
+    const string Scan = "'setting.Warehouse.mine': [{'id': 1, 'name': '仓库1'}], 'goods.Barcode.scan': [{'target_id': 11, 'is_suite': 0, 'type': 1, 'sn_type': 0}],"
         + "'wms.MoveOrder.getSpecForNewOrderAdapter': {'spec_id': 11, 'spec_no': 'S11', 'goods_name': '杯子', 'stock_num': 5, 'unit_ratio': 1,"
         + " 'base_unit_name': '个', 'from_position_id': 3, 'from_position_no': 'A-1', 'to_position_id': 4, 'defect': 0, 'batch_id': 0}";
 
@@ -14,7 +14,7 @@ public class SoBStockMoveTests
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Scan + ", 'wms.MoveOrder.create': {'json_value': '{`errorList`:[],`moveOrderId`:9}'},"
             + " 'wms.MoveOrder.query': [{'rec_id': 9, 'order_no': 'YW9', 'status': 10}], 'wms.MoveOrder.check': {'json_value': '[]'}}}"),
-            "open StockMoveWindow", "set #edt_barcode B11", "click #btn_barcode", "click #btn_check",
+            "open StockMoveWindow", "set #warehouse_list 1", "set #edt_barcode B11", "click #btn_barcode", "click #btn_check",
             "open StockMoveQueryWindow", "check #order_list>tr[rec_id=9]", "click #order_list>tr[rec_id=9]", "click #btn_do_check", "click #btn_do_cancel", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL goods.Barcode.scan [\"B11\"]\nCALL wms.MoveOrder.getSpecForNewOrderAdapter [1,11]", output);
@@ -32,7 +32,7 @@ public class SoBStockMoveTests
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Scan.Replace("'to_position_id': 4", "'to_position_id': 3")
             + ", 'wms.MoveOrder.query': [{'rec_id': 8, 'order_no': 'YW8', 'status': 20}],"
             + " 'wms.MoveOrder.check': {'json_value': '[{`order_id`:8,`order_no`:`YW8`,`position_no`:`A-1`,`spec_no`:`S11`}]'}}}"),
-            "open StockMoveWindow", "set #edt_barcode B11", "click #btn_barcode", "click #btn_save",
+            "open StockMoveWindow", "set #warehouse_list 1", "set #edt_barcode B11", "click #btn_barcode", "click #btn_save",
             "open StockMoveQueryWindow", "click #btn_do_check", "check #order_list>tr[rec_id=8]", "popup #order_list_menu", "dump #order_list_menu",
             "click #btn_do_check", "click #btn_force_revert", "set edit[type=password] 123", "click #btn_ok", "quit");
         Assert.DoesNotContain("ERROR", output);
@@ -46,10 +46,10 @@ public class SoBStockMoveTests
     [Fact]
     public void OtherShelvingMakesAMoveOrderThatIsDroppedWhenItsEditorIsClosed()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.StockShelve.queryToShelve': [{'rec_id': 4, 'spec_id': 11, 'defect': 0, 'spec_no': 'S11',"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '仓库1'}], 'wms.StockShelve.queryToShelve': [{'rec_id': 4, 'spec_id': 11, 'defect': 0, 'spec_no': 'S11',"
             + " 'stock_num': 3, 'shelve_num': 3, 'position_id': 7, 'position_no': 'B-2'}, {'rec_id': 5, 'spec_id': 12, 'spec_no': 'S12', 'shelve_num': 1, 'position_id': 0}],"
             + " 'wms.StockShelve.makeShelveOrderForOther': {'json_value': '12'}, 'wms.MoveOrder.get': {'rec_id': 12, 'status': 10}}}"),
-            "open StockOtherShelveWindow", "click #btn_search", "click #btn_all_pick",
+            "open StockOtherShelveWindow", "set [qp=warehouse_id] 1", "click #btn_search", "click #btn_all_pick",
             "check #goods_list>tr[rec_id=4]", "click #mnu_create_pick", "close", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL wms.StockShelve.queryToShelve [\"{\\\"warehouse_id\\\":\\\"1\\\",\\\"special_position_id\\\":\\\"-1\\\"}\"]", output);
@@ -63,9 +63,9 @@ public class SoBStockMoveTests
     [Fact]
     public void DefaultPositionsAreAddedFromThePositionListAndCapacitiesMustHoldTheirLimits()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.WarehousePosition.getZoneList': [{'id': 3, 'name': '拣货区'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '仓库1'}], 'setting.WarehousePosition.getZoneList': [{'id': 3, 'name': '拣货区'}],"
             + " 'wms.PositionCapacity.queryDefaultPositionIsUsed': [{'rec_id': 21, 'position_no': 'P-21', 'sort_no': 1}]}}"),
-            "open StockDefaultPositionWindow 2", "set [qp=zone_id] 3", "click #position_list_switch", "check #position_list>tr[rec_id=21]",
+            "open StockDefaultPositionWindow 2", "set [qp=warehouse_id] 1", "set [qp=zone_id] 3", "click #position_list_switch", "check #position_list>tr[rec_id=21]",
             "click #mnu_add_position", "set #goods_position_list>tr>td>edit[field=max_capacity] 0", "click #btn_save",
             "set #goods_position_list>tr>td>edit[field=max_capacity] 50", "click #btn_save",
             "open StockPositionCapacityWindow", "click #btn_add_capacity", "set #goods_capacity_list>tr>td>input[field=min_capacity] 5",
