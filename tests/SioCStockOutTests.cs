@@ -48,7 +48,7 @@ public class SioCStockOutTests
     [Fact]
     public void ANewOtherStockOutNeedsAWarehouseAndGoodsAndIsCreatedWithThePickedSpecs()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.StockSpec.query': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'goods_no': 'G1', 'goods_name': 'G', 'spec_name': 'S', 'defect': 0}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '仓库1'}], 'wms.StockSpec.query': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'goods_no': 'G1', 'goods_name': 'G', 'spec_name': 'S', 'defect': 0}],
             'wms.stockout.Base.getStockSpecInfoAdapterHasReserveNum': {'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'avaliable_num': 5, 'stock_num': 5, 'unit_ratio': 1, 'base_unit_name': '个', 'defect': 0, 'sn_type': 0},
             'wms.stockout.Other.create': [{'json_value': '15'}]}}"),
             "open StockOutOtherWindow", "click #btn_save", "click #btn_add_spec", "set #warehouse_list 1", "click #btn_submit",
@@ -58,7 +58,7 @@ public class SioCStockOutTests
         Assert.Equal(2, HostRunner.Count(output, "ALERT 请选择出库仓库"));
         Assert.Contains("CALL setting.WarehousePosition.getZoneList [1]", output);
         Assert.Contains("ALERT 请选择要出库的单品", output);
-        Assert.Contains("OPEN StockSpecSelectWindow modal\nCALL wms.StockSpec.query", output);
+        Assert.Contains("OPEN StockSpecSelectWindow modal\nCALL setting.Warehouse.mine []\nCALL wms.StockSpec.query", output);
         Assert.Contains("CLOSE StockSpecSelectWindow 1\nCALL wms.stockout.Base.getStockSpecInfoAdapterHasReserveNum [1,9,0,0,21]", output);
         Assert.Contains("span#goods_count \"2\"", output);
         Assert.Equal(1, HostRunner.Count(output, "wms.stockout.Other.create"));

@@ -6,6 +6,7 @@ using Xunit;
 public class SoBStockTransferTests
 {
     const string Calls = "'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'},"
+        + "'setting.Warehouse.mine': [{'id': 1, 'name': '仓库1'}, {'id': 2, 'name': '仓库2'}],"
         + "'setting.Warehouse.getSimple': {'rec_id': 1, 'type': 1, 'contact': 'Li', 'mobile': '138', 'address': 'A1', 'province': 'P', 'city': 'C', 'district': 'D'},"
         + "'setting.Warehouse.getWarehouseById': {'json_value': '{`rec_id`:2,`type`:1}'},"
         + "'wms.stocktransfer.Edit.queryBySpec': [{'rec_id': 1, 'spec_id': 11, 'spec_no': 'S11', 'goods_name': '杯子', 'stock_num': 5, 'avaliable_num': 5,"

@@ -6,6 +6,7 @@ using Xunit;
 public class SoDPositionOptimizeTests
 {
     const string Data = @"{'calls': {
+        'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}],
         'wms.PositionOptimize.query': [{'rec_id': 7, 'optimize_no': 'TY7', 'status': 40, 'warehouse_id': 2}, {'rec_id': 8, 'optimize_no': 'TY8', 'status': 20}],
         'wms.PositionOptimize.batchCancel': [{'id': 7, 'no': 'TY7', 'error': '调优中不能取消'}],
         'setting.WarehousePosition.getZoneList': [{'zone_id': 5, 'zone_name': '拣货区A'}],

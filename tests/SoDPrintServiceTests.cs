@@ -7,6 +7,7 @@ using Xunit;
 public class SoDPrintServiceTests
 {
     const string Data = @"{'calls': {
+        'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}],
         'setting.PrintTemplate.getAvailableByType': [{'rec_id': 3, 'title': 'T3'}],
         'setting.PrintTemplate.get': {'json': '{`width`:60,`height`:20,`nodes`:[{`field`:`barcode`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`条码:`,`height`:5}]}', 'is_disabled': 0},
         'setting.SysSetting.getBatch': {'json_value': '{}'},

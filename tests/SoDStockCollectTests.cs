@@ -6,6 +6,7 @@ using Xunit;
 public class SoDStockCollectTests
 {
     const string Data = @"{'calls': {
+        'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}],
         'wms.StockCollect.queryCollectGoods': [{'rec_id': 1, 'spec_id': 21, 'spec_no': 'S21', 'goods_name': 'G21', 'defect': 0, 'from_position_id': 11, 'position_count': 2, 'total_stock_num': 5, 'recommend_down_num': 5},
             {'rec_id': 2, 'spec_id': 22, 'spec_no': 'S22', 'goods_name': 'G22', 'defect': 0, 'from_position_id': 12, 'position_count': 2, 'total_stock_num': 3, 'recommend_down_num': 3}],
         'wms.StockCollect.getRecommendPositions': [{'spec_id': 21, 'defect': 0, 'position_id': 15, 'position_no': 'B-15'}],

@@ -35,8 +35,8 @@ public class SoDStockMiscTests
     [Fact]
     public void PreSupplyTasksSearchAndDeleteTheChecked()
     {
-        var data = HostRunner.Json("{'calls': {'wms.StockShelve.supplyPreTaskQuery': [{'rec_id': 71, 'spec_no': 'S71'}]}}");
-        var output = HostRunner.Run(data, "open SupplyPreTaskQueryWindow", "set [qp=spec_no] S7", "click #btn_search", "click #mnu_delete",
+        var data = HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'wms.StockShelve.supplyPreTaskQuery': [{'rec_id': 71, 'spec_no': 'S71'}]}}");
+        var output = HostRunner.Run(data, "open SupplyPreTaskQueryWindow", "set [qp=warehouse_id] 2", "set [qp=spec_no] S7", "click #btn_search", "click #mnu_delete",
             "check #supply_pre_task_list>tr[rec_id=71]", "click #mnu_delete", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.WarehousePosition.getZoneList [2,3]\nCALL setting.WarehouseDistrict.getDistrictList [2,0,1]", output);

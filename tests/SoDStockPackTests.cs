@@ -5,6 +5,7 @@ using Xunit;
 public class SoDStockPackTests
 {
     const string Data = @"{'calls': {
+        'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}],
         'wms.GoodsPack.queryPackNo': [{'rec_id': 41, 'pack_no': 'XM41', 'spec_no': 'S1', 'num': 6}],
         'goods.Barcode.scan': [{'target_id': 21, 'type': 1, 'sn_type': 0}],
         'wms.GoodsPack.querySpec': [{'rec_id': 21, 'spec_id': 21, 'spec_no': 'S21', 'goods_name': 'G21', 'goods_num': 6, 'num': 6, 'box_num': 1}],
@@ -13,7 +14,7 @@ public class SoDStockPackTests
     [Fact]
     public void BoxCodeListSearchesAndDeletesTheChecked()
     {
-        var output = HostRunner.Run(HostRunner.Json(Data), "open StockPackManageWindow", "set [qp=pack_no] XM4", "click #btn_search", "click #btn_del_packno",
+        var output = HostRunner.Run(HostRunner.Json(Data), "open StockPackManageWindow", "set #warehouse_list 2", "set [qp=pack_no] XM4", "click #btn_search", "click #btn_del_packno",
             "check #packno_list>tr[rec_id=41]", "click #btn_del_packno", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.GoodsPack.queryPackNo [\"{\\\"warehouse_id\\\":\\\"2\\\",\\\"pack_no\\\":\\\"XM4\\\"}\"]", output);
@@ -24,7 +25,7 @@ public class SoDStockPackTests
     [Fact]
     public void PackPrintNeedsGoodsCountsBoxesAndCreatesCodesBeforePrinting()
     {
-        var output = HostRunner.Run(HostRunner.Json(Data), "open StockPackPrintWindow", "click #btn_print", "set #edt_barcode S21", "click #btn_barcode",
+        var output = HostRunner.Run(HostRunner.Json(Data), "open StockPackPrintWindow", "set #warehouse_list 2", "click #btn_print", "set #edt_barcode S21", "click #btn_barcode",
             "set #goods_list>tr>td>edit[field=goods_num] 12", "dump #goods_list>tr>td>edit[field=box_num]", "click #btn_print", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 请选择要打印的单品", output);
