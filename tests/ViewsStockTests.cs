@@ -1,7 +1,9 @@
 using Xunit;
 
 // Stock views (issue 27): lists of server records are filled by the calls their views name, so the
-// user's own warehouses are chosen and sent, and a loaded order shows its own warehouse.
+// user's own warehouses are chosen and sent, and a loaded order shows its own warehouse; the elements
+// that a screen reads on a job's path are in its view (barcode labels printed through a template, a
+// spec's alarm stock refreshed and saved).
 public class ViewsStockTests
 {
     const string Warehouses = "'setting.Warehouse.mine': [{'id': 6, 'name': '六号仓'}, {'id': 7, 'name': '七号仓'}]";
@@ -24,5 +26,38 @@ public class ViewsStockTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.WarehousePosition.getZoneList [7]", output);
         Assert.Contains("CALL wms.MoveOrder.update [\"{\\\"warehouse_id\\\":7,", output);
+    }
+
+    [Fact]
+    public void BarcodeLabelsPrintThroughATemplate()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'goods.Barcode.scan': [{'target_id': 11, 'is_suite': 0, 'target_num': 1, 'sn_type': 0}],"
+            + " 'wms.StockBarcode.querySome': [{'rec_id': 11, 'spec_id': 11, 'spec_no': 'S1', 'barcode': '690', 'goods_name': '杯子'}],"
+            + " 'setting.PrintTemplate.getAvailableByType': [{'rec_id': 3, 'title': 'T3'}], 'setting.SysSetting.getBatch': {'json_value': '{}'},"
+            + " 'setting.PrintTemplate.get': {'json': '{`width`:60,`height`:20,`nodes`:[{`field`:`barcode`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`条码:`,`height`:5}]}', 'is_disabled': 0}},"
+            + " 'printers': ['P1']}"),
+            "open StockBarCodePrintWindow", "set #warehouse_list 6", "set #print_type 1", "set #print_template 3", "set #printer_list P1",
+            "set #edt_barcode 690", "click #btn_barcode", "click #btn_print", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.StockBarcode.querySome [\"[11]\",6]", output);
+        Assert.Equal(1, HostRunner.Count(output, "PRINT P1 条码 page 1: 条码: 690"));
+    }
+
+    [Fact]
+    public void ASpecsAlarmStockIsRefreshedAndSavedFromTheStockQuery()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.StockSpec.query': [{'rec_id': 71, 'spec_id': 11, 'spec_no': 'A1'}],"
+            + " 'wms.StockSpec.getRealAlarmAdapter': [{'rec_id': 5, 'warehouse_name': '六号仓'}], 'wms.StockSpec.getAlarmAdapter': {'rec_id': 5, 'spec_id': 11,"
+            + " 'warehouse_id': 6, 'alarm_type': 3, 'sales_rate_type': 0, 'cycle_days': 30, 'max_days': 2, 'min_days': 2, 'num7_weight': 50, 'num14_weight': 30,"
+            + " 'num30_weight': 20, 'alarm_days': 7, 'alarm_days_upper': 15, 'safe_stock': 4, 'safe_stock_upper': 9},"
+            + " 'wms.StockSpec.selectAlarmStock': {'safe_stock': 12, 'safe_stock_upper': 20}}}"),
+            "open StockQueryWindow", "click #btn_search", "check #stock_spec_list>tr[rec_id=71]", "click #stock_spec_list>tr[rec_id=71]",
+            "click #bottom_tabs .strip [panel=alarm_stock_spec]", "check #alarm_stock_spec_list>tr[rec_id=5]", "dblclick #alarm_stock_spec_list>tr[rec_id=5]",
+            "click #btn_refresh", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.StockSpec.selectAlarmStock [{\"alarm_days\":7,\"alarm_days_upper\":15,\"safe_stock\":4,\"safe_stock_upper\":9,\"rec_id\":5,"
+            + "\"sales_rate_type\":\"0\",\"alarm_type\":\"3\",\"spec_id\":11,\"warehouse_id\":6}]", output);
+        Assert.Contains("CALL wms.StockSpec.updateAlarmStock [\"{\\\"alarm_days\\\":7,\\\"alarm_days_upper\\\":15,\\\"safe_stock\\\":12,\\\"safe_stock_upper\\\":20,", output);
+        Assert.Contains("CLOSE SpecChgAlarmStockWindow 1\nCALL wms.StockSpec.getRealAlarmAdapter [71]", output);
     }
 }
