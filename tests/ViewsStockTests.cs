@@ -3,7 +3,7 @@ using Xunit;
 // Stock views (issue 27): lists of server records are filled by the calls their views name, so the
 // user's own warehouses are chosen and sent, and a loaded order shows its own warehouse; the elements
 // that a screen reads on a job's path are in its view (barcode labels printed through a template, a
-// spec's alarm stock refreshed and saved).
+// spec's alarm stock refreshed and saved, a spec's stock changes listed by tab).
 public class ViewsStockTests
 {
     const string Warehouses = "'setting.Warehouse.mine': [{'id': 6, 'name': '六号仓'}, {'id': 7, 'name': '七号仓'}]";
@@ -59,5 +59,21 @@ public class ViewsStockTests
             + "\"sales_rate_type\":\"0\",\"alarm_type\":\"3\",\"spec_id\":11,\"warehouse_id\":6}]", output);
         Assert.Contains("CALL wms.StockSpec.updateAlarmStock [\"{\\\"alarm_days\\\":7,\\\"alarm_days_upper\\\":15,\\\"safe_stock\\\":12,\\\"safe_stock_upper\\\":20,", output);
         Assert.Contains("CLOSE SpecChgAlarmStockWindow 1\nCALL wms.StockSpec.getRealAlarmAdapter [71]", output);
+    }
+
+    [Fact]
+    public void ASpecsStockChangesAreListedByTabAndOpenTheirStockOut()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'wms.StockSpec.query': [{'rec_id': 71, 'spec_id': 11, 'spec_no': 'A1'}],"
+            + " 'wms.StockSpec.changeHistoryQuery': [{'rec_id': 1, 'stockio_id': 5, 'type': 2, 'order_no': 'CK5', 'src_order_type': 1}],"
+            + " 'wms.stockout.Base.get': {'rec_id': 5, 'stockout_no': 'CK5', 'goods_count': 2}}}"),
+            "open StockQueryWindow", "set #warehouse_list 6", "click #btn_search", "check #stock_spec_list>tr[rec_id=71]", "click #mnu_stock_change",
+            "set #stockout_detail_select 1", "click #bottom_tabs .strip [panel=stock_out_change_list]",
+            "check #stock_out_change_list>tr[rec_id=1]", "dblclick #stock_out_change_list>tr[rec_id=1]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.StockSpec.changeHistoryQuery [\"{\\\"warehouse_id\\\":\\\"6\\\",\\\"spec_id\\\":11,\\\"defect\\\":false,\\\"type\\\":0}\"]", output);
+        Assert.Contains("> click #bottom_tabs .strip [panel=stock_out_change_list]\nCALL wms.StockSpec.changeHistoryQuery [\"{\\\"warehouse_id\\\":\\\"6\\\",\\\"spec_id\\\":11,\\\"defect\\\":false,\\\"type\\\":2}\"]", output);
+        Assert.Contains("OPEN StockOutWindow modal", output);
+        Assert.Contains("CALL wms.stockout.Base.getExecuteDetail [5]", output);
     }
 }
