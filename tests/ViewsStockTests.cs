@@ -3,7 +3,8 @@ using Xunit;
 // Stock views (issue 27): lists of server records are filled by the calls their views name, so the
 // user's own warehouses are chosen and sent, and a loaded order shows its own warehouse; the elements
 // that a screen reads on a job's path are in its view (barcode labels printed through a template, a
-// spec's alarm stock refreshed and saved, a spec's stock changes listed by tab).
+// spec's alarm stock refreshed and saved, a spec's stock changes listed by tab, stock moved to a default position,
+// an outer warehouse's failed deductions adjusted).
 public class ViewsStockTests
 {
     const string Warehouses = "'setting.Warehouse.mine': [{'id': 6, 'name': '六号仓'}, {'id': 7, 'name': '七号仓'}]";
@@ -75,5 +76,36 @@ public class ViewsStockTests
         Assert.Contains("> click #bottom_tabs .strip [panel=stock_out_change_list]\nCALL wms.StockSpec.changeHistoryQuery [\"{\\\"warehouse_id\\\":\\\"6\\\",\\\"spec_id\\\":11,\\\"defect\\\":false,\\\"type\\\":2}\"]", output);
         Assert.Contains("OPEN StockOutWindow modal", output);
         Assert.Contains("CALL wms.stockout.Base.getExecuteDetail [5]", output);
+    }
+
+    [Fact]
+    public void StockOnAPositionIsMovedToTheDefaultPositionOfAZone()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'wms.StockSpec.query': [{'rec_id': 71, 'spec_id': 11, 'spec_no': 'A1'}],"
+            + " 'wms.StockSpec.getStockDetailAdapter': [{'rec_id': 3, 'position_id': 31, 'position_no': 'A-1', 'batch_id': 0, 'expire_date': '', 'stock_num': 5, 'reserve_num': 0}],"
+            + " 'setting.WarehousePosition.getZoneList': [{'zone_id': 9, 'name': 'Z9'}], 'wms.StockShelve.toDefaultPosition': {'position_id': 32, 'position_no': 'A-2'},"
+            + " 'wms.MoveOrder.fastMoveCreate': {'json_value': '[]'}}}"),
+            "open StockQueryWindow", "set #warehouse_list 6", "click #btn_search", "check #stock_spec_list>tr[rec_id=71]", "click #stock_spec_list>tr[rec_id=71]",
+            "click #bottom_tabs .strip [panel=goods_stock_detail]", "check #goods_stock_detail_list>tr[rec_id=3]", "click #mnu_stock_move_position",
+            "set #zone_list 9", "click #btn_use_default_position", "set #move_num 2", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.StockShelve.toDefaultPosition [6,9,11,0]", output);
+        Assert.Contains("CALL wms.MoveOrder.fastMoveCreate [\"{\\\"warehouse_id\\\":6}\",\"{\\\"from_position_id\\\":31,\\\"to_position_id\\\":32,\\\"spec_id\\\":11,\\\"num\\\":2.0,", output);
+        Assert.Contains("ALERT 移位完成\nCLOSE StockMovePosition 1", output);
+    }
+
+    [Fact]
+    public void AnOuterWarehousesFailedDeductionsAreAdjustedAsTheirGoodsAre()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.outerMine': [{'id': 8, 'name': '外仓'}],"
+            + " 'wms.StockAdjust.getDeductionStat': [{'rec_id': 1, 'warehouse_id': 8, 'spec_id': 11, 'spec_no': 'A1', 'defect': 0, 'batch_id': 0, 'expire_date': '', 'not_stock_num': 3}],"
+            + " 'wms.StockAdjust.autoCreateOrder': {'json_value': '[]'}}}"),
+            "open OuterWarehouseStockAdjustWindow", "set [qp=warehouse_id] 8", "click #btn_search", "check #stock_not_meet_list>tr[rec_id=1]",
+            "click #stock_not_meet_list>tr[rec_id=1]", "click #btn_manual_adjust", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.StockAdjust.getDeductionStat [\"{\\\"warehouse_id\\\":\\\"8\\\"}\"]", output);
+        Assert.Contains("CALL wms.StockAdjust.getOrderDetail [\"{\\\"warehouse_id\\\":8,\\\"spec_id\\\":11,\\\"defect\\\":0,", output);
+        Assert.Contains("CALL wms.StockAdjust.autoCreateOrder [\"{\\\"warehouse_id\\\":8,", output);
+        Assert.Contains("[{\\\"spec_id\\\":11,\\\"batch_id\\\":0,\\\"remark\\\":\\\"\\\",\\\"num\\\":3.0,\\\"defect\\\":false,", output);
     }
 }
