@@ -22,9 +22,9 @@ public class CrmOaServiceTests
             "click #is_end", "set #next_date 2026-12-20", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.CommonFlag.queryByClass [22,1]", output);
-        Assert.Contains("CONFIRM 客户已有回访任务是否新建？ -> yes\nCALL crm.ReturnVisit.insert [\"[5]\",{\"visit_no\":\"RV9\",\"visit_type\":null,\"flag_id\":null,\"date_type\":1,", output);
+        Assert.Contains("CONFIRM 客户已有回访任务是否新建？ -> yes\nCALL crm.ReturnVisit.insert [\"[5]\",{\"visit_no\":\"RV9\",\"visit_type\":0,\"flag_id\":0,\"date_type\":1,", output);
         Assert.Contains("\"expect_after_time\":\"3\",\"remark\":\"\",\"customer_id\":5}]\nALERT 新建成功", output);
-        Assert.Contains("CALL crm.ReturnVisit.handle [\"{\\\"visit_no\\\":\\\"V4\\\",\\\"flag_id\\\":null,\\\"visit_info\\\":\\\"\\\\u5df2\\\\u56de\\\\u8bbf3\\\",\\\"is_end\\\":true,\\\"next_date\\\":\\\"2026-12-20\\\",\\\"visit_id\\\":4}\"]\nALERT 保存成功\nCLOSE ReturnVisitWindow 1", output);
+        Assert.Contains("CALL crm.ReturnVisit.handle [\"{\\\"visit_no\\\":\\\"V4\\\",\\\"flag_id\\\":0,\\\"visit_info\\\":\\\"\\\\u5df2\\\\u56de\\\\u8bbf3\\\",\\\"is_end\\\":true,\\\"next_date\\\":\\\"2026-12-20\\\",\\\"visit_id\\\":4}\"]\nALERT 保存成功\nCLOSE ReturnVisitWindow 1", output);
     }
 
     [Fact]
@@ -99,7 +99,7 @@ public class CrmOaServiceTests
         Assert.Contains("CALL setting.CommonNote.queryByOrder [10,3]", output);
         Assert.Contains("ALERT 现款销售单据请使用现款退货功能", output);
         Assert.Contains("ALERT 客户已存在", output);
-        Assert.Contains("CALL crm.callcenter.CallHandle.insertCallList [{\"reason_id\":null,\"handle_info\":\"已处理\",\"customer_id\":5,\"trade_id\":81,\"trade_no\":\"T81\",", output);
+        Assert.Contains("CALL crm.callcenter.CallHandle.insertCallList [{\"reason_id\":0,\"handle_info\":\"已处理\",\"customer_id\":5,\"trade_id\":81,\"trade_no\":\"T81\",", output);
         Assert.Contains("ALERT 新建成功", output);
         Assert.Contains("ALERT 无效的电话号码", output);
         Assert.Equal(1, HostRunner.Count(output, "insertCallList"));

@@ -204,7 +204,7 @@ public class FenxiaoFinanceTests
             ""setting.Warehouse.mine"": [{""id"": 1, ""name"": ""主仓""}, {""id"": 2, ""name"": ""分仓""}]",
             "open FenxiaoGoodsWindow", "set [qp=spec_no] A", "click #btn_search", "click #mnu_syn_stock",
             "check #fenxiao_goods_list > tr[rec_id=8]", "click #mnu_stock_calc_try",
-            "check #fenxiao_goods_list > tr[rec_id=7]", "click #fenxiao_goods_list > tr[rec_id=7]", "click #mnu_syn_stock",
+            "click #fenxiao_goods_list > tr[rec_id=7]", "check #fenxiao_goods_list > tr[rec_id=8]", "click #mnu_syn_stock",
             "click #btn_save", "set [field=fenxiao_list] FX2", "click #btn_save", "close",
             "check #syn_rule_list > tr[rec_id=40]", "click #mnu_goods_chg_rule", "dump #condition",
             "click widget[name=bUserRule][value=1]", "set [field=stock_syn_warehouses] 1,2", "set [field=stock_syn_min] 10", "set [field=stock_syn_max] 5", "click #btn_save",
@@ -277,7 +277,7 @@ public class FenxiaoFinanceTests
                 {""rec_id"": 52, ""src_tid"": ""T52"", ""fx_nick_no"": ""FX2"", ""assign_price"": 10, ""num"": 2, ""message"": ""货品未关联""}]",
             "open OfflineRecordWindow", "click #offline_fx_record_list > tr[rec_id=5] > .refresh", "click #offline_fx_record_list > tr[rec_id=5] > .again",
             "click #offline_fx_record_list > tr[rec_id=5] > .detail", "dump .fail_count", "click #btn_import_again",
-            "check #fail_result_list > tr[rec_id=51]", "check #fail_result_list > tr[rec_id=52]", "click #fail_result_list > tr[rec_id=52]", "dump #select_amount",
+            "check #fail_result_list > tr[rec_id=51]", "check #fail_result_list > tr[rec_id=52]", "click #fail_result_list > .header", "dump #select_amount",
             "answer no", "click #btn_import_again", "click #btn_import_again",
             "click #fail_result_list > tr[rec_id=52] #force_import_operate", "click #btn_all_force_import", "quit");
         Assert.DoesNotContain("ERROR", output);

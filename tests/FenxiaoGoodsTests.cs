@@ -18,7 +18,7 @@ public class FenxiaoGoodsTests
         var output = HostRunner.Run(Data("1", @"""fenxiao.goods.InProviderGoods.querySimpleGoodsItem"": [{""rec_id"": 31, ""item_id"": 31, ""item_no"": ""A31"", ""goods_name"": ""杯子""}, {""rec_id"": 32, ""item_id"": 32, ""item_no"": ""A32"", ""goods_name"": ""碗""}],
             ""fenxiao.goods.InProviderGoods.createRestrictGoodsRule"": {""json_value"": ""9""}, " + Resellers),
             "open FenxiaoGoodsRuleMgrWindow", "click #btn_new", "set [field=rule_name] 限定B", "set #fenxiao_list N2", "click #btn_add",
-            "check #goods_list > tr[rec_id=31]", "check #goods_list > tr[rec_id=32]", "dblclick #goods_list > tr[rec_id=32]", "click #btn_save",
+            "dblclick #goods_list > tr[rec_id=31]", "dblclick #goods_list > tr[rec_id=32]", "click #btn_save",
             "dump #goods_list", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL fenxiao.goods.InProviderGoods.querySimpleGoodsItem [\"{\\\"goods_type\\\":1}\",null]", output);

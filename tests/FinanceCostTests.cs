@@ -263,16 +263,16 @@ public class FinanceCostTests
     {
         var output = HostRunner.Run(@"{""calls"": {""finance.ProfitProject.queryMatch"": [{""rec_id"": 41, ""name"": ""运费"", ""profit_project_id"": 3}],
             ""finance.AlipayMatchRule.getItemsAdapter"": [{""id"": 3, ""name"": ""物流费""}]}}",
-            "open ProfitProjectMatchWindow", "set #match_parent_item 1", "dump #match_item", "click #btn_search",
+            "open ProfitProjectMatchWindow", "set #match_parent_item 1", "set #match_item 3", "dump #match_item", "click #btn_search",
             "check #profit_project_list>tr[rec_id=\"41\"]", "click #profit_project_list>tr[rec_id=\"41\"]>td", "click #btn_save", "set #match_parent_item 0", "dump #match_item", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL finance.ProfitProject.queryMatch [\"{\\\"parent_id\\\":\\\"0\\\",\\\"item_id\\\":\\\"0\\\"}\"]", output);
         Assert.Contains("CALL finance.AlipayMatchRule.getItemsAdapter [1]", output);
-        Assert.Contains("select#match_item[qp=item_id] = 3\n    option[value=3][data-id=3][data-name=物流费] {checked} \"物流费\"", output);
+        Assert.Contains("select#match_item[qp=item_id] = 3 {focus}\n    option[value=0] \"全部\"\n    option[value=3][data-id=3][data-name=物流费] {checked} \"物流费\"", output);
         Assert.Contains("CALL finance.ProfitProject.queryMatch [\"{\\\"parent_id\\\":\\\"1\\\",\\\"item_id\\\":\\\"3\\\"}\"]", output);
         Assert.Contains("CALL finance.ProfitProject.getProjectLogs [41,1]", output);
         Assert.Contains("ALERT 无任何修改，无需保存", output);
-        Assert.Contains("select#match_item[qp=item_id] = \n", output);
+        Assert.Contains("select#match_item[qp=item_id] = 0\n    option[value=0] {checked} \"全部\"\n", output);
     }
 
     [Fact]

@@ -70,7 +70,7 @@ public class FinancePaymentTests
             ""finance.AlipayMatchRule.queryRule"": [{""rec_id"": 4, ""rule_no"": ""R4""}],
             ""finance.AlipayMatchRule.getRuleAdapter"": {""rule_id"": 4, ""rule_no"": ""R4"", ""item_id"": 1, ""payment_item_id"": 11, ""key_item_id"": -1, ""key_sub_item_id"": -1, ""keyword"": ""退款""}}}",
             "open MatchRuleEditWindow 0", "click #btn_save", "set [field=rule_no] R9", "click #btn_save",
-            "set #item_name 1", "click #btn_save", "answer no", "click #btn_save", "set [field=keyword] 货款", "click #btn_save",
+            "set #item_name 1", "set #sub_item_name 1", "click #btn_save", "answer no", "click #btn_save", "set [field=keyword] 货款", "click #btn_save",
             "open AlipayMatchRuleWindow", "click #btn_chg_rule", "click #btn_del_rule", "click #btn_del_item", "click #payment_item option", "click #btn_chg_item", "click #btn_del_item",
             "check #rule_list > tr[rec_id=4]", "click #btn_chg_rule", "dump #rule_info", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);

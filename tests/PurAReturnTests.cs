@@ -74,7 +74,7 @@ public class PurAReturnTests
             "check #purchase_return_list > tr[rec_id=21]", "click #purchase_return_list > tr[rec_id=21]", "click #btn_ok", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.Warehouse.mineInternal []", output);
-        Assert.Contains("CALL purchase.PurchaseReturn.query [\"{\\\"provider_id\\\":\\\"3\\\",\\\"status\\\":\\\"40,60\\\",\\\"warehouse_type\\\":1}\"]", output);
+        Assert.Contains("CALL purchase.PurchaseReturn.query [\"{\\\"provider_id\\\":\\\"3\\\",\\\"warehouse_id\\\":\\\"0\\\",\\\"status\\\":\\\"40,60\\\",\\\"warehouse_type\\\":1}\"]", output);
         Assert.Contains("[qp=provider_id][delay_fill=setting.PurchaseProvider.listByRight][loaded] = 3 {disabled}", output);
         Assert.Contains("> click #btn_ok\nALERT 请选择采购退货单", output);
         Assert.Contains("CALL purchase.PurchaseReturn.getDetailByReturnID [21]", output);

@@ -48,7 +48,7 @@ public class SalesBPretradeTests
     public void PreOrdersAreCreatedAndEditedWithTheirGoodsPricesAndDeletions()
     {
         var output = HostRunner.Run(HostRunner.Json(PreTrades), "open PreTradeWindow", "click #btn_new_pre", "dump [field=pre_trade_no]",
-            "set #shop_id 1", "set [field=buyer_nick] bob", "click #btn_save",
+            "set #shop_id 1", "set #warehouse_id 2", "set [field=buyer_nick] bob", "click #btn_save",
             "check #pre_trade_list > tr[rec_id=4]", "dblclick #pre_trade_list > tr[rec_id=4]", "dump #total_price",
             "check #spec_select_list > tr[rec_id=52]", "click #btn_del_spec", "set \"#spec_select_list > tr[rec_id=51] [field=share_price]\" 9",
             "dump #spec_select_list > tr[rec_id=51] [field=discount_ratio]", "click #btn_save", "quit");

@@ -39,8 +39,8 @@ public class SalesBTradeQueryTests
     public void SmsIsSentToTheChosenMobileWithTheTemplateAndEmptyContentIsRefused()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.TradeQuery.getTradeForSmsAdapter': [{'json_value': '{`receiver_name`: `张三`, `mobiles`: {`11`: `138****0001`, `12`: `139****0002`}, `logistics_no_list`: `SF1,SF2`}'}],
-            'setting.strategy.SmsRule.getTemplateByType': [{'id': 3, 'name': '发货通知'}]}}"),
-            "open SmsSendByTradeWindow [5]", "dump #receiver_name", "set #mobiles 12", "click #btn_send", "set #message 你好", "click #btn_send", "quit");
+            'setting.strategy.SmsRule.getTemplateByType': [{'id': 3, 'name': '发货通知'}], 'setting.strategy.SmsRule.getTemplate': {'content': '已发货'}}}"),
+            "open SmsSendByTradeWindow [5]", "dump #receiver_name", "set #mobiles 12", "click #btn_send", "set #sms_template 3", "click #btn_send", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL sales.TradeQuery.getTradeForSmsAdapter [\"[5]\"]", output);
         Assert.Contains("#receiver_name[readonly] = 张三", output);

@@ -56,7 +56,7 @@ public class SoBStockTransferTests
             + " 'wms.stocktransfer.Edit.getTransfer': {'rec_id': 6, 'mode': 5, 'status': 20, 'from_warehouse_id': 1, 'to_warehouse_id': 2}}}"),
             "open StockTransferQueryWindow", "click #btn_check", "check #order_list>tr[rec_id=7]", "dblclick #order_list>tr[rec_id=7]", "close",
             "check #order_list>tr[rec_id=6]", "dblclick #order_list>tr[rec_id=6]", "close", "check #order_list>tr[rec_id=5]", "dblclick #order_list>tr[rec_id=5]", "close",
-            "click #order_list>tr[rec_id=5]", "click #btn_check", "quit");
+            "click #order_list>tr[rec_id=5]", "check #order_list>tr[rec_id=6]", "check #order_list>tr[rec_id=7]", "click #btn_check", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("> click #btn_check\nALERT 请选择调拨单\n", output);
         Assert.Contains("CALL wms.stocktransfer.Manage.getDetail [5]", output);
@@ -93,7 +93,7 @@ public class SoBStockTransferTests
             "click #btn_submit", "open TransferStockInQueryWindow", "check #stockin_order_list>tr[rec_id=41]", "dblclick #stockin_order_list>tr[rec_id=41]", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("> click #btn_submit\nALERT 请选择业务单", output);
-        Assert.Contains("CALL wms.stocktransfer.Manage.query [\"{\\\"status\\\":\\\"50,60,66,70\\\",\\\"query_from\\\":2,\\\"right_ware_type\\\":1,\\\"right_all_ware_type\\\":2}\"]", output);
+        Assert.Contains("CALL wms.stocktransfer.Manage.query [\"{\\\"from_warehouse_id\\\":\\\"0\\\",\\\"to_warehouse_id\\\":\\\"0\\\",\\\"status\\\":\\\"50,60,66,70\\\",\\\"query_from\\\":2,\\\"right_ware_type\\\":1,\\\"right_all_ware_type\\\":2}\"]", output);
         Assert.Contains("CLOSE StockTransferSelectWindow 1\nCALL wms.stockin.Transfer.getDetailByTransferAdapter [5]", output);
         Assert.Contains("CALL wms.stockin.Transfer.createForPcOrPda [\"{\\\"warehouse_id\\\":2,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"flag_id\\\":0,\\\"remark\\\":\\\"r\\\",\\\"src_order_id\\\":5,\\\"src_order_type\\\":2", output);
         Assert.Contains("\\\"num\\\":\\\"2\\\"", output);

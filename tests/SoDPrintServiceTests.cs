@@ -16,7 +16,7 @@ public class SoDPrintServiceTests
     public void BarcodeServiceNeedsNameAndWarehouseThenPrintsPushedTasks()
     {
         var output = HostRunner.Run(HostRunner.Json(Data), "open StockBarcodePrintServiceWindow", "click #btn_start_stop", "set #print_service_name S1",
-            "click #btn_start_stop", "set #warehouse_list 2", "click #btn_start_stop",
+            "click #btn_start_stop", "set #warehouse_list 2", "set '#printer_list [field=template_id]' 3", "click #btn_start_stop",
             HostRunner.Json("push {'type': 20, 'service_type': 1, 'copies': 1, 'printer_name': 'P1', 'data': '[{`spec_id`: 21, `print_count`: 2}]'}"),
             "dump #printer_list [field=message]", "click #btn_start_stop", "quit");
         Assert.DoesNotContain("\nERROR", output);
@@ -33,7 +33,7 @@ public class SoDPrintServiceTests
     [Fact]
     public void AnotherKindOfServiceCannotStartWhileOneRuns()
     {
-        var output = HostRunner.Run(HostRunner.Json(Data), "open StockPackPrintServiceWindow", "set #print_service_name S1", "set #warehouse_list 2",
+        var output = HostRunner.Run(HostRunner.Json(Data), "open StockPackPrintServiceWindow", "set #print_service_name S1", "set #warehouse_list 2", "set '#printer_list [field=template_id]' 3",
             "click #btn_start_stop", "open StockTagsPrintServiceWindow", "set #print_service_name S2", "set #warehouse_list 2", "click #btn_start_stop", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL system.Service.registerPrinters [2,3,\"S1\",\"[\\\"P1\\\"]\"]", output);

@@ -18,7 +18,7 @@ public class SoDStockCollectTests
             "click #btn_save", "close", "check #goods_list>tr[rec_id=2]", "click #btn_delete",
             "click #btn_setting", "check [name=stock_collect_batch_create][value='1']", "set [key=stock_collect_batch_create1] 1", "close", "click #btn_submit", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("\\\"warehouse_id\\\":2,\\\"supply_district_id\\\":0,\\\"remark\\\":\\\"\\\"}\"]", output);
+        Assert.Contains("\\\"warehouse_id\\\":2,\\\"zone_id\\\":-1,\\\"remark\\\":\\\"\\\"}\"]", output);
         Assert.Contains("CALL wms.StockCollect.getRecommendPositions [2,0,\"[{\\\"spec_id\\\":\\\"21\\\",\\\"defect\\\":\\\"0\\\"},{\\\"spec_id\\\":\\\"22\\\",\\\"defect\\\":\\\"0\\\"}]\"]", output);
         Assert.Contains("> click #btn_save\nOPEN ErrorListWindow modal\n> close", output);
         Assert.Contains("CONFIRM 本次将生成归集单1个，是否继续？ -> yes\nCALL wms.StockCollect.batchCreate [", output);

@@ -40,7 +40,7 @@ public class SoDStockMiscTests
             "check #supply_pre_task_list>tr[rec_id=71]", "click #mnu_delete", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.WarehousePosition.getZoneList [2,3]\nCALL setting.WarehouseDistrict.getDistrictList [2,0,1]", output);
-        Assert.Contains("CALL wms.StockShelve.supplyPreTaskQuery [\"{\\\"warehouse_id\\\":\\\"2\\\",\\\"spec_no\\\":\\\"S7\\\"}\"]", output);
+        Assert.Contains("CALL wms.StockShelve.supplyPreTaskQuery [\"{\\\"warehouse_id\\\":\\\"2\\\",\\\"to_zone_id\\\":\\\"0\\\",\\\"from_zone_id\\\":\\\"0\\\",\\\"supply_district_id\\\":\\\"0\\\",\\\"spec_no\\\":\\\"S7\\\"}\"]", output);
         Assert.Contains("ALERT 请选中要删除行", output);
         Assert.Contains("CALL wms.StockShelve.deleteSupplyPreTask [\"[71]\"]\nALERT 删除成功", output);
     }

@@ -16,7 +16,7 @@ public class SoDStockPackTests
         var output = HostRunner.Run(HostRunner.Json(Data), "open StockPackManageWindow", "set [qp=pack_no] XM4", "click #btn_search", "click #btn_del_packno",
             "check #packno_list>tr[rec_id=41]", "click #btn_del_packno", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("CALL wms.GoodsPack.queryPackNo [\"{\\\"warehouse_id\\\":\\\"2\\\",\\\"pack_no\\\":\\\"XM4\\\"}\"]", output);
+        Assert.Contains("CALL wms.GoodsPack.queryPackNo [\"{\\\"warehouse_id\\\":\\\"2\\\",\\\"zone_id\\\":\\\"0\\\",\\\"pack_no\\\":\\\"XM4\\\"}\"]", output);
         Assert.Contains("ALERT 请选择箱码", output);
         Assert.Contains("CALL wms.GoodsPack.delete [\"[41]\"]\nALERT 箱码删除成功！", output);
     }

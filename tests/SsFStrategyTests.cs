@@ -47,7 +47,7 @@ public class SsFStrategyTests
     public void PickGroupStrategySavesForAWarehouseAndDeletesTheChecked()
     {
         var output = HostRunner.Run(HostRunner.Json(Data), "open WarehousePickAllocStrategyWindow", "click #btn_modify",
-            "click #btn_new", "click #btn_save", "set #warehouse_id 1", "set #group_id 2", "check #alloc_more_zone", "click #btn_save",
+            "click #btn_new", "click #btn_save", "set #warehouse_id 1", "set #group_id 2", "set #strategy_id 9", "check #alloc_more_zone", "click #btn_save",
             "check #identical_goods_list > tr[rec_id=5]", "click #btn_delete", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 请单选要修改的策略", output);

@@ -20,7 +20,7 @@ public class SsWeighTests
             "dump #trade_info", "dump #txt_tradecount", "dump #txt_tradeerror", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.stockout.Sales.getTradeForWeight [\"L100\",2]\nCALL setting.Warehouse.getWarehouseBaseConfig [1]", output);
-        Assert.Contains("CALL wms.stockout.Sales.weighing [\"1.3\",0,0,\"0\",null,0,0]", output);
+        Assert.Contains("CALL wms.stockout.Sales.weighing [\"1.3\",-1,0,\"0\",null,0,0]", output);
         Assert.Contains("edit#edt_sendto[field=receiver_name][readonly][fuzzy] {readonly} \"A***\"", output);
         Assert.Contains("span#txt_tradecount \"1\"", output);
         Assert.Contains("\"发货成功\"", output);
@@ -42,7 +42,7 @@ public class SsWeighTests
         Assert.Contains("CONFIRM 请确认重量，是否为1000kg？ -> no", output);
         Assert.Contains("ALERT 重量超限禁止称重(相差 0.8kg)", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockout.Sales.weighing"));
-        Assert.Contains("CALL wms.stockout.Sales.weighing [\"1.5\",0,0,\"0\",null,0,0]", output);
+        Assert.Contains("CALL wms.stockout.Sales.weighing [\"1.5\",-1,0,\"0\",null,0,0]", output);
     }
 
     [Fact]
@@ -182,7 +182,7 @@ public class SsWeighTests
             + "`warehouse_id`: 1, `zone_id`: 7, `group_id`: `4,6`, `remark`: `r`, `pre_package_position_info`: [{`position_id`: 41}], `pre_package_spec_info`: [{`spec_id`: 9, `num`: 2}]}'}, "
             + "'wms.PrePackage.getSupplySpec': [{'rec_id': 1, 'spec_id': 9, 'position_id': 41, 'spec_no': 'A1'}, {'rec_id': 2, 'spec_id': 10, 'position_id': 42}], "
             + "'setting.EmployeeRights.hasRight': {'json_value': 'true'}, 'wms.PrePackage.queryPrePackage': [{'rec_id': 5, 'strategy_no': 'P1'}]}}"),
-            "open PreGoodsGoodsQueryWindow", "check #identical_goods_list>tr[rec_id=5]", "click #btn_modify", "click #btn_save", "click #btn_analyse", "set #warehouse_id 1", "click #btn_search",
+            "open PreGoodsGoodsQueryWindow", "check #identical_goods_list>tr[rec_id=5]", "click #btn_modify", "click #btn_save", "click #btn_analyse", "set #warehouse_id 1", "set #zone_id 7", "click #btn_search",
             "check #identical_goods_list>tr[rec_id=1]", "set #identical_goods_list>tr[rec_id=1]>td>[field=supply_num] 3", "click #btn_new", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("> click #btn_modify\nOPEN PrePackageAddStrategyWindow modal\nCALL wms.PrePackage.getPrePackageInfo [5]", output);

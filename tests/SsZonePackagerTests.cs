@@ -22,7 +22,7 @@ public class SsZonePackagerTests
     public void PackersRegisterOrdersOneByOneAndWavesInBatch()
     {
         var output = Run(@"'setting.SysSetting.getBatch': {'json_value': '{}'},
-            'wms.stockout.Sales.registerPackager [`LP2`,0,7,0,null,0]': {'error': '订单已登记', 'code': 1}",
+            'wms.stockout.Sales.registerPackager [`LP2`,-1,7,0,null,0]': {'error': '订单已登记', 'code': 1}",
             "open PackagerRegisterWindow", "set #packager_no K1", "click #btn_packager_check", "dump #txt_error",
             "set #packager_no P7", "click #btn_packager_check", "dump #packager_name", "set #order_no LP1", "set #package_list 3", "click #btn_towards",
             "dump #txt_error", "dump #txt_package_count", "set #order_no LP2", "click #btn_towards", "dump #txt_error",
@@ -34,10 +34,10 @@ public class SsZonePackagerTests
         Assert.Contains("(color:blue) \"登记成功：LP1\"", output);
         Assert.Contains("edit#txt_package_count[type=text][readonly] {readonly} \"1\"", output);
         // The package choice is cleared after each order.
-        Assert.Contains("CALL wms.stockout.Sales.registerPackager [\"LP2\",0,7,0,null,0]\nSOUND f /wav/fail.wav", output);
+        Assert.Contains("CALL wms.stockout.Sales.registerPackager [\"LP2\",-1,7,0,null,0]\nSOUND f /wav/fail.wav", output);
         Assert.Contains("(color:red) \"订单已登记\"", output);
         Assert.Contains("span#logistic_no (color:red) \"分拣波次内任一物流/出库单号\"", output);
-        Assert.Contains("CALL wms.stockout.Sales.registerPackagerInPickOrder [\"LP3\",0,7,null,0,0]\nOPEN ErrorListWindow", output);
+        Assert.Contains("CALL wms.stockout.Sales.registerPackagerInPickOrder [\"LP3\",-1,7,null,0,0]\nOPEN ErrorListWindow", output);
         Assert.Contains("WINDOW ErrorListWindow \"部分批量登记失败原因列表\"", output);
         Assert.Contains("td[field=order_no] \"LP9\"\n    td[field=error] \"已取消\"", output);
     }
@@ -60,7 +60,7 @@ public class SsZonePackagerTests
         Assert.Contains("(color:red) \"操作台号为空，请重新扫描/输入\"", output);
         Assert.Contains("CALL wms.stockout.Sales.checkPrintStockoutList [\"LP1\"]\nCALL wms.stockout.Sales.registerPackager [\"LP1\",-1,7,0,\"T1\",0]", output);
         Assert.DoesNotContain("registerPackager [\"LP5\"", output);
-        Assert.Contains("CALL wms.stockout.Sales.checkPrintStockoutList [\"CK52\"]\nCALL wms.stockout.Sales.registerPackager [\"CK52\",0,7,0,\"T1\",0]", output);
+        Assert.Contains("CALL wms.stockout.Sales.checkPrintStockoutList [\"CK52\"]\nCALL wms.stockout.Sales.registerPackager [\"CK52\",-1,7,0,\"T1\",0]", output);
         Assert.Contains("WINDOW PackagerRegisterWindow current\nWINDOW ErrorListWindow hidden", output);
         // Scanning packages: the order's package is chosen, and registering waits for the confirm.
         Assert.Contains("CALL wms.stockout.Sales.getTrade [\"LP6\",8]", output);
@@ -74,7 +74,7 @@ public class SsZonePackagerTests
     {
         var output = Run(@"'setting.EmployeeRights.hasRight [`stock_salesout_reg_packager_reg_again`]': {'json_value': 'true'},
             'wms.stockout.Sales.getStockoutInfoByNo': {'json_value': '{`logisticsName`:`顺丰`,`stockoutNo`:`CK01`,`stockoutId`:31}'},
-            'wms.stockout.Sales.registerPackager [`LP2`,0,7,0,`T1`,0]': {'error': '订单已登记', 'code': 1},
+            'wms.stockout.Sales.registerPackager [`LP2`,-1,7,0,`T1`,0]': {'error': '订单已登记', 'code': 1},
             'wms.stockout.Sales.getPackagerNum': {'json_value': '5'}",
             "open PackagerRegisterNewWindow", "click #btn_confirm", "dump #message_info", "set #packager_no P7", "click #btn_packager_check",
             "set #order_no LP1", "set #package_list 3", "click #btn_towards", "dump #left_div",
@@ -92,12 +92,12 @@ public class SsZonePackagerTests
         Assert.Contains("div#model[style=display:none] (display:none)", output);
         Assert.Contains("edit#order_no[type=text][novalue=分拣波次内任一物流/出库单号]", output);
         // A wave of 5 with one failure: all 5, normal 4, abnormal 1.
-        Assert.Contains("CALL wms.stockout.Sales.getPackagerNum [\"LP3\"]\nCALL wms.stockout.Sales.registerPackagerInPickOrder [\"LP3\",0,7,null,0,0]", output);
+        Assert.Contains("CALL wms.stockout.Sales.getPackagerNum [\"LP3\"]\nCALL wms.stockout.Sales.registerPackagerInPickOrder [\"LP3\",-1,7,null,0,0]", output);
         Assert.Contains("span#all_package_num \"5\"", output);
         Assert.Contains("span#normal_package_num \"4\"", output);
         Assert.Contains("span#abnormal_package_num \"1\"", output);
         Assert.Contains("span#message_info \"请扫描操作台号\"", output);
-        Assert.Contains("CALL wms.stockout.Sales.registerPackager [\"LP2\",0,7,0,\"T1\",0]", output);
+        Assert.Contains("CALL wms.stockout.Sales.registerPackager [\"LP2\",-1,7,0,\"T1\",0]", output);
         Assert.Contains("span#package_message.fail_package \"登记失败\"", output);
         // Registering again needs the packer's badge again.
         Assert.DoesNotContain("\"LP4\"", output);

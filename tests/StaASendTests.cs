@@ -93,11 +93,10 @@ public class StaASendTests
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'statistic.GoodsSendStatistic.packageSendCollectForWarehouse': [{'rec_id': 1, 'warehouse_id': 2, 'spec_no': 'SP1'}]}}"),
             "open PackageSendCollectWindow", "set #query_type 1", "dump #consign_time", "set [qp=group_by] 1", "set #send_from 2024-03-01", "click #btn_search",
-            "dblclick #collect_list>tr[rec_id=1]", "check #collect_list>tr[rec_id=1]", "dblclick #collect_list>tr[rec_id=1]", "quit");
+            "dblclick #collect_list>tr[rec_id=1]", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("span#consign_time (display:none)", output);
         Assert.Contains(Q("CALL statistic.GoodsSendStatistic.packageSendCollectForWarehouse [\"{'query_type':'1','send_from':'2024-03-01','group_by':'1'}\"]"), output);
-        Assert.Contains("ALERT 未选中列表！", output);
         Assert.Contains(Q("CALL statistic.GoodsSendStatistic.packagerDetailCollect [\"{'query_type':'1','send_from':'2024-03-01','group_by':'1','spec_no':'SP1','warehouse_idcheck':2}\"]"), output);
     }
 

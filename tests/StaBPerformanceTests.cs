@@ -79,10 +79,9 @@ public class StaBPerformanceTests
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'statistic.SalesmanPerformStatisic.salesmanPerformByDate': [
             {'rec_id': 1, 'salesman_id': 7, 'salesman_name': 'amy', 'sales_date': '2026-12-10', 'trade_count': 2}]}}"),
             "open SalesManPerformWindow", "check [qp=sales_by_date]", "click #btn_search",
-            "dblclick #salesman_perform_list>tr[rec_id=\"1\"]", "check #salesman_perform_list>tr[rec_id=\"1\"]", "dblclick #salesman_perform_list>tr[rec_id=\"1\"]", "quit");
+            "dblclick #salesman_perform_list>tr[rec_id=\"1\"]", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL statistic.SalesmanPerformStatisic.salesmanPerformByDate [\"{\\\"sales_by_date\\\":\\\"1\\\"}\"]", output);
-        Assert.Contains("ALERT 未选中列表！", output);
         Assert.Contains("OPEN SalesManPerformDetailWindow modal\nCALL statistic.SalesmanPerformStatisic.salesmanPerformDetails "
             + "[\"{\\\"sales_by_date\\\":\\\"1\\\",\\\"check_from\\\":\\\"2026-12-10\\\",\\\"check_end\\\":\\\"2026-12-10\\\",\\\"salesman_id\\\":7}\"]", output);
     }

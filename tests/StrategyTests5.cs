@@ -181,7 +181,7 @@ public class StrategyTests5
             + "'setting.strategy.VirtualWarehouse.queryPurchaseInAllocation': [{'order_id': 42, 'order_no': 'PO42', 'error': '已被其它策略使用'}],"
             + "'setting.strategy.VirtualWarehouse.getPurchaseDifferentSpec': {'json_value': '[11]'}}}"),
             "open VirtualWarehouseAllocationWindow", "click #btn_add", "click #btn_select_order",
-            "check #order_list > tr[rec_id=41]", "check #order_list > tr[rec_id=42]", "dblclick #order_list > tr[rec_id=42]", "close",
+            "check #order_list > tr[rec_id=41]", "check #order_list > tr[rec_id=42]", "click #mnu_add", "close",
             "click #btn_ok", "dump #src_order_no", "dump #goods_list > tr[data-spec_id=11] [field=purchase_num]", "click #btn_select_other_order", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL purchase.PurchaseOrder.allocationPurchaseQuery [\"{\\\"warehouse_type\\\":0,\\\"stockin_status\\\":\\\"0,1,5\\\",\\\"status\\\":\\\"40\\\"}\"]", output);

@@ -469,7 +469,7 @@ namespace Host
             }
             // An option checked by the program is chosen in its select, as a click would choose it (a tree's checks are marks of their own).
             var select = e.LocalName == "option" && (set & (1u << 6)) != 0 && e.ParentElement != null ? e.ParentElement.Closest("select,widget") : null;
-            if (select != null && IsSelect(select) && !Multiple(select) && select.GetAttribute("type") != "tree") Choose(select, e);
+            if (select != null && IsSelect(select) && !Multiple(select) && select.GetAttribute("type") != "tree") { Choose(select, e); Follow(select); }
         }
         public static string StateNames(IElement e)
         {
@@ -595,7 +595,7 @@ namespace Host
             }
             return s;
         }
-        public static void SetValue(IElement e, object v)
+        public static void SetValue(IElement e, object v, bool follow = true)
         {
             var s = v == null ? "" : v is bool ? ((bool)v ? "1" : "0") : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
             if (IsToggle(e)) {
@@ -607,10 +607,7 @@ namespace Host
                 Set(e, "checked", on);
             } else if (IsSelect(e)) {
                 // A select that fills itself when opened ([delay_fill] names its call) fills before a value is set on it.
-                if (e.HasAttribute("delay_fill") && !e.HasAttribute("loaded")) {
-                    Lists.FillSelect(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
-                    e.SetAttribute("loaded", "");
-                }
+                Lists.FillDelayed(e);
                 var list = v as System.Collections.IEnumerable;
                 var wanted = new HashSet<string>(list != null && !(v is string) ? list.Cast<object>().Select(x => Convert.ToString(x, System.Globalization.CultureInfo.InvariantCulture))
                     : Multiple(e) ? s.Split(',') : new[] { s });
@@ -630,6 +627,15 @@ namespace Host
             } else {
                 e.TextContent = s;
             }
+            if (follow) Follow(e);
+        }
+        // A [field] control of a bound row keeps the row's data-<field> in step with it, as the program's Fields reads it from there
+        // (after the change's handlers when the user makes it).
+        public static void Follow(IElement e)
+        {
+            var f = e.GetAttribute("field");
+            var tr = f == null || e.ParentElement == null || !(IsEdit(e) || IsSelect(e) || IsToggle(e)) ? null : e.ParentElement.Closest("tr");
+            if (tr != null && tr.HasAttribute("data-" + f)) tr.SetAttribute("data-" + f, IsToggle(e) ? (Has(e, "checked") ? "1" : "0") : ValueText(e) ?? "");
         }
         public static string ValueText(IElement e)
         {

@@ -166,8 +166,8 @@ namespace Host
             // as data-* attributes (GetData), as a bound form does.
             if (row == null) return;
             var e = Dom.E(self.Handle());
-            foreach (var kv in row) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
             BindRow(e, row, row.ContainsKey("rec_id") ? "rec_id" : "id", null);
+            foreach (var kv in row) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
         }
         // Fills the [field] elements inside e from the row; rec_id and the named attributes go on e itself.
         public static void BindRow(IElement e, IDictionary<string, object> row, string recIdKey, string[] attrs)

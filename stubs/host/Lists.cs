@@ -59,7 +59,7 @@ namespace Host
             // A checked list ("bind_list") gets an option per row as a select does, checked where the row's third column is set.
             else if (name == "bind_list") {
                 FillSelect(e, rows);
-                var options = e.QuerySelectorAll("option").ToList();
+                var options = e.QuerySelectorAll("option[hl-filled]").ToList();
                 for (int i = 0; i < rows.Count && i < options.Count; i++)
                     if (rows[i].Count > 2 && System.Convert.ToBoolean(System.Convert.ToInt32(rows[i][2] ?? 0))) Dom.Set(options[i], "checked", true);
             }
@@ -72,20 +72,21 @@ namespace Host
             }
             else if (rows.Count > 0) {
                 // A form keeps the row's columns as data-* attributes too (GetData), and its rec_id, as a list's rows do.
-                foreach (var kv in rows.First()) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
                 Impl.BindRow(e, rows.First(), rows.First().ContainsKey("rec_id") ? "rec_id" : "id", null);
+                foreach (var kv in rows.First()) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
             }
             return null;
         }
 
         // The options go into the select's popup (its optgroup or inner widget where it has one), as the engine's dropdowns hold them,
-        // each with a data-* attribute per column.
+        // each with a data-* attribute per column. A fill replaces only the options that an earlier fill added (hl-filled); the view's own stay, first.
         public static void FillSelect(IElement e, RowSet rows)
         {
-            foreach (var o in e.QuerySelectorAll("option").ToList()) o.Remove();
+            foreach (var o in e.QuerySelectorAll("option[hl-filled]").ToList()) o.Remove();
             var into = e.QuerySelector(":scope > popup > optgroup") ?? e.QuerySelector(":scope > popup > widget") ?? e.QuerySelector(":scope > popup") ?? e;
             foreach (var row in rows) {
                 var o = AddOption(into, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
+                o.SetAttribute("hl-filled", "");
                 foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
             }
         }
@@ -105,11 +106,12 @@ namespace Host
                 (under ?? e).AppendChild(o);
             }
         }
-        // A list view that fills itself ([delay_fill] names its call) does so as its view loads.
+        // A list view that fills itself ([delay_fill] names its call) does so as its view loads, a select when it is set or its popup opens.
         public static void FillDelayed(IElement e)
         {
-            if (e.LocalName != "table" || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
-            FillList(e, LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill")));
+            if (!(e.LocalName == "table" || Dom.IsSelect(e)) || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
+            var rows = LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill"));
+            if (e.LocalName == "table") FillList(e, rows); else FillSelect(e, rows);
             e.SetAttribute("loaded", "");
         }
         public static IElement AddOption(IElement select, string value, string text)
@@ -139,9 +141,9 @@ namespace Host
                 tr.RemoveAttribute("changed");
                 object id;
                 if (row.TryGetValue("rec_id", out id) || row.TryGetValue("id", out id)) tr.SetAttribute("rec_id", Data.Text(id));
+                if (template != null) Impl.BindRow(tr, row, null, null);
                 foreach (var kv in row) tr.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
                 if (template != null) {
-                    Impl.BindRow(tr, row, null, null);
                     // An empty attribute of the template named after a column takes its value.
                     foreach (var c in tr.QuerySelectorAll("*"))
                         foreach (var at in c.Attributes.Where(x => x.Value == "" && row.ContainsKey(x.Name)).ToList()) c.SetAttribute(at.Name, Data.Text(row[at.Name]) ?? "");

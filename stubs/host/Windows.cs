@@ -350,10 +350,13 @@ namespace Host
             Mouse(e, mouseDown);
             Mouse(e, mouseUp);
             Mouse(e, mouseClick);
+            // A select that fills itself ([delay_fill]) fills as its popup opens.
+            if (Dom.IsSelect(e)) Lists.FillDelayed(e);
             if (Dom.IsToggle(e)) {
-                Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"));
+                Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"), false);
                 MarkKey(e);
                 Behavior(e, e, 0, stateChanged);
+                Dom.Follow(e);
             }
             bool handled = false;
             // A click on an option of a select or tree chooses it.
@@ -365,6 +368,7 @@ namespace Host
                 Dom.Choose(select, option);
                 MarkKey(select);
                 Behavior(select, option, 0, selectChanged);
+                Dom.Follow(select);
                 handled = true;
             }
             var tr = e.Closest("tr");
@@ -381,7 +385,7 @@ namespace Host
             if (!handled && tr != null && tr.ParentElement != null) {
                 // A click in a table row makes it the current row and is the row's click; a link or button in the row
                 // gets its own click as well. A row that its own handlers have already taken out (a refreshed list) gets no row click.
-                foreach (var r in tr.ParentElement.Children) Dom.Set(r, "current", r == tr);
+                SelectRow(tr);
                 handled = Behavior(tr, e, 0, rowClick) && e.LocalName != "a" && e.LocalName != "button";
             }
             if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, MenuOwner(e) ?? e, 0, menuClick);
@@ -417,7 +421,16 @@ namespace Host
             if (option != null && option.ParentElement != null && option.ParentElement.Closest("select,widget") != null)
                 Mouse(e, new EventAttribute(null, mouseDbl.Code, mouseDbl.Cmd | Handled));
             var tr = e.Closest("tr");
-            if (tr != null) Behavior(tr, e, 0, rowDbl);
+            if (tr != null && tr.ParentElement != null) { SelectRow(tr); Behavior(tr, e, 0, rowDbl); }
+        }
+        // A row clicked is its list's current row and, as the engine's grid selects it, its one checked row (a header row is not checked).
+        static void SelectRow(IElement tr)
+        {
+            bool header = tr.ClassList.Contains("header") || tr.Children.Any(c => c.LocalName == "th");
+            foreach (var r in tr.ParentElement.Children) {
+                Dom.Set(r, "current", r == tr);
+                if (!header) Dom.Set(r, "checked", r == tr);
+            }
         }
         public static void Set(string selector, string value)
         {
@@ -427,7 +440,7 @@ namespace Host
             if (e.HasAttribute("filter") && !Dom.IsSelect(e) && !Dom.IsToggle(e)) value = Filter(e.GetAttribute("filter"), value);
             // An embedded browser's page (a code editor) takes the typed text.
             if (WebBrowser.Opened(e) != null) { WebBrowser.Opened(e).Document.parentWindow.Type(value); return; }
-            Dom.SetValue(e, value);
+            Dom.SetValue(e, value, false);
             MarkKey(e);
             // An edit in a cell of a list view marks its cell, row and list [changed] too, as the engine's editable grids do.
             var cell = e.Closest("td");
@@ -439,6 +452,7 @@ namespace Host
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
             else Behavior(e, e, 0, editChanged);
+            Dom.Follow(e);
         }
         // An edit's filter (e.g. "0~9." or "-.0~9.") lets only the characters it names be typed; "a~b" is a range.
         static string Filter(string filter, string value)
@@ -459,6 +473,9 @@ namespace Host
             if (all.Count == 0) throw new HostError("no element " + selector + " in " + w.Name);
             foreach (var e in all) {
                 if (Dom.IsToggle(e)) Dom.SetValue(e, true); else Dom.Set(e, "checked", true);
+                // A row checked in a list without [multiple] is its only checked row.
+                if (e.LocalName == "tr" && e.ParentElement != null && !e.ParentElement.HasAttribute("multiple"))
+                    foreach (var r in e.ParentElement.Children) if (r != e) Dom.Set(r, "checked", false);
                 Behavior(e, e, 0, stateChanged);
             }
         }
@@ -468,6 +485,7 @@ namespace Host
         {
             var e = Find(selector);
             Behavior(e, e, 0, popupRequest);
+            if (Dom.IsSelect(e)) Lists.FillDelayed(e);
         }
         // A popup that closes (a dropdown's list after the user's choice) is sent POPUP_DISMISSED, as the engine does.
         static readonly EventAttribute popupDismissed = new PopupDismissedAttribute(null);
