@@ -34,7 +34,7 @@ public class FinanceDailyPaymentTests
     {
         var output = HostRunner.Run(Data(6, 1),
             "open DailyPaymentMgrWindow", "click #btn_new", "click #btn_save", "set [field=pay_time] 2026-12-03 09:00:00",
-            "click #btn_save", "close", "dblclick #daily_payment_list>tr[rec_id=6]", "click #btn_delete",
+            "click #btn_save", "close", "click #mnu_modify", "click #btn_delete",
             "check #daily_payment_list>tr[rec_id=6]", "popup #daily_menu", "dump #daily_menu", "click #btn_delete",
             "dblclick #daily_payment_list>tr[rec_id=6]", "dump #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);

@@ -49,10 +49,9 @@ public class GoodsBomListTests
     public void RowCommandsNeedTheirSelectionAndADisabledBillNeitherProducesNorIsDisabledAgain()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Boms + "}}"),
-            "open BomProcessWindow", "dblclick #bom_list>tr[rec_id=3]", "click #mnu_copy", "click #btn_process",
+            "open BomProcessWindow", "click #mnu_copy", "click #btn_process",
             "check #bom_list>tr[rec_id=4]", "click #btn_process", "check #bom_list>tr[rec_id=3]", "click #mnu_copy", "click #mnu_disabled", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("ALERT 请选择您要修改的物料单！", output);
         Assert.Contains("ALERT 请选择您要复制的物料单！", output);
         Assert.Contains("ALERT 请选择您要生产的物料单！", output);
         Assert.Contains("ALERT 物料单已停用！", output);

@@ -38,9 +38,9 @@ public class StaWorkerPerformTests
             "open SupplyerPerformWindow", "wait 20", "set [qp=type] 4", "click #btn_search", "check #chk_by_date", "click #btn_search",
             "set [qp=type] 0", "click #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("CALL statistic.PerformStatistic.supplyerPerform [\"{\\\"type\\\":\\\"0\\\"}\"]", output);
-        Assert.Contains("CALL statistic.PerformStatistic.supplyerPerformByPack [\"{\\\"type\\\":\\\"4\\\"}\"]", output);
-        Assert.Contains("CALL statistic.PerformStatistic.supplyerPerformByDatePack [\"{\\\"type\\\":\\\"4\\\"}\"]", output);
-        Assert.Contains("CALL statistic.PerformStatistic.supplyerPerformByDate [\"{\\\"type\\\":\\\"0\\\"}\"]", output);
+        Assert.Contains("CALL statistic.PerformStatistic.supplyerPerform [\"{\\\"warehouse_id\\\":\\\"-1\\\",\\\"type\\\":\\\"0\\\"}\"]", output);
+        Assert.Contains("CALL statistic.PerformStatistic.supplyerPerformByPack [\"{\\\"warehouse_id\\\":\\\"-1\\\",\\\"type\\\":\\\"4\\\"}\"]", output);
+        Assert.Contains("CALL statistic.PerformStatistic.supplyerPerformByDatePack [\"{\\\"warehouse_id\\\":\\\"-1\\\",\\\"type\\\":\\\"4\\\"}\"]", output);
+        Assert.Contains("CALL statistic.PerformStatistic.supplyerPerformByDate [\"{\\\"warehouse_id\\\":\\\"-1\\\",\\\"type\\\":\\\"0\\\"}\"]", output);
     }
 }
