@@ -224,7 +224,7 @@ namespace LorreZo.Control
                 // them.
                 var keyValuePair = element.Inputs("[field]:not([not_update]):not([not_insert])");
                 var newTr = tempTr.Clone().AppendTo(selectGoodsList, true);
-                newTr.Bind(keyValuePair, null).SetData("spec_id", specId, true).SetData("position_id", positionId, true);
+                newTr.Bind(keyValuePair, null, null, (string[])null).SetData("spec_id", specId, true).SetData("position_id", positionId, true);
             }, "#stock_goods_list > tr:checked");
         }
         [DblClickTR("#select_goods_list")]

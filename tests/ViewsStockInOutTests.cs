@@ -1,0 +1,80 @@
+using Xunit;
+
+// Stock-in/out views (issue 27): server lists chosen and sent, and the elements the other stock-in/out, count and
+// defect-change editors read on their save paths.
+public class ViewsStockInOutTests
+{
+    const string Warehouses = "'setting.Warehouse.mine': [{'id': 3, 'name': 'W3'}, {'id': 4, 'name': 'W4'}]";
+    const string Scan = "'goods.Barcode.scan': [{'target_id': 11, 'is_suite': 0, 'type': 1, 'sn_type': 0, 'target_num': 1}]";
+
+    [Fact]
+    public void OtherStockInIsSavedForTheServerWarehouseChosen()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", " + Scan + ","
+            + " 'wms.stockother.InQuery.getSpecForNewOrderAdapter': {'spec_id': 11, 'spec_no': 'S11', 'base_unit_id': 0, 'unit_ratio': 1, 'defect': 0},"
+            + " 'wms.stockother.In.create': {'json_value': '21'}}}"),
+            "open StockOtherInWindow", "click #btn_add_goods", "set #warehouse_list 4", "set #edt_barcode 690", "click #btn_barcode",
+            "set #logistics_no YT1", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_add_goods\nALERT 请选择入库仓库", output);
+        Assert.Contains("CALL wms.stockother.InQuery.getSpecForNewOrderAdapter [4,11]", output);
+        Assert.Contains("CALL wms.stockother.In.create [\"{\\\"warehouse_id\\\":4,\\\"logistics_no\\\":\\\"YT1\\\",", output);
+        Assert.Contains("\\\"spec_id\\\":\\\"11\\\"", output);
+        Assert.Contains("ALERT 保存成功\nCALL wms.stockother.InQuery.get [21]", output);
+    }
+
+    [Fact]
+    public void OtherStockOutRowsAreCheckedAgainstTheirAvailableStockWhenSaved()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", " + Scan + ","
+            + " 'wms.stockother.Out.getSpecForNewOrderAdapter': {'spec_id': 11, 'spec_no': 'S11', 'goods_name': '杯子', 'base_unit_name': '无', 'unit_ratio': 1, 'defect': 0, 'avaliable_num': 1, 'stock_num': 1},"
+            + " 'wms.stockother.Out.insert': {'json_value': '22'}}}"),
+            "open StockOtherOutWindow", "set #warehouse_list 4", "set #edt_barcode 690", "click #btn_barcode", "set #edt_barcode 690", "click #btn_barcode",
+            "click #stock_other_out_btn_continue", "click #btn_save", "dump #error_list", "click #stock_other_out_btn_continue", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockother.Out.getSpecForNewOrderAdapter [4,11,0]", output);
+        // Two scanned against one available: the save lists the goods by name before it goes on.
+        Assert.Contains("td[field=goods_name][first] \"杯子\"\n    td[field=error] \"出库量大于可出库量\"", output);
+        Assert.Contains("CALL wms.stockother.Out.insert [\"{\\\"warehouse_id\\\":4,", output);
+        Assert.Contains("[{\\\"num\\\":\\\"2\\\"", output);
+        Assert.Contains("ALERT 保存成功", output);
+    }
+
+    [Fact]
+    public void StockCountIsSavedWithTheGoodsAddedForTheServerWarehouseChosen()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ","
+            + " 'wms.StockSpec.query': [{'rec_id': 11, 'spec_id': 11, 'spec_no': 'S11', 'goods_name': '杯子', 'stock_num': 5}],"
+            + " 'wms.StockPd.insert': {'json_value': '31'}}}"),
+            "open StockPdWindow", "click #btn_save", "set #sel_warehouse_list 4", "check #stock_goods_list>tr[rec_id=11]", "click #btn_add",
+            "set #select_goods_list>tr>td>[field=remark] 复盘", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_save\nALERT 请选择盘点仓库", output);
+        Assert.Contains("CALL wms.StockSpec.query [\"{\\\"warehouse_id\\\":4}\"]", output);
+        Assert.Contains("CALL wms.StockPd.insert [\"{\\\"warehouse_id\\\":4,\\\"mode\\\":0,\\\"defect_mode\\\":0,\\\"operator_id\\\":0,\\\"remark\\\":\\\"\\\"}\",\"[{\\\"remark\\\":\\\"\\\\u590d\\\\u76d8\\\",\\\"spec_id\\\":\\\"11\\\",\\\"position_id\\\":0}]\",0]", output);
+        Assert.Contains("ALERT 保存成功", output);
+    }
+
+    [Fact]
+    public void DefectChangeRowsTakeATargetPositionFromTheRowAndTheMenu()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ","
+            + " 'wms.stockdefect.DefectChange.queryByDetail': [{'rec_id': 11, 'spec_id': 11, 'spec_no': 'S11', 'goods_name': '杯子', 'stock_num': 5, 'total_stock_num': 5, 'avaliable_num': 5, 'unit_ratio': 1, 'unit_name': '无', 'defect': 0, 'batch_id': 0, 'from_position_id': 7, 'sn_type': 0}],"
+            + " 'setting.WarehousePosition.getZoneList': [{'zone_id': 9, 'name': 'A区'}], 'setting.WarehousePosition.queryBySpec': [{'rec_id': 41, 'position_no': 'B-01'}, {'rec_id': 42, 'position_no': 'B-02'}],"
+            + " 'setting.WarehousePosition.getZone': {'json_value': '{`type`:2}'}}}"),
+            "open StockDefectChangeWindow", "set #warehouse_id 4", "check #stock_goods_list>tr[rec_id=11]", "click #btn_add", "click #btn_save", "dump #error_list",
+            "click #stock_defect_change_btn_break", "click #select_goods_list>tr .btn_sel_pos", "check #position_list>tr[rec_id=41]", "dblclick #position_list>tr[rec_id=41]",
+            "dump #select_goods_list>tr:not(.header)", "click #mnu_batch_select_position", "check #position_list>tr[rec_id=42]", "dblclick #position_list>tr[rec_id=42]",
+            "dump #select_goods_list>tr:not(.header)", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockdefect.DefectChange.queryByDetail [\"{\\\"type\\\":0}\",4]", output);
+        // Saved before a target position is set, the goods are listed and nothing is written.
+        Assert.Contains("td[field=goods_name][first] \"杯子\"\n    td[field=error] \"未选择入库货位\"", output);
+        Assert.DoesNotContain("CALL wms.stockdefect.DefectChange.create", output);
+        Assert.Equal(2, HostRunner.Count(output, "OPEN PositionSelectWindow modal\nCALL setting.WarehousePosition.getZoneList [4,-1]"));
+        Assert.Contains("[data-to_position_id=41]", output);
+        Assert.Contains("span[field=to_position_no] \"B-01\"", output);
+        Assert.Contains("[data-to_position_id=42]", output);
+        Assert.Contains("span[field=to_position_no] \"B-02\"", output);
+    }
+}
