@@ -213,12 +213,12 @@ public class JitSalesTests
             'sales.jit.JitPo.queryOrderList [`{\\`shop_id\\`:0}`]': [{'rec_id': 8, 'status': 20, 'warehouse_id': 3, 'warehouse_type': 1, 'receive_warehouse_id': 4, 'src_tids': '', 'jit_stockin_no': '', 'po_no_list': 'PO3'}],
             'sales.jit.JitPo.queryOrderList': [{'rec_id': 9, 'pick_no': 'JP9', 'jit_stockin_no': ''}],
             'sales.jit.JitPo.getSalesJitOrderById': {'pick_no': 'JP8', 'status': 20, 'logistics_id': 5, 'logistics_no': '', 'esti_consign_time': '2026-12-15'},
-            'sales.jit.JitPo.isGetLogisticsFromVip': [{'json_value': 'false'}]}}"),
+            'sales.jit.JitPo.isGetLogisticsFromVip': [{'json_value': 'false'}], 'setting.Logistics.salesList': [{'id': 5, 'name': '顺丰'}]}}"),
             "open JitPoQueryWindow", "click #pick_show>.flat_bar>#btn_search", "check #pick_list>tr[rec_id=8]", "click #mnu_delivery_new", "click #btn_save",
             "set [field=logistics_no] SF1", "set [field=esti_arrive_time] 2026-12-18", "click #btn_save", "check #pick_list>tr[rec_id=8]", "click #mnu_order_relation",
             "click #btn_ok", "check #jit_pick_list>tr[rec_id=9]", "click #jit_pick_list>tr[rec_id=9]", "click #btn_ok", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.Contains("OPEN JitDeliveryEditWindow modal\nCALL sales.jit.JitPo.getSalesJitOrderById [8]\nCALL sales.jit.JitPo.isGetLogisticsFromVip [5]", output);
+        Assert.Contains("OPEN JitDeliveryEditWindow modal\nCALL sales.jit.JitPo.getSalesJitOrderById [8]\nCALL setting.Logistics.salesList []\nCALL sales.jit.JitPo.isGetLogisticsFromVip [5]", output);
         Assert.Contains("ALERT 请填写运单号；预计到货时间不能为空；", output);
         Assert.Contains("CALL sales.jit.JitPo.saveOrderDeliveryInfo [\"{\\\"logistics_id\\\":5,\\\"logistics_no\\\":\\\"SF1\\\",\\\"logistics_mobile\\\":\\\"\\\",\\\"esti_consign_time\\\":\\\"2026-12-15\\\",\\\"esti_arrive_time\\\":\\\"2026-12-18\\\",\\\"logistics_mode\\\":1,\\\"stockout_remark\\\":\\\"\\\",\\\"rec_id\\\":8}\"]\nALERT 保存成功！\nCLOSE JitDeliveryEditWindow 1", output);
         // A checked pick of a JITX warehouse (type 1) is related among checked and later picks of its warehouse.

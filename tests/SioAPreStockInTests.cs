@@ -64,7 +64,7 @@ public class SioAPreStockInTests
     [Fact]
     public void NewPreStockInNeedsAWarehouseAndGoodsAndACopyIsCreatedFromTheShownOrder()
     {
-        var data = @"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
+        var data = @"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
             'wms.stockin.PreStockin.query': [{'rec_id': 91, 'stockin_id': 91, 'stockin_no': 'YR91', 'status': 20, 'warehouse_id': 2}],
             'wms.stockin.PreStockin.get': {'rec_id': 91, 'stockin_no': 'YR91', 'version_id': 4, 'status': 20, 'warehouse_id': 2, 'buyer_nick': 'amy', 'goods_count': 1},
             'wms.stockin.PreStockin.getDetail': [{'rec_id': 911, 'spec_id': 7, 'spec_no': 'A1', 'num': 1, 'base_unit_name': '个', 'unit_ratio': 1}],

@@ -75,7 +75,7 @@ public class SioAStockInKindsTests
         Assert.Contains("CLOSE SelWarehouseWindow 1", allowed);
     }
 
-    const string Editors = @"{'local': {'config': [{'key': 'stockin_other_show_sn', 'value': '1'}]}, 'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
+    const string Editors = @"{'local': {'config': [{'key': 'stockin_other_show_sn', 'value': '1'}]}, 'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
         'wms.stockin.Other.get': {'rec_id': 15, 'stockin_no': 'QT15', 'src_order_id': 0, 'version_id': 3, 'status': 20, 'warehouse_id': 2, 'mask': 0, 'goods_count': 2, 'remark': 'old'},
         'wms.stockin.Other.getOrderDetailAdapter': [{'rec_id': 151, 'spec_id': 7, 'spec_no': 'A1', 'expect_num': 0, 'num': 2, 'sn_type': 0, 'base_unit_name': '个', 'unit_ratio': 1, 'weight': 0.5}],
         'wms.stockin.Process.query': [{'rec_id': 22, 'stockin_no': 'SC22', 'status': 20}],

@@ -6,6 +6,7 @@ using Xunit;
 public class SioAStockInTests
 {
     const string Data = @"{'login': {'uid': 7, 'username': 'amy'}, 'calls': {
+        'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'setting.Employee.allPerson': [{'id': 7, 'name': 'amy'}],
         'wms.stockin.Base.getStockinAllDetail': [{'rec_id': 1, 'stockin_no': 'RK1', 'src_order_type': '其它入库', 'status': 30, 'note_count': 2},
             {'rec_id': 2, 'stockin_no': 'RK2', 'src_order_type': '采购入库', 'status': 30}, {'rec_id': 3, 'stockin_no': 'RK3', 'src_order_type': '盘点入库', 'status': 30}],
         'wms.stockin.Base.queryAllSome': [{'rec_id': 1, 'stockin_id': 1, 'stockin_no': 'RK1', 'src_order_type': '其它入库', 'status': 80}],

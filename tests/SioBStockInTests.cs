@@ -8,7 +8,8 @@ public class SioBStockInTests
     [Fact]
     public void BatchPurchaseStockInSplitsTheNumberOverTheChosenOrdersInTheirOrder()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': [{'json_value': '{`stockin_date_type`: 0}'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': [{'json_value': '{`stockin_date_type`: 0}'}], 'setting.Warehouse.mine': [{'id': 1, 'name': '仓库1'}],
+            'setting.PurchaseProvider.listByRight': [{'id': 3, 'name': '供货商3'}], 'setting.Logistics.purchaseList': [{'id': 5, 'name': '顺丰'}],
             'purchase.PurchaseOrder.getPurchaseOrderEstimateCount': {'json_value': '2'},
             'purchase.PurchaseOrder.query': [{'rec_id': 11, 'purchase_no': 'CG11', 'version_id': 4}, {'rec_id': 12, 'purchase_no': 'CG12', 'version_id': 6}],
             'purchase.PurchaseOrder.queryGroupDetailByPurchaseIDsWithBatchExpire': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'num': 5, 'in_num': 0}],
@@ -20,7 +21,7 @@ public class SioBStockInTests
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请选择供货商", output);
         Assert.Contains("ALERT 请选择入库仓库", output);
-        Assert.Contains("\"provider_id\\\":\\\"3\\\",\\\"warehouse_id\\\":1", output);
+        Assert.Contains("\"provider_id\\\":\\\"3\\\",\\\"status\\\":\\\"40\\\",\\\"stockin_status\\\":\\\"0,1,5\\\",\\\"warehouse_id\\\":1", output);
         Assert.Contains("ALERT 请先填写货品入库数量", output);
         // 4 received: the first order takes its 3, the next the 1 left; each keeps its version.
         Assert.Contains("CALL wms.stockin.Purchase.batchCreatePurchase [1,\"[{\\\"num\\\":\\\"3\\\",\\\"in_num\\\":\\\"3\\\",\\\"version_id\\\":4,\\\"spec_id\\\":9,\\\"purchase_id\\\":11,", output);
@@ -47,7 +48,7 @@ public class SioBStockInTests
     public void PurchaseStockInEditorSavesTheOrderWithItsVersionAndLocksACheckedOne()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
-            'wms.stockin.Purchase.get': {'json_value': '{`rec_id`: 21, `purchase_logistics_id`: 0, `status`: 20, `src_order_id`: 11, `version_id`: 5, `warehouse_id`: 2, `goods_count`: 3, `post_fee`: 0}'},
+            'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'wms.stockin.Purchase.get': {'json_value': '{`rec_id`: 21, `purchase_logistics_id`: 0, `status`: 20, `src_order_id`: 11, `version_id`: 5, `warehouse_id`: 2, `goods_count`: 3, `post_fee`: 0}'},
             'wms.stockin.Purchase.get [22]': {'json_value': '{`rec_id`: 22, `purchase_logistics_id`: 0, `status`: 30, `src_order_id`: 11, `version_id`: 2, `warehouse_id`: 2, `goods_count`: 3, `post_fee`: 0}'},
             'purchase.PurchaseOrder.queryWarehouseList': [{'warehouse_id': 2}],
             'wms.stockin.Purchase.getDetail': [{'rec_id': 211, 'spec_id': 7, 'spec_no': 'A1', 'expect_num': 5, 'num': 3, 'sn_type': 0, 'unit_ratio': 1, 'weight': 0.5}, {'rec_id': 0, 'spec_no': 'sum', 'num': 3}]}}"),
@@ -100,7 +101,7 @@ public class SioBStockInTests
     public void JitRefundStockInEditorUpdatesTheOrderAsAJitReturnWithItsBoxes()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
-            'wms.stockin.JitRefund.get': {'rec_id': 42, 'status': 20, 'src_order_id': 9, 'version_id': 1, 'warehouse_id': 2, 'goods_count': 1},
+            'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'wms.stockin.JitRefund.get': {'rec_id': 42, 'status': 20, 'src_order_id': 9, 'version_id': 1, 'warehouse_id': 2, 'goods_count': 1},
             'wms.stockin.JitRefund.getOrderDetailAdapter': [{'rec_id': 421, 'spec_id': 7, 'spec_no': 'A1', 'num': 1, 'expect_num': 2, 'sn_type': 0, 'unit_ratio': 1, 'weight': 0.5}]}}"),
             "open StockInJitRefundWindow {\"StockinOrderId\": 42}", "set tr[rec_id=421]>td>[field=num] 2", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
@@ -113,7 +114,7 @@ public class SioBStockInTests
     [Fact]
     public void ReturnLogisticsRegistrationSendsEachNumberWithItsCompanyFlagAndRemark()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockin.RefundLogistics.saveLogistics': [{'order_no': 'SF2', 'error': 'dup'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Logistics.salesReturnList': [{'id': 1, 'name': '顺丰速运'}, {'id': 2, 'name': '中通快递'}], 'wms.stockin.RefundLogistics.saveLogistics': [{'order_no': 'SF2', 'error': 'dup'}]}}"),
             "open RefundLogisticsEditWindow", "set #logistics_no SF1", "click #btn_add", "set #logistics_id 1", "click #btn_add", "set #logistics_no SF1", "click #btn_add",
             "set #logistics_no SF1", "click #btn_add", "set #logistics_id 2", "set #logistics_no SF2", "click #btn_add",
             "set #refund_logistics_list>tr:nth-child(2)>td>[field=remark] box", "set #refund_logistics_list>tr:nth-child(3)>td>[field=stockin_flag] 1",
@@ -144,7 +145,7 @@ public class SioBStockInTests
     [Fact]
     public void ReturnedParcelsNeedASelectionAndGoToTheChosenWarehouseAtItsPositions()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Sales.returnLogisticsStopQuery': [{'rec_id': 61, 'stockout_no': 'CK61'}, {'rec_id': 62, 'stockout_no': 'CK62'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '仓库1'}], 'wms.stockout.Sales.returnLogisticsStopQuery': [{'rec_id': 61, 'stockout_no': 'CK61'}, {'rec_id': 62, 'stockout_no': 'CK62'}],
             'wms.stockout.Sales.batchReturnLogisticsStop': [{'no': 'SF62', 'error': 'bad'}]}}"),
             "open ReturnLogsiticsStopWindow", "click #btn_save", "set #return_warehouse 1", "dump #position_type", "check #stockout_order_list>tr[rec_id=61]",
             "check #stockout_order_list>tr[rec_id=62]", "click #btn_print", "click #btn_save", "quit");

@@ -11,7 +11,7 @@ public class SioCStockOutListTests
     [Fact]
     public void ProcessStockOutEditorListsAShortfallAndSavesWhenTheUserGoesOn()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Process.query': [{'rec_id': 11, 'stockout_no': 'SC11', 'status': 48, 'src_order_id': 70}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 'wms.stockout.Process.query': [{'rec_id': 11, 'stockout_no': 'SC11', 'status': 48, 'src_order_id': 70}],
             'wms.stockout.Process.queryOne': {'stockout_id': 11, 'stockout_no': 'SC11', 'status': 48, 'warehouse_id': 1, 'src_order_id': 70, 'goods_count': 2, 'remark': 'p'},
             'wms.stockout.Base.getDetail': [{'rec_id': 111, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 2, 'num2': 2, 'unit_ratio': 1, 'avaliable_num': 1, 'defect': 0, 'base_unit_name': '个'}],
             'wms.stockout.Process.refreshOne': {'stockout_id': 11, 'rec_id': 11, 'stockout_no': 'SC11', 'status': 50}}}"),
@@ -84,11 +84,11 @@ public class SioCStockOutListTests
     [Fact]
     public void PackListClearsBoxesListsTheRefusedOnesAndExportsItsDetails()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Pack.query': [{'rec_id': 40, 'order_no': 'ZX40'}, {'rec_id': 41, 'order_no': 'ZX41'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 'setting.Logistics.allList': [{'id': 3, 'name': '顺丰'}, {'id': 5, 'name': '中通'}], 'wms.stockout.Pack.query': [{'rec_id': 40, 'order_no': 'ZX40'}, {'rec_id': 41, 'order_no': 'ZX41'}],
             'wms.stockout.Pack.deletePackDetail': [{'order_id': 41, 'order_no': 'ZX41', 'error': '已出库'}]}}"),
             "open StockOutPackQueryWindow", "click #btn_delete", "set [qp=stockout_no] CK20", "click #btn_search", "check #stockout_pack_list>tr[rec_id=40]",
             "click #stockout_pack_list>tr[rec_id=40]", "check #stockout_pack_list>tr[rec_id=41]", "click #btn_delete", "dump #error_list", "close",
-            "click #btn_export", "dump [qp=stockout_no]", "quit");
+            "set [qp=warehouse_id] 2", "set [qp=logistics_id] 3", "click #btn_export", "dump [qp=stockout_no]", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请选择要删除的装箱单", output);
         Assert.Contains("CALL wms.stockout.Pack.queryPackDetail [40]", output);
@@ -96,14 +96,14 @@ public class SioCStockOutListTests
         Assert.Contains("td[field=error] \"已出库\"", output);
         // The detail export starts from the list's own filters.
         Assert.Contains("OPEN StockOutPackDetailQueryWindow modal", output);
-        Assert.Contains("CALL wms.stockout.Pack.queryDetail [\"{\\\"warehouse_id\\\":\\\"0\\\",\\\"src_order_type\\\":\\\"-1\\\",\\\"logistics_id\\\":\\\"0\\\",\\\"stockout_no\\\":\\\"CK20\\\",\\\"status\\\":\\\"-1\\\",\\\"modified_from", output);
+        Assert.Contains("CALL wms.stockout.Pack.queryDetail [\"{\\\"warehouse_id\\\":\\\"2\\\",\\\"src_order_type\\\":\\\"-1\\\",\\\"logistics_id\\\":\\\"3\\\",\\\"stockout_no\\\":\\\"CK20\\\",\\\"status\\\":\\\"-1\\\",\\\"modified_from", output);
         Assert.Contains("input[type=text][qp=stockout_no] = CK20", output);
     }
 
     [Fact]
     public void JitPackingPicksAJitStockOutAddsABoxWithItsLogisticsAndRefusesSavingAnEmptyBox()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Base.query': [{'rec_id': 21, 'stockout_no': 'JC21', 'warehouse_id': 1, 'src_order_id': 8, 'src_order_no': 'JP8', 'remark': 'r'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 'wms.stockout.Base.query': [{'rec_id': 21, 'stockout_no': 'JC21', 'warehouse_id': 1, 'src_order_id': 8, 'src_order_no': 'JP8', 'remark': 'r'}],
             'wms.stockout.JitOrder.queryDiffByJitOrder': [{'rec_id': 71, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 2, 'pack_num': 0, 'diff_num': 2, 'src_order_detail_id': 81}],
             'sales.jit.JitPo.getSalesJitOrderCount': [{'json_value': '1'}],
             'wms.stockout.JitOrder.getStockLogisticsInfo': [{'json_value': '{`logistics_id`: 3, `logistics_name`: `SF`, `logistics_no`: `L1`}'}],
@@ -115,7 +115,7 @@ public class SioCStockOutListTests
         Assert.Contains("ALERT 请选择要装箱的单据", output);
         // The picker is locked to JIT sales stock-outs.
         Assert.Contains("OPEN StockOutJitOrderSelectWindow modal", output);
-        Assert.Contains("CLOSE StockOutJitOrderSelectWindow 1\nCALL wms.stockout.JitOrder.queryDiffByJitOrder [8]\nCALL wms.stockout.JitOrder.queryPackByJitOrder [8]", output);
+        Assert.Contains("CLOSE StockOutJitOrderSelectWindow 1\nCALL setting.Warehouse.mine []\nCALL wms.stockout.JitOrder.queryDiffByJitOrder [8]\nCALL wms.stockout.JitOrder.queryPackByJitOrder [8]", output);
         Assert.Contains("span[field=stockout_order] \"JC21\"", output);
         Assert.Contains("CALL wms.stockout.JitOrder.getStockLogisticsInfo [8]", output);
         Assert.Contains("td[field=logistics_name] \"SF\"", output);
@@ -129,7 +129,7 @@ public class SioCStockOutListTests
     [Fact]
     public void TransferStockOutNeedsItsTransferAndListsStockAndPositionShortfallsBeforeSaving()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.get [`move_order_strong_reserve_open`]': {'value': '2'},
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.get [`move_order_strong_reserve_open`]': {'value': '2'}, 'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 
             'wms.stockout.Transfer.query': [{'rec_id': 8, 'stockout_no': 'DC8', 'status': 48, 'src_order_id': 30}],
             'wms.stockout.Transfer.get': {'stockout_id': 8, 'stockout_no': 'DC8', 'status': 48, 'warehouse_id': 1, 'src_order_id': 30, 'mode': 1, 'goods_count': 9},
             'wms.stockout.Base.getDetail': [{'rec_id': 81, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 5, 'num2': 5, 'unit_ratio': 1, 'avaliable_num': 3, 'position_available_num': 5, 'defect': 0, 'base_unit_name': '个'},
@@ -138,7 +138,7 @@ public class SioCStockOutListTests
             "dblclick #stockout_order_list>tr[rec_id=8]", "click #btn_save", "dump #error_list", "click #btn_break", "click #btn_save", "click #stock_out_edit_btn_continue", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请选择业务单据", output);
-        Assert.Contains("CALL wms.stockout.Transfer.get [8]\nCALL wms.stockout.Base.getDetail [8]\nCALL wms.stockout.Transfer.getDetailByTransferAdapter [30]", output);
+        Assert.Contains("CALL wms.stockout.Transfer.get [8]\nCALL setting.Warehouse.mine []\nCALL wms.stockout.Base.getDetail [8]\nCALL wms.stockout.Transfer.getDetailByTransferAdapter [30]", output);
         Assert.Contains("td[field=error] \"出库量大于可出库量\"", output);
         // With position reserving on for transfers, a position transfer checks the position stock too.
         Assert.Contains("td[field=error] \"调拨量大于货位库存可用量\"", output);
@@ -151,7 +151,7 @@ public class SioCStockOutListTests
     [Fact]
     public void StockOutViewerPickersAndJitPrintPlanOpenByName()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'printers': ['P1'], 'calls': {'wms.stockout.Base.get': {'stockout_id': 5, 'stockout_no': 'CK5', 'warehouse_name': 'W', 'goods_count': 2},
+        var output = HostRunner.Run(HostRunner.Json(@"{'printers': ['P1'], 'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 'wms.stockout.Base.get': {'stockout_id': 5, 'stockout_no': 'CK5', 'warehouse_name': 'W', 'goods_count': 2},
             'wms.stockout.Base.getDetail': [{'rec_id': 51, 'spec_no': 'A1', 'goods_name': 'G', 'num': 2}],
             'wms.stockout.Base.querySnSend': [{'rec_id': 5, 'stockout_no': 'CK5'}, {'rec_id': 6, 'stockout_no': 'CK6'}],
             'wms.stockout.Base.query2': [{'rec_id': 5, 'stockout_no': 'CK5', 'src_order_type': 21, 'warehouse_id': 1}]}}"),
@@ -176,14 +176,14 @@ public class SioCStockOutListTests
     [Fact]
     public void PurchaseReturnStockOutEditorLoadsItsReturnAndSubmits()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.PurchaseReturn.query': [{'rec_id': 9, 'stockout_no': 'TH9', 'status': 48, 'src_order_id': 40}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 'wms.stockout.PurchaseReturn.query': [{'rec_id': 9, 'stockout_no': 'TH9', 'status': 48, 'src_order_id': 40}],
             'wms.stockout.PurchaseReturn.get': {'stockout_id': 9, 'rec_id': 9, 'stockout_no': 'TH9', 'status': 48, 'warehouse_id': 1, 'src_order_id': 40, 'goods_count': 3, 'provider_name': 'P'},
             'wms.stockout.Base.getDetail': [{'rec_id': 91, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 1, 'num2': 1, 'unit_ratio': 1, 'avaliable_num': 5, 'defect': 0, 'base_unit_name': '个'}]}}"),
             "open PurchaseReturnStockOutQueryWindow", "check #stockout_order_list>tr[rec_id=9]", "dblclick #stockout_order_list>tr[rec_id=9]",
             "dump [field=provider_name]", "set [field=weigh_post_cost] 12", "click #btn_submit", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.Contains("CALL wms.stockout.PurchaseReturn.get [9]\nCALL wms.stockout.Base.getDetail [9]\nCALL wms.stockout.PurchaseReturn.getDetailByPurReturnAdapter [1,40]", output);
+        Assert.Contains("CALL wms.stockout.PurchaseReturn.get [9]\nCALL setting.Warehouse.mine []\nCALL wms.stockout.Base.getDetail [9]\nCALL wms.stockout.PurchaseReturn.getDetailByPurReturnAdapter [1,40]", output);
         Assert.Contains("span[field=provider_name][not_update][not_insert] \"P\"", output);
-        Assert.Contains("CALL wms.stockout.PurchaseReturn.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"weigh_post_cost\\\":\\\"12\\\",\\\"remark\\\":\\\"\\\",\\\"src_order_id\\\":40,\\\"src_order_type\\\":14,\\\"stockout_id\\\":9,\\\"version_id\\\":0,\\\"flag_id\\\":0}\",\"[]\",\"[]\",1]\nALERT 提交成功\nCLOSE StockOutPurchaseReturnWindow 1\nCALL wms.stockout.PurchaseReturn.get [9]", output);
+        Assert.Contains("CALL wms.stockout.PurchaseReturn.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"weigh_post_cost\\\":\\\"12\\\",\\\"remark\\\":\\\"\\\",\\\"src_order_id\\\":40,\\\"src_order_type\\\":14,\\\"stockout_id\\\":9,\\\"version_id\\\":0,\\\"flag_id\\\":0}\",\"[]\",\"[]\",1]\nALERT 提交成功\nCLOSE StockOutPurchaseReturnWindow 1\nCALL setting.Logistics.purchaseAll []\nCALL wms.stockout.PurchaseReturn.get [9]", output);
     }
 }

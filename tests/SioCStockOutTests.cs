@@ -33,12 +33,12 @@ public class SioCStockOutTests
     [Fact]
     public void OtherStockOutEditorLoadsAnOrderAndSubmitsItFromTheList()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.OtherQuery.query': [{'rec_id': 7, 'stockout_no': 'CK7', 'status': 48}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 'wms.stockout.OtherQuery.query': [{'rec_id': 7, 'stockout_no': 'CK7', 'status': 48}],
             'wms.stockout.OtherQuery.get': {'rec_id': 7, 'stockout_no': 'CK7', 'status': 50}, " + Order + "}}"),
             "open StockOutOtherQueryWindow", "check #stockout_order_list>tr[rec_id=7]", "dblclick #stockout_order_list>tr[rec_id=7]",
             "dump #goods_list", "set [field=remark] lend", "click #btn_submit", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.Contains("CALL wms.stockout.OtherQuery.getAdapter [7]\nCALL wms.stockout.Base.getDetail [7]", output);
+        Assert.Contains("CALL wms.stockout.OtherQuery.getAdapter [7]\nCALL setting.Warehouse.mine []\nCALL wms.stockout.Base.getDetail [7]", output);
         Assert.Contains("td[field=spec_no] \"A1\"", output);
         Assert.Contains("CALL wms.stockout.Other.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"reason_id\\\":0,\\\"post_fee\\\":\\\"\\\",\\\"remark\\\":\\\"lend\\\",\\\"src_order_id\\\":0,\\\"src_order_type\\\":21,\\\"stockout_id\\\":7,\\\"version_id\\\":0,\\\"flag_id\\\":0,\\\"mask\\\":1}\",\"[]\",\"[]\",1]\nALERT 提交成功\nCLOSE StockOutOtherWindow 1", output);
         // The list row is refreshed after the editor closes with OK.
@@ -48,7 +48,7 @@ public class SioCStockOutTests
     [Fact]
     public void ANewOtherStockOutNeedsAWarehouseAndGoodsAndIsCreatedWithThePickedSpecs()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.StockSpec.query': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'goods_no': 'G1', 'goods_name': 'G', 'spec_name': 'S', 'defect': 0}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 'wms.StockSpec.query': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'goods_no': 'G1', 'goods_name': 'G', 'spec_name': 'S', 'defect': 0}],
             'wms.stockout.Base.getStockSpecInfoAdapterHasReserveNum': {'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'avaliable_num': 5, 'stock_num': 5, 'unit_ratio': 1, 'base_unit_name': '个', 'defect': 0, 'sn_type': 0},
             'wms.stockout.Other.create': [{'json_value': '15'}]}}"),
             "open StockOutOtherWindow", "click #btn_save", "click #btn_add_spec", "set #warehouse_list 1", "click #btn_submit",
@@ -114,14 +114,14 @@ public class SioCStockOutTests
     public void AJitStockOutIsMadeFromAnAuditedJitPick()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitPo.getInvalidGoodsCount': [{'json_value': '0'}],
-            'sales.jit.JitPo.queryOrderList': [{'rec_id': 8, 'status': 20, 'stockout_status': 1, 'src_tids': ''}],
+            'sales.jit.JitPo.queryOrderList': [{'rec_id': 8, 'status': 20, 'stockout_status': 1, 'src_tids': ''}], 'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 'setting.Logistics.otherList': [{'id': 3, 'name': '顺丰'}],
             'sales.jit.JitPo.getSalesJitOrderById': {'rec_id': 8, 'order_no': 'JP8', 'warehouse_id': 1, 'stockout_remark': 'jit', 'logistics_id': 3},
             'sales.jit.JitPo.getDetailByJitOrderAdapter': [{'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 2, 'num2': 2, 'expect_num': 2, 'unit_ratio': 1, 'avaliable_num': 10, 'defect': 0, 'base_unit_name': '个', 'src_order_detail_id': 81}],
             'wms.stockout.JitOrder.create': [{'json_value': '12'}]}}"),
             "open JitPoQueryWindow", "click #pick_show>.flat_bar>#btn_search", "check #pick_list>tr[rec_id=8]", "click #mnu_stockout_new", "click #btn_submit", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("OPEN StockOutJitWindow", output);
-        Assert.Contains("CALL sales.jit.JitPo.getSalesJitOrderById [8]\nCALL sales.jit.JitPo.getDetailByJitOrderAdapter [8]", output);
+        Assert.Contains("CALL sales.jit.JitPo.getSalesJitOrderById [8]\nCALL setting.Warehouse.mine []\nCALL setting.Logistics.otherList []\nCALL sales.jit.JitPo.getDetailByJitOrderAdapter [8]", output);
         Assert.Contains("CALL wms.stockout.JitOrder.create [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":3,\\\"logistics_no\\\":\\\"\\\",\\\"post_cost\\\":\\\"\\\",\\\"remark\\\":\\\"jit\\\",\\\"src_order_id\\\":8,\\\"src_order_type\\\":9,\\\"stockout_id\\\":0,\\\"version_id\\\":0,\\\"flag_id\\\":0}\",\"[{\\\"defect\\\":\\\"0\\\",\\\"unit_id\\\":0,\\\"expect_num\\\":\\\"2\\\",\\\"num\\\":\\\"2\\\",\\\"num2\\\":\\\"2\\\",\\\"unit_ratio\\\":\\\"1\\\",\\\"actual_weight\\\":\\\"\\\",\\\"remark\\\":\\\"\\\",\\\"spec_id\\\":\\\"9\\\",\\\"src_order_detail_id\\\":\\\"81\\\",\\\"rec_id\\\":0}]\",1]\nALERT 提交成功", output);
     }
 

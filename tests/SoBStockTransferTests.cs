@@ -85,7 +85,7 @@ public class SoBStockTransferTests
     public void TransferStockInsAreTakenFromAPickedTransferOrder()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},"
-            + " 'wms.stocktransfer.Manage.query': [{'rec_id': 5, 'transfer_no': 'DB5', 'to_warehouse_id': 2, 'from_warehouse_id': 1, 'version_id': 3, 'remark': 'r', 'mode': 1}],"
+            + " 'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'setting.Logistics.otherList': [{'id': 6, 'name': '顺丰'}], 'wms.stocktransfer.Manage.query': [{'rec_id': 5, 'transfer_no': 'DB5', 'to_warehouse_id': 2, 'from_warehouse_id': 1, 'version_id': 3, 'remark': 'r', 'mode': 1, 'logistics_id': 6}],"
             + " 'wms.stockin.Transfer.getDetailByTransferAdapter': [{'rec_id': 0, 'spec_id': 11, 'spec_no': 'S11', 'expect_num': 2, 'num': 2, 'sn_type': 0, 'unit_ratio': 1, 'position_id': 0}],"
             + " 'wms.stockin.Transfer.createForPcOrPda': {'json_value': '41'}, 'wms.stockin.Transfer.query': [{'rec_id': 41, 'stockin_id': 41, 'status': 20}],"
             + " 'wms.stockin.Transfer.get': {'rec_id': 41, 'status': 20, 'src_order_id': 5, 'version_id': 1, 'warehouse_id': 2, 'disabled': 0, 'mode': 1}}}"),
@@ -94,11 +94,11 @@ public class SoBStockTransferTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("> click #btn_submit\nALERT 请选择业务单", output);
         Assert.Contains("CALL wms.stocktransfer.Manage.query [\"{\\\"status\\\":\\\"50,60,66,70\\\",\\\"query_from\\\":2,\\\"right_ware_type\\\":1,\\\"right_all_ware_type\\\":2}\"]", output);
-        Assert.Contains("CLOSE StockTransferSelectWindow 1\nCALL wms.stockin.Transfer.getDetailByTransferAdapter [5]", output);
-        Assert.Contains("CALL wms.stockin.Transfer.createForPcOrPda [\"{\\\"warehouse_id\\\":2,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"flag_id\\\":0,\\\"remark\\\":\\\"r\\\",\\\"src_order_id\\\":5,\\\"src_order_type\\\":2", output);
+        Assert.Contains("CLOSE StockTransferSelectWindow 1\nCALL setting.Logistics.otherList []\nCALL wms.stockin.Transfer.getDetailByTransferAdapter [5]", output);
+        Assert.Contains("CALL wms.stockin.Transfer.createForPcOrPda [\"{\\\"warehouse_id\\\":2,\\\"logistics_id\\\":6,\\\"logistics_no\\\":\\\"\\\",\\\"flag_id\\\":0,\\\"remark\\\":\\\"r\\\",\\\"src_order_id\\\":5,\\\"src_order_type\\\":2", output);
         Assert.Contains("\\\"num\\\":\\\"2\\\"", output);
         Assert.Contains("ALERT 提交成功", output);
         Assert.Contains("OPEN StockInTransferWindow modal", output);
-        Assert.Contains("CALL wms.stockin.Transfer.get [41]\nCALL wms.stockin.Transfer.getDetail [41]", output);
+        Assert.Contains("CALL wms.stockin.Transfer.get [41]\nCALL setting.Warehouse.mine []\nCALL wms.stockin.Transfer.getDetail [41]", output);
     }
 }

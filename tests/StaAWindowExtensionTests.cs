@@ -9,7 +9,7 @@ public class StaAWindowExtensionTests
     [Fact]
     public void StockOutLogisticsNeedsACarrierANumberAndAtMostAThousandOrders()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Logistics.purchaseAll': [{'id': 6, 'name': '顺丰'}], 'wms.stockout.Pack.getSrcOrderRemark': {'json_value': '`加急`'}}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Logistics.purchaseAll': [{'id': 6, 'name': '顺丰'}], 'setting.Logistics.otherList': [{'id': 6, 'name': '顺丰'}], 'wms.stockout.Pack.getSrcOrderRemark': {'json_value': '`加急`'}}}"),
             "open StockOutMultiLogisticsWindow {\"stockoutId\": 9, \"srcOrderType\": 14, \"srcOrderNo\": \"CT9\", \"logisticsID\": 0}", "dump #rule",
             "click #btn_ok", "set #logistics_id 6", "click #btn_ok", "set #count 1001", "set #logistics_no ZT100", "click #btn_ok", "set #count 3",
             "click #btn_use_src_order_remark", "set #rule 0", "set #auto_inc_val 1", "set #weight 1.5", "click #btn_ok", "quit");

@@ -24,6 +24,19 @@ public class ViewsStockInOutTests
     }
 
     [Fact]
+    public void PurchaseStockInOfAServerWarehouseIsSavedWithItsLogistics()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'setting.Logistics.purchaseList': [{'id': 6, 'name': 'L6'}],"
+            + " 'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},"
+            + " 'wms.stockin.Purchase.get': {'json_value': '{`rec_id`: 21, `purchase_logistics_id`: 0, `status`: 20, `src_order_id`: 11, `version_id`: 5, `warehouse_id`: 4, `logistics_id`: 6, `goods_count`: 3, `post_fee`: 0}'},"
+            + " 'wms.stockin.Purchase.getDetail': [{'rec_id': 211, 'spec_id': 7, 'spec_no': 'A1', 'expect_num': 5, 'num': 3, 'sn_type': 0, 'unit_ratio': 1, 'weight': 0.5}]}}"),
+            "open StockInPurchaseWindow {\"StockinOrderId\": 21}", "set tr[rec_id=211]>td>[field=num] 4", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockin.Purchase.update [\"{\\\"warehouse_id\\\":4,\\\"reason_id\\\":0,\\\"logistics_id\\\":6,", output);
+        Assert.Contains("ALERT 保存成功", output);
+    }
+
+    [Fact]
     public void OtherStockOutRowsAreCheckedAgainstTheirAvailableStockWhenSaved()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", " + Scan + ","
