@@ -69,6 +69,26 @@ public class ViewsStockInOutTests
     }
 
     [Fact]
+    public void CountEntryOfAServerWarehouseNeedsAPositionForACountedRowAndSavesIt()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ","
+            + " 'wms.StockPd.query': [{'rec_id': 3, 'pd_no': 'PD3', 'warehouse_id': 4}], 'wms.StockPd.get': {'rec_id': 3, 'pd_no': 'PD3', 'warehouse_id': 4, 'status': 30, 'mode': 1, 'defect_mode': 0, 'remark': ''},"
+            + " 'wms.StockPd.getEntryDetail': [{'rec_id': 31, 'spec_id': 9, 'spec_no': 'A1', 'stock_num': 5, 'base_unit_id': 0, 'unit_ratio': 1, 'defect': 0, 'batch_id': 0, 'position_id': 0, 'sn_type': 0}],"
+            + " 'setting.WarehousePosition.getZoneList': [{'zone_id': 9, 'zone_no': 'A'}], 'setting.WarehousePosition.queryBySpec': [{'rec_id': 41, 'position_no': 'B-01'}],"
+            + " 'setting.WarehousePosition.getZone': {'json_value': '{`type`:2}'}}}"),
+            "open StockPdEntryWindow", "click #btn_save", "click #btn_pd_select", "check #stock_pd_list>tr[rec_id=3]", "click #btn_ok",
+            "set #stock_pd_detail_list>tr[rec_id=31]>td>input[field=new_num] 8", "click #btn_save", "click #stock_pd_detail_list>tr[rec_id=31] .sel_pos",
+            "check #position_list>tr[rec_id=41]", "dblclick #position_list>tr[rec_id=41]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_save\nALERT 请先选择盘点单", output);
+        Assert.Contains("ALERT 货位未指定", output);
+        Assert.Contains("OPEN PositionSelectWindow modal\nCALL setting.WarehousePosition.getZoneList [4,-1]", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL wms.StockPd.entrySave"));
+        Assert.Contains("CALL wms.StockPd.entrySave [3,\"\",\"[{\\\"new_num\\\":\\\"8\\\",", output);
+        Assert.Contains("\\\"position_id\\\":\\\"41\\\",\\\"defect\\\":0}]\"]\nALERT 保存盘点", output);
+    }
+
+    [Fact]
     public void DefectChangeRowsTakeATargetPositionFromTheRowAndTheMenu()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ","
