@@ -257,9 +257,10 @@ public class FenxiaoAccountTests
             "check #fenxiao_list > tr[rec_id]", "click #btn_set_sellman", "set [field=employee_id] 3", "click #btn_save"));
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL fenxiao.account.FenxiaoRelation.queryFenxiaoList [\"{\\\"fenxiao_nick_name\\\":\\\"\\\\u5206\\\\u9500\\\"}\"]", output);
-        Assert.Contains("CALL fenxiao.account.FenxiaoRelation.gxBatchPassApplication [\"[{\\\"fenxiao_nick_no\\\":\\\"FX2\\\",\\\"fenxiao_nick_name\\\":\\\"\\\\u5206\\\\u9500\\\\u4e59\\\",\\\"auth_status\\\":\\\"70\\\"}]\",3]", output);
+        Assert.Contains("CALL fenxiao.account.FenxiaoRelation.gxBatchPassApplication [\"[{\\\"fenxiao_nick_no\\\":\\\"FX1\\\",\\\"fenxiao_nick_name\\\":\\\"\\\\u5206\\\\u9500\\\\u7532\\\",\\\"auth_status\\\":\\\"50\\\"},{\\\"fenxiao_nick_no\\\":\\\"FX2\\\"", output);
+        Assert.Contains("\\\"auth_status\\\":\\\"70\\\"}]\",3]", output);
         Assert.Contains("td[field=error] \"状态不符\"", output);
-        Assert.Matches(@"CALL fenxiao.account.FenxiaoRelation.setFxEmployee \[""\[\{\\""fenxiao_nick_no\\"":\\""FX2\\""\}\]"",""?3""?\]", output);
+        Assert.Matches(@"CALL fenxiao.account.FenxiaoRelation.setFxEmployee \[""\[\{\\""fenxiao_nick_no\\"":\\""FX1\\""\},\{\\""fenxiao_nick_no\\"":\\""FX2\\""\}\]"",""?3""?\]", output);
         Assert.Contains("ALERT 设置业务员成功", output);
         Assert.Equal(4, HostRunner.Count(output, "CALL fenxiao.account.FenxiaoRelation.queryFenxiaoList"));
     }

@@ -16,7 +16,7 @@ public class FinanceSettle2Tests
             + "'finance.settle.Purchase.submit': [{'order_id': 5, 'order_no': 'JS001', 'error': '状态错误'}]}}"),
             "open PurchaseSettleMgrWindow", "dump .flat_bar", "check #settle_order_list > tr[rec_id=5]", "click #settle_order_list > tr[rec_id=5]",
             "dump #purchase_settle_flag", "click #btn_submit", "close", "click #mnu_merge",
-            "check #settle_order_list > tr[rec_id=5]", "answer no", "click #btn_check", "quit");
+            "check #settle_order_list > tr[rec_id=6]", "answer no", "click #btn_check", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("select#warehouse_list[qp=warehouse_id][delay_fill=setting.Warehouse.mine] =  (display:none)", output);
         Assert.Contains("button#btn_search_by_stockin_no_list (display:none)", output);
@@ -75,9 +75,10 @@ public class FinanceSettle2Tests
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + PurchaseList + ", 'finance.settle.Purchase.getDefaultStockinNoList': {'json_value': '[71]'},"
             + "'finance.settle.Purchase.getStockinNoList': [{'id': 71, 'stockin_no': 'RK71'}, {'id': 72, 'stockin_no': 'RK72'}]}}"),
-            "open PurchaseSettleMgrWindow", "click #mnu_modify_stockin", "check #settle_order_list > tr[rec_id=5]", "click #mnu_modify_stockin",
+            "open PurchaseSettleMgrWindow", "check #settle_order_list > tr[rec_id=5]", "click #mnu_modify_stockin",
             "click .dd_checks option[value=72]", "click #btn_ok",
-            "check #settle_order_list > tr[rec_id=5]", "click #mnu_modify_stockin", "click .dd_checks option[value=71]", "click #btn_ok", "quit");
+            "check #settle_order_list > tr[rec_id=5]", "click #mnu_modify_stockin", "click .dd_checks option[value=71]", "click #btn_ok",
+            "check #settle_order_list > tr:not(.header)", "click #mnu_modify_stockin", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL finance.settle.Purchase.getStockinNoList [5]", output);
         Assert.Contains("CONFIRM 确认选中的入库单号? -> yes\nCALL finance.settle.Purchase.modifyStockinNos [5,\"[71,72]\"]", output);

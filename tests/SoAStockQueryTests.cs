@@ -18,7 +18,7 @@ public class SoAStockQueryTests
         Assert.Contains("> click #btn_search\nCALL wms.StockSpec.query [\"{\\\"warehouse_id\\\":\\\"3\\\"}\"]\nCALL setting.WarehousePosition.getZoneList [3]", output);
         Assert.Contains("CALL wms.StockSpec.getPositionStockAdapter [71]", output);
         Assert.Contains("CALL wms.StockSpec.getLogAdapter [71]", output);
-        Assert.Contains("CONFIRM 确定要删除货品吗? -> yes\nCALL wms.StockSpec.deleteGoods [\"[72]\"]\nOPEN ErrorListWindow", output);
+        Assert.Contains("CONFIRM 确定要删除货品吗? -> yes\nCALL wms.StockSpec.deleteGoods [\"[71,72]\"]\nOPEN ErrorListWindow", output);
     }
 
     [Fact]
@@ -67,12 +67,12 @@ public class SoAStockQueryTests
             + "'setting.WarehousePosition.getZoneList': [{'zone_id': 9, 'name': 'A区'}], 'setting.WarehousePosition.queryBySpec': [{'rec_id': 41, 'position_no': 'A-01'}],"
             + "'setting.WarehousePosition.getZone': {'json_value': '{`type`:2}'}, 'wms.MoveOrder.batchMoveCreate': {'json_value': '66'}}}"),
             "open StockQueryWindow", "check #stock_spec_list>tr[rec_id=71]", "click #mnu_stock_batch_move", "set #warehouse_list 3",
-            "check #stock_spec_list>tr[rec_id=72]", "click #mnu_stock_batch_move",
+            "check #stock_spec_list>tr[rec_id=71]", "check #stock_spec_list>tr[rec_id=72]", "click #mnu_stock_batch_move",
             "check #position_list>tr[rec_id=41]", "dblclick #position_list>tr[rec_id=41]", "quit");
         Assert.Contains("> click #mnu_stock_batch_move\nALERT 请选择仓库", output);
         Assert.Contains("OPEN PositionSelectWindow modal\nCALL setting.WarehousePosition.getZoneList [3,-1]", output);
         Assert.Contains("CALL setting.WarehousePosition.queryBySpec [\"{\\\"zone_id\\\":\\\"9\\\",\\\"have_stock\\\":\\\"0\\\",\\\"warehouse_id\\\":3,", output);
-        Assert.Contains("CALL setting.WarehousePosition.getZone [9]\nCLOSE PositionSelectWindow 1\nCALL wms.MoveOrder.batchMoveCreate [3,\"[72]\",41,0]", output);
+        Assert.Contains("CALL setting.WarehousePosition.getZone [9]\nCLOSE PositionSelectWindow 1\nCALL wms.MoveOrder.batchMoveCreate [3,\"[71,72]\",41,0]", output);
         Assert.Contains("OPEN StockMoveWindow modal", output);
         Assert.Contains("CALL wms.MoveOrder.get [66]", output);
         Assert.DoesNotContain("ERROR", output);

@@ -16,7 +16,7 @@ public class SoAStockSnTests
         Assert.Contains("CALL wms.GoodsSN.query [\"{\\\"warehouse_id\\\":\\\"0\\\",\\\"sn\\\":\\\"SN\\\"}\"]\n> click #btn_edit_sncode\nALERT 请选择要修改的序列号", output);
         Assert.Contains("CALL wms.GoodsSN.getLog [5]", output);
         Assert.Contains("CONFIRM 确定修改选中序列号的属性吗？ -> yes\nOPEN StockSnBatchEditWindow modal", output);
-        Assert.Contains("CALL wms.GoodsSN.batchQuery [\"[6]\"]", output);
+        Assert.Contains("CALL wms.GoodsSN.batchQuery [\"[5,6]\"]", output);
         Assert.Contains("input[type=text][field=sn][sn=SN6] = SN6", output);
     }
 

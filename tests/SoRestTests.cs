@@ -25,13 +25,13 @@ public class SoRestTests
             + "'wms.StockSpec.queryPosition': [{'rec_id': 5, 'position_no': 'A-1'}, {'rec_id': 6, 'position_no': 'A-2'}], 'setting.WarehousePosition.queryBySpec': [{'rec_id': 31, 'position_no': 'B-9'}],"
             + "'setting.WarehousePosition.getZoneTypeByPosition': {'json_value': '1'}, 'wms.MoveOrder.batchMoveCreate': {'json_value': '88'}}}"),
             "open StockPositionQueryWindow", "click #mnu_stock_batch_move", "check #stock_spec_list > tr[rec_id=5]", "click #mnu_stock_batch_move",
-            "set #warehouse_list 2", "check #stock_spec_list > tr[rec_id=6]", "click #mnu_stock_batch_move",
+            "set #warehouse_list 2", "check #stock_spec_list > tr[rec_id=5]", "check #stock_spec_list > tr[rec_id=6]", "click #mnu_stock_batch_move",
             "check #position_list > tr[rec_id=31]", "dblclick #position_list > tr[rec_id=31]", "close",
             "check #stock_spec_list > tr[rec_id=6]", "dblclick #stock_spec_list > tr[rec_id=6]", "close", "click #opt_query_mode > option[mode=1]", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("> click #mnu_stock_batch_move\nALERT 请选择要批量移位的货品", output);
         Assert.Contains("> click #mnu_stock_batch_move\nALERT 请选择仓库", output);
-        Assert.Contains("CALL wms.MoveOrder.batchMoveCreate [2,\"[6]\",31,1]\nOPEN StockMoveWindow modal", output);
+        Assert.Contains("CALL wms.MoveOrder.batchMoveCreate [2,\"[5,6]\",31,1]\nOPEN StockMoveWindow modal", output);
         Assert.Contains("CLOSE StockMoveWindow 2\nCALL wms.MoveOrder.batchMoveDelete [88]", output);
         Assert.Contains("OPEN StockPositionQueryLogWindow modal\nCALL wms.StockSpec.getPositionLogAdapter [6]", output);
         Assert.Contains("CALL wms.StockSpec.queryDetail [\"{\\\"warehouse_id\\\":\\\"2\\\"}\"]", output);

@@ -47,6 +47,7 @@ public class StaASellTests
         Assert.Contains("CALL statistic.OverdueOrderWarning.queryLogisticsSetting [0,0]", output);
         Assert.Contains("CALL statistic.OverdueOrderWarning.queryLogisticsSetting [1,0]", output);
         Assert.Contains("ALERT 请选中【应用同平台所在行】的基准行！", output);
+        Assert.Contains("ALERT 【应用同平台所在行】的基准行只能选中一行！", output);
         Assert.Contains("[data-platform_id=1][data-warning_time=2][data-over_time=4] (background-color:#C8FFC8)", output);
         Assert.Contains("[data-platform_id=2][data-warning_time=2][data-over_time=4] (background-color:white)", output);
         Assert.Equal(2, HostRunner.Count(output, "td[field=warning_time] \"24\""));
