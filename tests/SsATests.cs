@@ -48,10 +48,12 @@ public class SsATests
     [Fact]
     public void PickingCartNeedsAPickGroupExceptSowingCartsWhichGetTheirOwn()
     {
-        var output = HostRunner.Run("{}", "open PickingCartEditWindow {\"WarehouseId\": 2, \"CartId\": 0}", "set [field=cart_no] C9",
-            "click #btn_save", "set #cart_type 20", "click #btn_save", "quit");
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.CommonFlag.queryPickGroup': [{'id': 3, 'name': 'A组'}, {'id': 4, 'name': 'B组'}]}}"),
+            "open PickingCartEditWindow {\"WarehouseId\": 2, \"CartId\": 0}", "set [field=cart_no] C9",
+            "click #btn_save", "click #pick_groups", "click #pick_groups option[value=3]", "set #cart_type 20", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 请选择拣货分组", output);
+        Assert.Contains("> click #pick_groups\nCALL setting.CommonFlag.queryPickGroup []", output);
         Assert.Contains("CALL wms.stockout.PickingCart.insertOrUpdate [\"{\\\"cart_no\\\":\\\"C9\\\",\\\"cart_type\\\":20,\\\"pick_groups\\\":[-6],", output);
         Assert.Contains("\\\"cart_id\\\":0,\\\"warehouse_id\\\":2}\"]\nCLOSE PickingCartEditWindow", output);
     }
@@ -81,7 +83,7 @@ public class SsATests
         Assert.Contains("CALL wms.stockout.Sales.fillSJZPSLogistics [\"[1,2]\",5,\"[\\\"amy\\\",\\\"bob\\\"]\",\"[\\\"138\\\",\\\"138\\\"]\",0]", output);
     }
 
-    const string CartData = @"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'wms.stockout.PickingCart.query': [{'rec_id': 3, 'cart_no': 'C3', 'cart_type': 0, 'status': 0}, {'rec_id': 4, 'cart_no': 'C4', 'cart_type': 0, 'status': 1}], 'wms.stockout.PickingCart.get': {'rec_id': 3, 'cart_no': 'C3', 'cart_type': 0, 'pick_groups': '1', 'remark': 'r'}, 'wms.stockout.PickingCart.updateInterval': [], 'wms.ScanLogistics.getSalesTrade': [{'trade_id': 7, 'trade_no': 'T7', 'logistics_name': '顺丰', 'logistics_no': 'SF7', 'trade_status': 1, 'freeze_reason': 0, 'refund_status': 0}], 'wms.ScanLogistics.getSpecList': [{'spec_id': 9, 'spec_no': 'S9', 'goods_name': '杯', 'num': 2}], 'wms.stockout.Base.importSnListSendInfo': [{'stockout_id': 5, 'trade_no': 'T5', 'stockout_no': 'SO5', 'spec_id': 9, 'spec_no': 'S9', 'stockout_order_detail_id': 51, 'sn': '', 'src_tids': '', 'warehouse_name': '', 'logistics_name': '', 'logistics_no': '', 'logistics_print_status_name': '', 'goods_no': '', 'goods_name': '', 'spec_code': '', 'spec_name': '', 'api_goods_name': '', 'api_spec_name': '', 'sn_type_name': '', 'error_info': ''}, {'stockout_id': 6, 'trade_no': 'T6', 'spec_no': 'S8', 'sn': 'X', 'import_error_info': '序列号不存在'}]}, 'returns': {'importQuery': 3}}";
+    const string CartData = @"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'wms.stockout.PickingCart.query': [{'rec_id': 3, 'cart_no': 'C3', 'cart_type': 0, 'status': 0}, {'rec_id': 4, 'cart_no': 'C4', 'cart_type': 0, 'status': 1}], 'wms.stockout.PickingCart.get': {'rec_id': 3, 'cart_no': 'C3', 'cart_type': 0, 'pick_groups': '1', 'remark': 'r'}, 'setting.CommonFlag.queryPickGroup': [{'id': 1, 'name': 'A组'}], 'wms.stockout.PickingCart.updateInterval': [], 'wms.ScanLogistics.getSalesTrade': [{'trade_id': 7, 'trade_no': 'T7', 'logistics_name': '顺丰', 'logistics_no': 'SF7', 'trade_status': 1, 'freeze_reason': 0, 'refund_status': 0}], 'wms.ScanLogistics.getSpecList': [{'spec_id': 9, 'spec_no': 'S9', 'goods_name': '杯', 'num': 2}], 'wms.stockout.Base.importSnListSendInfo': [{'stockout_id': 5, 'trade_no': 'T5', 'stockout_no': 'SO5', 'spec_id': 9, 'spec_no': 'S9', 'stockout_order_detail_id': 51, 'sn': '', 'src_tids': '', 'warehouse_name': '', 'logistics_name': '', 'logistics_no': '', 'logistics_print_status_name': '', 'goods_no': '', 'goods_name': '', 'spec_code': '', 'spec_name': '', 'api_goods_name': '', 'api_spec_name': '', 'sn_type_name': '', 'error_info': ''}, {'stockout_id': 6, 'trade_no': 'T6', 'spec_no': 'S8', 'sn': 'X', 'import_error_info': '序列号不存在'}]}, 'returns': {'importQuery': 3}}";
 
     [Fact]
     public void PickingCartsAreCreatedInTheChosenWarehouseAndOnlyIdleOnesEdited()
@@ -94,6 +96,7 @@ public class SsATests
         Assert.Contains("\\\"cart_id\\\":0,\\\"warehouse_id\\\":2}\"]\nCLOSE PickingCartEditWindow 1", output);
         Assert.Contains("ALERT 非空闲状态不可修改", output);
         Assert.Contains("OPEN PickingCartEditWindow modal\nCALL wms.stockout.PickingCart.get [3]", output);
+        Assert.Contains("\\\"pick_groups\\\":[1],", output);
         Assert.Contains("\\\"remark\\\":\\\"r\\\",\\\"cart_id\\\":3,", output);
         Assert.Contains("CALL wms.stockout.PickingCart.updateInterval [\"[3,4]\",5]\nCALL wms.stockout.PickingCart.batchQuery [\"[3,4]\"]", output);
         Assert.Contains("CALL wms.stockout.SalesPick.releasePickCart [\"C3\"]", output);
