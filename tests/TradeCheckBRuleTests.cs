@@ -25,7 +25,7 @@ public class TradeCheckBRuleTests
 
     const string Merge = "'setting.SysSetting.getBatch': {'json_value': '{`order_allow_merge_label`: 1}'},"
         + "'sales.TradeQuickOperate.query': [{'rec_id': 5, 'rule_name': 'M5'}, {'rec_id': 12, 'rule_name': '合并A'}],"
-        + "'sales.TradeQuickOperate.createRule': {'json_value': '12'}";
+        + "'sales.TradeQuickOperate.createRule': {'json_value': '12'}, 'setting.Flag.list': [{'id': 1, 'name': '红旗'}, {'id': 2, 'name': '绿旗'}]";
 
     [Fact]
     public void MergeRuleEditorLoadsCreatesAndUpdatesARule()
@@ -33,20 +33,22 @@ public class TradeCheckBRuleTests
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Merge + ", 'sales.TradeQuickOperate.getRuleInfo': {'rec_id': 5, 'rule_name': 'M5',"
             + " 'order_range': 1, 'sign_type': 1, 'merge_rule': 1, 'trade_flag': 2, 'merge_same_logistics': 1}}}"),
             "open TradeQuickMergeRuleWindow {\"tradeIdList\": [1, 2], \"ruleId\": 5}", "dump #base_info", "dump #btn_exec", "click #btn_new_rule",
-            "set edit[field=rule_name] 合并A", "click #btn_save", "set edit[field=rule_name] 合并B", "click #btn_save", "dump #rule_list>tr[rec_id=12]",
+            "set edit[field=rule_name] 合并A", "click #btn_save", "set edit[field=rule_name] 合并B", "click widget[name=sign_type][value=\"1\"]", "click #flag", "click #flag option[value=1]",
+            "click #btn_save", "dump #rule_list>tr[rec_id=12]",
             "click #rule_list>tr[rec_id=5] #set_default", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.SysSetting.getBatch [\"[\\\"order_allow_merge_label\\\"]\"]\nCALL sales.TradeQuickOperate.query [2]\nCALL sales.TradeQuickOperate.getRuleInfo [5]", output);
         Assert.Contains("button#btn_exec {disabled} (display:none)", output);
         Assert.Contains("widget[type=radio][name=order_range][value=1] = true {checked}", output);
         Assert.Contains("div#trade_flag[style=display:none] (display:block)", output);
-        Assert.Contains("option[value=2] {checked} \"绿旗\"", output);
+        Assert.Contains("CALL sales.TradeQuickOperate.getRuleInfo [5]\nCALL setting.Flag.list []", output);
+        Assert.Contains("option[value=2][data-id=2][data-name=绿旗] {checked} \"绿旗\"", output);
         Assert.Contains("div#rule_allow_label[style=display:none] (display:block)", output);
         Assert.Contains("#set_allow_merge_trade_label[key=order_allow_merge_label] = true {checked,disabled}", output);
         Assert.Contains("CALL sales.TradeQuickOperate.createRule [2,\"{\\\"rule_name\\\":\\\"\\\\u5408\\\\u5e76A\\\",\\\"user_data_id\\\":-1,\\\"trade_flag\\\":0,"
             + "\\\"trade_label\\\":\\\"\\\",\\\"merge_same_label\\\":false,\\\"merge_same_logistics\\\":0,\\\"sign_type\\\":0,\\\"order_range\\\":0,\\\"merge_rule\\\":0}\"]\n"
             + "CALL sales.TradeQuickOperate.query [2]\nALERT 保存成功", output);
-        Assert.Contains("CALL sales.TradeQuickOperate.updateRule [12,2,\"{\\\"rule_name\\\":\\\"\\\\u5408\\\\u5e76B\\\"", output);
+        Assert.Contains("CALL sales.TradeQuickOperate.updateRule [12,2,\"{\\\"rule_name\\\":\\\"\\\\u5408\\\\u5e76B\\\",\\\"user_data_id\\\":-1,\\\"trade_flag\\\":1,", output);
         Assert.Contains("td[field=rule_name] \"合并B\"", output);
         Assert.Contains("CONFIRM 确定要将“M5”设置为默认策略?（已设置的默认策略将被取消） -> yes\nCALL sales.TradeQuickOperate.setDefault [5,2]", output);
     }
