@@ -551,7 +551,9 @@ namespace Host
         // A click on an option: in a select of several choices it toggles, otherwise it becomes the only checked option.
         public static void Choose(IElement select, IElement option)
         {
-            if (Multiple(select)) Set(option, "checked", !Has(option, "checked"));
+            // A tree with check boxes keeps its checks (they are set by its boxes): a click only makes the item current.
+            if (select.HasAttribute("checkboxes")) { }
+            else if (Multiple(select)) Set(option, "checked", !Has(option, "checked"));
             else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
             values.Remove(select);
             // A tree's chosen item is also its current one.

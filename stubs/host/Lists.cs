@@ -36,7 +36,6 @@ namespace Host
             if (load) {
                 if (!e.HasAttribute("delay_fill")) return null;
                 name = "bind_select"; args = new object[] { e.GetAttribute("delay_fill") };
-                e.SetAttribute("loaded", "");
             }
             KeyValuePair<string, object[]> last;
             if (name != "refresh") bound[e] = new KeyValuePair<string, object[]>(name, args);
@@ -50,6 +49,8 @@ namespace Host
             } catch (DbException ex) {
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
             }
+            // A select the program fills itself stays as filled: its view's delay_fill doesn't refill it later.
+            if (name == "bind_select" || name == "bind_list" || name == "bind_tree") e.SetAttribute("loaded", "");
             if (name == "bind_select") {
                 FillSelect(e, rows);
                 // A bound select of one choice has its first option chosen (:checked), as the engine's has.
@@ -83,7 +84,7 @@ namespace Host
         public static void FillSelect(IElement e, RowSet rows)
         {
             foreach (var o in e.QuerySelectorAll("option[hl-filled]").ToList()) o.Remove();
-            var into = e.QuerySelector(":scope > popup > optgroup") ?? e.QuerySelector(":scope > popup > widget") ?? e.QuerySelector(":scope > popup") ?? e;
+            var into = e.QuerySelector(":scope > popup > optgroup") ?? e.QuerySelector(":scope > popup > widget") ?? e.QuerySelector(":scope > popup") ?? Root(e) ?? e;
             foreach (var row in rows) {
                 var o = AddOption(into, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
                 o.SetAttribute("hl-filled", "");
@@ -91,9 +92,10 @@ namespace Host
             }
         }
         // A tree gets one option a row (value = first column, its text in a text element from the second, a data-* per column),
-        // under the option whose value is the row's parent_id, else at the tree's root.
+        // under the option whose value is the row's parent_id, else under its root item, else at the tree's root.
         static void FillTree(IElement e, RowSet rows)
         {
+            var root = Root(e) ?? e;
             foreach (var row in rows) {
                 var o = e.Owner.CreateElement("option");
                 o.SetAttribute("value", Data.Text(row[0]));
@@ -103,15 +105,31 @@ namespace Host
                 foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
                 object parent;
                 var under = row.TryGetValue("parent_id", out parent) ? e.QuerySelectorAll("option").FirstOrDefault(x => x.GetAttribute("value") == Data.Text(parent)) : null;
-                (under ?? e).AppendChild(o);
+                (under ?? root).AppendChild(o);
             }
         }
-        // A list view that fills itself ([delay_fill] names its call) does so as its view loads, a select when it is set or its popup opens.
+        // The one item a view writes in a tree or select, holding its text in a text element (an item that holds items), is its root.
+        static IElement Root(IElement e)
+        {
+            var own = e.Children.Where(x => x.LocalName == "option").ToList();
+            return own.Count == 1 && own[0].Children.Any(x => x.LocalName == "text") ? own[0] : null;
+        }
+        // A list view that fills itself ([delay_fill] names its call) does so as its view loads, a select when it is set or its popup opens,
+        // a menu as it pops up: an item (li) a row after the view's own, value = first column, text = second, a data-* per column.
         public static void FillDelayed(IElement e)
         {
-            if (!(e.LocalName == "table" || Dom.IsSelect(e)) || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
+            bool menu = e.LocalName == "menu" || e.LocalName == "ul";
+            if (!(e.LocalName == "table" || menu || Dom.IsSelect(e)) || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
             var rows = LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill"));
-            if (e.LocalName == "table") FillList(e, rows); else FillSelect(e, rows);
+            if (e.LocalName == "table") FillList(e, rows);
+            else if (!menu) FillSelect(e, rows);
+            else foreach (var row in rows) {
+                var li = e.Owner.CreateElement("li");
+                li.SetAttribute("value", Data.Text(row[0]));
+                li.TextContent = Data.Text(row.Count > 1 ? row[1] : row[0]);
+                foreach (var kv in row) li.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                e.AppendChild(li);
+            }
             e.SetAttribute("loaded", "");
         }
         public static IElement AddOption(IElement select, string value, string text)

@@ -344,6 +344,9 @@ namespace Host
         }
         public static void Click(string selector)
         {
+            // A menu or select that fills itself ([delay_fill]) has its items once it shows them, as it does before the user clicks one.
+            foreach (var m in Current == null ? new List<IElement>() : Dom.QueryAll(Current.Root, "menu[delay_fill]:not([loaded]),ul[delay_fill]:not([loaded]),[delay_fill]:not([loaded]):not(table)"))
+                if (Dom.QueryAll(Current.Root, selector).Count == 0) Lists.FillDelayed(m);
             var e = Find(selector);
             Usable(e, selector);
             FocusOn(e);
@@ -485,7 +488,9 @@ namespace Host
         {
             var e = Find(selector);
             Behavior(e, e, 0, popupRequest);
-            if (Dom.IsSelect(e)) Lists.FillDelayed(e);
+            // A select or menu that fills itself ([delay_fill]) fills as it (or the menu holding it) pops up.
+            Lists.FillDelayed(e);
+            foreach (var m in Dom.QueryAll(e, "menu[delay_fill],ul[delay_fill]")) Lists.FillDelayed(m);
         }
         // A popup that closes (a dropdown's list after the user's choice) is sent POPUP_DISMISSED, as the engine does.
         static readonly EventAttribute popupDismissed = new PopupDismissedAttribute(null);
