@@ -184,7 +184,7 @@ public class CargoSettingTests
     [Fact]
     public void PositionSizesAreAddedAndSetOnTheSelectedPositions()
     {
-        var output = Run(@"'setting.WarehousePosition.allSize': [{'rec_id': 1, 'name': 'S'}]",
+        var output = Run(@"'setting.WarehousePosition.allSize': [{'rec_id': 2, 'name': 'S'}]",
             Zone(11, "click #btn_position_size", "click #btn_save", "click #btn_add", "click #btn_add", "set \"#position_size_list > tr:nth-child(3) widget\" XL",
                 "set \"#position_size_list > tr:nth-child(4) widget\" XXL", "click #btn_save",
                 "click #mnu_position_size > li[value=2]", "check #position_list > tr[rec_id=101]", "click #mnu_position_size > li[value=2]", "quit"));

@@ -54,7 +54,7 @@ public class FinanceCostTests
     public void StockCostChangeTabsQueryTheirChangeTypeAndAverageCostCopyListsFailures()
     {
         var output = HostRunner.Run("{\"calls\": {" + StockRows + @", ""goods.GoodsSpec.get"": {""spec_no"": ""A1"", ""goods_name"": ""衬衫""},
-            ""finance.StockCost.transferAvgCost"": [{""order_id"": 2, ""order_no"": ""二号仓"", ""error"": ""仓库已有成本""}]}}",
+            ""finance.StockCost.transferAvgCost"": [{""order_id"": 2, ""order_no"": ""二号仓"", ""error"": ""仓库已有成本""}], ""setting.Warehouse.mine"": [{""id"": 2, ""name"": ""二号仓""}]}}",
             "open StockCostWindow", "click #btn_search", "check #stock_cost_list>tr[rec_id=\"3\"]", "click #mnu_cost_change",
             "dump #spec_info", "click #bottom_tabs>.strip>[panel=stock_cost_diff_list]", "set [qp=start_date] 2026-12-01", "click #btn_search", "close",
             "click #mnu_transfer_warehouse_list>li", "dump #error_list", "quit");

@@ -48,4 +48,18 @@ public class HostMenusAndTreesTests
         Assert.Contains("CALL setting.EmployeeRightGroup.delete [7]\nALERT 删除成功", output);
         Assert.DoesNotContain("仓管组\"", output.Substring(output.IndexOf("> dump")));
     }
+
+    [Fact]
+    public void AMenuThatNamesItsCallListsTheServersRowsAndTheClickedOneIsSent()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '二仓'}],
+            'setting.WarehousePosition.getZoneList': [{'id': 4, 'name': '备货区'}],
+            'setting.CustomAttr.getStockoutLabel': [{'attr_key': 1, 'attr_name': '易碎'}, {'attr_key': 2, 'attr_name': '加急'}],
+            'setting.CommonFlag.queryPositionStockoutOrderlabels': [{'rec_id': 8, 'position_no': 'A-2', 'labels': ''}]}}"),
+            "open PositionStockoutOrderLabelsWindow", "set [qp=warehouse_id] 2", "set [qp=zone_id] 4", "check #position_list>tr[rec_id=8]",
+            "popup #position_menu", "dump #mnu_add_label", "click #mnu_add_label > li[value=2]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("li[value=1][data-attr_key=1][data-attr_name=易碎] \"易碎\"", output);
+        Assert.Contains("CALL setting.CommonFlag.savePositionStockoutOrderlabels [\"[{\\\"labels\\\":[2],\\\"position_id\\\":8}]\"]", output);
+    }
 }

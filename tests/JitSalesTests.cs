@@ -52,7 +52,7 @@ public class JitSalesTests
     public void RefundsShowTheirTabsAndBatchActionsReportTheOrdersThatFailed()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitRefund.queryRefundList': [{'rec_id': 5, 'jit_refund_no': 'R5', 'status': 10}, {'rec_id': 6, 'jit_refund_no': 'R6', 'status': 25}],
-            'sales.jit.JitRefund.checkRefundOrder': [{'order_id': 6, 'order_no': 'R6', 'error': '状态不正确'}]}}"),
+            'sales.jit.JitRefund.checkRefundOrder': [{'order_id': 6, 'order_no': 'R6', 'error': '状态不正确'}], 'setting.Warehouse.mine': [{'id': 1, 'name': '仓库1'}]}}"),
             "open JitRefundMgrWindow", "check #refund_list>tr[rec_id=5]", "click #refund_list>tr[rec_id=5]", "click #bottom_tabs>.strip>[panel=jit_refund_log]",
             "popup #refund_menu", "dump #refund_menu", "answer no", "click #mnu_refund_cancle", "click #mnu_chg_warehouse>li",
             "check #refund_list>tr[rec_id=6]", "click #btn_refund_check", "quit");
@@ -89,7 +89,8 @@ public class JitSalesTests
     public void CooperationsNeedAShopAndACodeAndAskBeforeSavingWithoutAWarehouse()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.mine': [{'id': 2, 'name': '唯品会店'}], 'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'sales.jit.JitApiGoods.getCooperation': [{'rec_id': 9, 'cooperation_no': 'C9', 'brand_no': 'B1', 'rule_name': 'R'}],
-            'sales.jit.JitApiGoods.getCooperationById': {'cooperation_no': 'C9', 'brand_no': 'B1', 'warehouse_id': 1, 'stock_syn_rule_id': 7}}}"),
+            'sales.jit.JitApiGoods.getCooperationById': {'cooperation_no': 'C9', 'brand_no': 'B1', 'warehouse_id': 1, 'stock_syn_rule_id': 7},
+            'setting.strategy.StockSyncTemplate.query': [{'rec_id': 7, 'rule_name': '常态策略7'}]}}"),
             "open JitCooperationDetailWindow", "click #btn_save", "set #shop_id 2", "click #btn_save", "set #cooperation_no C10", "set [qp=syn_rule_id] 7",
             "answer no", "click #btn_save", "set #warehouse_id 1", "click #btn_save", "check #cooperation_list>tr[rec_id=9]", "click #mun_disabled",
             "check #cooperation_list>tr[rec_id=9]", "dblclick #cooperation_list>tr[rec_id=9]", "set [field=brand_no] B2", "click #btn_save",

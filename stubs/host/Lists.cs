@@ -42,6 +42,13 @@ namespace Host
             else if (bound.TryGetValue(e, out last)) { name = last.Key; args = last.Value; }
             // A list view that fills itself ([delay_fill]) and was never bound refills from its own call.
             else if (e.LocalName == "table" && e.HasAttribute("delay_fill")) { name = "bind"; args = new object[] { e.GetAttribute("delay_fill") }; }
+            // A menu that fills itself refills from its own call.
+            else if ((e.LocalName == "menu" || e.LocalName == "ul") && e.HasAttribute("delay_fill")) {
+                foreach (var li in e.QuerySelectorAll(":scope > li[hl-filled]").ToList()) li.Remove();
+                e.RemoveAttribute("loaded");
+                FillDelayed(e);
+                return null;
+            }
             else return null;
             RowSet rows;
             try {
@@ -50,7 +57,7 @@ namespace Host
                 return new Dictionary<string, object> { { "code", ex.Code }, { "error", ex.Message } };
             }
             // A select the program fills itself stays as filled: its view's delay_fill doesn't refill it later.
-            if (name == "bind_select" || name == "bind_list" || name == "bind_tree") e.SetAttribute("loaded", "");
+            if ((name == "bind_select" || name == "bind_list" || name == "bind_tree") && e.HasAttribute("delay_fill")) e.SetAttribute("loaded", "");
             if (name == "bind_select") {
                 FillSelect(e, rows);
                 // A bound select of one choice has its first option chosen (:checked), as the engine's has.
@@ -128,6 +135,7 @@ namespace Host
                 li.SetAttribute("value", Data.Text(row[0]));
                 li.TextContent = Data.Text(row.Count > 1 ? row[1] : row[0]);
                 foreach (var kv in row) li.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                li.SetAttribute("hl-filled", "");
                 e.AppendChild(li);
             }
             e.SetAttribute("loaded", "");
