@@ -107,9 +107,9 @@ public class SioCStockOutListTests
             'wms.stockout.JitOrder.queryDiffByJitOrder': [{'rec_id': 71, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 2, 'pack_num': 0, 'diff_num': 2, 'src_order_detail_id': 81}],
             'sales.jit.JitPo.getSalesJitOrderCount': [{'json_value': '1'}],
             'wms.stockout.JitOrder.getStockLogisticsInfo': [{'json_value': '{`logistics_id`: 3, `logistics_name`: `SF`, `logistics_no`: `L1`}'}],
-            'wms.stockout.JitOrder.queryStockinNo': [{'rec_id': 1, 'jit_stockin_no': 'RK1'}]}}"),
+            'wms.stockout.JitOrder.queryStockinNo': [{'rec_id': 1, 'jit_stockin_no': 'RK1'}], 'setting.Logistics.salesAll': [{'id': 5, 'name': '中通', 'ebill_api': 1}]}}"),
             "open JitStockoutPackWindow", "click #btn_add_pack", "click #btn_select_order", "dump [qp=src_order_type]", "check #stockout_order_list>tr[rec_id=21]", "click #btn_ok",
-            "dump #stockout_order_info", "click #btn_add_pack", "dump #stock_pack_list", "click #btn_save",
+            "dump #stockout_order_info", "click #btn_add_pack", "dump #stock_pack_list", "click #mnu_logistics_list>li[value=5]", "dump #stock_pack_list>tr:last-child", "click #btn_save",
             "click #btn_query_jit_stockin_no", "check #jit_stockin_no_list>tr[rec_id=1]", "click #jit_stockin_no_list>tr[rec_id=1]", "click #bottom_tabs>.strip>[panel=jit_stockin_no_pack]", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请选择要装箱的单据", output);
@@ -119,6 +119,8 @@ public class SioCStockOutListTests
         Assert.Contains("span[field=stockout_order] \"JC21\"", output);
         Assert.Contains("CALL wms.stockout.JitOrder.getStockLogisticsInfo [8]", output);
         Assert.Contains("td[field=logistics_name] \"SF\"", output);
+        // A carrier chosen from the menu of the server's carriers replaces the box's and clears its number.
+        Assert.Contains("[data-logistics_id=5] {current,checked}\n    td[field=order_no]\n    td[field=goods_count] \"0\"\n    td[field=logistics_name] \"中通\"\n    td[field=logistics_no] {disabled}\n", output);
         Assert.Contains("ALERT 请先完成空箱！", output);
         Assert.DoesNotContain("wms.stockout.JitOrder.savePack", output);
         Assert.Contains("OPEN JitStockinNoQueryWindow modal\nCALL wms.stockout.JitOrder.queryStockinNo [\"{}\"]", output);
