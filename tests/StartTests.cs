@@ -52,6 +52,16 @@ public class StartTests
     }
 
     [Fact]
+    public void TheMessagePopupsSoundSwitchTurnsTheMainWindowsOffToo()
+    {
+        var output = HostRunner.Run(@"{""local"": {""config"": [{""key"": ""msg_play_audio"", ""value"": ""1""}]}}",
+            "click #message_menu", "click .play_msg_audio", "close", "dump #play_msg_audio", "push {\"type\":10,\"title\":\"新订单\"}", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("input[type=checkbox]#play_msg_audio = false", output);
+        Assert.DoesNotContain("SOUND", output);
+    }
+
+    [Fact]
     public void WelcomeScreenNavigatesAndAnOldBrowserIsAlerted()
     {
         var output = HostRunner.Run("{}", "open WelcomeWindow", "quit");
