@@ -111,8 +111,7 @@ namespace LorreZo.Control
             }, "tr[changed]");
             // Nothing reordered means nothing to send; no call and no message.
             if (detailParams.Count == 0) return;
-            // Falls back to warehouse 0 when no row is checked in "#warehouse_list".
-            int whId = Q("#warehouse_list>tr:checked") == null ? 0 : Q("#warehouse_list>tr:checked").RecId();
+            int whId = args.WarehouseId;
             DB.Call("setting.Warehouse.updateOutZoneSequence", detailParams, whId, srcOrderType);
             Q("#zone_out_sequence_list").DbRefresh();
             Alert("保存成功");

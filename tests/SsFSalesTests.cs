@@ -60,7 +60,7 @@ public class SsFSalesTests
             "open IdenticalGoodsPickSetting {\"WarehouseId\": 1, \"recId\": 8, \"countPerBox\": 4}", "click #btn_add_whole_box", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.Warehouse.getOutZoneSequence [1,2]", output);
-        Assert.Contains("CALL setting.Warehouse.updateOutZoneSequence [\"[{\\\"item1\\\":42,\\\"item2\\\":1},{\\\"item1\\\":41,\\\"item2\\\":2}]\",0,2]", output);
+        Assert.Contains("CALL setting.Warehouse.updateOutZoneSequence [\"[{\\\"item1\\\":42,\\\"item2\\\":1},{\\\"item1\\\":41,\\\"item2\\\":2}]\",1,2]", output);
         Assert.Contains("ALERT 请选择需要分配的货区", output);
         Assert.Contains("CALL wms.stockout.SalesPick.updateIdenticalGoodsPickSetting [\"{\\\"pick_order_size\\\":\\\"14\\\",", output);
         Assert.Contains("\\\"rec_id\\\":8}\"]", output);
