@@ -7,7 +7,8 @@ public class ViewsServiceAssistTests
     const string Trade = @"{'calls': {'sales.TradeQuery.queryByTidOrNick': [{'trade_id': 7, 'rec_id': 7, 'trade_no': 'JY7', 'shop_name': '天猫店', 'platform_id': 1, 'shop_id': 3, 'customer_id': 9, 'warehouse_id': 2}],
         'sales.TradeQuery.get': {'trade_id': 7, 'trade_no': 'JY7', 'trade_status': 95, 'trade_type': 1, 'platform_id': 1, 'shop_platform_id': 1, 'warehouse_id': 2, 'buyer_nick': 'amy', 'customer_id': 9, 'shop_id': 3, 'logistics_no': '', 'buyer_message': '', 'cs_remark': '', 'print_remark': ''},
         'oa.Task.getBySales': [{'rec_id': 11, 'status': 20, 'shop_id': 3, 'shop_name': '天猫店', 'object_id': 9, 'object_name': 'amy', 'object_type': 3, 'responsible_id': 2}],
-        'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'}, 'oa.Task.exsitsCount': {'json_value': '0'}}}";
+        'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'}, 'oa.Task.exsitsCount': {'json_value': '0'},
+        'setting.OperationReason.queryByClass': [{'id': 4, 'title': '重复'}]}}";
 
     static string Run(params string[] script)
     {
@@ -80,13 +81,18 @@ public class ViewsServiceAssistTests
     [Fact]
     public void TaskMenuNeedsATaskInStateAndStartsANewCaseFromIt()
     {
+        // Each task command refreshes the task list, so the task is checked again before the next one.
+        const string Check = "check #task_list > tr[rec_id=11]";
         var output = Run("click div[panel=task_list]", "click #task_menu > li[change_status_to=\"5\"]",
-            "check #task_list > tr[rec_id=11]", "click #task_menu > li[change_status_to=\"0\"]",
-            "click #task_menu > li[change_status_to=\"5\"]", "dump");
+            Check, "click #task_menu > li[change_status_to=\"0\"]", Check, "click #task_menu > li[change_status_to=\"1\"]",
+            Check, "click #task_menu > li[change_status_to=\"3\"]", "set #sel_item 4", "click #btn_save",
+            Check, "click #task_menu > li[change_status_to=\"5\"]", "dump");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL oa.Task.getBySales [0,7]", output);
         Assert.Contains("> click #task_menu > li[change_status_to=\"5\"]\nALERT 请选择事务！", output);
         Assert.Contains("> click #task_menu > li[change_status_to=\"0\"]\nALERT 事务状态不正确！", output);
+        Assert.Contains("CONFIRM 确定要提交审核选定的事务吗？ -> yes\nCALL oa.Task.changeStatus [\"[11]\",1]", output);
+        Assert.Contains("CLOSE ReasonSelectWindow 1\nCALL oa.Task.cancel [\"11\",4]", output);
         Assert.Contains("OPEN NewServiceCaseWindow modal", output);
         Assert.Contains("edit[field=order_no][readonly][order_id=7] {readonly} \"JY7\"", output);
         Assert.Contains("edit[field=shop_name][readonly][shop_id=3] {readonly} \"天猫店\"", output);
