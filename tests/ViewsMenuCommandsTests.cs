@@ -5,15 +5,15 @@ using Xunit;
 public class ViewsMenuCommandsTests
 {
     [Fact]
-    public void TheCheckMenuParsesTheChosenTradesRemarksAndTheGoodsMenuNeedsATrade()
+    public void TheCheckMenuParsesTheChosenTradesRemarksAndTheGoodsMenuRefusesWithoutATradeOrGoods()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'},"
             + " 'sales.TradeCheck.query': [{'rec_id': 21, 'trade_id': 21, 'trade_no': 'JY21'}]}}"),
             "open TradeCheckWindow", "click #btn_search", "check #trade_list>tr[rec_id=21]", "answer yes", "answer no", "click #mun_split_remark_to_suborder",
-            "click #sales_check_mnu_to_apply", "quit");
+            "click #sales_check_mnu_to_apply", "click #goods_mnu_delete", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL sales.TradeCheck.splitRemarkToSuborder [\"[21]\"]\nCONFIRM 成功解析1条订单，是否立即审核? -> no", output);
-        Assert.Contains("> click #sales_check_mnu_to_apply\nALERT 请选择订单\n", output);
+        Assert.Contains("> click #sales_check_mnu_to_apply\nALERT 请选择订单\n> click #goods_mnu_delete\nALERT 订单至少要包含一件有效货品\n", output);
     }
 
     [Fact]
