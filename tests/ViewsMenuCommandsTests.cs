@@ -17,14 +17,16 @@ public class ViewsMenuCommandsTests
     }
 
     [Fact]
-    public void TheQuerysGoodsMenuOpensTheCashRefundOfTheChosenTrade()
+    public void TheQuerysMenusOpenTheCashRefundOfTheChosenTradeAndRefuseWithoutOne()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'},"
             + " 'sales.TradePeriodDelivery.getRefreshTimeTaskCount': {'json_value': '0'}, 'sales.TradeQuery.query': [{'rec_id': 4, 'trade_id': 4, 'trade_no': 'JY4', 'trade_type': 7, 'trade_status': 110}],"
             + " 'sales.TradeQuery.get': [{'buyer_nick': 'bob', 'pay_account': 'p1'}]}}"),
-            "open TradeQueryWindow", "click #btn_search", "click #goods_mnu_cash_refund", "check #trade_list>tr[rec_id=4]", "click #goods_mnu_cash_refund", "quit");
+            "open TradeQueryWindow", "click #btn_search", "click #goods_mnu_cash_refund", "click #sales_check_mnu_recompute_gift",
+            "click #sales_check_mnu_to_apply", "check #trade_list>tr[rec_id=4]", "click #goods_mnu_cash_refund", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("> click #goods_mnu_cash_refund\nALERT 请选择订单\n", output);
+        Assert.Contains("> click #goods_mnu_cash_refund\nALERT 请选择订单\n> click #sales_check_mnu_recompute_gift\nALERT 请选择要重新计算赠品的订单！\n"
+            + "> click #sales_check_mnu_to_apply\nALERT 请选择订单\n", output);
         Assert.Contains("OPEN SalesTradeCashRefundWindow modal\nCALL sales.TradeQuery.get [4]", output);
     }
 
