@@ -64,7 +64,7 @@ public class ViewsOrderSubmenusTests
             + " 'sales.TradePeriodDelivery.getRefreshTimeTaskCount': {'json_value': '0'}, 'setting.Warehouse.mine': [{'id': 6, 'name': '南仓'}],"
             + " 'sales.TradeQuery.query': [{'rec_id': 4, 'trade_id': 4, 'trade_no': 'JY4', 'trade_status': 30, 'new_trade_label': '0'}], 'setting.Flag.list': [{'id': 4, 'name': '红旗'}]}}"),
             "open TradeQueryWindow", "click #btn_search", "click #mnu_chg_warehouse>li[value=6]", "check #trade_list>tr[rec_id=4]", "popup #trade_menu",
-            "click #mnu_chg_warehouse>li[value=6]", "click #mnu_chg_flag>li[value=4]", "quit");
+            "click #mnu_chg_warehouse>li[value=6]", "set #trade_flag 4", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.Warehouse.mine []\nALERT 请选择订单\n", output);
         Assert.Contains("CONFIRM 确定修改订单的仓库吗？ -> yes\nCALL sales.TradeEdit.changeAutoWmsWarehouse [21,\"[4]\",6,0]", output);
