@@ -16,7 +16,7 @@ public class CrmOaServiceTests
     public void VisitsAreCreatedForAPickedCustomerAndHandled()
     {
         var output = HostRunner.Run(HostRunner.Json(Visits),
-            "open ReturnVisitQueryWindow", "click #btn_new", "click #date_type", "set [field=expect_after_time] 3", "click #btn_select_customer",
+            "open ReturnVisitQueryWindow", "click #btn_new", "set #date_type 1", "set [field=expect_after_time] 3", "click #btn_select_customer",
             "click #btn_search", "check #customer_list>tr[rec_id=5]", "dblclick #customer_list>tr[rec_id=5]", "answer yes", "click #btn_save",
             "check #visit_list>tr[rec_id=4]", "click #visit_list>tr[rec_id=4]", "click #btn_visit", "set #pt_visitinfo 已回访", "click #btn_text_qt1",
             "click #is_end", "set #next_date 2026-12-20", "click #btn_save", "quit");

@@ -55,7 +55,7 @@ public class SoCStockTests
         Assert.Contains("CALL wms.stockrepair.StockRepair.handle [\"{\\\"repair_type\\\":\\\"\\\",\\\"error_type\\\":\\\"\\\",\\\"repair_amount\\\":\\\"15\\\",\\\"handle_remark\\\":\\\"\\\\u5df2\\\\u4fee\\\",\\\"repair_id\\\":12,\\\"parts_warehouse_id\\\":0,\\\"parts\\\":[]}\"]", output);
         Assert.Contains("ALERT 保修处理成功", output);
 
-        output = HostRunner.Run(data, "open RepairHandleWindow {\"repairId\": \"12\"}", "click #change_new", "click #btn_save", "close", "quit");
+        output = HostRunner.Run(data, "open RepairHandleWindow {\"repairId\": \"12\"}", "set #change_new 1", "click #btn_save", "close", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("OPEN ReasonSelectWindow modal", output);
         Assert.DoesNotContain("StockRepair.handle", output);
