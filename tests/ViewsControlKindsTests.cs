@@ -110,4 +110,23 @@ public class ViewsControlKindsTests
         Assert.Contains("> set #split_type 2\n> dump #split_mode\nWINDOW TradeAutoSplitWindow \"单品自定义拆分\"\n  div#split_mode (display:block)", output);
         Assert.Contains("> set #split_type 1\n> dump #split_mode\nWINDOW TradeAutoSplitWindow \"单品自定义拆分\"\n  div#split_mode (display:none)", output);
     }
+
+    // Virtual warehouse goods by lock quantity: the quantity typed in a goods row is split over the chosen warehouses
+    // by their available stock (20 and 10), and split again when it changes.
+    [Fact]
+    public void LockQuantityOfAGoodsRowIsSplitOverTheWarehousesByStock()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.strategy.VirtualWarehouse.getWarehouseColumnList': [{'warehouse_id': 1, 'name': '主仓'}, {'warehouse_id': 2, 'name': '南仓'}],"
+            + " 'sales.TradeQuery.querySpecByWarehouseIds': [{'spec_id': 7, 'spec_no': 'A7', 'goods_name': '杯', 'available_num': 30}],"
+            + " 'setting.strategy.VirtualWarehouse.queryVirtualStockBySpecIdRows': [{'warehouse_id': 1, 'warehouse_name': '主仓', 'available_num': 20}, {'warehouse_id': 2, 'warehouse_name': '南仓', 'available_num': 10}]}}"),
+            "open VirtualGoodsSpecSelectWindow {\"Multiple\": true, \"WithNumber\": true, \"virtualWarehouseId\": 2}", "set #select_mode 1",
+            "check #goods_list>tr[data-spec_id=7]", "set \"#goods_list>tr[data-spec_id=7] [field=lock_num]\" 9", "click #mnu_select", "dump #spec_select_list",
+            "set \"#goods_list>tr[data-spec_id=7] [field=lock_num]\" 12", "dump #spec_select_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.queryVirtualStockBySpecIdRows [\"[1,2]\",7]", output);
+        Assert.Contains("\"主仓\"\n      td[field=defect] \"0\"\n      td#num_tmp_out\n        input[type=text]#num_temp[field=goods_num][filter=0~9] = 6\n", output);
+        Assert.Contains("\"南仓\"\n      td[field=defect] \"0\"\n      td#num_tmp_out\n        input[type=text]#num_temp[field=goods_num][filter=0~9] = 3\n", output);
+        Assert.Contains("[field=goods_num][filter=0~9] = 8\n", output);
+        Assert.Contains("[field=goods_num][filter=0~9] = 4\n", output);
+    }
 }
