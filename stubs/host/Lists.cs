@@ -92,11 +92,17 @@ namespace Host
         {
             foreach (var o in e.QuerySelectorAll("option[hl-filled]").ToList()) o.Remove();
             var into = e.QuerySelector(":scope > popup > optgroup") ?? e.QuerySelector(":scope > popup > widget") ?? e.QuerySelector(":scope > popup") ?? Root(e) ?? e;
-            foreach (var row in rows) {
-                var o = AddOption(into, Data.Text(row[0]), Data.Text(row.Count > 1 ? row[1] : row[0]));
-                o.SetAttribute("hl-filled", "");
-                foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
-            }
+            foreach (var row in rows) Filled(into, "option", row);
+        }
+        // One item a row, after the view's own: value = first column, text = second, a data-* per column.
+        static void Filled(IElement into, string tag, LorreZo.Model.Row row)
+        {
+            var o = into.Owner.CreateElement(tag);
+            o.SetAttribute("value", Data.Text(row[0]));
+            o.TextContent = Data.Text(row.Count > 1 ? row[1] : row[0]);
+            o.SetAttribute("hl-filled", "");
+            foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+            into.AppendChild(o);
         }
         // A tree gets one option a row (value = first column, its text in a text element from the second, a data-* per column),
         // under the option whose value is the row's parent_id, else under its root item, else at the tree's root.
@@ -122,7 +128,7 @@ namespace Host
             return own.Count == 1 && own[0].Children.Any(x => x.LocalName == "text") ? own[0] : null;
         }
         // A list view that fills itself ([delay_fill] names its call) does so as its view loads, a select when it is set or its popup opens,
-        // a menu as it pops up: an item (li) a row after the view's own, value = first column, text = second, a data-* per column.
+        // a menu as it pops up (an li a row).
         public static void FillDelayed(IElement e)
         {
             bool menu = e.LocalName == "menu" || e.LocalName == "ul";
@@ -130,14 +136,7 @@ namespace Host
             var rows = LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill"));
             if (e.LocalName == "table") FillList(e, rows);
             else if (!menu) FillSelect(e, rows);
-            else foreach (var row in rows) {
-                var li = e.Owner.CreateElement("li");
-                li.SetAttribute("value", Data.Text(row[0]));
-                li.TextContent = Data.Text(row.Count > 1 ? row[1] : row[0]);
-                foreach (var kv in row) li.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
-                li.SetAttribute("hl-filled", "");
-                e.AppendChild(li);
-            }
+            else foreach (var row in rows) Filled(e, "li", row);
             e.SetAttribute("loaded", "");
         }
         public static IElement AddOption(IElement select, string value, string text)

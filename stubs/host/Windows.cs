@@ -345,7 +345,7 @@ namespace Host
         public static void Click(string selector)
         {
             // A menu or select that fills itself ([delay_fill]) has its items once it shows them, as it does before the user clicks one.
-            foreach (var m in Current == null ? new List<IElement>() : Dom.QueryAll(Current.Root, "menu[delay_fill]:not([loaded]),ul[delay_fill]:not([loaded]),[delay_fill]:not([loaded]):not(table)"))
+            foreach (var m in Current == null ? new List<IElement>() : Dom.QueryAll(Current.Root, "[delay_fill]:not([loaded]):not(table)"))
                 if (Dom.QueryAll(Current.Root, selector).Count == 0) Lists.FillDelayed(m);
             var e = Find(selector);
             Usable(e, selector);
