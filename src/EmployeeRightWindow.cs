@@ -621,6 +621,15 @@ namespace LorreZo.Control
             Q("#btn_save").SetState(ElementState.STATE_DISABLED, 0, true);
         }
 
+        // A right changed in the panel: the save button, disabled while the rights are loaded, is enabled again.
+        [SelectChanged("#bottom_tab widget")]
+        [Click("#bottom_tab input[type=checkbox]")]
+        [EditValueChanged("#decode_limit")]
+        void OnRightChanged()
+        {
+            Q("#btn_save").SetState(0, ElementState.STATE_DISABLED, true);
+        }
+
         [EditValueChanged("#shop_search")]
         void shopSearch()
         {

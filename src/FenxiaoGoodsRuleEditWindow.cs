@@ -34,6 +34,8 @@ namespace LorreZo.Control
             {
                 var obj = DB.Call("fenxiao.goods.InProviderGoods.getRestrictGoodsRule", args) as IDictionary<string, object>;
                 Q("#rule_info").Bind(obj, "rule_id").SetAttr("rec_id", args);
+                // The reseller list is filled first, so that the rule's resellers are found in it.
+                Q("#fenxiao_list").DbBindSelect("fenxiao.account.FenxiaoRelation.allFenxiaoList");
                 var fenxiaoLst = obj["fenxiao_list"];
                 List<string> nameLst = new List<string>();
                 foreach (IDictionary<string, object> o in (IList<object>)fenxiaoLst)

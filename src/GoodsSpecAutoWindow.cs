@@ -45,13 +45,15 @@ namespace LorreZo.Control
 
                 string strText = (string)row["prop_value"];
                 string strCode = (string)row["prop_code"];
-                // Option text is "value--->code"; saving splits on "--->" to get the value back.
+                // Option text is "value--->code", in the option's label that saving looks up; saving
+                // splits on "--->" to get the value back.
                 strText = strText + "--->" + strCode;
-                Element defaultOption = new Element("option", strText)
+                Element defaultOption = new Element("option")
                     .SetAttr("value", row["prop_value_id"])
                     .SetAttr("prop_no", row["prop_code"]);                
 
                 defaultWidget.Append(defaultOption);              
+                defaultOption.Append(new Element("label", strText));
             }
                   
             ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, string.Empty, "#prop", string.Empty, true);

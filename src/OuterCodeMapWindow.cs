@@ -74,6 +74,16 @@ namespace LorreZo.Control
                 Q("#outer_code_list").DbRefresh();
         }
 
+        // The goods of the clicked store are listed below; this call stands beside relateGoods and deleteGoods.
+        [ClickTR("#outer_code_list")]
+        void OnClickStore()
+        {
+            var target = Q("#outer_code_list > tr:checked");
+            if (target == null)
+                return;
+            Q("#store_goods_detail").DbBind("setting.OuterCodeMap.queryGoods", target.RecId(), target.GetData("shop_id", 0));
+        }
+
         [Click("#btn_associate")]
         void OnClickAddSpec()
         {

@@ -199,7 +199,7 @@ namespace LorreZo.Control
 
             //设置默认生产员
             int empID = LDB.Cfg.Get("process_producer_id", 0);
-            Row row = (Row)DB.Call("setting.Producer.get", empID);
+            Row row = DB.Row("setting.Producer.get", empID);
             // A producer that is missing or disabled falls back to 0 and is not preselected.
             if (row == null || row.GetValue("is_disabled", true).ToBool())
             {

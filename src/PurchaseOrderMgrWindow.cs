@@ -2087,7 +2087,7 @@ namespace LorreZo.Control
         [DblClickTR("#purchase_order_logistics_list>tr:checked:not(.header)")]
         private void OnClickChgLogistics()
         {
-            var logisticsTr = Q("##purchase_order_logistics_list>tr:checked:not(.header)");
+            var logisticsTr = Q("#purchase_order_logistics_list>tr:checked:not(.header)");
             if (logisticsTr == null)
             {
                 Alert("请选择要修改的物流信息");
@@ -2146,7 +2146,7 @@ namespace LorreZo.Control
         [Click("#btn_del_logistics")]
         private void OnClickDelLogistics()
         {
-            var logisticsTr = Q("##purchase_order_logistics_list>tr:checked:not(.header)");
+            var logisticsTr = Q("#purchase_order_logistics_list>tr:checked:not(.header)");
             if (logisticsTr == null)
             {
                 Alert("请选择要删除的物流信息");

@@ -973,7 +973,7 @@ namespace LorreZo.Control
                 }
 
                 scTr.AppendTo(Q("#purchase_order_detail")).Bind("purchase.PurchaseOrder.querySpecInfoAdapter", warehouseId, providerId, specId)
-                    .SetAttr("data-spec_id", specId).SetAttr("rec_id", 0);
+                    .SetAttr("data-spec_id", specId).SetAttr("rec_id", 0).SetAttr("changed", "");
 
                 scTr.Field("num").SetValue(ModelUtils.ToGoodsNum(specNum));
                 Element goodsWeightElement = scTr.Field("weight");

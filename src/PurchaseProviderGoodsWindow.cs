@@ -202,10 +202,12 @@ namespace LorreZo.Control
 
                         var specId = resultRow["spec_id"];
 
-                        // rec_id is set to 0 so that saving treats the row as an insert.
+                        // rec_id is set to 0 so that saving treats the row as an insert; the row is
+                        // editable and changed, as a row given a new supplier is.
                         clone.Bind(resultRow, "spec_id", "wms.StockSpec.getBySpecForPurprovider", attrs: null)
                              .SetAttr("rec_id", 0)
-                             .SetAttr("spec_id", specId);
+                             .SetAttr("spec_id", specId)
+                             .SetAttr("edit", string.Empty).SetAttr("changed", string.Empty).ForEach(o => o.SetState(0, ElementState.STATE_DISABLED), "td > widget,td button");
                         // The default for "main supplier" comes from the purchasemodify_set_master
                         // option on the screen.
                         clone.Field("is_master").SetValue(this.Q("[lp_key='purchasemodify_set_master']").BoolValue);

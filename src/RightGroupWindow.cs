@@ -542,6 +542,15 @@ namespace LorreZo.Control
             Q("#btn_save").SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
         }
 
+        // A right changed in the panel: the save button, disabled while the rights are loaded, is enabled again.
+        [SelectChanged("#right widget")]
+        [Click("#right input[type=checkbox]")]
+        [EditValueChanged("#decode_limit")]
+        void OnRightChanged()
+        {
+            Q("#btn_save").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
+        }
+
         [EditValueChanged("#shop_search")]
         private void shopSearch() {
             String keyword = Q("#shop_search").StringValue;

@@ -128,16 +128,15 @@ namespace LorreZo.Control
     {
         protected override void OnLoad()
         {
-            var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
-            // Only the first load adds operator_id; searches built by OnClickSearch omit it.
-            queryParam.Add("operator_id", Session.UID());
-            // A shop_id passed by the caller is written into the filter, but queryParam was built
-            // before that, so it takes effect only on the next search.
+            // A shop_id passed by the caller is written into the filter before the filter is read.
             var shopIdStr = args.GetValue("shop_id", null);
             if (shopIdStr != null)
             {
                 Q("#shop_id").SetValue(shopIdStr + string.Empty);
             }
+            var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
+            // Only the first load adds operator_id; searches built by OnClickSearch omit it.
+            queryParam.Add("operator_id", Session.UID());
             Q("#lack_trade_detail_list").DbPageBind("statistic.StaTradeGatherLack.getLackTradeDetail", queryParam);
 
         }

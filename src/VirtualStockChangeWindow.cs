@@ -97,8 +97,9 @@ namespace LorreZo.Control
         {
             // Reloads physical warehouses for the newly chosen virtual warehouse, then restores
             // the previous warehouse choice if it is still offered, before searching again.
+            var warehouseId = Q("#spec_info").Field("warehouse_id").GetValue();
             Q("#warehouse_list").DbBindSelect("setting.Warehouse.virtualWarehouseCorrEntity", Q("#vir_warehouse_list").IntegerValue);
-            Q("#warehouse_list").SetValue(Q("#spec_info").GetData("warehouse_id"));
+            Q("#warehouse_list").SetValue(warehouseId);
             OnClickSearch();
         }
 

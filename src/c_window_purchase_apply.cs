@@ -26,7 +26,7 @@ namespace LorreZo.Control
 
             if (!args.isService)
             {
-                this.Q("").SetText("选择申请单");
+                this.Q("#btn_ok").SetText("选择申请单");
                 this.Q("#btn_detail_ok").SetStyleAttr("display", "block");
             }
 

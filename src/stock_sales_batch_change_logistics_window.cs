@@ -155,7 +155,7 @@ namespace LorreZo.Control
 		[Click("#btn_cancel")]
 		void OnClickCancel()
 		{
-			EndDialog(1);
+			EndDialog(IDCANCEL);
 		}
 	}
 }

@@ -109,9 +109,9 @@ namespace LorreZo.Control
 
             // set default value
             int cfgDevId = LDB.Cfg.Get("video_device_id", 0);
-            // A stored id larger than the device count (for example 3 with 2 cameras) falls back
-            // to the first device. A stored 0 passes this check and matches no option.
-            if (count >= cfgDevId){
+            // A stored id larger than the device count (for example 3 with 2 cameras), or none
+            // (0), falls back to the first device.
+            if (cfgDevId > 0 && count >= cfgDevId){
                 this.Q("#video_devs").SetValue(cfgDevId);
             }else{
                 this.Q("#video_devs").SetValue(1);

@@ -569,6 +569,8 @@ namespace Host
             if (IsToggle(e)) return Has(e, "checked");
             object v;
             if (values.TryGetValue(e, out v)) return v;
+            // An editable dropdown's value is the text it shows: its checked options' texts, comma-separated.
+            if (IsDropdown(e) && e.HasAttribute("editable")) return string.Join(",", e.QuerySelectorAll("option[hl-checked]").Select(o => o.TextContent.Trim()));
             if (IsSelect(e)) {
                 // Several choices give an array of the checked options' values (numbers where they are numbers), or null;
                 // one choice gives its option's value, a number where it is one.

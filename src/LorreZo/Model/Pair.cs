@@ -5,8 +5,8 @@ namespace LorreZo.Model
     /// </summary>
     public class Pair<T1, T2>
     {
-        public T1 First;
-        public T2 Second;
+        public T1 First { get; set; }
+        public T2 Second { get; set; }
 
         public Pair(T1 first, T2 second)
         {

@@ -6,8 +6,8 @@ namespace LorreZo.Model
     /// </summary>
     public class fc<A, B>
     {
-        public A Item1;
-        public B Item2;
+        public A Item1 { get; set; }
+        public B Item2 { get; set; }
 
         public fc(A item1, B item2)
         {

@@ -6,8 +6,8 @@ namespace LorreZo.Model
     /// </summary>
     public class ix<K, V>
     {
-        public K Key;
-        public V Value;
+        public K Key { get; set; }
+        public V Value { get; set; }
 
         public ix(K key, V value)
         {

@@ -6,10 +6,10 @@ namespace LorreZo.Model
     /// </summary>
     public class xm<A, B, C, D>
     {
-        public A Item1;
-        public B Item2;
-        public C Item3;
-        public D Item4;
+        public A Item1 { get; set; }
+        public B Item2 { get; set; }
+        public C Item3 { get; set; }
+        public D Item4 { get; set; }
 
         public xm(A item1, B item2, C item3, D item4)
         {
