@@ -14,7 +14,8 @@ public class ViewsSalesTests
     [Fact]
     public void TradeQuerySendsTheChosenStatusesAndShowsAClickedRowInTheMidBar()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Settings + "'sales.TradeQuery.query': [" + Trade + "]}}"), "open TradeQueryWindow",
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Settings + "'sales.TradeQuery.query': [" + Trade + "],"
+            + " 'sales.TradeQuery.getLogisticsNum': {'json_value': '1'}, 'sales.TradeQuery.getRefundNum': {'json_value': '0'}}}"), "open TradeQueryWindow",
             "set [qp=trade_status] 30,55", "click #btn_search", "click #trade_list>tr[rec_id=11]", "dump #mid_bar", "dump #buyer_message", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL sales.TradeQuery.query [\"30,55\",", output);
