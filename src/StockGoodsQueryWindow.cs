@@ -194,15 +194,15 @@ namespace LorreZo.Control {
                 int dangerRate = settingDict.GetValue("refresh_stat_goods_class_return_rate_alarm_red_rate", 0).ToInteger();
                 int alertRate = settingDict.GetValue("refresh_stat_goods_class_return_rate_alarm_alert_rate", 0).ToInteger();
                 bool isAlert = settingDict.GetValue("refresh_stat_goods_class_return_rate_alarm_alert", false).ToBool();
-                Q("").SetValue(dangerRate, true);
-                Q("").SetValue(alertRate, true);
+                Q("#thl_red_rate").SetValue(dangerRate, true);
+                Q("#thl_alert_rate").SetValue(alertRate, true);
                 Q("#ysqh_num").SetValue(stockGoodsWarningDict["presale_shortage_num"], true);
                 Q("#kcjy_num").SetValue(stockGoodsWarningDict["inventory_backlog_num"], true);
                 Q("#sq_num").SetValue(stockGoodsWarningDict["sell_out_num"], true);
                 Q("#thl_red").SetValue(stockGoodsWarningDict["class_return_rate_red"], true);
                 Q("#thl_alert").SetValue(stockGoodsWarningDict["class_return_rate_alert"], true);
                 Q("#cc_num").SetValue(stockGoodsWarningDict["overtime_sku_count"], true);
-                Q("").SetValue(stockGoodsWarningDict["overtime_and_lack_sku_count"], true);
+                Q("#cc_lack_num").SetValue(stockGoodsWarningDict["overtime_and_lack_sku_count"], true);
                 if (alert && isAlert) {
                     //弹出预警确认
                     Object thlAlert = stockGoodsWarningDict["class_return_rate_alert"];
