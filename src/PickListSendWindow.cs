@@ -503,7 +503,7 @@ namespace LorreZo.Control
         private void ClearAll()
         {
             stockoutIds.Clear();
-            stockoutList.Clear(true);
+            stockoutList.ListViewClear();
             scanNo.Clear(true);
             message.Clear(true);
             status = 0;

@@ -114,7 +114,7 @@ public class SsAuditTests
             "open PositionThermogramWindow", "set [qp=start_date] 2024-05-01", "set [qp=end_date] 2024-05-02", "set #warehouse_id 1", "set #zone_id 9",
             "click #btn_export", "set #show_type 2", "dump #zone_thermogram_list", "quit");
         Assert.Contains("OPEN ExportZoneMapThermogramWindow modal\nCALL setting.Warehouse.mine []\nCALL setting.WarehousePosition.getZoneList [\"1\",2]\n"
-            + "XCALL table#zone_thermogram_list attach [\"statistic.AdvanceAnalysisStatistic.exportThermogramDataTrade\"]", output);
+            + "XCALL table#zone_thermogram_list[fixedrows=1] attach [\"statistic.AdvanceAnalysisStatistic.exportThermogramDataTrade\"]", output);
         Assert.Contains("CALL statistic.AdvanceAnalysisStatistic.exportThermogramDataPick [\"{\\\"warehouse_id\\\":\\\"1\\\",\\\"zone_id\\\":\\\"9\\\","
             + "\\\"start_date\\\":\\\"2024-05-01\\\",\\\"end_date\\\":\\\"2024-05-02\\\",\\\"show_type\\\":\\\"2\\\"}\"]", output);
         Assert.Contains("td[field=position_no] \"A-01\"", output);

@@ -24,7 +24,7 @@ public class SsExaminePictureTests
         Assert.Contains("span.numbersize[field=num] (font-size:6.0px) \"2\"", output);
         Assert.Contains("HOST ImageService.SetElement [\"<img field=\\\"img_url\\\">\",\"http://img/77.png\",false]", output);
         Assert.Contains("CALL wms.stockout.Sales.pictureExamine [\"[41]\",0,null]", output);
-        Assert.Contains("div#error_tip (color:blue) \"验货完成\"", output);
+        Assert.Matches(@"#error_tip\S* = 验货完成 .*\(color:blue\)", output);
         Assert.Contains("span#txt_tradecount \"1\"", output);
         Assert.Contains("span#txt_scan_goodscount \"2\"", output);
     }
