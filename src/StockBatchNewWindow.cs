@@ -57,6 +57,11 @@ namespace LorreZo.Control
                     {
                         info["num"] = 1;
                     }
+                    else
+                    {
+                        // The count is left out of the update, so a new batch adds it itself.
+                        info["num"] = this.Field("num").StringValue;
+                    }
                     DB.Call("wms.GoodsBatch.insert", info);
 				}
 			}

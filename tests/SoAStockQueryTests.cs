@@ -32,9 +32,9 @@ public class SoAStockQueryTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.GoodsBatch.query [\"{\\\"batch_no\\\":\\\"B\\\"}\"]\n> click #btn_chg\nALERT 请选择修改的批次", output);
         Assert.Contains("CALL wms.GoodsBatch.update [8,\"{\\\"batch_no\\\":\\\"B8\\\",", output);
-        Assert.Contains("\\\"remark\\\":\\\"r2\\\",\\\"num\\\":\\\"\\\",\\\"is_disabled\\\":false}\"]\nCLOSE StockBatchNewWindow 1\nCALL wms.GoodsBatch.getBatch [8]", output);
+        Assert.Contains("\\\"remark\\\":\\\"r2\\\",\\\"is_disabled\\\":false}\"]\nCLOSE StockBatchNewWindow 1\nCALL wms.GoodsBatch.getBatch [8]", output);
         Assert.Contains("CALL wms.GoodsBatch.insert [\"{\\\"batch_no\\\":\\\"B9\\\",", output);
-        Assert.Contains("\\\"num\\\":1,\\\"is_disabled\\\":false}\"]\nCLOSE StockBatchNewWindow 1", output);
+        Assert.Contains("\\\"is_disabled\\\":false,\\\"num\\\":1}\"]\nCLOSE StockBatchNewWindow 1", output);
     }
 
     [Fact]

@@ -63,7 +63,7 @@ public class StockViewsFixesTests
     {
         var output = HostRunner.Run("{}", "open StockBatchNewWindow 0", "set [field=batch_no] B9", "set [field=num] 3", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.Contains("CALL wms.GoodsBatch.insert [\"{\\\"batch_no\\\":\\\"B9\\\",\\\"production_date\\\":\\\"0000-00-00\\\",\\\"expire_date\\\":\\\"0000-00-00\\\",\\\"remark\\\":\\\"\\\",\\\"num\\\":\\\"3\\\"", output);
+        Assert.Contains("CALL wms.GoodsBatch.insert [\"{\\\"batch_no\\\":\\\"B9\\\",\\\"production_date\\\":\\\"0000-00-00\\\",\\\"expire_date\\\":\\\"0000-00-00\\\",\\\"remark\\\":\\\"\\\",\\\"is_disabled\\\":false,\\\"num\\\":\\\"3\\\"}\"]", output);
     }
 
     [Fact]
