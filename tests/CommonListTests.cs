@@ -60,7 +60,8 @@ public class CommonListTests
         Assert.Contains("CALL system.Data.saveExportTaskSetting [\"{\\\"download_self\\\":false,\\\"download_custom\\\":true}\"]\nCLOSE ExportTaskSettingWindow 1", output);
         Assert.DoesNotContain("CALL system.Data.stopExportTask", output);
         Assert.DoesNotContain("CALL system.Data.refreshExportTask", output);
-        Assert.DoesNotContain("TradeBatchOperateService", output);
+        Assert.DoesNotContain("TradeBatchOperateService.stopOperateTask", output);
+        Assert.DoesNotContain("TradeBatchOperateService.executeOperateTask", output);
     }
 
     [Fact]

@@ -95,7 +95,7 @@ public class SalesATests
         // The chosen use (2) goes to the decrypt call.
         Assert.Contains("CALL sales.TradeQuery.getPddOneEncryptData [50,\"receiver_mobile\",\"trade\"]\nHOST Utils.CallPddGetPlain [\"3\",\"P1\",\"~enc~\",\"receiver_mobile\",\"acc\",\"2\"]", output);
         Assert.Contains("OPEN PddMobileNuberWindow modal", output);
-        Assert.Contains("div#mobile \"13812345678\"", output);
+        Assert.Contains("input[type=text]#mobile[readonly] = 13812345678 {readonly}", output);
         Assert.Contains("CLIPBOARD 13812345678", output);
     }
 

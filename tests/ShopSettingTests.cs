@@ -225,8 +225,8 @@ public class ShopSettingTests
     public void ShopLogisticsCompaniesHomeDecorationAndDaifaInfoOfOneShop()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {
-            'setting.Shop.getLogisticsList': [{'rec_id': 1, 'logistics_code': 'ZTO', 'logistics_type': '3'}, {'rec_id': 2, 'logistics_code': 'YTO', 'logistics_type': '0'},
-                {'rec_id': 3, 'logistics_code': 'STO', 'logistics_type': '4,5'}],
+            'setting.Shop.getLogisticsList': [{'rec_id': 1, 'logistics_code': 'ZTO', 'logistics_type': '1'}, {'rec_id': 2, 'logistics_code': 'YTO', 'logistics_type': '0'},
+                {'rec_id': 3, 'logistics_code': 'STO', 'logistics_type': '89,2111'}],
             'setting.Shop.getInstallerList': [{'rec_id': 4, 'installer_name': '安装A'}],
             'setting.Shop.getShopRoleInfo': {'json_value': '{\'role_type\':\'供应商\',\'role_id\':\'R1\',\'role_name\':\'代发A\',\'shop_name\':\'甲店\'}'}}}"),
             "open LogisticsCompanyWindow 5", "click #btn_save", "click #btn_download",
@@ -235,7 +235,7 @@ public class ShopSettingTests
             "open NewDaiFaInfoWindow 5", "dump [field=role_name]", "click #btn_download", "quit");
         Assert.DoesNotContain("ERROR", output);
         // Rows without a type are left out; a row of several types sends its code once per type.
-        Assert.Contains("CALL setting.Shop.setLogisticsMap [5,\"[\\\"ZTO\\\",\\\"STO\\\",\\\"STO\\\"]\",\"[3,4,5]\"]\nALERT 保存成功", output);
+        Assert.Contains("CALL setting.Shop.setLogisticsMap [5,\"[\\\"ZTO\\\",\\\"STO\\\",\\\"STO\\\"]\",\"[1,89,2111]\"]\nALERT 保存成功", output);
         Assert.Contains("CALL setting.Shop.downloadLogistics [5]", output);
         Assert.Contains("ALERT 请选择家装服务商类型", output);
         Assert.Contains("CALL setting.Shop.downloadTopLogisticsInstall [5,2]", output);

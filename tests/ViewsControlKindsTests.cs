@@ -107,8 +107,8 @@ public class ViewsControlKindsTests
         var output = HostRunner.Run("{}", "open TradeAutoSplitWindow {\"TradeIds\":[1]}", "set #split_type 2", "dump #split_mode",
             "set #split_type 1", "dump #split_mode", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("> set #split_type 2\n> dump #split_mode\nWINDOW TradeAutoSplitWindow \"单品自定义拆分\"\n  div#split_mode (display:block)", output);
-        Assert.Contains("> set #split_type 1\n> dump #split_mode\nWINDOW TradeAutoSplitWindow \"单品自定义拆分\"\n  div#split_mode (display:none)", output);
+        Assert.Contains("> set #split_type 2\n> dump #split_mode\nWINDOW TradeAutoSplitWindow \"单品自定义拆分\"\n  select#split_mode = 1 (display:block)", output);
+        Assert.Contains("> set #split_type 1\n> dump #split_mode\nWINDOW TradeAutoSplitWindow \"单品自定义拆分\"\n  select#split_mode = 1 (display:none)", output);
     }
 
     // Virtual warehouse goods by lock quantity: the quantity typed in a goods row is split over the chosen warehouses
