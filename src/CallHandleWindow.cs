@@ -314,10 +314,10 @@ namespace LorreZo.Control
             if (row == null) {
                 return;
             }
-            // Shows the notes of the clicked history call; 10 is the note type passed for call
+            // Shows the notes of the clicked history call; 26 is the note type passed for call
             // records.
             var callId = row.GetData("rec_id", 0);
-            Q("#tb_handle_history").DbBind("setting.CommonNote.queryByOrder", 10, callId);
+            Q("#tb_handle_history").DbBind("setting.CommonNote.queryByOrder", 26, callId);
         }
 
 

@@ -95,7 +95,7 @@ namespace LorreZo.Control
                     }
                     break;
                 case "note_list":
-                     el.Q("#note_list").DbBind("setting.CommonNote.queryByOrder", 10,recId);
+                     el.Q("#note_list").DbBind("setting.CommonNote.queryByOrder", 26,recId);
                     break;
                 default:
                     return;

@@ -97,8 +97,8 @@ namespace LorreZo.Control
 		private void OnRestoreGoods()
 		{
 			List<int> ids = Q("#goods_list").SelectedRowsId();
-			// The caller is only stopped when the selection is null.
-			if (ids == null) {
+			// The caller is only stopped when nothing is selected.
+			if (ids.Count == 0) {
 				Alert("请选择货品");
 				return;
 			}
@@ -163,7 +163,7 @@ namespace LorreZo.Control
 		private void OnClearGoodsInfo(int type)
 		{
 			List<int> ids = Q("#goods_list").SelectedRowsId();
-			if (ids == null) {
+			if (ids.Count == 0) {
 				Alert("请选择货品");
 				return;
 			}

@@ -65,7 +65,7 @@ namespace LorreZo.Control
                 if (recId == 0)
                 {
                     recId = (int)DB.Call("crm.Member.insertLevel", item);
-                    element.SetData("rec_id", recId);
+                    element.SetAttr("rec_id", recId);
                 }
                 else
                 {

@@ -209,7 +209,7 @@ namespace LorreZo.Control
             rowTRs.ForEach((tr) =>
             {
                 tr.Q("[field=error_info]").SetValue(string.Empty);
-                if (tr.Q("[field=sn]")==null || tr.Q("[field=sn]").ToString().Length == 0)
+                if (tr.Q("[field=sn]")==null || tr.Q("[field=sn]").GetValue().ToString().Length == 0)
                 {
                     tr.Q("[field=error_info]").SetValue("序列号不能为空").SetStyleAttr("color", "red");
                     isSuccess = false;

@@ -46,8 +46,8 @@ namespace LorreZo.Control
         }
 
         /// <summary>
-        /// The base class hooks for query binding, single refresh and tab binding are emptied; this
-        /// window binds its own list and tabs.
+        /// The base class hooks for query binding and single refresh are emptied; this window binds
+        /// its own list, and its tabs through OnBindTab.
         /// </summary>
         protected override void BindStockoutQuery(Dictionary<string, object> qps) { }
 
@@ -112,7 +112,7 @@ namespace LorreZo.Control
             }
         }
 
-        protected override void OnBindTabImpl(string name, Element el, int stockoutId, int srcOrderId) { }
+        protected override void OnBindTabImpl(string name, Element el, int stockoutId, int srcOrderId) { OnBindTab(name, el, stockoutId); }
 
         /// <summary>
         /// 点击查询按钮

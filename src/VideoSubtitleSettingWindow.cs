@@ -120,7 +120,7 @@ namespace LorreZo.Control
         [Click("#btn_delete")]
         void OnClickDelete() {
             List<int> selected = this.Q("#show_subtitle_list").SelectedRowsId(false);
-            if (selected == null){
+            if (selected.Count == 0){
                 this.Alert("请选中要删除的字幕设置");
                 return;
             }

@@ -1545,8 +1545,7 @@ namespace LorreZo.Control
         void OnOpenOuterSnManage()
         {
             List<int> selectedWarehouseIds = this.Q("#warehouse_list").SelectedRowsId(false);
-            // Only null is rejected here. An empty selection still goes through to the service.
-            if (selectedWarehouseIds == null)
+            if (selectedWarehouseIds.Count == 0)
             {
                 this.Alert("选择的仓库无效,请重新选择!", false, PROJECT_TITLE);
                 return;

@@ -50,8 +50,8 @@ namespace LorreZo.Control
         private void OnClickDelete()
         {
             var id_list = identicalGoodsList.SelectedRowsId();
-            // Only a null selection is rejected; several selected rows are all deleted.
-            if (id_list == null)
+            // Only an empty selection is rejected; several selected rows are all deleted.
+            if (id_list.Count == 0)
             {
                 Alert("请单选要删除的策略", false, DESKTOP);
                 return;

@@ -79,7 +79,7 @@ public class CrmOaServiceTests
         Assert.Contains("HOST MainWindow.RestartCallCenter [8010]\nCLOSE CallCenterSettingWindow", output);
         Assert.Contains("CALL crm.callcenter.CallQuery.updateProp [\"{\\\"prop1\\\":\\\"a\\\",\\\"prop2\\\":\\\"\\\",\\\"remark\\\":\\\"\\\\u56de\\\\u7535\\\"}\",3]\nALERT 保存成功", output);
         Assert.Contains("CALL crm.Customer.update [5,\"{\\\"name\\\":\\\"\\\\u827e\\\",\\\"mobile\\\":\\\"138\\\",\\\"prop1\\\":\\\"\\\"}\"]", output);
-        Assert.Contains("CALL setting.CommonNote.queryByOrder [10,3]", output);
+        Assert.Contains("CALL setting.CommonNote.queryByOrder [26,3]", output);
     }
 
     [Fact]
@@ -96,7 +96,7 @@ public class CrmOaServiceTests
         Assert.Contains("CALL crm.callcenter.CallHandle.salesTradeInfoGetByTel [\"13800000000\"]", output);
         Assert.Contains("span[field=trade_no] \"T81\"", output);
         Assert.Contains("CALL crm.callcenter.CallQuery.query [\"{\\\"mobile\\\":\\\"13800000000\\\"}\"]", output);
-        Assert.Contains("CALL setting.CommonNote.queryByOrder [10,3]", output);
+        Assert.Contains("CALL setting.CommonNote.queryByOrder [26,3]", output);
         Assert.Contains("ALERT 现款销售单据请使用现款退货功能", output);
         Assert.Contains("ALERT 客户已存在", output);
         Assert.Contains("CALL crm.callcenter.CallHandle.insertCallList [{\"reason_id\":0,\"handle_info\":\"已处理\",\"customer_id\":5,\"trade_id\":81,\"trade_no\":\"T81\",", output);

@@ -1,0 +1,73 @@
+using Xunit;
+
+// Screens whose jobs were spoilt by a value kept under one name and read under another, a test that could never
+// hold, or a hook left empty: each is run as a user would and checked by what it sends and shows.
+public class CodeFixesATests
+{
+    [Fact]
+    public void AnAllStockOutsRowClickedShowsItsDetailsAndItsNotesTab()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Base.getStockoutAllDetail': [{'rec_id': 1, 'stockout_no': 'A1', 'src_order_type': 2, 'status': 50},
+            {'rec_id': 2, 'stockout_no': 'A2', 'src_order_type': 21, 'status': 50}]}}"),
+            "open StockOutAllWindow", "click #stockout_order_list>tr[rec_id=2]", "click [panel=note_list]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("> click #stockout_order_list>tr[rec_id=2]\nCALL wms.stockout.Base.getStockoutOrderDetailById [2]\n", output);
+        Assert.Contains("CALL setting.CommonNote.queryByOrder [31,2]", output);
+    }
+
+    [Fact]
+    public void ANewMemberLevelSavedTwiceIsUpdatedAndDeletedByItsId()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'crm.Member.insertLevel': {'json_value': '7'}}}"),
+            "open MemberQueryWindow", "click #btn_level", "click #btn_new", "set #level_list>tr>td>[field=level_name] 金卡",
+            "set #level_list>tr>td>[field=discount] 0.9", "click #btn_save", "set #level_list>tr>td>[field=discount] 0.8", "click #btn_save",
+            "check #level_list>tr[rec_id=7]", "click #btn_del", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL crm.Member.insertLevel"));
+        Assert.Contains("CALL crm.Member.updateLevel [\"{\\\"level_name\\\":\\\"\\\\u91d1\\\\u5361\\\",\\\"discount\\\":\\\"0.8\\\",\\\"satisfy_score\\\":\\\"\\\",\\\"level_id\\\":7}\"]", output);
+        Assert.Contains("CONFIRM 确定要删除此等级吗？ -> yes\nCALL crm.Member.levelDelete [7]", output);
+    }
+
+    [Fact]
+    public void ANoteAddedToACallIsTheOneItsListsShow()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'crm.callcenter.CallQuery.query': [{'rec_id': 3, 'tel_no': '0571', 'customer_id': 5, 'trade_id': 0}],
+            'crm.callcenter.CallQuery.detail': {'rec_id': 3, 'prop1': 'a'}, 'setting.CommonNote.insert': {'json_value': '4'}}}"),
+            "open CallQueryWindow", "click #crm_call_list>tr[rec_id=3]", "click [panel=note_list]", "click #btn_add_note", "set #message 回电", "click #btn_save",
+            "open CallHandleWindow {\"telno\": \"0571\"}", "click [panel=his_call]", "click #his_call>tr[rec_id=3]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.CommonNote.insert [26,3,\"回电\"]\nCLOSE NoteEditWindow 1\nCALL setting.CommonNote.queryByOrder [26,3]", output);
+        Assert.Contains("> click #his_call>tr[rec_id=3]\nCALL setting.CommonNote.queryByOrder [26,3]", output);
+    }
+
+    [Fact]
+    public void ASerialNumberDeliveryRowWithoutASerialIsRefused()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Base.importSnListSendInfo': [{'stockout_id': 5, 'trade_no': 'T5', 'stockout_no': 'SO5',
+            'spec_id': 9, 'spec_no': 'S9', 'stockout_order_detail_id': 51, 'sn': '', 'src_tids': '', 'warehouse_name': '', 'logistics_name': '', 'logistics_no': '',
+            'logistics_print_status_name': '', 'goods_no': '', 'goods_name': '', 'spec_code': '', 'spec_name': '', 'api_goods_name': '', 'api_spec_name': '', 'sn_type_name': '', 'error_info': ''}]},
+            'returns': {'importQuery': 3}}"),
+            "open SNSendWindow", "click [import_code=sn_list_send] button", "click #btn_send", "dump #order_list", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.DoesNotContain("usedSNAndConsign", output);
+        Assert.Contains("ALERT 发货失败，失败原因见异常信息列！", output);
+        Assert.Contains("td[field=error_info] (color:red) \"序列号不能为空\"", output);
+    }
+
+    [Fact]
+    public void ActionsOnNoCheckedRowAreRefused()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Video.queryHikVideoSubtitle': [{'rec_id': 4, 'order_type': 2, 'subtitle': 'stockout_no'}]}}"),
+            "open WarehousePickAllocStrategyWindow", "click #btn_delete", "open GoodsDeletedWindow", "click #btn_restore", "click #btn_reset",
+            "open VideoSubtitleSettingWindow", "click #btn_delete", "open WarehouseManageWindow", "click #mnu_open_outer_sn_manage", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("> click #btn_delete\nALERT 请单选要删除的策略\n", output);
+        Assert.Equal(2, HostRunner.Count(output, "ALERT 请选择货品\n"));
+        Assert.Contains("ALERT 请选中要删除的字幕设置\n", output);
+        Assert.Contains("ALERT 选择的仓库无效,请重新选择!\n", output);
+        Assert.DoesNotContain("CONFIRM", output);
+        Assert.DoesNotContain("allocDelete", output);
+        Assert.DoesNotContain("goods.Goods.restore", output);
+        Assert.DoesNotContain("clearGoodsClassAndBrand", output);
+    }
+}
