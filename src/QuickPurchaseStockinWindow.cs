@@ -1280,6 +1280,10 @@ namespace LorreZo.Control
                 qtyEle.SetValue(qty.ToGoodsNum(), true);
                 //计算辅助数量
                 listRow.Field("num2").SetValue((qty / listRow.Field("unit_ratio").DecimalValue).ToGoodsTrimNum(), true);
+                if (fieldRightPurchasePrice)
+                {
+                    listRow.Field("purchase_amount").SetValue((listRow.Field("purchase_price").DecimalValue * qty).ToAmount(), true);
+                }
 
                 listRow.SetState(Htmlayout.ElementState.STATE_CHECKED, 0, true).ScrollToView();
                 CalcGoodWeight(listRow);
@@ -1292,6 +1296,7 @@ namespace LorreZo.Control
                 audio.Play("s");
             }
             CalcGoodsTotal();
+            calPurcahseSumPrice();
         }
 
         //仓库变更

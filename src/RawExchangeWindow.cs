@@ -114,7 +114,7 @@ namespace LorreZo.Control
 
         private Dictionary<string, object> getQueryParam()
         {
-            var param = this.ToQueryParam("[qp]");
+            var param = this.ToQueryParam();
 
             if (args != null && args.queryExceptionExchange)
             {

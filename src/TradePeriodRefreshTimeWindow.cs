@@ -26,7 +26,7 @@ namespace LorreZo.Control
         private void OnClickSearch()
         {
             // The filter uses every [qp] field in the window, not one toolbar.
-            var qp = this.ToQueryParam("[qp]");
+            var qp = this.ToQueryParam();
             Q("#task_list").DbPageBind("sales.TradePeriodDelivery.queryWaitRefreshTimeTask", qp);
         }
 

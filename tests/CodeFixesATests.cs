@@ -70,4 +70,28 @@ public class CodeFixesATests
         Assert.DoesNotContain("goods.Goods.restore", output);
         Assert.DoesNotContain("clearGoodsClassAndBrand", output);
     }
+
+    [Fact]
+    public void AGoodScannedAgainRaisesItsAmountAndTheOrderTotal()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
+            'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'}, 'system.Data.getRequestId': {'json_value': '`req1`'}, 'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}],
+            'goods.Barcode.scan': [{'target_id': 9, 'is_suite': 0, 'target_num': 1, 'sn_type': 0}], 'goods.GoodsSpec.queryBySpecId': {'json_value': '{`weight`: 0.5}'},
+            'wms.stockin.Purchase.getSpecForNewOrderQuickAdapter': {'spec_id': 9, 'spec_no': 'S9', 'goods_name': '杯', 'purchase_price': 4.5, 'base_unit_name': '无', 'unit_ratio': 1}}}"),
+            "open QuickPurchaseStockinWindow", "set #warehouse_list 1", "set #edt_barcode B9", "click #btn_barcode", "set #edt_barcode B9", "click #btn_barcode",
+            "dump #goods_list>tr>td[field=purchase_amount]", "dump [field=purchase_sum_price]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("td[field=purchase_amount] \"9.0", output);
+        Assert.Contains("span[field=purchase_sum_price] \"9.0", output);
+    }
+
+    [Fact]
+    public void TheTypedFiltersOfAWindowAreSent()
+    {
+        var output = HostRunner.Run("{}", "open TradePeriodRefreshTimeWindow", "set [qp=task_no] T7", "click #btn_search",
+            "open RawExchangeWindow", "set [qp=tid] 88", "set [qp=process_status] 20", "click #btn_search", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL sales.TradePeriodDelivery.queryWaitRefreshTimeTask [\"{\\\"task_no\\\":\\\"T7\\\"}\"]", output);
+        Assert.Contains("CALL aftersales.refund.RawExchange.query [\"{\\\"tid\\\":\\\"88\\\",\\\"process_status\\\":\\\"20\\\"}\",null]", output);
+    }
 }
