@@ -604,6 +604,8 @@ namespace LorreZo.Control {
             if (!String.IsNullOrEmpty(args.no)) {
                 var nickNo = args.no;
                 var name = args.name;
+                // The reseller options are filled first, so the handed-in one can be found and checked.
+                Q("#fenxiao_options").DbBindSelect("fenxiao.account.FenxiaoRelation.allFenxiaoList");
                 var option = Q(string.Format("#fenxiao_list > popup > widget > option[data-fenxiao_nick_no='{0}']", nickNo));
                 // The shown text is built as name-number to match the option captions; an empty
                 // name gives "-number".

@@ -615,8 +615,10 @@ namespace LorreZo.Control
                 Alert("权限不足！");
                 return;
             }
-            string isDisabled = ele.Attr("green_switch");
-            // open means the shop is currently enabled, so sw 1 asks to disable it.
+            Element el = ele.SelectParent("tr", 0);
+            // The row's is_disabled is the switch's state: open means the shop is currently
+            // enabled, so sw 1 asks to disable it.
+            string isDisabled = el.GetData("is_disabled", 0) == 0 ? "open" : "close";
             var sw = isDisabled == "open" ? 1 : 0;
             // Only enabling checks the limit. The check uses the displayed counter.
             if (sw == 0 && Q("#enable_shops_num").GetValue().ToInteger() >= sysShopMaxCount)
@@ -624,7 +626,6 @@ namespace LorreZo.Control
                 Alert("启用店铺已达到上限，可以对不用的店铺进行停用后再添加店铺!");
                 return;
             }
-            Element el = ele.SelectParent("tr", 0);
             string shopName = el.Field("shop_name").StringValue;
             var title = isDisabled == "open" ? "停用" : "启用";
             if (!Confirm("确定要" + title + shopName + "店铺吗?"))
@@ -632,8 +633,9 @@ namespace LorreZo.Control
                 return;
             }
             DB.Call("setting.NewShop.changeIsDisabled", el.RecId(), sw);
-            // The switch is flipped locally without a reload. The counters are refetched
-            // afterwards.
+            // The row and its switch are flipped locally without a reload. The counters are
+            // refetched afterwards.
+            el.SetData("is_disabled", sw, true);
             ele.SetAttr("green_switch", isDisabled == "open" ? "close" : "open", true);
             ShopsNumNotice();
         }
@@ -650,10 +652,11 @@ namespace LorreZo.Control
                 Alert("权限不足！");
                 return;
             }
-            string isDisabled = ele.Attr("green_switch");
-            // open means downloading is on, and sw 1 asks to stop it.
-            var sw = isDisabled == "open" ? 1 : 0;
             Element el = ele.SelectParent("tr", 0);
+            // The row's undownload_trade is the switch's state: open means downloading is on, and
+            // sw 1 asks to stop it.
+            string isDisabled = el.GetData("undownload_trade", 0) == 0 ? "open" : "close";
+            var sw = isDisabled == "open" ? 1 : 0;
             string shopName = el.Field("shop_name").StringValue;
             int shop_id = el.RecId();
             var title = isDisabled == "open" ? "停用" : "启用";
@@ -662,6 +665,7 @@ namespace LorreZo.Control
                 return;
             }
             DB.Call("setting.NewShop.changeUndownloadTrade", shop_id, sw);
+            el.SetData("undownload_trade", sw, true);
             ele.SetAttr("green_switch", isDisabled == "open" ? "close" : "open", true);
         }
         #endregion

@@ -94,4 +94,33 @@ public class CodeFixesATests
         Assert.Contains("CALL sales.TradePeriodDelivery.queryWaitRefreshTimeTask [\"{\\\"task_no\\\":\\\"T7\\\"}\"]", output);
         Assert.Contains("CALL aftersales.refund.RawExchange.query [\"{\\\"tid\\\":\\\"88\\\",\\\"process_status\\\":\\\"20\\\"}\",null]", output);
     }
+
+    [Fact]
+    public void AResellersFlowRecordsAreOfTheResellerChosen()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'local': {'config': [{'key': 'fx_role_mask', 'value': '3'}, {'key': 'fx_nick_no', 'value': 'GX001'}]},
+            'calls': {'fenxiao.account.Account.getBusinessMerchantMobile': {'json_value': '`13800000000`'},
+            'fenxiao.account.FenxiaoRelation.allFenxiaoList': [{'fenxiao_nick_no': 'FX1', 'fenxiao_nick_name': '甲店'}, {'fenxiao_nick_no': 'FX2', 'fenxiao_nick_name': '乙店'}],
+            'fenxiao.finance.AccountRecharge.queryFxAccount': [{'fenxiao_nick_no': 'FX1', 'fenxiao_nick_name': '甲店'}]}}"),
+            "open ProviderFinanceMgrWindow", "check #fenxiao_list > tr[data-fenxiao_nick_no=FX1]", "click #btn_query_checked_order", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("OPEN ProviderRechargeCheckedOrder modal\nCALL fenxiao.account.FenxiaoRelation.allFenxiaoList []\n"
+            + "CALL fenxiao.finance.AccountRecharge.gxQueryCheckedFlow [\"{\\\"type\\\":0,\\\"fenxiao_nick_no\\\":\\\"FX1\\\"}\"]", output);
+    }
+
+    [Fact]
+    public void AShopsSwitchesTurnFromTheShopsOwnState()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.NewShop.getEnableShopsNum': {'json_value': '3'}, 'setting.NewShop.getWaitExpireShopsNum': {'json_value': '1'},
+            'setting.NewShop.getInvalidShopsNum': {'json_value': '2'}, 'setting.EmployeeRights.hasRight': {'json_value': 'true'}, 'setting.SysSetting.get': {'value': '9'},
+            'setting.NewShop.query': [{'rec_id': 5, 'shop_name': '甲店', 'is_disabled': 0, 'undownload_trade': 0, 'priority': 30, 'auth_state': 1},
+                {'rec_id': 8, 'shop_name': '北店', 'is_disabled': 1, 'undownload_trade': 1, 'priority': 5, 'auth_state': 1}]}}"),
+            "open ShopManageNewWindow", "click #shop_list tr[rec_id=8] #btn_disabled", "click #shop_list tr[rec_id=8] #btn_disabled",
+            "click #shop_list tr[rec_id=8] #btn_undownload_trade", "click #shop_list tr[rec_id=5] #btn_undownload_trade", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CONFIRM 确定要启用北店店铺吗? -> yes\nCALL setting.NewShop.changeIsDisabled [8,0]", output);
+        Assert.Contains("CONFIRM 确定要停用北店店铺吗? -> yes\nCALL setting.NewShop.changeIsDisabled [8,1]", output);
+        Assert.Contains("CONFIRM 确定要启用北店店铺抓单状态吗? -> yes\nCALL setting.NewShop.changeUndownloadTrade [8,0]", output);
+        Assert.Contains("CONFIRM 确定要停用甲店店铺抓单状态吗? -> yes\nCALL setting.NewShop.changeUndownloadTrade [5,1]", output);
+    }
 }
