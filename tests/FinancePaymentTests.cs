@@ -220,10 +220,10 @@ public class FinancePaymentTests
         Assert.Contains("> click #btn_rec\nOPEN PaymentOrderWindow\n> click #btn_save\nALERT 请选择往来对象\n> click #btn_verify_select\nALERT 请选择往来对象", output);
         Assert.Contains("CLOSE CurrentObjectMapWindow 1\nCALL finance.CurrentAccount.getUnverifyCount [0,21,3,0]\nCALL finance.CurrentAccount.queryOrderForPaymentAdapter [0,21,3,0]", output);
         Assert.Contains("span[field=total_amount] \"130.0\"", output);
-        Assert.Contains("td[field=left_amount] \"80\"\n      input[type=decimal][field=amount] = 80.0", output);
-        Assert.Contains("td[field=left_amount] \"50\"\n      input[type=decimal][field=amount] = 20.0", output);
+        Assert.Contains("td[field=left_amount] \"80\"\n      td[field=amount][editable][filter=0~9.] \"80.0\"", output);
+        Assert.Contains("td[field=left_amount] \"50\"\n      td[field=amount][editable][filter=0~9.] \"20.0\"", output);
         Assert.Contains("ALERT 请选择收款帐户", output);
-        Assert.Contains("CALL finance.Payment.save [\"{\\\"use_amount\\\":0.0,\\\"amount\\\":100,\\\"account_id\\\":3,\\\"receipt_id\\\":0,\\\"pay_no\\\":\\\"\\\",\\\"remark\\\":\\\"\\\",\\\"rec_id\\\":0,\\\"type\\\":1,\\\"object_id\\\":21}\",\"[{\\\"src_order_no\\\":\\\"XS1\\\",\\\"amount\\\":80.0,\\\"current_order_id\\\":\\\"101\\\",\\\"src_order_type\\\":1,\\\"src_order_id\\\":9},{\\\"src_order_no\\\":\\\"XS2\\\",\\\"amount\\\":20.0,\\\"current_order_id\\\":\\\"102\\\",\\\"src_order_type\\\":1,\\\"src_order_id\\\":10}]\",0]\nALERT 保存成功", output);
+        Assert.Contains("CALL finance.Payment.save [\"{\\\"use_amount\\\":0.0,\\\"amount\\\":100,\\\"account_id\\\":3,\\\"receipt_id\\\":0,\\\"pay_no\\\":\\\"\\\",\\\"remark\\\":\\\"\\\",\\\"rec_id\\\":0,\\\"type\\\":1,\\\"object_id\\\":21}\",\"[{\\\"src_order_no\\\":\\\"XS1\\\",\\\"amount\\\":\\\"80.0\\\",\\\"current_order_id\\\":\\\"101\\\",\\\"src_order_type\\\":1,\\\"src_order_id\\\":9},{\\\"src_order_no\\\":\\\"XS2\\\",\\\"amount\\\":\\\"20.0\\\",\\\"current_order_id\\\":\\\"102\\\",\\\"src_order_type\\\":1,\\\"src_order_id\\\":10}]\",0]\nALERT 保存成功", output);
     }
 
     [Fact]
@@ -247,7 +247,7 @@ public class FinancePaymentTests
         Assert.Contains("CALL finance.CurrentAccount.queryOrderForPayment [\"{\\\"object_id\\\":21,\\\"current_type\\\":1}\"]", output);
         Assert.Contains("CLOSE PaymentVerifySelectWindow 1\nCALL finance.CurrentAccount.queryOrderByCurrentOrder [201]", output);
         Assert.Contains("td[field=src_order_no] \"XS9\"", output);
-        Assert.Contains("input[type=decimal][field=amount] = 25.0", output);
+        Assert.Contains("td[field=amount][editable][filter=0~9.] \"25.0\"", output);
     }
 
     [Fact]
