@@ -7,8 +7,8 @@ public class GoodsBomListTests
     const string Boms = "'process.Bom.query': [{'rec_id': 3, 'bom_no': 'B3', 'bom_name': '桌子', 'fee': '5', 'remark': '', 'is_disabled': 0},"
         + " {'rec_id': 4, 'bom_no': 'B4', 'bom_name': '椅子', 'fee': '2', 'remark': '', 'is_disabled': 1}],"
         + "'process.Bom.getDetail': [{'spec_id': 7, 'spec_no': 'M7', 'num': '2', 'remark': ''}], 'setting.SysSetting.get': {'value': '1'}";
-    const string Details = "[{\\\"spec_id\\\":\\\"7\\\",\\\"num\\\":\\\"2\\\",\\\"remark\\\":\\\"\\\",\\\"is_product\\\":0},"
-        + "{\\\"spec_id\\\":\\\"7\\\",\\\"num\\\":\\\"2\\\",\\\"remark\\\":\\\"\\\",\\\"is_product\\\":1}]";
+    const string Details = "[{\\\"num\\\":\\\"2\\\",\\\"remark\\\":\\\"\\\",\\\"spec_id\\\":\\\"7\\\",\\\"is_product\\\":0},"
+        + "{\\\"num\\\":\\\"2\\\",\\\"is_master\\\":false,\\\"remark\\\":\\\"\\\",\\\"spec_id\\\":\\\"7\\\",\\\"is_product\\\":1}]";
 
     [Fact]
     public void NewModifyAndCopyOpenTheBomEditorAsTheirTypeAndTheListFollowsItsSave()

@@ -16,4 +16,32 @@ public class ViewsListsMenusTests
         Assert.Contains("span[field=balance] \"15.0\"", output);
         Assert.Contains("CALL finance.CurrentAccount.save [3,\"[{\\\"rec_id\\\":72,\\\"amount\\\":25.0,\\\"src_order_type\\\":10}]\"]\nCLOSE VerifyOrderWindow", output);
     }
+
+    [Fact]
+    public void AStoredBomRowTakesAPickedRepeatOfItsMaterialAndATypedQuantity()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'process.Bom.query': [{'rec_id': 3, 'bom_no': 'B3', 'bom_name': '桌子', 'fee': '5'}],
+            'process.Bom.getDetail': [{'spec_id': 7, 'spec_no': 'M7', 'num': '2', 'remark': ''}], 'setting.SysSetting.get': {'value': '1'},
+            'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'},
+            'goods.GoodsSpec.batchQuery': [{'rec_id': 7, 'spec_no': 'M7'}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 7, 'spec_no': 'M7'}]}}"),
+            "open BomProcessWindow", "dblclick #bom_list>tr[rec_id=3]",
+            "click #btn_add_bom", "check #goods_list > tr[rec_id=7]", "dblclick #goods_list > tr[rec_id=7]", "click #btn_save",
+            "dump #material_list>tr[data-spec_id=7]>td>edit[field=num]", "set #material_list>tr[data-spec_id=7]>td>edit[field=num] 5", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("edit[field=num][type=decimal] \"3\"", output);
+        Assert.Contains("CALL process.Bom.update", output);
+    }
+
+    [Fact]
+    public void ACustomAttributeNameTypedIsSaved()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.CustomAttr.getByType [2]': [{'attr_key': 1, 'attr_name': '产地'}],
+            'setting.CustomAttr.getStockoutLabel': [{'attr_key': 2, 'attr_name': '加急'}]}}"),
+            "open CustomPropNameWindow 2", "set #div_prop>div[type=2]>div[attr_key=2]>input 季节", "click #btn_save",
+            "open CustomPropNameWindow 15", "set #div_prop>div[type=15]>div>div[attr_key=3]>input 易碎", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.DoesNotContain("没有修改", output);
+        Assert.Contains("CALL setting.CustomAttr.update [2,\"[{\\\"key\\\":1,\\\"value\\\":\\\"\\\\u4ea7\\\\u5730\\\"},{\\\"key\\\":2,\\\"value\\\":\\\"\\\\u5b63\\\\u8282\\\"},", output);
+        Assert.Contains("{\\\"key\\\":\\\"3\\\",\\\"value\\\":\\\"\\\\u6613\\\\u788e\\\"}", output);
+    }
 }
