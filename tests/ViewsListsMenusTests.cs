@@ -44,4 +44,14 @@ public class ViewsListsMenusTests
         Assert.Contains("CALL setting.CustomAttr.update [2,\"[{\\\"key\\\":1,\\\"value\\\":\\\"\\\\u4ea7\\\\u5730\\\"},{\\\"key\\\":2,\\\"value\\\":\\\"\\\\u5b63\\\\u8282\\\"},", output);
         Assert.Contains("{\\\"key\\\":\\\"3\\\",\\\"value\\\":\\\"\\\\u6613\\\\u788e\\\"}", output);
     }
+
+    [Fact]
+    public void ASettlementListsMenuActsOnBothCheckedOrders()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.settle.Transfer.query': [{'rec_id': 51, 'settle_no': 'JS51', 'total_cost': '10', 'status': 10},
+            {'rec_id': 52, 'settle_no': 'JS52', 'total_cost': '0', 'status': 10}]}}"),
+            "open StockTransferSettleMgrWindow", "check #settle_order_list>tr[rec_id=51]", "check #settle_order_list>tr[rec_id=52]", "click #mnu_check", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CONFIRM 您有1个结算单货品总额为0,是否继续操作？ -> yes\nCONFIRM 确定审核所选结算单吗? -> yes\nCALL finance.settle.Transfer.check [\"[51,52]\"]", output);
+    }
 }
