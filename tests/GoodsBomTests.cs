@@ -104,7 +104,7 @@ public class GoodsBomTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 请选择物料清单", output);
         // A bill picked again only counts up; it is not fetched a second time.
-        Assert.Contains("> dblclick #bom_list>tr[rec_id=3]\nXCALL table#bom_selected_list[multiple] unselect_all []", output);
+        Assert.Contains("> dblclick #bom_list>tr[rec_id=3]\nXCALL table#bom_selected_list[multiple][style=context-menu: selector(#bom_selected_menu)] unselect_all []", output);
         Assert.Contains("td.readonly[field=total_fee] \"37.5\"", output);
         Assert.Contains("td[field=num] \"6.0\"", output);
         Assert.Contains("CLOSE BomBatchSelectWindow 1", output);
