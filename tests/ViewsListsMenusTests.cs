@@ -54,4 +54,15 @@ public class ViewsListsMenusTests
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CONFIRM 您有1个结算单货品总额为0,是否继续操作？ -> yes\nCONFIRM 确定审核所选结算单吗? -> yes\nCALL finance.settle.Transfer.check [\"[51,52]\"]", output);
     }
+
+    [Fact]
+    public void RawPaymentTotalsCountTheBillsFoundAndAskForTheirSums()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.RawPayment.query': [{'rec_id': 41, 'order_no': 'ZD41', 'in_amount': '10'}, {'rec_id': 42, 'order_no': 'ZD42', 'in_amount': '5'}],
+            'finance.RawPayment.queryTotalRawPaymentInfo': {'in_amount': '15', 'out_amount': '2'}}}"),
+            "open RawPaymentMgrWindow", "click #total_click", "dump #total_info", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL finance.RawPayment.queryTotalRawPaymentInfo", output);
+        Assert.Contains("span#total_count \"2\"\n    span#total_in_amount \"15\"\n    span#total_out_amount \"2\"", output);
+    }
 }
