@@ -90,7 +90,7 @@ public class FenxiaoAccountTests
         Assert.Contains("CALL fenxiao.goods.InFenxiaoGoods.fxForceRelateProviderGoodsToSelf [\"[102]\"]", output);
         Assert.Contains("WINDOW ErrorListWindow hidden", output);
         Assert.Contains("span[field=spec_no] \"SYS-A1\"", output);
-        Assert.Contains("XCALL table#goods_list[multiple][contextmenu=#goods_list_mnu] next_page [\"102,2026-12-02 11:00:00\"]", output);
+        Assert.Contains("XCALL table#goods_list[multiple][style=context-menu: selector(#goods_list_mnu)] next_page [\"102,2026-12-02 11:00:00\"]", output);
     }
 
     [Fact]

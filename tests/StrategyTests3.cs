@@ -243,7 +243,7 @@ public class StrategyTests3
             "open PerformanceRuleQueryWindow", "click #btn_setting_goods_score", "set [qp=spec_no] A1", "click #btn_search", "key #goods_score_list F5", "close",
             "open PerformanceContrastWindow 1", "dump #perform_list2", "set [qp=start_time] 2026-12-01", "answer no", "click #btn_search", "click #btn_search", "dump #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("XCALL table#goods_score_list[multiple] attach [\"setting.strategy.PerformanceStrategy.queryGoodsScoreList\"]", output);
+        Assert.Contains("XCALL table#goods_score_list[multiple][style=context-menu: selector(#goods_score_menu)] attach [\"setting.strategy.PerformanceStrategy.queryGoodsScoreList\"]", output);
         Assert.Contains("CALL setting.strategy.PerformanceStrategy.queryGoodsScoreList [\"{\\\"spec_no\\\":\\\"A1\\\"}\"]", output);
         Assert.Contains("CALL setting.strategy.PerformanceStrategy.queryPickerPerformanceContrast [\"{\\\"employee_type\\\":1}\"]", output);
         Assert.Contains("table#perform_list2 (display:none)", output);
