@@ -143,8 +143,8 @@ public class FinanceSettle2Tests
             + "\\\"invoice_no\\\":\\\"\\\",\\\"goods_amount\\\":100,\\\"tax_amount\\\":6.0,\\\"post_fee\\\":19,", output);
         Assert.Contains("\\\"is_share_post_fee\\\":true,\\\"is_share_other\\\":false}\"", output);
         // The post fee goes by the after-tax amounts 66 and 40, the rounding rest to the last row.
-        Assert.Contains("\\\"share_post_fee\\\":\\\"11.830188679245283018867924528\\\"", output);
-        Assert.Contains("\\\"share_post_fee\\\":\\\"7.1698113207547169811320754720\\\"", output);
+        Assert.Contains("\\\"share_post_fee\\\":\\\"11.8302\\\"", output);
+        Assert.Contains("\\\"share_post_fee\\\":\\\"7.1698\\\"", output);
         Assert.Equal(2, HostRunner.Count(output, "\\\"purchase_id\\\":\\\"8\\\""));
         Assert.Contains("CLOSE PurchaseSettleWindow 1\nCALL finance.settle.Purchase.batchQuery [\"[5]\"]", output);
     }

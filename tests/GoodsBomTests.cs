@@ -97,7 +97,7 @@ public class GoodsBomTests
             + "'setting.Warehouse.mine': [{'warehouse_id': 1, 'name': '主仓'}]}}"),
             "open ProcessNewWindow", "click #btn_batch_add_process", "click #btn_save", "check #bom_list>tr[rec_id=3]",
             "dblclick #bom_list>tr[rec_id=3]", "dblclick #bom_list>tr[rec_id=3]", "set '#bom_selected_list>tr[rec_id=3] edit' 3",
-            "dump #bom_selected_list>tr[rec_id=3]", "dump #material_selected_list>tr", "click #btn_save", "close",
+            "dump #bom_selected_list>tr[rec_id=3]", "dump #material_selected_list>tr", "click #btn_save",
             "dump #material_list edit[field=num]", "dump #header",
             "click #btn_batch_add_multiprocess", "check #bom_list>tr[rec_id=3]", "dblclick #bom_list>tr[rec_id=3]", "set #process_type 1",
             "set [field=warehouse_id] 1", "click #btn_save_and_submit", "quit");
@@ -108,7 +108,7 @@ public class GoodsBomTests
         Assert.Contains("td.readonly[field=total_fee] \"37.5\"", output);
         Assert.Contains("td[field=num] \"6.0\"", output);
         Assert.Contains("CLOSE BomBatchSelectWindow 1", output);
-        Assert.Contains("edit[type=decimal][field=num] \"6.0\"", output);
+        Assert.Contains("edit[type=decimal][field=num] \"6\"", output);
         Assert.Contains("edit#bom_name[field=bom_name][not_update] \"批量引用物料单\"", output);
         Assert.Contains("CALL process.Process.batchCreateByBom [\"{\\\"process_type\\\":1,\\\"warehouse_id\\\":1,\\\"remark\\\":\\\"\\\"}\",\"{\\\"3\\\":1}\"]\nALERT 共成功生成2张生产单", output);
     }

@@ -79,8 +79,8 @@ public class GoodsSelectTests
         Assert.Contains("ALERT 请选择单品", output);
         Assert.Contains("CALL goods.Suite.getGoodsInfoAdapter [5]\nCALL goods.Suite.getGoodsInfoAdapter [6]", output);
         Assert.Contains("span#goods_all_amount \"90.0\"", output);
-        Assert.Contains("\\\"num\\\":\\\"1.0\\\",\\\"retail_price\\\":\\\"30\\\",\\\"ratio\\\":\\\"0.3333333333333333333333333333\\\",\\\"is_fixed_price\\\":false,\\\"suite_id\\\":0,\\\"fixed_price\\\":\\\"30\\\"}", output);
-        Assert.Contains("\\\"num\\\":\\\"2.0\\\",\\\"retail_price\\\":\\\"30\\\",\\\"ratio\\\":\\\"0.6666666666666666666666666667\\\"", output);
+        Assert.Contains("\\\"num\\\":\\\"1.0\\\",\\\"retail_price\\\":\\\"30\\\",\\\"ratio\\\":\\\"0.3333\\\",\\\"is_fixed_price\\\":false,\\\"suite_id\\\":0,\\\"fixed_price\\\":\\\"30\\\"}", output);
+        Assert.Contains("\\\"num\\\":\\\"2.0\\\",\\\"retail_price\\\":\\\"30\\\",\\\"ratio\\\":\\\"0.6667\\\"", output);
         Assert.Contains("CALL goods.Suite.insert [\"{\\\"suite_no\\\":\\\"TZ9\\\",\\\"suite_name\\\":\\\"\\\\u590f\\\\u5b63\\\\u5957\\\\u88c5\\\",", output);
         Assert.Contains("CLOSE GoodsSuiteEditWindow 1", output);
     }

@@ -115,7 +115,7 @@ public class PurAOrderTests
         Assert.Equal(1, HostRunner.Count(output, "CALL goods.GoodsDrp.getAdapter"));
         Assert.Contains("td[field=drp_num] \"4.0\"", output);
         Assert.Contains("CALL goods.GoodsDrp.getSpecIdsInfoAdapter [\"[61]\",\"[4.0]\"]\nCALL goods.GoodsDrp.getSpecNumsInfoAdapter [\"[61]\",\"[4.0]\"]\nCALL purchase.PurchaseOrder.querySpecInfoAdapter [2,3,11]", output);
-        Assert.Contains("td[field=num][filter=0~9.] \"6.0\"", output);
+        Assert.Contains("td[field=num][filter=0~9.] \"6\"", output);
         Assert.Contains("OPEN HistoryPurchasePriceWindow modal\nCALL purchase.PurchaseOrder.queryHistoryPurchasePrice [11]", output);
         Assert.Contains("td[field=price] \"9.5\"", output);
     }

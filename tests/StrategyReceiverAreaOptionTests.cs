@@ -26,7 +26,7 @@ public class StrategyReceiverAreaOptionTests
         Assert.Contains("ALERT 保存成功", output);
         // A refused full import leaves the list; the update import asks nothing and reloads it.
         Assert.Contains("CONFIRM 导入操作将覆盖原有数据，是否继续？ -> no", output);
-        Assert.Equal(2, HostRunner.Count(output, "CALL setting.strategy.ColdChainPackage.getReceiverArea"));
+        Assert.Equal(3, HostRunner.Count(output, "CALL setting.strategy.ColdChainPackage.getReceiverArea"));
     }
 
     [Fact]

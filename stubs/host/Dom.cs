@@ -171,7 +171,8 @@ namespace Host
                 return 0;
             });
             F("HTMLayoutSelectElementsW", (e, a) => Select(e, WStr(a[1]), a[2], a[3]));
-            F("HTMLayoutGetElementHwnd", (e, a) => { var w = Windows.Of(e); Out(a[1], w == null ? IntPtr.Zero : (IntPtr)w.Id); return 0; });
+            // An element that hosts a docked window has that window's own handle (not its root window's).
+            F("HTMLayoutGetElementHwnd", (e, a) => { var w = (B(a[2]) ? null : Windows.DockedAt(e)) ?? Windows.Of(e); Out(a[1], w == null ? IntPtr.Zero : (IntPtr)w.Id); return 0; });
             F("HTMLayoutGetElementUID", (e, a) => { Out(a[1], I(H(e))); return 0; });
             F("HTMLayoutGetElementByUID", a => { Out(a[2], E(a[1]) == null ? IntPtr.Zero : a[1]); return 0; });
             F("HTMLayoutGetElementType", (e, a) => { Out(a[1], Utf8(e.LocalName)); return 0; });
@@ -193,7 +194,7 @@ namespace Host
             F("HTMLayoutSetElementInnerText16", (e, a) => {
                 var text = a[1] == IntPtr.Zero ? "" : Marshal.PtrToStringUni(a[1], I(a[2]));
                 // The text of an input is its value; a toggle's text is its label.
-                if (IsEdit(e) && !IsToggle(e)) SetValue(e, text); else e.TextContent = text;
+                if (IsEdit(e) && !IsToggle(e)) SetValue(e, text); else { e.TextContent = text; Follow(e); }
                 return 0;
             });
             F("HTMLayoutGetElementHtml", (e, a) => { Out(a[1], Utf8(Html(e, B(a[2])))); return 0; });
@@ -631,13 +632,13 @@ namespace Host
             }
             if (follow) Follow(e);
         }
-        // A [field] control of a bound row keeps the row's data-<field> in step with it, as the program's Fields reads it from there
-        // (after the change's handlers when the user makes it).
+        // A [field] control of a bound row (an input, <edit>, select or toggle) keeps the row's data-<field> in step with it, as the
+        // program's Fields reads it from there (after the change's handlers when the user makes it).
         public static void Follow(IElement e)
         {
             var f = e.GetAttribute("field");
-            var tr = f == null || e.ParentElement == null || !(IsEdit(e) || IsSelect(e) || IsToggle(e)) ? null : e.ParentElement.Closest("tr");
-            if (tr != null && tr.HasAttribute("data-" + f)) tr.SetAttribute("data-" + f, IsToggle(e) ? (Has(e, "checked") ? "1" : "0") : ValueText(e) ?? "");
+            var tr = f == null || e.ParentElement == null || !(IsEdit(e) || e.LocalName == "edit" || IsSelect(e) || IsToggle(e)) ? null : e.ParentElement.Closest("tr");
+            if (tr != null && tr.HasAttribute("data-" + f)) tr.SetAttribute("data-" + f, IsToggle(e) ? (Has(e, "checked") ? "1" : "0") : e.LocalName == "edit" ? e.TextContent : ValueText(e) ?? "");
         }
         public static string ValueText(IElement e)
         {

@@ -92,7 +92,8 @@ namespace Host
             var w = Windows.ById((int)(long)inst) ?? throw new HostError("no window for message entry");
             w.Entries.Add(new Entry { Code = code, Cmd = cmd, Target = target, Callback = (Delegate)cb });
         }
-        static IntPtr Window_InternalContainer(IntPtr inst) { return IntPtr.Zero; }
+        // A docked window's container is the widget of the view that hosts it.
+        static IntPtr Window_InternalContainer(IntPtr inst) { var w = Windows.ById((int)(long)inst); return w == null ? IntPtr.Zero : Dom.H(w.DockedIn); }
         // The embedded browser of an <object> in the view, as the COM object the program's DynamicScriptObject takes.
         static IntPtr Window_InternalAxCtrl(IntPtr inst, string selector)
         {
@@ -155,7 +156,7 @@ namespace Host
             var row = (Dictionary<string, object>)Json.Read(rowJson);
             var e = Dom.E(self.Handle());
             BindRow(e, row, recIdKey, attrs);
-            // A row bound as a row of a list's call (refSQL) keeps each column as data-*, as the list's own rows do.
+            // A bound row keeps each column as data-* (with a list's call, refSQL, or without), as the list's own rows do.
             if (refSQL != null) foreach (var kv in row) e.SetAttribute("data-" + kv.Key.ToLowerInvariant(), Data.Text(kv.Value) ?? "");
         }
         static void ElementExtension_InternalBind2(Element self, string sql, string psJson)
@@ -187,7 +188,24 @@ namespace Host
         static string Session_HostIP() { return "127.0.0.1"; }
         static int Session_HostPort() { return Convert.ToInt32(L("port", 0)); }
         static string Session_GetInitParam(string key) { return Data.Text(Data.Value("params", key)); }
-        static string Session_Transform(string name, string val) { Func<string, string> f; return transforms.TryGetValue(name, out f) ? f(val) : val; }
+        static string Session_Transform(string name, string val) { Func<string, string> f; return transforms.TryGetValue(name, out f) ? f(val) : Format(name, val); }
+        // The host's own value formats (ModelUtils.ToAmount, ToGoodsNum, ToGoodsTrimNum): an amount rounded to the decimals that the
+        // setting gbl_amount_precision gives (4 where it gives none, as most screens read it), a goods count as a whole number, a trimmed
+        // count with at most 4 decimals and no trailing zeros. Any other name, or a value that is no number, stays as it is.
+        static string Format(string name, string val)
+        {
+            decimal d;
+            if ((name != "amount" && name != "goods_count" && name != "goods_trim")
+                || !decimal.TryParse(val, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)) return val;
+            // An amount of no more than 2 decimals is within either precision (2 or 4) and stays as written.
+            int precision = 4;
+            if (name == "amount" && (decimal.GetBits(d)[3] >> 16 & 0xFF) <= 2) return val;
+            if (name == "amount" && !int.TryParse(Cache_GetCfg("gbl_amount_precision", null, false), out precision)) precision = 4;
+            var s = name == "amount" ? Math.Round(d, precision, MidpointRounding.AwayFromZero).ToString(System.Globalization.CultureInfo.InvariantCulture)
+                : name == "goods_count" ? Math.Round(d, 0, MidpointRounding.AwayFromZero).ToString("0", System.Globalization.CultureInfo.InvariantCulture)
+                : Math.Round(d, 4, MidpointRounding.AwayFromZero).ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
+            return s;
+        }
         static string Session_GetAppDir() { return Program.Root + "/"; }
         static string Session_GetVersion() { return Data.Text(L("version", "0.0.0")); }
         static long Session_Timestamp() { return Program.Started + Windows.Clock / 1000; }

@@ -22,6 +22,9 @@ namespace Host
         public bool Modal, Ended, Hidden, Tab;
         public int Result, X, Y, Width, Height;
         public HostWindow HookOf;
+        // A window docked in an element of another window's view (a widget[wnd_class]): the window and its container.
+        public HostWindow DockOf;
+        public IElement DockedIn;
         public readonly List<Entry> Entries = new List<Entry>();
     }
 
@@ -60,7 +63,8 @@ namespace Host
             keyChar = new KeyCharAttribute(null), gotFocus = new GotFocusAttribute(null), lostFocus = new LostFocusAttribute(null);
         const uint Sinking = 0x8000, Handled = 0x10000, HyperlinkClick = 0x80, Expanded = 0x91, ActivateChild = 0x92, SizeChanged = 0x10D;
 
-        public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden); } }
+        public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden && w.DockOf == null); } }
+        public static HostWindow DockedAt(IElement container) { return Open.FirstOrDefault(w => w.DockedIn == container); }
         public static HostWindow ById(int id) { return Open.FirstOrDefault(w => w.Id == id); }
         public static HostWindow Of(IElement e) { return e == null ? null : Open.FirstOrDefault(w => w.Doc == e.Owner); }
         public static HostWindow Of(Window win) { return Open.FirstOrDefault(w => w.Win == win); }
@@ -102,7 +106,7 @@ namespace Host
             return w;
         }
 
-        public static HostWindow OpenWindow(string className, object args, bool modal, string instName = null, string title = null, HostWindow hookOf = null, bool tab = false)
+        public static HostWindow OpenWindow(string className, object args, bool modal, string instName = null, string title = null, HostWindow hookOf = null, bool tab = false, IElement dockIn = null)
         {
             var attr = (WindowAttribute)checkClass.Invoke(null, new object[] { className });
             if (attr == null) throw new HostError("no window class " + className);
@@ -110,18 +114,25 @@ namespace Host
             if (!System.IO.File.Exists(path)) throw new HostError("no view " + attr.View + " for " + className);
             var w = new HostWindow {
                 Id = nextId++, Class = className, Name = instName ?? className, Title = title ?? attr.Title,
-                Modal = modal, HookOf = hookOf, Hidden = hookOf != null, Tab = tab, Width = attr.Width, Height = attr.Height
+                Modal = modal, HookOf = hookOf, Hidden = hookOf != null, Tab = tab, Width = attr.Width, Height = attr.Height,
+                DockOf = dockIn == null ? null : Of(dockIn), DockedIn = dockIn
             };
             w.Doc = Dom.Load(path);
             InitTabs(w);
             Open.Add(w);
-            Console.WriteLine("OPEN " + w.Name + (modal ? " modal" : ""));
+            Console.WriteLine("OPEN " + w.Name + (modal ? " modal" : "") + (dockIn != null ? " docked" : ""));
             try {
                 // A list view that fills itself ([delay_fill] names its call) does so as the view loads.
                 foreach (var t in w.Doc.QuerySelectorAll("table[delay_fill]")) Lists.FillDelayed(t);
                 w.Win = (Window)Call(createInstance, null, (IntPtr)w.Id, className, args);
                 Call(setHandle, w.Win, Dom.H(w.Root));
+                // A widget[wnd_class=CLASS] of the view, CLASS a window class of the program, hosts CLASS docked in it (its Container()).
+                foreach (var c in w.Doc.QuerySelectorAll("widget[wnd_class]").ToList())
+                    if (checkClass.Invoke(null, new object[] { c.GetAttribute("wnd_class") }) != null) OpenWindow(c.GetAttribute("wnd_class"), null, false, null, null, null, false, c);
                 Call(onLoad, w.Win);
+                // A list select that is always open (a select of several choices that no popup holds) fills as its view shows, where the
+                // program has not bound it.
+                foreach (var t in w.Doc.QuerySelectorAll("widget[type=select][multiple][delay_fill]").Where(x => x.Closest("popup") == null).ToList()) Lists.FillDelayed(t);
                 // The view is laid out once loaded: the elements with a handler for SIZE_CHANGED get it.
                 foreach (var en in w.Entries.Where(x => x.Code == click.Code && x.Cmd == SizeChanged && !string.IsNullOrEmpty(x.Target)).ToList())
                     foreach (var el in Dom.QueryAll(w.Root, en.Target)) Behavior(el, SizeChanged, el, 0);
@@ -151,6 +162,8 @@ namespace Host
                 if (tabDiv != null) tabDiv.Remove();
             }
             Console.WriteLine("CLOSE " + w.Name + (w.Modal ? " " + result : ""));
+            // The windows docked in it close with it.
+            foreach (var docked in Open.Where(x => x.DockOf == w).ToList()) Close(docked, result);
         }
 
         // The user closes a window: it may refuse through OnWindowClosing.
@@ -280,7 +293,9 @@ namespace Host
             return w.Entries.Concat(Open.Where(x => x.HookOf == w).SelectMany(x => x.Entries)).ToList();
         }
         // Sinking from the root down to the target, then bubbling back up, as the engine sends events.
-        static bool Fire(IElement target, EventAttribute kind, Func<Entry, IElement, bool> call)
+        // A handler registered for two events of one click (such as [Click] and [MouseClick]) runs once: the click's later events skip
+        // the methods that its earlier ones ran (ran collects them, skip names them).
+        static bool Fire(IElement target, EventAttribute kind, Func<Entry, IElement, bool> call, HashSet<MethodInfo> ran = null, HashSet<MethodInfo> skip = null)
         {
             var w = Of(target);
             if (w == null) return false;
@@ -293,13 +308,26 @@ namespace Host
                 var order = pass == 0 ? Enumerable.Reverse(path) : path;
                 foreach (var el in order)
                     foreach (var en in entries)
-                        if (en.Cmd == want && (string.IsNullOrEmpty(en.Target) || Dom.Matches(el, en.Target)) && call(en, el)) return true;
+                        if (en.Cmd == want && (string.IsNullOrEmpty(en.Target) || Dom.Matches(el, en.Target)) && (skip == null || !skip.Contains(Handler(en.Callback)))) {
+                            if (ran != null) ran.Add(Handler(en.Callback));
+                            if (call(en, el)) return true;
+                        }
             }
             return false;
         }
-        static bool Behavior(IElement target, IElement source, uint reason, EventAttribute kind)
+        // The program's method that a registered callback runs (the window's delegate that the callback wraps), else the callback's own.
+        static MethodInfo Handler(Delegate cb)
         {
-            return Fire(target, kind, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(target), Dom.H(source), reason, null }));
+            if (cb.Target != null)
+                foreach (var f in cb.Target.GetType().GetFields(Any)) {
+                    var d = f.GetValue(cb.Target) as Delegate;
+                    if (d != null && d.Target is Window) return d.Method;
+                }
+            return cb.Method;
+        }
+        static bool Behavior(IElement target, IElement source, uint reason, EventAttribute kind, HashSet<MethodInfo> skip = null)
+        {
+            return Fire(target, kind, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(target), Dom.H(source), reason, null }), null, skip);
         }
         public static bool Behavior(IElement target, uint cmd, IElement source, uint reason)
         {
@@ -308,9 +336,9 @@ namespace Host
             if (tab != null && IsTabs(tab.ParentElement.ParentElement)) SelectPanel(tab.ParentElement.ParentElement, tab.GetAttribute("panel"));
             return Behavior(target, source, reason, new EventAttribute(null, click.Code, cmd));
         }
-        static bool Mouse(IElement target, EventAttribute kind)
+        static bool Mouse(IElement target, EventAttribute kind, HashSet<MethodInfo> ran = null)
         {
-            return Fire(target, kind, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(target), 1u, 0u, false, 0, 0, IntPtr.Zero, 0, 0 }));
+            return Fire(target, kind, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(target), 1u, 0u, false, 0, 0, IntPtr.Zero, 0, 0 }), ran);
         }
         static bool Key(IElement target, EventAttribute kind, uint code, uint alt)
         {
@@ -335,6 +363,8 @@ namespace Host
         {
             var w = Current ?? throw new HostError("no window");
             var e = Dom.Matches(w.Root, selector) ? w.Root : Dom.QueryAll(w.Root, selector).FirstOrDefault();
+            // Elements of a window docked in the current one are reached too.
+            if (e == null) e = Open.Where(x => x.DockOf == w).SelectMany(x => Dom.QueryAll(x.Root, selector)).FirstOrDefault();
             if (e == null) throw new HostError("no element " + selector + " in " + w.Name);
             return e;
         }
@@ -351,24 +381,29 @@ namespace Host
             Usable(e, selector);
             FocusOn(e);
             Mouse(e, mouseDown);
+            // An option's select handles the mouse down (it chooses the option), so handlers see it marked HANDLED too.
+            var option = e.Closest("option");
+            var select = option == null || option.ParentElement == null ? null : option.ParentElement.Closest("select,widget");
+            if (select != null) Mouse(e, new EventAttribute(null, mouseDown.Code, mouseDown.Cmd | Handled));
             Mouse(e, mouseUp);
-            Mouse(e, mouseClick);
+            var clicked = new HashSet<MethodInfo>();
+            Mouse(e, mouseClick, clicked);
             // A select that fills itself ([delay_fill]) fills as its popup opens.
             if (Dom.IsSelect(e)) Lists.FillDelayed(e);
             if (Dom.IsToggle(e)) {
                 Dom.SetValue(e, Dom.Type(e) == "radio" || !Dom.Has(e, "checked"), false);
-                MarkKey(e);
+                MarkEdit(e);
                 Behavior(e, e, 0, stateChanged);
                 Dom.Follow(e);
             }
             bool handled = false;
             // A click on an option of a select or tree chooses it.
-            var option = e.Closest("option");
-            var select = option == null || option.ParentElement == null ? null : option.ParentElement.Closest("select,widget");
             // Options kept in a widget inside a select's popup belong to that select.
             if (select != null && select.ParentElement != null && select.ParentElement.LocalName == "popup") select = select.ParentElement.Closest("select,widget") ?? select;
             if (select != null) {
                 Dom.Choose(select, option);
+                // The option clicked in a list of several choices is marked [changed], as the engine's check lists mark it.
+                if (select.HasAttribute("multiple")) option.SetAttribute("changed", "");
                 MarkKey(select);
                 Behavior(select, option, 0, selectChanged);
                 Dom.Follow(select);
@@ -389,11 +424,11 @@ namespace Host
                 // A click in a table row makes it the current row and is the row's click; a link or button in the row
                 // gets its own click as well. A row that its own handlers have already taken out (a refreshed list) gets no row click.
                 SelectRow(tr);
-                handled = Behavior(tr, e, 0, rowClick) && e.LocalName != "a" && e.LocalName != "button";
+                handled = Behavior(tr, e, 0, rowClick, clicked) && e.LocalName != "a" && e.LocalName != "button";
             }
-            if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, MenuOwner(e) ?? e, 0, menuClick);
-            if (!handled && e.LocalName == "a") handled = Behavior(e, HyperlinkClick, e, 0);
-            if (!handled) Behavior(e, e, 0, click);
+            if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, MenuOwner(e) ?? e, 0, menuClick, clicked);
+            if (!handled && e.LocalName == "a") handled = Behavior(e, e, 0, new EventAttribute(null, click.Code, HyperlinkClick), clicked);
+            if (!handled) Behavior(e, e, 0, click, clicked);
         }
         // A menu item's click comes from the element that its menu pops up for, as the engine sends it: the one
         // whose style names the menu in `context-menu: selector(#id)`.
@@ -412,6 +447,18 @@ namespace Host
         {
             var key = e.Closest("[key]");
             if (key != null) key.SetAttribute("changed", "");
+        }
+        // An edit the user makes (typed, or a box ticked by a click) marks its setting ([key]), and in a cell of a list view its cell,
+        // row and list [changed], as the engine's editable grids do.
+        static void MarkEdit(IElement e)
+        {
+            MarkKey(e);
+            var cell = e.Closest("td");
+            if (cell != null && cell.ParentElement.LocalName == "tr" && cell.ParentElement.ParentElement.LocalName == "table") {
+                cell.SetAttribute("changed", "");
+                cell.ParentElement.SetAttribute("changed", "");
+                cell.ParentElement.ParentElement.SetAttribute("changed", "");
+            }
         }
         public static void DblClick(string selector)
         {
@@ -444,14 +491,7 @@ namespace Host
             // An embedded browser's page (a code editor) takes the typed text.
             if (WebBrowser.Opened(e) != null) { WebBrowser.Opened(e).Document.parentWindow.Type(value); return; }
             Dom.SetValue(e, value, false);
-            MarkKey(e);
-            // An edit in a cell of a list view marks its cell, row and list [changed] too, as the engine's editable grids do.
-            var cell = e.Closest("td");
-            if (cell != null && cell.ParentElement.LocalName == "tr" && cell.ParentElement.ParentElement.LocalName == "table") {
-                cell.SetAttribute("changed", "");
-                cell.ParentElement.SetAttribute("changed", "");
-                cell.ParentElement.ParentElement.SetAttribute("changed", "");
-            }
+            MarkEdit(e);
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
             else Behavior(e, e, 0, editChanged);
@@ -562,10 +602,13 @@ namespace Host
                     + (value != null ? " = " + value : "") + (states != "" ? " {" + states + "}" : "")
                     + (style != null ? " (" + style + ")" : "") + (own != "" ? " \"" + own + "\"" : ""));
             foreach (var c in e.Children) DumpElement(c, shown ? depth + 1 : depth);
+            // A window docked in the element shows inside it.
+            var docked = DockedAt(e);
+            if (docked != null) DumpElement(docked.Root, shown ? depth + 1 : depth);
         }
         public static void List()
         {
-            foreach (var w in Open)
+            foreach (var w in Open.Where(x => x.DockOf == null))
                 Console.WriteLine("WINDOW " + w.Name + (w.Modal ? " modal" : "") + (w.Hidden ? " hidden" : "") + (w == Current ? " current" : ""));
         }
     }
