@@ -14,7 +14,7 @@ public class CodeFixesBTests
             "open EmployeeRightWindow", "click #employee_list tr[rec_id=3]", "dump #btn_save", "click #field_list option[value=1]", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("button#btn_save {disabled}", output);
-        Assert.Contains("> click #btn_save\nALERT 保存成功！", output);
+        Assert.Contains("> click #btn_save\nCALL setting.EmployeeRights.changeFieldRight [3,2,127]\nALERT 保存成功！", output);
     }
 
     [Fact]
