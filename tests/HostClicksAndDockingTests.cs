@@ -35,4 +35,17 @@ public class HostClicksAndDockingTests
         Assert.Contains("WINDOW VideoConfigWindow current\n", output);
         Assert.Contains("CLOSE VideoConfigWindow\nCLOSE PlaybackVideoSettingWindow\n", output);
     }
+
+    [Fact]
+    public void TheOrderCheckDocksTheSavedSearchesOfItsKey()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'local': {'user_data': [{'key': 'qc_trade_check--3--5', 'data': '{`memo`:`待审核`}', 'parent_tag': '0', 'user_id': 1},
+            {'key': 'qc_trade_query--3--6', 'data': '{`memo`:`已发货`}', 'parent_tag': '0', 'user_id': 1}]},
+            'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}}}"),
+            "open TradeCheckWindow", "dump [search_shortcut]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("OPEN SearchConditionWindow docked", output);
+        Assert.Contains("option[value=5][data={\"memo\":\"待审核\"}]", output);
+        Assert.DoesNotContain("已发货", output);
+    }
 }

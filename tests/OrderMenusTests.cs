@@ -4,7 +4,7 @@ using Xunit;
 // a submenu holder's choice, each sending the call its handler makes) and the goods list's menu.
 public class OrderMenusTests
 {
-    const string CheckData = "{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'},"
+    const string CheckData = "{'calls': {'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}, 'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'},"
         + " 'sales.TradeCheck.query': [{'rec_id': 21, 'trade_id': 21, 'trade_no': 'JY21', 'shop_id': 3, 'warehouse_id': 2}],"
         + " 'setting.SenderInfo.query': [{'id': 3, 'name': '南仓寄件人'}]}}";
 

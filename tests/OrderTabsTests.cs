@@ -4,7 +4,7 @@ using Xunit;
 // goods command acts on the rows shown, another tab loads on a switch; two checked orders merge.
 public class OrderTabsTests
 {
-    const string Data = "{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'},"
+    const string Data = "{'calls': {'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}, 'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'},"
         + "'sales.TradeCheck.query': [{'rec_id': 601, 'trade_no': 'JY601', 'buyer_nick': 'bob', 'receiver_name': 'Bob', 'receiver_area': 'ZJ HZ', 'trade_status': 30, 'delay_to_time': '2026-12-20 10:00:00'},"
         + " {'rec_id': 602, 'trade_no': 'JY602', 'buyer_nick': 'bob', 'receiver_name': 'Bob', 'receiver_area': 'ZJ HZ', 'trade_status': 30, 'delay_to_time': '2026-12-21 10:00:00'}],"
         + "'sales.TradeQuery.get': {'rec_id': 601, 'trade_no': 'JY601', 'trade_status': 30, 'cs_remark': '', 'print_remark': ''},"

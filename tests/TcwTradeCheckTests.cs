@@ -4,7 +4,7 @@ using Xunit;
 // analysis it opens; the check, the collection and the analysis refuse before any call when nothing is chosen.
 public class TcwTradeCheckTests
 {
-    const string Data = "{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'},"
+    const string Data = "{'calls': {'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}, 'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'},"
         + "'setting.Warehouse.mine': [{'id': 2, 'name': 'W2'}], 'sales.TradeCheck.query': [{'rec_id': 21, 'trade_id': 21, 'trade_no': 'JY21', 'buyer_nick': 'bob', 'trade_status': 30}]}}";
 
     [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 // with its smart transfer settings and lack gather (待分配缺货汇总), and finance check (sales/trade_check 财务审核); batch actions refuse before any call when no trade is chosen.
 public class TradeEdTests
 {
-    const string Data = "{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`batch_search_use_page_param`:`0`}'},"
+    const string Data = "{'calls': {'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}, 'setting.SysSetting.getBatch': {'json_value': '{`batch_search_use_page_param`:`0`}'},"
         + "'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'}, 'sales.TradePeriodDelivery.getRefreshTimeTaskCount': {'json_value': '0'},"
         + "'sales.TradeQuery.query': [{'rec_id': 11, 'trade_id': 11, 'trade_no': 'JY11', 'buyer_nick': 'amy', 'trade_status': 30}],"
         + "'sales.TradePreorder.query': [{'rec_id': 31, 'trade_id': 31, 'trade_no': 'JY31', 'trade_status': 27}],"

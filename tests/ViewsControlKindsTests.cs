@@ -9,7 +9,7 @@ public class ViewsControlKindsTests
     [Fact]
     public void OrderListsInvoiceTypeGatesItsCategoryAndDelayTypeItsValueBox()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`batch_search_use_page_param`:`0`}'}}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}, 'setting.SysSetting.getBatch': {'json_value': '{`batch_search_use_page_param`:`0`}'}}}"),
             "open TradeQueryWindow", "click #invoice_type option[value=2]", "set #invoice_category 1", "dump #invoice_category",
             "click #invoice_type option[value=2]", "click #invoice_type option[value=1]", "dump #invoice_category",
             "click #invoice_type option[value=0]", "dump #invoice_category",

@@ -7,7 +7,7 @@ public class ViewsMenuCommandsTests
     [Fact]
     public void TheCheckMenuParsesTheChosenTradesRemarksAndTheGoodsMenuRefusesWithoutATradeOrGoods()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}, 'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'},"
             + " 'sales.TradeCheck.query': [{'rec_id': 21, 'trade_id': 21, 'trade_no': 'JY21'}]}}"),
             "open TradeCheckWindow", "click #btn_search", "check #trade_list>tr[rec_id=21]", "answer yes", "answer no", "click #mun_split_remark_to_suborder",
             "click #sales_check_mnu_to_apply", "click #goods_mnu_delete", "quit");
@@ -19,7 +19,7 @@ public class ViewsMenuCommandsTests
     [Fact]
     public void TheQuerysMenusOpenTheCashRefundOfTheChosenTradeAndRefuseWithoutOne()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}, 'setting.SysSetting.getBatch': {'json_value': '{}'}, 'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'},"
             + " 'sales.TradePeriodDelivery.getRefreshTimeTaskCount': {'json_value': '0'}, 'sales.TradeQuery.query': [{'rec_id': 4, 'trade_id': 4, 'trade_no': 'JY4', 'trade_type': 7, 'trade_status': 110}],"
             + " 'sales.TradeQuery.get': [{'buyer_nick': 'bob', 'pay_account': 'p1'}]}}"),
             "open TradeQueryWindow", "click #btn_search", "click #goods_mnu_cash_refund", "click #sales_check_mnu_recompute_gift",

@@ -60,7 +60,7 @@ public class ViewsOrderSubmenusTests
     [Fact]
     public void TheQueryScreenChangesTheOrdersWarehouseThroughItsOwnCallAndRefusesWithoutAnOrder()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'},"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}, 'setting.SysSetting.getBatch': {'json_value': '{}'}, 'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'},"
             + " 'sales.TradePeriodDelivery.getRefreshTimeTaskCount': {'json_value': '0'}, 'setting.Warehouse.mine': [{'id': 6, 'name': '南仓'}],"
             + " 'sales.TradeQuery.query': [{'rec_id': 4, 'trade_id': 4, 'trade_no': 'JY4', 'trade_status': 30, 'new_trade_label': '0'}], 'setting.Flag.list': [{'id': 4, 'name': '红旗'}]}}"),
             "open TradeQueryWindow", "click #btn_search", "click #mnu_chg_warehouse>li[value=6]", "check #trade_list>tr[rec_id=4]", "popup #trade_menu",

@@ -5,7 +5,7 @@ using Xunit;
 // filled from the server with one of the user's own entries chosen and sent.
 public class ViewsSalesTests
 {
-    const string Settings = "'setting.SysSetting.getBatch': {'json_value': '{}'}, 'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'},"
+    const string Settings = "'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}, 'setting.SysSetting.getBatch': {'json_value': '{}'}, 'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'},"
         + " 'sales.TradePeriodDelivery.getRefreshTimeTaskCount': {'json_value': '0'}, ";
     const string Trade = "{'rec_id': 11, 'trade_id': 11, 'trade_no': 'JY11', 'src_tids': 'T1', 'buyer_nick': 'amy', 'receiver_name': 'Ann',"
         + " 'receiver_area': '北京 朝阳区', 'receiver_address': '路1号', 'logistics_no': 'SF1', 'pay_account': 'a@x', 'buyer_message': '快发',"
