@@ -36,7 +36,7 @@ public class StockTabsAndListsTests
         Assert.Contains("CALL wms.StockSpec.getPositionStockBySpecIDAdapter [72,\"\",0]", output);
         Assert.Contains("td[field=position_no] \"A-1\"", output);
         Assert.Contains("CALL wms.StockSpec.purchasingStockSpecAdapter [72,\"\"]", output);
-        Assert.Contains("td[field=purchase_no] \"CG009\"", output);
+        Assert.Contains("td[field=purchase_no]\n      text \"CG009\"", output);
         Assert.Contains("CALL wms.StockSpec.sellingStockSpecWithNumAdapter [72,\"\",0]", output);
         Assert.Contains("OPEN TradeCheckWindow", output);
     }

@@ -630,7 +630,8 @@ namespace Host
                 // A text edit holds text whatever it is given, as the engine's edit does.
                 values[e] = v is string || v == null || Type(e) == "text" ? Typed(e, s) : v;
             } else {
-                e.TextContent = s;
+                // A cell holding a text element keeps its value there, as a tree item keeps its text.
+                (e.Children.FirstOrDefault(x => x.LocalName == "text") ?? e).TextContent = s;
             }
             if (follow) Follow(e);
         }

@@ -380,6 +380,9 @@ namespace Host
             var e = Find(selector);
             Usable(e, selector);
             FocusOn(e);
+            // The list's grid checks the row as the mouse goes down, so the click's own handlers find it checked.
+            var row = e.Closest("option") == null && e.Closest(".strip > [panel]") == null ? e.Closest("tr") : null;
+            if (row != null && row.ParentElement != null) SelectRow(row);
             Mouse(e, mouseDown);
             // An option's select handles the mouse down (it chooses the option), so handlers see it marked HANDLED too.
             var option = e.Closest("option");

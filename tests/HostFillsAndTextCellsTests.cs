@@ -1,0 +1,28 @@
+using Xunit;
+
+// Stand-in host: values written into cells that hold a text element, delay_fill menus and selects filled where
+// their views put the items (a menu's one div, a select's root item), and delay_fill selects refilled by a refresh.
+public class HostFillsAndTextCellsTests
+{
+    const string Settings = "'setting.SysSetting.getBatch': {'json_value': '{}'}";
+
+    [Fact]
+    public void StockDetailsTradeAndPurchaseNumbersOpenTheirOrders()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'local': {'config': [{'key': 'purchase_order_first_open_changed_menu_bar', 'value': '0'},
+            {'key': 'trade_check_first_open_changed_menu_bar', 'value': '0'}]}, 'calls': {" + Settings + @",
+            'wms.StockSpec.detailQuery': [{'rec_id': 72, 'spec_id': 72, 'spec_no': 'S72', 'defect': 0}],
+            'wms.StockSpec.purchasingStockSpecAdapter': [{'rec_id': 9, 'purchase_no': 'CG009', 'num': 4}],
+            'wms.StockSpec.sellingStockSpecWithNumAdapter': [{'rec_id': 8, 'trade_no': 'JY008', 'trade_status': 30}],
+            'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'}, 'sales.TradePeriodDelivery.getRefreshTimeTaskCount': {'json_value': '0'}}}"),
+            "open StockDetailQueryWindow", "click #btn_search", "click #stock_spec_list > tr[rec_id=72]",
+            "click #bottom_tabs > .strip > [panel=purchasing_detail]", "click #purchasing_detail_list > tr[rec_id=9] > td[field=purchase_no] > text",
+            "close", "click #bottom_tabs > .strip > [panel=selling_detail]",
+            "click #selling_detail_list > tr[rec_id=8] > td[field=trade_no] > text", "wait 200", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN TradeCheckWindow", output);
+        Assert.Contains("CALL sales.TradeCheck.query [\"{\\\"trade_no\\\":\\\"JY008\\\"}\",null]", output);
+        Assert.Contains("OPEN PurchaseOrderMgrWindow", output);
+        Assert.Contains("CALL purchase.PurchaseOrder.query [\"{\\\"purchase_no\\\":\\\"CG009\\\"", output);
+    }
+}
