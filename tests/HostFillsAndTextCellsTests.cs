@@ -25,4 +25,16 @@ public class HostFillsAndTextCellsTests
         Assert.Contains("OPEN PurchaseOrderMgrWindow", output);
         Assert.Contains("CALL purchase.PurchaseOrder.query [\"{\\\"purchase_no\\\":\\\"CG009\\\"", output);
     }
+
+    [Fact]
+    public void ATagChosenFromTheCustomerArchiveTagMenuIsSent()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`crm_archive_accurate_search`:`0`}'},
+            'crm.Customer.query': [{'rec_id': 5, 'customer_no': 'C5', 'nickname': 'amy', 'is_disabled': 0}],
+            'crm.Customer.classList': [{'id': 3, 'name': 'VIP'}, {'id': 4, 'name': '老客'}]}}"),
+            "open CustomerArchiveWindow", "click #btn_search", "click #customer_list > tr[rec_id=5]", "popup #cxt_customer_list",
+            "click #mnu_add_class li[value=4]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CONFIRM 确定要修改所选客户的标签吗？ -> yes\nCALL crm.Customer.changeClass [\"[5]\",4]", output);
+    }
 }

@@ -44,7 +44,7 @@ namespace Host
             else if (e.LocalName == "table" && e.HasAttribute("delay_fill")) { name = "bind"; args = new object[] { e.GetAttribute("delay_fill") }; }
             // A menu that fills itself refills from its own call.
             else if ((e.LocalName == "menu" || e.LocalName == "ul") && e.HasAttribute("delay_fill")) {
-                foreach (var li in e.QuerySelectorAll(":scope > li[hl-filled]").ToList()) li.Remove();
+                foreach (var li in MenuItems(e).QuerySelectorAll(":scope > li[hl-filled]").ToList()) li.Remove();
                 e.RemoveAttribute("loaded");
                 FillDelayed(e);
                 return null;
@@ -136,8 +136,14 @@ namespace Host
             var rows = LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill"));
             if (e.LocalName == "table") FillList(e, rows);
             else if (!menu) FillSelect(e, rows);
-            else foreach (var row in rows) Filled(e, "li", row);
+            else foreach (var row in rows) Filled(MenuItems(e), "li", row);
             e.SetAttribute("loaded", "");
+        }
+        // A menu's items go into the one div that its view writes in it, else into the menu.
+        static IElement MenuItems(IElement menu)
+        {
+            var divs = menu.Children.Where(x => x.LocalName == "div").ToList();
+            return divs.Count == 1 ? divs[0] : menu;
         }
         public static IElement AddOption(IElement select, string value, string text)
         {
