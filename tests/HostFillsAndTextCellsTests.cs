@@ -37,4 +37,14 @@ public class HostFillsAndTextCellsTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CONFIRM 确定要修改所选客户的标签吗？ -> yes\nCALL crm.Customer.changeClass [\"[5]\",4]", output);
     }
+
+    [Fact]
+    public void ADepartmentFilledUnderTheEmployeeTreeRootIsDeleted()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Settings + @",
+            'setting.Employee.queryDepartment': [{'id': 8, 'name': '仓储部', 'parent_id': 0}, {'id': 9, 'name': '打包组', 'parent_id': 8}]}}"),
+            "open EmployeeManageWindow", "click #department_tree option[value=9]", "click #btn_em_del_department", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CONFIRM 确定删除部门“打包组”？ -> yes\nCALL setting.Employee.deleteDepartment [9]", output);
+    }
 }

@@ -41,7 +41,7 @@ public class HostMenusAndTreesTests
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.EmployeeRightGroup.all': [{'rec_id': 7, 'title': '仓管组'}, {'rec_id': 8, 'title': '财务组'}],
             'setting.EmployeeRightGroup.getAutoAuthByGroupId': {'json_value': '{`shop_auto_auth`: false, `warehouse_auto_auth`: false}'}}}"),
-            "open RightGroupWindow", "click #right_group option[value=8]", "click #btn_chg_group", "set option[edit]>edit 财务二组", "key option[edit]>edit Enter",
+            "open RightGroupWindow", "click #right_group option[value=8]", "click #btn_chg_group", "set option[edit]>text 财务二组", "key option[edit]>text Enter",
             "click #right_group option[value=7]", "click #btn_del_group", "dump #right_group", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.EmployeeRightGroup.update [8,\"财务二组\",-1]", output);

@@ -17,7 +17,7 @@ public class ViewsSettingTests
             "click #warehouse .btn_sel_all", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL setting.EmployeeRightGroup.all []", output);
-        Assert.Contains("option[value=8][data-rec_id=8][data-title=财务组] {checked} \"财务组\"", output);
+        Assert.Contains("option[value=8][data-rec_id=8][data-title=财务组] {checked}\n        text \"财务组\"", output);
         Assert.Contains("CALL setting.EmployeeRightGroup.getAutoAuthByGroupId [8]", output);
         // The group's own shops and warehouses are the checked ones among the server's.
         Assert.Contains("option[value=3][data-shop_id=3][data-shop_name=天猫店] {checked}", output);

@@ -115,6 +115,7 @@ namespace Host
                 var text = e.Owner.CreateElement("text");
                 text.TextContent = Data.Text(row.Count > 1 ? row[1] : row[0]);
                 o.AppendChild(text);
+                o.SetAttribute("hl-filled", "");
                 foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
                 object parent;
                 var under = row.TryGetValue("parent_id", out parent) ? e.QuerySelectorAll("option").FirstOrDefault(x => x.GetAttribute("value") == Data.Text(parent)) : null;
@@ -135,6 +136,8 @@ namespace Host
             if (!(e.LocalName == "table" || menu || Dom.IsSelect(e)) || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
             var rows = LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill"));
             if (e.LocalName == "table") FillList(e, rows);
+            // A select whose view writes a root item holding a text element fills as a tree does.
+            else if (!menu && Root(e) != null) FillTree(e, rows);
             else if (!menu) FillSelect(e, rows);
             else foreach (var row in rows) Filled(MenuItems(e), "li", row);
             e.SetAttribute("loaded", "");
