@@ -47,4 +47,16 @@ public class HostFillsAndTextCellsTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CONFIRM 确定删除部门“打包组”？ -> yes\nCALL setting.Employee.deleteDepartment [9]", output);
     }
+
+    [Fact]
+    public void ThePurchaseFlagSelectAndMenuAskForTheFlagsAgainAfterTheFlagDialogCloses()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'local': {'config': [{'key': 'purchase_order_first_open_changed_menu_bar', 'value': '0'}]},
+            'calls': {" + Settings + @", 'setting.CommonFlag.queryByClass': [{'id': 3, 'name': '加急'}]}}"),
+            "open PurchaseOrderMgrWindow", "click #purchase_flag", "click #btn_flag", "close", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        var closed = output.Substring(output.IndexOf("CLOSE FlagWindow"));
+        // One call refills the flag select, one the flag menu.
+        Assert.Equal(2, HostRunner.Count(closed, "CALL setting.CommonFlag.queryByClass []"));
+    }
 }

@@ -42,9 +42,10 @@ namespace Host
             else if (bound.TryGetValue(e, out last)) { name = last.Key; args = last.Value; }
             // A list view that fills itself ([delay_fill]) and was never bound refills from its own call.
             else if (e.LocalName == "table" && e.HasAttribute("delay_fill")) { name = "bind"; args = new object[] { e.GetAttribute("delay_fill") }; }
-            // A menu that fills itself refills from its own call.
-            else if ((e.LocalName == "menu" || e.LocalName == "ul") && e.HasAttribute("delay_fill")) {
+            // A menu that fills itself, or a select that has filled itself, refills from its own call.
+            else if ((e.LocalName == "menu" || e.LocalName == "ul" || (Dom.IsSelect(e) && e.HasAttribute("loaded"))) && e.HasAttribute("delay_fill")) {
                 foreach (var li in MenuItems(e).QuerySelectorAll(":scope > li[hl-filled]").ToList()) li.Remove();
+                foreach (var o in e.QuerySelectorAll("option[hl-filled]").ToList()) o.Remove();
                 e.RemoveAttribute("loaded");
                 FillDelayed(e);
                 return null;
