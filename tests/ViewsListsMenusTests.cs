@@ -30,6 +30,7 @@ public class ViewsListsMenusTests
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("edit[field=num][type=decimal] \"3\"", output);
         Assert.Contains("CALL process.Bom.update", output);
+        Assert.Contains("{\\\"num\\\":\\\"5\\\",\\\"remark\\\":\\\"\\\",\\\"spec_id\\\":\\\"7\\\",\\\"is_product\\\":0}", output);
     }
 
     [Fact]
