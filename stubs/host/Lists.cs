@@ -42,9 +42,10 @@ namespace Host
             else if (bound.TryGetValue(e, out last)) { name = last.Key; args = last.Value; }
             // A list view that fills itself ([delay_fill]) and was never bound refills from its own call.
             else if (e.LocalName == "table" && e.HasAttribute("delay_fill")) { name = "bind"; args = new object[] { e.GetAttribute("delay_fill") }; }
-            // A menu that fills itself refills from its own call.
-            else if ((e.LocalName == "menu" || e.LocalName == "ul") && e.HasAttribute("delay_fill")) {
-                foreach (var li in e.QuerySelectorAll(":scope > li[hl-filled]").ToList()) li.Remove();
+            // A menu that fills itself, or a select that has filled itself, refills from its own call.
+            else if ((e.LocalName == "menu" || e.LocalName == "ul" || (Dom.IsSelect(e) && e.HasAttribute("loaded"))) && e.HasAttribute("delay_fill")) {
+                foreach (var li in MenuItems(e).QuerySelectorAll(":scope > li[hl-filled]").ToList()) li.Remove();
+                foreach (var o in e.QuerySelectorAll("option[hl-filled]").ToList()) o.Remove();
                 e.RemoveAttribute("loaded");
                 FillDelayed(e);
                 return null;
@@ -115,6 +116,7 @@ namespace Host
                 var text = e.Owner.CreateElement("text");
                 text.TextContent = Data.Text(row.Count > 1 ? row[1] : row[0]);
                 o.AppendChild(text);
+                o.SetAttribute("hl-filled", "");
                 foreach (var kv in row) o.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
                 object parent;
                 var under = row.TryGetValue("parent_id", out parent) ? e.QuerySelectorAll("option").FirstOrDefault(x => x.GetAttribute("value") == Data.Text(parent)) : null;
@@ -135,9 +137,17 @@ namespace Host
             if (!(e.LocalName == "table" || menu || Dom.IsSelect(e)) || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
             var rows = LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill"));
             if (e.LocalName == "table") FillList(e, rows);
+            // A select whose view writes a root item holding a text element fills as a tree does.
+            else if (!menu && Root(e) != null) FillTree(e, rows);
             else if (!menu) FillSelect(e, rows);
-            else foreach (var row in rows) Filled(e, "li", row);
+            else foreach (var row in rows) Filled(MenuItems(e), "li", row);
             e.SetAttribute("loaded", "");
+        }
+        // A menu's items go into the one div that its view writes in it, else into the menu.
+        static IElement MenuItems(IElement menu)
+        {
+            var divs = menu.Children.Where(x => x.LocalName == "div").ToList();
+            return divs.Count == 1 ? divs[0] : menu;
         }
         public static IElement AddOption(IElement select, string value, string text)
         {
