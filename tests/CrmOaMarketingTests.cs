@@ -100,7 +100,7 @@ public class CrmOaMarketingTests
         Assert.Contains("ALERT 请选择会员等级", output);
         Assert.Contains("ALERT 请输入折扣", output);
         Assert.Contains("edit[field=cost_score][filter=0~9] \"50.0\"", output);
-        Assert.Contains("input[type=text]#cost_amount[filter=0~9.] = 2", output);
+        Assert.Contains("input[type=text]#cost_amount[filter=0~9.][changed] = 2", output);
         Assert.DoesNotContain("crm.Member.insert", output);
     }
 

@@ -133,7 +133,7 @@ public partial class EmployeeSettingTests
             'calls': {'setting.Employee.getAdapter': {'rec_id': 3, 'mobile_no': '139', 'is_check_mobile': 1, 'is_system_user': 0, 'is_disabled': 0}}}"),
             "open EmployeeEditWindow 3", "set [field=mobile_no] 137", "answer no", "set [field=fullname] Amy", "dump [field=mobile_no]", "quit");
         Assert.Contains("CONFIRM 修改之后，该用户下次登录时需要重新验证 -> no", output);
-        Assert.Contains("[field=mobile_no] = 139", output);
+        Assert.Contains("[field=mobile_no][changed] = 139", output);
         Assert.DoesNotContain("EmployeeEditAuthWindow", output);
     }
 

@@ -122,8 +122,8 @@ public class FenxiaoFinanceTests
         Assert.Contains("CONFIRM 确定撤销对供应商【好物供销】的申请？ -> yes\nCALL fenxiao.account.FenxiaoRelation.fxBatchCancelApplication [\"[{\\\"provider_nick_no\\\":\\\"GX9\\\",\\\"auth_status\\\":\\\"70\\\"}]\"]", output);
         // Detail rows are grouped by area under one block each, its name asked of the server once.
         Assert.Equal(2, HostRunner.Count(output, "CALL setting.strategy.LogisticsFee.parseArea"));
-        Assert.Contains("span[field=area] \"浙江,江苏\"\n      div.content-rule-list\n        div \"-\"\n          span[field=weight_begin] \"0\"\n          span[field=weight_end] \"1.5\"", output);
-        Assert.Contains("span[field=trunc_mode] \"四舍五入\"\n    div.content[data-postage_id=2]", output);
+        Assert.Contains("span[field=area] \"浙江,江苏\"\n      div.content-rule-list\n        div[data-postage_id=1][data-area=浙江,江苏][data-weight_begin=0][data-weight_end=1.5][data-first_weight=1][data-first_fee=8][data-additional_weight=1][data-additional_fee=2][data-trunc_mode=向上取整] \"-\"\n          span[field=weight_begin] \"0\"\n          span[field=weight_end] \"1.5\"", output);
+        Assert.Contains("span[field=trunc_mode] \"四舍五入\"\n    div.content[data-postage_id=2][data-area=浙江,江苏][data-weight_begin=0][data-weight_end=5][data-first_weight=1][data-first_fee=12][data-additional_weight=1][data-additional_fee=4][data-trunc_mode=向下取整]", output);
     }
 
     [Fact]

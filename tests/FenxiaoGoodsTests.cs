@@ -22,7 +22,7 @@ public class FenxiaoGoodsTests
             "dump #goods_list", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL fenxiao.goods.InProviderGoods.querySimpleGoodsItem [\"{\\\"goods_type\\\":1}\",null]", output);
-        Assert.Contains("tr[rec_id=32][changed][data-item_id=32]", output);
+        Assert.Contains("tr[rec_id=32][data-spec_barcode][data-brand_name][data-item_id=32][data-base_price=0.00][data-fixed_price=0.00][data-market_price=0.00][changed]", output);
         Assert.Contains("CALL fenxiao.goods.InProviderGoods.createRestrictGoodsRule [\"{\\\"rule_name\\\":\\\"\\\\u9650\\\\u5b9aB\\\",\\\"remark\\\":\\\"\\\"}\",\"[{\\\"nick_no\\\":\\\"N2\\\",\\\"nick_name\\\":\\\"\\\\u5927\\\\u5e97\\\"}]\",\"[31,32]\"]", output);
         Assert.Contains("CLOSE FenxiaoGoodsRuleEditWindow 1", output);
     }

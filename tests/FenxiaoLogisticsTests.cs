@@ -82,7 +82,7 @@ public class FenxiaoLogisticsTests
             "set [field=point_type] 2", "set [field=point_value] -1.25", "click #btn_save", "quit");
         Assert.Contains("ALERT 默认物流不允许设置提点", output);
         Assert.Contains("ALERT 未启用的物流不允许设置提点", output);
-        Assert.Contains("input[type=text][field=point_value][filter=0~9.] = 1.5", output);
+        Assert.Contains("input[type=text][field=point_value][filter=0~9.][changed] = 1.5", output);
         Assert.Contains("ALERT 请正确填写提点值(小数点后保留两位)", output);
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.addLogisticsFeePoint [\"{\\\"point_type\\\":2,\\\"point_scope\\\":1,\\\"point_value\\\":\\\"-1.25\\\"}\",\"[5]\",0]", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.logistics.FenxiaoLogisticsFee.addLogisticsFeePoint"));
@@ -273,9 +273,9 @@ public class FenxiaoLogisticsTests
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryLogistics [3]", output);
         Assert.Contains("ALERT 需要先保存仓库", output);
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.changeWarehouse [3]", output);
-        Assert.Contains("select#warehouse_list[field=warehouse_id][delay_fill=setting.Warehouse.mine][loaded] = 3 {disabled}", output);
+        Assert.Contains("select#warehouse_list[field=warehouse_id][delay_fill=setting.Warehouse.mine][loaded][changed] = 3 {disabled}", output);
         Assert.Contains("button#btn_choose_new_warehouse[style=display:none] (display:block)", output);
-        Assert.Contains("CONFIRM 切换到多仓模式，会删除已建立的分销物流和提点，确定继续吗？ -> no\n> dump #logistics_match_pattern\nWINDOW FenxiaoLogisticsFeeNewWindow \"物流资费\"\n  select#logistics_match_pattern[field=logistics_pattern_id] = 1", output);
+        Assert.Contains("CONFIRM 切换到多仓模式，会删除已建立的分销物流和提点，确定继续吗？ -> no\n> dump #logistics_match_pattern\nWINDOW FenxiaoLogisticsFeeNewWindow \"物流资费\"\n  select#logistics_match_pattern[field=logistics_pattern_id][changed] = 1", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL fenxiao.logistics.FenxiaoLogisticsFee.changeWarehousePattern"));
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.changeWarehousePattern [2]\nCALL setting.SysSetting.set [\"fx_logistics_pattern_id\",2,\"system\"]", output);
         Assert.Contains("ALERT 仓库模式已被修改，请刷新页面", output);

@@ -268,11 +268,11 @@ public class FinanceCostTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL finance.ProfitProject.queryMatch [\"{\\\"parent_id\\\":\\\"0\\\",\\\"item_id\\\":\\\"0\\\"}\"]", output);
         Assert.Contains("CALL finance.AlipayMatchRule.getItemsAdapter [1]", output);
-        Assert.Contains("select#match_item[qp=item_id] = 3 {focus}\n    option[value=0] \"全部\"\n    option[value=3][data-id=3][data-name=物流费] {checked} \"物流费\"", output);
+        Assert.Contains("select#match_item[qp=item_id][changed] = 3 {focus}\n    option[value=0] \"全部\"\n    option[value=3][data-id=3][data-name=物流费] {checked} \"物流费\"", output);
         Assert.Contains("CALL finance.ProfitProject.queryMatch [\"{\\\"parent_id\\\":\\\"1\\\",\\\"item_id\\\":\\\"3\\\"}\"]", output);
         Assert.Contains("CALL finance.ProfitProject.getProjectLogs [41,1]", output);
         Assert.Contains("ALERT 无任何修改，无需保存", output);
-        Assert.Contains("select#match_item[qp=item_id] = 0\n    option[value=0] {checked} \"全部\"\n", output);
+        Assert.Contains("select#match_item[qp=item_id][changed] = 0\n    option[value=0] {checked} \"全部\"\n", output);
     }
 
     [Fact]

@@ -167,7 +167,8 @@ public class FinanceInvoiceTests
         Assert.Contains("\\\"payer_register_no\\\":\\\"91330\\\"", output);
         Assert.Contains("\\\"invoice_amount\\\":290.00,\\\"goods_amount\\\":271.33,\\\"goods_tax\\\":28.67,", output);
         Assert.Contains("\\\"sum_price\\\":\\\"94.34\\\",\\\"tax_rate\\\":\\\"0.06\\\",\\\"tax\\\":\\\"5.66\\\"", output);
-        Assert.Contains("\\\"tid\\\":\\\"T1\\\",\\\"oid\\\":\\\"O2\\\",\\\"rec_id\\\":\\\"0\\\",\\\"trade_id\\\":\\\"11\\\"", output);
+        Assert.Contains("\\\"tid\\\":\\\"T1\\\",\\\"oid\\\":\\\"O2\\\",\\\"trade_id\\\":\\\"11\\\"", output);
+        Assert.Contains("\\\"spec_id\\\":\\\"5\\\",\\\"post_amount\\\":\\\"0\\\",\\\"rec_id\\\":\\\"0\\\"}]", output);
         Assert.Contains("\",1,0]\nALERT 保存并提交成功", output);
         // The editor is cleared for the next invoice.
         Assert.Contains("plaintext[name=trade_no][field=trade_no]\n", output);

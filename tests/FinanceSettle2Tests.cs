@@ -52,7 +52,7 @@ public class FinanceSettle2Tests
             + "{\\\"invoice_no\\\":\\\"FP-2\\\",\\\"invoice_amount\\\":3,\\\"invoice_time\\\":null,\\\"rec_id\\\":22,\\\"deleted\\\":0},"
             + "{\\\"invoice_no\\\":\\\"FP-NEW\\\",\\\"invoice_amount\\\":0,\\\"invoice_time\\\":\\\"\\\",\\\"rec_id\\\":0,\\\"deleted\\\":0}]\"]\nALERT 保存成功", output);
         // A flag option marked unuse is taken back, and nothing is changed.
-        Assert.Contains("select#purchase_settle_flag = 0", output);
+        Assert.Contains("select#purchase_settle_flag[changed] = 0", output);
         Assert.DoesNotContain("changeFlag", output);
     }
 
@@ -230,8 +230,8 @@ public class FinanceSettle2Tests
         Assert.Contains("> click #btn_save\nALERT 请选择生产单", output);
         Assert.Contains("CALL process.Process.querySelect [\"{\\\"inout_type\\\":0}\"]", output);
         // 120 of material and process fee over 10 and 5 pieces: the ratio is cut to 4 places, the rest goes to the last row.
-        Assert.Contains("CALL finance.settle.Process.save [0,\"{\\\"material_amount\\\":100,\\\"process_fee\\\":20,\\\"other_fee\\\":0,\\\"remark\\\":\\\"\\\",\\\"process_id\\\":\\\"50\\\","
-            + "\\\"producer_id\\\":\\\"4\\\",\\\"is_share_other_fee\\\":false}\",\"[{\\\"settle_num\\\":\\\"10\\\",\\\"proportion\\\":\\\"0.6666\\\",\\\"cost\\\":\\\"7.9992\\\","
+        Assert.Contains("CALL finance.settle.Process.save [0,\"{\\\"material_amount\\\":100,\\\"process_fee\\\":20,\\\"other_fee\\\":0,\\\"remark\\\":\\\"\\\",\\\"producer_id\\\":\\\"4\\\","
+            + "\\\"process_id\\\":\\\"50\\\",\\\"is_share_other_fee\\\":false}\",\"[{\\\"settle_num\\\":\\\"10\\\",\\\"proportion\\\":\\\"0.6666\\\",\\\"cost\\\":\\\"7.9992\\\","
             + "\\\"cost_total\\\":\\\"79.9920\\\",", output);
         Assert.Contains("\\\"proportion\\\":\\\"0.3334\\\",\\\"cost\\\":\\\"8.0016\\\",\\\"cost_total\\\":\\\"40.0080\\\",", output);
         Assert.Contains("CALL finance.settle.Process.getDetailAdapter [9]", output);

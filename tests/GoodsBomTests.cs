@@ -233,7 +233,7 @@ public class GoodsBomTests
         Assert.Contains("td[field=main_num] \"6\"", output);
         Assert.Contains("span#error_tip \"拆分预计到货日期不能为空\"", output);
         Assert.Contains("span[field=all_procedure_time] \"4.5\"", output);
-        Assert.Contains("td[field=process_ext_no] \"WX01-1\"\n    td[field=purchase_no] \"CG99\"\n    td[field=split_num] \"4\"\n    td[field=status] \"待生产\"\n    td[field=split_procedure_time] \"4.5\"", output);
+        Assert.Contains("tr[data-old_num=10][data-main_num=6][data-split_estimate_arrive_date=2026-12-20 10:00:00][data-main_procedure_time]\n      td[field=process_ext_no] \"WX01-1\"\n      td[field=purchase_no] \"CG99\"\n      td[field=split_num] \"4\"\n      td[field=status] \"待生产\"\n      td[field=split_procedure_time] \"4.5\"", output);
         Assert.Contains("CALL process.ext.ProcessExtSplit.splitProcessExt [\"[{\\\"purchase_no\\\":\\\"CG99\\\",\\\"split_num\\\":4,"
             + "\\\"split_estimate_arrive_date\\\":\\\"2026-12-20 10:00:00\\\",\\\"rec_id\\\":\\\"5\\\",\\\"split_procedure_times\\\":\\\"1.5,3\\\",\\\"is_split_purchase\\\":\\\"1\\\"}]\",1]"
             + "\nALERT 操作成功\nCLOSE ProcessExtSplitWindow 1\nCALL process.ext.ProcessExt.query", output);

@@ -77,7 +77,7 @@ public class PurBApplyTests
         Assert.Contains("CALL purchase.PurchaseApply.queryApplyDetail [\"{\\\"warehouse_id\\\":\\\"3\\\",\\\"provider_id\\\":\\\"0\\\",\\\"status\\\":\\\"23,25\\\"}\"]", output);
         Assert.Contains("> click #btn_detail_ok\nALERT 请选择采购申请单明细", output);
         Assert.Contains("ALERT 采购申请明细已经引用过，申请单号：CS7", output);
-        Assert.Equal(1, HostRunner.Count(output, " tr[rec_id=70]\n"));
+        Assert.Equal(1, HostRunner.Count(output, " tr[data-class_id=无][data-brand_id=无][data-apply_id=7][rec_id=70]\n"));
         Assert.Contains("CALL purchase.PurchaseApply.queryApplyDetailMul [\"[70,71]\"]\nOPEN TextInputWindow modal", output);
         Assert.Contains("CLOSE TextInputWindow 1\nCLOSE PurchaseApplyDetailSelectWindow", output);
     }

@@ -31,7 +31,7 @@ public class SalesBTradeQueryTests
         Assert.Contains("ALERT 仅支持付款时间48小时内的订单检索\nCALL sales.TradeQuery.pddDetailQuery [\"{\\\"shop_id\\\":\\\"0\\\",\\\"pt_from\\\":\\\"2020-01-01 00:00:00\\\"", output);
         Assert.Contains("CLOSE ExcelColumnImportWindow 1\nCALL sales.TradeQuery.pddDetailQuery [\"{\\\"import_no_type\\\":2,\\\"shop_id\\\":0}\",\"[\\\"SF1\\\",\\\"SF2\\\"]\"]", output);
         // Red, green and blue combine; yellow replaces them all.
-        Assert.Contains("widget#remark_mask[qp=remark_mask][type=select][multiple][novalue=全部] = 1,3,4", output);
+        Assert.Contains("widget#remark_mask[qp=remark_mask][type=select][multiple][changed][novalue=全部] = 1,3,4", output);
         Assert.Contains("[novalue=全部] = 2\n", output);
     }
 

@@ -101,7 +101,7 @@ public class SioDStockOuterTests
         Assert.Contains("CALL wms.StockSpec.query [\"{\\\"warehouse_id\\\":4}\"]", output);
         Assert.Contains("CALL wms.outer.OuterPd.create [\"{\\\"warehouse_id\\\":4,\\\"defect_mode\\\":0,\\\"remark\\\":\\\"\\\\u6708\\\\u76d8\\\"}\",\"[{\\\"remark\\\":\\\"\\\\u76d8\\\",\\\"spec_id\\\":\\\"9\\\"}]\",0]", output);
         Assert.Contains("ALERT 保存成功\nCALL wms.outer.OuterPd.get [3]", output);
-        Assert.Contains("select#sel_warehouse_list[field=warehouse_id][delay_fill=setting.Warehouse.outerMine][loaded] = 4 {disabled}", output);
+        Assert.Contains("select#sel_warehouse_list[field=warehouse_id][delay_fill=setting.Warehouse.outerMine][loaded][changed] = 4 {disabled}", output);
     }
 
     [Fact]

@@ -42,8 +42,8 @@ public class SioRefundPreGoodsTests
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("ALERT 请单选要拣货的预打包策略", output);
         // The batch size stays between 1 and the wave limit (3000 by default).
-        Assert.Contains("#batch_size[value=500] = 3000", output);
-        Assert.Contains("#batch_size[value=500] = 1", output);
+        Assert.Contains("#batch_size[value=500][changed] = 3000", output);
+        Assert.Contains("#batch_size[value=500][changed] = 1", output);
         Assert.Contains("ALERT 请使用切分单批", output);
         Assert.Contains("ALERT 单条单量超最大限度3000", output);
         Assert.Contains("OPEN TextInputWindow modal", output);

@@ -31,7 +31,7 @@ public class SsDSinglePickPrintTests
             "click #pick_order_count", "dump #pick_order_count", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.stockout.SalesPick.fetchSinglePickOrderToPrint [0,0,0,1]\nALERT 无满足条件的订单", output);
-        Assert.Contains("CONFIRM 是否清除已打印订单数据? -> no\n> dump #pick_order_count\nWINDOW StockSalesPrintSinglePickWindow \"热卖订单打印\"\n  input[type=number]#pick_order_count[value=0][readonly] = 3", output);
-        Assert.Contains("CONFIRM 是否清除已打印订单数据? -> yes\n> dump #pick_order_count\nWINDOW StockSalesPrintSinglePickWindow \"热卖订单打印\"\n  input[type=number]#pick_order_count[value=0][readonly] = 0", output);
+        Assert.Contains("CONFIRM 是否清除已打印订单数据? -> no\n> dump #pick_order_count\nWINDOW StockSalesPrintSinglePickWindow \"热卖订单打印\"\n  input[type=number]#pick_order_count[value=0][readonly][changed] = 3", output);
+        Assert.Contains("CONFIRM 是否清除已打印订单数据? -> yes\n> dump #pick_order_count\nWINDOW StockSalesPrintSinglePickWindow \"热卖订单打印\"\n  input[type=number]#pick_order_count[value=0][readonly][changed] = 0", output);
     }
 }

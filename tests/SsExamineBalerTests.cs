@@ -32,7 +32,7 @@ public class SsExamineBalerTests
         listener.Stop();
         var off = HostRunner.Run(Data(port), "open StockSalesSingleExamineWindow", "click #chk_use_auto_baler", "dump #txt_error", "dump #chk_use_auto_baler", "quit");
         Assert.Contains("\"连接组件失败,请检查自动打包机组件是否正常开启\"", off);
-        Assert.Contains("#chk_use_auto_baler = false", off);
+        Assert.Contains("#chk_use_auto_baler[changed] = false", off);
 
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(HostRunner.Root, "stubs/autobaler/bin/AutoBaler.exe") + "\" --port " + port + " --path /baler")
         {

@@ -37,7 +37,7 @@ public class SsFSalesTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("#sort_count = 2", output);
         Assert.Contains("ALERT 分货数量超过限制", output);
-        Assert.Contains("#sort_count = 0", output);
+        Assert.Contains("#sort_count[changed] = 0", output);
         Assert.Contains("CLOSE StockSalesMarkLackWindow", output);
     }
 

@@ -40,7 +40,7 @@ public class SsQueryTests
     {
         var output = Run("", "open StockSalesQueryWindow", "wait 200", "click #reset_stockout_status", "set #stockout_status 50",
             "set #stockout_status 50,-1", "dump #stockout_status", "set #stockout_status -1," + Unfinished.Replace(",90", ""), "click #btn_search", "quit");
-        Assert.Contains("#stockout_status[qp=status][novalue=全部] = -1," + Unfinished + " ", output);
+        Assert.Contains("#stockout_status[qp=status][changed][novalue=全部] = -1," + Unfinished + " ", output);
         Assert.Contains("CALL wms.stockout.Sales.stockoutQuery [\"{\\\"status\\\":\\\"" + Unfinished.Replace(",90", "") + "\\\"", output);
     }
 

@@ -23,7 +23,7 @@ public class StaBSalaryTests
         Assert.Contains("\\\"basic_salary\\\":3200,\\\"start_time\\\":\\\"2026-12-01\\\",\\\"end_time\\\":\\\"2026-12-31\\\",\\\"remark\\\":\\\"\\\",\\\"rec_id\\\":3}\"]", output);
         Assert.Contains("> click #btn_chg_emplyoee_ratio\nALERT 请选择员工！", output);
         Assert.Contains("ALERT 系数最多输入四位小数", output);
-        Assert.Contains("input[type=text]#packager_ratio[field=packager_ratio] = 1.2346", output);
+        Assert.Contains("input[type=text]#packager_ratio[field=packager_ratio][changed] = 1.2346", output);
         Assert.Contains("CALL statistic.SalaryStrategy.chgEmployeeWarehouseStrategyRatioInfo [\"{\\\"packager_ratio\\\":\\\"1.5\\\",\\\"rec_ids\\\":[11]}\"]\n"
             + "CLOSE EmployeeWarehousePerformanceRatioEditWindow 1\nCALL statistic.SalaryStrategy.queryApplyEmployee [3]\nALERT 修改成功", output);
         Assert.Contains("> click #btn_del\nALERT 请选择删除的策略", output);

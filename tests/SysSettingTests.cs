@@ -114,7 +114,7 @@ public class SysSettingTests
         Assert.Contains("ALERT 自增值位数要大于零", output);
         Assert.Contains("CALL setting.SysNoCfg.update [\"2\",\"CGX\",0,6]\nALERT 保存成功", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.SysNoCfg.update"));
-        Assert.Contains("[field=date_form][disabled] = 0 {disabled}", output);
+        Assert.Contains("[field=date_form][disabled][changed] = 0 {disabled}", output);
     }
 
     [Fact]

@@ -33,7 +33,7 @@ public class TcATradeCheckTests
         // The checked S5 is dropped; the warning keeps S6 alone.
         Assert.Contains("CLOSE TradeSelectGoodsNewWindow 1", output);
         Assert.Contains("#spec_txt_new[readonly] = 1种", output);
-        Assert.Contains("#contain_spec[qp=contain_spec][value] = 6", output);
+        Assert.Contains("#contain_spec[qp=contain_spec][value][changed] = 6", output);
     }
 
     [Fact]

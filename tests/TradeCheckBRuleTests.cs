@@ -19,7 +19,7 @@ public class TradeCheckBRuleTests
         Assert.Contains("CALL sales.TradeQuickOperate.queryRuleList [2]", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL sales.TradeQuickOperate.batchQueryRuleList [\"[3,7]\"]"));
         Assert.Contains("ALERT 请选择行！", output);
-        Assert.Contains("tr[rec_id=7] {checked}\n      td[field=rule_seq] \"1\"\n      td[field=rule_name] \"R7\"", output);
+        Assert.Contains("tr[rec_id=7][data-rule_id=7] {checked}\n      td[field=rule_seq] \"1\"\n      td[field=rule_name] \"R7\"", output);
         Assert.Contains("CALL sales.TradeQuickOperate.batchInsertTask [2,\"[7,3]\",null,\"[1,2]\"]\nALERT 执行成功,请稍后在执行结果界面查看", output);
     }
 
@@ -88,7 +88,7 @@ public class TradeCheckBRuleTests
         Assert.Contains("CALL sales.TradeQuickOperate.query [3]\nCALL sales.TradeQuickOperate.getRuleInfo [6]", output);
         Assert.Contains("div#split_by_spec[style=display:none] (display:block)", output);
         Assert.Contains("div#split_by_spec_count[style=display:none] (display:block)", output);
-        Assert.Contains("tr[rec_id=8]\n        td[field=spec_no] \"D\"", output);
+        Assert.Contains("tr[rec_id=8][data-spec_id=8]\n        td[field=spec_no] \"D\"", output);
         Assert.Contains("edit[field=num][filter=0~9] \"2\"", output);
         Assert.Contains("CLOSE GoodsSpecSelectWindow 1\nCALL goods.GoodsSpec.get [5]", output);
         Assert.Contains("CALL sales.TradeQuickOperate.createRule [3,\"{\\\"rule_name\\\":\\\"\\\\u6309\\\\u8d27\\\\u54c1\\\"", output);
@@ -130,8 +130,8 @@ public class TradeCheckBRuleTests
             "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL sales.TradeQuickOperate.getRuleInfo [7]\nCALL goods.GoodsSpec.get [3]\nCALL goods.Suite.get [6]", output);
-        Assert.Contains("tr[edit][rec_id=3][data-is_suite=0]", output);
-        Assert.Contains("tr[rec_id=6][data-is_suite=1]", output);
+        Assert.Contains("tr[edit][rec_id=3][data-spec_id=3][data-is_suite=0]", output);
+        Assert.Contains("tr[rec_id=6][data-suite_id=6][data-suite_no=S6][data-suite_name=套6][data-spec_id=6][data-is_suite=1]", output);
         Assert.Contains("CALL goods.Barcode.scan [\"690\"]\nCALL goods.GoodsSpec.get [7]", output);
         Assert.Contains("CALL sales.TradeQuickOperate.updateRule [7,4,\"{\\\"rule_name\\\":\\\"H7\\\",\\\"user_data_id\\\":-1,\\\"trade_flag\\\":0,\\\"trade_label\\\":\\\"\\\","
             + "\\\"ratio_type\\\":0,\\\"sign_type\\\":0,\\\"from_goods_list\\\":[{\\\"spec_id\\\":3,\\\"num\\\":2.0,\\\"type\\\":1,\\\"is_suite\\\":0}],"

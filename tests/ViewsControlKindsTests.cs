@@ -15,11 +15,11 @@ public class ViewsControlKindsTests
             "click #invoice_type option[value=0]", "dump #invoice_category",
             "set #delay_type 0", "set #delay_type_value 3", "dump #delay_type_value", "set #delay_type -1", "dump #delay_type_value", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("select#invoice_category = 1 {focus}", output);
-        Assert.Contains("select#invoice_category = 0 {disabled}", output);
-        Assert.Contains("select#invoice_category = -1 {disabled}", output);
-        Assert.Contains("#delay_type_value = 3 {focus}", output);
-        Assert.Contains("#delay_type_value =  {disabled}", output);
+        Assert.Contains("select#invoice_category[changed] = 1 {focus}", output);
+        Assert.Contains("select#invoice_category[changed] = 0 {disabled}", output);
+        Assert.Contains("select#invoice_category[changed] = -1 {disabled}", output);
+        Assert.Contains("#delay_type_value[changed] = 3 {focus}", output);
+        Assert.Contains("#delay_type_value[changed] =  {disabled}", output);
     }
 
     // Stock-other orders: the flag select changes the checked orders' flag, after asking.

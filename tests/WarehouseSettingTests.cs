@@ -96,7 +96,7 @@ public class WarehouseSettingTests
         Assert.Contains("\\\"is_delay_supply\\\":true,\\\"pick_lack_delay_supply_time\\\":10,\\\"warehouse_id\\\":2}\"]", output);
         Assert.Contains("ALERT 百分比模式下有效期最大值为100", output);
         Assert.Contains("CALL setting.Warehouse.updateWarehouseOtherFlowConfig [\"{\\\"is_expiration_goods_auto_transfer\\\":true,\\\"auto_transfer_distance_expire_date\\\":0,", output);
-        Assert.Contains("#auto_transfer_distance_expire_date[field=auto_transfer_distance_expire_date] = 0", output);
+        Assert.Contains("#auto_transfer_distance_expire_date[field=auto_transfer_distance_expire_date][changed] = 0", output);
     }
 
     [Fact]

@@ -402,8 +402,9 @@ namespace Host
             if (select != null && select.ParentElement != null && select.ParentElement.LocalName == "popup") select = select.ParentElement.Closest("select,widget") ?? select;
             if (select != null) {
                 Dom.Choose(select, option);
-                // The option clicked in a list of several choices is marked [changed], as the engine's check lists mark it.
+                // The select is marked [changed] as a field the user edits, and the option clicked in a list of several choices too, as the engine's check lists mark it.
                 if (select.HasAttribute("multiple")) option.SetAttribute("changed", "");
+                select.SetAttribute("changed", "");
                 MarkKey(select);
                 Behavior(select, option, 0, selectChanged);
                 Dom.Follow(select);
@@ -448,10 +449,11 @@ namespace Host
             var key = e.Closest("[key]");
             if (key != null) key.SetAttribute("changed", "");
         }
-        // An edit the user makes (typed, or a box ticked by a click) marks its setting ([key]), and in a cell of a list view its cell,
-        // row and list [changed], as the engine's editable grids do.
+        // An edit the user makes (typed, or a box ticked by a click) marks the edited element itself and its setting ([key]), and in a
+        // cell of a list view its cell, row and list [changed], as the engine's editable grids do.
         static void MarkEdit(IElement e)
         {
+            e.SetAttribute("changed", "");
             MarkKey(e);
             var cell = e.Closest("td");
             if (cell != null && cell.ParentElement.LocalName == "tr" && cell.ParentElement.ParentElement.LocalName == "table") {
