@@ -156,7 +156,7 @@ namespace Host
             var row = (Dictionary<string, object>)Json.Read(rowJson);
             var e = Dom.E(self.Handle());
             BindRow(e, row, recIdKey, attrs);
-            // A bound row keeps each column as data-* (with a list's call, refSQL, or without), as the list's own rows do; without a call,
+            // A row bound with a list's call (refSQL) keeps each column as data-*, as the list's own rows do; one bound without keeps
             // each but those that a control or cell of it holds, which the program reads back from there (Fields) once edited.
             var held = refSQL != null ? new HashSet<string>() : new HashSet<string>(Dom.WithSelf(e, "[field]")
                 .Where(f => f.LocalName == "td" || f.LocalName == "edit" || Dom.IsEdit(f) || Dom.IsSelect(f) || Dom.IsToggle(f)).Select(f => f.GetAttribute("field").ToLowerInvariant()));
