@@ -281,13 +281,14 @@ namespace LorreZo.Control
 					element.Field(field).SetValue(val, true);
 				}
 			}, string.Format("{0}", selector));
-			// The bin number is only display text; the bin id in row data is what gets saved, so
-			// it is copied from the source row as well.
+			// The bin id in row data is what gets saved, and the bin number in row data is what the
+			// save checks, so both are copied from the source row as well.
 			if (field == "to_position_no")
 			{
 				ForEach(delegate(Element e)
 				{
 					e.SetData("to_position_id", el.SelectParent("tr").GetData("to_position_id",0), true);
+					e.SetData("to_position_no", val, true);
 				}, selector);
 			}
 			// Copying num or num2 through SetValue does not recompute the paired quantity, so the
@@ -664,6 +665,7 @@ namespace LorreZo.Control
 			{
 				newTr.SetData("to_position_id", param.PositionId, true);
 				newTr.Field("to_position_no").SetValue(param.PositionNO, true);
+				newTr.SetData("to_position_no", param.PositionNO, true);
 				lastChangeUid = newTr.Field("to_position_no").UID;
 			}
 		}
@@ -1564,6 +1566,7 @@ namespace LorreZo.Control
 					{
 						element.SetData("to_position_id", param.PositionId, true);
 						element.Field("to_position_no").SetValue(param.PositionNO, true);
+						element.SetData("to_position_no", param.PositionNO, true);
 					}, "#select_goods_list>tr:checked:not(.header)"
 				);
 			}

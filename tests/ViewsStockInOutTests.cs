@@ -94,20 +94,22 @@ public class ViewsStockInOutTests
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ","
             + " 'wms.stockdefect.DefectChange.queryByDetail': [{'rec_id': 11, 'spec_id': 11, 'spec_no': 'S11', 'goods_name': '杯子', 'stock_num': 5, 'total_stock_num': 5, 'avaliable_num': 5, 'unit_ratio': 1, 'unit_name': '无', 'defect': 0, 'batch_id': 0, 'from_position_id': 7, 'sn_type': 0}],"
             + " 'setting.WarehousePosition.getZoneList': [{'zone_id': 9, 'name': 'A区'}], 'setting.WarehousePosition.queryBySpec': [{'rec_id': 41, 'position_no': 'B-01'}, {'rec_id': 42, 'position_no': 'B-02'}],"
-            + " 'setting.WarehousePosition.getZone': {'json_value': '{`type`:2}'}}}"),
+            + " 'setting.WarehousePosition.getZone': {'json_value': '{`type`:2}'}, 'wms.stockdefect.DefectChange.create': {'json_value': '61'}}}"),
             "open StockDefectChangeWindow", "set #warehouse_id 4", "check #stock_goods_list>tr[rec_id=11]", "click #btn_add", "click #btn_save", "dump #error_list",
             "click #stock_defect_change_btn_break", "click #select_goods_list>tr .btn_sel_pos", "check #position_list>tr[rec_id=41]", "dblclick #position_list>tr[rec_id=41]",
             "dump #select_goods_list>tr:not(.header)", "click #mnu_batch_select_position", "check #position_list>tr[rec_id=42]", "dblclick #position_list>tr[rec_id=42]",
-            "dump #select_goods_list>tr:not(.header)", "quit");
+            "dump #select_goods_list>tr:not(.header)", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.stockdefect.DefectChange.queryByDetail [\"{\\\"type\\\":0}\",4]", output);
         // Saved before a target position is set, the goods are listed and nothing is written.
         Assert.Contains("td[field=goods_name][first] \"杯子\"\n    td[field=error] \"未选择入库货位\"", output);
-        Assert.DoesNotContain("CALL wms.stockdefect.DefectChange.create", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockdefect.DefectChange.create"));
         Assert.Equal(2, HostRunner.Count(output, "OPEN PositionSelectWindow modal\nCALL setting.WarehousePosition.getZoneList [4,-1]"));
         Assert.Contains("[data-to_position_id=41]", output);
         Assert.Contains("span[field=to_position_no] \"B-01\"", output);
         Assert.Contains("[data-to_position_id=42]", output);
         Assert.Contains("span[field=to_position_no] \"B-02\"", output);
+        // With a target position picked, the goods are saved to it.
+        Assert.Contains("\\\"to_position_id\\\":\\\"42\\\",\\\"rec_id\\\":0}]\",\"[]\",0,\"\"]", output);
     }
 }
