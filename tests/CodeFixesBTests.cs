@@ -77,8 +77,7 @@ public class CodeFixesBTests
     [Fact]
     public void AnOrderMadeFromOneApplyIsCreatedWithTheApplysLines()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'}, 'setting.SysSetting.getBatch': {'json_value': '{}'},
-            'setting.PurchaseProvider.listByRight': [{'id': 3, 'name': 'P3'}], 'setting.Warehouse.mine': [{'id': 2, 'name': 'W2'}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + PurAOrderTests.Base + @"
             'setting.Employee.allPerson': [{'id': 1, 'name': 'amy'}], 'setting.PurchaseProvider.get': {'logistics_id': 0, 'pay_type': 1},
             'purchase.PurchaseOrder.querySpecInfoAdapter': {'spec_no': 'S11', 'price': '10', 'discount': '1', 'dis_price': '10', 'tax_rate': '0', 'tax_price': '10', 'unit_ratio': '1', 'base_unit_name': '无', 'weight': '0.5'},
             'purchase.PurchaseApply.query': [{'rec_id': 41, 'purchase_apply_no': 'SQ41', 'warehouse_id': 2}],

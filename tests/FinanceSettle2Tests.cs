@@ -117,7 +117,7 @@ public class FinanceSettle2Tests
         Assert.Contains("PRINT P1 采购结算单 page 1: 单号: JS001\nCALL finance.settle.Purchase.setPrintLog [\"[5]\"]", output);
     }
 
-    const string PurchaseEdit = "'finance.settle.Purchase.query': [{'rec_id': 5, 'settle_no': 'JS001', 'tax_goods_amount': 0, 'status': 10}],"
+    internal const string PurchaseEdit = "'finance.settle.Purchase.query': [{'rec_id': 5, 'settle_no': 'JS001', 'tax_goods_amount': 0, 'status': 10}],"
         + "'setting.SysSetting.getBatch': {'json_value': '{`purchase_order_price_calculate_type`:1}'},"
         + "'finance.settle.Purchase.get': {'json_value': '{`is_share_post_fee`:1,`is_share_other`:0}'},"
         + "'finance.settle.Purchase.getDetailAdapter': ["

@@ -52,16 +52,7 @@ public class HostEditsAndFormatsTests
     public void AnAmountSharedIsRoundedToThePrecisionSetting()
     {
         // A post fee of 19 shared by the after-tax amounts 66 and 40, at 2 decimals: 11.83 and the rest, 7.17.
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get [`gbl_amount_precision`]': {'value': '2'},"
-            + "'finance.settle.Purchase.query': [{'rec_id': 5, 'settle_no': 'JS001', 'tax_goods_amount': 0, 'status': 10}],"
-            + "'setting.SysSetting.getBatch': {'json_value': '{`purchase_order_price_calculate_type`:1}'},"
-            + "'finance.settle.Purchase.get': {'json_value': '{`is_share_post_fee`:1,`is_share_other`:0}'},"
-            + "'finance.settle.Purchase.getDetailAdapter': ["
-            + "{'rec_id': 1, 'purchase_id': 8, 'spec_id': 31, 'spec_no': 'A1', 'expect_num': 10, 'expect_num2': 10, 'expect_normal_num': 10, 'expect_normal_num2': 10, 'settle_num': 10,"
-            + " 'settle_normal_num': 10, 'invoice_num': 10, 'unit_ratio': 1, 'discount': 1, 'tax_rate': 0.1, 'tax_price': 5.5, 'total_tax_amount': 5, 'tax_total_amount': 55},"
-            + "{'rec_id': 2, 'purchase_id': 8, 'spec_id': 32, 'spec_no': 'B1', 'expect_num': 4, 'expect_num2': 4, 'expect_normal_num': 4, 'expect_normal_num2': 4, 'settle_num': 4,"
-            + " 'settle_normal_num': 4, 'invoice_num': 4, 'unit_ratio': 1, 'price': 10, 'discount': 1, 'dis_price': 10, 'tax_rate': 0, 'tax_price': 10, 'total_amount': 40,"
-            + " 'total_tax_amount': 0, 'tax_total_amount': 40}, {'spec_no': '合计'}]}}"),
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get [`gbl_amount_precision`]': {'value': '2'}," + FinanceSettle2Tests.PurchaseEdit + "}}"),
             "open PurchaseSettleMgrWindow", "check #settle_order_list > tr[rec_id=5]", "dblclick #settle_order_list > tr[rec_id=5]",
             "set \"#goods_list > tr[rec_id=1] [field=price]\" 6", "set [field=post_fee] 19", "click #btn_share",
             "set [field=invoice_type] 1", "click #btn_save", "quit");
