@@ -1508,7 +1508,7 @@ namespace LorreZo.Control
             CalcGoodsTotal(-1);
 
             Element master = this.Q("#purchase_return");
-            Dictionary<string, object> purchaseReturnArgs = master.Fields(true,
+            Dictionary<string, object> purchaseReturnArgs = master.Fields(false,
                 "warehouse_id", "purchaser_id", "flag_id", "remark",
                 "provider_id", "contact", "telno", "province", "city", "district",
                 "logistics_id", "goods_fee", "tax_fee", "other_fee", "post_fee", "remark"

@@ -18,6 +18,8 @@ namespace LorreZo.Control {
         protected override void OnLoad() {
             // args is the stock-in id passed in by the caller.
             Q("#stockin_order_detail_list").DbBind("wms.stockin.Base.getDetailWithAdjustedNum", args);
+            // The loaded value is kept apart, as the row's data-adjusted_num follows the edited cell.
+            Q("#stockin_order_detail_list").ForEach(tr => tr.SetData("old_adjusted_num", tr.GetData("adjusted_num", string.Empty)), "tr:not(.header)");
         }
 
         [Click("#btn_save")]
@@ -29,7 +31,7 @@ namespace LorreZo.Control {
             Q("#stockin_order_detail_list").ForEach(element => {
                 Dictionary<string, object> recItem = element.Fields(true, "rec_id", "spec_no");
                 decimal newValue = element.Q("td[field='adjusted_num']").DecimalValue;
-                decimal dbValue = element.GetData("adjusted_num", 0.0m).ToDecimal();
+                decimal dbValue = element.GetData("old_adjusted_num", 0.0m).ToDecimal();
                 recItem["old_adjusted_num"] = dbValue;
                 recItem["adjusted_num"] = newValue;
                 if (dbValue.CompareTo(newValue) != 0) {

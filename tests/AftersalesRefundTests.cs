@@ -56,12 +56,14 @@ public class AftersalesRefundTests
     public void RefundEditorLoadsARefundAndSavesItWithItsVersionGoodsAndAmounts()
     {
         var output = Run(Editor, "open RefundWindow {'RefundId': 11, 'TradeIdList': []}".Replace('\'', '"'),
-            "set #logistics_info>[field=return_logistics_no] SF9", "click #btn_save", "quit");
+            "set #logistics_info>[field=return_logistics_no] SF9", "set #return_list>tr[rec_id=21]>td[field=refund_num] 2", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("OPEN RefundWindow", output);
         Assert.Contains("CALL aftersales.refund.Refund.update [\"{\\\"type\\\":2,\\\"buyer_nick\\\":\\\"amy\\\"", output);
         Assert.Contains("\\\"return_logistics_no\\\":\\\"SF9\\\",\\\"return_logistics_name\\\":\\\"\\\",\\\"from_type\\\":1,\\\"refund_id\\\":11,\\\"version_id\\\":4}", output);
         Assert.Contains("\\\"rec_id\\\":\\\"21\\\",\\\"trade_id\\\":\\\"7\\\",\\\"trade_order_id\\\":\\\"71\\\",\\\"spec_id\\\":5", output);
+        // The typed count is sent, with the amount it gives.
+        Assert.Contains("\\\"refund_num\\\":\\\"2\\\",\\\"refund_amount\\\":\\\"20\\\"", output);
         Assert.Contains("ALERT 保存成功", output);
         Assert.Contains("CLOSE RefundWindow", output);
     }

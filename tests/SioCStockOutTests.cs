@@ -36,11 +36,11 @@ public class SioCStockOutTests
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 'wms.stockout.OtherQuery.query': [{'rec_id': 7, 'stockout_no': 'CK7', 'status': 48}],
             'wms.stockout.OtherQuery.get': {'rec_id': 7, 'stockout_no': 'CK7', 'status': 50}, " + Order + "}}"),
             "open StockOutOtherQueryWindow", "check #stockout_order_list>tr[rec_id=7]", "dblclick #stockout_order_list>tr[rec_id=7]",
-            "dump #goods_list", "set [field=remark] lend", "click #btn_submit", "quit");
+            "dump #goods_list", "set [field=remark] lend", "set #goods_list>tr[rec_id=71]>td[field=num] 8", "click #btn_submit", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL wms.stockout.OtherQuery.getAdapter [7]\nCALL setting.Warehouse.mine []\nCALL wms.stockout.Base.getDetail [7]", output);
         Assert.Contains("td[field=spec_no] \"A1\"", output);
-        Assert.Contains("CALL wms.stockout.Other.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"reason_id\\\":0,\\\"post_fee\\\":\\\"\\\",\\\"remark\\\":\\\"lend\\\",\\\"src_order_id\\\":0,\\\"src_order_type\\\":21,\\\"stockout_id\\\":7,\\\"version_id\\\":0,\\\"flag_id\\\":0,\\\"mask\\\":1}\",\"[]\",\"[]\",1]\nALERT 提交成功\nCLOSE StockOutOtherWindow 1", output);
+        Assert.Contains("CALL wms.stockout.Other.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"reason_id\\\":0,\\\"post_fee\\\":\\\"\\\",\\\"remark\\\":\\\"lend\\\",\\\"src_order_id\\\":0,\\\"src_order_type\\\":21,\\\"stockout_id\\\":7,\\\"version_id\\\":0,\\\"flag_id\\\":0,\\\"mask\\\":1}\",\"[{\\\"defect\\\":\\\"0\\\",\\\"unit_id\\\":0,\\\"expect_num\\\":\\\"\\\",\\\"num\\\":\\\"8\\\",\\\"num2\\\":\\\"8\\\",\\\"unit_ratio\\\":\\\"1\\\",\\\"actual_weight\\\":\\\"\\\",\\\"remark\\\":\\\"\\\",\\\"spec_id\\\":\\\"9\\\",\\\"rec_id\\\":71}]\",\"[]\",1]\nALERT 提交成功\nCLOSE StockOutOtherWindow 1", output);
         // The list row is refreshed after the editor closes with OK.
         Assert.Contains("CALL wms.stockout.OtherQuery.get [7]", output);
     }

@@ -635,14 +635,16 @@ namespace Host
             }
             if (follow) Follow(e);
         }
-        // A [field] control of a bound row (an input, <edit>, select or toggle) keeps the row's data-<field> in step with it, as the
-        // program's Fields reads it from there (after the change's handlers when the user makes it).
-        public static void Follow(IElement e)
+        // A [field] control of a bound row (an input, <edit>, select or toggle, a cell the user types into or an editable cell) keeps
+        // the row's data-<field> in step with it, as the program's Fields reads it from there (after the change's handlers when the user makes it).
+        public static void Follow(IElement e, bool typed = false)
         {
             var f = e.GetAttribute("field");
-            var tr = f == null || e.ParentElement == null || !(IsEdit(e) || e.LocalName == "edit" || IsSelect(e) || IsToggle(e)) ? null : e.ParentElement.Closest("tr");
-            if (tr != null && tr.HasAttribute("data-" + f)) tr.SetAttribute("data-" + f, IsToggle(e) ? (Has(e, "checked") ? "1" : "0") : e.LocalName == "edit" ? e.TextContent : ValueText(e) ?? "");
+            var tr = f == null || e.ParentElement == null || !(IsEdit(e) || e.LocalName == "edit" || IsSelect(e) || IsToggle(e) || e.LocalName == "td" && (typed || EditCell(e))) ? null : e.ParentElement.Closest("tr");
+            if (tr != null && tr.HasAttribute("data-" + f)) tr.SetAttribute("data-" + f, IsToggle(e) ? (Has(e, "checked") ? "1" : "0") : ValueText(e) ?? e.TextContent.Trim());
         }
+        // A list cell that the view makes editable (edit_td, editable or edit).
+        static bool EditCell(IElement e) { return e.HasAttribute("edit_td") || e.HasAttribute("editable") || e.HasAttribute("edit"); }
         public static string ValueText(IElement e)
         {
             if (!IsEdit(e) && !IsSelect(e) && !IsToggle(e)) return null;

@@ -500,7 +500,7 @@ namespace Host
             if (Dom.IsToggle(e)) Behavior(e, e, 0, stateChanged);
             else if (Dom.IsSelect(e)) Behavior(e, e, 0, selectChanged);
             else Behavior(e, e, 0, editChanged);
-            Dom.Follow(e);
+            Dom.Follow(e, true);
         }
         // An edit's filter (e.g. "0~9." or "-.0~9.") lets only the characters it names be typed; "a~b" is a range.
         static string Filter(string filter, string value)
