@@ -58,6 +58,6 @@ public class HostFillsAndTextCellsTests
         Assert.DoesNotContain("ERROR", output);
         var closed = output.Substring(output.IndexOf("CLOSE FlagWindow"));
         // One call refills the flag select, one the flag menu.
-        Assert.Equal(2, HostRunner.Count(closed, "CALL setting.CommonFlag.queryByClass []"));
+        Assert.Equal(2, HostRunner.Count(closed, "CALL setting.CommonFlag.queryByClass [\"3\"]"));
     }
 }

@@ -30,7 +30,7 @@ public class ViewsControlKindsTests
             + " 'setting.CommonFlag.queryByClass': [{'id': 4, 'name': '红'}]}}"),
             "open StockOtherInQueryWindow", "set #stock_other_flag 4", "check #order_list>tr[rec_id=3]", "set #stock_other_flag 4", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("> set #stock_other_flag 4\nCALL setting.CommonFlag.queryByClass []\nALERT 请选择要修改的订单", output);
+        Assert.Contains("> set #stock_other_flag 4\nCALL setting.CommonFlag.queryByClass [\"35\"]\nALERT 请选择要修改的订单", output);
         Assert.Contains("CONFIRM 确定要修改标记吗? -> yes\nCALL wms.stockother.In.changeFlag [\"[3]\",4]", output);
     }
 

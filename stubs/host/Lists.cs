@@ -135,7 +135,8 @@ namespace Host
         {
             bool menu = e.LocalName == "menu" || e.LocalName == "ul";
             if (!(e.LocalName == "table" || menu || Dom.IsSelect(e)) || !e.HasAttribute("delay_fill") || e.HasAttribute("loaded")) return;
-            var rows = LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill"));
+            // Its bind_args, where the view writes them, is the call's argument, as for the engine's lazily bound select.
+            var rows = e.HasAttribute("bind_args") ? LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill"), e.GetAttribute("bind_args")) : LorreZo.Model.DB.Rows(e.GetAttribute("delay_fill"));
             if (e.LocalName == "table") FillList(e, rows);
             // A select whose view writes a root item holding a text element fills as a tree does.
             else if (!menu && Root(e) != null) FillTree(e, rows);
