@@ -42,19 +42,6 @@ public class PurAReturnTests
     }
 
     [Fact]
-    public void ALoadedReturnIsSavedWithTheTypedRemarkOverTheLoadedOne()
-    {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Base
-            + "'purchase.PurchaseReturn.queryOne': {'rec_id': 78, 'status': 20, 'provider_id': 3, 'warehouse_id': 2, 'remark': '', 'tax_fee': '0', 'version_id': 5},"
-            + "'purchase.PurchaseReturn.getDetail': [{'rec_id': 81, 'spec_id': 11, 'spec_no': 'S11', 'num': 2, 'price': 10, 'unit_ratio': 1, 'avaliable_num': 5}],"
-            + "'purchase.PurchaseReturn.getPurchaseReturnAmount': {'json_value': '{`11`: 4}'}, 'purchase.PurchaseReturn.updateOrder': {'json_value': '6'}}}"),
-            "open PurchaseReturnNewWindow {\"returnId\": 78}", "set \"#purchase_return [field=remark]\" 坏货", "click #btn_save", "quit");
-        Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("CALL purchase.PurchaseReturn.updateOrder [\"{\\\"provider_id\\\":3,\\\"warehouse_id\\\":2,", output);
-        Assert.Contains("\\\"remark\\\":\\\"\\\\u574f\\\\u8d27\\\"", output);
-    }
-
-    [Fact]
     public void ManagerSubmitsReturnsAndMakesOnePurchaseOrderOfTheirGoods()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Base

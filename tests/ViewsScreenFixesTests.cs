@@ -80,18 +80,22 @@ public class ViewsScreenFixesTests
     }
 
     [Fact]
-    public void ReturnEditorOpensWithItsLoadedRows()
+    public void ReturnEditorOpensWithItsLoadedRowsAndSavesTheTypedRemark()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + PurAOrderTests.Base + "'setting.EmployeeRights.hasRight': {'json_value': 'true'},"
             + "'purchase.PurchaseReturn.query': [{'rec_id': 21, 'return_no': 'TH21', 'status': 20, 'provider_id': 3, 'warehouse_id': 2}],"
-            + "'purchase.PurchaseReturn.queryOne': {'rec_id': 21, 'status': 20, 'provider_id': 3, 'warehouse_id': 2},"
-            + "'purchase.PurchaseReturn.getDetail': [{'rec_id': 31, 'spec_id': 11, 'spec_no': 'S11', 'num': 2, 'base_unit_name': '无'}],"
-            + "'purchase.PurchaseReturn.getPurchaseReturnAmount': {'json_value': '{`11`: 4}'}}}"),
-            "open PurchaseReturnMgrWindow", "dblclick #purchase_return_list > tr[rec_id=21]", "dump #purchase_return_detail > tr[rec_id=31]", "quit");
+            + "'purchase.PurchaseReturn.queryOne': {'rec_id': 21, 'status': 20, 'provider_id': 3, 'warehouse_id': 2, 'remark': ''},"
+            + "'purchase.PurchaseReturn.getDetail': [{'rec_id': 31, 'spec_id': 11, 'spec_no': 'S11', 'num': 2, 'base_unit_name': '无', 'avaliable_num': 5}],"
+            + "'purchase.PurchaseReturn.getPurchaseReturnAmount': {'json_value': '{`11`: 4}'}, 'purchase.PurchaseReturn.updateOrder': {'json_value': '6'}}}"),
+            "open PurchaseReturnMgrWindow", "dblclick #purchase_return_list > tr[rec_id=21]", "dump #purchase_return_detail > tr[rec_id=31]",
+            "set \"#purchase_return [field=remark]\" 坏货", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL purchase.PurchaseReturn.getPurchaseReturnAmount [2,3,\"[11]\"]", output);
         Assert.Contains("td[field=unit_ratio] \"1.00\"", output);
         Assert.Contains("td[field=purchase_return_num].readonly \"4\"", output);
+        // The typed remark is saved over the loaded one.
+        Assert.Contains("CALL purchase.PurchaseReturn.updateOrder [\"{\\\"provider_id\\\":3,\\\"warehouse_id\\\":2,", output);
+        Assert.Contains("\\\"remark\\\":\\\"\\\\u574f\\\\u8d27\\\"", output);
     }
 
     [Fact]
