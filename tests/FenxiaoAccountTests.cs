@@ -119,14 +119,15 @@ public class FenxiaoAccountTests
         Assert.DoesNotContain("\"A1\"", output);
     }
 
-    // top-speed supplier goods: goods picked in the selector are linked to the supplier and the list reloads.
+    // top-speed supplier goods: goods picked in the selector are linked to the supplier and the list reloads; a row's 移除 unlinks its item.
     [Fact]
     public void TopSpeedSupplierLinksThePickedGoods()
     {
         var output = HostRunner.Run(@"{""calls"": {""goods.GoodsSpec.topSpeedBatchQuery"": [{""rec_id"": 501, ""spec_no"": ""P1""}, {""rec_id"": 502, ""spec_no"": ""P2""}],
+            ""fenxiao.factoryDistributor.FenxiaoDistributorFactoryGoods.query"": [{""rec_id"": 9, ""item_id"": 77, ""spec_no"": ""P9""}],
             ""goods.GoodsSpec.getAdapter"": [{""spec_id"": 501, ""spec_no"": ""P1""}, {""spec_id"": 502, ""spec_no"": ""P2""}]},
             ""returns"": {""import"": {""error"": ""第2行商家编码不存在""}}}",
-            Script("open TopSpeedGoodsWindow \"GX1\"", "click #show_pic", "dump body", "click [import_code='fenxiao_factory_distributor_goods_import'] button",
+            Script("open TopSpeedGoodsWindow \"GX1\"", "click #goods_list > tr[rec_id=9] > #operate", "click #show_pic", "dump body", "click [import_code='fenxiao_factory_distributor_goods_import'] button",
                 "click #btn_add_goods", "click #btn_save", "check #goods_list > tr[rec_id]", "click #mnu_select", "dblclick #goods_list > tr[rec_id=501] > td",
                 "dblclick #spec_select_list > tr[rec_id=502] > td", "click #btn_save"));
         Assert.DoesNotContain("\nERROR", output);
@@ -137,7 +138,8 @@ public class FenxiaoAccountTests
         Assert.Contains("ALERT 请选择货品", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL goods.GoodsSpec.getAdapter"));
         Assert.Contains("CALL fenxiao.factoryDistributor.FenxiaoDistributorFactoryGoods.addFactoryDistributorGoods [\"GX1\",\"[501]\"]", output);
-        Assert.Equal(2, HostRunner.Count(output, "CALL fenxiao.factoryDistributor.FenxiaoDistributorFactoryGoods.query [\"GX1\",\"{}\"]"));
+        Assert.Contains("CONFIRM 移除后将无法成功推单，是否确认移除？ -> yes\nCALL fenxiao.factoryDistributor.FenxiaoDistributorFactoryGoods.delFactoryDistributorGoods [\"GX1\",\"[77]\"]", output);
+        Assert.Equal(3, HostRunner.Count(output, "CALL fenxiao.factoryDistributor.FenxiaoDistributorFactoryGoods.query [\"GX1\",\"{}\"]"));
     }
 
     // merchant profile: creating it needs the privacy consent; the new number is kept and the profile is locked after.
