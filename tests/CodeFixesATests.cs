@@ -11,7 +11,7 @@ public class CodeFixesATests
             {'rec_id': 2, 'stockout_no': 'A2', 'src_order_type': 21, 'status': 50}]}}"),
             "open StockOutAllWindow", "click #stockout_order_list>tr[rec_id=2]", "click [panel=note_list]", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.Contains("> click #stockout_order_list>tr[rec_id=2]\nCALL wms.stockout.Base.getStockoutOrderDetailById [2]\n", output);
+        Assert.Contains("> click #stockout_order_list>tr[rec_id=2]\nCALL setting.CommonFlag.queryByClass [\"5\"]\nCALL wms.stockout.Base.getStockoutOrderDetailById [2]\n", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL wms.stockout.Base.getStockoutOrderDetailById"));
         Assert.Contains("CALL setting.CommonNote.queryByOrder [31,2]", output);
     }

@@ -186,6 +186,6 @@ public class SioCStockOutListTests
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL wms.stockout.PurchaseReturn.get [9]\nCALL setting.Warehouse.mine []\nCALL wms.stockout.Base.getDetail [9]\nCALL wms.stockout.PurchaseReturn.getDetailByPurReturnAdapter [1,40]", output);
         Assert.Contains("span[field=provider_name][not_update][not_insert] \"P\"", output);
-        Assert.Contains("CALL wms.stockout.PurchaseReturn.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"weigh_post_cost\\\":\\\"12\\\",\\\"remark\\\":\\\"\\\",\\\"src_order_id\\\":40,\\\"src_order_type\\\":14,\\\"stockout_id\\\":9,\\\"version_id\\\":0,\\\"flag_id\\\":0}\",\"[]\",\"[]\",1]\nALERT 提交成功\nCLOSE StockOutPurchaseReturnWindow 1\nCALL setting.Logistics.purchaseAll []\nCALL wms.stockout.PurchaseReturn.get [9]", output);
+        Assert.Contains("CALL wms.stockout.PurchaseReturn.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"weigh_post_cost\\\":\\\"12\\\",\\\"remark\\\":\\\"\\\",\\\"src_order_id\\\":40,\\\"src_order_type\\\":14,\\\"stockout_id\\\":9,\\\"version_id\\\":0,\\\"flag_id\\\":0}\",\"[]\",\"[]\",1]\nALERT 提交成功\nCLOSE StockOutPurchaseReturnWindow 1\nCALL setting.CommonFlag.queryByClass [\"5\"]\nCALL setting.Logistics.purchaseAll []\nCALL wms.stockout.PurchaseReturn.get [9]", output);
     }
 }
