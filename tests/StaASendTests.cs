@@ -10,7 +10,7 @@ public class StaASendTests
     [Fact]
     public void LogisticsTrackingQueriesByOrderTypeFetchesTracesAndChangesFlags()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Logistics.allList': [{'id': 5, 'name': '中通'}, {'id': 6, 'name': '顺丰'}],"
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Logistics.allList': [{'id': 5, 'name': '中通'}, {'id': 6, 'name': '顺丰'}], 'setting.CommonFlag.queryByClass': [{'id': 1, 'name': '标记1'}],"
             + " 'statistic.GoodsSendStatistic.querySalesLogisticsTrace': [{'rec_id': 71, 'logistics_no': 'ZT1', 'status_name': '推送失败', 'flag_id': 1}, {'rec_id': 72, 'logistics_no': 'ZT2', 'status_name': '已签收'}],"
             + " 'statistic.GoodsSendStatistic.manualLogisticsTraceInfo': [{'id': 71, 'no': 'ZT1', 'error': '单号不存在'}]}}"),
             "open SalesLogisticsTraceWindow", "wait 20", "check #sales_logistics_trace_list>tr[rec_id=71]", "click #sales_logistics_trace_list>tr[rec_id=71]",
@@ -20,7 +20,8 @@ public class StaASendTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains(Q("CALL statistic.GoodsSendStatistic.querySalesLogisticsTrace [\"{'logistics_status':'-1'}\"]"), output);
         Assert.Contains("CALL statistic.GoodsSendStatistic.getLogisticsDetail [71]", output);
-        Assert.Contains("option[value=1] {checked} \"标记1\"", output);
+        Assert.Contains("CALL setting.CommonFlag.queryByClass [\"46\"]", output);
+        Assert.Contains("option[value=1][data-id=1][data-name=标记1] {checked} \"标记1\"", output);
         Assert.Contains("CALL statistic.GoodsSendStatistic.manualLogisticsTraceInfo [\"[71]\"]\nALERT 部分查询成功\nOPEN ErrorListWindow", output);
         Assert.Contains("ALERT 请选择信息", output);
         Assert.Contains("ALERT 请选择待查询、未订阅、推送失败的单据", output);
