@@ -25,7 +25,7 @@ public class TradeCheckBRuleTests
 
     const string Merge = "'setting.SysSetting.getBatch': {'json_value': '{`order_allow_merge_label`: 1}'},"
         + "'sales.TradeQuickOperate.query': [{'rec_id': 5, 'rule_name': 'M5'}, {'rec_id': 12, 'rule_name': '合并A'}],"
-        + "'sales.TradeQuickOperate.createRule': {'json_value': '12'}, 'setting.Flag.list': [{'id': 1, 'name': '红旗'}, {'id': 2, 'name': '绿旗'}]";
+        + "'sales.TradeQuickOperate.createRule': {'json_value': '12'}, 'setting.CommonFlag.queryByClass': [{'id': 1, 'name': '红旗'}, {'id': 2, 'name': '绿旗'}]";
 
     [Fact]
     public void MergeRuleEditorLoadsCreatesAndUpdatesARule()
@@ -41,7 +41,7 @@ public class TradeCheckBRuleTests
         Assert.Contains("button#btn_exec {disabled} (display:none)", output);
         Assert.Contains("widget[type=radio][name=order_range][value=1] = true {checked}", output);
         Assert.Contains("div#trade_flag[style=display:none] (display:block)", output);
-        Assert.Contains("CALL sales.TradeQuickOperate.getRuleInfo [5]\nCALL setting.Flag.list []", output);
+        Assert.Contains("CALL sales.TradeQuickOperate.getRuleInfo [5]\nCALL setting.CommonFlag.queryByClass [\"1\"]", output);
         Assert.Contains("option[value=2][data-id=2][data-name=绿旗] {checked} \"绿旗\"", output);
         Assert.Contains("div#rule_allow_label[style=display:none] (display:block)", output);
         Assert.Contains("#set_allow_merge_trade_label[key=order_allow_merge_label] = true {checked,disabled}", output);

@@ -10,7 +10,7 @@ public class ViewsOrderSubmenusTests
         + " 'setting.Logistics.salesList': [{'id': 8, 'name': '顺丰'}], 'setting.Logistics.mine': [{'id': 16, 'name': '韵达'}],"
         + " 'setting.strategy.ShopWarehouse.get': [{'warehouse_id': 7, 'name': '店仓'}],"
         + " 'setting.Warehouse.getWarehouseBindLogisticsList': [{'logistics_id': 9, 'logistics_name': '圆通'}],"
-        + " 'setting.Flag.list': [{'id': 4, 'name': '红旗'}], 'setting.Employee.allPerson': [{'id': 12, 'fullname': 'amy'}],"
+        + " 'setting.CommonFlag.queryByClass': [{'id': 4, 'name': '红旗'}], 'setting.Employee.allPerson': [{'id': 12, 'fullname': 'amy'}],"
         + " 'goods.Goods.allPackage': [{'id': 15, 'name': '箱A'}],"
         + " 'oa.HeldResponsibleModel.getModelByType': [{'id': 33, 'name': '破损'}]}}";
 
@@ -39,6 +39,7 @@ public class ViewsOrderSubmenusTests
             "open TradeCheckWindow", "click #btn_search", "check #trade_list>tr[rec_id=21]", "click #mnu_chg_flag>li[value=4]",
             "click #mnu_chg_salesman>li[value=12]", "click #mnu_chg_trade_package>li[value=15]", "click #mnu_goods_batch_change_print>li[value=2]", "quit");
         Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.CommonFlag.queryByClass [\"1\"]", output);
         Assert.Contains("CALL sales.TradeEdit.changeFlag [30,\"[21]\",4]", output);
         Assert.Contains("CALL sales.TradeEdit.changeSalesman [30,\"[21]\",12]", output);
         Assert.Contains("CALL sales.TradeEdit.changeTradePackage [30,\"[21]\",15]", output);
@@ -62,7 +63,7 @@ public class ViewsOrderSubmenusTests
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}, 'setting.SysSetting.getBatch': {'json_value': '{}'}, 'sales.RawTrade.getInvalidGoodsCount': {'json_value': '0'},"
             + " 'sales.TradePeriodDelivery.getRefreshTimeTaskCount': {'json_value': '0'}, 'setting.Warehouse.mine': [{'id': 6, 'name': '南仓'}],"
-            + " 'sales.TradeQuery.query': [{'rec_id': 4, 'trade_id': 4, 'trade_no': 'JY4', 'trade_status': 30, 'new_trade_label': '0'}], 'setting.Flag.list': [{'id': 4, 'name': '红旗'}]}}"),
+            + " 'sales.TradeQuery.query': [{'rec_id': 4, 'trade_id': 4, 'trade_no': 'JY4', 'trade_status': 30, 'new_trade_label': '0'}], 'setting.CommonFlag.queryByClass': [{'id': 4, 'name': '红旗'}]}}"),
             "open TradeQueryWindow", "click #btn_search", "click #mnu_chg_warehouse>li[value=6]", "check #trade_list>tr[rec_id=4]", "popup #trade_menu",
             "click #mnu_chg_warehouse>li[value=6]", "set #trade_flag 4", "quit");
         Assert.DoesNotContain("ERROR", output);
