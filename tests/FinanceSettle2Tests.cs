@@ -7,7 +7,8 @@ public class FinanceSettle2Tests
     // Data files in single-quoted JSON; ` stands for a quote inside a JSON string (json_value answers).
 
     const string PurchaseList = "'finance.settle.Purchase.query': [{'rec_id': 5, 'settle_no': 'JS001', 'tax_goods_amount': 0, 'status': 10, 'flag_id': 1},"
-        + " {'rec_id': 6, 'settle_no': 'JS002', 'tax_goods_amount': 12.5, 'status': 20, 'flag_id': 0}]";
+        + " {'rec_id': 6, 'settle_no': 'JS002', 'tax_goods_amount': 12.5, 'status': 20, 'flag_id': 0}],"
+        + " 'setting.CommonFlag.queryByClass': [{'rec_id': 1, 'flag_name': '红'}]";
 
     [Fact]
     public void PurchaseSettleListQueriesOneWarehouseAndSubmitsWithTheFailuresListed()
@@ -22,7 +23,8 @@ public class FinanceSettle2Tests
         Assert.Contains("button#btn_search_by_stockin_no_list (display:none)", output);
         Assert.Contains("CALL finance.settle.Purchase.query [\"{\\\"warehouse_id\\\":\\\"0\\\"}\"]", output);
         Assert.Contains("CALL finance.settle.Purchase.getDetail [5]", output);
-        Assert.Contains("option[value=1] {checked} \"红\"", output);
+        Assert.Contains("CALL setting.CommonFlag.queryByClass [\"38\"]\n> dump #purchase_settle_flag", output);
+        Assert.Contains("option[value=1][data-rec_id=1][data-flag_name=红] {checked} \"红\"", output);
         Assert.Contains("CONFIRM 结算单:JS001,货品总额为0,是否继续操作？ -> yes\nCONFIRM 确定递交所选结算单吗? -> yes\nCALL finance.settle.Purchase.submit [\"[5]\"]\nOPEN ErrorListWindow\n"
             + "CALL finance.settle.Purchase.batchQuery [\"[5]\"]", output);
         Assert.Contains("ALERT 请至少选择2个结算单", output);
@@ -41,7 +43,7 @@ public class FinanceSettle2Tests
             "click #settle_order_list > tr[rec_id=6]", "click [panel=settle_invoice]",
             "check #settle_invoice_list > tr[rec_id=21]", "click #btn_del_invoice", "check #settle_invoice_list > tr[rec_id=22]", "click #btn_chg_invoice",
             "click #btn_add_invoice", "click #btn_save_invoice", "set \"#settle_invoice_list > tr:last-child [field=invoice_no]\" FP-NEW", "click #btn_save_invoice",
-            "set #purchase_settle_flag 2", "dump #purchase_settle_flag", "quit");
+            "set #purchase_settle_flag -1", "dump #purchase_settle_flag", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 结算单状态不是'编辑中'", output);
         Assert.DoesNotContain("OPEN PurchaseSettleWindow", output);
@@ -52,7 +54,7 @@ public class FinanceSettle2Tests
             + "{\\\"invoice_no\\\":\\\"FP-2\\\",\\\"invoice_amount\\\":3,\\\"invoice_time\\\":null,\\\"rec_id\\\":22,\\\"deleted\\\":0},"
             + "{\\\"invoice_no\\\":\\\"FP-NEW\\\",\\\"invoice_amount\\\":0,\\\"invoice_time\\\":\\\"\\\",\\\"rec_id\\\":0,\\\"deleted\\\":0}]\"]\nALERT 保存成功", output);
         // A flag option marked unuse is taken back, and nothing is changed.
-        Assert.Contains("select#purchase_settle_flag[changed] = 0", output);
+        Assert.Contains("select#purchase_settle_flag[delay_fill=setting.CommonFlag.queryByClass][bind_args=38][loaded][changed] = 0", output);
         Assert.DoesNotContain("changeFlag", output);
     }
 
@@ -95,6 +97,8 @@ public class FinanceSettle2Tests
             "check #settle_order_list > tr[rec_id=6]", "answer no", "set #purchase_settle_flag 1", "set #purchase_settle_flag 0", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("OPEN FlagWindow modal\nCALL setting.CommonFlag.queryByClass [38,0]", output);
+        // The flag menu refills with the settlements' flags when the dialog closes.
+        Assert.Contains("CLOSE FlagWindow 1\nCALL setting.CommonFlag.queryByClass [\"38\"]", output);
         Assert.Contains("CALL finance.settle.Purchase.changeFlag [\"[5]\",1]", output);
         Assert.Contains("CONFIRM 确认修改采购结算单标记吗？ -> no", output);
         Assert.Contains("CALL finance.settle.Purchase.changeFlag [\"[6]\",0]", output);

@@ -118,7 +118,7 @@ public class JitTradeTests
     [Fact]
     public void PaymentsAreSettledWithinTheAmountStillToVerifyAndNeedASellerAccount()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.Payment.allPayAccount': [{'id': 6, 'name': '支付宝'}], 'sales.Payment.query': [{'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'version_id': 3, 'flag_id': 2}],
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.Payment.allPayAccount': [{'id': 6, 'name': '支付宝'}], 'setting.CommonFlag.queryByClass': [{'id': 2, 'name': '红色'}], 'sales.Payment.query': [{'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'version_id': 3, 'flag_id': 2}],
             'sales.Payment.get': {'rec_id': 91, 'payment_no': 'SK91', 'status': 30, 'is_refund': 0, 'receive_amount': 100, 'refund_amount': 0, 'verify_amount': 40, 'version_id': 3,
               'account_id': 0, 'pay_account': 'buyer@x', 'account_bank': '', 'account_name': 'B', 'buyer_nick': 'b1', 'remark': ''}}}"),
             "open SalesPaymentMgrWindow", "check #payment_list>tr[rec_id=91]", "click #payment_list>tr[rec_id=91]", "dump #slaes_payment_flag", "click #btn_refund",
@@ -126,7 +126,8 @@ public class JitTradeTests
             "set [field=pay_amount] 50", "click #btn_pay", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL sales.Payment.log [91]", output);
-        Assert.Contains("option[value=2] {checked} \"红色\"", output);
+        Assert.Contains("CALL setting.CommonFlag.queryByClass [\"45\"]", output);
+        Assert.Contains("option[value=2][data-id=2][data-name=红色] {checked} \"红色\"", output);
         // A receipt can't be refunded.
         Assert.Contains("ALERT 此收付单是收款单", output);
         Assert.Contains("span[field=wait_verify] \"60.0\"", output);
