@@ -5,7 +5,7 @@ using Xunit;
 public class SvcTests
 {
     const string Data = "{'calls': {'setting.SysSetting.getBatch': {'json_value': '{`batch_search_use_page_param`:`0`}'},"
-        + "'setting.Employee.query': [{'rec_id': 2, 'fullname': '小王', 'shortname': '小王'}],"
+        + "'setting.Employee.query': [{'rec_id': 2, 'fullname': '小王', 'shortname': '小王'}], 'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}],"
         + "'setting.Employee.checkEmployeeIsDisabled': {'json_value': 'false'}, 'oa.Task.create': [], 'oa.HeldResponsible.insert': [],"
         + "'setting.SysNoCfg.getSysNO': {'json_value': '`HR9`'}}}";
 
@@ -13,13 +13,14 @@ public class SvcTests
     public void ServiceCaseNeedsAnOwnerAndIsCreatedFromTheHandling()
     {
         var output = HostRunner.Run(HostRunner.Json(Data),
-            "open ServiceCaseHandleWindow", "click #btn_new", "set #edt_title 客户投诉", "set [field=body] 物流太慢", "click #btn_save",
+            "open ServiceCaseHandleWindow", "click #btn_new", "set #edt_title 客户投诉", "set [field=body] 物流太慢", "click #warehouse", "click #warehouse option[value=1]", "click #btn_save",
             "click #btn_responsible_id", "check #employee_table_detail>tr[rec_id=2]", "click #btn_ok", "click #btn_save", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("OPEN NewServiceCaseWindow modal", output);
         Assert.Contains("ALERT 请选择责任人！\n> click #btn_responsible_id", output);
         Assert.Contains("CALL oa.Task.create [\"{\\\"order_type\\\":0,", output);
         Assert.Contains("\\\"responsible_id\\\":2,", output);
+        Assert.Contains("\\\"warehouse_id\\\":1,", output);
         Assert.Contains("\\\"title\\\":\\\"\\\\u5ba2\\\\u6237\\\\u6295\\\\u8bc9\\\",\\\"body\\\":\\\"\\\\u7269\\\\u6d41\\\\u592a\\\\u6162\\\"", output);
         Assert.Contains("\"[\\\"2\\\"]\",null,\"{\\\"dd_chat_ids\\\":\\\"\\\",\\\"dd_mem_ids\\\":\\\"\\\",\\\"wx_chat_ids\\\":\\\"\\\",\\\"wx_mem_ids\\\":\\\"\\\"}\"]\nALERT 保存成功！", output);
         Assert.Contains("CLOSE NewServiceCaseWindow 1", output);
