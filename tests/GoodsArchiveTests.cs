@@ -39,19 +39,22 @@ public class GoodsArchiveTests
     }
 
     const string EditData = @"""goods.Goods.get"": {""rec_id"": 5, ""goods_no"": ""G5"", ""goods_name"": ""碗"", ""goods_type"": 1, ""unit"": 0},
-        ""goods.Goods.getSpecList"": [{""id"": 61, ""spec_no"": ""S61"", ""spec_name"": ""红"", ""retail_price"": 5, ""priority"": 1}, {""id"": 62, ""spec_no"": ""S62"", ""spec_name"": ""蓝"", ""retail_price"": 0, ""priority"": 2}]";
+        ""goods.Goods.getSpecList"": [{""id"": 61, ""spec_no"": ""S61"", ""spec_name"": ""红"", ""retail_price"": 5, ""priority"": 1}, {""id"": 62, ""spec_no"": ""S62"", ""spec_name"": ""蓝"", ""retail_price"": 0, ""priority"": 2}],
+        ""goods.Brand.getSelect"": [{""id"": 3, ""name"": ""B3""}]";
 
     [Fact]
     public void GoodsEditorSavesTheChangedSpecsOfTheGoodsItOpenedFrom()
     {
         var output = HostRunner.Run(Data(GoodsRows + ", " + EditData),
             "open GoodsArchiveWindow", "check #goods_list>tr[rec_id=5]", "click #btn_chg_goods",
-            "check #goods_spec_list>tr[rec_id=62]", "click #btn_spec_chg", "set #goods_spec_list>tr[rec_id=62]>td>[field=spec_name] 绿",
+            "check #goods_spec_list>tr[rec_id=62]", "click #btn_spec_chg", "set #goods_spec_list>tr[rec_id=62]>td>[field=spec_name] 绿", "click #sel_brand", "click #sel_brand option[value=3]",
             "answer no", "click #btn_save", "set #goods_spec_list>tr[rec_id=62]>td>[field=retail_price] 6", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CONFIRM 红色背景的单品零售价为 0，确定要这么做？ -> no", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL goods.Goods.update "));
         Assert.Contains("CALL goods.Goods.update [\"{\\\"goods_no\\\":\\\"G5\\\"", output);
+        // The brand picked from its list (filled as it gets the focus) is saved.
+        Assert.Contains("\\\"brand_id\\\":3", output);
         Assert.Contains("[{\\\"spec_no\\\":\\\"S62\\\",\\\"spec_name\\\":\\\"\\\\u7eff\\\"", output);
         Assert.Contains("\\\"retail_price\\\":6", output);
         Assert.DoesNotContain("S61", output.Substring(output.IndexOf("CALL goods.Goods.update")));

@@ -334,6 +334,13 @@ namespace Host
         {
             List<IElement> found;
             try { found = QueryAll(e, selector); } catch (Exception) { return 4; }
+            // A select's options live in its popup, which the engine makes where the view writes none.
+            if (found.Count == 0 && selector.Trim() == "popup" && IsSelect(e)) {
+                var popup = e.Owner.CreateElement("popup");
+                foreach (var o in e.Children.Where(x => x.LocalName == "option" || x.LocalName == "optgroup").ToList()) popup.AppendChild(o);
+                e.AppendChild(popup);
+                found.Add(popup);
+            }
             // A pointer made from a managed delegate gives that delegate back, whatever type is asked for.
             var cb = Marshal.GetDelegateForFunctionPointer(callback, typeof(ElementCallback));
             foreach (var f in found)
