@@ -647,9 +647,11 @@ namespace Host
         public static void Follow(IElement e, bool typed = false)
         {
             var f = e.GetAttribute("field");
-            var tr = f == null || e.ParentElement == null || !(IsEdit(e) || e.LocalName == "edit" || IsSelect(e) || IsToggle(e) || e.LocalName == "td" && (typed || EditCell(e))) ? null : e.ParentElement.Closest("tr");
+            var tr = f == null || e.ParentElement == null || !(IsControl(e) || e.LocalName == "td" && (typed || EditCell(e))) ? null : e.ParentElement.Closest("tr");
             if (tr != null && tr.HasAttribute("data-" + f)) tr.SetAttribute("data-" + f, IsToggle(e) ? (Has(e, "checked") ? "1" : "0") : ValueText(e) ?? e.TextContent.Trim());
         }
+        // A control the user edits: an input, an <edit>, a select or a toggle.
+        public static bool IsControl(IElement e) { return IsEdit(e) || e.LocalName == "edit" || IsSelect(e) || IsToggle(e); }
         // A list cell that the view makes editable (edit_td, editable or edit).
         static bool EditCell(IElement e) { return e.HasAttribute("edit_td") || e.HasAttribute("editable") || e.HasAttribute("edit"); }
         public static string ValueText(IElement e)

@@ -159,7 +159,7 @@ namespace Host
             // A row bound with a list's call (refSQL) keeps each column as data-*, as the list's own rows do; one bound without keeps
             // each but those that a control or cell of it holds, which the program reads back from there (Fields) once edited.
             var held = refSQL != null ? new HashSet<string>() : new HashSet<string>(Dom.WithSelf(e, "[field]")
-                .Where(f => f.LocalName == "td" || f.LocalName == "edit" || Dom.IsEdit(f) || Dom.IsSelect(f) || Dom.IsToggle(f)).Select(f => f.GetAttribute("field").ToLowerInvariant()));
+                .Where(f => f.LocalName == "td" || Dom.IsControl(f)).Select(f => f.GetAttribute("field").ToLowerInvariant()));
             foreach (var kv in row) if (!held.Contains(kv.Key.ToLowerInvariant())) e.SetAttribute("data-" + kv.Key.ToLowerInvariant(), Data.Text(kv.Value) ?? "");
         }
         static void ElementExtension_InternalBind2(Element self, string sql, string psJson)
