@@ -67,13 +67,14 @@ public class StockViewsFixesTests
     }
 
     [Fact]
-    public void ACountedBatchPositionRowIsTotalledAndSaved()
+    public void ACountedBatchPositionRowIsTotalledAndSavedWithItsScannedCount()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'goods.Barcode.scan': [{'target_id': 52, 'is_suite': 0, 'type': 1, 'sn_type': 0, 'target_num': 1}],
-            'wms.StockSpec.getDetailBySpecAdapter': [{'spec_id': 52, 'spec_no': 'S52', 'position_id': 9, 'position_no': 'A-9', 'batch_id': 0, 'expire_date': '0000-00-00', 'defect': 0, 'stock_num': 4, 'error_message': ''}]}}"),
-            "open StockBatchPositionCheckWindow", "set #edt_barcode 690", "click #btn_barcode", "set #goods_list>tr:not(.header)>td[field=new_num] 5", "dump #goods_count", "click #save", "quit");
+            'wms.StockSpec.getDetailBySpecAdapter': [{'spec_id': 52, 'spec_no': 'S52', 'position_id': 9, 'position_no': 'A-9', 'batch_id': 0, 'expire_date': '0000-00-00', 'defect': 0, 'stock_num': 4, 'new_num': '', 'error_message': ''}]}}"),
+            "open StockBatchPositionCheckWindow", "set #edt_barcode 690", "click #btn_barcode", "set #goods_list>tr:not(.header)>td[field=new_num] 5",
+            "set #edt_barcode 690", "click #btn_barcode", "dump #goods_count", "click #save", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.Contains("#goods_count = 5", output);
-        Assert.Contains("CALL wms.StockPd.makeBatchQcMoveOrder [\"{}\",\"[{\\\"defect\\\":\\\"0\\\",\\\"new_num\\\":\\\"5\\\",\\\"expire_date\\\":\\\"0000-00-00\\\",\\\"spec_id\\\":\\\"52\\\",\\\"position_id\\\":\\\"9\\\",\\\"batch_id\\\":\\\"0\\\"}]\",1]", output);
+        Assert.Contains("#goods_count = 6", output);
+        Assert.Contains("CALL wms.StockPd.makeBatchQcMoveOrder [\"{}\",\"[{\\\"defect\\\":\\\"0\\\",\\\"new_num\\\":\\\"6\\\",\\\"expire_date\\\":\\\"0000-00-00\\\",\\\"spec_id\\\":\\\"52\\\",\\\"position_id\\\":\\\"9\\\",\\\"batch_id\\\":\\\"0\\\"}]\",1]", output);
     }
 }
