@@ -64,14 +64,17 @@ public class CodeFixesBTests
     }
 
     [Fact]
-    public void APurchaseOrdersChosenLogisticsRecordIsDeleted()
+    public void APurchaseOrdersChosenLogisticsRecordIsDeletedAndChanged()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'}, 'setting.SysSetting.getBatch': {'json_value': '{}'},
             'purchase.PurchaseOrder.query': [{'rec_id': 5, 'purchase_no': 'CG5', 'status': 40, 'provider_id': 3, 'warehouse_id': 2}],
-            'purchase.PurchaseOrder.queryPurchaseLogistics': [{'rec_id': 81, 'logistics_id': 4, 'logistics_no': 'SF81'}]}}"),
+            'purchase.PurchaseOrder.queryPurchaseLogistics': [{'rec_id': 81, 'logistics_id': 4, 'logistics_no': 'SF81', 'post_fee': '6', 'stockin_nos': 'RK1'}],
+            'setting.Logistics.purchaseList': [{'id': 4, 'name': '顺丰'}]}}"),
             "open PurchaseOrderMgrWindow", "click #purchase_order_list > tr[rec_id=5]", "click #bottom_tabs .strip > [panel=purchase_order_logistics]",
-            "check #purchase_order_logistics_list > tr[rec_id=81]", "click #btn_del_logistics", "quit");
+            "check #purchase_order_logistics_list > tr[rec_id=81]", "click #btn_del_logistics",
+            "check #purchase_order_logistics_list > tr[rec_id=81]", "click #btn_chg_logistics", "click #btn_ok", "quit");
         Assert.Contains("CONFIRM 确认删除所选物流记录？ -> yes\nCALL purchase.PurchaseOrder.deletePurchaseLogistics [81]", output);
+        Assert.Contains("CALL purchase.PurchaseOrder.updatePurchaseLogistics [\"{\\\"logistics_no\\\":\\\"SF81\\\",\\\"logistics_id\\\":4,\\\"stockin_nos\\\":\\\"RK1\\\",\\\"postfee_pay_type\\\":0,\\\"post_fee\\\":\\\"6\\\",\\\"rec_id\\\":81,", output);
     }
 
     [Fact]
