@@ -52,13 +52,14 @@ public class SioCStockOutTests
             'wms.stockout.Base.getStockSpecInfoAdapterHasReserveNum': {'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'avaliable_num': 5, 'stock_num': 5, 'unit_ratio': 1, 'base_unit_name': '个', 'defect': 0, 'sn_type': 0},
             'wms.stockout.Other.create': [{'json_value': '15'}]}}"),
             "open StockOutOtherWindow", "click #btn_save", "click #btn_add_spec", "set #warehouse_list 1", "click #btn_submit",
-            "click #btn_add_spec", "check #goods_list>tr[rec_id=9]", "dblclick #goods_list>tr[rec_id=9]", "set #spec_select_list>tr>td>[field=goods_num] 2",
+            "click #btn_add_spec", "click #btn_save", "check #goods_list>tr[rec_id=9]", "dblclick #goods_list>tr[rec_id=9]", "set #spec_select_list>tr>td>[field=goods_num] 2",
             "click #btn_save", "dump #goods_count", "click #btn_submit", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Equal(2, HostRunner.Count(output, "ALERT 请选择出库仓库"));
         Assert.Contains("CALL setting.WarehousePosition.getZoneList [1]", output);
         Assert.Contains("ALERT 请选择要出库的单品", output);
         Assert.Contains("OPEN StockSpecSelectWindow modal\nCALL setting.Warehouse.mine []\nCALL wms.StockSpec.query", output);
+        Assert.Contains("> click #btn_save\nALERT 请选择货品", output);
         Assert.Contains("CLOSE StockSpecSelectWindow 1\nCALL wms.stockout.Base.getStockSpecInfoAdapterHasReserveNum [1,9,0,0,21]", output);
         Assert.Contains("span#goods_count \"2\"", output);
         Assert.Equal(1, HostRunner.Count(output, "wms.stockout.Other.create"));
