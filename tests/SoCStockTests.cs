@@ -8,11 +8,14 @@ public class SoCStockTests
     [Fact]
     public void FastCountSendsOnlyCountedRowsWithTheirPositionsAndANewRowAtTheUnshelvedPosition()
     {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.StockPd.getDetailForFastPdAdapter': [{'rec_id': 1, 'position_id': 4, 'position_no': 'A-1', 'batch_id': 0, 'stock_num': 5}, {'rec_id': 2, 'position_id': 7, 'position_no': 'B-2', 'batch_id': 9, 'stock_num': 1}]}}"),
-            "open StockFastPdWindow {\"WarehouseId\": 2, \"SpecId\": 5, \"Defect\": true}", "set #goods_list>tr[rec_id=2]>td>[field=new_num] 0",
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'wms.StockSpec.get': {'spec_no': 'S5'},"
+            + " 'wms.StockPd.getDetailForFastPdAdapter': [{'rec_id': 1, 'position_id': 4, 'position_no': 'A-1', 'batch_id': 0, 'stock_num': 5}, {'rec_id': 2, 'position_id': 7, 'position_no': 'B-2', 'batch_id': 9, 'stock_num': 1}]}}"),
+            "open StockFastPdWindow {\"WarehouseId\": 2, \"SpecId\": 5, \"Defect\": true}", "click #goods_list>tr[rec_id=2] .sel_batch", "close", "set #goods_list>tr[rec_id=2]>td>[field=new_num] 0",
             "click #btn_new_stock", "set #goods_list>tr:nth-child(3)>td>[field=new_num] 3", "set #pd_info>[field=remark] 复盘", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL wms.StockPd.getDetailForFastPdAdapter [2,5,1]", output);
+        // The batch picker is limited to the counted goods' own batches.
+        Assert.Contains("CALL wms.GoodsBatch.getBatchByStockSpec [\"{\\\"warehouse_id\\\":\\\"2\\\",\\\"spec_no\\\":\\\"S5\\\",\\\"defect\\\":true}\"]", output);
         Assert.Contains("CALL wms.StockPd.fastPd [\"{\\\"warehouse_id\\\":2,\\\"spec_id\\\":5,\\\"defect_mode\\\":2,\\\"remark\\\":\\\"\\\\u590d\\\\u76d8\\\"}\"," +
             "\"[{\\\"new_num\\\":\\\"0\\\",\\\"expire_date\\\":\\\"0000-00-00\\\",\\\"defect\\\":1,\\\"remark\\\":\\\"\\\",\\\"position_id\\\":\\\"7\\\",\\\"batch_id\\\":\\\"9\\\"}," +
             "{\\\"new_num\\\":\\\"3\\\",\\\"expire_date\\\":\\\"0000-00-00\\\",\\\"defect\\\":1,\\\"remark\\\":\\\"\\\",\\\"position_id\\\":\\\"-6\\\"}]\"]", output);
