@@ -240,11 +240,14 @@ public class StrategyTests3
     public void GoodsScoresAndPerformanceContrastQueryWithTheirFilters()
     {
         var output = HostRunner.Run(PerformanceData,
-            "open PerformanceRuleQueryWindow", "click #btn_setting_goods_score", "set [qp=spec_no] A1", "click #btn_search", "key #goods_score_list F5", "close",
+            "open PerformanceRuleQueryWindow", "click #btn_setting_goods_score", "set [qp=spec_no] A1", "click #btn_search", "key #goods_score_list F5",
+            "dblclick #goods_score_list > tr[rec_id=8]", "set [field=score] 4", "click #btn_save", "close",
             "open PerformanceContrastWindow 1", "dump #perform_list2", "set [qp=start_time] 2026-12-01", "answer no", "click #btn_search", "click #btn_search", "dump #btn_search", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("XCALL table#goods_score_list[multiple][style=context-menu: selector(#goods_score_menu)] attach [\"setting.strategy.PerformanceStrategy.queryGoodsScoreList\"]", output);
         Assert.Contains("CALL setting.strategy.PerformanceStrategy.queryGoodsScoreList [\"{\\\"spec_no\\\":\\\"A1\\\"}\"]", output);
+        // The spec's score dialog sends the score typed for the spec double-clicked, then the list is asked again.
+        Assert.Contains("CALL goods.Goods.setScore [\"[{\\\"score\\\":4.0,\\\"spec_id\\\":8.0}]\"]\nCLOSE GoodsSpecScoreWindow 1\nCALL setting.strategy.PerformanceStrategy.queryGoodsScoreList", output);
         Assert.Contains("CALL setting.strategy.PerformanceStrategy.queryPickerPerformanceContrast [\"{\\\"employee_type\\\":1}\"]", output);
         Assert.Contains("table#perform_list2 (display:none)", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.PerformanceStrategy.calPerformanceContrastScore"));
