@@ -155,7 +155,8 @@ public class PurAOrderTests
             "open StaTradeGatherQueryWindow", "click #btn_search", "check #tradegoods_gather > tr[rec_id=11]", "click #opt_select_pre_purchase",
             "click #btn_add_spec", "check #goods_list > tr[rec_id=11]", "check #goods_list > tr[rec_id=12]", "dblclick #goods_list > tr[rec_id=12]", "click #btn_save",
             "dump #pre_purchase_order", "dump #total_count", "answer no", "click #btn_purchase",
-            "check #pre_purchase_order > tr[data-spec_id=11]", "check #pre_purchase_order > tr[data-spec_id=12]", "click #btn_del_goods", "click #btn_purchase", "quit");
+            "check #pre_purchase_order > tr[data-spec_id=11]", "check #pre_purchase_order > tr[data-spec_id=12]", "click #btn_del_goods", "click #btn_purchase", "close",
+            "set [qp=warehouse_id] 2", "click [qp=provider_id] option[value=3]", "click #opt_all_pre_purchase", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("OPEN PrePurchaseOrderWindow modal", output);
         Assert.Contains("CALL goods.GoodsSpec.queryDetailAdatper [\"[11,12]\"]", output);
@@ -166,5 +167,7 @@ public class PurAOrderTests
         Assert.Contains("CONFIRM 请确认供应商、最终采购量是否正确 -> no", output);
         Assert.Contains("> click #btn_purchase\nALERT 请添加需要采购的单品", output);
         Assert.DoesNotContain("createPurchaseOnSelectBySpec", output);
+        // From the whole search result: the chosen warehouse and providers filter the lack that is pre-allocated.
+        Assert.Contains("CALL statistic.StaTradeGatherLack.getTradeGatherInfoBySpec [\"{\\\"warehouse_id\\\":\\\"2\\\",\\\"provider_id\\\":\\\"3\\\"}\"]", output);
     }
 }
