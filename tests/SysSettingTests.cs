@@ -151,13 +151,18 @@ public class SysSettingTests
         Assert.Contains("ALERT '全部'无码拣货次数配置不合法，请检查", output);
         Assert.Contains("CALL setting.SysSetting.set [\"pda_no_barcode_pick_everyday_num\",5,\"system\"]\nALERT 保存成功！", output);
 
-        // A new group turns the whole limit into the "others" group; a new group needs its employees.
-        output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getSysNoBarcodePickNumLimitByEmployee': [{'group_id': 0, 'employees': '全部', 'num_limit_everyday': 3}]}}"),
-            "open SysNoBarcodePickNumLimitByEmployeeWindow \"\"", "click #btn_new", "dump #employee_pick_num_limit_list", "click #btn_save", "quit");
+        // A new group turns the whole limit into the "others" group; a new group needs its employees, picked from its own row.
+        output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getSysNoBarcodePickNumLimitByEmployee': [{'group_id': 0, 'employees': '全部', 'num_limit_everyday': 3}],
+            'setting.Employee.query': [{'rec_id': 4, 'employee_no': 'E4', 'shortname': 'bob', 'fullname': 'Bob'}], 'setting.Employee.checkEmployeeIsDisabled': {'json_value': 'false'}}}"),
+            "open SysNoBarcodePickNumLimitByEmployeeWindow \"\"", "click #btn_new", "dump #employee_pick_num_limit_list", "click #btn_save",
+            "click #employee_pick_num_limit_list tr:nth-child(2) .btn_sel_choose_employee", "check #employee_table_detail tr[rec_id=4]", "click #btn_ok", "click #btn_save",
+            "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("tr[edit][can_update=1][group_id=-1][changed=true]", output);
         Assert.Contains("[field=employees][readonly] = 其它", output);
-        Assert.Contains("ALERT 存在新增的配置，未设置员工，请检查", output);
-        Assert.DoesNotContain("CALL setting.SysSetting.s", output);
+        Assert.Contains("ALERT 存在新增的配置，未设置员工，请检查\n> click", output);
+        Assert.Contains("CALL setting.SysSetting.saveSysNoBarcodePickNumLimitByEmployee [\"[{\\\"group_id\\\":-10,\\\"num_limit_everyday\\\":0,\\\"employee_id_set\\\":[4]},"
+            + "{\\\"group_id\\\":-1,\\\"num_limit_everyday\\\":3,\\\"employee_id_set\\\":[]}]\"]\nALERT 保存成功！", output);
     }
 
     const string Chats = @"'setting.DutyArrange.query': [{'rec_id': 3, 'chat_name': '值班群', 'webhook': 'https://hook/3'}],
