@@ -207,6 +207,8 @@ public partial class EmployeeSettingTests
         Assert.Contains("ALERT 系统内置账号，不能停用！", output);
         // Another employee's built-in account can't have its password changed by a plain user.
         Assert.Contains("> click #mnu_modify_secrect\nALERT 权限不足，请联系管理员或售后", output);
+        // An account edited shows its own employee, whose names the account box offers.
+        Assert.Contains("CALL setting.LoginAccount.getByRecIdAdapter [8]\nCALL setting.Employee.allPerson []\nCALL setting.Employee.getAdapter [4]", output);
         Assert.Contains("CALL setting.LoginAccount.update [8,\"{\\\"account\\\":\\\"bob3\\\",\\\"password\\\":\\\"\\\"}\"]\nALERT 保存成功！\nCLOSE AccountEditWindow 1\nCALL setting.LoginAccount.getByRecIdAdapter [8]", output);
         Assert.Contains("CALL setting.LoginAccount.changeAccountPasswd [8,\"915d288bde5b7c6364533f4b0fcbedd9\"]", output);
         Assert.Contains("img#dyncode1[src=barcode:encoding=58;notext=1;value=otpauth%3A%2F%2Ftotp%2FLORREZO-V3%3Abob%3Fsecret%3DABCD%26issuer%3DLORREZO-V3]", output);
