@@ -95,7 +95,7 @@ public class SalesATradeNewTests
         'sales.TradeQuery.querySpec': [{'rec_id': 11, 'spec_id': 11, 'spec_no': 'A1', 'goods_name': 'Cup'}],
         'sales.TradeManual.getGoodsSpecAdapter': {'target_id': 11, 'is_suite': 0, 'gift_type': 0, 'spec_no': 'A1', 'goods_name': 'Cup', 'price': 20,
           'discount_ratio': 1, 'share_price': 20, 'unit_ratio': 1, 'orderable_num': 10},
-        'sales.TradeManual.create': [{'order_id': 88}], 'sales.TradeManual.createPreorder': [{'order_id': 89}]},
+        'sales.TradeManual.create': [{'order_id': 88}], 'sales.TradeManual.createPreorder': [{'order_id': 89}], 'setting.CommonFlag.queryByClass [`1`]': [{'id': 6, 'name': '加急'}]},
         'local': {'config': [{'key': 'delivery_term', 'value': '1'}]}}";
     static readonly string[] ManualGoods = { "open TradeManualWindow", "set #shop_id 3", "set #warehouse_id 9", "click #btn_add_spec",
         "check #goods_list > tr[rec_id=11]", "click #mnu_select", "set #spec_select_list>tr>td>[field=goods_num] 2",
@@ -106,13 +106,15 @@ public class SalesATradeNewTests
     [Fact]
     public void AManualTradeIsCreatedFromTheReceiverGoodsAndPayment()
     {
-        var output = HostRunner.Run(HostRunner.Json(ManualData), Script(ManualGoods, "set [field=tid] T1234567,T2", "click .btn_save_handle[preorder=0]", "quit"));
+        var output = HostRunner.Run(HostRunner.Json(ManualData), Script(ManualGoods, "set [field=tid] T1234567,T2", "set [field=flag_id] 6", "click .btn_save_handle[preorder=0]", "quit"));
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL sales.TradeManual.getGoodsSpecAdapter [11,0,9]", output);
         Assert.Contains("CONFIRM 未在系统里选客户, 是否继续创建新订单? -> yes\nCONFIRM 还有6.0元未收款,是否后续收款? -> yes", output);
         // Only the first of several outer numbers is kept; a new trade (trade_from 2) waits for its check (30).
         Assert.Contains("CALL sales.TradeManual.create [\"{\\\"shop_id\\\":3,\\\"warehouse_id\\\":9,", output);
         Assert.Contains("\\\"tid\\\":\\\"T1234567\\\",", output);
+        // The flag is one of the sales order flags (class 1).
+        Assert.Contains("\\\"flag_id\\\":6,", output);
         Assert.Contains("\\\"goods_amount\\\":40,\\\"post_amount\\\":null,\\\"discount\\\":4,\\\"receivable\\\":36.0,\\\"direct_paid\\\":30,\\\"account_id\\\":4,", output);
         Assert.Contains("\\\"trade_status\\\":30,\\\"source_trade_id\\\":0,\\\"cod_amount\\\":0,\\\"request_id\\\":\\\"req1\\\",", output);
         Assert.Contains("\\\"trade_from\\\":2}\",\"[{\\\"spec_no\\\":\\\"A1\\\",\\\"goods_name\\\":\\\"Cup\\\",\\\"spec_name\\\":\\\"\\\",\\\"price\\\":\\\"20\\\",\\\"num\\\":2,\\\"gift_type\\\":\\\"0\\\",\\\"share_amount\\\":36,", output);

@@ -88,7 +88,7 @@ public class SalesBTradeQueryTests
         Assert.Contains("span#detail_total_num \"42\"", output);
     }
 
-    const string Intel = @"{'calls': {'setting.CustomAttr.getTradeLabel': [{'id': 3, 'name': '预售'}], 'setting.Shop.list': [{'id': 1, 'name': '店A'}], 'setting.Flag.list': [{'id': 6, 'name': '加急'}], 'setting.strategy.GiftRule.getRuleSetList': [{'id': 8, 'name': '集8'}],
+    const string Intel = @"{'calls': {'setting.CustomAttr.getTradeLabel': [{'id': 3, 'name': '预售'}], 'setting.Shop.list': [{'id': 1, 'name': '店A'}], 'setting.CommonFlag.queryByClass [`1`]': [{'id': 6, 'name': '加急'}], 'setting.strategy.GiftRule.getRuleSetList': [{'id': 8, 'name': '集8'}],
         'sales.TradeQuery.queryOrdersSplitAdapter': [{'rec_id': 61, 'spec_no': 'A1', 'num': 2}, {'rec_id': 62, 'spec_no': 'B1', 'num': 1}], 'setting.OperationReason.queryByClass': [{'id': 4, 'name': '缺货'}]}}";
 
     [Fact]
