@@ -193,7 +193,7 @@ public class WarehouseSettingTests
             + "'setting.Logistics.get': [{'logistics_id': 12, 'logistics_type': 1, 'ebill_api': 2}],"
             + "'setting.Warehouse.getWmsLogisticsList': [{'rec_id': 8, 'name': '顺丰WMS', 'logistics_code': 'SF', 'type': 1, 'logistics_id': 11}],"
             + "'setting.Logistics.wmsType': [{'logistics_id': 11, 'logistics_name': '顺丰'}, {'logistics_id': 12, 'logistics_name': '圆通'}]}}"),
-            "open WarehouseManageWindow", "check #warehouse_list > tr[rec_id=1]", "click #btn_wms_logistics",
+            "open WarehouseManageWindow", "check #warehouse_list > tr[rec_id=1]", "click #btn_wms_logistics", "dump #logistics_list > tr[rec_id=1] [field=logistics_id]",
             "click #btn_add", "set \"#logistics_list > tr:nth-child(3) [field=logistics_type]\" 2",
             "set \"#logistics_list > tr:nth-child(3) [field=logistics_id]\" 11", "click #btn_save",
             "set \"#logistics_list > tr:nth-child(3) [field=logistics_id]\" 12", "dump #logistics_list > tr:nth-child(3) [field=ebill_api]",
@@ -203,6 +203,8 @@ public class WarehouseSettingTests
             "set \"#logistics_list > tr:nth-child(3) [field=type]\" 2", "set \"#logistics_list > tr:nth-child(3) [field=logistics_id]\" 12", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("OPEN InnerWmsLogisticsWindow modal\nCALL setting.Warehouse.getWarehouseBindLogisticsList [1]", output);
+        // A stored carrier shows in its row as an added one does: chosen among the carriers.
+        Assert.Contains("] = 11 {disabled}\n    option[value=0][selected] \"请选择\"\n    option[value=11][data-logistics_id=11][data-logistics_name=顺丰] {checked} \"顺丰\"", output);
         Assert.Contains("CALL setting.Logistics.getLogisticsByType [\"{\\\"logistics_type\\\":2}\"]", output);
         Assert.Contains("ALERT 该物流在列表中已存在", output);
         Assert.Contains("ALERT 存在没有选择的物流，请选择物流或者删除", output);
