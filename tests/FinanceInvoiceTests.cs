@@ -278,12 +278,13 @@ public class FinanceInvoiceTests
         Assert.Contains("CONFIRM 确认要删除所选的2条付款方信息吗？ -> no", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL finance.invoice.Payer.delete [\"[9,10]\"]"));
 
-        // The payer form of an order: filled from a payer picked in the list, confirmed once its name is given.
+        // The payer form of an order: a company needs its tax number; filled from a payer picked in the list, confirmed once its name is given.
         var info = HostRunner.Run(HostRunner.Json("{'calls': {" + List + ", 'finance.invoice.Payer.get': [{'json_value': '{`business_type`:2,`payer_name`:`丙公司`,`payer_register_no`:`9150`,`payer_email`:`c@d.e`}'}]}}"),
-            "open InvoicePayerInfoWindow {\"payerId\": 0}", "click #btn_confirm", "click #btn_select", "click #btn_select",
+            "open InvoicePayerInfoWindow {\"payerId\": 0}", "click #btn_confirm", "set [field=payer_name] 丁", "set [field=business_type] 2", "click #btn_confirm", "click #btn_select", "click #btn_select",
             "check #payer_list > tr[rec_id=9]", "dblclick #payer_list > tr[rec_id=9]", "dump #payer_info", "click #btn_confirm", "quit");
         Assert.DoesNotContain("ERROR", info);
         Assert.Contains("INVALID input[type=text][field=payer_name][required]", info);
+        Assert.Contains("> click #btn_confirm\nALERT 纳税人识别号不能为空", info);
         Assert.Contains("ALERT 请选择要引用的付款方", info);
         Assert.Contains("CLOSE InvoicePayerMgrWindow 1\nCALL finance.invoice.Payer.get [9]", info);
         Assert.Contains("input[type=text][field=payer_email] = c@d.e", info);
