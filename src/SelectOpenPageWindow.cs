@@ -30,7 +30,7 @@ namespace LorreZo.Control
                 Row row = rows.CurrentRow;
                 var shopId = row["shop_id"];
                 var goodsId = row["goods_id"];
-                GoodsFacade.LaunchGoodsPage(this, shopId.ToInteger(), goodsId.ToString(), this.args.ToString());
+                GoodsFacade.LaunchGoodsPage(this, shopId.ToInteger(), goodsId.ToString(), row["spec_id"].ToString());
             }
             else if (rows.Count > 1)
             {
@@ -60,7 +60,7 @@ namespace LorreZo.Control
             }
             // The page opens without closing the dialog, so staff can open more than one listing.
             GoodsFacade.LaunchGoodsPage(this
-                , e.GetData("shop_id", 0), e.Field("goods_id").StringValue, this.args.ToString());
+                , e.GetData("shop_id", 0), e.Field("goods_id").StringValue, e.Field("spec_id").StringValue);
         }
     }
 

@@ -253,12 +253,16 @@ public class GoodsApiTests
     [Fact]
     public void PlatformPageOfASpecOpensDirectlyOrIsPickedAmongSeveral()
     {
-        var output = HostRunner.Run(@"{""calls"": {""setting.Shop.getBrief"": {""platform_id"": 1, ""sub_platform_id"": 1},
+        var output = HostRunner.Run(@"{""calls"": {""setting.Shop.getBrief"": {""platform_id"": 3, ""sub_platform_id"": 0},
             ""goods.ApiGoods.getBySpecId"": [{""shop_id"": 1, ""goods_id"": ""g1"", ""shop_name"": ""店1"", ""goods_name"": ""T"", ""spec_name"": ""红"", ""outer_id"": ""o"", ""spec_outer_id"": ""so"", ""spec_id"": ""s1""}, {""shop_id"": 1, ""goods_id"": ""g2"", ""shop_name"": ""店1"", ""goods_name"": ""T"", ""spec_name"": ""蓝"", ""outer_id"": ""o"", ""spec_outer_id"": ""so"", ""spec_id"": ""s2""}]}}",
             "open SelectOpenPageWindow 9", "check #link_list>tr:nth-child(3)", "click #btn_ok", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.Contains("SHELL http://detail.tmall.com/item.htm?id=g2", output);
+        // A JD page is opened by the platform spec id of the listed row, not the system spec's.
+        Assert.Contains("SHELL http://item.jd.com/s2.html", output);
         Assert.DoesNotContain("CLOSE SelectOpenPageWindow", output);
+        var one = HostRunner.Run(@"{""calls"": {""setting.Shop.getBrief"": {""platform_id"": 3, ""sub_platform_id"": 0},
+            ""goods.ApiGoods.getBySpecId"": [{""shop_id"": 1, ""goods_id"": ""g1"", ""spec_id"": ""s1""}]}}", "open SelectOpenPageWindow 9", "quit");
+        Assert.Contains("SHELL http://item.jd.com/s1.html\nCLOSE SelectOpenPageWindow", one);
         var none = HostRunner.Run("{}", "open SelectOpenPageWindow 9", "quit");
         Assert.Contains("ALERT 没有对应平台货品\nCLOSE SelectOpenPageWindow", none);
     }
