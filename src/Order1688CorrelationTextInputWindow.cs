@@ -17,12 +17,12 @@ namespace LorreZo.Control {
 			input = (TextInput)args[1];
 			flag=input.Value.ToString()==string.Empty?true:false;
 			if (input.Value != string.Empty) {
-				Q("").SetValue("更新匹配", true);
+				Q("#btn_ok").SetValue("更新匹配", true);
 				Element el = new Element("btn", "解除绑定");
 				el.SetAttr("id", "btn_delete", true);
 				Q(".space").Insert(el, 1, true);
 			} else {
-				Q("").SetValue("确认匹配", true);
+				Q("#btn_ok").SetValue("确认匹配", true);
 			}
 		}
 
@@ -38,7 +38,7 @@ namespace LorreZo.Control {
 				Alert("平台订单号不能为空");
 				return;
 			}
-			string shopName = Q("caption").Attr("value");
+			string shopName = Q("[class=select]").Child(1).StringValue;
 			IDictionary<string, object> info = (IDictionary<string, object>)DB.Call("setting.PurchasePlatform.getAccount", shopName);
 			if (info == null || info.Count == 0) {
 				Alert("授权帐号,不存在或已禁用！");
