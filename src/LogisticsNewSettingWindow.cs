@@ -149,7 +149,7 @@ namespace LorreZo.Control
             Row row = DB.Row("setting.LogisticsSetting.one", this.firstLogisticsNo);
             logisticsId = (int)row["logistics_id"];
             this.templateType = LogisticsPrintSetting.platformToPrintType.GetValue((int)row.GetValue("ebill_api", 0), PrintTemplateType.CAINIAO);
-            var info = (IDictionary<string, object>)DB.Call("setting.LogisticsSetting.getLogisticsInfo", this.logisticsId);
+            var info = DB.Row("setting.LogisticsSetting.getLogisticsInfo", this.logisticsId);
             Q("#plateform_name").SetText("模板平台：" + info.GetValue("platformName", string.Empty), true);
             Q("#logistics_type").SetText("快递类型：" + info.GetValue("logisticsType", string.Empty), true);
 

@@ -201,7 +201,7 @@ namespace LorreZo.Control
 
         private void ContinueProcess()
         {
-            var shop = DB.Call("setting.NewShop.get", shopId) as IDictionary<string, object>;
+            var shop = DB.Row("setting.NewShop.get", shopId);
             args.platformId = shop["platform_id"].ToInteger();
             args.subPlatformId = shop["sub_platform_id"].ToInteger();
 

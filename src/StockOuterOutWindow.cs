@@ -62,7 +62,7 @@ namespace LorreZo.Control
                 Q("#btn_reset").SetStyleAttr("display", "none");
                 Q("#stock_outer_out_info").Bind("wms.outer.OuterOut.get", args);
                 Q("#goods_list").DbBind("wms.outer.OuterOut.getDetailAdapter", args);
-                IDictionary<string, object> row = (IDictionary<string, object>)DB.Call("wms.outer.OuterOut.get", args);
+                IDictionary<string, object> row = DB.Row("wms.outer.OuterOut.get", args);
                 int status = (int)row["status"];
                 srcOrderId = (int)row["src_order_id"];
                 srcOrderType = (int)row["src_order_type"];

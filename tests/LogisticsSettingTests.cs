@@ -230,17 +230,18 @@ public class LogisticsSettingTests
             ""setting.LogisticsSetting.successTable"": [{""shop_id"": 3, ""shop_name"": ""天猫店"", ""logistics_name"": ""顺丰"", ""logistics_type"": ""5"", ""ebill_api"": 2}],
             ""setting.LogisticsSetting.inserts"": [{""json_value"": ""\""L001\""""}],
             ""setting.LogisticsSetting.one"": [{""logistics_id"": 7, ""ebill_api"": 2}],
-            ""setting.LogisticsSetting.getLogisticsInfo"": [{""json_value"": ""{\""platformName\"":\""菜鸟\""}""}],
+            ""setting.LogisticsSetting.getLogisticsInfo"": {""platformName"": ""菜鸟""},
             ""setting.LogisticsSetting.listPlatformShopNetSiteAddress"": [{""json_value"": ""[{\""key\"":\""文三路1号\""}]""}],
             ""setting.LogisticsSetting.updateSender"": [{""json_value"": ""true""}]}}",
             "open LogisticsNewSettingWindow", "click #auth_shop", "check #success_logistics_list>tr:nth-child(2)", "click #btn_save",
-            "click #next", "click #next", "dump #five_shop_name_span", "click #next", "set #sender_name 张三", "set #sender_phone 13800000000", "click #next",
+            "click #next", "click #next", "dump #five_shop_name_span", "dump #plateform_name", "click #next", "set #sender_name 张三", "set #sender_phone 13800000000", "click #next",
             "click #address_info>widget", "click #next", "click #OK");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL setting.LogisticsSetting.inserts [\"[{\\\"logistics_name\\\":\\\"\\\\u987a\\\\u4e30\\\",\\\"logistics_type\\\":\\\"5\\\",\\\"ebill_api\\\":2,\\\"app_key\\\":\\\"{\\\\\\\"shop_id\\\\\\\":3}\\\"}]\"]", output);
         Assert.Contains("CALL setting.LogisticsSetting.one [\"L001\"]", output);
         Assert.Contains("CONFIRM 未设置模板，确定跳转下一步? -> yes", output);
         Assert.Contains("span#five_shop_name_span \"天猫店\"", output);
+        Assert.Contains("\"模板平台：菜鸟\"", output);
         Assert.Contains("CALL setting.LogisticsSetting.listPlatformShopNetSiteAddress [7,3]", output);
         Assert.Contains("ALERT 请输入正确的发件人姓名", output);
         Assert.Contains("ALERT 请选择发货人地址", output);

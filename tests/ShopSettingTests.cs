@@ -147,7 +147,7 @@ public class ShopSettingTests
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Wizard + ", " + Counts + @",
             'setting.NewShop.getMyPrevUnfinishedShop': {'json_value': '{\'shop_id\':21,\'extra_info_mask\':3}'},
-            'setting.NewShop.get': {'json_value': '{\'shop_id\':21,\'platform_id\':1,\'sub_platform_id\':0,\'shop_name\':\'淘宝店1\',\'shop_no\':\'TB001\',\'extra_info_mask\':3}'},
+            'setting.NewShop.get': {'shop_id': 21, 'platform_id': 1, 'sub_platform_id': 0, 'shop_name': '淘宝店1', 'shop_no': 'TB001', 'extra_info_mask': 3},
             'setting.NewShop.getAuthorizedEmployeesByShopId': {'json_value': '[7]'}}}"),
             "open ShopManageNewWindow", "click #btn_new", "dump #status_block", "click #set_up", "close", "quit");
         Assert.DoesNotContain("ERROR", output);

@@ -87,6 +87,14 @@ public class SioDStockOuterTests
         Assert.Contains("\\\"warehouse_id\\\":4,\\\"reason_id\\\":0,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"flag_id\\\":0,\\\"remark\\\":\\\"\\\\u8865\\\\u8d27\\\"}\"", output);
         Assert.Contains("\\\"num\\\":\\\"3\\\"", output);
         Assert.Contains("ALERT 保存成功\nCALL wms.outer.OuterOut.get [8]", output);
+
+        // A saved order opens from its row and is saved as itself.
+        output = HostRunner.Run(HostRunner.Json("{'calls': {" + Editor + ", 'wms.outer.OuterOut.get': {'rec_id': 8, 'status': 20, 'warehouse_id': 4, 'src_order_id': 0, 'src_order_type': 0},"
+            + " 'wms.outer.OuterOut.getDetailAdapter': [{'rec_id': 31, 'spec_id': 9, 'num': 3, " + Goods + "}]}}"),
+            "open StockOuterOutWindow 8", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.outer.OuterOut.update [\"{\\\"src_order_type\\\":0,", output);
+        Assert.Contains("\\\"rec_id\\\":8}\"", output);
     }
 
     [Fact]
