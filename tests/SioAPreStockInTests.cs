@@ -37,8 +37,8 @@ public class SioAPreStockInTests
         Assert.Contains("CALL wms.stockin.PreStockin.queryOrdersSplit [91]", output);
         Assert.Contains("ALERT 请拆分订单", output);
         Assert.Contains("div#error_tip \"拆分数量不能大于货品数量\"", output);
-        Assert.Contains("CALL wms.stockin.PreStockin.Split [91,4,\"[{", output);
-        Assert.Contains("\\\"num\\\":2.0,\\\"remark\\\":\\\"r\\\"}]\"]\nCLOSE StockinSplitWindow 1", output);
+        // The split line keeps the detail id of the line it is split from.
+        Assert.Contains("CALL wms.stockin.PreStockin.Split [91,4,\"[{\\\"rec_id\\\":101,\\\"num\\\":2.0,\\\"remark\\\":\\\"r\\\"}]\"]\nCLOSE StockinSplitWindow 1", output);
     }
 
     [Fact]
