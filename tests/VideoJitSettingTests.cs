@@ -25,10 +25,11 @@ public class VideoJitSettingTests
     public void HikvisionPlanListsChannelsOfTheStoredServerAndReportsARefusedPreview()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.get [\'sys_video_plan\']': {'value': '1'},
-            'setting.Video.queryVideoServer': [{'id': 3, 'name': 'NVR'}]}, 'local': {'config': [{'key': 'video_server_id', 'value': '3'}]},
-            'returns': {'FtpService.GetCurPath': '/tmp/video'}}"),
-            "open VideoConfigWindow", "dump #channel", "click #btn_preview", "dump #video_msg", "click #btn_save", "quit");
+            'setting.Video.queryVideoServer': [{'id': 3, 'name': 'NVR'}]}, 'local': {'config': [{'key': 'video_server_id', 'value': '3'}]}}"),
+            "open VideoConfigWindow", "dump #channel", "click #btn_preview", "dump #video_msg", "dump #video_tmp_path_hiv", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
+        // With no folder stored, the recordings go to the program's path: the program's directory.
+        Assert.Contains("span#video_tmp_path_hiv \"" + HostRunner.Root + "/\"", output);
         Assert.Contains("CAMERA 3 connect\nCAMERA 3 channels", output);
         Assert.Contains("option[value=0] {checked} \"无\"", output);
         Assert.Contains("span#video_msg \"此摄像头不支持预览\"", output);

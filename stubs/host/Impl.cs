@@ -211,6 +211,8 @@ namespace Host
             return s;
         }
         static string Session_GetAppDir() { return Program.Root + "/"; }
+        // The program's path: the data file's "returns" where it gives one, else the program's directory, as GetAppDir.
+        static string FtpService_GetCurPath() { return (string)Device("FtpService.GetCurPath", new object[0], typeof(string)) ?? Session_GetAppDir(); }
         static string Session_GetVersion() { return Data.Text(L("version", "0.0.0")); }
         static long Session_Timestamp() { return Program.Started + Windows.Clock / 1000; }
         static void SynchronizationContextImpl_AddReleaseQueue(Action cb) { Windows.Later(cb); }
