@@ -13,12 +13,15 @@ public class SoBStockMoveTests
     public void MoveOrdersAreScannedCheckedListedAndCancelled()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Scan + ", 'wms.MoveOrder.create': {'json_value': '{`errorList`:[],`moveOrderId`:9}'},"
-            + " 'wms.MoveOrder.query': [{'rec_id': 9, 'order_no': 'YW9', 'status': 10}], 'wms.MoveOrder.check': {'json_value': '[]'}}}"),
-            "open StockMoveWindow", "set #warehouse_list 1", "set #edt_barcode B11", "click #btn_barcode", "click #btn_check",
+            + " 'wms.MoveOrder.query': [{'rec_id': 9, 'order_no': 'YW9', 'status': 10}], 'wms.MoveOrder.check': {'json_value': '[]'},"
+            + " 'setting.SysSetting.get [`gbl_goods_int_count`]': {'value': '0'}}}"),
+            "open StockMoveWindow", "set #warehouse_list 1", "set #edt_barcode B11", "click #btn_barcode",
+            "set \"#goods_list [field=num]\" 1.5", "set #edt_barcode B11", "click #btn_barcode", "click #btn_check",
             "open StockMoveQueryWindow", "check #order_list>tr[rec_id=9]", "click #order_list>tr[rec_id=9]", "click #btn_do_check", "click #btn_do_cancel", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL goods.Barcode.scan [\"B11\"]\nCALL wms.MoveOrder.getSpecForNewOrderAdapter [1,11]", output);
-        Assert.Contains("CALL wms.MoveOrder.create [\"{\\\"warehouse_id\\\":1,\\\"type\\\":0,\\\"flag_id\\\":0,\\\"remark\\\":\\\"\\\"}\",\"[{\\\"num\\\":\\\"1.0\\\"", output);
+        // A repeated scan adds one to the typed count, and with whole counts off (gbl_goods_int_count 0) its decimals stay.
+        Assert.Contains("CALL wms.MoveOrder.create [\"{\\\"warehouse_id\\\":1,\\\"type\\\":0,\\\"flag_id\\\":0,\\\"remark\\\":\\\"\\\"}\",\"[{\\\"num\\\":\\\"2.5\\\"", output);
         Assert.Contains("\\\"spec_id\\\":\\\"11\\\",\\\"from_position_id\\\":\\\"3\\\",\\\"to_position_id\\\":\\\"4\\\"", output);
         Assert.Contains("]\",1]\nALERT 审核成功", output);
         Assert.Contains("CALL wms.MoveOrder.getDetail [9]", output);

@@ -194,19 +194,20 @@ namespace Host
         static string Session_GetInitParam(string key) { return Data.Text(Data.Value("params", key)); }
         static string Session_Transform(string name, string val) { Func<string, string> f; return transforms.TryGetValue(name, out f) ? f(val) : Format(name, val); }
         // The host's own value formats (ModelUtils.ToAmount, ToGoodsNum, ToGoodsTrimNum): an amount rounded to the decimals that the
-        // setting gbl_amount_precision gives (4 where it gives none, as most screens read it), a goods count as a whole number, a trimmed
-        // count with at most 4 decimals and no trailing zeros. Any other name, or a value that is no number, stays as it is.
+        // setting gbl_amount_precision gives (4 where it gives none, as most screens read it), a goods count as a whole number where the
+        // setting gbl_goods_int_count is on or absent (as the trimmed count where it is 0), a trimmed count with at most 4 decimals and no
+        // trailing zeros. Any other name, or a value that is no number, stays as it is.
         static string Format(string name, string val)
         {
             decimal d;
             if ((name != "amount" && name != "goods_count" && name != "goods_trim")
                 || !decimal.TryParse(val, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)) return val;
-            // An amount of no more than 2 decimals is within either precision (2 or 4) and stays as written.
+            // An amount of no more than 2 decimals is within either precision (2 or 4) and stays as written; a whole count is whole either way.
             int precision = 4;
             if (name == "amount" && (decimal.GetBits(d)[3] >> 16 & 0xFF) <= 2) return val;
             if (name == "amount" && !int.TryParse(Cache_GetCfg("gbl_amount_precision", null, false), out precision)) precision = 4;
             var s = name == "amount" ? Math.Round(d, precision, MidpointRounding.AwayFromZero).ToString(System.Globalization.CultureInfo.InvariantCulture)
-                : name == "goods_count" ? Math.Round(d, 0, MidpointRounding.AwayFromZero).ToString("0", System.Globalization.CultureInfo.InvariantCulture)
+                : name == "goods_count" && (d == decimal.Truncate(d) || Cache_GetCfg("gbl_goods_int_count", null, false) != "0") ? Math.Round(d, 0, MidpointRounding.AwayFromZero).ToString("0", System.Globalization.CultureInfo.InvariantCulture)
                 : Math.Round(d, 4, MidpointRounding.AwayFromZero).ToString("0.####", System.Globalization.CultureInfo.InvariantCulture);
             return s;
         }
