@@ -143,7 +143,7 @@ public class LogisticsSettingTests
             ""setting.strategy.LogisticsFee.isExitLogistics"": [{""json_value"": ""\""\""""}],
             ""setting.strategy.LogisticsFee.isExitLogisticsPostage"": [{""json_value"": ""true""}]}}",
             "open LogisticsMatchFeeNewWindow", "click #btn_add_fee", "click #btn_save", "set [field=logistics_id] 6", "click #btn_save",
-            "click #btn_add_area", "click .province .box", "click #btn_save", "click #btn_save",
+            "click #btn_add_area", "click .province .box", "click #btn_save", "click #btn_add_area", "dump #area", "close", "click #btn_save",
             "set \"#logistics_fee_list [field=weight_end]\" 0", "click #btn_save",
             "set \"#logistics_fee_list [field=first_weight]\" 1", "set \"#logistics_fee_list [field=first_fee]\" 8",
             "set \"#logistics_fee_list [field=additional_weight]\" 1", "set \"#logistics_fee_list [field=additional_fee]\" 2", "click #btn_save",
@@ -153,6 +153,8 @@ public class LogisticsSettingTests
         Assert.Contains("ALERT 请选择物流公司", output);
         Assert.Contains("ALERT 没有修改资费", output);
         Assert.Contains("CLOSE ChooseAreaWindow 1", output);
+        // The area dialog opened again shows the area already priced as taken at once.
+        Assert.Contains("div[value=32].item.hori\n        div.arrow\n        div.box[disable]\n", output);
         Assert.Contains("ALERT 不能跳行或者空格填写！", output);
         Assert.Contains("CALL setting.strategy.LogisticsFee.insertByLogistics [\"[{\\\"postage\\\":{\\\"target_id\\\":\\\"0\\\",\\\"logistics_id\\\":6,\\\"type\\\":0,\\\"except_words_weight\\\":\\\"\\\",\\\"trunc_mode\\\":1,\\\"path\\\":\\\"32\\\",\\\"originArea\\\":\\\"n\\\"},\\\"detail\\\":[{\\\"weight_begin\\\":\\\"0\\\",\\\"weight_end\\\":\\\"0\\\",\\\"first_weight\\\":\\\"1\\\",\\\"first_fee\\\":\\\"8\\\",\\\"additional_weight\\\":\\\"1\\\",\\\"additional_fee\\\":\\\"2\\\"}]}]\"]", output);
         Assert.Contains("CLOSE LogisticsPostageNewWindow 1", output);

@@ -144,6 +144,8 @@ namespace Host
 
         public static int RunModal(HostWindow w)
         {
+            // Work that the window's load queued runs once it has loaded, before the next command.
+            if (!w.Ended) RunQueued();
             if (!w.Ended) Program.Loop(w);
             if (!w.Ended) Close(w, Window.IDCANCEL);
             return w.Result;
