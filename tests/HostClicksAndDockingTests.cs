@@ -42,10 +42,12 @@ public class HostClicksAndDockingTests
         var output = HostRunner.Run(HostRunner.Json(@"{'local': {'user_data': [{'key': 'qc_trade_check--3--5', 'data': '{`memo`:`待审核`}', 'parent_tag': '0', 'user_id': 1},
             {'key': 'qc_trade_query--3--6', 'data': '{`memo`:`已发货`}', 'parent_tag': '0', 'user_id': 1}]},
             'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'}}}"),
-            "open TradeCheckWindow", "dump [search_shortcut]", "quit");
+            "open TradeCheckWindow", "dump [search_shortcut]", "dump #search_tree", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("OPEN SearchConditionWindow docked", output);
         Assert.Contains("option[value=5][data={\"memo\":\"待审核\"}]", output);
+        // dump SELECTOR finds the docked window's elements too.
+        Assert.Contains("> dump #search_tree\nWINDOW TradeCheckWindow \"订单审核\"\n  widget#search_tree\n", output);
         Assert.DoesNotContain("已发货", output);
     }
 }

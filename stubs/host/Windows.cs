@@ -591,6 +591,8 @@ namespace Host
             var w = Current ?? throw new HostError("no window");
             Console.WriteLine("WINDOW " + w.Name + (w.Title != null ? " \"" + w.Title + "\"" : ""));
             var roots = string.IsNullOrEmpty(selector) ? new List<IElement> { w.Root } : Dom.QueryAll(w.Root, selector);
+            // Elements of a window docked in the current one are reached too, as Find reaches them.
+            if (roots.Count == 0) roots = Open.Where(x => x.DockOf == w).SelectMany(x => Dom.QueryAll(x.Root, selector)).ToList();
             foreach (var r in roots) DumpElement(r, 0);
         }
         static void DumpElement(IElement e, int depth)
