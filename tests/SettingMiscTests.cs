@@ -199,13 +199,13 @@ public class SettingMiscTests
             'setting.CustomAttr.getByType': {'json_value': '[{`attr_key`: 1, `attr_name`: `A标`}, {`attr_key`: 2, `attr_name`: `B标`}]'}}}"),
             "open StockoutQueuePickGroupWindow", "click #btn_save", "check #pick_flag_list > tr[rec_id=2]", "click #btn_chg",
             "set \"#pick_flag_list > tr[rec_id=2] [field=pick_type]\" 1", "set \"#pick_flag_list > tr[rec_id=2] [field=print_time]\" 1",
-            "click #btn_flags", "click #btn_save", "dump #flag_selector", "click #mnu_add_flag > li[value=2]",
+            "click #btn_flags", "click #btn_save", "click .selectAll", "dump #flag_selector", "click #mnu_add_flag > li[value=2]",
             "click #btn_moveup", "click #btn_save", "click #mnu_disabled", "click #btn_new", "dump #pick_flag_list > tr[rec_id=-1000]", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("> click #btn_save\nALERT 没有修改", output);
-        // The pick-group flags (custom attributes of type 25) fill the flag list and the add-flag menu again once their names are saved; B组 takes flag 2.
+        // The pick-group flags (custom attributes of type 25) fill the flag list (in its own div, which 全选 checks) and the add-flag menu again once their names are saved; B组 takes flag 2.
         Assert.Contains("CLOSE StockoutQueuePickGroupFlagWindow 1\nCALL setting.CustomAttr.getByType [\"25\"]\nCALL setting.CustomAttr.getByType [\"25\"]", output);
-        Assert.Contains("li[value=2][data-attr_key=2][data-attr_name=B标] \"B标\"", output);
+        Assert.Contains("li[value=2][data-attr_key=2][data-attr_name=B标] {checked} \"B标\"", output);
         // Moved above A组, the two rows swap their priorities; B组 is now picked first and printed before picking, with its flag.
         Assert.Contains("CALL setting.CommonFlag.savePickGroup [\"[{\\\"name\\\":\\\"B\\\\u7ec4\\\",\\\"pick_type\\\":1,\\\"sort_type\\\":1,\\\"print_time\\\":1,\\\"flags\\\":2,"
             + "\\\"stockout_order_count\\\":\\\"20\\\",\\\"min_order_count\\\":\\\"5\\\",\\\"max_goods_count\\\":0,", output);

@@ -144,10 +144,10 @@ namespace Host
             else foreach (var row in rows) Filled(MenuItems(e), "li", row);
             e.SetAttribute("loaded", "");
         }
-        // A menu's items go into the one div that its view writes in it, else into the menu.
+        // A menu's items go into the one div that its view writes in it for them (one holding nothing but items), else into the menu.
         static IElement MenuItems(IElement menu)
         {
-            var divs = menu.Children.Where(x => x.LocalName == "div").ToList();
+            var divs = menu.Children.Where(x => x.LocalName == "div" && x.Children.All(c => c.LocalName == "li")).ToList();
             return divs.Count == 1 ? divs[0] : menu;
         }
         public static IElement AddOption(IElement select, string value, string text)
