@@ -155,7 +155,8 @@ namespace Host
         {
             var row = (Dictionary<string, object>)Json.Read(rowJson);
             var e = Dom.E(self.Handle());
-            // With no key named, the row's rec_id comes from its rec_id (or id) column, as for a row bound by a call.
+            // With no key named, the row's rec_id comes from its rec_id (or id) column, as for a row bound by a call; the column is
+            // found whatever its case, as the program's own rows (Inputs) name their columns in capitals.
             BindRow(e, row, recIdKey ?? (row.Keys.Any(k => string.Equals(k, "rec_id", StringComparison.OrdinalIgnoreCase)) ? "rec_id" : "id"), attrs);
             // A row bound with a list's call (refSQL) keeps each column as data-*, as the list's own rows do; one bound without keeps
             // each but those that a control or cell of it holds, which the program reads back from there (Fields) once edited.
