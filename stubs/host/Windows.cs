@@ -65,6 +65,8 @@ namespace Host
 
         public static HostWindow Current { get { return Open.LastOrDefault(w => !w.Hidden && w.DockOf == null); } }
         public static HostWindow DockedAt(IElement container) { return Open.FirstOrDefault(w => w.DockedIn == container); }
+        // The elements that match a selector in the windows docked in a window.
+        static IEnumerable<IElement> InDocked(HostWindow w, string selector) { return Open.Where(x => x.DockOf == w).SelectMany(x => Dom.QueryAll(x.Root, selector)); }
         public static HostWindow ById(int id) { return Open.FirstOrDefault(w => w.Id == id); }
         public static HostWindow Of(IElement e) { return e == null ? null : Open.FirstOrDefault(w => w.Doc == e.Owner); }
         public static HostWindow Of(Window win) { return Open.FirstOrDefault(w => w.Win == win); }
@@ -366,7 +368,7 @@ namespace Host
             var w = Current ?? throw new HostError("no window");
             var e = Dom.Matches(w.Root, selector) ? w.Root : Dom.QueryAll(w.Root, selector).FirstOrDefault();
             // Elements of a window docked in the current one are reached too.
-            if (e == null) e = Open.Where(x => x.DockOf == w).SelectMany(x => Dom.QueryAll(x.Root, selector)).FirstOrDefault();
+            if (e == null) e = InDocked(w, selector).FirstOrDefault();
             if (e == null) throw new HostError("no element " + selector + " in " + w.Name);
             return e;
         }
@@ -592,7 +594,7 @@ namespace Host
             Console.WriteLine("WINDOW " + w.Name + (w.Title != null ? " \"" + w.Title + "\"" : ""));
             var roots = string.IsNullOrEmpty(selector) ? new List<IElement> { w.Root } : Dom.QueryAll(w.Root, selector);
             // Elements of a window docked in the current one are reached too, as Find reaches them.
-            if (roots.Count == 0) roots = Open.Where(x => x.DockOf == w).SelectMany(x => Dom.QueryAll(x.Root, selector)).ToList();
+            if (roots.Count == 0) roots = InDocked(w, selector).ToList();
             foreach (var r in roots) DumpElement(r, 0);
         }
         static void DumpElement(IElement e, int depth)
