@@ -70,7 +70,7 @@ public class FinanceSettleTests
             "click #btn_search_by_logistics", "set #src_tids SF1", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("XCALL table#logistics_list[multiple][total_count=#total_count] attach", output);
-        var today = System.DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd");
+        var today = HostRunner.SessionNow.ToString("yyyy-MM-dd");
         var search = "[\"{\\\"start_date\\\":\\\"" + today + "\\\",\\\"end_date\\\":\\\"" + today + "\\\",\\\"created_start_date\\\":\\\"2026-12-01\\\",\\\"is_delete\\\":0}\"]";
         Assert.Contains("CALL finance.settle.Logistics.queryLogistics " + search + "\n> click #total_click\nCALL finance.settle.Logistics.queryTotalLogistics " + search, output);
         Assert.Contains("span#total_postage \"12\"", output);

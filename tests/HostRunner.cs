@@ -53,6 +53,9 @@ static class HostRunner
         return s.Replace("`", "\\\"").Replace('\'', '"');
     }
 
+    // The program's clock (Session.Now): the host's time, 8 hours ahead of UTC, so its today differs from the machine's after 16:00 UTC.
+    public static DateTime SessionNow { get { return DateTime.UtcNow.AddHours(8); } }
+
     // How many times the text stands in the output.
     public static int Count(string output, string text)
     {

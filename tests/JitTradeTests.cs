@@ -17,8 +17,8 @@ public class JitTradeTests
             "click .show_plain[plainType=0]", "dump #mid_bar>edit[field=buyer_nick]", "click #mnu_unfile", "quit");
         Assert.DoesNotContain("\nERROR", output);
         // The default range is the archive interval (at least 90 days) plus 31 days back from today.
-        var from = System.DateTime.UtcNow.AddHours(8).AddDays(-121).ToString("yyyy-MM-dd");
-        Assert.Contains("CALL sales.HisTradeQuery.hisQuery [\"{\\\"pt_from\\\":\\\"" + from + "\\\",\\\"pt_to\\\":\\\"" + System.DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd") + "\\\"}\"]", output);
+        var from = HostRunner.SessionNow.AddDays(-121).ToString("yyyy-MM-dd");
+        Assert.Contains("CALL sales.HisTradeQuery.hisQuery [\"{\\\"pt_from\\\":\\\"" + from + "\\\",\\\"pt_to\\\":\\\"" + HostRunner.SessionNow.ToString("yyyy-MM-dd") + "\\\"}\"]", output);
         Assert.Contains("CALL sales.HisTradeQuery.getHisTradeOrders [71]", output);
         // Masked values mark their fields; the address is shown with its area.
         Assert.Contains("edit[field=buyer_nick][fuzzy] \"a***\"", output);

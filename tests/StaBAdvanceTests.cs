@@ -93,7 +93,7 @@ public class StaBAdvanceTests
     [Fact]
     public void RefundReportsQueryByTheirModeTypeAndImportedNumbers()
     {
-        var today = DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd");
+        var today = HostRunner.SessionNow.ToString("yyyy-MM-dd");
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '二仓'}], 'setting.Shop.mine': [{'id': 5, 'name': '淘宝店'}]}}"),
             "open RefundGoodsAnalyseWindow", "set #analyse_type 4", "open SellBackDailyWindow", "set [qp=shop_id] 5", "click #btn_search",
             "open SellBackOrderStockinDetailWindow", "click #btn_search_by_refund_id", "set #src_tids R1", "click #btn_save",
@@ -103,7 +103,7 @@ public class StaBAdvanceTests
         Assert.Contains("CALL statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByOperatorAndReason [4,\"" + today + " 00:00:00\",\"" + today + " 23:59:59\"]", output);
         Assert.Contains("CALL statistic.AdvanceAnalysisStatistic.staSellBackDailyByShop [\"{\\\"shop_id\\\":\\\"5\\\"}\"]", output);
         Assert.Contains("CLOSE ExcelColumnImportWindow 1\nCALL statistic.SellBackOrderStockinDetail.staSellbackOrderStockInDetail [\"{\\\"statistic_from\\\":\\\""
-            + DateTime.UtcNow.AddHours(8).AddDays(-32).ToString("yyyy-MM-dd") + " 00:00:00\\\",\\\"statistic_to\\\":\\\"" + today + " 23:59:59\\\"}\",2,\"[\\\"R1\\\"]\"]", output);
+            + HostRunner.SessionNow.AddDays(-32).ToString("yyyy-MM-dd") + " 00:00:00\\\",\\\"statistic_to\\\":\\\"" + today + " 23:59:59\\\"}\",2,\"[\\\"R1\\\"]\"]", output);
         Assert.Contains("CALL statistic.SellBackOrderStockinDetail.dynSellbackOrderStockInDetail [\"{}\"]", output);
         Assert.Contains("[title=正常退货入库单据的入库审核时间或预入库单关联的时间] \"统计时间\"", output);
         Assert.Contains("CALL statistic.AdvanceAnalysisStatistic.shelveAnalysis [\"{}\"]", output);

@@ -13,7 +13,7 @@ public class StaBLiveViewTests
             "open PackagePerformWindow", "dump #package_performance", "wait 300000", "click #ref_no", "close",
             "open PickPerformWindow", "close", "open ScanPerformWindow", "close", "open SupplyPerformWindow", "close", "open SellPerformWindow", "dump #title_info", "quit");
         Assert.DoesNotContain("ERROR", output);
-        var today = "[\"{\\\"consignTime\\\":\\\"" + DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd") + " 00:00:00\\\"}\"]";
+        var today = "[\"{\\\"consignTime\\\":\\\"" + HostRunner.SessionNow.ToString("yyyy-MM-dd") + " 00:00:00\\\"}\"]";
         Assert.Equal(3, HostRunner.Count(output, "CALL statistic.LiveViewStatistic.packagePerformance " + today));
         Assert.Contains("tr.header {disabled}", output);
         Assert.Contains("td[field=employee_name] \"bob\"", output);

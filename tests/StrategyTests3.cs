@@ -232,7 +232,7 @@ public class StrategyTests3
         Assert.Contains("ALERT 开始时间必须大于结束时间", output);
         Assert.Contains("ALERT 定时计算最多31天", output);
         Assert.Contains("CALL setting.strategy.PerformanceStrategy.setFixedTimeRecalScore [\"2026-11-20\",\"2026-12-01\",\"2\"]\nALERT 重算时间设置成功", output);
-        Assert.Contains("CALL setting.strategy.PerformanceStrategy.realTimeRecalScore [\"" + System.DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd") + "\",\"" + System.DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd") + "\",\"1,2,3,4\"]", output);
+        Assert.Contains("CALL setting.strategy.PerformanceStrategy.realTimeRecalScore [\"" + HostRunner.SessionNow.ToString("yyyy-MM-dd") + "\",\"" + HostRunner.SessionNow.ToString("yyyy-MM-dd") + "\",\"1,2,3,4\"]", output);
         Assert.Equal(2, HostRunner.Count(output, "CLOSE PerformanceRuleRecalScoreWindow 1"));
     }
 
