@@ -25,7 +25,7 @@ namespace LorreZo.Control {
 		private Element invoiceInfo;
 
 		private const int BUSINESS_TYPE_PERSONAL = 1;
-		private const int BUSINESS_TYPE_COMPANY = 2;
+		internal const int BUSINESS_TYPE_COMPANY = 2;
 
 
 

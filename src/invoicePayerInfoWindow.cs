@@ -8,7 +8,6 @@ using LorreZo.Control;
 namespace LorreZo.Control {
     [Window(View = "finance/invoice/invoice_payer_info.html", Title = "填写付款方信息", Style = Style.WS_DLGFRAME | Style.WS_SYSMENU | Style.WS_THICKFRAME, Width = 800, Height = 280)]
     class InvoicePayerInfoWindow : BaseWindow<PayerParams> {
-        private const int BUSINESS_TYPE_COMPANY = 2;
 
         [Click("#btn_select")]
         void OnClickSelect() {
@@ -47,7 +46,7 @@ namespace LorreZo.Control {
 
             // Type 2 is the company payer, which needs a tax number; args is already filled in
             // when this check fails, but the dialog stays open.
-            if (args.businessType == BUSINESS_TYPE_COMPANY) {
+            if (args.businessType == InvoiceWindow.BUSINESS_TYPE_COMPANY) {
                 if (args.payerRegisterNo == String.Empty) {
                     Alert("纳税人识别号不能为空");
                     return;
