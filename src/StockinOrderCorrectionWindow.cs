@@ -201,7 +201,7 @@ namespace LorreZo.Control
         [Click("#btn_cancel")]
         private void OnClickCancel()
         {
-            EndDialog((int)IDOK);
+            EndDialog((int)IDCANCEL);
         }
 
     }

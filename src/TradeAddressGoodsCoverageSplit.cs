@@ -37,7 +37,7 @@ namespace LorreZo.Control
         [Click("#btn_cancel")]
         private void OnClickCancel()
         {
-            this.EndDialog(1);
+            this.EndDialog(IDCANCEL);
         }
     }
 

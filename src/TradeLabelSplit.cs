@@ -46,7 +46,7 @@ namespace LorreZo.Control
         [Click("#btn_cancel")]
         private void OnClickCancel()
         {
-            this.EndDialog(1);
+            this.EndDialog(IDCANCEL);
         }
     }
 

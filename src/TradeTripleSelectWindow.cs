@@ -31,8 +31,7 @@ namespace LorreZo.Control
         [Click("#btn_cancel")]
         private void OnClickCancel()
         {
-            // Cancel also ends with 1, the same code as save. Args is only written on save.
-            this.EndDialog(1);
+            this.EndDialog(IDCANCEL);
         }
     }
 }

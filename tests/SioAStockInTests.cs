@@ -114,4 +114,13 @@ public class SioAStockInTests
         Assert.Contains("CALL wms.stockin.Base.getStockinAllDetailExport [\"{}\"]", output);
         Assert.Contains("HOST Window.ExportListView [\"#stockout_list\",true]", output);
     }
+
+    [Fact]
+    public void CorrectionCancelledFromTheListSaysNoSuccess()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.stockin.Other.query': [{'rec_id': 12, 'stockin_no': 'QT12', 'status': 80, 'warehouse_id': 2}]}}"),
+            "open StockInOtherQueryWindow", "check #stockin_order_list>tr[rec_id=12]", "click #mnu_stockin_correct", "click #btn_cancel", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("> click #btn_cancel\nCLOSE StockinOrderCorrectionWindow 2\n> quit", output);
+    }
 }

@@ -252,4 +252,17 @@ public class TradeCheckBTests
         Assert.DoesNotContain("\n    tr[data-rec_id=5]", output);
         Assert.Contains("CLOSE TradeSelectGoodsWindow", output);
     }
+
+    [Fact]
+    public void CancelOnTheSplitOptionDialogsSplitsNothing()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.EmployeeRights.hasRight [`other_common_search_condition_query`]': {'json_value': 'false'},"
+            + " 'setting.SysSetting.getBatch': {'json_value': '{`sys_open_fenxiao_module`:`0`}'}, 'sales.TradeCheck.query': [{'rec_id': 21, 'trade_id': 21, 'trade_no': 'JY21'}]}}"),
+            "open TradeCheckWindow", "click #btn_search", "check #trade_list>tr[rec_id=21]", "click #trade_menu>#mnu_deep_split", "click #btn_cancel",
+            "click #trade_menu>#mnu_split_volume", "click #btn_cancel", "click #trade_menu>#mnu_split_goods_label", "click #btn_cancel",
+            "click #trade_menu>#mnu_split_by_address_goods_converage", "click #btn_cancel", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        foreach (var dialog in new[] { "TradeTripleSelectWindow", "TradeSplitVolumeWindow", "TradeLabelSplitWindow", "TradeAddressGoodsCoverageSplitWindow" })
+            Assert.Contains("> click #btn_cancel\nCLOSE " + dialog + " 2\n> ", output);
+    }
 }
