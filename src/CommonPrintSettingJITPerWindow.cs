@@ -80,9 +80,7 @@ namespace LorreZo.Control
                     popup.Append(new Element("option", tpl["title"]).SetAttr("value", tpl["rec_id"]), true);
                 }
             }
-            // This reads a different key than OnLoad and OnTemplateChange, so the value chosen
-            // here can be replaced right after by the caller.
-            el.SetValue(LDB.Cfg.Get("cfg_smart_barcode_template_" + goodsPrintType, 0), true);
+            el.SetValue(LDB.Cfg.Get("cfg_jitper_stockin_barcode_template_" + goodsPrintType, 0), true);
         }
         private RowSet GetNativeTemplates()
         {
