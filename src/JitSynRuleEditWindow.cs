@@ -40,14 +40,14 @@ namespace LorreZo.Control
                 int ruleId = this.Q("#rule_info").GetData("stock_syn_rule_id", 0);
                 if (ruleId == 0)
                 {
-                    this.Q("#rule_detail").ChangeState(false, ElementState.STATE_DISABLED);
+                    this.Q("#rule_detail").ChangeState(true, ElementState.STATE_DISABLED);
                 }
                 else
                 {
-                    this.Q("#rule_detail").ChangeState(true, ElementState.STATE_DISABLED);
+                    this.Q("#rule_detail").ChangeState(false, ElementState.STATE_DISABLED);
                 }
 
-                this.Q(string.Format("widget[name=bUserRule][value={0}]", ruleId != 0 ? 1 : 0))
+                this.Q(string.Format("widget[name=bUserRule][value={0}]", ruleId == 0 ? 1 : 0))
                     .SetValue(true, true);
 
                 //获取库存同步设置

@@ -167,7 +167,7 @@ public class JitSalesTests
     [Fact]
     public void SyncRulesCheckWarehousesAndLimitsAndSaveTheStockMaskOrRestoreTheDefault()
     {
-        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'sales.jit.JitApiGoods.get': {'goods_no': 'G1', 'stock_syn_rule_id': 0, 'stock_syn_warehouses': null,
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'sales.jit.JitApiGoods.get': {'goods_no': 'G1', 'stock_syn_rule_id': 41, 'stock_syn_warehouses': null,
             'stock_syn_min': 0, 'stock_syn_max': 0, 'stock_syn_mask': 524293, 'stock_syn_rule_no': 'R3'}}}"),
             "open JitSynRuleEditWindow [31]", "dump #condition", "click #btn_save", "set [field=stock_syn_warehouses] 1", "set [field=stock_syn_min] 5",
             "set [field=stock_syn_max] 5", "click #btn_save", "set [field=stock_syn_max] 0", "check #condition>div>widget[stock=2]", "click #btn_save",
@@ -322,5 +322,16 @@ public class JitSalesTests
         Assert.Contains("CALL sales.jit.JitPo.queryOrderList [\"{\\\"status\\\":\\\"20,30\\\"}\"]", output);
         Assert.Contains("ALERT 请选择拣货单", output);
         Assert.Contains("CALL wms.stockout.JitOrder.returnRelationMainOrder [8]\nCALL wms.stockout.JitOrder.returnRelationOrderStr [7]\nCLOSE JitPickOrderSelectWindow", output);
+    }
+
+    [Fact]
+    public void SyncRuleOfAGoodsOnTheDefaultLoadsAsTheDefaultAndSavesAsIs()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitApiGoods.get': {'goods_no': 'G1', 'stock_syn_rule_id': 0, 'stock_syn_mask': 0}}}"),
+            "open JitSynRuleEditWindow [31]", "dump #rule_info", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("widget[type=radio][name=bUserRule][value=1] = true {checked}", output);
+        Assert.Contains("div#rule_detail {disabled}", output);
+        Assert.Contains("CALL sales.jit.JitApiGoods.restoreSynRule [\"[31]\"]\nALERT 设置成功！", output);
     }
 }
