@@ -318,6 +318,14 @@ namespace LorreZo.Control
 			}
 		}
 
+		// A right changed in a tab: the save button, disabled on load, is enabled again.
+		[SelectChanged("#bottom_tab widget")]
+		[Click("#bottom_tab widget[type=checkbox]")]
+		void OnRightChanged()
+		{
+			Q("#btn_save").SetState(0, ElementState.STATE_DISABLED, true);
+		}
+
 		[Click("#btn_save")]
 		void OnSave(Element e)
 		{

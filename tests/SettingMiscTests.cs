@@ -290,4 +290,15 @@ public class SettingMiscTests
         Assert.Contains("CALL setting.CommonFlag.addIdenticalTiedSellCompose [\"[\\\"5:2\\\"]\",0]", output);
         Assert.Contains("CALL setting.CommonFlag.deleteIdenticalTiedSellCompose [\"[7]\"]\nALERT 删除成功", output);
     }
+
+    [Fact]
+    public void TemporaryAccountRightsSaveOnceEdited()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Employee.getAutoAuthByEmpId': {'json_value': '{}'},
+            'setting.EmployeeRights.getOwnedGroupsAdapter': [{'id': 4, 'name': '客服组', 'checked': 0}]}}"),
+            "open AuthEmployeeWindow 12", "click #group_list option[value=4]", "click #btn_save", "click [panel=shop]", "click #shop_auto_auth", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.EmployeeRights.changeGroup [12,\"[{\\\"key\\\":4,\\\"value\\\":0}]\"]", output);
+        Assert.Contains("CALL setting.Employee.changeAutoAuth [12,1]", output);
+    }
 }
