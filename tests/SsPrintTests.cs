@@ -100,4 +100,20 @@ public class SsPrintTests
         Assert.Contains("> click #btn_select\nALERT 请选择要操作的单据", output);
         Assert.Contains("\\\"import_no_type\\\":\\\"8\\\"}\",\"[\\\"h2\\\"]\"]", output);
     }
+
+    [Fact]
+    public void APickListPreviewShowsItsPageAndPrintsOnceConfirmed()
+    {
+        var output = Run(", 'setting.PrintTemplate.getAvailableByType': [{'rec_id': 8, 'title': '分拣单8'}], 'wms.stockout.Sales.getPrintBatchAdapter': {'rec_id': 5, 'batch_no': 'PB5', 'order_count': 1},"
+            + " 'setting.PrintTemplate.get': {'json': '{`width`:100,`height`:50,`nodes`:[{`field`:`picklist_no`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`波次:`,`height`:5}]}', 'is_disabled': 0},"
+            + " 'wms.stockout.Sales.getPickListPrintData': {'json_value': '{`picklist_no`:`BC1`,`details`:[],`summary_details`:[],`summary_details_line_feed`:[]}'}",
+            "click #sel_warehouse option[value=1]", "check #trade_list>tr[rec_id=11]", "click #btn_print_picklist_more", "click #template_list option[value=8]",
+            "click #btn_preview", "dump #docs", "click #btn_print");
+        Assert.DoesNotContain("ERROR", output);
+        // The view's <frame id="template"> holds the preview page.
+        Assert.Contains("frame#template[text_align=left] (width:100.00mm;height:50.00mm)\n      div.sprite[field=picklist_no]", output);
+        Assert.Contains("text \"BC1\"", output);
+        Assert.Contains("CLOSE PrintPreviewWindow 1\nCALL wms.stockout.Sales.makePrintBatch [1,\"[11]\",0,4,0,0,0,0]", output);
+        Assert.Contains("PRINT P1 分拣波次 page 1: 波次: BC1", output);
+    }
 }

@@ -425,12 +425,13 @@ namespace Host
         // ---- states ----
         // A view or print document read from its file and prepared.
         // The engine's <plaintext> is an edit box that ends at </plaintext>; the HTML parser would take all that follows as its text.
-        static readonly Regex plaintextTag = new Regex(@"<(/?)plaintext\b", RegexOptions.IgnoreCase);
+        // The engine keeps a <frame> where it is written; the HTML parser drops one outside a frameset.
+        static readonly Regex plaintextTag = new Regex(@"<(/?)(plaintext|frame)\b", RegexOptions.IgnoreCase);
         // The engine keeps elements written in <head> (templates) there; the HTML parser would move them to the body.
         static readonly Regex headTag = new Regex(@"<(/?)head>", RegexOptions.IgnoreCase);
         public static IDocument Load(string path)
         {
-            var doc = parser.ParseDocument(headTag.Replace(plaintextTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-plaintext"), "<$1hl-head>"));
+            var doc = parser.ParseDocument(headTag.Replace(plaintextTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-$2"), "<$1hl-head>"));
             Prepare(doc.DocumentElement);
             return doc;
         }
@@ -440,8 +441,8 @@ namespace Host
                 foreach (var c in h.ChildNodes.ToList()) root.Owner.Head.AppendChild(c);
                 h.Remove();
             }
-            foreach (var p in WithSelf(root, "hl-plaintext").ToList()) {
-                var n = p.Owner.CreateElement("plaintext");
+            foreach (var p in WithSelf(root, "hl-plaintext,hl-frame").ToList()) {
+                var n = p.Owner.CreateElement(p.LocalName.Substring(3));
                 foreach (var a in p.Attributes) n.SetAttribute(a.Name, a.Value);
                 foreach (var c in p.ChildNodes.ToList()) n.AppendChild(c);
                 p.Replace(n);
