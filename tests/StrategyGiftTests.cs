@@ -133,4 +133,17 @@ public class StrategyGiftTests
         Assert.Contains("CALL setting.strategy.GiftRule.trialAllGiftRule [\"{\\\"shop_id\\\":1,\\\"warehouse_id\\\":3,\\\"trade_time\\\":\\\"2026-05-01 10:00:00\\\",\\\"pay_time\\\":\\\"2026-05-01 10:05:00\\\",\\\"cs_remark\\\":\\\"\\\",\\\"buyer_message\\\":\\\"\\\"}\",\"[{\\\"spec_id\\\":31,\\\"suite_id\\\":0,\\\"suite_num\\\":0,\\\"num\\\":4,\\\"share_amount\\\":50}]\",2]", output);
         Assert.Contains("OPEN GiftRuleEditWindow modal\nCALL setting.Shop.all []\nCALL setting.strategy.GiftRule.getAdapter [7]", output);
     }
+
+    [Fact]
+    public void TheBuyerAreaComesBackWithTheCitiesPickedInTheAreaTree()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Shops + @"}, 'local': {'province': [{'province_id': 32, 'name': '江苏'}, {'province_id': 33, 'name': '浙江'}],
+            'city': [{'city_id': 3201, 'name': '南京', 'province_id': 32}, {'city_id': 3205, 'name': '苏州', 'province_id': 32},
+              {'city_id': 3301, 'name': '杭州', 'province_id': 33}, {'city_id': 3302, 'name': '宁波', 'province_id': 33}]}}"),
+            "open GiftRuleEditWindow {\"RuleId\": 0, \"RuleSetId\": 2, \"Status\": 1}", "click #btn_add_area", "click #area_tree option[value=3302]",
+            "click #area_tree option[value=32]", "click #area_tree option[value=3205]", "click #btn_save", "dump #buyer_area", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // 宁波 leaves 浙江 incomplete; 江苏 checks its cities, and 苏州 unchecked leaves it incomplete: the picker takes the cities of both.
+        Assert.Contains("#buyer_area[readonly][not_update] = 江苏 南京,浙江 宁波,", output);
+    }
 }

@@ -562,12 +562,22 @@ namespace Host
         {
             // A tree with check boxes keeps its checks (they are set by its boxes): a click only makes the item current.
             if (select.HasAttribute("checkboxes")) { }
-            else if (Multiple(select)) Set(option, "checked", !Has(option, "checked"));
+            else if (Multiple(select)) { Set(option, "checked", !Has(option, "checked")); if (select.GetAttribute("multiple") == "checks") CheckTree(select, option); }
             else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
             values.Remove(select);
             // A tree's chosen item is also its current one.
             if (select.GetAttribute("type") == "tree") foreach (var o in select.QuerySelectorAll("option")) Set(o, "current", o == option);
             if (IsDropdown(select)) Caption(select);
+        }
+        // A check tree marks an item's sub-items as the item is, and each parent checked when all its items are, else incomplete when some are.
+        static void CheckTree(IElement select, IElement option)
+        {
+            foreach (var o in WithSelf(option, "option")) { Set(o, "checked", Has(option, "checked")); Set(o, "incomplete", false); }
+            for (var p = option.ParentElement.Closest("option"); p != null && select.Contains(p); p = p.ParentElement.Closest("option")) {
+                var items = p.Children.Where(c => c.LocalName == "option").ToList();
+                Set(p, "checked", items.All(c => Has(c, "checked")));
+                Set(p, "incomplete", !Has(p, "checked") && items.Any(c => Has(c, "checked") || Has(c, "incomplete")));
+            }
         }
         static IElement SelectedOption(IElement select)
         {
