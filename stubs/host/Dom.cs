@@ -425,12 +425,13 @@ namespace Host
         // ---- states ----
         // A view or print document read from its file and prepared.
         // The engine's <plaintext> is an edit box that ends at </plaintext>; the HTML parser would take all that follows as its text.
-        static readonly Regex plaintextTag = new Regex(@"<(/?)plaintext\b", RegexOptions.IgnoreCase);
+        // The engine keeps a <frame> where it is written; the HTML parser drops one outside a frameset.
+        static readonly Regex plaintextTag = new Regex(@"<(/?)(plaintext|frame)\b", RegexOptions.IgnoreCase);
         // The engine keeps elements written in <head> (templates) there; the HTML parser would move them to the body.
         static readonly Regex headTag = new Regex(@"<(/?)head>", RegexOptions.IgnoreCase);
         public static IDocument Load(string path)
         {
-            var doc = parser.ParseDocument(headTag.Replace(plaintextTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-plaintext"), "<$1hl-head>"));
+            var doc = parser.ParseDocument(headTag.Replace(plaintextTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-$2"), "<$1hl-head>"));
             Prepare(doc.DocumentElement);
             return doc;
         }
@@ -440,8 +441,8 @@ namespace Host
                 foreach (var c in h.ChildNodes.ToList()) root.Owner.Head.AppendChild(c);
                 h.Remove();
             }
-            foreach (var p in WithSelf(root, "hl-plaintext").ToList()) {
-                var n = p.Owner.CreateElement("plaintext");
+            foreach (var p in WithSelf(root, "hl-plaintext,hl-frame").ToList()) {
+                var n = p.Owner.CreateElement(p.LocalName.Substring(3));
                 foreach (var a in p.Attributes) n.SetAttribute(a.Name, a.Value);
                 foreach (var c in p.ChildNodes.ToList()) n.AppendChild(c);
                 p.Replace(n);
@@ -561,12 +562,22 @@ namespace Host
         {
             // A tree with check boxes keeps its checks (they are set by its boxes): a click only makes the item current.
             if (select.HasAttribute("checkboxes")) { }
-            else if (Multiple(select)) Set(option, "checked", !Has(option, "checked"));
+            else if (Multiple(select)) { Set(option, "checked", !Has(option, "checked")); if (select.GetAttribute("multiple") == "checks") CheckTree(select, option); }
             else foreach (var o in select.QuerySelectorAll("option")) Set(o, "checked", o == option);
             values.Remove(select);
             // A tree's chosen item is also its current one.
             if (select.GetAttribute("type") == "tree") foreach (var o in select.QuerySelectorAll("option")) Set(o, "current", o == option);
             if (IsDropdown(select)) Caption(select);
+        }
+        // A check tree marks an item's sub-items as the item is, and each parent checked when all its items are, else incomplete when some are.
+        static void CheckTree(IElement select, IElement option)
+        {
+            foreach (var o in WithSelf(option, "option")) { Set(o, "checked", Has(option, "checked")); Set(o, "incomplete", false); }
+            for (var p = option.ParentElement.Closest("option"); p != null && select.Contains(p); p = p.ParentElement.Closest("option")) {
+                var items = p.Children.Where(c => c.LocalName == "option").ToList();
+                Set(p, "checked", items.All(c => Has(c, "checked")));
+                Set(p, "incomplete", !Has(p, "checked") && items.Any(c => Has(c, "checked") || Has(c, "incomplete")));
+            }
         }
         static IElement SelectedOption(IElement select)
         {
