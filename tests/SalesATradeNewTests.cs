@@ -144,6 +144,20 @@ public class SalesATradeNewTests
     }
 
     [Fact]
+    public void APreOrderOfAnotherShopAndWarehouseIsTakenIntoAManualAndACashOrder()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.mine': [{'id': 3, 'name': '门店A'}, {'id': 5, 'name': '门店B'}],
+            'setting.strategy.ShopWarehouse.get': [{'id': 9, 'name': '主仓'}, {'id': 8, 'name': '二仓'}], 'setting.SysSetting.getBatch': {'json_value': '{}'}, 'system.Data.getRequestId': {'json_value': '`req1`'},
+            'sales.PreTrade.query': [{'rec_id': 4, 'pre_trade_id': 4, 'pre_trade_no': 'YY4', 'buyer_nick': '', 'shop_id': 5, 'shop_name': '门店B', 'warehouse_id': 8, 'warehouse_name': '二仓'}]}}"),
+            "open TradeManualWindow", "set #shop_id 3", "set #warehouse_id 9", "click #choice_pre_trade", "dblclick #pre_trade_list > tr[rec_id=4]", "close",
+            "open TradeCashSalesWindow", "set #shop_id 3", "set #warehouse_id 9", "click #choice_pre_trade", "dblclick #pre_trade_list > tr[rec_id=4]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // Each screen names the shop and warehouse chosen from their dropdowns' captions, then takes the pre-order's.
+        Assert.Equal(2, HostRunner.Count(output, "当前店铺：门店A\t 预约单店铺：门店B\n  当前仓库：主仓\t 预约单仓库：二仓"));
+        Assert.Equal(2, HostRunner.Count(output, "CALL setting.strategy.ShopWarehouse.get [5]"));
+    }
+
+    [Fact]
     public void AReissueCopiesItsSourceTradeFreeOfChargeAndWritesBackTheRemark()
     {
         var output = HostRunner.Run(HostRunner.Json(ManualData.Replace("'sales.TradeManual.create'", @"'sales.TradeQuery.get': {'trade_id': 5, 'oaid_md5': '',
