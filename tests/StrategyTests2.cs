@@ -27,7 +27,7 @@ public class StrategyTests2
             'setting.strategy.LadderGiftRule.checkEdit': {'json_value': 'null'}, 'setting.strategy.LadderGiftRule.insertOrUpdateRule': {'json_value': '9'}},
             'returns': {'importQuery': 4}}"),
             "open LadderGiftRuleEditWindow {\"ladderType\": 0}", "click #btn_save", "set #rule_name 满百", "set #detail_leval1>.amount>input 100",
-            "set #detail_leval1>.pack>input 2", "click #detail_leval1 .gift_style div[import_code=import_gift] > button", "close",
+            "set #detail_leval1>.pack>input 2", "click #btn_save", "click #detail_leval1 .gift_style div[import_code=import_gift] > button", "close",
             "click #add_new_detail", "set #detail_leval2>.amount>input 50", "set #detail_leval2>.pack>input 1",
             "click #detail_leval2 .gift_style div[import_code=import_gift] > button", "close",
             "click #btn_save", "set #detail_leval2>.amount>input 150", "click #btn_save", "quit");
@@ -35,9 +35,12 @@ public class StrategyTests2
         // The empty name is refused before anything is sent; a lower second tier is refused after the check.
         Assert.Contains("> click #btn_save\nINVALID input[type=text]#rule_name", output);
         Assert.Contains("ALERT 优惠门槛金额不满足阶梯规则", output);
+        // A tier with no gift yet is refused: the gift list's header row is not a gift.
+        Assert.Contains("ALERT 货品或赠品列表不能为空！", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL setting.strategy.LadderGiftRule.insertOrUpdateRule"));
         Assert.Contains("\\\"ladder_type\\\":\\\"AMOUNT\\\"}\",\"[{\\\"ladderlevel\\\":1,\\\"amount\\\":100.0,\\\"amounttype\\\":\\\"TOTAL_AMOUNT\\\",\\\"maxgiftsendpackcount\\\":2},{\\\"ladderlevel\\\":2,\\\"amount\\\":150.0", output);
-        Assert.Contains("{\\\"recid\\\":0,\\\"ladderlevel\\\":2,\\\"goodstype\\\":\\\"GIFT\\\",\\\"specid\\\":31,\\\"issuite\\\":0,\\\"giftnum\\\":2.0}]\",\"[]\",\"[]\",2,1]", output);
+        // A new rule has no excluded goods, so its other settings stay off (0).
+        Assert.Contains("{\\\"recid\\\":0,\\\"ladderlevel\\\":2,\\\"goodstype\\\":\\\"GIFT\\\",\\\"specid\\\":31,\\\"issuite\\\":0,\\\"giftnum\\\":2.0}]\",\"[]\",\"[]\",2,0]", output);
         Assert.Contains("CLOSE LadderGiftRuleEditWindow", output);
     }
 
