@@ -36,11 +36,17 @@ public class TradeEdTests
     public void PreOrderQueueGoesBackToHandlingAndOpensTheSmartTransferSettings()
     {
         var output = HostRunner.Run(HostRunner.Json(Data), "open PreOrderQueueWindow", "check #trade_list>tr[rec_id=31]",
-            "click #mnu_to_handing", "click #btn_intelligent_transfer", "click #confirm", "quit");
+            "click #mnu_to_handing", "click #btn_intelligent_transfer", "dump", "click #confirm", "check #trade_list>tr[rec_id=31]", "click #btn_intelligent_transfer",
+            "click [name=transfer_area][value=2]", "click [name=split_transfer][value=1]", "click [name=split_type][value=2]", "click #confirm", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL sales.TradePreorder.query [27,\"{}\",null]", output);
         Assert.Contains("CALL sales.TradePreorder.cancelQueue [\"[31]\"]", output);
         Assert.Contains("CALL sales.TradePreorder.allocateQueuingStock [0]\nALERT 自动分配库存任务已提交,请稍后查看\nCLOSE IntelligentTransferSettingWindow 1", output);
+        // The areas are offered in the order of their values (0 the whole queue, 1 the list's filters, 2 the checked orders), as are the split types;
+        // 选中订单 moves only the checked orders, here split by quantity.
+        Assert.Contains("div \"执行范围\n    全部订单\n    按筛选条件\n    选中订单\"", output);
+        Assert.Contains("div#split_type {disabled} \"拆分方式\n    按货品拆分\n    按数量拆分\"", output);
+        Assert.Contains("CONFIRM 确定要将所选订单按数量拆分,自动占用库存? -> yes\nCALL sales.TradePreorder.moveToCheck [27,\"[31]\",\"\",2,0,0,1]", output);
     }
 
     [Fact]
