@@ -248,6 +248,19 @@ public class FinanceSettle2Tests
     }
 
     [Fact]
+    public void AProcessSettlementSendsTheSharesItShowsNotTheLoadedOnes()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.Process.get': [{'rec_id': 9, 'process_id': 50, 'producer_id': 4, 'material_amount': 100, 'process_fee': 50, 'other_fee': 0}],"
+            + "'finance.settle.Process.getDetailAdapter': [{'rec_id': 1, 'spec_id': 31, 'defect': 0, 'settle_num': 10, 'cost_price': 6, 'proportion': 0.5, 'cost': 7.5, 'cost_total': 75, 'share_other_fee': 0},"
+            + " {'rec_id': 2, 'spec_id': 32, 'defect': 0, 'settle_num': 5, 'cost_price': 18, 'proportion': 0.5, 'cost': 15, 'cost_total': 75, 'share_other_fee': 0}]}}"),
+            "open ProcessSettleWindow 9", "click #btn_process_share", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // Shared by planned cost (60 and 90 of 150), the rows send 0.4 and 0.6 of the fee, not the halves they were loaded with.
+        Assert.Contains("[{\\\"settle_num\\\":\\\"10\\\",\\\"proportion\\\":\\\"0.4000\\\",\\\"cost\\\":\\\"6.0000\\\",\\\"cost_total\\\":\\\"60.0000\\\",", output);
+        Assert.Contains("{\\\"settle_num\\\":\\\"5\\\",\\\"proportion\\\":\\\"0.6000\\\",\\\"cost\\\":\\\"18.0000\\\",\\\"cost_total\\\":\\\"90.0000\\\",", output);
+    }
+
+    [Fact]
     public void SalesRefundSettlementsAreQueriedAndAutoSettledOnlyWhenConfirmed()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.Refund.query': [{'rec_id': 11, 'refund_no': 'TK01', 'amount': 9.5, 'status': 10}]}}"),
