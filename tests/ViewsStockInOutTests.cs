@@ -37,6 +37,25 @@ public class ViewsStockInOutTests
     }
 
     [Fact]
+    public void PurchaseStockInTakesTheArrivalCarrierPickedFromThePurchaseLogistics()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'setting.Logistics.purchaseList': [{'id': 6, 'name': 'L6'}, {'id': 7, 'name': 'L7'}],"
+            + " 'setting.SysSetting.get [`stockin_purchase_associate_post_fee`]': {'value': '1'},"
+            + " 'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},"
+            + " 'wms.stockin.Purchase.get': {'json_value': '{`rec_id`: 21, `purchase_logistics_id`: 0, `status`: 20, `src_order_id`: 11, `version_id`: 5, `warehouse_id`: 4, `logistics_id`: 6, `goods_count`: 3, `post_fee`: 0}'},"
+            + " 'wms.stockin.Purchase.getDetail': [{'rec_id': 211, 'spec_id': 7, 'spec_no': 'A1', 'expect_num': 5, 'num': 3, 'sn_type': 0, 'unit_ratio': 1}],"
+            + " 'purchase.PurchaseOrder.getPurchaseOrderInfo': {'json_value': '{`expect_arrive_time`: null, `postfee_pay_type`: 1}'},"
+            + " 'purchase.PurchaseOrder.queryUsefulPurchaseLogistics': [{'rec_id': 31, 'logistics_id': 7, 'logistics_name': 'L7', 'logistics_no': 'YT9', 'post_fee': 5}]}}"),
+            "open StockInPurchaseWindow {\"StockinOrderId\": 21}", "click #btn_logistics", "click #purchase_order_logistics_list1>tr[rec_id=31]", "click #btn_ok",
+            "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // The carrier comes from the purchase's logistics: the carrier select is locked and the button picks it.
+        Assert.Contains("CLOSE StockinOrderLogisticsWindow 1", output);
+        Assert.Contains("CALL wms.stockin.Purchase.update [\"{\\\"warehouse_id\\\":4,\\\"reason_id\\\":0,\\\"logistics_id\\\":7,\\\"logistics_no\\\":\\\"YT9\\\",", output);
+        Assert.Contains("\\\"purchase_logistics_id\\\":31}", output);
+    }
+
+    [Fact]
     public void OtherStockOutRowsAreCheckedAgainstTheirAvailableStockWhenSaved()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", " + Scan + ","
