@@ -29,6 +29,16 @@ public class SoDStockCollectTests
     }
 
     [Fact]
+    public void CollectSettingOffersNoButtonItDoesNotHandle()
+    {
+        // The setting saves as it closes; a 确定 button would do nothing.
+        var output = HostRunner.Run(HostRunner.Json(Data), "open StockCollectWindow", "click #btn_setting", "dump", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN StockColletSettingWindow modal", output);
+        Assert.DoesNotContain("button", output.Substring(output.IndexOf("WINDOW StockColletSettingWindow")));
+    }
+
+    [Fact]
     public void OrderListNeedsARowAndSubmitsTheChecked()
     {
         var output = HostRunner.Run(HostRunner.Json(Data), "open StockCollectQueryWindow", "click #btn_submit", "click #btn_search",
