@@ -25,7 +25,7 @@ namespace LorreZo.Control
             {
                 // Getters are matched to templates by position, so the getter list must be at
                 // least as long as the template list.
-                var printDataGetter = printDataGetterList[i];
+                var printDataGetter = printDataGetterList[i++];
                 Func<PrintTemplate, List<int>, object, List<PrintData>> dataPreparer = (template, orderIds, ext) =>
                 {
                     return PrintHelper.ListMapToPrintData(printDataGetter(template, orderIds, ext), printAction);

@@ -129,6 +129,26 @@ public class SioCStockOutListTests
     }
 
     [Fact]
+    public void JitPackPrintAllPrintsTheChosenSalesAndStockOutTemplatesEachWithItsOwnData()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'printers': ['P1'], 'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'setting.SysSetting.getBatch': {'json_value': '{}'},
+            'wms.stockout.Base.query': [{'rec_id': 21, 'stockout_no': 'JC21', 'warehouse_id': 1, 'src_order_id': 8}],
+            'sales.jit.JitPo.getSalesJitOrderCount': [{'json_value': '1'}], 'wms.stockout.JitOrder.queryPackByJitOrder': [{'rec_id': 40, 'order_no': 'X40', 'goods_count': 2}],
+            'setting.PrintTemplate.getAvailableByType [`sales_jit`]': [{'id': 301, 'name': 'JIT销售单'}], 'setting.PrintTemplate.getAvailableByType [`stockout_jit`]': [{'id': 302, 'name': 'JIT装箱单'}],
+            'setting.PrintTemplate.get [301]': {'json': '{`width`:100,`height`:30,`nodes`:[{`field`:`po_no`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`PO:`,`height`:5}]}', 'is_disabled': 0},
+            'setting.PrintTemplate.get [302]': {'json': '{`width`:100,`height`:30,`nodes`:[{`field`:`box_no`,`desc`:``,`dtype`:``,`t`:``,`nv`:true,`text`:`BOX:`,`height`:5}]}', 'is_disabled': 0},
+            'wms.stockout.JitOrder.getJitOrderPrintData': [{'po_no': 'PO8'}], 'wms.stockout.JitOrder.getPrintData': [{'box_no': 'X40'}]}}"),
+            "open JitStockoutPackWindow", "click #btn_select_order", "check #stockout_order_list>tr[rec_id=21]", "click #btn_ok", "check #stock_pack_list>tr[rec_id=40]",
+            "click #mnu_all_print", "set #printer_list P1", "set #sales_jit_list 301", "set #stockout_jit_list 302", "click #btn_print", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // The plan's template lists are the server's templates of each type.
+        Assert.Contains("CALL setting.PrintTemplate.getAvailableByType [\"sales_jit\"]", output);
+        Assert.Contains("CALL setting.PrintTemplate.getAvailableByType [\"stockout_jit\"]", output);
+        Assert.Contains("CALL setting.PrintTemplate.get [301]\nCALL wms.stockout.JitOrder.getJitOrderPrintData [\"[40]\"]", output);
+        Assert.Contains("PRINT P1 jit装箱打印 page 1: PO: PO8\nCALL setting.PrintTemplate.get [302]\nCALL wms.stockout.JitOrder.getPrintData [\"[40]\"]\nPRINT P1 jit装箱打印 page 1: BOX: X40\nALERT 打印完成", output);
+    }
+
+    [Fact]
     public void TransferStockOutNeedsItsTransferAndListsStockAndPositionShortfallsBeforeSaving()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.get [`move_order_strong_reserve_open`]': {'value': '2'}, 'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 
