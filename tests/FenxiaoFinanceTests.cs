@@ -100,6 +100,16 @@ public class FenxiaoFinanceTests
     }
 
     [Fact]
+    public void ActiveTopSpeedSupplierShowsItsStatusAndOpensItsGoods()
+    {
+        var output = Run(Suppliers, "open MyProviderAccountMgrWindow", "dump #provider_list > tr[data-provider_nick_no=GX8] > td[field=auth_status]",
+            "check #provider_list > tr[data-provider_nick_no=GX8]", "click #mnu_query_provider_goods", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("td[field=auth_status] \"已生效\"", output);
+        Assert.Contains("OPEN TopSpeedGoodsWindow modal", output);
+    }
+
+    [Fact]
     public void ResellerAppliesToSuppliersAndViewsTheirPostageTemplates()
     {
         var output = Run(Suppliers + @",
