@@ -48,6 +48,22 @@ public class SoCStockTests
     }
 
     [Fact]
+    public void DetailExportsOfOtherStockInOutAndDefectChangesSearchByTheirBarsAndShowTheDetailColumns()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.stockother.InQuery.queryDetailExport': [{'rec_id': 1, 'order_no': 'QR31', 'spec_no': 'A1', 'num': 2}],"
+            + " 'wms.stockdefect.DefectChangeManage.queryExport': [{'rec_id': 2, 'change_no': 'ZC4', 'spec_no': 'B1', 'num': 1}]}}"),
+            "open StockOtherInQueryWindow", "click #btn_export", "set [qp=order_no] QR31", "set [qp=create_from] 2024-05-01", "click #btn_search", "dump #order_detail_list", "close",
+            "open StockOtherOutQueryWindow", "click #btn_export", "set [qp=order_no] QT8", "click #btn_search", "close",
+            "open StockDefectChangeQueryWindow", "click #btn_export", "set [qp=change_no] ZC4", "click #btn_search", "dump #stock_defect_change_list", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockother.InQuery.queryDetailExport [\"{\\\"create_from\\\":\\\"2024-05-01\\\",\\\"order_no\\\":\\\"QR31\\\"}\"]", output);
+        Assert.Contains("td[field=order_no] \"QR31\"\n      td[field=spec_no] \"A1\"", output);
+        Assert.Contains("CALL wms.stockother.OutQuery.queryDetailExport [\"{\\\"order_no\\\":\\\"QT8\\\"}\"]", output);
+        Assert.Contains("CALL wms.stockdefect.DefectChangeManage.queryExport [\"{\\\"change_no\\\":\\\"ZC4\\\"}\"]", output);
+        Assert.Contains("td[field=change_no] \"ZC4\"\n      td[field=spec_no] \"B1\"", output);
+    }
+
+    [Fact]
     public void RepairHandleSendsTheHandlingOfTheRepairAndAReplacementWithoutClosingReasonSendsNothing()
     {
         var data = HostRunner.Json("{'calls': {'aftersales.repair.TradeRepairQ.get': {'rec_id': 12, 'repair_no': 'WX12', 'rcv_warehouse_id': 3, 'repair_status': 30, 'repair_amount': '20'}}}");
