@@ -426,12 +426,12 @@ namespace Host
         // A view or print document read from its file and prepared.
         // The engine's <plaintext> is an edit box that ends at </plaintext>; the HTML parser would take all that follows as its text.
         // The engine keeps a <frame> where it is written; the HTML parser drops one outside a frameset.
-        static readonly Regex plaintextTag = new Regex(@"<(/?)(plaintext|frame)\b", RegexOptions.IgnoreCase);
+        static readonly Regex parserMisreadTag = new Regex(@"<(/?)(plaintext|frame)\b", RegexOptions.IgnoreCase);
         // The engine keeps elements written in <head> (templates) there; the HTML parser would move them to the body.
         static readonly Regex headTag = new Regex(@"<(/?)head>", RegexOptions.IgnoreCase);
         public static IDocument Load(string path)
         {
-            var doc = parser.ParseDocument(headTag.Replace(plaintextTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-$2"), "<$1hl-head>"));
+            var doc = parser.ParseDocument(headTag.Replace(parserMisreadTag.Replace(System.IO.File.ReadAllText(path), "<$1hl-$2"), "<$1hl-head>"));
             Prepare(doc.DocumentElement);
             return doc;
         }

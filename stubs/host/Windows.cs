@@ -432,7 +432,7 @@ namespace Host
                 // A click in a table row makes it the current row and is the row's click; a link or button in the row (or a cell
                 // styled as one, behavior:button) gets its own click as well. A row that its own handlers have already taken out (a refreshed list) gets no row click.
                 SelectRow(tr);
-                handled = Behavior(tr, e, 0, rowClick, clicked) && e.LocalName != "a" && e.LocalName != "button" && !(e.GetAttribute("style") ?? "").Replace(" ", "").Contains("behavior:button");
+                handled = Behavior(tr, e, 0, rowClick, clicked) && e.LocalName != "a" && e.LocalName != "button" && Dom.Style(e, "behavior") != "button";
             }
             if (!handled && e.LocalName == "li" && e.Closest("menu,ul,popup") != null) handled = Behavior(e, MenuOwner(e) ?? e, 0, menuClick, clicked);
             if (!handled && e.LocalName == "a") handled = Behavior(e, e, 0, new EventAttribute(null, click.Code, HyperlinkClick), clicked);
