@@ -248,16 +248,18 @@ public class FinanceSettle2Tests
     }
 
     [Fact]
-    public void AProcessSettlementSendsTheSharesItShowsNotTheLoadedOnes()
+    public void AProcessSettlementSendsTheTypedFeeRemarkAndTheSharesItShows()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.Process.get': [{'rec_id': 9, 'process_id': 50, 'producer_id': 4, 'material_amount': 100, 'process_fee': 50, 'other_fee': 0}],"
             + "'finance.settle.Process.getDetailAdapter': [{'rec_id': 1, 'spec_id': 31, 'defect': 0, 'settle_num': 10, 'cost_price': 6, 'proportion': 0.5, 'cost': 7.5, 'cost_total': 75, 'share_other_fee': 0},"
             + " {'rec_id': 2, 'spec_id': 32, 'defect': 0, 'settle_num': 5, 'cost_price': 18, 'proportion': 0.5, 'cost': 15, 'cost_total': 75, 'share_other_fee': 0}]}}"),
-            "open ProcessSettleWindow 9", "click #btn_process_share", "click #btn_save", "quit");
+            "open ProcessSettleWindow 9", "set [field=process_fee] 60", "set [field=remark] 十二月", "click #btn_process_share", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
-        // Shared by planned cost (60 and 90 of 150), the rows send 0.4 and 0.6 of the fee, not the halves they were loaded with.
-        Assert.Contains("[{\\\"settle_num\\\":\\\"10\\\",\\\"proportion\\\":\\\"0.4000\\\",\\\"cost\\\":\\\"6.0000\\\",\\\"cost_total\\\":\\\"60.0000\\\",", output);
-        Assert.Contains("{\\\"settle_num\\\":\\\"5\\\",\\\"proportion\\\":\\\"0.6000\\\",\\\"cost\\\":\\\"18.0000\\\",\\\"cost_total\\\":\\\"90.0000\\\",", output);
+        // The header sends the fee and remark typed, with the loaded process and producer.
+        Assert.Contains("CALL finance.settle.Process.save [9,\"{\\\"material_amount\\\":\\\"100\\\",\\\"process_fee\\\":\\\"60\\\",\\\"other_fee\\\":\\\"0\\\",\\\"remark\\\":\\\"\\\\u5341\\\\u4e8c\\\\u6708\\\",\\\"process_id\\\":\\\"50\\\",\\\"producer_id\\\":\\\"4\\\",", output);
+        // 160 shared by planned cost (60 and 90 of 150): the rows send 0.4 and 0.6 of it, not the halves they were loaded with.
+        Assert.Contains("[{\\\"settle_num\\\":\\\"10\\\",\\\"proportion\\\":\\\"0.4000\\\",\\\"cost\\\":\\\"6.4000\\\",\\\"cost_total\\\":\\\"64.0000\\\",", output);
+        Assert.Contains("{\\\"settle_num\\\":\\\"5\\\",\\\"proportion\\\":\\\"0.6000\\\",\\\"cost\\\":\\\"19.2000\\\",\\\"cost_total\\\":\\\"96.0000\\\",", output);
     }
 
     [Fact]

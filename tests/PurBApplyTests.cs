@@ -42,6 +42,18 @@ public class PurBApplyTests
     }
 
     [Fact]
+    public void AnExistingApplySendsItsEditedWarehouseAndRemarkWithItsVersion()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'purchase.PurchaseApply.queryOne': [{'rec_id': 71, 'status': 10, 'warehouse_id': 5, 'remark': '旧备注', 'version_id': 3}],"
+            + "'purchase.PurchaseApply.getDetailToUpdate': [{'rec_id': 80, 'spec_id': 11, 'spec_no': 'A1', 'num': '2', 'real_num': '2', 'recommand_num': '2'}],"
+            + "'wms.StockSpec.getStockNumNotCheckWarehouse': [{'stock_num': 4}],"
+            + "'setting.Warehouse.mine': [{'id': 5, 'name': '一仓'}, {'id': 6, 'name': '二仓'}], 'purchase.PurchaseApply.update': {'json_value': '5'}}}"),
+            "open PurchaseApplyWindow {\"ApplyId\": 71}", "set #apply_warehouse_id 6", "set [field=remark] 新备注", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL purchase.PurchaseApply.update [\"{\\\"warehouse_id\\\":\\\"6\\\",\\\"creator_id\\\":0,\\\"expected_time\\\":\\\"0000-00-00\\\",\\\"remark\\\":\\\"\\\\u65b0\\\\u5907\\\\u6ce8\\\",\\\"version_id\\\":\\\"3\\\",", output);
+    }
+
+    [Fact]
     public void NewApplyTakesScannedGoodsAndRefusesAZeroQuantity()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 3, 'name': '主仓'}],"

@@ -654,12 +654,20 @@ namespace Host
             if (follow) Follow(e);
         }
         // A [field] control of a bound row (an input, <edit>, select or toggle, a cell the user types into or an editable cell) keeps
-        // the row's data-<field> in step with it, as the program's Fields reads it from there (after the change's handlers when the user makes it).
-        public static void Follow(IElement e, bool typed = false)
+        // the row's data-<field> (or that of the element given, into) in step with it, as the program's Fields reads it from there (after the change's handlers when the user makes it).
+        public static void Follow(IElement e, bool typed = false, IElement into = null)
         {
             var f = e.GetAttribute("field");
-            var tr = f == null || e.ParentElement == null || !(IsControl(e) || e.LocalName == "td" && (typed || EditCell(e))) ? null : e.ParentElement.Closest("tr");
+            var tr = into ?? (f == null || e.ParentElement == null || !(IsControl(e) || e.LocalName == "td" && (typed || EditCell(e))) ? null : e.ParentElement.Closest("tr"));
             if (tr != null && tr.HasAttribute("data-" + f)) tr.SetAttribute("data-" + f, IsToggle(e) ? (Has(e, "checked") ? "1" : "0") : ValueText(e) ?? e.TextContent.Trim());
+        }
+        // A [field] control of an element bound by its own call ([hl-bound], not a row) gives that element's data-<field> the user's edit as it
+        // loses the focus, after its LostFocus handlers, which still read the loaded value there; the save reads the edit from there (Fields).
+        public static void Keep(IElement e)
+        {
+            var c = e.Closest("[field]");
+            var bound = c == null || c.ParentElement == null || !IsControl(c) ? null : c.ParentElement.Closest("tr,[hl-bound]");
+            if (bound != null && bound.LocalName != "tr") Follow(c, false, bound);
         }
         // A control the user edits: an input, an <edit>, a select or a toggle.
         public static bool IsControl(IElement e) { return IsEdit(e) || e.LocalName == "edit" || IsSelect(e) || IsToggle(e); }

@@ -174,6 +174,7 @@ namespace Host
             var e = Dom.E(self.Handle());
             BindRow(e, row, row.ContainsKey("rec_id") ? "rec_id" : "id", null);
             foreach (var kv in row) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+            e.SetAttribute("hl-bound", "");
         }
         // Fills the [field] elements inside e from the row; rec_id and the named attributes go on e itself.
         public static void BindRow(IElement e, IDictionary<string, object> row, string recIdKey, string[] attrs)

@@ -83,6 +83,7 @@ namespace Host
                 // A form keeps the row's columns as data-* attributes too (GetData), and its rec_id, as a list's rows do.
                 Impl.BindRow(e, rows.First(), rows.First().ContainsKey("rec_id") ? "rec_id" : "id", null);
                 foreach (var kv in rows.First()) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
+                e.SetAttribute("hl-bound", "");
             }
             return null;
         }

@@ -356,6 +356,7 @@ namespace Host
             if (old != null) {
                 Dom.Set(old, "focus", false);
                 Fire(old, lostFocus, (en, self) => (bool)Invoke(en.Callback, new object[] { Dom.H(self), Dom.H(old), true, false }));
+                Dom.Keep(old);
             }
             w.Focus = e;
             Dom.Set(e, "focus", true);
