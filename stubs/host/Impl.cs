@@ -168,10 +168,12 @@ namespace Host
         {
             var ps = Json.Read(psJson);
             var row = ps is IDictionary<string, object> ? DB.Row(sql, ps) : DB.Row(sql, ((IEnumerable)ps).Cast<object>().ToArray());
-            // An element bound by its own call takes its rec_id too (from rec_id or id), and keeps the row's columns
-            // as data-* attributes (GetData), as a bound form does.
-            if (row == null) return;
-            var e = Dom.E(self.Handle());
+            if (row != null) BindOwn(Dom.E(self.Handle()), row);
+        }
+        // An element bound by its own call (a form's bind, Bind(call, args...)) takes the row's values and its rec_id (from rec_id or id),
+        // keeps the row's columns as data-* attributes (GetData), and is marked so bound (hl-bound), for Dom.Keep.
+        public static void BindOwn(IElement e, IDictionary<string, object> row)
+        {
             BindRow(e, row, row.ContainsKey("rec_id") ? "rec_id" : "id", null);
             foreach (var kv in row) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
             e.SetAttribute("hl-bound", "");

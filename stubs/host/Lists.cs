@@ -79,12 +79,8 @@ namespace Host
                 var count = e.HasAttribute("total_count") ? e.Owner.QuerySelector(e.GetAttribute("total_count")) : null;
                 if (count != null) Dom.SetValue(count, rows.Count);
             }
-            else if (rows.Count > 0) {
-                // A form keeps the row's columns as data-* attributes too (GetData), and its rec_id, as a list's rows do.
-                Impl.BindRow(e, rows.First(), rows.First().ContainsKey("rec_id") ? "rec_id" : "id", null);
-                foreach (var kv in rows.First()) e.SetAttribute("data-" + kv.Key, Data.Text(kv.Value) ?? "");
-                e.SetAttribute("hl-bound", "");
-            }
+            // A form keeps the row's columns as data-* attributes too (GetData), and its rec_id, as a list's rows do.
+            else if (rows.Count > 0) Impl.BindOwn(e, rows.First());
             return null;
         }
 
