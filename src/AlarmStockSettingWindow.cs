@@ -1333,9 +1333,15 @@ namespace LorreZo.Control
             string rs = "连接超时";
             // The server refresh may take up to 3 minutes; rs keeps the timeout text unless the
             // call returns.
-            using (DB.Protect(true, 3 * 60 * 1000))     //开启3分钟超时控制
+            try
             {
-                rs = (string)DB.Call("wms.StockSpec.refreshAlarmStock");
+                using (DB.Protect(true, 3 * 60 * 1000))     //开启3分钟超时控制
+                {
+                    rs = (string)DB.Call("wms.StockSpec.refreshAlarmStock");
+                }
+            }
+            finally
+            {
                 flag = true;
             }
             // "ok" only means the refresh started; its completion is reported elsewhere.
