@@ -166,6 +166,15 @@ namespace LorreZo.Control
 
             // Totals use the current filter bar, so they follow the same conditions as the list.
             var qp = this.ToQueryParam(".flat_bar");
+            if (QP("start_date").StringValue == "0000-00-00")
+            {
+                qp.Remove("start_date");
+            }
+
+            if (QP("end_date").StringValue == "0000-00-00")
+            {
+                qp.Remove("end_date");
+            }
             var result = (IDictionary<string, object>)DB.Call("finance.AlipayPerspectiveQuery.queryDetailTotal", qp);
             // Each sum can come back null, for example when no rows match, and is then shown as
             // zero.
