@@ -123,9 +123,9 @@ namespace LorreZo.Control
 					var filterRanges = element.Q(".filter_range").StringValue;
 					if (!string.IsNullOrEmpty(filterRanges)) {
 						for (int i = 0; i < currFilterRangesIds.Length; i++) {
-							// This is a substring test on the other row's comma-joined text, not a
-							// match on whole ids.
-							if (filterRanges.Contains(currFilterRangesIds[i])) {
+							// The other row's comma-joined text is split into ids and matched on
+							// whole ids.
+							if (filterRanges.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Contains(currFilterRangesIds[i])) {
 								rangeCheck = true;
 								break;
 							}
