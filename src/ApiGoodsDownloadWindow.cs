@@ -129,6 +129,7 @@ namespace LorreZo.Control
             {
                 // An empty search clears the selected platform and rebuilds the full list.
                 lastPlatformId = -2;
+                A("#platform_list > ul > li").ForEach(l => l.Destroy());
                 onloadPLatform(init: false);
                 return;
             }
