@@ -377,12 +377,13 @@ namespace LorreZo.Control
 			if (Exists("#shop_auto_auth"))
 			{
 				bool auto = Q("#shop_auto_auth").BoolValue;
-				// authMap is not updated after the write, so toggling back within one session
-				// compares against the load-time value.
+				// authMap is updated after the write, so toggling back within one session
+				// compares against the last saved value.
 				if ((bool)this.authMap.GetValue("shop_auto_auth", false) != auto)
 				{
 					Q("#shop_auto_auth").RemoveAttr("changed");
 					DB.Call("setting.Employee.changeAutoAuth", employeeId, auto ? 1 : 0);
+					this.authMap["shop_auto_auth"] = auto;
 				}
 			}
 			if (Exists("#warehouse_auto_auth"))
