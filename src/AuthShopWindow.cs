@@ -49,10 +49,10 @@ namespace LorreZo.Control
             data = NewSettingConfig.getMap(null, "data_map", result);
             data.Add("error", error);
             // The child dialog writes "errorList" and "authErrorMsg" into data on its normal path.
-            // Both are read with indexers, so both must be present.
+            // Either may be missing when the dialog is closed early, so both default to null.
             int gid = DoModal<AuthorizeLogisticsWindow, IDictionary<string, object>>(null, data);
-            args.Add("errorList", data["errorList"]);
-            args.Add("authErrorMsg", data["authErrorMsg"]);
+            args.Add("errorList", data.GetValue("errorList", (object)null));
+            args.Add("authErrorMsg", data.GetValue("authErrorMsg", (object)null));
             // The new logistics number is forwarded only when the child closed with 1 and also
             // reported success.
             if (gid == 1 && (int)data.GetValue("success", 0) != 0)
