@@ -392,6 +392,7 @@ namespace LorreZo.Control
         public static bool calculationForList(Dictionary<string, Element> handleMap, List<LinkageNode> list)
         {
             bool result = false;
+            int prev = -1;
             for (int i = 0; i < list.Count; i++)
             {
                 if (list[i] == null)
@@ -407,18 +408,19 @@ namespace LorreZo.Control
                 {
                     nodeResult = list[i].action.Invoke(handleMap.GetValue(list[i].handle, null));
                 }
-                if (i == 0)
+                if (prev < 0)
                 {
                     result = nodeResult;
                 }
-                else if (list[i - 1].opt == 0)
+                else if (list[prev].opt == 0)
                 {
                     result |= nodeResult;
                 }
-                else if (list[i - 1].opt == 1)
+                else if (list[prev].opt == 1)
                 {
                     result &= nodeResult;
                 }
+                prev = i;
             }
             return result;
         }
