@@ -45,10 +45,10 @@ namespace LorreZo.Control
                 Q("#success_logistics_list").DbBind("setting.LogisticsSetting.successTable", (IList)returnDate.GetValue("list", new ArrayList()));
                 // 获取保存逻辑使用error_list返回的结果填充
                 errorList =  (IList)DB.Call("setting.LogisticsSetting.errorTable", (IList)returnDate.GetValue("list", new ArrayList()));
-                // These are read back by AuthShopWindow after the dialog closes. Add throws on a
-                // duplicate key, so args must not already hold them.
-                args.Add("errorList", errorList);
-                args.Add("authErrorMsg", args.GetValue("error", ""));
+                // These are read back by AuthShopWindow after the dialog closes. They are assigned
+                // by key, so values left in args by an earlier run are replaced.
+                args["errorList"] = errorList;
+                args["authErrorMsg"] = args.GetValue("error", "");
                 // The minus one skips the header row that the row selector also matches. For
                 // example, four matched rows mean three shops.
                 Q("#success_count").SetText("" + (A("#success_logistics_list > tr").Count - 1));
