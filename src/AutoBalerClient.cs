@@ -47,9 +47,8 @@ namespace LorreZo.Control
                 // Blocks until open, close or error fires; none of them arriving would leave the
                 // caller waiting with no timeout.
                 evt.WaitOne();  //'等待回调
-                // isConnected is set even when the close or error callback released the wait, so
-                // message, not this flag, tells whether the connect worked.
-                isConnected = true;
+                // isConnected is set only when no close or error callback left a message.
+                isConnected = message == null;
             }
             catch (Exception ex)
             {
@@ -103,7 +102,7 @@ namespace LorreZo.Control
         }
 
         /// <summary>
-        /// Returns null on success, or the error text from the retry.
+        /// Returns null on success, or the error text from the first attempt or the retry.
         /// </summary>
         public string Send(string request)
         {
@@ -116,7 +115,7 @@ namespace LorreZo.Control
                 // null.
                 return SendImpl(request);
             }
-            return null;
+            return result;
         }
         private string SendImpl(string request)
         {
