@@ -199,9 +199,9 @@ namespace LorreZo.Control
                 {
                     return "请设定打印机及模板信息";
                 }
-                // templatePrinterCfg is set only when a printer is first loaded. If this company's
-                // printer was cached earlier, the object here can belong to another company.
-                TemplatePrinter logisticsTemplatePrinter = context.templatePrinterCfg;
+                // The printer is looked up by this company's id, so a cached entry for the same
+                // company is returned.
+                TemplatePrinter logisticsTemplatePrinter = context.GetLogisticsTemplatePrinter(self, logisticsId, showUi);
                 //初始化日志
                 string erpTaskId = Guid.NewGuid().ToString("N").Substring(0, 12);
                 string memo = PrintSetting.OpenAsynchronousPrint.GetValue(false) ? "开启打印优化" : string.Empty;
@@ -226,10 +226,8 @@ namespace LorreZo.Control
                         Func<object, List<int>, object, List<PrintData>> getPrintData = delegate (object template, List<int> orderIds, object ext)
                         {
                             int fieldsMask = SalesPrintTemplateCache.GetFieldsMask(template);
-                            // The preview data callback ignores the ids it is given and always
-                            // loads the adapter's current order. After the while loop above, that
-                            // is the last order enumerated.
-                            List<int> list = new List<int>() { stockoutListAdapter.GetOrderId() };
+                            // The preview data callback loads the orders it is asked for.
+                            List<int> list = new List<int>(orderIds);
                             List<PrintData> result = new List<PrintData>();
                             IDictionary<string, object> data = (IDictionary<string, object>)DB.Call("wms.stockout.Sales.getCompressedPrintData",
                                 list, 0, 2, fieldsMask, outZoneId, true, 2, true);
