@@ -162,12 +162,13 @@ namespace LorreZo.Control
                     Title = "请输入批量补发密码:",
                     Password = true
                 };
-                // If the password prompt is cancelled, the password stays empty and the call below
-                // still goes ahead.
-                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }, null) == 1)
+                // If the password prompt is cancelled, the reissue is not sent and the dialog stays
+                // open.
+                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }, null) != 1)
                 {
-                    password = input.Value;
+                    return;
                 }
+                password = input.Value;
                 bool allowRepeat = this.Q("[field=allow_repeat]").GetValue().ToBool();
                 string str2 = this.Q("[field=cs_remark]").StringValue;
                 int trade_type = this.Q("[field=trade_type]").IntegerValue;
