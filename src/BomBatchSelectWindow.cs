@@ -211,6 +211,12 @@ namespace LorreZo.Control
         [EditValueChanged("#bom_selected_list > tr > td:not(.readonly) > edit[field='process_count']")]
         void OnProcessCountLostFocus(Element e)
         {
+            var rawValue = e.GetValue();
+            if (rawValue == null || rawValue.ToString().Trim().Length == 0)
+            {
+                // An empty cell is still being edited; keep the baseline until a number is entered.
+                return;
+            }
             oldProcessCount = e.GetData("oldProcessCount", 0);
             int processCount = e.GetValue().ToInteger();
             if (oldProcessCount != processCount)
