@@ -135,9 +135,10 @@ namespace LorreZo.Control
             catch (DbException ex)
             {
                 ShowException(ex);
+                return;
             }
-            // The dialog closes with result 1 even after a database error is shown, so the caller
-            // refreshes its lists either way.
+            // The dialog closes with result 1 only after a successful save, so the caller
+            // refreshes its lists.
             this.EndDialog(1);
         }
     }
