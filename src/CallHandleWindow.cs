@@ -333,7 +333,7 @@ namespace LorreZo.Control
             var callNo = row.Field("call_no").StringValue;
 
             var el = Q("#trade_info");
-            var trow = DB.Row("sales.", tradeId);
+            var trow = DB.Row("sales.TradeQuery.get", tradeId);
             if(trow!=null)
                 el.Bind(trow, string.Empty, "crm.callcenter.CallHandle.salesTradeInfoGetByTel");
 
