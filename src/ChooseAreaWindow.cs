@@ -235,9 +235,6 @@ namespace LorreZo.Control
                                     var rowList = LDB.Rows("select district_id,name from district where city_id=:city_id", cityId);
                                     foreach (var rowSet in rowList)
                                     {
-                                        var itemWrap = new Element("div");
-                                        itemWrap.SetAttr("class", "district");
-
                                         var item = new Element("div");
                                         item.SetAttr("value", rowSet["district_id"]);
                                         item.SetAttr("class", "item hori");
@@ -249,13 +246,12 @@ namespace LorreZo.Control
                                         }
                                         var title = new Element("div", rowSet["name"]).SetAttr("class", "title");
                                         item.Append(box).Append(title);
-                                        itemWrap.Append(item);
-                                        district.Append(itemWrap);
+                                        district.Append(item);
                                     }
                                 }
                                 // A locked district is not checked, even when it appears in the
                                 // code.
-                                Q($"div[value={districtId}] .box:not([disable])").SetAttr("check", string.Empty);
+                                Q($"div[value={districtId}] .box:not([disable])")?.SetAttr("check", string.Empty);
                             }
                         });
                     }
@@ -349,7 +345,14 @@ namespace LorreZo.Control
             {
                 return;
             }
-            else if (e.AttrExists("check-part"))
+            // A box with a locked box below it stays partly checked; once every other box below
+            // it is ticked, a click clears them.
+            var below = e.Parent.Next();
+            if (e.AttrExists("check-part") && below != null && below.Q(".box[disable]") != null && below.Q(".box:not([disable]):not([check])") == null)
+            {
+                e.RemoveAttr("check-part").SetAttr("check", string.Empty);
+            }
+            if (e.AttrExists("check-part"))
             {
                 // 半选变成全选状态
                 e.RemoveAttr("check-part");
@@ -366,6 +369,7 @@ namespace LorreZo.Control
                 // 子级box变成全选
                 var childrenBoxs = element.A(".box:not([disable])");
                 childrenBoxs.ForEach(box => box.SetAttr("check", string.Empty).RemoveAttr("check-part"));
+                if (element.Q(".box[disable]") != null) e.RemoveAttr("check").SetAttr("check-part", string.Empty);
             }
             else if (e.AttrExists("check"))
             {
@@ -395,10 +399,12 @@ namespace LorreZo.Control
                         // Checking a box also checks all unlocked boxes below it.
                         var childrenBoxs = element.A(".box:not([disable])");
                         childrenBoxs.ForEach(box => box.SetAttr("check", string.Empty));
+                        if (element.Q(".box[disable]") != null) e.RemoveAttr("check").SetAttr("check-part", string.Empty);
                     }
                 }
             }
 
+            Q("#check-all").RemoveAttr("check");
             // 自动改变上级box状态
             RefreshParentBoxStatus(e);
         }
@@ -424,7 +430,7 @@ namespace LorreZo.Control
                 // never-loaded list leaves the city box in whatever state the click set.
                 if (!containerParent.Q(".district").AttrExists("hidden"))
                 {
-                    containerParent.A(".district>.item>.box:not([disable])").ForEach(element =>
+                    containerParent.A(".district>.item>.box").ForEach(element =>
                     {
                         if (element.AttrExists("check")) check = true;
                         else if (element.AttrExists("check-part")) checkPart = true;
