@@ -49,7 +49,7 @@ namespace LorreZo.Control
             if (DoModal("CommonPrintSettingJITPerWindow") == 1)
             {
                 goodsPrintType = LDB.Cfg.Get("jitper_stockin_goods_print_type", 0);
-                selectedPrinter = LDB.Cfg.Get("cfg_jitper_stockin_barcode_printer", "0");
+                selectedPrinter = LDB.Cfg.Get("cfg_jitper_stockin_barcode_printer", string.Empty);
                 // The template setting is keyed by print type, so each print type keeps its own
                 // chosen template.
                 selectedPrintTemplate = LDB.Cfg.Get("cfg_jitper_stockin_barcode_template_" + goodsPrintType, 0);
