@@ -17,7 +17,7 @@ namespace CommonUtil
     public static class Utils
     {
         public static string PRINT_LOG_ENCODE_STRING = "PRINT_LOG_ENCODE_STRING_PLACEHOLDER";
-        public static string API_VIRTUAL_PARTTERN = "\\\\$(1[0-9]{10})\\\\$#([0-9]{4})#|\\\\$(95[0-9]{5})\\\\$#([0-9]{8})#";
+        public static string API_VIRTUAL_PARTTERN = "\\$(1[0-9]{10})\\$#([0-9]{4})#|\\$(95[0-9]{5})\\$#([0-9]{8})#";
         public static string OPLB_VIRTUAL_PARTTERN = "(1[0-9]{10})#([0-9]{4})|(95[0-9]{5})#([0-9]{8})";
         //[0-9]+中间带特数字的（数字/大模/小写/字母）
         public static string PSW_VIRTUAL_PARTTERN = "(?=.*[0-9])(?=.*[a-z])(?=.*[A-Z])(?=.*[~!@#$%\\^\\+\\*&\\\\/\\?\\|:\\.<>{}()';=\")*]).{8,30}";
