@@ -140,6 +140,11 @@ namespace CommonUtil
                 try
                 {
                     VideoService.VideoCloseRecord();
+                    if (currentVideoId != 0)
+                    {
+                        DB.Row("setting.Video.endVideo", currentVideoId, remark);
+                        currentVideoId = 0;
+                    }
                 }
                 catch (Exception)
                 {
