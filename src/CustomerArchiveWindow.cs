@@ -403,7 +403,7 @@ namespace LorreZo.Control
         void OnInitPopupMenu()
         {
             Element elRow = Q("#customer_list > tr:checked:not(.header)");
-            int isDisabled = elRow.GetData("is_disabled", 0);
+            int isDisabled = elRow == null ? -1 : elRow.GetData("is_disabled", 0);
             // Both menu items are disabled first, and then only the one matching the row's state
             // is enabled. Any other state leaves both disabled.
             this.ForEach(e => { e.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE); }, "#mnu_disable,#mnu_recovery");
