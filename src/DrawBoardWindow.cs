@@ -472,10 +472,21 @@ namespace LorreZo.Control
 			Element toConnector = targetElement;
 			targetElement = null;
 
-			// If the subclass declines, the preview elements are kept, since neither
-			// currentElement nor jaggedLines is cleared here.
+			// If the subclass declines, the preview elements are removed, since the subclass
+			// handles the connection itself.
 			if (!OnConnectComplete(fromConnector, toConnector)) // connect completion, user must check it
 			{
+				if (jaggedLines != null)
+				{
+					jaggedLines.ForEach(e => e.Destroy(true));
+					jaggedLines = null;
+				}
+
+				if (currentElement != null)
+				{
+					currentElement.Destroy(false);
+					currentElement = null;
+				}
 				return true;
 			}
 
