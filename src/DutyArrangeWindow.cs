@@ -340,10 +340,10 @@ namespace LorreZo.Control {
                     {"popup",popup},
                     {"candidate_list",string.Empty},
                 };
-                // A row with popup on and no DingTalk or WeChat target has its record id queued
+                // A row with popup off and no DingTalk or WeChat target has its record id queued
                 // for deletion, and it is still added to the update list. A row with no stored
                 // record sends 0.
-                if (((dd_chat_ids + dd_mem_ids + wx_chat_ids + wx_mem_ids)).Equals(string.Empty) && popup) {
+                if (((dd_chat_ids + dd_mem_ids + wx_chat_ids + wx_mem_ids)).Equals(string.Empty) && !popup) {
                     deleteIDs.Add(tr.GetData("rec_id", 0));
                 }
                 // Member lists longer than 255 characters are not saved. The row stays marked

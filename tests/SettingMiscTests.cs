@@ -105,8 +105,8 @@ public class SettingMiscTests
         Assert.Contains("tr[type=2][target=0][data-rec_id=8]", output);
         Assert.Contains("widget[type=checkbox][checked] = true {checked}", output);
         Assert.Contains("ALERT 没有修改(系统消息无需再次保存)", output);
-        // Popup on with no DingTalk or WeChat receiver: the row is saved and its record (0, none stored) is queued for deletion.
-        Assert.Contains("CALL setting.DutyArrange.update [\"[{\\\"type\\\":3,\\\"target\\\":0,\\\"dd_chat_ids\\\":\\\"\\\",\\\"dd_mem_ids\\\":\\\"\\\",\\\"wx_chat_ids\\\":\\\"\\\",\\\"wx_mem_ids\\\":\\\"\\\",\\\"popup\\\":true,\\\"candidate_list\\\":\\\"\\\"}]\",\"[0]\"]\nALERT 保存成功", output);
+        // Popup on with no DingTalk or WeChat receiver: the row is saved and no record is queued for deletion.
+        Assert.Contains("CALL setting.DutyArrange.update [\"[{\\\"type\\\":3,\\\"target\\\":0,\\\"dd_chat_ids\\\":\\\"\\\",\\\"dd_mem_ids\\\":\\\"\\\",\\\"wx_chat_ids\\\":\\\"\\\",\\\"wx_mem_ids\\\":\\\"\\\",\\\"popup\\\":true,\\\"candidate_list\\\":\\\"\\\"}]\",\"[]\"]\nALERT 保存成功", output);
     }
 
     [Fact]
