@@ -20,6 +20,7 @@ namespace LorreZo.Control
         string contact = string.Empty;
         string phone = string.Empty;
         string detail = string.Empty;
+        string telno = string.Empty;
         IList addressMap;
 
         public EditLogisticsAddressWindow()
@@ -46,7 +47,8 @@ namespace LorreZo.Control
             phone = (string)logistic.GetValue("mobile", string.Empty);
             Q("[qp='sender_name']").SetValue(contact);
             Q("[qp='sender_phone']").SetValue(phone);
-            Q("[qp='sender_telno']").SetValue((string)logistic.GetValue("telno", string.Empty));//座机
+            telno = (string)logistic.GetValue("telno", string.Empty);
+            Q("[qp='sender_telno']").SetValue(telno);//座机
             // Built in the same space-joined form as each address "key", so the saved address can
             // be matched to a radio button. For example "P C D T addr".
             detail = logistic.GetValue("province", string.Empty) + " " + logistic.GetValue("city", string.Empty) + " " + logistic.GetValue("district", string.Empty) + " " + logistic.GetValue("town", string.Empty) + " " + logistic.GetValue("address", string.Empty);
@@ -93,9 +95,9 @@ namespace LorreZo.Control
                 Alert("请选择发货人地址");
                 return;
             }
-            // Nothing changed, so the dialog closes without writing. The landline number is not
+            // Nothing changed, so the dialog closes without writing. The landline number is also
             // part of this comparison.
-            if (name.Equals(contact) && phone.Equals(this.phone) && checkedEl.GetText().Equals(detail))
+            if (name.Equals(contact) && phone.Equals(this.phone) && telno.Equals(this.telno) && checkedEl.GetText().Equals(detail))
             {
                 EndDialog(1);
                 return;
