@@ -195,11 +195,13 @@ namespace LorreZo.Control
             // Names whose field shows the no-permission marker are dropped; the result is true
             // when any remaining cell is marked invalid.
             var sels = selector.Split(',');
-            foreach (var s in sels)
+            foreach (var sel in sels)
             {
-                // Field returns null for an unknown name, and StringValue is then read on that
-                // null.
-                if (self.Field(s).StringValue.Equals("无权限"))
+                var s = sel.Trim();
+                // Field returns null for an unknown name, so StringValue is read only when a
+                // field was found.
+                var f = self.Field(s);
+                if (f != null && "无权限".Equals(f.StringValue))
                 {
                     continue;
                 }
@@ -417,10 +419,9 @@ namespace LorreZo.Control
             object v0 = null;
             foreach (var t in dict.Keys)
             {
-                // This first value is taken from the dictionary value, not the key, even though
-                // option values are set from the keys.
+                // This first value is taken from the key, as option values are set from the keys.
                 if (v0 == null)
-                    v0 = dict[t];
+                    v0 = t;
                 Element opt = new Element("option", dict[t].ToString())
                     .SetAttr("value", t, true);
                 popup.Append(opt, true);
