@@ -31,6 +31,7 @@ namespace LorreZo.Control
         [Click( "#btn_em_add_department" )]
         private void OnClickAddDepartment()
         {
+            editContent = string.Empty;
             // With no department selected, the new node goes under the company root.
             var select = Q( "#department_tree option:checked" );
             if ( select == null )
