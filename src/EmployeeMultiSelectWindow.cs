@@ -205,9 +205,10 @@ namespace LorreZo.Control
                     employeeNames.Add( element.Field( "shortname" ).StringValue );
                 }, "#employee_select_list>tr:not(.header)" );
             args.EmployeeIds = employeeIds;
-            // FullName becomes "多选" for more than one pick, the short name for exactly one, and
-            // empty for none.
-            args.FullName = employeeNames.Count > 1 ? "多选" : employeeNames.Count == 1 ? employeeNames[0] : string.Empty;
+            // In multiple mode, FullName becomes "多选" for more than one pick, the short name for
+            // exactly one, and empty for none.
+            if ( args.Multiple )
+                args.FullName = employeeNames.Count > 1 ? "多选" : employeeNames.Count == 1 ? employeeNames[0] : string.Empty;
             args.EmployeeShortNameList = employeeNames;
 
             // The dialog is refused if any chosen employee is disabled. The args fields set above
