@@ -661,7 +661,13 @@ namespace LorreZo.Control
         [Click("#btn_add_login")]
         void OnAddLogin()
         {
-            int emplId = Q("#employee_list > tr:checked").RecId();
+            var emplTr = Q("#employee_list > tr:checked");
+            if (emplTr == null)
+            {
+                Alert("请选择员工");
+                return;
+            }
+            int emplId = emplTr.RecId();
             if (emplId == 0)
                 return;
 
@@ -854,6 +860,7 @@ namespace LorreZo.Control
                 {
                     Q("#gift_rule_shop_role_control").RemoveAttr("changed", true);
                     DB.Call("setting.SysSetting.set", "gift_rule_shop_role_control", flag, "system");
+                    this.giftRuleShopRoleControlValue = flag;
                 }
             }
 
