@@ -367,6 +367,10 @@ namespace LorreZo.Control
             if (error_count.Count > 0)
             {
                 Q(".flat_bar").SetStyleAttr("display", "block");
+                for (int j = 1; j < 5; j++)
+                {
+                    Q("#error_box" + j).SetStyleAttr("display", (string)null);
+                }
 
                 int all_val = 0;
 
