@@ -53,7 +53,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            var data = (IDictionary<string, object>)JSON.SafeDecode(element.Attr("data"), null);
+            var data = (IDictionary<string, object>)JSON.SafeDecode(element.Attr("data"), null) ?? new Dictionary<string, object>();
 
             int separator = Q("[field='tids_separator']").IntegerValue;
             char[] defaultSplitter = new char[] { '\n', ' ', ',', ';' };
@@ -120,10 +120,10 @@ namespace LorreZo.Control
         [Click("#save_search_condition2")]
         void OnSaveSearchCondition2()
         {
-            // OnSave runs first so ColumnData and isUnion are set, but its validation result is
-            // not checked: saving the menu entry still goes ahead after an empty-input or too-long
-            // alert.
+            // OnSave runs first so ColumnData and isUnion are set; the menu entry is saved only
+            // when its validation passed.
             OnSave();
+            if (!saveValid) return;
             int _idType = args.idType;
             string typeName = _idType == 1?"原始单号":
                 _idType == 3?"订单编号":
@@ -198,9 +198,12 @@ namespace LorreZo.Control
 
         }
 
+        private bool saveValid;
+
         [Click("#btn_save")]
         void OnSave()
         {
+            saveValid = false;
             args.isUnion = Q("#union").BoolValue;
             int separator = Q("[field='tids_separator']").IntegerValue;
             char[] defaultSplitter = new char[] { '\n', ' ', ',', ';' };
@@ -239,6 +242,7 @@ namespace LorreZo.Control
                  }
              }
 
+            saveValid = true;
             EndDialog(1);
         }
 
