@@ -209,8 +209,11 @@ namespace LorreZo.Control
 		[Click("#btn_refresh_qr_code,#btn_rescan_code")]
 		private void OnClickRefreshQRCode()
 		{
-			// The expire timer id is reset so refreshQrCode does not exit early; the old timeout
-			// is cleared when refreshQRCodeExpireTime runs.
+			// The old timeout is cleared and its id reset so refreshQrCode does not exit early.
+			if (this.qrCodeTimerId != 0)
+			{
+				Window.ClearTimer(this.qrCodeTimerId);
+			}
 			this.qrCodeTimerId = 0;
 			string token = (string)DB.Call("system.Core.refreshExportAuthToken", new object[] { this.secret });
 			this.refreshQrCode(token);
