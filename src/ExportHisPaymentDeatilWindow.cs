@@ -27,11 +27,6 @@ namespace LorreZo.Control
                 QP("create_end").SetAttr("defval", endDate);
             }
 
-            // These lines overwrite both branches above, so the creation range always starts as
-            // this month up to now.
-            QP("create_begin").SetValue(beginDate).SetAttr("defval", beginDate);
-            QP("create_end").SetValue(endDate).SetAttr("defval", endDate);
-            
 
             //处理export目标值相关
             QP("platform_id").SetValue(args["platform_id"]);
