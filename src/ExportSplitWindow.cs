@@ -41,7 +41,7 @@ namespace LorreZo.Control
 
             // Range check uses the full timestamp: an end more than 32 days after the start is
             // refused, while exactly 32 days passes.
-            if (startTime.Value.AddDays(32).CompareTo(endTime.Value) < 0)
+            if (!startTime.HasValue || !endTime.HasValue || startTime.Value.AddDays(32).CompareTo(endTime.Value) < 0)
             {
                 Alert("切分导出上限为32天");
                 return;
