@@ -35,8 +35,8 @@ namespace LorreZo.Control
         [Click("#btn_export")]
         void OnClickExport()
         {
-            // The export reads #stock_spec_list, while the search binds #all_goods_list.
-            ExportListView("#stock_spec_list", true);
+            // The export reads #all_goods_list, the list the search binds.
+            ExportListView("#all_goods_list", true);
         }
     }
 }
