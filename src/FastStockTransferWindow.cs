@@ -240,6 +240,7 @@ namespace LorreZo.Control
                     {
                         toWarehouseId = 0;
                         Q("#to_warehouse_id").SetValue(0);
+                        Q("#sel_fast_transfer_mode").SetValue(transferMode);	//还原
                         Alert("当前调拨方案下,目标仓库不支持选择非内仓仓库");
                         return;
                     }
@@ -727,7 +728,10 @@ namespace LorreZo.Control
             }
             // The order is saved before the import, so the serials can attach to real order and
             // detail ids. The list is then reloaded from the database.
-            saveOrderForSn(false);
+            if (!saveOrderForSn(false))
+            {
+                return;
+            }
             var args = Q("[import_code=fast_transfer_sn]").Import(transferId);
             if (args is Dictionary<string, object>)
             {
@@ -1124,13 +1128,14 @@ namespace LorreZo.Control
             {
                 tr.SetStyleAttr("background", "red");
                 // The marker attribute lets the adjust-to-stock button find the marked rows. A row
-                // that goes back to white keeps this attribute.
+                // that goes back to white loses this attribute.
                 tr.SetAttr("overload_stock_num", string.Empty);
                 return false;
             }
             else
             {
                 tr.SetStyleAttr("background", "white");
+                tr.RemoveAttr("overload_stock_num");
                 return true;
             }
         }
@@ -1408,7 +1413,7 @@ namespace LorreZo.Control
 
         private bool addSpec(int targetId, bool targetDefect, int addNum)
         {
-            var row = DB.Row("wms.stocktransfer.Edit.getSpecForNewOrderAdapter", fromWarehouseId, targetId, targetDefect);
+            var row = DB.Row("wms.stocktransfer.Edit.getSpecForNewOrderAdapter", Q("#from_warehouse_id").IntegerValue, targetId, targetDefect);
             if (row == null)
             {
                 if (audio != null)
@@ -1478,9 +1483,9 @@ namespace LorreZo.Control
                     newTr.Field("unit_id").SetState(STATE.STATE_DISABLED);
                     if (snType == 1)
                     {
-                        // Serial-tracked goods (sn_type 1) without a unit get ratio 0.00. Other
-                        // goods without a unit get 1.00.
-                        newTr.Field("unit_ratio").SetValue("0.00");
+                        // Serial-tracked goods (sn_type 1) without a unit get ratio 1.00, like
+                        // other goods without a unit.
+                        newTr.Field("unit_ratio").SetValue("1.00");
                     }
                     else
                     {
@@ -1544,6 +1549,11 @@ namespace LorreZo.Control
         {
             foreach (Element el in Q("#select_goods_list").Rows())
             {
+                int snType = el.GetData("sn_type", 0);
+                if (snType == 1)
+                {
+                    continue;
+                }
                 el.Field("num").SetValue(el.Field("avaliable_num").Value);
                 el.Field("num2").SetValue((el.Field("num").Value.ToDecimal(0) / el.Field("unit_ratio").Value.ToDecimal(0)).ToGoodsTrimNum());
                 CheckStockAvalable(el);
