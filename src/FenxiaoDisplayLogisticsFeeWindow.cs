@@ -119,7 +119,7 @@ namespace LorreZo.Control
                 newItem["additional_fee"] = string.Format("{0:0.####}", newItem["additional_fee"]);
                 newItem["trunc_mode"] = truncMode[newItem["trunc_mode"].ToInteger()];
                 object postage_id = newItem["postage_id"];
-                if (postageArea != newItem["area"].ToString())
+                if (postageArea != newItem["area"].ToString().Replace("000000", string.Empty))
                 {
 
                     postageArea = newItem["area"].ToString();
