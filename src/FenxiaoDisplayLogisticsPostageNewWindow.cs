@@ -64,7 +64,7 @@ namespace LorreZo.Control
                 fee1["additional_weight"] = string.Format("{0:0.####}", fee1["additional_weight"]);
                 fee1["additional_fee"] = string.Format("{0:0.####}", fee1["additional_fee"]);
                 var postageId = fee1["postage_id"];
-                if (lastArea != fee1["area"].ToString())
+                if (lastArea != fee1["area"].ToString().Replace("000000", string.Empty))
                 {
                     lastArea = fee1["area"].ToString();
                     // Removes the "000000" marker before parsing and storing the area. The save
@@ -225,7 +225,7 @@ namespace LorreZo.Control
             var parent = e.SelectParent(".content");
             // Only blocks of an existing logistics code record deletions. Blocks without a
             // postage_id have never been saved, so they are simply removed.
-            if (!args.LogisticsCode.Equals(string.Empty))
+            if (!logisticsCode.Equals(string.Empty))
             {
                 var parentArea = parent.Field("area").GetData("area", string.Empty);
                 var postageId = parent.GetData("postage_id", 0);
@@ -262,11 +262,13 @@ namespace LorreZo.Control
                 return;
             }
             logisticsCode = newLogisticsCode;
+            deleteArea = "n";
+            deletePostages = "n";
             OnLoadLogisticsDetail(level, logisticsCode);
         }
         /// <summary>
         /// Reloads the blocks for another logistics code. Unlike OnLoad, the area is not stripped
-        /// of "000000" here, and a missing parent block is not skipped.
+        /// of "000000" here.
         /// </summary>
         private void OnLoadLogisticsDetail(int level, string logisticsCode)
         {
@@ -308,6 +310,10 @@ namespace LorreZo.Control
                 }
                 var contentElement = templateContentDiv.Clone();
                 var parent = Q(string.Format(".content[data-postage_id={0}]>.content-rule-list", postageId));
+                if (parent == null)
+                {
+                    continue;
+                }
                 parent.Append(contentElement, true);
                 contentElement.Bind(fee1);
             }
