@@ -235,12 +235,12 @@ namespace LorreZo.Control
         private void AddGoods(Element el, Dictionary<string, object> detail, bool isSuite)
         {
             var itemId = detail["item_id"];
-            // A row that exists loses both deleted and changed. It counts as saved again, even if
-            // it was added in this session.
+            // A row that exists loses deleted and keeps changed. A row added in this session is
+            // still sent as an addition.
             var oldTr = el.Q($"tr[data-item_id={itemId}]");
             if (oldTr != null)
             {
-                oldTr.RemoveAttr("deleted").RemoveAttr("changed");
+                oldTr.RemoveAttr("deleted");
                 return;
             }
             var tpl = Q("#goods_template > tr");
