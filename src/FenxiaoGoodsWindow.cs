@@ -421,12 +421,12 @@ namespace LorreZo.Control
                 Q("#rule_info").DbBind("fenxiao.sync.FenxiaoStockSyncRule.getSynRule", args.SyncRecId);
                 Q("[field='is_disable_syn']").SetState(ElementState.STATE_DISABLED, 0, true);
                 int templateId = Q("#rule_info").GetData("stock_syn_rule_id",0);
-                // A template id >= 0 means the rule uses a template, so the detail controls are
+                // A template id > 0 means the rule uses a template, so the detail controls are
                 // disabled and the template option is selected.
-                Q("#rule_detail").ChangeState(templateId >= 0, ElementState.STATE_DISABLED);
+                Q("#rule_detail").ChangeState(templateId > 0, ElementState.STATE_DISABLED);
 
                 //设置自定义或引用模版 
-                Q("widget[name=bUserRule][value=" + (templateId >= 0 ? 0 : 1) + "]").SetValue(true);
+                Q("widget[name=bUserRule][value=" + (templateId > 0 ? 0 : 1) + "]").SetValue(true);
 
                 int mask = Q("[field=stock_syn_mask]").IntegerValue;
                 // Bit 19 (mask value 1<<19) is stored reversed: set means condition 20 is not
