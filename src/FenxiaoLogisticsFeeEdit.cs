@@ -90,7 +90,7 @@ namespace LorreZo.Control
                 }
 
             }
-            if (args.isQuote)
+            if (args != null && args.isQuote)
             {
                 // Clearing the id after loading a template makes save take the insert branch with
                 // target_id and level.
