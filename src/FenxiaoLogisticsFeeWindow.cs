@@ -843,6 +843,10 @@ namespace LorreZo.Control
             // Reloads the mode from config, replacing the value set in OnLoad, so every action
             // checks against the stored setting.
             curMatchMode = DB.Cfg.Get("logistics_match_mode",0);
+            if (DB.Cfg.Get("fx_logistics_fee_by_fx", false))
+            {
+                curMatchMode = 3;
+            }
             if (curMatchMode == 1)
             {
                 int fx_logistics_pattern_id_new = DB.Cfg.Get("fx_logistics_pattern_id", 0);
