@@ -353,7 +353,7 @@ namespace LorreZo.Control
         private void OnClickDeleteItemArea(Element e)
         {
             Element thisLogisticsFeeListDiv = e.SelectParent(".content");
-            if (args.LogisticsId != 0)
+            if (thisLogisticsFeeListDiv.GetData("postage_id", 0) != 0)
             {
                 // Only regions already stored, with a nonzero postage_id, are queued for deletion.
                 // A region added in this dialog and removed before saving is just dropped from the
@@ -388,13 +388,14 @@ namespace LorreZo.Control
                 return;
             }
             logisticsId = tempLogisticsId;
+            deleteArea = "n";
             OnLoadLogisticsDetail(targetId, logisticsId);
         }
 
         private void OnLoadLogisticsDetail(int targetId, int logisticsId)
         {
             //清空现有模版
-            A("#logistics_fee_list > div:not(.title)").ForEach((e) => e.Clear());
+            A("#logistics_fee_list > div:not(.title)").ForEach((e) => e.Destroy());
             Dictionary<string, Object> parm = new Dictionary<string, Object>();
             parm["target_id"] = targetId;
             parm["logistics_id"] = logisticsId;
