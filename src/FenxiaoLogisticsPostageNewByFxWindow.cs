@@ -353,6 +353,11 @@ namespace LorreZo.Control
         {
             var contentRow = e.SelectParent(".content");
             var area = contentRow.Field("area").GetData("area", string.Empty) as string;
+            var originArea = contentRow.Field("area").GetData("originArea", "n") as string;
+            if (!string.IsNullOrEmpty(originArea) && originArea != "n")
+            {
+                area = originArea;
+            }
             // Only areas that were loaded from storage, i.e. those with a postage_id, are queued
             // for deletion; unsaved areas are just removed from the view.
             var postageId = contentRow.GetData("postage_id", 0) as int?;
@@ -546,8 +551,13 @@ namespace LorreZo.Control
                 {
                     Alert("保存成功！");
                 }
+                else
+                {
+                    Alert(forcedResult);
+                    return;
+                }
             }
-            // The dialog closes with result 1 even when the forced save returns a message.
+            // The dialog closes with result 1 once the save has succeeded.
             EndDialog(1);
         }
     }

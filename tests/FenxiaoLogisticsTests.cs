@@ -98,10 +98,14 @@ public class FenxiaoLogisticsTests
     [Fact]
     public void DistributorTemplateEditorSavesDeletedAreasAfterConfirmation()
     {
+        var save = "[\"[{\\\"postage\\\":{\\\"target_id\\\":\\\"1\\\",\\\"logistics_id\\\":5,\\\"type\\\":0},\\\"detail\\\":null}]\","
+            + "\"{\\\"targetId\\\":\\\"1\\\",\\\"logisticsIds\\\":\\\"5,6\\\",\\\"logisticsType\\\":1,\\\"modelName\\\":\\\"\\\\u6c5f\\\\u6d59\\\\u6caa\\\\u5305\\\\u90ae\\\",\\\"modelId\\\":8,\\\"erpId\\\":\\\"\\\\u65e0\\\"}\",\"1,2\",0,";
         var output = Run(ByFx + Area
             + "'fenxiao.logistics.FenxiaoLogisticsFee.getLogisticsPostageModel': {'json_value': '{`model_name`: `江浙沪`, `logistics_type`: 1, `logistics_ids`: `5,6`, `erp_id`: ``}'}, "
             + "'fenxiao.logistics.FenxiaoLogisticsFee.queryByLogistics': [{'postage_id': 11, 'area': '1,2', 'diff_trunc_mode': 1, 'trunc_mode': 2, 'weight_begin': 0, 'weight_end': 0, 'first_weight': 1, 'first_fee': 10.5, 'additional_weight': 1, 'additional_fee': 2}], "
-            + "'fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics': {'json_value': '`模板名称已存在，是否覆盖？`'}",
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics': {'json_value': '`模板名称已存在，是否覆盖？`'}, "
+            // The forced save succeeds.
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics " + (save + "1]").Replace("\\", "\\\\").Replace("\"", "\\\"") + "': {'json_value': '``'}",
             "open FenxiaoLogisticsFeeNewWindow", "dump #logistics_list_by_fx", "check #logistics_list_by_fx > tr[rec_id=8]", "click #logistics_list_by_fx > tr[rec_id=8]",
             "click #btn_chg_fee", "dump [field=erp_id]", "dump #logistics_by_fx_new", "set [field=model_name] ", "click #btn_save",
             "set [field=model_name] 江浙沪包邮", "click #delete_area", "click #btn_save",
@@ -114,8 +118,6 @@ public class FenxiaoLogisticsTests
         Assert.Contains("input[type=text][field=erp_id] = 无", output);
         Assert.Contains("widget#logistics_by_fx_new[field=logistics_by_fx_new][multiple] = 5,6", output);
         Assert.Contains("ALERT 请填写模板名称", output);
-        var save = "[\"[{\\\"postage\\\":{\\\"target_id\\\":\\\"1\\\",\\\"logistics_id\\\":5,\\\"type\\\":0},\\\"detail\\\":null}]\","
-            + "\"{\\\"targetId\\\":\\\"1\\\",\\\"logisticsIds\\\":\\\"5,6\\\",\\\"logisticsType\\\":1,\\\"modelName\\\":\\\"\\\\u6c5f\\\\u6d59\\\\u6caa\\\\u5305\\\\u90ae\\\",\\\"modelId\\\":8,\\\"erpId\\\":\\\"\\\\u65e0\\\"}\",\"1,2\",0,";
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics " + save + "0]\nCONFIRM 模板名称已存在，是否覆盖？ -> yes\nCALL fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics " + save + "1]", output);
         Assert.Contains("CLOSE FenxiaoLogisticsPostageNewByFxWindow 1", output);
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.copyToFenxiaoLogisticsFee [null,1,\"[8]\"]", output);
