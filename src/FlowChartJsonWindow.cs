@@ -121,9 +121,13 @@ namespace LorreZo.Control
                 }
                 else if (format == "select" || format == "multi_select")
                 {
-                    // Throws if the dropdown got no options, since no option element exists.
-                    string firstValue = td.Q("option").Attr("value");
-                    td.SetValue(firstValue);
+                    // Left without a value if the dropdown got no options, since no option element exists.
+                    Htmlayout.Element firstOption = td.Q("option");
+                    if (firstOption != null)
+                    {
+                        string firstValue = firstOption.Attr("value");
+                        td.SetValue(firstValue);
+                    }
                 }
             } //end of foreach option
         }
