@@ -462,7 +462,7 @@ namespace LorreZo.Control
             }
             magnification++;
             Q("#slider").SetValue(magnification);
-            int status = Q("#version_list").Q("option:checked").AttrInt("status", 0);
+            int status = CheckedVersionStatus();
             // A pending debounced redraw is cancelled so a click and an older slider drag cannot
             // both redraw.
             closeSliderTimer();
@@ -480,7 +480,7 @@ namespace LorreZo.Control
             }
             magnification--;
             Q("#slider").SetValue(magnification);
-            int status = Q("#version_list").Q("option:checked").AttrInt("status", 0);
+            int status = CheckedVersionStatus();
 
             closeSliderTimer();
             LoadSliderStrategy(status, magnification);
@@ -495,7 +495,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            int status = Q("#version_list").Q("option:checked").AttrInt("status", 0);
+            int status = CheckedVersionStatus();
             closeSliderTimer();
             // Dragging fires many change events. The redraw runs only 300ms after the last one.
             sliderTimerId = Window.SetTimeout(() => {
@@ -509,6 +509,12 @@ namespace LorreZo.Control
             }
             Window.ClearTimer(sliderTimerId);
             sliderTimerId = 0;
+        }
+
+        private int CheckedVersionStatus()
+        {
+            var checkedOption = Q("#version_list").Q("option:checked");
+            return checkedOption == null ? 0 : checkedOption.AttrInt("status", 0);
         }
 
         /// <summary>
@@ -565,8 +571,8 @@ namespace LorreZo.Control
                 { "describe", string.Empty },    //摘要
                 { "item_name", string.Empty },    //策略项名称
                 { "is_decision", string.Empty },    //是否判断项
-                { "has_config_ui", string.Empty },    //是否可点击
-                { "config_ui", string.Empty }    //窗口名称
+                { "has_config_ui", !string.IsNullOrEmpty(startElementConfigUi) },    //是否可点击
+                { "config_ui", startElementConfigUi }    //窗口名称
             };
 
             itemList.Add(item0);
@@ -661,6 +667,16 @@ namespace LorreZo.Control
 
         private void LoadSliderStrategy(int status, int magnification = 5)
         {
+            // Lines of the previous load are still pending, so the redraw is retried after they
+            // have been drawn.
+            if (this.timerId > 0)
+            {
+                closeSliderTimer();
+                sliderTimerId = Window.SetTimeout(() => {
+                    LoadSliderStrategy(status, magnification);
+                }, 10);
+                return;
+            }
             List<object> chart_info = TmpPackChart(magnification);
             // oldMagnification is updated only after redrawing, so the packing above divides by
             // the old scale and LoadStrategy multiplies by the new one.
@@ -1175,7 +1191,7 @@ namespace LorreZo.Control
                         {
                             // Single-choice dropdowns start on the first template entry. A saved
                             // value applied below overrides it.
-                            value.Value = ((IDictionary<string, object>)template[0])["value"];
+                            value.Value = ((IDictionary<string, object>)template[0])["id"];
                             if (selectInteger) {
                                 // OnPropChange sets elementToRefresh. The previous value is
                                 // restored so that committing defaults does not trigger a server
@@ -1707,10 +1723,11 @@ namespace LorreZo.Control
                 string type = tdValue.Attr("type");
                 // For picker types the value attribute holds the real value. The cell text is only
                 // a placeholder.
-                if (type == "address" || type == "spec_list" || type == "suite_list" || type == "integral_suite" || type == "goods_list" || type == "spec_num" || type == "suite_num")
+                if (type == "address" || type == "spec_list" || type == "suite_list" || type == "integral_suite" || type == "goods_list" || type == "spec_num" || type == "suite_num"
+                    || type == "warehouse_postage" || type == "warehouse_split_weight" || type == "json" || type == "goods_rank")
                 {
                     option["compare"] = string.Empty;
-                    option["value"] = tdValue.Attr("value");
+                    option["value"] = tdValue.Attr("value") ?? option.GetValue("value");
                     option["value2"] = string.Empty;
                 }
                 else
@@ -2218,7 +2235,10 @@ namespace LorreZo.Control
                 pos.Left = Int32.Parse(el.StyleAttr("left").Substring(0, el.StyleAttr("left").Length - 2));
                 pos.Top = Int32.Parse(el.StyleAttr("top").Substring(0, el.StyleAttr("top").Length - 2));
                 pos.Width = Int32.Parse(el.StyleAttr("width").Substring(0, el.StyleAttr("width").Length - 2));
-                pos.Height = Int32.Parse(el.StyleAttr("height").Substring(0, el.StyleAttr("height").Length - 2));
+                if (!string.IsNullOrEmpty(el.StyleAttr("height")))
+                {
+                    pos.Height = Int32.Parse(el.StyleAttr("height").Substring(0, el.StyleAttr("height").Length - 2));
+                }
             }
             return pos;
         }
