@@ -132,7 +132,7 @@ namespace LorreZo.Control
                             // Strips the surrounding quotes and unescapes \" so the element shows
                             // the raw text. For "a\"b" the shown text is a"b.
                             string v = formulaString.Substring(start + 1, i - start - 1);
-                            AddElement("str", v.Replace("\\\"", "\""));
+                            AddElement("str", v.Replace("\\\"", "\"").Replace("\\\\", "\\"));
                             status = "start";
                         } else if (c == '\\')
                         {
@@ -391,12 +391,12 @@ namespace LorreZo.Control
                     case "num":
                         // Numbers are written from DecimalValue, so what the user typed is
                         // normalised.
-                        sb.Append(e.DecimalValue.ToString());
+                        sb.Append(e.DecimalValue.ToString(System.Globalization.CultureInfo.InvariantCulture));
                         break;
                     case "str":
                         sb.Append('"');
-                        // Escapes quotes to match the \" unescaping done in ParseFormula.
-                        sb.Append(e.StringValue.Replace("\"", "\\\""));
+                        // Escapes backslashes and quotes to match the unescaping done in ParseFormula.
+                        sb.Append(e.StringValue.Replace("\\", "\\\\").Replace("\"", "\\\""));
                         sb.Append('"');
                         break;
                     default:
