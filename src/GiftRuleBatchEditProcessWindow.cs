@@ -115,8 +115,8 @@ namespace LorreZo.Control
             dic["goods_operate"] = goodsOperate;
 
             List<Object> specParams = new List<object>();
-            // Only rows marked changed are sent. That includes rows marked deleted, but their
-            // deleted entry is still sent as 0.
+            // Only rows marked changed are sent. That includes rows marked deleted, which are
+            // sent with deleted set to 1.
             ForEach((element) =>
             {
                 var dict = new Dictionary<string, object>()
@@ -125,7 +125,7 @@ namespace LorreZo.Control
                     {"rec_id",element.RecId()},
                     {"is_suite",element.GetData("is_suite",0)}
                 };
-                dict.Add("deleted", 0);
+                dict.Add("deleted", element.AttrExists("deleted") ? 1 : 0);
                 specParams.Add(dict);
             }, "#goods_list1> tr[changed]");
             ForEach((element) =>
@@ -136,7 +136,7 @@ namespace LorreZo.Control
                     {"rec_id",element.RecId()},
                     {"is_suite",element.GetData("is_suite",0)}
                 };
-                dict.Add("deleted", 0);
+                dict.Add("deleted", element.AttrExists("deleted") ? 1 : 0);
                 specParams.Add(dict);
             }, "#goods_list2> tr[changed]");
 
@@ -148,7 +148,7 @@ namespace LorreZo.Control
                     {"rec_id",element.RecId()},
                     {"is_suite",element.GetData("is_suite",0)}
                 };
-                dict.Add("deleted", 0);
+                dict.Add("deleted", element.AttrExists("deleted") ? 1 : 0);
                 specParams.Add(dict);
             }, "#goods_list3> tr[changed]");
 
@@ -174,13 +174,13 @@ namespace LorreZo.Control
                     };
 
                     // A zero-quantity row is left out of sendParams and then blocks the whole save
-                    // below. This includes rows zeroed by the delete button.
-                    if (giftNum == 0)
+                    // below. Rows zeroed by the delete button are not counted.
+                    if (giftNum == 0 && !element.AttrExists("deleted"))
                     {
                         isContainZero = true;
                         return;
                     }
-                    dict.Add("deleted", 0);
+                    dict.Add("deleted", element.AttrExists("deleted") ? 1 : 0);
                     sendParams.Add(dict);
 
                 }, "#gift_list"+i+"> tr[changed]");
@@ -578,7 +578,7 @@ namespace LorreZo.Control
                 {
                     element.SetAttr("deleted", String.Empty).SetAttr("changed", String.Empty).SetState(0, ElementState.STATE_CHECKED);
                     // A deleted gift with a record id is set to quantity 0. Its row is still
-                    // selected as changed, so the zero-quantity check in OnSave refuses the save.
+                    // selected as changed, so OnSave sends it as deleted.
                     element.Field("gift_num").SetValue(0);
                 }
                 else
