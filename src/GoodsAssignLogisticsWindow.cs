@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Htmlayout;
 using LorreZo.Model;
 
@@ -131,7 +132,7 @@ namespace LorreZo.Control
             {
                 var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
 
-                string spec_no_list = '\'' + string.Join("','", param.ColumnData) + '\'';
+                string spec_no_list = '\'' + string.Join("','", param.ColumnData.Select(s => s.Replace("'", "''"))) + '\'';
                 queryParam.Add("spec_no_list", spec_no_list);
 
                 Q("#goods_type").SetValue("1", true);
@@ -153,7 +154,7 @@ namespace LorreZo.Control
             {
                 var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
 
-                string suite_no_list = '\'' + string.Join("','", param.ColumnData) + '\'';
+                string suite_no_list = '\'' + string.Join("','", param.ColumnData.Select(s => s.Replace("'", "''"))) + '\'';
                 queryParam.Add("suite_no_list", suite_no_list);
                 queryParam.Remove("spec_no");
                 Q("#goods_type").SetValue("2", true);
