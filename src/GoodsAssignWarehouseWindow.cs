@@ -1,3 +1,4 @@
+using System.Linq;
 using CommonUtil;
 using Htmlayout;
 using LorreZo.Model;
@@ -63,7 +64,7 @@ namespace LorreZo.Control
             {
                 var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
 
-                string spec_no_list = '\'' + string.Join("','", param.ColumnData) + '\'';
+                string spec_no_list = '\'' + string.Join("','", param.ColumnData.Select(s => ("" + s).Replace("'", "''"))) + '\'';
                 queryParam.Add("spec_no_list", spec_no_list);
 
                 if (type == 1)
