@@ -145,6 +145,7 @@ namespace LorreZo.Control
                 if (sel == null) return;
             }
 
+            editContent = string.Empty;
             string leaf = isLeaf ? LEAF.ToString() : NON_LEAF.ToString();
 
             // The new option has no rec_id yet, so it reads as 0 and the lost-focus handler treats
