@@ -788,7 +788,7 @@ namespace LorreZo.Control
                 // rows that all share id 0 stay apart. When nothing matches, the priority lands on
                 // a fresh dictionary that is never added to specParams and is not saved.
                 Dictionary<String, Object> spec = specParams.Find(m => m["spec_id"].Equals(recId)
-                    && m["spec_no"].Equals(specNo));
+                    && m.ContainsKey("spec_no") && m["spec_no"].Equals(specNo));
                 if (spec == null)
                 {
                     spec = element.Inputs("[field]:not([not_update]):not([not_insert])");
@@ -896,7 +896,8 @@ namespace LorreZo.Control
 
             // The default warehouse flags come from settings, and the row widgets start out
             // enabled for editing.
-            tr.Field("wms_process_mask").SetValue(wms_process_mask).ForEach(e => { e.SetState(0, ElementState.STATE_DISABLED); }, "td > widget");
+            tr.Field("wms_process_mask").SetValue(wms_process_mask);
+            tr.ForEach(e => { e.SetState(0, ElementState.STATE_DISABLED); }, "td > widget");
 
             if (requieredFields.Contains("32"))//等级
             {
