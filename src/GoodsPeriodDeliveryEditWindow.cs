@@ -377,12 +377,14 @@ namespace LorreZo.Control
             }
 
             //同步数据中的顺序属性
+            var changedTrs = new List<Element>();
+            this.detailList.ForEach(e => changedTrs.Add(e), "tr[changed]:not([deleted])");
+            var rowIndex = 0;
             foreach (var row in detailList)
             {
-                var recId = row["rec_id"];
-                // Priority lives in element data, not a field, so it is looked up by rec_id; new
-                // rows all share rec_id 0 and match the first one.
-                var tr = this.Q(string.Format("#period_detail_list > tr[rec_id={0}]", recId));
+                // Priority lives in element data, not a field, so it is taken from the row at the
+                // same position among the sent rows.
+                var tr = changedTrs[rowIndex++];
                 row["priority"] = tr.GetData("priority", 0);
             }
 
