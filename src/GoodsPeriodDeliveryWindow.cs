@@ -26,7 +26,7 @@ namespace LorreZo.Control
             this.BindAttach(new Dictionary<string, string>
             {
                 {"#goods_period_detail_list", "goods.GoodsPeriodDelivery.getPeriodDetailList"},
-                {"#goods_log", "goods.GoodsLog.getByGoodsId"},
+                {"#goods_log", "goods.GoodsLog.getByPeriodGoodsId"},
             });
 
             // Runs the search once on load so the list is filled before the user clicks anything.
