@@ -266,7 +266,7 @@ namespace LorreZo.Control
                     Q("#suite_warehouse_list").DbBind("goods.GoodsAssign.getWarehouseByIdAdapter", suiteId, 3);
                     break;
                 case "suite_logistics":
-                    Q("#suite_logistics_list").DbBind("goods.GoodsAssign.getLogisticsByIdAdapter", suiteId, 2);
+                    Q("#suite_logistics_list").DbBind("goods.GoodsAssign.getLogisticsByIdAdapter", suiteId, 3);
                     break;
                 case "suite_log":
                     Q("#suite_log_list").DbBind("goods.GoodsLog.get", 2, suiteId, 0);
