@@ -70,16 +70,18 @@ namespace LorreZo.Control
             string washing = e.GetValue().ToString();
 
             bool isHave = false;
+            string current = string.Empty;
 
             this.ForEach(o =>
             {
                 if (o.GetValue().Equals(washing)){
                     isHave = true;
                 }
+                current += o.GetValue();
             }, "#select_washing_panel>div>ul>li");
 
             // The same symbol is never added twice.
-            if (!isHave) addSelectPanel(washing);
+            if (!isHave) addSelectPanel(current + washing);
         }
 
         private void addSelectPanel(string selectString)
@@ -89,11 +91,9 @@ namespace LorreZo.Control
             Element t = Q("#washing_panel_template > ul > li");
             Element table = Q("#select_washing_panel > div > ul");
 
-            // A string longer than one character replaces the whole selection, which is how a
-            // stored label or group is loaded. A single character is appended, which is how a
-            // click adds a symbol. A one-character stored label is therefore appended to the list
-            // instead of replacing it.
-            if (selectChars.Length > 1)
+            // A non-empty string replaces the whole selection, which is how a stored label or
+            // group is loaded. A click passes the current selection with the new symbol added.
+            if (selectChars.Length > 0)
             {
                 table.Clear(true);
                 num = 0;
