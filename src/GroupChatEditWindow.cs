@@ -111,8 +111,8 @@ namespace LorreZo.Control
             // message is kept and shown.
             memberList.ForEach((element) =>
             {
-                String name = element.Field("name").Value.ToString();
-                String phone = element.Field("mobile").Value.ToString();
+                String name = element.Field("name").Value?.ToString();
+                String phone = element.Field("mobile").Value?.ToString();
                 if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(phone))
                 {
                     errmsg = "名字或者手机号不能为空";
