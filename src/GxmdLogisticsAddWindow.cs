@@ -279,7 +279,7 @@ namespace LorreZo.Control
             IDictionary<string, object> compensationMap = new Dictionary<string, object>();
             // platform_id is compared as a boxed value against 3 (JD); a missing field falls back
             // to -1 and so skips the prompt.
-            if (shopRow.GetValue("platform_id", (object)(-1)).Equals(3))
+            if (shopRow != null && shopRow.GetValue("platform_id", (object)(-1)).Equals(3))
             {
                 TextInput input1 = new TextInput
                 {
