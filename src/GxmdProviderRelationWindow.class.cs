@@ -62,6 +62,11 @@ namespace LorreZo.Control
         void OnCommandLogisticStop(Element e)
         {
             var targetLogistic = Q("#gxmd_account_logistics_list > tr:checked");
+            if (targetLogistic == null)
+            {
+                Alert("请选择数据!");
+                return;
+            }
             // Defaults are the string "0", so int.Parse gets a numeric text when the attribute is
             // absent.
             var Id = targetLogistic.GetData("rec_id", "0");
