@@ -63,7 +63,7 @@ namespace LorreZo.Control
                 // the replaced query.
                 Q("[field='order_type']").SetValue(args.tradeType).SetState(ElementState.STATE_DISABLED, 0, true);
                 bindAttachProps["#goods_list"] = "oa.HeldResponsible.getSalesOrderGoodsList";
-                goodsList.SetAttr("row_template", "#sales_trade_goods_list_template >tr");
+                goodsList.SetAttr("row_template", "#sales_order_goods_list_template >tr");
                 goodsListTemplate = Q("#sales_order_goods_list_template >tr");
             }
 
@@ -797,7 +797,7 @@ namespace LorreZo.Control
                 CountOrder(orderExistsCount);
                 top.SetValue(tradeNo).SetAttr("order_id", param.GetValue("trade_id", -1));
                 Q("edit[field='shop_name']").SetValue(param.GetValue("shop_name", string.Empty)).SetAttr("shop_id", param.GetValue("shop_id", -1));
-                Q("#warehouse").SetValue(param.GetValue("warehouse_name", string.Empty));
+                Q("#warehouse").SetValue(param.GetValue("warehouse_id", string.Empty));
 
                 goodsList.DbBind("oa.HeldResponsible.getGoodsInfoAdapterByTradeId", param.GetValue("trade_id", -1));
                 goodsList.ForEach((o) => o.SetAttr("rec_id", 0)
