@@ -156,7 +156,8 @@ namespace LorreZo.Control
 			var emp_current = this.Q("#employee_list > tr:checked");
 			// Reloads rights for whichever row is still checked after the rebind, so the
 			// right-hand list matches the cleared state.
-			LoadRights(this.Q("#logistics_list"), emp_current.RecId(), "oa.HeldResponsibleRight.getLogisticsRights");
+			if (emp_current != null)
+				LoadRights(this.Q("#logistics_list"), emp_current.RecId(), "oa.HeldResponsibleRight.getLogisticsRights");
 
 		}
 
