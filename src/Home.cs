@@ -269,7 +269,7 @@ namespace LorreZo.Control
             string FEATURE_BROWSER_EMULATION = @"HKEY_CURRENT_USER\Software\Microsoft\Internet Explorer\Main\FeatureControl\" + "FEATURE_BROWSER_EMULATION";
             // A missing registry value reads as 7, which then differs from any mode
             // GeoEmulationModee returns. This forces the write.
-            var value = (int)Registry.GetValue(FEATURE_BROWSER_EMULATION, fileName, 7);
+            var value = (int)(Registry.GetValue(FEATURE_BROWSER_EMULATION, fileName, 7) ?? 7);
             // When the emulation value already matches, the method returns early, so the
             // clip-children feature is written only together with a changed emulation mode.
             if (value == mode) { return; }
