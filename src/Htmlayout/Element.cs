@@ -273,12 +273,14 @@ namespace Htmlayout
             [DllImport("htmlayout", EntryPoint = "HTMLayoutHidePopup")]
             public static extern int HTMLayoutHidePopup(HandleRef he);
 
+            public delegate int ElementComparator(IntPtr he1, IntPtr he2, IntPtr param);
+
             [DllImport("htmlayout", EntryPoint = "HTMLayoutSortElements")]
             public static extern int HTMLayoutSortElements(
               HandleRef he,
               int firstIndex,
               int lastIndex,
-              Func<IntPtr, IntPtr, IntPtr, int> cb,
+              ElementComparator cb,
               IntPtr param);
 
             [DllImport("htmlayout", EntryPoint = "HTMLayoutControlGetType")]
@@ -1126,7 +1128,7 @@ namespace Htmlayout
         {
             // The delegate stays alive for the synchronous call because it is an argument. Each
             // comparison wraps both elements in new Element objects.
-            HtmlayoutNative.HTMLayoutSortElements(handle, start, end, new Func<IntPtr, IntPtr, IntPtr, int>(
+            HtmlayoutNative.HTMLayoutSortElements(handle, start, end, new HtmlayoutNative.ElementComparator(
                 (hx1, hx2, param) => cmp(new Element(hx1), new Element(hx2))
                 ), IntPtr.Zero);
         }
