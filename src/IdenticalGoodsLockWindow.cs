@@ -32,14 +32,14 @@ namespace LorreZo.Control
 
         /// <summary>
         /// Strips everything from the first "\r\n" onward and copies the rest into the element two
-        /// siblings after the dropdown. If the text has no "\r\n", IndexOf returns -1 and Substring
-        /// throws.
+        /// siblings after the dropdown. If the text has no "\r\n", the whole text is copied.
         /// </summary>
         [PopupDismissedAttribute("#sel_group_pick")]
         void OnChangeDropDown(Element e)
         {
             String bins_text = e.Text;
-            bins_text = bins_text.Substring(0, bins_text.IndexOf("\r\n"));
+            int pos = bins_text.IndexOf("\r\n");
+            if (pos >= 0) bins_text = bins_text.Substring(0, pos);
             Element div_bins = e.Next().Next();
 
             div_bins.SetValue(bins_text);
