@@ -121,9 +121,13 @@ namespace LorreZo.Control
             // For "a,b,c", c goes in first and a last, giving a,b,c at the top.
             for (int i = selectedList.Count - 1; i >= 0; i--)
             {
-                Element li = new Element("li");
                 // A saved key no longer returned by getSimpleGoodsFields is missing from
-                // selectedMap, so this lookup throws.
+                // selectedMap, so it is skipped.
+                if (!selectedMap.ContainsKey(selectedList[i]))
+                {
+                    continue;
+                }
+                Element li = new Element("li");
                 Element widget = new Element("widget").SetAttr("data-type", "simple").SetAttr("type", "checkbox").SetAttr("checked", "checked").SetAttr("field", selectedList[i]).SetText(selectedMap[selectedList[i]]).AppendTo(li);
                 li.AppendToIndex(ulContainer, 0);
             }
@@ -316,6 +320,7 @@ namespace LorreZo.Control
                 return;
             }
             string imageUrl = null;
+            bool fromDatabase = false;
             // The picture is cleared before the preview call, so an old image does not stay on
             // screen while the call blocks for up to a few seconds.
             Q("#pic").Clear();
@@ -330,6 +335,7 @@ namespace LorreZo.Control
             {
                 // Fallback for every preview failure, because the exception above is swallowed.
                 // The column name "perviewUrl" is read exactly as stored.
+                fromDatabase = true;
                 Row rt = DB.Row("setting.LogisticsSetting.getTemplate", row.GetData("template_id", "0"));
                 imageUrl=(string)rt.GetValue("perviewUrl", String.Empty);
             }
@@ -337,14 +343,15 @@ namespace LorreZo.Control
             Element img = new Element("picture");
             Q("#pic").Clear();
             Q("#pic").Append(img);
-            img.SetAttr("src", imageUrl);
-            // The PDD image is a renamed temp file and is deleted right after src is set. The
-            // element must load the image before deletion, and the fallback URL taken from the
-            // database also gets deleted when the type is PDD.
-            if (templateType == PrintTemplateType.PDD && !imageUrl.IsNullOrEmpty())
+            // The PDD image is a renamed temp file. Its bytes are read into a data URI before the
+            // file is deleted. The fallback URL taken from the database is used as it is.
+            if (templateType == PrintTemplateType.PDD && !fromDatabase && !imageUrl.IsNullOrEmpty())
             {
-                File.Delete(imageUrl);
+                string localFile = imageUrl;
+                imageUrl = "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(localFile));
+                File.Delete(localFile);
             }
+            img.SetAttr("src", imageUrl);
         }
 
         public static string PreviewTemplate(Element tr, PrintTemplateType templateType)
