@@ -27,14 +27,14 @@ namespace LorreZo.Control
             if (condition != null)
             {
 
-                // Each list is a comma-joined id string; an empty or non-numeric entry makes
-                // int.Parse throw, so the server must return only numeric ids.
-                foreach (string shopRecId in condition["shop_list"].ToString().Split(','))
+                // Each list is a comma-joined id string; empty entries are skipped, and a non-numeric
+                // entry makes int.Parse throw, so the server must return only numeric ids.
+                foreach (string shopRecId in condition["shop_list"].ToString().Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     shopList.Add(int.Parse(shopRecId));
                 }
 
-                foreach (string warehouseRecId in condition["warehouse_list"].ToString().Split(','))
+                foreach (string warehouseRecId in condition["warehouse_list"].ToString().Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     warehouseList.Add(int.Parse(warehouseRecId));
                 }
