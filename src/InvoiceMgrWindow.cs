@@ -87,9 +87,13 @@ namespace LorreZo.Control
                 Alert(strRight);
                 return;
             }
+            Q("#invoice_menu").Children.ForEach(el =>
+            {
+                 el.SetState(0, ElementState.STATE_DISABLED, true);
+            });
             // Every status-dependent item is disabled first, and the switch below only enables
             // items. A status with no case leaves all of these items disabled. Items missing from
-            // this list keep whatever state they already had.
+            // this list stay enabled.
             e.ForEach(el =>
             {
                 el.SetState(ElementState.STATE_DISABLED, 0);
