@@ -612,8 +612,10 @@ namespace LorreZo.Control {
 
 			decimal num = row.Field("num").DecimalValue;
 			// Unit price keeps 6 decimal places, while amounts use 2.
-			decimal price = sumPrice / num;
-			row.Field("price").SetValue(price.ToString(6, false).ToDecimal(0));
+			if (num != 0) {
+				decimal price = sumPrice / num;
+				row.Field("price").SetValue(price.ToString(6, false).ToDecimal(0));
+			}
 			row.Field("tax").SetValue(tax);
 			// Marking the row changed only when the net amount moves keeps unchanged saved rows
 			// out of the update list. SaveOrder sends only rows that carry "changed".
@@ -664,8 +666,10 @@ namespace LorreZo.Control {
 			decimal tempTax = setScale(sumAmountValue - sumPriceValue);
 
 			decimal num = row.Field("num").DecimalValue;
-			decimal price = sumPriceValue / num;
-			row.Field("price").SetValue(price.ToString(6, false).ToDecimal(0));
+			if (num != 0) {
+				decimal price = sumPriceValue / num;
+				row.Field("price").SetValue(price.ToString(6, false).ToDecimal(0));
+			}
 			row.Field("tax").SetValue(tempTax);
 			if (sumPriceValue != row.Field("sum_price").DecimalValue) {
 				row.SetAttr("changed", string.Empty);
