@@ -94,8 +94,14 @@ namespace LorreZo.Control
             // A menu li carries the id in its value attribute; any other element sends its own
             // value.
             int ruleId = e.TagName == "li" ? e.AttrInt("value", 0) : e.IntegerValue;
-            // SelectedRow is not null-checked here, so running this with no row selected throws.
-            int recId = Q("#cooperation_list").SelectedRow().GetData("rec_id", 0);
+            // With no row selected the user is asked to pick a cooperation first.
+            Element selected = Q("#cooperation_list").SelectedRow();
+            if (selected == null)
+            {
+                Alert("请选择常态");
+                return;
+            }
+            int recId = selected.GetData("rec_id", 0);
 
             using (DB.Protect(true, 180000))
             {
@@ -110,7 +116,13 @@ namespace LorreZo.Control
         private void changeCooperationWarehouse(Element e)
         {
             int warehouse = e.TagName == "li" ? e.AttrInt("value", 0) : e.IntegerValue;
-            int recId = Q("#cooperation_list").SelectedRow().GetData("rec_id", 0);
+            Element selected = Q("#cooperation_list").SelectedRow();
+            if (selected == null)
+            {
+                Alert("请选择常态");
+                return;
+            }
+            int recId = selected.GetData("rec_id", 0);
             DB.Call("sales.jit.JitApiGoods.changeCooperationWarehouse", recId, warehouse);
             Q("#cooperation_list").DbRefresh();
         }
