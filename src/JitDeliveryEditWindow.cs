@@ -51,10 +51,13 @@ namespace LorreZo.Control
             bool isGetLogisticsFromVip = (bool)DB.Call("sales.jit.JitPo.isGetLogisticsFromVip", logistics);
             if (isGetLogisticsFromVip)
             {
-                // The flag is only ever cleared, never set back; after such a carrier has been
-                // picked, the waybill number stays optional even if the user switches to another
-                // carrier.
+                // Such a carrier makes the waybill number optional; switching to another carrier
+                // makes it required again.
                 isCheckLogistics = false;
+            }
+            else
+            {
+                isCheckLogistics = true;
             }
         }
 
