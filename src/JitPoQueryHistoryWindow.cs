@@ -66,14 +66,13 @@ namespace LorreZo.Control
             if (el == null)
                 return;
 
-            // A pick list with no source tids gets no tabs bound at all, so detail and log tabs
-            // keep their previous contents for it.
+            // A pick list with no source tids still gets every tab bound, as in the live pick list
+            // window, so no tab keeps the previous pick list's contents.
             var rid = el.GetData("src_tids", string.Empty);
 
             int tid = el.RecId();
 
-            if (!string.IsNullOrEmpty(rid))
-                this.BindTab("#pick_bottom_tabs", OnBindPickTab, tid, rid);
+            this.BindTab("#pick_bottom_tabs", OnBindPickTab, tid, rid);
         }
 
         /// <summary>
