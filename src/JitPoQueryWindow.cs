@@ -576,9 +576,9 @@ namespace LorreZo.Control
             // scan and its message is shown.
             Element row = this.Q("#pick_list>tr:checked:not(.header)");
             string baseJitWarehouse = row.GetData("receive_warehouse_id", string.Empty);
-            // The fallback values differ from those used at 567 ("none" versus empty). A row with
-            // no warehouse_id is therefore never equal to a baseline that also lacks one.
-            string baseWarehouse = row.GetData("warehouse_id", "none");
+            // The fallback value matches the one used for each row below (empty). A row with no
+            // warehouse_id is therefore equal to a baseline that also lacks one.
+            string baseWarehouse = row.GetData("warehouse_id", string.Empty);
             int baseShopId = row.GetData("shop_id", 0);
             string basePoNo = row.GetData("po_no_list", "none");
             string wrongMsg = string.Empty;
