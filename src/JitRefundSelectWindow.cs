@@ -15,7 +15,7 @@ namespace LorreZo.Control
         protected override void OnLoad()
         {
             // Attaches the detail list to its query before the first search.
-            Q("#refund_detail_list").Xcall("attach", "sales.jit.JitRefund.queryRefundList");
+            Q("#refund_detail_list").Xcall("attach", "sales.jit.JitRefund.getRefundDetailByJitRefundNo");
             this.OnClickSearch();
         }
 
