@@ -27,6 +27,7 @@ namespace LorreZo.Control
 		private static Predicate<Element> fac;
 		private bool errAttention = true;
 		private string jitRefundNo = string.Empty;
+		private string loadedBoxNo = string.Empty;
 		/// <summary>
 		/// A successful result with voice prompts on plays "s" and returns at once, so no alert is
 		/// shown and the input is neither cleared nor refocused.
@@ -137,12 +138,16 @@ namespace LorreZo.Control
 						foreach (Element current2 in list2)
 						{
 							string stringValue2 = ElementExtension.Field(current2, "box_no").StringValue;
-							// Every row matching the box number is checked; BtnBoxNoSearch then
-							// loads the first checked row.
+							// Every row matching the box number is checked and the others are
+							// unchecked; BtnBoxNoSearch then loads the first checked row.
 							if (stringValue2.Equals(stringValue))
 							{
 								current2.SetState(ElementState.STATE_CHECKED, 0, true);
 								flag = true;
+							}
+							else
+							{
+								current2.SetState(0, ElementState.STATE_CHECKED, true);
 							}
 						}
 						if (flag)
@@ -258,32 +263,24 @@ namespace LorreZo.Control
 					this.Alert("该货品在当前箱中不存在，如需入库请选择异常入库", false, "示例ERP旗舰版");
 					return;
 				}
-				// AddExistGoods increments every row with this spec id, not only the row chosen
-				// above; with two rows for one spec both go up by one.
-				this.AddExistGoods(targetId);
+				// Only the row chosen above goes up by one.
+				this.AddExistGoods(tr);
 				return;
 			}
 			this.Alert("该货品在当前箱中不存在，如需入库请选择异常入库", true, "示例ERP旗舰版");
 		}
-		private void AddExistGoods(int specId)
+		private void AddExistGoods(Element current)
 		{
-			foreach (Element current in ElementExtension.Rows(this.Q("#stock_refund_goods_detail")))
-			{
-				int data = ElementExtension.GetData<int>(current, "spec_id", 0);
-				if (data == specId)
-				{
-					Element elem = ElementExtension.Field(current, "stockin_num");
-					decimal decimalValue = elem.DecimalValue;
-					current.SetAttr("changed", "1", true);
-					// Each scan adds one unit; ModelUtils.ToGoodsNum formats the sum, e.g. 2
-					// becomes 3.
-					elem.SetValue(ModelUtils.ToGoodsNum(decimalValue + 1m), true);
-					// Setting the value in code may not raise the edit event, so the row status is
-					// recomputed here directly.
-					this.OnInNumChange(elem);
-					this.SelectThisRow(current);
-				}
-			}
+			Element elem = ElementExtension.Field(current, "stockin_num");
+			decimal decimalValue = elem.DecimalValue;
+			current.SetAttr("changed", "1", true);
+			// Each scan adds one unit; ModelUtils.ToGoodsNum formats the sum, e.g. 2
+			// becomes 3.
+			elem.SetValue(ModelUtils.ToGoodsNum(decimalValue + 1m), true);
+			// Setting the value in code may not raise the edit event, so the row status is
+			// recomputed here directly.
+			this.OnInNumChange(elem);
+			this.SelectThisRow(current);
 		}
 		private void SelectThisRow(Element tr)
 		{
@@ -307,11 +304,13 @@ namespace LorreZo.Control
 				this.Alert("请选择箱号", false, "示例ERP旗舰版");
 				return;
 			}
-			// Saves the counts of the box that was checked before this click; this must run before
+			// Saves the counts of the box that was loaded before this click; this must run before
 			// the goods table is cleared below, or the rows marked changed are lost.
-			this.OnClickSave();
+			if (!string.IsNullOrEmpty(this.loadedBoxNo))
+				this.OnClickSave();
 			this.Q("#stock_refund_goods_detail").ListViewClear();
 			string stringValue = ElementExtension.Field(element, "box_no").StringValue;
+			this.loadedBoxNo = stringValue;
 			object value = this.Q("#jit_refund_no").GetValue();
 			// Goods are fetched by box number together with the refund number, since box numbers
 			// alone may repeat across refunds.
@@ -436,9 +435,8 @@ namespace LorreZo.Control
 		private void OnClickSave()
 		{
 			Element goodsTable = this.Q("#stock_refund_goods_detail");
-			// Reads the box row checked now; when called from BtnBoxNoSearch that is already the
-			// newly clicked box, and the rows saved are the goods still shown in the table.
-			string stringValue = ElementExtension.Field(this.Q("#jit_refund_stockin_box_detail > tr:checked"), "box_no").StringValue;
+			// Uses the box whose goods are shown in the table; the rows saved are those goods.
+			string stringValue = this.loadedBoxNo;
 			string stringValue2 = this.Q("#jit_refund_no").StringValue;
 			if (stringValue2.Equals(string.Empty))
 			{
