@@ -46,9 +46,9 @@ namespace LorreZo.Control
                 // "_sales_jit_stockout_jit".
                 orderType = orderType + "_" + item;
             }
-            // This lookup uses the bare joined key, while the auto checkbox stores under "print_"
-            // + key + "_auto", so the two keys differ.
-            if (slient && LDB.Cfg.Get(orderType,0) != 0)
+            // This lookup uses the same key the auto checkbox stores under: "print_" + key +
+            // "_auto".
+            if (slient && LDB.Cfg.Get("print_" + orderType + "_auto", 0) != 0)
             {
                 args.Action = "print";
                 args.PrinterName = LDB.Cfg.Get("print_printer_stock_sale_jit", string.Empty);
