@@ -42,6 +42,7 @@ namespace LorreZo.Control
         /// automatically and marked as complete.
         /// </summary>
         private int packedNum = 0;  // 已装箱
+        private int lastPackType = 0;
         private ErrorListWindow errorWin;
 
         public JitStockoutPackWindow() { }
@@ -61,6 +62,7 @@ namespace LorreZo.Control
             }
 
             openVoicePrompt = LDB.Cfg.Get("stockpack_open_voice_prompt", false);
+            lastPackType = Q("#pack_type").IntegerValue;
             audio = ControlUtils.LoadStdWave(this, "sfn");
         }
 
@@ -94,7 +96,7 @@ namespace LorreZo.Control
         [SelectChanged("#pack_type")]
         private void PackTypeChanged()
         {
-            int oldVal = Q("#pack_type").IntegerValue;
+            int oldVal = lastPackType;
             // A stockout id of 0 means no order is loaded yet, so the pack mode can switch without
             // confirming or clearing anything.
             int stockOutId = Q("[field = 'stockout_id']").IntegerValue;
@@ -124,6 +126,7 @@ namespace LorreZo.Control
                 Q("[field = 'remark']").SetValue(string.Empty);
                 ShowErrMsg(string.Empty,true);
             }
+            lastPackType = Q("#pack_type").IntegerValue;
         }
 
         /// <summary>
@@ -310,10 +313,10 @@ namespace LorreZo.Control
             currentRecId = 0;
             Q("#stock_pack_detail_list").ListViewClear();
 
-            // Reloads the id from the header field. In sales mode that field holds the source
-            // order id, so from here on stockoutId carries that value.
-            stockoutId = Q("[field = 'stockout_id']").IntegerValue;
-            IDictionary<string, object> logistics = (IDictionary<string, object>)DB.Call("wms.stockout.JitOrder.getStockLogisticsInfo", stockoutId);
+            // Reads the id from the header field. In sales mode that field holds the source
+            // order id.
+            int headerOrderId = Q("[field = 'stockout_id']").IntegerValue;
+            IDictionary<string, object> logistics = (IDictionary<string, object>)DB.Call("wms.stockout.JitOrder.getStockLogisticsInfo", headerOrderId);
             Element newPackElement = Q("#stock_pack_list > tr:checked");
             // When no picking order is found, the new row has already been appended. It stays
             // without carrier data, and a later save rejects it because logistics_id is 0.
@@ -810,7 +813,9 @@ namespace LorreZo.Control
                 {
                     OnChangeTr(tr, num, false);
                 }
+                packedNum = packedNum - num.ToInteger();
             }, "#stock_pack_detail_list > tr:checked:not(.header)");
+            Q("#scan_goods_num").SetValue(packedNum);
 
             decimal goodsNum = OnCalcGoodsNum();
             stockInfoElement.Field("goods_count").SetValue(goodsNum.ToString(0, false));
@@ -1400,7 +1405,12 @@ namespace LorreZo.Control
             tr.Field("num").SetValue(num);
 
             int spec_id = tr.GetData("spec_id", 0);
-            Element pickTr = Q(string.Format("#stockout_order_detail_list > tr[data-spec_id={0}]", spec_id));
+            int src_order_detail_id = tr.GetData("src_order_detail_id", 0);
+            Element pickTr = Q(string.Format("#stockout_order_detail_list > tr[data-src_order_detail_id={0}]", src_order_detail_id));
+            if (pickTr == null)
+            {
+                pickTr = Q(string.Format("#stockout_order_detail_list > tr[data-spec_id={0}]", spec_id));
+            }
             if (pickTr == null) return;
 
             // data-oldnum is the quantity last accounted for. Only the difference goes to the
@@ -1601,9 +1611,9 @@ namespace LorreZo.Control
             {
                 tr.SetData("batch_id", args.BatchId);
                 tr.Field("batch_no").SetValue(args.BatchNO);
-                // The line gets a "change" attribute here, while the save collects lines marked
-                // "changed". The box row is flagged with changed.
-                tr.SetAttr("change", 1);
+                // The line is marked "changed", so the save collects it. The box row is flagged
+                // with changed.
+                tr.SetAttr("changed", 1);
                 Element packInfoElement = Q("#stock_pack_list > tr:checked");
                 packInfoElement.SetAttr("changed", 1);
             }
@@ -1653,7 +1663,10 @@ namespace LorreZo.Control
                 Q("#stock_pack_detail_list").Insert(copyElement, checkedElement.Index + 1);
                 copyElement.SetData("rec_id", 0);
                 copyElement.Field("num").SetValue(1);
-                copyElement.SetAttr("changed", 1);
+                copyElement.SetAttr("changed", 1).SetAttr("data-oldnum", 1);
+
+                packedNum = packedNum + 1;
+                Q("#scan_goods_num").SetValue(packedNum);
 
                 //重新计算装箱总数
                 decimal goodsNum = OnCalcGoodsNum();
