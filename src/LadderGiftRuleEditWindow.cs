@@ -203,9 +203,11 @@ namespace LorreZo.Control
                 Q("#detail_leval" + ladderLevel + " .leval_delete").SetStyleAttr("display", "none");
             }
             ladderLevel++;
-            if (Q("detail_leval" + ladderLevel) != null)
+            // A tier hidden by delete still holds this id, so it is removed before the new tier
+            // is cloned.
+            if (Q("#detail_leval" + ladderLevel) != null)
             {
-                Q("detail_leval" + ladderLevel).SetStyleAttr("display", "block");
+                Q("#detail_leval" + ladderLevel).Destroy();
             }
             Element detail_info = Q("#detail_info_template").Clone();
             detail_info.FindFirst(".leval_discount").SetText(transfer[ladderLevel] + "级优惠");
@@ -750,7 +752,10 @@ namespace LorreZo.Control
                         sendGoods.specId = row.GetData("spec_id", 0);
                         sendGoods.isSuite = row.GetData("is_suite", 0);
                         sendGoods.giftNum = row.Field("gift_num").IntegerValue;
-                        addGoodsList.Add(sendGoods);
+                        if (ladderLevel <= this.ladderLevel)
+                        {
+                            addGoodsList.Add(sendGoods);
+                        }
                     }, "tr[new]");
                 });
                 goodsLists.ForEach(o =>
@@ -766,7 +771,7 @@ namespace LorreZo.Control
                         sendGoods.isSuite = row.GetData("is_suite", 0);
                         sendGoods.giftNum = row.Field("gift_num").IntegerValue;
                         changeGoodsList.Add(sendGoods);
-                    }, "tr[changed]:not([new]:not([deleted])");
+                    }, "tr[changed]:not([new]):not([deleted])");
                 });
                 goodsLists.ForEach(o =>
                 {
@@ -809,7 +814,10 @@ namespace LorreZo.Control
                         sendGoods.specId = row.GetData("spec_id", 0);
                         sendGoods.isSuite = row.GetData("is_suite", 0);
                         sendGoods.giftNum = row.Field("gift_num").IntegerValue;
-                        addGoodsList.Add(sendGoods);
+                        if (ladderLevel <= this.ladderLevel)
+                        {
+                            addGoodsList.Add(sendGoods);
+                        }
                     }, "tr[new]");
                 });
                 goodsLists.ForEach(o =>
@@ -825,7 +833,7 @@ namespace LorreZo.Control
                         sendGoods.isSuite = row.GetData("is_suite", 0);
                         sendGoods.giftNum = row.Field("gift_num").IntegerValue;
                         changeGoodsList.Add(sendGoods);
-                    }, "tr[changed]:not([new]:not([deleted])");
+                    }, "tr[changed]:not([new]):not([deleted])");
                 });
                 goodsLists.ForEach(o =>
                 {
@@ -884,7 +892,7 @@ namespace LorreZo.Control
                             sendGoods.isSuite = row.GetData("is_suite", 0);
                             sendGoods.giftNum = row.Field("gift_num").IntegerValue;
                             changeGoodsList.Add(sendGoods);
-                        }, "tr[changed]:not([new]:not([deleted])");
+                        }, "tr[changed]:not([new]):not([deleted])");
                     });
                     goodsLists.ForEach(o =>
                     {
