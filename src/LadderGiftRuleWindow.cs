@@ -35,7 +35,7 @@ namespace LorreZo.Control
             {
                 // ruleId is read back from the same param object after the dialog returns 1, so
                 // the edit window must store the new rule's id there before closing.
-                if (!Confirm("活动创建完成，是否立即启用？")) return;
+                if (!Confirm("活动创建完成，是否立即启用？")) { Q("#rule_list").DbRefresh(); return; }
 
                 var idList = new List<int>();
                 idList.Add(param.ruleId.ToInteger());
@@ -49,7 +49,7 @@ namespace LorreZo.Control
 
             if (this.DoModal<LadderGiftRuleEditWindow, RuleParams>(null, param, null) == 1)
             {
-                if (!Confirm("活动创建完成，是否立即启用？")) return;
+                if (!Confirm("活动创建完成，是否立即启用？")) { Q("#rule_list").DbRefresh(); return; }
 
                 var idList = new List<int>();
                 idList.Add(param.ruleId.ToInteger());
@@ -105,7 +105,7 @@ namespace LorreZo.Control
 
                 if (this.DoModal<LadderGiftRuleEditWindow, RuleParams>(null, param, null) == 1)
                 {
-                    if (!Confirm("活动创建完成，是否立即启用？")) return;
+                    if (!Confirm("活动创建完成，是否立即启用？")) { list.DbRefresh(); return; }
 
                     var idList = new List<int>();
                     idList.Add(param.ruleId.ToInteger());
@@ -136,7 +136,7 @@ namespace LorreZo.Control
                 rows.ForEach(o => ruleIdList.Remove(o["order_id"].ToInteger()));
             }
 
-            if (rows.Count > 0)
+            if (rows != null && rows.Count > 0)
             {
                 ErrorListWindow.Show(this, new ErrorListParams
                 {
