@@ -77,9 +77,9 @@ namespace LorreZo.Control
                 {
                     return false;
                 }
-                // Throws NullReferenceException on a group node whose methodName, valueStr or
-                // handle is null.
-                bool res = methodName.Equals(node.methodName) && valueStr.Equals(node.valueStr) && handle.Equals(node.handle) && opt == node.opt && eqOpt == node.eqOpt;
+                // A group node with a null methodName, valueStr or handle compares equal only to
+                // one with the same nulls.
+                bool res = string.Equals(methodName, node.methodName) && string.Equals(valueStr, node.valueStr) && string.Equals(handle, node.handle) && opt == node.opt && eqOpt == node.eqOpt;
                 for (int i = 0; i < andNodes.Count; i++)
                 {
                     res &= andNodes[i].Equals(node.andNodes[i]);
@@ -190,9 +190,8 @@ namespace LorreZo.Control
                         }
                     case "EMPTY":
                         {
-                            // Throws when GetValue returns null, unlike the value case, which maps
-                            // null to empty.
-                            String val = e.GetValue().ToString();
+                            // Like the value case, a missing value is treated as empty.
+                            String val = e.GetValue() == null ? string.Empty : e.GetValue().ToString();
                             bool isTrue = rightStr.ToUpper().Equals("TRUE");
                             if ((eq == 0 && isTrue == false) || (eq == 1 && isTrue == true))
                             {
@@ -208,13 +207,13 @@ namespace LorreZo.Control
                             bool isTrue = rightStr.ToUpper().Equals("TRUE");
                             if ((eq == 0 && isTrue == false) || (eq == 1 && isTrue == true))
                             {
-                                // The state must equal exactly STATE_DISABLED; a disabled element
-                                // with another state flag set reads as not disabled.
-                                return e.GetState() == Htmlayout.ElementState.STATE_DISABLED;
+                                // The state must include the STATE_DISABLED flag; other state
+                                // flags may be set as well.
+                                return (e.GetState() & Htmlayout.ElementState.STATE_DISABLED) == Htmlayout.ElementState.STATE_DISABLED;
                             }
                             else
                             {
-                                return !(e.GetState() == Htmlayout.ElementState.STATE_DISABLED);
+                                return !((e.GetState() & Htmlayout.ElementState.STATE_DISABLED) == Htmlayout.ElementState.STATE_DISABLED);
                             }
                         }
                     case "ABLE":
@@ -223,11 +222,11 @@ namespace LorreZo.Control
                             bool isTrue = rightStr.ToUpper().Equals("TRUE");
                             if ((eq == 0 && isTrue == true) || (eq == 1 && isTrue == false))
                             {
-                                return e.GetState() == Htmlayout.ElementState.STATE_DISABLED;
+                                return (e.GetState() & Htmlayout.ElementState.STATE_DISABLED) == Htmlayout.ElementState.STATE_DISABLED;
                             }
                             else
                             {
-                                return !(e.GetState() == Htmlayout.ElementState.STATE_DISABLED);
+                                return !((e.GetState() & Htmlayout.ElementState.STATE_DISABLED) == Htmlayout.ElementState.STATE_DISABLED);
                             }
                         }
                     case "$":
@@ -490,6 +489,7 @@ namespace LorreZo.Control
                 // syntax; a backslash skips the next character without copying either.
                 if (str[idx] == '\'' || str[idx] == '"')
                 {
+                    char quote = str[idx];
                     do
                     {
                         retStr += str[idx];
@@ -503,8 +503,8 @@ namespace LorreZo.Control
                             idx++;
                             continue;
                         }
-                        // Either quote kind closes the run, so 'a"b' ends at the double quote.
-                        if (str[idx] == '\'' || str[idx] == '"')
+                        // Only the opening quote kind closes the run, so 'a"b' keeps the double quote.
+                        if (str[idx] == quote)
                         {
                             break;
                         }
@@ -554,9 +554,12 @@ namespace LorreZo.Control
             }
 
             // The last leaf before a right bracket has no connector and keeps opt -1; an empty
-            // retStr, as after "(a)&(b))", adds a null.
+            // retStr, as after "(a)&(b))", adds nothing.
             LorreZo.Control.LinkageNode node2 = createLinkageNodeByStr(retStr);
-            arr.Add(node2);
+            if (node2 != null)
+            {
+                arr.Add(node2);
+            }
             return idx + 1;
         }
 
