@@ -18,10 +18,11 @@ namespace LorreZo.Control
     class PackagePerformWindow : BaseWindow<Object>
     {
         /// <summary>
-        /// Static, so a second open board overwrites the id and the first board's interval can no
-        /// longer be cleared from here.
+        /// Static, so a second open board overwrites the id; each board clears its own interval
+        /// through ownTimeId.
         /// </summary>
         public static int timeId = 0;
+        private int ownTimeId;
         protected override void OnLoad()
         {
             this.SetTitle(string.Empty);
@@ -30,7 +31,7 @@ namespace LorreZo.Control
             LoadInfo();
             // Reloads every 300000 ms (5 minutes). OnUnload must clear this timer or it keeps
             // firing on a closed window.
-            timeId = Window.SetInterval(() => {
+            timeId = ownTimeId = Window.SetInterval(() => {
                 LoadInfo();
             }, 1000 * 60 * 5);
         }
@@ -53,7 +54,7 @@ namespace LorreZo.Control
 
         protected override void OnUnload()
         {
-            Window.ClearTimer(timeId);
+            Window.ClearTimer(ownTimeId);
         }
 
         private void setPicture()
@@ -84,20 +85,21 @@ namespace LorreZo.Control
         /// Shared by every instance, as with the packing board.
         /// </summary>
         protected static int timeId = 0;
+        private int ownTimeId;
         protected override void OnLoad()
         {
             this.SetTitle(string.Empty);
             this["[class=sys_caption]"].SetText(string.Empty);
             this["#title_info"].SetValue("拣货实时看板");
             LoadInfo();
-            timeId = Window.SetInterval(() => {
+            timeId = ownTimeId = Window.SetInterval(() => {
                 LoadInfo();
             }, 1000 * 60 * 5);
         }
 
         protected override void OnUnload()
         {
-            Window.ClearTimer(timeId);
+            Window.ClearTimer(ownTimeId);
         }
 
         [Htmlayout.Click("#ref_no")]
@@ -140,6 +142,7 @@ namespace LorreZo.Control
         /// Shared by every instance, as with the other boards.
         /// </summary>
         protected static int timeId = 0;
+        private int ownTimeId;
         protected override void OnLoad()
         {
             this.SetTitle(string.Empty);
@@ -147,7 +150,7 @@ namespace LorreZo.Control
             this["#title_info"].SetValue("扫描实时看板");
             LoadInfo();
             // Refreshes every five minutes until OnUnload clears the timer.
-            timeId = Window.SetInterval(() => {
+            timeId = ownTimeId = Window.SetInterval(() => {
                 LoadInfo();
             }, 1000 * 60 * 5);
         }
@@ -167,7 +170,7 @@ namespace LorreZo.Control
 
         protected override void OnUnload()
         {
-            Window.ClearTimer(timeId);
+            Window.ClearTimer(ownTimeId);
         }
 
         private void setPicture()
