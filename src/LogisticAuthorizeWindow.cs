@@ -32,6 +32,10 @@ namespace LorreZo.Control
             int logisticsType = (int)args["logistics_type"];
             int ebillTpl = (int)args["ebill_api"];
             int serviceType = (int)args.GetValue("service_type", 0);
+            handleMap.Clear();
+            eventMap.Clear();
+            verificationMap.Clear();
+            errorMsgMap.Clear();
             // The template fetched here is also what OnClickSave decodes later to find required
             // shop_type fields, so an override at the auth_json line changes which fields the save
             // check requires.
