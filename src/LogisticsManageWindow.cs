@@ -303,7 +303,12 @@ namespace LorreZo.Control
         void OnClickLogisticsPrintWeb()
         {
             var selecEle = Q("#logistics_list > tr:checked");
-            // No null check is done on the selected row here, unlike the other commands.
+            // The selected row is checked before its data is read, as in the other commands.
+            if (selecEle == null)
+            {
+                Alert("请选择物流公司！");
+                return;
+            }
             var ebillApi = selecEle.GetData("ebill_api", 0);
             var logisticsType = selecEle.GetData("logistics_type", 0);
             // An ebill_api of 0 or 19 always uses the local template window. Otherwise a platform
@@ -356,6 +361,11 @@ namespace LorreZo.Control
             IDictionary<string, object> headers = (IDictionary<string, object>)response["headers"];
             IList rows = (IList)response["records"];
             TupleList headerList = new TupleList();
+            if (headers == null)
+            {
+                Alert("无增值服务信息！");
+                return;
+            }
             foreach (var item in headers)
             {
                 headerList.Add(item.Key, (string)item.Value);
