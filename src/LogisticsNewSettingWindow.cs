@@ -267,9 +267,16 @@ namespace LorreZo.Control
             }
             Q("#auth_shop").SetState(ElementState.STATE_DISABLED).SetValue("正在授权").SetStyleAttr("display", "none");
             Q("#auth_shop_msg").SetStyleAttr("display", "block");
-            IDictionary<string, object> dicParam = (IDictionary<string, object>)DB.Call("setting.LogisticsSetting.authShopAutoGetLogistics");
-            Q("#auth_shop_msg").SetStyleAttr("display", "none");
-            Q("#auth_shop").SetState(0, ElementState.STATE_DISABLED).SetValue("一键授权").SetStyleAttr("display", "block");
+            IDictionary<string, object> dicParam;
+            try
+            {
+                dicParam = (IDictionary<string, object>)DB.Call("setting.LogisticsSetting.authShopAutoGetLogistics");
+            }
+            finally
+            {
+                Q("#auth_shop_msg").SetStyleAttr("display", "none");
+                Q("#auth_shop").SetState(0, ElementState.STATE_DISABLED).SetValue("一键授权").SetStyleAttr("display", "block");
+            }
 
             var error = (string)dicParam.GetValue("error", string.Empty);
             // The dialog receives the call result under "data_map" plus the error text. It reports
