@@ -87,9 +87,9 @@ namespace LorreZo.Control
             int copy = this.Q("widget[name=copy_mode]:checked").AttrInt("value", 0);
             origin = GetOriginId();
             var target = GetTargetId();
-            // Copy mode 1 needs a nonzero source id; in mode 0 a source of 0 is valid, since the
-            // global entry has value 0.
-            if (((copy == 1 && origin == 0) || target == null))
+            // Copy mode 1 needs a nonzero source id; in mode 0 a source of 0 is valid only for the
+            // global match mode, since the global entry has value 0.
+            if ((((copy == 1 || curMatchMode != 0) && origin == 0) || target == null))
             {
                 Alert("请选择复制对象");
                 return;
