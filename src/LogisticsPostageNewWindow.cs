@@ -311,7 +311,8 @@ namespace LorreZo.Control
             {
                 item.Next().Field("weight_begin").SetValue(value, true);
             }
-            // Deleting a row does not set "change", so a deletion with no other edit is not saved.
+            // Deleting a row sets "change", so a deletion with no other edit is still saved.
+            ChangeEdit(e);
             item.Destroy(true, true);
 
         }
@@ -328,7 +329,7 @@ namespace LorreZo.Control
             // Regions added in this session are just removed from the view.
             if(args.LogisticsId!=0)
             {
-                string area = item.Field("area").GetData("area", string.Empty);
+                string area = item.Field("area").GetData("originArea", string.Empty);
                 int postageId = item.GetData("postage_id", 0);
                 if(postageId!=0)
                 {
