@@ -175,9 +175,8 @@ namespace LorreZo.Control
         [Click("#edit_model_btn")]
         void OnClickEdit()
         {
-            // Reads from "#template_lines" itself, whereas the other handlers read from its inner
-            // widget.
-            string template_id = Q("#template_lines").SelectedOption().Attr("value");
+            // Reads from the inner widget of "#template_lines", like the other handlers.
+            string template_id = Q("#template_lines > widget").SelectedOption().Attr("value");
             if (template_id.Equals(string.Empty))
             {
                 Alert("请选择模板");
