@@ -166,10 +166,9 @@ namespace LorreZo.Control
         {
             // With no saved id there is nothing to load yet.
             if (this.args == 0) return;
-            Element el = Q("#settle_order_info").Last;
-            if (el == null) return;
-            string currentName = el.GetData("tab_name");
-            OnBindTab(currentName, el);
+            // The open tab keeps tab_key once bound, so it is unbound first to load again.
+            this.UnbindTab("#main_tabs");
+            this.BindTab("#main_tabs", OnBindTab);
         }
 
         void SaveSettleOrder(int submitType)
