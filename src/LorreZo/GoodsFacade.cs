@@ -28,9 +28,8 @@ namespace LorreZo
             {
                 ds = DB.Call("goods.Barcode.scan", barcode) as List<object>;
             }
-            // Only a null result leads to the merchant-number fallback; an empty list goes on and
-            // fails at ds[0].
-            if (ds == null)
+            // A null or empty result leads to the merchant-number fallback.
+            if (ds == null || ds.Count == 0)
             {
                 if (!tryMerchantNO)
                 {
@@ -42,7 +41,7 @@ namespace LorreZo
                 if (likeQuerySpecNo)
                 {
                     IList<object> goodsSpecs = DB.Call("goods.MerchantNo.getLikeByMerchantNO", barcode) as IList<object>;
-                    if (goodsSpecs.Count == 0)
+                    if (goodsSpecs == null || goodsSpecs.Count == 0)
                         return null;
                     if (goodsSpecs.Count > 1)
                     {
