@@ -499,7 +499,7 @@ namespace LorreZo.Model {
                 var senderDict = new Dictionary<string, object>();
                 if (!string.IsNullOrEmpty((string)waybillInfo1["common_address_data"])) {
                     senderDict.Add("order_view_id", orderViewId);
-                    senderDict.Add("sender", JSON.Decode((string)waybillInfo["common_address_data"]));
+                    senderDict.Add("sender", JSON.Decode((string)waybillInfo1["common_address_data"]));
                 }
                 // senders is added to the request only when a sender address was present. An empty
                 // list is never sent.
@@ -626,6 +626,9 @@ namespace LorreZo.Model {
                 var printData = new Dictionary<string, object>();
 
                 var rawData = waybillInfo["raw_data"];
+                if (isJitx) {
+                    rawData = waybillInfo.GetValue("order_label", string.Empty).ToString();
+                }
 
                 //自定义区
                 if (!string.IsNullOrEmpty(currentTemplate.CustomAreaUrl)) {
