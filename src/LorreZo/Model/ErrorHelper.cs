@@ -734,14 +734,16 @@ namespace LorreZo.Model {
         }
 
         /// <summary>
-        /// LockBack is released only on a normal return. If BackRows throws, UnLockBack is never
-        /// called.
+        /// LockBack is released by UnLockBack whether BackRows returns or throws.
         /// </summary>
         public RowSet BackLockRows(string sql, params object[] ps) {
             this.LockBack();
-            var rs= BackRows((RowSetParams)null, sql, ps);
-            this.UnLockBack();
-            return rs;
+            try {
+                var rs= BackRows((RowSetParams)null, sql, ps);
+                return rs;
+            } finally {
+                this.UnLockBack();
+            }
         }
 
         //call存储过程
@@ -785,13 +787,16 @@ namespace LorreZo.Model {
         }
 
         /// <summary>
-        /// As with BackLockRows, the lock is not released when the call throws.
+        /// As with BackLockRows, the lock is released even when the call throws.
         /// </summary>
         public Object BackLockCall(string method, params object[] ps) {
             this.LockBack();
-            var rs= BackCall(method, ps);
-            this.UnLockBack();
-            return rs;
+            try {
+                var rs= BackCall(method, ps);
+                return rs;
+            } finally {
+                this.UnLockBack();
+            }
         }
 
 
