@@ -587,9 +587,12 @@ namespace LorreZo.Model
 
                     // 明文区域数据
                     Dictionary<string, object> customizedZoneData = ExternalPrintUtils.FillInNotEncryptedZone(template, printData);
-                    // The zone may be null when the template has no custom area URL, and it is
-                    // added as it is.
-                    builderContents.Add(customizedZoneData);
+                    // The zone may be null when the template has no custom area URL; it is then
+                    // left out.
+                    if (customizedZoneData != null)
+                    {
+                        builderContents.Add(customizedZoneData);
+                    }
                 }
 
                 var document = ExternalPrintUtils.FillInDocument(orderData, template, builderContents, details);
