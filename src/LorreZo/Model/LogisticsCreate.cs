@@ -280,7 +280,7 @@ namespace LorreZo.Model
                 if (HCunifiedPrintData.ContainsKey("tasks"))
                 {
                     printDocuments.AddRange((List<Dictionary<string, object>>)HCunifiedPrintData["tasks"]);
-                    return;
+                    continue;
                 }
                 else
                 {
