@@ -58,11 +58,11 @@ namespace LorreZo.Model
         public static DateTime FromZalnozaTimestamp(int timestamp)
         {
             timestamp += 1325347200;
-            DateTime origin = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1));
+            DateTime origin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // Appending seven zeros turns seconds into 100 ns ticks; for example 5 seconds becomes
             // 50000000 ticks.
             long ticks = long.Parse(timestamp.ToString() + "0000000");
-            return origin.Add(new TimeSpan(ticks));
+            return origin.Add(new TimeSpan(ticks)).ToLocalTime();
         }
 
         /// <summary>
