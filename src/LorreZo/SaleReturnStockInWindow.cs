@@ -139,13 +139,13 @@ namespace LorreZo
                 p.NotAllowWms = true;  // 货品全部关联
                 if (DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, p) != 1) return;
 
+                // 告警提示是否存在退换单关联待审核或编辑中入库单
+                if (!checkStockinOrderExist(p.RefundId)) return;
                 // Reset to 0 so that save creates a new order instead of updating the previous
                 // one.
                 stockinId = 0;
                 srcOrderId = p.RefundId;
                 srcOrderVersionId = p.VersionId;
-                // 告警提示是否存在退换单关联待审核或编辑中入库单
-                if (!checkStockinOrderExist(srcOrderId)) return;
 
                 // A warehouse id of 0 or less keeps the current warehouse and its stored default.
                 if (p.WarehouseId > 0)
@@ -201,7 +201,7 @@ namespace LorreZo
                 foreach (var item in Q("#goods_list").Rows())  // 清空货位
                 {
                     item.SetData("position_id", 0);
-                    Q("#goods_list").Field("position_no").SetValue(string.Empty);
+                    item.Field("position_no").SetValue(string.Empty);
                 }
 
                 refZone(warehouseId);
