@@ -164,14 +164,15 @@ namespace LorreZo.Service
             preview = isPreview;
 
             checkVersion();
-            client.Send(msg);
 
             // For WxVideoPrintService the event is not reset, so a signal already set by a fast
-            // reply is not lost; all other services drop any stale signal here before waiting.
+            // reply is not lost; all other services drop any stale signal here before sending.
             if (!(this is WxVideoPrintService))
             {
                 evt.Reset(); 
             }
+            isCalling = true;
+            client.Send(msg);
             // With the default WaitTime of -1 this waits with no timeout until a reply, close or
             // error.
             WaitResult();
@@ -201,12 +202,13 @@ namespace LorreZo.Service
             preview = isPreview;
 
             checkVersion();
-            client.Send(msg);
 
             if (!(this is WxVideoPrintService))
             {
                 evt.Reset();
             }
+            isCalling = true;
+            client.Send(msg);
             WaitResult();
             req = null;
         }
