@@ -40,10 +40,16 @@ namespace LorreZo.Service
                 {
                     AddReleaseQueue(() =>
                     {
-                        d.Invoke(state);
-                        lock(evt)
+                        try
                         {
-                            Monitor.Pulse(evt);
+                            d.Invoke(state);
+                        }
+                        finally
+                        {
+                            lock(evt)
+                            {
+                                Monitor.Pulse(evt);
+                            }
                         }
                     });
                     Monitor.Wait(evt);
