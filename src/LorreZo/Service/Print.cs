@@ -59,7 +59,7 @@ namespace LorreZo.Service
             get
             {
                 int val_idx = fieldNameToIndex[key];
-                return row[val_idx];
+                return val_idx < row.Count ? row[val_idx] : null;
             }
 
             // A new key is added to the shared map, so every other row that uses the same map sees
@@ -118,7 +118,7 @@ namespace LorreZo.Service
             if (fieldNameToIndex.ContainsKey(key))
             {
                 int val_idx = fieldNameToIndex[key];
-                value = row[val_idx];
+                value = val_idx < row.Count ? row[val_idx] : null;
                 return true;
             }
             value = null;
