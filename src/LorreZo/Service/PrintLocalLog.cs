@@ -196,11 +196,11 @@ namespace LorreZo.Service
             //主单
             sb.Append(logInfo).Append("\n主单:\n").Append(Utils.AesEncrypt(fastJSON.JSON.ToJSON(order), Utils.PRINT_LOG_ENCODE_STRING));
             //明细
-            if (tables.Count > 0)
+            if (tables != null && tables.Count > 0)
             {
                 sb.Append("\n明细:\n");
             }
-            foreach (var table in tables)
+            foreach (var table in tables ?? new Dictionary<string, IList<IDictionary<string, object>>>())
             {
                 sb.Append(fastJSON.JSON.ToJSON(table));
             }
