@@ -334,6 +334,22 @@ namespace LorreZo.Service
             evt.WaitOne(500);
         }
 
+        private static int compareVersion(string a, string b)
+        {
+            string[] pa = a.Split('.');
+            string[] pb = b.Split('.');
+            for (int i = 0; i < Math.Max(pa.Length, pb.Length); i++)
+            {
+                int x = i < pa.Length ? Int32.Parse(pa[i]) : 0;
+                int y = i < pb.Length ? Int32.Parse(pb[i]) : 0;
+                if (x != y)
+                {
+                    return x.CompareTo(y);
+                }
+            }
+            return 0;
+        }
+
         protected override void checkVersion()
         {
             if (version == 0 && DB.Cfg.Get("norvito_printer_check_version", true))
@@ -341,24 +357,14 @@ namespace LorreZo.Service
                 throw new AlertException("获取慧策打印助手版本信息失败，请重新启动助手");
             }
 
-            // "0" disables the minimum-version check. Otherwise the setting is padded in the same
-            // way as the helper version, so "1.2" means 1200000.
+            // "0" disables the minimum-version check. Otherwise the setting and the helper
+            // version are compared part by part, so "1.10" is newer than "1.2".
             string ver_str = DB.Cfg.Get("norvito_printer_support_version", "0");
             if (ver_str.Equals("0"))
             {
                 return;
             }
-            string[] vers = ver_str.Split('.');
-            string target_ver = string.Empty;
-            foreach (string v in vers)
-            {
-                target_ver += v;
-            }
-            for (int i = target_ver.Length; i < 7; i++)
-            {
-                target_ver += "0";
-            }
-            if (version < Int32.Parse(target_ver))
+            if (compareVersion(version == 0 || this.ver_str == null ? "0" : this.ver_str, ver_str) < 0)
             {
                 throw new AlertException("当前版本系统仅支持使用 ≥" + ver_str + " 的慧策打印助手进行打印");
             }
