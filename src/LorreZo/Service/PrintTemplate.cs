@@ -839,7 +839,7 @@ namespace LorreZo.Service
                 else
                 {
                     int line = tables[0].line;
-                    if (line == 0)
+                    if (line <= 0)
                     {
                         line = rows["details"].Count;
                     }
@@ -1711,6 +1711,7 @@ namespace LorreZo.Service
                 // 列表模式
                 if (tabmode == 2)
                 {
+                    e.ListViewClear();
                     PrintTableInlist(e, tab, rows);
                     continue;
                 }
@@ -1725,6 +1726,10 @@ namespace LorreZo.Service
                 // rows 20 to 22 into children 1 to 3 and clears children 4 to 10.
                 int fixedRows = e.AttrInt("fixedrows");// 前N行固定不动
                 int startIndex = fixedRows;  // 默认从N开始。  
+                while (e.ChildrenCount > tab.line + fixedRows)
+                {
+                    e.Child(e.ChildrenCount - 1).Destroy();
+                }
                 for (int i = tab.curLine; i < lineMax; i++)
                 {
                     Bind(e.Child(startIndex), rowDatas[i]);
