@@ -30,7 +30,7 @@ namespace LorreZo.Service
         public TTS()
         {
             // Captured so the native handle is released on the context that created it.
-            currentContext = SynchronizationContext.Current;
+            currentContext = SynchronizationContext.Current ?? new SynchronizationContext();
             tts = Create();
         }
         ~TTS()
