@@ -275,9 +275,10 @@ namespace LorreZo.Control
             }
             // The plan row is rebound after marketing so its status shows the run; RecId() is read
             // from the old row before Bind replaces its content.
-            DB.Exec("crm.marketingcenter.MarketingManage.startMarketing", tr.RecId());
+            int id = tr.RecId();
+            DB.Exec("crm.marketingcenter.MarketingManage.startMarketing", id);
             Alert("营销完成");
-            tr.Bind("crm.marketingcenter.MarketingManage.planGet", tr.RecId(), true).SetAttr("rec_id", tr.RecId(), true);
+            tr.Bind("crm.marketingcenter.MarketingManage.planGet", id, true).SetAttr("rec_id", id, true);
         }
     }
 }
