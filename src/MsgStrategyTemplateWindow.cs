@@ -98,7 +98,8 @@ namespace LorreZo.Control
 			if (tr == null) { Alert("请选择要申请审核的行！"); return; }
 			DB.Exec("setting.strategy.SmsRule.checkTemplate", tr.RecId());
 			// The row is refreshed so the new review status shows before the message.
-			tr.Bind("setting.strategy.SmsRule.getTemplate", tr.RecId()).SetAttr("rec_id", tr.RecId());
+			int recId = tr.RecId();
+			tr.Bind("setting.strategy.SmsRule.getTemplate", recId).SetAttr("rec_id", recId);
 			Alert("审核成功");
 		}
 
