@@ -55,7 +55,7 @@ namespace LorreZo.Control
                         Q("#eclp_shop_id").SetValue(data["eclp_shop_id"]).SetStyleAttr("display", "block");
                     }
                     /// 未授权状态编辑弹窗时，京东物流相关信息需要为可编辑的
-                    if (shopInfo.GetData("auth_state", 0) == 1)
+                    if (shopInfo.GetData("auth_state", 0) <= 0)
                     {
                         Q("#eclp_dept_no").RemoveAttr("disabled");
                         Q("#eclp_shop_id").RemoveAttr("disabled");
@@ -158,7 +158,7 @@ namespace LorreZo.Control
                 maxLogisticsPartSync = Q("#shop_info").GetData("max_logistics_part_sync", 0);
             }
 
-            IDictionary<string, object> optionsMap = (IDictionary<string, object>)DB.Call("setting.Shop.getPartSyncList", platformId, subId);
+            IDictionary<string, object> optionsMap = (IDictionary<string, object>)DB.Call("setting.Shop.getPartSyncList", platformId, subId) ?? new Dictionary<string, object>();
 
             Element eleLogisticsPartSync = form.Field("logistics_part_sync");
             
