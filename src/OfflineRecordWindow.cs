@@ -72,8 +72,8 @@ namespace LorreZo.Control
                     }
                 case "重新导入":
                     {
-                        // A null id list with the all-flag false is sent for the whole record.
-                        DB.Call("fenxiao.offlineFx.OfflineFxRecord.importOfflineFxTradeAgain", recordId, importNo, null, false);
+                        // An empty id list with the all-flag set is sent for the whole record.
+                        DB.Call("fenxiao.offlineFx.OfflineFxRecord.importOfflineFxTradeAgain", recordId, importNo, new List<int>(), true);
                         Alert("重新导入完成");
                         OnClickSearch();
                         break;

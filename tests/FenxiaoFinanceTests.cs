@@ -294,7 +294,7 @@ public class FenxiaoFinanceTests
         var window = System.Text.RegularExpressions.Regex.Match(output, "queryRecord \\[\"\\{\\\\\"ct_from\\\\\":\\\\\"([^\\\\]+)\\\\\",\\\\\"ct_to\\\\\":\\\\\"([^\\\\]+)\\\\\"");
         Assert.Equal(30, (System.DateTime.Parse(window.Groups[2].Value) - System.DateTime.Parse(window.Groups[1].Value)).TotalDays);
         Assert.Contains("CALL fenxiao.offlineFx.OfflineFxRecord.queryOfflineFxTradeResult [5,\"IMP5\"]\nALERT 成功刷新进度", output);
-        Assert.Contains("CALL fenxiao.offlineFx.OfflineFxRecord.importOfflineFxTradeAgain [5,\"IMP5\",null,0]\nALERT 重新导入完成", output);
+        Assert.Contains("CALL fenxiao.offlineFx.OfflineFxRecord.importOfflineFxTradeAgain [5,\"IMP5\",\"[]\",1]\nALERT 重新导入完成", output);
         Assert.Contains("span.fail_count \"2\"", output);
         Assert.Contains("> click #btn_import_again\nALERT 请选择记录", output);
         Assert.Contains("span#select_amount \"29\"", output);
