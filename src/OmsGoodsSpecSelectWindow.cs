@@ -210,6 +210,10 @@ namespace LorreZo.Control
                     {
                         var field_goods_num = lastTr.Field("goods_num");
                         field_goods_num.SetValue(field_goods_num.DecimalValue + 1, true);
+                        if (args.IsShowDiscount)
+                        {
+                            lastTr.Field("share_amount").SetValue(ModelUtils.ToAmount(field_goods_num.DecimalValue * lastTr.Field("retail_price").DecimalValue * lastTr.Field("discount_ratio").DecimalValue), true);
+                        }
                     }
                 }, "tr:checked");
                 // lastTr is the last row touched, whether it was added or merged. It is checked
