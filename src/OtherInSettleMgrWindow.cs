@@ -126,7 +126,8 @@ namespace LorreZo.Control
         }
 
         /// <summary>
-        /// Returns false as soon as the user declines a zero-total settlement; otherwise true.
+        /// Returns false when no row is checked or as soon as the user declines a zero-total
+        /// settlement; otherwise true.
         /// </summary>
         bool checkSave()
         {
@@ -134,6 +135,7 @@ namespace LorreZo.Control
             if (checkedRows == null)
             {
                 Alert("请选中要处理的值");
+                return false;
             }
 
             foreach (var row in checkedRows)
