@@ -257,6 +257,11 @@ namespace LorreZo.Control
             {
                 // Clicking an LED that is already assigned selects it, ready to be moved by the
                 // next click on an empty cell.
+                var previous = ledListEl.Q("div:current");
+                if (previous != null && previous != led)
+                {
+                    previous.SetState(0, ElementState.STATE_CURRENT);
+                }
                 led.SetState(ElementState.STATE_CURRENT);
             }
             else
