@@ -81,10 +81,11 @@ namespace LorreZo.Control
         bool checkSave()
         {
             var trs = A("#settle_order_list tr:checked");
-            // The alert does not return, so a null result would still reach the loop below.
+            // A null result stops here after the alert and never reaches the loop below.
             if (trs == null)
             {
                 Alert("请选中要处理的值");
+                return false;
             }
             foreach (var tr in trs)
             {
