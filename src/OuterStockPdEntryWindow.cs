@@ -131,6 +131,7 @@ namespace LorreZo.Control
             if (this.DoModal<OuterStockPdSelectWindow, OuterStockPdSelectParams>(null, pdFilterParam) != IDOK) return;
 
             int pdId = pdFilterParam.PdID;
+            isOpenOuterStockSpecDetail = (bool)DB.Call("wms.outer.OuterPd.isOpen", pdId);
             LoadPdOrder(pdId);
             //显示扫描界面
             Q("body").SetAttr("show", 0);

@@ -126,7 +126,7 @@ public class SioDStockOuterTests
     }
 
     const string Entry = "{'calls': {'wms.StockPd.query': [{'rec_id': 3, 'pd_no': 'PD3', 'warehouse_id': 4, 'warehouse_name': '外仓A', 'creator_name': 'amy'}],"
-        + " 'wms.outer.OuterPd.get': {'rec_id': 3, 'pd_no': 'PD3', 'warehouse_id': 4, 'status': 30, 'remark': ''},"
+        + " 'wms.outer.OuterPd.get': {'rec_id': 3, 'pd_no': 'PD3', 'warehouse_id': 4, 'status': 30, 'remark': ''}, 'wms.outer.OuterPd.isOpen': [{'json_value': 'false'}],"
         + " 'wms.outer.OuterPd.getEntryDetail': [{'rec_id': 31, 'spec_id': 9, 'spec_no': 'A1', 'new_num': '', 'base_unit_id': 0, 'unit_ratio': 1, 'defect': 0, 'batch_id': 0},"
         + " {'rec_id': 32, 'spec_id': 10, 'spec_no': 'A2', 'new_num': '', 'base_unit_id': 0, 'unit_ratio': 1, 'defect': 0, 'batch_id': 0}],"
         + " 'wms.StockPd.getExecuteDetail': [{'rec_id': 31, 'spec_no': 'A1', 'yk_num': -2}]}}";
