@@ -101,8 +101,8 @@ namespace LorreZo.Control
             }, "#stock_not_meet_list > tr:checked");
            
             Dictionary<string, object> order = new Dictionary<string, object>();
-            // The warehouse comes from the query bar filter, not from the checked rows.
-            order.Add("warehouse_id", Q("[qp=warehouse_id]").Value);
+            // The warehouse comes from the first checked row.
+            order.Add("warehouse_id", el.GetData("warehouse_id", 0));
             order.Add("status", 30);
             order.Add("src_order_type", 0);
             order.Add("src_order_id", 0);
