@@ -113,6 +113,7 @@ namespace LorreZo.Control
             positionId = 0;
             Q("#position_list").SetValue(positionId, true);
             status = Q("#status").Value.ToInteger();
+            warehouseId = Q("#warehouse_list").Value.ToInteger();
 
             if (status == 2)
             {
