@@ -220,6 +220,8 @@ namespace LorreZo.Control
         [MouseClick("#max_btn")]
         private void changeVideo()
         {
+            if (video == null)
+                return;
             if (isMaxVideo)
             {
                 maxVideo();
