@@ -390,7 +390,7 @@ namespace LorreZo.Control
             // Esc only shrinks the preview to its small corner size. It does not stop recording.
             if (evt.KeyCode == 27) //ESC
             {
-                this.setVideoMix();
+                if (this.video != null) this.setVideoMix();
                 return true;
             }
             return false;
@@ -604,6 +604,7 @@ namespace LorreZo.Control
                     Q("#display_recommend_package")
                         .ChangeState(true, ElementState.STATE_DISABLED, true)
                         .SetValue(false, true);
+                    this.isDisplayPack = false;
                     if (isPackageBarcode)
                     {
                         Q("#edt_barcode")
@@ -875,14 +876,9 @@ namespace LorreZo.Control
             // below.
             Q("#order_no")
                 .SetValue(string.Empty, true);
-            if (!this.isDisplayPack)
-            {
-                // When the recommended package is shown, packageId is not read from the form, so
-                // the value from the previous registration is reused. It starts at -1 and is only
-                // written here, which means the display-recommendation mode registers whatever
-                // package the last non-display registration picked.
-                packageId = Q("[field='package_id']").StringValue.ToInteger();
-            }
+            // packageId is read from the form in every mode, so a package chosen while the
+            // recommended package is shown is the one registered.
+            packageId = Q("[field='package_id']").StringValue.ToInteger();
 
             // With fixed packaging on, the package selection survives the registration, so every
             // following order gets the same package until the mode is turned off or the form is
@@ -892,18 +888,6 @@ namespace LorreZo.Control
             {
                 Q("[field='package_id']")
                     .SetValue(-1, true);
-            }
-            // In re-register mode the packager is cleared after each order, so every order needs a
-            // fresh badge scan. This happens before the database call, so it also happens when
-            // registration fails.
-            if (againReg)
-            {
-                Q("#packager_no")
-                    .SetValue(string.Empty, true);
-                Q("#packager_name")
-                    .SetValue(string.Empty, true);
-                Q("#packager_no")
-                    .SetState(ElementState.STATE_FOCUS, 0, true);
             }
             // With logistics numbers reused, one number can match several outbound orders. If the
             // check returns any rows, a selection list is shown and registration stops. Picking a
@@ -917,6 +901,18 @@ namespace LorreZo.Control
                 {
                     return;
                 }
+            }
+            // In re-register mode the packager is cleared after each order, so every order needs a
+            // fresh badge scan. This happens before the database call, so it also happens when
+            // registration fails.
+            if (againReg)
+            {
+                Q("#packager_no")
+                    .SetValue(string.Empty, true);
+                Q("#packager_name")
+                    .SetValue(string.Empty, true);
+                Q("#packager_no")
+                    .SetState(ElementState.STATE_FOCUS, 0, true);
             }
             try
             {
