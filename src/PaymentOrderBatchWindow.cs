@@ -61,6 +61,8 @@ namespace LorreZo.Control
         [EditValueChanged("#payment_order_info [field=amount]")]
         private void OnVerifyAmountChange()
         {
+            var sumRowAmount = Q("#verify_list").Rows().Sum(row => row.Field("amount").DecimalValue);
+            if (Q("#payment_order_info").Field("amount").DecimalValue == sumRowAmount) return;
             AutoVerify();
         }
         //自动核销
@@ -169,6 +171,7 @@ namespace LorreZo.Control
         private void OnToVerifyAmountChange(Element e)
         {
             var parent = e.SelectParent("tr");
+            if (parent == null) return;
             // A per-row amount is clamped to that row's absolute unverified amount; the header
             // amount then becomes the sum of rows, which in turn fires the header change handler.
             var unverifyAmount = Math.Abs(parent.Field("unverify_amount").DecimalValue);
