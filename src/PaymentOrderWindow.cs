@@ -191,7 +191,7 @@ namespace LorreZo.Control
                     //如果数据字典绑定没有生效，则自动修改预收付单显示
                     blankTR.Field("current_type").Text = args.Type == 1 ? "预收" : "预付";
                 }
-                blankTR.Field("amount").Value = checkAmount;
+                blankTR.Field("amount").Value = blankTR.Field("amount").DecimalValue + checkAmount;
                 checkAmount = 0.0m;
             }
             box.Field("arrange_amount").Value = amount;
