@@ -39,11 +39,12 @@ namespace LorreZo.Control
             Dictionary<string, object> args = this.ToQueryParam(".flat_bar", "[qp]");
             var pt_from = Q("[qp=pt_from]").DateValue;
             var time = Session.Now.AddDays(-minDays);
-            // An empty start date, or one before the window, only raises an alert. The query still
-            // runs afterwards with the same arguments.
+            // An empty start date, or one before the window, raises an alert. The query does not
+            // run in that case.
             if(!pt_from.HasValue || (pt_from.HasValue && pt_from.Value < time))
             {
                 Alert("仅支持付款时间" + minDays * 24 + "小时内的订单检索");
+                return;
             }
             Q("#trade_list").DbPageBind("sales.TradeQuery.pddDetailQuery", args);
             closeAndShowPromptText("#trade_list", "#prompt_box");

@@ -23,12 +23,15 @@ public class SalesBTradeQueryTests
     [Fact]
     public void PddDetailsWarnOfOldPaymentsImportNumbersAndKeepRemarkFlagRules()
     {
+        var recent = HostRunner.SessionNow.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss");
         var output = HostRunner.Run("{}", "open PddTradeDetailWindow", "set [qp=pt_from] 2020-01-01 00:00:00", "click #btn_search",
-            "click #btn_search_by_logistics", "set [field=tids_separator] 3", "set #src_tids SF1,SF2", "click #btn_save",
+            "set [qp=pt_from] " + recent, "click #btn_search", "click #btn_search_by_logistics", "set [field=tids_separator] 3", "set #src_tids SF1,SF2", "click #btn_save",
             "click #remark_mask option[value=1]", "click #remark_mask option[value=3]", "click #remark_mask option[value=4]", "dump #remark_mask",
             "click #remark_mask option[value=2]", "dump #remark_mask", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("ALERT 仅支持付款时间48小时内的订单检索\nCALL sales.TradeQuery.pddDetailQuery [\"{\\\"shop_id\\\":\\\"0\\\",\\\"pt_from\\\":\\\"2020-01-01 00:00:00\\\"", output);
+        // A payment start before the window is refused; one inside it is searched.
+        Assert.Contains("ALERT 仅支持付款时间48小时内的订单检索\n> set [qp=pt_from]", output);
+        Assert.Contains("> click #btn_search\nCALL sales.TradeQuery.pddDetailQuery [\"{\\\"shop_id\\\":\\\"0\\\",\\\"pt_from\\\":\\\"" + recent + "\\\"", output);
         Assert.Contains("CLOSE ExcelColumnImportWindow 1\nCALL sales.TradeQuery.pddDetailQuery [\"{\\\"import_no_type\\\":2,\\\"shop_id\\\":0}\",\"[\\\"SF1\\\",\\\"SF2\\\"]\"]", output);
         // Red, green and blue combine; yellow replaces them all.
         Assert.Contains("widget#remark_mask[qp=remark_mask][type=select][multiple][changed][novalue=全部] = 1,3,4", output);
