@@ -257,7 +257,7 @@ namespace LorreZo.Control
 
                 Dictionary<string, object> decryptParam = new Dictionary<string, object>();
                 decryptParam["source_id"] = orderId;
-                decryptParam["source_type"] = "trade";
+                decryptParam["source_type"] = orderType == 1 ? "stockout" : orderType == 2 ? "his_trade" : orderType == 3 ? "his_stockout_order" : "trade";
                 decryptParam["virtual_number"] = virtualNumber;
                 decryptParam["decrypt_success_close"] = "true";
 
