@@ -48,7 +48,11 @@ namespace LorreZo.Control
 			var zoneIdEl = this.Field("zone_id");
 			var zoneTypeList = new List<int> { 2, 3, 6 };
 			zoneIdEl.DbBindSelect("setting.WarehousePosition.getZoneListByTypes", warehouseId, zoneTypeList);
-			zoneIdEl.SetValue(Model.LDB.Cfg.Get("pick_zone_activity_" + warehouseId, 0));
+			int storedZoneId = Model.LDB.Cfg.Get("pick_zone_activity_" + warehouseId, 0);
+			if (storedZoneId == 0) {
+				storedZoneId = zoneIdEl.IntegerValue;
+			}
+			zoneIdEl.SetValue(storedZoneId);
 			OnZoneChange(zoneIdEl);
 		}
 
@@ -120,11 +124,16 @@ namespace LorreZo.Control
 				zoneDist = (IDictionary<string, object>)DB.Call("setting.WarehousePosition.getZoneDist", zoneId);
 			}
 			catch (Exception e) {
-				// Only these known zone messages are shown to the user. Any other exception is
-				// swallowed, and zoneDist then keeps its previous value.
+				// These known zone messages are shown and nothing is drawn. Any other exception
+				// clears zoneDist, so the previous zone is not drawn again, and a server error is
+				// shown as well.
 				if (e.Message == "货区不存在,请切换仓库后重选货区" || e.Message == "货区不是拣货区" || e.Message == "货区不是拣货区") {
 					Alert(e.Message);
 					return;
+				}
+				zoneDist = null;
+				if (e is DbException) {
+					Alert(e.Message);
 				}
 			}
 			if (zoneDist == null)
