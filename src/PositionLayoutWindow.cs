@@ -477,13 +477,15 @@ namespace LorreZo.Control {
             int positionCount = layerEl1.ChildrenCount;
             bool isAppend = param.Append;
             int posCounter = 0;
-            // The whole layer is redistributed from column 0 to the end. Without append, only the
-            // slots that get a false call are cleared, so slots chosen more than once keep their
-            // old positions next to the new ones.
+            int lastClearedColumn = -1;
+            // The whole layer is redistributed from column 0 to the end. Without append, each
+            // visited slot is cleared once on its first call, so slots chosen more than once keep
+            // every new position placed there.
             AvgFill(0, positionCount - 1, selectedPositions.Count, (column, selected) => {
                 positionCord.column = column;
-                if (!isAppend) {
+                if (!isAppend && column != lastClearedColumn) {
                     ClearCordPositions(positionCord);
+                    lastClearedColumn = column;
                 }
                 if (selected) {
                     // Position numbers come from the input dialog, which is given positionNoMap
@@ -723,11 +725,11 @@ namespace LorreZo.Control {
                 return;
             }
             // A single item goes to the middle slot and every other slot gets false. The middle is
-            // always offset forward from fromIndex, even when step is -1.
+            // offset from fromIndex in the direction of step.
             if (selectPosCount == 1) {
                 // slotCount / 2 is integer division. For example, 5 slots starting at 0 put the
                 // item at index 2.
-                int middleIndex = fromIndex + slotCount / 2;
+                int middleIndex = fromIndex + step * (slotCount / 2);
                 Iterate(fromIndex, middleIndex, step, i => {
                     if (i == middleIndex) {
                         return true;
