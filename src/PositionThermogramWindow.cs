@@ -88,7 +88,8 @@ namespace LorreZo.Control
             warehouseId = e.IntegerValue;
             var zoneE = Q("#zone_id");
             zoneE.DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, 2);
-            zoneE.SetValue(LDB.Cfg.Get("zone_thermogram_" + warehouseId, 0));
+            int savedZoneId = LDB.Cfg.Get("zone_thermogram_" + warehouseId, 0);
+            if (savedZoneId != 0) { zoneE.SetValue(savedZoneId); }
         }
 
         [SelectChanged("#zone_id")]
@@ -378,11 +379,11 @@ namespace LorreZo.Control
             else
             {
                 // The num_min input is read into legendMax and num_max into legendMin; the check
-                // below keeps going only when the lower bound does not exceed the upper one. An
+                // below keeps going only when the lower bound does not exceed a set upper one. An
                 // upper bound of 0 means there is no upper limit.
                 int legendMax = Q("[qp=num_min]").IntegerValue;
                 int legendMin = Q("[qp=num_max]").IntegerValue;
-                if (legendMax > legendMin) { return; }
+                if (legendMin > 0 && legendMax > legendMin) { return; }
                 int numMax = 0;
                 int numMin = 0;
                 foreach (var posNum in posNumMap)
@@ -602,7 +603,7 @@ namespace LorreZo.Control
             {
                 int legendMax = Q("[qp=num_min]").IntegerValue;
                 int legendMin = Q("[qp=num_max]").IntegerValue;
-                if (legendMax > legendMin) { return; }
+                if (legendMin > 0 && legendMax > legendMin) { return; }
                 int numMax = 0;
                 int numMin = 0;
                 foreach (var posNum in numMap)
