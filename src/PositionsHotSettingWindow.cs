@@ -161,7 +161,7 @@ namespace LorreZo.Control
             ExcelColumnImportParams columnImport = new ExcelColumnImportParams
             {
                 Title = "导入货位编号",
-                ColumnName = "货品编码",
+                ColumnName = "货位编号",
                 MaxCharCount = 39
             };
 
