@@ -112,6 +112,8 @@ namespace LorreZo.Control
         void OnClickPostageTr()
         {
             Element postageTr = Q("#postage_list>tr:checked");
+            if (postageTr == null || !postageTr.IsValid())
+                return;
             // All percent rows are unchecked first, so at most one row stays checked to mirror the
             // postage row.
             ForEach(tr => { tr.SetState(0, ElementState.STATE_CHECKED); }, "#percent_list>tr");
