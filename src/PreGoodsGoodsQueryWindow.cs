@@ -692,6 +692,7 @@ namespace LorreZo.Control
                         retry = !forceCreatePwd.Equals(string.Empty);
                     }
                 } while (retry);
+                forceCreatePwd = string.Empty;
 
                 if (row != null)
                 {
