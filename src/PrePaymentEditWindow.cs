@@ -48,6 +48,8 @@ namespace LorreZo.Control
             // The counterparty's source id is stored on the element and later used as the provider
             // or customer filter.
             Q("#object_name").SetAttr("object_src_id", param.CurrentObjectSrcId);
+            Q("#src_order_no").Clear();
+            Q("#src_order_no").SetAttr("src_order_id", 0);
             Q("#src_order_type").Q("popup").ListViewClear();
             Element firstEl = new Element("option").SetText("无关联").SetAttr("value", -1);
             firstEl.AppendTo(Q("#src_order_type").Q("popup"));
