@@ -188,11 +188,11 @@ namespace LorreZo.Control
         [Command("#mnu_reset")]
         void OnReset()
         {
-            // Each item is unchecked and then run through the same handler, which makes every
+            // Each item is checked and then run through the same handler, which makes every
             // column visible again.
             foreach (var li in this.A("#panel_ctx_menu li[f]"))
             {
-                li.SetState(0, ElementState.STATE_CHECKED);
+                li.SetState(ElementState.STATE_CHECKED);
                 OnTableFieldChange(li);
             }
         }
@@ -1175,7 +1175,7 @@ namespace LorreZo.Control
 
         string BinarizeValue(Element e)
         {
-            string val = StyleAttr(e, "binarize", string.Empty);
+            string val = StyleAttrStr(e, "binarize", string.Empty);
             if (string.IsNullOrEmpty(val))
             {
                 return string.Empty;
@@ -2992,7 +2992,7 @@ namespace LorreZo.Control
 
             // Only thresholds below 1 are saved, with a floor of 0.1; 1.0, or unset, means no
             // binarizing and writes no key.
-            decimal bri = StyleAttr(e, "binarize", "1.0").ToDecimal(0);
+            decimal bri = StyleAttrStr(e, "binarize", "1.0").ToDecimal(0);
             if (bri < 1)
             {
                 if (bri < 0.1M)
@@ -3148,7 +3148,7 @@ namespace LorreZo.Control
                 // dropdown handler does the same.
                 return "\"" + val + "\"";
             });
-            LoadStyle(e, o, "font_size");
+            LoadStyleRaw(e, o, "font_size");
             LoadStyleRaw(e, o, "font_weight");
             LoadStyleRaw(e, o, "color");
             LoadStyleRaw(e, o, "text_decoration", (val) =>
