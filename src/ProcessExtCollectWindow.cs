@@ -87,6 +87,7 @@ namespace LorreZo.Control
             // grouping.
             LorreZo.Model.LDB.Cfg["process_ext_collect_config"] = type;
             Q("#btn_query_type").SetText(e.GetText(), true);
+            Q("#process_ext_collect_list").Xcall("attach", type == 1 ? "process.ext.ProcessExt.processExtCollectAllByProducer" : "process.ext.ProcessExt.processExtCollectAllBySpec");
             OnClickSearch();
         }
 
