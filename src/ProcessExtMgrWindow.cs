@@ -239,9 +239,8 @@ namespace LorreZo.Control
 
 
 
-            // Third pass: only changed rows that already exist on the server become updates. The
-            // selector does not exclude deleted rows, so a row that was changed and then deleted
-            // goes into both the update and the delete lists.
+            // Third pass: only changed rows that already exist on the server become updates.
+            // Deleted rows are excluded, because the second pass already sends them as deletes.
             list.ForEach((Element element) =>
             {
                 if (isNotCorrect)
@@ -267,7 +266,7 @@ namespace LorreZo.Control
                     p.Add("rec_id", recId);
                     update.Add(p);
                 }
-            }, "tr[changed]:not(.header)");
+            }, "tr[changed]:not([deleted]):not(.header)");
 
             if (isNotCorrect)
             {
@@ -280,6 +279,8 @@ namespace LorreZo.Control
             {
                 Model.DB.Call("process.ext.ProcessExt.saveMaterial", insert, update, delete, processExtId);
                 Q("#process_ext_list").DbRefresh();
+                Q("#material_list").ListViewClear();
+                Q("#material_list").DbBind("process.ext.ProcessExt.getMaterialInfo", processExtId, type);
                 Alert("保存成功！");
             }
         }
