@@ -313,6 +313,7 @@ namespace LorreZo.Control
                     // The merged quantity is the existing num plus the new num, rounded with the
                     // goods-quantity rule.
                     num.SetValue(ModelUtils.ToGoodsNum(num.Value.ToDecimal() + item["num"].ToDecimal()), true);
+                    CalcRowTotal(tr, 4);
                     //选中当前行
                     this.listViewItemSetChecked(tr);
                 }
