@@ -110,7 +110,7 @@ namespace LorreZo.Control
                 var pData = element.Fields(true, "split_estimate_arrive_date");
                 // An unset date may show up as the all-zero datetime string rather than null, so
                 // both cases are rejected below.
-                string splitArriveDate = pData["split_estimate_arrive_date"].ToString(); ;
+                string splitArriveDate = pData["split_estimate_arrive_date"] == null ? null : pData["split_estimate_arrive_date"].ToString(); ;
 
                 string oldPE = element.Field("process_ext_no").StringValue;
 
@@ -201,9 +201,10 @@ namespace LorreZo.Control
                 element.SetStyleAttr("color", "black", true);
             }, "#main_process_ext_list > tr:not(.header)");
             // Original rows are only locked when every row passed; otherwise they stay editable
-            // for correction.
+            // for correction and the preview is cleared.
             if (isStop)
             {
+                Q("#new_process_ext_list").ListViewClear();
                 return;
             }
             ForEach((element) =>
@@ -339,18 +340,17 @@ namespace LorreZo.Control
         [Click("#btn_save")]
         private void OnClickSave()
         {
-            Element parms = Q("#product_process_time");
             List<Object> timeslist = new List<Object> { };
-            // The sum includes every row returned by Rows(), while calculate() skips rows marked
-            // deleted, so the total saved may differ from the total shown.
-            foreach (Element row in parms.Rows())
+            // The sum skips header and deleted rows, as calculate() does, so the total saved
+            // matches the total shown.
+            ForEach((row) =>
             {
                 decimal time = row.Field("estimate_time").DecimalValue;
                 args.allProcedureTime += time;
                 string time2 = row.Field("estimate_time").StringValue;
                 timeslist.Add(time2);
 
-            }
+            }, "#product_process_time >tr:not(.header):not([deleted])");
             // Times are joined in row order, e.g. "1.5,2,0.5", so their position has to match the
             // step order on the server.
             args.times = string.Join(",", timeslist);
