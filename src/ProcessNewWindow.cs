@@ -161,7 +161,7 @@ namespace LorreZo.Control
                     // Only the last entry of totalFee and of totalProcessCount is kept.
                     foreach (var info in (OrderedDictionary<string, object>)bommeragers["totalFee"])
                     {
-                        param.totalFee = (decimal)(info.Value.ToInteger());
+                        param.totalFee = info.Value.ToDecimal(0);
                     }
                     foreach (var info in (OrderedDictionary<string, object>)bommeragers["totalProcessCount"])
                     {
@@ -627,6 +627,7 @@ namespace LorreZo.Control
 
             // Existing rows make the reference replace them, so their ids are queued for deletion
             // first.
+            int queued = deleteIds.Count;
             if (Q("#material_list > tr:not(.header)") != null || Q("#product_list > tr:not(.header)") != null)
             {
                 Alert("引用物料单会清空已选货品");
@@ -683,6 +684,10 @@ namespace LorreZo.Control
                 //生产数据标色
                 MaterialListColorChange();
 
+            }
+            else
+            {
+                deleteIds.RemoveRange(queued, deleteIds.Count - queued);
             }
         }
 
