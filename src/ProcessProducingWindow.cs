@@ -85,8 +85,9 @@ namespace LorreZo.Control
             if (inputNum > productTotalNum)
             {
                 Alert("成品损坏数量大于生产出的数量，请重新输入");
-                // On refusal the damage count is reset to 0 and num is left as it was.
+                // On refusal the damage count is reset to 0 and num is set back to the full output.
                 tr.Q("[field=bad_num]").SetValue(ModelUtils.ToGoodsNum(0));
+                tr.Q("td[field=num]").SetValue(ModelUtils.ToGoodsNum(productTotalNum));
                 return;
             }
             tr.Q("td[field=num]").SetValue(ModelUtils.ToGoodsNum(productTotalNum - inputNum));
@@ -99,7 +100,7 @@ namespace LorreZo.Control
         {
             // Marks the row so only materials with edited damage counts go into the maximum-batch
             // request.
-            e.Parent.SetAttr("changed", "1");
+            e.SelectParent("tr").SetAttr("changed", "1");
         }
 
         [Click("#btn_process_maximum")]
