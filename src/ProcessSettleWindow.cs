@@ -189,15 +189,15 @@ namespace LorreZo.Control {
                     partProportion = CutDecimalWithN(settleNum / fieldTotal * (1 - (bAuto ? proportionTotal : 0)), 4);
                     partCostTotal = CutDecimalWithN(partProportion * fee, glbAmmount);
                 }
-                // The last row takes 1 minus the proportions assigned earlier in this loop, so
-                // truncation loss lands on it.
+                // The last row takes 1 minus the manual proportions and those assigned earlier in
+                // this loop, so truncation loss lands on it.
                 if (i == num - 1) {
-                    partProportion = 1 - ttt;
+                    partProportion = 1 - (bAuto ? proportionTotal : 0) - ttt;
                     partCostTotal = CutDecimalWithN(partProportion * fee, glbAmmount);
                 }
 
-                // Throws if settle_num is 0.
-                var cost = CutDecimalWithN(partCostTotal / settleNum, glbAmmount);
+                // Unit cost is 0 when settle_num is 0.
+                var cost = settleNum == 0 ? 0 : CutDecimalWithN(partCostTotal / settleNum, glbAmmount);
                 element.Field("cost_total").SetValue(partCostTotal, true);
                 element.Field("cost").SetValue(cost, true);
                 element.Field("proportion").SetValue(partProportion, true);
