@@ -14,8 +14,8 @@ namespace LorreZo.Control
         public int ProductId;
         public string ProductName;
         /// <summary>
-        /// One estimate per detail row, in row order, appended on save. It is never cleared, so a
-        /// second save in the same dialog adds the rows again.
+        /// One estimate per detail row, in row order, filled on save. It is cleared at the start of
+        /// each save, so it holds only the rows of the last save.
         /// </summary>
         public List<decimal> estimateList = new List<decimal>();
         public int processExtId;
@@ -93,6 +93,7 @@ namespace LorreZo.Control
                 return;
             }
             var detailEl = Q("#product_process_detail");
+            args.estimateList.Clear();
             foreach (var el in detailEl.Rows())
             {
                 decimal estimate = el.Field("estimate_time").DecimalValue;
