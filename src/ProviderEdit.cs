@@ -79,7 +79,7 @@ namespace LorreZo.Control
 			}
 
 			// Remarks are capped at 255 characters.
-			if(param["remark"].ToString().Length > 255)
+			if(param["remark"] != null && param["remark"].ToString().Length > 255)
 			{
 				Alert("备注长度不能超过255");			
 				return;
@@ -94,7 +94,7 @@ namespace LorreZo.Control
 		private void OnClickProviderGroup()
 		{
 			ProviderGroupParams param = new ProviderGroupParams();
-			param.refGroupName = this.Q("[field='provider_group']").GetValue().ToString();
+			param.refGroupName = Convert.ToString(this.Q("[field='provider_group']").GetValue());
 			DoModal<ProviderGroupWindow,ProviderGroupParams>(null, param);
 		}
 	}
