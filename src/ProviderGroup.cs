@@ -27,7 +27,7 @@ namespace LorreZo.Control
 
 		protected override void OnLoad()
 		{
-			// Attached before the empty check, so the grid can still be refreshed after adds when
+			// Attached before the empty check, so the grid is attached even when
 			// no group name was given.
 			groupList.Xcall("attach", "setting.PurchaseProvider.queryGroupProviders");
 
@@ -54,6 +54,10 @@ namespace LorreZo.Control
 		[Click("#btn_add")]
 		private void OnClickAdd()
 		{
+			if(args.refGroupName == null || String.Empty.Equals(args.refGroupName))
+			{
+				return;
+			}
 			ProviderSelectParams param = new ProviderSelectParams();
 			if(DoModal<ProviderSelectWindow, ProviderSelectParams>(null, param) == IDOK)
 			{
