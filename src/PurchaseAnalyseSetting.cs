@@ -41,9 +41,15 @@ namespace LorreZo.Control
         {
             object priceValue = this.Q("#purchase_analyse_price_value").Value;//分析金额单位
             object dayValue = this.Q("#purchase_analyse_day_value").Value;//统计最近天数量
-            // int.Parse throws on empty or non-numeric input. Only the upper bound of 999 is
+            // Empty or non-numeric input is rejected. Only the upper bound of 999 is
             // checked.
-            if(int.Parse(dayValue.ToString()) > 999)
+            int dayNumber;
+            if(!int.TryParse(dayValue.ToString(), out dayNumber))
+            {
+                Alert("请输入有效的天数");
+                return;
+            }
+            if(dayNumber > 999)
             {
                 Alert("设置最大值不能超过999");
                 return;
