@@ -60,6 +60,16 @@ namespace LorreZo.Control
 						element.Q(".text_wrapper").SetStyleAttr("display", "none");
 					}
 				}
+				else
+				{
+					if(element.Exists("btn")){
+						element.Q("btn").SetStyleAttr("display", "");
+					}
+
+					if(element.Exists(".text_wrapper")){
+						element.Q(".text_wrapper").SetStyleAttr("display", "");
+					}
+				}
 			}, ".phrase");                      // update background progress bar
 		}
 
