@@ -38,7 +38,8 @@ namespace LorreZo.Control
                     foreach (var head in args.head)
                     {
                         var headField = head[0];
-                        var headValue = rowDetailMap[headField];
+                        object headValue;
+                        rowDetailMap.TryGetValue(headField, out headValue);
                         // When a column's key maps to null, the cell shows an error text that
                         // lists every key and value of the source row, with NULL for null values.
                         if(headValue == null)
