@@ -152,8 +152,8 @@ namespace LorreZo.Control
                         },
                     Rows = errorList
                 });
-                // For every provider that received an order, all of that provider's checked rows
-                // are marked and dropped from ProviderGoodsInfo. A provider's rows are matched by
+                // For every provider that received an order, that provider's checked rows with a
+                // quantity above 0 are marked and dropped from ProviderGoodsInfo. A provider's rows are matched by
                 // provider alone, not by spec.
                 foreach (IDictionary<string, object> error in errorList)
                 {
@@ -162,7 +162,7 @@ namespace LorreZo.Control
                     {
                         int providerID1 = element.GetData("provider_id", 0);
                         int specID = element.GetData("spec_id", 0);
-                        if (providerID1 == providerID)
+                        if (providerID1 == providerID && (Decimal)0 < element.Field("num").DecimalValue)
                         {
                             element.SetAttr("deleted", string.Empty);
                             this.args.ProviderGoodsInfo.Remove(specID + "+" + providerID);
@@ -257,7 +257,7 @@ namespace LorreZo.Control
                     {
                         int providerID1 = element.GetData("provider_id", 0);
                         int specID = element.GetData("spec_id", 0);
-                        if (providerID1 == providerID)
+                        if (providerID1 == providerID && (Decimal)0 < element.Field("num").DecimalValue)
                         {
                             element.SetAttr("deleted", string.Empty);
                             // Removes the source entry too, so ProviderGoodsInfo stays in step
