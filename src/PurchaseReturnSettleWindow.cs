@@ -538,8 +538,11 @@ namespace LorreZo.Control
             {
                 // Only the first row's warehouse is used for the cost lookup in multi-warehouse
                 // mode.
-                warehouseId = Q("#goods_list").FindFirst("tr:not([deleted]):not(.header):not(.tfoot)")
-                    .GetData("warehouse_id", 0);
+                var firstTr = Q("#goods_list").FindFirst("tr:not([deleted]):not(.header):not(.tfoot)");
+                if (firstTr != null)
+                {
+                    warehouseId = firstTr.GetData("warehouse_id", 0);
+                }
             }
 
             Q("#goods_list").ForEach(element =>
@@ -641,8 +644,8 @@ namespace LorreZo.Control
             var target = Element.ElementByUID(Hwnd(true), lastChangeUid);
             if (target == null) return;
             var changeAttr = target.Attr("field").ToString();
-            // The remembered value is parsed as a decimal, so a remark is applied as its numeric
-            // value, or 0 when it is not a number.
+            // The remembered value is parsed as a decimal for numeric fields; a remark is applied
+            // as its text.
             var val = target.Value.ToDecimal(0);
             goodsList.Rows().ForEach(element =>
             {
@@ -681,7 +684,7 @@ namespace LorreZo.Control
                     OnTaxRateChange(Field(tr, changeAttr));
                     break;
                 case "remark":
-                    this.Field(tr, changeAttr).SetValue(val, true);
+                    this.Field(tr, changeAttr).SetValue(Element.ElementByUID(Hwnd(true), lastChangeUid).StringValue, true);
                     break;
                 default:
                     break;
