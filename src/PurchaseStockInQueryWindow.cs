@@ -182,8 +182,8 @@ namespace LorreZo.Control
             }
 
             // Takes the chosen name without its extension; every copied picture gets the extension
-            // of its own cached file instead. Throws if the chosen name has no dot.
-            string saveName = saveFile.Substring(0, saveFile.LastIndexOf("."));
+            // of its own cached file instead.
+            string saveName = Path.GetFileNameWithoutExtension(saveFile);
 
             // Each picture is copied out of this cache folder, so a picture whose file was never
             // cached here makes File.Copy throw.
