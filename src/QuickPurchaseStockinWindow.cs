@@ -699,9 +699,9 @@ namespace LorreZo.Control
                 DateTime productDate = new DateTime();
                 if (validityType == 0)
                 {
-                    // The production date is the expiry date minus (days − 2). This offset is not
-                    // the inverse of the forward calculation above, which adds days, or days + 1.
-                    productDate = expireDate.Subtract(TimeSpan.FromDays(expireDays - 2));
+                    // The production date is the expiry date minus the days. This is the inverse
+                    // of the forward calculation above, which adds days, or days + 1.
+                    productDate = expireDate.Subtract(TimeSpan.FromDays(expireDays));
                     if (expireProductionDateType == 1)
                     {
                         productDate = productDate.Subtract(TimeSpan.FromDays(1));
@@ -794,7 +794,7 @@ namespace LorreZo.Control
                 DateTime productDate = new DateTime(); ;
                 if (validityType == 0)
                 {
-                    productDate = DateTime.Parse(shelfLife).Subtract(TimeSpan.FromDays(expireDays - 2));
+                    productDate = DateTime.Parse(shelfLife).Subtract(TimeSpan.FromDays(expireDays));
                     if (expireProductionDateType == 1)
                     {
                         productDate = productDate.Subtract(TimeSpan.FromDays(1));
@@ -991,8 +991,7 @@ namespace LorreZo.Control
                         selectTr.Field("num2").SetValue(qty / ratio, true);
 
                         //重新计算一次实际重量
-                        var totalWeight = selectTr.Field("weight");
-                        totalWeight.SetValue((totalWeight.DecimalValue * qty).ToAmount(), true);
+                        CalcGoodWeight(selectTr);
                     }
                     firstItem = selectTr;
                     SelectTableRow(selectTr);
@@ -1318,7 +1317,7 @@ namespace LorreZo.Control
             {
                 ForEach(element =>
                     {
-                        element.SetData(string.Empty, 0, true);
+                        element.SetData("position_id", 0, true);
                         if (Exists("#goods_list [field='position_no']"))
                         {
                             element.Field("position_no").SetValue(string.Empty, true);
