@@ -256,6 +256,11 @@ namespace LorreZo.Control
                 // In single mode the selection list holds at most one goods row, because
                 // double-click clears it before adding.
                 var e = Q("#spec_select_list > tr:not(.header)");
+                if (e == null)
+                {
+                    Alert("请选择货品");
+                    return;
+                }
                 // specInfo is filled with Add, so a second save on the same args object would fail
                 // on duplicate keys.
                 args.specInfo.Add("spec_id", e.RecId());
