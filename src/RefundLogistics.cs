@@ -91,6 +91,9 @@ namespace LorreZo.Control {
         [Command("#mnu_enable")]
         void updateEnable() {
             var tr = Q("#refund_logistics_list").SelectedRow();
+            if (tr == null) {
+                return;
+            }
             // Enabling is skipped unless the row is currently disabled, so a second enable makes
             // no database call.
             if (tr.GetData("is_disabled", 0) == 1) {
@@ -102,6 +105,9 @@ namespace LorreZo.Control {
         [Command("#mnu_disable")]
         void updateDisabled() {
             var currentTr = Q("#refund_logistics_list >tr:checked ");
+            if (currentTr == null) {
+                return;
+            }
             var reId = currentTr.RecId();
             // Disabling needs the row to be enabled and to have an empty refund_no; a row already
             // linked to a refund gets the "in use" alert, as does a row that is already disabled.
