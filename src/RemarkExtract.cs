@@ -199,6 +199,8 @@ namespace LorreZo.Control
                         .SetStyleAttr("background-repeat", "stretch");
                     LoadSimpleExchangeSign();
                 }
+
+                if (extRemarkExchange) LoadExtExchangeSign();
             }
             else
             {
@@ -266,7 +268,7 @@ namespace LorreZo.Control
 
             this.Q("#salesman_begin").SetValue(DB.Cfg.Get("salesman_macro_begin", string.Empty), true);
             this.Q("#salesman_end").SetValue(DB.Cfg.Get("salesman_macro_end", string.Empty), true);
-            this.Q("#swapout_quantity_limit").SetValue(DB.Cfg.Get("swapout_quantity_limit", false), true);
+            this.Q("#swapout_quantity_limit").SetValue(DB.Cfg.Get("swapout_quantity_limit", 0), true);
             this.Q("#goods_extract_sign").SetValue(DB.Cfg.Get("goods_extract_sign", String.Empty), true);
             // The label shown at load time becomes old_value, and the save handler writes it into
             // the combined setting.
