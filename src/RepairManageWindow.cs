@@ -675,10 +675,10 @@ namespace LorreZo.Control
                 {
                     var repairOrderAllParts = (order["repair_order_all_parts"] as List<object>);
 
-                    // An order with no parts returns null for its detail data.
+                    // An order with no parts returns its print data without a parts table.
                     if (repairOrderAllParts.Count == 0)
                     {
-                        return null;
+                        return printData;
                     }
 
                     var details = repairOrderAllParts.ConvertAll(p => p as IDictionary<string, object>);
