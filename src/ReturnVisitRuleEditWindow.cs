@@ -163,6 +163,10 @@ namespace LorreZo.Control {
         void AddGoods(int specId, bool isSuite = false) {
             var el = Q("#goods_list>tr[rec_id=" + specId + "][data-is_suite=" + (isSuite ? 1 : 0) + "]");
             if (el != null) {
+                if (el.AttrExists("deleted")) {
+                    el.RemoveAttr("deleted");
+                    el.SetAttr("changed", "");
+                }
                 return;
             }
             var item_list = Q("#goods_list");
