@@ -327,6 +327,7 @@ namespace LorreZo.Control
         [Click("#inverse")]
         void OnClickInverse(Element e)
         {
+            Q("#check-all").RemoveAttr("check");
             var boxs = A(".box:not([disable]), .box2:not([disable])");
             boxs.ForEach(box =>
             {
