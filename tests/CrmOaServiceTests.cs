@@ -105,6 +105,18 @@ public class CrmOaServiceTests
         Assert.Equal(1, HostRunner.Count(output, "insertCallList"));
     }
 
+    [Fact]
+    public void AHistoryCallDoubleClickedShowsItsOrder()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'crm.callcenter.CallQuery.query': [{'rec_id': 3, 'call_no': 'C3', 'tel_no': '13800000000', 'trade_id': 81, 'prop1': ''}],"
+            + "'sales.TradeQuery.get': {'trade_id': 81, 'trade_no': 'T81', 'buyer_nick': 'amy'}}}"),
+            "open CallHandleWindow {\"telno\": \"+8613800000000\"}", "click [panel=his_call]", "check #his_call>tr[rec_id=3]",
+            "dblclick #his_call>tr[rec_id=3]", "dump #trade_info", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeQuery.get [81]", output);
+        Assert.Contains("span[field=trade_no] \"T81\"", output);
+    }
+
     const string Notices = "{'calls': {'crm.cardnotice.MsgCardNoticeRecord.query': [{'rec_id': 1, 'trade_no': 'T1', 'shop_id': 'S1', 'send_status': '失败', 'is_disabled': 0},"
         + " {'rec_id': 2, 'trade_no': 'T2', 'shop_id': 'S2', 'send_status': '成功', 'is_disabled': 0}, {'rec_id': 3, 'trade_no': 'T3', 'shop_id': 'S3', 'send_status': '失败', 'is_disabled': 1}],"
         + "'crm.cardnotice.MsgCardNoticeRecord.getErrorList': [{'rec_id': 1, 'trade_no': 'T1', 'error_msg': '超时'}],"

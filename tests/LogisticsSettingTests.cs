@@ -164,6 +164,21 @@ public class LogisticsSettingTests
         Assert.Contains("ALERT 复制成功", output);
     }
 
+    // area dialog: a province ticked whole, one of whose cities another region holds, leaves that city out.
+    [Fact]
+    public void AProvinceTickedWholeLeavesOutACityAnotherRegionHolds()
+    {
+        var output = Run(@"{""local"": {""province"": [{""province_id"": 32, ""name"": ""江苏""}],
+            ""city"": [{""city_id"": 3201, ""name"": ""南京"", ""province_id"": 32}, {""city_id"": 3202, ""name"": ""无锡"", ""province_id"": 32}]},
+            ""calls"": {" + Carriers + @", ""setting.strategy.LogisticsFee.parseArea"": [{""json_value"": ""\""江苏\""""}]}}",
+            "open LogisticsMatchFeeNewWindow", "click #btn_add_fee", "set [field=logistics_id] 6",
+            "click #btn_add_area", "click div[value=3201] .box", "click #btn_save",
+            "click #btn_add_area", "click div[value=32] > .box", "click #btn_save");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL setting.strategy.LogisticsFee.parseArea [\"32,3201\"]", output);
+        Assert.Contains("CALL setting.strategy.LogisticsFee.parseArea [\"32,3202\"]", output);
+    }
+
     // stop-deliver areas: the first carrier's areas are loaded; changed areas are saved, copied and cleared.
     [Fact]
     public void StopDeliverAreasAreSavedCopiedAndCleared()

@@ -21,6 +21,17 @@ public class SalesBTradeQueryTests
     }
 
     [Fact]
+    public void BatchReissueIsNotSentWhenThePasswordPromptIsCancelled()
+    {
+        var output = HostRunner.Run("{}", "open BatchReissueTradeWindow {\"TradeIds\":[1,2]}",
+            "click widget[field=reissue_type] option[value=1]", "dismiss widget[field=reissue_type]", "click #btn_reissue", "close", "windows", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CLOSE TextInputWindow 2\n> windows", output);
+        Assert.DoesNotContain("batchReissueTrade", output);
+        Assert.Contains("WINDOW BatchReissueTradeWindow current", output);
+    }
+
+    [Fact]
     public void PddDetailsWarnOfOldPaymentsImportNumbersAndKeepRemarkFlagRules()
     {
         var recent = HostRunner.SessionNow.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss");

@@ -301,4 +301,14 @@ public class SettingMiscTests
         Assert.Contains("CALL setting.EmployeeRights.changeGroup [12,\"[{\\\"key\\\":4,\\\"value\\\":0}]\"]", output);
         Assert.Contains("CALL setting.Employee.changeAutoAuth [12,1]", output);
     }
+
+    [Fact]
+    public void ShopAutoAccessTurnedOnAndOffAgainIsSavedBothTimes()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Employee.getAutoAuthByEmpId': {'json_value': '{}'}}}"),
+            "open AuthEmployeeWindow 12", "click [panel=shop]", "click #shop_auto_auth", "click #btn_save", "click #shop_auto_auth", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.Employee.changeAutoAuth [12,1]", output);
+        Assert.Contains("CALL setting.Employee.changeAutoAuth [12,0]", output);
+    }
 }

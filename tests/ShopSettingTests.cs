@@ -295,6 +295,17 @@ public class ShopSettingTests
     }
 
     [Fact]
+    public void SenderLandlineChangedAloneIsSaved()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.LogisticsSetting.updateSender': {'json_value': 'true'},
+            'setting.LogisticsSetting.get': {'json_value': '{\'contact\':\'张三\',\'mobile\':\'13800000000\',\'telno\':\'0571-1\',\'province\':\'浙江省\',\'city\':\'杭州市\',\'district\':\'西湖区\',\'town\':\'\',\'address\':\'文一路1号\'}'}}}"),
+            "open EditLogisticsAddressWindow {\"logistics_id\":3,\"address_list\":[{\"key\":\"浙江省 杭州市 西湖区  文一路1号\"}]}",
+            "set [qp=sender_telno] 0571-2", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("\"phone\\\":\\\"13800000000\\\",\\\"telno\\\":\\\"0571-2\\\"}\"]\nALERT 修改成功", output);
+    }
+
+    [Fact]
     public void PrintTemplateIsPreviewedChosenAndSavedForAPlatformLogistics()
     {
         var data = @"'setting.LogisticsSetting.getLogisticsInfo': {'platformName': '拼多多', 'logisticsType': '中通', 'templateId': 'T1'},
