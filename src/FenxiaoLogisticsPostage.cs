@@ -355,10 +355,11 @@ namespace LorreZo.Control
             Element thisLogisticsFeeListDiv = e.SelectParent(".content");
             if (thisLogisticsFeeListDiv.GetData("postage_id", 0) != 0)
             {
-                // Only regions already stored, with a nonzero postage_id, are queued for deletion.
+                // Only regions already stored, with a nonzero postage_id, are queued for deletion,
+                // under the area they were stored with.
                 // A region added in this dialog and removed before saving is just dropped from the
                 // page. Paths are joined with "&", and "n" means nothing is queued yet.
-                String area_path = thisLogisticsFeeListDiv.Field("area").GetData("area", string.Empty);
+                String area_path = thisLogisticsFeeListDiv.Field("area").GetData("originArea", string.Empty);
                 int postage_id = thisLogisticsFeeListDiv.GetData("postage_id", 0);
                 if (postage_id != 0)
                 {
