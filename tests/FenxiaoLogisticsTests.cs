@@ -125,6 +125,20 @@ public class FenxiaoLogisticsTests
         Assert.Contains("CALL fenxiao.logistics.FenxiaoLogisticsFee.queryByLogistics [{\"target_id\":-99999,\"logistics_id\":\"0\"}]", output);
     }
 
+    // a forced save that the server still refuses shows its message and keeps the editor open.
+    [Fact]
+    public void DistributorTemplateEditorStaysOpenWhenTheForcedSaveFails()
+    {
+        var output = Run(ByFx + Area
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.getLogisticsPostageModel': {'json_value': '{`model_name`: `江浙沪`, `logistics_type`: 1, `logistics_ids`: `5,6`, `erp_id`: ``}'}, "
+            + "'fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics': {'json_value': '`模板名称已存在，是否覆盖？`'}",
+            "open FenxiaoLogisticsFeeNewWindow", "check #logistics_list_by_fx > tr[rec_id=8]", "click #logistics_list_by_fx > tr[rec_id=8]",
+            "click #btn_chg_fee", "click #btn_save", "quit");
+        Assert.Contains("CONFIRM 模板名称已存在，是否覆盖？ -> yes\nCALL fenxiao.logistics.FenxiaoLogisticsFee.updateByLogistics ", output);
+        Assert.Contains("ALERT 模板名称已存在，是否覆盖？", output);
+        Assert.DoesNotContain("CLOSE FenxiaoLogisticsPostageNewByFxWindow", output);
+    }
+
     // copies: a template under a new name (a warning from the server asks first), and whole fee sets onto chosen levels.
     [Fact]
     public void CopiesNeedASourceAndATargetAndConfirmTheServersWarning()
