@@ -28,6 +28,18 @@ public class FenxiaoGoodsTests
     }
 
     [Fact]
+    public void GoodsPickedTwiceForANewRuleAreStillSentAsAdditions()
+    {
+        var output = HostRunner.Run(Data("1", @"""fenxiao.goods.InProviderGoods.querySimpleGoodsItem"": [{""rec_id"": 31, ""item_id"": 31, ""item_no"": ""A31"", ""goods_name"": ""杯子""}],
+            ""fenxiao.goods.InProviderGoods.createRestrictGoodsRule"": {""json_value"": ""9""}, " + Resellers),
+            "open FenxiaoGoodsRuleMgrWindow", "click #btn_new", "set [field=rule_name] 限定C", "set #fenxiao_list N2",
+            "click #btn_add", "dblclick #goods_list > tr[rec_id=31]", "click #btn_save",
+            "click #btn_add", "dblclick #goods_list > tr[rec_id=31]", "click #btn_save", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.createRestrictGoodsRule [\"{\\\"rule_name\\\":\\\"\\\\u9650\\\\u5b9aC\\\",\\\"remark\\\":\\\"\\\"}\",\"[{\\\"nick_no\\\":\\\"N2\\\",\\\"nick_name\\\":\\\"\\\\u5927\\\\u5e97\\\"}]\",\"[31]\"]", output);
+    }
+
+    [Fact]
     public void ApprovedRuleIsNotEditedAndSavedGoodsAreSentAsDeletionsButNeverAll()
     {
         var output = HostRunner.Run(Data("1", @"""fenxiao.goods.InProviderGoods.queryRestrictGoodsRules"": [{""rec_id"": 5, ""enabled_type"": 40}, {""rec_id"": 6, ""enabled_type"": 20}],
