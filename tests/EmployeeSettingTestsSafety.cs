@@ -50,6 +50,18 @@ public partial class EmployeeSettingTests
     }
 
     [Fact]
+    public void TheGiftRuleSwitchIsSavedEachTimeItChangesAndAddingALoginNeedsAnEmployee()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Employees + @", 'setting.SysSetting.get [\'gift_rule_shop_role_control\']': {'json_value': 'true'}}}"),
+            "open EmployeeRightWindow", "click #btn_add_login", "check #employee_list tr[rec_id=3]", "set #gift_rule_shop_role_control 0", "click #btn_save",
+            "click #gift_rule_shop_role_control", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_add_login\nALERT 请选择员工", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"gift_rule_shop_role_control\",0,\"system\"]", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"gift_rule_shop_role_control\",1,\"system\"]", output);
+    }
+
+    [Fact]
     public void RightGroupsAreAddedFilledAndSaved()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Employees + @", 'setting.EmployeeRightGroup.insert [\'仓管组\']': {'json_value': '7'},
