@@ -260,6 +260,25 @@ public class GoodsArchiveTests
         Assert.Contains("CLOSE GoodsPeriodDeliveryEditWindow 1", output);
     }
 
+    // New detail rows all have rec_id 0; each is sent with its own priority, in the order they were added.
+    [Fact]
+    public void PeriodGoodsSendEachNewDetailRowWithItsOwnPriority()
+    {
+        var output = HostRunner.Run(Data(@"""goods.GoodsPeriodDelivery.query"": [{""id"": 6, ""goods_no"": ""P6"", ""goods_name"": ""月送""}],
+            ""goods.GoodsPeriodDelivery.getPeriodGoods"": {""rec_id"": 6, ""goods_id"": 60, ""goods_no"": ""P6"", ""goods_name"": ""月送"", ""goods_group"": 1, ""retail_price"": 99, ""start_type"": 0, ""consign_mode"": 0, ""end_date"": ""2027-01-01"", ""is_disabled"": 0},
+            ""goods.GoodsPeriodDelivery.getPeriodDetailList"": [{""id"": 61, ""target_id"": 51, ""target_type"": 0, ""target_no"": ""S51"", ""num"": 1, ""period_type"": 1, ""period_value"": 15, ""period_count"": 3, ""not_share_price"": 0, ""priority"": 1}],
+            ""goods.GoodsSpec.batchQuery"": [{""rec_id"": 5, ""spec_no"": ""S5""}, {""rec_id"": 7, ""spec_no"": ""S7""}],
+            ""goods.GoodsSpec.getAdapter"": [{""spec_id"": 5, ""spec_no"": ""S5""}, {""spec_id"": 7, ""spec_no"": ""S7""}],
+            ""goods.GoodsPeriodDelivery.getSpecInfoAdapter [5]"": {""target_id"": 5, ""target_type"": 0, ""target_no"": ""S5"", ""period_type"": 1, ""period_value"": 10, ""period_count"": 2},
+            ""goods.GoodsPeriodDelivery.getSpecInfoAdapter [7]"": {""target_id"": 7, ""target_type"": 0, ""target_no"": ""S7"", ""period_type"": 1, ""period_value"": 10, ""period_count"": 2}"),
+            "open GoodsPeriodDeliveryWindow", "check #goods_period_list>tr[rec_id=6]", "click #btn_chg", "click #btn_add_spec",
+            "check #goods_list > tr[rec_id=5]", "check #goods_list > tr[rec_id=7]", "dblclick #goods_list > tr[rec_id=7]", "click #btn_save", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("\\\"target_id\\\":\\\"5\\\",\\\"target_type\\\":\\\"0\\\",\\\"rec_id\\\":0,\\\"priority\\\":2}", output);
+        Assert.Contains("\\\"target_id\\\":\\\"7\\\",\\\"target_type\\\":\\\"0\\\",\\\"rec_id\\\":0,\\\"priority\\\":3}", output);
+        Assert.Contains("CLOSE GoodsPeriodDeliveryEditWindow 1", output);
+    }
+
     [Fact]
     public void GoodsQueryShowsTheSpecFoundOrSaysNoneWasFound()
     {
