@@ -38,4 +38,19 @@ public class SvcTests
         Assert.Contains("\\\"loss_amount\\\":\\\"12\\\"", output);
         Assert.Contains("CLOSE HeldResponsibleNewWindow 1", output);
     }
+
+    // An order number typed for a shipment fills the order's warehouse, which is saved by its id.
+    [Fact]
+    public void HeldResponsibleOrderTakesTheWarehouseOfTheTypedOrderNumber()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data.Replace("'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}],",
+            "'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 3, 'name': '北仓'}], 'oa.HeldResponsible.exsitsCount': {'json_value': '0'},"
+            + "'sales.TradeQuery.getTradeInfoByOrderNo': {'json_value': '{`trade_id`:11,`trade_no`:`T1`,`shop_id`:2,`shop_name`:`店`,`warehouse_id`:3,`warehouse_name`:`北仓`}'},")),
+            "open HeldResponsibleMgrWindow", "click #btn_new", "click widget[field=order_type] > option[value=1]", "set edit[field=order_no] T1",
+            "click edit[field=order_no]", "set [field=loss_amount] 12", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeQuery.getTradeInfoByOrderNo [\"T1\",1]", output);
+        Assert.Contains("\\\"order_no\\\":\\\"T1\\\",\\\"warehouse_id\\\":3,", output);
+        Assert.Contains("CLOSE HeldResponsibleNewWindow 1", output);
+    }
 }
