@@ -354,6 +354,18 @@ public class SysSettingTests
         Assert.Contains("CLOSE TextInputWindow 1\nCALL setting.strategy.InvoiceLimitRule.saveCondition [\"[1,2]\",\"[3,4]\"]\nALERT 保存成功", output);
     }
 
+    // A stored scope with no shops yet opens with none checked, and the chosen ones are saved.
+    [Fact]
+    public void InvoiceLimitScopeWithNoShopsYetOpensAndSaves()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.InvoiceLimitRule.queryCondition': {'json_value': '{\'shop_list\':\'\',\'warehouse_list\':\'3\'}'},
+            'setting.Shop.all': [{'id': 1, 'name': '甲店'}, {'id': 2, 'name': '乙店'}], 'setting.Warehouse.list': [{'id': 3, 'name': '主仓'}, {'id': 4, 'name': '副仓'}]}}"),
+            "open InvoiceLimitOrderLabelsWindow", "click #btn_menu_setting", "click .dd_checks option[value=2]", "click #btn_ok", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("OPEN TextInputWindow", output);
+        Assert.Contains("CLOSE TextInputWindow 1\nCALL setting.strategy.InvoiceLimitRule.saveCondition [\"[2]\",\"[3]\"]\nALERT 保存成功", output);
+    }
+
     [Fact]
     public void PicturePathRefusesAnEmptyOrUnwritableFolder()
     {
