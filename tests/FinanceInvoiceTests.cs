@@ -175,6 +175,19 @@ public class FinanceInvoiceTests
         Assert.EndsWith("td[hf=remark] \"备注\"\n", output.Substring(0, output.LastIndexOf("> quit")));
     }
 
+    // A row whose quantity was left at 0 still gets its tax worked out again when its rate or total is edited.
+    [Fact]
+    public void EditorRecalculatesTheTaxOfARowWithZeroQuantity()
+    {
+        var output = Editor("", "set \"#invoice_detail > tr:nth-child(2) > td[field=num]\" 0",
+            "set \"#invoice_detail > tr:nth-child(2) > td[field=tax_rate]\" 0.06", "set \"#invoice_detail > tr:nth-child(2) > td[field=sum_amount]\" 106",
+            "set [field=total_discount] 0", "dump #invoice_detail", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 数量不能为空或者0", output);
+        // 106 at the new rate of 6% is 100.00 and 6.00 of tax; the unit price is left as it was.
+        Assert.Contains("td[field=price] \"50\"\n      td[field=sum_price] \"100.0\"\n      td[field=tax_rate][changed] \"0.06\"\n      td[field=tax] \"6.0\"", output);
+    }
+
     [Fact]
     public void EditorRefusesMissingProviderMismatchedDiscountAndOverInvoicing()
     {
