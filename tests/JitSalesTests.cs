@@ -229,6 +229,19 @@ public class JitSalesTests
         Assert.Contains("CLOSE JitOrderSelectWindow 1\nCALL sales.jit.JitPo.relationOrderNo [8,9]\nALERT 关联成功!", output);
     }
 
+    // A carrier that takes its waybill from the platform makes the number optional only while it stays chosen.
+    [Fact]
+    public void DeliveryNeedsAWaybillNumberAgainAfterSwitchingToAnOrdinaryCarrier()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.jit.JitPo.getSalesJitOrderById': {'pick_no': 'JP8', 'status': 20, 'logistics_id': 6, 'logistics_no': '', 'esti_consign_time': '2026-12-15', 'esti_arrive_time': '2026-12-18'},
+            'sales.jit.JitPo.isGetLogisticsFromVip [6]': [{'json_value': 'true'}], 'sales.jit.JitPo.isGetLogisticsFromVip [5]': [{'json_value': 'false'}],
+            'setting.Logistics.salesList': [{'id': 5, 'name': '顺丰'}, {'id': 6, 'name': '唯品会物流'}]}}"),
+            "open JitDeliveryEditWindow 8", "set #jit_logistics 5", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL sales.jit.JitPo.isGetLogisticsFromVip [5]\n> click #btn_save\nCALL setting.SysSetting.get [\"jit_skip_check_logistics_to_wms\"]\nALERT 请填写运单号；", output);
+        Assert.DoesNotContain("saveOrderDeliveryInfo", output);
+    }
+
     [Fact]
     public void RealTimeOrdersAreArchivedAndArchivedPicksOrdersAndRefundsAreBroughtBack()
     {
