@@ -44,6 +44,40 @@ public class StrategyTests2
         Assert.Contains("CLOSE LadderGiftRuleEditWindow", output);
     }
 
+    const string LadderEdit = @"{'calls': {'setting.strategy.LadderGiftRule.getGoodsById': [{'spec_id': 31, 'is_suite': 0, 'spec_no': 'G31'}],
+            'setting.strategy.LadderGiftRule.queryImport': [{'type': 1, 'target_id': 31, 'num': 2}, {'type': 1, 'order_no': 'B9', 'error': '无此货品'}],
+            'setting.strategy.LadderGiftRule.checkEdit': {'json_value': 'null'}, 'setting.strategy.LadderGiftRule.insertOrUpdateRule': {'json_value': '9'}},
+            'returns': {'importQuery': 4}}";
+
+    [Fact]
+    public void LadderGiftRuleEditorSavesATierAddedAgainAfterTheTopTierWasDeleted()
+    {
+        var output = HostRunner.Run(HostRunner.Json(LadderEdit),
+            "open LadderGiftRuleEditWindow {\"ladderType\": 0}", "set #rule_name 满百", "set #detail_leval1>.amount>input 100",
+            "set #detail_leval1>.pack>input 2", "click #detail_leval1 .gift_style div[import_code=import_gift] > button", "close",
+            "click #add_new_detail", "set #detail_leval2>.amount>input 150", "click #detail_leval2 .leval_delete", "click #add_new_detail",
+            "set #detail_info>div:last-child>.amount>input 200", "set #detail_info>div:last-child>.pack>input 1",
+            "click #detail_info>div:last-child .gift_style div[import_code=import_gift] > button", "close", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // The second tier is the one added again, not the deleted one.
+        Assert.Contains("{\\\"ladderlevel\\\":2,\\\"amount\\\":200.0,\\\"amounttype\\\":\\\"TOTAL_AMOUNT\\\",\\\"maxgiftsendpackcount\\\":1}]", output);
+        Assert.Contains("CLOSE LadderGiftRuleEditWindow", output);
+    }
+
+    [Fact]
+    public void LadderGiftRuleEditorSendsNoGiftsOfADeletedTier()
+    {
+        var output = HostRunner.Run(HostRunner.Json(LadderEdit),
+            "open LadderGiftRuleEditWindow {\"ladderType\": 0}", "set #rule_name 满百", "set #detail_leval1>.amount>input 100",
+            "set #detail_leval1>.pack>input 2", "click #detail_leval1 .gift_style div[import_code=import_gift] > button", "close",
+            "click #add_new_detail", "set #detail_leval2>.amount>input 150", "set #detail_leval2>.pack>input 1",
+            "click #detail_leval2 .gift_style div[import_code=import_gift] > button", "close", "click #detail_leval2 .leval_delete",
+            "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // Only the first tier and its gift are sent.
+        Assert.Contains("\\\"maxgiftsendpackcount\\\":2}]\",\"[{\\\"recid\\\":0,\\\"ladderlevel\\\":1,\\\"goodstype\\\":\\\"GIFT\\\",\\\"specid\\\":31,\\\"issuite\\\":0,\\\"giftnum\\\":2.0}]\",\"[]\",\"[]\",1,0]", output);
+    }
+
     [Fact]
     public void GiftRuleSetsSaveNewNamesAndRefuseNothingChanged()
     {
