@@ -179,6 +179,36 @@ public class LogisticsSettingTests
         Assert.Contains("CALL setting.strategy.LogisticsFee.parseArea [\"32,3202\"]", output);
     }
 
+    // carriers: the online template asks for a carrier first; value-added services without headers are reported as none.
+    [Fact]
+    public void OnlineTemplateNeedsACarrierAndServicesWithoutHeadersAreReportedAsNone()
+    {
+        var output = Run("{\"calls\": {" + CarrierRows + @",
+            ""setting.Logistics.queryWaybillVas"": {""json_value"": ""{\""headers\"": null, \""records\"": []}""}}}",
+            "open LogisticsManageWindow", "click #logistics_print_web", "check #logistics_list > tr[rec_id=11]", "click #logistics_value_added_service");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("> click #logistics_print_web\nALERT 请选择物流公司！", output);
+        Assert.Contains("CALL setting.Logistics.queryWaybillVas [11]\nALERT 无增值服务信息！", output);
+    }
+
+    // fees by carrier: a rule row deleted from a stored area, with no other edit, is saved.
+    [Fact]
+    public void ARuleRowDeletedFromAStoredAreaIsSaved()
+    {
+        var row = @"{""postage_id"": 9, ""area"": ""32"", ""diff_trunc_mode"": 0, ""except_words_weight"": """", ""trunc_mode"": 1, ""first_weight"": 1, ""additional_weight"": 1, ";
+        var output = Run(@"{""calls"": {""setting.Logistics.salesList"": [{""rec_id"": 5, ""logistics_name"": ""顺丰""}],
+            ""setting.strategy.LogisticsFee.parseArea"": [{""json_value"": ""\""江苏\""""}],
+            ""setting.strategy.LogisticsFee.queryByLogistics"": [" + row + @"""weight_begin"": 0, ""weight_end"": 1, ""first_fee"": 8, ""additional_fee"": 2},
+                " + row + @"""weight_begin"": 1, ""weight_end"": 3, ""first_fee"": 7, ""additional_fee"": 1},
+                " + row + @"""weight_begin"": 3, ""weight_end"": 0, ""first_fee"": 6, ""additional_fee"": 1}]}}",
+            "open LogisticsPostageNewWindow {\"LogisticsId\": 5}", "click #logistics_fee_list .content-rule:nth-child(2) #del_row", "click #btn_save");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.DoesNotContain("ALERT 没有修改资费", output);
+        Assert.Contains("CALL setting.strategy.LogisticsFee.updateByLogistics [\"[{\\\"postage\\\":{\\\"target_id\\\":\\\"0\\\",\\\"logistics_id\\\":5,\\\"type\\\":0,\\\"except_words_weight\\\":\\\"\\\",\\\"trunc_mode\\\":1,\\\"path\\\":\\\"32\\\",\\\"originArea\\\":\\\"32\\\"},"
+            + "\\\"detail\\\":[{\\\"weight_begin\\\":\\\"0\\\",\\\"weight_end\\\":\\\"1\\\",\\\"first_weight\\\":\\\"1\\\",\\\"first_fee\\\":\\\"8\\\",\\\"additional_weight\\\":\\\"1\\\",\\\"additional_fee\\\":\\\"2\\\"},"
+            + "{\\\"weight_begin\\\":\\\"1\\\",\\\"weight_end\\\":\\\"0\\\",\\\"first_weight\\\":\\\"1\\\",\\\"first_fee\\\":\\\"6\\\",\\\"additional_weight\\\":\\\"1\\\",\\\"additional_fee\\\":\\\"1\\\"}]}]\",\"n\"]\nALERT 保存成功！", output);
+    }
+
     // stop-deliver areas: the first carrier's areas are loaded; changed areas are saved, copied and cleared.
     [Fact]
     public void StopDeliverAreasAreSavedCopiedAndCleared()
