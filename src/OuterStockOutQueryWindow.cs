@@ -112,8 +112,8 @@ namespace LorreZo.Control {
 				// Menu states follow the checked row only, even when several rows are selected;
 				// the server still validates each order in the batch.
 				int status = Q("#order_list>tr:checked").GetData("status", 0);
-				// Cancel and submit are disabled once submitted; return-to-edit and review are
-				// enabled only while submitted.
+				// Cancel and submit are enabled only at status 20 (SUBMITED); return-to-edit and
+				// review only at status 30 (CHECKED), as in the stock-in adjustment list.
 				e.Q("#mnu_cancel").ChangeState(status != (int)COMMON_ORDER_STATUS.SUBMITED, ElementState.STATE_DISABLED);
 				e.Q("#mnu_submit").ChangeState(status != (int)COMMON_ORDER_STATUS.SUBMITED, ElementState.STATE_DISABLED);
 				e.Q("#mnu_edit").ChangeState(status != (int)COMMON_ORDER_STATUS.CHECKED, ElementState.STATE_DISABLED);
