@@ -227,6 +227,19 @@ public class FinancePaymentTests
     }
 
     [Fact]
+    public void AutoVerifyAddsTheRemainderToThePrepaidRowsOwnShare()
+    {
+        var output = HostRunner.Run(PaymentData.Replace(@"{""rec_id"": 102, ""current_order_id"": 102, ""current_type"": 1, ""src_order_no"": ""XS2"", ""left_amount"": 50, ""src_order_type"": 1, ""src_order_id"": 10}",
+                @"{""rec_id"": 102, ""current_order_id"": 0, ""current_type"": 3, ""src_order_no"": """", ""left_amount"": 10, ""src_order_type"": 0, ""src_order_id"": 0}"),
+            "open PaymentOrderMgrWindow", "click #btn_rec", "click #btn_sel_object", "check #current_object_list > tr[rec_id=1]", "click #btn_select",
+            "set [field=amount] 100", "click #btn_auto_verify", "set [field=account_id] 3", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // The prepaid row keeps its open 10 and takes the 10 left over after every row.
+        Assert.Contains("{\\\"src_order_no\\\":\\\"\\\",\\\"amount\\\":\\\"20.0\\\",\\\"current_order_id\\\":\\\"0\\\",", output);
+        Assert.Contains("\nALERT 保存成功", output);
+    }
+
+    [Fact]
     public void PrepaymentNeedsObjectAmountAccountAndANumberForALinkedOrderAndVerifySelectionAddsBills()
     {
         var output = HostRunner.Run(PaymentData,
