@@ -108,4 +108,15 @@ public class ViewsStockTests
         Assert.Contains("CALL wms.StockAdjust.autoCreateOrder [\"{\\\"warehouse_id\\\":8,", output);
         Assert.Contains("[{\\\"spec_id\\\":11,\\\"batch_id\\\":0,\\\"remark\\\":\\\"\\\",\\\"num\\\":3.0,\\\"defect\\\":false,", output);
     }
+
+    [Fact]
+    public void AnAdjustmentListedWithoutAWarehouseFilterTakesTheRowsWarehouse()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.outerMine': [{'id': 8, 'name': '外仓'}],"
+            + " 'wms.StockAdjust.getDeductionStat': [{'rec_id': 1, 'warehouse_id': 8, 'spec_id': 11, 'spec_no': 'A1', 'defect': 0, 'batch_id': 0, 'expire_date': '', 'not_stock_num': 3}],"
+            + " 'wms.StockAdjust.autoCreateOrder': {'json_value': '[]'}}}"),
+            "open OuterWarehouseStockAdjustWindow", "check #stock_not_meet_list>tr[rec_id=1]", "click #btn_manual_adjust", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.StockAdjust.autoCreateOrder [\"{\\\"warehouse_id\\\":8,", output);
+    }
 }
