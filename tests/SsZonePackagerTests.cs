@@ -43,6 +43,32 @@ public class SsZonePackagerTests
     }
 
     [Fact]
+    public void WithTheRecommendedPackageShownThePackageChosenIsRegistered()
+    {
+        var output = Run(@"'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockout.Sales.getTrade': {'package_id': 4, 'package_name': '大箱'}",
+            "open PackagerRegisterWindow", "click #display_recommend_package", "set #packager_no P7", "click #btn_packager_check",
+            "set #order_no LP1", "set #package_list 3", "click #btn_towards", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockout.Sales.getTrade [\"LP1\",8]", output);
+        Assert.Contains("CALL wms.stockout.Sales.registerPackager [\"LP1\",3,7,0,null,0]", output);
+    }
+
+    [Fact]
+    public void InRegisterAgainModeAReusedNumbersPickedOrderIsRegisteredByTheScannedPacker()
+    {
+        var output = Run(@"'setting.EmployeeRights.hasRight [`stock_salesout_reg_packager_reg_again`]': {'json_value': 'true'},
+            'setting.SysSetting.getBatch': {'json_value': '{`stockout_reuse_logistics_no`:`1`}'},
+            'wms.stockout.Sales.checkPrintStockoutList': {'json_value': '[]'},
+            'wms.stockout.Sales.checkPrintStockoutList [`LP5`]': [{'order_no': 'CK51', 'error': '', 'name': '已打印'}, {'order_no': 'CK52', 'error': '重复', 'name': '已打印'}]",
+            "open PackagerRegisterWindow", "click #register_again", "set #packager_no P7", "click #btn_packager_check", "set #order_no LP5", "click #btn_towards",
+            "check #error_list > tr[rec_id=CK52]", "click .cmdbar > btn", "dump #packager_no", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockout.Sales.checkPrintStockoutList [\"CK52\"]\nCALL wms.stockout.Sales.registerPackager [\"CK52\",-1,7,0,null,0]", output);
+        // The packer is cleared once the order is registered, ready for the next badge.
+        Assert.Contains("edit#packager_no[type=text][changed] {focus}\n", output);
+    }
+
+    [Fact]
     public void RegistrationWaitsForItsPackerTableAndPackageAndAsksWhichOrderAReusedNumberMeans()
     {
         var output = Run(@"'setting.SysSetting.getBatch': {'json_value': '{`stockout_reuse_logistics_no`:`1`}'},
