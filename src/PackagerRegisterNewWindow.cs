@@ -687,15 +687,6 @@ namespace LorreZo.Control
             {
                 Q("[field='package_id']").SetValue(-1, true);
             }
-            // In re-register mode the packer is cleared after every order, so each order has to be
-            // preceded by a packer scan.
-            if (againReg)
-            {
-                //清空打包员编号，然后，让光标获取焦点
-                Q("#packager_no").SetValue(String.Empty, true);
-                packagerNo = string.Empty;
-                Q("#packager_no").SetState(ElementState.STATE_FOCUS, 0);
-            }
             // When logistics numbers can be reused, one number may map to several stockouts. A
             // non-empty check list stops here until the user chooses one.
             if (reuseLogisticsNo)
@@ -706,6 +697,15 @@ namespace LorreZo.Control
                     return;
                 }
                 
+            }
+            // In re-register mode the packer is cleared after every order, so each order has to be
+            // preceded by a packer scan.
+            if (againReg)
+            {
+                //清空打包员编号，然后，让光标获取焦点
+                Q("#packager_no").SetValue(String.Empty, true);
+                packagerNo = string.Empty;
+                Q("#packager_no").SetState(ElementState.STATE_FOCUS, 0);
             }
             // This stays 0 when no stockout info is returned, and recording then starts with id 0.
             int stockoutId = 0;
