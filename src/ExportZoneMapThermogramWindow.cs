@@ -66,7 +66,8 @@ namespace LorreZo.Control
             int warehouseId = e.IntegerValue;
             var zoneE = Q("#zone_id");
             zoneE.DbBindSelect("setting.WarehousePosition.getZoneList", warehouseId, 2);
-            zoneE.SetValue(LDB.Cfg.Get("zone_thermogram_" + warehouseId, 0));
+            int savedZoneId = LDB.Cfg.Get("zone_thermogram_" + warehouseId, 0);
+            if (savedZoneId != 0) { zoneE.SetValue(savedZoneId); }
         }
 
         [SelectChanged("#show_type")]
