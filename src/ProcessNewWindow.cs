@@ -2303,11 +2303,11 @@ namespace LorreZo.Control
                 DateTime productionDate = new DateTime();
                 if (validityType == 0)
                 {
-                    // Works backwards from the expiry date for day-based shelf life, leaving out
-                    // two days. With expiry on day 40 and 10 validity days, production becomes day
-                    // 40 − 8 = day 32. When expire_production_date_type is 1, it moves one more
-                    // day back, to day 31.
-                    productionDate = validityTime.Subtract(TimeSpan.FromDays(validityDays - 2));
+                    // Works backwards from the expiry date for day-based shelf life, the inverse
+                    // of the forward calculation. With expiry on day 40 and 10 validity days,
+                    // production becomes day 30. When expire_production_date_type is 1, it moves
+                    // one more day back, to day 29.
+                    productionDate = validityTime.Subtract(TimeSpan.FromDays(validityDays));
                     if (expireProductionDateType == 1)
                     {
                         productionDate = productionDate.Subtract(TimeSpan.FromDays(1));
@@ -2416,8 +2416,8 @@ namespace LorreZo.Control
                 {
                     // Uses the same backward formula as OnExpireChange, so both edit paths give
                     // the same production date. With expiry on day 40 and 10 validity days, the
-                    // result is day 32, or day 31 when expire_production_date_type is 1.
-                    productionDate = DateTime.Parse(validityTime).Subtract(TimeSpan.FromDays(validityDays - 2));
+                    // result is day 30, or day 29 when expire_production_date_type is 1.
+                    productionDate = DateTime.Parse(validityTime).Subtract(TimeSpan.FromDays(validityDays));
                     if (expireProductionDateType == 1)//有效期至当天截止不应该算作有效期
                     {
                         productionDate = productionDate.Subtract(TimeSpan.FromDays(1));
