@@ -87,6 +87,25 @@ public class CodeFixesATests
     }
 
     [Fact]
+    public void AGoodAddedAgainWeighsItsWholeQuantityAndAWarehouseSwitchDropsItsPosition()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
+            'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'}, 'system.Data.getRequestId': {'json_value': '`req1`'}, 'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '二仓'}],
+            'purchase.ProviderGoods.querySpec': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'S9'}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 9, 'spec_no': 'S9'}],
+            'wms.stockin.Purchase.getProviderBySpecIds': {'json_value': '3'}, 'wms.stockin.Purchase.quickCreate': {'json_value': '55'},
+            'wms.stockin.Purchase.getSpecForNewOrderQuickAdapter': {'spec_id': 9, 'spec_no': 'S9', 'goods_name': '杯', 'purchase_price': 4.5, 'unit_ratio': 1, 'sn_type': 0, 'weight': 0.5, 'position_id': 7, 'position_no': 'A-7'}}}"),
+            "open QuickPurchaseStockinWindow", "set #warehouse_list 1", "click #btn_add_goods_quick", "dblclick #goods_list > tr[rec_id=9]", "dblclick #goods_list > tr[rec_id=9]", "click #btn_save",
+            "click #btn_add_goods_quick", "dblclick #goods_list > tr[rec_id=9]", "click #btn_save", "dump #goods_list>tr>td[field=weight]",
+            "set #warehouse_list 2", "click #btn_submit", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // 2 and then 1 more of a good of 0.5 weigh 1.5, not the earlier total times the new quantity.
+        Assert.Contains("td[field=weight] \"1.5\"", output);
+        // The position of the warehouse left is not saved with the new one.
+        Assert.Contains("CALL wms.stockin.Purchase.quickCreate [\"{\\\"warehouse_id\\\":2,", output);
+        Assert.Contains("\\\"spec_id\\\":\\\"9\\\",\\\"sn_type\\\":\\\"0\\\",\\\"position_id\\\":\\\"0\\\"", output);
+    }
+
+    [Fact]
     public void TheTypedFiltersOfAWindowAreSent()
     {
         var output = HostRunner.Run("{}", "open TradePeriodRefreshTimeWindow", "set [qp=task_no] T7", "click #btn_search",
