@@ -31,6 +31,21 @@ public class PurBAutoTests
     }
 
     [Fact]
+    public void PurchaseListKeepsTheRowsOfAnOrderedProviderThatHadNothingToBuy()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Day),
+            "open PurchaseListWindow {\"ProviderGoodsInfo\": {\"11+6\": {\"providerNo\": \"P6\", \"providerName\": \"木材厂\", \"specNo\": \"A1\", \"goodsName\": \"杯子\", \"goodsNo\": \"G1\", \"specName\": \"\", \"specCode\": \"\", \"num\": 5, \"num2\": 1, \"minPurchaseNum\": 0, \"providerId\": 6, \"specId\": 11, \"unit_ratio\": 5},"
+            + " \"12+6\": {\"providerNo\": \"P6\", \"providerName\": \"木材厂\", \"specNo\": \"A2\", \"goodsName\": \"碗\", \"goodsNo\": \"G2\", \"specName\": \"\", \"specCode\": \"\", \"num\": 0, \"num2\": 0, \"minPurchaseNum\": 0, \"providerId\": 6, \"specId\": 12, \"unit_ratio\": 1}}}",
+            "set [qp=warehouse_id] 3", "check #purchase_list>tr:nth-child(2)", "check #purchase_list>tr:nth-child(3)", "click #opt_select_purchase", "close",
+            "dump #purchase_list td[field=spec_no]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL purchase.PurchaseAlarm.insertPurchase [3,\"[{\\\"provider_id\\\":6,\\\"spec_id\\\":11,\\\"num\\\":5.0,\\\"purchase_page\\\":\\\"purchaseDayWarning\\\"}]\"]", output);
+        // The ordered row leaves the list; the provider's row of quantity 0 was not ordered and stays.
+        Assert.DoesNotContain("td.readonly[field=spec_no] \"A1\"", output);
+        Assert.Contains("td.readonly[field=spec_no] \"A2\"", output);
+    }
+
+    [Fact]
     public void SmartPurchaseSavesItsConditionsAndBuysForOneWarehouseOrThroughTheProviderDialog()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.Warehouse.mine': [{'id': 3, 'name': '主仓'}, {'id': 4, 'name': '分仓'}],  'setting.PurchaseProvider.listByRight': [{'id': 6, 'name': '木材厂'}],  'purchase.PurchaseAlarm.autoquery': [{'rec_id': 11, 'provider_id': 6, 'spec_no': 'A1', 'num': '4'}, {'rec_id': 12, 'provider_id': 0, 'spec_no': 'A2', 'num': '2'}],  'purchase.PurchaseAlarm.insertPurchase': [{'purchase_no': 'CG1', 'provider_id': 6, 'provider_name': '木材厂', 'provider_no': 'P6', 'goods_type_count': 1, 'goods_count': 4, 'goods_fee': 40}]}}"),
