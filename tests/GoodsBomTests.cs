@@ -213,6 +213,26 @@ public class GoodsBomTests
     }
 
     [Fact]
+    public void AProductProcessSavedAgainHandsBackOnlyTheEstimatesOfItsLastSave()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + ExtOrders + ","
+            + "'process.ext.ProcessExt.queryPurchaseSome': {'rec_id': 6, 'purchase_no': 'CG01', 'producer_id': 0, 'status': 10},"
+            + "'process.ext.ProcessExt.getProcessInfo': [{'rec_id': 61, 'spec_id': 8, 'spec_no': 'P8', 'num': '2', 'price': '10', 'discount': '1', 'dis_price': '10', 'amount': '20', 'product_name': ''}],"
+            + "'process.ext.ProductExt.queryProductProcess': [{'rec_id': 2, 'product_name': '组装桌子'}],"
+            + "'process.ext.ProductExt.getProcessDetail': [{'rec_id': 21, 'process_name': '切割', 'estimate_time': '1'}]}}"),
+            "open ProcessExtMgrWindow", "check #process_ext_list>tr[rec_id=6]", "dblclick #process_ext_list>tr[rec_id=6]",
+            "set '#product_list>tr[rec_id=61]>td[field=num]' 3", "click #product_list>tr[rec_id=61] .btn_sel_product",
+            "check #product_process_list>tr[rec_id=2]", "click #product_process_list>tr[rec_id=2]", "click #btn_search", "click #btn_save",
+            "check #product_process_list>tr[rec_id=2]", "click #product_process_list>tr[rec_id=2]",
+            "set '#product_process_detail>tr[rec_id=21] [field=estimate_time]' 2.5", "click #btn_save",
+            "set [field=producer_id] 3", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // The save with no process checked keeps the dialog open; the estimates it read are not sent.
+        Assert.Contains("CALL process.ext.ProductExt.queryProductProcess [\"{\\\"is_disabled\\\":0}\",1]\n> click #btn_save\n> check", output);
+        Assert.Contains("\\\"tmp_field\\\":\\\"[2.5]\\\"", output);
+    }
+
+    [Fact]
     public void OutsourcedOrderSplitChecksItsQuantitiesAndDateThenSplitsWithItsStepTimes()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + ExtOrders + ", 'setting.SysSetting.get': {'value': '1'},"
