@@ -53,4 +53,22 @@ public class SioRefundPreGoodsTests
         Assert.Contains("CALL wms.stockout.Sales.getPickOrderDetail [56]", output);
         Assert.Equal(2, HostRunner.Count(output, "CALL wms.PrePackage.createPrePackageGoodsPickList"));
     }
+
+    [Fact]
+    public void ABatchPickForcesOnlyTheStrategyThePasswordWasGivenFor()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Strategies + @",
+            'wms.PrePackage.createPrePackageGoodsPickList': {'error': '[{`spec_no`: `A1`, `num`: 2}]', 'code': 1, 'sub_code': 'stock_num'},
+            'wms.PrePackage.createPrePackageGoodsPickList [`[{\\`rec_id\\`:3,\\`warehouse_id\\`:\\`0\\`}]`,3000,0,0,`pw`]': {'rec_id': 56},
+            'wms.PrePackage.createPrePackageGoodsPickList [`[{\\`rec_id\\`:4,\\`warehouse_id\\`:\\`0\\`}]`,3000,0,0,``]': {'rec_id': 57},
+            'wms.PrePackage.createPrePackageGoodsPickList [`[{\\`rec_id\\`:4,\\`warehouse_id\\`:\\`0\\`}]`,3000,0,0,`pw`]': {'rec_id': 58}}}"),
+            "open PreGoodsGoodsQueryWindow", "check #identical_goods_list>tr[rec_id=3]", "check #identical_goods_list>tr[rec_id=4]", "click #btn_batch_pick",
+            "set edit pw", "click #btn_ok", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CLOSE TextInputWindow 1\nCALL wms.PrePackage.createPrePackageGoodsPickList [\"[{\\\"rec_id\\\":3,\\\"warehouse_id\\\":\\\"0\\\"}]\",3000,0,0,\"pw\"]", output);
+        // The next strategy is asked for without the password; its shortage would need a password of its own.
+        Assert.Contains("CALL wms.PrePackage.createPrePackageGoodsPickList [\"[{\\\"rec_id\\\":4,\\\"warehouse_id\\\":\\\"0\\\"}]\",3000,0,0,\"\"]", output);
+        Assert.Contains("CALL wms.stockout.Sales.getPickOrderDetail [57]", output);
+        Assert.Equal(3, HostRunner.Count(output, "CALL wms.PrePackage.createPrePackageGoodsPickList"));
+    }
 }
