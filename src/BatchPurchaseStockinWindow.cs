@@ -903,9 +903,8 @@ namespace LorreZo.Control
                 DateTime productionDate = new DateTime();
                 if (validity_type == 0)
                 {
-                    // This subtracts days minus 2. A production date worked out this way and then
-                    // passed back through OnProductChange gives days + 1, not the original number.
-                    productionDate = expireDate.Subtract(TimeSpan.FromDays(validity_days - 2));
+                    // This subtracts the days, the inverse of OnProductChange's forward calculation.
+                    productionDate = expireDate.Subtract(TimeSpan.FromDays(validity_days));
                     if (expireProductionDateType == 1)
                     {
                         productionDate = productionDate.Subtract(TimeSpan.FromDays(1));
@@ -997,7 +996,7 @@ namespace LorreZo.Control
                 DateTime productionDate = new DateTime();
                 if (validity_type == 0)
                 {
-                    productionDate = DateTime.Parse(expireDate).Subtract(TimeSpan.FromDays(validity_days - 2));
+                    productionDate = DateTime.Parse(expireDate).Subtract(TimeSpan.FromDays(validity_days));
                     if (expireProductionDateType == 1)
                     {
                         productionDate = productionDate.Subtract(TimeSpan.FromDays(1));
