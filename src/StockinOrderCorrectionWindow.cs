@@ -149,9 +149,9 @@ namespace LorreZo.Control
                 DateTime date = new DateTime();
                 if (validityType == (int)ValidityType.Days)
                 {
-                    // For day-based validity, the production date is the expiry minus (days − 2).
-                    // For example, a validity of 30 days puts it 28 days earlier.
-                    date = expireDate.Subtract(TimeSpan.FromDays(days - 2));
+                    // For day-based validity, the production date is the expiry minus the days.
+                    // For example, a validity of 30 days puts it 30 days earlier.
+                    date = expireDate.Subtract(TimeSpan.FromDays(days));
                 }
                 else
                 {
