@@ -655,7 +655,7 @@ namespace LorreZo.Control
                 DateTime production_days = new DateTime();
                 if (validityType == 0)
                 {
-                    production_days = expire_date.Subtract(TimeSpan.FromDays(valid_days - 2));
+                    production_days = expire_date.Subtract(TimeSpan.FromDays(valid_days));
                     if (expireProductionDateType == 1)
                     {
                         production_days = production_days.Subtract(TimeSpan.FromDays(1));
@@ -743,7 +743,7 @@ namespace LorreZo.Control
                 DateTime production_date = new DateTime();
                 if (validityType == 0)
                 {
-                    production_date = DateTime.Parse(expire_date_str).Subtract(TimeSpan.FromDays(validityDays - 2));
+                    production_date = DateTime.Parse(expire_date_str).Subtract(TimeSpan.FromDays(validityDays));
                     if (expireProductionDateType == 1)
                     {
                         production_date = production_date.Subtract(TimeSpan.FromDays(1));
