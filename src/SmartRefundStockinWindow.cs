@@ -446,10 +446,9 @@ namespace LorreZo.Control
                 DateTime date = new DateTime();
                 if (v == 0)
                 {
-                    // The "- 2" backs off one day so that production plus validity days lands one
-                    // day past expiry, matching the "++days" when days are derived; for example,
-                    // expiry 2024-03-10 and 30 days gives production 2024-02-10.
-                    date = expire_date.Subtract(TimeSpan.FromDays(days - 2));//根据保质期天数获取生产日期,-2避免跨天
+                    // The production date is the expiry minus the validity days; for example,
+                    // expiry 2024-03-10 and 30 days gives production 2024-02-09.
+                    date = expire_date.Subtract(TimeSpan.FromDays(days));//根据保质期天数获取生产日期
                     // When expireProductionDateType is 1, production moves one more day earlier,
                     // and the day-count branch subtracts one day to keep the two rules in step.
                     if (expireProductionDateType == 1)
