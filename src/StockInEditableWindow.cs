@@ -1643,7 +1643,7 @@ namespace LorreZo.Control
                 DateTime production = new DateTime();
                 if (validityType == 0)
                 {
-                    production = expireDate.Subtract(TimeSpan.FromDays(validityDays - 2));
+                    production = expireDate.Subtract(TimeSpan.FromDays(validityDays));
                     if (expireProductionDateType == 1)
                     {
                         production = production.Subtract(TimeSpan.FromDays(1));
@@ -1719,7 +1719,7 @@ namespace LorreZo.Control
                 DateTime newProductionDate = new DateTime();
                 if (validityType == 0)
                 {
-                    newProductionDate = DateTime.Parse(expireDate).Subtract(TimeSpan.FromDays(day - 2));
+                    newProductionDate = DateTime.Parse(expireDate).Subtract(TimeSpan.FromDays(day));
                     if (expireProductionDateType == 1)
                     {
                         newProductionDate = newProductionDate.Subtract(TimeSpan.FromDays(1));
