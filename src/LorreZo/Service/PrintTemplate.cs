@@ -98,7 +98,7 @@ namespace LorreZo.Service
         private bool LoadStyle(Element e, IDictionary<string, object> o, string name, Func<object, string> cb = null)
         {
             // The value gets "mm" appended unless a callback is given, and a callback returning
-            // null skips the style. Underscores become hyphens, so font_size becomes font-size.
+            // null skips the style. Underscores become hyphens, so margin_top becomes margin-top.
             // Returning false lets LoadMargin fall back to the per-side keys.
             if (!o.ContainsKey(name))
                 return false;
@@ -127,7 +127,7 @@ namespace LorreZo.Service
         private void LoadFont(Element e, IDictionary<string, object> o)
         {
             LoadStyleRaw(e, o, "font_family", (object val) => { return "\"" + val + "\""; });
-            LoadStyle(e, o, "font_size");
+            LoadStyleRaw(e, o, "font_size");
             LoadStyleRaw(e, o, "font_weight");
             LoadStyleRaw(e, o, "color");
             // The underline and italic flags are booleans, and false writes none.
