@@ -18,11 +18,9 @@ namespace LorreZo.Control
     class PackagePerformWindow : BaseWindow<Object>
     {
         /// <summary>
-        /// Static, so a second open board overwrites the id; each board clears its own interval
-        /// through ownTimeId.
+        /// Kept by each board, so closing one board clears its own interval.
         /// </summary>
-        public static int timeId = 0;
-        private int ownTimeId;
+        public int timeId = 0;
         protected override void OnLoad()
         {
             this.SetTitle(string.Empty);
@@ -31,7 +29,7 @@ namespace LorreZo.Control
             LoadInfo();
             // Reloads every 300000 ms (5 minutes). OnUnload must clear this timer or it keeps
             // firing on a closed window.
-            timeId = ownTimeId = Window.SetInterval(() => {
+            timeId = Window.SetInterval(() => {
                 LoadInfo();
             }, 1000 * 60 * 5);
         }
@@ -54,7 +52,7 @@ namespace LorreZo.Control
 
         protected override void OnUnload()
         {
-            Window.ClearTimer(ownTimeId);
+            Window.ClearTimer(timeId);
         }
 
         private void setPicture()
@@ -82,24 +80,23 @@ namespace LorreZo.Control
     class PickPerformWindow : BaseWindow<Object>
     {
         /// <summary>
-        /// Shared by every instance, as with the packing board.
+        /// Kept by each board, as with the packing board.
         /// </summary>
-        protected static int timeId = 0;
-        private int ownTimeId;
+        protected int timeId = 0;
         protected override void OnLoad()
         {
             this.SetTitle(string.Empty);
             this["[class=sys_caption]"].SetText(string.Empty);
             this["#title_info"].SetValue("拣货实时看板");
             LoadInfo();
-            timeId = ownTimeId = Window.SetInterval(() => {
+            timeId = Window.SetInterval(() => {
                 LoadInfo();
             }, 1000 * 60 * 5);
         }
 
         protected override void OnUnload()
         {
-            Window.ClearTimer(ownTimeId);
+            Window.ClearTimer(timeId);
         }
 
         [Htmlayout.Click("#ref_no")]
@@ -139,10 +136,9 @@ namespace LorreZo.Control
     class ScanPerformWindow : BaseWindow<Object>
     {
         /// <summary>
-        /// Shared by every instance, as with the other boards.
+        /// Kept by each board, as with the other boards.
         /// </summary>
-        protected static int timeId = 0;
-        private int ownTimeId;
+        protected int timeId = 0;
         protected override void OnLoad()
         {
             this.SetTitle(string.Empty);
@@ -150,7 +146,7 @@ namespace LorreZo.Control
             this["#title_info"].SetValue("扫描实时看板");
             LoadInfo();
             // Refreshes every five minutes until OnUnload clears the timer.
-            timeId = ownTimeId = Window.SetInterval(() => {
+            timeId = Window.SetInterval(() => {
                 LoadInfo();
             }, 1000 * 60 * 5);
         }
@@ -170,7 +166,7 @@ namespace LorreZo.Control
 
         protected override void OnUnload()
         {
-            Window.ClearTimer(ownTimeId);
+            Window.ClearTimer(timeId);
         }
 
         private void setPicture()
