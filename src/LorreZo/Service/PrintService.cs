@@ -364,7 +364,7 @@ namespace LorreZo.Service
             {
                 return;
             }
-            if (compareVersion(version == 0 || this.ver_str == null ? "0" : this.ver_str, ver_str) < 0)
+            if (compareVersion(version == 0 ? "0" : this.ver_str, ver_str) < 0)
             {
                 throw new AlertException("当前版本系统仅支持使用 ≥" + ver_str + " 的慧策打印助手进行打印");
             }
