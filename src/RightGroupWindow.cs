@@ -721,6 +721,8 @@ namespace LorreZo.Control
                     {
                         DB.Call("setting.EmployeeRightGroup.changeAutoAuth", rightGroup, state);
                     }
+                    authMap["shop_auto_auth"] = shopAutoAuth;
+                    authMap["warehouse_auto_auth"] = warehouseAutoAuth;
                 }
             }
             //保存虚拟仓库
@@ -910,7 +912,7 @@ namespace LorreZo.Control
                 return;
             }
             // The tab is rebound from the database, which discards unsaved edits on it.
-            OnBindTab(tabName, null, groupId);
+            OnBindTab(tabName, tabs.Q("div[name='" + tabName + "']"), groupId);
         }
 
         [Command("#mnu_copy li")]
