@@ -64,7 +64,7 @@ namespace LorreZo.Control
         {
             if (getLogisticsNo())
             {
-                args.Add("success", 1);
+                args["success"] = 1;
                 EndDialog(1);
             }
         }
@@ -115,7 +115,7 @@ namespace LorreZo.Control
                         // the error list only when that call succeeds.
                         if (getLogisticsNo(true))
                         {
-                            args.Add("success", 1);
+                            args["success"] = 1;
                             self.EndDialog(1);
                         }
 
