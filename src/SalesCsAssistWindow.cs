@@ -321,7 +321,7 @@ namespace LorreZo.Control
             // ms runs the query. For example, copies at ticks 5000 and 5200 differ by 200, which
             // is under 300, so the second one searches. A copy at 5400 after one at 5000 differs
             // by 400 and only resets the timer.
-            if (dblCopy)
+            if (dblCopy && !isChangeStatus)
             {
                 // Environment.TickCount wraps around. The int subtraction still gives the correct
                 // small difference across the wrap in unchecked arithmetic.
@@ -490,9 +490,13 @@ namespace LorreZo.Control
         [Command("#mnu_new_goods_servicecase")]
         private void OnClickNewGoodsServicecase()
         {
-            // The goods row is checked before use, but the trade row is not. A checked goods row
-            // implies a bound trade.
+            // Both the trade row and the goods row are checked before use.
             Element tr = tradeList.Q("tr:checked:not([hidden])");
+            if (tr == null)
+            {
+                Alert("请选择订单");
+                return;
+            }
             Element goodsTr = goodsList.Q("tr:checked:not([hidden])");
 
             if (goodsTr == null)
@@ -1359,6 +1363,11 @@ namespace LorreZo.Control
                 }
             }, "tr:not(.header)");
             var tr = Q("#trade_list>tr:checked");
+            if (tr == null)
+            {
+                Alert("请选择订单");
+                return;
+            }
             var tradeId = tr.RecId();
             // versionId is re-read from the checked row just before the update, so the update
             // carries the version the user was looking at.
