@@ -243,37 +243,35 @@ namespace LorreZo.Control
                     continue;
                 }
                 mask |= 1; // 包含已开打印机模板携带商品信息
-                // Only the first matching branch sets a bit for each field, but the simple and
-                // table sets are tested on every pass. For example, with price in the simple set,
-                // each goods field sets only bit 2, so position_no would then never be marked by
-                // those sets.
+                // Each check below is tested on its own, so one field may set several bits, and
+                // the simple and table sets are tested on every pass.
                 if (field == "_data.goods.detail[i].price" || simpleGoodsHashSet.Contains("price") || tableGoodsHashSet.Contains("price"))
                 {
                     mask |= 1 << 2;
                 }
-                else if (field == "_data.goods.detail[i].sales_price" || simpleGoodsHashSet.Contains("sale_price") || tableGoodsHashSet.Contains("sale_price"))
+                if (field == "_data.goods.detail[i].sales_price" || simpleGoodsHashSet.Contains("sale_price") || tableGoodsHashSet.Contains("sale_price"))
                 {
                     mask |= 1 << 3;
                 }
-                else if (field == "_data.goods.detail[i].position_no" || simpleGoodsHashSet.Contains("position_no") || tableGoodsHashSet.Contains("position_no"))
+                if (field == "_data.goods.detail[i].position_no" || simpleGoodsHashSet.Contains("position_no") || tableGoodsHashSet.Contains("position_no"))
                 {
                     mask |= 1 << 4;
                 }
-                else if (field == "_data.goods.detail[i].batch_no" || simpleGoodsHashSet.Contains("batch_no") || tableGoodsHashSet.Contains("batch_no"))
+                if (field == "_data.goods.detail[i].batch_no" || simpleGoodsHashSet.Contains("batch_no") || tableGoodsHashSet.Contains("batch_no"))
                 {
                     mask |= 1 << 5;
                 }
-                else if (field == "_data.goods.detail[i].expire_date" || simpleGoodsHashSet.Contains("expire_date") || tableGoodsHashSet.Contains("expire_date"))
+                if (field == "_data.goods.detail[i].expire_date" || simpleGoodsHashSet.Contains("expire_date") || tableGoodsHashSet.Contains("expire_date"))
                 {
                     mask |= 1 << 6;
                 }
-                else if (field == "_data.goods.detail[i].gift_type" || field == "_data.goods.detail[i].is_gift" || field == "_data.goods.detail[i].gift_num" ||
+                if (field == "_data.goods.detail[i].gift_type" || field == "_data.goods.detail[i].is_gift" || field == "_data.goods.detail[i].gift_num" ||
                             simpleGoodsHashSet.Contains("gift_type") || simpleGoodsHashSet.Contains("is_gift") || simpleGoodsHashSet.Contains("gift_num") ||
                             tableGoodsHashSet.Contains("gift_type") || tableGoodsHashSet.Contains("is_gift") || tableGoodsHashSet.Contains("gift_num"))
                 {
                     mask |= 1 << 7;
                 }
-                else if (field == "_data.goods.detail[i].api_goods_spec" || simpleGoodsHashSet.Contains("api_goods_spec") || tableGoodsHashSet.Contains("api_goods_spec"))
+                if (field == "_data.goods.detail[i].api_goods_spec" || simpleGoodsHashSet.Contains("api_goods_spec") || tableGoodsHashSet.Contains("api_goods_spec"))
                 {
                     mask |= 1 << 8;
                 }
