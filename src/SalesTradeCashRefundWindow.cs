@@ -398,9 +398,9 @@ namespace LorreZo.Control
                 // Collected per line alongside the goods but not passed to the database call.
                 var goodsCom = element.Fields(true, "goods_no", "num");
                 decimal refundNum = goods["refund_num"].ToDecimal(0);
-                // A zero quantity on any line aborts the whole save through the exception, so
-                // nothing is sent to the database.
-                if (refundNum == 0)
+                // A zero or negative quantity on any line aborts the whole save through the
+                // exception, so nothing is sent to the database.
+                if (refundNum <= 0)
                 {
                     throw new AlertException("退货入库量必须大于0");
                 }
