@@ -54,7 +54,7 @@ namespace LorreZo.Control
             // after load, so that work is queued below.
             if (args != null &&args.ContainsKey("key"))
             {
-               if( !args["dockable"].ToBool())
+               if( !args.GetValue("dockable", false).ToBool())
                 {
                     Q("#dock_ico").SetStyleAttr("display", "none", true);
                 }
@@ -859,9 +859,9 @@ namespace LorreZo.Control
                 });
                 if ("common".Equals(permission))
                 {
-                    // parentKey here ends in "--3--" with no %, so the LIKE matches only the
-                    // literal key.
-                    LoadCommonByParent(parentKey, parentEl, parentTag);
+                    // A trailing % is added to parentKey, so the LIKE matches every shared key of
+                    // this menu.
+                    LoadCommonByParent(parentKey + "%", parentEl, parentTag);
                 }
                 else
                 {
@@ -963,7 +963,7 @@ namespace LorreZo.Control
                 key = c.Parent.Attr("search_shortcut");
             }
             // rt stays null when the dialog has no parent handle.
-            persist = rt.Q(string.Format("[persist={0}]", key));
+            persist = rt == null ? null : rt.Q(string.Format("[persist={0}]", key));
             if (persist == null)
             {
                 return;
@@ -1347,14 +1347,13 @@ namespace LorreZo.Control
                 if (data != null)
                 {
                     // Renaming an id-list entry keeps its data and changes only the memo. It is
-                    // always saved as private, under qc_<search_shortcut>, read from the
-                    // container.
+                    // always saved as private, under qc_ plus the menu key returned by
+                    // getKey.
                     if (data.ContainsKey("list") || data.ContainsKey("separator"))
                     {
                         data["memo"] = content;
                         string newString = JSON.Stringify(data);
-                        Element c1 = Container();
-                        string key1 = c1.Parent.Attr("search_shortcut");
+                        string key1 = getKey();
                         key1 = "qc_" + key1;
                         Row rw = DB.Row("setting.UserCfgData.insertMenu", 3, key1, oldTag, parentTag, newString, "private");
                         int tag = rw["tag"].ToInteger();
