@@ -31,7 +31,8 @@ namespace LorreZo.Control
                 {
                     Element ele = Q(string.Format("#template_list > tr[rec_id={0}]", id));
                     // A shorter probabilitys list throws ArgumentOutOfRangeException here.
-                    addTr(ele, args.probabilitys[index]);
+                    if (ele != null && ele.IsValid())
+                        addTr(ele, args.probabilitys[index]);
                     index++;
                 }
             }
