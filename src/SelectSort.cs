@@ -33,6 +33,8 @@ namespace LorreZo.Control
                 {
                     // An id that the sql no longer returns gives a null element here.
                     Element ele = Q(string.Format("#template_list > tr[rec_id={0}]", id));
+                    if (ele == null || !ele.IsValid())
+                        continue;
                     addTr(ele);
                 }
             }
