@@ -37,8 +37,8 @@ namespace LorreZo.Control
 				return;
 			}
 
-			// Fields marked not_update or not_insert are left out of the data that is written.
-			var senderInfoData = Q("#sender_info").Inputs("[field]:not([not_update]):not([not_insert])");
+			// Fields marked not_update are left out when updating, and fields marked not_insert when inserting.
+			var senderInfoData = Q("#sender_info").Inputs(this.args > 0 ? "[field]:not([not_update])" : "[field]:not([not_insert])");
 
 			DB.Call("setting.SenderInfo.insertOrUpdate", senderInfoData, this.args);
 
