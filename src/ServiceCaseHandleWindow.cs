@@ -734,12 +734,12 @@ namespace LorreZo.Control
             }
             string savePath = Utils.GetSaveFile(Hwnd(true), "PNG,JPG,GIF|PNG;*.png;JPG;*.jpg;GIF;*.gif;|", null, null);
             string saveFile = Path.GetFileName(savePath);
-            if (saveFile == String.Empty)
+            if (String.IsNullOrEmpty(saveFile))
             {
                 return;
             }
             // 文件名
-            string saveName = saveFile.Substring(0, saveFile.LastIndexOf("."));
+            string saveName = Path.GetFileNameWithoutExtension(saveFile);
             // 缓存目录
             string cacheDir = ImageService.GetImageDir()
                 + Path.DirectorySeparatorChar + "cache" + Path.DirectorySeparatorChar;
@@ -751,7 +751,7 @@ namespace LorreZo.Control
             {
                 String oriUrl = element.Attr("original_url");
                 String jpgName = ImageService.GetImageNameByURL(oriUrl);
-                String suffix = jpgName.Substring(jpgName.LastIndexOf(".") + 1);
+                String suffix = jpgName == null ? null : jpgName.Substring(jpgName.LastIndexOf(".") + 1);
 
                 if (jpgName != null)
                 {
