@@ -107,6 +107,7 @@ namespace LorreZo.Control
         private void OnModelTypeChange()
         {
             type = Q("#model_type").IntegerValue;
+            Q("#display_ctl").SetStyleAttr("display", "block");
             if (type == TYPE_SALES_ORDER)
             {
                 Q("#options").A("btn[tid='" + TYPE_SALES_ORDER + "']")
