@@ -692,6 +692,9 @@ namespace LorreZo.Control {
         /// </summary>
         [Click("#btn_save")]
         void OnClickSaveBtn() {
+            if (shopInfo == null) {
+                return;
+            }
             string account = Q("#edt_account").StringValue;
             string appKey = Q("#edt_appkey").StringValue;
             string appSecret = Q("#edt_appsecret").StringValue;
