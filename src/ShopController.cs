@@ -36,6 +36,11 @@ namespace LorreZo.Control
         void ChangeIsDisabled(Element ele)
         {
             var el = Q("#shop_list > tr:checked");
+            if (el == null)
+            {
+                Alert("选择的店铺无效,请重新选择!");
+                return;
+            }
             if (!ModelUtils.HasRight("setting_basic_shop_disable"))
             {
                 Alert("权限不足！");
@@ -419,6 +424,11 @@ namespace LorreZo.Control
         void OnCommandSetLastSendDate(Element e)
         {
             var sel = Q("#shop_list").SelectedRow();
+            if (sel == null)
+            {
+                Alert("选择的店铺无效,请重新选择!");
+                return;
+            }
             int shopId = sel.RecId();
             int platformId = sel.GetData("platform_id", 0);
             if (platformId == 1) {
