@@ -157,7 +157,7 @@ namespace LorreZo.Control
                 maxLogisticsPartSync = Q("#shop_info").GetData("max_logistics_part_sync", 0);
             }
        
-            var partList = DB.Call("setting.Shop.getPartSyncList", new object[] { platformId, subId }) as IDictionary<String, Object>;
+            var partList = (DB.Call("setting.Shop.getPartSyncList", new object[] { platformId, subId }) as IDictionary<String, Object>) ?? new Dictionary<String, Object>();
             var partEl = shopInfo.Field("logistics_part_sync");
             // The popup is cleared first because FillOptions is called with false, which appends
             // each entry, so options from the previous platform would otherwise pile up.
@@ -168,7 +168,7 @@ namespace LorreZo.Control
             }
            
                 
-            // partList is used before its null check below, so a null result fails here.
+            // A null result is replaced by an empty list above, so no options are added here.
             foreach (var part in partList)
             {
                 partEl.FillOptions(new OptionList() { { part.Key, part.Value } }, false);
