@@ -132,7 +132,8 @@ namespace LorreZo.Control
                 scanGoodsType = type;
                 if (!Confirm("重新扫箱号将清空当前进度？"))
                 {
-                    Q("#search_goods").SetValue(SCAN_BY_BOX_NO);
+                    scanGoodsType = SCAN_BY_GOODS;
+                    Q("#search_goods").SetValue(SCAN_BY_GOODS);
                     return;
                 }
                 clearAll();
@@ -1286,11 +1287,16 @@ namespace LorreZo.Control
                 }
             }
             // num2 is num divided by unit_ratio. For example, 24 with a ratio of 12 gives 2. The
-            // volume is aux_volume × num / ratio.
-            tr.Field("num2").SetValue((num / tr.Field("unit_ratio").DecimalValue).ToGoodsTrimNum());
+            // volume is aux_volume × num / ratio. A ratio of 0 is read as 1.
+            decimal ratio = tr.Field("unit_ratio").DecimalValue;
+            if (ratio == 0)
+            {
+                ratio = 1;
+            }
+            tr.Field("num2").SetValue((num / ratio).ToGoodsTrimNum());
             if (tr.Field("aux_volume") != null)
             {
-                tr.Field("volume").SetValue((tr.Field("aux_volume").DecimalValue * num / tr.Field("unit_ratio").DecimalValue).ToAmount());
+                tr.Field("volume").SetValue((tr.Field("aux_volume").DecimalValue * num / ratio).ToAmount());
             }
         }
 
@@ -1388,6 +1394,7 @@ namespace LorreZo.Control
             {
                 boxElement.SetState(ElementState.STATE_CHECKED, 0);
             }
+            boxElement = null;
             Q("#stock_pack_list").ListViewClear();
             Q("#goods_list").ListViewClear();
             if (returnStockinScanType == SCAN_BY_REFUND_NO)
