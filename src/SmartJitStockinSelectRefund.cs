@@ -44,9 +44,8 @@ namespace LorreZo.Control
                 return;
             }
 
-            // This picks the first checked row, hidden or not, which can differ from the visible
-            // one counted above.
-            var tr = Q("#refund_order_list>tr:checked");
+            // This picks the visible checked row counted above.
+            var tr = Q("#refund_order_list > tr:checked:not([hidden])");
             if (tr == null)
             {
                 Alert("请选择箱号", false, "旺店通ERP旗舰版");
