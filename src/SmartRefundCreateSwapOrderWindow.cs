@@ -333,10 +333,9 @@ namespace LorreZo.Control
                     };
 
                     Element temp_goods = Q("#swapout_list_temp > tr");
-                    // The template row's data-target_type is not set here; the suite's target_type
-                    // 2 comes from the bound data, which RefreshBySwapGoods and the row matching
-                    // above rely on.
-                    temp_goods.Clone().AppendTo(table).Bind(suite, "", "aftersales.refund.Refund.getSwapGoodsAdapter").SetAttr("rec_id", 0).SetAttr("data-target_id", arg.SuiteInfo.SuiteId).SetData("oid", "");
+                    // The row's data-target_type is set to the suite's target_type 2 here, which
+                    // RefreshBySwapGoods and the row matching above rely on.
+                    temp_goods.Clone().AppendTo(table).Bind(suite, "", "aftersales.refund.Refund.getSwapGoodsAdapter").SetAttr("rec_id", 0).SetAttr("data-target_type", 2).SetAttr("data-target_id", arg.SuiteInfo.SuiteId).SetData("oid", "");
                 }
                 else
                 {
