@@ -316,7 +316,7 @@ namespace LorreZo.Control {
                 // 有一行改变重新查询一次。
                 IList positionList = (IList)DB.Call("wms.PositionCapacity.getPosition", new object[] { this.stockinWarehouseId, this.stockinZoneId, list });
                 // If several positions come back, the last one wins.
-                foreach(IDictionary<string, object> row in positionList) {
+                foreach(IDictionary<string, object> row in positionList ?? new ArrayList()) {
                     tr.Field("position_no").SetValue(row["position_no"].ToString());
                     tr.SetData("position_id", row["position_id"]);
                 }
@@ -403,7 +403,7 @@ namespace LorreZo.Control {
             newTr.Field("expire_date").SetValue("");
             if(this.stockinWarehouseId != 0 && this.stockinZoneId != 0) {
                 IList positionList = (IList)DB.Call("wms.PositionCapacity.getPosition", new object[] { this.stockinWarehouseId, this.stockinZoneId, list });
-                foreach(IDictionary<string, object> row in positionList) {
+                foreach(IDictionary<string, object> row in positionList ?? new ArrayList()) {
                     newTr.Field("position_no").SetValue(row["position_no"].ToString());
                     newTr.SetData("position_id", row["position_id"]);
                 }
