@@ -484,13 +484,12 @@ namespace LorreZo.Control
         [Click("#btn_clear")]
         private void OnClickClear()
         {
-            // The summary table and scan state are cleared before the confirmation, so they stay
-            // cleared even if the user cancels.
-            clearTable();
             if (bombBoxHints && !Confirm("确定清空信息吗?", "示例仓储系统"))
             {
                 return;
             }
+            // The summary table and scan state are cleared once the user confirms.
+            clearTable();
             retainRefundInfo = false; 
             ClearUiInfo(0);
             // Flag 31 sets the bits for the customer fields, the goods and serial lists, and the
@@ -685,7 +684,11 @@ namespace LorreZo.Control
                     row["trade_order_id"] = 0;
                     // Selected specs are merged into existing rows where possible, instead of
                     // always adding new ones.
-                    AddGoods(row, true, tempTr, false, true, true);
+                    if (AddGoods(row, true, tempTr, false, true, true) == null)
+                    {
+                        for (var n = 1; n < param.Numbers[i]; n++)
+                            AddExistsGoods((int)row["spec_id"], false, true);
+                    }
                 }
                 OnRefreshStockNum();
             }
