@@ -392,12 +392,17 @@ namespace LorreZo.Control
                                 {
                                     stockInNumEl.SetValue((stockInNum + 1).ToGoodsNum());
                                     OnInNumChange(stockInNumEl);
+                                    refreshSNtrWeight(item, snTr);
                                 }
                                 SelectThisRow(item);
                                 if (print)
                                 {
                                     PrintOnce(item);
                                 }
+                                addScCode = true;//成功扫码
+                                snTr.SetData("defect", item.GetData("defect", 0),true);
+                                snTr.Field("check_status").SetValue("是", true);
+                                snTr.SetAttr("status", "ok", true);
                                 return true;
                             }
                         }
