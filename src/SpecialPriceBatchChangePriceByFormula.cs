@@ -56,7 +56,7 @@ namespace LorreZo.Control
                 }
             }
 
-            args.BasePriceDis = basePriceDis.ToDecimal(0);
+            args.BasePriceDis = basePriceDis.ToDecimal(1);
 
             string fixedPricePct = formData["fixed_price_pct"].ToString();
             if (string.IsNullOrEmpty(fixedPricePct))//未填写的时候
@@ -71,7 +71,7 @@ namespace LorreZo.Control
                     return;
                 }
             }
-            args.FixedPriceDis = fixedPricePct.ToDecimal(0);
+            args.FixedPriceDis = fixedPricePct.ToDecimal(1);
 
             // The formula must apply to at least one price kind, or the batch change would alter
             // nothing.
