@@ -390,7 +390,7 @@ namespace LorreZo.Control
                 //采购
                 var orderParams = new PurchaseOrderParam
                 {
-                    providerID = provider_id,
+                    providerID = param.providerID,
                     warehouseID = warehouse_id,
                     specInfo = specInfo
                 };
@@ -415,7 +415,7 @@ namespace LorreZo.Control
                 Alert("请重新计算", false);
                 return;
             }
-            if (selector.SelectedRow() == null)
+            if (selector == null || selector.SelectedRow() == null)
             {
                 Alert("请选择要采购的货品", false);
                 return;
