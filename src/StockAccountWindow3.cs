@@ -125,6 +125,7 @@ namespace LorreZo.Control{
 
                     Q(".search_bar").SetState(0, Htmlayout.ElementState.STATE_DISABLED);
                     Q(".more_search").SetState(0, Htmlayout.ElementState.STATE_DISABLED);
+                    Q("#btn_search").SetState(0, Htmlayout.ElementState.STATE_DISABLED);
                     Q("#btn_search").SetText("开始查询");
 
                 } else if (msg.Equals("done")){
