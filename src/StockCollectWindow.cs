@@ -637,6 +637,12 @@ namespace LorreZo.Control
 
             if (this.DoModal<PositionSelectWindow, PositionSelectParams>(null, args) == 1)
             {
+                if (args.PositionId < 0)
+                {
+                    this.Alert("目标货位不支持特殊货位");
+                    return;
+                }
+
                 this.ForEach(element => {
                     if (args.PositionId == element.GetData("from_position_id", 0))
                     {
