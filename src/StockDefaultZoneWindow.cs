@@ -177,7 +177,9 @@ namespace LorreZo.Control {
 				newEl.Field("barcode").Text = new_row["barcode"].ToString();
 			}
 			
-			OnDeleteZone(false);
+			if (Q("#goods_zone_list").Exists("tr:checked")) {
+				OnDeleteZone(true);
+			}
 		}
 
 		[Click("#btn_add")]
