@@ -457,7 +457,7 @@ namespace LorreZo.Control
             int warehouseId = 0;
             // A null result, more than one warehouse, or a negative id (the "all" option) all map
             // to 0, which callers pass as "no specific warehouse".
-            if (warehouseIDs == null || warehouseIDs.Length > 1 || warehouseIDs[0] < 0)
+            if (warehouseIDs == null || warehouseIDs.Length != 1 || warehouseIDs[0] < 0)
             {
                 // 选中所有仓库
                 warehouseId = 0;
@@ -1278,10 +1278,9 @@ namespace LorreZo.Control
                     result = param.WarehouseId;
                 }
             }
-            else
+            else if (warehouseRows.Count == 1)
             {
-                // This branch also runs when the lookup returns no rows, so it reads the first row
-                // directly.
+                // A single warehouse row is read directly. No rows leaves the result at 0.
                 result = (int)warehouseRows[0].GetValue("warehouse_id", 0);
             }
             return result;
@@ -1310,7 +1309,7 @@ namespace LorreZo.Control
                     result.AddRange(param.WarehouseIdList);
                 }
             }
-            else
+            else if (warehouseRows.Count == 1)
             {
                 result.Add((int)warehouseRows[0].GetValue("warehouse_id", 0));
             }
