@@ -187,7 +187,11 @@ namespace LorreZo.Control
         protected void OnProductChange(Element e)
         {
             var row = e.SelectParent("tr");
-            var productionDate = DateTime.Parse(e.Field("production_date").StringValue);
+            DateTime productionDate;
+            if (!DateTime.TryParse(e.StringValue, out productionDate))
+            {
+                return;
+            }
 
             if(type == 1)
             {
