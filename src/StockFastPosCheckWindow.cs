@@ -153,9 +153,11 @@ namespace LorreZo.Control
         protected void OnProductChange(Element e)
         {
             var tr = e.SelectParent("tr");
-            // Parses the picked value with DateTime.Parse, so an empty or unparsable production
-            // date throws here before any expiry is worked out.
-            var production_date = DateTime.Parse(e.Field("production_date").StringValue);
+            // Parses the picked value; an empty or unparsable production date leaves the expiry
+            // date as it is.
+            DateTime production_date;
+            if (!DateTime.TryParse(e.Field("production_date").StringValue, out production_date))
+                return;
 
             // Only type 1 derives expiry from production date; with type 0 the production date
             // field is disabled on every row.
