@@ -743,7 +743,7 @@ namespace LorreZo.Control
             // force round act only on those rows.
             stockinMap["idList"].Clear();
             stockinMap["idList"].AddRange(idsTemp);
-            AllShowCheckErrorList(rows, stockinMap, title, canForce, refresh, false);
+            AllShowCheckErrorList(rows, stockinMap, title, canForce, refresh, isCheckInspect);
             
         }
 
