@@ -175,7 +175,7 @@ namespace LorreZo.Control
             }
 
             // stockoutId is kept until submit so that OrderCreate can pass it to the server. The
-            // other pickers leave it as it was.
+            // other pickers clear it.
             stockoutId = selectParams.stockoutId;
             // Clearing stockinId detaches the screen from any previously loaded receipt before the
             // new source is bound.
@@ -243,6 +243,7 @@ namespace LorreZo.Control
             }
 
             stockinId = 0;
+            stockoutId = 0;
             srcOrderId = selectParams.TransferId;
             warehouseId = selectParams.ToWarehouseId;
 
@@ -378,6 +379,7 @@ namespace LorreZo.Control
             }
 
             stockinId = 0;
+            stockoutId = 0;
             srcOrderId = selectParams.TransferId;
             warehouseId = selectParams.ToWarehouseId;
 
