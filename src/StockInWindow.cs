@@ -55,8 +55,8 @@ namespace LorreZo.Control
         [ButtonStateChanged("#chk_show_sn")]
         void OnShowSnListChange(Element e)
         {
-            // The negated button value is saved to the stockin_show_sn setting.
-            LDB.Cfg["stockin_show_sn"] = !e.BoolValue;
+            // The button value is saved to the stockin_show_sn setting.
+            LDB.Cfg["stockin_show_sn"] = e.BoolValue;
         }
 
         // 单击货品列表
