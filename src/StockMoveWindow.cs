@@ -210,9 +210,10 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    // Removing the deleted mark restores the row, but it is not marked changed
-                    // here, so the added quantity is not saved on its own.
+                    // Removing the deleted mark restores the row, and it is marked changed so
+                    // the added quantity is saved.
                     exists.RemoveAttr("deleted", true);
+                    exists.SetAttr("changed", "1", true);
 
                     var numEl = exists.Field("num");
                     var num = numEl.DecimalValue + adjustNums[i];
@@ -998,8 +999,16 @@ namespace LorreZo.Control
 
 
                                     //调用接口
-                                    ret = (IDictionary<string, object>)DB.Call("wms.MoveOrder.create", orderInfo, detailList,
-                                        check, forceRevertPwd);
+                                    try
+                                    {
+                                        ret = (IDictionary<string, object>)DB.Call("wms.MoveOrder.create", orderInfo, detailList,
+                                            check, forceRevertPwd);
+                                    }
+                                    catch (DbException ex)
+                                    {
+                                        ShowException(ex);
+                                        return;
+                                    }
 
 
                                     // The retry with a password returns the new order id, which is
@@ -1072,8 +1081,22 @@ namespace LorreZo.Control
 
 
                                     //调用接口
-                                    DB.Call("wms.MoveOrder.update", orderInfo, detailList,
-                                     deletedDetailIds, check, forceRevertPwd);
+                                    List<object> retryErrors;
+                                    try
+                                    {
+                                        retryErrors = (List<object>)DB.Call("wms.MoveOrder.update", orderInfo, detailList,
+                                         deletedDetailIds, check, forceRevertPwd);
+                                    }
+                                    catch (DbException ex)
+                                    {
+                                        ShowException(ex);
+                                        return;
+                                    }
+                                    if (retryErrors.Count > 0)
+                                    {
+                                        Alert("强制占用失败", false);
+                                        return;
+                                    }
 
 
 
@@ -1182,6 +1205,7 @@ namespace LorreZo.Control
             {
                 return;
             }
+            LoadMoveOrder(moveorderId);
             Dictionary<string, object> extData = new Dictionary<string, object>();
 
             extData["move_id"] = moveorderId;
@@ -1286,7 +1310,7 @@ namespace LorreZo.Control
             {
 
                 var spec_id = element.GetData("spec_id", 0);
-                var defect = element.GetData("defect", 0);
+                var defect = element.Field("defect").BoolValue ? 1 : 0;
 
                 Row pos = null;
                 if (act == "mnu_to_default_from_position" || act == "mnu_to_default_to_position")
