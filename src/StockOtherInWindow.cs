@@ -745,7 +745,13 @@ namespace LorreZo.Control
                 return;
             }
             decimal num = eleTr.Field("num").DecimalValue;
-            eleTr.Field("num2").SetValue(num / eleTr.Field("unit_ratio").DecimalValue);
+            decimal ratio = eleTr.Field("unit_ratio").DecimalValue;
+            //如果辅单位对应的基础比率为0的话，自动修正为1
+            if (ratio == 0)
+            {
+                ratio = 1;
+            }
+            eleTr.Field("num2").SetValue(num / ratio);
             lastChangeUid = e.UID;
         }
 
@@ -887,6 +893,7 @@ namespace LorreZo.Control
             // The warehouse list goes back to the default stored in local config and is enabled
             // again.
             Q("#warehouse_list").SetValue(LDB.Cfg.Get("stock_other_in_warehouse_id", 0));
+            warehouseId = Q("#warehouse_list").IntegerValue;
             Q("#warehouse_list").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
             Q("table:not(.temp)").ListViewClear();
             Q("#logistics_no").SetValue(string.Empty);
