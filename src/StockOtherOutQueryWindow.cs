@@ -262,11 +262,11 @@ namespace LorreZo.Control
 				return;
 
             // Every action refreshes the selected rows before showing errors, since part of a
-            // batch can succeed while the rest fails. Unlike the handlers below, this one does not
-            // check errors for null before reading Count.
+            // batch can succeed while the rest fails. Like the handlers below, this one checks
+            // errors for null before reading Count.
             var errors = DB.Call("wms.stockother.OutQuery.cancel", ids) as IList;
             this.RefreshSelectedOrders(ids);
-			if (errors.Count > 0)
+			if (errors != null && errors.Count > 0)
 			{
 				// Each error row is expected to carry order_id, order_no and error, matching Key
 				// and Head.
@@ -707,8 +707,13 @@ namespace LorreZo.Control
 		void OnClickWaitOpen(Element e)
 		{
 			var selIds = new List<int>();
-			// This throws if no row is selected, because nothing is checked for null before RecId.
+			// With no row selected, the user is told to pick an order.
 			var orderElem = this.Q("#order_list").SelectedRow();
+			if (orderElem == null)
+			{
+				Alert("请选择其它出库单");
+				return;
+			}
 			var selId = orderElem.RecId();
 			selIds.Add(selId);
 			if (!Confirm("确定停止等待选中的出库单吗？"))
