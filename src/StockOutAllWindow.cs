@@ -173,7 +173,7 @@ namespace LorreZo.Control
                 e.ForEach(o => o.ChangeState(status != 48, ElementState.STATE_DISABLED, true), "#mnu_stockout_all_submit");
                 e.ForEach(o => o.ChangeState(status != 48 && status != 77, ElementState.STATE_DISABLED, true), "#mnu_stockout_all_cancel");
                 e.ForEach(o => o.ChangeState(status != 50, ElementState.STATE_DISABLED, true), "#mnu_stockout_all_check");
-                e.Q("#mnu_stockout_edit").ChangeState(status != 50 && status != 52 &&
+                e.Q("#mnu_stockout_all_edit").ChangeState(status != 50 && status != 52 &&
                 status != 53, ElementState.STATE_DISABLED, true);
             }
         }
