@@ -216,12 +216,14 @@ namespace LorreZo.Control
             // Bit 0 of consign_status means the order has already been checked.
             if ((consign_status & 0x1) > 0)
             {
+                stockoutId = 0;
                 ShowErrorMsg("出库单已验货", false, CONTROL_LIST_STOCKOUT_ORDER);
                 return false;
             }
             haveSnGoods = (bool)data["haveSnGoods"];
             if (haveSnGoods)
             {
+                stockoutId = 0;
                 ShowErrorMsg("包含启用序列号的货品，不可在此验货", false, CONTROL_LIST_STOCKOUT_ORDER);
                 return false;
             }
@@ -513,6 +515,10 @@ namespace LorreZo.Control
         private void OnForceModifyCheckNum(Element e)
         {
             var tr = Q("#goods_list>tr:checked");
+            if (tr == null)
+            {
+                return;
+            }
             if (tr.GetData("sn_type", 0)!=0)
             {
                 Alert("开启序列号管理货品不可强制修改校验量");
