@@ -78,8 +78,8 @@ namespace LorreZo.Control
         [ButtonStateChanged("#chk_show_sn")]
         void OnShowSnListChange(Element e)
         {
-            // The saved value is the inverse of the checkbox state at the time of the event.
-            LDB.Cfg["stockout_other_show_sn"] = !e.BoolValue;
+            // The saved value is the checkbox state at the time of the event.
+            LDB.Cfg["stockout_other_show_sn"] = e.BoolValue;
         }
 
         /// <summary>
