@@ -26,7 +26,7 @@ namespace LorreZo.Control
     
         protected override void OnLoad()
         {
-            Q("#stockout_pack_order_detail").Xcall("attach", "wms.stockout.Pack.queryPackDetail");
+            Q("#stockout_pack_order_detail").Xcall("attach", "wms.stockout.Pack.queryDetail");
             DateTime now = DateTime.Now;
             // The modified-date filter defaults to the last 30 days, and defval makes a reset
             // return to the same range.
