@@ -227,7 +227,7 @@ namespace LorreZo.Control
                     int changed = currTr.AttrInt("is_changed", 0);
                     if (changed == 1)
                     {
-                        if (Confirm("保存装箱单!", "星云ERP旗舰版") && OnClickSavePack())
+                        if (Confirm("保存装箱单!", "星云ERP旗舰版") && !OnClickSavePack())
                         {
                             return;
                         }
@@ -327,11 +327,16 @@ namespace LorreZo.Control
                 if (changed == 1)
                 {
 
-                    // After a confirmed and successful save, the newly clicked row is unchecked
-                    // and the method returns without switching, so the saved box stays current.
-                    if (Confirm("保存装箱单!", "星云ERP旗舰版") && OnClickSavePack())
+                    // After a confirmed save, the newly clicked row is unchecked and the method
+                    // returns without switching, so the saved or still unsaved box stays current.
+                    if (Confirm("保存装箱单!", "星云ERP旗舰版"))
                     {
+                        bool saved = OnClickSavePack();
                         selListRow.SetState(0, ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, true);
+                        if (!saved)
+                        {
+                            currTr.SetState(ElementState.STATE_CURRENT | ElementState.STATE_CHECKED, 0, true);
+                        }
                         return;
                     }
 
@@ -930,10 +935,11 @@ namespace LorreZo.Control
             ForEach(e =>
             {
                 int specId = e.GetData<int>("spec_id", 0);
+                int defect = e.GetData<int>("defect", 0);
                 decimal num = e.Field("num").DecimalValue;
-                // This lookup ignores the defect flag, so with good and defective lines for one
-                // spec the quantity goes back to the first one found.
-                Element tr = Q($"#stockout_order_detail_list > tr[data-spec_id={specId}]");
+                // This lookup matches spec and defect flag, so the quantity goes back to the
+                // order line of the same kind.
+                Element tr = Q($"#stockout_order_detail_list > tr[data-spec_id={specId}][data-defect={defect}]");
 
 
                 if (e.RecId() != 0)
