@@ -158,6 +158,14 @@ namespace LorreZo.Control
                 // stored passwords from the last prompt are reused.
                 List<int> stockoutIds = Q("#stockout_order_list").SelectedRowsId();
                 var errRows = BatchCheck(stockoutIds, forceCheckPwd, forcePositionPwd);
+                if (stockoutIds.Count <= 100)
+                {
+                    RefreshSelectedStockout("#stockout_order_list", stockoutIds);
+                }
+                else
+                {
+                    Q("#stockout_order_list").DbRefresh();
+                }
                 if (errRows.Count != 0)
                 {
                     ShowCheckErrorList(errRows);
