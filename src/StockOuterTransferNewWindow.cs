@@ -572,6 +572,7 @@ namespace LorreZo.Control
             else
             {
                 tr.SetStyleAttr("background", "white");
+                tr.RemoveAttr("overload_stock_num");
                 return true;
             }
         }
@@ -954,7 +955,7 @@ namespace LorreZo.Control
                     tr.Field("unit_id").SetState(STATE_DISABLED);
                     if (snType == 1)
                     {
-                        tr.Field("unit_ratio").SetValue("0.00");
+                        tr.Field("unit_ratio").SetValue("1.00");
                     }
                     else
                     {
