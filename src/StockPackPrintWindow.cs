@@ -213,7 +213,7 @@ namespace LorreZo.Control
 			ForEach(e =>
 			{
 				e.SetValue(val, true);
-			}, string.Format("#{0} [field={1}]", selector, field));
+			}, string.Format("{0} [field={1}]", selector, field));
 		}
 
 		[EditValueChanged("#goods_list > tr > td > edit[field='num'],#goods_list > tr > td > edit[field='goods_num'],#goods_list > tr > td > edit[field='box_num']")]
@@ -669,8 +669,18 @@ namespace LorreZo.Control
 			LorreZo.Model.RowSet recRs = DB.Rows("wms.stockin.Base.getSomeDetail", stockinBillIdList);
 			foreach (LorreZo.Model.Row rsrow in recRs)
 			{
-				specIds.Add(rsrow["spec_id"].ToInteger());
-				numbers.Add(rsrow["num"].ToDecimal(0));
+				int specId = rsrow["spec_id"].ToInteger();
+				int index = specIds.IndexOf(specId);
+				decimal number = rsrow["num"].ToDecimal(0);
+				if (index < 0)
+				{
+					specIds.Add(specId);
+					numbers.Add(number);
+				}
+				else
+				{
+					numbers[index] = numbers[index] + number;
+				}
 			}
 			// The source order type and number are only passed on when exactly one stock-in order
 			// was chosen.
