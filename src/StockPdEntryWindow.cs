@@ -353,7 +353,7 @@ namespace LorreZo.Control
 		/// <summary>
 		/// When pd_qc_date_type is 1, the production date is derived from the expiry date. With
 		/// validity_type 0, validity_days counts days. For example, 30 days before the expiry gives
-		/// the production date, and one more day is added when expire_production_date_type is 1.
+		/// the production date, and one more day is taken off when expire_production_date_type is 1.
 		/// With any other validity_type, the value counts months. A validity of 0 leaves the
 		/// production date unchanged.
 		/// </summary>
@@ -361,9 +361,11 @@ namespace LorreZo.Control
 		protected void OnExpireChange(Element e)
 		{
 			Element tr = e.SelectParent("tr");
-			System.DateTime expire_date = System.DateTime.Parse(e.Field("expire_date").StringValue);
+			System.DateTime expire_date;
+			bool hasExpireDate = System.DateTime.TryParse(e.Field("expire_date").StringValue, out expire_date);
 			int validity_type = tr.Q("widget[field='validity_type']").IntegerValue;
 			this.RefreshRowStockNum(tr);
+			if (!hasExpireDate) return;
 
 			if (type == 1)
 			{
@@ -376,7 +378,7 @@ namespace LorreZo.Control
 				    production_date = expire_date.Add(-TimeSpan.FromDays(days));
 				    if (this.expireProductionDateType == 1)
 				    {
-				        production_date = production_date.Add(TimeSpan.FromDays(1));
+				        production_date = production_date.Add(-TimeSpan.FromDays(1));
 				    }
                 }
 				else
@@ -390,7 +392,7 @@ namespace LorreZo.Control
 
 		/// <summary>
 		/// This is the reverse of OnExpireChange. The expiry is the production date plus the
-		/// validity, in days or in months, with the same extra day when expire_production_date_type
+		/// validity, in days or in months, with one extra day when expire_production_date_type
 		/// is 1.
 		/// </summary>
 		[SelectChanged("[field='production_date']")]
@@ -1063,10 +1065,10 @@ namespace LorreZo.Control
 
             // Re-querying the serial list recounts new_num from the stored serials before the
             // colour and total are refreshed.
+            this.listViewItemSetChecked(element);
             this.OnSerialQuery();
             RefreshRowColor(element);
             CalcGoodsTotal();
-            this.listViewItemSetChecked(element);
         }
 
         [Click("[import_code='pd_sn'] button")]
