@@ -275,6 +275,7 @@ namespace LorreZo.Control
             goodsList.ListViewClear();
             compensateList.ListViewClear();
             Q("#pd_collect").ListViewClear();
+            pdOrderId = 0;
             Q("body").RemoveAttr("selected");
         }
         #endregion
