@@ -240,14 +240,16 @@ namespace LorreZo.Control
         {
             Q("#btn_zone_query_type").SetText(e.GetText());
             // Remembers the mode so later row selections bind the same variant. If no stock row is
-            // checked, LongRecId is called on a null element.
+            // checked, only the mode is remembered.
             tabZoneQueryMode = e.AttrInt("mode");
             string callSql = "wms.StockSpec.getZoneStockDetail";
             if (tabZoneQueryMode == 1)
             {
                 callSql = "wms.StockSpec.getZoneStockDetailGBE";
             }
-            Q("#goods_zone_stock_list").DbPageBind(callSql, Q("#stock_spec_list>tr:checked").LongRecId());
+            var checkedEl = Q("#stock_spec_list>tr:checked");
+            if (checkedEl == null) return;
+            Q("#goods_zone_stock_list").DbPageBind(callSql, checkedEl.LongRecId());
         }
 
         //货位管理-设为默认货位
@@ -1046,12 +1048,16 @@ namespace LorreZo.Control
         void OnClickMovePosition()
         {
             var el = Q("#stock_spec_list > tr:checked");
-            // The item row is required, but the location row is not checked for null before it is
-            // read.
+            // Both the item row and the location row are required.
             var locationEl = Q("#goods_stock_detail_list > tr:checked");
             if (el == null)
             {
                 Alert("请选择单品");
+                return;
+            }
+            if (locationEl == null)
+            {
+                Alert("请选择货位");
                 return;
             }
 
