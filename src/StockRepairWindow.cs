@@ -163,6 +163,7 @@ namespace LorreZo.Control
             // First disables every status-dependent menu item, then enables only those allowed for
             // the status. Statuses 110 and any unlisted status leave all of them disabled.
             ForEach(el => el.SetState(ElementState.STATE_DISABLED, 0, true), "#mnu_repair_order_stop_wait,#mnu_register,#mnu_charge,#mnu_charge_some,#mnu_charge_cancel,#mnu_charge_finish,#mnu_charge_reset,#mnu_revert_repair");
+            if (tr == null) return;
             switch (tr.GetData("repair_status", 0))
             {
                 case 35://已登记
@@ -247,7 +248,7 @@ namespace LorreZo.Control
                     // The goods tooltip uses the first goods row's fault description.
                     el.Q("#repair_order_goods_list").DbBind("aftersales.repair.TradeRepairQ.getRepairGoods", repairId);
                     Element tr = Q("#repair_order_goods_list > tr:not(.header)");
-                    tr.SetAttr("title", "保修故障描述：" + tr.Field("error_remark").Value);
+                    if (tr != null) tr.SetAttr("title", "保修故障描述：" + tr.Field("error_remark").Value);
                     break;
                 case "repair_order_handle"://设置保修处理选项卡
                     el.Q("#repair_order_handle_list").DbBind("aftersales.repair.TradeRepairQ.listRepairHandle", repairId);
@@ -740,6 +741,7 @@ namespace LorreZo.Control
         void OnRevertHandle()
         {
             Element tr = Q("#repair_order_list > tr:checked:not(.header)");
+            if (tr == null) return;
             if (tr.GetData("freeze_reason", 0) != 0)
             {
                 Alert("操作失败：单据已冻结！");
@@ -814,6 +816,7 @@ namespace LorreZo.Control
         void OnShowOutTradeDetail()
         {
             Element tr = Q("#repair_order_list > tr:checked:not(.header)");
+            if (tr == null) return;
             int outTradeId = tr.GetData("out_trade_id", 0);
             if (outTradeId == 0)
             {
