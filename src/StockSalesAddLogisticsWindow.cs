@@ -599,6 +599,11 @@ namespace LorreZo.Control
                 return;
             }
             var selectedRow = this.Q("#logistics_list").SelectedRow();
+            if (selectedRow == null)
+            {
+                Alert("请选择要删除的物流单");
+                return;
+            }
             var logisticsId = selectedRow.RecId();
             var isMainLogisticsNo = (bool)DB.Call("wms.stockout.Sales.isMainLogisticsNo", stockoutId, logisticsId);
             if (isMainLogisticsNo)
