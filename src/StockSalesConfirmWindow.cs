@@ -52,6 +52,11 @@ namespace LorreZo.Control
             {
                 templates.Clear();
             }
+            if (server != null)
+            {
+                server.Stop();
+            }
+            server = null;
         }
 
         protected ErrorListWindow errorWin;
