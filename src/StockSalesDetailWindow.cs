@@ -166,6 +166,8 @@ namespace LorreZo.Control
                     {"order_by_create_time", orderByCreateTime}
                 };
                 Q("#stock_sales_list").DbPageBind("wms.stockout.Sales.detailQuery", queryParam, param.ColumnData);
+                Q("#detail_total_click").SetStyleAttr("display", "none");
+                Q("#detail_total_info").SetStyleAttr("display", "none");
                 int importnotype = queryParam["import_no_type"].ToInteger();  //1原始单号 2物流单号 3订单编号 4出库单号 5原始单号精确搜索  
                 if (importnotype < 1 || importnotype > 5)
                 {
