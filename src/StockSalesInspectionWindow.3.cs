@@ -48,7 +48,7 @@ namespace LorreZo.Control
                 tradeInfo = (IDictionary<string, object>)DB.Call("wms.stockout.Sales.getTradeAndDetailForExamine",
                     logisticsOrtradeNo, suiteInfo, IdenticalExamine, false);
                 int tradeStatus = (int)tradeInfo.GetValue("status", 0);
-                // Status 110 shows "already completed", but loading still goes on below.
+                // Status 110 shows "already completed" and the scan stops without loading.
                 if (tradeStatus == 110)
                 {
                     /* 物流单号重复使用，验单成功后加微信/钉钉通知 */
@@ -58,6 +58,7 @@ namespace LorreZo.Control
                     // In other modes the caller's controlType is used.
                     ShowErrorMsg("单据已完成", false, examineByPicklist ? isAllExamined ? 5 : 3 : controlType);
                     Q("#edt_scan_no").SetState(Htmlayout.ElementState.STATE_FOCUS);
+                    return false;
                 }
                 int packageId = (int)tradeInfo.GetValue("packager_id", 0);
                 if (packageId != 0 && isOpenPackageId)
