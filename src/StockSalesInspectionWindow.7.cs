@@ -719,9 +719,9 @@ namespace LorreZo.Control
                 {
                     if (tr.GetData("is_not_need_examine", 0) != 0)
                     {
-                        // barcode2numInSc.Add throws if two rows share the same upper-cased
-                        // barcode.
-                        barcode2numInSc.Add(barcode.ToUpper(), 0);
+                        // Rows that share the same upper-cased barcode add to one entry.
+                        if (!barcode2numInSc.ContainsKey(barcode.ToUpper()))
+                            barcode2numInSc.Add(barcode.ToUpper(), 0);
                     }
                     else
                     {
@@ -741,10 +741,10 @@ namespace LorreZo.Control
                         }
                         // A negative num is stored as is, without subtracting checkNum.
                         if (num >= 0)
-                            barcode2numInSc.Add(barcode.ToUpper(), num - checkNum);
+                            barcode2numInSc[barcode.ToUpper()] = (barcode2numInSc.ContainsKey(barcode.ToUpper()) ? barcode2numInSc[barcode.ToUpper()] : 0) + (num - checkNum);
                         else//数量为负时直接记录
                         {
-                            barcode2numInSc.Add(barcode.ToUpper(), num);
+                            barcode2numInSc[barcode.ToUpper()] = (barcode2numInSc.ContainsKey(barcode.ToUpper()) ? barcode2numInSc[barcode.ToUpper()] : 0) + num;
                         }
                     }
                 }
