@@ -302,8 +302,8 @@ namespace LorreZo.Control {
                 }
                 //跳转清除商品信息列表
                 Q("#goods_list").ListViewClear();
-                // Option 2 is hidden after both branches, including the one that just showed it.
-                this.controlList.Q("option[value='{0}']", 2).SetStyleAttr("display", "none", true);
+                // Option 2 is hidden in batch mode and shown otherwise.
+                this.controlList.Q("option[value='{0}']", 2).SetStyleAttr("display", this.examineByPicklist ? "none" : "block", true);
                 LDB.Cfg.Set("stockout_examine_by_picklist", this.examineByPicklist);
             }
         }
