@@ -260,8 +260,11 @@ namespace LorreZo.Control
 					}
 					else
 					{
-						var number=barcode2numList.GetValue(scanNo.ToUpper());
-						barcode2numList[scanNo.ToUpper()]=number-1;
+						if(barcode2numList.ContainsKey(scanNo.ToUpper()))
+						{
+							var number=barcode2numList.GetValue(scanNo.ToUpper());
+							barcode2numList[scanNo.ToUpper()]=number-1;
+						}
 					}
                 }
             }
@@ -751,6 +754,10 @@ namespace LorreZo.Control
                 return;
             }
             var curTr = Q("#goods_list>tr:checked");
+            if (curTr == null)
+            {
+                return;
+            }
             if (curTr.GetData("sn_type", 0) != 0)
             {
                 Alert("开启序列号管理货品不可强制修改校验量");
