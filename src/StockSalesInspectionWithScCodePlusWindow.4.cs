@@ -690,6 +690,8 @@ namespace LorreZo.Control
             // Orders are grouped by logistics id so each carrier prints in one batch. For example,
             // rows (11,7), (12,7), (13,9) give {7:[11,12], 9:[13]}.
             Dictionary<int, List<int>> logisticsToOrderMap = new Dictionary<int, List<int>>();
+            // The distinct stockout ids of each group, marked printed once that group prints.
+            Dictionary<int, List<int>> logisticsToStockoutMap = new Dictionary<int, List<int>>();
             foreach (IDictionary<string, object> orderLogistic in orderLogisticsIdList)
             {
                 int orderId = orderLogistic["rec_id"].ToInteger();
@@ -705,6 +707,15 @@ namespace LorreZo.Control
                     _orderIdList = logisticsToOrderMap[tmpLogisticId];
                 }
                 _orderIdList.Add(orderId);
+                if (!logisticsToStockoutMap.ContainsKey(tmpLogisticId))
+                {
+                    logisticsToStockoutMap[tmpLogisticId] = new List<int>();
+                }
+                int outOrderId = orderLogistic["stockout_id"].ToInteger();
+                if (!logisticsToStockoutMap[tmpLogisticId].Contains(outOrderId))
+                {
+                    logisticsToStockoutMap[tmpLogisticId].Add(outOrderId);
+                }
             }
             //判断是否全部数据打印过物流单 
             var is_print = (bool)DB.Call("wms.stockout.Sales.isAllLogisticsOrder", stockoutIdList);
@@ -732,7 +743,7 @@ namespace LorreZo.Control
                        // printer is set and a send bill was requested.
                        if (printLogistic) type |= (int)BatchPrintUtils.PRINT_TYPE.PRINT_LOGISTIC;
                        if (printContext.SendbillTemplatePrinter != null && printSendBill) type |= (int)BatchPrintUtils.PRINT_TYPE.PRINT_SEAL;
-                       DB.Exec("wms.stockout.Sales.markPrinted", stockoutIdList, type, 1);
+                       DB.Exec("wms.stockout.Sales.markPrinted", logisticsToStockoutMap[tmpLogisticId], type, 1);
                    }
                    else
                    {
