@@ -78,11 +78,17 @@ namespace LorreZo.Control
             // The scan that found the wall counts as the first checked unit of this spec.
             scanedSpecAndNum.Clear();
             scanedSpecAndNum.Add(specId, 1);
+            scCodeOrderIdList.Clear();
+            foreach (IDictionary<string, object> row in orderList)
+            {
+                scCodeOrderIdList.Add(row.GetValue("stockout_id", 0).ToInteger());
+            }
             // destory is false because the list has not been drawn yet; drawing happens only when
             // at least one order still needs the spec.
             if (matchScCodeOrdersByGoods(specId, false))
             {
-                return drawStockoutList(orderList);
+                return drawStockoutList(orderList.Cast<IDictionary<string, object>>()
+                    .Where(o => scCodeOrderIdList.Contains(o.GetValue("stockout_id", 0).ToInteger())).ToList());
             }
             else
             {
@@ -586,6 +592,7 @@ namespace LorreZo.Control
             {
                 Q("#error_tip").SetValue(string.Empty);
                 lastPickOrderOrCart = pickOrderOrCart;
+                lastPickOrderId = 0;
                 Q("#stockout_list").ListViewClear();
             }
             else
