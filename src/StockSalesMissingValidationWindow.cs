@@ -178,13 +178,16 @@ namespace LorreZo.Control
                         Alert(printErrorMessage, false, "仓储管理系统");
                         continue;
                     }
-                    // After the first successful group, every checked row and every stockout id in
-                    // the selection are removed, not just that group's.
+                    // After each successful group, only that group's checked rows and stockout ids
+                    // are removed.
                     this.tradeList.A(":root > tr:checked").ForEach(e =>
                     {
-                        e.Destroy();
+                        if (e.GetData("logistics_id", 0) == logisticsNo && stockoutList.Contains(e.GetData("stockout_id", 0)))
+                        {
+                            e.Destroy();
+                        }
                     });
-                    DB.Call("wms.stockout.Sales.deleteMissingValidationDataByStockOutId", needDeleteStockoutId);
+                    DB.Call("wms.stockout.Sales.deleteMissingValidationDataByStockOutId", stockoutList.ConvertAll(id => id.ToString()));
 
                 }
 
