@@ -176,6 +176,7 @@ namespace LorreZo.Control
                     {
                         LDB.Cfg.Set("stockout_multi_picklist_examine_scan_package_after_examine", !scanPackagerAfterExamin);
                         e.SetValue(!scanPackagerAfterExamin);
+                        this.scanPackagerAfterExamin = !scanPackagerAfterExamin;
                         this.ShowMsg("当前单据未结束验货，不可修改包装配置！");
                         return;
                     }
@@ -621,6 +622,7 @@ namespace LorreZo.Control
 
                 int logisticsId = tradeList.Q("tr:not(.header)").GetData("logistics_id", 0);
                 var logistics2Stockout2Map = this.GetPrintStockoutMap(true);
+                string pendingBarcode = lastBarcode;
                 SetTimeout(() =>
                 {
                     try
@@ -628,7 +630,7 @@ namespace LorreZo.Control
                         bool success = this.PrintOrders(logistics2Stockout2Map, false, logisticsNo);
                         if (success)
                         {
-                            returnTrue(lastBarcode, logisticsNo, tradeNo, logisticsId);
+                            returnTrue(pendingBarcode, logisticsNo, tradeNo, logisticsId);
                         }                       
                     }
                     finally
