@@ -242,9 +242,9 @@ namespace LorreZo.Control
                     //判断出错解除码
                     if (string.IsNullOrEmpty(unblockCode) && openErrorSpeak)
                     {
-                        // tts is null when the TTS engine failed to load on connect, so speaking
-                        // here throws.
-                        tts.Speak("请设置出错解除码");
+                        // tts is null when the TTS engine failed to load on connect, so nothing
+                        // is spoken then.
+                        tts?.Speak("请设置出错解除码");
                         return;
                     }
 
@@ -260,7 +260,7 @@ namespace LorreZo.Control
                     else
                     {
                         if (openErrorSpeak)
-                            tts.Speak($"{item.ScanerName},上次出错");
+                            tts?.Speak($"{item.ScanerName},上次出错");
                         return;
                     };
                 }
@@ -271,7 +271,7 @@ namespace LorreZo.Control
             if (string.Compare(barcode, unblockCode, true) == 0)
             {
                 if (openErrorSpeak)
-                    tts.Speak($"操作员:{item.OperatorName},扫码枪:{item.ScanerName}");
+                    tts?.Speak($"操作员:{item.OperatorName},扫码枪:{item.ScanerName}");
                 return;
             }
 
@@ -298,7 +298,7 @@ namespace LorreZo.Control
                             tr.RemoveAttr("error").SetAttr("online", string.Empty);
                             tr.Field("message").SetText("操作员绑定成功");
                             if (openErrorSpeak)
-                                itemPath.tts.Speak($"扫码枪{item.ScanerName}已绑定操作员{item.OperatorName}");
+                                itemPath.tts?.Speak($"扫码枪{item.ScanerName}已绑定操作员{item.OperatorName}");
                             return;
                         }
                         catch (Exception)
@@ -309,7 +309,7 @@ namespace LorreZo.Control
                             itemPath.Tr.SetAttr("error", string.Empty);
                             tr.Field("message").SetText("操作员不存在");
                             if (openErrorSpeak)
-                                itemPath.tts.Speak($"扫码枪{item.ScanerName}绑定失败,请扫描操作员");
+                                itemPath.tts?.Speak($"扫码枪{item.ScanerName}绑定失败,请扫描操作员");
                             return;
                         }
                         finally
@@ -328,7 +328,7 @@ namespace LorreZo.Control
                 {
                     item.Tr.Field("message").SetText("操作员不存在");
                     if (openErrorSpeak)
-                        item.tts.Speak($"扫码枪{item.ScanerName}绑定失败,请扫描操作员");
+                        item.tts?.Speak($"扫码枪{item.ScanerName}绑定失败,请扫描操作员");
                 }
                 return;
             }
@@ -341,7 +341,7 @@ namespace LorreZo.Control
                 item.Tr.SetAttr("error", string.Empty);
                 item.Tr.Field("message").SetText("请扫描操作员账号");
                 if (openErrorSpeak)
-                    tts.Speak($"扫码枪{item.ScanerName}待绑定,请扫描操作员");
+                    tts?.Speak($"扫码枪{item.ScanerName}待绑定,请扫描操作员");
                 item.Tr.Field("operator_id").SetValue(item.OperatorId);
                 inputCode[item.DevicePath] = barcode;
                 SaveConfig();
@@ -351,7 +351,7 @@ namespace LorreZo.Control
             if (item.OperatorId == 0)
             {
                 String msg = "扫码枪未设置操作员";
-                if (openErrorSpeak) tts.Speak(msg);
+                if (openErrorSpeak) tts?.Speak(msg);
                 Element table1 = item.Tr;
                 table1.SetAttr("error", string.Empty);
                 table1.Field("message").SetText(msg);
@@ -385,7 +385,7 @@ namespace LorreZo.Control
                 Element table1 = item.Tr;
                 table1.Field("message").SetText(msg);
                 if (openErrorSpeak)
-                    tts.Speak($"操作员:{item.OperatorName},扫码枪:{item.ScanerName},{msg},请检查");
+                    tts?.Speak($"操作员:{item.OperatorName},扫码枪:{item.ScanerName},{msg},请检查");
                 // A database error whose sub-code contains "unblock" is shown and spoken but does
                 // not lock the scanner.
                 if ((string.IsNullOrEmpty(subCode) || subCode.IndexOf("unblock") < 0))
