@@ -844,6 +844,8 @@ namespace LorreZo.Control
             var detailSets = ((IList)tradeInfo["details"]);
             stockoutId = (int)tradeInfo["stockout_id"];
             logisticsId = (int)tradeInfo["logistics_id"];
+            stockoutIdList.Clear();
+            stockoutIdList.Add(stockoutId);
             Q("#sales_trade_base_info").Bind(tradeInfo);
             var goodsList = Q("#goods_list");
             goodsList.ListViewClear();
