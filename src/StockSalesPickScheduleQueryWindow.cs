@@ -12,8 +12,8 @@ namespace LorreZo.Control
     {
         protected override void OnLoad()
         {
-            // The default check-from date is tomorrow.
-            Q("[qp=ck_from]").SetValue(System.DateTime.Now.Date.AddDays(1));
+            // The default check-from date is today.
+            Q("[qp=ck_from]").SetValue(System.DateTime.Now.Date);
         }
         protected override void OnUnload()
         {
