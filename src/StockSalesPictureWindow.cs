@@ -554,7 +554,7 @@ namespace LorreZo.Control
             foreach (IDictionary<string, object> row in rows)
             {
                 // Any item under serial-number management rejects the whole order and empties the
-                // list. stockoutId and the ids may already hold the new order at that point.
+                // list. stockoutId and the ids, already set for the new order, are cleared too.
                 int _SnType = (int)row["sn_type"];
                 if (_SnType == SCAN_TYPE_NONE)
                 {
@@ -584,6 +584,8 @@ namespace LorreZo.Control
                 {
                     ShowErrorMsg("包含序列号管理货品，无法图片验货", false, CONTROL_LIST_TRADE_NO);
                     ul.Clear();
+                    stockoutId = 0;
+                    stockoutIdList.Clear();
                     return false;
                 }
             }
