@@ -57,10 +57,11 @@ namespace LorreZo.Control
         private void LoadPlan(int logisticsId)
         {
             var ePlan = Q("#print_plan");
-            // A plan value of 0 means no plan is selected; planId keeps its previous value in that
-            // case, and OnContinue rejects it only while it is still 0 or below.
+            // A plan value of 0 means no plan is selected; planId is reset to 0 in that case, so
+            // OnContinue rejects it.
             if (ePlan.IntegerValue == 0)
             {
+                planId = 0;
                 this.Alert("无效打印方案");
                 return;
             }
