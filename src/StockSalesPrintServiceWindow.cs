@@ -765,10 +765,15 @@ namespace LorreZo.Control
                     List<int> stockoutIdList = new List<int>();
                     List<object> arr_tmp_ex = (List<object>)rowData["stockout_id"];
                     arr_tmp_ex.ForEach(o => { stockoutIdList.Add(o.ToInteger()); });
-                    // The delivery note result is not checked here, so a failed note does not stop
-                    // the run.
-                    PrintOrdersSendBill(repaint,
+                    // A failed delivery note is recorded and shown, and stops the run.
+                    String errorMessage = PrintOrdersSendBill(repaint,
                         new BatchPrintUtils.SomeStockoutAdapter(stockoutIdList, logisticsId, null));
+                    if (errorMessage != null)
+                    {
+                        RecordAndShowError(errorMessage, stockoutIdList);
+                        PlayAudio("f");
+                        return false;
+                    }
                 }
             }
             return true;
