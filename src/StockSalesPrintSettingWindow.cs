@@ -121,9 +121,9 @@ namespace LorreZo.Control
                 Q("#print_cloud_type").SetStyleAttr("display", "block");
                 Q("#print_auto").SetStyleAttr("display", "none");
                 Q("#btn_preview").SetStyleAttr("display", "none");
-                // The SFPDF template key has no template type name in it, unlike the order type 2
+                // The SFPDF template key has the template type name in it, like the order type 2
                 // key.
-                tempKey = "print_temp_logistics_" + args.LogisticsId;
+                tempKey = "print_temp_logistics_" + BatchPrintUtils.GetNameFromType(args.TemplateType, false) + "_" + args.LogisticsId;
                 printerKey = "print_printer_logistics_" + args.LogisticsId;
                 copiesKey = "print_copies_logistics_" + args.LogisticsId;
                 LoadTemplates(elTemplates);
