@@ -581,7 +581,7 @@ namespace LorreZo.Control
             Element tr = Q("#trade_list > tr[rec_id=" + recId + "]");
             string logNo = tr.Field("logistics_no").StringValue;
 
-            if (logNo == null)
+            if (string.IsNullOrEmpty(logNo))
             {
                 Alert("尚未填写主物流单号");
                 return;
