@@ -523,6 +523,11 @@ namespace LorreZo.Control
             // Multi-waybill entries need the main waybill number first. The stockout id comes from
             // the logistics tab's tab_key.
             Element logistics = Q(String.Format("#trade_list > tr[rec_id={0}]", (logisticsId)));
+            if (logistics == null)
+            {
+                Alert("请选择订单");
+                return;
+            }
             int mainLogisticsId = logistics.GetData("logistics_id", 0);
             string mainLogisticsNo = logistics.Field("logistics_no").StringValue;
 
@@ -625,6 +630,11 @@ namespace LorreZo.Control
                 return;
             }
             Element logistics = Q(String.Format("#trade_list > tr[rec_id={0}]", (logisticsId)));
+            if (logistics == null)
+            {
+                Alert("请选择订单");
+                return;
+            }
             int mainLogisticsId = logistics.GetData("logistics_id", 0);
             string mainLogisticsNo = logistics.Field("logistics_no").StringValue;
 
