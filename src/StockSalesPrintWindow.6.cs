@@ -43,6 +43,7 @@ namespace LorreZo.Control
                     // The component path never opens PrintPreviewWindow. It only adds the pending
                     // job and runs it, then moves on to the next warehouse.
                     RunPrintTask(pars.PrinterName, true, false);
+                    continue;
                 }
                 else if (pars.TemplateType == PrintTemplateType.YUNJI || pars.TemplateType == PrintTemplateType.KUAISHOU || pars.TemplateType == PrintTemplateType.WXVIDEO || pars.TemplateType == PrintTemplateType.WEIPINHUI || pars.TemplateType == PrintTemplateType.TXHJ || pars.TemplateType == PrintTemplateType.HUAWEI || pars.TemplateType == PrintTemplateType.AKC)
                 {
