@@ -15,11 +15,11 @@ namespace LorreZo.Control {
     internal partial class StockSalesPrintWindow : BaseWindow<Dictionary<string, object>> {
 
         public void PrintOrdersMix(Dictionary<int, Dictionary<int, List<int>>> warehouse2logistics2StockoutMap, HashSet<int> logisticsIdSet, int printMask, int printMode, List<int> selectedStockoutIdList, List<int> sequenceStockoutList = null) {
-            // printMask is compared by XOR against a whole value, so only exactly 1 selects
-            // courier labels and only exactly 2 selects delivery notes; a combined mask 3 sets
-            // neither flag and falls to the delivery-note branch.
-            bool printLogistics = (printMask ^ 0x1) == 0;
-            bool printSendbill = (printMask ^ 0x2) == 0;
+            // printMask is tested bit by bit, so bit 1 selects courier labels and bit 2 selects
+            // delivery notes; a combined mask 3 sets both flags and takes the courier-label
+            // branch.
+            bool printLogistics = (printMask & 0x1) != 0;
+            bool printSendbill = (printMask & 0x2) != 0;
             List<int> allStockoutIds = new List<int>();
             // A single courier (or none) takes the deferred path below, where each warehouse
             // prints from its own timer callback; several couriers print synchronously in one
