@@ -174,9 +174,14 @@ namespace LorreZo.Control
                 }
             }
 
-            // Only one warehouse can be present here because GetSelectedOrdersForMixPrint rejects
-            // mixed warehouses when the mask is 0 or includes pick lists; with other masks this
-            // takes whichever warehouse comes first.
+            // Only one warehouse can be present here: GetSelectedOrdersForMixPrint rejects
+            // mixed warehouses when the mask is 0 or includes pick lists, and other masks are
+            // rejected below.
+            if (selectOrders.warehouseIdSet.Count > 1)
+            {
+                Alert("所选单据仓库不一致");
+                return;
+            }
             int warehouseId = selectOrders.warehouseIdSet.First();
 
             // The order list is captured only on the first attempt; a forced retry reuses it so a
