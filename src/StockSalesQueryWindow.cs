@@ -395,6 +395,7 @@ namespace LorreZo.Control
                     var res = new List<int>();
                     res.Add(-1);
                     res.AddRange(unConsignStatus);
+                    lastedStockoutStatus.UnionWith(unConsignStatus);
 
                     Q("#stockout_status").SetValue(res);
                 }
