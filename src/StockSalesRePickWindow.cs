@@ -37,6 +37,7 @@ namespace LorreZo.Control
             // This is called once on load so the zone list and the warehouseId/zoneId fields match
             // the default warehouse choice.
             OnWarehouseChange(Q("[qp=warehouse_id]"));
+            OnPickerChange(Q("[qp=picker_id]"));
             audio = ControlUtils.LoadStdWave(this, "sfn");
         }
 
