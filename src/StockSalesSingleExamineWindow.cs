@@ -2508,6 +2508,10 @@ namespace LorreZo.Control
                     }
                 }
             }
+            else
+            {
+                tradeList.ListViewClear();
+            }
 
             // Reached even when the server matched nothing, so an empty result throws here. A row
             // count that differs from the id count means the bound list and the server result
@@ -2603,6 +2607,7 @@ namespace LorreZo.Control
             {
                 // Printing is posted as a 1 ms timeout so the current handler returns first. The
                 // finally block re-enables the scan box even if printing throws.
+                string sentBarcode = lastBarcode;
                 SetTimeout(() =>
                 {
                     try
@@ -2613,14 +2618,14 @@ namespace LorreZo.Control
                         // message.
                         if (firstSendAutoBaler)
                         {
-                            returnTrue(lastBarcode, logisticsNo, tradeNo, logisticsId);
+                            returnTrue(sentBarcode, logisticsNo, tradeNo, logisticsId);
                         }
 
                         bool isSendToPackFail = PrintOrders(logistics2Stockout2Map, false, logisticsNo);
 
                         if (isSendToPackFail && !firstSendAutoBaler)
                         {
-                            returnTrue(lastBarcode, logisticsNo, tradeNo, logisticsId);
+                            returnTrue(sentBarcode, logisticsNo, tradeNo, logisticsId);
                         }
                     }
                     finally
