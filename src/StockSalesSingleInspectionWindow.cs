@@ -484,7 +484,7 @@ namespace LorreZo.Control
                 scanNum += 1;
                 // Both counters reset after the search, whether it succeeds or fails, so the next
                 // round starts from an empty barcode list.
-                if (endNum != scanNum) return;
+                if (scanNum < endNum) return;
             }
 
             try
@@ -538,6 +538,11 @@ namespace LorreZo.Control
 
             // Child(1) is the first data row after the header, and its pick list number is
             // recorded in the recent list.
+            if (Q("#trade_list").ChildrenCount < 2)
+            {
+                ShowMsg("没有匹配的订单", false);
+                return;
+            }
             var picklist_no = Q("#trade_list").Child(1).GetData("picklist_no", String.Empty);
             // The recent pick-list list is capped at 30 entries. At the cap, one set entry and the
             // last displayed row are removed before the new number is inserted at the top.
