@@ -197,7 +197,7 @@ namespace LorreZo.Control
         {
             // Progress is saved only for an unfinished wave, and only if the operator agrees.
             // Closing is never blocked.
-            if (!isSortFinished && Confirm("是否保存分拣进度？"))
+            if (stockoutSpecInfoAll != null && stockoutSpecInfoAll.Count() > 0 && !isSortFinished && Confirm("是否保存分拣进度？"))
             {
                 saveStockoutSortProgress();
             }
@@ -2122,7 +2122,7 @@ namespace LorreZo.Control
             //分拣完成后自动进行标记发货
             int mask = DB.Cfg.Get("stockout_consign_after_sort_pick", 0);
             bool isSellerWantConsign = ((mask & STOCKOUT_CONSIGN_AFTER_SORT_MARK) != 0);
-            stockoutListAlreadyComplete.AddRange(stockoutListComplete);
+            stockoutListAlreadyComplete.AddRange(stockoutListComplete.Except(stockoutListAlreadyComplete).ToList());
             List<int> consignMerge = new List<int>(); //标记发货的数据集合
             consignMerge.AddRange(stockoutListComplete);
             // When shortage marking is switched off, unfinished orders are shipped along with the
