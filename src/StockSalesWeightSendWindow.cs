@@ -293,6 +293,11 @@ namespace LorreZo.Control
             {
                 templates.Clear();
             }
+            if (server != null)
+            {
+                server.Stop();
+                server = null;
+            }
         }
 
         [ButtonStateChanged("#auto_read_escale")]
