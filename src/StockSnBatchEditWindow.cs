@@ -211,7 +211,7 @@ namespace LorreZo.Control
         [MouseClick("#btn_apply_selected")]
         private void OnApplySelectedNew()
         {
-            string selector = "#stock_sn_list>tr:not(.header):not(.lv_filter)";
+            string selector = "#stock_sn_list>tr:not(.header):not(.lv_filter):checked";
             //是否选中行
             if (Q(selector) == null)
             {
