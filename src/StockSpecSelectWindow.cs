@@ -89,13 +89,17 @@ namespace LorreZo.Control
             var param = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
             if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
             {
-                // Only the warehouse and the imported codes go into this query, so filters typed
-                // into the search bar are ignored, and so is the rule that hides defective stock.
+                // Only the warehouse, the imported codes and the rule that hides defective stock go
+                // into this query, so filters typed into the search bar are ignored.
                 var cond = new Dictionary<string, object> {
-                    { "warehouse_id", args.WarehouseId },
+                    { "warehouse_id", args.WarehouseId > 0 ? args.WarehouseId : (int)Q("#warehouse_id").DecimalValue },
                     { "no_list",param.ColumnData }, 
                     { "no_list_type","spec_no" }
                 };
+                if (!args.isShowDefect)
+                {
+                    cond["defect"] = false;
+                }
                 Q("#goods_list").DbPageBind("wms.StockSpec.query", cond);
             }
         }
@@ -107,10 +111,14 @@ namespace LorreZo.Control
             if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
             {
                 var cond = new Dictionary<string, object> {
-                    { "warehouse_id", args.WarehouseId },
+                    { "warehouse_id", args.WarehouseId > 0 ? args.WarehouseId : (int)Q("#warehouse_id").DecimalValue },
                     { "no_list",param.ColumnData }, 
                     { "no_list_type","goods_no" }
                 };
+                if (!args.isShowDefect)
+                {
+                    cond["defect"] = false;
+                }
                 Q("#goods_list").DbPageBind("wms.StockSpec.query", cond);
             }
         }
