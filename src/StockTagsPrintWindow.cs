@@ -123,7 +123,10 @@ namespace LorreZo.Control
                     // Child(1) is the first data row, because row 0 is the header. The existence
                     // check above guarantees at least one row, unless the refund filter removes
                     // them all.
-                    Q("#shop_name").SetValue(Q("#goods_list").Child(1).Field("shop_name").StringValue, true);
+                    if (Q("#goods_list").ChildrenCount > 1)
+                    {
+                        Q("#shop_name").SetValue(Q("#goods_list").Child(1).Field("shop_name").StringValue, true);
+                    }
                 }
             }
             else if (inputType == CONTROL_LIST_GOODS)
@@ -388,10 +391,9 @@ namespace LorreZo.Control
             for (int row = 1; row < childrenLength;)
             {
                 Element rowEle = goodsList.Child(row);
-                // Rows whose wms_process_mask equals NO_AUTO_PRINT_TAG exactly are skipped only
-                // when this is an auto print and auto print is on. A manual click prints them, and
-                // a mask that has this bit plus others is not matched.
-                if (isAutoPrint && autoPrint && rowEle.GetData("wms_process_mask", 0) == NO_AUTO_PRINT_TAG)
+                // Rows whose wms_process_mask has the NO_AUTO_PRINT_TAG bit set are skipped only
+                // when this is an auto print and auto print is on. A manual click prints them.
+                if (isAutoPrint && autoPrint && (rowEle.GetData("wms_process_mask", 0).ToInteger() & NO_AUTO_PRINT_TAG) != 0)
                 {
                     row += 1;
                     continue;
