@@ -470,7 +470,7 @@ namespace LorreZo.Control
 		/// Shared result handler for both approval paths. Returns true when the caller should treat
 		/// approval as failed. An empty list rebinds and refreshes the selection and returns false.
 		/// The forced-approval dialog is offered only when the available-quantity check is disabled
-		/// by configuration and showForceBtn is set.
+		/// by configuration, showForceBtn is set and showBtn is true.
 		/// </summary>
 		private bool ShowCheckErrorList(System.Collections.IList rows,bool showBtn = true)
 		{
@@ -483,7 +483,7 @@ namespace LorreZo.Control
 			}
 			var title = "调拨单审核失败列表";
 
-			if (!checkAvaliableNum && showForceBtn)
+			if (!checkAvaliableNum && showForceBtn && showBtn)
             {
 				//选择强制审核才能走这个
 				var result = this.DoModal<ErrorListWindow, ErrorListParams>(null, new ErrorListParams {
