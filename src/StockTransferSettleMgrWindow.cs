@@ -158,7 +158,10 @@ namespace LorreZo.Control
             // 3 zero-total orders give one confirm naming 3.
             List<Element> ls = A("#settle_order_list tr:checked");
             if(ls == null)
+            {
                 Alert("请选中要处理的值");
+                return false;
+            }
             int zeroCount = 0;
             foreach (var r in ls)
             {
