@@ -104,6 +104,7 @@ namespace LorreZo.Control
                 totalCost += tr.Field("total_cost").DecimalValue;
             }
             transferSettleInfo.Field("total_cost").Value = ModelUtils.ToAmount(totalCost);
+            CalTotalCost();
         }
 
         private void TryRefresh(Element tr)
