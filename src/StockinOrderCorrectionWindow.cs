@@ -85,9 +85,12 @@ namespace LorreZo.Control
             Element tr = e.SelectParent("tr");
             tr.SetAttr("changed", string.Empty);
 
-            // DateTime.Parse throws on empty or unparsable text, so a cleared date field fails
-            // here.
-            DateTime pro_date = DateTime.Parse(e.Field("production_date").StringValue);
+            // Empty or unparsable text, such as a cleared date field, leaves the expiry as it is.
+            DateTime pro_date;
+            if (!DateTime.TryParse(e.Field("production_date").StringValue, out pro_date))
+            {
+                return;
+            }
             int validityType = tr.GetData("validity_type", 0);
             //通过生产日期设置到期日期
             if (this.dateType == (int)DateType.ProductionDate)
@@ -137,7 +140,11 @@ namespace LorreZo.Control
             tr.SetAttr("changed", string.Empty);
 
             int validityType = tr.GetData("validity_type", 0);
-            DateTime expireDate = DateTime.Parse(e.Field("expire_date").StringValue);
+            DateTime expireDate;
+            if (!DateTime.TryParse(e.Field("expire_date").StringValue, out expireDate))
+            {
+                return;
+            }
             //通过失效日期修改生产日期如果是效期类型是生产
             if (this.dateType == (int)DateType.Expired)
             {
@@ -173,8 +180,8 @@ namespace LorreZo.Control
             Element parentDiv = e.Parent;
             if (parentDiv == null)
                 return;
-            // The button sits in a div inside the cell, so the row is its grandparent.
-            Element tr = parentDiv.Parent;
+            // The button sits in a div inside the cell, so the row is found by walking up to the tr.
+            Element tr = e.SelectParent("tr");
             if (tr == null)
                 return;
             string specNo = tr.Field("spec_no").StringValue;
