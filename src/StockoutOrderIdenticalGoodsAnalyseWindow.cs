@@ -46,6 +46,7 @@ namespace LorreZo.Control
             var win = Window.FromName("StockoutOrderIdenticalGoodsAnalyseWindow") as StockoutOrderIdenticalGoodsAnalyseWindow;
             if (win != null)
             {
+                win.args.warehouseId = warehouseId;
                 win.Init(selectOrders);
                 win.ShowWindow(1);
                 return win;
