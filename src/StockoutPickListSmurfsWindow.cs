@@ -106,8 +106,8 @@ namespace LorreZo.Control {
             }
             if (e.Test("#btn_batch_create_pick_list_print")) {
                 // These checks run before anything is created. A missing delivery-note or
-                // pick-list setting throws, which aborts the whole click. A missing pick-list
-                // permission only shows an alert, and creation then continues.
+                // pick-list setting, or a missing pick-list permission, throws, which aborts the
+                // whole click.
                 checkPrintTemplateAndPrinter();
             }
             // The group IDs come from checked rows, and their count decides the branch used below.
@@ -725,11 +725,9 @@ namespace LorreZo.Control {
                 }
             }
             if (isPrintPickList) {
-                // This returns without checking logistics templates. The caller then continues to
-                // create waves.
+                // A missing permission throws, so the caller stops before creating waves.
                 if (!ModelUtils.HasRight("stock_salesout_print_picklist")) {
-                    Alert("无分拣单打印权限");
-                    return;
+                    throw new AlertException("无分拣单打印权限");
                 }
                 int templateId = LDB.Cfg.Get("stockout_print_smurfs_template_picklist", 0);
                 if (templateId <= 0) {
