@@ -145,7 +145,7 @@ namespace LorreZo.Control
                 List<object> fromGoodsList = (List<object>) data["from_goods_list"];
                 foreach (OrderedDictionary<string, object> order in fromGoodsList)
                 {
-                    AddTradeGoods(order["spec_id"].ToInteger(), order["num"].ToInteger(), 1);
+                    AddTradeGoods(order["spec_id"].ToInteger(), order["num"].ToDecimal(), 1);
                 }
             }
 
@@ -156,10 +156,10 @@ namespace LorreZo.Control
                 {
                     if (order["is_suite"].ToBool())
                     {
-                        AddTradeSuite(order["spec_id"].ToInteger(), order["num"].ToInteger());
+                        AddTradeSuite(order["spec_id"].ToInteger(), order["num"].ToDecimal());
                         continue;
                     }
-                    AddTradeGoods(order["spec_id"].ToInteger(), order["num"].ToInteger(), 2);   
+                    AddTradeGoods(order["spec_id"].ToInteger(), order["num"].ToDecimal(), 2);   
                 }
             }
 
@@ -460,6 +460,7 @@ namespace LorreZo.Control
                     break;
                 default:
                     Alert("暂不支持该类型");
+                    div.Destroy();
                     return false;
             }
             // The id is registered only after a supported type has been built, so rejected rows do
