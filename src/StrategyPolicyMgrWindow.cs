@@ -126,6 +126,11 @@ namespace LorreZo.Control
         void OnMunDisabled()
         {
             var row = Q("#rule_list > tr:checked");
+            if (row == null)
+            {
+                Alert("选择规则无效，请重新选择!");
+                return;
+            }
             string disabled = row.Field("is_disabled").StringValue;
             // The list shows the disabled flag as the text "是".
             if (disabled == "是")
