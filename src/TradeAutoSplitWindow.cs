@@ -355,7 +355,7 @@ namespace LorreZo.Control
             // selection.
             if (!evt.IsOnIcon)
                 return;
-            var tmp = Q("#strategy_list popup > option:checked");
+            var tmp = e;
             int strategyId = tmp.AttrInt("value", 0);
             object strategyName = tmp.GetValue();
             if (strategyId == 0)
