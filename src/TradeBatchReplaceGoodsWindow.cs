@@ -157,9 +157,9 @@ namespace LorreZo.Control
             decimal oldTotal = 0, retailTotal = 0, totalNum = 0, goodsSum = 0, num, price, finalGoodsPrice = 0;
             foreach (var item in oldGoodsList.Rows())
             {
-                // Unit share prices of the old rows are summed without multiplying by num. This is
+                // Unit share prices of the old rows are multiplied by num and summed. This is
                 // the total that gets shared out.
-                oldTotal += item.Field("share_price").DecimalValue;
+                oldTotal += item.Field("share_price").DecimalValue * item.Field("num").DecimalValue;
             }
             foreach (var item in newGoodsList.Rows())
             {
@@ -173,7 +173,11 @@ namespace LorreZo.Control
             foreach (var item in newGoodsList.Rows())
             {
                 num = item.Field("num").DecimalValue;
-                if (i < count)
+                if (num == 0)
+                {
+                    item.Field("share_price").SetValue((0m).ToAmount());
+                }
+                else if (i < count)
                 {
                     price = item.Field("retail_price").Value.ToDecimal(0m);
                     // When no new row has a positive retail price, the split falls back to
@@ -186,8 +190,8 @@ namespace LorreZo.Control
                     {
                         finalGoodsPrice = price * oldTotal / retailTotal;
                     }
-                    goodsSum += finalGoodsPrice;
                     item.Field("share_price").SetValue((finalGoodsPrice / num).ToAmount());
+                    goodsSum += item.Field("share_price").DecimalValue * num;
                 }
                 else
                 {
@@ -310,14 +314,14 @@ namespace LorreZo.Control
         {
             Element row = null;
             // A spec already in the target list is not added twice. Its quantity is added onto the
-            // existing row instead, matched by rec_id. rec_id comes from binding on spec_id.
+            // existing row instead, matched by rec_id (and in the new list by is_suite). rec_id comes from binding on spec_id.
             if (isSrc)
             {
                 row = oldGoodsList.Q(string.Format(":root > tr[rec_id={0}]", specId));
             }
             else
             {
-                row = newGoodsList.Q(string.Format(":root > tr[rec_id={0}]", specId));
+                row = FindNewRow(specId, 0);
             }
             if (row != null)
             {
@@ -349,11 +353,22 @@ namespace LorreZo.Control
             ComputeSharePrice();
         }
 
+        private Element FindNewRow(int id, int isSuite)
+        {
+            Element found = null;
+            newGoodsList.A(string.Format(":root > tr[rec_id={0}]", id)).ForEach(o =>
+            {
+                if (found == null && o.GetData("is_suite", 0).Equals(isSuite))
+                    found = o;
+            });
+            return found;
+        }
+
         protected void AddTradeSuite(int suiteId, decimal num)
         {
             // Repeated suites are merged by rec_id just like specs. The quantity is summed and the
             // row is checked.
-            var row = newGoodsList.Q(string.Format(":root > tr[rec_id={0}]", suiteId));
+            var row = FindNewRow(suiteId, 1);
             if (row != null)
             {
                 row.Field("num").SetValue((row.Field("num").DecimalValue + num).ToGoodsNum());
