@@ -172,6 +172,7 @@ namespace LorreZo.Control
                 // Type 5 is the last-purchase price and needs a real customer. The stored setting
                 // is also set back so the next load does not pick type 5 again.
                 LDB.Cfg[globalShopId + "cashsale_price_type"] = lastPriceType;
+                priceType = lastPriceType;
             }
             else
             {
@@ -1089,11 +1090,10 @@ namespace LorreZo.Control
                 }
 
                 // The amount is recalculated only when the quantity or the non-gift share price
-                // differs from what the bind set. A share price set through the price type with
-                // quantity 1 leaves share_amount as bound.
-                if (incNum != 1 || (price != 0 && !isGift))
+                // differs from what the bind set, using the row's current quantity.
+                if (incNum != 1 || ((price != 0 || lastPriceType != 0) && !isGift))
                 {
-                    row.Field("share_amount").SetValue(ModelUtils.ToAmount(incNum * row.Field("share_price").DecimalValue));
+                    row.Field("share_amount").SetValue(ModelUtils.ToAmount(row.Field("num").DecimalValue * row.Field("share_price").DecimalValue));
                 }
                 if (isLoud && audio != null) { audio.Play("s"); }
             }
@@ -1375,6 +1375,12 @@ namespace LorreZo.Control
             var tr = e.SelectParent("tr", 0);
             decimal newAmount = e.Value.ToDecimal(0);
             decimal num = tr.Field("num").DecimalValue;
+            if (num == 0)
+            {
+                e.SetValue(ModelUtils.ToAmount(0));
+                CalcGoodsTotal();
+                return;
+            }
             // The unit price is rounded first and the ratio is taken from the rounded value. The
             // row's amount can then differ slightly from the typed amount.
             var newSharePrice = ModelUtils.ToAmount(newAmount / num).ToDecimal(0);
