@@ -1283,6 +1283,10 @@ namespace LorreZo.Control
             if (ws == null)
             {
                 ws = DB.Rows("setting.strategy.ShopWarehouse.get", shopId);
+                if (ws == null)
+                {
+                    return;
+                }
                 shopToWarehouses.Add(shopId, ws);
             }
             foreach (Row wr in ws)
