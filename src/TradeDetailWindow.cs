@@ -494,6 +494,10 @@ namespace LorreZo.Control
                 // the imported numbers.
                 Dictionary<string, object> args = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
                 args.Add("import_no_type", importType);
+                // The total counts by the filter alone and can't count the imported numbers, so it
+                // is hidden for a batch search; the next search shows the link again.
+                Q("#detail_total_click").SetStyleAttr("display", "none", true);
+                Q("#detail_total_info").SetStyleAttr("display", "none", true);
                 if (Q("[qp=by_suite_type_statistics]").IntegerValue == 1)
                 {
                     args.Remove("by_suite_type_statistics");
