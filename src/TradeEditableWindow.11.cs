@@ -181,6 +181,11 @@ namespace LorreZo.Control
                 Alert("请选择货品");
                 return;
             }
+            if (tr == null)
+            {
+                Alert("请选择订单");
+                return;
+            }
             List<int> specIds = new List<int>();
             ForEach((element) =>
             {
@@ -200,6 +205,11 @@ namespace LorreZo.Control
             if (goods_ids.Count == 0)
             {
                 Alert("请选择货品");
+                return;
+            }
+            if (tr == null)
+            {
+                Alert("请选择订单");
                 return;
             }
             List<int> specIds = new List<int>();
@@ -561,6 +571,11 @@ namespace LorreZo.Control
         {
             // Only the first checked row is used.
             Element tr = Q("#trade_list > tr:checked");
+            if (tr == null)
+            {
+                Alert("请选择订单");
+                return;
+            }
             TradeQueryFenxiaoPriceParams param = new TradeQueryFenxiaoPriceParams() {
                 TradeId = tr.RecId(),
             };
@@ -597,6 +612,11 @@ namespace LorreZo.Control
         void OnCommandSetGxLogisticsTemplate()
         {
             Element tr = Q("#trade_list > tr:checked");
+            if (tr == null)
+            {
+                Alert("请选择订单");
+                return;
+            }
             int warehouseId = tr.GetData("warehouse_id", 0);
             if (warehouseId == 0)
             {
