@@ -175,7 +175,7 @@ namespace LorreZo.Control
 				this.Q( "#not_contain_suite" ).SetValue( suiteIds );
 				this.Q( "[qp=not_contain_mode]" ).SetValue( goodsSelectparam.mode );
 			}	
-			else if( this.Q( "#not_contain_spec" ).GetValue().ToString() == string.Empty )
+			else if( this.Q( "#not_contain_spec" ).GetValue().ToString() == string.Empty && this.Q( "#not_contain_suite" ).GetValue().ToString() == string.Empty )
 			{
 				this.Q( "#not_spec_txt_new" ).SetValue( string.Empty );
 				this.Q( "[qp=not_contain_mode]" ).SetValue( 0 );
