@@ -126,20 +126,50 @@ namespace LorreZo.Control
 
             //批量删除订单批次接口
             IList errorList;
-            // Only the first selected row's warehouse picks the server method. Unlike batch
+            // Each order's own warehouse type picks the server method. Unlike batch
             // assignment, mixed warehouses are not checked here.
             int warehouseId = selected.GetData("warehouse_id", 0).ToInteger();
             IDictionary warehouseInfo = (IDictionary)DB.Call("setting.Warehouse.getWarehouseById", warehouseId);
             int warehouseType = warehouseInfo["type"].ToInteger();
+            Dictionary<int, int> warehouseTypes = new Dictionary<int, int> { [warehouseId] = warehouseType };
+            Dictionary<int, int> tradeTypes = new Dictionary<int, int>();
+            Q("#trade_list").ForEach((element) =>
+            {
+                int rowWarehouseId = element.GetData("warehouse_id", 0).ToInteger();
+                int rowType;
+                if (!warehouseTypes.TryGetValue(rowWarehouseId, out rowType))
+                {
+                    rowType = ((IDictionary)DB.Call("setting.Warehouse.getWarehouseById", rowWarehouseId))["type"].ToInteger();
+                    warehouseTypes[rowWarehouseId] = rowType;
+                }
+                tradeTypes[element.RecId()] = rowType;
+            }, "tr:checked:not([hidden])");
+            List<int> innerTradeIds = tradeIds.Where(id => (tradeTypes.ContainsKey(id) ? tradeTypes[id] : warehouseType) == 1).ToList();
+            List<int> otherTradeIds = tradeIds.Where(id => !innerTradeIds.Contains(id)).ToList();
+            errorList = new ArrayList();
             // Type 1 warehouses clear batches through clearTradeBatch, and all others use
             // deleteBatchNo. Both return one error row per failed order.
-            if (warehouseType == 1)
+            if (innerTradeIds.Count > 0)
             {
-                errorList = (IList)DB.Call("sales.TradeCheck.clearTradeBatch", tradeIds);
+                IList innerErrors = (IList)DB.Call("sales.TradeCheck.clearTradeBatch", innerTradeIds);
+                if (innerErrors != null)
+                {
+                    foreach (object o in innerErrors)
+                    {
+                        errorList.Add(o);
+                    }
+                }
             }
-            else
+            if (otherTradeIds.Count > 0)
             {
-                errorList = (IList)DB.Call("sales.TradeCheck.deleteBatchNo", tradeIds);
+                IList otherErrors = (IList)DB.Call("sales.TradeCheck.deleteBatchNo", otherTradeIds);
+                if (otherErrors != null)
+                {
+                    foreach (object o in otherErrors)
+                    {
+                        errorList.Add(o);
+                    }
+                }
             }
             
             if (errorList != null && errorList.Count > 0)
