@@ -576,10 +576,9 @@ namespace LorreZo.Control
             Element goodsList = Q("#goods_list");
             //只有一行货品时不允许删除;删除时必须保证至少有一种有效货品(未退款)
             int validDetailNum = goodsList.A("tr:not(.header):not(:checked)").Count;
-            // Subtracts rows refunded beyond partial. This walks all children, including checked
-            // ones and the header, so a checked refunded row also lowers the count; the result is
-            // conservative.
-            goodsList.Children.ForEach(ele =>
+            // Subtracts rows refunded beyond partial. This walks only the unchecked data rows, so
+            // the count is of unrefunded goods that remain after deletion.
+            goodsList.A("tr:not(.header):not(:checked)").ForEach(ele =>
             {
                 int refundStatus = ele.GetData("refund_status", 0);
                 if (refundStatus > RefundStatus.RS_REFUNDED_PART)
@@ -980,7 +979,8 @@ namespace LorreZo.Control
                 return;
             }
 
-            // Restore ids are not expanded by suite, unlike in the refund path.
+            // Restore ids are expanded by suite, as in the refund path.
+            orders = queryBySuiteId(orders);
             var param = new InsaleRefundParams()
             {
                 orderList = orders,
