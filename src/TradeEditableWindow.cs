@@ -308,7 +308,7 @@ namespace LorreZo.Control
             }
             else
             {
-                Q("#btn_pre_sales_sink").RemoveAttr("display", true);
+                Q("#btn_pre_sales_sink").SetStyleAttr("display", (string)null, true);
                 object preSalesCount = DB.Call("sales.RawTrade.getPreSalesSinkCount");
                 Q("#pre_sales_sink_num").SetValue(preSalesCount.ToString(), true);
             }
