@@ -312,9 +312,15 @@ namespace LorreZo.Control
 		{
 			// A pending preview is committed first, so saving without pressing continue still
 			// includes it.
-			if (base.Q("#new_goods_list").ChildrenCount > 1 && !this.ExecSplit(0))
+			if (base.Q("#new_goods_list").ChildrenCount > 1)
 			{
-				return;
+				if (!this.ExecSplit(0))
+				{
+					return;
+				}
+				this.reloadOldInfo();
+				base.Q("#new_info [field='goods_num']").SetValue("0.0", true);
+				base.Q("#new_info [field='weight']").SetValue("0.0", true);
 			}
 			string splitReason = base.Q("#split_reason").GetValue().ToString();
 			base.Q("#new_goods_list").ListViewClear();
