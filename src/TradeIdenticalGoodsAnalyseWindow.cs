@@ -52,6 +52,7 @@ namespace LorreZo.Control
 			var w = (TradeIdenticalGoodsAnalyseWindow)Window.FromName("TradeIdenticalGoodsAnalyseWindow");
 			if (w != null)
 			{
+				w.args.warehouseId = warehouseId;
 				w.Init(selectTrades);
 				w.ShowWindow();
 				return w;
