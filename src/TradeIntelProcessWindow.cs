@@ -49,8 +49,8 @@ namespace LorreZo.Control
         }
 
         /// <summary>
-        /// Bound to both buttons, so the top-N button also fires the separate top-N handler; the
-        /// type attribute of the clicked element selects the path.
+        /// Bound to both buttons; the type attribute of the clicked element selects the path, and
+        /// the top-N button (type 3) recomputes through it.
         /// </summary>
         [Click("#sales_check_btn_recompute_gift,#sales_check_btn_recompute_gift_topn")]
         void OnClickRecomputeGift(Element e, BehaviorArguments evt)
@@ -111,22 +111,6 @@ namespace LorreZo.Control
             // The call starts an asynchronous job, so this message confirms only that it was
             // queued, not that it finished.
             Alert("开始执行重算赠品策略");
-        }
-
-        [Click("#sales_check_btn_recompute_gift_topn")]
-        void OnClickRecomputeGiftTopN()
-        {
-            Dictionary<string, object> queryParams = Q(".flat_bar").ToQueryParam();
-            string check = OnCheckQueryParams();
-            if (!string.IsNullOrEmpty(check))
-            {
-                Alert(check);
-                return;
-            }
-
-            string queryCount = "30";
-            DB.Call("sales.TradeEdit.asyncRemoveGiftTopN", queryCount, queryParams);
-            Alert("开始执行重算前N赠品策略");
         }
 
         /// <summary>
