@@ -392,7 +392,7 @@ namespace LorreZo.Control
                 autoToPreOrder = Q("#auto_to_preorder").BoolValue;
             }
 
-            bool releaseReservedQty = true;
+            bool releaseReservedQty = false;
             // Stock stays reserved without asking only when moving to presale with presell mode
             // off.
             if (openPreSellMode || !autoToPreOrder)
