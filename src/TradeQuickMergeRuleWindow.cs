@@ -190,7 +190,7 @@ namespace LorreZo.Control
             Dictionary<string, object> ruleInfo = root.Inputs("[field]:not([not_update]):not([not_insert])");
             //保存规则
             signTypeCheck(ruleInfo);
-            // Order range 3 requires a saved search; the exec path does not run this check.
+            // Order range 3 requires a saved search; the exec path runs this check as well.
             orderRangeCheck();
             FillExtraRuleInfo(ruleInfo);
             SaveImpl(ruleInfo);
@@ -213,6 +213,7 @@ namespace LorreZo.Control
             Dictionary<string, object> ruleInfo = root.Inputs("[field]:not([not_update]):not([not_insert])");
             //保存规则
             signTypeCheck(ruleInfo);
+            orderRangeCheck();
             FillExtraRuleInfo(ruleInfo);
             SaveImpl(ruleInfo);
 
@@ -333,10 +334,10 @@ namespace LorreZo.Control
             // The type must be set before base.OnLoad, which queries the rule list by type.
             type = 2;
             LoadKeys();
-            base.OnLoad();
-            // Saved searches are loaded after the base load, which may already have bound the
-            // selected search from a rule.
+            // Saved searches are loaded before the base load, which may then select the search
+            // stored in a rule.
             LoadCommonByKey("trade_check");
+            base.OnLoad();
         }
 
         protected override void FillExtraRuleInfo(Dictionary<string, object> ruleInfo)
