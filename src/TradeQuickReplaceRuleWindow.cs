@@ -75,9 +75,9 @@ namespace LorreZo.Control
                     var fromList = (List<object>)JSON.Decode(fromGoodsList);
                     foreach (OrderedDictionary<string, object> data1 in fromList)
                     {
-                        // Quantities go through ToInteger, so a stored fractional amount such as
-                        // 1.5 is loaded as an integer.
-                        this.AddTradeGoods(data1["spec_id"].ToInteger(), (decimal)data1["num"].ToInteger(), true);
+                        // Quantities go through ToDecimal, so a stored fractional amount such as
+                        // 1.5 is kept.
+                        this.AddTradeGoods(data1["spec_id"].ToInteger(), data1["num"].ToDecimal(), true);
                     }
                 }
                 // 更换货品
@@ -89,11 +89,11 @@ namespace LorreZo.Control
                     {
                         if (data1["is_suite"].ToBool())
                         {
-                            this.AddTradeSuite(data1["spec_id"].ToInteger(), (decimal)data1["num"].ToInteger());
+                            this.AddTradeSuite(data1["spec_id"].ToInteger(), data1["num"].ToDecimal());
                         }
                         else
                         {
-                            this.AddTradeGoods(data1["spec_id"].ToInteger(), (decimal)data1["num"].ToInteger(), false);
+                            this.AddTradeGoods(data1["spec_id"].ToInteger(), data1["num"].ToDecimal(), false);
                         }
                     }
                 }
@@ -385,9 +385,13 @@ namespace LorreZo.Control
         /// <param name="num"></param>
         protected void AddTradeSuite(int suiteId, decimal num)
         {
-            // Bundle IDs and spec IDs share rec_id in the replacement list, so a bundle and a spec
-            // with the same ID merge into one row.
-            var cur = newGoodsList.Q(string.Format(":root > tr[rec_id={0}]", suiteId));
+            // Bundle IDs and spec IDs share rec_id in the replacement list, so only a row marked
+            // as a bundle is merged with this bundle.
+            Element cur = null;
+            newGoodsList.A(string.Format(":root > tr[rec_id={0}]", suiteId)).ForEach(o =>
+            {
+                if (cur == null && o.GetData("is_suite", 0).ToInteger() == 1) cur = o;
+            });
             if (cur != null)
             {
                 cur.Field("num").SetValue(ModelUtils.ToGoodsNum(cur.Field("num").DecimalValue + num));
