@@ -349,7 +349,7 @@ namespace LorreZo.Control
         protected void AddTradeSuite(int suiteId, decimal num)
         {
             // Adding the same bundle again raises its quantity.
-            Element row = newGoodsList.Q($":root > tr[rec_id={suiteId}]");
+            Element row = newGoodsList.Q($":root > tr[rec_id={suiteId}][data-is_suite=1]");
             if (row != null)
             {
                 row.Field("num").SetValue(ModelUtils.ToGoodsNum(row.Field("num").DecimalValue + num));//组合装数量累计
