@@ -23,9 +23,9 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_add_strategy")]
         void OnBtnAddStrategy( )
         {
-            // The rule type is read from the first child of the selector, not from the selected
-            // option.
-            int strategyType = Q("#sel_strategy").Child(0).GetData("sub_type", 0);
+            // The rule type is read from the selected option of the selector, 0 with none.
+            Element selected = Q("#sel_strategy optgroup > option:checked");
+            int strategyType = selected == null ? 0 : selected.GetData("sub_type", 0);
 
 
             List<GoodsBriefInfo> fromGoodsList = new List<GoodsBriefInfo>();
