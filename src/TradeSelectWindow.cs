@@ -228,9 +228,13 @@ namespace LorreZo.Control
                 // batch_search_use_page_param setting is on.
                 var options = this.usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
                 options.Add("import_no_type", type);
+                if(args.CustomerId > 0)
+                {
+                    options["customer_id"] = args.CustomerId;
+                }
                 var arr = (int[])Q("[qp=trade_status]").Value;
 
-                var status = arr == null ? "0" : string.Join(",", arr);
+                var status = args.Status != 0 ? args.Status.ToString() : (arr == null ? "0" : string.Join(",", arr));
                 Q("#trade_list").DbPageBind("sales.TradeQuery.query", status, options, param.ColumnData);
                 int import_no_type = options["import_no_type"].ToInteger();
                 // The not-found check runs only for original, logistics and order numbers.
