@@ -139,7 +139,6 @@ namespace LorreZo.Control
 		/// <summary>
 		/// 按编码批量查询套装
 		/// </summary>
-		[MouseClick("#btn_search_by_spec_no")]
 		void OnClickSearchBySuiteSpecNo()
 		{
 			ExcelColumnImportParams param = new ExcelColumnImportParams
@@ -170,7 +169,6 @@ namespace LorreZo.Control
 		/// <summary>
 		/// 按编码批量查询货品
 		/// </summary>
-		[MouseClick("#btn_search_by_spec_no")]
 		void OnClickSearchByGoodsSpecNo()
 		{
 			ExcelColumnImportParams param = new ExcelColumnImportParams
