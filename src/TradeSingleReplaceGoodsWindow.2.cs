@@ -161,6 +161,7 @@ namespace LorreZo.Control
                 qp["deleted"] = false;//不查询删除的组合装
                 var newQp = new Dictionary<string, object>
                 {
+                    { "deleted", qp["deleted"] },
                     { "provinces", qp["provinces"] },
                     { "no_list", param.ColumnData },
                 };
