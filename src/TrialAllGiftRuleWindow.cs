@@ -255,7 +255,7 @@ namespace LorreZo.Control
                 tradeOrder["suite_num"] = element.GetData("suite_num", 0);
 
                 tradeOrder["num"] = element.Field("num").Field("num").IntegerValue;
-                tradeOrder["share_amount"] = element.Field("share_amount").Field("share_amount").IntegerValue;
+                tradeOrder["share_amount"] = element.Field("share_amount").Field("share_amount").DecimalValue;
                 if (string.IsNullOrEmpty(element.Field("num").Field("num").StringValue)
                     || string.IsNullOrEmpty(element.Field("share_amount").Field("share_amount").StringValue))
                 {
