@@ -280,7 +280,7 @@ namespace LorreZo.Control
             if(element.CtrlType() == CtlType.CTL_RADIO)
             {
                 // Saves the value attribute of the checked radio named after the key.
-                value = element.Q(string.Format("[name={0}]:checked", key)).Attr("value");
+                value = this.Q(string.Format("[name={0}]:checked", key)).Attr("value");
             }
             else
             {
