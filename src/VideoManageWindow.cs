@@ -204,6 +204,11 @@ namespace LorreZo.Control
         private void OnClickPlaybackVideo()
         {
             Element tr = Q("#video_list >tr:checked:not(.header)");
+            if (tr == null)
+            {
+                Alert("请选择视频");
+                return;
+            }
             var serverID = tr.GetData("server_id", 0);
             if (serverID <= 0)
             {
@@ -306,6 +311,11 @@ namespace LorreZo.Control
         private void OnClickStopPlaybackVideo()
         {
             Element tr = Q("#video_list >tr:checked:not(.header)");
+            if (tr == null)
+            {
+                Alert("请选择视频");
+                return;
+            }
             var serverID = tr.GetData("server_id", 0);
             if (serverID <= 0)
             {
@@ -337,6 +347,11 @@ namespace LorreZo.Control
         private void OnCommondDownloadVideo()
         {
             Element tr = Q("#video_list >tr:checked:not(.header)");
+            if (tr == null)
+            {
+                Alert("请选择视频");
+                return;
+            }
             var serverID = tr.GetData("server_id", 0);
             if (serverID <= 0)
             {
@@ -439,6 +454,10 @@ namespace LorreZo.Control
         private string GetVideoPath(int type = 0)
         {
             Element tr = Q("#video_list > tr:checked:not(.header)");
+            if (tr == null)
+            {
+                return string.Empty;
+            }
             var file_name = tr.Field("file_name").StringValue;
             var serverId = tr.GetData("server_id", 0);
             var file_size = tr.Field("file_size").IntegerValue;
