@@ -212,6 +212,14 @@ namespace LorreZo.Control
                 int defect = selectRow.GetData("defect", 0);
                 int warehouseId = (int)element["warehouse_id"];
                 string warehouseName = (string)element["warehouse_name"];
+                if (!args.specStock.ContainsKey(specId))
+                {
+                    args.specStock.Add(specId, new Dictionary<int, int>());
+                }
+                if (!args.specStock[specId].ContainsKey(warehouseId))
+                {
+                    args.specStock[specId].Add(warehouseId, element.GetValue("available_num", 0).ToInteger());
+                }
 
                 lastTr = selectRows.Q(string.Format(":root > tr[data-warehouse_id={0}][data-spec_id={1}][data-defect={2}]", warehouseId, specId, defect));
                 if (lastTr == null)
@@ -301,13 +309,13 @@ namespace LorreZo.Control
             // Unlike the other pickers, picking an existing row again adds 1 to its quantity
             // instead of leaving it unchanged.
             Q("#goods_list_mode2").ForEach(tr => {
-                int specId = selectRow.GetData("spec_id", 0);
-                int defect = selectRow.GetData("defect", 0);
+                int specId = tr.GetData("spec_id", 0);
+                int defect = tr.GetData("defect", 0);
                 int warehouseId = tr.GetData("warehouse_id", 0);
                 lastTr = selectRows.Q(string.Format(":root > tr[data-warehouse_id={0}][data-spec_id={1}][data-defect={2}]", warehouseId, specId, defect));
                 if (lastTr == null)
                 {
-                    var fields = selectRow.Fields(true, "spec_no", "goods_no", "goods_name", "short_name", "goods_label_names", "goods_brand", "spec_code", "spec_name", "defect");
+                    var fields = tr.Fields(true, "spec_no", "goods_no", "goods_name", "short_name", "goods_label_names", "goods_brand", "spec_code", "spec_name", "defect");
                     lastTr = temp.Clone();
                     selectRows.Append(lastTr);
                     lastTr.Bind(fields).SetData("spec_id", specId).SetData("warehouse_id", warehouseId).SetData("defect", defect).Field("goods_num").SetValue(1);
@@ -390,9 +398,9 @@ namespace LorreZo.Control
                 return;
             }
             int specId = query.GetData("spec_id", 0);
-            // Stock for each spec is fetched once and cached in args.specStock for the rest of the
-            // dialog, so later edits reuse the cached values and do not see stock changes.
-            if (!args.specStock.ContainsKey(specId))
+            // Stock for each spec is fetched when the spec or a selected warehouse is not yet cached
+            // in args.specStock, so later edits reuse the cached values and do not see stock changes.
+            if (!args.specStock.ContainsKey(specId) || Array.Exists((int[])Q("#warehouse_id").Value ?? new int[0], w => !args.specStock[specId].ContainsKey(w)))
             {
                 RowSet rowSet = DB.Rows("setting.strategy.VirtualWarehouse.queryVirtualStockBySpecIdRows", new List<int>((int[])Q("#warehouse_id").Value), specId);
                 rowSet.ForEach(element => {
@@ -421,7 +429,7 @@ namespace LorreZo.Control
 
         /// <summary>
         /// Splits lockNum across this spec's result rows in proportion to each warehouse's
-        /// available stock, rounding down. Negative stock counts as 0 here but still counts in the
+        /// available stock, rounding down. Negative stock counts as 0 here and in the
         /// total. The remainder goes to the warehouse with the most stock left after its share.
         /// Example: stock 3 and 7, lock 5, gives floor(1.5)=1 and floor(3.5)=3. The left 1 goes to
         /// the second warehouse (7-3=4 exceeds 3-1=2), making 1 and 4. Every row's warehouse must
@@ -439,7 +447,7 @@ namespace LorreZo.Control
                 warehouses.ForEach(element =>
                 {
                     int warehouseId = element.GetData("warehouse_id", 0);
-                    totalStock += args.specStock[specId][warehouseId];
+                    totalStock += Math.Max(0, args.specStock[specId][warehouseId]);
                 });
             
                 int supplyWarehouse = 0;
