@@ -420,7 +420,7 @@ namespace LorreZo.Control
                 source.Field("purchase_num").SetValue(r["purchase_num"].ToDecimal(0M));
                 source.Field("factory_num").SetValue(r["factory_num"].ToDecimal(0M));
 
-                OnIsOpenChange(source);
+                OnIsOpenChange(source.Field("is_open"));
             }
             if (failRows.Count > 0)
             {
