@@ -133,7 +133,7 @@ namespace LorreZo.Control
                 Q("#rule_no").Field("rule_no").SetValue(args.purchaseNos, true);
                 Q("#rule_name").Field("rule_name").SetValue(args.purchaseNos, true);
                 Htmlayout.Element element = Q("#goods_list");
-                List<Dictionary<string, object>> specRows = element.Fields("tr[changed]:not([deleted])", "rec_id", "spec_id", "num", "ratio", "priority", "warehouse_id");
+                List<Dictionary<string, object>> specRows = element.Fields("tr:not(.header):not([deleted])", "rec_id", "spec_id", "num", "ratio", "priority", "warehouse_id");
                 IList specIdList = new ArrayList();
                 for (int i = 0; i < specRows.Count; i++)
                 {
@@ -217,6 +217,7 @@ namespace LorreZo.Control
                         purchaseGoods = p;
                     }
                 }
+                bool locked = false;
                 //如果货品被其它非全网虚拟仓冻结
                 if (lockedSpecList != null && lockedSpecList.Count > 0)
                 {
@@ -225,6 +226,7 @@ namespace LorreZo.Control
                         IDictionary<string, object> lockedGoods = (IDictionary<string, object>)lockedSpecList[j];
                         if (lockedGoods["spec_id"].ToInteger().Equals(specIdList[i].ToInteger()))
                         {
+                             locked = true;
                              var item2 = goodsTemp.Clone();
                              item2.AppendTo(goodsList, false)
                             .Bind(spec, string.Empty, "setting.strategy.VirtualWarehouse.getGoodsList")
@@ -248,7 +250,7 @@ namespace LorreZo.Control
                     }
 
                 }
-                else
+                if (!locked)
                 {
                     var item = goodsTemp.Clone();
                     item.AppendTo(goodsList, false)
