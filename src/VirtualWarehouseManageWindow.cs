@@ -174,9 +174,13 @@ namespace LorreZo.Control
         [Command("#modify_shop")]
         private void modifyShop()
         {
-            // This assumes a checked row exists. RecId would be called on null if nothing is
-            // selected.
+            // Only the checked row is used; with no checked row there is nothing to modify.
             Element row = Q("#warehouse_list>tr:checked");
+            if (row == null)
+            {
+                Alert("选择的仓库无效,请重新选择!");
+                return;
+            }
             int id = row.RecId();
             int type = row.GetData("warehouse_type", 0);
             // Type 2 rows have no shop list to edit, and type 1 rows take distributors, so only
@@ -238,6 +242,11 @@ namespace LorreZo.Control
         private void modifyFx()
         {
             Element row = Q("#warehouse_list>tr:checked");
+            if (row == null)
+            {
+                Alert("选择的仓库无效,请重新选择!");
+                return;
+            }
             int id = row.RecId();
             int type = row.GetData("warehouse_type", 0);
             // Only type 0 is rejected here, so both distributor (1) and anchor (2) rows reach the
