@@ -88,11 +88,16 @@ namespace LorreZo.Control
         [DblClickTR("#goods_list"), Command("#mnu_select")]
         private void OnDbClickGoodsList()
         {
-            // Single mode returns the checked row's details through args and closes; it assumes a
-            // checked row exists and that goods_id is an int.
+            // Single mode returns the checked row's details through args and closes; it prompts
+            // when no row is checked and assumes goods_id is an int.
             if (!args.Multiple)
             {
                 Element row = Q("#goods_list > tr:checked");
+                if (row == null)
+                {
+                    Alert("请选择货品");
+                    return;
+                }
                 args.SpecInfo = new GoodsSpecBriefInfo()
                 {
                     SpecId = row.RecId(),
