@@ -110,7 +110,7 @@ namespace LorreZo.Control
                 string tempApiKey = (string)((IDictionary<string, Object>)info).GetValue("api_key", string.Empty);
                 // Adds platform_id and is_default into the decoded key map so the row builder can
                 // fill those columns; Add throws if the stored JSON already holds either key.
-                IDictionary<string,Object> dataField = (IDictionary<string, Object>)CommonUtil.JSON.SafeDecode(tempApiKey, null);
+                IDictionary<string,Object> dataField = (IDictionary<string, Object>)CommonUtil.JSON.SafeDecode(tempApiKey, null) ?? new Dictionary<string, Object>();
                 dataField.Add("platform_id", platformId);
                 dataField.Add("is_default", isDefault);
                 string paramTemplate = (string)DB.Call("setting.Warehouse.getAuthParamTemplate", new Object[] { args["type"], platformId });
