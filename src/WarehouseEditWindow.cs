@@ -436,7 +436,7 @@ namespace LorreZo.Control
             return;
           }
           // A partly filled row, or one whose minimum is not below its maximum, raises an alert.
-          // It also keeps the dialog open and is left out of the list.
+          // It also keeps the dialog open, and nothing is saved.
           if (tr.Child(0).Field("less_value").GetValue() == null || tr.Child(0).Field("max_value").GetValue() == null || tr.Child(1).Field("lock_num").GetValue() == null ||
               string.Empty == tr.Child(0).Field("less_value").StringValue || string.Empty == tr.Child(0).Field("max_value").StringValue ||
               string.Empty == tr.Child(1).Field("lock_num").StringValue ||
@@ -456,8 +456,9 @@ namespace LorreZo.Control
       }, "tr:not(.header)");
       // Rules are saved together with the queued deletions in one call, so deleted rows are only
       // removed when Save is clicked.
+      if (!isCloseWindow) return;
       DB.Call("setting.Warehouse.saveWarehouseBKLockRule", args["warehouse_id"], paramList, deleteRecIdList);
-      if (isCloseWindow) EndDialog(1);
+      EndDialog(1);
 
     }
   }
