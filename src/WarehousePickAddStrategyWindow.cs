@@ -36,9 +36,14 @@ namespace LorreZo.Control
             {
                 dictionary = DB.Call(@"wms.WarehousePickAllocStrategy.getAllocInfo", recId) as IDictionary<string, object>;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Alert(ex.Message, false, DESKTOP);
+                return;
+            }
+            if (dictionary == null)
+            {
+                return;
             }
             int warehouse_id = (int)dictionary["warehouse_id"];
             Q("#warehouse_id").SetValue(warehouse_id, true);
@@ -71,9 +76,10 @@ namespace LorreZo.Control
             {
                 dictionary = DB.Call("wms.WarehousePickAllocStrategy.getBuiltinAllocInfo") as IDictionary<string, object>;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Alert(ex.Message, false, DESKTOP);
+                return;
             }
 
             // The built-in setting has no warehouse or pick group, so those sections are hidden
