@@ -17,8 +17,8 @@ namespace LorreZo.Control
         [Bind("#washing_label_group_list")] private Element table;
         [Bind(".temp > tr")] private Element template;
         /// <summary>
-        /// Holds the label each saved row had before its first edit in this window, so changing it
-        /// and then changing it back clears the edit flag.
+        /// Holds the label each saved row had before its first edit since the last save, so changing
+        /// it and then changing it back clears the edit flag.
         /// </summary>
         private Dictionary<int, string> oldWashingLabelCache = new Dictionary<int, string>();
 
@@ -94,6 +94,7 @@ namespace LorreZo.Control
                     sync = Confirm("该组的水洗标发生变更，是否同步更新全部货品？选是则全部更新；选否则忽略");
                 }
                 DB.Call("setting.WashingLabel.edit", insertList, updateList, deletedRecIdList, sync);
+                oldWashingLabelCache.Clear();
                 RefreshGroup();
                 Alert("保存成功");
             }
@@ -133,10 +134,10 @@ namespace LorreZo.Control
                     if (!oldWashingLabel.Equals(newWashingLabel))
                     {
                         // A name edit also sets this flag, and a label that returns to its old
-                        // value removes it even if the name changed.
+                        // value removes it only if the name was not changed.
                         tiem.SetAttr("edit", string.Empty, true);
                     }
-                    else
+                    else if (!tiem.AttrExists("name_edit"))
                     {
                         tiem.RemoveAttr("edit", true);
                     }
@@ -162,6 +163,7 @@ namespace LorreZo.Control
                 return;
             }
             row.SetAttr("edit",string.Empty,true);
+            row.SetAttr("name_edit", string.Empty, true);
         }
         #endregion Event of edit value changed
     }
