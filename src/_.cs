@@ -247,7 +247,8 @@ namespace LorreZo.Control
         }
 
         /// <summary>
-        /// Returns false only if the user declines one of the zero-total confirmations.
+        /// Returns false if the checked-row query returns null or the user declines one of the
+        /// zero-total confirmations.
         /// </summary>
         private bool checkSave()
         {
@@ -255,6 +256,7 @@ namespace LorreZo.Control
             if (null == elements)
             {
                 Alert("请选中要处理的值");
+                return false;
             }
             foreach (var element in elements)
             {
