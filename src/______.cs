@@ -404,7 +404,7 @@ namespace LorreZo.Control
                     //有同步信息
                     Q("#web1").SetStyleAttr("width", "0");
                     Q("#web1").SetStyleAttr("height", "0");
-                    int trace_id = (int)result["trace_id"];
+                    int trace_id = Convert.ToInt32(result["trace_id"]);
                     Q("#logistics_trace_tab").Xcall("attach", "statistic.GoodsSendStatistic.getLogisticsDetail");
                     Q("#logistics_trace_tab").DbBind("statistic.GoodsSendStatistic.getLogisticsDetail", trace_id);
                     return SUCCESS;
@@ -424,7 +424,7 @@ namespace LorreZo.Control
         public void Init(LogisticsTrackParams param)
         {
             string logisticsNo = string.Empty;
-            if (args.type == 0)
+            if (param.type == 0)
             {
                 logisticsNo = param.logisticsNo;
                 int ret = jdProcess(logisticsNo, param.logisticsId);
@@ -448,8 +448,8 @@ namespace LorreZo.Control
             }
             else
             {
-                logisticsNo = args.logisticsNo;
-                int ret = jdProcess(logisticsNo, args.logisticsId);
+                logisticsNo = param.logisticsNo;
+                int ret = jdProcess(logisticsNo, param.logisticsId);
                 if (ret != CANCEL)
                 {
                     if (ret == UNOPEN)
@@ -463,7 +463,7 @@ namespace LorreZo.Control
                 // data by logistics number.
                 Q("#web1").SetStyleAttr("display", "none");
 
-                Q("#logistics_trace_tab").DbBind("statistic.GoodsSendStatistic.getLogisticsDetailByLogisticsNo", args.logisticsNo, args.logisticsId);
+                Q("#logistics_trace_tab").DbBind("statistic.GoodsSendStatistic.getLogisticsDetailByLogisticsNo", param.logisticsNo, param.logisticsId);
             }
         }
 
