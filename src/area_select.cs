@@ -62,6 +62,10 @@ namespace LorreZo.Control
                     parent = root.Q(String.Format(":root > option[value='{0}']", pid));
                     provinceId = pid;
                 }
+                if (parent == null)
+                {
+                    continue;
+                }
                 Element city = new Element("option", name);
                 city.SetAttr("value", cityId);
                 city.SetAttr("level", "2");
