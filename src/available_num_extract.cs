@@ -60,7 +60,6 @@ namespace LorreZo.Control
                 if (ret == false)
                 {
                     Q("#btn_save").SetStyleAttr( "display", "none");
-                    Q("#btn_cancel_relation").SetStyleAttr( "display", "none");
                 }
             }
             catch (Exception ex)
@@ -101,9 +100,8 @@ namespace LorreZo.Control
                 addSpecList(spec.SpecIds);
             }
 
-            // The refresh uses the default table id, so for PDD and transfer notices a different
-            // table is refreshed than the one new rows are added to.
-            Q("#goods_list").Update();
+            // The refresh uses the same table the new rows are added to.
+            goodsList.Update();
         }
 
         void addSpecList(IList specIdList)
