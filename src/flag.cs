@@ -284,11 +284,10 @@ namespace LorreZo.Control
             {
                 return;
             }
-            // Only a disabled next row blocks the move; a built-in next row is not checked here,
-            // unlike in move-up.
-            if (next.Field("is_disabled").BoolValue)
+            // A built-in or disabled next row blocks the move, as in move-up.
+            if (1 == next.GetData("is_builtin", 0) || next.Field("is_disabled").BoolValue)
             {
-                Alert("不允许调整已停用标记的位置");
+                Alert("不允许调整内置标记或已停用标记的位置");
                 return;
             }
             var temp_prio = next.GetData("priority", 0);
