@@ -127,14 +127,14 @@ namespace LorreZo.Control
 
         /// <summary>
         /// The dropdown text holds several lines; only the part before the first CRLF is copied
-        /// into the input two siblings further on. Text with no CRLF makes IndexOf return -1, and
-        /// Substring then throws.
+        /// into the input two siblings further on. Text with no CRLF is copied whole.
         /// </summary>
         [Htmlayout.PopupDismissed("#sel_group_pick")]
         void OnChangeDropDown(Htmlayout.Element e)
         {
             var text = e.Text;
-            text = text.Substring(0, text.IndexOf("\r\n"));
+            var lineEnd = text.IndexOf("\r\n");
+            if (lineEnd >= 0) text = text.Substring(0, lineEnd);
             var input = e.Next().Next();
             input.SetValue(text);
         }
