@@ -326,11 +326,11 @@ namespace LorreZo.Control {
             } else {
                 int fromMin = Q("[qp=num_min]").IntegerValue;
                 int fromMax = Q("[qp=num_max]").IntegerValue;
-                if(fromMin > fromMax) {
+                if(fromMax > 0 && fromMin > fromMax) {
                     return;
                 }
-                int min = 0;
-                int max = 0;
+                int min = int.MaxValue;
+                int max = int.MinValue;
                 foreach(var entry in posNumMap) {
                     int value = entry.Value;
                     // A maximum of 0 means no upper limit. Values outside the range are left
@@ -338,11 +338,11 @@ namespace LorreZo.Control {
                     if(value < fromMin || (fromMax > 0 && value > fromMax)) {
                         continue;
                     }
-                    // 0 serves as "not yet set" for both min and max.
-                    if(max == 0 || max < value) {
+                    // min and max start at the extreme int values until the first value in range.
+                    if(max < value) {
                         max = value;
                     }
-                    if(min == 0 || min > value) {
+                    if(min > value) {
                         min = value;
                     }
                 }
@@ -361,6 +361,9 @@ namespace LorreZo.Control {
                     // darkest colour.
                     int b = perColor == 0 ? 14 : (number / perColor).ToInteger();
                     Element useStyle = Q($"div[pos][data-x={sales.Key.x}][data-y={sales.Key.y}]");
+                    if(useStyle==null || !useStyle.IsValid()) {
+                        continue;
+                    }
                     useStyle.SetStyleAttr("background-color", colorMap[b], false);
                     wallUpOrDown(useStyle, sales, i, t);
                 }
@@ -555,7 +558,11 @@ namespace LorreZo.Control {
 
         [SelectChanged("[key=goods_info_display_type]")]
         void OnGoodsInfoDisPlayType(Element e) {
-            OnClickDivPos(e);
+            var selectedEl = Q("[is_checked]");
+            if(selectedEl != null && selectedEl.IsValid()) {
+                selectedEl.RemoveAttr("is_checked");
+                OnClickDivPos(selectedEl);
+            }
         }
 
         #region 仓库分布展示相关逻辑
