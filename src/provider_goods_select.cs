@@ -114,6 +114,10 @@ namespace LorreZo.Control
             if (!this.args.Multiple)
             {
                 Element el = this.Q("#goods_list > tr:checked");
+                if (el == null)
+                {
+                    return;
+                }
                 this.args.SpecInfo = new ProviderGoodsInfo
                 {
                     ItemId = el.GetData("item_id", 0),
