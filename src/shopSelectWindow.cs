@@ -435,10 +435,10 @@ namespace LorreZo.Control
                     { "popup", popUp },
                     {"candidate_list", string.Empty }
                 };
-                // A row with no targets at all but with the pop-up on has its stored record queued
+                // A row with no targets at all and with the pop-up off has its stored record queued
                 // for removal; rec_id falls back to 0 when none was loaded.
                 if ((ddChatIds + ddmemIDs + wxChatIds + wxmemIDs).Equals(string.Empty)
-                    && popUp)
+                    && !popUp)
                 {
                     deleteIDs.Add(tr.GetData("rec_id", 0));
                 }
