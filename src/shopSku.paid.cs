@@ -237,8 +237,8 @@ namespace LorreZo.Control {
 
                 foreach (var tr in ruleDetailList.Rows())
                 {
-                    // Only rows marked "changed" by AddSpec or bulk pricing are sent; rows that
-                    // were only unlocked and not otherwise marked are skipped.
+                    // Only rows marked "changed" by AddSpec, bulk pricing or detail modify are
+                    // sent; rows not marked are skipped.
                     if (!tr.AttrExists("changed"))
                     {
                         continue;
@@ -272,8 +272,11 @@ namespace LorreZo.Control {
             // refresh below can load it from the server.
             var recId = DB.Call("setting.strategy.ShopSkuPaidRule.save", deleteRuleIdList, ruleData, detailListToSave, detailListToEdit, deleteDetailIdList);
             // In the delete-only path selectedRule may already be destroyed or null; the whole
-            // list is reloaded right after, so this value is not used for display there.
-            selectedRule.SetAttr("rec_id", (int)recId);
+            // list is reloaded right after, so the id is only stored when a rule was saved.
+            if (ruleData != null)
+            {
+                selectedRule.SetAttr("rec_id", (int)recId);
+            }
 
             status = STATUS_READ;
             deleteRuleIdList.Clear();
@@ -345,9 +348,9 @@ namespace LorreZo.Control {
 
             foreach (var row in rows)
             {
-                // Unlocking cells does not mark the row "changed", so save only picks up these
-                // edits through the rows that are marked.
+                // Unlocked rows are marked "changed" so save picks up these edits.
                 row.ForEach(o => o.SetState(0, ElementState.STATE_DISABLED), "tr > td");
+                row.SetAttr("changed", string.Empty);
             }
         }
 
@@ -430,14 +433,14 @@ namespace LorreZo.Control {
             }
 
             var rows = ruleList.SelectedRows();
-            // With no rule row selected, rows is empty and rows[0] throws.
+            // With no rule row selected, rows is empty and the remembered rule is used.
             if (rows.Count > 1)
             {
                 Alert("请勿选中多条策略");
                 return;
             }
 
-            Element selectedRow = rows[0];
+            Element selectedRow = rows.Count > 0 ? rows[0] : selectedRule;
 
             // 导入成功的数据
             RowSet ds = Q("[import_code=shop_sku_paid]").importQuery("setting.strategy.ShopSkuPaidRule.queryImport");
