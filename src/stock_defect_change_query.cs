@@ -24,9 +24,9 @@ namespace LorreZo.Control
             Q("#stockout_order_list").Xcall("attach", "wms.stockdefect.DefectChangeManage.getStockoutOrder");
             Q("#stockin_order_list").Xcall("attach", "wms.stockdefect.DefectChangeManage.getStockinOrder");
             Q("#defect_change_sn_detail_list").Xcall("attach", "wms.stockdefect.DefectChangeManage.getDefectSnList");
-            // The log list is attached to the detail query, while OnBindTab binds it with
+            // The log list is attached to the same query that OnBindTab binds it with,
             // getDefectChangeLog.
-            Q("#defect_change_log_list").Xcall("attach", "wms.stockdefect.DefectChangeManage.getDetail");
+            Q("#defect_change_log_list").Xcall("attach", "wms.stockdefect.DefectChangeManage.getDefectChangeLog");
             OnClickSearch();
         }
 
