@@ -1181,9 +1181,11 @@ namespace LorreZo.Control
         [Click("#btn_release_num")]
         public void OnReleaseNum()
         {
-            // The result of the save is ignored, so the reservation dialog opens even if the save
-            // was refused; with a never-saved order stockOutId stays 0.
-            SaveOrder(false,false);
+            // The reservation dialog opens only after the order has been saved.
+            if (!SaveOrder(false,false))
+            {
+                return;
+            }
             LoadStockOtherOutOrder();
 
             AvailableNumExtractReserveParams param = new AvailableNumExtractReserveParams();
@@ -1372,6 +1374,7 @@ namespace LorreZo.Control
             // A new order starts with the warehouse saved in local config. The selector is
             // unlocked here and locked again once an order is saved.
             Q("#warehouse_list").SetValue((int)LDB.Cfg.Get("stock_other_out_warehouse_id", 0));
+            warehouseId = Q("#warehouse_list").IntegerValue;
             Q("#warehouse_list").SetState(0, ElementState.STATE_DISABLED);
             Q("table:not(.temp)").ListViewClear();
             // Clears the "continue anyway" choices so that stock warnings appear again for the new
