@@ -230,6 +230,11 @@ namespace LorreZo.Control
                     // overwriting the shared field set of another.
                     Dictionary<string, object> package = new Dictionary<string, object>(changedPackage);
                     package["stockout_id"] = stockout_id;
+                    if (stockout_id != args.StockoutId)
+                    {
+                        // 已保存行的rec_id只属于当前订单, 其他订单按新行保存
+                        package["rec_id"] = 0;
+                    }
                     packageList.Add(package);
                 }
             }
