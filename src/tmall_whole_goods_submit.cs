@@ -30,8 +30,8 @@ namespace LorreZo.Control
 		{
 			// Each channel option is enabled here, so options that a previous exclusive choice
 			// disabled become usable again.
-			Q("#channel").A("button").ForEach(e => { e.SetState(ElementState.STATE_DISABLED, 0 , true); });
-			Q("#channel_publish_area").A("button").ForEach(e => { e.SetState(ElementState.STATE_DISABLED, 0, true); });
+			Q("#channel").A("button").ForEach(e => { e.SetState(0, ElementState.STATE_DISABLED, true); });
+			Q("#channel_publish_area").A("button").ForEach(e => { e.SetState(0, ElementState.STATE_DISABLED, true); });
 		}
 		
 		[Click("#btn_submit")]
