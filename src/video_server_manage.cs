@@ -82,9 +82,9 @@ namespace LorreZo.Control
 		[Click("#btn_save")]
 		void OnClickSave(){
 			if (this.Validate() == false){ return; }
-            // Fields marked not_update or not_insert are left out of both the insert and the
-            // update.
-            Dictionary<string, Object> input = this.Q("#video_server_info").Inputs("[field]:not([not_update]):not([not_insert])");
+            // Fields marked not_insert are left out of the insert, and fields marked not_update
+            // are left out of the update.
+            Dictionary<string, Object> input = this.Q("#video_server_info").Inputs(serverId == 0 ? "[field]:not([not_insert])" : "[field]:not([not_update])");
 			
 			// After the first create, serverId holds the new id, so saving again in the same
 			// dialog updates that record instead of inserting a second one.
