@@ -150,10 +150,14 @@ namespace LorreZo.Control {
         [DblClickTR("#goods_list")]
         [Command("#mnu_select")]
         private void OnDbClickGoodsList() {
-            // In single mode the checked row is returned at once; this expects a checked row to
-            // exist.
+            // In single mode the checked row is returned at once; with no checked row nothing is
+            // returned.
             if (!args.Multiple) {
                 Element goods = this.Q("#goods_list > tr:checked");
+                if (goods == null) {
+                    Alert("请选择货品");
+                    return;
+                }
                 args.SpecInfo = new GoodsSpecBriefInfo {
                     SpecId = goods.RecId(),
                     SpecNO = goods.Field("spec_no").StringValue,
