@@ -394,9 +394,9 @@ namespace LorreZo.Control
                     {"candidate_list", string.Empty }
                 };
                 if ((ddChatIds + ddmemIDs + wxChatIds + wxmemIDs).Equals(string.Empty)
-                    && popUp)
+                    && !popUp)
                 {
-                    // A row with no targets but with the pop-up on has its record queued for
+                    // A row with no targets and with the pop-up off has its record queued for
                     // removal, using rec_id 0 if none was loaded.
                     deleteIDs.Add(tr.GetData("rec_id", 0));
                 } 
