@@ -397,7 +397,7 @@ namespace LorreZo.Control
             if (stockinWarehouseId != 0 && stockinZoneId != 0)
             {
                 var result = DB.Call("wms.PositionCapacity.getPosition", stockinWarehouseId, stockinZoneId, getPositionSpecInfo) as IList;
-                foreach (IDictionary<string, object> position in result)
+                foreach (IDictionary<string, object> position in result ?? new ArrayList())
                 {
                     positionNo = position["position_no"] as string;
                     positionId = (int)position["position_id"];
