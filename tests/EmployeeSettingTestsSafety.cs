@@ -231,4 +231,16 @@ public partial class EmployeeSettingTests
         Assert.Contains("ALERT 成功为1位员工创建初始登录账户！", output);
         Assert.Contains("td[field=error] \"已有账号\"", output);
     }
+
+    [Fact]
+    public void RightGroupAutoAuthorisationTurnedBackOffIsSavedAgain()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.EmployeeRightGroup.all': [{'id': 7, 'name': '仓管组'}],
+            'setting.EmployeeRightGroup.getAutoAuthByGroupId': {'json_value': '{\'shop_auto_auth\': false, \'warehouse_auto_auth\': false}'}}}"),
+            "open RightGroupWindow", "click #right_group option[value=7]", "click #shop_auto_auth", "click #btn_save",
+            "click #shop_auto_auth", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.EmployeeRightGroup.changeAutoAuth [7,1]", output);
+        Assert.Contains("CALL setting.EmployeeRightGroup.changeAutoAuth [7,0]", output);
+    }
 }
