@@ -172,6 +172,18 @@ public class AftersalesRefundTests
     }
 
     [Fact]
+    public void CashRefundRefusesANegativeReturnQuantity()
+    {
+        var output = Run(@"'sales.TradeQuery.get': {'buyer_nick': 'amy', 'pay_account': 'p'},
+            'aftersales.refund.Refund.getSalesOrderById': [{'rec_id': 91, 'trade_no': 'JY9', 'expire_num': 2, 'price': 5, 'trade_order_id': 92, 'trade_id': 9, 'spec_id': 5, 'num': 2}],
+            'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}]",
+            "open SalesTradeCashRefundWindow {\"TradeId\": 9}", "set [field=return_warehouse_id] 1", "set #return_list>tr[rec_id=91]>td[field=refund_num] -1", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 退货入库量必须大于0", output);
+        Assert.DoesNotContain("CALL aftersales.refund.Refund.createCashRefund", output);
+    }
+
+    [Fact]
     public void SyncFailuresAreQueriedByTheirKindAndArchivedRefundsAreRestored()
     {
         var output = Run("'aftersales.refund.HisRefund.hisQuery': [{'rec_id': 5, 'refund_no': 'H5', 'note_count': 2}]",
