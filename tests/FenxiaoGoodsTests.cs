@@ -216,6 +216,17 @@ public class FenxiaoGoodsTests
     }
 
     [Fact]
+    public void SpecialPriceFormulaWithAnEmptyDiscountKeepsTheBasePrice()
+    {
+        var output = HostRunner.Run(Data("1", PriceCalls + @",
+            ""fenxiao.goods.InProviderGoods.querySimpleGoodsItem"": [{""rec_id"": 31, ""item_id"": 31, ""item_no"": ""A31"", ""base_price"": 10, ""fixed_price"": 20}]"),
+            "open SpecialPriceRuleWindow", "click #btn_new", "click #btn_add", "check #goods_list>tr[rec_id=31]", "dblclick #goods_list>tr[rec_id=31]", "click #btn_save",
+            "check #goods_list>tr[data-item_id=31]", "click #btn_batch_adjust", "check [field=is_base_price]", "click #btn_save", "dump #goods_list>tr[data-item_id=31]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("widget[type=text][field=special_price][required] = 10.00\n", output);
+    }
+
+    [Fact]
     public void SpecialPriceRuleEditSendsItsChangedAndDeletedGoods()
     {
         const string goods = @"{\""item_id\"":31,\""item_no\"":\""A31\"",\""spec_name\"":\""\"",\""goods_no\"":\""G1\"",\""goods_name\"":\""\"",\""goods_type\"":1,\""market_price\"":1,\""base_price\"":10,\""fixed_price\"":20,\""special_price\"":9,\""ladder_price\"":\""\"",\""tiered_price_list\"":\""[]\""}";
