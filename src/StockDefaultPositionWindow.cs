@@ -384,9 +384,11 @@ namespace LorreZo.Control
                 tr.Field("barcode").Text = d["barcode"].ToString();
             }
             
-            // The checked source row is deleted after its items are copied, so a saved source row
-            // is also deleted in the database, without asking.
-            this.OnDeletePosition(false);
+            // The checked source row is deleted after its items are copied, after asking.
+            if (this.Q("#goods_position_list").Exists("tr:checked"))
+            {
+                this.OnDeletePosition(true);
+            }
         }
 
         //添加货位
