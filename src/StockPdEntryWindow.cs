@@ -400,7 +400,8 @@ namespace LorreZo.Control
 		{
 			Element tr = e.SelectParent("tr");
 
-			System.DateTime production_date = System.DateTime.Parse(e.Field("production_date").StringValue);
+			System.DateTime production_date;
+			if (!System.DateTime.TryParse(e.Field("production_date").StringValue, out production_date)) return;
 			int validity_type = tr.Q("widget[field='validity_type']").IntegerValue;
 
 			if (type == 1)
