@@ -56,9 +56,9 @@ namespace LorreZo.Control
         [ButtonStateChanged("#chk_show_sn")]
         void OnShowSnListChange(Element e)
         {
-            // The stored value is the inverse of BoolValue; unlike the transfer screen, the serial
-            // list is not toggled here.
-            LDB.Cfg["stockout_purchase_return_show_sn"] = !e.BoolValue;
+            // The stored value is BoolValue; unlike the transfer screen, the serial list is not
+            // toggled here.
+            LDB.Cfg["stockout_purchase_return_show_sn"] = e.BoolValue;
         }
 
         [GotFocus("#goods_list .purchase_return_goods_prop")]

@@ -112,9 +112,8 @@ namespace LorreZo.Control
         [ButtonStateChanged("#chk_show_sn")]
         void OnShowSnListChange(Element e)
         {
-            // The stored value is the inverse of BoolValue, as read at the time the state-change
-            // event fires.
-            LDB.Cfg["stockout_show_sn"] = !e.BoolValue;
+            // The stored value is BoolValue, as read at the time the state-change event fires.
+            LDB.Cfg["stockout_show_sn"] = e.BoolValue;
             ShowSnPackChange();
         }
 

@@ -78,8 +78,8 @@ namespace LorreZo.Control
 		[Htmlayout.ButtonStateChanged("#chk_show_sn")]
 		private void OnShowSnListChange(Element e)
 		{
-			// Stores the negation of the checkbox's BoolValue, not the value itself.
-			LDB.Cfg["stockout_show_sn"] = !e.BoolValue;
+			// Stores the checkbox's BoolValue.
+			LDB.Cfg["stockout_show_sn"] = e.BoolValue;
 		}
 
 		[Htmlayout.ClickTR("#goods_list")]
