@@ -166,4 +166,16 @@ public class SioCStockOutTests
         Assert.Contains("span#error_tip (color:blue) \"验货完成\"", output);
         Assert.Contains("span#txt_tradecount \"1\"", output);
     }
+
+    [Fact]
+    public void AnAlreadyExaminedOtherStockOutIsNotSubmittedAgainOnSave()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.EmployeeRights.hasRight': [{'json_value': 'true'}], 'setting.SysSetting.getBatch': {'json_value': '{}'},
+            'wms.stockout.Base.getStockOutAndDetailForExamine': [{'json_value': '{`stockout_id`: 30, `warehouse_id`: 1, `stockout_no`: `QT30`, `consign_status`: 1, `src_order_type`: 21, `haveSnGoods`: false,
+              `details`: [{`rec_id`: 301, `spec_id`: 9, `spec_no`: `A1`, `barcode`: `690`, `goods_name`: `G`, `num`: 1, `check_num`: 1, `sn_type`: 0}]}'}]}}"),
+            "open StockOutOtherCheckWindow", "set #edt_scan_no QT30", "click #btn_input_scan_no", "dump #error_tip", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("\"出库单已验货\"", output);
+        Assert.DoesNotContain("CALL wms.stockout.Base.examineOther", output);
+    }
 }
