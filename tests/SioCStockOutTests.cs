@@ -178,4 +178,19 @@ public class SioCStockOutTests
         Assert.Contains("\"出库单已验货\"", output);
         Assert.DoesNotContain("CALL wms.stockout.Base.examineOther", output);
     }
+
+    [Fact]
+    public void ADeletedDefectivePackedGoodGoesBackToTheDefectiveOrderLine()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockout.Base.query': [{'rec_id': 20, 'stockout_no': 'CK20', 'warehouse_id': 1, 'warehouse_name': 'W', 'logistics_id': 3}],
+            'wms.stockout.Pack.getStockOutInfo': [{'json_value': '{`stockout_id`: 20, `stockout_no`: `CK20`, `src_order_type`: 1, `src_order_no`: `T20`, `logistics_name`: `SF`}'}],
+            'wms.stockout.Pack.getStockOutPackList': [{'rec_id': 50, 'package_no': 'P1', 'is_contain_details': 1, 'logistics_id': 3}],
+            'wms.stockout.Pack.queryDiff': [{'rec_id': 61, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'defect': 0, 'num': 2, 'pack_num': 0, 'diff_num': 2},
+              {'rec_id': 62, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'defect': 1, 'num': 1, 'pack_num': 1, 'diff_num': 0}],
+            'wms.stockout.Pack.queryPackDetail': [{'rec_id': 71, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'defect': 1, 'num': 1}]}}"),
+            "open StockOutPackWindow", "set #stockout_order_type 1", "click #btn_select_order", "check #stockout_order_list>tr[rec_id=20]", "click #btn_ok",
+            "click #stock_pack_list>tr[rec_id=50]", "check #stock_pack_detail_list>tr[rec_id=71]", "click #btn_delete", "dump #stockout_order_detail_list>tr[rec_id=62]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("td[field=pack_num] \"0.0\"\n    td[field=diff_num] \"1.0\"", output);
+    }
 }
