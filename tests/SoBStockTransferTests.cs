@@ -115,4 +115,20 @@ public class SoBStockTransferTests
         Assert.Contains("OPEN StockInTransferWindow modal", output);
         Assert.Contains("CALL wms.stockin.Transfer.get [41]\nCALL setting.Warehouse.mine []\nCALL wms.stockin.Transfer.getDetail [41]", output);
     }
+
+    [Fact]
+    public void ATransferStockInPickedAfterAnOutboundSlipIsNotLinkedToThatSlip()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.getBatch': {'json_value': '{}'}, 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},"
+            + " 'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'setting.Logistics.otherList': [{'id': 6, 'name': '顺丰'}],"
+            + " 'wms.stockout.Transfer.queryStockout': [{'rec_id': 77, 'stockout_id': 77, 'transfer_id': 9, 'src_order_no': 'DB9', 'to_warehouse_id': 2, 'from_warehouse_id': 1, 'mode': 1}],"
+            + " 'wms.stocktransfer.Manage.query': [{'rec_id': 5, 'transfer_no': 'DB5', 'to_warehouse_id': 2, 'from_warehouse_id': 1, 'version_id': 3, 'remark': 'r', 'mode': 1, 'logistics_id': 6}],"
+            + " 'wms.stockin.Transfer.getDetailByTransferAdapter': [{'rec_id': 0, 'spec_id': 11, 'spec_no': 'S11', 'expect_num': 2, 'num': 2, 'sn_type': 0, 'unit_ratio': 1, 'position_id': 0}],"
+            + " 'wms.stockin.Transfer.createForPcOrPda': {'json_value': '41'}}}"),
+            "open StockInTransferWindow", "click #btn_select_stockout_order", "set #edt_order DB9", "click #btn_search", "check #stockout_order_list>tr[rec_id=77]", "click #btn_ok",
+            "click #btn_select_order", "check #order_list>tr[rec_id=5]", "click #btn_ok", "click #btn_submit", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockin.Transfer.getDetailByTransferStockAdapter [77]", output);
+        Assert.Contains("\"[]\",null,1,\"\",null,0]\nALERT 提交成功", output);
+    }
 }
