@@ -123,4 +123,16 @@ public class SioAStockInTests
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("> click #btn_cancel\nCLOSE StockinOrderCorrectionWindow 2\n> quit", output);
     }
+
+    [Fact]
+    public void EveryForceRoundOfAnInspectionConfirmStaysAnInspectionConfirm()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockin.Base.getStockinAllDetail': [{'rec_id': 2, 'stockin_no': 'RK2', 'src_order_type': '采购入库', 'status': 30}],
+            'wms.stockin.Purchase.check': [{'order_id': 2, 'order_no': 'RK2', 'error': '未质检'}]}}"),
+            "open StockInAllWindow", "check #stockin_order_list>tr[rec_id=2]", "click #mnu_stockin_inspect_check",
+            "check #error_list>tr[rec_id=2]", "click #btn_is_force", "check #error_list>tr[rec_id=2]", "click #btn_is_force", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockin.Purchase.check [\"[2]\",0,1]", output);
+        Assert.Equal(2, HostRunner.Count(output, "CALL wms.stockin.Purchase.check [\"[2]\",1,1]"));
+    }
 }
