@@ -588,7 +588,8 @@ namespace LorreZo.Control
         {
             this.lastChangeUid = e.UID;
             Element row = e.SelectParent("tr", 0);
-            DateTime production_date = DateTime.Parse(e.Field("production_date").StringValue);
+            DateTime production_date;
+            if (!DateTime.TryParse(e.Field("production_date").StringValue, out production_date)) return;
             int validityType = row.Q("widget[field='validity_type']").IntegerValue;//保质期类型  0-天,1-月
             if (dateType == 0)//有效期
             {
@@ -643,7 +644,8 @@ namespace LorreZo.Control
             this.lastChangeUid = e.UID;
             Element row = e.SelectParent("tr", 0);
             int validityType = row.Q("widget[field='validity_type']").IntegerValue;
-            DateTime expire_date = DateTime.Parse(e.Field("expire_date").StringValue);
+            DateTime expire_date;
+            if (!DateTime.TryParse(e.Field("expire_date").StringValue, out expire_date)) return;
             if (dateType == 1)//生产日期
             {
                 int valid_days = row.Q("td[field='validity_days']").IntegerValue;
