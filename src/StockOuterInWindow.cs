@@ -820,6 +820,7 @@ namespace LorreZo.Control
             stockInId = 0;
             ForEach(e => e.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED), "div.tool >div:not(.tool),btn:not(#btn_reset)");
             Q("#warehouse_list").SetValue(LDB.Cfg.Get("stock_outer_in_warehouse_id", 0));
+            warehouseId = Q("#warehouse_list").IntegerValue;
             Q("#warehouse_list").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             Q("#outer_in_reason").SetValue(0);
             Q("#logistics_list").SetValue(0);

@@ -928,6 +928,7 @@ namespace LorreZo.Control
                 e.SetState(0, ElementState.STATE_DISABLED);
             }, "div.tool >div:not(.tool),btn:not(#btn_reset)");
             Q("#warehouse_list").SetValue(LDB.Cfg.Get("stock_outer_out_warehouse_id", 0));
+            warehouseId = Q("#warehouse_list").IntegerValue;
             Q("#warehouse_list").SetState(0, ElementState.STATE_DISABLED);
             Q("#outer_out_reason").SetValue(0);
             Q("#logistics_list").SetValue(0);
