@@ -390,9 +390,9 @@ namespace LorreZo.Control
                     string barcode = tr.Field("barcode").StringValue.Trim();
                     if (tr.GetData("is_not_need_examine", 0) != 0)
                     {
-                        // barcode2numList.Add throws if two rows share the same upper-cased
-                        // barcode.
-                        barcode2numList.Add(barcode.ToUpper(), 0);
+                        // Rows that share the same upper-cased barcode add to one entry.
+                        if (!barcode2numList.ContainsKey(barcode.ToUpper()))
+                            barcode2numList.Add(barcode.ToUpper(), 0);
                     }
                     else
                     {
@@ -412,11 +412,11 @@ namespace LorreZo.Control
                         }
                         if (num >= 0)
                         {
-                            barcode2numList.Add(barcode.ToUpper(), num - check_num);
+                            barcode2numList[barcode.ToUpper()] = barcode2numList.GetValue(barcode.ToUpper()) + num - check_num;
                         }
                         else
                         {
-                            barcode2numList.Add(barcode.ToUpper(), num);
+                            barcode2numList[barcode.ToUpper()] = barcode2numList.GetValue(barcode.ToUpper()) + num;
                         }
                     }
                 }
