@@ -273,8 +273,11 @@ namespace LorreZo.Control
                 // removes one serial from the list and lowers the product's count to match.
                 return;
             }
-            // This assumes a row is checked; if none is, sel is null and the next line throws.
             Element sel = Q("#goods_list>tr:checked");
+            if (sel == null)
+            {
+                return;
+            }
             if (sel.GetData<int>("sn_type") != 0)
             {
                 Alert("开启序列号管理货品不可强制修改校验量");
