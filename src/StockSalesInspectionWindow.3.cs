@@ -641,7 +641,7 @@ namespace LorreZo.Control
                         // extracted barcode when there is one, otherwise by the scanned text.
                         barcode2numInSc[stockGoodsBriefInfo.ExtractedBarcode.ToUpper()] = --num2;
                     }
-                    else
+                    else if (barcode2numInSc.ContainsKey(scanNo.ToUpper()))
                     {
                         int num2 = barcode2numInSc.GetValue(scanNo.ToUpper(), 0);
                         barcode2numInSc[scanNo.ToUpper()] = --num2;
