@@ -89,6 +89,15 @@ public class SsInspTests
         Assert.Contains("ALERT 出库单已验货", output);
     }
 
+    // an order whose inspection is already completed (status 110) is refused and not loaded, so goods scans find no order.
+    [Fact]
+    public void ACompletedOrderIsNotLoadedForScanning()
+    {
+        var output = Run("{'calls': {" + Server + Trade(0).Replace("`status`: 55", "`status`: 110") + "}}", Scans("LG1", "step 3", "690"));
+        Assert.Contains("ALERT 单据已完成", output);
+        Assert.Contains("ALERT 请先扫描订单", output);
+    }
+
     // pick errors: a barcode the order lacks and an over-scan each register one pick error (each goods row once, with
     // its scanned count); a second over-scan of the same row registers nothing more.
     [Fact]
