@@ -44,4 +44,14 @@ public class SsExaminePictureTests
         Assert.DoesNotContain("pictureExamine", done + sn);
         Assert.DoesNotContain("ERROR", done + sn + failed);
     }
+
+    // a refused serial-number order stays unloaded: saving afterwards examines nothing.
+    [Fact]
+    public void SavingAfterARefusedSerialNumberOrderExaminesNothing()
+    {
+        var output = HostRunner.Run(Data(snType: "1"), "open StockSalesPictureWindow", "set #edt_scan_no T1", "click #btn_input_scan_no", "click #btn_save", "quit");
+        Assert.Contains("ALERT 请选择订单", output);
+        Assert.DoesNotContain("pictureExamine", output);
+        Assert.DoesNotContain("ERROR", output);
+    }
 }
