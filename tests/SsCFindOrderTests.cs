@@ -44,4 +44,16 @@ public class SsCFindOrderTests
         Assert.Contains("ALERT 输入不能为空", output);
         Assert.DoesNotContain("getTradeAndDetailByFindOrder", output);
     }
+
+    // a history entry loaded by double click is the order that skip-examine print consigns.
+    [Fact]
+    public void SkipExaminePrintConsignsTheHistoryOrderShown()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'local': {'config': [{'key': 'stock_sales_single_auto_after_print_consign', 'value': '1'}]}, 'calls': {" + PutBack + Order
+            + ", 'setting.Logistics.getLogistics': {'json_value': '{`logistics_name`: `顺丰`}'}, 'wms.stockout.SalesPick.getTradeAndDetailByFindOrderHis': {'json_value': '{`stockout_id`: 22, `logistics_id`: 5, `details`: []}'}}}"),
+            "open StockSalesOrderFindOrderWindow", "set #warehouse_list 3", "set #edt_scan_no LG001", "click #btn_input_scan_no",
+            "dblclick #pick_list > tr:nth-child(2)", "click #btn_now_print", "close", "quit");
+        Assert.Contains("CALL wms.stockout.Sales.consign [\"[22]\",\"\"]", output);
+        Assert.DoesNotContain("\nERROR", output);
+    }
 }
