@@ -579,6 +579,11 @@ namespace LorreZo.Control
 
             int recId = Q("[name=logistics_list]").AttrInt("tab_key");
             Element tr = Q("#trade_list > tr[rec_id=" + recId + "]");
+            if (tr == null)
+            {
+                Alert("请选择订单");
+                return;
+            }
             string logNo = tr.Field("logistics_no").StringValue;
 
             if (string.IsNullOrEmpty(logNo))
