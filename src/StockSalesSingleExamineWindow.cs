@@ -2077,9 +2077,9 @@ namespace LorreZo.Control
 
                 if (isAutoPrint && autoPrintTags)
                 {
-                    // Only an exact mask value of 64 skips the tag when printing automatically.
+                    // A mask with the bit 64 set skips the tag when printing automatically.
                     // Manual printing prints every row.
-                    if (child.GetData("wms_process_mask", 0) == NO_AUTO_PRINT_TAG)
+                    if ((child.GetData("wms_process_mask", 0) & NO_AUTO_PRINT_TAG) != 0)
                         // 根据商品的派发属性判断是否需要在验货时自动打印吊牌
                         continue;
                 }
@@ -2209,7 +2209,7 @@ namespace LorreZo.Control
 
                 if (isAutoPrint && autoPrintTags)
                 {
-                    if (child.GetData("wms_process_mask", 0) == NO_AUTO_PRINT_TAG)
+                    if ((child.GetData("wms_process_mask", 0) & NO_AUTO_PRINT_TAG) != 0)
                         // 根据商品的派发属性判断是否需要在验货时自动打印吊牌
                         continue;
                 }
