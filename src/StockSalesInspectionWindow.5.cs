@@ -529,7 +529,7 @@ namespace LorreZo.Control
                 {
                     
                     // On automatic printing, rows flagged NO_AUTO_PRINT_TAG are skipped.
-                    if (autoPrintTags && tempChild.GetData("wms_process_mask", 0) == NO_AUTO_PRINT_TAG)
+                    if (autoPrintTags && (tempChild.GetData("wms_process_mask", 0) & NO_AUTO_PRINT_TAG) != 0)
                     {
                         current++;
                         continue;
