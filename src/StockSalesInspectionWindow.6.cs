@@ -63,7 +63,7 @@ namespace LorreZo.Control
 
                 #region 不打印逻辑
                 //1.商品特殊标记【无需打印】
-                if (isAutoPrint && autoPrintTags && goods.GetData("wms_process_mask", 0) == NO_AUTO_PRINT_TAG) //货品特殊标记无需打印商品标签
+                if (isAutoPrint && autoPrintTags && (goods.GetData("wms_process_mask", 0) & NO_AUTO_PRINT_TAG) != 0) //货品特殊标记无需打印商品标签
                 { continue; }
                 #endregion
 
