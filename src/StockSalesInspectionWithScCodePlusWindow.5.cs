@@ -63,7 +63,7 @@ namespace LorreZo.Control
                 Element row = goodsList.Child(i);
 	            // On an automatic print, rows marked as not to be auto-printed are skipped; a
 	            // manual print still prints them.
-	            if (isAutoPrint && autoPrintTags && row.GetData("wms_process_mask", 0) == NO_AUTO_PRINT_TAG)
+	            if (isAutoPrint && autoPrintTags && (row.GetData("wms_process_mask", 0) & NO_AUTO_PRINT_TAG) != 0)
 		            continue;
 	            int printCount = row.Field("num").Value.ToInteger();
 	            // A row whose quantity is zero or negative prints nothing; the template's
