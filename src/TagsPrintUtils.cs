@@ -37,9 +37,9 @@ namespace LorreZo.Control {
             // treated as a header row.
             while (i < rowcnt) {
                 var tempChild = goodsList.Child(i);
-                // In automatic mode, rows whose wms_process_mask is exactly 64 are skipped; any
-                // other mask value, including combined bits, is still printed.
-                if (autoPrint && tempChild.GetData("wms_process_mask", 0) == 64) {
+                // In automatic mode, rows whose wms_process_mask has the bit 64 set are skipped;
+                // any other mask value is still printed.
+                if (autoPrint && (tempChild.GetData("wms_process_mask", 0) & 64) != 0) {
                     //是从WMS发送来的通知打印
                     ++i;
                     continue;
@@ -137,7 +137,7 @@ namespace LorreZo.Control {
             int i = 1;
             while (i < rowcnt) {
                 var tempChild = goodsList.Child(i);
-                if (autoPrint && tempChild.GetData("wms_process_mask", 0) == 64) {
+                if (autoPrint && (tempChild.GetData("wms_process_mask", 0) & 64) != 0) {
                     //是从WMS发送来的通知打印
                     ++i;
                     continue;
