@@ -824,7 +824,11 @@ namespace LorreZo.Control
         protected void OnProductChange(Element e)
         {
             Element tr = e.SelectParent("tr", 0);
-            DateTime productionDate = DateTime.Parse(e.Field("production_date").StringValue);
+            DateTime productionDate;
+            if (!DateTime.TryParse(e.Field("production_date").StringValue, out productionDate))
+            {
+                return;
+            }
             int validity_type = tr.Q("widget[field='validity_type']").IntegerValue;
             // dateType 0 works out the expiry from the production date, and 2 works out the
             // validity days from both dates. Other values only refresh the mark.
@@ -891,7 +895,11 @@ namespace LorreZo.Control
         {
             Element tr = e.SelectParent("tr", 0);
             int validity_type = tr.Q("widget[field='validity_type']").IntegerValue;
-            DateTime expireDate = DateTime.Parse(e.Field("expire_date").StringValue);
+            DateTime expireDate;
+            if (!DateTime.TryParse(e.Field("expire_date").StringValue, out expireDate))
+            {
+                return;
+            }
             if (dateType == 1)
             {
                 int validity_days = tr.Q("td[field='validity_days']").IntegerValue;
