@@ -2208,9 +2208,13 @@ namespace LorreZo.Control
             }
 
             Element tr = e.SelectParent("tr");
-            // DateTime.Parse throws on an empty or unset production date. Callers skip this
+            // An empty or unset production date leaves the row as it is. Callers skip this
             // handler when the default date is null.
-            DateTime productionDate = DateTime.Parse(e.Field("production_date").StringValue);
+            DateTime productionDate;
+            if (!DateTime.TryParse(e.Field("production_date").StringValue, out productionDate))
+            {
+                return;
+            }
             int validityType = tr.Q("widget[field='validity_type']").IntegerValue;
             if (calculateType == 0)
             {//生产日期修改,计算有效期至(保质期保持不变)
@@ -2291,8 +2295,12 @@ namespace LorreZo.Control
             }
             Element tr = e.SelectParent("tr");
             int validityType = tr.Q("widget[field='validity_type']").IntegerValue;
-            // The changed expiry date is parsed, so a cleared field would throw here.
-            DateTime validityTime = DateTime.Parse(e.Field("expire_date").StringValue);
+            // The changed expiry date is parsed; a cleared field leaves the row as it is.
+            DateTime validityTime;
+            if (!DateTime.TryParse(e.Field("expire_date").StringValue, out validityTime))
+            {
+                return;
+            }
             if (calculateType == 1)
             {//有效期至计算,计算生产日期(保质期保持不变)
                 int validityDays = tr.Q("td[field='validity_days']").IntegerValue;
