@@ -621,7 +621,11 @@ namespace LorreZo.Control
         {
             lastChangeUid = e.UID;
             var selectTr = e.SelectParent("tr", 0);//最后一次变化的行
-            var productDate = DateTime.Parse(e.Field("production_date").StringValue);
+            DateTime productDate;
+            if (!DateTime.TryParse(e.Field("production_date").StringValue, out productDate))
+            {
+                return;
+            }
             var validityType = selectTr.Q("widget[field='validity_type']").IntegerValue;
             if (dateType == 0)//有效期时效
             {
@@ -687,7 +691,11 @@ namespace LorreZo.Control
             lastChangeUid = e.UID;//记录变化的入口控件
             var selectTr = e.SelectParent("tr", 0);
             var validityType = selectTr.Q("widget[field='validity_type']").IntegerValue;
-            var expireDate = DateTime.Parse(e.Field("expire_date").StringValue);
+            DateTime expireDate;
+            if (!DateTime.TryParse(e.Field("expire_date").StringValue, out expireDate))
+            {
+                return;
+            }
             if (dateType == 1)//生产日期时效
             {
                 var expireDays = selectTr.Q("td[field='validity_days']").IntegerValue;
