@@ -430,9 +430,12 @@ namespace LorreZo.Control
             Element tr = e.SelectParent("tr", 0);
             // validity_type 0 means the validity counts in days and 1 means months.
             int v = tr.Q("widget[field='validity_type']").IntegerValue;
-            // DateTime.Parse throws on an empty or zero date string, so this handler expects a
-            // real date in the edited cell.
-            DateTime expire_date = DateTime.Parse(e.Field("expire_date").StringValue);
+            // An empty or zero date string leaves the row as it is.
+            DateTime expire_date;
+            if (!DateTime.TryParse(e.Field("expire_date").StringValue, out expire_date))
+            {
+                return;
+            }
             if (dateType == 1)
             {
                 int days = tr.Q("td[field='validity_days']").IntegerValue;
@@ -502,7 +505,11 @@ namespace LorreZo.Control
         protected void OnProductChange(Element e)
         {
             Element tr = e.SelectParent("tr", 0);
-            DateTime pd = DateTime.Parse(e.Field("production_date").StringValue);
+            DateTime pd;
+            if (!DateTime.TryParse(e.Field("production_date").StringValue, out pd))
+            {
+                return;
+            }
             int v = tr.Q("widget[field='validity_type']").IntegerValue;//0日效期 1月效期
             if (dateType == 0)
             {
