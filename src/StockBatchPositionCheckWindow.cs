@@ -77,8 +77,12 @@ namespace LorreZo.Control
         protected void OnProductChange(Element e)
         {
             var tr = e.SelectParent("tr");
-            // DateTime.Parse throws if the field text is not a date.
-            var pd = DateTime.Parse(e.Field("production_date").StringValue);
+            // Text that is not a date leaves the row as it is.
+            DateTime pd;
+            if (!DateTime.TryParse(e.Field("production_date").StringValue, out pd))
+            {
+                return;
+            }
             if (type == 1)
             {
                 var validityDays = tr.Q("td[field='validity_days']").IntegerValue;
