@@ -1537,7 +1537,11 @@ namespace LorreZo.Control
         {
             lastChangeUid = e.UID;
             Element tr = e.SelectParent("tr");
-            DateTime productionDate = DateTime.Parse(e.Field("production_date").StringValue);
+            DateTime productionDate;
+            if (!DateTime.TryParse(e.Field("production_date").StringValue, out productionDate))
+            {
+                return;
+            }
             int validityType = tr.Q("widget[field='validity_type']").IntegerValue;
             if (dateType == 0)
             {
