@@ -132,4 +132,14 @@ public class SsQuerySortTests
         Assert.DoesNotContain("startSortAndFetch [\"BC8\"]", output);
         Assert.Contains("  div#panel\n>", output);
     }
+
+    // a wave that fails to load after another: closing saves no empty progress over the earlier wave's.
+    [Fact]
+    public void ClosingAfterAFailedWaveLoadKeepsTheEarlierWavesProgress()
+    {
+        var output = Run("", 0, ", 'wms.stockout.Sales.startSortAndFetch [`BC8`]': {'error': '波次不存在', 'code': 1}",
+            "open StockSalesSortWindow", "click #dynamic_sort", "set #edt_picklist_no BC7", "click #btn_confirm",
+            "set #scan_type 0", "set #edt_picklist_no BC8", "click #btn_confirm", "close", "quit");
+        Assert.Contains("CALL wms.stockout.Sales.startSortAndFetch [\"BC8\"]\n> close\nCLOSE StockSalesSortWindow", output);
+    }
 }
