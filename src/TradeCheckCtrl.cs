@@ -18,8 +18,8 @@ namespace LorreZo.Control
         protected override void OnLoad()
         {
             type = 1;
-            base.OnLoad();
             LoadCommonByKey("trade_check");
+            base.OnLoad();
         }
 
         protected override void FillExtraRuleInfo(Dictionary<string, object> ruleInfo)
