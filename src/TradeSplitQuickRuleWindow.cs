@@ -19,8 +19,8 @@ namespace LorreZo.Control
 		protected override void OnLoad()
         {
 		    type = 3;
-            base.OnLoad();
             LoadCommonByKey("trade_check");
+            base.OnLoad();
 		}
 		
 		protected override void LoadRuleInfo()
