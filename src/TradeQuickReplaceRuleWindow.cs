@@ -38,8 +38,8 @@ namespace LorreZo.Control
             // The header must exist before base.OnLoad, which may call LoadRuleInfo and append
             // rows to this list.
             this.CreateHeader();
-            base.OnLoad();
             this.LoadCommonByKey("trade_check");
+            base.OnLoad();
         }
 
         protected override void LoadRuleInfo()
