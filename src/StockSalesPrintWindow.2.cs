@@ -821,7 +821,7 @@ namespace LorreZo.Control
             else
             {
                 //判断@out参数是否为空为空清除已选的货品规格组合
-                if (Q("#not_contain_spec").GetValue().ToString() == string.Empty)
+                if (Q("#not_contain_spec").GetValue().ToString() == string.Empty && Q("#not_contain_suite").GetValue().ToString() == string.Empty)
                 {
                     Q("#not_spec_txt_new").SetValue(string.Empty, true);
                     Q("[qp=not_contain_mode]").SetValue(0, true);
