@@ -597,18 +597,18 @@ namespace LorreZo.Control
             var toList = DB.Rows("sales.TradeEdit.getTradeReplaceStrategy", tr.RecId(), 2);
             foreach (var row in fromList)
             {
-                AddTradeGoods(row["spec_id"].ToInteger(), row["num"].ToInteger(), true);
+                AddTradeGoods(row["spec_id"].ToInteger(), row["num"].ToDecimal(), true);
             }
             foreach (var row in toList)
             {
                 if (row["is_suite"].ToBool())
                 {
-                    AddTradeSuite(row["spec_id"].ToInteger(), row["num"].ToInteger());
+                    AddTradeSuite(row["spec_id"].ToInteger(), row["num"].ToDecimal());
 
                 }
                 else
                 {
-                    AddTradeGoods(row["spec_id"].ToInteger(), row["num"].ToInteger(), false);
+                    AddTradeGoods(row["spec_id"].ToInteger(), row["num"].ToDecimal(), false);
                 }
             }
 
