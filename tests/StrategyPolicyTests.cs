@@ -100,4 +100,17 @@ public class StrategyPolicyTests
         // The virtual goods picked are added onto the strategy's replacement of the same spec.
         Assert.Contains("CALL sales.TradeEdit.batchReplaceGoods [\"[100]\",\"[{\\\"spec_id\\\":31,\\\"num\\\":2.0}]\",\"[{\\\"spec_id\\\":32,\\\"num\\\":2.0,\\\"is_suite\\\":0}]\",1]", output);
     }
+
+    [Fact]
+    public void BatchReplaceSharesTheOldGoodsShareTimesTheirQuantity()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'sales.TradeEdit.allBatchReplaceStrategy': [{'id': 9, 'strategy_name': '换杯', 'sub_type': 0}],
+            'sales.TradeEdit.getTradeReplaceStrategy [9,1]': [{'spec_id': 31, 'num': 2, 'is_suite': 0}], 'sales.TradeEdit.getTradeReplaceStrategy [9,2]': [{'spec_id': 32, 'num': 2, 'is_suite': 0}],
+            'goods.GoodsSpec.get [31]': {'spec_id': 31, 'spec_no': 'A1', 'goods_name': '杯子', 'spec_name': '红', 'retail_price': 10, 'share_price': 5},
+            'goods.GoodsSpec.get [32]': {'spec_id': 32, 'spec_no': 'A2', 'goods_name': '杯子', 'spec_name': '蓝', 'retail_price': 10}}}"),
+            "open TradeBatchReplaceGoodsWindow {\"TradeIds\": [100], \"HeaderType\": 0}", "click #strategy_list > tr[rec_id=9]", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // Two old cups at a share of 5 make 10, shared over the two new cups at 5 each.
+        Assert.Contains("\"[{\\\"spec_id\\\":32,\\\"num\\\":2.0,\\\"is_suite\\\":0,\\\"share_price\\\":5.0}]\",0]", output);
+    }
 }
