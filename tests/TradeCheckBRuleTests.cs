@@ -141,4 +141,15 @@ public class TradeCheckBRuleTests
         Assert.Contains("ALERT 更换货品不能为空", output);
         Assert.DoesNotContain("createRule", output);
     }
+
+    [Fact]
+    public void MergeRuleRunOverASavedSearchNeedsOneChosen()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Merge + "}}"),
+            "open TradeQuickMergeRuleWindow {\"queryParams\": {\"status\": 30}}", "set edit[field=rule_name] 合并D",
+            "click widget[name=order_range][value=\"3\"]", "click #btn_exec", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择常用搜索条件", output);
+        Assert.DoesNotContain("executeCheckRule", output);
+    }
 }
