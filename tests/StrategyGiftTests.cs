@@ -130,7 +130,7 @@ public class StrategyGiftTests
         Assert.Contains("ALERT 策略集不能为空", output);
         // The unit price follows the quantity: 50 / 4.
         Assert.Contains("td[field=share_price] \"12.5\"", output);
-        Assert.Contains("CALL setting.strategy.GiftRule.trialAllGiftRule [\"{\\\"shop_id\\\":1,\\\"warehouse_id\\\":3,\\\"trade_time\\\":\\\"2026-05-01 10:00:00\\\",\\\"pay_time\\\":\\\"2026-05-01 10:05:00\\\",\\\"cs_remark\\\":\\\"\\\",\\\"buyer_message\\\":\\\"\\\"}\",\"[{\\\"spec_id\\\":31,\\\"suite_id\\\":0,\\\"suite_num\\\":0,\\\"num\\\":4,\\\"share_amount\\\":50}]\",2]", output);
+        Assert.Contains("CALL setting.strategy.GiftRule.trialAllGiftRule [\"{\\\"shop_id\\\":1,\\\"warehouse_id\\\":3,\\\"trade_time\\\":\\\"2026-05-01 10:00:00\\\",\\\"pay_time\\\":\\\"2026-05-01 10:05:00\\\",\\\"cs_remark\\\":\\\"\\\",\\\"buyer_message\\\":\\\"\\\"}\",\"[{\\\"spec_id\\\":31,\\\"suite_id\\\":0,\\\"suite_num\\\":0,\\\"num\\\":4,\\\"share_amount\\\":50.0}]\",2]", output);
         Assert.Contains("OPEN GiftRuleEditWindow modal\nCALL setting.Shop.all []\nCALL setting.strategy.GiftRule.getAdapter [7]", output);
     }
 
