@@ -136,9 +136,9 @@ public class WarehouseSettingTests
         Assert.Contains("ALERT 请保存仓库后，在设置爆款锁定单量", output);
         Assert.Contains("td (text-align:center;height:50px) \"其他\"", output);
         Assert.Contains("ALERT 存在未填写或最小值大于等于最大值或格式不正确", output);
-        // The first save leaves the bad range out and keeps the dialog open.
-        Assert.Contains("CALL setting.Warehouse.saveWarehouseBKLockRule [1,\"[{\\\"min_goods_type_count\\\":1,\\\"max_goods_type_count\\\":3,\\\"lock_num\\\":10,\\\"default_type\\\":0,\\\"rec_id\\\":5},"
-            + "{\\\"lock_num\\\":20,\\\"default_type\\\":1,\\\"rec_id\\\":6}]\",\"[]\"]\n> set", output);
+        // The first save saves nothing and keeps the dialog open.
+        Assert.Contains("ALERT 存在未填写或最小值大于等于最大值或格式不正确\n> set", output);
+        Assert.Equal(1, HostRunner.Count(output, "CALL setting.Warehouse.saveWarehouseBKLockRule"));
         Assert.Contains("CALL setting.Warehouse.saveWarehouseBKLockRule [1,\"[{\\\"min_goods_type_count\\\":5,\\\"max_goods_type_count\\\":8,\\\"lock_num\\\":7,\\\"default_type\\\":0,\\\"rec_id\\\":0},"
             + "{\\\"lock_num\\\":20,\\\"default_type\\\":1,\\\"rec_id\\\":6}]\",\"[5]\"]\nCLOSE BKLockNumSettingWindow", output);
     }
