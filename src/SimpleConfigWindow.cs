@@ -70,7 +70,7 @@ namespace LorreZo.Control {
             if (CtlType.CTL_RADIO == element.CtrlType()) {
                 // Radio values come from the checked option of the group with the key as its name;
                 // this throws if none is checked.
-                value = element.Q(String.Format("[name={0}]:checked", key)).Attr("value");
+                value = Q(String.Format("[name={0}]:checked", key)).Attr("value");
             } else {
                 string val = Q(String.Format("[key={0}]", key)).StringValue;
                 if (element.AttrExists("value_type_auto_dropdown")) {
