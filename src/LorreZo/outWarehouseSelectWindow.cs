@@ -431,10 +431,10 @@ namespace LorreZo
                         { "candidate_list", string.Empty},
                     };
 
-                    // A row whose four id lists are all empty and whose popup is on has its
+                    // A row whose four id lists are all empty and whose popup is off has its
                     // existing rec_id queued for deletion, while the row is still sent in the
                     // update list.
-                    if ((dd_chat_ids + dd_mem_ids + wx_chat_ids + wx_mem_ids).Equals(string.Empty) && popup)
+                    if ((dd_chat_ids + dd_mem_ids + wx_chat_ids + wx_mem_ids).Equals(string.Empty) && !popup)
                     {
                         // A row with no loaded record yields 0 here.
                         deleteIDs.Add(tr.GetData("rec_id", 0));
