@@ -1146,9 +1146,9 @@ namespace LorreZo.Control
         void OnChangeDropDown(Element e)
         {
             string text = e.Text;
-            // The popup text must contain "\r\n". Otherwise IndexOf returns -1 and Substring
-            // throws. Only the first line is kept.
-            text = text.Substring(0, text.IndexOf("\r\n"));
+            // Only the first line is kept; text with no "\r\n" is kept whole.
+            int lineEnd = text.IndexOf("\r\n");
+            if (lineEnd >= 0) text = text.Substring(0, lineEnd);
             // The display field is the second sibling after the drop-down.
             Element el = e.Next().Next() as Element;
             el.SetValue(text);
