@@ -58,9 +58,9 @@ namespace LorreZo.Control
         void OnChangeDropDown(Element e)
         {
             var text = e.Text;
-            // Keeps the caption before the first CRLF. The text must contain a CRLF, otherwise
-            // IndexOf returns -1 and Substring throws.
-            text = text.Substring(0, text.IndexOf("\r\n"));
+            // Keeps the caption before the first CRLF; text with no CRLF is kept whole.
+            var lineEnd = text.IndexOf("\r\n");
+            if (lineEnd >= 0) text = text.Substring(0, lineEnd);
 
             // The caption is written to the second sibling after the dropdown, so the markup order
             // must stay as it is.
