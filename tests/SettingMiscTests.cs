@@ -311,4 +311,15 @@ public class SettingMiscTests
         Assert.Contains("CALL setting.Employee.changeAutoAuth [12,1]", output);
         Assert.Contains("CALL setting.Employee.changeAutoAuth [12,0]", output);
     }
+
+    [Fact]
+    public void AShopDutyRowWithOnlyItsPopUpSwitchedOnKeepsItsRecord()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Employee.allPerson': [{'employee_id': 5, 'shortname': '小王'}],
+            'setting.DutyArrange.all': {'json_value': '[{\'rec_id\': 12, \'type\': 1, \'target\': 1, \'dd_chat_ids\': \'\', \'dd_mem_ids\': \'\', \'wx_chat_ids\': \'\', \'wx_mem_ids\': \'\', \'popup\': 0, \'sys_ids\': \'\'}]'},
+            'setting.Shop.mine': {'json_value': '[{\'shop_id\': 1, \'shop_name\': \'甲店\'}]'}}}"),
+            "open DutyArrangeWindow", "click tr[type=1] .btn_open", "set \"tr[target=1] > td:nth-child(3) > widget\" true", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("\\\"popup\\\":true,\\\"candidate_list\\\":\\\"\\\"}]\",\"[]\"]\nALERT 保存成功", output);
+    }
 }
