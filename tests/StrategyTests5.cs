@@ -269,4 +269,18 @@ public class StrategyTests5
         Assert.Contains("#end_time[field=end_time] = 2026-12-30 00:00:00 {disabled}", output);
         Assert.Contains("CALL setting.strategy.VirtualWarehouse.lockStrategyInsertAndUpdate [5,2,\"L5\",\"[{\\\"specid\\\":11,\\\"locknum\\\":4,\\\"warehouseid\\\":7}]\",\"[]\",", output);
     }
+
+    [Fact]
+    public void ARuleFromSourceOrdersListsEverySpecAndAsksTheirQuantitiesWhenOneIsLockedElsewhere()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'local': {'config': [{'key': 'allocation_for_all_virwarehousee', 'value': '1'}]}, 'calls': {"
+            + "'setting.strategy.VirtualWarehouse.getVirtualWarehouseTransfer': {'json_value': '{`1`:`V1`,`2`:`V2`}'},"
+            + "'setting.strategy.VirtualWarehouse.getBrandTransfer': {'json_value': '{}'}, 'setting.strategy.VirtualWarehouse.getPurchaseDifferentSpec': {'json_value': '[11,12]'},"
+            + "'setting.strategy.VirtualWarehouse.getGoodsList': [{'spec_id': 11, 'spec_no': 'SP11'}, {'spec_id': 12, 'spec_no': 'SP12'}],"
+            + "'setting.strategy.VirtualWarehouse.getLockedVirhouseBySpecId': [{'spec_id': 11, 'order_id': 2}]}}"),
+            "open VirtualWarehouseAllocationStrategyWindow {\"purchaseOrderIds\": [7], \"purchaseNos\": \"CG7\", \"type\": 0}", "dump #goods_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("tr[data-spec_id=12][data-spec_no=SP12]", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.getPurchaseSpecNum [\"[7]\",\"[\\\"11\\\",\\\"12\\\"]\",0]", output);
+    }
 }
