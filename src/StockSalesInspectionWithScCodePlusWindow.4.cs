@@ -774,7 +774,7 @@ namespace LorreZo.Control
             {
                 Element tempChild = goodsList.Child(i);
                 //自动打印，使用打印吊牌按了启用的开关
-                if (isAutoPrint && autoPrintTags && tempChild.GetData("wms_process_mask", 0) == NO_AUTO_PRINT_TAG)
+                if (isAutoPrint && autoPrintTags && (tempChild.GetData("wms_process_mask", 0) & NO_AUTO_PRINT_TAG) != 0)
                 {
                     i++;
                     continue;
