@@ -1514,7 +1514,7 @@ namespace LorreZo.Control
                 
                 foreach (Dictionary<string, object> fromGoods in param.fromGoodsList)
                 {
-                    AddTradeGoods(fromGoods["spec_id"].ToInteger(), fromGoods["num"].ToInteger(), 1);
+                    AddTradeGoods(fromGoods["spec_id"].ToInteger(), fromGoods["num"].ToDecimal(), 1);
                 }
 
                 foreach (Dictionary<string, object> toGoods in param.toGoodsList)
@@ -1522,11 +1522,11 @@ namespace LorreZo.Control
                     if (toGoods["is_suite"].ToBool())
                     {
                         //组合装若与普通商品相同规格则视为一种商品
-                        AddTradeSuite(toGoods["spec_id"].ToInteger(), toGoods["num"].ToInteger());
+                        AddTradeSuite(toGoods["spec_id"].ToInteger(), toGoods["num"].ToDecimal());
                         continue;
                     }
 
-                    AddTradeGoods(toGoods["spec_id"].ToInteger(), toGoods["num"].ToInteger(), 2);
+                    AddTradeGoods(toGoods["spec_id"].ToInteger(), toGoods["num"].ToDecimal(), 2);
                 }
             }
             this.Q("#replace_type").SetValue(param.strategyType);
