@@ -181,4 +181,18 @@ public class StrategyTests4
         Assert.Contains("ALERT 请选择货品", output);
         Assert.Contains("CALL wms.StockSpec.query [\"{\\\"defect\\\":false,\\\"warehouse_id\\\":1}\"]", output);
     }
+
+    [Fact]
+    public void VirtualGoodsSpecPickerInModeTwoAddsEachCheckedSpec()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.VirtualWarehouse.getWarehouseColumnList': [{'warehouse_id': 1, 'name': '主仓'}],
+            'wms.StockSpec.query': [{'rec_id': 11, 'spec_id': 11, 'spec_no': 'A1', 'goods_name': '甲', 'warehouse_id': 1, 'defect': 0},
+                                    {'rec_id': 12, 'spec_id': 12, 'spec_no': 'B2', 'goods_name': '乙', 'warehouse_id': 1, 'defect': 0}]}}"),
+            "open VirtualGoodsSpecSelectWindow {\"Multiple\": true, \"WithNumber\": true, \"virtualWarehouseId\": 2}",
+            "set #select_mode 2", "click #btn_search", "check #goods_list_mode2 > tr[rec_id=11]", "check #goods_list_mode2 > tr[rec_id=12]",
+            "click #mnu_select_mode2", "dump #spec_select_list_mode2", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("A1", output.Substring(output.IndexOf("> dump")));
+        Assert.Contains("B2", output.Substring(output.IndexOf("> dump")));
+    }
 }
