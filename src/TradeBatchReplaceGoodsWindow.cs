@@ -321,7 +321,7 @@ namespace LorreZo.Control
             }
             else
             {
-                row = FindNewRow(specId, 0);
+                row = newGoodsList.Q(string.Format(":root > tr[rec_id={0}][data-is_suite=0]", specId));
             }
             if (row != null)
             {
@@ -353,22 +353,11 @@ namespace LorreZo.Control
             ComputeSharePrice();
         }
 
-        private Element FindNewRow(int id, int isSuite)
-        {
-            Element found = null;
-            newGoodsList.A(string.Format(":root > tr[rec_id={0}]", id)).ForEach(o =>
-            {
-                if (found == null && o.GetData("is_suite", 0).Equals(isSuite))
-                    found = o;
-            });
-            return found;
-        }
-
         protected void AddTradeSuite(int suiteId, decimal num)
         {
             // Repeated suites are merged by rec_id just like specs. The quantity is summed and the
             // row is checked.
-            var row = FindNewRow(suiteId, 1);
+            var row = newGoodsList.Q(string.Format(":root > tr[rec_id={0}][data-is_suite=1]", suiteId));
             if (row != null)
             {
                 row.Field("num").SetValue((row.Field("num").DecimalValue + num).ToGoodsNum());

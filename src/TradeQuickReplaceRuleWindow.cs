@@ -387,11 +387,7 @@ namespace LorreZo.Control
         {
             // Bundle IDs and spec IDs share rec_id in the replacement list, so only a row marked
             // as a bundle is merged with this bundle.
-            Element cur = null;
-            newGoodsList.A(string.Format(":root > tr[rec_id={0}]", suiteId)).ForEach(o =>
-            {
-                if (cur == null && o.GetData("is_suite", 0).ToInteger() == 1) cur = o;
-            });
+            var cur = newGoodsList.Q(string.Format(":root > tr[rec_id={0}][data-is_suite=1]", suiteId));
             if (cur != null)
             {
                 cur.Field("num").SetValue(ModelUtils.ToGoodsNum(cur.Field("num").DecimalValue + num));
