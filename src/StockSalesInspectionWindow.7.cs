@@ -741,10 +741,10 @@ namespace LorreZo.Control
                         }
                         // A negative num is stored as is, without subtracting checkNum.
                         if (num >= 0)
-                            barcode2numInSc[barcode.ToUpper()] = (barcode2numInSc.ContainsKey(barcode.ToUpper()) ? barcode2numInSc[barcode.ToUpper()] : 0) + (num - checkNum);
+                            barcode2numInSc[barcode.ToUpper()] = barcode2numInSc.GetValue(barcode.ToUpper(), 0) + (num - checkNum);
                         else//数量为负时直接记录
                         {
-                            barcode2numInSc[barcode.ToUpper()] = (barcode2numInSc.ContainsKey(barcode.ToUpper()) ? barcode2numInSc[barcode.ToUpper()] : 0) + num;
+                            barcode2numInSc[barcode.ToUpper()] = barcode2numInSc.GetValue(barcode.ToUpper(), 0) + num;
                         }
                     }
                 }
