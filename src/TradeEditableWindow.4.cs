@@ -125,7 +125,7 @@ namespace LorreZo.Control
             }
 
             //批量删除订单批次接口
-            IList errorList;
+            ArrayList errorList = new ArrayList();
             // Each order's own warehouse type picks the server method. Unlike batch
             // assignment, mixed warehouses are not checked here.
             int warehouseId = selected.GetData("warehouse_id", 0).ToInteger();
@@ -146,30 +146,15 @@ namespace LorreZo.Control
             }, "tr:checked:not([hidden])");
             List<int> innerTradeIds = tradeIds.Where(id => (tradeTypes.ContainsKey(id) ? tradeTypes[id] : warehouseType) == 1).ToList();
             List<int> otherTradeIds = tradeIds.Where(id => !innerTradeIds.Contains(id)).ToList();
-            errorList = new ArrayList();
             // Type 1 warehouses clear batches through clearTradeBatch, and all others use
             // deleteBatchNo. Both return one error row per failed order.
             if (innerTradeIds.Count > 0)
             {
-                IList innerErrors = (IList)DB.Call("sales.TradeCheck.clearTradeBatch", innerTradeIds);
-                if (innerErrors != null)
-                {
-                    foreach (object o in innerErrors)
-                    {
-                        errorList.Add(o);
-                    }
-                }
+                errorList.AddRange((IList)DB.Call("sales.TradeCheck.clearTradeBatch", innerTradeIds) ?? new ArrayList());
             }
             if (otherTradeIds.Count > 0)
             {
-                IList otherErrors = (IList)DB.Call("sales.TradeCheck.deleteBatchNo", otherTradeIds);
-                if (otherErrors != null)
-                {
-                    foreach (object o in otherErrors)
-                    {
-                        errorList.Add(o);
-                    }
-                }
+                errorList.AddRange((IList)DB.Call("sales.TradeCheck.deleteBatchNo", otherTradeIds) ?? new ArrayList());
             }
             
             if (errorList != null && errorList.Count > 0)
