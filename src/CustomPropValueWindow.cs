@@ -1,3 +1,4 @@
+using System;
 using Htmlayout;
 using System.Collections.Generic;
 using System.Linq;
@@ -137,7 +138,7 @@ namespace LorreZo.Control
                     return;
                 }
 
-                detailParams.Add(new xm<int, int, string, bool>(recId, priority, value, isDisabled));
+                detailParams.Add(new Tuple<int, int, string, bool>(recId, priority, value, isDisabled));
             }, "tr[changed]");
 
             // Nothing is sent when no changed row has a value.
@@ -265,7 +266,7 @@ namespace LorreZo.Control
                     return;
                 }
 
-                detailParams.Add(new xm<int, int, string, bool>(recId, priority, value, forDisable));
+                detailParams.Add(new Tuple<int, int, string, bool>(recId, priority, value, forDisable));
             }
             int attrRow = tableProp / 100;
             int attrCol = tableProp % 100;

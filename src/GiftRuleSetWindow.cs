@@ -59,7 +59,7 @@ namespace LorreZo.Control
                     }
                     throw new AlertException("策略名不能为空");
                 }
-                changeList.Add(new fc<int, string>(row_id, set_name));
+                changeList.Add(new Tuple<int, string>(row_id, set_name));
             });
             // Nothing is sent when every changed row was an empty new row.
             if (changeList.Count == 0)

@@ -1910,7 +1910,7 @@ namespace LorreZo.Control
             {
                 int recId = element.RecId();
                 int priority = element.GetData("priority", 0);
-                detailParams.Add(new fc<int, int>(recId, priority));
+                detailParams.Add(new Tuple<int, int>(recId, priority));
             }, "tr[changed]");
             return detailParams;
         }

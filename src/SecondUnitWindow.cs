@@ -163,7 +163,7 @@ namespace LorreZo.Control
                 int propId = element.RecId();
                 int priority = element.GetData("priority", 0);
 
-                detailParams.Add(new fc<int, int>(propId, priority));
+                detailParams.Add(new Tuple<int, int>(propId, priority));
             }, "tr[changed]");
 
             if (detailParams.Count == 0)

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Windows.Forms;
 using CommonUtil;
@@ -233,7 +234,7 @@ namespace LorreZo.Control
 			// stops.
 			if (!q.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && q.AttrExists("p"))
 			{
-				DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new xm<int, int, int, int>(this.type, 0, 0, 0));
+				DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new Tuple<int, int, int, int>(this.type, 0, 0, 0));
 				q.RemoveAttr("p");
 				Alert("保存成功", false, "旺店通ERP旗舰版");
 				return;
@@ -242,7 +243,7 @@ namespace LorreZo.Control
 			// because the root now stands for all of them.
 			if (q.GetState(ElementState.STATE_CHECKED) && !q.AttrExists("p"))
 			{
-				DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new xm<int, int, int, int>(this.type, 0, 0, 0));
+				DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new Tuple<int, int, int, int>(this.type, 0, 0, 0));
 				q.ForEach(delegate(Element e)
 				{
 					e.RemoveAttr("p");
@@ -259,7 +260,7 @@ namespace LorreZo.Control
 				int num = element.Attr("value").ToInteger();
 				if (!element.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && element.AttrExists("p"))
 				{
-					DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new xm<int, int, int, int>(this.type, num, 0, 0));
+					DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new Tuple<int, int, int, int>(this.type, num, 0, 0));
 					element.RemoveAttr("p");
 				}
 				// A checked node is stored as one row at its own level, so its descendants are
@@ -268,7 +269,7 @@ namespace LorreZo.Control
 				{
 					if (!element.AttrExists("p"))
 					{
-						DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new xm<int, int, int, int>(this.type, num, 0, 0));
+						DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new Tuple<int, int, int, int>(this.type, num, 0, 0));
 						element.ForEach(delegate(Element e)
 						{
 							e.RemoveAttr("p");
@@ -284,14 +285,14 @@ namespace LorreZo.Control
 					int num2 = element2.Attr("value").ToInteger();
 					if (!element2.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && element2.AttrExists("p"))
 					{
-						DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new xm<int, int, int, int>(this.type, num, num2, 0));
+						DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new Tuple<int, int, int, int>(this.type, num, num2, 0));
 						element2.RemoveAttr("p");
 					}
 					if (element2.GetState(ElementState.STATE_CHECKED))
 					{
 						if (!element2.AttrExists("p"))
 						{
-							DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new xm<int, int, int, int>(this.type, num, num2, 0));
+							DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new Tuple<int, int, int, int>(this.type, num, num2, 0));
 							element2.ForEach(delegate(Element e)
 							{
 								e.RemoveAttr("p");
@@ -308,12 +309,12 @@ namespace LorreZo.Control
 						if (!element3.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && element3.AttrExists("p"))
 						{
 							// District rows pass the literal 1 as the type rather than this.type.
-							DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new xm<int, int, int, int>(1, num, num2, num3));
+							DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new Tuple<int, int, int, int>(1, num, num2, num3));
 							element3.RemoveAttr("p");
 						}
 						if (element3.GetState(ElementState.STATE_CHECKED) && !element3.AttrExists("p"))
 						{
-							DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new xm<int, int, int, int>(1, num, num2, num3));
+							DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new Tuple<int, int, int, int>(1, num, num2, num3));
 							RemoveParentP(element3);
 							element3.SetAttr("p", string.Empty);
 						}

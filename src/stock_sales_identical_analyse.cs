@@ -107,7 +107,7 @@ namespace LorreZo.Control
             {
                 var recId = element.RecId();
                 var priority = element.GetData("priority", 0);
-                detailParams.Add(new fc<int, int>(recId, priority));
+                detailParams.Add(new Tuple<int, int>(recId, priority));
             }, "tr[changed]");
             // Nothing reordered means nothing to send; no call and no message.
             if (detailParams.Count == 0) return;
