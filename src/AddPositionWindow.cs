@@ -30,7 +30,7 @@ namespace LorreZo.Control
             {
                 // Id 0 tells insertOrUpdatePosition to insert. The title and level are passed as a
                 // string pair.
-                DB.Call( "setting.Employee.insertOrUpdatePosition", 0, new ix<string, string>( title.Value, level.Value ) );
+                DB.Call( "setting.Employee.insertOrUpdatePosition", 0, new KeyValueItem<string, string>( title.Value, level.Value ) );
                 Q( "#position_list" ).DbRefresh();
             }
         }
@@ -52,7 +52,7 @@ namespace LorreZo.Control
             TextInput level = new TextInput { Title = "级别：", Filter = "0~9", Value = inputs["level"].ToString() };
             if ( DoModal<TextInputWindow, InputField[]>( null, new InputField[] { title, level } ) == 1 )
             {
-                DB.Call( "setting.Employee.insertOrUpdatePosition", id, new ix<string, string>( title.Value, level.Value ) );
+                DB.Call( "setting.Employee.insertOrUpdatePosition", id, new KeyValueItem<string, string>( title.Value, level.Value ) );
                 // Only the edited row is re-bound instead of reloading the whole list. rec_id is
                 // set again because Bind replaces the row content.
                 select.Bind( "setting.Employee.getPosition", id ).SetAttr( "rec_id", id );

@@ -336,7 +336,7 @@ namespace LorreZo.Control
 				int recId = element.AttrInt("value", 0);
 				bool check = element.GetState(ElementState.STATE_CHECKED);
 				// inputGroup
-				pars.Add(new ix<int, int>(recId, (check ? 0 : 1)));
+				pars.Add(new KeyValueItem<int, int>(recId, (check ? 0 : 1)));
 			}, "#group_list option[changed]");
 			if (pars.Count > 0)
 			{
@@ -357,7 +357,7 @@ namespace LorreZo.Control
 				bool chk = element.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) ? true : false;
 				if (chk == (element.AttrInt("oval", 0) == 1)) return;
 				// Sends the deny flag, 1 - granted, only for nodes that changed since load.
-				pars.Add(new ix<string, int>(code, 1 - (chk ? 1 : 0)));
+				pars.Add(new KeyValueItem<string, int>(code, 1 - (chk ? 1 : 0)));
 			});
 			if (pars.Count > 0)
 			{
@@ -401,7 +401,7 @@ namespace LorreZo.Control
 				{
 					int recId = element.AttrInt("value", 0);
 					bool check = element.GetState(ElementState.STATE_CHECKED);
-					pars.Add(new ix<int, int>(recId, (check ? 0 : 1)));
+					pars.Add(new KeyValueItem<int, int>(recId, (check ? 0 : 1)));
 				}, "#shop_list option[changed]");
 				DB.Call("setting.EmployeeRights.changeShopRight", employeeId, pars);
 				Q("#shop_list").ForEach(el => el.RemoveAttr("changed"), "option[changed]");
@@ -414,7 +414,7 @@ namespace LorreZo.Control
 				{
 					int recId = element.AttrInt("value", 0);
 					bool check = element.GetState(ElementState.STATE_CHECKED);
-					pars.Add(new ix<int, int>(recId, (check ? 0 : 1)));
+					pars.Add(new KeyValueItem<int, int>(recId, (check ? 0 : 1)));
 				}, "#warehouse_list option[changed]");
 				DB.Call("setting.EmployeeRights.changeWarehouseRight", employeeId, pars);
 				Q("#warehouse_list").ForEach(el => el.RemoveAttr("changed"), "option[changed]");
@@ -427,7 +427,7 @@ namespace LorreZo.Control
 				{
 					int recId = element.AttrInt("value", 0);
 					bool check = element.GetState(ElementState.STATE_CHECKED);
-					pars.Add(new ix<int, int>(recId, (check ? 0 : 1)));
+					pars.Add(new KeyValueItem<int, int>(recId, (check ? 0 : 1)));
 				}, "#virtual_warehouse_list option[changed]");
 				DB.Call("setting.EmployeeRights.changeVirtualWarehouseRight", employeeId, pars);
 				Q("#virtual_warehouse_list").ForEach(el => el.RemoveAttr("changed"), "option[changed]");

@@ -178,7 +178,7 @@ namespace LorreZo.Control
                             return;
                         }
 
-                        param.Add(new ix<string, string>(e.Attr(Fields.ATTR_KEY), propName));
+                        param.Add(new KeyValueItem<string, string>(e.Attr(Fields.ATTR_KEY), propName));
                     }
                     DB.Call("setting.CustomAttr.updateTradeLabel", param);
 
@@ -201,7 +201,7 @@ namespace LorreZo.Control
                             return;
                         }
 
-                        param.Add(new ix<string, string>(e.Attr(Fields.ATTR_KEY), propName));
+                        param.Add(new KeyValueItem<string, string>(e.Attr(Fields.ATTR_KEY), propName));
                     }
                     DB.Call("setting.CustomAttr.updateStockoutLabel", param);
 
@@ -225,7 +225,7 @@ namespace LorreZo.Control
                             return;
                         }
 
-                        param.Add(new ix<string, string>(e.Attr(Fields.ATTR_KEY), propName));
+                        param.Add(new KeyValueItem<string, string>(e.Attr(Fields.ATTR_KEY), propName));
                     }
                     DB.Call("setting.CustomAttr.updateGoodsLabel", param);
 
@@ -259,7 +259,7 @@ namespace LorreZo.Control
                             }
                         }
 
-                        param.Add(new ix<long, string>(e.AttrLong(Fields.ATTR_KEY), propName));
+                        param.Add(new KeyValueItem<long, string>(e.AttrLong(Fields.ATTR_KEY), propName));
                     }
 
                     DB.Call("setting.CustomAttr.update", new object[] { type, param });

@@ -749,7 +749,7 @@ namespace LorreZo.Control
             {
                 var groupId = element.AttrInt("value", 0);
                 bool flag = element.GetState(ElementState.STATE_CHECKED);
-                pars.Add(new ix<int, int>(groupId, flag ? 0 : 1));
+                pars.Add(new KeyValueItem<int, int>(groupId, flag ? 0 : 1));
             }, "#group_list option[changed]");
             if (pars.Count > 0)
             {
@@ -811,13 +811,13 @@ namespace LorreZo.Control
 
                     if (code.Equals("pda_stock_query_sub") && 1 - nVal == 1)
                     {
-                        pars.Add(new ix<string, int>("pda_stock_query_fast_pd", 1));
+                        pars.Add(new KeyValueItem<string, int>("pda_stock_query_fast_pd", 1));
                     }
                     if (code.Equals("pda_stock_query_fast_pd") && 1 - nVal == 0)
                     {
-                        pars.Add(new ix<string, int>("pda_stock_query_sub", 0));
+                        pars.Add(new KeyValueItem<string, int>("pda_stock_query_sub", 0));
                     }
-                    pars.Add(new ix<string, int>(code, 1 - nVal));
+                    pars.Add(new KeyValueItem<string, int>(code, 1 - nVal));
                 });
             }
 
@@ -881,7 +881,7 @@ namespace LorreZo.Control
                 {
                     var val = element.AttrInt("value", 0);
                     bool flag = element.GetState(ElementState.STATE_CHECKED);
-                    pars.Add(new ix<int, int>(val, flag ? 0 : 1));
+                    pars.Add(new KeyValueItem<int, int>(val, flag ? 0 : 1));
                 }, "#shop_list option[changed]");
                 DB.Call("setting.EmployeeRights.changeShopRight", employeeId, pars);
                 Q("#shop_list").ForEach(el => el.RemoveAttr("changed", true), "option[changed]");
@@ -895,7 +895,7 @@ namespace LorreZo.Control
                 {
                     var val = element.AttrInt("value", 0);
                     bool flag = element.GetState(ElementState.STATE_CHECKED);
-                    pars.Add(new ix<int, int>(val, flag ? 0 : 1));
+                    pars.Add(new KeyValueItem<int, int>(val, flag ? 0 : 1));
                 }, "#warehouse_list option[changed]");
                 DB.Call("setting.EmployeeRights.changeWarehouseRight", employeeId, pars);
                 Q("#warehouse_list").ForEach(el => el.RemoveAttr("changed", true), "option[changed]");
@@ -909,7 +909,7 @@ namespace LorreZo.Control
                 {
                     var val = element.AttrInt("value", 0);
                     bool flag = element.GetState(ElementState.STATE_CHECKED);
-                    pars.Add(new ix<int, int>(val, flag ? 0 : 1));
+                    pars.Add(new KeyValueItem<int, int>(val, flag ? 0 : 1));
                 }, "#virtual_warehouse_list option[changed]");
                 DB.Call("setting.EmployeeRights.changeVirtualWarehouseRight", employeeId, pars);
                 Q("#virtual_warehouse_list").ForEach(el => el.RemoveAttr("changed", true), "option[changed]");
@@ -932,7 +932,7 @@ namespace LorreZo.Control
                     int oVal = element.AttrInt("oval", 0);
                     if (nVal == oVal)
                         return;
-                    pars.Add(new ix<string, int>(code, 1 - nVal));
+                    pars.Add(new KeyValueItem<string, int>(code, 1 - nVal));
                 });
 
                 if (pars.Count > 0)

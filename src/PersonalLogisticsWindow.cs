@@ -71,7 +71,7 @@ namespace LorreZo.Control
                 {
                     continue;
                 }
-                logisticsHideList.Add(new ix<int, int>(listEle.Child(i).RecId(), logisticsCount - newIndex));
+                logisticsHideList.Add(new KeyValueItem<int, int>(listEle.Child(i).RecId(), logisticsCount - newIndex));
 
                 newIndex++;
             }

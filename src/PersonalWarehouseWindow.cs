@@ -70,7 +70,7 @@ namespace LorreZo.Control
             {
                 if (e.Child(j).Q("widget").BoolValue)
                 {
-                    data.Add(new ix<int, int>(e.Child(j).RecId(), len - i));
+                    data.Add(new KeyValueItem<int, int>(e.Child(j).RecId(), len - i));
                     i++;
                 }
             }

@@ -615,7 +615,7 @@ namespace LorreZo.Control
 											int provider_id = element.RecId();
 											int priority = element.GetData("priority", 0);
 
-											detailParams.Add(new ix<int, int>(provider_id, priority));
+											detailParams.Add(new KeyValueItem<int, int>(provider_id, priority));
 										}, "tr[changed]");
 			// When nothing was reordered, nothing is saved and no message is shown.
 			if(detailParams.Count == 0)

@@ -330,7 +330,7 @@ namespace LorreZo.Control
                 var value = node.Q("edit").StringValue;
                 // Sends every key and its text, even empty or unchanged ones, as attr_key and
                 // value pairs.
-                args.Add(new ix<int, string>(node.AttrInt("attr_key"), value));
+                args.Add(new KeyValueItem<int, string>(node.AttrInt("attr_key"), value));
             }
             DB.Call("setting.CustomAttr.update", (int)CustomAttrType.PICK_GROUP, args);
             EndDialog(1);

@@ -4,12 +4,12 @@ namespace LorreZo.Model
     /// A key and its value, sent to the server as one pair; the custom attribute updates send a
     /// list of them.
     /// </summary>
-    public class ix<K, V>
+    public class KeyValueItem<K, V>
     {
         public K Key { get; set; }
         public V Value { get; set; }
 
-        public ix(K key, V value)
+        public KeyValueItem(K key, V value)
         {
             Key = key;
             Value = value;
