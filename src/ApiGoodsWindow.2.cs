@@ -391,7 +391,7 @@ namespace LorreZo.Control
         }
     }
 
-    class churParams
+    class ExportApiGoodsParams
     {
         public int[] shopids;
         public OnSelectGoods onSelectGoods;
@@ -399,7 +399,7 @@ namespace LorreZo.Control
 
     [Window(View = "goods/api_goods/export_api_goods.html",
         Title = "导出平台货品", Width = 1024, Height = 600)]
-    class ExportApiGoodsWindow : BaseWindow<churParams>
+    class ExportApiGoodsWindow : BaseWindow<ExportApiGoodsParams>
     {
         private OnSelectGoods onSelectGoods;
 
@@ -418,7 +418,7 @@ namespace LorreZo.Control
                 f.ShowWindow(SW_SHOW);
                 return f;
             }
-            return owner.MakeWindow<ExportApiGoodsWindow, churParams>(null, new churParams()
+            return owner.MakeWindow<ExportApiGoodsWindow, ExportApiGoodsParams>(null, new ExportApiGoodsParams()
             {
                 onSelectGoods = onSelectGoods,
                 shopids = shopids
