@@ -42,7 +42,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            EndDialog((int)ModalResult.OK);
+            EndDialog(ModalResult.OK);
         }
 
     }

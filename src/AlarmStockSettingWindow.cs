@@ -414,7 +414,7 @@ namespace LorreZo.Control
                     // and activating it.
                     Q("[panel=" + a + "]").RemoveAttr("selected");
                     Q("[panel=" + panel + "]").SetAttr("selected", string.Empty);
-                    Q("[panel=" + panel + "]").PostEvent(BehaviorEvents.ACTIVATE_CHILD, new IntPtr(), (uint)0);
+                    Q("[panel=" + panel + "]").PostEvent(BehaviorEvents.ACTIVATE_CHILD, new IntPtr(), 0);
                 }
                 else
                 {

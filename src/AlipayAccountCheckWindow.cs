@@ -118,7 +118,7 @@ namespace LorreZo.Control
             if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
             {
                 Q(String.Format("#account_check_list > tr[rec_id={0}]", orderId)).SetData("note_count", param.NoteCount, true);
-                Q("#note_count").SetValue((object)param.NoteCount, true);
+                Q("#note_count").SetValue(param.NoteCount, true);
                 Q("#note_list").DbRefresh();
             }
         }

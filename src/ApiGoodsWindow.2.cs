@@ -627,7 +627,7 @@ namespace LorreZo.Control
                 return;
             }
             List<long> ids = new List<long>();
-            ids.Add((long)selected_tr.RecId());
+            ids.Add(selected_tr.RecId());
             // Checks every checked row, although only the double-clicked row is edited.
             if (this.CheckAreaStockGoods())
             {

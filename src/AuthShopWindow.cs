@@ -51,8 +51,8 @@ namespace LorreZo.Control
             // The child dialog writes "errorList" and "authErrorMsg" into data on its normal path.
             // Either may be missing when the dialog is closed early, so both default to null.
             int gid = DoModal<AuthorizeLogisticsWindow, IDictionary<string, object>>(null, data);
-            args.Add("errorList", data.GetValue("errorList", (object)null));
-            args.Add("authErrorMsg", data.GetValue("authErrorMsg", (object)null));
+            args.Add("errorList", data.GetValue("errorList", null));
+            args.Add("authErrorMsg", data.GetValue("authErrorMsg", null));
             // The new logistics number is forwarded only when the child closed with 1 and also
             // reported success.
             if (gid == 1 && (int)data.GetValue("success", 0) != 0)

@@ -113,7 +113,7 @@ namespace LorreZo.Control
                 if (element.AttrExists("value_type_auto_dropdown"))
                 {
                     string novalue = element.Attr("novalue");
-                    var old_value = (string)element.Attr("old_value");
+                    var old_value = element.Attr("old_value");
                     old_value = string.IsNullOrEmpty(old_value) ? novalue : old_value;
                     string new_value = this.Q(string.Format("[key={0}]", key)).Child(0).GetText();
                     new_value = string.IsNullOrEmpty(new_value) ? novalue : new_value;

@@ -224,7 +224,7 @@ namespace LorreZo.Control
                 IList<object> rows = (IList<object>) DB.Call("goods.GoodsSpec.getAdapter", new object[] { newIds });
                 foreach (Row row in rows)
                 {
-                    base.Q("#goods_spec_select_temp > tr").Clone().AppendTo(base.Q("#spec_select_list"), true).Bind((IDictionary<string, object>) row, "spec_id", "goods.GoodsSpec.getAdapter", attrs: null);
+                    base.Q("#goods_spec_select_temp > tr").Clone().AppendTo(base.Q("#spec_select_list"), true).Bind( row, "spec_id", "goods.GoodsSpec.getAdapter", attrs: null);
                 }
             }
             // lastId stays 0 when nothing was selected, and in that case the selection is left as

@@ -109,7 +109,7 @@ namespace LorreZo.Control
                 weight, initialNO, count, rule, autoIncVal, remark, true, sync2CsRemark);
             // The result list is handed back through args and may be empty.
             args.errorList = res;
-            EndDialog((int)ModalResult.RR_OK);
+            EndDialog(ModalResult.RR_OK);
         }
 
         [EditValueChanged("#count")]

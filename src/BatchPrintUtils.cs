@@ -861,7 +861,7 @@ namespace LorreZo.Control
         {
             string externalTaskId = BuildExternalTaskId(printDataList[0]);
             PrintTemplateType printType = PrintTemplateType.NORVITO_FIX_SEQUENCE;
-            ExternalPrintInfo info = new ExternalPrintInfo.Builder(externalTaskId, printerName, printDataList, (ExternalTemplate)null)
+            ExternalPrintInfo info = new ExternalPrintInfo.Builder(externalTaskId, printerName, printDataList, null)
                 .SetPrintsInfo(printsInfo).Build();
             info.extraData.Add("opt_mode", printModel);
 
@@ -880,7 +880,7 @@ namespace LorreZo.Control
             // The task id is five hex characters, '@' and the pick order id. This keeps it within
             // the helper's 25-character limit for realistic ids.
             string externalTaskId = Guid.NewGuid().ToString("N").Substring(0, 5) + "@" + pickOrderId;//慧策不允许超过25个字符
-            ExternalPrintInfo info = new ExternalPrintInfo.Builder(externalTaskId, printerName, printDataList, (ExternalTemplate)null, template).Build();
+            ExternalPrintInfo info = new ExternalPrintInfo.Builder(externalTaskId, printerName, printDataList, null, template).Build();
             PrintTemplateType printType = PrintTemplateType.NORVITO_PICKLIST_SEQUENCE;
             info.extraData.Add("opt_mode", printModel);
 
@@ -907,7 +907,7 @@ namespace LorreZo.Control
             {
                 return "分拣单无明细";
             }
-            int warehouseId = ((Row)pickOrderInfo[0]).GetValue("warehouse_id", 0).ToInteger();
+            int warehouseId = pickOrderInfo[0].GetValue("warehouse_id", 0).ToInteger();
             //整理分拣单单据
             Dictionary<int, List<int>> logistics2Stockout2Map = new Dictionary<int, List<int>>();
             List<int> selectedStockoutIdList = new List<int>();

@@ -132,7 +132,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            string scan_type = DB.Cfg.Get("stockin_forbid_mixing_order_type", (string)null);
+            string scan_type = DB.Cfg.Get("stockin_forbid_mixing_order_type", null);
             if (scan_type == null)
             {
                 return;
@@ -144,7 +144,7 @@ namespace LorreZo.Control
                 {
                     if (j.Equals(type.ToString()))
                     {
-                        scanSwitchNo = DB.Cfg.Get("sku_switch_barcode", (string)null);
+                        scanSwitchNo = DB.Cfg.Get("sku_switch_barcode", null);
                     }
                 }
             }

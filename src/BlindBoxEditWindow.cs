@@ -436,7 +436,7 @@ namespace LorreZo.Control
             {
                 if (element.RecId() != 0)
                 {
-                    element.SetAttr("deleted").SetAttr("changed").SetState((ElementState)0, ElementState.STATE_CHECKED);
+                    element.SetAttr("deleted").SetAttr("changed").SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED);
                 }
                 else
                 {
@@ -525,7 +525,7 @@ namespace LorreZo.Control
             {
                 if (element.RecId() != 0)
                 {
-                    element.SetAttr("deleted").SetAttr("changed").SetState((ElementState)0, ElementState.STATE_CHECKED);
+                    element.SetAttr("deleted").SetAttr("changed").SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED);
                     element.Field("num").SetValue(0);
                 }
                 else

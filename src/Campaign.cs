@@ -53,7 +53,7 @@ namespace LorreZo.Control
                 foreach (Row r in rows)
                 {
                     object rec_id = r["spec_id"];
-                    Element e = Q("#goods_info_temp > tr").Clone() as Element;
+                    Element e = Q("#goods_info_temp > tr").Clone();
                     e.AppendTo(Q("#goods_info")).Bind(r, "goods.GoodsSpec.getAdapter").SetData("rec_id", rec_id).SetData("is_suite", 0);
                     e.Field("is_suite").SetValue("否");
                 }
@@ -67,7 +67,7 @@ namespace LorreZo.Control
                 foreach (Row r in rows)
                 {
                     object rec_id = r["spec_id"];
-                    Element e = Q("#goods_info_temp > tr").Clone() as Element;
+                    Element e = Q("#goods_info_temp > tr").Clone();
                     e.AppendTo(Q("#goods_info")).Bind(r, "goods.Suite.batchQueryForContain").SetData("rec_id", rec_id).SetData("is_suite", 1);
                     e.Field("is_suite").SetValue("是");
                 }
@@ -129,7 +129,7 @@ namespace LorreZo.Control
                         break;
                     }
                     addCount++;
-                    Element e = Q("#goods_info_temp > tr").Clone() as Element;
+                    Element e = Q("#goods_info_temp > tr").Clone();
                     e.AppendTo(Q("#goods_info")).Bind(r, "goods.GoodsSpec.getAdapter").SetData("rec_id", rec_id).SetData("is_suite", 0);
                     e.Field("is_suite").SetValue("否");
                 }
@@ -181,7 +181,7 @@ namespace LorreZo.Control
                         break;
                     }
                     addCount++;
-                    Element e = Q("#goods_info_temp > tr").Clone() as Element;
+                    Element e = Q("#goods_info_temp > tr").Clone();
                     e.SetData("rec_id", rec_id).SetData("is_suite", 1);
                     e.AppendTo(Q("#goods_info")).SetData("rec_id", rec_id).SetData("is_suite", 1);
 
@@ -408,7 +408,7 @@ namespace LorreZo.Control
                         break;
                     }
                     addCount++;
-                    Element e = Q("#goods_info_new_temp > tr").Clone() as Element;
+                    Element e = Q("#goods_info_new_temp > tr").Clone();
                     e.AppendTo(Q("#goods_info"));
                     e.Bind(r, "goods.GoodsSpec.getAdapter");
                     e.SetData("spec_id", rec_id);

@@ -763,7 +763,7 @@ namespace LorreZo.Control {
 			IList rst = (IList)DB.Call("setting.WarehousePosition.disable", idset);
 			if(rst.Count > 0) {
 				// The window is kept in a field so OnUnload can close it along with this window.
-				errorWin = (ErrorListWindow)ErrorListWindow.Show(this, new ErrorListParams() {
+				errorWin = ErrorListWindow.Show(this, new ErrorListParams() {
 					Title = "停用失败原因",
 					Key = "id",
 					Head = new TupleList{ 

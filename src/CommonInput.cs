@@ -408,7 +408,7 @@ namespace LorreZo.Control
             args.ForEach(o => { if (o.ErrorList != null) errorList = o.ErrorList; });
             if (errorList == null)
                 return;
-            errorWin = ErrorListWindow.Show((Window)this, new ErrorListParams
+            errorWin = ErrorListWindow.Show(this, new ErrorListParams
             {
                 Title = "创建失败",
                 Head = new TupleList

@@ -41,7 +41,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnSearch()
         {
-            var queryParams = (this as Htmlayout.Window).ToQueryParam(".flat_bar");
+            var queryParams = this.ToQueryParam(".flat_bar");
             Q("#customer_sales").DbPageBind("crm.marketingcenter.MarketingManage.queryAnalysis", queryParams);
         }
         #endregion
@@ -55,7 +55,7 @@ namespace LorreZo.Control
         {
             // All customers matching the current filters are added on the server, not just the
             // loaded page, under a 3 minute protected call.
-            var queryParams = (this as Htmlayout.Window).ToQueryParam(".flat_bar");
+            var queryParams = this.ToQueryParam(".flat_bar");
             // args carries the marketing plan id supplied by the caller.
             int planId = args;
             using (DB.Protect(true, 180000))

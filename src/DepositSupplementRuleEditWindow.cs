@@ -25,7 +25,7 @@ namespace LorreZo.Control
 
 				var status = row["status"].ToInteger();
 				// Any status other than 0 makes the whole form read-only and hides Save.
-				if (status != (int)0)
+				if (status != 0)
 				{
 					Q("#rule_info").SetState(ElementState.STATE_DISABLED, 0);
 					Q("#btn_save").SetStyleAttr("display", "none");

@@ -66,7 +66,7 @@ namespace LorreZo.Control
                 ShowException(ex);
                 return;
             }
-            EndDialog((int)ModalResult.OK);
+            EndDialog(ModalResult.OK);
 
         }
 

@@ -81,7 +81,7 @@ namespace LorreZo.Control
         {
             // The add dialog gets this window's args, so it inherits warehouse_id and
             // warehouse_name.
-            if (this.DoModal<DistrictEditWindow, Dictionary<String, Object>>(null, args, null) == (int)ModalResult.OK)
+            if (this.DoModal<DistrictEditWindow, Dictionary<String, Object>>(null, args, null) == ModalResult.OK)
             {
                 Q("#district_list").DbRefresh();
             }
@@ -103,7 +103,7 @@ namespace LorreZo.Control
             {
                 { "district_id", district_id }
             };
-            if (this.DoModal<DistrictEditWindow, Dictionary<String, Object>>(null, dic, null) == (int)ModalResult.OK)
+            if (this.DoModal<DistrictEditWindow, Dictionary<String, Object>>(null, dic, null) == ModalResult.OK)
             {
                 Q("#district_list").DbRefresh();
             }
@@ -134,7 +134,7 @@ namespace LorreZo.Control
 
             // The caller reads choose_district_id after OK; 0 means no district.
             args["choose_district_id"] = district_id;
-            EndDialog((int)ModalResult.OK);
+            EndDialog(ModalResult.OK);
 
         }
 
@@ -147,7 +147,7 @@ namespace LorreZo.Control
             }
 
             args["choose_district_id"] = 0;
-            EndDialog((int)ModalResult.OK);
+            EndDialog(ModalResult.OK);
 
         }
     }

@@ -369,7 +369,7 @@ namespace LorreZo.Control
                 Q(".flat_bar").SetStyleAttr("display", "block");
                 for (int j = 1; j < 5; j++)
                 {
-                    Q("#error_box" + j).SetStyleAttr("display", (string)null);
+                    Q("#error_box" + j).SetStyleAttr("display", null);
                 }
 
                 int all_val = 0;

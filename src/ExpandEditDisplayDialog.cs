@@ -55,7 +55,7 @@ namespace LorreZo.Control
             public void Init()
             {
                 // GetMonitorInfo needs cbSize set to the size of the structure before the call.
-                Size = (int)Marshal.SizeOf(this);
+                Size = Marshal.SizeOf(this);
             }
         }
 

@@ -33,7 +33,7 @@ namespace LorreZo.Control
             var showTypeE = Q("[qp=show_type]");
             // The unboxing cast requires show_type to be stored as an int; any other boxed type
             // throws here.
-            int showType = (int)args.GetValue("show_type", (object)0);
+            int showType = (int)args.GetValue("show_type", 0);
             showTypeE.SetValue(showType);
             Q("#zone_thermogram_list").Xcall("attach", getUrlByShowType(showType));
         }

@@ -22,7 +22,7 @@ namespace LorreZo.Control
         /// <summary>
         /// 非字段标记，平台独占打印模板
         /// </summary>
-        public const int MASK_NON_FIELDS = unchecked((int)0x70000000);
+        public const int MASK_NON_FIELDS = unchecked(0x70000000);
 
         /// <summary>
         /// 字段标记掩码

@@ -96,7 +96,7 @@ namespace LorreZo.Control
             if (args != 0)
             {
                 #region 修改状态,还原调拨单
-                transferId = (int)args;
+                transferId = args;
                 Row tr = DB.Row("wms.stocktransfer.Edit.getTransfer", transferId);
                 Q("#basic_info").Bind(tr, "transfer_id", "wms.stocktransfer.Edit.getTransfer");//绑定基本信息
                 Q("#select_goods_list").DbBind("wms.stocktransfer.Edit.getTransferDetail", transferId);//绑定货品列表
@@ -148,7 +148,7 @@ namespace LorreZo.Control
                 Q("#select_goods_list").Xcall("attach", "wms.stocktransfer.Edit.getTransferDetail");    //新建调拨单时,d 加载这个
                 Q("#from_warehouse_id").SetValue(fromWarehouseId);//最近一次源仓库ID
                 Q("#to_warehouse_id").SetValue(toWarehouseId);	//最近一次目标仓库ID
-                transferMode = (int)LDB.Cfg.Get("fast_transfer_mode", 5);  //调拨方案选择
+                transferMode = LDB.Cfg.Get("fast_transfer_mode", 5);  //调拨方案选择
             }
             allowInSameGoods = (cfg.GetValue("stockin_same_goods", false)).ToBool();//允许相同商品入库
             allowOutSameGoods = (cfg.GetValue("stockout_same_goods", false)).ToBool();//允许相同商品出库
@@ -2055,7 +2055,7 @@ namespace LorreZo.Control
                 }
 
                 var errorRow = new Dictionary<string, object>();
-                errorRow.Add("spec_id", ((object)row.GetValue("spec_id", 0)).ToInteger());
+                errorRow.Add("spec_id", row.GetValue("spec_id", 0).ToInteger());
                 errorRow.Add("spec_no", row.GetValue("spec_no", string.Empty).ToString());
                 errorRow.Add("error", errorMessage);
                 errorList.Add(errorRow);

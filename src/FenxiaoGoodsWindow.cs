@@ -462,7 +462,7 @@ namespace LorreZo.Control
             int radioValue = Q("widget[name=bUserRule]:checked").AttrInt("value");
             // Setting the attribute to null clears the "deleted" mark before the detail is enabled
             // or disabled.
-            Q("#rule_detail").SetAttr("deleted", (string)null);
+            Q("#rule_detail").SetAttr("deleted", null);
             Q("#rule_detail").ChangeState(radioValue == 0, ElementState.STATE_DISABLED);
         }
 

@@ -168,7 +168,7 @@ namespace LorreZo.Control
             var disabledArea = "n";
             A("#logistics_fee_list .content [field='area']").ForEach(ele =>
             {
-                var area = ele.GetData("area", string.Empty) as string;
+                var area = ele.GetData("area", string.Empty);
                 if (disabledArea == "n")
                 {
                     if (area == string.Empty)
@@ -217,13 +217,13 @@ namespace LorreZo.Control
         void OnClickAddArea(Element e)
         {
             var area_ele = e.Parent.Field("area");
-            var area = area_ele.GetData("area", string.Empty) as string;
+            var area = area_ele.GetData("area", string.Empty);
             var disabledArea = "n";
             A("#logistics_fee_list .content [field='area']").ForEach(ele =>
             {
                 if (ele != area_ele)
                 {
-                    var ele_area = ele.GetData("area", string.Empty) as string;
+                    var ele_area = ele.GetData("area", string.Empty);
                     if (disabledArea == "n")
                     {
                         if (ele_area == string.Empty)
@@ -352,8 +352,8 @@ namespace LorreZo.Control
         void OnClickDeleteItemArea(Element e)
         {
             var contentRow = e.SelectParent(".content");
-            var area = contentRow.Field("area").GetData("area", string.Empty) as string;
-            var originArea = contentRow.Field("area").GetData("originArea", "n") as string;
+            var area = contentRow.Field("area").GetData("area", string.Empty);
+            var originArea = contentRow.Field("area").GetData("originArea", "n");
             if (!string.IsNullOrEmpty(originArea) && originArea != "n")
             {
                 area = originArea;
@@ -503,8 +503,8 @@ namespace LorreZo.Control
                 // With per-area rounding each area sends its own mode; otherwise every area sends
                 // the shared mode.
                 logisticsPostageOpers.Add("trunc_mode", diffTruncMode == true ? e.Q("[field=trunc_mode]").Value : this.Q("[field=trunc_mode]").Value);
-                var area = e.Q("[field=area]").GetData("area", string.Empty) as string;
-                var originArea = e.Q("[field=area]").GetData("originArea", "n") as string;
+                var area = e.Q("[field=area]").GetData("area", string.Empty);
+                var originArea = e.Q("[field=area]").GetData("originArea", "n");
                 logisticsPostageOpers["path"] = area;
                 logisticsPostageOpers["originArea"] = originArea;
                 List<Dictionary<string, object>> detailList = new List<Dictionary<string, object>>();

@@ -812,8 +812,8 @@ namespace LorreZo.Control
                 element.SetStyleAttr("font-size", (9 + (magnification + 1) / 2) + "px", false);
                 // 12 * (magnification + 3) / 10 gives 4px at zoom 1, 9px at zoom 5 and 14px at
                 // zoom 9.
-                element.SetStyleAttr("min-width", ((int)((12 * (magnification + 3)) / 10)) + "px", false);
-                element.SetStyleAttr("min-height", ((int)((12 * (magnification + 3)) / 10)) + "px", false);
+                element.SetStyleAttr("min-width", (12 * (magnification + 3)) / 10 + "px", false);
+                element.SetStyleAttr("min-height", (12 * (magnification + 3)) / 10 + "px", false);
                 id2Element[id] = element;
 
 
@@ -1150,7 +1150,7 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    int? compareCount = propCompares == null ? null : (int?)propCompares.Count;
+                    int? compareCount = propCompares == null ? null : propCompares.Count;
                     if (opt.GetValue("compares") != null && compareCount == 1)
                     {
                         string type = (string)propCompares[0];

@@ -1150,7 +1150,7 @@ namespace LorreZo.Control
             int lineEnd = text.IndexOf("\r\n");
             if (lineEnd >= 0) text = text.Substring(0, lineEnd);
             // The display field is the second sibling after the drop-down.
-            Element el = e.Next().Next() as Element;
+            Element el = e.Next().Next();
             el.SetValue(text);
         }
 

@@ -298,7 +298,7 @@ namespace LorreZo.Control {
                 // After an edit only this row is reloaded and rebound, so the list keeps its
                 // paging and selection.
                 Row row = DB.Row("goods.Goods.get", param.goodsId);
-                e.Bind((IDictionary<string, object>)row, "goods_id", "goods.Goods.query");
+                e.Bind(row, "goods_id", "goods.Goods.query");
             }
         }
 

@@ -603,7 +603,7 @@ namespace LorreZo.Control
         private void OnDisplayCategory(Element e, BehaviorArguments evt)
         {
             Q("#txt_info").SetValue(string.Empty, true);
-            Element el = evt.Source as Element;
+            Element el = evt.Source;
             int shop_id = Q("#shop_list").IntegerValue;
             string cid = el.GetData<string>("cid", string.Empty);
             Row row = DB.Row("goods.Category.getDetail", shop_id, cid);

@@ -24,8 +24,8 @@ namespace LorreZo.Control
 		{
 			// The custom property names become column headers. Both the goods list and the spec
 			// list use them.
-			goodsCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.GOODS_PROP, "prop", string.Empty, string.Empty, true);
-			specCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SPEC_PROP, "prop", string.Empty, string.Empty, true);
+			goodsCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.GOODS_PROP, "prop", string.Empty, string.Empty, true);
+			specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", string.Empty, string.Empty, true);
 			// The two custom price columns reuse the names of spec props 7 and 8. If those props
 			// are unnamed, the header is empty.
 			specCustHeaders.Add("custom_price1", specCustHeaders.GetValue("prop7", string.Empty));
@@ -106,7 +106,7 @@ namespace LorreZo.Control
 			// Restore returns one error row per spec that failed. Those rows go to a separate
 			// list, and the rest of the goods are still restored.
 			var errors = DB.Call("goods.Goods.restore", ids) as System.Collections.IList;
-			if (((System.Collections.IList)errors).Count > 0) {
+			if (errors.Count > 0) {
 				this.errorWin = ErrorListWindow.Show(this, new ErrorListParams {
 				                                     	Title = "恢复失败原因",
 				                                     	Key = "spec_id",

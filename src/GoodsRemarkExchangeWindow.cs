@@ -174,8 +174,8 @@ namespace LorreZo.Control
             this.ForEach(element =>
             {
                 Dictionary<string, object> param = element.Fields(false, "is_virtual_spec","exchange_name", "num");
-                param["goods_id"] = ((int)element.GetData("goods_id", 0)).ToInteger();//赋值商品id
-                param["spec_id"] = ((int)element.GetData("spec_id", 0)).ToInteger();//赋值单品id
+                param["goods_id"] = element.GetData("goods_id", 0).ToInteger();//赋值商品id
+                param["spec_id"] = element.GetData("spec_id", 0).ToInteger();//赋值单品id
                 int recId = element.RecId();
                 param["rec_id"] = recId;
 

@@ -309,7 +309,7 @@ namespace LorreZo.Control
                         merchant_no = list.Child(i).Field("merchant_no").StringValue,
                         priority = targetNum};
                 
-                specList.Add((object)spec);
+                specList.Add(spec);
                 
             }
             // A rule must keep between 2 and 10 kept rows, e.g. 11 is refused and 1 is refused.

@@ -220,7 +220,7 @@ namespace LorreZo.Control
 
                 for (int i = 0; i < specIds.Count; ++i)
                 {
-                    int specId = (int)specIds[i];
+                    int specId = specIds[i];
                     Element tr = Q(string.Format("#spec_select_list > tr:not([deleted])[data-spec_id={0}]", specId));
                     if (tr == null)
                     {

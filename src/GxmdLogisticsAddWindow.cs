@@ -57,7 +57,7 @@ namespace LorreZo.Control
             var shopRow = DB.Row("setting.Shop.get", new object[] { shopId });
             if (shopRow != null)
             {
-                shopPlatformId = (int)shopRow.GetValue("platform_id", (object)0);
+                shopPlatformId = (int)shopRow.GetValue("platform_id", 0);
             }
             else
             {
@@ -279,7 +279,7 @@ namespace LorreZo.Control
             IDictionary<string, object> compensationMap = new Dictionary<string, object>();
             // platform_id is compared as a boxed value against 3 (JD); a missing field falls back
             // to -1 and so skips the prompt.
-            if (shopRow != null && shopRow.GetValue("platform_id", (object)(-1)).Equals(3))
+            if (shopRow != null && shopRow.GetValue("platform_id", -1).Equals(3))
             {
                 TextInput input1 = new TextInput
                 {

@@ -45,7 +45,7 @@ namespace LorreZo.Control
             var el = Q("#bind_type");
             // Bind type 1 means linking an existing system logistics; any other value means
             // creating a new one.
-            var bindType = (int)el.IntegerValue;
+            var bindType = el.IntegerValue;
             var code = this.args.LogisticsCode;
             var logWaybillSource = this.args.WaybillSource;
             if (bindType == 1)
@@ -88,12 +88,12 @@ namespace LorreZo.Control
         [Click("#btn_save")]
         void BtnSave()
         {
-            var bindType = (int)Q("#bind_type").IntegerValue;
+            var bindType = Q("#bind_type").IntegerValue;
             var senderName = Q("#sender_name").StringValue;
             var senderPhone = Q("#sender_phone").StringValue;
             // Read before branching; for a new logistics it is forced to 0 below, which the
             // backend treats as create.
-            var editLogisticsCode = (int)Q("#edit_logistics_name").IntegerValue;
+            var editLogisticsCode = Q("#edit_logistics_name").IntegerValue;
             if (bindType == 1)
             {
                 //已有物流
@@ -148,7 +148,7 @@ namespace LorreZo.Control
         [SelectChanged("#edit_logistics_name")]
         void SelectEditLogistics()
         {
-            var logisticsId = (int)Q("#edit_logistics_name").IntegerValue;
+            var logisticsId = Q("#edit_logistics_name").IntegerValue;
             // Zero or negative means the placeholder option, so nothing is loaded.
             if (logisticsId <= 0)
             {

@@ -41,7 +41,7 @@ namespace LorreZo.Control {
                     return false;
                 }
             }
-            object countObj = DB.Call("system.Data.getCompleteCount", recid) as object;
+            object countObj = DB.Call("system.Data.getCompleteCount", recid);
             el.Field("count").SetValue(countObj);
             time[recid] = date;
             string count = countObj.ToString();

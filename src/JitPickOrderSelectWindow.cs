@@ -47,9 +47,9 @@ namespace LorreZo.Control
             if(order != null)
             {
                 // Missing fields fall back to 0 or an empty string.
-                args.orderId = (int)order.GetValue("rec_id", (object)0);
+                args.orderId = (int)order.GetValue("rec_id", 0);
                 args.orderNo = (string)order.GetValue("order_no", string.Empty);
-                args.warehouseId = (int)order.GetValue("warehouse_id", (object)0);
+                args.warehouseId = (int)order.GetValue("warehouse_id", 0);
                 args.warehouseName = (string)order.GetValue("warehouse_name", string.Empty);
                 args.remark = (string)order.GetValue("stockout_remark", string.Empty);
             }

@@ -19,7 +19,7 @@ namespace LorreZo.Control
     {       
         protected override void OnLoad()
         {
-            Control.ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SPEC_PROP, string.Empty, "#specprop", string.Empty, true);
+            Control.ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, string.Empty, "#specprop", string.Empty, true);
             // Runs the search once on open so the trade list is filled before any click.
             this.OnClickSearch();
             Q("#goods_list").Xcall("attach", "sales.TradeQuery.queryOrdersAdapter");

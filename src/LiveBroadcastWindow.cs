@@ -68,7 +68,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            int status = (int)selected.GetData("status", 0);
+            int status = selected.GetData("status", 0);
             // Only status 0 rows can be edited here; other statuses must be reverted first.
             if (status != 0)
             {

@@ -454,20 +454,20 @@ namespace LorreZo.Control
                         // child's value attribute is stored in its place.
                         if (element.StringValue.Equals(Int64.MaxValue.ToString()))
                         {
-                            authorizeInfo[(string)element.Attr("field")] = element.Child(0).Attr("value");
+                            authorizeInfo[element.Attr("field")] = element.Child(0).Attr("value");
                         }
                         else
                         {
-                            authorizeInfo[(string)element.Attr("field")] = element.Value;
+                            authorizeInfo[element.Attr("field")] = element.Value;
                         }
                         // Null values are stored as empty strings so that the later ToString calls
                         // and the JSON never see null.
-                        if (authorizeInfo[(string)element.Attr("field")] == null)
+                        if (authorizeInfo[element.Attr("field")] == null)
                         {
-                            authorizeInfo[(string)element.Attr("field")] = string.Empty;
+                            authorizeInfo[element.Attr("field")] = string.Empty;
                         }
 
-                        if (authorizeInfo[(string)element.Attr("field")].ToString().Equals("-37"))
+                        if (authorizeInfo[element.Attr("field")].ToString().Equals("-37"))
                         {
                             throw new AlertException("存在未选择的增值服务, 请选择后再保存"); //  由于下拉框选中0作为默认情况, 而-37是需手动选择的, 因此需要视为未选择
                         }
@@ -483,17 +483,17 @@ namespace LorreZo.Control
                     }
                     if (element.StringValue.Equals(Int64.MaxValue.ToString()))
                     {
-                        authorizeInfo[(string)element.Attr("field")] = element.Child(0).Attr("value");
+                        authorizeInfo[element.Attr("field")] = element.Child(0).Attr("value");
                     }
                     else
                     {
-                        authorizeInfo[(string)element.Attr("field")] = element.Value;
+                        authorizeInfo[element.Attr("field")] = element.Value;
                     }
-                    if (authorizeInfo[(string)element.Attr("field")] == null)
+                    if (authorizeInfo[element.Attr("field")] == null)
                     {
-                        authorizeInfo[(string)element.Attr("field")] = string.Empty;
+                        authorizeInfo[element.Attr("field")] = string.Empty;
                     }
-                    if (authorizeInfo[(string)element.Attr("field")].ToString().Equals("-37"))
+                    if (authorizeInfo[element.Attr("field")].ToString().Equals("-37"))
                     {
                         throw new AlertException("存在未选择的增值服务, 请选择后再保存"); //  由于下拉框选中0作为默认情况, 而-37是需手动选择的, 因此需要视为未选择
                     }

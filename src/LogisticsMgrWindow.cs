@@ -171,7 +171,7 @@ namespace LorreZo.Control
             DecimalInput inputQp = new DecimalInput() { Title = "设置物流资费折扣：", Value = 1 };
             RemarkInput remark = new RemarkInput() { Title = "注意：", Value = "按照物流资费策略计算后，会乘以所设折扣得出最终物流资费", Color = "red" };
             if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputQp, remark }, "重算快递运费") != 1) return;
-            decimal post_fee_rate = (decimal)inputQp.Value;
+            decimal post_fee_rate = inputQp.Value;
             // Overwrites queryParams, so a later total uses these raw filters, including any
             // "0000-00-00" dates and no is_delete key.
             queryParams = this.ToQueryParam(".flat_bar", "[qp]");

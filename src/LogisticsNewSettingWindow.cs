@@ -282,7 +282,7 @@ namespace LorreZo.Control
             // The dialog receives the call result under "data_map" plus the error text. It reports
             // back by writing "success" and the shop fields into this same dictionary.
             IDictionary<string, object> param = NewSettingConfig.getMap(null, "data_map", dicParam);
-            param.Add("error", (object)error);
+            param.Add("error", error);
 
             var r = DoModal<AuthorizeLogisticsWindow, IDictionary<string, object>>(null, param);
             // Only a confirmed dialog with a non-zero success flag moves on. firstLogisticsNo,
@@ -451,9 +451,9 @@ namespace LorreZo.Control
                 // to the first.
                 if (((string)map.GetValue("key", string.Empty)).Equals(radioBtn.GetText()))
                 {
-                    map.Add("contact", (Object)contact);
-                    map.Add("phone", (Object)phone);
-                    map.Add("telno", (Object)telno);
+                    map.Add("contact", contact);
+                    map.Add("phone", phone);
+                    map.Add("telno", telno);
                     bool rtn = (bool)DB.Call("setting.LogisticsSetting.updateSender", logisticsId, map);
                     if (rtn == true)
                     {
@@ -505,7 +505,7 @@ namespace LorreZo.Control
         private void clickSeeAuthErrorList()
         {
             IDictionary<string, object> param = NewSettingConfig.getMap(null, "errorList", errorList);
-            param.Add("authErrorMsg", (object)authErrorMsg);
+            param.Add("authErrorMsg", authErrorMsg);
             DoModal<AuthorizeLogisticsWindow, IDictionary<string, object>>(null, param, "授权失败的店铺");
         }
 

@@ -26,7 +26,7 @@ namespace LorreZo.Control
             curMatchMode = DB.Cfg.Get("logistics_match_mode", 0);
             // The last chosen copy mode is restored from local config, and the content type is
             // then taken from whichever radio ended up checked.
-            int copyMode = (int)LDB.Cfg.Get("fx_logistics_copy_mode", 0);
+            int copyMode = LDB.Cfg.Get("fx_logistics_copy_mode", 0);
             this.Q($"[name=copy_mode][value={copyMode}]").SetState(ElementState.STATE_CHECKED);
             //获取copy_mode
             int copy = this.Q("widget[name=copy_mode]:checked").AttrInt("value", 0);

@@ -51,7 +51,7 @@ namespace LorreZo.Control
                     {
                         var power = warehousePostage.Clone();
                         Q("#logistics_weight").Append(power, true);
-                        power.Field("priorty").SetValue(((int)i).ToString(), true);
+                        power.Field("priorty").SetValue(i.ToString(), true);
                     }
                 }
             }
@@ -61,7 +61,7 @@ namespace LorreZo.Control
                 {
                     var power = warehousePostage.Clone();
                     Q("#logistics_weight").Append(power, true);
-                    power.Field("priorty").SetValue(((int)i).ToString(), true);
+                    power.Field("priorty").SetValue(i.ToString(), true);
                 }
             }
         }

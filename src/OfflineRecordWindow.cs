@@ -197,7 +197,7 @@ namespace LorreZo.Control
             // replaces it.
             A("#fail_result_list > tr:not(.header)").ForEach((Element o) =>
             {
-                if (detailIdList.Contains((int)o.RecId()))
+                if (detailIdList.Contains(o.RecId()))
                 {
                     o.Field("solution").Clear();
                     o.Field("solution").SetText("已重试导入，请刷新结果");

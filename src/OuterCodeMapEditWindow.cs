@@ -45,9 +45,9 @@ namespace LorreZo.Control
             // both the insert call and the update call.
             var inputs = body.Inputs("[field]:not([not_update]):not([not_insert])");
             inputs["type"] = args.Type;
-            var shopId = (int)inputs.GetValue("shop_id", (object)0);
+            var shopId = (int)inputs.GetValue("shop_id", 0);
             var warehouseIds = Q("#uc_warehouse_list").StringValue;
-            var ycOwnerCode = (string)inputs.GetValue("outer_yc_owner_code", (object)string.Empty);
+            var ycOwnerCode = (string)inputs.GetValue("outer_yc_owner_code", string.Empty);
             // A non-empty owner code needs at least one initialisation warehouse. An empty owner
             // code skips this check.
             if (ycOwnerCode != string.Empty && warehouseIds == string.Empty)

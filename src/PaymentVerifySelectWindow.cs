@@ -113,7 +113,7 @@ namespace LorreZo.Control
             List<decimal> amounts = new List<decimal>();
             // recIds and amounts are filled in the same row order, which the caller relies on to
             // pair them by index.
-            ForEach((Action<Element>)delegate(Element element)
+            ForEach(delegate(Element element)
             {
                 recIds.Add(element.GetData("rec_id", 0));
                 amounts.Add(element.Field("amount").DecimalValue);

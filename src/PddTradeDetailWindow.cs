@@ -20,7 +20,7 @@ namespace LorreZo.Control
         /// </summary>
         protected override void OnLoad()
         {
-            ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop", string.Empty, true);
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop", string.Empty, true);
             InitRemarkMask();
             Q("#trade_list").Xcall("attach", "sales.TradeQuery.pddDetailQuery");
             // This is the number of days back from the session time that a payment date may fall.

@@ -110,7 +110,7 @@ namespace LorreZo.Control {
         /// </summary>
         [Command("#context_menu > li")]
         private void OnChangeFormula(Element li) {
-            var formula = (string)li.Attr("value");
+            var formula = li.Attr("value");
             var readable = li.Text;
             // With no rows checked, nothing is saved.
             Q("#pick_flag_list").ForEach(tr => {

@@ -308,7 +308,7 @@ namespace LorreZo.Control
             }
             Row row = DB.Row("wms.stockout.Sales.getPickListIfoByPickNo", scanNoValue, controlListSel, isIdenticalGoods);
 
-            picklistInfo.Bind(row, (string)null, null, (string[])null);
+            picklistInfo.Bind(row, null, null, (string[])null);
 
             int picklistId = row["rec_id"].ToInteger();
             // A record id of 0 or less means nothing was found; the info panel has already been

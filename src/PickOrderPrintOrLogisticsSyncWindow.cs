@@ -212,13 +212,13 @@ namespace LorreZo.Control
             var pickOrderDataList = GetPicklistData(warehouseId, pickOrderIdList, template);
 
             // The job name carries a timestamp to tell print jobs apart.
-            template.StartJob("分拣波次-"+Session.Now.ToString("yyyy-MM-dd HH:mm:ss"), (Action)(() =>
+            template.StartJob("分拣波次-"+Session.Now.ToString("yyyy-MM-dd HH:mm:ss"), () =>
             {
                 foreach (PrintData print_data in pickOrderDataList)
                 {
                     template.PrintPages(print_data.Order, print_data.Tables);
                 }
-            }));
+            });
             try
             {
                 // When the print status update fails, the error is shown and the order is not

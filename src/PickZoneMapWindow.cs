@@ -458,7 +458,7 @@ namespace LorreZo.Control
 						wallStyle = (int)(shelfWidth * ratio) + "px";
 					}
 					else {
-						wallStyle = (int)((decimal)2 * shelfWidth * ratio) + "px";
+						wallStyle = (int)(2 * shelfWidth * ratio) + "px";
 					}
 				}
 				else {
@@ -467,7 +467,7 @@ namespace LorreZo.Control
 						wallStyle = (int)(shelfWidth * ratio) + "px";
 					}
 					else {
-						wallStyle = (int)((decimal)2 * shelfWidth * ratio) + "px";
+						wallStyle = (int)(2 * shelfWidth * ratio) + "px";
 					}
 				}
 
@@ -522,7 +522,7 @@ namespace LorreZo.Control
 						wallStyle = (int)(shelfWidth * ratio) + "px";
 					}
 					else if (rowIndex % 2 == 0) {
-						wallStyle = (int)((decimal)2 * shelfWidth * ratio) + "px";
+						wallStyle = (int)(2 * shelfWidth * ratio) + "px";
 					}
 					else if (rowIndex == rows - 1) {
 						wallStyle = (int)(shelfWidth * ratio) + "px";
@@ -534,7 +534,7 @@ namespace LorreZo.Control
 					}
 					more = rowIndex >> 1;
 					if (rowIndex % 2 == 1) {
-						wallStyle = (int)((decimal)2 * shelfWidth * ratio) + "px";
+						wallStyle = (int)(2 * shelfWidth * ratio) + "px";
 					}
 					else {
 						wallStyle = (int)(shelfWidth * ratio) + "px";

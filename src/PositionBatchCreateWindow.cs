@@ -235,7 +235,7 @@ namespace LorreZo.Control
             DB.Call("setting.WarehousePosition.batchCreate", args, param, positionSize);
 
             Alert("保存成功！");
-            EndDialog((int)ModalResult.OK);
+            EndDialog(ModalResult.OK);
 
 
         }

@@ -34,7 +34,7 @@ namespace LorreZo.Control
             // Database errors are not caught here, so this message shows only after the call
             // returns.
             Alert("保存成功！");
-            EndDialog((int)ModalResult.OK);
+            EndDialog(ModalResult.OK);
 
         }
 

@@ -110,8 +110,8 @@ namespace LorreZo.Control {
                 decimal rowSpace = (decimal)sub_zone["row_space"];
                 decimal shelfLength = (decimal)sub_zone["shelf_length"];
                 decimal shelfWidth = (decimal)sub_zone["shelf_width"];
-                decimal x = ((object)sub_zone["x"]).ToDecimal(0.0m);
-                decimal y = ((object)sub_zone["y"]).ToDecimal(0.0m);
+                decimal x = sub_zone["x"].ToDecimal(0.0m);
+                decimal y = sub_zone["y"].ToDecimal(0.0m);
 
                 var subZoneInfo = new SubZoneInfo()
                 {

@@ -118,7 +118,7 @@ namespace LorreZo.Control
 			{
 				var zone = (IDictionary<string, object>)DB.Call("setting.WarehousePosition.getZone", args.ZoneId);
 				// A zone record without a "type" entry gives type 0.
-				args.ZoneType = (int)zone.GetValue("type", (object)0);
+				args.ZoneType = (int)zone.GetValue("type", 0);
 			}
 			else
 			{

@@ -78,7 +78,7 @@ namespace LorreZo.Control
             }
 
             Alert("保存成功！");
-            EndDialog((int)ModalResult.OK);
+            EndDialog(ModalResult.OK);
         }
     }
 }

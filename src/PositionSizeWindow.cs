@@ -51,7 +51,7 @@ namespace LorreZo.Control
 
             DB.Call("setting.WarehousePosition.saveSize", changedList);
 
-            EndDialog((int)ModalResult.OK);
+            EndDialog(ModalResult.OK);
         }
     }
 }

@@ -155,7 +155,7 @@ namespace LorreZo.Control
             {
                 try
                 {
-                    return (IList)DB.Call("sales.TradePreorder.cancelQueue", tradeIds as List<int>);
+                    return (IList)DB.Call("sales.TradePreorder.cancelQueue", tradeIds);
                 }
                 finally
                 {

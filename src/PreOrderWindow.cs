@@ -150,7 +150,7 @@ namespace LorreZo.Control
 			base.BatchProcessWithForce<string>(delegate(List<int> tradeIds, string forcePwd)
 			{
 				return this.moveToCheck(tradeIds, forcePwd, 0, true);
-			}, new Func<Window, string>(this.GetForceCheckPwd), string.Empty, "转审核失败", false, (List<ButtonParams>)null, list, true, true);
+			}, new Func<Window, string>(this.GetForceCheckPwd), string.Empty, "转审核失败", false, null, list, true, true);
 		}
 		[Command("#mnu_splitbygoods_tocheck")]
 		[MouseClick("#btn_splitbygoods_tocheck")]

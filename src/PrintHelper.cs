@@ -115,10 +115,10 @@ namespace LorreZo.Control
             if (printDatas == null || printDatas.Count == 0) return printDatas;
             printDatas.ForEach(m =>
             {
-                if (m.Order.ContainsKey("line_num") && m.Order.GetValue("line_num", (object)0) == null) m.Order["line_num"] = 0;
+                if (m.Order.ContainsKey("line_num") && m.Order.GetValue("line_num", 0) == null) m.Order["line_num"] = 0;
             });
             // The (int) cast assumes line_num is stored as a boxed int.
-            PrintData sources = printDatas.Find(e => (int)e.Order.GetValue("line_num", (object)0) > 0);
+            PrintData sources = printDatas.Find(e => (int)e.Order.GetValue("line_num", 0) > 0);
 
             if (sources == null) return printDatas;
 

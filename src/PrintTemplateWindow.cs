@@ -2444,7 +2444,7 @@ namespace LorreZo.Control
         string PixelToMM(int n)
         {
             // Pixels to millimetres at the screen DPI: at 96 pixels per inch, 96px gives 25.4mm.
-            decimal val = (decimal)n * 25.4M / Utils.PixelsPerInch(false);
+            decimal val = n * 25.4M / Utils.PixelsPerInch(false);
             return val.ToString(1, true);
         }
 
@@ -3154,11 +3154,11 @@ namespace LorreZo.Control
             LoadStyleRaw(e, o, "text_decoration", (val) =>
             {
                 // Underline and italic were saved as 1/0 and are mapped back to CSS keywords here.
-                return ((string)val).ToBool() ? "underline" : "none";
+                return val.ToBool() ? "underline" : "none";
             });
             LoadStyleRaw(e, o, "font_style", (val) =>
             {
-                return ((string)val).ToBool() ? "italic" : "none";
+                return val.ToBool() ? "italic" : "none";
             });
             if (o.ContainsKey("text_align"))
             {

@@ -317,7 +317,7 @@ namespace LorreZo.Control
                 int status = element.GetData("status", 0);
                 if (recId != 0)
                 {
-                    if (status == (int)ProcessExtStatus.WAIT_ARRIVE)
+                    if (status == ProcessExtStatus.WAIT_ARRIVE)
                     {
                         p.Add("rec_id", recId);
                         p.Add("process_ext_id", processExtId);
@@ -353,7 +353,7 @@ namespace LorreZo.Control
                 {
                     int status = element.GetData("status", 0);
 
-                    if (status == (int)ProcessExtStatus.WAIT_ARRIVE)
+                    if (status == ProcessExtStatus.WAIT_ARRIVE)
                     {
                         isUpdate = false;
                     }
@@ -366,10 +366,10 @@ namespace LorreZo.Control
                     {
                         return;
                     }
-                    int status = el.GetData("status", (int)ProcessExtStatus.PRESTART);
+                    int status = el.GetData("status", ProcessExtStatus.PRESTART);
                     // Only an order that is waiting to produce asks the user whether to start
                     // production. For any other status needAuto stays true without asking.
-                    if (status == (int)ProcessExtStatus.WAIT_PRODUCE && !Confirm("物料已到齐，生产单是否要进入生产中？"))
+                    if (status == ProcessExtStatus.WAIT_PRODUCE && !Confirm("物料已到齐，生产单是否要进入生产中？"))
                     {
                         needAuto = false;
                     }
@@ -412,7 +412,7 @@ namespace LorreZo.Control
             // argument.
             this.processExtId = el.RecId();
             int productId = el.GetData("product_id", 0);
-            int productStatus = el.GetData("status", (int)ProcessExtStatus.PRESTART);
+            int productStatus = el.GetData("status", ProcessExtStatus.PRESTART);
 
             this.BindTab("#bottom_tabs", new Action<string, Element, int, int, int>(OnBindTab), processExtId, productId, productStatus);
         }
@@ -428,7 +428,7 @@ namespace LorreZo.Control
                     lstMaterial.ForEach((Element element) =>
                     {
                         int status = element.GetData("status", 0);
-                        if (status == (int)ProcessExtStatus.WAIT_ARRIVE)
+                        if (status == ProcessExtStatus.WAIT_ARRIVE)
                         {
                             isUpdate = false;
                         }
@@ -436,7 +436,7 @@ namespace LorreZo.Control
                     // While the order is still in draft or submitted, arrival is not allowed.
                     // Materials stay editable until every listed material has arrived, and an
                     // empty list stays editable.
-                    if (productStatus <= (int)ProcessExtStatus.SUBMITTED)
+                    if (productStatus <= ProcessExtStatus.SUBMITTED)
                     {
                         Q("#btn_arrive").SetAttr("disabled", string.Empty);
                         if (lstMaterial != null && lstMaterial.Count > 0 && isUpdate)
@@ -462,7 +462,7 @@ namespace LorreZo.Control
                             Q("#btn_del").RemoveAttr("disabled");
                         }
                     }
-                    else if (productStatus <= (int)ProcessExtStatus.PRODUCING)
+                    else if (productStatus <= ProcessExtStatus.PRODUCING)
                     {
                         Q("#btn_save").SetAttr("disabled", string.Empty);
                         Q("#btn_new").SetAttr("disabled", string.Empty);
@@ -561,7 +561,7 @@ namespace LorreZo.Control
                     return;
                 }
                 int status = el.GetData("status", 0).ToInteger();
-                if (status != (int)ProcessExtStatus.PRODUCING)
+                if (status != ProcessExtStatus.PRODUCING)
                 {
                     Alert("请拆分生产中的生产单");
                     return;
@@ -695,7 +695,7 @@ namespace LorreZo.Control
             {
                 // Every chosen status must lie in the range from waiting to produce to producing,
                 // the same range OnClickSelectGather enforces for selected rows.
-                if (statuses.GetValue(i).ToInteger() < (int)ProcessExtStatus.WAIT_PRODUCE || statuses.GetValue(i).ToInteger() > (int)ProcessExtStatus.PRODUCING)
+                if (statuses.GetValue(i).ToInteger() < ProcessExtStatus.WAIT_PRODUCE || statuses.GetValue(i).ToInteger() > ProcessExtStatus.PRODUCING)
                 {
                     Alert("生产状态请选择待采购物料、待生产、生产中");
                     return;
@@ -722,7 +722,7 @@ namespace LorreZo.Control
             foreach (Element el in process)
             {
                 int status = el.GetData("status", 0).ToInteger();
-                if (status < (int)ProcessExtStatus.WAIT_PRODUCE || status > (int)ProcessExtStatus.PRODUCING)
+                if (status < ProcessExtStatus.WAIT_PRODUCE || status > ProcessExtStatus.PRODUCING)
                 {
                     Alert("请选中待采购物料、待生产、生产中的生产单进行物料汇总");
                     return;
@@ -783,10 +783,10 @@ namespace LorreZo.Control
 
                 // Each menu item is enabled only in the status from which that step is valid.
                 // Start production is also allowed from the arrived status.
-                e.ForEach((it) => { it.ChangeState(status != (int)ProcessExtStatus.PRESTART, ElementState.STATE_DISABLED); }, "#mnu_submit");            //递交
-                e.ForEach((it) => { it.ChangeState(status != (int)ProcessExtStatus.SUBMITTED, ElementState.STATE_DISABLED); }, "#mnu_toedit,#mnu_check"); //返回，审核
-                e.ForEach((it) => { it.ChangeState(status != (int)ProcessExtStatus.WAIT_PRODUCE && status != (int)ProcessExtStatus.ARRIVED, ElementState.STATE_DISABLED); }, "#mnu_produce"); //开始生产
-                e.ForEach((it) => { it.ChangeState(status != (int)ProcessExtStatus.PRODUCING, ElementState.STATE_DISABLED); }, "#mnu_complete"); //生产完成
+                e.ForEach((it) => { it.ChangeState(status != ProcessExtStatus.PRESTART, ElementState.STATE_DISABLED); }, "#mnu_submit");            //递交
+                e.ForEach((it) => { it.ChangeState(status != ProcessExtStatus.SUBMITTED, ElementState.STATE_DISABLED); }, "#mnu_toedit,#mnu_check"); //返回，审核
+                e.ForEach((it) => { it.ChangeState(status != ProcessExtStatus.WAIT_PRODUCE && status != ProcessExtStatus.ARRIVED, ElementState.STATE_DISABLED); }, "#mnu_produce"); //开始生产
+                e.ForEach((it) => { it.ChangeState(status != ProcessExtStatus.PRODUCING, ElementState.STATE_DISABLED); }, "#mnu_complete"); //生产完成
                 // Previous and next step need the order to have a product; no product id means
                 // there are no steps to move between.
                 e.ForEach((it) => { it.ChangeState(productId == 0, ElementState.STATE_DISABLED); }, "#mnu_moveup,#mnu_movedown"); //上一工序，下一工序

@@ -94,7 +94,7 @@ namespace LorreZo.Control {
 			if (args.notAllowChangeProvider) {
 				this.Q("#provider_id").SetAttr("disabled", string.Empty, true);
 			}
-			sellCountHeaders = ControlUtils.LoadCustomCountName((Element)this, ".sell_count", true, true);
+			sellCountHeaders = ControlUtils.LoadCustomCountName(this, ".sell_count", true, true);
 			OnClickSearch();
 		}
 

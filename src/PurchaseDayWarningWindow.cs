@@ -661,7 +661,7 @@ namespace LorreZo.Control
                    
                         // Quantities are stored as decimal, so this sum keeps fractional purchase
                         // units.
-                        info["num"] = (decimal)info.GetValue("num", 0).ToDecimal() + num;
+                        info["num"] = info.GetValue("num", 0).ToDecimal() + num;
                         exists = true;
                    
                 }
@@ -1260,7 +1260,7 @@ namespace LorreZo.Control
                 int specId = element.GetData("spec_id", 0);
                 if (specId == 0) { return; }
                 //供应商ID
-                int providerId = (int)element.GetData("provider_id", 0);
+                int providerId = element.GetData("provider_id", 0);
                 string providerName = element.Field("provider_name").StringValue;
                 string providerNo = element.Field("provider_no").StringValue;
                 string specNo = element.Field("spec_no").StringValue;
@@ -1272,7 +1272,7 @@ namespace LorreZo.Control
                 num = Math.Abs(num);
                 decimal num2 = element.Field("num2").DecimalValue;
                 num2 = Math.Abs(num2);
-                decimal unit_ratio = ((String)element.GetData("unit_ratio", String.Empty)).ToDecimal();
+                decimal unit_ratio = element.GetData("unit_ratio", String.Empty).ToDecimal();
                 decimal minPurchaseNum = element.Field("min_purchase_num").DecimalValue;
                 // The purchase list is keyed by spec ID, "+", then provider ID, for example
                 // "7+12". A spec already in the list with that provider is left as it is, so
@@ -1355,7 +1355,7 @@ namespace LorreZo.Control
         //按货品弹出选择生成采购计划单
         private Boolean PurchaseByGoods(Element element, int count)
         {
-            int provider_id = (int)element.GetData("provider_id", 0);
+            int provider_id = element.GetData("provider_id", 0);
             if (provider_id == 0)
             {
                 Alert("请选择有供应商信息的货品或单品");
@@ -1811,7 +1811,7 @@ namespace LorreZo.Control
                 newRow.Add("provider_id", element.GetData("provider_id", 0));
                 // unit_ratio is stored as a string in row data and is converted to decimal here.
                 // An empty string becomes whatever ToDecimal returns for it.
-                newRow.Add("unit_ratio", ((String)element.GetData("unit_ratio", String.Empty)).ToDecimal());
+                newRow.Add("unit_ratio", element.GetData("unit_ratio", String.Empty).ToDecimal());
                 // Warehouse mode carries the warehouse on each row, because rows from different
                 // warehouses can be mixed.
                 if(mode == 5)

@@ -110,7 +110,7 @@ namespace LorreZo.Control
             ForEach(delegate (Element element)
             {
                 decimal num = element.Field("num").DecimalValue;
-                if ((Decimal)0 < num)
+                if (0 < num)
                 {
                     int specID = element.GetData("spec_id", 0);
                     int providerID = element.GetData("provider_id", 0);                    
@@ -162,7 +162,7 @@ namespace LorreZo.Control
                     {
                         int providerID1 = element.GetData("provider_id", 0);
                         int specID = element.GetData("spec_id", 0);
-                        if (providerID1 == providerID && (Decimal)0 < element.Field("num").DecimalValue)
+                        if (providerID1 == providerID && 0 < element.Field("num").DecimalValue)
                         {
                             element.SetAttr("deleted", string.Empty);
                             this.args.ProviderGoodsInfo.Remove(specID + "+" + providerID);
@@ -210,7 +210,7 @@ namespace LorreZo.Control
             ForEach(delegate (Element element)
             {
                 decimal num = element.Field("num").DecimalValue;
-                if ((Decimal)0 < num)
+                if (0 < num)
                 {
                     int specID = element.GetData("spec_id", 0);
                     int providerID = element.GetData("provider_id", 0);
@@ -257,7 +257,7 @@ namespace LorreZo.Control
                     {
                         int providerID1 = element.GetData("provider_id", 0);
                         int specID = element.GetData("spec_id", 0);
-                        if (providerID1 == providerID && (Decimal)0 < element.Field("num").DecimalValue)
+                        if (providerID1 == providerID && 0 < element.Field("num").DecimalValue)
                         {
                             element.SetAttr("deleted", string.Empty);
                             // Removes the source entry too, so ProviderGoodsInfo stays in step

@@ -35,7 +35,7 @@ namespace LorreZo.Control
 
             // The warehouse id is taken from the row's record id and passed as the single argument
             // of the adapter query.
-            int warehouseId = (int)checkedItem.RecId();
+            int warehouseId = checkedItem.RecId();
             Element bindWarehouseList = Q("#bind_warehouse_list");
             // The list is cleared before rebinding so rows of the previously selected warehouse do
             // not stay mixed in with the new ones.
@@ -53,7 +53,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            int warehouseId = (int)checkedItem.RecId();
+            int warehouseId = checkedItem.RecId();
             Element bindWarehouseList = Q("#bind_warehouse_list");
             // The list carries a "changed" attribute only after a select or deselect command has
             // run; without it nothing was edited and the dialog closes without a database call.

@@ -37,10 +37,10 @@ namespace LorreZo.Control
                                                             "purchase_sku_arrive_time", "purchase_order_alloc_multiple_warehouses",
                                                             "sc_open", "purchase_order_check_stock_start");
 
-            isToOldPurchase = cfgs.GetValue("purchase_return_stockin_to_old_purchase", (object)false).ToBool();
-            isCheckStock = cfgs.GetValue("purchase_order_check_stock_start", (object)false).ToBool();
-            batchPushToPurchasePlatform = cfgs.GetValue("batch_push_to_1688_purchase_platform", (object)false).ToBool();
-            bool subscribeStockinOfJD = cfgs.GetValue("purchase_subscribe_stockin_of_jd", (object)false).ToBool();
+            isToOldPurchase = cfgs.GetValue("purchase_return_stockin_to_old_purchase", false).ToBool();
+            isCheckStock = cfgs.GetValue("purchase_order_check_stock_start", false).ToBool();
+            batchPushToPurchasePlatform = cfgs.GetValue("batch_push_to_1688_purchase_platform", false).ToBool();
+            bool subscribeStockinOfJD = cfgs.GetValue("purchase_subscribe_stockin_of_jd", false).ToBool();
 
             this.BindAttach(new Dictionary<string, string>
                 {
@@ -56,7 +56,7 @@ namespace LorreZo.Control
             int onwayType = LDB.Cfg.Get("print_purchase_onway_type", 0);
             Q("#print_purchase_onway_type").SetValue(onwayType);
 
-            bool scOpen = cfgs.GetValue("sc_open", (object)false).ToBool();
+            bool scOpen = cfgs.GetValue("sc_open", false).ToBool();
             if (!scOpen)
             {
                 Q("[panel='sc_code_detail']").SetStyleAttr("display", "none");
@@ -131,7 +131,7 @@ namespace LorreZo.Control
             postExtensionOnLoad();
 
             //无采购预计到货日期修改权限，单品修改入口隐藏
-            bool checkedCanBeModified = cfgs.GetValue("purchase_sku_arrive_time", (object)false).ToBool();
+            bool checkedCanBeModified = cfgs.GetValue("purchase_sku_arrive_time", false).ToBool();
             if (!checkedCanBeModified)
             {
                 Q("#mnu_update_sku_arrive_time").SetStyleAttr("display", "none");
@@ -151,7 +151,7 @@ namespace LorreZo.Control
                 }
             }, 100);
 
-            bool mulWar = cfgs.GetValue("purchase_order_alloc_multiple_warehouses", (object)false).ToBool();
+            bool mulWar = cfgs.GetValue("purchase_order_alloc_multiple_warehouses", false).ToBool();
             // Only one of the two alternative blocks is kept, depending on whether orders may be
             // allocated to multiple warehouses.
             if (mulWar)
@@ -1877,7 +1877,7 @@ namespace LorreZo.Control
                     mergedRow["goods_spec_name_num"] =
                         mergedRow["goods_spec_name_num"] + "\n" +
                         itemTable.GetValue("spec_name", string.Empty) + "*" +
-                        itemTable.GetValue("num", (object)0).ToGoodsNum();
+                        itemTable.GetValue("num", 0).ToGoodsNum();
 
                     mergedRow["goods_spec_no_num"] =
                         mergedRow["goods_spec_no_num"] + "\n" +
@@ -1889,7 +1889,7 @@ namespace LorreZo.Control
 
                     mergedRow["goods_spec_column_num"] =
                         mergedRow["goods_spec_column_num"] + "\n" +
-                        itemTable.GetValue("num", (object)0).ToGoodsNum();
+                        itemTable.GetValue("num", 0).ToGoodsNum();
                     mergedRow["goods_spec_remark"] =
                         mergedRow["goods_spec_remark"] + "\n" +
                         itemTable.GetValue("remark", string.Empty);
@@ -1905,7 +1905,7 @@ namespace LorreZo.Control
                     }
                     mergedRow["goods_spec_name_num"] =
                         itemTable.GetValue("spec_name", string.Empty) + "*" +
-                        itemTable.GetValue("num", (object)0).ToGoodsNum();
+                        itemTable.GetValue("num", 0).ToGoodsNum();
 
                     mergedRow["goods_spec_no_num"] =
                         itemTable.GetValue("spec_no", string.Empty);
@@ -1914,7 +1914,7 @@ namespace LorreZo.Control
                         itemTable.GetValue("spec_code", string.Empty);
 
                     mergedRow["goods_spec_column_num"] =
-                        itemTable.GetValue("num", (object)0).ToGoodsNum();
+                        itemTable.GetValue("num", 0).ToGoodsNum();
 
                     mergedRow["goods_spec_remark"] = itemTable.GetValue("remark", string.Empty);
                     tablesMerged.Add(mergedRow);
@@ -2124,7 +2124,7 @@ namespace LorreZo.Control
             var logisticsNoInput2 = new DateTimeInput
             {
                 Title = "预计到货时间:",
-                Value = logisticsTr.GetData("esti_arrive_time", (string)null),
+                Value = logisticsTr.GetData("esti_arrive_time", null),
                 CheckValid = false
             };
 
@@ -2497,7 +2497,7 @@ namespace LorreZo.Control
             // 有数据才查询
             if (Q("#total_count").IntegerValue == 0)
             {
-                Q("#total_goods").SetValue(((object)0).ToGoodsNum());
+                Q("#total_goods").SetValue(0.ToGoodsNum());
                 return;
             }
             Row total = DB.Row("purchase.PurchaseOrder.queryTotalPurchaseInfo", this.ToQueryParam(".flat_bar", "[qp]"));
@@ -2576,7 +2576,7 @@ namespace LorreZo.Control
             {
                 // Trace type defaults to 3 when no value is set. Any other value switches the
                 // tracker to type 1.
-                int traceType = (int)logisticsAppoint.GetValue("trace_type", (object)3);
+                int traceType = (int)logisticsAppoint.GetValue("trace_type", 3);
                 if (traceType != 3)
                 {
                     param.type = 1;
@@ -2627,7 +2627,7 @@ namespace LorreZo.Control
             IDictionary<string, object> logisticsAppoint = (IDictionary<string, object>)DB.Call("statistic.GoodsSendStatistic.queryLogisticsAppointByShop", 0, logisticsCoId);
             if (logisticsAppoint != null)
             {
-                int traceType = (int)logisticsAppoint.GetValue("trace_type", (object)3);
+                int traceType = (int)logisticsAppoint.GetValue("trace_type", 3);
                 if (traceType != 3)
                 {
                     param.type = 1;

@@ -154,12 +154,12 @@ namespace LorreZo.Control
             if (args.ProviderId != 0)
             {
                 qp["provider_id"] = args.ProviderId.ToString();
-                this.QP("provider_id").SetValue(args.ProviderId, true).SetState(Htmlayout.ElementState.STATE_DISABLED, (Htmlayout.ElementState)0, true);
+                this.QP("provider_id").SetValue(args.ProviderId, true).SetState(Htmlayout.ElementState.STATE_DISABLED, Htmlayout.ElementState.STATE_NONE, true);
             }
             if (args.WarehouseId != 0)
             {
                 qp["warehouse_id"] = args.WarehouseId;
-                this.QP("warehouse_id").SetValue(args.WarehouseId, true).SetState(Htmlayout.ElementState.STATE_DISABLED, (Htmlayout.ElementState)0, true);
+                this.QP("warehouse_id").SetValue(args.WarehouseId, true).SetState(Htmlayout.ElementState.STATE_DISABLED, Htmlayout.ElementState.STATE_NONE, true);
             }
             if (args.OrderType != null)
                 qp["order_type"] = string.Join(",", args.OrderType);
@@ -167,7 +167,7 @@ namespace LorreZo.Control
                 qp["settle_status"] = -1;
             qp["warehouse_type"] = args.WarehouseType; 
             // Custom headers are reloaded on every search and passed with the query.
-            purchaseOrderCustHeaders = ControlUtils.LoadCustomPropName((Htmlayout.Element)this, CustomAttrType.PURCHASE_ORDER, "prop", string.Empty, string.Empty, true);
+            purchaseOrderCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.PURCHASE_ORDER, "prop", string.Empty, string.Empty, true);
             Q("#purchase_order_list").DbPageBind2("purchase.PurchaseOrder.query", purchaseOrderCustHeaders, qp);
 
         }

@@ -27,7 +27,7 @@ namespace LorreZo.Control
         /// </summary>
         protected override void OnLoad()
         {
-            var queryParams = (this as Htmlayout.Window).ToQueryParam(".flat_bar");
+            var queryParams = this.ToQueryParam(".flat_bar");
             Q("#purchase_provider_execute_list").DbPageBind("purchase.ProviderGoods.queryExecuteSpec", queryParams);
         }
         #endregion
@@ -228,7 +228,7 @@ namespace LorreZo.Control
                 Alert("录入数字不是有效数字");
                 return;
             }
-            var queryParams = (this as Htmlayout.Window).ToQueryParam(".flat_bar");
+            var queryParams = this.ToQueryParam(".flat_bar");
             // This forces the search to active configurations only, unlike the initial load and
             // the code import.
             queryParams["is_disabled"] = false;

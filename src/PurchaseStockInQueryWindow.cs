@@ -567,10 +567,10 @@ namespace LorreZo.Control
             Dictionary<string, object> search = this.ToQueryParam(".flat_bar", "[qp]");
             // Missing search fields fall back to 0 for the warehouse and an empty string for the
             // rest.
-            int warehouseId = search.GetValue("warehouse_id", (object)0).ToInteger();
-            string providerId = search.GetValue("provider_id", (object)string.Empty).ToString();
-            string purchaseNo = search.GetValue("purchase_no", (object)string.Empty).ToString();
-            string stockinNo = search.GetValue("stockin_no", (object)string.Empty).ToString();
+            int warehouseId = search.GetValue("warehouse_id", 0).ToInteger();
+            string providerId = search.GetValue("provider_id", string.Empty).ToString();
+            string purchaseNo = search.GetValue("purchase_no", string.Empty).ToString();
+            string stockinNo = search.GetValue("stockin_no", string.Empty).ToString();
             StockInPurchaseExportDetailParams @params = new StockInPurchaseExportDetailParams()
             {
                 WarehouseId = warehouseId,

@@ -329,7 +329,7 @@ namespace LorreZo.Control
 
 					decimal num = element.Field( "try_num" ).DecimalValue;
 					num = Math.Abs( num );
-					specInfo[ spec_id ] = num + specInfo.GetValue( spec_id, (decimal)0 );
+					specInfo[ spec_id ] = num + specInfo.GetValue( spec_id, 0 );
 				}, "tr:checked:not(.header):not(.lv_filter)" );
 
 				PurchaseOrderParam purchaseOrderParam = new PurchaseOrderParam() { providerID = warehouseInfo.providerID, warehouseID = warehouseInfo.warehouseID, specInfo = specInfo };
@@ -390,7 +390,7 @@ namespace LorreZo.Control
 
 					decimal num = element.Field( "try_num" ).DecimalValue;
 					num = Math.Abs( num );
-					specInfo[ spec_id ] = num + specInfo.GetValue( spec_id, (decimal)0 );
+					specInfo[ spec_id ] = num + specInfo.GetValue( spec_id, 0 );
 				}, "tr:not(.header):not(.lv_filter)" );
 
 				PurchaseOrderParam purchaseOrderParam = new PurchaseOrderParam() { providerID = warehouseInfo.providerID, warehouseID = warehouseInfo.warehouseID, specInfo = specInfo };
@@ -440,7 +440,7 @@ namespace LorreZo.Control
 
 				decimal num = element.Field( "try_num" ).DecimalValue;
 				num = Math.Abs( num );
-				specInfo[ spec_id ] = num + specInfo.GetValue( spec_id, (decimal)0 );
+				specInfo[ spec_id ] = num + specInfo.GetValue( spec_id, 0 );
 			}, "tr:checked:not(.header):not(.lv_filter)" );
 			// Each detail line carries the provider chosen in the dialog, so all lines go to that
 			// single provider.
@@ -547,7 +547,7 @@ namespace LorreZo.Control
 
 				decimal num = element.Field( "try_num" ).DecimalValue;
 				num = Math.Abs( num );
-				specInfo[ spec_id ] = num + specInfo.GetValue( spec_id, (decimal)0 );
+				specInfo[ spec_id ] = num + specInfo.GetValue( spec_id, 0 );
 			}, "tr:not(.header):not(.lv_filter)" );
 
             Dictionary<string, object> param = new Dictionary<string, object>();

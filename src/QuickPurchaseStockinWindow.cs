@@ -1059,7 +1059,7 @@ namespace LorreZo.Control
                 {
                     //用于批量保存
                     element.SetAttr("deleted", string.Empty, true)
-                        .SetState((Htmlayout.ElementState)0, Htmlayout.ElementState.STATE_CHECKED, true);
+                        .SetState(Htmlayout.ElementState.STATE_NONE, Htmlayout.ElementState.STATE_CHECKED, true);
                 }
             }, "tr:not(.header):checked");
             // The destroy runs after the loop, so rows are not removed while the loop is still

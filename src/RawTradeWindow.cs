@@ -36,7 +36,7 @@ namespace LorreZo.Control
             var config = DB.Cfg.GetBatch("batch_search_use_page_param", "consign_raw_trade_delivery_warehouse_id");
             usePageParam = config.GetValue("batch_search_use_page_param", false).ToBool();
             warehouseId = config.GetValue("consign_raw_trade_delivery_warehouse_id", 0).ToInteger();
-            (this as Htmlayout.Window).BindAttach(new Dictionary<string, string>
+            this.BindAttach(new Dictionary<string, string>
             {
                 ["#goods_list"] = "sales.RawTrade.subOrderAdapter",
                 ["#discount_list"] = "sales.RawTrade.discountAdapter",
@@ -114,7 +114,7 @@ namespace LorreZo.Control
             var id = tr.LongRecId();
             var platformId = tr.GetData("platform_id", 0);
             var tid = tr.GetData("tid", string.Empty);
-            (this as Htmlayout.Window).BindTab("#bottom_tabs", OnBindTab, id, platformId, tid);
+            this.BindTab("#bottom_tabs", OnBindTab, id, platformId, tid);
         }
         #endregion
 
@@ -174,7 +174,7 @@ namespace LorreZo.Control
                 Q("[qp=process_status]").SetValue(10);
             }
 
-            var queryParams = (this as Htmlayout.Window).ToQueryParam(".flat_bar");
+            var queryParams = this.ToQueryParam(".flat_bar");
             Q("#trade_list").DbPageBind("sales.RawTrade.query", queryParams, null);
         }
         #endregion
@@ -197,7 +197,7 @@ namespace LorreZo.Control
 
             // Toolbar filters are combined with the imported ids only when the batch-search
             // setting allows it; otherwise the ids alone drive the query.
-            var queryParams = usePageParam ? (this as Htmlayout.Window).ToQueryParam(".flat_bar")
+            var queryParams = usePageParam ? this.ToQueryParam(".flat_bar")
                                            : new Dictionary<string, object>();
             Q("#trade_list").DbPageBind("sales.RawTrade.query", queryParams, param.ColumnData);
         }
@@ -285,7 +285,7 @@ namespace LorreZo.Control
                     Alert("操作类型有误");
                     return;
             }
-            var queryParams = (this as Htmlayout.Window).ToQueryParam(".flat_bar");
+            var queryParams = this.ToQueryParam(".flat_bar");
             // A pay-time lower bound is required so the batch cannot cover the whole order
             // history.
             if (!queryParams.ContainsKey("pay_time_from"))

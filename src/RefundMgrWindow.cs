@@ -166,7 +166,7 @@ namespace LorreZo.Control
 			// The refund's return warehouse, shop and number prefill the responsibility form.
 			// modelID 0 means no template.
 			pars.orderID = tr.RecId();
-			pars.orderType = (int)OrderTypeConst.SALES_RETURN;
+			pars.orderType = OrderTypeConst.SALES_RETURN;
 			pars.orderNO = tr.Field("refund_no").StringValue;
 			pars.modelID = modelID;
 			pars.WarehouseId = tr.GetData("return_warehouse_id", 0);
@@ -265,7 +265,7 @@ namespace LorreZo.Control
 					var sel_task_tr = Q("#task_list > tr:checked");
 
 					var pars = new TaskParams();
-					pars.orderType = (int)OrderTypeConst.SALES_RETURN;
+					pars.orderType = OrderTypeConst.SALES_RETURN;
 					pars.orderID = sel_refund_tr.RecId();
 					pars.orderNO = sel_refund_tr.Field("refund_no").StringValue;
 					pars.shopID = sel_task_tr.GetData("shop_id", 0);
@@ -484,11 +484,11 @@ namespace LorreZo.Control
 					el.Q("#refund_log").DbBind("aftersales.refund.Refund.getLog", refundId);
 					break;
 				case "task_list":
-					el.Q("#task_list").DbBind("oa.Task.getSalesReturn", (int)OrderTypeConst.SALES_RETURN, refundId);
+					el.Q("#task_list").DbBind("oa.Task.getSalesReturn", OrderTypeConst.SALES_RETURN, refundId);
 					break;
 				case "note_list":
 					el.Q("#note_list").DbBind(
-						"setting.CommonNote.queryByOrder", (int)OrderTypeConst.SALES_RETURN, refundId);
+						"setting.CommonNote.queryByOrder", OrderTypeConst.SALES_RETURN, refundId);
 					break;
 				case "fx_detail":
 					el.Q("#fx_detail_list").DbBind(
@@ -1382,8 +1382,8 @@ namespace LorreZo.Control
 				int tmpType = tr.GetData("type", 0);
 				// Only no-return refunds, returns and no-reason refunds may be merged, and all of
 				// them must share one type.
-				if (tmpType != (int)RefundType.REFUND_TYPE_REFUND_NOT_RETURN && tmpType != (int)RefundType.REFUND_TYPE_RETURN_GOODS
-					&& tmpType != (int)RefundType.REFUND_TYPE_REFUND)
+				if (tmpType != RefundType.REFUND_TYPE_REFUND_NOT_RETURN && tmpType != RefundType.REFUND_TYPE_RETURN_GOODS
+					&& tmpType != RefundType.REFUND_TYPE_REFUND)
 				{
 					Alert("退货单" + tr.Field("refund_no").StringValue + "单据非退货单或售前退款单或退款不退货单,禁止合并");
 					return;
@@ -1939,7 +1939,7 @@ namespace LorreZo.Control
 			int id = tr.RecId();
 			var param = new NoteEditParams
 			{
-				Type = (int)OrderTypeConst.SALES_RETURN,
+				Type = OrderTypeConst.SALES_RETURN,
 				OrderId = id
 			};
 
@@ -2000,7 +2000,7 @@ namespace LorreZo.Control
 
 			// Insured refunds disable their menu items first. The lines below set the state again
 			// for several of the same items.
-			this.OnInitInsuredPopupMenu(e, type == (int)RefundType.REFUND_TYPE_INSURED);
+			this.OnInitInsuredPopupMenu(e, type == RefundType.REFUND_TYPE_INSURED);
 
 			int fromType = sel_tr.GetData("from_type", 0);
 			// ChangeState with true disables the item. Each expression is the condition for
@@ -2011,12 +2011,12 @@ namespace LorreZo.Control
 			e.Q("#mnu_stop_wait").ChangeState(status != (int)REFUND_STATUS.WAIT_FOR_STOCKIN && status != (int)REFUND_STATUS.WAIT_FOR_NOT_STOCKIN && status != (int)REFUND_STATUS.NOT_APPROVED_NOT_STOCKIN, Htmlayout.ElementState.STATE_DISABLED, true);
 			// Pausing a split needs a return refund that is waiting for stock-in (either status)
 			// and has a stock-in status of waiting for processing.
-			e.Q("#mnu_stop_wait_split").ChangeState(type != (int)RefundType.REFUND_TYPE_RETURN_GOODS || (status != (int)REFUND_STATUS.WAIT_FOR_STOCKIN && status != (int)REFUND_STATUS.WAIT_FOR_NOT_STOCKIN) || stockin_status != (int)RefundStockinStatus.STOCKIN_STATUS_WAIT, Htmlayout.ElementState.STATE_DISABLED, true);
-			e.Q("#mnu_attach_pre_stockin").ChangeState(type != (int)RefundType.REFUND_TYPE_RETURN_GOODS && type != (int)RefundType.REFUND_TYPE_SWAP_GOODS, Htmlayout.ElementState.STATE_DISABLED, true);
+			e.Q("#mnu_stop_wait_split").ChangeState(type != RefundType.REFUND_TYPE_RETURN_GOODS || (status != (int)REFUND_STATUS.WAIT_FOR_STOCKIN && status != (int)REFUND_STATUS.WAIT_FOR_NOT_STOCKIN) || stockin_status != RefundStockinStatus.STOCKIN_STATUS_WAIT, Htmlayout.ElementState.STATE_DISABLED, true);
+			e.Q("#mnu_attach_pre_stockin").ChangeState(type != RefundType.REFUND_TYPE_RETURN_GOODS && type != RefundType.REFUND_TYPE_SWAP_GOODS, Htmlayout.ElementState.STATE_DISABLED, true);
 			// 修改退回仓库按钮可用条件：1.质量退货单已检入 2.非退款不退货单和售前退款单 3.非待审核
-			e.Q("#chg_warehouse").ChangeState((status == (int)REFUND_STATUS.WAIT_FOR_STOCKIN && stockin_status > 1 && status != (int)REFUND_STATUS.CHECK) || type == (int)RefundType.REFUND_TYPE_REFUND_NOT_RETURN || type == (int)RefundType.REFUND_TYPE_REFUND, Htmlayout.ElementState.STATE_DISABLED, true);
+			e.Q("#chg_warehouse").ChangeState((status == (int)REFUND_STATUS.WAIT_FOR_STOCKIN && stockin_status > 1 && status != (int)REFUND_STATUS.CHECK) || type == RefundType.REFUND_TYPE_REFUND_NOT_RETURN || type == RefundType.REFUND_TYPE_REFUND, Htmlayout.ElementState.STATE_DISABLED, true);
 			// 修改退回仓库按钮可用条件：1.待审核、已审核状态下 2.退款不退货单 3.非分销退换单
-			e.Q("#chg_type_warehouse").ChangeState(status != (int)REFUND_STATUS.CHECK && status != (int)REFUND_STATUS.WAIT_FOR_STOCKIN || type != (int)RefundType.REFUND_TYPE_REFUND_NOT_RETURN || fromType == (int)NEW_TRADE_SOURCE.FENXIAO, Htmlayout.ElementState.STATE_DISABLED, true);
+			e.Q("#chg_type_warehouse").ChangeState(status != (int)REFUND_STATUS.CHECK && status != (int)REFUND_STATUS.WAIT_FOR_STOCKIN || type != RefundType.REFUND_TYPE_REFUND_NOT_RETURN || fromType == (int)NEW_TRADE_SOURCE.FENXIAO, Htmlayout.ElementState.STATE_DISABLED, true);
 		}
 
 		private void OnInitInsuredPopupMenu(Htmlayout.Element e, bool isInsuredRefund)
@@ -2063,7 +2063,7 @@ namespace LorreZo.Control
 				// Only stall-sourced exchange rows count as swaps. The first such row fixes
 				// swapShopId, and each later one must match it.
 				if (!containApiSwap && ElementExtension.GetData(tr, "from_type", 0) == (int)NEW_TRADE_SOURCE.STALL
-					&& ElementExtension.GetData(tr, "type", 0) == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
+					&& ElementExtension.GetData(tr, "type", 0) == RefundType.REFUND_TYPE_SWAP_GOODS)
 				{
 					containApiSwap = true;
 					if (swapShopId == 0)
@@ -2090,7 +2090,7 @@ namespace LorreZo.Control
 					}
 				}
 
-				if (!isInsuredOrder && ElementExtension.GetData(tr, "type", 0) == (int)RefundType.REFUND_TYPE_INSURED)
+				if (!isInsuredOrder && ElementExtension.GetData(tr, "type", 0) == RefundType.REFUND_TYPE_INSURED)
 				{
 					isInsuredOrder = true;
 				}
@@ -2189,7 +2189,7 @@ namespace LorreZo.Control
 			{
 				Element sel_tr = Q("#refund_list > tr:checked");
 				int type = sel_tr.GetData("type", 0); //退换单类型
-				if (type == (int)RefundType.REFUND_TYPE_INSURED)
+				if (type == RefundType.REFUND_TYPE_INSURED)
                 {
 					Alert("保价退款单不允许操作");
 					return;
@@ -2197,7 +2197,7 @@ namespace LorreZo.Control
 				// The warehouse type is stored as a string, so it is compared with the enum values
 				// converted to text. A missing value defaults to a text that matches neither.
 				string warehouseType = sel_tr.GetData("warehouse_type", "无"); //仓库类型
-				if (type != (int)RefundType.REFUND_TYPE_REFUND && !warehouseType.Equals(((int)WAREHOUSE_TYPE.QUALITY).ToString()) && !warehouseType.Equals(((int)WAREHOUSE_TYPE.DEFECT).ToString()))
+				if (type != RefundType.REFUND_TYPE_REFUND && !warehouseType.Equals(((int)WAREHOUSE_TYPE.QUALITY).ToString()) && !warehouseType.Equals(((int)WAREHOUSE_TYPE.DEFECT).ToString()))
 				{
 					var pars = new RefundParams
 					{
@@ -2337,7 +2337,7 @@ namespace LorreZo.Control
 		private bool IsInsured(Element tr)
 		{
 			int type = tr.GetData("type", 0);
-			if (type == (int)RefundType.REFUND_TYPE_INSURED)
+			if (type == RefundType.REFUND_TYPE_INSURED)
             {
 				return true;
             }
@@ -2380,7 +2380,7 @@ namespace LorreZo.Control
 				return;
 			}
 			var pars = new TaskParams();
-			pars.orderType = (int)OrderTypeConst.SALES_RETURN;
+			pars.orderType = OrderTypeConst.SALES_RETURN;
 			pars.orderID = refund_sel_tr.RecId();
 			pars.orderNO = refund_sel_tr.Field("refund_no").StringValue;
 			pars.shopID = refund_sel_tr.GetData("shop_id", 0);
@@ -3043,12 +3043,12 @@ namespace LorreZo.Control
 			}
 
 			// A rule_id of 0 means no rule is attached, and nothing opens.
-			int ruleId = ((object)sel_tr.GetData("rule_id", 0)).ToInteger();
+			int ruleId = sel_tr.GetData("rule_id", 0).ToInteger();
 			if (ruleId == 0)
 			{
 				return;
 			}
-			int ruleSetId = ((object)sel_tr.GetData("set_id", 0)).ToInteger();
+			int ruleSetId = sel_tr.GetData("set_id", 0).ToInteger();
 			int status = 1;
 			var param = new GiftRuleEditParams
 			{

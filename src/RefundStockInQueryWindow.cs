@@ -298,7 +298,7 @@ namespace LorreZo.Control {
 
         [Click("#btn_export")]
         private void OnClickExport() {
-            ((Window)this).DoModal("ExportRefundStockInWindow", null);
+            this.DoModal("ExportRefundStockInWindow", null);
         }
 
         [Click("#btn_sync_fail")]

@@ -47,7 +47,7 @@ namespace LorreZo.Control
         bool platformExchange;
         bool swapGoodsChange;
         int returnWarehouseId;
-        int refundType = (int)RefundType.REFUND_TYPE_RETURN_GOODS;
+        int refundType = RefundType.REFUND_TYPE_RETURN_GOODS;
         ErrorListWindow errorWin;
         protected override void OnLoad()
         {
@@ -98,7 +98,7 @@ namespace LorreZo.Control
                 }
 
                 List<int> tradeOrderIdList = (List<int>)DB.Call("aftersales.refund.Refund.getTradeOrderIdList", args.PlatformId, args.SrcOid);
-                LoadRefundByTradeOrderList(args.TradeId, tradeOrderIdList, args.Type != (int)RefundType.REFUND_TYPE_SWAP_GOODS/*isGuarantee*/, false, 0);
+                LoadRefundByTradeOrderList(args.TradeId, tradeOrderIdList, args.Type != RefundType.REFUND_TYPE_SWAP_GOODS/*isGuarantee*/, false, 0);
             }
             else if (args.TradeId > 0)
             {
@@ -108,7 +108,7 @@ namespace LorreZo.Control
                     ChangeRefundType(args.Type, false/*refreshAmount*/);
                 }
 
-                LoadRefundByTradeOrderList(args.TradeId, null, args.Type != (int)RefundType.REFUND_TYPE_SWAP_GOODS/*isGuarantee*/, false, 0, true/*excludeRefundSuccessOrder*/);
+                LoadRefundByTradeOrderList(args.TradeId, null, args.Type != RefundType.REFUND_TYPE_SWAP_GOODS/*isGuarantee*/, false, 0, true/*excludeRefundSuccessOrder*/);
             }
             else if (args.TradeIdList.Count > 0)
             {
@@ -120,7 +120,7 @@ namespace LorreZo.Control
                 }
                 Q("[field=return_warehouse_id]").SetValue(args.PreWarehouseID);
                 int tid = args.TradeIdList.First(); /* 取一个订单 判断订单类型  */
-                LoadRefundByTradeOrderList(tid, args.TradeOrderIdList, args.Type != (int)RefundType.REFUND_TYPE_SWAP_GOODS/*isGuarantee*/, false, args.PreStockinID);
+                LoadRefundByTradeOrderList(tid, args.TradeOrderIdList, args.Type != RefundType.REFUND_TYPE_SWAP_GOODS/*isGuarantee*/, false, args.PreStockinID);
             }
             else if (args.PreStockinID > 0)
             {
@@ -134,7 +134,7 @@ namespace LorreZo.Control
 
             int type = Q("#type_list").IntegerValue;
             refundType = args.Type;
-            if (type == (int)RefundType.REFUND_TYPE_RETURN_GOODS || type == (int)RefundType.REFUND_TYPE_REFUND_NOT_RETURN)
+            if (type == RefundType.REFUND_TYPE_RETURN_GOODS || type == RefundType.REFUND_TYPE_REFUND_NOT_RETURN)
             {
                 Q("#btn_share_main_refund_amount").SetStyleAttr("display","block");
             }
@@ -261,12 +261,12 @@ namespace LorreZo.Control
             }
 
             /* 售前退货 不允许再修改退货类型 */
-            if (refundType == (int)RefundType.REFUND_TYPE_REFUND)
+            if (refundType == RefundType.REFUND_TYPE_REFUND)
             {
                 Q("[field=type]").SetState(ElementState.STATE_DISABLED);
             }
 
-            if (refundType == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
+            if (refundType == RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 Q("body").RemoveAttr("no_swap");
                 Q("body").RemoveAttr("no_back");
@@ -296,7 +296,7 @@ namespace LorreZo.Control
                 Q("#swap_warehouse_list").SetValue(newExchgInfo["warehouse_id"]);
                 Q("#swap_shop_list").SetValue(newExchgInfo["shop_id"]);
 
-                if (status != (int)RefundStatus.STATUS_WAIT_CHECK)
+                if (status != RefundStatus.STATUS_WAIT_CHECK)
                 {
                     Q("#swap_print_remark").SetState(ElementState.STATE_DISABLED);
                     Q("#swap_cs_remark").SetState(ElementState.STATE_DISABLED);
@@ -316,7 +316,7 @@ namespace LorreZo.Control
             {
                 // 售后 退货 允许添加流水
                 Q("body").SetAttr("no_swap", string.Empty);
-                if (refundType == (int)RefundType.REFUND_TYPE_RETURN_GOODS)
+                if (refundType == RefundType.REFUND_TYPE_RETURN_GOODS)
                 {
                     Q("body").RemoveAttr("no_back");
                 }
@@ -354,14 +354,14 @@ namespace LorreZo.Control
                 }
             }
 
-            if (status != (int)RefundStatus.STATUS_WAIT_CHECK && status != (int)RefundStatus.STATUS_AGREE && status != (int)RefundStatus.STATUS_CANCEL)
+            if (status != RefundStatus.STATUS_WAIT_CHECK && status != RefundStatus.STATUS_AGREE && status != RefundStatus.STATUS_CANCEL)
             {
                 ForEach(e => e.SetState(ElementState.STATE_DISABLED), "#refund_info,#swap_info,#logistics_info");
                 ForEach(e => e.SetState(ElementState.STATE_DISABLED), "#return_list,#swapout_list,#detail_list,#swap_shop_list,#swap_warehouse_list");
                 ForEach(e => e.SetStyleAttr("display", "none"), "#btn_del_refund,#btn_add_spec,#btn_add_suite,#btn_del,#btn_copy_goods,#btn_add_detail,#btn_del_detail");
                 Q(".cmdbar").SetStyleAttr("display", "none");
             }
-            else if (status != (int)RefundStatus.STATUS_WAIT_CHECK)
+            else if (status != RefundStatus.STATUS_WAIT_CHECK)
             {
                 Q("#btn_check").SetStyleAttr("display", "none");
             }
@@ -698,7 +698,7 @@ namespace LorreZo.Control
             int type = Q("#type_list").IntegerValue;
 
             //供销订单不可改为换货类型
-            if (isFx && type == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
+            if (isFx && type == RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 Alert("供销+订单不可创建换货类型退换单");
                 Q("#type_list").SetValue(refundType);
@@ -706,7 +706,7 @@ namespace LorreZo.Control
             }
 
             refundType = type;
-            if (type == (int)RefundType.REFUND_TYPE_RETURN_GOODS || type == (int)RefundType.REFUND_TYPE_REFUND_NOT_RETURN)
+            if (type == RefundType.REFUND_TYPE_RETURN_GOODS || type == RefundType.REFUND_TYPE_REFUND_NOT_RETURN)
             {
                 Q("#btn_share_main_refund_amount").SetStyleAttr("display","block");
             }
@@ -716,7 +716,7 @@ namespace LorreZo.Control
             }
 
             plainFrom = phoneFrom;
-            if (type == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
+            if (type == RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 foreach (Element tr in returnList.Rows())
                 {
@@ -739,7 +739,7 @@ namespace LorreZo.Control
                     plainFrom = "trade";
                 }
 
-                if (tradeIdList.Count > 1 && type == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
+                if (tradeIdList.Count > 1 && type == RefundType.REFUND_TYPE_SWAP_GOODS)
                 {
                     //换出订单创建前的校验
                     object ret = DB.Call("aftersales.refund.Refund.refundInfoCheck", tradeIdList, null);
@@ -762,7 +762,7 @@ namespace LorreZo.Control
         /// <param name="refreshAmount"></param>
         void ChangeRefundType(int type, bool refreshAmount)
         {
-            if (type == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
+            if (type == RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 Q("body").RemoveAttr("no_swap");
                 Q("body").RemoveAttr("no_back");
@@ -773,7 +773,7 @@ namespace LorreZo.Control
                 bottom_tabs.Xcall("select", "return_goods");
 
                 Q("body").SetAttr("no_swap", string.Empty);
-                if (type == (int)RefundType.REFUND_TYPE_RETURN_GOODS)
+                if (type == RefundType.REFUND_TYPE_RETURN_GOODS)
                 {
                     Q("body").RemoveAttr("no_back");
                 }
@@ -1556,7 +1556,7 @@ namespace LorreZo.Control
             param.TradeIdList = tradeIdList;
             if (this.DoModal<RefundGoodsWindow, RefundGoodsParams>(null, param, null) == Window.IDOK)
             {
-                LoadRefundByTradeGiftOrderList(param.OneTradeId, param.TradeOrderIdList, type != (int)RefundType.REFUND_TYPE_SWAP_GOODS /* isGuarantee*/);
+                LoadRefundByTradeGiftOrderList(param.OneTradeId, param.TradeOrderIdList, type != RefundType.REFUND_TYPE_SWAP_GOODS /* isGuarantee*/);
                 customerId = param.CustomerId;
             }
         }
@@ -1697,12 +1697,12 @@ namespace LorreZo.Control
         void OnClickChangeGoods()
         {
             int type = refundInfo.Field("type").IntegerValue;
-            if (type == (int)RefundType.REFUND_TYPE_REFUND)
+            if (type == RefundType.REFUND_TYPE_REFUND)
             {
                 Alert("售前退款不允许更换货品");
                 return;
             }
-            else if (status != 0 && status != (int)RefundStatus.STATUS_WAIT_CHECK && status != (int)RefundStatus.STATUS_AGREE)
+            else if (status != 0 && status != RefundStatus.STATUS_WAIT_CHECK && status != RefundStatus.STATUS_AGREE)
             {
                 Alert("退换单不是待审核和已审核状态不允许更换货品");
                 return;
@@ -1744,12 +1744,12 @@ namespace LorreZo.Control
         void OnClickChangeGoodsByNum()
         {
             int type = refundInfo.Field("type").IntegerValue;
-            if (type == (int)RefundType.REFUND_TYPE_REFUND)
+            if (type == RefundType.REFUND_TYPE_REFUND)
             {
                 Alert("售前退款不允许更换货品");
                 return;
             }
-            else if (status != 0 && status != (int)RefundStatus.STATUS_WAIT_CHECK && status != (int)RefundStatus.STATUS_AGREE)
+            else if (status != 0 && status != RefundStatus.STATUS_WAIT_CHECK && status != RefundStatus.STATUS_AGREE)
             {
                 Alert("退换单不是待审核和已审核状态不允许更换货品");
                 return;
@@ -1958,9 +1958,9 @@ namespace LorreZo.Control
             if (isFx)
             {
                 int tyList = Q("#type_list").IntegerValue;
-                if (tyList == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
+                if (tyList == RefundType.REFUND_TYPE_SWAP_GOODS)
                 {
-                    Q("#type_list").SetValue((byte)RefundType.REFUND_TYPE_RETURN_GOODS);
+                    Q("#type_list").SetValue(RefundType.REFUND_TYPE_RETURN_GOODS);
                     OnRefundTypeChange();
                 }
             }
@@ -2030,7 +2030,7 @@ namespace LorreZo.Control
             RefreshByRefundGoods(true);
             phoneFrom = "trade";
             this.plainFrom = "trade";
-            if (swapTips && tradeIdList.Count > 1 && type == (int)RefundType.REFUND_TYPE_SWAP_GOODS)
+            if (swapTips && tradeIdList.Count > 1 && type == RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 //换出订单创建前的校验
                 object ret = DB.Call("aftersales.refund.Refund.refundInfoCheck", tradeIdList, null);
@@ -2058,7 +2058,7 @@ namespace LorreZo.Control
             param.CustomerId = customerId;
             if (this.DoModal<RefundGoodsWindow, RefundGoodsParams>(null, param, null) == Window.IDOK)
             {
-                LoadRefundByTradeOrderList(param.OneTradeId, param.TradeOrderIdList, type != (int)RefundType.REFUND_TYPE_SWAP_GOODS /* isGuarantee*/, true/*swapTips*/);
+                LoadRefundByTradeOrderList(param.OneTradeId, param.TradeOrderIdList, type != RefundType.REFUND_TYPE_SWAP_GOODS /* isGuarantee*/, true/*swapTips*/);
                 customerId = param.CustomerId;
             }
         }
@@ -2203,7 +2203,7 @@ namespace LorreZo.Control
         {
             /* 仅仅退货换货类型 */
             int type = refundInfo.Field("type").IntegerValue;
-            if (type != (int)RefundType.REFUND_TYPE_SWAP_GOODS)
+            if (type != RefundType.REFUND_TYPE_SWAP_GOODS)
             {
                 return;
             }
@@ -2335,7 +2335,7 @@ namespace LorreZo.Control
             extendData["no_duplicate_return_logistics_no"] = Q("#no_duplicate_return_logistics_no").BoolValue;
 
             int refType = (int)refund["type"];
-            bool isChange = refType == (int)RefundType.REFUND_TYPE_SWAP_GOODS;
+            bool isChange = refType == RefundType.REFUND_TYPE_SWAP_GOODS;
 
             IList tradeIds = new ArrayList();
             List<Dictionary<string, object>> returnGoodsList = new List<Dictionary<string, object>>();
@@ -2521,7 +2521,7 @@ namespace LorreZo.Control
 
                 refund["refund_id"] = refundId;
                 refund["version_id"] = this.versionId;
-                if (status == (int)RefundStatus.STATUS_AGREE && swapGoodsChange && isChange && !Confirm("退换单已审核，是否继续保存?"))
+                if (status == RefundStatus.STATUS_AGREE && swapGoodsChange && isChange && !Confirm("退换单已审核，是否继续保存?"))
                 {
                     return false;
                 }
@@ -2576,7 +2576,7 @@ namespace LorreZo.Control
                 Alert("结算成功");
             }
 
-            if (refType == (int)RefundType.REFUND_TYPE_SWAP_GOODS && updateMode == UPDATE_MODE_CHECK)
+            if (refType == RefundType.REFUND_TYPE_SWAP_GOODS && updateMode == UPDATE_MODE_CHECK)
             {
                 string ret = ((string)DB.Call("aftersales.refund.Refund.autoUploadRefundRemark", refundId, tradeIds));
                 if (ret != null && ret != string.Empty)

@@ -98,7 +98,7 @@ namespace LorreZo.Control
         private List<int> getShopByTaobao() 
         {
             List<short> platfoms = new List<short>();
-            platfoms.Add((short)1);
+            platfoms.Add(1);
             var shop_rows = (List<object>)DB.Call("setting.strategy.MsgCardNotice.getShopByPlatformId", platfoms);
             var shop_ids = new List<int>();
 

@@ -23,7 +23,7 @@ namespace LorreZo.Control
         protected override void OnLoad()
         {
             // A missing rec_id reads as 0, which is treated as a new record.
-            int recId = (int)this.args.GetValue("rec_id", (object)0);
+            int recId = (int)this.args.GetValue("rec_id", 0);
             if (recId != 0)
             {
                 IDictionary<string, object> record = (IDictionary<string, object>)DB.Call("setting.strategy.RemarkExtract.get", recId);
@@ -41,7 +41,7 @@ namespace LorreZo.Control
                 this.Q("[field='is_disabled']").SetValue(record["is_disabled"].ToInteger(), true);
             }
 
-            int classId = (int)this.args.GetValue("class_id", (object)0);
+            int classId = (int)this.args.GetValue("class_id", 0);
             // Class 2 is the buyer remark rule list and class 1 the service remark list, matching
             // the class_id passed by the main window's new and modify buttons.
             if (classId == 2)
@@ -88,7 +88,7 @@ namespace LorreZo.Control
             int target = 0;
             if (targetField != null) target = targetField.IntegerValue;
             // rec_id 0 makes insertOrUpdate insert, and any other value updates that record.
-            int recId = (int)this.args.GetValue("rec_id", (object)0);
+            int recId = (int)this.args.GetValue("rec_id", 0);
             // Cast directly with no default, so the caller must always pass class_id; both callers
             // in the main window set it to 1 or 2.
             int classId = (int)this.args["class_id"];
@@ -143,7 +143,7 @@ namespace LorreZo.Control
             var dict = this.args as IDictionary<string, object>;
             if (dict != null)
             {
-                int classId = (int)dict.GetValue("class_id", (object)0);
+                int classId = (int)dict.GetValue("class_id", 0);
                 if (classId == 1)
                 {//仅客服备注提取
                     this.Q("[panel=customer_remark_rule]").SetStyleAttr("display", "none", true);

@@ -144,7 +144,7 @@ namespace LorreZo.Control
 					}
 				case "note_list":
 					{
-						Q("#note_list").DbBind("setting.CommonNote.queryByOrder", (int)OrderTypeConst.SALES_REPAIR, repairID);
+						Q("#note_list").DbBind("setting.CommonNote.queryByOrder", OrderTypeConst.SALES_REPAIR, repairID);
 						break;
 					}
 			}
@@ -193,7 +193,7 @@ namespace LorreZo.Control
                 return;
             }
             int repairId = orderTr.RecId();
-            var arg = new NoteEditParams { Type = (int)OrderTypeConst.SALES_REPAIR, OrderId = repairId };
+            var arg = new NoteEditParams { Type = OrderTypeConst.SALES_REPAIR, OrderId = repairId };
             if (DoModal<NoteEditWindow, NoteEditParams>(null, arg) == Window.IDOK)
             {
                 // The new note count is written back to the order row so it matches the server
@@ -246,43 +246,43 @@ namespace LorreZo.Control
 			{
 				// With several rows selected every context item is enabled, because per-status
 				// rules only apply to a single order; the server reports per-order failures.
-				ForEach(el => el.SetState((uint)0, ElementState.STATE_DISABLED), "#repair_context_menu > li");
+				ForEach(el => el.SetState(0, ElementState.STATE_DISABLED), "#repair_context_menu > li");
 				return;
 			}
 			Element repairOrder = selectedOrderTr[0];
 			// Single selection: start from all items disabled, then enable only those valid for
 			// the order's status.
-			ForEach(el => el.SetState(ElementState.STATE_DISABLED, (uint)0), "#repair_context_menu > li");
+			ForEach(el => el.SetState(ElementState.STATE_DISABLED, 0), "#repair_context_menu > li");
 			int repairStatus = repairOrder.GetData<int>("repair_status", 0);
 			switch (repairStatus)
 			{
-				case (int)RepairStatus.STATUS_CANCEL:
-					ForEach(el => el.SetState((uint)0, ElementState.STATE_DISABLED), "#mnu_restore");
+				case RepairStatus.STATUS_CANCEL:
+					ForEach(el => el.SetState(0, ElementState.STATE_DISABLED), "#mnu_restore");
 					break;
-				case (int)RepairStatus.STATUS_WAIT_CHECK:
-					ForEach(el => el.SetState((uint)0, ElementState.STATE_DISABLED), "#mnu_check, #mnu_cancel");
+				case RepairStatus.STATUS_WAIT_CHECK:
+					ForEach(el => el.SetState(0, ElementState.STATE_DISABLED), "#mnu_check, #mnu_cancel");
 					break;
-				case (int)RepairStatus.STATUS_WAIT_STOCKIN:                    
-					ForEach(el => el.SetState((uint)0, ElementState.STATE_DISABLED), "#mnu_revert");
+				case RepairStatus.STATUS_WAIT_STOCKIN:                    
+					ForEach(el => el.SetState(0, ElementState.STATE_DISABLED), "#mnu_revert");
 					break;
 				default:
 					break;
 			}
 			bool isFreezed = repairOrder.GetData<int>("freeze_reason", (int)Model.FREEZE_REASON.NONE) != (int)Model.FREEZE_REASON.NONE;
 			// Cancelled orders get neither freeze nor unfreeze enabled.
-			if (repairStatus == (int)RepairStatus.STATUS_CANCEL)//被取消的不能冻结/解冻
+			if (repairStatus == RepairStatus.STATUS_CANCEL)//被取消的不能冻结/解冻
 			{
 			}
 			else if (isFreezed)
 			{
-				Q("#mnu_unfreeze").SetState((uint)0, ElementState.STATE_DISABLED);
+				Q("#mnu_unfreeze").SetState(0, ElementState.STATE_DISABLED);
 			}
 			else
 			{
-				Q("#mnu_freeze").SetState((uint)0, ElementState.STATE_DISABLED);
+				Q("#mnu_freeze").SetState(0, ElementState.STATE_DISABLED);
 			}
 			// Flag items stay enabled for any single selection regardless of status.
-			Q(".icon_flag").SetState((uint)0, ElementState.STATE_DISABLED);
+			Q(".icon_flag").SetState(0, ElementState.STATE_DISABLED);
 		}
         /// <summary>
 		/// 审核单行按钮

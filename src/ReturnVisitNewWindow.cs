@@ -38,7 +38,7 @@ namespace LorreZo.Control
                 Q("[field='visit_no']").SetValue(vil);
                 Q("#customer_table").SetStyleAttr("display", "none");
             } 
-            var visitRow = DB.Row("setting.UserCfgData.getByCode", 1) as Row;
+            var visitRow = DB.Row("setting.UserCfgData.getByCode", 1);
             string[] qts = ((string)visitRow["data"]).Split(',');
             Q("#btn_qt1").SetValue(qts[0]);
             Q("#btn_qt2").SetValue(qts[1]);

@@ -121,7 +121,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            var flagVal = (e.TagName == "li") ? e.AttrInt("value", 0) as object : e.Value;
+            var flagVal = (e.TagName == "li") ? e.AttrInt("value", 0) : e.Value;
             DB.Exec("crm.ReturnVisit.chgFlag", ids, flagVal);
             this.RebindSelected("#visit_list", "crm.ReturnVisit.refreshSelect", "visit_id", ids, "crm.ReturnVisit.query", true);
             Q("#visit_flag").SetValue(flagVal);
@@ -225,7 +225,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            var handler = (e.TagName == "li") ? e.AttrInt("value", 0) as object : e.Value;
+            var handler = (e.TagName == "li") ? e.AttrInt("value", 0) : e.Value;
             DB.Exec("crm.ReturnVisit.assign", ids, handler);
             this.RebindSelected("#visit_list", "crm.ReturnVisit.refreshSelect", "visit_id", ids, "crm.ReturnVisit.query", true);
         }

@@ -25,7 +25,7 @@ namespace LorreZo.Control
         void OnClickSearch()
         {
             // Query parameters come from elements marked qp inside the filter bar.
-            var param = (this as Htmlayout.Window).ToQueryParam(".flat_bar", "[qp]");
+            var param = this.ToQueryParam(".flat_bar", "[qp]");
             this.Q("#rule_list").DbPageBind("setting.strategy.ReturnVisitRule.query", param);
         }
 

@@ -21,9 +21,9 @@ namespace LorreZo.Control
                 customerId = Q("#visit_info").GetData("customer_id", 0);
                 Q("#customer_info").DbBind("crm.Customer.get", customerId);
             }
-            var qt1 = DB.Row("setting.UserCfgData.getByCode", 1) as Row;
+            var qt1 = DB.Row("setting.UserCfgData.getByCode", 1);
             string[] d = ((string)qt1["data"]).Split(',');
-            var qt2 = DB.Row("setting.UserCfgData.getByCode", 2) as Row;
+            var qt2 = DB.Row("setting.UserCfgData.getByCode", 2);
             string[] t = ((string)qt2["data"]).Split(',');
             for (int i = 0; i < 3; i++)
             {

@@ -384,7 +384,7 @@ namespace LorreZo.Control
                 case "field":
                     Element otherRightsTab = el.Parent.Q(":root > [name='other_rights']");
                     otherRightsTab.SetAttr("tab_key",groupId);
-                    Row row = (Row)DB.Row("setting.EmployeeRightGroup.get", groupId);
+                    Row row = DB.Row("setting.EmployeeRightGroup.get", groupId);
                     // The field and other-rights tabs read the same field_rights mask, so each tab
                     // stamps the other's tab_key with the group as well.
                     int rights = (int)row["field_rights"];
@@ -404,7 +404,7 @@ namespace LorreZo.Control
                 case "other_rights":
                     Element fieldTab = el.Parent.Q(":root > [name='field']");
                     fieldTab.SetAttr("tab_key", groupId);
-                    Row r = (Row)DB.Row("setting.EmployeeRightGroup.get", groupId);
+                    Row r = DB.Row("setting.EmployeeRightGroup.get", groupId);
                     int rs = (int)r["field_rights"];
                     ForEach((element) =>
                     {

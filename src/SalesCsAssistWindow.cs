@@ -1092,7 +1092,7 @@ namespace LorreZo.Control
             Q("#cs_remark").SetValue(m["cs_remark"]);
             Q("#print_remark").SetValue(m["print_remark"]);
 
-            var tradeStatus = ((Object)(tr.GetData("trade_status", 0))).ToInteger();
+            var tradeStatus = tr.GetData("trade_status", 0).ToInteger();
             // The cs_remark title gets the remark_title class only for these three statuses.
             if (tradeStatus == (int)TRADE_STATUS.PAID_FORBID_CHECK || 
                 tradeStatus == (int)TRADE_STATUS.ASSIGNED_SKU_FINISH ||

@@ -26,13 +26,13 @@ namespace LorreZo.Control
             {
                 DB.Cfg.SetNoSaveLog("logistics_sync_offline_alert", "no_alert");
             }
-            EndDialog((int)ModalResult.RR_OK);
+            EndDialog(ModalResult.RR_OK);
         }
 
         [Click("#btn_cancle")]
         void OnClickBtnCancle()
         {
-            EndDialog((int)ModalResult.RR_CANCEL);
+            EndDialog(ModalResult.RR_CANCEL);
         }
     }
 }

@@ -37,7 +37,7 @@ namespace LorreZo.Control
         [Click("#btn_ok")]
         void OnClickBtnOk()
         {
-            EndDialog((int)ModalResult.RR_OK);
+            EndDialog(ModalResult.RR_OK);
         }
 
         [Click("#btn_export")]

@@ -72,7 +72,7 @@ namespace LorreZo.Control
                         SimpleGoodsFields = (string)row.GetValue("simple_goods_details", string.Empty),
                         FieldSeparator = (string)row.GetValue("field_separator", string.Empty),
                         GoodsSeparator = (string)row.GetValue("goods_separator", string.Empty),
-                        GoodsNumSeparator = row.GetValue("goods_num_separator", (object)0) == null ? (int)0 : (int)row.GetValue("goods_num_separator", (object)0),
+                        GoodsNumSeparator = row.GetValue("goods_num_separator", 0) == null ? 0 : (int)row.GetValue("goods_num_separator", 0),
                         PageUrl = (string)row.GetValue("page_url", string.Empty),
                         simpleTableDataList = row.GetValue("simple_table_data_list", string.Empty) == null ? null : row.GetValue("simple_table_data_list", string.Empty).ToString(),
                         goodsInterval = (string)row.GetValue("goods_interval", string.Empty),

@@ -137,7 +137,7 @@ namespace LorreZo.Control
                     sum++;
                     Q("#logistics_order_count").SetValue(sum);
 
-                    RowSet res = DB.Rows("wms.ScanLogistics.getSpecList", (Object)tradeID);
+                    RowSet res = DB.Rows("wms.ScanLogistics.getSpecList", tradeID);
                     foreach (Row rows in res)
                     {
                         int specID = (int)rows["spec_id"];

@@ -36,7 +36,7 @@ namespace LorreZo.Control
             {
                 rows.ForEach(i =>
                 {
-                    (this.Q("#link_list_temp > tr").Clone().AppendTo(this.linkList, true).Bind(i as IDictionary<string, object>, fields) as Element)
+                    this.Q("#link_list_temp > tr").Clone().AppendTo(this.linkList, true).Bind(i, fields) 
                         .SetData("shop_id", i["shop_id"]);
                 });
                 return;

@@ -20,7 +20,7 @@ namespace LorreZo.Control
 		{
 			// logisticsId stays 0 when no id is passed; btn_save then never updates anything.
 			logisticsId = (int)args.GetValue("logistics_id", 0);
-			bool isOpenLogisticsDelayTime = (bool)DB.Cfg.Get("logistics_sync_open_logistics_delay_time", false);
+			bool isOpenLogisticsDelayTime = DB.Cfg.Get("logistics_sync_open_logistics_delay_time", false);
 			if (!isOpenLogisticsDelayTime)
 			{
 				Q("#delay_logistics_sync_hours").SetStyleAttr("display", "none");
@@ -141,11 +141,11 @@ namespace LorreZo.Control
 					// 适配上面这样的 多个平台处理为  69#139 
 					if (shopType is string)
 					{
-						shopRs = (RowSet)DB.Rows("setting.Shop.queryByPlatformList", shopType);
+						shopRs = DB.Rows("setting.Shop.queryByPlatformList", shopType);
 					}
 					else
 					{
-						shopRs = (RowSet)DB.Rows("setting.Shop.queryByPlatform", shopType);
+						shopRs = DB.Rows("setting.Shop.queryByPlatform", shopType);
 					}
 
 					ele = new Element("widget");
@@ -386,7 +386,7 @@ namespace LorreZo.Control
 				pddTimedDeliverySFTYKY.Add("SE010101");
 				if (pddTimedDeliverySFTYKY.Contains(timedDelivery))
                 {
-					String sfky_tyky_json = (String)DB.Cfg.Get("pdd_sfky_service_barrier_" + timedDelivery);
+					String sfky_tyky_json = DB.Cfg.Get("pdd_sfky_service_barrier_" + timedDelivery);
 					if (sfky_tyky_json == null || sfky_tyky_json.Equals("1"))
 					{
                         Alert("该类型需联调后使用，请联系您的实施人员。");

@@ -413,7 +413,7 @@ namespace LorreZo.Control {
         [EditValueChanged("[field=position_no]")]
         private void OnPositionEmptyChange(Element td) {
             var tr = td.SelectParent("tr");
-            var value = (string)td.StringValue;
+            var value = td.StringValue;
             // Clearing the position text also clears position_id and marks the row changed, so no
             // stale position is kept.
             if(value == null || value.Equals(string.Empty)) {

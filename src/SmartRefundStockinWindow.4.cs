@@ -329,7 +329,7 @@ namespace LorreZo.Control
             if (row.ContainsKey("swap_refund_id"))
                 swapRefundId = (string)row["swap_refund_id"];
             int defect = 0;
-            var goodsLabel = (long)row["goods_label"].ToLong();
+            var goodsLabel = row["goods_label"].ToLong();
             string offShelves = string.Empty;
             if (defaultDefect)
             {

@@ -48,7 +48,7 @@ namespace LorreZo.Control
             if (logisticsNoMustHave && Q("#logistics_no").StringValue == string.Empty)
             {
                 ShowErrMsg("物流单号必须填写，否则后期无法查找退回包裹！", false, errAttention);
-                Q("#logistics_no").SetState(ElementState.STATE_FOCUS, (ElementState)0, true);
+                Q("#logistics_no").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                 
                 return;
             }
@@ -84,7 +84,7 @@ namespace LorreZo.Control
                 if (needCaseNo)
                 {
                     ShowErrMsg("未扫描筐号！", false, errAttention);
-                    Q("#goods_case_scan").SetState(ElementState.STATE_FOCUS, (ElementState)0, true);
+                    Q("#goods_case_scan").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
                     return;
                 }
                 else
@@ -291,11 +291,11 @@ namespace LorreZo.Control
             searchValueElement.SetValue(string.Empty, true);
             Q("#logistics_no").SetValue(string.Empty, true);
 
-            Q("#buyer_nick").SetValue(string.Empty, true).RemoveAttr("fuzzy", true).SetState((ElementState)0, ElementState.STATE_READONLY, true);
+            Q("#buyer_nick").SetValue(string.Empty, true).RemoveAttr("fuzzy", true).SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true);
             Q(".show_plain[plainType=0]").RemoveAttr("fuzzy", true);
-            Q("#return_name").SetValue(string.Empty, true).RemoveAttr("fuzzy", true).SetState((ElementState)0, ElementState.STATE_READONLY, true);
+            Q("#return_name").SetValue(string.Empty, true).RemoveAttr("fuzzy", true).SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true);
             Q(".show_plain[plainType=1]").RemoveAttr("fuzzy", true);
-            Q("#return_mobile").SetValue(string.Empty, true).RemoveAttr("fuzzy", true).SetState((ElementState)0, ElementState.STATE_READONLY, true);
+            Q("#return_mobile").SetValue(string.Empty, true).RemoveAttr("fuzzy", true).SetState(ElementState.STATE_NONE, ElementState.STATE_READONLY, true);
             Q(".show_plain[plainType=2]").RemoveAttr("fuzzy", true);
             Q("#refund_reason").SetValue(string.Empty, true);
             Q("#refund_type_info").SetValue(string.Empty, true);

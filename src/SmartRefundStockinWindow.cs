@@ -741,7 +741,7 @@ namespace LorreZo.Control
         [KeyDown("body")]
         private bool OnBodyKeyDown(Element e, KeyArguments evt)
         {
-            int keyCode = ((uint)evt.KeyCode).ToInteger();
+            int keyCode = evt.KeyCode.ToInteger();
             // Only Alt+letter, F1–F12 or space are matched against shortcuts, so plain typing in
             // the scan box falls through unchanged.
             if (((evt.AltState & 4) != 0 && keyCode >= aA && keyCode <= zZ)

@@ -32,10 +32,10 @@ namespace LorreZo.Control
 			printTemplate.SetValue (LDB.Cfg.Get ("cfg_goods_sn_template", string.Empty));
 
 
-			goodsCustHeaders = ControlUtils.LoadCustomPropName ((Element)this, CustomAttrType.GOODS_PROP, "prop_goods", "#prop_goods");
-			ControlUtils.LoadCustomPropName (goodsCustHeaders, (Element)this, CustomAttrType.SPEC_PROP, "prop", "#prop");
+			goodsCustHeaders = ControlUtils.LoadCustomPropName (this, CustomAttrType.GOODS_PROP, "prop_goods", "#prop_goods");
+			ControlUtils.LoadCustomPropName (goodsCustHeaders, this, CustomAttrType.SPEC_PROP, "prop", "#prop");
 
-            specCustHeaders = ControlUtils.LoadCustomPropName ((Element)this, CustomAttrType.STOCK_GOODS_SN, "prop_goods_sn", "#prop_goods_sn");
+            specCustHeaders = ControlUtils.LoadCustomPropName (this, CustomAttrType.STOCK_GOODS_SN, "prop_goods_sn", "#prop_goods_sn");
 			// Serial-number custom columns are merged into the goods and spec headers, so the list
 			// adapter receives all custom column names in one map.
 			goodsCustHeaders.Append (specCustHeaders);

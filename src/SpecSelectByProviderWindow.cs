@@ -48,7 +48,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var queryParams = (this as Htmlayout.Window).ToQueryParam(".flat_bar");
+            var queryParams = this.ToQueryParam(".flat_bar");
             Q("#goods_list").DbPageBind("purchase.ProviderGoods.querySpecByProvider", queryParams);
         }
         #endregion

@@ -35,7 +35,7 @@ namespace LorreZo.Control
             // A new entry has SpecialPositionId 0 and ZoneType 0, so the edit dialog leaves both
             // fields empty.
             var paramDic = new SpecialPositionEditParams { WarehouseId = Q("#warehouse_id").IntegerValue };
-            if (this.DoModal<SpecialPositionEditWindow, SpecialPositionEditParams>(null, paramDic, null) == (int)ModalResult.OK)
+            if (this.DoModal<SpecialPositionEditWindow, SpecialPositionEditParams>(null, paramDic, null) == ModalResult.OK)
             {
                 Q("#special_position_info").DbRefresh();
             }
@@ -54,7 +54,7 @@ namespace LorreZo.Control
 
             // A missing position_id or zone_type on the row reads as 0, the same as a new entry.
             var paramDic = new SpecialPositionEditParams { WarehouseId = Q("#warehouse_id").IntegerValue, SpecialPositionId = row.GetData("position_id", 0), ZoneType = row.GetData("zone_type", 0) };
-            if (this.DoModal<SpecialPositionEditWindow, SpecialPositionEditParams>(null, paramDic, null) == (int)ModalResult.OK)
+            if (this.DoModal<SpecialPositionEditWindow, SpecialPositionEditParams>(null, paramDic, null) == ModalResult.OK)
             {
                 Q("#special_position_info").DbRefresh();
             }
@@ -106,7 +106,7 @@ namespace LorreZo.Control
             DB.Call("setting.WarehouseSpecialPosition.update",Q("#warehouse_id").IntegerValue, Q("#position_id").IntegerValue,Q("#zone_type").IntegerValue);
                 
 
-            EndDialog((int)ModalResult.OK);
+            EndDialog(ModalResult.OK);
         }
        
 

@@ -85,7 +85,7 @@ namespace LorreZo.Control
                 Q("#end_date").SetValue(endTime).SetAttr("defval", endTime);
             }
 
-            DateTime updatetimest = LorreZo.Model.ModelUtils.FromZalnozaTimestamp((int)DB.Cfg.Get("refresh_stat_operator_analyze_time", 0));
+            DateTime updatetimest = LorreZo.Model.ModelUtils.FromZalnozaTimestamp(DB.Cfg.Get("refresh_stat_operator_analyze_time", 0));
             Q("#span_time").SetValue(updatetimest.ToString("yyyy-MM-dd HH:mm:ss"));
             OnClickSearch();
         }

@@ -1571,7 +1571,7 @@ namespace LorreZo.Control
                 return;
             }
             List<decimal> numbers = new List<decimal>();
-            List<int> arrSpecIds = ((List<int>)args["specIds"]).ConvertAll(o => (int)o);
+            List<int> arrSpecIds = ((List<int>)args["specIds"]).ConvertAll(o => o);
             
             for(int i = 0; i < arrSpecIds.Count; i++) {
                 numbers.Add(1);

@@ -531,7 +531,7 @@ namespace LorreZo.Control
             }
             int specId = binfo.TargetId;
             // Scan quantity from the barcode entry, which may be more than 1 for a pack barcode.
-            decimal delta = (decimal)binfo.TargetNum;
+            decimal delta = binfo.TargetNum;
             Element currTr = null;
             List<Element> rows = FindAll(string.Format(@"#goods_list>tr[data-spec_id={0}]", specId));
             // With several rows for one spec the user must check exactly one, so the scan goes to

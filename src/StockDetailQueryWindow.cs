@@ -66,14 +66,14 @@ namespace LorreZo.Control
             });
 
             // 自定义属性
-            specCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SPEC_PROP, "prop", "#prop", String.Empty);
+            specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", "#prop", String.Empty);
 
             // Custom price columns reuse the names of prop7 and prop8, so the grid header shows
             // the user-defined labels. Add throws if either key is already there.
             specCustHeaders.Add("custom_price1", specCustHeaders.GetValue("prop7", String.Empty));
             specCustHeaders.Add("custom_price2", specCustHeaders.GetValue("prop8", String.Empty));
             // 自定义数值
-            var countHeaders = ControlUtils.LoadCustomCountName((Element)this, String.Empty, false, true);
+            var countHeaders = ControlUtils.LoadCustomCountName(this, String.Empty, false, true);
             // 自定义库存信息
             var stockCustOptions = ControlUtils.GetSettingPropCache(CustomAttrType.USER_DEFINE_STOCK, true);
             // The count and stock custom names are merged into the same header map before

@@ -217,7 +217,7 @@ namespace LorreZo.Control
             }
 
             int scan_spec_id = gInfo.TargetId;
-            decimal scan_num = (decimal)gInfo.TargetNum;
+            decimal scan_num = gInfo.TargetNum;
 
             Element tr = null;
             // Rows are matched by their data-spec_id attribute, which the scan path sets on rows
@@ -414,7 +414,7 @@ namespace LorreZo.Control
                 { "warehouse_id", args.WarehouseId },
                 { "remark", Q("#spec_info").Field("remark").StringValue },
                 { "is_batch_expire", true},//快捷清点，默认带上批次有效期
-                { "mask", (int)1 },
+                { "mask", 1 },
             };
 
             if (!Confirm("确认清点"))

@@ -16,10 +16,10 @@ namespace LorreZo.Control {
         protected override void OnLoad() {
             type = LDB.Cfg.Get("stock_goods_query_type_config", 0);
             Q("#btn_query_type").SetText(Q(string.Format("#opt_query_mode>option[mode={0}]", type)).GetText(), true);
-            specCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SPEC_PROP, "prop", "#prop", String.Empty, true);
+            specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", "#prop", String.Empty, true);
             specCustHeaders.Add("custom_price1", specCustHeaders.GetValue("prop7", String.Empty));
             specCustHeaders.Add("custom_price2", specCustHeaders.GetValue("prop8", String.Empty));
-            goodsCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.GOODS_PROP, "goods_prop", "#goods_prop", String.Empty, true);
+            goodsCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.GOODS_PROP, "goods_prop", "#goods_prop", String.Empty, true);
             String props = DB.Cfg.Get("stock_sell_out_refund_user_props", "{}");
             if (!props.Equals("{}")) {
                 ForEach(e => {

@@ -11,13 +11,13 @@ namespace LorreZo.Control {
         private Dictionary<string, string> specCustHeaders;
 
         protected override void OnLoad() {
-            Q("#search_info").QP("warehouse_id").Value = args.GetValue("warehouse_id", (Object)null);
-            Q("#search_info").QP("spec_no").Value = args.GetValue("spec_no", (Object)null);
-            Q("#search_info").QP("provider_id").Value = args.GetValue("provider_id", (Object)null);
-            Q("#search_info").QP("goods_no").Value = args.GetValue("goods_no", (Object)null);
-            Q("#search_info").QP("brand_id").Value = args.GetValue("brand_id", (Object)null);
-            Q("#search_info").QP("goods_name").Value = args.GetValue("goods_name", (Object)null);
-            specCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SPEC_PROP, "prop", "#prop", String.Empty, true);
+            Q("#search_info").QP("warehouse_id").Value = args.GetValue("warehouse_id", null);
+            Q("#search_info").QP("spec_no").Value = args.GetValue("spec_no", null);
+            Q("#search_info").QP("provider_id").Value = args.GetValue("provider_id", null);
+            Q("#search_info").QP("goods_no").Value = args.GetValue("goods_no", null);
+            Q("#search_info").QP("brand_id").Value = args.GetValue("brand_id", null);
+            Q("#search_info").QP("goods_name").Value = args.GetValue("goods_name", null);
+            specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", "#prop", String.Empty, true);
             specCustHeaders.Add("custom_price1", specCustHeaders.GetValue("prop7", String.Empty));
             specCustHeaders.Add("custom_price2", specCustHeaders.GetValue("prop8", String.Empty));
             Q("#stock_goods_list").Xcall("attach2", "wms.StockSpec.exportStockGoodsForSku", specCustHeaders);

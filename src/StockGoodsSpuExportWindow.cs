@@ -15,7 +15,7 @@ namespace LorreZo.Control {
             Q("#search_info").QP("goods_no").Value = args.GetValue("goods_no", null);
             Q("#search_info").QP("brand_id").Value = args.GetValue("brand_id", null);
             Q("#search_info").QP("goods_name").Value = args.GetValue("goods_name", null);
-            goodsCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.GOODS_PROP, "goods_prop", "#goods_prop", string.Empty, true);
+            goodsCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.GOODS_PROP, "goods_prop", "#goods_prop", string.Empty, true);
             Q("#stock_goods_spu_list").Xcall("attach2", "wms.StockSpec.exportStockGoodsForSpu", goodsCustHeaders);
         }
 

@@ -22,7 +22,7 @@ namespace LorreZo.Control
             String end = now.ToString("yyyy-MM-dd") + " 23:59:59";
             this.Q("#check_from").SetValue(begin, true).SetAttr("defval", begin, true);
             this.Q("#check_to").SetValue(end, true).SetAttr("defval", end, true);
-            this.specCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SPEC_PROP, "prop", "#prop", String.Empty, true);
+            this.specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", "#prop", String.Empty, true);
             OnClickSearch();
         }
 

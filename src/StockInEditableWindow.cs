@@ -494,7 +494,7 @@ namespace LorreZo.Control
                 {
                     decimal num = element.Field("num").DecimalValue;
                     goodsCount += num;
-                    if (num.CompareTo((decimal)99999999) > 0)
+                    if (num.CompareTo(99999999) > 0)
                     {
                         Alert("数据超限", false, name);
                         goodsCount = 0;
@@ -3267,7 +3267,7 @@ namespace LorreZo.Control
             Element stockinSnList = Q("#stockin_sn_list");
             stockinSnList.DbPageBind("wms.stockin.Base.createSNDetailBatch", recId, num);
 
-            decimal addNum = selectTr.Field("num").DecimalValue + (decimal)num;
+            decimal addNum = selectTr.Field("num").DecimalValue + num;
             selectTr.Field("num").SetValue(ModelUtils.ToGoodsNum(addNum));
             selectTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(addNum / selectTr.Field("unit_ratio").DecimalValue));
             if (selectTr.Field("aux_volume") != null)
@@ -3567,10 +3567,10 @@ namespace LorreZo.Control
         protected bool OrderSave(bool bSubmit, bool bEndDialog = false)
         {
             Dictionary<String, Object> orderParams = Q("#stockin_order_info").Inputs("[field]:not([not_update]):not([not_insert])");
-            orderParams["src_order_id"] = (object)srcOrderId;
-            orderParams["src_order_type"] = (object)srcOrderType;
+            orderParams["src_order_id"] = srcOrderId;
+            orderParams["src_order_type"] = srcOrderType;
             orderParams["version_id"] = versionId;
-            orderParams["stockin_id"] = (Object)stockinId;
+            orderParams["stockin_id"] = stockinId;
             if (srcOrderId == 0)
             {
                 orderParams["mask"] = 1;
@@ -3657,10 +3657,10 @@ namespace LorreZo.Control
         protected bool OrderSaveAndCheck(bool bEndDialog = false)
         {
             Dictionary<String, Object> orderParams = Q("#stockin_order_info").Inputs("[field]:not([not_update]):not([not_insert])");
-            orderParams["src_order_id"] = (object)srcOrderId;
-            orderParams["src_order_type"] = (object)srcOrderType;
+            orderParams["src_order_id"] = srcOrderId;
+            orderParams["src_order_type"] = srcOrderType;
             orderParams["version_id"] = versionId;
-            orderParams["stockin_id"] = (Object)stockinId;
+            orderParams["stockin_id"] = stockinId;
             if (stockinId != 0)
             {
                 return false;

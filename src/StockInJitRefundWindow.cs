@@ -67,7 +67,7 @@ namespace LorreZo.Control
             Q("#goods_list").DbBind("wms.stockin.JitRefund.getOrderDetailAdapter", this.stockinId);
             // Only confirmed receipts can still be edited, so they get the position list and
             // recalculated carton unit quantities.
-            if (this.orderStatus == (int)OrderStatus.CONFIRMED)
+            if (this.orderStatus == OrderStatus.CONFIRMED)
             {
                 
                 this.refZone(this.warehouseId);
@@ -79,7 +79,7 @@ namespace LorreZo.Control
                 }
             }
             //  如果已审核则修改窗口为只读不再允许操作 
-            if (this.orderStatus >= (int)OrderStatus.WAIT_CHECK || this.orderStatus == (int)StockinOrderStatus.STATUS_CANCEL)
+            if (this.orderStatus >= OrderStatus.WAIT_CHECK || this.orderStatus == StockinOrderStatus.STATUS_CANCEL)
             {
                 Q("body .cmdbar").SetStyleAttr("display", "none");
                 
@@ -502,7 +502,7 @@ namespace LorreZo.Control
         protected void DeleteGoods(Element element)
         {
             // 如果已经审核则不允许删除操作 并销毁Element元素
-            if (args != null && this.orderStatus > (int)OrderStatus.CONFIRMED)
+            if (args != null && this.orderStatus > OrderStatus.CONFIRMED)
             {
                 return;
             }

@@ -240,7 +240,7 @@ namespace LorreZo.Control
         {
             // Stores the inverse of the new checkbox value. OnLoad reads this key back with the
             // same meaning.
-            LDB.Cfg["stockin_other_show_sn"] = (Object)!e.BoolValue;
+            LDB.Cfg["stockin_other_show_sn"] = !e.BoolValue;
         }
 
         /// <summary>

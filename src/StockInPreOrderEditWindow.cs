@@ -132,7 +132,7 @@ namespace LorreZo.Control
             }
             else if (busiOrderType == 2)  //调拨单
             {
-                var selParams = new StockTransferSelectParams() { Status = new int[] { (int)TransferStatus.STATUS_CHECK, (int)TransferStatus.STATUS_TRANSFER_IN_DELIVERED, (int)TransferStatus.STATUS_TRANSFER_IN_FORBIDDEN, (int)TransferStatus.STATUS_DONE }, QueryFrom = 2, RightWareType = (int)WarehouseType.WH_TYPE_STOCK, RightAllWareType = (int)WarehouseType.WH_TYPE_RETURN};
+                var selParams = new StockTransferSelectParams() { Status = new int[] { (int)TransferStatus.STATUS_CHECK, (int)TransferStatus.STATUS_TRANSFER_IN_DELIVERED, (int)TransferStatus.STATUS_TRANSFER_IN_FORBIDDEN, (int)TransferStatus.STATUS_DONE }, QueryFrom = 2, RightWareType = WarehouseType.WH_TYPE_STOCK, RightAllWareType = WarehouseType.WH_TYPE_RETURN};
                 var dret = this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, selParams);
                 if (dret != IDOK)
                 {
@@ -318,7 +318,7 @@ namespace LorreZo.Control
                         specIds.Add((int)row["spec_id"]);
                         // Component quantity = quantity per suite × number of suites. For example,
                         // 2 per suite × 3 suites adds 6.
-                        numArr.Add((decimal)row["num"].ToDecimal() * numberList[j]);
+                        numArr.Add(row["num"].ToDecimal() * numberList[j]);
                         checkNegativeArr.Add(false);
                     }
 

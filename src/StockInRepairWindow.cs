@@ -137,7 +137,7 @@ namespace LorreZo.Control
         {
             // orderParams is not used; the header is rebuilt from the form fields.
             Dictionary<string, object> req = fillOrderParams();
-            req.Add("submit", createMode == (int)OrderOperator.CREATE_BY_SUBMIT);
+            req.Add("submit", createMode == OrderOperator.CREATE_BY_SUBMIT);
             req.Add("stockin_goods_list", goodsList);
             int id = (int)DB.Call("wms.stockin.Repair.save", req);
             // Automatic checking happens only on submit and only when the setting is on. A

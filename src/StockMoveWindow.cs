@@ -59,7 +59,7 @@ namespace LorreZo.Control
                 int status = el.GetData("status", 0);
                 // Orders that are not active open read-only with the bars, header and rows
                 // disabled.
-                if (status != (int)OrderStatus.ACTIVE)
+                if (status != OrderStatus.ACTIVE)
                 {
 
                     SetTitle("查看移位单");
@@ -148,7 +148,7 @@ namespace LorreZo.Control
             ps.Multiple = true;
             ps.WarehouseId = this.warehouseId;
             ps.WithNumber = true;
-            if (DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, ps) != (int)IDOK)
+            if (DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, ps) != IDOK)
             {
                 return;
             }
@@ -380,7 +380,7 @@ namespace LorreZo.Control
 
             ps.WarehouseId = warehouseId;
             ps.SpecId = specId;
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, ps) != (int)IDOK)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, ps) != IDOK)
             {
                 return;
             }
@@ -530,7 +530,7 @@ namespace LorreZo.Control
             ps.OtherBatch = false;
             ps.SpecNo = specNo;
             ps.Defect = defect;
-            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, ps) != (int)IDOK)
+            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, ps) != IDOK)
             {
                 return;
             }
@@ -852,7 +852,7 @@ namespace LorreZo.Control
             }
             if (this.args != 0)
             {
-                EndDialog((int)IDOK);
+                EndDialog(IDOK);
             }
             else
             {
@@ -876,7 +876,7 @@ namespace LorreZo.Control
             }
             if (this.args != 0)
             {
-                EndDialog((int)IDOK);
+                EndDialog(IDOK);
             }
             else
             {
@@ -1016,13 +1016,13 @@ namespace LorreZo.Control
                                     moveorderId = ret["moveOrderId"].ToInteger();
 
 
-                                    errorWin.EndDialog((int)IDOK);
+                                    errorWin.EndDialog(IDOK);
                                     // OnClickReset sets moveorderId back to 0 after the forced
                                     // retry, so the next save creates a new order.
                                     OnClickReset();
                                     if (this.args != 0)
                                     {
-                                        EndDialog((int)IDOK);
+                                        EndDialog(IDOK);
                                     }
                                 }
 
@@ -1100,11 +1100,11 @@ namespace LorreZo.Control
 
 
 
-                                    errorWin.EndDialog((int)IDOK);
+                                    errorWin.EndDialog(IDOK);
                                     OnClickReset();
                                     if (this.args != 0)
                                     {
-                                        EndDialog((int)IDOK);
+                                        EndDialog(IDOK);
                                     }
                                 }
 
@@ -1141,7 +1141,7 @@ namespace LorreZo.Control
                 Title = ("请输入强制占用密码:"),
                 Password = true
             };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) == (int)IDOK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) == IDOK)
             {
                 doRevert = true;
                 return ti.Value;
@@ -1253,7 +1253,7 @@ namespace LorreZo.Control
             ps.WarehouseId = warehouseId;
             ps.ZoneId = zoneId;
 
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, ps) != (int)IDOK)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, ps) != IDOK)
             {
                 return;
             }

@@ -21,7 +21,7 @@ namespace LorreZo.Control {
             Q("#consign_from").SetValue(begin, true).SetAttr("defval", begin, true);
             String end = datetime.ToString("yyyy-MM-dd") + " 23:59:59";
             Q("#consign_end").SetValue(end, true).SetAttr("defval", end, true);
-            specCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SPEC_PROP, "prop", "#prop", string.Empty, true);
+            specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", "#prop", string.Empty, true);
             OnClickSearch();
         }
 

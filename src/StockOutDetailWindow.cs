@@ -24,7 +24,7 @@ namespace LorreZo.Control
 			String end = now.ToString("yyyy-MM-dd") + " 23:59:59";
 			this.Q("#consign_end").SetValue(end, true).SetAttr("defval", end, true);
 			this.Q("#src_order_type").SetValue("2,4,8,9,5,14,21,24,34", true);
-			this.specCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SPEC_PROP, "prop", "#prop", String.Empty, true);
+			this.specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", "#prop", String.Empty, true);
 			OnClickSearch();
 		}
 

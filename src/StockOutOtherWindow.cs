@@ -44,7 +44,7 @@ namespace LorreZo.Control
                 {
                     Q("body").SetState(ElementState.STATE_READONLY);
                 }
-                warehouseId = (int)Q("#warehouse_list").IntegerValue;
+                warehouseId = Q("#warehouse_list").IntegerValue;
                 Q("#btn_reset").SetStyleAttr("display", "none");
                 this.Maximize();
             }
@@ -322,7 +322,7 @@ namespace LorreZo.Control
             //导入是增加货品
             foreach (Row row in rs)
             {
-                int spec_id = (int)row["spec_id"].ToInteger();
+                int spec_id = row["spec_id"].ToInteger();
                 
                 if (!row["error_message"].ToString().Equals(string.Empty))
                 {

@@ -506,7 +506,7 @@ namespace LorreZo.Control
                 }
 
                 int specId = element.GetData<int>("spec_id", 0);
-                int num = (int)(element.Field("num").IntegerValue);
+                int num = element.Field("num").IntegerValue;
                 Dictionary<string, object> temp = new Dictionary<string, object>()
                 { { "spec_id",specId },
                     { "num",num },

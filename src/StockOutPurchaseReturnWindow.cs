@@ -84,7 +84,7 @@ namespace LorreZo.Control
             object goodsCountObj = row["goods_count"];
             Q("#goods_count").SetValue(goodsCountObj.ToGoodsNum());
 
-            if (orderStatus != (int)OrderStatus.STOCKOUT_TO_OUTPUT && orderStatus != (int)OrderStatus.STOCKOUT_OUTPUTED)
+            if (orderStatus != OrderStatus.STOCKOUT_TO_OUTPUT && orderStatus != OrderStatus.STOCKOUT_OUTPUTED)
             {
                 Q("body").SetAttr("no_show_stock");
             }
@@ -95,7 +95,7 @@ namespace LorreZo.Control
                 e.SetState(ElementState.STATE_DISABLED);
             }, "#btn_select_order,#warehouse_list");
 
-            if (orderStatus != (int)OrderStatus.STOCKOUT_TO_OUTPUT)
+            if (orderStatus != OrderStatus.STOCKOUT_TO_OUTPUT)
             {
                 Q("#stockout_order_info").SetState(ElementState.STATE_DISABLED);
                 Q("body .cmdbar").SetStyleAttr("display", "none");
@@ -106,20 +106,20 @@ namespace LorreZo.Control
                 }, "#goods_list td[field='remark'],#goods_list td[field='num2'],#goods_list td[field='num'],#goods_list td[field='actual_weight'],#goods_list widget");
             }
 
-            if (orderStatus != (int)OrderStatus.STOCKOUT_TO_OUTPUT)
+            if (orderStatus != OrderStatus.STOCKOUT_TO_OUTPUT)
             {
                 ForEach(e =>
                 {
                     // This block runs only when the status differs, so ChangeState always disables
                     // here.
-                    e.ChangeState(orderStatus != (int)OrderStatus.STOCKOUT_TO_OUTPUT, ElementState.STATE_DISABLED);
+                    e.ChangeState(orderStatus != OrderStatus.STOCKOUT_TO_OUTPUT, ElementState.STATE_DISABLED);
                 }, "#btn_sn_delete,#serial_number");
             }
 
             getDetailByPurchaseOutAdapter();
 
             //未提交
-            if (orderStatus == (int)OrderStatus.STOCKOUT_TO_OUTPUT)
+            if (orderStatus == OrderStatus.STOCKOUT_TO_OUTPUT)
             {
                 OnChangeWarehouse();
                 var gl = Q("#goods_list").Rows();
@@ -161,9 +161,9 @@ namespace LorreZo.Control
             // return's warehouse replaces it.
             int orderId = Q("#warehouse_list").IntegerValue;
             PurchaseReturnSelectParams p = new PurchaseReturnSelectParams();
-            p.Status = new int[] { (int)OrderStatus.PURCHASE_RETURN_GOOD };
-            p.StockOutStatus = new int[] { (int)OrderStatus.PURCHASE_RETURN_STOCKOUT_NO, (int)OrderStatus.PURCHASE_RETURN_STOCKOUT_PART };
-            p.WarehouseType = (int)WarehouseType.ALL;
+            p.Status = new int[] { OrderStatus.PURCHASE_RETURN_GOOD };
+            p.StockOutStatus = new int[] { OrderStatus.PURCHASE_RETURN_STOCKOUT_NO, OrderStatus.PURCHASE_RETURN_STOCKOUT_PART };
+            p.WarehouseType = WarehouseType.ALL;
             if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, p) != IDOK) return;
             //选择后载入单据
             if (purchaseOrderStrongControll && !allowSameGoods)

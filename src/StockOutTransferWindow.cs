@@ -137,7 +137,7 @@ namespace LorreZo.Control
             Q("#goods_count").SetValue(goodsCountObj);
 
             // Stock columns stay visible only for orders waiting to be output or already output.
-            if (orderStatus != (int)OrderStatus.STOCKOUT_TO_OUTPUT && orderStatus != (int)OrderStatus.STOCKOUT_OUTPUTED)
+            if (orderStatus != OrderStatus.STOCKOUT_TO_OUTPUT && orderStatus != OrderStatus.STOCKOUT_OUTPUTED)
             {
                 Q("body").SetAttr("no_show_stock");
             }
@@ -148,7 +148,7 @@ namespace LorreZo.Control
                 e.SetState(ElementState.STATE_DISABLED);
             }, "#btn_select_order,#warehouse_list");
 
-            if (orderStatus != (int)OrderStatus.STOCKOUT_TO_OUTPUT)
+            if (orderStatus != OrderStatus.STOCKOUT_TO_OUTPUT)
             {
                 Q("#stockout_order_info").SetState(ElementState.STATE_DISABLED);
                 Q("body .cmdbar").SetStyleAttr("display", "none");
@@ -161,7 +161,7 @@ namespace LorreZo.Control
                 }, "#goods_list td[field='remark'],#goods_list td[field='price'],#goods_list td[field='num2'],#goods_list td[field='num'],#goods_list widget");
             }
 
-            if (orderStatus != (int)OrderStatus.STOCKOUT_TO_OUTPUT)
+            if (orderStatus != OrderStatus.STOCKOUT_TO_OUTPUT)
             {
                 Q("#btn_sn_delete").SetState(ElementState.STATE_DISABLED);
                 Q("#serial_number").SetState(ElementState.STATE_DISABLED);
@@ -173,7 +173,7 @@ namespace LorreZo.Control
             getDetailByTransferStockOutAdapter();
 
             //未提交
-            if (orderStatus == (int)OrderStatus.STOCKOUT_TO_OUTPUT)
+            if (orderStatus == OrderStatus.STOCKOUT_TO_OUTPUT)
             {
                 // Only an unsubmitted order refreshes zones and adjusts the weight fields.
                 OnChangeWarehouse();
@@ -226,7 +226,7 @@ namespace LorreZo.Control
         {
             StockTransferSelectParams p = new StockTransferSelectParams();
             // Only transfers in the inited, to-input or inputed states can be picked.
-            p.Status = new int[] { (int)OrderStatus.STOCK_TRANSFER_INITED, (int)OrderStatus.STOCK_TRANSFER_TO_INPUT, (int)OrderStatus.STOCK_TRANSFER_INPUTED };
+            p.Status = new int[] { OrderStatus.STOCK_TRANSFER_INITED, OrderStatus.STOCK_TRANSFER_TO_INPUT, OrderStatus.STOCK_TRANSFER_INPUTED };
             p.QueryFrom = 1;
             p.RightWareType = 0;
             p.RightAllWareType = 1;

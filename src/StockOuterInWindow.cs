@@ -733,7 +733,7 @@ namespace LorreZo.Control
             Element tr = e.SelectParent("tr");
             var baseRatio = DB.Call("setting.MeasureUnit.getBaseRatio", tr.Field("unit_id").IntegerValue);
             decimal num = tr.Field("num").DecimalValue;
-            decimal preNum = ((decimal)num / baseRatio.ToDecimal(0));
+            decimal preNum = (num / baseRatio.ToDecimal(0));
             
             tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(preNum));
             tr.Field("unit_ratio").SetValue(baseRatio);
@@ -1390,7 +1390,7 @@ namespace LorreZo.Control
                 return;
 
             DB.Call("wms.outer.OuterIn.deleteSNDetail", delIds);
-            decimal num = tr.Field("num").DecimalValue - ((decimal)delIds.Count);
+            decimal num = tr.Field("num").DecimalValue - delIds.Count;
             tr.Field("num").SetValue(ModelUtils.ToGoodsNum(num));
             tr.Field("num2").SetValue((num / tr.Field("unit_ratio").DecimalValue));
             OnSerialQuery();

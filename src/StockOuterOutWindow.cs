@@ -46,7 +46,7 @@ namespace LorreZo.Control
             {
                 Q("body").SetAttr("nopic", "true");
             }
-            if ((Element)null != Q("#show_pic")) Q("#show_pic").ChangeState(showPic, ElementState.STATE_CHECKED);
+            if (null != Q("#show_pic")) Q("#show_pic").ChangeState(showPic, ElementState.STATE_CHECKED);
             Q(".div_not_show").SetStyleAttr("display", "block");
             Q("#btn_select_order").SetState(ElementState.STATE_DISABLED, 0);
 
@@ -119,7 +119,7 @@ namespace LorreZo.Control
             {
                 audio.Close();
             }
-            if ((Element)errorWin != (Element)null)
+            if (errorWin != null)
             {
                 errorWin.EndDialog(1);
             }
@@ -505,7 +505,7 @@ namespace LorreZo.Control
                     goods_spec_info = "货品名称:" + goodsSpecInfo.GoodsName + ",规格名称：" + goodsSpecInfo.SpecName;
                 }
                 Element tr = gTB.Q(String.Format(":root >tr[data-spec_id={0}][data-defect={1}]", specId, defect));
-                if (tr == (Element)null)
+                if (tr == null)
                 {
                     if (srcOrderType != 0)
                     {
@@ -568,7 +568,7 @@ namespace LorreZo.Control
                     SelectTableRow(tr);
                 }
             }
-            if (lastAdd != (Element)null)
+            if (lastAdd != null)
             {
                 gTB.UnselectAll();
                 lastAdd.SetState(ElementState.STATE_CHECKED, 0).ScrollToView();
@@ -688,7 +688,7 @@ namespace LorreZo.Control
         {
             // 选中的行
             string selector = "#goods_list>tr:checked:not(.header)";
-            if (Q(selector) == (Element)null)
+            if (Q(selector) == null)
             {
                 Alert("请先选中行！");
                 return;
@@ -699,7 +699,7 @@ namespace LorreZo.Control
         private void OnApply(string selector)
         {
             Element el = Element.ElementByUID(Hwnd(true), lastChangeUid);
-            if (el == (Element)null)
+            if (el == null)
             {
                 return;
             }
@@ -743,7 +743,7 @@ namespace LorreZo.Control
 
         protected void SelectTableRow(Element tr)
         {
-            if (tr == (Element)null) return;
+            if (tr == null) return;
             Element table = tr.SelectParent("table", 0);
             table.UnselectAll();
             tr.SetState(ElementState.STATE_CHECKED, 0).ScrollToView();
@@ -789,7 +789,7 @@ namespace LorreZo.Control
         {
             Element gTB = Q("#goods_list");
             Element tr = gTB.Q("tr:checked");
-            if (tr == (Element)null)
+            if (tr == null)
             {
                 Alert("请选择要删除的记录");
                 return;
@@ -871,7 +871,7 @@ namespace LorreZo.Control
                 return;
             }
             decimal base_ratio = tr.Field("unit_ratio").DecimalValue;
-            if (base_ratio == (decimal)0)
+            if (base_ratio == 0)
             {
                 base_ratio = 1;
             }
@@ -1031,12 +1031,12 @@ namespace LorreZo.Control
         {
 
             Element p = e.Parent;
-            if (p == (Element)null)
+            if (p == null)
             {
                 return;
             }
             Element tr = p.Parent;
-            if (tr == (Element)null)
+            if (tr == null)
             {
                 return;
             }
@@ -1072,7 +1072,7 @@ namespace LorreZo.Control
                 return;
             }
             Element selTr = Q("#goods_list>tr:checked");
-            if (selTr == (Element)null)
+            if (selTr == null)
             {
                 Alert("请选择复制的货品");
                 return;
@@ -1195,7 +1195,7 @@ namespace LorreZo.Control
                 }
             }
 
-            if (tr == (Element)null)
+            if (tr == null)
             {
                 Alert("无对应货品");
                 serial.SetState(ElementState.STATE_FOCUS, 0);
@@ -1257,7 +1257,7 @@ namespace LorreZo.Control
         protected void OnClickSnDelete()
         {
             Element tr = Q("#goods_list>tr:checked");
-            if (tr == (Element)null)
+            if (tr == null)
             {
                 Alert("请选择对应货品");
                 return;
@@ -1293,7 +1293,7 @@ namespace LorreZo.Control
         protected void OnSerialQuery()
         {
             Element tr = Q("#goods_list>tr:checked");
-            if (tr == (Element)null)
+            if (tr == null)
             {
                 Alert("请选择要查询的货品");
                 return;
@@ -1336,7 +1336,7 @@ namespace LorreZo.Control
             }
             decimal num = tr.Field("num").DecimalValue;
             decimal ratio = tr.Field("unit_ratio").DecimalValue;
-            if (ratio.Equals((decimal)0))
+            if (ratio.Equals(0))
             {
                 ratio = 1;
             }
@@ -1441,7 +1441,7 @@ namespace LorreZo.Control
         protected void selectGoodsListChange()
         {
             Element tr = Q("#goods_list > tr:checked");
-            if (tr == (Element)null)
+            if (tr == null)
             {
                 return;
             }

@@ -1332,8 +1332,8 @@ namespace LorreZo.Control
                 if (string.IsNullOrEmpty(errorMessage)) continue;
 
                 Dictionary<string, object> dict = new Dictionary<string, object>();
-                dict.Add("spec_id", row.GetValue("spec_id", (object)0).ToInteger());
-                dict.Add("spec_no", row.GetValue("spec_no", (object)string.Empty).ToString());
+                dict.Add("spec_id", row.GetValue("spec_id", 0).ToInteger());
+                dict.Add("spec_no", row.GetValue("spec_no", string.Empty).ToString());
                 dict.Add("error", errorMessage);
 
                 errorResultList.Add(dict);
@@ -1341,7 +1341,7 @@ namespace LorreZo.Control
 
             // The order id is taken from the current row of the import result, and the list is
             // then reloaded from the database.
-            transferId = result.CurrentRow.GetValue("rec_id", (object)0).ToInteger();
+            transferId = result.CurrentRow.GetValue("rec_id", 0).ToInteger();
 
             Q("#select_goods_list").DbBind("wms.stocktransfer.Edit.getTransferDetail", transferId);
             // After import, the mode and warehouses are locked to match the stored order.
@@ -1965,7 +1965,7 @@ namespace LorreZo.Control
             ForEach(element => { goodsCount += element.Field("num").DecimalValue; }, "#select_goods_list > tr:not([deleted]):not(.header)");
 
 
-            Q("#transfer_count").SetValue(((decimal)goodsCount).ToGoodsNum());
+            Q("#transfer_count").SetValue(goodsCount.ToGoodsNum());
         }
 
         private bool OnCheckDecimal()

@@ -215,7 +215,7 @@ namespace LorreZo.Control
             if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { warehouseInput }, null) == IDOK)
             {
                 // The select prompt starts at 0, so choosing nothing still returns 0.
-                int warehouseId = (int)warehouseInput.Value;
+                int warehouseId = warehouseInput.Value;
                 return warehouseId;
             }
             else

@@ -116,7 +116,7 @@ namespace LorreZo.Control {
 			DB.Call("system.Service.registerPrinters", warehouseId, currentServiceType, serviceName, printerNameList);
 			// The table is locked while the service runs so the template choice cannot drift from
 			// printerMap.
-			printerListTable.SetState(ElementState.STATE_DISABLED, (ElementState)0);
+			printerListTable.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE);
 			Q("#btn_start_stop").SetText("停止");
 			this.printerNameList = printerNameList;
 			this.printerMap = printerMap;
@@ -124,7 +124,7 @@ namespace LorreZo.Control {
 		}
 
 		protected override void ServiceStoped() {
-			Q("#printer_list").SetState((ElementState)0, ElementState.STATE_DISABLED);
+			Q("#printer_list").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
 		}
 
 		protected override bool Print(object data, int copies, Dictionary<string, object> task) {

@@ -59,10 +59,10 @@ namespace LorreZo.Control
 			var rows = (List<object>)DB.Call("wms.StockPd.queryQcRecordSum", param);
 			var row = (Row)rows[0];
 
-			Q("#sum_position_num").SetValue(row.GetValue("sum_position_num", (object)0));
-			Q("#sum_goods_type").SetValue(row.GetValue("sum_goods_type", (object)0));
-			Q("#sum_goods_num1").SetValue(row.GetValue("sum_goods_num1", (object)0));
-			Q("#sum_goods_num2").SetValue(row.GetValue("sum_goods_num2", (object)0));
+			Q("#sum_position_num").SetValue(row.GetValue("sum_position_num", 0));
+			Q("#sum_goods_type").SetValue(row.GetValue("sum_goods_type", 0));
+			Q("#sum_goods_num1").SetValue(row.GetValue("sum_goods_num1", 0));
+			Q("#sum_goods_num2").SetValue(row.GetValue("sum_goods_num2", 0));
 		}
 
 		void RefTotal()

@@ -278,7 +278,7 @@ namespace LorreZo.Control
                     isshow = false
                 };
                 var res = DoModal<StockOutOrderSelectWindow, StockOutOrderSelectParams>(null, act);
-                if (res != (int)ModalResult.OK)
+                if (res != ModalResult.OK)
                 {
                     return;
                 }
@@ -392,7 +392,7 @@ namespace LorreZo.Control
                     ReportType = reportType
                 };
                 var res = DoModal<DecryptSettingWindow, DecryptSettingParam>(null, act);
-                if (res == (int)ModalResult.OK)
+                if (res == ModalResult.OK)
                 {
                     decryptType = act.DecryptType;
                     expireDate = act.ExpireDate;
@@ -867,7 +867,7 @@ namespace LorreZo.Control
                 freeMode = true
             };
             var res = DoModal<StockSalesChangeLogisticsWindow, StockSalesMultiLogisticsInfo>(null, act);
-            if (res == (int)ModalResult.OK)
+            if (res == ModalResult.OK)
             {
                 IDictionary<string, object> logisticesInfo = (IDictionary<string, object>)DB.Call("wms.stockout.Sales.getLogisticsOrderById", stockoutId);
                 logisticsNo = (string)logisticesInfo.GetValue("logistics_no", string.Empty);

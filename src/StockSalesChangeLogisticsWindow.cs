@@ -64,7 +64,7 @@ namespace LorreZo.Control
 			int inc = Q("#auto_inc_val").IntegerValue;
 			String remark = Q("#remark").StringValue;
 			//禁止生成物流超过后台配置数量
-			int maxCount = (int)Model.DB.Cfg.Get("logistics_multiple_count", 10);
+			int maxCount = Model.DB.Cfg.Get("logistics_multiple_count", 10);
 			if (count > maxCount)
 			{
 				Alert("一次生成不得超过" + maxCount + "单");
@@ -94,7 +94,7 @@ namespace LorreZo.Control
 			String receiverName = Q("#receiver_name").StringValue;
 			String receiverMobile = receiverMobileElement.StringValue;
 			String receiverAddress = Q("#receiver_address").StringValue;
-			int platformId = ((Object)args.tradeInfo.GetValue("platform_id", 0)).ToInteger();
+			int platformId = args.tradeInfo.GetValue("platform_id", 0).ToInteger();
 			Boolean ignoreTelNo = Q("#ignore_telno").BoolValue;
 
 			//放心购非拆分单复制补发时需要校验“全加密或全不加密”

@@ -185,7 +185,7 @@ namespace LorreZo.Control
 				.ForEach(trade =>
 			{
 				int stockoutId = trade.RecId();
-				int logisticsId = trade.GetData("logistics_id", (int)0);
+				int logisticsId = trade.GetData("logistics_id", 0);
 				List<Int32> stockoutList;
 				if (!logistics2Stockout2Map.ContainsKey(logisticsId))
 				{
@@ -194,7 +194,7 @@ namespace LorreZo.Control
 				}
 				else
 				{
-					stockoutList = logistics2Stockout2Map[logisticsId] as List<Int32>;
+					stockoutList = logistics2Stockout2Map[logisticsId];
 				}
 
 				stockoutList.Add(stockoutId);

@@ -185,7 +185,7 @@ namespace LorreZo.Control
             if (reportType > 0)
             {
                 var param = new DecryptSettingParam { ReportType = reportType };
-                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param, null) == (int)ModalResult.MRES_OK)
+                if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param, null) == ModalResult.MRES_OK)
                 {
                     decryptType = param.DecryptType;
                     expireDate = param.ExpireDate;
@@ -297,7 +297,7 @@ namespace LorreZo.Control
         void OnClickVoiceSetting()
         {
             int result = this.DoModal<CheckVoiceSettingWindow, bool>(null, false);
-            if (result == (int)ModalResult.MRES_OK)
+            if (result == ModalResult.MRES_OK)
             {
                 this.voiceSpeakRate = LDB.Cfg.Get("check_voice_rate", 0);
                 try

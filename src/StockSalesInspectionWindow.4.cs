@@ -413,7 +413,7 @@ namespace LorreZo.Control
                 // list when there is no current pick order, and to order registration otherwise.
                 // Plain inspection goes to registration when useScCode is set.
                 ShowErrorMsg("人工登记拣货出错", false, examineByPicklist ? (lastPickOrderId == 0 ? TAG.ExaminePickListList : TAG.RegPickOrder) : (useScCode ? TAG.RegPickOrder : TAG.ExaminePickList), autoPickErr);
-                controlList.SetValue((int)TAG.RegPickOrder);
+                controlList.SetValue(TAG.RegPickOrder);
             }
             Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
         }
@@ -563,7 +563,7 @@ namespace LorreZo.Control
             {
                 if (pickerRight)             
                 {
-                    controlList.SetValue((int)TAG.TakePickingOrder);
+                    controlList.SetValue(TAG.TakePickingOrder);
                     Q("#picker_list").SetValue(0);
                     Q("#packager_list").SetValue(0);
                     Q("#edt_user_no_picker").SetValue(string.Empty);
@@ -572,11 +572,11 @@ namespace LorreZo.Control
                 {
                     if (examineByPicklist)
                     {
-                        controlList.SetValue((int)(isAllExamined ? TAG.ExaminePickListList : TAG.RegPickOrder));
+                        controlList.SetValue(isAllExamined ? TAG.ExaminePickListList : TAG.RegPickOrder);
                     }
                     else
                     {
-                        controlList.SetValue((int)(useScCode ? TAG.RegPickOrder : TAG.ExaminePickList));
+                        controlList.SetValue(useScCode ? TAG.RegPickOrder : TAG.ExaminePickList);
                     }
                 }
             }
@@ -584,17 +584,17 @@ namespace LorreZo.Control
             {
                 if (examineByPicklist)
                 {
-                    controlList.SetValue((int)(isAllExamined ? TAG.ExaminePickListList : TAG.RegPickOrder));
+                    controlList.SetValue(isAllExamined ? TAG.ExaminePickListList : TAG.RegPickOrder);
                 }
                 else
                 {
-                    controlList.SetValue((int)(useScCode ? TAG.RegPickOrder : TAG.ExaminePickList));
+                    controlList.SetValue(useScCode ? TAG.RegPickOrder : TAG.ExaminePickList);
                 }
             }       
             // In picklist mode this overrides the panel that was chosen above.
             if (examineByPicklist)
             {
-                controlList.SetValue((int)(lastPickOrderId == 0 ? TAG.ExaminePickListList : TAG.RegPickOrder));
+                controlList.SetValue(lastPickOrderId == 0 ? TAG.ExaminePickListList : TAG.RegPickOrder);
             }
             
             Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
@@ -669,7 +669,7 @@ namespace LorreZo.Control
             {
                 if (pickerRight)
                 {
-                    controlList.SetValue((int)TAG.TakePickingOrder);
+                    controlList.SetValue(TAG.TakePickingOrder);
                     Q("#picker_list").SetValue(0);
                     Q("#packager_list").SetValue(0);
                     Q("#edt_user_no_picker").SetValue(string.Empty);
@@ -678,11 +678,11 @@ namespace LorreZo.Control
                 {
                     if (examineByPicklist)
                     {
-                        controlList.SetValue((int)(isAllExamined ? TAG.ExaminePickListList : TAG.RegPickOrder));
+                        controlList.SetValue(isAllExamined ? TAG.ExaminePickListList : TAG.RegPickOrder);
                     }
                     else
                     {
-                        controlList.SetValue((int)(useScCode ? TAG.RegPickOrder : TAG.ExaminePickList));
+                        controlList.SetValue(useScCode ? TAG.RegPickOrder : TAG.ExaminePickList);
                     }
                 }
             }
@@ -690,11 +690,11 @@ namespace LorreZo.Control
             {
                 if (examineByPicklist)
                 {
-                    controlList.SetValue((int)(isAllExamined ? TAG.ExaminePickListList : TAG.RegPickOrder));
+                    controlList.SetValue(isAllExamined ? TAG.ExaminePickListList : TAG.RegPickOrder);
                 }
                 else
                 {
-                    controlList.SetValue((int)(useScCode ? TAG.RegPickOrder : TAG.ExaminePickList));
+                    controlList.SetValue(useScCode ? TAG.RegPickOrder : TAG.ExaminePickList);
                 }
             }
             Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
@@ -741,7 +741,7 @@ namespace LorreZo.Control
             if (registerPackage && scanPackagerAfterExamin && needCheckPackageBeforeSubmit)
             {
                 int controlListTag = controlList.IntegerValue;
-                if (fastExamine || controlListTag == (int)TAG.ScanPackageFrame)
+                if (fastExamine || controlListTag == TAG.ScanPackageFrame)
                 {
                     Q("#edt_barcode").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE);
                     toScanPackage = true;

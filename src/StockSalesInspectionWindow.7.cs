@@ -247,7 +247,7 @@ namespace LorreZo.Control
             {
                 // SubCode "goods_ex" skips the list refresh. Every other DbException refreshes the
                 // list, and that refresh is what sets isAllExamined, which is read just below.
-                bool isNotAllExamine = (string)ex.SubCode == "goods_ex";
+                bool isNotAllExamine = ex.SubCode == "goods_ex";
                 if (!isNotAllExamine)
                 {
                     //这儿抛出异常又有两种情况：1.波次中的订单全部验货完毕；2.本次扫描的商品无可用订单

@@ -182,12 +182,12 @@ namespace LorreZo.Control
                 LDB.Cfg.Set("stockout_exam_nobarcode", false);
             }
             //货品自定义属性
-            goodsCustHeaders = Control.ControlUtils.LoadCustomPropName((Element)this,
+            goodsCustHeaders = Control.ControlUtils.LoadCustomPropName(this,
                 CustomAttrType.GOODS_PROP, "prop", string.Empty, string.Empty);
             // This overload adds the spec property names into the same goodsCustHeaders
             // dictionary, so it must run after the goods property load that creates it.
             Control.ControlUtils.LoadCustomPropName(goodsCustHeaders,
-                (Element)this, CustomAttrType.SPEC_PROP, "p", string.Empty, string.Empty);
+                this, CustomAttrType.SPEC_PROP, "p", string.Empty, string.Empty);
 
             controlList = Q("#control_list");
 

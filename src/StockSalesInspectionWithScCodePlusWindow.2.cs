@@ -538,7 +538,7 @@ namespace LorreZo.Control {
             if("receiver_name".Equals(field) || "buyer_nick".Equals(field)) {
                 return value.Substring(0, 1)+"***";
             } else {
-                int index = (int)(len*2/3);
+                int index = len*2/3;
                 return value.Substring(0, index)+"*****";
             }
             

@@ -446,7 +446,7 @@ namespace LorreZo.Control
             }
             // Recording is tied to this order's stockoutId; it is set before SubmitExamine in case
             // fast examination finishes right away.
-            videoStockoutId = (int)stockoutId;
+            videoStockoutId = stockoutId;
             if (fastExamine)
             {
                 SubmitExamine(true);

@@ -162,7 +162,7 @@ namespace LorreZo.Control
             autoEditable = data.GetValue<string, object>("stockout_examine_checknum_editable", false).ToBool();
             isExamAlert = data.GetValue<string, object>("stockout_examine_alert", false).ToBool();
             examineSnTrim = data.GetValue<string, object>("stockout_examine_sn_trim", 0).ToInteger();
-            if ((bool)LDB.Cfg.Get("stockout_sales_examine_sn", false))
+            if (LDB.Cfg.Get("stockout_sales_examine_sn", false))
             {
                 ShowSnList();
             }
@@ -416,7 +416,7 @@ namespace LorreZo.Control
             Element body = Q("body");
             foreach (string cfg in cfgArray)
             {
-                if (!(bool)LDB.Cfg.Get("stockout_exam_" + cfg, false))
+                if (!LDB.Cfg.Get("stockout_exam_" + cfg, false))
                 {
                     body.SetAttr(cfg, string.Empty);
                 }
@@ -435,7 +435,7 @@ namespace LorreZo.Control
             {
                 Q("#btn_tags_setting").SetStyleAttr("display", "none");
             }
-            this.openVoicePrompt = (bool)LDB.Cfg.Get("stockout_open_voice_prompt", false);
+            this.openVoicePrompt = LDB.Cfg.Get("stockout_open_voice_prompt", false);
             this.openGoodsSequence = LDB.Cfg.Get("stockout_open_goods_sequence", false);
             this.operateTable = LDB.Cfg.Get("stockout_register_operate_table", false);
             this.registerPackage = LDB.Cfg.Get("stockout_register_package", false);

@@ -76,7 +76,7 @@ using System.Collections;
                 if (!string.IsNullOrEmpty(allowAppendWaybill))
                 {
                     Alert(allowAppendWaybill);
-                    EndDialog((int)ModalResult.RR_CANCEL);
+                    EndDialog(ModalResult.RR_CANCEL);
                     return;
                 }
             }
@@ -96,7 +96,7 @@ using System.Collections;
         {
             if (errorWin != null)
             {
-                errorWin.EndDialog((int)ModalResult.RR_CANCEL);
+                errorWin.EndDialog(ModalResult.RR_CANCEL);
             }
         }
         
@@ -172,7 +172,7 @@ using System.Collections;
             }
             if (GenerateLogisticsMultiNO())
             {
-                EndDialog((int)ModalResult.RR_OK);
+                EndDialog(ModalResult.RR_OK);
             }
         }
 
@@ -189,7 +189,7 @@ using System.Collections;
             }
             else if (GenerateLogisticsMultiNO())
             {
-                EndDialog((int)ModalResult.RR_OK);
+                EndDialog(ModalResult.RR_OK);
             }
 
         }

@@ -454,7 +454,7 @@ namespace LorreZo.Control
             {
                 tradeAndDetails = (IDictionary<string, object>)DB.Call("wms.stockout.Sales.getTradeAndDetailForExamine", logisticsOrtradeNo, false, IdenticalExamine, true);
 
-                int status = (int)tradeAndDetails.GetValue("status", (object)0);
+                int status = (int)tradeAndDetails.GetValue("status", 0);
                 // Status 110 is treated as an already finished document and is rejected before
                 // anything is bound.
                 if (status == 110)
@@ -869,13 +869,13 @@ namespace LorreZo.Control
         void OnBtnPicPlus()
         {
             picSize += ((decimal)0.1);
-            if (picSize >= ((decimal)3))
+            if (picSize >= 3)
             {
                 Q("#btn_pic_plus").SetState(ElementState.STATE_DISABLED);
             }
             Q("#btn_pic_minus").SetState(0, ElementState.STATE_DISABLED);
             changePicSize();
-            if (picSize >= ((decimal)3))
+            if (picSize >= 3)
             {
                 Q("#btn_pic_plus").SetState(ElementState.STATE_DISABLED);
             }
@@ -885,13 +885,13 @@ namespace LorreZo.Control
         void OnBtnPicMinus()
         {
             picSize -= ((decimal)0.1);
-            if (picSize <= ((decimal)1))
+            if (picSize <= 1)
             {
                 Q("#btn_pic_minus").SetState(ElementState.STATE_DISABLED);
             }
             Q("#btn_pic_plus").SetState(0, ElementState.STATE_DISABLED);
             changePicSize();
-            if (picSize <= ((decimal)1))
+            if (picSize <= 1)
             {
                 Q("#btn_pic_minus").SetState(ElementState.STATE_DISABLED);
             }
@@ -907,15 +907,15 @@ namespace LorreZo.Control
             LDB.Cfg.Set("stockout_picsize", picSize);
             ForEach(delegate(Element e)
             {
-                e.SetStyleAttr("font-size", ((((decimal)20) * picSize)) + "px");
+                e.SetStyleAttr("font-size", ((20 * picSize)) + "px");
             }, "ul>li");
             ForEach(delegate(Element e)
             {
-                e.SetStyleAttr("width", ((((decimal)100) * picSize)) + "px");
+                e.SetStyleAttr("width", ((100 * picSize)) + "px");
             }, "ul>li");
             ForEach(delegate(Element e)
             {
-                e.SetStyleAttr("height", ((((decimal)200) * picSize)) + "px");
+                e.SetStyleAttr("height", ((200 * picSize)) + "px");
             }, "ul>li");
         }
 
@@ -924,13 +924,13 @@ namespace LorreZo.Control
         void OnBtnNumberPlus()
         {
             numberSize += ((decimal)0.1);
-            if (numberSize >= ((decimal)3))
+            if (numberSize >= 3)
             {
                 Q("#btn_number_plus").SetState(ElementState.STATE_DISABLED);
             }
             Q("#btn_number_minus").SetState(0, ElementState.STATE_DISABLED);
             changeNumberSize();
-            if (numberSize >= ((decimal)3))
+            if (numberSize >= 3)
             {
                 Q("#btn_number_plus").SetState(ElementState.STATE_DISABLED);
             }
@@ -940,13 +940,13 @@ namespace LorreZo.Control
         void OnBtnNumberMinus()
         {
             numberSize -= ((decimal)0.1);
-            if (numberSize <= ((decimal)1))
+            if (numberSize <= 1)
             {
                 Q("#btn_number_minus").SetState(ElementState.STATE_DISABLED);
             }
             Q("#btn_number_plus").SetState(0, ElementState.STATE_DISABLED);
             changeNumberSize();
-            if (numberSize <= ((decimal)1))
+            if (numberSize <= 1)
             {
                 Q("#btn_number_minus").SetState(ElementState.STATE_DISABLED);
             }
@@ -961,7 +961,7 @@ namespace LorreZo.Control
             LDB.Cfg.Set("stockout_numbersize", numberSize);
             ForEach(delegate(Element e)
             {
-                e.SetStyleAttr("font-size", ((((decimal)60) * numberSize)) + "px");
+                e.SetStyleAttr("font-size", ((60 * numberSize)) + "px");
             }, "ul>li .numbersize");
         }
 

@@ -124,7 +124,7 @@ namespace LorreZo.Control
                 Element eButton = Q("#temp_logistics button.btn_offset");
                 // Template type 0 is the plain carrier template list, which allows print offsets.
                 // Any other type loads the service-specific list and disables the offset button.
-                if ((int)printType == 0)
+                if (printType == 0)
                 {
                     eButton.SetState(0, ElementState.STATE_DISABLED, true);
                     Q("#temp_logistics > widget").DbBindSelect("setting.PrintTemplate.getByLogistics", logisticsId);

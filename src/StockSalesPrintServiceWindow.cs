@@ -929,7 +929,7 @@ namespace LorreZo.Control
                 orderSet.ForEach(trade => 
                 {
                     // A row without stockout_id adds 0 to the list.
-                    int stockoutId = (int)trade.GetValue("stockout_id", (object)0);
+                    int stockoutId = (int)trade.GetValue("stockout_id", 0);
                     stockoutIdList.Add(stockoutId);
                 });
             }

@@ -133,7 +133,7 @@ namespace LorreZo.Control
                 // Shipping-note rows go into printDataList first and courier rows after, so the
                 // first half is notes and the second half labels. classifyFunc relies on this
                 // order.
-                sendTypePrintDataList = GetBillPrintData(task.orders, sendTemplate, pendingTask.seq, (int)PrintConstants.ORDER_MASK_SENDBILL, false
+                sendTypePrintDataList = GetBillPrintData(task.orders, sendTemplate, pendingTask.seq, PrintConstants.ORDER_MASK_SENDBILL, false
                     , true);
                 printDataList.AddRange(sendTypePrintDataList);
             }
@@ -210,7 +210,7 @@ namespace LorreZo.Control
                         //填充逻辑数据
                         PrintNode logisticsNode = new PrintNode();
                         logisticsNode.printList = new List<PrintData>();
-                        logisticsNode.orderMask = (int)PrintConstants.ORDER_MASK_LOGISTICS;
+                        logisticsNode.orderMask = PrintConstants.ORDER_MASK_LOGISTICS;
                         logisticsNode.printList.Add(dataList[start]);
                         logisticsNode.logisticsPrintType = par.templateType;
                         if (par.templateType == PrintTemplateType.LOCAL)
@@ -226,7 +226,7 @@ namespace LorreZo.Control
                         //填充配货数据
                         PrintNode sendNode = new PrintNode();
                         sendNode.printList = new List<PrintData>();
-                        sendNode.orderMask = (int)PrintConstants.ORDER_MASK_SENDBILL;
+                        sendNode.orderMask = PrintConstants.ORDER_MASK_SENDBILL;
                         sendNode.printList.Add(dataList[i]);
                         sendNode.erpTemplate = sendTemplate;
                         nodeList.Add(sendNode);
@@ -244,7 +244,7 @@ namespace LorreZo.Control
                 , ctx.printerName, isFreePrint ? 2 : 0);
             // The loop steps through single-bit flags from sendBill up to picklist, so each type
             // set in the mask gets its own markPrinted call.
-            for (int i = (int)PrintConstants.ORDER_MASK_SENDBILL; i <= (int)PrintConstants.ORDER_MASK_PICKLIST; i <<= 1)
+            for (int i = PrintConstants.ORDER_MASK_SENDBILL; i <= PrintConstants.ORDER_MASK_PICKLIST; i <<= 1)
             {
                 if ((i & task.orderMask) != 0)
                 {
@@ -463,14 +463,14 @@ namespace LorreZo.Control
             for (int i = printQueue.Count - 1; i >= 0; i--)
             {
                 string templateId = GetTemplateIdByType(task.pars, printQueue[i]);
-                if (printQueue[i] == (int)PrintConstants.ORDER_MASK_PICKLIST)
+                if (printQueue[i] == PrintConstants.ORDER_MASK_PICKLIST)
                 {
                     // Pick-list tasks carry no copies value and always use a local template.
                     PrintData cacheData = GetPicklistData(orders, templateId, ctx.printerName, false);
 
                     ctx.pending.Insert(0, new PendingData()
                     {
-                        orderMask = (int)PrintConstants.ORDER_MASK_PICKLIST,
+                        orderMask = PrintConstants.ORDER_MASK_PICKLIST,
                         orders = orders,
                         cacheData = new List<PrintData> { cacheData },
                         templateType = PrintTemplateType.LOCAL,
@@ -482,7 +482,7 @@ namespace LorreZo.Control
                     queueLen++;
                     continue;
                 }
-                var templateType = printQueue[i] == (int)PrintConstants.ORDER_MASK_LOGISTICS ? task.pars.templateType : PrintTemplateType.LOCAL;
+                var templateType = printQueue[i] == PrintConstants.ORDER_MASK_LOGISTICS ? task.pars.templateType : PrintTemplateType.LOCAL;
                 var template = templates.Get(templateType, templateId, ctx.printerName);
                 int fieldsMask = SalesPrintTemplateCache.GetFieldsMask(template);
                 List<PrintData> rowList;
@@ -666,7 +666,7 @@ namespace LorreZo.Control
             if (tipForCancel) return;
 
 
-            PrintOrderCfg orderCfg = StockSalesPrintSettingWindow.Get(this, (int)PrintConstants.ORDER_MASK_LOGISTICS, logisticsId, true, true, false);
+            PrintOrderCfg orderCfg = StockSalesPrintSettingWindow.Get(this, PrintConstants.ORDER_MASK_LOGISTICS, logisticsId, true, true, false);
 
             if (orderCfg == null) return;
 

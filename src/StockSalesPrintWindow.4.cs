@@ -279,7 +279,7 @@ namespace LorreZo.Control
             ChangeLogisticsImpl("wms.stockout.Sales.changeLogistics", stockoutIds, id, false);
             // Above the configured count, which defaults to 3000, one full reload replaces the
             // per-row rebinds.
-            int count = (int)DB.Cfg.Get("change_logistics_table_refresh", 3000);
+            int count = DB.Cfg.Get("change_logistics_table_refresh", 3000);
             if (stockoutIds.Count > count)
                 tradeList.DbRefresh();
             else
@@ -423,7 +423,7 @@ namespace LorreZo.Control
             ChangeLogisticsImpl("wms.stockout.Sales.changeLogistics", stockoutIds, data, false);
             // With sub/parent waybill recycling on, changing the carrier can affect rows that were
             // not selected, so the whole list is reloaded.
-            if ((bool)DB.Cfg.Get("recycle_logisticsno_sub_parentwaybill_switch", false))
+            if (DB.Cfg.Get("recycle_logisticsno_sub_parentwaybill_switch", false))
                 tradeList.DbRefresh();
             else
                 RefreshSelectedTrades(stockoutIds);
@@ -441,7 +441,7 @@ namespace LorreZo.Control
             }
 
             List<int> subStockoutIds = new List<int>();
-            if ((bool)DB.Cfg.Get("recycle_logisticsno_sub_parentwaybill_switch", false))
+            if (DB.Cfg.Get("recycle_logisticsno_sub_parentwaybill_switch", false))
             {
                 IList recycleList = (IList)DB.Call("wms.stockout.Sales.getSubParentWaybill", new object[] { ids });
                 if (recycleList != null && recycleList.Count > 0)
@@ -579,7 +579,7 @@ namespace LorreZo.Control
                 else
                     HideErrorList();
             }
-            if ((bool)DB.Cfg.Get("recycle_logisticsno_sub_parentwaybill_switch", false))
+            if (DB.Cfg.Get("recycle_logisticsno_sub_parentwaybill_switch", false))
                 tradeList.DbRefresh();
             else
                 RefreshSelectedTrades(stockoutIds);
@@ -607,7 +607,7 @@ namespace LorreZo.Control
 
             ChangeLogisticsImpl("wms.stockout.Sales.changeLogisticsByPlatform", stockoutIds, data, false);
 
-            if ((bool)DB.Cfg.Get("recycle_logisticsno_sub_parentwaybill_switch", false))
+            if (DB.Cfg.Get("recycle_logisticsno_sub_parentwaybill_switch", false))
                 tradeList.DbRefresh();
             else
                 RefreshSelectedTrades(stockoutIds);

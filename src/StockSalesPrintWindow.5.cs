@@ -713,7 +713,7 @@ namespace LorreZo.Control
                 return;
             }
             int recId = li.RecId();
-            int oldPackageID = li.GetData("package_id", (int)0);
+            int oldPackageID = li.GetData("package_id", 0);
             SelectInput packageInput = new SelectInput
             {
                 Title = "包装:",

@@ -220,7 +220,7 @@ namespace LorreZo.Control
             var nonSpecPrintDataList = new List<PrintData>();
             foreach (PrintData printData in printDataList)
             {
-                var details = printData.Tables["details"] as IList<IDictionary<string, Object>>;
+                var details = printData.Tables["details"];
                 var hasSpec = false;
                 if (null != details && details.Count > 0)
                 {

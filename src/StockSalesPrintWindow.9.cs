@@ -284,7 +284,7 @@ namespace LorreZo.Control
                     {
                         // rec_id defaults to 0, and rows without an id are skipped instead of
                         // being printed.
-                        int pickId = (int)pickOrder.GetValue("rec_id", (object)0);
+                        int pickId = (int)pickOrder.GetValue("rec_id", 0);
                         if (pickId == 0)
                             continue;
 

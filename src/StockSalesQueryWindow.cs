@@ -2342,7 +2342,7 @@ namespace LorreZo.Control
                 if (evt.KeyCode == (uint)KeyCode.VK_ESCAPE)
                 {
                     //关闭界面
-                    frame.EndDialog((int)IDOK);
+                    frame.EndDialog(IDOK);
                 }
 
                 if (evt.KeyCode != (uint)KeyCode.VK_UP && evt.KeyCode != (uint)KeyCode.VK_DOWN)
@@ -2368,12 +2368,12 @@ namespace LorreZo.Control
                 if (logisticsNo == string.Empty)
                 {
                     Alert("物流单号为空或对应出库单未出库", false, "旺店通ERP旗舰版");
-                    frame.EndDialog((int)IDOK);
+                    frame.EndDialog(IDOK);
                     return;
                 }
 
                 frame.Init(Param);
-                frame.ShowWindow((int)IDOK);
+                frame.ShowWindow(IDOK);
             }
         }
 
@@ -2394,7 +2394,7 @@ namespace LorreZo.Control
                 var frame = (LogisticsTrackfastWindow)LogisticsTrackfastWindow.FromName("LogisticsTrackfastWindow");
                 if (frame != null)
                 {
-                    frame.EndDialog((int)IDOK);
+                    frame.EndDialog(IDOK);
                 }
                 return;
             }
@@ -2414,7 +2414,7 @@ namespace LorreZo.Control
             {
                 // A missing trace_type counts as 3. Any other value switches the tracker to type
                 // 1.
-                int traceType = (int)logisticsMap.GetValue("trace_type", (object)3);
+                int traceType = (int)logisticsMap.GetValue("trace_type", 3);
                 if (traceType != 3)
                 {
                     Param.type = 1;

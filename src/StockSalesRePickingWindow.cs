@@ -446,7 +446,7 @@ namespace LorreZo.Control
 
             // Each server dictionary becomes one PrintData; PrintPicklist prints them in this
             // order inside one job.
-            return ((IEnumerable<object>)datasDictList).Select(p => PrintTemplate.DictionaryToPrintData((IDictionary<string, object>)p)).ToList();
+            return datasDictList.Select(p => PrintTemplate.DictionaryToPrintData((IDictionary<string, object>)p)).ToList();
 
         }
     }

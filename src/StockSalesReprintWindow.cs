@@ -31,14 +31,14 @@ class StockSalesReprintWindow : BaseWindow<object>
 
   protected override void OnLoad()
   {
-    autoPrintLogistics= (bool)LDB.Cfg.Get("stockout_sales_logistics_reprint_auto", false);
-    autoPrintSendBill = (bool)LDB.Cfg.Get("stockout_sales_sendbill_reprint_auto", false);
-    enableAudio = (bool)LDB.Cfg.Get("stockout_sales_reprint_audio", false);
-    enableMsgbox = (bool)LDB.Cfg.Get("stockout_sales_reprint_msgbox", false);
-    reprintPick = (bool)LDB.Cfg.Get("stockout_sales_reprint_pick", false);
+    autoPrintLogistics= LDB.Cfg.Get("stockout_sales_logistics_reprint_auto", false);
+    autoPrintSendBill = LDB.Cfg.Get("stockout_sales_sendbill_reprint_auto", false);
+    enableAudio = LDB.Cfg.Get("stockout_sales_reprint_audio", false);
+    enableMsgbox = LDB.Cfg.Get("stockout_sales_reprint_msgbox", false);
+    reprintPick = LDB.Cfg.Get("stockout_sales_reprint_pick", false);
     // This key is read from DB.Cfg while the others come from LDB.Cfg, and it has no switch in
     // OnSwitchChange, so it stays fixed for the life of the window.
-    reuseLogisticsNo = (bool)DB.Cfg.Get("stockout_reuse_logistics_no", false);
+    reuseLogisticsNo = DB.Cfg.Get("stockout_reuse_logistics_no", false);
     setPickStyle(reprintPick);
     this.Q("#pick_order_detail_list").Xcall("attach", "wms.stockout.Sales.getPickOrderDetailByPickNo");
 
@@ -429,8 +429,8 @@ class StockSalesReprintWindow : BaseWindow<object>
     List<Int32>  selectedStockoutIdList = new List<Int32>();
     foreach (Element row in checked_rows)
     {   
-        int stockoutId = ((Int32)row.GetData("stockout_id", 0)).ToInteger();
-        int logisticsId = ((Int32)row.GetData("logistics_id", 0)).ToInteger();
+        int stockoutId = row.GetData("stockout_id", 0).ToInteger();
+        int logisticsId = row.GetData("logistics_id", 0).ToInteger();
         List<int> stockoutIdList;
         if (!logistics2StockoutMap.ContainsKey(logisticsId))
         {

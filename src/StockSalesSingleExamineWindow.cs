@@ -1030,10 +1030,10 @@ namespace LorreZo.Control
 
                 examOrderNum = examinedNum;
                 pickedNum = row["picked_num"].ToDecimal();
-                numsToShow["total_num"] = (Object)totalOrderNum;
-                numsToShow["examined_num"] = (Object)examinedNum;
-                numsToShow["not_examine"] = (Object)(totalOrderNum - examinedNum);
-                numsToShow["examine_goods_num"] = (Object)0;
+                numsToShow["total_num"] = totalOrderNum;
+                numsToShow["examined_num"] = examinedNum;
+                numsToShow["not_examine"] = totalOrderNum - examinedNum;
+                numsToShow["examine_goods_num"] = 0;
                 numPanel.Bind(numsToShow);
 
                 Q("#bk_goods_list").ForEach((element) =>//每轮验货清空爆款列表数据
@@ -1781,8 +1781,8 @@ namespace LorreZo.Control
                 pickedNum = row["picked_num"].ToDecimal();
 
                 numsToShow["examined_num"] = examOrderNum;
-                numsToShow["not_examine"] = (int)(totalOrderNum - examOrderNum);
-                numsToShow["examine_goods_num"] = (Object)0;
+                numsToShow["not_examine"] = totalOrderNum - examOrderNum;
+                numsToShow["examine_goods_num"] = 0;
                 numPanel.Bind(numsToShow);
 
                 if (popNotExaminePage)

@@ -653,7 +653,7 @@ namespace LorreZo.Control
             {
                 Element tr = sprite.Clone();
                 stockoutListTable.Append(tr);
-                tr.Bind((IDictionary<string, object>)objq, "stockout_id", "wms.stockout.Sales.startSortAndFetch");
+                tr.Bind(objq, "stockout_id", "wms.stockout.Sales.startSortAndFetch");
 
                 int stockoutId = objq["stockout_id"].ToInteger();
                 int logisticsId = objq["logistics_id"].ToInteger();
@@ -865,7 +865,7 @@ namespace LorreZo.Control
                             break;
                         }
                     }
-                    numInfo.secondNum = (decimal)(secondNum);
+                    numInfo.secondNum = secondNum;
                     div.Q("div[left_bottom]").SetValue("总货品:" + secondNum + "/" + numInfo.firstNum.ToInteger());
 
                     if (!isComplete)

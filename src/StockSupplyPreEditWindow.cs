@@ -295,7 +295,7 @@ namespace LorreZo.Control
                     else
                     {
                         var tr = Q("#select_goods_list_template > tr").Clone().AppendTo(Q("#select_goods_list"), true);
-                        var dic = back_data as Dictionary<String, Object>;
+                        var dic = back_data;
                         tr.Bind(dic, String.Empty, "wms.StockShelve.supplyPreGoodsQueryForBatchId");
                         // A new row keeps the num bound from the source row, and the auxiliary
                         // amount is num divided by unit_ratio, e.g. 30 / 12 shows 2.5000.
@@ -335,7 +335,7 @@ namespace LorreZo.Control
                       else
                       {
                           var tr = Q("#select_goods_list_template > tr").Clone().AppendTo(Q("#select_goods_list"), true);
-                          var dic = bak_data as Dictionary<String, Object>;
+                          var dic = bak_data;
                           tr.Bind(dic, String.Empty, "wms.StockShelve.supplyPreGoodsQuery");
                           tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / (float)tr.Field("unit_ratio").Value.ToDecimal(0)).ToString("0.0000"), true);
                           lastTr = tr;

@@ -158,7 +158,7 @@ namespace LorreZo.Control
             //当错误列表存在的时候，将错误列表关闭
             if (this.errorWin != null)
             {                
-                this.errorWin.EndDialog((int)IDOK);
+                this.errorWin.EndDialog(IDOK);
             }
         }
         #region 下拉事件处理
@@ -382,7 +382,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39
             };
             var result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg0);
-            if ((int)IDOK == result)
+            if (IDOK == result)
             {
                 var search_param = this.ToQueryParam(".flat_bar", "[qp]");
                 search_param.Add("no_list", arg0.ColumnData);
@@ -627,7 +627,7 @@ namespace LorreZo.Control
             {
                 // Rows with no stock are skipped with an alert. The return leaves only this
                 // lambda, so the other checked rows are still added.
-                if (element.Field("stock_num").Value.ToDecimal(0) <= (decimal)0)
+                if (element.Field("stock_num").Value.ToDecimal(0) <= 0)
                 {
                     //该货品可用库存小于零
                     this.Alert("无库存，无法调拨");
@@ -674,7 +674,7 @@ namespace LorreZo.Control
                     var newTr = Q("#select_goods_list_template > tr").Clone().AppendTo(Q("#select_goods_list"), true);
                     var goods = goodsData;
                     goods["num"] = 1;
-                    goods["num2"] = ((decimal)1 / unit_ratio.ToDecimal(0)).ToGoodsTrimNum();
+                    goods["num2"] = (1 / unit_ratio.ToDecimal(0)).ToGoodsTrimNum();
                     goods["to_position_no"] = string.Empty;
                     newTr.Bind(goods, string.Empty, "wms.stocktransfer.Edit.queryBySpec");
                     newTr.SetData("to_position_id", 0, true);
@@ -709,7 +709,7 @@ namespace LorreZo.Control
                 SpecId = specId
             };
             var result = this.DoModal<PositionSelectWindow, PositionSelectParams>(null, arg0);
-            if ((int)IDOK == result)
+            if (IDOK == result)
             {
                 tr.SetData("to_position_id", arg0.PositionId, true);
                 tr.Field("to_position_no").SetValue(arg0.PositionNO, true/*fire event*/);
@@ -790,7 +790,7 @@ namespace LorreZo.Control
             var stock_num = row["stock_num"].ToDecimal(0);
             var avaliable_num = row["avaliable_num"].ToDecimal(0);
             var avaliableSendNum = row["available_send_num"].ToDecimal(0);
-            if (stock_num <= (decimal)0)
+            if (stock_num <= 0)
             {
                 //该货品可用库存小于零
                 if (this.audio != null)
@@ -929,7 +929,7 @@ namespace LorreZo.Control
                 };
                 errorListArg.Rows = errorList;
                 var errorResult = this.DoModal<ErrorListWindow, ErrorListParams>(null, errorListArg);
-                if (errorResult == (int)IDOK)
+                if (errorResult == IDOK)
                 {
                     return true;
                 }
@@ -942,7 +942,7 @@ namespace LorreZo.Control
             if (btnId.Equals("stock_transfer_btn_continue"))
             {
                 noShowList.Add(new Dictionary<string, object>() { { "spec_id", specId }, { "defect", defect } });
-                self.EndDialog((int)IDOK);
+                self.EndDialog(IDOK);
             }
             else
             {
@@ -1162,7 +1162,7 @@ namespace LorreZo.Control
             var errorGoods = Q("#select_goods_list").Rows().GroupBy(e => e.GetData("spec_id", 0) + "-" + e.GetData("defect", 0));
             foreach (var ert in errorGoods)
             {
-                decimal sameGoodsCount = (decimal)ert.Count();
+                decimal sameGoodsCount = ert.Count();
                 var sumOneGoodsInPrice = sameGoodsCount * ert.First().Field("in_price").DecimalValue;
                 var sumAllInPrice = ert.Sum(e => e.Field("in_price").DecimalValue);
                 if (sumOneGoodsInPrice.CompareTo(sumAllInPrice) != 0)
@@ -1214,7 +1214,7 @@ namespace LorreZo.Control
                 this.errorGoodsMap.Clear();
                 this.UpdateTransferCount("#select_goods_list > tr:not(.header)", "all");
                 this.CheckStockAvalableByImport();
-                if (errorResult != (int)IDOK)
+                if (errorResult != IDOK)
                 {
                     return false;
                 }
@@ -1267,7 +1267,7 @@ namespace LorreZo.Control
         {
             if (btnId.Equals("stock_transfer_btn_continue"))
             {
-                self.EndDialog((int)IDOK);
+                self.EndDialog(IDOK);
             }
             else if (btnId.Equals("stock_transfer_btn_delete"))
             {
@@ -1693,7 +1693,7 @@ namespace LorreZo.Control
             // When the window was opened on an existing order, it closes after a save.
             if (this.args != 0)
             {
-                EndDialog((int)IDOK);
+                EndDialog(IDOK);
             }
         }
         /**
@@ -1713,7 +1713,7 @@ namespace LorreZo.Control
             this.OnReset();
             if (this.args != 0)
             {
-                EndDialog((int)IDOK);
+                EndDialog(IDOK);
             }
         }
         #endregion
@@ -1800,7 +1800,7 @@ namespace LorreZo.Control
                 unitRatio.SetValue(unit["base_ratio"], true);
             }
             var num = tr.Field("num").DecimalValue;
-            if (num == (decimal)0)
+            if (num == 0)
                 return;
             var num2 = tr.Field("num2");
             // Unlike the other handlers, this compares num with stock_num, not with available
@@ -1841,7 +1841,7 @@ namespace LorreZo.Control
                 WarehouseId = fromWarehouseId
             };
             var result = this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, arg0);
-            if ((int)IDOK != result)
+            if (IDOK != result)
             {
                 return;
             }
@@ -1905,7 +1905,7 @@ namespace LorreZo.Control
                     {"unit_id", (int)newInfo["unit_id"]},
                     {"aux_unit_name", (string)newInfo["aux_unit_name"]},
                     {"unit_ratio",  (decimal)newInfo["unit_ratio"]},
-                    {"stockin_num", ((decimal)size).ToGoodsNum()},
+                    {"stockin_num", size.ToGoodsNum()},
                     {"base_unit_id",  (int)newInfo["base_unit_id"]},
                     {"weight", (decimal)newInfo["weight"]},
                     {"volume", (decimal)newInfo["volume"]},
@@ -1947,7 +1947,7 @@ namespace LorreZo.Control
             {
                 // When notSuite is set, the first spec with no stock ends the whole loop with an
                 // alert, and the specs after it are not added.
-                if (notSuite && specInfo["stock_num"].ToDecimal(0) <= (decimal)0)
+                if (notSuite && specInfo["stock_num"].ToDecimal(0) <= 0)
                 {
                     //该货品可用库存小于零
                     Alert("无库存，无法调拨");
@@ -2044,7 +2044,7 @@ namespace LorreZo.Control
             }
             var arg0 = new GoodsSuiteSelectParams();
             var result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, arg0);
-            if ((int)IDOK == result)
+            if (IDOK == result)
             {
                 var suiteInfoList = new List<GoodsSuiteBriefInfo>();
                 var numberList = new List<decimal>();
@@ -2085,7 +2085,7 @@ namespace LorreZo.Control
                 WithNumber = true,
             };
             var result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, arg0);
-            if ((int)IDOK != result)
+            if (IDOK != result)
             {
                 return;
             }
@@ -2191,7 +2191,7 @@ namespace LorreZo.Control
                             {"unit_id", (int) spec["unit_id"]},
                             {"aux_unit_name", (string) spec["aux_unit_name"]},
                             {"unit_ratio", (decimal) spec["unit_ratio"]},
-                            {"stockin_num", ((decimal) size).ToGoodsNum()},
+                            {"stockin_num", size.ToGoodsNum()},
                             {"base_unit_id", (int) spec["base_unit_id"]},
                             {"weight", (decimal) spec["weight"]},
                             {"volume", (decimal) spec["volume"]},

@@ -70,7 +70,7 @@ namespace LorreZo.Control
             }
             else
             {
-                EndDialog((int)IDOK);
+                EndDialog(IDOK);
             }
 
         }
@@ -193,7 +193,7 @@ namespace LorreZo.Control
                 SpecNo = specNo
             };
             int ret = this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, args);
-            if (ret == (int)IDOK)
+            if (ret == IDOK)
             {
                 // 选择批次
                 parentDiv.Q("[field='batch_no']").SetValue(args.BatchNO);
@@ -208,7 +208,7 @@ namespace LorreZo.Control
         [Click("#btn_cancel")]
         private void OnClickCancel()
         {
-            EndDialog((int)IDCANCEL);
+            EndDialog(IDCANCEL);
         }
 
     }

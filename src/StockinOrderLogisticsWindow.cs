@@ -82,7 +82,7 @@ namespace LorreZo.Control
             SelectInput logistics = new SelectInput { Title = "物流公司:", BindSQL = "setting.Logistics.purchaseList", Options = new List<KeyValuePair<int, string>>() { new KeyValuePair<int, string>(0, "无") }, Value = logisticsOrder.GetData("logistics_id", 0) };
             SelectInput postFeePayType = new SelectInput { Title = "付款方式:", Options = new List<KeyValuePair<int, string>>() { new KeyValuePair<int, string>(0, "无"), new KeyValuePair<int, string>(1, "现付"), new KeyValuePair<int, string>(2, "到付"), new KeyValuePair<int, string>(3, "包邮") }, Value = logisticsOrder.GetData("postfee_pay_type", 0) };
             TextInput postFee = new TextInput { Title = "邮费:", NoValue = "0", Value = logisticsOrder.Field("post_fee").StringValue, Filter = "0~9.", AllowEmpty = true };
-            DateTimeInput expectArriveTime = new DateTimeInput { Title = "预计到货时间:", Value = logisticsOrder.GetData("esti_arrive_time", (string)null), CheckValid = false };
+            DateTimeInput expectArriveTime = new DateTimeInput { Title = "预计到货时间:", Value = logisticsOrder.GetData("esti_arrive_time", null), CheckValid = false };
 
             if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNo, logistics, postFeePayType, postFee, expectArriveTime }) == IDOK)
             {

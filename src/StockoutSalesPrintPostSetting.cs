@@ -486,7 +486,7 @@ namespace LorreZo.Control
                 Alert("请选择行");
                 return;
             }
-            args.options = tr.GetData("options", (string)null);
+            args.options = tr.GetData("options", null);
             EndDialog(1);
         }
 

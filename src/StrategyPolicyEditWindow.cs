@@ -1561,8 +1561,8 @@ namespace LorreZo.Control
                 // ignored without a change.
                 if (g.Field("num") != null)
                 {
-                    decimal old = ((object)g.Field("num").Value).ToDecimal();
-                    decimal selNum2 = ((object)selNum).ToDecimal();
+                    decimal old = g.Field("num").Value.ToDecimal();
+                    decimal selNum2 = selNum.ToDecimal();
                     g.Field("num").SetValue(ModelUtils.ToGoodsNum(old + selNum2));
                     SelectRow(isSrc == 1 ? src : isSrc == 2? dest : swap, g);
                 }

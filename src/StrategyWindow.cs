@@ -392,7 +392,7 @@ namespace LorreZo.Control {
 		/// 加载
 		/// </summary>
 		protected override void OnLoad(){
-			ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop", string.Empty, true);
+			ControlUtils.LoadCustomPropName(this, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop", string.Empty, true);
             // 绑定子表
             this.BindAttach(new Dictionary<string, string>() {
                 {"#stock_sales_detail_list", "wms.stockout.HisStockout.getHisDetail"},
@@ -606,7 +606,7 @@ namespace LorreZo.Control {
         /// 加载完成事件
         /// </summary>
         protected override void OnLoad() {
-            ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop", string.Empty, true);
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop", string.Empty, true);
             if (DB.Cfg.Get("sys_not_show_bigdata_onload", false)) {
                 Q("#stock_sales_list").Xcall("attach", "wms.stockout.HisStockout.hisDetailQuery");
             }

@@ -244,7 +244,7 @@ namespace LorreZo.Control
 
 			// Any non-zero is_sealed blocks splitting.
 			var isSealed = tr.GetData("is_sealed", 0);
-			if (isSealed != (int)0)
+			if (isSealed != 0)
 			{
 				Alert("订单已标记为不可拆分订单", titleCaption);
 				return;
@@ -304,7 +304,7 @@ namespace LorreZo.Control
 			ForEach(element =>
 			{
 				// Lines with refund_status above 1 are left out of the count.
-				if (element.GetData("refund_status", 0) > (int)1)
+				if (element.GetData("refund_status", 0) > 1)
 					return;
 
 				checkGoodsCount += element.Field("num").Value.ToDecimal();

@@ -21,7 +21,7 @@ namespace LorreZo.Control
 		protected override void OnLoad() {	
 			// The details are looked up by the nick number the caller passes in.
 			Row supplierInfo = DB.Row("fenxiao.purchase.FenxiaoPurchase.fxViewGxInfoByNickNo", args.nickNo);
-			Q("#supplier_info").Bind((IDictionary<string, object>)supplierInfo);
+			Q("#supplier_info").Bind(supplierInfo);
 		}
 
 		[Click("#change_bind")]

@@ -77,7 +77,7 @@ namespace LorreZo.Control
 			if (el.Test("#class_root"))
 				return;
 			var text = el.SetAttr("edit", string.Empty).SetState(STATE_CHECKED | STATE_EXPANDED).Child(0).SetState(STATE_FOCUS);
-			text.Xcall("selectAll", (object)true);
+			text.Xcall("selectAll", true);
 			// This keeps the original text so Escape or a failed save can restore it. It stays
 			// empty for new nodes, which is how Escape tells the two cases apart.
 			editContent = text.StringValue.Trim();

@@ -214,7 +214,7 @@ namespace LorreZo.Control
                 {
                     // On any failure the dialog stays open behind the error list, so the user can
                     // correct rows and save again.
-                    errorWin = ErrorListWindow.Show((Window)this, failInfos, "设置批次失败原因", "订单编号", "错误原因");
+                    errorWin = ErrorListWindow.Show(this, failInfos, "设置批次失败原因", "订单编号", "错误原因");
                     return;
                 }
             }

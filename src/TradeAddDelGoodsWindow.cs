@@ -134,13 +134,13 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    SyncBatchOperateTaskWindow.Show((Window)this, "0", "处理中...");
+                    SyncBatchOperateTaskWindow.Show(this, "0", "处理中...");
                     try
                     {
                         // The protect timeout comes from message_pump_delay_exec_time, with a
                         // default of 300000 ms, so a long synchronous batch does not time out
                         // early.
-                        using (DB.Protect(true, DB.Cfg.Get("message_pump_delay_exec_time", (int)300000)))
+                        using (DB.Protect(true, DB.Cfg.Get("message_pump_delay_exec_time", 300000)))
                         {
                             OnAsyncSave(args.queryParams, specInfo, args.isAsync, pwd);
                         }
@@ -190,7 +190,7 @@ namespace LorreZo.Control
                 failInfos = (IList)DB.Call("sales.TradeEdit.batchDeleteTradeOrder", tradeIds, specInfo);
             if (failInfos != null && failInfos.Count > 0)
             {
-                errorWin = ErrorListWindow.Show((Window)this, new ErrorListParams
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = args.isDel ? "删除失败列表" : "添加失败列表",
                     Key = "order_id",

@@ -673,17 +673,17 @@ namespace LorreZo.Control
             // which clears them first.
             foreach (var info in args.fromGoodsList)
             {
-                AddTradeGoods(info.TargetId, (decimal)info.TargetNum, true);
+                AddTradeGoods(info.TargetId, info.TargetNum, true);
             }
             foreach (var info in args.toGoodsList)
             {
                 if (info.IsSuite)
                 {
-                    AddTradeSuite(info.TargetId, (decimal)info.TargetNum);
+                    AddTradeSuite(info.TargetId, info.TargetNum);
                 }
                 else
                 {
-                    AddTradeGoods(info.TargetId, (decimal)info.TargetNum, false);
+                    AddTradeGoods(info.TargetId, info.TargetNum, false);
                 }
             }
             Q("#replace_type").SetValue(args.strategyType);

@@ -1644,7 +1644,7 @@ namespace LorreZo.Control
             {
                 ShowException(ex);
                 // The save button is enabled again so the user can retry after an exception.
-                Q("#btn_save").SetState((UInt32)0, Htmlayout.ElementState.STATE_DISABLED);
+                Q("#btn_save").SetState(0, Htmlayout.ElementState.STATE_DISABLED);
             }
             finally
             {

@@ -65,8 +65,8 @@ namespace LorreZo.Control
             }
             else
             {
-                Q("edit[field=buyer_message]").SetState((ElementState)0, ElementState.STATE_DISABLED);
-                Q("widget[field=contain_buyer_message_type]").SetState((ElementState)0, ElementState.STATE_DISABLED);
+                Q("edit[field=buyer_message]").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                Q("widget[field=contain_buyer_message_type]").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             }
         }
 
@@ -81,8 +81,8 @@ namespace LorreZo.Control
             }
             else
             {
-                Q("edit[field=cs_remark]").SetState((ElementState)0, ElementState.STATE_DISABLED);
-                Q("widget[field=contain_cs_remark_type]").SetState((ElementState)0, ElementState.STATE_DISABLED);
+                Q("edit[field=cs_remark]").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                Q("widget[field=contain_cs_remark_type]").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             }
         }
 
@@ -96,8 +96,8 @@ namespace LorreZo.Control
             }
             else
             {
-                Q("edit[field=cs_remark]").SetState((ElementState)0, ElementState.STATE_DISABLED);
-                Q("widget[field=contain_cs_remark_type]").SetState((ElementState)0, ElementState.STATE_DISABLED);
+                Q("edit[field=cs_remark]").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                Q("widget[field=contain_cs_remark_type]").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             }
 
             bool flag = Q("#no_buyer_message").BoolValue;
@@ -108,8 +108,8 @@ namespace LorreZo.Control
             }
             else
             {
-                Q("edit[field=buyer_message]").SetState((ElementState)0, ElementState.STATE_DISABLED);
-                Q("widget[field=contain_buyer_message_type]").SetState((ElementState)0, ElementState.STATE_DISABLED);
+                Q("edit[field=buyer_message]").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
+                Q("widget[field=contain_buyer_message_type]").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             }
         }
 

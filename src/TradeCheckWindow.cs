@@ -607,11 +607,11 @@ namespace LorreZo.Control
                     {
                         if (isAllCheck)
                         {
-                            errorList = DB.Call("sales.TradeCheck.quickCheck", (int)ERPDefine.QUICK_CHECK_BY_CONDITION, null, param) as IList;
+                            errorList = DB.Call("sales.TradeCheck.quickCheck", ERPDefine.QUICK_CHECK_BY_CONDITION, null, param) as IList;
                         }
                         else
                         {
-                            errorList = DB.Call("sales.TradeCheck.quickCheck", (int)ERPDefine.QUICK_CHECK_BY_CHK_ROW, tradeIds, param) as IList;
+                            errorList = DB.Call("sales.TradeCheck.quickCheck", ERPDefine.QUICK_CHECK_BY_CHK_ROW, tradeIds, param) as IList;
                         }
                         this.DeleteTradeAndShowError(tradeIds, errorList, "订单快速审核失败原因");
                     }
@@ -657,7 +657,7 @@ namespace LorreZo.Control
 
             // Each failed order is removed from ids, so the follow-up check button only checks
             // orders that parsed successfully.
-            RowSet errors = DB.Rows("sales.TradeCheck.splitRemarkToSuborder", ids) as RowSet;
+            RowSet errors = DB.Rows("sales.TradeCheck.splitRemarkToSuborder", ids);
             //解析失败的订单id
             if (errors != null && errors.Count > 0)
             {
@@ -1466,7 +1466,7 @@ namespace LorreZo.Control
                     el.Q("#remark_history").DbBind("sales.RawTrade.getRemarkHistoryByTradeId", tradeId);
                     break;
                 case "note_list":
-                    el.Q("#note_list").DbBind("setting.CommonNote.queryByOrder", (int)ERPDefine.NOTE_TYPE_TRADE, tradeId);
+                    el.Q("#note_list").DbBind("setting.CommonNote.queryByOrder", ERPDefine.NOTE_TYPE_TRADE, tradeId);
                     break;
                 case "virtual_trade_list":
                     el.Q("#virtual_trade_list").DbBind("setting.strategy.VirtualWarehouse.queryVirTradeByTradeId", tradeId);

@@ -120,10 +120,10 @@ namespace LorreZo.Control
         private Dictionary<string, object> queryCommonParams = new Dictionary<string, object>();
         protected override void OnLoad()
         {
-            ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop", string.Empty, true);
-            ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.GOODS_PROP, "goods_prop", "#goods_prop", string.Empty, true);
-            ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SPEC_PROP, "goods_spec_prop", "#goods_spec_prop", string.Empty, true);
-            ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SUITE_PROP, "goods_suite_prop", "#goods_suite_prop", string.Empty, true);
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SALES_TRADE_TYPE_PROP, "prop", "#trade_type_prop", string.Empty, true);
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.GOODS_PROP, "goods_prop", "#goods_prop", string.Empty, true);
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "goods_spec_prop", "#goods_spec_prop", string.Empty, true);
+            ControlUtils.LoadCustomPropName(this, CustomAttrType.SUITE_PROP, "goods_suite_prop", "#goods_suite_prop", string.Empty, true);
             InitRemarkMask();
             Q("#detail_total_info").SetStyleAttr("display", "none", true);
             usePageParam = DB.Cfg.Get("batch_search_use_page_param", false);

@@ -267,7 +267,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            IList rl = (IList)handler(ids, arg);
+            IList rl = handler(ids, arg);
 
             if (deleteWhenOk) {
                 DeleteTradeRowOfSucccess(ids, rl);

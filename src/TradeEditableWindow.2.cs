@@ -435,7 +435,7 @@ namespace LorreZo.Control
 			// every split callback below casts back.
 			BatchProcess( ( tradeIds ) =>
 			{
-				return ((IList)SplitApi( (List<int>)tradeIds ));
+				return SplitApi( tradeIds );
 			}, "确认将订单按原始单全部拆开?", "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}		
@@ -450,7 +450,7 @@ namespace LorreZo.Control
 
 			BatchProcess( ( tradeIds ) =>
 			{
-				return SplitDeep( (List<int>)tradeIds , tripleSplitGift);
+				return SplitDeep( tradeIds , tripleSplitGift);
 			}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}		
@@ -474,7 +474,7 @@ namespace LorreZo.Control
 
 	        BatchProcess( ( tradeIds ) =>
 	        {
-	            return SplitStockLack( (List<int>)tradeIds, false, extradeValue );
+	            return SplitStockLack( tradeIds, false, extradeValue );
 	        },string.Empty,"拆分失败原因",true,false,openBatch);
 
         	if( openBatch )
@@ -508,7 +508,7 @@ namespace LorreZo.Control
 
 	        BatchProcess( ( tradeIds ) =>
 	        {
-	            return SplitStockLack( (List<int>)tradeIds, true, extradeValue );
+	            return SplitStockLack( tradeIds, true, extradeValue );
 	        }, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 	        this.Q( "#trade_list" ).DbRefresh();
 	    }
@@ -528,7 +528,7 @@ namespace LorreZo.Control
 			this.BatchForce((forcePwd)=>{
 				BatchProcess( ( tradeIds ) =>
 				{
-					return SplitStockWeight( (List<int>)tradeIds, weight.Value , forcePwd );
+					return SplitStockWeight( tradeIds, weight.Value , forcePwd );
 				}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			});
 			this.Q( "#trade_list" ).DbRefresh();
@@ -542,7 +542,7 @@ namespace LorreZo.Control
             {
 				this.BatchForce((forcePwd)=>{
 				BatchProcess((tradeIds)=>{
-						return SplitNum( (List<int>)tradeIds, param.goodsType, param.mode, param.num ,forcePwd);
+						return SplitNum( tradeIds, param.goodsType, param.mode, param.num ,forcePwd);
 					}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 				});
 				this.Q("#trade_list").DbRefresh();
@@ -560,7 +560,7 @@ namespace LorreZo.Control
             {
 				this.BatchForce((forcePwd)=>{
 				BatchProcess((tradeIds)=>{
-						return ChangePrintSplitNum( (List<int>)tradeIds, param.goodsType, param.mode, param.num ,forcePwd);
+						return ChangePrintSplitNum( tradeIds, param.goodsType, param.mode, param.num ,forcePwd);
 					}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 				});
 				this.Q("#trade_list").DbRefresh();
@@ -582,7 +582,7 @@ namespace LorreZo.Control
 			this.BatchForce((forcePwd)=>{
 				BatchProcess( ( tradeIds ) =>
 				{
-					return SplitStockVolume( (List<int>)tradeIds, maxVolume, minVolune , forcePwd );
+					return SplitStockVolume( tradeIds, maxVolume, minVolune , forcePwd );
 				}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			});
 			this.Q( "#trade_list" ).DbRefresh();
@@ -642,7 +642,7 @@ namespace LorreZo.Control
 
             BatchProcess( ( tradeIds ) =>
             {
-                return SplitAllGoods( (List<int>)tradeIds, type );
+                return SplitAllGoods( tradeIds, type );
             }, "确定按"+typeName+"全部拆分?", "拆分失败原因", false, false, this.isNeedRefreshSetting);
             this.Q( "#trade_list" ).DbRefresh();
         }		
@@ -652,7 +652,7 @@ namespace LorreZo.Control
 		{
 			BatchProcess( ( tradeIds ) =>
 			{
-				return SplitByLargeType( (List<int>)tradeIds, true );
+				return SplitByLargeType( tradeIds, true );
 			}, "确定按单品大件属性拆分?", "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}
@@ -662,7 +662,7 @@ namespace LorreZo.Control
 		{
 			BatchProcess( ( tradeIds ) =>
 			{
-				return SplitByLargeType( (List<int>)tradeIds, false );
+				return SplitByLargeType( tradeIds, false );
 			}, "确定按组合装大件属性拆分?", "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}
@@ -691,7 +691,7 @@ namespace LorreZo.Control
 				return;
 			// The checkbox value is read only after the dialog is confirmed; cancelling returns
 			// before any split.
-			bool notAllowUnCapacityAlone = (bool)NotAllowUnCapacityAlone.Value;
+			bool notAllowUnCapacityAlone = NotAllowUnCapacityAlone.Value;
             
 			var isMaxMultipleSplit = false;
 			
@@ -704,7 +704,7 @@ namespace LorreZo.Control
 
             BatchProcess((tradeIds) =>
             {
-                return SplitByPackageCapacity((List<int>)tradeIds, isMaxMultipleSplit, notAllowUnCapacityAlone);
+                return SplitByPackageCapacity(tradeIds, isMaxMultipleSplit, notAllowUnCapacityAlone);
             }, null, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}
@@ -728,7 +728,7 @@ namespace LorreZo.Control
 			
 			BatchProcess( ( tradeIds ) =>
 			{
-				return SplitByGoodsPeriod( (List<int>)tradeIds, toPreorder );
+				return SplitByGoodsPeriod( tradeIds, toPreorder );
 			}, confirm, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 
@@ -749,7 +749,7 @@ namespace LorreZo.Control
 			{
 				BatchProcess( ( tradeIds ) =>
 				{
-					return SplitByAddressGoodsCoverage( (List<int>)tradeIds,splitParams.goodsPriority,splitParams.nearestWarehouse,splitParams.shopWarehouse,splitParams.defaultWarehouseId );
+					return SplitByAddressGoodsCoverage( tradeIds,splitParams.goodsPriority,splitParams.nearestWarehouse,splitParams.shopWarehouse,splitParams.defaultWarehouseId );
 				}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 				this.Q( "#trade_list" ).DbRefresh();
 			}
@@ -770,7 +770,7 @@ namespace LorreZo.Control
 			{
 				BatchProcess( ( tradeIds ) =>
 				{
-					return SplitByGoodsLabel( (List<int>)tradeIds,splitParams.labelMask ,splitParams.reasonId, splitParams.splitAlone);
+					return SplitByGoodsLabel( tradeIds,splitParams.labelMask ,splitParams.reasonId, splitParams.splitAlone);
 				}, string.Empty, "拆分失败原因", false, false, this.isNeedRefreshSetting);
 				this.Q( "#trade_list" ).DbRefresh();
 			}
@@ -781,7 +781,7 @@ namespace LorreZo.Control
 		{
 			BatchProcess( ( tradeIds ) =>
 			{
-				return SplitApplyRefundGoods( (List<int>)tradeIds);
+				return SplitApplyRefundGoods( tradeIds);
 			}, "确定按申请退款拆分?", "拆分失败原因", false, false, this.isNeedRefreshSetting);
 			this.Q( "#trade_list" ).DbRefresh();
 		}

@@ -394,7 +394,7 @@ namespace LorreZo.Control
 				CommonUtil.Utils.SetClipboardText(cText);
 				if (cText != string.Empty)
 				{
-					copyEle.SetState(ElementState.STATE_FOCUS, (ElementState) 0u, true).Xcall("selectAll", new object[] {
+					copyEle.SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true).Xcall("selectAll", new object[] {
 						true
 					});
 				}

@@ -20,7 +20,7 @@ namespace LorreZo.Control
             }
             // Each split type reads its own limit key with a default of 500; a selection larger
             // than the limit is rejected outright instead of being truncated.
-            int nMaxSplit = (int)DB.Cfg.Get("sys_batch_async_operate_max_count1", 500);
+            int nMaxSplit = DB.Cfg.Get("sys_batch_async_operate_max_count1", 500);
             if (tradeIds.Count > nMaxSplit)
             {
                 this.Alert("批量按照重量拆分，一次操作不能超过" + nMaxSplit + "个单据", "青禾订单系统");
@@ -68,7 +68,7 @@ namespace LorreZo.Control
                 this.Alert("请选择要拆分的订单", "青禾订单系统");
                 return;
             }
-            int nMaxSplit = (int)DB.Cfg.Get("sys_batch_async_operate_max_count4", 500);
+            int nMaxSplit = DB.Cfg.Get("sys_batch_async_operate_max_count4", 500);
             if (tradeIds.Count > nMaxSplit)
             {
                 this.Alert("批量按照货品库存不足拆分，一次操作不能超过" + nMaxSplit + "个单据", "青禾订单系统");
@@ -104,7 +104,7 @@ namespace LorreZo.Control
                 this.Alert("请选择要拆分的订单", "青禾订单系统");
                 return;
             }
-            int nMaxSplit = (int)DB.Cfg.Get("sys_batch_async_operate_max_count2", 500);
+            int nMaxSplit = DB.Cfg.Get("sys_batch_async_operate_max_count2", 500);
             if (tradeIds.Count > nMaxSplit)
             {
                 this.Alert("批量按照体积拆分，一次操作不能超过" + nMaxSplit + "个单据", "青禾订单系统");
@@ -145,7 +145,7 @@ namespace LorreZo.Control
             }
             // This uses the same limit key as the volume split, so changing
             // sys_batch_async_operate_max_count2 affects both operations.
-            int nMaxSplit = (int)DB.Cfg.Get("sys_batch_async_operate_max_count2", 500);
+            int nMaxSplit = DB.Cfg.Get("sys_batch_async_operate_max_count2", 500);
             if (tradeIds.Count > nMaxSplit)
             {
                 this.Alert("单品自定义拆分，一次操作不能超过" + nMaxSplit + "个单据", "青禾订单系统");

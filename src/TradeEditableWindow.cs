@@ -232,7 +232,7 @@ namespace LorreZo.Control
                 var e = Q("#show_goods_ext");
                 if (e != null)
                 {
-                    e.SetState(ElementState.STATE_CHECKED, (ElementState)0, true);
+                    e.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                 }
             }
             // 显示汇总货品
@@ -242,7 +242,7 @@ namespace LorreZo.Control
                 var stockList = Q("#show_summary_stock_list");
                 if (stockList != null)
                 {
-                    stockList.SetState(ElementState.STATE_CHECKED, (ElementState)0, true);
+                    stockList.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                     // The summary stock API is chosen only when the checkbox exists on this
                     // screen. A screen without the checkbox keeps the per-detail API even when the
                     // saved flag is true.
@@ -257,7 +257,7 @@ namespace LorreZo.Control
                 var orderReserveFlag = Q("#show_order_reserve_flag");
                 if (orderReserveFlag != null)
                 {
-                    orderReserveFlag.SetState(ElementState.STATE_CHECKED, (ElementState)0, true);
+                    orderReserveFlag.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                     // As with the stock API, the flagged order adapter is used only if this screen
                     // has the toggle.
                     orderAdapterApi = "sales.TradeQuery.queryOrdersAdapterWithFlag";
@@ -271,7 +271,7 @@ namespace LorreZo.Control
                 var showStock = Q("#show_greater_than_zero_virtual_stock");
                 if (showStock != null)
                 {
-                    showStock.SetState(ElementState.STATE_CHECKED, (ElementState)0, true);
+                    showStock.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                 }
             }
 
@@ -284,12 +284,12 @@ namespace LorreZo.Control
                 var showSuite = Q("#show_trade_order_by_suite");
                 if (showSuite != null)
                 {
-                    showSuite.SetState(ElementState.STATE_CHECKED, (ElementState)0, true);
+                    showSuite.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                 }
                 //禁用按组合装显示订单货品会引起的控件
                 A(".not_show_trade_order_by_suite").ForEach(o =>
                 {
-                    o.SetState(ElementState.STATE_DISABLED, (ElementState)0, true);
+                    o.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                 });
 
             }
@@ -308,7 +308,7 @@ namespace LorreZo.Control
             }
             else
             {
-                Q("#btn_pre_sales_sink").SetStyleAttr("display", (string)null, true);
+                Q("#btn_pre_sales_sink").SetStyleAttr("display", null, true);
                 object preSalesCount = DB.Call("sales.RawTrade.getPreSalesSinkCount");
                 Q("#pre_sales_sink_num").SetValue(preSalesCount.ToString(), true);
             }
@@ -594,7 +594,7 @@ namespace LorreZo.Control
 
                     bool isChecked = LDB.Cfg.Get(string.Format("{0}_{1}", morePopupFlag, id), true);
                     // 从缓存中加载菜单显示状态
-                    Q(string.Format("#bottom_tabs div[panel={0}]", name)).SetAttr("hidden", isChecked ? (string)null : "", true);
+                    Q(string.Format("#bottom_tabs div[panel={0}]", name)).SetAttr("hidden", isChecked ? null : "", true);
                     e.ChangeState(isChecked, ElementState.STATE_CHECKED, true);
                 }
             }, ".more_popup > popup > widget[type='checkbox']");
@@ -608,7 +608,7 @@ namespace LorreZo.Control
             // 可视化的tab设置项
             {
                 var name = id.Replace("panel_", string.Empty);
-                Q(string.Format("#bottom_tabs div[panel={0}]", name)).SetAttr("hidden", e.BoolValue ? (string)null : "", true);
+                Q(string.Format("#bottom_tabs div[panel={0}]", name)).SetAttr("hidden", e.BoolValue ? null : "", true);
 
                 // The setting is saved under the same key that loadPanelTab reads, so the choice
                 // survives a restart.
@@ -760,7 +760,7 @@ namespace LorreZo.Control
                 //禁用按组合装显示订单货品会引起的控件
                 A(".not_show_trade_order_by_suite").ForEach(o =>
                 {
-                    o.SetState(ElementState.STATE_DISABLED, (ElementState)0, true);
+                    o.SetState(ElementState.STATE_DISABLED, ElementState.STATE_NONE, true);
                 });
             }
             else
@@ -768,7 +768,7 @@ namespace LorreZo.Control
                 //启用按组合装显示订单货品会引起的控件
                 A(".not_show_trade_order_by_suite").ForEach(o =>
                 {
-                    o.SetState((ElementState)0, ElementState.STATE_DISABLED, true);
+                    o.SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
                 });
             }
             // The order info is refreshed before the goods list is rebound with the new suite

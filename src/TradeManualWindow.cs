@@ -94,7 +94,7 @@ namespace LorreZo.Control
             }
             if (!allowCreateCod)
             {
-                this.Q("#delivery_term").SetValue((int)DeliveryTerm.DERLIVERY_TERM_PAID);
+                this.Q("#delivery_term").SetValue(DeliveryTerm.DERLIVERY_TERM_PAID);
                 this.Q("#delivery_term").SetState(ElementState.STATE_DISABLED);
             }
 
@@ -838,7 +838,7 @@ namespace LorreZo.Control
                     string eventId = CommonUtil.Utils.CallFxgEventId();
                     try
                     {
-                        fieldPlain = (Row)DB.Row("sales.TradeQuery.getAllPlainInfo", orderId, field, decryptType, expireDate, eventId);
+                        fieldPlain = DB.Row("sales.TradeQuery.getAllPlainInfo", orderId, field, decryptType, expireDate, eventId);
                     }
                     catch (Exception ex)
                     {
@@ -872,7 +872,7 @@ namespace LorreZo.Control
                     {
                         field = field.Replace("receiver_", string.Empty);
                     }
-                    fieldPlain = (Row)DB.Row("crm.Customer.getAllUnFuzzyInfo", this.customerId, field);
+                    fieldPlain = DB.Row("crm.Customer.getAllUnFuzzyInfo", this.customerId, field);
                     break;
                 case "address":
                     //客户表name命名与订单不一致，此处做下转换
@@ -884,10 +884,10 @@ namespace LorreZo.Control
                     {
                         field = field.Replace("receiver_", string.Empty);
                     }
-                    fieldPlain = (Row)DB.Row("crm.Customer.getAddressAllUnFuzzyInfo", this.addressId, field);
+                    fieldPlain = DB.Row("crm.Customer.getAddressAllUnFuzzyInfo", this.addressId, field);
                     break;
                 case "preTrade":
-                    fieldPlain = (Row)DB.Row("sales.PreTrade.getAllUnFuzzyInfo", this.preTradeId, field);
+                    fieldPlain = DB.Row("sales.PreTrade.getAllUnFuzzyInfo", this.preTradeId, field);
                     break;
                 default:
                     return false;
@@ -1186,7 +1186,7 @@ namespace LorreZo.Control
             {
                 if (this.Q("#fill_number").BoolValue)
                 {
-                    AddGoodsSpecToList(info.TargetId, (decimal)info.TargetNum, false, null);
+                    AddGoodsSpecToList(info.TargetId, info.TargetNum, false, null);
                 }
                 else
                 {
@@ -2069,7 +2069,7 @@ namespace LorreZo.Control
             decimal leftAmount = tradeInfoElement.Field("left_amount").DecimalValue;
 
             int deliveryTerm = tradeInfoElement.Field("delivery_term").IntegerValue;
-            if (deliveryTerm == (int)DeliveryTerm.DELIVERY_TERM_COD)
+            if (deliveryTerm == DeliveryTerm.DELIVERY_TERM_COD)
             {
                 int logisticsId = (int)trade["logistics_id"];
                 if (logisticsId == 0)
@@ -2081,11 +2081,11 @@ namespace LorreZo.Control
                 // receivable 280 with 80 paid gives a COD amount of 200.
                 trade["cod_amount"] = leftAmount;
             }
-            else if (deliveryTerm == (int)DeliveryTerm.DELIVERY_TERM_PRECOLLECTED)
+            else if (deliveryTerm == DeliveryTerm.DELIVERY_TERM_PRECOLLECTED)
             {
                 trade["cod_amount"] = 0;
             }
-            else if (deliveryTerm == (int)DeliveryTerm.DERLIVERY_TERM_PAID)
+            else if (deliveryTerm == DeliveryTerm.DERLIVERY_TERM_PAID)
             {
                 if (leftAmount > 0 && !this.Confirm("还有" + ModelUtils.ToAmount(leftAmount) + "元未收款,是否后续收款?"))
                 {
@@ -2293,7 +2293,7 @@ namespace LorreZo.Control
             // is reset.
             if (evt.KeyCode == 13 || evt.KeyCode == 108)
             {
-                if (evt.AltState == (uint)4 && this.alertEnter)
+                if (evt.AltState == 4 && this.alertEnter)
                 {
                     // The key handler passes the root element to OnSave, so preorder is set on it
                     // to get the normal, non-pre-order path.
@@ -2354,7 +2354,7 @@ namespace LorreZo.Control
             this.Q("#total_weight").SetValue(0);
             if (!allowCreateCod)
             {
-                this.Q("#delivery_term").SetValue((int)DeliveryTerm.DERLIVERY_TERM_PAID);
+                this.Q("#delivery_term").SetValue(DeliveryTerm.DERLIVERY_TERM_PAID);
                 this.Q("#delivery_term").SetState(ElementState.STATE_DISABLED);
             }
             else
@@ -2444,7 +2444,7 @@ namespace LorreZo.Control
             }
             this.oaidMd5 = string.Empty;
             this.shopPlatformId = 0;
-            RowSet preTradeData = (RowSet)DB.Rows("sales.PreTrade.getTradeOrder", preTradeId);
+            RowSet preTradeData = DB.Rows("sales.PreTrade.getTradeOrder", preTradeId);
             foreach (Row row in preTradeData)
             {
                 if (row["is_suite"].ToBool())

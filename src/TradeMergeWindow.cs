@@ -103,7 +103,7 @@ namespace LorreZo.Control
                 var password = new DecryptSettingParam() { ReportType = reportTypeSet };
                 if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, password) == IDOK)
                 {
-                    decryptType = (int)password.DecryptType;
+                    decryptType = password.DecryptType;
                     expireDate = password.ExpireDate;
                 }
                 else

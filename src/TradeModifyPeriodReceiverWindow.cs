@@ -130,7 +130,7 @@ namespace LorreZo.Control
                 {
                     popup.Append(new Element("option", row["name"]).SetAttr("value", row["city_id"]));
                 });
-                e.SetAttr("province_id", (object)provIntId);
+                e.SetAttr("province_id", provIntId);
             }
             catch (Exception)
             {
@@ -179,7 +179,7 @@ namespace LorreZo.Control
                 {
                     popup.Append(new Element("option", row["name"]).SetAttr("value", row["district_id"]));
                 });
-                e.SetAttr("city_id", (object)cityIntId);
+                e.SetAttr("city_id", cityIntId);
             }
             catch (Exception)
             {

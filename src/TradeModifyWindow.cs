@@ -598,7 +598,7 @@ namespace LorreZo.Control
             }
 
             List<int> tids = new List<int>();
-            tids.Add((int)args.TradeId);
+            tids.Add(args.TradeId);
             TradeReplaceGoodsParams p = new TradeReplaceGoodsParams()
             {
                 TradeIds = tids,
@@ -1708,7 +1708,7 @@ namespace LorreZo.Control
                     remarkPopWindow.Load(p);
                     return true;
                 }
-                remarkPopWindow = this.MakeWindow<ExpandEditDisplayWindow, ExpandEditDisplayParams>(null, p) as ExpandEditDisplayWindow;
+                remarkPopWindow = this.MakeWindow<ExpandEditDisplayWindow, ExpandEditDisplayParams>(null, p);
             }
             return true;
         }
@@ -1860,7 +1860,7 @@ namespace LorreZo.Control
                     remarkPopWindow.Load(p);
                     return true;
                 }
-                remarkPopWindow = this.MakeWindow<ExpandEditDisplayWindow, ExpandEditDisplayParams>(null, p) as ExpandEditDisplayWindow;
+                remarkPopWindow = this.MakeWindow<ExpandEditDisplayWindow, ExpandEditDisplayParams>(null, p);
             }
             return true;
         }
@@ -1907,7 +1907,7 @@ namespace LorreZo.Control
                 remarkPopWindow.Load(p);
                 return true;
             }
-            remarkPopWindow = this.MakeWindow<ExpandEditDisplayWindow, ExpandEditDisplayParams>(null, p) as ExpandEditDisplayWindow;
+            remarkPopWindow = this.MakeWindow<ExpandEditDisplayWindow, ExpandEditDisplayParams>(null, p);
 
             return true;
         }

@@ -401,7 +401,7 @@ namespace LorreZo.Control
                 warehouseId = e.IntegerValue;
             BatchProcessWithForce<bool>((tradeIds, force) =>
             {
-                return (IList)ChangeWarehouse(tradeIds, warehouseId, force);
+                return ChangeWarehouse(tradeIds, warehouseId, force);
             }, BoolArgument, "确定修改订单的仓库吗？", "订单仓库修改失败原因", true, "强制修改", null, false, true);
         }
 

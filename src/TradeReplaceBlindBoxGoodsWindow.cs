@@ -82,7 +82,7 @@ namespace LorreZo.Control
 			IList errorList = null;
 			// The batch runs across every chosen order, so the wait limit is raised to three
 			// minutes.
-			using (DB.Protect(true, (int)(3 * Model.Constants.MILLIS_PER_MINUTE)))
+			using (DB.Protect(true, 3 * Model.Constants.MILLIS_PER_MINUTE))
 			{
 				errorList = (IList)DB.Call("sales.TradeEdit.batchBlindBoxReplaceGoods",//批量重算盲盒货品
 						args.TradeIds, blind_spec_id.ToInteger(), recIds);

@@ -105,7 +105,7 @@ namespace LorreZo.Control
 		{
 			var qp = this.ToQueryParam("#spec > .flat_bar");
 			// Product search may be slow, so the wait limit is three minutes.
-			using (DB.Protect(true, (int)(3 * Model.Constants.MILLIS_PER_MINUTE)))
+			using (DB.Protect(true, 3 * Model.Constants.MILLIS_PER_MINUTE))
 			{
 				Q("#goods_list").DbPageBind2("sales.TradeQuery.querySpec", specCustHeaders, qp);
 			}

@@ -169,13 +169,13 @@ namespace LorreZo.Control
             PaymentVerifyParams jumpParams = new PaymentVerifyParams();
             if (args.IsSameCurrentType == true)
             {
-                jumpParams.Type = (int)args.CurrentType;
+                jumpParams.Type = args.CurrentType;
             }
             else
             {
                 // When the types differ, the selection dialog gets the current type minus 2. This
                 // relies on the enum keeping the matching type exactly two values lower.
-                jumpParams.Type = (int)args.CurrentType - 2;
+                jumpParams.Type = args.CurrentType - 2;
             }
             jumpParams.currentObject = new CurrentObjectMapParams {
                 CurrentObjectId = args.ObjectId,CurrentObjectName=Q("#current_order_info").Field("object_name").StringValue

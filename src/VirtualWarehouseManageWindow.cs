@@ -216,7 +216,7 @@ namespace LorreZo.Control
             {
                 selectValues.Value = new int[] { };
             }
-            List<int> listIntvalue = (int[])selectValues.Value == null ? new List<int>() : new List<int>((int[])selectValues.Value);
+            List<int> listIntvalue = selectValues.Value == null ? new List<int>() : new List<int>(selectValues.Value);
             // The confirm appears only when at least one shop stays selected; an empty list is
             // saved without asking.
             if (listIntvalue.Count > 0)
@@ -277,7 +277,7 @@ namespace LorreZo.Control
                 Alert("未选择分销商");
                 return;
             }
-            List<int> listIntvalue = (int[])selectValues.Value == null ? new List<int>() : new List<int>((int[])selectValues.Value);
+            List<int> listIntvalue = selectValues.Value == null ? new List<int>() : new List<int>(selectValues.Value);
             if (listIntvalue.Count > 0)
             {
                 if (!Confirm("确定保存修改?(注:如果取消店铺，店铺对应虚拟仓订单会将已占用库存释放回虚拟仓)"))

@@ -107,7 +107,7 @@ namespace LorreZo.Control
                     Barcode = row.Field("barcode").StringValue,
                     GoodsNO = row.Field("goods_no").StringValue,
                     GoodsName = row.Field("goods_name").StringValue,
-                    GoodsId = (int)row.GetData("goods_id"),
+                    GoodsId = row.GetData("goods_id"),
                     ShortName = row.Field("short_name").StringValue,
                 };
                 EndDialog(1);

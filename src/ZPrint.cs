@@ -163,7 +163,7 @@ namespace LorreZo.Control
 			// string.
 			plan.logisticsTemplateId = dict["logisticsTemplateId"].ToString();
 			plan.picklistTemplateId = (int)dict["picklistTemplateId"];
-			plan.planId = ((object)dict.GetValue("planId", 0)).ToInteger();
+			plan.planId = dict.GetValue("planId", 0).ToInteger();
 			plan.logisticsTemplateType = (int)dict["logisticsTemplateType"];
 			return plan;
 		}

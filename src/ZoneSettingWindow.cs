@@ -267,7 +267,7 @@ namespace LorreZo.Control
             }
 
             Alert("保存成功！");
-            EndDialog((int)ModalResult.OK);
+            EndDialog(ModalResult.OK);
         }
 
         [SelectChanged("[field='type']")]

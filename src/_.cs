@@ -453,7 +453,7 @@ namespace LorreZo.Control
 
             // Menu items carry the flag in their value attribute. The dropdown supplies its own
             // value.
-            object flag = e.TagName == "li" ? (object)e.AttrInt("value", 0) : e.Value;
+            object flag = e.TagName == "li" ? e.AttrInt("value", 0) : e.Value;
             DB.Call("finance.settle.Purchase.changeFlag", ids, flag);
             Q("#settle_order_list").DbRefresh();
         }

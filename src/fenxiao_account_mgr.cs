@@ -208,7 +208,7 @@ namespace LorreZo.Control
             IList errRows = (IList)DB.Call("fenxiao.account.FenxiaoRelation.fxBatchCancelApplication", rows);
             if (errRows.Count > 0)
             {
-                errorWin = (ErrorListWindow)ErrorListWindow.Show(this, new ErrorListParams
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "失败列表",
                     Head = new TupleList
@@ -241,7 +241,7 @@ namespace LorreZo.Control
             IList errRows = (IList)DB.Call("fenxiao.account.FenxiaoRelation.fxBatchTerminate", rows);
             if (errRows.Count > 0)
             {
-                errorWin = (ErrorListWindow)ErrorListWindow.Show(this, new ErrorListParams
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "失败列表",
                     Head = new TupleList
@@ -297,7 +297,7 @@ namespace LorreZo.Control
 
             if (errRows.Count > 0)
             {
-                errorWin = (ErrorListWindow)ErrorListWindow.Show(this, new ErrorListParams
+                errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "失败列表",
                     Head = new TupleList

@@ -71,7 +71,7 @@ namespace LorreZo.Control {
             }
             args.BriefInfo = new GoodsBriefInfo() {
                 TargetId = sel.GetData("target_id", 0),
-                IsSuite = ((int)sel.GetData("is_suite", 0)).ToBool(),
+                IsSuite = sel.GetData("is_suite", 0).ToBool(),
                 SnType = snType,
                 TargetNum = sel.GetData("target_num", 1)
             };

@@ -151,7 +151,7 @@ namespace LorreZo.Control
             // protected call.
             using (DB.Protect(true, 300000))
             {
-                if (orderType == (int)OrderTypeConst.SALES_TRADE)
+                if (orderType == OrderTypeConst.SALES_TRADE)
                 {
                     Q("#trade_list").DbBind("sales.TradeQuery.identicalGoodsAnalyse", condition);
                 }
@@ -171,7 +171,7 @@ namespace LorreZo.Control
             // hand.
             if (args.warehouseId != 0)
             {
-                if (type == (int)OrderTypeConst.SALES_TRADE)
+                if (type == OrderTypeConst.SALES_TRADE)
                 {
                     Q("body").SetAttr("show_trade", string.Empty);
                     Q("body").RemoveAttr("show_stockout");
@@ -186,7 +186,7 @@ namespace LorreZo.Control
                 OnSearch();
                 return;
             }
-            if (type == (int)OrderTypeConst.SALES_TRADE)
+            if (type == OrderTypeConst.SALES_TRADE)
             {
                 Q("body").SetAttr("show_trade", string.Empty);
                 Q("body").RemoveAttr("show_stockout");
@@ -212,7 +212,7 @@ namespace LorreZo.Control
                 return;
             }
             int orderType = Q("#order_type").IntegerValue;
-            if (orderType == (int)OrderTypeConst.SALES_TRADE)
+            if (orderType == OrderTypeConst.SALES_TRADE)
             {
                 Q("#goods_list").DbBind("sales.TradeQuery.getTradeOrders", row.GetData("trade_id", 0));
             }
@@ -254,7 +254,7 @@ namespace LorreZo.Control
             if (args.warehouseId == 0)
             {
                 args.orderType = orderType;
-                if (orderType == (int)OrderTypeConst.SALES_TRADE)
+                if (orderType == OrderTypeConst.SALES_TRADE)
                 {
                     args.orderId = row.GetData("trade_id", 0);
                 }
@@ -272,7 +272,7 @@ namespace LorreZo.Control
                 lockRightNow = true;
             }
             int wmsId= args.warehouseId == 0 ? Q("[qp='warehouse_id']").IntegerValue : args.warehouseId;
-            if (orderType == (int)OrderTypeConst.SALES_TRADE)
+            if (orderType == OrderTypeConst.SALES_TRADE)
             {
                 DB.Call("wms.stockout.SalesPick.addIdenticalGoodsByTradeId", wmsId, row.GetData("trade_id", 0), baoKuanGroup, lockRightNow);
             }

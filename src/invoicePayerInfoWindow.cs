@@ -13,7 +13,7 @@ namespace LorreZo.Control {
         void OnClickSelect() {
             // The same args instance is handed to the manager, which writes the picked payerId
             // into it.
-            int result = (int)DoModal<InvoicePayerMgrWindow, PayerParams>(null, args);
+            int result = DoModal<InvoicePayerMgrWindow, PayerParams>(null, args);
             if (result == 1) {
                 int poolSelected = args.payerId;
                 // A result of 1 with no positive id loads nothing and keeps the current form

@@ -44,7 +44,7 @@ namespace LorreZo.Control {
         void OnClickNew() {
             // DoModal result 1 means the edit dialog saved, and the list is refreshed only in that
             // case.
-            int result = (int)DoModal<InvoicePayerEditWindow, int>(null, 0);
+            int result = DoModal<InvoicePayerEditWindow, int>(null, 0);
             if (result == 1) {
                 Q("#payer_list").DbRefresh();
             }
@@ -59,7 +59,7 @@ namespace LorreZo.Control {
             }
             // Passing the row id makes the edit dialog load and update that payer; passing 0
             // creates a new one.
-            int result = (int)DoModal<InvoicePayerEditWindow, int>(null, payerElement.RecId());
+            int result = DoModal<InvoicePayerEditWindow, int>(null, payerElement.RecId());
             if (result == 1) {
                 Q("#payer_list").DbRefresh();
             }

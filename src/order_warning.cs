@@ -73,7 +73,7 @@ namespace LorreZo.Control
                 LogisticsTrackfastWindow logTrans = (LogisticsTrackfastWindow)Window.FromName("LogisticsTrackfastWindow");
                 if (logTrans != null)
                 {
-                    logTrans.EndDialog((int)ModalResult.MRES_OK);
+                    logTrans.EndDialog(ModalResult.MRES_OK);
                 }
                 return;
             }
@@ -634,7 +634,7 @@ namespace LorreZo.Control
             if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, qps) == 1)
             {
                 Dictionary<string, object> param = new Dictionary<string, object>();
-                param.Add("import_no_type", (int)type);
+                param.Add("import_no_type", type);
                 // Imported numbers go to the server as one comma-separated string. Each one is
                 // capped at 39 characters and the list at 1000 rows.
                 param.Add("import_no_list", string.Join(",", qps.ColumnData));
@@ -860,7 +860,7 @@ namespace LorreZo.Control
                 Title = "标记:",
                 Options = liOptions
             };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { multiSelect }) == (int)ModalResult.MRES_OK)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { multiSelect }) == ModalResult.MRES_OK)
             {
 
                 // Confirming the dialog with nothing selected leaves Value null, and no update is
@@ -972,7 +972,7 @@ namespace LorreZo.Control
                 LogisticsTrackfastWindow logTrans = (LogisticsTrackfastWindow)Window.FromName("LogisticsTrackfastWindow");
                 if (logTrans != null)
                 {
-                    logTrans.EndDialog((int)ModalResult.MRES_OK);
+                    logTrans.EndDialog(ModalResult.MRES_OK);
                 }
                 return;
             }

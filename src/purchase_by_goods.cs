@@ -65,7 +65,7 @@ namespace LorreZo.Control {
 				case "num2":
 					// Secondary to base multiplies, e.g. num2 3 with ratio 12 gives num 36.
 					decimal val2 = tr.Field("num2").DecimalValue * tr.GetData("unit_ratio", string.Empty).ToDecimal();
-					tr.Field("num").SetValue(((object)val2).ToGoodsNum());
+					tr.Field("num").SetValue(val2.ToGoodsNum());
 					break;
 			}
 
@@ -196,7 +196,7 @@ namespace LorreZo.Control {
 			}, "tr:not(.header)");
 			// The footer shows average times rows, e.g. 7 × 4 = 28, which can exceed the original
 			// total because of rounding up.
-			Q("#purchase_list>tfoot>tr").Field("num").SetValue(((object)(averageNum * count)).ToGoodsNum());
+			Q("#purchase_list>tfoot>tr").Field("num").SetValue((averageNum * count).ToGoodsNum());
 
 		}
 

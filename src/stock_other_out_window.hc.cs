@@ -786,7 +786,7 @@ namespace LorreZo.Control
                 // The quantity per scan comes from the barcode's target number, which may be more
                 // than one unit.
                 goodsTempTr.Q("[field=num]").SetValue(num);
-                goodsTempTr.Q("[field=num2]").SetValue(CommonUtil.ExtensionMethods.ToString((decimal)num / unitRatio, 4));
+                goodsTempTr.Q("[field=num2]").SetValue(CommonUtil.ExtensionMethods.ToString(num / unitRatio, 4));
                 goodsTempTr.ScrollToView();
                 SelectTableRow(goodsTempTr);
             }
@@ -798,7 +798,7 @@ namespace LorreZo.Control
                     return;
                 }
                 Element numEl = tr.Field("num");
-                decimal goodsNum = numEl.DecimalValue + (decimal)num;
+                decimal goodsNum = numEl.DecimalValue + num;
                 // A revived deleted row starts again from the scanned quantity instead of adding
                 // to what it held before deletion.
                 if (tr.AttrExists("deleted"))
@@ -1373,7 +1373,7 @@ namespace LorreZo.Control
             
             // A new order starts with the warehouse saved in local config. The selector is
             // unlocked here and locked again once an order is saved.
-            Q("#warehouse_list").SetValue((int)LDB.Cfg.Get("stock_other_out_warehouse_id", 0));
+            Q("#warehouse_list").SetValue(LDB.Cfg.Get("stock_other_out_warehouse_id", 0));
             warehouseId = Q("#warehouse_list").IntegerValue;
             Q("#warehouse_list").SetState(0, ElementState.STATE_DISABLED);
             Q("table:not(.temp)").ListViewClear();
@@ -1446,7 +1446,7 @@ namespace LorreZo.Control
                 Alert("请选择仓库");
                 return;
             }
-            RowSet specRows = Q("[import_code=stock_other_out_goods]").importQuery("wms.stockother.Out.importOtherOutGoodsNew", new object[] { warehouseId }) as RowSet;
+            RowSet specRows = Q("[import_code=stock_other_out_goods]").importQuery("wms.stockother.Out.importOtherOutGoodsNew", new object[] { warehouseId });
             if (specRows == null)
             {
                 return;
@@ -1568,7 +1568,7 @@ namespace LorreZo.Control
             newGoodsTr.SetAttr("rec_id", 0).SetAttr("changed",1);
             newGoodsTr.Field("num").SetValue(0.ToGoodsNum());
             newGoodsTr.Field("num2").SetValue(0.ToGoodsTrimNum());
-            newGoodsTr.Field("unit_id").SetValue((int)goodsCopyTr.Field("unit_id").IntegerValue);
+            newGoodsTr.Field("unit_id").SetValue(goodsCopyTr.Field("unit_id").IntegerValue);
             SelectTableRow(newGoodsTr);
             totalGoodsCount();
         }

@@ -44,7 +44,7 @@ namespace LorreZo.Control
             var el = Q("#change_pic_size");
             // When checked, the size is applied before showing pictures so they appear at the
             // chosen size rather than a default.
-            if ((bool)e.BoolValue)
+            if (e.BoolValue)
             {
                 changePixel(Q("#change_pic_size"));
                 // The goods_pic attribute marks the window as being in picture mode; the unchecked

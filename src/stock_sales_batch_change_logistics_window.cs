@@ -102,8 +102,8 @@ namespace LorreZo.Control
 		[SelectChanged("#logistics_id")]
 		void SelectLogisticsId()
 		{
-			var ebillApi = LorreZo.Model.Cache.GetItem("setting.Logistics.salesAll:ebill_api", Q("#logistics_id").IntegerValue, ((int)0).ToString()).ToInteger();
-			var logisticsType = LorreZo.Model.Cache.GetItem("setting.Logistics.salesAll:logistics_type", Q("#logistics_id").IntegerValue, ((int)0).ToString()).ToInteger();
+			var ebillApi = LorreZo.Model.Cache.GetItem("setting.Logistics.salesAll:ebill_api", Q("#logistics_id").IntegerValue, 0.ToString()).ToInteger();
+			var logisticsType = LorreZo.Model.Cache.GetItem("setting.Logistics.salesAll:logistics_type", Q("#logistics_id").IntegerValue, 0.ToString()).ToInteger();
 			if (logisticsType == 103 && ebillApi == 1)
 			{
 				Q("#count_div").SetStyleAttr("display", "none", true);

@@ -53,7 +53,7 @@ namespace LorreZo.Control {
         protected override void OnLoad() {
 
             //加载自定义索引
-            specCustHeaders = ControlUtils.LoadCustomPropName((Element)this, CustomAttrType.SPEC_PROP, "prop", "#specprop");
+            specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, "prop", "#specprop");
             specCustHeaders.Add("custom_price1", specCustHeaders.GetValue("prop7", string.Empty));
             specCustHeaders.Add("custom_price2", specCustHeaders.GetValue("prop8", string.Empty));
             // With integer-only quantities the num input accepts only the digits 0 to 9.

@@ -154,7 +154,7 @@ namespace Htmlayout
         static object FromJsonValue(object v)
         {
             if (v is long)
-                return (long)v >= int.MinValue && (long)v <= int.MaxValue ? (object)(int)(long)v : v;
+                return (long)v >= int.MinValue && (long)v <= int.MaxValue ? (int)(long)v : v;
             if (v is IDictionary<string, object>)
             {
                 var map = (IDictionary<string, object>)v;
@@ -165,7 +165,7 @@ namespace Htmlayout
             if (v is IList)
             {
                 var items = ((IList)v).Cast<object>().Select(FromJsonValue).ToArray();
-                return items.All(x => x is int) ? (object)items.Cast<int>().ToArray() : items;
+                return items.All(x => x is int) ? items.Cast<int>().ToArray() : items;
             }
             return v;
         }

@@ -4,7 +4,7 @@ namespace Htmlayout
 {
     public class StyleDisplayableElement : Element
     {
-        public StyleDisplayableElement(string tag) : base(tag, (string)null)
+        public StyleDisplayableElement(string tag) : base(tag, null)
         {
         }
         public StyleDisplayableElement(string tag, object val) : base(tag, val)

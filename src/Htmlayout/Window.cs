@@ -140,7 +140,7 @@ namespace Htmlayout {
 		/// </summary>
 		public bool ShowException(object ex) {
 			if(ex is DbException) {
-				Alert(((DbException)ex).ToString((string)null),true);
+				Alert(((DbException)ex).ToString(null),true);
 				return true;
 			}
 			if (ex is PrintException || ex is AlertException) {

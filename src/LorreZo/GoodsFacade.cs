@@ -151,7 +151,7 @@ namespace LorreZo
             }
             var subInfo = (IDictionary<string, object>)queryResult[0];
             // Read leniently: a missing target_id gives 0, so callers should treat 0 as no goods.
-            int targetId = subInfo.GetValue("target_id", (object)0).ToInteger();
+            int targetId = subInfo.GetValue("target_id", 0).ToInteger();
             return new GoodsBriefInfo
             {
                 IsSuite = false,

@@ -169,8 +169,8 @@ namespace LorreZo
                         weightMap.Add(specId, weight);
                         volumeMap.Add(specId, volume);
                     }
-                    decimal weightUnit = weightMap[(int)tr.GetData("spec_id", 0)];
-                    decimal volumeUnit = volumeMap[(int)tr.GetData("spec_id", 0)];
+                    decimal weightUnit = weightMap[tr.GetData("spec_id", 0)];
+                    decimal volumeUnit = volumeMap[tr.GetData("spec_id", 0)];
 
                     tr.Field("weight").SetValue(decimal.Round(Convert.ToDecimal((tr.Field("num").Value).ToDecimal(0) * weightUnit), 4));
                     tr.Field("volume").SetValue(decimal.Round(Convert.ToDecimal((tr.Field("num").Value).ToDecimal(0) * volumeUnit), 4));
@@ -223,8 +223,8 @@ namespace LorreZo
                     weightMap.Add(specId, weight);
                     volumeMap.Add(specId, volume);
                 }
-                decimal weightUnit = weightMap[(int)tr.GetData("spec_id", 0)];
-                decimal volumeUnit = volumeMap[(int)tr.GetData("spec_id", 0)];
+                decimal weightUnit = weightMap[tr.GetData("spec_id", 0)];
+                decimal volumeUnit = volumeMap[tr.GetData("spec_id", 0)];
 
                 tr.Field("weight").SetValue(decimal.Round(Convert.ToDecimal((tr.Field("num").Value).ToDecimal(0) * weightUnit), 4));
                 tr.Field("volume").SetValue(decimal.Round(Convert.ToDecimal((tr.Field("num").Value).ToDecimal(0) * volumeUnit), 4));
@@ -1340,8 +1340,8 @@ namespace LorreZo
             List<Element> selectedTrList = element.FindAll("tr:checked");
             selectedTrList.ForEach(delegate(Element element1)
             {
-                decimal num = ((string)element1.Attr("data-num")).ToDecimal(0);
-                decimal specId = ((string)element1.Attr("data-spec_id")).ToDecimal(0);
+                decimal num = element1.Attr("data-num").ToDecimal(0);
+                decimal specId = element1.Attr("data-spec_id").ToDecimal(0);
                 List<Element> selectedRowsList = A(string.Format("#goods_list > tr:not([deleted])[data-spec_id={0}]", specId));
                 foreach (Element tr in selectedRowsList)
                 {
@@ -1828,7 +1828,7 @@ namespace LorreZo
             else
             {
                 decimal num = getSumNum(tr.GetData("spec_id", 0), tr.Field("defect").IntegerValue);
-                decimal num1 = ((decimal)num).ToDecimal(0) + 1;
+                decimal num1 = num.ToDecimal(0) + 1;
                 if (avaliableNum < num1)
                 {
                     errorList.Add(row);
@@ -2129,7 +2129,7 @@ namespace LorreZo
                 }
                 else
                 {
-                    tempNum += (decimal)num;
+                    tempNum += num;
                 }
                 field.SetValue(ModelUtils.ToGoodsNum(tempNum));
 

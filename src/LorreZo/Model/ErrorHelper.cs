@@ -730,7 +730,7 @@ namespace LorreZo.Model {
 
 
         public RowSet BackRows(string sql, params object[] ps) {
-            return BackRows((RowSetParams)null, sql, ps);
+            return BackRows(null, sql, ps);
         }
 
         /// <summary>
@@ -739,7 +739,7 @@ namespace LorreZo.Model {
         public RowSet BackLockRows(string sql, params object[] ps) {
             this.LockBack();
             try {
-                var rs= BackRows((RowSetParams)null, sql, ps);
+                var rs= BackRows(null, sql, ps);
                 return rs;
             } finally {
                 this.UnLockBack();

@@ -101,7 +101,7 @@ namespace LorreZo.Model
             List<Dictionary<string, object>> documentList = new List<Dictionary<string, object>>();
             ExternalPrintInfo.Builder originalTargetPrintInfoBuilder = new ExternalPrintInfo.Builder(taskId, printerName,
                                                                                                           oncePrintDataList,
-                                                                                                          (ExternalTemplate)null,
+                                                                                                          null,
                                                                                                           template);
             ExternalPrintInfo originalTargetPrintInfo = originalTargetPrintInfoBuilder.Build();
             extraData.ForEach(item =>

@@ -1506,7 +1506,7 @@ namespace LorreZo.Service
                     spuRowSkuColumns[specName] = num;
                     total_num += num;
                     decimal detailsPrice = skuRow["price"].ToDecimal();
-                    decimal detailsAmount = (decimal)num * detailsPrice;
+                    decimal detailsAmount = num * detailsPrice;
                     total_price += detailsAmount;
                     specNameSet.Add(specName);
                 }
@@ -1600,17 +1600,17 @@ namespace LorreZo.Service
                             if (item.Value is decimal)
                                 curValue = (decimal)item.Value;
                             else if (item.Value is int)
-                                curValue = (decimal)(int)item.Value;
+                                curValue = (int)item.Value;
                             else if (item.Value is double)
                                 curValue = (decimal)(double)item.Value;
                             else if (item.Value is float)
                                 curValue = (decimal)(float)item.Value;
                             else if (item.Value is long)
-                                curValue = (decimal)(long)item.Value;
+                                curValue = (long)item.Value;
                             else if (item.Value is short)
-                                curValue = (decimal)(short)item.Value;
+                                curValue = (short)item.Value;
                             else if (item.Value is byte)
-                                curValue = (decimal)(byte)item.Value;
+                                curValue = (byte)item.Value;
 
                             if (!sumValues.ContainsKey(item.Key))
                                 sumValues[item.Key] = curValue;
