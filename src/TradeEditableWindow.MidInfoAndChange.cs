@@ -421,8 +421,7 @@ namespace LorreZo.Control
 				{
 					ReportType = auditType
 				};
-				int flag1 = this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryptSetting, null);
-				if (flag1 != 1)
+				if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryptSetting, null) != IDOK)
 				{
 					return STOP_CODE;
 				}
@@ -455,8 +454,7 @@ namespace LorreZo.Control
 				{
 					throw e;
 				}
-				int result = this.DoModal("PicVerificationCodeWindow", null, null);
-				if (result != 1)
+				if (this.DoModal("PicVerificationCodeWindow", null, null) != IDOK)
 				{
 					throw e;
 				}
@@ -592,7 +590,7 @@ namespace LorreZo.Control
 		[Click("#my_logistics_setting")]
 		private void OnClickMyLogisticsSetting()
 		{
-			if (this.DoModal<PersonalLogisticsWindow, object>(null, null, null) == 1)
+			if (this.DoModal<PersonalLogisticsWindow, object>(null, null, null) == IDOK)
 			{
 				Q("#mnu_chg_personal_logistics").DbRefresh();
 			}
@@ -696,7 +694,7 @@ namespace LorreZo.Control
 						return;
 					}
 				}
-				if (this.DoModal<PostageTrialWindow, Dictionary<string,object>>(null, param, null) == 1)
+				if (this.DoModal<PostageTrialWindow, Dictionary<string,object>>(null, param, null) == IDOK)
 				{
 					// When the dialog returns 1, it must have put an int logisticsId into param,
 					// or this cast fails.
@@ -721,7 +719,7 @@ namespace LorreZo.Control
 		[Click("#my_warehouse_setting")]
 		private void OnClickMyWarehouseSetting()
 		{
-			if (this.DoModal<PersonalWarehouseWindow, object>(null, null, null) == 1)
+			if (this.DoModal<PersonalWarehouseWindow, object>(null, null, null) == IDOK)
 			{
 				Q("#mnu_chg_personal_warehouse").DbRefresh();
 			}
@@ -783,8 +781,7 @@ namespace LorreZo.Control
 					Title = "冻结原因", 
 					Type = OPER_REASON_TYPE.SALES_FREEZE
 				};
-				int flag1 = this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, reasonSel, null);
-				if (flag1 != 1)
+				if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, reasonSel, null) != IDOK)
 				{
 					return;
 				}
