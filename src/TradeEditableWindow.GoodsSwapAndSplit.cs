@@ -102,7 +102,7 @@ namespace LorreZo.Control
             };
             // This path always uses the fast-replace window with Fast set to false; the fast/slow
             // flag only varies in SwapGoods.
-            if (DoModal<TradeSingleReplaceGoodsFastWindow, TradeReplaceGoodsParams>(null, param) == 1)
+            if (DoModal<TradeSingleReplaceGoodsFastWindow, TradeReplaceGoodsParams>(null, param) == IDOK)
             {
                 return true;
             }
@@ -214,7 +214,7 @@ namespace LorreZo.Control
                 VersionId = versionId,
                 Fast = fast,
             };
-            if (DoModal<TradeSingleReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param) == 1)
+            if (DoModal<TradeSingleReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param) == IDOK)
             {
                 return true;
             }
@@ -538,7 +538,7 @@ namespace LorreZo.Control
             {
                 TradeIds= tradeIds
             };
-            if (DoModal<TradeReplaceBlindBoxGoodsWindow, TradeReplacBlindBoxGoodsParams>(null, p) == 1)
+            if (DoModal<TradeReplaceBlindBoxGoodsWindow, TradeReplacBlindBoxGoodsParams>(null, p) == IDOK)
             {
                 // The dialog fills Errorlist on the params object; a dialog result of 1 with
                 // errors still shows only the failure list.
@@ -594,7 +594,7 @@ namespace LorreZo.Control
                 return;
             }
             
-            var goodsList2 = new List<object>();
+            var deleteList = new List<object>();
             goodsList.ForEach((element) =>
             {
                 int orderId = element.RecId();
@@ -602,9 +602,9 @@ namespace LorreZo.Control
                 item.Add("rec_id", orderId);
                 // num 0 in the update list means remove this order line.
                 item.Add("num", 0);
-                goodsList2.Add(item);
+                deleteList.Add(item);
             }, ":root > tr:checked:not([hidden])");
-            if (goodsList2.Count == 0)
+            if (deleteList.Count == 0)
             {
                 Alert("请选择货品");
                 return;
@@ -628,20 +628,20 @@ namespace LorreZo.Control
             {
                 var orderIds = Q("#goods_list").SelectedRowsId(false);
                 orderIds = queryBySuiteId(orderIds);
-                goodsList2.Clear();
+                deleteList.Clear();
                 orderIds.ForEach((orderId) =>
                 {
                     var item = new Dictionary<string, object>();
                     item.Add("rec_id", orderId);
                     item.Add("num", 0);
-                    goodsList2.Add(item);
+                    deleteList.Add(item);
                 });
             }
             try
             {
                 // tradeId and versionId are the current fields; the trade row found above is only
                 // checked for presence and not reread here.
-                DB.Call("sales.TradeEdit.update", tradeId, versionId, null, goodsList2, false);
+                DB.Call("sales.TradeEdit.update", tradeId, versionId, null, deleteList, false);
             }
             catch (Exception e)
             {
@@ -730,7 +730,7 @@ namespace LorreZo.Control
                 tradeStatus = this.tradeStatusToHandle,
                 isAllGoods=isAllGoods
             };
-            if (DoModal<TradeQuickSplitWindow, TradeQuickSplitParams>(null, param) == 1)
+            if (DoModal<TradeQuickSplitWindow, TradeQuickSplitParams>(null, param) == IDOK)
             {
                 Q("#goods_list").DbRefresh();
                 // Depending on the split setting, the whole trade list reloads, since the split
@@ -814,7 +814,7 @@ namespace LorreZo.Control
                 bySuite = showTradeOrderBySuite,
                 isAllGoods=isAllGoods
             };
-            if (DoModal<TradeQuickSplitWindow, TradeQuickSplitParams>(null, param) == 1)
+            if (DoModal<TradeQuickSplitWindow, TradeQuickSplitParams>(null, param) == IDOK)
             {
                 Q("#goods_list").DbRefresh();
                 if (isRefreshAfterSplit(SalesSplitType.FAST_SPLIT))
@@ -899,7 +899,7 @@ namespace LorreZo.Control
                 tradeStatus = tradeStatusToHandle,
                 isAllGoods=checkGoodsCount== totalGoodsCount
             };
-            if (DoModal<TradeQuickSplitWindow, TradeQuickSplitParams>(null, param) == 1)
+            if (DoModal<TradeQuickSplitWindow, TradeQuickSplitParams>(null, param) == IDOK)
             {
                 Q("#trade_list").DbRefresh();
                 Q("#reserve_list").DbRefresh();
@@ -943,7 +943,7 @@ namespace LorreZo.Control
             {
                 orderList = orders
             };
-            if (DoModal<InsaleRefundWindow, InsaleRefundParams>(null, param) == 1)
+            if (DoModal<InsaleRefundWindow, InsaleRefundParams>(null, param) == IDOK)
             {
                 RefreshTrade(tradeId);
                 goodsList.DbRefresh();
@@ -986,7 +986,7 @@ namespace LorreZo.Control
                 orderList = orders,
                 Restore = true
             };
-            if (DoModal<InsaleRefundWindow, InsaleRefundParams>(null, param) == 1)
+            if (DoModal<InsaleRefundWindow, InsaleRefundParams>(null, param) == IDOK)
             {
                 RefreshTrade(tradeId);
                 goodsList.DbRefresh();
@@ -1029,7 +1029,7 @@ namespace LorreZo.Control
                 Alert("系统供销不允许操作");
                 return;
             }
-            if (DoModal<TradeSplitRevertWindow, int>(null, srcRow.RecId()) == 1)
+            if (DoModal<TradeSplitRevertWindow, int>(null, srcRow.RecId()) == IDOK)
             {
                 RefreshTrade(tradeId);
                 Q("#trade_list").DbRefresh();
