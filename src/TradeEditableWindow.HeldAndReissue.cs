@@ -356,7 +356,7 @@ namespace LorreZo.Control
             ReissueTradeParams param = new ReissueTradeParams() { TradeIds = ids };
             // Failures are listed and the list is refreshed only when the window returns 1. Any
             // other result leaves the list as it is.
-            if (DoModal<BatchReissueTradeWindow, ReissueTradeParams>(null, param) == 1)
+            if (DoModal<BatchReissueTradeWindow, ReissueTradeParams>(null, param) == IDOK)
             {
                 if (param.Errorlist != null && param.Errorlist.Count > 0)
                 {
@@ -533,7 +533,7 @@ namespace LorreZo.Control
             if (hasChg && hasChgLogistics)
             {
                 TradeBatchOperateParams param = new TradeBatchOperateParams();
-                if (DoModal<TradeBatchOperateWindow, TradeBatchOperateParams>(null, param) != 1)
+                if (DoModal<TradeBatchOperateWindow, TradeBatchOperateParams>(null, param) != IDOK)
                     return;
                 // Each server call gets the trade ids plus a force flag. "强制修改" is the label for
                 // retrying with force.
@@ -562,8 +562,8 @@ namespace LorreZo.Control
             if (taskNumElement == null) return;
             // Runs on every call, even when the count element is the only reason for it. A count
             // of 0 clears the badge rather than showing "0".
-            int num = (int)DB.Call("sales.TradePeriodDelivery.getRefreshTimeTaskCount");
-            taskNumElement.SetValue(num > 0 ? num.ToString() : string.Empty);
+            int taskNum = (int)DB.Call("sales.TradePeriodDelivery.getRefreshTimeTaskCount");
+            taskNumElement.SetValue(taskNum > 0 ? taskNum.ToString() : string.Empty);
         }
 
         [Command("#mnu_query_fenxiao_price")]
@@ -602,7 +602,7 @@ namespace LorreZo.Control
                 return;
             }
             
-            if (DoModal<TradeQueryFenxiaoPriceWindow, TradeQueryFenxiaoPriceParams>(null, param) == 1)
+            if (DoModal<TradeQueryFenxiaoPriceWindow, TradeQueryFenxiaoPriceParams>(null, param) == IDOK)
             {
                 return;
             }
@@ -636,8 +636,7 @@ namespace LorreZo.Control
                 return;
             }
             // The template window gets the trade id, and a result of 1 is reported as success.
-            int ret = DoModal(className: "TradeQueryFenxiaoLogisticsTemplateWindow", initParams: tr.RecId());
-            if (ret == 1)
+            if (DoModal(className: "TradeQueryFenxiaoLogisticsTemplateWindow", initParams: tr.RecId()) == IDOK)
             {
                 Alert("设置成功");
                 return;
@@ -664,7 +663,7 @@ namespace LorreZo.Control
                     BatchForcePwd = forcePwd
                 };
                 // The error list and the list refresh are shown only when the window returns 1.
-                if (DoModal<TradePresellSplitCustomWindow, TradeAutoSplitParams>(null, param) == 1)
+                if (DoModal<TradePresellSplitCustomWindow, TradeAutoSplitParams>(null, param) == IDOK)
                 {
                     if (param.ErrorList != null && param.ErrorList.Count > 0)
                     {
@@ -704,7 +703,7 @@ namespace LorreZo.Control
                 {
                     TradeIds = ids
                 };
-                if (DoModal<TradeEditLabelCustomWindow, TradeEditParams>(null, param) == 1)
+                if (DoModal<TradeEditLabelCustomWindow, TradeEditParams>(null, param) == IDOK)
                 {
                     if (param.ErrorList != null && param.ErrorList.Count > 0)
                     {
