@@ -64,7 +64,7 @@ namespace LorreZo.Control
                 ShowSuiteDetail = multiple,
                 WithRemark = multiple,
             };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteInfo) != 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteInfo) != IDOK)
             {
                 return;
             }
@@ -109,7 +109,7 @@ namespace LorreZo.Control
             };
             // The add/delete window does the change itself. Lists are refreshed only when it
             // returns 1.
-            if (DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param) != 1)
+            if (DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param) != IDOK)
                 return;
             RefreshSelectedTrades("#trade_list", tradeIds);
             //刷新订单货品
@@ -162,7 +162,7 @@ namespace LorreZo.Control
                 WithNumber = multiple,
                 WithRemark = multiple,
             };
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, goodsSpecInfo) != 1)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, goodsSpecInfo) != IDOK)
             {
                 return;
             }
@@ -197,7 +197,7 @@ namespace LorreZo.Control
                 isGift = isGift, 
                 isSuite = false
             };
-            if (DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param) != 1) return;
+            if (DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param) != IDOK) return;
             RefreshSelectedTrades("#trade_list", tradeIds);
 
             //刷新订单货品
@@ -321,7 +321,7 @@ namespace LorreZo.Control
                 IDS = tradeIds,
                 isGift = isGift
             };
-            if (DoModal<GiftGoodsSpecSelectWindow, GiftGoodsSpecSelectParams>(null, goodsSpecInfo) != 1)
+            if (DoModal<GiftGoodsSpecSelectWindow, GiftGoodsSpecSelectParams>(null, goodsSpecInfo) != IDOK)
             {
                 return;
             }
@@ -398,7 +398,7 @@ namespace LorreZo.Control
             if (isSuite)
             {
                 GoodsSuiteSelectParams sparam = new GoodsSuiteSelectParams();
-                if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, sparam) != 1) return;
+                if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, sparam) != IDOK) return;
 
                 targetId = sparam.SuiteInfo.SuiteId;
                 // A zero id means no pick was made. The delete dialog is never opened in that
@@ -408,7 +408,7 @@ namespace LorreZo.Control
             else
             {
                 GoodsSpecSelectParams sparam = new GoodsSpecSelectParams();
-                if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, sparam) != 1) return;
+                if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, sparam) != IDOK) return;
 
                 targetId = sparam.SpecInfo.SpecId;
                 if (targetId == 0) return;
@@ -423,7 +423,7 @@ namespace LorreZo.Control
                 isGift = isGift,
                 isDel = true
             };
-            if (DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param) != 1) return;
+            if (DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param) != IDOK) return;
 
             RefreshSelectedTrades("#trade_list", tradeIds);
 
@@ -481,7 +481,7 @@ namespace LorreZo.Control
                 WarehouseId = warehouseId
             };
 
-            if (DoModal<TradeBatchReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param) == 1)
+            if (DoModal<TradeBatchReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param) == IDOK)
             {
                 // The dialog fills ErrorList. Selected orders are refreshed even when some of them
                 // failed.
@@ -549,7 +549,7 @@ namespace LorreZo.Control
                 WarehouseId = warehouseId
             };
 
-            if (DoModal<TradeBatchReplaceSuiteWindow, TradeReplaceGoodsParams>(null, param) == 1)
+            if (DoModal<TradeBatchReplaceSuiteWindow, TradeReplaceGoodsParams>(null, param) == IDOK)
             {
                 IList ret = param.ErrorList;
                 if (ret != null && ret.Count > 0)
@@ -594,7 +594,7 @@ namespace LorreZo.Control
                 WarehouseId = warehouseId
             };
 
-            if (DoModal<TradeBatchReplacOneSpecWindow, TradeReplaceGoodsParams>(null, param) == 1)
+            if (DoModal<TradeBatchReplacOneSpecWindow, TradeReplaceGoodsParams>(null, param) == IDOK)
             {
                 IList ret = param.ErrorList;
                 if (ret != null && ret.Count > 0)
@@ -639,7 +639,7 @@ namespace LorreZo.Control
                 BatchReplceAllGoodsToOneSpec = true
             };
 
-            if (DoModal<TradeBatchReplacOneSpecWindow, TradeReplaceGoodsParams>(null, param) == 1)
+            if (DoModal<TradeBatchReplacOneSpecWindow, TradeReplaceGoodsParams>(null, param) == IDOK)
             {
                 IList ret = param.ErrorList;
                 if (ret != null && ret.Count > 0)
@@ -853,7 +853,7 @@ namespace LorreZo.Control
                                                                  giftOption,
                                                                  onlyRemoveCurrentSet,
                                                                  hint}: new InputField[]{ giftOption };
-            if (DoModal<TextInputWindow, InputField[]>(null, fields) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, fields) != IDOK) return;
             // The choices are copied to fields because the batch callback runs later, once per
             // batch, inside BatchForce.
             this.remGiftType = giftOption.Value;
