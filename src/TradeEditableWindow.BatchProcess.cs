@@ -27,7 +27,7 @@ namespace LorreZo.Control
             // Cancelling the dialog throws a bare Exception. BatchProcessImpl catches it when the
             // password is fetched through argSuppiler with showDig set, and quietly aborts the
             // batch.
-            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pwdField }) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pwdField }) == IDOK)
                 return pwdField.Value;
             else
                 throw new Exception();
@@ -45,7 +45,7 @@ namespace LorreZo.Control
                 Title = "请输入强制审核密码:",
                 Password = true
             };
-            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pwdField }) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pwdField }) == IDOK)
                 return pwdField.Value;
             else
                 throw new Exception();
@@ -63,7 +63,7 @@ namespace LorreZo.Control
                 Title = "请输入强制签出密码:",
                 Password = true
             };
-            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pwdField }) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pwdField }) == IDOK)
                 return pwdField.Value;
             else
                 throw new Exception();
@@ -86,7 +86,7 @@ namespace LorreZo.Control
                 Title = "请输入强制驳回密码:",
                 Password = true
             };
-            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pwdField }) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pwdField }) == IDOK)
             {
                 this.doRevert = true;
                 return pwdField.Value;
@@ -111,7 +111,7 @@ namespace LorreZo.Control
 
             // The owner is null here, unlike the password prompts. Cancel throws, so callers get a
             // reason ID only when a reason was chosen.
-            if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, param) == 1)
+            if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, param) == IDOK)
                 return param.ReasonID;
 
             throw new Exception();
