@@ -69,7 +69,7 @@ namespace LorreZo.Control
                 {
                     DoModal<NotTipsWindow, TradeAddBatchExpireParams>(null, param);
                 }
-                if (DoModal<TradeAddBatchExpireInnerWindow, TradeAddBatchExpireParams>(null, param) == 1)
+                if (DoModal<TradeAddBatchExpireInnerWindow, TradeAddBatchExpireParams>(null, param) == IDOK)
                 {
                     Alert("保存成功", false, "旺店通ERP旗舰版");
                 }
@@ -84,14 +84,14 @@ namespace LorreZo.Control
                 if (batchExpCheck && !useOldBatchNo)
                 {
                     TradeAddBatchExpireParams param = new TradeAddBatchExpireParams() { TradeIdList = tradeIds, WarehouseId = warehouseId };
-                    if (DoModal<TradeAddBatchExpireWindow, TradeAddBatchExpireParams>(null, param) == 1)
+                    if (DoModal<TradeAddBatchExpireWindow, TradeAddBatchExpireParams>(null, param) == IDOK)
                     {
                         Alert("保存成功", false, "旺店通ERP旗舰版");
                     }                    
                 }
                 else
                 {
-                    if (DoModal<TradeAddBatchNoWindow, List<int>>(null, tradeIds) == 1)
+                    if (DoModal<TradeAddBatchNoWindow, List<int>>(null, tradeIds) == IDOK)
                     {
                         Alert("保存成功", false, "旺店通ERP旗舰版");
                     }
@@ -207,7 +207,7 @@ namespace LorreZo.Control
             if (type == 0)
             {
                 DateTimeInput input = new DateTimeInput { Title = "请输入预计发货时间:" };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK)
                 {
                     return;
                 }
@@ -228,7 +228,7 @@ namespace LorreZo.Control
                 {
                     Title = "请输入按当前时间延时发货天数:"
                 };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK)
                 {
                     return;
                 }
@@ -309,7 +309,7 @@ namespace LorreZo.Control
             }
             // AutoToPreOrder is set only when the list shows status 30.
             TradePeriodModifyParams editParam = new TradePeriodModifyParams { TradeIds = ids, AutoToPreOrder = tradeStatusToHandle == 30 };
-            if (DoModal<TradeModifyDeliverTimeWindow, TradePeriodModifyParams>(null, editParam) == 1)
+            if (DoModal<TradeModifyDeliverTimeWindow, TradePeriodModifyParams>(null, editParam) == IDOK)
             {
                 RefreshSelectedTrades("#trade_list", ids);
             }
@@ -330,7 +330,7 @@ namespace LorreZo.Control
             // Type 1 tells the dialog to apply the change by buyer nickname rather than per
             // selected order.
             TradePeriodModifyParams editParam = new TradePeriodModifyParams { TradeIds = ids, Type = 1, AutoToPreOrder = tradeStatusToHandle == 30 };
-            if (DoModal<TradeModifyDeliverTimeWindow, TradePeriodModifyParams>(null, editParam) == 1)
+            if (DoModal<TradeModifyDeliverTimeWindow, TradePeriodModifyParams>(null, editParam) == IDOK)
             {
                 RefreshSelectedTrades("#trade_list", ids);
             }
@@ -349,7 +349,7 @@ namespace LorreZo.Control
                 return;
             }
             var editParam = new TradePeriodModifyParams { TradeIds = ids };
-            if (DoModal<TradeModifyPeriodReceiverWindow, TradePeriodModifyParams>(null, editParam) == 1)
+            if (DoModal<TradeModifyPeriodReceiverWindow, TradePeriodModifyParams>(null, editParam) == IDOK)
             {
                 // The dialog fills ErrorList. Orders that failed are listed, but the selection is
                 // refreshed either way.
@@ -449,7 +449,7 @@ namespace LorreZo.Control
                     BatchForcePwd = forcePwd,
                     isSuperAdd = true,
                 };
-                if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, input) == 1)
+                if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, input) == IDOK)
                 {
                     if(input.Errorlist!=null&&input.Errorlist.Count>0)
                     {
@@ -499,7 +499,7 @@ namespace LorreZo.Control
                     BatchForcePwd = forcePwd,
                     isSuperAdd = true,
                 };
-                if (DoModal<TradeCsRemarkWindow, TradeRemarkParams>(null, input) == 1)
+                if (DoModal<TradeCsRemarkWindow, TradeRemarkParams>(null, input) == IDOK)
                 {
                     if (input.Errorlist != null && input.Errorlist.Count > 0)
                     {
@@ -594,7 +594,7 @@ namespace LorreZo.Control
                         Type = OPER_REASON_TYPE.CANCEL_FX_TRADE,
                         AllowZero = true
                     };
-                    if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, arg) != 1)
+                    if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, arg) != IDOK)
                     {
                         return;
                     }
@@ -783,7 +783,7 @@ namespace LorreZo.Control
                 return string.Empty;
             }
             TextInput pwd = new TextInput { Title = "请输入强制取消密码:", Password = true };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwd }) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwd }) == IDOK)
             {
                 return pwd.Value;
             }
