@@ -166,7 +166,7 @@ namespace LorreZo.Control
                     }
 
                     var param = new ReasonSelectParams() { Type = OPER_REASON_TYPE.SALES_REVERT, Title = "驳回订单" };
-                    if (DoModal<ReasonSelectWindow, ReasonSelectParams>(errorWin, null, param) == 1) {
+                    if (DoModal<ReasonSelectWindow, ReasonSelectParams>(errorWin, null, param) == IDOK) {
                         var list = (IList)DB.Call("sales.TradeEdit.revertUnmergeOrder", selectIds, param.ReasonID);
                         if (list != null && list.Count > 0) {
                             errorWin = ErrorListWindow.Show(this, new ErrorListParams() {
@@ -196,7 +196,7 @@ namespace LorreZo.Control
                         throw new AlertException("没有未出库的同名未合并订单");
                     }
                     var param = new ReasonSelectParams() { Type = OPER_REASON_TYPE.SALES_REVERT, Title = "拦截出库单" };
-                    if (DoModal<ReasonSelectWindow, ReasonSelectParams>(errorWin, null, param) == 1)
+                    if (DoModal<ReasonSelectWindow, ReasonSelectParams>(errorWin, null, param) == IDOK)
                     {
                         var list = (IList)DB.Call("sales.TradeEdit.unmergeBlockStockOut", selectIds, param.ReasonID);
                         if (list != null && list.Count > 0)
@@ -228,7 +228,7 @@ namespace LorreZo.Control
                     }
                     if(string.IsNullOrEmpty(LDB.Cfg.Get("today_will_notice", string.Empty)) || DateTime.Compare(DateTime.Parse(LDB.Cfg.Get("today_will_notice", string.Empty)), DateTime.Now) <= 0)
                     {
-                        if(DoModal<SplitTradeRecomputeGiftNoticeWindow, object>(errorWin,null, null) != 1)
+                        if(DoModal<SplitTradeRecomputeGiftNoticeWindow, object>(errorWin,null, null) != IDOK)
                         {
                             return;
                         }
