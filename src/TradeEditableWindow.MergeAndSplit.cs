@@ -99,7 +99,7 @@ namespace LorreZo.Control
 
             taskParams.textarea = text;
 
-            if (DoModal<NewServiceCaseWindow, TaskParams>(null, taskParams) != 1)
+            if (DoModal<NewServiceCaseWindow, TaskParams>(null, taskParams) != IDOK)
             {
                 return;
             }
@@ -146,7 +146,7 @@ namespace LorreZo.Control
                                     numArr.Add(element.GetData("num", string.Empty).ToDecimal(0));
                                 }, "#goods_list>tr:checked:not(.header)");
             PurchaseApplyParams args = new PurchaseApplyParams { SpecIds = specIds, Numbers = numArr, ApplicantId = Session.UID(), WarehouseId = warehouseId };
-            if (DoModal<PurchaseApplyWindow, PurchaseApplyParams>(null, args) != 1)
+            if (DoModal<PurchaseApplyWindow, PurchaseApplyParams>(null, args) != IDOK)
             {
                 return;
             }
@@ -171,7 +171,7 @@ namespace LorreZo.Control
                 OrderId = goodsElement.RecId(),
                 Remark = goodsElement.Field("remark").StringValue,
             };
-            if (DoModal<TradeGoodsRemarkWindow, GoodsPrintRemarkParams>(null, parameters) == 1)
+            if (DoModal<TradeGoodsRemarkWindow, GoodsPrintRemarkParams>(null, parameters) == IDOK)
             {
                 goodsElement.Field("remark").SetValue(parameters.Remark);
             }
@@ -191,7 +191,7 @@ namespace LorreZo.Control
             // the order row, the counter and the note list are all updated with the returned
             // count.
             var parameters = new NoteEditParams() { Type = 1, OrderId = selectedTab };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, parameters) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, parameters) == IDOK)
             {
                 // 更新订单行备注数量
                 Q(string.Format("#trade_list > tr[rec_id={0}]", selectedTab)).SetData("note_count", parameters.NoteCount);
@@ -216,7 +216,7 @@ namespace LorreZo.Control
                 Message = selectedRow.Field("message").Text,
                 Type = selectedRow.GetData("type", 0),
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, parameters) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, parameters) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -251,7 +251,7 @@ namespace LorreZo.Control
                     TradeIds = new List<int>() { tradeId }, 
                     Remark = Q("#cs_remark").StringValue
                 };
-                if (DoModal<TradeCsRemarkWindow, TradeRemarkParams>(null, parameters) == 1)
+                if (DoModal<TradeCsRemarkWindow, TradeRemarkParams>(null, parameters) == IDOK)
                 {
                     if (parameters.Errorlist != null && parameters.Errorlist.Count > 0)
                     {
@@ -299,7 +299,7 @@ namespace LorreZo.Control
                     Remark = Q("#print_remark").StringValue,
                     BatchForcePwd = forcePwd
                 };
-                if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, parameters) == 1)
+                if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, parameters) == IDOK)
                 {
                     if (parameters.Errorlist != null && parameters.Errorlist.Count > 0)
                     {
@@ -697,7 +697,7 @@ namespace LorreZo.Control
                         TradeList = tradeInfoList,
                         LockMainTrade = lockMainTrade
                     };
-                    if (DoModal<TradeMergeWindow, TradeMergeParams>(null, trade) == 1)
+                    if (DoModal<TradeMergeWindow, TradeMergeParams>(null, trade) == IDOK)
                     {
                         int mainTradeId = trade.MainTradeId;
                         // When the main order chosen in the dialog is not the first row, the
@@ -815,7 +815,7 @@ namespace LorreZo.Control
             DB.Call("sales.TradeEdit.checkSplit", tradeStatusToHandle, tradeId);
 
             var parameters = new TradeSplitParams { TradeId = tradeId, tradeStatus = tradeStatusToHandle };
-            if (DoModal<TradeSplitWindow, TradeSplitParams>(null, parameters) == 1 && parameters.splitOk)
+            if (DoModal<TradeSplitWindow, TradeSplitParams>(null, parameters) == IDOK && parameters.splitOk)
             {
                 Q("#trade_list").DbRefresh();
             }
@@ -836,7 +836,7 @@ namespace LorreZo.Control
             }
 
             var parameters = new TradeAutoSplitParams { TradeIds = selectedTab.ToList() };
-            if (DoModal<TradeAutoSplitWindow, TradeAutoSplitParams>(null, parameters) == 1)
+            if (DoModal<TradeAutoSplitWindow, TradeAutoSplitParams>(null, parameters) == IDOK)
             {
                 if (parameters.ErrorList != null && parameters.ErrorList.Count > 0)
                 {
@@ -875,7 +875,7 @@ namespace LorreZo.Control
             }
 
             var parameters = new TradeAutoSplitParams { TradeIds = selectedTab.ToList() };
-            if (DoModal<TradeSuitSplitWindow, TradeAutoSplitParams>(null, parameters) == 1)
+            if (DoModal<TradeSuitSplitWindow, TradeAutoSplitParams>(null, parameters) == IDOK)
             {
                 if (parameters.ErrorList != null && parameters.ErrorList.Count > 0)
                 {
@@ -928,7 +928,7 @@ namespace LorreZo.Control
                     TradeStatusToHandle = tradeStatusToHandle,
                     BatchForcePwd = forcePwd
                 };
-                if (DoModal<TradeStockSplitCustomWindow, TradeAutoSplitParams>(null, parameters) == 1)
+                if (DoModal<TradeStockSplitCustomWindow, TradeAutoSplitParams>(null, parameters) == IDOK)
                 {
                     if (parameters.ErrorList != null && parameters.ErrorList.Count > 0)
                     {
@@ -1017,7 +1017,7 @@ namespace LorreZo.Control
             int tradeId = tradeElement.RecId();
             DB.Call("fenxiao.sales.TradeGxEdit.checkGxSplit", tradeStatusToHandle, tradeId);
             var parameters = new TradeGxSplitParams { TradeId = tradeId,   VersionId = tradeElement.GetData("version_id", 0)  ,tradeStatus = tradeStatusToHandle ,isOfflineFx = isOfflineFx};
-            if (DoModal<TradeGxSplitWindow, TradeGxSplitParams>(null, parameters) == 1 && parameters.splitOk)
+            if (DoModal<TradeGxSplitWindow, TradeGxSplitParams>(null, parameters) == IDOK && parameters.splitOk)
             {
                 Q("#trade_list").DbRefresh();
             }
