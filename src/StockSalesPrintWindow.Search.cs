@@ -568,7 +568,7 @@ namespace LorreZo.Control
             // contain_spec holds a comma-separated list of spec ids. int.Parse throws on any part
             // that is not a number.
             string specStr = Q("#contain_spec").Value.ToString();
-            List<int> list0 = new List<int>();
+            List<int> listSpec = new List<int>();
             int goodsCount = Q("[qp=contain_goods_count]").IntegerValue;
             int relation = Q("[qp=goods_relation]").IntegerValue;
             int mode = Q("[qp=contain_mode]").IntegerValue;
@@ -576,16 +576,16 @@ namespace LorreZo.Control
             {
                 specStr = specStr.ToString();
 
-                string[] array = specStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                if (array != null) foreach (string str in array)
+                string[] specIds = specStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                if (specIds != null) foreach (string id in specIds)
 
-                        list0.Add(int.Parse(str));
+                        listSpec.Add(int.Parse(id));
                 else
-                    list0 = null;
+                    listSpec = null;
             }
             TradeSelectGoodsParams param = new TradeSelectGoodsParams
             {
-                curTargetIds = list0,
+                curTargetIds = listSpec,
                 goodsRelevation = relation,
                 showOnly = false,
                 onlySpec = false,
@@ -635,22 +635,22 @@ namespace LorreZo.Control
         {
             string UnSpecStr = Q("#not_contain_spec").Value.ToString();
             int mode = Q("[qp=not_contain_mode]").IntegerValue;
-            List<int> list0 = new List<int>();
+            List<int> listSpec = new List<int>();
             if (UnSpecStr != string.Empty)
             {
                 UnSpecStr = UnSpecStr.ToString();
-                string[] array = UnSpecStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                if (array != null) foreach (string str in array)
+                string[] specIds = UnSpecStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                if (specIds != null) foreach (string id in specIds)
 
-                        list0.Add(int.Parse(str));
+                        listSpec.Add(int.Parse(id));
                 else
-                    list0 = null;
+                    listSpec = null;
             }
             // showOnly and isContain=false open the dialog for exclusion, so no relation or count
             // is asked for.
             TradeSelectGoodsParams param = new TradeSelectGoodsParams
             {
-                curTargetIds = list0,
+                curTargetIds = listSpec,
                 showOnly = true,
                 isContain = false,
                 onlySpec = false,
@@ -695,10 +695,10 @@ namespace LorreZo.Control
             {
                 specStr = specStr.ToString();
 
-                string[] array = specStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                if (array != null) foreach (string str in array)
+                string[] specIds = specStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                if (specIds != null) foreach (string id in specIds)
 
-                        listSpec.Add(int.Parse(str));
+                        listSpec.Add(int.Parse(id));
                 else
                     listSpec = null;
             }
@@ -706,10 +706,10 @@ namespace LorreZo.Control
             {
                 suiteStr = suiteStr.ToString();
 
-                string[] array = suiteStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                if (array != null) foreach (string str in array)
+                string[] suiteIds = suiteStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                if (suiteIds != null) foreach (string id in suiteIds)
 
-                        listSuite.Add(int.Parse(str));
+                        listSuite.Add(int.Parse(id));
                 else
                     listSuite = null;
             }
@@ -777,10 +777,10 @@ namespace LorreZo.Control
             {
                 specStr = specStr.ToString();
 
-                string[] array = specStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                if (array != null) foreach (string str in array)
+                string[] specIds = specStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                if (specIds != null) foreach (string id in specIds)
 
-                        listSpec.Add(int.Parse(str));
+                        listSpec.Add(int.Parse(id));
                 else
                     listSpec = null;
             }
@@ -788,10 +788,10 @@ namespace LorreZo.Control
             {
                 suiteStr = suiteStr.ToString();
 
-                string[] array = suiteStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                if (array != null) foreach (string str in array)
+                string[] suiteIds = suiteStr?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                if (suiteIds != null) foreach (string id in suiteIds)
 
-                        listSuite.Add(int.Parse(str));
+                        listSuite.Add(int.Parse(id));
                 else
                     listSuite = null;
             }
