@@ -30,11 +30,11 @@ namespace LorreZo.Control
 
             // The call returns the orders that failed; an empty list means every selected order
             // was unqueued.
-            IList list = (IList)DB.Call("wms.stockout.Sales.unQueue", new object[] { stockoutIds });
+            IList errors = (IList)DB.Call("wms.stockout.Sales.unQueue", new object[] { stockoutIds });
             // The whole table is reloaded, not just the selected rows, because unqueuing can
             // change which rows the current filter shows.
             tradeList.DbRefresh();
-            if (list.Count > 0)
+            if (errors.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
@@ -45,7 +45,7 @@ namespace LorreZo.Control
                         { "order_no", "出库单" },
                         { "error", "错误原因" },
                     },
-                    Rows = list
+                    Rows = errors
                 });
             }
         }
@@ -69,11 +69,11 @@ namespace LorreZo.Control
             if (!Confirm("确定对所选出库单解除爆款锁定吗?"))
                 return;
 
-            IList list = (IList)DB.Call("wms.stockout.Sales.removeBKLock", new object[] { stockoutIds });
+            IList errors = (IList)DB.Call("wms.stockout.Sales.removeBKLock", new object[] { stockoutIds });
             // Only the selected rows are rebound here, so the rest of the list keeps its current
             // view.
             RefreshSelectedTrades(stockoutIds, true);
-            if (list.Count > 0)
+            if (errors.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
@@ -84,7 +84,7 @@ namespace LorreZo.Control
                         { "order_no", "出库单" },
                         { "error", "错误原因" },
                     },
-                    Rows = list
+                    Rows = errors
                 });
             }
         }
@@ -112,9 +112,9 @@ namespace LorreZo.Control
             if (!Confirm("确定对所选出库单优先发货吗?"))
                 return;
 
-            IList list = (IList)DB.Call("wms.stockout.Sales.setPriorConsign", new object[] { stockoutIds, priority });
+            IList errors = (IList)DB.Call("wms.stockout.Sales.setPriorConsign", new object[] { stockoutIds, priority });
             tradeList.DbRefresh();
-            if (list.Count > 0)
+            if (errors.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
@@ -125,7 +125,7 @@ namespace LorreZo.Control
                         { "order_no", "出库单" },
                         { "error", "错误原因" },
                     },
-                    Rows = list
+                    Rows = errors
                 });
             }
         }
@@ -225,9 +225,9 @@ namespace LorreZo.Control
             // Menu items carry the flag in their value attribute, while the select carries it in
             // its own value.
             int flagId = e.TagName.Equals("li") ? e.AttrInt("value") : e.IntegerValue;
-            IList list = (IList)DB.Call("wms.stockout.Sales.chgFlag", new object[] { stockoutIds, flagId });
+            IList errors = (IList)DB.Call("wms.stockout.Sales.chgFlag", new object[] { stockoutIds, flagId });
             // Unlike the other batch calls, this result is checked for null before Count is read.
-            if (list != null && list.Count > 0)
+            if (errors != null && errors.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
@@ -238,7 +238,7 @@ namespace LorreZo.Control
                         { "order_no", "出库单编号" },
                         { "error", "错误原因" },
                     },
-                    Rows = list
+                    Rows = errors
                 });
             }
 
@@ -295,7 +295,7 @@ namespace LorreZo.Control
         {
             List<Element> rows = A("#trade_list>tr:checked");
             string[] head = { "order_no", "logistics_name", "print_status" };
-            List<Row> list = new List<Row>();
+            List<Row> printedRows = new List<Row>();
 
             foreach (Element row in rows)
             {
@@ -316,10 +316,10 @@ namespace LorreZo.Control
                 }
 
                 if (r != null)
-                    list.Add(r);
+                    printedRows.Add(r);
             }
 
-            if (list.Count > 0)
+            if (printedRows.Count > 0)
             {
                 int res = DoModal<ErrorListWindow, ErrorListParams>(null, new ErrorListParams
                 {
@@ -339,7 +339,7 @@ namespace LorreZo.Control
                         { "logistics_name", "物流公司" },
                         { "print_status", "打印状态" }
                     },
-                    Rows = list
+                    Rows = printedRows
                 });
                 // Only the continue button ends the dialog with Ok, through handleErrorList; any
                 // other way out cancels the change.
@@ -371,14 +371,14 @@ namespace LorreZo.Control
                 return;
             }
 
-            int data = e.TagName == "li" ? e.AttrInt("value") : e.IntegerValue;
+            int senderId = e.TagName == "li" ? e.AttrInt("value") : e.IntegerValue;
             
             // The lock is held for up to 3000 * 60 = 180000 ms while the server changes senders
             // for a possibly large selection.
             using (DB.Protect(true, 3000 * 60))
             {
-                IList list = (IList)DB.Call("wms.stockout.Sales.changeTradeSender", new object[] { stockoutIds, data });
-                if (list.Count > 0)
+                IList errors = (IList)DB.Call("wms.stockout.Sales.changeTradeSender", new object[] { stockoutIds, senderId });
+                if (errors.Count > 0)
                 {
                     errorWin = ErrorListWindow.Show(this, new ErrorListParams
                     {
@@ -388,7 +388,7 @@ namespace LorreZo.Control
                             { "order_no", "出库单" },
                             { "error", "错误原因" },
                         },
-                        Rows = list
+                        Rows = errors
                     });
                 }
                 else
@@ -413,14 +413,14 @@ namespace LorreZo.Control
 
             // This menu always uses the li value attribute, unlike the handlers that also accept a
             // select.
-            int data = e.AttrInt("value");
-            if (data == 0)
+            int logisticsId = e.AttrInt("value");
+            if (logisticsId == 0)
             {
                 Alert("请选择正确的物流公司");
                 return;
             }
 
-            ChangeLogisticsImpl("wms.stockout.Sales.changeLogistics", stockoutIds, data, false);
+            ChangeLogisticsImpl("wms.stockout.Sales.changeLogistics", stockoutIds, logisticsId, false);
             // With sub/parent waybill recycling on, changing the carrier can affect rows that were
             // not selected, so the whole list is reloaded.
             if (DB.Cfg.Get("recycle_logisticsno_sub_parentwaybill_switch", false))
@@ -485,9 +485,9 @@ namespace LorreZo.Control
             {
                 // With force false the server can reject orders; those rejections fill the error
                 // list below.
-                IList list = (IList)DB.Call(method, new object[] { ids, logisticsId, force });
+                IList errors = (IList)DB.Call(method, new object[] { ids, logisticsId, force });
 
-                if (list.Count > 0)
+                if (errors.Count > 0)
                 {
                     errorWin = ErrorListWindow.Show(this, new ErrorListParams
                     {
@@ -508,7 +508,7 @@ namespace LorreZo.Control
                             // reruns the whole flow with force true, including both prompts again.
                             ErrorListHandle(self, btn, method, ids, logisticsId);
                         },
-                        Rows = list
+                        Rows = errors
                     });
                 }
                 else
@@ -560,9 +560,9 @@ namespace LorreZo.Control
 
             using (DB.Protect(true, 3000 * 60))
             {
-                IList list = (IList)DB.Call("wms.stockout.Sales.refreshLogistics", new object[] { stockoutIds });
+                IList errors = (IList)DB.Call("wms.stockout.Sales.refreshLogistics", new object[] { stockoutIds });
 
-                if (list.Count > 0)
+                if (errors.Count > 0)
                 {
                     errorWin = ErrorListWindow.Show(this, new ErrorListParams
                     {
@@ -573,7 +573,7 @@ namespace LorreZo.Control
                             { "order_no", "出库单" },
                             { "error", "错误原因" },
                         },
-                        Rows = list
+                        Rows = errors
                     });
                 }
                 else
@@ -598,14 +598,14 @@ namespace LorreZo.Control
             if (!Confirm("确定按平台修改出库单物流吗？"))
                 return;
 
-            int data = e.AttrInt("value");
-            if (data == 0)
+            int logisticsId = e.AttrInt("value");
+            if (logisticsId == 0)
             {
                 Alert("请选择正确的物流公司");
                 return;
             }
 
-            ChangeLogisticsImpl("wms.stockout.Sales.changeLogisticsByPlatform", stockoutIds, data, false);
+            ChangeLogisticsImpl("wms.stockout.Sales.changeLogisticsByPlatform", stockoutIds, logisticsId, false);
 
             if (DB.Cfg.Get("recycle_logisticsno_sub_parentwaybill_switch", false))
                 tradeList.DbRefresh();
@@ -656,8 +656,8 @@ namespace LorreZo.Control
                 }
             }
 
-            IList list = (IList)DB.Call("wms.stockout.Sales.batchRegisterPicker", new object[] { stockoutIds, pickerId });
-            if (list.Count > 0)
+            IList errors = (IList)DB.Call("wms.stockout.Sales.batchRegisterPicker", new object[] { stockoutIds, pickerId });
+            if (errors.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
@@ -667,7 +667,7 @@ namespace LorreZo.Control
                         { "order_no", "物流单号" },
                         { "error", "错误原因" },
                     },
-                    Rows = list
+                    Rows = errors
                 });
             }
             RefreshSelectedTrades(stockoutIds);
@@ -735,12 +735,12 @@ namespace LorreZo.Control
             {
                 try
                 {
-                    IList list = (IList)DB.Call(sql, new object[] { stockoutIds });
+                    IList errors = (IList)DB.Call(sql, new object[] { stockoutIds });
 
                     // The rows are rebound before the error list opens, so the failed rows show
                     // their current state behind it.
                     RefreshSelectedTrades(stockoutIds);
-                    if (list.Count > 0)
+                    if (errors.Count > 0)
                     {
                         errorWin = ErrorListWindow.Show(this, new ErrorListParams
                         {
@@ -751,7 +751,7 @@ namespace LorreZo.Control
                                 { "order_no", "出库单号" },
                                 { "error", "错误原因" },
                             },
-                            Rows = list
+                            Rows = errors
                         });
                     }
                 }
