@@ -68,7 +68,7 @@ namespace LorreZo.Control
             {
                 string printer = plan.printers[i++];
                 List<int> orders = result.orders;
-                int num = orders.Count;
+                int leftCount = orders.Count;
                 int mask = 0;
                 int passMask = PrintPlanPorcess.BOTH_PASS;
                 // ORs every step flag in this queue into one mask, so the combined pass check
@@ -78,20 +78,20 @@ namespace LorreZo.Control
                     mask &= 0;
                 // Splits the orders into chunks of pickBillSize. For example, 25 orders with size
                 // 10 give chunks of 10, 10 and 5. The last chunk reuses the remaining list and
-                // sets num to 0 to end the loop.
-                while (num > 0)
+                // sets leftCount to 0 to end the loop.
+                while (leftCount > 0)
                 {
                     List<int> batchOrders;
-                    if (!(num > plan.pickBillSize))
+                    if (!(leftCount > plan.pickBillSize))
                     {
                         batchOrders = orders;
-                        num = 0;
+                        leftCount = 0;
                     }
                     else
                     {
                         batchOrders = orders.GetRange(0, plan.pickBillSize);
                         orders = orders.GetRange(plan.pickBillSize, orders.Count - plan.pickBillSize);
-                        num = orders.Count;
+                        leftCount = orders.Count;
                     }
                     // The combined job is used only when every bit of passMask is present in the
                     // mask.
@@ -800,10 +800,10 @@ namespace LorreZo.Control
             };
             if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { numInput, sonSel }) == 1)
             {
-                decimal num = numInput.Value;
+                decimal moveNum = numInput.Value;
                 // A quantity of 0 or no target (key 0) stops the move. The number is then looked
                 // up by the chosen key.
-                if (num == 0)
+                if (moveNum == 0)
                 {
                     Alert("请输入数量");
                     return;
@@ -822,7 +822,7 @@ namespace LorreZo.Control
                         sonOrderNo = kvp.Value;
                     }
                 }
-                DB.Call("wms.stockout.Waybill.moveSpecNum", stockoutId, destTableId, sonOrderNo, num);
+                DB.Call("wms.stockout.Waybill.moveSpecNum", stockoutId, destTableId, sonOrderNo, moveNum);
                 Q("#logistics_detail_list").DbRefresh();
             }
         }
