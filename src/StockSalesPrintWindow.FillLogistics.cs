@@ -21,8 +21,7 @@ namespace LorreZo.Control
             Dictionary<int, List<int>> warehouse2StockoutId = selectOrders.warehouse2StockoutId;
             foreach (KeyValuePair<int, List<int>> kv in warehouse2StockoutId)
             {
-                int integer = kv.Key;
-                List<int> list = kv.Value;
+                List<int> stockoutIds = kv.Value;
 
                 // Component-based templates are capped at 5 orders. Preview for them goes through
                 // the pending print task, not the preview window.
@@ -36,7 +35,7 @@ namespace LorreZo.Control
                         return false;
                     }
 
-                    if (!AddPending(pars.PrinterName, orderMask, list, String.Empty, new PendingPars(){templateType = pars.TemplateType,templateId=pars.TemplateId,copies = pars.Copies,printNum = list.Count, cacheNum=list.Count}))
+                    if (!AddPending(pars.PrinterName, orderMask, stockoutIds, String.Empty, new PendingPars(){templateType = pars.TemplateType,templateId=pars.TemplateId,copies = pars.Copies,printNum = stockoutIds.Count, cacheNum=stockoutIds.Count}))
                     {
                         return false;
                     }
@@ -89,7 +88,7 @@ namespace LorreZo.Control
                 switch (DoModal<PrintPreviewWindow, PrintPreviewParams>(owner, null, new PrintPreviewParams()
                 {
                     TemplateId = IsNumberic(pars.TemplateId) ? pars.TemplateId.ToInteger() : 0,
-                    Orders = list,
+                    Orders = stockoutIds,
                     More = true,
                     PrepareTemplate = templates.PrepareTemplate,
                     printTemplateType = pars.TemplateType,
@@ -483,7 +482,7 @@ namespace LorreZo.Control
             List<Dictionary<string, object>> errorList = new List<Dictionary<string, object>>();
             List<int> reqList = new List<int>();
      
-            int onceGetCountC = DB.Cfg.Get("sys_ebill_manual_to_auto", 100);//一次获取单号小于设置时同步获取  大于设置时异步获取
+            int onceGetCount = DB.Cfg.Get("sys_ebill_manual_to_auto", 100);//一次获取单号小于设置时同步获取  大于设置时异步获取
             int total = 0;
             List<int> totalIds = new List<int>();
             ForEach(element =>
@@ -521,17 +520,17 @@ namespace LorreZo.Control
             // Above the configured count the server fetches numbers in the background. At or below
             // it the call waits for the results. With the default of 100, selecting 101 eligible
             // orders goes asynchronous.
-            bool isAsync1 = onceGetCountC < reqList.Count;
+            bool isAsync = onceGetCount < reqList.Count;
             if (reqList.Count > 0)
             {
-                IList rsps = (IList)DB.Call("wms.stockout.Sales.batchAllocLogisticsNo", reqList, isAsync1);
+                IList rsps = (IList)DB.Call("wms.stockout.Sales.batchAllocLogisticsNo", reqList, isAsync);
                 foreach (IDictionary<string, object> item in rsps)
                 {
                     // Each response row is a failure reported by the server, and it is added to
                     // the same list as the local rejections.
                     errorList.Add(new Dictionary<string, object>() { { "stockout_no", item.GetValue("order_no", string.Empty).ToString() }, { "stockout_id", item.GetValue("order_id", -1).ToString() }, { "error_msg", item.GetValue("error", string.Empty).ToString() } });
                 }
-                if (isAsync1 && errorList.Count > 0)
+                if (isAsync && errorList.Count > 0)
                 {
                     // A blank row followed by a ">>>" row separates the per-order errors from the
                     // note that the rest are still being fetched in the background.
@@ -539,7 +538,7 @@ namespace LorreZo.Control
                     errorList.Add(new Dictionary<string, object>() { { "stockout_no", ">>>"}, { "stockout_id", "-1" }, { "error_msg", "" + reqList.Count + " 单出库单正在后台自动获取单号" } });
                 }
                 //refresh
-                if (isAsync1)
+                if (isAsync)
                 {
                     Q("#trade_list").DbRefresh();
                 }
@@ -555,7 +554,7 @@ namespace LorreZo.Control
             }
             else if(reqList.Count > 0)
             {
-                Alert((isAsync1 ? "操作成功！正在后台自动获取单号！" : "批量获取电子面单成功！") + "  [单量："+ reqList.Count + "]");
+                Alert((isAsync ? "操作成功！正在后台自动获取单号！" : "批量获取电子面单成功！") + "  [单量："+ reqList.Count + "]");
             }
             else
             {
