@@ -281,9 +281,9 @@ namespace LorreZo.Control {
                 if (pickOrders.Count > 0) {
                     Row data = pickOrders.First();
                     int pickOrderid = (int)data.GetValue("rec_id", 0);
-                    List<int> pickOrders2 = new List<int>(1);
-                    pickOrders2.Add(pickOrderid);
-                    error = BatchPrintUtils.PrintPicklist("stockout_print", templates, warehouseId, pickOrders2);
+                    List<int> pickOrderIds = new List<int>(1);
+                    pickOrderIds.Add(pickOrderid);
+                    error = BatchPrintUtils.PrintPicklist("stockout_print", templates, warehouseId, pickOrderIds);
                     if (error != null) {
                         Alert(error, false);
                         return;
@@ -327,9 +327,9 @@ namespace LorreZo.Control {
             if (selectOrders == null) {
                 return;
             }
-            bool flag = CheckIsPdfLogistics(selectOrders.logisticsTypeSet);
+            bool isPdfLogistics = CheckIsPdfLogistics(selectOrders.logisticsTypeSet);
            
-            if (!flag) {
+            if (!isPdfLogistics) {
                 Alert("只能选择物流类型线下热敏-顺丰的单据打印！", false);
                 return;
             }
