@@ -201,8 +201,8 @@ namespace LorreZo.Control
                 if (result.Contains("pick_order_list"))
                 {
                     succeedCreatedPickOrderList.Clear();
-                    IList ls = (IList)result["pick_order_list"];
-                    foreach (IDictionary<string, object> pickOrder in ls)
+                    IList pickOrderList = (IList)result["pick_order_list"];
+                    foreach (IDictionary<string, object> pickOrder in pickOrderList)
                     {
                         succeedCreatedPickOrderList.Add(pickOrder);
                     }
@@ -212,16 +212,16 @@ namespace LorreZo.Control
                 // asked for a password and the whole method reruns with forceCreatePwd set.
                 if (result.Contains("finish") && (bool)result["finish"] == false)
                 {
-                    List<object> list = null;
+                    List<object> stockErrorList = null;
                     if (result.Contains("stock_num"))
-                        list = (List<object>)JSON.Decode((String)result["stock_num"]);
+                        stockErrorList = (List<object>)JSON.Decode((String)result["stock_num"]);
 
                     TextInput passwordText = new TextInput
                     {
                         heighTitle = " 请输入强制创建波次密码 ",
                         Title = "请输入强制创建波次密码",
                         Password = true,
-                        ErrorList = list
+                        ErrorList = stockErrorList
                     };
 
                     int ret = DoModal<TextInputWindow, InputField[]>(null, new InputField[] { passwordText });
@@ -609,19 +609,19 @@ namespace LorreZo.Control
                 int wid = element.GetData("warehouse_id", 0);
                 if (logisticsId > 0)
                 {
-                    bool f = false;
+                    bool isSameLogistics = false;
                     // When same-type mixing is allowed, carriers are compared by a logistics type
                     // plus e-bill API key, such as "3-1", instead of by id.
                     if (allow)
                     {
-                        string t = Cache.GetItem("setting.Logistics.salesAll:logistics_type", lid, "0") + "-" + Cache.GetItem("setting.Logistics.salesAll:ebill_api", lid, "0");
-                        f = logisticsType == t;
+                        string curLogisticsType = Cache.GetItem("setting.Logistics.salesAll:logistics_type", lid, "0") + "-" + Cache.GetItem("setting.Logistics.salesAll:ebill_api", lid, "0");
+                        isSameLogistics = logisticsType == curLogisticsType;
                     }
                     else
                     {
-                        f = logisticsId == lid;
+                        isSameLogistics = logisticsId == lid;
                     }
-                    if (!f && type != 2)
+                    if (!isSameLogistics && type != 2)
                     {
                         if (forceLogisticsSame)
                         {
@@ -679,13 +679,13 @@ namespace LorreZo.Control
 
             // 打印批次仓库与当前保持一直, 否则引发打印数据错误
             bool success = getWarehouseId(false);
-            int wid2 = success ? warehouseId : 0;
+            int selectedWarehouseId = success ? warehouseId : 0;
 
             return new SelectOrders
             {
                 orders = orders,
                 logisticsId = logisticsId,
-                warehouseId = wid2,
+                warehouseId = selectedWarehouseId,
                 warehouse2StockoutId = warehouse2StockoutId
             };
         }
@@ -812,15 +812,15 @@ namespace LorreZo.Control
                 logisticsTypeList.Add(lType);
                 batchNoList.Add(batchNo);
 
-                HashSet<string> batchNoList2;
+                HashSet<string> curBatchNoSet;
                 if (!warehouse2BatchNoSet.ContainsKey(wid))
                 {
-                    batchNoList2 = new HashSet<string>();
-                    warehouse2BatchNoSet.Add(wid, batchNoList2);
+                    curBatchNoSet = new HashSet<string>();
+                    warehouse2BatchNoSet.Add(wid, curBatchNoSet);
                 }
                 else
-                    batchNoList2 = warehouse2BatchNoSet[wid];
-                batchNoList2.Add(batchNo);
+                    curBatchNoSet = warehouse2BatchNoSet[wid];
+                curBatchNoSet.Add(batchNo);
 
                 pickListNoList.Add(pickListNo);
                 logisticsIdSet.Add(lid);
