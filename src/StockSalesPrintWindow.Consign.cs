@@ -577,10 +577,10 @@ namespace LorreZo.Control
                 {
                     foreach (Row r in rows)
                     {
-                        var n = (IDictionary<string, object>)r;
+                        var errorRow = (IDictionary<string, object>)r;
                         // order_id in each error row is cast straight to int, so the server must
                         // return it as an int.
-                        int order_id = (int)n["order_id"];
+                        int order_id = (int)errorRow["order_id"];
                         err_ids.Add(order_id);
                     }
                 }
@@ -592,10 +592,10 @@ namespace LorreZo.Control
                     }
                     // Rows in the list are matched by their rec_id attribute, which holds the
                     // order id. Failed orders stay in the list.
-                    var er = tradeList.Q(string.Format("tr[rec_id={0}]", id));
-                    if (er != null)
+                    var tr = tradeList.Q(string.Format("tr[rec_id={0}]", id));
+                    if (tr != null)
                     {
-                        er.Destroy();
+                        tr.Destroy();
                     }
                 }
             }
@@ -834,8 +834,8 @@ namespace LorreZo.Control
                     {
                         foreach (Row r in Rows)
                         {
-                            var n = (IDictionary<string, object>)r;
-                            int order_id = (int)n["order_id"];
+                            var errorRow = (IDictionary<string, object>)r;
+                            int order_id = (int)errorRow["order_id"];
                             err_ids.Add(order_id);
                         }
                     }
@@ -847,10 +847,10 @@ namespace LorreZo.Control
                             continue;
                         }
 
-                        var er = tradeList.Q(string.Format("tr[rec_id={0}]", id));
-                        if (er != null)
+                        var tr = tradeList.Q(string.Format("tr[rec_id={0}]", id));
+                        if (tr != null)
                         {
-                            er.Destroy();
+                            tr.Destroy();
                         }
                     }
                 }
