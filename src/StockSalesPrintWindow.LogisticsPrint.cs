@@ -90,32 +90,32 @@ namespace LorreZo.Control
                     }
                     // All configs for a warehouse are collected before anything prints, so a
                     // cancel here happens before any job for that warehouse is sent.
-                    var v = StockSalesPrintSettingWindow.Get(this, 2, logistics2StockouIdMap.Key, true, false, false);
-                    if (v == null)
+                    var printCfg = StockSalesPrintSettingWindow.Get(this, 2, logistics2StockouIdMap.Key, true, false, false);
+                    if (printCfg == null)
                     {
                         // Cancelling leaves the whole handler, including the final list refresh.
                         // Warehouses already processed stay printed.
                         return; // 用户取消或失败
                     }
-                    cfgCacheLocal.Add(logistics2StockouIdMap.Key, v);
+                    cfgCacheLocal.Add(logistics2StockouIdMap.Key, printCfg);
                 }
                 foreach (KeyValuePair<int, List<int>> logistics2StockouIdMap in logistics2StockoutMap)
                 {
                     var logistic = logistics2StockouIdMap.Key;
                     var printOrderIdList = logistics2StockouIdMap.Value;
-                    var cfg1 = cfgCacheLocal[logistic];
-                    switch (cfg1.Action)
+                    var printCfg = cfgCacheLocal[logistic];
+                    switch (printCfg.Action)
                     {
                         case "preview":
                             // Preview is only available for local templates. Third-party templates
                             // throw an alert that stops the remaining groups.
-                            if (cfg1.TemplateType != PrintTemplateType.LOCAL)
+                            if (printCfg.TemplateType != PrintTemplateType.LOCAL)
                             {
                                 throw new AlertException("第三方打印暂不支持预览");
                             }
                             if (BaseWindow<Object>.DoModal<PrintPreviewWindow, PrintPreviewParams>(this, null, new PrintPreviewParams
                                 {
-                                    TemplateId = cfg1.TemplateId.ToInteger(),
+                                    TemplateId = printCfg.TemplateId.ToInteger(),
                                     Orders = printOrderIdList,
                                     More = true,
                                     PrepareTemplate = templates.PrepareTemplate,
@@ -128,7 +128,7 @@ namespace LorreZo.Control
                             // preview skips this logistics group without marking it.
                             goto case "print";
                         case "print":
-                            var template = templates.Get(cfg1.TemplateType, cfg1.TemplateId, cfg1.PrinterName);
+                            var template = templates.Get(printCfg.TemplateType, printCfg.TemplateId, printCfg.PrinterName);
                             var printDataList = fGetPrintData(template, printOrderIdList, null);
                             // One chunk holding every record, so the spec-sorted path prints the
                             // whole list in a single job; the grouping call below replaces it with
@@ -156,7 +156,7 @@ namespace LorreZo.Control
                             foreach (int takeCount in incorporatingList)
                             {
                                 var printData = printDataList.Skip(skipCount).Take(takeCount).ToList();
-                                BatchPrintUtils.SimplePrint(cfg1.PrinterName, template, "打印子母单", printData, 1);
+                                BatchPrintUtils.SimplePrint(printCfg.PrinterName, template, "打印子母单", printData, 1);
                                 skipCount += takeCount;
                             }
 
