@@ -154,18 +154,18 @@ namespace LorreZo.Control
                 // One template setting is shared by every courier found for these orders, keyed by
                 // logistics_id. Dictionary.Add throws if the query returns the same logistics_id
                 // twice.
-                var t = new BatchPrintUtils.TemplatePrinter();
-                t.PrinterName = ctx.printerName;
-                t.TemplateType = par.templateType;
-                t.TemplateId = par.logisticsTemplateId;
-                t.Action = "print";
+                var templatePrinter = new BatchPrintUtils.TemplatePrinter();
+                templatePrinter.PrinterName = ctx.printerName;
+                templatePrinter.TemplateType = par.templateType;
+                templatePrinter.TemplateId = par.logisticsTemplateId;
+                templatePrinter.Action = "print";
 
                 if (par.templateType == PrintTemplateType.LOCAL)
                 {
                     logisticsErpTemplate = (PrintTemplate)logisticsTemplateObject;
                     // For the fetch, a local template is passed as a new object carrying only Tag
-                    // and doc. The full template is put back on t once the data is fetched.
-                    t.erpTemplate = new PrintTemplate()
+                    // and doc. The full template is put back on templatePrinter once the data is fetched.
+                    templatePrinter.erpTemplate = new PrintTemplate()
                     {
                         Tag = logisticsErpTemplate.Tag,
                         doc = logisticsErpTemplate.doc
@@ -174,7 +174,7 @@ namespace LorreZo.Control
                 else
                 {
                     logisticsExternalTemplate = (ExternalTemplate)logisticsTemplateObject;
-                    t.externalTemplate = logisticsExternalTemplate;
+                    templatePrinter.externalTemplate = logisticsExternalTemplate;
                 }
 
                 var fetchAdapter =
@@ -182,11 +182,11 @@ namespace LorreZo.Control
                 var tradeList = (IList)DB.Call("wms.stockout.Sales.queryLogistics", task.orders);
                 foreach (Row row in tradeList)
                 {
-                    logisticsDic.Add(row.GetValue("logistics_id", 0).ToInteger(), t);
+                    logisticsDic.Add(row.GetValue("logistics_id", 0).ToInteger(), templatePrinter);
                 }
 
                 logisticsTypePrintDataList = fetchAdapter.GetExternalPrintDataMini(task.orders, logisticsDic, stockoutZoneId, isFreePrint ? 2 : 0, true);
-                t.erpTemplate = logisticsErpTemplate;
+                templatePrinter.erpTemplate = logisticsErpTemplate;
                 printDataList.AddRange(logisticsTypePrintDataList);
             }
 
