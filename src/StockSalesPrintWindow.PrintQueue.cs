@@ -594,9 +594,9 @@ namespace LorreZo.Control
 
             List<int> logisticsOrderIds = new List<int>();
             int logisticsId = 0;
-            bool noisnotEmpty = true;
-            bool idisnotEmpty = true;
-            bool idisSame = true;
+            bool hasAllLogisticsNo = true;
+            bool hasAllLogisticsId = true;
+            bool isSameLogistics = true;
             // Returning false stops the walk at the first bad row; only that row's problem is
             // reported.
             tblMultiLog.ForEach((Element element) =>
@@ -607,7 +607,7 @@ namespace LorreZo.Control
                 string logNoEle = element.Field("logistics_no").StringValue;
                 if (logNoEle == String.Empty)
                 {
-                    noisnotEmpty = false;
+                    hasAllLogisticsNo = false;
                     return false;
                 }
 
@@ -615,7 +615,7 @@ namespace LorreZo.Control
                 {
                     if (logisticsId != log_id)
                     {
-                        idisSame = false;
+                        isSameLogistics = false;
                         return false;
                     }
                 }
@@ -628,7 +628,7 @@ namespace LorreZo.Control
                     else
                     {
                         //没有填写物流公司
-                        idisnotEmpty = false;
+                        hasAllLogisticsId = false;
                         return false;
                     }
                 }
@@ -636,19 +636,19 @@ namespace LorreZo.Control
                 return true;
             }, "#logistics_list > tr:checked:not([hidden])");
 
-            if (!noisnotEmpty)
+            if (!hasAllLogisticsNo)
             {
                 Alert("有单据物流单号为空");
                 return;
             }
 
-            if (!idisSame)
+            if (!isSameLogistics)
             {
                 Alert("所选物流单物流公司不同");
                 return;
             }
 
-            if (!idisnotEmpty)
+            if (!hasAllLogisticsId)
             {
                 Alert("有单据未填写物流公司");
                 return;
