@@ -1002,18 +1002,18 @@ namespace LorreZo.Control
             int freezeReasonId = 0;
             if (isFreeze)
             {
-                ReasonSelectParams param1 = new ReasonSelectParams
+                ReasonSelectParams reasonParams = new ReasonSelectParams
                 {
                     Title = "冻结原因",
                     Type = OPER_REASON_TYPE.SALES_FREEZE
                 };
                 // Freezing needs a reason. Cancelling the reason dialog aborts with nothing
                 // changed.
-                if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, param1, null) != Window.IDOK)
+                if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, reasonParams, null) != Window.IDOK)
                 {
                     return;
                 }
-                freezeReasonId = param1.ReasonID;
+                freezeReasonId = reasonParams.ReasonID;
             }
             else if (!Confirm("确定解冻订单吗？")) { return; }
             // Unfreezing always sends reason 0.
