@@ -745,8 +745,7 @@ namespace LorreZo.Control
         [EditValueChanged("[field='weight']")]
         private void OnEditChangeWeight(Element e)
         {
-            decimal value = e.DecimalValue;
-            weight = value;
+            weight = e.DecimalValue;
         }
 
         private void WeightChanged(decimal weight)
@@ -797,13 +796,13 @@ namespace LorreZo.Control
 
         private void ErrorListHandle(Window self, string btnId)
         {
-            var t = self.Q("#error_list").SelectedRow();
-            if (t == null)
+            var selectedRow = self.Q("#error_list").SelectedRow();
+            if (selectedRow == null)
             {
                 return;
             }
 
-            var orderNo = t.Field("order_no").Text;
+            var orderNo = selectedRow.Field("order_no").Text;
             Q("#edt_scan_no").SetValue(orderNo, true);
             OnBtnInputScanNo();
         }
