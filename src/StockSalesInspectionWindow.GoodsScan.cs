@@ -35,13 +35,13 @@ namespace LorreZo.Control
             {
                 // A non-empty error list means the number was already used by a finished
                 // inspection, and the scan is refused.
-                IList list = (IList)DB.Call("wms.stockout.Sales.checkPrintStockoutList", logisticsOrtradeNo);
-                if (ShowCheckErrorList(this, list))
+                IList errorList = (IList)DB.Call("wms.stockout.Sales.checkPrintStockoutList", logisticsOrtradeNo);
+                if (ShowCheckErrorList(this, errorList))
                     return false;
             }
             IDictionary<string, object> tradeInfo;
             // 允许的种类, 此处验货不限制出库单类型跟单据品名类型等
-            int scanType = 0;
+            int scanSpecId = 0;
             isChecked = false;
             try
             {
@@ -78,19 +78,19 @@ namespace LorreZo.Control
                     scanScCodeList.Clear();
                     allScCode2Spec.Clear();
                     barcode2numInSc.Clear();
-                    var list = (IList)tradeInfo["sc_code_list"];
+                    var scCodeList = (IList)tradeInfo["sc_code_list"];
                     this.isScCode = (bool)tradeInfo["is_sc_code"];
                     // Orders with unique codes cannot be inspected by wave, hot-item or fast
                     // inspection, so the scan stops here.
                     if (examineByPicklist || IdenticalExamine || fastExamine)
                     {
-                        if (list.Count > 0 || this.isScCode)
+                        if (scCodeList.Count > 0 || this.isScCode)
                         {
                             ShowErrorMsg("该单据包含唯一码，不支持波次验货、爆款验货、快速验货，请关闭重试", false, controlType);
                             return false;
                         }
                     }
-                    foreach (IDictionary dic in list)
+                    foreach (IDictionary dic in scCodeList)
                     {
                         string scCode = dic["sc_code"].ToString();
                         int specId = dic["spec_id"].ToInteger();
@@ -122,7 +122,7 @@ namespace LorreZo.Control
                 return false;
             }
             // loadTrade's result becomes the result of the scan.
-            return loadTrade(tradeInfo, examineByPicklist ? isAllExamined ? 5 : 3 : controlType, scanType, logisticsOrtradeNo);
+            return loadTrade(tradeInfo, examineByPicklist ? isAllExamined ? 5 : 3 : controlType, scanSpecId, logisticsOrtradeNo);
         }
 
         private void Fuzzy(IDictionary<string, object> tradeInfo)
@@ -170,14 +170,14 @@ namespace LorreZo.Control
         [Htmlayout.Event(Target = "#customer_nickname,#edt_sendto,#edt_adrr", Code = 1, Cmd = 0x8003)]
         void OnShowPhone(Htmlayouted e, Htmlayout.MouseArguments evt)
         {
-            int sId = this.stockoutId;
+            int decryptStockoutId = this.stockoutId;
             // After an order is finished, stockoutId is 0, so the previous order's details are
             // decrypted instead.
             if (this.stockoutId == 0)
             {
-                sId = this.prevStockoutId;
+                decryptStockoutId = this.prevStockoutId;
             }
-            int reportType = (int)DB.Call("sales.Decrypt.getDecryptReportInfo", "stockout", sId);
+            int reportType = (int)DB.Call("sales.Decrypt.getDecryptReportInfo", "stockout", decryptStockoutId);
             int decryptType = 0;
             int expireDate = 0;
             // A positive report type needs the decrypt settings dialog. Cancelling it shows
@@ -193,7 +193,7 @@ namespace LorreZo.Control
                 else
                     return;
             }
-            PddVirtualUtil.OnShowStockoutPlain(e, evt, sId, 1, decryptType, expireDate);
+            PddVirtualUtil.OnShowStockoutPlain(e, evt, decryptStockoutId, 1, decryptType, expireDate);
         }
 
         /// <summary>
@@ -254,12 +254,12 @@ namespace LorreZo.Control
 
             for (int i = 0; i < speakGoodsValue.Count; i++)
             {
-                long k = speakGoodsValue[i].ToLong();
+                long labelValue = speakGoodsValue[i].ToLong();
                 // Each selected label value is a bit flag tested against mask. Example: mask 5
                 // with label 4 gives 4 & 5 = 4, so it is spoken. Each text is queued only once.
-                if ((mask & k) >= 1 && !speakInfo.Contains(this.allGoodsLabels.GetValue(k, string.Empty)))
+                if ((mask & labelValue) >= 1 && !speakInfo.Contains(this.allGoodsLabels.GetValue(labelValue, string.Empty)))
                 {
-                    this.speakInfo.Add(this.allGoodsLabels.GetValue(k, string.Empty));
+                    this.speakInfo.Add(this.allGoodsLabels.GetValue(labelValue, string.Empty));
                 }
             }
         }
@@ -402,8 +402,8 @@ namespace LorreZo.Control
             // refused.
             if (isScOpen && barcode2numInSc.Count > 0 && barcode2numInSc.ContainsKey(scanNo.ToUpper()))
             {//可验数判断
-                int value = barcode2numInSc.GetValue(scanNo.ToUpper(), 0);
-                if (value <= 0)
+                int remainingNum = barcode2numInSc.GetValue(scanNo.ToUpper(), 0);
+                if (remainingNum <= 0)
                 {
                     ShowErrorMsg("该条码不可验！", false, 0);
                     return false;
@@ -433,9 +433,8 @@ namespace LorreZo.Control
                     if (!orderContainsSn)
                     {
                         int matchNum = 0;
-                        foreach (var item in barcodeAndSpecAndNum)
+                        foreach (var dic in barcodeAndSpecAndNum)
                         {
-                            IDictionary<string, object> dic = item;
                             string barcode = (string)dic["barcode"];
                             int uncheckNum = (int)dic["uncheck_num"];
                             if (barcode.Trim().Equals(scanNo.Trim()) && uncheckNum > 0)
@@ -446,9 +445,8 @@ namespace LorreZo.Control
                         if (matchNum == 1)
                         {
                             IDictionary<string, object> targetDic = null;
-                            foreach (var item in barcode2spec2targetNum)
+                            foreach (var dic in barcode2spec2targetNum)
                             {
-                                IDictionary<string, object> dic = item;
                                 string barcode = (string)dic["barcode"];
                                 if (barcode.Trim().Equals(scanNo.Trim()))
                                 {
@@ -576,16 +574,14 @@ namespace LorreZo.Control
             /*  自动将有效的强序列号设置到主窗口的SN列表框中 */
             if (stockGoodsBriefInfo.SnId != 0)
             {
-                string snNo = stockGoodsBriefInfo.SnNo;
-                if (!AppendSN(snNo, 0))
+                if (!AppendSN(stockGoodsBriefInfo.SnNo, 0))
                     return false;
             }
             /*  弱序列号，切换到弱序列号控制条 */
             else if (stockGoodsBriefInfo.SnType == GoodsSnType.WEAK)
             {
                 controlList.SetValue(4);
-                string voice = stockGoodsBriefInfo.SnNo;
-                if (string.IsNullOrEmpty(voice) == false)
+                if (string.IsNullOrEmpty(stockGoodsBriefInfo.SnNo) == false)
                 {
                     if (ScanWeakSn(scanNo))
                     {
@@ -636,15 +632,15 @@ namespace LorreZo.Control
                 {
                     if (stockGoodsBriefInfo.ExtractedBarcode != null && stockGoodsBriefInfo.ExtractedBarcode != string.Empty)
                     {
-                        int num2 = barcode2numInSc.GetValue(stockGoodsBriefInfo.ExtractedBarcode.ToUpper(), 0);
+                        int remainingNum = barcode2numInSc.GetValue(stockGoodsBriefInfo.ExtractedBarcode.ToUpper(), 0);
                         // The remaining count goes down by one per scan. It is keyed by the
                         // extracted barcode when there is one, otherwise by the scanned text.
-                        barcode2numInSc[stockGoodsBriefInfo.ExtractedBarcode.ToUpper()] = --num2;
+                        barcode2numInSc[stockGoodsBriefInfo.ExtractedBarcode.ToUpper()] = --remainingNum;
                     }
                     else if (barcode2numInSc.ContainsKey(scanNo.ToUpper()))
                     {
-                        int num2 = barcode2numInSc.GetValue(scanNo.ToUpper(), 0);
-                        barcode2numInSc[scanNo.ToUpper()] = --num2;
+                        int remainingNum = barcode2numInSc.GetValue(scanNo.ToUpper(), 0);
+                        barcode2numInSc[scanNo.ToUpper()] = --remainingNum;
                     }
                 }
             }
@@ -691,12 +687,12 @@ namespace LorreZo.Control
             foreach (SpecIdNumPair specInfo in briefInfo.SuiteDetailList)
             {
                 //旧方法会出现相同SpecId的Tr判定为同一个元素，导致包含组合装元素的订单报错
-                Htmlayouted e = Q(string.Format(@"#goods_list>tr[data-spec_id={0}][data-suite_id={1}]", specInfo.SpecId, specInfo.SuiteId));
-                if (e == null)
+                Htmlayouted goodsTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}][data-suite_id={1}]", specInfo.SpecId, specInfo.SuiteId));
+                if (goodsTr == null)
                 {
-                    e = Q(string.Format(@"#goods_list>tr[data-spec_id={0}]", specInfo.SpecId));
+                    goodsTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}]", specInfo.SpecId));
                 }
-                if (e == null)
+                if (goodsTr == null)
                 {
                     string specNo = (string)DB.Call("goods.Goods.getSpecNo", specInfo.SpecId);
                     // A bundle that has already been registered as a picking error is reported
@@ -757,13 +753,13 @@ namespace LorreZo.Control
             {
                 if (element.GetData("spec_id", 0) == specId)
                 {
-                    int tempnum = element.Field("num").IntegerValue;//需验数
-                    int tempcheckNum = element.Field("check_num").IntegerValue;//验货框
+                    int rowNum = element.Field("num").IntegerValue;//需验数
+                    int rowCheckNum = element.Field("check_num").IntegerValue;//验货框
                     // A row only takes the count if the full amount fits. Partial amounts are
                     // never split across rows.
-                    if (tempcheckNum + num <= tempnum)
+                    if (rowCheckNum + num <= rowNum)
                     {
-                        element.Q("td > edit[field='check_num']").SetValue(tempcheckNum + num);
+                        element.Q("td > edit[field='check_num']").SetValue(rowCheckNum + num);
                         RefreshRowColor(element);
                         hasSpec = true;
                         return true;
