@@ -47,8 +47,7 @@ namespace LorreZo.Control
             int totalNum = 0;
             ForEach(element =>
             {
-                int num = element.Field("check_num").IntegerValue;
-                totalNum += num;
+                totalNum += element.Field("check_num").IntegerValue;
             }, "#goods_list>tr:not(.header)");
             Q("#txt_scan_goodscount").SetValue(totalNum.ToString());
         }
@@ -70,13 +69,13 @@ namespace LorreZo.Control
                 int spec_id = element.GetData<int>("spec_id");
                 string barcode = element.Field("barcode").StringValue;
                 int num = element.Field("num").IntegerValue;
-                int cnum = element.Field("check_num").IntegerValue;
+                int checkNum = element.Field("check_num").IntegerValue;
 
-                if (num > cnum)
+                if (num > checkNum)
                 {
                     item.Add("spec_id", spec_id);
                     item.Add("barcode", barcode);
-                    item.Add("uncheck_num", num - cnum);
+                    item.Add("uncheck_num", num - checkNum);
                     barcodeAndSpecAndNum.Add(item);
                 }
 
@@ -91,25 +90,25 @@ namespace LorreZo.Control
         /// </summary>
         bool CheckIfExamineComplete(bool autoSubmit = true)
         {
-            bool bCheck = true;
+            bool isComplete = true;
             Element goodsList = Q("#goods_list");
             goodsList.ForEach(element =>
             {
                 int num = element.Field("num").IntegerValue;
-                int cnum = element.Field("check_num").IntegerValue;
-                if (num != cnum)
+                int checkNum = element.Field("check_num").IntegerValue;
+                if (num != checkNum)
                 {
-                    bCheck = false;
+                    isComplete = false;
                     // Returning true stops the ForEach at the first row that does not match.
                     return true;
                 }
                 return false;
             }, "tr[data-is_not_need_examine=0]:not(.header)");
-            if (bCheck && autoSubmit)
+            if (isComplete && autoSubmit)
             {
                 return SubmitExamine();
             }
-            return bCheck;
+            return isComplete;
         }
 
         /// <summary>
@@ -122,9 +121,9 @@ namespace LorreZo.Control
         void RefreshRowColor(Element tr)
         {
             int num = tr.Field("num").IntegerValue;
-            int cnum = tr.Field("check_num").IntegerValue;
+            int checkNum = tr.Field("check_num").IntegerValue;
 
-            if (num == cnum)
+            if (num == checkNum)
             {
                 tr.SetAttr("status", "pass");
                 if (openGoodsSequence)
@@ -152,7 +151,7 @@ namespace LorreZo.Control
                     audio.Play("n");
                 }
             }
-            else if (num > cnum)
+            else if (num > checkNum)
             {
                 // A row that needs no inspection but is still short only gets a message. Its
                 // status attribute is left as it was.
@@ -221,17 +220,17 @@ namespace LorreZo.Control
                     List<string> barcodeList = barcodeMap[spec_id];
                     // int.Parse throws if oldval has not been set or the text is not a number.
                     // That can happen on the first edit of a row that has scanned barcodes.
-                    int o = int.Parse(oldVal);
-                    int n = int.Parse(newVal);
+                    int oldNum = int.Parse(oldVal);
+                    int newNum = int.Parse(newVal);
                     // Barcodes are trimmed only when the count went down and the list held exactly
                     // one barcode per old unit. The newest barcodes are dropped first. For
                     // example, going from 5 to 3 removes the last 2 of 5 barcodes.
-                    if (barcodeList != null && o > n && barcodeList.Count == o)
+                    if (barcodeList != null && oldNum > newNum && barcodeList.Count == oldNum)
                     {
-                        int check_num = o - n;
-                        if (barcodeList.Count > check_num)
+                        int removeNum = oldNum - newNum;
+                        if (barcodeList.Count > removeNum)
                         {
-                            barcodeList.RemoveRange(barcodeList.Count - check_num, check_num);
+                            barcodeList.RemoveRange(barcodeList.Count - removeNum, removeNum);
                         }
                         else
                         {
@@ -240,7 +239,7 @@ namespace LorreZo.Control
                     }
                     // When the count drops to zero, every barcode is cleared, even if the list did
                     // not line up with the old count.
-                    if (barcodeList != null && o > n && n == 0)
+                    if (barcodeList != null && oldNum > newNum && newNum == 0)
                     {
                         barcodeList.Clear();
                     }
@@ -457,8 +456,7 @@ namespace LorreZo.Control
                     detailList.Add(item);
                     if (snMap.ContainsKey(spec_id))
                     {
-                        List<string> snList = snMap[spec_id];
-                        item["sn_list"] = snList;
+                        item["sn_list"] = snMap[spec_id];
                     }
                 }, "#goods_list>tr:not(.header)");
                 DB.Exec("wms.stockout.Sales.registerPickError", stockoutIdList, detailList);
@@ -529,8 +527,7 @@ namespace LorreZo.Control
                         };
                     if (snMap.ContainsKey(spec_id))
                     {
-                        List<string> snList = snMap[spec_id];
-                        item["sn_list"] = snList;                        
+                        item["sn_list"] = snMap[spec_id];                        
                     }
                     if (forceSnMap.ContainsKey(spec_id))
                     {
@@ -538,8 +535,7 @@ namespace LorreZo.Control
                     }
                     if (barcodeMap.ContainsKey(spec_id))
                     {
-                        List<string> barcodeList = barcodeMap[spec_id];
-                        item["barcode_list"] = barcodeList;
+                        item["barcode_list"] = barcodeMap[spec_id];
                         // Barcodes are removed from barcodeMap once they have been copied into the
                         // request. They will not be sent again with a later hang or submit for
                         // this spec.
@@ -657,8 +653,7 @@ namespace LorreZo.Control
                 detailList.Add(item);
                 if (snMap.ContainsKey(spec_id))
                 {
-                    List<string> snList = snMap[spec_id];
-                    item["sn_list"] = snList;
+                    item["sn_list"] = snMap[spec_id];
                 }
             }, "#goods_list>tr:not(.header)");
             DB.Call("wms.stockout.Sales.examineRegisterPickLack", stockoutId, detailList);
@@ -713,14 +708,12 @@ namespace LorreZo.Control
         /// </summary>
         bool SubmitExamine(bool isUniversal = false)
         {
-            bool check = SubmitExamineCheck();
-            if (!check)
+            if (!SubmitExamineCheck())
             {
                 return false;
             }
             List<Dictionary<string, object>> examinedGoodList = SubmitExamineFillDetailList(isUniversal);
-            bool handleRes = SubmitExamineHandle(examinedGoodList, isUniversal);
-            if (!handleRes)
+            if (!SubmitExamineHandle(examinedGoodList, isUniversal))
             {
                 return false;
             }
@@ -804,8 +797,7 @@ namespace LorreZo.Control
 
                 if (snMap.ContainsKey(spec_id))
                 {
-                    List<string> snList = snMap[spec_id];
-                    item["sn_list"] = snList;
+                    item["sn_list"] = snMap[spec_id];
                 }
                 if (forceSnMap.ContainsKey(spec_id))
                 {
@@ -814,8 +806,7 @@ namespace LorreZo.Control
 
                 if (barcodeMap.ContainsKey(spec_id))
                 {                    
-                    List<string> barcodeList = barcodeMap[spec_id];
-                    item["barcode_list"] = barcodeList;
+                    item["barcode_list"] = barcodeMap[spec_id];
                     barcodeMap.Remove(spec_id);
                 }
 
