@@ -108,12 +108,12 @@ namespace LorreZo.Control
 
                     ForEach(tr =>
                     {
-                        int trid = tr.Attr("stockout_id").ToInteger();
+                        int rowStockoutId = tr.Attr("stockout_id").ToInteger();
                         var bgcolor = tr.StyleAttr("background-color");
                         // Lowercased so that the hex colours below compare whatever their case in
                         // the style.
                         if (bgcolor != null) bgcolor = bgcolor.ToLower();
-                        if (trid == stockoutId)  //设置当前验货的出库单为已验货
+                        if (rowStockoutId == stockoutId)  //设置当前验货的出库单为已验货
                         {
                             bgcolor = "green";
                             tr.Field("consign_status_str").SetValue("已验货" + (tr.Field("consign_status_str").Value.ToString().Trim().Length > 0 ? "," + tr.Field("consign_status_str").Value : string.Empty), true);
@@ -124,7 +124,7 @@ namespace LorreZo.Control
                         // never count.
                         var hasExamined = (bgcolor == "green" || bgcolor == "red" || bgcolor == "#008000" || bgcolor == "#ff0000") ? true : false;//验货成功的订单是否存在
                         //验货成功和测试验货成功的订单
-                        if (hasExamined && !errorStockoutIdList.Contains(trid))
+                        if (hasExamined && !errorStockoutIdList.Contains(rowStockoutId))
                         {
                             tr.SetAttr("has_examined", true, true);
                         }
@@ -137,7 +137,7 @@ namespace LorreZo.Control
                         {
                             // Once one row is unchecked, isAllExamined stays false for the rest of
                             // the rows.
-                            isAllExamined = hasExamined && !errorStockoutIdList.Contains(trid);
+                            isAllExamined = hasExamined && !errorStockoutIdList.Contains(rowStockoutId);
                         }
                     }, "#stockout_list>tr:not(.header)");
 
@@ -192,22 +192,22 @@ namespace LorreZo.Control
                 exmNoCheck = false;
             }
 
-            string wScale = Q("[field='weight']").StringValue;
-            if (wScale == string.Empty)
+            string weightStr = Q("[field='weight']").StringValue;
+            if (weightStr == string.Empty)
             {
                 // An empty weight field is sent as -1 instead of the previous weight.
                 weight = new decimal(-1);
             }
 
-            int pkgIdVal = 0;
+            int packagerId = 0;
             if (isOpenPackageId)
             {
-                pkgIdVal = Q("#packager_list").IntegerValue;
+                packagerId = Q("#packager_list").IntegerValue;
             }
 
             // Mode code: 1 for fast, 2 for universal, 3 for no-check, 0 for normal. Fast takes
             // precedence over the other modes.
-            IList result = (IList)DB.Call("wms.stockout.Sales.batchExamine", ids, detailList, tmpPickerId, (fastExamine) ? 1 : (isUniversal ? 2 : (exmNoCheck ? 3 : 0)), operateTableName, packageId, IdenticalExamine, weight, pkgIdVal);
+            IList result = (IList)DB.Call("wms.stockout.Sales.batchExamine", ids, detailList, tmpPickerId, (fastExamine) ? 1 : (isUniversal ? 2 : (exmNoCheck ? 3 : 0)), operateTableName, packageId, IdenticalExamine, weight, packagerId);
 
             ShowErrorList(result, detailList, tmpPickerId, isUniversal);
         }
@@ -289,8 +289,7 @@ namespace LorreZo.Control
                 }
             }
             //提交前检查基本条件
-            bool ret = SubmitExamineCheck();
-            if (!ret)
+            if (!SubmitExamineCheck())
             {
                 if (stockoutId == 0)
                 {
@@ -309,9 +308,9 @@ namespace LorreZo.Control
             }
 
             int tmpPickerId = Q("#picker_list").IntegerValue;
-            var pkgid = Q("#packager_list").IntegerValue;
+            var packagerId = Q("#packager_list").IntegerValue;
             // Mode code as in batchExamine, but without the universal option (2).
-            IList result = (IList)DB.Call("wms.stockout.Sales.splitRevertAndExamine", stockoutIdList[0], detailList, tmpPickerId, (fastExamine) ? 1 : (exmNoCheck ? 3 : 0), operateTableName, packageId, scanScCodeList, pkgid);
+            IList result = (IList)DB.Call("wms.stockout.Sales.splitRevertAndExamine", stockoutIdList[0], detailList, tmpPickerId, (fastExamine) ? 1 : (exmNoCheck ? 3 : 0), operateTableName, packageId, scanScCodeList, packagerId);
             // Any returned row counts as failure, and only the first error is shown. The screen is
             // not reset in that case.
             if (result.Count > 0)
@@ -321,13 +320,13 @@ namespace LorreZo.Control
             }
             else
             {
-                bool spout = false;
+                bool voiceSucc = false;
                 // The beep plays only when spoken prompts are off.
                 if (speakVoiceAfterExamine)
                 {
-                    spout = playVoice(currentUserName + " 拆分验货完成");
+                    voiceSucc = playVoice(currentUserName + " 拆分验货完成");
                 }
-                else if (openVoicePrompt && audio != null && !spout)
+                else if (openVoicePrompt && audio != null && !voiceSucc)
                 {
                     audio.Play("s");
                 }
@@ -538,8 +537,7 @@ namespace LorreZo.Control
                 
                 int num = tempChild.Field("num").IntegerValue;
                 current++;
-                var data = getPrintData(tempChild);
-                List<PrintData> list = PrintHelper.ListMapToPrintData(data);
+                List<PrintData> list = PrintHelper.ListMapToPrintData(getPrintData(tempChild));
                 foreach (PrintData item in list)
                 {
                     // Prints num copies, one per unit of the goods row.
