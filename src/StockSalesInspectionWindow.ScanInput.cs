@@ -53,8 +53,7 @@ namespace LorreZo.Control
             List<string> titleList = new List<string>();
             for (int i = 0; i < titles.ChildrenCount; i++)
             {
-                string title = titles.Child(i).Text;
-                titleList.Add(title);
+                titleList.Add(titles.Child(i).Text);
             }
 
             for (int j = 1; j < goodsList.ChildrenCount; j++)
@@ -418,7 +417,7 @@ namespace LorreZo.Control
 
         private bool scanScCodeFindTrade(string scCode)
         {
-            var stockout_id = 0;
+            var scanSpecId = 0;
             if (operateTable)
             {
                 if (operateTableName == null)
@@ -483,8 +482,8 @@ namespace LorreZo.Control
                 // counts as no template.
                 if (logisticsPrintStatus == 0)
                 {
-                    var processType = (PrintTemplateType)LDB.Cfg.Get("print_service_logistics_" + logisticsId, 0);
-                    var printTemplate = LDB.Cfg.Get("print_temp_logistics_" + BatchPrintUtils.GetNameFromType(processType, false) + "_" + logisticsId);
+                    var printType = (PrintTemplateType)LDB.Cfg.Get("print_service_logistics_" + logisticsId, 0);
+                    var printTemplate = LDB.Cfg.Get("print_temp_logistics_" + BatchPrintUtils.GetNameFromType(printType, false) + "_" + logisticsId);
                     if (printTemplate == null || printTemplate.ToInteger() == 0)
                     {
                         if (Confirm("物流单未打印，是否马上设置物流单模板？"))
@@ -500,7 +499,7 @@ namespace LorreZo.Control
                 Q("#edt_scan_no").SetState(ElementState.STATE_FOCUS);
                 return false;
             }
-            return loadTrade(outputParam, 3, stockout_id);
+            return loadTrade(outputParam, 3, scanSpecId);
         }
 
         #endregion
@@ -521,8 +520,8 @@ namespace LorreZo.Control
                 // Rows flagged as pick errors also trigger the prompt.
                 ForEach((element) =>
                 {
-                    bool clicked = element.Attr("has_examined").ToBool();
-                    if (isAllExamineTmp && !clicked)
+                    bool hasExamined = element.Attr("has_examined").ToBool();
+                    if (isAllExamineTmp && !hasExamined)
                     {
                         isAllExamineTmp = false;
                     }
