@@ -40,8 +40,8 @@ namespace LorreZo.Control
             // stockoutId is cleared before the lookup, so a failed lookup also leaves no current
             // order. scanGoodsFindTrade needs it to be 0 before it will find an order by goods.
             stockoutId = 0;
-            var array = (System.Collections.IList)DB.Call("wms.stockout.Sales.getStockoutListByPickOrderOrCart", new object[]{ pickOrderOrCart });
-            if (array.Count > 0)
+            var stockoutList = (System.Collections.IList)DB.Call("wms.stockout.Sales.getStockoutListByPickOrderOrCart", new object[]{ pickOrderOrCart });
+            if (stockoutList.Count > 0)
             {
                 Q("#error_tip").SetValue(string.Empty);
                 lastPickOrderOrCart = pickOrderOrCart;
@@ -52,8 +52,8 @@ namespace LorreZo.Control
                 ShowErrorMsg("波次中无可用出库单", false, 5, true, false, true, "波次中无可用出库单");
                 return false;
             }
-            var red = false;
-            foreach (System.Collections.Generic.IDictionary<string, object> item in array)
+            var hasRedOrder = false;
+            foreach (System.Collections.Generic.IDictionary<string, object> item in stockoutList)
             {
                 if (lastPickOrderId != CommonUtil.ExtensionMethods.ToInteger(CommonUtil.ExtensionMethods.GetValue(item, "pick_order_id", 0)))
                 {
@@ -68,25 +68,25 @@ namespace LorreZo.Control
                 var block_reason = CommonUtil.ExtensionMethods.GetValue(item, "block_reason", string.Empty);
                 string color = CommonUtil.ExtensionMethods.GetValue(item, "color", string.Empty).ToString();
 
-                var tbodyClone = Q("#stockout_list_temp>tr").Clone().AppendTo(Q("#stockout_list"));
-                tbodyClone.SetAttr("stockout_id", stockout_id).SetAttr("stockout_no", stockout_no).SetAttr("picklist_seq", picklist_seq);
-                tbodyClone.Field("src_order_no").SetValue(src_order_no);
-                tbodyClone.Field("picklist_seq").SetValue(picklist_seq);
-                tbodyClone.Field("status_str").SetValue(status_str);
-                tbodyClone.Field("block_reason").SetValue(block_reason);
-                tbodyClone.Field("consign_status_str").SetValue(consign_status_str);
-                tbodyClone.SetStyleAttr("background-color", color);
+                var stockoutTr = Q("#stockout_list_temp>tr").Clone().AppendTo(Q("#stockout_list"));
+                stockoutTr.SetAttr("stockout_id", stockout_id).SetAttr("stockout_no", stockout_no).SetAttr("picklist_seq", picklist_seq);
+                stockoutTr.Field("src_order_no").SetValue(src_order_no);
+                stockoutTr.Field("picklist_seq").SetValue(picklist_seq);
+                stockoutTr.Field("status_str").SetValue(status_str);
+                stockoutTr.Field("block_reason").SetValue(block_reason);
+                stockoutTr.Field("consign_status_str").SetValue(consign_status_str);
+                stockoutTr.SetStyleAttr("background-color", color);
                 var hasExamined = color == "green" || color == "red";
-                tbodyClone.SetAttr("has_examined", hasExamined ? true : false);
+                stockoutTr.SetAttr("has_examined", hasExamined ? true : false);
                 // Only a red order that does not carry a mis-pick flag blocks the wave. Orders in
                 // errorStockoutIdList are skipped.
-                if (!red && color == "red" && !errorStockoutIdList.Contains((int)stockout_id))
+                if (!hasRedOrder && color == "red" && !errorStockoutIdList.Contains((int)stockout_id))
                 {
-                    red = true;
+                    hasRedOrder = true;
                 }
             }
 
-            if (red)
+            if (hasRedOrder)
             {
                 var allOrderExamined = true;
                 this.ForEach(tr =>
@@ -110,17 +110,17 @@ namespace LorreZo.Control
         [Command("#mnu_stockout_clear_flag")]
         private void OnClearErrorFlag(Element e)
         {
-            var tran = Q("#stockout_list>tr:checked");
+            var checkedTr = Q("#stockout_list>tr:checked");
             // Q may return null when no row is checked; the null comparison is how this code
             // detects that.
-            if (tran == null)
+            if (checkedTr == null)
             {
                 Alert("请选择单据");
             }
 
             else if (Confirm("是否要清除单据的拣缺拣错标记？"))
             {
-                int stockoutId = CommonUtil.ExtensionMethods.ToInteger(tran.Attr("stockout_id"));
+                int stockoutId = CommonUtil.ExtensionMethods.ToInteger(checkedTr.Attr("stockout_id"));
                 if (!errorStockoutIdList.Contains(stockoutId))
                 {
                     Alert("单据无拣缺拣错标记，无需清除");
@@ -129,8 +129,8 @@ namespace LorreZo.Control
                 {
                     // The colour and has_examined flag are cleared together with the list entry so
                     // the order can be double-clicked and checked again.
-                    tran.SetStyleAttr("background-color", string.Empty);
-                    tran.SetAttr("has_examined", false);
+                    checkedTr.SetStyleAttr("background-color", string.Empty);
+                    checkedTr.SetAttr("has_examined", false);
                     errorStockoutIdList.Remove(stockoutId);
 
                     ShowErrorMsg("清除标记成功", false, 0, false, false, false, string.Empty);
@@ -153,8 +153,7 @@ namespace LorreZo.Control
                 // up; either condition alone is not enough.
                 if (!CheckIfExamineComplete(false) || !isHangUp)
                 {
-                    var flag = Confirm("单子未完成验货、未挂起，切换单子将会导致无法保存进度，是否继续？");
-                    if (!flag)
+                    if (!Confirm("单子未完成验货、未挂起，切换单子将会导致无法保存进度，是否继续？"))
                     {
                         Q("#stockout_list").UnselectAll();
 
@@ -163,7 +162,7 @@ namespace LorreZo.Control
                 }
             }
 
-            int nSelectedStockoutId = CommonUtil.ExtensionMethods.ToInteger(e.Attr("stockout_id"));
+            int selectedStockoutId = CommonUtil.ExtensionMethods.ToInteger(e.Attr("stockout_id"));
 
             // 判断该出库单是否已经验货
             var hasExamined = CommonUtil.ExtensionMethods.ToBool(e.Attr("has_examined"));
@@ -174,7 +173,7 @@ namespace LorreZo.Control
             }
 
             //被标记为拣缺拣错的出库单不可验货
-            if (errorStockoutIdList.Contains(nSelectedStockoutId))
+            if (errorStockoutIdList.Contains(selectedStockoutId))
             {
                 Alert("当前单据被标记为“拣缺、拣错”，请先处理再验货!");
                 return;
@@ -301,8 +300,8 @@ namespace LorreZo.Control
             // spoken.
             ForEach(tr =>
             {
-                int id = CommonUtil.ExtensionMethods.ToInteger(tr.Attr("stockout_id"));
-                if (id == stockoutId)
+                int rowStockoutId = CommonUtil.ExtensionMethods.ToInteger(tr.Attr("stockout_id"));
+                if (rowStockoutId == stockoutId)
                 {
                     int picklist_seq = CommonUtil.ExtensionMethods.ToInteger(tr.Attr("picklist_seq"));
                     msg = picklist_seq + "筐";
@@ -364,16 +363,16 @@ namespace LorreZo.Control
                 // The server list is read by position, which assumes it comes back in the same
                 // order as the on-screen rows and has at least as many entries; if fewer, this
                 // index throws.
-                IDictionary<string, object> temp = (IDictionary<string, object>)stockoutOrderList[stockoutIndex];
-                var stockout_id_ = CommonUtil.ExtensionMethods.ToInteger(tr.Attr("stockout_id"));
-                int stockout_id = CommonUtil.ExtensionMethods.ToInteger(CommonUtil.ExtensionMethods.GetValue(temp, "stockout_id", 0));
-                var status_str = CommonUtil.ExtensionMethods.GetValue(temp, "status_str", string.Empty);
-                var consign_status_str = CommonUtil.ExtensionMethods.GetValue(temp, "consign_status_str", string.Empty);
-                var block_reason = CommonUtil.ExtensionMethods.GetValue(temp, "block_reason", string.Empty);
-                string color = CommonUtil.ExtensionMethods.GetValue(temp, "color", string.Empty).ToString();
+                IDictionary<string, object> orderInfo = (IDictionary<string, object>)stockoutOrderList[stockoutIndex];
+                var rowStockoutId = CommonUtil.ExtensionMethods.ToInteger(tr.Attr("stockout_id"));
+                int stockout_id = CommonUtil.ExtensionMethods.ToInteger(CommonUtil.ExtensionMethods.GetValue(orderInfo, "stockout_id", 0));
+                var status_str = CommonUtil.ExtensionMethods.GetValue(orderInfo, "status_str", string.Empty);
+                var consign_status_str = CommonUtil.ExtensionMethods.GetValue(orderInfo, "consign_status_str", string.Empty);
+                var block_reason = CommonUtil.ExtensionMethods.GetValue(orderInfo, "block_reason", string.Empty);
+                string color = CommonUtil.ExtensionMethods.GetValue(orderInfo, "color", string.Empty).ToString();
 
                 //设置当前选中出库单
-                if (stockout_id_ == stockoutId)
+                if (rowStockoutId == stockoutId)
                 {
                     lineTr = tr;
                     if (chooseThis)
@@ -392,7 +391,7 @@ namespace LorreZo.Control
                 // When the row at this position is the matching order, its values are used
                 // directly; otherwise the whole list is searched by stockout_id. If no match is
                 // found, the row keeps the previous positional entry's values.
-                if (stockout_id_ == stockout_id)
+                if (rowStockoutId == stockout_id)
                 {
                     tr.Field("status_str").SetValue(status_str);
                     tr.Field("block_reason").SetValue(block_reason);
@@ -404,7 +403,7 @@ namespace LorreZo.Control
                     //因为验货页面的出库单是有序列表，可以用快捷方式。
                     foreach (IDictionary<string, object> order in stockoutOrderList)
                     {
-                        if (stockout_id_ == CommonUtil.ExtensionMethods.ToInteger(CommonUtil.ExtensionMethods.GetValue(order, "stockout_id", 0)))
+                        if (rowStockoutId == CommonUtil.ExtensionMethods.ToInteger(CommonUtil.ExtensionMethods.GetValue(order, "stockout_id", 0)))
                         {
                             stockout_id = CommonUtil.ExtensionMethods.ToInteger(CommonUtil.ExtensionMethods.GetValue(order, "stockout_id", 0));
                             status_str = CommonUtil.ExtensionMethods.GetValue(order, "status_str", string.Empty);
@@ -478,22 +477,19 @@ namespace LorreZo.Control
             System.Collections.IList details = (System.Collections.IList)tradeInfo["details"];
             stockoutId = (int)tradeInfo["stockout_id"];
 
-            System.Collections.IList barcodeAndSpecAndNumList_ = (System.Collections.IList)tradeInfo["barcode_specId_uncheck_num"];
-            System.Collections.IList spec2target_ = (System.Collections.IList)tradeInfo["spec_target_num"];
+            System.Collections.IList barcodeAndSpecAndNumList = (System.Collections.IList)tradeInfo["barcode_specId_uncheck_num"];
+            System.Collections.IList spec2targetList = (System.Collections.IList)tradeInfo["spec_target_num"];
 
             // These lists are appended to without clearing, so entries from earlier orders remain
             // unless they are cleared elsewhere.
-            foreach (object o in barcodeAndSpecAndNumList_)
+            foreach (object o in barcodeAndSpecAndNumList)
             {
-                IDictionary<string, object> o_ = (IDictionary<string, object>)o;
-                barcodeAndSpecAndNum.Add(o_);
+                barcodeAndSpecAndNum.Add((IDictionary<string, object>)o);
             }
 
-            foreach (object o in spec2target_)
+            foreach (object o in spec2targetList)
             {
-                IDictionary<string, object> o_ = (IDictionary<string, object>)o;
-
-                barcode2spec2targetNum.Add(o_);
+                barcode2spec2targetNum.Add((IDictionary<string, object>)o);
             }
 
             //非波次验货为订单ID
@@ -541,9 +537,9 @@ namespace LorreZo.Control
             Q("#edt_sendto").SetAttr("fuzzy", string.Empty);
             Q("#customer_nickname").SetAttr("fuzzy", string.Empty);
 
-            bool isSplit_ = (bool)tradeInfo["is_split"];
+            bool isSplit = (bool)tradeInfo["is_split"];
             // 判断是否拆分
-            if (!isSplit_)
+            if (!isSplit)
             {
                 Q("#lab_is_split").SetValue(string.Empty);
             }
@@ -552,16 +548,16 @@ namespace LorreZo.Control
                 Q("#lab_is_split").SetValue("拆分过");
             }
 
-            var Id = (int)tradeInfo["picker_id"];
+            var orderPickerId = (int)tradeInfo["picker_id"];
             //如果订单上有打单人，那么显示订单上的打单人
             //如果订单上没有打单人，且有扫描按钮，那么下一次不需要查询打单人，肯定也是空白
             //如果订单上没有打单人，且有扫描按钮，那么下一次不需要查询打单人，初始值为扫描按钮后保存的值，扫描按钮后的切订单，不需要判定是否
             //包含打单人的值，因为切订单是以扫描波次/框开始的，扫描波次/框中没有判定上限制，会将第一个订单的值清空
             //如果订单上没有打单人，且没有扫描按钮，那么写入初始值为0
-            if (Id > 0)
+            if (orderPickerId > 0)
             {
-                Q("#picker_list").SetValue(Id);
-                Employee employee = EmployeeModel.GetEmployee(Id, EmployeeRole.PICKER);
+                Q("#picker_list").SetValue(orderPickerId);
+                Employee employee = EmployeeModel.GetEmployee(orderPickerId, EmployeeRole.PICKER);
                 Q("#edt_user_no_picker").SetValue(employee == null ? string.Empty : ("工号:" + employee.NO));
             }
             else if (!examineRegPicker)
@@ -584,10 +580,10 @@ namespace LorreZo.Control
             // -1 means no package is specified. A nonzero package_id from the order replaces it,
             // and the scan handler treats -1 and 0 as free to choose.
             packageId = -1;
-            int pId = (int)tradeInfo["package_id"];// 订单指定包装
-            if (pId != 0)
+            int orderPackageId = (int)tradeInfo["package_id"];// 订单指定包装
+            if (orderPackageId != 0)
             {
-                packageId = pId;
+                packageId = orderPackageId;
             }
 
             // A package scan is required before submitting until OnClickInputBarcode clears this
@@ -603,18 +599,18 @@ namespace LorreZo.Control
                 Q("[field='package_id']").SetValue(packageId);
             }
 
-            Element goods_lis = Q("#goods_list");
-            goods_lis.ListViewClear();
+            Element goodsList = Q("#goods_list");
+            goodsList.ListViewClear();
             Q("#stockout_sn_list").ListViewClear();
             specIdSet.Clear();
-            goods_lis.ListViewClear();
+            goodsList.ListViewClear();
             speakInfo.Clear();
 
             // 显示包装明细
             foreach (object detail in details)
             {
                 IDictionary<string, object> dict = (IDictionary<string, object>)detail;
-                Q("#goods_list_temp>tr").Clone().AppendTo(goods_lis)
+                Q("#goods_list_temp>tr").Clone().AppendTo(goodsList)
                     .Bind(dict, "rec_id", "wms.stockout.Sales.getDetailForExamine");
 
                 long goodsLabel = CommonUtil.ExtensionMethods.ToLong(dict["goods_label"]);
@@ -622,44 +618,44 @@ namespace LorreZo.Control
 
                 var specId = CommonUtil.ExtensionMethods.ToInteger(dict["spec_id"]);
                 System.Collections.IList snList = (System.Collections.IList)dict["sn_list"];
-                List<string> snlist = null;
+                List<string> specSnList = null;
                 // snMap and barcodeMap collect codes per spec, so details that share a spec_id add
                 // to one list.
                 foreach (object sn in snList)
                 {
                     if (snMap.ContainsKey(specId))
                     {
-                        snlist = snMap[specId];
+                        specSnList = snMap[specId];
                     }
                     else
                     {
-                        snlist = new List<string>();
-                        snMap[specId] = snlist;
+                        specSnList = new List<string>();
+                        snMap[specId] = specSnList;
                     }
-                    snlist.Add((string)sn);
+                    specSnList.Add((string)sn);
                 }
 
                 System.Collections.IList barcodeList = (System.Collections.IList)dict["barcode_list"];
-                List<string> barcodelist = null;
+                List<string> specBarcodeList = null;
                 foreach (object barcode in barcodeList)
                 {
                     if (barcodeMap.ContainsKey(specId))
                     {
-                        barcodelist = barcodeMap[specId];
+                        specBarcodeList = barcodeMap[specId];
                     }
                     else
                     {
-                        barcodelist = new List<string>();
-                        barcodeMap[specId] = barcodelist;
+                        specBarcodeList = new List<string>();
+                        barcodeMap[specId] = specBarcodeList;
                     }
-                    barcodelist.Add((string)barcode);
+                    specBarcodeList.Add((string)barcode);
                 }
             }
 
             // 遍历订单中的所有包装,
             int count = 0;
             int check_count = 0;
-            foreach (Element tr in goods_lis.Rows())
+            foreach (Element tr in goodsList.Rows())
             {
                 var specId = tr.GetData("spec_id", 0);
                 specIdSet.Add(specId);
@@ -768,8 +764,7 @@ namespace LorreZo.Control
             else
             {
                 //一次播单品的语音,合集合并播放
-                string temp = string.Join(" ", speakInfo.ToArray());
-                playVoice(temp);
+                playVoice(string.Join(" ", speakInfo.ToArray()));
             }
 
             // An order that is already fully checked returns here, before video recording starts.
@@ -792,9 +787,9 @@ namespace LorreZo.Control
 
             //验证客户标注
             var tradeId = CommonUtil.ExtensionMethods.GetValue(tradeInfo, "trade_id", 0);
-            List<int> trade_id = new List<int>();
-            trade_id.Add((int)tradeId);
-            CheckCustomerLabel(trade_id);
+            List<int> tradeIds = new List<int>();
+            tradeIds.Add((int)tradeId);
+            CheckCustomerLabel(tradeIds);
 
             //启动时间录制
             if (isOpenTimeOut)
@@ -855,7 +850,7 @@ namespace LorreZo.Control
         [Click("#btn_input_barcode")]
         private void OnClickInputBarcode()
         {
-            bool flag = false;
+            bool examineSuccess = false;
             if (registerPackage)
             {
                 //需要扫描包装条码，检验扫描的包装条码是否和当前选择的包装一致
@@ -907,15 +902,15 @@ namespace LorreZo.Control
                 if (fastExamine)
                 {
                     SubmitExamine(true);
-                    flag = true;
+                    examineSuccess = true;
                 }
                 else//判断是否需要验证完毕
                     if (CheckIfExamineComplete(true))
-                    flag = true;
+                    examineSuccess = true;
                 else
                 {
                     controlList.SetValue(3);
-                    flag = false;
+                    examineSuccess = false;
                 }
             }
 
@@ -923,11 +918,11 @@ namespace LorreZo.Control
             if (sendMsg)
                 DB.Call("setting.SysSetting.sendMessageToBot", new object[]
                 {
-                    "OnClickInputBarcode : \r\nregisterPackage:" + registerPackage + "\r\nexamineSuccess:" + flag + "\r\nisAllExamined:" + isAllExamined + "\r\n" + Q("#stockout_list").Html
+                    "OnClickInputBarcode : \r\nregisterPackage:" + registerPackage + "\r\nexamineSuccess:" + examineSuccess + "\r\nisAllExamined:" + isAllExamined + "\r\n" + Q("#stockout_list").Html
                 });
 
             //跳转后续页面
-            if (flag)
+            if (examineSuccess)
             {
                 Boolean stockoutScanPicker = LDB.Cfg.Get("stockout_scan_picker", false);
                 if (examineRegPicker)
