@@ -321,8 +321,7 @@ namespace LorreZo.Control {
 
         [EditValueChanged("[field='weight']")]
         private void OnEditChangeWeight(Element e) {
-            decimal weight = e.DecimalValue;
-            this.weight = weight;
+            this.weight = e.DecimalValue;
         }
         /// <summary>
         /// The scale callback uses its reading only when auto-read is on. Otherwise the weight the
@@ -547,18 +546,18 @@ namespace LorreZo.Control {
         [Event(Code = 1, Cmd = 0x8003, Target = "#customer_nickname,#edt_sendto,#edt_adrr")]
         private void OnShowPhone(Element e, MouseArguments evt) {
             // Once a check has finished and stockoutId is 0, hovering shows the previous stockout.
-            int _stockoutId = this.stockoutId;
+            int decryptStockoutId = this.stockoutId;
             if (this.stockoutId == 0) {
-                _stockoutId = prevStockoutId;
+                decryptStockoutId = prevStockoutId;
             }
 
-            int type = (int)DB.Call("sales.Decrypt.getDecryptReportInfo", "stockout", _stockoutId);
+            int reportType = (int)DB.Call("sales.Decrypt.getDecryptReportInfo", "stockout", decryptStockoutId);
             int decryptType = 0;
             int decryptTime = 0;
             // A positive report type requires the decrypt dialog first, and cancelling it shows
             // nothing.
-            if(type > 0) {
-                DecryptSettingParam param = new DecryptSettingParam() { ReportType = type };
+            if(reportType > 0) {
+                DecryptSettingParam param = new DecryptSettingParam() { ReportType = reportType };
                 if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == IDOK) {
                     decryptType = param.DecryptType;
                     decryptTime = param.ExpireDate;
@@ -567,7 +566,7 @@ namespace LorreZo.Control {
                         return;
                     }
             }
-            PddVirtualUtil.OnShowStockoutPlain(e, evt, _stockoutId,1, decryptType,decryptTime);
+            PddVirtualUtil.OnShowStockoutPlain(e, evt, decryptStockoutId,1, decryptType,decryptTime);
         }
 
         [SelectChanged("#goods_label")]
