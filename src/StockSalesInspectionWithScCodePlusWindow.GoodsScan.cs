@@ -383,11 +383,11 @@ namespace LorreZo.Control
             {
                 if (element.GetData("spec_id", 0) == specId)
                 {
-                    var n = element.Field("num").IntegerValue;
-                    var addNum = element.Field("check_num").IntegerValue;
-                    if (addNum + num <= n)
+                    var rowNum = element.Field("num").IntegerValue;
+                    var rowCheckNum = element.Field("check_num").IntegerValue;
+                    if (rowCheckNum + num <= rowNum)
                     {
-                        element.Q("td > edit[field='check_num']").SetValue(addNum + num);
+                        element.Q("td > edit[field='check_num']").SetValue(rowCheckNum + num);
                         RefreshRowColor(element);
                         hasSpec = true;
                         return true;
@@ -616,7 +616,7 @@ namespace LorreZo.Control
         /// </summary>
         private bool CheckIfExamineComplete(bool autoSubmit)
         {
-            var bCheck = true;
+            var isComplete = true;
             var goodsList = Q("#goods_list");
             goodsList.ForEach(element =>
             {
@@ -624,16 +624,16 @@ namespace LorreZo.Control
                 var curNum = element.Field("check_num").IntegerValue;
                 if (num != curNum)
                 {
-                    bCheck = false;
+                    isComplete = false;
                     return true;
                 }
                 return false;
             }, "tr[data-is_not_need_examine=0]:not(.header)");
-            if (bCheck && autoSubmit)
+            if (isComplete && autoSubmit)
             {
                 return SubmitExamine(false);
             }
-            return bCheck;
+            return isComplete;
         }
 
         /// <summary>
