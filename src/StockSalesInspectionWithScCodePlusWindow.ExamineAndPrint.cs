@@ -226,11 +226,9 @@ namespace LorreZo.Control
             // Steps run in this order: validate, build per-order detail, call the server, then
             // clear, print and reset. A false return from either step leaves the order loaded so
             // the user can retry.
-            bool checkResult = SubmitExamineCheck();
-            if (!checkResult) return false;
+            if (!SubmitExamineCheck()) return false;
             var examinedGoodList = SubmitExamineFillDetailList(isUniversal);
-            bool handleResult = SubmitExamineHandle(examinedGoodList, isUniversal);
-            if (!handleResult) return false;
+            if (!SubmitExamineHandle(examinedGoodList, isUniversal)) return false;
             SubmitExaminePostHandle();
             return true;
         }
@@ -249,10 +247,10 @@ namespace LorreZo.Control
             // back to registerPackage after each submit.
             if (registerPackage && scanPackagerAfterExamin && checkPackageBeforeSubmit)
             {
-                int value = controlList.IntegerValue;
+                int controlListTag = controlList.IntegerValue;
                 // Fast examine, or control list on value 3, sends focus to the barcode box in
                 // package-scan mode. Otherwise focus goes to the control list.
-                if (fastExamine || value == 3) //快速验货，或者控制列表在验证唯一码页面
+                if (fastExamine || controlListTag == 3) //快速验货，或者控制列表在验证唯一码页面
                 {
                     Q("#edt_barcode").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS);
                     isScanPackage = true;
@@ -589,14 +587,12 @@ namespace LorreZo.Control
             // user must confirm first.
             if (isScOpen && allScCodeList.Count > 0)
             {
-                bool confirmSplit = Confirm("开启档口模式验货时，拆分验货后，未验货部分订单的唯一码将不能再被使用，是否要进行拆分验货", "系统提示");
-                if (!confirmSplit)
+                if (!Confirm("开启档口模式验货时，拆分验货后，未验货部分订单的唯一码将不能再被使用，是否要进行拆分验货", "系统提示"))
                 {
                     return;
                 }
             }
-            bool checkResult = SubmitExamineCheck();
-            if (!checkResult)
+            if (!SubmitExamineCheck())
             {
                 if (stockoutId == 0)
                 {
@@ -696,17 +692,17 @@ namespace LorreZo.Control
             {
                 int orderId = orderLogistic["rec_id"].ToInteger();
                 int tmpLogisticId = orderLogistic["logistics_id"].ToInteger();
-                List<int> _orderIdList;
+                List<int> orderIdList;
                 if (!logisticsToOrderMap.ContainsKey(tmpLogisticId))
                 {
-                    _orderIdList = new List<int>();
-                    logisticsToOrderMap[tmpLogisticId] = _orderIdList;
+                    orderIdList = new List<int>();
+                    logisticsToOrderMap[tmpLogisticId] = orderIdList;
                 }
                 else
                 {
-                    _orderIdList = logisticsToOrderMap[tmpLogisticId];
+                    orderIdList = logisticsToOrderMap[tmpLogisticId];
                 }
-                _orderIdList.Add(orderId);
+                orderIdList.Add(orderId);
                 if (!logisticsToStockoutMap.ContainsKey(tmpLogisticId))
                 {
                     logisticsToStockoutMap[tmpLogisticId] = new List<int>();
@@ -738,12 +734,12 @@ namespace LorreZo.Control
                        new BatchPrintUtils.MultiLogisticsPrintDataFetchAdapter(), !printSendBill, true);
                    if (error == null)
                    {
-                       int type = 0;
+                       int printMask = 0;
                        // The print type is a bit mask: logistics, plus seal only when a send-bill
                        // printer is set and a send bill was requested.
-                       if (printLogistic) type |= (int)BatchPrintUtils.PRINT_TYPE.PRINT_LOGISTIC;
-                       if (printContext.SendbillTemplatePrinter != null && printSendBill) type |= (int)BatchPrintUtils.PRINT_TYPE.PRINT_SEAL;
-                       DB.Exec("wms.stockout.Sales.markPrinted", logisticsToStockoutMap[tmpLogisticId], type, 1);
+                       if (printLogistic) printMask |= (int)BatchPrintUtils.PRINT_TYPE.PRINT_LOGISTIC;
+                       if (printContext.SendbillTemplatePrinter != null && printSendBill) printMask |= (int)BatchPrintUtils.PRINT_TYPE.PRINT_SEAL;
+                       DB.Exec("wms.stockout.Sales.markPrinted", logisticsToStockoutMap[tmpLogisticId], printMask, 1);
                    }
                    else
                    {
@@ -767,7 +763,7 @@ namespace LorreZo.Control
         //本地打印吊牌
         void OnLocalPrint(Element goodsList, bool isAutoPrint, string selectedPrinter, int selectedPrintTemplate)
         {
-            var temp = PrintTemplate.Load(selectedPrintTemplate, selectedPrinter, false, false);
+            var printTemplate = PrintTemplate.Load(selectedPrintTemplate, selectedPrinter, false, false);
             int count = goodsList.ChildrenCount;
             // The loop starts at 1 to skip the header row. i is advanced by hand on both paths.
             for (int i = 1; i < count;)
@@ -783,11 +779,10 @@ namespace LorreZo.Control
                 // Each tag is printed as many times as the row's ordered quantity.
                 int printNum = tempChild.Field("num").IntegerValue;
                 ++i;
-                var print_data = getPrintData(tempChild);
-                var printDataList = PrintHelper.ListMapToPrintData(print_data);
+                var printDataList = PrintHelper.ListMapToPrintData(getPrintData(tempChild));
                 foreach (var data in printDataList)
                 {
-                    PrintTemplate.SimplePrint(temp, "吊牌", data, printNum);
+                    PrintTemplate.SimplePrint(printTemplate, "吊牌", data, printNum);
                 }
             }
         }
