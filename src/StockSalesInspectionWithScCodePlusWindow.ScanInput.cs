@@ -148,16 +148,16 @@ namespace LorreZo.Control
 		private void ShowErrorMsg(string msg, bool isSucceed = false, int type = 0, bool isAlert = true, bool isRegPickError = false,
 		                          bool playTTS = false, string ttsMsg = "")
 		{
-			var e = Q("#error_tip");
-			e.SetValue(msg);
+			var errorTip = Q("#error_tip");
+			errorTip.SetValue(msg);
 			if (isSucceed)
 			{
-				e.SetStyleAttr("color", "blue");
+				errorTip.SetStyleAttr("color", "blue");
 				controlList.SetValue(type);
 			}
 			else
 			{
-				e.SetStyleAttr("color", "red");
+				errorTip.SetStyleAttr("color", "red");
 				// The error sound is skipped when speech will follow, so the two never overlap.
 				if ((openVoicePrompt) && (audio != null) && (!playTTS))
 				{
@@ -197,8 +197,8 @@ namespace LorreZo.Control
 		[Click("#btn_input_scan_no")]
 		private void OnBtnInputScanNo()
 		{
-			var se = Q("#edt_scan_no");
-			var scanNo = se.StringValue.Trim();
+			var scanNoEdit = Q("#edt_scan_no");
+			var scanNo = scanNoEdit.StringValue.Trim();
 			// With remote picking, fixed scan codes act as commands that change step or press a
 			// button; they are checked before the step's own handling, so a code equal to one of
 			// them never reaches it.
@@ -206,30 +206,30 @@ namespace LorreZo.Control
                 if (scanNo == pickerRemoteNo) {
 					if (examineRegPicker) {
 	                    controlList.SetValue(1);
-						se.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
+						scanNoEdit.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
 						return;
 					} else {
-						se.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
+						scanNoEdit.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
 						return;
 					}
                 }
                 if (scanNo == tradeRemoteNo) {
                     controlList.SetValue(2);
-                    se.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
+                    scanNoEdit.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
                     return;
                 }
                 if (scanNo == scanRemoteNo) {
                     controlList.SetValue(3);
-                    se.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
+                    scanNoEdit.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
                     return;
                 }
                 if (scanNo == hangRemoteNo) {
-                    se.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
+                    scanNoEdit.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
                     OnClickHang();
                     return;
                 }
                 if (scanNo == pickErrorRemoteNo) {
-                    se.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
+                    scanNoEdit.SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
                     OnClickPickError();
 				    if (examineRegPicker) {
 				        controlList.SetValue(1);
@@ -241,7 +241,7 @@ namespace LorreZo.Control
                 // The package code takes effect only when package registration is on; otherwise it
                 // falls through and is handled as an ordinary scan.
                 if (scanNo == packageIdRemoteNo && registerPackage) {
-                    se.SetValue(string.Empty);
+                    scanNoEdit.SetValue(string.Empty);
                     Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, 0);
                     return;
                 }
@@ -335,11 +335,11 @@ namespace LorreZo.Control
 							wallElementList.Clear();
 	                        foreach (Element el in list)
 	                        {
-		                        var kValue = el.Value;
-		                        var vValue = el.Attr("value");
+		                        var optionText = el.Value;
+		                        var optionValue = el.Attr("value");
 		                        IDictionary<string, Object> item = new Dictionary<string, Object>();
-		                        item.Add("value", vValue);
-		                        item.Add("text", kValue);
+		                        item.Add("value", optionValue);
+		                        item.Add("text", optionText);
 		                        wallElementList.Add(item);
 	                        }
 						}
@@ -410,7 +410,7 @@ namespace LorreZo.Control
 			// whichever step ran.
 			if (isScanPackage)
             {
-				se.SetValue(string.Empty);
+				scanNoEdit.SetValue(string.Empty);
                 Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, 0);
             }
             else {
@@ -431,8 +431,8 @@ namespace LorreZo.Control
 			{
 				// The scanned code is compared with each option's value text; the id that is
 				// stored comes from the option's "value" attribute.
-				string v =el.GetValue().ToString();
-				if (v == scanNo) {
+				string optionText =el.GetValue().ToString();
+				if (optionText == scanNo) {
 					wallElement = el;
 					break;
 				}
@@ -495,10 +495,10 @@ namespace LorreZo.Control
 			if (wallId > 0 && theSpecId > 0)
 			{
 				//查找符合条件的出库单
-				int Ret = findScCodeTradeByWallAndSpecId(wallId , theSpecId);
+				int orderCount = findScCodeTradeByWallAndSpecId(wallId , theSpecId);
 				// A result of zero or below means no order matched, and the wall list stays
 				// enabled so another wall can be chosen.
-				if(Ret <= 0) {
+				if(orderCount <= 0) {
 					return ;
 				}
 				// Once orders are found, the wall list is locked so the wall cannot change partway
@@ -506,7 +506,7 @@ namespace LorreZo.Control
 				Q("#wall_list").SetAttr("disabled", string.Empty);
 				Q("#edt_scan_no").SetValue(string.Empty).SetState(ElementState.STATE_FOCUS, 0);
 				controlList.SetValue(3);
-				if (Ret == 1) {
+				if (orderCount == 1) {
 					//检查结果,目前只有一张订单,直接扫描该订单
 					if (Q("#stockout_list").RowCount() != 1 ||  scCodeOrderIdList.Count != 1) {
 			            ShowErrorMsg("单据加载有误，请关闭页面重试!", false, 3, true, false, true);
