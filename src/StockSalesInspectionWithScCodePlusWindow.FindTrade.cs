@@ -701,10 +701,10 @@ namespace LorreZo.Control
         [Htmlayout.DblClickTR("#stockout_list > tr:not(.header)")]
         void OnDclickStockoutList(Element e)
         {
-            int eStockoutId = e.Attr("stockout_id").ToInteger();
+            int selectedStockoutId = e.Attr("stockout_id").ToInteger();
             // Double clicking the order that is already open is ignored, so its progress is not
             // reloaded.
-            if (stockoutId == eStockoutId)
+            if (stockoutId == selectedStockoutId)
             {
                 return;
             }
@@ -730,7 +730,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            if (errorStockoutIdList.Contains(eStockoutId))
+            if (errorStockoutIdList.Contains(selectedStockoutId))
             {
                 Alert("当前单据被标记为“拣缺、拣错”，请先处理再验货!");
                 return;
@@ -796,22 +796,22 @@ namespace LorreZo.Control
             refreshStockoutListColor(3);
             isStartExamine = true;
 
-            string index = string.Empty;
+            string basketMsg = string.Empty;
             ForEach(tr =>
             {
-                int sid = tr.Attr("stockout_id").ToInteger();
-                if (sid == stockoutId)
+                int rowStockoutId = tr.Attr("stockout_id").ToInteger();
+                if (rowStockoutId == stockoutId)
                 {
-                    int pl = tr.Attr("picklist_seq").ToInteger();
+                    int picklistSeq = tr.Attr("picklist_seq").ToInteger();
                     // The basket is announced by its pick list sequence; for example, sequence 3
                     // gives "3筐". If no row matches, nothing is played.
-                    index = pl + "筐";
+                    basketMsg = picklistSeq + "筐";
                     return;
                 }
             }, "#stockout_list>tr:not(.header)");
-            if(index != string.Empty)
+            if(basketMsg != string.Empty)
             {
-                playVoice(index);
+                playVoice(basketMsg);
             }
             return true;
 
