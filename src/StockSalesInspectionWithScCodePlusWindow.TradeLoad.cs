@@ -53,13 +53,13 @@ namespace LorreZo.Control
             {
                 // Indexes the returned list by row position, so this assumes the list has at least
                 // as many entries as there are non-header rows in #stockout_list.
-                var Info = (IDictionary<string, object>)stockoutOrderList[i];
+                var orderInfo = (IDictionary<string, object>)stockoutOrderList[i];
                 int old_stockout_id = tr.Attr("stockout_id").ToInteger();
-                int new_stockout_id = Info.GetValue("stockout_id", 0).ToInteger();
-                object status_str = Info.GetValue("status_str", string.Empty);
-                object consign_status_str = Info.GetValue("consign_status_str", string.Empty);
-                object block_reason = Info.GetValue("block_reason", string.Empty);
-                string color = Info.GetValue("color", string.Empty).ToString();
+                int new_stockout_id = orderInfo.GetValue("stockout_id", 0).ToInteger();
+                object status_str = orderInfo.GetValue("status_str", string.Empty);
+                object consign_status_str = orderInfo.GetValue("consign_status_str", string.Empty);
+                object block_reason = orderInfo.GetValue("block_reason", string.Empty);
+                string color = orderInfo.GetValue("color", string.Empty).ToString();
                 if (old_stockout_id == stockoutId)
                 {
                     lineTr = tr;
