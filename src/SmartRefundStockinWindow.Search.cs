@@ -257,8 +257,7 @@ namespace LorreZo.Control
                 {
                     // Video subtitles are keyed by search type 1, the tracking number and the
                     // order id.
-                    var subtitleRowSet =DB.Rows("setting.Video.videoSmartRefundShowSubtitlesGet",1, searchValue, refundInfo["tid"]);
-                    SetSubtitleVideo(subtitleRowSet);
+                    SetSubtitleVideo(DB.Rows("setting.Video.videoSmartRefundShowSubtitlesGet",1, searchValue, refundInfo["tid"]));
                 }
 
                 OnAfterLoadCheck();
