@@ -76,8 +76,8 @@ namespace LorreZo.Control {
             top.Clear();
             top.Append((new Element("option", "无")).SetAttr("value", 0));
             if(goodsPrintType == 0) { // 内置模板
-                dynamic obj = DynamicScriptObject.GetObject("BarTender.Application");
-                if(null == obj) {
+                dynamic bartender = DynamicScriptObject.GetObject("BarTender.Application");
+                if(null == bartender) {
                     templateList.SetValue(0);
                     if(alert) {
                         ShowErrMsg("无法连接到BarTender！", false, true);
@@ -86,7 +86,7 @@ namespace LorreZo.Control {
                     // BarTender cannot be reached.
                     return;
                 }
-                dynamic formats = obj.Formats;
+                dynamic formats = bartender.Formats;
                 dynamic countAll = formats.Count;
                 int i = 1;
                 // BarTender formats are numbered from 1, and that index is stored as the option
@@ -100,8 +100,7 @@ namespace LorreZo.Control {
                 }
                 // ChildrenCount includes the "无" option, so it is never 0 here. The choice of 1 is
                 // then replaced by the saved template on line 100.
-                int counted = top.ChildrenCount;
-                if(counted != 0) {
+                if(top.ChildrenCount != 0) {
                     templateList.SetValue(1);
                 }
             } else {
@@ -154,8 +153,7 @@ namespace LorreZo.Control {
                     }
                 }
                 foreach(IDictionary<string, object> row in this.scRows) { //如果已经扫描，提示唯一码应扫描过
-                    IDictionary<string, object> tmp = row;
-                    if(tmp["sc_code"].ToString() == scanNo) {
+                    if(row["sc_code"].ToString() == scanNo) {
                         this.Alert("唯一码应扫描过");
                         return;
                     }
@@ -218,19 +216,19 @@ namespace LorreZo.Control {
 
         // 扫描订单显示的提示信息
         private void DrawTable() {
-            StringBuilder str = new StringBuilder();
-            str.Append("<tr .header><td hf='logistics_name'>订单号</td><td hf='logistics_no'>唯一码编号</td>" +
+            StringBuilder html = new StringBuilder();
+            html.Append("<tr .header><td hf='logistics_name'>订单号</td><td hf='logistics_no'>唯一码编号</td>" +
                 "<td hf='logistics_print_status'>商家编码</td><td hf='sendbill_print_status'>供应商</td></tr>");
             foreach(IDictionary<string, object> row in scRows) {
-                str.Append("<tr>");
-                str.Append("<td>" + row["trade_no"] + "</td>");
-                str.Append("<td>" + row["sc_code"] + "</td>");
-                str.Append("<td>" + row["spec_no"] + "</td>");
-                str.Append("<td>" + row["provider_name"] + "</td>");
-                str.Append("</tr>");
+                html.Append("<tr>");
+                html.Append("<td>" + row["trade_no"] + "</td>");
+                html.Append("<td>" + row["sc_code"] + "</td>");
+                html.Append("<td>" + row["spec_no"] + "</td>");
+                html.Append("<td>" + row["provider_name"] + "</td>");
+                html.Append("</tr>");
             }
-            if(str.ToString() != string.Empty) {
-                Q("#stockout_list").SetHtml(str.ToString()); //显示表格
+            if(html.ToString() != string.Empty) {
+                Q("#stockout_list").SetHtml(html.ToString()); //显示表格
             }
         }
 
@@ -241,8 +239,7 @@ namespace LorreZo.Control {
         private void ResetScRowMap() {
             tradeSpecCount = new Dictionary<string, int>();
             foreach(IDictionary<string, object> row in this.scRows) {
-                IDictionary<string, object> tmp = row;
-                string key = tmp["trade_no"].ToString() + tmp["spec_no"].ToString();
+                string key = row["trade_no"].ToString() + row["spec_no"].ToString();
                 if(tradeSpecCount.ContainsKey(key)) {
                     tradeSpecCount[key] = tradeSpecCount[key] + 1;  //自动加1
                 } else {
@@ -254,9 +251,9 @@ namespace LorreZo.Control {
 
         private void SelectThisRow(Element tr) {
             if(tr != null) {
-                var t = tr.SelectParent("table");
-                if(t != null) {
-                    t.UnselectAll();
+                var table = tr.SelectParent("table");
+                if(table != null) {
+                    table.UnselectAll();
                     tr.SetState(ElementState.STATE_CHECKED, 0, true);
                     tr.ScrollToView();
                 }
@@ -290,10 +287,10 @@ namespace LorreZo.Control {
                 // empty would also be removed.
                 string[] snArray = snList.Split(',');
                 for(int i = 0; i < snArray.Length; i++) {
-                    var tmpSnList = snArray[i];
+                    var storedSn = snArray[i];
                     stockinDetailSnList.ForEach(delegate (Element element) {
                         String sn = element.Q("[field=sn]").StringValue;
-                        if(sn == tmpSnList) {
+                        if(sn == storedSn) {
                             deleteSnTrList.Add(element);
                         }
                     }, "tr:not(.header)");
@@ -306,8 +303,7 @@ namespace LorreZo.Control {
 
             //更改次品状态时，货位号要重新查询
             List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();// 需要查询货位的值都存储到这个批量list对象中
-            Dictionary<string, object> data1 = tr.Fields(true, "spec_id", "defect");
-            list.Add(data1);
+            list.Add(tr.Fields(true, "spec_id", "defect"));
             // The position is cleared before the lookup, so the row has no position when the
             // warehouse or zone is 0, or when the query returns nothing.
             tr.Field("position_no").SetValue(string.Empty);
@@ -337,8 +333,7 @@ namespace LorreZo.Control {
             } else {
                 List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
                 foreach(Element tr in goodsDetailList.Rows()) {
-                    Dictionary<string, object> data1 = tr.Fields(true, "spec_id", "defect");
-                    list.Add(data1);
+                    list.Add(tr.Fields(true, "spec_id", "defect"));
                     tr.Field("position_no").SetValue(string.Empty);
                     tr.SetData("position_id", 0);
                 }
@@ -391,8 +386,7 @@ namespace LorreZo.Control {
             this.OnInNumChange(newTr.Field("stockin_num"));
 
             List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();// 需要查询货位的值都存储到这个批量list对象中
-            Dictionary<string, object> data1 = newTr.Fields(true, "spec_id", "defect");
-            list.Add(data1);
+            list.Add(newTr.Fields(true, "spec_id", "defect"));
             newTr.Field("position_no").SetValue(string.Empty);
             newTr.SetData("position_id", 0);
             // The copy's batch is reset to -1, and its batch and expiry labels show the default.
@@ -430,16 +424,16 @@ namespace LorreZo.Control {
         protected void OnClickPositionSelect(Element e) {
             var td = e.Parent;
             var tr = td.Parent;
-            var flagW = Q("#stockin_warehouse_list").IntegerValue;
-            var flagZ = Q("#warehouse_list").IntegerValue;
+            var inWarehouseId = Q("#stockin_warehouse_list").IntegerValue;
+            var positionWarehouseId = Q("#warehouse_list").IntegerValue;
             // When a stockin position is required, positions may only be picked while the stockin
             // warehouse and the position warehouse are the same.
-            if(needStockinPosition && !flagW.Equals(flagZ)) {
+            if(needStockinPosition && !inWarehouseId.Equals(positionWarehouseId)) {
                 this.Alert("入库仓与货位仓不一致,不允许进行选择");
                 return;
             }
             var parms = new PositionSelectParams {
-                WarehouseId = flagZ,
+                WarehouseId = positionWarehouseId,
                 SpecId = tr.GetData("spec_id", 0).ToInteger(),
                 Defect = tr.GetData("defect", 0).ToInteger(),
                 ZoneId = Q("#zone_list").IntegerValue,
