@@ -19,8 +19,8 @@ namespace LorreZo.Control
         [Click(".btn_setting_sn")]
         protected void OnClickSettingSn(Element e)
         {
-            var tr = e.Parent;
-            var tRow = tr.Parent;
+            var td = e.Parent;
+            var tRow = td.Parent;
             var sn_type = tRow.GetData("sn_type", 0);
             // Serials can only be entered for goods with sn_type 1.
             if (sn_type != 1)
@@ -34,9 +34,7 @@ namespace LorreZo.Control
                 snListStr = curSnList
             };
 
-            var ret = DoModal<SettingSnWindow, SettingSnParam>(null, settingSnParam);
-
-            if (ret == 1)
+            if (DoModal<SettingSnWindow, SettingSnParam>(null, settingSnParam) == 1)
             {
                 //多选的去除
                 var deleteSnTrList = new List<Element>();
@@ -46,11 +44,11 @@ namespace LorreZo.Control
                 var selectSnList = curSnList.Replace("\r\n", ",").Split(',');
                 for (var i = 0; i < selectSnList.Length; i++)
                 {
-                    var tmpSnList = selectSnList[i];
+                    var storedSn = selectSnList[i];
                     stockinDetailSnList.ForEach(element =>
                     {
                         var curSn = element.Q("[field=sn]").StringValue;
-                        if (curSn == tmpSnList)
+                        if (curSn == storedSn)
                         {
                             deleteSnTrList.Add(element);
                         }
@@ -75,7 +73,7 @@ namespace LorreZo.Control
                 tRow.Field("stockin_num").SetValue(0);
 
                 List<Dictionary<string, object>> failedRows = new List<Dictionary<string, object>>();
-                string errSnListStr = string.Empty;
+                string addedSnListStr = string.Empty;
                 foreach (var sn in settingSnParam.snListStr.Split(','))
                 {
                     if (string.IsNullOrEmpty(sn))
@@ -99,7 +97,7 @@ namespace LorreZo.Control
                         if (string.IsNullOrEmpty(messageCode))
                         {
                             //添加序列号成功
-                            errSnListStr += sn + ',';
+                            addedSnListStr += sn + ',';
                         }
                         else {
                             //添加序列号失败
@@ -123,15 +121,15 @@ namespace LorreZo.Control
                 }
                 // The row keeps only the serials that were added without an error message.
                 // Duplicates and failed serials are left out of sn_list.
-                tRow.Field("sn_list").SetValue(errSnListStr.TrimEnd(','));
+                tRow.Field("sn_list").SetValue(addedSnListStr.TrimEnd(','));
             
             }
         }
         [Click(".btn_sel_bat")]
         protected void OnClickBatchSelect(Element e)
         {
-            var tr = e.Parent;
-            var tRow = tr.Parent;
+            var td = e.Parent;
+            var tRow = td.Parent;
             int stockinWarehouseId = Q("#stockin_warehouse_list").IntegerValue;
             int listWarehouseId = Q("#warehouse_list").IntegerValue;
             // When storage positions are used, the stock-in warehouse and the position warehouse
@@ -156,8 +154,7 @@ namespace LorreZo.Control
                 };
                 if (DoModal<BatchIdSelectWindow, BatchIdSelectParams>(null, param) == 1)
                 {
-                    var batchNO = param.BatchNo;
-                    tr.Q("[field='batch_no']").SetValue(batchNO);
+                    td.Q("[field='batch_no']").SetValue(param.BatchNo);
                     tRow.Field("expire_date").SetValue(param.ExpireDate);
                     tRow.SetData("batch_id", param.BatchId);
                     // Both selector buttons show "..." once a batch is chosen, because the batch
@@ -168,20 +165,18 @@ namespace LorreZo.Control
             }
             else
             {
-                var SpecNo = tRow.Field("spec_no").StringValue;
-                var Defect = tRow.GetData("defect", 0).ToBool();
                 StockBatchSelectParams param = new StockBatchSelectParams()
                 {
                     WarehouseId = listWarehouseId,
                     OtherBatch = false,
-                    SpecNo = SpecNo,
-                    Defect = Defect,
+                    SpecNo = tRow.Field("spec_no").StringValue,
+                    Defect = tRow.GetData("defect", 0).ToBool(),
                 };
 
                 if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == 1)
                 {
                     tRow.Q("[field='expire_date']").SetValue(param.ExpireDate);
-                    tr.Q("[field='batch_no']").SetValue(param.BatchNO);
+                    td.Q("[field='batch_no']").SetValue(param.BatchNO);
                     tRow.SetData("batch_id", param.BatchId);
 
                 }
@@ -190,8 +185,8 @@ namespace LorreZo.Control
         [Click(".btn_sel_expire")]
         protected void OnClickExpireSelect(Element e)
         {
-            var tr = e.Parent;
-            var tRow = tr.Parent;
+            var td = e.Parent;
+            var tRow = td.Parent;
 
             int stockinWarehouseId = Q("#stockin_warehouse_list").IntegerValue;
             int listWarehouseId = Q("#warehouse_list").IntegerValue;
@@ -213,8 +208,7 @@ namespace LorreZo.Control
                 };
                 if (DoModal<BatchIdSelectWindow, BatchIdSelectParams>(null, param) == 1)
                 {
-                    var expireDate = param.ExpireDate;
-                    tr.Q("[field='expire_date']").SetValue(expireDate);
+                    td.Q("[field='expire_date']").SetValue(param.ExpireDate);
                     tRow.Field("batch_no").SetValue(param.BatchNo);
                     tRow.SetData("batch_id", param.BatchId);
                     e.SetText("...");
@@ -288,10 +282,10 @@ namespace LorreZo.Control
                 // At this point exactly one row is checked.
                 selectRow = checkedRows[0];
             }
-            int specIdData = selectRow.GetData("spec_id", 0);
+            int selectedSpecId = selectRow.GetData("spec_id", 0);
             // The checked row is compared with the scanned spec again before any quantity is
             // added.
-            if (specIdData != specId)
+            if (selectedSpecId != specId)
             {
                 Alert("选择货品和扫描货品不一致", false, "示例仓储系统");
                 addScCode = false;
@@ -300,8 +294,8 @@ namespace LorreZo.Control
             if (add)
             {
                 var inNumElement = selectRow.Field("stockin_num");
-                var inNum2 = inNumElement.DecimalValue;
-                inNumElement.SetValue(ModelUtils.ToGoodsNum(inNum2 + 1));
+                var inNum = inNumElement.DecimalValue;
+                inNumElement.SetValue(ModelUtils.ToGoodsNum(inNum + 1));
                 OnInNumChange(inNumElement);
             }
             SelectThisRow(selectRow);
@@ -422,15 +416,15 @@ namespace LorreZo.Control
                 tr.SetData("batch_id", -1);
                 tr.Field("expire_date").SetState(0, ElementState.STATE_DISABLED, true);
             }
-            Element eInNum = tr.Field("stockin_num");
+            Element inNumElement = tr.Field("stockin_num");
             if (add)
             {
                 var inNum = row["stockin_num"].ToDecimal(0);
-                eInNum.SetValue(ModelUtils.ToGoodsNum(inNum));
+                inNumElement.SetValue(ModelUtils.ToGoodsNum(inNum));
             }
             // This runs even when the quantity was not set here, so values derived from the
             // quantity are refreshed for the new row.
-            OnInNumChange(eInNum);
+            OnInNumChange(inNumElement);
             setOneStockinNumDisable(tr);
             if (scroll)
                 SelectThisRow(tr);
@@ -649,12 +643,9 @@ namespace LorreZo.Control
         {
             foreach (var tr in goodsDetailList.Rows())
             {
-                var stockinElement = tr.Field("stockin_num");
-                stockinElement.SetState(ElementState.STATE_DISABLED);
-                var refundElement = tr.Field("refund_num");
-                refundElement.SetState(ElementState.STATE_DISABLED);
-                var defectElement = tr.Field("defect");
-                defectElement.SetState(ElementState.STATE_DISABLED);
+                tr.Field("stockin_num").SetState(ElementState.STATE_DISABLED);
+                tr.Field("refund_num").SetState(ElementState.STATE_DISABLED);
+                tr.Field("defect").SetState(ElementState.STATE_DISABLED);
             }
             Q("#btn_copy_num").SetStyleAttr("display", "none");
         }
