@@ -110,7 +110,7 @@ namespace LorreZo.Control
 
             List<Dictionary<string, object>> details = new List<Dictionary<string, object>>();	// 货品明细记录
             int platform_id = 0;
-            string phoneSet = string.Empty;
+            string mismatchSpecNos = string.Empty;
 
             List<int> tradeOrderIds = new List<int>();
             List<int> stockSpecIds = new List<int>();
@@ -122,29 +122,29 @@ namespace LorreZo.Control
             {
                 // Rows with a stock-in quantity of 0 are left out of the saved details; they are
                 // listed in the warning only when the zero-quantity warning is enabled.
-                decimal stock_num = tr.Field("stockin_num").DecimalValue;
-                if (stock_num == 0)
+                decimal stockin_num = tr.Field("stockin_num").DecimalValue;
+                if (stockin_num == 0)
                 {
                     if(enableStockInZeroWarning)
                     {
-                        phoneSet += " " + ElementExtension.Field(tr, "spec_no").StringValue;
+                        mismatchSpecNos += " " + ElementExtension.Field(tr, "spec_no").StringValue;
                     }
                     continue;
                 }
                 int trade_order_id = tr.GetData("trade_order_id", 0);
                 decimal refund_num = tr.Field("refund_num").DecimalValue;
                 // Any row whose stock-in quantity differs from the refund quantity adds its
-                // merchant code to phoneSet, which triggers the confirmation below.
-                if (stock_num != refund_num)
+                // merchant code to mismatchSpecNos, which triggers the confirmation below.
+                if (stockin_num != refund_num)
                 {
-                    phoneSet += " " + ElementExtension.Field(tr, "spec_no").StringValue;
+                    mismatchSpecNos += " " + ElementExtension.Field(tr, "spec_no").StringValue;
                 }
 
                 Dictionary<string, object> goods_item = new Dictionary<string, object>();
                 goods_item["spec_id"] = tr.GetData("spec_id", 0);
                 goods_item["defect"] = tr.GetData("defect", 0);
                 goods_item["refund_num"] = refund_num;
-                goods_item["stockin_num"] = stock_num;
+                goods_item["stockin_num"] = stockin_num;
                 goods_item["trade_order_id"] = trade_order_id;
                 goods_item["remark"] = tr.Field("remark").StringValue;
                 goods_item["position_id"] = tr.GetData("position_id", 0);
@@ -157,18 +157,18 @@ namespace LorreZo.Control
 
                 // When rows come from several platforms the last row with a positive platform_id
                 // wins.
-                int trplatfformId = tr.GetData("platform_id", 0).ToInteger();
-                if (trplatfformId>0)
+                int rowPlatformId = tr.GetData("platform_id", 0).ToInteger();
+                if (rowPlatformId>0)
                 {
-                    platform_id = trplatfformId;
+                    platform_id = rowPlatformId;
                 }
 
                 // A row whose stock_num is negative is remembered so that, after saving, the user
                 // is told some order can now be shipped.
                 if(smartStockinCalcStockNum)
                 {
-                    decimal ns = tr.Field("stock_num").DecimalValue;
-                    if (ns < 0)
+                    decimal stock_num = tr.Field("stock_num").DecimalValue;
+                    if (stock_num < 0)
                     {
                         stockSpecIds.Add(tr.GetData("spec_id", 0));
                     }
@@ -182,7 +182,7 @@ namespace LorreZo.Control
 
             // The mismatch confirmation comes before the empty check, so a table of only zero rows
             // can still ask first and then report nothing to save.
-            if (phoneSet != string.Empty && !Confirm("商家编码:" + phoneSet + " 的入库数量不等于预期数量，是否继续?", "示例ERP旗舰版"))
+            if (mismatchSpecNos != string.Empty && !Confirm("商家编码:" + mismatchSpecNos + " 的入库数量不等于预期数量，是否继续?", "示例ERP旗舰版"))
             {
                 return;
             }
@@ -395,8 +395,8 @@ namespace LorreZo.Control
 
             // Duplicate batch numbers are sent as they are; each returned row updates all table
             // rows whose batch number matches exactly.
-            IList lst = (IList)DB.Call("wms.stockin.Base.batchNoCheckAndCreate", new Object[] { batchNoList });
-            foreach (IDictionary<string, object> row in lst)
+            IList batchRows = (IList)DB.Call("wms.stockin.Base.batchNoCheckAndCreate", new Object[] { batchNoList });
+            foreach (IDictionary<string, object> row in batchRows)
             {
                 string goodsBatchNo = row["batch_no"].ToString();
                 int batchId = CommonUtil.ExtensionMethods.ToInteger(row["batch_id"]);
@@ -486,20 +486,20 @@ namespace LorreZo.Control
 			}
 		}
 
-		public void SetSubtitleVideo(RowSet Row)
+		public void SetSubtitleVideo(RowSet subtitles)
 		{
 			if(video == null || !isRecordVideo || !isRecordVideoRight)
 			{
 				return;
 			}
 			// An empty or null row set leaves the subtitle unchanged.
-			if (Row == null || Row.Count <= 0)
+			if (subtitles == null || subtitles.Count <= 0)
 			{
 				return;
 
 			}
 
-			video.SetSubTitle(Row);
+			video.SetSubTitle(subtitles);
 		}
 
 		/// <summary>
@@ -649,11 +649,10 @@ namespace LorreZo.Control
                 IList<IDictionary<string, object>> removeRowList = new List<IDictionary<string, object>>();
                 foreach(IDictionary<string, object>row in scRows)
                 {
-                    IDictionary<string, object> curRow = row;
-                    if (curRow["trade_no"].ToString()== tr.Field("trade_no").StringValue &&
-                        curRow["spec_no"].ToString() == tr.Field("spec_no").StringValue)
+                    if (row["trade_no"].ToString()== tr.Field("trade_no").StringValue &&
+                        row["spec_no"].ToString() == tr.Field("spec_no").StringValue)
                     {
-                        removeRowList.Add(curRow);
+                        removeRowList.Add(row);
                     }
                 }
                 foreach (IDictionary<string, object> row in removeRowList)
@@ -688,13 +687,13 @@ namespace LorreZo.Control
             // Print status is cleared first so codes printed before are included again.
             DB.Call("wms.sc.StockGoodsScCode.clearPrintStatus", new Object[] { rec_id_list });
 
-            var lst = (IList)DB.Call("wms.sc.StockGoodsScCode.getPrintData", new Object[] { rec_id_list, 0, false, false });
-            List<PrintData> datas = PrintHelper.ListMapToPrintData(lst, null);
-            PrintTemplate print = PrintTemplate.Load(LDB.Cfg.Get("sc_template_list", 0), LDB.Cfg.Get("printer_list_sc", "0"));
+            var printRows = (IList)DB.Call("wms.sc.StockGoodsScCode.getPrintData", new Object[] { rec_id_list, 0, false, false });
+            List<PrintData> datas = PrintHelper.ListMapToPrintData(printRows, null);
+            PrintTemplate template = PrintTemplate.Load(LDB.Cfg.Get("sc_template_list", 0), LDB.Cfg.Get("printer_list_sc", "0"));
 
             foreach (PrintData data in datas)
             {
-                PrintTemplate.SimplePrint(print, "销退入库唯一码打印", data);
+                PrintTemplate.SimplePrint(template, "销退入库唯一码打印", data);
             }
             return true;
         }
@@ -705,13 +704,13 @@ namespace LorreZo.Control
 
             DB.Call("wms.sc.StockGoodsScCode.clearPrintStatus", new Object[] { rec_id_list });
 
-            var lst = (IList)DB.Call("wms.sc.StockGoodsScCode.getPrintData", new Object[] { rec_id_list, 0, false, false });
-            List<PrintData> datas = PrintHelper.ListMapToPrintData(lst, null);
-            PrintTemplate print = PrintTemplate.Load(LDB.Cfg.Get("sc_template_list", 0), LDB.Cfg.Get("printer_list_sc", "0"));
+            var printRows = (IList)DB.Call("wms.sc.StockGoodsScCode.getPrintData", new Object[] { rec_id_list, 0, false, false });
+            List<PrintData> datas = PrintHelper.ListMapToPrintData(printRows, null);
+            PrintTemplate template = PrintTemplate.Load(LDB.Cfg.Get("sc_template_list", 0), LDB.Cfg.Get("printer_list_sc", "0"));
 
             foreach (PrintData data in datas)
             {
-                PrintTemplate.SimplePrint(print, "销退入库唯一码打印", data);
+                PrintTemplate.SimplePrint(template, "销退入库唯一码打印", data);
             }
             return true;
         }
