@@ -16,26 +16,24 @@ namespace LorreZo.Control
         private bool OnBarTenderPrint()
         {
             //拿到列名
-            dynamic columnDataObj = GetComFormat(goodsDetailList);
+            dynamic comFormat = GetComFormat(goodsDetailList);
             // A null format means the server gave no print layout, so nothing is printed and the
             // caller gets failure.
-            if (columnDataObj == null)
+            if (comFormat == null)
             {
                 return false;
             }
             //拿到表头信息
-            Element table = goodsDetailList.Child(0);
+            Element headerRow = goodsDetailList.Child(0);
             // The header texts are taken from the children of the table's first child, in display
             // order, and passed with the column format to PrintRow.
             List<string> headerList = new List<string>();
-            for (int i = 0; i < table.ChildrenCount; i++)
+            for (int i = 0; i < headerRow.ChildrenCount; i++)
             {
-                string text = table.Child(i).Text;
-                headerList.Add(text);
+                headerList.Add(headerRow.Child(i).Text);
             }
             //得到数据
-            var rows = goodsDetailList.Rows();
-            foreach (Element row in rows)
+            foreach (Element row in goodsDetailList.Rows())
             {
                 int stockInNum = row.Field("stockin_num").IntegerValue;
                 // The reminder count is subtracted here only to decide whether the row is skipped;
@@ -43,10 +41,10 @@ namespace LorreZo.Control
                 // reminder of 3 gives 0, so the row is skipped.
                 if (tradeSpecCount.Count > 0)
                 {
-                    String strkey = row.Field("trade_no").StringValue + row.Field("spec_no").StringValue;
-                    if (tradeSpecCount.ContainsKey(strkey))
+                    String tradeSpecKey = row.Field("trade_no").StringValue + row.Field("spec_no").StringValue;
+                    if (tradeSpecCount.ContainsKey(tradeSpecKey))
                     {
-                        stockInNum -= tradeSpecCount[strkey];
+                        stockInNum -= tradeSpecCount[tradeSpecKey];
                     }
                 }
                 if (stockInNum < 1)
@@ -54,7 +52,7 @@ namespace LorreZo.Control
                     continue;
                 }
                 // One failed row stops the whole batch, and the rows after it are not printed.
-                if (!PrintRow(row, columnDataObj, headerList, 0, false, false))
+                if (!PrintRow(row, comFormat, headerList, 0, false, false))
                 {
                     return false;
                 }
@@ -73,11 +71,11 @@ namespace LorreZo.Control
             }
             if (goodsPrintType == 0)
             {
-                dynamic columnDataObj = GetComFormat(goodsDetailList);
-                Element table = goodsDetailList.Child(0);
-                if (columnDataObj != null)
+                dynamic comFormat = GetComFormat(goodsDetailList);
+                Element headerRow = goodsDetailList.Child(0);
+                if (comFormat != null)
                 {
-                    PrintRow(tr, columnDataObj, Enumerable.Range(0, table.ChildrenCount).Select(i => table.Child(i).Text).ToList(), 1, true, false);
+                    PrintRow(tr, comFormat, Enumerable.Range(0, headerRow.ChildrenCount).Select(i => headerRow.Child(i).Text).ToList(), 1, true, false);
                 }
             }
             else if (this.selectedPrinter == string.Empty)
@@ -176,18 +174,17 @@ namespace LorreZo.Control
             {
                 //从后台告诉我怎么打印
                 //拿到列名
-                dynamic columnDataObj = GetComFormat(goodsDetailList);
-                if (columnDataObj == null)
+                dynamic comFormat = GetComFormat(goodsDetailList);
+                if (comFormat == null)
                 {
                     return;
                 }
                 //拿到表头信息
-                Element table = goodsDetailList.Child(0);
+                Element headerRow = goodsDetailList.Child(0);
                 List<string> headerList = new List<string>();
-                for (int i = 0; i < table.ChildrenCount; i++)
+                for (int i = 0; i < headerRow.ChildrenCount; i++)
                 {
-                    string text = table.Child(i).Text;
-                    headerList.Add(text);
+                    headerList.Add(headerRow.Child(i).Text);
                 }
 
                 // The row button checks the raw stock-in quantity with no reminder deduction. Rows
@@ -208,7 +205,7 @@ namespace LorreZo.Control
                     }
                 }
 
-                if (!PrintRow(goodsTr, columnDataObj, headerList, 0, false, true))
+                if (!PrintRow(goodsTr, comFormat, headerList, 0, false, true))
                 {
                     return;
                 }
@@ -270,16 +267,15 @@ namespace LorreZo.Control
                 // The template is loaded once for the whole batch. Rows are then filtered the same
                 // way as in OnBarTenderPrint before they are printed.
                 PrintTemplate pt = PrintTemplate.Load(this.selectedPrintTemplate, this.selectedPrinter, false, false);
-                var rows = goodsDetailList.Rows();
-                foreach (Element row in rows)
+                foreach (Element row in goodsDetailList.Rows())
                 {
                     int stockInNum = row.Field("stockin_num").IntegerValue;
                     if (tradeSpecCount.Count > 0)
                     {
-                        String strkey = row.Field("trade_no").StringValue + row.Field("spec_no").StringValue;
-                        if (tradeSpecCount.ContainsKey(strkey))
+                        String tradeSpecKey = row.Field("trade_no").StringValue + row.Field("spec_no").StringValue;
+                        if (tradeSpecCount.ContainsKey(tradeSpecKey))
                         {
-                            stockInNum -= tradeSpecCount[strkey];
+                            stockInNum -= tradeSpecCount[tradeSpecKey];
                         }
                     }
                     if (stockInNum < 1)
@@ -316,24 +312,24 @@ namespace LorreZo.Control
             //退货数量减去退货提醒数量后，处理行内打印按钮打印数量
             if (!once && tradeSpecCount.Count > 0)
             {
-                String strkey = tr.Field("trade_no").StringValue + tr.Field("spec_no").StringValue;
-                if (tradeSpecCount.ContainsKey(strkey))
+                String tradeSpecKey = tr.Field("trade_no").StringValue + tr.Field("spec_no").StringValue;
+                if (tradeSpecCount.ContainsKey(tradeSpecKey))
                 {
                     // When fewer labels are requested than the remaining reminder count, the
                     // reminder absorbs them all and nothing prints for this row. The dictionary
                     // entry is reduced so the next print of the same trade and spec sees only what
                     // is left.
-                    if (count < tradeSpecCount[strkey])
+                    if (count < tradeSpecCount[tradeSpecKey])
                     {
-                        tradeSpecCount[strkey] = tradeSpecCount[strkey] - count;
+                        tradeSpecCount[tradeSpecKey] = tradeSpecCount[tradeSpecKey] - count;
                         count = 0;
                     }
                     else
                     {
                         // Otherwise the reminder is used up in full: for example, stockin_num 5
                         // with a reminder of 2 prints 3 labels and leaves the entry at 0.
-                        count -= tradeSpecCount[strkey];
-                        tradeSpecCount[strkey] = 0;
+                        count -= tradeSpecCount[tradeSpecKey];
+                        tradeSpecCount[tradeSpecKey] = 0;
                     }
                 }
             }
@@ -431,9 +427,9 @@ namespace LorreZo.Control
             // The rows to remove are the checked rows, not necessarily the one that was
             // double-clicked. Their SNs are released before the elements are destroyed, and then
             // the totals are recalculated.
-            List<Element> children = goodsDetailList.A(":root>tr:checked");
-            this.deleteGoodsSn(children);
-            children.ForEach(o => o.Destroy());
+            List<Element> checkedRows = goodsDetailList.A(":root>tr:checked");
+            this.deleteGoodsSn(checkedRows);
+            checkedRows.ForEach(o => o.Destroy());
             this.SumExpectNumAndStockinNum();
         }
         #endregion
