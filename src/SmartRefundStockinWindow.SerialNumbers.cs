@@ -17,7 +17,7 @@ namespace LorreZo.Control
 
         [GotFocus("widget[delay_fill]")]
         [Click("widget[delay_fill]")]
-        void Test(Element e)
+        void OnDelayFillWidget(Element e)
         {
             e.FillDelay(CustomAttrType.PRE_STOCKIN_PROP, e.AttrInt("src"));            
         }
@@ -195,27 +195,27 @@ namespace LorreZo.Control
                 return;
             }
 
-            System.Collections.IList stockinList = (System.Collections.IList)LorreZo.Model.DB.Call("wms.stockin.SmartRefund.getTradeActualWeightInfo", tradeId);
-            if (stockinList == null || stockinList.Count == 0)
+            System.Collections.IList weightInfoList = (System.Collections.IList)LorreZo.Model.DB.Call("wms.stockin.SmartRefund.getTradeActualWeightInfo", tradeId);
+            if (weightInfoList == null || weightInfoList.Count == 0)
             {
                 return;
             }
-            foreach (IDictionary<string, object> r in stockinList)
+            foreach (IDictionary<string, object> weightInfo in weightInfoList)
             {
-                tradeActualWeightCacheList.Add(r);
+                tradeActualWeightCacheList.Add(weightInfo);
             }
         }
 
         private bool AddSnGoods(string scanNo)
         {
-            Element specTr = FindFirst("#stockin_detail_sn_list > tr[data-sn='" + scanNo + "']");
-            if (specTr == null)
+            Element snTr = FindFirst("#stockin_detail_sn_list > tr[data-sn='" + scanNo + "']");
+            if (snTr == null)
             {
                 // False means the scan is not a listed serial, and the caller may go on to match
                 // it another way.
                 return false;
             }
-            string snCheckStatus = specTr.Field("check_status").StringValue;
+            string snCheckStatus = snTr.Field("check_status").StringValue;
             // A serial already checked is reported as handled (true) so the caller does not try it
             // as a goods barcode.
             if (snCheckStatus.Equals("是"))
@@ -225,16 +225,16 @@ namespace LorreZo.Control
                 return true;
             }
 
-            string snStatus = specTr.Field("status").StringValue;
+            string snStatus = snTr.Field("status").StringValue;
             if (!snStatus.Equals("已出库"))
             {
                 ShowErrMsg("SN码:" + scanNo + " 不是已出库状态",false,errAttention);
                 return true;
             }
             
-            int specId = specTr.GetData("spec_id", 0);
-            int tradeOrderId = specTr.GetData("trade_order_id", 0);
-            AddOneSnGoods(null,specTr, specId, tradeOrderId, true, true);
+            int specId = snTr.GetData("spec_id", 0);
+            int tradeOrderId = snTr.GetData("trade_order_id", 0);
+            AddOneSnGoods(null,snTr, specId, tradeOrderId, true, true);
 
             searchValueElement.SetState(ElementState.STATE_FOCUS);//重新获取搜索框的焦点
             return true;
@@ -256,18 +256,18 @@ namespace LorreZo.Control
                     statusStr = "初始录入";
                 }
                 
-                Element snTemp = Q("#stockin_detail_sn_list_temp > tr").Clone().AppendTo(Q("#stockin_detail_sn_list"),
+                Element snTr = Q("#stockin_detail_sn_list_temp > tr").Clone().AppendTo(Q("#stockin_detail_sn_list"),
                     true);
 
-                snTemp.Q("[field=sn]").SetValue(scanNo.Trim(), true);
-                snTemp.Q("[field=status]").SetValue(statusStr, true);
-                snTemp.Q("[field=check_status]").SetValue("是", true);
-                snTemp.Q("[field=trade_no]").SetValue(specTr.Field("trade_no").StringValue, true);
-                snTemp.Q("[field=sn_type]").SetValue("强序列号", true);
+                snTr.Q("[field=sn]").SetValue(scanNo.Trim(), true);
+                snTr.Q("[field=status]").SetValue(statusStr, true);
+                snTr.Q("[field=check_status]").SetValue("是", true);
+                snTr.Q("[field=trade_no]").SetValue(specTr.Field("trade_no").StringValue, true);
+                snTr.Q("[field=sn_type]").SetValue("强序列号", true);
 
                 int specId = specTr.GetData("spec_id", 0);
                 int tradeOrderId = specTr.GetData("trade_order_id", 0);
-                AddOneSnGoods(specTr, snTemp, specId, tradeOrderId, true, true);
+                AddOneSnGoods(specTr, snTr, specId, tradeOrderId, true, true);
 
                 searchValueElement.SetState(ElementState.STATE_FOCUS); //重新获取搜索框的焦点
             }
@@ -413,10 +413,10 @@ namespace LorreZo.Control
                 tr = checkList[0];
             }
 
-            int t_spec_id = tr.GetData("spec_id", 0);
+            int selectedSpecId = tr.GetData("spec_id", 0);
             // A checked row may belong to other goods than the scanned serial. Refuse rather than
             // count the unit on the wrong line.
-            if (t_spec_id != specId)
+            if (selectedSpecId != specId)
             {
                 Alert("选择货品和扫描货品不一致");
                 addScCode = false;
@@ -542,10 +542,10 @@ namespace LorreZo.Control
         {
             int specId = tr.GetData("spec_id", 0).ToInteger();
             int tradeOrderId = tr.GetData("trade_order_id", 0).ToInteger();
-            Element scTr = FindFirst(string.Format("#stockin_detail_sn_list > tr[data-spec_id={0}][data-trade_order_id={1}]", specId, tradeOrderId));
-            if (scTr!=null)
+            Element snTr = FindFirst(string.Format("#stockin_detail_sn_list > tr[data-spec_id={0}][data-trade_order_id={1}]", specId, tradeOrderId));
+            if (snTr!=null)
             {
-                string snType = scTr.Field("sn_type").StringValue;
+                string snType = snTr.Field("sn_type").StringValue;
                 if (snType.Equals("强序列号") || weakSnScan)
                 {
                     return true;
@@ -628,26 +628,26 @@ namespace LorreZo.Control
                 string snCheckStatus = tr.Field("check_status").StringValue;
                 if (snCheckStatus.Equals("是"))
                 {
-                    Dictionary<string, object> res = new Dictionary<string, object>();
+                    Dictionary<string, object> snInfo = new Dictionary<string, object>();
                     // sn_type is sent as 1 for a strong serial and 2 for everything else.
-                    res["rec_id"] = tr.RecId();
-                    res["spec_id"] = tr.GetData("spec_id", 0);
-                    res["trade_order_id"] = tr.GetData("trade_order_id", 0);
+                    snInfo["rec_id"] = tr.RecId();
+                    snInfo["spec_id"] = tr.GetData("spec_id", 0);
+                    snInfo["trade_order_id"] = tr.GetData("trade_order_id", 0);
 
                     string snTypeStr = tr.Field("sn_type").StringValue;
                     if (snTypeStr.Equals("强序列号"))
                     {
-                        res["sn_type"] = 1;
+                        snInfo["sn_type"] = 1;
                     }
                     else
                     {
-                        res["sn_type"] = 2;
+                        snInfo["sn_type"] = 2;
                     }
-                    res["defect"] = tr.GetData("defect", 0);
-                    res["sn"] = tr.Field("sn").StringValue;
-                    res["weight"] = tr.Field("weight").DecimalValue;
+                    snInfo["defect"] = tr.GetData("defect", 0);
+                    snInfo["sn"] = tr.Field("sn").StringValue;
+                    snInfo["weight"] = tr.Field("weight").DecimalValue;
 
-                    snList.Add(res);
+                    snList.Add(snInfo);
                 }
             }
             return snList;
