@@ -24,9 +24,7 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<string, object> queryParam = this.ToQueryParam();
-
-            Q("#stock_fail_list").DbPageBind("goods.ApiGoods.getStockFailRecord", queryParam);
+            Q("#stock_fail_list").DbPageBind("goods.ApiGoods.getStockFailRecord", this.ToQueryParam());
         }
 
         [Command("#mnu_del_fail_record")]
@@ -51,8 +49,7 @@ namespace LorreZo.Control
         {
             // The high-frequency field is shown only when the high_frequency_stock_sync setting is
             // on.
-            bool high_frequency_stock_sync = DB.Cfg.Get("high_frequency_stock_sync", false);
-            if (!high_frequency_stock_sync)
+            if (!DB.Cfg.Get("high_frequency_stock_sync", false))
             {
                 Q("[id=stock_syn_high_frequency_id]").SetStyleAttr("display", "none");
             }
@@ -61,8 +58,7 @@ namespace LorreZo.Control
             if (args.Count == 1)
             {
 
-                long api_goods_id = args[0];
-                Q("#rule_info").DbBind("goods.ApiGoods.get", api_goods_id);
+                Q("#rule_info").DbBind("goods.ApiGoods.get", args[0]);
 
                 // A non-negative stock_syn_rule_id disables the detail panel and selects radio
                 // value 0. A negative one selects value 1.
@@ -114,8 +110,7 @@ namespace LorreZo.Control
             else
             {
                 //库存参照仓库必须选择
-                object obj = Q("[field=stock_syn_warehouses]").Value;
-                if (obj == null)
+                if (Q("[field=stock_syn_warehouses]").Value == null)
                 {
                     Alert("请选择仓库");
                     return;
@@ -175,8 +170,7 @@ namespace LorreZo.Control
         {
             if (!Validate()) return;
             //库存参照仓库必须选择
-            object obj = Q("[field=stock_syn_warehouses]").Value;
-            if (obj == null)
+            if (Q("[field=stock_syn_warehouses]").Value == null)
             {
                 Alert("请选择仓库");
                 return;
@@ -198,14 +192,14 @@ namespace LorreZo.Control
             Q("[field=stock_syn_mask]").SetValue(stockMask);
             Q("[field=stock_syn_rule_no]").SetValue(String.Empty);
 
-            TextInput ti = new TextInput() { Title = "请输入名称:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { ti }) != IDOK)
+            TextInput nameInput = new TextInput() { Title = "请输入名称:" };
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { nameInput }) != IDOK)
                 return;
             try
             {
                 // Saves the current fields as a named template under category 6. A duplicate name
                 // violates UK_cfg_user_data and is shown as a "name already exists" message.
-                DB.Exec("setting.UserCfgData.insert", 6, ti.Value, 0, 0, JSON.Stringify(Q("#rule_info")
+                DB.Exec("setting.UserCfgData.insert", 6, nameInput.Value, 0, 0, JSON.Stringify(Q("#rule_info")
                     .Inputs("[field]:not([not_update]):not([not_insert])")));
             }
             catch (DbException dbe)
@@ -221,9 +215,9 @@ namespace LorreZo.Control
         void OnSelectChange(Element e)
         {
             int rec_id = e.IntegerValue;
-            Row r = DB.Row("setting.UserCfgData.get", rec_id);
-            if (r == null) return;
-            IDictionary<string, object> restoreData = (IDictionary<string, object>)JSON.SafeDecode((string)r["data"], null);
+            Row templateRow = DB.Row("setting.UserCfgData.get", rec_id);
+            if (templateRow == null) return;
+            IDictionary<string, object> restoreData = (IDictionary<string, object>)JSON.SafeDecode((string)templateRow["data"], null);
             // The rule number is cleared so a restored template does not bring back a stale rule
             // number.
             restoreData["stock_syn_rule_no"] = string.Empty;
@@ -234,13 +228,13 @@ namespace LorreZo.Control
             // later boxes to be restored.
             for (int i = 1; i < 32; ++i)
             {
-                Element t = Q(string.Format("#condition>div>widget[stock={0}]", i));
-                if (t == null)
+                Element checkbox = Q(string.Format("#condition>div>widget[stock={0}]", i));
+                if (checkbox == null)
                     break;
                 if ((stockMask & 0x1) != 0)
-                    t.SetState(ElementState.STATE_CHECKED, 0);
+                    checkbox.SetState(ElementState.STATE_CHECKED, 0);
                 else
-                    t.SetState(0, ElementState.STATE_CHECKED);
+                    checkbox.SetState(0, ElementState.STATE_CHECKED);
                 stockMask >>= 1;
             }
         }
@@ -336,8 +330,7 @@ namespace LorreZo.Control
             if (!Validate())
                 return;
             //库存参照仓库必须选择
-            object obj = Q("widget[field='stock_syn_warehouses']").Value;
-            if (obj == null)
+            if (Q("widget[field='stock_syn_warehouses']").Value == null)
             {
                 Alert("仓库不能为空！");
                 return;
@@ -411,12 +404,12 @@ namespace LorreZo.Control
         /// </summary>
         public static ExportApiGoodsWindow Show(ApiGoodsWindow owner, OnSelectGoods onSelectGoods, int[] shopids)
         {
-            ExportApiGoodsWindow f = (ExportApiGoodsWindow)FromName(typeof(ExportApiGoodsWindow).Name);
-            if (f != null)
+            ExportApiGoodsWindow openWindow = (ExportApiGoodsWindow)FromName(typeof(ExportApiGoodsWindow).Name);
+            if (openWindow != null)
             {
-                f.Init(onSelectGoods);
-                f.ShowWindow(SW_SHOW);
-                return f;
+                openWindow.Init(onSelectGoods);
+                openWindow.ShowWindow(SW_SHOW);
+                return openWindow;
             }
             return owner.MakeWindow<ExportApiGoodsWindow, ExportApiGoodsParams>(null, new ExportApiGoodsParams()
             {
@@ -438,8 +431,7 @@ namespace LorreZo.Control
                 Q("#shop_id").SetValue(string.Join<int>(",", args.shopids));
             }
 
-            bool isExportSpecStockNum = DB.Cfg.Get("is_open_export_api_goods_spec_calc_stock_num", false);
-            if (isExportSpecStockNum)
+            if (DB.Cfg.Get("is_open_export_api_goods_spec_calc_stock_num", false))
             {
                 Q("#is_export_stock_num").SetStyleAttr("display", "block");
             }
@@ -456,8 +448,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_search")]
         void OnClickSearch()
         {
-            var queryParams = this.ToQueryParam();
-            Q("#api_goods_list").DbPageBind("goods.ApiGoods.exportQuery", queryParams, null);
+            Q("#api_goods_list").DbPageBind("goods.ApiGoods.exportQuery", this.ToQueryParam(), null);
         }
 
         [Htmlayout.Command("#mnu_selected")]
@@ -551,34 +542,34 @@ namespace LorreZo.Control
         [MouseClick("#btn_search_by_spec_no")]
         void OnClickSearchBySpecNo()
         {
-            ExcelColumnImportParams ecip = new ExcelColumnImportParams()
+            ExcelColumnImportParams importParams = new ExcelColumnImportParams()
             {
                 Title = "导入商家编码",
                 ColumnName = "商家编码",
                 MaxCharCount = 39,
                 MaxRowCount = 3000
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ecip) == IDOK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams) == IDOK)
             {
                 // The anonymous object's goods_id = 1 and sys_goods_no = 1 mark which column the
                 // imported list matches. The other filters on screen are ignored for this search.
-                Q("#api_goods_list").DbPageBind("goods.ApiGoods.exportQuery", new { goods_type = Q("#goods_type").StringValue, goods_id = 1 }, ecip.ColumnData);
+                Q("#api_goods_list").DbPageBind("goods.ApiGoods.exportQuery", new { goods_type = Q("#goods_type").StringValue, goods_id = 1 }, importParams.ColumnData);
             }
         }
 
         [MouseClick("#btn_search_by_sys_goods_no")]
         void OnClickSearchBySysGoodgsNo()
         {
-            ExcelColumnImportParams ecip = new ExcelColumnImportParams()
+            ExcelColumnImportParams importParams = new ExcelColumnImportParams()
             {
                 Title = "导入货品编号",
                 ColumnName = "货品编号",
                 MaxCharCount = 39,
                 MaxRowCount = 3000
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, ecip) == IDOK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams) == IDOK)
             {
-                Q("#api_goods_list").DbPageBind("goods.ApiGoods.exportQuery", new { goods_type = Q("#goods_type").StringValue, sys_goods_no = 1 }, ecip.ColumnData);
+                Q("#api_goods_list").DbPageBind("goods.ApiGoods.exportQuery", new { goods_type = Q("#goods_type").StringValue, sys_goods_no = 1 }, importParams.ColumnData);
             }
         }
 
@@ -670,8 +661,7 @@ namespace LorreZo.Control
         void OnClickExport()
         {
             // Only a warning is shown here. The export itself is not limited by this code.
-            var isExportStockNum = Q("#is_export_stock_num").GetValue().ToBool();
-            if (isExportStockNum)
+            if (Q("#is_export_stock_num").GetValue().ToBool())
             {
                 Alert("如果您导出平台货品时勾选了平台货品库存同步量，为保证系统效率不受影响，一次导出的平台货品不能超过20000条!");
             }
