@@ -49,8 +49,7 @@ namespace LorreZo.Control
             {
                 // The filter box holds a display caption; the nick name sent to the query comes
                 // from the caption's data, not its text.
-                string fenxiao_nick_name = Q("[qp=fenxiao_nick_name] > caption").GetData("fenxiao_nick_name", string.Empty);
-                queryParams["fenxiao_nick_name"] = fenxiao_nick_name;
+                queryParams["fenxiao_nick_name"] = Q("[qp=fenxiao_nick_name] > caption").GetData("fenxiao_nick_name", string.Empty);
             }
             // Added after the form is read, so the filter bar cannot supply or override
             // is_fenxiao. Add throws if the key already exists.
@@ -80,13 +79,13 @@ namespace LorreZo.Control
             }
             // Uses queryParams from the last search; clicking totals before any search passes
             // null.
-            var rowEntries = (IDictionary<string, object>)DB.Call("finance.settle.Logistics.queryTotalLogistics", queryParams);
-            Q("#total_import_postage").SetValue(ModelUtils.ToAmount(rowEntries["total_import_postage"]));
-            Q("#total_postage").SetValue(ModelUtils.ToAmount(rowEntries["total_postage"]));
-            Q("#total_postage_diff").SetValue(ModelUtils.ToAmount(rowEntries["total_postage_diff"]));
-            Q("#total_import_weight").SetValue(ModelUtils.ToAmount(rowEntries["total_import_weight"]));
-            Q("#total_weight").SetValue(ModelUtils.ToAmount(rowEntries["total_weight"]));
-            Q("#total_weight_diff").SetValue(ModelUtils.ToAmount(rowEntries["total_weight_diff"]));
+            var totals = (IDictionary<string, object>)DB.Call("finance.settle.Logistics.queryTotalLogistics", queryParams);
+            Q("#total_import_postage").SetValue(ModelUtils.ToAmount(totals["total_import_postage"]));
+            Q("#total_postage").SetValue(ModelUtils.ToAmount(totals["total_postage"]));
+            Q("#total_postage_diff").SetValue(ModelUtils.ToAmount(totals["total_postage_diff"]));
+            Q("#total_import_weight").SetValue(ModelUtils.ToAmount(totals["total_import_weight"]));
+            Q("#total_weight").SetValue(ModelUtils.ToAmount(totals["total_weight"]));
+            Q("#total_weight_diff").SetValue(ModelUtils.ToAmount(totals["total_weight_diff"]));
         }
 
         /// <summary>
@@ -127,12 +126,11 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            var qp = Q(".flat_bar").ToQueryParam();
-            Q("#logistics_list").DbBind("fenxiao.logistics.LogisticsRelation.getLogisticsRelation", qp);
+            Q("#logistics_list").DbBind("fenxiao.logistics.LogisticsRelation.getLogisticsRelation", Q(".flat_bar").ToQueryParam());
         }
 
         [Click("#btn_down")]
-        void OnClick()
+        void OnClickDown()
         {
             if (!Confirm("确定下载分销物流？"))
             {
@@ -166,10 +164,10 @@ namespace LorreZo.Control
                     return;
                 }
                 updatedList.Add(logistics_type);
-                Dictionary<string, string> dic_out = new Dictionary<string, string>();
-                dic_out["logistics_type"] = logistics_type.ToString();
-                dic_out["logistics_code"] = logistics_code;
-                outList.Add(dic_out);
+                Dictionary<string, string> relation = new Dictionary<string, string>();
+                relation["logistics_type"] = logistics_type.ToString();
+                relation["logistics_code"] = logistics_code;
+                outList.Add(relation);
             }
             // All rows are sent in one call, so partial input is never saved.
             DB.Call("fenxiao.logistics.LogisticsRelation.update", outList);
