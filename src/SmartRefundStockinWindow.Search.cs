@@ -36,10 +36,10 @@ namespace LorreZo.Control
             // nickname search, so staff can step through the types by pressing search.
             if (string.IsNullOrEmpty(searchValue))
             {
-                ClearUiInfo(0);
-                if (searchType == 2)
+                ClearUiInfo(CLEAR_FLAG_ZERO);
+                if (searchType == SEARCH_BY_MOBILE)
                 {
-                    ChangeSearchType(3);
+                    ChangeSearchType(SEARCH_BY_NICK_NAME);
                 }
                 return;
             }
@@ -57,7 +57,7 @@ namespace LorreZo.Control
 
             // Barcode mode scans goods against the return already loaded, so it must run before
             // the clearing below, which would wipe that return.
-            if (searchType == 4)
+            if (searchType == SEARCH_BY_BARCODE)
             {
                 ScanGoodsBarcode(searchValue);
                 searchValueElement.SetValue(string.Empty);
@@ -83,7 +83,7 @@ namespace LorreZo.Control
             }
 
             IDictionary<string, object> refundInfo = null;
-            if (searchType == 1)
+            if (searchType == SEARCH_BY_LOGISTICS)
             {
                 clearTable();
                 bool isException = false;
@@ -103,16 +103,16 @@ namespace LorreZo.Control
                     if (refundInfoList == null || refundInfoList.Count == 0)
                     {
                         retainRefundInfo = true;
-                        if (skipbarcode && LDB.Cfg.Get("smart_refund_search_type", 1) == 1)
+                        if (skipbarcode && LDB.Cfg.Get("smart_refund_search_type", SEARCH_BY_LOGISTICS) == SEARCH_BY_LOGISTICS)
                         {
-                            ChangeSearchType(4);
+                            ChangeSearchType(SEARCH_BY_BARCODE);
                         }
                         else
                         {
-                            ChangeSearchType(2);
+                            ChangeSearchType(SEARCH_BY_MOBILE);
                         }
                         Q("#logistics_no").SetValue(searchValue, true);
-                        ClearUiInfo(0);
+                        ClearUiInfo(CLEAR_FLAG_ZERO);
                         ShowErrMsg("没找到数据", false, errAttention);
                     }
                     else if (refundInfoList.Count == 1)
@@ -121,7 +121,7 @@ namespace LorreZo.Control
                         refundInfo = (IDictionary<string, object>)refundInfoList[0];
                         List<object> refundGoodsList = (List<object>)refundInfo["goods_list"];
                         currentCustomerId = (int)refundInfo["customer_id"];
-                        currentSearchType = 1;
+                        currentSearchType = SEARCH_BY_LOGISTICS;
                         currentSearchValue = searchValue;
                         tradeId = refundInfo["ref_trade_id"].ToInteger();
                         // Appends without resetting. Trade ids from earlier tracking-number
@@ -145,8 +145,8 @@ namespace LorreZo.Control
                         fillPropByTidShop();
                         Q("#logistics_name").SetValue(refundInfo["return_logistics_name"].ToString(), true);
                         Q("#refund_erp_reason").SetValue(refundInfo["reason_id"].ToInteger(), true);
-                        ChangeSearchType(4);
-                        ClearUiInfo(0);
+                        ChangeSearchType(SEARCH_BY_BARCODE);
+                        ClearUiInfo(CLEAR_FLAG_ZERO);
                         // Runs after the buyer fields are filled, since it checks their text for
                         // masking asterisks.
                         fuzzyReceiverInfo();
@@ -177,7 +177,7 @@ namespace LorreZo.Control
                             refundInfo = param.refundInfo;
                             List<object> refundGoodsList = (List<object>)refundInfo["goods_list"];
                             currentCustomerId = (int)refundInfo["customer_id"];
-                            currentSearchType = 1;
+                            currentSearchType = SEARCH_BY_LOGISTICS;
                             currentSearchValue = searchValue;
                             tradeId = refundInfo["ref_trade_id"].ToInteger();
                             tradeIdScs.Add(tradeId);
@@ -195,8 +195,8 @@ namespace LorreZo.Control
                             Q("#tid").SetValue(refundInfo["tid"], true);//必须要在店铺名称之后
                             fillPropByTidShop();
                             Q("#logistics_name").SetValue(refundInfo["return_logistics_name"].ToString(), true);
-                            ChangeSearchType(4);
-                            ClearUiInfo(0);
+                            ChangeSearchType(SEARCH_BY_BARCODE);
+                            ClearUiInfo(CLEAR_FLAG_ZERO);
                             fuzzyReceiverInfo();
                             allRows = (IList)DB.Call("wms.sc.StockGoodsScCode.getScCodeByTradeIds",tradeIdScs);
                             if (allRows.Count != 0)
@@ -233,7 +233,7 @@ namespace LorreZo.Control
                     // Any error during the lookup clears the panels and shows the full exception,
                     // both as a message and as a brief overlay. The enlarged tracking number is
                     // then not shown.
-                    ClearUiInfo(1);
+                    ClearUiInfo(CLEAR_FLAG_ORDER_INFO);
                     isException = true;
                     ShowErrMsg(ex.ToString());
                     errorTip(ex.ToString());
@@ -257,13 +257,13 @@ namespace LorreZo.Control
                 {
                     // Video subtitles are keyed by search type 1, the tracking number and the
                     // order id.
-                    SetSubtitleVideo(DB.Rows("setting.Video.videoSmartRefundShowSubtitlesGet",1, searchValue, refundInfo["tid"]));
+                    SetSubtitleVideo(DB.Rows("setting.Video.videoSmartRefundShowSubtitlesGet",SEARCH_BY_LOGISTICS, searchValue, refundInfo["tid"]));
                 }
 
                 OnAfterLoadCheck();
                 return;
             }
-            else if (searchType == 6)
+            else if (searchType == SEARCH_BY_SN)
             {
                 clearTable();
                 tradeId = 0;
@@ -300,11 +300,11 @@ namespace LorreZo.Control
                 OnAfterLoadCheck();
                 return;
             }
-            else if (searchType == 2 || searchType == 3)
+            else if (searchType == SEARCH_BY_MOBILE || searchType == SEARCH_BY_NICK_NAME)
             {
                 // The table is cleared in any case on the next line, so this clear changes
                 // nothing.
-                if (searchType == 2)
+                if (searchType == SEARCH_BY_MOBILE)
                 {
                     clearTable();
                 }
@@ -319,16 +319,16 @@ namespace LorreZo.Control
                 // found.
                 if (customerList != null && customerList.Count == 0)
                 {
-                    ClearUiInfo(2);
-                    if (searchType == 2)
+                    ClearUiInfo(CLEAR_FLAG_GOODS_DETAIL);
+                    if (searchType == SEARCH_BY_MOBILE)
                     {
                         // With no customer found, the typed phone is kept as plain editable input,
                         // so the masking and reveal state is removed.
                         Q("#return_mobile").SetValue(searchValue, true).RemoveAttr("fuzzy").SetState(0, ElementState.STATE_READONLY, true);
                         Q(".show_plain[plainType=2]").RemoveAttr("fuzzy");
-                        if (skipbarcode && LDB.Cfg.Get("smart_refund_search_type", 2) == 2)
+                        if (skipbarcode && LDB.Cfg.Get("smart_refund_search_type", SEARCH_BY_MOBILE) == SEARCH_BY_MOBILE)
                         {
-                            ChangeSearchType(4);
+                            ChangeSearchType(SEARCH_BY_BARCODE);
                         }
                         else
                         {
@@ -340,9 +340,9 @@ namespace LorreZo.Control
                     {
                         Q("#buyer_nick").SetValue(searchValue, true).RemoveAttr("fuzzy").SetState(0, ElementState.STATE_READONLY, true);
                         Q(".show_plain[plainType=0]").RemoveAttr("fuzzy");
-                        if (skipbarcode && LDB.Cfg.Get("smart_refund_search_type", 3) == 3)
+                        if (skipbarcode && LDB.Cfg.Get("smart_refund_search_type", SEARCH_BY_NICK_NAME) == SEARCH_BY_NICK_NAME)
                         {
-                            ChangeSearchType(4);
+                            ChangeSearchType(SEARCH_BY_BARCODE);
                         }
                     }
                     retainRefundInfo = true;
@@ -369,7 +369,7 @@ namespace LorreZo.Control
 
 
 
-            if (searchType == 2 || searchType == 3)
+            if (searchType == SEARCH_BY_MOBILE || searchType == SEARCH_BY_NICK_NAME)
             {
                 clearTable();
 
@@ -392,13 +392,13 @@ namespace LorreZo.Control
 
             switch (searchType)
             {
-                case 2:
+                case SEARCH_BY_MOBILE:
                     refundInfo = (IDictionary<string, object>)DB.Call("wms.stockin.SmartRefund.findRefundListByPhone", searchValue, tradeIds, tradeOrderIds, stockinWarehouseId, stockinZoneId, selectCustomerId);
                     break;
-                case 3:
+                case SEARCH_BY_NICK_NAME:
                     refundInfo = (IDictionary<string, object>)DB.Call("wms.stockin.SmartRefund.findRefundListByNick", searchValue, tradeIds, tradeOrderIds, stockinWarehouseId, stockinZoneId, selectCustomerId);
                     break;
-                case 5:
+                case SEARCH_BY_RAW_NO:
                     refundInfo = (IDictionary<string, object>)DB.Call("wms.stockin.SmartRefund.findRefundListByTid", searchValue, stockinWarehouseId, stockinZoneId);
                     break;
                 // Type 1 and type 6 returned earlier. Any other type that is not handled stops
@@ -411,20 +411,20 @@ namespace LorreZo.Control
             {
                 switch (searchType)
                 {
-                    case 2:
+                    case SEARCH_BY_MOBILE:
                         // Not found: the typed value is kept editable in the contact field. For
                         // phone the virtual-number flag is removed as well.
                         Q("#return_mobile").SetValue(searchValue, true).RemoveAttr("fuzzy").RemoveAttr("virtual_mobile").SetState(0, ElementState.STATE_READONLY, true);
                         Q(".show_plain[plainType=2]").RemoveAttr("fuzzy");
                         break;
-                    case 3:
+                    case SEARCH_BY_NICK_NAME:
                         Q("#buyer_nick").SetValue(searchValue, true).RemoveAttr("fuzzy").SetState(0, ElementState.STATE_READONLY, true);
                         Q(".show_plain[plainType=0]").RemoveAttr("fuzzy");
                         break;
-                    case 5:
-                        if (skipbarcode && LDB.Cfg.Get("smart_refund_search_type", 5) == 5)
+                    case SEARCH_BY_RAW_NO:
+                        if (skipbarcode && LDB.Cfg.Get("smart_refund_search_type", SEARCH_BY_RAW_NO) == SEARCH_BY_RAW_NO)
                         {
-                            ChangeSearchType(4);
+                            ChangeSearchType(SEARCH_BY_BARCODE);
                         }
                         else
                         {
@@ -633,7 +633,7 @@ namespace LorreZo.Control
 
             // Emptied before the mode changes, so the next scan starts from a blank box.
             searchValueElement.SetValue(string.Empty);
-            ChangeSearchType(4);
+            ChangeSearchType(SEARCH_BY_BARCODE);
             Q("#buyer_nick").SetValue(refundInfo["buyer_nick"], true);
             Q("#customer_buy_num").SetValue(refundInfo["trade_count"], true);
             Q("#return_mobile").SetValue(refundInfo["receiver_mobile"], true);
