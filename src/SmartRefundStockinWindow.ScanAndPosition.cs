@@ -35,22 +35,22 @@ namespace LorreZo.Control {
             } else if(!this.scanOpenRemotePicking) { // 没有开启远程拣货
                 return false;
             } else if(scanNo == this.scanLogisticsNo) {
-                this.ChangeSearchType(1);
+                this.ChangeSearchType(SEARCH_BY_LOGISTICS);
                 this.searchValueElement.SetState(ElementState.STATE_FOCUS, 0, true);
                 this.searchValueElement.SetValue(string.Empty);
                 return true;
             } else if(scanNo == this.scanTelNo) {
-                this.ChangeSearchType(2);
+                this.ChangeSearchType(SEARCH_BY_MOBILE);
                 this.searchValueElement.SetState(ElementState.STATE_FOCUS, 0, true);
                 this.searchValueElement.SetValue(string.Empty);
                 return true;
             } else if(scanNo == this.scanBarcode) {
-                this.ChangeSearchType(4);
+                this.ChangeSearchType(SEARCH_BY_BARCODE);
                 this.searchValueElement.SetState(ElementState.STATE_FOCUS, 0, true);
                 this.searchValueElement.SetValue(string.Empty);
                 return true;
             } else if(scanNo == this.scanSrcNo) {
-                this.ChangeSearchType(5);
+                this.ChangeSearchType(SEARCH_BY_RAW_NO);
                 this.searchValueElement.SetState(ElementState.STATE_FOCUS, 0, true);
                 this.searchValueElement.SetValue(string.Empty);
                 return true;
@@ -196,7 +196,7 @@ namespace LorreZo.Control {
                         // the stockout, so codes scanned against the previous refund cannot block
                         // the new one.
                         scanScCodeList.Clear(); // 清空历史唯一码记录
-                        addRefundInfo(row, 4, scanNo);
+                        addRefundInfo(row, SEARCH_BY_BARCODE, scanNo);
                     }
                 }
                 // The code is recorded before AddOneGoods runs, so a later scan of the same code
