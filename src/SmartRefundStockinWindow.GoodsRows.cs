@@ -485,7 +485,7 @@ namespace LorreZo.Control
             // The summary table and scan state are cleared once the user confirms.
             clearTable();
             retainRefundInfo = false; 
-            ClearUiInfo(0);
+            ClearUiInfo(CLEAR_FLAG_ZERO);
             // Flag 31 sets the bits for the customer fields, the goods and serial lists, and the
             // logistics number. Flag 0 only clears the search box and the preview popup.
             ClearUiInfo(31);
@@ -499,7 +499,7 @@ namespace LorreZo.Control
 
         private void ClearUiInfo(int flag)
         {
-            if (flag == 0)
+            if (flag == CLEAR_FLAG_ZERO)
             {
                 searchValueElement.SetValue(string.Empty);
                 Element element = Q("#picture_preview_popup");
@@ -508,7 +508,7 @@ namespace LorreZo.Control
                     element.HidePopup();
                 }
             }
-            if ((flag & 1) > 0)
+            if ((flag & CLEAR_FLAG_ORDER_INFO) > 0)
             {
                 Q("#buyer_nick").SetValue(string.Empty).RemoveAttr("fuzzy").SetState(0, ElementState.STATE_READONLY, true);
                 Q(".show_plain[plainType=0]").RemoveAttr("fuzzy");
@@ -542,14 +542,14 @@ namespace LorreZo.Control
                 selectCustomerId = 0;
                 tradeOrderIds = null;
             }
-            if ((flag & 2) > 0)
+            if ((flag & CLEAR_FLAG_GOODS_DETAIL) > 0)
             {
                 goodsDetailList.ListViewClear();
                 stockinDetailSnList.ListViewClear();
                 scanScCodeList.Clear();
                 swapGoodsInfoList.Clear(true);
             }
-            if ((flag & 8) > 0)
+            if ((flag & CLEAR_FLAG_LOGISTICS) > 0)
             {
                 Q("#logistics_no").SetValue(string.Empty);
             }
