@@ -193,7 +193,7 @@ namespace LorreZo.Control
             }
 
             // 增量打印条码
-            if (printType == 3 && !PrintTradeAndScCode() && !Confirm("条码打印失败,是否继续保存?", "示例ERP旗舰版"))
+            if (printType == PRINT_TYPE_ORDER && !PrintTradeAndScCode() && !Confirm("条码打印失败,是否继续保存?", "示例ERP旗舰版"))
             {
                 return;
             }
