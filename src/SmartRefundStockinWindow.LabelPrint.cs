@@ -454,8 +454,8 @@ namespace LorreZo.Control
             // The defaults here apply when a key was never saved, and they must match the ones
             // used where the window first loads these settings.
             warehouseId = Cfg.Get("smart_refund_warehouse_id", 0);
-            printType = Cfg.Get("smart_refund_print_type", 4);
-            searchType = Cfg.Get("smart_refund_search_type", 1);
+            printType = Cfg.Get("smart_refund_print_type", PRINT_TYPE_MANUAL);
+            searchType = Cfg.Get("smart_refund_search_type", SEARCH_BY_LOGISTICS);
             logisticsNoMustHave = Cfg.Get("smart_logistics_no_is_mask", true);
             errAttention = Cfg.Get("smart_err_attention", true);
             copyLogisticsNo = Cfg.Get("smart_copy_logistics_no", true);
