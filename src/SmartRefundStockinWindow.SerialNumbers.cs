@@ -30,14 +30,14 @@ namespace LorreZo.Control
             int type = e.IntegerValue;
             // Type 3 keeps the input method enabled by removing noime. Every other search type
             // turns it off so scanner input is not caught by the IME.
-            searchValueElement.SetAttr("noime", type == 3 ? null : string.Empty);
+            searchValueElement.SetAttr("noime", type == SEARCH_BY_NICK_NAME ? null : string.Empty);
         }
 
         void ChangeSearchType(int type)
         {
             Element el = Q("#search_type");
             el.SetValue(type);
-            searchValueElement.SetAttr("noime", type == 3 ? null : string.Empty);
+            searchValueElement.SetAttr("noime", type == SEARCH_BY_NICK_NAME ? null : string.Empty);
 
             el.SetState(ElementState.STATE_FOCUS, 0);
             searchValueElement.SetState(ElementState.STATE_FOCUS, 0);
