@@ -188,33 +188,33 @@ namespace LorreZo.Control
                 int warehouseID = args.warehouseID;
                 int providerID = args.providerID;
                 List<int> specIdsAdapter = new List<int>(args.specInfo.Keys);
-                Element tr1 = Q("#purchase_return_detail");
-                tr1.DbBind("purchase.PurchaseOrder.querySpecInfoListAdapter", warehouseID, providerID, specIdsAdapter);
-                tr1.ForEach(delegate(Element e)
+                Element detailTable = Q("#purchase_return_detail");
+                detailTable.DbBind("purchase.PurchaseOrder.querySpecInfoListAdapter", warehouseID, providerID, specIdsAdapter);
+                detailTable.ForEach(delegate(Element e)
                 {
                     e.SetAttr("edit", string.Empty);
                 }, ":root > tr:not([deleted]):not(.header)");
-                tr1.ForEach(delegate(Element e)
+                detailTable.ForEach(delegate(Element e)
                 {
                     e.SetState(0, STATE_DISABLED);
                 }, ":root > tr > td > widget");
-                foreach (Element tr in tr1.Rows())
+                foreach (Element tr in detailTable.Rows())
                 {
                     int specId = tr.GetData("spec_id", 0);
                     // A negative quantity becomes 0. Any nonnegative available stock then replaces
                     // the requested quantity.
-                    decimal num = args.specInfo[specId];
-                    if (num < 0)
+                    decimal returnNum = args.specInfo[specId];
+                    if (returnNum < 0)
                     {
-                        num = 0;
+                        returnNum = 0;
                     }
                     // Available stock of 0 or more replaces the requested quantity.
                     if (tr.Field("avaliable_num").DecimalValue >= 0)
                     {
-                        num = tr.Field("avaliable_num").DecimalValue;
+                        returnNum = tr.Field("avaliable_num").DecimalValue;
                     }
 
-                    tr.Field("num").SetValue(ModelUtils.ToGoodsNum(num));
+                    tr.Field("num").SetValue(ModelUtils.ToGoodsNum(returnNum));
                     tr.SetAttr("rec_id", 0).SetAttr("changed", string.Empty);
                     // num2 is the quantity in the chosen unit. Example: num 24 with unit_ratio 12
                     // gives num2 2.
@@ -230,7 +230,7 @@ namespace LorreZo.Control
                 }
                 IDictionary<string, object> result = calculateReturnAmount(warehouseID, providerID, specIdsAdapter);
 
-                foreach (Element tr in tr1.Rows())
+                foreach (Element tr in detailTable.Rows())
                 {
                     tr.Field("purchase_return_num").SetValue(ModelUtils.ToAmount(result.GetValue(tr.GetData("spec_id", 0).ToString(), new decimal(0))));
                 }
@@ -285,9 +285,9 @@ namespace LorreZo.Control
             {
                 // Compares against the current total plus the one unit about to be added. Example:
                 // 4 already entered and 5 available passes, but 5 entered and 5 available asks.
-                decimal num = getSumNum(tr.GetData("spec_id", 0), tr.GetData("defect", 0));
-                decimal avaliable_num = num.ToDecimal() + 1;
-                if (avaliableNum < avaliable_num)
+                decimal sumNum = getSumNum(tr.GetData("spec_id", 0), tr.GetData("defect", 0));
+                decimal numAfterAdd = sumNum.ToDecimal() + 1;
+                if (avaliableNum < numAfterAdd)
                 {
                     errorList.Add(error);
                 }
@@ -344,10 +344,10 @@ namespace LorreZo.Control
                 return true;
             }
 
-            decimal num = getSumNum(tr.GetData("spec_id", 0), tr.GetData("defect", 0));
+            decimal sumNum = getSumNum(tr.GetData("spec_id", 0), tr.GetData("defect", 0));
             decimal availableNum = tr.Field("avaliable_num").DecimalValue;
 
-            if (num > availableNum)
+            if (sumNum > availableNum)
             {
                 tr.SetStyleAttr("background", "red");
                 return false;
@@ -364,15 +364,15 @@ namespace LorreZo.Control
         /// </summary>
         private decimal getSumNum(int specId, int defect)
         {
-            decimal num = new decimal(0);
+            decimal sumNum = new decimal(0);
             this.ForEach(delegate(Element element)
             {
                 if (element.GetData("defect", 0) == defect)
                 {
-                    num += element.Field("num").DecimalValue;
+                    sumNum += element.Field("num").DecimalValue;
                 }
             }, "#purchase_return_detail > tr:not([deleted])[data-spec_id=" + specId + "]");
-            return num;
+            return sumNum;
         }
 
 
@@ -494,8 +494,7 @@ namespace LorreZo.Control
                     IDictionary<string, object> specInfo = calculateReturnAmount(warehouseId, providerID, specIdList);
                     for (int j = 0; j < argList.Count; j++)
                     {
-                        object goodsNum = specInfo.GetValue(argList[j].GetValue("spec_id", 0).ToString(), new decimal(0));
-                        argList[j].Add("purchase_return_num", goodsNum);
+                        argList[j].Add("purchase_return_num", specInfo.GetValue(argList[j].GetValue("spec_id", 0).ToString(), new decimal(0)));
                     }
 
                     AddSpec(argList, warehouseId, providerID);
@@ -661,15 +660,15 @@ namespace LorreZo.Control
             bool opFlag = false;
             // Child count minus the header row gives the number of detail rows, including rows
             // only marked deleted.
-            int num = this.Q("#purchase_return_detail").ChildrenCount - 1;
+            int detailRowCount = this.Q("#purchase_return_detail").ChildrenCount - 1;
             if (coverOld)
             {
-                if (num > 0)
+                if (detailRowCount > 0)
                 {
                     Alert("因开启了【采购退货后二次入库可直接入到原采购单中】，引用采购单后会覆盖当前添加的货品");
                     opFlag = true;
                     coverOldDetails(returnId, providerId, warehouseId);
-                    num = 0;
+                    detailRowCount = 0;
                 }
                 Q("#btn_add_goods_div").SetState(ElementState.STATE_DISABLED, 0);
                 Q("#btn_add_suite_div").SetState(ElementState.STATE_DISABLED, 0);
@@ -677,11 +676,11 @@ namespace LorreZo.Control
                 Q("#import_purchase_return_drp_goods").SetState(ElementState.STATE_DISABLED, 0);
             }
 
-            if (num > 0 && Confirm("是否覆盖当前添加的货品?"))
+            if (detailRowCount > 0 && Confirm("是否覆盖当前添加的货品?"))
             {
                 opFlag = true;
                 coverOldDetails(returnId, providerId, warehouseId);
-                num = 0;
+                detailRowCount = 0;
             }
 
             Row master = DB.Row("purchase.PurchaseOrder.queryOneOrderInfo", param.SinglePurchaseOrder.PurchaseId);
@@ -689,7 +688,7 @@ namespace LorreZo.Control
             master["flag_id"] = 0;
             // The order header is bound only when the grid is empty or was just cleared, so an
             // existing header is not overwritten when lines are merged.
-            if (num == 0)
+            if (detailRowCount == 0)
             {
                 this.Q("#purchase_return").Bind(master);
             }
@@ -763,8 +762,7 @@ namespace LorreZo.Control
 
                 for (int i = 0; i < purchaseReturnArgs.Count; i++)
                 {
-                    object num2 = resultMap.GetValue(purchaseReturnArgs[i].GetValue("spec_id", 0).ToString(), new decimal(0));
-                    purchaseReturnArgs[i].Add("purchase_return_num", num2);
+                    purchaseReturnArgs[i].Add("purchase_return_num", resultMap.GetValue(purchaseReturnArgs[i].GetValue("spec_id", 0).ToString(), new decimal(0)));
                 }
 
 
@@ -776,8 +774,7 @@ namespace LorreZo.Control
 
                 for (int i = 0; i < purchaseReturnArgs.Count; i++)
                 {
-                    object num2 = resultMap.GetValue(purchaseReturnArgs[i].GetValue("spec_id", 0).ToString(), new decimal(0));
-                    purchaseReturnArgs[i].Add("purchase_return_num", num2);
+                    purchaseReturnArgs[i].Add("purchase_return_num", resultMap.GetValue(purchaseReturnArgs[i].GetValue("spec_id", 0).ToString(), new decimal(0)));
                 }
 
                 AddSpec(purchaseReturnArgs, param.SinglePurchaseOrder.WarehouseId, param.SinglePurchaseOrder.ProviderId, param.SinglePurchaseOrder.PurchaseId);
@@ -795,7 +792,7 @@ namespace LorreZo.Control
         /// </summary>
         private void AddSpec(List<Dictionary<string, Object>> arg, int warehouseId, int providerID, int purchaseId = 0)
         {
-            bool flag = true;
+            bool allProviderGoods = true;
 
             bool isFlag = (purchaseId == 0) ? false : true;
             // 开启二次入库反填到原采购单
@@ -855,12 +852,12 @@ namespace LorreZo.Control
                     //查询货品数据
                     Row specRow = DB.Row("purchase.PurchaseOrder.querySpecInfoAdapter", warehouseId, providerID, specId, isDefect);
                     // With provider checking on, specs the provider does not supply are skipped.
-                    // flag records the skip for one alert after the loop.
+                    // allProviderGoods records the skip for one alert after the loop.
                     if (isProviderGoods)
                     {
                         if (specRow == null || specRow["rec_id"] == null)
                         {
-                            flag = false;
+                            allProviderGoods = false;
                             continue;
                         }
                     }
@@ -948,17 +945,17 @@ namespace LorreZo.Control
                 // Marks the row changed so that ReturnSave includes it, since only rows with
                 // "changed" are sent.
                 trTrue.SelectParent("tr", 0).SetAttr("changed", string.Empty);
-                Element num = trTrue.Field("num");
+                Element numField = trTrue.Field("num");
 
                 if (isFlag)
                 {
                     // Quantities accumulate: scanning or importing an existing spec adds to its
                     // row instead of replacing it.
-                    num.SetValue(ModelUtils.ToGoodsNum(num.Value.ToDecimal(0) + currNum));
+                    numField.SetValue(ModelUtils.ToGoodsNum(numField.Value.ToDecimal(0) + currNum));
                 }
                 else
                 {
-                    num.SetValue(ModelUtils.ToGoodsNum(num.Value.ToDecimal(0) + a["num"].ToDecimal(new decimal(0))));
+                    numField.SetValue(ModelUtils.ToGoodsNum(numField.Value.ToDecimal(0) + a["num"].ToDecimal(new decimal(0))));
                 }
                 trTrue.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(trTrue.Field("num").DecimalValue / trTrue.Field("unit_ratio").DecimalValue));
                 string baseUnit2 = trTrue.Field("base_unit_name").StringValue;
@@ -1005,7 +1002,7 @@ namespace LorreZo.Control
                 listViewItemSetChecked(trTrue);
             }
 
-            if (!flag)
+            if (!allProviderGoods)
             {
                 Alert("跳过了不是该供应商提供的货品");
             }
@@ -1289,8 +1286,7 @@ namespace LorreZo.Control
                 unit_ratio.SetValue(res["base_ratio"]);
             }
 
-            Element num2 = tr.Field("num2");
-            num2.SetValue(ModelUtils.ToGoodsTrimNum(tr.Field("num").DecimalValue / unit_ratio.Value.ToDecimal(new decimal(0))));
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(tr.Field("num").DecimalValue / unit_ratio.Value.ToDecimal(new decimal(0))));
             CalcGoodsTotal(1);
         }
 
@@ -1566,10 +1562,10 @@ namespace LorreZo.Control
                     throw new AlertException(element.Field("spec_no").StringValue + " 备注长度不能超过255");
                 }
 
-                decimal num = getSumNum(element.GetData("spec_id", 0), element.GetData("defect", 0));
+                decimal sumNum = getSumNum(element.GetData("spec_id", 0), element.GetData("defect", 0));
                 decimal availableNum = element.Q("td[field='avaliable_num']").DecimalValue;
 
-                if (availableNum < num)
+                if (availableNum < sumNum)
                 {
                     Row error = new Row(new string[] { "goods_name", "error" }, new object[] { element.Q("td[field='goods_name']").StringValue, "出库量大于可出库量" });
                     errorList.Add(error);
@@ -2126,8 +2122,8 @@ namespace LorreZo.Control
                 {
                     return;
                 }
-                Element num = existTr.Field("num");
-                num.SetValue(ModelUtils.ToGoodsNum(num.Value.ToDecimal(new decimal(0)) + 1));
+                Element numField = existTr.Field("num");
+                numField.SetValue(ModelUtils.ToGoodsNum(numField.Value.ToDecimal(new decimal(0)) + 1));
                 existTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(existTr.Field("num").DecimalValue / existTr.Field("unit_ratio").DecimalValue));
 
                 existTr.SetAttr("changed", string.Empty).ScrollToView();
@@ -2424,7 +2420,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            decimal num = tr.Field("num").DecimalValue;
+            decimal goodsNum = tr.Field("num").DecimalValue;
             decimal price = tr.Field("price").DecimalValue;
             decimal discount = tr.Field("discount").DecimalValue;
             decimal disPrice = tr.Field("dis_price").DecimalValue;
@@ -2449,8 +2445,8 @@ namespace LorreZo.Control
                     tr.Field("dis_price").SetValue(disPrice);
                     taxPrice = (disPrice * (1 + taxRate)).ToAmount().ToDecimal(new decimal(0));
                     tr.Field("tax_price").SetValue(taxPrice);
-                    tr.Field("amount").SetValue((disPrice * num).ToAmount());
-                    tr.Field("tax_amount").SetValue((taxPrice * num).ToAmount());
+                    tr.Field("amount").SetValue((disPrice * goodsNum).ToAmount());
+                    tr.Field("tax_amount").SetValue((taxPrice * goodsNum).ToAmount());
                     break;
                 // The discounted price was edited. The discount or the price is rebuilt from it by
                 // disPriceChange, then the tax side is derived forward.
@@ -2458,8 +2454,8 @@ namespace LorreZo.Control
                     disPriceChange(tr, price, discount, disPrice);
                     taxPrice = (disPrice * (1 + taxRate)).ToAmount().ToDecimal(new decimal(0));
                     tr.Field("tax_price").SetValue(taxPrice);
-                    tr.Field("amount").SetValue((disPrice * num).ToAmount());
-                    tr.Field("tax_amount").SetValue((taxPrice * num).ToAmount());
+                    tr.Field("amount").SetValue((disPrice * goodsNum).ToAmount());
+                    tr.Field("tax_amount").SetValue((taxPrice * goodsNum).ToAmount());
                     break;
                 // When a tax rate changes, which side is fixed depends on the price relation. With
                 // mode 1 the pre-tax discounted price is kept and the tax price is moved.
@@ -2469,14 +2465,14 @@ namespace LorreZo.Control
                     {
                         taxPrice = (disPrice * (1 + taxRate)).ToAmount().ToDecimal(new decimal(0));
                         tr.Field("tax_price").SetValue(taxPrice);
-                        tr.Field("tax_amount").SetValue((taxPrice * num).ToAmount());
+                        tr.Field("tax_amount").SetValue((taxPrice * goodsNum).ToAmount());
                     }
                     else
                     {
                         disPrice = (taxPrice / (1 + taxRate)).ToAmount().ToDecimal(new decimal(0));
                         tr.Field("dis_price").SetValue(disPrice);
                         disPriceChange(tr, price, discount, disPrice);
-                        tr.Field("amount").SetValue((disPrice * num).ToAmount());
+                        tr.Field("amount").SetValue((disPrice * goodsNum).ToAmount());
                     }
                     break;
                 // The after-tax price was edited. The discounted price is derived by dividing out
@@ -2485,41 +2481,41 @@ namespace LorreZo.Control
                     disPrice = (taxPrice / (1 + taxRate)).ToAmount().ToDecimal(new decimal(0));
                     tr.Field("dis_price").SetValue(disPrice);
                     disPriceChange(tr, price, discount, disPrice);
-                    tr.Field("amount").SetValue((disPrice * num).ToAmount());
-                    tr.Field("tax_amount").SetValue((taxPrice * num).ToAmount());
+                    tr.Field("amount").SetValue((disPrice * goodsNum).ToAmount());
+                    tr.Field("tax_amount").SetValue((taxPrice * goodsNum).ToAmount());
                     break;
                 // A quantity change only rescales the two line totals. Unit prices stay as they
                 // are.
                 case 5:  //数量
-                    tr.Field("amount").SetValue((disPrice * num).ToAmount());
-                    tr.Field("tax_amount").SetValue((taxPrice * num).ToAmount());
+                    tr.Field("amount").SetValue((disPrice * goodsNum).ToAmount());
+                    tr.Field("tax_amount").SetValue((taxPrice * goodsNum).ToAmount());
                     break;
                 case 6:  //税后金额
                     // lastTaxAmount holds the quantity that last failed the "> 0" check. When the
                     // same quantity comes back, the marker is reset and the row is left alone, so
                     // the alert is not shown again for the same bad value.
-                    if (num == lastTaxAmount)
+                    if (goodsNum == lastTaxAmount)
                     {
                         lastTaxAmount = -1;
                         break;
                     }
                     // Zero or negative quantity would make the division below meaningless or
                     // throw, so the recalculation stops here.
-                    if (num <= 0)
+                    if (goodsNum <= 0)
                     {
-                        lastTaxAmount = num;
+                        lastTaxAmount = goodsNum;
                         Alert("数量必须大于0");
                         break;
                     }
                     // taxPrice = taxAmount / num
                     // disPrice = taxPrice / (1 + taxRate)
                     // amount = disPrice * num
-                    taxPrice = taxAmount / num;
+                    taxPrice = taxAmount / goodsNum;
                     tr.Field("tax_price").SetValue(taxPrice.ToAmount());
                     disPrice = taxPrice / (1 + taxRate);
                     tr.Field("dis_price").SetValue(disPrice.ToAmount());
                     disPriceChange(tr, price, discount, disPrice);
-                    amount = disPrice * num;
+                    amount = disPrice * goodsNum;
                     tr.Field("amount").SetValue(amount.ToAmount());
                     break;
             }
@@ -2575,7 +2571,7 @@ namespace LorreZo.Control
             {
                 return false;
             }
-            bool flag = true;
+            bool isValid = true;
             Element detailView = this.Q("#purchase_return_detail");
             detailView.ForEach(delegate(Element element)
             {
@@ -2584,7 +2580,7 @@ namespace LorreZo.Control
                 {
                     if (element.RightAndExists("num,num2,price,discount"))
                     {
-                        flag = false;
+                        isValid = false;
                         return true;
                     }
                 }
@@ -2592,13 +2588,13 @@ namespace LorreZo.Control
                 {
                     if (element.Exists("td[field='num'][invalid],td[field='num2'][invalid],td[field='price'][invalid],td[field='discount'][invalid]"))
                     {
-                        flag = false;
+                        isValid = false;
                         return true;
                     }
                 }
                 return false;
             }, "tr:not([deleted]):not(.header)");
-            return flag;
+            return isValid;
         }
 
 
