@@ -305,12 +305,12 @@ namespace LorreZo
             {
                 if (!element.GetData("sn_type", 0).Equals(1))
                 {
-                    decimal num1 = element.Field("expect_num").DecimalValue;
-                    if (num1 < 0)
+                    decimal expectNum = element.Field("expect_num").DecimalValue;
+                    if (expectNum < 0)
                     {
-                        num1 = 0;
+                        expectNum = 0;
                     }
-                    element.Field("num").SetValue(ModelUtils.ToGoodsNum(num1));
+                    element.Field("num").SetValue(ModelUtils.ToGoodsNum(expectNum));
                     EditNumChange(element); 
                     element.SetAttr("changed", 1);
 
@@ -686,9 +686,9 @@ namespace LorreZo
             ForEach(delegate(Element e)
             {
                 //单据提交的时候 判断下可销售数量
-                decimal num = getSumNum(e.GetData("spec_id", 0), e.Field("defect").IntegerValue);
+                decimal sumNum = getSumNum(e.GetData("spec_id", 0), e.Field("defect").IntegerValue);
                 decimal avaliableNum = e.Q("td[field='avaliable_num']").DecimalValue;
-                if (srcOrderType != 9 && avaliableNum < num)
+                if (srcOrderType != 9 && avaliableNum < sumNum)
                 {
                     string[] values = { "spec_no", "goods_name", "error" };
                     String[] vStrs = { e.Q("td[field='spec_no']").StringValue, e.Q("td[field='goods_name']").StringValue, "出库量大于可出库量" };
@@ -701,7 +701,7 @@ namespace LorreZo
                     //单据提交的时候 判断下货位可用库存
                     decimal positionAvaliableNum = e.Q("td[field='position_available_num']").DecimalValue;
                     int postionId = CommonUtil.ExtensionMethods.ToInteger(e.GetData("position_id", 0));
-                    if (positionAvaliableNum < num && postionId != 0)
+                    if (positionAvaliableNum < sumNum && postionId != 0)
                     {
                         string[] values = { "spec_no", "goods_name", "error" };
                         String[] vStrs = { e.Q("td[field='spec_no']").StringValue, e.Q("td[field='goods_name']").StringValue, "出库量大于货位库存可用量" };
@@ -714,7 +714,7 @@ namespace LorreZo
                 {
                     throw new AlertException("出库货品相关数据录入不是有效数字");
                 }
-                if (bSubmit && num.CompareTo(0) <= 0)
+                if (bSubmit && sumNum.CompareTo(0) <= 0)
                 {
                     throw new AlertException("出库货品数量不能为0");
                 }
@@ -765,10 +765,10 @@ namespace LorreZo
         }
 
         //显示前几个不选择显示的列表
-        void updateShowList(int flag)
+        void updateShowList(int updateType)
         {
             string paramId = "#goods_list>tr:checked:not(.header)";
-            switch (flag)
+            switch (updateType)
             {
                 case 1:     //删除时需要将之前的从隐藏列表清除
                     ForEach(delegate(Element element)
@@ -797,15 +797,15 @@ namespace LorreZo
         //获取货品在页面中的总数量
         public decimal getSumNum(int specId, int defect)
         {
-            decimal num = 0;
+            decimal sumNum = 0;
             ForEach(delegate(Element element)
             {
                 if (element.Field("defect").IntegerValue == defect)
                 {
-                    num += element.Field("num").DecimalValue;
+                    sumNum += element.Field("num").DecimalValue;
                 }
             }, "#goods_list > tr:not([deleted])[data-spec_id=" + specId + "]");
-            return num;
+            return sumNum;
         }
 
         [Click("#btn_save")]
@@ -1338,23 +1338,23 @@ namespace LorreZo
                 return;
             }
             List<Element> selectedTrList = element.FindAll("tr:checked");
-            selectedTrList.ForEach(delegate(Element element1)
+            selectedTrList.ForEach(delegate(Element selectedTr)
             {
-                decimal num = element1.Attr("data-num").ToDecimal(0);
-                decimal specId = element1.Attr("data-spec_id").ToDecimal(0);
+                decimal packGoodsNum = selectedTr.Attr("data-num").ToDecimal(0);
+                decimal specId = selectedTr.Attr("data-spec_id").ToDecimal(0);
                 List<Element> selectedRowsList = A(string.Format("#goods_list > tr:not([deleted])[data-spec_id={0}]", specId));
                 foreach (Element tr in selectedRowsList)
                 {
                     decimal oldNum = (tr.Field("num").Value).ToDecimal(0);
-                    if (oldNum >= num)
+                    if (oldNum >= packGoodsNum)
                     {
-                        tr.Field("num").SetValue(oldNum - num);
+                        tr.Field("num").SetValue(oldNum - packGoodsNum);
                         OnEditNumChange(tr.Field("num"));
                         tr.SetAttr("changed", 1);
                         break;
                     }
                 }
-                element1.Destroy();
+                selectedTr.Destroy();
             });
         }
         [Expanded("#bottom_tabs")]
@@ -1636,24 +1636,24 @@ namespace LorreZo
                     tr.RemoveAttr("deleted");
                     int sn_type = tr.GetData("sn_type", 0);
                     Element field = tr.Field("num");
-                    decimal num = 0;
+                    decimal newNum = 0;
                     if (isDeleted || sn_type == 1)
                     {
-                        num += 0;
+                        newNum += 0;
                     }
                     else
                     {
-                        num += field.DecimalValue;
+                        newNum += field.DecimalValue;
                     }
                     if (sn_type == 1)
                     {
-                        num += 0;
+                        newNum += 0;
                     }
                     else
                     {
-                        num += numArr[i];
+                        newNum += numArr[i];
                     }
-                    field.SetValue(ModelUtils.ToGoodsNum(num));
+                    field.SetValue(ModelUtils.ToGoodsNum(newNum));
                     RefreshTr(tr);
                     selTr = tr;
                     SelectTableRow(tr);
@@ -1827,9 +1827,9 @@ namespace LorreZo
             }
             else
             {
-                decimal num = getSumNum(tr.GetData("spec_id", 0), tr.Field("defect").IntegerValue);
-                decimal num1 = num.ToDecimal(0) + 1;
-                if (avaliableNum < num1)
+                decimal sumNum = getSumNum(tr.GetData("spec_id", 0), tr.Field("defect").IntegerValue);
+                decimal numAfterAdd = sumNum.ToDecimal(0) + 1;
+                if (avaliableNum < numAfterAdd)
                 {
                     errorList.Add(row);
                 }
@@ -1877,9 +1877,9 @@ namespace LorreZo
                 return true;
             }
 
-            decimal num = getSumNum(tr.GetData("spec_id", 0), tr.Field("defect").IntegerValue);
+            decimal sumNum = getSumNum(tr.GetData("spec_id", 0), tr.Field("defect").IntegerValue);
             decimal avaliableNum = (tr.Field("avaliable_num").Value).ToDecimal(0);
-            if (num > avaliableNum)
+            if (sumNum > avaliableNum)
             {
                 tr.SetStyleAttr("background", "red");
                 return false;
@@ -1958,7 +1958,7 @@ namespace LorreZo
             }
 
             int id = info.TargetId;
-            int num = info.TargetNum;
+            int targetNum = info.TargetNum;
 
             // 在页面的列表中寻找
             Element tr = null;
@@ -2052,9 +2052,9 @@ namespace LorreZo
 
                 if (row != null)
                 {
-                    if (num != 1)
+                    if (targetNum != 1)
                     {
-                        row["num"] = num;
+                        row["num"] = targetNum;
                     }
 
                     specId = id;
@@ -2129,7 +2129,7 @@ namespace LorreZo
                 }
                 else
                 {
-                    tempNum += num;
+                    tempNum += targetNum;
                 }
                 field.SetValue(ModelUtils.ToGoodsNum(tempNum));
 
@@ -2216,9 +2216,9 @@ namespace LorreZo
             }
 
             bool saveOrder = false;
-            Q("#goods_list").ForEach(delegate(Element element1)
+            Q("#goods_list").ForEach(delegate(Element goodsTr)
             {
-                if (element1.RecId() <= 0)
+                if (goodsTr.RecId() <= 0)
                 {
                     saveOrder = true;
                     return;
