@@ -299,10 +299,10 @@ namespace LorreZo.Control
                         refundNo = refundInfoParams.jitRefundNo;
                         string boxColor = refundInfoParams.color;
                         
-                        Element tr1 = Q("#stock_pack_list_temp > tr").Clone().AppendTo(Q("#stock_pack_list")).SetAttr("box_no", searchValue);
-                        tr1.Field("box_no").SetValue(searchValue);
-                        tr1.SetStyleAttr("background-color", boxColor);
-                        tr1.SetAttr("background-color-flag", 1);
+                        Element boxTr = Q("#stock_pack_list_temp > tr").Clone().AppendTo(Q("#stock_pack_list")).SetAttr("box_no", searchValue);
+                        boxTr.Field("box_no").SetValue(searchValue);
+                        boxTr.SetStyleAttr("background-color", boxColor);
+                        boxTr.SetAttr("background-color-flag", 1);
                         Q("[field='refund_no']").SetValue(refundNo);
 
                         refundId = refundInfoParams.refundId;
@@ -323,10 +323,10 @@ namespace LorreZo.Control
 
                     string boxColor = refundInfo["color"].ToString();
 
-                    Element tr1 = Q("#stock_pack_list_temp > tr").Clone().AppendTo(Q("#stock_pack_list")).SetAttr("box_no", searchValue);
-                    tr1.Field("box_no").SetValue(searchValue);
-                    tr1.SetStyleAttr("background-color", boxColor);
-                    tr1.SetAttr("background-color-flag", 1);
+                    Element boxTr = Q("#stock_pack_list_temp > tr").Clone().AppendTo(Q("#stock_pack_list")).SetAttr("box_no", searchValue);
+                    boxTr.Field("box_no").SetValue(searchValue);
+                    boxTr.SetStyleAttr("background-color", boxColor);
+                    boxTr.SetAttr("background-color-flag", 1);
                     Q("[field='refund_no']").SetValue(refundNo);
 
                     refundId = refundInfo["rec_id"].ToInteger();
@@ -494,8 +494,8 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        Element inputNum = e.Field("num");
-                        inputNum.SetValue((inputNum.Value.ToDecimal(0) + 1).ToGoodsNum());
+                        Element numField = e.Field("num");
+                        numField.SetValue((numField.Value.ToDecimal(0) + 1).ToGoodsNum());
                     }
                 }
             }
@@ -506,9 +506,9 @@ namespace LorreZo.Control
             {
                 bool isAllScan = true;
                 tbodyList.ForEach(delegate (Element element) {
-                    int num = element.Field("num").IntegerValue;
+                    int inputNum = element.Field("num").IntegerValue;
                     int expectNum = element.Field("expect_num").IntegerValue;
-                    if(num - expectNum != 0)
+                    if(inputNum - expectNum != 0)
                     {
                         isAllScan = false;
                     }
@@ -997,17 +997,17 @@ namespace LorreZo.Control
                     return;
                 }
                 int expectNum = e.Field("expect_num").IntegerValue;
-                int num = e.Field("num").IntegerValue;
+                int inputNum = e.Field("num").IntegerValue;
                 string goodsName = e.Field("goods_name").StringValue;
                 string specNo = e.Field("spec_no").StringValue;
                 if (searchGoods != SCAN_BY_ERROR)
                 {
-                    if (num > expectNum)
+                    if (inputNum > expectNum)
                     {
                         ShowSuccMsg("商品 " + goodsName + "(" + specNo + ") 超过预期数量", false);
                         isSpecEmpty = true;
                     }
-                    else if (expectNum > num && isCheckAllScan)
+                    else if (expectNum > inputNum && isCheckAllScan)
                     {
                         allIn.Add(false);
                         if (Confirm("商品 " + goodsName + "(" + specNo + ")存在未扫描完货品，是否继续并不再提示当前未扫描完的其他货品?"))
@@ -1274,14 +1274,14 @@ namespace LorreZo.Control
                 return;
             }
 
-            decimal num = tr.Field("num").DecimalValue;
+            decimal inputNum = tr.Field("num").DecimalValue;
             Element expectNumEle = tr.Field("expect_num");
             if (expectNumEle != null)
             {
                 decimal expectNum = expectNumEle.DecimalValue;
                 // is_enough is only ever set here, never removed, so lowering num again keeps the
                 // mark.
-                if (expectNum <= num)
+                if (expectNum <= inputNum)
                 {
                     tr.SetAttr("is_enough", string.Empty);
                 }
@@ -1293,10 +1293,10 @@ namespace LorreZo.Control
             {
                 ratio = 1;
             }
-            tr.Field("num2").SetValue((num / ratio).ToGoodsTrimNum());
+            tr.Field("num2").SetValue((inputNum / ratio).ToGoodsTrimNum());
             if (tr.Field("aux_volume") != null)
             {
-                tr.Field("volume").SetValue((tr.Field("aux_volume").DecimalValue * num / ratio).ToAmount());
+                tr.Field("volume").SetValue((tr.Field("aux_volume").DecimalValue * inputNum / ratio).ToAmount());
             }
         }
 
@@ -1311,11 +1311,11 @@ namespace LorreZo.Control
 
             Console.Write(localInputNum);
             
-            decimal num = tr.Field("num").DecimalValue;
+            decimal inputNum = tr.Field("num").DecimalValue;
             decimal expectNum = tr.Field("expect_num").DecimalValue;
             recalculationPackedNumAndColor();
 
-            if (expectNum == 0 || num <= expectNum)
+            if (expectNum == 0 || inputNum <= expectNum)
             {
                 tr.RemoveAttr("is_more", isUpdate);
             }
@@ -1350,21 +1350,21 @@ namespace LorreZo.Control
                 ratio = 1;
             }
 
-            decimal num2 = tr.Field("num2").DecimalValue;
-            decimal num = num2 * ratio;
-            tr.Field("num").SetValue(num.ToGoodsNum());
+            decimal auxInputNum = tr.Field("num2").DecimalValue;
+            decimal inputNum = auxInputNum * ratio;
+            tr.Field("num").SetValue(inputNum.ToGoodsNum());
             Element expectNumEle = tr.Field("expect_num");
             if (expectNumEle != null)
             {
                 decimal expectNum = expectNumEle.DecimalValue;
-                if (expectNum <= num)
+                if (expectNum <= inputNum)
                 {
                     tr.SetAttr("is_enough", string.Empty);
                 }
             }
             if (tr.Field("aux_volume") != null)
             {
-                tr.Field("volume").SetValue((tr.Field("aux_volume").DecimalValue * num2).ToAmount());
+                tr.Field("volume").SetValue((tr.Field("aux_volume").DecimalValue * auxInputNum).ToAmount());
             }
         }
 
