@@ -833,9 +833,9 @@ namespace LorreZo.Control
         {
             Element tr = e.SelectParent("tr", 0);
             Object ratio = DB.Call("setting.MeasureUnit.getBaseRatio", tr.Field("unit_id").IntegerValue);
-            decimal num = tr.Field("num").DecimalValue;
-            decimal num2 = num / ratio.ToDecimal(0);
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num2));
+            decimal goodsNum = tr.Field("num").DecimalValue;
+            decimal auxNum = goodsNum / ratio.ToDecimal(0);
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(auxNum));
             tr.Field("unit_ratio").SetValue(ratio);
         }
 
@@ -855,8 +855,8 @@ namespace LorreZo.Control
             {
                 return;
             }
-            decimal num = tr.Field("num").DecimalValue;
-            tr.Field("num2").SetValue(num / tr.Field("unit_ratio").DecimalValue);
+            decimal goodsNum = tr.Field("num").DecimalValue;
+            tr.Field("num2").SetValue(goodsNum / tr.Field("unit_ratio").DecimalValue);
             lastChangeUid = e.UID;
             CalcGoodsTotal();
         }
@@ -875,9 +875,9 @@ namespace LorreZo.Control
             {
                 base_ratio = 1;
             }
-            decimal num2 = tr.Field("num2").DecimalValue;
-            decimal num = (num2 * base_ratio);
-            tr.Field("num").SetValue(ModelUtils.ToGoodsNum(num));
+            decimal auxNum = tr.Field("num2").DecimalValue;
+            decimal goodsNum = (auxNum * base_ratio);
+            tr.Field("num").SetValue(ModelUtils.ToGoodsNum(goodsNum));
             lastChangeUid = e.UID;
             CalcGoodsTotal();
         }
@@ -1230,9 +1230,9 @@ namespace LorreZo.Control
                 return;
             }
             Q("#outer_stockout_sn_list").DbPageBind("wms.outer.OuterOut.getSNDetail", recId, string.Empty);
-            decimal num = tr.Field("num").DecimalValue + 1;
-            tr.Field("num").SetValue(ModelUtils.ToGoodsNum(num));
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / tr.Field("unit_ratio").DecimalValue));
+            decimal newNum = tr.Field("num").DecimalValue + 1;
+            tr.Field("num").SetValue(ModelUtils.ToGoodsNum(newNum));
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNum / tr.Field("unit_ratio").DecimalValue));
             SelectTableRow(tr);
             OnEditNumChange(tr.Field("num"));
         }
@@ -1282,9 +1282,9 @@ namespace LorreZo.Control
             }
             if (!Confirm("确定删除所选序列号吗?")) return;
             DB.Call("wms.outer.OuterOut.deleteSNDetail", recIds, stockOutId);
-            decimal num = tr.Field("num").DecimalValue - recIds.Count.ToDecimal(0);
-            tr.Field("num").SetValue(ModelUtils.ToGoodsNum(num));
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / tr.Field("unit_ratio").DecimalValue));
+            decimal newNum = tr.Field("num").DecimalValue - recIds.Count.ToDecimal(0);
+            tr.Field("num").SetValue(ModelUtils.ToGoodsNum(newNum));
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNum / tr.Field("unit_ratio").DecimalValue));
             OnSerialQuery();
             OnEditNumChange(tr.Field("num"));
         }
@@ -1334,13 +1334,13 @@ namespace LorreZo.Control
                 tr.Field("unit_id").SetState(ElementState.STATE_DISABLED, 0);
                 tr.Field("unit_ratio").SetValue("1.00");
             }
-            decimal num = tr.Field("num").DecimalValue;
+            decimal goodsNum = tr.Field("num").DecimalValue;
             decimal ratio = tr.Field("unit_ratio").DecimalValue;
             if (ratio.Equals(0))
             {
                 ratio = 1;
             }
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / ratio));
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(goodsNum / ratio));
         }
         
         #endregion
@@ -1411,10 +1411,10 @@ namespace LorreZo.Control
             }
             if (submit)
             {
-                List<Element> nums = gTB.A("td[field='num']");
-                foreach (Element num in nums)
+                List<Element> numCells = gTB.A("td[field='num']");
+                foreach (Element numCell in numCells)
                 {
-                    if (num.GetValue().ToInteger() <= 0)
+                    if (numCell.GetValue().ToInteger() <= 0)
                     {
                         Alert("请输入有效的数量!");
                         return false;
