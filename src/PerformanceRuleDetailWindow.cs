@@ -448,11 +448,11 @@ namespace LorreZo.Control
                 Element tr = e.Parent.Parent.Parent.Parent;
                 int recId = tr.Attr("rec_id").ToInteger();
                 Element selectTr = tr.Child(0);
-                Q("#rule_detail_list").ForEach(delegate (Element tr1)
+                Q("#rule_detail_list").ForEach(delegate (Element detailTr)
                 {
-                    if (tr1.RecId() == recId)
+                    if (detailTr.RecId() == recId)
                     {
-                        selectTr = tr1;
+                        selectTr = detailTr;
                     }
                 }, "tr:not(.header)");
                 // The fallback row is the last row of the detail list. Its inputs are never
@@ -460,13 +460,13 @@ namespace LorreZo.Control
                 int lastRecId = Q("#rule_detail_list").Child(Q("#rule_detail_list").ChildrenCount - 1).RecId();
 
                 Element parent = e.Parent.Parent.Parent;
-                foreach (Element e1 in parent.Children)
+                foreach (Element cell in parent.Children)
                 {
                     // Cells whose first child is the checkbox itself are skipped, so the checkbox
                     // stays usable.
-                    if (e1.ChildrenCount !=0 && e1.Child(0).Exists("[field='enable']") == false && selectTr.RecId() != lastRecId)
+                    if (cell.ChildrenCount !=0 && cell.Child(0).Exists("[field='enable']") == false && selectTr.RecId() != lastRecId)
                     {
-                        e1.RemoveAttr("disabled");
+                        cell.RemoveAttr("disabled");
                     }
                 }
                 parent.SetStyleAttr("background-color", "white");
@@ -474,11 +474,11 @@ namespace LorreZo.Control
             else
             {
                 Element parent = e.Parent.Parent.Parent;
-                foreach (Element e1 in parent.Children)
+                foreach (Element cell in parent.Children)
                 {
-                    if(e1.ChildrenCount!=0 && e1.Child(0).Exists("[field='enable']") == false)
+                    if(cell.ChildrenCount!=0 && cell.Child(0).Exists("[field='enable']") == false)
                     {
-                        e1.SetAttr("disabled", "disabled");
+                        cell.SetAttr("disabled", "disabled");
                     }
                 }
                 parent.Q("[field='prop1']").SetValue(string.Empty);
@@ -1548,11 +1548,11 @@ namespace LorreZo.Control
                 // lower 10, upper 20 and score 2.
                 int indexOf0 = ladderRegionValue.IndexOf("-");
                 int indexOf1 = ladderRegionValue.IndexOf("=");
-                Element ele1 = tr.Child(0);
-                Element ele2 = tr.Child(1);
-                ele1.Field("less_value").SetValue(ladderRegionValue.Substring(0, indexOf0));
-                ele1.Field("max_value").SetValue(ladderRegionValue.Substring(indexOf0 + 1, indexOf1 - indexOf0 - 1));
-                ele2.Field("score").SetValue(ladderRegionValue.Substring(indexOf1 + 1));
+                Element rangeTd = tr.Child(0);
+                Element scoreTd = tr.Child(1);
+                rangeTd.Field("less_value").SetValue(ladderRegionValue.Substring(0, indexOf0));
+                rangeTd.Field("max_value").SetValue(ladderRegionValue.Substring(indexOf0 + 1, indexOf1 - indexOf0 - 1));
+                scoreTd.Field("score").SetValue(ladderRegionValue.Substring(indexOf1 + 1));
 
                 index++;
             }, "tr:not(.header)");
