@@ -786,8 +786,8 @@ namespace LorreZo.Control
             {
                 // Stored as JSON pairs [specId, num]. The (int) casts assume the decoder returns
                 // boxed int values.
-                List<object> obj = (List<object>)JSON.Decode(specIdAndNum);
-                foreach (List<object> l in obj)
+                List<object> specNumPairs = (List<object>)JSON.Decode(specIdAndNum);
+                foreach (List<object> l in specNumPairs)
                 {
                     specIdList.Add((int)l[0]);
                     specNumList.Add((int)l[1]);
@@ -807,8 +807,8 @@ namespace LorreZo.Control
                 {
                     int specId = param.SpecIds[i];
                     // The quantity is truncated to an int when stored.
-                    int num = (int)param.Numbers[i];
-                    ol.Add(new List<object>(){specId,num});
+                    int specNum = (int)param.Numbers[i];
+                    ol.Add(new List<object>(){specId,specNum});
                 }
                 v.SetAttr("value", JSON.Stringify(ol));
                 if (param.SpecIds.Count == 0)
@@ -928,8 +928,8 @@ namespace LorreZo.Control
             List<decimal> specNumList = new List<decimal>();
             if (!string.IsNullOrEmpty(specIdAndNum))
             {
-                List<object> obj = (List<object>)JSON.Decode(specIdAndNum);
-                foreach (List<object> l in obj)
+                List<object> suiteNumPairs = (List<object>)JSON.Decode(specIdAndNum);
+                foreach (List<object> l in suiteNumPairs)
                 {
                     specIdList.Add((int)l[0]);
                     specNumList.Add((int)l[1]);
@@ -950,8 +950,8 @@ namespace LorreZo.Control
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
                 {
                     int suiteId = param.SuiteInfoList[i].SuiteId;
-                    int num = (int)param.Numbers[i];
-                    ol.Add(new List<object>() { suiteId, num });
+                    int suiteNum = (int)param.Numbers[i];
+                    ol.Add(new List<object>() { suiteId, suiteNum });
                 }
                 // Joining a single-element array gives the JSON string itself.
                 v.SetAttr("value", string.Join(",",new string[]{JSON.Stringify(ol)}));
@@ -1230,12 +1230,12 @@ namespace LorreZo.Control
                         {
                             Dictionary<string, object> g = new Dictionary<string, object>();
                             g["spec_id"] = element.RecId();
-                            decimal num = element.Field("num").DecimalValue;
-                            if (num <= 0)
+                            decimal goodsNum = element.Field("num").DecimalValue;
+                            if (goodsNum <= 0)
                             {
                                 throw new Htmlayout.AlertException("原货品数量必须大于0");
                             }
-                            g["num"] = num;
+                            g["num"] = goodsNum;
                             g["goods_name"] = element.Field("goods_name").StringValue;
                             g["spec_name"] = element.Field("spec_name").StringValue;
                             fromGoodsList.Add(g);
@@ -1251,12 +1251,12 @@ namespace LorreZo.Control
                         {
                             Dictionary<string, object> g = new Dictionary<string, object>();
                             g["spec_id"] = element.RecId();
-                            decimal num = element.Field("num").DecimalValue;
-                            if (num <= 0)
+                            decimal goodsNum = element.Field("num").DecimalValue;
+                            if (goodsNum <= 0)
                             {
                                 throw new Htmlayout.AlertException("更换货品数量必须大于0");
                             }
-                            g["num"] = num;
+                            g["num"] = goodsNum;
                             g["is_suite"] = element.GetData("is_suite", 0);
                             g["goods_name"] = element.Field("goods_name").StringValue;
                             g["spec_name"] = element.Field("spec_name").StringValue;
@@ -1337,8 +1337,8 @@ namespace LorreZo.Control
 
                 if (!string.IsNullOrEmpty(now))
                 {
-                    List<object> obj = (List<object>)JSON.Decode(now);
-                    foreach (List<object> l in obj)
+                    List<object> whPossibilityPairs = (List<object>)JSON.Decode(now);
+                    foreach (List<object> l in whPossibilityPairs)
                     {
                         // Each entry is a two-element list, for example [[4,60],[9,40]] gives ids
                         // 4 and 9 with probabilities 60 and 40.
