@@ -227,24 +227,24 @@ namespace LorreZo.Control
                         if (lockedGoods["spec_id"].ToInteger().Equals(specIdList[i].ToInteger()))
                         {
                              locked = true;
-                             var item2 = goodsTemp.Clone();
-                             item2.AppendTo(goodsList, false)
+                             var lockedItem = goodsTemp.Clone();
+                             lockedItem.AppendTo(goodsList, false)
                             .Bind(spec, string.Empty, "setting.strategy.VirtualWarehouse.getGoodsList")
                             .SetAttr("data-spec_id", specIdList[i])
                             .SetAttr("data-rec_id", 0)
                             .SetAttr("new", 1);
-                            item2.Field("warehouse_id").SetValue(lockedGoods["order_id"]);
+                            lockedItem.Field("warehouse_id").SetValue(lockedGoods["order_id"]);
                             //如果入库单或采购单里有沙箱里没有
                             if (purchaseGoods == null)
                             {
-                                item2.Field("purchase_num").SetValue(0);
+                                lockedItem.Field("purchase_num").SetValue(0);
                             }
                             else
                             {
                                 // The matched detail is removed, so a later row for the same spec
                                 // finds none and shows 0.
                                 purchaseSpecDetails.Remove(purchaseGoods);
-                                item2.Field("purchase_num").SetValue(purchaseGoods["num"]);
+                                lockedItem.Field("purchase_num").SetValue(purchaseGoods["num"]);
                             }
                         }
                     }
@@ -828,66 +828,66 @@ namespace LorreZo.Control
                 //查询出数据库已存储的的数量大于 0或者比例大于0的货品信息
                 var dbList = goodsList.Fields("tr:not([deleted]):not(.header)", "rec_id", "spec_id", "num", "ratio", "priority", "warehouse_id", "purchase_num");
                 var spec_list = new List<Dictionary<string, object>>();
-                foreach (var items1 in dbList)
+                foreach (var dbItem in dbList)
                 {
                     // A row is kept only if num > 0 or ratio > 0. Empty or zero rows are left out
                     // of the saved list.
-                    if (items1["num"] == null || items1["num"] == string.Empty || items1["num"].ToDecimal().CompareTo(new decimal(0)) <= 0)
+                    if (dbItem["num"] == null || dbItem["num"] == string.Empty || dbItem["num"].ToDecimal().CompareTo(new decimal(0)) <= 0)
                     {
-                        if (items1["ratio"] == null || items1["ratio"] == string.Empty || items1["ratio"].ToDecimal().CompareTo(new decimal(0)) <= 0)
+                        if (dbItem["ratio"] == null || dbItem["ratio"] == string.Empty || dbItem["ratio"].ToDecimal().CompareTo(new decimal(0)) <= 0)
                         {
                             continue;
                         }
                     }
-                    spec_list.Add(items1);
+                    spec_list.Add(dbItem);
                 }
                 //查询刚新增的
                 var newList = goodsList.Fields("tr[new]:not([deleted]):not(.header)", "rec_id", "spec_id", "num", "ratio", "priority", "warehouse_id", "purchase_num");
                 var spec_newlist = new List<Dictionary<string, object>>();
-                foreach (var items2 in newList)
+                foreach (var newItem in newList)
                 {
-                    if (items2["num"] == null || items2["num"] == string.Empty || items2["num"].ToDecimal().CompareTo(new decimal(0)) <= 0)
+                    if (newItem["num"] == null || newItem["num"] == string.Empty || newItem["num"].ToDecimal().CompareTo(new decimal(0)) <= 0)
                     {
-                        if (items2["ratio"] == null || items2["ratio"] == string.Empty || items2["ratio"].ToDecimal().CompareTo(new decimal(0)) <= 0)
+                        if (newItem["ratio"] == null || newItem["ratio"] == string.Empty || newItem["ratio"].ToDecimal().CompareTo(new decimal(0)) <= 0)
                         {
                             continue;
                         }
                     }
-                    spec_newlist.Add(items2);
+                    spec_newlist.Add(newItem);
                 }
                 //查询被删除的
                 var dbdelList = goodsList.Fields("tr[deleted]:not(.header)", "rec_id", "spec_id", "num", "ratio", "priority", "warehouse_id", "purchase_num");
                 //查询修改的
                 var dbupdateList = goodsList.Fields("tr[changed]:not([new]):not(.header)", "rec_id", "spec_id", "num", "ratio", "priority", "warehouse_id", "purchase_num");
                 var spec_updateList = new List<Dictionary<string, object>>();
-                foreach (var items4 in dbupdateList)
+                foreach (var updateItem in dbupdateList)
                 {
                     // Changed rows whose quantity and ratio are both empty or zero are moved to
                     // the delete list, so clearing both fields removes the row.
-                    if (items4["num"] == null || items4["num"] == string.Empty || items4["num"].ToDecimal().CompareTo(new decimal(0)) <= 0)
+                    if (updateItem["num"] == null || updateItem["num"] == string.Empty || updateItem["num"].ToDecimal().CompareTo(new decimal(0)) <= 0)
                     {
-                        if (items4["ratio"] == null || items4["ratio"] == string.Empty || items4["ratio"].ToDecimal().CompareTo(new decimal(0)) <= 0)
+                        if (updateItem["ratio"] == null || updateItem["ratio"] == string.Empty || updateItem["ratio"].ToDecimal().CompareTo(new decimal(0)) <= 0)
                         {
-                            dbdelList.Add(items4);
+                            dbdelList.Add(updateItem);
                             continue;
                         }
                     }
-                    spec_updateList.Add(items4);
+                    spec_updateList.Add(updateItem);
                 }
         
                 //检验虚拟仓强制锁定比例
                 Dictionary<int, string> spec_params = new Dictionary<int, string>();
                 List<int> priorityList = new List<int>();
-                List<int> goodsList1 = new List<int>();
+                List<int> specIds = new List<int>();
                 //查询所有要进行的货品，并查询虚拟仓库存变化
-                foreach (var item3 in spec_list)
+                foreach (var specItem in spec_list)
                 {
-                    if (!goodsList1.Contains(item3["spec_id"].ToInteger()))
+                    if (!specIds.Contains(specItem["spec_id"].ToInteger()))
                     {
-                        goodsList1.Add(item3["spec_id"].ToInteger());
+                        specIds.Add(specItem["spec_id"].ToInteger());
                     }
                 }
-                IList purchaseSpecDetails = (IList)DB.Call("setting.strategy.VirtualWarehouse.getPurchaseSpecNum", args.orderIds, goodsList1, args.type);
+                IList purchaseSpecDetails = (IList)DB.Call("setting.strategy.VirtualWarehouse.getPurchaseSpecNum", args.orderIds, specIds, args.type);
                 foreach (var item in spec_list)
                 {
                     if (!item.ContainsKey("warehouse_id") || item["warehouse_id"].ToInteger() == -1)
@@ -929,25 +929,25 @@ namespace LorreZo.Control
                     // This inner pass walks all rows of the same spec in list order. Ratios must
                     // stay at or below 1 in total, and quantities must not exceed the quantity on
                     // the linked orders.
-                    foreach (var item5 in spec_list)
+                    foreach (var sameSpecItem in spec_list)
                     {
-                        if (!item5["spec_id"].Equals(item["spec_id"]))
+                        if (!sameSpecItem["spec_id"].Equals(item["spec_id"]))
                         {
                             continue;
                         }
                         //相同SKU的货品的比例不能大于1
-                        specRatio = specRatio + item5["ratio"].ToDecimal(new decimal(0));
+                        specRatio = specRatio + sameSpecItem["ratio"].ToDecimal(new decimal(0));
                         if (specRatio > new decimal(1))
                         {
                             Alert("相同货品锁定比例和不能大于1");
                             return;
                         }
-                        specNum = specNum + item5["num"].ToDecimal(new decimal(0));
+                        specNum = specNum + sameSpecItem["num"].ToDecimal(new decimal(0));
                         IDictionary<string, object> purchaseGoods = null;
                         for (int i = 0; i < purchaseSpecDetails.Count; i++)
                         {
                             IDictionary<string, object> p = (IDictionary<string, object>)purchaseSpecDetails[i];
-                            if (p["spec_id"].ToInteger().Equals(item5["spec_id"].ToInteger()))
+                            if (p["spec_id"].ToInteger().Equals(sameSpecItem["spec_id"].ToInteger()))
                             {
                                 purchaseGoods = p;
                             }
@@ -969,12 +969,12 @@ namespace LorreZo.Control
 
                         // The duplicate-warehouse check below skips the row itself. It still runs
                         // after the sums, so the row's own values are included in them.
-                        if (ReferenceEquals(item5, item))
+                        if (ReferenceEquals(sameSpecItem, item))
                         {
                             continue;
                         }
                         //相同SKU，在相同的虚拟仓,报错
-                        if (item5["warehouse_id"].Equals(item["warehouse_id"]))
+                        if (sameSpecItem["warehouse_id"].Equals(item["warehouse_id"]))
                         {
                             Alert("存在货品和虚拟仓完全相同，请合并后再提交");
                             return;
@@ -1031,17 +1031,17 @@ namespace LorreZo.Control
                         // For each row, ratio_sum adds up the ratios of every row in the list, not
                         // only rows for the same warehouse. The whole list must therefore total at
                         // most 1, and this is checked again once per row.
-                        foreach (var item2 in dbList)
+                        foreach (var otherItem in dbList)
                         {
-                            ratio_sum = ratio_sum + item2["ratio"].ToDecimal(new decimal(0));
+                            ratio_sum = ratio_sum + otherItem["ratio"].ToDecimal(new decimal(0));
                             // A row is not compared with itself. Only other rows with the same
                             // warehouse_id count as duplicates.
-                            if (ReferenceEquals(item2, item))
+                            if (ReferenceEquals(otherItem, item))
                             {
                                 continue;
                             }
                             //相同虚拟仓，报错
-                            if (item2["warehouse_id"].Equals(item["warehouse_id"]))
+                            if (otherItem["warehouse_id"].Equals(item["warehouse_id"]))
                             {
                                 Alert("相同虚拟仓需合并");
                                 return;
