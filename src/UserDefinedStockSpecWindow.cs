@@ -193,11 +193,11 @@ namespace LorreZo.Control
                             // The reverse of the load step: a checked widget with stockN=n adds 1
                             // << (n-1); for example checking 1 and 3 gives 5.
                             var stockFlag = 0;
-                            element.ForEach((element2) =>
+                            element.ForEach((widget) =>
                             {
-                                if (element2.BoolValue)
+                                if (widget.BoolValue)
                                 {
-                                    int index = element2.AttrInt("stock1", 0);
+                                    int index = widget.AttrInt("stock1", 0);
                                     // Bits are added rather than OR-ed, so two checked widgets
                                     // with the same index would carry into the next bit; a missing
                                     // attribute gives index 0 and a shift of -1.
@@ -210,11 +210,11 @@ namespace LorreZo.Control
                     case "sys_user_define_stock2":
                         {
                             var stockFlag = 0;
-                            element.ForEach((element2) =>
+                            element.ForEach((widget) =>
                             {
-                                if (element2.BoolValue)
+                                if (widget.BoolValue)
                                 {
-                                    int index = element2.AttrInt("stock2", 0);
+                                    int index = widget.AttrInt("stock2", 0);
                                     stockFlag += (1 << (index - 1));
                                 }
                             }, "#condition>div>widget[stock2]");
@@ -224,11 +224,11 @@ namespace LorreZo.Control
                     case "sys_user_define_stock3":
                         {
                             var stockFlag = 0;
-                            element.ForEach((element2) =>
+                            element.ForEach((widget) =>
                             {
-                                if (element2.BoolValue)
+                                if (widget.BoolValue)
                                 {
-                                    int index = element2.AttrInt("stock3", 0);
+                                    int index = widget.AttrInt("stock3", 0);
                                     stockFlag += (1 << (index - 1));
                                 }
                             }, "#condition>div>widget[stock3]");
@@ -238,11 +238,11 @@ namespace LorreZo.Control
                     case "sys_user_define_stock4":
                         {
                             var stockFlag = 0;
-                            element.ForEach((element2) =>
+                            element.ForEach((widget) =>
                             {
-                                if (element2.BoolValue)
+                                if (widget.BoolValue)
                                 {
-                                    int index = element2.AttrInt("stock4", 0);
+                                    int index = widget.AttrInt("stock4", 0);
                                     stockFlag += (1 << (index - 1));
                                 }
                             }, "#condition>div>widget[stock4]");
@@ -252,11 +252,11 @@ namespace LorreZo.Control
                     case "sys_user_define_stock5":
                         {
                             var stockFlag = 0;
-                            element.ForEach((element2) =>
+                            element.ForEach((widget) =>
                             {
-                                if (element2.BoolValue)
+                                if (widget.BoolValue)
                                 {
-                                    int index = element2.AttrInt("stock5", 0);
+                                    int index = widget.AttrInt("stock5", 0);
                                     stockFlag += (1 << (index - 1));
                                 }
                             }, "#condition>div>widget[stock5]");
