@@ -619,13 +619,13 @@ namespace LorreZo.Control
         private void OnClickSetDefaultPosition()
         {
             Element element = Q("#stock_spec_list > tr:checked");
-            Element element1 = Q("#goods_position_stock_list > tr:checked");
+            Element positionTr = Q("#goods_position_stock_list > tr:checked");
             if (element == null)
             {
                 Alert("请选择单品");
                 return;
             }
-            if (element1 == null)
+            if (positionTr == null)
             {
                 Alert("请选择货位");
                 return;
@@ -637,9 +637,9 @@ namespace LorreZo.Control
 
             // Spec, defect state and position are read from the position row, not the main grid
             // row.
-            int spec_id = element1.GetData("spec_id", 0);
-            bool defect = element1.GetData("defect", false);
-            int position_id = element1.GetData("position_id", 0);
+            int spec_id = positionTr.GetData("spec_id", 0);
+            bool defect = positionTr.GetData("defect", false);
+            int position_id = positionTr.GetData("position_id", 0);
             DB.Call("wms.PositionCapacity.setDefaultPosition"
                 , spec_id, defect, position_id);
 
