@@ -152,14 +152,14 @@ namespace LorreZo.Control
 			}
 			if (!Confirm ("确定从列表中删除?"))
 				return;
-			e.ForEach ((e1) => {
+			e.ForEach ((checkedTr) => {
 				// Rows already saved (rec id not 0) are only marked deleted, so SaveOrder can send
 				// their ids for removal; unsaved rows are destroyed at once.
-				if (e1.RecId () != 0)
-					e1.SetAttr ("deleted", string.Empty).SetState (0, ElementState.STATE_CHECKED);
+				if (checkedTr.RecId () != 0)
+					checkedTr.SetAttr ("deleted", string.Empty).SetState (0, ElementState.STATE_CHECKED);
 				else
-					e1.SetAttr ("delayDeleted", 1);
-				e1.RemoveAttr ("changed").RemoveAttr ("new");
+					checkedTr.SetAttr ("delayDeleted", 1);
+				checkedTr.RemoveAttr ("changed").RemoveAttr ("new");
 			}, "tr:not(.header):checked");
 			e.A (":root>tr[delayDeleted]").ForEach ((o) => {
 				o.Destroy ();
@@ -379,19 +379,19 @@ namespace LorreZo.Control
 					// user.
 					Row row = DB.Row ("setting.strategy.VirtualWarehouse.getStockSpecInfoAdapter", type, fromWarehouseId, specId, recc);
 					if (row != null) {
-						Element tr1 = goodsTmp.Clone ();
-						tr1.AppendTo (Q ("#goods_list"), true).Bind (row, string.Empty, "setting.strategy.VirtualWarehouse.getStockSpecInfoAdapter").SetAttr ("changed", "1").SetAttr ("new", 1);
-						tr1.Field ("num").SetValue (ModelUtils.ToGoodsNum (numArr [i]));
+						Element newTr = goodsTmp.Clone ();
+						newTr.AppendTo (Q ("#goods_list"), true).Bind (row, string.Empty, "setting.strategy.VirtualWarehouse.getStockSpecInfoAdapter").SetAttr ("changed", "1").SetAttr ("new", 1);
+						newTr.Field ("num").SetValue (ModelUtils.ToGoodsNum (numArr [i]));
 					}
 				} else {
 					// Adding a spec that matches an existing row restores it if it was marked
 					// deleted and adds the new quantity to it; for example, 5 + 3 = 8.
 					tr.RemoveAttr ("deleted");
 					var e = tr.Field ("num");
-					decimal num = new decimal (0);
-					num += e.DecimalValue;
-					num += numArr [i];
-					e.SetValue (ModelUtils.ToGoodsNum (num));
+					decimal newNum = new decimal (0);
+					newNum += e.DecimalValue;
+					newNum += numArr [i];
+					e.SetValue (ModelUtils.ToGoodsNum (newNum));
 				}
 			}
 		}
@@ -408,17 +408,17 @@ namespace LorreZo.Control
 				if (tr == null) {
 					Row row = DB.Row ("setting.strategy.VirtualWarehouse.getStockSpecInfoAdapter", mainWarehouseId, fromWarehouseId, specId, recc);
 					if (row != null) {
-						Element tr1 = goodsTmp.Clone ();
-						tr1.AppendTo (Q ("#goods_list"), true).Bind (row, string.Empty, "setting.strategy.VirtualWarehouse.getStockSpecInfoAdapter").SetAttr ("changed", "1").SetAttr ("new", 1);
-						tr1.Field ("num").SetValue (ModelUtils.ToGoodsNum (numArr [i]));
+						Element newTr = goodsTmp.Clone ();
+						newTr.AppendTo (Q ("#goods_list"), true).Bind (row, string.Empty, "setting.strategy.VirtualWarehouse.getStockSpecInfoAdapter").SetAttr ("changed", "1").SetAttr ("new", 1);
+						newTr.Field ("num").SetValue (ModelUtils.ToGoodsNum (numArr [i]));
 					}
 				} else {
 					tr.RemoveAttr ("deleted");
 					var e = tr.Field ("num");
-					decimal num = new decimal (0);
-					num += e.DecimalValue;
-					num += numArr [i];
-					e.SetValue (ModelUtils.ToGoodsNum (num));
+					decimal newNum = new decimal (0);
+					newNum += e.DecimalValue;
+					newNum += numArr [i];
+					e.SetValue (ModelUtils.ToGoodsNum (newNum));
 				}
 			}
 		}
