@@ -105,18 +105,18 @@ namespace LorreZo.Control
             else if (!isSuite)
             {
                 Row spec = DB.Row("goods.GoodsSpec.queryBySpecId", new object[] { specId });
-                Element elem2 = this.Q("#goods_template > tr").Clone().AppendTo(el, true);
+                Element specTr = this.Q("#goods_template > tr").Clone().AppendTo(el, true);
                 // New rows are cloned from the hidden template, and each row's data-is_suite marks
                 // which source table bound it.
-                elem2.Bind(spec, "spec_id", "goods.GoodsSpec.queryBySpecId", (string[])null).SetAttr("data-is_suite", 0, true);
-                elem2.Q("[field=num]").SetValue(nums, true);
+                specTr.Bind(spec, "spec_id", "goods.GoodsSpec.queryBySpecId", (string[])null).SetAttr("data-is_suite", 0, true);
+                specTr.Q("[field=num]").SetValue(nums, true);
             }
             else
             {
-                Row row2 = DB.Row("goods.Suite.queryBySuiteId", new object[] { specId });
-                Element elem3 = this.Q("#goods_template > tr").Clone().AppendTo(el, true);
-                elem3.Bind(row2, "spec_id", "goods.Suite.queryBySuiteId", (string[])null).SetAttr("data-is_suite", 1, true);
-                elem3.Q("[field=num]").SetValue(nums, true);
+                Row suite = DB.Row("goods.Suite.queryBySuiteId", new object[] { specId });
+                Element suiteTr = this.Q("#goods_template > tr").Clone().AppendTo(el, true);
+                suiteTr.Bind(suite, "spec_id", "goods.Suite.queryBySuiteId", (string[])null).SetAttr("data-is_suite", 1, true);
+                suiteTr.Q("[field=num]").SetValue(nums, true);
             }
         }
 
@@ -147,11 +147,11 @@ namespace LorreZo.Control
         private void OnClickReissue()
         {
             string password = string.Empty;
-            int num = this.Q("[field='reissue_type']").IntegerValue;
+            int reissueType = this.Q("[field='reissue_type']").IntegerValue;
             bool rpaid = this.Q("[field='retain_paid_amount']").BoolValue;
             // Keeping the original paid amount cannot be combined with custom goods, so this pair
             // is refused before the password prompt.
-            if (rpaid && (num == 2))
+            if (rpaid && (reissueType == 2))
             {
                 this.Alert("自定义单品暂不支持保留原单已付金额", false, "星河ERP旗舰版");
             }
@@ -170,10 +170,10 @@ namespace LorreZo.Control
                 }
                 password = input.Value;
                 bool allowRepeat = this.Q("[field=allow_repeat]").GetValue().ToBool();
-                string str2 = this.Q("[field=cs_remark]").StringValue;
+                string csRemark = this.Q("[field=cs_remark]").StringValue;
                 int trade_type = this.Q("[field=trade_type]").IntegerValue;
                 List<object> goodsList = new List<object>();
-                if (num == 2)
+                if (reissueType == 2)
                 {
                     this.ForEach(delegate (Element element) {
                         // Quantities are read as integers here, so fractional amounts are not
@@ -205,7 +205,7 @@ namespace LorreZo.Control
                 }
                 // goodsList is empty for every type except 2. The result is cast to IList and
                 // stored for the caller.
-                this.args.Errorlist = (IList) DB.Call("sales.TradeManual.batchReissueTrade", new object[] { this.args.TradeIds, allowRepeat, goodsList, str2, password, trade_type, num, rpaid });
+                this.args.Errorlist = (IList) DB.Call("sales.TradeManual.batchReissueTrade", new object[] { this.args.TradeIds, allowRepeat, goodsList, csRemark, password, trade_type, reissueType, rpaid });
                 this.EndDialog(1);
             }
         }
