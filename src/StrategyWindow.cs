@@ -38,14 +38,14 @@ namespace LorreZo.Control {
         private void OnClickOptions(Element e, BehaviorArguments evt) {
             string value = string.Empty;
             Element option = evt.Target;
-            string text = option.GetText();
+            string optionText = option.GetText();
             // A click on the #options container itself, not on an option, adds nothing.
             if (option.Attr("id") == "options")
                 return;
-            var text2 = Q("[field='content']").GetValue();
+            var content = Q("[field='content']").GetValue();
             // Appends the clicked option's text wrapped as {.text.} to the end of the current
             // content; it does not insert at the caret.
-            value = text2 + "{." + text + ".}";
+            value = content + "{." + optionText + ".}";
             Q("[field='content']").SetValue(value, true);
         }
 
@@ -100,11 +100,11 @@ namespace LorreZo.Control {
         private void OnClickOptions(Element e, BehaviorArguments evt) {
             string value = string.Empty;
             Element option = evt.Target;
-            string text = option.GetText();
+            string optionText = option.GetText();
             if (option.Attr("id") == "options")
                 return;
-            var text2 = Q("[field='content']").GetValue();
-            value = text2 + "{." + text + ".}";
+            var content = Q("[field='content']").GetValue();
+            value = content + "{." + optionText + ".}";
             Q("[field='content']").SetValue(value, true);
         }
 
