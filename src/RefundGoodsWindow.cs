@@ -366,10 +366,10 @@ namespace LorreZo.Control
                     {
                         lastTr = Q("#goods_spec_temp > tr").Clone();
                         selectRows.Append(lastTr);
-                        var row2 = DB.Row("goods.GoodsSpec.get", spec_id);
+                        var goodsSpec = DB.Row("goods.GoodsSpec.get", spec_id);
                         // A new row starts at changeNum, for example 3 from the by-number dialog,
                         // and each later repeat of the same goods adds 1.
-                        lastTr.Bind(row2, "spec_id", "goods.GoodsSpec.get").SetData("spec_id", spec_id).Field("goods_num").SetValue(args.changeNum);
+                        lastTr.Bind(goodsSpec, "spec_id", "goods.GoodsSpec.get").SetData("spec_id", spec_id).Field("goods_num").SetValue(args.changeNum);
                     }
                     else
                     {
@@ -462,16 +462,16 @@ namespace LorreZo.Control
                 return;
             }
 
-            var text = Q("#message").StringValue;
+            var message = Q("#message").StringValue;
             // Notes are joined with a full-width semicolon; the first note goes in with no
             // separator in front.
-            if (text == string.Empty)
+            if (message == string.Empty)
             {
-                Q("#message").SetValue(text + str);
+                Q("#message").SetValue(message + str);
             }
             else
             {
-                Q("#message").SetValue((text + "；" + str));
+                Q("#message").SetValue((message + "；" + str));
             }
         }
 
@@ -575,14 +575,14 @@ namespace LorreZo.Control
                 return;
             }
 
-            var text = Q("#message").StringValue;
-            if (text == string.Empty)
+            var message = Q("#message").StringValue;
+            if (message == string.Empty)
             {
-                Q("#message").SetValue(text + str);
+                Q("#message").SetValue(message + str);
             }
             else
             {
-                Q("#message").SetValue((text + "；" + str));
+                Q("#message").SetValue((message + "；" + str));
             }
         }
 
