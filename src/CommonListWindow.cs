@@ -124,18 +124,18 @@ namespace LorreZo.Control
                 // makes this cast throw.
                 foreach (var row in (IList<object>)arg.Rows)
                 {
-                    var row2 = (IDictionary<string, object>)row;
+                    var rowMap = (IDictionary<string, object>)row;
                     header = new Element("tr");
                     if (rec_id_key != null)
                     {
-                        header.SetAttr("rec_id", row2[rec_id_key]);
+                        header.SetAttr("rec_id", rowMap[rec_id_key]);
                     }
                     bool is_first = true;
                     foreach (var item in arg.Head)
                     {
                         string key = item.Item1;
 
-                        Element td = new Element("td", row2[key] == null ? string.Empty : row2[key]).SetAttr("field", key);
+                        Element td = new Element("td", rowMap[key] == null ? string.Empty : rowMap[key]).SetAttr("field", key);
                         if (is_first && !is_single)
                         {
                             td.SetAttr("first", string.Empty);
