@@ -398,10 +398,10 @@ namespace LorreZo.Control
             this.ForEach(element =>
             {
                 var pars = new Dictionary<string, object>();
-                element.ForEach(element2 =>
+                element.ForEach(changedTd =>
                 {
-                    pars.Add(element2.Attr("field"), element2.GetValue());
-                    element2.RemoveAttr("changed");
+                    pars.Add(changedTd.Attr("field"), changedTd.GetValue());
+                    changedTd.RemoveAttr("changed");
                 }, "td[changed]");
                 itemIds.Add(element.LongRecId());
                 pars["item_id"] = element.LongRecId();
