@@ -23,14 +23,14 @@ namespace LorreZo.Control
             Element r = base.Q("#warehouse_list > tr:checked");
             if (r != null)
             {
-                Element element2 = r.Prev();
-                if (element2 != null)
+                Element prevTr = r.Prev();
+                if (prevTr != null)
                 {
                     // The row cannot move above index 2, which keeps it below the two fixed
                     // leading children.
-                    if (element2.Index >= 2)
+                    if (prevTr.Index >= 2)
                     {
-                        r.Swap(element2);
+                        r.Swap(prevTr);
                         base.Q("#warehouse_list").Update(true);
                     }
                 }
@@ -43,12 +43,12 @@ namespace LorreZo.Control
             Element r = base.Q("#warehouse_list > tr:checked");
             if (r != null)
             {
-                Element element2 = r.Next();
-                if (element2 != null)
+                Element nextTr = r.Next();
+                if (nextTr != null)
                 {
                     // Moving down stops naturally at the last row, because Next() returns null
                     // there.
-                    r.Swap(element2);
+                    r.Swap(nextTr);
                     base.Q("#warehouse_list").Update(true);
                 }
             }
