@@ -259,21 +259,21 @@ namespace LorreZo.Control
             if (lockType == 1)
             {
                 Q("#goods_list").ForEach(
-                    delegate (Element tr1)
+                    delegate (Element goodsTr)
                     {
-                        if (tr1.Parent.Test("tfoot"))
+                        if (goodsTr.Parent.Test("tfoot"))
                         {
                             return;
                         }
-                        if (tr1.Field("lock_type").IntegerValue == 0)
+                        if (goodsTr.Field("lock_type").IntegerValue == 0)
                         {
                             // A row with no is_open field, such as the frozen row, is counted as
                             // open.
-                            if (tr1.Field("is_open") == null || tr1.Field("is_open").IntegerValue == 1)
+                            if (goodsTr.Field("is_open") == null || goodsTr.Field("is_open").IntegerValue == 1)
                             {
-                                surplusLockNum -= tr1.Field("lock_num").IntegerValue;
-                                surplusPurchaseNum -= tr1.Field("purchase_num").IntegerValue;
-                                surplusFactoryNum -= tr1.Field("factory_num").IntegerValue;
+                                surplusLockNum -= goodsTr.Field("lock_num").IntegerValue;
+                                surplusPurchaseNum -= goodsTr.Field("purchase_num").IntegerValue;
+                                surplusFactoryNum -= goodsTr.Field("factory_num").IntegerValue;
                             }
                         }
                     }, "tr:not([deleted]):not(.header):not(.tfoot)");
@@ -295,37 +295,37 @@ namespace LorreZo.Control
                 // Editing a fixed row changes the surplus that every ratio row shares, so all open
                 // ratio rows are recomputed, not just this one.
                 Q("#goods_list").ForEach(
-                delegate (Element tr2)
+                delegate (Element goodsTr)
                 {
-                    if (tr2.Parent.Test("tfoot"))
+                    if (goodsTr.Parent.Test("tfoot"))
                     {
                         return;
                     }
-                    if (tr2.Field("lock_type").IntegerValue == 0)
+                    if (goodsTr.Field("lock_type").IntegerValue == 0)
                     {
-                        if (tr2.Field("is_open") == null || tr2.Field("is_open").IntegerValue == 1)
+                        if (goodsTr.Field("is_open") == null || goodsTr.Field("is_open").IntegerValue == 1)
                         {
-                            surplusLockNum -= tr2.Field("lock_num").IntegerValue;
-                            surplusPurchaseNum -= tr2.Field("purchase_num").IntegerValue;
-                            surplusFactoryNum -= tr2.Field("factory_num").IntegerValue;
+                            surplusLockNum -= goodsTr.Field("lock_num").IntegerValue;
+                            surplusPurchaseNum -= goodsTr.Field("purchase_num").IntegerValue;
+                            surplusFactoryNum -= goodsTr.Field("factory_num").IntegerValue;
                         }
                     }
                 }, "tr:not([deleted]):not(.header):not(.tfoot)");
 
                 Q("#goods_list").ForEach(
-                    delegate (Element tr3)
+                    delegate (Element goodsTr)
                     {
-                        if (tr3.Parent.Test("tfoot"))
+                        if (goodsTr.Parent.Test("tfoot"))
                         {
                             return;
                         }
-                        if (tr3.Field("lock_type").IntegerValue == 1)
+                        if (goodsTr.Field("lock_type").IntegerValue == 1)
                         {
-                            if (tr3.Field("is_open") == null || tr3.Field("is_open").IntegerValue == 1)
+                            if (goodsTr.Field("is_open") == null || goodsTr.Field("is_open").IntegerValue == 1)
                             {
-                                tr3.Field("sum_lock_num").SetValue((surplusLockNum * tr3.Field("lock_num").DecimalValue + surplusPurchaseNum * tr3.Field("purchase_num").DecimalValue + surplusFactoryNum * tr3.Field("factory_num").DecimalValue));
-                                tr3.Field("sum_lock_num").SetValue((tr3.Field("sum_lock_num").IntegerValue) + tr3.Field("transfer_num").IntegerValue);
-                                tr3.Field("can_use_num").SetValue((tr3.Field("sum_lock_num").IntegerValue - tr3.Field("assigned_num").IntegerValue));
+                                goodsTr.Field("sum_lock_num").SetValue((surplusLockNum * goodsTr.Field("lock_num").DecimalValue + surplusPurchaseNum * goodsTr.Field("purchase_num").DecimalValue + surplusFactoryNum * goodsTr.Field("factory_num").DecimalValue));
+                                goodsTr.Field("sum_lock_num").SetValue((goodsTr.Field("sum_lock_num").IntegerValue) + goodsTr.Field("transfer_num").IntegerValue);
+                                goodsTr.Field("can_use_num").SetValue((goodsTr.Field("sum_lock_num").IntegerValue - goodsTr.Field("assigned_num").IntegerValue));
                             }
                         }
                     }, "tr:not([deleted]):not(.header):not(.tfoot)");
@@ -335,19 +335,19 @@ namespace LorreZo.Control
             int sumPurchaseNumTemp = 0;
             int sumFactoryNumTemp = 0;
             Q("#goods_list").ForEach(
-                    delegate (Element tr4)
+                    delegate (Element goodsTr)
                     {
-                        if (tr4.Parent.Test("tfoot"))
+                        if (goodsTr.Parent.Test("tfoot"))
                         {
                             return;
                         }
-                        if (tr4.Field("lock_type").IntegerValue == 0)
+                        if (goodsTr.Field("lock_type").IntegerValue == 0)
                         {
-                            if (tr4.Field("is_open") == null || tr4.Field("is_open").IntegerValue == 1)
+                            if (goodsTr.Field("is_open") == null || goodsTr.Field("is_open").IntegerValue == 1)
                             {
-                                sumLockNumTemp += tr4.Field("lock_num").IntegerValue;
-                                sumPurchaseNumTemp += tr4.Field("purchase_num").IntegerValue;
-                                sumFactoryNumTemp += tr4.Field("factory_num").IntegerValue;
+                                sumLockNumTemp += goodsTr.Field("lock_num").IntegerValue;
+                                sumPurchaseNumTemp += goodsTr.Field("purchase_num").IntegerValue;
+                                sumFactoryNumTemp += goodsTr.Field("factory_num").IntegerValue;
                             }
                         }
                     }, "tr:not([deleted]):not(.header):not(.tfoot)");
