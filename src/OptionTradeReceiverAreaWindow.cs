@@ -139,7 +139,7 @@ namespace LorreZo.Control
                     areaTree.ForEach(element =>
                     {
                         element.SetState(ElementState.STATE_CHECKED, 0, true);
-                        element.ForEach(element2 => element2.SetState(ElementState.STATE_CHECKED, 0, true), ":root > option");
+                        element.ForEach(childOption => childOption.SetState(ElementState.STATE_CHECKED, 0, true), ":root > option");
                     }, ":root > option");
                     // A level-0 row covers every region, so any remaining rows would only re-mark
                     // nodes that are already checked.
