@@ -284,8 +284,8 @@ namespace LorreZo.Control
         {
             // An empty input is ignored, so clearing the field does not recolour the row or
             // recount the goods.
-            string num = e.StringValue;
-            if (string.IsNullOrEmpty(num))
+            string numText = e.StringValue;
+            if (string.IsNullOrEmpty(numText))
             {
                 return;
             }
