@@ -15,11 +15,11 @@ namespace LorreZo.Control
         {
             // The default range covers the whole current session day, e.g. 2024-05-01 00:00:00 to
             // 2024-05-01 23:59:59, and defval keeps these values as the reset defaults.
-            string str = Session.Now.ToString("yyyy-MM-dd");
-            string str2 = str + " 00:00:00";
-            string str3 = str + " 23:59:59";
-            Q("#start_date").SetValue(str2, true).SetAttr("defval", str2, true);
-            Q("#end_date").SetValue(str3, true).SetAttr("defval", str3, true);
+            string today = Session.Now.ToString("yyyy-MM-dd");
+            string startTime = today + " 00:00:00";
+            string endTime = today + " 23:59:59";
+            Q("#start_date").SetValue(startTime, true).SetAttr("defval", startTime, true);
+            Q("#end_date").SetValue(endTime, true).SetAttr("defval", endTime, true);
             // The shop grouping is attached at load, matching analyse type 0, which is also the
             // first branch of the search.
             Q("#position_list").Xcall("attach", "statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByShop");
@@ -36,39 +36,39 @@ namespace LorreZo.Control
         {
             // Analyse types 0 to 6 each map to one procedure; any other value leaves the grid as
             // it was.
-            int integerValue = Q("#analyse_type").IntegerValue;
-            string stringValue = this.QP("start_date").StringValue;
-            string str2 = this.QP("end_date").StringValue;
+            int analyseType = Q("#analyse_type").IntegerValue;
+            string startDate = this.QP("start_date").StringValue;
+            string endDate = this.QP("end_date").StringValue;
             // Statistics queries can run long, so the protected call allows up to 180000 ms.
             using (DB.Protect(true, 180000))
             {
-                if (integerValue == 0)
+                if (analyseType == 0)
                 {
-                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByShop", integerValue, stringValue, str2);
+                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByShop", analyseType, startDate, endDate);
                 }
-                else if (integerValue == 1)
+                else if (analyseType == 1)
                 {
-                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByOperator", integerValue, stringValue, str2);
+                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByOperator", analyseType, startDate, endDate);
                 }
-                else if (integerValue == 2)
+                else if (analyseType == 2)
                 {
-                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByReason", integerValue, stringValue, str2);
+                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByReason", analyseType, startDate, endDate);
                 }
-                else if (integerValue == 3)
+                else if (analyseType == 3)
                 {
-                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByShopAndReason", integerValue, stringValue, str2);
+                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByShopAndReason", analyseType, startDate, endDate);
                 }
-                else if (integerValue == 4)
+                else if (analyseType == 4)
                 {
-                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByOperatorAndReason", integerValue, stringValue, str2);
+                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByOperatorAndReason", analyseType, startDate, endDate);
                 }
-                else if (integerValue == 5)
+                else if (analyseType == 5)
                 {
-                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByShopAndOperator", integerValue, stringValue, str2);
+                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByShopAndOperator", analyseType, startDate, endDate);
                 }
-                else if (integerValue == 6)
+                else if (analyseType == 6)
                 {
-                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByShopAndOperatorAndReason", integerValue, stringValue, str2);
+                    Q("#position_list").DbPageBind("statistic.AdvanceAnalysisStatistic.refundGoodsAnalysisByShopAndOperatorAndReason", analyseType, startDate, endDate);
                 }
             }
         }
