@@ -2302,16 +2302,16 @@ namespace LorreZo.Control
                         int rowNumber = 1;
                         lessValueList.ForEach(delegate (Element tr)
                         {
-                            Element tdElement1 = tr.Child(0);
-                            Element tdElement2 = tr.Child(1);
+                            Element rangeTd = tr.Child(0);
+                            Element scoreTd = tr.Child(1);
                             // A row whose three cells are all empty is skipped, so blank rows left
                             // in the panel do not cause an error.
-                            if (tdElement1.Field("less_value").GetValue() == null
-                                && tdElement1.Field("max_value").GetValue() == null
-                                && tdElement2.Field("score").GetValue() == null
-                                || (string.Empty == tdElement1.Field("less_value").StringValue
-                                && string.Empty == tdElement1.Field("max_value").StringValue
-                                && string.Empty == tdElement2.Field("score").StringValue))
+                            if (rangeTd.Field("less_value").GetValue() == null
+                                && rangeTd.Field("max_value").GetValue() == null
+                                && scoreTd.Field("score").GetValue() == null
+                                || (string.Empty == rangeTd.Field("less_value").StringValue
+                                && string.Empty == rangeTd.Field("max_value").StringValue
+                                && string.Empty == scoreTd.Field("score").StringValue))
                             {
                                 return;
                             }
@@ -2319,13 +2319,13 @@ namespace LorreZo.Control
                             // bound, raises an alert. Only that row is dropped; the rows after it
                             // are still collected, and the method goes on to store whatever was
                             // built.
-                            if (tdElement1.Field("less_value").GetValue() == null
-                              || tdElement1.Field("max_value").GetValue() == null
-                              || tdElement2.Field("score").GetValue() == null
-                              || string.Empty == tdElement1.Field("less_value").StringValue
-                              || string.Empty == tdElement1.Field("max_value").StringValue
-                              || string.Empty == tdElement2.Field("score").StringValue
-                              || tdElement1.Field("less_value").DecimalValue > tdElement1.Field("max_value").DecimalValue)
+                            if (rangeTd.Field("less_value").GetValue() == null
+                              || rangeTd.Field("max_value").GetValue() == null
+                              || scoreTd.Field("score").GetValue() == null
+                              || string.Empty == rangeTd.Field("less_value").StringValue
+                              || string.Empty == rangeTd.Field("max_value").StringValue
+                              || string.Empty == scoreTd.Field("score").StringValue
+                              || rangeTd.Field("less_value").DecimalValue > rangeTd.Field("max_value").DecimalValue)
                             {
                                 Alert("阶梯区间，第" + rowNumber + "行，格式不对，存在未填写或最小值大于最大值或格式不正确");
                                 return;
@@ -2333,15 +2333,15 @@ namespace LorreZo.Control
                             // Every value is rounded to 2 decimal places, and the rounded values
                             // are written back into the inputs. Example: 3.456 is stored and shown
                             // as 3.46.
-                            sb1.Append(Math.Round(tdElement1.Field("less_value").GetValue().ToDecimal(), 2));
+                            sb1.Append(Math.Round(rangeTd.Field("less_value").GetValue().ToDecimal(), 2));
                             sb1.Append("-");
-                            sb1.Append(Math.Round(tdElement1.Field("max_value").GetValue().ToDecimal(), 2));
+                            sb1.Append(Math.Round(rangeTd.Field("max_value").GetValue().ToDecimal(), 2));
                             sb1.Append("=");
-                            sb1.Append(Math.Round(tdElement2.Field("score").GetValue().ToDecimal(), 2));
+                            sb1.Append(Math.Round(scoreTd.Field("score").GetValue().ToDecimal(), 2));
                             sb1.Append(",");
-                            tdElement1.Field("less_value").SetValue(Math.Round(tdElement1.Field("less_value").GetValue().ToDecimal(), 2));
-                            tdElement1.Field("max_value").SetValue(Math.Round(tdElement1.Field("max_value").GetValue().ToDecimal(), 2));
-                            tdElement2.Field("score").SetValue(Math.Round(tdElement2.Field("score").GetValue().ToDecimal(), 2));
+                            rangeTd.Field("less_value").SetValue(Math.Round(rangeTd.Field("less_value").GetValue().ToDecimal(), 2));
+                            rangeTd.Field("max_value").SetValue(Math.Round(rangeTd.Field("max_value").GetValue().ToDecimal(), 2));
+                            scoreTd.Field("score").SetValue(Math.Round(scoreTd.Field("score").GetValue().ToDecimal(), 2));
                             rowNumber++;
                         });
 
