@@ -1520,7 +1520,7 @@ namespace LorreZo.Control
             }
             // Only changed, undeleted rows are sent. Deleted saved rows go separately as
             // deleteIDs.
-            List<Dictionary<string, Object>> arr = detailView.RightFields("tr[changed]:not([deleted])", "rec_id",
+            List<Dictionary<string, Object>> changedDetails = detailView.RightFields("tr[changed]:not([deleted])", "rec_id",
                 "spec_id",
                 "provider_goods_no",
                 "num",
@@ -1617,7 +1617,7 @@ namespace LorreZo.Control
                 // update.
                 if (returnId == 0)
                 {
-                    returnId = (int)DB.Call("purchase.PurchaseReturn.create", purchaseReturnArgs, arr, isSubmit, usePurchaseOrderIds);
+                    returnId = (int)DB.Call("purchase.PurchaseReturn.create", purchaseReturnArgs, changedDetails, isSubmit, usePurchaseOrderIds);
                     Q("#purchase_return").SetAttr("rec_id", returnId);
 
                 }
@@ -1625,7 +1625,7 @@ namespace LorreZo.Control
                 {
                     purchaseReturnArgs["return_id"] = returnId;
                     purchaseReturnArgs["version_id"] = master.GetData("version_id", 0);
-                    int new_version_id = (int)DB.Call("purchase.PurchaseReturn.updateOrder", purchaseReturnArgs, arr, deleteIDs, isSubmit, usePurchaseOrderIds, delReturnId);
+                    int new_version_id = (int)DB.Call("purchase.PurchaseReturn.updateOrder", purchaseReturnArgs, changedDetails, deleteIDs, isSubmit, usePurchaseOrderIds, delReturnId);
                     this.Q("#purchase_return").SetData("version_id", new_version_id);
                 }
                 usePurchaseOrderIds = new List<int>();
@@ -2291,9 +2291,9 @@ namespace LorreZo.Control
             string key = e.Attr("field");
             Element goods = this.Q("#purchase_return_detail");
             Object data = e.Value;
-            goods.ForEach(delegate(Element e2)
+            goods.ForEach(delegate(Element cell)
             {
-                e2.SetValue(data);
+                cell.SetValue(data);
             }, string.Format("{0} [field={1}]", selector, key));
             if (key == "num")
             {
@@ -2311,8 +2311,8 @@ namespace LorreZo.Control
             }
             else if ("batch_no".Equals(key))
             {
-                Element e2 = e.SelectParent("tr", 0);
-                int batchId = e2.GetData("batch_id", 0);
+                Element editedTr = e.SelectParent("tr", 0);
+                int batchId = editedTr.GetData("batch_id", 0);
                 goods.ForEach(delegate(Element element)
                 {
                     element.SetData("batch_id", batchId);
@@ -2320,15 +2320,15 @@ namespace LorreZo.Control
             }
             else if ("expire_date".Equals(key))
             {
-                Element e2 = e.SelectParent("tr", 0);
-                string expireDate = e2.GetData("expire_date", string.Empty);
+                Element editedTr = e.SelectParent("tr", 0);
+                string expireDate = editedTr.GetData("expire_date", string.Empty);
                 goods.ForEach(delegate(Element element){
                     element.SetData("expire_date", expireDate);
                 }, selector);
             }
-            goods.ForEach(delegate(Element e2)
+            goods.ForEach(delegate(Element tr)
             {
-                e2.SetAttr("changed", string.Empty);
+                tr.SetAttr("changed", string.Empty);
             }, selector);
 
             switch (key)
