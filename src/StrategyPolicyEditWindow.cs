@@ -1562,29 +1562,28 @@ namespace LorreZo.Control
                 if (g.Field("num") != null)
                 {
                     decimal old = g.Field("num").Value.ToDecimal();
-                    decimal selNum2 = selNum.ToDecimal();
-                    g.Field("num").SetValue(ModelUtils.ToGoodsNum(old + selNum2));
+                    g.Field("num").SetValue(ModelUtils.ToGoodsNum(old + selNum.ToDecimal()));
                     SelectRow(isSrc == 1 ? src : isSrc == 2? dest : swap, g);
                 }
                 return;
             }
 
-            Element g2 = null;
+            Element newTr = null;
             if (isSrc == 1)
             {
-                g2 = Q("#goods_spec_temp > tr").Clone();
-                g2.AppendTo(src).SetAttr("edit");
+                newTr = Q("#goods_spec_temp > tr").Clone();
+                newTr.AppendTo(src).SetAttr("edit");
             }
             else if (isSrc == 2)
             {
-                g2 = Q("#goods_spec_temp >tr").Clone();
-                g2.AppendTo(dest);
-                SelectRow(dest, g2);
+                newTr = Q("#goods_spec_temp >tr").Clone();
+                newTr.AppendTo(dest);
+                SelectRow(dest, newTr);
             }
             else {
-                g2 = Q("#goods_spec_temp2 > tr").Clone();
-                g2.AppendTo(swap);
-                SelectRow(swap, g2);
+                newTr = Q("#goods_spec_temp2 > tr").Clone();
+                newTr.AppendTo(swap);
+                SelectRow(swap, newTr);
             }
 
             Row r = DB.Row("goods.GoodsSpec.get", specId);
@@ -1592,8 +1591,8 @@ namespace LorreZo.Control
             // The row shows "否" for display. The machine-readable flag is kept in the is_suite
             // data, which OnSave reads.
             r["is_suite"] = "否";
-            g2.Bind(r, "spec_id");
-            g2.SetData("is_suite", 0);
+            newTr.Bind(r, "spec_id");
+            newTr.SetData("is_suite", 0);
         }
 
         /// <summary>
@@ -1611,8 +1610,8 @@ namespace LorreZo.Control
                 g.SetState(ElementState.STATE_CHECKED);
                 return;
             }
-            Element g2 = Q("#goods_spec_temp >tr").Clone();
-            g2.AppendTo(dest);
+            Element newTr = Q("#goods_spec_temp >tr").Clone();
+            newTr.AppendTo(dest);
 
             Row r = DB.Row("goods.Suite.get", suiteId);
             // spec_id is set to the suite id so Bind's key and the row's rec_id come out like a
@@ -1622,8 +1621,8 @@ namespace LorreZo.Control
             r["goods_name"] = r["suite_name"];
             r["num"] = ModelUtils.ToGoodsNum(num);
             r["is_suite"] = "是";
-            g2.Bind(r, "spec_id");
-            g2.SetData("is_suite", 1);
+            newTr.Bind(r, "spec_id");
+            newTr.SetData("is_suite", 1);
         }
 
         /// <summary>
