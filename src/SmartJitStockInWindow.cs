@@ -543,9 +543,9 @@ namespace LorreZo.Control
                 Alert("请选择箱子");
                 return;
             }
-            IDictionary<string, object> ret = (IDictionary<string, object>)DB.Call("wms.stockin.JitRefund.getPackAndPackedNum", refundId, boxNo);
-            int packNum = ret.GetValue("pack_num", 0).ToInteger();
-            int packedNum = ret.GetValue("packed_num", 0).ToInteger();
+            IDictionary<string, object> packInfo = (IDictionary<string, object>)DB.Call("wms.stockin.JitRefund.getPackAndPackedNum", refundId, boxNo);
+            int packNum = packInfo.GetValue("pack_num", 0).ToInteger();
+            int packedNum = packInfo.GetValue("packed_num", 0).ToInteger();
             Q("#packed_goods_num").SetValue(packedNum);
             Q("#pack_goods_num").SetValue(packNum);
         }
@@ -1050,11 +1050,11 @@ namespace LorreZo.Control
                 {
                     // A new record sends only rows with num above 0. Here defect is read as well,
                     // which the update branch does not read.
-                    Dictionary<string, object> dic = element.Fields(true, "rec_id", "spec_id", "base_unit_id", "batch_id", "defect");
-                    dic.Append(element.Fields(false, "expect_num", "num", "num2", "unit_id", "unit_ratio"));
-                    if (dic.GetValue("num", 0).ToInteger() > 0)
+                    Dictionary<string, object> goodsInfo = element.Fields(true, "rec_id", "spec_id", "base_unit_id", "batch_id", "defect");
+                    goodsInfo.Append(element.Fields(false, "expect_num", "num", "num2", "unit_id", "unit_ratio"));
+                    if (goodsInfo.GetValue("num", 0).ToInteger() > 0)
                     {
-                        goodsData.Add(dic);
+                        goodsData.Add(goodsInfo);
                         isSpecEmpty = false;
                     }
                 });
@@ -1078,11 +1078,11 @@ namespace LorreZo.Control
             {
                 info[boxNo].ForEach(delegate (Element element)
                 {
-                    Dictionary<string, object> dic = element.Fields(true, "rec_id", "spec_id", "base_unit_id", "batch_id");
-                    dic.Append(element.Fields(false, "expect_num", "num", "num2", "unit_id", "unit_ratio"));
-                    if (dic.GetValue("num", 0).ToInteger() > 0)
+                    Dictionary<string, object> goodsInfo = element.Fields(true, "rec_id", "spec_id", "base_unit_id", "batch_id");
+                    goodsInfo.Append(element.Fields(false, "expect_num", "num", "num2", "unit_id", "unit_ratio"));
+                    if (goodsInfo.GetValue("num", 0).ToInteger() > 0)
                     {
-                        goodsData.Add(dic);
+                        goodsData.Add(goodsInfo);
                         isSpecEmpty = false;
                     }
                 });
@@ -1121,8 +1121,8 @@ namespace LorreZo.Control
                 condition.Add(stockinId);
                 // A non-empty result is a list of errors keyed by order_id. Only an empty result
                 // counts as success and clears stockinId.
-                IList ret = (IList)DB.Call("wms.stockin.JitRefund.submitAndCheck", condition, false, false, searchGoods == SCAN_BY_ERROR);
-                if (ret != null && ret.Count > 0)
+                IList checkErrors = (IList)DB.Call("wms.stockin.JitRefund.submitAndCheck", condition, false, false, searchGoods == SCAN_BY_ERROR);
+                if (checkErrors != null && checkErrors.Count > 0)
                 {
                     ErrorListWindow.Show(this, new ErrorListParams()
                     {
@@ -1133,7 +1133,7 @@ namespace LorreZo.Control
                             {"order_no", "入库单编号"},
                             {"error", "错误原因"}
                         },
-                        Rows = ret
+                        Rows = checkErrors
                     });
                 }
                 else
