@@ -446,18 +446,18 @@ namespace LorreZo.Control
         [SelectChanged("#note")]
         void OnClickAddNote(Element e)
         {
-            string str;
+            string note;
             if (e.TagName == "widget")
             {
-                str = Q("#note>popup>option:checked").Text;
+                note = Q("#note>popup>option:checked").Text;
             }
             else
             {
-                str = e.Text;
+                note = e.Text;
             }
 
             // "无" is the text of an empty quick button, so clicking one adds nothing.
-            if (str == "无")
+            if (note == "无")
             {
                 return;
             }
@@ -467,11 +467,11 @@ namespace LorreZo.Control
             // separator in front.
             if (message == string.Empty)
             {
-                Q("#message").SetValue(message + str);
+                Q("#message").SetValue(message + note);
             }
             else
             {
-                Q("#message").SetValue((message + "；" + str));
+                Q("#message").SetValue((message + "；" + note));
             }
         }
 
@@ -560,17 +560,17 @@ namespace LorreZo.Control
         [SelectChanged("#note")]
         void OnClickAddNote(Element e)
         {
-            string str;
+            string note;
             if (e.TagName == "widget")
             {
-                str = Q("#note>popup>option:checked").Text;
+                note = Q("#note>popup>option:checked").Text;
             }
             else
             {
-                str = e.Text;
+                note = e.Text;
             }
 
-            if (str == "无")
+            if (note == "无")
             {
                 return;
             }
@@ -578,11 +578,11 @@ namespace LorreZo.Control
             var message = Q("#message").StringValue;
             if (message == string.Empty)
             {
-                Q("#message").SetValue(message + str);
+                Q("#message").SetValue(message + note);
             }
             else
             {
-                Q("#message").SetValue((message + "；" + str));
+                Q("#message").SetValue((message + "；" + note));
             }
         }
 
