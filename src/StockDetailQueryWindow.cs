@@ -1110,7 +1110,7 @@ namespace LorreZo.Control
             List<int> specList = new List<int>();
             List<Boolean> defectList = new List<bool>();
             List<Element> rows_selected = A("#stock_spec_list > tr:checked");
-            String str = "确定要修改标记吗?";
+            String confirmText = "确定要修改标记吗?";
             if (rows_selected.Count == 0)
             {
                 this.Alert("请选择要修改的货品");
@@ -1136,15 +1136,15 @@ namespace LorreZo.Control
             {
                 if (warehouseIdList.Count == 1)
                 {
-                    str = "确定要修改单个仓库的标记吗？";
+                    confirmText = "确定要修改单个仓库的标记吗？";
                 }
                 else if (warehouseIdList.Count == 0)
                 {
-                    str = "确定要修改所有有权限仓库的标记吗？";
+                    confirmText = "确定要修改所有有权限仓库的标记吗？";
                 }
                 else if (warehouseIdList.Count > 1)
                 {
-                    str = "确定要修改多个仓库的标记吗？";
+                    confirmText = "确定要修改多个仓库的标记吗？";
                 }
             }
             else if (rows_selected.Count > 500)
@@ -1153,7 +1153,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            if (!this.Confirm(str))
+            if (!this.Confirm(confirmText))
             {
                 return;
             }
@@ -1321,11 +1321,11 @@ namespace LorreZo.Control
             var row = DB.Row("setting.CommonFlag.getFlagStyle", flagId);
             if (row != null)
             {
-                String str = row.GetValue("style", String.Empty).ToString();
+                String styleText = row.GetValue("style", String.Empty).ToString();
                 // The flag style is a comma-separated list read by position: background, colour,
                 // font, underline, italic, bold. The last three are on when the value is "1". For
                 // example, "#ff0,#000,SimSun,1,0,1" gives yellow, black, SimSun, underlined, bold.
-                String[] styles = str.Split(',');
+                String[] styles = styleText.Split(',');
                 foreach (var element in selectRows)
                 {
                     element.SetStyleAttr("background-color", styles[0], true);
