@@ -596,8 +596,8 @@ namespace LorreZo.Control
             addfenxiaogoodsParams.TransformFx = false;
             addfenxiaogoodsParams.ItemidList = itemIds;
             addfenxiaogoodsParams.GoodsType = goods_type;
-            int result2 = this.DoModal<LeftOverGoodsSetWindow, FxSetLeftOverGoodsParams>(null, addfenxiaogoodsParams);
-            if (result2 == 1)
+            int dialogResult = this.DoModal<LeftOverGoodsSetWindow, FxSetLeftOverGoodsParams>(null, addfenxiaogoodsParams);
+            if (dialogResult == 1)
             {
                 goodsPriceList.DbRefresh();
             }
