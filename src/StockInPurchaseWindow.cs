@@ -145,8 +145,8 @@ namespace LorreZo.Control
 
                 stockinOrderInfo.Field("warehouse_id").ForEach(element =>
                 {
-                    int id2 = element.AttrInt("value", 0);
-                    if (warehouseList.IndexOf(id2) < 0)
+                    int optionWarehouseId = element.AttrInt("value", 0);
+                    if (warehouseList.IndexOf(optionWarehouseId) < 0)
                     {
                         element.SetStyleAttr("display", "none");
                     }
