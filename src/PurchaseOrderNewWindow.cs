@@ -760,8 +760,8 @@ namespace LorreZo.Control
                     else
                     {
                         exist_tr.SelectParent("tr", 0).SetAttr("changed", "");
-                        Element num = exist_tr.Field("num");
-                        num.SetValue(ModelUtils.ToGoodsNum(specNum));
+                        Element numElement = exist_tr.Field("num");
+                        numElement.SetValue(ModelUtils.ToGoodsNum(specNum));
                         exist_tr.Field("num2").SetValue(ModelUtils.ToGoodsNum(specNum / exist_tr.Field("unit_ratio").DecimalValue));
 
                         CalcGoodWeight(exist_tr);
@@ -988,12 +988,12 @@ namespace LorreZo.Control
                 {
                     scTr.Field("num3").SetValue(0);
                 }
-                Element num = scTr.Field("num");
+                Element numElement = scTr.Field("num");
                 Element safety = scTr.Field("safe_stock_upper");
                 Element stockcout = scTr.Field("avaliable_send_num");
                 // A new row goes red when purchase quantity plus sendable stock exceeds the safety
                 // upper limit. For example, 50 + 80 > 100.
-                if (num.DecimalValue+stockcout.DecimalValue > safety.DecimalValue)
+                if (numElement.DecimalValue+stockcout.DecimalValue > safety.DecimalValue)
                 {
                     scTr.Field("num").SetStyleAttr("background", "red");
                     scTr.Field("num").SetAttr("title", "采购量+可发库存>警戒库存上限");
@@ -1023,8 +1023,8 @@ namespace LorreZo.Control
             {
                 
                 exist_tr.SelectParent("tr", 0).SetAttr("changed", "");
-                Element num = exist_tr.Field("num");
-                num.SetValue(ModelUtils.ToGoodsNum(num.DecimalValue + specNum));
+                Element numElement = exist_tr.Field("num");
+                numElement.SetValue(ModelUtils.ToGoodsNum(numElement.DecimalValue + specNum));
 
                
 
@@ -1254,7 +1254,7 @@ namespace LorreZo.Control
             tr.SetData("unit_id", unitId);
 
             Element unitRatio = tr.Field("unit_ratio");
-            Element num2 = tr.Field("num2");
+            Element auxNumElement = tr.Field("num2");
 
             if (unitId == 0)
             {
@@ -1269,7 +1269,7 @@ namespace LorreZo.Control
 
             // Changing the unit keeps the base quantity and recomputes num2, and the auxiliary
             // price becomes ratio × price. For example, 12 × 10 gives 120.
-            num2.SetValue(ModelUtils.ToGoodsTrimNum(tr.Field("num").DecimalValue / unitRatio.DecimalValue));
+            auxNumElement.SetValue(ModelUtils.ToGoodsTrimNum(tr.Field("num").DecimalValue / unitRatio.DecimalValue));
             ChangeColorByNum2(tr);
 
             decimal price = tr.Field("price").DecimalValue;
@@ -1377,8 +1377,7 @@ namespace LorreZo.Control
                 // as zero, so figures from the previous warehouse do not stay on screen.
                 foreach (Row mult_specNum in mult_specNums)
                 {
-                    int specId2 = mult_specNum["spec_id"].ToInteger();
-                    if (specId == specId2)
+                    if (specId == mult_specNum["spec_id"].ToInteger())
                     {
                         foreach (string fieldName in fieldNames)
                         {
@@ -1613,14 +1612,14 @@ namespace LorreZo.Control
             schequerye.ForEach(delegate(Element element)
             {
                 decimal minPurchaseNum = element.Field("min_purchase_num").DecimalValue;
-                decimal num = element.Field("num").DecimalValue;
-                if (num <= 0)
+                decimal purchaseNum = element.Field("num").DecimalValue;
+                if (purchaseNum <= 0)
                 {
                     element.SetStyleAttr("color", "red");
                     throw new AlertException("采购量应大于0");
                 }
 
-                if(num < minPurchaseNum)
+                if(purchaseNum < minPurchaseNum)
                 {
                     element.SetStyleAttr("color", "red");
                 }
@@ -1667,12 +1666,12 @@ namespace LorreZo.Control
                     }
 
                     String spec_no = element.Field("spec_no").StringValue;
-                    if (num < stockinNum)
+                    if (purchaseNum < stockinNum)
                     {
                         throw new AlertException("采购量需大于" + stockinNumStr + "，商家编码：" + spec_no);
                     }
                     decimal arriveNum = element.Field("arrive_num").DecimalValue;
-                    if (num < arriveNum)
+                    if (purchaseNum < arriveNum)
                     {
                         throw new AlertException("采购量不能小于到货量，商家编码：" + spec_no);
                     }
@@ -1697,10 +1696,10 @@ namespace LorreZo.Control
 
                 if (unitColor && element.Field("unit_id").IntegerValue != 0)
                 {
-                    Element num2 = element.Field("num2");
+                    Element auxNumElement = element.Field("num2");
                     // Comparing with the integer value catches fractional auxiliary quantities.
                     // For example, 2.5 auxiliary units is refused when unit colouring is on.
-                    if (num2.DecimalValue > num2.IntegerValue)
+                    if (auxNumElement.DecimalValue > auxNumElement.IntegerValue)
                     {
                         element.SetStyleAttr("color", "green");
                         throw new AlertException("辅助采购量不为整数");
@@ -1849,8 +1848,7 @@ namespace LorreZo.Control
                         bool stockin_over = updateOrders.ContainsKey("stockin_over") ? updateOrders["stockin_over"].ToBool() : false;
                         if (stockin_over && Confirm("该采购单中采购确认量全部等于已入库量，是否完成入库？"))
                         {
-                            object r2 = DB.Call("purchase.PurchaseOrder.updateStatus", purchaseID);
-                            Alert(Convert.ToBoolean(r2) ? "采购单状态更新成功" : "采购单状态更新失败");
+                            Alert(Convert.ToBoolean(DB.Call("purchase.PurchaseOrder.updateStatus", purchaseID)) ? "采购单状态更新成功" : "采购单状态更新失败");
                         }
                     }
 
@@ -2141,8 +2139,8 @@ namespace LorreZo.Control
 
                     if (unitColor && row["unit_id"].ToInteger() != 0)
                     {
-                        decimal num2 = row["num2"].ToDecimal(0);
-                        if (num2 % 1 != 0)
+                        decimal auxNum = row["num2"].ToDecimal(0);
+                        if (auxNum % 1 != 0)
                         {
                             trElement.SetStyleAttr("color", "green", false);
                         }
@@ -2161,9 +2159,9 @@ namespace LorreZo.Control
 
                     tr.SetAttr("changed", false);
                     Element numElement = tr.Field("num");
-                    decimal num = numElement.DecimalValue + purchaseNum;
-                    numElement.SetValue(ModelUtils.ToGoodsNum(num), true);
-                    tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / tr.Field("unit_ratio").DecimalValue), true);
+                    decimal totalNum = numElement.DecimalValue + purchaseNum;
+                    numElement.SetValue(ModelUtils.ToGoodsNum(totalNum), true);
+                    tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(totalNum / tr.Field("unit_ratio").DecimalValue), true);
                     CalcGoodWeight(tr);
                     if (isPrice)
                     {
@@ -2486,14 +2484,14 @@ namespace LorreZo.Control
             schequerye.ForEach(delegate(Element element)
             {
                 decimal minPurchaseNum = element.Field("min_purchase_num").DecimalValue;
-                decimal num = element.Field("num").DecimalValue;
-                if (num <= 0)
+                decimal purchaseNum = element.Field("num").DecimalValue;
+                if (purchaseNum <= 0)
                 {
                     element.SetStyleAttr("color", "red");
                     throw new AlertException("采购量应大于0");
                 }
 
-                if (num < minPurchaseNum)
+                if (purchaseNum < minPurchaseNum)
                 {
                     element.SetStyleAttr("color", "red");
                 }
@@ -2527,12 +2525,12 @@ namespace LorreZo.Control
                 {
                     decimal stockinNum = element.GetData("stockin_num", 0.00m);
                     String spec_no = element.Field("spec_no").StringValue;
-                    if (num < stockinNum)
+                    if (purchaseNum < stockinNum)
                     {
                         throw new AlertException("采购量需大于已入库量，商家编码：" + spec_no);
                     }
                     decimal arriveNum = element.Field("arrive_num").DecimalValue;
-                    if (num < arriveNum)
+                    if (purchaseNum < arriveNum)
                     {
                         throw new AlertException("采购量不能小于到货量，商家编码：" + spec_no);
                     }
@@ -2557,8 +2555,8 @@ namespace LorreZo.Control
 
                 if (unitColor && element.Field("unit_id").IntegerValue != 0)
                 {
-                    Element num2 = element.Field("num2");
-                    if (num2.DecimalValue > num2.IntegerValue)
+                    Element auxNumElement = element.Field("num2");
+                    if (auxNumElement.DecimalValue > auxNumElement.IntegerValue)
                     {
                         element.SetStyleAttr("color", "green");
                         throw new AlertException("辅助采购量不为整数");
@@ -3594,7 +3592,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            decimal num = tr.Field("num").DecimalValue;
+            decimal purchaseNum = tr.Field("num").DecimalValue;
             decimal price = tr.Field("price").DecimalValue;
             // A zero discount is treated as 1 (no discount) so the divisions below never divide by
             // zero. For example, price 10 with discount 0 gives a discounted price of 10.
@@ -3612,8 +3610,8 @@ namespace LorreZo.Control
                     // A quantity change keeps the unit prices and rescales the totals. For
                     // example, dis_price 8 × num 5 gives amount 40, and tax_price 9.04 × 5 gives
                     // tax_amount 45.20.
-                    amount = disPrice * num;
-                    taxAmount = taxPrice * num;
+                    amount = disPrice * purchaseNum;
+                    taxAmount = taxPrice * purchaseNum;
                     tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxAmount));
                     tr.Field("amount").SetValue(ModelUtils.ToAmount(amount));
                     break;
@@ -3622,41 +3620,41 @@ namespace LorreZo.Control
                     // 按照原来采购添加货品的逻辑计算税前价格、折扣、税后价格
                     disPrice = ModelUtils.ToAmount(price * discount).ToDecimal(0);
                     tr.Field("dis_price").SetValue(disPrice);
-                    tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * num));
+                    tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * purchaseNum));
 
                     taxPrice = ModelUtils.ToAmount(disPrice + disPrice * taxRate).ToDecimal(0);
                     tr.Field("tax_price").SetValue(taxPrice);
-                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * num));
+                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * purchaseNum));
                     tr.Field("unit_price").SetValue(ModelUtils.ToAmount(price * unitRate));
                     break;
                 case CalType.TYPE_DIS_PRICE:     //折后价格
                     disPriceChange(tr, price, discount, disPrice, unitRate);
-                    tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * num));
+                    tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * purchaseNum));
 
                     taxPrice = ModelUtils.ToAmount(disPrice * ( 1 + taxRate)).ToDecimal(0);
                     tr.Field("tax_price").SetValue(taxPrice);
-                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * num));
+                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * purchaseNum));
                     break;
                 case CalType.TYPE_AMOUNT:        //折后总额
                     // A last amount equal to the quantity turns the next amount edit into a no-op,
                     // once. The sentinel -1 restores normal handling. After a non-positive
                     // quantity was rejected, the repeated change event from that edit is swallowed
                     // here.
-                    if (num == lastAmount)
+                    if (purchaseNum == lastAmount)
                     {
                         lastAmount = -1;
                         return;
                     }
-                    if (num <= 0)
+                    if (purchaseNum <= 0)
                     {
-                        lastAmount = num;
+                        lastAmount = purchaseNum;
                         Alert("采购量必须大于0");
                         return;
                     }
 
                     amount = tr.Field("amount").DecimalValue;
                     //折后价格
-                    disPrice = ModelUtils.ToAmount(amount / num).ToDecimal(0);
+                    disPrice = ModelUtils.ToAmount(amount / purchaseNum).ToDecimal(0);
                     tr.Field("dis_price").SetValue(disPrice);
 
                     disPriceChange(tr, price, discount, disPrice, unitRate);
@@ -3664,7 +3662,7 @@ namespace LorreZo.Control
                     //含税价格
                     taxPrice = ModelUtils.ToAmount(disPrice + disPrice * taxRate).ToDecimal(0);
                     tr.Field("tax_price").SetValue(taxPrice);
-                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * num));
+                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * purchaseNum));
                     break;
                 case CalType.TYPE_TAX_RATE:      //税率
                     // Mode 1 treats the pre-tax price as fixed and moves the taxed price. Any
@@ -3675,7 +3673,7 @@ namespace LorreZo.Control
                         //含税价格
                         taxPrice = ModelUtils.ToAmount(disPrice + disPrice * taxRate).ToDecimal(0);
                         tr.Field("tax_price").SetValue(taxPrice);
-                        tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * num));
+                        tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * purchaseNum));
                     }
                     else
                     {
@@ -3685,7 +3683,7 @@ namespace LorreZo.Control
 
                         disPriceChange(tr, price, discount, disPrice, unitRate);
 
-                        tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * num));
+                        tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * purchaseNum));
                     }
                     break;
                 case CalType.TYPE_TAX_PRICE:     //含税成交价
@@ -3696,9 +3694,9 @@ namespace LorreZo.Control
                     disPriceChange(tr, price, discount, disPrice, unitRate);
 
                     //折后总价
-                    tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * num));
+                    tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * purchaseNum));
                     //含税总额
-                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * num));
+                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * purchaseNum));
                     break;
                 case CalType.TYPE_UNIT_PRICE:    //辅助单位成交价
                     //采购单价
@@ -3710,12 +3708,12 @@ namespace LorreZo.Control
                     tr.Field("dis_price").SetValue(disPrice);
 
                     //折后总价
-                    tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * num));
+                    tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * purchaseNum));
 
                     //含税单价、含税总额
                     taxPrice = ModelUtils.ToAmount(disPrice + disPrice * taxRate).ToDecimal(0);
                     tr.Field("tax_price").SetValue(taxPrice);
-                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * num));
+                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * purchaseNum));
                     break;
                 case CalType.TYPE_IMPORT_CAL_DIS_PRICE: //折扣
                     break;
@@ -3729,15 +3727,15 @@ namespace LorreZo.Control
                     disPriceChange(tr, price, discount, disPrice, unitRate);
 
                     //折后总价
-                    tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * num));
+                    tr.Field("amount").SetValue(ModelUtils.ToAmount(disPrice * purchaseNum));
                     //含税总额
-                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * num));
+                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * purchaseNum));
                     break;
                 case CalType.TYPE_IMPORT_CAL_TAX_PRICE: //导入计算
                     // 数据的有效性： amount 和 disPrice 设置为 0 后，先根据第一个数据的有效性进行计算,进行优先级控制
                     if (!amount.Equals(0) && disPrice.Equals(0))
                     {
-                        disPrice = amount / num;
+                        disPrice = amount / purchaseNum;
                     }
                     else
                     {
@@ -3745,7 +3743,7 @@ namespace LorreZo.Control
                         {
                             disPrice = ModelUtils.ToAmount(price * discount).ToDecimal(0);
                         }
-                        amount = disPrice * num;
+                        amount = disPrice * purchaseNum;
                     }
                     tr.Field("amount").SetValue(ModelUtils.ToAmount(amount));//先根据amount计算价格
 
@@ -3759,7 +3757,7 @@ namespace LorreZo.Control
 
                     taxPrice = ModelUtils.ToAmount(disPrice + disPrice * taxRate).ToDecimal(0);
                     tr.Field("tax_price").SetValue(ModelUtils.ToAmount(taxPrice));
-                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * num));
+                    tr.Field("tax_amount").SetValue(ModelUtils.ToAmount(taxPrice * purchaseNum));
 
                     // 辅助采购单价随着其他改变
                     tr.Field("unit_price").SetValue(ModelUtils.ToAmount(price * unitRate));
@@ -3767,19 +3765,19 @@ namespace LorreZo.Control
                 case CalType.TYPE_TAX_AMOUNT:
                     // Same one-shot guard as for amount, using lastTaxAmount for edits to the tax
                     // amount.
-                    if (num == lastTaxAmount)
+                    if (purchaseNum == lastTaxAmount)
                     {
                         lastTaxAmount = -1;
                         return;
                     }
-                    if (num <= 0)
+                    if (purchaseNum <= 0)
                     {
-                        lastTaxAmount = num;
+                        lastTaxAmount = purchaseNum;
                         Alert("采购量必须大于0");
                         return;
                     }
                     //含税价格
-                    taxPrice = taxAmount / num;
+                    taxPrice = taxAmount / purchaseNum;
                     tr.Field("tax_price").SetValue(ModelUtils.ToAmount(taxPrice));
                     //折后价格
                     disPrice = taxPrice / (1+taxRate);
@@ -3788,7 +3786,7 @@ namespace LorreZo.Control
                     disPriceChange(tr, price, discount, disPrice, unitRate);
                     
                     //折后总价
-                    amount = disPrice * num;
+                    amount = disPrice * purchaseNum;
                     tr.Field("amount").SetValue(ModelUtils.ToAmount(amount));
                     break;
                 default:
@@ -3949,8 +3947,8 @@ namespace LorreZo.Control
                 }
                 if (tr.Field("unit_id").IntegerValue != 0)
                 {
-                    Element num2 = tr.Field("num2");
-                    if (num2.DecimalValue > num2.IntegerValue)
+                    Element auxNumElement = tr.Field("num2");
+                    if (auxNumElement.DecimalValue > auxNumElement.IntegerValue)
                     {
                         tr.SetStyleAttr("color", "green", isUpdate);
                     }
@@ -3964,24 +3962,24 @@ namespace LorreZo.Control
         #endregion
         //前端编辑的时候改变采购量字段颜色
         private void ChangeColorByEditNum(Element tr) {
-            Element num = tr.Field("num");
-            Element hav118 = tr.Field("num3");
+            Element numElement = tr.Field("num");
+            Element unreferencedNumElement = tr.Field("num3");
             Element safety = tr.Field("safe_stock_upper");
             Element stockcout = tr.Field("avaliable_send_num");
             // num3 is the unreferenced request quantity. A value of 0 means no request limit
             // applies.
             decimal tip=0;
-            if (hav118 != null)
+            if (unreferencedNumElement != null)
             {
-                tip = hav118.DecimalValue;
+                tip = unreferencedNumElement.DecimalValue;
             }
             else {
                 tip = 0;
             }
-            if (num.DecimalValue > tip && tip > 0)
+            if (numElement.DecimalValue > tip && tip > 0)
             {
                 tr.Field("num").SetStyleAttr("background", "yellow");
-                tr.Field("num").SetAttr("title", "大于采购申请单,未引用量" + hav118.IntegerValue + "");
+                tr.Field("num").SetAttr("title", "大于采购申请单,未引用量" + unreferencedNumElement.IntegerValue + "");
 
             }
             else
@@ -3990,20 +3988,20 @@ namespace LorreZo.Control
                 tr.Field("num").RemoveAttr("title");
                 // The safety-limit check runs only when the request-limit warning is not shown, so
                 // yellow takes priority over red.
-                if (num.DecimalValue + stockcout.DecimalValue > safety.DecimalValue)
+                if (numElement.DecimalValue + stockcout.DecimalValue > safety.DecimalValue)
                 {
                     tr.Field("num").SetStyleAttr("background", "red");
                     tr.Field("num").SetAttr("title", "采购量+可发库存>警戒库存上限");
                 }
             }
-            string a = num.StyleAttr("background-color");
+            string a = numElement.StyleAttr("background-color");
             if (!String.IsNullOrEmpty(a) && a.Equals("#ff0000"))
             {
-                num.SetAttr("purchaseNumInvalid");
+                numElement.SetAttr("purchaseNumInvalid");
             }
             else
             {
-                num.RemoveAttr("purchaseNumInvalid");
+                numElement.RemoveAttr("purchaseNumInvalid");
             }
         }
         #region 价格配置
@@ -4035,36 +4033,36 @@ namespace LorreZo.Control
             int type = e.GetData("int_type", 0);
             this.ForEach(delegate(Element element)
             {
-                decimal num2 = element.Field("num2").DecimalValue;
+                decimal auxNum = element.Field("num2").DecimalValue;
                 // Rounding auxiliary quantities: values between 0 and 1 become 1 and non-positive
                 // values become 0. Type 0 rounds up, 1 rounds down, 2 rounds half up (2.5 gives
-                // 3). The base quantity is then num2 × ratio.
-                if (num2 < 1 && num2 > 0)
+                // 3). The base quantity is then auxNum × ratio.
+                if (auxNum < 1 && auxNum > 0)
                 {
-                    num2 = 1;
+                    auxNum = 1;
                 }
-                else if (num2 <= 0)
+                else if (auxNum <= 0)
                 {
-                    num2 = 0;
+                    auxNum = 0;
                 }
                 else
                 {
                     switch (type)
                     {
                         case 0:
-                            num2 = Math.Ceiling(num2);
+                            auxNum = Math.Ceiling(auxNum);
                             break;
                         case 1:
-                            num2 = Math.Floor(num2);
+                            auxNum = Math.Floor(auxNum);
                             break;
                         case 2:
-                            num2 = Math.Floor(num2 + 0.5m);
+                            auxNum = Math.Floor(auxNum + 0.5m);
                             break;
                         default:
                             break;
                     }
                 }
-                element.Field("num2").SetValue(num2);
+                element.Field("num2").SetValue(auxNum);
                 element.SetAttr("changed", "");
                 element.Field("num").SetValue(ModelUtils.ToGoodsNum(element.Field("num2").DecimalValue * element.Field("unit_ratio").DecimalValue));
 
@@ -4138,14 +4136,14 @@ namespace LorreZo.Control
         [Click(".btn_sel_batch")]
         private void OnClickSelectBatch(Element e)
         {
-            Element e1 = e.Parent;
-            if (e1 == null)
+            Element batchTd = e.Parent;
+            if (batchTd == null)
             {
                 return;
             }
 
-            Element e2 = e1.Parent;
-            if (e2 == null)
+            Element tr = batchTd.Parent;
+            if (tr == null)
             {
                 return;
             }
@@ -4153,8 +4151,8 @@ namespace LorreZo.Control
             Element e_warehouse = Q("#sel_ware");//获取入库仓库
 
             int warehouseId = e_warehouse == null ? 0 : e_warehouse.IntegerValue;
-            string specNo = e2.Field("spec_no").StringValue;
-            bool isDefect = e2.GetData("defect", 0).ToBool();
+            string specNo = tr.Field("spec_no").StringValue;
+            bool isDefect = tr.GetData("defect", 0).ToBool();
             StockBatchSelectParams param = new StockBatchSelectParams()
             {
                 //标志
@@ -4165,10 +4163,10 @@ namespace LorreZo.Control
             };
             if (DoModal<StockBatchSelectWindow,StockBatchSelectParams>(null, param) == IDOK)
             {
-                e1.Q("[field='batch_no']").SetValue(param.BatchNO);
-                e2.SetData("batch_id", param.BatchId);
-                this.lastChangeUid = e2.Field("batch_no").UID;
-                e2.SetAttr("changed");
+                batchTd.Q("[field='batch_no']").SetValue(param.BatchNO);
+                tr.SetData("batch_id", param.BatchId);
+                this.lastChangeUid = tr.Field("batch_no").UID;
+                tr.SetAttr("changed");
             }
         }
 
