@@ -26,8 +26,8 @@ namespace LorreZo.Control
 
             // The picture setting is stored between sessions; the body's "nopic" attribute hides
             // pictures.
-            bool b = LDB.Cfg.Get("stock_move_goodspic_show", false);
-            if (!b)
+            bool showPic = LDB.Cfg.Get("stock_move_goodspic_show", false);
+            if (!showPic)
             {
                 var t = Q("body");
                 t.SetAttr("nopic", "true", true);
@@ -36,7 +36,7 @@ namespace LorreZo.Control
 
             if (Q("#show_pic") != null)
             {
-                Q("#show_pic").ChangeState(b, ElementState.STATE_CHECKED, true);
+                Q("#show_pic").ChangeState(showPic, ElementState.STATE_CHECKED, true);
             }
 
             Q("#goods_list").Xcall("attach", "wms.MoveOrder.getDetailAdapter");
@@ -216,11 +216,11 @@ namespace LorreZo.Control
                     exists.SetAttr("changed", "1", true);
 
                     var numEl = exists.Field("num");
-                    var num = numEl.DecimalValue + adjustNums[i];
+                    var newNum = numEl.DecimalValue + adjustNums[i];
 
                     decimal unit_ratio = exists.Field("unit_ratio").DecimalValue;
-                    numEl.SetValue(ModelUtils.ToGoodsNum(num), true);
-                    exists.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / unit_ratio), true);
+                    numEl.SetValue(ModelUtils.ToGoodsNum(newNum), true);
+                    exists.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNum / unit_ratio), true);
 
 
                     last = exists;
@@ -325,10 +325,10 @@ namespace LorreZo.Control
                     tr.Field("unit_ratio").SetValue("1.00", true);
                 }
                 // One scan adds one base unit to whatever the template row starts with.
-                decimal num = tr.Field("num").DecimalValue + 1;
+                decimal newNum = tr.Field("num").DecimalValue + 1;
                 decimal unit_ratio = tr.Field("unit_ratio").DecimalValue;
-                tr.Field("num2").SetValue(ModelUtils.ToGoodsNum(num / unit_ratio), true);
-                tr.Field("num").SetValue(num, true);
+                tr.Field("num2").SetValue(ModelUtils.ToGoodsNum(newNum / unit_ratio), true);
+                tr.Field("num").SetValue(newNum, true);
                 //9.光标移至最后一行
                 tr.ScrollToView(false, false);
 
@@ -337,9 +337,9 @@ namespace LorreZo.Control
             else
             {
                 //5.有的话,数量在原来基础上加1    
-                Element num = existEl.Field("num");
-                decimal new_num = num.DecimalValue + 1;
-                num.SetValue(ModelUtils.ToGoodsNum(new_num), true);
+                Element numEl = existEl.Field("num");
+                decimal new_num = numEl.DecimalValue + 1;
+                numEl.SetValue(ModelUtils.ToGoodsNum(new_num), true);
                 decimal unit_ratio = existEl.Field("unit_ratio").DecimalValue;
                 existEl.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(new_num / unit_ratio), true);
                 existEl.ScrollToView(false, false);
@@ -459,16 +459,16 @@ namespace LorreZo.Control
         protected void getStockNum(Element tr)
         {
 
-            object num = DB.Call("wms.StockSpec.getPositionStock", warehouseId,
+            object stockNum = DB.Call("wms.StockSpec.getPositionStock", warehouseId,
                 tr.GetData("from_position_id", 0),
                 tr.GetData("spec_id", 0),
                 tr.Field("defect").BoolValue);
 
-            if (num == null)
+            if (stockNum == null)
             {
-                num = 0;
+                stockNum = 0;
             }
-            tr.Field("stock_num").SetValue(ModelUtils.ToGoodsNum(num), true);
+            tr.Field("stock_num").SetValue(ModelUtils.ToGoodsNum(stockNum), true);
 
         }
 
@@ -775,9 +775,9 @@ namespace LorreZo.Control
             object ratio = DB.Call("setting.MeasureUnit.getBaseRatio", tr.Field("unit_id").IntegerValue);
 
 
-            decimal num = tr.Field("num").DecimalValue;
-            decimal num2 = num / ratio.ToDecimal();
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num2), true);
+            decimal baseNum = tr.Field("num").DecimalValue;
+            decimal auxNum = baseNum / ratio.ToDecimal();
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(auxNum), true);
 
 
             tr.Field("unit_ratio").SetValue(ratio, true);
@@ -804,8 +804,8 @@ namespace LorreZo.Control
                 return;
             }
 
-            decimal num = tr.Field("num").DecimalValue;
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / tr.Field("unit_ratio").DecimalValue), true);
+            decimal baseNum = tr.Field("num").DecimalValue;
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(baseNum / tr.Field("unit_ratio").DecimalValue), true);
 
             this.lastChangeUid = (e.UID);
 
@@ -831,10 +831,10 @@ namespace LorreZo.Control
                 ratio = 1;
             }
 
-            decimal num2 = tr.Field("num2").DecimalValue;
+            decimal auxNum = tr.Field("num2").DecimalValue;
 
-            decimal num = num2 * ratio;
-            tr.Field("num").SetValue(ModelUtils.ToGoodsNum(num), true);
+            decimal baseNum = auxNum * ratio;
+            tr.Field("num").SetValue(ModelUtils.ToGoodsNum(baseNum), true);
 
 
             this.lastChangeUid = (e.UID);
@@ -1382,17 +1382,17 @@ namespace LorreZo.Control
             ForEach((element) =>
             {
 
-                decimal num2 = element.Field("num2").DecimalValue;
+                decimal auxNum = element.Field("num2").DecimalValue;
 
                 // Any positive amount under one auxiliary unit becomes 1, and zero or negative
                 // becomes 0, whatever rounding was chosen.
-                if (num2 < 1 && num2 > 0)
+                if (auxNum < 1 && auxNum > 0)
                 {
-                    num2 = 1;
+                    auxNum = 1;
                 }
-                else if (num2 <= 0)
+                else if (auxNum <= 0)
                 {
-                    num2 = 0;
+                    auxNum = 0;
                 }
                 else
                 {
@@ -1400,19 +1400,19 @@ namespace LorreZo.Control
                     switch (type)
                     {
                         case 0:
-                            num2 = Math.Ceiling(num2);
+                            auxNum = Math.Ceiling(auxNum);
                             break;
                         case 1:
-                            num2 = Math.Floor(num2);
+                            auxNum = Math.Floor(auxNum);
                             break;
                         case 2:
-                            num2 = Math.Floor(num2 + 0.5m);
+                            auxNum = Math.Floor(auxNum + 0.5m);
                             break;
                     }
 
                 }
 
-                element.Field("num2").SetValue(num2, true);
+                element.Field("num2").SetValue(auxNum, true);
                 // This sets the changed mark to an empty value; the save only checks that the mark
                 // exists.
                 element.SetAttr("changed", string.Empty, true);
