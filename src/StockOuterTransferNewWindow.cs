@@ -535,7 +535,7 @@ namespace LorreZo.Control
             // A missing row is treated as passing.
             if (tr == null) return true;
 
-            decimal num = tr.Field("num").Value.ToDecimal();
+            decimal transferNum = tr.Field("num").Value.ToDecimal();
 
             decimal avalableNum = tr.Field("avaliable_num").Value.ToDecimal();
 
@@ -563,7 +563,7 @@ namespace LorreZo.Control
             // A row counts as overloaded when num exceeds either the available quantity or the
             // sendable quantity. The overload_stock_num attribute marks the row so that
             // #btn_chg_num can find it later.
-            if (num > avalableNum || num > availableSendNum)
+            if (transferNum > avalableNum || transferNum > availableSendNum)
             {
                 tr.SetStyleAttr("background", "red");
                 tr.SetAttr("overload_stock_num", string.Empty);
@@ -686,8 +686,7 @@ namespace LorreZo.Control
 
                         // IntegerValue drops any fractional part before adding 1, so a num of 2.5
                         // becomes 3.
-                        int num = numEl.IntegerValue + 1;
-                        numEl.SetValue(num);
+                        numEl.SetValue(numEl.IntegerValue + 1);
                         // num2 is the quantity in the auxiliary unit, computed as num /
                         // unit_ratio. For example, 24 / 12 gives 2.
                         prevTr.Field("num2").SetValue((numEl.Value.ToDecimal() / prevTr.Field("unit_ratio").Value.ToDecimal()).ToGoodsTrimNum());
@@ -1176,11 +1175,11 @@ namespace LorreZo.Control
             foreach (var per in enumerable)
             {
                 //解决前台修改价格可能精度误差
-                decimal value1 = per.Count().ToDecimal() * per.First().Field("in_price").DecimalValue;
-                decimal value2 = per.Sum(e => e.Field("in_price").DecimalValue);
+                decimal firstPriceTotal = per.Count().ToDecimal() * per.First().Field("in_price").DecimalValue;
+                decimal priceSum = per.Sum(e => e.Field("in_price").DecimalValue);
 
                 //由于精度误差，去除元素相乘与元素相加相结合，Deciual不能直接比较，需要调用CompareTo
-                if (value1.CompareTo(value2) != 0)
+                if (firstPriceTotal.CompareTo(priceSum) != 0)
                 {
                     var first = per.First();
                     
@@ -1227,8 +1226,7 @@ namespace LorreZo.Control
                 if (transferId == 0)
                 {
                     // The submit flag is passed to create as 1 or 0.
-                    object obj = DB.Call("wms.outer.OuterTransfer.create", dictOrder, dictDetail, isSubmit ? 1 : 0, string.Empty);
-                    transferId = (int)obj;
+                    transferId = (int)DB.Call("wms.outer.OuterTransfer.create", dictOrder, dictDetail, isSubmit ? 1 : 0, string.Empty);
                 }
                 else
                 {
@@ -1485,9 +1483,9 @@ namespace LorreZo.Control
                 // Rows with a zero quantity make the result false. An empty list passes.
                 if (null == tr) return;
 
-                decimal num = tr.Field("num").DecimalValue;
+                decimal transferNum = tr.Field("num").DecimalValue;
 
-                if (num == 0)
+                if (transferNum == 0)
                 {
                     result = false;
                     return;
@@ -1600,16 +1598,16 @@ namespace LorreZo.Control
                 ratioEl.SetValue(unit["base_ratio"]);
             }
 
-            decimal num = tr.Field("num").DecimalValue;
+            decimal transferNum = tr.Field("num").DecimalValue;
             // A zero quantity needs no num2, colour or total update.
-            if (num == 0) return;
+            if (transferNum == 0) return;
 
-            tr.Field("num2").SetValue((num / ratioEl.DecimalValue).ToGoodsTrimNum());
+            tr.Field("num2").SetValue((transferNum / ratioEl.DecimalValue).ToGoodsTrimNum());
 
             decimal stockNum = tr.Field("stock_num").DecimalValue;
             // After a unit change, only stock_num is compared, not the available or sendable
             // quantities.
-            if (num > stockNum)
+            if (transferNum > stockNum)
             {
                 tr.SetStyleAttr("background", "red");
             }
@@ -1655,9 +1653,9 @@ namespace LorreZo.Control
             DB.Call("wms.stocktransfer.Manage.deleteSnDetail", snIds);
 
             // The row quantity drops by one for each serial deleted.
-            decimal num = tr.Field("num").DecimalValue - snIds.Count.ToDecimal();
-            tr.Field("num").SetValue(num.ToGoodsNum());
-            tr.Field("num2").SetValue((num / tr.Field("unit_ratio").DecimalValue).ToGoodsTrimNum());
+            decimal newNum = tr.Field("num").DecimalValue - snIds.Count.ToDecimal();
+            tr.Field("num").SetValue(newNum.ToGoodsNum());
+            tr.Field("num2").SetValue((newNum / tr.Field("unit_ratio").DecimalValue).ToGoodsTrimNum());
             // Marks the row as changed after its quantity was edited through serial deletion.
             tr.SetAttr("changed", "1");
 
@@ -1857,9 +1855,9 @@ namespace LorreZo.Control
 
             // Each accepted serial adds one unit to the row, and num2 follows. For example, ratio
             // 10 with num 5 gives 0.5.
-            decimal num = tr.Field("num").DecimalValue + 1;
-            tr.Field("num").SetValue(num.ToGoodsNum());
-            tr.Field("num2").SetValue((num / tr.Field("unit_ratio").DecimalValue).ToGoodsTrimNum());
+            decimal newNum = tr.Field("num").DecimalValue + 1;
+            tr.Field("num").SetValue(newNum.ToGoodsNum());
+            tr.Field("num2").SetValue((newNum / tr.Field("unit_ratio").DecimalValue).ToGoodsTrimNum());
 
             CalcGoodsTotal();
             SelectTableRow(tr);
@@ -1896,13 +1894,13 @@ namespace LorreZo.Control
             // save aborts the import.
             if (!saveOrderForSn(false)) return;
 
-            object obj = Q("[import_code=fast_transfer_sn]").Import(this.transferId);
+            object importResult = Q("[import_code=fast_transfer_sn]").Import(this.transferId);
 
-            if (obj is Dictionary<string, Object>)
+            if (importResult is Dictionary<string, Object>)
             {
                 // A dictionary result from the import is shown as an error, but the order is still
                 // reloaded.
-                ShowException(obj);
+                ShowException(importResult);
             }
 
             LoadStockTransferOrder(transferId);
@@ -1971,12 +1969,12 @@ namespace LorreZo.Control
         private bool OnCheckDecimal()
         {
             var detailEl = Q("#select_goods_list");
-            bool flag = true;
+            bool allValid = true;
             detailEl.ForEach(element =>
             {
                 if (element.Exists("td[field='num'][invalid]"))
                 {
-                    flag = false;
+                    allValid = false;
                     // One invalid row is enough to return false.
                     return true;
                 }
@@ -1984,7 +1982,7 @@ namespace LorreZo.Control
                 return false;
             }, "tr:not([deleted]):not(.header)");
 
-            return flag;
+            return allValid;
         }
 
         /**
