@@ -375,17 +375,17 @@ namespace LorreZo.Control
         [Htmlayout.MouseClick("#btn_search_by_spec_no")]
         void OnClickSearchBySpecNo()
         {
-            var arg0 = new ExcelColumnImportParams
+            var importParams = new ExcelColumnImportParams
             {
                 Title = "导入商家编码",
                 ColumnName = "商家编码",
                 MaxCharCount = 39
             };
-            var result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg0);
+            var result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams);
             if (IDOK == result)
             {
                 var search_param = this.ToQueryParam(".flat_bar", "[qp]");
-                search_param.Add("no_list", arg0.ColumnData);
+                search_param.Add("no_list", importParams.ColumnData);
                 search_param.Add("no_list_type", "spec_no");
 
                 var warehouse_id = Q("#from_warehouse_id").Value;
@@ -482,9 +482,8 @@ namespace LorreZo.Control
             var numEl = tr.Field("num");
             var num2El = tr.Field("num2");
             var unitRatioEl = tr.Field("unit_ratio");
-            var num = numEl.Value;
             // num2 = num / unit_ratio. Example: 12 with ratio 6 gives 2. A ratio of 0 would throw.
-            num2El.SetValue((num.ToDecimal(0) / unitRatioEl.Value.ToDecimal(0)).ToGoodsTrimNum(), true);
+            num2El.SetValue((numEl.Value.ToDecimal(0) / unitRatioEl.Value.ToDecimal(0)).ToGoodsTrimNum(), true);
             this.UpdateTransferCount("#select_goods_list > tr:not(.header)", "all");
         }
         [ButtonStateChanged("#group_by_position")]
@@ -523,10 +522,10 @@ namespace LorreZo.Control
         void OnNum2Change(Htmlayout.Element e)
         {
             var tr = e.SelectParent("tr");
-            var num = tr.Field("num");
-            var num2 = tr.Field("num2");
+            var numEl = tr.Field("num");
+            var num2El = tr.Field("num2");
             // num = num2 × unit_ratio. Example: 2 × 6 gives 12.
-            num.SetValue(((num2.Value.ToDecimal(0)) * (tr.Field("unit_ratio").Value.ToDecimal(0))).ToGoodsNum(), true);
+            numEl.SetValue(((num2El.Value.ToDecimal(0)) * (tr.Field("unit_ratio").Value.ToDecimal(0))).ToGoodsNum(), true);
             this.CheckStockAvalable(tr);
             this.UpdateTransferCount("#select_goods_list > tr:not(.header)", "all");
         }
@@ -660,8 +659,7 @@ namespace LorreZo.Control
                 if (tr != null)
                 {
                     var numEl = tr.Q("edit[field='num']");
-                    var num = numEl.DecimalValue + 1;
-                    numEl.SetValue(num, true);
+                    numEl.SetValue(numEl.DecimalValue + 1, true);
                     tr.Field("num2").SetValue(
                          (numEl.Value.ToDecimal(0) / tr.Field("unit_ratio").Value.ToDecimal(0)).ToGoodsTrimNum(),
                          true);
@@ -703,16 +701,16 @@ namespace LorreZo.Control
             var tr = e.SelectParent("tr");
             var specId = tr.GetData("spec_id", 0);
             var warehouseId = Q("#to_warehouse_id").IntegerValue;
-            var arg0 = new PositionSelectParams
+            var positionParams = new PositionSelectParams
             {
                 WarehouseId = warehouseId,
                 SpecId = specId
             };
-            var result = this.DoModal<PositionSelectWindow, PositionSelectParams>(null, arg0);
+            var result = this.DoModal<PositionSelectWindow, PositionSelectParams>(null, positionParams);
             if (IDOK == result)
             {
-                tr.SetData("to_position_id", arg0.PositionId, true);
-                tr.Field("to_position_no").SetValue(arg0.PositionNO, true/*fire event*/);
+                tr.SetData("to_position_id", positionParams.PositionId, true);
+                tr.Field("to_position_no").SetValue(positionParams.PositionNO, true/*fire event*/);
             }
             
         }
@@ -1086,13 +1084,13 @@ namespace LorreZo.Control
                 this.LoadStockTransferOrder(this.transferId);
 
                 //打开释放单品库存窗口
-                var arg0 = new AvailableNumExtractReserveParams
+                var reserveParams = new AvailableNumExtractReserveParams
                 {
                     orderId = this.transferId,
                     orderType = 2
                 };
                 var result = DoModal<AvailableNumExtractReserveWindow, AvailableNumExtractReserveParams>
-                                (null, arg0);
+                                (null, reserveParams);
             }
         }
         bool OrderSave(bool isSubmit)
@@ -1347,13 +1345,13 @@ namespace LorreZo.Control
                 {
                     var remark = indexInfo.GetValue("remark", string.Empty).ToString();
                     indexInfo["remark"] = string.Empty;
-                    var remark2 = JSON.Stringify(indexInfo);
+                    var emptyRemarkStr = JSON.Stringify(indexInfo);
                     // Truncates the remark so the serialized header fits in 255 characters. The 2
                     // subtracted covers the two quote characters the remark value gains once it is
                     // serialized. Example: an empty-remark header of 200 characters leaves a
                     // 53-character remark. If the remark is already shorter than that, Substring
                     // throws and the empty catch leaves the remark empty.
-                    indexInfo["remark"] = remark.Substring(0, 255 - remark2.Length - 2);
+                    indexInfo["remark"] = remark.Substring(0, 255 - emptyRemarkStr.Length - 2);
                 }
             }
             catch (Exception)
@@ -1408,11 +1406,11 @@ namespace LorreZo.Control
                 {
                     var remark = indexInfo.GetValue("remark", string.Empty).ToString();
                     indexInfo["remark"] = string.Empty;
-                    var remark2 = JSON.Stringify(indexInfo);
+                    var emptyRemarkStr = JSON.Stringify(indexInfo);
                     // Same trim as the plain goods import: the serialized header is held to 255
                     // characters, with 2 characters reserved for the remark's quotes. If Substring
                     // throws, the remark stays empty.
-                    indexInfo["remark"] = remark.Substring(0, 255 - remark2.Length - 2);
+                    indexInfo["remark"] = remark.Substring(0, 255 - emptyRemarkStr.Length - 2);
                 }
             }
             catch (Exception)
@@ -1431,16 +1429,16 @@ namespace LorreZo.Control
         void importGoods(RowSet rows)
         {
             //获取错误列表
-            var errList1 = new List<Row>();
+            var errList = new List<Row>();
             foreach (var e in rows)
             {
-                var error_message1 = e["error_message"].ToString();
-                if (!error_message1.Equals(string.Empty))
+                var errorMessage = e["error_message"].ToString();
+                if (!errorMessage.Equals(string.Empty))
                 {
-                    errList1.Add(e);
+                    errList.Add(e);
                 }
             }
-            if (errList1.Count > 0)
+            if (errList.Count > 0)
             {
                 this.errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
@@ -1482,7 +1480,7 @@ namespace LorreZo.Control
                             },
                     },
                     RowTemplate = "#spec_error_num_temp",
-                    Rows = errList1
+                    Rows = errList
                 });
                 if (!Confirm("导入数据存在错误，是否继续导入正确的部分？")) return;
             }
@@ -1514,10 +1512,10 @@ namespace LorreZo.Control
                 if (tr != null)
                 {
                     var numEl = tr.Field("num");
-                    var num = e["num"].ToDecimal(0);
+                    var transferNum = e["num"].ToDecimal(0);
                     var ratio = tr.Field("unit_ratio").DecimalValue;
-                    numEl.SetValue(num.ToGoodsNum(), true);
-                    tr.Field("num2").SetValue((num / ratio).ToGoodsTrimNum(), true);
+                    numEl.SetValue(transferNum.ToGoodsNum(), true);
+                    tr.Field("num2").SetValue((transferNum / ratio).ToGoodsTrimNum(), true);
                     tr.SetData("to_position_id", e["to_position_id"], true);
                     tr.Field("to_position_no").SetValue(e["to_position_no"], true);
                     tr.Field("remark").SetValue(e["remark"], true);
@@ -1799,15 +1797,15 @@ namespace LorreZo.Control
                 var unit = DB.Row("setting.MeasureUnit.getAux", unitId);
                 unitRatio.SetValue(unit["base_ratio"], true);
             }
-            var num = tr.Field("num").DecimalValue;
-            if (num == 0)
+            var transferNum = tr.Field("num").DecimalValue;
+            if (transferNum == 0)
                 return;
-            var num2 = tr.Field("num2");
+            var num2El = tr.Field("num2");
             // Unlike the other handlers, this compares num with stock_num, not with available
             // stock.
-            num2.SetValue((num / unitRatio.DecimalValue).ToGoodsNum(), true);
+            num2El.SetValue((transferNum / unitRatio.DecimalValue).ToGoodsNum(), true);
             var stockNum = tr.Field("stock_num").DecimalValue;
-            if (num > stockNum)
+            if (transferNum > stockNum)
             {
                 tr.SetStyleAttr("background", "red", true);
             }
@@ -1836,21 +1834,21 @@ namespace LorreZo.Control
                 this.Alert("请选择目标仓库");
                 return;
             }
-            var arg0 = new StockInOrderSelectParams
+            var selectParams = new StockInOrderSelectParams
             {
                 WarehouseId = fromWarehouseId
             };
-            var result = this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, arg0);
+            var result = this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, selectParams);
             if (IDOK != result)
             {
                 return;
             }
-            var stockInId = arg0.stockInId;
+            var stockInId = selectParams.stockInId;
             // The user may pick a receipt from another warehouse in the dialog, so the source
             // follows that choice.
-            if (fromWarehouseId != arg0.WarehouseId)
+            if (fromWarehouseId != selectParams.WarehouseId)
             {
-                Q("#from_warehouse_id").SetValue(arg0.WarehouseId, true);
+                Q("#from_warehouse_id").SetValue(selectParams.WarehouseId, true);
             }
             //查询入库单的spec信息 
             var stockInInfos = DB.Rows("wms.stockin.Base.getDetail", stockInId);
@@ -1975,8 +1973,7 @@ namespace LorreZo.Control
                 {
                     tr.Field("position_available_num").SetValue(positionAvailableNum, true);
                     var numEl = tr.Q("edit[field='num']");
-                    var num = numEl.DecimalValue + specInfo["stockin_num"].ToDecimal(0);
-                    numEl.SetValue(num, true);
+                    numEl.SetValue(numEl.DecimalValue + specInfo["stockin_num"].ToDecimal(0), true);
                     tr.Field("num2").SetValue(
                          (numEl.Value.ToDecimal(0) / tr.Field("unit_ratio").Value.ToDecimal(0)).ToGoodsTrimNum(),
                          true);
@@ -2042,14 +2039,14 @@ namespace LorreZo.Control
                 this.Alert("请选择目标仓库");
                 return;
             }
-            var arg0 = new GoodsSuiteSelectParams();
-            var result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, arg0);
+            var suiteParams = new GoodsSuiteSelectParams();
+            var result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteParams);
             if (IDOK == result)
             {
                 var suiteInfoList = new List<GoodsSuiteBriefInfo>();
                 var numberList = new List<decimal>();
 
-                suiteInfoList.Add(arg0.SuiteInfo);
+                suiteInfoList.Add(suiteParams.SuiteInfo);
                 numberList.Add(1);
 
                 AddSuite(suiteInfoList, numberList);
@@ -2078,19 +2075,19 @@ namespace LorreZo.Control
                 this.Alert("请选择目标仓库");
                 return;
             }
-            var arg0 = new GoodsSuiteSelectParams
+            var suiteParams = new GoodsSuiteSelectParams
             {
                 Multiple = true,
                 ShowSelectedSuite = true,
                 WithNumber = true,
             };
-            var result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, arg0);
+            var result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteParams);
             if (IDOK != result)
             {
                 return;
             }
-            var suiteInfoList = arg0.SuiteInfoList;
-            var numberList = arg0.Numbers;
+            var suiteInfoList = suiteParams.SuiteInfoList;
+            var numberList = suiteParams.Numbers;
 
             AddSuite(suiteInfoList, numberList);
         }
