@@ -316,10 +316,10 @@ namespace LorreZo.Control
                         element.Field("aux_unit_id").SetState(ElementState.STATE_DISABLED);
                     }
                     decimal unitRatio = element.Field("unit_ratio").DecimalValue;
-                    decimal num = element.Field("num").DecimalValue;
+                    decimal goodsNum = element.Field("num").DecimalValue;
                     // num2 is the quantity in the selected unit, num / unit_ratio. For example, 24
                     // pieces at a ratio of 12 gives 2. A zero unit_ratio would throw here.
-                    element.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / unitRatio));
+                    element.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(goodsNum / unitRatio));
                     if (srcType == (int)TradeFromType.ReissueOrder)
                     {
                         element.Field("discount_ratio").SetValue(0);
@@ -391,13 +391,13 @@ namespace LorreZo.Control
                 if (gblIntCheck)
                 {
                     //处理带出货品数量为小数的情况:此处"num";"1."必须用双引号,表示字符串;
-                    string num = tempGoods["num"].ToString();
+                    string numText = tempGoods["num"].ToString();
                     // The fraction is cut off, not rounded. For example, "3.50" becomes "3" when
                     // whole quantities are enforced.
-                    int index = num.IndexOf('.');
+                    int index = numText.IndexOf('.');
                     if (index != -1)
                     {
-                        tempGoods["num"] = num.Substring(0, index);
+                        tempGoods["num"] = numText.Substring(0, index);
                     }
                 }
                 target.Bind(tempGoods);
@@ -1219,8 +1219,8 @@ namespace LorreZo.Control
             }
             tr.Field("discount_ratio").SetValue(ModelUtils.ToAmount(discountRatio));
 
-            decimal num = tr.Field("num").DecimalValue;
-            decimal share_amount = num * realPrice;
+            decimal goodsNum = tr.Field("num").DecimalValue;
+            decimal share_amount = goodsNum * realPrice;
             tr.Field("share_amount").SetValue(ModelUtils.ToAmount(share_amount));
             this.RefreshTotalAmount();
         }
@@ -1231,7 +1231,7 @@ namespace LorreZo.Control
         {
             Element tr = e.SelectParent("tr", 0);
             decimal price = tr.Field("price").DecimalValue;
-            decimal num = tr.Field("num").DecimalValue;
+            decimal goodsNum = tr.Field("num").DecimalValue;
             decimal unitRatio = tr.Field("unit_ratio").DecimalValue;
             tr.Field("price2")?.SetValue(price * unitRatio);
             decimal discount = 0;
@@ -1252,7 +1252,7 @@ namespace LorreZo.Control
             decimal share_price = ModelUtils.ToAmount(price * discount).ToDecimal(0);
 
             tr.Field("share_price").SetValue(share_price);
-            tr.Field("share_amount").SetValue(ModelUtils.ToAmount(num * share_price));
+            tr.Field("share_amount").SetValue(ModelUtils.ToAmount(goodsNum * share_price));
             this.RefreshTotalAmount();
         }
 
@@ -1260,13 +1260,13 @@ namespace LorreZo.Control
         private void OnOriginalPrice2(Element e)
         {
             Element tr = e.SelectParent("tr", 0);
-            decimal price2 = tr.Field("price2").DecimalValue;
+            decimal auxPrice = tr.Field("price2").DecimalValue;
             decimal unitRatio = tr.Field("unit_ratio").DecimalValue;
             // The base price is derived from the auxiliary price as price2 / ratio. For example,
             // 30 / 12 = 2.5.
-            decimal price = ModelUtils.ToAmount(price2 / unitRatio).ToDecimal(0);
+            decimal price = ModelUtils.ToAmount(auxPrice / unitRatio).ToDecimal(0);
             tr.Field("price").SetValue(price);
-            decimal num2 = tr.Field("num2").DecimalValue;
+            decimal auxNum = tr.Field("num2").DecimalValue;
             decimal discount = 0;
             if (tr.GetData("gift_type", 0) != 0)
             {
@@ -1282,10 +1282,10 @@ namespace LorreZo.Control
             }
             tr.Field("discount_ratio").SetValue(ModelUtils.ToAmount(discount));
 
-            tr.Field("share_price").SetValue(price2 / unitRatio * discount);
+            tr.Field("share_price").SetValue(auxPrice / unitRatio * discount);
             // The row amount is computed from the auxiliary quantity and price. For example, 2 ×
             // 30 × 0.9 = 54.
-            tr.Field("share_amount").SetValue(ModelUtils.ToAmount(num2 * price2 * discount));
+            tr.Field("share_amount").SetValue(ModelUtils.ToAmount(auxNum * auxPrice * discount));
             this.RefreshTotalAmount();
         }
 
@@ -1302,8 +1302,8 @@ namespace LorreZo.Control
             decimal share_price = ModelUtils.ToAmount(discount_ratio * price).ToDecimal(0);
             tr.Field("share_price").SetValue(share_price);
 
-            decimal num = tr.Field("num").DecimalValue;
-            decimal share_amount = num * share_price;
+            decimal goodsNum = tr.Field("num").DecimalValue;
+            decimal share_amount = goodsNum * share_price;
             tr.Field("share_amount").SetValue(ModelUtils.ToAmount(share_amount));
             this.RefreshTotalAmount();
         }
@@ -1317,9 +1317,9 @@ namespace LorreZo.Control
             {
                 return;
             }
-            decimal num = e.DecimalValue;
+            decimal goodsNum = e.DecimalValue;
             decimal orderable_num = tr.Field("orderable_num").DecimalValue;
-            if (num.CompareTo(orderable_num) > 0)
+            if (goodsNum.CompareTo(orderable_num) > 0)
             {
                 tr.SetStyleAttr("color", "red");
             }
@@ -1328,12 +1328,12 @@ namespace LorreZo.Control
                 tr.SetStyleAttr("color", "black");
             }
             decimal realPrice = tr.Field("share_price").DecimalValue;
-            decimal share_amount = num * realPrice;
+            decimal share_amount = goodsNum * realPrice;
             tr.Field("share_amount").SetValue(ModelUtils.ToAmount(share_amount));
 
             decimal unitRatioValue = tr.Field("unit_ratio").DecimalValue;
 
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / unitRatioValue));
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(goodsNum / unitRatioValue));
 
             this.RefreshTotalAmount();
         }
@@ -1347,14 +1347,14 @@ namespace LorreZo.Control
             {
                 return;
             }
-            decimal num = tr.Field("num").Value.ToDecimal(0);
+            decimal goodsNum = tr.Field("num").Value.ToDecimal(0);
             // With zero quantity a unit price cannot be derived, so the entry is left as is.
-            if (num == 0)
+            if (goodsNum == 0)
             {
                 return;
             }
             decimal amount = e.DecimalValue;
-            decimal real_price = ModelUtils.ToAmount(amount / num).ToDecimal(0);
+            decimal real_price = ModelUtils.ToAmount(amount / goodsNum).ToDecimal(0);
             tr.Field("share_price").SetValue(real_price);
             decimal orig_price = tr.Field("price").Value.ToDecimal(0);
             decimal rate = 0;
@@ -1433,14 +1433,14 @@ namespace LorreZo.Control
 
         private void RefreshRow(Element tr, string changedAttr)
         {
-            decimal num = tr.Field("num").DecimalValue;
+            decimal goodsNum = tr.Field("num").DecimalValue;
             decimal shared_price = tr.Field("share_price").DecimalValue;
             decimal discountRatio = 0;
             decimal origial_price = tr.Field("price").DecimalValue;
             switch (changedAttr)
             {
                 case "num":
-                    tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / tr.Field("unit_ratio").DecimalValue));
+                    tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(goodsNum / tr.Field("unit_ratio").DecimalValue));
                     break;
                 case "num2":
                     tr.Field("num").SetValue(ModelUtils.ToGoodsNum(tr.Field("num2").DecimalValue * tr.Field("unit_ratio").DecimalValue));
@@ -1492,22 +1492,22 @@ namespace LorreZo.Control
             decimal totalWeight = 0;
             this.goodsList.Rows().ForEach(element =>
             {
-                decimal num = (element.Field("num").DecimalValue);
+                decimal goodsNum = (element.Field("num").DecimalValue);
                 decimal price = (element.Field("price").DecimalValue);
                 decimal real_price = (element.Field("share_price").DecimalValue);
                 // A row with zero quantity contributes nothing, even if a stale share_amount is
                 // still in the cell.
-                decimal share_amount = ((num == 0) ? 0 : element.Field("share_amount").DecimalValue);
+                decimal share_amount = ((goodsNum == 0) ? 0 : element.Field("share_amount").DecimalValue);
                 // A row's discount is its list value minus its discounted amount. For example, 5 ×
                 // 20 - 90 = 10.
-                decimal good_discount = (price * num) - share_amount;
+                decimal good_discount = (price * goodsNum) - share_amount;
                 decimal weight = (element.Field("weight").DecimalValue);
 
-                totalGoodsAmount += (price * num);
+                totalGoodsAmount += (price * goodsNum);
                 totalShareAmount += share_amount;
-                goodsCount += num;
+                goodsCount += goodsNum;
                 totalDiscount += good_discount;
-                totalWeight += weight * num;
+                totalWeight += weight * goodsNum;
             });
             tradeInfoElement.Field("goods_amount").SetValue(ModelUtils.ToAmount(totalGoodsAmount));
             tradeInfoElement.Field("discount").SetValue(ModelUtils.ToAmount(totalDiscount));
@@ -1685,9 +1685,9 @@ namespace LorreZo.Control
                 {
                     return;
                 }
-                Element num = existedTr.Field("num");
+                Element numEl = existedTr.Field("num");
                 decimal existedPrice = existedTr.Field("price").DecimalValue;//货品原价
-                decimal old_num = num.DecimalValue;
+                decimal old_num = numEl.DecimalValue;
                 if (addPrice != null)
                 {
                     // When the same goods are added again at a new price, the list price becomes a
@@ -1715,7 +1715,7 @@ namespace LorreZo.Control
                 // The quantity is increased only after the price step. That step uses the old
                 // quantity for the weighted average.
                 old_num += incNum;
-                num.SetValue(ModelUtils.ToGoodsNum(old_num));
+                numEl.SetValue(ModelUtils.ToGoodsNum(old_num));
                 decimal orderable_num = existedTr.Field("orderable_num").DecimalValue;
                 if (old_num.CompareTo(orderable_num) > 0)
                 {
@@ -1834,8 +1834,8 @@ namespace LorreZo.Control
                 {
                     return;
                 }
-                Element num = existedTr.Field("num");
-                decimal old_num = num.DecimalValue;
+                Element numEl = existedTr.Field("num");
+                decimal old_num = numEl.DecimalValue;
                 decimal existedPrice = existedTr.Field("price").DecimalValue;
                 if (addPrice != null)
                 {
@@ -1863,7 +1863,7 @@ namespace LorreZo.Control
                 {
                     existedTr.SetStyleAttr("color", "red");
                 }
-                num.SetValue(ModelUtils.ToGoodsNum(old_num));
+                numEl.SetValue(ModelUtils.ToGoodsNum(old_num));
 
                 decimal realPrice = existedTr.Field("share_price").DecimalValue;
                 decimal share_amount = old_num * realPrice;
@@ -2735,8 +2735,8 @@ namespace LorreZo.Control
             }
             element.Field("discount_ratio").SetValue(ModelUtils.ToAmount(discountRatio));
 
-            decimal num = element.Field("num").DecimalValue;
-            decimal share_amount = num * share_price;
+            decimal goodsNum = element.Field("num").DecimalValue;
+            decimal share_amount = goodsNum * share_price;
             element.Field("share_amount").SetValue(ModelUtils.ToAmount(share_amount));
             this.RefreshTotalAmount();
         }
@@ -3035,8 +3035,8 @@ namespace LorreZo.Control
                     string expireDateStr = param.ExpireDate != null ? param.ExpireDate.ToString() : String.Empty;
                     object orderableStock = DB.Call("sales.TradeManual.checkBatchStock", warehouseId, selectedRow.GetData("target_id", 0), param.BatchId, expireDateStr);
                     decimal orderableNum = Convert.ToDecimal(orderableStock);
-                    decimal num = selectedRow.Field("num").DecimalValue;
-                    if (orderableNum < num)
+                    decimal goodsNum = selectedRow.Field("num").DecimalValue;
+                    if (orderableNum < goodsNum)
                     {
                         this.Alert("所选批次可用库存不足");
                     }
