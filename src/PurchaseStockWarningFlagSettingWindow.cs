@@ -38,21 +38,19 @@ namespace LorreZo.Control
 			}, "[key]");
 			// Empty-value and day checks apply only when auto-set is on. Both day fields must be
 			// at least 1.
-			bool flag = param["purchase_alarm_stock_flag_auto_set"].ToBool();
-			if (flag)
+			if (param["purchase_alarm_stock_flag_auto_set"].ToBool())
 			{
-				bool flag2 = string.IsNullOrEmpty(param["purchase_alarm_stock_flag_alarm_days"].ToString())
+				bool hasEmptyValue = string.IsNullOrEmpty(param["purchase_alarm_stock_flag_alarm_days"].ToString())
 					|| string.IsNullOrEmpty(param["purchase_alarm_stock_flag_alarm_num"].ToString())
 					|| string.IsNullOrEmpty(param["purchase_alarm_stock_flag_cancel_days"].ToString())
 					|| string.IsNullOrEmpty(param["purchase_alarm_stock_flag_cancel_num"].ToString());
-				if (flag2)
+				if (hasEmptyValue)
 				{
 					this.Alert("开启自动判断时，配置参数不能为空", false, "示例管理系统");
 					return;
 				}
 
-				bool flag3 = param["purchase_alarm_stock_flag_alarm_days"].ToInteger() < 1 || param["purchase_alarm_stock_flag_cancel_days"].ToInteger() < 1;
-				if (flag3)
+				if (param["purchase_alarm_stock_flag_alarm_days"].ToInteger() < 1 || param["purchase_alarm_stock_flag_cancel_days"].ToInteger() < 1)
 				{
 					this.Alert("开启自动判断时，天数判断必须大于等于1", false, "示例管理系统");
 					return;
@@ -65,8 +63,7 @@ namespace LorreZo.Control
 			{
 				string key = kv.Key;
 				int value = kv.Value.ToInteger();
-				bool flag4 = value != this.oldConfigs[key].ToInteger();
-				if (flag4)
+				if (value != this.oldConfigs[key].ToInteger())
 				{
 					DB.Cfg.Set(key, kv.Value);
 				}
