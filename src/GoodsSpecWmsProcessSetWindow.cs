@@ -20,33 +20,31 @@ namespace LorreZo.Control
         {
             if (base.args.ids != null)
             {
-                string str = DB.Call("goods.GoodsSpec.getWMSProcess", base.args.ids) as string;
-                Q("#mnu_goodsspec_wms_process_set").SetValue(str, true);
+                Q("#mnu_goodsspec_wms_process_set").SetValue(DB.Call("goods.GoodsSpec.getWMSProcess", base.args.ids) as string, true);
                 // For goods type 5 the options with values 2, 16 and 128 are disabled and the mask
                 // buttons are hidden.
                 if (this.args.goodsType == 5)
                 {
                     base.ForEach(element => element.SetState(ElementState.STATE_DISABLED, 0, true), "#mnu_goodsspec_wms_process_set option[value='2'],#mnu_goodsspec_wms_process_set option[value='16'],#mnu_goodsspec_wms_process_set option[value='128']");
                     Q("#goods_tips").SetText(this.virtualGoodsTips, true).SetStyleAttr("display", "block", true);
-                    Element element2 = Q("#mnu_goodsspec_wms_process_set");
-                    this.hiddenWmsProcessMaskBtn(element2);
+                    this.hiddenWmsProcessMaskBtn(Q("#mnu_goodsspec_wms_process_set"));
                 }
                 else if (this.args.goodsType == 1)
                 {
                     if (Q("#mnu_goodsspec_wms_process_set").Value != null)
                     {
-                        List<int> list = new List<int>((int[]) Q("#mnu_goodsspec_wms_process_set").Value);
-                        bool flag = false;
-                        foreach (int num in list)
+                        List<int> selectedValues = new List<int>((int[]) Q("#mnu_goodsspec_wms_process_set").Value);
+                        bool hasCautionBit = false;
+                        foreach (int processValue in selectedValues)
                         {
                             // Bit 0x80 set in any selected value shows the caution tip for sales
                             // goods, e.g. 128 shows it and 2 or 16 do not.
-                            if ((flag = (0x80 & num) != 0) == true)
+                            if ((hasCautionBit = (0x80 & processValue) != 0) == true)
                             {
                                 break;
                             }
                         }
-                        if (flag)
+                        if (hasCautionBit)
                         {
                             Q("#goods_tips").SetText(this.salesGoodsTips, true).SetStyleAttr("display", "block", true);
                         }
@@ -73,22 +71,22 @@ namespace LorreZo.Control
         /// </summary>
         private void hiddenWmsProcessMaskBtn(Element element)
         {
-            Element element2 = element.Q("div button:nth-child(2)");
-            element2.SetAttr("disabled", "disabled", true);
-            element2.SetStyleAttr("display", "none", true);
-            Element element3 = element.Q("div button:nth-child(3)");
-            element3.SetAttr("disabled", "disabled", true);
-            element3.SetStyleAttr("display", "none", true);
+            Element secondBtn = element.Q("div button:nth-child(2)");
+            secondBtn.SetAttr("disabled", "disabled", true);
+            secondBtn.SetStyleAttr("display", "none", true);
+            Element thirdBtn = element.Q("div button:nth-child(3)");
+            thirdBtn.SetAttr("disabled", "disabled", true);
+            thirdBtn.SetStyleAttr("display", "none", true);
         }
 
         private void showWmsProcessMaskBtn(Element element)
         {
-            Element element2 = element.Q("div button:nth-child(2)");
-            element2.RemoveAttr("disabled", true);
-            element2.SetStyleAttr("display", "block", true);
-            Element element3 = element.Q("div button:nth-child(3)");
-            element3.RemoveAttr("disabled", true);
-            element3.SetStyleAttr("display", "block", true);
+            Element secondBtn = element.Q("div button:nth-child(2)");
+            secondBtn.RemoveAttr("disabled", true);
+            secondBtn.SetStyleAttr("display", "block", true);
+            Element thirdBtn = element.Q("div button:nth-child(3)");
+            thirdBtn.RemoveAttr("disabled", true);
+            thirdBtn.SetStyleAttr("display", "block", true);
         }
 
         /// <summary>
@@ -102,16 +100,16 @@ namespace LorreZo.Control
             {
                 if (Q("#mnu_goodsspec_wms_process_set").Value != null)
                 {
-                    List<int> list = new List<int>((int[]) Q("#mnu_goodsspec_wms_process_set").Value);
-                    bool flag = false;
-                    foreach (int num in list)
+                    List<int> selectedValues = new List<int>((int[]) Q("#mnu_goodsspec_wms_process_set").Value);
+                    bool hasCautionBit = false;
+                    foreach (int processValue in selectedValues)
                     {
-                        if ((flag = (0x80 & num) != 0) == true)
+                        if ((hasCautionBit = (0x80 & processValue) != 0) == true)
                         {
                             break;
                         }
                     }
-                    if (flag)
+                    if (hasCautionBit)
                     {
                         Q("#goods_tips").SetText(this.salesGoodsTips, true).SetStyleAttr("display", "block", true);
                     }
@@ -145,15 +143,15 @@ namespace LorreZo.Control
             }
             else
             {
-                IList list2 = (IList) Q("#mnu_goodsspec_wms_process_set").GetValue();
+                IList selectedValues = (IList) Q("#mnu_goodsspec_wms_process_set").GetValue();
                 // Option values are added up into one mask, e.g. 2 + 16 + 128 = 146; this works
                 // only while each option is a distinct single bit. No selection saves 0.
                 int wmsProcess = 0;
-                if (list2 != null)
+                if (selectedValues != null)
                 {
-                    foreach (int num2 in list2)
+                    foreach (int processValue in selectedValues)
                     {
-                        wmsProcess += num2;
+                        wmsProcess += processValue;
                     }
                 }
                 DB.Call("goods.GoodsSpec.modifyWmsProcess", ids, wmsProcess);
