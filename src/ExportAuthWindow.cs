@@ -279,31 +279,31 @@ namespace LorreZo.Control
 			}
 			this.cancelPullTimer();
 			this.qrCodeStatus = ExportAuthWindow.QrCodeStatus.EXPIRED;
-			Element element = base.Q("#expire_tips");
-			if (element != null)
+			Element expireTips = base.Q("#expire_tips");
+			if (expireTips != null)
 			{
 				base.Q("#expire_tips").SetStyleAttr("visibility", "visible", true);
 			}
-			Element element1 = base.Q("#qr_code");
-			if (element1 != null)
+			Element qrCodeEl = base.Q("#qr_code");
+			if (qrCodeEl != null)
 			{
-				element1.SetStyleAttr("opacity", "0.2", true);
+				qrCodeEl.SetStyleAttr("opacity", "0.2", true);
 			}
-			Element element2 = base.Q("#qr_code_tips");
-			if (element2 != null)
+			Element qrCodeTips = base.Q("#qr_code_tips");
+			if (qrCodeTips != null)
 			{
-				element2.SetStyleAttr("display", "inline-block", true);
-				element2.SetText("二维码已失效, 点击刷新", true);
+				qrCodeTips.SetStyleAttr("display", "inline-block", true);
+				qrCodeTips.SetText("二维码已失效, 点击刷新", true);
 			}
-			Element element3 = base.Q("#qr_code_success_tips");
-			if (element3 != null)
+			Element successTips = base.Q("#qr_code_success_tips");
+			if (successTips != null)
 			{
-				element3.SetStyleAttr("visibility", "hidden", true);
+				successTips.SetStyleAttr("visibility", "hidden", true);
 			}
-			Element element4 = base.Q("#switch_view");
-			if (element4 != null)
+			Element switchViewEl = base.Q("#switch_view");
+			if (switchViewEl != null)
 			{
-				element4.SetStyleAttr("visibility", "visible", true);
+				switchViewEl.SetStyleAttr("visibility", "visible", true);
 			}
 		}
 
