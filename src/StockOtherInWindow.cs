@@ -105,9 +105,9 @@ namespace LorreZo.Control
             Dictionary<string, int> propDic = new Dictionary<string, int>();
             Q("#sel_prop6").ForEach(element =>
             {
-                string text = element.GetText();
+                string optionText = element.GetText();
                 int value = element.AttrInt("value");
-                propDic.Add(text, value);
+                propDic.Add(optionText, value);
             }, "popup[type=select] option");
             foreach (string propText in goodsPropArr)
             {
@@ -379,7 +379,7 @@ namespace LorreZo.Control
             }
 
             int specId = briefInfo.TargetId;
-            int num = briefInfo.TargetNum;
+            int targetNum = briefInfo.TargetNum;
 
             Element ele = null;
             List<Element> eles = FindAll(string.Format("#goods_list>tr:not([deleted])[data-spec_id={0}]", specId));
@@ -447,10 +447,10 @@ namespace LorreZo.Control
                 }
 
                 decimal ratio = newTr.Field("unit_ratio").DecimalValue;
-                newTr.Q("[field=num]").SetValue(num);
+                newTr.Q("[field=num]").SetValue(targetNum);
                 // The auxiliary quantity is shown with four decimals, e.g. 1 piece at ratio 12
                 // shows 0.0833.
-                newTr.Q("[field=num2]").SetValue((num / ratio).ToString(4, false)); // 扩展显示
+                newTr.Q("[field=num2]").SetValue((targetNum / ratio).ToString(4, false)); // 扩展显示
 
                 newTr.ScrollToView(false, false);
                 SelectTableRow(newTr);
@@ -458,12 +458,12 @@ namespace LorreZo.Control
             else
             {
                 Element eleNum = ele.Field("num");
-                decimal newNum = eleNum.DecimalValue + num;
+                decimal newNum = eleNum.DecimalValue + targetNum;
                 // A restored row takes the scanned quantity alone, not its old quantity plus the
                 // scan, e.g. an old 5 and a scan of 1 gives 1.
                 if (ele.AttrExists("deleted"))
                 {
-                    newNum = num;
+                    newNum = targetNum;
                     ele.RemoveAttr("deleted");
                 }
                 eleNum.SetValue(ModelUtils.ToGoodsNum(newNum));
@@ -708,11 +708,11 @@ namespace LorreZo.Control
         {
             Element eleTr = e.SelectParent("tr");
             object ratio = DB.Call("setting.MeasureUnit.getBaseRatio", eleTr.Field("unit_id").IntegerValue);
-            decimal num = eleTr.Field("num").DecimalValue;
+            decimal baseNum = eleTr.Field("num").DecimalValue;
             // The auxiliary quantity is recalculated from the unchanged base quantity and the new
             // unit's ratio to the base unit.
-            decimal num2 = num / ratio.ToDecimal(0);//基础数量与比率的商
-            eleTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num2));
+            decimal auxNum = baseNum / ratio.ToDecimal(0);//基础数量与比率的商
+            eleTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(auxNum));
             eleTr.Field("unit_ratio").SetValue(ratio);
         }
 
@@ -744,14 +744,14 @@ namespace LorreZo.Control
             {
                 return;
             }
-            decimal num = eleTr.Field("num").DecimalValue;
+            decimal baseNum = eleTr.Field("num").DecimalValue;
             decimal ratio = eleTr.Field("unit_ratio").DecimalValue;
             //如果辅单位对应的基础比率为0的话，自动修正为1
             if (ratio == 0)
             {
                 ratio = 1;
             }
-            eleTr.Field("num2").SetValue(num / ratio);
+            eleTr.Field("num2").SetValue(baseNum / ratio);
             lastChangeUid = e.UID;
         }
 
@@ -773,7 +773,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            decimal num2 = 0;
+            decimal auxNum = 0;
 
             // A ratio of 0 is treated as 1, so the base quantity equals the auxiliary quantity
             // instead of being 0.
@@ -783,11 +783,11 @@ namespace LorreZo.Control
             {
                 ratio = 1;
             }
-            num2 = eleTr.Field("num2").DecimalValue;
+            auxNum = eleTr.Field("num2").DecimalValue;
             // The base quantity is the auxiliary quantity times the ratio, e.g. 2 at ratio 12
             // gives 24.
-            decimal num = num2 * ratio;
-            eleTr.Field("num").SetValue(ModelUtils.ToGoodsNum(num));
+            decimal baseNum = auxNum * ratio;
+            eleTr.Field("num").SetValue(ModelUtils.ToGoodsNum(baseNum));
 
             lastChangeUid = e.UID;
         }
