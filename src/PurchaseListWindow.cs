@@ -109,8 +109,8 @@ namespace LorreZo.Control
             // specInfo may therefore end up empty even when rows were checked.
             ForEach(delegate (Element element)
             {
-                decimal num = element.Field("num").DecimalValue;
-                if (0 < num)
+                decimal purchaseNum = element.Field("num").DecimalValue;
+                if (0 < purchaseNum)
                 {
                     int specID = element.GetData("spec_id", 0);
                     int providerID = element.GetData("provider_id", 0);                    
@@ -120,7 +120,7 @@ namespace LorreZo.Control
                 {
                     { "provider_id", providerID},
                     { "spec_id", specID},
-                    { "num", num},
+                    { "num", purchaseNum},
                     { "purchase_page", "purchaseDayWarning" }
                 });
                     }
@@ -160,9 +160,9 @@ namespace LorreZo.Control
                     int providerID = error["provider_id"].ToInteger();
                     ForEach(delegate (Element element)
                     {
-                        int providerID1 = element.GetData("provider_id", 0);
+                        int rowProviderID = element.GetData("provider_id", 0);
                         int specID = element.GetData("spec_id", 0);
-                        if (providerID1 == providerID && 0 < element.Field("num").DecimalValue)
+                        if (rowProviderID == providerID && 0 < element.Field("num").DecimalValue)
                         {
                             element.SetAttr("deleted", string.Empty);
                             this.args.ProviderGoodsInfo.Remove(specID + "+" + providerID);
@@ -209,8 +209,8 @@ namespace LorreZo.Control
             List<Dictionary<string, object>> specInfo = new List<Dictionary<string, object>>();
             ForEach(delegate (Element element)
             {
-                decimal num = element.Field("num").DecimalValue;
-                if (0 < num)
+                decimal purchaseNum = element.Field("num").DecimalValue;
+                if (0 < purchaseNum)
                 {
                     int specID = element.GetData("spec_id", 0);
                     int providerID = element.GetData("provider_id", 0);
@@ -220,7 +220,7 @@ namespace LorreZo.Control
                 {
                     { "provider_id", providerID},
                     { "spec_id", specID},
-                    { "num", num},
+                    { "num", purchaseNum},
                     { "purchase_page", "purchaseDayWarning" }
                 });
                     }
@@ -255,9 +255,9 @@ namespace LorreZo.Control
                     int providerID = error["provider_id"].ToInteger();
                     ForEach(delegate (Element element)
                     {
-                        int providerID1 = element.GetData("provider_id", 0);
+                        int rowProviderID = element.GetData("provider_id", 0);
                         int specID = element.GetData("spec_id", 0);
-                        if (providerID1 == providerID && 0 < element.Field("num").DecimalValue)
+                        if (rowProviderID == providerID && 0 < element.Field("num").DecimalValue)
                         {
                             element.SetAttr("deleted", string.Empty);
                             // Removes the source entry too, so ProviderGoodsInfo stays in step
@@ -296,11 +296,11 @@ namespace LorreZo.Control
 
             purchase_list.ForEach(delegate (Element element)
             {
-                int providerID1 = element.GetData("provider_id", 0);
+                int rowProviderID = element.GetData("provider_id", 0);
                 int specID = element.GetData("spec_id", 0);
                 // The key must match the ProviderGoodsInfo key format, specId + "+" + providerId.
                 // If it does not, Remove finds nothing and the stale entry stays.
-                this.args.ProviderGoodsInfo.Remove(specID + "+" + providerID1);
+                this.args.ProviderGoodsInfo.Remove(specID + "+" + rowProviderID);
                 element.SetAttr("deleted", string.Empty);
             }, "tr:not(.header):checked");
 
@@ -326,28 +326,28 @@ namespace LorreZo.Control
             }
             Q("#purchase_list").ForEach(delegate(Element element)
             {
-                decimal num = element.Field("num").DecimalValue;
+                decimal purchaseNum = element.Field("num").DecimalValue;
                 decimal min_purchase_num = element.Field("min_purchase_num").DecimalValue;
                 // Rows with a minimum of 0 are left unchanged, which also avoids dividing by zero
                 // below.
                 if(!min_purchase_num.Equals(0))
                 {
                     // An empty quantity becomes exactly one minimum lot.
-                    if (num.Equals(0))
-                        num = min_purchase_num;
+                    if (purchaseNum.Equals(0))
+                        purchaseNum = min_purchase_num;
                     else
                     {
                         // Rounds up to the next multiple of the minimum. For example, with num 25
                         // and min 10: 25 % 10 = 5, so (2 + 1) * 10 = 30. An exact multiple such as
                         // 20 stays 20.
-                        if((num % min_purchase_num) > 0)
-                            num = ((int)(num / min_purchase_num) + 1) * min_purchase_num;
+                        if((purchaseNum % min_purchase_num) > 0)
+                            purchaseNum = ((int)(purchaseNum / min_purchase_num) + 1) * min_purchase_num;
                     }
-                    element.Field("num").SetValue(num.ToGoodsNum());
+                    element.Field("num").SetValue(purchaseNum.ToGoodsNum());
                     // num2 is num expressed in the other unit, num divided by unit_ratio. For
                     // example, num 30 with ratio 12 gives 2.5. It is recomputed so both columns
                     // stay consistent after rounding.
-                    element.Field("num2").SetValue((num / element.GetData("unit_ratio", string.Empty).ToDecimal()).ToGoodsTrimNum());
+                    element.Field("num2").SetValue((purchaseNum / element.GetData("unit_ratio", string.Empty).ToDecimal()).ToGoodsTrimNum());
                 }
             },"tr:not(.header):checked");
         }
@@ -371,22 +371,22 @@ namespace LorreZo.Control
             {
                 case "num":
                     {
-                        decimal num = tr.Field("num").DecimalValue;
+                        decimal baseNum = tr.Field("num").DecimalValue;
                         // Converting num to num2 divides by unit_ratio. For example, num 24 with
                         // ratio 12 gives num2 2.
-                        string num2  = (num / tr.GetData("unit_ratio", String.Empty).ToDecimal()).ToGoodsTrimNum();
+                        string auxNumText  = (baseNum / tr.GetData("unit_ratio", String.Empty).ToDecimal()).ToGoodsTrimNum();
 
                         // The second argument true is passed when writing the paired column from
                         // this edit handler. The num2 branch passes it in the same way.
-                        tr.Field("num2").SetValue(num2, true);
+                        tr.Field("num2").SetValue(auxNumText, true);
                         break;
                     }
                 case "num2":
                     {
                         // The reverse conversion multiplies by unit_ratio. For example, num2 2.5
                         // with ratio 12 gives num 30.
-                        decimal num = tr.Field("num2").DecimalValue * tr.GetData("unit_ratio", string.Empty).ToDecimal();
-                        tr.Field("num").SetValue(num.ToGoodsNum(), true);
+                        decimal baseNum = tr.Field("num2").DecimalValue * tr.GetData("unit_ratio", string.Empty).ToDecimal();
+                        tr.Field("num").SetValue(baseNum.ToGoodsNum(), true);
                         break;
                     }
             }
