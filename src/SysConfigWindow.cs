@@ -2122,15 +2122,15 @@ namespace LorreZo.Control
                         break;
                     case "fa_settle_cost_type":
                         value = GetValueForSave(element, name);
-                        int value2 = Q("#fa_system_running_cost").GetValue().ToInteger();
-                        int[] value3 = (int[])Q("[key=fa_stockin_settle_typelist]").Value;
-                        int[] value4 = (int[])Q("[key=fa_stockout_settle_typelist]").Value;
+                        int runningCost = Q("#fa_system_running_cost").GetValue().ToInteger();
+                        int[] stockinSettleTypes = (int[])Q("[key=fa_stockin_settle_typelist]").Value;
+                        int[] stockoutSettleTypes = (int[])Q("[key=fa_stockout_settle_typelist]").Value;
                         // With running cost 1 and both settle type lists empty, settlement falls
                         // back to type 0 and both lists are cleared and disabled before the server
                         // check.
-                        if (value2 == 1 && (value3 == null || value3.Length <= 0))
+                        if (runningCost == 1 && (stockinSettleTypes == null || stockinSettleTypes.Length <= 0))
                         {
-                            if (value2 == 1 && (value4 == null || value4.Length <= 0))
+                            if (runningCost == 1 && (stockoutSettleTypes == null || stockoutSettleTypes.Length <= 0))
                             {
                                 value = 0;
                                 Q("#fa_settle_cost_type").SetValue(0, true);
@@ -2140,7 +2140,7 @@ namespace LorreZo.Control
                         }
                         // The check reads the drop-down again, so it sees the value forced to 0
                         // above.
-                        IDictionary<string, object> rs = (IDictionary<string, object>)DB.Call("setting.SysSetting.checkSettleCostTypeConfig", value2, Q("#fa_settle_cost_type").GetValue().ToInteger());
+                        IDictionary<string, object> rs = (IDictionary<string, object>)DB.Call("setting.SysSetting.checkSettleCostTypeConfig", runningCost, Q("#fa_settle_cost_type").GetValue().ToInteger());
                         if (!(bool)rs["success"])
                         {
                             Alert((string)rs["msg"], false);
