@@ -23,7 +23,7 @@ namespace LorreZo.Control
 		/// Set when the warehouse selection changes and cleared after each search. While set, bulk
 		/// purchase asks the user to search again.
 		/// </summary>
-		private bool flag;
+		private bool warehouseChanged;
 
 		private Dictionary<string, string> specCustHeaders;
 
@@ -37,9 +37,8 @@ namespace LorreZo.Control
 		{
 			specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, string.Empty, ".spec_prop", string.Empty, true);
 			specCustHeaders.Append(ControlUtils.LoadCustomCountName(this, ".sell_count", false, true));
-			bool flag = LDB.Cfg.Get("purchase_stock_warning_goodspic_show", false);
-			bool flag2 = !flag;
-			if (flag2)
+			bool showPic = LDB.Cfg.Get("purchase_stock_warning_goodspic_show", false);
+			if (!showPic)
 			{
 				this.Q("body").SetAttr("nopic", "true", true);
 			}
@@ -52,8 +51,7 @@ namespace LorreZo.Control
 				this.getApi(),
 				specCustHeaders
 			});
-			bool flag3 = LDB.Cfg.Get("cfg_fenxiao_left_over_goods_suggest_show", true);
-			if (flag3)
+			if (LDB.Cfg.Get("cfg_fenxiao_left_over_goods_suggest_show", true))
 			{
 				// The suggestion dialog opens on load unless that setting is turned off.
 				this.DoModal<LeftOverGoodsSuggestWindow, int>(null, 0, null);
@@ -65,8 +63,7 @@ namespace LorreZo.Control
 		/// </summary>
 		protected override void OnUnload()
 		{
-			bool flag = this.showlist != null;
-			if (flag)
+			if (this.showlist != null)
 			{
 				this.showlist.EndDialog(1);
 				this.showlist = null;
@@ -79,13 +76,12 @@ namespace LorreZo.Control
 		/// </summary>
 		private Element getTable()
 		{
-			int num = this.mode;
 			Element result;
-			if (num != 1)
+			if (this.mode != 1)
 			{
-				if (num != 2)
+				if (this.mode != 2)
 				{
-					if (num != 3)
+					if (this.mode != 3)
 					{
 						result = this.Q("#purchase_auto_spec_list");
 						return result;
@@ -107,13 +103,12 @@ namespace LorreZo.Control
 
 		private string getApi()
 		{
-			int num = this.mode;
 			string result;
-			if (num != 1)
+			if (this.mode != 1)
 			{
-				if (num != 2)
+				if (this.mode != 2)
 				{
-					if (num != 3)
+					if (this.mode != 3)
 					{
 						result = "purchase.PurchaseAlarm.stockWarningQueryBySpec";
 						return result;
@@ -138,17 +133,14 @@ namespace LorreZo.Control
 		{
 			// temp_goods_label mirrors whether the "none" option (value 0) was chosen. Here it
 			// puts that check state and the caption text back in line before reading the option.
-			Dictionary<string, object> dictionary = WindowExtension.ToQueryParam(this, ".flat_bar", "[qp]");
-			dictionary.Add("group_by_type", this.mode);
-			Element element = this.Q("[qp='goods_label'] option[value='0']");
+			Dictionary<string, object> queryParams = WindowExtension.ToQueryParam(this, ".flat_bar", "[qp]");
+			queryParams.Add("group_by_type", this.mode);
+			Element noneOption = this.Q("[qp='goods_label'] option[value='0']");
 			Element caption = this.Q("[qp='goods_label'] > caption");
-			bool flag = (object)caption != null;
-			if (flag)
+			if ((object)caption != null)
 			{
 				int length = caption.GetValue().ToString().Length;
-				int num = this.Q("[qp='temp_goods_label']").GetValue().ToInteger();
-				bool flag2 = num == 1;
-				if (flag2)
+				if (this.Q("[qp='temp_goods_label']").GetValue().ToInteger() == 1)
 				{
 					this.Q("[qp='goods_label'] option[value='0']").SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
 					if (length == 0)
@@ -167,22 +159,20 @@ namespace LorreZo.Control
 					}
 				}
 			}
-			bool flag3 = element != null && element.GetState(ElementState.STATE_CHECKED);
-			if (flag3)
+			if (noneOption != null && noneOption.GetState(ElementState.STATE_CHECKED))
 			{
-				dictionary["contain_no_goods_label"] = true;
+				queryParams["contain_no_goods_label"] = true;
 			}
-			bool flag4 = dictionary.ContainsKey("warehouse_id");
-			if (flag4)
+			if (queryParams.ContainsKey("warehouse_id"))
 			{
 				// Saved for the later flag and unflag calls.
-				this.lastWarehouseIds = dictionary["warehouse_id"].ToString();
+				this.lastWarehouseIds = queryParams["warehouse_id"].ToString();
 			}
 			else
 			{
 				this.lastWarehouseIds = null;
 			}
-			this.SearchImpl(dictionary);
+			this.SearchImpl(queryParams);
 		}
 
 		private void SearchImpl(Dictionary<string, object> queryParams)
@@ -197,12 +187,10 @@ namespace LorreZo.Control
 					queryParams
 				});
 			}
-			this.flag = false;
+			this.warehouseChanged = false;
 			// The table's total_count attribute holds a selector. The element it names holds the
 			// row count.
-			int integer = this.Q(table.Attr("total_count")).IntegerValue;
-			bool flag = integer == 0;
-			if (flag)
+			if (this.Q(table.Attr("total_count")).IntegerValue == 0)
 			{
 				this.Alert("没有找到滞销货品", false, "示例管理系统");
 			}
@@ -211,9 +199,8 @@ namespace LorreZo.Control
 		[Htmlayout.SelectChanged("[qp=goods_label]")]
 		private void changeTradeLable(Element e)
 		{
-			Element element = this.Q("[qp='goods_label'] option[value='0']");
-			bool flag = element != null && element.GetState(ElementState.STATE_CHECKED);
-			if (flag)
+			Element noneOption = this.Q("[qp='goods_label'] option[value='0']");
+			if (noneOption != null && noneOption.GetState(ElementState.STATE_CHECKED))
 			{
 				this.Q("#temp_goods_label").SetValue("1", true);
 			}
@@ -226,92 +213,84 @@ namespace LorreZo.Control
 		[Htmlayout.SelectChanged("#warehouse_id")]
 		private void OnSelectChangeWarehouse()
 		{
-			this.flag = true;
+			this.warehouseChanged = true;
 		}
 
 		[Htmlayout.Click("#btn_bulk_purchase")]
 		private void OnBtnBulkPurchase()
 		{
-			Element tabel = this.getTable();
+			Element table = this.getTable();
 			// Bulk purchase needs spec mode (1), exactly one warehouse, and a search that is
 			// current for that warehouse.
-			bool flag = this.mode != 1;
-			if (flag)
+			if (this.mode != 1)
 			{
 				this.Alert("请在单品汇总查询下使用！", false, "示例管理系统");
 			}
 			else
 			{
-				int[] array = (int[])this.Q("[qp=warehouse_id]").Value;
-				bool flag2 = array == null || array.Length > 1;
-				if (flag2)
+				int[] warehouseIds = (int[])this.Q("[qp=warehouse_id]").Value;
+				if (warehouseIds == null || warehouseIds.Length > 1)
 				{
 					this.Alert("请选择一个仓库并重新计算", false, "示例管理系统");
 				}
 				else
 				{
-					bool flag3 = this.flag;
-					if (flag3)
+					if (this.warehouseChanged)
 					{
 						this.Alert("请重新计算", false, "示例管理系统");
 					}
 					else
 					{
-						bool flag4 = tabel.SelectedRow() == null;
-						if (flag4)
+						if (table.SelectedRow() == null)
 						{
 							this.Alert("请选择要采购的货品", false, "示例管理系统");
 						}
 						else
 						{
-							bool flag5 = !this.Confirm("是否根据选中的货品批量生成采购退货单？", "示例管理系统");
-							if (!flag5)
+							if (this.Confirm("是否根据选中的货品批量生成采购退货单？", "示例管理系统"))
 							{
-								int warehouseID = array[0];
+								int warehouseID = warehouseIds[0];
 								// Rows with provider_id 0 are skipped. If every checked row lacks
 								// a provider, nothing is sent to the server.
 								List<Dictionary<string, object>> specInfo = new List<Dictionary<string, object>>();
 								this.ForEach(delegate (Element element)
 								{
-									int num = element.RecId();
-									decimal decimalValue = element.Field("available_num").DecimalValue;
-									int data = element.GetData<int>("provider_id", 0);
-									bool flag10 = data != 0;
-									if (flag10)
+									int specId = element.RecId();
+									decimal availableNum = element.Field("available_num").DecimalValue;
+									int providerId = element.GetData<int>("provider_id", 0);
+									if (providerId != 0)
 									{
 										specInfo.Add(new Dictionary<string, object>
 										{
 											{
 												"provider_id",
-												data
+												providerId
 											},
 											{
 												"spec_id",
-												num
+												specId
 											},
 											{
 												"num",
-												decimalValue
+												availableNum
 											}
 										});
 									}
 								}, "#purchase_auto_spec_list > tr:checked");
-								bool flag6 = specInfo.Count == 0;
-								if (flag6)
+								if (specInfo.Count == 0)
 								{
 									this.Alert("请选择有供应商信息的单品进行采购单生成", false, "示例管理系统");
 								}
 								else
 								{
-									IList list = (IList)DB.Call("purchase.PurchaseAlarm.insertPurchaseReturn", new object[]
+									IList returnOrders = (IList)DB.Call("purchase.PurchaseAlarm.insertPurchaseReturn", new object[]
 									{
 										warehouseID,
 										specInfo
 									});
 									// Only a non-empty result list opens the result window. It is
 									// kept so OnUnload can close it.
-									bool flag7 = list.Count > 0;
-									if (flag7)
+									if (returnOrders.Count > 0)
 									{
 										this.showlist = ErrorListWindow.Show(this, new ErrorListParams
 										{
@@ -343,7 +322,7 @@ namespace LorreZo.Control
 													"货品总额"
 												}
 											},
-											Rows = list
+											Rows = returnOrders
 										});
 									}
 								}
@@ -357,10 +336,9 @@ namespace LorreZo.Control
 		[Htmlayout.Click("#show_pic")]
 		private void OnClickTarget(Element e)
 		{
-			bool boolValue = e.BoolValue;
-			LDB.Cfg["purchase_stock_warning_goodspic_show"] = boolValue;
-			bool flag = !boolValue;
-			if (flag)
+			bool showPic = e.BoolValue;
+			LDB.Cfg["purchase_stock_warning_goodspic_show"] = showPic;
+			if (!showPic)
 			{
 				this.Q("body").SetAttr("nopic", true, true);
 			}
@@ -379,25 +357,23 @@ namespace LorreZo.Control
 		[Htmlayout.SelectChanged("#purchase_auto_spec_list [field='alarm_type']")]
 		private void onAlarmTypeSelectChanged(Element e)
 		{
-			Element element = this.Q("#purchase_auto_spec_list > tr:checked");
+			Element checkedRow = this.Q("#purchase_auto_spec_list > tr:checked");
 			// A null e means the event came from the checked row. Otherwise e.Parent.Parent is
 			// taken as the row that holds the select.
-			e = ((e == null) ? element : e.Parent.Parent);
-			int integerValue = e.Field("alarm_type").IntegerValue;
+			e = ((e == null) ? checkedRow : e.Parent.Parent);
 			// Only alarm_type 3 makes cycle_days, max_days and min_days editable.
-			bool flag = integerValue == 3;
-			e.Field("cycle_days").SetAttr("class", flag ? null : "readonly", true).ChangeState(!flag, ElementState.STATE_DISABLED, true);
-			e.Field("max_days").SetAttr("class", flag ? null : "readonly", true).ChangeState(!flag, ElementState.STATE_DISABLED, true);
-			e.Field("min_days").SetAttr("class", flag ? null : "readonly", true).ChangeState(!flag, ElementState.STATE_DISABLED, true);
+			bool editable = e.Field("alarm_type").IntegerValue == 3;
+			e.Field("cycle_days").SetAttr("class", editable ? null : "readonly", true).ChangeState(!editable, ElementState.STATE_DISABLED, true);
+			e.Field("max_days").SetAttr("class", editable ? null : "readonly", true).ChangeState(!editable, ElementState.STATE_DISABLED, true);
+			e.Field("min_days").SetAttr("class", editable ? null : "readonly", true).ChangeState(!editable, ElementState.STATE_DISABLED, true);
 		}
 
 		private void changeType()
 		{
-			Element element = this.Q(string.Format("#opt_query_mode > [mode={0}]", this.mode));
-			bool flag = element != null;
-			if (flag)
+			Element modeOption = this.Q(string.Format("#opt_query_mode > [mode={0}]", this.mode));
+			if (modeOption != null)
 			{
-				this.Q("#btn_query_type").SetText(element.GetText(), true);
+				this.Q("#btn_query_type").SetText(modeOption.GetText(), true);
 			}
 			else
 			{
@@ -421,11 +397,9 @@ namespace LorreZo.Control
 		[Htmlayout.Click("#btn_save")]
 		private void OnClickSave()
 		{
-			bool flag = !this.Validate("#purchase_auto_spec_list > tr[changed]", true);
-			if (!flag)
+			if (this.Validate("#purchase_auto_spec_list > tr[changed]", true))
 			{
-				bool flag2 = !this.Confirm("确定保存，将会变更已选仓库对应已修改滞销品的警戒库存，请谨慎操作！", "示例管理系统");
-				if (!flag2)
+				if (this.Confirm("确定保存，将会变更已选仓库对应已修改滞销品的警戒库存，请谨慎操作！", "示例管理系统"))
 				{
 					bool changed = false;
 					// Rows are saved one at a time. A row that fails validation only shows an
@@ -434,16 +408,15 @@ namespace LorreZo.Control
 					{
 						try
 						{
-							Dictionary<string, object> dictionary = element.Inputs("[field]:not([not_update]):not([not_insert])");
-							int integerValue = element.Field("cycle_days").IntegerValue;
-							int integerValue2 = element.Field("max_days").IntegerValue;
-							int integerValue3 = element.Field("min_days").IntegerValue;
-							int data = element.GetData<int>("spec_id", 0);
-							int integerValue4 = element.Field("alarm_type").IntegerValue;
-							int integerValue5 = element.Field("alarm_days").IntegerValue;
-							int integerValue6 = element.Field("alarm_days_upper").IntegerValue;
-							bool flag5 = integerValue5 >= integerValue6;
-							if (flag5)
+							Dictionary<string, object> rowValues = element.Inputs("[field]:not([not_update]):not([not_insert])");
+							int cycleDays = element.Field("cycle_days").IntegerValue;
+							int maxDays = element.Field("max_days").IntegerValue;
+							int minDays = element.Field("min_days").IntegerValue;
+							int specId = element.GetData<int>("spec_id", 0);
+							int alarmType = element.Field("alarm_type").IntegerValue;
+							int alarmDays = element.Field("alarm_days").IntegerValue;
+							int alarmDaysUpper = element.Field("alarm_days_upper").IntegerValue;
+							if (alarmDays >= alarmDaysUpper)
 							{
 								this.Alert("警戒天数上限需大于警戒天数下限", false, "示例管理系统");
 							}
@@ -451,23 +424,22 @@ namespace LorreZo.Control
 							{
 								// With type 3 the cycle must be greater than the days removed at
 								// the top and bottom, for example 30 > 5+5.
-								bool flag6 = integerValue4 == 3 && integerValue <= integerValue2 + integerValue3;
-								if (flag6)
+								if (alarmType == 3 && cycleDays <= maxDays + minDays)
 								{
-									string stringValue = element.Field("spec_no").StringValue;
-									string stringValue2 = element.Field("goods_no").StringValue;
-									this.Alert("商家编码：" + stringValue + ",货品编码：" + stringValue2 + ", 计算周期天数需大于去掉的最高天数与去掉的最低天数之和", false, "示例管理系统");
+									string specNo = element.Field("spec_no").StringValue;
+									string goodsNo = element.Field("goods_no").StringValue;
+									this.Alert("商家编码：" + specNo + ",货品编码：" + goodsNo + ", 计算周期天数需大于去掉的最高天数与去掉的最低天数之和", false, "示例管理系统");
 								}
 								else
 								{
 									// Each row is updated for every selected warehouse, not just
 									// one.
-									ArrayList arrayList = new ArrayList((int[])this.Q("[qp='warehouse_id']").Value);
-									dictionary.Add("warehouse_list", arrayList);
-									dictionary.Add("spec_id", data);
+									ArrayList warehouseList = new ArrayList((int[])this.Q("[qp='warehouse_id']").Value);
+									rowValues.Add("warehouse_list", warehouseList);
+									rowValues.Add("spec_id", specId);
 									DB.Call("wms.StockSpec.updateAllAlarmStock", new object[]
 									{
-										dictionary
+										rowValues
 									});
 									element.RemoveAttr("changed", true).RemoveAttr("edit", true).ForEach(delegate (Element o)
 									{
@@ -485,8 +457,7 @@ namespace LorreZo.Control
 							throw ex;
 						}
 					}, "#purchase_auto_spec_list > tr[changed]");
-					bool flag7 = changed;
-					if (flag7)
+					if (changed)
 					{
 						this.Alert("保存成功", false, "示例管理系统");
 					}
@@ -500,8 +471,7 @@ namespace LorreZo.Control
 		{
 			// Create-return and batch-alarm need spec mode (1), so both menu items are disabled in
 			// any other mode.
-			bool flag = this.mode != 1;
-			if (flag)
+			if (this.mode != 1)
 			{
 				e.Q("#mnu_create_return").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
 				e.Q("#mnu_update_stock_spec_alarm").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED, true);
@@ -511,9 +481,8 @@ namespace LorreZo.Control
 		[Htmlayout.Command("#mnu_update_stock_spec_alarm")]
 		private void OnClickBatchChangeAlarm()
 		{
-			int[] array = (int[])this.Q("[qp=warehouse_id]").Value;
-			bool flag = array == null || array.Length > 1;
-			if (flag)
+			int[] warehouseIds = (int[])this.Q("[qp=warehouse_id]").Value;
+			if (warehouseIds == null || warehouseIds.Length > 1)
 			{
 				this.Alert("请选择单一仓库(批量修改警戒库存仅允许修改单一仓库)", false, "示例管理系统");
 			}
@@ -527,18 +496,16 @@ namespace LorreZo.Control
 					// row. The three lists stay index-aligned.
 					alarmIds.Add(element.GetData<int>("alarm_id", 0).ToInteger());
 					stockAlarmParams.specIds.Add(element.GetData<int>("spec_id", 0).ToInteger());
-					stockAlarmParams.warehouseIds.Add(array[0]);
+					stockAlarmParams.warehouseIds.Add(warehouseIds[0]);
 				}, "tr:not(.header):checked");
-				bool flag2 = alarmIds.Count == 0;
-				if (flag2)
+				if (alarmIds.Count == 0)
 				{
 					this.Alert("请选择要批量修改的记录", false, "示例管理系统");
 				}
 				else
 				{
 					stockAlarmParams.recIds = alarmIds;
-					bool flag3 = this.DoModal<SpecAlarmBatchChgWindow, StockAlarmParams>(null, stockAlarmParams, null) == 1;
-					if (flag3)
+					if (this.DoModal<SpecAlarmBatchChgWindow, StockAlarmParams>(null, stockAlarmParams, null) == 1)
 					{
 						this.Q("#purchase_auto_spec_list").DbRefresh();
 					}
@@ -549,46 +516,43 @@ namespace LorreZo.Control
 		[Htmlayout.Command("#mnu_create_return")]
 		private void OnClickCreateReturn()
 		{
-			// list[0] assumes at least one row is checked. All checked rows must share the first
+			// rows[0] assumes at least one row is checked. All checked rows must share the first
 			// row's provider.
-			List<Dictionary<string, object>> list = this.Q("#purchase_auto_spec_list").Fields("tr:checked:not([hidden])", "rec_id", new string[]
+			List<Dictionary<string, object>> rows = this.Q("#purchase_auto_spec_list").Fields("tr:checked:not([hidden])", "rec_id", new string[]
 			{
 				"provider_id",
 				"spec_id",
 				"stock_num"
 			});
-			int num = list[0]["provider_id"].ToInteger();
-			foreach (Dictionary<string, object> current in list)
+			int providerId = rows[0]["provider_id"].ToInteger();
+			foreach (Dictionary<string, object> row in rows)
 			{
-				int num2 = current["provider_id"].ToInteger();
-				bool flag = num != num2;
-				if (flag)
+				if (providerId != row["provider_id"].ToInteger())
 				{
 					this.Alert("请选择同一供应商", false, "示例管理系统");
 					return;
 				}
 			}
-			int[] array = (int[])this.Q("#warehouse_id").GetValue();
-			bool flag2 = array.Length > 1;
-			if (flag2)
+			int[] warehouseIds = (int[])this.Q("#warehouse_id").GetValue();
+			if (warehouseIds.Length > 1)
 			{
 				this.Alert("请选择同一仓库", false, "示例管理系统");
 			}
 			else
 			{
-				int warehouseID = array[0];
-				Dictionary<int, decimal> dictionary = new Dictionary<int, decimal>();
-				foreach (Dictionary<string, object> current2 in list)
+				int warehouseID = warehouseIds[0];
+				Dictionary<int, decimal> specStockNums = new Dictionary<int, decimal>();
+				foreach (Dictionary<string, object> row in rows)
 				{
 					// A repeated spec_id keeps the stock_num of the last row. A missing value
 					// counts as 0.
-					dictionary[current2["spec_id"].ToInteger()] = current2["stock_num"].ToDecimal(new decimal(0));
+					specStockNums[row["spec_id"].ToInteger()] = row["stock_num"].ToDecimal(new decimal(0));
 				}
 				PurchaseOrderReturnParam parm = new PurchaseOrderReturnParam
 				{
 					warehouseID = warehouseID,
-					providerID = num,
-					specInfo = dictionary
+					providerID = providerId,
+					specInfo = specStockNums
 				};
 				this.DoModal<PurchaseReturnNewWindow, PurchaseOrderReturnParam>(null, parm, null);
 			}
@@ -600,21 +564,17 @@ namespace LorreZo.Control
 		/// </summary>
 		public override void webExcMethod(Dictionary<string, object> param)
 		{
-			bool flag = param == null;
-			if (!flag)
+			if (param != null)
 			{
 				foreach (KeyValuePair<string, object> current in param)
 				{
-					string key = current.Key;
-					Element element = this.Q(string.Format("[qp={0}]", key));
-					bool flag2 = element == null;
-					if (!flag2)
+					Element input = this.Q(string.Format("[qp={0}]", current.Key));
+					if (input != null)
 					{
-						element.SetValue(current.Value, true);
+						input.SetValue(current.Value, true);
 					}
 				}
-				bool flag3 = !param.ContainsKey("group_by_type");
-				if (flag3)
+				if (!param.ContainsKey("group_by_type"))
 				{
 					param.Add("group_by_type", this.mode);
 				}
@@ -632,9 +592,8 @@ namespace LorreZo.Control
 		[Htmlayout.Command("#mnu_set_gx_left_over_goods")]
 		private void OnSetGxLeftOverGoods()
 		{
-			List<Dictionary<string, object>> list = this.Q("#purchase_auto_spec_list").Fields("tr:checked:not([hidden])", "spec_id", new string[0]);
-			bool flag = list.Count == 0;
-			if (flag)
+			List<Dictionary<string, object>> rows = this.Q("#purchase_auto_spec_list").Fields("tr:checked:not([hidden])", "spec_id", new string[0]);
+			if (rows.Count == 0)
 			{
 				this.Alert("请选择要转化的货品", false, "示例管理系统");
 			}
@@ -642,27 +601,23 @@ namespace LorreZo.Control
 			{
 				// The batch limit comes from config, 200 by default. It is capped at 50 when the
 				// left-over setting is not allowed, and that also chooses which dialog opens.
-				int num = DB.Cfg.Get("gx_set_left_over_goods_max_count", 200);
-				bool flag2 = !FxUtils.isCanSetLeftOverGoods();
-				if (flag2)
+				int maxCount = DB.Cfg.Get("gx_set_left_over_goods_max_count", 200);
+				if (!FxUtils.isCanSetLeftOverGoods())
 				{
-					num = 50;
+					maxCount = 50;
 				}
-				bool flag3 = list.Count > num;
-				if (flag3)
+				if (rows.Count > maxCount)
 				{
-					this.Alert("一次最多操作" + num + "个货品", false, "示例管理系统");
+					this.Alert("一次最多操作" + maxCount + "个货品", false, "示例管理系统");
 				}
 				else
 				{
 					List<int> specIdList = new List<int>();
-					list.ForEach(delegate (Dictionary<string, object> e)
+					rows.ForEach(delegate (Dictionary<string, object> e)
 					{
-						int item = e["spec_id"].ToInteger();
-						specIdList.Add(item);
+						specIdList.Add(e["spec_id"].ToInteger());
 					});
-					bool flag4 = FxUtils.isCanSetLeftOverGoods();
-					if (flag4)
+					if (FxUtils.isCanSetLeftOverGoods())
 					{
 						FxSetLeftOverGoodsParams fxSetLeftOverGoodsParams = new FxSetLeftOverGoodsParams();
 						fxSetLeftOverGoodsParams.TransformFx = true;
@@ -671,10 +626,10 @@ namespace LorreZo.Control
 					}
 					else
 					{
-						FxSetLeftOverGoodsParams fxSetLeftOverGoodsParams2 = new FxSetLeftOverGoodsParams();
-						fxSetLeftOverGoodsParams2.TransformFx = true;
-						fxSetLeftOverGoodsParams2.SpecIdList = specIdList;
-						this.DoModal<FxInfoAndLeftOverGoodsSetWindow, FxSetLeftOverGoodsParams>(null, fxSetLeftOverGoodsParams2, null);
+						FxSetLeftOverGoodsParams fxSetLeftOverGoodsParams = new FxSetLeftOverGoodsParams();
+						fxSetLeftOverGoodsParams.TransformFx = true;
+						fxSetLeftOverGoodsParams.SpecIdList = specIdList;
+						this.DoModal<FxInfoAndLeftOverGoodsSetWindow, FxSetLeftOverGoodsParams>(null, fxSetLeftOverGoodsParams, null);
 					}
 				}
 			}
@@ -683,9 +638,8 @@ namespace LorreZo.Control
 		[Htmlayout.Command("#mnu_unmarketable_flag_set")]
 		private void OnSetUnmarketableFlag()
 		{
-			List<Element> list = this.Q("#purchase_auto_spec_list").A("tr:checked:not([hidden])");
-			bool flag = list.Count == 0;
-			if (flag)
+			List<Element> rows = this.Q("#purchase_auto_spec_list").A("tr:checked:not([hidden])");
+			if (rows.Count == 0)
 			{
 				this.Alert("请选择标记的货品", false, "示例管理系统");
 			}
@@ -693,24 +647,23 @@ namespace LorreZo.Control
 			{
 				// If the last search covered more than one warehouse, the user must confirm,
 				// because the flag is applied to all of them.
-				bool flag2 = this.lastWarehouseIds != null && this.lastWarehouseIds.IndexOf(",") > 0 && !this.Confirm("当前选择多仓货品，将同时标记所有选中仓库中存在记录的信息，是否继续？", "示例管理系统");
-				if (!flag2)
+				bool cancelled = this.lastWarehouseIds != null && this.lastWarehouseIds.IndexOf(",") > 0 && !this.Confirm("当前选择多仓货品，将同时标记所有选中仓库中存在记录的信息，是否继续？", "示例管理系统");
+				if (!cancelled)
 				{
 					List<int> specIdList = new List<int>();
-					list.ForEach(delegate (Element e)
+					rows.ForEach(delegate (Element e)
 					{
-						int item = e.GetData<int>("spec_id", 0).ToInteger();
-						specIdList.Add(item);
+						specIdList.Add(e.GetData<int>("spec_id", 0).ToInteger());
 					});
-					string text = (string)DB.Call("purchase.PurchaseAlarm.checkUnmarketableFlagSalesNum", new object[]
+					string unfitGoods = (string)DB.Call("purchase.PurchaseAlarm.checkUnmarketableFlagSalesNum", new object[]
 					{
 						specIdList,
 						this.lastWarehouseIds
 					});
 					// A non-null reply names goods whose sales fail the flag rule. The user may
 					// still go on.
-					bool flag3 = text != null && !this.Confirm(text + " 销量不符合标记标准，是否继续？", "示例管理系统");
-					if (!flag3)
+					bool cancelledForSales = unfitGoods != null && !this.Confirm(unfitGoods + " 销量不符合标记标准，是否继续？", "示例管理系统");
+					if (!cancelledForSales)
 					{
 						// Flag value 2 means manually flagged and 0 means unflagged. The rows are
 						// then updated locally instead of being reloaded.
@@ -720,7 +673,7 @@ namespace LorreZo.Control
 							this.lastWarehouseIds,
 							2
 						});
-						list.ForEach(delegate (Element e)
+						rows.ForEach(delegate (Element e)
 						{
 							e.Field("unmarketable_flag").SetValue("是(手动标记)", true);
 							e.SetData("unmarketable_flag", 2, true);
@@ -733,25 +686,22 @@ namespace LorreZo.Control
 		[Htmlayout.Command("#mnu_unmarketable_flag_dis")]
 		private void OnDisUnmarketableFlag()
 		{
-			List<Element> list = this.Q("#purchase_auto_spec_list").A("tr:checked:not([hidden])");
-			bool flag = list.Count == 0;
-			if (flag)
+			List<Element> rows = this.Q("#purchase_auto_spec_list").A("tr:checked:not([hidden])");
+			if (rows.Count == 0)
 			{
 				this.Alert("请选择取消标记的货品", false, "示例管理系统");
 			}
 			else
 			{
-				bool flag2 = !this.ConfirmTwoBtn("是否取消当前选中货品的高优先级滞销货品标记？", "示例管理系统", "是(取消标记)", "取消");
-				if (!flag2)
+				if (this.ConfirmTwoBtn("是否取消当前选中货品的高优先级滞销货品标记？", "示例管理系统", "是(取消标记)", "取消"))
 				{
-					bool flag3 = this.lastWarehouseIds != null && this.lastWarehouseIds.IndexOf(",") > 0 && !this.Confirm("当前选择多仓货品，将同时取消所有选中仓库中存在记录的标记，是否继续？", "示例管理系统");
-					if (!flag3)
+					bool cancelled = this.lastWarehouseIds != null && this.lastWarehouseIds.IndexOf(",") > 0 && !this.Confirm("当前选择多仓货品，将同时取消所有选中仓库中存在记录的标记，是否继续？", "示例管理系统");
+					if (!cancelled)
 					{
 						List<int> specIdList = new List<int>();
-						list.ForEach(delegate (Element e)
+						rows.ForEach(delegate (Element e)
 						{
-							int item = e.GetData<int>("spec_id", 0).ToInteger();
-							specIdList.Add(item);
+							specIdList.Add(e.GetData<int>("spec_id", 0).ToInteger());
 						});
 						DB.Call("purchase.PurchaseAlarm.batchSetUnmarketableFlag", new object[]
 						{
@@ -759,7 +709,7 @@ namespace LorreZo.Control
 							this.lastWarehouseIds,
 							0
 						});
-						list.ForEach(delegate (Element e)
+						rows.ForEach(delegate (Element e)
 						{
 							e.Field("unmarketable_flag").SetValue(string.Empty, true);
 							e.SetData("unmarketable_flag", 0, true);
