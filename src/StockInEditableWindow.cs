@@ -1010,11 +1010,11 @@ namespace LorreZo.Control
                     linkTr.Field("actual_avg_weight").SetValue(ModelUtils.ToAmount(totalWeight / num));
                 }
             }
-            int recId2 = tr.GetData("sn_id", 0).ToInteger();
+            int snId = tr.GetData("sn_id", 0).ToInteger();
             linkTr.SetAttr("changed", 1);
 
             //更新序列号表，用于作业统计
-            DB.Call("wms.GoodsSN.updateSNWeightById", recId2, weight);
+            DB.Call("wms.GoodsSN.updateSNWeightById", snId, weight);
         }
 
         /// <summary>
@@ -1070,9 +1070,9 @@ namespace LorreZo.Control
                 }
             }
             linkTr.SetAttr("changed", 1);
-            int recId2 = tr.GetData("sn_id", 0).ToInteger();
+            int snId = tr.GetData("sn_id", 0).ToInteger();
             //更新序列号表，用于作业统计
-            DB.Call("wms.GoodsSN.updateSNWeightById", recId2, weight);
+            DB.Call("wms.GoodsSN.updateSNWeightById", snId, weight);
         }
 
         protected void refreshStockinDetailActualWeight()
@@ -2015,8 +2015,8 @@ namespace LorreZo.Control
 
         private void AddSuite(List<GoodsSuiteBriefInfo> suiteInfoList, List<decimal> numberList, int warehouseId)
         {
-            int num = suiteInfoList.Count;
-            for (int j = 0; j < num; j++)
+            int suiteCount = suiteInfoList.Count;
+            for (int j = 0; j < suiteCount; j++)
             {
                 int suiteID = suiteInfoList[j].SuiteId;
 
@@ -2036,7 +2036,7 @@ namespace LorreZo.Control
                     }
                     AddSpecsToSpecList(warehouseId, specIds, arrNums);
                 }
-                else if (num == 1)
+                else if (suiteCount == 1)
                 {
                     Alert("请选择组合装", false, name);
                     return;
@@ -2091,17 +2091,17 @@ namespace LorreZo.Control
             Element selectedTr = null;
             for (int i = 0; i < specIds.Count; i++)
             {
-                int num = specIds[i];
+                int addSpecId = specIds[i];
                 Element tr = null;
                 if (!allowSameGoods)
                 {
-                    tr = Q(string.Format("#goods_list > tr[data-spec_id={0}]", num));
+                    tr = Q(string.Format("#goods_list > tr[data-spec_id={0}]", addSpecId));
                 } 
                 if (purchaseCheckGoods || purchaseOrderStrongControll)
                 {
                     if (srcOrderType == (int)Enums.EStockInOrderSrcType.Purchase)
                     {
-                        int num2 = 0;
+                        int srcSpecCount = 0;
                         if (purchaseInSpecInfo == null)
                         {
                             getDetailByPurchaseAdapter();
@@ -2110,12 +2110,12 @@ namespace LorreZo.Control
                         {
                             IDictionary<String, Object> item = (IDictionary<String, Object>)row;
                             int specId = (int)item["spec_id"];
-                            if (specId == num)
+                            if (specId == addSpecId)
                             {
-                                num2++;
+                                srcSpecCount++;
                             }
                         }
-                        if (num2 == 0)
+                        if (srcSpecCount == 0)
                         {
                             Alert("禁止添加非源单据的货品", false, name);
                             if (stockinoutScanBarcodeVoice && audio != null)
@@ -2143,7 +2143,7 @@ namespace LorreZo.Control
                     }
                     if (srcOrderType == (int)Enums.EStockInOrderSrcType.OtherIn && srcOrderId != 0 && mask == 0)
                     {
-                        int num2 = 0;
+                        int srcSpecCount = 0;
                         if (otherInSpecInfo == null)
                         {
                             getDetailByOtherOutAdapter();
@@ -2152,12 +2152,12 @@ namespace LorreZo.Control
                         {
                             IDictionary<String, Object> item = (IDictionary<String, Object>)row;
                             int specId = (int)item["spec_id"];
-                            if (specId == num)
+                            if (specId == addSpecId)
                             {
-                                num2++;
+                                srcSpecCount++;
                             }
                         }
-                        if (num2 == 0)
+                        if (srcSpecCount == 0)
                         {
                             Alert("禁止添加非源单据的货品", false, name);
                             if (stockinoutScanBarcodeVoice && audio != null)
@@ -2170,7 +2170,7 @@ namespace LorreZo.Control
                     else if (jitRefundCheckGoods && srcOrderType == (int)Enums.EStockInOrderSrcType.JitRefund
                         && srcOrderId != 0)
                     {
-                        int num2 = 0;
+                        int srcSpecCount = 0;
                         if (jitRefundInSpecInfo == null)
                         {
                             getDetailByJitRefundAdapter();
@@ -2179,12 +2179,12 @@ namespace LorreZo.Control
                         {
                             IDictionary<String, Object> item = (IDictionary<String, Object>)row;
                             int specId = (int)item["spec_id"];
-                            if (specId == num)
+                            if (specId == addSpecId)
                             {
-                                num2++;
+                                srcSpecCount++;
                             }
                         }
-                        if (num2 == 0)
+                        if (srcSpecCount == 0)
                         {
                             Alert("禁止添加非源单据的货品", false, name);
                             if (stockinoutScanBarcodeVoice && audio != null)
@@ -2585,19 +2585,19 @@ namespace LorreZo.Control
                     return;
                 }
             }
-            int num = info.TargetNum;
+            int targetNum = info.TargetNum;
             Element tr = null;
-            List<Element> list = FindAll(string.Format("#goods_list>tr:not([deleted])[data-spec_id={0}]", specId));
-            if (list.Count == 1)
+            List<Element> specRows = FindAll(string.Format("#goods_list>tr:not([deleted])[data-spec_id={0}]", specId));
+            if (specRows.Count == 1)
             {
-                tr = list[0];
+                tr = specRows[0];
             }
-            else if (list.Count > 1)
+            else if (specRows.Count > 1)
             {
-                list = list.FindAll(delegate (Element e) {
+                specRows = specRows.FindAll(delegate (Element e) {
                     return e.GetState(ElementState.STATE_CHECKED);
                 });
-                if (list.Count == 0)
+                if (specRows.Count == 0)
                 {
                     Alert("该货品在页面中存在多条，请选中要添加数量的行", false, name);
                     Q("#edt_barcode").SetState(ElementState.STATE_FOCUS);
@@ -2607,7 +2607,7 @@ namespace LorreZo.Control
                     }
                     return;
                 }
-                else if (list.Count > 1)
+                else if (specRows.Count > 1)
                 {
                     Alert("请不要同时选中多行货品", false, name);
                     Q("#edt_barcode").SetState(ElementState.STATE_FOCUS);
@@ -2617,14 +2617,14 @@ namespace LorreZo.Control
                     }
                     return;
                 }
-                tr = list[0];
+                tr = specRows[0];
             }
-            else if (list.Count == 0)
+            else if (specRows.Count == 0)
             {
-                list = FindAll(string.Format("#goods_list>tr[deleted][data-spec_id={0}]", specId));
-                if (list.Count >= 1)
+                specRows = FindAll(string.Format("#goods_list>tr[deleted][data-spec_id={0}]", specId));
+                if (specRows.Count >= 1)
                 {
-                    tr = list[0];
+                    tr = specRows[0];
                 }
             }
             if (tr == null)
@@ -2647,7 +2647,7 @@ namespace LorreZo.Control
                 {
                     if (srcOrderType == (int)Enums.EStockInOrderSrcType.Purchase)
                     {
-                        int num2 = 0;
+                        int srcSpecCount = 0;
                         if (purchaseInSpecInfo == null)
                         {
                             getDetailByPurchaseAdapter();
@@ -2658,10 +2658,10 @@ namespace LorreZo.Control
                             int tempSpecId = (int)item["spec_id"];
                             if (tempSpecId == specId)
                             {
-                                num2++;
+                                srcSpecCount++;
                             }
                         }
-                        if (num2 == 0)
+                        if (srcSpecCount == 0)
                         {
                             Alert("禁止添加非源单据的货品", false, name);
                             if (stockinoutScanBarcodeVoice && audio != null)
@@ -2674,7 +2674,7 @@ namespace LorreZo.Control
                 }
                 if (srcOrderType == 20 && srcOrderId != 0 && mask == 0)
                 {
-                    int num2 = 0;
+                    int srcSpecCount = 0;
                     if (otherInSpecInfo == null)
                     {
                         getDetailByOtherOutAdapter();
@@ -2685,10 +2685,10 @@ namespace LorreZo.Control
                         int tempSpecId = (int)item["spec_id"];
                         if (tempSpecId == specId)
                         {
-                            num2++;
+                            srcSpecCount++;
                         }
                     }
-                    if (num2 == 0)
+                    if (srcSpecCount == 0)
                     {
                         Alert("禁止添加非源单据的货品", false, name);
                         if (stockinoutScanBarcodeVoice && audio != null)
@@ -2700,7 +2700,7 @@ namespace LorreZo.Control
                 }
                 if (srcOrderType == 2 && srcOrderId != 0)
                 {
-                    int num2 = 0;
+                    int srcSpecCount = 0;
                     if (transferInSpecInfo == null)
                     {
                         getDetailByTransferAdapter();
@@ -2711,10 +2711,10 @@ namespace LorreZo.Control
                         int tempSpecId = (int)item["spec_id"];
                         if (tempSpecId == specId)
                         {
-                            num2++;
+                            srcSpecCount++;
                         }
                     }
-                    if (num2 == 0)
+                    if (srcSpecCount == 0)
                     {
                         Alert("禁止添加非源单据的货品", false, name);
                         if (stockinoutScanBarcodeVoice && audio != null)
@@ -2727,7 +2727,7 @@ namespace LorreZo.Control
                 if (jitRefundCheckGoods && srcOrderType == (int)Enums.EStockInOrderSrcType.JitRefund
                     && srcOrderId != 0)
                 {
-                    int num2 = 0;
+                    int srcSpecCount = 0;
                     if (jitRefundInSpecInfo == null)
                     {
                         getDetailByJitRefundAdapter();
@@ -2738,10 +2738,10 @@ namespace LorreZo.Control
                         int tempSpecId = (int)item["spec_id"];
                         if (tempSpecId == specId)
                         {
-                            num2++;
+                            srcSpecCount++;
                         }
                     }
-                    if (num2 == 0)
+                    if (srcSpecCount == 0)
                     {
                         Alert("禁止添加非源单据的货品", false, name);
                         if (stockinoutScanBarcodeVoice && audio != null)
@@ -2760,9 +2760,9 @@ namespace LorreZo.Control
                 {
                     goodsSpec = DB.Row("wms.stockin.Base.getStockSpecInfoAdapter", warehouseId, specId);
                 }
-                if (num != 1 && goodsSpec != null)
+                if (targetNum != 1 && goodsSpec != null)
                 {
-                    goodsSpec["num"] = num;
+                    goodsSpec["num"] = targetNum;
                 }
                 if (goodsSpec != null)
                 {
@@ -2836,7 +2836,7 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    updateNum += num;
+                    updateNum += targetNum;
                 }
                 numEle.SetValue(ModelUtils.ToGoodsNum(updateNum));
                 RefreshTr(tr);
