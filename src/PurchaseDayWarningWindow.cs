@@ -23,9 +23,9 @@ namespace LorreZo.Control
     {
         private ErrorListWindow showlist;
         //仓库变化后是否需要重新计算
-        private bool flag;
+        private bool warehouseChanged;
         //店铺仓库变化后是否需要重新计算
-        private bool flag2;
+        private bool shopChanged;
         //是否启用按店铺的采购方式
         private bool alarmStockByShop;
         //自定义列表头
@@ -210,8 +210,8 @@ namespace LorreZo.Control
             }
             // After a fresh search the warehouse and shop changes count as applied. The bulk
             // actions check these flags and ask for a recalculation while they are set.
-            flag = false;
-            flag2 = false;
+            warehouseChanged = false;
+            shopChanged = false;
             // Each mode has its own total counter element, for example "#total_count3" for the
             // supplier summary.
             int total_count = Q("#total_count" + mode).IntegerValue;
@@ -246,7 +246,7 @@ namespace LorreZo.Control
         {
             // This marks the results as stale until the next search. Bulk creation in modes 1 and
             // 5 refuses to run while it is set.
-            this.flag = true;
+            this.warehouseChanged = true;
         }
         //如果店铺发生变化，提示要重新计算
         [Htmlayout.SelectChanged("#warehouse_id2")]
@@ -254,7 +254,7 @@ namespace LorreZo.Control
         {
             // This marks the shop results as stale. Bulk creation in mode 4 refuses to run while
             // it is set.
-            this.flag2 = true;
+            this.shopChanged = true;
         }
 
         private void closeShowList()
@@ -336,14 +336,14 @@ namespace LorreZo.Control
                     // Rows without a spec_id are skipped.
                     specInfo[spec_id] = num + specInfo.GetValue(spec_id, 0m);
                 }, String.Format("#purchase_auto_spec_list{0} > tr:checked", mode));
-                PurchaseOrderParam params2 = new PurchaseOrderParam()
+                PurchaseOrderParam orderParams = new PurchaseOrderParam()
                 {
                     providerID = param.providerID,
                     warehouseID = param.warehouseID,
                     specInfo = specInfo
                 };
 
-                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, params2);
+                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, orderParams);
             }
         }
 
@@ -413,14 +413,14 @@ namespace LorreZo.Control
                     num = Math.Abs(num);
                     specInfo[spec_id] = num + specInfo.GetValue(spec_id, 0m);
                 }, String.Format("#purchase_auto_spec_list{0} > tr:not(.header)", mode));
-                PurchaseOrderParam params2 = new PurchaseOrderParam()
+                PurchaseOrderParam orderParams = new PurchaseOrderParam()
                 {
                     providerID = param.providerID,
                     warehouseID = param.warehouseID,
                     specInfo = specInfo
                 };
 
-                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, params2);
+                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, orderParams);
             }
         }
         /// <summary>
@@ -446,7 +446,7 @@ namespace LorreZo.Control
                     Alert("请选择一个仓库并重新计算");
                     return;
                 }
-                if (flag)
+                if (warehouseChanged)
                 {
                     Alert("请重新计算");
                     return;
@@ -455,7 +455,7 @@ namespace LorreZo.Control
             }
             else if (mode == 4)
             {
-                if (flag2)
+                if (shopChanged)
                 {
                     Alert("请重新计算");
                     return;
@@ -470,7 +470,7 @@ namespace LorreZo.Control
                     Alert("请选择仓库并重新计算");
                     return;
                 }
-                if (flag)
+                if (warehouseChanged)
                 {
                     Alert("请重新计算");
                     return;
@@ -625,8 +625,8 @@ namespace LorreZo.Control
             {
                 // This branch covers modes 1 and 4, and all entries go to the single warehouse_id
                 // chosen above.
-                IList list = DB.Call("purchase.PurchaseAlarm.insertPurchase", new object[] { warehouse_id, specInfo }) as IList;
-                if (list.Count > 0)
+                IList createdOrders = DB.Call("purchase.PurchaseAlarm.insertPurchase", new object[] { warehouse_id, specInfo }) as IList;
+                if (createdOrders.Count > 0)
                 {
                     showlist = ErrorListWindow.Show(this, new ErrorListParams
                     {
@@ -640,7 +640,7 @@ namespace LorreZo.Control
                             {"goods_count", "货品总数"},
                             {"goods_fee", "货品总额"}
                         },
-                        Rows = list
+                        Rows = createdOrders
                     });
                 }
             }
@@ -690,7 +690,7 @@ namespace LorreZo.Control
                     Alert("请选择一个仓库并重新计算");
                     return;
                 }
-                if (flag)
+                if (warehouseChanged)
                 {
                     Alert("请重新计算");
                     return;
@@ -699,7 +699,7 @@ namespace LorreZo.Control
             }
             else if (mode == 4)
             {
-                if (flag2)
+                if (shopChanged)
                 {
                     Alert("请重新计算");
                     return;
@@ -712,7 +712,7 @@ namespace LorreZo.Control
                     Alert("请选择仓库并重新计算");
                     return;
                 }
-                if (flag)
+                if (warehouseChanged)
                 {
                     Alert("请重新计算");
                     return;
@@ -846,8 +846,8 @@ namespace LorreZo.Control
             }
             else
             {
-                IList list = DB.Call("purchase.PurchaseAlarm.batchCreatePurchaseApply", new object[] { warehouse_id, specInfo }) as IList;
-                if (list.Count > 0)
+                IList createdApplies = DB.Call("purchase.PurchaseAlarm.batchCreatePurchaseApply", new object[] { warehouse_id, specInfo }) as IList;
+                if (createdApplies.Count > 0)
                 {
                     showlist = ErrorListWindow.Show(this, new ErrorListParams
                     {
@@ -860,7 +860,7 @@ namespace LorreZo.Control
                             {"goods_type_count", "货品种类"},
                             {"goods_count", "货品总数"}
                         },
-                        Rows = list
+                        Rows = createdApplies
                     });
                 }
             }
@@ -886,7 +886,7 @@ namespace LorreZo.Control
                     Alert("请选择一个仓库并重新计算");
                     return;
                 }
-                if (flag)
+                if (warehouseChanged)
                 {
                     Alert("请重新计算");
                     return;
@@ -894,8 +894,8 @@ namespace LorreZo.Control
             }
             // Mode is always 1 here, so the single-warehouse check above has already run.
             int warehouse_id = warehouse_ids[0];
-            List<Element> list = this.selector.A("tr:checked:not(.header)");
-            int count = list.Count;
+            List<Element> checkedRows = this.selector.A("tr:checked:not(.header)");
+            int count = checkedRows.Count;
             if (count <= 0)
             {
                 Alert("请选择货品！");
@@ -904,7 +904,7 @@ namespace LorreZo.Control
             //选中的列表
             List<Dictionary<string, object>> productDetailList = new List<Dictionary<string, object>>();
 
-            foreach (Element element in list)
+            foreach (Element element in checkedRows)
             {
 
                 // Production rows are keyed by the row's record ID, and the quantity is made
@@ -940,14 +940,14 @@ namespace LorreZo.Control
             }
             if (mode == 1)
             {
-                if (flag)
+                if (warehouseChanged)
                 {
                     Alert("请重新计算");
                     return;
                 }
             }
-            List<Element> list = this.selector.A("tr:checked:not(.header)");
-            int count = list.Count;
+            List<Element> checkedRows = this.selector.A("tr:checked:not(.header)");
+            int count = checkedRows.Count;
             if (count <= 0)
             {
                 Alert("请选择货品！");
@@ -956,7 +956,7 @@ namespace LorreZo.Control
             //选中的列表
             List<Dictionary<string, object>> productDetailList = new List<Dictionary<string, object>>();
 
-            foreach (Element element in list)
+            foreach (Element element in checkedRows)
             {
 
                 int spec_id = element.RecId();
@@ -1320,8 +1320,8 @@ namespace LorreZo.Control
                 Alert("请在货品汇总或单品汇总下使用！");
                 return;
             }
-            List<Element> list = this.selector.A("tr:checked:not(.header)");
-            int count = list.Count;
+            List<Element> checkedRows = this.selector.A("tr:checked:not(.header)");
+            int count = checkedRows.Count;
             if (count <= 0)
             {
                 Alert("请选择货品！");
@@ -1329,7 +1329,7 @@ namespace LorreZo.Control
             }
             else if (count == 1)
             {
-                this.PurchaseByGoods(list[0], count);
+                this.PurchaseByGoods(checkedRows[0], count);
                 return;
             }
 
@@ -1340,7 +1340,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            foreach (Element element in list)
+            foreach (Element element in checkedRows)
             {
                 // This loop stops at the first row whose dialog reports IsEnd. Rows after it are
                 // not shown.
@@ -1386,7 +1386,7 @@ namespace LorreZo.Control
             param["goods_id"] = element.GetData("goods_id", 0);
             param["provider_name"] = element.Field("provider_name").StringValue;
             param["provider_no"] = element.Field("provider_no").StringValue;
-            PurchaseListParams params2 = new PurchaseListParams
+            PurchaseListParams listParams = new PurchaseListParams
             {
                 ProviderGoodsInfo = providerGoodsInfo,
                 ParamsMap = param,
@@ -1395,23 +1395,23 @@ namespace LorreZo.Control
 
             };
             // Only a return of 1 takes the updated purchase list and refreshes the counter.
-            if (this.DoModal<PurchaseByGoodsWindow, PurchaseListParams>(null, params2) == 1)//返回1，说明采购成功
+            if (this.DoModal<PurchaseByGoodsWindow, PurchaseListParams>(null, listParams) == 1)//返回1，说明采购成功
             {
-                if (params2.ProviderGoodsInfo.Count == 0)
+                if (listParams.ProviderGoodsInfo.Count == 0)
                 {
                     Q("#note_count").SetText(String.Empty);
                 }
                 else
                 {
-                    Q("#note_count").SetText(params2.ProviderGoodsInfo.Count);
+                    Q("#note_count").SetText(listParams.ProviderGoodsInfo.Count);
                 }
-                this.providerGoodsInfo = params2.ProviderGoodsInfo;
-                params2.IsEnd = false;
+                this.providerGoodsInfo = listParams.ProviderGoodsInfo;
+                listParams.IsEnd = false;
             }
             // The child window sets IsEnd to true to stop the row-by-row loop in
             // OnBtnPurchaseByGoods. After a successful purchase IsEnd is reset to false, so only a
             // non-successful close can end the loop.
-            return params2.IsEnd;
+            return listParams.IsEnd;
         }
 
         //成品及原料采购
@@ -1663,7 +1663,7 @@ namespace LorreZo.Control
                     Alert("请选择一个仓库并重新计算");
                     return;
                 }
-                if (flag)
+                if (warehouseChanged)
                 {
                     Alert("请重新计算");
                     return;
@@ -1672,7 +1672,7 @@ namespace LorreZo.Control
             }
             else
             {
-                if (flag2)
+                if (shopChanged)
                 {
                     Alert("请重新计算");
                     return;
@@ -1790,15 +1790,15 @@ namespace LorreZo.Control
             }
 
             //选中的列表
-            List<Element> list = this.selector.A("tr:checked:not(.header)");
-            int count = list.Count;
+            List<Element> checkedRows = this.selector.A("tr:checked:not(.header)");
+            int count = checkedRows.Count;
             if (count <= 0)
             {
                 Alert("请选择货品！");
                 return;
             }
             List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
-            foreach (var element in list)
+            foreach (var element in checkedRows)
             {
                 // Only these fields are copied, and the trial quantities start at 0 for the
                 // spreadsheet to fill in.
