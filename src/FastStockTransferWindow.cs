@@ -652,12 +652,12 @@ namespace LorreZo.Control
                         Alert("序列号不属于调出仓库");
                         return;
                     }
-                    int specId1 = tr.GetData("spec_id", 0);
+                    int trSpecId = tr.GetData("spec_id", 0);
                     Dictionary<string, object> snMap = new Dictionary<string, object>() {
                         {"sn_id", row["rec_id"].ToInteger()},
                         {"sn", serial},
                         {"sn_type", 2},
-                        {"spec_id", specId1},
+                        {"spec_id", trSpecId},
                         {"defect", tr.GetData("defect", 0)},
                         {"warehouse_id", outWarehouseId},
                         {"src_order_detail_id", tr.RecId()},
@@ -2395,10 +2395,10 @@ namespace LorreZo.Control
                         showForceBtn = false;	//强制审核密码最多只能输入一次
                         try
                         {
-                            IList errorList1 = (IList)DB.Call("wms.stocktransfer.Manage.batchCheck", ids, forceCheckPwd, forcePositionPwd);
-                            if (errorList1.Count != 0)
+                            IList retryErrorList = (IList)DB.Call("wms.stocktransfer.Manage.batchCheck", ids, forceCheckPwd, forcePositionPwd);
+                            if (retryErrorList.Count != 0)
                             {
-                                ShowErrorList(errorList1, ids, showForceBtn);
+                                ShowErrorList(retryErrorList, ids, showForceBtn);
                             }
                             else
                             {
