@@ -78,8 +78,7 @@ namespace LorreZo.Control
                 {
                     Q("#operator_name").SetValue((string) dictionary["shortname"], true);
                     Q("#order_no").SetState(ElementState.STATE_FOCUS, 0, true);
-                    Element element = Q("#txt_error");
-                    element.SetValue(string.Empty, true);
+                    Q("#txt_error").SetValue(string.Empty, true);
                 }
             }
         }
@@ -108,10 +107,10 @@ namespace LorreZo.Control
         {
             // Double-clicking a row puts its order number in the scan field and runs registration
             // again with it.
-            string text = tr.Field("order_no").Text;
-            if (!string.IsNullOrEmpty(text))
+            string orderNo = tr.Field("order_no").Text;
+            if (!string.IsNullOrEmpty(orderNo))
             {
-                Q("#order_no").SetValue(text, true);
+                Q("#order_no").SetValue(orderNo, true);
                 this.OnClickConfirm();
             }
         }
@@ -121,8 +120,8 @@ namespace LorreZo.Control
             Element selectedRow = self.Q("#error_list").SelectedRow();
             if (selectedRow != null)
             {
-                string text = selectedRow.Field("order_no").Text;
-                Q("#order_no").SetValue(text, true);
+                string orderNo = selectedRow.Field("order_no").Text;
+                Q("#order_no").SetValue(orderNo, true);
                 this.OnClickConfirm();
             }
         }
@@ -138,28 +137,28 @@ namespace LorreZo.Control
         [Click("#btn_confirm")]
         private void OnClickConfirm()
         {
-            int num2;
-            string stringValue = Q("#operator_no").StringValue.Trim();
+            int registeredCount;
+            string operatorNo = Q("#operator_no").StringValue.Trim();
             // The operator is looked up again on confirm rather than trusted from the earlier
             // check, because the number field may have changed since.
-            IDictionary<string, object> dictionary = DB.Call("setting.Employee.getByNo", stringValue) as IDictionary<string, object>;
-            if (dictionary == null)
+            IDictionary<string, object> employee = DB.Call("setting.Employee.getByNo", operatorNo) as IDictionary<string, object>;
+            if (employee == null)
             {
                 this.ShowErrorMsg("请扫描操作员", false);
                 Q("#operator_no").SetState(ElementState.STATE_FOCUS, 0, true);
             }
             else
             {
-                int num = (int) dictionary["employee_id"];
-                if (num == 0)
+                int employeeId = (int) employee["employee_id"];
+                if (employeeId == 0)
                 {
                     this.ShowErrorMsg("请扫描操作员", false);
                     Q("#operator_no").SetState(ElementState.STATE_FOCUS, 0, true);
                 }
                 else
                 {
-                    string str2 = Q("#order_no").StringValue.Trim();
-                    if (str2 == string.Empty)
+                    string orderNo = Q("#order_no").StringValue.Trim();
+                    if (orderNo == string.Empty)
                     {
                         this.ShowErrorMsg("请扫描单据编号", false);
                         Q("#order_no").SetState(ElementState.STATE_FOCUS, 0, true);
@@ -169,31 +168,31 @@ namespace LorreZo.Control
                         // With logistics-number reuse on, a scan matching several stockout orders
                         // opens the picker and stops here; choosing a row comes back through this
                         // method.
-                        if (this.reuseLogisticsNo && this.ShowErrorList(this, DB.Call("wms.stockout.Sales.checkPrintStockoutList", str2) as IList))
+                        if (this.reuseLogisticsNo && this.ShowErrorList(this, DB.Call("wms.stockout.Sales.checkPrintStockoutList", orderNo) as IList))
                         {
                             return;
                         }
                         // Read from config, not the checkbox; both stay equal because every
                         // checkbox change is saved to config.
-                        bool flag = LDB.Cfg.Get("operator_register_again", false);
+                        bool registerAgain = LDB.Cfg.Get("operator_register_again", false);
                         try
                         {
-                            bool boolValue = Q("#operator_overwrite").BoolValue;
-                            int integerValue = Q("#operator_function").IntegerValue;
-                            bool flag3 = Q("#one_pick_register_operator").BoolValue;
+                            bool overwrite = Q("#operator_overwrite").BoolValue;
+                            int operatorFunction = Q("#operator_function").IntegerValue;
+                            bool onePickRegister = Q("#one_pick_register_operator").BoolValue;
                             // Function 0 means no operator role was selected, and registration is
                             // refused.
-                            if (integerValue == 0)
+                            if (operatorFunction == 0)
                             {
                                 this.ShowErrorMsg("请选择操作员职能", false);
                                 return;
                             }
                             // The server returns how many orders were registered, which can be
                             // more than one when a whole pick batch is registered.
-                            num2 = (int) DB.Call("wms.stockout.Sales.registerOperator", str2, num, integerValue, boolValue, flag3);
+                            registeredCount = (int) DB.Call("wms.stockout.Sales.registerOperator", orderNo, employeeId, operatorFunction, overwrite, onePickRegister);
                             // In register-again mode the operator is cleared as well, so the next
                             // scan has to start with a new operator.
-                            if (flag)
+                            if (registerAgain)
                             {
                                 Q("#operator_no").SetValue(string.Empty, true);
                                 Q("#operator_name").SetValue(string.Empty, true);
@@ -211,7 +210,7 @@ namespace LorreZo.Control
                             return;
                         }
                         Q("#order_no").SetValue(string.Empty, true);
-                        this.operatorNumber += num2;
+                        this.operatorNumber += registeredCount;
                         Q("#operatorNumber").SetValue(this.operatorNumber, true);
                         this.ShowErrorMsg("登记成功！", true);
                     }
@@ -255,26 +254,25 @@ namespace LorreZo.Control
         /// </summary>
         private void ShowErrorMsg(string errMsg, bool issucess)
         {
-            bool boolValue = Q("#show_operator_error_list").BoolValue;
+            bool showErrorList = Q("#show_operator_error_list").BoolValue;
             if (issucess)
             {
                 if (this.audio != null) this.audio.Play("s");
-                Element element = Q("#txt_error");
-                element.SetStyleAttr("color", "blue", true);
-                element.SetValue(errMsg, true);
+                Element txtError = Q("#txt_error");
+                txtError.SetStyleAttr("color", "blue", true);
+                txtError.SetValue(errMsg, true);
             }
             else
             {
                 if (this.audio != null) this.audio.Play("f");
-                if (!boolValue)
+                if (!showErrorList)
                 {
-                    Element element2 = Q("#txt_error");
-                    element2.SetStyleAttr("color", "red", true);
-                    element2.SetValue(errMsg, true);
+                    Element txtError = Q("#txt_error");
+                    txtError.SetStyleAttr("color", "red", true);
+                    txtError.SetValue(errMsg, true);
                     return;
                 }
-                Element element3 = Q("#txt_error");
-                element3.SetValue(string.Empty, true);
+                Q("#txt_error").SetValue(string.Empty, true);
                 base.Alert(errMsg, false, "星海ERP旗舰版");
             }
         }
