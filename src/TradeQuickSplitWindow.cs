@@ -117,11 +117,11 @@ namespace LorreZo.Control
                 List<Dictionary<string, object>> goodsInfo = new List<Dictionary<string, object>>();
                 this.ForEach(delegate (Element element) {
                     int recId = element.RecId();
-                    decimal num1 = element.Field("split_num").DecimalValue;
-                    string text1 = element.Field("remark").StringValue;
+                    decimal splitNum = element.Field("split_num").DecimalValue;
+                    string remark = element.Field("remark").StringValue;
                     // Only rows with a positive split quantity are sent, so untouched lines stay
                     // on the original order.
-                    if (num1 > 0M)
+                    if (splitNum > 0M)
                     {
                         goodsInfo.Add(new Dictionary<string, object> {
                             { 
@@ -130,11 +130,11 @@ namespace LorreZo.Control
                             },
                             { 
                                 "num",
-                                num1
+                                splitNum
                             },
                             { 
                                 "remark",
-                                text1
+                                remark
                             }
                         });
                     }
