@@ -1,6 +1,6 @@
 using Xunit;
 
-// Sales stock-out order processing desk (单据处理, StockSalesPrintWindow .cs to .11.cs): printing the send bills of the
+// Sales stock-out order processing desk (单据处理, StockSalesPrintWindow and its partial files): printing the send bills of the
 // checked orders in a print batch, creating a pick wave (分拣波次), the import-by-number search, the failure list with its
 // forced retry, the print status setting (打印状态设置); and the hot goods analysis (同品单据分析) opened from it.
 public class SsPrintTests
