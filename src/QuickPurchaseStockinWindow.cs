@@ -376,10 +376,10 @@ namespace LorreZo.Control
             {
                 ratio = 1;
             }
-            var num2 = tr.Field("num2").DecimalValue;
+            var auxQty = tr.Field("num2").DecimalValue;
             // Base quantity = aux quantity × ratio. For example, 3 boxes at a ratio of 12 gives
             // 36.
-            var _qty = num2 * ratio;//根据换算比率倒算数量
+            var _qty = auxQty * ratio;//根据换算比率倒算数量
             tr.Field("num").SetValue(_qty.ToGoodsNum(), true);
             tr.Field("purchase_amount").SetValue((tr.Field("num").DecimalValue * tr.Field("purchase_price").DecimalValue).ToGoodsTrimNum(), true);//价格列等于数量列成本金额
 
@@ -1078,14 +1078,14 @@ namespace LorreZo.Control
             // quantity, volume and unit price are then recomputed from it.
             var ratio = DB.Call("setting.MeasureUnit.getBaseRatio", tr.Field("unit_id").IntegerValue);
             var qty = tr.Field("num").DecimalValue;
-            var num2 = qty / ratio.ToDecimal();
+            var auxQty = qty / ratio.ToDecimal();
 
-            tr.Field("num2").SetValue(num2.ToGoodsTrimNum(), true);
+            tr.Field("num2").SetValue(auxQty.ToGoodsTrimNum(), true);
             tr.Field("unit_ratio").SetValue(ratio, true);
 
             if (tr.Field("aux_volume") != null)
             {
-                tr.Field("volume").SetValue((tr.Field("aux_volume").DecimalValue * num2).ToAmount(), true);
+                tr.Field("volume").SetValue((tr.Field("aux_volume").DecimalValue * auxQty).ToAmount(), true);
             }
 
             //价格列等于数量列成本金额
@@ -1379,10 +1379,10 @@ namespace LorreZo.Control
                     return;
 
                 case "num2"://辅助数量
-                    var num = tr.Field("num2").DecimalValue * tr.Field("unit_ratio").DecimalValue;
+                    var newQty = tr.Field("num2").DecimalValue * tr.Field("unit_ratio").DecimalValue;
                     var newPrice = tr.Field("purchase_price").DecimalValue;
-                    tr.Field("num").SetValue(num.ToGoodsNum(), true);
-                    tr.Field("purchase_amount").SetValue((newPrice * num).ToAmount(), true);//入库价格即为采购价格*入库数量
+                    tr.Field("num").SetValue(newQty.ToGoodsNum(), true);
+                    tr.Field("purchase_amount").SetValue((newPrice * newQty).ToAmount(), true);//入库价格即为采购价格*入库数量
                     CalcGoodWeight(tr);
                     // Mode 1 totals the stored num2 values instead of rewriting them from num.
                     // This keeps the aux quantity the user just typed.
@@ -1478,9 +1478,9 @@ namespace LorreZo.Control
                     //num存在异常时，num2数据也应该同步，避免计算汇总数量没有加上
                     if (!element.Exists("td[field='num'][invalid]"))
                     {
-                        var num = element.Field("num").DecimalValue;
-                        totalNum += num;
-                        element.Field("num2").SetValue((num / element.Field("unit_ratio").DecimalValue).ToGoodsTrimNum(), true);
+                        var qty = element.Field("num").DecimalValue;
+                        totalNum += qty;
+                        element.Field("num2").SetValue((qty / element.Field("unit_ratio").DecimalValue).ToGoodsTrimNum(), true);
                         totalAuxNum += element.Field("num2").DecimalValue;
                     }
                 }
@@ -1572,8 +1572,8 @@ namespace LorreZo.Control
             }
 
             Element lvgoods = Q("#goods_list");
-            bool flag = true;
-            bool flag1 = true;
+            bool allNumsValid = true;
+            bool allNumsNonZero = true;
 
             Dictionary<int, decimal> purchasePriceMap = new Dictionary<int, decimal>();
             lvgoods.ForEach(element =>
@@ -1587,7 +1587,7 @@ namespace LorreZo.Control
 
                 if (element.Exists("td[field='num2'][invalid],td[field='num'][invalid]"))
                 {
-                    flag = false;
+                    allNumsValid = false;
                     // Returning true from the callback skips to the next row.
                     return true;//此处为 continue
                 }
@@ -1595,7 +1595,7 @@ namespace LorreZo.Control
                 var checkNum = element.Field("num").DecimalValue;
                 if (checkNum == 0)
                 {
-                    flag1 = false;
+                    allNumsNonZero = false;
                     return true;//此处为 continue
                 }
                 // Without strong price control, all rows of one spec must carry the same price.
@@ -1618,12 +1618,12 @@ namespace LorreZo.Control
                 return false;
             }, "tr:not([deleted]):not(.header)");
 
-            if (!flag)
+            if (!allNumsValid)
             {
                 Alert("入库货品相关数据录入不是有效数字");
                 return;
             }
-            if (!flag1)
+            if (!allNumsNonZero)
             {
                 Alert("入库数量不能为0");
                 return;
@@ -1856,18 +1856,18 @@ namespace LorreZo.Control
                 if (targetId != 0)
                 {
                     //根据SpecId查货品行
-                    var found1 = FindAll(string.Format("#goods_list>tr:not([deleted])[data-spec_id={0}]", targetId));
+                    var specRows = FindAll(string.Format("#goods_list>tr:not([deleted])[data-spec_id={0}]", targetId));
 
                     // Several live rows for one spec need exactly one checked row to choose from.
                     // Zero or more than one checked row aborts.
-                    if (found1.Count == 1)
+                    if (specRows.Count == 1)
                     {
-                        found = found1[0];
+                        found = specRows[0];
                     }
-                    else if (found1.Count > 1)
+                    else if (specRows.Count > 1)
                     {
-                        found1 = found1.FindAll(e => e.GetState(Htmlayout.ElementState.STATE_CHECKED));
-                        if (found1.Count == 0)
+                        specRows = specRows.FindAll(e => e.GetState(Htmlayout.ElementState.STATE_CHECKED));
+                        if (specRows.Count == 0)
                         {
                             Alert("该货品在页面中存在多条，请选中要添加数量的行"); //直接拦截
                             Q("#edt_barcode").SetState(Htmlayout.ElementState.STATE_FOCUS, 0, true);
@@ -1877,7 +1877,7 @@ namespace LorreZo.Control
                             }
                             return;
                         }
-                        else if (found1.Count > 1)
+                        else if (specRows.Count > 1)
                         {
                             Alert("请不要同时选中多行货品");
                             Q("#edt_barcode").SetState(Htmlayout.ElementState.STATE_FOCUS, 0, true);
@@ -1887,15 +1887,15 @@ namespace LorreZo.Control
                             }
                             return;
                         }
-                        found = found1[0];
+                        found = specRows[0];
                     }
-                    else if (found1.Count == 0)
+                    else if (specRows.Count == 0)
                     {
                         // With no live row, a soft-deleted row for the spec is revived and used.
-                        found1 = FindAll(string.Format("#goods_list>tr[deleted][data-spec_id={0}]", targetId));
-                        if (found1.Count >= 1)
+                        specRows = FindAll(string.Format("#goods_list>tr[deleted][data-spec_id={0}]", targetId));
+                        if (specRows.Count >= 1)
                         {
-                            found = found1[0];
+                            found = specRows[0];
                             found.RemoveAttr("deleted", true);
                         }
                     }
@@ -2239,10 +2239,10 @@ namespace LorreZo.Control
             //导入供应商
             if (providerID == 0 && rowSet.Count > 0)
             {
-                var row0 = rowSet.CurrentRow;
-                if (row0["provider_id"].ToInteger() > 0)
+                var currentRow = rowSet.CurrentRow;
+                if (currentRow["provider_id"].ToInteger() > 0)
                 {
-                    providerID = row0["provider_id"].ToInteger();
+                    providerID = currentRow["provider_id"].ToInteger();
                     Q("[qp='provider_id']").SetValue(providerID, true);
                 }
             }
@@ -2524,15 +2524,14 @@ namespace LorreZo.Control
             var headerFields = new List<string>();//列字段
             for (int i = 0; i < thTr.ChildrenCount; i++)
             {
-                var td2 = thTr.Child(i).Text;//获取当前索引下的值（表头）
-                headerFields.Add(td2);
+                headerFields.Add(thTr.Child(i).Text);//获取当前索引下的值（表头）
             }
 
             //遍历表格中每一行数据进行操作
             foreach (var tr in goodsDetailList.Rows())
             {
-                var num = tr.Field(numStr).IntegerValue;
-                if (num < 1)
+                var printCount = tr.Field(numStr).IntegerValue;
+                if (printCount < 1)
                 {
                     continue;//数量小于1时，则跳过此次循环
                 }
@@ -2578,8 +2577,8 @@ namespace LorreZo.Control
             //遍历表格中每一行数据进行操作
             foreach (var tr in goodsDetailList.Rows())
             {
-                var num = tr.Field(numStr).IntegerValue;
-                if (num < 1)
+                var printCount = tr.Field(numStr).IntegerValue;
+                if (printCount < 1)
                 {
                     continue;//数量小于1时，则跳过此次循环
                 }
@@ -2598,14 +2597,14 @@ namespace LorreZo.Control
         /// </summary>
         private void OnLocalPrintRow(Element tr, PrintTemplate printTemplate, string numStr)
         {
-            var num = tr.Field(numStr).IntegerValue;
+            var printCount = tr.Field(numStr).IntegerValue;
             if (pars.OrderType == "barcode")//条码
             {
                 List<Dictionary<string, object>> cdataDict = getPrintDataForBarcode(tr);
                 var printList = PrintHelper.ListMapToPrintData(cdataDict);
                 foreach (var data in printList)
                 {
-                    PrintTemplate.SimplePrint(printTemplate, "条码", data, num);//客户端直接打印
+                    PrintTemplate.SimplePrint(printTemplate, "条码", data, printCount);//客户端直接打印
                 }
             }
             else//吊牌
@@ -2614,7 +2613,7 @@ namespace LorreZo.Control
                 var printList = PrintHelper.ListMapToPrintData(cdataDict);
                 foreach (var data in printList)
                 {
-                    PrintTemplate.SimplePrint(printTemplate, "吊牌", data, num);//客户端直接打印
+                    PrintTemplate.SimplePrint(printTemplate, "吊牌", data, printCount);//客户端直接打印
                 }
             }
         }
@@ -2810,8 +2809,8 @@ namespace LorreZo.Control
             for (int i = 0; i < tr.ChildrenCount; i++)
             {
                 var td = tr.Child(i).Text;
-                var td2 = headerFields[i];
-                switch (td2)
+                var headerText = headerFields[i];
+                switch (headerText)
                 {
                     // These cells carry a 3-character suffix, which is cut off before printing. A
                     // cell shorter than 3 characters would throw here.
@@ -2819,17 +2818,17 @@ namespace LorreZo.Control
                         td = td.Substring(0, td.Length - 3);
                         break;
                 }
-                if (td2 != null && td2.Equals("有效期"))
+                if (headerText != null && headerText.Equals("有效期"))
                 {
                     td = tr.Q("[field='expire_date']").StringValue;
                 }
 
-                if (td2 != null && td2.Equals("生产日期"))
+                if (headerText != null && headerText.Equals("生产日期"))
                 {
                     td = tr.Q("[field='production_date']").StringValue;
                 }
                 //将表头列名和数据传递给打印机
-                ControlUtils.AddPrintInfo(comFormat, td2, td);
+                ControlUtils.AddPrintInfo(comFormat, headerText, td);
             }
             try
             {
