@@ -32,10 +32,10 @@ namespace LorreZo.Control
 			// tomorrow, so it covers today plus the 44 days before it (45 days). Both values are
 			// "yyyy-MM-dd 00:00:00" strings.
 			DateTime now = DateTime.Now;
-			string value = string.Concat(now.Date.AddDays(-44).ToString("yyyy-MM-dd"), " 00:00:00");
-			string str = string.Concat(now.Date.AddDays(1).ToString("yyyy-MM-dd"), " 00:00:00");
-			this.Q("[qp=created_from]").SetValue(value, true);
-			this.Q("[qp=created_to]").SetValue(str, true);
+			string createdFrom = string.Concat(now.Date.AddDays(-44).ToString("yyyy-MM-dd"), " 00:00:00");
+			string createdTo = string.Concat(now.Date.AddDays(1).ToString("yyyy-MM-dd"), " 00:00:00");
+			this.Q("[qp=created_from]").SetValue(createdFrom, true);
+			this.Q("[qp=created_to]").SetValue(createdTo, true);
 			// A search runs on open unless the sys_not_show_bigdata_onload setting is on. In that
 			// case the list is only attached to its query, and no rows load until the user clicks
 			// search.
@@ -70,12 +70,12 @@ namespace LorreZo.Control
 			{
 				return;
 			}
-			long num = tr.LongRecId();
+			long recId = tr.LongRecId();
 			int intData = tr.GetData("platform_id", 0);
 			string stringData = tr.GetData("tid", string.Empty);
 			// The record id, platform id and tid are passed on to OnBindTab, whose extra
 			// parameters must match this order (int, then string).
-			this.BindTab("#bottom_tabs", new Action<string, Element, long, int, string>(this.OnBindTab), num, new object[] { intData, stringData });
+			this.BindTab("#bottom_tabs", new Action<string, Element, long, int, string>(this.OnBindTab), recId, new object[] { intData, stringData });
 		}
 
 		[ExpandedAttribute("#bottom_tabs")]
@@ -90,15 +90,14 @@ namespace LorreZo.Control
 		/// </summary>
 		private void OnBindTab(string name, Element el, long recId, int platformId, string tid)
 		{
-			string str = name;
-			if (str != null)
+			if (name != null)
 			{
-				if (str == "trade_post_fee_details")
+				if (name == "trade_post_fee_details")
 				{
 					el.Q("#trade_post_fee_details").DbPageBind("finance.TradePostFee.postFeeDetails", new object[] { platformId, tid});
 					return;
 				}
-				if (str == "trade_post_fee_details_bad")
+				if (name == "trade_post_fee_details_bad")
 				{
 					// This searches from the window root, not from the tab element el, so the
 					// element id must be unique across the whole window.
@@ -177,10 +176,9 @@ namespace LorreZo.Control
 
 		private void OnBindTab(string name, Element el, int settleOrderId)
 		{
-			string str = name;
-			if (str != null)
+			if (name != null)
 			{
-				if (str == "settle_order_detail")
+				if (name == "settle_order_detail")
 				{
 					el.Q("#settle_order_detail_list").DbBind("finance.settle.Trade.getDetail", new object[] { settleOrderId});
 				}
@@ -293,8 +291,8 @@ namespace LorreZo.Control
 			}
 			// Fields marked not_update or not_insert are left out. The same id/value pair serves
 			// both insert (id 0) and update.
-			Dictionary<string, object> dictionary = this.Q("#incomingcost_type_info").Inputs("[field]:not([not_update]):not([not_insert])");
-			DB.Call("finance.Payment.updateIncomingCostType", new object[] { this.args, dictionary});
+			Dictionary<string, object> typeInfo = this.Q("#incomingcost_type_info").Inputs("[field]:not([not_update]):not([not_insert])");
+			DB.Call("finance.Payment.updateIncomingCostType", new object[] { this.args, typeInfo});
 			base.EndDialog(1);
 		}
 	}
@@ -489,8 +487,8 @@ namespace LorreZo.Control
 		[ClickAttribute("[lp_key]")]
 		private void OnClickTarget(Element e)
 		{
-			string str = e.Attr("lp_key");
-			if (str == "stockout_open_pic_check")
+			string lpKey = e.Attr("lp_key");
+			if (lpKey == "stockout_open_pic_check")
 			{
 				this.initPanel(e.BoolValue);
 			}
@@ -501,23 +499,23 @@ namespace LorreZo.Control
 		{
 			// A positive report type means decryption settings are asked for first. Cancelling
 			// that dialog shows nothing.
-			int num = (int)DB.Call("sales.Decrypt.getDecryptReportInfo", new object[] { "stockout", this.stockoutId});
-			int num1 = 0;
-			int num2 = 0;
-			if (num > 0)
+			int reportType = (int)DB.Call("sales.Decrypt.getDecryptReportInfo", new object[] { "stockout", this.stockoutId});
+			int decryptType = 0;
+			int expireDate = 0;
+			if (reportType > 0)
 			{
 				DecryptSettingParam decryptSettingParam = new DecryptSettingParam()
 				{
-					ReportType = num
+					ReportType = reportType
 				};
 				if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryptSettingParam, null) != 1)
 				{
 					return;
 				}
-				num1 = decryptSettingParam.DecryptType;
-				num2 = decryptSettingParam.ExpireDate;
+				decryptType = decryptSettingParam.DecryptType;
+				expireDate = decryptSettingParam.ExpireDate;
 			}
-			PddVirtualUtil.OnShowStockoutPlain(e, evt, this.stockoutId, 1, num1, num2);
+			PddVirtualUtil.OnShowStockoutPlain(e, evt, this.stockoutId, 1, decryptType, expireDate);
 		}
 
 		/// <summary>
@@ -558,12 +556,12 @@ namespace LorreZo.Control
 		private void OnDblClickErrorList(Window self, Element tr)
 		{
 			// Picking a stockout from the list rescans it as if its number had been typed.
-			string text = tr.Field("order_no").Text;
-			if (string.IsNullOrEmpty(text))
+			string orderNo = tr.Field("order_no").Text;
+			if (string.IsNullOrEmpty(orderNo))
 			{
 				return;
 			}
-			this.edtTradeNo.SetValue(text, true);
+			this.edtTradeNo.SetValue(orderNo, true);
 			this.OnClickInputTradeNO();
 		}
 
@@ -574,8 +572,8 @@ namespace LorreZo.Control
 			{
 				return;
 			}
-			string text = element.Field("order_no").Text;
-			this.edtTradeNo.SetValue(text, true);
+			string orderNo = element.Field("order_no").Text;
+			this.edtTradeNo.SetValue(orderNo, true);
 			this.OnClickInputTradeNO();
 		}
 
@@ -601,42 +599,42 @@ namespace LorreZo.Control
 				return oldName;
 			}
 			char[] charArray = oldName.ToCharArray();
-			string empty = string.Empty;
+			string result = string.Empty;
 			int length = oldName.Length;
-			int num = 0;
-			int num1 = 1;
-			int num2 = 0;
-			while (num2 < length)
+			int lineWidth = 0;
+			int lineCount = 1;
+			int charIndex = 0;
+			while (charIndex < length)
 			{
-				empty = string.Concat(empty, charArray[num2]);
-				if (charArray[num2] <= 127)
+				result = string.Concat(result, charArray[charIndex]);
+				if (charArray[charIndex] <= 127)
 				{
-					num = num + 1;
+					lineWidth = lineWidth + 1;
 				}
 				else
 				{
-					num = num + 2;
+					lineWidth = lineWidth + 2;
 				}
-				if (num == 10 || num == 9)
+				if (lineWidth == 10 || lineWidth == 9)
 				{
-					empty = string.Concat(empty, "\r");
-					num = 0;
-					num1++;
-					if (num1 > line - 1)
+					result = string.Concat(result, "\r");
+					lineWidth = 0;
+					lineCount++;
+					if (lineCount > line - 1)
 					{
 						break;
 					}
 				}
-				num2++;
+				charIndex++;
 			}
-			// After a break, num2 still points at the character already appended, so it is moved
-			// past it. At a natural end num2 becomes length+1, and nothing is appended.
-			num2++;
-			if (length > num2)
+			// After a break, charIndex still points at the character already appended, so it is moved
+			// past it. At a natural end charIndex becomes length+1, and nothing is appended.
+			charIndex++;
+			if (length > charIndex)
 			{
-				return string.Concat(empty, oldName.Substring(num2, length - num2));
+				return string.Concat(result, oldName.Substring(charIndex, length - charIndex));
 			}
-			return empty;
+			return result;
 		}
 
 		[ClickAttribute("#btn_pic_plus")]
@@ -791,26 +789,26 @@ namespace LorreZo.Control
 							return;
 						}
 						Element element = this.Q("#select_goods_list_template >ul>li");
-						Element element1 = this.Q("ul");
-						element1.Clear(true);
-						foreach (IDictionary<string, object> objs1 in objs)
+						Element goodsUl = this.Q("ul");
+						goodsUl.Clear(true);
+						foreach (IDictionary<string, object> detail in objs)
 						{
-							decimal num = (decimal)objs1["num"];
-							string str = (string)objs1["spec_no"];
-							string str1 = (string)objs1["img_url"];
-							string str2 = (string)objs1["spec_name"];
-							string str3 = (string)objs1["goods_name"];
-							int num1 = (int)objs1["spec_id"];
-							Element element2 = element.Clone();
-							ImageService.SetElement(element2.Field("img_url"), str1, false);
-							element2.Field("spec_no").SetText(str, true);
-							element2.Field("spec_name").SetText(str2, true);
-							element2.Field("goods_name").SetText(str3, true);
+							decimal qty = (decimal)detail["num"];
+							string specNo = (string)detail["spec_no"];
+							string imgUrl = (string)detail["img_url"];
+							string specName = (string)detail["spec_name"];
+							string goodsName = (string)detail["goods_name"];
+							int specId = (int)detail["spec_id"];
+							Element tile = element.Clone();
+							ImageService.SetElement(tile.Field("img_url"), imgUrl, false);
+							tile.Field("spec_no").SetText(specNo, true);
+							tile.Field("spec_name").SetText(specName, true);
+							tile.Field("goods_name").SetText(goodsName, true);
 							// The quantity is shown as a whole number. Any fractional part is
 							// dropped.
-							element2.Field("num").SetText((int)num, true);
-							element2.Field("spec_id").SetText(num1, true);
-							element1.Append(element2, true);
+							tile.Field("num").SetText((int)qty, true);
+							tile.Field("spec_id").SetText(specId, true);
+							goodsUl.Append(tile, true);
 						}
 						// The new tiles are sized to the current zoom.
 						this.changePicSize();
@@ -898,18 +896,18 @@ namespace LorreZo.Control
 		private void LoadUnconsignCount()
 		{
 			Element element = this.Q("#panel");
-			int integerValue = this.Q("#sel_warehouse").IntegerValue;
+			int warehouseId = this.Q("#sel_warehouse").IntegerValue;
 			// Warehouse 0 means none is selected, so the panel is blanked instead of queried. A
 			// failed query blanks it the same way.
-			if (integerValue == 0)
+			if (warehouseId == 0)
 			{
 				element.ForEach((Element el) => el.SetValue(string.Empty, true), "[field]");
 				return;
 			}
 			try
 			{
-				IDictionary<string, object> dictionary = (IDictionary<string, object>)DB.Call("wms.stockout.Sales.getUnconsignOrders", new object[] { integerValue});
-				element.Bind(dictionary, null, null, (string[])null);
+				IDictionary<string, object> unconsignInfo = (IDictionary<string, object>)DB.Call("wms.stockout.Sales.getUnconsignOrders", new object[] { warehouseId});
+				element.Bind(unconsignInfo, null, null, (string[])null);
 			}
 			catch (Exception)
 			{
