@@ -53,26 +53,26 @@ namespace LorreZo.Control
 			}
 			// Cities are ordered by province so the parent lookup runs once per province rather
 			// than once per city.
-			RowSet rowSet2 = LDB.Rows("select city_id,name,province_id from city ORDER BY province_id");
-			int num = 0;
-			Element element2 = null;
-			foreach (Row item2 in rowSet2)
+			RowSet cityRows = LDB.Rows("select city_id,name,province_id from city ORDER BY province_id");
+			int lastProvinceId = 0;
+			Element provinceOption = null;
+			foreach (Row cityRow in cityRows)
 			{
-				int num2 = (int)item2["province_id"];
-				int num3 = (int)item2["city_id"];
-				string text = (string)item2["name"];
-				if (num != num2)
+				int provinceId = (int)cityRow["province_id"];
+				int cityId = (int)cityRow["city_id"];
+				string cityName = (string)cityRow["name"];
+				if (lastProvinceId != provinceId)
 				{
 					// A city whose province is not in the tree gives a null parent, and the Append
 					// below would then fail.
-					element2 = q.Q(string.Format(":root > option[value='{0}']", num2));
-					num = num2;
+					provinceOption = q.Q(string.Format(":root > option[value='{0}']", provinceId));
+					lastProvinceId = provinceId;
 				}
-				Element element3 = new Element("option", text);
-				element3.SetAttr("value", num3);
-				element3.SetAttr("level", "2");
-				element3.SetState(ElementState.STATE_COLLAPSED, 0, true);
-				element2.Append(element3);
+				Element cityOption = new Element("option", cityName);
+				cityOption.SetAttr("value", cityId);
+				cityOption.SetAttr("level", "2");
+				cityOption.SetState(ElementState.STATE_COLLAPSED, 0, true);
+				provinceOption.Append(cityOption);
 			}
 			q.SetState(ElementState.STATE_EXPANDED, 0, true);
 		}
@@ -86,14 +86,14 @@ namespace LorreZo.Control
 			RowSet rowSet = DB.Rows("setting.strategy.TradeReceiverAreaHandle.getLevel", this.type);
 			foreach (Row row in rowSet)
 			{
-				int num = row["province_id"].ToInteger();
-				int num2 = row["city_id"].ToInteger();
-				int num3 = row["level"].ToInteger();
+				int provinceId = row["province_id"].ToInteger();
+				int cityId = row["city_id"].ToInteger();
+				int level = row["level"].ToInteger();
 				// Districts are not loaded yet, so the city and its ancestors are only marked
 				// partial. The actual districts are ticked later in OnDisplayDistrict.
-				if (num3 == 3)
+				if (level == 3)
 				{
-					Element element = q.Q(string.Format(":root > option[value='{0}'] > option[value='{1}']", num, num2));
+					Element element = q.Q(string.Format(":root > option[value='{0}'] > option[value='{1}']", provinceId, cityId));
 					if (element != null)
 					{
 						element.SetState(ElementState.STATE_INCOMPLETE, 0, true);
@@ -101,40 +101,40 @@ namespace LorreZo.Control
 						q.SetState(ElementState.STATE_INCOMPLETE, 0, true);
 					}
 				}
-				else if (num3 == 2)
+				else if (level == 2)
 				{
-					Element element2 = q.Q(string.Format(":root > option[value='{0}'] > option[value='{1}']", num, num2));
-					if (element2 != null)
+					Element cityOption = q.Q(string.Format(":root > option[value='{0}'] > option[value='{1}']", provinceId, cityId));
+					if (cityOption != null)
 					{
-						element2.SetState(ElementState.STATE_CHECKED, 0, true).SetAttr("p", string.Empty);
-						element2.P("option").SetState(ElementState.STATE_INCOMPLETE, 0, true);
+						cityOption.SetState(ElementState.STATE_CHECKED, 0, true).SetAttr("p", string.Empty);
+						cityOption.P("option").SetState(ElementState.STATE_INCOMPLETE, 0, true);
 						q.SetState(ElementState.STATE_INCOMPLETE, 0, true);
 					}
 				}
-				else if (num3 == 1)
+				else if (level == 1)
 				{
-					Element q2 = q.Q(string.Format(":root > option[value='{0}']", num));
-					if (q2 != null)
+					Element provinceOption = q.Q(string.Format(":root > option[value='{0}']", provinceId));
+					if (provinceOption != null)
 					{
-						q2.SetState(ElementState.STATE_CHECKED, 0, true).SetAttr("p", string.Empty);
+						provinceOption.SetState(ElementState.STATE_CHECKED, 0, true).SetAttr("p", string.Empty);
 						q.SetState(ElementState.STATE_INCOMPLETE, 0, true);
-						q2.ForEach(delegate(Element element4)
+						provinceOption.ForEach(delegate(Element cityOption)
 						{
-							element4.SetState(ElementState.STATE_CHECKED, 0, true);
+							cityOption.SetState(ElementState.STATE_CHECKED, 0, true);
 						}, ":root > option");
 					}
 				}
-				else if (num3 == 0)
+				else if (level == 0)
 				{
 					// Whole-country selection covers everything, so every province and city is
 					// ticked and the remaining rows are ignored.
 					q.SetState(ElementState.STATE_CHECKED, 0, true).SetAttr("p", string.Empty);
-					q.ForEach(delegate(Element element3)
+					q.ForEach(delegate(Element provinceOption)
 					{
-						element3.SetState(ElementState.STATE_CHECKED, 0, true);
-						element3.ForEach(delegate(Element element2)
+						provinceOption.SetState(ElementState.STATE_CHECKED, 0, true);
+						provinceOption.ForEach(delegate(Element cityOption)
 						{
-							element2.SetState(ElementState.STATE_CHECKED, 0, true);
+							cityOption.SetState(ElementState.STATE_CHECKED, 0, true);
 						}, ":root > option");
 					}, ":root > option");
 					break;
@@ -148,13 +148,13 @@ namespace LorreZo.Control
 			Element source = evt.Source;
 			if (source.AttrInt("level") == 2)
 			{
-				int num = source.AttrInt("value");
-				int num2 = source.P("option").AttrInt("value");
+				int cityId = source.AttrInt("value");
+				int provinceId = source.P("option").AttrInt("value");
 				// The "loaded" flag ensures districts are fetched and appended only once per city,
 				// whichever way it is selected.
 				if (source.AttrInt("loaded") == 0)
 				{
-					RowSet rowSet = LDB.Rows("select district_id,name from district where city_id=:city_id", num);
+					RowSet rowSet = LDB.Rows("select district_id,name from district where city_id=:city_id", cityId);
 					foreach (Row item in rowSet)
 					{
 						Element element = new Element("option", item["name"]);
@@ -173,14 +173,14 @@ namespace LorreZo.Control
 					}
 					else if (source.GetState(ElementState.STATE_INCOMPLETE))
 					{
-						RowSet rowSet2 = DB.Rows("setting.strategy.TradeReceiverAreaHandle.getDistrict", type, num2, num);
-						foreach (Row item2 in rowSet2)
+						RowSet savedDistrictRows = DB.Rows("setting.strategy.TradeReceiverAreaHandle.getDistrict", type, provinceId, cityId);
+						foreach (Row savedRow in savedDistrictRows)
 						{
-							int num3 = (int)item2["district_id"];
-							Element element2 = source.Q(string.Format(":root > option[value='{0}']", num3));
-							if (element2 != null)
+							int districtId = (int)savedRow["district_id"];
+							Element districtOption = source.Q(string.Format(":root > option[value='{0}']", districtId));
+							if (districtOption != null)
 							{
-								element2.SetState(ElementState.STATE_CHECKED, 0, true).SetAttr("p", string.Empty);
+								districtOption.SetState(ElementState.STATE_CHECKED, 0, true).SetAttr("p", string.Empty);
 							}
 						}
 					}
@@ -195,16 +195,16 @@ namespace LorreZo.Control
 		/// </summary>
 		private bool OptionChanged(Element opt)
 		{
-			int num = 0;
+			int optionState = 0;
 			if (opt.GetState(ElementState.STATE_INCOMPLETE))
 			{
-				num = 2;
+				optionState = 2;
 			}
 			else if (opt.GetState(ElementState.STATE_CHECKED))
 			{
-				num = 1;
+				optionState = 1;
 			}
-			if (num == opt.AttrInt("org"))
+			if (optionState == opt.AttrInt("org"))
 			{
 				return false;
 			}
@@ -257,10 +257,10 @@ namespace LorreZo.Control
 			for (int i = 1; i < q.ChildrenCount; i++)
 			{
 				Element element = q.Child(i);
-				int num = element.Attr("value").ToInteger();
+				int provinceId = element.Attr("value").ToInteger();
 				if (!element.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && element.AttrExists("p"))
 				{
-					DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new Tuple<int, int, int, int>(this.type, num, 0, 0));
+					DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new Tuple<int, int, int, int>(this.type, provinceId, 0, 0));
 					element.RemoveAttr("p");
 				}
 				// A checked node is stored as one row at its own level, so its descendants are
@@ -269,7 +269,7 @@ namespace LorreZo.Control
 				{
 					if (!element.AttrExists("p"))
 					{
-						DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new Tuple<int, int, int, int>(this.type, num, 0, 0));
+						DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new Tuple<int, int, int, int>(this.type, provinceId, 0, 0));
 						element.ForEach(delegate(Element e)
 						{
 							e.RemoveAttr("p");
@@ -281,42 +281,42 @@ namespace LorreZo.Control
 				}
 				for (int j = 1; j < element.ChildrenCount; j++)
 				{
-					Element element2 = element.Child(j);
-					int num2 = element2.Attr("value").ToInteger();
-					if (!element2.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && element2.AttrExists("p"))
+					Element cityOption = element.Child(j);
+					int cityId = cityOption.Attr("value").ToInteger();
+					if (!cityOption.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && cityOption.AttrExists("p"))
 					{
-						DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new Tuple<int, int, int, int>(this.type, num, num2, 0));
-						element2.RemoveAttr("p");
+						DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new Tuple<int, int, int, int>(this.type, provinceId, cityId, 0));
+						cityOption.RemoveAttr("p");
 					}
-					if (element2.GetState(ElementState.STATE_CHECKED))
+					if (cityOption.GetState(ElementState.STATE_CHECKED))
 					{
-						if (!element2.AttrExists("p"))
+						if (!cityOption.AttrExists("p"))
 						{
-							DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new Tuple<int, int, int, int>(this.type, num, num2, 0));
-							element2.ForEach(delegate(Element e)
+							DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new Tuple<int, int, int, int>(this.type, provinceId, cityId, 0));
+							cityOption.ForEach(delegate(Element e)
 							{
 								e.RemoveAttr("p");
 							}, "option[p]");
-							RemoveParentP(element2);
-							element2.SetAttr("p", string.Empty);
+							RemoveParentP(cityOption);
+							cityOption.SetAttr("p", string.Empty);
 						}
 						continue;
 					}
-					for (int k = 1; k < element2.ChildrenCount; k++)
+					for (int k = 1; k < cityOption.ChildrenCount; k++)
 					{
-						Element element3 = element2.Child(k);
-						int num3 = element3.Attr("value").ToInteger();
-						if (!element3.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && element3.AttrExists("p"))
+						Element districtOption = cityOption.Child(k);
+						int districtId = districtOption.Attr("value").ToInteger();
+						if (!districtOption.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE) && districtOption.AttrExists("p"))
 						{
 							// District rows pass the literal 1 as the type rather than this.type.
-							DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new Tuple<int, int, int, int>(1, num, num2, num3));
-							element3.RemoveAttr("p");
+							DB.Exec("setting.strategy.TradeReceiverAreaHandle.delete", new Tuple<int, int, int, int>(1, provinceId, cityId, districtId));
+							districtOption.RemoveAttr("p");
 						}
-						if (element3.GetState(ElementState.STATE_CHECKED) && !element3.AttrExists("p"))
+						if (districtOption.GetState(ElementState.STATE_CHECKED) && !districtOption.AttrExists("p"))
 						{
-							DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new Tuple<int, int, int, int>(1, num, num2, num3));
-							RemoveParentP(element3);
-							element3.SetAttr("p", string.Empty);
+							DB.Exec("setting.strategy.TradeReceiverAreaHandle.insert", new Tuple<int, int, int, int>(1, provinceId, cityId, districtId));
+							RemoveParentP(districtOption);
+							districtOption.SetAttr("p", string.Empty);
 						}
 					}
 				}
