@@ -122,9 +122,9 @@ namespace LorreZo.Control
             // text.
             Q("#sel_prop6").ForEach(element =>
             {
-                string text = element.GetText();
+                string optionText = element.GetText();
                 int value = element.AttrInt("value");
-                propDic.Add(text, value);
+                propDic.Add(optionText, value);
             }, "popup[type=select] option");
             foreach (var item in propArr)
             {
@@ -283,15 +283,15 @@ namespace LorreZo.Control
         /// </summary>
         private decimal getSumNum(int specId, int defect)
         {
-            decimal num = 0;
+            decimal sumNum = 0;
             ForEach(element =>
             {
                 if (element.GetData("defect", 0)== defect)
                 {
-                    num += element.Field("num").DecimalValue;
+                    sumNum += element.Field("num").DecimalValue;
                 }
             }, "#goods_list > tr:not([deleted])[data-spec_id="+specId+"]");
-            return num;
+            return sumNum;
         }
         [SelectChanged("#warehouse_list")]
         void OnWarehouseChange(Element e)
@@ -609,10 +609,10 @@ namespace LorreZo.Control
                     // which restarts from the scanned quantity.
                     goodsExistsTr.RemoveAttr("deleted");
                     Element numEl = goodsExistsTr.Field("num");
-                    decimal num = numEl.DecimalValue + numArr[i];
+                    decimal qty = numEl.DecimalValue + numArr[i];
                     decimal unitRatio = goodsExistsTr.Field("unit_ratio").DecimalValue;
-                    numEl.SetValue(num.ToGoodsNum());
-                    goodsExistsTr.Field("num2").SetValue(num / unitRatio);
+                    numEl.SetValue(qty.ToGoodsNum());
+                    goodsExistsTr.Field("num2").SetValue(qty / unitRatio);
                     selectTr = goodsExistsTr;
                     SelectTableRow(goodsExistsTr);
                 }
@@ -658,8 +658,7 @@ namespace LorreZo.Control
         {
             string[] head = { "goods_info", "error_info" };
             string[] row = { goodsInfo, errorMsg };
-            Row row1 = new Row(head, row);
-            errorList.Add(row1);
+            errorList.Add(new Row(head, row));
         }
 
         /// <summary>
@@ -706,7 +705,7 @@ namespace LorreZo.Control
                 return;
             }
             int specId = infoBrief.TargetId;
-            int num = infoBrief.TargetNum;
+            int scanNum = infoBrief.TargetNum;
             Element tr = null;
             // Scanned goods are matched by spec alone, whatever the defect flag. When several rows
             // match, the user must pick exactly one by checking it.
@@ -785,8 +784,8 @@ namespace LorreZo.Control
                 decimal unitRatio = goodsTempTr.Field("unit_ratio").DecimalValue;
                 // The quantity per scan comes from the barcode's target number, which may be more
                 // than one unit.
-                goodsTempTr.Q("[field=num]").SetValue(num);
-                goodsTempTr.Q("[field=num2]").SetValue(CommonUtil.ExtensionMethods.ToString(num / unitRatio, 4));
+                goodsTempTr.Q("[field=num]").SetValue(scanNum);
+                goodsTempTr.Q("[field=num2]").SetValue(CommonUtil.ExtensionMethods.ToString(scanNum / unitRatio, 4));
                 goodsTempTr.ScrollToView();
                 SelectTableRow(goodsTempTr);
             }
@@ -798,12 +797,12 @@ namespace LorreZo.Control
                     return;
                 }
                 Element numEl = tr.Field("num");
-                decimal goodsNum = numEl.DecimalValue + num;
+                decimal goodsNum = numEl.DecimalValue + scanNum;
                 // A revived deleted row starts again from the scanned quantity instead of adding
                 // to what it held before deletion.
                 if (tr.AttrExists("deleted"))
                 {
-                    goodsNum = num;
+                    goodsNum = scanNum;
                     tr.RemoveAttr("deleted");
                 }
                 numEl.SetValue(goodsNum.ToGoodsNum());
@@ -1099,9 +1098,9 @@ namespace LorreZo.Control
             // The ratio is read again from the server for the chosen unit and then stored in the
             // row. num2 is recomputed from the unchanged base quantity: 12 at ratio 4 gives 3.
             Object unitRatio = DB.Call("setting.MeasureUnit.getBaseRatio", curTr.Field("unit_id").IntegerValue);
-            decimal num = curTr.Field("num").DecimalValue;
-            decimal num2 = num / unitRatio.ToDecimal();
-            curTr.Field("num2").SetValue(num2.ToGoodsTrimNum());
+            decimal qty = curTr.Field("num").DecimalValue;
+            decimal auxQty = qty / unitRatio.ToDecimal();
+            curTr.Field("num2").SetValue(auxQty.ToGoodsTrimNum());
             curTr.Field("unit_ratio").SetValue(unitRatio);
         }
 
@@ -1130,9 +1129,9 @@ namespace LorreZo.Control
             {
                 return;
             }
-            decimal num = curTr.Field("num").DecimalValue;
+            decimal qty = curTr.Field("num").DecimalValue;
             // A zero unit ratio is not guarded here, unlike the reverse conversion below.
-            curTr.Field("num2").SetValue(num / curTr.Field("unit_ratio").DecimalValue);
+            curTr.Field("num2").SetValue(qty / curTr.Field("unit_ratio").DecimalValue);
             lastChangeUid = e.UID;
         }
 
@@ -1155,9 +1154,9 @@ namespace LorreZo.Control
             {
                 unitRatio = 1;
             }
-            decimal num2 = curTr.Field("num2").DecimalValue;
-            decimal num = num2 * unitRatio;
-            curTr.Field("num").SetValue(num.ToGoodsNum());
+            decimal auxQty = curTr.Field("num2").DecimalValue;
+            decimal qty = auxQty * unitRatio;
+            curTr.Field("num").SetValue(qty.ToGoodsNum());
             lastChangeUid = e.UID;
         }
         /// <summary>
@@ -1283,10 +1282,10 @@ namespace LorreZo.Control
                 // position are never checked against position stock.
                 if (positionAvaliableNum < sumNum && showPositionInput && positionID !=0)
                 {
-                    string[] head1 = { "goods_name", "error" };
-                    string[] row1 = { ele.Q("td[field='goods_name']").StringValue, "出库量大于货位库存可用量" };
-                    Row errorInfo1 = new Row(head1, row1);
-                    errorList.Add(errorInfo1);
+                    string[] head = { "goods_name", "error" };
+                    string[] row = { ele.Q("td[field='goods_name']").StringValue, "出库量大于货位库存可用量" };
+                    Row errorInfo = new Row(head, row);
+                    errorList.Add(errorInfo);
                 }
                 if (!ele.AttrExists("deleted"))
                 {
@@ -1513,12 +1512,12 @@ namespace LorreZo.Control
                     // A matching row's quantity is replaced by the imported quantity, not added to
                     // it.
                     Element numEl = tr.Field("num");
-                    decimal num = rRow["num"].ToDecimal();
+                    decimal qty = rRow["num"].ToDecimal();
                     decimal unitRatio = tr.Field("unit_ratio").DecimalValue;
-                    numEl.SetValue(num.ToGoodsNum());
+                    numEl.SetValue(qty.ToGoodsNum());
                     decimal price = rRow["price"].ToDecimal();
                     tr.Field("price").SetValue(price);
-                    tr.Field("num2").SetValue((num / unitRatio).ToGoodsTrimNum());
+                    tr.Field("num2").SetValue((qty / unitRatio).ToGoodsTrimNum());
                     tr.SetData("position_id", rRow["position_id"]);
                     tr.Field("position_no").SetValue(rRow["position_no"]);
                     tr.Field("remark").SetValue(rRow["remark"]);
