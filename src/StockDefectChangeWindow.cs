@@ -118,8 +118,8 @@ namespace LorreZo.Control
 		public void initSpecSnList(int changeId)
 		{
 			specSnList.Clear();
-			List<object> list = (List<object>)DB.Call("wms.stockdefect.DefectChange.getDefectSnList", changeId);
-			foreach (OrderedDictionary<string, object> res in list)
+			List<object> snList = (List<object>)DB.Call("wms.stockdefect.DefectChange.getDefectSnList", changeId);
+			foreach (OrderedDictionary<string, object> res in snList)
 			{
 				int specId = res["spec_id"].ToInteger();
 				string specNo = res["spec_no"].ToString();
@@ -317,10 +317,10 @@ namespace LorreZo.Control
 		}
 
 		[EditValueChanged("[field=num]")]
-		void OnNumChange(Element num)
+		void OnNumChange(Element numEdit)
 		{
 			//商品数量变化后,重新计算数量2,转换数量
-			Element tr = num.SelectParent("tr");
+			Element tr = numEdit.SelectParent("tr");
 			CheckStockAvalable(tr);
 			tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(tr.Field("num").Value.ToDecimal() / tr.Field("unit_ratio").Value.ToDecimal()), true);
 
@@ -329,10 +329,10 @@ namespace LorreZo.Control
 		}
 
 		[EditValueChanged("[field=num2]")]
-		void OnNum2Change(Element num2)
+		void OnNum2Change(Element auxNumEdit)
 		{
 			//商品数量2变化后,重新计算数量,转换数量
-			Element tr = num2.SelectParent("tr");
+			Element tr = auxNumEdit.SelectParent("tr");
 			tr.Field("num").SetValue(ModelUtils.ToGoodsNum(tr.Field("num2").Value.ToDecimal() * tr.Field("unit_ratio").Value.ToDecimal()), true);
 			CheckStockAvalable(tr);
 
@@ -351,9 +351,9 @@ namespace LorreZo.Control
 			{
 				return true;
 			}
-			decimal num = tr.Field("num").Value.ToDecimal();//转换数量
+			decimal changeNum = tr.Field("num").Value.ToDecimal();//转换数量
 			decimal availableNum = tr.Field("avaliable_num").Value.ToDecimal();
-			if (num > availableNum)
+			if (changeNum > availableNum)
 			{
 				tr.SetStyleAttr("background", "red", true);
 				tr.SetAttr("overload_stock_num");
@@ -458,8 +458,8 @@ namespace LorreZo.Control
 					if (snType != 1)
 					{
 						Element numEdit = oldTr.Q("edit[field='num']");
-						decimal num = numEdit.DecimalValue + 1;
-						numEdit.SetValue(num, true);
+						decimal qty = numEdit.DecimalValue + 1;
+						numEdit.SetValue(qty, true);
 						// 输入框2
 						oldTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(numEdit.Value.ToDecimal() / oldTr.Field("unit_ratio").Value.ToDecimal()), true);
 					}
@@ -642,12 +642,12 @@ namespace LorreZo.Control
 			scanSnTr.Field("status").SetValue("已入库", true);
 
 			// 更新出库数量
-			Element num = candidateTr.Q("edit[field='num']");
-			decimal nextNum = num.DecimalValue + 1;
-			num.SetValue(nextNum, true);
+			Element numEdit = candidateTr.Q("edit[field='num']");
+			decimal nextNum = numEdit.DecimalValue + 1;
+			numEdit.SetValue(nextNum, true);
 
 			// 输入框2
-			candidateTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num.Value.ToDecimal() / candidateTr.Field("unit_ratio").Value.ToDecimal()), true);
+			candidateTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(numEdit.Value.ToDecimal() / candidateTr.Field("unit_ratio").Value.ToDecimal()), true);
 
 			//设置焦点
 			serialNoEdt.SetState(ElementState.STATE_FOCUS, 0, true);
@@ -748,8 +748,8 @@ namespace LorreZo.Control
 		[Click("#btn_sn_delete")]
 		void OnClickDeleteSn()
 		{
-			Element skip2 = Q("#stockout_sn_list > tr:checked");
-			if (skip2 == null)
+			Element snTr = Q("#stockout_sn_list > tr:checked");
+			if (snTr == null)
 			{
 				Alert("请选择对应序列号");
 				return;
@@ -761,12 +761,12 @@ namespace LorreZo.Control
 				return;
 			}
 			// 强序列号删除序列号减少数量
-			Element num = tr.Q("edit[field='num']");
+			Element numEdit = tr.Q("edit[field='num']");
 			// Takes one unit off for the removed serial; nothing here stops num going below zero.
-			decimal nextNum = num.DecimalValue - 1;
-			num.SetValue(nextNum, true);
+			decimal nextNum = numEdit.DecimalValue - 1;
+			numEdit.SetValue(nextNum, true);
 			// 输入2框y减少
-			tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num.Value.ToDecimal() / tr.Field("unit_ratio").Value.ToDecimal()), true);
+			tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(numEdit.Value.ToDecimal() / tr.Field("unit_ratio").Value.ToDecimal()), true);
 
 			// 更新数量
 			UpdateDefectChangeCount("#select_goods_list > tr:checked", "deleteSn");
@@ -779,7 +779,7 @@ namespace LorreZo.Control
 			int batchId = tr.GetData("batch_id", 0);
 			string expireDate = tr.GetData("expire_date", string.Empty);
 			int positionId = tr.GetData("from_position_id", 0);
-			string sn = skip2.Field("sn").StringValue;
+			string sn = snTr.Field("sn").StringValue;
 			//组织数量
 			SpecSn specSn = new SpecSn() { specId = specId, defect = defect.ToBool(), batchId = batchId, expireDate = expireDate, positionId = positionId };
 			GoodsSpec spec = new GoodsSpec() { specNo = specNo, sn = sn };
@@ -867,8 +867,8 @@ namespace LorreZo.Control
 						// 改变输入框1
 						int foundSnCount = foundSn.snList.Count;
 						Element numEdit = element.Q("edit[field='num']");
-						decimal num = numEdit.DecimalValue + foundSnCount;
-						numEdit.SetValue(num, true);
+						decimal qty = numEdit.DecimalValue + foundSnCount;
+						numEdit.SetValue(qty, true);
 
 						// 输入2
 						element.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(numEdit.Value.ToDecimal() / element.Field("unit_ratio").Value.ToDecimal()), true);
@@ -1442,18 +1442,18 @@ namespace LorreZo.Control
 				Row row = DB.Row("setting.MeasureUnit.getAux", unitId);
 				unitRatio.SetValue(row["base_ratio"]);
 			}
-			decimal num = tr.Field("num").DecimalValue;
-			if (num == 0)
+			decimal qty = tr.Field("num").DecimalValue;
+			if (qty == 0)
 			{
 				return;
 			}
-			Element num2 = tr.Field("num2");
+			Element auxNumField = tr.Field("num2");
 			// This compares against stock_num, unlike CheckStockAvalable, which uses
 			// avaliable_num.
-			num2.SetValue(ModelUtils.ToGoodsNum(num / unitRatio.DecimalValue));
+			auxNumField.SetValue(ModelUtils.ToGoodsNum(qty / unitRatio.DecimalValue));
 			decimal maxStockNum = tr.Field("stock_num").DecimalValue;
 			// 改变完单位之后重新计算当前转换数量与可用库存对比， 大于设置背景 小于清空背景
-			if (num > maxStockNum)
+			if (qty > maxStockNum)
 			{
 				tr.SetStyleAttr("background", "red", true);
 			}
@@ -1506,8 +1506,8 @@ namespace LorreZo.Control
 				{
 					Element numEdit = oldTr.Q("edit[field='num']");
 					// For imported specs, stock_num is the quantity to add, not the stock on hand.
-					decimal num = numEdit.DecimalValue + spec["stock_num"].ToDecimal(0);
-					numEdit.SetValue(num, true);
+					decimal qty = numEdit.DecimalValue + spec["stock_num"].ToDecimal(0);
+					numEdit.SetValue(qty, true);
 					// 输入框2
 					oldTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(numEdit.Value.ToDecimal() / oldTr.Field("unit_ratio").Value.ToDecimal()), true);
 					CheckStockAvalable(oldTr);
