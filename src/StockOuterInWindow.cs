@@ -346,8 +346,7 @@ namespace LorreZo.Control
 
             //重新计算货品数量
             CalcGoodsTotal();
-            var rows1 = Q("#goods_list").Rows();
-            foreach (Element item in rows1)
+            foreach (Element item in Q("#goods_list").Rows())
             {
                 changedAuxUnit(item);
             }
@@ -732,8 +731,8 @@ namespace LorreZo.Control
         {
             Element tr = e.SelectParent("tr");
             var baseRatio = DB.Call("setting.MeasureUnit.getBaseRatio", tr.Field("unit_id").IntegerValue);
-            decimal num = tr.Field("num").DecimalValue;
-            decimal preNum = (num / baseRatio.ToDecimal(0));
+            decimal qty = tr.Field("num").DecimalValue;
+            decimal preNum = (qty / baseRatio.ToDecimal(0));
             
             tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(preNum));
             tr.Field("unit_ratio").SetValue(baseRatio);
@@ -752,8 +751,8 @@ namespace LorreZo.Control
             Element tr = e.SelectParent("tr");
             if (tr.Exists("td[field='num'][invalid]"))
                 return;
-            decimal num = tr.Field("num").DecimalValue;
-            tr.Field("num2").SetValue(num / tr.Field("unit_ratio").DecimalValue);
+            decimal qty = tr.Field("num").DecimalValue;
+            tr.Field("num2").SetValue(qty / tr.Field("unit_ratio").DecimalValue);
             lastChangeUid = e.UID;
             CalcGoodsTotal();
         }
@@ -769,10 +768,10 @@ namespace LorreZo.Control
             if (unitRatio == 0)
                 unitRatio = 1;
 
-            decimal num2 = tr.Field("num2").DecimalValue;
-            decimal nuum = num2 * unitRatio;
+            decimal auxQty = tr.Field("num2").DecimalValue;
+            decimal qty = auxQty * unitRatio;
 
-            tr.Field("num").SetValue(ModelUtils.ToGoodsNum(nuum));
+            tr.Field("num").SetValue(ModelUtils.ToGoodsNum(qty));
             lastChangeUid = e.UID;
             CalcGoodsTotal();
         }
@@ -1100,8 +1099,7 @@ namespace LorreZo.Control
             goodsListView.ForEach(e => e.SetAttr("changed", "1", true), ":root > tr:not(.header)");
 
             //设置辅助单位为数量的货品的辅助单位为不可更改，单位比为1
-            var rows1 = Q("#goods_list").Rows();
-            foreach (Element item in rows1)
+            foreach (Element item in Q("#goods_list").Rows())
             {
                 changedAuxUnit(item);
             }
