@@ -135,8 +135,8 @@ namespace LorreZo
                 {
                     // Only runs when some sys_ids entry is unknown; the error list is shown only
                     // if this lookup returns rows.
-                    var rows1 = (IList)DB.Call("setting.Employee.getShortNameById", badEmployeeIds);
-                    if (rows1.Count > 0)
+                    var badEmployeeRows = (IList)DB.Call("setting.Employee.getShortNameById", badEmployeeIds);
+                    if (badEmployeeRows.Count > 0)
                     {
                         // The error window is kept so OnUnload can close it along with this
                         // window.
@@ -152,7 +152,7 @@ namespace LorreZo
                                     { "reason", "提示原因" },
 
                                 },
-                                Rows = rows1
+                                Rows = badEmployeeRows
 
 
                             });
@@ -234,59 +234,59 @@ namespace LorreZo
             /// </summary>
             void FillRows(int type, Element dutyList, Element tempTr, List<Object> rows, string idKey, string nameKey)
             {
-                // New rows go right after the first child, which is taken as the header; num
+                // New rows go right after the first child, which is taken as the header; insertIndex
                 // increases so rows keep the order of the list.
                 Element element = dutyList.Child(0);
-                int num = element.Index + 1;
+                int insertIndex = element.Index + 1;
                 foreach (IDictionary<string, object> row in rows)
                 {
                     object warehouse_id = row[idKey];
                     object warehouse_name = row[nameKey];
 
-                    Element element2 = tempTr.Clone();
-                    element2.SetAttr("type", args, true);
-                    element2.SetAttr("target", warehouse_id, true);
-                    element2.Child(0).SetText(warehouse_name, true);
-                    string text = string.Empty;
+                    Element newTr = tempTr.Clone();
+                    newTr.SetAttr("type", args, true);
+                    newTr.SetAttr("target", warehouse_id, true);
+                    newTr.Child(0).SetText(warehouse_name, true);
+                    string sysIds = string.Empty;
                     int hash = (int)warehouse_id;
                     if (sysIdInfo.ContainsKey(hash))
                     {
-                        text = sysIdInfo[hash];
+                        sysIds = sysIdInfo[hash];
                     }
                     // Stored sys_ids may end with a comma, for example "3,7," becomes "3,7" before
                     // parsing.
-                    if (text.EndsWith(","))
+                    if (sysIds.EndsWith(","))
                     {
-                        text = text.Substring(0, text.Length - 1);
+                        sysIds = sysIds.Substring(0, sysIds.Length - 1);
                     }
-                    List<int> list = null;
-                    if (text.Length != 0)
+                    List<int> employeeIds = null;
+                    if (sysIds.Length != 0)
                     {
                         // int.Parse throws on an empty or non-numeric element, such as a doubled
                         // comma in the stored text.
-                        list = new List<int>(Array.ConvertAll(text.Split(','), int.Parse));
+                        employeeIds = new List<int>(Array.ConvertAll(sysIds.Split(','), int.Parse));
                     }
                     else
                     {
-                        list = new List<int>();
+                        employeeIds = new List<int>();
                     }
 
 
-                    string text2 = string.Empty;
-                    foreach (int item in list)
+                    string shortNames = string.Empty;
+                    foreach (int item in employeeIds)
                     {
                         // Throws KeyNotFoundException when an id is not in shortNameInfo; OnLoad
                         // only reports such ids after this method has already run.
-                        text2 += shortNameInfo[item];
-                        text2 += ",";
+                        shortNames += shortNameInfo[item];
+                        shortNames += ",";
                     }
-                    if (text2.EndsWith(","))
+                    if (shortNames.EndsWith(","))
                     {
-                        text2 = text2.Substring(0, text2.Length - 1);
+                        shortNames = shortNames.Substring(0, shortNames.Length - 1);
                     }
-                    dutyList.Insert(element2, num++);
+                    dutyList.Insert(newTr, insertIndex++);
                     // Names are joined with commas, for example ids 3 and 7 give "Tom,Ann".
-                    element2.Child(1).Child(0).Child(0).SetValue(text2);
+                    newTr.Child(1).Child(0).Child(0).SetValue(shortNames);
                 }
             }
 
@@ -307,7 +307,7 @@ namespace LorreZo
                 // The button's third ancestor is the row, whose target attribute is the warehouse
                 // id, despite the variable name.
                 int type = e.Parent.Parent.Parent.Attr("target").ToInteger();
-                string text = string.Empty;
+                string newSysIds = string.Empty;
 
                 string sysIds = (string)DB.Call("setting.DutyArrange.getSysIds", args, type);
                 var employeeMultiSelectParams = new EmployeeMultiSelectParams()
@@ -322,33 +322,33 @@ namespace LorreZo
                 }
                 if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, employeeMultiSelectParams) == 1)
                 {
-                    text = string.Empty;
+                    newSysIds = string.Empty;
                     for (int index = 0; index < employeeMultiSelectParams.EmployeeIds.Count; index++)
                     {
                         // Saved text always keeps a trailing comma, for example "3,7,"; FillRows
                         // strips it when reading.
-                        text += employeeMultiSelectParams.EmployeeIds[index];
-                        text += ",";
+                        newSysIds += employeeMultiSelectParams.EmployeeIds[index];
+                        newSysIds += ",";
                     }
 
-                    DB.Call("setting.DutyArrange.updateSysIds", text, args, type);
+                    DB.Call("setting.DutyArrange.updateSysIds", newSysIds, args, type);
                     // The cache is updated so that a later FillRows or lookup sees the new value
                     // without re-querying.
-                    sysIdInfo[type] = text;
+                    sysIdInfo[type] = newSysIds;
 
                     Element parent = e.Parent.Parent.Parent;
                     List<int> employeeIds = employeeMultiSelectParams.EmployeeIds;
-                    string text2 = string.Empty;
+                    string shortNames = string.Empty;
                     foreach (int item in employeeIds)
                     {
-                        text2 += shortNameInfo[item];
-                        text2 += ",";
+                        shortNames += shortNameInfo[item];
+                        shortNames += ",";
                     }
-                    if (text2.EndsWith(","))
+                    if (shortNames.EndsWith(","))
                     {
-                        text2 = text2.Substring(0, text2.Length - 1);
+                        shortNames = shortNames.Substring(0, shortNames.Length - 1);
                     }
-                    parent.Child(1).Child(0).Child(0).SetValue(text2);
+                    parent.Child(1).Child(0).Child(0).SetValue(shortNames);
                 }
             }
 
@@ -390,21 +390,21 @@ namespace LorreZo
                             }
                             // The id is read from data-chat_id for both groups and members;
                             // members use data-parent_id to find their group.
-                            int integer = element.Attr("data-chat_id").ToInteger();
+                            int chatId = element.Attr("data-chat_id").ToInteger();
                             if (element.GetState(ElementState.STATE_CHECKED))
                             {
                                 // Group id 0 is not recorded.
-                                if (element.Attr("data-is_leaf").ToInteger() == 0 && integer != 0)
+                                if (element.Attr("data-is_leaf").ToInteger() == 0 && chatId != 0)
                                 {
-                                    chatIds.Add(integer);
+                                    chatIds.Add(chatId);
                                 }
-                                int integer2 = element.Attr("data-parent_id").ToInteger();
+                                int parentChatId = element.Attr("data-parent_id").ToInteger();
                                 // A checked member whose group is already recorded is dropped,
                                 // because the whole group is notified. This relies on the
                                 // traversal visiting the group before its members.
-                                if (element.Attr("data-is_leaf").ToInteger() == 1 && !chatIds.Contains(integer2))
+                                if (element.Attr("data-is_leaf").ToInteger() == 1 && !chatIds.Contains(parentChatId))
                                 {
-                                    memIDs.Add(integer);
+                                    memIDs.Add(chatId);
                                 }
                             }
                         });
