@@ -195,13 +195,13 @@ namespace LorreZo.Control
             int totalNum = 0, totalCheckNum = 0;
             foreach (Element tr in goodsList.Rows())
             {
-                int num = tr.Field("num").IntegerValue;
+                int qty = tr.Field("num").IntegerValue;
                 int checkNum = tr.Field("check_num").IntegerValue;
-                totalNum += num;
+                totalNum += qty;
                 totalCheckNum += checkNum;
                 // Rows already fully checked are marked pass so goods sequencing treats them as
                 // done.
-                if (num == checkNum)
+                if (qty == checkNum)
                 {
                     tr.SetAttr("status", "pass");
                     tr.SetAttr("pass", 1);
@@ -343,14 +343,14 @@ namespace LorreZo.Control
             }            
             Element inputElement = tr.Q("td>edit[field='check_num']");
             int checkNum = inputElement.IntegerValue;
-            int number2 = tr.Field("num").IntegerValue;
-            int num2 = goods.TargetNum;
+            int qty = tr.Field("num").IntegerValue;
+            int scanNum = goods.TargetNum;
             // An overflow is first placed on another row with the same spec that still has room.
             // Only when none has room does this row go over its number, which RefreshRowColor then
             // reports as fail.
-            if (checkNum + num2 <= number2 || checkNum + num2 > number2 && !chooseOtherSpec(goods.TargetId, num2))
+            if (checkNum + scanNum <= qty || checkNum + scanNum > qty && !chooseOtherSpec(goods.TargetId, scanNum))
             {
-                inputElement.SetValue(checkNum + num2);
+                inputElement.SetValue(checkNum + scanNum);
             }
 
             if (autoEditable)
@@ -365,10 +365,10 @@ namespace LorreZo.Control
         }
 
         /// <summary>
-        /// Adds num to the first non-deleted row of this spec that can take it without going over.
+        /// Adds scanNum to the first non-deleted row of this spec that can take it without going over.
         /// It returns false when no row has room.
         /// </summary>
-        private bool chooseOtherSpec(int specId, int num)
+        private bool chooseOtherSpec(int specId, int scanNum)
         {
             bool hasSpec = false;
             Q("#goods_list").ForEach(element =>
@@ -377,9 +377,9 @@ namespace LorreZo.Control
                 {
                     int _num = element.Field("num").IntegerValue;
                     int _checkNum = element.Field("check_num").IntegerValue;
-                    if (_checkNum + num <= _num)
+                    if (_checkNum + scanNum <= _num)
                     {
-                        element.Q("td > edit[field='check_num']").SetValue(_checkNum + num);
+                        element.Q("td > edit[field='check_num']").SetValue(_checkNum + scanNum);
                         RefreshRowColor(element);
                         //返回真退出委托方法
                         hasSpec = true;
@@ -413,9 +413,9 @@ namespace LorreZo.Control
             Element goodsList = Q("#goods_list");
             goodsList.ForEach(element =>
             {
-                int num = element.Field("num").IntegerValue;
+                int qty = element.Field("num").IntegerValue;
                 int checkNum = element.Field("check_num").IntegerValue;
-                if (num != checkNum)
+                if (qty != checkNum)
                 {
                     bCheck = false;
                     // Stops at the first mismatch. One row is enough to make the order incomplete.
