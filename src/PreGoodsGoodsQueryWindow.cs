@@ -1070,8 +1070,8 @@ namespace LorreZo.Control
         {
             // The field mask limits the returned data to the fields the template uses.
             int fieldsMask = SalesPrintTemplateCache.GetFieldsMask(template);
-            IList<Object> list = (IList<Object>)DB.Call("wms.stockout.Sales.getPickOrderPrintData", warehouseId, pickOrderIdList, fieldsMask);
-            List<PrintData> pickOrderDetailList = list.Select(p => PrintTemplate.DictionaryToPrintData((IDictionary<string, object>)p, "details", "details")).ToList();
+            IList<Object> pickOrderRows = (IList<Object>)DB.Call("wms.stockout.Sales.getPickOrderPrintData", warehouseId, pickOrderIdList, fieldsMask);
+            List<PrintData> pickOrderDetailList = pickOrderRows.Select(p => PrintTemplate.DictionaryToPrintData((IDictionary<string, object>)p, "details", "details")).ToList();
             //处理汇总商品
             foreach (PrintData pickOrderInfo in pickOrderDetailList)
             {
@@ -1079,30 +1079,30 @@ namespace LorreZo.Control
                 string lineFeedDetails = "summary_details_line_feed";
                 // Summary rows may come back as untyped lists, so they are copied into typed lists
                 // that the template tables accept.
-                IList list1 = (IList)pickOrderInfo.Order[summaryDetails];
-                IList list2 = (IList)pickOrderInfo.Order[lineFeedDetails];
+                IList summaryRows = (IList)pickOrderInfo.Order[summaryDetails];
+                IList lineFeedRows = (IList)pickOrderInfo.Order[lineFeedDetails];
                 IList<IDictionary<string, object>> summaryDetailsList = null;
                 IList<IDictionary<string, object>> lineFeedDetailsList = null;
-                if (list1 is IList<IDictionary<string, object>>)
+                if (summaryRows is IList<IDictionary<string, object>>)
                 {
-                    summaryDetailsList = (IList<IDictionary<string, object>>)list1;
+                    summaryDetailsList = (IList<IDictionary<string, object>>)summaryRows;
                 }
                 else
                 {
                     summaryDetailsList = new List<IDictionary<string, object>>();
-                    foreach (IDictionary<string, object> dict in list1)
+                    foreach (IDictionary<string, object> dict in summaryRows)
                     {
                         summaryDetailsList.Add(dict);
                     }
                 }
-                if (list2 is IList<IDictionary<string, object>>)
+                if (lineFeedRows is IList<IDictionary<string, object>>)
                 {
-                    lineFeedDetailsList = (IList<IDictionary<string, object>>)list2;
+                    lineFeedDetailsList = (IList<IDictionary<string, object>>)lineFeedRows;
                 }
                 else
                 {
                     lineFeedDetailsList = new List<IDictionary<string, object>>();
-                    foreach (IDictionary<string, object> dict in list2)
+                    foreach (IDictionary<string, object> dict in lineFeedRows)
                     {
                         lineFeedDetailsList.Add(dict);
                     }
