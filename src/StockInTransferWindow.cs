@@ -28,16 +28,16 @@ namespace LorreZo.Control
             // above is built from this value.
             srcOrderType = 2;
             //加载图片显示
-            bool flag = LDB.Cfg.Get("stockin_transfer_goodspic_show", false);
+            bool showGoodsPic = LDB.Cfg.Get("stockin_transfer_goodspic_show", false);
             // The nopic attribute on body hides picture columns. It reflects the stored setting on
             // every load.
-            if (!flag)
+            if (!showGoodsPic)
             {
                 Q("body").SetAttr("nopic", "true");
             }
             if (null != Q("#show_pic"))
             {
-                Q("#show_pic").ChangeState(flag, ElementState.STATE_CHECKED);
+                Q("#show_pic").ChangeState(showGoodsPic, ElementState.STATE_CHECKED);
             }
 
             Q("#stockin_sn_list").Xcall("attach", "wms.stockin.Base.getSNDetail");
