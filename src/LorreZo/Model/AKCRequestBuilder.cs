@@ -18,14 +18,14 @@ namespace LorreZo.Model {
         public AKCRequestBuilder(ExternalPrintInfo printInfo) : base(printInfo) { }
 
         public override void BuildDocuments() {
-            List<PrintData> list = externalPrintInfo.LogisticsPrintDataList;
+            List<PrintData> printDataList = externalPrintInfo.LogisticsPrintDataList;
             ExternalTemplate template = externalPrintInfo.ExternalTemplate;
             String printName = externalPrintInfo.PrinterName;
             // One request ID is shared by the whole batch, while each order gets a new task ID
             // that also serves as the signature nonce.
             String transactionRequestId = Guid.NewGuid().ToString("N");
-            for (int i = 0; i < list.Count; i++) {
-                PrintData printData = list[i];
+            for (int i = 0; i < printDataList.Count; i++) {
+                PrintData printData = printDataList[i];
                 IDictionary<string, object> orderData = printData.Order;
                 string logisticsNo = printData.Order["logistics_no"].ToString();
                 string rawData = (string)orderData["raw_data"];
@@ -46,7 +46,7 @@ namespace LorreZo.Model {
                 if (!template.CustomAreaUrl.IsNullOrEmpty() && template.CustomFields != null 
                     && template.CustomFields.Length > 0) {
 
-                    List<Dictionary<string, object>> list2 = new List<Dictionary<string, object>>();
+                    List<Dictionary<string, object>> customDataList = new List<Dictionary<string, object>>();
 
                     Dictionary<string, object> customData = new Dictionary<string, object>();
                     //专业物流模板
@@ -112,9 +112,9 @@ namespace LorreZo.Model {
                         { "customTemplateUrl", template.CustomAreaUrl },
                         { "data", customData }
                     };
-                    list2.Add(customContent);
+                    customDataList.Add(customContent);
 
-                    docData.Add("customData", list2);
+                    docData.Add("customData", customDataList);
                 }
                 if (!orderData.GetValue("common_address_data", string.Empty).ToString().IsNullOrEmpty()) {
                     docData.Add("senderInfo", new List<object> { fastJSON.JSON.Parse(orderData["common_address_data"].ToString()) });
@@ -163,12 +163,12 @@ namespace LorreZo.Model {
         /// content entry.
         /// </summary>
         public override Dictionary<string, object> UnifiedNorviToRequestDataFormat() {
-            List<PrintData> list = externalPrintInfo.LogisticsPrintDataList;
+            List<PrintData> printDataList = externalPrintInfo.LogisticsPrintDataList;
             List<object> documents = new List<object>();
             ExternalTemplate template = externalPrintInfo.ExternalTemplate;
             List<Dictionary<string, object>> waybillList = new List<Dictionary<string, object>>();
             string transactionRequestId = Guid.NewGuid().ToString("N");
-            foreach (PrintData printData in list) {
+            foreach (PrintData printData in printDataList) {
                 IDictionary<string, object> orderData = printData.Order;
                 List<object> contents = new List<object>();
                 object rawData = orderData["raw_data"];
