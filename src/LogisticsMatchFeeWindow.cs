@@ -31,8 +31,7 @@ namespace LorreZo.Control
             {
                 // Missing key reads as 1, so unless the flag was stored as 0 this window hands off
                 // to the new version and builds nothing.
-                int flag = LDB.Cfg.Get("logistics_match_fee_ui_new", 1);
-                if (flag != 0)
+                if (LDB.Cfg.Get("logistics_match_fee_ui_new", 1) != 0)
                 {
                     OnClickDataDiv();
                     return;
@@ -102,8 +101,7 @@ namespace LorreZo.Control
             condition.Add("type", 22);
             Q("#logistics_opt_logs_list").Xcall("attach", "setting.strategy.LogisticsMatch.queryLog", condition);
 
-            bool flag1 = DB.Cfg.Get("logistics_fee_first_price", false);
-            Q("#logistics_fee_first_price").SetValue(flag1);
+            Q("#logistics_fee_first_price").SetValue(DB.Cfg.Get("logistics_fee_first_price", false));
 
             // Restores the last warehouse or shop that was chosen; a stored 0 leaves the picker
             // empty.
