@@ -57,8 +57,7 @@ namespace LorreZo.Control
         [Click("#no_buyer_message")]
         void OnClickNoBuyerMessage(Element e)
         {
-            bool flag = e.BoolValue;
-            if (flag)
+            if (e.BoolValue)
             {
                 Q("edit[field=buyer_message]").SetText(string.Empty).SetState(ElementState.STATE_DISABLED);
                 Q("widget[field=contain_buyer_message_type]").SetState(ElementState.STATE_DISABLED);
@@ -73,8 +72,7 @@ namespace LorreZo.Control
         [Click("#no_cs_remark")]
         void OnClickNoCsRemark(Element e)
         {
-            bool flag = e.BoolValue;
-            if (flag)
+            if (e.BoolValue)
             {
                 Q("edit[field=cs_remark]").SetText(string.Empty).SetState(ElementState.STATE_DISABLED);
                 Q("widget[field=contain_cs_remark_type]").SetState(ElementState.STATE_DISABLED);
@@ -88,8 +86,7 @@ namespace LorreZo.Control
 
         void OnResetOperateBtn()
         {
-            bool flag2 = Q("#no_cs_remark").BoolValue;
-            if (flag2)
+            if (Q("#no_cs_remark").BoolValue)
             {
                 Q("edit[field=cs_remark]").SetState(ElementState.STATE_DISABLED);
                 Q("widget[field=contain_cs_remark_type]").SetState(ElementState.STATE_DISABLED);
@@ -100,8 +97,7 @@ namespace LorreZo.Control
                 Q("widget[field=contain_cs_remark_type]").SetState(ElementState.STATE_NONE, ElementState.STATE_DISABLED);
             }
 
-            bool flag = Q("#no_buyer_message").BoolValue;
-            if (flag)
+            if (Q("#no_buyer_message").BoolValue)
             {
                 Q("edit[field=buyer_message]").SetState(ElementState.STATE_DISABLED);
                 Q("widget[field=contain_buyer_message_type]").SetState(ElementState.STATE_DISABLED);
