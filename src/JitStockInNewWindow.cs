@@ -99,58 +99,58 @@ namespace LorreZo.Control
 				this.ShowErrMsg("请先选择入库仓！", false, this.errAttention);
 				return;
 			}
-			int integerValue = this.Q("#operate_type").IntegerValue;
-			string stringValue = this.Q("#search_value").StringValue;
-			if (integerValue == 1)
+			int operateType = this.Q("#operate_type").IntegerValue;
+			string searchValue = this.Q("#search_value").StringValue;
+			if (operateType == 1)
 			{
-				IList list = (IList)DB.Call("wms.stockin.JitRefund.findRefundBoxListByRefundNo", new Object[]{stringValue});
-				if (list == null || list.Count == 0)
+				IList boxList = (IList)DB.Call("wms.stockin.JitRefund.findRefundBoxListByRefundNo", new Object[]{searchValue});
+				if (boxList == null || boxList.Count == 0)
 				{
 					this.Alert("输入的JIT退货单号不正确", false, "示例ERP旗舰版");
 					this.ClearAllInfo(0);
 					return;
 				}
 				// One row per box of the refund, coloured by the colour sent back with it.
-				foreach (OrderedDictionary<string, Object> current in list)
+				foreach (OrderedDictionary<string, Object> box in boxList)
 				{
-					string beVal = (string)current.GetValue("box_no", string.Empty);
-					string valueOrDefault = (string)current.GetValue("color", string.Empty);
-					Element element = this.Q("#jit_refund_stockin_box_detail_temp > tr").Clone().AppendTo(this.Q("#jit_refund_stockin_box_detail"), true).SetAttr("box_no", beVal, true);
-					ElementExtension.Field(element, "box_no").SetValue(beVal, true);
-					element.SetStyleAttr("background-color", valueOrDefault, true);
+					string boxNo = (string)box.GetValue("box_no", string.Empty);
+					string boxColor = (string)box.GetValue("color", string.Empty);
+					Element element = this.Q("#jit_refund_stockin_box_detail_temp > tr").Clone().AppendTo(this.Q("#jit_refund_stockin_box_detail"), true).SetAttr("box_no", boxNo, true);
+					ElementExtension.Field(element, "box_no").SetValue(boxNo, true);
+					element.SetStyleAttr("background-color", boxColor, true);
 				}
 				// After a valid refund number the screen moves to goods checking with box
 				// scanning, so the next scan is taken as a box number.
-				this.jitRefundNo = stringValue;
-				this.Q("#jit_refund_no").SetValue(stringValue, true);
+				this.jitRefundNo = searchValue;
+				this.Q("#jit_refund_no").SetValue(searchValue, true);
 				this.Q("#operate_type").SetValue(3, true);
 				this.Q("#scan_type").SetValue(2, true);
 			}
 			else
 			{
-				if (integerValue == 3)
+				if (operateType == 3)
 				{
-					int integerValue2 = this.Q("#scan_type").IntegerValue;
-					if (integerValue2 == 2)
+					int scanType = this.Q("#scan_type").IntegerValue;
+					if (scanType == 2)
 					{
-						List<Element> list2 = this.A("#jit_refund_stockin_box_detail > tr:not(.header)");
-						bool flag = false;
-						foreach (Element current2 in list2)
+						List<Element> boxRows = this.A("#jit_refund_stockin_box_detail > tr:not(.header)");
+						bool boxFound = false;
+						foreach (Element boxTr in boxRows)
 						{
-							string stringValue2 = ElementExtension.Field(current2, "box_no").StringValue;
+							string boxNo = ElementExtension.Field(boxTr, "box_no").StringValue;
 							// Every row matching the box number is checked and the others are
 							// unchecked; BtnBoxNoSearch then loads the first checked row.
-							if (stringValue2.Equals(stringValue))
+							if (boxNo.Equals(searchValue))
 							{
-								current2.SetState(ElementState.STATE_CHECKED, 0, true);
-								flag = true;
+								boxTr.SetState(ElementState.STATE_CHECKED, 0, true);
+								boxFound = true;
 							}
 							else
 							{
-								current2.SetState(0, ElementState.STATE_CHECKED, true);
+								boxTr.SetState(0, ElementState.STATE_CHECKED, true);
 							}
 						}
-						if (flag)
+						if (boxFound)
 						{
 							this.BtnBoxNoSearch();
 						}
@@ -162,28 +162,27 @@ namespace LorreZo.Control
 					}
 					else
 					{
-						if (integerValue2 == 3)
+						if (scanType == 3)
 						{
-							string stringValue3 = this.Q("#jit_refund_no").StringValue;
-							if (stringValue3 == null || stringValue3.Equals(string.Empty))
+							string refundNo = this.Q("#jit_refund_no").StringValue;
+							if (refundNo == null || refundNo.Equals(string.Empty))
 							{
 								this.Alert("请选择退货单", false, "示例ERP旗舰版");
 								return;
 							}
-							int integerValue3 = this.Q("#warehouse_list").IntegerValue;
-							if (integerValue3 == 0)
+							int selectedWarehouseId = this.Q("#warehouse_list").IntegerValue;
+							if (selectedWarehouseId == 0)
 							{
 								this.Alert("请选择仓库", false, "示例ERP旗舰版");
 								return;
 							}
 							// A blank barcode is ignored without an alert, and the return skips
 							// the clearing of the search box at the end.
-							string text = stringValue.Trim();
-							if (text == string.Empty)
+							if (searchValue.Trim() == string.Empty)
 							{
 								return;
 							}
-							this.ScanGoodsBarcode(stringValue);
+							this.ScanGoodsBarcode(searchValue);
 						}
 					}
 				}
@@ -223,17 +222,17 @@ namespace LorreZo.Control
 			if (element != null)
 			{
 				Element tr = null;
-				List<Element> source = this.FindAll(string.Format("#stock_refund_goods_detail > tr[{0}={1}]", "data-spec_id", targetId));
-				if (source.Count == 1)
+				List<Element> specRows = this.FindAll(string.Format("#stock_refund_goods_detail > tr[{0}={1}]", "data-spec_id", targetId));
+				if (specRows.Count == 1)
 				{
-					tr = source[0];
+					tr = specRows[0];
 				}
 				// The same spec can appear on several rows; the user must check exactly one of
 				// them, otherwise the scan is refused.
-				if (source.Count > 1)
+				if (specRows.Count > 1)
 				{
-					source = source.FindAll((Element e) => e.GetState(ElementState.STATE_CHECKED));
-					if (source.Count == 0)
+					specRows = specRows.FindAll((Element e) => e.GetState(ElementState.STATE_CHECKED));
+					if (specRows.Count == 0)
 					{
 						this.Alert("该货品在页面中存在多条，请选中要添加数量的行", false, "示例ERP旗舰版");
 						this.Q("#search_value").SetState(ElementState.STATE_FOCUS, 0, true);
@@ -245,7 +244,7 @@ namespace LorreZo.Control
 					}
 					else
 					{
-						if (source.Count > 1)
+						if (specRows.Count > 1)
 						{
 							this.Alert("请不要同时选中多行货品", false, "示例ERP旗舰版");
 							this.Q("#search_value").SetState(ElementState.STATE_FOCUS, 0, true);
@@ -255,7 +254,7 @@ namespace LorreZo.Control
 							}
 							return;
 						}
-						tr = source[0];
+						tr = specRows[0];
 					}
 				}
 				if (tr == null)
@@ -269,18 +268,18 @@ namespace LorreZo.Control
 			}
 			this.Alert("该货品在当前箱中不存在，如需入库请选择异常入库", true, "示例ERP旗舰版");
 		}
-		private void AddExistGoods(Element current)
+		private void AddExistGoods(Element tr)
 		{
-			Element elem = ElementExtension.Field(current, "stockin_num");
-			decimal decimalValue = elem.DecimalValue;
-			current.SetAttr("changed", "1", true);
+			Element elem = ElementExtension.Field(tr, "stockin_num");
+			decimal stockinNum = elem.DecimalValue;
+			tr.SetAttr("changed", "1", true);
 			// Each scan adds one unit; ModelUtils.ToGoodsNum formats the sum, e.g. 2
 			// becomes 3.
-			elem.SetValue(ModelUtils.ToGoodsNum(decimalValue + 1m), true);
+			elem.SetValue(ModelUtils.ToGoodsNum(stockinNum + 1m), true);
 			// Setting the value in code may not raise the edit event, so the row status is
 			// recomputed here directly.
 			this.OnInNumChange(elem);
-			this.SelectThisRow(current);
+			this.SelectThisRow(tr);
 		}
 		private void SelectThisRow(Element tr)
 		{
@@ -309,49 +308,49 @@ namespace LorreZo.Control
 			if (!string.IsNullOrEmpty(this.loadedBoxNo))
 				this.OnClickSave();
 			this.Q("#stock_refund_goods_detail").ListViewClear();
-			string stringValue = ElementExtension.Field(element, "box_no").StringValue;
-			this.loadedBoxNo = stringValue;
-			object value = this.Q("#jit_refund_no").GetValue();
+			string boxNo = ElementExtension.Field(element, "box_no").StringValue;
+			this.loadedBoxNo = boxNo;
+			object refundNo = this.Q("#jit_refund_no").GetValue();
 			// Goods are fetched by box number together with the refund number, since box numbers
 			// alone may repeat across refunds.
-			IList<Object> list = (IList<Object>)DB.Call("wms.stockin.JitRefund.getRefundDetailByBoxNo", new Object[]{stringValue, value});
-			if (list == null || list.Count == 0)
+			IList<Object> goodsRows = (IList<Object>)DB.Call("wms.stockin.JitRefund.getRefundDetailByBoxNo", new Object[]{boxNo, refundNo});
+			if (goodsRows == null || goodsRows.Count == 0)
 			{
 				this.Alert("没有找到该箱号下数据", false, "示例ERP旗舰版");
 				return;
 			}
-			Element element2 = this.Q("#stock_refund_goods_detail_temp > tr");
-			foreach (Object current in list)
+			Element tmpTr = this.Q("#stock_refund_goods_detail_temp > tr");
+			foreach (Object item in goodsRows)
 			{
-				IDictionary<string, object> row = (IDictionary<string, object>)current;
-				this.addGoods(row, element2);
+				IDictionary<string, object> row = (IDictionary<string, object>)item;
+				this.addGoods(row, tmpTr);
 			}
 			// Once a box is loaded, further scans are taken as goods barcodes.
 			this.Q("#scan_type").SetValue(3, true);
 		}
 		private void addGoods(IDictionary<string, object> row, Element tmpTr)
 		{
-			int num = (int)row["spec_id"];
-			object value = row["rec_id"];
+			int specId = (int)row["spec_id"];
+			object recId = row["rec_id"];
 			if (tmpTr == null)
 			{
 				tmpTr = this.Q("#stock_refund_goods_detail_temp > tr");
 			}
 			Element element = tmpTr.Clone().AppendTo(this.Q("#stock_refund_goods_detail"), true);
 			ElementExtension.Bind(element, row, string.Empty, "wms.stockin.JitRefund.dummyGoodsSpec", (string[])null);
-			ElementExtension.SetData(element, "spec_id", num, true);
-			ElementExtension.SetData(element, "rec_id", value, true);
-			decimal decimalValue = ElementExtension.Field(element, "num").DecimalValue;
-			decimal decimalValue2 = ElementExtension.Field(element, "stockin_num").DecimalValue;
+			ElementExtension.SetData(element, "spec_id", specId, true);
+			ElementExtension.SetData(element, "rec_id", recId, true);
+			decimal expectedNum = ElementExtension.Field(element, "num").DecimalValue;
+			decimal stockinNum = ElementExtension.Field(element, "stockin_num").DecimalValue;
 			// Status rule, shared with OnInNumChange: counted equal to expected gives "ok" (none
 			// when both are 0), more than expected gives "over", less clears the status. Example:
 			// expected 5, counted 6 gives "over".
-			if (decimalValue2 == decimalValue)
+			if (stockinNum == expectedNum)
 			{
-				element.SetAttr("status", (decimalValue == 0m) ? null : "ok", true);
+				element.SetAttr("status", (expectedNum == 0m) ? null : "ok", true);
 				return;
 			}
-			if (decimalValue2 > decimalValue)
+			if (stockinNum > expectedNum)
 			{
 				element.SetAttr("status", "over", true);
 				return;
@@ -362,12 +361,12 @@ namespace LorreZo.Control
 		private void OperateTypeChanged()
 		{
 			Element element = this.Q("#operate_type");
-			int integerValue = element.IntegerValue;
+			int operateType = element.IntegerValue;
 			// Checking goods requires a scanned refund number; going back to refund mode with one
 			// loaded resets the whole screen.
-			if (integerValue != 1)
+			if (operateType != 1)
 			{
-				if (integerValue == 3 && (this.jitRefundNo == null || this.jitRefundNo.Equals(string.Empty)))
+				if (operateType == 3 && (this.jitRefundNo == null || this.jitRefundNo.Equals(string.Empty)))
 				{
 					this.Alert("请先扫描JIT退货单号", false, "示例ERP旗舰版");
 					this.Q("#operate_type").SetValue(1, true);
@@ -418,14 +417,14 @@ namespace LorreZo.Control
 		private void OnInNumChange(Element e)
 		{
 			Element parent = e.Parent;
-			decimal decimalValue = ElementExtension.Field(parent, "num").DecimalValue;
-			decimal decimalValue2 = e.DecimalValue;
-			if (decimalValue2 == decimalValue)
+			decimal expectedNum = ElementExtension.Field(parent, "num").DecimalValue;
+			decimal stockinNum = e.DecimalValue;
+			if (stockinNum == expectedNum)
 			{
-				parent.SetAttr("status", (decimalValue == 0m) ? null : "ok", true);
+				parent.SetAttr("status", (expectedNum == 0m) ? null : "ok", true);
 				return;
 			}
-			if (decimalValue2 > decimalValue)
+			if (stockinNum > expectedNum)
 			{
 				parent.SetAttr("status", "over", true);
 				return;
@@ -436,14 +435,14 @@ namespace LorreZo.Control
 		{
 			Element goodsTable = this.Q("#stock_refund_goods_detail");
 			// Uses the box whose goods are shown in the table; the rows saved are those goods.
-			string stringValue = this.loadedBoxNo;
-			string stringValue2 = this.Q("#jit_refund_no").StringValue;
-			if (stringValue2.Equals(string.Empty))
+			string boxNo = this.loadedBoxNo;
+			string refundNo = this.Q("#jit_refund_no").StringValue;
+			if (refundNo.Equals(string.Empty))
 			{
 				this.Alert("请扫描JIT退货单号", false, "示例ERP旗舰版");
 				return;
 			}
-			if (stringValue == null || stringValue.Equals(string.Empty))
+			if (boxNo == null || boxNo.Equals(string.Empty))
 			{
 				this.Alert("请选择箱号", false, "示例ERP旗舰版");
 				return;
@@ -453,24 +452,24 @@ namespace LorreZo.Control
 			// that are not marked deleted are sent; if none qualify, nothing is saved.
 			goodsTable.ForEach(delegate(Element element)
 			{
-				Dictionary<string, Object> dictionary = new Dictionary<string, Object>();
-				dictionary["rec_id"] = ElementExtension.GetData<int>(element, "rec_id", 0);
-				dictionary["spec_id"] = element.AttrInt("data-spec_id", 0);
-				dictionary["stockin_num"] = ElementExtension.Field(element, "stockin_num").Value;
-				dictionary["remark"] = ElementExtension.Field(element, "po_no").Value;
-				dictionary["box_no"] = ElementExtension.Field(element, "box_no").Value;
-				orderList.Add(dictionary);
+				Dictionary<string, Object> detail = new Dictionary<string, Object>();
+				detail["rec_id"] = ElementExtension.GetData<int>(element, "rec_id", 0);
+				detail["spec_id"] = element.AttrInt("data-spec_id", 0);
+				detail["stockin_num"] = ElementExtension.Field(element, "stockin_num").Value;
+				detail["remark"] = ElementExtension.Field(element, "po_no").Value;
+				detail["box_no"] = ElementExtension.Field(element, "box_no").Value;
+				orderList.Add(detail);
 			}, "tr[changed]:not([deleted])");
 			if (orderList.Count == 0)
 			{
 				return;
 			}
 			Dictionary<string, Object> args = new Dictionary<string, Object>();
-			args["jit_refund_no"] = stringValue2;
+			args["jit_refund_no"] = refundNo;
 			args["warehouse_id"] = this.Q("#warehouse_list").IntegerValue;
 			// Save arguments are the header (refund number and warehouse from the list control),
 			// the box number, the changed rows, and a trailing true flag.
-			DB.Call("wms.stockin.JitRefund.create", new Object[]{args, stringValue, orderList, true});
+			DB.Call("wms.stockin.JitRefund.create", new Object[]{args, boxNo, orderList, true});
 		}
 	}
 }
