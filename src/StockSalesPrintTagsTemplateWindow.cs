@@ -25,11 +25,11 @@ namespace LorreZo.Control{
 	    Q("#printer_list").SetValue(LDB.Cfg.Get("cfg_print_tags_printer", string.Empty));
 	    foreach (Row row in shopList) {
 		int shopID = row["shop_id"].ToInteger();
-		Element item2 = tr.Clone().AppendTo(tb);
-		item2.SetAttr("rec_id", shopID).Q(".shop").SetValue(row["shop_name"]);
+		Element shopTr = tr.Clone().AppendTo(tb);
+		shopTr.SetAttr("rec_id", shopID).Q(".shop").SetValue(row["shop_name"]);
 		int printType = LDB.Cfg.Get("print_type_"+shopID).ToInteger();
-		item2.Q(".print_type").SetValue(printType);
-		Element popup = item2.Q("widget.template > popup");
+		shopTr.Q(".print_type").SetValue(printType);
+		Element popup = shopTr.Q("widget.template > popup");
 		if (printType == 0)
 		    LoadBarTenderTemplate(popup);
 		else if (printType == 1)
@@ -39,7 +39,7 @@ namespace LorreZo.Control{
 		// The template key includes the print type, so each type keeps its own saved choice per
 		// shop; switching type back restores the earlier template.
 		int templateID = LDB.Cfg.Get("print_temp_tags_"+printType+"_"+shopID, 0).ToInteger();
-		item2.Q("widget.template").SetValue(templateID);
+		shopTr.Q("widget.template").SetValue(templateID);
 	    }
 	}
 
