@@ -178,12 +178,12 @@ namespace LorreZo.Control
                 else if (lev == 0)
                 {
                     tree_root.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true).SetAttr("p");
-                    tree_root.ForEach(element =>
+                    tree_root.ForEach(provinceOption =>
                     {
-                        element.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
-                        element.ForEach(element2 =>
+                        provinceOption.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
+                        provinceOption.ForEach(cityOption =>
                         {
-                            element2.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
+                            cityOption.SetState(ElementState.STATE_CHECKED, ElementState.STATE_NONE, true);
                         }, ":root > option");
                     }, ":root > option");
                     // An all-country row already checks every province and city, so the remaining
@@ -392,17 +392,17 @@ namespace LorreZo.Control
             // At level 2 the cities are matched, and at every level the districts are matched. A
             // true result from streetsProcess only ends that one callback, and the walk goes on.
             int level = selectOption.AttrInt("level", 0);
-            root.ForEach(element =>
+            root.ForEach(provinceOption =>
             {
-                element.ForEach(element2 =>
+                provinceOption.ForEach(cityOption =>
                 {
                     if (level == 2)
                     {
-                        if (streetsProcess(element2, street)) return;
+                        if (streetsProcess(cityOption, street)) return;
                     }
-                    element2.ForEach(element3 =>
+                    cityOption.ForEach(districtOption =>
                     {
-                        if (streetsProcess(element3, street)) return;
+                        if (streetsProcess(districtOption, street)) return;
                     }, ":root > option");
                 }, ":root > option");
             }, ":root > option");
