@@ -910,7 +910,7 @@ namespace LorreZo.Control
                 {
                     return;
                 }
-                TradeAddOrDelGoodsParams param2 = new TradeAddOrDelGoodsParams()
+                TradeAddOrDelGoodsParams addGiftParams = new TradeAddOrDelGoodsParams()
                 {
                     targetId = badgeId,
                     isGift = true,
@@ -921,7 +921,7 @@ namespace LorreZo.Control
                     isAsync = isAsync
                 };
 
-                if (IDOK != DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param2))
+                if (IDOK != DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, addGiftParams))
                 {
                     return;
                 }
@@ -938,7 +938,7 @@ namespace LorreZo.Control
                 {
                     return;
                 }
-                TradeAddOrDelGoodsParams param2 = new TradeAddOrDelGoodsParams()
+                TradeAddOrDelGoodsParams addGiftParams = new TradeAddOrDelGoodsParams()
                 {
                     targetId = suiteId,
                     isGift = true,
@@ -948,7 +948,7 @@ namespace LorreZo.Control
                     countNum = tradeCount,
                     isAsync = isAsync
                 };
-                if (IDOK != DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, param2))
+                if (IDOK != DoModal<TradeAddOrDelGoodsWindow, TradeAddOrDelGoodsParams>(null, addGiftParams))
                 {
                     return;
                 }
