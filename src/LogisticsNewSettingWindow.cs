@@ -689,8 +689,7 @@ namespace LorreZo.Control
             // and any other failure shows its own text. The editor is not opened in either case.
             try
             {
-                IList list = (IList)DB.Call("setting.LogisticsSetting.listPlatformShopNetSiteAddress", logisticsId, shopId);
-                param.Add("address_list", list);
+                param.Add("address_list", (IList)DB.Call("setting.LogisticsSetting.listPlatformShopNetSiteAddress", logisticsId, shopId));
             }
             catch (Exception e)
             {
@@ -723,8 +722,7 @@ namespace LorreZo.Control
             // opening an empty editor.
             try
             {
-                IList list = (IList)DB.Call("setting.LogisticsSetting.listPlatformShopNetSiteAddress", logisticsId, shopId);
-                param.Add("address_list", list);
+                param.Add("address_list", (IList)DB.Call("setting.LogisticsSetting.listPlatformShopNetSiteAddress", logisticsId, shopId));
             }
             catch (Exception e)
             {
