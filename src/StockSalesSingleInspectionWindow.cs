@@ -442,13 +442,13 @@ namespace LorreZo.Control
                 return;
             }
 
-            int num = 1;
+            int orderCount = 1;
             if (continuityPrint)
             {
                 // In continuous-print mode, the order count comes from the input and 0 is
                 // rejected. Otherwise exactly one order is requested.
-                num = Q("#edt_order_num").IntegerValue;
-                if (num == 0)
+                orderCount = Q("#edt_order_num").IntegerValue;
+                if (orderCount == 0)
                 {
                     ShowMsg("请输入数量", false);
                     Q("#edt_order_num").SetValue(String.Empty).SetState(STATE_FOCUS);
@@ -489,7 +489,7 @@ namespace LorreZo.Control
 
             try
             {
-                Q("#trade_list").DbBind("wms.stockout.SalesPick.fetchOrdersByGoods", warehouseId, barcodeList, positionId, logisticsId, num, consignAfterPrinted, packagerReg, pickerId);
+                Q("#trade_list").DbBind("wms.stockout.SalesPick.fetchOrdersByGoods", warehouseId, barcodeList, positionId, logisticsId, orderCount, consignAfterPrinted, packagerReg, pickerId);
             }
             catch (Exception e)
             {
@@ -923,10 +923,10 @@ namespace LorreZo.Control
                     }
                 }
 
-                int num = row2.Field("num").Value.ToInteger();
+                int copyCount = row2.Field("num").Value.ToInteger();
                 // Lines with a quantity below 1 are not printed. The quantity becomes the number
                 // of identical label copies.
-                if (num < 1) continue;
+                if (copyCount < 1) continue;
                 for (int k = 0; k < row2.ChildrenCount; k++)
                 {
                     var value = row2.Child(k).Text;
@@ -946,7 +946,7 @@ namespace LorreZo.Control
                 // 打印吊牌
                 try
                 {
-                    printer.IdenticalCopiesOfLabel = num;
+                    printer.IdenticalCopiesOfLabel = copyCount;
                     printer.PrintOut(0, 0);
                 }
                 catch (Exception)
