@@ -5,7 +5,7 @@ using System.Media;
 using CommonUtil;
 using LorreZo.Model;
 using LorreZo.Service;
-using Htmlayouted = Htmlayout.Element;
+using Element = Htmlayout.Element;
 using Converter = System.Converter<int, object>;
 
 namespace LorreZo.Control
@@ -168,7 +168,7 @@ namespace LorreZo.Control
         /// 收件人昵称查看完整信息
         /// </summary>
         [Htmlayout.Event(Target = "#customer_nickname,#edt_sendto,#edt_adrr", Code = 1, Cmd = 0x8003)]
-        void OnShowPhone(Htmlayouted e, Htmlayout.MouseArguments evt)
+        void OnShowPhone(Element e, Htmlayout.MouseArguments evt)
         {
             int decryptStockoutId = this.stockoutId;
             // After an order is finished, stockoutId is 0, so the previous order's details are
@@ -377,7 +377,7 @@ namespace LorreZo.Control
             if (scanNo == universalBarcode)
             {
                 SubmitExamine(true);
-                Q("#goods_list").ForEach(delegate (Htmlayouted element)
+                Q("#goods_list").ForEach(delegate (Element element)
                 {
                     element.SetStyleAttr("background", "green");
                 }, "tr:not(.header)");
@@ -491,7 +491,7 @@ namespace LorreZo.Control
                         else
                         {
                             List<int> specIdList = new List<int>();
-                            foreach (Htmlayouted tr in Q("#goods_list").Rows())
+                            foreach (Element tr in Q("#goods_list").Rows())
                             {
                                 // Rows marked as not needing inspection are left out of the
                                 // candidates.
@@ -505,7 +505,7 @@ namespace LorreZo.Control
                 else
                 {
                     List<int> specIdList = new List<int>();
-                    foreach (Htmlayouted tr in Q("#goods_list").Rows())
+                    foreach (Element tr in Q("#goods_list").Rows())
                     {
                         // On this path rows are not filtered by is_not_need_examine.
                         if (tr.Field("num").IntegerValue > tr.Field("check_num").IntegerValue)
@@ -535,7 +535,7 @@ namespace LorreZo.Control
             }
             // A row outside any bundle (suite_id 0) is preferred. Any row of the spec is the
             // fallback.
-            Htmlayouted goodsTr = Q(string.Format("#goods_list>tr[data-spec_id={0}][data-suite_id=0]", stockGoodsBriefInfo.TargetId));
+            Element goodsTr = Q(string.Format("#goods_list>tr[data-spec_id={0}][data-suite_id=0]", stockGoodsBriefInfo.TargetId));
             if (goodsTr == null)
             {
                 goodsTr = Q(string.Format("#goods_list>tr[data-spec_id={0}]", stockGoodsBriefInfo.TargetId));
@@ -599,7 +599,7 @@ namespace LorreZo.Control
 
             if (goodsTr.GetData("is_not_need_examine", 0) == 0)
             {
-                Htmlayouted editCheckNum = goodsTr.Q("td>edit[field='check_num']");
+                Element editCheckNum = goodsTr.Q("td>edit[field='check_num']");
                 int checkNum = editCheckNum.IntegerValue;
                 int num = goodsTr.Field("num").IntegerValue;
                 int boundNum = stockGoodsBriefInfo.TargetNum;
@@ -687,7 +687,7 @@ namespace LorreZo.Control
             foreach (SpecIdNumPair specInfo in briefInfo.SuiteDetailList)
             {
                 //旧方法会出现相同SpecId的Tr判定为同一个元素，导致包含组合装元素的订单报错
-                Htmlayouted goodsTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}][data-suite_id={1}]", specInfo.SpecId, specInfo.SuiteId));
+                Element goodsTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}][data-suite_id={1}]", specInfo.SpecId, specInfo.SuiteId));
                 if (goodsTr == null)
                 {
                     goodsTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}]", specInfo.SpecId));
@@ -714,7 +714,7 @@ namespace LorreZo.Control
 
             foreach (SpecIdNumPair specInfo in briefInfo.SuiteDetailList)
             {
-                Htmlayouted goodsTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}][data-suite_id={1}]", specInfo.SpecId, specInfo.SuiteId));
+                Element goodsTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}][data-suite_id={1}]", specInfo.SpecId, specInfo.SuiteId));
                 if (goodsTr == null)
                 {
                     goodsTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}]", specInfo.SpecId));
@@ -749,7 +749,7 @@ namespace LorreZo.Control
             // hasSpec becomes true as soon as a row with the same spec_id has taken the whole
             // amount. Rows marked deleted and the header row are skipped.
             bool hasSpec = false;
-            Q("#goods_list").ForEach(delegate (Htmlayouted element)
+            Q("#goods_list").ForEach(delegate (Element element)
             {
                 if (element.GetData("spec_id", 0) == specId)
                 {
@@ -789,7 +789,7 @@ namespace LorreZo.Control
             Q("#error_tip").SetValue(string.Empty);
 
             /*  找获取上n个扫描的条码，如果没有任何商品已经扫描，则提示错误 */
-            Htmlayouted recentTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}]", curSpecId));
+            Element recentTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}]", curSpecId));
             if (recentTr == null)
             {
                 ShowErrorMsg("扫弱序列号前请先扫货品条码", false, 3);
@@ -836,7 +836,7 @@ namespace LorreZo.Control
             SetSubtitleVideo(voiceStr);
 
             /*  当前规格已验货数量加1 */
-            Htmlayouted editCheckNum = recentTr.Field("check_num");
+            Element editCheckNum = recentTr.Field("check_num");
             // Each weak serial counts as one unit, whatever the bundle size.
             int checkNum = editCheckNum.IntegerValue + 1;
             editCheckNum.SetValue(checkNum);
@@ -892,7 +892,7 @@ namespace LorreZo.Control
             /*  出库单序列号称重 */
             if (checkSnWeight)
             {
-                Htmlayouted selectedTr = Q("#goods_list>tr:checked");
+                Element selectedTr = Q("#goods_list>tr:checked");
                 int recId = 0;
                 if (selectedTr != null)
                 {
@@ -923,9 +923,9 @@ namespace LorreZo.Control
             snList.Add(snNo);
 
             /*  追加到序列号列表 */
-            Htmlayouted resultTable = Q("#stockout_sn_list");
+            Element resultTable = Q("#stockout_sn_list");
 
-            resultTable.Append(new Htmlayouted("tr").SetAttr("spec_id", specId).Append(new Htmlayouted("td", snNo)), true);
+            resultTable.Append(new Element("tr").SetAttr("spec_id", specId).Append(new Element("td", snNo)), true);
             ShowSnList();
             return true;
         }
@@ -978,7 +978,7 @@ namespace LorreZo.Control
         /// </summary>
         private void switchSnList()
         {
-            Htmlayouted stockoutSnList = Q("#stockout_sn_list");
+            Element stockoutSnList = Q("#stockout_sn_list");
             stockoutSnList.ListViewClear();
             // With spec 0, or a spec with no serials yet, the list is left empty.
             if (curSpecId == 0 || !snMap.ContainsKey(curSpecId)) return;
@@ -986,7 +986,7 @@ namespace LorreZo.Control
             foreach (string sn in snList)
             {
                 /*  追加到序列号列表 */
-                stockoutSnList.Append(new Htmlayouted("tr").SetAttr("spec_id", curSpecId).Append(new Htmlayouted("td", sn)), true);
+                stockoutSnList.Append(new Element("tr").SetAttr("spec_id", curSpecId).Append(new Element("td", sn)), true);
             }
         }
 
@@ -1017,7 +1017,7 @@ namespace LorreZo.Control
                 ShowErrorMsg("订单不包含该货品,已经登记拣货出错!", false, type);
                 return false;
             }
-            Htmlayouted recentTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}]", specId));
+            Element recentTr = Q(string.Format(@"#goods_list>tr[data-spec_id={0}]", specId));
             ShowErrorMsg(autoPickErr ? "序列号已扫描，自动登记拣货出错!" : "商家编码:" + recentTr.Field("spec_no").StringValue + "条码: " +
                 recentTr.Field("barcode").StringValue + "订单该货品序列号已经扫描!", false, type, autoPickErr, true);
 
@@ -1031,7 +1031,7 @@ namespace LorreZo.Control
         /// 双击货品列表
         /// </summary>
         [Htmlayout.DblClickTR("#goods_list > tr:not(.header)")]
-        void OnDclickGoodsSpec(Htmlayouted e)
+        void OnDclickGoodsSpec(Element e)
         {
             int specId = e.GetData("spec_id", 0);
             if (specId != curSpecId)
