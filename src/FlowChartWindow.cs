@@ -197,8 +197,7 @@ namespace LorreZo.Control
                         .SetAttr("clz", GetClassName(classNameWithPackage), false)
                         .SetAttr("is_decision", row["is_decision"], false)
                         .SetAttr("class", "sprite", false);
-                bool has_config_ui = row["has_config_ui"].ToBool();
-                if (has_config_ui)
+                if (row["has_config_ui"].ToBool())
                 {
                     // Marks palette entries that open a configuration window. This only affects
                     // how the sprite looks, not how a node is created.
@@ -223,8 +222,7 @@ namespace LorreZo.Control
             string text = (string)itemData["description"];
             string uiName = (string)itemData["config_ui"];
             Element item;
-            bool is_dctson = itemData["decision"].ToBool();
-            if (is_dctson)
+            if (itemData["decision"].ToBool())
             {
                 item = CreateDecisionNode(text, className, true);
             }
@@ -755,7 +753,7 @@ namespace LorreZo.Control
 
                 bool has_config_ui = item["has_config_ui"].ToBool();
 
-                bool is_dctson = item["is_decision"].ToBool();
+                bool is_decision = item["is_decision"].ToBool();
 
                 Element element;
 
@@ -773,7 +771,7 @@ namespace LorreZo.Control
                 {
                     element = endElement;
                 }
-                else if (!is_dctson)
+                else if (!is_decision)
                 { //普通结点
                     string className = (string)item["class_name"];
                     element = CreateHandleNode(itemName, className, false);
@@ -1409,8 +1407,7 @@ namespace LorreZo.Control
                 }
                 AreaSelectParams expd_param = new AreaSelectParams() { Title = "选择收件人地区", SelectedArea = selectedArea };
 
-                int res = this.DoModal<AreaSelectWindow, AreaSelectParams>(initParams: expd_param);
-                if (res == 1)
+                if (this.DoModal<AreaSelectWindow, AreaSelectParams>(initParams: expd_param) == IDOK)
                 {
                     var selected_citys = new List<int>();
                     foreach (var v in expd_param.SelectedArea)
@@ -1440,8 +1437,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsSpecSelectParams specParams = new GoodsSpecSelectParams() { Multiple = true, SpecIds = selectSpecIds, AllowEmpty = true, IsFlowChart = true };
-                int res = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(initParams: specParams);
-                if (res == 1)
+                if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(initParams: specParams) == IDOK)
                 {
                     option["compare"] = string.Empty;
                     option["value"] = string.Join(",", specParams.SpecIds);
@@ -1467,8 +1463,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsSpecSelectParams specParams = new GoodsSpecSelectParams() { Multiple = true, WithNumber = true, SpecIds = specIds, Numbers = numbers };
-                int res = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(initParams: specParams);
-                if (res == 1)
+                if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(initParams: specParams) == IDOK)
                 {
                     List<object> strSave = new List<object>();
                     for (int i = 0; i < specParams.SpecIds.Count; i++)
@@ -1503,8 +1498,7 @@ namespace LorreZo.Control
                 }
                 if (string.IsNullOrEmpty(source))
                 {
-                    int res = this.DoModal<FlowChartJsonOptionWindow, FlowChartJsonOptionParams>(initParams: optionParams);
-                    if (res == 1)
+                    if (this.DoModal<FlowChartJsonOptionWindow, FlowChartJsonOptionParams>(initParams: optionParams) == IDOK)
                     {
                         // The JSON value is written only to elementOptions. The cell keeps its
                         // placeholder.
@@ -1515,8 +1509,7 @@ namespace LorreZo.Control
                 }
                 else if(source.Equals("LogisticsByWarehouseWindow"))
                 {
-                    int res = this.DoModal<LogisticsByWarehouseWindow, FlowChartJsonOptionParams>(initParams: optionParams);
-                    if (res == 1)
+                    if (this.DoModal<LogisticsByWarehouseWindow, FlowChartJsonOptionParams>(initParams: optionParams) == IDOK)
                     {
                         option["value"] = JSON.Stringify(optionParams.Values);
                         option["compare"] = string.Empty;
@@ -1525,8 +1518,7 @@ namespace LorreZo.Control
                 }
                 else if (source.Equals("LogisticsByShopWindow"))
                 {
-                    int res = this.DoModal<LogisticsByShopWindow, FlowChartJsonOptionParams>(initParams: optionParams);
-                    if (res == 1)
+                    if (this.DoModal<LogisticsByShopWindow, FlowChartJsonOptionParams>(initParams: optionParams) == IDOK)
                     {
                         option["value"] = JSON.Stringify(optionParams.Values);
                         option["compare"] = string.Empty;
@@ -1546,8 +1538,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsSuiteSelectParams expdParam = new GoodsSuiteSelectParams() { Multiple = true, ShowSelectedSuite = true, SelectedSuiteIdList = selectSpecIds, type = 1 };
-                int res = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: expdParam);
-                if (res == 1)
+                if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: expdParam) == IDOK)
                 {
                     List<int> suiteIds = new List<int>();
                     for (int i = 0; i < expdParam.SuiteInfoList.Count; i++)
@@ -1574,8 +1565,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsSuiteSelectParams suiteParams = new GoodsSuiteSelectParams() { Multiple = true, ShowSelectedSuite = true, SelectedSuiteIdList = selectSpecIds, type = 1 };
-                int res = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: suiteParams);
-                if (res == 1)
+                if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: suiteParams) == IDOK)
                 {
                     List<int> suiteIds = new List<int>();
                     for (int i = 0; i < suiteParams.SuiteInfoList.Count; i++)
@@ -1604,8 +1594,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsSuiteSelectParams suiteParams = new GoodsSuiteSelectParams() { Multiple = true, ShowSelectedSuite = true, SelectedSuiteIdList = selectSpecIds, type = 1, WithNumber = true, Numbers = numbers };
-                int res = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: suiteParams);
-                if (res == 1)
+                if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: suiteParams) == IDOK)
                 {
                     List<object> strSave = new List<object>();
                     for (int i = 0; i < suiteParams.SuiteInfoList.Count; i++)
@@ -1633,8 +1622,7 @@ namespace LorreZo.Control
                     }
                 }
                 GoodsGoodsSelectParams goodsParams = new GoodsGoodsSelectParams() { Multiple = true, GoodsIds = selectGoodsIds, AllowEmpty = true, IsFlowChart = true };
-                int res = this.DoModal<GoodsGoodsSelectWindow, GoodsGoodsSelectParams>(initParams: goodsParams);
-                if (res == 1)
+                if (this.DoModal<GoodsGoodsSelectWindow, GoodsGoodsSelectParams>(initParams: goodsParams) == IDOK)
                 {
                     option["compare"] = string.Empty;
                     option["value"] = string.Join(",", goodsParams.GoodsIds);
@@ -1647,8 +1635,7 @@ namespace LorreZo.Control
             {
                 // This value is passed to and from the window as an opaque string.
                 GoodsRankParams data = new GoodsRankParams { countStr = value };
-                int res = this.DoModal<GoodsRankWindow, GoodsRankParams>(initParams: data);
-                if (res == 1)
+                if (this.DoModal<GoodsRankWindow, GoodsRankParams>(initParams: data) == IDOK)
                 {
                     option["compare"] = string.Empty;
                     option["value"] = data.countStr;
@@ -1659,8 +1646,7 @@ namespace LorreZo.Control
             else if (type.Equals("warehouse_postage"))
             {
                 GoodsWarehousePostageParams data = new GoodsWarehousePostageParams { str = value };
-                int res = this.DoModal<GoodsWarehousePostageWindow, GoodsWarehousePostageParams>(initParams: data);
-                if (res == 1)
+                if (this.DoModal<GoodsWarehousePostageWindow, GoodsWarehousePostageParams>(initParams: data) == IDOK)
                 {
                     option["compare"] = string.Empty;
                     option["value"] = data.str;
@@ -1673,8 +1659,7 @@ namespace LorreZo.Control
             else if (type.Equals("warehouse_split_weight"))
             {
                 LogisticsWeightSplitWindowParams param = new LogisticsWeightSplitWindowParams() { str = value };
-                int res = this.DoModal<LogisticsWeightSplitWindow, LogisticsWeightSplitWindowParams>(initParams: param);
-                if (res == 1)
+                if (this.DoModal<LogisticsWeightSplitWindow, LogisticsWeightSplitWindowParams>(initParams: param) == IDOK)
                 {
                     option["compare"] = string.Empty;
                     option["value"] = param.str;
@@ -1890,7 +1875,7 @@ namespace LorreZo.Control
                 Value = FlowChartElement.GetData("describe", string.Empty),
                 Wide = true,
             };
-            if (this.DoModal<AbstractInputWindow, InputField[]>(initParams: new InputField[] { input }) != 1)
+            if (this.DoModal<AbstractInputWindow, InputField[]>(initParams: new InputField[] { input }) != IDOK)
             {
                 FlowChartElement.SetState(ElementState.STATE_NONE, ElementState.STATE_CHECKED);
                 return;
@@ -1954,7 +1939,7 @@ namespace LorreZo.Control
                     Trim = true,
                     MaxLength = 100
                 };
-                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { input }) != 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { input }) != IDOK)
                 {
                     return;
                 }
@@ -2393,8 +2378,7 @@ namespace LorreZo.Control
                     }
                     // Steps whose class has its own window keep settings outside the options. The
                     // server is asked which of those classes match.
-                    var has_config_ui = (string)sysItemData["config_ui"];
-                    if (string.IsNullOrEmpty(has_config_ui)) {
+                    if (string.IsNullOrEmpty((string)sysItemData["config_ui"])) {
                         continue;
                     }
                     classWithUi.Add(clsName);
@@ -2574,8 +2558,7 @@ namespace LorreZo.Control
                     {
                         continue;
                     }
-                    var has_config_ui = (string)sysItemData["config_ui"];
-                    if (string.IsNullOrEmpty(has_config_ui)) {
+                    if (string.IsNullOrEmpty((string)sysItemData["config_ui"])) {
                         continue;
                     }
                     classWithUis.Add(clsName);
@@ -2697,8 +2680,7 @@ namespace LorreZo.Control
                             break;
                         }
                     }
-                    var has_config_ui = (string)sysItemData["config_ui"];
-                    if (string.IsNullOrEmpty(has_config_ui))
+                    if (string.IsNullOrEmpty((string)sysItemData["config_ui"]))
                     {
                         continue;
                     }
@@ -2823,8 +2805,7 @@ namespace LorreZo.Control
                             break;
                         }
                     }
-                    var has_config_ui = (string)sysItemData["config_ui"];
-                    if (string.IsNullOrEmpty(has_config_ui))
+                    if (string.IsNullOrEmpty((string)sysItemData["config_ui"]))
                     {
                         continue;
                     }
