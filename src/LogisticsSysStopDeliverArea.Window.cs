@@ -200,9 +200,9 @@ namespace LorreZo.Control
                             // city afterwards finds them loaded.
                             if (et.AttrInt("loaded", 0) == 0)
                             {
-                                var set2 = LDB.Rows("select district_id,name from district where city_id=:city_id", cityId);
+                                var districtSet = LDB.Rows("select district_id,name from district where city_id=:city_id", cityId);
 
-                                foreach (var re in set2)
+                                foreach (var re in districtSet)
                                 {
                                     Element e1 = new Element("option", re["name"]);
                                     e1.SetAttr("value", re["district_id"]);
@@ -218,8 +218,8 @@ namespace LorreZo.Control
                                 }
                                 else if (et.GetState(ElementState.STATE_INCOMPLETE))
                                 {
-                                    RowSet set3 = DB.Rows("setting.strategy.LogisticsSysStopDeliverArea.getDistrict", logisticsType, id, cityId, hisDate);
-                                    foreach (var re in set3)
+                                    RowSet stopDistrictSet = DB.Rows("setting.strategy.LogisticsSysStopDeliverArea.getDistrict", logisticsType, id, cityId, hisDate);
+                                    foreach (var re in stopDistrictSet)
                                     {
                                         var districtId = (int)re["district_id"];
                                         Element e1 = et.Q(string.Format(":root > option[value='{0}']", districtId));
@@ -259,8 +259,8 @@ namespace LorreZo.Control
                         }
                         else if (eSource.GetState(ElementState.STATE_INCOMPLETE))
                         {
-                            RowSet set2 = DB.Rows("setting.strategy.LogisticsSysStopDeliverArea.getDistrict", logisticsType, provinceId, id, hisDate);
-                            foreach (var rec in set2)
+                            RowSet stopDistrictSet = DB.Rows("setting.strategy.LogisticsSysStopDeliverArea.getDistrict", logisticsType, provinceId, id, hisDate);
+                            foreach (var rec in stopDistrictSet)
                             {
                                 var districtId = (int)rec["district_id"];
                                 Element e1 = eSource.Q(string.Format(":root > option[value='{0}']", districtId));
@@ -317,7 +317,7 @@ namespace LorreZo.Control
                 IsSys = true,
                 Title = "引用停发区域"
             };
-            if (this.DoModal<LogistcsStopDeliverAreaCopyWindow, LogistcsStopDeliverAreaCopyParam>(null, par) == 1)
+            if (this.DoModal<LogistcsStopDeliverAreaCopyWindow, LogistcsStopDeliverAreaCopyParam>(null, par) == IDOK)
             {
                 Alert("引入成功");
             }
