@@ -344,14 +344,14 @@ namespace LorreZo.Control
                 });
                 int len = numList.Count;
                 int point = 0;
-                int[] array = new int[4];
+                int[] bandCutoffs = new int[4];
                 // Cut-offs are cumulative counts of positions per band, computed from the legend
                 // percentages; the last band always ends at len, so whatever the three inputs
                 // leave over falls into band 3.
-                array[point++] = (len * percentFirst / 100).ToInteger();
-                array[point++] = (len * (percentFirst + percentSecond) / 100).ToInteger();
-                array[point++] = (len * (percentFirst + percentSecond + percentThird) / 100).ToInteger();
-                array[point] = len;
+                bandCutoffs[point++] = (len * percentFirst / 100).ToInteger();
+                bandCutoffs[point++] = (len * (percentFirst + percentSecond) / 100).ToInteger();
+                bandCutoffs[point++] = (len * (percentFirst + percentSecond + percentThird) / 100).ToInteger();
+                bandCutoffs[point] = len;
                 point = 0;
                 for (int i = 0; i < len; i++)
                 {
@@ -361,7 +361,7 @@ namespace LorreZo.Control
                     // band. Example: 10 positions with bands 10/20/30 give cut-offs 1, 3, 6, 10,
                     // so rank 1 is band 0, ranks 2-3 band 1, ranks 4-6 band 2 and ranks 7-10 band
                     // 3.
-                    while (point < 3 && i + 1 > array[point]) { point++; }
+                    while (point < 3 && i + 1 > bandCutoffs[point]) { point++; }
                     posMap[posNum.Key].element.SetStyleAttr("background-color", colorLegendMap[point], false);
                     // Cells larger than 12 px in both height and width after scaling get a larger
                     // negative padding; all other cells get the smaller one.
@@ -471,8 +471,7 @@ namespace LorreZo.Control
                 dataList = dataList,
                 zoneDist = this.zoneDist
             };
-            int ret = DoModal<pickWallUnfoldWindow, pickWallUnfoldParams>(null, param, null);
-            if (ret == 1) { return; }
+            if (DoModal<pickWallUnfoldWindow, pickWallUnfoldParams>(null, param, null) == IDOK) { return; }
         }
 
         [MouseClick("#pick_area div[pos]")]
@@ -580,16 +579,16 @@ namespace LorreZo.Control
                 }
                 int len = numList.Count;
                 int point = 0;
-                int[] array = new int[4];
-                array[point++] = (len * percentFirst / 100).ToInteger();
-                array[point++] = (len * (percentFirst + percentSecond) / 100).ToInteger();
-                array[point++] = (len * (percentFirst + percentSecond + percentThird) / 100).ToInteger();
-                array[point] = len;
+                int[] bandCutoffs = new int[4];
+                bandCutoffs[point++] = (len * percentFirst / 100).ToInteger();
+                bandCutoffs[point++] = (len * (percentFirst + percentSecond) / 100).ToInteger();
+                bandCutoffs[point++] = (len * (percentFirst + percentSecond + percentThird) / 100).ToInteger();
+                bandCutoffs[point] = len;
                 point = 0;
                 for (int i = 0, len2 = numList.Count; i < len2; i++)
                 {
                     KeyValuePair<WallPos, int> posNum = numList[i];
-                    while (point < 3 && i + 1 > array[point]) { point++; }
+                    while (point < 3 && i + 1 > bandCutoffs[point]) { point++; }
                     // A cell that falls outside the drawn grid is skipped.
                     var wallPosE = wallExample.Q($"div[data-x={posNum.Key.x}][data-y={posNum.Key.y}]");
                     if (wallPosE == null || !wallPosE.IsValid())
@@ -643,8 +642,7 @@ namespace LorreZo.Control
             // added; aggregation and legend settings are not included.
             data = this.ToQueryParam(".cmdbar", "[qp]");
             data.Add("show_type", Q("#show_type").Attr("select_type").ToInteger());
-            int ret = DoModal<ExportZoneMapThermogramWindow, Dictionary<string, object>>(null, data, null);
-            if (ret == 1)
+            if (DoModal<ExportZoneMapThermogramWindow, Dictionary<string, object>>(null, data, null) == IDOK)
             {
                 return;
             }
