@@ -511,8 +511,7 @@ namespace LorreZo.Control
                     bool all = true;
                     for (; i < 5; i++)
                     {
-                        var elemt = Q("#error_box" + i).BoolValue;
-                        if (!elemt)
+                        if (!Q("#error_box" + i).BoolValue)
                         {
                             all = false;
                             break;
@@ -585,8 +584,7 @@ namespace LorreZo.Control
                     bool all = true;
                     for (; i < 5; i++)
                     {
-                        var elemt = Q("#error_box" + i).BoolValue;
-                        if (!elemt)
+                        if (!Q("#error_box" + i).BoolValue)
                         {
                             all = false;
                             break;
