@@ -219,10 +219,9 @@ namespace LorreZo.Control
         private bool ExecSplit(bool isManual = false)
         {
             var list = Q("#new_goods_list");
-            var elementCount = list.ChildrenCount;
             // ChildrenCount includes the header row, so a count of 1 or less means no goods were
             // generated.
-            if (elementCount <= 1)
+            if (list.ChildrenCount <= 1)
             {
                 Alert("请拆分订单");
                 return false;
@@ -348,13 +347,13 @@ namespace LorreZo.Control
                 Alert("请选中货品");
                 return;
             }
-            var sp = Q("#edt_suite_num").Value;
-            if (sp.Equals(string.Empty) || sp.Equals("0"))
+            var suiteCountText = Q("#edt_suite_num").Value;
+            if (suiteCountText.Equals(string.Empty) || suiteCountText.Equals("0"))
             {
                 Alert("请填写数量");
                 return;
             }
-            int num = sp.ToInteger();
+            int suiteCount = suiteCountText.ToInteger();
             var suiteList = new List<String>();
             foreach (var selectedRow in selectedRows)
             {
@@ -396,7 +395,7 @@ namespace LorreZo.Control
                         // suite_num is taken as units per suite. For example, num 6 with suite_num
                         // 2 gives 3, and entering 2 splits 6 units (capped at num).
                         decimal suiteSum = (goodSum/splitRadio);
-                        decimal numRadio = suiteSum*num;
+                        decimal numRadio = suiteSum*suiteCount;
                         if (numRadio > goodSum)
                         {
                             numRadio = goodSum;
