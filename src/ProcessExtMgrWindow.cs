@@ -95,8 +95,7 @@ namespace LorreZo.Control
             // Multiple selection is on, so SpecIds and SpecNos are read as parallel lists that
             // share one index.
             GoodsSpecSelectParams win_param = new GoodsSpecSelectParams() { Multiple = true };
-            int result = DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, win_param);
-            if (result == IDOK)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, win_param) == IDOK)
             {
                 List<int> spec_ids = win_param.SpecIds;
                 List<int> actual_spec_ids = new List<int>();
@@ -569,8 +568,7 @@ namespace LorreZo.Control
             }
             Q("#process_ext_list").SelectedRowsId();
 
-            int result = DoModal<ProcessExtSplitWindow, List<int>>(null, ids);
-            if (result == IDOK)
+            if (DoModal<ProcessExtSplitWindow, List<int>>(null, ids) == IDOK)
             {
                 Q("#process_ext_list").DbRefresh();
             }
@@ -761,8 +759,7 @@ namespace LorreZo.Control
             // This assumes a row is checked; the double-click on a row normally checks it first.
             int rec_id = row.RecId();
 
-            int result = DoModal<ProcessExtNewWindow, int>(null, rec_id);
-            if (result == IDOK)
+            if (DoModal<ProcessExtNewWindow, int>(null, rec_id) == IDOK)
             {
                 Q("#process_ext_list").DbRefresh();
             }
