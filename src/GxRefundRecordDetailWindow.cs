@@ -169,9 +169,9 @@ namespace LorreZo.Control
             if (row == null) return;
             // Opens the row's message in a read-only expanded view for long text.
             var text = row.Field("message").GetValue().ToString();
-            var win = new ExpandEditDisplayParams()
+            var displayParams = new ExpandEditDisplayParams()
             { Readonly = true, Text = text };
-            this.DoModal<ExpandEditDisplayWindow, ExpandEditDisplayParams>(null, win);            
+            this.DoModal<ExpandEditDisplayWindow, ExpandEditDisplayParams>(null, displayParams);            
         }
 
         [Click("#btn_next_page2")]
@@ -237,7 +237,7 @@ namespace LorreZo.Control
             {
                 var text = o.Field("solution").GetText();
                 o.Field("solution").Clear();
-                var text2 = o.Field("solution").GetHtml(true);
+                o.Field("solution").GetHtml(true);
                 if (!string.IsNullOrEmpty(text)) o.Field("solution").SetHtml(text);
             });
         }
