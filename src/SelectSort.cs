@@ -81,12 +81,12 @@ namespace LorreZo.Control
                 Alert("请选择行！");
                 return;
             }
-            Element ele2 = ele.Prev();
+            Element prevEle = ele.Prev();
             // Index 0 and 1 of #select_list hold non-data rows, so the first data row cannot move
             // above them.
-            if (ele2 == null || ele2.Index < 2)
+            if (prevEle == null || prevEle.Index < 2)
                 return;
-            ele.Swap(ele2);
+            ele.Swap(prevEle);
         }
         [Click("#btn_movedown")]
         void OnClickMoveDown()
@@ -97,10 +97,10 @@ namespace LorreZo.Control
                 Alert("请选择行！");
                 return;
             }
-            Element ele2 = ele.Next();
-            if (ele2 == null)
+            Element nextEle = ele.Next();
+            if (nextEle == null)
                 return;
-            ele.Swap(ele2);
+            ele.Swap(nextEle);
         }
         [Click("#btn_save")]
         void OnSave()
