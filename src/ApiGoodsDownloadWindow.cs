@@ -209,11 +209,11 @@ namespace LorreZo.Control
             string info;
             // Timeout in milliseconds: 180 s for item downloads, and 600 s for type 1 (everything)
             // and type 4 (date range), which can return many more items.
-            int time = 180 * 1000;
+            int timeout = 180 * 1000;
             if (type == 1)
             {
                 info = "none";
-                time = 600 * 1000;
+                timeout = 600 * 1000;
             }
             else if(type == 4)
             {
@@ -229,7 +229,7 @@ namespace LorreZo.Control
                 // The two dates are sent joined by a comma, using the current culture's DateTime
                 // text format.
                 info = start + "," + end;
-                time = 600 * 1000;
+                timeout = 600 * 1000;
             }
             else
             {
@@ -238,7 +238,7 @@ namespace LorreZo.Control
             // Only the typed item list (the last branch) can be empty here.
             if(info == string.Empty) { Alert("请输入要下载的货品信息"); return; }
             IDictionary<string, object> res;
-            using (DB.Protect(true, time))
+            using (DB.Protect(true, timeout))
             {
                 res = (IDictionary<string, object>)DB.Call("goods.ApiGoods.downloadGoods", shopId, type, info);
             }
