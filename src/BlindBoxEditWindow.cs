@@ -75,39 +75,39 @@ namespace LorreZo.Control
         [SelectChanged(".goods_list_div [field=choose_type]")]
         void OnChooseTypeChanged(Element e)
         {
-            Element goodsGourp = e.SelectParent(".goods_list_div");
-            goodsGourp.A(".goods_list > tr:not(.header)").ForEach(item => item.SetAttr("changed"));
-            goodsGourp.SetAttr("choose_type", e.IntegerValue, true);
+            Element goodsGroup = e.SelectParent(".goods_list_div");
+            goodsGroup.A(".goods_list > tr:not(.header)").ForEach(item => item.SetAttr("changed"));
+            goodsGroup.SetAttr("choose_type", e.IntegerValue, true);
         }
         void AddList(IList data = null)
         {
-            var tp = Q("#template").Clone();
-            tp.SetAttr("id", string.Empty);
-            var indexEle = tp.FindFirst(".title .index");
+            var goodsListDiv = Q("#template").Clone();
+            goodsListDiv.SetAttr("id", string.Empty);
+            var indexEle = goodsListDiv.FindFirst(".title .index");
             indexEle.Text = (++goodsListCount).ToString();
-            Q("#goods_gourp_list").Append(tp);
-            tp.SetStyleAttr("display", "block");
+            Q("#goods_gourp_list").Append(goodsListDiv);
+            goodsListDiv.SetStyleAttr("display", "block");
             if (data != null)
             {
                 int chooseType = 0;
-                int goupId = 0;
+                int groupId = 0;
                 for (int i = 0; i < data.Count; ++i)
                 {
-                    var goodslist = tp.Q(".goods_list");
+                    var goodslist = goodsListDiv.Q(".goods_list");
                     OrderedDictionary<string, object> item = data[i] as OrderedDictionary<string, object>;
                     var row = Q("#gift_template > tr").Clone().AppendTo(goodslist);
                     row.Bind(item, "spec_id").SetAttr("data-is_suite", (string)item["is_suite"] == "是" ? 1 : 0).SetData("rec_id", item["rec_id"]);
                     chooseType = (int)item["choose_type"];//以最后一行的为准
-                    goupId = (int)item["group_id"];//以最后一行的为准
+                    groupId = (int)item["group_id"];//以最后一行的为准
                 }
-                tp.Field("choose_type").SetValue(chooseType);
-                tp.SetData("group_id", goupId);
-                this.maxGroupId = goupId + 1;
-                tp.SetAttr("choose_type", chooseType);
+                goodsListDiv.Field("choose_type").SetValue(chooseType);
+                goodsListDiv.SetData("group_id", groupId);
+                this.maxGroupId = groupId + 1;
+                goodsListDiv.SetAttr("choose_type", chooseType);
             }
             else
             {
-                tp.SetData("group_id", maxGroupId++);
+                goodsListDiv.SetData("group_id", maxGroupId++);
             }
         }
 
@@ -262,8 +262,8 @@ namespace LorreZo.Control
                         }
                         if (sb.Length > 0)
                         {
-                            string str = sb.ToString().Substring(0, sb.Length - 1);
-                            Alert("店铺列表中已停用或无权限店铺：" + str, false, "示例管理系统"); return;
+                            string shopNames = sb.ToString().Substring(0, sb.Length - 1);
+                            Alert("店铺列表中已停用或无权限店铺：" + shopNames, false, "示例管理系统"); return;
                         }
                     }
                 }
@@ -279,8 +279,8 @@ namespace LorreZo.Control
                 }
                 if (sb.Length > 0)
                 {
-                    string str = sb.ToString().Substring(0, sb.Length - 1);
-                    Alert("店铺列表中已停用或无权限店铺：" + str, false, "示例管理系统"); return;
+                    string shopNames = sb.ToString().Substring(0, sb.Length - 1);
+                    Alert("店铺列表中已停用或无权限店铺：" + shopNames, false, "示例管理系统"); return;
                 }
                 ruleInfo["shop_list"] = string.Join(",", shops);
             }
@@ -404,7 +404,7 @@ namespace LorreZo.Control
         void OnNewGoodsSpec(Element e)
         {
             var paramt = new OmsGoodsSpecSelectParams { Multiple = true };
-            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, paramt) == 1)
+            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, paramt) == IDOK)
             {
                 List<string> specNos = new List<string>();
                 for (int i = 0; i < paramt.SpecIds.Count; ++i)
@@ -424,15 +424,15 @@ namespace LorreZo.Control
             // 找出当前选择的标签页
             Element curTab = Q("#goods_tabs>.strip > [selected]");
             int type = curTab.AttrInt("type");
-            var gl = Q($"#goods_list{type}");
-            var checkedItem = gl.Q("tr:checked");
+            var goodsList = Q($"#goods_list{type}");
+            var checkedItem = goodsList.Q("tr:checked");
             if (checkedItem == null)
             {
                 this.Alert("请选择要删除的单品!", false, "示例管理系统");
                 return;
             }
             List<Element> deletingList = new List<Element>();
-            gl.ForEach(element =>
+            goodsList.ForEach(element =>
             {
                 if (element.RecId() != 0)
                 {
@@ -453,7 +453,7 @@ namespace LorreZo.Control
         {
             var goodsList = e.SelectParent(".goods_list_div").Q(".goods_list");
             OmsGoodsSpecSelectParams paramt = new OmsGoodsSpecSelectParams { Multiple = true, WithNumber = true };
-            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, paramt) == 1)
+            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, paramt) == IDOK)
             {
                 for (int i = 0; i < paramt.SpecIds.Count; ++i)
                 {
@@ -467,7 +467,7 @@ namespace LorreZo.Control
         {
             var goodsList = e.SelectParent(".goods_list_div").Q(".goods_list");
             var paramt = new GoodsSuiteSelectParams { Multiple = true };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, paramt) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, paramt) == IDOK)
             {
                 for (int i = 0; i < paramt.SuiteInfoList.Count; ++i)
                 {
@@ -478,13 +478,13 @@ namespace LorreZo.Control
         void AddGoods(Element el, int specId, Decimal selNum, bool isSuite)
         {
             // 查找是否已经添加
-            Element id = el.Q($"tr[rec_id={specId}][data-is_suite={(isSuite ? 1 : 0)}]");
-            if (id != null)
+            Element existingRow = el.Q($"tr[rec_id={specId}][data-is_suite={(isSuite ? 1 : 0)}]");
+            if (existingRow != null)
             {
-                Decimal oldNum = id.Field("num").DecimalValue;
-                id.Field("num").SetValue(oldNum + selNum);
-                id.SetAttr("changed").RemoveAttr("deleted");
-                id.SetState(ElementState.STATE_CHECKED);
+                Decimal oldNum = existingRow.Field("num").DecimalValue;
+                existingRow.Field("num").SetValue(oldNum + selNum);
+                existingRow.SetAttr("changed").RemoveAttr("deleted");
+                existingRow.SetState(ElementState.STATE_CHECKED);
                 return;
             }
             var row = Q("#gift_template > tr").Clone();
@@ -493,13 +493,13 @@ namespace LorreZo.Control
             var goodsTableEle = el.SelectParent(".goods_list_div");
             if (!isSuite)
             {
-                Row dr = DB.Row("setting.strategy.BlindBoxRule.getSpec", specId);
-                row.Bind(dr, "spec_id", "setting.strategy.BlindBoxRule.getSpec").SetAttr("data-is_suite", 0).SetAttr("changed");
+                Row specRow = DB.Row("setting.strategy.BlindBoxRule.getSpec", specId);
+                row.Bind(specRow, "spec_id", "setting.strategy.BlindBoxRule.getSpec").SetAttr("data-is_suite", 0).SetAttr("changed");
             }
             else
             {
-                Row gsr = DB.Row("setting.strategy.BlindBoxRule.getSuite", specId);
-                row.Bind(gsr, "spec_id", "setting.strategy.BlindBoxRule.getSuite").SetAttr("data-is_suite", 1).SetAttr("changed");
+                Row suiteRow = DB.Row("setting.strategy.BlindBoxRule.getSuite", specId);
+                row.Bind(suiteRow, "spec_id", "setting.strategy.BlindBoxRule.getSuite").SetAttr("data-is_suite", 1).SetAttr("changed");
             }
 
             row.Q("[field=num]").SetValue(selNum);
