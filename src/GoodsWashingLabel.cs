@@ -25,9 +25,9 @@ namespace LorreZo.Control
         /// Counts the symbols currently in the selected panel; the select, delete and reload paths
         /// must keep it in step with the list.
         /// </summary>
-        private int num = 0;
+        private int selectedCount = 0;
         private int page;
-        private int pageSize;
+        private int pageCount;
         private int groupSize = 20;
         /// <summary>
         /// Symbol alphabet shown twenty per page; a character's position here decides which page it
@@ -60,8 +60,8 @@ namespace LorreZo.Control
         [MouseClick("#washing_panel span")]
         void OnSelectWashingLabel(Element e)
         {
-            // num counts from 0, so a value above 9 means ten symbols are already selected.
-            if (num > 9)
+            // selectedCount counts from 0, so a value above 9 means ten symbols are already selected.
+            if (selectedCount > 9)
             {
                 Alert("水洗标不能超过十个！");
                 return;
@@ -88,7 +88,7 @@ namespace LorreZo.Control
         {
             char[] selectChars = selectString.ToCharArray();
 
-            Element t = Q("#washing_panel_template > ul > li");
+            Element itemTemplate = Q("#washing_panel_template > ul > li");
             Element table = Q("#select_washing_panel > div > ul");
 
             // A non-empty string replaces the whole selection, which is how a stored label or
@@ -96,18 +96,18 @@ namespace LorreZo.Control
             if (selectChars.Length > 0)
             {
                 table.Clear(true);
-                num = 0;
+                selectedCount = 0;
             }
 
 
             foreach (char c in selectChars)
             {
-                Element newWashingItem = t.Clone();
+                Element newWashingItem = itemTemplate.Clone();
 
                 newWashingItem.Field("washing_label").SetText(c,true);
                 newWashingItem.Field("washing_label").SetValue(c, true);
                 table.Append(newWashingItem, true);
-                num++;
+                selectedCount++;
             }
         }
         #endregion Event of have selected wahsing label
@@ -117,7 +117,7 @@ namespace LorreZo.Control
         void OnDeleteWashingLabel(Element e)
         {
             e.Destroy(true,true);
-            num--;
+            selectedCount--;
         }
         #endregion Event of delete selected washing label
 
@@ -155,11 +155,11 @@ namespace LorreZo.Control
         void OnClickPrev() {
             page--;
             // Wraps below the first page. C# % keeps the sign, so -1 % n stays -1 and needs the
-            // added pageSize.
-            page %= pageSize;
+            // added pageCount.
+            page %= pageCount;
             if (page < 0)
             {
-                page += pageSize;
+                page += pageCount;
             }
             Q("#page").SetValue(page+1,true);
             show(page);
@@ -171,7 +171,7 @@ namespace LorreZo.Control
         void OnClickNext() {
             page++;
             // Moving past the last page wraps to page 0.
-            page %= pageSize;
+            page %= pageCount;
             Q("#page").SetValue(page+1, true);
             show(page);
         }
@@ -197,13 +197,13 @@ namespace LorreZo.Control
 
             char[] washingChars = washingString.Substring(startPos,endPos).ToCharArray();
 
-            Element t = Q("#washing_panel_template > ul > li");
+            Element itemTemplate = Q("#washing_panel_template > ul > li");
             Element table = Q("#washing_panel > div > ul");
 
             table.Clear(true);
             foreach (char c in washingChars)
             {
-                Element newWashingItem = t.Clone();
+                Element newWashingItem = itemTemplate.Clone();
                 newWashingItem.Field("washing_label").SetText(c,true);
                 newWashingItem.Field("washing_label").SetValue(c, true);
 
@@ -218,11 +218,11 @@ namespace LorreZo.Control
             // Rounds up, so 110 symbols give 6 pages.
             if (washingString.Length % groupSize == 0)
             {
-                pageSize = washingString.Length / groupSize;
+                pageCount = washingString.Length / groupSize;
             }
             else
             {
-                pageSize = washingString.Length / groupSize + 1;
+                pageCount = washingString.Length / groupSize + 1;
             }
 
             if (args.editWashingLabelGroup)
@@ -239,7 +239,7 @@ namespace LorreZo.Control
         {
             int value = Q("#page").GetValue().ToInteger();
             // Page input is 1-based; values below 1 are ignored and the page stays as it is.
-            if (value > pageSize) {
+            if (value > pageCount) {
                 Alert("超过最大页数!");
                 return;
             }
@@ -267,8 +267,7 @@ namespace LorreZo.Control
                 return;
             }
             // Choosing a group replaces the selection with that group's symbols.
-            string washingString = selectOption.GetData("washing_label",string.Empty);
-            addSelectPanel(washingString);
+            addSelectPanel(selectOption.GetData("washing_label",string.Empty));
         }
         #endregion Event of select changed
     }
