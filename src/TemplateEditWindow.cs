@@ -28,9 +28,7 @@ namespace LorreZo.Control
 		[Click("#options > btn")]
 		private void OnClickOptions(Element e)
 		{
-			string text = string.Empty;
-
-			var options = e.GetText();
+			var optionText = e.GetText();
 
 			// Clicks on the options container itself are ignored so only its buttons add text.
 			if (e.Attr("id") == "options")
@@ -38,13 +36,11 @@ namespace LorreZo.Control
 				return;
 			}
 
-			var value = Q("[field='content']").Value;
+			var content = Q("[field='content']").Value;
 
 			// Appends the button text as a placeholder, e.g. text "X" adds "{.X.}" to the end of
 			// the content.
-			text = value + "{." + options + ".}";
-
-			Q("[field='content']").SetValue(text);
+			Q("[field='content']").SetValue(content + "{." + optionText + ".}");
 		}
 
 
@@ -67,16 +63,16 @@ namespace LorreZo.Control
 		private void OnSave()
 		{
 		    if (!Validate()) return;
-			var value = Q("#content").Inputs("[field]:not([not_update]):not([not_insert])");
+			var templateData = Q("#content").Inputs("[field]:not([not_update]):not([not_insert])");
 			try
 			{
 				if (args > 0)
 				{
-					DB.Call("setting.strategy.SmsRule.updateTemplate", args, value);
+					DB.Call("setting.strategy.SmsRule.updateTemplate", args, templateData);
 				}
 				else
 				{
-					DB.Call("setting.strategy.SmsRule.insertTemplate", value);
+					DB.Call("setting.strategy.SmsRule.insertTemplate", templateData);
 				}
 				Alert("保存成功！");
 				EndDialog(IDOK);
