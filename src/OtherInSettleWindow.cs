@@ -47,8 +47,7 @@ namespace LorreZo.Control
             }
 
             // Share buttons stay disabled unless shipping-fee sharing is on.
-            bool IsSharePostFee = this.Field("is_share_post_fee").BoolValue;
-            if (!IsSharePostFee)
+            if (!this.Field("is_share_post_fee").BoolValue)
             {
                 Q("#btn_share_type").SetState(ElementState.STATE_DISABLED, 0);
             }
@@ -233,8 +232,8 @@ namespace LorreZo.Control
             Element lastElement = null;
             foreach (var tr in goodsList.Rows())
             {
-                var tempeFieldTotal = tr.Field(field).DecimalValue;
-                var tempPostFee = ModelUtils.ToAmount((tempeFieldTotal * totalPostFee / total));
+                var rowFieldValue = tr.Field(field).DecimalValue;
+                var tempPostFee = ModelUtils.ToAmount((rowFieldValue * totalPostFee / total));
                 var tempPostFeeShare = tempPostFee.ToDecimal(0);
                 leftPostFee -= tempPostFeeShare;
                 lastElement = tr;
@@ -275,9 +274,9 @@ namespace LorreZo.Control
         {
             var row = e.Parent;
             var price = row.Field("price").DecimalValue;
-            var num = row.Field("settle_num").DecimalValue;
+            var settleNum = row.Field("settle_num").DecimalValue;
             // Row total is price × settle quantity, e.g. 2.50 × 4 = 10.00.
-            row.Field("total_price").SetValue(ModelUtils.ToAmount(price * num));
+            row.Field("total_price").SetValue(ModelUtils.ToAmount(price * settleNum));
             TryRefresh(row);
         }
 
@@ -436,8 +435,8 @@ namespace LorreZo.Control
                 // Prices are looked up by spec id as a string key.
                 var price = ModelUtils.ToAmount(priceMap[element.GetData("spec_id", 0).ToString()]);
                 element.Field("price").SetValue(price);
-                var num = element.Field("settle_num").DecimalValue;
-                element.Field("total_price").SetValue(ModelUtils.ToAmount(price.ToDecimal(0) * num));
+                var settleNum = element.Field("settle_num").DecimalValue;
+                element.Field("total_price").SetValue(ModelUtils.ToAmount(price.ToDecimal(0) * settleNum));
 
                 TryRefresh(element);
                 count++;
