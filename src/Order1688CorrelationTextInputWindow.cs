@@ -10,12 +10,12 @@ namespace LorreZo.Control {
 	[Window(View = "common/text_input.html", Title = "请输入...", Width = 500, Height = 200)]
 	public class Order1688CorrelationTextInputWindow : TextInputWindow {
 		TextInput input;
-		bool flag = true;
+		bool isInputEmpty = true;
 		protected override void OnLoad() {
 			base.OnPreLoad();
 			base.OnLoad();
 			input = (TextInput)args[1];
-			flag=input.Value.ToString()==string.Empty?true:false;
+			isInputEmpty=input.Value.ToString()==string.Empty?true:false;
 			if (input.Value != string.Empty) {
 				Q("#btn_ok").SetValue("更新匹配", true);
 				Element el = new Element("btn", "解除绑定");
@@ -32,9 +32,9 @@ namespace LorreZo.Control {
 		[Click("#btn_ok")]
 		private void OnSave() {
 			Element body = Q("body");
-			Element text = Q("[class=text]");
-			Element txt = text.Child(1);
-			if (txt == null || txt.GetValue() == null || txt.GetValue().ToString() == string.Empty) {
+			Element textBox = Q("[class=text]");
+			Element orderNoEdit = textBox.Child(1);
+			if (orderNoEdit == null || orderNoEdit.GetValue() == null || orderNoEdit.GetValue().ToString() == string.Empty) {
 				Alert("平台订单号不能为空");
 				return;
 			}
@@ -52,7 +52,7 @@ namespace LorreZo.Control {
 			var shopSelect = (SelectInput)args[0];
 			shopSelect.Value = shopName.ToInteger();
 			var textinput = (TextInput)args[1];
-			textinput.Value = txt.GetValue().ToString();
+			textinput.Value = orderNoEdit.GetValue().ToString();
 			var deliver = (DeliverArgInput)args[2];
 			var purchaseId = deliver.args["purchaseId"];
 			DB.Call("purchase.PurchaseOrder.binding1688OrderCorrelation", shopSelect.Value, purchaseId, input.Value);
