@@ -546,7 +546,7 @@ namespace LorreZo.Control
 
             List<object> itemList = new List< object>();
 
-            RECT pos = startElement.GetLocation(ElementAreas.CONTAINER_RELATIVE);
+            RECT startPos = startElement.GetLocation(ElementAreas.CONTAINER_RELATIVE);
             bool zigzag;
             int? startToId = null;
             Element anotherItem = this.GetConnectorToItem(this.GetBottomConnector(startElement), out zigzag);
@@ -557,13 +557,13 @@ namespace LorreZo.Control
             // Position example: at oldMagnification 9, a box at left 140px packs as 140*10/14 =
             // 100, its zoom-5 size. Integer division truncates, so repeated zooming can drift by a
             // pixel.
-            IDictionary<string, object> item0 = new Dictionary<string, object>() 
+            IDictionary<string, object> startItem = new Dictionary<string, object>() 
             {
                 { "item_id", 1 },    //策略项中的唯一id 
                 { "class_name", string.Empty },    //类名
                 { "success_to", startToId },
                 { "fail_to", 0 },
-                { "position", fastJSON.JSON.ToJSON(new int[] { pos.Left * 10 / (this.oldMagnification + 5), pos.Top * 10 / (this.oldMagnification + 5), pos.Width * 10 / (this.oldMagnification + 5), pos.Height * 10 / (this.oldMagnification + 5) }) },
+                { "position", fastJSON.JSON.ToJSON(new int[] { startPos.Left * 10 / (this.oldMagnification + 5), startPos.Top * 10 / (this.oldMagnification + 5), startPos.Width * 10 / (this.oldMagnification + 5), startPos.Height * 10 / (this.oldMagnification + 5) }) },
                 { "strategy_id", string.Empty },    //策略项对应的策略id
                 { "options", fastJSON.JSON.ToJSON(elementOptions[startElement]) },
                 { "describe", string.Empty },    //摘要
@@ -573,7 +573,7 @@ namespace LorreZo.Control
                 { "config_ui", startElementConfigUi }    //窗口名称
             };
 
-            itemList.Add(item0);
+            itemList.Add(startItem);
 
             foreach (var item in this.elementOptions)
             {
@@ -584,12 +584,12 @@ namespace LorreZo.Control
                 }
                 int item_id = element2Id[element];
                 
-                RECT pos2 = element.GetLocation(ElementAreas.CONTAINER_RELATIVE);
+                RECT stepPos = element.GetLocation(ElementAreas.CONTAINER_RELATIVE);
                 //SHOW:left:91px;top:312px;width:100px;height:46px;      
-                IDictionary<string, object> item1 = new Dictionary<string, object>() { 
+                IDictionary<string, object> stepItem = new Dictionary<string, object>() { 
                 { "item_id", item_id},  //策略项中的唯一id 
                 { "class_name", elementMap[element]["class_name"] },    //类名
-                { "position" , fastJSON.JSON.ToJSON(new int[]{pos2.Left*10/(this.oldMagnification+5), pos2.Top*10/(this.oldMagnification+5), pos2.Width*10/(this.oldMagnification+5), pos2.Height*10/(this.oldMagnification+5)}) },
+                { "position" , fastJSON.JSON.ToJSON(new int[]{stepPos.Left*10/(this.oldMagnification+5), stepPos.Top*10/(this.oldMagnification+5), stepPos.Width*10/(this.oldMagnification+5), stepPos.Height*10/(this.oldMagnification+5)}) },
                 { "options", fastJSON.JSON.ToJSON(elementOptions[element]) },
                 { "describe", element.GetData("describe", string.Empty) }
                 };
@@ -628,29 +628,29 @@ namespace LorreZo.Control
 
 
 
-                item1["success_to"] = successToItemId;
-                item1["fail_to"] = fail_to_item_id;
+                stepItem["success_to"] = successToItemId;
+                stepItem["fail_to"] = fail_to_item_id;
 
-                item1["strategy_id"] = element.GetData("strategy_id", 0);
+                stepItem["strategy_id"] = element.GetData("strategy_id", 0);
                 // The displayed text is stored as item_name, so any server-side prefix added by
                 // RefreshDisplayName is carried along.
-                item1["item_name"] = element.Q("text").GetText();
-                item1["is_decision"] = isDecision;
-                item1["has_config_ui"] = element.Attr("config") != null;
-                item1["config_ui"] = element.Attr("config");
+                stepItem["item_name"] = element.Q("text").GetText();
+                stepItem["is_decision"] = isDecision;
+                stepItem["has_config_ui"] = element.Attr("config") != null;
+                stepItem["config_ui"] = element.Attr("config");
 
 
-                itemList.Add(item1);
+                itemList.Add(stepItem);
             }
-            RECT pos3 = endElement.GetLocation(ElementAreas.CONTAINER_RELATIVE);
+            RECT endPos = endElement.GetLocation(ElementAreas.CONTAINER_RELATIVE);
 
-            IDictionary<string, object> item2 = new Dictionary<string, object>() 
+            IDictionary<string, object> endItem = new Dictionary<string, object>() 
             {
                 { "item_id", 2 },    //策略项中的唯一id 
                 { "class_name", string.Empty },    //类名
                 { "success_to", 0 },
                 { "fail_to", 0 },
-                { "position" ,fastJSON.JSON.ToJSON(new int[] { pos3.Left * 10 / (this.oldMagnification + 5), pos3.Top * 10 / (this.oldMagnification + 5), pos3.Width * 10 / (this.oldMagnification + 5), pos3.Height * 10 / (this.oldMagnification + 5) }) },
+                { "position" ,fastJSON.JSON.ToJSON(new int[] { endPos.Left * 10 / (this.oldMagnification + 5), endPos.Top * 10 / (this.oldMagnification + 5), endPos.Width * 10 / (this.oldMagnification + 5), endPos.Height * 10 / (this.oldMagnification + 5) }) },
                 { "strategy_id", endElement.GetData("strategy_id", 0) },
                 { "options", null },
                 { "describe", string.Empty },
@@ -659,7 +659,7 @@ namespace LorreZo.Control
                 { "has_config_ui", false },
                 { "config_ui", null}    //窗口名称
             };
-            itemList.Add(item2);
+            itemList.Add(endItem);
             return itemList;
         }
 
@@ -2106,13 +2106,13 @@ namespace LorreZo.Control
             List<IDictionary<string, object>> itemList = new List<IDictionary<string, object>>();
 
             //现在转化数据
-            RECT pos = GetPreciseLocation(startElement, ElementAreas.CONTAINER_RELATIVE, true);
+            RECT startPos = GetPreciseLocation(startElement, ElementAreas.CONTAINER_RELATIVE, true);
             // Positions here are int arrays, not JSON strings as in TmpPackChart, because the
             // update call takes the structure as it is.
-            IDictionary<string, object> item1 = new Dictionary<string, object>(){
+            IDictionary<string, object> chartItem = new Dictionary<string, object>(){
                 {"id", 1},
                 {"class_name", string.Empty},
-                {"position", new int[]{ pos.Left*10/(this.oldMagnification+5),pos.Top*10/(this.oldMagnification+5),pos.Width*10/(this.oldMagnification+5),pos.Height*10/(this.oldMagnification+5)}},
+                {"position", new int[]{ startPos.Left*10/(this.oldMagnification+5),startPos.Top*10/(this.oldMagnification+5),startPos.Width*10/(this.oldMagnification+5),startPos.Height*10/(this.oldMagnification+5)}},
                 {"options", elementOptions[startElement]}
             };
             bool zigzag;
@@ -2122,11 +2122,11 @@ namespace LorreZo.Control
             {
                 startToId = this.GetLinkId(element2Id, anotherItem, zigzag);
             }
-            item1["links"] = new int?[]
+            chartItem["links"] = new int?[]
             {                    
                 startToId
             };
-            itemList.Add(item1);
+            itemList.Add(chartItem);
 
 
             //数据处理
@@ -2139,14 +2139,14 @@ namespace LorreZo.Control
                     continue; //已经添加到itemList中
                 }
 
-                int id1 = element2Id[element];
+                int stepId = element2Id[element];
 
                 //SHOW:left:91px;top:312px;width:100px;height:46px;
-                RECT pos1 = GetPreciseLocation(element, ElementAreas.CONTAINER_RELATIVE, false);
-                item1 = new Dictionary<string, object>(){
-                    {"id", id1},
+                RECT stepPos = GetPreciseLocation(element, ElementAreas.CONTAINER_RELATIVE, false);
+                chartItem = new Dictionary<string, object>(){
+                    {"id", stepId},
                     {"class_name", elementMap[element]["class_name"]},
-                    {"position", new int[]{ pos1.Left*10/(this.oldMagnification+5),pos1.Top*10/(this.oldMagnification+5),pos1.Width*10/(this.oldMagnification+5),pos1.Height*10/(this.oldMagnification+5)}},
+                    {"position", new int[]{ stepPos.Left*10/(this.oldMagnification+5),stepPos.Top*10/(this.oldMagnification+5),stepPos.Width*10/(this.oldMagnification+5),stepPos.Height*10/(this.oldMagnification+5)}},
                     {"options", item.Value},
                     {"describe", element.GetData("describe", string.Empty)}
                 };
@@ -2168,7 +2168,7 @@ namespace LorreZo.Control
                         trueToId = this.GetLinkId(element2Id, anotherItem, zigzag);
 
                     }
-                    item1["links"] = new int?[]
+                    chartItem["links"] = new int?[]
                     {
                         falseToId,
                         trueToId
@@ -2188,22 +2188,22 @@ namespace LorreZo.Control
                         toId = this.GetLinkId(element2Id, anotherItem, zigzag);
 
                     }
-                    item1["links"] = new int?[]{toId};
+                    chartItem["links"] = new int?[]{toId};
                 
                 }
 
 
-                itemList.Add(item1);
+                itemList.Add(chartItem);
             }
 
-            RECT pos2 = GetPreciseLocation(endElement, ElementAreas.CONTAINER_RELATIVE, true);
-            item1 = new Dictionary<string, object>(){
+            RECT endPos = GetPreciseLocation(endElement, ElementAreas.CONTAINER_RELATIVE, true);
+            chartItem = new Dictionary<string, object>(){
                 {"id", 2},
                 {"class_name", string.Empty},  //结束快添加个假的类名以免服务器报错
-                {"position", new int[]{pos2.Left*10/(this.oldMagnification+5),pos2.Top*10/(this.oldMagnification+5),pos2.Width*10/(this.oldMagnification+5),pos2.Height*10/(this.oldMagnification+5)}},
+                {"position", new int[]{endPos.Left*10/(this.oldMagnification+5),endPos.Top*10/(this.oldMagnification+5),endPos.Width*10/(this.oldMagnification+5),endPos.Height*10/(this.oldMagnification+5)}},
                 {"options", null}
             };
-            itemList.Add(item1);
+            itemList.Add(chartItem);
             return itemList;
         }
 
