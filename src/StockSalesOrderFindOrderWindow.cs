@@ -534,13 +534,13 @@ namespace LorreZo.Control
             {
                 if (element.GetData("spec_id", 0) == specId)
                 {
-                    var goodsEleNum = element.Field("num").IntegerValue;
-                    var checkNumEle = element.Field("check_num").IntegerValue;
+                    var goodsNum = element.Field("num").IntegerValue;
+                    var checkNum = element.Field("check_num").IntegerValue;
                     // Fills the first row of this spec with room for the whole increment; a split
                     // across rows is never attempted.
-                    if (checkNumEle + num <= goodsEleNum)
+                    if (checkNum + num <= goodsNum)
                     {
-                        element.Q("td > edit[field='check_num']").SetValue(checkNumEle + num);
+                        element.Q("td > edit[field='check_num']").SetValue(checkNum + num);
                         RefreshRowColor(element);
                         hasSpec = true;
                         return true;
