@@ -57,8 +57,8 @@ namespace LorreZo.Control
         {
             // Every element under .flat_bar that carries a qp attribute becomes a filter
             // parameter.
-            Dictionary<string, Object> f = this.ToQueryParam(".flat_bar", "[qp]");
-            Q("#process_ext_list").DbPageBind("process.ext.ProcessExt.query", f, type);
+            Dictionary<string, Object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
+            Q("#process_ext_list").DbPageBind("process.ext.ProcessExt.query", queryParams, type);
         }
 
         [MouseClick("#opt_query_mode>option")]
