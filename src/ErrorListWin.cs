@@ -489,11 +489,11 @@ namespace LorreZo.Control
         [Click(".error_box")]
         private void OnErrorTypeChange(Element e, BehaviorArguments evt)
         {
-            var val = e.BoolValue;
+            var isChecked = e.BoolValue;
             var code = e.AttrInt("error_code");
             if (code > 0)
             {
-                if (val)
+                if (isChecked)
                 {
                     Q("#error_list").ForEach(element =>
                         {
@@ -539,7 +539,7 @@ namespace LorreZo.Control
             }
             else if (code == -1)
             {
-                if (val)
+                if (isChecked)
                 {
                     Q("#error_list").ForEach(element =>
                     {
@@ -568,7 +568,7 @@ namespace LorreZo.Control
                 var error_code1 = Q("#error_box1").AttrInt("error_code");
                 var error_code2 = Q("#error_box2").AttrInt("error_code");
                 var error_code3 = Q("#error_box3").AttrInt("error_code");
-                if (val)
+                if (isChecked)
                 {
                     Q("#error_list").ForEach(element =>
                     {
