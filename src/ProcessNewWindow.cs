@@ -596,7 +596,7 @@ namespace LorreZo.Control
                         };
 
             // Position and changed flag are written only when the dialog ends with 1.
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == 1)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == IDOK)
             {
                 td.Q("[field='position_no']").SetValue(param.PositionNO);
                 tr.SetData("position_id", param.PositionId).SetAttr("changed", "1");
@@ -645,7 +645,7 @@ namespace LorreZo.Control
             }
             Dictionary<string, object> param = new Dictionary<string, object>();
 
-            if (DoModal<BomSelectWindow, Dictionary<string, object>>(null, param) == 1)
+            if (DoModal<BomSelectWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 Q("#header").Bind(param);
 
@@ -717,7 +717,7 @@ namespace LorreZo.Control
                 }, "tr:not(.header)");
             }
             BomBatchSelectParam param = new BomBatchSelectParam();
-            if (DoModal<BomBatchSelectWindow, BomBatchSelectParam>(null, param) == 1)
+            if (DoModal<BomBatchSelectWindow, BomBatchSelectParam>(null, param) == IDOK)
             {
                 //清空原来界面数据
                 Q("#material_list").ListViewClear();
@@ -931,7 +931,7 @@ namespace LorreZo.Control
         {
             int warehouseId = Q("#sel_outware").IntegerValue;
             var param = new OmsGoodsSpecSelectParams { Multiple = true, WarehouseId = warehouseId, WithNumber = true };
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == 1)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == IDOK)
             {
                 // This local type is the id of the button that was clicked. The order type is
                 // this.type.
@@ -1048,7 +1048,7 @@ namespace LorreZo.Control
             string specNo = tr.Field("spec_no").StringValue;
             var param = new StockBatchSelectParams { WarehouseId = warehouseId, OtherBatch = false, SpecNo = specNo };
 
-            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == 1)
+            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == IDOK)
             {
                 td.Q("[field='batch_no']").SetValue(param.BatchNO);
                 tr.SetData("batch_id", param.BatchId);
@@ -1170,22 +1170,22 @@ namespace LorreZo.Control
                 return;
             }
 
-            string num = Q("#process_count").StringValue;
-            decimal numnum = 0;
-            if (!string.IsNullOrEmpty(num))
+            string processCountText = Q("#process_count").StringValue;
+            decimal processCount = 0;
+            if (!string.IsNullOrEmpty(processCountText))
             {
                 // decimal.Parse is used because process_count has already passed widget
                 // validation. An empty value counts as 0 runs.
-                numnum = decimal.Parse(num);
+                processCount = decimal.Parse(processCountText);
             }
 
             //根据物料单计算出生产单总金额，用于后续界面显示和数据提交。
             decimal bomFee = Q("#bom_fee").DecimalValue;
             // A negative count or fee leaves the old total in place.
-            if (numnum >= 0 && bomFee >= 0)
+            if (processCount >= 0 && bomFee >= 0)
             {
                 // total_fee = process_count × bom_fee. For example, 3 runs × 12.50 gives 37.50.
-                Q("#edt_total").SetValue(ModelUtils.ToAmount(numnum * bomFee), true);
+                Q("#edt_total").SetValue(ModelUtils.ToAmount(processCount * bomFee), true);
             }
 
             //生产数量变化时，原料合格成品数量合计
@@ -1196,12 +1196,12 @@ namespace LorreZo.Control
 
         void TotalNumChange()
         {
-            string num = Q("#process_count").StringValue;
+            string processCountText = Q("#process_count").StringValue;
             decimal count = 0;
             //数量为空返回0
-            if (!string.IsNullOrEmpty(num))
+            if (!string.IsNullOrEmpty(processCountText))
             {
-                count = decimal.Parse(num);
+                count = decimal.Parse(processCountText);
             }
 
             Element materiallist = Q("#material_list");
@@ -1490,9 +1490,9 @@ namespace LorreZo.Control
             {
                 materiallist.ForEach(element =>
                 {
-                    Decimal num = element.Q("td[field='total_num']").DecimalValue;
-                    Decimal tmp = element.Q("td[field='available_num']").DecimalValue;
-                    if (tmp < num)
+                    Decimal totalNum = element.Q("td[field='total_num']").DecimalValue;
+                    Decimal availableNum = element.Q("td[field='available_num']").DecimalValue;
+                    if (availableNum < totalNum)
                     {
                         var pars = new[] { "goods_name", "error" };
                         var vals = new[] { element.Q("td[field='goods_name']").StringValue, "出库量大于可出库量" };
@@ -1515,8 +1515,7 @@ namespace LorreZo.Control
                 };
                 // Only the Continue button (result 1) lets the save go on. Return or closing the
                 // dialog stops it.
-                int result = DoModal<ErrorListWindow, ErrorListParams>(null, par);
-                if (result != 1)
+                if (DoModal<ErrorListWindow, ErrorListParams>(null, par) != IDOK)
                 {
                     return true;
                 }
@@ -1799,8 +1798,8 @@ namespace LorreZo.Control
             bool materiallistFlag = false;
             materiallist.ForEach(element =>
             {
-                decimal totalnum = element.Q("[field=num]").DecimalValue;
-                if (totalnum <= 0)
+                decimal unitNum = element.Q("[field=num]").DecimalValue;
+                if (unitNum <= 0)
                 {
                     materiallistFlag = true;
                     return;
@@ -1814,15 +1813,14 @@ namespace LorreZo.Control
             }
 
             //原料表格第二行是判断最大数量的基准，分母不能为0
-            decimal a = Q("#material_list >tr:nth-child(2)").Q("[field=available_num]").DecimalValue;
-            decimal b = Q("#material_list >tr:nth-child(2)").Q("[field=num]").DecimalValue;
-            if (a > 0)
+            decimal firstAvailable = Q("#material_list >tr:nth-child(2)").Q("[field=available_num]").DecimalValue;
+            decimal firstUnitNum = Q("#material_list >tr:nth-child(2)").Q("[field=num]").DecimalValue;
+            if (firstAvailable > 0)
             {
                 // The first data row sets the starting limit. Its num is known to be above zero
                 // because every row was checked just above, so the division cannot be by zero.
                 // Example: 100 available with 3 per run gives 33.33.
-                decimal c = a / b;
-                maxtime = c;
+                maxtime = firstAvailable / firstUnitNum;
             }
             else
             {
@@ -1935,8 +1933,8 @@ namespace LorreZo.Control
             if (storeprocessToggle == 1 && type == 0)
             {
                 // The warehouse kind comes from the database for each change.
-                int type1 = (int) DB.Call("setting.Warehouse.checkWarehouseType", warehouseID);
-                if (type1 == 3)
+                int warehouseType = (int) DB.Call("setting.Warehouse.checkWarehouseType", warehouseID);
+                if (warehouseType == 3)
                 {
                     Q("#sel_inware").SetValue(warehouseID, true);
                     Q("#sel_inware").SetAttr("disabled", string.Empty);
@@ -2037,15 +2035,15 @@ namespace LorreZo.Control
             {
                 return ;
             }
-            string procnum = Q("#process_count").StringValue;
+            string processCountText = Q("#process_count").StringValue;
             // StringValue may be null when the process count field is missing. An empty string
             // still reaches ToDecimal.
-            if (procnum == null)
+            if (processCountText == null)
             {
                 return;
             }
-            Decimal procnumnum = procnum.ToDecimal();
-            Decimal numnum = e.DecimalValue;
+            Decimal processCount = processCountText.ToDecimal();
+            Decimal unitNum = e.DecimalValue;
             Element tr = e.SelectParent("tr");
             Element table = e.SelectParent("table");
             // Rows are told apart by the table's target. Only the material table, which reports
@@ -2053,7 +2051,7 @@ namespace LorreZo.Control
             string whichTable = table.Attr("target");
 
             //原料清单，用于判断数量大于可用库存时，整行标色
-            tr.Q("[field=total_num]").SetValue(ModelUtils.ToGoodsNum(procnumnum * numnum));
+            tr.Q("[field=total_num]").SetValue(ModelUtils.ToGoodsNum(processCount * unitNum));
             if (whichTable == "material_list_temp")
             {
                 decimal totalnum = tr.Q("[field=total_num]").DecimalValue;
