@@ -14,7 +14,7 @@ namespace LorreZo.Control
         /// False only while the alarm stock refresh call is running; it is used to block closing
         /// the window.
         /// </summary>
-        private bool flag = true;         //标识是否计算完毕
+        private bool isRefreshDone = true;         //标识是否计算完毕
         private bool timeGapAlert = true;
         private string step = "step2";
         private List<string> step1List = new List<string>() { "consign", "trade", "pay" };
@@ -391,42 +391,42 @@ namespace LorreZo.Control
         [MouseUp("#panel > div")]
         private void OnClickPanel()
         {
-            string a = Q(".strip > [panel]:current").Attr("panel");
-            if (a != panel)
+            string clickedPanel = Q(".strip > [panel]:current").Attr("panel");
+            if (clickedPanel != panel)
             {
                 // Switching tabs with rows checked asks for confirmation; if the user declines,
                 // the next branch selects the old tab again.
                 if (Q("#" + panel + "_alarm_list>tr:not(.header):checked") != null && Confirm("未保存当前页面，改动内容不生效，是否确认跳转", CommonUtils.DefaultCaption))
                 {
-                    string p = "分类";
-                    if (a == "brand")
+                    string panelName = "分类";
+                    if (clickedPanel == "brand")
                     {
-                        p = "品牌";
+                        panelName = "品牌";
                     }
-                    Q("#check_panel").SetText("已选中" + p);
+                    Q("#check_panel").SetText("已选中" + panelName);
                     Q("#" + panel + "_alarm_list").DbRefresh();
                     OnClickBCTable();
-                    panel = a;
+                    panel = clickedPanel;
                 }
                 else if (Q("#" + panel + "_alarm_list>tr:not(.header):checked") != null)
                 {
                     // This undoes the tab switch by moving "selected" back to the current panel
                     // and activating it.
-                    Q("[panel=" + a + "]").RemoveAttr("selected");
+                    Q("[panel=" + clickedPanel + "]").RemoveAttr("selected");
                     Q("[panel=" + panel + "]").SetAttr("selected", string.Empty);
                     Q("[panel=" + panel + "]").PostEvent(BehaviorEvents.ACTIVATE_CHILD, new IntPtr(), 0);
                 }
                 else
                 {
-                    string l = "分类";
-                    if (a == "brand")
+                    string panelName = "分类";
+                    if (clickedPanel == "brand")
                     {
-                        l = "品牌";
+                        panelName = "品牌";
                     }
-                    Q("#check_panel").SetText("已选中" + l);
+                    Q("#check_panel").SetText("已选中" + panelName);
                     Q("#" + panel + "_alarm_list").DbRefresh();
                     OnClickBCTable();
-                    panel = a;
+                    panel = clickedPanel;
                 }
             }
         }
@@ -499,8 +499,7 @@ namespace LorreZo.Control
             var key = e.Attr("key");
             // The step 3 fields mean nothing until a brand or class row is checked, so the edit is
             // rejected and the fields are cleared.
-            bool flag = Q("#brand_alarm_list>tr:not(.header):checked") == null && Q("#class_alarm_list>tr:not(.header):checked") == null;
-            if (flag && timeGapAlert)
+            if (Q("#brand_alarm_list>tr:not(.header):checked") == null && Q("#class_alarm_list>tr:not(.header):checked") == null && timeGapAlert)
             {
                 timeGapAlert = false;
                 Alert("请选择品牌/分类");
@@ -584,18 +583,18 @@ namespace LorreZo.Control
                 double exp1 = (double)1 / 30;
                 // Y is the 30th root of the multiplier X, rounded to 4 places. For example, X =
                 // 1.5 gives Y ≈ 1.0136.
-                double val3 = Math.Round(Math.Pow(val, exp1), 4);
+                double yValue = Math.Round(Math.Pow(val, exp1), 4);
                 Q("#char_X").SetText(val);
-                Q("#char_Y").SetText(val3);
-                Q("#char_Y2").SetText(val3);
+                Q("#char_Y").SetText(yValue);
+                Q("#char_Y2").SetText(yValue);
                 if (upper != string.Empty)
                 {
                     double exp2 = double.Parse(upper);
                     // Z is Y raised to the upper-days value N. For example, X = 1.5 and N = 7 give
                     // Z ≈ 1.0991.
-                    double val5 = Math.Round(Math.Pow(Math.Pow(val, exp1), exp2), 4);
-                    Q("#char_Z").SetText(val5);
-                    Q("#char_Z2").SetText(val5);
+                    double zValue = Math.Round(Math.Pow(Math.Pow(val, exp1), exp2), 4);
+                    Q("#char_Z").SetText(zValue);
+                    Q("#char_Z2").SetText(zValue);
                 }
                 // This keeps the percentage field in step with the multiplier: 1.2 becomes 20.
                 double add_val = (val - 1) * 100;
@@ -626,17 +625,17 @@ namespace LorreZo.Control
                 // This is the reverse of the multiplier sync: 20 becomes 1.2 and -10 becomes 0.9.
                 double cal = val / 100 + 1;
                 double exp1 = (double)1 / 30;
-                double val4 = Math.Round(Math.Pow(cal, exp1), 4);
+                double yValue = Math.Round(Math.Pow(cal, exp1), 4);
                 Q("#char_X").SetText(cal);
-                Q("#char_Y").SetText(val4);
-                Q("#char_Y2").SetText(val4);
+                Q("#char_Y").SetText(yValue);
+                Q("#char_Y2").SetText(yValue);
                 Q("#all_purchase_fixrate_value").SetValue(cal.ToString());
                 if (upper != string.Empty)
                 {
                     double exp2 = double.Parse(upper);
-                    double val6 = Math.Round(Math.Pow(Math.Pow(cal, exp1), exp2), 4);
-                    Q("#char_Z").SetText(val6);
-                    Q("#char_Z2").SetText(val6);
+                    double zValue = Math.Round(Math.Pow(Math.Pow(cal, exp1), exp2), 4);
+                    Q("#char_Z").SetText(zValue);
+                    Q("#char_Z2").SetText(zValue);
                 }
             }
         }
@@ -711,12 +710,12 @@ namespace LorreZo.Control
                 // the computed Y and is parsed as a number.
                 if (char_Y != "Y")
                 {
-                    double val2 = double.Parse(char_Y);
+                    double yValue = double.Parse(char_Y);
                     // Z = Y^N, recomputed here because N changed. For example, Y = 1.0136 and N =
                     // 7 give ≈ 1.0991.
-                    double val7 = Math.Round(Math.Pow(val2, val), 4);
-                    Q("#char_Z").SetText(val7);
-                    Q("#char_Z2").SetText(val7);
+                    double zValue = Math.Round(Math.Pow(yValue, val), 4);
+                    Q("#char_Z").SetText(zValue);
+                    Q("#char_Z2").SetText(zValue);
                 }
             }
         }
@@ -838,9 +837,8 @@ namespace LorreZo.Control
             p.num14Weight =(tr.Field("num14_weight").StringValue.Replace("%",string.Empty)).ToInteger();  
             p.num30Weight =(tr.Field("num30_weight").StringValue.Replace("%",string.Empty)).ToInteger();
 
-            var p2 = DoModal<AlarmBrandSettingWindow, AlarmBrandSettingParams>(null, p, title);
             // A result of 1 means the dialog saved, so the grid is reloaded.
-            if (p2 == 1)
+            if (DoModal<AlarmBrandSettingWindow, AlarmBrandSettingParams>(null, p, title) == IDOK)
             {
                 brands.DbRefresh();
             }
@@ -1187,8 +1185,7 @@ namespace LorreZo.Control
                     break;
                 case "step3":
                     //判断是否处于分类/品牌选中状态
-                    bool flag = Q("#brand_alarm_list>tr:not(.header):checked") != null || Q("#class_alarm_list>tr:not(.header):checked") != null;
-                    if (!flag)
+                    if (Q("#brand_alarm_list>tr:not(.header):checked") == null && Q("#class_alarm_list>tr:not(.header):checked") == null)
                     {
                         string p = (panel == "brand") ? "品牌" : "分类";
                         Alert("请选择" + p);
@@ -1327,9 +1324,9 @@ namespace LorreZo.Control
             {
                 return;
             }
-            // flag stays false until the call returns; OnWindowClosing refuses to close the window
+            // isRefreshDone stays false until the call returns; OnWindowClosing refuses to close the window
             // while it is false.
-            flag = false;
+            isRefreshDone = false;
             string rs = "连接超时";
             // The server refresh may take up to 3 minutes; rs keeps the timeout text unless the
             // call returns.
@@ -1342,7 +1339,7 @@ namespace LorreZo.Control
             }
             finally
             {
-                flag = true;
+                isRefreshDone = true;
             }
             // "ok" only means the refresh started; its completion is reported elsewhere.
             if ("ok" == rs)
@@ -1359,7 +1356,7 @@ namespace LorreZo.Control
         protected override bool OnWindowClosing()
         {
             // Closing is blocked while OnClickRefreshAlarmStock is waiting for its call to return.
-            if (flag)
+            if (isRefreshDone)
             {
                 return true;
             }
