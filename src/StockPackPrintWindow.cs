@@ -94,7 +94,7 @@ namespace LorreZo.Control
 		{
 			// The row count is taken before the import, so the closing message can tell whether
 			// any new row was added. Rows that were only updated do not change the count.
-			int result = goodsList.ChildrenCount;
+			int rowCountBefore = goodsList.ChildrenCount;
 			LorreZo.Model.RowSet rows = Q("[import_code=print_pack]").importQuery("wms.GoodsPack.queryImport");
 			if (rows == null)
 			{
@@ -124,7 +124,7 @@ namespace LorreZo.Control
 				packPrintList.Add(model);
 			}
 			LoadGoodsSpecInfos(packPrintList);
-			if (result == goodsList.ChildrenCount)
+			if (rowCountBefore == goodsList.ChildrenCount)
 			{
 				Alert("导入完成，没有新增的条码", false, "星澜仓储系统");
 			}
@@ -260,36 +260,36 @@ namespace LorreZo.Control
 			bool isZero = false;
 			ForEach(element =>
 			{
-				var arr = element.Fields(true, "spec_id", "num", "box_id","position_id", "box_num", "remark", "src_order_no");
+				var packFields = element.Fields(true, "spec_id", "num", "box_id","position_id", "box_num", "remark", "src_order_no");
 				int src_order_type = element.GetData("src_order_type", 0);
-				arr.Add("src_order_type", src_order_type);
-				if(arr["box_num"].ToInteger()==0)
+				packFields.Add("src_order_type", src_order_type);
+				if(packFields["box_num"].ToInteger()==0)
 				{
 					isZero = true;
 				}
 				if(isUseStockinDetailAddGoods)
 				{
-					arr.Add("stockin_detail_for_print_id", element.RecId());
+					packFields.Add("stockin_detail_for_print_id", element.RecId());
 				}
-				packInfo.Add(arr);
+				packInfo.Add(packFields);
 			}, "#goods_list > tr:checked:not(.header)");
 			// If no row is checked, every non-header row in the list is printed.
 			if (packInfo.Count == 0)
 			{
 				 ForEach(element =>
 				{
-					var arr = element.Fields(true, "spec_id", "num", "box_id", "position_id", "box_num", "remark", "src_order_no");
+					var packFields = element.Fields(true, "spec_id", "num", "box_id", "position_id", "box_num", "remark", "src_order_no");
 					int src_order_type = element.GetData("src_order_type", 0);
-					arr.Add("src_order_type", src_order_type);
-					if(arr["box_num"].ToInteger()==0)
+					packFields.Add("src_order_type", src_order_type);
+					if(packFields["box_num"].ToInteger()==0)
 					{
 						isZero = true;
 					}
 					if (isUseStockinDetailAddGoods)
 					{
-						arr.Add("stockin_detail_for_print_id", element.RecId());
+						packFields.Add("stockin_detail_for_print_id", element.RecId());
 					}
-					packInfo.Add(arr);
+					packInfo.Add(packFields);
 				}, "#goods_list > tr:not(.header)");
 				if (packInfo.Count == 0)
 				{
@@ -372,8 +372,7 @@ namespace LorreZo.Control
 			// captured here and the warehouse id current at that moment.
 			Func<PrintTemplate, List<int>, object, IList> dataProvider = (PrintTemplate template, List<int> orderIds, object ext) =>
 			{
-				IList data = (IList)DB.Call("wms.GoodsPack.getPrintData", this.warehouseId, packNoList);
-				return data;
+				return (IList)DB.Call("wms.GoodsPack.getPrintData", this.warehouseId, packNoList);
 			};
 			LorreZo.Control.PrintHelper.Print(this, "箱码", "stockin_pack", 
 				null, 
