@@ -187,8 +187,7 @@ namespace LorreZo.Control
         [HTMLayout.Click("#btn_new")]
         void OnIconNew()
         {
-            bool result = ModelUtils.HasRight("virtual_warehouse_order_new", false);
-            if (!result)
+            if (!ModelUtils.HasRight("virtual_warehouse_order_new", false))
             {
                 Alert("无该功能权限");
                 return;
@@ -197,8 +196,7 @@ namespace LorreZo.Control
             // orderId 0 tells the edit window to create a new order; a non-zero id edits that
             // order.
             obj.orderId = 0;
-            int ret = DoModal(className: "VirtualWarehouseOrderEditWindow", initParams: obj);
-            if (ret == 1)
+            if (DoModal(className: "VirtualWarehouseOrderEditWindow", initParams: obj) == IDOK)
             {
                 Q("#warehouse_order_list").DbRefresh();
             }
@@ -295,8 +293,7 @@ namespace LorreZo.Control
                 // the cap-error dialog.
                 obj= new VirtualWarehouseOrderObj();
                 obj.errorList = errorList;
-                var ret = DoModal<VirtualWarehouseStockLimitError, VirtualWarehouseOrderObj>(null, obj);
-                if (ret == 1)
+                if (DoModal<VirtualWarehouseStockLimitError, VirtualWarehouseOrderObj>(null, obj) == IDOK)
                 {
                     if (obj.clickBtn == 0)
                     {
@@ -369,8 +366,7 @@ namespace LorreZo.Control
         void OnSelectedDClick()
         {
             // Editing by double-click needs the same right as creating a new order.
-            bool result = ModelUtils.HasRight("virtual_warehouse_order_new", false);
-            if (!result)
+            if (!ModelUtils.HasRight("virtual_warehouse_order_new", false))
             {
                 Alert("无该功能权限");
                 return;
@@ -384,8 +380,7 @@ namespace LorreZo.Control
             int orderId = row.RecId();
             VirtualWarehouseOrderObj obj = new VirtualWarehouseOrderObj();
             obj.orderId = orderId;
-            int ret = DoModal(className: "VirtualWarehouseOrderEditWindow", initParams: obj);
-            if (ret == 1)
+            if (DoModal(className: "VirtualWarehouseOrderEditWindow", initParams: obj) == IDOK)
             {
                 //更新右侧列表
                 Row news = DB.Row("setting.strategy.VirtualWarehouse.queryOneOrderInfoAdapter", orderId);
@@ -404,30 +399,30 @@ namespace LorreZo.Control
                 return;
             }
             int recId = row.RecId();
-            string val = row.Field("remark").StringValue;
+            string oldRemark = row.Field("remark").StringValue;
 
             TextInput txt = new TextInput
             {
                 Title = "输入备注:",
-                Value = val,
+                Value = oldRemark,
                 Wide = true,
             };
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { txt }) != 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { txt }) != IDOK)
             {
                 return;
             }
-            string text = txt.Value;
-            int len = text.Length;
+            string newRemark = txt.Value;
+            int len = newRemark.Length;
             // The remark is cut to at most 249 characters before saving, and the row shows the cut
             // text; for example a 300-character entry keeps its first 249.
             if (len > 249)
             {
                 len = 249;
             }
-            text = text.Substring(0, len);
-            DB.Call("setting.strategy.VirtualWarehouse.editVirtualOrderRemark", recId, text);
+            newRemark = newRemark.Substring(0, len);
+            DB.Call("setting.strategy.VirtualWarehouse.editVirtualOrderRemark", recId, newRemark);
             Alert("修改成功");
-            row.Field("remark").SetValue(text,true);
+            row.Field("remark").SetValue(newRemark,true);
         }
         //导出单据明细
         [HTMLayout.Click("#btn_detail_export")]
