@@ -70,7 +70,7 @@ namespace LorreZo.Control
 
             // DoModal returns 1 only when the import dialog is confirmed. Cancelling leaves the
             // list as it is.
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams, null) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams, null) == IDOK)
             {
                 foreach(var single in importParams.ColumnData)
                 {
@@ -141,7 +141,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal<StockInTransferWindow, StockinOrderParams>(null, transferParam, null) == 1)
+                    if (DoModal<StockInTransferWindow, StockinOrderParams>(null, transferParam, null) == IDOK)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -155,7 +155,7 @@ namespace LorreZo.Control
 					{
 						StockinOrderId = stockinId
 					};
-                    if (DoModal<StockInProcessWindow, StockinOrderParams>(null, materialParam, null) == 1)
+                    if (DoModal<StockInProcessWindow, StockinOrderParams>(null, materialParam, null) == IDOK)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -166,7 +166,7 @@ namespace LorreZo.Control
 					{
 						StockinOrderId = stockinId
 					};
-                    if (DoModal<StockInProcessWindow, StockinOrderParams>(null, productParam, null) == 1)
+                    if (DoModal<StockInProcessWindow, StockinOrderParams>(null, productParam, null) == IDOK)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -189,7 +189,7 @@ namespace LorreZo.Control
                         StockinOrderId = stockinId,
                         IsReadonly = isReadOnly
                     };
-                    if (DoModal<StockInPurchaseWindow, StockinOrderParams>(null, pruchaseParam, null) == 1)
+                    if (DoModal<StockInPurchaseWindow, StockinOrderParams>(null, pruchaseParam, null) == IDOK)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -200,7 +200,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal<SaleReturnStockInWindow, StockinOrderParams>(null, saleRetParam, null) == 1)
+                    if (DoModal<SaleReturnStockInWindow, StockinOrderParams>(null, saleRetParam, null) == IDOK)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -211,7 +211,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal<StockInJitRefundWindow, StockinOrderParams>(null, jitRefundParam, null) == 1)
+                    if (DoModal<StockInJitRefundWindow, StockinOrderParams>(null, jitRefundParam, null) == IDOK)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -222,7 +222,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal<StockInOtherWindow, StockinOrderParams>(null, otherParam, null) == 1)
+                    if (DoModal<StockInOtherWindow, StockinOrderParams>(null, otherParam, null) == IDOK)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -233,7 +233,7 @@ namespace LorreZo.Control
                     {
                         StockinOrderId = stockinId
                     };
-                    if (DoModal<StockinPreOrderWindow, StockinOrderParams>(null, preParam, null) == 1)
+                    if (DoModal<StockinPreOrderWindow, StockinOrderParams>(null, preParam, null) == IDOK)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -247,7 +247,7 @@ namespace LorreZo.Control
                     {
                         orderId = takeStockId
                     };
-                    if (DoModal<StockOuterInWindow, StockOuterInParam>(null, stockOuterInParam, null) == 1)
+                    if (DoModal<StockOuterInWindow, StockOuterInParam>(null, stockOuterInParam, null) == IDOK)
                     {
                         RefreshStockinOrder(stockinId);
                         Q("#stockin_order_detail_list").DbRefresh();
@@ -561,7 +561,7 @@ namespace LorreZo.Control
             }
             IList rows = null;
             List<object> tempRows = new List<object>();
-            List<int> cres = new List<int>();
+            List<int> kindIds = new List<int>();
 
             if (isCheckInspect)
             {
@@ -571,69 +571,69 @@ namespace LorreZo.Control
                     {
                         case "调拨入库": // 与单据名称是一样了
 
-                            // cres is shared across the loop and is cleared after every kind, so
+                            // kindIds is shared across the loop and is cleared after every kind, so
                             // each call receives only that kind's ids.
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
                                 // The second argument is the force flag. The third argument,
                                 // present only on this inspection branch, selects inspection
                                 // confirmation instead of ordinary approval.
-                                tempRows.AddRange(DB.Call("wms.stockin.Transfer.check", cres, true, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Transfer.check", kindIds, true, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "盘点入库":
 
                             break;
                         case "生产原料入库":
 
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.Process.checkBatch", cres, true, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Process.checkBatch", kindIds, true, true) as List<object>);
                             }
                     
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "生产成品入库":
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.Process.checkBatch", cres, true, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Process.checkBatch", kindIds, true, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "正残转换入库":
 
                             break;
                         case "采购入库":
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.Purchase.check", cres, true, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Purchase.check", kindIds, true, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "退货入库":
                             break;
 
                         case "JIT退货入库":
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.JitRefund.batchCheck", cres, true, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.JitRefund.batchCheck", kindIds, true, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "其它入库":
                   
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.Other.batchCheck", cres, true, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Other.batchCheck", kindIds, true, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "退货预入库":
 
@@ -656,76 +656,76 @@ namespace LorreZo.Control
                     {
                         case "调拨入库": // 与单据名称是一样了
 
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.Transfer.check", cres, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Transfer.check", kindIds, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "盘点入库":
 
                             break;
                         case "生产原料入库":
 
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.Process.checkBatch", cres, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Process.checkBatch", kindIds, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "生产成品入库":
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.Process.checkBatch", cres, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Process.checkBatch", kindIds, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "正残转换入库":
 
                             break;
                         case "采购入库":
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.Purchase.check", cres, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Purchase.check", kindIds, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "退货入库":
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.Refund.batchCheck", cres, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Refund.batchCheck", kindIds, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
 
                         case "JIT退货入库":
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.JitRefund.batchCheck", cres, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.JitRefund.batchCheck", kindIds, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "其它入库":
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.Other.batchCheck", cres, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.Other.batchCheck", kindIds, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "退货预入库":
-                            CreateErrorList(ids, kvp.Value, cres);
-                            if (cres.Count != 0)
+                            CreateErrorList(ids, kvp.Value, kindIds);
+                            if (kindIds.Count != 0)
                             {
-                                tempRows.AddRange(DB.Call("wms.stockin.PreStockin.batchCheck", cres, true) as List<object>);
+                                tempRows.AddRange(DB.Call("wms.stockin.PreStockin.batchCheck", kindIds, true) as List<object>);
                             }
-                            cres.Clear();
+                            kindIds.Clear();
                             break;
                         case "调整入库":
                             break;
@@ -1255,7 +1255,7 @@ namespace LorreZo.Control
             // The same remark is appended to every supported kind, and rows of unsupported kinds
             // are skipped without notice.
             var param = new TextInput { Title = "请输入追加备注:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }, null) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }, null) != IDOK)
                 return;
             string newRemark = param.Value.Trim();
             if (string.IsNullOrEmpty(newRemark))
@@ -1333,24 +1333,24 @@ namespace LorreZo.Control
             // switches. The method returns 1 only when every selected row is such a kind, for
             // example one 盘点入库 row and nothing else. A mixed selection returns 0, and the
             // unsupported rows are passed over by the switch without any message.
-            var num = 0;
+            var unsupportedCount = 0;
             if (stockinMap.ContainsKey("盘点入库"))
             {
-                num += stockinMap["盘点入库"].Count;
+                unsupportedCount += stockinMap["盘点入库"].Count;
             }
             if (stockinMap.ContainsKey("正残转换入库"))
             {
-                num += stockinMap["正残转换入库"].Count;
+                unsupportedCount += stockinMap["正残转换入库"].Count;
             }
             if (stockinMap.ContainsKey("初始化入库"))
             {
-                num += stockinMap["初始化入库"].Count;
+                unsupportedCount += stockinMap["初始化入库"].Count;
             }
             if (stockinMap.ContainsKey("调整入库"))
             {
-                num += stockinMap["调整入库"].Count;
+                unsupportedCount += stockinMap["调整入库"].Count;
             }
-            if (num == stockinMap["idList"].Count)
+            if (unsupportedCount == stockinMap["idList"].Count)
             {
                 return 1;
             }
@@ -1366,35 +1366,35 @@ namespace LorreZo.Control
             {
                 return -1;
             }
-            var num = 0;
+            var unsupportedCount = 0;
             if (stockinMap.ContainsKey("盘点入库"))
             {
-                num += stockinMap["盘点入库"].Count;
+                unsupportedCount += stockinMap["盘点入库"].Count;
             }
             if (stockinMap.ContainsKey("正残转换入库"))
             {
-                num += stockinMap["正残转换入库"].Count;
+                unsupportedCount += stockinMap["正残转换入库"].Count;
             }
             if (stockinMap.ContainsKey("初始化入库"))
             {
-                num += stockinMap["初始化入库"].Count;
+                unsupportedCount += stockinMap["初始化入库"].Count;
             }
             if (stockinMap.ContainsKey("调整入库"))
             {
-                num += stockinMap["调整入库"].Count;
+                unsupportedCount += stockinMap["调整入库"].Count;
             }
 
             // These two kinds are added only here, because the inspection-confirm and split paths
             // have no operation for them.
             if (stockinMap.ContainsKey("退货入库"))
             {
-                num += stockinMap["退货入库"].Count;
+                unsupportedCount += stockinMap["退货入库"].Count;
             }
             if (stockinMap.ContainsKey("退货预入库"))
             {
-                num += stockinMap["退货预入库"].Count;
+                unsupportedCount += stockinMap["退货预入库"].Count;
             }
-            if (num == stockinMap["idList"].Count)
+            if (unsupportedCount == stockinMap["idList"].Count)
             {
                 return 1;
             }
