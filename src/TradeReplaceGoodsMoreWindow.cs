@@ -143,9 +143,9 @@ namespace LorreZo.Control
             Element row = newGoodsList.Q($":root > tr[rec_id={specId}]");
             if (row != null)
             {
-                decimal d1 = row.Field("num").Value.ToDecimal();
-                decimal d2 = selNum.ToDecimal();
-                row.Field("num").SetValue(ModelUtils.ToGoodsNum(d1 + d2));
+                decimal currentNum = row.Field("num").Value.ToDecimal();
+                decimal addedNum = selNum.ToDecimal();
+                row.Field("num").SetValue(ModelUtils.ToGoodsNum(currentNum + addedNum));
                 SelectRow(newGoodsList, row);
                 ComputeSharePrice();
                 return;
