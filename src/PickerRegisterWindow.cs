@@ -23,7 +23,7 @@ namespace LorreZo.Control
         private CommonUtil.WaveOut audio;
         private List<int> orderList = new List<int>();
         private ArrayList oldOrderList = new ArrayList();
-        private int num = 0;
+        private int registeredCount = 0;
         private bool operateTable;
         private string operateTableName;
         private string firstPartHtml;
@@ -391,11 +391,11 @@ namespace LorreZo.Control
                 bool overwrite = Q("#overwrite").BoolValue;
                 bool consignOnSucc = Q("#consign_after_picker_register").BoolValue;
                 var ret = (IDictionary<string, object>)DB.Call("wms.stockout.Sales.registerPicker", orderNo, pickerId, operateTableName, overwrite, consignOnSucc);
-                // num is a running total across registrations until the clear-zero button resets
+                // registeredCount is a running total across registrations until the clear-zero button resets
                 // it; registerCount comes from the server, so a partial failure adds only what
                 // succeeded.
-                num += (int)ret["registerCount"];
-                Q("#operatorNumber").SetValue(num);
+                registeredCount += (int)ret["registerCount"];
+                Q("#operatorNumber").SetValue(registeredCount);
                 var failList = (IList)ret["error"];
                 if (failList.Count > 0)
                     errorWin = ErrorListWindow.Show(this, new ErrorListParams
@@ -496,9 +496,9 @@ namespace LorreZo.Control
                         .Clear(true)
                         .SetState(0, ElementState.STATE_READONLY);
 
-                    var e1 = Q("#picker_no");
-                    if  (string.IsNullOrEmpty(e1.StringValue))
-                        e1.SetState(ElementState.STATE_FOCUS, 0);
+                    var pickerNoField = Q("#picker_no");
+                    if  (string.IsNullOrEmpty(pickerNoField.StringValue))
+                        pickerNoField.SetState(ElementState.STATE_FOCUS, 0);
                     else
                         Q("#order_no").SetState(ElementState.STATE_FOCUS, 0);
 
@@ -608,7 +608,7 @@ namespace LorreZo.Control
             // Also drops any pending batch ids, but oldOrderList is kept, so numbers already
             // scanned are still refused as duplicates.
             orderList = new List<int>();
-            num = 0;
+            registeredCount = 0;
         }
     }
 }
