@@ -682,13 +682,13 @@ namespace Htmlayout
 
         public Element P(string selector, int depth = 0)
         {
-            IntPtr pr = IntPtr.Zero;
-            HtmlayoutNative.HTMLayoutGetParentElement(handle, out pr);
-            if (pr == IntPtr.Zero) return null;
+            IntPtr parentHandle = IntPtr.Zero;
+            HtmlayoutNative.HTMLayoutGetParentElement(handle, out parentHandle);
+            if (parentHandle == IntPtr.Zero) return null;
             IntPtr el = IntPtr.Zero;
             // The search starts at the parent, so, unlike SelectParent, this element itself can
             // never be the match. The temporary HandleRef takes no reference of its own.
-            HtmlayoutNative.HTMLayoutSelectParentW(new HandleRef(this, pr), selector, depth, out el);
+            HtmlayoutNative.HTMLayoutSelectParentW(new HandleRef(this, parentHandle), selector, depth, out el);
             if (el == IntPtr.Zero)
                 return null;
             return new Element(el);
@@ -857,17 +857,17 @@ namespace Htmlayout
             StringBuilder res = new StringBuilder();
             res.Append("<");
             res.Append(this.TagName);            
-            IntPtr p;
-            IntPtr p1;
+            IntPtr namePtr;
+            IntPtr valuePtr;
             // AttrCount is queried again on each pass. An element with one attribute prints as
             // <div id="x">.
             for (Int32 i = 0; i < this.AttrCount; ++i)
             {
                 res.Append(" ");
-                HtmlayoutNative.HTMLayoutGetNthAttribute(handle, i, out p, out p1);                
-                res.Append(Marshal.PtrToStringAnsi(p));
+                HtmlayoutNative.HTMLayoutGetNthAttribute(handle, i, out namePtr, out valuePtr);                
+                res.Append(Marshal.PtrToStringAnsi(namePtr));
                 res.Append("=\"");
-                res.Append(Marshal.PtrToStringUni(p1));
+                res.Append(Marshal.PtrToStringUni(valuePtr));
                 res.Append("\"");
             }            
             res.Append(">");
@@ -1212,13 +1212,13 @@ namespace Htmlayout
         {
             // Works only when a .clear_search element lies inside this one and has a .flat_bar
             // ancestor. Otherwise nothing is reset.
-            var poor = Q(".clear_search");
-            if (poor == null) return;
-            var queryBar = poor.SelectParent(".flat_bar");
+            var clearSearch = Q(".clear_search");
+            if (clearSearch == null) return;
+            var queryBar = clearSearch.SelectParent(".flat_bar");
             if (queryBar == null) return;
             // Fields marked keep_qp keep their values. Every other [qp] field in the bar is reset.
-            var snailElements = queryBar.FindAll("[qp]:not([keep_qp])");
-            foreach (var cur in snailElements)
+            var qpFields = queryBar.FindAll("[qp]:not([keep_qp])");
+            foreach (var cur in qpFields)
             {
                 var val = string.Empty;
                 var defVal = cur.Attr("defval");
