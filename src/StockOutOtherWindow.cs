@@ -170,7 +170,7 @@ namespace LorreZo.Control
                 Mask = true
             };
             
-            if (DoModal<StockOtherOutSelectWindow, StockOtherOutSelectParams>(null, p) != 1)
+            if (DoModal<StockOtherOutSelectWindow, StockOtherOutSelectParams>(null, p) != IDOK)
             {
                 return;
             }
@@ -331,7 +331,7 @@ namespace LorreZo.Control
 
                 //增加的货品是否存在已有条目
                 var alltr = A(string.Format("#goods_list > tr:not([deleted])[data-spec_id={0}]", spec_id));
-                Element thetr = null;
+                Element matchedTr = null;
                 Element numField;
                 decimal oldnum;
                 decimal unitRatio;
@@ -358,44 +358,44 @@ namespace LorreZo.Control
                             //单据中已存在规格相同、残次品相同、批次相同、保质期为空、货位相同的规格，合并到已有规格
                             if (row["expire_date"] == null)
                             {
-                                thetr = t;
+                                matchedTr = t;
                                 break;
                             }
                             //单据中已存在规格相同、残次品相同、批次相同、保质期相同、货位相同的规格，合并到已有规格
-                            string tempExpireDate = row["expire_date"].ToString().Substring(0,10);
-                            string ExpireDate = t.Field("expire_date").StringValue;
-                            string tExpireDate = "";
-                            if (!string.IsNullOrEmpty(ExpireDate))
+                            string importExpireDate = row["expire_date"].ToString().Substring(0,10);
+                            string existingExpireText = t.Field("expire_date").StringValue;
+                            string existingExpireDate = "";
+                            if (!string.IsNullOrEmpty(existingExpireText))
                             {
-                                tExpireDate = ExpireDate.Substring(0, 10);
+                                existingExpireDate = existingExpireText.Substring(0, 10);
                             }
-                            if (tempExpireDate.Equals(tExpireDate))
+                            if (importExpireDate.Equals(existingExpireDate))
                             {
-                                thetr = t;
+                                matchedTr = t;
                                 break;
                             }
                         }
                         else
                         {
                             //不允许添加同款，则找到1个条目就允许合并
-                            thetr = t;
+                            matchedTr = t;
                             break;
                         }
                     }
                 }
                 //将导入的货品合并到已有货品
-                if (thetr != null)
+                if (matchedTr != null)
                 {
-                    numField = thetr.Field("num");
+                    numField = matchedTr.Field("num");
                     oldnum = numField.DecimalValue;
 
                     // Imported quantities add to the existing one, and num2 is recomputed in the
                     // auxiliary unit: with 10 already present, 14 imported and a ratio of 12, num
                     // becomes 24 and num2 becomes 2.
                     decimal newnum = oldnum + row["num"].ToDecimal(0);
-                    unitRatio = thetr.Field("unit_ratio").DecimalValue;
+                    unitRatio = matchedTr.Field("unit_ratio").DecimalValue;
                     numField.SetValue(ModelUtils.ToGoodsNum(newnum));
-                    thetr.Field("num2").SetValue(ModelUtils.ToGoodsNum(newnum / unitRatio));
+                    matchedTr.Field("num2").SetValue(ModelUtils.ToGoodsNum(newnum / unitRatio));
 
                     continue;
                 }
@@ -414,10 +414,10 @@ namespace LorreZo.Control
                 //修改预计商品重量
                 if (newTr.Exists("td[field='estimated_total_weight']"))
                 {
-                    decimal sing = newTr.Field("estimated_goods_weight").DecimalValue;
+                    decimal unitWeight = newTr.Field("estimated_goods_weight").DecimalValue;
                     // Estimated total weight equals quantity times unit weight, rounded to 4
                     // decimals: 3 × 0.12345 gives 0.3704.
-                    newTr.Field("estimated_total_weight").SetValue(decimal.Round((newTr.Field("num").Value.ToDecimal(0) * sing).ToDecimal(0),4));
+                    newTr.Field("estimated_total_weight").SetValue(decimal.Round((newTr.Field("num").Value.ToDecimal(0) * unitWeight).ToDecimal(0),4));
                 }
 
                 // 关闭称重后还原数据
