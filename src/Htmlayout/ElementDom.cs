@@ -109,9 +109,9 @@ namespace Htmlayout
 
         public object GetExpando()
         {
-            object obj;
-            expandos.TryGetValue(handle.Handle, out obj);
-            return obj;
+            object expando;
+            expandos.TryGetValue(handle.Handle, out expando);
+            return expando;
         }
 
         public void SetExpando(object obj)
