@@ -120,17 +120,17 @@ namespace LorreZo.Control
                 //设置窗口显示位置
                 int left = 0;
                 int top = 0;
-                string value1 = LDB.Cfg.Get("common_expand_window_pos", "1800,60");
+                string savedPos = LDB.Cfg.Get("common_expand_window_pos", "1800,60");
                 // Moving is blocked by default; NOMOVE is cleared only when the saved position
                 // lies inside the current monitor's work area.
                 int flags = (int)SWP.SWP_NOSIZE | (int)SWP.SWP_NOMOVE;
-                if (!string.IsNullOrEmpty(value1))
+                if (!string.IsNullOrEmpty(savedPos))
                 {
-                    string[] temp = value1.Split(',');
-                    if (temp.Length == 2)
+                    string[] posParts = savedPos.Split(',');
+                    if (posParts.Length == 2)
                     {
-                        left = temp[0].ToInteger();
-                        top = temp[1].ToInteger();
+                        left = posParts[0].ToInteger();
+                        top = posParts[1].ToInteger();
                         if (left > 0 && top > 0)
                         {
                             // The value 2 picks the nearest monitor, so a handle comes back even
@@ -199,9 +199,9 @@ namespace LorreZo.Control
                         // are not counted twice in the average.
                         progressInfo[id] = progress;
                         int total_progress = 0;
-                        foreach (var pro in progressInfo.Values)
+                        foreach (var taskProgress in progressInfo.Values)
                         {
-                            total_progress += pro;
+                            total_progress += taskProgress;
                         }
                         LevitatedWindow window = (LevitatedWindow)Window.FromName("LevitatedWindow");
                         // The window is gone but the handler is still called, so it unsubscribes
@@ -225,9 +225,9 @@ namespace LorreZo.Control
                         // average and the bar resets to 0 when none remain.
                         progressInfo.Remove(id);
                         int total_progress = 0;
-                        foreach (var pro in progressInfo.Values)
+                        foreach (var taskProgress in progressInfo.Values)
                         {
-                            total_progress += pro;
+                            total_progress += taskProgress;
                         }
                         LevitatedWindow window = (LevitatedWindow)Window.FromName("LevitatedWindow");
                         if (window == null)
