@@ -227,10 +227,10 @@ namespace LorreZo.Control
         }
         protected void RefreshInvalidGoodsNum()
         {
-            int num = (int)DB.Call("sales.jit.JitPo.getInvalidGoodsCount");
+            int invalidGoodsCount = (int)DB.Call("sales.jit.JitPo.getInvalidGoodsCount");
             // Badge text rule: 0 or less shows nothing, 1 to 999 shows the number, and 1000 or
             // more is capped at "999﹢". For example, 42 shows "42" and 1500 shows "999﹢".
-            this.Q("#invalid_goods_num").SetValue(num > 0 ? num >= 1000 ? "999﹢" : num.ToString() : string.Empty,true);
+            this.Q("#invalid_goods_num").SetValue(invalidGoodsCount > 0 ? invalidGoodsCount >= 1000 ? "999﹢" : invalidGoodsCount.ToString() : string.Empty,true);
         }
 
         #region 拣货单菜单
@@ -317,20 +317,20 @@ namespace LorreZo.Control
 
             int[] warehouse = _warehouse.Value;
             int type = _order_type.Value;
-            int cnt = 0;
+            int pickCount = 0;
             // The server call is shielded for up to 300000 ms (five minutes) because creating
             // picks for a whole PO can run long.
             using (DB.Protect(true, 300000))
             {
-                cnt = DB.Call("sales.jit.JitPo.createPick", poId, warehouse, type).ToInteger();
+                pickCount = DB.Call("sales.jit.JitPo.createPick", poId, warehouse, type).ToInteger();
             }    
-            if (cnt == 0)
+            if (pickCount == 0)
             {
                 this.Alert("没有新的拣货单");
             }
             else
             {
-                this.Alert("成功创建" + cnt + "条拣货单");
+                this.Alert("成功创建" + pickCount + "条拣货单");
             }
             this.Q("#pick_list").DbRefresh();
         }
@@ -343,8 +343,8 @@ namespace LorreZo.Control
             this.ForEach(
                 (element) =>
                 {
-                    int s = element.GetData("status", 0);
-                    if (s != 10)
+                    int pickStatus = element.GetData("status", 0);
+                    if (pickStatus != 10)
                     {
                         status = false;
                         wrongMsg = "只能在拣货单状态为待审核时修改发货仓库";
@@ -586,8 +586,8 @@ namespace LorreZo.Control
             this.ForEach(
                 (element) =>
                 {
-                    int s = element.GetData("status", 0);
-                    if (s != 10)
+                    int pickStatus = element.GetData("status", 0);
+                    if (pickStatus != 10)
                     {
                         status = false;
                         wrongMsg = "合并失败，拣货单状态必须为待审核状态！";
@@ -977,8 +977,8 @@ namespace LorreZo.Control
             // failed.
             using (DB.Protect(true, 300000))
             {
-                IList _count = (IList)DB.Call("sales.jit.HisJitPo.batchJitOrderFile", recIdList);
-                if (_count != null && _count.Count > 0)
+                IList failedOrders = (IList)DB.Call("sales.jit.HisJitPo.batchJitOrderFile", recIdList);
+                if (failedOrders != null && failedOrders.Count > 0)
                 {
                     errorWin = ErrorListWindow.Show(this, new ErrorListParams()
                     {
@@ -989,7 +989,7 @@ namespace LorreZo.Control
                             { "order_no", "拣货单号" },
                             { "error", "错误原因" }
                         },
-                        Rows = _count
+                        Rows = failedOrders
                     });
                 }
             }
@@ -1129,14 +1129,14 @@ namespace LorreZo.Control
             }
             int poId = poListRow.RecId();
             // The count is the number of pick orders updated. 0 means none matched this PO.
-            int cnt=DB.Call("sales.jit.JitPo.downLoadJitPicks", poId, _order_tid.Value).ToInteger();
-            if (cnt == 0)
+            int pickCount=DB.Call("sales.jit.JitPo.downLoadJitPicks", poId, _order_tid.Value).ToInteger();
+            if (pickCount == 0)
             {
                 Alert("该PO下无" + _order_tid.Value + "历史拣货单!", false);
             }
             else
             {
-                Alert("下载成功!更新拣货单" + cnt + "个", false);
+                Alert("下载成功!更新拣货单" + pickCount + "个", false);
             }
             this.Q("#pick_list").DbRefresh();
         }
@@ -1188,8 +1188,7 @@ namespace LorreZo.Control
         {
             // A false result also covers "nothing selected", so the success alert appears only
             // after a clean run.
-            bool hasRrror = !this.BatchProcess("sales.jit.JitPo.batchRefreshTradesByOrderId", false, string.Empty ,string.Empty, "异常列表");
-            if (!hasRrror)
+            if (this.BatchProcess("sales.jit.JitPo.batchRefreshTradesByOrderId", false, string.Empty ,string.Empty, "异常列表"))
             {
                 Alert("手动获取成功", false);
             }
