@@ -59,7 +59,7 @@ namespace LorreZo.Control
 
             // The picker's result is read below whether or not it returned 1. On cancel, args
             // takes whatever lists the picker left in param, while the table stays cleared.
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == 1)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == IDOK)
             {
                 List<Dictionary<string, object>> details = param.Details;
 
@@ -99,7 +99,7 @@ namespace LorreZo.Control
             Q("#spec_select_list").ListViewClear();
 
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != 1) return;
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) != IDOK) return;
 
             List<int> spec_ids = new List<int>();
             List<bool> defects = new List<bool>();
