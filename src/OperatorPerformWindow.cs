@@ -14,9 +14,9 @@ namespace LorreZo.Control
     {
         protected override void OnLoad()
         {
-            string str = Session.Now.ToString("yyyy-MM-dd");
-            Q("#operator_from").SetValue(str, true).SetAttr("defval", str, true);
-            Q("#operator_end").SetValue(str, true).SetAttr("defval", str, true);
+            string today = Session.Now.ToString("yyyy-MM-dd");
+            Q("#operator_from").SetValue(today, true).SetAttr("defval", today, true);
+            Q("#operator_end").SetValue(today, true).SetAttr("defval", today, true);
             // The last used warehouse is restored from local config, with -1 when none was saved.
             Q("#warehouse_list").SetValue(LDB.Cfg.Get("warehouse_id", -1), true);
             // The first search is delayed so the date and warehouse values are in place before the
@@ -27,11 +27,11 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            bool flag = (bool) Q("#chk_by_date").Value;
+            bool byDate = (bool) Q("#chk_by_date").Value;
             Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
             using (DB.Protect(true, 180000))
             {
-                if (!flag)
+                if (!byDate)
                 {
                     Q("#operator_perform_list").DbBind("statistic.PerformStatistic.operatorPerform", queryParams);
                 }
@@ -47,10 +47,9 @@ namespace LorreZo.Control
         [SelectChanged("#order_type")]
         private void OnSelectChanged(Element e)
         {
-            int integerValue = Q("#order_type").IntegerValue;
             // The #type filter is shown only for order type 1, and the search runs again either
             // way.
-            if (integerValue == 1)
+            if (Q("#order_type").IntegerValue == 1)
             {
                 Q("#type").SetStyleAttr("display", "block", true);
             }
