@@ -129,41 +129,41 @@ namespace LorreZo.Control
             if (args != null && args.ContainsKey("bom"))
             {
                 // An empty dictionary keeps the later checks safe when "bom" is present but null.
-                OrderedDictionary<string, object> bommeragers = new OrderedDictionary<string, object>();
+                OrderedDictionary<string, object> bomData = new OrderedDictionary<string, object>();
                 if (args.ContainsKey("bom") && args["bom"] != null)
                 {
-                    bommeragers = (OrderedDictionary<string, object>)args["bom"];
+                    bomData = (OrderedDictionary<string, object>)args["bom"];
                 }
-                if (bommeragers != null && bommeragers.Count > 0)
+                if (bomData != null && bomData.Count > 0)
                 {
                     BomBatchSelectParam param = new BomBatchSelectParam();
 
                     param.bomInfos = new Dictionary<int, int>();
                     param.materialInfos = new Dictionary<int, decimal>();
                     param.productInfos = new Dictionary<int, decimal>();
-                    foreach (var info in (OrderedDictionary<string, object>)bommeragers["bomInfos"])
+                    foreach (var info in (OrderedDictionary<string, object>)bomData["bomInfos"])
                     {
                         // Duplicate keys in these maps throw ArgumentException from
                         // Dictionary.Add.
                         param.bomInfos.Add(info.Key.ToInteger(), info.Value.ToInteger());
                     }
 
-                    foreach (var info in (OrderedDictionary<string, object>)bommeragers["materialInfos"])
+                    foreach (var info in (OrderedDictionary<string, object>)bomData["materialInfos"])
                     {
                         param.materialInfos.Add(info.Key.ToInteger(), (decimal)info.Value);
                     }
 
-                    foreach (var info in (OrderedDictionary<string, object>)bommeragers["productInfos"])
+                    foreach (var info in (OrderedDictionary<string, object>)bomData["productInfos"])
                     {
                         param.productInfos.Add(info.Key.ToInteger(), (decimal)info.Value);
                     }
 
                     // Only the last entry of totalFee and of totalProcessCount is kept.
-                    foreach (var info in (OrderedDictionary<string, object>)bommeragers["totalFee"])
+                    foreach (var info in (OrderedDictionary<string, object>)bomData["totalFee"])
                     {
                         param.totalFee = info.Value.ToDecimal(0);
                     }
-                    foreach (var info in (OrderedDictionary<string, object>)bommeragers["totalProcessCount"])
+                    foreach (var info in (OrderedDictionary<string, object>)bomData["totalProcessCount"])
                     {
                         param.totalProcessCount = info.Value.ToInteger();
                     }
@@ -946,23 +946,23 @@ namespace LorreZo.Control
                     if (type == "btn_add_material")
                     {
                         //原料已存在时累加数量
-                        Element temp = Q(string.Format("#material_list >tr[data-spec_id={0}]:not([deleted])", specIds[i]));
+                        Element existingTr = Q(string.Format("#material_list >tr[data-spec_id={0}]:not([deleted])", specIds[i]));
                         // Picking a spec that is already on the list adds to its quantity instead
                         // of adding a duplicate row.
-                        if (temp != null)
+                        if (existingTr != null)
                         {
-                            temp.Q("edit[field='num']").SetValue(ModelUtils.ToGoodsNum(temp.Q("edit[field='num']").DecimalValue + numbers[i]));
+                            existingTr.Q("edit[field='num']").SetValue(ModelUtils.ToGoodsNum(existingTr.Q("edit[field='num']").DecimalValue + numbers[i]));
                             continue;
                         }
                     }
                     else
                     {
                         //成品已存在时累加数量
-                        Element temp = Q(string.Format("#product_list >tr[data-spec_id={0}]:not([deleted])", specIds[i]));
-                        if (temp != null)
+                        Element existingTr = Q(string.Format("#product_list >tr[data-spec_id={0}]:not([deleted])", specIds[i]));
+                        if (existingTr != null)
                         {
 
-                            temp.Q("edit[field='num']").SetValue(ModelUtils.ToGoodsNum(temp.Q("edit[field='num']").DecimalValue + numbers[i]));
+                            existingTr.Q("edit[field='num']").SetValue(ModelUtils.ToGoodsNum(existingTr.Q("edit[field='num']").DecimalValue + numbers[i]));
                             continue;
                         }
                     }
@@ -991,11 +991,11 @@ namespace LorreZo.Control
                         {
                             var row = rs[i];
                             lastId = (int)row["spec_id"];
-                            Element e1 = material_template.Clone();
-                            e1.AppendTo(material_list, true).Bind(row, "spec_id", "process.Process.getSpec").SetAttr("rec_id", 0).Field("num").SetValue(ModelUtils.ToGoodsNum(newNumbers[i]));
+                            Element newMaterialTr = material_template.Clone();
+                            newMaterialTr.AppendTo(material_list, true).Bind(row, "spec_id", "process.Process.getSpec").SetAttr("rec_id", 0).Field("num").SetValue(ModelUtils.ToGoodsNum(newNumbers[i]));
                             if (!isEditOfNum)
                             {
-                                e1.Field("num").SetState(ElementState.STATE_DISABLED, 0, true);
+                                newMaterialTr.Field("num").SetState(ElementState.STATE_DISABLED, 0, true);
                             }
                         }
                     }
@@ -1012,8 +1012,8 @@ namespace LorreZo.Control
                         {
                             var row = rs[i];
                             lastId = (int)row["spec_id"];
-                            Element e2 = product_template.Clone();
-                            Element tr = e2.AppendTo(product_list, true).Bind(row, "spec_id", "process.Process.getSpec").SetAttr("rec_id", 0);
+                            Element newProductTr = product_template.Clone();
+                            Element tr = newProductTr.AppendTo(product_list, true).Bind(row, "spec_id", "process.Process.getSpec").SetAttr("rec_id", 0);
                             String productDateNow = productionDateDefaultNull ? null : Session.Now.ToString("yyyy-MM-dd");
                             tr.Field("production_date").SetValue(productDateNow).SetAttr("defval", productDateNow);
                             tr.Field("num").SetValue(ModelUtils.ToGoodsNum(newNumbers[i]));
@@ -1744,7 +1744,7 @@ namespace LorreZo.Control
         {
             if (bomID != 0)
             {
-                var bommeragers = args;
+                var bomArgs = args;
 
                 Q("#material_list ").ListViewClear();
                 Q("#product_list").ListViewClear();
@@ -1757,7 +1757,7 @@ namespace LorreZo.Control
                 ForEach(e => e.SetValue(ModelUtils.ToGoodsNum(0)), "[field=process_count],#sel_outware,#sel_inware");
                 ForEach(e => e.SetValue("0"), "#process_count,#edt_total");
 
-                Q("#header").Bind(bommeragers);
+                Q("#header").Bind(bomArgs);
             }
             else
             {
@@ -1980,18 +1980,18 @@ namespace LorreZo.Control
                     specIDs.Remove(specID.ToInteger());
                     // Only rows that are not deleted are updated, so a spec that was deleted and
                     // then re-added gets the live row.
-                    Element row1 = detailList.Q($"tr:not([deleted])[data-spec_id={specID}]");
-                    if (row1 != null)
+                    Element detailTr = detailList.Q($"tr:not([deleted])[data-spec_id={specID}]");
+                    if (detailTr != null)
                     {
-                        row1.Q("[field=available_num]").SetValue(ModelUtils.ToGoodsNum(row["available_num"].ToDecimal(0)));
+                        detailTr.Q("[field=available_num]").SetValue(ModelUtils.ToGoodsNum(row["available_num"].ToDecimal(0)));
                     }
                 }
                 foreach (var specID in specIDs)
                 {
-                    Element row1 = detailList.Q($"tr:not([deleted])[data-spec_id={specID}]");
-                    if (row1 != null)
+                    Element detailTr = detailList.Q($"tr:not([deleted])[data-spec_id={specID}]");
+                    if (detailTr != null)
                     {
-                        row1.Q("[field=available_num]").SetValue(ModelUtils.ToGoodsNum(0));
+                        detailTr.Q("[field=available_num]").SetValue(ModelUtils.ToGoodsNum(0));
                     }
                 }
             }
