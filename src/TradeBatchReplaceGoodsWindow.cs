@@ -81,7 +81,7 @@ namespace LorreZo.Control
                 WithNumber = true,
                 LockWarehouse = false
             };
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, args) != 1)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, args) != IDOK)
                 return;
             var specIds = args.SpecIds;
             var numbers = args.Numbers;
@@ -102,7 +102,7 @@ namespace LorreZo.Control
                 WithNumber = true,
                 LockWarehouse = false
             };
-            if (DoModal<VirtualGoodsSelectWindow, VirtualGoodsSelectParams>(null, args) != 1)
+            if (DoModal<VirtualGoodsSelectWindow, VirtualGoodsSelectParams>(null, args) != IDOK)
                 return;
             var specIds = args.SpecIds;
             var numbers = args.Numbers;
@@ -132,7 +132,7 @@ namespace LorreZo.Control
                 WithNumber = true,
                 LockWarehouse = true
             };
-            if (DoModal<VirtualGoodsSelectWindow, VirtualGoodsSelectParams>(null, selectParams) != 1)
+            if (DoModal<VirtualGoodsSelectWindow, VirtualGoodsSelectParams>(null, selectParams) != IDOK)
                 return;
             var specIds = selectParams.SpecIds;
             var numbers = selectParams.Numbers;
@@ -253,22 +253,22 @@ namespace LorreZo.Control
         [Click("#btn_add_suite,#btn_add_suite_old")]
         protected void OnAddSuite(Element e)
         {
-            var params1 = new GoodsSuiteSelectParams();
-            params1.Multiple = true;
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, params1) != 1)
+            var suiteParams = new GoodsSuiteSelectParams();
+            suiteParams.Multiple = true;
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteParams) != IDOK)
                 return;
-            var list = params1.SuiteInfoList;
+            var suiteInfoList = suiteParams.SuiteInfoList;
             switch (e.Attr("id"))
             {
                 case "btn_add_suite":
-                    for (var i = 0; i < list.Count; i++)
-                        this.AddTradeSuite(list[i].SuiteId, 1);
+                    for (var i = 0; i < suiteInfoList.Count; i++)
+                        this.AddTradeSuite(suiteInfoList[i].SuiteId, 1);
                     break;
                 case "btn_add_suite_old":
                     // The old goods list takes only single specs, so a suite chosen for it is
                     // broken up into its component specs and their quantities.
-                    for (var i = 0; i < list.Count; i++)
-                        AddTradeSuiteDetail(list[i].SuiteId, true);
+                    for (var i = 0; i < suiteInfoList.Count; i++)
+                        AddTradeSuiteDetail(suiteInfoList[i].SuiteId, true);
                     break;
             }
         }
@@ -447,19 +447,19 @@ namespace LorreZo.Control
             // blocks the save.
             if (args.HeaderType != 1)
             {
-                var actual = 0m;
-                var actual2 = 0m;
+                var oldShareTotal = 0m;
+                var newShareTotal = 0m;
                 foreach (var item in oldGoodsList.Rows())
                 {
-                    actual += item.Field("share_price").Value.ToDecimal(0m) * item.Field("num").Value.ToDecimal(0m);
+                    oldShareTotal += item.Field("share_price").Value.ToDecimal(0m) * item.Field("num").Value.ToDecimal(0m);
                 }
                 foreach (var item in newGoodsList.Rows())
                 {
-                    actual2 += item.Field("share_price").Value.ToDecimal(0m) * item.Field("num").Value.ToDecimal(0m);
+                    newShareTotal += item.Field("share_price").Value.ToDecimal(0m) * item.Field("num").Value.ToDecimal(0m);
                 }
-                if (!actual2.Equals(actual))
+                if (!newShareTotal.Equals(oldShareTotal))
                 {
-                    Alert("新货品的分摊总价之和:" + actual2.ToString(4) + "不等于旧货品的分摊总价之和:" + actual.ToString(4));
+                    Alert("新货品的分摊总价之和:" + newShareTotal.ToString(4) + "不等于旧货品的分摊总价之和:" + oldShareTotal.ToString(4));
                     return;
                 }
             }
@@ -508,7 +508,7 @@ namespace LorreZo.Control
                 if (args.Count >= 10000)
                 {
                     var tiParams = new TextInput() { Title = "请输入筛选批量处理密码:", Password = true };
-                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { tiParams }) != 1)
+                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { tiParams }) != IDOK)
                     {
                         return;
                     }
@@ -648,7 +648,7 @@ namespace LorreZo.Control
             // The strategy name cannot be empty and is limited to 40 characters.
             var strategyName = new TextInput() { Title = "换货策略名称", AllowEmpty = false, MaxLength = 40 };
 
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { strategyName }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { strategyName }) != IDOK)
             {
                 return;
             }
@@ -667,7 +667,7 @@ namespace LorreZo.Control
         void ImportReplaceStrategy()
         {
             var args = new TradeRepalceStrategyParams();
-            if (DoModal<TradeReplaceStrategyWindow, TradeRepalceStrategyParams>(null, args) != 1)
+            if (DoModal<TradeReplaceStrategyWindow, TradeRepalceStrategyParams>(null, args) != IDOK)
                 return;
             // Imported goods are added onto what is already in the lists, unlike a saved strategy,
             // which clears them first.
