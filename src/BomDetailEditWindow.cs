@@ -57,15 +57,15 @@ namespace LorreZo.Control
             string clickName = e.Attr("id");
             var goodsSpec = new GoodsSpecSelectParams() { Multiple = true };
             //启动规格选择窗口
-            if (1 == DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, goodsSpec))
+            if (IDOK == DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, goodsSpec))
             {
-                int num = 0;
+                int specIndex = 0;
                 foreach (int specId in goodsSpec.SpecIds)
                 {
                     // Numbers is read by the same position as SpecIds, so both lists are expected
                     // to have equal length and order.
-                    decimal commonNum = goodsSpec.Numbers[num];
-                    num++;
+                    decimal commonNum = goodsSpec.Numbers[specIndex];
+                    specIndex++;
                     if (clickName=="btn_add_bom")
                     {
                         // 选择的物料规格已存在,更新
@@ -102,7 +102,7 @@ namespace LorreZo.Control
                     // quantity.
                     Row dataItem = DB.Row("process.Bom.getSpec", specId);
                     dataItem["num"] = 1;
-                    decimal cost2 = dataItem["cost"].ToDecimal(0);
+                    decimal unitCost = dataItem["cost"].ToDecimal(0);
                     if (clickName == "btn_add_bom")
                     {
                         //复制模板行
@@ -113,10 +113,10 @@ namespace LorreZo.Control
                         tr.Bind(dataItem).SetAttr("data-spec_id",specId);
                         //特殊赋值,因为一些格式化的数据不是以原来的名字和值绑定到edit元素中;
                         tr.Field("num").SetValue(ModelUtils.ToGoodsNum(commonNum));
-                        tr.Field("cost").SetValue(ModelUtils.ToAmount(cost2));
+                        tr.Field("cost").SetValue(ModelUtils.ToAmount(unitCost));
                         // all_cost is formatted here with the goods-number format, while the merge
                         // branch above formats it as an amount.
-                        tr.Field("all_cost").SetValue(ModelUtils.ToGoodsNum(cost2 * commonNum));
+                        tr.Field("all_cost").SetValue(ModelUtils.ToGoodsNum(unitCost * commonNum));
                     }
                     else
                     {
@@ -128,8 +128,8 @@ namespace LorreZo.Control
                         tr.Bind(dataItem).SetAttr("data-spec_id", specId);
                         //特殊赋值,因为一些格式化的数据不是以原来的名字和值绑定到edit元素中;
                         tr.Field("num").SetValue(ModelUtils.ToGoodsNum(commonNum));
-                        tr.Field("cost").SetValue(ModelUtils.ToAmount(cost2));
-                        tr.Field("all_cost").SetValue(ModelUtils.ToGoodsNum(cost2 * commonNum));
+                        tr.Field("cost").SetValue(ModelUtils.ToAmount(unitCost));
+                        tr.Field("all_cost").SetValue(ModelUtils.ToGoodsNum(unitCost * commonNum));
                     }
                 }
                 // Runs after every row is bound, so freshly bound cost values are masked again
@@ -229,12 +229,10 @@ namespace LorreZo.Control
                     // imported num.
                     if (specIds.Contains(spec_id))
                     {
-                        // The variable names are swapped: all_cost holds the cost field and cost
-                        // holds the all_cost field.
-                        var all_cost =e.Q("tr[data-spec_id=" + spec_id + "]:not(.header):not(deleted)").Field("cost");
-                        all_cost.SetValue(ModelUtils.ToAmount(row["cost"].ToDecimal(0)));
+                        var costField =e.Q("tr[data-spec_id=" + spec_id + "]:not(.header):not(deleted)").Field("cost");
+                        costField.SetValue(ModelUtils.ToAmount(row["cost"].ToDecimal(0)));
 
-                        var cost = e.Q("tr[data-spec_id=" + spec_id + "]:not(.header):not(deleted)").Field("all_cost");
+                        var allCostField = e.Q("tr[data-spec_id=" + spec_id + "]:not(.header):not(deleted)").Field("all_cost");
 
                         var num = e.Q("tr[data-spec_id=" + spec_id + "]:not(.header):not(deleted)").Field("num");
                         num.SetValue(ModelUtils.ToGoodsNum(num.GetValue().ToDecimal(0) + row["num"].ToDecimal(0)));
@@ -243,7 +241,7 @@ namespace LorreZo.Control
                         // multiplying, so the added total matches the displayed quantity.
                         decimal costPrice = row["cost"].ToDecimal(0) * ModelUtils.ToGoodsNum(row["num"].ToDecimal(0)).ToDecimal(0);
 
-                        cost.SetValue(ModelUtils.ToAmount(cost.GetValue().ToDecimal(0) + costPrice));
+                        allCostField.SetValue(ModelUtils.ToAmount(allCostField.GetValue().ToDecimal(0) + costPrice));
 
                         continue;
                     }
