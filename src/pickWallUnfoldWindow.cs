@@ -359,12 +359,12 @@ namespace LorreZo.Control {
                     decimal number = value - min;
                     // When every value in range is equal, the step is 0 and all of them get the
                     // darkest colour.
-                    int b = perColor == 0 ? 14 : (number / perColor).ToInteger();
+                    int colorIndex = perColor == 0 ? 14 : (number / perColor).ToInteger();
                     Element useStyle = Q($"div[pos][data-x={sales.Key.x}][data-y={sales.Key.y}]");
                     if(useStyle==null || !useStyle.IsValid()) {
                         continue;
                     }
-                    useStyle.SetStyleAttr("background-color", colorMap[b], false);
+                    useStyle.SetStyleAttr("background-color", colorMap[colorIndex], false);
                     wallUpOrDown(useStyle, sales, i, t);
                 }
             }
@@ -718,12 +718,12 @@ namespace LorreZo.Control {
         /// </summary>
         private void crosswiseGoodsShelf(Element areaEl, int subZoneId, int direction, int shelfDir, int rows, int columns, decimal shelfWidth, decimal shelfLength, decimal rowSpace, decimal subZoneX, decimal subZoneY) {
             Element checkDiv = null;
-            bool flag = false;
+            bool targetRowReached = false;
             for(int j = 0; j < rows; j++) {
-                // The flag marks the next block drawn after the target row is reached, since that
+                // targetRowReached marks the next block drawn after the target row is reached, since that
                 // block stands for this row.
                 if(checkDiv == null && subZoneId == args.subZoneId && j == args.row) {
-                    flag = true;
+                    targetRowReached = true;
                 }
                 if(ignoreCrosswise(shelfDir, rows, j)) {
                     continue;
@@ -766,7 +766,7 @@ namespace LorreZo.Control {
                 rowDiv.SetStyleAttr("height", height, false);
                 rowDiv.SetStyleAttr("left", (int)(left * ratio - 4) + "px", false);
                 rowDiv.SetStyleAttr("top", (int)(subZoneY * ratio - 4) + "px", false);
-                if(flag && checkDiv == null) {
+                if(targetRowReached && checkDiv == null) {
                     checkDiv = rowDiv;
                 }
             }
