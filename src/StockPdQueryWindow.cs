@@ -88,8 +88,8 @@ namespace LorreZo.Control
                 return;
             }
             int id = el.RecId();
-            // The list is reloaded only when the edit dialog returns 1.
-            if (this.DoModal<StockPdWindow, int>(null, id) == 1)
+            // The list is reloaded only when the edit dialog returns IDOK.
+            if (this.DoModal<StockPdWindow, int>(null, id) == IDOK)
             {
                 Q("#order_list").DbRefresh();
             }
@@ -298,7 +298,7 @@ namespace LorreZo.Control
                 Type = (int)DBEnum.NoteTypeEnum.Stockpd,
                 OrderId = id,
             };
-            if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+            if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
             {
                 // The note count is written to the row's data and to the badge, so the list does
                 // not need to be requeried.
@@ -323,7 +323,7 @@ namespace LorreZo.Control
                 NoteRecId = el.RecId(),
                 Message = el.Field("message").Text
             };
-            if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+            if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -347,14 +347,14 @@ namespace LorreZo.Control
             param.objectName = el.Field("creator_name").StringValue;
             param.objectType = (int)DBEnum.TracelogOrderTypeEnum.Employee;
 
-            if (DoModal<NewServiceCaseWindow, TaskParams>(null, param) != 1) return;
+            if (DoModal<NewServiceCaseWindow, TaskParams>(null, param) != IDOK) return;
         }
 
         [Command("#mnu_add_remark")]
         void OnClickAddRemark()
         {
-            List<int> list = Q("#order_list").SelectedRowsId();
-            if (list.Count == 0)
+            List<int> orderIds = Q("#order_list").SelectedRowsId();
+            if (orderIds.Count == 0)
             {
                 Alert("请选择盘点单");
                 return;
@@ -362,16 +362,16 @@ namespace LorreZo.Control
 
             TextInput inputAdd = new TextInput { Title = "请输入追加备注:" };
 
-            if (!(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputAdd }) == 1)) return;
+            if (!(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputAdd }) == IDOK)) return;
             // Input that is empty or only whitespace adds nothing.
             var strRemark = inputAdd.Value.Trim();
             if (string.IsNullOrEmpty(strRemark)) { return; }
 
 
             // One call adds the remark to all selected orders.
-            DB.Exec("wms.StockPd.addRemark", list, strRemark);
+            DB.Exec("wms.StockPd.addRemark", orderIds, strRemark);
 
-            RefreshSelectedOrders(list);
+            RefreshSelectedOrders(orderIds);
         }
 
         [Command("#mnu_pd_entry")]
