@@ -334,14 +334,14 @@ namespace LorreZo.Control
 
         protected void InitRemarkMask()
         {
-            Element e0 = Q("#remark_mask div button:nth-child(1)");
-            e0.SetAttr("disabled", "disabled");
-            e0.SetStyleAttr("display", "none", true);
-            Element e1 = Q("#remark_mask div button:nth-child(2)");
-            e1.SetAttr("disabled", "disabled");
-            e1.SetStyleAttr("display", "none", true);
-            Element e2 = Q("#remark_mask div button:nth-child(3)");
-            e2.SetAttr("id", "reset_remark_mask", true);
+            Element selectAllButton = Q("#remark_mask div button:nth-child(1)");
+            selectAllButton.SetAttr("disabled", "disabled");
+            selectAllButton.SetStyleAttr("display", "none", true);
+            Element selectNoneButton = Q("#remark_mask div button:nth-child(2)");
+            selectNoneButton.SetAttr("disabled", "disabled");
+            selectNoneButton.SetStyleAttr("display", "none", true);
+            Element resetButton = Q("#remark_mask div button:nth-child(3)");
+            resetButton.SetAttr("id", "reset_remark_mask", true);
         }
 
         [Click("#reset_remark_mask")]
@@ -926,9 +926,9 @@ namespace LorreZo.Control
                 mode = mode,
             };
 
-            // A return value of 1 means the dialog was confirmed. prm is filled in by the dialog,
+            // A return value of IDOK means the dialog was confirmed. prm is filled in by the dialog,
             // so its fields are read back here.
-            if (DoModal<TradeSelectGoodsWindow, TradeSelectGoodsParams>(null, prm) == 1)
+            if (DoModal<TradeSelectGoodsWindow, TradeSelectGoodsParams>(null, prm) == IDOK)
             {
                 //更新默认属性
                 string idStr = string.Join(",", prm.curTargetIds);
