@@ -103,8 +103,7 @@ namespace LorreZo.Control {
                 return;
             }
             var param = new OmsGoodsSpecSelectParams { Multiple = true, WarehouseId = partsWarehouseId };
-            var rst = DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param);
-            if (rst == 1) {
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == IDOK) {
                 // SpecIds and Numbers are read by the same index, so the picker must return them
                 // with equal lengths in matching order.
                 for (int i = 0; i < param.SpecIds.Count; i++) {
