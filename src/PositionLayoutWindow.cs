@@ -434,11 +434,11 @@ namespace LorreZo.Control {
 
         [MouseEvent("div[pos]", (uint)MouseEvents.ENTER)]
         private void OnMouseEnterPosition(Element pos) {
-            var layerEl1 = pos.Parent;
-            var layer1 = layerEl1.Index;
+            var layerEl = pos.Parent;
+            var layer = layerEl.Index;
             var column = pos.Index;
 
-            var positionCord = new PosCord() { subZoneId = currentSubZoneId, row = currentRowId, column = column, layer = layer1 };
+            var positionCord = new PosCord() { subZoneId = currentSubZoneId, row = currentRowId, column = column, layer = layer };
 
             var statusVal = Q("#status");
             if (!cordPosMap.ContainsKey(positionCord)) {
@@ -454,27 +454,26 @@ namespace LorreZo.Control {
         private void OnDblClickPosition(Element pos) {
             pos.RemoveAttr("selected");
 
-            var layerEl1 = pos.Parent;
-            var layer1 = layerEl1.Index;
-            var positionCord = new PosCord() { subZoneId = currentSubZoneId, row = currentRowId, layer = layer1, column = pos.Index };
+            var layerEl = pos.Parent;
+            var layer = layerEl.Index;
+            var positionCord = new PosCord() { subZoneId = currentSubZoneId, row = currentRowId, layer = layer, column = pos.Index };
 
             var curPos = String.Empty;
             if (cordPosMap.ContainsKey(positionCord)) {
-                var firstPos1 = cordPosMap[positionCord].First();
-                curPos = positionIdMap[firstPos1];
+                var firstPositionId = cordPosMap[positionCord].First();
+                curPos = positionIdMap[firstPositionId];
             }
             var param = new PositionSmartInputParams() {
                 PositionExits = (no) => { return positionNoMap.ContainsKey(no); },
                 DefaultFirstPosition = curPos
             };
-            int select = DoModal<PositionSmartInputWindow, PositionSmartInputParams>(null, param);
-            if (select != 1) {
+            if (DoModal<PositionSmartInputWindow, PositionSmartInputParams>(null, param) != IDOK) {
                 return;
             }
 
             var selectedPositions = param.SelectedPositions;
 
-            int positionCount = layerEl1.ChildrenCount;
+            int positionCount = layerEl.ChildrenCount;
             bool isAppend = param.Append;
             int posCounter = 0;
             int lastClearedColumn = -1;
@@ -628,8 +627,8 @@ namespace LorreZo.Control {
 
             var curPos = String.Empty;
             if (cordPosMap.ContainsKey(positionCord)) {
-                var firstPos1 = cordPosMap[positionCord].First();
-                curPos = positionIdMap[firstPos1];
+                var firstPositionId = cordPosMap[positionCord].First();
+                curPos = positionIdMap[firstPositionId];
             }
             var param = new PositionSmartInputParams() {
                 PositionExits = (no) => { return positionNoMap.ContainsKey(no); },
@@ -637,8 +636,7 @@ namespace LorreZo.Control {
             };
 
             pos.SetAttr("selected", String.Empty);
-            int select = DoModal<PositionSmartInputWindow, PositionSmartInputParams>(null, param);
-            if (select != 1) {
+            if (DoModal<PositionSmartInputWindow, PositionSmartInputParams>(null, param) != IDOK) {
                 pos.RemoveAttr("selected");
                 return;
             }
