@@ -65,17 +65,17 @@ namespace LorreZo.Control
                 Alert("请选择行！");
                 return;
             }
-            var el0 = el.Prev();
-            if (el0 == null) return;
+            var prevEl = el.Prev();
+            if (prevEl == null) return;
             // Stops the move when the previous row sits at index 0, so a selected row never swaps
             // above the first row, which the check treats as fixed.
-            if (el0.Index < 1) return;
-            var priority = el0.GetData("priority", 0);
+            if (prevEl.Index < 1) return;
+            var priority = prevEl.GetData("priority", 0);
             // The two rows trade priority values as well as positions, and both are flagged
             // "changed" so the save step sends only these rows.
-            el0.SetAttr("changed", true).SetData("priority", el.GetData("priority", 0));
+            prevEl.SetAttr("changed", true).SetData("priority", el.GetData("priority", 0));
             el.SetAttr("changed", true).SetData("priority", priority);
-            el.Swap(el0);
+            el.Swap(prevEl);
             Q("#zone_out_sequence_list").Update();
         }
 
@@ -88,14 +88,14 @@ namespace LorreZo.Control
                 Alert("请选择行！");
                 return;
             }
-            var el0 = el.Next();
-            if (el0 == null) return;
+            var nextEl = el.Next();
+            if (nextEl == null) return;
             // Same swap as move-up, but with no index guard: the last row simply finds no next
             // sibling and returns.
-            var priority = el0.GetData("priority", 0);
-            el0.SetAttr("changed", true).SetData("priority", el.GetData("priority", 0));
+            var priority = nextEl.GetData("priority", 0);
+            nextEl.SetAttr("changed", true).SetData("priority", el.GetData("priority", 0));
             el.SetAttr("changed", true).SetData("priority", priority);
-            el.Swap(el0);
+            el.Swap(nextEl);
             Q("#zone_out_sequence_list").Update();
         }
 
@@ -111,8 +111,7 @@ namespace LorreZo.Control
             }, "tr[changed]");
             // Nothing reordered means nothing to send; no call and no message.
             if (detailParams.Count == 0) return;
-            int whId = args.WarehouseId;
-            DB.Call("setting.Warehouse.updateOutZoneSequence", detailParams, whId, srcOrderType);
+            DB.Call("setting.Warehouse.updateOutZoneSequence", detailParams, args.WarehouseId, srcOrderType);
             Q("#zone_out_sequence_list").DbRefresh();
             Alert("保存成功");
 
