@@ -487,8 +487,7 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSpecSelectParams param = new GoodsSpecSelectParams();
-            int result = this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param);
-            if (result == IDOK)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 try
                 {
@@ -519,8 +518,7 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
-            int result = this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param);
-            if (result == IDOK)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 try
                 {
@@ -675,8 +673,7 @@ namespace LorreZo.Control
         [Click("[import_code='mx_api_goodsspec_import'] button")]
         void OnImportNew()
         {
-            object result = Q("[import_code=mx_api_goodsspec_import]").Xcall("import", 0);
-            ShowException(result);
+            ShowException(Q("[import_code=mx_api_goodsspec_import]").Xcall("import", 0));
             this.Q("#api_goods_list").DbRefresh();
         }
         #endregion
@@ -1397,10 +1394,10 @@ namespace LorreZo.Control
                 {
                     if (e.Field("is_disable_syn").StringValue == "否")
                     {
-                        int num = e.Field("last_syn_num").IntegerValue;
+                        int lastSynNum = e.Field("last_syn_num").IntegerValue;
                         // Rows with sync still enabled and a last synced amount above 0 but below
                         // the configured threshold turn red; zero is never highlighted.
-                        if (num > 0 && num < defVal)
+                        if (lastSynNum > 0 && lastSynNum < defVal)
                         {
                             e.SetStyleAttr("background-color", "red");
                         }
@@ -1423,8 +1420,7 @@ namespace LorreZo.Control
         void OnClickSearchBySpecNo()
         {
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39, MaxRowCount = 3000 };
-            int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result != IDOK)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != IDOK)
                 return;
             Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             // Spec codes go in the third bind argument, goods ids in the fifth and spec ids in the
@@ -1439,8 +1435,7 @@ namespace LorreZo.Control
         void OnClickSearchByGoodsID()
         {
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入货品ID", ColumnName = "货品ID", MaxCharCount = 39, MaxRowCount = 3000 };
-            int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result != IDOK)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != IDOK)
                 return;
             Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             apiGoodsList.DbPageBind("goods.ApiGoods.query", queryParam, null, null, param.ColumnData, null);
@@ -1452,8 +1447,7 @@ namespace LorreZo.Control
         void OnClickSearchBySpecID()
         {
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入规格ID", ColumnName = "规格ID", MaxCharCount = 39, MaxRowCount = 3000 };
-            int result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-            if (result != IDOK)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != IDOK)
                 return;
             Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
             apiGoodsList.DbPageBind("goods.ApiGoods.query", queryParam, null, null, null, param.ColumnData);
@@ -1498,9 +1492,9 @@ namespace LorreZo.Control
         }
         protected void RefreshGoodsStockFailRecordNum()
         {
-            var num = (int)DB.Call("goods.ApiGoods.getStockFailNum");
+            var stockFailNum = (int)DB.Call("goods.ApiGoods.getStockFailNum");
             // A count of -1 is shown as "*".
-            this.Q("#stock_fail_num").SetValue(num == -1 ? "*" : num.ToString());
+            this.Q("#stock_fail_num").SetValue(stockFailNum == -1 ? "*" : stockFailNum.ToString());
         }
         #endregion
 
@@ -1606,8 +1600,7 @@ namespace LorreZo.Control
                 return;
             }
             StockSyncTemplateSelectParam param = new StockSyncTemplateSelectParam() { type = 5 };
-            int result = this.DoModal<StockSyncTemplateSelectWindow, StockSyncTemplateSelectParam>(null, param);
-            if (result == IDOK)
+            if (this.DoModal<StockSyncTemplateSelectWindow, StockSyncTemplateSelectParam>(null, param) == IDOK)
             {
                 if (param.templateIdList == null || param.templateIdList.Count == 0)
                 {
@@ -1759,8 +1752,7 @@ namespace LorreZo.Control
                 return;
             }
             AreaSyncRuleEditParam param = new AreaSyncRuleEditParam() { AreaRecIds = warehouseRuleids };
-            int result = this.DoModal<AreaSyncRuleEditWindow, AreaSyncRuleEditParam>(null, param);
-            if (result == IDOK)
+            if (this.DoModal<AreaSyncRuleEditWindow, AreaSyncRuleEditParam>(null, param) == IDOK)
             {
                 RefreshGoodsAndRules(goodsTr.LongRecId());
             }
@@ -1804,9 +1796,7 @@ namespace LorreZo.Control
                 BindSQL = "setting.OuterCodeMap.getWarehouseListByShopId",
                 BindArgs = new object[] { shopId }
             };
-            int result;
-            result = this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input });
-            if (result == IDOK)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == IDOK)
             {
                 // A null value means no warehouse was picked; the ids are copied into a new list.
                 if (input.Value == null)
@@ -1819,8 +1809,7 @@ namespace LorreZo.Control
                     ApiGoodsIds = goodsIds,
                     ApiWarehouseIds = new List<int>(input.Value)
                 };
-                result = this.DoModal<AreaSyncRuleEditWindow, AreaSyncRuleEditParam>(null, param);
-                if (result == IDOK)
+                if (this.DoModal<AreaSyncRuleEditWindow, AreaSyncRuleEditParam>(null, param) == IDOK)
                 {
                     RefreshGoodsAndRules(goodsIds);
                 }
