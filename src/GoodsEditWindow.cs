@@ -250,8 +250,8 @@ namespace LorreZo.Control
                 {
                     int mask = element.GetValue().ToInteger();
                     Element caption = element.Q("caption");
-                    string text = caption.Text;
-                    if (text == null || text.Length == 0)
+                    string captionText = caption.Text;
+                    if (captionText == null || captionText.Length == 0)
                     {
                         List<string> txtlist = new List<string>();
                         foreach (int value in goodsTypeMask)
@@ -663,17 +663,17 @@ namespace LorreZo.Control
             Element no_right = body.Q("tr>td[no_right][changed]");
             //不应该执行的先清空
             var nonRight = body.A("tr>td[no_right]");
-            var date = new HashSet<string>();
+            var noRightPriceFields = new HashSet<string>();
             foreach (Element d in nonRight)
             {
                 d.SetValue(null);
-                if (d.Field("retail_price") != null) date.Add("retail_price");
-                if (d.Field("wholesale_price") != null) date.Add("wholesale_price");
-                if (d.Field("market_price") != null) date.Add("market_price");
-                if (d.Field("member_price") != null) date.Add("member_price");
-                if (d.Field("lowest_price") != null) date.Add("lowest_price");
-                if (d.Field("custom_price1") != null) date.Add("custom_price1");
-                if (d.Field("custom_price2") != null) date.Add("custom_price2");
+                if (d.Field("retail_price") != null) noRightPriceFields.Add("retail_price");
+                if (d.Field("wholesale_price") != null) noRightPriceFields.Add("wholesale_price");
+                if (d.Field("market_price") != null) noRightPriceFields.Add("market_price");
+                if (d.Field("member_price") != null) noRightPriceFields.Add("member_price");
+                if (d.Field("lowest_price") != null) noRightPriceFields.Add("lowest_price");
+                if (d.Field("custom_price1") != null) noRightPriceFields.Add("custom_price1");
+                if (d.Field("custom_price2") != null) noRightPriceFields.Add("custom_price2");
             }
             if (no_right != null)
             {
@@ -854,7 +854,7 @@ namespace LorreZo.Control
                 goods["goods_id"] = goodsId;
                 // An existing goods record saves its category attributes in a second call, while a
                 // new record passes them with the insert.
-                list = (IList)DB.Call("goods.Goods.update", goods, specParams, true, date);
+                list = (IList)DB.Call("goods.Goods.update", goods, specParams, true, noRightPriceFields);
                 DB.Call("goods.Category.updateGoodsCatInfo", args.goodsId, catId, catDict);
             }
 
@@ -948,8 +948,7 @@ namespace LorreZo.Control
             {
                 Title = "请输入图片URL："
             };
-            int ret = DoModal<TextInputWindow, InputField[]>(null, new InputField[] { picUrl });
-            if (ret == 1) //确定状态
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { picUrl }) == IDOK) //确定状态
             {
                 e.Value = picUrl.Value;
                 e.SelectParent("tr").SetAttr("changed", "");
@@ -1036,12 +1035,10 @@ namespace LorreZo.Control
                 switch (barcodeCreateMode)
                 {
                     case 0:   // 规格编码
-                        var spec_code = element.Field("spec_code").StringValue;
-                        barcode = spec_code;
+                        barcode = element.Field("spec_code").StringValue;
                         break;
                     case 1:   // 货品编码 + 规格编码 
-                        var spec_code1 = element.Field("spec_code").StringValue;
-                        barcode = goodsNo + spec_code1;
+                        barcode = goodsNo + element.Field("spec_code").StringValue;
                         break;
                     case 2:   // 系统全局主键
                         // Mode 2 calls the database once for each row.
@@ -1096,10 +1093,10 @@ namespace LorreZo.Control
                     if (e.Attr("type").Equals("select-dropdown"))
                     {
                         name = e.Attr("field");
-                        var m = cloneEl.Q("[field= " + name + "]");
-                        m.SetState(0, ElementState.STATE_DISABLED, false);
-                        m.SetValue(elSelect.Q("[field= " + name + "]").GetValue(), false);
-                        m.RemoveAttr("canRest", false);
+                        var cloneField = cloneEl.Q("[field= " + name + "]");
+                        cloneField.SetState(0, ElementState.STATE_DISABLED, false);
+                        cloneField.SetValue(elSelect.Q("[field= " + name + "]").GetValue(), false);
+                        cloneField.RemoveAttr("canRest", false);
                     }
                 }, "td > widget");
             // Clears the cell highlight state that came over from the source row.
@@ -1324,8 +1321,7 @@ namespace LorreZo.Control
                             barcode = specNo;
                             break;
                         case 4:  // 调用接口生产： 首位数字 + 唯一数(数据库生成)+ 检验码（12位）
-                            Row temp = DB.Row("goods.Barcode.generate");
-                            barcode = (String)temp["auto_no"];
+                            barcode = (String)DB.Row("goods.Barcode.generate")["auto_no"];
                             break;
                     }
                     // In mode 3 the variant number copies the barcode, so it is set only after the
@@ -1370,7 +1366,7 @@ namespace LorreZo.Control
                 washingLabel = Q("[field=washing_label]").GetValue().ToString().Trim(),
                 washingLabelGroupId = washingLabelGroupId
             };
-            if (DoModal<GoodsWashingLabelWindow, GoodsWashingMarkParams>(null, param) == 1)
+            if (DoModal<GoodsWashingLabelWindow, GoodsWashingMarkParams>(null, param) == IDOK)
             {
                 Q("[field=washing_label]").SetValue(param.washingLabel);
                 washingLabelGroupId = param.washingLabelGroupId;
