@@ -57,13 +57,13 @@ namespace LorreZo.Control {
                 } else {
                     Q("#condition>div>widget[stock=20]").SetState(ElementState.STATE_CHECKED, 0);
                 }
-                int m = 1;
+                int stockNo = 1;
                 // Bit n-1 maps to widget stock=n.
                 while (stockFlag > 0) {
                     if ((stockFlag & 1) != 0) {
-                        Q("#condition>div>widget[stock=" + m + "]").SetState(ElementState.STATE_CHECKED, 0);
+                        Q("#condition>div>widget[stock=" + stockNo + "]").SetState(ElementState.STATE_CHECKED, 0);
                     }
-                    m += 1;
+                    stockNo += 1;
                     stockFlag >>= 1;
                 }
                 Q("[field=rule_no]").SetState(ElementState.STATE_READONLY, 0);
@@ -71,8 +71,8 @@ namespace LorreZo.Control {
                 var fenxiaoLevelList = Q("[field=fenxiao_level_list]").StringValue;
                 if (!string.IsNullOrEmpty(fenxiaoLevelList))
                 {
-                    var array = fenxiaoLevelList.Split(',');
-                    foreach (var item in array)
+                    var fenxiaoLevels = fenxiaoLevelList.Split(',');
+                    foreach (var item in fenxiaoLevels)
                     {
                         Q("widget[fenxiao_level=" + item + "]").SetState(ElementState.STATE_CHECKED, 0);
                     }
@@ -146,14 +146,14 @@ namespace LorreZo.Control {
             // Widget 20 adds its bit when unchecked, which is the inverse of OnLoad. For example,
             // widgets 1 and 3 checked and 20 unchecked give 1 + 4 + 0x80000.
             ForEach(element => {
-                int num = element.AttrInt("stock", 0);
-                if(num != 20) {
+                int stockNo = element.AttrInt("stock", 0);
+                if(stockNo != 20) {
                     if(element.BoolValue) {
-                        stock_flag += (1 << (num - 1));
+                        stock_flag += (1 << (stockNo - 1));
                     }
                 } else {
                     if(!element.BoolValue) {
-                        stock_flag += (1 << (num - 1));
+                        stock_flag += (1 << (stockNo - 1));
                     }
                 }
              }, "#condition>div>widget[stock]");
