@@ -97,13 +97,13 @@ namespace LorreZo.Control
 				Alert("请选择一个标签属性进行统计");
 				return;
 			}
-			int num = 0;
+			int customerCount = 0;
 			// The count may run long, so the call gets a 5 * 60 * 1000 = 300000 ms allowance.
 			using (DB.Protect(true, 5 * 60 * 1000))
 			{
-				num = (int)DB.Call("crm.Customer.countCustomerByClassId", el.RecId());
+				customerCount = (int)DB.Call("crm.Customer.countCustomerByClassId", el.RecId());
 			}
-			Alert("”" + el.Field("class_name").StringValue + "“的客户数量 = " + num);
+			Alert("”" + el.Field("class_name").StringValue + "“的客户数量 = " + customerCount);
 		}
 
 		/// <summary>
@@ -301,7 +301,7 @@ namespace LorreZo.Control
 			}
 
 			Element el = Q("#customer_class_strategy_list");
-			string flag = string.Empty;
+			string errorMessage = string.Empty;
 			// Every live row is checked and incomplete rows turn red. The message is shown once
 			// after all rows are marked.
 			el.ForEach(element =>
@@ -311,7 +311,7 @@ namespace LorreZo.Control
 				object customer_label = element.Field("customer_class_id").Value;
 				if (string.IsNullOrEmpty(rule_name) || trade_label == null|| customer_label == null)
 				{
-					flag = "规则名称或者订单标签或者客户标签不能为空";
+					errorMessage = "规则名称或者订单标签或者客户标签不能为空";
 			    	element.SetStyleAttr("color", "red");
 				}
 				else
@@ -319,9 +319,9 @@ namespace LorreZo.Control
 					element.SetStyleAttr("color", "black");
 				}
 			},"tr:not([deleted]):not(.header)");
-			if (flag != string.Empty)
+			if (errorMessage != string.Empty)
 			{
-				Alert(flag);
+				Alert(errorMessage);
 				return;
 			}
 			var updateList = new List<Dictionary<string, object>>();
