@@ -45,7 +45,7 @@ namespace LorreZo.Control
             param.Multiple = true;
             param.WithNumber = true;
             param.GoodsType = 1;
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 var specIds = param.SpecIds;
                 var nums = param.Numbers;
@@ -159,14 +159,14 @@ namespace LorreZo.Control
             {
                 return;
             }
-            var fieldVal = lastChangedElement.Attr("field");
-            if (fieldVal == null)
+            var fieldName = lastChangedElement.Attr("field");
+            if (fieldName == null)
             {
                 return;
             }
-            var valVar = lastChangedElement.Value;
+            var fieldValue = lastChangedElement.Value;
             // Each row is marked changed so that the new value is included on save.
-            A("#drp_detail_list > tr:not(.header):not([deleted])").ForEach((tr) => tr.SetAttr("changed", string.Empty, true).Field(fieldVal).SetValue(valVar, true));
+            A("#drp_detail_list > tr:not(.header):not([deleted])").ForEach((tr) => tr.SetAttr("changed", string.Empty, true).Field(fieldName).SetValue(fieldValue, true));
 
             Calculate();
         }
