@@ -65,7 +65,7 @@ namespace LorreZo.Control
                 }
             }
 
-            if (win.DoModal("JitStockSalesPrintWindow", args, null) != 1)
+            if (win.DoModal("JitStockSalesPrintWindow", args, null) != Window.IDOK)
             {
                 return null;
             }
@@ -110,19 +110,19 @@ namespace LorreZo.Control
                 {
                     stockTempKey = "print_temp_" + item;
                     printer = (string)LDB.Cfg[stockTempKey];
-                    var element = Q("#stockout_jit_list");
+                    var stockoutTemplateSelect = Q("#stockout_jit_list");
                     if (!string.IsNullOrEmpty(printer))
                     {
-                        element.SetValue(printer);
+                        stockoutTemplateSelect.SetValue(printer);
                     }
                     continue;
                 }
                 saleTempKey = "print_temp_" + item;
                 printer = (string)LDB.Cfg[saleTempKey];
-                var element1 = Q("#sales_jit_list");
+                var salesTemplateSelect = Q("#sales_jit_list");
                 if (!string.IsNullOrEmpty(printer))
                 {
-                    element1.SetValue(printer);
+                    salesTemplateSelect.SetValue(printer);
                 }
             }
         }
