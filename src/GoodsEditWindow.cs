@@ -830,7 +830,7 @@ namespace LorreZo.Control
                         Value = false // 初始值是未勾选
                     };
                     // Only a return of 1 continues the save; any other result cancels it.
-                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { msgInput, doNotRemind }) == 1)
+                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { msgInput, doNotRemind }) == IDOK)
                     {
                         if (doNotRemind.Value)
                         {
@@ -1198,7 +1198,7 @@ namespace LorreZo.Control
             // 1. prop1 - prop6 当固定数组
             // 2. 可选属性列表 一组是属性类型和属性名称构成 一组是规格编码后缀，主条码后缀 规格名称后缀 
             List<List<object>> paramList = new List<List<object>>();
-            if (DoModal<GoodsSpecAutoWindow, List<List<object>>>(null, paramList) == 1)
+            if (DoModal<GoodsSpecAutoWindow, List<List<object>>>(null, paramList) == IDOK)
             {
                 int specNum = 1;
                 int paramListCount = paramList.Count;
