@@ -812,10 +812,10 @@ namespace LorreZo.Control
         [Htmlayout.SelectChanged("#warehouse_id")]
         void OnWarehouseChange(Htmlayout.Element e)
         {
-            var val = e.IntegerValue;
+            var warehouseId = e.IntegerValue;
             var shopId = tradeInfoElement.Field("shop_id").IntegerValue;
             // Remembered per shop and read back by OnShopChange and OnLoad.
-            LDB.Cfg["cashsale_shop_warehouse_" + shopId] = val;
+            LDB.Cfg["cashsale_shop_warehouse_" + shopId] = warehouseId;
 
             // Single items and bundles are queried separately (type 1 and 2), with their ids in
             // list order.
@@ -829,7 +829,7 @@ namespace LorreZo.Control
                 // Results are applied to the rows in order, which assumes the query returns one
                 // row per id in the order sent. When the results run out, the loop stops by
                 // returning true.
-                var rs = DB.Rows("sales.TradeManual.queryOrderableStockAdapter", val, 1, specIdList);
+                var rs = DB.Rows("sales.TradeManual.queryOrderableStockAdapter", warehouseId, 1, specIdList);
                 goodsList.ForEach(element =>
                 {
                     if (!rs.Next()) { return true; }
@@ -846,7 +846,7 @@ namespace LorreZo.Control
             }, "#spec_select_list > tr[data-is_suite=1]:not(.header)");
             if (suiteIdList.Count > 0)
             {
-                var rs = DB.Rows("sales.TradeManual.queryOrderableStockAdapter", val, 2, suiteIdList);
+                var rs = DB.Rows("sales.TradeManual.queryOrderableStockAdapter", warehouseId, 2, suiteIdList);
                 goodsList.ForEach(element =>
                 {
                     if (!rs.Next()) { return true; }
@@ -1318,10 +1318,10 @@ namespace LorreZo.Control
             {
                 return;
             }
-            var val = tr.Field("price").Value;
+            var price = tr.Field("price").Value;
             // Changing the list price resets the row to no discount.
             tr.Field("discount_ratio").SetValue(1);
-            tr.Field("share_price").SetValue(val);
+            tr.Field("share_price").SetValue(price);
             decimal num = tr.Field("num").Value.ToDecimal(0);
             decimal sharePrice = tr.Field("share_price").DecimalValue;
             decimal shareAmount = sharePrice * num;
@@ -1473,16 +1473,16 @@ namespace LorreZo.Control
             // record one.
             if (customerId == 0)
             {
-                string str = string.Empty;
+                string confirmMessage = string.Empty;
                 if (buyerNickname.Length == 0)
                 {
-                    str = "未填写客户信息是否继续?";
+                    confirmMessage = "未填写客户信息是否继续?";
                 }
                 else 
                 {
-                    str = "该客户信息未存在于客户档案，是否继续？";
+                    confirmMessage = "该客户信息未存在于客户档案，是否继续？";
                 }
-                if (!Confirm(str))
+                if (!Confirm(confirmMessage))
                 {
                   
                     return;
@@ -1785,33 +1785,32 @@ namespace LorreZo.Control
             {
                 return false;
             }
-            bool check = true;
-            Htmlayout.Element _goodsList = goodsList;
-            _goodsList.ForEach(element =>
+            bool isValid = true;
+            goodsList.ForEach(element =>
             {
                 if (element.Exists("td[field=discount_ratio][invalid],td[field=share_price][invalid],td[field=price][invalid],td[field=num][invalid]"))
                 {
-                    check = false;
+                    isValid = false;
                     // Returning true stops the row scan at the first invalid row.
                     return true;
                 }
                 return false;
             }, "tr:not(.header)");
-            return check;
+            return isValid;
         }
 
         [Htmlayout.SelectChanged("#shop_id")]
         void OnSelectChange()
         {
-            int val = Q("#shop_id").IntegerValue;
-            if (val == 0)
+            int shopId = Q("#shop_id").IntegerValue;
+            if (shopId == 0)
             {
                 return;
             }
 
             // This also handles #shop_id, so the warehouse list is bound here as well as in
             // OnShopChange.
-            Q("#warehouse_id").DbBindSelect("setting.strategy.ShopWarehouse.get", val);
+            Q("#warehouse_id").DbBindSelect("setting.strategy.ShopWarehouse.get", shopId);
         }
 
         [Htmlayout.SelectChanged("#invoice_type")]
