@@ -654,12 +654,12 @@ namespace LorreZo.Control
 
         private void OnClickTarget(Element e)
         {
-            var boolVal = e.BoolValue;
+            var isChecked = e.BoolValue;
 
             // 改变状态标记
-            LDB.Cfg[string.Format("{0}_sales_trade_show_goods_ext", morePopupFlag)] = boolVal;
+            LDB.Cfg[string.Format("{0}_sales_trade_show_goods_ext", morePopupFlag)] = isChecked;
 
-            if (boolVal)
+            if (isChecked)
             {
                 SetAttr("goods_ext", true, true);
             }
@@ -671,11 +671,11 @@ namespace LorreZo.Control
 
         private void OnClickSummaryStockList(Element e)
         {
-            var val = e.BoolValue;
+            var isChecked = e.BoolValue;
 
             // 改变状态标记
-            LDB.Cfg[string.Format("{0}_sales_trade_show_summary_stock_list", morePopupFlag)] = val;
-            if (val)
+            LDB.Cfg[string.Format("{0}_sales_trade_show_summary_stock_list", morePopupFlag)] = isChecked;
+            if (isChecked)
             {
                 stockListApi = "sales.TradeQuery.getDetailSummaryStock";
             }
@@ -705,11 +705,11 @@ namespace LorreZo.Control
 
         private void OnClickShowOrderReserveFlag(Element e)
         {
-            var val = e.BoolValue;
+            var isChecked = e.BoolValue;
 
             // 改变状态标记
-            LDB.Cfg[string.Format("{0}_sales_trade_show_order_reserve_flag", morePopupFlag)] = val;
-            if (!val)
+            LDB.Cfg[string.Format("{0}_sales_trade_show_order_reserve_flag", morePopupFlag)] = isChecked;
+            if (!isChecked)
             {
                 orderAdapterApi = "sales.TradeQuery.queryOrdersAdapter";
             }
@@ -740,22 +740,22 @@ namespace LorreZo.Control
 
         private void OnClickShowGreaterThanZeroVirtualStock(Element e)
         {
-            var val = e.BoolValue;
+            var isChecked = e.BoolValue;
 
             // 改变状态标记
-            LDB.Cfg[string.Format("{0}_sales_trade_show_greater_than_zero_virtual_stock", morePopupFlag)] = val;
+            LDB.Cfg[string.Format("{0}_sales_trade_show_greater_than_zero_virtual_stock", morePopupFlag)] = isChecked;
 
         }
 
         private void OnClickShowTradeOrderBySuite(Element e)
         {
-            var val = e.BoolValue;
+            var isChecked = e.BoolValue;
 
             // 改变状态标记
-            LDB.Cfg[string.Format("{0}_sales_trade_show_trade_order_by_suite", morePopupFlag)] = val;
-            showTradeOrderBySuite = val;
+            LDB.Cfg[string.Format("{0}_sales_trade_show_trade_order_by_suite", morePopupFlag)] = isChecked;
+            showTradeOrderBySuite = isChecked;
 
-            if (val)
+            if (isChecked)
             {
                 //禁用按组合装显示订单货品会引起的控件
                 A(".not_show_trade_order_by_suite").ForEach(o =>
@@ -775,11 +775,11 @@ namespace LorreZo.Control
             // flag.
             RefreshTradeInfo();
 
-            Q("#goods_list").DbBind(orderAdapterApi, tradeId, val); // params tradeId, show_suite
+            Q("#goods_list").DbBind(orderAdapterApi, tradeId, isChecked); // params tradeId, show_suite
 
             // In suite display, rows carrying a positive suite_id show "--" in the num column
             // instead of a quantity.
-            if (val)
+            if (isChecked)
             {
 
                 this.ForEach((element) =>
