@@ -619,8 +619,7 @@ namespace LorreZo.Control
         void OnClickGetGoodsProp(Element e)
         {
             //编码、属性1到属性6 (type=0)
-            var src = e.AttrInt("src");
-            e.FillDelay(CustomAttrType.GOODS_PROP, src);
+            e.FillDelay(CustomAttrType.GOODS_PROP, e.AttrInt("src"));
         }
 
         [SelectChanged("#sel_unit")]
@@ -844,23 +843,23 @@ namespace LorreZo.Control
                     }
                 }
             }
-            IList list = new ArrayList();
+            IList errorList = new ArrayList();
             if (goodsId == 0) //新增
             {
-                list = (IList)DB.Call("goods.Goods.insert", goods, specParams, true, catId, catDict);
+                errorList = (IList)DB.Call("goods.Goods.insert", goods, specParams, true, catId, catDict);
             }
             else //修改
             {
                 goods["goods_id"] = goodsId;
                 // An existing goods record saves its category attributes in a second call, while a
                 // new record passes them with the insert.
-                list = (IList)DB.Call("goods.Goods.update", goods, specParams, true, noRightPriceFields);
+                errorList = (IList)DB.Call("goods.Goods.update", goods, specParams, true, noRightPriceFields);
                 DB.Call("goods.Category.updateGoodsCatInfo", args.goodsId, catId, catDict);
             }
 
             // An empty result list means every item was saved. Otherwise the rows are error
             // entries shown in a list, and the dialog then closes all the same.
-            if (list.Count == 0)
+            if (errorList.Count == 0)
             {
                 priority = 0;
                 Alert("保存成功！");
@@ -877,7 +876,7 @@ namespace LorreZo.Control
                         {"order_no", "供应商/商家编码"},
                         {"error", "错误原因"},
                     },
-                    Rows = list,
+                    Rows = errorList,
                 };
                 DoModal<GoodsErrorListWindow, GoodsErrorListParam>(null, param);
             }
