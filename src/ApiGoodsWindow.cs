@@ -556,10 +556,10 @@ namespace LorreZo.Control
         [UpdatePopupUI("#api_goodsspec_menu")]
         void OnInitPopupMenu(Element e)
         {
-            var len = apiGoodsList.SelectMultipleCheck();
+            var checkedCount = apiGoodsList.SelectMultipleCheck();
             e.ForEach(el =>
             {
-                el.ChangeState(len == 0, ElementState.STATE_DISABLED);
+                el.ChangeState(checkedCount == 0, ElementState.STATE_DISABLED);
             }, "#mnu_syn_stock,#mnu_update_goods");
         }
         #endregion
