@@ -112,8 +112,7 @@ namespace LorreZo.Control {
 		[Click(Selector = "#btn_apply_all")]
 		void OnClickAppyall() {
 			// Apply-all skips rows marked deleted.
-			string seletor = "#purchase_list>tr:not([deleted]):not(.header)";
-			OnApply(seletor);
+			OnApply("#purchase_list>tr:not([deleted]):not(.header)");
 		}
 
 		[MouseClick(Selector = "#btn_apply_selected")]
@@ -286,8 +285,7 @@ namespace LorreZo.Control {
 			PurchaseAlarmParams paraPurchaseAlarm = new PurchaseAlarmParams() { providerID = providerID, warehouseID = wareId, warehouseIDs = string.Join(",", wareIds) };
 			// Provider and warehouse are confirmed in a modal dialog; that dialog can change them
 			// in paraPurchaseAlarm before the order opens.
-			var code = DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, paraPurchaseAlarm);
-			if (code == 1) {
+			if (DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, paraPurchaseAlarm) == IDOK) {
 				Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
 				ForEach((Element element) => {
 					int specID = element.GetData("spec_id", 0);
@@ -452,9 +450,8 @@ namespace LorreZo.Control {
 			var providerId = args.ParamsMap["provider_id"].ToInteger();
 			var providerName = args.ParamsMap["provider_name"].ToString();
 			UpdatePgRemarksParams paramUpdatePgRemarks = new UpdatePgRemarksParams() { providerID = providerId, providerName = providerName, specIDs = specIds };
-			var code = DoModal<UpdatePgRemarksWindow, UpdatePgRemarksParams>(null, paramUpdatePgRemarks);
 			// Reloads the list only when the remark dialog saved.
-			if (code == 1) {
+			if (DoModal<UpdatePgRemarksWindow, UpdatePgRemarksParams>(null, paramUpdatePgRemarks) == IDOK) {
 				list.DbRefresh();
 			}
 		}
@@ -613,8 +610,7 @@ namespace LorreZo.Control {
 			// handleType rides inside autoInfo so the alarm window receives it together with the
 			// conditions.
 			param.autoInfo.Add("handleType", args.handleType);
-			int code = DoModal<PurchaseAlarmWindow, PurchaseAlarmParams>(null, param);
-			if (code == 1) {
+			if (DoModal<PurchaseAlarmWindow, PurchaseAlarmParams>(null, param) == IDOK) {
 				//更新下原参数
 				args.warehouseIDs = param.warehouseIDs;
 				args.warehouseID = param.warehouseID;
