@@ -212,8 +212,7 @@ namespace LorreZo.Control
                 DisableAddPeriod = true,
             };
 
-            int bRet = DoModal<SuiteGoodsSpecSelectWindow, GoodsSpecSelectParams>(null, inputs);
-            if (bRet == 1)
+            if (DoModal<SuiteGoodsSpecSelectWindow, GoodsSpecSelectParams>(null, inputs) == IDOK)
             {
                 var specIds = inputs.SpecIds;
                 var numbers = inputs.Numbers;
