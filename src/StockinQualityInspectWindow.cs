@@ -609,20 +609,20 @@ namespace LorreZo.Control
             int specId = spec.TargetId;
             // TargetNum is the quantity one scan of this barcode stands for, so a barcode for a
             // pack of 6 adds 6 to check_num and 6 to the good or defect column.
-            int num = spec.TargetNum;
+            int addNum = spec.TargetNum;
             List<Element> eles = goodsList.A("tr[data-spec_id=" + specId + "]:not(.header)");
             if (eles.Count == 0)
             {
                 ShowErrMsg("当前列表中没有这个货品", false);
                 return;
             }
-            Element select2 = null;//选中的货品
+            Element scanRow = null;//选中的货品
             // When several rows share a spec (for example several orders in a batch), the user
             // must have checked one of them first. A single matching row is used directly.
             if (eles.Count > 1)
             {
-                select2 = goodsList.Q("tr[data-spec_id=" + specId + "]:checked:not(.header)");
-                if (select2 == null)
+                scanRow = goodsList.Q("tr[data-spec_id=" + specId + "]:checked:not(.header)");
+                if (scanRow == null)
                 {
                     ShowErrMsg("扫描的货品当前列表存在多行记录，请选中一行", false);
                     return;
@@ -630,35 +630,35 @@ namespace LorreZo.Control
             }
             else
             {
-                select2 = eles[0];
+                scanRow = eles[0];
             }
             // Success sound and blue message are emitted before the counts change. A later alert
             // from checkNumColor can still follow.
             ShowErrMsg(string.Empty, true);
-            select2.Q("[field=check_num]").SetValue((select2.Q("[field=check_num]").DecimalValue + num).ToGoodsNum());
+            scanRow.Q("[field=check_num]").SetValue((scanRow.Q("[field=check_num]").DecimalValue + addNum).ToGoodsNum());
             if (scanIsDefect)
             {
-                select2.Q("[field=defect_num]").SetValue((select2.Q("[field=defect_num]").DecimalValue + num).ToGoodsNum());
+                scanRow.Q("[field=defect_num]").SetValue((scanRow.Q("[field=defect_num]").DecimalValue + addNum).ToGoodsNum());
             }
             else
             {
-                select2.Q("[field=correct_num]").SetValue((select2.Q("[field=correct_num]").DecimalValue + num).ToGoodsNum());
+                scanRow.Q("[field=correct_num]").SetValue((scanRow.Q("[field=correct_num]").DecimalValue + addNum).ToGoodsNum());
             }
-            int inspectNum = select2.Q("[field=need_inspect_num]").GetValue().ToInteger();
-            int checkNum = select2.Q("[field=check_num]").GetValue().ToInteger();
+            int inspectNum = scanRow.Q("[field=need_inspect_num]").GetValue().ToInteger();
+            int checkNum = scanRow.Q("[field=check_num]").GetValue().ToInteger();
             //最后一次扫描信息，用于提示货品是否切换
             lastScanNo = scanNo;
             lastCheckNum = checkNum;
             lastInspectNum = inspectNum;
-            checkNumColor(select2);
+            checkNumColor(scanRow);
             // With printing on, one label is printed per scan, whatever TargetNum was.
             if (needPrint)
             {
-                OnPrintOne(select2);
+                OnPrintOne(scanRow);
             }
             //只选中被扫出的那个
             goodsList.UnselectAll();
-            select2.SetState(ElementState.STATE_CHECKED);
+            scanRow.SetState(ElementState.STATE_CHECKED);
             edtScanNo.SetValue(string.Empty);
             Q("#error_tip").SetValue(string.Empty);
         }
@@ -691,14 +691,14 @@ namespace LorreZo.Control
             }
             // One serial can come back with several stock-in detail records. The matching record
             // is chosen below by the selected row's rec_id.
-            List<object> list = (List<object>)DB.Call("wms.GoodsSN.getStockInDetailSn", snBarcode);
-            if (list.Count == 0)
+            List<object> snRecords = (List<object>)DB.Call("wms.GoodsSN.getStockInDetailSn", snBarcode);
+            if (snRecords.Count == 0)
             {
                 ShowErrMsg("该序列号不存在", false);
                 return;
             }
-            int specId = ((IDictionary<string, object>)list[0])["spec_id"].ToInteger();
-            int num = 1;
+            int specId = ((IDictionary<string, object>)snRecords[0])["spec_id"].ToInteger();
+            int addNum = 1;
             List<Element> eles = goodsList.A("tr[data-spec_id=" + specId + "]:not(.header)");
             if (eles.Count == 0)
             {
@@ -731,7 +731,7 @@ namespace LorreZo.Control
             int inbondDetailId = select.RecId();
             // The record whose stockin_detail_id equals the row's rec_id is used. If several
             // match, the last one wins.
-            list.ForEach(o =>
+            snRecords.ForEach(o =>
             {
                 snInfo = (IDictionary<string, object>)o;
                 if (snInfo["stockin_detail_id"]
@@ -771,17 +771,17 @@ namespace LorreZo.Control
                 }
             }
             ShowErrMsg(string.Empty, true);
-            select.Q("[field=check_num]").SetValue((select.Q("[field=check_num]").DecimalValue + num).ToGoodsNum());
+            select.Q("[field=check_num]").SetValue((select.Q("[field=check_num]").DecimalValue + addNum).ToGoodsNum());
             if (scanIsDefect)
             {
 
-                select.Q("[field=defect_num]").SetValue((select.Q("[field=defect_num]").DecimalValue + num).ToGoodsNum());
+                select.Q("[field=defect_num]").SetValue((select.Q("[field=defect_num]").DecimalValue + addNum).ToGoodsNum());
 
 
             }
             else
             {
-                select.Q("[field=correct_num]").SetValue((select.Q("[field=correct_num]").DecimalValue + num).ToGoodsNum());
+                select.Q("[field=correct_num]").SetValue((select.Q("[field=correct_num]").DecimalValue + addNum).ToGoodsNum());
 
             }
             checkNumColor(select);
@@ -957,7 +957,7 @@ namespace LorreZo.Control
                 ShowErrMsg("请选择打印模板！", false);
                 return;
             }
-            PrintTemplate obj = PrintTemplate.Load(tple, strPrinter, false, false);
+            PrintTemplate printTemplate = PrintTemplate.Load(tple, strPrinter, false, false);
             foreach (Element tr in trList)
             {
                 // A batch print makes need_inspect_num copies per row, while a scan prints one.
@@ -967,7 +967,7 @@ namespace LorreZo.Control
                 foreach (PrintData dataItem in dataItems)
                 {
                     PrintTemplate.SimplePrint(
-                            obj,
+                            printTemplate,
                             "条码",
                             dataItem,
                             targetQty,
@@ -983,29 +983,29 @@ namespace LorreZo.Control
         /// <returns></returns>
         private IList getPrintData(Element tempChild)
         {
-            List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
-            Dictionary<string, object> dictionary = new Dictionary<string, object>();
-            dictionary.Add("img_url", tempChild.Field("img_url").StringValue);
-            dictionary.Add("barcode", tempChild.Field("barcode").StringValue);
-            dictionary.Add("spec_no", tempChild.Field("spec_no").StringValue);
-            dictionary.Add("goods_no", tempChild.Field("goods_no").StringValue);
-            dictionary.Add("goods_name", tempChild.Field("goods_name").StringValue);
-            dictionary.Add("short_name", tempChild.Field("short_name").StringValue);
-            dictionary.Add("spec_name", tempChild.Field("spec_name").StringValue);
-            dictionary.Add("spec_code", tempChild.Field("spec_code").StringValue);
-            dictionary.Add("position_no", tempChild.Field("position_no").StringValue);
-            dictionary.Add("batch_no", tempChild.Field("batch_no").StringValue);
-            dictionary.Add("expire_date", tempChild.Field("expire_date").StringValue);
-            dictionary.Add("need_inspect_num", tempChild.Field("need_inspect_num").StringValue);
-            dictionary.Add("correct_num", tempChild.Field("correct_num").StringValue);
-            dictionary.Add("defect_num", tempChild.Field("defect_num").StringValue);
-            dictionary.Add("check_num", tempChild.Field("check_num").StringValue);
-            dictionary.Add("length", tempChild.Field("length").StringValue);
-            dictionary.Add("width", tempChild.Field("width").StringValue);
-            dictionary.Add("height", tempChild.Field("height").StringValue);
-            dictionary.Add("weight", tempChild.Field("weight").StringValue);
-            list.Add(dictionary);
-            return list;
+            List<Dictionary<string, object>> printRows = new List<Dictionary<string, object>>();
+            Dictionary<string, object> printRow = new Dictionary<string, object>();
+            printRow.Add("img_url", tempChild.Field("img_url").StringValue);
+            printRow.Add("barcode", tempChild.Field("barcode").StringValue);
+            printRow.Add("spec_no", tempChild.Field("spec_no").StringValue);
+            printRow.Add("goods_no", tempChild.Field("goods_no").StringValue);
+            printRow.Add("goods_name", tempChild.Field("goods_name").StringValue);
+            printRow.Add("short_name", tempChild.Field("short_name").StringValue);
+            printRow.Add("spec_name", tempChild.Field("spec_name").StringValue);
+            printRow.Add("spec_code", tempChild.Field("spec_code").StringValue);
+            printRow.Add("position_no", tempChild.Field("position_no").StringValue);
+            printRow.Add("batch_no", tempChild.Field("batch_no").StringValue);
+            printRow.Add("expire_date", tempChild.Field("expire_date").StringValue);
+            printRow.Add("need_inspect_num", tempChild.Field("need_inspect_num").StringValue);
+            printRow.Add("correct_num", tempChild.Field("correct_num").StringValue);
+            printRow.Add("defect_num", tempChild.Field("defect_num").StringValue);
+            printRow.Add("check_num", tempChild.Field("check_num").StringValue);
+            printRow.Add("length", tempChild.Field("length").StringValue);
+            printRow.Add("width", tempChild.Field("width").StringValue);
+            printRow.Add("height", tempChild.Field("height").StringValue);
+            printRow.Add("weight", tempChild.Field("weight").StringValue);
+            printRows.Add(printRow);
+            return printRows;
         }
         /// <summary>
         /// BarTender打印
@@ -1155,7 +1155,7 @@ namespace LorreZo.Control
                 ShowErrMsg("请选择打印模板！", false);
                 return;
             }
-            PrintTemplate obj = PrintTemplate.Load(tple, strPrinter, false, false);
+            PrintTemplate printTemplate = PrintTemplate.Load(tple, strPrinter, false, false);
             // Labels printed on a scan are always a single copy.
             int targetQty = 1;
 
@@ -1164,7 +1164,7 @@ namespace LorreZo.Control
             foreach (PrintData dataItem in dataItems)
             {
                 PrintTemplate.SimplePrint(
-                            obj,
+                            printTemplate,
                             "条码",
                             dataItem,
                             targetQty,
@@ -1400,7 +1400,7 @@ namespace LorreZo.Control
                 ColumnName = "入库单号",
                 MaxCharCount = 39,
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 //过滤出入库单
                 AddBatchOrderByNo(new List<string>(param.ColumnData));
