@@ -182,9 +182,9 @@ namespace LorreZo.Control
         private void OnEditValueChange(Element e)
         {
             var selectTr = e.SelectParent("tr");
-            var num = selectTr.Field("new_num").DecimalValue;
+            var newNum = selectTr.Field("new_num").DecimalValue;
             //单位换算
-            selectTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / selectTr.Field("unit_ratio").DecimalValue));
+            selectTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNum / selectTr.Field("unit_ratio").DecimalValue));
             RefreshRowColor(selectTr);
             CalcGoodsTotal();
         }
@@ -333,15 +333,15 @@ namespace LorreZo.Control
         [Click("#btn_set_zero")]
         private void OnClickSetZero()
         {
-            Q("#stock_pd_detail_list1").ForEach(obj =>
+            Q("#stock_pd_detail_list1").ForEach(tr =>
             {
-                if (obj.Field("new_num").StringValue.Trim() == string.Empty)
+                if (tr.Field("new_num").StringValue.Trim() == string.Empty)
                 {
                     // Only blank rows are changed; quantities already entered are kept. The
                     // repaints are deferred and flushed by the single Update below.
-                    obj.Field("new_num").SetValue(0, false);
-                    obj.Field("num2").SetValue(0, false);
-                    RefreshRowColor(obj, false);
+                    tr.Field("new_num").SetValue(0, false);
+                    tr.Field("num2").SetValue(0, false);
+                    RefreshRowColor(tr, false);
                 }
             }, "tr:not([deleted]):not(.header)");
             Q("#stock_pd_detail_list1").Update();
@@ -359,17 +359,16 @@ namespace LorreZo.Control
             //明细
             Boolean hasNotEntered = false;
 
-            Q("#stock_pd_detail_list1").ForEach(obj =>
+            Q("#stock_pd_detail_list1").ForEach(tr =>
             {
-                var rowData = obj.Fields(false, new string[] { "new_num", "defect", "remark", "batch_id", "expire_date" });
-                rowData.Add("rec_id", obj.GetData("rec_id", 0));
-                rowData.Add("spec_id", obj.GetData("spec_id", 0));
+                var rowData = tr.Fields(false, new string[] { "new_num", "defect", "remark", "batch_id", "expire_date" });
+                rowData.Add("rec_id", tr.GetData("rec_id", 0));
+                rowData.Add("spec_id", tr.GetData("spec_id", 0));
                 // batch_id from the row data replaces the field value that Fields collected under
                 // the same key. It is the value set by the batch picker.
-                rowData.Add("batch_id", obj.GetData("batch_id", 0));
+                rowData.Add("batch_id", tr.GetData("batch_id", 0));
 
-                var num = (string)rowData["new_num"];
-                if (string.IsNullOrEmpty(num))
+                if (string.IsNullOrEmpty((string)rowData["new_num"]))
                 {
                     hasNotEntered = true;
                 }
@@ -614,8 +613,7 @@ namespace LorreZo.Control
                 SpecNo = specNo,
                 Defect = defect
             };
-            var result = this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param);
-            if (result == IDOK)
+            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == IDOK)
             {
                 parent.Q("[field='batch_no']").SetValue(param.BatchNO);
                 // Expiry is only overwritten when the chosen batch has one, so an existing date is
