@@ -242,28 +242,28 @@ namespace LorreZo.Control
                 return;
             Element shopInfoElement = Q("#shop_info");
             // Fields marked not_update or not_insert are excluded from the saved data.
-            Dictionary<string, object> dictionary = shopInfoElement.Inputs("[field]:not([not_update]):not([not_insert])");
-            if (dictionary["sub_platform_id"] == null)
+            Dictionary<string, object> shopInfo = shopInfoElement.Inputs("[field]:not([not_update]):not([not_insert])");
+            if (shopInfo["sub_platform_id"] == null)
             {
-                dictionary["sub_platform_id"] = 0;
+                shopInfo["sub_platform_id"] = 0;
             }
 
             // A shop whose loaded platform is FxUtils.platformId can keep it. Choosing that
             // platform for any other shop is refused.
-            if (dictionary["platform_id"].ToInteger() == FxUtils.platformId && oldPlatformId != FxUtils.platformId)
+            if (shopInfo["platform_id"].ToInteger() == FxUtils.platformId && oldPlatformId != FxUtils.platformId)
             {
                 Alert("不可以手动创建系统供销店铺!");
                 return;
             }
 
-            if (dictionary["address"] != null && dictionary["address"].ToString().Length > 255)
+            if (shopInfo["address"] != null && shopInfo["address"].ToString().Length > 255)
             {
                 Alert("地址超长!");
                 return;
             }
 
-            var isAgSupport = dictionary["is_ag_supported"].ToBool();
-            int delayMinute = dictionary["ag_delay_minute"].ToInteger();
+            var isAgSupport = shopInfo["is_ag_supported"].ToBool();
+            int delayMinute = shopInfo["ag_delay_minute"].ToInteger();
             if (isAgSupport)
             {
                 if (delayMinute > 60)
@@ -276,22 +276,22 @@ namespace LorreZo.Control
             {
                 // With AG disabled, a warning is shown when delays were entered, and both delays
                 // are then forced to 0 so stale values are not saved.
-                if (dictionary["ag_delay_hour"].ToInteger() > 0 || delayMinute > 0)
+                if (shopInfo["ag_delay_hour"].ToInteger() > 0 || delayMinute > 0)
                 {
                     if (!Confirm("未开启入库回传，输入的AG延时将无法生效，是否继续"))
                     {
                         return;
                     }
                 }
-                dictionary["ag_delay_hour"] = 0;
-                dictionary["ag_delay_minute"] = 0;
+                shopInfo["ag_delay_hour"] = 0;
+                shopInfo["ag_delay_minute"] = 0;
             }
             if (!custom) { 
-                dictionary["wms_shop_name"] = String.Empty;
+                shopInfo["wms_shop_name"] = String.Empty;
             }
             if (this.args == 0)
             {
-                var shopId = DB.Call ("setting.Shop.insert", dictionary);
+                var shopId = DB.Call ("setting.Shop.insert", shopInfo);
                 // The current account's per-shop rights are updated only when the insert returns
                 // an id of 0 or more.
                 if (shopId != null && shopId.ToLong() >= 0)
@@ -302,9 +302,9 @@ namespace LorreZo.Control
             }
             else {
 
-                int partSync = dictionary["logistics_part_sync"].ToInteger();
-                int platformId = dictionary["platform_id"].ToInteger();
-                int subId = dictionary["sub_platform_id"].ToInteger();
+                int partSync = shopInfo["logistics_part_sync"].ToInteger();
+                int platformId = shopInfo["platform_id"].ToInteger();
+                int subId = shopInfo["sub_platform_id"].ToInteger();
                 int maxLogisticsPartSync = 0;
                 if (this.oldPlatformId == platformId && this.oldSubPlatformId == subId)
                 {
@@ -321,11 +321,11 @@ namespace LorreZo.Control
                 if (partSync > maxLogisticsPartSync)
                 {
                     Alert("子平台已不支持" + partSyncMap.GetValue(partSync.ToString(),string.Empty) + ",拆单发货恢复到【" + partSyncMap.GetValue(maxLogisticsPartSync.ToString(), string.Empty) +"】");
-                    if(dictionary.ContainsKey("logistics_part_sync"))
+                    if(shopInfo.ContainsKey("logistics_part_sync"))
                     {
-                        dictionary.Remove("logistics_part_sync");
+                        shopInfo.Remove("logistics_part_sync");
                     }
-                    dictionary["logistics_part_sync"] = maxLogisticsPartSync;
+                    shopInfo["logistics_part_sync"] = maxLogisticsPartSync;
                 }
 
 
@@ -338,9 +338,9 @@ namespace LorreZo.Control
                         { "eclp_dept_no", Q("#eclp_dept_no").GetValue()},
                         { "eclp_shop_id",Q("#eclp_shop_id").GetValue()},
                     };
-                    dictionary["jd_eclp_info"] = CommonUtil.JSON.Stringify(eclp_info);
+                    shopInfo["jd_eclp_info"] = CommonUtil.JSON.Stringify(eclp_info);
                 }
-                DB.Call("setting.Shop.update", new object[] { this.args, dictionary });              
+                DB.Call("setting.Shop.update", new object[] { this.args, shopInfo });              
             }
             this.EndDialog(1);
         }
