@@ -76,7 +76,7 @@ namespace LorreZo.Control
 
             // The list is only refreshed when the dialog returns 1; any other result leaves the
             // list as it was.
-            if (DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, dataList) == 1)
+            if (DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, dataList) == IDOK)
                 Q("#rule_list").DbRefresh();
         }
 
@@ -102,7 +102,7 @@ namespace LorreZo.Control
                 RuleSetId = set_id,
             };
 
-            if (DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, dataList) == 1)
+            if (DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, dataList) == IDOK)
                 RefreshGiftRule(recId);
         }
 
@@ -132,7 +132,7 @@ namespace LorreZo.Control
                     RuleSetId = set_id,
                     Copy = true
                 };
-                if (DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, dataList) == 1)
+                if (DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, dataList) == IDOK)
                     Q("#rule_list").DbRefresh();
             }
             else
@@ -143,7 +143,7 @@ namespace LorreZo.Control
                     isCopy = true
                 };
 
-                if (DoModal<GiftRuleBatchProcessWindow, GiftRuleBatchProcessParams>(null, paramObj) == 1)
+                if (DoModal<GiftRuleBatchProcessWindow, GiftRuleBatchProcessParams>(null, paramObj) == IDOK)
                 {
                     // On batch errors the failed rule numbers are shown and the list is not
                     // refreshed, so rows that did succeed only show up after a search.
@@ -370,7 +370,7 @@ namespace LorreZo.Control
             }
 
             TradeSelectParams param = new TradeSelectParams();
-            if (DoModal<TradeSelectWindow, TradeSelectParams>(null, param) != 1)
+            if (DoModal<TradeSelectWindow, TradeSelectParams>(null, param) != IDOK)
                 return;
 
             // The trial takes the id list, but the checks above allow exactly one rule.
@@ -407,8 +407,7 @@ namespace LorreZo.Control
             var tr = q.SelectedRow();
             if (tr == null)
                 return;
-            var ret = DoModal<GiftRuleTradeOrderWindow, int>(null, tr.RecId());
-            if (ret != 1)
+            if (DoModal<GiftRuleTradeOrderWindow, int>(null, tr.RecId()) != IDOK)
                 return;
         }
 
@@ -468,7 +467,7 @@ namespace LorreZo.Control
                 ruleIds = recIdList,
                 isCopy = false
             };
-            if (DoModal<GiftRuleBatchProcessWindow, GiftRuleBatchProcessParams>(null, paramObj) == 1)
+            if (DoModal<GiftRuleBatchProcessWindow, GiftRuleBatchProcessParams>(null, paramObj) == IDOK)
             {
                 if (paramObj.errorList != null && paramObj.errorList.Count > 0)
                     errorWin = ErrorListWindow.Show(this, new ErrorListParams
@@ -519,7 +518,7 @@ namespace LorreZo.Control
                 ruleIds = recIdList,
                 isCopy = false
             };
-            if (DoModal<GiftRuleBatchEditProcessWindow, GiftRuleBatchProcessParams>(null,paramObj) == 1)
+            if (DoModal<GiftRuleBatchEditProcessWindow, GiftRuleBatchProcessParams>(null,paramObj) == IDOK)
             {
                 if (paramObj.errorList != null &&paramObj.errorList.Count>0)
                     errorWin = ErrorListWindow.Show(this, new ErrorListParams
@@ -603,7 +602,7 @@ namespace LorreZo.Control
                 isUnion = unionStat,
             };
 
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, paramList) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, paramList) == IDOK)
             {
                 var qp = new Dictionary<string, object>();
                 var set_id = Q("#rule_set").IntegerValue;
