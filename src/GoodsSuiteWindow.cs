@@ -85,8 +85,7 @@ namespace LorreZo.Control
         [Click("#btn_stock_and_price_search")]
         void OnClickStockAndPriceSearch()
         {
-            bool flag = (bool)DB.Call("goods.Suite.queryMultiWarehouse");
-            DoModal<StockAndPriceSearchWindow, bool>(null, flag);
+            DoModal<StockAndPriceSearchWindow, bool>(null, (bool)DB.Call("goods.Suite.queryMultiWarehouse"));
         }
 
         [ClickTR("#goods_suite_list")]
@@ -191,23 +190,23 @@ namespace LorreZo.Control
                 Q("#suite_avaliable_num").SetValue(ModelUtils.ToGoodsNum(row["suite_avaliable_num"]), true);
                 Q("#total_amount").SetValue(ModelUtils.ToAmount(row["total_amount"]), true);
 
-                object obj = row["suite_cost_price"];
+                object suiteCostPrice = row["suite_cost_price"];
                 object suiteStockNum = row["suite_stock_num"];
                 // A null cost is taken to mean the user has no permission to see costs, so both
                 // cost fields show "无权限" instead of a number.
-                if (obj != null)
+                if (suiteCostPrice != null)
                 {
                     Q("#span_suite_single_cost").SetValue(ModelUtils.ToAmount(row["suite_single_cost"]), true);
                     // A cost that converts to zero, including a value that cannot be converted and
                     // so falls back to the 0.00 default, is shown as a formatted 0.
-                    if (obj.ToDecimal(0.00m) == 0.00m)
+                    if (suiteCostPrice.ToDecimal(0.00m) == 0.00m)
                     {
                         Q("#span_suite_cost").SetValue(ModelUtils.ToAmount(0), true);
 
                     }
                     else
                     {
-                        Q("#span_suite_cost").SetValue(ModelUtils.ToAmount(obj), true);
+                        Q("#span_suite_cost").SetValue(ModelUtils.ToAmount(suiteCostPrice), true);
                     }
                 }
                 else
