@@ -200,14 +200,14 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    object classId1 = DB.Call("goods.GoodsClass.insert", new
+                    object newClassId = DB.Call("goods.GoodsClass.insert", new
                     {
                         name=name,
                         is_leaf = isLeaf,
                         parent_id = parentId
                     });
 
-                    el.SetAttr("value", classId1);
+                    el.SetAttr("value", newClassId);
                 }
             }
             catch (DbException e)
