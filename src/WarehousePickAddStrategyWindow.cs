@@ -31,31 +31,31 @@ namespace LorreZo.Control
 
         private void initEditPanel(int recId)
         {
-            IDictionary<string, object> dictionary = null;
+            IDictionary<string, object> allocInfo = null;
             try
             {
-                dictionary = DB.Call(@"wms.WarehousePickAllocStrategy.getAllocInfo", recId) as IDictionary<string, object>;
+                allocInfo = DB.Call(@"wms.WarehousePickAllocStrategy.getAllocInfo", recId) as IDictionary<string, object>;
             }
             catch (Exception ex)
             {
                 Alert(ex.Message, false, DESKTOP);
                 return;
             }
-            if (dictionary == null)
+            if (allocInfo == null)
             {
                 return;
             }
-            int warehouse_id = (int)dictionary["warehouse_id"];
+            int warehouse_id = (int)allocInfo["warehouse_id"];
             Q("#warehouse_id").SetValue(warehouse_id, true);
             Q("#warehouse_id").SetState(ElementState.STATE_DISABLED, 0, true);
 
-            int groupId = (int)dictionary["group_id"];
+            int groupId = (int)allocInfo["group_id"];
             Q("#group_id").SetValue(groupId, true);
             // Warehouse and pick group are fixed while editing; only the strategy and the
             // multi-zone flag can change.
             Q("#group_id").SetState(ElementState.STATE_DISABLED, 0, true);
 
-            bool allocMoreZone = (bool)dictionary["alloc_more_zone"];
+            bool allocMoreZone = (bool)allocInfo["alloc_more_zone"];
             if (allocMoreZone)
             {
                 Q("#alloc_more_zone").SetState(ElementState.STATE_CHECKED, 0, true);
@@ -64,17 +64,17 @@ namespace LorreZo.Control
             // The strategy list is bound before the saved strategy id is set, so the value has an
             // option to select.
             loadStrategy(0);
-            int strategyId = (int)dictionary["strategy_id"];
+            int strategyId = (int)allocInfo["strategy_id"];
             Q("#strategy_id").SetValue(strategyId, true);
 
         }
 
         private void initBuiltinEditPanel()
         {
-            IDictionary<string, object> dictionary = null;
+            IDictionary<string, object> allocInfo = null;
             try
             {
-                dictionary = DB.Call("wms.WarehousePickAllocStrategy.getBuiltinAllocInfo") as IDictionary<string, object>;
+                allocInfo = DB.Call("wms.WarehousePickAllocStrategy.getBuiltinAllocInfo") as IDictionary<string, object>;
             }
             catch (Exception ex)
             {
@@ -88,10 +88,10 @@ namespace LorreZo.Control
             Q("#pick").SetStyleAttr("display", "none");
 
             loadStrategy(1);
-            int strategyId = (int)dictionary["strategy_id"];
+            int strategyId = (int)allocInfo["strategy_id"];
             Q("#strategy_id").SetValue(strategyId, true);
 
-            bool allocMoreZone = (bool)dictionary["alloc_more_zone"];
+            bool allocMoreZone = (bool)allocInfo["alloc_more_zone"];
             if (allocMoreZone)
             {
                 Q("#alloc_more_zone").SetState(ElementState.STATE_CHECKED, 0, true);
