@@ -176,7 +176,7 @@ namespace LorreZo.Control
                 isUnion = isUnion
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == IDOK)
             {
                 var qp = new Dictionary<string, object>();
                 // Only in union mode are the normal filters combined with the imported codes.
@@ -263,21 +263,21 @@ namespace LorreZo.Control
                 var positionId = row["position_id"];
                 var positionNo = row["position_no"];
 
-                Q("#goods_list").ForEach((e1) =>
+                Q("#goods_list").ForEach((tr) =>
                 {
                     // A recommendation applies only to rows with the same defect flag. A row whose
                     // source bin equals the recommended bin is marked deleted, because moving
                     // stock to the same bin means nothing.
-                    if (e1.GetData("defect", false) == defect)
+                    if (tr.GetData("defect", false) == defect)
                     {
-                        if (positionId.ToInteger() == e1.GetData("from_position_id", 0))
+                        if (positionId.ToInteger() == tr.GetData("from_position_id", 0))
                         {
-                            e1.SetAttr("deleted", string.Empty);
+                            tr.SetAttr("deleted", string.Empty);
                         }
                         else
                         {
-                            e1.SetData("to_position_id", positionId);
-                            e1.Field("to_position_no").SetValue(positionNo);
+                            tr.SetData("to_position_id", positionId);
+                            tr.Field("to_position_no").SetValue(positionNo);
                         }
                     }
                 }, string.Format("[data-spec_id={0}]", spec_id));
@@ -370,7 +370,7 @@ namespace LorreZo.Control
                 SpecId = specId
             };
 
-            if (this.DoModal<PositionSelectWindow, PositionSelectParams>(null, args) == 1)
+            if (this.DoModal<PositionSelectWindow, PositionSelectParams>(null, args) == IDOK)
             {
                 // A negative position id comes from a special bin, which cannot be a target.
                 if (args.PositionId < 0)
@@ -530,7 +530,7 @@ namespace LorreZo.Control
                 });
                 // The only button ends the dialog with 7, so a non-1 result means any error found
                 // stops the save.
-                if (dialogResult != 1)
+                if (dialogResult != IDOK)
                 {
                     return false;
                 }
@@ -566,8 +566,7 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        var obj = DB.Call("wms.StockCollect.create", head, details, isSubmit ? 1 : 0, string.Empty);
-                        this.collectId = (int)obj;
+                        this.collectId = (int)DB.Call("wms.StockCollect.create", head, details, isSubmit ? 1 : 0, string.Empty);
                     }
                 }
                 else
@@ -635,7 +634,7 @@ namespace LorreZo.Control
                 LockZoneId = true
             };
 
-            if (this.DoModal<PositionSelectWindow, PositionSelectParams>(null, args) == 1)
+            if (this.DoModal<PositionSelectWindow, PositionSelectParams>(null, args) == IDOK)
             {
                 if (args.PositionId < 0)
                 {
