@@ -72,9 +72,9 @@ namespace LorreZo.Control
             // Appending options can change the shown value, so it is saved first and put back at
             // the end.
             var oldValue = e.StringValue;
-            var result = LDB.Rows("SELECT province_id,name FROM province");
+            var provinces = LDB.Rows("SELECT province_id,name FROM province");
             Element popup = e.FindFirst("popup");
-            result.ForEach(row =>
+            provinces.ForEach(row =>
             {
                 popup.Append(new Element("option", row["name"]).SetAttr("value", row["province_id"]));
             });
