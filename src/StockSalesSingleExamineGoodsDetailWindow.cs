@@ -205,7 +205,7 @@ namespace LorreZo.Control
                 Type = OPER_REASON_TYPE.SALES_REVERT,
                 AllowZero = true
             };
-            if (this.DoModal<RejectedCheckWindow, RejectedCheckParams>(null, args, null) != 1)
+            if (this.DoModal<RejectedCheckWindow, RejectedCheckParams>(null, args, null) != IDOK)
             {
                 return;
             }
@@ -217,9 +217,9 @@ namespace LorreZo.Control
 
         void MakeStockoutOrderRevert(List<int> orders, int reasonId, string forcePwd, int revertToType, bool isReleaseReserve)
         {
-            IList ret = DB.Call("wms.stockout.Sales.revertToCheck", orders, reasonId, forcePwd, revertToType, isReleaseReserve) as IList;
+            IList errorRows = DB.Call("wms.stockout.Sales.revertToCheck", orders, reasonId, forcePwd, revertToType, isReleaseReserve) as IList;
             tradeList.DbRefresh();
-            if (ret.Count == 0)
+            if (errorRows.Count == 0)
             {
                 HideErrorList();
             }
@@ -245,7 +245,7 @@ namespace LorreZo.Control
                             "错误原因"
                         }
                     },
-                    Rows = ret,
+                    Rows = errorRows,
                     Buttons = buttons,
                     Click = delegate (Window self, string btnSource)
                     {
@@ -255,10 +255,10 @@ namespace LorreZo.Control
                             self.Alert("选择要驳回的订单");
                             return;
                         }
-                        string forcePwd2 = GetForceRevertPwd();
+                        string forceRevertPwd = GetForceRevertPwd();
                         if (doRevert)
                         {
-                            MakeStockoutOrderRevert(selectedErrRows, reasonId, forcePwd2, revertToType, isReleaseReserve);
+                            MakeStockoutOrderRevert(selectedErrRows, reasonId, forceRevertPwd, revertToType, isReleaseReserve);
                         }
                     }
                         
@@ -266,7 +266,7 @@ namespace LorreZo.Control
             }
             // Orders not in the failure list count as reverted, e.g. 5 selected and 2 failed adds
             // 3; each forced-revert pass adds its own successes.
-            int revertTradeCount = orders.Count - ret.Count;
+            int revertTradeCount = orders.Count - errorRows.Count;
             args.revert += revertTradeCount;
             if (showType == 1)
             {
@@ -294,7 +294,7 @@ namespace LorreZo.Control
             };
             if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] {
                         input
-                    }, null) == 1)
+                    }, null) == IDOK)
             {
                 doRevert = true;
                 return input.Value;
