@@ -100,7 +100,7 @@ namespace LorreZo.Control
         {
             GoodsSpecSelectParams p = new GoodsSpecSelectParams();
             p.Multiple = true;
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) != 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) != IDOK)
             {
                 return;
             }
@@ -141,7 +141,7 @@ namespace LorreZo.Control
         {
             GoodsSuiteSelectParams p = new GoodsSuiteSelectParams();
             p.Multiple = true;
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p) != 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p) != IDOK)
             {
                 return;
             }
@@ -220,7 +220,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = maxCount
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) != 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) != IDOK)
             {
                 return;
             }
@@ -385,7 +385,7 @@ namespace LorreZo.Control
             args.mode = 1;
             GoodsSpecSelectParams p = new GoodsSpecSelectParams();
             p.Multiple = true;
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) != 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) != IDOK)
             {
                 return;
             }
