@@ -171,7 +171,7 @@ namespace LorreZo.Control
         {
             var platformId = args.platformId;
             var subPlatformId = args.subPlatformId;
-            var list = DB.Call("setting.Shop.getPartSyncList", platformId, subPlatformId) as IDictionary<string, object>;
+            var partSyncOptions = DB.Call("setting.Shop.getPartSyncList", platformId, subPlatformId) as IDictionary<string, object>;
             var popup = Q("#shop_info").Field("logistics_part_sync");
             // Old options are cleared first so that repeated calls do not append duplicates.
             if (popup.Q("popup").ChildrenCount > 0)
@@ -180,7 +180,7 @@ namespace LorreZo.Control
                 var node = popup.Q("popup");
                 node.Clear();
             }
-            foreach (var item in list)
+            foreach (var item in partSyncOptions)
             {
                 popup.FillOptions(new OptionList() { { item.Key, item.Value } });
             }
@@ -347,7 +347,7 @@ namespace LorreZo.Control
                 // Example: {1,2,5} becomes {0,1,4}.
                 determinedStepIndexList[i]--;
             }
-            int num = 1;
+            int stepNum = 1;
             for (int i = 0; i < 5; i++)
             {
                var selectorStr = stepSelectors[i];
@@ -358,7 +358,7 @@ namespace LorreZo.Control
                    Q(selectorStr).SetStyleAttr("display", "block");
                    // Visible steps are numbered in sequence from 1, so skipped steps leave no gap
                    // in the numbering.
-                   Q(numSelecterStr).SetValue(num++);
+                   Q(numSelecterStr).SetValue(stepNum++);
                    // The last visible step hides its trailing :last-child element unless it is
                    // step 4, which is the final step of the page.
                    if (i == determinedStepIndexList[determinedStepIndexList.Count - 1] && i != 4)
