@@ -445,10 +445,10 @@ namespace LorreZo.Control
 
             if (authorizeInfo != null)
             {
-                bool flag = false;
+                bool hasDisableNames = false;
                 if (!string.IsNullOrEmpty(disableNames))
                 {
-                    flag = true;
+                    hasDisableNames = true;
                 }
                 foreach (KeyValuePair<string, object> newAuthorizeKvp in authorizeInfo)
                 {
@@ -457,7 +457,7 @@ namespace LorreZo.Control
                     {
                         continue;
                     }
-                    if (flag)
+                    if (hasDisableNames)
                     {
                         if (newAuthorizeKvp.Value != null && disableNames.IndexOf(newAuthorizeKvp.Key + ",") >= 0)
                         {
@@ -695,7 +695,7 @@ namespace LorreZo.Control
             List<IDictionary<string, object>> extraField, string maxHeader, IDictionary<string, object> fieldClassSets = null, bool showHeader = true)
         {
             var templateItemObjs = (List<object>)JSON.Decode(authTemplateJson);
-            var templateItemObjs2 = (List<object>)JSON.Decode(maxHeader);
+            var maxHeaderItemObjs = (List<object>)JSON.Decode(maxHeader);
             Element trElement = new Element("tr");
             int maxHeaderCount = buildTableAndHeader(maxHeader, containerElement, extraField, trElement, showHeader, fieldClassSets);
             if (extraField != null && maxHeaderCount > 0)
@@ -707,7 +707,7 @@ namespace LorreZo.Control
             }
             for (int i = 0; i < maxHeaderCount; i++)
             {
-                createNewTdFieldElement(i, templateItemObjs2, trElement, fieldClassSets);
+                createNewTdFieldElement(i, maxHeaderItemObjs, trElement, fieldClassSets);
             }
             if (authorizeInfo != null)
             {
@@ -720,8 +720,8 @@ namespace LorreZo.Control
                     }
                     if ("platform_id".Equals(newAuthorizeKvp.Key))
                     {
-                        var text = LorreZo.Service.Session.Transform("wms_platform", newAuthorizeKvp.Value);
-                        fieldElement.Parent.Q("[outer]").SetValue(text);
+                        var platformName = LorreZo.Service.Session.Transform("wms_platform", newAuthorizeKvp.Value);
+                        fieldElement.Parent.Q("[outer]").SetValue(platformName);
                         fieldElement.SetValue(newAuthorizeKvp.Value);
                     }
                     else
@@ -778,17 +778,16 @@ namespace LorreZo.Control
         }
         public static Element createEditElement()
         {
-            var widgetElement = new Element("edit");
-            return widgetElement;
+            return new Element("edit");
         }
 
         public static Element createFieldElement(string name)
         {
             Element tempElement = new Element("div");
-            Element temp = new Element("div").SetAttr("field", name).SetAttr("style","display:none");
-            Element temp2 = new Element("div").SetAttr("outer", string.Empty);
-            tempElement.Append(temp);
-            tempElement.Append(temp2);
+            Element fieldElement = new Element("div").SetAttr("field", name).SetAttr("style","display:none");
+            Element outerElement = new Element("div").SetAttr("outer", string.Empty);
+            tempElement.Append(fieldElement);
+            tempElement.Append(outerElement);
 
             return tempElement;
         }
