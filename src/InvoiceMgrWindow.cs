@@ -215,7 +215,7 @@ namespace LorreZo.Control
         [Click("#btn_raw_invoice")]
         private void OnClickRawInvoice()
         {
-            if (DoModal<RawInvoiceWindow, int>(null, 0) == 1)
+            if (DoModal<RawInvoiceWindow, int>(null, 0) == IDOK)
             {
                 Alert("原始发票下载完成");
             }
@@ -305,7 +305,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = 1000
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // This query carries only the import type and the imported numbers. The filter
                 // bar, including the dates, is not applied.
@@ -420,7 +420,7 @@ namespace LorreZo.Control
                 CustomerId = tr.GetData("customer_id", 0)
             };
             // The dialog must return 1, and it fills TradeId with the trade to attach.
-            if (DoModal<TradeSelectWindow, TradeSelectParams>(null, param) != 1) { return; }
+            if (DoModal<TradeSelectWindow, TradeSelectParams>(null, param) != IDOK) { return; }
             Model.DB.Call("finance.invoice.InvoiceOrder.addTrade", tr.RecId(), param.TradeId);
             Alert("添加完成");
             Q("#invoice_list").DbRefresh();
@@ -492,7 +492,7 @@ namespace LorreZo.Control
                 Title = "共选中" + invoiceIds.Count + "条发票信息，本次发送会忽略已有邮箱地址的发票，但不会修改已有信息"
             };
             InputField[] inputFields = { textInput };
-            if (DoModal<InvoiceTextInputWindow, InputField[]>(null, inputFields) != 1) { return; }
+            if (DoModal<InvoiceTextInputWindow, InputField[]>(null, inputFields) != IDOK) { return; }
             // The typed value is sent as is, and invoices that already have an address are skipped
             // by the call.
             Model.DB.Call("finance.invoice.InvoiceOrder.sendEmailForUpdateAddress", invoiceIds, textInput.Value);
@@ -591,7 +591,7 @@ namespace LorreZo.Control
         {
             // This returns the rows that failed in this pass. Forced retries come back through
             // this method with forceCheck set to true.
-            var list = Model.DB.Call("finance.invoice.InvoiceOrder.batchCheck", ids, forceCheck) as IList<object>;
+            var newErrorList = Model.DB.Call("finance.invoice.InvoiceOrder.batchCheck", ids, forceCheck) as IList<object>;
             //重新确认发票时，上一次错误列表中需要剔除已经成功确认的发票编号
             if (errorList != null && errorList.Count > 0)
             {
@@ -602,14 +602,14 @@ namespace LorreZo.Control
                     .Where(o => !ids.Contains(o["order_id"] == null ? 0 : o["order_id"].ToInteger()))
                     .Cast<object>()
                     .ToList();
-                list.ForEach(o =>
+                newErrorList.ForEach(o =>
                 {
                     errorList.Add(o);
                 });
             }
             else
             {
-                errorList = list;
+                errorList = newErrorList;
             }
             if (errorList != null && errorList.Count > 0)
             {
@@ -723,7 +723,7 @@ namespace LorreZo.Control
                 InvoiceId = invoiceId,
                 platformType = tr.GetData("platform_type", 0)
             };
-            if (DoModal<InvoiceWindow, InvoiceParams>(null, param) != 1) { return; }
+            if (DoModal<InvoiceWindow, InvoiceParams>(null, param) != IDOK) { return; }
             //重新读取发票
             Model.Row r = Model.DB.Row("finance.invoice.InvoiceOrder.get", invoiceId);
             //刷新发票
@@ -745,7 +745,7 @@ namespace LorreZo.Control
             Element el = Q("#invoice_list>tr:checked:not([hidden])");
             int reasonId;
             ReasonSelectParams InParam = new ReasonSelectParams();
-            if (DoModal<FlushRedReasonSelectWindow, ReasonSelectParams>(null, InParam) != 1)
+            if (DoModal<FlushRedReasonSelectWindow, ReasonSelectParams>(null, InParam) != IDOK)
             { return; }
             reasonId = InParam.ReasonID;
             // A ReasonID of 0 means no reason was picked, even if the dialog returned 1.
@@ -1195,8 +1195,8 @@ namespace LorreZo.Control
             string end_date = Q("#end_date").StringValue;
             // The call must return a boxed int, or the cast throws. A result of -1 is shown as "*"
             // rather than as a number.
-            int num = (int)Model.DB.Call("finance.invoice.InvoiceOrder.getWaitFlushRedInvoiceCount", start_date, end_date);
-            Q("#wait_flush_red_num").SetValue(num == -1 ? "*" : num.ToString());
+            int waitFlushRedNum = (int)Model.DB.Call("finance.invoice.InvoiceOrder.getWaitFlushRedInvoiceCount", start_date, end_date);
+            Q("#wait_flush_red_num").SetValue(waitFlushRedNum == -1 ? "*" : waitFlushRedNum.ToString());
         }
     }
 }
