@@ -241,7 +241,7 @@ namespace LorreZo.Control
                 Multiple = canSelectBatch
             };
             // 打开订单选择窗口
-            if (DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, parms) != 1)
+            if (DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, parms) != IDOK)
             {
                 return;
             };
