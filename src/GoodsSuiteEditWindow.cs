@@ -607,11 +607,11 @@ namespace LorreZo.Control
 
             #region "明细数据检查"
             //无字段权限
-            Element temp = Info.Q("widget[no_right][changed]");
+            Element changedNoRightElem = Info.Q("widget[no_right][changed]");
             var noRightElems = Info.A("widget[no_right]");
-            if (temp != null)
+            if (changedNoRightElem != null)
             {
-                string noRightLabel = temp.Parent.GetText();
+                string noRightLabel = changedNoRightElem.Parent.GetText();
                 Alert("无" + noRightLabel.Replace(":", string.Empty) + "字段权限");
                 return;
             }
