@@ -409,8 +409,7 @@ namespace LorreZo.Control
         private void OnAgSettingChange()
         {
             // A value of 0 means the AG setting is off, so the delay fields are locked.
-            var val = this.Field("is_ag_supported").IntegerValue;
-            if (val == 0)
+            if (this.Field("is_ag_supported").IntegerValue == 0)
             {
                 Q("edit[field=ag_delay_hour]").SetState(ElementState.STATE_DISABLED, 0, true);
                 Q("edit[field=ag_delay_minute]").SetState(ElementState.STATE_DISABLED, 0, true);
@@ -425,10 +424,9 @@ namespace LorreZo.Control
         [EditValueChanged("[field=ag_delay_minute]")]
         private void delayMintueChange(Element e)
         {
-            var val = e.IntegerValue;
             // Minutes above 60 are flagged as invalid. FinishStepOne rejects the same range on
             // submit.
-            if (val > 60)
+            if (e.IntegerValue > 60)
             {
                 e.SetAttr("invalid", string.Empty);
             }
