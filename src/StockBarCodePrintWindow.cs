@@ -232,7 +232,7 @@ namespace LorreZo.Control
                 Multiple = true,
                 WithNumber = true
             };
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, args, null) == 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, args, null) == IDOK)
             {
                 ClearWaitPrintBarGoods();
                 LoadGoodsSpecInfosBySpecId(args.SpecIds, args.Numbers);
@@ -301,7 +301,7 @@ namespace LorreZo.Control
         private void OnAddSuite()
         {
             var args = new GoodsSuiteSelectParams();
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, args, null) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, args, null) == IDOK)
             {
                 ClearWaitPrintBarGoods();
                 LoadSuiteBarcode(new List<int> { args.SuiteInfo.SuiteId });
@@ -350,10 +350,10 @@ namespace LorreZo.Control
                 // LoadSpecBarcode and LoadSuiteBarcode already added 1 per imported line, so only
                 // num - 1 is added here; an import num of 5 ends as 1 + 4. Lines with num 1 or
                 // less add nothing more.
-                int num = row["num"].ToInteger() - 1;
+                int extraCount = row["num"].ToInteger() - 1;
                 int type = row["type"].ToInteger();
                 int targetId = row["target_id"].ToInteger();
-                if (num <= 0)
+                if (extraCount <= 0)
                 {
                     continue;
                 }
@@ -365,7 +365,7 @@ namespace LorreZo.Control
                     if (tr != null)
                     {
                         int printCount = tr.Field("print_count").IntegerValue;
-                        tr.Field("print_count").SetValue(num + printCount, true);
+                        tr.Field("print_count").SetValue(extraCount + printCount, true);
                     }
  
                 }
@@ -374,7 +374,7 @@ namespace LorreZo.Control
                     if (tr != null)
                     {
                         int printCount = tr.Field("print_count").IntegerValue;
-                        tr.Field("print_count").SetValue(num + printCount, true);
+                        tr.Field("print_count").SetValue(extraCount + printCount, true);
                     }
                 }
             }
@@ -1246,7 +1246,7 @@ namespace LorreZo.Control
         {
             int warehouseId = Q("#warehouse_list").IntegerValue;
             var args = new StockInOrderSelectParams() { WarehouseId = warehouseId, Multiple = true };
-            if (this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, args, null) != 1)
+            if (this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, args, null) != IDOK)
             {
                 return;
             }
@@ -1319,7 +1319,7 @@ namespace LorreZo.Control
             }
             int warehouseId = Q("#warehouse_list").IntegerValue;
             var args = new StockInOrderSelectParams() { WarehouseId = warehouseId, Multiple = true };
-            if (this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, args, null) != 1)
+            if (this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, args, null) != IDOK)
             {
                 return;
             }
@@ -1392,7 +1392,7 @@ namespace LorreZo.Control
             }
             int warehouseId = Q("#warehouse_list").IntegerValue;
             var args = new StockInOrderSelectParams() { WarehouseId = warehouseId, Multiple = true, Direct = true };
-            if (this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, args, null) != 1)
+            if (this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, args, null) != IDOK)
             {
                 return;
             }
@@ -1444,7 +1444,7 @@ namespace LorreZo.Control
         {
             int warehouseId = Q("#warehouse_list").IntegerValue;
             var args = new StockOutOrderSelectParams() { WarehouseId = warehouseId, Multiple = true };
-            if (this.DoModal<StockOutOrderMultiSelectWindow2, StockOutOrderSelectParams>(null, args, null) != 1)
+            if (this.DoModal<StockOutOrderMultiSelectWindow2, StockOutOrderSelectParams>(null, args, null) != IDOK)
             {
                 return;
             }
@@ -1503,7 +1503,7 @@ namespace LorreZo.Control
                 args.Status = new int[1] {40} ;  //选取采购单，状态为以入库的采购单
                 args.StockinStatus = new int[3] { 0, 1, 5 };
             }
-            if (this.DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, args, null) != 1)
+            if (this.DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, args, null) != IDOK)
             {
                 return;
             }
@@ -1566,7 +1566,7 @@ namespace LorreZo.Control
                 { "is_select", true },
                 { "warehouse_id", Q("#warehouse_list").IntegerValue }
             };
-            if (this.DoModal<StockWrongBarcodeWindow, Dictionary<string, object>>(null, args, null) != 1)
+            if (this.DoModal<StockWrongBarcodeWindow, Dictionary<string, object>>(null, args, null) != IDOK)
             {
                 return;
             }
@@ -1606,8 +1606,8 @@ namespace LorreZo.Control
                 Element tr = tbody.Q(string.Format("[rec_id={0}][data-purchase_no=''][type=1]", recId));
                 // Find returns the matching id or 0, so a row is added only when its spec is in
                 // the requested list and the id is not 0.
-                bool a = SpecIds.Find(specId => specId == specID) > 0;
-                if (tr == null && a)
+                bool isRequestedSpec = SpecIds.Find(specId => specId == specID) > 0;
+                if (tr == null && isRequestedSpec)
                 {
                     Element newTr = specClone.Clone();
                     tbody.Append(newTr, true);
@@ -1749,7 +1749,7 @@ namespace LorreZo.Control
         private void DisplayTotalCount()
         {
             Element ele = Q("#goods_list");
-            int num = 0;
+            int totalCount = 0;
             for (int i = 1; i < ele.ChildrenCount; i++) 
             {
                 Element el = ele.Child(i);
@@ -1767,9 +1767,9 @@ namespace LorreZo.Control
                 {
                      continue;
                 }
-                num += printCount; 
+                totalCount += printCount; 
             }
-            Q("#total_num").SetValue(num, true);
+            Q("#total_num").SetValue(totalCount, true);
         }
 
         [Click("#btn_barcode")]
