@@ -56,13 +56,13 @@ namespace LorreZo.Control
                     {
                         tr.Field("remark").SetValue(args.Remarks[index]);
                     }
-                    decimal num = tr.Field("num").DecimalValue;
+                    decimal recommandNum = tr.Field("num").DecimalValue;
                     tr.Field("real_num").SetValue(args.Numbers[index]);
                     // When the setting is on, recommand_num is num minus stock_num. Otherwise it
                     // equals num.
                     if (isRecommandNumSet)
-                        num -= tr.Field("stock_num").DecimalValue;
-                    tr.Field("recommand_num").SetValue(ModelUtils.ToGoodsNum(num));
+                        recommandNum -= tr.Field("stock_num").DecimalValue;
+                    tr.Field("recommand_num").SetValue(ModelUtils.ToGoodsNum(recommandNum));
                 }
 
                 Element tb = Q("#purchase_apply_detail");
@@ -175,7 +175,7 @@ namespace LorreZo.Control
         {
             int warehouseId = Q("#apply_warehouse_id").IntegerValue;
             GoodsSpecSelectParams param = new GoodsSpecSelectParams { Multiple = true };
-            if (DoModal<GoodsSpecSelectWindow,GoodsSpecSelectParams>(null, param) == 1)
+            if (DoModal<GoodsSpecSelectWindow,GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.SpecIds.Count; i++)
                 {
@@ -198,8 +198,8 @@ namespace LorreZo.Control
                         // adapter having filled the row already.
                         if (isRecommandNumSet)
                         {
-                            decimal temp = trNew.Field("num").Value.ToDecimal(0) - trNew.Field("stock_num").Value.ToDecimal(0);
-                            trNew.Field("recommand_num").SetValue(temp.ToString());
+                            decimal recommandNum = trNew.Field("num").Value.ToDecimal(0) - trNew.Field("stock_num").Value.ToDecimal(0);
+                            trNew.Field("recommand_num").SetValue(recommandNum.ToString());
                         }
                     }
                     else
@@ -280,9 +280,9 @@ namespace LorreZo.Control
                 tr.Field("stock_num").SetValue(row["stock_num"]);
                 if (isRecommandNumSet)
                 {
-                   decimal temp = tr.Field("num").DecimalValue;
-                   temp -= row["stock_num"].ToDecimal(0);
-                   tr.Field("recommand_num").SetValue(ModelUtils.ToGoodsNum(temp));
+                   decimal recommandNum = tr.Field("num").DecimalValue;
+                   recommandNum -= row["stock_num"].ToDecimal(0);
+                   tr.Field("recommand_num").SetValue(ModelUtils.ToGoodsNum(recommandNum));
                }
             }));
         }
@@ -295,16 +295,15 @@ namespace LorreZo.Control
         private void OnValueChange(Element e)
         {
             Element currentTr = e.SelectParent("tr");
-            string temp = e.Attr("field");
+            string fieldName = e.Attr("field");
             // If the cell's own field is flagged invalid, focus is cleared and nothing is
             // recalculated, so derived quantities never follow a bad value.
-            if (currentTr.Exists(("td[field=" + temp + "][invalid]")))
+            if (currentTr.Exists(("td[field=" + fieldName + "][invalid]")))
             {
                 e.SetState(ElementState.STATE_FOCUS, 0);
                 return;
             }
-            string fieldName = "num";
-            if (temp == fieldName)
+            if (fieldName == "num")
             {
                 // With the recommended-quantity setting on, recommand_num is num minus stock on
                 // hand, and it can go negative. Example: num 10 with stock 4 gives 6, and num 3
@@ -417,26 +416,26 @@ namespace LorreZo.Control
                 Element field_real_num = trNew.Field("real_num");
                 // A new scanned row starts at 1. When the setting is on, recommand_num becomes 1
                 // minus stock, for example stock 3 gives -2. real_num stays 1.
-                decimal temp_1 = 1;
-                decimal temp_2 = 1;
+                decimal recommandNum = 1;
+                decimal realNum = 1;
                 if (isRecommandNumSet)
                 {
-                    temp_1 -= trNew.Field("stock_num").Value.ToDecimal(0);
+                    recommandNum -= trNew.Field("stock_num").Value.ToDecimal(0);
                 }
-                field_recommand_num.SetValue(ModelUtils.ToGoodsNum(temp_1));
-                field_real_num.SetValue(ModelUtils.ToGoodsNum(temp_2));
+                field_recommand_num.SetValue(ModelUtils.ToGoodsNum(recommandNum));
+                field_real_num.SetValue(ModelUtils.ToGoodsNum(realNum));
             }
             else
             {
 
                 Element field_num = tr.Field("num");
                 Element field_real_num = tr.Field("real_num");
-                Element temp = tr.Field("recommand_num");
-                decimal recommandNum = temp.Value.ToDecimal(0);
+                Element field_recommand_num = tr.Field("recommand_num");
+                decimal recommandNum = field_recommand_num.Value.ToDecimal(0);
                 recommandNum += 1;
                 field_num.SetValue(ModelUtils.ToGoodsNum(field_num.DecimalValue + 1));
                 field_real_num.SetValue(ModelUtils.ToGoodsNum(field_real_num.DecimalValue + 1));
-                temp.SetValue(ModelUtils.ToGoodsNum(recommandNum));
+                field_recommand_num.SetValue(ModelUtils.ToGoodsNum(recommandNum));
                 listViewItemSetChecked(tr);
             }
             CalcGoodsTotal();
@@ -817,8 +816,8 @@ namespace LorreZo.Control
                 else
                 {
                     purchase_apply["rec_id"] = purchaseApplyId;
-                    int temp = (int)DB.Call("purchase.PurchaseApply.update", purchase_apply, details, deleteIDs, isSubmit);
-                    Q("#purchase_apply").SetData("version_id", temp);
+                    int versionId = (int)DB.Call("purchase.PurchaseApply.update", purchase_apply, details, deleteIDs, isSubmit);
+                    Q("#purchase_apply").SetData("version_id", versionId);
                 }
                 return true;
             }
@@ -888,7 +887,7 @@ namespace LorreZo.Control
                 return;
             }
             ProviderSelectParams param = new ProviderSelectParams();
-            if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, param) == 1)
+            if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, param) == IDOK)
             {
                 rows.ForEach(e =>
                 {
@@ -973,9 +972,9 @@ namespace LorreZo.Control
             }
             if (numChange != null)
             {
-                ForEach(element1 =>
+                ForEach(tr =>
                 {
-                    numChange(element1);
+                    numChange(tr);
                 }, selector);
             }
             CalcGoodsTotal();
