@@ -141,10 +141,9 @@ namespace LorreZo.Control
             // appearing on each open until the dialog returns 1.
             Window.SetTimeout(() =>
             {
-                bool show = LDB.Cfg.Get("purchase_order_first_open_changed_menu_bar", true);
-                if (show)
+                if (LDB.Cfg.Get("purchase_order_first_open_changed_menu_bar", true))
                 {
-                    if (DoModal<MenubarUpdateNoticeWindow, string>(null, string.Empty) == 1)
+                    if (DoModal<MenubarUpdateNoticeWindow, string>(null, string.Empty) == IDOK)
                     {
                         LDB.Cfg["purchase_order_first_open_changed_menu_bar"] = false;
                     }
@@ -173,7 +172,7 @@ namespace LorreZo.Control
         private void OnClickSkuArriveDate()
         {
             var inputField = new DateTimeInput { Title = "预计到货日期:", CheckValid = false };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != IDOK) return;
             var SkuArriveDate = inputField.Value;
             var recIds = Q("#purchase_order_detail_list").SelectedRowsId(false);
             if (recIds.Count == 0)
@@ -191,7 +190,7 @@ namespace LorreZo.Control
         private void OnClickSkuArriveDateMouseDown(Element e)
         {
             var inputField = new DateTimeInput { Title = "预计到货日期:", CheckValid = false };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != IDOK) return;
             var SkuArriveDate = inputField.Value;
 
             var recId = e.Parent.RecId();
@@ -233,14 +232,14 @@ namespace LorreZo.Control
                 return;
             }
             //打开协同在采购这里显示的页面
-            if (DoModal<CooperateInfoWindow, int>(null, 0) == 1) return;
+            if (DoModal<CooperateInfoWindow, int>(null, 0) == IDOK) return;
 
         }
 
         [Click("#ad_info")]
         private void OnClickAdInfo()
         {
-            if (DoModal<PurchaseCoordinationDescWindow, bool>(null, true) == 1) return;
+            if (DoModal<PurchaseCoordinationDescWindow, bool>(null, true) == IDOK) return;
 
         }
 
@@ -364,7 +363,7 @@ namespace LorreZo.Control
             {
                 warehouseInput.Value = warehouseIdLast;
             }
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { warehouseInput }) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { warehouseInput }) != IDOK) return;
             int warehouseId = warehouseInput.Value;
             LDB.Cfg.Set("purchase_import_create_warehouse", warehouseId);
             object result = Q("[import_code=purchase_demand_order]").Import("purchase.imp.PurchaseOrderDemandImport", warehouseId);
@@ -389,7 +388,7 @@ namespace LorreZo.Control
             {
                 warehouseInput.Value = warehouseIdLast;
             }
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { warehouseInput }) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { warehouseInput }) != IDOK) return;
             int warehouseId = warehouseInput.Value;
             LDB.Cfg.Set("purchase_import_create_warehouse", warehouseId);
             object result = Q("[import_code=purchase_drp_demand_order]").Import("purchase.imp.PurchaseOrderDrpDemandImport", warehouseId);
@@ -530,7 +529,7 @@ namespace LorreZo.Control
                 ColumnName = "采购单号",
                 MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 var queryParam = new Dictionary<string, object>();
                 Q("#purchase_order_list").DbPageBind2("purchase.PurchaseOrder.query", purchaseOrderCustHeaders, queryParam, param.ColumnData);
@@ -556,8 +555,8 @@ namespace LorreZo.Control
             int warehouseID = e.GetData("warehouse_id", 0); ;
 
             Q("#purchase_flag").SetValue(flagID);
-            int n = e.GetData("note_count", 0);
-            Q("#note_count").SetValue(n > 0 ? n.ToString() : string.Empty);
+            int noteCount = e.GetData("note_count", 0);
+            Q("#note_count").SetValue(noteCount > 0 ? noteCount.ToString() : string.Empty);
             this.BindTab("#bottom_tabs", OnBindTab, purchaseID, warehouseID);
         }
 
@@ -737,7 +736,7 @@ namespace LorreZo.Control
                 return;
             }
             var param = new PurchaseOrderMergeParams { purchaseIDs = purchaseIds, purchaseInfoList = purchaseInfoList };
-            if (this.DoModal<PurchaseOrderMerge, PurchaseOrderMergeParams>(null, param) == 1)
+            if (this.DoModal<PurchaseOrderMerge, PurchaseOrderMergeParams>(null, param) == IDOK)
             {
                 Alert("合并完成!");
                 // The merge dialog reports the surviving order. The other merged rows are removed
@@ -752,8 +751,8 @@ namespace LorreZo.Control
                 }
 
                 Row order = DB.Row("purchase.PurchaseOrder.queryOneOrderInfoAdapter", mainId);
-                Element e1 = Q(string.Format("#purchase_order_list >tr[rec_id = {0}]", mainId));
-                e1.Bind(order, "purchase_id", "purchase.PurchaseOrder.query");
+                Element mainOrderTr = Q(string.Format("#purchase_order_list >tr[rec_id = {0}]", mainId));
+                mainOrderTr.Bind(order, "purchase_id", "purchase.PurchaseOrder.query");
                 Q("#purchase_order_detail_list").DbRefresh();
             }
         }
@@ -841,7 +840,7 @@ namespace LorreZo.Control
                 return;
             }
             var inputField = new TextInput { Title = "请输入备注内容:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != IDOK)
                 return;
 
             var remark = inputField.Value.Trim();
@@ -892,7 +891,7 @@ namespace LorreZo.Control
                 checkedOrderNotRefApplyOrder = checkedOrderNotRefApplyOrder,
                 OrderType = orderType
             };
-            if (DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, param) == 1)
+            if (DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, param) == IDOK)
             {
                 Row order = DB.Row("purchase.PurchaseOrder.queryOneOrderInfoAdapter", orderID);
                 tr.Bind(order, "purchase_id", "purchase.PurchaseOrder.query");
@@ -1252,10 +1251,9 @@ namespace LorreZo.Control
                 return;
             }
             var param = new TextInput { Title = "请输入采购单强制审核密码", Password = true };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }) == IDOK)
             {
-                string pwd = param.Value;
-                MakePurchaseOrderCheck(ids, "采购单强制审核失败原因", 1, pwd);
+                MakePurchaseOrderCheck(ids, "采购单强制审核失败原因", 1, param.Value);
                 RefreshSelectedOrders(ids);
             }
         }
@@ -1316,18 +1314,17 @@ namespace LorreZo.Control
                     Q("#purchase_order_list").DbRefresh();
                     break;
                 case "mnu_force_check":
-                    List<int> ids2 = self.Q("#error_list").SelectedRowsId(true);
-                    if (ids2.Count == 0)
+                    List<int> forceCheckIds = self.Q("#error_list").SelectedRowsId(true);
+                    if (forceCheckIds.Count == 0)
                     {
                         self.Alert("选择采购单");
                         return;
                     }
                     var param = new TextInput { Title = "请输入采购单强制审核密码", Password = true };
-                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }) == 1)
+                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }) == IDOK)
                     {
-                        string pwd2 = param.Value;
-                        MakePurchaseOrderCheck(ids2, "采购单强制审核失败原因", 1, pwd2);
-                        RefreshSelectedOrders(ids2);
+                        MakePurchaseOrderCheck(forceCheckIds, "采购单强制审核失败原因", 1, param.Value);
+                        RefreshSelectedOrders(forceCheckIds);
                         Q("#purchase_order_list").DbRefresh();
                     }
                     break;
@@ -1367,7 +1364,7 @@ namespace LorreZo.Control
             { "purchaseId", purchaseId },
         }
             };
-            if (DoModal<Order1688CorrelationTextInputWindow, InputField[]>(null, new InputField[] { purchaseAccountInput, platformCode, purchaseIdInput }) != 1) return;
+            if (DoModal<Order1688CorrelationTextInputWindow, InputField[]>(null, new InputField[] { purchaseAccountInput, platformCode, purchaseIdInput }) != IDOK) return;
 
 
             List<int> ids = new List<int>();
@@ -1386,7 +1383,7 @@ namespace LorreZo.Control
                 return;
             }
             var param = new ReasonSelectParams { Title = "驳回审核原因", Type = OPER_REASON_TYPE.PURCHASE_REVERT };
-            if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, param) != 1) return;
+            if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, param) != IDOK) return;
             var reasonId = param.ReasonID;
             if (reasonId == 0)
             {
@@ -1583,7 +1580,7 @@ namespace LorreZo.Control
                 return;
             }
             var inputField = new TextInput { Title = "请输入追加备注:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != IDOK) return;
             var remark = inputField.Value.Trim();
             if (string.IsNullOrEmpty(remark))
             {
@@ -1614,7 +1611,7 @@ namespace LorreZo.Control
             }
             string expecTime = string.Empty;
             var inputField = new DateTimeInput { Title = "请输入预到货时间:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != 1) return;
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }) != IDOK) return;
             expecTime = inputField.Value.ToString();
             // Both values are compared as strings, so the check only holds while the input's text
             // sorts like this year-first format.
@@ -1945,7 +1942,7 @@ namespace LorreZo.Control
             {
                 purchaseIds = ids
             };
-            if (this.DoModal<PurchaseGoodsSummaryWindow, PurchaseGoodsSummaryParams>(null, param) == 1)
+            if (this.DoModal<PurchaseGoodsSummaryWindow, PurchaseGoodsSummaryParams>(null, param) == IDOK)
             {
             }
         }
@@ -1961,7 +1958,7 @@ namespace LorreZo.Control
             }
             int orderId = tr.RecId();
             var param = new NoteEditParams { Type = 10, OrderId = orderId };
-            if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+            if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
             {
                 Q(string.Format("#purchase_order_list > tr[rec_id={0}]", orderId)).SetData("note_count", param.NoteCount, true);
                 Q("#note_count").SetValue(param.NoteCount);
@@ -1976,7 +1973,7 @@ namespace LorreZo.Control
             var tr = Q("#note_list > tr:checked");
             if (tr == null) return;
             var param = new NoteEditParams { NoteRecId = tr.RecId(), Message = tr.Field("message").Text };
-            if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+            if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -2001,7 +1998,7 @@ namespace LorreZo.Control
             param.objectName = tr.Field("provider_name").StringValue;
             param.objectType = 2;
 
-            if (DoModal<NewServiceCaseWindow, TaskParams>(null, param) != 1) return;
+            if (DoModal<NewServiceCaseWindow, TaskParams>(null, param) != IDOK) return;
         }
 
         [Command("#mnu_show_servicecase")]
@@ -2068,8 +2065,8 @@ namespace LorreZo.Control
             // 采购单预到货时间
             string expectArriveTimeStr = tr.Field("expect_arrive_time").StringValue;
 
-            var logisticsNoInput2 = new DateTimeInput { Title = "预计到货时间:", Value = expectArriveTimeStr, CheckValid = false };
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNoInput, logisticsCoIdInput, postFeePayTypeInput, postFeeInput, logisticsNoInput2 }) == 1)
+            var estiArriveTimeInput = new DateTimeInput { Title = "预计到货时间:", Value = expectArriveTimeStr, CheckValid = false };
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNoInput, logisticsCoIdInput, postFeePayTypeInput, postFeeInput, estiArriveTimeInput }) == IDOK)
             {
                 var param = new Dictionary<string, object>();
                 param.Add("logistics_no", logisticsNoInput.Value);
@@ -2077,7 +2074,7 @@ namespace LorreZo.Control
                 param.Add("postfee_pay_type", postFeePayTypeInput.Value);
                 param.Add("post_fee", postFeeInput.Value);
                 param.Add("purchase_id", purchaseId);
-                param.Add("esti_arrive_time", logisticsNoInput2.Value);
+                param.Add("esti_arrive_time", estiArriveTimeInput.Value);
                 DB.Call("purchase.PurchaseOrder.createPurchaseLogistics", param);
                 Q("#purchase_order_logistics_list").DbRefresh();
             }
@@ -2121,14 +2118,14 @@ namespace LorreZo.Control
                 AllowEmpty = true
             };
 
-            var logisticsNoInput2 = new DateTimeInput
+            var estiArriveTimeInput = new DateTimeInput
             {
                 Title = "预计到货时间:",
                 Value = logisticsTr.GetData("esti_arrive_time", null),
                 CheckValid = false
             };
 
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNoInput, logisticsCoIdInput, postFeePayTypeInput, postFeeInput, logisticsNoInput2 }) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNoInput, logisticsCoIdInput, postFeePayTypeInput, postFeeInput, estiArriveTimeInput }) == IDOK)
             {
                 var param = new Dictionary<string, object>();
                 param.Add("logistics_no", logisticsNoInput.Value);
@@ -2137,7 +2134,7 @@ namespace LorreZo.Control
                 param.Add("postfee_pay_type", postFeePayTypeInput.Value);
                 param.Add("post_fee", postFeeInput.Value);
                 param.Add("rec_id", logisticsTr.RecId());
-                param.Add("esti_arrive_time", logisticsNoInput2.Value);
+                param.Add("esti_arrive_time", estiArriveTimeInput.Value);
                 DB.Call("purchase.PurchaseOrder.updatePurchaseLogistics", param);
                 Q("#purchase_order_logistics_list").DbRefresh();
             }
@@ -2322,15 +2319,15 @@ namespace LorreZo.Control
             // Otherwise the last option whose name contains "PDF" or "pdf" is used.
             foreach (var o in A("#printer_list_tmp option"))
             {
-                string n = o.Text;
-                if (n.Equals(findPdf))
+                string printerName = o.Text;
+                if (printerName.Equals(findPdf))
                 {
                     findPrint = findPdf;
                     break;
                 }
-                if (n.Contains("PDF") || n.Contains("pdf"))
+                if (printerName.Contains("PDF") || printerName.Contains("pdf"))
                 {
-                    findPrint = n;
+                    findPrint = printerName;
                 }
             }
             if (string.IsNullOrEmpty(findPrint))
@@ -2378,22 +2375,22 @@ namespace LorreZo.Control
                 }
             }
             // 可能有未能下载的
-            bool foo = false;
+            bool allFilesExist = false;
             // Polls up to 50 times at 100 ms, about five seconds, for every accepted file to
             // appear. After that the list is returned anyway, and createShareHtml skips files that
             // still do not exist.
-            for (int t = 0; t < 50 && !foo; t++)
+            for (int t = 0; t < 50 && !allFilesExist; t++)
             {
-                foo = true;
+                allFilesExist = true;
                 foreach (var filePath in files)
                 {
                     if (!File.Exists(filePath))
                     {
-                        foo = false;
+                        allFilesExist = false;
                         break;
                     }
                 }
-                if (!foo)
+                if (!allFilesExist)
                 {
                     Thread.Sleep(100);
                 }
@@ -2430,7 +2427,7 @@ namespace LorreZo.Control
                             try
                             {
                                 byte[] bytes = File.ReadAllBytes(localPath);
-                                string str = Convert.ToBase64String(bytes);
+                                string base64 = Convert.ToBase64String(bytes);
                                 // A comma goes before every entry except the first, which keeps
                                 // the array literal valid.
                                 if (first)
@@ -2442,7 +2439,7 @@ namespace LorreZo.Control
                                     sw.Write(",");
                                 }
                                 sw.Write("\"");
-                                sw.Write(str);
+                                sw.Write(base64);
                                 sw.Write("\"");
                                 try
                                 {
@@ -2526,7 +2523,7 @@ namespace LorreZo.Control
                 return;
             }
             int purchaseId = tr.RecId();
-            if (this.DoModal<PurchaseOrderConfirmWindow, int>(null, purchaseId) != 1) return;
+            if (this.DoModal<PurchaseOrderConfirmWindow, int>(null, purchaseId) != IDOK) return;
         }
 
         [ButtonStateChanged("#print_purchase_onway_type")]
@@ -2680,7 +2677,7 @@ namespace LorreZo.Control
                 purchaseID = orderID,
                 isCopy = true
             };
-            if (DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, param) == 1)
+            if (DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, param) == IDOK)
             {
                 Q("#purchase_order_list").DbRefresh();
                 Q("#purchase_order_detail_list").DbRefresh();
@@ -2783,7 +2780,7 @@ namespace LorreZo.Control
                 wmsCode = wmsCode
             };
 
-            if (DoModal<PurchaseJdSubscribeStockinWindow, PurchaseSubcribeParams>(null, param) == 1)
+            if (DoModal<PurchaseJdSubscribeStockinWindow, PurchaseSubcribeParams>(null, param) == IDOK)
             {
                 Q("#purchase_order_list").DbRefresh();
             }
@@ -2904,7 +2901,7 @@ namespace LorreZo.Control
                 param.purchaseNos = purchaseNos;
                 param.purchaseOrderNos = purchaseOrderNoList;
                 param.type = 0;
-                if (DoModal<VirtualWarehouseAllocationStrategyWindow, VirtualWarehouseAllocationParams>(null, param) == 1)
+                if (DoModal<VirtualWarehouseAllocationStrategyWindow, VirtualWarehouseAllocationParams>(null, param) == IDOK)
                 {
                     Alert("创建成功");
                     return;
