@@ -571,7 +571,7 @@ namespace LorreZo.Control
                 sync2CsRemark = true
             };
             var res = DoModal<StockSalesMultiLogisticsWindow, StockSalesMultiLogisticsInfo>(null, act);
-            if (res == 1)
+            if (res == IDOK)
             {
                 Q("#logistics_list").DbRefresh();
             }
@@ -725,7 +725,7 @@ namespace LorreZo.Control
         /// </summary>
         private void printLogistics(Dictionary<int, List<int>> logisticsToOrderMap)
         {
-            var res = false;
+            var refusedReprint = false;
             bool repeatPrint = false;
             // repeatPrint ends up reflecting only the last group checked, and that value is what
             // the permission check below uses.
@@ -735,11 +735,11 @@ namespace LorreZo.Control
                 repeatPrint = (bool)DB.Call("wms.stockout.Sales.isPrintedLogisticsOrder", orderIds);
                 if (repeatPrint && !Confirm("存在已经打印的物流单，是否重复打印？"))
                 {                    
-                    res = true;
+                    refusedReprint = true;
                     break;
                 }
             }
-            if (res)
+            if (refusedReprint)
                 return;
 
             if (repeatPrint && !ModelUtils.HasRight("stock_salesout_print_free", true))
@@ -1712,19 +1712,19 @@ namespace LorreZo.Control
 
                 var logisticsIdList = new List<int>();
                 var logisticsElementList = Q("#logistics_list");
-                int logisticsIdTemp = 0;
+                int rowLogisticsId = 0;
                 var isIdentical = false;
                 if (logisticsElementList.NoneSelectedRow())
                 {
                     logisticsElementList.ForEach((Element tr) =>
                     {
-                        logisticsIdTemp = tr.GetData("logistics_id", 0);
-                        if (logisticsIdList.Contains(logisticsIdTemp))
+                        rowLogisticsId = tr.GetData("logistics_id", 0);
+                        if (logisticsIdList.Contains(rowLogisticsId))
                         {                         
                             return;
                         }
-                        logisticsIdList.Add(logisticsIdTemp);
-                        var printerName = LDB.Cfg.Get("print_printer_logistics_" + logisticsIdTemp, string.Empty);
+                        logisticsIdList.Add(rowLogisticsId);
+                        var printerName = LDB.Cfg.Get("print_printer_logistics_" + rowLogisticsId, string.Empty);
                         if (packPrinterName != string.Empty && packPrinterName == printerName)
                         {
                             isIdentical = true;
@@ -1736,13 +1736,13 @@ namespace LorreZo.Control
                 {
                     logisticsElementList.ForEach((Element tr) =>
                     {
-                        logisticsIdTemp = tr.GetData("logistics_id", 0);
-                        if (logisticsIdList.Contains(logisticsIdTemp))
+                        rowLogisticsId = tr.GetData("logistics_id", 0);
+                        if (logisticsIdList.Contains(rowLogisticsId))
                         {
                             return;
                         }
-                        logisticsIdList.Add(logisticsIdTemp);
-                        var printerName = LDB.Cfg.Get("print_printer_logistics_" + logisticsIdTemp, string.Empty);
+                        logisticsIdList.Add(rowLogisticsId);
+                        var printerName = LDB.Cfg.Get("print_printer_logistics_" + rowLogisticsId, string.Empty);
                         if (packPrinterName != string.Empty && packPrinterName == printerName)
                         {
                             isIdentical = true;
