@@ -161,8 +161,7 @@ namespace LorreZo.Control
         private void ShowHistoryContainer()
         {
             // This key spells "histoy". It must match the key written in OnShowSnListChange.
-            bool show = LDB.Cfg.Get("assist_histoy_show", true);
-            if (show)
+            if (LDB.Cfg.Get("assist_histoy_show", true))
             {
                 // The switch is inverted: its value is false when the history panel is shown and
                 // true when it is hidden.
@@ -597,8 +596,8 @@ namespace LorreZo.Control
                     DoModal<OaTaskAppendHandleWindow, OaTaskAppendHandleParams>(null, qps);
                     break;
                 case 3: // 取消
-                    var status3 = tr.GetData("status", -1);
-                    if (status3 != 10 && status3 != 20)
+                    var taskStatus = tr.GetData("status", -1);
+                    if (taskStatus != 10 && taskStatus != 20)
                     {
                         Alert("事务状态不正确！");
                         return;
@@ -892,10 +891,10 @@ namespace LorreZo.Control
             // also avoids changing the list while enumerating it.
             foreach (Object entity in mHistoryList)
             {
-                var obj = (IDictionary<string,Object>)entity;
-                var objPl = obj.GetValue("copyStr", String.Empty);
-                var erpStr = (String)objPl;
-                if (erpStr.Equals(copyStr))
+                var historyEntry = (IDictionary<string,Object>)entity;
+                var entryCopyValue = historyEntry.GetValue("copyStr", String.Empty);
+                var entryCopyStr = (String)entryCopyValue;
+                if (entryCopyStr.Equals(copyStr))
                 {
                     mHistoryList.Remove(entity);
                     break;
@@ -974,11 +973,11 @@ namespace LorreZo.Control
                 // its place and is not moved to the newest position.
                 foreach (Object entity in mHistoryList)
                 {
-                    var obj = (IDictionary<string,Object>)entity;
-                    var objPl = obj.GetValue("copyStr", String.Empty);
-                    var objStr = objPl.ToString();
-                    var lastStr = assistHistory.GetValue("copyStr", String.Empty).ToString();
-                    if (lastStr.CompareTo(objStr) == 0)
+                    var historyEntry = (IDictionary<string,Object>)entity;
+                    var entryCopyValue = historyEntry.GetValue("copyStr", String.Empty);
+                    var entryCopyStr = entryCopyValue.ToString();
+                    var newCopyStr = assistHistory.GetValue("copyStr", String.Empty).ToString();
+                    if (newCopyStr.CompareTo(entryCopyStr) == 0)
                     {
                         return;
                     }
@@ -1007,7 +1006,7 @@ namespace LorreZo.Control
             for (int i = assistHistoryList.Count - 1; i >= 0; i--)
             {
                 Object entity = assistHistoryList[i];
-                var obj = (IDictionary<string,Object>)entity;
+                var historyEntry = (IDictionary<string,Object>)entity;
                 Element trElement = new Element("tr");
 
                 // td1
@@ -1015,12 +1014,12 @@ namespace LorreZo.Control
                 trElement.Append(td1Element);
 
                 // td1 nick_name
-                var nickName = obj.GetValue("nickName", String.Empty);
+                var nickName = historyEntry.GetValue("nickName", String.Empty);
                 Element nickNameElement = new Element("div", nickName);
                 nickNameElement.SetValue(nickName);
                 td1Element.Append(nickNameElement);
 
-                var copyStr = obj.GetValue("copyStr", String.Empty);
+                var copyStr = historyEntry.GetValue("copyStr", String.Empty);
                 Element copyElement = new Element("div", copyStr);
                 copyElement.SetAttr("class", "copy_info");
                 
@@ -1087,10 +1086,10 @@ namespace LorreZo.Control
             int flagId = tr.GetData("flag_id", 0);
             Q("#trade_flag").SetValue(flagId);
 
-            Dictionary<string, object> m = tr.Inputs("[field]:not([not_update]):not([not_insert])");
-            Q("#buyer_message").SetValue(m["buyer_message"]);
-            Q("#cs_remark").SetValue(m["cs_remark"]);
-            Q("#print_remark").SetValue(m["print_remark"]);
+            Dictionary<string, object> rowInputs = tr.Inputs("[field]:not([not_update]):not([not_insert])");
+            Q("#buyer_message").SetValue(rowInputs["buyer_message"]);
+            Q("#cs_remark").SetValue(rowInputs["cs_remark"]);
+            Q("#print_remark").SetValue(rowInputs["print_remark"]);
 
             var tradeStatus = tr.GetData("trade_status", 0).ToInteger();
             // The cs_remark title gets the remark_title class only for these three statuses.
@@ -1645,10 +1644,10 @@ namespace LorreZo.Control
             {
                 return;
             }
-            string no = e.StringValue;
+            string logisticsNo = e.StringValue;
             // An empty tracking number also closes any open tracking window, so it does not go on
             // showing a different parcel.
-            if (no == string.Empty)
+            if (logisticsNo == string.Empty)
             {
                 Alert("物流单号为空或对应出库单未出库");
                 LogisticsTrackfastWindow logisticsTrackActWin =
@@ -1677,7 +1676,7 @@ namespace LorreZo.Control
             var qps = new LogisticsTrackParams
             {
                 logisticsId = logisticsId,
-                logisticsNo = no,
+                logisticsNo = logisticsNo,
                 phone = mobile
             };
             var acConf = (IDictionary<string, Object>)DB.Call("statistic.GoodsSendStatistic.queryLogisticsAppointByShop", shopId, logisticsId);
