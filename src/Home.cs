@@ -31,10 +31,10 @@ namespace LorreZo.Control
             {
                 // Any failure of the query is swallowed, and the method then returns an empty JSON
                 // array.
-                var retVal = DB.BackRows("oa.Notification.queryMine");
-                foreach (var x in retVal)
+                var notificationRows = DB.BackRows("oa.Notification.queryMine");
+                foreach (var notificationRow in notificationRows)
                 {
-                    rows.Add(x.ToDictionary());
+                    rows.Add(notificationRow.ToDictionary());
                 }
             }
             catch (Exception)
@@ -45,8 +45,8 @@ namespace LorreZo.Control
         }
         public string GetNewCompanyNotify()
         {
-            var retVal = (IDictionary<string, object>)DB.BackLockCall("oa.Notification.getNewCompanyNotify");
-            return JSON.Stringify(retVal);
+            var companyNotify = (IDictionary<string, object>)DB.BackLockCall("oa.Notification.getNewCompanyNotify");
+            return JSON.Stringify(companyNotify);
         }
         public void CallComplaintAndSuggestions()
         {
@@ -152,12 +152,12 @@ namespace LorreZo.Control
                 // afterwards.
                 Window.FromName("MainWindow").Xcall("Open", target);
                 //元素API打开页面，内存性能更好
-                var e = Window.FromName(target);
-                if (e == null)
+                var targetWindow = Window.FromName(target);
+                if (targetWindow == null)
                 {
                     return;
                 }
-                e.webExc(args, true);
+                targetWindow.webExc(args, true);
             }
             finally
             {
@@ -414,10 +414,8 @@ namespace LorreZo.Control
             {
                 // The separator that follows the exchange item is destroyed together with the
                 // queue item, so no stray line is left behind.
-                var e1 = mainWin.Q("li[target=PreOrderExchangeWindow] + hr");
-                e1.Destroy();
-                var e2 = mainWin.Q("li[target=PreOrderQueueWindow]");
-                e2.Destroy();
+                mainWin.Q("li[target=PreOrderExchangeWindow] + hr").Destroy();
+                mainWin.Q("li[target=PreOrderQueueWindow]").Destroy();
             }
         }
 
@@ -486,8 +484,8 @@ namespace LorreZo.Control
                 // one found.
                 for (int i = msgs.Count - 1; i >= 0; i--)
                 {
-                    var m = msgs[i];
-                    if (m.ContainsKey("topic") && ((string)m["topic"]) == ((string)msg["topic"]))
+                    var queuedMsg = msgs[i];
+                    if (queuedMsg.ContainsKey("topic") && ((string)queuedMsg["topic"]) == ((string)msg["topic"]))
                     {
                         msgs.RemoveAt(i);
                     }
@@ -542,17 +540,17 @@ namespace LorreZo.Control
         {
             // An open message window is updated with the whole queue instead of a second window
             // being created.
-            var w = (NotifyMsgWindow)Window.FromName("NotifyMsgWindow");
-            if (w != null)
+            var msgWindow = (NotifyMsgWindow)Window.FromName("NotifyMsgWindow");
+            if (msgWindow != null)
             {
-                w.addNum(msgs);
+                msgWindow.addNum(msgs);
                 return;
             }
             // The queue list itself is handed over, so the window sees later changes made to msgs.
-            var retVal = new NotifyMsgParams();
-            retVal.msgs = msgs;
-            retVal.owner = this;
-            MakeWindow<NotifyMsgWindow, NotifyMsgParams>(null, retVal);
+            var msgParams = new NotifyMsgParams();
+            msgParams.msgs = msgs;
+            msgParams.owner = this;
+            MakeWindow<NotifyMsgWindow, NotifyMsgParams>(null, msgParams);
         }
     }
     [Window(Title = "任务通知", View = "help/welcomemessage.html", Width = 450, Height = 200, Style = Style.WS_VISIBLE | Style.WS_CLIPCHILDREN | Style.WS_TABSTOP)]
@@ -563,29 +561,29 @@ namespace LorreZo.Control
 
         protected override void OnLoad()
         {
-            var l = Q("#list");
+            var list = Q("#list");
             var template = Q("div.temp > div.line");
             foreach (var d in args)
             {
-                var m = template.Clone();
-                m.Q(".txt").SetText(d["text"]);
+                var line = template.Clone();
+                line.Q(".txt").SetText(d["text"]);
                 if ("action".In(d))
                 {
-                    m.SetAttr("action", d["action"]);
+                    line.SetAttr("action", d["action"]);
                 }
                 if ("order_type".In(d))
                 {
-                    m.SetAttr("order_type", d["order_type"]);
+                    line.SetAttr("order_type", d["order_type"]);
                 }
                 if ("num".In(d))
                 {
-                    m.Q(".num").SetText(d["num"].ToString());
+                    line.Q(".num").SetText(d["num"].ToString());
                 }
-                l.Append(m);
+                list.Append(line);
                 // The color is applied to the line after it has been appended to the list.
                 if ("color".In(d))
                 {
-                    m.SetStyleAttr("color", d["color"]);
+                    line.SetStyleAttr("color", d["color"]);
                 }
             }
         }
@@ -628,9 +626,9 @@ namespace LorreZo.Control
         void OnClickOk()
         {
             // 知识搜索
-            var q = Q("#keyword").StringValue;
+            var keyword = Q("#keyword").StringValue;
             // The keyword is escaped as a query value, and a null value becomes an empty search.
-            var url = "https://www.yuque.com/search?type=content&scope=wdterpqjb&tab=group&p=1&sence=undefined&q=" + Uri.EscapeDataString(q ?? "");
+            var url = "https://www.yuque.com/search?type=content&scope=wdterpqjb&tab=group&p=1&sence=undefined&q=" + Uri.EscapeDataString(keyword ?? "");
             Utils.ShellExec(url);
         }
     }
