@@ -127,8 +127,7 @@ namespace LorreZo.Control
 
         protected void loadMixedCodeCheck(int type = -1)
         {
-            int mixed = DB.Cfg.Get("stockin_forbid_mixing", 0);
-            if (mixed == 0)
+            if (DB.Cfg.Get("stockin_forbid_mixing", 0) == 0)
             {
                 return;
             }
@@ -213,19 +212,19 @@ namespace LorreZo.Control
                 StockinStatus = new int[] { 0, 1, 5 },
                 OrderType = PurchaseOrderType.SELECTED_ORDER_TYPE
             };
-            if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, prams, null) != 1)
+            if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, prams, null) != IDOK)
             {
                 return;
             }
 
             List<int> idList = new List<int>();
             Dictionary<int, int> versdic = new Dictionary<int, int>();
-            foreach (PurchaseOrderInfo i in prams.PurchaseOrderList)
+            foreach (PurchaseOrderInfo orderInfo in prams.PurchaseOrderList)
             {
-                idList.Add(i.PurchaseId);
+                idList.Add(orderInfo.PurchaseId);
                 // Dictionary.Add throws if the picker returns the same order twice, and the detail
                 // rows below look up the version by purchase id, so each id must appear once.
-                versdic.Add(i.PurchaseId, i.VersionId);
+                versdic.Add(orderInfo.PurchaseId, orderInfo.VersionId);
             }
 
             try
@@ -241,29 +240,29 @@ namespace LorreZo.Control
 
                 Q("#purchase_order_list").DbBind("purchase.PurchaseOrder.queryBatchPurchaseAdapter", idList);
 
-                RowSet res = DB.Rows("purchase.PurchaseOrder.queryDetailByPurchaseIDs", idList);
-                foreach (Row r in res)
+                RowSet detailRows = DB.Rows("purchase.PurchaseOrder.queryDetailByPurchaseIDs", idList);
+                foreach (Row detailRow in detailRows)
                 {
-                    int pid = r["purchase_id"].ToInteger();
-                    Dictionary<int, List<object>> dic;
+                    int purchaseId = detailRow["purchase_id"].ToInteger();
+                    Dictionary<int, List<object>> specDetails;
                     // GetValue returns null for an order not yet in the map, so a new spec
                     // dictionary is started for it.
-                    if (purchaseMap.GetValue(pid, null) != null)
+                    if (purchaseMap.GetValue(purchaseId, null) != null)
                     {
-                        dic = purchaseMap[pid];
+                        specDetails = purchaseMap[purchaseId];
                     }
                     else
                     {
-                        dic = new Dictionary<int, List<object>>();
+                        specDetails = new Dictionary<int, List<object>>();
                     }
                     // Each purchaseMap entry is a positional list: [0] expected quantity, [1]
                     // quantity allocated to this order, [2] remark, [3] order version. Every
                     // reader indexes it by these positions, so the order must not change.
-                    List<object> detail = new List<object> { r["num"].ToDecimal(0M), 0M, r["remark"], versdic[pid] };
+                    List<object> detail = new List<object> { detailRow["num"].ToDecimal(0M), 0M, detailRow["remark"], versdic[purchaseId] };
                     // A spec that appears twice on the same order keeps only the last row's
                     // quantity and remark.
-                    dic[r["spec_id"].ToInteger()] = detail;
-                    purchaseMap[pid] = dic;
+                    specDetails[detailRow["spec_id"].ToInteger()] = detail;
+                    purchaseMap[purchaseId] = specDetails;
                 }
                 UpdateGoodsCount("#order_detail_list> tr:not(.header):not(.lv_filter)", "all");
             }
@@ -652,12 +651,12 @@ namespace LorreZo.Control
                     {
                         // The lookup throws KeyNotFoundException if a spec with a quantity has no
                         // visible, non-deleted row in the grouped list.
-                        List<object> be = specBatchExpire[specId];
-                        tempValue["batch_id"] = be[0];
-                        tempValue["production_date"] = be[1];
-                        tempValue["validity_days"] = be[2];
-                        tempValue["expire_date"] = be[3];
-                        tempValue["remark"] = be[4];
+                        List<object> batchExpire = specBatchExpire[specId];
+                        tempValue["batch_id"] = batchExpire[0];
+                        tempValue["production_date"] = batchExpire[1];
+                        tempValue["validity_days"] = batchExpire[2];
+                        tempValue["expire_date"] = batchExpire[3];
+                        tempValue["remark"] = batchExpire[4];
 
                         dataList.Add(tempValue);
                     }
@@ -705,12 +704,12 @@ namespace LorreZo.Control
         [Htmlayout.Click(".btn_sel_batch")]
         protected void OnClickBatchSelect(Element e)
         {
-            Element p = e.Parent;
-            if (p == null)
+            Element td = e.Parent;
+            if (td == null)
             {
                 return;
             }
-            Element tr = p.Parent;
+            Element tr = td.Parent;
             if (tr == null)
             {
                 return;
@@ -719,16 +718,16 @@ namespace LorreZo.Control
             int warehouseId = Q("#warehouse_list").IntegerValue;
             string spec_no = tr.Field("spec_no").StringValue;
 
-            StockBatchSelectParams bp = new StockBatchSelectParams
+            StockBatchSelectParams batchParams = new StockBatchSelectParams
             {
                 WarehouseId = warehouseId,
                 OtherBatch = false,
                 SpecNo = spec_no
             };
-            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, bp, null) == 1)
+            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, batchParams, null) == IDOK)
             {
-                p.Q("[field='batch_no']").SetValue(bp.BatchNO);
-                tr.SetData("batch_id", bp.BatchId).SetAttr("changed", "1");
+                td.Q("[field='batch_no']").SetValue(batchParams.BatchNO);
+                tr.SetData("batch_id", batchParams.BatchId).SetAttr("changed", "1");
             }
         }
 
@@ -742,7 +741,7 @@ namespace LorreZo.Control
                 return;
             }
             int validity_type = tr.GetData("validity_type", 0);
-            DateTime be = DateTime.Parse(expire_date);
+            DateTime expireTime = DateTime.Parse(expire_date);
             int validity_days = tr.Q("td[field='validity_days']").IntegerValue;
             IDictionary<string, object> _cfg = DB.Cfg.GetBatch(
                 "stock_expire_query_yellow_ratio",
@@ -766,9 +765,9 @@ namespace LorreZo.Control
             // window.
             if (validity_type == 0)
             {
-                yflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round((double)validity_days * yelowRatio / 100.0 + yelowDays))), be);
-                bflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round((double)validity_days * blueRatio / 100.0 + blueDays))), be);
-                rflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round((double)validity_days * redRatio / 100.0 + redDays))), be);
+                yflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round((double)validity_days * yelowRatio / 100.0 + yelowDays))), expireTime);
+                bflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round((double)validity_days * blueRatio / 100.0 + blueDays))), expireTime);
+                rflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round((double)validity_days * redRatio / 100.0 + redDays))), expireTime);
                 // Red is tested first, then blue, then yellow, so a row that meets several
                 // thresholds gets the most urgent mark.
                 if (rflag == 1)
@@ -794,9 +793,9 @@ namespace LorreZo.Control
             }
             else
             {
-                yflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round(validity_days * 30.0 * yelowRatio / 100.0 + yelowDays))), be);
-                bflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round(validity_days * 30.0 * blueRatio / 100.0 + blueDays))), be);
-                rflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round(validity_days * 30.0 * redRatio / 100.0 + redDays))), be);
+                yflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round(validity_days * 30.0 * yelowRatio / 100.0 + yelowDays))), expireTime);
+                bflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round(validity_days * 30.0 * blueRatio / 100.0 + blueDays))), expireTime);
+                rflag = DateTime.Compare(DateTime.Now.Add(TimeSpan.FromDays(Math.Round(validity_days * 30.0 * redRatio / 100.0 + redDays))), expireTime);
                 if (rflag == 1)
                 {
                     tr.Q("[field='check_yellow_red']").SetStyleAttr("background-color", "pink");
