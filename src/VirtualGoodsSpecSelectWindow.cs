@@ -142,7 +142,7 @@ namespace LorreZo.Control
 
             Element selectRows = Q("#spec_select_list");
             Element lastTr = null;
-            Element temp = Q("#goods_spec_temp > tr");
+            Element rowTemplate = Q("#goods_spec_temp > tr");
 
             // Each checked goods row makes one result row per warehouse returned by the stock
             // query. Rows are keyed by warehouse, spec and defect, so choosing the same variant
@@ -159,7 +159,7 @@ namespace LorreZo.Control
                     if (lastTr == null)
                     {
                         var fields = selectTr.Fields(true, "warehouse_name", "spec_no", "goods_no", "goods_name", "short_name", "goods_label_names", "goods_brand", "spec_code", "spec_name", "defect");
-                        lastTr = temp.Clone();
+                        lastTr = rowTemplate.Clone();
                         selectRows.Append(lastTr);
                         lastTr.Bind(fields).SetData("spec_id", specId).SetData("warehouse_id", warehouseId).SetData("defect" ,defect).Field("goods_num").SetValue(1);
                         lastTr.Field("defect").SetValue(Session.Transform("yes_no", defect));
@@ -205,7 +205,7 @@ namespace LorreZo.Control
             Element selectRows = Q("#spec_select_list");
             int specId = selectRow.GetData("spec_id", 0);
             RowSet rowSet = DB.Rows("setting.strategy.VirtualWarehouse.queryVirtualStockBySpecIdRows", new List<int>((int[])Q("#warehouse_id").Value), specId);
-            Element temp = Q("#goods_spec_temp > tr");
+            Element rowTemplate = Q("#goods_spec_temp > tr");
             Element lastTr = null;
 
             rowSet.ForEach(element => {
@@ -225,7 +225,7 @@ namespace LorreZo.Control
                 if (lastTr == null)
                 {
                     var fields = selectRow.Fields(true, "warehouse_name", "spec_no", "goods_no", "goods_name", "short_name", "goods_label_names", "goods_brand", "spec_code", "spec_name", "defect");
-                    lastTr = temp.Clone();
+                    lastTr = rowTemplate.Clone();
                     selectRows.Append(lastTr);
                     // Rows start at 0 here; computeLockNum fills them in next.
                     lastTr.Bind(fields).SetData("spec_id", specId).SetData("warehouse_id", warehouseId).SetData("defect", defect).Field("goods_num").SetValue(0);
@@ -265,7 +265,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            Element temp = Q("#goods_spec_temp > tr");
+            Element rowTemplate = Q("#goods_spec_temp > tr");
             Element lastTr = null;
             Element selectRows = Q("#spec_select_list");
             // For each checked warehouse row, adds the variant from the focused detail row. specId
@@ -278,7 +278,7 @@ namespace LorreZo.Control
                 if (lastTr == null)
                 {
                      var fields = selectRow.Fields(true, "warehouse_name", "spec_no", "goods_no", "goods_name", "short_name", "goods_label_names", "goods_brand", "spec_code", "spec_name", "defect");
-                    lastTr = temp.Clone();
+                    lastTr = rowTemplate.Clone();
                     selectRows.Append(lastTr);
                     lastTr.Bind(fields).SetData("spec_id", specId).SetData("warehouse_id", warehouseId).SetData("defect", defect).Field("goods_num").SetValue(1);
                     lastTr.Field("defect").SetValue(Session.Transform("yes_no", defect));
@@ -303,7 +303,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            Element temp = Q("#goods_spec_mode2_temp > tr");
+            Element rowTemplate = Q("#goods_spec_mode2_temp > tr");
             Element lastTr = null;
             Element selectRows = Q("#spec_select_list_mode2");
             // Unlike the other pickers, picking an existing row again adds 1 to its quantity
@@ -316,7 +316,7 @@ namespace LorreZo.Control
                 if (lastTr == null)
                 {
                     var fields = tr.Fields(true, "spec_no", "goods_no", "goods_name", "short_name", "goods_label_names", "goods_brand", "spec_code", "spec_name", "defect");
-                    lastTr = temp.Clone();
+                    lastTr = rowTemplate.Clone();
                     selectRows.Append(lastTr);
                     lastTr.Bind(fields).SetData("spec_id", specId).SetData("warehouse_id", warehouseId).SetData("defect", defect).Field("goods_num").SetValue(1);
                     lastTr.Field("defect").SetValue(Session.Transform("yes_no", defect));
@@ -451,7 +451,7 @@ namespace LorreZo.Control
                 });
             
                 int supplyWarehouse = 0;
-                int tempStock = 0;
+                int maxRemainStock = 0;
                 warehouses.ForEach(element => {
                     int warehouseId = element.GetData("warehouse_id", 0);
                     int stock = args.specStock[specId][warehouseId];
@@ -460,24 +460,24 @@ namespace LorreZo.Control
                     if (stock < 0)
                         stock = 0;
 
-                    int num = 0;
+                    int shareNum = 0;
                     if (stock != 0){
-                        num = (int)Math.Floor((double)stock / totalStock * lockNum);
+                        shareNum = (int)Math.Floor((double)stock / totalStock * lockNum);
                         // Shares can exceed stock only when the lock is larger than the total
                         // stock; then the warehouse is capped at its stock and is not picked to
                         // take the remainder.
-                        if (num > stock)
+                        if (shareNum > stock)
                         {
-                            num = stock;
+                            shareNum = stock;
                         }
-                        else if (stock - num > tempStock)
+                        else if (stock - shareNum > maxRemainStock)
                         {
-                            tempStock = stock - num;
+                            maxRemainStock = stock - shareNum;
                             supplyWarehouse = warehouseId;
                         }
-                        leftStock = leftStock - num;
+                        leftStock = leftStock - shareNum;
                     }                    
-                    element.Q("#num_tmp_out").Q("#num_temp").SetValue(num);
+                    element.Q("#num_tmp_out").Q("#num_temp").SetValue(shareNum);
                 });
                 // The remainder is added without a stock check, so the receiving warehouse can end
                 // up above its available stock. If no warehouse was picked, the remainder is
@@ -485,9 +485,9 @@ namespace LorreZo.Control
                 if (leftStock != 0 && supplyWarehouse != 0)
                 {
                     Element supplyElE = selectRows.Q(string.Format(":root > tr[data-spec_id={0}][data-warehouse_id={1}][data-defect={2}]", specId, supplyWarehouse, defect)); ;
-                    int tmpNum = supplyElE.Q("#num_tmp_out").Q("#num_temp").GetValue().ToInteger() + leftStock;
+                    int supplyNum = supplyElE.Q("#num_tmp_out").Q("#num_temp").GetValue().ToInteger() + leftStock;
 
-                    supplyElE.Q("#num_tmp_out").Q("#num_temp").SetValue(tmpNum);
+                    supplyElE.Q("#num_tmp_out").Q("#num_temp").SetValue(supplyNum);
                 }
             }
         }
@@ -532,7 +532,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = 100
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args, null) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args, null) == IDOK)
             {
                 // With usePageParam the bar's search conditions are combined with the imported
                 // codes; otherwise only the codes are used.
