@@ -77,8 +77,7 @@ namespace LorreZo.Control {
 
         [Click("#show_goods_ext")]
         private void OnClickTarget() {
-            bool flag = this.Q("#show_goods_ext").BoolValue;
-            if (flag)
+            if (this.Q("#show_goods_ext").BoolValue)
                 SetAttr("goods_ext", true);
             else
                 RemoveAttr("goods_ext");
@@ -108,7 +107,7 @@ namespace LorreZo.Control {
             if (labels != null) {
                 // Length of the caption text. 0 means no label is shown, and above 0 means some
                 // caption text is present.
-                var ii = labels.GetValue().ToString().Length.ToInteger();
+                var captionLength = labels.GetValue().ToString().Length.ToInteger();
                 // temp_goods_label holds 1 when the "no label" option was checked, as set by
                 // changeTradeLable. It decides whether that option stays checked and whether "无"
                 // appears in the caption.
@@ -116,12 +115,12 @@ namespace LorreZo.Control {
                     Q("[qp='goods_label'] option[value='0']").SetState(ElementState.STATE_CHECKED);
                     // An empty caption shows "无" so the user can see the no-label filter is
                     // active.
-                    if (ii == 0) {
+                    if (captionLength == 0) {
                         labels.SetText("无", true);
                     }
                 } else {
                     Q("[qp='goods_label'] option[value='0']").SetState(0, ElementState.STATE_CHECKED);
-                    if (ii > 0) {
+                    if (captionLength > 0) {
                         // Strips the "无," prefix so the caption lists only real labels once the
                         // no-label option is cleared. If "无" is the only caption entry, it has no
                         // trailing comma and is left as is.
@@ -153,7 +152,7 @@ namespace LorreZo.Control {
             // Limits of 39 characters per value and 3000 rows are passed to the import dialog. The
             // same limits are used for the spec no and barcode imports below.
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入货品编号", ColumnName = "货品编号", MaxCharCount = 39, MaxRowCount = 3000 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 // The imported values replace the usual query parameters, so the flat-bar filters
                 // and the deleted=false rule from OnClickSearch are not sent with this query.
                 this.Q("#goods_list").DbPageBind2("goods.Goods.query", this.goodsCustHeaders, null, "goods_no", param.ColumnData);
@@ -163,14 +162,14 @@ namespace LorreZo.Control {
         [MouseClick("#btn_search_by_spec_no")]
         private void OnClickSearchBySpecNo() {
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39, MaxRowCount = 3000 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 this.Q("#goods_list").DbPageBind2("goods.Goods.query", this.goodsCustHeaders, null, "spec_no", param.ColumnData);
             }
         }
         [MouseClick("#btn_search_by_barcode")]
         private void OnClickSearchByBarcode() {
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入条码", ColumnName = "条码", MaxCharCount = 39, MaxRowCount = 3000 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 this.Q("#goods_list").DbPageBind2("goods.Goods.query", this.goodsCustHeaders, null, "barcode", param.ColumnData);
             }
         }
@@ -178,7 +177,7 @@ namespace LorreZo.Control {
         [Click("#btn_new_goods")]
         private void OnClickAddGoods() {
             GoodsEditParams param = new GoodsEditParams { isNew = true };
-            if (this.DoModal<GoodsEditWindow, GoodsEditParams>(null, param) == 1) {
+            if (this.DoModal<GoodsEditWindow, GoodsEditParams>(null, param) == IDOK) {
                 this.Q("#goods_list").DbRefresh();
             }
         }
@@ -196,8 +195,8 @@ namespace LorreZo.Control {
             // A dictionary result means the import failed, and its "error" entry is shown. A
             // successful import returns some other value and the list is refreshed.
             if (result is Dictionary<string, object>) {
-                var dic = result as IDictionary<string, object>;
-                this.Alert((string)dic["error"], false, "旺店通ERP旗舰版");
+                var errorResult = result as IDictionary<string, object>;
+                this.Alert((string)errorResult["error"], false, "旺店通ERP旗舰版");
                 return;
             }
             this.Q("#goods_list").DbRefresh();
@@ -294,7 +293,7 @@ namespace LorreZo.Control {
             bool isVirtualGoods = virtualGoodsNo.Equals(goodsNo);
             int type = e.GetData("goods_type", 0);
             GoodsEditParams param = new GoodsEditParams { goodsId = e.RecId(), isNew = false, view = (9 == type || isVirtualGoods) };
-            if (this.DoModal<GoodsEditWindow, GoodsEditParams>(null, param) == 1) {
+            if (this.DoModal<GoodsEditWindow, GoodsEditParams>(null, param) == IDOK) {
                 // After an edit only this row is reloaded and rebound, so the list keeps its
                 // paging and selection.
                 Row row = DB.Row("goods.Goods.get", param.goodsId);
@@ -419,27 +418,27 @@ namespace LorreZo.Control {
 
         [Click("#btn_show_goods_remark_exchange")]
         private void OnClickGoodsRemarkExchange() {
-            if (DoModal<GoodsRemarkExchangeWindow, Object>(null, new Object()) == 1) {
+            if (DoModal<GoodsRemarkExchangeWindow, Object>(null, new Object()) == IDOK) {
                 return;
             }
         }
 
         [Click("#btn_show_goods_equal_exchange")]
         private void OnClickGoodsEqualExchange() {
-            if (DoModal<GoodsSpecExchangeMappingWindow, Object>(null, new Object()) == 1) {
+            if (DoModal<GoodsSpecExchangeMappingWindow, Object>(null, new Object()) == IDOK) {
                 return;
             }
         }
         [Click("#btn_show_goods_stock_exchange")]
         private void OnClickGoodsStockExchange() {
-            if (DoModal<GoodsStockExchangeWindow, Object>(null, new Object()) == 1) {
+            if (DoModal<GoodsStockExchangeWindow, Object>(null, new Object()) == IDOK) {
                 return;
             }
         }
 
         [Click("#btn_show_spec_suite_exchange")]
         private void OnClickGoodsSpecSuiteExchange() {
-            if (DoModal(className: "GoodsSpecSuiteExchangeWindow", initParams: new Object()) == 1) {
+            if (DoModal(className: "GoodsSpecSuiteExchangeWindow", initParams: new Object()) == IDOK) {
                 return;
             }
         }
@@ -525,7 +524,7 @@ namespace LorreZo.Control {
             param["width"] = row["width"];
             param["height"] = row["height"];
             param["goods_type"] = selected.GetData("goods_type", 0);
-            if (this.DoModal<GoodsSuiteEditWindow, Dictionary<String, Object>>(null, param) == 1) {
+            if (this.DoModal<GoodsSuiteEditWindow, Dictionary<String, Object>>(null, param) == IDOK) {
                 this.Alert("转换成功 ！", false, "旺店通ERP旗舰版");
                 // The goods now lives as a bundle, so its row is removed from this list.
                 selected.Destroy(true, true);
@@ -545,7 +544,7 @@ namespace LorreZo.Control {
             IDictionary<string, object> goods = (IDictionary<string, object>)DB.Call("goods.Goods.get", goodsId);
             String washingLabel = goods["washing_label"] == null ? String.Empty : goods["washing_label"].ToString().Trim();
             GoodsWashingMarkParams param = new GoodsWashingMarkParams { washingLabel = washingLabel };
-            if (this.DoModal<GoodsWashingLabelWindow, GoodsWashingMarkParams>(null, param) == 1) {
+            if (this.DoModal<GoodsWashingLabelWindow, GoodsWashingMarkParams>(null, param) == IDOK) {
                 if (!this.Confirm("确定更新所选货品的水洗唛吗?", "旺店通ERP旗舰版")) {
                     return;
                 }
@@ -562,7 +561,7 @@ namespace LorreZo.Control {
                 return;
             }
             var param = new TmallWholeSubmitParams { goodsNo = selected.GetData("goods_no", string.Empty), goodsName = selected.Field("goods_name").StringValue, goodsId = selected.RecId() };
-            if (DoModal<TmallWholeSubmitWindow, TmallWholeSubmitParams>(null, param) == 1) {
+            if (DoModal<TmallWholeSubmitWindow, TmallWholeSubmitParams>(null, param) == IDOK) {
                 Alert("提报成功", false, "旺店通ERP旗舰版");
             }
         }
@@ -580,7 +579,7 @@ namespace LorreZo.Control {
                 return;
             }
             GoodsEditParams param = new GoodsEditParams { goodsId = selected.RecId(), isNew = true };
-            if (this.DoModal<GoodsEditWindow, GoodsEditParams>(null, param) == 1) {
+            if (this.DoModal<GoodsEditWindow, GoodsEditParams>(null, param) == IDOK) {
                 this.Q("#goods_list").DbRefresh();
             }
         }
@@ -675,7 +674,7 @@ namespace LorreZo.Control {
 
         [Click("#tax_code_setting")]
         private void OnClickTaxCodeSetting() {
-            if (DoModal<TaxGoodsCodeSelectWindow, object>(null, (object)null) == 1)
+            if (DoModal<TaxGoodsCodeSelectWindow, object>(null, (object)null) == IDOK)
                 this.Q("#mnu_chg_tax_code").DbRefresh();
         }
 
@@ -728,7 +727,7 @@ namespace LorreZo.Control {
                 return;
             }
 
-            if (this.DoModal<GoodsSpecScoreWindow, List<int>>(null, ids) == 1) {
+            if (this.DoModal<GoodsSpecScoreWindow, List<int>>(null, ids) == IDOK) {
                 el.DbRefresh();
             }
         }
@@ -763,7 +762,7 @@ namespace LorreZo.Control {
                 throw new AlertException("请选择行");
             }
             ProviderSelectParams param = new ProviderSelectParams();
-            if(DoModal<ProviderSelectWindow,ProviderSelectParams>(null,param) == 1){
+            if(DoModal<ProviderSelectWindow,ProviderSelectParams>(null,param) == IDOK){
                 List<Int32> goodsIds = new List<Int32>();
                 selected.ForEach(e=>{
                     goodsIds.Add(e.RecId());
