@@ -53,15 +53,14 @@ namespace LorreZo.Control
             }
             // When the flag is set, the rows are split into batches of at most 5000 relation units
             // each.
-            var save_relation_price_spilt = DB.Cfg.Get("save_relation_price_spilt", false);
-            if (save_relation_price_spilt)
+            if (DB.Cfg.Get("save_relation_price_spilt", false))
             {
                 //拆分保存，每次关联数量上限5000，如果超上限，再按剩余量拆分，分别保存
 
                 var result = new List<List<Dictionary<string, object>>>();
-                var tmpList = new List<Dictionary<string, object>>();
-                var tmp = new Dictionary<string, object>();
-                int dicSum = 0;
+                var batchRows = new List<Dictionary<string, object>>();
+                var batchRow = new Dictionary<string, object>();
+                int batchSum = 0;
 
                 foreach (var group in specificCostList)
                 {
@@ -76,57 +75,57 @@ namespace LorreZo.Control
                         while (relation_num > 5000)
                         {
                             relation_num -= 5000;
-                            tmp = new Dictionary<string, object>();
-                            tmp.Add("rec_id", group["rec_id"]);
-                            tmp.Add("relation_num", 5000);
-                            tmp.Add("num", num);
+                            batchRow = new Dictionary<string, object>();
+                            batchRow.Add("rec_id", group["rec_id"]);
+                            batchRow.Add("relation_num", 5000);
+                            batchRow.Add("num", num);
                             num -= 5000;
                             if (num < 0) num = 0;
-                            var newTmpList = new List<Dictionary<string, object>>();
-                            newTmpList.Add(tmp);
-                            result.Add(newTmpList);
+                            var singleBatch = new List<Dictionary<string, object>>();
+                            singleBatch.Add(batchRow);
+                            result.Add(singleBatch);
                         }
                     }
                     if (relation_num > 0)
                     {
                         // When the remainder would push the open batch over 5000, the batch is
                         // topped up to exactly 5000 and closed. The rest of the row starts a new
-                        // batch. For example, with dicSum 4000 and 2000 left, 1000 closes the
+                        // batch. For example, with batchSum 4000 and 2000 left, 1000 closes the
                         // batch and 1000 opens the next.
-                        if (relation_num + dicSum > 5000)
+                        if (relation_num + batchSum > 5000)
                         {
-                            int changecha = 5000 - dicSum;
-                            relation_num -= changecha;
-                            tmp = new Dictionary<string, object>();
-                            tmp.Add("rec_id", group["rec_id"]);
-                            tmp.Add("relation_num", changecha);
-                            tmp.Add("num", num);
-                            tmpList.Add(tmp);
-                            num -= changecha;
+                            int fillNum = 5000 - batchSum;
+                            relation_num -= fillNum;
+                            batchRow = new Dictionary<string, object>();
+                            batchRow.Add("rec_id", group["rec_id"]);
+                            batchRow.Add("relation_num", fillNum);
+                            batchRow.Add("num", num);
+                            batchRows.Add(batchRow);
+                            num -= fillNum;
                             if (num < 0) num = 0;
-                            result.Add(tmpList);
+                            result.Add(batchRows);
 
-                            dicSum = 0;
-                            tmpList = new List<Dictionary<string, object>>();
+                            batchSum = 0;
+                            batchRows = new List<Dictionary<string, object>>();
 
-                            tmp = new Dictionary<string, object>();
-                            tmp.Add("rec_id", group["rec_id"]);
-                            tmp.Add("relation_num", relation_num);
-                            tmp.Add("num", num);
-                            tmpList.Add(tmp);
-                            dicSum = relation_num;
+                            batchRow = new Dictionary<string, object>();
+                            batchRow.Add("rec_id", group["rec_id"]);
+                            batchRow.Add("relation_num", relation_num);
+                            batchRow.Add("num", num);
+                            batchRows.Add(batchRow);
+                            batchSum = relation_num;
                             continue;
                         }
-                        tmp = new Dictionary<string, object>();
-                        tmp.Add("rec_id", group["rec_id"]);
-                        tmp.Add("relation_num", relation_num);
-                        tmp.Add("num", num);
-                        tmpList.Add(tmp);
-                        dicSum += relation_num;
+                        batchRow = new Dictionary<string, object>();
+                        batchRow.Add("rec_id", group["rec_id"]);
+                        batchRow.Add("relation_num", relation_num);
+                        batchRow.Add("num", num);
+                        batchRows.Add(batchRow);
+                        batchSum += relation_num;
                     }
                 }
                 // The last open batch is always added, even when it is empty.
-                result.Add(tmpList);
+                result.Add(batchRows);
                 var hasError = false;
                 foreach (var item in result)
                 {
