@@ -139,7 +139,7 @@ namespace LorreZo.Control
             {
                 //编辑中优惠判断
                 string startTime = Q("#main_info").Field("start_time").GetValue().ToString();
-                DateTime onceTowTime = DateTime.Parse(startTime);
+                DateTime startDateTime = DateTime.Parse(startTime);
                 // Once the status is past 1, the rule can still be viewed but not saved.
                 if (status > 1)
                 {
@@ -295,7 +295,7 @@ namespace LorreZo.Control
                 Multiple = true,
             };
             Element goodsList = tag.FindFirst(".goods_list");
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == 1)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) == IDOK)
             {
                 AddSpec(param.SpecIds, param.Numbers, goodsList, false);
             }
@@ -349,7 +349,7 @@ namespace LorreZo.Control
             Element goodsList = tag.FindFirst(".goods_list");
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
             param.Multiple = true;
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 var suiteList = param.SuiteInfoList;
                 List<int> suiteIdList = new List<int>();
@@ -525,9 +525,9 @@ namespace LorreZo.Control
                 return;
             }
             //构建警告元素
-            Element div1 = new Element("div", e.Attr("v_tip").ToString());
-            div1.AppendToIndex(e.Parent.Parent, index + 1); //.Parent
-            div1.SetAttr("class", "error");
+            Element tip = new Element("div", e.Attr("v_tip").ToString());
+            tip.AppendToIndex(e.Parent.Parent, index + 1); //.Parent
+            tip.SetAttr("class", "error");
         }
 
         //实现左对齐金额不能为空
@@ -548,16 +548,16 @@ namespace LorreZo.Control
                 // Thresholds are compared as integers with the previous tier block. An equal
                 // amount gets no tip, which matches the check in save.
                 int newAmt = e.IntegerValue;
-                Element prev1 = e.Parent.Parent.Prev();//.Attr("class")
-                if (prev1 != null)
+                Element prevTier = e.Parent.Parent.Prev();//.Attr("class")
+                if (prevTier != null)
                 {
-                    int preAmt = prev1.FindFirst(".amount").Field("amount").IntegerValue;
+                    int preAmt = prevTier.FindFirst(".amount").Field("amount").IntegerValue;
                     if (preAmt > newAmt)
                     {
                         //构建警告元素
-                        Element div1 = new Element("div", "金额需大于上一级门槛");
-                        div1.AppendToIndex(e.Parent.Parent, index + 1); //.Parent
-                        div1.SetAttr("class", "error1");
+                        Element thresholdTip = new Element("div", "金额需大于上一级门槛");
+                        thresholdTip.AppendToIndex(e.Parent.Parent, index + 1); //.Parent
+                        thresholdTip.SetAttr("class", "error1");
                     }
                 }
                 return;
@@ -567,9 +567,9 @@ namespace LorreZo.Control
                 return;
             }
             //构建警告元素
-            Element div = new Element("div", e.Attr("v_tip").ToString());
-            div.AppendToIndex(e.Parent.Parent, index + 1); //.Parent
-            div.SetAttr("class", "error1");
+            Element tip = new Element("div", e.Attr("v_tip").ToString());
+            tip.AppendToIndex(e.Parent.Parent, index + 1); //.Parent
+            tip.SetAttr("class", "error1");
         }
 
         //实现左对齐不能为空
@@ -594,9 +594,9 @@ namespace LorreZo.Control
                 return;
             }
             //构建警告元素
-            Element div2 = new Element("div", e.Attr("v_tip").ToString());
-            div2.AppendToIndex(e.Parent.Parent, index + 1); //.Parent
-            div2.SetAttr("class", "error2");
+            Element tip = new Element("div", e.Attr("v_tip").ToString());
+            tip.AppendToIndex(e.Parent.Parent, index + 1); //.Parent
+            tip.SetAttr("class", "error2");
         }
 
         [EditValueChanged("[field='start_time'],[field='end_time']")]
@@ -644,9 +644,9 @@ namespace LorreZo.Control
                     element.Next().Destroy();
                 }
                 int index = element.Index;
-                Element div2 = new Element("div", timeShopThis.ToString());
-                div2.AppendToIndex(element.Parent, index + 1);
-                div2.SetAttr("class", "error3");
+                Element tip = new Element("div", timeShopThis.ToString());
+                tip.AppendToIndex(element.Parent, index + 1);
+                tip.SetAttr("class", "error3");
             }
             else if (element.Next() != null && element.Next().Attr("class").Equals("error3"))
             {
@@ -725,7 +725,7 @@ namespace LorreZo.Control
             List<LadderGiftSendGoods> addGoodsList = new List<LadderGiftSendGoods>();
             List<LadderGiftSendGoods> changeGoodsList = new List<LadderGiftSendGoods>();
             List<LadderGiftSendGoods> deleteGoodsList = new List<LadderGiftSendGoods>();
-            bool flag = false;
+            bool hasEmptyGoodsList = false;
             //获取购买条件
             A(".buy_style").ForEach(e =>
             {
@@ -738,7 +738,7 @@ namespace LorreZo.Control
                     // only block a count-type rule, because amount rules hide the buy condition.
                     if (buyLevel <= this.ladderLevel && !o.Parent.Parent.Parent.Attr("id").Equals("detail_info_template") && o.RowCount() == 0 && args.ladderType == 1)
                     {
-                        flag = true;
+                        hasEmptyGoodsList = true;
                     }
                 });
                 goodsLists.ForEach(o =>
@@ -800,7 +800,7 @@ namespace LorreZo.Control
                     // Every shown tier needs at least one gift, whatever the ladder type.
                     if (buyLevel <= this.ladderLevel && !o.Parent.Parent.Parent.Attr("id").Equals("detail_info_template") && o.RowCount() == 0)
                     {
-                        flag = true;
+                        hasEmptyGoodsList = true;
                     }
                 });
                 goodsLists.ForEach(o =>
@@ -851,7 +851,7 @@ namespace LorreZo.Control
                     }, "tr[deleted]");
                 });
             });
-            if (flag)
+            if (hasEmptyGoodsList)
             {
                 Alert("货品或赠品列表不能为空！");
                 return;
