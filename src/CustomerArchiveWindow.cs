@@ -97,13 +97,13 @@ namespace LorreZo.Control
             if (element.CtrlType() == CtlType.CTL_RADIO) //单选框设置
             {
                 int ival = value.ToInteger();
-                Element re;
+                Element radio;
                 // A radio group is set by checking the option whose value matches the stored
                 // integer; if none matches, nothing is checked.
-                re = Q(string.Format("[name={0}][value='{1}']", key, ival));
-                if (re != null)
+                radio = Q(string.Format("[name={0}][value='{1}']", key, ival));
+                if (radio != null)
                 {
-                    re.SetValue(true, false);
+                    radio.SetValue(true, false);
                 }
                 return;
             }
@@ -115,13 +115,13 @@ namespace LorreZo.Control
         [Htmlayout.ButtonStateChanged("#acc_checkbox")]
         void accSearchChange()
         {
-            int monitor = Q("#acc_checkbox").GetValue().ToInteger();
+            int accurateSearch = Q("#acc_checkbox").GetValue().ToInteger();
 
-            crm_archive_accurate_search = monitor;
+            crm_archive_accurate_search = accurateSearch;
             // The mode persists in local configuration, so the next opening of this window starts
             // in the same mode.
-            DB.Cfg.Set("crm_archive_accurate_search", monitor);
-            setElementByConfig(monitor);
+            DB.Cfg.Set("crm_archive_accurate_search", accurateSearch);
+            setElementByConfig(accurateSearch);
         }
 
         protected override void OnUnload()
@@ -133,8 +133,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_new")]
         void OnNew()
         {
-            int ret = DoModal<CustomerEditWindow, Dictionary<string, object>>(null, new Dictionary<string, object>());
-            if (ret == IDOK)
+            if (DoModal<CustomerEditWindow, Dictionary<string, object>>(null, new Dictionary<string, object>()) == IDOK)
             {
                 Q("#customer_list").DbRefresh();
             }
@@ -159,8 +158,7 @@ namespace LorreZo.Control
             int id = trElem.RecId();
             Dictionary<string, object> param = new Dictionary<string, object>();
             param.Add("customerId", id);
-            int ret = DoModal<CustomerEditWindow, Dictionary<string, object>>(null, param);
-            if (ret == IDOK)
+            if (DoModal<CustomerEditWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 var customerRow = DB.Row("crm.Customer.get", id);   // 刷新单条属性行
                 // Rebinds only the edited row instead of refreshing the whole list, keeping the
@@ -173,8 +171,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_class")]
         void OnEditClass()
         {
-            int ret = DoModal<CustomerClassListWindow, bool>(null, false);
-            if (ret == IDOK)
+            if (DoModal<CustomerClassListWindow, bool>(null, false) == IDOK)
             {
             }
         }
@@ -182,8 +179,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_class_strategy")]
         void OnEditClassStrategy()
         {
-            int ret = DoModal<CustomerClassStrategyListWindow, bool>(null, false);
-            if (ret == IDOK)
+            if (DoModal<CustomerClassStrategyListWindow, bool>(null, false) == IDOK)
             {
             }
         }
@@ -191,8 +187,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_crm_prop")]
         void OnEditCrmProp()
         {
-            int ret = DoModal<CustomerAttrWindow, bool>(null, false);
-            if (ret == IDOK)
+            if (DoModal<CustomerAttrWindow, bool>(null, false) == IDOK)
             {
             }
         }
@@ -390,8 +385,7 @@ namespace LorreZo.Control
                 ColumnName = ColumnName,
                 MaxCharCount = MaxCharCount
             };
-            int ret = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, columnParams);
-            if (ret == IDOK)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, columnParams) == IDOK)
             {
                 // import_no_type tells the query which column the imported values fill: 1 mobile,
                 // 2 nickname, 3 customer number.
@@ -445,8 +439,7 @@ namespace LorreZo.Control
             param.objectType = 3;
             param.objectName = (string)DB.Call("crm.Customer.getUnFuzzyInfo", elRow.RecId(), "nickname", 0, 0, string.Empty);
             param.objectId = id;
-            var ret = DoModal<NewServiceCaseWindow, TaskParams>(null, param);
-            if (ret != IDOK) return;
+            if (DoModal<NewServiceCaseWindow, TaskParams>(null, param) != IDOK) return;
         }
 
         [Htmlayout.Command("#mnu_relate_wangwang")]
@@ -458,19 +451,19 @@ namespace LorreZo.Control
                 Alert("请先选择！");
                 return;
             }
-            object obj = DB.Call("crm.Customer.getWangWang", e.RecId());
-            if (obj == null)
+            object wangWang = DB.Call("crm.Customer.getWangWang", e.RecId());
+            if (wangWang == null)
             {
                 Alert("系统中不存在该用户");
                 return;
             }
-            if (string.IsNullOrEmpty((string)obj))
+            if (string.IsNullOrEmpty((string)wangWang))
             {
                 Alert("此用户\"旺旺\"号码不存在！");
                 return;
             }
 
-            var buyerNick = (string)obj;
+            var buyerNick = (string)wangWang;
 
             // Nicknames longer than 12 characters are passed with a true flag to the launcher.
             Utils.LaunchTaoBaoWangWang(buyerNick, buyerNick.Length > 12);
@@ -510,7 +503,7 @@ namespace LorreZo.Control
                 Alert("客户手机号不存在");
                 return;
             }
-            int ret = DoModal<MsgSendWindow, Dictionary<string, object>>(null, param);
+            DoModal<MsgSendWindow, Dictionary<string, object>>(null, param);
         }
 
         [Htmlayout.Command("#mnu_return_visit_new")]
@@ -520,8 +513,7 @@ namespace LorreZo.Control
             List<int> CustomerIds = Q("#customer_list").SelectedRowsId(false);
             Dictionary<string, object> param = new Dictionary<string, object>();
             param["ids"] = CustomerIds;
-            int ret = DoModal<ReturnVisitNewWindow, Dictionary<string, object>>(null, param);
-            if (ret != IDOK) return;
+            if (DoModal<ReturnVisitNewWindow, Dictionary<string, object>>(null, param) != IDOK) return;
         }
 
         [Htmlayout.Command("#mnu_add_class >div> li")]
