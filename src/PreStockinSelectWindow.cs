@@ -85,9 +85,8 @@ namespace LorreZo.Control
                 ColumnName = "物流单号",
                 MaxRowCount = 500
             };
-            int? ret = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
 
-            if (ret == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // Unlike the query screen, imported logistics numbers are combined with the
                 // current form filters here.
