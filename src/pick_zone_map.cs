@@ -82,10 +82,10 @@ namespace LorreZo.Control
       try
       {
         var statistics = DB.Call("wms.stockout.SalesPick.statisticSalesPack", warehouseId, zoneId, selectNum) as IList;
-        var NO = 1;
+        var rank = 1;
         foreach (IDictionary<string, object> item in statistics)
         {
-          var tmp = Q("#ranking_template").Clone();
+          var rankingRow = Q("#ranking_template").Clone();
           // For dimensions 1 and 4, order_num is normalised to an integer before binding, so
           // counts show without decimals.
           if (selectNum == 1 || selectNum == 4)
@@ -93,10 +93,10 @@ namespace LorreZo.Control
             var orderNum = item["order_num"].ToInteger();
             item["order_num"] = orderNum;
           }
-          tmp.AppendTo(Q("#ranking_list")).Bind(item, "order_num", "fullname", "picker_id");
-          tmp.SetStyleAttr("display", "block");
-          getRanking(tmp,NO);
-          NO++;
+          rankingRow.AppendTo(Q("#ranking_list")).Bind(item, "order_num", "fullname", "picker_id");
+          rankingRow.SetStyleAttr("display", "block");
+          getRanking(rankingRow,rank);
+          rank++;
         }
       }
       catch (Exception e)
@@ -104,30 +104,30 @@ namespace LorreZo.Control
         Alert(e.Message);
       }
     }
-    private void getRanking(Element tmp,int NO)
+    private void getRanking(Element rankingRow,int rank)
     {
       // The first three ranks get medal images. From fourth place on, the image is hidden and the
       // rank number is shown instead.
-      switch (NO) {
+      switch (rank) {
       case 1 :
         {
-          tmp.Q("picture").SetAttr("src", "map/first.png");
+          rankingRow.Q("picture").SetAttr("src", "map/first.png");
           break;
         }
       case 2:
         {
-          tmp.Q("picture").SetAttr("src", "map/second.png");
+          rankingRow.Q("picture").SetAttr("src", "map/second.png");
           break;
         }
       case 3:
         {
-          tmp.Q("picture").SetAttr("src", "map/thirdly.png");
+          rankingRow.Q("picture").SetAttr("src", "map/thirdly.png");
           break;
         }
       default :
         {
-          tmp.Q("picture").SetStyleAttr("display", "none");
-          tmp.Q("#no").SetValue(NO);
+          rankingRow.Q("picture").SetStyleAttr("display", "none");
+          rankingRow.Q("#no").SetValue(rank);
           break;
         }
       }
@@ -267,14 +267,14 @@ namespace LorreZo.Control
     /// </summary>
     private void MessageHandle(Dictionary<string, object> active)
     {
-      var obj = active["position"];
+      var position = active["position"];
       var actionType = (string)active["action"];
-      if (actionType == "lack" && obj is string)
+      if (actionType == "lack" && position is string)
       {
-        MarkPositionsLack((string)obj);
+        MarkPositionsLack((string)position);
         return;
       }
-      var postionId = (int)obj;
+      var postionId = (int)position;
       if (!positionMap.ContainsKey(postionId))
       {
         return;
@@ -303,11 +303,11 @@ namespace LorreZo.Control
       {
         // The first activity from a user clones the person template from the page head and labels
         // it with the sender's name. Later activities reuse the same element through personMap.
-        var tmp = Q("head > div[person]").Clone();
-        Q("#pick_area").Append(tmp);
+        var personElement = Q("head > div[person]").Clone();
+        Q("#pick_area").Append(personElement);
         var userName = (string)active["from_name"];
-        tmp.Q("div").SetText(userName);
-        person = new Person { element = tmp };
+        personElement.Q("div").SetText(userName);
+        person = new Person { element = personElement };
         personMap[userId] = person;
       }
 
@@ -387,9 +387,9 @@ namespace LorreZo.Control
       person.size = posInfo.height;
       // Map coordinates are scaled by ratio. For example, a height of 40 with a ratio of 0.5 gives
       // a person box of 20px, positioned at the slot's personX and personY times 0.5.
-      var t = (int)(person.size * ratio) + "px";
-      person.element.SetStyleAttr("width", t);
-      person.element.SetStyleAttr("height", t);
+      var sizePx = (int)(person.size * ratio) + "px";
+      person.element.SetStyleAttr("width", sizePx);
+      person.element.SetStyleAttr("height", sizePx);
       person.element.SetStyleAttr("left", (int)(person.x * ratio) + "px");
       person.element.SetStyleAttr("top", (int)(person.y * ratio) + "px");
 
