@@ -55,10 +55,10 @@ namespace LorreZo.Control
         {
             this.stockoutId = id;
 
-            Element fmr = Q("#stockout_order_info");
+            Element orderInfoForm = Q("#stockout_order_info");
             Row info = DB.Row("wms.stockout.JitOrder.getJitStockOutOrderInfo", stockoutId);
             this.warehouseId = info["warehouse_id"].ToInteger();
-            fmr.Bind(info);
+            orderInfoForm.Bind(info);
             this.srcOrderId = info["src_order_id"].ToInteger();
             this.orderStatus = (int)info["status"];
 
@@ -170,7 +170,7 @@ namespace LorreZo.Control
             param["stockout_status"] = "1,2";
             // Result 1 is the only accepted outcome. The picker writes orderId back into the same
             // dictionary, and a null id means nothing was chosen.
-            if (this.DoModal<JitOrderSelectWindow, Dictionary<string, object>>(null, param) != 1) return;
+            if (this.DoModal<JitOrderSelectWindow, Dictionary<string, object>>(null, param) != IDOK) return;
             if (param["orderId"] == null) return;
 
             FillStockInfoWithJitOrderId( param["orderId"]);
@@ -183,10 +183,10 @@ namespace LorreZo.Control
         public void FillStockInfoWithJitOrderId(Object orderId)
         {
             Row info = DB.Row("sales.jit.JitPo.getSalesJitOrderById", orderId);
-            Element fmr = Q("#stockout_order_info");
-            fmr.Bind(info, "rec_id", "sales.jit.JitPo.queryOrderList");
+            Element orderInfoForm = Q("#stockout_order_info");
+            orderInfoForm.Bind(info, "rec_id", "sales.jit.JitPo.queryOrderList");
 
-            fmr.Field("remark").SetValue(info["stockout_remark"],true);
+            orderInfoForm.Field("remark").SetValue(info["stockout_remark"],true);
             this.srcOrderId = orderId.ToInteger();
             this.warehouseId = info["warehouse_id"].ToInteger();
 
