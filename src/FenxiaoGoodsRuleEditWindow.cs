@@ -32,11 +32,11 @@ namespace LorreZo.Control
             // args 0 means a new rule. Any other value loads the existing rule for editing.
             if (args!=0)
             {
-                var obj = DB.Call("fenxiao.goods.InProviderGoods.getRestrictGoodsRule", args) as IDictionary<string, object>;
-                Q("#rule_info").Bind(obj, "rule_id").SetAttr("rec_id", args);
+                var rule = DB.Call("fenxiao.goods.InProviderGoods.getRestrictGoodsRule", args) as IDictionary<string, object>;
+                Q("#rule_info").Bind(rule, "rule_id").SetAttr("rec_id", args);
                 // The reseller list is filled first, so that the rule's resellers are found in it.
                 Q("#fenxiao_list").DbBindSelect("fenxiao.account.FenxiaoRelation.allFenxiaoList");
-                var fenxiaoLst = obj["fenxiao_list"];
+                var fenxiaoLst = rule["fenxiao_list"];
                 List<string> nameLst = new List<string>();
                 foreach (IDictionary<string, object> o in (IList<object>)fenxiaoLst)
                 {
@@ -55,7 +55,7 @@ namespace LorreZo.Control
                 // is removed after rendering.
                 Window.SetTimeout(() =>
                 {
-                    var goodObjLst = (IList<object>)obj["goods_list"];
+                    var goodObjLst = (IList<object>)rule["goods_list"];
                     renderGoodsList(goodObjLst);
                     Q("#render_placeholder").Destroy();
                 }, 1);
@@ -180,7 +180,7 @@ namespace LorreZo.Control
             var contentEl = Q("#goods_list");
             int rowCount = contentEl.RowCount();
             var param = new ProviderGoodsSpecSelectParams() { Multiple = true };
-            if (DoModal<ProviderGoodsSpecSelectWindow, ProviderGoodsSpecSelectParams>(null, param) == 1)
+            if (DoModal<ProviderGoodsSpecSelectWindow, ProviderGoodsSpecSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.Details.Count; i++)
                 {
@@ -211,7 +211,7 @@ namespace LorreZo.Control
             var contentEl = Q("#goods_list");
             int rowCount = contentEl.RowCount();
             var param = new ProviderGoodsSpecSelectParams() { Multiple = true, SelectSuite = true };
-            if (DoModal<ProviderGoodsSpecSelectWindow, ProviderGoodsSpecSelectParams>(null, param) == 1)
+            if (DoModal<ProviderGoodsSpecSelectWindow, ProviderGoodsSpecSelectParams>(null, param) == IDOK)
             {
                 for (int i = 0; i < param.Details.Count; i++)
                 {
@@ -376,7 +376,7 @@ namespace LorreZo.Control
                 MaxCharCount = 50,
                 MaxRowCount = 500,
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // Old filter marks are cleared before the new code list is applied.
                 A("#goods_list>tr:not(.header):not([deleted])").ForEach(r =>
