@@ -277,8 +277,7 @@ namespace LorreZo.Control
                     logisticsno = tradeNo,
                     isshow = false
                 };
-                var res = DoModal<StockOutOrderSelectWindow, StockOutOrderSelectParams>(null, act);
-                if (res != ModalResult.OK)
+                if (DoModal<StockOutOrderSelectWindow, StockOutOrderSelectParams>(null, act) != ModalResult.OK)
                 {
                     return;
                 }
@@ -391,8 +390,7 @@ namespace LorreZo.Control
                 {
                     ReportType = reportType
                 };
-                var res = DoModal<DecryptSettingWindow, DecryptSettingParam>(null, act);
-                if (res == ModalResult.OK)
+                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, act) == ModalResult.OK)
                 {
                     decryptType = act.DecryptType;
                     expireDate = act.ExpireDate;
@@ -570,8 +568,7 @@ namespace LorreZo.Control
                 autoSave = autoSave,
                 sync2CsRemark = true
             };
-            var res = DoModal<StockSalesMultiLogisticsWindow, StockSalesMultiLogisticsInfo>(null, act);
-            if (res == IDOK)
+            if (DoModal<StockSalesMultiLogisticsWindow, StockSalesMultiLogisticsInfo>(null, act) == IDOK)
             {
                 Q("#logistics_list").DbRefresh();
             }
@@ -866,8 +863,7 @@ namespace LorreZo.Control
                 isChangeLogistics = true,
                 freeMode = true
             };
-            var res = DoModal<StockSalesChangeLogisticsWindow, StockSalesMultiLogisticsInfo>(null, act);
-            if (res == ModalResult.OK)
+            if (DoModal<StockSalesChangeLogisticsWindow, StockSalesMultiLogisticsInfo>(null, act) == ModalResult.OK)
             {
                 IDictionary<string, object> logisticesInfo = (IDictionary<string, object>)DB.Call("wms.stockout.Sales.getLogisticsOrderById", stockoutId);
                 logisticsNo = (string)logisticesInfo.GetValue("logistics_no", string.Empty);
