@@ -1036,8 +1036,7 @@ namespace LorreZo.Control
                         return string.Empty;
                     }
                     fs.Close();
-                    string ret = Convert.ToBase64String(buf);
-                    return ret;
+                    return Convert.ToBase64String(buf);
                 }
             }
             catch (System.IO.IOException)
