@@ -906,8 +906,7 @@ namespace LorreZo.Control
       }
       Func<PrintTemplate, List<int>, object, IList> getData = (template, orderIds, ext) =>
         {
-          var data = DB.Call("finance.settle.Process.getPrintData", orderIds) as IList;
-          return data;
+          return DB.Call("finance.settle.Process.getPrintData", orderIds) as IList;
         };
       var enablePreview = true;
       // Only the "more" print button prints directly without a preview.
