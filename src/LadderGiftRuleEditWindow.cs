@@ -237,8 +237,7 @@ namespace LorreZo.Control
         [Click("[key='other_setting']")]
         void OnClickOtherSetting(Element e)
         {
-            bool value = e.BoolValue;
-            if (value)
+            if (e.BoolValue)
             {
                 Q("#other_setting").SetStyleAttr("display", "block");
             }
