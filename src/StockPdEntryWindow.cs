@@ -291,7 +291,7 @@ namespace LorreZo.Control
 			{
 				Status = new int[] { 30, 31 }
 			};
-			if (this.DoModal<StockPdSelectWindow,StockPdSelectParams>( initParams: p ) != 1) return;
+			if (this.DoModal<StockPdSelectWindow,StockPdSelectParams>( initParams: p ) != IDOK) return;
 			int pdId = p.PdID;
 			this.LoadPdOrder(pdId);
 		}
@@ -306,7 +306,7 @@ namespace LorreZo.Control
 			int specID = tr.GetData("spec_id", 0);
 
 			PositionSelectParams p = new PositionSelectParams { WarehouseId = warehouseId, SpecId = specID, isDisplayNoZone = false };
-			if (this.DoModal<PositionSelectWindow, PositionSelectParams>( initParams: p ) != 1) return;
+			if (this.DoModal<PositionSelectWindow, PositionSelectParams>( initParams: p ) != IDOK) return;
 
 			tr.SetData("position_id", p.PositionId);
 			tr.Field("position_no").SetValue(p.PositionNO);
@@ -327,7 +327,7 @@ namespace LorreZo.Control
             bool defect = tr.Field("defect").BoolValue;
             
             var p = new StockBatchSelectParams {WarehouseId = warehouseId, SpecId = specId, OtherBatch = false, SpecNo = specNo, Defect = defect};
-			if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>( initParams: p ) != 1) return;
+			if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>( initParams: p ) != IDOK) return;
             tr.SetData("batch_id", p.BatchId);
             tr.Field("batch_no").SetValue(p.BatchNO);
             if (p.PositionId != 0 && p.PositionNo != null)
@@ -556,16 +556,16 @@ namespace LorreZo.Control
 			decimal newNum = selectTr.Field("new_num").DecimalValue;
 			decimal skuNum = selectTr.Field("stock_num").DecimalValue;
 
-			int flag = newNum.CompareTo(skuNum);
-			if (flag == 0)
+			int compareResult = newNum.CompareTo(skuNum);
+			if (compareResult == 0)
 			{
 				selectTr.SetStyleAttr("background", "white", update);
 			}
-			else if (flag > 0)
+			else if (compareResult > 0)
 			{
 				selectTr.SetStyleAttr("background", "green", update);
 			}
-			else if (flag < 0)
+			else if (compareResult < 0)
 			{
 				selectTr.SetStyleAttr("background", "red", update);
 			}
@@ -662,9 +662,9 @@ namespace LorreZo.Control
 			}
 			else
 			{
-				Element num = element.Field("new_num");
-				num.SetValue(ModelUtils.ToGoodsNum(num.DecimalValue + 1));
-				element.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num.DecimalValue / element.Field("unit_ratio").DecimalValue));
+				Element newNumField = element.Field("new_num");
+				newNumField.SetValue(ModelUtils.ToGoodsNum(newNumField.DecimalValue + 1));
+				element.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNumField.DecimalValue / element.Field("unit_ratio").DecimalValue));
 				this.RefreshRowColor(element);
 				this.selector.UnselectAll();
 				element.SetState( ElementState.STATE_CHECKED ).ScrollToView();
@@ -767,14 +767,14 @@ namespace LorreZo.Control
 			List<Object> details = new List<object>();
 			foreach ( Element tr in selector.Rows() )
 			{
-				Dictionary<string, object> obj = tr.Fields( true, "rec_id", "spec_id", "position_id", "batch_id", "expire_date", "new_num", "remark");
+				Dictionary<string, object> detail = tr.Fields( true, "rec_id", "spec_id", "position_id", "batch_id", "expire_date", "new_num", "remark");
 				int defect = tr.Field("defect").IntegerValue;
-				obj["defect"] = defect;
+				detail["defect"] = defect;
 
-				string newNumStr = (string)obj["new_num"];
+				string newNumStr = (string)detail["new_num"];
 				if (string.IsNullOrEmpty(newNumStr))
 				{
-					obj["new_num"] = -1;
+					detail["new_num"] = -1;
 				}
 
 				if (tr.Exists("td[field='new_num'][invalid]"))
@@ -790,7 +790,7 @@ namespace LorreZo.Control
 				// text value for an expiry that has not been set.
 				if (!string.IsNullOrEmpty(newNumStr) && mode != 0)
 				{
-					if (!obj.ContainsKey("position_id") || obj["position_id"].ToInteger() == 0)
+					if (!detail.ContainsKey("position_id") || detail["position_id"].ToInteger() == 0)
 					{
 						Alert("货位未指定", false, "旺店通ERP旗舰版");
 						tr.SetState( ElementState.STATE_CHECKED ).ScrollToView();
@@ -802,7 +802,7 @@ namespace LorreZo.Control
                     {
                         if (this.checkBatchAndExpireType == 0)
                         {
-                            if (!obj.ContainsKey("batch_id") || obj["batch_id"].ToInteger() == 0)
+                            if (!detail.ContainsKey("batch_id") || detail["batch_id"].ToInteger() == 0)
                             {
                                 Alert("批次号不能为空", false, "旺店通ERP旗舰版");
                                 tr.SetState(ElementState.STATE_CHECKED).ScrollToView();
@@ -812,7 +812,7 @@ namespace LorreZo.Control
 
                         if (this.checkBatchAndExpireType == 1)
                         {
-                            if (!obj.ContainsKey("expire_date") || obj["expire_date"].ToString() == "0000-00-00")
+                            if (!detail.ContainsKey("expire_date") || detail["expire_date"].ToString() == "0000-00-00")
                             {
                                 Alert("有效期不能为空", false, "旺店通ERP旗舰版");
                                 tr.SetState(ElementState.STATE_CHECKED).ScrollToView();
@@ -822,7 +822,7 @@ namespace LorreZo.Control
 
                         if (this.checkBatchAndExpireType == 2)
                         {
-                            if (!obj.ContainsKey("batch_id") || obj["batch_id"].ToInteger() == 0 || !obj.ContainsKey("expire_date") || obj["expire_date"].ToString() == "0000-00-00")
+                            if (!detail.ContainsKey("batch_id") || detail["batch_id"].ToInteger() == 0 || !detail.ContainsKey("expire_date") || detail["expire_date"].ToString() == "0000-00-00")
                             {
                                 Alert("批次号、有效期不能为空", false, "旺店通ERP旗舰版");
                                 tr.SetState(ElementState.STATE_CHECKED).ScrollToView();
@@ -833,7 +833,7 @@ namespace LorreZo.Control
 
                 }
 
-				details.Add(obj);
+				details.Add(detail);
 			}
 
 			if ( details.Count != selector.RowCount() )
@@ -850,7 +850,7 @@ namespace LorreZo.Control
 			if ( confirm )
 			{
 				DB.Call( "wms.StockPd.calcExecute", args );
-				if ( this.DoModal<StockPdExecuteWindow, int>( initParams: args ) != 1 )
+				if ( this.DoModal<StockPdExecuteWindow, int>( initParams: args ) != IDOK )
 				{
 					Alert("已生成盈亏", false, "旺店通ERP旗舰版");
 					return false;
@@ -886,20 +886,20 @@ namespace LorreZo.Control
 			Element tr = e.SelectParent("tr");
 			int aux_unit_id = e.IntegerValue;
 
-			Element ele1 = tr.Field("unit_ratio");
-			Element ele2 = tr.Field("num2");
+			Element unitRatioField = tr.Field("unit_ratio");
+			Element num2Field = tr.Field("num2");
 			if ( aux_unit_id == 0 )
 			{
-				ele1.SetValue( 1 );
+				unitRatioField.SetValue( 1 );
 				tr.SetStyleAttr("color", "black");
 			}
 			else
 			{
 				Row row = DB.Row( "setting.MeasureUnit.getAux", aux_unit_id );
-				ele1.SetValue(( row["base_ratio"] ));
+				unitRatioField.SetValue(( row["base_ratio"] ));
 			}
 			if ( string.IsNullOrEmpty( tr.Field("new_num").StringValue ) ) return;
-			ele2.SetValue( ModelUtils.ToGoodsNum( tr.Field("new_num").DecimalValue / ele1.DecimalValue ));
+			num2Field.SetValue( ModelUtils.ToGoodsNum( tr.Field("new_num").DecimalValue / unitRatioField.DecimalValue ));
 		}
 
 		/// <summary>
