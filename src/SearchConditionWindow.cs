@@ -548,8 +548,8 @@ namespace LorreZo.Control
                 IDictionary<string, object> parm = (IDictionary<string, object>)JSON.SafeDecode(target.Attr("data"));
                 // "-1" is the marker callLastWindowMethod uses to invoke ReloadLayout with no
                 // arguments.
-                object obj = parm.ContainsKey("custom_data") ? parm.GetValue("custom_data", string.Empty) : "-1";
-                callLastWindowMethod("ReloadLayout", obj);
+                object customData = parm.ContainsKey("custom_data") ? parm.GetValue("custom_data", string.Empty) : "-1";
+                callLastWindowMethod("ReloadLayout", customData);
                 EndDialog(1);
                 return;
             }
@@ -758,8 +758,7 @@ namespace LorreZo.Control
             else
             {
                 Element c = Container();
-                string key = c.Parent.Attr("search_shortcut");
-                return key;
+                return c.Parent.Attr("search_shortcut");
             }
         }
 
@@ -1068,7 +1067,7 @@ namespace LorreZo.Control
                 };
                 Window.SetTimeout(delegate
                 {
-                    if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, pms) == 1)
+                    if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, pms) == IDOK)
                     {
                         Element reload = Q("#btn_refresh");
                         if (null != reload)
@@ -1139,14 +1138,13 @@ namespace LorreZo.Control
         [Click("#btn_add_label")]
         void OnClickAddLabel()
         {
-            bool hasCommon = ModelUtils.HasRight("other_common_search_condition_save", true);
-            if (!hasCommon)
+            if (!ModelUtils.HasRight("other_common_search_condition_save", true))
             {
                 Alert("没有共享搜索条件的编辑权限");
                 return;
             }
             var param = new TradeLabelParams();
-            if (DoModal<TradeLabelSelectWindow, TradeLabelParams>(null, param) != 1)
+            if (DoModal<TradeLabelSelectWindow, TradeLabelParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -1319,7 +1317,7 @@ namespace LorreZo.Control
             string content = el.Child(0).Text.Trim();
             int oldTag = el.AttrInt("value", 1);
             int parentTag = el.AttrInt("parent_tag", 0);
-            bool flag = false;
+            bool isLeaf = false;
             // An empty name drops an unsaved new option, but an existing one gets its old name
             // back and stays in edit mode.
             if (string.IsNullOrEmpty(content))
@@ -1337,8 +1335,8 @@ namespace LorreZo.Control
                 return;
             }
             el.RemoveAttr("edit", true);
-            var obj = new Dictionary<string, object>();
-            obj["memo"] = content;
+            var entryData = new Dictionary<string, object>();
+            entryData["memo"] = content;
             string key = null;
 
             if (el.AttrExists("leaf"))
@@ -1367,7 +1365,7 @@ namespace LorreZo.Control
                         return;
                     }
                 }
-                flag = true;
+                isLeaf = true;
                 if (args != null && args.ContainsKey("key"))
                 {
                     var qpsTemp = args["qps"];
@@ -1390,7 +1388,7 @@ namespace LorreZo.Control
                             qps["contain_no_goods_label"] = true;
                         }
                     }
-                    obj["qps"] = qps;
+                    entryData["qps"] = qps;
                     key = (string)args["key"];
                 }
                 else
@@ -1439,17 +1437,17 @@ namespace LorreZo.Control
                             qps["contain_no_trade_label"] = true;
                         }
                     }
-                    obj["qps"] = qps;
+                    entryData["qps"] = qps;
                 }
             }
-            string newStr = JSON.Stringify(obj);
+            string newStr = JSON.Stringify(entryData);
             // Group entries: only the memo is saved. The qps assignment below is made after newStr
-            // was already serialized, and flag is false for groups, so it is not re-serialized.
+            // was already serialized, and isLeaf is false for groups, so it is not re-serialized.
             if (key == null)
             {
                 if (args != null && args.ContainsKey("key"))
                 {
-                    obj["qps"] = args["qps"];
+                    entryData["qps"] = args["qps"];
                     key = (string)args["key"];
                 }
                 else
@@ -1469,7 +1467,7 @@ namespace LorreZo.Control
                 if (reqMi != null)
                 {
                     Element htmlel = parentArg;
-                    obj["custom_data"] = reqMi.Invoke(htmlel, new object[] { });
+                    entryData["custom_data"] = reqMi.Invoke(htmlel, new object[] { });
                 }
             }
             else
@@ -1482,14 +1480,14 @@ namespace LorreZo.Control
                     if (reqMi != null)
                     {
                         Element htmlel = parentArg;
-                        obj["custom_data"] = reqMi.Invoke(htmlel, new object[] { });
+                        entryData["custom_data"] = reqMi.Invoke(htmlel, new object[] { });
                     }
                 }
             }            
 
-            if (flag)
+            if (isLeaf)
             {
-                newStr = JSON.Stringify(obj);
+                newStr = JSON.Stringify(entryData);
             }
             // Serialized entries over 4096 characters are rejected before any write.
             if (newStr.Length > 4096)
