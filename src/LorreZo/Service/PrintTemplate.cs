@@ -1153,7 +1153,7 @@ namespace LorreZo.Service
         }
 
         // 加载文档内容
-        private void LoadDoc(IDictionary<string, object> obj, bool showBgImg, int addDivIndex = 0, bool showStyle = false)
+        private void LoadDoc(IDictionary<string, object> templateDoc, bool showBgImg, int addDivIndex = 0, bool showStyle = false)
         {
             body.Clear();
 
@@ -1175,13 +1175,13 @@ namespace LorreZo.Service
 
             body.SetAttr("single", this.isSinglePage ? string.Empty : null);
 
-            LoadFont(body, obj);
+            LoadFont(body, templateDoc);
 
             // bgImg is built whenever the template names an image, but it is applied to the body
             // only with showBgImg. BackgroundImage returns it either way.
-            if (obj.ContainsKey("image") && !string.IsNullOrEmpty((string)obj["image"]))
+            if (templateDoc.ContainsKey("image") && !string.IsNullOrEmpty((string)templateDoc["image"]))
             {
-                this.bgImg = "url(file://" + Session.GetAppDir() + "images\\express\\" + obj["image"] + ")";
+                this.bgImg = "url(file://" + Session.GetAppDir() + "images\\express\\" + templateDoc["image"] + ")";
             }
             else
             {
@@ -1193,7 +1193,7 @@ namespace LorreZo.Service
                 body.SetStyleAttr("background-image", bgImg);
             }
 
-            foreach (var e in (List<object>)obj["nodes"])
+            foreach (var e in (List<object>)templateDoc["nodes"])
             {
                 // PageBlock nodes go into the foreground document, which PrintPages passes to
                 // every PrintPage call. All other nodes go into the main body and its table list.
@@ -1232,7 +1232,7 @@ namespace LorreZo.Service
             LoadTemplate(name, o);
         }
 
-        private void LoadTemplate(string name, dynamic obj)
+        private void LoadTemplate(string name, dynamic templateDoc)
         {
             Element c = dom.Q("#cache"); // 缓存区
 
@@ -1241,10 +1241,10 @@ namespace LorreZo.Service
             Element e = new Element("div").SetAttr("class", "sprite").SetAttr("id", name);
             c.Append(e);
 
-            LoadPadding(e, obj);
-            LoadFont(e, obj);
+            LoadPadding(e, templateDoc);
+            LoadFont(e, templateDoc);
 
-            foreach (dynamic math in obj["nodes"])
+            foreach (dynamic math in templateDoc["nodes"])
             {
                 if (math["field"] != "PageBlock")
                 {
@@ -1893,8 +1893,7 @@ namespace LorreZo.Service
         {
             // Nothing is fetched unless PreDownloadPrintPicture is set. Retries default to 20
             // rounds, 200 ms apart.
-            bool configEnable = PrintSetting.PreDownloadPrintPicture.GetValue(false);
-            if (!configEnable)
+            if (!PrintSetting.PreDownloadPrintPicture.GetValue(false))
             {
                 return;
             }
