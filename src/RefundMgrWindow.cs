@@ -221,7 +221,7 @@ namespace LorreZo.Control
 						Title = "取消原因",
 						Type = OPER_REASON_TYPE.OA_TASK_CANCEL
 					};
-					if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, input) != 1)
+					if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, input) != IDOK)
 					{
 						return;
 					}
@@ -237,8 +237,8 @@ namespace LorreZo.Control
 				case 1:
 				case 2:
 				case 4:
-					string str = change_status_to == 1 ? "提交审核" : (change_status_to == 2 ? "审核" : "驳回处理");
-					if (!Confirm("确定要" + str + "选定的事务吗？"))
+					string actionName = change_status_to == 1 ? "提交审核" : (change_status_to == 2 ? "审核" : "驳回处理");
+					if (!Confirm("确定要" + actionName + "选定的事务吗？"))
 					{
 						return;
 					}
@@ -548,7 +548,7 @@ namespace LorreZo.Control
 				MaxCharCount = 39,
 				MaxRowCount = 20000
 			};
-			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
 			{
 				// With batch_search_use_page_param on, the imported numbers are combined with the
 				// current filter bar. Otherwise they are the only criterion.
@@ -571,7 +571,7 @@ namespace LorreZo.Control
 				MaxCharCount = 39,
 				MaxRowCount = 20000
 			};
-			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
 			{
 				var q = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
 				q.Add("search_by", "tid");
@@ -595,7 +595,7 @@ namespace LorreZo.Control
 				MaxCharCount = 39,
 				MaxRowCount = 20000
 			};
-			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
 			{
 				var q = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
 				q.Add("search_by", "tradenos");
@@ -617,7 +617,7 @@ namespace LorreZo.Control
 				MaxCharCount = 39,
 				MaxRowCount = 20000
 			};
-			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
 			{
 				var q = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
 				q.Add("search_by", "refundnos");
@@ -639,7 +639,7 @@ namespace LorreZo.Control
 				MaxCharCount = 39,
 				MaxRowCount = 20000
 			};
-			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
 			{
 				var q = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
 				q.Add("search_by", "rawrefundnos");
@@ -656,7 +656,7 @@ namespace LorreZo.Control
 			{
 				var param = new ImportSelectLackParams();
 				param.msg = not_exist_nos;
-				if (this.DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, param) == 1)
+				if (this.DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, param) == IDOK)
 				{
 					var elem = this.Q(string.Format("[id={0}]", id));
 					if (elem != null)
@@ -693,7 +693,7 @@ namespace LorreZo.Control
 			{
 				RefundId = refundId
 			};
-			if (this.DoModal<RefundWindow, RefundParams>(null, refundpars) == 1)
+			if (this.DoModal<RefundWindow, RefundParams>(null, refundpars) == IDOK)
 			{
 				RefreshRefund(refund_tr, refundId);
 			}
@@ -864,7 +864,7 @@ namespace LorreZo.Control
 				Trim = true,
 			};
 			if (this.DoModal<TextInputWindow, InputField[]>(
-					null, new InputField[] { input }) != 1)
+					null, new InputField[] { input }) != IDOK)
 			{
 				return;
 			}
@@ -910,7 +910,7 @@ namespace LorreZo.Control
 				Password = true
 			};
 			if (this.DoModal<TextInputWindow, InputField[]>(
-					null, new InputField[] { input }) != 1)
+					null, new InputField[] { input }) != IDOK)
 			{
 				return;
 			}
@@ -972,7 +972,7 @@ namespace LorreZo.Control
 				Title = "选择从wms驳回原因",
 				Type = OPER_REASON_TYPE.SALES_REFUND_REVERT
 			};
-			if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, input) != 1)
+			if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, input) != IDOK)
 			{
 				return;
 			}
@@ -1099,7 +1099,7 @@ namespace LorreZo.Control
                     }
 			};
 
-			var input1 = new RemarkInput
+			var noteInput = new RemarkInput
 			{
 				Title = "注意：",
 				Value = "目前仅支持韵达 顺丰 中通 极兔 德邦”，其中韵达 顺丰 极兔不支持返回寄件网点",
@@ -1107,7 +1107,7 @@ namespace LorreZo.Control
 			};
 
 			if (this.DoModal<TextInputWindow, InputField[]>(
-					null, new InputField[] { input, input1 }, "确定") != 1)
+					null, new InputField[] { input, noteInput }, "确定") != IDOK)
 			{
 				return;
 			}
@@ -1151,7 +1151,7 @@ namespace LorreZo.Control
 		private void InterceptHandle(Window self, string btnId)
 		{
 			// The dialog result is not used. The button only opens the intercept key settings.
-			if (this.DoModal<InsaleRefundInterceptAppKeyWindow, Object>(null, new Object()) != 1)
+			if (this.DoModal<InsaleRefundInterceptAppKeyWindow, Object>(null, new Object()) != IDOK)
 			{
 				return;
 			}
@@ -1170,20 +1170,20 @@ namespace LorreZo.Control
 				Value = string.Empty
 			};
 
-			var input1 = new CheckInput
+			var keepLogisticsInput = new CheckInput
 			{
 				Title = "拆分后引用原物流公司和物流单号"
 			};
 
 			if (this.DoModal<TextInputWindow, InputField[]>(
-					null, new InputField[] { input, input1 }) != 1)
+					null, new InputField[] { input, keepLogisticsInput }) != IDOK)
 			{
 				return;
 			}
 
 			// The check box value controls whether the split refunds reuse the original carrier
 			// and logistics number.
-			IList errorList = (IList)DB.Call("aftersales.refund.Refund.refundDeepSplit", ids, input1.Value);
+			IList errorList = (IList)DB.Call("aftersales.refund.Refund.refundDeepSplit", ids, keepLogisticsInput.Value);
 
 			if (errorList.Count > 0)
 			{
@@ -1280,7 +1280,7 @@ namespace LorreZo.Control
 			};
 
 			// The list is reloaded only when the dialog returns 1 and it reports splitOk.
-			if (this.DoModal<RefundSplitWindow, RefundSplitParams>(null, param) == 1 && param.splitOk)
+			if (this.DoModal<RefundSplitWindow, RefundSplitParams>(null, param) == IDOK && param.splitOk)
 			{
 				Q("#refund_list").DbRefresh();
 			}
@@ -1502,7 +1502,7 @@ namespace LorreZo.Control
 					pars.RefundList = items;
 					// The main refund is left for the user to pick in the merge dialog.
 					pars.LockMainRefund = false;
-					if (this.DoModal<RefundMergeWindow, RefundMergeParams>(null, pars) == 1)
+					if (this.DoModal<RefundMergeWindow, RefundMergeParams>(null, pars) == IDOK)
 					{
 						int refundId = pars.MainRefundId;
 						foreach (var tmpRefundId in items.Keys)
@@ -1586,7 +1586,7 @@ namespace LorreZo.Control
 				Password = true
 			};
 			if (BaseWindow<object>.DoModal<TextInputWindow, InputField[]>(
-				owner, null, new InputField[] { input }) == 1)
+				owner, null, new InputField[] { input }) == IDOK)
 			{
 				return input.Value;
 			}
@@ -1617,7 +1617,7 @@ namespace LorreZo.Control
 				Password = true
 			};
 			if (BaseWindow<object>.DoModal<TextInputWindow, InputField[]>(
-				owner, null, new InputField[] { input }) == 1)
+				owner, null, new InputField[] { input }) == IDOK)
 			{
 				return input.Value;
 			}
@@ -1662,7 +1662,7 @@ namespace LorreZo.Control
 				RefundId = refundId,
 				RefundLogisticsNo = refundLogisticsNo
 			};
-			if (this.DoModal<PreStockinSelectWindow, PreStockinSelectParams>(null, pars) != 1)
+			if (this.DoModal<PreStockinSelectWindow, PreStockinSelectParams>(null, pars) != IDOK)
 			{
 				return;
 			}
@@ -1943,7 +1943,7 @@ namespace LorreZo.Control
 				OrderId = id
 			};
 
-			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
 			{
 				// The row is looked up again by rec_id after the dialog, and its note count is
 				// updated in place.
@@ -1974,7 +1974,7 @@ namespace LorreZo.Control
 				Message = tr.Field("message").Text
 			};
 
-			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
 			{
 				Q("#note_list").DbRefresh();
 			}
@@ -2133,7 +2133,7 @@ namespace LorreZo.Control
 				};
 
 				if (this.DoModal<TextInputWindow, InputField[]>(
-						null, new InputField[] { message2 }) != 1)
+						null, new InputField[] { message2 }) != IDOK)
 				{
 					return;
 				}
@@ -2152,7 +2152,7 @@ namespace LorreZo.Control
 				};
 				// AllowZero lets the dialog return without a chosen reason. ReasonStr is then
 				// passed through as is.
-				if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, inputReason) != 1)
+				if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, inputReason) != IDOK)
 				{
 					return;
 				}
@@ -2204,7 +2204,7 @@ namespace LorreZo.Control
 						RefundId = ids[0],
 						IsSettle = true
 					};
-					if (this.DoModal<RefundWindow, RefundParams>(null, pars) == 1)
+					if (this.DoModal<RefundWindow, RefundParams>(null, pars) == IDOK)
 					{
 						RefreshRefund(sel_tr, ids[0]);
 					}
@@ -2245,7 +2245,7 @@ namespace LorreZo.Control
 			};
 
 			if (this.DoModal<TextInputWindow, InputField[]>(
-					null, new InputField[] { message }) != 1)
+					null, new InputField[] { message }) != IDOK)
 			{
 				return;
 			}
@@ -2267,12 +2267,12 @@ namespace LorreZo.Control
 				// stopWait takes a map from refund id (as a string) to version_id. versionParam
 				// keeps the same versions keyed by refund_no for the forced retry.
 				string key = sr.RecId().ToString();
-				int val = sr.GetData("version_id", 0);
-				param.Add(key, val);
+				int versionId = sr.GetData("version_id", 0);
+				param.Add(key, versionId);
 
 				// Keyed by refund_no because the error rows carry the number as order_no, not the
 				// id. Duplicate refund numbers would throw here.
-				versionParam.Add(sr.Field("refund_no").Value.ToString(), val);
+				versionParam.Add(sr.Field("refund_no").Value.ToString(), versionId);
 			}
 
 			IList errorList = (IList)DB.Call("aftersales.refund.Refund.stopWait", param, remark, false);
@@ -2389,7 +2389,7 @@ namespace LorreZo.Control
 			pars.objectId = refund_sel_tr.GetData("customer_id", 0);
 			pars.objectName = (string)DB.Call("aftersales.refund.Refund.getUnFuzzyInfo", refund_sel_tr.RecId(), "buyer_nick", 0, 0, string.Empty);
 			pars.objectType = (int)TASK_OBJECT_TYPE.CUSTOMER;
-			if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, pars) != 1)
+			if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, pars) != IDOK)
 			{
 				return;
 			}
@@ -2926,7 +2926,7 @@ namespace LorreZo.Control
 		[Htmlayout.Click("#btn_aftersales_supplement")]
 		private void OnClickDySupplement()
 		{
-			if (this.DoModal<AftersalesSupplementWindow, Object>(null, new Object()) != 1)
+			if (this.DoModal<AftersalesSupplementWindow, Object>(null, new Object()) != IDOK)
 			{
 			}
 		}
@@ -3057,7 +3057,7 @@ namespace LorreZo.Control
 				Status = status,
 			};
 
-			if (this.DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, param) == 1)
+			if (this.DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, param) == IDOK)
 			{
 			}
 		}
