@@ -73,11 +73,11 @@ namespace LorreZo.Control
                 if (!string.IsNullOrEmpty(fromGoodsList))
                 {
                     var fromList = (List<object>)JSON.Decode(fromGoodsList);
-                    foreach (OrderedDictionary<string, object> data1 in fromList)
+                    foreach (OrderedDictionary<string, object> goodsItem in fromList)
                     {
                         // Quantities go through ToDecimal, so a stored fractional amount such as
                         // 1.5 is kept.
-                        this.AddTradeGoods(data1["spec_id"].ToInteger(), data1["num"].ToDecimal(), true);
+                        this.AddTradeGoods(goodsItem["spec_id"].ToInteger(), goodsItem["num"].ToDecimal(), true);
                     }
                 }
                 // 更换货品
@@ -85,15 +85,15 @@ namespace LorreZo.Control
                 if (!string.IsNullOrEmpty(toGoodsList))
                 {
                     var toList = (List<object>)JSON.Decode(toGoodsList);
-                    foreach (OrderedDictionary<string, object> data1 in toList)
+                    foreach (OrderedDictionary<string, object> goodsItem in toList)
                     {
-                        if (data1["is_suite"].ToBool())
+                        if (goodsItem["is_suite"].ToBool())
                         {
-                            this.AddTradeSuite(data1["spec_id"].ToInteger(), data1["num"].ToDecimal());
+                            this.AddTradeSuite(goodsItem["spec_id"].ToInteger(), goodsItem["num"].ToDecimal());
                         }
                         else
                         {
-                            this.AddTradeGoods(data1["spec_id"].ToInteger(), data1["num"].ToDecimal(), false);
+                            this.AddTradeGoods(goodsItem["spec_id"].ToInteger(), goodsItem["num"].ToDecimal(), false);
                         }
                     }
                 }
@@ -224,7 +224,7 @@ namespace LorreZo.Control
                 WithNumber = true,
                 LockWarehouse = false
             };
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(initParams: args) == 1)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(initParams: args) == IDOK)
             {
                 var selSpecIds = args.SpecIds;
                 var selNums = args.Numbers;
@@ -244,7 +244,7 @@ namespace LorreZo.Control
         protected void OnAddSuite(Element e)
         {
             GoodsSuiteSelectParams args = new GoodsSuiteSelectParams() { Multiple = true };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: args) == 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(initParams: args) == IDOK)
             {
                 var suiteInfoList = args.SuiteInfoList;
                 switch (e.Attr("id"))
@@ -417,7 +417,7 @@ namespace LorreZo.Control
         private void ImportReplaceStrategy()
         {
             TradeRepalceStrategyParams tradeRepalceStrategyParams = new TradeRepalceStrategyParams();
-            if (DoModal<TradeReplaceStrategyWindow, TradeRepalceStrategyParams>(initParams: tradeRepalceStrategyParams) == 1)
+            if (DoModal<TradeReplaceStrategyWindow, TradeRepalceStrategyParams>(initParams: tradeRepalceStrategyParams) == IDOK)
             {
                 foreach (GoodsBriefInfo goodsInfo in tradeRepalceStrategyParams.fromGoodsList)
                 {
