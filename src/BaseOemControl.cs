@@ -46,8 +46,8 @@ namespace LorreZo.Control
             {
                 return;
             }
-            Dictionary<string, object> dictionary = this.ToQueryParam(".flat_bar");
-            this.goodsList.DbPageBind("fenxiao.factoryDistributor.FenxiaoDistributorFactoryGoods.query", new object[] { this.nickNo, dictionary });
+            Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar");
+            this.goodsList.DbPageBind("fenxiao.factoryDistributor.FenxiaoDistributorFactoryGoods.query", new object[] { this.nickNo, queryParams });
         }
 
         [Click("[import_code='fenxiao_factory_distributor_goods_import'] button")]
@@ -68,7 +68,7 @@ namespace LorreZo.Control
         private void OnBtnAddGoods()
         {
             // The list is refreshed only when the picker reports a save (result 1).
-            if (this.DoModal<RelatedTopSpeedGoodsSelectWindow, string>(null, this.nickNo, null) != 1)
+            if (this.DoModal<RelatedTopSpeedGoodsSelectWindow, string>(null, this.nickNo, null) != IDOK)
             {
                 return;
             }
@@ -159,11 +159,11 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         private void OnClickSearch()
         {
-            Dictionary<string, object> dictionary = this.ToQueryParam(".flat_bar");
+            Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar");
             // Limits results to factory-distribution goods and tags the query with this supplier.
-            dictionary.Add("is_factory_fenxiao", true);
-            dictionary.Add("provider_nick_no", this.nickNo);
-            base.Q("#goods_list").DbPageBind("goods.GoodsSpec.topSpeedBatchQuery", new object[] { dictionary });
+            queryParams.Add("is_factory_fenxiao", true);
+            queryParams.Add("provider_nick_no", this.nickNo);
+            base.Q("#goods_list").DbPageBind("goods.GoodsSpec.topSpeedBatchQuery", new object[] { queryParams });
         }
 
         [MouseClick("#btn_search_by_spec_no")]
@@ -172,14 +172,14 @@ namespace LorreZo.Control
             // Searches by a pasted list of merchant codes, each up to 39 characters, with at most
             // 500 values per query.
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param, null) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param, null) == IDOK)
             {
-                Dictionary<string, object> dictionary = this.ToQueryParam(".flat_bar");
-                dictionary["no_list_type"] = "spec_no";
-                dictionary["no_list"] = param.ColumnData;
-                dictionary.Add("is_fenxiao", true);
-                dictionary["max_column_count"] = 500;
-                base.Q("#goods_list").DbPageBind("goods.GoodsSpec.batchQuery", new object[] { dictionary });
+                Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar");
+                queryParams["no_list_type"] = "spec_no";
+                queryParams["no_list"] = param.ColumnData;
+                queryParams.Add("is_fenxiao", true);
+                queryParams["max_column_count"] = 500;
+                base.Q("#goods_list").DbPageBind("goods.GoodsSpec.batchQuery", new object[] { queryParams });
             }
         }
 
@@ -188,14 +188,14 @@ namespace LorreZo.Control
         {
             // The same batch search, keyed on barcodes instead.
             ExcelColumnImportParams param = new ExcelColumnImportParams { Title = "导入条码", ColumnName = "条码", MaxCharCount = 39 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param, null) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param, null) == IDOK)
             {
-                Dictionary<string, object> dictionary = this.ToQueryParam(".flat_bar");
-                dictionary["no_list_type"] = "barcode";
-                dictionary["no_list"] = param.ColumnData;
-                dictionary["max_column_count"] = 500;
-                dictionary.Add("is_fenxiao", true);
-                base.Q("#goods_list").DbPageBind("goods.GoodsSpec.batchQuery", new object[] { dictionary });
+                Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar");
+                queryParams["no_list_type"] = "barcode";
+                queryParams["no_list"] = param.ColumnData;
+                queryParams["max_column_count"] = 500;
+                queryParams.Add("is_fenxiao", true);
+                base.Q("#goods_list").DbPageBind("goods.GoodsSpec.batchQuery", new object[] { queryParams });
             }
         }
 
