@@ -297,7 +297,7 @@ namespace LorreZo.Control
         [Click("#btn_flags")]
         void OnClickFlags()
         {
-            if (DoModal<StockoutQueuePickGroupFlagWindow, bool>(null, false) != 1)
+            if (DoModal<StockoutQueuePickGroupFlagWindow, bool>(null, false) != IDOK)
             {
                 return;
             }
@@ -483,8 +483,7 @@ namespace LorreZo.Control
                 Q("#bottom_tabs").SetStyleAttr("display", "block", true);
                 // The checkbox is only checked here, never unchecked, so its state comes from the
                 // page or an earlier click when the setting is false.
-                bool cfgValue = DB.Cfg.Get("bk_tied_sell_auto",false);
-                if (cfgValue)
+                if (DB.Cfg.Get("bk_tied_sell_auto",false))
                 {
                     Q("#bk_tied_sell_auto").SetState(ElementState.STATE_CHECKED, 0, true);
                 }
@@ -505,8 +504,7 @@ namespace LorreZo.Control
             if (!Confirm("爆款货品分析效率较低,尽量避免高峰期使用,确定继续分析?", TITLE))
                 return;
             IdenticalGoodsAnalyseParams param = new IdenticalGoodsAnalyseParams() { warehouseId = 0 };
-            int ret = DoModal<IdenticalGoodsAnalyseWindow, IdenticalGoodsAnalyseParams>(null, param);
-            if (ret == 1)
+            if (DoModal<IdenticalGoodsAnalyseWindow, IdenticalGoodsAnalyseParams>(null, param) == IDOK)
             {
                 int order_type = param.orderType;
                 int order_id = param.orderId;
@@ -540,8 +538,7 @@ namespace LorreZo.Control
             string specId2Num = specId2NumArr[0];
             string[] Num = specId2Num.Split(':');
             // Expects the single item as "id:num"; an item without a colon makes Num[1] throw.
-            int num = Num[1].ToInteger();
-            if (num > 1)
+            if (Num[1].ToInteger() > 1)
             {
                 return false;
             }
@@ -553,16 +550,16 @@ namespace LorreZo.Control
         {
             List<string> newSpecId2NumList = new List<string>();
             Q("#identical_list").ForEach(e => newSpecId2NumList.Add(e.GetData("specId2Num", string.Empty)), "tr[changed]");
-            bool dbVal = Q("#bk_tied_sell_auto").BoolValue;
+            bool isAutoChecked = Q("#bk_tied_sell_auto").BoolValue;
             bool cfgVal = DB.Cfg.Get("bk_tied_sell_auto", false);
             // Nothing is sent when no combination was added and the auto checkbox still matches
             // the stored setting.
-            if (newSpecId2NumList.Count == 0 && dbVal == cfgVal)
+            if (newSpecId2NumList.Count == 0 && isAutoChecked == cfgVal)
             {
                 Alert("没有修改", false, TITLE);
                 return;
             }
-            DB.Call("setting.CommonFlag.addIdenticalTiedSellCompose", newSpecId2NumList, dbVal);
+            DB.Call("setting.CommonFlag.addIdenticalTiedSellCompose", newSpecId2NumList, isAutoChecked);
             Q("#identical_list").ForEach(e => e.RemoveAttr("changed", true), "tr[changed]");
             Q("#identical_list").DbBind("setting.CommonFlag.queryIdenticalTiedSellCompose");
             Alert("保存成功", false, TITLE);
@@ -606,8 +603,7 @@ namespace LorreZo.Control
         void OnClickIdenticalSelectCreate()
         {
             GoodsSpecSelectParams param = new GoodsSpecSelectParams() { Multiple = true , WithNumber=true};
-            int ret = DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param);
-            if (ret == 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 IDictionary<string, object> summaryRetBag = (IDictionary<string, object>)DB.Call("setting.CommonFlag.getSummaryBySpecId2Num", param.SpecId2Num);
                 Element finalTr = Q("#identical_list_temp > tr").Clone();
@@ -638,8 +634,7 @@ namespace LorreZo.Control
                 param.startTime = tr.Field("pause_fetch_picklist_start_time").StringValue;
                 param.endTime = tr.Field("pause_fetch_picklist_end_time").StringValue;
             }
-            int ret = DoModal<SetTimeWindow, SetTimeParams>(null, param);
-            if (ret == 1)
+            if (DoModal<SetTimeWindow, SetTimeParams>(null, param) == IDOK)
             {
                 DB.Call("setting.CommonFlag.setPickGroupPauseFetchPicklistTime", ids, param.startTime, param.endTime, false);
                 Q("#pick_flag_list").DbRefresh();
