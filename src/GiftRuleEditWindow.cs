@@ -720,9 +720,9 @@ namespace LorreZo.Control
                 bool containsZero = false;
                 ForEach(element =>
                 {
-                    int num = element.Field("gift_num").IntegerValue;
+                    int giftNum = element.Field("gift_num").IntegerValue;
                     Dictionary<string, object> param = new Dictionary<string, object> {
-                        { "gift_num", num },
+                        { "gift_num", giftNum },
                         { "is_suite", element.GetData("is_suite", 0) },
                         { "priority", 10 + i },
                         { "rec_id", element.RecId() }
@@ -734,7 +734,7 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        if (num == 0)
+                        if (giftNum == 0)
                         {
                             containsZero = true;
                             // This return only leaves the lambda, so the zero-quantity row is
@@ -860,8 +860,8 @@ namespace LorreZo.Control
             bool isContain = false;
             Q(table).ForEach(element =>
             {
-                string change = element.Field("deleted").StringValue;
-                if (change.Equals("停用"))
+                string statusText = element.Field("deleted").StringValue;
+                if (statusText.Equals("停用"))
                 {
                     isContain = true;
                     // This return only leaves the lambda. The remaining rows are still visited,
@@ -1325,16 +1325,16 @@ namespace LorreZo.Control
                 Q("#just_as_condition_tips").SetStyleAttr("display", "none");
                 Q("#api_goods_type_checktip").SetStyleAttr("display", "block");
                 // ID and code modes count quantities. Property mode counts rows.
-                bool check = apiGoodsType == (int)API_GOODSSPEC_WORD_TYPE.NO || apiGoodsType == (int)API_GOODSSPEC_WORD_TYPE.ID;
-                Q("#api_goods_type_checktip1").SetValue(check ? "满足要求的原始单货品数量" : "满足要求的原始单货品条数");
-                Q("#api_goods_type_checktip2").SetValue(check ? "最小数量" : "最小条数");
+                bool countsQuantity = apiGoodsType == (int)API_GOODSSPEC_WORD_TYPE.NO || apiGoodsType == (int)API_GOODSSPEC_WORD_TYPE.ID;
+                Q("#api_goods_type_checktip1").SetValue(countsQuantity ? "满足要求的原始单货品数量" : "满足要求的原始单货品条数");
+                Q("#api_goods_type_checktip2").SetValue(countsQuantity ? "最小数量" : "最小条数");
                 ForEach(element =>
                 {
-                    element.SetAttr("title", check ? "每种货品数量/最小数量，再求和" : "每种货品条数/最小条数，再求和");
+                    element.SetAttr("title", countsQuantity ? "每种货品数量/最小数量，再求和" : "每种货品条数/最小条数，再求和");
                 }, ".single_cal");
                 ForEach(element =>
                 {
-                    element.SetAttr("title", check ? "所有货品数量和/最小数量" : "所有货品条数和/最小条数");
+                    element.SetAttr("title", countsQuantity ? "所有货品数量和/最小数量" : "所有货品条数和/最小条数");
                 }, ".mixed_cal");
             }
             else
