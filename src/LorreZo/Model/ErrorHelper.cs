@@ -739,8 +739,7 @@ namespace LorreZo.Model {
         public RowSet BackLockRows(string sql, params object[] ps) {
             this.LockBack();
             try {
-                var rs= BackRows(null, sql, ps);
-                return rs;
+                return BackRows(null, sql, ps);
             } finally {
                 this.UnLockBack();
             }
@@ -792,8 +791,7 @@ namespace LorreZo.Model {
         public Object BackLockCall(string method, params object[] ps) {
             this.LockBack();
             try {
-                var rs= BackCall(method, ps);
-                return rs;
+                return BackCall(method, ps);
             } finally {
                 this.UnLockBack();
             }
@@ -980,8 +978,7 @@ namespace LorreZo.Model {
                 }
                 // Unlike the int overload, a value that is not true, false or a whole number
                 // throws FormatException here. Any nonzero number means true.
-                int ret = int.Parse(val);
-                return ret != 0;
+                return int.Parse(val) != 0;
             }
 
             public void Set(string key, object val) {
@@ -1069,8 +1066,7 @@ namespace LorreZo.Model {
                 if (val == "false") {
                     return 0;
                 }
-                int retval = int.Parse(val);
-                return retval;
+                return int.Parse(val);
             }
 
             public bool Get(string key, bool def) {
@@ -1085,8 +1081,7 @@ namespace LorreZo.Model {
                 if (val == "false") {
                     return false;
                 }
-                int ret = int.Parse(val);
-                return ret != 0;
+                return int.Parse(val) != 0;
             }
 
             public void Set(string key, object val) {
