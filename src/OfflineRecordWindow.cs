@@ -182,8 +182,7 @@ namespace LorreZo.Control
             }
             else
             {
-                bool isOK = Confirm("确定导入失败结果中所有可重试导入的数据吗？");
-                if (!isOK)
+                if (!Confirm("确定导入失败结果中所有可重试导入的数据吗？"))
                 {
                     return;
                 }
@@ -238,8 +237,7 @@ namespace LorreZo.Control
             }
             else
             {
-                bool isOK = Confirm("确定导入失败结果中所有可重试导入的数据吗？");
-                if (!isOK)
+                if (!Confirm("确定导入失败结果中所有可重试导入的数据吗？"))
                 {
                     return;
                 }
@@ -292,8 +290,7 @@ namespace LorreZo.Control
             }
             else
             {
-                bool isOK = Confirm("确定导入失败结果中所有可强制导入的数据吗？");
-                if (!isOK)
+                if (!Confirm("确定导入失败结果中所有可强制导入的数据吗？"))
                 {
                     return;
                 }
@@ -333,8 +330,7 @@ namespace LorreZo.Control
             }
             else
             {
-                bool isOK = Confirm("确定导入失败结果中所有可强制导入的数据吗？");
-                if (!isOK)
+                if (!Confirm("确定导入失败结果中所有可强制导入的数据吗？"))
                 {
                     return;
                 }
@@ -392,8 +388,7 @@ namespace LorreZo.Control
             }
             var param = new RechargeInfo();
             param.fxNickNo = fxNickNo;
-            var res = DoModal<ProviderRechargeEditWindow, RechargeInfo>(null, param);
-            if (res != Window.IDOK)
+            if (DoModal<ProviderRechargeEditWindow, RechargeInfo>(null, param) != Window.IDOK)
             {
                 return;
             }
