@@ -28,19 +28,19 @@ namespace LorreZo.Control
 
         private void initEditPanel(int recId)
         {
-            IDictionary<string, object> dictionary = null;
+            IDictionary<string, object> strategyInfo = null;
             try
             {
-                dictionary = DB.Call(@"wms.WarehousePickAllocStrategy.getStrategyInfo", recId) as IDictionary<string, object>;
+                strategyInfo = DB.Call(@"wms.WarehousePickAllocStrategy.getStrategyInfo", recId) as IDictionary<string, object>;
             }
             catch (Exception)
             {
 
             }
-            string strategy_no = (String)dictionary["strategy_no"];
-            string strategy_name = (String)dictionary["strategy_name"];
-            int warehouse_id = (int)dictionary["warehouse_id"];
-            string zone_id = (string)dictionary["zone_id"];
+            string strategy_no = (String)strategyInfo["strategy_no"];
+            string strategy_name = (String)strategyInfo["strategy_name"];
+            int warehouse_id = (int)strategyInfo["warehouse_id"];
+            string zone_id = (string)strategyInfo["zone_id"];
             // zone_id is stored as a comma-separated list, for example "3,7" gives two zone
             // entries.
             List<string> zone_list = new List<string>(zone_id.Split(','));
