@@ -33,7 +33,7 @@ namespace LorreZo.Control {
 			// updates.
 			model.boxNo = tr.GetData("box_id",0);
 			model.specId = tr.GetData("spec_id",0);
-			if(this.DoModal<StockGoodsBoxGaugeEditWindow, StockPackPrintModel>(null, model)!=1) {
+			if(this.DoModal<StockGoodsBoxGaugeEditWindow, StockPackPrintModel>(null, model)!=IDOK) {
 				return;
 			}
 			table.DbRefresh();//刷新
