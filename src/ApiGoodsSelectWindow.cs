@@ -152,11 +152,11 @@ namespace LorreZo.Control {
         /// </summary>
         private void changeRed() {
             if (DB.Cfg.Get("api_goods_syn_warning", false)) {
-                int def = DB.Cfg.Get("api_goods_syn_warning_num", 0);
+                int warningNum = DB.Cfg.Get("api_goods_syn_warning_num", 0);
                 this.apiGoodsList.A(":root > tr:not(.header)").ForEach(e => {
                     if (e.Field("is_disable_syn").StringValue == "否") {
-                        int num = e.Field("last_syn_num").IntegerValue;
-                        if (num > 0 && num < def) {
+                        int lastSynNum = e.Field("last_syn_num").IntegerValue;
+                        if (lastSynNum > 0 && lastSynNum < warningNum) {
                             e.SetStyleAttr("background-color", "red");
                         }
                     }
@@ -335,8 +335,7 @@ namespace LorreZo.Control {
         void OnBtnSave() {
             var goodsInfos = new List<ScanGoodsInfo>();
             this.A("#goods_spec_list > tr:not(.header)").ForEach(e => {
-                var isSelect = e.Field("select_is").BoolValue;
-                if (isSelect) {
+                if (e.Field("select_is").BoolValue) {
                     var briefInfo = new ScanGoodsInfo();
                     briefInfo.TargetId = e.GetData("target_id", 0);
                     // The suite flag comes from the displayed yes/no text, so it depends on that
