@@ -448,14 +448,14 @@ namespace LorreZo.Control
 				Alert("请选择盘点单", false, "旺店通ERP旗舰版");
 				return;
 			}
-			Dictionary<string, object> param2 = new Dictionary<string, object>();
-			param2["pd_id"] = this.args;
+			Dictionary<string, object> importParams = new Dictionary<string, object>();
+			importParams["pd_id"] = this.args;
 			
-			param2["pdType"] = 2;
+			importParams["pdType"] = 2;
 			
-			param2["warehouse_id"] = Q("#sel_warehouse_list").IntegerValue;
-			param2["pd_mode"] = Q("#stock_pd_mode").IntegerValue;
-			Q("[import_code=pd_goods2]").Import(param2);
+			importParams["warehouse_id"] = Q("#sel_warehouse_list").IntegerValue;
+			importParams["pd_mode"] = Q("#stock_pd_mode").IntegerValue;
+			Q("[import_code=pd_goods2]").Import(importParams);
 			this.LoadPdOrder(this.args);
 		}
 
