@@ -524,14 +524,14 @@ namespace LorreZo.Control
             {
                 return;
             }
-            IDictionary<string, object> args2 = (IDictionary<string, object>)JSON.SafeDecode(target.Attr("data"));
-            if (args2 == null)
+            IDictionary<string, object> entryData = (IDictionary<string, object>)JSON.SafeDecode(target.Attr("data"));
+            if (entryData == null)
             {
                 return;
             }
             // Id-list entries ("list" or "separator") are not applied on selection. They are
             // handled through the fill button and the import dialog.
-            if (args2.ContainsKey("list") || args2.ContainsKey("separator"))
+            if (entryData.ContainsKey("list") || entryData.ContainsKey("separator"))
             {
                 return;
             }
@@ -604,7 +604,7 @@ namespace LorreZo.Control
 
             // Throws if the data lacks "qps". Leaf entries are created with qps, apart from list
             // or separator ones, which return earlier.
-            var qps = (IDictionary<string, object>)args2["qps"];
+            var qps = (IDictionary<string, object>)entryData["qps"];
             if (qps == null)
             {
                 return;
@@ -655,7 +655,7 @@ namespace LorreZo.Control
                 }
             }
             persistDiv.Xcall("default");
-            object data = args2.ContainsKey("custom_data") ? args2.GetValue("custom_data", string.Empty) : "-1";
+            object data = entryData.ContainsKey("custom_data") ? entryData.GetValue("custom_data", string.Empty) : "-1";
             callLastWindowMethod("ReloadLayout", data);
             // The first [qp] control names the button to press, taken from the def_btn attribute
             // or, failing that, the -def-btn style. Pressing it runs the search.
@@ -880,14 +880,14 @@ namespace LorreZo.Control
             if (values.Count() == 1)
                 return " " + field + "=?";
 
-            string str = String.Empty;
+            string placeholders = String.Empty;
             values.ForEach((o) => 
             {
-                str = str + "?,";
+                placeholders = placeholders + "?,";
             });
-            int index = str.LastIndexOf(",");
-            str = str.Substring(0, index);
-            return " " + field + " in (" + str + ")";
+            int index = placeholders.LastIndexOf(",");
+            placeholders = placeholders.Substring(0, index);
+            return " " + field + " in (" + placeholders + ")";
         }
 
         /// <summary>
@@ -935,7 +935,7 @@ namespace LorreZo.Control
                 OnClikcSearchMode();
                 return;
             }
-            IDictionary<string, object> args1 = new Dictionary<string, object>();
+            IDictionary<string, object> entryData = new Dictionary<string, object>();
             string key = string.Empty;
             Element rt = null;
             Element persist = null;
@@ -944,7 +944,7 @@ namespace LorreZo.Control
                 args["cmd"] = "query";
                 key = args["key"].ToString();
                 args["query"] = el.Attr("data");
-                args1 = (IDictionary<string, object>)JSON.SafeDecode(el.Attr("data"));
+                entryData = (IDictionary<string, object>)JSON.SafeDecode(el.Attr("data"));
                 IntPtr parent = IntPtr.Zero;
                 parent = new IntPtr(args.GetValue("parent", 0).ToInteger());
                 if (parent != IntPtr.Zero)
@@ -989,8 +989,8 @@ namespace LorreZo.Control
                 {
                     moreSearch.SetAttr("hq", null, true);
                 }, ".more_search");
-            args1 = (IDictionary<string, object>)JSON.SafeDecode(el.Attr("data"));
-            var qps = (IDictionary<string, object>)args1["qps"];
+            entryData = (IDictionary<string, object>)JSON.SafeDecode(el.Attr("data"));
+            var qps = (IDictionary<string, object>)entryData["qps"];
             if (qps == null)
             {
                 return;
@@ -1034,12 +1034,12 @@ namespace LorreZo.Control
             //config add_qp
             if (!string.IsNullOrEmpty(add_qp))
             {
-                Element el2 = rt.Q(add_qp);
-                if (el2 != null)
+                Element addQpDiv = rt.Q(add_qp);
+                if (addQpDiv != null)
                 {
                     foreach (var item in qps)
                     {
-                        Element element = el2.Q(string.Format("[qp='{0}']", item.Key));
+                        Element element = addQpDiv.Q(string.Format("[qp='{0}']", item.Key));
                         if (element != null)
                         {
                             element.SetValue(item.Value);
@@ -1051,10 +1051,10 @@ namespace LorreZo.Control
             // Id-list entries open the column import dialog. It is deferred 100 ms so this handler
             // finishes first. On success the private tree is refreshed and the trade list is bound
             // with the imported ids.
-            if (args1.ContainsKey("list") || args1.ContainsKey("separator"))
+            if (entryData.ContainsKey("list") || entryData.ContainsKey("separator"))
             {
-                int idType = args1["idType"].ToInteger();
-                IDictionary<string, object> queryParams = (IDictionary<string, object>)args1["qps"];
+                int idType = entryData["idType"].ToInteger();
+                IDictionary<string, object> queryParams = (IDictionary<string, object>)entryData["qps"];
                 ExcelColumnImportParams pms = new ExcelColumnImportParams
                 {
                     Title = idType == 1 ? "导入原始单号" : idType == 3 ? "导入订单编号" : idType == 4 ? "导入客户网名" : "导入电话号码",
