@@ -187,20 +187,20 @@ namespace LorreZo.Control
                 // hides the blocks for types 1 to 3. Save refuses a rule unless types 4 and 5
                 // (shop and validity period) are set, so changing this mask changes the default
                 // that passes that check.
-                int v = 24;
-                List<object> v2 = new List<object>();
+                int ruleMask = 24;
+                List<object> selectedRules = new List<object>();
                 // Shifting j right each pass while i counts up pairs bit 0 with type 1. The loop
                 // stops when no set bits remain, so blocks for types above the highest set bit
                 // keep their markup state.
-                for (int i = 1, j = v; j > 0; j >>= 1, i++)
+                for (int i = 1, j = ruleMask; j > 0; j >>= 1, i++)
                 {
                     if ((j & 1) != 0)
                     {
-                        v2.Add(i);
+                        selectedRules.Add(i);
                     }
                     Q(string.Format("#condition div[type={0}]", i)).SetAttr("deleted", (j & 1) != 0 ? null : string.Empty);
                 }
-                Q("#sel_rule").SetValue(v2);
+                Q("#sel_rule").SetValue(selectedRules);
 
                 for (int i = 1; i <= 3; i++)
                 {
@@ -532,18 +532,18 @@ namespace LorreZo.Control
             }
             if (shop_list != null && shop_list.Length > 0)
             {
-                RowSet rst1 = DB.Rows("setting.Shop.mine");
-                RowSet rst2 = DB.Rows("setting.Shop.hasRightList");
+                RowSet myShopRows = DB.Rows("setting.Shop.mine");
+                RowSet rightShopRows = DB.Rows("setting.Shop.hasRightList");
                 List<int> listMyShop = new List<int>();
                 List<int> myRightShop = new List<int>();
                 List<int> newAddShop = new List<int>();
                 StringBuilder shopNameStr = new StringBuilder();
 
-                foreach (Row row in rst1)
+                foreach (Row row in myShopRows)
                 {
                     listMyShop.Add((int)row["shop_id"]);
                 }
-                foreach (Row row in rst2)
+                foreach (Row row in rightShopRows)
                 {
                     myRightShop.Add((int)row["shop_id"]);
                 }
