@@ -205,9 +205,9 @@ namespace LorreZo.Control
             }
             // Priorities are swapped along with the rows, and both rows are marked changed so the
             // next save writes both values.
-            int tmp = pre.GetData("sort_priority", 0);
+            int prePriority = pre.GetData("sort_priority", 0);
             pre.SetAttr("changed", true, true).SetData("sort_priority", tr.GetData("sort_priority", 0), true);
-            tr.SetAttr("changed", true, true).SetData("sort_priority", tmp, true);
+            tr.SetAttr("changed", true, true).SetData("sort_priority", prePriority, true);
             tr.Swap(pre);
 
             Q("#pick_flag_list").Update(true);
@@ -242,9 +242,9 @@ namespace LorreZo.Control
                 Alert("已停用的拣货分组不可移动！", false, TITLE);
                 return;
             }
-            int tmp = next.GetData("sort_priority", 0);
+            int nextPriority = next.GetData("sort_priority", 0);
             next.SetAttr("changed", true, true).SetData("sort_priority", tr.GetData("sort_priority", 0), true);
-            tr.SetAttr("changed", true, true).SetData("sort_priority", tmp, true);
+            tr.SetAttr("changed", true, true).SetData("sort_priority", nextPriority, true);
             tr.Swap(next);
 
             Q("#pick_flag_list").Update(true);
@@ -392,48 +392,48 @@ namespace LorreZo.Control
 
             oe.ForEach(element =>
             {
-                var d = element.Inputs("[field]:not([not_update]):not([not_insert])");
+                var group = element.Inputs("[field]:not([not_update]):not([not_insert])");
                 for (int i = 0; i < fields.Count;i++)
                 {
                     // Blank numeric inputs are stored as 0 so the comparisons below and the save
                     // call get numbers rather than empty strings.
-                    if (((string)d[fields[i]]).Trim() == string.Empty) {
-                        d[fields[i]] = 0;
+                    if (((string)group[fields[i]]).Trim() == string.Empty) {
+                        group[fields[i]] = 0;
                     }
                 }
                 // Both counts are compared after blanks become 0, so a blank wave size with any
                 // positive minimum is rejected.
-                if (d["stockout_order_count"].ToInteger() < d["min_order_count"].ToInteger()) {
-                    throw new AlertException(d["name"] + "分组，波次最小订单数大于波次大小");
+                if (group["stockout_order_count"].ToInteger() < group["min_order_count"].ToInteger()) {
+                    throw new AlertException(group["name"] + "分组，波次最小订单数大于波次大小");
                 }
                 // A group whose pick type is not 1 must keep print time at 2; the add and edit
                 // handlers force that value and disable the widget so this check only catches rows
                 // altered another way.
-                if ((int)d["pick_type"] != 1 && (int)d["print_time"] != 2) {
-                    throw new AlertException(d["name"] + "分组，非‘先拣后分’不可使用‘打印时机’");
+                if ((int)group["pick_type"] != 1 && (int)group["print_time"] != 2) {
+                    throw new AlertException(group["name"] + "分组，非‘先拣后分’不可使用‘打印时机’");
                 }
-                if (d["min_pick_progress"].ToInteger() > 100)
+                if (group["min_pick_progress"].ToInteger() > 100)
                 {
-                    throw new AlertException(d["name"] + "分组，最小拣货进度不能超过100");
+                    throw new AlertException(group["name"] + "分组，最小拣货进度不能超过100");
                 }
-                d["rec_id"] = element.RecId();
-                d["sort_priority"] = element.GetData("sort_priority", 0);
+                group["rec_id"] = element.RecId();
+                group["sort_priority"] = element.GetData("sort_priority", 0);
 
-                if ((int)d["rec_id"] == GROUP_ID_SC && (int)d["pick_type"] != 1) {
-                    throw new AlertException(d["name"] + "分组,拣货方式只能是先拣后分");
+                if ((int)group["rec_id"] == GROUP_ID_SC && (int)group["pick_type"] != 1) {
+                    throw new AlertException(group["name"] + "分组,拣货方式只能是先拣后分");
                 }
-                if ((int)d["rec_id"] == GROUP_ID_SC && (int)d["sort_type"] != 1) {
-                    throw new AlertException(d["name"] + "分组,分货方式只能是普通分货");
+                if ((int)group["rec_id"] == GROUP_ID_SC && (int)group["sort_type"] != 1) {
+                    throw new AlertException(group["name"] + "分组,分货方式只能是普通分货");
                 }
-                if ((int)d["rec_id"] == -2 && (int)d["pick_type"] == 5)
+                if ((int)group["rec_id"] == -2 && (int)group["pick_type"] == 5)
                 {
-                    throw new AlertException(d["name"] + "分组,拣货方式不支持一筐一种单模式");
+                    throw new AlertException(group["name"] + "分组,拣货方式不支持一筐一种单模式");
                 }
 
                 //标记
                 int flagInt = 0;
-                if (d["flags"] != null) {
-                    string flags = d["flags"].ToString();
+                if (group["flags"] != null) {
+                    string flags = group["flags"].ToString();
                     if (!string.IsNullOrEmpty(flags))
                     {
                         string[] flagArr = flags.Split(',');
@@ -445,9 +445,9 @@ namespace LorreZo.Control
                         }
                     }
                 }
-                d["flags"] = flagInt;
-                d["is_disabled"] = element.GetData("is_disabled", 0);
-                groupList.Add(d);
+                group["flags"] = flagInt;
+                group["is_disabled"] = element.GetData("is_disabled", 0);
+                groupList.Add(group);
             },
             "tr[changed]");
 
