@@ -261,49 +261,49 @@ namespace LorreZo.Control
                     //一级级别
                     for (int i = 1; i < root.ChildrenCount; i++)
                     {
-                        Element element1 = root.Child(i);
+                        Element provinceOption = root.Child(i);
                         // An unticked node becomes ticked, a ticked one is cleared, and a partial
                         // node keeps its state while its children are flipped.
-                        if (!element1.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE))
+                        if (!provinceOption.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE))
                         {
-                            element1.SetState(ElementState.STATE_CHECKED);
+                            provinceOption.SetState(ElementState.STATE_CHECKED);
                         }
                         else
                         {
-                            if (element1.GetState(ElementState.STATE_CHECKED))
+                            if (provinceOption.GetState(ElementState.STATE_CHECKED))
                             {
                                 // SetState(0, flag) clears the flag and sets nothing.
-                                element1.SetState(0, ElementState.STATE_CHECKED);
+                                provinceOption.SetState(0, ElementState.STATE_CHECKED);
                             }
                         }
                         //二级级别
-                        for (int j = 1; j < element1.ChildrenCount; j++)
+                        for (int j = 1; j < provinceOption.ChildrenCount; j++)
                         {
-                            Element element2 = element1.Child(j);
-                            if (!element2.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE))
+                            Element cityOption = provinceOption.Child(j);
+                            if (!cityOption.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE))
                             {
-                                element2.SetState(ElementState.STATE_CHECKED);
+                                cityOption.SetState(ElementState.STATE_CHECKED);
                             }
                             else
                             {
-                                if (element2.GetState(ElementState.STATE_CHECKED))
+                                if (cityOption.GetState(ElementState.STATE_CHECKED))
                                 {
-                                    element2.SetState(0, ElementState.STATE_CHECKED);
+                                    cityOption.SetState(0, ElementState.STATE_CHECKED);
                                 }
                             }
                             //三级级别
-                            for (int z = 1; z < element2.ChildrenCount; z++)
+                            for (int z = 1; z < cityOption.ChildrenCount; z++)
                             {
-                                Element element3 = element2.Child(z);
-                                if (!element3.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE))
+                                Element districtOption = cityOption.Child(z);
+                                if (!districtOption.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE))
                                 {
-                                    element3.SetState(ElementState.STATE_CHECKED);
+                                    districtOption.SetState(ElementState.STATE_CHECKED);
                                 }
                                 else
                                 {
-                                    if (element3.GetState(ElementState.STATE_CHECKED))
+                                    if (districtOption.GetState(ElementState.STATE_CHECKED))
                                     {
-                                        element3.SetState(0, ElementState.STATE_CHECKED);
+                                        districtOption.SetState(0, ElementState.STATE_CHECKED);
                                     }
                                 }
                             }
@@ -342,10 +342,10 @@ namespace LorreZo.Control
                                 RowSet districtRowset = LDB.Rows("select district_id,name from district where city_id=:city_id", cityId);
                                 foreach (Row row2 in districtRowset)
                                 {
-                                    Element e2 = new Element("option", row2["name"]);
-                                    e2.SetAttr("value", row2["district_id"]);
-                                    e2.SetAttr("level", "3");
-                                    element.Append(e2);
+                                    Element districtOption = new Element("option", row2["name"]);
+                                    districtOption.SetAttr("value", row2["district_id"]);
+                                    districtOption.SetAttr("level", "3");
+                                    element.Append(districtOption);
                                 }
                                 // New districts take the parent's checked state, so a ticked city
                                 // stays fully ticked after loading.
@@ -370,10 +370,10 @@ namespace LorreZo.Control
                         RowSet districtRowset = LDB.Rows("select district_id,name from district where city_id=:city_id", cityId);
                         foreach (Row row2 in districtRowset)
                         {
-                            Element e2 = new Element("option", row2["name"]);
-                            e2.SetAttr("value", row2["district_id"]);
-                            e2.SetAttr("level", "3");
-                            source.Append(e2);
+                            Element districtOption = new Element("option", row2["name"]);
+                            districtOption.SetAttr("value", row2["district_id"]);
+                            districtOption.SetAttr("level", "3");
+                            source.Append(districtOption);
                         }
                         if (source.GetState(ElementState.STATE_CHECKED))
                         {
@@ -444,39 +444,39 @@ namespace LorreZo.Control
             //没有全选 全国有可能是反选
             for (int i = 1; i < root.ChildrenCount; i++)
             {
-                Element element = root.Child(i);
-                if (!element.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE))
+                Element provinceOption = root.Child(i);
+                if (!provinceOption.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE))
                     continue;
-                int provinceId = element.AttrInt("value");
+                int provinceId = provinceOption.AttrInt("value");
                 // The province name is read from its caption child, while cities and districts use
                 // StringValue.
-                string provinceName = element.Child(0).StringValue;
-                if (element.GetState(ElementState.STATE_CHECKED))
+                string provinceName = provinceOption.Child(0).StringValue;
+                if (provinceOption.GetState(ElementState.STATE_CHECKED))
                 {
                     list.Add(new AddressNewItem { ProvinceId = provinceId, ProvinceName = provinceName});
                 }
                 else
                 {
-                    for (int j = 1; j < element.ChildrenCount; j++)
+                    for (int j = 1; j < provinceOption.ChildrenCount; j++)
                     {
-                        Element element2 = element.Child(j);
-                        if (!element2.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE))
+                        Element cityOption = provinceOption.Child(j);
+                        if (!cityOption.GetState(ElementState.STATE_CHECKED | ElementState.STATE_INCOMPLETE))
                             continue;
-                        int cityId = element2.AttrInt("value");
-                        string cityName = element2.StringValue;
-                        if (element2.GetState(ElementState.STATE_CHECKED))
+                        int cityId = cityOption.AttrInt("value");
+                        string cityName = cityOption.StringValue;
+                        if (cityOption.GetState(ElementState.STATE_CHECKED))
                         {
                             list.Add(new AddressNewItem { ProvinceId = provinceId, CityId = cityId, ProvinceName = provinceName ,CityName=cityName});
                         }
                         else
                         {
-                            for (int z = 1; z < element2.ChildrenCount; z++)
+                            for (int z = 1; z < cityOption.ChildrenCount; z++)
                             {
-                                Element element3 = element2.Child(z);
-                                if (element3.GetState(ElementState.STATE_CHECKED))
+                                Element districtOption = cityOption.Child(z);
+                                if (districtOption.GetState(ElementState.STATE_CHECKED))
                                 {
-                                    int districtId = element3.AttrInt("value");
-                                    string districtName = element3.StringValue;
+                                    int districtId = districtOption.AttrInt("value");
+                                    string districtName = districtOption.StringValue;
                                     list.Add(new AddressNewItem { ProvinceId = provinceId, CityId = cityId, DistrictId = districtId, ProvinceName = provinceName, CityName = cityName,DistrictName=districtName});
                                 }
                             }
