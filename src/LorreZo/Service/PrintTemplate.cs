@@ -2030,16 +2030,16 @@ namespace LorreZo.Service
         private void AddOrder(string name, IDictionary<string, object> info, IDictionary<string, IList<IDictionary<string, object>>> rows)
         {
             // Clones the cached template with this name, so LoadTemplate must have run for it.
-            Element t = dom.Q(string.Format("#cache > div[id={0}]", name)).Clone();
-            body.Append(t);
-            Bind(t, info);
+            Element orderCopy = dom.Q(string.Format("#cache > div[id={0}]", name)).Clone();
+            body.Append(orderCopy);
+            Bind(orderCopy, info);
 
             int tabMin = 0;
             int i = 0;
             int tableIndex = 1;
             Element ntr = null;
 
-            t.ForEach((Element element) =>
+            orderCopy.ForEach((Element element) =>
             {
                 Element el = element.Parent;
                 string tableField = el.Attr("table");
