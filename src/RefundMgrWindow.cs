@@ -2116,7 +2116,7 @@ namespace LorreZo.Control
 			// select.
 			if (containApiSwap)
 			{
-				var message2 = new EditableSelectInput
+				var swapReasonInput = new EditableSelectInput
 				{
 					Title = "换货单拒绝换货原因:",
 					Options = new List<KeyValuePair<int, string>>
@@ -2133,12 +2133,12 @@ namespace LorreZo.Control
 				};
 
 				if (this.DoModal<TextInputWindow, InputField[]>(
-						null, new InputField[] { message2 }) != IDOK)
+						null, new InputField[] { swapReasonInput }) != IDOK)
 				{
 					return;
 				}
 
-				reason = message2.Value;
+				reason = swapReasonInput.Value;
 			}
 
 			if (containFenxiao)
@@ -2824,15 +2824,15 @@ namespace LorreZo.Control
 				Alert("系统中不存在该用户");
 				return;
 			}
-			Row r1 = DB.Row("aftersales.refund.Refund.getWangWang", tr.RecId());
-			if (r1 == null)
+			Row wangWangRow = DB.Row("aftersales.refund.Refund.getWangWang", tr.RecId());
+			if (wangWangRow == null)
 			{
 				Alert("系统中不存在该用户");
 				return;
 			}
 
-			string wangWangID = r1["wangwang"].ToString();
-			int platformID = r1["platform_id"].ToInteger();
+			string wangWangID = wangWangRow["wangwang"].ToString();
+			int platformID = wangWangRow["platform_id"].ToInteger();
 			// YOUYUN users go to the 1688 client. All others use the Taobao client, which is told
 			// whether the id is encrypted.
 			if (platformID == (int)SALES_TRADE_PLATFORM.YOUYUN)
@@ -2841,7 +2841,7 @@ namespace LorreZo.Control
 			}
 			else
 			{
-				Utils.LaunchTaoBaoWangWang(wangWangID, r1["encrypt"].ToBool());
+				Utils.LaunchTaoBaoWangWang(wangWangID, wangWangRow["encrypt"].ToBool());
 			}
 		}
 
