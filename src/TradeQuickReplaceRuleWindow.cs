@@ -479,13 +479,13 @@ namespace LorreZo.Control
         protected void OnClickConfirm1()
         {
             var edt = this.Q("#edt_confirm1");
-            var val = edt.StringValue;
-            if (string.IsNullOrEmpty(val))
+            var barcode = edt.StringValue;
+            if (string.IsNullOrEmpty(barcode))
             {
                 this.Alert("请输入内容");
                 return;
             }
-            var result = GoodsFacade.GetGoodsBriefInfoByBarcode(this, val, false, true);
+            var result = GoodsFacade.GetGoodsBriefInfoByBarcode(this, barcode, false, true);
             if (result == null)
             {
                 this.Alert("没有找到相应的货品");
@@ -527,13 +527,13 @@ namespace LorreZo.Control
         protected void OnClickConfirm()
         {
             var edt = this.Q("#edt_confirm");
-            var val = edt.StringValue;
-            if (string.IsNullOrEmpty(val))
+            var barcode = edt.StringValue;
+            if (string.IsNullOrEmpty(barcode))
             {
                 this.Alert("请输入内容");
                 return;
             }
-            var result = GoodsFacade.GetGoodsBriefInfoByBarcode(this, val, false, true);
+            var result = GoodsFacade.GetGoodsBriefInfoByBarcode(this, barcode, false, true);
             if (result == null)
             {
                 this.Alert("没有找到相应的货品");
