@@ -55,27 +55,27 @@ namespace LorreZo.Control
                     break;
                 case 1:
                 case 2:
-                    int recordId1 = (int)msg["id"];
-                    var row1 = taskList.Q($"[rec_id={recordId1}]");
-                    if (row1 != null)
+                    int progressRecordId = (int)msg["id"];
+                    var progressRow = taskList.Q($"[rec_id={progressRecordId}]");
+                    if (progressRow != null)
                     {
-                        row1.Field("status").SetValue(msg["status_name"]);
-                        row1.SetData("status", msg["status"]);
-                        row1.Field("progress").SetValue(msg["progress"]);
-                        row1.Field("progress_val").SetValue(msg["progress"]);
+                        progressRow.Field("status").SetValue(msg["status_name"]);
+                        progressRow.SetData("status", msg["status"]);
+                        progressRow.Field("progress").SetValue(msg["progress"]);
+                        progressRow.Field("progress_val").SetValue(msg["progress"]);
                     } else
                     {
                         taskList.DbRefresh();
                     }
                     break;
                 default:
-                    int recordId2 = (int)msg["id"];
-                    var row2 = taskList.Q($"[rec_id={recordId2}]");
+                    int finishedRecordId = (int)msg["id"];
+                    var finishedRow = taskList.Q($"[rec_id={finishedRecordId}]");
 
-                    if (row2 != null)
+                    if (finishedRow != null)
                     {
-                        row2.Field("status").SetValue(msg["status_name"]);
-                        row2.SetData("status", 5);
+                        finishedRow.Field("status").SetValue(msg["status_name"]);
+                        finishedRow.SetData("status", 5);
                     }
                     else
                     {
