@@ -257,11 +257,11 @@ namespace LorreZo.Control
         {
             // 删除临时菜单元素
             int idx = this.Q("#mnu_fields").Index;
-            int num = e.ChildrenCount;
+            int childCount = e.ChildrenCount;
             // Everything after #mnu_fields was appended for the column list when the menu opened,
             // so it is removed here. The loop counts down so the remaining indices stay valid
             // while children are destroyed.
-            for (int i = num - 1; i > idx; i--)
+            for (int i = childCount - 1; i > idx; i--)
             {
                 e.Child(i).Destroy();
             }
@@ -737,8 +737,8 @@ namespace LorreZo.Control
             // The file holds base64 text of UTF-8 JSON, the same encoding the export writes; it is
             // parsed before upload so that non-JSON content is rejected.
             string json = Encoding.UTF8.GetString(Convert.FromBase64String(Encoding.UTF8.GetString(buf)));
-            var obj = JSON.Parse(json);
-            if (obj == null)
+            var parsed = JSON.Parse(json);
+            if (parsed == null)
             {
                 Alert("文件格式不正确");
                 return;
@@ -1794,19 +1794,19 @@ namespace LorreZo.Control
 
             // The width and height editors are the rows after the paper row. They are locked for
             // standard paper and filled from the table, and stay editable for Custom.
-            var ele1 = e.Parent.Next();
-            var ele2 = ele1.Child(1);
-            ele2.ChangeState(!isCustom, ElementState.STATE_DISABLED);
+            var widthRow = e.Parent.Next();
+            var sizeEditor = widthRow.Child(1);
+            sizeEditor.ChangeState(!isCustom, ElementState.STATE_DISABLED);
             if (!isCustom)
             {
-                ele2.SetValue(w);
+                sizeEditor.SetValue(w);
             }
 
-            ele2 = ele1.Next().Child(1);
-            ele2.ChangeState(!isCustom, ElementState.STATE_DISABLED);
+            sizeEditor = widthRow.Next().Child(1);
+            sizeEditor.ChangeState(!isCustom, ElementState.STATE_DISABLED);
             if (!isCustom)
             {
-                ele2.SetValue(h);
+                sizeEditor.SetValue(h);
 
                 SetDocWidth(w.ToString());
                 SetDocHeight(h.ToString());
@@ -2369,15 +2369,15 @@ namespace LorreZo.Control
                 {
                     // One dictionary per row, created on demand, holding only this row's label
                     // mapped to its setter.
-                    Dictionary<string, object> obj = (Dictionary<string, object>)tr.Expando;
-                    if (obj == null)
+                    Dictionary<string, object> setters = (Dictionary<string, object>)tr.Expando;
+                    if (setters == null)
                     {
-                        obj = new Dictionary<string, object>();
-                        tr.Expando = obj;
+                        setters = new Dictionary<string, object>();
+                        tr.Expando = setters;
                     }
                     // The callback wins over the CSS name. OnPropChange checks for a string first,
                     // then for a callback, so a row has exactly one of them.
-                    obj[item.Name] = (object)item.ValueChanged ?? item.CssName;
+                    setters[item.Name] = (object)item.ValueChanged ?? item.CssName;
                 }
 
                 lv.Append(tr);
