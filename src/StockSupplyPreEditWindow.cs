@@ -295,8 +295,7 @@ namespace LorreZo.Control
                     else
                     {
                         var tr = Q("#select_goods_list_template > tr").Clone().AppendTo(Q("#select_goods_list"), true);
-                        var dic = back_data;
-                        tr.Bind(dic, String.Empty, "wms.StockShelve.supplyPreGoodsQueryForBatchId");
+                        tr.Bind(back_data, String.Empty, "wms.StockShelve.supplyPreGoodsQueryForBatchId");
                         // A new row keeps the num bound from the source row, and the auxiliary
                         // amount is num divided by unit_ratio, e.g. 30 / 12 shows 2.5000.
                         tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / (float)tr.Field("unit_ratio").Value.ToDecimal(0)).ToString("0.0000"), true);
@@ -335,8 +334,7 @@ namespace LorreZo.Control
                       else
                       {
                           var tr = Q("#select_goods_list_template > tr").Clone().AppendTo(Q("#select_goods_list"), true);
-                          var dic = bak_data;
-                          tr.Bind(dic, String.Empty, "wms.StockShelve.supplyPreGoodsQuery");
+                          tr.Bind(bak_data, String.Empty, "wms.StockShelve.supplyPreGoodsQuery");
                           tr.Field("aux_unit_num").SetValue((tr.Field("num").Value.ToInteger() / (float)tr.Field("unit_ratio").Value.ToDecimal(0)).ToString("0.0000"), true);
                           lastTr = tr;
                       }
@@ -390,7 +388,7 @@ namespace LorreZo.Control
                 isShowDefect = false
             };
 
-            if (this.DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, dlg_param, null) != 1)
+            if (this.DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, dlg_param, null) != IDOK)
                 return;
             var tb = Q("#select_goods_list");
             var tpl = Q("#select_goods_list_template > tr");
@@ -734,10 +732,9 @@ namespace LorreZo.Control
             // The rows are removed before the move window opens, so cancelling it deletes the
             // created order but does not bring the rows back.
             Q("#select_goods_list").A(":root > tr:not(.header)").ForEach(e => e.Destroy(false));
-            var result = this.DoModal<StockMoveWindow, Int32>(null, moveOrderId, null);
-            if (result != 1)
+            if (this.DoModal<StockMoveWindow, Int32>(null, moveOrderId, null) != IDOK)
             {
-                // Any result other than 1 from the move window deletes the move order just
+                // Any result other than IDOK from the move window deletes the move order just
                 // created.
                 DB.Call("wms.MoveOrder.batchMoveDelete", moveOrderId);
             }
@@ -751,8 +748,7 @@ namespace LorreZo.Control
             var total = 0M;//计算数量
             ForEach(element =>
             {
-                var num = element.Q("[field=num]").DecimalValue;
-                total += num;
+                total += element.Q("[field=num]").DecimalValue;
             }, "#select_goods_list > tr:not(.header)");
             Q("#goods_count").SetValue(total);
         }
