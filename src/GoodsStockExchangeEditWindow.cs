@@ -78,7 +78,7 @@ namespace LorreZo.Control
             var p = new GoodsSuiteSelectParams(); 
             p.Multiple = true;
             p.type = 1;
-            if(DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p) == 1)
+            if(DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, p) == IDOK)
             {
                 var temp = Q("#spec_list_temp > tr");
                 foreach(var suiteInfo in p.SuiteInfoList)
@@ -132,7 +132,7 @@ namespace LorreZo.Control
         
             var p = new GoodsSpecSelectParams(); 
             p.Multiple = true;
-            if(DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) == 1)
+            if(DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) == IDOK)
             {
                 var temp = Q("#spec_list_temp > tr");
                 // Item details are fetched in one call for all chosen spec ids.
@@ -336,14 +336,14 @@ namespace LorreZo.Control
                 return;
             }
 
-            IList isDone = null;
+            IList failedRows = null;
             try
             {
                 // Updates also send deleted detail ids; inserts have none.
                 if(ruleId > 0)
-                    isDone = (IList)DB.Call("goods.goodsExchange.GoodsStockExchange.update", new object[] { param, specList, deletedDetails });
+                    failedRows = (IList)DB.Call("goods.goodsExchange.GoodsStockExchange.update", new object[] { param, specList, deletedDetails });
                 else
-                    isDone = (IList)DB.Call("goods.goodsExchange.GoodsStockExchange.insert", new object[] { param, specList });
+                    failedRows = (IList)DB.Call("goods.goodsExchange.GoodsStockExchange.insert", new object[] { param, specList });
             }catch(Exception ex)
             {
                 throw ex;
@@ -351,14 +351,14 @@ namespace LorreZo.Control
             
             // A non-empty result lists failures and keeps the editor open; an empty or null one
             // closes it with 1.
-            if(isDone != null && isDone.Count > 0)
+            if(failedRows != null && failedRows.Count > 0)
             {
                 
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams {
                     Title = "失败列表",
                     Key = "order_id",
                     Head = new TupleList { {"order_no", "商家编码"}, {"error", "错误原因"} },
-                    Rows = isDone
+                    Rows = failedRows
                 });
             }
             else
