@@ -177,7 +177,7 @@ namespace LorreZo.Control
 
             if (this.DoModal<StockOutOrderSelectWindow, StockOutOrderSelectParams>(
                 null,
-                param) != 1)
+                param) != IDOK)
             {
                 return;
             }
@@ -224,8 +224,7 @@ namespace LorreZo.Control
                 Element currTr = Q($"#stock_pack_list > tr[rec_id={currentRecId}]");
                 if (currTr != null)
                 {
-                    int changed = currTr.AttrInt("is_changed", 0);
-                    if (changed == 1)
+                    if (currTr.AttrInt("is_changed", 0) == 1)
                     {
                         if (Confirm("保存装箱单!", "星云ERP旗舰版") && !OnClickSavePack())
                         {
@@ -323,8 +322,7 @@ namespace LorreZo.Control
             //当前装箱单有变化
             if (currTr != null)
             {
-                int changed = currTr.AttrInt("is_changed", 0);
-                if (changed == 1)
+                if (currTr.AttrInt("is_changed", 0) == 1)
                 {
 
                     // After a confirmed save, the newly clicked row is unchecked and the method
@@ -380,8 +378,7 @@ namespace LorreZo.Control
             }
 
             //changed为0表明没有进行任何修改
-            int changed = currTr.AttrInt("is_changed", 0);
-            if (changed == 0)
+            if (currTr.AttrInt("is_changed", 0) == 0)
             {
                 return true;
             }
@@ -567,8 +564,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            int isOver = currTr.AttrInt("is_over", 0);
-            if (isOver != 0)
+            if (currTr.AttrInt("is_over", 0) != 0)
             {
                 ShowMsg("该货品已经完成装箱", true);
                 return;
@@ -579,13 +575,13 @@ namespace LorreZo.Control
             int defect = currTr.GetData<int>("defect", 0);
 
             Element stockPackDetailList = Q("#stock_pack_detail_list");
-            Element temp = null;
+            Element packDetailRow = null;
             // When one spec appears on several detail rows, the user must check exactly one to say
             // which row receives the added unit.
             List<Element> elementlist = FindAll($"#stock_pack_detail_list > tr[data-spec_id={spec_id}][data-defect={defect}]");
             if (elementlist.Count == 1)
             {
-                temp = elementlist[0];
+                packDetailRow = elementlist[0];
             }
             if (elementlist.Count > 1)
             {
@@ -605,9 +601,9 @@ namespace LorreZo.Control
                     Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, 0, true);
                     return;
                 }
-                temp = elementlist[0];
+                packDetailRow = elementlist[0];
             }
-            if (temp == null)
+            if (packDetailRow == null)
             {
                 //克隆一行货品到装箱明细中
 
@@ -641,16 +637,16 @@ namespace LorreZo.Control
             {
                 // Adding to a row that was marked deleted restores it. Its num was zeroed on
                 // delete, so counting restarts from zero plus one.
-                temp.RemoveAttr("deleted", true);
-                Element currNum = temp.Field("num");
+                packDetailRow.RemoveAttr("deleted", true);
+                Element currNum = packDetailRow.Field("num");
                 decimal newNum = currNum.Value.ToDecimal(0) + 1;
                 currNum.SetValue(newNum.ToString(), true);
-                decimal charge = (temp.Field("weight").Value.ToDecimal(0)) * newNum;
-                temp.Field("total_weight").SetValue(charge, true);
-                temp.SetAttr("data-oldnum", newNum.ToString(), true)
+                decimal totalWeight = (packDetailRow.Field("weight").Value.ToDecimal(0)) * newNum;
+                packDetailRow.Field("total_weight").SetValue(totalWeight, true);
+                packDetailRow.SetAttr("data-oldnum", newNum.ToString(), true)
                     .SetAttr("changed", "1", true);
 
-                temp.ScrollToView(false, false);
+                packDetailRow.ScrollToView(false, false);
             }
             // 更新是否处理过
             if (!OnChangeTr(currTr, 1, true))
@@ -721,8 +717,7 @@ namespace LorreZo.Control
             // Remaining is their difference, for example an order of 10 with 7 packed shows 3.
             ForEach(element =>
             {
-                decimal packNum = (element.Field("pack_num").DecimalValue);
-                packCount += packNum;
+                packCount += element.Field("pack_num").DecimalValue;
             }, "#stockout_order_detail_list > tr:not(.header):not([deleted])");
             Q("#pack_count").SetValue(packCount, true);
 
@@ -730,8 +725,7 @@ namespace LorreZo.Control
             decimal orderCount = 0;
             ForEach(element =>
             {
-                decimal num = (element.Field("num").DecimalValue);
-                orderCount += num;
+                orderCount += element.Field("num").DecimalValue;
             }, "#stockout_order_detail_list > tr:not(.header)");
             Q("#order_count").SetValue(orderCount, true);
 
@@ -812,8 +806,7 @@ namespace LorreZo.Control
                     }
                     newRow = elementlist[0];
                 }
-                int isOver = newRow.AttrInt("is_over", 0);
-                if (isOver != 0)
+                if (newRow.AttrInt("is_over", 0) != 0)
                 {
                     ShowMsg("该货品已经完成装箱", true);
                     Q("#edt_barcode").SetState(ElementState.STATE_FOCUS, 0, true);
@@ -836,8 +829,8 @@ namespace LorreZo.Control
                 int defect = newRow.GetData<int>("defect", 0);
 
                 //检查装箱明细中是否已经添加过
-                Element temp = FindFirst($"#stock_pack_detail_list > tr[data-spec_id={specId}][data-defect={defect}]");
-                if (temp == null)
+                Element packDetailRow = FindFirst($"#stock_pack_detail_list > tr[data-spec_id={specId}][data-defect={defect}]");
+                if (packDetailRow == null)
                 {
                     Element newRowContia = Q("#stock_pack_detail_list_temp > tr").Clone().AppendTo(stockPackDetailList, true);
                     newRowContia.Q("[field=weight]").SetValue(newRow.Field("weight").Value, true);
@@ -874,15 +867,15 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    temp.RemoveAttr("deleted", true);
-                    Element currNum = temp.Field("num");
+                    packDetailRow.RemoveAttr("deleted", true);
+                    Element currNum = packDetailRow.Field("num");
                     decimal newNum = currNum.Value.ToDecimal(0) + addNum;
                     currNum.SetValue(newNum.ToString(), true);
-                    temp.SetAttr("data-oldnum", newNum.ToString(), true)
+                    packDetailRow.SetAttr("data-oldnum", newNum.ToString(), true)
                         .SetAttr("changed", "1", true);
-                    decimal charge = (temp.Field("weight").Value.ToDecimal(0)) * newNum;
-                    temp.Field("total_weight").SetValue(charge, true);
-                    temp.ScrollToView(false, false);
+                    decimal totalWeight = (packDetailRow.Field("weight").Value.ToDecimal(0)) * newNum;
+                    packDetailRow.Field("total_weight").SetValue(totalWeight, true);
+                    packDetailRow.ScrollToView(false, false);
                     //全部取消选中，然后选中单前行
                     A("#stockout_order_detail_list > tr").ForEach(o =>
                     {
@@ -1024,8 +1017,8 @@ namespace LorreZo.Control
             stockPackTr.SetAttr("data-oldnum", newNum, true)
                        .SetAttr("changed", 1, true);
             Element todoNumElement = stockPackTr.Q("edit[field='num']");
-            int numElementLengtht = todoNumElement.StringValue.Length;
-            todoNumElement.Xcall("setSelection", numElementLengtht, numElementLengtht);
+            int todoNumLength = todoNumElement.StringValue.Length;
+            todoNumElement.Xcall("setSelection", todoNumLength, todoNumLength);
 
             OnCalcGoodsNum();
             selListRow.SetAttr("is_changed", 1, true);
