@@ -231,9 +231,9 @@ namespace LorreZo.Control
             showList("#warehouse", "#warehouse_show_checked_list", "#warehouse_list");
         }
 
-        private void showList(string topId, string selectId, string listId, bool flag = true)
+        private void showList(string topId, string selectId, string listId, bool applyShowChecked = true)
         {
-            bool isShowChecked = flag ? Q(selectId).BoolValue : flag;
+            bool isShowChecked = applyShowChecked ? Q(selectId).BoolValue : applyShowChecked;
             var el = Q(listId);
             if (isShowChecked)
             {
@@ -336,8 +336,8 @@ namespace LorreZo.Control
                     }
 
                     var isExist = true;
-                    var rs1 = DB.Rows("setting.EmployeeRights.getWarehouseRight", employeeId);
-                    foreach (var row in rs1)
+                    var warehouseRights = DB.Rows("setting.EmployeeRights.getWarehouseRight", employeeId);
+                    foreach (var row in warehouseRights)
                     {
                         var warehouseId = (int)row["warehouse_id"];
                         var op = el_warehouse_list.Q(String.Format("option[value='{0}']", warehouseId));
@@ -357,7 +357,7 @@ namespace LorreZo.Control
                         }
                     }
 
-                    if (rs1.Count == 0 || isExist)
+                    if (warehouseRights.Count == 0 || isExist)
                     {
                         var op = el_warehouse_list.Q("option[value='0']");
                         op.SetState(0, ElementState.STATE_CHECKED, false);
@@ -377,8 +377,8 @@ namespace LorreZo.Control
                             vwel.SetStyleAttr("background", "gray", true);
                         }
                     }
-                    var rs2 = DB.Rows("setting.EmployeeRights.getVirtualWarehouseRight", employeeId);
-                    foreach (var row in rs2)
+                    var virtualWarehouseRights = DB.Rows("setting.EmployeeRights.getVirtualWarehouseRight", employeeId);
+                    foreach (var row in virtualWarehouseRights)
                     {
                         var warehouseId = (int)row["warehouse_id"];
                         var op = el_virtual_warehouse_list.Q(
@@ -678,7 +678,7 @@ namespace LorreZo.Control
             }
 
             var vpm = new AccountEditParams() { EmployeeId = emplId };
-            if (1 == this.DoModal<AccountEditWindow, AccountEditParams>(null, vpm))
+            if (IDOK == this.DoModal<AccountEditWindow, AccountEditParams>(null, vpm))
             {
                 Q("#login_list").DbRefresh();
             }
@@ -748,8 +748,8 @@ namespace LorreZo.Control
             ForEach(element =>
             {
                 var groupId = element.AttrInt("value", 0);
-                bool flag = element.GetState(ElementState.STATE_CHECKED);
-                pars.Add(new KeyValueItem<int, int>(groupId, flag ? 0 : 1));
+                bool isChecked = element.GetState(ElementState.STATE_CHECKED);
+                pars.Add(new KeyValueItem<int, int>(groupId, isChecked ? 0 : 1));
             }, "#group_list option[changed]");
             if (pars.Count > 0)
             {
@@ -844,34 +844,34 @@ namespace LorreZo.Control
 
             if (Exists("#shop_auto_auth"))
             {
-                bool flag = Q("#shop_auto_auth").BoolValue;
-                if ((bool)authMap.GetValue<string, object>("shop_auto_auth", false) != flag)
+                bool shopAutoAuth = Q("#shop_auto_auth").BoolValue;
+                if ((bool)authMap.GetValue<string, object>("shop_auto_auth", false) != shopAutoAuth)
                 {
                     Q("#shop_auto_auth").RemoveAttr("changed", true);
-                    DB.Call("setting.Employee.changeAutoAuth", employeeId, flag ? 1 : 0);
-                    authMap["shop_auto_auth"] = flag;
+                    DB.Call("setting.Employee.changeAutoAuth", employeeId, shopAutoAuth ? 1 : 0);
+                    authMap["shop_auto_auth"] = shopAutoAuth;
                 }
             }
 
             if (Exists("#gift_rule_shop_role_control"))
             {
-                bool flag = Q("#gift_rule_shop_role_control").BoolValue;
-                if (this.giftRuleShopRoleControlValue != flag)
+                bool giftRuleShopRoleControl = Q("#gift_rule_shop_role_control").BoolValue;
+                if (this.giftRuleShopRoleControlValue != giftRuleShopRoleControl)
                 {
                     Q("#gift_rule_shop_role_control").RemoveAttr("changed", true);
-                    DB.Call("setting.SysSetting.set", "gift_rule_shop_role_control", flag, "system");
-                    this.giftRuleShopRoleControlValue = flag;
+                    DB.Call("setting.SysSetting.set", "gift_rule_shop_role_control", giftRuleShopRoleControl, "system");
+                    this.giftRuleShopRoleControlValue = giftRuleShopRoleControl;
                 }
             }
 
             if (Exists("#warehouse_auto_auth"))
             {
-                bool flag = Q("#warehouse_auto_auth").BoolValue;
-                if ((bool)authMap.GetValue<string, object>("warehouse_auto_auth", false) != flag)
+                bool warehouseAutoAuth = Q("#warehouse_auto_auth").BoolValue;
+                if ((bool)authMap.GetValue<string, object>("warehouse_auto_auth", false) != warehouseAutoAuth)
                 {
                     Q("#warehouse_auto_auth").RemoveAttr("changed", true);
-                    DB.Call("setting.Employee.changeWarehouseAutoAuth", employeeId, flag ? 1 : 0);
-                    authMap["warehouse_auto_auth"] = flag;
+                    DB.Call("setting.Employee.changeWarehouseAutoAuth", employeeId, warehouseAutoAuth ? 1 : 0);
+                    authMap["warehouse_auto_auth"] = warehouseAutoAuth;
                 }
             }
 
@@ -880,8 +880,8 @@ namespace LorreZo.Control
                 ForEach(element =>
                 {
                     var val = element.AttrInt("value", 0);
-                    bool flag = element.GetState(ElementState.STATE_CHECKED);
-                    pars.Add(new KeyValueItem<int, int>(val, flag ? 0 : 1));
+                    bool isChecked = element.GetState(ElementState.STATE_CHECKED);
+                    pars.Add(new KeyValueItem<int, int>(val, isChecked ? 0 : 1));
                 }, "#shop_list option[changed]");
                 DB.Call("setting.EmployeeRights.changeShopRight", employeeId, pars);
                 Q("#shop_list").ForEach(el => el.RemoveAttr("changed", true), "option[changed]");
@@ -894,8 +894,8 @@ namespace LorreZo.Control
                 ForEach(element =>
                 {
                     var val = element.AttrInt("value", 0);
-                    bool flag = element.GetState(ElementState.STATE_CHECKED);
-                    pars.Add(new KeyValueItem<int, int>(val, flag ? 0 : 1));
+                    bool isChecked = element.GetState(ElementState.STATE_CHECKED);
+                    pars.Add(new KeyValueItem<int, int>(val, isChecked ? 0 : 1));
                 }, "#warehouse_list option[changed]");
                 DB.Call("setting.EmployeeRights.changeWarehouseRight", employeeId, pars);
                 Q("#warehouse_list").ForEach(el => el.RemoveAttr("changed", true), "option[changed]");
@@ -908,8 +908,8 @@ namespace LorreZo.Control
                 ForEach(element =>
                 {
                     var val = element.AttrInt("value", 0);
-                    bool flag = element.GetState(ElementState.STATE_CHECKED);
-                    pars.Add(new KeyValueItem<int, int>(val, flag ? 0 : 1));
+                    bool isChecked = element.GetState(ElementState.STATE_CHECKED);
+                    pars.Add(new KeyValueItem<int, int>(val, isChecked ? 0 : 1));
                 }, "#virtual_warehouse_list option[changed]");
                 DB.Call("setting.EmployeeRights.changeVirtualWarehouseRight", employeeId, pars);
                 Q("#virtual_warehouse_list").ForEach(el => el.RemoveAttr("changed", true), "option[changed]");
@@ -1050,7 +1050,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            if (1 == this.DoModal<RightsGroupSelectWindow, List<int>>(null, empl_ids))
+            if (IDOK == this.DoModal<RightsGroupSelectWindow, List<int>>(null, empl_ids))
             {
                 Alert("批量设置权限组成功");
             }
@@ -1075,11 +1075,11 @@ namespace LorreZo.Control
             }
 
             TextInput empl_num = new TextInput() { Title = "请输入要引用的员工编号:" };
-            if (1 != this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { empl_num }))
+            if (IDOK != this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { empl_num }))
                 return;
 
-            string num = empl_num.Value.Trim();
-            if (num == String.Empty)
+            string employeeNo = empl_num.Value.Trim();
+            if (employeeNo == String.Empty)
             {
                 Alert("员工编号不能为空");
                 return;
@@ -1090,7 +1090,7 @@ namespace LorreZo.Control
                 return;
 
 
-            DB.Call("setting.EmployeeRights.quoteUserRight", empl_ids, num);
+            DB.Call("setting.EmployeeRights.quoteUserRight", empl_ids, employeeNo);
             this.RebindSelected("#employee_list", "setting.Employee.batchQuery", "employee_id", empl_ids, "setting.Employee.query");
             this.UnbindTab("#bottom_tab");
         }
@@ -1110,7 +1110,7 @@ namespace LorreZo.Control
                 return;
 
             var authpm = new EmployeeEditAuthParams() { type = 3 };
-            if (1 != this.DoModal<EmployeeEditAuthWindow, EmployeeEditAuthParams>(null, authpm))
+            if (IDOK != this.DoModal<EmployeeEditAuthWindow, EmployeeEditAuthParams>(null, authpm))
                 return;
 
             DB.Call("setting.EmployeeRights.resetDecodeLimit", uid);
