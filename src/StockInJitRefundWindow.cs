@@ -646,8 +646,7 @@ namespace LorreZo.Control
                     if (defZonePosition && zoneId > 0)
                     {
                         List<Dictionary<string, object>> posSpecList = new List<Dictionary<string, object>>();
-                        Dictionary<string, object> posSpec = tr.Fields(true, "spec_id", "defect");
-                        posSpecList.Add(posSpec);
+                        posSpecList.Add(tr.Fields(true, "spec_id", "defect"));
                         this.UseSomeDefeultPosition(posSpecList);
                     }
                 }
@@ -664,7 +663,7 @@ namespace LorreZo.Control
             {
                 bool existsDeleteFlag = spec.AttrExists("deleted");
                 spec.RemoveAttr("deleted");
-                int sn_flag = spec.GetData("sn_type", 0);
+                int snType = spec.GetData("sn_type", 0);
 
                 Element num = spec.Field("num");
 
@@ -672,7 +671,7 @@ namespace LorreZo.Control
                 // For a revived row the count restarts from the scanned quantity, not from its old
                 // value. YesJIT serial rows never change num here. For example, an active row of 3
                 // scanned with a quantity of 2 becomes 5, while a revived row becomes 2.
-                if (existsDeleteFlag || sn_flag == (int)GoodsSnType.STRONG)
+                if (existsDeleteFlag || snType == (int)GoodsSnType.STRONG)
                 {
                     newValue += 0;
                 }
@@ -681,7 +680,7 @@ namespace LorreZo.Control
                     newValue += num.DecimalValue;
                 }
 
-                if (sn_flag == (int)GoodsSnType.STRONG)
+                if (snType == (int)GoodsSnType.STRONG)
                 {
                     newValue += 0;
                 }
