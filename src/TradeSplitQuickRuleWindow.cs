@@ -243,7 +243,7 @@ namespace LorreZo.Control
 			{
 				Multiple = true, WithNumber = true
 			};
-			if(this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, specParams) == 1)
+			if(this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, specParams) == IDOK)
 			{
 				// SpecIds and Numbers are parallel lists, matched by index.
 				for(int i = 0; i < specParams.SpecIds.Count; ++i)
@@ -274,7 +274,7 @@ namespace LorreZo.Control
 			{
 				Multiple = false
 			};
-			if(this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, specParams) == 1)
+			if(this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, specParams) == IDOK)
 			{
 				int suiteId = specParams.SuiteInfo.SuiteId;
 				Element specTr = Q(string.Format("#suite_list > tr[rec_id={0}]", suiteId));
