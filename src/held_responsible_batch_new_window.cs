@@ -114,8 +114,8 @@ namespace LorreZo.Control
             }
 
             //定责批量追责时 模型选择器的值为-1代表选自定义 则显示编辑框
-            int model_list = Q("#model_list").IntegerValue;
-            if (model_list == -1)
+            int model_id = Q("#model_list").IntegerValue;
+            if (model_id == -1)
             {
                 doDutyEditShow();
                 return;
@@ -258,12 +258,12 @@ namespace LorreZo.Control
             //员工
             else if (type == 5)
             {
-                var e2 = new EmployeeSelectParams();
-                if (DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, e2) != IDOK)
+                var employeeParams = new EmployeeSelectParams();
+                if (DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, employeeParams) != IDOK)
                     return;
 
                 doDutyEditShow();
-                Q("edit[field='object_name']").SetValue(e2.FullName).SetAttr("object_id", e2.EmployeeId);
+                Q("edit[field='object_name']").SetValue(employeeParams.FullName).SetAttr("object_id", employeeParams.EmployeeId);
             }
             else
             {
@@ -470,7 +470,7 @@ namespace LorreZo.Control
 
         string getObjectName()
         {
-            string obejctName = Q("edit[field='object_name']").StringValue;
+            string objectName = Q("edit[field='object_name']").StringValue;
             // Whichever of the text box or the duty dropdown is hidden decides where the name and
             // id are read from. getObjectId makes the same check, so the two always come from the
             // same control.
@@ -478,7 +478,7 @@ namespace LorreZo.Control
             {
                 return Q("#duty_list option:checked").StringValue;
             }
-            return obejctName;
+            return objectName;
         }
 
         int getObjectId()
