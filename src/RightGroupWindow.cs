@@ -132,12 +132,12 @@ namespace LorreZo.Control
         }
 
         /// <summary>
-        /// When flag is false the list is always shown in full. Otherwise the checkbox decides
+        /// When applyShowChecked is false the list is always shown in full. Otherwise the checkbox decides
         /// whether only checked rows are shown, with the select and reverse buttons hidden.
         /// </summary>
-        private void showList(string topId, string selectId, string listId,bool flag= true)
+        private void showList(string topId, string selectId, string listId,bool applyShowChecked= true)
         {
-            Boolean isShow = flag? Q(selectId).BoolValue:flag;
+            Boolean isShow = applyShowChecked? Q(selectId).BoolValue:applyShowChecked;
             Element list = Q(listId);
             if (isShow)
             {
@@ -211,7 +211,7 @@ namespace LorreZo.Control
         {
             int rightGroup = Q("#right_group").IntegerValue;
             EmployeeMultiSelectParams pars = new EmployeeMultiSelectParams() { Multiple = true };
-            if (this.DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, pars) != 1)
+            if (this.DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, pars) != IDOK)
             {
                 return;
             }
@@ -405,16 +405,16 @@ namespace LorreZo.Control
                     Element fieldTab = el.Parent.Q(":root > [name='field']");
                     fieldTab.SetAttr("tab_key", groupId);
                     Row r = DB.Row("setting.EmployeeRightGroup.get", groupId);
-                    int rs = (int)r["field_rights"];
+                    int fieldRights = (int)r["field_rights"];
                     ForEach((element) =>
                     {
                         int index = element.AttrInt("value");
-                        element.ChangeState((rs & (1 << index)) != 0, ElementState.STATE_CHECKED, true);
+                        element.ChangeState((fieldRights & (1 << index)) != 0, ElementState.STATE_CHECKED, true);
                     }, "#field_list option");
                     ForEach((element) =>
                     {
                         int index = element.AttrInt("value");
-                        element.ChangeState((rs & (1 << index)) != 0, ElementState.STATE_CHECKED, true);
+                        element.ChangeState((fieldRights & (1 << index)) != 0, ElementState.STATE_CHECKED, true);
                     }, "#other_rights option");
                     
                     Object decodeLimits = DB.Call("setting.EmployeeRightGroup.getGroupDecodeLimit", groupId);
@@ -696,18 +696,18 @@ namespace LorreZo.Control
                 bool warehouseAutoAuth = Q("#warehouse_auto_auth").BoolValue;
 
                 int state = 0;
-                bool flag = false;
-                // Only a difference from the values loaded for the group sets flag, so the call is
+                bool autoAuthChanged = false;
+                // Only a difference from the values loaded for the group sets autoAuthChanged, so the call is
                 // skipped when nothing has changed.
                 if (((bool)authMap.GetValue("shop_auto_auth", false)) != shopAutoAuth)
                 {
                     Q("#shop_auto_auth").RemoveAttr("changed", true);
-                    flag = true;
+                    autoAuthChanged = true;
                 }
                 if (((bool)authMap.GetValue("warehouse_auto_auth", false)) != warehouseAutoAuth)
                 {
                     Q("#warehouse_auto_auth").RemoveAttr("changed", true);
-                    flag = true;
+                    autoAuthChanged = true;
                 }
                 // Bit 0 holds shop auto authorization and bit 1 holds warehouse auto
                 // authorization. For example, shop on and warehouse off gives 1, and both on give
@@ -715,7 +715,7 @@ namespace LorreZo.Control
                 state |= shopAutoAuth ? 1 << 0 : 0;
                 state |= warehouseAutoAuth ? 1 << 1 : 0;
 
-                if (flag)
+                if (autoAuthChanged)
                 {
                     using (DB.Protect(true, 180000))
                     {
