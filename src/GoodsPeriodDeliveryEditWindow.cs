@@ -75,7 +75,7 @@ namespace LorreZo.Control
                 WithNumber = true,
                 GoodsType = 1,
             };
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1) //选择货品规格
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK) //选择货品规格
             {
                 var specIds = param.SpecIds;
                 var numbers = param.Numbers;
@@ -100,7 +100,7 @@ namespace LorreZo.Control
                 WithNumber = true,
                 ShowSelectedSuite = true
             };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1) //选择组合装
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK) //选择组合装
             {
                 var suiteInfoList = param.SuiteInfoList;
                 var numbers = param.Numbers;
