@@ -217,16 +217,16 @@ namespace LorreZo.Control
                     } 
                     break;
                 case "his_call":
-                    var crow = new Dictionary<string, object>() { { "mobile", telno } };
-                    el.Q("#his_call").DbBind("crm.callcenter.CallQuery.query", crow);
+                    var callQueryParam = new Dictionary<string, object>() { { "mobile", telno } };
+                    el.Q("#his_call").DbBind("crm.callcenter.CallQuery.query", callQueryParam);
                     break;
                 case "his_repair":
-                    var rrow = new Dictionary<string, object>() { { "from_mobile", telno } };
-                    el.Q("#his_repair").DbBind("sales_repair_query", rrow);
+                    var repairQueryParam = new Dictionary<string, object>() { { "from_mobile", telno } };
+                    el.Q("#his_repair").DbBind("sales_repair_query", repairQueryParam);
                     break;
                 case "his_trade":
-                    var row = new Dictionary<string, object>() { { "phone_no", telno } };
-                    Q("#his_trade").DbBind("sales.TradeQuery.query", 0, row);
+                    var tradeQueryParam = new Dictionary<string, object>() { { "phone_no", telno } };
+                    Q("#his_trade").DbBind("sales.TradeQuery.query", 0, tradeQueryParam);
                     break;
                 case "his_sellback":
                     var sellBackParam = new Dictionary<string, object>() { { "return_telno", telno } };
@@ -333,12 +333,11 @@ namespace LorreZo.Control
             var callNo = row.Field("call_no").StringValue;
 
             var el = Q("#trade_info");
-            var trow = DB.Row("sales.TradeQuery.get", tradeId);
-            if(trow!=null)
-                el.Bind(trow, string.Empty, "crm.callcenter.CallHandle.salesTradeInfoGetByTel");
+            var tradeRow = DB.Row("sales.TradeQuery.get", tradeId);
+            if(tradeRow!=null)
+                el.Bind(tradeRow, string.Empty, "crm.callcenter.CallHandle.salesTradeInfoGetByTel");
 
-            var el2 = Q("#other_info");
-            el2.Bind("crm.callcenter.CallQuery.detail", callId);
+            Q("#other_info").Bind("crm.callcenter.CallQuery.detail", callId);
 
             // The snapshot is taken after the detail values are bound into the property selectors,
             // so it records the values as loaded.
@@ -349,8 +348,7 @@ namespace LorreZo.Control
             // From here on, saving updates this history record instead of inserting a new one.
             this.callId = callId;
             Q("#btn_save").SetText("追加处理来电记录",true);
-            var msg = "已加载来电进度,编号：" + callNo;
-            Q("#call_loadstatus").SetText(msg,true);
+            Q("#call_loadstatus").SetText("已加载来电进度,编号：" + callNo,true);
         }
 
         [Click("#btn_select_trade")]
@@ -475,8 +473,7 @@ namespace LorreZo.Control
             }
             var param = new Dictionary<string, object>();
             param.Add("mobile", telno);
-            var ret = DoModal<CustomerEditWindow, Dictionary<string, object>>(null, param);
-            if (ret !=1) {
+            if (DoModal<CustomerEditWindow, Dictionary<string, object>>(null, param) != IDOK) {
                 return;
             }
 			
