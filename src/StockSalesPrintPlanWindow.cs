@@ -36,8 +36,7 @@ namespace LorreZo.Control
             printPlanCfg.logisticsId = logistics;
             // Only a result of 1, set by EndDialog in OnContinue, counts as confirmed; closing the
             // dialog in any other way returns null.
-            int ret = DoModal<StockSalesPrintPlanWindow, PrintPlanCfg>(win, null, printPlanCfg);
-            if (ret != 1)
+            if (DoModal<StockSalesPrintPlanWindow, PrintPlanCfg>(win, null, printPlanCfg) != IDOK)
                 return null;
             return printPlanCfg;
         }
@@ -74,10 +73,10 @@ namespace LorreZo.Control
             queues = new List<List<int>>();
             foreach (List<object> localPrintQueues in planQueues)
             {
-                    var list = new List<int>();
+                    var queue = new List<int>();
                     foreach (var localType in localPrintQueues)
-                        list.Add((int)localType);
-                    queues.Add(list);
+                        queue.Add((int)localType);
+                    queues.Add(queue);
             }
             var eQueueList = Q("#queue_list");
             int n = 1;
@@ -142,12 +141,12 @@ namespace LorreZo.Control
                 Q("#temp_list").ForEach(e => e.SetStyleAttr("width", "150px", true), ":root widget");
             else if (queues.Count == 3)
                 Q("#temp_list").ForEach(e => e.SetStyleAttr("width", "85px", true), ":root widget");
-            var t = LDB.Cfg["print_queue_sendbill_" + planId + logisticsAndQueue];
-            Q("#temp_sendbill > widget").SetValue(t, true);
-            t = LDB.Cfg["print_queue_logistics_" + planId + logisticsAndQueue];
-            Q("#temp_logistics > widget").SetValue(t, true);
-            t = LDB.Cfg["print_queue_picklist_" + planId + logisticsAndQueue];
-            Q("#temp_picklist > widget").SetValue(t, true);
+            var templateId = LDB.Cfg["print_queue_sendbill_" + planId + logisticsAndQueue];
+            Q("#temp_sendbill > widget").SetValue(templateId, true);
+            templateId = LDB.Cfg["print_queue_logistics_" + planId + logisticsAndQueue];
+            Q("#temp_logistics > widget").SetValue(templateId, true);
+            templateId = LDB.Cfg["print_queue_picklist_" + planId + logisticsAndQueue];
+            Q("#temp_picklist > widget").SetValue(templateId, true);
             Q("#temp_sendbill").SetStyleAttr("display", (orderMask & 1) != 0 ? "block" : "none", true);
             Q("#temp_logistics").SetStyleAttr("display", (orderMask & 2) != 0 ? "block" : "none", true);
             Q("#temp_picklist").SetStyleAttr("display", (orderMask & 4) != 0 ? "block" : "none", true);
@@ -238,13 +237,13 @@ namespace LorreZo.Control
             // and shows the message before any setting is saved.
             ForEach(element =>
             {
-                string v = (string)element.Q("widget").Value;
-                if (string.IsNullOrEmpty(v))
+                string printer = (string)element.Q("widget").Value;
+                if (string.IsNullOrEmpty(printer))
                     throw new AlertException("请选择打印机");
-                if (map.ContainsKey(v))
+                if (map.ContainsKey(printer))
                     throw new AlertException("两个队列不能使用同一打印机");
-                map[v] = 1;
-                printers.Add(v);
+                map[printer] = 1;
+                printers.Add(printer);
             }, "#queue_list > tr:not(.header)");
             // The button id gives the action, so "btn_print" becomes "print" and "btn_preview"
             // becomes "preview".
@@ -286,8 +285,8 @@ namespace LorreZo.Control
             int n = 1;
             ForEach(element =>
             {
-                object v = element.Q("widget").GetValue();
-                LDB.Cfg["print_queue_" + planId + "_" + n + logisticsAsQueue] = v;
+                object printer = element.Q("widget").GetValue();
+                LDB.Cfg["print_queue_" + planId + "_" + n + logisticsAsQueue] = printer;
                 n++;
             }, "#queue_list > tr:not(.header)");
             LDB.Cfg["print_plan_auto"] = Q("[lp_key='print_plan_auto']").IntegerValue;
@@ -302,13 +301,13 @@ namespace LorreZo.Control
         {
             // The template is taken from the widget inside the same labelled block as the clicked
             // offset button; offsets are kept per template id.
-            int tid = e.P(".with_label").Q("widget").IntegerValue;
-            if (tid == 0)
+            int templateId = e.P(".with_label").Q("widget").IntegerValue;
+            if (templateId == 0)
             {
                 this.Alert("请先选择模板");
                 return;
             }
-            this.DoModal<PrinterOffsetWindow, int>(null, tid);
+            this.DoModal<PrinterOffsetWindow, int>(null, templateId);
         }
     }
 }
