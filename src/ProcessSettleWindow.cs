@@ -54,7 +54,7 @@ namespace LorreZo.Control {
             var processSelectInfo = new GoodsProcessSelectParams() {
                 inOutType = 0
             };
-            if (DoModal<GoodsProcessSelectWindow, GoodsProcessSelectParams>(null, processSelectInfo) != 1)
+            if (DoModal<GoodsProcessSelectWindow, GoodsProcessSelectParams>(null, processSelectInfo) != IDOK)
                 return;
             if (processSelectInfo.orderInfo == null)
                 return;
@@ -153,8 +153,8 @@ namespace LorreZo.Control {
                 Alert("填写的分配比例总和不能大于1");
                 return;
             }
-            var num = tempArrTr.Count;
-            if (num <= 0)
+            var splitRowCount = tempArrTr.Count;
+            if (splitRowCount <= 0)
                 return;
             decimal fieldTotal = 0;
             foreach (var element in tempArrTr) {
@@ -173,9 +173,9 @@ namespace LorreZo.Control {
             }
 
 
-            decimal ttt = 0;
-            decimal qqq = 0;
-            for (var i = 0; i < num; i++) {
+            decimal assignedProportion = 0;
+            decimal assignedCostTotal = 0;
+            for (var i = 0; i < splitRowCount; i++) {
                 var element = tempArrTr[i];
                 decimal settleNum = element.Field("settle_num").DecimalValue;
                 decimal partProportion = 0;
@@ -191,8 +191,8 @@ namespace LorreZo.Control {
                 }
                 // The last row takes 1 minus the manual proportions and those assigned earlier in
                 // this loop, so truncation loss lands on it.
-                if (i == num - 1) {
-                    partProportion = 1 - (bAuto ? proportionTotal : 0) - ttt;
+                if (i == splitRowCount - 1) {
+                    partProportion = 1 - (bAuto ? proportionTotal : 0) - assignedProportion;
                     partCostTotal = CutDecimalWithN(partProportion * fee, glbAmmount);
                 }
 
@@ -201,9 +201,9 @@ namespace LorreZo.Control {
                 element.Field("cost_total").SetValue(partCostTotal, true);
                 element.Field("cost").SetValue(cost, true);
                 element.Field("proportion").SetValue(partProportion, true);
-                ttt += partProportion;
+                assignedProportion += partProportion;
 
-                qqq += partCostTotal.ToDecimal(0);
+                assignedCostTotal += partCostTotal.ToDecimal(0);
             }
         }
 
@@ -295,7 +295,7 @@ namespace LorreZo.Control {
             if (field.Equals("settle_num") && !Confirm("确定按结算数量分摊么")) return;
 
             decimal fee = this.processSettleInfo.Field("other_fee").DecimalValue;
-            decimal fee0 = fee;
+            decimal remainingFee = fee;
             Element lastElement = null;
             foreach (Element element in this.goodsList.Rows()) {
                 if (element.GetData("spec_id", 0) == 0)
@@ -306,15 +306,14 @@ namespace LorreZo.Control {
                     continue;
                 }
                 decimal shareFee = CutDecimalWithN(fee * CutDecimalWithN(element.Field(field).DecimalValue / sumValue, 4), glbAmmount);
-                decimal partFee = shareFee;
-                fee0 -= partFee;
+                remainingFee -= shareFee;
                 lastElement = element;
-                element.Field("share_other_fee").SetValue(partFee, true);
+                element.Field("share_other_fee").SetValue(shareFee, true);
             }
             // Moves the truncation remainder onto the last shared row so that the shares add up
             // exactly to other_fee.
-            if (lastElement != null && fee0 != 0) {
-                lastElement.Field("share_other_fee").SetValue(ModelUtils.ToAmount(lastElement.Field("share_other_fee").DecimalValue + fee0), true);
+            if (lastElement != null && remainingFee != 0) {
+                lastElement.Field("share_other_fee").SetValue(ModelUtils.ToAmount(lastElement.Field("share_other_fee").DecimalValue + remainingFee), true);
             }
         }
 
