@@ -47,7 +47,7 @@ namespace LorreZo.Control
                     AllPerformanceImportParam export = new AllPerformanceImportParam();
                     // The export takes its dates and types from the dialog, overriding the
                     // on-screen filters.
-                    if (DoModal<AllPerformanceImportWindow, AllPerformanceImportParam>(null, export) == 1)
+                    if (DoModal<AllPerformanceImportWindow, AllPerformanceImportParam>(null, export) == IDOK)
                     {
                         p.Add("is_import", 1);
                         p["date_from"] = export.dateFrom;
@@ -102,7 +102,7 @@ namespace LorreZo.Control
                     return;
                 }
                 AllPerformanceImportParam export = new AllPerformanceImportParam();
-                if (DoModal<AllPerformanceImportWindow, AllPerformanceImportParam>(null, export) == 1)
+                if (DoModal<AllPerformanceImportWindow, AllPerformanceImportParam>(null, export) == IDOK)
                 {
                     p.Add("is_import", 1);
                     p["date_from"] = export.dateFrom;
@@ -129,11 +129,11 @@ namespace LorreZo.Control
         {
             // Empty cells are shown as "-" so blanks read as no data.
             List<Htmlayout.Element> tdValues = this.A(selector + ">tr>td[field]");
-            foreach (Htmlayout.Element v in tdValues)
+            foreach (Htmlayout.Element td in tdValues)
             {
-                if (String.IsNullOrEmpty(v.StringValue))
+                if (String.IsNullOrEmpty(td.StringValue))
                 {
-                    v.SetValue("-", false);
+                    td.SetValue("-", false);
                 }
             }
             String expType = Q("[qp=perform_type]").StringValue;
@@ -148,23 +148,23 @@ namespace LorreZo.Control
                 {
                     e.RemoveAttr("not_show");
                 });
-            foreach (Htmlayout.Element v in fields)
+            foreach (Htmlayout.Element headerTd in fields)
             {
-                String hf = v.Attr("hf");
+                String hf = headerTd.Attr("hf");
                 if (String.IsNullOrEmpty(hf) || hf.IndexOf("_")<0)
                 {
                     continue;
                 }
-                string w = v.StyleAttr("width");
-                string text = v.GetText();
+                string width = headerTd.StyleAttr("width");
+                string text = headerTd.GetText();
                 // Columns narrower than 11 px per header character are widened; max-intrinsic
                 // columns are left alone.
-                if (!w.Equals("max-intrinsic") && (w.Substring(0, w.IndexOf("px")).ToInteger() < text.Length * 11))
+                if (!width.Equals("max-intrinsic") && (width.Substring(0, width.IndexOf("px")).ToInteger() < text.Length * 11))
                 {
-                    v.SetStyleAttr("width", text.Length * 11 + "px");
+                    headerTd.SetStyleAttr("width", text.Length * 11 + "px");
                 }
-                String qz = hf.Substring(0, hf.IndexOf("_") + 1);
-                var index = Array.IndexOf(hfs, qz);
+                String prefix = hf.Substring(0, hf.IndexOf("_") + 1);
+                var index = Array.IndexOf(hfs, prefix);
                 if (index == -1)
                 {
                     continue;
@@ -182,7 +182,7 @@ namespace LorreZo.Control
                 {
                     // The header, filter and data cells of an unselected type are all hidden so
                     // the columns stay aligned.
-                    v.SetAttr("not_show", String.Empty, false);
+                    headerTd.SetAttr("not_show", String.Empty, false);
                     Q(String.Format("{0}>tr.lv_filter>td[hf={1}]", selector, hf)).SetAttr("not_show", string.Empty, false);
                     this.A(String.Format("{0} td[field={1}]", selector, hf)).ForEach(e =>
                         {
