@@ -38,8 +38,7 @@ namespace LorreZo.Control {
 
             // These flags are read after binding so that a loaded settlement restores its own
             // choices.
-            bool isShareOtherFee = this.Field("is_share_other_fee").BoolValue;
-            if (!isShareOtherFee)
+            if (!this.Field("is_share_other_fee").BoolValue)
                 Q("#btn_other_share_type").SetState(ElementState.STATE_DISABLED, 0);
             this.isShareNotDefect = this.Field("is_share_process_fee_notdefect").BoolValue;
             this.Maximize();
