@@ -173,8 +173,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            bool replaceGoodsEqualPrice = DB.Cfg.Get("replace_goods_equal_price", false);
-            if (replaceGoodsEqualPrice)
+            if (DB.Cfg.Get("replace_goods_equal_price", false))
             {
                 decimal oldTotal = 0;
                 decimal newTotal = 0;
