@@ -633,18 +633,18 @@ namespace LorreZo.Control
                 Alert("请选择元素");
                 return;
             }
-            var a = e.Clone();
-            panel.Q("#content").Append(a);
+            var copy = e.Clone();
+            panel.Q("#content").Append(copy);
             
             // Flow-positioned copies are placed by layout. Only absolute copies are shifted, by 4
             // units right and down, so they do not cover the original.
-            if(a.StyleAttr("position") != "absolute")
+            if(copy.StyleAttr("position") != "absolute")
             {
                 return;
             }
             
             // absolute元素需要往右下偏移一点
-            string pos = a.StyleAttr("left");
+            string pos = copy.StyleAttr("left");
             string unit;
             int v;
             if (pos == null)
@@ -658,9 +658,9 @@ namespace LorreZo.Control
                 // The last two characters are the unit: "10px" gives 14px, "3mm" gives 7mm.
                 v = pos.Substring(0, pos.Length - 2).ToInteger();
             }
-            a.SetStyleAttr("left", (v + 4) + unit);
+            copy.SetStyleAttr("left", (v + 4) + unit);
 
-            pos = a.StyleAttr("top");
+            pos = copy.StyleAttr("top");
             if (pos == null)
             {
                 unit = "px";
@@ -671,7 +671,7 @@ namespace LorreZo.Control
                 unit = pos.Right(2);
                 v = pos.Substring(0, pos.Length - 2).ToInteger();
             }
-            a.SetStyleAttr("top", (v + 4) + unit);
+            copy.SetStyleAttr("top", (v + 4) + unit);
 
             UpdateScrollbar();
         }
@@ -1231,10 +1231,10 @@ namespace LorreZo.Control
                 {
                     // Only the toupper transform gets a numeric sample, so the preview shows a
                     // visible result. All other fields preview as the placeholder.
-                    var tr = new Regex(@"^\(([a-z0-9\-]*)\,(.+)\)");
+                    var re = new Regex(@"^\(([a-z0-9\-]*)\,(.+)\)");
                     int pos = 0;
-                    var matches = tr.Match(t, pos);
-                    if (t.Contains("toupper") && matches.Success)
+                    var match = re.Match(t, pos);
+                    if (t.Contains("toupper") && match.Success)
                     {
                         return "12.3";
                     }
