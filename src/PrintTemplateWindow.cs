@@ -2208,20 +2208,20 @@ namespace LorreZo.Control
                             // Splits t into all its "(key,label)" pairs by matching at the start
                             // and cutting each match off. "(a,A)(b,B)" gives the list a→A, b→B. A
                             // format dropdown is offered only when there are at least two choices.
-                            Regex tr = new Regex(@"^\(([a-z0-9\-]*)\,([^\)]+)\)");
+                            Regex re = new Regex(@"^\(([a-z0-9\-]*)\,([^\)]+)\)");
                             var list = new List<KeyValuePair<Object, string>>();
                             int pos = 0;
-                            var matches = tr.Match(t, pos);
-                            while (matches != null && matches.Success)
+                            var match = re.Match(t, pos);
+                            while (match != null && match.Success)
                             {
-                                string key = matches.Groups[1].Value;
-                                string desc = matches.Groups[2].Value;
+                                string key = match.Groups[1].Value;
+                                string desc = match.Groups[2].Value;
                                 list.Add(new KeyValuePair<object, string>(key, desc));
 
                                 // Cuts off the matched pair so the anchored pattern can match the
                                 // next one. The loop stops at the first text that is not a pair.
-                                t = t.Substring(matches.Length);
-                                matches = tr.Match(t);
+                                t = t.Substring(match.Length);
+                                match = re.Match(t);
                             }
                             if (list.Count > 1)
                             {
@@ -2964,20 +2964,20 @@ namespace LorreZo.Control
             }
             else if (field == "Vertical")
             {
-                string width = StyleAttr(e, "height", string.Empty);
-                if (!string.IsNullOrEmpty(width))
+                string height = StyleAttr(e, "height", string.Empty);
+                if (!string.IsNullOrEmpty(height))
                 {
-                    o["height"] = width;
+                    o["height"] = height;
                 }
             }
             else if (field == "SingleRow" || field == "MultipleRow")
             {
                 if (!e.AttrExists("float"))
                 {
-                    string a = StyleAttr(e, "height", string.Empty);
-                    if (!string.IsNullOrEmpty(a))
+                    string height = StyleAttr(e, "height", string.Empty);
+                    if (!string.IsNullOrEmpty(height))
                     {
-                        o["height"] = a;
+                        o["height"] = height;
                     }
                 }
                 else
