@@ -107,22 +107,22 @@ namespace LorreZo.Control
         [Click(".btn_sel_all")]
         void OnSelectAll(Element e)
         {
-            var ss = e.SelectParent("div[name]").Q("widget[type=select]");
-            if (ss == null)
+            var selectWidget = e.SelectParent("div[name]").Q("widget[type=select]");
+            if (selectWidget == null)
                 return;
-            ss.ForEach(el => el.SetState(ElementState.STATE_CHECKED, 0, false), "option");
+            selectWidget.ForEach(el => el.SetState(ElementState.STATE_CHECKED, 0, false), "option");
 
-            ss.ForEach(el => el.SetAttr("changed", 1), "option");
-            ss.Update(true);
+            selectWidget.ForEach(el => el.SetAttr("changed", 1), "option");
+            selectWidget.Update(true);
         }
 
         [MouseClick(".btn_sel_all_using")]
         void OnSelectAllUsing(Element e)
         {
-            var ss = e.SelectParent("div[name]").Q("widget[type=select]");
-            if (ss == null)
+            var selectWidget = e.SelectParent("div[name]").Q("widget[type=select]");
+            if (selectWidget == null)
                 return;
-            foreach (var item in ss.Rows())
+            foreach (var item in selectWidget.Rows())
             {
                 if (item.AttrInt("data-disabled",0) == 0)
                 {
@@ -135,20 +135,20 @@ namespace LorreZo.Control
                     item.SetAttr("changed", 1);
                 }
             }
-            ss.Update(true);
+            selectWidget.Update(true);
         }
 
         [Click(".btn_rsel")]
         void OnRevSelect(Element e)
         {
-            var ss = e.SelectParent("div[name]").Q("widget[type=select]");
-            if (ss == null)
+            var selectWidget = e.SelectParent("div[name]").Q("widget[type=select]");
+            if (selectWidget == null)
                 return;
 
-            ss.ForEach(element => element.ChangeState(!element.GetState(ElementState.STATE_CHECKED), ElementState.STATE_CHECKED), "option");
+            selectWidget.ForEach(element => element.ChangeState(!element.GetState(ElementState.STATE_CHECKED), ElementState.STATE_CHECKED), "option");
 
-            ss.ForEach(el => el.SetAttr("changed", 1), "option");
-            ss.Update(true);
+            selectWidget.ForEach(el => el.SetAttr("changed", 1), "option");
+            selectWidget.Update(true);
         }
 
         /// <summary>
