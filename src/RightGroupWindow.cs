@@ -506,13 +506,13 @@ namespace LorreZo.Control
             {
                 foreach (String key in new List<string>(){ "#pc_rights_tree", "#terminal_rights_tree" })
                 {
-                    Element t = Q(key);
-                    int index = 0, count = t.ChildrenCount;
+                    Element tree = Q(key);
+                    int index = 0, count = tree.ChildrenCount;
                     while (index < count)
                     {
-                        this.LoadNode(t.Child(index), map); ++index;
+                        this.LoadNode(tree.Child(index), map); ++index;
                     }
-                    t.Update(true);
+                    tree.Update(true);
                     
                 }
             }
