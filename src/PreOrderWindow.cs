@@ -74,15 +74,15 @@ namespace LorreZo.Control
 		[Click("#btn_search")]
 		protected void OnClickSearch()
 		{
-			Dictionary<string, object> dictionary = getTradeQueryParams();
+			Dictionary<string, object> queryParams = getTradeQueryParams();
 			string typeName = base.GetType().Name;
 			// Query-start-time auto-fill runs only for the handling and queue screens, matched by
 			// runtime type name; renaming either subclass silently turns it off.
 			if (typeName.Equals("PreOrderHandingWindow") || typeName.Equals("PreOrderQueueWindow"))
 			{
-				autoFillQueryStartTime(dictionary);
+				autoFillQueryStartTime(queryParams);
 			}
-			string[] array = null;
+			string[] tradeNoList = null;
 			Dictionary<string, object> args = base.args;
 			if (args != null)
 			{
@@ -90,8 +90,8 @@ namespace LorreZo.Control
 				// returns just that trade.
 				if (args.ContainsKey("trade_no"))
 				{
-					dictionary = new Dictionary<string, object>();
-					dictionary.Add("trade_no", args.GetValue("trade_no", string.Empty));
+					queryParams = new Dictionary<string, object>();
+					queryParams.Add("trade_no", args.GetValue("trade_no", string.Empty));
 				}
 				else
 				{
@@ -100,16 +100,16 @@ namespace LorreZo.Control
 					// alongside.
 					if (args.ContainsKey("trade_no_list"))
 					{
-						dictionary = new Dictionary<string, object>();
-						dictionary.Add("import_no_type", 3);
-						array = ((string)args.GetValue("trade_no_list", string.Empty)).Split(new char[]
+						queryParams = new Dictionary<string, object>();
+						queryParams.Add("import_no_type", 3);
+						tradeNoList = ((string)args.GetValue("trade_no_list", string.Empty)).Split(new char[]
 						{
 							'\u002c'
 						});
 					}
 				}
 			}
-			this.BindTradeQuery(dictionary, array);
+			this.BindTradeQuery(queryParams, tradeNoList);
 			this.RefreshTradeInfo(null);
 		}
 		[SelectChanged("[qp=trade_label]")]
@@ -129,18 +129,18 @@ namespace LorreZo.Control
 		[Click("#btn_to_check")]
 		private void OnTradeToCheck()
 		{
-			List<ButtonParams> list = new List<ButtonParams>();
-			list.Add(new ButtonParams
+			List<ButtonParams> extraButtons = new List<ButtonParams>();
+			extraButtons.Add(new ButtonParams
 			{
 				ButtonName = "btn_force",
 				ButtonTitle = "强制转审核"
 			});
-			list.Add(new ButtonParams
+			extraButtons.Add(new ButtonParams
 			{
 				ButtonName = "btn_split_goods",
 				ButtonTitle = "按货品拆分转审核"
 			});
-			list.Add(new ButtonParams
+			extraButtons.Add(new ButtonParams
 			{
 				ButtonName = "btn_split_num",
 				ButtonTitle = "按数量拆分转审核"
@@ -150,7 +150,7 @@ namespace LorreZo.Control
 			base.BatchProcessWithForce<string>(delegate(List<int> tradeIds, string forcePwd)
 			{
 				return this.moveToCheck(tradeIds, forcePwd, 0, true);
-			}, new Func<Window, string>(this.GetForceCheckPwd), string.Empty, "转审核失败", false, null, list, true, true);
+			}, new Func<Window, string>(this.GetForceCheckPwd), string.Empty, "转审核失败", false, null, extraButtons, true, true);
 		}
 		[Command("#mnu_splitbygoods_tocheck")]
 		[MouseClick("#btn_splitbygoods_tocheck")]
@@ -158,14 +158,14 @@ namespace LorreZo.Control
 		{
 			// splitNeedExtract returns -1 when the user cancels, 1 to extract and any other value
 			// not to.
-			int num = base.splitNeedExtract(4);
-			if (num == -1)
+			int extractChoice = base.splitNeedExtract(4);
+			if (extractChoice == -1)
 			{
 				return;
 			}
 			// Split types passed to moveToCheck: 0 means no split, 1 means by goods, 2 means by
 			// quantity.
-			bool extract = (num == 1) ? true : false;
+			bool extract = (extractChoice == 1) ? true : false;
 			base.BatchProcessWithForce<string>(delegate(List<int> tradeIds, string forcePwd)
 			{
 				return this.moveToCheck(tradeIds, forcePwd, 1, extract);
@@ -175,12 +175,12 @@ namespace LorreZo.Control
 		[MouseClick("#btn_splitbynum_tocheck")]
 		private void OnTradeSplitByNumToCheck()
 		{
-			int num = base.splitNeedExtract(5);
-			if (num == -1)
+			int extractChoice = base.splitNeedExtract(5);
+			if (extractChoice == -1)
 			{
 				return;
 			}
-			bool extract = (num == 1) ? true : false;
+			bool extract = (extractChoice == 1) ? true : false;
 			base.BatchProcessWithForce<string>(delegate(List<int> tradeIds, string forcePwd)
 			{
 				return this.moveToCheck(tradeIds, forcePwd, 2, extract);
@@ -264,10 +264,9 @@ namespace LorreZo.Control
 			else
 			{
 				Element element = this.Q(tradeListSelector);
-				List<int> list = element.AllRowsId();
 				// When the list has no rows there is nothing to rebind, and the method returns
 				// before RefreshTradeInfo runs.
-				if (list.Count == 0)
+				if (element.AllRowsId().Count == 0)
 				{
 					return;
 				}
@@ -538,13 +537,11 @@ namespace LorreZo.Control
 			this.tradeStatusToHandle = 25;
 			base.OnLoad();
 			InitRemarkMask();
-			int num = DB.Cfg.Get("sys_open_fenxiao_module", 0);
-			if (num == 0)
+			if (DB.Cfg.Get("sys_open_fenxiao_module", 0) == 0)
 			{
 				this.Q("#fenxiao_raw_no").SetStyleAttr("display", "none", true);
 			}
-			bool flag = DB.Cfg.Get("sales_presell_mode", false);
-			if (flag)
+			if (DB.Cfg.Get("sales_presell_mode", false))
 			{
 				this.Q("#btn_unsell_to_check").SetStyleAttr("display", "none", true);
 			}
@@ -561,27 +558,27 @@ namespace LorreZo.Control
 			// the fill does not overwrite the preset.
 			if (this.args != null && this.args.ContainsKey("type"))
 			{
-				string text = (string)this.args["warehouse_id"];
+				string warehouseIds = (string)this.args["warehouse_id"];
 				this.Q("[qp=warehouse_id]").FillDelay(new object[0]);
 				this.Q("[qp=warehouse_id]").RemoveAttr("auto_bind", true);
 				// An empty warehouse argument means all of the user's warehouses, joined by
 				// commas; for example 3 and 7 become "3,7".
-				if (text == null || text == string.Empty)
+				if (warehouseIds == null || warehouseIds == string.Empty)
 				{
-					text = string.Empty;
+					warehouseIds = string.Empty;
 					RowSet rowSet = DB.Rows("setting.Warehouse.mine", new object[0]);
 					for (int i = 0; i < rowSet.Count; i++)
 					{
-						text = text + rowSet[i]["warehouse_id"] + ",";
+						warehouseIds = warehouseIds + rowSet[i]["warehouse_id"] + ",";
 					}
 					// The trailing comma is trimmed only when at least one warehouse was added,
 					// which avoids a Substring on an empty string.
 					if (rowSet.Count != 0)
 					{
-						text = text.Substring(0, text.Length - 1);
+						warehouseIds = warehouseIds.Substring(0, warehouseIds.Length - 1);
 					}
 				}
-				this.Q("[qp=warehouse_id]").SetValue(text, true);
+				this.Q("[qp=warehouse_id]").SetValue(warehouseIds, true);
 			}
 			// The search runs last, so it picks up the warehouse filter set above.
 			this.OnClickSearch();
