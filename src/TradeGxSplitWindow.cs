@@ -205,12 +205,12 @@ namespace LorreZo.Control
 		private void OnEditCheckNumChange(Element e)
 		{
 			string oldValue = e.Attr("oldval");
-			decimal decimalValue = e.DecimalValue;
-			if (oldValue != null && oldValue.ToDecimal(new decimal(0)) == decimalValue)
+			decimal newSplitNum = e.DecimalValue;
+			if (oldValue != null && oldValue.ToDecimal(new decimal(0)) == newSplitNum)
 			{
 				return;
 			}
-			e.SetAttr("oldval", decimalValue, true);
+			e.SetAttr("oldval", newSplitNum, true);
 			this.RefreshRowColor(e.SelectParent("tr", 0));
 			e.SetState(ElementState.STATE_FOCUS, ElementState.STATE_NONE, true);
 		}
@@ -273,8 +273,8 @@ namespace LorreZo.Control
 		/// </summary>
 		private bool ExecSplit(int type)
 		{
-			Element element = base.Q("#new_goods_list");
-			if (element.ChildrenCount <= 1)
+			Element newGoodsList = base.Q("#new_goods_list");
+			if (newGoodsList.ChildrenCount <= 1)
 			{
 				base.Alert("请拆分订单", false, "旺店通ERP旗舰版");
 				return false;
@@ -285,7 +285,7 @@ namespace LorreZo.Control
 				return false;
 			}
 			List<Dictionary<string, object>> splitGoods = new List<Dictionary<string, object>>();
-			element.ForEach((Element el) => {
+			newGoodsList.ForEach((Element el) => {
 				string rawOrderNo = el.GetData("raw_order_no", string.Empty).ToString();
 				int salesOrderId = el.GetData("sales_order_id", 0).ToInteger();
 				decimal num = el.Field("num").DecimalValue;
