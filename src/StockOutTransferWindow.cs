@@ -34,8 +34,7 @@ namespace LorreZo.Control
         {
             // The setting is matched with Contains, so any value holding "2" turns location input
             // on.
-            string v = DB.Cfg.Get("move_order_strong_reserve_open", string.Empty);
-            if (v.Contains("2"))
+            if (DB.Cfg.Get("move_order_strong_reserve_open", string.Empty).Contains("2"))
             {
                 showPositionInput = true;
             }
@@ -177,8 +176,7 @@ namespace LorreZo.Control
             {
                 // Only an unsubmitted order refreshes zones and adjusts the weight fields.
                 OnChangeWarehouse();
-                var gl = Q("#goods_list").Rows();
-                foreach (Element e in gl)
+                foreach (Element e in Q("#goods_list").Rows())
                 {
                     // Actual weight stays editable only when the weight rules are shown, the row's
                     // process mask equals exactly the weigh bit, and the rule mode is neither
@@ -250,8 +248,7 @@ namespace LorreZo.Control
             srcVersionId = p.VersionId;
 
             Q("#goods_list").DbBind("wms.stockout.Transfer.getDetailByTransferAdapter", p.TransferId);
-            var gl = Q("#goods_list").Rows();
-            foreach (Element e in gl)
+            foreach (Element e in Q("#goods_list").Rows())
             {
                 if (!showStockActualWeightManageRules ||
                     e.GetData("wms_process_mask", 0).ToInteger() != (int)GoodsProcessMaskBit.BIT_WEIGH ||
@@ -385,9 +382,8 @@ namespace LorreZo.Control
                 p.Click = new Action<Window, string>((self, btn) => unblockErrorHandle(self, btn));
                 p.Head = new TupleList { { "spec_no", "商家编码" }, { "goods_name", "货品名称" }, { "error", "错误原因" } };
                 p.Rows = errorList;
-                int v = this.DoModal<ErrorListWindow, ErrorListParams>(null, p);
                 // OK from the error list means continue; any other result stops the save.
-                if (v == IDOK)
+                if (this.DoModal<ErrorListWindow, ErrorListParams>(null, p) == IDOK)
                 {
                     return true;
                 }
@@ -412,16 +408,16 @@ namespace LorreZo.Control
             }
             // The position button sits two levels below the goods row that holds spec_id and
             // position_id.
-            Element tr = e.Parent;
-            if (tr == null) return;
-            Element p = tr.Parent;
-            if (p == null) return;
+            Element td = e.Parent;
+            if (td == null) return;
+            Element goodsTr = td.Parent;
+            if (goodsTr == null) return;
 
-            int specId = p.GetData("spec_id", 0);
-            int snId = p.GetData("defect", 0).ToInteger();
-            int positionId = p.GetData("position_id", 0).ToInteger();
+            int specId = goodsTr.GetData("spec_id", 0);
+            int snId = goodsTr.GetData("defect", 0).ToInteger();
+            int positionId = goodsTr.GetData("position_id", 0).ToInteger();
             object positionReserveAvaliableNum = LorreZo.Model.DB.Call("wms.StockSpec.queryPositionReserveNum", warehouseId, specId, snId, positionId);
-            p.Field("position_available_num").SetValue(positionReserveAvaliableNum);
+            goodsTr.Field("position_available_num").SetValue(positionReserveAvaliableNum);
         }
     }
 }
