@@ -199,7 +199,7 @@ namespace LorreZo.Control
 			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[]
 			{
 				textInput
-			}, null) != 1)
+			}, null) != IDOK)
 			{
 				return;
 			}
@@ -612,7 +612,7 @@ namespace LorreZo.Control
 			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[]
 			{
 				dateTimeInput
-			}, null) != 1)
+			}, null) != IDOK)
 			{
 				return;
 			}
@@ -641,7 +641,7 @@ namespace LorreZo.Control
 			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[]
 			{
 				decimalInput
-			}, null) != 1)
+			}, null) != IDOK)
 			{
 				return;
 			}
