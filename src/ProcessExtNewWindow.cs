@@ -133,7 +133,7 @@ namespace LorreZo.Control
                 StockinStatus = new[] { 0 }
             };
 
-            if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, purchaseOrderSelectParams) != 1)
+            if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, purchaseOrderSelectParams) != IDOK)
                 return;
 
             // 非预留情况检查当前采购单已存在
@@ -348,7 +348,7 @@ namespace LorreZo.Control
                 processExtId = args,
                 status = tr.GetData("status", 0)
             };
-            if (DoModal<ProductProcessQueryWindow, ProductProcessSelectParams>(null, productSelectParams) == 1)
+            if (DoModal<ProductProcessQueryWindow, ProductProcessSelectParams>(null, productSelectParams) == IDOK)
             {
                 td.Q("[field='product_name']").SetValue(productSelectParams.ProductName, true);
                 // The chosen plan's id and estimate list are stored on the row and marked changed;
@@ -966,8 +966,7 @@ namespace LorreZo.Control
                     },
                     Rows = errorList
                 };
-                var result = DoModal<ErrorListWindow, ErrorListParams>(null, errorListParam);
-                if (result != 1)
+                if (DoModal<ErrorListWindow, ErrorListParams>(null, errorListParam) != IDOK)
                 {
                     return true;
                 }                            
