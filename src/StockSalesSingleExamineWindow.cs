@@ -367,7 +367,7 @@ namespace LorreZo.Control
         [Click("#btn_auto_pack_setting")]
         private void OnClickPackScaleSetting()
         {
-            if (DoModal<AutoPackSettingWindow, bool>() == 1)
+            if (DoModal<AutoPackSettingWindow, bool>() == IDOK)
             {
                 packWebPort = LDB.Cfg.Get("auto_pack_web_post", 9999);
                 packWebSubpath = LDB.Cfg.Get("auto_pack_web_subpath", string.Empty);
@@ -2328,7 +2328,7 @@ namespace LorreZo.Control
         [Click("#btn_voice_setting")]
         void OnClickVoiceSetting()
         {
-            if (DoModal<CheckVoiceSettingWindow, bool>() == 1)
+            if (DoModal<CheckVoiceSettingWindow, bool>() == IDOK)
             {
                 voiceSpeakRate = LDB.Cfg.Get("check_voice_rate", 0);
                 try
