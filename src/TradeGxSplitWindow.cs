@@ -349,7 +349,7 @@ namespace LorreZo.Control
 						TradeId = base.args.TradeId,
 						TradeMap = this.tradeMap
 					};
-					if (base.DoModal<TradeGxConFirmWindow, OfflineTradeGxSplitParams>(null, offlineTradeGxSplitParam, null) != 1)
+					if (base.DoModal<TradeGxConFirmWindow, OfflineTradeGxSplitParams>(null, offlineTradeGxSplitParam, null) != IDOK)
 					{
 						base.Alert("没有拆分货品", false, "旺店通ERP旗舰版");
 						return;
