@@ -182,10 +182,9 @@ namespace LorreZo.Control
                 Status = new int[] { 20, 60 },
                 Mask = true
             };
-            int opt = this.DoModal<StockOtherInSelectWindow, StockOtherInSelectParams>(null, args);
 
             // A result other than 1 means the dialog was cancelled, and the form stays unchanged.
-            if (opt != 1)
+            if (this.DoModal<StockOtherInSelectWindow, StockOtherInSelectParams>(null, args) != IDOK)
             {
                 return;
             }
