@@ -94,7 +94,7 @@ namespace LorreZo.Control
                 MaxRowCount = 500
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, dto) != 1) return;
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, dto) != IDOK) return;
             Dictionary<string, Object> queryParam = new Dictionary<string, object>();
             queryParam.Add("import_no_type", queryType);
             // This search sends only import_no_type plus the imported column. The .flat_bar
@@ -226,9 +226,9 @@ namespace LorreZo.Control
             dto.warehouseID = tr.GetData("rcv_warehouse_id", 0);//进货仓库ID
             int customer_id = tr.GetData("customer_id", 0);
             // If the customer row has no nickname, the work order object name is empty.
-            Row cRow = DB.Row("crm.Customer.get", customer_id);
+            Row customerRow = DB.Row("crm.Customer.get", customer_id);
             dto.objectId = customer_id;//外部对象ID（买家ID，采购单元ID）
-            dto.objectName = (cRow.ContainsKey("nickname") ? (string)cRow["nickname"] : string.Empty);//nick
+            dto.objectName = (customerRow.ContainsKey("nickname") ? (string)customerRow["nickname"] : string.Empty);//nick
 
             dto.objectType = 3;//工单对象：买家Customer
 
@@ -747,16 +747,16 @@ namespace LorreZo.Control
                 Alert("操作失败：单据已冻结！");
                 return;
             }
-            Element tr1 = Q("#repair_order_handle_list > tr:checked:not(.header)");
-            if (tr1 == null) return;
+            Element handleTr = Q("#repair_order_handle_list > tr:checked:not(.header)");
+            if (handleTr == null) return;
 
             // Status 5 on a handle record means the handling was already cancelled.
-            if (tr1 != null && tr1.GetData("status", 0) == 5)
+            if (handleTr != null && handleTr.GetData("status", 0) == 5)
             {
                 Alert("保修处理已取消");
                 return;
             }
-            DB.Call("wms.stockrepair.StockRepair.revertHandle", tr1.RecId());
+            DB.Call("wms.stockrepair.StockRepair.revertHandle", handleTr.RecId());
             Alert("驳回成功");
         }
         [ClickTR("#repair_order_handle_list > tr")]
