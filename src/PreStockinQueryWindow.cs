@@ -119,15 +119,15 @@ namespace LorreZo.Control
         [Click("#btn_search")]
         void OnClickSearch()
         {
-            Dictionary<string, object> dictionary = this.ToQueryParam(".flat_bar", "[qp]");
+            Dictionary<string, object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
             // The keywords are applied only when the logistics field exists in the form and
             // keywords were configured.
-            if (dictionary.ContainsKey("logistics_no") && keyWordList != null)
+            if (queryParams.ContainsKey("logistics_no") && keyWordList != null)
             {
-                string logisticsNo = dictionary["logistics_no"].ToString();
-                dictionary["logistics_no"] = RefundUtils.subStrByKey(logisticsNo, keyWordList);
+                string logisticsNo = queryParams["logistics_no"].ToString();
+                queryParams["logistics_no"] = RefundUtils.subStrByKey(logisticsNo, keyWordList);
             }
-            Q("#stockin_order_list").DbPageBind("wms.stockin.PreStockin.query", dictionary);
+            Q("#stockin_order_list").DbPageBind("wms.stockin.PreStockin.query", queryParams);
             // The note count and note list are reset because the selection they described may be
             // gone after the rebind.
             Q("#note_count").SetValue("");
@@ -149,9 +149,8 @@ namespace LorreZo.Control
                 ColumnName = "物流单号",
                 MaxRowCount = 3000
             };
-            int? ret = DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
 
-            if (ret == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // An empty filter is passed, so only the imported numbers limit the result and the
                 // form fields are not used.
@@ -192,8 +191,7 @@ namespace LorreZo.Control
         /// </summary>
         private void LoadLocalConfiguration()
         {
-            bool show = LDB.Cfg.Get("refundstockin_goodspic_show", false);
-            if (!show)
+            if (!LDB.Cfg.Get("refundstockin_goodspic_show", false))
             {
                 Q("body").SetAttr("nopic", true);
             }
@@ -247,8 +245,7 @@ namespace LorreZo.Control
             {
                 StockinOrderId = stockinId
             };
-            int? ret = DoModal<StockinPreOrderWindow, StockinOrderParams>(null, param);
-            if (ret == 1)
+            if (DoModal<StockinPreOrderWindow, StockinOrderParams>(null, param) == IDOK)
             {
                 // Only the edited row and the detail list are rebound, not the whole page, so
                 // paging and selection stay.
@@ -329,8 +326,7 @@ namespace LorreZo.Control
             }
             TextInput inputControl = new TextInput { Title = "请输入追加备注:" };
 
-            int? ret = DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputControl });
-            if (ret != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputControl }) != IDOK)
             {
                 return;
             }
@@ -439,8 +435,7 @@ namespace LorreZo.Control
                 versionId = versionId
             };
 
-            int? ret = DoModal<StockinSplitWindow, StockinSplitParams>(null, param);
-            if (ret == 1) Q("#stockin_order_list").DbRefresh();
+            if (DoModal<StockinSplitWindow, StockinSplitParams>(null, param) == IDOK) Q("#stockin_order_list").DbRefresh();
         }
 
         /// <summary>
@@ -548,8 +543,7 @@ namespace LorreZo.Control
                 PreStockinID = preStockInId,
                 PreWarehouseID = warehouseId
             };
-            int? ret = DoModal<RefundWindow, RefundParams>(null, param);
-            if (ret != 1) return;
+            if (DoModal<RefundWindow, RefundParams>(null, param) != IDOK) return;
 
             //刷新
             Q("#stockin_order_list").DbRefresh();
@@ -586,8 +580,7 @@ namespace LorreZo.Control
                 PreStockinID = preStockInId,
                 PreWarehouseID = warehouseId
             };
-            int? ret = DoModal<QuickRefundOrderWindow, RefundParams>(null, param);
-            if (ret != 1) return;
+            if (DoModal<QuickRefundOrderWindow, RefundParams>(null, param) != IDOK) return;
 
             //刷新
             Q("#stockin_order_list").DbRefresh();
@@ -598,8 +591,7 @@ namespace LorreZo.Control
         {
             StockinOrderParams param = new StockinOrderParams();
 
-            int? ret = DoModal<StockinPreOrderWindow, StockinOrderParams>(null, param);
-            if (ret != 1) return;
+            if (DoModal<StockinPreOrderWindow, StockinOrderParams>(null, param) != IDOK) return;
 
             Q("#stockin_order_list").DbRefresh();
 
@@ -716,38 +708,37 @@ namespace LorreZo.Control
                 return;
             }
 
-            TradeRefundSelectParams paramer = new TradeRefundSelectParams
+            TradeRefundSelectParams selectParams = new TradeRefundSelectParams
             {
                 Status = new int[] { 20, 30, 80 },
                 StockinStatus = new int[] { 1, 2 },
                 Type = new int[] { 2, 3 },
                 NotAllowWms = true,
             };
-            int PreStockinId = ele.RecId();
-            paramer.PreStockinId = PreStockinId;
-            paramer.LogisticsNo = ele.Field("logistics_no").StringValue;
-            int? ret = DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, paramer);
-            if (ret != 1) return;
+            int preStockInId = ele.RecId();
+            selectParams.PreStockinId = preStockInId;
+            selectParams.LogisticsNo = ele.Field("logistics_no").StringValue;
+            if (DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, selectParams) != IDOK) return;
 
-            int refundid = paramer.RefundId;
-            int versionId = paramer.VersionId;
-            string refundNo = paramer.RefundNo;
+            int selectedRefundId = selectParams.RefundId;
+            int versionId = selectParams.VersionId;
+            string refundNo = selectParams.RefundNo;
             try
             {
                 // false asks for a normal attach. A failure is shown with force or split buttons,
                 // and each button appears only when the user holds the matching right.
-                DB.Call("aftersales.refund.Refund.attachPreStockin", refundid, PreStockinId, versionId, false);
+                DB.Call("aftersales.refund.Refund.attachPreStockin", selectedRefundId, preStockInId, versionId, false);
             }
             catch (Exception ex)
             {
-                TupleList TPButtons = new TupleList();
+                TupleList buttons = new TupleList();
                 if (ModelUtils.HasRight("sales_refund_force_attach_pre", true))
                 {
-                    TPButtons.Add("btn_force_attach_pre_stockin", "强制关联");
+                    buttons.Add("btn_force_attach_pre_stockin", "强制关联");
                 }
                 if (ModelUtils.HasRight("sales_refund_split_attach_pre", true))
                 {
-                    TPButtons.Add("btn_split_attach_pre_stockin", "拆分关联");
+                    buttons.Add("btn_split_attach_pre_stockin", "拆分关联");
                 }
                 List<Dictionary<string, object>> dataSource = new List<Dictionary<string, object>>();
                 dataSource.Add(new Dictionary<string, object>() { { "no", refundNo }, { "error", ex.Message } });
@@ -756,10 +747,10 @@ namespace LorreZo.Control
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "关联失败",
-                    Buttons = TPButtons,
+                    Buttons = buttons,
                     Head = new TupleList { { "no", "退换单" }, { "error", "错误原因" } },
                     Click = delegate (Window self, string btn) {
-                        ErrorListHandle(self, btn, refundid, PreStockinId, versionId);
+                        ErrorListHandle(self, btn, selectedRefundId, preStockInId, versionId);
                     },
                     Rows = dataSource
                 });
