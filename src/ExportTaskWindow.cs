@@ -32,8 +32,7 @@ namespace LorreZo.Control
                 o.Field("progress_val").SetValue(o.Field("progress").GetValue());
             }, "tr:not(.header)");
 
-            var open = LDB.Cfg.Get("levitated_auto_open", true);
-            if (open)
+            if (LDB.Cfg.Get("levitated_auto_open", true))
             {
                 LevitatedWindow.Show(this, string.Empty, string.Empty);
             }
