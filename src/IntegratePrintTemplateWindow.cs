@@ -265,8 +265,7 @@ namespace LorreZo.Control
             }
             else if (reply.Count > 0)
             {
-                string text = "模板：\r\n\r\n" + string.Join("\r\n", reply) + "\r\n\r\n删除失败！";
-                Alert(text, true, "删除模板部分失败");
+                Alert("模板：\r\n\r\n" + string.Join("\r\n", reply) + "\r\n\r\n删除失败！", true, "删除模板部分失败");
             }
             // If every template failed, nothing changed, so the refresh is skipped.
             if (reply != null && recIds.Count != reply.Count)
@@ -279,13 +278,13 @@ namespace LorreZo.Control
         [Click("#btn_template_setting")]
         void OnClickSetting()
         {
-            List<long> list = Q("#template_list").SelectedLongRowsId();
-            if (list.Count == 0)
+            List<long> selectedIds = Q("#template_list").SelectedLongRowsId();
+            if (selectedIds.Count == 0)
             {
                 Alert("请选择模板");
                 return;
             }
-            if (list.Count > 1)
+            if (selectedIds.Count > 1)
             {
                 Alert("不支持批量选择");
                 return;
@@ -304,7 +303,7 @@ namespace LorreZo.Control
 
             // Only a result of 1 from the dialog means the settings changed and the list needs
             // reloading.
-            if (DoModal<ExternalTemplateSettingWindows, TemplateSettingParams>(null, templateParams) != 1)
+            if (DoModal<ExternalTemplateSettingWindows, TemplateSettingParams>(null, templateParams) != IDOK)
             {
                 return;
             }
@@ -336,8 +335,8 @@ namespace LorreZo.Control
                 // Fallback for every preview failure, because the exception above is swallowed.
                 // The column name "perviewUrl" is read exactly as stored.
                 fromDatabase = true;
-                Row rt = DB.Row("setting.LogisticsSetting.getTemplate", row.GetData("template_id", "0"));
-                imageUrl=(string)rt.GetValue("perviewUrl", String.Empty);
+                Row templateRow = DB.Row("setting.LogisticsSetting.getTemplate", row.GetData("template_id", "0"));
+                imageUrl=(string)templateRow.GetValue("perviewUrl", String.Empty);
             }
 
             Element img = new Element("picture");
@@ -412,14 +411,12 @@ namespace LorreZo.Control
                 String meiTuanConSign = GetMeiTuanConSign(timestamp);
                 String message = requestString;
                 url = "wss://localhost:28613/websocket?pluginKey=thh_print_plugin&timestamp=" + timestamp + "&sig=" + meiTuanConSign + "&app_id=YOUR_APP_ID&poi_id=YOUR_POI_ID";
-                bool iFlag = WssPrintUtils.reCoonWssServer(url);
-                if (!iFlag)
+                if (!WssPrintUtils.reCoonWssServer(url))
                 {
                     throw new Htmlayout.AlertException("美团打印组件连接失败！");
                 }
 
-                bool iStatus = WssPrintUtils.getConnectionStatus(url);
-                if (!iStatus)
+                if (!WssPrintUtils.getConnectionStatus(url))
                 {
                     // If the first status check fails, one more reconnect is tried and its result
                     // is ignored. sendMessage then goes ahead even if that reconnect also failed.
@@ -575,8 +572,8 @@ namespace LorreZo.Control
         /// </summary>
         private void JumpToTemplateWeb(Dictionary<string, object> param)
         {
-            IDictionary<string, object> Temp = (IDictionary<string, object>)DB.Call("setting.PrintTemplate.printTemplateSettingForTm", param);
-            string url = (string)Temp["url"];
+            IDictionary<string, object> reply = (IDictionary<string, object>)DB.Call("setting.PrintTemplate.printTemplateSettingForTm", param);
+            string url = (string)reply["url"];
             Utils.ShellExec(url);
         }
 
@@ -774,13 +771,12 @@ namespace LorreZo.Control
             Dictionary<string, object> message = new Dictionary<string, object>();
             //直接预览
             List<Dictionary<string, object>> contents = new List<Dictionary<string, object>>();
-            List<GoodsDetail> list = new List<GoodsDetail>();
+            List<GoodsDetail> goodsDetails = new List<GoodsDetail>();
             GoodsDetail gd = new GoodsDetail();
             gd.barcode = "bc001";
             gd.skuName = "电脑";
-            list.Add(gd);
-            var map1 = new Dictionary<string, object> { { "locateDs", list } };
-            contents.Add(map1);
+            goodsDetails.Add(gd);
+            contents.Add(new Dictionary<string, object> { { "locateDs", goodsDetails } });
             //调用预览
             if (templateType == PrintTemplateType.JD)
             {
@@ -979,17 +975,15 @@ namespace LorreZo.Control
         private static string GetParams()
         {
             string timestamp = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            Dictionary<string, object> dictionary = new Dictionary<string, object>
+            Dictionary<string, object> signParams = new Dictionary<string, object>
             {
                 { "app_key", "YOUR_APP_KEY" },
                 { "method", "logistics.getShopKey" },
                 { "param_json", "{}" },
                 { "timestamp", timestamp }
             };
-            string sign = (string)DB.Call("setting.Shop.fxgSign", dictionary);
-            string parames = string.Empty;
-            parames = "access_token=YOUR_ACCESS_TOKEN&app_key=YOUR_APP_KEY&method=logistics.getShopKey&param_json={}&sign=" + sign + "&timestamp=" + timestamp + "&v=2";
-            return parames;
+            string sign = (string)DB.Call("setting.Shop.fxgSign", signParams);
+            return "access_token=YOUR_ACCESS_TOKEN&app_key=YOUR_APP_KEY&method=logistics.getShopKey&param_json={}&sign=" + sign + "&timestamp=" + timestamp + "&v=2";
         }
     }
 }
