@@ -35,8 +35,7 @@ namespace LorreZo.Control
             // stays fixed.
             newGoodsList.RemoveAttr("fixedrows");
             newGoodsList.Clear();
-            Element e2 = Q("#new_goods_list_header >tr").Clone();
-            newGoodsList.Append(e2);
+            newGoodsList.Append(Q("#new_goods_list_header >tr").Clone());
 
             newGoodsList.SetAttr("fixedrows", "1");
             newGoodsList.SetAttr("row_template", "#goods_spec_temp >tr");
@@ -124,24 +123,24 @@ namespace LorreZo.Control
         /// </summary>
         protected void AddTradeGoods(int specId)
         {
-            Element element = null;
+            Element existingTr = null;
 
             // 允许手动输入无重复货品的明细
-            element = newGoodsList.Q(string.Format(":root > tr[rec_id={0}]", specId));
-            if (element != null)
+            existingTr = newGoodsList.Q(string.Format(":root > tr[rec_id={0}]", specId));
+            if (existingTr != null)
             {
                 Alert("只能选择一个货品");
                 return;
             }
 
-            Element e = null;
-            e = Q("#goods_spec_temp >tr").Clone();
-            e.AppendTo(newGoodsList);
-            SelectRow(newGoodsList, e);
+            Element newTr = null;
+            newTr = Q("#goods_spec_temp >tr").Clone();
+            newTr.AppendTo(newGoodsList);
+            SelectRow(newGoodsList, newTr);
 
             Row row = DB.Row("goods.GoodsSpec.get", new object[] { specId });
 
-            e.Bind(row, "spec_id");
+            newTr.Bind(row, "spec_id");
         }
         #endregion
         /// <summary>
@@ -150,14 +149,14 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_save")]
         void OnSave()
         {
-            Element element = Q("#new_goods_list > tr:not(.header)");
-            if(element == null)
+            Element specTr = Q("#new_goods_list > tr:not(.header)");
+            if(specTr == null)
             {
                 Alert("更换货品不能为空");
                 return;
             }
             
-            int specId = element.RecId();
+            int specId = specTr.RecId();
             string service;
             if (args.BatchReplceAllGoodsToOneSpec)
             {
