@@ -228,8 +228,7 @@ namespace LorreZo.Control
         [EditValueChanged("#payment_order_info [field=use_amount]")]
         void OnUseAmountChanged()
         {
-            bool flag = checkUseAmount();
-            if (!flag)
+            if (!checkUseAmount())
             {
                 return;
             }
@@ -382,8 +381,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            bool flag = checkUseAmount();
-            if (!flag)
+            if (!checkUseAmount())
             {
                 Alert("使用预收付款不能大于可用预收付款金额！");
                 return;
@@ -413,7 +411,7 @@ namespace LorreZo.Control
             decimal total_Amount = 0;
 
             Element verify_list = Q("#verify_list");
-            var ids = new List<Dictionary<string, object>>();
+            var verifyOrders = new List<Dictionary<string, object>>();
             foreach (Element tr in verify_list.Rows())
             {
                 decimal current_amount = tr.Field("amount").DecimalValue;
@@ -445,7 +443,7 @@ namespace LorreZo.Control
                 int srcOrderId = tr.GetData("src_order_id", 0);
                 order.Add("src_order_type", srcOrderType);
                 order.Add("src_order_id", srcOrderId);
-                ids.Add(order);
+                verifyOrders.Add(order);
             }
 
             // Saving needs an exact match; on mismatch prepaid use is cleared and the balance is
@@ -466,7 +464,7 @@ namespace LorreZo.Control
             }
 
             // Keeps the returned record id so a later save on the same screen passes it as rec_id.
-            orderId = (int)LorreZo.Model.DB.Call("finance.Payment.save", orderInfo, ids, submitType);
+            orderId = (int)LorreZo.Model.DB.Call("finance.Payment.save", orderInfo, verifyOrders, submitType);
             // An edit closes the dialog; a new entry stays open and is reset for the next record.
             if (args.OrderId != 0)
             {
