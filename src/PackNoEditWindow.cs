@@ -190,16 +190,14 @@ namespace LorreZo.Control
                 args.status = status;
                 args.packNo = packNo;
                 // Only type 1 keeps the inserted id, which save-and-print then relies on.
-                int insert_id = (int)DB.Call("wms.GoodsPack.insert", dict);
-                args.packId = insert_id;
+                args.packId = (int)DB.Call("wms.GoodsPack.insert", dict);
             }
             else
             {
                 DB.Call("wms.GoodsPack.insert", dict);
             }
-            string id = e.Attr("id");
 
-            if (id == "btn_save_print")  //点击保存并打印按钮
+            if (e.Attr("id") == "btn_save_print")  //点击保存并打印按钮
             {
                 //根据packId打印
                 Row packNoRow = DB.Row("wms.GoodsPack.getPackByPackId", args.packId);
