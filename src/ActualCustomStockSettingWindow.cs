@@ -23,12 +23,12 @@ namespace LorreZo.Control
 		void OnClickSearch()
 		{
 			DB.Cfg.Set("actual_custom_stock_warehouse", Q("#warehouse_list").StringValue);
-            var num = Q("#benchmark").StringValue;
+            var benchmark = Q("#benchmark").StringValue;
             // An empty benchmark is stored as "0", matching the load default.
-            if (string.IsNullOrEmpty(num)) {
-                num = "0";
+            if (string.IsNullOrEmpty(benchmark)) {
+                benchmark = "0";
             }
-            DB.Cfg.Set("actual_custom_stock_num", num);
+            DB.Cfg.Set("actual_custom_stock_num", benchmark);
 			EndDialog(1);
 		}
 
