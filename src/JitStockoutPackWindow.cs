@@ -1452,9 +1452,9 @@ namespace LorreZo.Control
             // The new quantity becomes the baseline for the next edit, and the line is marked for
             // saving.
             tr.SetAttr("data-oldnum", num).SetAttr("changed", 1);
-            Element e1 = tr.Q("edit[field='num']");
-            int cnt1 = e1.StringValue.Length;
-            e1.Xcall("setSelection", new object[] { cnt1, cnt1 });
+            Element numEdit = tr.Q("edit[field='num']");
+            int textLength = numEdit.StringValue.Length;
+            numEdit.Xcall("setSelection", new object[] { textLength, textLength });
 
             //重新计算装箱总数
             decimal goodsNum = OnCalcGoodsNum();
@@ -1539,9 +1539,9 @@ namespace LorreZo.Control
             // returns to the current box so its unsaved lines stay visible.
             if (!OnClickSavePack())
             {
-                Q("#stock_pack_list").A(":root > tr:not(.header)").ForEach(e1 =>
+                Q("#stock_pack_list").A(":root > tr:not(.header)").ForEach(packTr =>
                 {
-                    e1.SetState(0, ElementState.STATE_CHECKED | ElementState.STATE_CURRENT);
+                    packTr.SetState(0, ElementState.STATE_CHECKED | ElementState.STATE_CURRENT);
                 });
                 Element currentItem = Q(string.Format("#stock_pack_list > tr[rec_id={0}]", currentRecId));
                 if (currentItem == null)
