@@ -225,8 +225,8 @@ namespace LorreZo.Control
                     tr = Q("#product_template > tr").Clone();
 
                     // 函数返回及类型转化
-                    var tmp = DB.Row("process.ext.ProcessExt.queryPurchaseOrderAdapter", purchaseId, specId);
-                    int num = tmp["num"].ToInteger();
+                    var adapterRow = DB.Row("process.ext.ProcessExt.queryPurchaseOrderAdapter", purchaseId, specId);
+                    int num = adapterRow["num"].ToInteger();
                     // With process_ext_allow_over_apply off, a spec whose remaining num is 0 or
                     // less is skipped, and the row keeps the adapter's num. With it on (the
                     // default), the row takes the full order quantity from the item instead.
@@ -241,24 +241,24 @@ namespace LorreZo.Control
 
                     // This returns the spec's default processing plan, if one exists, which
                     // presets product_id and product_name.
-                    var dict = (DB.Call("process.ext.ProcessExt.getProductProcess", specId) as IDictionary<string, object>);
+                    var productProcess = (DB.Call("process.ext.ProcessExt.getProductProcess", specId) as IDictionary<string, object>);
 
                     if (!isOver)
                     {
-                        tr.AppendTo(Q("#product_list"), true).Bind(tmp, string.Empty, "process.ext.ProcessExt.queryPurchaseOrderAdapter", attrs: null)
+                        tr.AppendTo(Q("#product_list"), true).Bind(adapterRow, string.Empty, "process.ext.ProcessExt.queryPurchaseOrderAdapter", attrs: null)
                            .SetData("spec_id", specId, true).SetAttr("rec_id", 0);
                     }
                     else
                     {
-                        tr.AppendTo(Q("#product_list"), true).Bind(tmp, string.Empty, "process.ext.ProcessExt.queryPurchaseOrderAdapter", attrs: null)
+                        tr.AppendTo(Q("#product_list"), true).Bind(adapterRow, string.Empty, "process.ext.ProcessExt.queryPurchaseOrderAdapter", attrs: null)
                           .SetData("spec_id", specId, true).SetAttr("rec_id", 0)
                           .Field("num").SetValue(item["num"].ToDecimal(), true);
                     }
 
-                    if (dict != null)
+                    if (productProcess != null)
                     {
-                        tr.SetData("product_id", dict["rec_id"].ToInteger(), true)
-                            .Field("product_name").SetValue(dict["product_name"], true);
+                        tr.SetData("product_id", productProcess["rec_id"].ToInteger(), true)
+                            .Field("product_name").SetValue(productProcess["product_name"], true);
                     }
 
                     // 设置商品图片
