@@ -264,15 +264,15 @@ namespace LorreZo.Control
             }
             // A null result means the import was cancelled or returned nothing, so the list is
             // left untouched.
-            RowSet ret = Q("[import_code=stockin_goods]").importQuery("wms.stockin.Other.importStockinGoods", warehouseId);
+            RowSet importRows = Q("[import_code=stockin_goods]").importQuery("wms.stockin.Other.importStockinGoods", warehouseId);
 
-            if (ret == null)
+            if (importRows == null)
             {
                 return;
             }
 
             List<Row> error_rows = new List<Row>();
-            foreach (Row row in ret)
+            foreach (Row row in importRows)
             {
                 if (!row["error_message"].ToString().Equals(string.Empty))
                 {
@@ -301,7 +301,7 @@ namespace LorreZo.Control
 
             Element goodsList = Q("#goods_list");
             Element importItem = Q("#goods_list_temp > tr");
-            foreach (Row row in ret)
+            foreach (Row row in importRows)
             {
                 if (!row["error_message"].ToString().Equals(string.Empty))
                 {
