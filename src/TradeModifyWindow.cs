@@ -1143,9 +1143,9 @@ namespace LorreZo.Control
                     lines++;
                     if (lines != priceLineCount)
                     {
-                        decimal discount1 = price * num * discount / totalPrice;
-                        decimal shareAmount = price * num - discount1;
-                        element.Field("discount").SetValue(ModelUtils.ToAmount(discount1));
+                        decimal lineDiscount = price * num * discount / totalPrice;
+                        decimal shareAmount = price * num - lineDiscount;
+                        element.Field("discount").SetValue(ModelUtils.ToAmount(lineDiscount));
                         element.Field("share_amount").SetValue(ModelUtils.ToAmount(shareAmount));
                         element.Field("share_price").SetValue(ModelUtils.ToAmount(shareAmount / num));
                         element.Field("order_price").SetValue(ModelUtils.ToAmount(shareAmount / num));
@@ -1183,11 +1183,11 @@ namespace LorreZo.Control
                     lines++;
                     if (lines != lineCount)
                     {
-                        decimal discount1 = num * discount / goodsAllNum;
+                        decimal lineDiscount = num * discount / goodsAllNum;
                         decimal price = element.Field("price").DecimalValue;
-                        decimal shareAmount = price * num - discount1;
-                        leftDiscount -= discount1;
-                        element.Field("discount").SetValue(ModelUtils.ToAmount(discount1));
+                        decimal shareAmount = price * num - lineDiscount;
+                        leftDiscount -= lineDiscount;
+                        element.Field("discount").SetValue(ModelUtils.ToAmount(lineDiscount));
                         element.Field("share_amount").SetValue(ModelUtils.ToAmount(shareAmount));
                         element.Field("share_price").SetValue(ModelUtils.ToAmount(shareAmount / num));
                         element.Field("order_price").SetValue(ModelUtils.ToAmount(shareAmount / num));
@@ -1278,8 +1278,7 @@ namespace LorreZo.Control
             var tr = e.SelectParent("tr");
             tr.SetData("spec_id", e.IntegerValue);
             tr.SetAttr("changed", string.Empty);
-            Element tbl = this.Q("#order_list");
-            tbl.SetAttr("changed", string.Empty);
+            this.Q("#order_list").SetAttr("changed", string.Empty);
         }
 
         //直接用规格添加货品，realPrice为实际成交价，addPrice为导入的原价
@@ -1356,8 +1355,7 @@ namespace LorreZo.Control
 
             Row goods = DB.Row(sql_adapter, specId, selNum, oldWareId, isGift);
 
-            Element placholder = this.Q("#order_template > tr");
-            Element orderTr = placholder.Clone().AppendTo(this.Q("#order_list"));
+            Element orderTr = this.Q("#order_template > tr").Clone().AppendTo(this.Q("#order_list"));
             orderTr.Bind(goods, string.Empty, sql_adapter);
             if (addPrice.HasValue)
             {
