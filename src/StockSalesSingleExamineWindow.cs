@@ -1524,9 +1524,9 @@ namespace LorreZo.Control
                 {
                     foreach (Element child in tradeList.Rows())
                     {
-                        int Id = child.RecId();
+                        int stockoutId = child.RecId();
                         int shopId = child.GetData("shop_id", 0);
-                        PrintTags(new List<object> { Id }, shopId, true);
+                        PrintTags(new List<object> { stockoutId }, shopId, true);
                     }
                 }
 
@@ -1689,8 +1689,8 @@ namespace LorreZo.Control
             // The loop stops at the first row whose scanned count differs from the required count.
             // An empty list counts as finished.
             hasFinishedScanBK = true;
-            var BKTBody = Q("#bk_goods_list");
-            BKTBody.ForEach((element) =>
+            var bkGoodsList = Q("#bk_goods_list");
+            bkGoodsList.ForEach((element) =>
             {
                 var goodsNum = element.Field("num").IntegerValue;
                 var goodsScanNum = element.Field("scan_num").IntegerValue;
@@ -1994,7 +1994,7 @@ namespace LorreZo.Control
 
 			tradeList.ForEach((trade) =>
 			{
-				int Id = trade.RecId();
+				int stockoutId = trade.RecId();
 				int logisticsId = trade.GetData("logistics_id", 0);
 
 				List<int> tmpStockoutIds;
@@ -2008,7 +2008,7 @@ namespace LorreZo.Control
 					tmpStockoutIds = logistics2Stockout2Map[logisticsId];
                 }
 
-				tmpStockoutIds.Add(Id);
+				tmpStockoutIds.Add(stockoutId);
 			}, isAll ? "tr:not(.header)" : "tr:checked:not([hidden]):not(.header)");
 
 			// Throws when nothing is selected or listed. PrintOrders catches it and shows the
@@ -2137,10 +2137,10 @@ namespace LorreZo.Control
         }
         void PrintTags(List<Object> Ids, int shopId, bool isAutoPrint = false)
         {
-            Element GoodsList = Q("#goods_list");
-            GoodsList.DbBind2("wms.stockout.Sales.queryTagsPrintDetail", this.goodsCustHeaders, Ids, SELECT_BY_STOCKOUT_ID);
+            Element goodsList = Q("#goods_list");
+            goodsList.DbBind2("wms.stockout.Sales.queryTagsPrintDetail", this.goodsCustHeaders, Ids, SELECT_BY_STOCKOUT_ID);
             // Fewer than 2 children means only the header came back, so there is nothing to print.
-            if (GoodsList.ChildrenCount < 2)
+            if (goodsList.ChildrenCount < 2)
             {
                 ShowMsg("吊牌打印失败", false);
                 return;
@@ -2163,11 +2163,11 @@ namespace LorreZo.Control
             // Engine 0 means BarTender. Any other value prints through the local template.
             if (selectedPrinterEngine == 0)
             {
-                OnBarTenderPrint(GoodsList, isAutoPrint, selectedPrinter, selectedPrintTemplate);
+                OnBarTenderPrint(goodsList, isAutoPrint, selectedPrinter, selectedPrintTemplate);
             }
             else
             {
-                OnLocalPrint(GoodsList, isAutoPrint, selectedPrinter, selectedPrintTemplate);
+                OnLocalPrint(goodsList, isAutoPrint, selectedPrinter, selectedPrintTemplate);
             }
         }
 
@@ -2194,11 +2194,11 @@ namespace LorreZo.Control
                 ShowMsg("BarTender调用失败！", false);
                 return;
             }
-            Element fileds = goodsList.Child(0);
+            Element headerRow = goodsList.Child(0);
             List<string> fieldTitles = new List<string>();
-            for (int i = 0; i < fileds.ChildrenCount; i++)
+            for (int i = 0; i < headerRow.ChildrenCount; i++)
             {
-                string fieldName = fileds.Child(i).Text;
+                string fieldName = headerRow.Child(i).Text;
                 fieldTitles.Add(fieldName);
             }
 
@@ -2597,9 +2597,9 @@ namespace LorreZo.Control
             {
                 foreach (Element child in tradeList.Rows())
                 {
-                    int Id = child.RecId();
+                    int stockoutId = child.RecId();
                     int shopId = child.GetData("shop_id", 0);
-                    PrintTags(new List<object> { Id }, shopId, true);
+                    PrintTags(new List<object> { stockoutId }, shopId, true);
                 }
             }
 
