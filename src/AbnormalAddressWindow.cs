@@ -44,7 +44,7 @@ namespace LorreZo.Control
             };
             // A result of 1 means the dialog was confirmed; any other result leaves the list
             // unchanged.
-            if (1 == base.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { item, input2 }, null))
+            if (IDOK == base.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { item, input2 }, null))
             {
                 // Id 0 makes insertOrUpdate insert a new row; editing passes the row's record id
                 // instead.
@@ -76,7 +76,7 @@ namespace LorreZo.Control
                     AllowEmpty = true,
                     Value = element.GetData("remark", string.Empty)
                 };
-                if (1 == base.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { item, input2 }, null))
+                if (IDOK == base.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { item, input2 }, null))
                 {
                     DB.Call("setting.strategy.AbnormalAddress.insertOrUpdate", element.RecId(), item.Value, input2.Value);
                     Q("#abnormal_address_list").DbRefresh();

@@ -26,7 +26,7 @@ namespace LorreZo.Control
             TextInput title = new TextInput { Title = "职位：" };
             // The level input is filtered to digits 0 through 9.
             TextInput level = new TextInput { Title = "级别：", Filter = "0~9" };
-            if ( DoModal<TextInputWindow, InputField[]>( null, new InputField[] { title, level } ) == 1 )
+            if ( DoModal<TextInputWindow, InputField[]>( null, new InputField[] { title, level } ) == IDOK )
             {
                 // Id 0 tells insertOrUpdatePosition to insert. The title and level are passed as a
                 // string pair.
@@ -50,7 +50,7 @@ namespace LorreZo.Control
             var inputs = select.Inputs( "[field]:not([not_update]):not([not_insert])" );
             TextInput title = new TextInput { Title = "职位：", Value = (string)inputs["title"] };
             TextInput level = new TextInput { Title = "级别：", Filter = "0~9", Value = inputs["level"].ToString() };
-            if ( DoModal<TextInputWindow, InputField[]>( null, new InputField[] { title, level } ) == 1 )
+            if ( DoModal<TextInputWindow, InputField[]>( null, new InputField[] { title, level } ) == IDOK )
             {
                 DB.Call( "setting.Employee.insertOrUpdatePosition", id, new KeyValueItem<string, string>( title.Value, level.Value ) );
                 // Only the edited row is re-bound instead of reloading the whole list. rec_id is

@@ -48,7 +48,7 @@ namespace LorreZo.Control
             };
             // Filters stay empty so the search uses only the imported numbers.
             Dictionary<string, object> data = new Dictionary<string, object>();
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == IDOK)
             {
                 Q("#aftersale_supplement_list").DbPageBind("aftersales.refund.Refund.queryAftersaleSupplement", data, args.ColumnData);
             }

@@ -55,7 +55,7 @@ namespace LorreZo.Control
 				return;
 			}
 			// The list is reloaded only when the edit dialog reports success (1).
-			if (base.DoModal<AlipayAccountAuthEditWindow, int>(null, element.RecId(), null) == 1)
+			if (base.DoModal<AlipayAccountAuthEditWindow, int>(null, element.RecId(), null) == IDOK)
 			{
 				this.OnClickSearch();
 			}

@@ -115,7 +115,7 @@ namespace LorreZo.Control
                 Type = 100,
                 OrderId = orderId
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
             {
                 Q(String.Format("#account_check_list > tr[rec_id={0}]", orderId)).SetData("note_count", param.NoteCount, true);
                 Q("#note_count").SetValue(param.NoteCount, true);
@@ -137,7 +137,7 @@ namespace LorreZo.Control
                 NoteRecId = tr.RecId(),
                 Message = tr.Field("message").Text
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -158,7 +158,7 @@ namespace LorreZo.Control
                 Title = "请填写原因",
                 AllowEmpty = true
             };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == IDOK)
             {
                 String reason = input.Value;
                 errors = (IList) DB.Call("finance.AlipayAccountCheck.setCheckSuccess", recIds,reason);
@@ -275,7 +275,7 @@ namespace LorreZo.Control
                 MaxRowCount = rowLimit
             };//字符长度39
 
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, input) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, input) == IDOK)
             {
                 var param = this.ToQueryParam(".flat_bar", "[qp]");
                 param.Add("import_no_type", importType);

@@ -132,7 +132,7 @@ namespace LorreZo.Control
         {
             Element el = Q("#goods_list");
             var parms = new OmsGoodsSpecSelectParams { Multiple = true, queryMyWhStockSpec = true };
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, parms) == 1)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, parms) == IDOK)
             {
                 for (int i = 0; i < parms.SpecIds.Count; i++)
                 {
@@ -175,7 +175,7 @@ namespace LorreZo.Control
         protected void OnClickBatchSelect(Element e)
         {
             StockBatchSelectParams parm = new StockBatchSelectParams();
-            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, parm) == 1)
+            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, parm) == IDOK)
             {
                 // One picker fills either the start field or the end field, depending on which was
                 // clicked.

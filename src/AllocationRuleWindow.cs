@@ -35,7 +35,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         void OnClick()
         {
-            if (DoModal<AllocationRuleEditWindow, int>(null, 0) == 1)
+            if (DoModal<AllocationRuleEditWindow, int>(null, 0) == IDOK)
             {
                 Q("#allocation_rule_list").DbRefresh();
                 // After a rule is saved, its row selection no longer matches the log, so the log
@@ -90,7 +90,7 @@ namespace LorreZo.Control
             int ruleId = select.RecId();
             // A result of 1 means the edit dialog saved. Argument 0 opens it for a new rule, and a
             // rule id opens that rule.
-            if (DoModal<AllocationRuleEditWindow, int>(null, ruleId) == 1)
+            if (DoModal<AllocationRuleEditWindow, int>(null, ruleId) == IDOK)
             {
                 Q("#allocation_rule_list").DbRefresh();
                 Q("#rule_log_list").ListViewClear();

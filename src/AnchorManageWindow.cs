@@ -22,7 +22,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         void OnClickNew()
         {
-            if (this.DoModal<AnchorEditWindow, int>(null, 0) == 1)
+            if (this.DoModal<AnchorEditWindow, int>(null, 0) == IDOK)
             {
                 Q("#detail").DbRefresh();
             }
@@ -52,7 +52,7 @@ namespace LorreZo.Control
                 return;
             }
             var anchorId = row.RecId();
-            if (this.DoModal<AnchorEditWindow, int>(null, anchorId) == 1)
+            if (this.DoModal<AnchorEditWindow, int>(null, anchorId) == IDOK)
             {
                 Q("#detail").DbRefresh();
             }

@@ -40,7 +40,7 @@ namespace LorreZo.Control
 
             // The edit dialog returns 1 only after a successful save. The whole table is reloaded
             // then because a new row has no place in it yet.
-            if (DoModal<BasicUnitEditWindow, int>() == 1) 
+            if (DoModal<BasicUnitEditWindow, int>() == IDOK) 
             {
                 Q("#basic_unit").DbRefresh();
 
@@ -62,7 +62,7 @@ namespace LorreZo.Control
 
             int unitId = tr.RecId();
 
-            if (DoModal<BasicUnitEditWindow, int>(null, unitId) == 1)
+            if (DoModal<BasicUnitEditWindow, int>(null, unitId) == IDOK)
             {
                 // Only the edited row is rebound. The count is recomputed because the edit may
                 // have enabled or disabled the unit.

@@ -60,7 +60,7 @@ namespace LorreZo.Control
                 WithNumber = true,
                 allowEmptySelect = true
             };
-            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, args, null) == 1)
+            if (this.DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, args, null) == IDOK)
             {
                 // Numbers is read by index, so it must line up one to one with SpecIds.
                 for (int i = 0; i < args.SpecIds.Count; i++)
@@ -80,7 +80,7 @@ namespace LorreZo.Control
                 ShowSelectedSuite = true,
                 WithNumber = true
             };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, args, null) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, args, null) == IDOK)
             {
                 for (int i = 0; i < args.SuiteInfoList.Count; i++)
                 {
@@ -164,7 +164,7 @@ namespace LorreZo.Control
                 };
                 // If the password prompt is cancelled, the reissue is not sent and the dialog stays
                 // open.
-                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }, null) != 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }, null) != IDOK)
                 {
                     return;
                 }

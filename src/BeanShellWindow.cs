@@ -84,7 +84,7 @@ namespace LorreZo.Control
                 }
             };
 
-            if(this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { scriptType, scriptName }) != 1)
+            if(this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { scriptType, scriptName }) != IDOK)
                 return;
 
             // Creation runs through Execute, so a one-time-code demand prompts for the code and
@@ -235,7 +235,7 @@ namespace LorreZo.Control
                 Value = tr.GetData("type", 0)
             };
 
-            if(this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { scriptType, scriptName }) != 1)
+            if(this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { scriptType, scriptName }) != IDOK)
                 return;
 
             if(Execute(() =>
@@ -290,7 +290,7 @@ namespace LorreZo.Control
                 {
                     //需要附加口令
                     var input = new TextInput { Title = "请输入动态口令", Filter = "0~9" };
-                    if(this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != 1)
+                    if(this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK)
                         return false;
 
                     DB.Call("system.Core.extraAuth", input.Value);

@@ -83,7 +83,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, cip) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, cip) == IDOK)
             {
                 // A search by imported codes starts from a fresh parameter set, so search bar
                 // conditions do not apply; only is_disabled and the list type are sent.
@@ -104,7 +104,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, cip) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, cip) == IDOK)
             {
                 Dictionary<string, object> qp = new Dictionary<string, object>();
                 qp["is_disabled"] = 0;

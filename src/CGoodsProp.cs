@@ -279,7 +279,7 @@ namespace LorreZo.Control
 				{ "prop_value_id", 0 }
 			};
 
-			if (DoModal<PropValueEditWindow, Dictionary<string, object>>(null, args) == 1)
+			if (DoModal<PropValueEditWindow, Dictionary<string, object>>(null, args) == IDOK)
 				Q("#goods_value_list").DbRefresh();
 		}
 
@@ -309,7 +309,7 @@ namespace LorreZo.Control
 				}
 			};
 
-			if (DoModal<PropValueEditWindow, Dictionary<string, object>>(null, args) == 1)
+			if (DoModal<PropValueEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 //刷新
                 ele.Bind("goods.GoodsProp.propValuesGet", prop_value_id).SetAttr("rec_id", prop_value_id);
@@ -358,7 +358,7 @@ namespace LorreZo.Control
 		{
 			// When the recycle-bin dialog returns 1 the lists are not refreshed; for any other
 			// result both are rebound so restored values show up.
-			if (DoModal<PropValueDelWindow, bool>(null, false) == 1)
+			if (DoModal<PropValueDelWindow, bool>(null, false) == IDOK)
 				return;
 
 			Q("#goods_prop").DbRefresh();

@@ -55,7 +55,7 @@ namespace LorreZo.Control
             args["is_new"] = true;
             // The change log is refreshed along with the list because saving a right can add a log
             // entry.
-            if (DoModal<GoodsBrandRightsEditWindow, Dictionary<string, object>>(null, args) == 1)
+            if (DoModal<GoodsBrandRightsEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 Q("#goods_brand_rightlist").DbRefresh();
                 Q("#goods_brand_right_log_list").DbRefresh();
@@ -78,7 +78,7 @@ namespace LorreZo.Control
             // Edit mode passes the row id; the dialog loads that record only when is_new is false
             // and rec_id is not 0.
             args["rec_id"] = ele_o.RecId();
-            if (DoModal<GoodsBrandRightsEditWindow, Dictionary<string, object>>(null, args) == 1)
+            if (DoModal<GoodsBrandRightsEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 Q("#goods_brand_rightlist").DbRefresh();
                 Q("#goods_brand_right_log_list").DbRefresh();

@@ -124,7 +124,7 @@ namespace LorreZo.Control
                 OrderId = recId
             };
 
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1) { 
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK) { 
                 this.Q("#note_list").DbRefresh();
             }
         }
@@ -143,7 +143,7 @@ namespace LorreZo.Control
                 NoteRecId = row.RecId(),
                 Message = row.Field("message").Text
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1) { 
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK) { 
                 this.Q("#note_list").DbRefresh();
             }
         }

@@ -555,7 +555,7 @@ namespace LorreZo.Control {
 				{ "warehouseId", Q("[qp=warehouse_id]").IntegerValue}
 			};
 			// A result of 1 means the dialog saved, and only then is the list reloaded.
-			if(DoModal<ZoneSettingWindow, Dictionary<string, object>>(null, enterParam) == 1) {
+			if(DoModal<ZoneSettingWindow, Dictionary<string, object>>(null, enterParam) == IDOK) {
 				Q("#zone_list").DbRefresh();
 			}
 		}
@@ -576,7 +576,7 @@ namespace LorreZo.Control {
 			Dictionary<string, object> enterParam = new Dictionary<string, object> {
 				{ "zoneId", row.RecId()}
 			};
-			if(DoModal<ZoneSettingWindow, Dictionary<string, object>>(null, enterParam) == 1) {
+			if(DoModal<ZoneSettingWindow, Dictionary<string, object>>(null, enterParam) == IDOK) {
 				Q("#zone_list").DbRefresh();
 				Q("#position_list").DbRefresh();
 			}
@@ -687,7 +687,7 @@ namespace LorreZo.Control {
 				WarehouseId = warehouseId,
 				ZoneId = zoneId
 			};
-			if(DoModal<PositionSettingWindow, PositionSettingParams>(null, param) == 1) {
+			if(DoModal<PositionSettingWindow, PositionSettingParams>(null, param) == IDOK) {
 				Q("#position_list").DbRefresh();
 			}
 		}
@@ -715,7 +715,7 @@ namespace LorreZo.Control {
 				ZoneId = zoneId,
 				PositionId = positionId
 			};
-			if(DoModal<PositionSettingWindow, PositionSettingParams>(null, param) == 1) {
+			if(DoModal<PositionSettingWindow, PositionSettingParams>(null, param) == IDOK) {
 				Q("#position_list").DbRefresh();
 			}
 		}
@@ -723,7 +723,7 @@ namespace LorreZo.Control {
 		//货区 - 货位型号
 		[ClickAttribute("#btn_position_size")]
 		void OnEditPositionSize() {
-			if(DoModal<PositionSizeWindow, bool>(null, false) == 1) {
+			if(DoModal<PositionSizeWindow, bool>(null, false) == IDOK) {
 				Q("#mnu_position_size").DbRefresh();
 			}
 		}
@@ -830,7 +830,7 @@ namespace LorreZo.Control {
 
 			// The district dialog writes choose_district_id back into enterParam. It is read only
 			// after the dialog returns 1.
-			if(DoModal<DistrictManageWindow, Dictionary<string, object>>(null,enterParam) == 1) {	
+			if(DoModal<DistrictManageWindow, Dictionary<string, object>>(null,enterParam) == IDOK) {	
 				DB.Call("setting.WarehousePosition.batchModifyDistrictNo", idset, enterParam["choose_district_id"], chooseFlag);
 			}
 			Q("#position_list").DbRefresh();
@@ -858,7 +858,7 @@ namespace LorreZo.Control {
 				Trim = true
 			};
 
-			if(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) != 1) {
+			if(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) != IDOK) {
 				return;
 			}
 			string supplyPriority = textInput.Value;
@@ -891,7 +891,7 @@ namespace LorreZo.Control {
 				Trim = true
 			};
 
-			if(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) != 1) {
+			if(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) != IDOK) {
 				return;
 			}
 			string shelveDistrictNo = textInput.Value;
@@ -937,7 +937,7 @@ namespace LorreZo.Control {
 				Trim = true
 			};
 
-			if(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) != 1) {
+			if(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) != IDOK) {
 				return;
 			}
 			string picking_priority = textInput.Value;
@@ -965,7 +965,7 @@ namespace LorreZo.Control {
 				return;
 			}
 
-			if(DoModal<PositionBatchModifyRelationshipWindow, List<int>>(null, idset) == 1) {
+			if(DoModal<PositionBatchModifyRelationshipWindow, List<int>>(null, idset) == IDOK) {
 				Q("#position_list").DbRefresh();
 			}
 		}
@@ -984,7 +984,7 @@ namespace LorreZo.Control {
 				Title = "请输入货区编号：",
 			};
 
-			if(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) != 1) {
+			if(DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) != IDOK) {
 				return;
 			}
 
@@ -1027,7 +1027,7 @@ namespace LorreZo.Control {
 				ZoneType = row.GetData("zone_type", 0)
 			};
 
-			if(DoModal<SpecialPositionEditWindow, SpecialPositionEditParams>(null, param) == 1) {
+			if(DoModal<SpecialPositionEditWindow, SpecialPositionEditParams>(null, param) == IDOK) {
 				Q("#special_position_list").DbRefresh();
 			}
 		}
@@ -1046,7 +1046,7 @@ namespace LorreZo.Control {
 				return;
 			}
 			int zoneId = row.RecId();
-			if(DoModal<PositionBatchCreateWindow, int>(null, zoneId) == 1) {
+			if(DoModal<PositionBatchCreateWindow, int>(null, zoneId) == IDOK) {
 				Q("#position_list").DbRefresh();
 			}
 		}
@@ -1098,7 +1098,7 @@ namespace LorreZo.Control {
 				ColumnName = "货位编号"
 			};
 
-			if(DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+			if(DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
 				int zoneId = row.RecId();
 				int warehouseId = row.GetData("warehouse_id", 0);
 
@@ -1138,7 +1138,7 @@ namespace LorreZo.Control {
 				ColumnName = "排序编号"
 			};
 
-			if(DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+			if(DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
 				int zoneId = row.RecId();
 				int warehouseId = row.GetData("warehouse_id", 0);
 

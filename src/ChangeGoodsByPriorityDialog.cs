@@ -39,7 +39,7 @@ namespace LorreZo.Control
             if (tr != null) id = tr.RecId();
             // The list is reloaded only when the dialog ends with 1, which the edit window returns
             // after saving.
-            if (DoModal<ChangeGoodsByPriorityEditWindow, int>(null, id) == 1)
+            if (DoModal<ChangeGoodsByPriorityEditWindow, int>(null, id) == IDOK)
             {
                 Q("#goods_list").DbRefresh();
             }
@@ -105,7 +105,7 @@ namespace LorreZo.Control
             GoodsSpecSelectParams selectSpecArgs = new GoodsSpecSelectParams();
             selectSpecArgs.Multiple = false;
             //是1是保存状态
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, selectSpecArgs) == 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, selectSpecArgs) == IDOK)
             {
                 Q(".out_spec").SetValue(selectSpecArgs.SpecInfo.SpecNO);
                 Q("[field=out_spec]").SetValue(selectSpecArgs.SpecInfo.SpecId);
@@ -118,7 +118,7 @@ namespace LorreZo.Control
             GoodsSpecSelectParams selectSpecArgs = new GoodsSpecSelectParams();
             selectSpecArgs.Multiple = false;
             //是1是保存状态
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, selectSpecArgs) == 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, selectSpecArgs) == IDOK)
             {
                 Q(".in_spec").SetValue(selectSpecArgs.SpecInfo.SpecNO);
                 Q("[field=in_spec]").SetValue(selectSpecArgs.SpecInfo.SpecId);

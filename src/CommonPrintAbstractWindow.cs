@@ -46,7 +46,7 @@ namespace LorreZo.Control
             }
             // Settings are reloaded only when the dialog returns 1, so a cancelled dialog prints
             // nothing.
-            if (DoModal("CommonPrintSettingJITPerWindow") == 1)
+            if (DoModal("CommonPrintSettingJITPerWindow") == IDOK)
             {
                 goodsPrintType = LDB.Cfg.Get("jitper_stockin_goods_print_type", 0);
                 selectedPrinter = LDB.Cfg.Get("cfg_jitper_stockin_barcode_printer", string.Empty);

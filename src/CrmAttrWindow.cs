@@ -28,7 +28,7 @@ namespace LorreZo.Control
         [Click("#btn_add")]
         public void AddAttributeInfo()
         {
-            if (DoModal<CustomerAttrEditWindow, int>() == 1)
+            if (DoModal<CustomerAttrEditWindow, int>() == IDOK)
             {
                 Q("#crm_prop_attributes_list").DbRefresh();
             }
@@ -43,7 +43,7 @@ namespace LorreZo.Control
                 Alert("请选中要修改的属性");
                 return;
             }
-            if (DoModal<CustomerAttrEditWindow, int>(null, tr.RecId()) == 1)
+            if (DoModal<CustomerAttrEditWindow, int>(null, tr.RecId()) == IDOK)
             {
                 Q("#crm_prop_attributes_list").DbRefresh();
             }
@@ -73,7 +73,7 @@ namespace LorreZo.Control
         void ModifyAttributeInfo(Element e)
         {
             int attr_id = e.RecId();
-            if (DoModal<CustomerAttrEditWindow, int>(null, attr_id)==1)
+            if (DoModal<CustomerAttrEditWindow, int>(null, attr_id)==IDOK)
             {
                 Q("#crm_prop_attributes_list").DbRefresh();
             }

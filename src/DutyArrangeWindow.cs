@@ -378,19 +378,19 @@ namespace LorreZo.Control {
             // types open nothing, and the dialog results are not used.
             int[] id1 = { 1, 17, 3, 7, 8, 10, 25, 19, 33 };
             if (id1.Contains(type)) {
-                if (DoModal<shopSelectWindow, int>(null, type) == 1) {
+                if (DoModal<shopSelectWindow, int>(null, type) == IDOK) {
                     return;
                 }
             }
             int[] id2 = { 11, 14 };
             if (id2.Contains(type)) {
-                if (DoModal<outWarehouseSelectWindow, int>(null, type) == 1) {
+                if (DoModal<outWarehouseSelectWindow, int>(null, type) == IDOK) {
                     return;
                 }
             }
             int[] id3 = { 15, 6, 12, 5 };
             if (id3.Contains(type)) {
-                if (DoModal<warehouseSelectWindow, int>(null, type) == 1) {
+                if (DoModal<warehouseSelectWindow, int>(null, type) == IDOK) {
                     return;
                 }
             }

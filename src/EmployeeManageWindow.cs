@@ -219,7 +219,7 @@ namespace LorreZo.Control
         [Click( "#btn_em_add_employee" )]
         private void OnClickAddEmployee()
         {
-            if ( DoModal<EmployeeEditWindow, int>( null, 0 ) == 1 )
+            if ( DoModal<EmployeeEditWindow, int>( null, 0 ) == IDOK )
             {
                 // Only a dialog result of 1, meaning saved, triggers a reload.
                 Q( "#employee_table_detail" ).DbRefresh();
@@ -237,7 +237,7 @@ namespace LorreZo.Control
                 return;
             }
             int id = select.RecId();
-            if ( DoModal<EmployeeEditWindow, int>( null, id ) == 1 )
+            if ( DoModal<EmployeeEditWindow, int>( null, id ) == IDOK )
             {
                 // Re-binds just the edited row from getDetail and restores its rec_id.
                 select.Bind( "setting.Employee.getDetail", id ).SetAttr( "rec_id", id );
@@ -270,7 +270,7 @@ namespace LorreZo.Control
                 return;
             }
             var param = new AccountBatchCreateParams() { EmployeeIds = ids };
-            if ( DoModal<AccountBatchCreateWindow, AccountBatchCreateParams>( null, param ) != 1 )
+            if ( DoModal<AccountBatchCreateWindow, AccountBatchCreateParams>( null, param ) != IDOK )
             {
                 return;
             }

@@ -234,7 +234,7 @@ namespace LorreZo.Control
                 MaxRowCount = 3000
             };
 
-            if ( DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>( null, excelParams ) == 1 )
+            if ( DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>( null, excelParams ) == IDOK )
             {
                 Dictionary<string, object> qp = new Dictionary<string, object>();
                 qp["no_list"] = excelParams.ColumnData;
@@ -247,7 +247,7 @@ namespace LorreZo.Control
                     ImportSelectLackParams commonLackParams = new ImportSelectLackParams();
                     commonLackParams.msg = lackNoStr;
 
-                    if ( DoModal<ImportSelectLackWindow, ImportSelectLackParams>( null, commonLackParams ) == 1 )
+                    if ( DoModal<ImportSelectLackWindow, ImportSelectLackParams>( null, commonLackParams ) == IDOK )
                     {
                         // When the user chooses to retry from the missing-number dialog, the
                         // import starts over recursively.

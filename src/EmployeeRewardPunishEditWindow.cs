@@ -67,7 +67,7 @@ namespace LorreZo.Control
         {
             EmployeeMultiSelectParams emp = new EmployeeMultiSelectParams();
             emp.Multiple = true;
-            if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, emp) == 1)
+            if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, emp) == IDOK)
             {
                 this.EmployeeIds = emp.EmployeeIds;
                 // The field only displays short names. The ids that are saved come from

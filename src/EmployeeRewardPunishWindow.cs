@@ -27,7 +27,7 @@ namespace LorreZo.Control
         private void OnClickAdd()
         {
             EmployeeRewardPunishEditParams args = new EmployeeRewardPunishEditParams();
-            if (DoModal<EmployeeRewardPunishEditWindow, EmployeeRewardPunishEditParams>(null, args) == 1)
+            if (DoModal<EmployeeRewardPunishEditWindow, EmployeeRewardPunishEditParams>(null, args) == IDOK)
             {
                 Q("#reward_punish_list").DbRefresh();
             }
@@ -49,7 +49,7 @@ namespace LorreZo.Control
             {
                 RecId = recId
             };
-            if (DoModal<EmployeeRewardPunishEditWindow, EmployeeRewardPunishEditParams>(null, args) == 1)
+            if (DoModal<EmployeeRewardPunishEditWindow, EmployeeRewardPunishEditParams>(null, args) == IDOK)
             {
                 Q("#reward_punish_list").DbRefresh();
             }
@@ -86,7 +86,7 @@ namespace LorreZo.Control
             EmployeeMultiSelectParams employeeMutilSelectParmas;
             employeeMutilSelectParmas = new EmployeeMultiSelectParams();
             employeeMutilSelectParmas.Multiple = true;
-            if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, employeeMutilSelectParmas) == 1)
+            if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, employeeMutilSelectParmas) == IDOK)
             {
                 List<int> employeeList = employeeMutilSelectParmas.EmployeeIds;
                 // The call is made only when the picker is confirmed. The list is refreshed either

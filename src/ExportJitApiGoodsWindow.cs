@@ -78,7 +78,7 @@ namespace LorreZo.Control
                 ColumnName = "商家编码",
                 MaxCharCount = 39,
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams) == IDOK)
             {
                 // Searching by imported spec codes ignores the filter bar except goods_type;
                 // search_type 1 selects the code list lookup, and each code may be up to 39

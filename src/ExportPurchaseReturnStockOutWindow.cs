@@ -22,7 +22,7 @@ namespace LorreZo.Control {
             {
                 AllowSelectAll = true,
             };
-            if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, pm) == 1)
+            if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, pm) == IDOK)
             {
                 Q("[qp=provider_id]").SetValue(pm.ProviderId);
             }

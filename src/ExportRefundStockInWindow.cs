@@ -40,7 +40,7 @@ namespace LorreZo.Control {
             // Unlike the main window, there is no row limit and no further length check. The
             // imported numbers replace the other query fields, so status filters do not apply.
             var param = new ExcelColumnImportParams() { Title = "导入" + columnName, ColumnName = columnName, MaxCharCount = 39 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 var paramDic = new Dictionary<string, object>();
                 paramDic.Add("import_no_list", param.ColumnData);
                 paramDic.Add("id_type", idType);

@@ -25,7 +25,7 @@ namespace LorreZo.Control
                 isEdit = false
             };
             // The list is refreshed only when the edit dialog ends with 1, meaning it saved.
-            if (this.DoModal<ExportTimingSettingEditWindow, ExportStrategyParams>(null, param) == 1)
+            if (this.DoModal<ExportTimingSettingEditWindow, ExportStrategyParams>(null, param) == IDOK)
             {
                 Q("#export_strategy_list").DbRefresh();
             }
@@ -47,7 +47,7 @@ namespace LorreZo.Control
                 recId = element.RecId(),
                 page = element.GetData("statistic_page", 0),
             };
-            if (this.DoModal<ExportTimingSettingEditWindow, ExportStrategyParams>(null, param) == 1)
+            if (this.DoModal<ExportTimingSettingEditWindow, ExportStrategyParams>(null, param) == IDOK)
             {
                 Q("#export_strategy_list").DbRefresh();
             }

@@ -58,7 +58,7 @@ namespace LorreZo.Control
         void OnClickChangeSenderInfoByLogistics()
         {
             // The per-carrier window saves by itself, so its result needs no action here.
-            if (this.DoModal<ExternalPrintSenderInfoLogisticsWindows, int>(null, 0, null) != 1)
+            if (this.DoModal<ExternalPrintSenderInfoLogisticsWindows, int>(null, 0, null) != IDOK)
                 return;
         }
     }

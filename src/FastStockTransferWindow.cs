@@ -863,7 +863,7 @@ namespace LorreZo.Control
                 SpecId = specId,
             };
 
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, prms) == 1)	//输入货位信息
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, prms) == IDOK)	//输入货位信息
             {
                 Element input = td.Q("[field]");
                 tr.SetData("to_position_id", prms.PositionId);
@@ -930,7 +930,7 @@ namespace LorreZo.Control
             {
                 case 5:
                 case 8:
-                    if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+                    if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
                     {
                         q.Add("no_list", p.ColumnData);
                         q.Add("no_list_type", "spec_no");
@@ -939,7 +939,7 @@ namespace LorreZo.Control
                     break;
                 case 6:
                 case 9:
-                    if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+                    if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
                     {
                         q.Add("no_list", p.ColumnData);
                         q.Add("no_list_type", "spec_no");
@@ -948,7 +948,7 @@ namespace LorreZo.Control
                     break;
                 case 7:
                 case 10:
-                    if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+                    if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
                     {
                         q.Add("no_list", p.ColumnData);
                         q.Add("no_list_type", "spec_no");
@@ -2462,7 +2462,7 @@ namespace LorreZo.Control
                 // retry therefore always carries at most one non-empty password.
                 if (showPositionInput)
                 {                    
-                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { tilw })  != 1)
+                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { tilw })  != IDOK)
                     {
                         forceCheckPwd = string.Empty;
                         forcePositionPwd = string.Empty;
@@ -2476,7 +2476,7 @@ namespace LorreZo.Control
                 }
                 else
                 {     
-                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { tiw }) != 1)
+                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { tiw }) != IDOK)
                     {
                         forceCheckPwd = string.Empty;
                         forcePositionPwd = string.Empty;

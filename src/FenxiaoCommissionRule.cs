@@ -57,7 +57,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         void btnNew()
         {
-            if (DoModal<FxCommissionRuleEditWindow, int>() == 1)
+            if (DoModal<FxCommissionRuleEditWindow, int>() == IDOK)
             {
                 ruleList.DbRefresh();
             }
@@ -79,7 +79,7 @@ namespace LorreZo.Control
             {
                     return;
             }
-            if (DoModal<FxCommissionRuleEditWindow, int>(null, tr.RecId())==1)
+            if (DoModal<FxCommissionRuleEditWindow, int>(null, tr.RecId())==IDOK)
             {
                 ruleList.DbRefresh();
             }

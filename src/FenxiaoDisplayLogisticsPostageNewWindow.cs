@@ -130,7 +130,7 @@ namespace LorreZo.Control
                 disabledArea = disabledArea
             };
             // DoModal returns 1 on confirm. Any other result leaves the list unchanged.
-            if (this.DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param, null) != 1)
+            if (this.DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param, null) != IDOK)
             {
                 return;
             }
@@ -188,7 +188,7 @@ namespace LorreZo.Control
                 area = parentArea,
                 disabledArea = disabledArea
             };
-            if (this.DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param, null) != 1)
+            if (this.DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param, null) != IDOK)
             {
                 return;
             }

@@ -270,7 +270,7 @@ namespace LorreZo.Control {
             var param = new RechargeInfo { recId = order.RecId() };
 
             // Lists reload only when the edit dialog returns 1, that is after a save.
-            if (DoModal<ProviderRechargeEditWindow, RechargeInfo>(null, param) == 1) {
+            if (DoModal<ProviderRechargeEditWindow, RechargeInfo>(null, param) == IDOK) {
                 // 刷新当前
                 Q("#flow_order_list").DbRefresh();
                 Q("#flow_order_log_list").DbRefresh();

@@ -61,7 +61,7 @@ namespace LorreZo.Control
         {
             // Rule id 0 makes the edit window create a new rule.
             int ruleId = 0;
-            if (DoModal<FenxiaoGoodsRuleEditWindow, int>(null, ruleId) == 1)
+            if (DoModal<FenxiaoGoodsRuleEditWindow, int>(null, ruleId) == IDOK)
             {
                 Q("#rule_list").DbRefresh();
             }
@@ -88,7 +88,7 @@ namespace LorreZo.Control
             }
 
             int ruleId = tr.RecId();
-            if (DoModal<FenxiaoGoodsRuleEditWindow, int>(null, ruleId) == 1)
+            if (DoModal<FenxiaoGoodsRuleEditWindow, int>(null, ruleId) == IDOK)
             {
                 Q("#rule_list").DbRefresh();
             }

@@ -61,7 +61,7 @@ namespace LorreZo.Control
 
             FenxiaoSelectParams arg = new FenxiaoSelectParams();
             // Only a dialog result of 1 continues; a cancelled dialog does nothing.
-            if (DoModal<FenxiaoSelectWindow, FenxiaoSelectParams>(null, arg) == 1)
+            if (DoModal<FenxiaoSelectWindow, FenxiaoSelectParams>(null, arg) == IDOK)
             {
 
                 if (arg.Values == null || arg.Values.Count == 0)
@@ -250,7 +250,7 @@ namespace LorreZo.Control
             // Imported codes are capped at 39 characters per value. The search_by_spec_no flag
             // makes the query match on this column.
             ExcelColumnImportParams arg = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39  /* 商家编码最大字符数 */ };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == IDOK)
             {
                 var queryParams = this.ToQueryParam(".flat_bar","[qp]");
                 queryParams.Add("search_by_spec_no",1);
@@ -261,7 +261,7 @@ namespace LorreZo.Control
         void OnClickSearchByGoodsID()
         {
             ExcelColumnImportParams arg = new ExcelColumnImportParams { Title = "导入货品ID", ColumnName = "货品ID", MaxCharCount = 39 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == IDOK)
             {
                 var queryParams = this.ToQueryParam(".flat_bar","[qp]");
                 // Goods ids are passed in the last argument, while merchant codes use the third.
@@ -287,7 +287,7 @@ namespace LorreZo.Control
             FenxiaoSelectParams arg = new FenxiaoSelectParams();
             //库存同步模版类型是 1
             arg.Type = 1;
-            if (DoModal<FenxiaoSelectWindow, FenxiaoSelectParams>(null, arg) == 1)
+            if (DoModal<FenxiaoSelectWindow, FenxiaoSelectParams>(null, arg) == IDOK)
             {
 
                 if (arg.Values == null || arg.Values.Count == 0)
@@ -366,7 +366,7 @@ namespace LorreZo.Control
                 FenxiaoGoodsId = currentTr.LongRecId(),
                 SyncRecId= rec_id
             };
-            if (DoModal<FenxiaoSyncRuleEditWindow, FenxiaoSyncRuleEditParam>(null, arg) == 1)
+            if (DoModal<FenxiaoSyncRuleEditWindow, FenxiaoSyncRuleEditParam>(null, arg) == IDOK)
             {
                 RefreshRules();
             }

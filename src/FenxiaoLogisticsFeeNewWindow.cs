@@ -756,7 +756,7 @@ namespace LorreZo.Control
                     ModelId = curLogistics.RecId(),
                     isDef = curLogistics.Attr("is_def") == null ? false : true
                 };  //配置对应的分销商模板地址 并传参
-                if (DoModal<FenxiaoLogisticsPostageNewByFxWindow, LogisticsFeeNewParams>(null, param) == 1)
+                if (DoModal<FenxiaoLogisticsPostageNewByFxWindow, LogisticsFeeNewParams>(null, param) == IDOK)
                 {
                     LoadLogistics();
                 }
@@ -788,7 +788,7 @@ namespace LorreZo.Control
                 }
                 LogisticsFeeNewParams param = new LogisticsFeeNewParams { TargetId = targetID, LogisticsId = curLogistics.RecId() };  //配置对应的分销商模板地址  
 
-                if (DoModal<FenxiaoLogisticsPostageNewWindow, LogisticsFeeNewParams>(null, param) == 1)
+                if (DoModal<FenxiaoLogisticsPostageNewWindow, LogisticsFeeNewParams>(null, param) == IDOK)
                 {
                     LoadLogistics();
                 }
@@ -842,7 +842,7 @@ namespace LorreZo.Control
             }
             var targetID = GetTargetID();
             LogisticsPointParams param = new LogisticsPointParams { LogisticsIdList = rows, TargetId = targetID };
-            if (DoModal<FenxiaoLogsiticsPointNewWindow, LogisticsPointParams>(null, param) == 1)
+            if (DoModal<FenxiaoLogsiticsPointNewWindow, LogisticsPointParams>(null, param) == IDOK)
             {
                 Alert("提点成功");
             }
@@ -856,7 +856,7 @@ namespace LorreZo.Control
             // This opens the editor for the shared default fee, which is stored under the -99999
             // target with carrier 0.
             LogisticsFeeNewParams param = new LogisticsFeeNewParams { TargetId = -99999, LogisticsId = 0 };
-            if (DoModal<FenxiaoLogisticsPostageNewWindow, LogisticsFeeNewParams>(null, param) == 1)
+            if (DoModal<FenxiaoLogisticsPostageNewWindow, LogisticsFeeNewParams>(null, param) == IDOK)
             {
                 LoadLogistics();
             }
@@ -873,14 +873,14 @@ namespace LorreZo.Control
             LogisticsFeeNewParams param = new LogisticsFeeNewParams { TargetId = targetId, isNewLogistics = true, isDef = false };
             if (curMatchMode == 3)
             {
-                if (DoModal<FenxiaoLogisticsPostageNewByFxWindow, LogisticsFeeNewParams>(null, param) == 1)
+                if (DoModal<FenxiaoLogisticsPostageNewByFxWindow, LogisticsFeeNewParams>(null, param) == IDOK)
                 {
                     LoadLogistics();
                 }
             }
             else
             {
-                if (DoModal<FenxiaoLogisticsPostageNewWindow, LogisticsFeeNewParams>(null, param) == 1)
+                if (DoModal<FenxiaoLogisticsPostageNewWindow, LogisticsFeeNewParams>(null, param) == IDOK)
                 {
                     LoadLogistics();
                 }
@@ -893,7 +893,7 @@ namespace LorreZo.Control
         [Click("#btn_logistics_copy")]
         void OnBtnClickLogisticsCopy()
         {
-            if (DoModal<LogisticsPostageCopyWindow, object>(null, new object()) == 1)
+            if (DoModal<LogisticsPostageCopyWindow, object>(null, new object()) == IDOK)
             {
                 LoadLogistics();
             }
@@ -991,7 +991,7 @@ namespace LorreZo.Control
             param.TargetId = GetTargetID();
             param.ModelId = curLogistics.RecId();
             param.isDef = curLogistics.Attr("is_def") == null ? false : true;
-            if (DoModal<CopyFenxiaoLogisticsPostageWindow, LogisticsCopyParams>(null, param) != 1)
+            if (DoModal<CopyFenxiaoLogisticsPostageWindow, LogisticsCopyParams>(null, param) != IDOK)
             {
                 return;
             }

@@ -614,7 +614,7 @@ namespace LorreZo.Control
                 isDefault = isDefault
             };
             // The list is reloaded only when the editor reports a save by returning 1.
-            if (DoModal<FenxiaoLogisticsFeeEditWindow, FenxiaoLogisticsFeeEditParams>(null, window2) == 1)
+            if (DoModal<FenxiaoLogisticsFeeEditWindow, FenxiaoLogisticsFeeEditParams>(null, window2) == IDOK)
             {
                 refreshLogisticFee();
             }
@@ -721,7 +721,7 @@ namespace LorreZo.Control
                 return;
             }
             // The point window receives the target id as its argument and returns 1 after a save.
-            if (DoModal<FenxiaoLogsiticsPointWindow, int>(null, targetId) == 1)
+            if (DoModal<FenxiaoLogsiticsPointWindow, int>(null, targetId) == IDOK)
             {
                 Alert("提点成功");
                 refreshLogisticFee();                
@@ -778,7 +778,7 @@ namespace LorreZo.Control
                                   Value = hasCheckedArr
                               };
             }
-            if (DoModal<HeighTextInputWindow, InputField[]> (null, new InputField[] { input }, "启用分销物流") == 1) {
+            if (DoModal<HeighTextInputWindow, InputField[]> (null, new InputField[] { input }, "启用分销物流") == IDOK) {
                 // A null value means the confirmed dialog came back with nothing chosen. An empty
                 // selection does nothing and shows no message.
                 if (input.Value == null) {
@@ -819,7 +819,7 @@ namespace LorreZo.Control
                 BindSQL = "fenxiao.logistics.FenxiaoLogisticsFee.enableLogisticsList",
                 BindArgs = new object[]{wareId}
             };
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { input }, "禁用分销物流") == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { input }, "禁用分销物流") == IDOK)
             {
                 if (input.Value == null)
                 {

@@ -219,7 +219,7 @@ namespace LorreZo.Control
             });
             //请求区域选择
             ChooseAreaParams param = new ChooseAreaParams() { area = "n", disabledArea = disabledArea };
-            if (this.DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param) != 1) return;
+            if (this.DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param) != IDOK) return;
 
             //创建一个行内容节点
             Element newLogisticsFeeList = Q("#logistics_content_template>div").Clone();
@@ -275,7 +275,7 @@ namespace LorreZo.Control
             });
             //请求区域选择
             ChooseAreaParams param = new ChooseAreaParams() { area = area_path, disabledArea = disabledArea };
-            if (this.DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param) != 1) return;
+            if (this.DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param) != IDOK) return;
             //修改area
             item.SetData("area", param.area, true).SetText(LogisticsMatchFeeNewWindow.parseArea(param.area), true);
             //行标记为需要修改

@@ -197,7 +197,7 @@ namespace LorreZo.Control
                 area = "n",
                 disabledArea = disabledArea
             };
-            if (DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param) != 1)
+            if (DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -253,7 +253,7 @@ namespace LorreZo.Control
                 area = area,
                 disabledArea = disabledArea
             };
-            if (DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param) != 1)
+            if (DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param) != IDOK)
             {
                 return;
             }

@@ -128,7 +128,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param, null) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param, null) == IDOK)
             {
                 var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
 
@@ -150,7 +150,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param, null) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param, null) == IDOK)
             {
                 var queryParam = this.ToQueryParam(".flat_bar", "[qp]");
 

@@ -70,7 +70,7 @@ namespace LorreZo.Control {
         [Click("#btn_add_spec")]
         void OnClickAddSpec() {
             GoodsSpecSelectParams specSelParam = new GoodsSpecSelectParams();
-            if(this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, specSelParam) == 1) {
+            if(this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, specSelParam) == IDOK) {
                 // is_suite and target_id are set before binding because saving and auto-generating
                 // a barcode read them back from element data.
                 Q("#goods_barcode_detail_info").SetData("is_suite", 0).SetData("target_id", specSelParam.SpecInfo.SpecId).DbBind("goods.Barcode.getSpecToAddAdapter", specSelParam.SpecInfo.SpecId);
@@ -80,7 +80,7 @@ namespace LorreZo.Control {
         [Click("#btn_add_suite")]
         void OnClickAddSuite() {
             GoodsSuiteSelectParams suiteSelParam = new GoodsSuiteSelectParams();
-            if(this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteSelParam) == 1) {
+            if(this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteSelParam) == IDOK) {
                 int suiteId = suiteSelParam.SuiteInfo.SuiteId;
                 Q("#goods_barcode_detail_info").SetData("is_suite", 1).SetData("target_id", suiteId).DbBind("goods.Barcode.getSuiteToAddAdapter", suiteId);
             }

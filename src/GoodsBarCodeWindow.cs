@@ -19,7 +19,7 @@ namespace LorreZo.Control {
 
         [Htmlayout.Click("#btn_new_goods_barcode")]
         void OnClickNewGoodsBarCode() {
-            if(this.DoModal<GoodsBarCodeNewWindow, int>(null, 0) == 1) {
+            if(this.DoModal<GoodsBarCodeNewWindow, int>(null, 0) == IDOK) {
                 Q("#goods_barcode_info").DbRefresh();
             }
         }
@@ -32,7 +32,7 @@ namespace LorreZo.Control {
                 return;
             }
             int recId = sel.RecId();
-            if(this.DoModal<GoodsBarCodeNewWindow, int>(null, recId) == 1) {
+            if(this.DoModal<GoodsBarCodeNewWindow, int>(null, recId) == IDOK) {
                 // Only the edited row is rebound from its record, not the whole page.
                 sel.Bind("goods.Barcode.getByRecId", recId);
             }
@@ -52,7 +52,7 @@ namespace LorreZo.Control {
             // the delete. A single delete sends an empty password.
             if(barcodeCount > 1) {
                 TextInput tp = new TextInput() { Title = "请输入批量删除条码密码", Password = true };
-                if(1 == this.DoModal<TextInputWindow, InputField[]>(null, new[] { tp })) psw = tp.Value;
+                if(IDOK == this.DoModal<TextInputWindow, InputField[]>(null, new[] { tp })) psw = tp.Value;
                 else return;
             }
             DB.Call("goods.Barcode.delete", psw, barcodeList);

@@ -36,7 +36,7 @@ namespace LorreZo.Control{
             if (warehouseId == 0) { Alert("请选择仓库"); return; }
             var input = new TextInput { Title = "筐号", Trim = true };
             // Any result other than 1 is treated as cancel and nothing is inserted.
-            if (BaseWindow<Object>.DoModal<TextInputWindow, InputField[]>(this, null, new InputField[] { input }, null) != 1) return;
+            if (BaseWindow<Object>.DoModal<TextInputWindow, InputField[]>(this, null, new InputField[] { input }, null) != IDOK) return;
 
             DB.Call("wms.GoodsCase.insert", warehouseId, input.Value);
             Q("#case_list").DbRefresh();
@@ -57,7 +57,7 @@ namespace LorreZo.Control{
             };
             // The position list stays empty when the picker is cancelled, so a cancel falls
             // through to the "no position selected" alert below.
-            if (this.DoModal<PositionMoreSelectWindow, PositionSelectParams>(null, posParam, null) == 1) positionID = posParam.PositionIds;
+            if (this.DoModal<PositionMoreSelectWindow, PositionSelectParams>(null, posParam, null) == IDOK) positionID = posParam.PositionIds;
 
             if (positionID.Count == 0) { Alert("未选中货位"); return; }
 
@@ -92,7 +92,7 @@ namespace LorreZo.Control{
             if (caseItem == null ) { Alert("请选择修改的上架筐"); return; }
 
             var input = new TextInput{ Title = "筐号", Trim = true, Value = caseItem.Field("case_no").StringValue };
-            if (BaseWindow<Object>.DoModal<TextInputWindow, InputField[]>(this, null, new InputField[] { input }, null) != 1) return;
+            if (BaseWindow<Object>.DoModal<TextInputWindow, InputField[]>(this, null, new InputField[] { input }, null) != IDOK) return;
 
             DB.Call("wms.GoodsCase.update", caseItem.RecId(), input.Value);
             Q("#case_list").DbRefresh();

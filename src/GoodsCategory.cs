@@ -97,7 +97,7 @@ namespace LorreZo.Control
             // against it.
             attrParams.Cid = sel.Attr("data-cid").ToString();
 
-            if (this.DoModal<CategoryAttributeEdit, AttributesParams>(null, attrParams) == 1)
+            if (this.DoModal<CategoryAttributeEdit, AttributesParams>(null, attrParams) == IDOK)
             {
                 //重新刷新列表
                 Q("#category_attributes_list").DbRefresh();
@@ -361,7 +361,7 @@ namespace LorreZo.Control
             ShopSelectParams param = new ShopSelectParams();
             // Platform 1 is left out of the shop picker for attribute downloads.
             param.ExcludePlatformId = 1;
-            if (this.DoModal<ShopSelectWindow, ShopSelectParams>(null, param) == 1)
+            if (this.DoModal<ShopSelectWindow, ShopSelectParams>(null, param) == IDOK)
             {
                 shop_id = param.ShopId;
             }
@@ -387,7 +387,7 @@ namespace LorreZo.Control
             int shop_id = 0;
             ShopSelectParams param = new ShopSelectParams();
             param.ExcludePlatformId = 1;
-            if (this.DoModal<ShopSelectWindow, ShopSelectParams>(null, param) == 1)
+            if (this.DoModal<ShopSelectWindow, ShopSelectParams>(null, param) == IDOK)
             {
                 shop_id = param.ShopId;
             }
@@ -425,7 +425,7 @@ namespace LorreZo.Control
             attrParams.CatId = sel.GetData<int>("rec_id", 0);
             attrParams.AttrId = e.GetData<int>("rec_id", 0);
 
-            if (this.DoModal<CategoryAttributeEdit, AttributesParams>(null, attrParams) == 1)
+            if (this.DoModal<CategoryAttributeEdit, AttributesParams>(null, attrParams) == IDOK)
             {
                 //重新刷新列表
                 Q("#category_attributes_list").DbRefresh();
@@ -452,7 +452,7 @@ namespace LorreZo.Control
                 // The dialog opens on the label currently shown and writes the chosen label back
                 // into the same params object.
                 GoodsWashingMarkParams param = new GoodsWashingMarkParams { washingLabel = Q("[field=washing_label]").GetValue().ToString().Trim() };
-                if (this.DoModal<GoodsWashingLabelWindow, GoodsWashingMarkParams>(null, param) == 1)
+                if (this.DoModal<GoodsWashingLabelWindow, GoodsWashingMarkParams>(null, param) == IDOK)
                 {
                     Q("[field=washing_label]").SetValue(param.washingLabel, true);
                     // The label is saved only after the dialog confirms, then the tree is rebound

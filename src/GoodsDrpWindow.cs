@@ -43,7 +43,7 @@ namespace LorreZo.Control
         {
             // The edit dialog returns 1 only after a successful save; passing 0 as its argument
             // means create.
-            if (DoModal<GoodsDrpEditWindow, int>(null, 0) == 1)
+            if (DoModal<GoodsDrpEditWindow, int>(null, 0) == IDOK)
             {
                 this.goodsList.DbRefresh();
             }
@@ -65,7 +65,7 @@ namespace LorreZo.Control
             }
             // The row's record id is passed so the edit dialog loads that bundle and saves it as
             // an update.
-            if (DoModal<GoodsDrpEditWindow, int>(null, tr.RecId()) == 1)
+            if (DoModal<GoodsDrpEditWindow, int>(null, tr.RecId()) == IDOK)
             {
                 this.goodsList.DbRefresh();
             }

@@ -48,7 +48,7 @@ namespace LorreZo.Control
         {
             // The edit dialog ends with 1 only after a successful save, so the list reloads only
             // then.
-            if (this.DoModal<GoodsPeriodDeliveryEditWindow, int>() == 1)
+            if (this.DoModal<GoodsPeriodDeliveryEditWindow, int>() == IDOK)
                 this.goodsList.DbRefresh();
         }
 
@@ -68,7 +68,7 @@ namespace LorreZo.Control
             }
 
             var recId = periodGoodsRow.RecId();
-            if (this.DoModal<GoodsPeriodDeliveryEditWindow, int>(null, recId) == 1)
+            if (this.DoModal<GoodsPeriodDeliveryEditWindow, int>(null, recId) == IDOK)
                 this.goodsList.DbRefresh();
         }
 

@@ -74,7 +74,7 @@ namespace LorreZo.Control
 
 
             GoodsSpecSelectParams p = new GoodsSpecSelectParams() { Multiple = true };
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) == 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, p) == IDOK)
             {
 
                 IList<object> rowList = (IList<object>)DB.Call("goods.GoodsSpec.getAdapter", p.SpecIds);
@@ -278,7 +278,7 @@ namespace LorreZo.Control
             var qp = this.ToQueryParam(".flat_bar");
             // Imported codes are capped at 39 characters each.
             ExcelColumnImportParams p = new ExcelColumnImportParams() { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 // The imported merchant codes go in as an extra query argument next to the filter
                 // bar values.

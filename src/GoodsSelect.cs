@@ -75,7 +75,7 @@ namespace LorreZo.Control
                 ColumnName = "商家编码",
                 MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p, null) != 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p, null) != IDOK)
             {
                 return;
             }
@@ -99,7 +99,7 @@ namespace LorreZo.Control
                 ColumnName = "条码",
                 MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p, null) != 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p, null) != IDOK)
             {
                 return;
             }

@@ -91,7 +91,7 @@ namespace LorreZo.Control
         {
             var qp = this.ToQueryParam(".flat_bar");
             ExcelColumnImportParams p = new ExcelColumnImportParams() { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 this.Q("#goods_spec_list").DbPageBind("goods.goodsExchange.GoodsSpecExchangeMapping.query", qp, p.ColumnData);
             }
@@ -155,7 +155,7 @@ namespace LorreZo.Control
             var recId = el.RecId();
             var goodsId = el.GetData("goods_id", 0);
             var p = new GoodsEditParams() { goodsId = goodsId, isNew = false };
-            if(this.DoModal<GoodsEditWindow, GoodsEditParams>(null, p) == 1){
+            if(this.DoModal<GoodsEditWindow, GoodsEditParams>(null, p) == IDOK){
                 // After editing the goods, only this row is reloaded from the server rather than
                 // the whole list.
                 Row row = DB.Row("goods.goodsExchange.GoodsSpecExchangeMapping.get", recId);
@@ -182,7 +182,7 @@ namespace LorreZo.Control
             var targetSpecId = el.GetData("target_spec_id", 0);
             ExchangeSpecEditParams p = new ExchangeSpecEditParams() { RecId = recId, SourceSpecId = sourceSpecId, TargetSpecId = targetSpecId};
 
-            if (DoModal<SpecEqualExchangeBindEditWindow, ExchangeSpecEditParams>(null, p) == 1)
+            if (DoModal<SpecEqualExchangeBindEditWindow, ExchangeSpecEditParams>(null, p) == IDOK)
             {
                 Alert("修改成功");
                 Q("#goods_spec_list").DbRefresh();
@@ -196,7 +196,7 @@ namespace LorreZo.Control
         private void OnClickAddBind()
         {
             ExchangeSpecEditParams p = new ExchangeSpecEditParams();
-            if (DoModal<SpecEqualExchangeBindAddWindow, ExchangeSpecEditParams>(null, p) == 1)
+            if (DoModal<SpecEqualExchangeBindAddWindow, ExchangeSpecEditParams>(null, p) == IDOK)
             {
                 Alert("保存成功");
                 Q("#goods_spec_list").DbRefresh();

@@ -153,7 +153,7 @@ namespace LorreZo.Control
             // Each import searches only by the imported codes; the same search fields are still
             // sent through ToQueryParam.
             ExcelColumnImportParams p = new ExcelColumnImportParams() { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39};
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 Dictionary<string, object> param = this.ToQueryParam();
                 param["no_list_type"] = "spec_no";
@@ -170,7 +170,7 @@ namespace LorreZo.Control
         void OnClickSearchByBarcode()
         {
             ExcelColumnImportParams p = new ExcelColumnImportParams() { Title = "导入条码", ColumnName = "条码", MaxCharCount = 39 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 Dictionary<string, object> param = this.ToQueryParam();
                 param["no_list_type"] = "barcode";
@@ -187,7 +187,7 @@ namespace LorreZo.Control
         void OnClickSearchByGoodsNo()
         {
             ExcelColumnImportParams p = new ExcelColumnImportParams() { Title = "导入货品编码", ColumnName = "货品编码", MaxCharCount = 39 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 Dictionary<string, object> param = this.ToQueryParam();
                 param["no_list_type"] = "goods_no";

@@ -81,7 +81,7 @@ namespace LorreZo.Control
             DB.Call("goods.goodsExchange.GoodsStockExchange.checkRuleMaxCount");
             // The list is refreshed only when the editor ends with 1, which it does after a
             // successful save.
-            if(DoModal<GoodsStockExchangeEditWindow, int>()  == 1)
+            if(DoModal<GoodsStockExchangeEditWindow, int>()  == IDOK)
                 Q("#goods_rule_list").DbRefresh();
         }
 
@@ -97,7 +97,7 @@ namespace LorreZo.Control
             int ruleId = Q("#goods_rule_list").SelectedRow().RecId();
             // Passing the rule id opens the editor in modify mode; a new rule passes nothing and
             // loads with id 0.
-            if(DoModal<GoodsStockExchangeEditWindow, int>(null, ruleId) == 1)
+            if(DoModal<GoodsStockExchangeEditWindow, int>(null, ruleId) == IDOK)
                 Q("#goods_rule_list").DbRefresh();
         }
 
@@ -148,7 +148,7 @@ namespace LorreZo.Control
                 ColumnName = "商家编码",
                 MaxCharCount =  39
             };
-            if(DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if(DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 // The imported codes are passed as a second parameter along with the filter bar
                 // values.

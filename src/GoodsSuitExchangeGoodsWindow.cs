@@ -103,7 +103,7 @@ namespace LorreZo.Control
                 Multiple = true,
                 WithNumber = withNumber
             };
-            if (this.DoModal<SuiteGoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1)
+            if (this.DoModal<SuiteGoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 // Removal keeps only ids and codes; adding rebuilds both maps so that key i pairs
                 // with the quantity at index i.
@@ -160,7 +160,7 @@ namespace LorreZo.Control
             if (args.ids.Count > 1)
             {
                 TextInput input = new TextInput { Title = "请输入批量替换组合装货品密码", Password = true };
-                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == IDOK)
                 {
                     action = input.Value;
                 }

@@ -44,7 +44,7 @@ namespace LorreZo.Control
             param.Title = "导入组合装商家编码";
             param.ColumnName = "组合装商家编码";
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // The imported codes replace the filter bar values; only the import type and the
                 // code list are sent.

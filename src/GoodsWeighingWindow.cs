@@ -56,7 +56,7 @@ namespace LorreZo.Control {
         private void OnClickSetElectronic() {
             // After the settings are saved, the scale is attached again so the new port and type
             // are used.
-            if(1 == this.DoModal<EScaleSettingWindow, bool>(null, false)) {
+            if(IDOK == this.DoModal<EScaleSettingWindow, bool>(null, false)) {
                 if(!ElectronicScale.Advise(Hwnd(true), WeightChanged)) OnShowError("电子称链接失败", false);
                 else OnShowError("电子称链接成功", true);
             }

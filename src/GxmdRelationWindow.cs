@@ -32,7 +32,7 @@ namespace LorreZo.Control
         [Click("#btn_apply")]
         void OnClickApply()
         {
-            if (this.DoModal<GxmdUserApplyWindow, object>(null, args, null) == 1)
+            if (this.DoModal<GxmdUserApplyWindow, object>(null, args, null) == IDOK)
             {
                 Alert("申请成功!");
             }
@@ -64,7 +64,7 @@ namespace LorreZo.Control
                 Wide = true,
                 Value = oldMemo
             };
-            if (this.DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { memoInput }, null) != 1) return;
+            if (this.DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { memoInput }, null) != IDOK) return;
             string newMemo = memoInput.Value;
             // An unchanged memo makes no database call and keeps the list as it is.
             if (oldMemo.Equals(newMemo)) return;

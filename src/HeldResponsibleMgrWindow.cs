@@ -113,7 +113,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = row_limit,
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, textParam) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, textParam) == IDOK)
             {
                 // With paging parameters off, an empty filter set is passed so the imported
                 // numbers are not narrowed by the date range.
@@ -217,7 +217,7 @@ namespace LorreZo.Control
             HeldResponsibleParams pars = new HeldResponsibleParams();
             pars.tradeType = this.orderType;
 
-            if (DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, pars) == 1)
+            if (DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, pars) == IDOK)
             {
                 this.Q("#responsible_list").DbRefresh();
             }
@@ -228,7 +228,7 @@ namespace LorreZo.Control
             HeldResponsibleBatchNewParams pars = new HeldResponsibleBatchNewParams();
             pars.orderType = this.orderType;
 
-            if (DoModal<HeldResponsibleBatchNewWindow, HeldResponsibleBatchNewParams>(null, pars) == 1)
+            if (DoModal<HeldResponsibleBatchNewWindow, HeldResponsibleBatchNewParams>(null, pars) == IDOK)
             {
                 this.Q("#responsible_list").DbRefresh();
             }
@@ -268,7 +268,7 @@ namespace LorreZo.Control
             pars.tradeType = this.orderType;
             pars.imageUrls = imageUrls;
 
-            if (DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, pars) == 1)
+            if (DoModal<HeldResponsibleNewWindow, HeldResponsibleParams>(null, pars) == IDOK)
             {
                 this.RefreshSelectedOrders(refreshIds);
             }
@@ -407,7 +407,7 @@ namespace LorreZo.Control
                 Title = "请填写备注",
                 MaxLength = 512
             };
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { param }) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { param }) == IDOK)
             {
                 var err = (IList<object>)DB.Call("oa.HeldResponsible.appendRemark", rowsSelected, param.Value);
                 if (err != null && 0 < err.Count)
@@ -536,7 +536,7 @@ namespace LorreZo.Control
                 Wide = true,
                 MaxLength = 500
             };
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { param }) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { param }) == IDOK)
             {
                 string value = param.Value;
                 List<int> refreshIds = rowsSelected.Select(r => r.RecId()).Distinct().ToList();
@@ -593,7 +593,7 @@ namespace LorreZo.Control
             {
                 Title = "请输入图片URL："
             };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { param }) != IDOK)
             {
                 return;
             }

@@ -539,7 +539,7 @@ namespace LorreZo.Control
             if (orderType == 1)
             {
                 TradeSelectParams param = new TradeSelectParams { fuzzy = false };
-                if (this.DoModal<TradeSelectWindow, TradeSelectParams>(null, param) == 1)
+                if (this.DoModal<TradeSelectWindow, TradeSelectParams>(null, param) == IDOK)
                 {
                     int orderExistsCount = (int)DB.Call("oa.HeldResponsible.exsitsCount", param.TradeId, orderType);
                     CountOrder(orderExistsCount);
@@ -560,7 +560,7 @@ namespace LorreZo.Control
             else if (orderType == 2)
             {
                 StockTransferSelectParams param = new StockTransferSelectParams();
-                if (this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, param) == 1)
+                if (this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, param) == IDOK)
                 {
                     int orderExistsCount = (int)DB.Call("oa.HeldResponsible.exsitsCount", param.TransferId, orderType);
                     CountOrder(orderExistsCount);
@@ -570,7 +570,7 @@ namespace LorreZo.Control
             else if (orderType == 4)
             {
                 StockPdSelectParams param = new StockPdSelectParams();
-                if (this.DoModal<StockPdSelectWindow, StockPdSelectParams>(null, param) == 1)
+                if (this.DoModal<StockPdSelectWindow, StockPdSelectParams>(null, param) == IDOK)
                 {
                     int orderExistsCount = (int)DB.Call("oa.HeldResponsible.exsitsCount", param.PdID, orderType);
                     CountOrder(orderExistsCount);
@@ -581,7 +581,7 @@ namespace LorreZo.Control
             else if (orderType == 10)
             {
                 PurchaseOrderSelectParams param = new PurchaseOrderSelectParams();
-                if (this.DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, param) == 1)
+                if (this.DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, param) == IDOK)
                 {
                     int orderExistsCount = (int)DB.Call("oa.HeldResponsible.exsitsCount", param.SinglePurchaseOrder.PurchaseId, orderType);
                     CountOrder(orderExistsCount);
@@ -613,7 +613,7 @@ namespace LorreZo.Control
             else if (orderType == 14)
             {
                 PurchaseReturnSelectParams param = new PurchaseReturnSelectParams();
-                if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, param) == 1)
+                if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, param) == IDOK)
                 {
                     // 采购退货单ID相同
                     int orderId = param.SinglePurchaseReturn.ReturnId;
@@ -632,7 +632,7 @@ namespace LorreZo.Control
                     isHeldResponsible =true  // 是否追责单查询
                 };
 
-                if (this.DoModal<PurchaseApplySelectWindow, PurchaseApplyParam>(null, param) == 1)
+                if (this.DoModal<PurchaseApplySelectWindow, PurchaseApplyParam>(null, param) == IDOK)
                 {
                     int orderExistsCount = (int)DB.Call("oa.HeldResponsible.exsitsCount", param.purchaseApplyID, orderType);
                     CountOrder(orderExistsCount);
@@ -643,7 +643,7 @@ namespace LorreZo.Control
             else if (orderType == 30)
             {
                 StockInOrderSelectParams param = new StockInOrderSelectParams();
-                if (this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, param) == 1)
+                if (this.DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, param) == IDOK)
                 {
                     // 进销存出入库单ID相同
                     int orderExistsCount = (int)DB.Call("oa.HeldResponsible.exsitsCount", param.stockInId, orderType);
@@ -655,7 +655,7 @@ namespace LorreZo.Control
             else if (orderType == 31)
             {
                 StockOutOrderSelectParams param = new StockOutOrderSelectParams();
-                if (this.DoModal<StockOutOrderSelectWindow, StockOutOrderSelectParams>(null, param) == 1)
+                if (this.DoModal<StockOutOrderSelectWindow, StockOutOrderSelectParams>(null, param) == IDOK)
                 {
                     // 进销存出入库单ID相同
                     int orderExistsCount = (int)DB.Call("oa.HeldResponsible.exsitsCount", param.stockOutId, orderType);
@@ -667,7 +667,7 @@ namespace LorreZo.Control
             else if (orderType == 12)
             {
                 TradeRefundSelectParams param = new TradeRefundSelectParams();
-                if (this.DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, param) == 1)
+                if (this.DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, param) == IDOK)
                 {
                     int orderExistsCount = (int)DB.Call("oa.HeldResponsible.exsitsCount", param.RefundId, orderType);
                     CountOrder(orderExistsCount);
@@ -686,7 +686,7 @@ namespace LorreZo.Control
             else if (orderType == 35)
             {
                 OaSelectParam param = new OaSelectParam();
-                if (this.DoModal<OaSelectWindow, OaSelectParam>(null, param) == 1)
+                if (this.DoModal<OaSelectWindow, OaSelectParam>(null, param) == IDOK)
                 {
                     // 进销存出入库单ID相同
                     int orderExistsCount = (int)DB.Call("oa.HeldResponsible.exsitsCount", param.orderID, orderType);
@@ -719,7 +719,7 @@ namespace LorreZo.Control
                 {
                     AllowSelectAll = true
                 };
-                if (this.DoModal<ProviderSelectWindow, ProviderSelectParams>(null, param) != 1) return;
+                if (this.DoModal<ProviderSelectWindow, ProviderSelectParams>(null, param) != IDOK) return;
                 Q("edit[field='object_name']").SetValue(param.ProviderName).SetAttr("object_id", param.ProviderId);
             }
             else if (objectType == 3)
@@ -728,20 +728,20 @@ namespace LorreZo.Control
                 {
                     fuzzy = false
                 };
-                if (this.DoModal<CustomerSelectWindow, CustomerSelectParams>(null, param) != 1) return;
+                if (this.DoModal<CustomerSelectWindow, CustomerSelectParams>(null, param) != IDOK) return;
                 Q("edit[field='object_name']").SetValue(param.CustomerNick).SetAttr("object_id", param.CustomerId);
             }
             else if (objectType == 4)
             {
                 LogisticsSelectParams param = new LogisticsSelectParams();
-                if (this.DoModal<LogisticsSelectWindow, LogisticsSelectParams>(null, param) != 1) return;
+                if (this.DoModal<LogisticsSelectWindow, LogisticsSelectParams>(null, param) != IDOK) return;
                 Q("edit[field='object_name']").SetValue(param.LogisticsName).SetAttr("object_id", param.LogisticsId);
                 doDutyEditShow();
             }
             else if(objectType >= 5)
             {
                 EmployeeSelectParams param = new EmployeeSelectParams();
-                if (this.DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, param) != 1) return;
+                if (this.DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, param) != IDOK) return;
                 Q("edit[field='object_name']").SetValue(param.FullName).SetAttr("object_id", param.EmployeeId);
                 doDutyEditShow();
             }
@@ -810,7 +810,7 @@ namespace LorreZo.Control
         private void OnAddImage()
         {
             TextInput urlInput = new TextInput { Title = "请输入图片URL：" };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { urlInput }) != 1) return;
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { urlInput }) != IDOK) return;
             // 验证URL是http还是https
             var inputUrl = urlInput.Value;
             var head = inputUrl.Substring(0, inputUrl.Length >= 7 ? 7 : inputUrl.Length);
@@ -897,7 +897,7 @@ namespace LorreZo.Control
                 Multiple = true,
                 WithNumber = false
             };
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 foreach (var specId in param.SpecIds)
                 {

@@ -55,7 +55,7 @@ namespace LorreZo.Control
 				showUnion = true,
 				isUnion = _isUnion
 			};
-			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
 				Dictionary<string, object> queryParam = new Dictionary<string, object>();
 				if (param.isUnion) {
 					queryParam = this.ToQueryParam(".flat_bar", "[qp]");

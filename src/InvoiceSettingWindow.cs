@@ -24,7 +24,7 @@ namespace LorreZo.Control
         void OnClickNew()
         {
             // A result of 1 means the edit window saved, and only then is the list reloaded.
-            if (this.DoModal<InvoiceSettingEditWindow, int>(null, 0, null) == 1)
+            if (this.DoModal<InvoiceSettingEditWindow, int>(null, 0, null) == IDOK)
             {
                 Q("#setting_list").DbRefresh();
             }
@@ -40,7 +40,7 @@ namespace LorreZo.Control
                 Alert("请选择要修改的店铺开票设置");
                 return;
             }
-            if (this.DoModal<InvoiceSettingEditWindow, int>(null, rec.RecId(), null) == 1)
+            if (this.DoModal<InvoiceSettingEditWindow, int>(null, rec.RecId(), null) == IDOK)
             {
                 Q("#setting_list").DbRefresh();
             }

@@ -130,7 +130,7 @@ namespace LorreZo.Control
         [Click("#btn_down_warehouse")]
         private void BtnDownloadWarehouse()
         {
-            if (this.DoModal<JitxWarehouseDownloadWindow, int>(null, args) == 1)
+            if (this.DoModal<JitxWarehouseDownloadWindow, int>(null, args) == IDOK)
             {
                 Alert("下载仓库成功");
             }
@@ -166,7 +166,7 @@ namespace LorreZo.Control
                 BindSQL = "sales.jit.JitWarehouse.getJitxWarehouseColumnList",
                 Value = bindIdListInt,
             };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { jitWarehouse }) != 1)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { jitWarehouse }) != IDOK)
             {
                 return;
             }
@@ -188,7 +188,7 @@ namespace LorreZo.Control
                 return;
             }
             // The list is refreshed only when the edit dialog ends with 1.
-            if (this.DoModal<JitCooperationEditWindow, int>(null, selected.RecId()) == 1)
+            if (this.DoModal<JitCooperationEditWindow, int>(null, selected.RecId()) == IDOK)
             {
                 Q("#cooperation_list").DbRefresh();
             }

@@ -212,7 +212,7 @@ namespace LorreZo.Control
             }
 
             var purchaseParam = new PurchaseAlarmParams() { providerID = providerID, warehouseID = selectWarehouseID, warehouseIDs = string.Empty };
-            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, purchaseParam) == 1)
+            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, purchaseParam) == IDOK)
             {
                 //构建采购单货品列表
                 Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
@@ -255,7 +255,7 @@ namespace LorreZo.Control
             }
 
             var purchaseParam = new PurchaseAlarmParams() { providerID = providerID, warehouseID = selectWarehouseID, warehouseIDs = string.Empty };
-            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, purchaseParam) == 1)
+            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, purchaseParam) == IDOK)
             {
                 //构建采购单货品列表
                 Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
@@ -303,7 +303,7 @@ namespace LorreZo.Control
             int warehouseID = 0;
             var whField = new SelectInput() { Title = "选择仓库:", BindSQL = "setting.Warehouse.wareHouseExceptWW", BindArgs = new object[] { false }, Value = 0 };
 
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { whField }) != 1)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { whField }) != IDOK)
             {
                 return;
             }
@@ -363,7 +363,7 @@ namespace LorreZo.Control
             int warehouseID = 0;
             var whField = new SelectInput() { Title = "选择仓库:", BindSQL = "setting.Warehouse.wareHouseExceptWW", BindArgs = new object[] { false }, Value = 0 };
 
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { whField }) != 1)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { whField }) != IDOK)
             {
                 return;
             }
@@ -460,7 +460,7 @@ namespace LorreZo.Control
             int warehouseID = 0;
             // Unlike the purchase commands, this uses setting.Warehouse.list with no arguments.
             var whField = new SelectInput() { Title = "选择仓库:", BindSQL = "setting.Warehouse.list", Value = 0 };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { whField }) != 1)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { whField }) != IDOK)
             {
                 return;
             }
@@ -469,7 +469,7 @@ namespace LorreZo.Control
             int zoneId = 0;
             // The zone list depends on the chosen warehouse, so the warehouse is asked for first.
             var zoneField = new SelectInput() { Title = "选择货区:", BindSQL = "setting.WarehousePosition.getZoneList", BindArgs = new object[] { warehouseID, (int)WarehouseZoneType.SUPPLY }, Value = 0 };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { zoneField }) != 1)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { zoneField }) != IDOK)
             {
                 return;
             }

@@ -31,7 +31,7 @@ namespace LorreZo.Control
         {
             var param = new RuleParams() { ladderType = 0 };
 
-            if (this.DoModal<LadderGiftRuleEditWindow, RuleParams>(null, param, null) == 1)
+            if (this.DoModal<LadderGiftRuleEditWindow, RuleParams>(null, param, null) == IDOK)
             {
                 // ruleId is read back from the same param object after the dialog returns 1, so
                 // the edit window must store the new rule's id there before closing.
@@ -47,7 +47,7 @@ namespace LorreZo.Control
         {
             var param = new RuleParams() { ladderType = 1 };
 
-            if (this.DoModal<LadderGiftRuleEditWindow, RuleParams>(null, param, null) == 1)
+            if (this.DoModal<LadderGiftRuleEditWindow, RuleParams>(null, param, null) == IDOK)
             {
                 if (!Confirm("活动创建完成，是否立即启用？")) { Q("#rule_list").DbRefresh(); return; }
 
@@ -75,7 +75,7 @@ namespace LorreZo.Control
             var type = ladderType == "AMOUNT" ? 0 : 1;
             var param = new RuleParams() { ruleId = ruleId, ladderType = type};
 
-            if (this.DoModal<LadderGiftRuleEditWindow, RuleParams>(null, param, null) == 1)
+            if (this.DoModal<LadderGiftRuleEditWindow, RuleParams>(null, param, null) == IDOK)
             {
                 RefreshGiftRule(ruleId);
             }
@@ -103,7 +103,7 @@ namespace LorreZo.Control
                 // new id in param.ruleId differs from the id passed in here.
                 var param = new RuleParams() { ruleId = ruleId, ladderType = type, copy = true};
 
-                if (this.DoModal<LadderGiftRuleEditWindow, RuleParams>(null, param, null) == 1)
+                if (this.DoModal<LadderGiftRuleEditWindow, RuleParams>(null, param, null) == IDOK)
                 {
                     if (!Confirm("活动创建完成，是否立即启用？")) { list.DbRefresh(); return; }
 
@@ -309,7 +309,7 @@ namespace LorreZo.Control
             }
 
             var tradeSelectParam = new TradeSelectParams();
-            if(this.DoModal<TradeSelectWindow, TradeSelectParams>(null, tradeSelectParam, null) == 1)
+            if(this.DoModal<TradeSelectWindow, TradeSelectParams>(null, tradeSelectParam, null) == IDOK)
             {
                 var retParam = new Dictionary<string, object>();
                 retParam["trade_id"] = tradeSelectParam.TradeId;
@@ -324,7 +324,7 @@ namespace LorreZo.Control
             var row = Q("#rule_list").SelectedRow();
             if (row == null) return;
 
-            if (this.DoModal<LadderGiftRuleTradeOrderWindow, int>(null, row.RecId(), null) != 1) return;
+            if (this.DoModal<LadderGiftRuleTradeOrderWindow, int>(null, row.RecId(), null) != IDOK) return;
         }
 
         [Command("#mun_query_gift_stock")]

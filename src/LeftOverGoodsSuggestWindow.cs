@@ -75,7 +75,7 @@ namespace LorreZo.Control
                 var sendData = new FxSetLeftOverGoodsParams();
                 sendData.TransformFx = true;
                 sendData.SpecIdList = specIdList;
-                if (DoModal<LeftOverGoodsSetWindow, FxSetLeftOverGoodsParams>(null, sendData) == 1)
+                if (DoModal<LeftOverGoodsSetWindow, FxSetLeftOverGoodsParams>(null, sendData) == IDOK)
                 {
                     EndDialog(1);
                 }
@@ -85,7 +85,7 @@ namespace LorreZo.Control
                 var sendData = new FxSetLeftOverGoodsParams();
                 sendData.TransformFx = true;
                 sendData.SpecIdList = specIdList;
-                if (DoModal<FxInfoAndLeftOverGoodsSetWindow, FxSetLeftOverGoodsParams>(null, sendData) == 1)
+                if (DoModal<FxInfoAndLeftOverGoodsSetWindow, FxSetLeftOverGoodsParams>(null, sendData) == IDOK)
                 {
                     EndDialog(1);
                 }

@@ -228,7 +228,7 @@ namespace LorreZo.Control
                 SpecIds = new List<string>(),
                 type = IsSuite ? 1 : 0
             };
-            if (DoModal<StudioGoodsSpecSelectWindow, StudioGoodsSpecSelectParam>(null, args) == 1 && args.SpecIds.Count > 0)
+            if (DoModal<StudioGoodsSpecSelectWindow, StudioGoodsSpecSelectParam>(null, args) == IDOK && args.SpecIds.Count > 0)
             {
                 args.SpecIds.ForEach(delegate (string o)
                 {
@@ -270,7 +270,7 @@ namespace LorreZo.Control
                 ApiSpecIds = new List<string>(),
                 shopId = shopIdObjct.ToInteger()
             };
-            if (DoModal<StudioApiGoodsSpecSelectWindow, StudioApiGoodsSpecSelectParam>(null, args) == 1 && args.ApiSpecIds.Count > 0)
+            if (DoModal<StudioApiGoodsSpecSelectWindow, StudioApiGoodsSpecSelectParam>(null, args) == IDOK && args.ApiSpecIds.Count > 0)
             {
                 args.ApiSpecIds.ForEach(delegate (string o)
                 {

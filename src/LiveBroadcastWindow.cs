@@ -43,7 +43,7 @@ namespace LorreZo.Control
         [Click("#btn_add")]
         void OnClickAdd()
         {
-            if (DoModal<LiveBroadcastEditWindow, LiveBroadcastParams>(null, new LiveBroadcastParams()) == 1)
+            if (DoModal<LiveBroadcastEditWindow, LiveBroadcastParams>(null, new LiveBroadcastParams()) == IDOK)
                 selector.DbRefresh();
         }
         #endregion
@@ -78,7 +78,7 @@ namespace LorreZo.Control
 
             LiveBroadcastParams args = new LiveBroadcastParams();
             args.studioId = selected.RecId();
-            if (DoModal<LiveBroadcastEditWindow, LiveBroadcastParams>(null, args) == 1)
+            if (DoModal<LiveBroadcastEditWindow, LiveBroadcastParams>(null, args) == IDOK)
                 selector.DbRefresh();
         }
         #endregion
@@ -199,7 +199,7 @@ namespace LorreZo.Control
         [Click("#btn_auto_create_window")]
         void OnAutoCreateWindow()
         {
-            if (DoModal<AutoCreateLiveWindow, object>(null, new object()) == 1)
+            if (DoModal<AutoCreateLiveWindow, object>(null, new object()) == IDOK)
             {
                 this.selector.DbRefresh();
             }
@@ -218,7 +218,7 @@ namespace LorreZo.Control
             LiveBroadcastParams args = new LiveBroadcastParams();
             args.studioId = selected.RecId();
             args.isCopy = true;
-            if (DoModal<LiveBroadcastEditWindow, LiveBroadcastParams>(null, args) == 1)
+            if (DoModal<LiveBroadcastEditWindow, LiveBroadcastParams>(null, args) == IDOK)
             {
                 this.selector.DbRefresh();
             }

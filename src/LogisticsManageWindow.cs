@@ -63,7 +63,7 @@ namespace LorreZo.Control
             var serviceType = Q("[qp=\"service_type\"]").IntegerValue;
             LogisticsEditParams param = new LogisticsEditParams();
             param.ServiceType = serviceType;
-            if (DoModal<LogisticsEditWindow, LogisticsEditParams>(null, param) == 1)
+            if (DoModal<LogisticsEditWindow, LogisticsEditParams>(null, param) == IDOK)
                 Q("#logistics_list").DbRefresh();
         }
 
@@ -79,7 +79,7 @@ namespace LorreZo.Control
 
             LogisticsEditParams param = new LogisticsEditParams();
             param.LogisticsId = changeEle.RecId();
-            if (DoModal<LogisticsEditWindow, LogisticsEditParams>(null, param) == 1)
+            if (DoModal<LogisticsEditWindow, LogisticsEditParams>(null, param) == IDOK)
                 Q("#logistics_list").DbRefresh();
         }
 
@@ -237,7 +237,7 @@ namespace LorreZo.Control
             };
             // The address is written only when the query dialog returns 1, but the list is
             // refreshed in every case.
-            if (DoModal<LogisticsOutletAddressQueryWindow, LogisticsOutletAddressParams>(null, param) == 1)
+            if (DoModal<LogisticsOutletAddressQueryWindow, LogisticsOutletAddressParams>(null, param) == IDOK)
             {
                 Dictionary<string, object> addressList = new Dictionary<string, object>();
                 addressList.Add("province", param.Province);

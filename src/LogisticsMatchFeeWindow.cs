@@ -499,7 +499,7 @@ namespace LorreZo.Control
                 Level = repoTree.AttrInt("level", 0),
                 isQuote = false
             };
-            if (this.DoModal<LogisticsFeeWindow, LogisticsFeeParams>(null, dialogParams) == 1)
+            if (this.DoModal<LogisticsFeeWindow, LogisticsFeeParams>(null, dialogParams) == IDOK)
             {
                 refreshLogisticFee();
             }
@@ -545,7 +545,7 @@ namespace LorreZo.Control
             };
 
 
-            if (this.DoModal<LogisticsFeeWindow, LogisticsFeeParams>(null, dialogParams) == 1)
+            if (this.DoModal<LogisticsFeeWindow, LogisticsFeeParams>(null, dialogParams) == IDOK)
             {
                 refreshLogisticFee();
             }

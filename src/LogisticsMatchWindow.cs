@@ -132,7 +132,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            if (DoModal<ImplementChecklWindow, bool>(null, false, null) != 1)
+            if (DoModal<ImplementChecklWindow, bool>(null, false, null) != IDOK)
             {
                 return;
             }
@@ -170,7 +170,7 @@ namespace LorreZo.Control
             {
                 return;
             }
-            if (DoModal<ImplementChecklWindow, bool>(null, false, null) != 1)
+            if (DoModal<ImplementChecklWindow, bool>(null, false, null) != IDOK)
             {
                 return;
             }
@@ -211,7 +211,7 @@ namespace LorreZo.Control
                 e.SetValue(curMatchMode);
                 return;
             }
-            if (DoModal<ImplementChecklWindow, bool>(null, false, null) != 1)
+            if (DoModal<ImplementChecklWindow, bool>(null, false, null) != IDOK)
             {
                 e.SetValue(curMatchMode);
                 return;

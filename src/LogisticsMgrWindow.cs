@@ -85,7 +85,7 @@ namespace LorreZo.Control
                 ColumnName = importType == 1 ? "原始单号" : (importType == 2 ? "物流单号" : importType == 3 ? "订单编号" : "出库单号"),
                 MaxCharCount = 39
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importPostagetParams) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importPostagetParams) == IDOK)
             {
                 // The list query carries only the record state, number type and number list;
                 // toolbar filters are ignored.
@@ -170,7 +170,7 @@ namespace LorreZo.Control
             // 90 of a 100 fee.
             DecimalInput inputQp = new DecimalInput() { Title = "设置物流资费折扣：", Value = 1 };
             RemarkInput remark = new RemarkInput() { Title = "注意：", Value = "按照物流资费策略计算后，会乘以所设折扣得出最终物流资费", Color = "red" };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputQp, remark }, "重算快递运费") != 1) return;
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputQp, remark }, "重算快递运费") != IDOK) return;
             decimal post_fee_rate = inputQp.Value;
             // Overwrites queryParams, so a later total uses these raw filters, including any
             // "0000-00-00" dates and no is_delete key.

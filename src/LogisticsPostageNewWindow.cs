@@ -153,7 +153,7 @@ namespace LorreZo.Control
                 }
             });
             ChooseAreaParams param = new ChooseAreaParams() { area = "n", disabledArea = disabledArea };
-            if (DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param) != 1)
+            if (DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -210,7 +210,7 @@ namespace LorreZo.Control
                 }
             });
             ChooseAreaParams param = new ChooseAreaParams() { area = defaultArea, disabledArea = disabledArea };
-            if(DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param)!=1)
+            if(DoModal<ChooseAreaWindow, ChooseAreaParams>(null, param)!=IDOK)
             {
                 return;
             }

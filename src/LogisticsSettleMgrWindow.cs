@@ -96,7 +96,7 @@ namespace LorreZo.Control
         [Command("#mnu_new")]
         void OnClickNew()
         {
-            if (this.DoModal<LogisticsSettleWindow, int>(null, 0) == 1)
+            if (this.DoModal<LogisticsSettleWindow, int>(null, 0) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }
@@ -117,7 +117,7 @@ namespace LorreZo.Control
                 Alert("结算单状态不是'编辑中'");
                 return;
             }
-            if (this.DoModal<LogisticsSettleWindow, int>(null, tr.RecId()) == 1)
+            if (this.DoModal<LogisticsSettleWindow, int>(null, tr.RecId()) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }

@@ -53,7 +53,7 @@ namespace LorreZo.Control
             var param = new StockSaleSelectParams() { ShopIds = ids };
 
             //打开送货单选择
-            if (this.DoModal<StockSaleSelectWindow, StockSaleSelectParams>(null, param) != 1) return;
+            if (this.DoModal<StockSaleSelectWindow, StockSaleSelectParams>(null, param) != IDOK) return;
             var orderIdList = SelectedOrderIds();
             bool isNew = (this.args == 0);
             // A new settlement is saved first so that args holds a real id; an existing one only

@@ -111,7 +111,7 @@ namespace LorreZo.Control
 
             // A result of 1 means the import dialog was confirmed; any other result leaves the
             // list as it is.
-            if( DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>( null, param ) == 1 )
+            if( DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>( null, param ) == IDOK )
             {
                 Dictionary<String, Object> pauseParams = new Dictionary<String, Object>( );
                 pauseParams.Add( "import_no_type", importNoType );
@@ -230,7 +230,7 @@ namespace LorreZo.Control
             if( tr == null ) { this.Alert( "请选择要修改的订单！" ); return; }
 
             int id = tr.RecId( );
-            if( this.DoModal<LogisticsSyncChgLogisticsWindow, int>( null, id ) == 1 )
+            if( this.DoModal<LogisticsSyncChgLogisticsWindow, int>( null, id ) == IDOK )
             {
                 // After a confirmed edit, only this row is rebound; rec_id is set again so the row
                 // still maps to the same record.
@@ -254,7 +254,7 @@ namespace LorreZo.Control
             int id = tr.RecId( );
 
             LogisticsSynInstallParams arg = new LogisticsSynInstallParams { ShopId = shopId, RecId = id };
-            if( this.DoModal<LogisticsSyncChgInstallWindow, LogisticsSynInstallParams>( null, arg ) == 1 )
+            if( this.DoModal<LogisticsSyncChgInstallWindow, LogisticsSynInstallParams>( null, arg ) == IDOK )
             {
                 // Rebinds the row the same way as after a carrier change, once the dialog returns
                 // 1.

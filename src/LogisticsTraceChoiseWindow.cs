@@ -29,7 +29,7 @@ namespace LorreZo.Control
             args = type;
             // Closes with 1 only when the authorize window saved or cleared, so the caller can
             // tell a change happened.
-            if (DoModal<LogisticsTraceAuthorizeWindow, int>(null, args) == 1)
+            if (DoModal<LogisticsTraceAuthorizeWindow, int>(null, args) == IDOK)
             {
                 EndDialog(1);
             }
@@ -51,7 +51,7 @@ namespace LorreZo.Control
             Element rec = e.SelectParent("tr");
             int type = rec.RecId();
             args = type;
-            if (DoModal<LogisticsTraceAuthorizeWindow, int>(null, args) == 1)
+            if (DoModal<LogisticsTraceAuthorizeWindow, int>(null, args) == IDOK)
             {
                 EndDialog(1);
             }

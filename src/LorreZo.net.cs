@@ -231,7 +231,7 @@ namespace LorreZo.Control
 		{
 			// An id of 0 makes the edit window create a new type. The list is refreshed only when
 			// the editor closed with 1.
-			if (this.DoModal<FaIncomingCostTypeEditWindow, int>(null, 0, null) == 1)
+			if (this.DoModal<FaIncomingCostTypeEditWindow, int>(null, 0, null) == IDOK)
 			{
 				this.Q("#fa_incomingcost_list").DbRefresh();
 			}
@@ -256,7 +256,7 @@ namespace LorreZo.Control
 				base.EndDialog(1);
 				return;
 			}
-			if (this.DoModal<FaIncomingCostTypeEditWindow, int>(null, element.RecId(), null) == 1)
+			if (this.DoModal<FaIncomingCostTypeEditWindow, int>(null, element.RecId(), null) == IDOK)
 			{
 				this.Q("#fa_incomingcost_list").DbRefresh();
 			}
@@ -508,7 +508,7 @@ namespace LorreZo.Control
 				{
 					ReportType = reportType
 				};
-				if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryptSettingParam, null) != 1)
+				if (this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, decryptSettingParam, null) != IDOK)
 				{
 					return;
 				}

@@ -60,7 +60,7 @@ namespace LorreZo.Control
             var args = new Dictionary<string, object>();
             // A result of 1 from the edit dialog means it saved; any other result leaves the list
             // untouched.
-            if (DoModal<MarketingPlanEditWindow, Dictionary<string, object>>(null, args) == 1)
+            if (DoModal<MarketingPlanEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 Q("#plan_list").Xcall("refresh");
             }
@@ -82,7 +82,7 @@ namespace LorreZo.Control
             }
             int id = tr.RecId();
             args["planId"] = id;
-            if (DoModal<MarketingPlanEditWindow, Dictionary<string, object>>(null, args) == 1)
+            if (DoModal<MarketingPlanEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 // Only the edited row is rebound from planGet, and rec_id is set again so later
                 // RecId() calls on the rebuilt row still return the same plan.

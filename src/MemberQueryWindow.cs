@@ -28,7 +28,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         void OnClickNew()
         {
-            if (DoModal<MemberEditWindow, int>(null, 0) == 1) {
+            if (DoModal<MemberEditWindow, int>(null, 0) == IDOK) {
                 Q("#member_list").DbRefresh();
             }
         }
@@ -45,7 +45,7 @@ namespace LorreZo.Control
             }
             var recId = row.RecId();
             // On a successful edit only the edited row is reloaded, not the whole list.
-            if (DoModal<MemberEditWindow, int>(null, recId) == 1) {
+            if (DoModal<MemberEditWindow, int>(null, recId) == IDOK) {
                 row.Bind("crm.Member.curSelect", recId);
             }
         }

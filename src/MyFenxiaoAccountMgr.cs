@@ -143,7 +143,7 @@ namespace LorreZo.Control
                 }
             };
 
-            if (DoModal<TextInputWindow, InputField[]>(null, new[] { fxGrade }, "同意") == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new[] { fxGrade }, "同意") == IDOK)
             {
                 int id = fxGrade.Value;
                 // auth_status is sent with each row, presumably so the server can check the status
@@ -176,7 +176,7 @@ namespace LorreZo.Control
             }
             var nicks = string.Join("、", sel_fenxiao.Select(tr => tr.Field("fenxiao_nick_name").StringValue));
             var input = new TextInput { Title = "确定拒绝分销商【" + nicks + "】的申请。\n备注：", MaxLength = 250, Wide = true, Trim = true, AllowEmpty = true };
-            if (DoModal<TextInputWindow, InputField[]>(null, new[] { input }, "拒绝") == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new[] { input }, "拒绝") == IDOK)
             {
                 var fxlist = sel_fenxiao.Select(tr => tr.Fields(true, "fenxiao_nick_no", "auth_status")).ToList();
                 var rs = (IList)DB.Call("fenxiao.account.FenxiaoRelation.gxBatchReject", fxlist,input.Value);
@@ -203,7 +203,7 @@ namespace LorreZo.Control
             }
             var nicks = string.Join("、", sel_fenxiao.Select(tr => tr.Field("fenxiao_nick_name").StringValue));
             var input = new TextInput { Title = "确定取消与分销商" + nicks + "的合作。\n 备注：", MaxLength = 250, Wide = true, Trim = true, AllowEmpty = true };
-            if (DoModal<TextInputWindow, InputField[]>(null, new[] { input }, "取消合作") == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new[] { input }, "取消合作") == IDOK)
             {
                 var fxlist = sel_fenxiao.Select(tr => tr.Fields(true, "fenxiao_nick_no", "auth_status")).ToList();
                 var rs = (IList)DB.Call("fenxiao.account.FenxiaoRelation.gxBatchTerminate", fxlist, input.Value);
@@ -230,7 +230,7 @@ namespace LorreZo.Control
             }
             var nicks = string.Join("、", sel_fenxiao.Select(tr => tr.Field("fenxiao_nick_name").StringValue));
             var input = new TextInput { Title = "确定恢复与分销商" + nicks + "的合作。\n 备注：", MaxLength = 250, Wide = true, Trim = true, AllowEmpty = true };
-            if (DoModal<TextInputWindow, InputField[]>(null, new[] { input }, "恢复") == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new[] { input }, "恢复") == IDOK)
             {
                 var fxlist = sel_fenxiao.Select(tr => tr.Fields(true, "fenxiao_nick_no", "auth_status")).ToList();
                 var rs = (IList)DB.Call("fenxiao.account.FenxiaoRelation.gxBatchRestore", fxlist, input.Value);
@@ -268,7 +268,7 @@ namespace LorreZo.Control
             else
                 remark = sel_fenxiao[0].Field("provider_remark").StringValue;
             var input = new TextInput { Title = string.Empty, Wide = true, Trim = true, Value = remark, AllowEmpty = true, MaxLength = 250 };
-            if (DoModal<TextInputWindow, InputField[]>(null, new[] { input }, "我方备注") == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new[] { input }, "我方备注") == IDOK)
             {
                 var fxlist = sel_fenxiao.Select(tr => tr.Fields(true, "fenxiao_nick_no"))
                  .ToList();
@@ -307,7 +307,7 @@ namespace LorreZo.Control
                     new KeyValuePair<int, string>(5, "5级")
                 }
             };
-            if(DoModal<TextInputWindow, InputField[]>(null, new[] { fxGrade },"分销商等级设置")==1)
+            if(DoModal<TextInputWindow, InputField[]>(null, new[] { fxGrade },"分销商等级设置")==IDOK)
             {
                 int id = fxGrade.Value;
                 var fxlist = sel_fenxiao.Select(tr => tr.Fields(true, "fenxiao_nick_no")).ToList();
@@ -344,7 +344,7 @@ namespace LorreZo.Control
                 return;
             }
             var nickNo = tr.Field("fenxiao_nick_no").StringValue;
-            if (DoModal<FenxiaoDetail, string>(null, nickNo) == 1)
+            if (DoModal<FenxiaoDetail, string>(null, nickNo) == IDOK)
             {
                 Alert("保存成功");
             }
@@ -415,7 +415,7 @@ namespace LorreZo.Control
             // Result 1 means every row was saved, so only the list is refreshed. Any other result
             // shows errors only when the dialog stored some in input.ErrorList; a plain close
             // leaves it null and nothing is shown.
-            if (DoModal<FxSetSellManWindow, SetSellManParam>(null, input) == 1)
+            if (DoModal<FxSetSellManWindow, SetSellManParam>(null, input) == IDOK)
                 OnClickSearch();
             else
                 if (input.ErrorList != null && input.ErrorList.Count>0)

@@ -217,7 +217,7 @@ namespace LorreZo.Control
 			}
 			// Only result 1 counts as confirmed; any other result leaves the current owners
 			// unchanged.
-			if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, tp) != 1)
+			if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, tp) != IDOK)
 				return;
 			string responsible_id = string.Join(",",
 				tp.EmployeeIds.ConvertAll(x => x.ToString()).ToArray());
@@ -297,7 +297,7 @@ namespace LorreZo.Control
 				string endTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 				string beginTime = DateTime.Now.AddDays(-3).ToString("yyyy-MM-dd HH:mm:ss");
 				var tp = new TradeSelectParams { ttFrom = beginTime, ttTo = endTime, fuzzy = true };
-				if (DoModal<TradeSelectWindow, TradeSelectParams>(null, tp) != 1)
+				if (DoModal<TradeSelectWindow, TradeSelectParams>(null, tp) != IDOK)
 					return;
 				//检查订单的事务数量
 				int orderExistsCount = (int)DB.Call("oa.Task.exsitsCount", tp.TradeId, current_order_type);
@@ -322,7 +322,7 @@ namespace LorreZo.Control
 			else if (current_order_type == 2)
 			{
 				var tp = new StockTransferSelectParams();
-				if (DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, tp) != 1)
+				if (DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, tp) != IDOK)
 					return;
 				//检查订单的事务数量
 				int orderExistsCount = (int)DB.Call("oa.Task.exsitsCount", tp.TransferId, current_order_type);
@@ -340,7 +340,7 @@ namespace LorreZo.Control
 			else if (current_order_type == 4)
 			{
 				var tp = new StockPdSelectParams();
-				if (DoModal<StockPdSelectWindow, StockPdSelectParams>(null, tp) != 1)
+				if (DoModal<StockPdSelectWindow, StockPdSelectParams>(null, tp) != IDOK)
 					return;
 				//检查订单的事务数量
 				int orderExistsCount = (int)DB.Call("oa.Task.exsitsCount", tp.PdID, current_order_type);
@@ -360,7 +360,7 @@ namespace LorreZo.Control
 			else if (current_order_type == 10)
 			{
 				var tp = new PurchaseOrderSelectParams();
-				if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, tp) != 1)
+				if (DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, tp) != IDOK)
 					return;
 				//检查订单的事务数量
 				int orderExistsCount = (int)DB.Call("oa.Task.exsitsCount", tp.SinglePurchaseOrder.PurchaseId, current_order_type);
@@ -380,7 +380,7 @@ namespace LorreZo.Control
 			else if (current_order_type == 14)
 			{
 				var tp = new PurchaseReturnSelectParams();
-				if (DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, tp) != 1)
+				if (DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, tp) != IDOK)
 					return;
 				var returnId = tp.SinglePurchaseReturn.ReturnId;
 				//检查订单的事务数量
@@ -403,7 +403,7 @@ namespace LorreZo.Control
 			else if (current_order_type == 16)
 			{
 				var tp = new PurchaseApplyParam() { isService = true };
-				if (DoModal<PurchaseApplySelectWindow, PurchaseApplyParam>(null, tp) != 1)
+				if (DoModal<PurchaseApplySelectWindow, PurchaseApplyParam>(null, tp) != IDOK)
 					return;
 				//检查订单的事务数量
 				int orderExistsCount = (int)DB.Call("oa.Task.exsitsCount", tp.purchaseApplyID, current_order_type);
@@ -416,7 +416,7 @@ namespace LorreZo.Control
 			else if (current_order_type == 30)
 			{
 				var tp = new StockInOrderSelectParams();
-				if (DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, tp) != 1)
+				if (DoModal<StockInOrderSelectWindow, StockInOrderSelectParams>(null, tp) != IDOK)
 					return;
 
 				int orderExistsCount = (int)DB.Call("oa.Task.exsitsCount", tp.stockInId, current_order_type);
@@ -431,7 +431,7 @@ namespace LorreZo.Control
 			else if (current_order_type == 31)
 			{
 				var tp = new StockOutOrderSelectParams();
-				if (DoModal<StockOutOrderSelectWindow, StockOutOrderSelectParams>(null, tp) != 1)
+				if (DoModal<StockOutOrderSelectWindow, StockOutOrderSelectParams>(null, tp) != IDOK)
 					return;
 
 				int orderExistsCount = (int)DB.Call("oa.Task.exsitsCount", tp.stockOutId, current_order_type);
@@ -446,7 +446,7 @@ namespace LorreZo.Control
 			else if (current_order_type == 12)//退款单
 			{
 				var tp = new TradeRefundSelectParams { fuzzy = false };
-				if (DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, tp) != 1)
+				if (DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, tp) != IDOK)
 					return;
 				//检查订单的事务数量
 				int orderExistsCount = (int)DB.Call("oa.Task.exsitsCount", tp.RefundId, current_order_type);
@@ -537,7 +537,7 @@ namespace LorreZo.Control
 			if (object_type == ObjectTypeConst.PROVIDER)
 			{
 				var tp = new ProviderSelectParams { AllowSelectAll = false };
-				if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, tp) != 1)
+				if (DoModal<ProviderSelectWindow, ProviderSelectParams>(null, tp) != IDOK)
 					return;
 				//设置名称
 				Q("edit[field='object_name']").SetValue(tp.ProviderName);
@@ -548,7 +548,7 @@ namespace LorreZo.Control
 			else if (object_type == ObjectTypeConst.CUSTOMER)
 			{
 				var tp = new CustomerSelectParams { fuzzy = false };
-				if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, tp) != 1)
+				if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, tp) != IDOK)
 					return;
 				//设置名称
 				Q("edit[field='object_name']").SetValue(tp.CustomerNick);
@@ -559,7 +559,7 @@ namespace LorreZo.Control
 			else if (object_type == ObjectTypeConst.LOGISTICS)
 			{
 				var tp = new LogisticsSelectParams();
-				if (DoModal<LogisticsSelectWindow, LogisticsSelectParams>(null, tp) != 1)
+				if (DoModal<LogisticsSelectWindow, LogisticsSelectParams>(null, tp) != IDOK)
 					return;
 				//设置名称
 				Q("edit[field='object_name']").SetValue(tp.LogisticsName);
@@ -569,7 +569,7 @@ namespace LorreZo.Control
 			else if (object_type == ObjectTypeConst.EMPLOYEE)
 			{
 				var tp = new EmployeeSelectParams();
-				if (DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, tp) != 1)
+				if (DoModal<EmployeeSelectWindow, EmployeeSelectParams>(null, tp) != IDOK)
 					return;
 				//设置名称
 				Q("edit[field='object_name']").SetValue(tp.FullName);
@@ -859,7 +859,7 @@ namespace LorreZo.Control
 		void OnAddImage()
 		{
 			var tp = new TextInput { Title = "请输入图片URL：" };
-			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { tp }) != 1)
+			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { tp }) != IDOK)
 				return;
 			var url = tp.Value;
 			// Only the first seven characters are compared, so "https:/" matches https urls; urls

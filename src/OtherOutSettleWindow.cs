@@ -47,7 +47,7 @@ namespace LorreZo.Control
         {
             // An argument of 0 opens the edit window in create mode; the list refreshes only when
             // it ends with 1, which happens after a successful save.
-            if (DoModal<OtherOutSettleWindow, int>(null, 0) == 1)
+            if (DoModal<OtherOutSettleWindow, int>(null, 0) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }
@@ -87,7 +87,7 @@ namespace LorreZo.Control
                 Alert("结算单状态不是'编辑中'");
                 return;
             }
-            if (DoModal<OtherOutSettleWindow, int>(null, te.GetData("settle_id", 0)) == 1)
+            if (DoModal<OtherOutSettleWindow, int>(null, te.GetData("settle_id", 0)) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }
@@ -285,7 +285,7 @@ namespace LorreZo.Control
             {
                 Status = new int[] { 65 }
             };
-            if (DoModal<StockOtherOutSelectWindow, StockOtherOutSelectParams>(null, param) != 1)
+            if (DoModal<StockOtherOutSelectWindow, StockOtherOutSelectParams>(null, param) != IDOK)
             {
                 return;
             }

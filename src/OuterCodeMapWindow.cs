@@ -53,7 +53,7 @@ namespace LorreZo.Control
         void OnClickAddOuterCode()
         {
             var editParam = new OuterCodeEditParam { Type = args };
-            if (DoModal<OuterCodeMapEditWindow, OuterCodeEditParam>(null, editParam) == 1)
+            if (DoModal<OuterCodeMapEditWindow, OuterCodeEditParam>(null, editParam) == IDOK)
                 Q("#outer_code_list").DbRefresh();
         }
 
@@ -70,7 +70,7 @@ namespace LorreZo.Control
                 return;
             }
             var editParam = new OuterCodeEditParam { RecId = tr.RecId(), Type = args };
-            if (DoModal<OuterCodeMapEditWindow, OuterCodeEditParam>(null, editParam) == 1)
+            if (DoModal<OuterCodeMapEditWindow, OuterCodeEditParam>(null, editParam) == IDOK)
                 Q("#outer_code_list").DbRefresh();
         }
 
@@ -96,7 +96,7 @@ namespace LorreZo.Control
             var storeId = target.RecId();
             var shopId = target.GetData("shop_id", 0);
             var param = new StoreGoodsSelectParam { StoreId = storeId, ShopId = shopId };
-            if (DoModal<StoreGoodsSelectWindow, StoreGoodsSelectParam>(null, param) == 1)
+            if (DoModal<StoreGoodsSelectWindow, StoreGoodsSelectParam>(null, param) == IDOK)
             {
                 // Goods are related only when the picker returns 1, because that is when it has
                 // filled GoodsIds.
@@ -141,7 +141,7 @@ namespace LorreZo.Control
             };
             // Any result other than 1 means the shop picker was cancelled, so nothing is
             // downloaded.
-            if (DoModal<ShopSelectWindow, ShopSelectParams>(null, param) != 1)
+            if (DoModal<ShopSelectWindow, ShopSelectParams>(null, param) != IDOK)
                 return;
             var shopId = param.ShopId;
             DB.Call("setting.OuterCodeMap.downloadWarehouseInfo", shopId);

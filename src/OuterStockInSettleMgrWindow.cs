@@ -48,7 +48,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         void OnClickNew()
         {
-            if (this.DoModal<OuterInSettleWindow, int>(null, 0, null) == 1)
+            if (this.DoModal<OuterInSettleWindow, int>(null, 0, null) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }
@@ -165,7 +165,7 @@ namespace LorreZo.Control
                 Alert("结算单状态不是'编辑中'");
                 return;
             }
-            if (this.DoModal<OuterInSettleWindow, int>(null, tr.GetData("settle_id", 0), null) == 1)
+            if (this.DoModal<OuterInSettleWindow, int>(null, tr.GetData("settle_id", 0), null) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }

@@ -84,7 +84,7 @@ namespace LorreZo.Control {
 			int outerOutId = currentTr.RecId();
 			// Only a dialog result of 1 means the order was saved; then the row and its detail
 			// list are reloaded.
-			if (DoModal<StockOuterOutWindow, int>(null, outerOutId) == 1) {
+			if (DoModal<StockOuterOutWindow, int>(null, outerOutId) == IDOK) {
 				//刷新单条订单
 				RefreshOuterOrder(currentTr.RecId());
 				Q("#outer_out_detail_list").DbRefresh();
@@ -258,7 +258,7 @@ namespace LorreZo.Control {
             }
             var orderId = orderElem.RecId();
             NoteEditParams p = new NoteEditParams() { Type = (int)CommonNoteType.OUTER_OUT, OrderId = orderId };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, p) == 1) {
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, p) == IDOK) {
                 // The note count from the dialog is written back into the row data so reselecting
                 // the row shows it without a reload.
                 Q(string.Format("#order_list > tr[rec_id={0}]", orderId)).SetData("note_count",p.NoteCount);
@@ -277,7 +277,7 @@ namespace LorreZo.Control {
             // Passing NoteRecId and the current message makes the dialog edit this note rather
             // than create one.
             NoteEditParams p = new NoteEditParams() { NoteRecId = noteElem.RecId(), Message = noteElem.Field("message").Text };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, p) == 1) {
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, p) == IDOK) {
                 Q("#note_list").DbRefresh();
             }
         }

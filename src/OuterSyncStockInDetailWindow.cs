@@ -39,7 +39,7 @@ namespace LorreZo.Control
 			ExcelColumnImportParams p = new ExcelColumnImportParams();
 			p.Title = "导入入库单号";
 			p.ColumnName = "入库单号";
-			if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+			if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
 			{
                 Dictionary<String, Object> queryP = this.ToQueryParam();
                 // The list type tag tells the query which column the imported numbers match.
@@ -57,7 +57,7 @@ namespace LorreZo.Control
             ExcelColumnImportParams p = new ExcelColumnImportParams();
             p.Title = "导入源单号";
             p.ColumnName = "源单号";
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 Dictionary<String, Object> queryP = this.ToQueryParam();
                 // Source-number imports use their own keys, so they do not overwrite an

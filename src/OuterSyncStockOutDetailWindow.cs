@@ -39,7 +39,7 @@ namespace LorreZo.Control
             ExcelColumnImportParams p = new ExcelColumnImportParams();
             p.Title = "导入出库单号";
             p.ColumnName = "出库单号";
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 Dictionary<String, Object> queryP = this.ToQueryParam();
                 // The type tag marks the imported list as outer numbers for the query.
@@ -55,7 +55,7 @@ namespace LorreZo.Control
             ExcelColumnImportParams p = new ExcelColumnImportParams();
             p.Title = "导入源单号";
             p.ColumnName = "源单号";
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 Dictionary<String, Object> queryP = this.ToQueryParam();
                 // Source numbers go under separate keys from outer numbers.

@@ -34,7 +34,7 @@ namespace LorreZo.Control
         {
             var par = new PackageRuleEditParams();
             // Result 1 means the edit window saved; any other result leaves the list unchanged.
-            if (DoModal<PackageRuleEditNewWindow, PackageRuleEditParams>(null, par) == 1)
+            if (DoModal<PackageRuleEditNewWindow, PackageRuleEditParams>(null, par) == IDOK)
             {
                 this.Q("#coldchain_package_rule_list").DbRefresh();
             }
@@ -56,7 +56,7 @@ namespace LorreZo.Control
             // A row without a status is treated as being edited.
             int status = trRow.GetData("status", (int)PACKAGE_RULR_STATUS.STATUS_EDIT).ToInteger();
             var par = new PackageRuleEditParams { RuleId=ruleId,SpecId=specId,Status=status};
-            if (DoModal<PackageRuleEditNewWindow, PackageRuleEditParams>(null, par) == 1)
+            if (DoModal<PackageRuleEditNewWindow, PackageRuleEditParams>(null, par) == IDOK)
             {
                 // Only the edited row is reloaded, along with its log and preview, not the whole
                 // page.

@@ -145,10 +145,10 @@ namespace LorreZo.Control
             // Types 1 and 2 use the payment editor; types 3 and above use the other-income/expense
             // editor. The list refreshes only when the dialog returns 1.
             if (type < 3){
-                if (DoModal<PaymentOrderWindow, PaymentOrderParams>(null, param) == 1)
+                if (DoModal<PaymentOrderWindow, PaymentOrderParams>(null, param) == IDOK)
                     Q("#payment_order_list").DbRefresh();
             }else{
-                if (DoModal<PaymentOtherOrderWindow, PaymentOrderParams>(null, param) == 1)
+                if (DoModal<PaymentOtherOrderWindow, PaymentOrderParams>(null, param) == IDOK)
                     Q("#payment_order_list").DbRefresh();
             }
         }
@@ -195,7 +195,7 @@ namespace LorreZo.Control
                 string inputTip = "最大退款金额为" + maxRefundAmount + "，请输入退款金额：";
 
                 DecimalInput input = new DecimalInput { Title = inputTip };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == IDOK)
                 {
                     var amount = input.Value.ToDecimal();
                     // Zero or negative amounts are rejected; an amount equal to the maximum
@@ -222,7 +222,7 @@ namespace LorreZo.Control
                 // Other income and expense take a reason, which may be empty, instead of an
                 // amount; any other type does nothing.
                 TextInput input = new TextInput { Title = "退款原因:", AllowEmpty = true };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == IDOK)
                 {
                     DB.Call("finance.Payment.refundOther", input.Value, orderId);
                     Q("#payment_order_list").DbRefresh();
@@ -266,7 +266,7 @@ namespace LorreZo.Control
             if (needReason)
             {
                 var input = new TextInput { Title = "请填写原因", AllowEmpty = true };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == IDOK)
                 {
                     string result = input.Value;
                     failRows = (IList)DB.Call(apiName, node, result);

@@ -1775,7 +1775,7 @@ namespace LorreZo.Control
             specParams.IsFlowChart = true;
             // The picker returns 1 on confirm. Only then is the new selection written to both the
             // button and the prop1 attribute, which CollectConditionDetail reads.
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, specParams) == 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, specParams) == IDOK)
             {
                 Q("#contain_spec_edit").SetValue(specParams.SpecIds.Count == 0 ? string.Empty : "*** ***");
                 e.SetAttr("value", string.Join(",", specParams.SpecIds));

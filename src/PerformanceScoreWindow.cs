@@ -109,7 +109,7 @@ namespace LorreZo.Control
 					SaveFormula(groupId, formula);
 				}
 			};
-			if (DoModal<FormulaWindow, FormulaParams>(null, param) != 1)
+			if (DoModal<FormulaWindow, FormulaParams>(null, param) != IDOK)
 				return;
 			formulaField.SetData("formula", param.FormulaString);
 			var readable = FormulaWindow.ToReadableFormula(param.FormulaString, customFields);

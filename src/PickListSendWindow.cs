@@ -463,7 +463,7 @@ namespace LorreZo.Control
         [Click("#btn_escale_setting")]
         private void OnClickEscaleSetting()
         {
-            if (DoModal<EScaleSettingWindow, bool>() == 1)
+            if (DoModal<EScaleSettingWindow, bool>() == IDOK)
             {
                 if (!ElectronicScale.Advise(Hwnd(), (Action<decimal>)WeightChanged))
                 {

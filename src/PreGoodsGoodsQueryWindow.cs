@@ -218,7 +218,7 @@ namespace LorreZo.Control
         [Click("#btn_analyse")]
         private void OnClickAnalyse()
         {
-            if (this.DoModal<PrePackageAnalyseWindow, int>(null, 0, null) != 1)
+            if (this.DoModal<PrePackageAnalyseWindow, int>(null, 0, null) != IDOK)
             {
                 return;
             }
@@ -273,7 +273,7 @@ namespace LorreZo.Control
             }
             Element tr = this.identicalGoodsList.SelectedRow();
             int id = tr.RecId();
-            if (this.DoModal<PrePackageAddStrategyWindow, int>(null, id, null) != 1)
+            if (this.DoModal<PrePackageAddStrategyWindow, int>(null, id, null) != IDOK)
             {
                 return;
             }
@@ -297,7 +297,7 @@ namespace LorreZo.Control
         {
             // Passing id 0 opens the strategy dialog in create mode. Only a result of 1 counts as
             // saved.
-            if (this.DoModal<PrePackageAddStrategyWindow, int>(null, 0, null) != 1)
+            if (this.DoModal<PrePackageAddStrategyWindow, int>(null, 0, null) != IDOK)
             {
                 return;
             }
@@ -378,7 +378,7 @@ namespace LorreZo.Control
                     ErrorList = subList
                 };
 
-                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }, null) != 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputField }, null) != IDOK)
                     return;
                 forceCreatePwd = inputField.Value;
                 // Re-runs the handler that failed, now with the password set. That handler clears
@@ -1167,7 +1167,7 @@ namespace LorreZo.Control
             {
                 WarehouseId = Q("#warehouse_id").IntegerValue
             };
-            if (this.DoModal<ZoneSelectWindow, ZoneSelectParams>(null, zoneSelectParams, null) != 1)
+            if (this.DoModal<ZoneSelectWindow, ZoneSelectParams>(null, zoneSelectParams, null) != IDOK)
             {
                 return;
             }

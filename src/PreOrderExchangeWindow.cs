@@ -80,7 +80,7 @@ namespace LorreZo.Control
             var input = new DateTimeInput { Title = "请输入定时激活时间:" };
             // Only a result of 1 (confirmed) continues; any other result abandons the operation
             // without touching orders.
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK)
             {
                 return;
             }
@@ -104,7 +104,7 @@ namespace LorreZo.Control
         void OnTradeToActivateDelayDays()
         {
             var input = new DecimalInput { Title = "请输入延时激活天数:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK)
             {
                 return;
             }

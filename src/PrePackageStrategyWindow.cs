@@ -190,7 +190,7 @@ namespace LorreZo.Control
 
             // On cancel, positionIds stays empty and the list is rebound with only the old ids.
             // Duplicates between old and new ids are not removed here.
-            if (this.DoModal<PositionMoreSelectWindow, PositionSelectParams>(null, positionGroup) == 1)
+            if (this.DoModal<PositionMoreSelectWindow, PositionSelectParams>(null, positionGroup) == IDOK)
             {
                 positionIds = positionGroup.PositionIds;
             }
@@ -271,7 +271,7 @@ namespace LorreZo.Control
                 WithNumber = true
             };
 
-            if (this.DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, param) != 1)
+            if (this.DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, param) != IDOK)
             {
                 return;
             }

@@ -242,7 +242,7 @@ namespace LorreZo.Control
 
                 // The provider dialog writes into purchaseAlarmParams; the ids are copied back
                 // only when it returns 1.
-                if (this.DoModal<PurchaseOrderSelectProviderNewWindow, PurchaseAlarmParams>(null, purchaseAlarmParams, null) == 1)
+                if (this.DoModal<PurchaseOrderSelectProviderNewWindow, PurchaseAlarmParams>(null, purchaseAlarmParams, null) == IDOK)
                 {
                     providerId = purchaseAlarmParams.providerID;
                     warehouseIdStr = purchaseAlarmParams.warehouseID;
@@ -323,7 +323,7 @@ namespace LorreZo.Control
         {
             GoodsSpecSelectParams specSelectParams = new GoodsSpecSelectParams();
             specSelectParams.Multiple = true;
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, specSelectParams, null) == 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, specSelectParams, null) == IDOK)
             {
                 // Single items picked from the selector are added at quantity 1 each; keys are
                 // spec ids turned into strings to match AddSpec's lookups.
@@ -341,7 +341,7 @@ namespace LorreZo.Control
         {
             GoodsSuiteSelectParams suiteSelectParams = new GoodsSuiteSelectParams();
             suiteSelectParams.Multiple = true;
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteSelectParams, null) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteSelectParams, null) == IDOK)
             {
                 AddSuite(suiteSelectParams.SuiteInfoList);
             }

@@ -34,7 +34,7 @@ namespace LorreZo.Control
         {
             // Imported numbers are capped at 3000 rows of up to 39 characters each.
             var args = new ExcelColumnImportParams { Title = "导入原始单号", ColumnName = "原始单号",MaxCharCount = 39, MaxRowCount=3000 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) != 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) != IDOK)
             {
                 return;
             }
@@ -48,7 +48,7 @@ namespace LorreZo.Control
         void OnClickSearchByRefundNo()
         {
             var args = new ExcelColumnImportParams { Title = "导入退换单号", ColumnName = "退换单号",MaxCharCount = 39, MaxRowCount = 3000 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) != 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) != IDOK)
             {
                 return;
             }

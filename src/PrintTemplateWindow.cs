@@ -336,7 +336,7 @@ namespace LorreZo.Control
         {
             string dir = Session.GetAppDir() + "images\\express\\";
             var val = new Dictionary<string, string> { { "dir", dir } };
-            if (DoModal<BgImageSelectWindow, Dictionary<string, string>>(null, val) == 1)
+            if (DoModal<BgImageSelectWindow, Dictionary<string, string>>(null, val) == IDOK)
             {
                 panel.Q("picture.bg").SetAttr("src", "file://" + dir + val["name"]);
             }
@@ -1067,7 +1067,7 @@ namespace LorreZo.Control
             }
 
             var input = new TextInput { Title = "请输入新模板名称：" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == 1) {
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == IDOK) {
                 DB.Call("setting.PrintTemplate.copy", tr.RecId(), input.Value);
                 this.Q("#template_list").DbRefresh();
             }

@@ -119,7 +119,7 @@ namespace LorreZo.Control
         {
             // The list is refreshed only when the editor ends with 1 after a successful save.
             // Argument 0 opens it in create mode.
-            if (this.DoModal<ProductProcessEditWindow, int>() == 1)
+            if (this.DoModal<ProductProcessEditWindow, int>() == IDOK)
             {
                 Q("#product_process_list").DbRefresh();
             }
@@ -136,7 +136,7 @@ namespace LorreZo.Control
                 Alert("选择的生产工序无效,请重新选择!");
                 return;
             }
-            if (this.DoModal<ProductProcessEditWindow, int>(null, el.RecId()) == 1)
+            if (this.DoModal<ProductProcessEditWindow, int>(null, el.RecId()) == IDOK)
             {
                 Q("#product_process_list").DbRefresh();
             }

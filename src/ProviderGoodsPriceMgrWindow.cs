@@ -73,7 +73,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, goodsRow) != 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, goodsRow) != IDOK)
             {
                 return;
             }
@@ -129,7 +129,7 @@ namespace LorreZo.Control
         private void OnAddSpec()
         {
             //没有设置通用价格设置规则，先设置规则
-            if (!operateBeforeCheckPriceRule() || this.DoModal<RelatedGoodsSelectWindow, int>() != 1)
+            if (!operateBeforeCheckPriceRule() || this.DoModal<RelatedGoodsSelectWindow, int>() != IDOK)
             {
                 // The select dialog opens only after the price-rule check passes, because the ||
                 // stops at the first failure.
@@ -152,7 +152,7 @@ namespace LorreZo.Control
                 isFxRelation = true,
                 ShowTip = true
             };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteParams) != 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suiteParams) != IDOK)
             {
                 return;
             }
@@ -272,7 +272,7 @@ namespace LorreZo.Control
                 this.Alert("单次调整数量不能超过500条");
                 return;
             }
-            if (this.DoModal<GoodBatchChangePriceWindow, List<long>>(null, itemIds) == 1)
+            if (this.DoModal<GoodBatchChangePriceWindow, List<long>>(null, itemIds) == IDOK)
             {
                 refreshGoodsList(itemIds);
             }
@@ -360,7 +360,7 @@ namespace LorreZo.Control
         {
             // A rule id of 0 is passed into the rule editor.
             var ruleId = 0;
-            if (this.DoModal<DefaultPriceRuleEditWindow, int>(null, ruleId) == 1)
+            if (this.DoModal<DefaultPriceRuleEditWindow, int>(null, ruleId) == IDOK)
             {
                 goodsPriceList.DbRefresh();
             }
@@ -688,7 +688,7 @@ namespace LorreZo.Control
                 else
                 {
                     var ruleId = 0;
-                    if (this.DoModal<DefaultPriceRuleEditWindow, int>(null, ruleId) == 1)
+                    if (this.DoModal<DefaultPriceRuleEditWindow, int>(null, ruleId) == IDOK)
                     {
                         goodsPriceList.DbRefresh();
                         return true;

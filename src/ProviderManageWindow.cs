@@ -221,7 +221,7 @@ namespace LorreZo.Control
 			}
 			// The info dialog can ask to switch the binding. The bind dialog is then opened for
 			// the same provider.
-			if(DoModal<SupplierInfoWindow, supplierInfoParams>(null, param) == 1 && param.changeBind)
+			if(DoModal<SupplierInfoWindow, supplierInfoParams>(null, param) == IDOK && param.changeBind)
 			{
 				if(DoModal<BindSupplierWindow, int>(null, providerId) == IDOK)
 				{

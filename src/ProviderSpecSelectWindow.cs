@@ -197,7 +197,7 @@ namespace LorreZo.Control {
         [MouseClick("#btn_search_by_spec_no")]
         private void OnClickSearchBySpecNo() {
             var param = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 40 - 1 };//规格编码的最大长度是40,需要去掉字符'\0'
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 var queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParams["no_list_type"] = "spec_no";
                 queryParams["no_list"] = param.ColumnData;
@@ -214,7 +214,7 @@ namespace LorreZo.Control {
         [MouseClick("#btn_search_by_barcode")]
         private void OnClickSearchByBarcode() {
             var param = new ExcelColumnImportParams { Title = "导入条码", ColumnName = "条码", MaxCharCount = 40 - 1 };//规格条码的最大长度是40,需要去掉字符'\0'
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 var queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParams["no_list_type"] = "barcode";
                 queryParams["no_list"] = param.ColumnData;

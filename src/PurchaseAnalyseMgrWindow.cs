@@ -110,7 +110,7 @@ namespace LorreZo.Control
             };
 
             // Only a save (result 1) updates the displayed day count. Cancel leaves it unchanged.
-            if (DoModal<PurchaseAnalyseSettingWindow, PurchaseAnalyseSettingParam>(null, param) == 1)
+            if (DoModal<PurchaseAnalyseSettingWindow, PurchaseAnalyseSettingParam>(null, param) == IDOK)
             {
                 Q("#Statistics_time").SetValue(param.newdayvalue);
             }

@@ -109,7 +109,7 @@ namespace LorreZo.Control
             if (!sameProvider || providerID == 0)
             {
                 var selInput = new SelectInput() { Title = "选择供应商:", BindSQL = "setting.PurchaseProvider.listByRight", Value = 0 };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { selInput }) != 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { selInput }) != IDOK)
                 {
                     return;
                 }

@@ -90,7 +90,7 @@ namespace LorreZo.Control
 		private void onClickSetProfile()
 		{
 			// Only a confirmed save in the info dialog moves the progress forward.
-			if(DoModal<CooperateInfoWindow, int>(null,0) == 1)
+			if(DoModal<CooperateInfoWindow, int>(null,0) == IDOK)
 			{
 				step++;
 				moveStep();

@@ -321,7 +321,7 @@ namespace LorreZo.Control
             };
             // The order is opened only if the supplier dialog returns 1. It may have changed
             // providerID and warehouseID in param, which are read back below.
-            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == 1)
+            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == IDOK)
             {
                 //采购单录入
                 Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
@@ -401,7 +401,7 @@ namespace LorreZo.Control
                 warehouseID = warehouse_id,
                 warehouseIDs = String.Join(",", warehouse_ids)
             };
-            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == 1)
+            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == IDOK)
             {
                 //采购单录入
                 Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
@@ -1032,7 +1032,7 @@ namespace LorreZo.Control
             };
             // On confirm the dialog values are written back into the filter fields, and the search
             // is run again so the list reflects the new supplier and sales-cycle settings.
-            if (this.DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { sales_day, sales_days_add_purchase_cycle, sales_days_add_safe, provider }) == 1)
+            if (this.DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { sales_day, sales_days_add_purchase_cycle, sales_days_add_safe, provider }) == IDOK)
             {
                 //供应商多选框
                 Q("[qp=provider_id]").SetValue(provider.Value);
@@ -1221,7 +1221,7 @@ namespace LorreZo.Control
             // The list is read back even when the dialog does not return 1, because it may have
             // edited the shared purchase list before closing. The counter is cleared when the list
             // is empty.
-            if (this.DoModal<PurchaseListWindow, PurchaseListParams>(null, param) != 1)
+            if (this.DoModal<PurchaseListWindow, PurchaseListParams>(null, param) != IDOK)
             {
                 if (param.ProviderGoodsInfo.Count == 0)
                 {
@@ -1395,7 +1395,7 @@ namespace LorreZo.Control
 
             };
             // Only a return of 1 takes the updated purchase list and refreshes the counter.
-            if (this.DoModal<PurchaseByGoodsWindow, PurchaseListParams>(null, listParams) == 1)//返回1，说明采购成功
+            if (this.DoModal<PurchaseByGoodsWindow, PurchaseListParams>(null, listParams) == IDOK)//返回1，说明采购成功
             {
                 if (listParams.ProviderGoodsInfo.Count == 0)
                 {
@@ -1458,7 +1458,7 @@ namespace LorreZo.Control
                 warehouseID = warehouse_id,
                 warehouseIDs = String.Join(",", warehouse_ids)
             };
-            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == 1)
+            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == IDOK)
             {
                 //采购单录入
                 Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
@@ -1579,7 +1579,7 @@ namespace LorreZo.Control
                 warehouseID = warehouse_id,
                 warehouseIDs = String.Join(",", warehouse_ids)
             };
-            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == 1)
+            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == IDOK)
             {
                 //采购单录入
                 Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
@@ -1887,7 +1887,7 @@ namespace LorreZo.Control
 				onlySpec = false,
                 isFromAlarmPerdayInto = true
 			};
-			if (this.DoModal<TradeSelectGoodsNewWindow, TradeSelectGoodsParams>(null, param) == 1)
+			if (this.DoModal<TradeSelectGoodsNewWindow, TradeSelectGoodsParams>(null, param) == IDOK)
 			{
 				// The chosen IDs are stored back comma-joined. The visible text shows only a count
 				// such as "3种", and is empty when nothing is chosen.

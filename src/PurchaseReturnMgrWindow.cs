@@ -389,7 +389,7 @@ namespace LorreZo.Control
             if (warSet.Count > 1)
             {
                 var df = new SelectInput { heighTitle = "请选择收货仓库", Title = "收货仓库:", BindSQL = "setting.Warehouse.mine" };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { df }) != 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { df }) != IDOK)
                 {
                     Alert("未选择仓库");
                     return;
@@ -672,7 +672,7 @@ namespace LorreZo.Control
             var orderID = tr.RecId();
             var arg = new NoteEditParams { Type = (int)CommonNoteType.PURCHASE_RETURN, OrderId = orderID };
             //返回值等于1说明增加了一个便签，需要更新列表中的便签状态
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, arg) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, arg) == IDOK)
             {
                 // The list row and the counter both take the count returned by the note editor so
                 // they stay in step without a requery.
@@ -697,7 +697,7 @@ namespace LorreZo.Control
                 return;
             }
             var arg = new NoteEditParams { NoteRecId = tr.RecId(), Message = tr.Field("message").Text };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, arg) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, arg) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }

@@ -136,7 +136,7 @@ namespace LorreZo.Control
             };
             
             // Any result other than 1 means the dialog was dismissed, so no remark is sent.
-            if(DoModal<TextInputWindow, InputField[]>(null, new InputField[]{ remarkInput }) != 1)
+            if(DoModal<TextInputWindow, InputField[]>(null, new InputField[]{ remarkInput }) != IDOK)
             {
                 return;
             }

@@ -73,7 +73,7 @@ namespace LorreZo.Control
                 Multiple = true,
                 Settleable = true,
             };
-            if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, param, null) != 1)
+            if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, param, null) != IDOK)
             {
                 return;
             }
@@ -128,7 +128,7 @@ namespace LorreZo.Control
                 Settleable = true,
                 ProviderId = this.providerId
             };
-            if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, param, null) != 1)
+            if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, param, null) != IDOK)
             {
                 return;
             }

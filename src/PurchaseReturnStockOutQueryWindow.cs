@@ -97,14 +97,14 @@ namespace LorreZo.Control
             // Only one of the two prompts is shown, matching the branch in OnClickCheck.
             if (showPositionInput)
             {
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[]{positionPwd}, null) == 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[]{positionPwd}, null) == IDOK)
                 {
                     return positionPwd.Value;
                 }
             }
             else
             {
-                if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] {pwdInput}, null) == 1)
+                if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] {pwdInput}, null) == IDOK)
                 {
                     return pwdInput.Value;
                 }
@@ -139,12 +139,12 @@ namespace LorreZo.Control
             // Only one password box is shown; the unshown input's Value is read below as well.
             if (showPositionInput)
             {
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { positionPwd }, null) != 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { positionPwd }, null) != IDOK)
                 {
                     return;
                 }
             }
-            else if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] {input}, null) != 1)
+            else if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] {input}, null) != IDOK)
             {
                 return;
             }
@@ -262,7 +262,7 @@ namespace LorreZo.Control
             };
 
             // The row is re-read only when the edit dialog closes with 1.
-            if (DoModal<StockOutPurchaseReturnWindow, StockoutOrderParams>(null, pm) == 1)
+            if (DoModal<StockOutPurchaseReturnWindow, StockoutOrderParams>(null, pm) == IDOK)
             {
                 RefreshStockout(stockoutId);
             }
@@ -279,7 +279,7 @@ namespace LorreZo.Control
                                                   StockOutStatus = new[] {0},
                                                   Multiple  = true
                                               };
-            if (DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, args) == 1)
+            if (DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, args) == IDOK)
             {
                 var purchaseReturnList = args.PurchaseReturnList;
                 List<int> returnIds   = new List<int>();
@@ -366,7 +366,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
             };
 
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, prms) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, prms) == IDOK)
             {
                 var parameters = new Dictionary<string, object>
                 {

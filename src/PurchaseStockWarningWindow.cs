@@ -505,7 +505,7 @@ namespace LorreZo.Control
 				else
 				{
 					stockAlarmParams.recIds = alarmIds;
-					if (this.DoModal<SpecAlarmBatchChgWindow, StockAlarmParams>(null, stockAlarmParams, null) == 1)
+					if (this.DoModal<SpecAlarmBatchChgWindow, StockAlarmParams>(null, stockAlarmParams, null) == IDOK)
 					{
 						this.Q("#purchase_auto_spec_list").DbRefresh();
 					}

@@ -515,7 +515,7 @@ namespace LorreZo.Control
             }
 
             var reqParams = new GoodsSuiteSelectParams();
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, reqParams) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, reqParams) == IDOK)
             {
                 var suiteInfoList = new List<GoodsSuiteBriefInfo>();
                 var numberList = new List<decimal>();
@@ -832,7 +832,7 @@ namespace LorreZo.Control
             reqParams.ShowSelectedSuite = true;
             reqParams.WithNumber = true;
 
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, reqParams) != 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, reqParams) != IDOK)
             {
                 return;
             }
@@ -897,7 +897,7 @@ namespace LorreZo.Control
             reqParams.ProviderId = providerID;
             reqParams.originTarget = 1;
             reqParams.WarehouseId = warehouseId;
-            if (this.DoModal<ProviderSpecSelectWindow, ProviderSpecSelectParams>(null, reqParams) == 1)
+            if (this.DoModal<ProviderSpecSelectWindow, ProviderSpecSelectParams>(null, reqParams) == IDOK)
             {
                 var specIds = reqParams.SpecIds;
                 var numberList = reqParams.Numbers;

@@ -94,7 +94,7 @@ namespace LorreZo.Control
             }
             var param = new ExcelColumnImportParams
             {Title = "导入原始单号", ColumnName = "原始单号", MaxCharCount = 39, MaxRowCount = maxCount};
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // With batch_search_use_page_param on, the imported numbers are combined with the
                 // current filters; off, only import_no_type goes with them.

@@ -207,7 +207,7 @@ namespace LorreZo.Control
         {
             ShopSelectParams shopSelectParams = new ShopSelectParams();
             // Import runs only after a shop is chosen; the shop id is passed to the import.
-            if (this.DoModal<ShopSelectWindow, ShopSelectParams>(null, shopSelectParams) != 1)
+            if (this.DoModal<ShopSelectWindow, ShopSelectParams>(null, shopSelectParams) != IDOK)
                 return;
              Q("[import_code='raw_payment_order']").Import(shopSelectParams.ShopId);
         }

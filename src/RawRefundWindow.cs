@@ -171,7 +171,7 @@ namespace LorreZo.Control {
             searchParams.ColumnName = msg;
             int maxCount = 3000;
             searchParams.MaxRowCount = maxCount;
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, searchParams) == 1) {
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, searchParams) == IDOK) {
                 // Checked again after import even though MaxRowCount is passed to the import
                 // dialog.
                 if (searchParams.ColumnData.Length > maxCount) {
@@ -321,7 +321,7 @@ namespace LorreZo.Control {
                      ReturnLogisitcsName = (String)row["logistics_name"],
                      ReturnLogisitcsNO = (String)row["logistics_no"]
                 };
-                if (DoModal<RefundWindow, RefundParams>(null, refundParams) == 1) {
+                if (DoModal<RefundWindow, RefundParams>(null, refundParams) == IDOK) {
                     // Only the edited row is re-read and re-bound, keeping it checked and current.
                     RefreshApiRefund(refundEl.RecId());
                 }
@@ -369,7 +369,7 @@ namespace LorreZo.Control {
             TextInput smsCode = new TextInput();
             smsCode.Title = "请输入短信验证码：";
 
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { smsCode}) != 1) {
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { smsCode}) != IDOK) {
                 return;
             }
             string code = smsCode.Value;
@@ -424,7 +424,7 @@ namespace LorreZo.Control {
             }
             TextInput remark = new TextInput();
             remark.Title = "请输入拒绝退款原因:";
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark}) != 1) {
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark}) != IDOK) {
                 return;
             }
             string str = remark.Value;

@@ -125,7 +125,7 @@ namespace LorreZo.Control
         private void OnClickSearchByTid(Element e)
         {
             var qps = new ExcelColumnImportParams() { Title = "导入原始单号", ColumnName = "原始单号" };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, qps) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, qps) == IDOK)
             {
                 // With the setting off, the import search ignores the filter bar and sends only
                 // search_by plus the imported column values.
@@ -140,7 +140,7 @@ namespace LorreZo.Control
         private void OnClickSearchByTradenos(Element e)
         {
             var qps = new ExcelColumnImportParams() { Title = "导入订单编号", ColumnName = "订单编号" };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, qps) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, qps) == IDOK)
             {
                 var pageQueryParam = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
                 pageQueryParam.Add("search_by", "tradenos");

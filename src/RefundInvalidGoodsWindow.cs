@@ -67,7 +67,7 @@ namespace LorreZo.Control
             ApiGoodsspecParams param = new ApiGoodsspecParams();
             param.goodsIdList = goodsIdList;
             param.num = i;
-            if (DoModal<ApiGoodsWindow, ApiGoodsspecParams>(null, param) == 1)
+            if (DoModal<ApiGoodsWindow, ApiGoodsspecParams>(null, param) == IDOK)
             {
 
             }

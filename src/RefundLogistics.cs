@@ -134,7 +134,7 @@ namespace LorreZo.Control {
         /// </summary>
         [Click("#btn_new")]
         void OnClickAdd() {
-            if (DoModal<RefundLogisticsEditWindow, int>(null, 0) == 1) {
+            if (DoModal<RefundLogisticsEditWindow, int>(null, 0) == IDOK) {
             }
             // The list is refreshed whatever the dialog returns, because the edit window may have
             // saved entries before it closed.
@@ -206,7 +206,7 @@ namespace LorreZo.Control {
                 Remark = id.Field("remark").StringValue
             };
             // A return of 1 means the remark was saved, and only then is the list reloaded.
-            if (DoModal<LogisticsRemarkWindow, TradeRemarkParams>(null, args) == 1) {
+            if (DoModal<LogisticsRemarkWindow, TradeRemarkParams>(null, args) == IDOK) {
                 RefreshSelectedStockinOrder();
             }
         }

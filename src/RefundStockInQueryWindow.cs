@@ -173,7 +173,7 @@ namespace LorreZo.Control {
             if (report > 0) {
                 DecryptSettingParam param = new DecryptSettingParam();
                 param.ReportType = report;
-                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == 1) {
+                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == IDOK) {
                     decryptType = param.DecryptType;
                     expireDate = param.ExpireDate;
                 }
@@ -197,7 +197,7 @@ namespace LorreZo.Control {
             var e = Q("#stockin_order_list>tr:checked");
             var id = e.RecId();
             StockinOrderParams param = new StockinOrderParams(){ StockinOrderId = id };
-            if (DoModal<SaleReturnStockInWindow, StockinOrderParams>(null, param) == 1) {
+            if (DoModal<SaleReturnStockInWindow, StockinOrderParams>(null, param) == IDOK) {
                 RefreshStockinOrder(id);
             }
         }
@@ -245,7 +245,7 @@ namespace LorreZo.Control {
             }
 
             var input = new TextInput() { Title = "请输入追加备注:" };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != 1) return;
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK) return;
 
             // The value is the remark text, despite the name. Input that is blank after trimming
             // is dropped without calling the server.
@@ -331,7 +331,7 @@ namespace LorreZo.Control {
             // rejected here. An over-long cell usually means the separators split the lines
             // wrongly.
             param.MaxCharCount = 39;
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 foreach (string item in param.ColumnData) {
                     if (item.Length > 40) {
                         Alert(columnName + "过长，请检查分隔符是否正确。");
@@ -354,7 +354,7 @@ namespace LorreZo.Control {
         [Click("#btn_package_return")]
         private void OnBtnPackageReturn(Element e) {
             int id = 0;
-            if (DoModal<ReturnLogsiticsStopWindow, int>(null, id) != 1) {
+            if (DoModal<ReturnLogsiticsStopWindow, int>(null, id) != IDOK) {
                 return;
             }
         }
@@ -370,7 +370,7 @@ namespace LorreZo.Control {
             // log lists are refreshed.
             int selectedRecId = editRowsid.First();
 
-            if (DoModal<StockInDetailListEditWindow, int>(null, selectedRecId) != 1) {
+            if (DoModal<StockInDetailListEditWindow, int>(null, selectedRecId) != IDOK) {
                 return;
             }
 

@@ -36,7 +36,7 @@ namespace LorreZo.Control
         {
             // Each imported code is limited to 39 characters.
             var args = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args, null) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args, null) == IDOK)
             {
                 Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParam["no_list_type"] = "spec_no";
@@ -52,7 +52,7 @@ namespace LorreZo.Control
         void OnClickSearchByBarcode()
         {
             var args = new ExcelColumnImportParams { Title = "导入条码", ColumnName = "条码", MaxCharCount = 39 };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args, null) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args, null) == IDOK)
             {
                 Dictionary<string, object> queryParam = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParam["no_list_type"] = "barcode";

@@ -162,7 +162,7 @@ namespace LorreZo.Control
             // Only trades in status 95, 99, 101 or 110 are offered, filtered by the currently
             // chosen warehouse and shop.
             TradeSelectParams a = new TradeSelectParams() { TradeStatus = new[] { 95, 99, 101, 110 }, windowType = 1, WarehouseId = Q("#rcv_warehouse_id").IntegerValue, ShopId = Q("#shop_id").IntegerValue };
-            if (DoModal<TradeSelectWindow, TradeSelectParams>(null, a, null) != 1) return;
+            if (DoModal<TradeSelectWindow, TradeSelectParams>(null, a, null) != IDOK) return;
             
             IDictionary<string, object> row = (IDictionary<string, object>)DB.Call("sales.TradeQuery.get", a.TradeId);
             IDictionary<string, object> unfuzzyInfoRow = null;
@@ -227,7 +227,7 @@ namespace LorreZo.Control
         private void OnSelectCustomer()
         {
             CustomerSelectParams a = new CustomerSelectParams();
-            if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, a, null) != 1) { return; }
+            if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, a, null) != IDOK) { return; }
             Row row;
             Row unfuzzyInfoRow = null;
             // A chosen address ID takes priority; otherwise the customer's own record supplies the
@@ -319,7 +319,7 @@ namespace LorreZo.Control
         {
             GoodsSpecSelectParams a = new GoodsSpecSelectParams();
 
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, a, null) != 1) return;
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, a, null) != IDOK) return;
             Q("#spec_no").SetValue(a.SpecInfo.SpecNO, true);
             Q("#spec_name").SetValue(a.SpecInfo.SpecName, true);
             Row goodsRow = DB.Row("goods.GoodsSpec.get", a.SpecInfo.SpecId);

@@ -106,7 +106,7 @@ namespace LorreZo.Control
 
             // Only a result of 1 from the editor refreshes the row in place; any other result
             // leaves the list unchanged.
-            if (DoModal<StockInRepairWindow, StockinOrderParams>(null, p) == 1)
+            if (DoModal<StockInRepairWindow, StockinOrderParams>(null, p) == IDOK)
             {
                 RefreshStockinOrder(stockinOrderId);
             }
@@ -236,7 +236,7 @@ namespace LorreZo.Control
                 return;
             }
             TextInput textInput = new TextInput() { Title = "请输入追加备注:" };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) != IDOK)
             {
                 return;
             }
@@ -275,7 +275,7 @@ namespace LorreZo.Control
         void OnClickExport()
         {
             // The dialog result is not used.
-            if (this.DoModal("ExportRepairStockInWindow", null) == 1)
+            if (this.DoModal("ExportRepairStockInWindow", null) == IDOK)
             {
                 return;
             }

@@ -60,7 +60,7 @@ namespace LorreZo.Control {
         [MouseClick("#btn_search_by_logisticsnos")]
         private void OnClickSearchByTradenos(Element e) {
             var param = new ExcelColumnImportParams() { Title = "导入物流单号", ColumnName = "物流单号", MaxCharCount = 39, MaxRowCount = 1000 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1) {
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
                 Dictionary<string, object> queryParams = usePageParam ? this.ToQueryParam() : new Dictionary<string, object>();
                 Q("#stockout_order_list").DbPageBind("wms.stockout.Sales.returnLogisticsStopQuery", queryParams, param.ColumnData);
             }

@@ -54,7 +54,7 @@ namespace LorreZo.Control
         private void OnClickSelectStockoutOrder()
         {
             StockOutOrderSelectParams param = new StockOutOrderSelectParams();
-            if (this.DoModal<StockOutOrderMultiSelectWindow, StockOutOrderSelectParams>(null, param) != 1)
+            if (this.DoModal<StockOutOrderMultiSelectWindow, StockOutOrderSelectParams>(null, param) != IDOK)
             {
                 return;
             }

@@ -83,7 +83,7 @@ namespace LorreZo.Control
             SalaryStrategyEditParams args = new SalaryStrategyEditParams();
             // The list is refreshed only when the dialog ends with 1, which the edit window
             // returns after saving.
-            if (DoModal<SalaryStrategyEditWindow, SalaryStrategyEditParams>(null, args) == 1)
+            if (DoModal<SalaryStrategyEditWindow, SalaryStrategyEditParams>(null, args) == IDOK)
             {
                 Q("#salary_strategy_list").DbRefresh();
             }
@@ -106,7 +106,7 @@ namespace LorreZo.Control
             {
                 StrategyId = strategyId
             };
-            if (DoModal<SalaryStrategyEditWindow, SalaryStrategyEditParams>(null, args) == 1)
+            if (DoModal<SalaryStrategyEditWindow, SalaryStrategyEditParams>(null, args) == IDOK)
             {
                 Q("#salary_strategy_list").DbRefresh();
             }
@@ -142,7 +142,7 @@ namespace LorreZo.Control
             employeeMutilSelectParmas.Multiple = true;
             // The call is made only when the picker is confirmed. The employee list is refreshed
             // in either case.
-            if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, employeeMutilSelectParmas) == 1)
+            if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, employeeMutilSelectParmas) == IDOK)
             {
                 List<int> employeeList = employeeMutilSelectParmas.EmployeeIds;
                 DB.Call("statistic.SalaryStrategy.addEmployee", strategyId, employeeList);
@@ -198,7 +198,7 @@ namespace LorreZo.Control
             {
                 EmployeeSalaryStrategyIdList = employeeSalaryStrategyIdList
             };
-            if (DoModal<EmployeeWarehousePerformanceRatioEditWindow, EmployeeWarehousePerformanceRatioEditParams>(null, args) == 1)
+            if (DoModal<EmployeeWarehousePerformanceRatioEditWindow, EmployeeWarehousePerformanceRatioEditParams>(null, args) == IDOK)
             {
                 Q("#employee_salary_strategy_list").DbRefresh();
                 Alert("修改成功");

@@ -343,7 +343,7 @@ namespace LorreZo.Control
         private void InterceptHandle(Window self, string btnId)
         {
             // Only opens the settings dialog. Its result is not used to retry the interception.
-            if (DoModal<InsaleRefundInterceptAppKeyWindow, object>(null, new object()) != 1) { return; };
+            if (DoModal<InsaleRefundInterceptAppKeyWindow, object>(null, new object()) != IDOK) { return; };
         }
         //物流追踪----物流发件人后四位获取轨迹
         [Command("#mnu_get_logistics_trace_by_sender")]
@@ -501,7 +501,7 @@ namespace LorreZo.Control
                 MaxRowCount = rowsMaxLimit
             };
 
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 switch (type)
                 {
@@ -613,7 +613,7 @@ namespace LorreZo.Control
             // RecId 0 opens the appoint dialog in add mode. A non-zero RecId loads that record for
             // editing.
             var item = new CfgLogisticsAppoint() { RecId = 0, OrderType = 1 };
-            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == 1)
+            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == IDOK)
             {
                 Q("#sales_order_table").DbRefresh();
             }
@@ -652,7 +652,7 @@ namespace LorreZo.Control
         void PurchaseAppointAdd()
         {
             var item = new CfgLogisticsAppoint() { RecId = 0, OrderType = 10 };
-            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == 1)
+            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == IDOK)
             {
                 Q("#purchase_order_table").DbRefresh();
                 Q("#purchase_order_table").Q("[hf=shop_or_logistics_name]").SetStyleAttr("display", "none");;
@@ -666,7 +666,7 @@ namespace LorreZo.Control
             var id = row.RecId();
 
             var item = new CfgLogisticsAppoint() { RecId = id, OrderType = 10 };
-            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == 1)
+            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == IDOK)
             {
                 Q("#purchase_order_table").DbRefresh();
                 Q("#purchase_order_table").Q("[hf=shop_or_logistics_name]").SetStyleAttr("display", "none");;
@@ -680,7 +680,7 @@ namespace LorreZo.Control
             var id = row.RecId();
 
             var item = new CfgLogisticsAppoint() { RecId = id, OrderType = 1 };
-            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == 1)
+            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == IDOK)
             {
                 Q("#sales_order_table").DbRefresh();
             }
@@ -690,7 +690,7 @@ namespace LorreZo.Control
         void RefundAppointAdd()
         {
             var item = new CfgLogisticsAppoint() { RecId = 0, OrderType = 12 };
-            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == 1)
+            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == IDOK)
             {
                 Q("#refund_order_table").DbRefresh();
                 Q("#refund_order_table").Q("[hf=shop_or_logistics_name]").SetStyleAttr("display", "none");;
@@ -704,7 +704,7 @@ namespace LorreZo.Control
             var id = row.RecId();
 
             var item = new CfgLogisticsAppoint() { RecId = id, OrderType = 12 };
-            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == 1)
+            if (this.DoModal<ShopAppointLogisticsTraceWindow, CfgLogisticsAppoint>(null, item) == IDOK)
             {
                 Q("#refund_order_table").DbRefresh();
             }

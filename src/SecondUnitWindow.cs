@@ -40,7 +40,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            if (DoModal<SecondUnitEditWindow, int>() == 1)
+            if (DoModal<SecondUnitEditWindow, int>() == IDOK)
             {
                 Q("#second_unit").DbRefresh();
 
@@ -61,7 +61,7 @@ namespace LorreZo.Control
 
             int unitId = tr_checked.RecId();
 
-            if (DoModal<SecondUnitEditWindow, int>(null, unitId) == 1)
+            if (DoModal<SecondUnitEditWindow, int>(null, unitId) == IDOK)
             {
                 // After editing, only the affected row is rebound, which keeps the current
                 // selection and scroll position. The count is recomputed because the enabled state

@@ -48,7 +48,7 @@ namespace LorreZo.Control
 
             // Only a result of 1 from the import dialog goes on to search; any other result leaves
             // the list as it was.
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, win) != 1) return;
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, win) != IDOK) return;
             var qp = usePageParam ? this.ToQueryParam(".flat_bar", "[qp]") : new Dictionary<string, object>();
             this.Q("#bill_list").DbPageBind("finance.other.SecretBill.query", qp, win.ColumnData);
             this.loadTotolCost(qp, win.ColumnData);

@@ -81,7 +81,7 @@ namespace LorreZo.Control
         /// </summary>
         void queryList(ExcelColumnImportParams arg, int type)
         {
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == IDOK)
             {
                 var queryParam = new Dictionary<string, object>();
                 queryParam["statistic_from"] = Q("#statistic_from").GetValue();

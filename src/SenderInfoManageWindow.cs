@@ -43,7 +43,7 @@ namespace LorreZo.Control
 		[Click("#btn_new")]
 		private void OnClickNewSenderInfo()
 		{
-			if (this.DoModal<SenderInfoEditWindow, int>(null, 0) == 1)
+			if (this.DoModal<SenderInfoEditWindow, int>(null, 0) == IDOK)
 			{
 				Q("#sender_info_list").DbRefresh();
 			}
@@ -70,7 +70,7 @@ namespace LorreZo.Control
 
 			// The selected row's record id goes to the editor as its argument. The list reloads
 			// only when the dialog ends with 1, which follows a save.
-			if (this.DoModal<SenderInfoEditWindow, int>(null, tr.RecId()) == 1)
+			if (this.DoModal<SenderInfoEditWindow, int>(null, tr.RecId()) == IDOK)
 			{
 				Q("#sender_info_list").DbRefresh();
 			}

@@ -243,7 +243,7 @@ namespace LorreZo.Control
             newTask.recId = taskTr.RecId();
             newTask.imageUrls = taskTr.GetData("image_urls", String.Empty);
 
-            if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, newTask) != 1) {
+            if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, newTask) != IDOK) {
                 return;
             }
             Q("#task_list").DbRefresh();
@@ -272,7 +272,7 @@ namespace LorreZo.Control
             // A case created in sales mode starts with object type 3; otherwise it starts with 0.
             newTask.objectType = this.orderType == 1 ? 3 : 0;
 
-            if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, newTask) != 1) {
+            if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, newTask) != IDOK) {
                 return;
             }
             Q("#task_list").DbRefresh();
@@ -347,7 +347,7 @@ namespace LorreZo.Control
                 TaskId = taskId,
                 OrderAmount = taskTr.Field("order_amount").DecimalValue,
             };
-            if(this.DoModal<SCOrderAmountChgWindow, OaTaskChgAmountParams>(null, arg, null) != 1)
+            if(this.DoModal<SCOrderAmountChgWindow, OaTaskChgAmountParams>(null, arg, null) != IDOK)
             {
                 return;
             }
@@ -423,7 +423,7 @@ namespace LorreZo.Control
                         Title = "取消原因",
                         Type = OPER_REASON_TYPE.OA_TASK_CANCEL,
                     };
-                    if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, args, null) != 1)
+                    if (this.DoModal<ReasonSelectWindow, ReasonSelectParams>(null, args, null) != IDOK)
                     {
                         return;
                     }
@@ -481,7 +481,7 @@ namespace LorreZo.Control
                         objectType = taskModify.GetData("object_type", 0),
                         warehouseID = taskModify.GetData("warehouse_id", 0)
                     };
-                    if(this.DoModal<NewServiceCaseWindow, TaskParams>(null, modifyArg) != 1)
+                    if(this.DoModal<NewServiceCaseWindow, TaskParams>(null, modifyArg) != IDOK)
                     {
                         return;
                     }
@@ -647,7 +647,7 @@ namespace LorreZo.Control
             {
                 Title = "请输入图片URL："
             };
-            if(this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }, null) != 1)
+            if(this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }, null) != IDOK)
             {
                 return;
             }
@@ -860,7 +860,7 @@ namespace LorreZo.Control
                 Title = "导入" + colName,
                 ColumnName = colName
             };
-            if(this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args, null) != 1)
+            if(this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args, null) != IDOK)
             {
                 return;
             }

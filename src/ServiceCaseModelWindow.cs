@@ -45,7 +45,7 @@ namespace LorreZo.Control
             ServiceCaseModelParams param = new ServiceCaseModelParams();
             // The list reloads only when the dialog ends with 1, which the edit window returns
             // after saving.
-            if (DoModal<ServiceCaseModelEditWindow, ServiceCaseModelParams>(null, param) == 1)
+            if (DoModal<ServiceCaseModelEditWindow, ServiceCaseModelParams>(null, param) == IDOK)
             {
                 Q("#model_list").DbRefresh();
             }
@@ -62,7 +62,7 @@ namespace LorreZo.Control
             }
             ServiceCaseModelParams param = new ServiceCaseModelParams();
             param.modelId = e.RecId();
-            if (DoModal<ServiceCaseModelEditWindow, ServiceCaseModelParams>(null, param) == 1)
+            if (DoModal<ServiceCaseModelEditWindow, ServiceCaseModelParams>(null, param) == IDOK)
             {
                 Q("#model_list").DbRefresh();
             }

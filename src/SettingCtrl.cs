@@ -376,7 +376,7 @@ namespace LorreZo.Control
             };
             // The authorize window writes the new value back into authFormData["authorize_info"]
             // when it returns 1.
-            if (DoModal<LogisticAuthorizeWindow, Dictionary<string, object>>(null, authFormData) == 1)
+            if (DoModal<LogisticAuthorizeWindow, Dictionary<string, object>>(null, authFormData) == IDOK)
             {
                 // A new authorization clears the saved address, which was chosen under the
                 // previous authorization.
@@ -428,7 +428,7 @@ namespace LorreZo.Control
             }
 
             var param = new MutilWarehouseParams{ShopId = shopId, AddressId = addressId};
-            if (DoModal<DWMutilWarehouseWindow, MutilWarehouseParams>(null, param) == 1)
+            if (DoModal<DWMutilWarehouseWindow, MutilWarehouseParams>(null, param) == IDOK)
             {
                 // Empty, "0" or null all mean no address; "0" is also the default passed in.
                 if (param.AddressId == string.Empty || param.AddressId == "0" || param.AddressId == null)

@@ -223,7 +223,7 @@ namespace LorreZo.Control
                         return;
                     }
                     // The list and counters are refreshed only when the edit dialog returns 1.
-                    if (this.DoModal<NewShopEditWindow, int>(null, shop_id) == 1)
+                    if (this.DoModal<NewShopEditWindow, int>(null, shop_id) == IDOK)
                     {
                         Q("#shop_list").DbRefresh();
                         ShopsNumNotice();
@@ -296,7 +296,7 @@ namespace LorreZo.Control
                     if (platform_id == 1)
                     {
                         NewDateParams p = new NewDateParams { Title = "设置仓库作业截单规则" };
-                        if (this.DoModal<NewDateWindow, NewDateParams>(null, p) != 1)
+                        if (this.DoModal<NewDateWindow, NewDateParams>(null, p) != IDOK)
                             return;
                         var result = DB.Call("setting.Shop.sentLastDateForShop", shop_id, p.lastPayTime, p.lastDeliveryTime);
                         // A result of the string "1" means success. Anything else, such as the int

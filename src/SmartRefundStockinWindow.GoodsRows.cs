@@ -34,7 +34,7 @@ namespace LorreZo.Control
                 snListStr = curSnList
             };
 
-            if (DoModal<SettingSnWindow, SettingSnParam>(null, settingSnParam) == 1)
+            if (DoModal<SettingSnWindow, SettingSnParam>(null, settingSnParam) == IDOK)
             {
                 //多选的去除
                 var deleteSnTrList = new List<Element>();
@@ -152,7 +152,7 @@ namespace LorreZo.Control
                     WarehouseId = warehouseId,
                     TradeOrderId = tradeOrderId
                 };
-                if (DoModal<BatchIdSelectWindow, BatchIdSelectParams>(null, param) == 1)
+                if (DoModal<BatchIdSelectWindow, BatchIdSelectParams>(null, param) == IDOK)
                 {
                     td.Q("[field='batch_no']").SetValue(param.BatchNo);
                     tRow.Field("expire_date").SetValue(param.ExpireDate);
@@ -173,7 +173,7 @@ namespace LorreZo.Control
                     Defect = tRow.GetData("defect", 0).ToBool(),
                 };
 
-                if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == 1)
+                if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == IDOK)
                 {
                     tRow.Q("[field='expire_date']").SetValue(param.ExpireDate);
                     td.Q("[field='batch_no']").SetValue(param.BatchNO);
@@ -206,7 +206,7 @@ namespace LorreZo.Control
                     WarehouseId = warehouseId,
                     TradeOrderId = tradeOrderId
                 };
-                if (DoModal<BatchIdSelectWindow, BatchIdSelectParams>(null, param) == 1)
+                if (DoModal<BatchIdSelectWindow, BatchIdSelectParams>(null, param) == IDOK)
                 {
                     td.Q("[field='expire_date']").SetValue(param.ExpireDate);
                     tRow.Field("batch_no").SetValue(param.BatchNo);
@@ -661,7 +661,7 @@ namespace LorreZo.Control
                 return;
             }
             var param = new GoodsSpecSelectParams() { Multiple = true, WithNumber = true };
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 ChangeSearchType((int)SCAN_SEARCH_TYPE.FUZZY_SEARCH);
                 var tempTr = Q("#stock_refund_goods_detail_temp > tr");
@@ -695,7 +695,7 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams() { WithNumber = true, ShowSelectedSuite = true };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 ChangeSearchType((int)SCAN_SEARCH_TYPE.FUZZY_SEARCH);
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)

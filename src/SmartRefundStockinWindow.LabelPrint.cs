@@ -447,7 +447,7 @@ namespace LorreZo.Control
             }
             // Anything other than 1 from the dialog is treated as cancel, and all current settings
             // are kept.
-            if (this.DoModal<SmartRefundSetWindow, bool>(null) != 1)
+            if (this.DoModal<SmartRefundSetWindow, bool>(null) != IDOK)
             {
                 return;
             }

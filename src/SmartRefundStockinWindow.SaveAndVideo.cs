@@ -218,7 +218,7 @@ namespace LorreZo.Control
                     tradeOrderList = tradeOrderIds
                 };
                 // Anything but 1 from the exchange modal cancels the whole save.
-                if (DoModal<SmartRefundCreateSwapOrderWindow, SmartRefundCreateSwapOrderParams>(null, smartRefundCreateSwapOrderParams) != 1)
+                if (DoModal<SmartRefundCreateSwapOrderWindow, SmartRefundCreateSwapOrderParams>(null, smartRefundCreateSwapOrderParams) != IDOK)
                 {
                     return;
                 }
@@ -438,7 +438,7 @@ namespace LorreZo.Control
                     Title = "结束录制原因"
                 };
                 // Ending needs a reason; cancelling the reason dialog keeps the current recording.
-                if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, p) != 1)
+                if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, p) != IDOK)
 				{
 					return;
 				}
@@ -609,7 +609,7 @@ namespace LorreZo.Control
         [Click("#print_setting")]
         void OnClickPrintSetting()
         {
-            if (DoModal("CommonPrintScSettingWindow") == 1)
+            if (DoModal("CommonPrintScSettingWindow") == IDOK)
             {
                 goodsPrintType = LDB.Cfg.Get("sc_goods_print_list", 0);
                 selectedPrinter = LDB.Cfg.Get("sc_printer_list", string.Empty);

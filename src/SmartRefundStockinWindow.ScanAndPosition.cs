@@ -439,7 +439,7 @@ namespace LorreZo.Control {
                 ZoneId = Q("#zone_list").IntegerValue,
             };
             // The picked position is applied only when the dialog returns 1.
-            if(this.DoModal<PositionSelectWindow, PositionSelectParams>(null, parms) == 1) {
+            if(this.DoModal<PositionSelectWindow, PositionSelectParams>(null, parms) == IDOK) {
                 td.Q("[field='position_no']").SetValue(parms.PositionNO);
                 tr.SetData("position_id", parms.PositionId).SetAttr("changed", "1");
             }

@@ -611,7 +611,7 @@ namespace LorreZo.Control
         /// </summary>
         private bool NewRecord(int orderId)
         {
-            if (!VideoService.VideoGetIsWorking() && this.DoModal<VideoConfigWindow, bool>() != 1)
+            if (!VideoService.VideoGetIsWorking() && this.DoModal<VideoConfigWindow, bool>() != IDOK)
             {
                 this.Alert("点击视频配置界面的【确定】按钮才会开始录制！");
                 return false;

@@ -132,7 +132,7 @@ namespace LorreZo.Control
         void OnAddSpecGenerateSn()
         {
 			var p = new GoodsSpecSelectParams (){Multiple = true,WithNumber = true};
-			if (DoModal<GoodsSpecSelectWindow,GoodsSpecSelectParams>(null, p) != 1)
+			if (DoModal<GoodsSpecSelectWindow,GoodsSpecSelectParams>(null, p) != IDOK)
 				return;
             ClearWaitPrintSn ();
             var selectedSpecIds = p.SpecIds;
@@ -171,7 +171,7 @@ namespace LorreZo.Control
         void OnAddSpec()
 		{
 			var p = new GoodsSpecSelectParams (){Multiple = true};
-			if (DoModal<GoodsSpecSelectWindow,GoodsSpecSelectParams>(null, p) != 1)
+			if (DoModal<GoodsSpecSelectWindow,GoodsSpecSelectParams>(null, p) != IDOK)
 				return;
 				
 			ClearWaitPrintSn ();

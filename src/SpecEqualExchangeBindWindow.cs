@@ -25,7 +25,7 @@ namespace LorreZo.Control
         {
             var ps = new GoodsSpecSelectParams() { GoodsId = 0, Multiple = false, GoodsType = 1 };
             // If the picker returns anything but 1, the current selection is left untouched.
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, ps) != 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, ps) != IDOK)
                 return;
             // Clearing first keeps at most one variant in the list, so a new pick replaces the old
             // one.
@@ -143,7 +143,7 @@ namespace LorreZo.Control
         void selectGoodsSpec(string selector)
         {
             var ps = new GoodsSpecSelectParams() { GoodsId = 0, Multiple = false, GoodsType = 1 };
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, ps) != 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, ps) != IDOK)
                 return;
             Q(selector).ListViewClear();
             var specId = ps.SpecInfo.SpecId;

@@ -88,7 +88,7 @@ namespace LorreZo.Control
             }
 
             // The list is refreshed only when the edit window reports a save with 1.
-            if (this.DoModal<SpecificCostListEditWindow, List<SpecificCostEditParams>>(null, editList, null) != 1)
+            if (this.DoModal<SpecificCostListEditWindow, List<SpecificCostEditParams>>(null, editList, null) != IDOK)
             {
                 return;
             }
@@ -123,7 +123,7 @@ namespace LorreZo.Control
             }
 
             // The relation window receives only the rec_id of the selected row.
-            if (this.DoModal<SpecificCostRelationPriceWindow, int>(null, newRow.RecId(), null) != 1)
+            if (this.DoModal<SpecificCostRelationPriceWindow, int>(null, newRow.RecId(), null) != IDOK)
             {
                 return;
             }

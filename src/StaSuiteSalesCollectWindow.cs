@@ -158,7 +158,7 @@ namespace LorreZo.Control
                 showUnion = true,
                 isUnion = false
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // Without the union option, the search uses only the imported codes and ignores
                 // the toolbar filters.

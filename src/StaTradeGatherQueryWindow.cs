@@ -307,7 +307,7 @@ namespace LorreZo.Control
                     // The dialog returns 1 on confirm, and only then are the chosen provider and
                     // warehouse adopted. The status check below ends the action on cancel either
                     // way.
-                    if (1 == DoModal<PurchaseOrderSelectProviderNewWindow, PurchaseAlarmParams>(null, purchaseParams))
+                    if (IDOK == DoModal<PurchaseOrderSelectProviderNewWindow, PurchaseAlarmParams>(null, purchaseParams))
                     {
                         providerId = purchaseParams.providerID;
                         warehouseId = purchaseParams.warehouseID;
@@ -362,7 +362,7 @@ namespace LorreZo.Control
                         providerID = providerId,
                         warehouseID = warehouseId
                     };
-                    if (1 == DoModal<PurchaseOrderSelectProviderNewWindow, PurchaseAlarmParams>(null, purchaseParam))
+                    if (IDOK == DoModal<PurchaseOrderSelectProviderNewWindow, PurchaseAlarmParams>(null, purchaseParam))
                     {
                         providerId = purchaseParam.providerID;
                         warehouseId = purchaseParam.warehouseID;

@@ -84,7 +84,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, cip) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, cip) == IDOK)
             {
                 Dictionary<string, object> qp = this.ToQueryParam(".flat_bar", "[qp]");
                 // Unlike the bill searches, the imported IDs are added on top of the search bar

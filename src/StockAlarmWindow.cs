@@ -155,7 +155,7 @@ namespace LorreZo.Control
             columnImportParams.Title = "导入商家编码";
             columnImportParams.ColumnName = "商家编码";
             columnImportParams.MaxCharCount = 39;
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, columnImportParams) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, columnImportParams) == IDOK)
             {
                 Dictionary<string, object> param = new Dictionary<string, object>
                 {
@@ -284,7 +284,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            if (DoModal<SpecAlarmBatchChgWindow, StockAlarmParams>(null, stockParams) == 1)
+            if (DoModal<SpecAlarmBatchChgWindow, StockAlarmParams>(null, stockParams) == IDOK)
             {
                 alarmList.DbRefresh();
             }

@@ -112,7 +112,7 @@ namespace LorreZo.Control
             }
             // The zone is locked so positions come only from the zone chosen in the header.
             PositionSelectParams ps = new PositionSelectParams { WarehouseId = this.warehouseId, LockZoneId = true, ZoneId = this.zoneId };
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, ps) == 1)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, ps) == IDOK)
             {
                 Q("#position_no").SetValue(ps.PositionNO);
                 positionId = ps.PositionId;
@@ -152,7 +152,7 @@ namespace LorreZo.Control
                 Multiple = true,
                 WarehouseId = this.warehouseId
             };
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) != 1) return;
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, param) != IDOK) return;
             List<int> specIds = param.SpecIds;
             AddSpec(specIds);
             RefreshProductionDateDisabled();
@@ -279,7 +279,7 @@ namespace LorreZo.Control
             }
 
             GoodsSpecSelectParams result = new GoodsSpecSelectParams();
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, result) != 1) return;
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, result) != IDOK) return;
             var parent = e.SelectParent("tr");
 
             // The changed mark flags the row as edited after a spec was picked by hand.
@@ -299,7 +299,7 @@ namespace LorreZo.Control
             var parent = e.SelectParent("tr");
             if (parent == null) return;
             PositionSelectParams param = new PositionSelectParams { WarehouseId = warehouseId };
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == 1)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == IDOK)
             {
                 parent.SetData("position_id", param.PositionId);
                 parent.Field("position_no").SetValue(param.PositionNO);
@@ -321,7 +321,7 @@ namespace LorreZo.Control
                 SpecNo = specNo,
                 Defect = defect
             };
-            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == 1)
+            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param) == IDOK)
             {
                 parent.SetData("batch_id", param.BatchId);
                 parent.Field("batch_no").SetValue(param.BatchNO);

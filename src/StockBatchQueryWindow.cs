@@ -75,7 +75,7 @@ namespace LorreZo.Control
 		[Click("#btn_new")]
 		void OnClickNew()
 		{
-			if (DoModal<StockBatchNewWindow, int>() == 1)
+			if (DoModal<StockBatchNewWindow, int>() == IDOK)
 			{
 				Q("#stock_goods_batch_list").DbRefresh();
 			}
@@ -91,7 +91,7 @@ namespace LorreZo.Control
 				return;
 			}
 			var id = selelcted.RecId();
-			if (DoModal<StockBatchNewWindow, int>(null, id) == 1)
+			if (DoModal<StockBatchNewWindow, int>(null, id) == IDOK)
 			{
                 // Only the edited row is rebound, so the rest of the list keeps its current page
                 // and selection.

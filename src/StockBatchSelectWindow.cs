@@ -162,7 +162,7 @@ namespace LorreZo.Control
 		[Click("#btn_new")]
 		void OnClickNew()
 		{
-			if (DoModal<StockBatchNewWindow, int>() == 1)
+			if (DoModal<StockBatchNewWindow, int>() == IDOK)
 			{
                 Q("#stock_goods_batch_list").DbRefresh();
 			}
@@ -181,7 +181,7 @@ namespace LorreZo.Control
 				return;
 			}
 			var id = selelcted.RecId();
-			if (DoModal<StockBatchNewWindow, int>(null, id) == 1)
+			if (DoModal<StockBatchNewWindow, int>(null, id) == IDOK)
 			{
                 Q("#stock_goods_batch_list").DbRefresh();
 			}

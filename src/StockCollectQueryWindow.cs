@@ -108,7 +108,7 @@ namespace LorreZo.Control
             }
 
             var addRemarkText = new TextInput { Title = "请输入追加备注:" };
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[]{ addRemarkText })  != 1)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[]{ addRemarkText })  != IDOK)
             {
                 return;
             }

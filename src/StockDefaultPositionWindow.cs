@@ -172,7 +172,7 @@ namespace LorreZo.Control
             };                
             
             var dest_list = this.Q("#goods_position_list");
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == IDOK)
             {
                 var dataMap_param = this.ToQueryParam(".flat_bar", "[qp]");
                 // no_list_type 0 tells the query the imported list holds item codes; the bin-code
@@ -207,7 +207,7 @@ namespace LorreZo.Control
             };                
             
             var dest_list = this.Q("#goods_position_list");
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, arg) == IDOK)
             {
                 var dataMap_param = this.ToQueryParam(".flat_bar", "[qp]");
                 var src_para = new Dictionary<string, object> 
@@ -322,7 +322,7 @@ namespace LorreZo.Control
             if (!evt.IsOnIcon) return;
 
             var param = new GoodsSpecSelectParams() { Multiple = true };
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) != 1) return;
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) != IDOK) return;
 
             var row = (IList<object>)DB.Call("goods.GoodsSpec.getAdapter", param.SpecIds);
 
@@ -549,7 +549,7 @@ namespace LorreZo.Control
             if (source_tr == null) return;
 
             var position_arg = new PositionSelectParams { WarehouseId = warehouseId, ZoneId = zoneId, LockZoneId = true, isDisplayNoZone = false };
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, position_arg) != 1)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, position_arg) != IDOK)
                 return;
 
             var position_id = position_arg.PositionId;

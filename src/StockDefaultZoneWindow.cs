@@ -158,7 +158,7 @@ namespace LorreZo.Control {
 			}
 
 			GoodsSpecSelectParams param = new GoodsSpecSelectParams { Multiple = true };
-			if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) != 1) {
+			if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) != IDOK) {
 				return;
 			}
 			IList<object> specList = (IList<object>)DB.Call("goods.GoodsSpec.getAdapter", param.SpecIds);

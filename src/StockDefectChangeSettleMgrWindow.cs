@@ -44,7 +44,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         private void OnClickNew()
         {
-            if (this.DoModal<StockDefectChangeSettleWindow, int>(null, 0) == 1)
+            if (this.DoModal<StockDefectChangeSettleWindow, int>(null, 0) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }
@@ -94,7 +94,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            if (this.DoModal<StockDefectChangeSettleWindow, int>(null, row.RecId()) == 1)
+            if (this.DoModal<StockDefectChangeSettleWindow, int>(null, row.RecId()) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }

@@ -60,7 +60,7 @@ namespace LorreZo.Control
                 }
             };
 
-            if (DoModal<StockDefectChangeSelectWindow, StockDefectChangeSelectParams>(null, selectParams) != 1)
+            if (DoModal<StockDefectChangeSelectWindow, StockDefectChangeSelectParams>(null, selectParams) != IDOK)
             {
                 return;
             }

@@ -661,7 +661,7 @@ namespace LorreZo.Control
 		{
 			Element newTr = e.SelectParent("tr");
 			PositionSelectParams param = new PositionSelectParams() { WarehouseId = warehouseId };
-			if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == 1)
+			if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == IDOK)
 			{
 				newTr.SetData("to_position_id", param.PositionId, true);
 				newTr.Field("to_position_no").SetValue(param.PositionNO, true);
@@ -1559,7 +1559,7 @@ namespace LorreZo.Control
 			// This uses the cached warehouseId, which OnLoad and the warehouse selector keep in
 			// step with the warehouse dropdown.
 			PositionSelectParams param = new PositionSelectParams() { WarehouseId = warehouseId };
-			if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == 1)
+			if (DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == IDOK)
 			{
 				ForEach(
 					delegate(Element element)

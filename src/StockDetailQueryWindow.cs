@@ -826,7 +826,7 @@ namespace LorreZo.Control
                 MaxCharCount = maxCharCount,
                 MaxRowCount = maxRowCount,
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 Dictionary<string, Object> qp = this.ToQueryParam(".flat_bar", "[qp]");
 

@@ -73,7 +73,7 @@ namespace LorreZo.Control
                 ColumnName = "商家编码",
                 MaxCharCount = 39,
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param, null) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param, null) == IDOK)
             {
                 // Searching by spec number uses only the warehouse and the imported codes and
                 // ignores the other filters in the bar.

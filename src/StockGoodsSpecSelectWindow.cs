@@ -162,7 +162,7 @@ namespace LorreZo.Control
             // The bar's values are read before the import dialog opens, so changes made while it
             // is open are left out. The other import reads them after the dialog closes.
             var cond = Q(".flat_bar").ToQueryParam("[qp]");
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 cond.Add("no_list", param.ColumnData);
                 cond.Add("no_list_type", "spec_no");
@@ -174,7 +174,7 @@ namespace LorreZo.Control
         private void OnClickSearchByGoodsNo()
         {
             var param = new ExcelColumnImportParams { Title = "导入货品编码",ColumnName = "货品编码",MaxCharCount = 39 };
-            if (this.DoModal<ExcelColumnImportWindow,ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow,ExcelColumnImportParams>(null, param) == IDOK)
             {
                 var cond = this.ToQueryParam(".flat_bar", "[qp]");
                 cond["no_list_type"] = "goods_no";

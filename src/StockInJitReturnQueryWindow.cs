@@ -108,7 +108,7 @@ namespace LorreZo.Control
             StockinOrderParams editInfo = new StockinOrderParams { StockinOrderId = checkedStockinId };
 
             // Only a dialog result of 1 refreshes the row; cancelling leaves the list untouched.
-            if (DoModal<StockInJitRefundWindow, StockinOrderParams>(null, editInfo, null)==1)
+            if (DoModal<StockInJitRefundWindow, StockinOrderParams>(null, editInfo, null)==IDOK)
             {
                 List<int> ids = new List<int>();
                 ids.Add(checkedStockinId);

@@ -109,7 +109,7 @@ namespace LorreZo.Control
             // 已经审核的订单可以生产入库
             p.status = new int[] { 40, 45, 50, 60 };
             p.inOutType = 1; // 入库
-            if (DoModal<GoodsProcessSelectWindow, GoodsProcessSelectParams>(null, p) != 1)
+            if (DoModal<GoodsProcessSelectWindow, GoodsProcessSelectParams>(null, p) != IDOK)
                 return;
 
             if (p.orderInfo == null)

@@ -72,7 +72,7 @@ namespace LorreZo.Control
 			List<int> ids = new List<int>();
 			ids.Add(orderId);
 			// Only a result of 1 from the edit window refreshes the row.
-			if (DoModal<StockMoveWindow, int>(null, orderId) == 1)
+			if (DoModal<StockMoveWindow, int>(null, orderId) == IDOK)
 				RefreshSelectedStockMoveOrder(ids);
 		}
 
@@ -155,7 +155,7 @@ namespace LorreZo.Control
 			}
 
 			var remarkInput = new TextInput { Title = "请输入追加备注:" };
-			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remarkInput }) != 1)
+			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remarkInput }) != IDOK)
 			{
 				return;
 			}
@@ -248,7 +248,7 @@ namespace LorreZo.Control
 		{
 			// doRevert is a field that this prompt sets, and callers read it right after the call.
 			TextInput pwd = new TextInput { Title = "请输入强制占用密码:", Password = true };
-			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwd }) == 1)
+			if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwd }) == IDOK)
 			{
 				doRevert = true;
 				return pwd.Value;

@@ -173,7 +173,7 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSuiteSelectParams goodsSuiteSelectParams = new GoodsSuiteSelectParams();
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteSelectParams) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteSelectParams) == IDOK)
             {
                 List<GoodsSuiteBriefInfo> suiteInfoList = new List<GoodsSuiteBriefInfo>();
                 List<decimal> numberList = new List<decimal>();
@@ -192,7 +192,7 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSuiteSelectParams goodsSuiteSelectParams = new GoodsSuiteSelectParams() { Multiple = true, WithNumber = true, ShowSelectedSuite = true };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteSelectParams) != 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteSelectParams) != IDOK)
             {
                 return;
             }
@@ -249,7 +249,7 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSpecSelectParams goodsSpecSelectParams = new GoodsSpecSelectParams() { Multiple = true, WithNumber = true };
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, goodsSpecSelectParams) != 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, goodsSpecSelectParams) != IDOK)
             {
                 return;
             }
@@ -500,7 +500,7 @@ namespace LorreZo.Control
             }
             int specId = eleRow.GetData<int>("spec_id");
             PositionSelectParams positionSelectParams = new PositionSelectParams() { WarehouseId = warehouseId, SpecId = specId };
-            if (this.DoModal<PositionSelectWindow, PositionSelectParams>(null, positionSelectParams) == 1)
+            if (this.DoModal<PositionSelectWindow, PositionSelectParams>(null, positionSelectParams) == IDOK)
             {
                 Element eleField = ele.Q("[field]");
                 string field = eleField.Attr("field");     //判断当前行以哪个字段搜索需要自动填写
@@ -532,7 +532,7 @@ namespace LorreZo.Control
             string specNo = eleRow.Field("spec_no").StringValue;
             bool defect = eleRow.Field("defect").BoolValue;
             StockBatchSelectParams stockBatchSelectParams = new StockBatchSelectParams() { WarehouseId = warehouseId, OtherBatch = false, SpecNo = specNo, Defect = defect };
-            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, stockBatchSelectParams) == 1)
+            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, stockBatchSelectParams) == IDOK)
             {
                 eleOut.Q("[field='batch_no']").SetValue(stockBatchSelectParams.BatchNO);
                 eleRow.SetData("batch_id", stockBatchSelectParams.BatchId).SetAttr("changed", "1");

@@ -63,7 +63,7 @@ namespace LorreZo.Control
         {
             // The scale is re-advised only when the settings dialog returns 1, so that new
             // settings take effect.
-            if (DoModal<EScaleSettingWindow, bool>() == 1)
+            if (DoModal<EScaleSettingWindow, bool>() == IDOK)
             {
                 if (!ElectronicScale.Advise(Hwnd(), (Action<decimal>)WeightChanged))
                 {

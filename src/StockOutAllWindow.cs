@@ -141,7 +141,7 @@ namespace LorreZo.Control
                 ColumnName = columnName,
                 MaxRowCount = maxRowCount
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 foreach (var item in param.ColumnData)
                 {

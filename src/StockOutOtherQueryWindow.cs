@@ -136,14 +136,14 @@ namespace LorreZo.Control
             {
                 // Only the position password is asked for here. The plain force password is never
                 // shown in this mode.
-                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { forcePositionPwd }) == 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { forcePositionPwd }) == IDOK)
                 {
                     return forcePositionPwd.Value;
                 }
             }
             else
             {
-                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd }) == 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd }) == IDOK)
                 {
                     return pwd.Value;
                 }
@@ -172,14 +172,14 @@ namespace LorreZo.Control
             // which password reaches the server depends on showPositionInput.
             if(showPositionInput)
             {
-               if(this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { forcePositionPwd }) != 1)
+               if(this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { forcePositionPwd }) != IDOK)
                 {
                     return;
                 }
             }
             else
             {
-                if(this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd })!=1)
+                if(this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd })!=IDOK)
                 {
                     return;
                 }

@@ -75,7 +75,7 @@ namespace LorreZo.Control
             p.Title = "导入" + title;
             p.ColumnName = title;
             p.MaxRowCount = maxRowCount;
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 foreach (String no in p.ColumnData)
                 {
@@ -103,7 +103,7 @@ namespace LorreZo.Control
         void ExportWarehouseGoodsDetail()
         {
             Dictionary<String, Object> queryP = this.ToQueryParam();
-            if (DoModal<StockOutPackDetailQueryWindow, Dictionary<String, Object>>(null, queryP) == 1) { return; }
+            if (DoModal<StockOutPackDetailQueryWindow, Dictionary<String, Object>>(null, queryP) == IDOK) { return; }
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace LorreZo.Control
 
             TextInput remarkInput = new TextInput();
             remarkInput.Title = "请输入追加备注:";
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[]{remarkInput}) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[]{remarkInput}) != IDOK)
             {
                 return;
             }

@@ -185,7 +185,7 @@ namespace LorreZo.Control
                 inOutType = 2
             };
 
-            if (DoModal<GoodsProcessSelectWindow, GoodsProcessSelectParams>(null, p) != 1)
+            if (DoModal<GoodsProcessSelectWindow, GoodsProcessSelectParams>(null, p) != IDOK)
             {
                 return;
             }

@@ -197,7 +197,7 @@ namespace LorreZo.Control
                 // value from an earlier prompt is never sent.
                 if (showPositionInput)
                 {
-                    if(this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { positionPwd }) != 1)
+                    if(this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { positionPwd }) != IDOK)
                     {
                         forceCheckPwd =string.Empty;
                         forcePositionPwd = string.Empty;
@@ -210,7 +210,7 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd }) != 1)
+                    if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd }) != IDOK)
                     {
                         forceCheckPwd = string.Empty;
                         forcePositionPwd = string.Empty;
@@ -264,7 +264,7 @@ namespace LorreZo.Control
                 Title = "请输入强制审核密码:",
                 Password = true
             };
-            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pwd }) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(owner, null, new InputField[] { pwd }) == IDOK)
             {
                 return pwd.Value;
             }
@@ -289,14 +289,14 @@ namespace LorreZo.Control
             };
             if (showPositionInput)
             {
-                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { forcePositionPwd }) != 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { forcePositionPwd }) != IDOK)
                 {
                     return;
                 }
             }
             else
             {
-                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd }) != 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { pwd }) != IDOK)
                 {
                     return;
                 }

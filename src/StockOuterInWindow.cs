@@ -141,7 +141,7 @@ namespace LorreZo.Control
 
                 if (warehouseId == 0)
                 {
-                    if (this.DoModal<OuterWarehouseWindow, SelectWarehouseParams>(null, serchParams) != 1)
+                    if (this.DoModal<OuterWarehouseWindow, SelectWarehouseParams>(null, serchParams) != IDOK)
                     {
                         //弹出选择框,获取仓库id关联的调入仓库
                         return;
@@ -219,7 +219,7 @@ namespace LorreZo.Control
                     Status = new[] { 50, 60, 66, 70 },
                     RightWareType = 3
                 };
-                if (this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, searchParams) != 1)
+                if (this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, searchParams) != IDOK)
                 {
                     return;
                 }
@@ -248,7 +248,7 @@ namespace LorreZo.Control
                     StockinStatus = new int[] { 0, 1, 5 },
                     WarehouseType = 2
                 };
-                if (this.DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, searchParams) != 1)
+                if (this.DoModal<PurchaseOrderSelectWindow, PurchaseOrderSelectParams>(null, searchParams) != IDOK)
                 {
                     return;
                 }
@@ -312,7 +312,7 @@ namespace LorreZo.Control
                     NotAllowWms = true
                 };
 
-                if (this.DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, searchParams) != 1)
+                if (this.DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, searchParams) != IDOK)
                 {
                     return;
                 }
@@ -389,7 +389,7 @@ namespace LorreZo.Control
             }
 
             var searchParams = new GoodsSuiteSelectParams();
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, searchParams) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, searchParams) == IDOK)
             {
                 List<GoodsSuiteBriefInfo> suiteInfos = new List<GoodsSuiteBriefInfo>();
                 List<decimal> numbers = new List<decimal>();
@@ -414,7 +414,7 @@ namespace LorreZo.Control
                 ShowSelectedSuite = true,
                 WithNumber = true
             };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, searchParams) != 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, searchParams) != IDOK)
             {
                 return;
             }
@@ -468,7 +468,7 @@ namespace LorreZo.Control
                 WarehouseSearch = true,
                 WarehouseId = warehouseId
             };
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, searchParams) != 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, searchParams) != IDOK)
             {
                 return;
             }
@@ -1009,7 +1009,7 @@ namespace LorreZo.Control
             bool defect = tr.Field("defect").BoolValue;
 
             var searchParams = new StockBatchSelectParams { WarehouseId = warehouse_id, OtherBatch = false, SpecNo = spec_no, Defect = defect };
-            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, searchParams) == 1)
+            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, searchParams) == IDOK)
             {
                 btn_span.Q("[field='batch_no']").SetValue(searchParams.BatchNO);
                 if (searchParams.ExpireDate != null && !String.Empty.Equals(searchParams.ExpireDate))

@@ -189,7 +189,7 @@ namespace LorreZo.Control
                         Status = new int[] { 40, 46, 50 },
                         RightWareType = 2
                     };
-                if (this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, param, null) != 1)
+                if (this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, param, null) != IDOK)
                 {
                     return;
                 }
@@ -226,7 +226,7 @@ namespace LorreZo.Control
                         StockOutStatus = new int[] { 0, 1 },
                         WarehouseType = 2
                     };
-                if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, param, null) != 1)
+                if (this.DoModal<PurchaseReturnSelectWindow, PurchaseReturnSelectParams>(null, param, null) != IDOK)
                 {
                     return;
                 }
@@ -357,7 +357,7 @@ namespace LorreZo.Control
                 return;
             }
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams();
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param, null) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param, null) == IDOK)
             {
                 List<GoodsSuiteBriefInfo> infos = new List<GoodsSuiteBriefInfo>();
                 List<decimal> nums = new List<decimal>();
@@ -381,7 +381,7 @@ namespace LorreZo.Control
                 ShowSelectedSuite = true,
                 WithNumber = true
             };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param, null) != 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param, null) != IDOK)
             {
                 return;
             }
@@ -457,7 +457,7 @@ namespace LorreZo.Control
                 WarehouseId = warehouseId,
                 WithNumber = true
             };
-            if (this.DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, param, null) != 1)
+            if (this.DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, param, null) != IDOK)
             {
                 return;
             }
@@ -1050,7 +1050,7 @@ namespace LorreZo.Control
                         SpecNo = specNo,
                         Defect = defect
                     };
-            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param, null) == 1)
+            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, param, null) == IDOK)
             {
                 p.Q("[field='batch_no']").SetValue(param.BatchNO);
                 if (param.ExpireDate != null && !String.Empty.Equals(param.ExpireDate)) 

@@ -71,7 +71,7 @@ namespace LorreZo.Control
         void OnClickNew()
         {
             // A result of 1 means the editor saved, so only then is the list reloaded.
-            if (this.DoModal<StockPdSettleWindow, int>(null, 0) == 1)
+            if (this.DoModal<StockPdSettleWindow, int>(null, 0) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }
@@ -93,7 +93,7 @@ namespace LorreZo.Control
                 Alert("结算单状态不是'编辑中'");
                 return;
             }
-            if (this.DoModal<StockPdSettleWindow, int>(null, el.RecId()) == 1)
+            if (this.DoModal<StockPdSettleWindow, int>(null, el.RecId()) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }

@@ -65,7 +65,7 @@ namespace LorreZo.Control
             param.Status = new int[] { 35 };
 
             //打开盘点单选择
-            if (this.DoModal<StockPdSelectWindow, StockPdSelectParams>(null, param) != 1) return;
+            if (this.DoModal<StockPdSelectWindow, StockPdSelectParams>(null, param) != IDOK) return;
             // The picked count id drives every later bind and the save; the zero checks in other
             // handlers rely on it being set here.
             pdOrderId = param.PdID;
@@ -145,7 +145,7 @@ namespace LorreZo.Control
             var args = new CurrentObjectMapParams();
 
             //打开往来单位选择
-            if (this.DoModal<CurrentObjectMapWindow, CurrentObjectMapParams>(null, args) != 1) return;
+            if (this.DoModal<CurrentObjectMapWindow, CurrentObjectMapParams>(null, args) != IDOK) return;
 
             //判断是否已选择了往来单位
             var ret = compensateList.Q(string.Format("tr[data-object_id={0}]", args.CurrentObjectId));

@@ -128,7 +128,7 @@ namespace LorreZo.Control
                 ColumnName = "商家编码",
                 MaxCharCount = 39,
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 var queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 var pdMode = Q("#sel_pd_mode").IntegerValue;
@@ -165,7 +165,7 @@ namespace LorreZo.Control
                 ColumnName = "货位编号",
                 MaxCharCount = 39,
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 var queryParams = this.ToQueryParam(".flat_bar", "[qp]");
                 queryParams.Add("no_list", p.ColumnData);

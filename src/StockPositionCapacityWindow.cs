@@ -92,7 +92,7 @@ namespace LorreZo.Control {
 			}
 
 			GoodsSpecSelectParams param = new GoodsSpecSelectParams();
-			if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) != 1) {
+			if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) != IDOK) {
 				return;
 			}
 

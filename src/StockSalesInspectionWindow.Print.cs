@@ -511,7 +511,7 @@ namespace LorreZo.Control
         private void OnPrintTagsTemplate()
         {
             // The result is not used further; the dialog only edits the settings.
-            if (DoModal("StockSalesPrintTagsTemplateWindow", null, null) == 1)
+            if (DoModal("StockSalesPrintTagsTemplateWindow", null, null) == IDOK)
                 return;
         }
 

@@ -729,7 +729,7 @@ namespace LorreZo.Control
         [Click("#btn_escale_setting")]
         private void OnClickEscaleSetting()
         {
-            if (DoModal<EScaleSettingWindow, bool>() == 1)
+            if (DoModal<EScaleSettingWindow, bool>() == IDOK)
             {
                 if (!ElectronicScale.Advise(Hwnd(true), (Action<decimal>)WeightChanged))
                 {

@@ -373,7 +373,7 @@ namespace LorreZo.Control
             if (reportType > 0)
             {
                 param.ReportType = reportType;
-                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) != 1)
+                if (DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) != IDOK)
                 {
                     return;
                 }

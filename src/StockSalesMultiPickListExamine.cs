@@ -822,7 +822,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_auto_pack_setting")]
         void OnClickPackScaleSetting()
         {
-            if (this.DoModal<AutoPackSettingWindow, bool>(null, false) == 1)
+            if (this.DoModal<AutoPackSettingWindow, bool>(null, false) == IDOK)
             {
                 // Settings are read again only when the dialog returns 1. An existing machine
                 // connection keeps the port and path it was opened with.

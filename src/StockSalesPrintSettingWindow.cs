@@ -81,7 +81,7 @@ namespace LorreZo.Control
             // LogisticsId is set only here because the silent path reads carrier settings straight
             // from the logisticsId argument.
             args.LogisticsId = logisticsId;
-            if (DoModal<StockSalesPrintSettingWindow, StockSalesPrintSettingParams>(win, null, args) != 1)
+            if (DoModal<StockSalesPrintSettingWindow, StockSalesPrintSettingParams>(win, null, args) != IDOK)
             {
                 return null;
             }

@@ -37,7 +37,7 @@ namespace LorreZo.Control
         [Click("#btn_print_setting")]
         void OnPrintTemplate()
         {
-            if (DoModal("StockSalesPrintTagsTemplateWindow") == 1) return;
+            if (DoModal("StockSalesPrintTagsTemplateWindow") == IDOK) return;
         }
 
         //全部打印

@@ -31,7 +31,7 @@ namespace LorreZo.Control
                 Title = "清除已有物流并获取子母单",
                 Value = false
             };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { decimalInput, parentWaybill }) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { decimalInput, parentWaybill }) == IDOK)
             {
                 var decimalValue = decimalInput.Value;
 
@@ -255,7 +255,7 @@ namespace LorreZo.Control
                 },
                 Title = "选择标旗",
             };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { text, flag }) == 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { text, flag }) == IDOK)
             {
                 string value = text.Value;
                 // Option 0 ("do not write back") becomes -1 and colour options 1 to 6 become 0 to

@@ -80,7 +80,7 @@ namespace LorreZo.Control
                 };
                 // A dialog result other than 1 means the user cancelled, and nothing is sent to
                 // the server.
-                if (this.DoModal<chooseZoneSequenceWindow, chooseZoneSequenceParams>(null, param) != 1)
+                if (this.DoModal<chooseZoneSequenceWindow, chooseZoneSequenceParams>(null, param) != IDOK)
                     return ;
                 zoneIds = param.ZoneIds;
             }
@@ -90,7 +90,7 @@ namespace LorreZo.Control
                 {
                     WarehouseId = warehouseIds[0]
                 };
-                if (this.DoModal<ZoneSelectWindow, ZoneSelectParams>(null, param) != 1)
+                if (this.DoModal<ZoneSelectWindow, ZoneSelectParams>(null, param) != IDOK)
                     return ;
                 var zoneId = param.ZoneId;
                 zoneIds.Add(zoneId);
@@ -196,7 +196,7 @@ namespace LorreZo.Control
             string pwdstr = string.Empty;
             // If the password dialog is cancelled, pwdstr stays empty and the action goes on as an
             // ordinary checkout rather than stopping.
-            if (isForceCheckout && DoModal<TextInputWindow, InputField[]>(null, new InputField[]{pwd}) == 1)
+            if (isForceCheckout && DoModal<TextInputWindow, InputField[]>(null, new InputField[]{pwd}) == IDOK)
             {
                 pwdstr = pwd.Value;
             }
@@ -264,7 +264,7 @@ namespace LorreZo.Control
                             new KeyValuePair<int, string>(0, "无包装") },
                         Value = -1
                     };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { weighParam, inputPack }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { weighParam, inputPack }) != IDOK)
             {
                 return;
             }
@@ -310,7 +310,7 @@ namespace LorreZo.Control
             }
             // The dialog opens with 0.1 already filled in.
             var postcost = new DecimalInput() { Title = "称重预估邮资:", Value = 0.1m };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { postcost }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { postcost }) != IDOK)
             {
                 return;
             }
@@ -628,7 +628,7 @@ namespace LorreZo.Control
                     }
                     var pwd = new TextInput(){Title="请输入强制发货的密码:", Password=true};
                     // The password dialog is owned by the error window, so it opens above it.
-                    if (DoModal<TextInputWindow, InputField[]>(self, null, new InputField[] { pwd }) == 1)
+                    if (DoModal<TextInputWindow, InputField[]>(self, null, new InputField[] { pwd }) == IDOK)
                     {
                         var forcePwd = pwd.Value;
                         RowSet Rows;
@@ -693,7 +693,7 @@ namespace LorreZo.Control
             // stops the sync.
             if (logisticsSyncOfflineAlert == string.Empty || !logisticsSyncOfflineAlert.Equals("no_alert"))
             {
-                if (this.DoModal<SalesLogisticsSyncOfflineAlertWindow, object>(null, new object()) != 1)
+                if (this.DoModal<SalesLogisticsSyncOfflineAlertWindow, object>(null, new object()) != IDOK)
                     return;
             }
 
@@ -701,7 +701,7 @@ namespace LorreZo.Control
             if (result.Count > 0)
             {
                 // Failures are shown in their own window, not the shared error list.
-                if (this.DoModal<SalesLogisticsSyncOfflineWindow, IList<object>>(null, result) == 1)
+                if (this.DoModal<SalesLogisticsSyncOfflineWindow, IList<object>>(null, result) == IDOK)
                 {
                     return ;
                 }
@@ -761,7 +761,7 @@ namespace LorreZo.Control
                 Type = OPER_REASON_TYPE.SALES_REVERT,
                 AllowZero = true
             };
-            if(DoModal<RejectedCheckWindow, RejectedCheckParams>(null, param) != 1)
+            if(DoModal<RejectedCheckWindow, RejectedCheckParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -905,7 +905,7 @@ namespace LorreZo.Control
             else
             {
                 var pwd = new TextInput(){Title="请输入强制驳回密码:", Password=true};
-                var isConfirm = DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwd }) == 1;
+                var isConfirm = DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwd }) == IDOK;
                 doRevert = isConfirm;
                 // A cancelled prompt returns an empty string with doRevert false, so the caller
                 // sends nothing.

@@ -57,7 +57,7 @@ namespace LorreZo.Control
                     Value = 0,
                     BindArgs = new Object[] { stockoutIds }
                 };
-                if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { selectInput }) == 1)
+                if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { selectInput }) == IDOK)
                 {
                     selectedSpecId = selectInput.Value;
                 }

@@ -354,7 +354,7 @@ namespace LorreZo.Control
                         PrepareTemplate = templates.PrepareTemplate,
                         GetPrintData = getPrintData
                     };
-                    if (DoModal<PrintPreviewWindow, PrintPreviewParams>(owner, null, prams, null) != 1)
+                    if (DoModal<PrintPreviewWindow, PrintPreviewParams>(owner, null, prams, null) != IDOK)
                         break;
                     // A confirmed preview falls through to the print case; closing it with
                     // anything other than 1 cancels printing.
@@ -372,7 +372,7 @@ namespace LorreZo.Control
             if (!getWarehouseId(true))
                 return;
 
-            if (this.DoModal("StockSalesPrintTagsTemplateWindow") == 1)
+            if (this.DoModal("StockSalesPrintTagsTemplateWindow") == IDOK)
                 return;
         }
 
@@ -389,7 +389,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            if (this.DoModal<StockSalesPrintTagsWindow, List<int>>(null, stockoutIds) == 1)
+            if (this.DoModal<StockSalesPrintTagsWindow, List<int>>(null, stockoutIds) == IDOK)
                 return;
         }
 

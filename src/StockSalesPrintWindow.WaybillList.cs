@@ -345,7 +345,7 @@ namespace LorreZo.Control
             }
             // Only rows of selected trades are refreshed, and only when the dialog confirms with
             // 1.
-            if (DoModal<StockSalesPrintStatusWindow, List<int>>(null, ids) == 1)
+            if (DoModal<StockSalesPrintStatusWindow, List<int>>(null, ids) == IDOK)
             {
                 RefreshSelectedTrades(ids);
             }
@@ -476,7 +476,7 @@ namespace LorreZo.Control
                 Type = 1,
                 OrderId = orderId
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, parameter) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, parameter) == IDOK)
             {
                 // Updates note_count on every trade row of the same source order and on the detail
                 // field, so the counts match without a full reload.
@@ -505,7 +505,7 @@ namespace LorreZo.Control
                 NoteRecId = li.RecId(),
                 Message = li.Field("message").Text
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, parameter) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, parameter) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -542,7 +542,7 @@ namespace LorreZo.Control
                 stockoutID = logisticsId,
                 freeMode = true,
             };
-            if (DoModal<StockSalesMultiLogisticsWindow, StockSalesMultiLogisticsInfo>(null, args) == 1)
+            if (DoModal<StockSalesMultiLogisticsWindow, StockSalesMultiLogisticsInfo>(null, args) == IDOK)
             {
                 int logisticCount = (int)DB.Call("sales.TradeQuery.getLogisticsNum", logistics.GetData("src_order_id", 0));
                 // The count is shown only when there is more than one waybill. A count of 1 shows
@@ -595,7 +595,7 @@ namespace LorreZo.Control
             };
 
             // The lists are refreshed after the dialog even if it was cancelled.
-            if (DoModal<BatchGetMultiLogisticsWindow, BatchGetMultiLogisticsArgs>(null, args) == 1)
+            if (DoModal<BatchGetMultiLogisticsWindow, BatchGetMultiLogisticsArgs>(null, args) == IDOK)
             {
                 if (args.errorList != null && args.errorList.Count > 0)
                 {
@@ -649,7 +649,7 @@ namespace LorreZo.Control
                 stockoutID = logisticsId,
                 freeMode = true,
             };
-            if (DoModal<StockSalesMultiLogisticsWindow, StockSalesMultiLogisticsInfo>(null, args) == 1)
+            if (DoModal<StockSalesMultiLogisticsWindow, StockSalesMultiLogisticsInfo>(null, args) == IDOK)
             {
                 // Unlike the add button, this one refreshes only the count and the waybill list,
                 // not the trade row.
@@ -721,7 +721,7 @@ namespace LorreZo.Control
                 Options = new List<KeyValuePair<int, string>> { new KeyValuePair<int, string>(0, "无") },
                 Value = oldPackageID
             };
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { packageInput }) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { packageInput }) == IDOK)
             {
                 // Picking the same package is a no-op. Choosing 0 clears the package and needs
                 // confirmation.
@@ -798,7 +798,7 @@ namespace LorreZo.Control
                 Options = sonOrder,
                 Value = 0
             };
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { numInput, sonSel }) == 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { numInput, sonSel }) == IDOK)
             {
                 decimal moveNum = numInput.Value;
                 // A quantity of 0 or no target (key 0) stops the move. The number is then looked
@@ -844,7 +844,7 @@ namespace LorreZo.Control
                     // If the password dialog is cancelled, checkout is still called with an empty
                     // password.
                     string password = String.Empty;
-                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == 1)
+                    if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) == IDOK)
                     {
                         password = input.Value;
                     }
@@ -871,7 +871,7 @@ namespace LorreZo.Control
                         self.Alert("请选择订单");
                         return;
                     }
-                    if (DoModal<StockSalesPrintStatusWindow, List<int>>(self, null, oids, null) == 1)
+                    if (DoModal<StockSalesPrintStatusWindow, List<int>>(self, null, oids, null) == IDOK)
                     {
                         RefreshSelectedTrades(oids, false);
                     }

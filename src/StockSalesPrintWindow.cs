@@ -316,7 +316,7 @@ namespace LorreZo.Control
             areaSelectParams.Title = "省市区选择";
             areaSelectParams.SelectedArea = this.receiverArea;
             areaSelectParams.allArea = this.allArea;
-            if (DoModal<AreaSelectNewWindow, AreaSelectNewParams>(null, areaSelectParams) == 1)
+            if (DoModal<AreaSelectNewWindow, AreaSelectNewParams>(null, areaSelectParams) == IDOK)
             {
                 this.receiverArea = areaSelectParams.SelectedArea;
                 this.allArea = areaSelectParams.allArea;
@@ -540,7 +540,7 @@ namespace LorreZo.Control
             }
 
             TradeRemarkParams param = new TradeRemarkParams() { TradeIds = new List<int>() { srcOrderId }, Remark = Q("#print_remark").StringValue };
-            if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, param) == 1)
+            if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, param) == IDOK)
             {
                 if (param.Errorlist != null && param.Errorlist.Count > 0)
                 {
@@ -578,7 +578,7 @@ namespace LorreZo.Control
             this.BatchForce<Dictionary<string, object>>((string forcePwd) =>
             {
                 TradeRemarkParams param = new TradeRemarkParams() { TradeIds = tradeIds, BatchForcePwd = forcePwd };
-                if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, param) == 1)
+                if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, param) == IDOK)
                 {
                     if (param.Errorlist != null && param.Errorlist.Count > 0)
                     {

@@ -175,7 +175,7 @@ namespace LorreZo.Control
                 Type = OPER_REASON_TYPE.SALES_REVERT,
                 AllowZero = true
             };
-            if (this.DoModal<RejectedCheckWindow, RejectedCheckParams>(null, args, null) != 1)
+            if (this.DoModal<RejectedCheckWindow, RejectedCheckParams>(null, args, null) != IDOK)
             {
                 return;
             }

@@ -2375,7 +2375,7 @@ namespace LorreZo.Control
                     ,
                     basketsSeq = stockoutSpecInfoAll[stockoutId].index
                 };
-                if (DoModal<StockSalesMarkLackWindow, StockSalesMarkLackParams>(null, param) == 1)
+                if (DoModal<StockSalesMarkLackWindow, StockSalesMarkLackParams>(null, param) == IDOK)
                 {
                     markLackGoods(stockoutId, param.sortCount);
                 }

@@ -942,7 +942,7 @@ namespace LorreZo.Control
             if (reportType > 0)
             {
                 DecryptSettingParam param = new DecryptSettingParam() { ReportType = reportType };
-                if(this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == 1)
+                if(this.DoModal<DecryptSettingWindow, DecryptSettingParam>(null, param) == IDOK)
                 {
                     decryptType = param.DecryptType;
                     expireDate = param.ExpireDate;
@@ -1381,7 +1381,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_voice_setting")]
         void OnClickVoiceSetting()
         {
-            if (this.DoModal<WeightVoiceSettingWindow, bool>(null) == 1)
+            if (this.DoModal<WeightVoiceSettingWindow, bool>(null) == IDOK)
             {
                 voiceSpeak = LDB.Cfg.Get("weight_voice_use_new", 1);//是否清空称重语音
                 voiceSpeakRate = LDB.Cfg.Get("weight_voice_rate", 0);
@@ -1414,7 +1414,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_escale_setting")]
         void OnClickEscaleSetting()
         {
-            if (this.DoModal<EScaleSettingWindow, bool>(null) == 1)
+            if (this.DoModal<EScaleSettingWindow, bool>(null) == IDOK)
             {
                 if (!ElectronicScale.Advise(Hwnd(), (Action<decimal>)this.WeightChanged))
                 {
@@ -1431,7 +1431,7 @@ namespace LorreZo.Control
         [Htmlayout.Click("#btn_auto_scale_setting")]
         void OnClickAutoScaleSetting()
         {
-            if (this.DoModal<AutoScaleSettingWindow, bool>(null) == 1)
+            if (this.DoModal<AutoScaleSettingWindow, bool>(null) == IDOK)
             {
                 webPort = LDB.Cfg.Get("auto_scale_web_post", 10001);
                 webLogisticsNoName = LDB.Cfg.Get("auto_scale_web_logistics_no", "logisticsno");

@@ -204,7 +204,7 @@ namespace LorreZo.Control
             RejectedCheckParams rp = new RejectedCheckParams();
             rp.Type = OPER_REASON_TYPE.SALES_REVERT;
             rp.AllowZero = true;
-            if (DoModal<RejectedCheckWindow, RejectedCheckParams>(null, rp) != 1)
+            if (DoModal<RejectedCheckWindow, RejectedCheckParams>(null, rp) != IDOK)
                 return;
 
             MakeStockoutOrderRevert(selectedRowsId, rp.ReasonID, null, rp.RevertToType, rp.IsReleaseReserve);
@@ -274,7 +274,7 @@ namespace LorreZo.Control
             }
 
             TextInput passwordInput = new TextInput(){ Title = "请输入强制驳回密码:", Password=true};
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { passwordInput }) == 1)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { passwordInput }) == IDOK)
             {
                 this.doRevert = true;
                 return passwordInput.Value;

@@ -88,7 +88,7 @@ namespace LorreZo.Control
             }
             // GoodsType 1 limits the picker to one kind of goods.
             var args = new GoodsSpecSelectParams { GoodsType = 1 };
-            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, args) == 1)
+            if (DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, args) == IDOK)
             {
                 GoodsSpecBriefInfo info = args.SpecInfo;
                 bindEl.SetData("spec_id", info.SpecId);

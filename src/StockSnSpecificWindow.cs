@@ -102,7 +102,7 @@ namespace LorreZo.Control
                 ColumnName = columnName,
                 MaxCharCount = maxCharCount
             };            
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, excelColumParam) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, excelColumParam) == IDOK)
             {
                 var parms = this.ToQueryParam(".flat_bar", "[qp]");
                 // no_list_type tells the query which column the imported list holds. The other

@@ -99,7 +99,7 @@ namespace LorreZo.Control
             };
             // Only a dialog result of 1 runs the search; cancelling leaves the current list as it
             // is.
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == IDOK)
             {
                 var filter = this.ToQueryParam(".flat_bar");
                 // no_list_type tells the query that no_list holds serial numbers; the other filter
@@ -189,7 +189,7 @@ namespace LorreZo.Control
                 { "status", status },
                 { "isBatch", false },
             };
-            if (DoModal<StockSnEditWindow, Dictionary<string, object>>(null, args) == 1)
+            if (DoModal<StockSnEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {   
                 Q("#stock_goods_sn_list").DbRefresh();
             }
@@ -219,7 +219,7 @@ namespace LorreZo.Control
             {
                 { "recIds", recIds },
             };
-            if (DoModal<StockSnBatchEditWindow, Dictionary<string, object>>(null, args) == 1)
+            if (DoModal<StockSnBatchEditWindow, Dictionary<string, object>>(null, args) == IDOK)
             {
                 Q("#stock_goods_sn_list").DbRefresh();
             }

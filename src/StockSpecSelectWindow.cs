@@ -87,7 +87,7 @@ namespace LorreZo.Control
         private void OnClickSearchBySpecNo()
         {
             var param = new ExcelColumnImportParams { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // Only the warehouse, the imported codes and the rule that hides defective stock go
                 // into this query, so filters typed into the search bar are ignored.
@@ -108,7 +108,7 @@ namespace LorreZo.Control
         private void OnClickSearchByGoodsNo()
         {
             var param = new ExcelColumnImportParams { Title = "导入货品编码", ColumnName = "货品编码", MaxCharCount = 39 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 var cond = new Dictionary<string, object> {
                     { "warehouse_id", args.WarehouseId > 0 ? args.WarehouseId : (int)Q("#warehouse_id").DecimalValue },

@@ -302,7 +302,7 @@ namespace LorreZo.Control
 
 
             // Anything but 1 from the input dialog means cancelled, so nothing is updated.
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { selectInput, selectInput2 }) != 1) return;
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { selectInput, selectInput2 }) != IDOK) return;
 
             int coopNo = selectInput.Value;
             int[] provinceId = selectInput2.Value;

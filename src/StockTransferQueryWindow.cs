@@ -155,7 +155,7 @@ namespace LorreZo.Control
 				mode = 5;
 			}
 			if (mode >= 5 && mode <= 10) {
-				if (this.DoModal<FastStockTransferWindow, int>(null, orderId) == 1) {
+				if (this.DoModal<FastStockTransferWindow, int>(null, orderId) == IDOK) {
 					RefreshSelectedOrders(new List<int> { orderId});
 					this.Q("#order_detail_list").DbRefresh();
 					this.Q("#stockout_order_list").DbRefresh();
@@ -163,14 +163,14 @@ namespace LorreZo.Control
 					this.Q("#note_list").DbRefresh();
 				}
 			} else if(mode == 4 || mode == 12) {
-				if (this.DoModal<StockOuterTransferNewWindow, int>(null, orderId) == 1) {
+				if (this.DoModal<StockOuterTransferNewWindow, int>(null, orderId) == IDOK) {
 					RefreshSelectedOrders(new List<int> { orderId });
 					this.Q("#order_detail_list").DbRefresh();
 					this.Q("#stockout_order_list").DbRefresh();
 					this.Q("#stockin_order_list").DbRefresh();
 					this.Q("#note_list").DbRefresh();
 				}
-			}else if (this.DoModal<StockTransferWindow, int>(null, orderId) == 1) {
+			}else if (this.DoModal<StockTransferWindow, int>(null, orderId) == IDOK) {
 				RefreshSelectedOrders(new List<int> { orderId });
 				this.Q("#order_detail_list").DbRefresh();
 				this.Q("#stockout_order_list").DbRefresh();
@@ -219,7 +219,7 @@ namespace LorreZo.Control
 			var input = new TextInput {
 				Title = "请输入追加备注:"
 			};
-			if (this.DoModal<TextInputWindow, InputField[]>(null, new[] { input }) != 1) {
+			if (this.DoModal<TextInputWindow, InputField[]>(null, new[] { input }) != IDOK) {
 				return;
 			}
 			var note = input.Value.Trim();
@@ -568,7 +568,7 @@ namespace LorreZo.Control
 						{ heighTitle = " 请输入货位强制审核密码 ", Title = "请输入货位强制审核密码", Password = true };
 					if (showPositionInput)
 					{
-						if(this.DoModal<TextInputWindow, InputField[]>(null, new[] { inputPositionPwdField }) != 1)
+						if(this.DoModal<TextInputWindow, InputField[]>(null, new[] { inputPositionPwdField }) != IDOK)
 						{
 							forceCheckPwd = string.Empty;
 							forcePositionPwd = string.Empty;
@@ -579,7 +579,7 @@ namespace LorreZo.Control
 						}
 					} else
 					{
-						if(this.DoModal<TextInputWindow, InputField[]>(null, new[] { inputPwdField }) != 1)
+						if(this.DoModal<TextInputWindow, InputField[]>(null, new[] { inputPwdField }) != IDOK)
 						{
 							forceCheckPwd = string.Empty;
 							forcePositionPwd = string.Empty;
@@ -695,7 +695,7 @@ namespace LorreZo.Control
 				Type = 2,
 				OrderId = orderId
 			};
-			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, p) == 1) {
+			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, p) == IDOK) {
 				// Updates the row's cached count in place so later row clicks show the new count
 				// without a reload.
 				this.Q($"#order_list > tr[rec_id={orderId}]").SetData("note_count", p.NoteCount);
@@ -717,7 +717,7 @@ namespace LorreZo.Control
 				NoteRecId = i.RecId(),
 				Message = i.Field("message").Text
 			};
-			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, p) == 1) {
+			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, p) == IDOK) {
 				this.Q("#note_list").DbRefresh();
 			}
 		}
@@ -776,7 +776,7 @@ namespace LorreZo.Control
 			p.objectId = i.GetData("logistics_id", 0);
 			p.objectName = i.Field("logistics_name").StringValue;
 			p.objectType = 4;
-			if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, p) != 1) {
+			if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, p) != IDOK) {
 				return;
 			}
 		}
@@ -848,7 +848,7 @@ namespace LorreZo.Control
 
 			var stock = new CheckInput { Title = "推送出库单", Value = true };
 			var stockIn = new CheckInput { Title = "推送入库单", Value = true };
-			if (this.DoModal<TextInputWindow, InputField[]>(null, new[] { stock, stockIn }) != 1) {
+			if (this.DoModal<TextInputWindow, InputField[]>(null, new[] { stock, stockIn }) != IDOK) {
 				return;
 			}
 
@@ -871,7 +871,7 @@ namespace LorreZo.Control
 
 			var stock = new CheckInput {  Title = "撤回出库单", Value = true };
 			var transfer_id = new CheckInput {  Title = "撤回入库单", Value = true };
-			if (this.DoModal<TextInputWindow, InputField[]>(null, new[] { stock, transfer_id }) != 1) {
+			if (this.DoModal<TextInputWindow, InputField[]>(null, new[] { stock, transfer_id }) != IDOK) {
 				return;
 			}
 
@@ -884,7 +884,7 @@ namespace LorreZo.Control
 		[Click("#btn_export")]
 		private void OnClickExport()
 		{
-			if (this.DoModal("ExportStockTransferWindow") == 1) {
+			if (this.DoModal("ExportStockTransferWindow") == IDOK) {
 				return;
 			}
 		}

@@ -66,7 +66,7 @@ namespace LorreZo.Control
         void OnClickSelect()
         {
             StockTransferSelectParams selectParams = new StockTransferSelectParams { Settleable = true };
-            if (this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, selectParams, null) != 1) return;
+            if (this.DoModal<StockTransferSelectWindow, StockTransferSelectParams>(null, selectParams, null) != IDOK) return;
             transferOrderId = selectParams.TransferId;
             this.Field("transfer_no").SetValue(selectParams.TransferNo, true);
             this.Field("from_warehouse_id").SetValue(selectParams.FromWarehouseId, true);

@@ -168,7 +168,7 @@ namespace LorreZo.Control
                 MaxRowCount = 3000,
             };
 
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, modelParam) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, modelParam) == IDOK)
             {
                     Dictionary<string, object> QP = this.ToQueryParam(".flat_bar", "[qp]");
                     QP.Add("group_type", type);

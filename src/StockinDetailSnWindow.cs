@@ -58,7 +58,7 @@ namespace LorreZo.Control
                 ColumnName = "序列号编码",
                 MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == IDOK)
             {
                 var filter = this.ToQueryParam(".flat_bar");
                 // The imported serial list narrows the normal filter; it does not replace it.

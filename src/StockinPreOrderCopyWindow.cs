@@ -175,7 +175,7 @@ namespace LorreZo.Control
         void OnSelectCustomer()
         {
             CustomerSelectParams p = new CustomerSelectParams();
-            if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, p) != 1)
+            if (DoModal<CustomerSelectWindow, CustomerSelectParams>(null, p) != IDOK)
                 return;
             Row customerRow; 
             //选择用户地址时用户的基本信息及对订单的影响

@@ -59,7 +59,7 @@ namespace LorreZo.Control
                 ColumnName = "序列号编码",
                 MaxCharCount = 39
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, args) == IDOK)
             {
                 var filter = this.ToQueryParam(".flat_bar");
                 // no_list_type sn_no marks no_list as serial codes, each at most 39 characters as

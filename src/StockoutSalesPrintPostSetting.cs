@@ -313,7 +313,7 @@ namespace LorreZo.Control
             // together.
             templateArgs.templateKey = args.picklist + args.sendbill;
 
-            if (DoModal<PrintSettingTemplate, PrintSettingTemplateParams>(initParams: templateArgs) != 1)
+            if (DoModal<PrintSettingTemplate, PrintSettingTemplateParams>(initParams: templateArgs) != IDOK)
             {
                 return;
             }
@@ -384,7 +384,7 @@ namespace LorreZo.Control
             TextInput input = new TextInput();
             input.Title = "设置模板名称";
             input.Trim = true;
-            if (DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { input }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(initParams: new InputField[] { input }) != IDOK)
             {
                 return;
             }

@@ -716,7 +716,7 @@ namespace LorreZo.Control
                 Title = "选择收件人地区",
                 SelectedArea = addressList
             };
-            if (this.DoModal<AreaSelectWindow, AreaSelectParams>(null, param) == 1)
+            if (this.DoModal<AreaSelectWindow, AreaSelectParams>(null, param) == IDOK)
             {
                 List<int> areaIdList = new List<int>();
                 foreach (AddressItem addressItem in param.SelectedArea)
@@ -755,7 +755,7 @@ namespace LorreZo.Control
                 AllowEmpty = true,
                 IsFlowChart = true
             };
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 // An empty selection is saved as an empty string, and OnSave treats that as a
                 // missing condition.
@@ -800,7 +800,7 @@ namespace LorreZo.Control
                 SpecIds = specIdList,
                 Numbers = specNumList
             };
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 List<object> ol = new List<object>();
                 for (int i = 0; i < param.SpecIds.Count; i++)
@@ -848,7 +848,7 @@ namespace LorreZo.Control
                 SelectedSuiteIdList = idsList,
                 type = 1
             };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 List<int> sIds = new List<int>();
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
@@ -893,7 +893,7 @@ namespace LorreZo.Control
                 SelectedSuiteIdList = idsList,
                 type = 1
             };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 List<int> sIds = new List<int>();
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
@@ -944,7 +944,7 @@ namespace LorreZo.Control
                 WithNumber = true,
                 Numbers = specNumList
             };
-            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1)
+            if (this.DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 List<object> ol = new List<object>();
                 for (int i = 0; i < param.SuiteInfoList.Count; i++)
@@ -1355,7 +1355,7 @@ namespace LorreZo.Control
                     probabilitys = nowPossibilityList
                 };
 
-                if (this.DoModal<SelectProBabilityWindow, SelectProBabilityParam>(null, param) == 1)
+                if (this.DoModal<SelectProBabilityWindow, SelectProBabilityParam>(null, param) == IDOK)
                 {
                     List<object> ol = new List<object>();
                     for (int i = 0; i < param.ids.Count; i++)
@@ -1398,7 +1398,7 @@ namespace LorreZo.Control
                     maxCount = maxAppointCount,
                     ids = nowList
                 };
-                if (this.DoModal<SelectSortWindow, SelectSortParam>(null, param) == 1)
+                if (this.DoModal<SelectSortWindow, SelectSortParam>(null, param) == IDOK)
                 {
                     Q("#appoint_warehouse_list").SetAttr("select_value", string.Join(",", param.ids));
                     Q("#appoint_warehouse_list").SetAttr("select_type", select_type);
@@ -1430,7 +1430,7 @@ namespace LorreZo.Control
                 maxCount = maxAppointCount,
                 ids = nowList
             };
-            if (this.DoModal<SelectSortWindow, SelectSortParam>(null, param) == 1)
+            if (this.DoModal<SelectSortWindow, SelectSortParam>(null, param) == IDOK)
             {
                 Q("#appoint_logistics_list").SetAttr("select_value", string.Join(",", param.ids));
             }
@@ -1475,7 +1475,7 @@ namespace LorreZo.Control
             {
                 Multiple = true
             };
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param) == IDOK)
             {
                 List<int> specIdList = param.SpecIds;
 
@@ -1492,7 +1492,7 @@ namespace LorreZo.Control
         [Click("#add_change_priority_rule")]
         void AddChangePriorityRule()
         {
-            if (this.DoModal<ChangeGoodsByPrioritySelectWindow, object>(null, new object()) == 1)
+            if (this.DoModal<ChangeGoodsByPrioritySelectWindow, object>(null, new object()) == IDOK)
             {
 
             }
@@ -1507,7 +1507,7 @@ namespace LorreZo.Control
             TradeReplaceGoodsParams param = new TradeReplaceGoodsParams();
             param.justCollect = true;
 
-            if (this.DoModal<TradeBatchReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param) == 1)
+            if (this.DoModal<TradeBatchReplaceGoodsWindow, TradeReplaceGoodsParams>(null, param) == IDOK)
             {
                 Q("#old_goods_list").ListViewClear();
                 Q("#new_goods_list").ListViewClear();

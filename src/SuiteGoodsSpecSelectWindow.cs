@@ -100,7 +100,7 @@ namespace LorreZo.Control
                 ColumnName = "商家编码",
                 MaxCharCount = 39
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 Dictionary<string, object> form = this.ToQueryParam(".flat_bar");
                 form["no_list_type"] = "spec_no";
@@ -123,7 +123,7 @@ namespace LorreZo.Control
                 ColumnName = "条码",
                 MaxCharCount = 39
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 Dictionary<string, object> form = this.ToQueryParam(".flat_bar");
                 form["no_list_type"] = "barcode";
@@ -145,7 +145,7 @@ namespace LorreZo.Control
                 ColumnName = "货品编码",
                 MaxCharCount = 39
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 Dictionary<string, object> form = this.ToQueryParam(".flat_bar");
                 form["no_list_type"] = "goods_no";

@@ -145,7 +145,7 @@ namespace LorreZo.Control
             };
             // Any result other than 1 means the import dialog was not confirmed, so nothing is
             // searched.
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != IDOK)
             {
                 return;
             }
@@ -182,7 +182,7 @@ namespace LorreZo.Control
 
             InputField[] param = new InputField[] { select };
 
-            if (DoModal<GiftTextInputWindow, InputField[]>(null, param) != 1)
+            if (DoModal<GiftTextInputWindow, InputField[]>(null, param) != IDOK)
             {
                 return;
             }
@@ -236,7 +236,7 @@ namespace LorreZo.Control
 
             // Recalculation uses the plain TextInputWindow, so it does not show the note that
             // calculation leaves history and used counts alone.
-            if (DoModal<TextInputWindow, InputField[]>(null, param) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, param) != IDOK)
             {
                 return;
             }

@@ -57,7 +57,7 @@ namespace LorreZo.Control
                 WarehouseId = warehouseId
             };
             
-            if (DoModal<SupplyingCartEditWindow, SupplyingCartEditParams>(null, p) == 1)
+            if (DoModal<SupplyingCartEditWindow, SupplyingCartEditParams>(null, p) == IDOK)
             {
                 Q("#cart_list").DbRefresh();
             }
@@ -87,7 +87,7 @@ namespace LorreZo.Control
             };
             // The row is rebound after a save, and the list is reloaded whether the dialog saved
             // or not.
-            if (DoModal<SupplyingCartEditWindow, SupplyingCartEditParams>(null, p) == 1)
+            if (DoModal<SupplyingCartEditWindow, SupplyingCartEditParams>(null, p) == IDOK)
             {
                 e.Bind("wms.stockout.SupplyingCart.get", cartId);
             }

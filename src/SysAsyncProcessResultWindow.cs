@@ -47,7 +47,7 @@ namespace LorreZo.Control
                 param = new IntelProcessParams { Type = 2, RecordId = item.RecId() };
             }
             // The dialog is view-only, so its result changes nothing here.
-            if (DoModal<SysAsyncProcessChangeInfoWindow, IntelProcessParams>(null, param) != 1)
+            if (DoModal<SysAsyncProcessChangeInfoWindow, IntelProcessParams>(null, param) != IDOK)
             {
                 return;
             }

@@ -224,7 +224,7 @@ namespace LorreZo.Control
 			// Type 0 opens the editor for a new message and type 1 for an existing one, identified
 			// by rec_id.
 			var data = new Dictionary<string, object>() { ["type"] = 0 };
-			if (DoModal<NotificationEditWindow, Dictionary<string, object>>(null, data) == 1)
+			if (DoModal<NotificationEditWindow, Dictionary<string, object>>(null, data) == IDOK)
 				Q("#notification_list").DbRefresh();
 		}
 
@@ -240,7 +240,7 @@ namespace LorreZo.Control
 			}
 			int rec_id = row.RecId();
 			data["rec_id"] = rec_id;
-			if (DoModal<NotificationEditWindow, Dictionary<string, object>>(null, data) == 1)
+			if (DoModal<NotificationEditWindow, Dictionary<string, object>>(null, data) == IDOK)
 			{
 				// The edited row is rebound from the database and keeps its rec_id before the list
 				// reloads.

@@ -36,7 +36,7 @@ namespace LorreZo.Control
                 { "chat_id", 0 },
                 { "isDD",isDD}
             };
-            if (this.DoModal<GroupChatEditWindow,Dictionary<string,object>>(null, para) == 1)
+            if (this.DoModal<GroupChatEditWindow,Dictionary<string,object>>(null, para) == IDOK)
                 Q("#group_chat_list").DbRefresh();
         }
 
@@ -55,7 +55,7 @@ namespace LorreZo.Control
                 { "isDD",isDD}
             };
 
-            if (this.DoModal<GroupChatEditWindow, Dictionary<string, object>>(null, para) == 1)
+            if (this.DoModal<GroupChatEditWindow, Dictionary<string, object>>(null, para) == IDOK)
                 Q("#group_chat_list").DbRefresh();
         }
 

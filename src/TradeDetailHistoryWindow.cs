@@ -51,7 +51,7 @@ namespace LorreZo.Control {
             var importParams = new ExcelColumnImportParams();
             importParams.Title = "导入" + showName;
             importParams.ColumnName = showName;
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams, null) == 1) {
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams, null) == IDOK) {
                 // At most 3000 numbers, and any one over 40 characters stops the query, which
                 // usually means the separator was wrong.
                 if (importParams.ColumnData.Length > 3000) {

@@ -307,7 +307,7 @@ namespace LorreZo.Control {
             };
             // Only a result of 1 from the dialog runs the query; the imported list replaces the
             // query bar filters.
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams, null) == 1) {
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams, null) == IDOK) {
                 Dictionary<String, Object>  cond = new Dictionary<String, Object>();
                 cond.Add("import_no_type", type);
                 cond.Add("import_no_list", importParams.ColumnData); // 订单数组

@@ -89,7 +89,7 @@ namespace LorreZo.Control
                     inputs = new InputField[]{is_clear_gift}; 
                 }
                 // Any dialog result other than 1 cancels without calling the server.
-                if (DoModal<TextInputWindow, InputField[]>(null, inputs) != 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, inputs) != IDOK)
                 {
                     return;
                 }

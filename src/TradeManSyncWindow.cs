@@ -275,7 +275,7 @@ namespace LorreZo.Control
             };
             // A result of 1 means the import was confirmed. p.ColumnData is only read after that.
             // The import window caps the list at 100 rows of up to 50 characters each.
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) != 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) != IDOK)
             {
                 return;
             }

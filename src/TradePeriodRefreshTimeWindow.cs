@@ -42,7 +42,7 @@ namespace LorreZo.Control
             }
             var arg = new TradePeriodModifyParams { TaskId = task_tr.RecId() };
             // Reloads the list only when the dialog saved, that is returned 1.
-            if (DoModal<TradeModifyDeliverTimeWindow, TradePeriodModifyParams>(null, arg) == 1)
+            if (DoModal<TradeModifyDeliverTimeWindow, TradePeriodModifyParams>(null, arg) == IDOK)
             {
                 Q("#task_list").DbRefresh();
             }

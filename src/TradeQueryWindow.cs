@@ -173,7 +173,7 @@ namespace LorreZo.Control
             if (import_no_type == 1 || import_no_type == 2 || import_no_type == 3)//原始单号、物流单号、订单编号2W条
                 param.MaxRowCount = 20000;
 
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != IDOK)
                 return;
 
             // With usePageParam on, the imported numbers are filtered further by the current bar
@@ -200,7 +200,7 @@ namespace LorreZo.Control
 
                 // Confirming reruns the whole import for the same button, so each retry can show
                 // this dialog again until the user declines or nothing is missing.
-                if (DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, param2) == 1)
+                if (DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, param2) == IDOK)
                 {
                     Element btn = Q(String.Format("[id={0}]", id));
                     if (btn != null)
@@ -444,7 +444,7 @@ namespace LorreZo.Control
             };
             // Nothing is reverted unless the reason dialog returns 1; its reason, target type and
             // reserve choice go to every batch.
-            if (DoModal<RejectedCheckWindow, RejectedCheckParams>(null, data) != 1)
+            if (DoModal<RejectedCheckWindow, RejectedCheckParams>(null, data) != IDOK)
                 return;
             using (DB.Protect(true, 180000))
             {
@@ -495,7 +495,7 @@ namespace LorreZo.Control
                 Type = OPER_REASON_TYPE.SALES_REVERT
             };
 
-            if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, param) == 1)
+            if (DoModal<ReasonSelectWindow, ReasonSelectParams>(null, param) == IDOK)
                 return param.ReasonID;
 
             // Cancelling the reason dialog throws, so no reason id is ever returned for a
@@ -782,13 +782,13 @@ namespace LorreZo.Control
                     QueryParams = p.QueryParams,
                     idList = p.idList
                 };
-                if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, pp) != 1)
+                if (DoModal<TradePrintRemarkWindow, TradeRemarkParams>(null, pp) != IDOK)
                 {
                     return;
                 }
                 return;
             }
-            if (DoModal<TradeBatchOperateMainWindow, TradeBatchOperateMainParams>(null, p) != 1)
+            if (DoModal<TradeBatchOperateMainWindow, TradeBatchOperateMainParams>(null, p) != IDOK)
             {
                 return;
             }
@@ -811,7 +811,7 @@ namespace LorreZo.Control
                 }
             };
 
-            if (DoModal<Heigh2TextInputWindow, InputField[]>(null, new[] { import_no_type }) != 1)
+            if (DoModal<Heigh2TextInputWindow, InputField[]>(null, new[] { import_no_type }) != IDOK)
                 return null;
 
             var import_type = import_no_type.Value;
@@ -830,7 +830,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39,
                 MaxRowCount = MaxRowCount
             };
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) != IDOK)
                 return null;
 
 
@@ -897,7 +897,7 @@ namespace LorreZo.Control
         void OnClickBatchOperate_process()
         {
             TradeIntelProcessResultParams p = new TradeIntelProcessResultParams();
-            if (DoModal<TradeIntelProcessResultWindow, TradeIntelProcessResultParams>(null, p) != 1)
+            if (DoModal<TradeIntelProcessResultWindow, TradeIntelProcessResultParams>(null, p) != IDOK)
             {
                 return;
             }
@@ -1305,7 +1305,7 @@ namespace LorreZo.Control
             {
                 Title = "请输入取消分单的原因:"
             };
-            if (DoModal<TextInputWindow, InputField[]>(null, new[] { TxtInput }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new[] { TxtInput }) != IDOK)
                 return;
 
             var errList = (IList)DB.Call("sales.TradeEdit.tbDaiFaCancelDistribute", tradeIds,TxtInput.Value);
@@ -1352,7 +1352,7 @@ namespace LorreZo.Control
             }
 
             AutoWmsChooseWarehouseParams param = new AutoWmsChooseWarehouseParams();
-            if (DoModal<AutoWmsChooseWarehouseWindow, AutoWmsChooseWarehouseParams>(null, param) == 1)
+            if (DoModal<AutoWmsChooseWarehouseWindow, AutoWmsChooseWarehouseParams>(null, param) == IDOK)
             {
                 BatchProcess(tradeIds =>
                 {
@@ -1391,7 +1391,7 @@ namespace LorreZo.Control
                 Alert("未审核,未财审的订单不允许调整价格");
                 return;
             }
-            if(DoModal<GxPriceAdjustWindow, int>(null, tr.RecId()) == 1)
+            if(DoModal<GxPriceAdjustWindow, int>(null, tr.RecId()) == IDOK)
             {
                 Alert("价格调整成功");
             }
@@ -1427,7 +1427,7 @@ namespace LorreZo.Control
                 ConsignTimeCountdown = CountDownTime
             };
 
-            if (DoModal<GxTradeLogWindow, GxTradeLogParams>(null, param) == 1)
+            if (DoModal<GxTradeLogWindow, GxTradeLogParams>(null, param) == IDOK)
             {
 
             }

@@ -123,7 +123,7 @@ namespace LorreZo.Control
             }
             args.mode = 2;
             GoodsSuiteSelectParams param = new GoodsSuiteSelectParams() { Multiple = true };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1 && param.SuiteInfoList.Count > 0)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK && param.SuiteInfoList.Count > 0)
             {
                 AddSuite(param.SuiteInfoList);
             }

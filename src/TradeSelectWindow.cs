@@ -222,7 +222,7 @@ namespace LorreZo.Control
                 MaxRowCount = max
             };
 
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // Filter-bar values are added to an import search only when the
                 // batch_search_use_page_param setting is on.
@@ -249,7 +249,7 @@ namespace LorreZo.Control
                     var no_find_param = new ImportSelectLackParams();
                     no_find_param.msg = nofind;
                     // Confirming reopens the same import so the user can load the list again.
-                    if(DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, no_find_param) == 1)
+                    if(DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, no_find_param) == IDOK)
                     {
                         var ele = Q(string.Format("[id={0}]", id));
                         if(ele != null)

@@ -70,7 +70,7 @@ namespace LorreZo.Control
         {
 			
 			GoodsSuiteSelectParams param = new GoodsSuiteSelectParams { Multiple = false };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, param) == IDOK)
             {
                 // 选择货品成功
                 AddTradeGoods(param.SuiteInfo.SuiteId, 1);
@@ -229,7 +229,7 @@ namespace LorreZo.Control
             };
             // The name prompt refuses empty input and caps it at 40 characters; cancelling saves
             // nothing.
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { strategyNames }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { strategyNames }) != IDOK)
                 return;
 
             Dictionary<string, object> strategyInfo = new Dictionary<string, object>();

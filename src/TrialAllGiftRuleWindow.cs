@@ -43,7 +43,7 @@ namespace LorreZo.Control
             // Stock-limited, multi-select picker. With WithNumber set, Numbers[i] is the count for
             // SpecIds[i], so both lists are read by the same index.
             OmsGoodsSpecSelectParams spec_param = new OmsGoodsSpecSelectParams() { Multiple = true, WithNumber = true, queryMyWhStockSpec = true };
-            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, spec_param) == 1)
+            if (DoModal<OmsGoodsSpecSelectWindow, OmsGoodsSpecSelectParams>(null, spec_param) == IDOK)
             {
                 for (var i = 0; i < spec_param.SpecIds.Count; i++)
                 {
@@ -57,7 +57,7 @@ namespace LorreZo.Control
         {
             // Suite picker. Numbers[i] is the count chosen for SuiteInfoList[i].
             GoodsSuiteSelectParams suite_param = new GoodsSuiteSelectParams() { Multiple = true, ShowSelectedSuite = true, WithNumber = true };
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suite_param) == 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, suite_param) == IDOK)
             {
                 for (var i = 0; i < suite_param.SuiteInfoList.Count; i++)
                 {
@@ -322,7 +322,7 @@ namespace LorreZo.Control
             int ruleSetId = op.GetData("rule_set_id", 0).ToInteger();
 
             GiftRuleEditParams Stgpm = new GiftRuleEditParams() { RuleId = ruleId, Status = status, RuleSetId = ruleSetId };
-            if (DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, Stgpm) == 1)
+            if (DoModal<GiftRuleEditWindow, GiftRuleEditParams>(null, Stgpm) == IDOK)
             {
             }
         }

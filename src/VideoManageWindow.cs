@@ -526,7 +526,7 @@ namespace LorreZo.Control
                 Title = "请输入视频备注"
             };
             // Only a result of 1 (confirmed) saves the remark.
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark }) != IDOK)
             {
                 return;
             }

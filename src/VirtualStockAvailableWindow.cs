@@ -98,7 +98,7 @@ namespace LorreZo.Control {
 			};
 			// The filter bar is read again after the modal closes. The search_by_* marker tells
 			// the query which column the imported ColumnData holds.
-			if( 1 == DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams) ){
+			if( IDOK == DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, importParams) ){
 				var qp = this.ToQueryParam(".flat_bar");
 				if(searchType == "btn_search_by_spec_no"){
 					qp.Add("search_by_spec_no", 1);
@@ -145,7 +145,7 @@ namespace LorreZo.Control {
 			virtualWarehouseOrderObj.orderId = -1;
 			virtualWarehouseOrderObj.virWarehouseName = row.Field("vir_warehouse_name").StringValue;
 			virtualWarehouseOrderObj.isUpdateStockMethod = true;
-			if(DoModal(className: "VirtualWarehouseOrderEditWindow", initParams: virtualWarehouseOrderObj) == 1) {
+			if(DoModal(className: "VirtualWarehouseOrderEditWindow", initParams: virtualWarehouseOrderObj) == IDOK) {
 				Q("#all_goods_list").DbRefresh();				
 			}
 		}
@@ -169,7 +169,7 @@ namespace LorreZo.Control {
 			virtualWarehouseOrderObj.virWarehouseId = row.GetData("vir_waerhouse_id", 0).ToInteger();
 			virtualWarehouseOrderObj.sysWarehouseId = row.GetData("warehouse_id", 0).ToInteger();
 			virtualWarehouseOrderObj.specId = row.GetData("spec_id",0).ToInteger();
-			if(DoModal<VirtualStockChangeWindow, VirtualWarehouseOrderObj>(null, virtualWarehouseOrderObj) == 1) {
+			if(DoModal<VirtualStockChangeWindow, VirtualWarehouseOrderObj>(null, virtualWarehouseOrderObj) == IDOK) {
 				Q("#all_goods_list").DbRefresh();
 			}
 		}
@@ -185,7 +185,7 @@ namespace LorreZo.Control {
 			virtualWarehouseOrderObj.virWarehouseId = row.GetData("vir_waerhouse_id", 0).ToInteger();
 			virtualWarehouseOrderObj.sysWarehouseId = row.GetData("warehouse_id", 0).ToInteger();
 			virtualWarehouseOrderObj.specId = row.GetData("spec_id", 0).ToInteger();
-			if(DoModal<VirtualStockAlertWindow, VirtualWarehouseOrderObj>(null, virtualWarehouseOrderObj) == 1) {
+			if(DoModal<VirtualStockAlertWindow, VirtualWarehouseOrderObj>(null, virtualWarehouseOrderObj) == IDOK) {
 				// Alerts re-run the full search rather than only refreshing the list, so the grid
 				// reflects the current filters.
 				OnClickSearch();
@@ -254,7 +254,7 @@ namespace LorreZo.Control {
 			var row = Q("#all_goods_list").SelectedRow();
 			virtualWarehouseOrderObj.virWarehouseId = row.GetData("vir_waerhouse_id", 0).ToInteger();
 			virtualWarehouseOrderObj.specId = row.GetData("spec_id", 0).ToInteger();
-			if(DoModal<VirtualStockAllocationWindow, VirtualWarehouseOrderObj>(null, virtualWarehouseOrderObj) == 1) {
+			if(DoModal<VirtualStockAllocationWindow, VirtualWarehouseOrderObj>(null, virtualWarehouseOrderObj) == IDOK) {
 				OnClickSearch();
 			}
 		}
@@ -329,7 +329,7 @@ namespace LorreZo.Control {
 
 		[Click("#btn_lock_strategy")]
 		void OnClickStockLimit() {
-			if(DoModal<VirtualWarehouseLockStrategyWindow, object>(null, new object()) == 1) {
+			if(DoModal<VirtualWarehouseLockStrategyWindow, object>(null, new object()) == IDOK) {
 			}
 		}
 	}

@@ -206,7 +206,7 @@ namespace LorreZo.Control
                 Value = intValues
             };
 
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new[] { selectValues }) != 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new[] { selectValues }) != IDOK)
             {
                 return;
             }
@@ -265,7 +265,7 @@ namespace LorreZo.Control
                 Value = intValues
             };
 
-            if (DoModal<HeighTextInputWindow, InputField[]>(null, new[] { selectValues }) != 1)
+            if (DoModal<HeighTextInputWindow, InputField[]>(null, new[] { selectValues }) != IDOK)
             {
                 return;
             }

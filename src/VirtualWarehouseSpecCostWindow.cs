@@ -82,7 +82,7 @@ namespace LorreZo.Control
                 Value = cost
             };
             // Any result other than 1 means the input was cancelled and nothing is saved.
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { input }) != IDOK)
                 return;
 
             if (!Confirm("确定将单品成本修改为:" + input.Value))

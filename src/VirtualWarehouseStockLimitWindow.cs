@@ -54,7 +54,7 @@ namespace LorreZo.Control
             {
                 Multiple = true
             };
-            if( DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>( null, args ) == 1 ) {
+            if( DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>( null, args ) == IDOK ) {
                 // Only picked items that this lookup returns get a row; others are skipped
                 // silently.
                 IList stockLimitByGoods = (IList)DB.Call( "setting.strategy.VirtualWarehouse.getStockLimitByGoods", args.SpecIds, virtualWarehouseId );

@@ -78,7 +78,7 @@ namespace LorreZo.Control
             }
             var element = identicalGoodsList.SelectedRow();
             var recId = element.RecId();
-            if (DoModal<WarehouseAddStrategyWindow, int>(null, recId) != 1)  //取消
+            if (DoModal<WarehouseAddStrategyWindow, int>(null, recId) != IDOK)  //取消
             {
                 return;
             }

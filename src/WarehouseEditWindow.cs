@@ -256,7 +256,7 @@ namespace LorreZo.Control
                 { "ext_warehouse_no", extWarehouseNo }
             };
 
-            if (DoModal<WarehouseAuthorizeWindow, Dictionary<string, object>>(null, data) == 1)
+            if (DoModal<WarehouseAuthorizeWindow, Dictionary<string, object>>(null, data) == IDOK)
             {
                 // The dialog may have changed the key in data, so the returned key is written back
                 // even when no authorisation details come back.

@@ -314,7 +314,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         void OnClickNewWarehouse()
         {
-            if(this.DoModal<WarehouseEditWindow, int>(null, 0) == 1)
+            if(this.DoModal<WarehouseEditWindow, int>(null, 0) == IDOK)
             {
                 this.Q("#warehouse_list").DbRefresh();
             }
@@ -636,7 +636,7 @@ namespace LorreZo.Control
                 this.Alert("选择的仓库无效,请重新选择!", false, PROJECT_TITLE);
                 return;
             }
-            if(this.DoModal<WarehouseEditWindow, int>(null, curRow.RecId()) == 1)
+            if(this.DoModal<WarehouseEditWindow, int>(null, curRow.RecId()) == IDOK)
             {
                 this.Q("#warehouse_list").DbRefresh();
             }
@@ -694,7 +694,7 @@ namespace LorreZo.Control
                 Alert("创建外部仓库,请联系星辰售后", false, PROJECT_TITLE);
                 return;
             }
-            if (this.DoModal<WarehouseDownloadWindow, int>(null, 0) == 1)
+            if (this.DoModal<WarehouseDownloadWindow, int>(null, 0) == IDOK)
             {
                 this.Q("#warehouse_list").DbRefresh();
             }
@@ -896,7 +896,7 @@ namespace LorreZo.Control
             }
             int warehouseId = warehouseRow.RecId();
             ChooseStockoutPickGroupParams param = new ChooseStockoutPickGroupParams{ WarehouseId = warehouseId};
-            if (this.DoModal<ChooseStockoutPickGroupWindow, ChooseStockoutPickGroupParams>(null, param) == 1)
+            if (this.DoModal<ChooseStockoutPickGroupWindow, ChooseStockoutPickGroupParams>(null, param) == IDOK)
             {
                 var errorTips = new List<Dictionary<string, object>>();
                 for (var i = 0; i < param.pickGroups.Count; i++)
@@ -1294,7 +1294,7 @@ namespace LorreZo.Control
                 WarehouseId = warehouseId,
                 WarehouseName = warehouseName
             };
-            if( this.DoModal<ChooseWarehouseWindow, ChooseWarehouseParams>(null, param) == 1)
+            if( this.DoModal<ChooseWarehouseWindow, ChooseWarehouseParams>(null, param) == IDOK)
             {
                 // Copies this warehouse's configuration to every warehouse chosen in the dialog.
                 DB.Call("setting.Warehouse.copyWarehouseConfig", warehouseId, param.warehouseIds);
@@ -1340,7 +1340,7 @@ namespace LorreZo.Control
                 pickGroupName = pickGroupName,
                 recId = recId
             };
-            if(this.DoModal<ChooseStockoutPickGroupWindow, ChooseStockoutPickGroupParams>(null, param) == 1)
+            if(this.DoModal<ChooseStockoutPickGroupWindow, ChooseStockoutPickGroupParams>(null, param) == IDOK)
             {
                 // Copies the checked pick group's process from its recId to the groups chosen in
                 // the dialog.
@@ -1500,7 +1500,7 @@ namespace LorreZo.Control
             if (exsitDetailBatch)
             {
                 WmsOpenDetailInfoParams wmsOpenDetailInfoParams = new WmsOpenDetailInfoParams();
-                if (this.DoModal<WmsOpenDetailInfoWindow, WmsOpenDetailInfoParams>(null, wmsOpenDetailInfoParams) != 1)
+                if (this.DoModal<WmsOpenDetailInfoWindow, WmsOpenDetailInfoParams>(null, wmsOpenDetailInfoParams) != IDOK)
                 {
                     return;
                 }

@@ -76,7 +76,7 @@ namespace LorreZo.Control
 
             var element = identicalGoodsList.SelectedRow();
             var recId = element.RecId();
-            if (DoModal<WarehousePickAddStrategyWindow, int>(null, recId) != 1)  //取消
+            if (DoModal<WarehousePickAddStrategyWindow, int>(null, recId) != IDOK)  //取消
             {
                 return;
             }

@@ -115,7 +115,7 @@ namespace LorreZo.Control
                 editWashingLabelGroup = true, washingLabel = oldWashingLabel
             };
 
-            if (DoModal<GoodsWashingLabelWindow, GoodsWashingMarkParams>(initParams: parameters) == 1)
+            if (DoModal<GoodsWashingLabelWindow, GoodsWashingMarkParams>(initParams: parameters) == IDOK)
             {
                 int recId = tiem.RecId();
                 string newWashingLabel = parameters.washingLabel;

@@ -37,7 +37,7 @@ namespace LorreZo.Control
             {
                 Title = "WMS物流编码:"
             };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { nameElement, logisticElement }, null) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { nameElement, logisticElement }, null) != IDOK)
             {
                 return;
             }

@@ -67,7 +67,7 @@ namespace LorreZo.Control
             columnParams.Title = "导入" + title;
             columnParams.ColumnName = title;
             columnParams.MaxRowCount = count;
-            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, columnParams) == 1)
+            if (DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, columnParams) == IDOK)
             {
                 foreach(var jInnerColumn in columnParams.ColumnData) 
                 { 

@@ -37,7 +37,7 @@ namespace LorreZo.Control
             BlackListEditParams param = new BlackListEditParams();
 
             // A dialog result of 1 means the entry was saved, so only then is the grid refreshed.
-            if (this.DoModal<BlackListEditWindow, BlackListEditParams>(null, param, null) == 1)
+            if (this.DoModal<BlackListEditWindow, BlackListEditParams>(null, param, null) == IDOK)
             {
                 Q("#blacklist_query").DbRefresh();
             }
@@ -63,7 +63,7 @@ namespace LorreZo.Control
                 groupName = row.GetData("group_name", string.Empty)
             };
 
-            if (this.DoModal<BlackListEditWindow, BlackListEditParams>(null, param, null) == 1)
+            if (this.DoModal<BlackListEditWindow, BlackListEditParams>(null, param, null) == IDOK)
             {
                 Q("#blacklist_query").DbRefresh();
             }

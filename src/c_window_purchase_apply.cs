@@ -137,7 +137,7 @@ namespace LorreZo.Control
                         BindSQL = "setting.PurchaseProvider.listByRight",
                         Value = 0,
                     };
-                    if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { userInput }) != 1)
+                    if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { userInput }) != IDOK)
                         return;
                     args.providerId = userInput.Value;
                 } else
@@ -329,7 +329,7 @@ namespace LorreZo.Control
                     BindSQL = "setting.PurchaseProvider.listByRight",
                     Value = 0,
                 };
-                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { userInput }) != 1)
+                if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { userInput }) != IDOK)
                     return;
                 args.providerId = userInput.Value;
             } else

@@ -112,7 +112,7 @@ namespace LorreZo.Control
             // With no company number yet, the company edit dialog is shown first. The role is
             // added only when that dialog returns 1. The Length check below then stops the flow if
             // the number is still empty, for example when the dialog was cancelled.
-            if (FxUtils.nickNo.Length == 0 && DoModal<CompanyEditWindow, int>(null, 1) == 1)
+            if (FxUtils.nickNo.Length == 0 && DoModal<CompanyEditWindow, int>(null, 1) == IDOK)
                 FxUtils.addRole((int)FxConst.RoleMask.IS_FENXIAO);
 
             if (FxUtils.nickNo.Length == 0)
@@ -140,7 +140,7 @@ namespace LorreZo.Control
             }
 
             var param = new Dictionary<string, object>();
-            if (DoModal<FenxiaoApplyOrder, Dictionary<string, object>>(null, param) == 1)
+            if (DoModal<FenxiaoApplyOrder, Dictionary<string, object>>(null, param) == IDOK)
             {
                 // The dialog fills param only when it ends with 1. Both keys are set by
                 // FenxiaoApplyOrder before EndDialog(1), so they exist here.
@@ -154,7 +154,7 @@ namespace LorreZo.Control
         {
             // Same company-number and role gate as OnApply. Only the dialog type and the trading
             // mode passed to applyFenxiao differ.
-            if (FxUtils.nickNo.Length == 0 && DoModal<CompanyEditWindow, int>(null, 1) == 1)
+            if (FxUtils.nickNo.Length == 0 && DoModal<CompanyEditWindow, int>(null, 1) == IDOK)
                 FxUtils.addRole((int)FxConst.RoleMask.IS_FENXIAO);
 
             if (FxUtils.nickNo.Length == 0)
@@ -177,7 +177,7 @@ namespace LorreZo.Control
             }
 
             var param = new Dictionary<string, object>();
-            if (DoModal<FenxiaoApplyTopSpeedGxOrder, Dictionary<string, object>>(null, param) == 1)
+            if (DoModal<FenxiaoApplyTopSpeedGxOrder, Dictionary<string, object>>(null, param) == IDOK)
             {
                 DB.Call("fenxiao.account.FenxiaoRelation.applyFenxiao", param["service_code"].ToString(), param["remark"].ToString(), (int)FxConst.TradingMode.TopSpeed);
                 Q("#provider_list").DbRefresh();
@@ -288,7 +288,7 @@ namespace LorreZo.Control
                 MaxLength = 250
             };
 
-            if (DoModal<TextInputWindow, InputField[]>(null, new[]{ remarkTextInput }, "我方备注") != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new[]{ remarkTextInput }, "我方备注") != IDOK)
                 return;
 
             IList rows = vProvider.Select(tr => tr.Fields(true, "provider_nick_no", "auth_status")).ToList();

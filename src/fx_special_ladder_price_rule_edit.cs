@@ -231,7 +231,7 @@ namespace LorreZo.Control
             Element el = Q("#goods_list");
             int ruleRowCount = el.RowCount();
             ProviderGoodsSpecSelectParams paramsObj = new ProviderGoodsSpecSelectParams() { Multiple = true };
-            if (this.DoModal<ProviderGoodsSpecSelectWindow, ProviderGoodsSpecSelectParams>(null, paramsObj) == 1)
+            if (this.DoModal<ProviderGoodsSpecSelectWindow, ProviderGoodsSpecSelectParams>(null, paramsObj) == IDOK)
             {
                 for (int i = 0; i < paramsObj.Details.Count; i++)
                 {
@@ -263,7 +263,7 @@ namespace LorreZo.Control
             Element el = Q("#goods_list");
             int ruleRowCount = el.RowCount();
             ProviderGoodsSpecSelectParams paramsObj = new ProviderGoodsSpecSelectParams() { Multiple = true, SelectSuite = true };
-            if (this.DoModal<ProviderGoodsSpecSelectWindow, ProviderGoodsSpecSelectParams>(null, paramsObj) == 1)
+            if (this.DoModal<ProviderGoodsSpecSelectWindow, ProviderGoodsSpecSelectParams>(null, paramsObj) == IDOK)
             {
                 for (int i = 0; i < paramsObj.Details.Count; i++)
                 {
@@ -344,7 +344,7 @@ namespace LorreZo.Control
                 return;
             }
             FenxiaoPriceFormula paramsObj = new FenxiaoPriceFormula();
-            if (this.DoModal<SpecialPriceBatchChangePriceByFormula, FenxiaoPriceFormula>(null, paramsObj) == 1)
+            if (this.DoModal<SpecialPriceBatchChangePriceByFormula, FenxiaoPriceFormula>(null, paramsObj) == IDOK)
             {
                 foreach (Element tr in selectTr)
                 {
@@ -512,7 +512,7 @@ namespace LorreZo.Control
                 MaxCharCount = 50,
                 MaxRowCount = 500,
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, paramsObj) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, paramsObj) == IDOK)
             {
                 // Clearing all earlier filter marks first makes each search start from the full
                 // list rather than narrowing the previous result.
@@ -588,7 +588,7 @@ namespace LorreZo.Control
             {
                 OldPriceList = oldPriceList
             };
-            if (this.DoModal<fenxiaoLadderPriceEdit, SetFxLadderPriceParams>(null, paramsObj) == 1)
+            if (this.DoModal<fenxiaoLadderPriceEdit, SetFxLadderPriceParams>(null, paramsObj) == IDOK)
             {
                 List<TieredPrice> priceList = paramsObj.PriceList;
                 // The list is serialized to JSON and parsed back only to count its tiers for the

@@ -115,7 +115,7 @@ namespace LorreZo.Control
                     AutoId = element.RecId(),
                 };
                 // A dialog result of 1 means the invoice was made, so the list is reloaded.
-                if (DoModal<InvoiceWindow, InvoiceParams>(null, param) == 1)
+                if (DoModal<InvoiceWindow, InvoiceParams>(null, param) == IDOK)
                 {
                     this.OnClickSearch();
                 }

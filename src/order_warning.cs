@@ -631,7 +631,7 @@ namespace LorreZo.Control
                 MaxCharCount = 39, //订单号
                 MaxRowCount = rowMax
             };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, qps) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, qps) == IDOK)
             {
                 Dictionary<string, object> param = new Dictionary<string, object>();
                 param.Add("import_no_type", type);
@@ -719,7 +719,7 @@ namespace LorreZo.Control
         [Click("#consign_out_time")]
         private void ClickConsignOutTimeBtn()
         {
-            if (DoModal("ConsignOutTimeWindow") == 1)
+            if (DoModal("ConsignOutTimeWindow") == IDOK)
             {
 
             }
@@ -732,7 +732,7 @@ namespace LorreZo.Control
         [Click("#logistics_out_time")]
         private void ClickLogisticsOutTimeBtn()
         {
-            if (this.DoModal<LogisticsOutTimeWindow, object>(null, new object()) == 1)
+            if (this.DoModal<LogisticsOutTimeWindow, object>(null, new object()) == IDOK)
             {
 
             }

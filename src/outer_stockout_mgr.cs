@@ -52,7 +52,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         void OnClickNew()
         {
-            if (this.DoModal<OuterOutSettleWindow, int>(null, 0, null) == 1)
+            if (this.DoModal<OuterOutSettleWindow, int>(null, 0, null) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }
@@ -136,7 +136,7 @@ namespace LorreZo.Control
                 Alert("结算单状态不是'编辑中'");
                 return;
             }
-            if (this.DoModal<OuterOutSettleWindow, int>(null, tr.GetData("settle_id", 0), null) == 1)
+            if (this.DoModal<OuterOutSettleWindow, int>(null, tr.GetData("settle_id", 0), null) == IDOK)
             {
                 Q("#settle_order_list").DbRefresh();
             }

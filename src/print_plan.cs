@@ -101,7 +101,7 @@ namespace LorreZo.Control {
 
         [Click("#btn_add")]
         private void OnAddPlan() {
-            if (DoModal<PrintPlanWindow, int>(null, 0) == 1) Q("#print_plan_list").DbRefresh();
+            if (DoModal<PrintPlanWindow, int>(null, 0) == IDOK) Q("#print_plan_list").DbRefresh();
         }
 
         [Click("#btn_chg"), DblClickTR("#print_plan_list")]
@@ -111,7 +111,7 @@ namespace LorreZo.Control {
             if (item == null) {
                 Alert("请选择打印方案", false, "示例ERP旗舰版"); return;
             }
-            if (DoModal<PrintPlanWindow, int>(null, item.RecId()) == 1) Q("#print_plan_list").DbRefresh();
+            if (DoModal<PrintPlanWindow, int>(null, item.RecId()) == IDOK) Q("#print_plan_list").DbRefresh();
         }
 
         #endregion

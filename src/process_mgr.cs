@@ -201,7 +201,7 @@ namespace LorreZo.Control
                 OrderId = processID
             };
 
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
             {
                 // The count is written back into the row data, so selecting the row again shows it
                 // without a re-query.
@@ -226,7 +226,7 @@ namespace LorreZo.Control
                 NoteRecId = tr.RecId(),
                 Message = tr.Field("message").Text
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }
@@ -396,7 +396,7 @@ namespace LorreZo.Control
             }
             int processID = tr.RecId();
 
-            if (DoModal<ProcessProducingWindow, int>(null, processID) == 1)
+            if (DoModal<ProcessProducingWindow, int>(null, processID) == IDOK)
             {
                 // After the dialog succeeds, only this row is re-queried, and the tabs are then
                 // rebound for it.
@@ -408,7 +408,7 @@ namespace LorreZo.Control
         [Click("#btn_export")]
         void OnClickExport()
         {
-            if (DoModal("ExportProcessOutWindow") == 1)
+            if (DoModal("ExportProcessOutWindow") == IDOK)
             {
                 return;
             }
@@ -436,7 +436,7 @@ namespace LorreZo.Control
                 { "bomID", 0 }          //取为0时只显示单据信息
             };
             // bomID 0 opens the order for viewing rather than creating from a BOM.
-            if (DoModal<ProcessNewWindow, Dictionary<string, object>>(null, param) == 1)
+            if (DoModal<ProcessNewWindow, Dictionary<string, object>>(null, param) == IDOK)
             {
                 RefreshSelectedProcess(processID);
                 OnSelectProcess();
@@ -689,7 +689,7 @@ namespace LorreZo.Control
                 param_.purchaseOrderNos = refreshNoList;
                 // type 3 is passed to the same queries and dialog used for this order kind.
                 param_.type = 3;
-                if (DoModal<VirtualWarehouseAllocationStrategyWindow, VirtualWarehouseAllocationParams>(null, param_) == 1)
+                if (DoModal<VirtualWarehouseAllocationStrategyWindow, VirtualWarehouseAllocationParams>(null, param_) == IDOK)
                 {
                     Alert("创建成功");
                     return;
@@ -783,7 +783,7 @@ namespace LorreZo.Control
                 warehouseIDs = string.Empty
             };
 
-            if (DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == 1)
+            if (DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == IDOK)
             {
                 // specInfo is filled only if the provider dialog is confirmed.
                 Dictionary<int, decimal> specInfo = new Dictionary<int, decimal>();
@@ -829,7 +829,7 @@ namespace LorreZo.Control
                 BindSQL = "setting.Warehouse.list",
                 Value = warehouseId
             };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { wType }) != 1)
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { wType }) != IDOK)
             {
                 return;
             }

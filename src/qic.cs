@@ -168,7 +168,7 @@ namespace LorreZo.Control {
         {
             var param = new GoodsSpecSelectParams();
             // 打开选择货品窗口
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param, null) == 1)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param, null) == IDOK)
             {
                 var tr = btn.SelectParent("tr");
                 tr.SetData("spec_id", param.SpecInfo.SpecId);

@@ -86,7 +86,7 @@ namespace LorreZo.Control
 
             // The result is copied back only when the picker confirms with 1; otherwise this
             // dialog stays open.
-            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, filter) == 1)
+            if (this.DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, filter) == IDOK)
             {
                 args.BatchNo = filter.BatchNO;
                 args.BatchId = filter.BatchId;

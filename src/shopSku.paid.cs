@@ -307,7 +307,7 @@ namespace LorreZo.Control {
 
             GoodsSpecSelectParams param = new GoodsSpecSelectParams { IsShopSkuPaidSelect = true, Multiple = true };
             // 打开选货品窗口
-            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param, null) == 1 && param.SpecIds.Count > 0)
+            if (this.DoModal<GoodsSpecSelectWindow, GoodsSpecSelectParams>(null, param, null) == IDOK && param.SpecIds.Count > 0)
             {
                 IList<object> rows = (IList<object>)DB.Call("goods.GoodsSpec.getAdapter", param.SpecIds);
                 foreach (Row row in rows)

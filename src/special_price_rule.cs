@@ -76,7 +76,7 @@ namespace LorreZo.Control
         [Click("#btn_new")]
         private void btnNew()
         {
-            if (DoModal<SpecialPriceRuleEditWindow, int>() == 1)
+            if (DoModal<SpecialPriceRuleEditWindow, int>() == IDOK)
             {
                 ruleList.DbRefresh();
             }
@@ -95,7 +95,7 @@ namespace LorreZo.Control
             }
             // The edit dialog receives the checked row's id; the list is refreshed only when the
             // dialog returns 1.
-            if (DoModal<SpecialPriceRuleEditWindow, int>(null, selectedItem.RecId()) == 1)
+            if (DoModal<SpecialPriceRuleEditWindow, int>(null, selectedItem.RecId()) == IDOK)
             {
                 ruleList.DbRefresh();
             }

@@ -82,7 +82,7 @@ namespace LorreZo.Control
             int recId = tr.RecId();
             // The order is only re-read when the editor returns 1; any other result leaves the
             // lists untouched.
-            if (1 == this.DoModal<StockDefectChangeWindow, int>(null, recId))
+            if (IDOK == this.DoModal<StockDefectChangeWindow, int>(null, recId))
             {
                 RefreshSelectedOrders(new List<int>() { recId });
                 Q("#defect_change_detail_list").DbRefresh();
@@ -105,7 +105,7 @@ namespace LorreZo.Control
 
             TextInput remark = new TextInput() { Title = "请输入追加备注:" };
             // Cancelling the input dialog or entering only whitespace adds no remark.
-            if (1 != this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark }))
+            if (IDOK != this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { remark }))
                 return;
             var text = remark.Value.Trim();
             if (string.IsNullOrEmpty(text))
@@ -417,7 +417,7 @@ namespace LorreZo.Control
         [Click("#btn_export")]
         void OnClickExport()
         {
-            if (DoModal("ExportStockDefectChangeWindow") == 1) { return; }
+            if (DoModal("ExportStockDefectChangeWindow") == IDOK) { return; }
         }
     }
 

@@ -55,7 +55,7 @@ namespace LorreZo.Control
         {
             string warehouse_id = Q("[qp=warehouse_id]").StringValue;
             ExcelColumnImportParams param = new ExcelColumnImportParams() { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39 };
-            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == 1)
+            if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK)
             {
                 // A search by imported codes uses only the warehouse filter and the code list and
                 // ignores the other bar filters.

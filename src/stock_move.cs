@@ -53,7 +53,7 @@ namespace LorreZo.Control
         {
             int zoneId = Q("#zone_list").IntegerValue;
             PositionSelectParams param = new PositionSelectParams() { WarehouseId = this.args.WarehouseId, LockZoneId = true, ZoneId = zoneId };
-            if (this.DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == 1)
+            if (this.DoModal<PositionSelectWindow, PositionSelectParams>(null, param) == IDOK)
             {
                 toPositionId = param.PositionId;
                 Q("#zone_list").SetValue(param.ZoneId);
@@ -183,7 +183,7 @@ namespace LorreZo.Control
             TextInput textInput = new TextInput();
             textInput.Title = "请输入强制占用密码:";
             textInput.Password = true;
-            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) == 1)
+            if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { textInput }) == IDOK)
             {
                 doRevert = true;
                 return textInput.Value;

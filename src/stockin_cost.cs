@@ -155,7 +155,7 @@ namespace LorreZo.Control
                 OrderId = stockinId
             };
 
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
             {
                 // Updates the row's note count in place so it matches without a full reload.
                 Q(string.Format("#stockin_order_list > tr[rec_id={0}]", stockinId)).SetData("note_count", param.NoteCount, true);
@@ -179,7 +179,7 @@ namespace LorreZo.Control
                 NoteRecId = rec.RecId(),
                 Message = rec.Field("message").Text,
             };
-            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == 1)
+            if (DoModal<NoteEditWindow, NoteEditParams>(null, param) == IDOK)
             {
                 Q("#note_list").DbRefresh();
             }

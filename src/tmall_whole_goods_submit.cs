@@ -96,7 +96,7 @@ namespace LorreZo.Control
 			var apiGoodsSelect = new TmallApiGoodsSelectParams{goodsId = args.goodsId};
 			// Fields are filled only when the picker returns 1. Closing it any other way leaves
 			// the form as it was.
-			if (this.DoModal<TmallApiGoodsSelectWindow, TmallApiGoodsSelectParams>(null, apiGoodsSelect) == 1) {
+			if (this.DoModal<TmallApiGoodsSelectWindow, TmallApiGoodsSelectParams>(null, apiGoodsSelect) == IDOK) {
 				Q("[field='shop_id']").SetValue(apiGoodsSelect.shopId,true);
 				Q("[field='item_name']").SetValue(apiGoodsSelect.itemName,true);
 				Q("[field='item_id']").SetValue(apiGoodsSelect.itemId,true);

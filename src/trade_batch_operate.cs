@@ -132,7 +132,7 @@ namespace LorreZo.Control
             if (count >= 10000)
             {
                 TextInput pwdText = new TextInput { Title = "请输入筛选批量处理密码:", Password = true };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwdText }) != 1)
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwdText }) != IDOK)
                 {
                     return;
                 }

@@ -50,7 +50,7 @@ namespace LorreZo.Control
             {
                 param = new IntelProcessParams { Type = 2, RecordId = item.RecId() };
             }
-            if (DoModal<TradeIntelProcessChangeIndoWindow, IntelProcessParams>(null, param) != 1)
+            if (DoModal<TradeIntelProcessChangeIndoWindow, IntelProcessParams>(null, param) != IDOK)
             {
                 return;
             }

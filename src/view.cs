@@ -59,7 +59,7 @@ namespace LorreZo.Control
                 EmployeeId = this.args
             };
 
-            if (this.DoModal<AccountEditWindow, AccountEditParams>(null, param) == 1)
+            if (this.DoModal<AccountEditWindow, AccountEditParams>(null, param) == IDOK)
             {
                 Q("#account_detail").DbRefresh();
             }
@@ -84,7 +84,7 @@ namespace LorreZo.Control
             var param = new AccountEditParams();
             param.AccountId = recId;
 
-            if (this.DoModal<AccountEditWindow, AccountEditParams>(null, param) == 1)
+            if (this.DoModal<AccountEditWindow, AccountEditParams>(null, param) == IDOK)
             {
                 this.RefreshOne(recId);
             }
@@ -802,7 +802,7 @@ namespace LorreZo.Control
             p.isWhite = true;
 
             
-            if (this.DoModal<LoginIpDetailWindow, LoginIpDetailParams>(null, p) == 1)
+            if (this.DoModal<LoginIpDetailWindow, LoginIpDetailParams>(null, p) == IDOK)
             {
                 Q("#ip_list").DbRefresh();
             }
@@ -822,7 +822,7 @@ namespace LorreZo.Control
             p.recId = tr.AttrInt("rec_id");
             p.isWhite = true;
 
-            if (this.DoModal<LoginIpDetailWindow, LoginIpDetailParams>(null, p) == 1)
+            if (this.DoModal<LoginIpDetailWindow, LoginIpDetailParams>(null, p) == IDOK)
             {
                 this.Q("#ip_list").DbRefresh();
             }
@@ -862,7 +862,7 @@ namespace LorreZo.Control
             p.recId = 0;
             p.isWhite = false;
             
-            if (this.DoModal<LoginIpDetailWindow, LoginIpDetailParams>(null, p) == 1)
+            if (this.DoModal<LoginIpDetailWindow, LoginIpDetailParams>(null, p) == IDOK)
             {
                 Q("#black_ip_list").DbRefresh();
             }
@@ -882,7 +882,7 @@ namespace LorreZo.Control
             p.recId = tr.AttrInt("rec_id");
             p.isWhite = false;
 
-            if (this.DoModal<LoginIpDetailWindow, LoginIpDetailParams>(null, p) == 1)
+            if (this.DoModal<LoginIpDetailWindow, LoginIpDetailParams>(null, p) == IDOK)
             {
                 Q("#black_ip_list").DbRefresh();
             }
@@ -918,7 +918,7 @@ namespace LorreZo.Control
         [Click("#btn_new_user")]
         void OnClickNewUser()
         {
-            if (this.DoModal<LoginUserDetailWindow, int>(null, 0) == 1)
+            if (this.DoModal<LoginUserDetailWindow, int>(null, 0) == IDOK)
             {
                 Q("#user_list").DbRefresh();
             }
@@ -936,7 +936,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            if (this.DoModal<LoginUserDetailWindow, int>(null, tr.AttrInt("rec_id")) == 1)
+            if (this.DoModal<LoginUserDetailWindow, int>(null, tr.AttrInt("rec_id")) == IDOK)
             {
                 Q("#user_list").DbRefresh();
             }

@@ -96,7 +96,7 @@ namespace CommonUtil
                     bool workState = IsWorking();
                     // If the service is not working, the config dialog must be confirmed with 1,
                     // or no video row is created.
-                    if (!workState && window.DoModal("VideoConfigWindow", false) != 1)
+                    if (!workState && window.DoModal("VideoConfigWindow", false) != Window.IDOK)
                     {
                         window.Alert("请配置视频，点击视频配置界面的【确定】按钮完成配置！", false);
                         return;

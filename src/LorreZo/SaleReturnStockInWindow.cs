@@ -137,7 +137,7 @@ namespace LorreZo
                 p.StockinStatus = new[] { 1, 2 };  // 未生成入库单和已拒绝入库
                 p.Type = new[] { 2, 3 };  // 退货 换货
                 p.NotAllowWms = true;  // 货品全部关联
-                if (DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, p) != 1) return;
+                if (DoModal<TradeRefundSelectWindow, TradeRefundSelectParams>(null, p) != IDOK) return;
 
                 // 告警提示是否存在退换单关联待审核或编辑中入库单
                 if (!checkStockinOrderExist(p.RefundId)) return;

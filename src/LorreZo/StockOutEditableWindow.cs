@@ -407,7 +407,7 @@ namespace LorreZo
             parms.ZoneId = zoneId;
             parms.SpecId = specId;
             parms.Defect = defect;
-            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, parms) != 1)
+            if (DoModal<PositionSelectWindow, PositionSelectParams>(null, parms) != IDOK)
             {
                 return;
             }
@@ -456,7 +456,7 @@ namespace LorreZo
             parms.OtherBatch = false;
             parms.SpecNo = tr.Field("spec_no").StringValue;
             parms.Defect = tr.Field("defect").BoolValue;
-            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, parms) != 1)
+            if (DoModal<StockBatchSelectWindow, StockBatchSelectParams>(null, parms) != IDOK)
             {
                 return;
             }
@@ -1287,7 +1287,7 @@ namespace LorreZo
             parms.WarehouseId = warehouseId;
             parms.SpecNo = tr.Field("spec_no").StringValue;
 
-            if (DoModal<StockPackSelectWindow, StockPackSelectParams>(null, parms) != 1)
+            if (DoModal<StockPackSelectWindow, StockPackSelectParams>(null, parms) != IDOK)
             {
                 return;
             }
@@ -1389,7 +1389,7 @@ namespace LorreZo
                 return;
             }
             GoodsSuiteSelectParams goodsSuiteSelectParams = new GoodsSuiteSelectParams();
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteSelectParams) == 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteSelectParams) == IDOK)
             {
                 List<GoodsSuiteBriefInfo> suiteInfoList = new List<GoodsSuiteBriefInfo>();
                 List<decimal> numberList = new List<decimal>();
@@ -1411,7 +1411,7 @@ namespace LorreZo
             goodsSuiteSelectParams.Multiple = true;
             goodsSuiteSelectParams.ShowSelectedSuite = true;
             goodsSuiteSelectParams.WithNumber = true;
-            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteSelectParams) != 1)
+            if (DoModal<GoodsSuiteSelectWindow, GoodsSuiteSelectParams>(null, goodsSuiteSelectParams) != IDOK)
             {
                 return;
             }
@@ -1492,7 +1492,7 @@ namespace LorreZo
             parms.Multiple = true;
             parms.WarehouseId = this.warehouseId;
             parms.WithNumber = true;//右键菜单中添加货品时，选择规格界面显示数量input输入框
-            if (DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, parms) != 1)
+            if (DoModal<StockSpecSelectWindow, StockSpecSelectParams>(null, parms) != IDOK)
             {
                 return;
             }

@@ -320,7 +320,7 @@ namespace LorreZo
                     // of stored lists) are dropped.
                     employeeMultiSelectParams.initEmployeeIds = new HashSet<int>(Array.ConvertAll(sysIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), int.Parse));
                 }
-                if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, employeeMultiSelectParams) == 1)
+                if (DoModal<EmployeeMultiSelectWindow, EmployeeMultiSelectParams>(null, employeeMultiSelectParams) == IDOK)
                 {
                     newSysIds = string.Empty;
                     for (int index = 0; index < employeeMultiSelectParams.EmployeeIds.Count; index++)

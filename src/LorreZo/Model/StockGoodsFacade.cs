@@ -83,7 +83,7 @@ namespace LorreZo
                     GoodsBarcodeSelectParams gbsp = new GoodsBarcodeSelectParams { Barcode = barcode, ExcludeSN = false, specIds = specIds };
                     // A dialog result other than 1 aborts the scan through IgnoreException, so
                     // callers get neither a value nor null.
-                    if (BaseWindow<bool>.DoModal<GoodsBarcodeSelectWindow, GoodsBarcodeSelectParams>(window, null, gbsp) != 1)
+                    if (BaseWindow<bool>.DoModal<GoodsBarcodeSelectWindow, GoodsBarcodeSelectParams>(window, null, gbsp) != Window.IDOK)
                     {
                         throw new IgnoreException();
                     }
