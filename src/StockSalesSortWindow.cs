@@ -628,19 +628,19 @@ namespace LorreZo.Control
                 // Max() throws on an empty sequence. This is reached only when isCompleteList is
                 // non-empty, which guarantees at least one entry with a sequence above 0.
                 maxBasketCount = stockoutIdSeqMap.Select(p => p.Value).Max();
-                foreach (var obj in resultList)
+                foreach (var stockout in resultList)
                 {
-                    resultId = obj["stockout_id"].ToInteger();
+                    resultId = stockout["stockout_id"].ToInteger();
                     if (stockoutIdSeqMap.ContainsKey(resultId))
                     {
-                        obj["picklist_seq"] = stockoutIdSeqMap[resultId];
+                        stockout["picklist_seq"] = stockoutIdSeqMap[resultId];
                     }
                     else
                     {
                         // Orders without a saved basket get numbers after the highest saved one.
                         // With saved baskets 1 to 4, the next orders get 5, 6, and so on. The list
                         // is then re-sorted so panel positions follow basket numbers.
-                        obj["picklist_seq"] = ++maxBasketCount;
+                        stockout["picklist_seq"] = ++maxBasketCount;
                     }
                 }
 
@@ -649,21 +649,21 @@ namespace LorreZo.Control
 
             // 缺货被拦截的stock_out_id集合
             List<int> sortingBlockedStockOutId = new List<int>();
-            foreach (var objq in resultList)
+            foreach (var stockout in resultList)
             {
                 Element tr = sprite.Clone();
                 stockoutListTable.Append(tr);
-                tr.Bind(objq, "stockout_id", "wms.stockout.Sales.startSortAndFetch");
+                tr.Bind(stockout, "stockout_id", "wms.stockout.Sales.startSortAndFetch");
 
-                int stockoutId = objq["stockout_id"].ToInteger();
-                int logisticsId = objq["logistics_id"].ToInteger();
-                int blockReason = objq["block_reason"].ToInteger();
-                int noNeedSort = objq["no_need_sort"].ToInteger();
-                int behaviourMask = objq["wms_behaviour_mask"].ToInteger();
-                int isConsign = objq["is_consign"].ToInteger();
-                int sortIndex = objq["picklist_seq"].ToInteger();
-                int consignStatus = objq["consign_status"].ToInteger();
-                int hasInvoice = objq["has_invoice"].ToInteger();
+                int stockoutId = stockout["stockout_id"].ToInteger();
+                int logisticsId = stockout["logistics_id"].ToInteger();
+                int blockReason = stockout["block_reason"].ToInteger();
+                int noNeedSort = stockout["no_need_sort"].ToInteger();
+                int behaviourMask = stockout["wms_behaviour_mask"].ToInteger();
+                int isConsign = stockout["is_consign"].ToInteger();
+                int sortIndex = stockout["picklist_seq"].ToInteger();
+                int consignStatus = stockout["consign_status"].ToInteger();
+                int hasInvoice = stockout["has_invoice"].ToInteger();
                 if (0 != blockReason)
                 {
                     blockReason = PICK_TIP_BLOCK;
@@ -714,11 +714,11 @@ namespace LorreZo.Control
                     pickTip |= PICK_TIP_LACK;
                 }
 
-                IList goodsList = (IList)objq["goods_list"];
-                foreach (IDictionary<string, object> obj in goodsList)
+                IList goodsList = (IList)stockout["goods_list"];
+                foreach (IDictionary<string, object> goods in goodsList)
                 {
-                    int specId = obj["spec_id"].ToInteger();
-                    decimal num = obj["num"].ToDecimal();
+                    int specId = goods["spec_id"].ToInteger();
+                    decimal num = goods["num"].ToDecimal();
 
                     stockoutSpecInfoMap[stockoutId].specNumMap.Add(specId, num);
 
@@ -776,11 +776,11 @@ namespace LorreZo.Control
             //stockoutIdSeqMapDisTistinct中筐号相同的取第一个订单，去重，对应后续动态分拣保存操作
             var stockoutIdSeqMapDisTistinct = stockoutIdSeqMap.GroupBy(p => p.Value).Select(p => p.First()).ToDictionary(p => p.Key, p => p.Value);
 
-            foreach (OrderFlag obj in stockoutListAll)
+            foreach (OrderFlag orderFlag in stockoutListAll)
             {
                 if (isDynamicSort)
                 {
-                    if (!stockoutIdSeqMap.ContainsKey(obj.stockoutId)) //获取本次分拣的筐
+                    if (!stockoutIdSeqMap.ContainsKey(orderFlag.stockoutId)) //获取本次分拣的筐
                     {
                         continue;
                     }
@@ -794,31 +794,31 @@ namespace LorreZo.Control
 
                 // Slots are filled in list order, which matches basket order because of the
                 // earlier re-sort. postion is moved back below when a slot must be given up.
-                Element div = panel.Child(postion++).SetData("stockout_id", obj.stockoutId);
+                Element div = panel.Child(postion++).SetData("stockout_id", orderFlag.stockoutId);
 
                 // Bit 64 of consign_status is treated here as shipped. Such normal orders are
                 // shown full and removed from all routing.
-                bool isComplete = (0 != (obj.consignStatus & 64));//已标记发货状态的不显示波次
+                bool isComplete = (0 != (orderFlag.consignStatus & 64));//已标记发货状态的不显示波次
 
-                if (obj.flag <= 0 && isComplete) //已标记发货状态数据在更改为动态分拣模式之前已经分拣完成
+                if (orderFlag.flag <= 0 && isComplete) //已标记发货状态数据在更改为动态分拣模式之前已经分拣完成
                 {
                     div.SetAttr("status", STATUS_FULL_SORTED);
-                    stockoutListAlreadyComplete.Add(obj.stockoutId);//isComplete为true
-                    NumInfo numInfo = numMap[obj.stockoutId];
+                    stockoutListAlreadyComplete.Add(orderFlag.stockoutId);//isComplete为true
+                    NumInfo numInfo = numMap[orderFlag.stockoutId];
                     numInfo.secondNum = numInfo.firstNum;
                     string result = "总货品:" + numInfo.firstNum.ToInteger() + "/" + numInfo.firstNum.ToInteger();
                     div.Q("div[left_bottom]").SetValue(result);
 
                     foreach (var p in goodsMap)
                     {
-                        goodsMap[p.Key].Remove(obj.stockoutId);
+                        goodsMap[p.Key].Remove(orderFlag.stockoutId);
                     }
-                    stockoutSpecInfoMap.Remove(obj.stockoutId);//分拣完成,直接移除
+                    stockoutSpecInfoMap.Remove(orderFlag.stockoutId);//分拣完成,直接移除
                 }
-                else if (obj.flag <= 0)//正常订单,还原,刷新 
+                else if (orderFlag.flag <= 0)//正常订单,还原,刷新 
                 {
-                    NumInfo numInfo = numMap[obj.stockoutId];
-                    int stockoutId = obj.stockoutId;
+                    NumInfo numInfo = numMap[orderFlag.stockoutId];
+                    int stockoutId = orderFlag.stockoutId;
                     int secondNum = 0;
                     int progressSpecId = 0;
                     int progressNum = 0;
@@ -836,7 +836,7 @@ namespace LorreZo.Control
                             {
                                 if (goodsMap.ContainsKey(progressSpecId))
                                 {
-                                    goodsMap[progressSpecId].Remove(obj.stockoutId);
+                                    goodsMap[progressSpecId].Remove(orderFlag.stockoutId);
                                 }
                                 if (stockoutSpecInfoMap.ContainsKey(stockoutId))
                                 {
@@ -859,9 +859,9 @@ namespace LorreZo.Control
                         if (stockoutSpecInfoMap[stockoutId].specNumMap.Count() == (0))
                         {
                             div.SetAttr("status", STATUS_FULL_SORTED);
-                            stockoutListAlreadyComplete.Add(obj.stockoutId);
-                            stockoutListComplete.Add(obj.stockoutId);
-                            stockoutSpecInfoMap.Remove(obj.stockoutId);//分拣完成,直接移除
+                            stockoutListAlreadyComplete.Add(orderFlag.stockoutId);
+                            stockoutListComplete.Add(orderFlag.stockoutId);
+                            stockoutSpecInfoMap.Remove(orderFlag.stockoutId);//分拣完成,直接移除
                             break;
                         }
                     }
@@ -875,8 +875,8 @@ namespace LorreZo.Control
                 }
                 else
                 {
-                    NumInfo numInfo = numMap[obj.stockoutId];
-                    if (obj.blocked || obj.canceled)
+                    NumInfo numInfo = numMap[orderFlag.stockoutId];
+                    if (orderFlag.blocked || orderFlag.canceled)
                     {
                         div.SetAttr("status", STATUS_BLOCKED);
                         div.Q("div[left_bottom]").SetValue("总货品:" + (0) + "/" + numInfo.firstNum.ToInteger());
@@ -888,7 +888,7 @@ namespace LorreZo.Control
                             int progressSpecNum = 0, progressTotalNum = 0;
                             foreach (IDictionary<string, object> progressGoods in sortProgressList)
                             {
-                                if (progressGoods["stockout_id"].ToInteger() == obj.stockoutId)
+                                if (progressGoods["stockout_id"].ToInteger() == orderFlag.stockoutId)
                                 {
                                     progressSpecNum += progressGoods["num"].ToInteger();
                                     progressTotalNum += progressGoods["total_num"].ToInteger();
@@ -897,7 +897,7 @@ namespace LorreZo.Control
 
                             if (progressSpecNum > 0 && progressSpecNum < progressTotalNum)
                             {
-                                sortingBlockedStockOutId.Add(obj.stockoutId);
+                                sortingBlockedStockOutId.Add(orderFlag.stockoutId);
                             }
                         }
                     }
@@ -909,7 +909,7 @@ namespace LorreZo.Control
 
                     // Rejected orders do not hold the wave open. Blocked or shipped ones do,
                     // unless marked shipped.
-                    if (!isComplete && (obj.flag & PICK_TIP_CANCEL) == 0)
+                    if (!isComplete && (orderFlag.flag & PICK_TIP_CANCEL) == 0)
                     {
                         isSortFinished = false;
                     }
@@ -919,7 +919,7 @@ namespace LorreZo.Control
                 div.Q("span").SetValue("--").SetStyleAttr("display", "block");
                 if (isDynamicSort)
                 {
-                    if (!stockoutIdSeqMapDisTistinct.ContainsKey(obj.stockoutId))
+                    if (!stockoutIdSeqMapDisTistinct.ContainsKey(orderFlag.stockoutId))
                     {
                         // In dynamic mode an order that did not keep a slot gives the slot back,
                         // so the next order writes into the same div.
@@ -930,7 +930,7 @@ namespace LorreZo.Control
                     }
 
                     else if (div.Attr("status").ToInteger() == STATUS_FULL_SORTED
-                            || (div.Attr("status").ToInteger() == STATUS_BLOCKED && !sortingBlockedStockOutId.Contains(obj.stockoutId)))
+                            || (div.Attr("status").ToInteger() == STATUS_BLOCKED && !sortingBlockedStockOutId.Contains(orderFlag.stockoutId)))
                     {
                         // Finished baskets, and blocked baskets with no partial goods, are shown
                         // as removed so they can be reused by new orders.
@@ -943,13 +943,13 @@ namespace LorreZo.Control
 
             adjustPanelLayout();
 
-            foreach (OrderFlag obj in stockoutListAll)
+            foreach (OrderFlag orderFlag in stockoutListAll)
             {
                 // Abnormal orders are dropped from the remaining-work map only after the panel
                 // pass. The pass above still reads their entries.
-                if (obj.flag > 0)//将被拦截订单移除
+                if (orderFlag.flag > 0)//将被拦截订单移除
                 {
-                    stockoutSpecInfoMap.Remove(obj.stockoutId);
+                    stockoutSpecInfoMap.Remove(orderFlag.stockoutId);
                 }
             }
 
@@ -2413,16 +2413,16 @@ namespace LorreZo.Control
 
         private string convertPickTipMessage(int pickTip)
         {
-            List<string> list = new List<string>();
+            List<string> tipNames = new List<string>();
             if ((pickTip & PICK_TIP_CANCEL) != 0)
-                list.Add("驳回");
+                tipNames.Add("驳回");
             if ((pickTip & PICK_TIP_LACK) != 0)
-                list.Add("缺货");
+                tipNames.Add("缺货");
             if ((pickTip & PICK_TIP_BLOCK) != 0)
-                list.Add("拦截");
+                tipNames.Add("拦截");
             if ((pickTip & PICK_TIP_CONSIGNED) != 0)
-                list.Add("发货");
-            return string.Join(",", list);
+                tipNames.Add("发货");
+            return string.Join(",", tipNames);
         }
 
         private void AtOncePrint(int stockoutId)
@@ -2704,14 +2704,14 @@ namespace LorreZo.Control
             // smallest demand found. Because the list is sorted by remaining item count and then
             // by basket number, ties go to the order closest to completion, then to the lowest
             // basket.
-            StockoutSchedule resultList = scheduleList.Find(delegate(StockoutSchedule obj)
+            StockoutSchedule optimalSchedule = scheduleList.Find(delegate(StockoutSchedule schedule)
             {
-                return obj.currentSpecNum == currentSpecNeedMin;
+                return schedule.currentSpecNum == currentSpecNeedMin;
             });//查询包含最小规格数的最小订单差的List
             // If no candidate held the spec, this falls back to the first id passed in, which may
             // not contain the spec at all. The list must not be empty here, or indexing throws.
-            if (resultList == null) return stockoutIdList[0];
-            return resultList.stockoutId;
+            if (optimalSchedule == null) return stockoutIdList[0];
+            return optimalSchedule.stockoutId;
 
         }
     }
