@@ -157,10 +157,10 @@ namespace LorreZo.Control
                 return;
             }
             if (!this.Confirm("确定修改标记吗？")) return;
-            int flag = e.TagName == "li" ? e.AttrInt("value") : e.IntegerValue;
+            int flagId = e.TagName == "li" ? e.AttrInt("value") : e.IntegerValue;
             var ids = Q("#sales_logistics_trace_list").SelectedRowsId();
             if (ids.Count == 0) { this.Alert("请选择需修改标记单据"); return; }
-            DB.Call("statistic.GoodsSendStatistic.changeFlag", ids, flag);
+            DB.Call("statistic.GoodsSendStatistic.changeFlag", ids, flagId);
             // Only the changed rows are re-queried, so the paging and scroll position of the list
             // are kept.
             this.RefreshSelectedOrders(ids);
@@ -222,8 +222,8 @@ namespace LorreZo.Control
             // Nothing happens when no row is checked. The flag box then mirrors the row's flag,
             // with 0 when it has none.
             if (selectedRow == null) { return; }
-            int flag = selectedRow.GetData("flag_id", 0);
-            Q("#logistics_trace_flag").SetValue(flag);
+            int flagId = selectedRow.GetData("flag_id", 0);
+            Q("#logistics_trace_flag").SetValue(flagId);
             var traceId = selectedRow.RecId();
 
             this.BindTab("#bottom_tabs", BindTab, traceId);
@@ -263,14 +263,14 @@ namespace LorreZo.Control
             if (rs != null && rs.Count > 0)
             {
                 Alert("部分查询成功");
-                var initth = new ErrorListParams()
+                var errorListParams = new ErrorListParams()
                 {
                     Title = "物流追踪失败原因",
                     Key = "id",
                     Head = new CommonUtil.TupleList { { "no", "物流单号" }, { "error", "失败原因" } },
                     Rows = rs
                 };
-                ErrorListWindow.Show(this, initth);
+                ErrorListWindow.Show(this, errorListParams);
             }
             else
             {
@@ -324,7 +324,7 @@ namespace LorreZo.Control
             // warns that success here only means the carrier was notified.
             if (rs != null && rs.Count > 0)
             {
-                var initth = new ErrorListParams()
+                var errorListParams = new ErrorListParams()
                 {
                     Title = "执行结果",
                     Warn = "执行成功代表通知成功，不代表拦截成功，拦截结果请持续关注该物流单的物流轨迹。",
@@ -336,7 +336,7 @@ namespace LorreZo.Control
                     Rows = rs,
                     RowTemplate = "#error_list_temp"
                 };
-                ErrorListWindow.Show(this, initth);
+                ErrorListWindow.Show(this, errorListParams);
             }
         }
 
@@ -376,14 +376,14 @@ namespace LorreZo.Control
             if (rs != null && rs.Count > 0)
             {
                 Alert("部分查询成功");
-                var initth = new ErrorListParams()
+                var errorListParams = new ErrorListParams()
                 {
                     Title = "物流追踪失败原因",
                     Key = "id",
                     Head = new CommonUtil.TupleList { { "no", "物流单号" }, { "error", "失败原因" } },
                     Rows = rs
                 };
-                ErrorListWindow.Show(this, initth);
+                ErrorListWindow.Show(this, errorListParams);
             }
             else
             {
@@ -435,14 +435,14 @@ namespace LorreZo.Control
             var rs = (IList)DB.Call("statistic.GoodsSendStatistic.subscribeLogisticsNoForHandle", ids);
             if (rs != null && rs.Count > 0)
             {
-                var initth = new ErrorListParams()
+                var errorListParams = new ErrorListParams()
                 {
                     Title = "重新推送追踪失败原因",
                     Key = "id",
                     Head = new CommonUtil.TupleList { { "no", "单号" }, { "error", "失败原因" } },
                     Rows = rs
                 };
-                ErrorListWindow.Show(this, initth);
+                ErrorListWindow.Show(this, errorListParams);
             }
             else
             {
@@ -535,39 +535,39 @@ namespace LorreZo.Control
         [SelectChanged("#stockout_status")]
         void OnClickQueryMode(Element e,BehaviorArguments evt)
         {
-            // val is the option the user just toggled, and value is the selection after the
+            // toggledStatus is the option the user just toggled, and statusSet is the selection after the
             // toggle. 0 is ignored so that only -1 drives the group expand or collapse.
-            var val=evt.Source.AttrInt("value");
+            var toggledStatus=evt.Source.AttrInt("value");
             // A null value means nothing is selected, so start from an empty set. Otherwise the
             // box value is expected to be an int array.
-            var value = new HashSet<int>(e.Value == null ? new List<int>() : ((int[])e.Value).ToList());                
-            if (val != 0 )
+            var statusSet = new HashSet<int>(e.Value == null ? new List<int>() : ((int[])e.Value).ToList());                
+            if (toggledStatus != 0 )
             {
-                if (val == -1)
+                if (toggledStatus == -1)
                 {
-                    if (value.Contains(val))
+                    if (statusSet.Contains(toggledStatus))
                     {
                         // Ticking -1 selects every member of the group, and unticking -1 removes
                         // every member. Codes outside the group are left as the user set them.
-                        value.UnionWith(this.unConsignStatus);
+                        statusSet.UnionWith(this.unConsignStatus);
                     }
                     else
                     {
-                        value.RemoveWhere(v=>this.unConsignStatus.Contains(v));
+                        statusSet.RemoveWhere(v=>this.unConsignStatus.Contains(v));
                     }
                 }
             }
             // This runs on every change, so -1 stays in step with its members. If the user ticks
             // all 16 codes by hand, -1 is added. If any one is unticked, -1 is dropped.
-            if ( this.unConsignStatus.IsSubsetOf(value) )
+            if ( this.unConsignStatus.IsSubsetOf(statusSet) )
             {
-                value.Add(-1);
+                statusSet.Add(-1);
             }
             else
             {
-                value.Remove(-1);
+                statusSet.Remove(-1);
             }
-            Q("#stockout_status").SetValue(value.ToList());
+            Q("#stockout_status").SetValue(statusSet.ToList());
         }
     }
 
@@ -716,8 +716,8 @@ namespace LorreZo.Control
             // This deletes whichever row is checked in any tab's table. Afterwards only the sales
             // and purchase tables are refreshed.
             var tabPanel = e.Parent;
-            var table = Q("table > tr:checked");
-            var recId = table.RecId();
+            var checkedRow = Q("table > tr:checked");
+            var recId = checkedRow.RecId();
             Model.DB.Call("statistic.GoodsSendStatistic.logisticsAppointDelete", recId);
 
             Q("#sales_order_table").DbRefresh();
