@@ -86,15 +86,15 @@ namespace LorreZo.Control
         [Click("#btn_check")]
         private void OnCheck()
         {
-            List<int> rows = Q("#payment_list").SelectedRowsId();
-            if (rows.Count == 0)
+            List<int> ids = Q("#payment_list").SelectedRowsId();
+            if (ids.Count == 0)
             {
                 Alert("请选择要处理收付单", false, "示例ERP旗舰版");
                 return;
             }
             if (!Confirm("确定要审核所选收付单吗?", "示例ERP旗舰版"))
                 return;
-            var ret = DB.Call("sales.Payment.check", rows) as IList;
+            var ret = DB.Call("sales.Payment.check", ids) as IList;
             if (ret != null && ret.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
@@ -105,14 +105,14 @@ namespace LorreZo.Control
                     Rows = ret
                 });
             }
-            this.RefreshSelectedPayment(rows);
+            this.RefreshSelectedPayment(ids);
         }
 
         [Click("#btn_revert")]
         private void OnRevert()
         {
-            List<int> rows = Q("#payment_list").SelectedRowsId();
-            if (rows.Count == 0)
+            List<int> ids = Q("#payment_list").SelectedRowsId();
+            if (ids.Count == 0)
             {
                 Alert("请选择要处理收付单", false, "示例ERP旗舰版");
                 return;
@@ -120,7 +120,7 @@ namespace LorreZo.Control
             if (!Confirm("确定要驳回所选收付单吗?", "示例ERP旗舰版"))
                 return;
 
-            var ret = DB.Call("sales.Payment.revert", rows) as IList;
+            var ret = DB.Call("sales.Payment.revert", ids) as IList;
             if (ret != null && ret.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
@@ -131,21 +131,21 @@ namespace LorreZo.Control
                     Rows = ret
                 });
             }
-            this.RefreshSelectedPayment(rows);
+            this.RefreshSelectedPayment(ids);
         }
 
         [Click("#btn_cancel_payment")]
         private void OnClickCancel()
         {
-            List<int> rows = Q("#payment_list").SelectedRowsId();
-            if (rows.Count == 0)
+            List<int> ids = Q("#payment_list").SelectedRowsId();
+            if (ids.Count == 0)
             {
                 Alert("请选择要处理收付单", false, "示例ERP旗舰版");
                 return;
             }
             if (!Confirm("确定要取消所选收付单吗?", "示例ERP旗舰版"))
                 return;
-            var ret = DB.Call("sales.Payment.cancel", rows) as IList;
+            var ret = DB.Call("sales.Payment.cancel", ids) as IList;
             if (ret != null && ret.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
@@ -157,7 +157,7 @@ namespace LorreZo.Control
                 });
             }
 
-            this.RefreshSelectedPayment(rows);
+            this.RefreshSelectedPayment(ids);
         }
 
         [Click("#btn_refund")]
@@ -269,8 +269,8 @@ namespace LorreZo.Control
 
             // A menu item carries the flag in its value attribute, while the dropdown reports it
             // as its integer value.
-            int colorId = e.TagName == "li" ? e.AttrInt("value") : e.IntegerValue;
-            DB.Call("sales.Payment.chgFlag", ids, colorId);
+            int flagId = e.TagName == "li" ? e.AttrInt("value") : e.IntegerValue;
+            DB.Call("sales.Payment.chgFlag", ids, flagId);
             this.RefreshSelectedPayment(ids);
         }
 
@@ -572,7 +572,7 @@ namespace LorreZo.Control
             // row resets it to true, so earlier rows with no account show up in the error list
             // only after batchPay runs.
             bool hasAccount = false;
-            var rows = new List<IDictionary<string, object>>();
+            var errorRows = new List<IDictionary<string, object>>();
             var payInfoList = new List<Dictionary<string, object>>();
             paymentList.ForEach(delegate(Element tr)
             {
@@ -587,7 +587,7 @@ namespace LorreZo.Control
                         {"order_no",paymentNo},
                         {"error","卖家账号为默认，无法进行保存或者结算，请选择卖家账号"},
                     };
-                    rows.Add(row);
+                    errorRows.Add(row);
                     // Setting false here makes a trailing row with no account block the whole
                     // confirm, even when earlier rows were valid.
                     hasAccount = false;
@@ -619,7 +619,7 @@ namespace LorreZo.Control
                     Title = "收款失败列表",
                     Key = "order_id",
                     Head = new TupleList { { "order_no", "收付单号" }, { "error", "错误原因" } },
-                    Rows = rows
+                    Rows = errorRows
                 });
                 paymentList.DbRefresh();
                 return;
@@ -636,19 +636,19 @@ namespace LorreZo.Control
             {
                 foreach (object order in ret)
                 {
-                    rows.Add((IDictionary<string, object>)order);
+                    errorRows.Add((IDictionary<string, object>)order);
                 }
             }
             // Rows collected for missing accounts and failures returned by batchPay are shown
             // together; the dialog closes with OK only when both are empty.
-            if (rows != null && rows.Count > 0)
+            if (errorRows != null && errorRows.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams
                 {
                     Title = "收款失败列表",
                     Key = "order_id",
                     Head = new TupleList { { "order_no", "收付单号" }, { "error", "错误原因" } },
-                    Rows = rows
+                    Rows = errorRows
                 });
                 paymentList.DbRefresh();
             }
