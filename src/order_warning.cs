@@ -139,7 +139,7 @@ namespace LorreZo.Control
             }
             // Menu items carry the flag in their value attribute; the select gives it as its own
             // integer value.
-            int flag = e.TagName == "li" ? e.AttrInt("value", 0) : e.IntegerValue;
+            int flagId = e.TagName == "li" ? e.AttrInt("value", 0) : e.IntegerValue;
             List<int> ids = Q("#abnormal_list").SelectedRowsId();
             if (ids.Count == 0)
             {
@@ -149,7 +149,7 @@ namespace LorreZo.Control
             // The record type is read from the type selector, so flags are written to the table
             // that selector points at.
             int type = Q("#abormal_type").GetValue().ToInteger();
-            DB.Call("statistic.OverdueOrderWarning.changeFlag", ids, flag, type);
+            DB.Call("statistic.OverdueOrderWarning.changeFlag", ids, flagId, type);
             // Only the changed rows are queried again, using rec_id, so the current page and
             // selection stay in place.
             RefreshSelectedPayment(ids);
@@ -262,15 +262,15 @@ namespace LorreZo.Control
                 Dictionary<string, object> qps = Q(".flat_bar").ToQueryParam();
                 // The counters are filtered by the same form parameters as the list. A missing key
                 // shows as 0.
-                IDictionary<string, object> parater = (IDictionary<string, object>)DB.Call("statistic.OverdueOrderWarning.queryAbnormalDashboard", qps);
-                Q("#fhyj_num").SetValue(parater.GetValue("fhyj_num", 0));
-                Q("#fhyc_num").SetValue(parater.GetValue("fhyc_num", 0));
-                Q("#lsyj_num").SetValue(parater.GetValue("lsyj_num", 0));
-                Q("#lsyc_num").SetValue(parater.GetValue("lsyc_num", 0));
-                Q("#wlgxyj_num").SetValue(parater.GetValue("wlgxyj_num", 0));
-                Q("#wlgxyc_num").SetValue(parater.GetValue("wlgxyc_num", 0));
-                Q("#qsyj_num").SetValue(parater.GetValue("qsyj_num", 0));
-                Q("#qsyc_num").SetValue(parater.GetValue("qsyc_num", 0));
+                IDictionary<string, object> dashboardCounts = (IDictionary<string, object>)DB.Call("statistic.OverdueOrderWarning.queryAbnormalDashboard", qps);
+                Q("#fhyj_num").SetValue(dashboardCounts.GetValue("fhyj_num", 0));
+                Q("#fhyc_num").SetValue(dashboardCounts.GetValue("fhyc_num", 0));
+                Q("#lsyj_num").SetValue(dashboardCounts.GetValue("lsyj_num", 0));
+                Q("#lsyc_num").SetValue(dashboardCounts.GetValue("lsyc_num", 0));
+                Q("#wlgxyj_num").SetValue(dashboardCounts.GetValue("wlgxyj_num", 0));
+                Q("#wlgxyc_num").SetValue(dashboardCounts.GetValue("wlgxyc_num", 0));
+                Q("#qsyj_num").SetValue(dashboardCounts.GetValue("qsyj_num", 0));
+                Q("#qsyc_num").SetValue(dashboardCounts.GetValue("qsyc_num", 0));
             }
         }
 
@@ -789,13 +789,13 @@ namespace LorreZo.Control
             }
             // The 1970-01-01 base is shifted to local time before the offset is added, so the
             // stored millisecond value is read as UTC and the result is shown in local time.
-            DateTime dt1 = System.TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
+            DateTime epoch = System.TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
             // Appending "0000" multiplies by 10,000, turning milliseconds into 100 ns ticks:
             // 1700000000000 becomes 17000000000000000 ticks. A negative stored value still parses,
             // because the minus sign stays in front.
-            long d2 = long.Parse(d + "0000");
-            TimeSpan ts2 = new TimeSpan(d2);
-            return dt1.Add(ts2).ToString("yyyy-MM-dd HH:mm:ss");
+            long ticks = long.Parse(d + "0000");
+            TimeSpan sinceEpoch = new TimeSpan(ticks);
+            return epoch.Add(sinceEpoch).ToString("yyyy-MM-dd HH:mm:ss");
         }
 
         /// <summary>
@@ -902,7 +902,7 @@ namespace LorreZo.Control
         [Command("#mnu_to_check")]
         private void ClickCheckBtn()
         {
-            List<int> param = new List<int>();
+            List<int> tradeIds = new List<int>();
             var trs = Q("#abnormal_list")
                 .A(":root>tr:checked");
             foreach (var tr in trs)
@@ -911,16 +911,16 @@ namespace LorreZo.Control
                 // passed on. Other checked rows are dropped without a message.
                 if (tr.Field("trade_status").StringValue.Equals("待客审"))
                 {
-                    param.Add(tr.GetData("trade_id", 0));
+                    tradeIds.Add(tr.GetData("trade_id", 0));
                 }
             }
-            if (param.Count == 0)
+            if (tradeIds.Count == 0)
             {
                 Alert("请先选中待客审的订单");
                 return;
             }
             Dictionary<string, object> paramMap = new Dictionary<string, object>();
-            paramMap.Add("tradeIds", param);
+            paramMap.Add("tradeIds", tradeIds);
             Window.FromName("MainWindow").Xcall("Open", "TradeCheckWindow", paramMap);
         }
 
@@ -930,7 +930,7 @@ namespace LorreZo.Control
         [Command("#mnu_to_fincheck")]
         private void ClickFaCheckBtn()
         {
-            List<int> param = new List<int>();
+            List<int> tradeIds = new List<int>();
             var trs = Q("#abnormal_list")
               .A(":root>tr:checked");
             foreach (var tr in trs)
@@ -939,16 +939,16 @@ namespace LorreZo.Control
                 // passed on.
                 if (tr.Field("trade_status").StringValue.Equals("待财审"))
                 {
-                    param.Add(tr.GetData("trade_id", 0));
+                    tradeIds.Add(tr.GetData("trade_id", 0));
                 }
             }
-            if (param.Count == 0)
+            if (tradeIds.Count == 0)
             {
                 Alert("请先选中待财审的订单");
                 return;
             }
             Dictionary<string, object> paramMap = new Dictionary<string, object>();
-            paramMap.Add("tradeIds", param);
+            paramMap.Add("tradeIds", tradeIds);
             Window.FromName("MainWindow").Xcall("Open", "TradeFaCheckWindow", paramMap);
         }
 
