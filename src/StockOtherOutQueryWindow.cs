@@ -167,8 +167,8 @@ namespace LorreZo.Control
 			var orderId = orderElem.RecId();
 			// "popup_type" carries the order id so the edit window opens on that order;
 			// OnClickWaitOpen uses "reopen_type" for the reopen path instead.
-			var p = new Dictionary<string, object> { { "popup_type", orderId } };
-			if (this.DoModal<StockOtherOutWindow, Dictionary<string, object>>(null, p) == IDOK)
+			var editArgs = new Dictionary<string, object> { { "popup_type", orderId } };
+			if (this.DoModal<StockOtherOutWindow, Dictionary<string, object>>(null, editArgs) == IDOK)
 			{
 				this.RefreshStockoutOther(orderElem.RecId());
 				this.Q("#other_out_detail_list").DbRefresh();
@@ -417,8 +417,7 @@ namespace LorreZo.Control
 			// then reuses that value for every batch of ids it is given.
 			Func<PrintTemplate, List<int>, object, IList> printDataFunc = (PrintTemplate template, List<int> orderIds, object ext) =>
 			{
-				var rows = (IList)DB.Call("wms.stockother.OutQuery.getPrintData", orderIds, sortType);
-				return rows;
+				return (IList)DB.Call("wms.stockother.OutQuery.getPrintData", orderIds, sortType);
 			};
 			// The plain print button prints one document per order, while btn_print_more passes
 			// false for singulation.
@@ -557,8 +556,8 @@ namespace LorreZo.Control
 
 			// A menu item carries the flag in its value attribute, while the combo gives it as its
 			// integer value.
-			int flag = (e.TagName == "li" ? e.AttrInt("value") : e.IntegerValue);
-			DB.Exec("wms.stockother.OutQuery.changeFlag", ids, flag);
+			int flagId = (e.TagName == "li" ? e.AttrInt("value") : e.IntegerValue);
+			DB.Exec("wms.stockother.OutQuery.changeFlag", ids, flagId);
 			this.RefreshSelectedOrders(ids);
 		}
 
@@ -749,8 +748,8 @@ namespace LorreZo.Control
 				}
 
 				var orderId = curOrderElem.RecId();
-				var p = new Dictionary<string, object> { { "reopen_type", orderId } };
-				if (this.DoModal<StockOtherOutWindow, Dictionary<string, object>>(null, p) == IDOK)
+				var editArgs = new Dictionary<string, object> { { "reopen_type", orderId } };
+				if (this.DoModal<StockOtherOutWindow, Dictionary<string, object>>(null, editArgs) == IDOK)
 				{
 					this.RefreshStockoutOther(curOrderElem.RecId());
 				}
