@@ -78,27 +78,27 @@ namespace LorreZo.Control
             }
 
             // 转义# << 
-            String[] ss = System.Text.RegularExpressions.Regex.Split(str, @"(?<!\\)#", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            for (int i = 0; i < ss.Length; i++)
+            String[] rules = System.Text.RegularExpressions.Regex.Split(str, @"(?<!\\)#", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            for (int i = 0; i < rules.Length; i++)
             {
-                String[] sss = System.Text.RegularExpressions.Regex.Split(ss[i], @"(?<!\\)<<", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                String[] ruleParts = System.Text.RegularExpressions.Regex.Split(rules[i], @"(?<!\\)<<", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 // Regex.Split always returns at least one element, so this early return does not
                 // run for any input.
-                if (sss.Length == 0)
+                if (ruleParts.Length == 0)
                 {
                     return dict;
                 }
                 // A rule with no '<<' or with more than one is rejected, so trailing or doubled
                 // '#' that leave an empty rule also throw here.
-                if (sss.Length != 2)
+                if (ruleParts.Length != 2)
                 {
                     throw new Exception("物流模板配置错误");
                 }
                 // Targets are split on '|' without escape handling, so a '|' inside a quoted value
                 // also splits the target list.
-                String[] beLinkedStrs = sss[0].Split('|');
+                String[] beLinkedStrs = ruleParts[0].Split('|');
 
-                LorreZo.Control.LinkageNode node = LinkageNode.buildLinkageNode(sss[1]);
+                LorreZo.Control.LinkageNode node = LinkageNode.buildLinkageNode(ruleParts[1]);
 
                 for (int j = 0; j < beLinkedStrs.Length; j++)
                 {
@@ -218,24 +218,24 @@ namespace LorreZo.Control
         private static BeLinkagedNode createBeLinkedNodeByStr(String str)
         {
             // A value containing '=' makes more than two parts and throws here.
-            String[] ss = str.Split('=');
+            String[] sides = str.Split('=');
             // String.Split always returns at least one element, so the null return is never
             // reached.
-            if (ss.Length == 0)
+            if (sides.Length == 0)
             {
                 return null;
             }
-            if (ss.Length != 2)
+            if (sides.Length != 2)
             {
                 throw new Htmlayout.AlertException("物流模板配置错误");
             }
-            ss[0] = ss[0].Trim();
-            ss[1] = ss[1].Trim();
+            sides[0] = sides[0].Trim();
+            sides[1] = sides[1].Trim();
 
             BeLinkagedNode node = new BeLinkagedNode();
             // Text on the left side without a dot throws IndexOutOfRangeException here.
-            node.methodName = ss[0].Split('.')[1];
-            node.valueStr = ss[1];
+            node.methodName = sides[0].Split('.')[1];
+            node.valueStr = sides[1];
             node.rlink = str;
 
             node.action = (e, s) =>
@@ -297,8 +297,7 @@ namespace LorreZo.Control
 
         public override string ToString()
         {
-            String result = "methodName= " + methodName + " & valueStr= " + valueStr + " & action= " + action;
-            return result;
+            return "methodName= " + methodName + " & valueStr= " + valueStr + " & action= " + action;
         }
     }
 
