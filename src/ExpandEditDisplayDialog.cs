@@ -99,7 +99,7 @@ namespace LorreZo.Control
                 int x = 0, y = 0, width = 0, height = 0;
                 // Every flag starts set so the window keeps its size, position and z-order unless
                 // a saved value passes its check and clears its flag.
-                int flag = SWP_NOSIZE | SWP_NOMOVE | SWP_NOZORDER | SWP_NOOWNERZORDER;
+                int swpFlags = SWP_NOSIZE | SWP_NOMOVE | SWP_NOZORDER | SWP_NOOWNERZORDER;
                 if (!string.IsNullOrEmpty(size))
                 {
                     var range = size.Split(',');
@@ -112,7 +112,7 @@ namespace LorreZo.Control
                         // ignored.
                         if (width > 0 && height > 0)
                         {
-                            flag &= ~SWP_NOSIZE;
+                            swpFlags &= ~SWP_NOSIZE;
                         }
                     }
                 }
@@ -141,7 +141,7 @@ namespace LorreZo.Control
                                 {
                                     if (y < workArea.Bottom - 10 && y > workArea.Top + 10)
                                     {
-                                        flag &= ~SWP_NOMOVE;
+                                        swpFlags &= ~SWP_NOMOVE;
                                     }
                                 }
                             }
@@ -150,9 +150,9 @@ namespace LorreZo.Control
                 }
                 // SetWindowPos is called only when at least one of move or resize survived
                 // validation; if both flags are still set the call would do nothing.
-                if ((flag & (SWP_NOMOVE | SWP_NOSIZE)) != (SWP_NOMOVE | SWP_NOSIZE))
+                if ((swpFlags & (SWP_NOMOVE | SWP_NOSIZE)) != (SWP_NOMOVE | SWP_NOSIZE))
                 {
-                    SetWindowPos(Hwnd(true), IntPtr.Zero, x, y, width, height, flag);
+                    SetWindowPos(Hwnd(true), IntPtr.Zero, x, y, width, height, swpFlags);
                 }
             }
             this.Load();
