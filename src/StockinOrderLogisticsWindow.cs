@@ -40,28 +40,26 @@ namespace LorreZo.Control
         {
             // The new arrival shipment starts with the purchase order's payment type and expected
             // arrival time as defaults.
-            int pay_type = args.postfeePayType;
             TextInput logisticsNo = new TextInput { Title = "物流单号:", AllowEmpty = true, MaxLength = 40 };
             SelectInput logistics = new SelectInput { Title = "物流公司:", BindSQL = "setting.Logistics.purchaseList", Options = new List<KeyValuePair<int, string>>() { new KeyValuePair<int, string>(0, "无") }, Value = 0 };
-            SelectInput postFeePayType = new SelectInput { Title = "付款方式:", Options = new List<KeyValuePair<int, string>>() { new KeyValuePair<int, string>(0, "无"), new KeyValuePair<int, string>(1, "现付"), new KeyValuePair<int, string>(2, "到付"), new KeyValuePair<int, string>(3, "包邮") }, Value = pay_type };
+            SelectInput postFeePayType = new SelectInput { Title = "付款方式:", Options = new List<KeyValuePair<int, string>>() { new KeyValuePair<int, string>(0, "无"), new KeyValuePair<int, string>(1, "现付"), new KeyValuePair<int, string>(2, "到付"), new KeyValuePair<int, string>(3, "包邮") }, Value = args.postfeePayType };
             // An empty fee field stands for "0", and the filter allows only digits and a dot.
             TextInput postFee = new TextInput { Title = "邮费:", NoValue = "0", Value = "0", Filter = "0~9.", AllowEmpty = true };
-            string newTime = args.expectArriveTime;
-            DateTimeInput expectArriveTime = new DateTimeInput { Title = "预计到货时间:", Value = newTime, CheckValid = false };
+            DateTimeInput expectArriveTime = new DateTimeInput { Title = "预计到货时间:", Value = args.expectArriveTime, CheckValid = false };
 
             // The field order in this array is the order of the rows shown in the input dialog.
             if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNo, logistics, postFeePayType, postFee, expectArriveTime }) == IDOK)
             {
-                Dictionary<string, object> obj = new Dictionary<string, object>();
-                obj.Add("logistics_no", logisticsNo.Value);
-                obj.Add("logistics_id", logistics.Value);
-                obj.Add("postfee_pay_type", postFeePayType.Value);
-                obj.Add("post_fee", postFee.Value);
-                obj.Add("purchase_id", args.purchaseId);
-                obj.Add("esti_arrive_time", expectArriveTime.Value);
+                Dictionary<string, object> purchaseLogistics = new Dictionary<string, object>();
+                purchaseLogistics.Add("logistics_no", logisticsNo.Value);
+                purchaseLogistics.Add("logistics_id", logistics.Value);
+                purchaseLogistics.Add("postfee_pay_type", postFeePayType.Value);
+                purchaseLogistics.Add("post_fee", postFee.Value);
+                purchaseLogistics.Add("purchase_id", args.purchaseId);
+                purchaseLogistics.Add("esti_arrive_time", expectArriveTime.Value);
                 // After the save, the list is refreshed so that the new record appears and can be
                 // selected.
-                DB.Call("purchase.PurchaseOrder.createPurchaseLogistics", obj);
+                DB.Call("purchase.PurchaseOrder.createPurchaseLogistics", purchaseLogistics);
                 Q("#purchase_order_logistics_list1").DbRefresh();
             }
         }
@@ -86,16 +84,16 @@ namespace LorreZo.Control
 
             if (DoModal<HeighTextInputWindow, InputField[]>(null, new InputField[] { logisticsNo, logistics, postFeePayType, postFee, expectArriveTime }) == IDOK)
             {
-                Dictionary<string, object> obj = new Dictionary<string, object>();
-                obj.Add("logistics_no", logisticsNo.Value);
-                obj.Add("logistics_id", logistics.Value);
-                obj.Add("postfee_pay_type", postFeePayType.Value);
-                obj.Add("post_fee", postFee.Value);
+                Dictionary<string, object> purchaseLogistics = new Dictionary<string, object>();
+                purchaseLogistics.Add("logistics_no", logisticsNo.Value);
+                purchaseLogistics.Add("logistics_id", logistics.Value);
+                purchaseLogistics.Add("postfee_pay_type", postFeePayType.Value);
+                purchaseLogistics.Add("post_fee", postFee.Value);
                 // An update is keyed by the row's rec_id. A create is keyed by purchase_id
                 // instead.
-                obj.Add("rec_id", logisticsOrder.RecId());
-                obj.Add("esti_arrive_time", expectArriveTime.Value);
-                DB.Call("purchase.PurchaseOrder.updatePurchaseLogistics", obj);
+                purchaseLogistics.Add("rec_id", logisticsOrder.RecId());
+                purchaseLogistics.Add("esti_arrive_time", expectArriveTime.Value);
+                DB.Call("purchase.PurchaseOrder.updatePurchaseLogistics", purchaseLogistics);
                 Q("#purchase_order_logistics_list1").DbRefresh();
             }
         }
