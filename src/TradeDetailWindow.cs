@@ -256,7 +256,7 @@ namespace LorreZo.Control
             }
             // This stays 0 if no difference is found. In that case no case in the switch matches,
             // and the selection ends up empty.
-            int dealGoods_id = 0;
+            int changedRemark = 0;
             if (deal_choose_now)
             {
                 for (int i = 0; i < choose_now.Count; i++)
@@ -267,7 +267,7 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        dealGoods_id = choose_now[i];
+                        changedRemark = choose_now[i];
                         break;
                     }
                 }
@@ -282,7 +282,7 @@ namespace LorreZo.Control
                     }
                     else
                     {
-                        dealGoods_id = lastedRemarkMask[i];
+                        changedRemark = lastedRemarkMask[i];
                         break;
                     }
                 }
@@ -298,7 +298,7 @@ namespace LorreZo.Control
                 // example, with red and purple chosen, adding red? No: with red and purple chosen,
                 // adding green keeps red and purple and adds green, while adding pink keeps red
                 // and purple and adds pink.
-                switch (dealGoods_id)
+                switch (changedRemark)
                 {
                     case (int)RemarkType.YELLOW:
                         choose.Add((int)RemarkType.YELLOW); break;
@@ -447,7 +447,7 @@ namespace LorreZo.Control
             else
             {
                 // Removing a flag applies no rules; the remaining flags are kept as they are.
-                lastedRemarkMask.Remove(dealGoods_id);
+                lastedRemarkMask.Remove(changedRemark);
                 lastedRemarkMask.ForEach(delegate(int i)
                 {
                     choose.Add(i);
