@@ -10,7 +10,7 @@ namespace LorreZo.Control
     class StaSalesTrendWindow : BaseWindow<object>
     {
         ErrorListWindow showlist;
-        bool flag;
+        bool warehouseChanged;
         HTML.Element selector;
         Dictionary<string, string> specCustHeaders;
         protected override void OnLoad()
@@ -20,11 +20,9 @@ namespace LorreZo.Control
             specCustHeaders = ControlUtils.LoadCustomPropName(this, CustomAttrType.SPEC_PROP, string.Empty, ".spec_prop", string.Empty, true);
             specCustHeaders.Append(ControlUtils.LoadCustomCountName(this, ".sell_count", false, true));
             //加载完，上次设置上次退出时的状态
-            var cfgRow = LDB.Cfg.Get("purchaseday_goodspic_show", false);
-
             // The stored flag defaults to false, so product pictures are hidden until the user
             // turns them on.
-            if (cfgRow == false)
+            if (LDB.Cfg.Get("purchaseday_goodspic_show", false) == false)
             {
                 Q("body").SetAttr("nopic", "true");
             }
@@ -144,7 +142,7 @@ namespace LorreZo.Control
             selector.DbPageBind2("statistic.StaSalesTrend.query", specCustHeaders, param);
             // A fresh query clears the warehouse-changed flag, which bulk purchase checks before
             // it trusts the rows.
-            this.flag = false;
+            this.warehouseChanged = false;
 
             //加载完，将同比字段设置成不同的颜色           
            Q("#sta_sales_trend_list").ForEach((tr) =>
@@ -163,7 +161,7 @@ namespace LorreZo.Control
 
             //先加载固定的表头
             selector.DbPageBind2("statistic.StaSalesTrend.query", specCustHeaders, param);
-            this.flag = false;
+            this.warehouseChanged = false;
             //加载完，将同比字段设置成不同的颜色
             
             Q("#sta_sales_trend_list").ForEach((tr) =>
@@ -238,9 +236,8 @@ namespace LorreZo.Control
         {
             // The cell text must parse as a number, or Convert.ToDecimal throws; an empty cell
             // throws too. Zero counts as a rise and turns red.
-            var str = td.GetText();
-            decimal b = Convert.ToDecimal(str);
-            if (b >= 0)
+            decimal momRate = Convert.ToDecimal(td.GetText());
+            if (momRate >= 0)
             {
                 td.SetStyleAttr("color", "red");
             }
@@ -256,7 +253,7 @@ namespace LorreZo.Control
         {
             // A new warehouse makes the shown results stale until the next search, and bulk
             // purchase is blocked until then.
-            flag = true;
+            warehouseChanged = true;
         }
         void CloseShowList()
         {
@@ -308,8 +305,7 @@ namespace LorreZo.Control
                 warehouseID = warehouse_id,
                 warehouseIDs = string.Join(",", warehouse_ids)
             };
-            var ret = this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param);
-            if (ret == 1)
+            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == IDOK)
             {
                 var specInfo = new Dictionary<int, decimal>();
                 this.ForEach(element =>
@@ -328,7 +324,7 @@ namespace LorreZo.Control
                     specInfo = specInfo
                 };
 
-                var result = this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, orderParams);
+                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, orderParams);
             }
         }
 
@@ -375,8 +371,7 @@ namespace LorreZo.Control
                 warehouseID = warehouse_id,
                 warehouseIDs = string.Join(",", warehouse_ids)
             };
-            var ret = this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param);
-            if (ret == 1)
+            if (this.DoModal<PurchaseOrderSelectProviderWindow, PurchaseAlarmParams>(null, param) == IDOK)
             {
                 var specInfo = new Dictionary<int, decimal>();
                 this.ForEach(element =>
@@ -395,7 +390,7 @@ namespace LorreZo.Control
                     specInfo = specInfo
                 };
 
-                var result = this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, orderParams);
+                this.DoModal<PurchaseOrderNewWindow, PurchaseOrderParam>(null, orderParams);
             }
         }
 
@@ -410,7 +405,7 @@ namespace LorreZo.Control
                 Alert("请选择一个仓库并重新计算", false);
                 return;
             }
-            if (this.flag == true)
+            if (this.warehouseChanged == true)
             {
                 Alert("请重新计算", false);
                 return;
@@ -430,14 +425,14 @@ namespace LorreZo.Control
             var specInfo = new List<Dictionary<string, dynamic>>();
             this.ForEach(element =>
             {
-                var arg = element.RecId();
+                var spec_id = element.RecId();
                 var min_purchase_num = element.Field("min_purchase_num").DecimalValue;
                 var it_provider_id = element.GetData("provider_id", 0);
                 //供应商信息有值的时候才加到数组中
                 if (it_provider_id != 0)
                 {
                     specInfo.Add(new Dictionary<string, dynamic>() { { "provider_id", it_provider_id }, 
-                                                                    { "spec_id", arg },
+                                                                    { "spec_id", spec_id },
                                                                     { "num", min_purchase_num },
                                                                     { "purchase_page", "purchaseDayWarning" } 
                 });}
