@@ -85,10 +85,9 @@ namespace LorreZo.Control {
                 Alert("请选择业务单");
             else
             {
-                int rec_id = el.RecId();
                 StockOuterInParam param = new StockOuterInParam()
                 {
-                    orderId = rec_id
+                    orderId = el.RecId()
                 };
                 if (DoModal<StockOuterInWindow, StockOuterInParam>(null, param) == IDOK)
                 {
@@ -99,8 +98,7 @@ namespace LorreZo.Control {
                 // cancelled. The dropdown is then set back to the row's cached flag_id.
                 Element stockOuterFlag = Q("#stock_outer_flag");
                 stockOuterFlag.DbRefresh();
-                int flagId = el.GetData("flag_id", 0);
-                stockOuterFlag.SetValue(flagId);
+                stockOuterFlag.SetValue(el.GetData("flag_id", 0));
                 Q("#mnu_chg_flag").Xcall("refresh", -2);
             }
         }
@@ -109,8 +107,7 @@ namespace LorreZo.Control {
         {
             Row outerIn = DB.Row("wms.outer.OuterIn.get", outerInId);
             // Locates the list row by rec_id, so the refreshed order replaces the row in place.
-            Element e = Q(string.Format("#order_list > tr[rec_id={0}]", outerInId));
-            e.Bind(outerIn, "rec_id", "wms.outer.OuterIn.query");
+            Q(string.Format("#order_list > tr[rec_id={0}]", outerInId)).Bind(outerIn, "rec_id", "wms.outer.OuterIn.query");
         }
 
         [Click("[import_code=stock_outer] button")]
@@ -124,8 +121,7 @@ namespace LorreZo.Control {
                 return;
             }
             else {
-                int count = result.ToInteger();
-                if (count == 1) 
+                if (result.ToInteger() == 1) 
                     Alert("导入步骤完成");
             }
             Q("#order_list").DbRefresh();
@@ -208,8 +204,7 @@ namespace LorreZo.Control {
         [Click("#btn_submit")]
         void OnSubmit() {
             var ids = Q("#order_list").SelectedRowsId();
-            int count = ids.Count;
-            if (count == 0) {
+            if (ids.Count == 0) {
                 Alert("请选择业务单据");
                 return;
             }
@@ -229,8 +224,7 @@ namespace LorreZo.Control {
         [Click("#btn_check")]
         void OnCheck() {
             var ids = Q("#order_list").SelectedRowsId();
-            int count = ids.Count;
-            if (count == 0) {
+            if (ids.Count == 0) {
                 Alert("请选外仓入库单");
                 return;
             }
@@ -316,8 +310,8 @@ namespace LorreZo.Control {
                 return;
             // Menu items carry the flag in their value attribute, falling back to 0. The dropdown
             // supplies its selected integer value instead.
-            int flag = e.TagName == "li" ? e.AttrInt("value", 0) : e.IntegerValue;
-            DB.Exec("wms.outer.OuterIn.changeFlag", ids, flag);
+            int flagId = e.TagName == "li" ? e.AttrInt("value", 0) : e.IntegerValue;
+            DB.Exec("wms.outer.OuterIn.changeFlag", ids, flagId);
             RefreshSelectedOrders(ids);
         }
 
