@@ -81,8 +81,7 @@ namespace LorreZo.Control
 			param.Title = "导入" + fieldName;
 			param.ColumnName = fieldName;
 			param.MaxRowCount = maxCount;
-			var result = this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param);
-			if (result == 1) {
+			if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, param) == IDOK) {
 				foreach (var item in param.ColumnData) {
 					// Any value over 20 characters aborts the whole import. Such values usually
 					// come from a wrong separator that merged several numbers into one cell.
@@ -121,17 +120,17 @@ namespace LorreZo.Control
 			// Shows flag and note count for the checked row and rebinds the active bottom tab.
 			// With nothing checked only the note count is cleared, and the tabs keep their
 			// previous contents.
-			var i = this.Q("#order_list>tr:checked");
-			if (i == null) {
+			var order = this.Q("#order_list>tr:checked");
+			if (order == null) {
 				this.Q("#note_count").SetValue(string.Empty, true);
 				return;
 			}
-			var orderId = i.RecId();
-			var fromWid = i.GetData("from_warehouse_id", 0);
-			var toWid = i.GetData("to_warehouse_id", 0);
-			var flagId = i.GetData("flag_id", 0);
+			var orderId = order.RecId();
+			var fromWid = order.GetData("from_warehouse_id", 0);
+			var toWid = order.GetData("to_warehouse_id", 0);
+			var flagId = order.GetData("flag_id", 0);
 			this.Q("#transfer_flag").SetValue(flagId, true);
-			var noteCount = i.GetData("note_count", 0);
+			var noteCount = order.GetData("note_count", 0);
 			// A zero or negative count shows as blank instead of "0".
 			this.Q("#note_count").SetValue(noteCount <= 0 ? string.Empty : noteCount.ToString(), true);
 			this.BindTab("#bottom_tabs", OnBindTab, orderId, fromWid, toWid);
@@ -141,13 +140,13 @@ namespace LorreZo.Control
         [Click("#btn_edit")]
 		private void OnDblClickOrderList()
 		{
-			var i = this.Q("#order_list>tr:checked");
-			if (i == null) {
+			var order = this.Q("#order_list>tr:checked");
+			if (order == null) {
 				this.Alert("请选择调拨单");
 				return;
 			}
-			var orderId = i.RecId();
-			var mode = i.GetData("mode", 0);
+			var orderId = order.RecId();
+			var mode = order.GetData("mode", 0);
 			// Mode 3 opens the same editor as modes 5 to 10. Modes 4 and 12 use the outer transfer
 			// editor, and every other mode uses the standard editor. The detail, stockout, stockin
 			// and note lists are refreshed only when the editor returns 1.
@@ -275,22 +274,22 @@ namespace LorreZo.Control
 				// and approve only at 30. Reject is allowed at 40, 42 or 44, cancel at 20 or 30,
 				// and stop waiting at 50, 62 or 64. With no checked row, item states are left
 				// unchanged.
-				var st = order.GetData("status", 0).ToInteger();
+				var status = order.GetData("status", 0).ToInteger();
 				e.ForEach((Element el) => {
-					el.ChangeState(st != 20, ElementState.STATE_DISABLED);
+					el.ChangeState(status != 20, ElementState.STATE_DISABLED);
 				}, "#mnu_submit");
 
 				e.ForEach((Element el) => {
-					el.ChangeState(st != 30, ElementState.STATE_DISABLED);
+					el.ChangeState(status != 30, ElementState.STATE_DISABLED);
 				}, "#mnu_edit,#mnu_check,#mnu_check_outer");
 
 				e.ForEach((Element el) => {
-					el.ChangeState(st != 40 && st != 42 && st != 44, ElementState.STATE_DISABLED);
+					el.ChangeState(status != 40 && status != 42 && status != 44, ElementState.STATE_DISABLED);
 				}, "#mnu_revert");
 
-				e.Q("#mnu_do_cancel").ChangeState(st != 20 && st != 30, ElementState.STATE_DISABLED);
-				e.Q("#mnu_stopwait").ChangeState(st != 50 && st != 62 && st != 64, ElementState.STATE_DISABLED);
-				e.Q("#mnu_stopwait_rollback_stock").ChangeState(st != 50 && st != 62 && st != 64, ElementState.STATE_DISABLED);
+				e.Q("#mnu_do_cancel").ChangeState(status != 20 && status != 30, ElementState.STATE_DISABLED);
+				e.Q("#mnu_stopwait").ChangeState(status != 50 && status != 62 && status != 64, ElementState.STATE_DISABLED);
+				e.Q("#mnu_stopwait_rollback_stock").ChangeState(status != 50 && status != 62 && status != 64, ElementState.STATE_DISABLED);
 			}
 		}
 		/* 终止等待 */
@@ -419,8 +418,7 @@ namespace LorreZo.Control
 		private void OnCheck()
 		{
 			var ids = this.Q("#order_list").SelectedRowsId(false);
-			var countOrder = ids.Count;
-			if (countOrder == 0) {
+			if (ids.Count == 0) {
 				this.Alert("请选择调拨单");
 				return;
 			}
@@ -446,8 +444,7 @@ namespace LorreZo.Control
 		private void OnCheckOuter()
 		{
 			var ids = this.Q("#order_list").SelectedRowsId(false);
-			var countOrder = ids.Count;
-			if (countOrder == 0) {
+			if (ids.Count == 0) {
 				this.Alert("请选择调拨单");
 				return;
 			}
@@ -502,7 +499,7 @@ namespace LorreZo.Control
 					Rows = rows
 				});
 
-				if(result == 1)
+				if(result == IDOK)
                 {
 					// The password dialog fills at most one of the two passwords; both stay empty
 					// when it is cancelled or "返回" is pressed. In that case no retry is sent and
@@ -685,12 +682,12 @@ namespace LorreZo.Control
 		[Click("#btn_add_note")]
 		private void OnAddNote()
 		{
-			var i = this.Q("#order_list > tr:checked");
-			if (i == null) {
+			var order = this.Q("#order_list > tr:checked");
+			if (order == null) {
 				this.Alert("请选择其它调拨单");
 				return;
 			}
-			var orderId = i.RecId();
+			var orderId = order.RecId();
 			var p = new NoteEditParams {
 				Type = 2,
 				OrderId = orderId
@@ -708,14 +705,14 @@ namespace LorreZo.Control
 		[Click("#btn_chg_note"), DblClickTR("#note_list > tr")]
 		private void OnModifyNote()
 		{
-			var i = this.Q("#note_list > tr:checked");
-			if (i == null) {
+			var note = this.Q("#note_list > tr:checked");
+			if (note == null) {
 				this.Alert("请选择便签");
 				return;
 			}
 			var p = new NoteEditParams {
-				NoteRecId = i.RecId(),
-				Message = i.Field("message").Text
+				NoteRecId = note.RecId(),
+				Message = note.Field("message").Text
 			};
 			if (this.DoModal<NoteEditWindow, NoteEditParams>(null, p) == IDOK) {
 				this.Q("#note_list").DbRefresh();
@@ -744,8 +741,7 @@ namespace LorreZo.Control
 			}
 
 			var ids = this.Q("#order_list").SelectedRowsId(false);
-            var countOrder = ids.Count;
-			if (countOrder == 0) {
+			if (ids.Count == 0) {
 				this.Alert("请选择要修改的订单");
 				return;
 			}
@@ -764,17 +760,17 @@ namespace LorreZo.Control
 		[Command("#mnu_new_servicecase")]
 		private void OnCommandNewServiceCase()
 		{
-			var i = this.Q("#order_list > tr:checked");
-			if (i == null) {
+			var order = this.Q("#order_list > tr:checked");
+			if (order == null) {
 				this.Alert("请选择调拨单");
 				return;
 			}
 			var p = new TaskParams();
 			p.orderType = 2;
-			p.orderID = i.RecId();
-			p.orderNO = i.Field("transfer_no").StringValue;
-			p.objectId = i.GetData("logistics_id", 0);
-			p.objectName = i.Field("logistics_name").StringValue;
+			p.orderID = order.RecId();
+			p.orderNO = order.Field("transfer_no").StringValue;
+			p.objectId = order.GetData("logistics_id", 0);
+			p.objectName = order.Field("logistics_name").StringValue;
 			p.objectType = 4;
 			if (this.DoModal<NewServiceCaseWindow, TaskParams>(null, p) != IDOK) {
 				return;
@@ -815,8 +811,7 @@ namespace LorreZo.Control
 		private void OnClickCollectPrint(Element btn)
 		{
 			var ids = this.Q("#order_list").SelectedRowsId(false);
-			var count = ids.Count;
-			if (count == 0) {
+			if (ids.Count == 0) {
 				this.Alert("请选择要打印的调拨单");
 				return;
 			}
@@ -840,8 +835,8 @@ namespace LorreZo.Control
 		[Command("#mnu_push_wms")]
 		private void OnPushWms()
 		{
-			var i = this.Q("#order_list > tr:checked");
-			if (i == null) {
+			var order = this.Q("#order_list > tr:checked");
+			if (order == null) {
 				this.Alert("请选择调拨单");
 				return;
 			}
@@ -852,10 +847,9 @@ namespace LorreZo.Control
 				return;
 			}
 
-			var id = i.RecId();
 			// Both checkboxes default to checked. The success alert is shown whenever the call
 			// returns.
-			DB.Call("wms.stocktransfer.Manage.pushToWms", id, stock.Value, stockIn.Value);
+			DB.Call("wms.stocktransfer.Manage.pushToWms", order.RecId(), stock.Value, stockIn.Value);
 			this.Alert("推送成功!");
 		}
 
@@ -863,20 +857,19 @@ namespace LorreZo.Control
 		[Command("#mnu_cancel_wms")]
 		private void OnCancelWms()
 		{
-			var i = this.Q("#order_list > tr:checked");
-			if (i == null) {
+			var order = this.Q("#order_list > tr:checked");
+			if (order == null) {
 				this.Alert("请选择调拨单");
 				return;
 			}
 
 			var stock = new CheckInput {  Title = "撤回出库单", Value = true };
-			var transfer_id = new CheckInput {  Title = "撤回入库单", Value = true };
-			if (this.DoModal<TextInputWindow, InputField[]>(null, new[] { stock, transfer_id }) != IDOK) {
+			var stockIn = new CheckInput {  Title = "撤回入库单", Value = true };
+			if (this.DoModal<TextInputWindow, InputField[]>(null, new[] { stock, stockIn }) != IDOK) {
 				return;
 			}
 
-			var id = i.RecId();
-			DB.Call("wms.stocktransfer.Manage.revertFromWms", id, stock.Value, transfer_id.Value);
+			DB.Call("wms.stocktransfer.Manage.revertFromWms", order.RecId(), stock.Value, stockIn.Value);
 			this.Alert("撤回成功!");
 		}
 
