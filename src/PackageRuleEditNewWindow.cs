@@ -41,26 +41,26 @@ namespace LorreZo.Control
         protected override void OnLoad()
         {
             int ruleId = args.RuleId;
-            // New rule: all five condition types start selected. Bit n-1 of flag stands for
+            // New rule: all five condition types start selected. Bit n-1 of ruleTypeMask stands for
             // condition type n, so 0b11111 turns on types 1 to 5.
             if (ruleId == 0)
             {
-                int flag = 0b11111;
-                var list = new List<object>();
+                int ruleTypeMask = 0b11111;
+                var selectedTypes = new List<object>();
                 int type = 1;
-                while (flag > 0)
+                while (ruleTypeMask > 0)
                 {
-                    if ((flag & 1) != 0)
+                    if ((ruleTypeMask & 1) != 0)
                     {
-                        list.Add(type);
+                        selectedTypes.Add(type);
                     }
                     // A null attribute value clears "deleted" and shows the condition block; an
                     // empty string marks it deleted.
-                    Q($"#condition div[type={type}]").SetAttr("deleted", (flag & 1) != 0 ? null : string.Empty, update: true);
-                    flag >>= 1;
+                    Q($"#condition div[type={type}]").SetAttr("deleted", (ruleTypeMask & 1) != 0 ? null : string.Empty, update: true);
+                    ruleTypeMask >>= 1;
                     type++;
                 }
-                Q("#sel_rule").SetValue(list, update: true);
+                Q("#sel_rule").SetValue(selectedTypes, update: true);
             }
             else
             {
@@ -120,8 +120,7 @@ namespace LorreZo.Control
 
             // Rows whose deleted field reads "停用" are disabled goods; saving them needs
             // confirmation.
-            bool isContainDelFlag = isContainDelete("#goods_list");
-            if (isContainDelFlag)
+            if (isContainDelete("#goods_list"))
             {
                 if (!Confirm("存在停用的货品，是否继续保存"))
                 {
@@ -183,7 +182,6 @@ namespace LorreZo.Control
             var goodsParams = new List<object>();
             ForEach(element =>
             {
-                int nums = element.Field("goods_nums").IntegerValue;
                 var goodsInfo = new Dictionary<string, object>
                 {
                     { "rec_id",element.RecId() },
@@ -278,19 +276,19 @@ namespace LorreZo.Control
             // Decodes the stored mask the same way the new-rule path does: bit n-1 means condition
             // type n is selected.
             int rule_type = DbRuleRow["rule_type"].ToInteger();
-            var list = new List<object>();
+            var selectedTypes = new List<object>();
             int type = 1;
             while (rule_type > 0)
             {
                 if ((rule_type & 1) != 0)
                 {
-                    list.Add(type);
+                    selectedTypes.Add(type);
                 }
                 Q($"#condition div[type={type}]").SetAttr("deleted", (rule_type & 1) != 0 ? null : string.Empty, update: true);
                 rule_type >>= 1;
                 type++;
             }
-            Q("#sel_rule").SetValue(list, update: true);
+            Q("#sel_rule").SetValue(selectedTypes, update: true);
             ruleInfoEle.SetData("warehouse_list", DbRuleRow["warehouse_list"], update: true);
             ruleInfoEle.SetData("warehouse_list_name", DbRuleRow["warehouse_list_name"], update: true);
             ruleInfoEle.SetData("shop_list", DbRuleRow["shop_list"], update: true);
@@ -315,10 +313,10 @@ namespace LorreZo.Control
         [PopupDismissed("#sel_shop,#sel_logistics,#sel_warehouse,#sel_receiver_district")]
         void OnChangeDropDown(Element e)
         {
-            string shopName = e.Text;
-            shopName = shopName.Substring(0, shopName.IndexOf("\r\n"));
-            Element packageShopName = e.Next().Next();
-            packageShopName.SetValue(shopName, update: true);
+            string optionName = e.Text;
+            optionName = optionName.Substring(0, optionName.IndexOf("\r\n"));
+            Element nameInput = e.Next().Next();
+            nameInput.SetValue(optionName, update: true);
         }
         #endregion
 
@@ -342,10 +340,9 @@ namespace LorreZo.Control
             }, "div[type]");
             if (newType != String.Empty)
             {
-                var strings = newType.Split(',');
-                foreach (var item in strings)
+                foreach (var type in newType.Split(','))
                 {
-                    Q(string.Format("#condition div[type={0}]", item)).SetAttr("deleted");
+                    Q(string.Format("#condition div[type={0}]", type)).SetAttr("deleted");
                 }
             }
         }
@@ -630,8 +627,8 @@ namespace LorreZo.Control
             bool isContain = false;
             Q(table).ForEach(element =>
             {
-                string isEnableGoods = element.Field("deleted").StringValue;
-                if (isEnableGoods.Equals("停用"))
+                string goodsStatus = element.Field("deleted").StringValue;
+                if (goodsStatus.Equals("停用"))
                 {
                     isContain = true;
                     return;
