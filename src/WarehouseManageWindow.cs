@@ -86,9 +86,9 @@ namespace LorreZo.Control
             }
             var rows = DB.Call("setting.Warehouse.warehouseList", row.RecId()) as IList;
             string options = string.Empty;
-            foreach (Row obj in rows)
+            foreach (Row warehouseRow in rows)
             {
-                var r = obj.ToDictionary();
+                var r = warehouseRow.ToDictionary();
                 // Names are inserted into the markup unescaped. Each li carries its warehouse_id
                 // in value, which OnCilckWmsWarehouseList reads back.
                 options += "<li value='" + r["warehouse_id"] + "' >"+ r["name"] +"</li>";
@@ -353,9 +353,9 @@ namespace LorreZo.Control
             // The priority values are exchanged before the elements are swapped, so each row keeps
             // the priority of the position it now occupies. Both rows get "changed" so the save
             // handler sends them.
-            int x = prevRow.GetData("priority", 0);
+            int prevPriority = prevRow.GetData("priority", 0);
             prevRow.SetAttr("changed", true, true).SetData("priority", curRow.GetData("priority", 0), true);
-            curRow.SetAttr("changed", true, true).SetData("priority", x, true);
+            curRow.SetAttr("changed", true, true).SetData("priority", prevPriority, true);
             curRow.Swap(prevRow);
 
             this.Q("#warehouse_list").Update(true);
@@ -393,9 +393,9 @@ namespace LorreZo.Control
                 return;
             }
 
-            int x = nextRow.GetData("priority", 0);
+            int nextPriority = nextRow.GetData("priority", 0);
             nextRow.SetAttr("changed", true, true).SetData("priority", curRow.GetData("priority", 0), true);
-            curRow.SetAttr("changed", true, true).SetData("priority", x, true);
+            curRow.SetAttr("changed", true, true).SetData("priority", nextPriority, true);
             curRow.Swap(nextRow);
 
             this.Q("#warehouse_list").Update(true);
@@ -446,9 +446,9 @@ namespace LorreZo.Control
                 return;
             }
 
-            int x = prevRow.GetData("priority", 0);
+            int prevPriority = prevRow.GetData("priority", 0);
             prevRow.SetAttr("changed", true, true).SetData("priority", curRow.GetData("priority", 0), true);
-            curRow.SetAttr("changed", true, true).SetData("priority", x, true);
+            curRow.SetAttr("changed", true, true).SetData("priority", prevPriority, true);
             curRow.Swap(prevRow);
 
             this.Q("#zone_out_sequence_list").Update(true);
@@ -481,9 +481,9 @@ namespace LorreZo.Control
                 return;
             }
 
-            int x = nextRow.GetData("priority", 0);
+            int nextPriority = nextRow.GetData("priority", 0);
             nextRow.SetAttr("changed", true, true).SetData("priority", curRow.GetData("priority", 0), true);
-            curRow.SetAttr("changed", true, true).SetData("priority", x, true);
+            curRow.SetAttr("changed", true, true).SetData("priority", nextPriority, true);
             curRow.Swap(nextRow);
 
             this.Q("#zone_out_sequence_list").Update(true);
@@ -548,9 +548,9 @@ namespace LorreZo.Control
                 return;
             }
 
-            int x = prevRow.GetData("priority", 0);
+            int prevPriority = prevRow.GetData("priority", 0);
             prevRow.SetAttr("changed", true, true).SetData("priority", curRow.GetData("priority", 0), true);
-            curRow.SetAttr("changed", true, true).SetData("priority", x, true);
+            curRow.SetAttr("changed", true, true).SetData("priority", prevPriority, true);
             curRow.Swap(prevRow);
 
             this.Q("#zone_out_sequence_other_list").Update(true);
@@ -582,9 +582,9 @@ namespace LorreZo.Control
                 return;
             }
 
-            int x = nextRow.GetData("priority", 0);
+            int nextPriority = nextRow.GetData("priority", 0);
             nextRow.SetAttr("changed", true, true).SetData("priority", curRow.GetData("priority", 0), true);
-            curRow.SetAttr("changed", true, true).SetData("priority", x, true);
+            curRow.SetAttr("changed", true, true).SetData("priority", nextPriority, true);
             curRow.Swap(nextRow);
 
             this.Q("#zone_out_sequence_other_list").Update(true);
@@ -1057,34 +1057,34 @@ namespace LorreZo.Control
             }
         }
 
-        private void LoadWarehouseProcess(IDictionary pickGroupProcess)
+        private void LoadWarehouseProcess(IDictionary warehouseProcess)
         {
-            if (pickGroupProcess == null)
+            if (warehouseProcess == null)
             {
                 Alert("请刷新重试", false, PROJECT_TITLE);
                 return;
             }
             // Each key must exist in the returned dictionary. A missing key throws here rather
             // than defaulting.
-            this.Q("#stockout_examine_goods").SetValue(pickGroupProcess["stockout_examine_goods"].ToInteger(), true);
-            this.Q("#stockout_examine_auto_consign").SetValue(pickGroupProcess["stockout_examine_auto_consign"].ToInteger(), true);
-            this.Q("#stockout_examine_logistics_sync").SetValue(pickGroupProcess["stockout_examine_logistics_sync"].ToInteger(), true);
-            this.Q("#stockout_weight_goods").SetValue(pickGroupProcess["stockout_weight_goods"].ToInteger(), true);
-            this.Q("#stockout_weight_auto_consign").SetValue(pickGroupProcess["stockout_weight_auto_consign"].ToInteger(), true);
-            this.Q("#stockout_weight_logistics_sync").SetValue(pickGroupProcess["stockout_weight_logistics_sync"].ToInteger(), true);
-            this.Q("#stockout_examine_before_weight").SetValue(pickGroupProcess["stockout_examine_before_weight"].ToInteger(), true);
-            this.Q("#stockout_pick_before_sort").SetValue(pickGroupProcess["stockout_pick_before_sort"].ToInteger(), true);
-            this.Q("#stockout_alarm_weight_exceed_range").SetValue(pickGroupProcess["stockout_alarm_weight_exceed_range"], true);
-            this.Q("#stockout_print_logistics_before_consign").SetValue(pickGroupProcess["stockout_print_logistics_before_consign"], true);
-            this.Q("#stockout_weight_forbid").SetValue(pickGroupProcess["stockout_weight_forbid"], true);
-            this.Q("#stockout_weight_forbid_type").SetValue(pickGroupProcess["stockout_weight_forbid_type"].ToInteger(), true);
+            this.Q("#stockout_examine_goods").SetValue(warehouseProcess["stockout_examine_goods"].ToInteger(), true);
+            this.Q("#stockout_examine_auto_consign").SetValue(warehouseProcess["stockout_examine_auto_consign"].ToInteger(), true);
+            this.Q("#stockout_examine_logistics_sync").SetValue(warehouseProcess["stockout_examine_logistics_sync"].ToInteger(), true);
+            this.Q("#stockout_weight_goods").SetValue(warehouseProcess["stockout_weight_goods"].ToInteger(), true);
+            this.Q("#stockout_weight_auto_consign").SetValue(warehouseProcess["stockout_weight_auto_consign"].ToInteger(), true);
+            this.Q("#stockout_weight_logistics_sync").SetValue(warehouseProcess["stockout_weight_logistics_sync"].ToInteger(), true);
+            this.Q("#stockout_examine_before_weight").SetValue(warehouseProcess["stockout_examine_before_weight"].ToInteger(), true);
+            this.Q("#stockout_pick_before_sort").SetValue(warehouseProcess["stockout_pick_before_sort"].ToInteger(), true);
+            this.Q("#stockout_alarm_weight_exceed_range").SetValue(warehouseProcess["stockout_alarm_weight_exceed_range"], true);
+            this.Q("#stockout_print_logistics_before_consign").SetValue(warehouseProcess["stockout_print_logistics_before_consign"], true);
+            this.Q("#stockout_weight_forbid").SetValue(warehouseProcess["stockout_weight_forbid"], true);
+            this.Q("#stockout_weight_forbid_type").SetValue(warehouseProcess["stockout_weight_forbid_type"].ToInteger(), true);
             // The exceed type is applied to the body attributes as well as to the selector,
             // because setting the value here is not handled as a user edit.
-            int exceedType = pickGroupProcess["stockout_alarm_weight_exceed_type"].ToInteger();
+            int exceedType = warehouseProcess["stockout_alarm_weight_exceed_type"].ToInteger();
             this.Q("#stockout_alarm_weight_exceed_type").SetValue(exceedType, true);
             initAlarmWeightExceedType(exceedType);
-            this.Q("#stockout_weight_critical").SetValue(pickGroupProcess["stockout_weight_critical"], true);
-            int weightCriticalType = pickGroupProcess["stockout_weight_critical_type"].ToInteger();
+            this.Q("#stockout_weight_critical").SetValue(warehouseProcess["stockout_weight_critical"], true);
+            int weightCriticalType = warehouseProcess["stockout_weight_critical_type"].ToInteger();
             // The radio button whose value matches the stored type is checked. If none matches,
             // the radios are left unchanged.
             var weightCriticalTypeInput = Q(string.Format("[name='stockout_weight_critical_type'][value='{0}']", weightCriticalType));
@@ -1092,11 +1092,11 @@ namespace LorreZo.Control
             {
                 weightCriticalTypeInput.SetValue(true, false);
             }
-            this.Q("#stockout_weight_over").SetValue(pickGroupProcess["stockout_weight_over"], true);
-            this.Q("#stockout_weight_low").SetValue(pickGroupProcess["stockout_weight_low"], true);
-            this.Q("#stockout_weight_percent_over").SetValue(pickGroupProcess["stockout_weight_percent_over"], true);
-            this.Q("#stockout_weight_percent_low").SetValue(pickGroupProcess["stockout_weight_percent_low"], true);
-            this.Q("#stockout_weight_over_weight").SetValue(pickGroupProcess["stockout_weight_over_weight"], true);
+            this.Q("#stockout_weight_over").SetValue(warehouseProcess["stockout_weight_over"], true);
+            this.Q("#stockout_weight_low").SetValue(warehouseProcess["stockout_weight_low"], true);
+            this.Q("#stockout_weight_percent_over").SetValue(warehouseProcess["stockout_weight_percent_over"], true);
+            this.Q("#stockout_weight_percent_low").SetValue(warehouseProcess["stockout_weight_percent_low"], true);
+            this.Q("#stockout_weight_over_weight").SetValue(warehouseProcess["stockout_weight_over_weight"], true);
         }
 
         private void LoadWarehouseSupplyFlowConfig(IDictionary warehouseFlowConfig)
@@ -1362,24 +1362,24 @@ namespace LorreZo.Control
                 return;
             }
             List<Element> elements = this.Q("#warehouse_list").SelectedRows();
-            int count = 0;
+            int openDetailCount = 0;
             elements.ForEach(tr =>
             {
                 if(tr.GetData("open_outer_stock_spec_detail", 0) == 1)
                 {
-                    count++;
+                    openDetailCount++;
                 }
             });
             // Closing is allowed only when exactly one warehouse is selected and it already has
             // the detail open. Opening is allowed only when none of the selected rows has it open.
             // Any mix, or several open rows, is refused.
-            if(count == 1 && elements.Count == count)
+            if(openDetailCount == 1 && elements.Count == openDetailCount)
             {//关闭外仓库存明细
                 // Only the first id is needed here, because the branch above guarantees exactly
                 // one row is selected.
                 this.OnCloseOuterStockSpecDetail(selectedRows[0]);
             }
-            else if(count == 0)
+            else if(openDetailCount == 0)
             {//开启外仓库存明细
                 this.OnOpenOuterStockSpecDetail(selectedRows);
             }
@@ -1496,8 +1496,7 @@ namespace LorreZo.Control
             // The flag stays 0 unless openOuterStockSpecDetailShow reports existing batch detail
             // and the user confirms the detail dialog.
             int wmsDetailAllBatch = 0;
-            bool exsitDetailBatch = (bool)DB.Call("setting.Warehouse.openOuterStockSpecDetailShow");
-            if (exsitDetailBatch)
+            if ((bool)DB.Call("setting.Warehouse.openOuterStockSpecDetailShow"))
             {
                 WmsOpenDetailInfoParams wmsOpenDetailInfoParams = new WmsOpenDetailInfoParams();
                 if (this.DoModal<WmsOpenDetailInfoWindow, WmsOpenDetailInfoParams>(null, wmsOpenDetailInfoParams) != IDOK)
@@ -1560,8 +1559,7 @@ namespace LorreZo.Control
                 return;
             }
             // This only warns about stock-change notifications. Enabling goes ahead either way.
-            bool isOpenStockChange = DB.Call("setting.Warehouse.isOpenStockChange", selectedWarehouseIds).ToBool();
-            if (isOpenStockChange)
+            if (DB.Call("setting.Warehouse.isOpenStockChange", selectedWarehouseIds).ToBool())
             {
                 this.Alert("所选仓库已开启库存异动，需要 WMS 在奇门库存异动通知接口入参request-items-extendProps-snCode传输SN（多个用,分隔），否则接口会报错", false, PROJECT_TITLE);
             }
