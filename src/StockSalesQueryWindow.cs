@@ -418,7 +418,7 @@ namespace LorreZo.Control
 
             // 0 means no difference was found. It is then added or removed like a real status
             // value.
-            int modify = 0;
+            int changedStatus = 0;
             if (plus)
             {
                 // 多选，新增一个
@@ -428,7 +428,7 @@ namespace LorreZo.Control
                     {
                         continue;
                     }
-                    modify = current;
+                    changedStatus = current;
                     break;
                 }
             }
@@ -442,7 +442,7 @@ namespace LorreZo.Control
                         continue;
                     }
 
-                    modify = current;
+                    changedStatus = current;
                     break;
                 }
             }
@@ -461,9 +461,9 @@ namespace LorreZo.Control
             // 2、具体状态（不含正常）
             if (plus)
             {
-                choose.Add(modify);
+                choose.Add(changedStatus);
                 //如果选中的是正常,则包含未完成
-                if (modify == -1)
+                if (changedStatus == -1)
                 {
                     // choose is a List, so values already present can be added again. The HashSet
                     // refill below removes the duplicates, but the list sent to the control keeps
@@ -473,18 +473,18 @@ namespace LorreZo.Control
                 else
                 {
                     //判断choose是否包含了未完成
-                    bool exits = true;
+                    bool allUnConsignChosen = true;
                     foreach (var current in unConsignStatus)
                     {
                         if (choose.Contains(current) == false)
                         {
-                            exits = false;
+                            allUnConsignChosen = false;
                             break;
                         }
                     }
 
                     //如果将末尾的状态都包含了,则默认添加"正常"状态
-                    if (exits == false)
+                    if (allUnConsignChosen == false)
                     {
                         choose.Remove(-1);
                     }
@@ -506,27 +506,27 @@ namespace LorreZo.Control
             else
             {
                 lastedStockoutStatus.Clear();
-                choose.Remove(modify);
+                choose.Remove(changedStatus);
                 //取消勾选的如果是"正常", 则去掉choose中其所包含的状态
-                if (modify == -1)
+                if (changedStatus == -1)
                 {
                     choose.RemoveAll(c => unConsignStatus.Contains(c));
                 }
                 else
                 {
                     //取消勾选的不是"正常", 需要加上"脚底的状态判断,防止没有"正常状态"时出现的错误,
-                    bool exits = true;
+                    bool allUnConsignChosen = true;
                     foreach (var current in unConsignStatus)
                     {
                         if (choose.Contains(current) == false)
                         {
-                            exits = false;
+                            allUnConsignChosen = false;
                             break;
                         }
                     }
 
                     //如果将末尾的状态都包含了,则默认添加"正常"状态
-                    if (exits == false)
+                    if (allUnConsignChosen == false)
                     {
                         choose.Remove(-1);
                     }
@@ -540,7 +540,7 @@ namespace LorreZo.Control
             }
 
             // Writing the value back raises SelectChanged again. The new set then equals
-            // lastedStockoutStatus, so neither loop finds a difference and modify stays 0.
+            // lastedStockoutStatus, so neither loop finds a difference and changedStatus stays 0.
             Q("#stockout_status").SetValue(choose);
         }
 
@@ -658,52 +658,52 @@ namespace LorreZo.Control
         [MouseClick("#btn_search_by_tid,#btn_search_by_logistics,#btn_search_by_logistics_like,#btn_search_by_trade_no,#btn_search_by_stockout_order_no,#btn_search_by_stockout_pick_order_no,#btn_search_by_tid_like")]
         private void OnClickSearchByTid(Element e)
         {
-            int type = 0;
-            string id = e.Attr("id");
+            int importNoType = 0;
+            string btnId = e.Attr("id");
 
             string colName = string.Empty;
             // 3000 is the default maximum row count, but every known button sets its own limit and
             // any other id returns before it is used.
             int maxRow = 3000;
-            if (id == "btn_search_by_tid")
+            if (btnId == "btn_search_by_tid")
             {
-                type = 1;
+                importNoType = 1;
                 colName = "原始单号";
                 maxRow = 20000; // 可导入导出业务单号旧20000单
             }
-            else if (id == "btn_search_by_logistics")
+            else if (btnId == "btn_search_by_logistics")
             {
-                type = 2;
+                importNoType = 2;
                 colName = "物流单号";
                 maxRow = 20000; // 可导入导出物流单号旧20000单
             }
-            else if (id == "btn_search_by_trade_no")
+            else if (btnId == "btn_search_by_trade_no")
             {
-                type = 3;
+                importNoType = 3;
                 colName = "订单编号";
                 maxRow = 20000; // 可导入导出订单编号旧20000单
             }
-            else if (id == "btn_search_by_stockout_order_no")
+            else if (btnId == "btn_search_by_stockout_order_no")
             {
-                type = 4;
+                importNoType = 4;
                 colName = "出库单号";
                 maxRow = 20000; // 可导入导出出库单号单旧20000单
             }
-            else if (id == "btn_search_by_stockout_pick_order_no")
+            else if (btnId == "btn_search_by_stockout_pick_order_no")
             {
-                type = 5;
+                importNoType = 5;
                 colName = "分拣波次号";
                 maxRow = 500;
             }
-            else if (id == "btn_search_by_logistics_like")
+            else if (btnId == "btn_search_by_logistics_like")
             {
-                type = 6;
+                importNoType = 6;
                 colName = "物流单号";
                 maxRow = 100;
             }
-            else if (id == "btn_search_by_tid_like")
+            else if (btnId == "btn_search_by_tid_like")
             {
-                type = 7;
+                importNoType = 7;
                 colName = "原始单号";
                 maxRow = 100;
             }
@@ -726,7 +726,7 @@ namespace LorreZo.Control
                 // With batch_search_use_page_param off, the bar filters are thrown away and only
                 // the imported numbers and their type select rows.
                 queryParam = usePageParam ? queryParam : new Dictionary<string, object>();
-                queryParam.Add("import_no_type", type);
+                queryParam.Add("import_no_type", importNoType);
                 Q("#stock_sales_list").DbPageBind("wms.stockout.Sales.stockoutQuery", queryParam, Param.ColumnData);
                 int importType = queryParam["import_no_type"].ToInteger();
                 // 仅原始单号至分拣波次号需要检查缺失单号
@@ -744,7 +744,7 @@ namespace LorreZo.Control
                     // go on.
                     if (DoModal<ImportSelectLackWindow, ImportSelectLackParams>(null, Params) == IDOK)
                     {
-                        var btn = Q(string.Format("[id={0}]", id));
+                        var btn = Q(string.Format("[id={0}]", btnId));
                         if (btn != null)
                         {
                             OnClickSearchByTid(btn);
@@ -789,9 +789,9 @@ namespace LorreZo.Control
             // other tabs use the stockout id.
             int srcOrderId = tr.GetData("src_order_id", 0);
             //物流信息数量
-            int nums = (int)DB.Call("sales.TradeQuery.getLogisticsNum", srcOrderId);
+            int logisticsCount = (int)DB.Call("sales.TradeQuery.getLogisticsNum", srcOrderId);
             // The badge shows the count only when there is more than one logistics record.
-            Q("#logistic_count").SetValue(nums > 1 ? nums.ToString() : string.Empty);
+            Q("#logistic_count").SetValue(logisticsCount > 1 ? logisticsCount.ToString() : string.Empty);
             switch (name)
             {
                 case "stock_sales_detail":
@@ -977,10 +977,10 @@ namespace LorreZo.Control
             var forcePwd = string.Empty;
             if (forceAction)
             {
-                var t = new TextInput() { Title = "强制签出密码", Password = true };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { t }) == IDOK)
+                var pwdInput = new TextInput() { Title = "强制签出密码", Password = true };
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwdInput }) == IDOK)
                 {
-                    forcePwd = t.Value;
+                    forcePwd = pwdInput.Value;
                 }
                 else
                 {
@@ -1030,13 +1030,12 @@ namespace LorreZo.Control
             }
 
             IList rows = new List<string>();
-            IDictionary<string, object> refundMap = new Dictionary<string, object>();
-            var orderNoEle = el.Field("src_order_no");
-            var tid = orderNoEle.StringValue;
-            var t = new TextInput() { Title = "物流单号", Value = string.Empty };
-            if (DoModal<Heigh2TextInputWindow, InputField[]>(null, new InputField[] { t }) == IDOK)
+            IDictionary<string, object> forceDeliveryMap = new Dictionary<string, object>();
+            var tid = el.Field("src_order_no").StringValue;
+            var logisticsNoInput = new TextInput() { Title = "物流单号", Value = string.Empty };
+            if (DoModal<Heigh2TextInputWindow, InputField[]>(null, new InputField[] { logisticsNoInput }) == IDOK)
             {
-                string logisticsNo = t.Value;
+                string logisticsNo = logisticsNoInput.Value;
                 // The pattern allows only letters and digits, 3 to 50 characters. An empty number
                 // already fails here, before the null check below.
                 if (!Regex.IsMatch(logisticsNo, "^[0-9a-zA-Z]{3,50}$"))
@@ -1053,7 +1052,7 @@ namespace LorreZo.Control
 
                 // The map holds one entry, from the source order number to the entered logistics
                 // number.
-                refundMap.Add(tid.ToString(), logisticsNo);
+                forceDeliveryMap.Add(tid.ToString(), logisticsNo);
 
                 // The irreversible warning comes after the input is checked, so cancelling here
                 // sends nothing.
@@ -1061,7 +1060,7 @@ namespace LorreZo.Control
                 {
                     return;
                 }
-                rows = (IList)DB.Call("wms.stockout.Sales.wmsForceDelivery", refundMap);
+                rows = (IList)DB.Call("wms.stockout.Sales.wmsForceDelivery", forceDeliveryMap);
             }
             else
             {
@@ -1456,11 +1455,11 @@ namespace LorreZo.Control
             }
 
             // 如果已设置，则需要输出密码
-            var t = new TextInput() { Title = "请输入强制驳回密码:", Password = true };
-            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { t }) == IDOK)
+            var pwdInput = new TextInput() { Title = "请输入强制驳回密码:", Password = true };
+            if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { pwdInput }) == IDOK)
             {
                 doRevert = true;
-                return t.Value;
+                return pwdInput.Value;
             }
 
             doRevert = false;
@@ -1689,9 +1688,9 @@ namespace LorreZo.Control
                 foreach (var package in multiplePackage)
                 {
                     string[] items = package.Value.ToString().Split(',');
-                    DecimalInput t = new DecimalInput() { Title = "重量(kg),物流单号:" + items[0].ToString(), Value = items[1].ToDecimal() };
-                    weightMap.Add(package.Key.ToString(), t);
-                    decimalPlus[indexI] = t;
+                    DecimalInput weightInput = new DecimalInput() { Title = "重量(kg),物流单号:" + items[0].ToString(), Value = items[1].ToDecimal() };
+                    weightMap.Add(package.Key.ToString(), weightInput);
+                    decimalPlus[indexI] = weightInput;
                     indexI++;
                 }
                 if (DoModal<HeighTextInputWindow, InputField[]>(null, decimalPlus) == IDOK)
@@ -1727,10 +1726,10 @@ namespace LorreZo.Control
                         return;
                     }
                 }
-                DecimalInput t = new DecimalInput() { Title = "重量(kg):", Value = 0 };
-                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { t }) == IDOK)
+                DecimalInput weightInput = new DecimalInput() { Title = "重量(kg):", Value = 0 };
+                if (DoModal<TextInputWindow, InputField[]>(null, new InputField[] { weightInput }) == IDOK)
                 {
-                    var weight = t.Value;
+                    var weight = weightInput.Value;
                     if (weight.ToInteger() < 0 || weight.ToInteger() > 100000)
                     {
                         Alert("输入的重量在0 ~ 100000之间", false, "旺店通ERP旗舰版");
@@ -1852,22 +1851,22 @@ namespace LorreZo.Control
             }
 
             List<IDictionary<string, object>> errorRows = rows.ToList();
-            // p walks errorRows while i walks ids. This relies on errorRows following the same
+            // errorIndex walks errorRows while i walks ids. This relies on errorRows following the same
             // order as ids, holding only ids from that list. For example, with ids [3,5,8] and
             // errors for [5], rows 3 and 8 are removed and row 5 stays.
-            int p = 0;
+            int errorIndex = 0;
             for (int i = 0; i < ids.Count; i++)
             {
                 int id = ids[i];
                 // Once every error row is matched, every remaining id succeeded, so its row is
-                // removed without reading errorRows[p], which would be out of range.
-                if (p == errorRows.Count && i < ids.Count)
+                // removed without reading errorRows[errorIndex], which would be out of range.
+                if (errorIndex == errorRows.Count && i < ids.Count)
                 {
                     // 后续全部是成功的
                     table.Q(string.Format("tr[rec_id={0}]", id)).Destroy();
                     continue;
                 }
-                if (ids[i] != (int)errorRows[p]["rec_id"])
+                if (ids[i] != (int)errorRows[errorIndex]["rec_id"])
                 {
                     // 如果不同则这条记录是成功的
                     table.Q(string.Format("tr[rec_id={0}]", id)).Destroy();
@@ -1875,7 +1874,7 @@ namespace LorreZo.Control
                 else
                 {
                     // 指向下一条错误记录
-                    p++;
+                    errorIndex++;
                 }
             }
             // rows.Count is already known to be nonzero here, because the zero case returned
@@ -2172,12 +2171,12 @@ namespace LorreZo.Control
                             self.Alert("选择订单", false, "旺店通ERP旗舰版");
                             return;
                         }
-                        TextInput t = new TextInput() { Title = "请输入强制发货的密码：", Password = true };
+                        TextInput pwdInput = new TextInput() { Title = "请输入强制发货的密码：", Password = true };
                         // The password dialog belongs to the error window (self), so it appears
                         // above the error list and not above this screen.
-                        if (DoModal<TextInputWindow, InputField[]>(self, null, new InputField[] { t }) != IDOK)
+                        if (DoModal<TextInputWindow, InputField[]>(self, null, new InputField[] { pwdInput }) != IDOK)
                             return;
-                        var pwd = t.Value;
+                        var pwd = pwdInput.Value;
                         IList rows;
                         using (DB.Protect(true, messagePumpDelayExecTime))
                         {
