@@ -28,30 +28,30 @@ namespace LorreZo.Control
 			{
 				// Splitting on ';' means a prefix that itself contains ';' produces three parts
 				// and is not loaded back.
-				var array = cs.Split(';');
+				var csParts = cs.Split(';');
 				// A stored value must split into exactly two parts, prefix then tail; any other
 				// count leaves the checkbox and both fields untouched.
-				if (array.Length == csLabels.Length)
+				if (csParts.Length == csLabels.Length)
 				{
 					Q("[field='cs_remark_print_strategy']").SetValue(true, true);
-					for (int i = 0; i < array.Length; i++)
+					for (int i = 0; i < csParts.Length; i++)
 					{
 						var name = csLabels[i];
-						Q("[field='" + name + "']").SetValue(array[i], true);
+						Q("[field='" + name + "']").SetValue(csParts[i], true);
 					}
 				}
 			}
 
 			if (!string.IsNullOrEmpty(bm))
 			{
-				var array = bm.Split(';');
-				if (array.Length == bmLabels.Length)
+				var bmParts = bm.Split(';');
+				if (bmParts.Length == bmLabels.Length)
 				{
 					Q("[field='buyer_message_print_strategy']").SetValue(true, true);
 					for (int i = 0; i < bmLabels.Length; i++)
 					{
 						var name = bmLabels[i];
-						Q("[field='" + name + "']").SetValue(array[i], true);
+						Q("[field='" + name + "']").SetValue(bmParts[i], true);
 					}
 				}
 			}
