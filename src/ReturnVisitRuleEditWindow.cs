@@ -17,13 +17,13 @@ namespace LorreZo.Control {
                 // rule_type is a bit mask: bit 0 is condition 1, bit 1 is condition 2, and so on.
                 // For example 37 (binary 100101) selects conditions 1, 3 and 6.
                 int type = Q("#rule_info").GetData("rule_type",0);
-                List<object> array = new List<object>();
+                List<object> conditionIds = new List<object>();
                 int id = 1;
                 // The loop stops at the highest set bit. Condition panels above it keep whatever
                 // "deleted" state the page gave them.
                 while (type > 0 ){
                     if ((type & 1) != 0) {
-                        array.Add(id);
+                        conditionIds.Add(id);
                     }
                     // Condition 6 is the goods filter, and it lives in #goods_div rather than in a
                     // #condition div.
@@ -38,7 +38,7 @@ namespace LorreZo.Control {
                 }
                 // The numbers collected here line up with the panels shown above, so the selector
                 // and the panels start out matching.
-                Q("#sel_rule").SetValue(array,true);
+                Q("#sel_rule").SetValue(conditionIds,true);
 
                 // The rule number cannot change once the rule has been saved.
                 Q("[field=rule_no]").SetState(ElementState.STATE_READONLY, 0);
@@ -47,17 +47,17 @@ namespace LorreZo.Control {
                 // A new rule starts with mask 3, which is conditions 1 and 2. Because the loop
                 // stops at bit 2, the goods panel keeps its state from the page.
                 int type = 3;
-                List<object> array = new List<object>();
+                List<object> conditionIds = new List<object>();
                 int id = 1;
                 while (type > 0) {
                     if ((type & 1) != 0) {
-                        array.Add(id);
+                        conditionIds.Add(id);
                     }
                     Q("#condition div[type=" + id + "]").SetAttr("deleted", (type & 1) != 0 ? null : "");
                     type >>= 1;
                     id += 1;
                 }
-                Q("#sel_rule").SetValue(array, true);
+                Q("#sel_rule").SetValue(conditionIds, true);
 
                 // A new rule takes its next system number from the "visit_rule" series.
                 var autoRuleNo = DB.Call("setting.SysNoCfg.getSysNO", "visit_rule");
