@@ -120,7 +120,7 @@ namespace LorreZo.Control
             string endDate = model.Field("event_end_date").StringValue;
             int shopId = Q("#shop").IntegerValue;
             List<object> detailParams = new List<object>();
-            string flag = string.Empty;
+            string errorMessage = string.Empty;
             #region
             switch (type)
             {
@@ -150,13 +150,13 @@ namespace LorreZo.Control
                         string id = inputs["id"].ToString();
                         // Rows with no brand chosen are skipped without an error.
                         if (string.IsNullOrEmpty(id)) return;
-                        // Once flag is set every later row returns at once, so only the first
+                        // Once errorMessage is set every later row returns at once, so only the first
                         // error is reported and nothing is saved.
-                        if (!string.IsNullOrEmpty(flag) || !inputs["radio"].ToBool())
+                        if (!string.IsNullOrEmpty(errorMessage) || !inputs["radio"].ToBool())
                         {
-                            if (string.IsNullOrEmpty(flag))
+                            if (string.IsNullOrEmpty(errorMessage))
                             {
-                                flag = "销售占比不能为空！";
+                                errorMessage = "销售占比不能为空！";
                             }
                             return;
                         }
@@ -167,11 +167,11 @@ namespace LorreZo.Control
                         {
                             // The same brand id in any two rows, or twice in one row, sets the
                             // duplicate error.
-                            if (!string.IsNullOrEmpty(flag) || brand_id.Contains(mid))
+                            if (!string.IsNullOrEmpty(errorMessage) || brand_id.Contains(mid))
                             {
-                                if (string.IsNullOrEmpty(flag))
+                                if (string.IsNullOrEmpty(errorMessage))
                                 {
-                                    flag = "品牌重复选中，请检查!";
+                                    errorMessage = "品牌重复选中，请检查!";
                                 }
                                 return;
                             }
@@ -193,11 +193,11 @@ namespace LorreZo.Control
                     {
                         Dictionary<string, object> inputs = element.Inputs("[field]:not([not_update]):not([not_insert])");//获得每行明细要插入的值
                         Dictionary<string, object> param1 = new Dictionary<string, object>();
-                        if (!string.IsNullOrEmpty(flag) || !inputs["radio"].ToBool())
+                        if (!string.IsNullOrEmpty(errorMessage) || !inputs["radio"].ToBool())
                         {
-                            if (string.IsNullOrEmpty(flag))
+                            if (string.IsNullOrEmpty(errorMessage))
                             {
-                                flag = "销售占比不能为空！";
+                                errorMessage = "销售占比不能为空！";
                             }
                             return;
                         }
@@ -218,11 +218,11 @@ namespace LorreZo.Control
                     {
                         Dictionary<string, object> inputs = element.Inputs("[field]:not([not_update]):not([not_insert])");//获得每行明细要插入的值
                         Dictionary<string, object> param1 = new Dictionary<string, object>();
-                        if (!string.IsNullOrEmpty(flag) || !inputs["radio"].ToBool())
+                        if (!string.IsNullOrEmpty(errorMessage) || !inputs["radio"].ToBool())
                         {
-                            if (string.IsNullOrEmpty(flag))
+                            if (string.IsNullOrEmpty(errorMessage))
                             {
-                                flag = "销售占比不能为空！";
+                                errorMessage = "销售占比不能为空！";
                             }
                             return;
                         }
@@ -242,9 +242,9 @@ namespace LorreZo.Control
                     return;
             }
             #endregion
-            if (!string.IsNullOrEmpty(flag))
+            if (!string.IsNullOrEmpty(errorMessage))
             {
-                Alert(flag);
+                Alert(errorMessage);
                 return;
             }
             if (detailParams == null) return;
