@@ -180,8 +180,8 @@ namespace LorreZo.Control
             var el = Q("#stock_spec_list>tr:checked");
             if (el == null) return;
 
-            int flag = el.GetData("flag_id", 0);
-            Q("#stock_flag").SetValue(flag);
+            int flagId = el.GetData("flag_id", 0);
+            Q("#stock_flag").SetValue(flagId);
 
             long id = el.LongRecId();
             int specId = el.GetData("spec_id", 0);
@@ -342,12 +342,12 @@ namespace LorreZo.Control
             // Conditions are cleared only inside the .flat_bar that holds the clear button. Fields
             // marked keep_qp keep their value, and every other field goes back to its defval
             // attribute, or to empty when it has none.
-            var result = Q(".clear_search");
-            if (result == null)
+            var clearButton = Q(".clear_search");
+            if (clearButton == null)
             {
                 return;
             }
-            var parent = result.SelectParent(".flat_bar");
+            var parent = clearButton.SelectParent(".flat_bar");
             if (parent == null)
             {
                 return;
@@ -496,10 +496,10 @@ namespace LorreZo.Control
                     // Each item proposes its full available number as the transfer quantity; the
                     // edit window may change these values.
                     var numEl = el.Field("available_num");
-                    decimal num = numEl.DecimalValue;
+                    decimal availableNum = numEl.DecimalValue;
 
                     specIds.Add(specId);
-                    numArrs.Add(num);
+                    numArrs.Add(availableNum);
                 }
                 VirtualWarehouseOrderObj args = new VirtualWarehouseOrderObj();
                 args.specIds = specIds;
@@ -854,13 +854,13 @@ namespace LorreZo.Control
         [Click("#btn_swap")]
         void OnClickSwap()
         {
-            var list = Q("#goods_stock_detail_list").FindAll("tr:checked");
-            if (list.Count != 2)
+            var checkedRows = Q("#goods_stock_detail_list").FindAll("tr:checked");
+            if (checkedRows.Count != 2)
             {
                 Alert("请选择要交换的两行");
                 return;
             }
-            SwapStockoutSeq(list[0], list[1]);
+            SwapStockoutSeq(checkedRows[0], checkedRows[1]);
             // With a free two-row swap, the rows need not be adjacent, so the list is reloaded.
             Q("#goods_stock_detail_list").DbRefresh();
         }
@@ -951,8 +951,8 @@ namespace LorreZo.Control
                 return;
             }
             // Only a position with zero stock can be removed.
-            decimal num = el.Field("stock_num").DecimalValue;
-            if (num != 0)
+            decimal stockNum = el.Field("stock_num").DecimalValue;
+            if (stockNum != 0)
             {
                 Alert("库存量不为0，不能删除");
                 return;
