@@ -46,9 +46,8 @@ namespace LorreZo.Control
         /// </summary>
         protected void BatchProcess(string sql, string tip, string title, bool refresh = true)
         {
-            var id = Q("#stockin_order_list").SelectedRowsId(false);
-            int stockinId = id.Count;
-            if (stockinId == 0)
+            var ids = Q("#stockin_order_list").SelectedRowsId(false);
+            if (ids.Count == 0)
             {
                 Alert("请选择入库单");
                 return;
@@ -60,7 +59,7 @@ namespace LorreZo.Control
             }
             // The procedure returns a list of failed orders; null or empty means every order
             // succeeded and no error window is opened.
-            IList err = (IList)DB.Call(sql, id);
+            IList err = (IList)DB.Call(sql, ids);
             if (err != null && err.Count > 0)
             {
                 errorWin = ErrorListWindow.Show(this, new ErrorListParams()
@@ -78,7 +77,7 @@ namespace LorreZo.Control
             // the partial run.
             if (refresh)
             {
-                RefreshSelectedStockinOrder(id);
+                RefreshSelectedStockinOrder(ids);
             }
         }
 
@@ -88,9 +87,8 @@ namespace LorreZo.Control
         /// </summary>
         protected void BatchProcessCheck(string sql, string tip, string title, bool canForce = true, bool refresh = true, bool isCheckInspect = false)
         {
-            var id = Q("#stockin_order_list").SelectedRowsId(false);
-            int stockinId = id.Count;
-            if (stockinId == 0)
+            var ids = Q("#stockin_order_list").SelectedRowsId(false);
+            if (ids.Count == 0)
             {
                 Alert("请选择入库单");
                 return;
@@ -106,15 +104,15 @@ namespace LorreZo.Control
             {
                 if (isCheckInspect)
                 {
-                    rows = (IList)DB.Call(sql, id, false, true);
+                    rows = (IList)DB.Call(sql, ids, false, true);
                 }
                 else
                 {
-                    rows = (IList)DB.Call(sql, id, false);
+                    rows = (IList)DB.Call(sql, ids, false);
                 }
             }
             // The success alert appears only when ShowCheckErrorList reports no errors.
-            if (ShowCheckErrorList(rows, id, sql, title, canForce, refresh, isCheckInspect)) return;
+            if (ShowCheckErrorList(rows, ids, sql, title, canForce, refresh, isCheckInspect)) return;
             Alert("审核成功");
         }
 
@@ -178,8 +176,8 @@ namespace LorreZo.Control
         {
             if (btnId != "btn_is_force")
                 return;
-            List<int> id = self.Q("#error_list").SelectedRowsId(true);
-            if (id.Count == 0)
+            List<int> ids = self.Q("#error_list").SelectedRowsId(true);
+            if (ids.Count == 0)
             {
                 self.Alert("请选择入库单");
                 return;
@@ -189,16 +187,16 @@ namespace LorreZo.Control
             {
                 // The inspect variant keeps the trailing true argument, matching the non-forced
                 // call.
-                rows = (IList)DB.Call(sql, id, true, true);
+                rows = (IList)DB.Call(sql, ids, true, true);
             }
             else
             {
-                rows = (IList)DB.Call(sql, id, true);
+                rows = (IList)DB.Call(sql, ids, true);
 
             }
             // isCheckInspect is not passed on, so any force button in a newly shown window calls
             // back with isCheckInspect false.
-            this.ShowCheckErrorList(rows, id, sql, title, canForce, refresh);
+            this.ShowCheckErrorList(rows, ids, sql, title, canForce, refresh);
         }
 
         protected void OnCommonStockinCorrect()
@@ -323,9 +321,8 @@ namespace LorreZo.Control
             }
 
 
-            var id = Q("#stockin_order_list").SelectedRowsId(false);
-            int cnt = id.Count;
-            if (cnt == 0)
+            var ids = Q("#stockin_order_list").SelectedRowsId(false);
+            if (ids.Count == 0)
             {
                 Alert("请选择要修改的订单");
                 return;
@@ -335,9 +332,9 @@ namespace LorreZo.Control
             // Menu items carry the flag id in their value attribute, while the select box reports
             // it as its integer value.
             int flagId = e.TagName == "li" ? e.AttrInt("value") : e.IntegerValue;
-            DB.Call("wms.stockin.Base.changeFlag", id, flagId);
+            DB.Call("wms.stockin.Base.changeFlag", ids, flagId);
 
-            RefreshSelectedStockinOrder(id);
+            RefreshSelectedStockinOrder(ids);
         }
 
         /*===================================================================================================
@@ -407,8 +404,7 @@ namespace LorreZo.Control
             args.stockInId = element.RecId();
             args.stockInNo = element.Field("stockin_no").StringValue;
             args.WarehouseId = element.GetData("warehouse_id", 0);
-            var result = DoModal<StockinQualityInspectWindow, StockInOrderSelectParams>(null, args);
-            if (result == IDOK)
+            if (DoModal<StockinQualityInspectWindow, StockInOrderSelectParams>(null, args) == IDOK)
             {
                 var ids = new List<int>();
                 ids.Add(args.stockInId);
