@@ -190,8 +190,7 @@ namespace LorreZo.Control
                     ////检查
                     if (delSpecIds.Count > 0)
                     {
-                        Element element = Q("#goods_list>tr:not(.header):not([deleted])");
-                        if (element == null)
+                        if (Q("#goods_list>tr:not(.header):not([deleted])") == null)
                         {
                             Alert("货品列表不能为空");
                             return;
@@ -623,11 +622,11 @@ namespace LorreZo.Control
             List<TieredPrice> oldPriceList = new List<TieredPrice>();
             objList.ForEach((o) =>
             {
-                IDictionary<string, object> obj = (IDictionary<string, object>)o;
+                IDictionary<string, object> tier = (IDictionary<string, object>)o;
                 TieredPrice price = new TieredPrice();
-                price.min = Convert.ToInt32(obj["min"]);
-                price.max = Convert.ToInt32(obj["max"]);
-                price.value = obj["value"].ToDecimal(0);
+                price.min = Convert.ToInt32(tier["min"]);
+                price.max = Convert.ToInt32(tier["max"]);
+                price.value = tier["value"].ToDecimal(0);
                 oldPriceList.Add(price);
             });
             return oldPriceList;
