@@ -656,13 +656,13 @@ namespace LorreZo.Control
                 }
             }
 
-            String result = null;
+            String sequenceError = null;
 
             // Prints the deferred labels in one sequence; when nothing was deferred the lists
             // passed are empty.
             if (printLogisticsbill)
             {
-                result = BatchPrintUtils.PrintAllLogisticOrdersOnSequence(
+                sequenceError = BatchPrintUtils.PrintAllLogisticOrdersOnSequence(
                                     this,
                                     printContext,
                                     repaint,
@@ -675,9 +675,9 @@ namespace LorreZo.Control
                                     null);
             }
 
-            if (result != null)
+            if (sequenceError != null)
             {
-                RecordAndShowError(result, allLogisticsEligibleStockoutIdList);
+                RecordAndShowError(sequenceError, allLogisticsEligibleStockoutIdList);
                 PlayAudio("f");
                 return false;
             }
@@ -686,7 +686,7 @@ namespace LorreZo.Control
             // the label step reported no error.
             if (printSendbill)
             {
-                result = BatchPrintUtils.PrintSendBillOnSequence(this,
+                sequenceError = BatchPrintUtils.PrintSendBillOnSequence(this,
                       printContext,
                       repaint,
                       allLogisticsEligibleStockoutIdList,
@@ -696,9 +696,9 @@ namespace LorreZo.Control
                       null);
             }
 
-            if (result != null)
+            if (sequenceError != null)
             {
-                RecordAndShowError(result, allLogisticsEligibleStockoutIdList);
+                RecordAndShowError(sequenceError, allLogisticsEligibleStockoutIdList);
                 PlayAudio("f");
                 return false;
             }
@@ -1011,9 +1011,9 @@ namespace LorreZo.Control
                 else
                 {
                     summary_details = new List<IDictionary<string, object>>();
-                    foreach (IDictionary<string, object> obj in summary_details_a)
+                    foreach (IDictionary<string, object> detail in summary_details_a)
                     {
-                        summary_details.Add(obj);
+                        summary_details.Add(detail);
                     }
                 }
 
@@ -1024,9 +1024,9 @@ namespace LorreZo.Control
                 else
                 {
                     summary_details_line_feed = new List<IDictionary<string, object>>();
-                    foreach (IDictionary<string, object> obj in summary_details_line_feed_a)
+                    foreach (IDictionary<string, object> detail in summary_details_line_feed_a)
                     {
-                        summary_details_line_feed.Add(obj);
+                        summary_details_line_feed.Add(detail);
                     }
                 }
 
