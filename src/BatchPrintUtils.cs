@@ -227,10 +227,10 @@ namespace LorreZo.Control
                         {
                             int fieldsMask = SalesPrintTemplateCache.GetFieldsMask(template);
                             // The preview data callback loads the orders it is asked for.
-                            List<int> list = new List<int>(orderIds);
+                            List<int> orderIdList = new List<int>(orderIds);
                             List<PrintData> result = new List<PrintData>();
                             IDictionary<string, object> data = (IDictionary<string, object>)DB.Call("wms.stockout.Sales.getCompressedPrintData",
-                                list, 0, 2, fieldsMask, outZoneId, true, 2, true);
+                                orderIdList, 0, 2, fieldsMask, outZoneId, true, 2, true);
                             PrintTemplate.UnCompressPrintData(data, result, 0);
                             return result;
                         };
@@ -520,8 +520,7 @@ namespace LorreZo.Control
             int clickFrom = 0)
         {
             //配置控制-是否开启打印助手
-            bool useConfigureStampUsePrinterHelp = PrintSetting.UseNorvitoPrintHelpPrint.GetValue(false);
-            if (!useConfigureStampUsePrinterHelp)
+            if (!PrintSetting.UseNorvitoPrintHelpPrint.GetValue(false))
             {
                 return false;
             }
@@ -616,8 +615,7 @@ namespace LorreZo.Control
             }
 
             //开启打印助手时按序列拆分打印发货单，否则按物流公司打印
-            bool useConfigureStampPrccinterHelp = PrintSetting.UseNorvitoPrintHelpPrint.GetValue(false);
-            if (useConfigureStampPrccinterHelp)
+            if (PrintSetting.UseNorvitoPrintHelpPrint.GetValue(false))
             {
                 string msg = PrintSendBillOnSequencePrint(self, printContext, logistics2StockoutMap, selectedStockoutIdList, rePaint, printMode, outZoneId, listView, ignoreSendbill);
                 if (msg != null)
