@@ -34,7 +34,7 @@ namespace LorreZo.Control
         {
             try
             {
-                hikvisionVideo.Login("192.168.5.78", "admin", "<password>", 8000);
+                hikvisionVideo.Login(LDB.Cfg.Get("hikvision_demo_ip", "192.168.5.78"), LDB.Cfg.Get("hikvision_demo_user", "admin"), LDB.Cfg.Get("hikvision_demo_password", "<password>"), LDB.Cfg.Get("hikvision_demo_port", 8000));
             }
             catch (Exception ex)
             {

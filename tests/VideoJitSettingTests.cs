@@ -81,6 +81,14 @@ public class VideoJitSettingTests
         Assert.Contains("OPEN PlaybackVedioWindow", output);
     }
 
+    [Fact]
+    public void CameraDemoLogsInToTheCameraThatTheSettingsName()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'local': {'config': [{'key': 'hikvision_demo_ip', 'value': '127.0.0.1'}, " +
+            "{'key': 'hikvision_demo_user', 'value': 'amy'}, {'key': 'hikvision_demo_port', 'value': '8001'}]}}"), "open HaikDemoWindow", "click #btn_login", "quit");
+        Assert.Contains("CAMERA 0 login 127.0.0.1 amy 8001", output);
+    }
+
     const string JitCfg = "'setting.SysSetting.getBatch': {'json_value': '{\\'jit_order_auto_create_pick\\':\\'1\\'}'}, " +
         "'setting.SysSetting.get [\\'jit_order_auto_check_config\\']': {'value': '{\\'eat_set\\':true,\\'eat_mode\\':1,\\'eat_value\\':\\'09:00\\'}'}";
 
