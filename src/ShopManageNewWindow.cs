@@ -263,7 +263,7 @@ namespace LorreZo.Control
                     var origSign = Utils.MD5String(secret + state);  //签名
                     // Only state is escaped. The signature, sub-platform id and suffix are
                     // appended raw after it.
-                    var target = "http://erp.example/auth_forward.php?p=" + platform_id + "&sp=" + sub_platform_id + "&state=" + Uri.EscapeDataString(state) + origSign + "-" + sub_platform_id + "-v3";
+                    var target = "https://erp.example/auth_forward.php?p=" + platform_id + "&sp=" + sub_platform_id + "&state=" + Uri.EscapeDataString(state) + origSign + "-" + sub_platform_id + "-v3";
                     Utils.ShellExec(target);
                     break;
                 case "logistics_company":

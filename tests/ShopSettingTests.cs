@@ -41,6 +41,15 @@ public class ShopSettingTests
     }
 
     [Fact]
+    public void ShopManagerAuthorisationOpensTheSignedLinkOverHttps()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'login': {'sid': 'sid'}, 'calls': {" + Counts + @", 'setting.Shop.getSecret': {'json_value': '\'sec\''},
+            'setting.NewShop.query': [{'rec_id': 5, 'shop_name': '甲店', 'platform_id': 1, 'sub_platform_id': 2}]}}"),
+            "open ShopManageNewWindow", "click #shop_list tr[rec_id=5] #shop_auth", "quit");
+        Assert.Contains("SHELL https://erp.example/auth_forward.php?p=1&sp=2&state=sid-5-1-" + Md5("secsid-5-1-") + "-2-v3", output);
+    }
+
+    [Fact]
     public void ShopManagerLimitsRightsAndAuthorisationAreCheckedBeforeAnythingIsSent()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Counts + @", 'setting.SysSetting.get': {'value': '3'},
