@@ -107,8 +107,8 @@ namespace LorreZo.Control
 
             IList<object> rows = DB.Call("goods.GoodsSpec.getAdapter", p.SpecIds) as IList<object>;
 
-            // Remaining capacity is computed once before the loop; with maxCount 1500 and 1490
-            // rows, remainCount is 10.
+            // Remaining capacity is computed once before the loop; Length counts the header row
+            // too, so with maxCount 1500 and 1490 goods rows, remainCount is 9.
             int rowCount = Q("#goods_info").Length;
             int remainCount = maxCount - rowCount;
             int addCount = 0;
@@ -121,8 +121,8 @@ namespace LorreZo.Control
                 if (oldElement == null)
                 {
                     // The check runs before increment, so addCount reaches remainCount + 1 before
-                    // it triggers; with remainCount 10, eleven new rows are added before the
-                    // alert.
+                    // it triggers; with remainCount 9, ten new rows are added before the alert,
+                    // filling the list to maxCount.
                     if (addCount > remainCount)
                     {
                         Alert("选择的货品种类不能超过" + maxCount + ",超过的部分忽略");
