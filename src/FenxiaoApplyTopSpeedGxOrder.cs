@@ -89,13 +89,15 @@ namespace LorreZo.Control
         }
 
         /// <summary>
-        /// Retries by recursion while another process holds the clipboard, so a clipboard that
-        /// stays locked keeps recursing until the stack overflows.
+        /// Retries, a short wait apart, while another process holds the clipboard; a clipboard that
+        /// stays locked through the tries ends in an alert instead of the copy.
         /// </summary>
-        internal static void SetText(string text) {
+        internal static void SetText(string text, int tries = 10) {
             if (!OpenClipboard(IntPtr.Zero))
             {
-                SetText(text);
+                if (tries == 0) throw new AlertException("剪贴板被其他程序占用,复制失败");
+                System.Threading.Thread.Sleep(50);
+                SetText(text, tries - 1);
                 return;
             };
             EmptyClipboard();

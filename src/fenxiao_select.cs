@@ -178,14 +178,16 @@ namespace LorreZo.Control
         }
 
         /// <summary>
-        /// When the clipboard cannot be opened, the method calls itself again with no delay or
-        /// limit, until it gets the clipboard.
+        /// When the clipboard cannot be opened, the method calls itself again after a short wait,
+        /// a bounded number of times; a clipboard that stays locked ends in an alert.
         /// </summary>
-        internal static void SetText(string text)
+        internal static void SetText(string text, int tries = 10)
         {
             if (!OpenClipboard(IntPtr.Zero))
             {
-                SetText(text);
+                if (tries == 0) throw new AlertException("剪贴板被其他程序占用,复制失败");
+                System.Threading.Thread.Sleep(50);
+                SetText(text, tries - 1);
                 return;
             }
          
