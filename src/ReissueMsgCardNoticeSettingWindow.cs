@@ -46,7 +46,8 @@ namespace LorreZo.Control
             }            
 
             Q("[field='" + sceneName + "notice_status']").SetValue(notice_open, true);
-            Q("[field='" + sceneName + "send_message']").SetValue(send_message, true);
+            // The content is stored as "ids;previous text;current text" (see saveNotice); only the ids are the selection.
+            Q("[field='" + sceneName + "send_message']").SetValue(send_message.Split(';')[0], true);
             // Keeps the displayed text of the current selection so it can be saved beside the ids.
             Q("[field='" + sceneName + "send_message']").SetAttr("old_value",Q("[field='" + sceneName + "send_message']").Child(0).GetText());
 

@@ -153,6 +153,15 @@ public class StrategyTests3
         Assert.Contains("CALL setting.strategy.MsgCardNotice.saveNoticeShop [\"[7]\",3]\nALERT 保存成功！", output);
     }
 
+    [Fact]
+    public void MessageCardNoticeReopensWithTheSavedItemsOfItsStoredContent()
+    {
+        var output = HostRunner.Run(@"{""calls"": {""setting.SysSetting.get [\""reissue_message_card_notice_content\""]"": {""value"": ""1,2,3,4,6;订单编号;订单编号""}}}",
+            "open ReissueMsgCardNoticeSettingWindow", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.SysSetting.set [\"reissue_message_card_notice_content\",\"1,2,3,4,6;订单编号;订单编号\",\"system\"]", output);
+    }
+
     const string RemarkData = @"{""calls"": {""setting.strategy.RemarkExtract.all [1]"": [{""rec_id"": 6, ""keyword"": ""加急"", ""type"": 1}],
         ""setting.strategy.RemarkExtract.get"": {""json_value"": ""{\""keyword\"": \""加急\"", \""type\"": 1, \""target\"": 4, \""is_disabled\"": 1}""},
         ""setting.CommonFlag.queryByClass"": [{""id"": 4, ""name"": ""加急""}, {""id"": 5, ""name"": ""发票""}],
