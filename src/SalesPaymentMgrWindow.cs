@@ -568,9 +568,8 @@ namespace LorreZo.Control
         [Click("#btn_confirm")]
         private void OnConfrim()
         {
-            // hasAccount ends up reflecting only the last row visited: a valid account on a later
-            // row resets it to true, so earlier rows with no account show up in the error list
-            // only after batchPay runs.
+            // hasAccount is true once any row has an account; rows with no account are listed as
+            // errors and skipped, and the others are still sent to batchPay.
             bool hasAccount = false;
             var errorRows = new List<IDictionary<string, object>>();
             var payInfoList = new List<Dictionary<string, object>>();
@@ -588,9 +587,6 @@ namespace LorreZo.Control
                         {"error","卖家账号为默认，无法进行保存或者结算，请选择卖家账号"},
                     };
                     errorRows.Add(row);
-                    // Setting false here makes a trailing row with no account block the whole
-                    // confirm, even when earlier rows were valid.
-                    hasAccount = false;
                     return;
                 }
                 hasAccount = true;
@@ -625,7 +621,7 @@ namespace LorreZo.Control
                 return;
             }
 
-            // Every row had an account but all amounts were zero, so there is nothing to send.
+            // Every row with an account had a zero amount, so there is nothing to send.
             if (payInfoList.Count == 0)
             {
                 Alert("请填写核销金额(核销金额不能全部为0)", false, "示例ERP旗舰版");

@@ -147,4 +147,14 @@ public class JitTradeTests
         Assert.Contains("ALERT 请填写核销金额(核销金额不能全部为0)", output);
         Assert.Contains("CALL sales.Payment.batchPay [\"[{\\\"account_id\\\":6,\\\"payment_id\\\":92,\\\"version_id\\\":4,\\\"verify_amount\\\":30.0,\\\"pay_account\\\":\\\"\\\",\\\"account_name\\\":\\\"\\\",\\\"account_bank\\\":\\\"\\\"}]\",1]\nOPEN ErrorListWindow", output);
     }
+
+    [Fact]
+    public void BatchPaymentsStillSendTheRowsWithAnAccountWhenTheLastRowHasNone()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'finance.Payment.allPayAccount': [{'id': 6, 'name': '支付宝'}], 'sales.Payment.batchQuery': [{'rec_id': 91, 'payment_no': 'SK91', 'account_id': 6, 'pay_amount': 30, 'version_id': 3},
+              {'rec_id': 92, 'payment_no': 'SK92', 'account_id': 0, 'pay_amount': 20, 'version_id': 4}]}}"),
+            "open SalesPaymentSelectWindow [91,92]", "click #btn_confirm", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL sales.Payment.batchPay [\"[{\\\"account_id\\\":6,\\\"payment_id\\\":91,", output);
+    }
 }
