@@ -515,6 +515,8 @@ namespace LorreZo.Control
                         case "address":
                             row = DB.Row("crm.Customer.getAddressAllUnFuzzyInfo", addressId, e.Attr("field"));
                             break;
+                        default:
+                            return;
                     }
                 }
                 catch (System.Exception exc)
