@@ -297,7 +297,7 @@ namespace LorreZo.Control
             ruleInfoEle.SetData("logistics_list_name", DbRuleRow["logistics_list_name"], update: true);
             ruleInfoEle.SetData("receiver_district_list", DbRuleRow["receiver_district_list"], update: true);
             ruleInfoEle.SetData("goods_relation", DbRuleRow["goods_relation"], update: true);
-            ruleInfoEle.SetData("within_gift_virtual_goods", DbRuleRow["goods_relation"], update: true);
+            ruleInfoEle.SetData("within_gift_virtual_goods", DbRuleRow["within_gift_virtual_goods"], update: true);
             // Shows the package item using the specId taken from the arguments; the sign decides
             // spec or suite.
             Q("#rule_package_goods").Bind("setting.strategy.ColdChainPackage.getSpecOrSuite", specId);

@@ -170,6 +170,18 @@ public class StrategyTests2
     }
 
     [Fact]
+    public void ColdChainPackageRuleOpenedForEditKeepsItsGiftAndVirtualGoodsFlag()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.ColdChainPackage.query': [{'rec_id': 4, 'rule_name': '冷链', 'status': 1, 'spec_id': 31}],
+            'setting.strategy.ColdChainPackage.getAdapter': {'rec_id': 4, 'rule_no': 'P4', 'rule_name': '冷链', 'remark': '', 'rule_priority': 5, 'rule_type': 1,
+            'warehouse_list': '', 'warehouse_list_name': '', 'shop_list': '1', 'shop_list_name': '店', 'logistics_list': '', 'logistics_list_name': '',
+            'receiver_district_list': '', 'goods_relation': 1, 'within_gift_virtual_goods': 0}}}"),
+            "open PackageForColdChainWindow", "check #coldchain_package_rule_list>tr[rec_id=4]", "dblclick #coldchain_package_rule_list>tr[rec_id=4]", "dump #rule_info", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("[data-goods_relation=1][data-within_gift_virtual_goods=0]", output);
+    }
+
+    [Fact]
     public void MessageStrategiesDeleteTheCheckedRuleApplyOneSignatureAndSwitchOn()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.SmsRule.all': [{'rec_id': 9, 'shop_name': '天猫店'}],
