@@ -41,6 +41,7 @@ namespace LorreZo.Control
             PreOrderGatherWindow win = Window.FromName("PreOrderGatherWindow") as PreOrderGatherWindow;
             if (win != null)
             {
+                win.args.tradeIds = tradeIds;
                 win.Init(selectGoods);
                 win.ShowWindow();
                 return win;

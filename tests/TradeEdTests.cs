@@ -65,4 +65,13 @@ public class TradeEdTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL sales.PreTrade.queryGatherForGoods [\"{\\\"zone_id\\\":\\\"0\\\",\\\"warehouse_id\\\":\\\"0\\\",\\\"type\\\":4}\",null]", output);
     }
+
+    [Fact]
+    public void PreOrderGatherOpenAlreadySumsTheNewlyChosenTrades()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open PreOrderQueueWindow", "click #btn_trade_gather", "open PreOrderQueueWindow",
+            "check #trade_list>tr[rec_id=31]", "click #btn_select_gather", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_select_gather\nCALL sales.PreTrade.queryGatherForSpec [\"{\\\"zone_id\\\":\\\"0\\\",\\\"warehouse_id\\\":\\\"0\\\",\\\"type\\\":0}\",\"[31]\"]", output);
+    }
 }
