@@ -145,16 +145,14 @@ namespace LorreZo.Control {
                 this.ShowErrorMsg("物流单号超长", false);
                 return;
             }
-            // The duplicate check runs on the raw text, before the keyword cut below, while the
-            // stored value is the cut one, so the two can differ.
+            // The number is trimmed by the configured keywords before it is checked, stored and
+            // shown, so the duplicate check compares it with the stored cut values.
+            logisticsNo = RefundUtils.subStrByKey(logisticsNo, this.keyWordList, 7);
             if (this.logisticsInfo.Contains(logisticsNo)) {
                 this.ShowErrorMsg(logisticsNo + "此物流单号已录入", false);
                 Q("#logistics_no").SetValue("").SetState(ElementState.STATE_FOCUS);
                 return;
             }
-
-            // The number is trimmed by the configured keywords before it is stored and shown.
-            logisticsNo = RefundUtils.subStrByKey(logisticsNo, this.keyWordList, 7);
 
             this.logisticsInfo.Add(logisticsNo);
             var logistics_list_tr = Q("#logistics_list_temp > tr").Clone().AppendTo(Q("#refund_logistics_list"));

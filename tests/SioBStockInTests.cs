@@ -128,6 +128,18 @@ public class SioBStockInTests
     }
 
     [Fact]
+    public void ReturnLogisticsRegistrationRefusesANumberCutByAKeywordTwice()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Logistics.salesReturnList': [{'id': 1, 'name': '顺丰速运'}],
+            'setting.SysSetting.get [`smart_stockin_filter_logistics_keywords`]': {'value': '-'}}}"),
+            "open RefundLogisticsEditWindow", "set #logistics_id 1", "set #logistics_no SF12345678-1", "click #btn_add",
+            "set #logistics_no SF12345678-1", "click #btn_add", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT SF12345678此物流单号已录入", output);
+        Assert.Contains("CALL wms.stockin.RefundLogistics.saveLogistics [\"[{\\\"logistics_no\\\":\\\"SF12345678\\\",\\\"stockin_flag\\\":0,\\\"remark\\\":\\\"\\\",\\\"logistics_id\\\":\\\"1\\\"}]\"]", output);
+    }
+
+    [Fact]
     public void ReturnLogisticsListQueriesStockedInAsBothStatesAndDisablesOnlyUnusedNumbers()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'wms.stockin.RefundLogistics.query': [{'rec_id': 4, 'logistics_no': 'SF4', 'refund_no': 'TK4', 'is_disabled': 0},
