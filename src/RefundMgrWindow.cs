@@ -2265,14 +2265,13 @@ namespace LorreZo.Control
 			foreach (var sr in lst_select_refund)
 			{
 				// stopWait takes a map from refund id (as a string) to version_id. versionParam
-				// keeps the same versions keyed by refund_no for the forced retry.
+				// keeps the same versions keyed by refund id for the forced retry.
 				string key = sr.RecId().ToString();
 				int versionId = sr.GetData("version_id", 0);
 				param.Add(key, versionId);
 
-				// Keyed by refund_no because the error rows carry the number as order_no, not the
-				// id. Duplicate refund numbers would throw here.
-				versionParam.Add(sr.Field("refund_no").Value.ToString(), versionId);
+				// Keyed by refund id because the error rows carry the id as order_id, their rec_id.
+				versionParam.Add(key, versionId);
 			}
 
 			IList errorList = (IList)DB.Call("aftersales.refund.Refund.stopWait", param, remark, false);
@@ -2298,10 +2297,10 @@ namespace LorreZo.Control
 						var forceParams = new Dictionary<string, object>();
 						foreach (var row in selRows)
 						{
-							string orderNo = row.Field("order_no").Value.ToString();
-							// The version is looked up by order_no. A number missing from
+							string orderId = row.RecId().ToString();
+							// The version is looked up by the refund id. An id missing from
 							// versionParam is sent as version 0.
-							forceParams.Add(orderNo, versionParam.GetValue(orderNo, 0).ToInteger());
+							forceParams.Add(orderId, versionParam.GetValue(orderId, 0).ToInteger());
 						}
 						if (selRows.Count == 0)
 						{

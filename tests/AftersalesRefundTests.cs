@@ -46,6 +46,18 @@ public class AftersalesRefundTests
         Assert.DoesNotContain("OPEN RefundMergeWindow", output + fenxiao);
     }
 
+    [Fact]
+    public void RefundStopWaitForcesTheFailedRefundsByTheirIds()
+    {
+        var output = Run(Counts + @", 'aftersales.refund.Refund.query': [{'rec_id': 11, 'refund_no': 'TK11', 'type': 2, 'status': 31, 'version_id': 5}],
+            'aftersales.refund.Refund.stopWait': [{'order_id': 11, 'order_no': 'TK11', 'error': '已入库'}]",
+            "open RefundMgrWindow", "click #btn_search", "check #refund_list>tr[rec_id=11]", "click #mnu_stop_wait", "set div.text>edit r", "click #btn_ok",
+            "check #error_list>tr[rec_id=11]", "click #btn_force_stop_wait", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL aftersales.refund.Refund.stopWait [\"{\\\"11\\\":5}\",\"r\",0]", output);
+        Assert.Contains("CALL aftersales.refund.Refund.stopWait [\"{\\\"11\\\":5}\",\"r\",1]", output);
+    }
+
     const string Editor = @"'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'},
         'aftersales.refund.Refund.get': {'rec_id': 11, 'refund_no': 'TK11', 'type': 2, 'status': 20, 'stockin_status': 0, 'customer_id': 3, 'version_id': 4, 'from_type': 1, 'buyer_nick': 'amy', 'return_warehouse_id': 1, 'reason_id': 0, 'remark': 'r'},
         'aftersales.refund.Refund.getOrderAdapterNoPage': [{'rec_id': 21, 'trade_id': 7, 'trade_order_id': 71, 'spec_id': 5, 'sto_spec_id': 5, 'spec_no': 'A1', 'goods_no': 'G1', 'num': 2, 'refund_num': 1, 'price': 10, 'refund_amount': 10, 'is_guarantee': 0, 'trade_no': 'JY7'}],
