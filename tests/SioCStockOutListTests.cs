@@ -208,4 +208,18 @@ public class SioCStockOutListTests
         Assert.Contains("span[field=provider_name][not_update][not_insert] \"P\"", output);
         Assert.Contains("CALL wms.stockout.PurchaseReturn.update [\"{\\\"warehouse_id\\\":1,\\\"logistics_id\\\":0,\\\"logistics_no\\\":\\\"\\\",\\\"weigh_post_cost\\\":\\\"12\\\",\\\"remark\\\":\\\"\\\",\\\"src_order_id\\\":40,\\\"src_order_type\\\":14,\\\"stockout_id\\\":9,\\\"version_id\\\":0,\\\"flag_id\\\":0}\",\"[]\",\"[]\",1]\nALERT 提交成功\nCLOSE StockOutPurchaseReturnWindow 1\nCALL setting.CommonFlag.queryByClass [\"5\"]\nCALL setting.Logistics.purchaseAll []\nCALL wms.stockout.PurchaseReturn.get [9]", output);
     }
+
+    [Fact]
+    public void ATransferStockOutSerialNotYetKnownIsAddedToTheCheckedRow()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}],
+            'wms.stockout.Transfer.get': {'stockout_id': 8, 'stockout_no': 'DC8', 'status': 48, 'warehouse_id': 1, 'src_order_id': 30, 'mode': 1, 'goods_count': 1},
+            'wms.stockout.Base.getDetail': [{'rec_id': 81, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 1, 'num2': 1, 'unit_ratio': 1, 'defect': 0, 'sn_type': 2, 'actual_weight': 0.5}],
+            'wms.stockout.Base.getSN': {'json_value': 'null'}, 'wms.stockout.Base.insertSn': {'json_value': '12'}}}"),
+            "open StockOutTransferWindow {\"StockoutOrderId\": 8}", "check #goods_list>tr[rec_id=81]", "set #serial_number SN1", "click #btn_serial", "dump #goods_list", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.stockout.Base.insertSnDetail [\"{\\\"sn_id\\\":12,\\\"stockout_id\\\":8,\\\"spec_id\\\":9,\\\"stockout_detail_id\\\":81,", output);
+        Assert.Contains("td[field=num] \"2\"", output);
+        Assert.Contains("td[field=actual_weight] {disabled} \"0.5\"", output);
+    }
 }

@@ -2336,7 +2336,7 @@ namespace LorreZo
             if (targetTr.Field("actual_weight") != null)
             {
                 decimal actualWeight = targetTr.Field("actual_weight").DecimalValue;
-                decimal snActualWeight = sn["weight"].ToDecimal(0);
+                decimal snActualWeight = sn == null ? 0 : sn["weight"].ToDecimal(0);
                 targetTr.Field("actual_weight").SetValue(decimal.Round(Convert.ToDecimal((actualWeight + snActualWeight).ToDecimal(0)), 4));
             }
             try
