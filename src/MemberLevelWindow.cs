@@ -55,7 +55,7 @@ namespace LorreZo.Control
                 int recId = element.RecId();
                 var name = item["level_name"];
                 decimal discount = item["discount"].ToDecimal();
-                if (discount.CompareTo(1m) >= 0)
+                if (discount.CompareTo(1m) > 0)
                 {
                     Alert("折扣不能大于1");
                     success = false;

@@ -109,7 +109,7 @@ public class CrmOaMarketingTests
     {
         var output = HostRunner.Run(HostRunner.Json(Members),
             "open MemberQueryWindow", "click #btn_level", "click #btn_new", "set #level_list>tr:last-child>td>input[field=level_name] 银卡",
-            "set #level_list>tr:last-child>td>input[field=discount] 1", "click #btn_save",
+            "set #level_list>tr:last-child>td>input[field=discount] 1.5", "click #btn_save",
             "set #level_list>tr:last-child>td>input[field=discount] 0.95", "click #btn_save", "close", "answer yes", "answer yes", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 折扣不能大于1", output);
