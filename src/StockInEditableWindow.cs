@@ -2432,12 +2432,18 @@ namespace LorreZo.Control
             else
             {
                 row = DB.Row("wms.GoodsPack.scan", warehouseId, barcode);
-                if (row["status"].ToInteger() != 0)
+                if (row != null && row["status"].ToInteger() != 0)
                 {
                     Alert("箱码不是未入库状态", false, name);
                     barcodeEdit.SetState(ElementState.STATE_FOCUS);
                     return;
                 }
+            }
+            if (row == null)
+            {
+                Alert("箱码不存在", false, name);
+                barcodeEdit.SetState(ElementState.STATE_FOCUS);
+                return;
             }
             Object packNo = row["pack_no"];
             List<Element> list = A(string.Format("#stock_pack_list > tr:not([deleted])[data-pack_no={0}]", packNo));

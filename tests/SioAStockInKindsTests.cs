@@ -103,6 +103,15 @@ public class SioAStockInKindsTests
     }
 
     [Fact]
+    public void AnOtherStockInPackBarcodeNotFoundIsRefusedWithAMessage()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Editors), "open StockInOtherWindow", "set #warehouse_list 2", "set #edt_pack_barcode BOX1",
+            "click #btn_pack_barcode", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL wms.GoodsPack.scan [2,\"BOX1\"]\nALERT 箱码不存在", output);
+    }
+
+    [Fact]
     public void ProcessAndRepairStockInEditorsOpenFromTheirListsAndSave()
     {
         var output = HostRunner.Run(HostRunner.Json(Editors), "open ProcessStockInQueryWindow", "check #stockin_order_list>tr[rec_id=22]",

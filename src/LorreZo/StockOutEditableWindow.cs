@@ -1729,6 +1729,12 @@ namespace LorreZo
             }
             element.SetValue(string.Empty);
             Row row = DB.Row("wms.GoodsPack.scan", warehouseId, packNo);
+            if (row == null)
+            {
+                Alert("箱码不存在");
+                element.SetState(ElementState.STATE_FOCUS);
+                return;
+            }
             int status = row["status"].ToInteger();
             if (status != 2)
             {
