@@ -2243,7 +2243,7 @@ namespace LorreZo.Control
                     int snType = tr.GetData("sn_type", 0);
                     Element numEle = tr.Field("num");
                     decimal updateNum = 0;
-                    if (isDeleted || snType == (int)Enums.GoodsSnType.Strong)
+                    if (isDeleted)
                     {
                         updateNum += 0;
                     }
@@ -2828,7 +2828,7 @@ namespace LorreZo.Control
                 int snType = tr.GetData("sn_type", 0);
                 Element numEle = tr.Field("num");
                 decimal updateNum = 0;
-                if (isDeleted || snType == (int)Enums.GoodsSnType.Strong)
+                if (isDeleted)
                 {
                     updateNum += 0;
                 } 

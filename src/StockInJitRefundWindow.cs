@@ -671,7 +671,7 @@ namespace LorreZo.Control
                 // For a revived row the count restarts from the scanned quantity, not from its old
                 // value. YesJIT serial rows never change num here. For example, an active row of 3
                 // scanned with a quantity of 2 becomes 5, while a revived row becomes 2.
-                if (existsDeleteFlag || snType == (int)GoodsSnType.STRONG)
+                if (existsDeleteFlag)
                 {
                     newValue += 0;
                 }

@@ -112,6 +112,20 @@ public class SioAStockInKindsTests
     }
 
     [Fact]
+    public void AStrongSerialSpecAddedAgainKeepsItsRowCount()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'setting.SysSetting.getBatch': {'json_value': '{}'},
+            'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'}, 'wms.stockin.Other.get': {'rec_id': 15, 'stockin_no': 'QT15', 'src_order_id': 0, 'version_id': 3, 'status': 20, 'warehouse_id': 2, 'mask': 0, 'goods_count': 3},
+            'wms.stockin.Other.getOrderDetailAdapter': [{'rec_id': 151, 'spec_id': 7, 'spec_no': 'A1', 'expect_num': 0, 'num': 3, 'sn_type': 1, 'unit_ratio': 1, 'weight': 0.5}],
+            'goods.GoodsSpec.batchQuery': [{'rec_id': 7, 'spec_no': 'A1'}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 7, 'spec_no': 'A1'}]}}"),
+            "open StockInOtherWindow {\"StockinOrderId\": 15}", "click #btn_add_spec", "check #goods_list > tr[rec_id=7]", "dblclick #goods_list > tr[rec_id=7]",
+            "click #btn_save", "dump #goods_list", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CLOSE GoodsSpecSelectWindow 1", output);
+        Assert.Contains("input[type=text][field=num][filter=0~9.] = 3", output);
+    }
+
+    [Fact]
     public void ProcessAndRepairStockInEditorsOpenFromTheirListsAndSave()
     {
         var output = HostRunner.Run(HostRunner.Json(Editors), "open ProcessStockInQueryWindow", "check #stockin_order_list>tr[rec_id=22]",
