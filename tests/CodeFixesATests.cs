@@ -30,18 +30,6 @@ public class CodeFixesATests
     }
 
     [Fact]
-    public void AMemberLevelWithADiscountOfOneIsSaved()
-    {
-        var output = HostRunner.Run(HostRunner.Json("{'calls': {'crm.Member.insertLevel': {'json_value': '7'}}}"),
-            "open MemberQueryWindow", "click #btn_level", "click #btn_new", "set #level_list>tr>td>[field=level_name] 普通",
-            "set #level_list>tr>td>[field=discount] 1", "click #btn_save", "quit");
-        Assert.DoesNotContain("\nERROR", output);
-        Assert.DoesNotContain("ALERT 折扣不能大于1", output);
-        Assert.Contains("\\\"discount\\\":\\\"1\\\",", output);
-        Assert.Contains("ALERT 保存成功", output);
-    }
-
-    [Fact]
     public void ANoteAddedToACallIsTheOneItsListsShow()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'crm.callcenter.CallQuery.query': [{'rec_id': 3, 'tel_no': '0571', 'customer_id': 5, 'trade_id': 0}],

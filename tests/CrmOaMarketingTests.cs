@@ -105,15 +105,15 @@ public class CrmOaMarketingTests
     }
 
     [Fact]
-    public void LevelsAreAddedWithADiscountBelowOne()
+    public void LevelsAreAddedWithADiscountOfOneAtMost()
     {
         var output = HostRunner.Run(HostRunner.Json(Members),
             "open MemberQueryWindow", "click #btn_level", "click #btn_new", "set #level_list>tr:last-child>td>input[field=level_name] 银卡",
             "set #level_list>tr:last-child>td>input[field=discount] 1.5", "click #btn_save",
-            "set #level_list>tr:last-child>td>input[field=discount] 0.95", "click #btn_save", "close", "answer yes", "answer yes", "quit");
+            "set #level_list>tr:last-child>td>input[field=discount] 1", "click #btn_save", "close", "answer yes", "answer yes", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("ALERT 折扣不能大于1", output);
-        Assert.Contains("CALL crm.Member.insertLevel [\"{\\\"level_name\\\":\\\"\\\\u94f6\\\\u5361\\\",\\\"discount\\\":\\\"0.95\\\",\\\"satisfy_score\\\":\\\"\\\",\\\"level_id\\\":0}\"]\nALERT 保存成功", output);
+        Assert.Contains("CALL crm.Member.insertLevel [\"{\\\"level_name\\\":\\\"\\\\u94f6\\\\u5361\\\",\\\"discount\\\":\\\"1\\\",\\\"satisfy_score\\\":\\\"\\\",\\\"level_id\\\":0}\"]\nALERT 保存成功", output);
         Assert.Contains("CONFIRM 会员等级有变化 是否刷新等级？ -> yes\nCONFIRM 确定要刷新等级吗？ -> yes\nCALL crm.Member.refresh []\n", output);
         Assert.Equal(1, HostRunner.Count(output, "CALL crm.Member.insertLevel"));
     }
