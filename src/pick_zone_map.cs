@@ -429,8 +429,8 @@ namespace LorreZo.Control
       var warehouseId = (int)posData["warehouse_id"];
       var pickZoneId = (int)posData["zone_id"];
       // The zone list and the map are rebuilt only when the order lies in a different zone. Marks
-      // left by the previous order are removed afterwards, because the old positionIdSet still
-      // refers to this map.
+      // left by the previous order are removed afterwards in either case, so only this order's
+      // positions stay marked.
       if (zoneId != pickZoneId)
       {
         var warehouseEl = this.Field("warehouse_id");
@@ -446,19 +446,19 @@ namespace LorreZo.Control
         this.warehouseId = warehouseId;
         LoadDist(1);
         loaded = true;
-        if (positionIdSet != null)
+      }
+      if (positionIdSet != null)
+      {
+        foreach (var posId in positionIdSet)
         {
-          foreach (var posId in positionIdSet)
+          if (!positionMap.ContainsKey(posId))
           {
-            if (!positionMap.ContainsKey(posId))
-            {
-              continue;
-            }
-            var posCord = positionMap[posId];
-            var posInfo = posMap[posCord];
-            var posEl = posInfo.element;
-            posEl.RemoveAttr("light").RemoveAttr("current");
+            continue;
           }
+          var posCord = positionMap[posId];
+          var posInfo = posMap[posCord];
+          var posEl = posInfo.element;
+          posEl.RemoveAttr("light").RemoveAttr("current");
         }
       }
 
