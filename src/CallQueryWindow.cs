@@ -155,8 +155,12 @@ namespace LorreZo.Control
         void OnClickSaveProp()
         {
             var info = Q("#prop_info").Inputs("[field]:not([not_update]):not([not_insert])");
-            // Assumes a call row is selected.
-            var recId = Q("#crm_call_list > tr:checked").RecId();
+            var row = Q("#crm_call_list > tr:checked");
+            if (row == null) {
+                Alert("请选择来电记录");
+                return;
+            }
+            var recId = row.RecId();
             DB.Call("crm.callcenter.CallQuery.updateProp", info, recId);
             Alert("保存成功");
         }
@@ -167,7 +171,12 @@ namespace LorreZo.Control
         [Click("#btn_save_cusinfo")]
         void OnClickSaveCusInfo()
         {
-            var customerId = Q("#crm_call_list > tr:checked").GetData("customer_id", 0);
+            var row = Q("#crm_call_list > tr:checked");
+            if (row == null) {
+                Alert("请选择来电记录");
+                return;
+            }
+            var customerId = row.GetData("customer_id", 0);
             if (customerId == 0) {
                 Alert("客户不存在");
                 return;

@@ -83,6 +83,16 @@ public class CrmOaServiceTests
     }
 
     [Fact]
+    public void SavingACallsPropertiesOrCustomerWithNoCallChosenAsksForACall()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'crm.callcenter.CallQuery.query': [{'rec_id': 3, 'tel_no': '0571', 'customer_id': 5}]}}"),
+            "open CallQueryWindow", "click #btn_save_prop", "click [panel=customer_info]", "click #btn_save_cusinfo", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Equal(2, HostRunner.Count(output, "ALERT 请选择来电记录"));
+        Assert.DoesNotContain("updateProp", output);
+    }
+
+    [Fact]
     public void IncomingCallShowsTheCallersOrderAndIsRecorded()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'crm.callcenter.CallHandle.salesTradeInfoGetByTel': {'trade_id': 81, 'trade_no': 'T81', 'buyer_nick': 'amy', 'shop_id': 1, 'customer_id': 5, 'trade_count': 3},"
