@@ -395,7 +395,7 @@ namespace LorreZo.Control {
 			if (this.DoModal<StudioGoodsSpecSelectWindow, StudioGoodsSpecSelectParam>(null, specParam) == IDOK) {
 				goodscfgMap.Remove(k);
 				specParam.SpecNos.ForEach((o) =>{
-					if (String.Join(",", goodscfgMap.Values).IndexOf(o) >= 0) {
+					if (String.Join(",", goodscfgMap.Values).Split(',').Contains(o)) {
 						throw new AlertException("存在已经设置过提成比例的商品: " + o);
 					}
 				});
