@@ -286,7 +286,7 @@ namespace LorreZo.Control
 				}
 				Element addressEl = Q("#address_info > tr:checked");
 				args.CustomerId = nickNameEl.RecId();
-				args.CustomerNick = nickNameEl.Field("nickname").StringValue;
+				args.CustomerNick = args.fuzzy ? nickNameEl.Field("nickname").StringValue : (string)DB.Call("crm.Customer.getUnFuzzyInfo", args.CustomerId, "nickname", 0, 0, string.Empty);
 				args.AddressID = addressEl.RecId();
 				EndDialog(IDOK);
 			}
@@ -328,7 +328,7 @@ namespace LorreZo.Control
 					return;
 				}
 				args.CustomerId = el.RecId();
-				args.CustomerNick = el.Field("nickname").StringValue;
+				args.CustomerNick = args.fuzzy ? el.Field("nickname").StringValue : (string)DB.Call("crm.Customer.getUnFuzzyInfo", args.CustomerId, "nickname", 0, 0, string.Empty);
 				EndDialog(IDOK);
 			}
 		}

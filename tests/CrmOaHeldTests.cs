@@ -49,6 +49,19 @@ public class CrmOaHeldTests
     }
 
     [Fact]
+    public void ABatchForACustomerPickedByAddressOrOkShowsTheUnmaskedNickname()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Held.Replace("}}", ", 'crm.Customer.query': [{'rec_id': 5, 'nickname': 'a**'}],"
+            + " 'crm.Customer.getAddress': [{'rec_id': 9, 'address': '杭州'}], 'crm.Customer.getUnFuzzyInfo': {'json_value': '`amy`'}}}")),
+            "open HeldResponsibleMgrWindow", "click #btn_batch_new", "set widget[field=object_type] 3", "click #btn_object_name", "click #btn_search",
+            "check #customer_list>tr[rec_id=5]", "click #customer_list>tr[rec_id=5]", "check #address_info>tr[rec_id=9]", "dblclick #address_info>tr[rec_id=9]",
+            "dump edit[field=object_name]", "click #btn_object_name", "click #btn_search", "check #customer_list>tr[rec_id=5]", "click #btn_ok", "dump edit[field=object_name]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Equal(2, HostRunner.Count(output, "CALL crm.Customer.getUnFuzzyInfo [5,\"nickname\",0,0,\"\"]"));
+        Assert.Equal(2, HostRunner.Count(output, "[object_id=5] {readonly} (display:block) \"amy\""));
+    }
+
+    [Fact]
     public void StatisticsAreQueriedByTheirFilters()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'oa.HeldResponsible.amountStatics': [{'object_name': 'amy', 'order_count': 2, 'amount': 15}],"
