@@ -74,15 +74,15 @@ namespace LorreZo.Control
         [Click("#btn_add_emplyoee")]
         private void OnClickAddEmployee()
         {
-            // The selected row here is a reward or penalty record, and its rec id is passed on as
-            // strategyId.
+            // The selected row is a reward or penalty record; the picked employees are given the
+            // same one, added as the edit window adds one for several employees.
             Element tr = Q("#reward_punish_list").SelectedRow();
             if (tr == null)
             {
                 Alert("请选择一个策略");
                 return;
             }
-            int strategyId = tr.RecId();
+            int rewardPunishId = tr.RecId();
             EmployeeMultiSelectParams employeeMutilSelectParmas;
             employeeMutilSelectParmas = new EmployeeMultiSelectParams();
             employeeMutilSelectParmas.Multiple = true;
@@ -91,7 +91,10 @@ namespace LorreZo.Control
                 List<int> employeeList = employeeMutilSelectParmas.EmployeeIds;
                 // The call is made only when the picker is confirmed. The list is refreshed either
                 // way.
-                DB.Call("statistic.SalaryStrategy.addEmployee", strategyId, employeeList);
+                Row info = DB.Row("statistic.SalaryStrategy.getEmployeeRewardPunishInfo", rewardPunishId);
+                Dictionary<string, object> addInfo = new Dictionary<string, object> { { "type", info["type"] }, { "amount", info["amount"] },
+                    { "reward_punish_time", info["reward_punish_time"] }, { "remark", info["remark"] }, { "rec_id", 0 }, { "employee_id", employeeList } };
+                DB.Call("statistic.SalaryStrategy.addEmployeeRewardPunish", addInfo);
             }
             Q("#reward_punish_list").DbRefresh();
         }

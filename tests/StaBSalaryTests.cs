@@ -49,6 +49,19 @@ public class StaBSalaryTests
     }
 
     [Fact]
+    public void EmployeesAddedToAChosenRewardGetThatRewardNotASalaryStrategy()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'statistic.SalaryStrategy.queryEmployeeRewardPunish': [{'rec_id': 8, 'employee_name': 'amy', 'type': 1, 'amount': 50}],
+            'statistic.SalaryStrategy.getEmployeeRewardPunishInfo': {'employee_id': 'amy', 'type': 1, 'amount': 50, 'reward_punish_time': '2026-12-02', 'remark': ''},
+            'setting.Employee.query': [{'rec_id': 4, 'employee_no': 'E4', 'shortname': 'bob'}], 'setting.Employee.checkEmployeeIsDisabled': {'json_value': 'false'}}}"),
+            "open EmployeeRewardPunishWindow", "check #reward_punish_list>tr[rec_id=\"8\"]", "click #btn_add_emplyoee", "check #employee_table_detail tr[rec_id=4]",
+            "click #btn_ok", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.DoesNotContain("SalaryStrategy.addEmployee ", output);
+        Assert.Contains("CALL statistic.SalaryStrategy.addEmployeeRewardPunish [\"{\\\"type\\\":1,\\\"amount\\\":50,\\\"reward_punish_time\\\":\\\"2026-12-02\\\",\\\"remark\\\":\\\"\\\",\\\"rec_id\\\":0,\\\"employee_id\\\":[4]}\"]", output);
+    }
+
+    [Fact]
     public void SalaryStatisticsShowEachTabsDetailForTheChosenEmployeeAndPeriod()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'statistic.SalaryStrategy.queryEmployeeTotalSalary': [{'rec_id': 3, 'employee_name': 'amy', 'total_salary': '3100'}]}}"),
