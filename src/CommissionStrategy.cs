@@ -393,13 +393,12 @@ namespace LorreZo.Control {
 				display = true,
 			};
 			if (this.DoModal<StudioGoodsSpecSelectWindow, StudioGoodsSpecSelectParam>(null, specParam) == IDOK) {
-				goodscfgMap.Remove(k);
 				specParam.SpecNos.ForEach((o) =>{
-					if (String.Join(",", goodscfgMap.Values).Split(',').Contains(o)) {
+					if (String.Join(",", goodscfgMap.Where(p => p.Key != k).Select(p => p.Value)).Split(',').Contains(o)) {
 						throw new AlertException("存在已经设置过提成比例的商品: " + o);
 					}
 				});
-				goodscfgMap.Add(k, String.Join(",", specParam.SpecNos));
+				goodscfgMap[k] = String.Join(",", specParam.SpecNos);
 				
 				Q("[key=goodscfg_spec"+k+"]").SetValue(string.Join(",", specParam.SpecNos));//显示
 				Q("[key=goodscfg_spec"+k+"]").SetAttr("ids", string.Join(",", specParam.SpecIds));//保存，更编辑时，请求规格明细根据这个请求

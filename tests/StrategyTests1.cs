@@ -91,15 +91,19 @@ public class StrategyTests1
     }
 
     [Fact]
-    public void ACommissionGoodsCodeInsideAnotherSlotsLongerCodeIsTaken()
+    public void ACommissionGoodsCodeIsRefusedOnlyWhereAnotherSlotHoldsThatWholeCode()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.CommissionStrategy.query': [{'id': 5, 'strategy_name': '策略A', 'status': 2}],
             'setting.strategy.CommissionStrategy.getDetail': {'json_value': '{\'strategy_name\': \'策略A\', \'type\': 3, \'goodscfg_spec1\': \'A12/12\', \'goodscfg_ratio1\': 3}'},
-            'setting.strategy.LiveBroadcast.queryGoodsSpec': [{'id': 11, 'spec_id': 11, 'spec_no': 'A1'}]}}"),
+            'setting.strategy.LiveBroadcast.queryGoodsSpec': [{'id': 11, 'spec_id': 11, 'spec_no': 'A1'}, {'id': 12, 'spec_id': 12, 'spec_no': 'A12'}]}}"),
             "open CommissionStrategyWindow", "check #commission_strategy_list > tr[rec_id=5]", "click #btn_chg", "click #btn_select_goods2",
-            "check #goods_spec_list > tr[rec_id=11]", "dblclick #goods_spec_list > tr[rec_id=11]", "click #btn_save", "dump [key=goodscfg_spec2]", "quit");
+            "check #goods_spec_list > tr[rec_id=11]", "dblclick #goods_spec_list > tr[rec_id=11]", "click #btn_save", "dump [key=goodscfg_spec2]",
+            // A refused pick leaves the slot's codes counted: A1, still in slot 2, is refused in slot 3.
+            "click #btn_select_goods2", "check #goods_spec_list > tr[rec_id=12]", "dblclick #goods_spec_list > tr[rec_id=12]", "click #btn_save",
+            "click #btn_select_goods3", "check #goods_spec_list > tr[rec_id=11]", "dblclick #goods_spec_list > tr[rec_id=11]", "click #btn_save", "quit");
         Assert.DoesNotContain("\nERROR", output);
-        Assert.DoesNotContain("ALERT 存在已经设置过提成比例的商品", output);
+        Assert.Contains("ALERT 存在已经设置过提成比例的商品: A12", output);
+        Assert.Contains("ALERT 存在已经设置过提成比例的商品: A1\n", output);
         Assert.Contains("[key=goodscfg_spec2][readonly][ids=11] = A1", output);
     }
 
