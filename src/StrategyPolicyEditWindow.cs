@@ -1521,7 +1521,7 @@ namespace LorreZo.Control
                 {
                     if (toGoods["is_suite"].ToBool())
                     {
-                        //组合装若与普通商品相同规格则视为一种商品
+                        // A suite stays its own row even where its id equals a goods spec id.
                         AddTradeSuite(toGoods["spec_id"].ToInteger(), toGoods["num"].ToDecimal());
                         continue;
                     }
@@ -1549,7 +1549,7 @@ namespace LorreZo.Control
             }
             else if (isSrc == 2)
             {
-                g = dest.Q(String.Format(":root > tr[rec_id={0}]", specId));
+                g = dest.Q(String.Format(":root > tr[rec_id={0}][data-is_suite=0]", specId));
             }
             else 
             {
@@ -1597,13 +1597,13 @@ namespace LorreZo.Control
 
         /// <summary>
         /// Suites go only into the replacement list. A suite row is keyed by the suite id in
-        /// rec_id, so it can match an existing row with that same rec_id.
+        /// rec_id, so only a row marked as a suite with that rec_id is merged with it.
         /// </summary>
         protected void AddTradeSuite(int suiteId, decimal num)
         {
             Element src = Q("#old_goods_list");
             Element dest = Q("#new_goods_list");
-            Element g = dest.Q(String.Format(":root > tr[rec_id={0}]", suiteId));
+            Element g = dest.Q(String.Format(":root > tr[rec_id={0}][data-is_suite=1]", suiteId));
             if (g != null)
             {
                 g.Field("num").SetValue(ModelUtils.ToGoodsNum(g.Field("num").DecimalValue + num));

@@ -113,4 +113,21 @@ public class StrategyPolicyTests
         // Two old cups at a share of 5 make 10, shared over the two new cups at 5 each.
         Assert.Contains("\"[{\\\"spec_id\\\":32,\\\"num\\\":2.0,\\\"is_suite\\\":0,\\\"share_price\\\":5.0}]\",0]", output);
     }
+
+    [Fact]
+    public void AReplacementSuiteWithTheIdOfAReplacementGoodsStaysItsOwnRow()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {" + Conditions + @", 'setting.strategy.StrategyPolicy.getRuleSetList': [{'id': 1, 'set_name': '换货集'}],
+            'setting.strategy.StrategyPolicy.getPolicyItemByName': {'rec_id': 3, 'type': 'decimal', 'field_name': 'goods_amount', 'name': '订单金额', 'extra': ''},
+            'setting.strategy.StrategyPolicy.getSetType': {'json_value': '5'},
+            'setting.strategy.StrategyPolicy.get': {'name': '换杯', 'remark': '', 'set_id': 1,
+              'params': '{`group_count`:1,`group_1`:[{`name`:`goods_amount`,`type`:`decimal`,`compare`:`>`,`value`:`1`,`value2`:``}]}',
+              'data': '{`replace_type`:1,`swap_goods_type`:0,`from_goods_list`:[{`spec_id`:31,`num`:1}],`to_goods_list`:[{`spec_id`:32,`num`:1,`is_suite`:0},{`spec_id`:32,`num`:2,`is_suite`:1}]}'},
+            'goods.GoodsSpec.get [31]': {'spec_id': 31, 'spec_no': 'A1', 'goods_name': '杯子', 'spec_name': '红'},
+            'goods.GoodsSpec.get [32]': {'spec_id': 32, 'spec_no': 'A2', 'goods_name': '杯子', 'spec_name': '蓝'}, 'goods.Suite.get': {'suite_id': 32, 'suite_no': 'S2', 'suite_name': '杯套'}}}"),
+            "open StrategyPolicyEditWindow {\"ruleId\": 5}", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("\\\"to_goods_list\\\":[{\\\"spec_id\\\":32,\\\"num\\\":1.0,\\\"is_suite\\\":0,", output);
+        Assert.Contains("{\\\"spec_id\\\":32,\\\"num\\\":2.0,\\\"is_suite\\\":1,", output);
+    }
 }
