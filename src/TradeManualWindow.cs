@@ -3053,7 +3053,7 @@ namespace LorreZo.Control
             {
                 element.Field("expire_date").SetValue(string.Empty);
                 element.Q("[field='batch_no']").SetValue(string.Empty);
-                element.SetAttr("batch_id", 0);
+                element.SetData("batch_id", 0);
             }, "#goods_list > tr:not(.header)");
         }
         #endregion

@@ -180,4 +180,16 @@ public class SalesATradeNewTests
         Assert.Contains("\\\"trade_from\\\":6,", output);
         Assert.Contains("CALL sales.TradeQuery.autoUploadRemark [90,5]\nALERT 新建成功\nCLOSE TradeManualWindow", output);
     }
+
+    [Fact]
+    public void ABatchPickedOnARowIsNotSentAfterTheWarehouseChanges()
+    {
+        var output = HostRunner.Run(HostRunner.Json(ManualData.Replace("{'warehouse_id': 9, 'name': '主仓'}]", @"{'warehouse_id': 9, 'name': '主仓'}, {'warehouse_id': 8, 'name': '二仓'}],
+            'setting.Warehouse.mine': [{'id': 9, 'name': '主仓'}], 'sales.TradeCheck.checkWarehouse': {'json_value': 'true'}, 'sales.TradeManual.checkBatchStock': {'json_value': '10'},
+            'wms.GoodsBatch.getBatchByStockSpec': [{'rec_id': 5, 'batch_no': 'B5'}]")), Script(ManualGoods, "click #goods_list > tr .btn_sel_batch",
+            "dblclick #stock_goods_batch_list > tr[rec_id=5]", "set #warehouse_id 8", "click .btn_save_handle[preorder=0]", "quit"));
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeManual.checkBatchStock [9,11,5,\"\"]", output);
+        Assert.Contains("\\\"batch_id\\\":0}]\"", output);
+    }
 }
