@@ -184,8 +184,8 @@ namespace LorreZo.Control
             if (target.Test("edit.search_box"))
                 return false;
 
-            // AltState 4 is taken here as Ctrl, giving Ctrl+Enter as the save shortcut.
-            if (evt.KeyCode == (uint)KeyCode.VK_RETURN && evt.AltState == 4)
+            // Ctrl+Enter (AltState CONTROL_KEY_PRESSED) is the save shortcut.
+            if (evt.KeyCode == (uint)KeyCode.VK_RETURN && evt.AltState == (uint)KeyboardStates.CONTROL_KEY_PRESSED)
             {//Ctrl + Enter保存
                 OnSave();
                 return true;

@@ -125,6 +125,16 @@ public class TradeCheckBTests
     }
 
     [Fact]
+    public void SingleReplaceIsSavedWithCtrlEnterAndNotWithAltEnter()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Replace + ", 'goods.Barcode.scan': [{'target_id': 7, 'type': 1, 'sn_type': 0}]}}"),
+            "open TradeSingleReplaceGoodsWindow {\"TradeIds\": [9], \"OrderIds\": [31], \"VersionId\": 2, \"HeaderType\": 1}", "set #edt_confirm 690123",
+            "click #btn_confirm", "key #new_goods_list Alt+Enter", "key #new_goods_list Ctrl+Enter", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> key #new_goods_list Ctrl+Enter\nCALL setting.SysSetting.get [\"replace_goods_equal_price\"]\nCALL sales.TradeEdit.singleReplaceGoods [9,2,0,", output);
+    }
+
+    [Fact]
     public void FastReplaceSearchesSpecsOrSuitesAndAddsTheChosenSpec()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Replace + ", 'setting.Warehouse.mine': [{'id': 3, 'name': '主仓'}],"
