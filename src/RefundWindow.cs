@@ -1635,7 +1635,14 @@ namespace LorreZo.Control
             Element returnTr = e.SelectParent("tr", 0);
             decimal returnNum = returnTr.Field("refund_num").DecimalValue;
             decimal amount = returnTr.Field("refund_amount").DecimalValue;
-            returnTr.Field("refund_price").SetValue(ModelUtils.ToAmount(amount / returnNum));/*退款金额 */
+            if (returnNum <= new decimal(0))
+            {
+                e.SetValue(ModelUtils.ZeroAmount);
+            }
+            else
+            {
+                returnTr.Field("refund_price").SetValue(ModelUtils.ToAmount(amount / returnNum));/*退款金额 */
+            }
             RefreshByRefundGoods(true);
         }
 

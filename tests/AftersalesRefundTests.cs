@@ -90,6 +90,16 @@ public class AftersalesRefundTests
         Assert.Contains("td[field=refund_amount][edit_td] (color:black) \"30\"", output);
     }
 
+    [Fact]
+    public void AnAmountTypedOnALineReturningNoneIsZeroedInsteadOfFailing()
+    {
+        var output = Run(Editor, "open RefundWindow {'RefundId': 11, 'TradeIdList': []}".Replace('\'', '"'),
+            "set #return_list>tr[rec_id=21]>td[field=refund_num] 0", "click #remark_title", "set #return_list>tr[rec_id=21]>td[field=refund_amount] 5",
+            "click #remark_title", "dump #return_list>tr[rec_id=21]>td[field=refund_amount]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("td[field=refund_amount][edit_td][changed] (color:black) \"0\"", output);
+    }
+
     const string Raw = @"'aftersales.refund.RawRefund.query': [{'rec_id': 41, 'refund_no': 'R41', 'process_status': 20, 'raw_bridge_id': 6}, {'rec_id': 42, 'refund_no': 'R42', 'process_status': 30}],
         'aftersales.refund.RawExchange.query': [{'rec_id': 51, 'refund_no': 'E51', 'tid': 'T5', 'oid': 'O5', 'platform_id': 3}], 'aftersales.refund.RawExchange.deliverSome': []";
 
