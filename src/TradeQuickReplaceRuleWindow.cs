@@ -329,7 +329,7 @@ namespace LorreZo.Control
             }
             else
             {
-                cur = newGoodsList.Q(string.Format(":root > tr[rec_id={0}]", specId));
+                cur = newGoodsList.Q(string.Format(":root > tr[rec_id={0}][data-is_suite=0]", specId));
             }
             if (cur != null)
             {

@@ -140,7 +140,7 @@ namespace LorreZo.Control
         {
             // New rows are matched by rec_id, so adding the same product again raises its quantity
             // instead of adding a row.
-            Element row = newGoodsList.Q($":root > tr[rec_id={specId}]");
+            Element row = newGoodsList.Q($":root > tr[rec_id={specId}][data-is_suite=0]");
             if (row != null)
             {
                 decimal currentNum = row.Field("num").Value.ToDecimal();

@@ -123,8 +123,8 @@ public class TradeCheckBRuleTests
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'sales.TradeQuickOperate.query': [{'rec_id': 7, 'rule_name': 'H7'}],"
             + "'sales.TradeQuickOperate.getRuleInfo': {'rec_id': 7, 'rule_name': 'H7', 'replace_type': 0, 'order_range': 0, 'sign_type': 0,"
             + " 'from_goods_list': '[{`spec_id`: 3, `num`: 2}]', 'to_goods_list': '[{`spec_id`: 6, `num`: 1, `is_suite`: 1}]'},"
-            + "'goods.GoodsSpec.get': {'spec_id': 3, 'spec_no': 'A'}, 'goods.GoodsSpec.get [7]': {'spec_id': 7, 'spec_no': 'C', 'retail_price': 5},"
-            + "'goods.Suite.get': {'suite_id': 6, 'suite_no': 'S6', 'suite_name': '套6'}, 'goods.Barcode.scan': [{'target_id': 7, 'type': 1, 'sn_type': 0}]}}"),
+            + "'goods.GoodsSpec.get': {'spec_id': 3, 'spec_no': 'A'}, 'goods.GoodsSpec.get [6]': {'spec_id': 6, 'spec_no': 'C', 'retail_price': 5},"
+            + "'goods.Suite.get': {'suite_id': 6, 'suite_no': 'S6', 'suite_name': '套6'}, 'goods.Barcode.scan': [{'target_id': 6, 'type': 1, 'sn_type': 0}]}}"),
             "open TradeQuickReplaceRuleWindow {\"ruleId\": 7}", "dump #old_goods_list", "dump #new_goods_list", "set #edt_confirm 690", "click #btn_confirm",
             "click #btn_save", "click #btn_new_rule", "set edit[field=rule_name] 换货B", "click #btn_save", "set #edt_confirm1 690", "click #btn_confirm1",
             "click #btn_save", "quit");
@@ -132,10 +132,10 @@ public class TradeCheckBRuleTests
         Assert.Contains("CALL sales.TradeQuickOperate.getRuleInfo [7]\nCALL goods.GoodsSpec.get [3]\nCALL goods.Suite.get [6]", output);
         Assert.Contains("tr[edit][rec_id=3][data-spec_id=3][data-is_suite=0]", output);
         Assert.Contains("tr[rec_id=6][data-suite_id=6][data-suite_no=S6][data-suite_name=套6][data-spec_id=6][data-is_suite=1]", output);
-        Assert.Contains("CALL goods.Barcode.scan [\"690\"]\nCALL goods.GoodsSpec.get [7]", output);
+        Assert.Contains("CALL goods.Barcode.scan [\"690\"]\nCALL goods.GoodsSpec.get [6]", output);
         Assert.Contains("CALL sales.TradeQuickOperate.updateRule [7,4,\"{\\\"rule_name\\\":\\\"H7\\\",\\\"user_data_id\\\":-1,\\\"trade_flag\\\":0,\\\"trade_label\\\":\\\"\\\","
             + "\\\"ratio_type\\\":0,\\\"sign_type\\\":0,\\\"from_goods_list\\\":[{\\\"spec_id\\\":3,\\\"num\\\":2.0,\\\"type\\\":1,\\\"is_suite\\\":0}],"
-            + "\\\"to_goods_list\\\":[{\\\"spec_id\\\":6,\\\"num\\\":1.0,\\\"type\\\":2,\\\"is_suite\\\":1},{\\\"spec_id\\\":7,\\\"num\\\":1.0,\\\"type\\\":2,\\\"is_suite\\\":0}],"
+            + "\\\"to_goods_list\\\":[{\\\"spec_id\\\":6,\\\"num\\\":1.0,\\\"type\\\":2,\\\"is_suite\\\":1},{\\\"spec_id\\\":6,\\\"num\\\":1.0,\\\"type\\\":2,\\\"is_suite\\\":0}],"
             + "\\\"replace_type\\\":0,\\\"order_range\\\":0}\"]\nALERT 保存成功", output);
         Assert.Contains("ALERT 原货品不能为空", output);
         Assert.Contains("ALERT 更换货品不能为空", output);
