@@ -752,7 +752,10 @@ namespace LorreZo.Control
             if (tr.Exists("td[field='num'][invalid]"))
                 return;
             decimal qty = tr.Field("num").DecimalValue;
-            tr.Field("num2").SetValue(qty / tr.Field("unit_ratio").DecimalValue);
+            decimal unitRatio = tr.Field("unit_ratio").DecimalValue;
+            if (unitRatio == 0)
+                unitRatio = 1;
+            tr.Field("num2").SetValue(qty / unitRatio);
             lastChangeUid = e.UID;
             CalcGoodsTotal();
         }

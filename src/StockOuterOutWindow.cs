@@ -856,7 +856,12 @@ namespace LorreZo.Control
                 return;
             }
             decimal goodsNum = tr.Field("num").DecimalValue;
-            tr.Field("num2").SetValue(goodsNum / tr.Field("unit_ratio").DecimalValue);
+            decimal base_ratio = tr.Field("unit_ratio").DecimalValue;
+            if (base_ratio == 0)
+            {
+                base_ratio = 1;
+            }
+            tr.Field("num2").SetValue(goodsNum / base_ratio);
             lastChangeUid = e.UID;
             CalcGoodsTotal();
         }

@@ -98,6 +98,21 @@ public class SioDStockOuterTests
     }
 
     [Fact]
+    public void AnEditedQuantityOnARowWithoutAUnitRatioIsTakenAsItsAuxiliaryQuantityInBothAdjustments()
+    {
+        string goods = Goods.Replace("'无'", "'个'").Replace("'unit_ratio': 1", "'unit_ratio': 0");
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Editor + ", 'goods.GoodsSpec.batchQuery': [{'rec_id': 9, 'spec_no': 'A1'}], 'goods.GoodsSpec.getAdapter': [{'spec_id': 9}],"
+            + " 'wms.StockSpec.query': [{'rec_id': 9, 'spec_id': 9, 'spec_no': 'A1', 'defect': 0}], 'wms.outer.OuterIn.getStockSpecInfoAdapter': {'spec_id': 9, " + goods + "},"
+            + " 'wms.outer.OuterOut.getSpecForNewOrderAdapter': {'spec_id': 9, 'stock_num': 10, 'avaliable_num': 10, " + goods + "}}}"),
+            "open StockOuterInWindow", "set #warehouse_list 4", "click #btn_add_goods", "check #goods_list>tr[rec_id=9]", "dblclick #goods_list>tr[rec_id=9]",
+            "click #btn_save", "set #goods_list>tr>td>input[field=num] 5", "dump #goods_list>tr>td>input[field=num2]", "open StockOuterOutWindow 0",
+            "set #warehouse_list 4", "click #btn_add_goods", "check #goods_list>tr[rec_id=9]", "dblclick #goods_list>tr[rec_id=9]",
+            "click #btn_save", "set #goods_list>tr>td>input[field=num] 5", "dump #goods_list>tr>td>input[field=num2]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Equal(2, HostRunner.Count(output, "input[type=text][field=num2][filter=0~9.] = 5.0"));
+    }
+
+    [Fact]
     public void OuterCountOrderIsSavedWithTheGoodsAddedFromStock()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.outerMine': [{'id': 4, 'name': '外仓A'}],"
