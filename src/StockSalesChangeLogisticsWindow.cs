@@ -478,7 +478,7 @@ namespace LorreZo.Control
 		private void RecoveryOriginData()
 		{
 			// 恢复原来的地址信息
-			originData = args.tradeInfo;
+			originData = new Dictionary<String, Object>(args.tradeInfo);
 			Q("#receiver_name").
 				SetValue(originData.GetValue("receiver_name", String.Empty), true).
 				SetAttr("fuzzy", true, true);

@@ -48,6 +48,19 @@ public class SsGTests
     }
 
     [Fact]
+    public void ChangeLogisticsWithTheReceiverRestoredCanBeSentAgainAfterTheServerRefusedIt()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Logistics.salesAll': [{'logistics_id': 2, 'logistics_name': 'SF', 'ebill_api': 0}], "
+            + "'setting.Logistics.checkIsSupportParentWaybill': {'json_value': 'false'}, 'wms.stockout.Sales.exchangeLogisticsOrder': {'error': '单号已被使用', 'code': 1}}}"),
+            "open StockSalesChangeLogisticsWindow {\"stockoutID\": 4, \"logisticsID\": 2, \"isChangeLogistics\": true, \"tradeInfo\": {\"trade_id\": 8, "
+            + "\"platform_id\": 1, \"shop_platform_id\": 69, \"receiver_name\": \"A**\", \"receiver_mobile\": \"138****0000\", \"receiver_address\": \"Road 1\"}}",
+            "click #is_modify_info", "click #is_modify_info", "set #logistics_no L9", "click #btn_ok", "click #btn_ok", "quit");
+        Assert.Contains("CONFIRM 是否放弃修改地址，将地址变更为原地址？ -> yes", output);
+        Assert.DoesNotContain("放心购平台", output);
+        Assert.Equal(2, HostRunner.Count(output, "ALERT 单号已被使用"));
+    }
+
+    [Fact]
     public void SortingLightsNeedAChosenLightAndSaveTheLoadedLedLayout()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'wms.stockout.SortingLight.all': [{'rec_id': 3, 'light_no': 'A1'}], "
