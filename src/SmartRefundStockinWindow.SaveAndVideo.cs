@@ -522,6 +522,7 @@ namespace LorreZo.Control
 		[MouseClick("#close_video")]
 		void setVideoMix()
 		{
+			if (video == null) return;
 
 			Q("#video_show").SetStyleAttr("margin-left", "1em", true);
 			Q("#video_show").SetStyleAttr("position", "fixed", true);

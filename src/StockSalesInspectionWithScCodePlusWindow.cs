@@ -306,6 +306,7 @@ namespace LorreZo.Control
         [MouseClick("#close_video")]
         private void setVideoMix()
         {
+            if (video == null) return;
             Q("#video_show").RemoveAttr("style");
             Q("#video_show").SetStyleAttr("margin-top", "0em");
             Q("#video_show").SetStyleAttr("width", "5em");

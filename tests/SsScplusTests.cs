@@ -137,6 +137,15 @@ public class SsScplusTests
         Assert.Contains("\\\"sn_list\\\":[\\\"N1\\\",\\\"N2\\\"]", output);
     }
 
+    [Fact]
+    public void EscapeWithVideoRecordingOffLeavesTheHiddenVideoPanelAloneHereAndInQuickRefundStockIn()
+    {
+        var output = HostRunner.Run(Data(Trade), "open StockSalesInspectionWithScCodePlusWindow", "key #edt_scan_no Escape", "dump #video_show",
+            "open SmartRefundStockinWindow", "key #search_value Escape", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("div#video_show (display:none)\n", output);
+    }
+
     const string Lock = "{'calls': {'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ8', 'suite_name': '套装甲'}], 'setting.CommonFlag.queryPickGroup': [{'id': 3, 'name': 'A组'}, {'id': 4, 'name': 'B组'}],"
         + "'goods.Suite.getSuiteSimpleDetailAdapter': [{'spec_id': 5, 'spec_no': 'S5', 'goods_no': 'G5', 'spec_code': '', 'goods_name': '杯子', 'spec_name': '红', 'num': 2},"
         + "{'spec_id': 6, 'spec_no': 'S6', 'goods_no': 'G6', 'spec_code': '', 'goods_name': '碗', 'spec_name': '', 'num': 1}]}}";
