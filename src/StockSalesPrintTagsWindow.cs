@@ -82,6 +82,15 @@ namespace LorreZo.Control
                 return;
             }
 
+            int rowCount = goodsList.ChildrenCount;
+            // Only the header row is present, so there are no goods to print. This is checked
+            // before Child(1) is read below.
+            if (rowCount == 1)
+            {
+                Alert("没有需要打印的数据，请添加！");
+                return;
+            }
+
             // Child 0 is the header row, so data rows start at index 1; the first data row's shop
             // is the reference every later row must match.
             int shopId = goodsList.Child(1).GetData("shop_id", 0);
@@ -103,15 +112,6 @@ namespace LorreZo.Control
             if (selectedPrintTemplate == 0)
             {
                 Alert("请选择吊牌打印模板！");
-                return;
-            }
-
-            int rowCount = goodsList.ChildrenCount;
-            // Only the header row is present, so there are no goods to print. With no goods,
-            // Child(1) above would already have been read before this check.
-            if (rowCount == 1)
-            {
-                Alert("没有需要打印的数据，请添加！");
                 return;
             }
 

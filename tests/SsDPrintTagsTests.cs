@@ -67,4 +67,13 @@ public class SsDPrintTagsTests
         Assert.Contains("ALERT 请输入大于0的打印数量", output);
         Assert.Contains(string.Concat(System.Linq.Enumerable.Repeat("PRINT P2 吊牌 page 1: 编码: A1\n", 3)) + string.Concat(System.Linq.Enumerable.Repeat("PRINT P2 吊牌 page 1: 编码: B1\n", 3)) + "> quit", output);
     }
+
+    [Fact]
+    public void PrintAllWithNoGoodsSaysThereIsNothingToPrint()
+    {
+        var script = new System.Collections.Generic.List<string>(Setting) { "click #btn_print", "quit" };
+        var output = HostRunner.Run(HostRunner.Json("{" + Tags.Replace("'wms.stockout.Sales.queryTagsPrintDetail'", "'none'").Replace("SHOP", "3") + "}"), script.ToArray());
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("> click #btn_print\nALERT 没有需要打印的数据，请添加！", output);
+    }
 }
