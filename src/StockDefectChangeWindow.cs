@@ -717,24 +717,27 @@ namespace LorreZo.Control
 				Alert("请选择对应货品");
 				return;
 			}
-			int snType = tr.GetData("sn_type", 0);
-			if (snType == 1)
+			foreach (Element checkedTr in A("#select_goods_list > tr:checked"))
 			{
-				// 强序列号删除 删除这个强序列号类型所有的序列号
-				int specId = tr.GetData("spec_id", 0);
-				int defect = tr.GetData("defect", 0);
-				int batchId = tr.GetData("batch_id", 0);
-				string expireDate = tr.GetData("expire_date", string.Empty);
-				int positionId = tr.GetData("from_position_id", 0);
-				SpecSn specSn = new SpecSn() { specId = specId, defect = defect.ToBool(), batchId = batchId, expireDate = expireDate, positionId = positionId };
-				// Deleting a strong-serial row drops all of its scanned serials, so none of them
-				// are submitted with the order.
-				if (specSnList.Contains(specSn))
+				int snType = checkedTr.GetData("sn_type", 0);
+				if (snType == 1)
 				{
-					specSnList.Remove(specSn);
+					// 强序列号删除 删除这个强序列号类型所有的序列号
+					int specId = checkedTr.GetData("spec_id", 0);
+					int defect = checkedTr.GetData("defect", 0);
+					int batchId = checkedTr.GetData("batch_id", 0);
+					string expireDate = checkedTr.GetData("expire_date", string.Empty);
+					int positionId = checkedTr.GetData("from_position_id", 0);
+					SpecSn specSn = new SpecSn() { specId = specId, defect = defect.ToBool(), batchId = batchId, expireDate = expireDate, positionId = positionId };
+					// Deleting a strong-serial row drops all of its scanned serials, so none of them
+					// are submitted with the order.
+					if (specSnList.Contains(specSn))
+					{
+						specSnList.Remove(specSn);
+					}
+					// 清除序列号列表
+					Q("#stockout_sn_list").ListViewClear();
 				}
-				// 清除序列号列表
-				Q("#stockout_sn_list").ListViewClear();
 			}
 			// 重新设置扫描数量
 			UpdateDefectChangeCount("#select_goods_list > tr:checked", "delete");

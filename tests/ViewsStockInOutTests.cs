@@ -131,4 +131,20 @@ public class ViewsStockInOutTests
         // With a target position picked, the goods are saved to it.
         Assert.Contains("\\\"to_position_id\\\":\\\"42\\\",\\\"rec_id\\\":0}]\",\"[]\",0,\"\"]", output);
     }
+
+    [Fact]
+    public void SerialsOfEveryDeletedStrongSerialDefectChangeRowCanBeScannedAgain()
+    {
+        const string Row = "{'rec_id': ID, 'spec_id': ID, 'spec_no': 'SID', 'stock_num': 5, 'total_stock_num': 5, 'avaliable_num': 5, 'unit_ratio': 1, 'unit_name': '无', 'defect': 0, 'batch_id': 0, 'from_position_id': 7, 'sn_type': 1}";
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'wms.stockdefect.DefectChange.queryByDetail': [" + Row.Replace("ID", "11") + ", " + Row.Replace("ID", "12") + "],"
+            + " 'wms.stockout.Base.getSN [`N11`]': {'json_value': '{`spec_id`:11,`defect`:0,`status`:20}'}, 'wms.stockout.Base.getSN [`N12`]': {'json_value': '{`spec_id`:12,`defect`:0,`status`:20}'},"
+            + " 'wms.stockout.Base.scan': {'json_value': '{`multiple`:false,`is_suite`:false,`target_id`:11,`target_num`:1,`sn_type`:1,`sn_id`:5,`sn_no`:`N`,`defect`:0,`extracted_barcode`:``}'}}}"),
+            "open StockDefectChangeWindow", "set #warehouse_id 4", "check #stock_goods_list>tr[rec_id=11]", "check #stock_goods_list>tr[rec_id=12]", "click #btn_add",
+            "click #select_goods_list>tr[data-spec_id=11]", "set #serial_number N11", "click #btn_serial", "click #select_goods_list>tr[data-spec_id=12]", "set #serial_number N12",
+            "click #btn_serial", "check #select_goods_list>tr[data-spec_id=11]", "click #btn_delete", "click #btn_add", "click #select_goods_list>tr[data-spec_id=12]",
+            "set #serial_number N12", "click #btn_serial", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Equal(2, HostRunner.Count(output, "CALL wms.stockout.Base.scan [4,\"N12\",0]"));
+        Assert.DoesNotContain("ALERT", output);
+    }
 }
