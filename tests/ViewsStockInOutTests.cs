@@ -133,6 +133,17 @@ public class ViewsStockInOutTests
     }
 
     [Fact]
+    public void ADefectChangeOrderOpenedForEditShowsItsRowsWithTheUnitFixedWhereItHasNone()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'wms.stockdefect.DefectChange.getDefectChange': {'defect_change_id': 7, 'status': 20, 'warehouse_id': 4},"
+            + " 'wms.stockdefect.DefectChange.getDefectChangeDetail': [{'rec_id': 3, 'spec_id': 11, 'spec_no': 'S11', 'num': 2, 'unit_name': '无', 'unit_ratio': 1, 'sn_type': 0}]}}"),
+            "open StockDefectChangeWindow 7", "dump #select_goods_list>tr[rec_id=3]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN StockDefectChangeWindow\n", output);
+        Assert.Contains("select[field=unit_id][delay_fill=setting.MeasureUnit.getAuxByBaseId] =  {disabled}", output);
+    }
+
+    [Fact]
     public void SerialsOfEveryDeletedStrongSerialDefectChangeRowCanBeScannedAgain()
     {
         const string Row = "{'rec_id': ID, 'spec_id': ID, 'spec_no': 'SID', 'stock_num': 5, 'total_stock_num': 5, 'avaliable_num': 5, 'unit_ratio': 1, 'unit_name': '无', 'defect': 0, 'batch_id': 0, 'from_position_id': 7, 'sn_type': 1}";
