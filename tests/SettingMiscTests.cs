@@ -130,6 +130,19 @@ public class SettingMiscTests
     }
 
     [Fact]
+    public void AnOuterWarehouseReceiverWhoLeftIsReportedAndTheOthersAreStillNamed()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Employee.allPerson': [{'employee_id': 5, 'shortname': '小王'}], 'setting.DutyArrange.getSysIdsByTarget': [{'target': 7, 'sys_ids': '5,9,'}],
+            'setting.DutyArrange.all': {'json_value': '[{\'rec_id\': 8, \'type\': 11, \'target\': 7, \'dd_chat_ids\': \'\', \'dd_mem_ids\': \'\', \'wx_chat_ids\': \'\', \'wx_mem_ids\': \'\', \'popup\': 0, \'sys_ids\': \'5,9\'}]'},
+            'setting.Warehouse.outWarehouses': {'json_value': '[{\'warehouse_id\': 7, \'name\': \'外仓\'}]'},
+            'setting.Employee.getShortNameById': [{'employee_id': 9, 'shortname': '老赵', 'reason': '员工不存在'}]}}"),
+            "open outWarehouseSelectWindow 11", "dump #error_list", "close", "dump tr[target=7]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("td[field=shortname][first] \"老赵\"", output);
+        Assert.Contains("td \"外仓\"\n    input[type=text][readonly] = 小王 {readonly}", output);
+    }
+
+    [Fact]
     public void ExportAuthorizationByQrCodeOrSmsCode()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'system.Core.generateExportAuthToken': {'json_value': '\'tok1\''},

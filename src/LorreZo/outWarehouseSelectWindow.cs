@@ -275,8 +275,11 @@ namespace LorreZo
                     string shortNames = string.Empty;
                     foreach (int item in employeeIds)
                     {
-                        // Throws KeyNotFoundException when an id is not in shortNameInfo; OnLoad
-                        // only reports such ids after this method has already run.
+                        // Unknown ids are left out here; OnLoad reports them after this method.
+                        if (!shortNameInfo.ContainsKey(item))
+                        {
+                            continue;
+                        }
                         shortNames += shortNameInfo[item];
                         shortNames += ",";
                     }
