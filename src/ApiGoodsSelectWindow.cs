@@ -181,9 +181,12 @@ namespace LorreZo.Control {
 
             //单选，关闭
             if (!args.Multiple) {
-                // Assumes a checked row exists; the double-click or menu command comes from a row
-                // selection.
+                // The double-click comes from a row; the menu command may come with none checked.
                 var ele = this.Q("#api_goods_list > tr:checked");
+                if (ele == null) {
+                    this.Alert("请选择货品");
+                    return;
+                }
                 args.GoodsInfo = new ApiGoodsBriefInfo {
                     recId = ele.RecId(),
                     ShopName = ele.Field("shop_name").StringValue,

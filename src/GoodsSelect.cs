@@ -116,11 +116,16 @@ namespace LorreZo.Control
         [Command("#mnu_select")]
         private void OnDbClickGoodsList()
         {
-            // Single mode returns the one checked row as a brief info and closes; multi mode
-            // copies selected rows into the right-hand list.
+            // Single mode returns the one checked row as a brief info and closes (asking for one
+            // when none is checked); multi mode copies selected rows into the right-hand list.
             if (!args.Multiple)
             {
                 Element e = Q("#goods_list > tr:checked");
+                if (e == null)
+                {
+                    Alert("请选择货品");
+                    return;
+                }
                 args.GoodsInfo = new GoodsGoodsBriefInfo
                 {
                     GoodsId = e.RecId(),

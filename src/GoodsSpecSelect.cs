@@ -221,6 +221,11 @@ namespace LorreZo.Control
             if(!args.Multiple)
             {
                 Element el = Q("#goods_list > tr:checked");
+                if (el == null)
+                {
+                    Alert("请选择货品");
+                    return;
+                }
                 // Goods type 9 is refused when DisableAddPeriod is set; the alert exception stops
                 // the pick before SpecInfo is written.
                 if(args.DisableAddPeriod && el.GetData("goods_type", 0) == 9)

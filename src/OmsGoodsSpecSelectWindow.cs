@@ -159,6 +159,11 @@ namespace LorreZo.Control
             {
                 // 单选不会合并相同明细
                 var el = Q("#goods_list > tr:checked");
+                if (el == null)
+                {
+                    this.Alert("请选择货品");
+                    return;
+                }
                 args.SpecInfo = new GoodsSpecBriefInfo
                 {
                     SpecId = el.RecId(),

@@ -118,6 +118,10 @@ namespace LorreZo.Control {
 		private void OnDbClickGoodsList() {
 			if (!args.Multiple) {
 				Element tr = this.Q("#goods_list > tr:checked");
+				if (tr == null) {
+					this.Alert("请选择货品");
+					return;
+				}
 				args.SpecInfo = new GoodsSpecBriefInfo() {
 					SpecId = tr.RecId(),
 					SpecNO = tr.Field("spec_no").StringValue,

@@ -97,6 +97,11 @@ namespace LorreZo.Control
             if (!args.Multiple)
             {
                 var tr = Q("#goods_list > tr:checked");
+                if (tr == null)
+                {
+                    Alert("请选择货品");
+                    return;
+                }
                 args.SpecInfo = new GoodsSpecBriefInfo
                 {
                     SpecId = tr.RecId(),

@@ -136,10 +136,15 @@ namespace LorreZo.Control
         private void OnDbClickGoodsList()
         {
             // In single mode only the first checked row is read, and the dialog closes at once
-            // with result 1.
+            // with result 1; with none checked it asks for one.
             if (!args.Multiple)
             {
                 var tr = Q("#goods_list > tr:checked");
+                if (tr == null)
+                {
+                    Alert("请选择货品");
+                    return;
+                }
                 args.SpecInfo = new GoodsSpecBriefInfo
                 {
                     SpecId = tr.RecId(),

@@ -165,6 +165,11 @@ namespace LorreZo.Control
             if (!args.Multiple)
             {
                 Element el = Q("#goods_list > tr:checked");
+                if (el == null)
+                {
+                    Alert("请选择货品");
+                    return;
+                }
                 // Goods type 9 is rejected when the caller disables periodic-delivery goods.
                 if (args.DisableAddPeriod && el.GetData("goods_type", 0) == 9)
                     throw new AlertException("不可选择周期送商品");

@@ -42,6 +42,16 @@ public class PurAOrderTests
         Assert.Contains("CALL purchase.PurchaseOrder.queryOrderAllDetail [88]", output);
     }
 
+    [Fact]
+    public void TheSingleSpecPickerAsksForAGoodsRowWhenSelectIsPickedWithNoneChecked()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Base + "'purchase.ProviderGoods.querySpec': [{'rec_id': 11, 'spec_no': 'S11'}]}}"),
+            "open ProviderSpecSelectWindow {\"Multiple\": false}", "click #mnu_select", "check #goods_list > tr[rec_id=11]", "click #mnu_select", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("> click #mnu_select\nALERT 请选择货品", output);
+        Assert.Contains("> click #mnu_select\nCLOSE ProviderSpecSelectWindow", output);
+    }
+
     const string Orders = "'purchase.PurchaseOrder.query': [{'rec_id': 5, 'purchase_no': 'CG5', 'status': 20, 'provider_id': 3, 'warehouse_id': 2, 'purchaser_id': 1, 'purchaser_name': 'amy'},"
         + " {'rec_id': 6, 'purchase_no': 'CG6', 'status': 20, 'provider_id': 3, 'warehouse_id': 2, 'purchaser_id': 1, 'purchaser_name': 'amy'},"
         + " {'rec_id': 7, 'purchase_no': 'CG7', 'status': 40, 'stockin_status': 0, 'provider_id': 3, 'warehouse_id': 2, 'wms_code': 'W7', 'expect_arrive_time': '2026-12-20'}],";
