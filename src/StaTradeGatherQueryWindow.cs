@@ -107,6 +107,8 @@ namespace LorreZo.Control
             // 恢复非表头数据，然后清空子表并根据情况显示首行
             Q("#trade_gather_model").Append(bySpec, true);
             Q("#trade_gather_model").Append(byGoods, true);
+            Q("#trade_gather_model").Append(bySpecShop, true);
+            Q("#trade_gather_model").Append(byGoodsShop, true);
             // The table is emptied before the header row for the current type is appended and data
             // is bound.
             Q("#tradegoods_gather").Clear(true);
