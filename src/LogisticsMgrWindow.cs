@@ -172,9 +172,9 @@ namespace LorreZo.Control
             RemarkInput remark = new RemarkInput() { Title = "注意：", Value = "按照物流资费策略计算后，会乘以所设折扣得出最终物流资费", Color = "red" };
             if (this.DoModal<TextInputWindow, InputField[]>(null, new InputField[] { inputQp, remark }, "重算快递运费") != IDOK) return;
             decimal post_fee_rate = inputQp.Value;
-            // Overwrites queryParams, so a later total uses these raw filters, including any
-            // "0000-00-00" dates and no is_delete key.
-            queryParams = this.ToQueryParam(".flat_bar", "[qp]");
+            // Its own raw filters, including any "0000-00-00" dates and no is_delete key; the
+            // last search's queryParams, which the total link reads, stay as they were.
+            Dictionary<String, Object> queryParams = this.ToQueryParam(".flat_bar", "[qp]");
             queryParams["post_fee_rate"] = post_fee_rate;
             DB.Call("finance.settle.Logistics.recalPostFee", queryParams);
             // The recalculation runs in the background; the list is not refreshed here.

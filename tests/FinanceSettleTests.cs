@@ -80,6 +80,17 @@ public class FinanceSettleTests
     }
 
     [Fact]
+    public void LogisticsBillTotalsAfterAFeeRecalculationAreThoseOfTheListShown()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.Logistics.queryLogistics': [{'id': 1, 'logistics_no': 'SF1'}],"
+            + "'finance.settle.Logistics.queryTotalLogistics': {'json_value': '{`total_import_postage`:1,`total_postage`:1,`total_postage_diff`:0,`total_import_weight`:1,`total_weight`:1,`total_weight_diff`:0}'}}}"),
+            "open LogisticsMgrWindow", "click #btn_search", "click #btn_reset", "click #btn_ok", "click #total_click", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        var today = HostRunner.SessionNow.ToString("yyyy-MM-dd");
+        Assert.Contains("> click #total_click\nCALL finance.settle.Logistics.queryTotalLogistics [\"{\\\"start_date\\\":\\\"" + today + "\\\",\\\"end_date\\\":\\\"" + today + "\\\",\\\"is_delete\\\":0}\"]", output);
+    }
+
+    [Fact]
     public void OtherInSettlementAsksAboutZeroTotalsAndItsEditorPricesSharesAndSavesTheLines()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'finance.settle.OtherIn.query': [{'id': 3, 'settle_id': 3, 'settle_no': 'QR01', 'status': 10, 'total_cost': '0'},"
