@@ -60,6 +60,14 @@ namespace LorreZo.Control
                     Q("body").SetAttr("hidden_num", true);
                 };
             });
+            // Switches to the second row template, seeds the list with its header row and records
+            // the template on the list, so the preselected rows below and rows added later use the
+            // price columns.
+            if (args.IsShopSkuPaidSelect) {
+                goodsSpecTrTemplate = "#goods_spec_temp2 > tr.row_template";
+                Q("#spec_select_list").SetHtml(Q("#goods_spec_temp2 > tr.header").Html);
+                Q("#spec_select_list").SetAttr("row_template", goodsSpecTrTemplate);
+            }
             if(args.Multiple)
             {
                 if(args.SpecIds != null && args.SpecIds.Count > 0)
@@ -111,13 +119,6 @@ namespace LorreZo.Control
                 if(cost){
                     Q("#show_warehouse_deleted").SetStyleAttr("display", "block");
                 }
-            }
-            // Switches to the second row template, seeds the list with its header row and records
-            // the template on the list, so rows added later use the price columns.
-            if (args.IsShopSkuPaidSelect) {
-                goodsSpecTrTemplate = "#goods_spec_temp2 > tr.row_template";
-                Q("#spec_select_list").SetHtml(Q("#goods_spec_temp2 > tr.header").Html);
-                Q("#spec_select_list").SetAttr("row_template", goodsSpecTrTemplate);
             }
             // The first search runs last so the goods type lock and the warehouse value set above
             // are part of its query.

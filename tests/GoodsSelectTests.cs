@@ -13,6 +13,16 @@ public class GoodsSelectTests
         + " {'spec_id': 6, 'spec_no': 'S6', 'goods_no': 'G2', 'goods_name': '短裤', 'spec_name': '蓝'}]";
 
     [Fact]
+    public void ThePriceSpecPickerKeepsThePreselectedSpecsUnderItsPriceHeader()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Specs + "}}"),
+            "open GoodsSpecSelectWindow {\"Multiple\": true, \"IsShopSkuPaidSelect\": true, \"SpecIds\": [5]}", "dump #spec_select_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("th \"动态成本价\"\n    tr.row_template[rec_id=5]", output);
+        Assert.Contains("input[type=text][field=alert_price]", output);
+    }
+
+    [Fact]
     public void ExchangeRuleEditorAddsPickedSpecsAndSuitesAndSendsChangedRowsInOrder()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装'}]}}"),
