@@ -118,7 +118,7 @@ namespace LorreZo.Control
             }
             else
             {
-                DateTime dt = Session.Now.AddDays(-qtVal);
+                DateTime dt = Session.Now.AddDays(qtVal);
                 Q("widget[type=date]").SetValue(dt);
             }
         }

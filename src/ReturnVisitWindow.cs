@@ -113,7 +113,7 @@ namespace LorreZo.Control
                 Alert("快捷输入设置不符合要求");
                 return;
             }      
-            DateTime dt = Session.Now.AddDays(-qtVal);
+            DateTime dt = Session.Now.AddDays(qtVal);
             Q("widget[type=date]").SetValue(dt);
         }
 

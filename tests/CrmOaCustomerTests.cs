@@ -8,6 +8,15 @@ public class CrmOaCustomerTests
         + "'crm.Customer.getCrmAttr': {'rec_id': 4, 'prop_key': 1, 'prop_name': '生日', 'prop_type': 0, 'default_prop_value': '', 'prop_values': '', 'is_disabled': 0}";
 
     [Fact]
+    public void AReturnVisitQuickDateButtonPlansTheVisitThatManyDaysAhead()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.UserCfgData.getByCode': {'data': '3,7,15'}}}"),
+            "open ReturnVisitNewWindow {}", "click #btn_qt2", "dump #visit_time", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("[field=expect_time] = " + HostRunner.SessionNow.AddDays(7).ToString("yyyy-MM-dd"), output);
+    }
+
+    [Fact]
     public void AttributesAreCreatedEditedAndDeleted()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Attr + "}}"),
