@@ -140,7 +140,7 @@ namespace CommonUtil
         {
             byte[] inputBytes = Convert.FromBase64String(text);
 
-            return System.Text.Encoding.Default.GetString(inputBytes);
+            return Encoding.UTF8.GetString(inputBytes);
         }
 
         public static string HexToBase64(string strInput)
