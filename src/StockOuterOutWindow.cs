@@ -1237,7 +1237,12 @@ namespace LorreZo.Control
             Q("#outer_stockout_sn_list").DbPageBind("wms.outer.OuterOut.getSNDetail", recId, string.Empty);
             decimal newNum = tr.Field("num").DecimalValue + 1;
             tr.Field("num").SetValue(ModelUtils.ToGoodsNum(newNum));
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNum / tr.Field("unit_ratio").DecimalValue));
+            decimal base_ratio = tr.Field("unit_ratio").DecimalValue;
+            if (base_ratio == 0)
+            {
+                base_ratio = 1;
+            }
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNum / base_ratio));
             SelectTableRow(tr);
             OnEditNumChange(tr.Field("num"));
         }
@@ -1289,7 +1294,12 @@ namespace LorreZo.Control
             DB.Call("wms.outer.OuterOut.deleteSNDetail", recIds, stockOutId);
             decimal newNum = tr.Field("num").DecimalValue - recIds.Count.ToDecimal(0);
             tr.Field("num").SetValue(ModelUtils.ToGoodsNum(newNum));
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNum / tr.Field("unit_ratio").DecimalValue));
+            decimal base_ratio = tr.Field("unit_ratio").DecimalValue;
+            if (base_ratio == 0)
+            {
+                base_ratio = 1;
+            }
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNum / base_ratio));
             OnSerialQuery();
             OnEditNumChange(tr.Field("num"));
         }

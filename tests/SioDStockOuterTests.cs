@@ -113,6 +113,22 @@ public class SioDStockOuterTests
     }
 
     [Fact]
+    public void SerialsScannedAndDeletedOnAStockOutRowWithoutAUnitRatioCountInItsAuxiliaryQuantity()
+    {
+        string goods = Goods.Replace("'无'", "'个'").Replace("'unit_ratio': 1", "'unit_ratio': 0").Replace("'sn_type': 0", "'sn_type': 1");
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Editor + ", 'wms.outer.OuterOut.get': {'rec_id': 8, 'status': 20, 'warehouse_id': 4, 'src_order_id': 0, 'src_order_type': 0},"
+            + " 'wms.outer.OuterOut.getDetailAdapter': [{'rec_id': 31, 'spec_id': 9, 'num': 3, " + goods + "}], 'wms.stockout.Base.getSN': {'json_value': '{`spec_id`:9}'},"
+            + " 'wms.outer.OuterOut.getSNDetail': [{'rec_id': 71, 'sn': 'N1'}]}}"),
+            "open StockOuterOutWindow 8", "set #serial_number N1", "click #btn_serial", "dump #goods_list>tr>td>input[field=num2]",
+            "check #outer_stockout_sn_list>tr[rec_id=71]", "click #btn_sn_delete", "dump #goods_list>tr>td>input[field=num2]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.outer.OuterOut.insertSnDetail [31,\"N1\"]", output);
+        Assert.Contains("input[type=text][field=num2][filter=0~9.] = 4.0", output);
+        Assert.Contains("CALL wms.outer.OuterOut.deleteSNDetail [\"[71]\",8]", output);
+        Assert.Contains("input[type=text][field=num2][filter=0~9.] = 3.0", output);
+    }
+
+    [Fact]
     public void OuterCountOrderIsSavedWithTheGoodsAddedFromStock()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.outerMine': [{'id': 4, 'name': '外仓A'}],"
