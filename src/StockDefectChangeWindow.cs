@@ -1476,12 +1476,11 @@ namespace LorreZo.Control
 			Element lastTr = null;
 			foreach (Dictionary<string, object> spec in specArr)
 			{
-				// A spec with no stock stops the whole loop, so later specs in the list are not
-				// added.
+				// A spec with no quantity is skipped; the specs after it are still added.
 				if (spec["stock_num"].ToDecimal(0) <= 0)
 				{
 					Alert("无库存，无法转换");
-					return;
+					continue;
 				}
 				Dictionary<string, object> fillData = spec;
 				int specId = spec["spec_id"].ToInteger();

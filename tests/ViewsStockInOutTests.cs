@@ -144,6 +144,21 @@ public class ViewsStockInOutTests
     }
 
     [Fact]
+    public void DefectChangeGoodsImportedWithAStrongSerialRowNotYetScannedKeepTheRowsAfterIt()
+    {
+        const string Row = "{'rec_id': ID, 'spec_id': ID, 'spec_no': 'SID', 'stock_num': 5, 'total_stock_num': 5, 'avaliable_num': 5, 'unit_ratio': 1, 'unit_name': '无', 'defect': 0, 'batch_id': 0, 'from_position_id': 7, 'sn_type': SN}";
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'wms.stockdefect.DefectChange.queryByDetail': [" + Row.Replace("ID", "11").Replace("SN", "1") + ", "
+            + Row.Replace("ID", "12").Replace("SN", "0") + "], 'wms.stockdefect.DefectChange.importDefectChangeGoods': [{'rec_id': 0, 'error_message': ''}]}, 'returns': {'importQuery': 1}}"),
+            "open StockDefectChangeWindow", "set #warehouse_id 4", "check #stock_goods_list>tr[rec_id=11]", "check #stock_goods_list>tr[rec_id=12]", "click #btn_add",
+            "click [import_code=stock_defect_change_goods] button", "dump #select_goods_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL wms.stockdefect.DefectChange.importDefectChangeGoods [1,", output);
+        // The unscanned row has no quantity to bring back; the goods row after it comes back with its quantity.
+        Assert.Contains("edit[field=num] \"1\"", output);
+        Assert.Contains("td[field=spec_no] \"S12\"", output);
+    }
+
+    [Fact]
     public void SerialsOfEveryDeletedStrongSerialDefectChangeRowCanBeScannedAgain()
     {
         const string Row = "{'rec_id': ID, 'spec_id': ID, 'spec_no': 'SID', 'stock_num': 5, 'total_stock_num': 5, 'avaliable_num': 5, 'unit_ratio': 1, 'unit_name': '无', 'defect': 0, 'batch_id': 0, 'from_position_id': 7, 'sn_type': 1}";
