@@ -171,6 +171,15 @@ public class SioCStockOutListTests
     }
 
     [Fact]
+    public void AGoodScannedIntoATransferStockOutBeforeItsTransferIsPickedIsRefused()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}], 'goods.Barcode.scan': [{'target_id': 9, 'is_suite': 0, 'target_num': 1, 'sn_type': 0}]}}"),
+            "open StockOutTransferWindow", "set #warehouse_list 1", "set #edt_barcode 690", "click #btn_barcode", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL goods.Barcode.scan [\"690\"]\nALERT 业务单据信息不能为空", output);
+    }
+
+    [Fact]
     public void StockOutViewerPickersAndJitPrintPlanOpenByName()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'printers': ['P1'], 'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}, {'id': 2, 'name': '分仓'}], 'wms.stockout.Base.get': {'stockout_id': 5, 'stockout_no': 'CK5', 'warehouse_name': 'W', 'goods_count': 2},

@@ -2031,6 +2031,15 @@ namespace LorreZo
                     //遍历订单明细判断该货品是否属于异常货品
                     if (mask == 0)
                     {
+                        if (srcOrderInfo == null)
+                        {
+                            Alert("业务单据信息不能为空");
+                            if (stockinoutScanBarcodeVoice && audio != null)
+                            {
+                                audio.Play("f");
+                            }
+                            return;
+                        }
                         int orderDetail = 0;
                         foreach (object item in srcOrderInfo)
                         {
