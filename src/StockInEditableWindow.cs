@@ -3562,8 +3562,8 @@ namespace LorreZo.Control
         protected void CheckProductionDate(string specNo, string productionDate)
         {
             IDictionary<string, object> row = (IDictionary<string, object>)DB.Call("goods.GoodsSpec.queryBySpecNo", specNo);
-            string validityDays = row["validity_days"].ToString();
-            if (!string.IsNullOrEmpty(validityDays) && "0000-00-00".Equals(productionDate))
+            int validityDays = row["validity_days"].ToInteger();
+            if (validityDays > 0 && "0000-00-00".Equals(productionDate))
             {
                 throw new Htmlayout.AlertException("请录入生产日期");
             }

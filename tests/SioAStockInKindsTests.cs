@@ -3,7 +3,7 @@ using Xunit;
 // Stock-in lists by kind: other stock-ins (stock/stock_in/other), process stock-ins (.../process),
 // repair stock-ins and their export (.../repair) and transfer stock-ins (.../transfer): search, menu
 // states by status, batch check with the forced retry, inspection steps, the routes to other editors,
-// and the other, process and repair stock-in editors (load, required warehouse and goods, save).
+// and the other, process and repair stock-in editors (load, required warehouse, goods and production dates, save).
 public class SioAStockInKindsTests
 {
     const string Data = @"{'calls': {
@@ -123,6 +123,20 @@ public class SioAStockInKindsTests
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CLOSE GoodsSpecSelectWindow 1", output);
         Assert.Contains("input[type=text][field=num][filter=0~9.] = 3", output);
+    }
+
+    [Fact]
+    public void AProductionDateIsAskedOnlyForGoodsWithAShelfLife()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '主仓'}], 'wms.stockin.Base.isSetStrongSNInterceptRule': {'json_value': 'false'},
+            'setting.SysSetting.getBatch': {'json_value': '{`stockin_check_production_date`: `1`, `stockin_check_production_date_order_type`: `20`}'},
+            'wms.stockin.Other.get': {'rec_id': 15, 'stockin_no': 'QT15', 'src_order_id': 0, 'version_id': 3, 'status': 20, 'warehouse_id': 2, 'mask': 0, 'goods_count': 2},
+            'wms.stockin.Other.getOrderDetailAdapter': [{'rec_id': 151, 'spec_id': 7, 'spec_no': 'A1', 'num': 1, 'unit_ratio': 1, 'production_date': '0000-00-00'},
+              {'rec_id': 152, 'spec_id': 8, 'spec_no': 'B2', 'num': 1, 'unit_ratio': 1, 'production_date': '0000-00-00'}],
+            'goods.GoodsSpec.queryBySpecNo [`A1`]': {'json_value': '{`validity_days`: 0}'}, 'goods.GoodsSpec.queryBySpecNo [`B2`]': {'json_value': '{`validity_days`: 30}'}}}"),
+            "open StockInOtherWindow {\"StockinOrderId\": 15}", "click #btn_save", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL goods.GoodsSpec.queryBySpecNo [\"A1\"]\nCALL goods.GoodsSpec.queryBySpecNo [\"B2\"]\nLOG [ERROR] [请录入生产日期]\nALERT 请录入生产日期", output);
     }
 
     [Fact]
