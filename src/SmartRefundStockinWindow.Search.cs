@@ -221,8 +221,8 @@ namespace LorreZo.Control
                         Q("#refund_message").SetValue(msg + "--[" + logisticsName + "]", true);
                     }
                     // refundInfo is null when nothing was found or the selection dialog was
-                    // cancelled, so this line needs a loaded return when fillRefundRemark is on.
-                    if (fillRefundRemark && refundInfo["remark"].ToString() != string.Empty)
+                    // cancelled; then there is no remark to add.
+                    if (fillRefundRemark && refundInfo != null && refundInfo["remark"].ToString() != string.Empty)
                     {
                         string msg = Q("#refund_message").StringValue;
                         Q("#refund_message").SetValue(msg + refundInfo["remark"], true);

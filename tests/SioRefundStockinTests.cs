@@ -90,4 +90,17 @@ public class SioRefundStockinTests
         Assert.Contains("ALERT 未找到对应的系统订单，不能创建换货单。", output);
         Assert.DoesNotContain("SmartRefund.create", output);
     }
+
+    // With the refund's remark copied into the message, a logistics no that finds nothing is still kept and shown large, with no error.
+    [Fact]
+    public void ALogisticsNoThatFindsNothingWithTheRemarkCopiedIsKeptAndShown()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 2, 'name': '退货仓'}],
+            'setting.SysSetting.getBatch': {'json_value': '{}'}, 'setting.EmployeeRights.hasRight': {'json_value': 'false'}},
+            'local': {'config': [{'key': 'smart_refund_warehouse_id', 'value': '2'}, {'key': 'fill_refund_remark', 'value': '1'}]}}"),
+            "open SmartRefundStockinWindow", "set #search_value SF9", "click #btn_search", "dump #logistics_no_tip", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 没找到数据\n> dump", output);
+        Assert.Contains("div#logistics_no_tip[show]", output);
+    }
 }
