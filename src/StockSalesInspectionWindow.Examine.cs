@@ -493,6 +493,12 @@ namespace LorreZo.Control
             {
                 return;
             }
+            // Refused before the barcodes below are taken out of barcodeMap, so they stay for the
+            // submit.
+            if (stockoutIdList.Count > 1)
+            {
+                throw new AlertException("爆款验货状态下，无法挂起");
+            }
 
             List<Dictionary<string, object>> detailList = new List<Dictionary<string, object>>();
             int specNum = 0;
@@ -545,12 +551,6 @@ namespace LorreZo.Control
                     detailList.Add(item);
                 }
             }, "#goods_list>tr:not(.header)");
-            // This check comes after detailList has been built, so in multi-order mode the work
-            // done above is thrown away before the call.
-            if (stockoutIdList.Count > 1)
-            {
-                throw new AlertException("爆款验货状态下，无法挂起");
-            }
             isHangUp = true;
             DB.Call("wms.stockout.Sales.examineHang", stockoutId, detailList);
             

@@ -47,6 +47,18 @@ public class SsInspTests
         Assert.Contains("span#txt_tradecount \"1\"", output);
     }
 
+    // Several orders of the same goods (stockout_id_list of two) can't be put on hold; the barcodes scanned before are still sent.
+    [Fact]
+    public void AHoldRefusedForSeveralOrdersKeepsTheScannedBarcodes()
+    {
+        var output = Run("{'calls': {" + Server + Trade(0).Replace("`stockout_id_list`: [21]", "`stockout_id_list`: [21, 22]") + "}}",
+            "open StockSalesInspectionWindow", "set #edt_scan_no LG1", "click #btn_input_scan_no", "set #edt_scan_no 690", "click #btn_input_scan_no", "click #btn_hang",
+            "set #edt_scan_no 690", "click #btn_input_scan_no", "set #edt_scan_no 691", "click #btn_input_scan_no", "quit");
+        Assert.Contains("ALERT 爆款验货状态下，无法挂起", output);
+        Assert.Contains("\\\"barcode_list\\\":[\\\"690\\\",\\\"690\\\"],\\\"stockout_id\\\":21}", output);
+        Assert.DoesNotContain("examineHang", output);
+    }
+
     // Identical-goods mode links the scale on load; its reading is the weight sent with the examined order.
     [Fact]
     public void IdenticalGoodsModeSendsTheScalesWeight()
