@@ -462,12 +462,15 @@ namespace LorreZo.Control
         #endregion
 
         protected override void OnUnload(){
+            // Each recorder connection that this window opened is logged out.
+            foreach (HikvisionVideo video in hikvisionVideoMap.Values){ video.Logout(); }
         }
 
         protected override bool OnWindowClosing(){
-            // The preview is stopped before the recording is closed. Returning true lets the
+            // The previews are stopped before the recording is closed. Returning true lets the
             // window close.
             VideoService.StopPreviewVideo();
+            if (isPreview){ this.OnClickClosePreview(); }
             this.OnClickClose();
             return true;
         }

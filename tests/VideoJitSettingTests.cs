@@ -36,6 +36,18 @@ public class VideoJitSettingTests
         Assert.Contains("CLOSE VideoConfigWindow", output);
     }
 
+    // Closed without saving, the dialog logs out of each recorder it connected to.
+    [Fact]
+    public void HikvisionPlanClosedUnsavedLogsOutOfEachRecorderItConnectedTo()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.SysSetting.get [\'sys_video_plan\']': {'value': '1'},
+            'setting.Video.queryVideoServer': [{'id': 3, 'name': 'NVR'}, {'id': 4, 'name': 'NVR2'}]}, 'local': {'config': [{'key': 'video_server_id', 'value': '3'}]}}"),
+            "open VideoConfigWindow", "set #hik_server_id 4", "close", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CAMERA 4 connect", output);
+        Assert.Contains("CAMERA 3 logout\nCAMERA 4 logout\nCLOSE VideoConfigWindow", output);
+    }
+
     [Fact]
     public void VideoServersAreAddedAndChanged()
     {
