@@ -144,8 +144,12 @@ namespace LorreZo.Control
                                             .SetAttr("shop_id", args.shopId);
                 Q("edit[field='loss_amount']").SetValue(args.OrderAmount);
                 Q("edit[field='deduct_amount']").SetValue(0m);
-                // Applies the remembered or default template to the new record.
-                OnModelListChange();
+                // With no template given or remembered, the no-template defaults go to the new
+                // record. A template is applied below: the template list is not bound yet here.
+                if (args.modelID <= 0)
+                {
+                    OnModelListChange();
+                }
             }
 
             // 如果新增已有单据追责

@@ -39,6 +39,17 @@ public class SvcTests
         Assert.Contains("CLOSE HeldResponsibleNewWindow 1", output);
     }
 
+    // The template remembered from the last new order is applied to the next one too.
+    [Fact]
+    public void HeldResponsibleOrderKeepsTheRememberedTemplate()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data.Replace("}}}", "}, 'oa.HeldResponsible.getInfoByModel': {'json_value': '{`object_type`:0,`duty_list`:``,`info`:`模板`,"
+            + "`object_id`:0,`object_name`:``,`responsible_type`:0}'}}, 'local': {'config': [{'key': 'held_responsible_model_list', 'value': '5'}]}}")),
+            "open HeldResponsibleMgrWindow", "click #btn_new", "close", "click #btn_new", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Equal(2, HostRunner.Count(output, "CALL oa.HeldResponsible.getInfoByModel [5,0,0]"));
+    }
+
     // An order number typed for a shipment fills the order's warehouse, which is saved by its id.
     [Fact]
     public void HeldResponsibleOrderTakesTheWarehouseOfTheTypedOrderNumber()
