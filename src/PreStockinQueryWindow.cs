@@ -257,6 +257,11 @@ namespace LorreZo.Control
         private void OnClickCopy()
         {
             Element el = Q("#stockin_order_list>tr:checked");
+            if (el == null)
+            {
+                Alert("请选择入库单");
+                return;
+            }
             int stockinId = el.RecId();
             StockinOrderParams param = new StockinOrderParams
             {

@@ -79,4 +79,13 @@ public class SioAPreStockInTests
         Assert.Contains("CALL wms.stockin.PreStockin.copyCreate [\"{\\\"warehouse_id\\\":2,\\\"buyer_nick\\\":\\\"amy\\\",", output);
         Assert.Contains("\\\"phone_from\\\":\\\"pre_stockin_order\\\",\\\"phone_from_id\\\":91}\",\"[{", output);
     }
+
+    [Fact]
+    public void CopyAsksForAnOrderWhenNoneIsChecked()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Data), "open PreStockinQueryWindow", "popup #stock_ctx_menu", "click #mnu_stockin_copy", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("ALERT 请选择入库单", output);
+        Assert.DoesNotContain("OPEN StockinPreOrderCopyWindow", output);
+    }
 }
