@@ -39,10 +39,14 @@ namespace LorreZo.Control
                 Q("#customer_table").SetStyleAttr("display", "none");
             } 
             var visitRow = DB.Row("setting.UserCfgData.getByCode", 1);
-            string[] qts = ((string)visitRow["data"]).Split(',');
-            Q("#btn_qt1").SetValue(qts[0]);
-            Q("#btn_qt2").SetValue(qts[1]);
-            Q("#btn_qt3").SetValue(qts[2]);
+            // A user with no saved quick inputs, or fewer than three, keeps the view's buttons.
+            string[] qts = visitRow == null ? new string[0] : ((string)visitRow["data"]).Split(',');
+            if (qts.Length >= 3)
+            {
+                Q("#btn_qt1").SetValue(qts[0]);
+                Q("#btn_qt2").SetValue(qts[1]);
+                Q("#btn_qt3").SetValue(qts[2]);
+            }
         }
 
         [SelectChanged("#date_type")]

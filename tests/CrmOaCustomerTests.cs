@@ -16,6 +16,15 @@ public class CrmOaCustomerTests
         Assert.Contains("[field=expect_time] = " + HostRunner.SessionNow.AddDays(7).ToString("yyyy-MM-dd"), output);
     }
 
+    // A user who never set the quick inputs gets the dialog with its own buttons.
+    [Fact]
+    public void AReturnVisitWithNoSavedQuickInputsKeepsItsButtons()
+    {
+        var output = HostRunner.Run("{}", "open ReturnVisitNewWindow {}", "click #btn_qt2", "dump #visit_time", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("[field=expect_time] = " + HostRunner.SessionNow.AddDays(7).ToString("yyyy-MM-dd"), output);
+    }
+
     [Fact]
     public void AttributesAreCreatedEditedAndDeleted()
     {
