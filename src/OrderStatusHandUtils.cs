@@ -65,12 +65,14 @@ namespace LorreZo.Control
             {
                 type = args["type"];
                 LorreZo.Model.Row row = LorreZo.Model.DB.Row("setting.UserCfgData.getByCode", type);
-                // The stored data must hold at least three comma-separated parts, or the indexing
-                // below throws.
-                string[] tmp = ((string)row["data"]).Split(',');
-                Q("#qt1").SetValue(tmp[0], true);
-                Q("#qt2").SetValue(tmp[1], true);
-                Q("#qt3").SetValue(tmp[2], true);
+                // A user with no saved quick inputs, or fewer than three, starts from empty boxes.
+                string[] tmp = row == null ? new string[0] : ((string)row["data"]).Split(',');
+                if (tmp.Length >= 3)
+                {
+                    Q("#qt1").SetValue(tmp[0], true);
+                    Q("#qt2").SetValue(tmp[1], true);
+                    Q("#qt3").SetValue(tmp[2], true);
+                }
             }
         }
         [Click("#btn_save")]

@@ -21,14 +21,21 @@ namespace LorreZo.Control
                 customerId = Q("#visit_info").GetData("customer_id", 0);
                 Q("#customer_info").DbBind("crm.Customer.get", customerId);
             }
+            // A quick input that the user has not saved keeps the view's button.
             var qt1 = DB.Row("setting.UserCfgData.getByCode", 1);
-            string[] d = ((string)qt1["data"]).Split(',');
+            string[] d = qt1 == null ? new string[0] : ((string)qt1["data"]).Split(',');
             var qt2 = DB.Row("setting.UserCfgData.getByCode", 2);
-            string[] t = ((string)qt2["data"]).Split(',');
+            string[] t = qt2 == null ? new string[0] : ((string)qt2["data"]).Split(',');
             for (int i = 0; i < 3; i++)
             {
-                Q("#btn_date_qt" + (i+1)).SetValue(d[i]);
-                Q("#btn_text_qt" + (i+1)).SetValue(t[i]);
+                if (i < d.Length)
+                {
+                    Q("#btn_date_qt" + (i+1)).SetValue(d[i]);
+                }
+                if (i < t.Length)
+                {
+                    Q("#btn_text_qt" + (i+1)).SetValue(t[i]);
+                }
             }
             ControlUtils.LoadCustomPropName(this, CustomAttrType.CRM_CUSTOMER_PROP, string.Empty, "#crm_customer_prop", "：");
         }

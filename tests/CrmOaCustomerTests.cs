@@ -20,9 +20,11 @@ public class CrmOaCustomerTests
     [Fact]
     public void AReturnVisitWithNoSavedQuickInputsKeepsItsButtons()
     {
-        var output = HostRunner.Run("{}", "open ReturnVisitNewWindow {}", "click #btn_qt2", "dump #visit_time", "quit");
+        var output = HostRunner.Run("{}", "open ReturnVisitNewWindow {}", "click #btn_qt2", "dump #visit_time", "close",
+            "open ReturnVisitWindow {\"visitId\": 4}", "click #btn_text_set", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("[field=expect_time] = " + HostRunner.SessionNow.AddDays(7).ToString("yyyy-MM-dd"), output);
+        Assert.Contains("OPEN QuickInputsSetWindow modal", output);
     }
 
     [Fact]
