@@ -56,13 +56,24 @@ namespace LorreZo.Control
                         selectIds = ids;
                     }
 
+                    IList list;
                     if (btnId.Equals("btn_split_num")) {
-                        SplitStockLack(selectIds, true);
+                        list = SplitStockLack(selectIds, true);
                     } else {
-                        SplitStockLack(selectIds, false);
+                        list = SplitStockLack(selectIds, false);
                     }
 
                     Q("#trade_list").DbRefresh();
+                    if (list != null && list.Count > 0) {
+                        errorWin = ErrorListWindow.Show(this, new ErrorListParams() {
+                            Title = errorTitle,
+                            Key = "order_id",
+                            Head = new TupleList() { { "order_no", "订单编号" }, { "error", "错误原因" } },
+                            Rows = list
+                        });
+                    } else {
+                        self.EndDialog(1);
+                    }
                     return;
                 } else if (btnId.Equals("check_batch_merge")) {
                     var selectIds = self.Q("#error_list").SelectedRowsId(false).Distinct().ToList<int>();

@@ -50,6 +50,18 @@ public class TradeEdTests
     }
 
     [Fact]
+    public void PreOrderSplitFromTheErrorListShowsTheOrdersThatFailedToSplit()
+    {
+        var data = Data.Replace("'sales.TradePreorder.query'", "'sales.TradePreorder.moveToCheck': [{'order_id': 31, 'order_no': 'JY31', 'error': '库存不足'}],"
+            + "'sales.TradeEdit.stockLackSplit': [{'order_id': 31, 'order_no': 'JY31', 'error': '拆分失败'}], 'sales.TradePreorder.query'");
+        var output = HostRunner.Run(HostRunner.Json(data), "open PreOrderQueueWindow", "check #trade_list>tr[rec_id=31]", "click #btn_to_check",
+            "check #error_list>tr[rec_id=31]", "click #btn_split_goods", "dump #error_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL sales.TradeEdit.stockLackSplit [27,\"[31]\",0,1]", output);
+        Assert.Contains("td[field=error] \"拆分失败\"", output);
+    }
+
+    [Fact]
     public void FinanceCheckChecksTheChosenTrades()
     {
         var output = HostRunner.Run(HostRunner.Json(Data), "open TradeFaCheckWindow", "check #trade_list>tr[rec_id=41]", "click #mnu_check", "quit");
