@@ -50,6 +50,19 @@ public class TcATradeCheckTests
     }
 
     [Fact]
+    public void ContainedGoodsImportedByCodeAfterAClearStopAtTheLimit()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get [`type_limit_of_spec_included`]': {'value': '1'}, "
+            + "'goods.GoodsSpec.queryBySpecNos': [{'spec_id': 5, 'spec_no': 'S5'}, {'spec_id': 6, 'spec_no': 'S6'}]}}"),
+            "open TradeSelectGoodsNewWindow {}", "click #btn_clear", "click #btn_search_by_spec_no", "set #src_tids S5", "click #btn_save", "dump #goods_info", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // The clear keeps the header row, so one code fills the limit of 1 and the other is left out.
+        Assert.Contains("ALERT 选择的货品种类不能超过1,超过的部分忽略", output);
+        Assert.Contains("tr.header", output);
+        Assert.Equal(1, HostRunner.Count(output, "td[field=spec_no] \"S"));
+    }
+
+    [Fact]
     public void TheBatchExpiryTipClosesWithItsChoice()
     {
         var output = HostRunner.Run("{}", "open NotTipsWindow {}", "check #is_alert_again", "click #btn_operate", "quit");
