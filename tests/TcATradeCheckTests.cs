@@ -63,6 +63,17 @@ public class TcATradeCheckTests
     }
 
     [Fact]
+    public void PromotionGoodsPickedAfterAClearStopAtTheLimit()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.SysSetting.get [`type_and_num_limit_of_spec_included`]': {'value': '1'}, " + Specs + "}}"),
+            Script("open TradeSelectGoodsNumWindow {}", "click #btn_clear", Pick, "dump #goods_info", "quit"));
+        Assert.DoesNotContain("ERROR", output);
+        // The clear keeps the header row, so the first spec fills the limit of 1 and the second is left out.
+        Assert.Contains("ALERT 选择的货品种类不能超过1", output);
+        Assert.Equal(1, HostRunner.Count(output, "[field=num] = 1"));
+    }
+
+    [Fact]
     public void TheBatchExpiryTipClosesWithItsChoice()
     {
         var output = HostRunner.Run("{}", "open NotTipsWindow {}", "check #is_alert_again", "click #btn_operate", "quit");
