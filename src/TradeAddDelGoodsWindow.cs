@@ -88,9 +88,11 @@ namespace LorreZo.Control
         {
             decimal price = Q("[field=price]").Value.ToDecimal();
             decimal num = Q("[field=num]").Value.ToDecimal();
+            // With zero quantity an order price cannot be derived, so the entry is left as is.
+            if (num == 0)
+                return;
             decimal discount = Q("[field=discount]").Value.ToDecimal();
             decimal shareAmount = (price * num) - discount;
-            // A num of 0 makes this decimal division throw a DivideByZeroException.
             decimal orderPrice = shareAmount / num;
 
             decimal receivable = shareAmount;

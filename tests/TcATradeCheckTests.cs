@@ -225,6 +225,16 @@ public class TcATradeCheckTests
     }
 
     [Fact]
+    public void ADiscountTypedOverNoGoodsLeavesTheOrderPriceAndTheSaveAsksForANumber()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Batches), "open TradeAddOrDelGoodsWindow {\"targetId\": 5, \"tradeIds\": [3]}",
+            "set \"#goods_info [field=num]\" 0", "set \"#goods_info [field=discount]\" 5", "click #btn_save", "dump #goods_info", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("ALERT 商品数量必须大于0", output);
+        Assert.Contains("edit[type=decimal][field=order_price] \"20\"", output);
+    }
+
+    [Fact]
     public void OrderLabelsAreAddedOrRemovedOnlyWhenChosen()
     {
         var output = HostRunner.Run(HostRunner.Json(Batches), "open TradeEditLabelCustomWindow {\"TradeIds\": [3, 4]}", "click #btn_save",
