@@ -1466,10 +1466,15 @@ namespace LorreZo.Control
                     decimal share_amount = tr.Field("share_amount").DecimalValue;
                     // The unit price comes from the amount. Returning here skips the common amount
                     // recalculation below, which would otherwise overwrite the amount that was
-                    // just entered.
+                    // just entered. With zero quantity a unit price cannot be derived, so the row
+                    // is left as is, as OnShareAmountChange leaves it.
+                    if (goodsNum == 0)
+                    {
+                        return;
+                    }
                     shared_price = share_amount / tr.Field("num").DecimalValue;
                     tr.Field("share_price").SetValue(ModelUtils.ToAmount(shared_price));
-                    tr.Field("discount_ratio").SetValue(ModelUtils.ToAmount(shared_price / origial_price));
+                    tr.Field("discount_ratio").SetValue(ModelUtils.ToAmount((origial_price == 0) ? 0 : shared_price / origial_price));
                     return;
                 default:
                     break;

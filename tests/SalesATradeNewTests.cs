@@ -122,6 +122,19 @@ public class SalesATradeNewTests
     }
 
     [Fact]
+    public void AnAmountAppliedToAllGoodsLeavesARowOfNoListPriceAtNoDiscount()
+    {
+        var output = HostRunner.Run(HostRunner.Json(ManualData.Replace("'sales.TradeManual.create'", @"'sales.TradeQuery.querySpec': [{'rec_id': 11, 'spec_id': 11, 'spec_no': 'A1'}, {'rec_id': 12, 'spec_id': 12, 'spec_no': 'A2'}],
+            'sales.TradeManual.getGoodsSpecAdapter [12,0,9]': {'target_id': 12, 'is_suite': 0, 'gift_type': 0, 'spec_no': 'A2', 'price': 0, 'discount_ratio': 1, 'share_price': 0, 'unit_ratio': 1},
+            'sales.TradeManual.create'")), "open TradeManualWindow", "set #shop_id 3", "set #warehouse_id 9", "click #btn_add_spec",
+            "check #goods_list > tr[rec_id=11]", "click #mnu_select", "check #goods_list > tr[rec_id=12]", "click #mnu_select", "click #btn_save",
+            "set \"#goods_list > tr[data-target_id=11] [field=share_amount]\" 30", "click #btn_apply_to_all", "dump #goods_list", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // The free row takes the amount as its price; with no list price its discount ratio is 0.
+        Assert.Contains("tr[data-target_id=12][data-is_suite=0][data-gift_type=0][data-spec_no=A2][data-price=0][data-discount_ratio=0][data-share_price=30]", output);
+    }
+
+    [Fact]
     public void AManualTradeNeedsAReceiverAnAccountAndAFullOuterNumberAndCanBeAPreorder()
     {
         var output = HostRunner.Run(HostRunner.Json(ManualData), "open TradeManualWindow", "click .btn_save_handle[preorder=0]", "set #shop_id 3",
