@@ -1890,6 +1890,7 @@ namespace LorreZo.Control
                     this.Q("#trade_baseinfo").SetAttr("changed", true);
                     el.PostEvent(BehaviorEvents.EDIT_VALUE_CHANGED);
                     this.Q("#trade_baseinfo").Field("cs_remark").SetValue(this.Q("#cs_remark").StringValue);
+                    this.Q("[field='cs_remark']").SetAttr("changed", true);
                 };
             }
 

@@ -188,6 +188,15 @@ public class TcATradeCheckTests
         Assert.Contains("CLOSE TradeModifyWindow", output);
     }
 
+    [Fact]
+    public void TheServiceRemarkEditedInItsPopupIsSaved()
+    {
+        var output = HostRunner.Run(HostRunner.Json(Trade), "open TradeModifyWindow {\"TradeId\": 9, \"TradeType\": 2}",
+            "key body ALT+R", "set #message VIP", "click #btn_save", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("\\\"cs_remark\\\":\\\"VIP\\\",", output);
+    }
+
     const string Batches = "{'calls': {'sales.TradeCheck.queryTotalSpec': [{'rec_id': 1, 'spec_id': 5, 'spec_no': 'S5', 'goods_name': '奶粉', 'num': 3, 'batch_no': ''}],"
         + "'sales.TradeCheck.queryStockByWms': [{'rec_id': 8, 'item_code': 'S5', 'batch_code': 'P8', 'stock_num': 20}],"
         + "'sales.TradeCheck.setBatchNo': [{'order_id': 3, 'order_no': 'JY3', 'error': '库存不足'}],"
