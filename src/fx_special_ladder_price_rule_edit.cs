@@ -363,9 +363,9 @@ namespace LorreZo.Control
                         newPrice += paramsObj.FixedPriceDis * fixedPrice;
                     }
 
-                    // Writing the value through the field is all that happens here. This code sets
-                    // no changed mark.
+                    // The row is marked changed so that save sends the new price of a stored row.
                     tr.Field("special_price").SetValue(newPrice);
+                    tr.SetAttr("changed", string.Empty);
                 }
             }
         }

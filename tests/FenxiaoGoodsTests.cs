@@ -226,17 +226,30 @@ public class FenxiaoGoodsTests
         Assert.Contains("widget[type=text][field=special_price][required] = 10.00\n", output);
     }
 
+    // A goods row of a stored special price rule, as a JSON string inside the rule's json_value.
+    const string RuleGoods = @"{\""item_id\"":31,\""item_no\"":\""A31\"",\""spec_name\"":\""\"",\""goods_no\"":\""G1\"",\""goods_name\"":\""\"",\""goods_type\"":1,\""market_price\"":1,\""base_price\"":10,\""fixed_price\"":20,\""special_price\"":9,\""ladder_price\"":\""\"",\""tiered_price_list\"":\""[]\""}";
+
     [Fact]
     public void SpecialPriceRuleEditSendsItsChangedAndDeletedGoods()
     {
-        const string goods = @"{\""item_id\"":31,\""item_no\"":\""A31\"",\""spec_name\"":\""\"",\""goods_no\"":\""G1\"",\""goods_name\"":\""\"",\""goods_type\"":1,\""market_price\"":1,\""base_price\"":10,\""fixed_price\"":20,\""special_price\"":9,\""ladder_price\"":\""\"",\""tiered_price_list\"":\""[]\""}";
         var output = HostRunner.Run(Data("1", PriceCalls + @", ""fenxiao.goods.InProviderGoods.querySpecialPriceRule"": [{""rec_id"": 3}],
-            ""fenxiao.goods.InProviderGoods.getSpecialPriceRule"": {""json_value"": ""{\""rule_name\"":\""A\"",\""start_time\"":\""\"",\""end_time\"":\""\"",\""fenxiao_list\"":[],\""goods_list\"":[" + goods + "," + goods.Replace("31", "32").Replace("G1", "G2") + @"]}""}"),
+            ""fenxiao.goods.InProviderGoods.getSpecialPriceRule"": {""json_value"": ""{\""rule_name\"":\""A\"",\""start_time\"":\""\"",\""end_time\"":\""\"",\""fenxiao_list\"":[],\""goods_list\"":[" + RuleGoods + "," + RuleGoods.Replace("31", "32").Replace("G1", "G2") + @"]}""}"),
             "open SpecialPriceRuleWindow", "check #rule_list>tr[rec_id=3]", "click #btn_edit", "wait 5",
             "set #goods_list>tr[rec_id=31]>td>[field=special_price] 7.5", "check #goods_list>tr[rec_id=32]", "click #btn_delete", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL fenxiao.goods.InProviderGoods.updateSpecialPriceRule [3,\"{\\\"rule_name\\\":\\\"A\\\",\\\"start_time\\\":\\\"\\\",\\\"end_time\\\":\\\"\\\"}\",", output);
         Assert.Contains(",\"[{\\\"item_id\\\":32,\\\"goods_no\\\":\\\"G2\\\"}]\",\"[]\",\"[]\",\"[{\\\"item_id\\\":31,\\\"goods_no\\\":\\\"G1\\\",\\\"special_price\\\":\\\"7.5\\\",\\\"origin_special_price\\\":\\\"9\\\",\\\"tiered_price_list\\\":[]}]\",\"[32]\"]", output);
+    }
+
+    [Fact]
+    public void SpecialPriceRuleEditSendsTheBatchAdjustedPricesOfItsStoredGoods()
+    {
+        var output = HostRunner.Run(Data("1", PriceCalls + @", ""fenxiao.goods.InProviderGoods.querySpecialPriceRule"": [{""rec_id"": 3}],
+            ""fenxiao.goods.InProviderGoods.getSpecialPriceRule"": {""json_value"": ""{\""rule_name\"":\""A\"",\""start_time\"":\""\"",\""end_time\"":\""\"",\""fenxiao_list\"":[],\""goods_list\"":[" + RuleGoods + "," + RuleGoods.Replace("31", "32").Replace("G1", "G2") + @"]}""}"),
+            "open SpecialPriceRuleWindow", "check #rule_list>tr[rec_id=3]", "click #btn_edit", "wait 5", "check #goods_list>tr[rec_id=31]", "click #btn_batch_adjust",
+            "check [field=is_base_price]", "set [field=base_price_dis] 0.9", "set [field=add_price] 2", "click #btn_save", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains(",\"[]\",\"[]\",\"[{\\\"item_id\\\":31,\\\"goods_no\\\":\\\"G1\\\",\\\"special_price\\\":\\\"11.0\\\",\\\"origin_special_price\\\":\\\"9\\\",\\\"tiered_price_list\\\":[]}]\",\"[]\"]", output);
     }
 
     [Fact]
