@@ -239,9 +239,9 @@ namespace LorreZo.Control
             {
                 Alert("保存成功", false);
                 refreshAuthData();
+                //传递参数回调
+                EndDialog(1);
             }
-            //传递参数回调
-            EndDialog(1);
         }
 
         [Htmlayout.Click("#btn_del_cache")]

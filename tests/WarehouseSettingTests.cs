@@ -143,17 +143,18 @@ public class WarehouseSettingTests
             + "{\\\"lock_num\\\":20,\\\"default_type\\\":1,\\\"rec_id\\\":6}]\",\"[5]\"]\nCLOSE BKLockNumSettingWindow", output);
     }
 
+    // The authorization parameter template is a JSON string inside the json_value answer, so its quotes are escaped once more.
+    const string AuthHeader = "'`[{\\\\`name\\\\`:\\\\`owner_code\\\\`,\\\\`title\\\\`:\\\\`货主编码\\\\`},{\\\\`name\\\\`:\\\\`customer_id\\\\`,\\\\`title\\\\`:\\\\`客户ID\\\\`}]`'";
+
     [Fact]
     public void AuthorizationAddsAPlatformAndHandsTheDefaultOneToTheWarehouse()
     {
-        // The parameter template is a JSON string inside the json_value answer, so its quotes are escaped once more.
-        const string header = "'`[{\\\\`name\\\\`:\\\\`owner_code\\\\`,\\\\`title\\\\`:\\\\`货主编码\\\\`},{\\\\`name\\\\`:\\\\`customer_id\\\\`,\\\\`title\\\\`:\\\\`客户ID\\\\`}]`'";
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.getSubType': [{'id': 0, 'name': '普通'}],"
             + "'setting.Warehouse.getDetail': [{'warehouse_no': 'WH3', 'name': '奇门仓', 'type': 3, 'contact': '王', 'mobile': '138', 'province': '浙江省', 'city': '杭州市',"
             + " 'district': '西湖区', 'address': '文一路1号', 'ext_warehouse_no': 'EXT1', 'api_key': ''}],"
             + "'setting.Warehouse.getAuthApiKeyList': {'json_value': '[{`rec_id`:31,`platform_id`:1,`is_default`:0,`api_key`:`{\\\\`ext_warehouse_no\\\\`:\\\\`EXT1\\\\`,\\\\`owner_code\\\\`:\\\\`OC1\\\\`,\\\\`customer_id\\\\`:\\\\`C1\\\\`}`}]'},"
-            + "'setting.Warehouse.getMaxAuthParamHeader': {'json_value': " + header + "},"
-            + "'setting.Warehouse.getAuthParamTemplate': {'json_value': " + header + "},"
+            + "'setting.Warehouse.getMaxAuthParamHeader': {'json_value': " + AuthHeader + "},"
+            + "'setting.Warehouse.getAuthParamTemplate': {'json_value': " + AuthHeader + "},"
             + "'setting.Warehouse.addAuthPlatformWarehouse': {'json_value': '32'}, 'setting.Warehouse.updateAuthPlatformWarehouse': {'json_value': '1'}}}"),
             "open WarehouseEditWindow 3", "click #btn_authorize", "dump #auth_table",
             "click #btn_new", "set [field=owner_code] OC2", "click #btn_save", "set [field=customer_id] C2", "click #btn_save",
@@ -168,6 +169,19 @@ public class WarehouseSettingTests
         Assert.Contains("CALL setting.Warehouse.updateAuthPlatformWarehouse [\"[{\\\"platform_id\\\":1,\\\"warehouse_id\\\":3,\\\"is_default\\\":1,", output);
         Assert.Contains("CLOSE WarehouseAuthorizeWindow 1", output);
         Assert.Contains("\\\"api_key\\\":\\\"{\\\\\\\"ext_warehouse_no\\\\\\\":\\\\\\\"EXT1\\\\\\\",\\\\\\\"owner_code\\\\\\\":\\\\\\\"OC1\\\\\\\",\\\\\\\"customer_id\\\\\\\":\\\\\\\"C1\\\\\\\"}\\\"", output);
+    }
+
+    [Fact]
+    public void AuthorizationThatTheServerDoesNotSaveKeepsTheDialogOpen()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.getDetail': [{'warehouse_no': 'WH3', 'name': '奇门仓', 'type': 3, 'ext_warehouse_no': 'EXT1', 'api_key': ''}],"
+            + "'setting.Warehouse.getAuthApiKeyList': {'json_value': '[{`rec_id`:31,`platform_id`:1,`is_default`:1,`api_key`:`{\\\\`ext_warehouse_no\\\\`:\\\\`EXT1\\\\`,\\\\`owner_code\\\\`:\\\\`OC1\\\\`,\\\\`customer_id\\\\`:\\\\`C1\\\\`}`}]'},"
+            + "'setting.Warehouse.getMaxAuthParamHeader': {'json_value': " + AuthHeader + "}, 'setting.Warehouse.getAuthParamTemplate': {'json_value': " + AuthHeader + "},"
+            + "'setting.Warehouse.updateAuthPlatformWarehouse': {'json_value': '0'}}}"),
+            "open WarehouseEditWindow 3", "click #btn_authorize", "click #btn_save", "windows", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL setting.Warehouse.updateAuthPlatformWarehouse [\"[{\\\"platform_id\\\":1,\\\"warehouse_id\\\":3,\\\"is_default\\\":1,", output);
+        Assert.Contains("WINDOW WarehouseAuthorizeWindow modal current", output);
     }
 
     [Fact]
