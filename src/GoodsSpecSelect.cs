@@ -152,13 +152,18 @@ namespace LorreZo.Control
         void OnClickSearchBySpecNo()
         {
             // Each import searches only by the imported codes; the same search fields are still
-            // sent through ToQueryParam.
+            // sent through ToQueryParam, with the caller's goods and excluded goods types.
             ExcelColumnImportParams p = new ExcelColumnImportParams() { Title = "导入商家编码", ColumnName = "商家编码", MaxCharCount = 39};
             if (this.DoModal<ExcelColumnImportWindow, ExcelColumnImportParams>(null, p) == IDOK)
             {
                 Dictionary<string, object> param = this.ToQueryParam();
                 param["no_list_type"] = "spec_no";
                 param["no_list"] = p.ColumnData;
+                param["goods_id"] = args.GoodsId;
+                if (args.ExcludeGoodsTypes != null)
+                {
+                    param["exclude_goods_types"] = args.ExcludeGoodsTypes;
+                }
                 if (args.IsFlowChart) {
                     param["max_column_count"] = 100;
                 }
@@ -176,6 +181,11 @@ namespace LorreZo.Control
                 Dictionary<string, object> param = this.ToQueryParam();
                 param["no_list_type"] = "barcode";
                 param["no_list"] = p.ColumnData;
+                param["goods_id"] = args.GoodsId;
+                if (args.ExcludeGoodsTypes != null)
+                {
+                    param["exclude_goods_types"] = args.ExcludeGoodsTypes;
+                }
                 if (args.IsFlowChart) {
                     param["max_column_count"] = 100;
                 }
@@ -193,6 +203,11 @@ namespace LorreZo.Control
                 Dictionary<string, object> param = this.ToQueryParam();
                 param["no_list_type"] = "goods_no";
                 param["no_list"] = p.ColumnData;
+                param["goods_id"] = args.GoodsId;
+                if (args.ExcludeGoodsTypes != null)
+                {
+                    param["exclude_goods_types"] = args.ExcludeGoodsTypes;
+                }
                 if (args.IsFlowChart) {
                     param["max_column_count"] = 100;
                 }

@@ -23,6 +23,15 @@ public class GoodsSelectTests
     }
 
     [Fact]
+    public void TheSpecPickerSearchesImportedCodesWithinTheCallersGoodsAndTypes()
+    {
+        var output = HostRunner.Run("{}", "open GoodsSpecSelectWindow {\"Multiple\": true, \"GoodsId\": 7, \"ExcludeGoodsTypes\": [3]}",
+            "click #btn_search_by_spec_no", "set #src_tids S5", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("\\\"no_list_type\\\":\\\"spec_no\\\",\\\"no_list\\\":[\\\"S5\\\"],\\\"goods_id\\\":7,\\\"exclude_goods_types\\\":[3]}\"]", output);
+    }
+
+    [Fact]
     public void ExchangeRuleEditorAddsPickedSpecsAndSuitesAndSendsChangedRowsInOrder()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Specs + ", 'goods.Suite.query': [{'rec_id': 8, 'suite_no': 'TZ1', 'suite_name': '套装'}]}}"),
