@@ -172,10 +172,10 @@ namespace LorreZo.Control
 
             String specNumStr = Q("[qp='spec_num']").GetValue().ToString();
             String apiNumStr = Q("[qp='api_num']").GetValue().ToString();
-            // An empty box counts as 1. int.Parse throws FormatException on non-numeric text,
-            // which the range check below never sees.
-            int specNum = String.IsNullOrEmpty(specNumStr) ? 1 : int.Parse(specNumStr);
-            int apiNum = String.IsNullOrEmpty(apiNumStr) ? 1 : int.Parse(apiNumStr);
+            // An empty box counts as 1; text that is no whole number counts as 0, which the range
+            // check below refuses.
+            int specNum = String.IsNullOrEmpty(specNumStr) ? 1 : (int.TryParse(specNumStr, out int spec) ? spec : 0);
+            int apiNum = String.IsNullOrEmpty(apiNumStr) ? 1 : (int.TryParse(apiNumStr, out int api) ? api : 0);
 
             if (specNum < 1 || apiNum < 1)
             {
