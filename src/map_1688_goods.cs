@@ -35,8 +35,7 @@ namespace LorreZo.Control
         private int accountId;     //供应商所对应的账号编号
         /// <summary>
         /// Keys are "spec_no:api_spec_name" and stop the same pair from being added twice. Entries
-        /// are removed only when rows are deleted; reset clears the pair list without clearing this
-        /// set.
+        /// are removed when rows are deleted, and all of them when reset clears the pair list.
         /// </summary>
         private HashSet<string> selectedMap = new HashSet<string>();    //已选择的映射集合
 
@@ -262,6 +261,7 @@ namespace LorreZo.Control
             Q("[qp='api_provider_name']").SetValue(String.Empty);
             apiSpecList.ListViewClear();
             allSpecList.ListViewClear();
+            selectedMap.Clear();
             accountId = 0;
             apiProviderInfo.Clear();
             isBindSysProvider = false;

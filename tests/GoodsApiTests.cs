@@ -275,14 +275,17 @@ public class GoodsApiTests
             ""purchase.ProviderGoods.parse1688Url"": {""json_value"": ""{\""spec_list\"":[{\""spec_id\"":\""k1\"",\""spec_name\"":\""大号\"",\""price\"":2.5,\""cargo_number\"":\""c1\"",\""image_url\"":\""u\""}],\""product_id\"":11,\""member_id\"":\""m\"",\""subject\"":\""杯子\"",\""bind_sys_provider\"":true,\""provider_name\"":\""甲\"",\""sys_provider_id\"":4}""}}}",
             "open Map1688GoodsWindow {\"sysSpecIdList\":[3]}", "click #btn_parse_url", "click #save",
             "set \"[qp='1688_url']\" http://x", "click #btn_parse_url", "check #sys_spec_list>tr[rec_id=3]", "check #api_spec_list>tr:nth-child(2)",
-            "set [qp=api_num] 0", "click #confirm_select", "set [qp=api_num] 两", "click #confirm_select", "set [qp=api_num] 2", "click #confirm_select", "click #confirm_select", "click #save", "quit");
+            "set [qp=api_num] 0", "click #confirm_select", "set [qp=api_num] 两", "click #confirm_select", "set [qp=api_num] 2", "click #confirm_select", "click #confirm_select", "click #save",
+            "click #btn_parse_url", "check #api_spec_list>tr:nth-child(2)", "click #confirm_select", "click #save", "quit");
         Assert.DoesNotContain("\nERROR", output);
         Assert.Contains("CALL goods.GoodsSpec.querySysSpecFor1688 [\"[3]\"]", output);
         Assert.Contains("ALERT 请输入地址", output);
         Assert.Contains("ALERT 请先填写url解析", output);
         Assert.Contains("CALL purchase.ProviderGoods.parse1688Url [7,\"http://x\"]", output);
         Assert.Equal(2, HostRunner.Count(output, "ALERT 数量必须为大于0的整数"));
-        Assert.Contains("ALERT 您已选择了相同的映射", output);
+        // The pair is refused again before the save, and mapped again after it.
+        Assert.Equal(1, HostRunner.Count(output, "ALERT 您已选择了相同的映射"));
+        Assert.Equal(2, HostRunner.Count(output, "CALL purchase.ProviderGoods.save1688Goods [\"[{"));
         Assert.Contains("CALL purchase.ProviderGoods.save1688Goods [\"[{\\\"api_spec_name\\\":\\\"\\\\u5927\\\\u53f7\\\",\\\"ratio\\\":\\\"2/1\\\",\\\"sys_spec_id\\\":\\\"3\\\",\\\"api_spec_id\\\":\\\"k1\\\",\\\"img_url\\\":\\\"u\\\",\\\"price\\\":\\\"2.5\\\",\\\"cargo_number\\\":\\\"c1\\\"}]\",4,\"11\",\"http://x\",\"杯子\"]", output);
     }
 
