@@ -97,7 +97,7 @@ namespace LorreZo.Control
                     .Append(goodsObj["tiered_price_list"]).Append("</td>")
                     .Append("</tr>");
             }
-            Q("#goods_list").SetHtml(sb.ToString(), Element.SIH_REPLACE_CONTENT);
+            Q("#goods_list").SetHtml(sb.ToString(), Element.SIH_APPEND_AFTER_LAST);
         }
 
         protected override void OnUnload()

@@ -253,6 +253,16 @@ public class FenxiaoGoodsTests
     }
 
     [Fact]
+    public void SpecialPriceRuleEditSavesAStoredRuleOfOneGoods()
+    {
+        var output = HostRunner.Run(Data("1", PriceCalls + @", ""fenxiao.goods.InProviderGoods.querySpecialPriceRule"": [{""rec_id"": 3}],
+            ""fenxiao.goods.InProviderGoods.getSpecialPriceRule"": {""json_value"": ""{\""rule_name\"":\""A\"",\""start_time\"":\""\"",\""end_time\"":\""\"",\""fenxiao_list\"":[],\""goods_list\"":[" + RuleGoods + @"]}""}"),
+            "open SpecialPriceRuleWindow", "check #rule_list>tr[rec_id=3]", "click #btn_edit", "wait 5", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CALL fenxiao.goods.InProviderGoods.updateSpecialPriceRule [3,", output);
+    }
+
+    [Fact]
     public void StatisticsQueryFollowsTheChosenModeKeptForTheNextOpening()
     {
         var output = HostRunner.Run(Data("1", ""),
