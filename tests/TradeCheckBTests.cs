@@ -257,7 +257,7 @@ public class TradeCheckBTests
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL goods.GoodsSpec.getAdapter [\"[5]\"]\n> click #btn_delete\nALERT 请选择要删除的记录", output);
         Assert.Contains("CLOSE GoodsSpecSelectWindow 1\nCALL goods.GoodsSpec.getAdapter [\"[6]\"]", output);
-        Assert.Contains("table#goods_info[multiple]\n    tr.header", output);
+        Assert.Contains("table#goods_info[multiple][fixedrows=1]\n    tr.header", output);
         Assert.Contains("tr[data-spec_id=6][data-rec_id=6]\n      td[field=spec_no] \"S6\"", output);
         Assert.DoesNotContain("\n    tr[data-rec_id=5]", output);
         Assert.Contains("CLOSE TradeSelectGoodsWindow", output);
