@@ -258,6 +258,14 @@ namespace LorreZo.Control
                 {
                     param["is_fenxiao"] = args.isFxRelation;
                 }
+                if (args.GoodsType != 0)
+                {
+                    param["goods_type"] = args.GoodsType;
+                }
+                if (args.ExcludeGoodsTypes != null)
+                {
+                    param["exclude_goods_types"] = args.ExcludeGoodsTypes;
+                }
                 param["deleted"] = false;
                 Q("#goodssuite_list").DbPageBind("goods.Suite.query", param);
                 setSelectedColor();

@@ -26,9 +26,11 @@ public class GoodsSelectTests
     public void TheSpecPickerSearchesImportedCodesWithinTheCallersGoodsAndTypes()
     {
         var output = HostRunner.Run("{}", "open GoodsSpecSelectWindow {\"Multiple\": true, \"GoodsId\": 7, \"ExcludeGoodsTypes\": [3]}",
-            "click #btn_search_by_spec_no", "set #src_tids S5", "click #btn_save", "quit");
+            "click #btn_search_by_spec_no", "set #src_tids S5", "click #btn_save", "close",
+            "open GoodsSuiteSelectWindow {\"Multiple\": true, \"ExcludeGoodsTypes\": [3]}", "click #btn_search_by_spec_no", "set #src_tids T5", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("\\\"no_list_type\\\":\\\"spec_no\\\",\\\"no_list\\\":[\\\"S5\\\"],\\\"goods_id\\\":7,\\\"exclude_goods_types\\\":[3]}\"]", output);
+        Assert.Contains("CALL goods.Suite.query [\"{\\\"no_list\\\":[\\\"T5\\\"],\\\"exclude_goods_types\\\":[3],\\\"deleted\\\":false}\"]", output);
     }
 
     [Fact]
