@@ -1929,7 +1929,7 @@ namespace LorreZo.Control
             {
                 Q("#select_goods_list").ListViewClear();
             }
-            // isClear is also passed as notSuite, so stock-in imports abort when a spec has no
+            // isClear is also passed as notSuite, so stock-in imports skip a spec that has no
             // stock, while suites (false) do not.
             AddGoodSpecInfoWithoutAlert(specArr, null, isClear);
         }
@@ -1943,13 +1943,13 @@ namespace LorreZo.Control
             Element newTr = null;
             foreach (var specInfo in specArr)
             {
-                // When notSuite is set, the first spec with no stock ends the whole loop with an
-                // alert, and the specs after it are not added.
+                // When notSuite is set, a spec with no stock is skipped with an alert; the specs
+                // after it are still added.
                 if (notSuite && specInfo["stock_num"].ToDecimal(0) <= 0)
                 {
                     //该货品可用库存小于零
                     Alert("无库存，无法调拨");
-                    return;
+                    continue;
                 }
                 var goodsData = specInfo;
                 var specId = specInfo["spec_id"];
