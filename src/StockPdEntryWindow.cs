@@ -489,8 +489,10 @@ namespace LorreZo.Control
 		{
 			Element tr = e.SelectParent("tr");
 			decimal newNum = tr.Field("new_num").DecimalValue;
+			decimal unit_ratio = tr.Field("unit_ratio").DecimalValue;
+			if (unit_ratio == 0) unit_ratio = 1;
 
-			tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNum / tr.Field("unit_ratio").DecimalValue));
+			tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNum / unit_ratio));
 			if (string.IsNullOrEmpty(tr.Field("new_num").StringValue))
 			{
 				tr.Field("num2").SetValue(string.Empty);
@@ -664,7 +666,9 @@ namespace LorreZo.Control
 			{
 				Element newNumField = element.Field("new_num");
 				newNumField.SetValue(ModelUtils.ToGoodsNum(newNumField.DecimalValue + 1));
-				element.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNumField.DecimalValue / element.Field("unit_ratio").DecimalValue));
+				decimal unit_ratio = element.Field("unit_ratio").DecimalValue;
+				if (unit_ratio == 0) unit_ratio = 1;
+				element.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(newNumField.DecimalValue / unit_ratio));
 				this.RefreshRowColor(element);
 				this.selector.UnselectAll();
 				element.SetState( ElementState.STATE_CHECKED ).ScrollToView();
@@ -739,6 +743,7 @@ namespace LorreZo.Control
 				{
 					decimal stockNum = tr.Field("stock_num").DecimalValue;
 					decimal unit_ratio = tr.Field("unit_ratio").DecimalValue;
+					if (unit_ratio == 0) unit_ratio = 1;
 					tr.Field("new_num").SetValue(stockNum, false);
 					tr.Field("num2").SetValue(stockNum / unit_ratio, false);
 					tr.Field("yk_num").SetValue(0, false);
@@ -960,7 +965,9 @@ namespace LorreZo.Control
             Q("#stock_pd_sn_list").DbPageBind("wms.StockPd.getSNDetail", recId, string.Empty);
             decimal total_count = Q("#total_count").Value.ToDecimal(0);
             tr.Field("new_num").SetValue(ModelUtils.ToGoodsNum(total_count));
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(total_count/tr.Field("unit_ratio").DecimalValue));
+            decimal unit_ratio = tr.Field("unit_ratio").DecimalValue;
+            if (unit_ratio == 0) unit_ratio = 1;
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(total_count/unit_ratio));
         }
 
         /// <summary>
@@ -1151,7 +1158,9 @@ namespace LorreZo.Control
             Q("#stock_pd_sn_list").DbPageBind("wms.StockPd.getSNDetail", recId,serialNo);
             decimal total_count = Q("#total_count").GetValue().ToDecimal(0);
             element.Field("new_num").SetValue(ModelUtils.ToGoodsNum(total_count));
-            element.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(total_count / element.Field("unit_ratio").DecimalValue));
+            decimal unit_ratio = element.Field("unit_ratio").DecimalValue;
+            if (unit_ratio == 0) unit_ratio = 1;
+            element.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(total_count / unit_ratio));
             element.SetAttr("changed", "1");
         }
 	}

@@ -192,6 +192,24 @@ public class SioDStockOuterTests
     }
 
     [Fact]
+    public void CountsAndSerialsEnteredOnCountRowsWithoutAUnitRatioCountInTheirAuxiliaryQuantity()
+    {
+        const string Row = "'stock_num': 5, 'base_unit_id': 0, 'unit_ratio': 0, 'defect': 0, 'batch_id': 0, 'position_id': 0";
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.Warehouse.mine': [{'id': 4, 'name': '外仓A'}], 'goods.Barcode.scan': [{'target_id': 9, 'is_suite': 0, 'type': 1, 'sn_type': 0, 'target_num': 1}],"
+            + " 'wms.StockPd.query': [{'rec_id': 3, 'pd_no': 'PD3', 'warehouse_id': 4}], 'wms.StockPd.get': {'rec_id': 3, 'pd_no': 'PD3', 'warehouse_id': 4, 'status': 30, 'mode': 0, 'defect_mode': 0, 'remark': ''},"
+            + " 'wms.StockPd.getEntryDetail': [{'rec_id': 31, 'spec_id': 9, 'sn_type': 0, " + Row + "}, {'rec_id': 32, 'spec_id': 10, 'sn_type': 1, " + Row + "}],"
+            + " 'wms.StockPd.getSN': {'json_value': '{`spec_id`:10}'}, 'wms.StockPd.getSNDetail': [{'rec_id': 71, 'sn': 'N1'}]}}"),
+            "open StockPdEntryWindow", "click #btn_pd_select", "check #stock_pd_list>tr[rec_id=3]", "click #btn_ok", "set #stock_pd_detail_list>tr[rec_id=31]>td>input[field=new_num] 8",
+            "set #edt_barcode B9", "click #btn_barcode", "click #btn_set_stock_num", "dump #stock_pd_detail_list input[field=num2]", "click #stock_pd_detail_list>tr[rec_id=32]",
+            "set #serial_number N1", "click #btn_serial", "check #stock_pd_sn_list>tr[rec_id=71]", "click #btn_sn_delete", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // The typed count and the scan make 9 on the first row; the uncounted serial row takes its stock of 5.
+        Assert.Contains("input[type=text][field=num2][filter=0~9.] = 9\n  input[type=text][field=num2][filter=0~9.] = 5.0\n", output);
+        Assert.Contains("CALL wms.StockPd.insertSNDetail [32,\"N1\"]", output);
+        Assert.Contains("CALL wms.StockPd.deleteSNDetail [\"[71]\"]\nCALL wms.StockPd.getSNDetail [32,\"\"]\n>", output);
+    }
+
+    [Fact]
     public void OrdersNeedRowsAndAWarehouseAndCheckedOrdersOpenReadOnly()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Editor + ", " + InRows + ", 'wms.outer.OuterIn.isExportSn': [{'json_value': 'false'}],"
