@@ -1655,7 +1655,12 @@ namespace LorreZo.Control
             // The row quantity drops by one for each serial deleted.
             decimal newNum = tr.Field("num").DecimalValue - snIds.Count.ToDecimal();
             tr.Field("num").SetValue(newNum.ToGoodsNum());
-            tr.Field("num2").SetValue((newNum / tr.Field("unit_ratio").DecimalValue).ToGoodsTrimNum());
+            decimal ratio = tr.Field("unit_ratio").DecimalValue;
+            if (ratio == 0)
+            {
+                ratio = 1;
+            }
+            tr.Field("num2").SetValue((newNum / ratio).ToGoodsTrimNum());
             // Marks the row as changed after its quantity was edited through serial deletion.
             tr.SetAttr("changed", "1");
 
@@ -1857,7 +1862,12 @@ namespace LorreZo.Control
             // 10 with num 5 gives 0.5.
             decimal newNum = tr.Field("num").DecimalValue + 1;
             tr.Field("num").SetValue(newNum.ToGoodsNum());
-            tr.Field("num2").SetValue((newNum / tr.Field("unit_ratio").DecimalValue).ToGoodsTrimNum());
+            decimal ratio = tr.Field("unit_ratio").DecimalValue;
+            if (ratio == 0)
+            {
+                ratio = 1;
+            }
+            tr.Field("num2").SetValue((newNum / ratio).ToGoodsTrimNum());
 
             CalcGoodsTotal();
             SelectTableRow(tr);
