@@ -1611,9 +1611,7 @@ namespace LorreZo.Control
                 newDic.Add("unit_name", element.Field("unit_name").StringValue);
                 newDic.Add("unit_ratio", element.Field("unit_ratio").DecimalValue);
                 newDic.Add("unit_id", element.Field("unit_id").IntegerValue);
-                // The remark is read as a decimal, so text remarks do not carry through this
-                // re-add.
-                newDic.Add("remark", element.Field("remark").DecimalValue);
+                newDic.Add("remark", element.Field("remark").StringValue);
                 OldSpecMapList.Add(newDic);
             }, "#select_goods_list > tr:not(.header)");
             var dataSet = Q("[import_code=transfer_goods]").importQuery("wms.stocktransfer.Edit.importTransferGoods", indexInfo);

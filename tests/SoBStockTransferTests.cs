@@ -66,16 +66,17 @@ public class SoBStockTransferTests
     public void GoodsImportedTheOldWayWhileARowIsOutOfStockBringBackTheRowsAfterIt()
     {
         const string Row = "{'error_message': '', 'spec_id': 1ID, 'spec_no': 'S1ID', 'defect': 0, 'batch_id': 0, 'from_position_id': 0, 'to_position_id': 0,"
-            + " 'expire_date': '0000-00-00 00:00:00', 'stock_num': STOCK, 'avaliable_num': STOCK, 'num': 2, 'unit_name': '无', 'unit_ratio': 1}";
+            + " 'expire_date': '0000-00-00 00:00:00', 'stock_num': STOCK, 'avaliable_num': STOCK, 'num': 2, 'unit_name': '无', 'unit_ratio': 1, 'remark': '备注ID'}";
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Calls + ", 'wms.stocktransfer.Edit.importTransferGoodsNew': [" + Row.Replace("ID", "1").Replace("STOCK", "0") + ", "
             + Row.Replace("ID", "2").Replace("STOCK", "5") + "], 'wms.stocktransfer.Edit.importTransferGoods': [{'rec_id': 9, 'error_message': ''}]}, 'returns': {'importQuery': 1}}"),
             "open StockTransferWindow", "set #from_warehouse_id 1", "set #to_warehouse_id 2", "click [import_code=transfer_goods] button",
             "click [import_code=transfer_goods_old] button", "dump #select_goods_list", "quit");
         Assert.DoesNotContain("ERROR", output);
         Assert.Contains("CALL wms.stocktransfer.Edit.getTransferDetail [9]\nALERT 无库存，无法调拨\n", output);
-        // The row out of stock is refused as adding it is; the row after it comes back with its count.
+        // The row out of stock is refused as adding it is; the row after it comes back with its count and remark.
         Assert.Contains("td[field=spec_no] \"S12\"", output);
         Assert.Contains("edit[field=num][filter=0~9.] \"2\"", output);
+        Assert.Contains("edit[field=remark] \"备注2\"", output);
     }
 
     [Fact]
