@@ -50,15 +50,17 @@ public class SoBStockTransferTests
     }
 
     [Fact]
-    public void AFastTransferOrderOpensWithItsRowsAndSavesTheChangedCount()
+    public void ATransferOrderOpensWithItsRowsAndSavesTheChangedCountInEachEditor()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Calls + ", 'wms.stocktransfer.Edit.getTransfer': {'rec_id': 6, 'mode': 5, 'status': 20, 'from_warehouse_id': 1, 'to_warehouse_id': 2},"
             + " 'wms.stocktransfer.Edit.getTransferDetail': [{'rec_id': 61, 'spec_id': 11, 'spec_no': 'S11', 'defect': 0, 'stock_num': 5, 'avaliable_num': 5, 'available_send_num': 5,"
             + " 'num': 3, 'num2': 3, 'unit_name': '无', 'unit_ratio': 1, 'weight': 1.5, 'in_price': 2}], 'wms.stocktransfer.Edit.update': {'json_value': '6'}}}"),
-            "open FastStockTransferWindow 6", "set #select_goods_list>tr>td>edit[field=num] 4", "click #btn_save", "quit");
+            "open FastStockTransferWindow 6", "set #select_goods_list>tr>td>edit[field=num] 4", "click #btn_save",
+            "open StockTransferWindow 6", "set #select_goods_list>tr>td>edit[field=num] 4", "click #btn_save",
+            "open StockOuterTransferNewWindow 6", "set #select_goods_list>tr>td>edit[field=num] 4", "click #btn_save", "quit");
         Assert.DoesNotContain("ERROR", output);
         // The order's rows are made from the list's row template, so their count can be edited and saved.
-        Assert.Contains("\\\"num\\\":\\\"4\\\",\\\"num2\\\":\\\"4\\\",", output);
+        Assert.Equal(3, HostRunner.Count(output, "\\\"num\\\":\\\"4\\\",\\\"num2\\\":\\\"4\\\","));
         Assert.Contains("\\\"spec_id\\\":\\\"11\\\",\\\"rec_id\\\":61}]\",0]\nCALL wms.stocktransfer.Edit.cleanStockSrcDetailSN [6,0]\nALERT 保存成功", output);
     }
 
