@@ -510,8 +510,13 @@ namespace LorreZo.Control
             CheckStockAvalable(tr);
 
             // Converts the base quantity into the auxiliary unit. For example, num 36 with
-            // unit_ratio 12 gives num2 3.
-            tr.Field("num2").SetValue((tr.Field("num").Value.ToDecimal() / tr.Field("unit_ratio").Value.ToDecimal()).ToGoodsTrimNum());
+            // unit_ratio 12 gives num2 3; a row with no ratio takes 1.
+            decimal base_ratio = tr.Field("unit_ratio").Value.ToDecimal();
+            if (base_ratio == 0)
+            {
+                base_ratio = 1;
+            }
+            tr.Field("num2").SetValue((tr.Field("num").Value.ToDecimal() / base_ratio).ToGoodsTrimNum());
 
             UpdateTransferCount("#select_goods_list > tr:not(.header)", "all");
         }

@@ -65,19 +65,23 @@ public class SoBStockTransferTests
     }
 
     [Fact]
-    public void ASerialScannedOntoAndDeletedFromAnOuterTransferRowWithNoUnitRatioMovesItsAuxiliaryCount()
+    public void SerialsAndCountsEnteredOnOuterTransferRowsWithNoUnitRatioMoveTheirAuxiliaryCount()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Calls + ", 'wms.stocktransfer.Edit.getTransfer': {'rec_id': 6, 'mode': 4, 'status': 20, 'from_warehouse_id': 1, 'to_warehouse_id': 2},"
             + " 'wms.stocktransfer.Edit.getTransferDetail': [{'rec_id': 61, 'spec_id': 11, 'spec_no': 'S11', 'defect': 0, 'sn_type': 1, 'stock_num': 5, 'avaliable_num': 5, 'available_send_num': 5,"
-            + " 'num': 3, 'num2': 3, 'unit_name': '个'}], 'wms.stockout.Base.getSN': {'json_value': '{`rec_id`:91,`spec_id`:11,`warehouse_id`:1}'},"
+            + " 'num': 3, 'num2': 3, 'unit_name': '个'}, {'rec_id': 62, 'spec_id': 12, 'spec_no': 'S12', 'defect': 0, 'sn_type': 0, 'stock_num': 9, 'avaliable_num': 9,"
+            + " 'available_send_num': 9, 'num': 3, 'num2': 3, 'unit_name': '个'}], 'wms.stockout.Base.getSN': {'json_value': '{`rec_id`:91,`spec_id`:11,`warehouse_id`:1}'},"
             + " 'wms.stocktransfer.Manage.getSnDetail': [{'rec_id': 91, 'sn': 'SN91'}]}}"),
             "open StockOuterTransferNewWindow 6", "set #serial_number SN91", "click #btn_serial", "dump #select_goods_list>tr>td>edit[field=num2]",
-            "check #select_goods_list>tr[rec_id=61]", "check #fast_transfer_sn_list>tr[rec_id=91]", "click #btn_delete_sn", "dump #select_goods_list>tr>td>edit[field=num2]", "quit");
+            "check #select_goods_list>tr[rec_id=61]", "check #fast_transfer_sn_list>tr[rec_id=91]", "click #btn_delete_sn", "dump #select_goods_list>tr>td>edit[field=num2]",
+            "set #select_goods_list>tr[rec_id=62]>td>edit[field=num] 7", "dump #select_goods_list>tr[rec_id=62]>td>edit[field=num2]", "quit");
         Assert.DoesNotContain("ERROR", output);
         // With no unit ratio the auxiliary count follows the count itself: 4 after the scan, 3 after the delete.
         Assert.Contains("edit[field=num2][filter=0~9.] {disabled} \"4\"", output);
         Assert.Contains("CALL wms.stocktransfer.Manage.deleteSnDetail [\"[91]\"]", output);
         Assert.Contains("edit[field=num2][filter=0~9.] {disabled} \"3\"", output);
+        // So does an edited count on a row without serials.
+        Assert.Contains("edit[field=num2][filter=0~9.] \"7\"", output);
     }
 
     [Fact]
