@@ -394,7 +394,7 @@ namespace LorreZo.Control {
 			};
 			if (this.DoModal<StudioGoodsSpecSelectWindow, StudioGoodsSpecSelectParam>(null, specParam) == IDOK) {
 				specParam.SpecNos.ForEach((o) =>{
-					if (String.Join(",", goodscfgMap.Where(p => p.Key != k).Select(p => p.Value)).Split(',').Contains(o)) {
+					if (goodscfgMap.Any(p => p.Key != k && p.Value.Split(',').Contains(o))) {
 						throw new AlertException("存在已经设置过提成比例的商品: " + o);
 					}
 				});
