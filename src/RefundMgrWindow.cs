@@ -735,7 +735,8 @@ namespace LorreZo.Control
 					Click = new Action<Window, string>((Window self, String btn) =>
 					{
 						// Ids of the rows selected in the error window are collected for the
-						// forced overwrite.
+						// forced overwrite, afresh on each click.
+						refundIdList.Clear();
 						var selRows = self.Q("#error_list").SelectedRows();
 						foreach (var elem in selRows)
 						{

@@ -58,6 +58,18 @@ public class AftersalesRefundTests
         Assert.Contains("CALL aftersales.refund.Refund.stopWait [\"{\\\"11\\\":5}\",\"r\",1]", output);
     }
 
+    [Fact]
+    public void ForcedLogisticsReferenceSendsOnlyTheRowsSelectedAtThatClick()
+    {
+        var output = Run(Counts + @", 'aftersales.refund.Refund.query': [{'rec_id': 11, 'refund_no': 'TK11', 'type': 2, 'status': 20}],
+            'aftersales.refund.Refund.refLogisticsNo [`[11]`,0]': [{'order_id': 11, 'order_no': 'TK11', 'error': 'e'}, {'order_id': 12, 'order_no': 'TK12', 'error': 'e'}]",
+            "open RefundMgrWindow", "click #btn_search", "check #refund_list>tr[rec_id=11]", "click #mnu_reference_sales_trade_logistics_no",
+            "check #error_list>tr[rec_id=11]", "answer no", "click #btn_force_reference_sales_trade_logistics_no",
+            "check #error_list>tr[rec_id=12]", "click #btn_force_reference_sales_trade_logistics_no", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        Assert.Contains("CALL aftersales.refund.Refund.refLogisticsNo [\"[12]\",1]", output);
+    }
+
     const string Editor = @"'setting.EmployeeRights.hasFieldRight': {'json_value': 'true'},
         'aftersales.refund.Refund.get': {'rec_id': 11, 'refund_no': 'TK11', 'type': 2, 'status': 20, 'stockin_status': 0, 'customer_id': 3, 'version_id': 4, 'from_type': 1, 'buyer_nick': 'amy', 'return_warehouse_id': 1, 'reason_id': 0, 'remark': 'r'},
         'aftersales.refund.Refund.getOrderAdapterNoPage': [{'rec_id': 21, 'trade_id': 7, 'trade_order_id': 71, 'spec_id': 5, 'sto_spec_id': 5, 'spec_no': 'A1', 'goods_no': 'G1', 'num': 2, 'refund_num': 1, 'price': 10, 'refund_amount': 10, 'is_guarantee': 0, 'trade_no': 'JY7'}],
