@@ -1524,7 +1524,9 @@ namespace LorreZo.Control
                 decimal currentShareAmount = decimal.Multiply(shareAmount,itemRatio);
                 currentShareAmount = decimal.Round(currentShareAmount,4);
                 tr.Field("refund_amount").SetValue(currentShareAmount);
-                preRefundAmount = currentShareAmount;
+                if (tr == lastTr) {
+                    preRefundAmount = currentShareAmount;
+                }
                 leftAmount = decimal.Subtract(leftAmount, currentShareAmount);
             },"tr:not(.header):not(.lv_filter)");
 

@@ -112,6 +112,18 @@ public class AftersalesRefundTests
         Assert.Contains("td[field=refund_amount][edit_td][changed] (color:black) \"0\"", output);
     }
 
+    [Fact]
+    public void SharingTheRefundKeepsTheLastPricedLineItsOwnShareWhenAZeroPricedLineFollows()
+    {
+        var output = Run(Editor + @", 'aftersales.refund.Refund.getOrderAdapterNoPage [11]': [{'rec_id': 21, 'trade_id': 7, 'refund_num': 1, 'price': 10, 'is_guarantee': 0},
+            {'rec_id': 22, 'trade_id': 7, 'refund_num': 1, 'price': 10, 'is_guarantee': 0}, {'rec_id': 23, 'trade_id': 7, 'refund_num': 1, 'price': 10, 'is_guarantee': 0},
+            {'rec_id': 24, 'trade_id': 7, 'refund_num': 1, 'price': 0, 'is_guarantee': 0}]",
+            "open RefundWindow {'RefundId': 11, 'TradeIdList': []}".Replace('\'', '"'), "click #btn_share_main_refund_amount", "dump #return_list>tr[rec_id=23]>td[field=refund_amount]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // 10 shared over three lines of 10 and a gift: the last priced line takes its third plus what rounding left.
+        Assert.Contains("td[field=refund_amount][edit_td] \"3.3334\"", output);
+    }
+
     const string Raw = @"'aftersales.refund.RawRefund.query': [{'rec_id': 41, 'refund_no': 'R41', 'process_status': 20, 'raw_bridge_id': 6}, {'rec_id': 42, 'refund_no': 'R42', 'process_status': 30}],
         'aftersales.refund.RawExchange.query': [{'rec_id': 51, 'refund_no': 'E51', 'tid': 'T5', 'oid': 'O5', 'platform_id': 3}], 'aftersales.refund.RawExchange.deliverSome': []";
 
