@@ -218,9 +218,9 @@ namespace LorreZo.Control
                 if (barcodeMap.ContainsKey(spec_id))
                 {
                     List<string> barcodeList = barcodeMap[spec_id];
-                    // int.Parse throws if oldval has not been set or the text is not a number.
-                    // That can happen on the first edit of a row that has scanned barcodes.
-                    int oldNum = int.Parse(oldVal);
+                    // Before the first edit of a row that no scan has set oldval on (an order
+                    // loaded with its barcodes), the old count is the one the row holds.
+                    int oldNum = oldVal != null ? int.Parse(oldVal) : e.Parent.Parent.GetData<int>("check_num");
                     int newNum = int.Parse(newVal);
                     // Barcodes are trimmed only when the count went down and the list held exactly
                     // one barcode per old unit. The newest barcodes are dropped first. For

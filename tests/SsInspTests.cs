@@ -124,4 +124,16 @@ public class SsInspTests
         Assert.Equal(2, HostRunner.Count(output, "CALL wms.stockout.Sales.registerPickError"));
         Assert.DoesNotContain("batchExamine", output);
     }
+
+    // An order loaded with a scanned barcode (check_num 1) whose count is first edited by hand to 0 drops that barcode,
+    // so the two scans after it are the ones sent.
+    [Fact]
+    public void AFirstHandEditOfALoadedRowsCountTrimsItsLoadedBarcodes()
+    {
+        var trade = Trade(0).Replace("`num`: 2, `check_num`: 0, `goods_label`: 0, `sn_list`: [], `barcode_list`: []", "`num`: 2, `check_num`: 1, `goods_label`: 0, `sn_list`: [], `barcode_list`: [`690`]");
+        var output = Run("{'calls': {" + Server + trade + "}}", "open StockSalesInspectionWindow", "set #edt_scan_no LG1", "click #btn_input_scan_no",
+            "check #goods_list>tr[data-spec_id=7]", "click #mnu_goods_modify", "set #goods_list>tr>td>edit[field=check_num] 0", "set #edt_scan_no 690", "click #btn_input_scan_no",
+            "set #edt_scan_no 690", "click #btn_input_scan_no", "set #edt_scan_no 691", "click #btn_input_scan_no", "quit");
+        Assert.Contains("{\\\"spec_id\\\":7,\\\"num\\\":2,\\\"scan_type\\\":2,\\\"defect\\\":false,\\\"barcode_list\\\":[\\\"690\\\",\\\"690\\\"],", output);
+    }
 }
