@@ -1100,8 +1100,9 @@ namespace LorreZo.Control
                 {
                     return;
                 }
-                decimal order_price = element.Field("order_price").DecimalValue;
-                if (order_price > 0)
+                // The rows that the share by price takes (a gift of zero order price too), so
+                // that the last of them gets the remainder.
+                if (element.Field("price").DecimalValue != 0 && element.Field("num").DecimalValue != 0)
                 {
                     priceLineCount++;
                 }

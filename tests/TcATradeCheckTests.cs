@@ -389,4 +389,20 @@ public class TcATradeCheckTests
         // Saving from the check button asks the server to check the trade as well.
         Assert.Contains("}]\",1]\nCLOSE TradeModifyWindow", output);
     }
+
+    // A gift priced 30 at an order price of 0 takes its share (8) of a discount raised from 30 to 40 like the other rows,
+    // and the remainder goes on the last row: the shares add up to the discount, not more.
+    [Fact]
+    public void ADiscountSharedByPriceOverAGiftAddsUpToTheDiscount()
+    {
+        var data = HostRunner.Json(Trade).Replace("\"discount\": 0, \"post_amount\": 8, \"receivable\": 108, \"goods_amount\": 100", "\"discount\": 30, \"post_amount\": 8, \"receivable\": 128, \"goods_amount\": 150")
+            .Replace("\"spec_count\": 2, \"platform_id\": 0, \"tax_rate\": 0, \"is_suite\": 0}]", "\"spec_count\": 2, \"platform_id\": 0, \"tax_rate\": 0, \"is_suite\": 0},"
+            + " {\"rec_id\": 32, \"spec_id\": 6, \"goods_id\": 3, \"spec_no\": \"S6\", \"num\": 1, \"price\": 30, \"order_price\": 0, \"share_price\": 0, \"share_amount\": 0, \"discount\": 30, \"gift_type\": 1, \"edit\": 1, \"spec_count\": 1, \"platform_id\": 0},"
+            + " {\"rec_id\": 33, \"spec_id\": 7, \"goods_id\": 4, \"spec_no\": \"S7\", \"num\": 1, \"price\": 20, \"order_price\": 20, \"share_price\": 20, \"share_amount\": 20, \"discount\": 0, \"edit\": 1, \"spec_count\": 1, \"platform_id\": 0}]");
+        var output = HostRunner.Run(data, "open TradeModifyWindow {\"TradeId\": 9, \"TradeType\": 2}", "set \"#trade_baseinfo [field=discount]\" 40",
+            "click #btn_share_favourable", "dump #order_list > tr[rec_id=32] > td[field=discount]", "dump #trade_baseinfo [field=receivable]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("td[field=discount][edit=1] \"8\"", output);
+        Assert.Contains("input[type=decimal]#receivable[field=receivable] = 118.0000", output);
+    }
 }
