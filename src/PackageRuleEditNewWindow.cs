@@ -307,14 +307,14 @@ namespace LorreZo.Control
         #region 绑定select
         /// <summary>
         /// The dropdown text holds the name before the first line break, and it is copied into the
-        /// name input two siblings later. If the text has no "\r\n", IndexOf returns -1 and
-        /// Substring throws.
+        /// name input two siblings later. Text with no "\r\n" is taken whole.
         /// </summary>
         [PopupDismissed("#sel_shop,#sel_logistics,#sel_warehouse,#sel_receiver_district")]
         void OnChangeDropDown(Element e)
         {
             string optionName = e.Text;
-            optionName = optionName.Substring(0, optionName.IndexOf("\r\n"));
+            int lineEnd = optionName.IndexOf("\r\n");
+            if (lineEnd >= 0) optionName = optionName.Substring(0, lineEnd);
             Element nameInput = e.Next().Next();
             nameInput.SetValue(optionName, update: true);
         }

@@ -182,6 +182,15 @@ public class StrategyTests2
     }
 
     [Fact]
+    public void ColdChainPackageRuleShowsTheOnlyShopOfTheDropdownAsItsName()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Shop.mine': [{'id': 1, 'name': '天猫店'}]}}"),
+            "open PackageForColdChainWindow", "click #btn_add", "click #sel_shop option[value=1]", "dismiss #sel_shop", "dump #condition div[type=1]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("input[type=text][field=shop_list_name] = 天猫店", output);
+    }
+
+    [Fact]
     public void MessageStrategiesDeleteTheCheckedRuleApplyOneSignatureAndSwitchOn()
     {
         var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.strategy.SmsRule.all': [{'rec_id': 9, 'shop_name': '天猫店'}],
