@@ -322,9 +322,9 @@ namespace LorreZo.Control
                     if( isOverFlow.GetValueOrDefault() == TRUE && isOverFlow.HasValue ) {
                         Element stockLimitRow = Q( string.Format( "#goods_list > tr[data-spec_id={0}][data-virtual_warehouse_id={1}]", specId, virtualWarehouseId ) );
                         if( stockLimitRow != null ) {
-                            // Overwriting only sets the cell value. The row gets no changed mark
-                            // here, so save sends it only if something else marked it.
+                            // The overwritten row is marked changed, so save sends its new cap.
                             stockLimitRow.Field( "num" ).SetValue( row[ "num" ] );
+                            stockLimitRow.SetAttr( "changed", 1 );
                         }
                     }
                 }

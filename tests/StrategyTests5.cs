@@ -217,6 +217,19 @@ public class StrategyTests5
     }
 
     [Fact]
+    public void StockLimitImportThatOverwritesASavedCapSendsItOnSave()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'setting.strategy.VirtualWarehouse.getStockLimitList': [{'rec_id': 51, 'spec_id': 11, 'virtual_warehouse_id': 1, 'spec_no': 'SP11', 'virtual_warehouse_name': 'V1', 'num': 5}],"
+            + "'setting.strategy.VirtualWarehouse.getVirtualWarehouseRelation': {'json_value': '{`1`:`V1`}'}, 'setting.SysSetting.get': {'json_value': '`v3`'},"
+            + "'setting.strategy.VirtualWarehouse.stockLimitImport': [{'spec_id': 11, 'virtual_warehouse_id': 1, 'spec_no': 'SP11', 'num': 9, 'error_message': ''}],"
+            + "'setting.strategy.VirtualWarehouse.getStockLimitByGoods': [{'spec_id': 11, 'spec_no': 'SP11'}]}, 'returns': {'importQuery': 4}}"),
+            "open VirtualWarehouseStockLimitWindow", "click [import_code=virtual_warehouse_stock_limit_import] button", "click #btn_save", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("CONFIRM 相同货品的库存分配上限值将覆盖修改,是否覆盖？ -> yes", output);
+        Assert.Contains("CALL setting.strategy.VirtualWarehouse.saveVirtualWarehouseStockLimit [\"[]\",\"[{\\\"recid\\\":51,\\\"specid\\\":11,\\\"virtualwarehouseid\\\":1,\\\"num\\\":9,", output);
+    }
+
+    [Fact]
     public void QueriesSendTheirFiltersAndTheCommonOrderIsLinkedToTheChosenWarehouse()
     {
         var output = HostRunner.Run(HostRunner.Json("{'calls': {'goods.Suite.getStaWarehouseById': {'json_value': '`主仓`'},"
