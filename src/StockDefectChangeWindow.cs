@@ -700,6 +700,11 @@ namespace LorreZo.Control
 		{
 			foreach (Element tr in Q("#select_goods_list").Rows())
 			{
+				// Strong-serial rows keep num at the count of their scanned serials.
+				if (tr.GetData("sn_type", 0) == 1)
+				{
+					continue;
+				}
                 tr.Field("num").SetValue(tr.Field("avaliable_num").Value);
 				tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(tr.Field("num").Value.ToDecimal() / tr.Field("unit_ratio").Value.ToDecimal()), true);
 				CheckStockAvalable(tr);

@@ -173,4 +173,20 @@ public class ViewsStockInOutTests
         Assert.Equal(2, HostRunner.Count(output, "CALL wms.stockout.Base.scan [4,\"N12\",0]"));
         Assert.DoesNotContain("ALERT", output);
     }
+
+    [Fact]
+    public void CopyingTheAvailableCountLeavesAStrongSerialDefectChangeRowAtItsScannedSerials()
+    {
+        const string Row = "{'rec_id': ID, 'spec_id': ID, 'spec_no': 'SID', 'stock_num': 5, 'total_stock_num': 5, 'avaliable_num': 5, 'unit_ratio': 1, 'unit_name': '无', 'defect': 0, 'batch_id': 0, 'from_position_id': 7, 'sn_type': SN}";
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {" + Warehouses + ", 'wms.stockdefect.DefectChange.queryByDetail': [" + Row.Replace("ID", "11").Replace("SN", "1") + ", "
+            + Row.Replace("ID", "12").Replace("SN", "0") + "], 'wms.stockout.Base.getSN [`N11`]': {'json_value': '{`spec_id`:11,`defect`:0,`status`:20}'},"
+            + " 'wms.stockout.Base.scan': {'json_value': '{`multiple`:false,`is_suite`:false,`target_id`:11,`target_num`:1,`sn_type`:1,`sn_id`:5,`sn_no`:`N`,`defect`:0,`extracted_barcode`:``}'}}}"),
+            "open StockDefectChangeWindow", "set #warehouse_id 4", "check #stock_goods_list>tr[rec_id=11]", "check #stock_goods_list>tr[rec_id=12]", "click #btn_add",
+            "click #select_goods_list>tr[data-spec_id=11]", "set #serial_number N11", "click #btn_serial", "click #btn_copy_avaliable",
+            "dump #select_goods_list>tr>td>edit[field=num]", "dump #defect_change_count", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        // The serial row keeps its one scanned serial; the other row takes its available count.
+        Assert.Contains("edit[field=num] {disabled} \"1.0\"\n  edit[field=num] \"5\"", output);
+        Assert.Contains("#defect_change_count = 6.0", output);
+    }
 }
