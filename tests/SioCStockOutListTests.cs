@@ -231,4 +231,21 @@ public class SioCStockOutListTests
         Assert.Contains("td[field=num] \"2\"", output);
         Assert.Contains("td[field=actual_weight] {disabled} \"0.5\"", output);
     }
+
+    [Fact]
+    public void CountsEditedScannedAndDeletedOnATransferStockOutRowWithoutAUnitRatioMoveItsAuxiliaryCount()
+    {
+        var output = HostRunner.Run(HostRunner.Json(@"{'calls': {'setting.Warehouse.mine': [{'id': 1, 'name': '主仓'}],
+            'wms.stockout.Transfer.get': {'stockout_id': 8, 'stockout_no': 'DC8', 'status': 48, 'warehouse_id': 1, 'src_order_id': 30, 'mode': 1, 'goods_count': 1},
+            'wms.stockout.Base.getDetail': [{'rec_id': 81, 'spec_id': 9, 'spec_no': 'A1', 'goods_name': 'G', 'num': 1, 'num2': 1, 'unit_ratio': 0, 'avaliable_num': 5, 'defect': 0, 'sn_type': 2, 'base_unit_name': '个'}],
+            'wms.stockout.Base.getSN': {'json_value': 'null'}, 'wms.stockout.Base.insertSn': {'json_value': '12'}, 'wms.stockout.Base.getSnDetail': [{'rec_id': 12, 'sn': 'SN1'}]}}"),
+            "open StockOutTransferWindow {\"StockoutOrderId\": 8}", "set #goods_list>tr[rec_id=81]>td[field=num] 3", "dump #goods_list>tr>td[field=num2]",
+            "check #goods_list>tr[rec_id=81]", "set #serial_number SN1", "click #btn_serial", "dump #goods_list>tr>td[field=num2]",
+            "check #stockout_sn_list>tr[rec_id=12]", "click #btn_sn_delete", "dump #goods_list>tr>td[field=num2]", "quit");
+        Assert.DoesNotContain("\nERROR", output);
+        // With no unit ratio the auxiliary count follows the count: 3 as typed, 4 after the scan, 3 after the delete.
+        Assert.Equal(2, HostRunner.Count(output, "td[field=num2] \"3\""));
+        Assert.Contains("td[field=num2] \"4\"", output);
+        Assert.Contains("CALL wms.stockout.Base.deleteSnDetail [\"[12]\",8]", output);
+    }
 }

@@ -212,6 +212,11 @@ namespace LorreZo
                 return;
             }
             decimal num = tr.Field("num").DecimalValue;
+            decimal unitRatio = tr.Field("unit_ratio").DecimalValue;
+            if (unitRatio == 0)
+            {
+                unitRatio = 1;
+            }
             //由数量得到重量
             if (tr.Exists("td[field='weight']"))
             {
@@ -230,14 +235,14 @@ namespace LorreZo
                 tr.Field("volume").SetValue(decimal.Round(Convert.ToDecimal((tr.Field("num").Value).ToDecimal(0) * volumeUnit), 4));
             }
 
-            if (!Q("body").AttrExists("no_use_unit") && !tr.Field("num2").StringValue.Equals(ModelUtils.ToGoodsTrimNum(num / tr.Field("unit_ratio").DecimalValue)))
+            if (!Q("body").AttrExists("no_use_unit") && !tr.Field("num2").StringValue.Equals(ModelUtils.ToGoodsTrimNum(num / unitRatio)))
             {
-                tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / tr.Field("unit_ratio").DecimalValue));
+                tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / unitRatio));
                 CheckStockoutNum(tr, true, false);
             }
             else
             {
-                if (!tr.Field("num2").StringValue.Equals(ModelUtils.ToGoodsTrimNum(num / tr.Field("unit_ratio").DecimalValue)))
+                if (!tr.Field("num2").StringValue.Equals(ModelUtils.ToGoodsTrimNum(num / unitRatio)))
                 {
                     CheckStockoutNum(tr, true, false);
                 }
@@ -533,7 +538,12 @@ namespace LorreZo
             DB.Call("wms.stockout.Base.deleteSnDetail", snIds, stockoutId);
             decimal num = tr.Field("num").DecimalValue - snIds.Count;
             tr.Field("num").SetValue(ModelUtils.ToGoodsNum(num));
-            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / tr.Field("unit_ratio").DecimalValue));
+            decimal unitRatio = tr.Field("unit_ratio").DecimalValue;
+            if (unitRatio == 0)
+            {
+                unitRatio = 1;
+            }
+            tr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / unitRatio));
             tr.SetAttr("changed", 1);
             OnSerialQuery();
             OnEditNumChange(tr.Field("num"));
@@ -2379,7 +2389,12 @@ namespace LorreZo
             decimal num = (targetTr.Field("num").DecimalValue);
             num += new decimal(1);
             targetTr.Field("num").SetValue(ModelUtils.ToGoodsNum(num));
-            targetTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / targetTr.Field("unit_ratio").DecimalValue));
+            decimal unitRatio = targetTr.Field("unit_ratio").DecimalValue;
+            if (unitRatio == 0)
+            {
+                unitRatio = 1;
+            }
+            targetTr.Field("num2").SetValue(ModelUtils.ToGoodsTrimNum(num / unitRatio));
             targetTr.SetAttr("changed", 1);
             OnEditNumChange(targetTr.Field("num"));
             listViewItemSetChecked(targetTr);
