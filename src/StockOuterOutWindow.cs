@@ -1426,10 +1426,10 @@ namespace LorreZo.Control
             }
             if (submit)
             {
-                List<Element> numCells = gTB.A("td[field='num']");
+                List<Element> numCells = gTB.A("tr:not([deleted])>td[field='num']");
                 foreach (Element numCell in numCells)
                 {
-                    if (numCell.GetValue().ToInteger() <= 0)
+                    if (numCell.GetValue().ToDecimal() <= 0)
                     {
                         Alert("请输入有效的数量!");
                         return false;
