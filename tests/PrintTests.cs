@@ -3,7 +3,8 @@ using System.IO;
 using System.Text;
 using Xunit;
 
-// Printing: a local template laid out and printed through the host's printer, and a waybill sent
+// Printing: a local template laid out and printed through the host's printer (its spec columns
+// made anew for each order), and a waybill sent
 // to the Cainiao print component (the stand-in in stubs/printcomponents).
 public class PrintTests
 {
@@ -32,6 +33,28 @@ public class PrintTests
         Assert.Contains("PRINT P2 jit装箱单 page 2: S5 5 S6 6\n", output);
         Assert.DoesNotContain("page 3", output);
         Assert.Contains("ALERT 打印完成", output);
+    }
+
+    [Fact]
+    public void PackListsPrintedWithOneTemplateEachGetTheirOwnSpecColumns()
+    {
+        var template = @"{\""width\"":100,\""height\"":100,\""nodes\"":[" +
+            @"{\""field\"":\""pack_no\"",\""desc\"":\""\"",\""dtype\"":\""\"",\""t\"":\""\"",\""nv\"":true,\""text\"":\""单号:\"",\""height\"":5}," +
+            @"{\""field\"":\""detail_goods_spu_sku_columns\"",\""desc\"":\""\"",\""dtype\"":\""\"",\""t\"":\""\"",\""tab\"":true,\""header\"":true,\""line_height\"":5,\""cols\"":[" +
+            @"{\""field\"":\""goods_no\"",\""title\"":\""货号\"",\""desc\"":\""\"",\""dtype\"":\""\"",\""t\"":\""\""},{\""field\"":\""spec_name\"",\""title\"":\""规格\"",\""desc\"":\""\"",\""dtype\"":\""\"",\""t\"":\""\""}," +
+            @"{\""field\"":\""total_num\"",\""title\"":\""合计\"",\""desc\"":\""\"",\""dtype\"":\""\"",\""t\"":\""\""}]}]}";
+        var orders = @"[{\""pack_no\"":\""PK001\"",\""details\"":[{\""goods_no\"":\""G1\"",\""goods_name\"":\""衣\"",\""short_name\"":\""\"",\""spec_name\"":\""红\"",\""num\"":1,\""price\"":1},{\""goods_no\"":\""G1\"",\""goods_name\"":\""衣\"",\""short_name\"":\""\"",\""spec_name\"":\""蓝\"",\""num\"":2,\""price\"":1}]}," +
+            @"{\""pack_no\"":\""PK002\"",\""details\"":[{\""goods_no\"":\""G2\"",\""goods_name\"":\""裤\"",\""short_name\"":\""\"",\""spec_name\"":\""黑\"",\""num\"":3,\""price\"":1}]}]";
+        var output = HostRunner.Run(@"{""printers"": [""P1""], ""calls"": {" + SysSettings + @",
+            ""wms.stockout.JitOrder.query"": [{""rec_id"": 5, ""pack_no"": ""PK001""}, {""rec_id"": 6, ""pack_no"": ""PK002""}],
+            ""setting.PrintTemplate.getAvailableByType"": [{""id"": 7, ""title"": ""装箱单模板""}],
+            ""setting.PrintTemplate.get"": {""json"": """ + template + @""", ""is_disabled"": 0},
+            ""wms.stockout.JitOrder.getPrintData"": {""json_value"": """ + orders + @"""}}}",
+            "open JitStockoutPackQueryWindow", "check #stock_pack_list > tr[rec_id=5]", "check #stock_pack_list > tr[rec_id=6]", "click #btn_print_more",
+            "set #printer_list P1", "set #template_list 7", "click #btn_print", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("PRINT P1 jit装箱单 page 1: 单号: PK001 货号 红 蓝 合计 G1 1 2 3\n", output);
+        Assert.Contains("PRINT P1 jit装箱单 page 1: 单号: PK002 货号 黑 合计 G2 3 3\n", output);
     }
 
     // The waybill of stockout 11 (logistics 3, set to Cainiao template T9 on printer P1) printed from a sorting wall.

@@ -1525,7 +1525,8 @@ namespace LorreZo.Service
         {
             // Replaces the single spec_name column with one column per spec name, in the same
             // position. The order follows HashSet enumeration, which is not sorted. The original
-            // cells are destroyed, so after the first run the template has no spec_name column.
+            // cells are hidden, not destroyed, and the columns of the previous order are dropped
+            // first, so a template printing several orders gets each order's own spec columns.
             Element tableElm = tab.table;//整表
             Element spuTr = tab.tr;
             //处理表头tr,spec_name列变换到对应的规格
@@ -1535,30 +1536,33 @@ namespace LorreZo.Service
             {
                 return;
             }
+            tableElm.A("[spec_col]").ForEach(td => td.Destroy());
             int insertIndexCol = specNameTdCol.Index;
             Element par = specNameTdCol.Parent;
             specNameSet.ForEach(specName=> {
                 Element tdCol = specNameTdCol.Clone();
                 tdCol.SetAttr("col", specName);
                 tdCol.SetAttr("desc", specName);
+                tdCol.SetAttr("spec_col", string.Empty).SetStyleAttr("display", null);
                 tdCol.SetText(specName);
                 par.Insert(tdCol, insertIndexCol++);
             });
-            specNameTdCol.Destroy();
+            specNameTdCol.SetStyleAttr("display", "none");
 
             //处理表体tr中field
             Element specNameTd = spuTr.FindFirst("[field=spec_name]");
+            spuTr.A("[spec_col]").ForEach(td => td.Destroy());
             int insertIndex = specNameTd.Index;
             specNameSet.ForEach(specName => {
-                spuTr.Insert(new Element("td").SetAttr("field", specName).SetAttr("cell", string.Empty), insertIndex++);
+                spuTr.Insert(new Element("td").SetAttr("field", specName).SetAttr("cell", string.Empty).SetAttr("spec_col", string.Empty), insertIndex++);
             });
-            specNameTd.Destroy();
+            specNameTd.SetStyleAttr("display", "none");
 
             // Only single-page templates have pre-built rows to rewrite. Flowing tables are cloned
             // from spuTr later.
             if (!isSingle) return;
             int j = 1;
-            for (int i = tab.curLine; i < tab.line; i++)
+            for (int i = 0; i < tab.line; i++)
             {
                 // Child(j) starts at 1 because reaching this point needs a header cell. That makes
                 // child 0 the header row, with the pre-built rows after it.
@@ -1566,9 +1570,9 @@ namespace LorreZo.Service
                 Element specNameTdChange = tr.FindFirst("[field=spec_name]");
                 int index = specNameTdChange.Index;
                 specNameSet.ForEach(specName => {
-                    tr.Insert(new Element("td").SetAttr("field", specName).SetAttr("cell", string.Empty), index++);
+                    tr.Insert(new Element("td").SetAttr("field", specName).SetAttr("cell", string.Empty).SetAttr("spec_col", string.Empty), index++);
                 });
-                specNameTdChange.Destroy();
+                specNameTdChange.SetStyleAttr("display", "none");
                 j++;
             }
         }
