@@ -4,7 +4,7 @@ using System.Text;
 using Xunit;
 
 // Printing: a local template laid out and printed through the host's printer (its spec columns
-// made anew for each order), and a waybill sent
+// made anew for each order, a repeated spec's counts added up), and a waybill sent
 // to the Cainiao print component (the stand-in in stubs/printcomponents).
 public class PrintTests
 {
@@ -36,14 +36,15 @@ public class PrintTests
     }
 
     [Fact]
-    public void PackListsPrintedWithOneTemplateEachGetTheirOwnSpecColumns()
+    public void PackListsPrintedWithOneTemplateEachGetTheirOwnSpecColumnsWithARepeatedSpecAddedUp()
     {
         var template = @"{\""width\"":100,\""height\"":100,\""nodes\"":[" +
             @"{\""field\"":\""pack_no\"",\""desc\"":\""\"",\""dtype\"":\""\"",\""t\"":\""\"",\""nv\"":true,\""text\"":\""单号:\"",\""height\"":5}," +
             @"{\""field\"":\""detail_goods_spu_sku_columns\"",\""desc\"":\""\"",\""dtype\"":\""\"",\""t\"":\""\"",\""tab\"":true,\""header\"":true,\""line_height\"":5,\""cols\"":[" +
             @"{\""field\"":\""goods_no\"",\""title\"":\""货号\"",\""desc\"":\""\"",\""dtype\"":\""\"",\""t\"":\""\""},{\""field\"":\""spec_name\"",\""title\"":\""规格\"",\""desc\"":\""\"",\""dtype\"":\""\"",\""t\"":\""\""}," +
             @"{\""field\"":\""total_num\"",\""title\"":\""合计\"",\""desc\"":\""\"",\""dtype\"":\""\"",\""t\"":\""\""}]}]}";
-        var orders = @"[{\""pack_no\"":\""PK001\"",\""details\"":[{\""goods_no\"":\""G1\"",\""goods_name\"":\""衣\"",\""short_name\"":\""\"",\""spec_name\"":\""红\"",\""num\"":1,\""price\"":1},{\""goods_no\"":\""G1\"",\""goods_name\"":\""衣\"",\""short_name\"":\""\"",\""spec_name\"":\""蓝\"",\""num\"":2,\""price\"":1}]}," +
+        var orders = @"[{\""pack_no\"":\""PK001\"",\""details\"":[{\""goods_no\"":\""G1\"",\""goods_name\"":\""衣\"",\""short_name\"":\""\"",\""spec_name\"":\""红\"",\""num\"":1,\""price\"":1},{\""goods_no\"":\""G1\"",\""goods_name\"":\""衣\"",\""short_name\"":\""\"",\""spec_name\"":\""蓝\"",\""num\"":2,\""price\"":1}," +
+            @"{\""goods_no\"":\""G1\"",\""goods_name\"":\""衣\"",\""short_name\"":\""\"",\""spec_name\"":\""红\"",\""num\"":3,\""price\"":0}]}," +
             @"{\""pack_no\"":\""PK002\"",\""details\"":[{\""goods_no\"":\""G2\"",\""goods_name\"":\""裤\"",\""short_name\"":\""\"",\""spec_name\"":\""黑\"",\""num\"":3,\""price\"":1}]}]";
         var output = HostRunner.Run(@"{""printers"": [""P1""], ""calls"": {" + SysSettings + @",
             ""wms.stockout.JitOrder.query"": [{""rec_id"": 5, ""pack_no"": ""PK001""}, {""rec_id"": 6, ""pack_no"": ""PK002""}],
@@ -53,7 +54,7 @@ public class PrintTests
             "open JitStockoutPackQueryWindow", "check #stock_pack_list > tr[rec_id=5]", "check #stock_pack_list > tr[rec_id=6]", "click #btn_print_more",
             "set #printer_list P1", "set #template_list 7", "click #btn_print", "quit");
         Assert.DoesNotContain("ERROR", output);
-        Assert.Contains("PRINT P1 jit装箱单 page 1: 单号: PK001 货号 红 蓝 合计 G1 1 2 3\n", output);
+        Assert.Contains("PRINT P1 jit装箱单 page 1: 单号: PK001 货号 红 蓝 合计 G1 4 2 6\n", output);
         Assert.Contains("PRINT P1 jit装箱单 page 1: 单号: PK002 货号 黑 合计 G2 3 3\n", output);
     }
 

@@ -1501,9 +1501,9 @@ namespace LorreZo.Service
                     // Rows without a spec_name add nothing, not even to the totals.
                     if (WebSocketSharp.Ext.IsNullOrEmpty(specName)) continue;
                     int num = skuRow["num"].ToInteger();
-                    // A repeated spec_name in one group overwrites its column, but both counts go
-                    // into the totals.
-                    spuRowSkuColumns[specName] = num;
+                    // A repeated spec_name in one group adds its count to that column, as to the
+                    // totals.
+                    spuRowSkuColumns[specName] = spuRowSkuColumns.GetValue(specName, 0).ToInteger() + num;
                     total_num += num;
                     decimal detailsPrice = skuRow["price"].ToDecimal();
                     decimal detailsAmount = num * detailsPrice;
