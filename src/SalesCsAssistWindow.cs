@@ -648,13 +648,13 @@ namespace LorreZo.Control
                     }
                     break;
                 case 5:
-                    // A follow-up task is linked to the checked trade row but copies shop and
-                    // object details from the task row.
+                    // A follow-up task is linked to the checked trade row, when one is checked,
+                    // but copies shop and object details from the task row.
                     var checkedTradeTr = tradeList.Q("tr:checked");
                     var newTask = new TaskParams();
                     newTask.orderType = (int)TASK_ORDER_TYPE.OA_TASK;
-                    newTask.orderID = checkedTradeTr.RecId();
-                    newTask.orderNO = checkedTradeTr.Field("trade_no").StringValue;
+                    newTask.orderID = checkedTradeTr?.RecId() ?? 0;
+                    newTask.orderNO = checkedTradeTr?.Field("trade_no").StringValue;
                     newTask.shopID = tr.GetData("shop_id", 0);
                     newTask.shopName = tr.Field("shop_name").StringValue;
                     newTask.objectId = tr.GetData("object_id", 0);

@@ -2,7 +2,7 @@ using Xunit;
 
 // Sales cs assistant (sales/sales_cs_assist): a trade searched by tid or nick with its remarks and
 // goods; a status change searching again, nothing found leaving the tabs unbound, and goods of a
-// trade past editing locked.
+// trade past editing locked; a follow-up task made from a task row with no trade checked.
 public class SalesCsAssistTests
 {
     [Fact]
@@ -32,5 +32,20 @@ public class SalesCsAssistTests
         Assert.Contains("CALL sales.TradeQuery.queryByTidOrNick [\"T100\",0]\n> click", output);
         Assert.Contains("CALL sales.TradeQuery.queryByTidOrNick [\"T100\",30]\nCALL setting.CommonFlag.queryByClass [\"1\"]\nCALL sales.TradeQuery.queryOrdersAdapter [8]", output);
         Assert.Contains("td[field=spec_id] {disabled} \"5\"", output);
+    }
+
+    [Fact]
+    public void FollowUpTaskMadeWhileNoTradeIsCheckedOpensUnlinkedWithTheTaskRowsShop()
+    {
+        var output = HostRunner.Run(HostRunner.Json("{'calls': {'sales.TradeQuery.queryByTidOrNick [`T100`,0]': [{'trade_id': 7, 'rec_id': 7, 'trade_no': 'JY7', 'trade_status': 30}], " +
+            "'sales.TradeQuery.get': [{'trade_id': 7, 'trade_status': 30, 'buyer_message': '', 'cs_remark': '', 'print_remark': ''}], " +
+            "'oa.Task.getBySales': [{'rec_id': 3, 'status': 10, 'shop_id': 2, 'shop_name': '店A', 'object_id': 9, 'object_name': '买家甲', 'object_type': 3}]}}"),
+            "open SalesCsAssistWindow", "set #search_no T100", "click #btn_search", "click .strip > [panel=task_list]",
+            "click #trade_status option[value=30]", "check #task_list > tr[rec_id=3]", "click #task_menu > li[change_status_to=5]",
+            "dump edit[field=order_no]", "dump edit[field=shop_name]", "quit");
+        Assert.DoesNotContain("ERROR", output);
+        Assert.Contains("OPEN NewServiceCaseWindow modal", output);
+        Assert.Contains("edit[field=order_no][readonly][order_id=0] {readonly}\n", output);
+        Assert.Contains("edit[field=shop_name][readonly][shop_id=2] {readonly} \"店A\"", output);
     }
 }
